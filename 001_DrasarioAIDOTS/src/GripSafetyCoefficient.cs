@@ -1,0 +1,12 @@
+namespace Drasario.Ai.DOTS
+{
+    using Unity.Entities;
+
+    /// <summary>
+    /// Grip safety factor applied to this entity.
+    /// </summary>
+    public struct GripSafetyCoefficient : IComponentData, IQueryTypeParameter
+    {
+        public float value;
+    }
+}

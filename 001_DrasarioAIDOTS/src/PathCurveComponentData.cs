@@ -1,0 +1,33 @@
+using Unity.Entities;
+using Unity.Mathematics;
+
+namespace Drasario.Ai.DOTS
+{
+    /// <summary>
+    /// Up to three curves are stored inline in the chunk before the buffer spills to the heap.
+    /// </summary>
+    [InternalBufferCapacity(3)]
+    public struct PathCurveData : IBufferElementData
+    {
+        public PathCurve curve;
+
+        public PathCurveData(PathCurve curve)
+        {
+            this.curve = curve;
+        }
+    }
+
+    /// <summary>
+    /// Up to ten data points are stored inline in the chunk before the buffer spills to the heap.
+    /// </summary>
+    [InternalBufferCapacity(10)]
+    public struct PathDataPointData : IBufferElementData
+    {
+        public PathDataPoint dataPoint;
+
+        public PathDataPointData(PathDataPoint dataPoint)
+        {
+            this.dataPoint = dataPoint;
+        }
+    }
+}

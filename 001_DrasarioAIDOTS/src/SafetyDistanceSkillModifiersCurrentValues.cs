@@ -1,0 +1,12 @@
+using Unity.Entities;
+
+namespace Drasario.Ai.DOTS
+{
+    /// <summary>
+    /// Current safety distance skill modifiers.
+    /// </summary>
+    public struct SafetyDistanceSkillModifiersCurrentValues : IComponentData, IQueryTypeParameter
+    {
+        public SafetyDistanceSkillModifiersData value;
+    }
+}

@@ -1,0 +1,12 @@
+namespace Drasario.Ai.DOTS
+{
+    using Unity.Entities;
+
+    /// <summary>
+    /// Enables skill modifiers.
+    /// </summary>
+    public struct UseSkillModifiers : IComponentData, IQueryTypeParameter
+    {
+        public bool value;
+    }
+}

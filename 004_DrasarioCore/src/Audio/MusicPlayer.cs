@@ -1,0 +1,34 @@
+using Drasario.Core.Game;
+using Drasario.Core.Maths;
+using UnityEngine;
+using UnityEngine.Audio;
+
+namespace Drasario.Core.Audio
+{
+    public class MusicPlayer : MonoBehaviour
+    {
+        [SerializeField] private MusicPlaylist _playlist = new MusicPlaylist();
+
+        [SerializeField] private AudioMixerGroup _mixer = null;
+
+        private bool _playing = false;
+
+        private void OnEnable()
+        {
+            // The result is stored so that a disable pops only the entry this player actually
+            // pushed.
+            _playing = MusicManager.Instance.PushPlaylist(_playlist, _mixer);
+        }
+
+        private void OnDisable()
+        {
+            if(_playing)
+            {
+                // This pops whatever is on top, so it undoes its own push only if the enables and
+                // disables are nested.
+                MusicManager.Instance.PopMusic();
+                _playing = false;
+            }
+        }
+    }
+}

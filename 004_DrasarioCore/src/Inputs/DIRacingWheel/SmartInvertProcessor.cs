@@ -1,0 +1,23 @@
+namespace Drasario.Core.Inputs.DIRacingWheel
+{
+    using UnityEngine;
+    using UnityEngine.InputSystem;
+
+#if UNITY_EDITOR
+    using UnityEditor;
+#endif
+
+    public class SmartInvertProcessor : InputProcessor<float>
+    {
+        [RuntimeInitializeOnLoadMethod]
+        static void Initialize()
+        {
+            InputSystem.RegisterProcessor<SmartInvertProcessor>();
+        }
+
+        public override float Process(float value, InputControl control)
+        {
+            return value * (-1.0f) + 1.0f;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace Drasario.Core.Network
+{
+    /// <summary>
+    /// Flags combine bitwise; All sets both bits, giving 3, and None is 0.
+    /// </summary>
+    [Flags]
+    public enum SecurityLevel
+    {
+        Authentified = 1,
+        Integrity = 1 << 1,
+        All = Integrity | Authentified,
+        None = 0
+    }
+}

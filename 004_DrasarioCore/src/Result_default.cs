@@ -1,0 +1,13 @@
+namespace Drasario.Core
+{
+    /// <summary>
+    /// Always reports success.
+    /// </summary>
+    public class Result_default : IResult
+    {
+        public bool IsSuccess()
+        {
+            return true;
+        }
+    }
+}

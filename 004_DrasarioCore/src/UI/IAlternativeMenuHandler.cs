@@ -1,0 +1,14 @@
+#nullable enable
+
+using UnityEngine.EventSystems;
+
+namespace Drasario.Core.UI
+{
+    /// <summary>
+    /// Event data may be null.
+    /// </summary>
+    public interface IAlternativeMenuHandler : IEventSystemHandler
+    {
+        void OnAlternativeMenu(BaseEventData? eventData);
+    }
+}

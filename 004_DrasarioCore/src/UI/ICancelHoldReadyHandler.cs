@@ -1,0 +1,14 @@
+#nullable enable
+
+using UnityEngine.EventSystems;
+
+namespace Drasario.Core.UI
+{
+    /// <summary>
+    /// Hold events always carry non null HoldEventData.
+    /// </summary>
+    public interface ICancelHoldReadyHandler : IEventSystemHandler
+    {
+        void OnCancelHoldReady(HoldEventData eventData);
+    }
+}

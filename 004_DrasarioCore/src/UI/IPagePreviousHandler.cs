@@ -1,0 +1,14 @@
+#nullable enable
+
+using UnityEngine.EventSystems;
+
+namespace Drasario.Core.UI
+{
+    /// <summary>
+    /// Event data may be null.
+    /// </summary>
+    public interface IPagePreviousHandler : IEventSystemHandler
+    {
+        void OnPagePrevious(BaseEventData? eventData);
+    }
+}

@@ -1,0 +1,116 @@
+using System;
+using System.Threading.Tasks;
+using Drasario.Common;
+using Drasario.CoreUI;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+
+namespace Drasario.Core.Game
+{
+    /// <summary>
+    /// Prefab spawner whose component can be shown and hidden, parented under the UI root instead
+    /// of the game object root.
+    /// </summary>
+    public abstract class IGameModeUIModule<t_ui> : IGameModePrefabSpawnerModule<t_ui>, IGameModeUIModule
+        where t_ui : Component, IToggleableUI
+    {
+        private TaskCompletionSource<bool> _prefabLoadingCompletionSource;
+        
+        //-------------------------------------------------------------------------------------------------
+        protected IGameModeUIModule( IGameMode gameMode, AssetReference assetRef, bool preload) : base(gameMode, assetRef, preload){}
+
+        //-------------------------------------------------------------------------------------------------
+        protected IGameModeUIModule( IGameMode gameMode, string assetRefKey) : base(gameMode, assetRefKey){}
+
+
+        //-------------------------------------------------------------------------------------------------
+        public override void Delete()
+        {
+            // A pending TryShowAsync is completed with false so an awaiting caller does not hang
+            // after deletion.
+            base.Delete();
+
+            if ( _prefabLoadingCompletionSource != null )
+            {
+                _prefabLoadingCompletionSource.TrySetResult(false);
+                _prefabLoadingCompletionSource = null;
+            }
+        }
+        
+        //-------------------------------------------------------------------------------------------------
+        public virtual void Show()
+        {
+            if( TryGetPrefabInstance(out t_ui prefabInstance) )
+                prefabInstance.Show();
+        }
+
+        public virtual void Hide()
+        {
+            if( TryGetPrefabInstance(out t_ui prefabInstance) )
+                prefabInstance.Hide();
+        }
+
+        //-------------------------------------------------------------------------------------------------
+        public virtual void ShowAsync()
+        {
+            if ( TryGetPrefabInstance(out t_ui prefabInstance) )
+            {
+                prefabInstance.Show();
+            }
+            else
+            {
+                // Showing happens in OnPrefabInstantiated once the instance exists.
+                PrefabInstantiated += OnPrefabInstantiated;
+                TryLoadPrefab(out var h);
+            }
+        }
+
+        //-------------------------------------------------------------------------------------------------
+        public async Task<bool> TryShowAsync()
+        {
+            if ( TryGetPrefabInstance(out t_ui prefabInstance) )
+            {
+                prefabInstance.Show();
+                return true;
+            }
+            
+            // Replaces any previous source, so of two overlapping calls only the latest one is
+            // completed by instantiation.
+            _prefabLoadingCompletionSource = new TaskCompletionSource<bool>();
+
+            PrefabInstantiated += OnPrefabInstantiated;
+            if (TryLoadPrefab(out var _) == false)
+            {
+                IDrasarioLogger.LogError<CoreTags.UI>(GetType().Name, "Failed  to creation loading handle");
+                // This returns true even though nothing was shown.
+                return true;
+            }
+
+            var result = await _prefabLoadingCompletionSource.Task;
+            _prefabLoadingCompletionSource = null;
+            
+            return result;
+        }
+
+
+        //-------------------------------------------------------------------------------------------------
+        protected override void OnPrefabInstantiated(t_ui ui)
+        {
+            base.OnPrefabInstantiated(ui);
+            // The UI is shown on top of the activation done by the base method.
+            ui.Show();
+
+            if ( _prefabLoadingCompletionSource != null )
+            {
+                _prefabLoadingCompletionSource.TrySetResult(true);
+            }
+        }
+
+        
+        //-------------------------------------------------------------------------------------------------
+        protected override Transform GetPrefabParent()
+        {
+            return GameModeManager.Instance.CurrentGameMode.UIRoot;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using UnityEngine.UI;
+using UnityEngine;
+
+namespace Drasario.CoreUI
+{
+    [AddComponentMenu("UI/Drasario/Scrollbar")]
+    public class DrasarioScrollbar : Scrollbar, IDrasarioControl
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Drasario.DOTS
+{
+	public enum AnimationCurveType
+	{
+		Hermite,
+		Bezier,
+	}
+}

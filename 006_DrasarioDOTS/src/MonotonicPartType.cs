@@ -1,0 +1,10 @@
+namespace Drasario.DOTS
+{
+	public enum MonotonicPartType
+	{
+		UNDEFINED,
+		DECREASING,
+		CONSTANT,
+		INCREASING
+	}
+}

@@ -1,0 +1,11 @@
+using Drasario.Common;
+
+namespace Drasario.Store.Leaderboard.Tags
+{
+    /// <summary>
+    /// Tag for Loggers.
+    /// </summary>
+    public class LeaderboardServiceTag : ILoggerTag
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Drasario.Game.Actor.Controller
+{
+    /// <summary>
+    /// Marker asset. Only its type matters when config flags are queried.
+    /// </summary>
+    public class SymetricInputConfigFlag : IGameControllerConfigFlag
+    {
+    }
+}

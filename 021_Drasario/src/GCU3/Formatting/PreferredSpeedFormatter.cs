@@ -1,0 +1,41 @@
+using System;
+using Drasario.Core;
+
+namespace Drasario.GCU3.Formatting
+{
+    [Serializable]
+    public sealed class PreferredSpeedFormatter : DefaultFloatFormatter
+    {
+        public override void FormatValue(float value, ref string formattedString)
+        {
+            // The unit is fixed to km/h here. The value is expected in metres per second.
+            var speedUnitType = SpeedUnit.KilometerPerHour;
+            ConvertToPreferredUnit(ref value, speedUnitType);
+            base.FormatValue(value, ref formattedString);
+        }
+
+        private void ConvertToPreferredUnit(ref float value, SpeedUnit speedUnitType)
+        {
+            if(speedUnitType == SpeedUnit.MeterPerSec)
+            {
+                return;
+            }
+            
+            switch (speedUnitType)
+            {
+                case SpeedUnit.MeterPerSec:
+                    throw new Exception($"The reference unit for {nameof(Speed)} seem to have changed, you need to update this formatter!");
+                case SpeedUnit.KilometerPerHour:
+                    // 1 m/s is 3.6 km/h, so 10 m/s shows as 36.
+                    value *= 3.6f;
+                    break;
+                case SpeedUnit.MilePerHour:
+                    // 1 m/s is about 2.237 mph.
+                    value *= 2.2369363f;
+                    break;
+                default:
+                    throw new NotImplementedException($"{speedUnitType} isn't an handled {nameof(Speed)} unit.");
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Drasario.GCU3.Game.DriveRating
+{
+    /// <summary>
+    /// Declares no members of its own and only binds the settings to the max-velocity data type.
+    /// </summary>
+    public sealed class MaxVelocityDriveRatingTriggerSettings : IDriveRatingTriggerSettings<MaxVelocityDriveRatingTriggerData> {}
+}

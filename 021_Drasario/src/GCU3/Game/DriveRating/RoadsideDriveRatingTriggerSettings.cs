@@ -1,0 +1,9 @@
+namespace Drasario.GCU3.Game.DriveRating
+{
+    /// <summary>
+    /// Declares no members of its own and only binds the settings to the roadside data type.
+    /// </summary>
+    public sealed class RoadsideDriveRatingTriggerSettings : IDriveRatingTriggerSettings<RoadsideDriveRatingTriggerData>
+    {
+    }
+}

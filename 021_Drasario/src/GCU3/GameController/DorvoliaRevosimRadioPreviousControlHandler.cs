@@ -1,0 +1,98 @@
+using System.Collections.Generic;
+using Drasario.Racing.Controller;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace Drasario.GCU3.GameController
+{
+	/// <summary>
+	/// GCU3DorvoliaRevosimVehicleControllerModuleに紐づく、前ラジオの操作を処理するコントロールハンドラです。.
+	/// </summary>
+	public sealed class DorvoliaRevosimRadioPreviousControlHandler : IRadioPreviousControlHandler
+	{
+		public bool IsControlHandlerEnabled
+		{
+			get { return _isEnabled; }
+			set
+			{
+				_isEnabled = value;
+			}
+		}
+
+		public bool IsPreviousRadioRequested
+		{
+			get
+			{
+				return _isPreviousRadioRequested;
+			}
+		}
+
+		private GCU3DorvoliaRevosimVehicleControllerModule	_parentModule;
+		private bool									_isEnabled;
+
+		private List<InputAction>	_previousActions = new List<InputAction>();
+		private bool				_isPreviousRadioRequested;
+
+		public DorvoliaRevosimRadioPreviousControlHandler(PlayerInput playerInput, GCU3DorvoliaRevosimVehicleControllerModule parentModule)
+		{
+			_parentModule = parentModule;
+
+			// PlayerInputからアクションを取得しリストに登録.
+			GCU3VehicleControllerActionSettings actionSettings = parentModule.Settings.Actions as GCU3VehicleControllerActionSettings;
+			if (actionSettings != null)
+			{
+				foreach (var action in actionSettings.RadioPrevious)
+				{
+					// Looking up by id resolves the action inside this PlayerInput's asset, so
+					// this player's bindings are what get checked.
+					_previousActions.Add(playerInput.actions.FindAction(action.action.id));
+				}
+			}
+		}
+
+		public void Delete()
+		{
+			if (_previousActions != null)
+			{
+				_previousActions.Clear();
+				_previousActions = null;
+			}
+			_parentModule = null;
+		}
+
+		public void Reset()
+		{
+			_isPreviousRadioRequested = false;
+		}
+
+		public Drasario.Game.Actor.Controller.IControllerModule GetParentModule()
+		{
+			return _parentModule;
+		}
+
+		public bool TryUpdate()
+		{
+			// 操作判定が無効なときは終了.
+			if (!IsControlHandlerEnabled)
+			{
+				// While disabled the flag is not recomputed, so a true from the last update stays
+				// set until Reset clears it.
+				return false;
+			}
+
+			// アクションの判定リストが空だったら判定しない.
+			if (_previousActions.Count == 0)
+			{
+				return false;
+			}
+
+
+			var wasPerformed = ControlHandlerHelper.RetrieveWasPerformedThisFrame(_previousActions);
+
+			// Written on every enabled update, so the request is true only for the frame the
+			// action was performed, then false again next frame.
+			_isPreviousRadioRequested = wasPerformed;
+			return true;
+		}
+	}
+}

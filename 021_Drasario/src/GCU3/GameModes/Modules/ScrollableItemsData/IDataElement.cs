@@ -1,0 +1,15 @@
+using Drasario.Common;
+
+namespace Drasario.GCU3.GameModes.Modules.ScrollableItemsData
+{
+    /// <summary>
+    /// Element data of a scrollable list, used to fill toggle items with data to display.
+    /// </summary>
+    public abstract class IDataElement : IDeletable
+    {
+        /// <summary>
+        /// Called when the element is deleted.
+        /// </summary>
+        public abstract void Delete();
+    }
+}

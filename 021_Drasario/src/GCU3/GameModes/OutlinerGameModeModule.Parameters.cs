@@ -1,0 +1,11 @@
+using UnityEngine;
+using Drasario.Graphics.PostProcessing;
+
+namespace Drasario.GCU3.GameModes
+{
+	// ====================================================================== //
+	public sealed class OutlinerGameModeModuleParameters : ScriptableObject
+	{
+		// ====================================================================== //
+	}
+}

@@ -1,0 +1,31 @@
+using Drasario.Common.NodeGraph.Scriptable;
+using Drasario.Graphics.Buffer;
+using Drasario.Graphics.Collections;
+using Drasario.Graphics.Context;
+using Drasario.Graphics.Culling;
+using Drasario.Graphics.Debugging;
+using Drasario.Graphics.Framegraph;
+using Drasario.Graphics.Framegraph.Modules;
+using Drasario.Graphics.Framegraph.Widgets;
+using Drasario.Graphics.GPUResourceManager;
+using Drasario.Graphics.GPUResourceManager.Handles;
+using Drasario.Graphics.Instancing;
+using Drasario.Graphics.Instancing.Instances;
+using Drasario.Graphics.PostProcessing.ScreenSpaceTransparentReflection;
+using Drasario.Graphics.Quality;
+using UnityEngine;
+using UnityEngine.Rendering;
+
+namespace Drasario.GCU3.Graphics
+{
+    /// <summary>
+    /// Shader keyword names for vehicle materials, kept together so C# and shaders use the same
+    /// spelling.
+    /// </summary>
+    public static class GCU3VehicleShaderHelper
+    {
+        public static readonly string KEYWORD_CLEAR_COAT = "CLEAR_COAT";
+        public static readonly string KEYWORD_USE_TATTOO = "USE_TATTOO";
+        public static readonly string KEYWORD_FLAKES = "FLAKES";
+    }
+}

@@ -1,0 +1,7 @@
+namespace Drasario.GCU3.Network
+{
+    public interface ILoginRequest
+    {
+        string ToJson();
+    }
+}

@@ -1,0 +1,11 @@
+using Drasario.Common;
+
+namespace Drasario.GCU3.Sensors
+{
+    /// <summary>
+    /// Holds no settings of its own.
+    /// </summary>
+    public sealed class CurrentTimeSensorAsset : ITimeSensorAsset
+    {
+    }
+}

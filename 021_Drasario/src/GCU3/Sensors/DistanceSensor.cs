@@ -1,0 +1,26 @@
+using Drasario.Common;
+using Drasario.Game.Actor;
+using Drasario.GCU3.Racing;
+
+namespace Drasario.GCU3.Sensors
+{
+    /// <summary>
+    /// Despite its name, this reports Dynamics.ElapsedTime, the same value as ElapsedTimeSensor.
+    /// </summary>
+    [RegisterForAsset(typeof(DistanceSensorAsset), typeof(DistanceSensor))]
+    public sealed class DistanceSensor : IVehicleDynamicsSensor<DistanceSensorAsset>
+    {
+        #region Methods
+
+        public override float RetrieveValue()
+        {
+            if (VehicleDynamics == null)
+                return 0;
+
+            // Unlike the acceleration sensor, this does not check HasDynamics first.
+            return VehicleDynamics.Dynamics.ElapsedTime;
+        }
+
+        #endregion
+    }
+}

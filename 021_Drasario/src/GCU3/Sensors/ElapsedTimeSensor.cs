@@ -1,0 +1,26 @@
+using Drasario.Common;
+using Drasario.Game.Actor;
+using Drasario.GCU3.Racing;
+
+namespace Drasario.GCU3.Sensors
+{
+    /// <summary>
+    /// Reads the elapsed time from the vehicle dynamics, or 0 when no vehicle is bound.
+    /// </summary>
+    [RegisterForAsset(typeof(ElapsedTimeSensorAsset), typeof(ElapsedTimeSensor))]
+    public sealed class ElapsedTimeSensor : IVehicleDynamicsSensor<ElapsedTimeSensorAsset>
+    {
+        #region Methods
+
+        public override float RetrieveValue()
+        {
+            if (VehicleDynamics == null)
+                return 0;
+
+            // HasDynamics is not checked before Dynamics is read.
+            return VehicleDynamics.Dynamics.ElapsedTime;
+        }
+
+        #endregion
+    }
+}

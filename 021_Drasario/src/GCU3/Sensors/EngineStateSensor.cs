@@ -1,0 +1,39 @@
+using Drasario.Common;
+using Drasario.DOTS;
+using Drasario.Game.Actor;
+using Drasario.Vehicle.Dynamics;
+using Drasario.Vehicle.Switches;
+using Unity.Entities;
+using UnityEngine;
+namespace Drasario.GCU3.Sensors
+{
+  [RegisterForAsset(typeof(EngineStateSensorAsset), typeof(EngineStateSensor))]
+  public sealed class EngineStateSensor : IVehicleDynamicsSensor<EngineStateSensorAsset>
+  {
+    /// <summary>
+    /// Returned when no vehicle dynamics are attached.
+    /// </summary>
+    private const float DEFAULT_VALUE = 4f;
+
+    private World _dynamicsWorld;
+
+    public override void Setup(ISensorAsset sensorAsset, IActor actor)
+    {
+      base.Setup(sensorAsset, actor);
+
+      _dynamicsWorld = BaseSceneSingleton<CommonDOTSManager, SingletonNotAutoCreatable>.Instance.GetMainWorld();
+    }
+
+    public override float RetrieveValue()
+    {
+      // Without dynamics there is no engine to read, so the fixed default is reported.
+      if (VehicleDynamics == null)
+        return DEFAULT_VALUE;
+
+      // The raw native state is cast through the switch enum, so the reported number follows that
+      // enum's values.
+      EngineStateSwitch.VehicleEngineInternalState engState = (EngineStateSwitch.VehicleEngineInternalState)VehicleDynamics.Dynamics.NativeEngine.State;
+      return (int)engState;
+    }
+  }
+}

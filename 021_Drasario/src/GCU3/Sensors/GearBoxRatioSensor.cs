@@ -1,0 +1,23 @@
+using Drasario.Common;
+using Drasario.DOTS;
+using Drasario.Game.Actor;
+using Drasario.Vehicle.Dynamics;
+using Drasario.Vehicle.Switches;
+using Unity.Entities;
+using UnityEngine;
+namespace Drasario.GCU3.Sensors
+{
+  [RegisterForAsset(typeof(GearBoxRatioSensorAsset), typeof(GearBoxRatioSensor))]
+  public sealed class GearBoxRatioSensor : IVehicleDynamicsSensor<GearBoxRatioSensorAsset>
+  {
+    public override float RetrieveValue()
+    {
+      if (VehicleDynamics == null)
+        return -1f;
+
+      // The ratio id is shifted down by one, so id 0 reads -1, the same value as a missing
+      // vehicle.
+      return (int)VehicleDynamics.Dynamics.NativeGearBox.RatioId - 1f;
+    }
+  }
+}

@@ -1,0 +1,26 @@
+using Drasario.Common;
+using Drasario.DOTS;
+using Drasario.Game.Actor;
+using Drasario.Vehicle.Dynamics;
+using Drasario.Vehicle.Switches;
+using Unity.Entities;
+using UnityEngine;
+namespace Drasario.GCU3.Sensors
+{
+  [RegisterForAsset(typeof(GearBoxTypeSensorAsset), typeof(GearBoxTypeSensor))]
+  public sealed class GearBoxTypeSensor : IVehicleDynamicsSensor<GearBoxTypeSensorAsset>
+  {
+    public override float RetrieveValue()
+    {
+      if (VehicleDynamics == null)
+        return 0f;
+
+      // Automatic reads 0 and manual reads 1. A vehicle without dynamics also reads 0, the same as
+      // an automatic.
+      if (VehicleDynamics.Dynamics.NativeGearBox.IsAutomatic)
+        return 0f;
+
+      return 1f;
+    }
+  }
+}

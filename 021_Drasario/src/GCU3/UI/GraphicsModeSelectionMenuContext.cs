@@ -1,0 +1,19 @@
+using Drasario.Core.UI;
+
+namespace Drasario.GCU3.UI
+{
+    public sealed class GraphicsModeSelectionMenuContext : MenuContext
+    {
+        /// <summary>
+        /// Only close and menu actions are declared, and the menu, back and submit inputs are
+        /// turned off.
+        /// </summary>
+        public GraphicsModeSelectionMenuContext(GraphicsModeSelectionMenu handler, MenuContext ownerContext = null)
+            : base(handler, ownerContext, ActionFlags.CloseMode | ActionFlags.Menu, OptionFlags.None)
+        {
+            IsUsingMenu = false;
+            IsUsingBack = false;
+            IsUsingSubmit = false;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Drasario.GCU3.UI
+{
+    public sealed class InputSpriteConditionalActivatorList : MonoBehaviour
+    {
+
+    }
+}

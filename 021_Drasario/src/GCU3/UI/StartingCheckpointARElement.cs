@@ -1,0 +1,116 @@
+using System;
+using UnityEngine;
+using Drasario.Racing.Game;
+using Drasario.GCU3.Race;
+using Drasario.UIProcess;
+namespace Drasario.GCU3.UI
+{
+[Common.UseVisualElements]
+public class StartingCheckpointARElement : ICheckpointARElement
+{
+Racing.Markers.RaceChrono _raceChrono;
+Racing.Markers.IRaceMarker _currentRaceMarker;
+Game.UI.ARSystem.AROverlayElement _overlayElement;
+RaceMode _raceMode;
+Racing.Actor.VehicleActor.IVehicleActorRaceModule _raceModule;
+RaceModeRecordModule _recordModule;
+Racing.Racer.IRacer _hero;
+[Header("UI")]
+[SerializeField] GameObject _visibilityPanel;
+protected virtual void OnDestroy()
+{
+_hero = null;
+_raceChrono = null;
+_currentRaceMarker = null;
+_overlayElement = null;
+if (_raceMode != null) {
+_raceMode.RestartRace -= OnRaceRestarted;
+_raceMode = null;
+}
+if (_raceModule != null) {
+_raceModule.RaceMarkerCrossed -= OnMarkerCrossed;
+_raceModule = null;
+}
+if (_recordModule != null) {
+_recordModule.ReadStopped -= OnRewindFinished;
+_recordModule = null;
+}
+}
+public override void Initialize(Racing.Markers.RaceChrono raceChrono, ICheckpointARTextModule checkpointText)
+{
+_hero = Race.GCU3RaceModeHelpers.TryRetrieveHero();
+_raceModule = _hero.VehicleActor.RaceModule;
+_raceChrono = raceChrono;
+// With no checkpoints nothing is subscribed and the panel keeps its prefab state.
+if (_raceChrono.CheckpointSequence.Length == 0) {
+Common.Logger.LogError(GetType().Name, "No Checkpoints");
+return;
+}
+_currentRaceMarker = _raceChrono.CheckpointSequence[0];
+UpdateOverlay(_currentRaceMarker);
+_raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as RaceMode;
+if (_raceMode != null) {
+_raceMode.RestartRace += OnRaceRestarted;
+}
+_raceModule.RaceMarkerCrossed += OnMarkerCrossed;
+// Casting a null _raceMode gives a null receiver here, so a non-race mode is not guarded against.
+if (((Core.Game.IGameMode) _raceMode).TryGetFirstModuleOfType(out _recordModule)) {
+_recordModule.ReadStopped += OnRewindFinished;
+}
+UpdateIsActive(true);
+}
+public override void SetOverlayElement(Game.UI.ARSystem.AROverlayElement overlayElement)
+{
+_overlayElement = overlayElement;
+}
+public override RectTransform GetUI()
+{
+return GetComponent<RectTransform>();
+}
+public override Transform GetTargetTransform()
+{
+if (_currentRaceMarker == null) {
+return null;
+}
+return _currentRaceMarker.transform;
+}
+void UpdateOverlay(Racing.Markers.IRaceMarker raceMarker)
+{
+if (_overlayElement != null && raceMarker != null) {
+_overlayElement.SetTarget(raceMarker.transform);
+}
+}
+private Boolean ShouldBeActive()
+{
+Racing.Racer.RacerProgression progression = _hero.Progression;
+return !progression.CrossedStartingLine;
+}
+private void UpdateIsActive(Boolean isActive)
+{
+_visibilityPanel.SetActive(isActive);
+}
+private void OnMarkerCrossed(object sender, Racing.Markers.RaceMarkerCrossedEventArgs args)
+{
+if (args.RaceMarker is not Racing.Markers.RaceStart) {
+return;
+}
+UpdateIsActive(false);
+}
+/// <summary>
+/// After a rewind, visibility is recomputed from progression, since the crossing event that hid the
+/// panel may have been undone.
+/// </summary>
+private void OnRewindFinished()
+{
+UpdateIsActive(ShouldBeActive());
+}
+/// <summary>
+/// A restart retargets the overlay but leaves the panel state as it was.
+/// </summary>
+private void OnRaceRestarted()
+{
+_currentRaceMarker = _raceChrono.CheckpointSequence[0];
+UpdateOverlay(_currentRaceMarker);
+}
+}
+}

@@ -1,0 +1,19 @@
+using Drasario.Core.UI;
+
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+namespace Drasario.GCU3.UI
+{
+    public sealed class StoreContentItemClaimMenuContext : MenuContext
+    {
+        public StoreContentItemClaimMenuContext( StoreContentItemClaimMenu handler, MenuContext ownerContext = null )
+            : base( handler, ownerContext, ActionFlags.Menu | ActionFlags.Back )
+        {
+            // Submit and Back are off, so the popup closes only through the invisible button after
+            // the delay.
+            IsUsingSubmit = false;
+            IsUsingBack = false;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using UnityEngine;
+using Drasario.Common;
+using Drasario.Core.Savegame;
+using Drasario.Serialization;
+using Drasario.Store;
+using Drasario.Tutorial;
+
+namespace GTSProfile
+{
+	/// <summary>
+	/// Root profile for the player. It implements the jobs and performance shop owner interfaces.
+	/// </summary>
+	public sealed class GTSPlayerProfile : IPlayerProfile, IGTSJobsOwnerProfile, IPerformanceShopOwnerProfile
+	{
+	}
+}

@@ -1,0 +1,21 @@
+using Drasario.Core.UI;
+
+namespace Drasario.UI.StickerEditor
+{
+    public class MenuContextStickerEdition : MenuContext
+    {
+        /// <summary>
+        /// Takes the same default Previous and Close actions and no options as the other sticker
+        /// contexts.
+        /// </summary>
+        public MenuContextStickerEdition(BaseUIHandler handler, MenuContext ownerContext = null, ActionFlags actionFlags = ActionFlags.Previous | ActionFlags.Close, OptionFlags optionFlags = OptionFlags.None) : base(
+            handler,
+            ownerContext,
+            actionFlags,
+            optionFlags
+        )
+        {
+
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace Drasario.Graphics.ClusterInstancing
+{
+   [Flags]
+   public enum ClusterComponentFlags
+   {
+      LocalTransforms = 1 << 0,
+      GPUCull = 1 << 1,
+      /// <summary>
+      /// Bit 2 is skipped, so flag values are not contiguous.
+      /// </summary>
+      EnableRaytracing = 1 << 3,
+
+   }
+}

@@ -1,0 +1,9 @@
+namespace Drasario.Graphics
+{
+    /// <summary>
+    /// Declares no marker names; only inherits the per-type members of its base.
+    /// </summary>
+    public class MemoryDebugger : GraphicsModuleDebugger<MemoryDebugger>
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace Drasario.Graphics.Shadow
+{
+   public enum ShadowMapRefreshMode
+   {
+      /// <summary>
+      /// OnDemand redraws only when asked.
+      /// </summary>
+      Realtime,
+      OnDemand
+   }
+}

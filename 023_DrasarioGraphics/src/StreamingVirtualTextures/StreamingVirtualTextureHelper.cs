@@ -1,0 +1,63 @@
+using UnityEngine;
+using Unity.Mathematics;
+
+namespace Drasario.Graphics.StreamingVirtualTextures
+{
+    public static class StreamingVirtualTextureHelper
+    {
+        public struct SortEntry
+        {
+            // Higher is more important
+            public uint weight;
+            public uint index;
+        }
+
+        public static uint Align(uint size, uint alignment)
+        {
+            // Rounds up to a multiple of alignment. This is only valid for power-of-two
+            // alignments; for example, Align(13, 8) = 16.
+            return (size + (alignment - 1)) & ~(alignment - 1);
+        }
+
+        public static uint GetMipChainTexelCount(uint size)
+        {
+            if (size <= 0)
+                return 0;
+            return TextureHelper.GetSquarePow2TextureMipChainTexelCount(size);
+        }
+
+        public static uint GetMipTexelOffset(uint baseSize, uint mip)
+        {
+            // The offset is the full chain texel count minus the count of the chain that starts at
+            // mip. For example, with base 4, mip 1 gives 21 - 5 = 16.
+            uint mipSize = baseSize >> (int)mip;
+            uint mipTexelCount = GetMipChainTexelCount(baseSize);
+            uint surMipTexelCount = GetMipChainTexelCount(mipSize);
+            return mipTexelCount - surMipTexelCount;
+        }
+
+        public static int RealModulo(int a, int b)
+        {
+            // Floored modulo, so the result takes the sign of b. For example, RealModulo(-1, 4) =
+            // 3, where % would give -1.
+            return a - (b * (int)math.floor((float)a / (float)b));
+        }
+
+        public static uint GetPageSize(uint pageSize, uint border)
+        {
+            return pageSize + border * 2;
+        }
+
+        public static uint GetMipCount(uint size)
+        {
+            // floor(log2(size)) + 1. For example, 1024 gives 11 mips; a size that is not a power
+            // of two is floored.
+            return (uint)math.log2((float)size) + 1;
+        }
+
+        public static uint GetSwapChainBufferCount()
+        {
+            return 3;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Drasario.Libraries.Network
+{
+	/// <summary>
+	/// Verb strings for IHttpRequest.Send.
+	/// </summary>
+	public static class HttpVerb {
+		public const string POST = "POST";
+		public const string GET = "GET";
+		public const string PUT = "PUT";
+		public const string HEAD = "GET";
+		public const string DELETE = "DELETE";
+	}
+}

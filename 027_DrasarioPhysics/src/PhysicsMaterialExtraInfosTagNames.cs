@@ -1,0 +1,9 @@
+using Drasario.Common;
+
+namespace Drasario.Physics
+{
+    /// <summary>
+    /// Concrete BitNames type with no members of its own.
+    /// </summary>
+    public class PhysicsMaterialExtraInfosTagNames : BitArrayWithNamedBits.BitNames { }
+}

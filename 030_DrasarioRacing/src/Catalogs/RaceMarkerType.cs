@@ -1,0 +1,12 @@
+namespace Drasario.Racing.Catalogs
+{
+    /// <summary>
+    /// Explicitly int-backed, with values fixed from 0 to 2.
+    /// </summary>
+    public enum RaceMarkerType : int
+    {
+        RaceStart = 0,
+        RaceEnd = 1,
+        Checkpoint = 2
+    }
+}

@@ -1,0 +1,20 @@
+namespace Drasario.Racing.Controller
+{
+    using Drasario.Game.Actor.Controller;
+
+    /// <summary>
+    /// Class that handles accelerometer controller mode.
+    /// </summary>
+    public sealed class AccelerometerControllerMode : IControllerMode
+    {
+        /// <summary>
+        /// Accelerometer mode only works with a touch vehicle module. With any other module type
+        /// the cast gives null and the assignment throws.
+        /// </summary>
+        public override bool TryApplyControllerMode(IControllerModule gameControllerModule)
+        {
+            (gameControllerModule as TouchVehicleControllerModule).CurrentSteeringControlType = TouchVehicleControllerModule.SteeringControlType.Accelerometer;
+            return true;
+        }
+    }  
+}

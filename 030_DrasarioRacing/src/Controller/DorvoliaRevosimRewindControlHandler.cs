@@ -1,0 +1,93 @@
+using Drasario.Game.Actor.Controller;
+using Drasario.Common;
+using System;
+using UnityEngine.InputSystem;
+
+namespace Drasario.Racing.Controller
+{
+    /// <summary>
+    /// Rewind listeners are kept as private delegates so subscription can be deduplicated.
+    /// </summary>
+    public class DorvoliaRevosimRewindControlHandler : IRewindControlHandler
+    {
+        private DefaultDorvoliaRevosimControllerModule _dorvoliaRevosimVehicleController;
+        private bool _isRewindHandlerEnabled;
+
+        private Action _rewindAskedEvent;
+        private Action _rewindEndedEvent;
+
+        public bool IsRewindHandlerEnabled { get => _isRewindHandlerEnabled; set => _isRewindHandlerEnabled = value; }
+
+        public event Action RewindAskedEvent
+        {
+            add
+            {
+                // Removing before adding keeps a delegate subscribed at most once, so adding it
+                // twice still invokes it once per raise.
+                _rewindAskedEvent -= value;
+                _rewindAskedEvent += value;
+            }
+            remove
+            {
+                _rewindAskedEvent -= value;
+            }
+        }
+
+        public event Action RewindEndedEvent
+        {
+            add
+            {
+                _rewindEndedEvent -= value;
+                _rewindEndedEvent += value;
+            }
+            remove
+            {
+                _rewindEndedEvent -= value;
+            }
+        }
+
+        public DorvoliaRevosimRewindControlHandler(DefaultDorvoliaRevosimControllerModule DorvoliaRevosimVehicleController)
+        {
+            _dorvoliaRevosimVehicleController = DorvoliaRevosimVehicleController;
+        }
+
+        /// <summary>
+        /// Dropping the delegates means a later Reset raises nothing.
+        /// </summary>
+        public void Delete()
+        {
+            _dorvoliaRevosimVehicleController = null;
+            _rewindAskedEvent = null;
+            _rewindEndedEvent = null;
+        }
+
+        public IControllerModule GetParentModule()
+        {
+            return _dorvoliaRevosimVehicleController;
+        }
+
+        /// <summary>
+        /// Listeners see every reset as the end of a rewind. Nothing is raised when no one has
+        /// subscribed.
+        /// </summary>
+        public void Reset()
+        {
+            if (_rewindEndedEvent != null)
+            {
+                _rewindEndedEvent();
+            }
+        }
+
+        /// <summary>
+        /// Being enabled alone counts as input here; no action is read.
+        /// </summary>
+        public bool TryUpdate()
+        {
+            if (!IsRewindHandlerEnabled)
+            {
+                return false;
+            }
+            return true;
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using Drasario.Common;
+using Drasario.Core.Game;
+using Drasario.Input;
+using Drasario.Racing.Actor.VehicleActor;
+using Drasario.Racing.Racer;
+
+namespace Drasario.Racing.Game
+{
+    /// <summary>
+    /// Base type for modules that handle player inputs in a race mode.
+    /// </summary>
+    public abstract class IRaceModeInputsManagementModule : IRaceModeModule
+    {
+        public IRaceModeInputsManagementModule(IGameMode gameMode) : base(gameMode)
+        {
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using Cinemachine;
+using Drasario.CameraManagement;
+using Drasario.Common;
+using Drasario.Core.Game;
+using Drasario.Racing.Racer;
+using UnityEngine;
+using Drasario.Configuration;
+using Drasario.Racing.Camera.Refactoring;
+using Drasario.Racing.Studio.RaceOptions;
+
+namespace Drasario.Racing.Game
+{
+    /// <summary>
+    /// Local multiplayer module with no behaviour of its own for continue, finish or view
+    /// validation.
+    /// </summary>
+    public class LocalMultiplayerRaceModeModule : ILocalMultiplayerRaceModeModule
+    {
+        public LocalMultiplayerRaceModeModule(IGameMode gameMode) : base(gameMode)
+        {
+        }
+        
+        public override void OnGameModeStop()
+        {
+            base.OnGameModeStop();
+        }
+
+        public override void OnLocalMultiplayerContinue() { }
+
+        public override void OnRaceFinished(bool playerGaveUp) { }
+
+        public override void ValidateMultiplayerViews() { }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Drasario.Racing.Game
+{
+    /// <summary>
+    /// Count is a sentinel, not a status.
+    /// </summary>
+    public enum RaceModeGameStatus
+    {
+        Game,
+        Replay,
+        Pause,
+        Count
+    }
+}

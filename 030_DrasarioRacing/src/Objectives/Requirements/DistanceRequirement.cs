@@ -1,0 +1,19 @@
+using Drasario.Common;
+using Drasario.Common.AssetReference;
+using Drasario.Game.Objectives.Requirements;
+using Drasario.Game.Objectives.Runtime;
+
+namespace Drasario.Racing.Objectives.Requirements
+{
+    /// <summary>
+    /// Editor entry. The runtime side adds one integer progress point per qualifying race.
+    /// </summary>
+    [MenuPath("Objectives requirements/Racing/Distance requirement")]
+    public class DistanceRequirement : IBaseRequirement
+    {
+        public override IRuntimeObjectiveRequirement CreateRuntimeRequirementForObjective(IObjective objective)
+        {
+            return new DistanceRuntimeRequirement(objective, this);
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using Drasario.Common;
+using Drasario.Game.Objectives.ObjectivesLoggerTag;
+using Drasario.Game.Objectives.Runtime;
+
+namespace Drasario.Racing.Objectives.Requirements
+{
+    /// <summary>
+    /// Adds 1 to integer progress for each race that ends without a give-up while the condition
+    /// holds.
+    /// </summary>
+    public class DistanceRuntimeRequirement : IRacingRuntimeRequirement<DistanceRequirement>
+    {
+        public DistanceRuntimeRequirement(IObjective objective, DistanceRequirement requirement) : base(objective,
+            requirement)
+        {
+            
+        }
+
+        public override void RetrieveStartingValues()
+        {
+            
+        }
+
+        /// <summary>
+        /// Give-ups never count. The condition is checked only at race end.
+        /// </summary>
+        protected override void OnRaceFinished(bool playerGaveUp, float raceTime)
+        {
+            if(playerGaveUp)
+                return;
+            if(Requirement.ConditionValidator.Evaluate())
+                Objective.AddProgressionInt(this, 1);
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using Drasario.Common;
+using Drasario.Common.AssetReference;
+using Drasario.Game.Objectives.Requirements;
+using Drasario.Game.Objectives.Runtime;
+
+namespace Drasario.Racing.Objectives.Requirements
+{
+    /// <summary>
+    /// Editor entry. The runtime side adds the player's driven distance as float progress.
+    /// </summary>
+    [MenuPath("Objectives requirements/Racing/Finish race requirement")]
+    public class FinishRaceRequirement : IBaseRequirement
+    {
+        public override IRuntimeObjectiveRequirement CreateRuntimeRequirementForObjective(IObjective objective)
+        {
+            return new FinishRacesRuntimeRequirement(objective, this);
+        }
+    }
+}

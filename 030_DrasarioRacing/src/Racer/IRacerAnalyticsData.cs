@@ -1,0 +1,17 @@
+using Drasario.Common;
+using Drasario.Game.Sensing.Eye;
+
+namespace Drasario.Racing.Racer
+{
+    /// <summary>
+    /// Stores all the analytics data relative to one racer.
+    /// One instance per racer.
+    /// </summary>
+    public abstract class IRacerAnalyticsData : IDeletable
+    {
+        /// <summary>
+        /// Each implementation releases its own per-racer analytics state.
+        /// </summary>
+        public abstract void Delete();
+    }
+}

@@ -1,0 +1,12 @@
+using Drasario.Common;
+
+namespace Drasario.Racing.Racer
+{
+    public abstract class IRacerCustomisationData : IDeletable
+    {
+        /// <summary>
+        /// Called by IRacerData.Delete, which owns the customisation data.
+        /// </summary>
+        public abstract void Delete();
+    }
+}

@@ -1,0 +1,12 @@
+namespace Drasario.Racing.Racer
+{
+    /// <summary>
+    /// Count is a sentinel.
+    /// </summary>
+    public enum RacerNetworkSettings
+    {
+        Local,
+        Remote,
+        Count
+    }
+}

@@ -1,0 +1,11 @@
+#pragma warning disable
+
+namespace Microsoft.CodeAnalysis
+{
+    /// <summary>
+    /// Marker attribute with no members, and sealed so it cannot be extended.
+    /// </summary>
+    sealed class EmbeddedAttribute : System.Attribute
+    {
+    }
+}

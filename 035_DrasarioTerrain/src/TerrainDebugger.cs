@@ -1,0 +1,19 @@
+using System;
+using Drasario.Common;
+using Drasario.Graphics;
+using UnityEngine;
+using UnityEngine.Assertions;
+using static Drasario.Graphics.GraphicsDebugger;
+using static Drasario.Graphics.Profiling.GraphicsProfiling;
+using Object = UnityEngine.Object;
+
+namespace Drasario.Terrain
+{
+    /// <summary>
+    /// Debugger type for the terrain modules, with all behaviour taken from the generic graphics
+    /// module debugger.
+    /// </summary>
+    public class TerrainDebugger : GraphicsModuleDebugger<TerrainDebugger>
+    {
+    }
+}
