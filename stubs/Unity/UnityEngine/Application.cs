@@ -1,0 +1,178 @@
+// Stand-in for the Unity engine (UnityEngine.Application): not the engine; the paths are folders on this machine
+// (under $DRASARIO_DATA, else ~/.local/share/Drasario), the platform is the desktop player, Quit ends the loop.
+using System;
+using System.IO;
+using System.Reflection;
+using UnityEngine.StandIn;
+
+namespace UnityEngine
+{
+    public enum RuntimePlatform
+    {
+        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
+        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, WSAPlayerX86 = 18, WSAPlayerX64 = 19, WSAPlayerARM = 20,
+        PS4 = 25, XboxOne = 27, tvOS = 31, Switch = 32, Lumin = 33, Stadia = 34, CloudRendering = 35,
+        GameCoreXboxSeries = 36, GameCoreXboxOne = 37, PS5 = 38, EmbeddedLinuxArm64 = 39, EmbeddedLinuxArm32 = 40,
+        EmbeddedLinuxX64 = 41, EmbeddedLinuxX86 = 42, LinuxServer = 43, WindowsServer = 44, OSXServer = 45,
+        QNXArm32 = 46, QNXArm64 = 47, QNXX64 = 48, QNXX86 = 49, VisionOS = 50, Switch2 = 51,
+    }
+
+    public enum SystemLanguage
+    {
+        Afrikaans = 0, Arabic = 1, Basque = 2, Belarusian = 3, Bulgarian = 4, Catalan = 5, Chinese = 6, Czech = 7,
+        Danish = 8, Dutch = 9, English = 10, Estonian = 11, Faroese = 12, Finnish = 13, French = 14, German = 15,
+        Greek = 16, Hebrew = 17, Hungarian = 18, Icelandic = 19, Indonesian = 20, Italian = 21, Japanese = 22,
+        Korean = 23, Latvian = 24, Lithuanian = 25, Norwegian = 26, Polish = 27, Portuguese = 28, Romanian = 29,
+        Russian = 30, SerboCroatian = 31, Slovak = 32, Slovenian = 33, Spanish = 34, Swedish = 35, Thai = 36,
+        Turkish = 37, Ukrainian = 38, Vietnamese = 39, ChineseSimplified = 40, ChineseTraditional = 41, Hindi = 42,
+        Unknown = 43,
+    }
+
+    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
+    public enum ApplicationInstallMode { Unknown = 0, Store = 1, DeveloperBuild = 2, Adhoc = 3, Enterprise = 4, Editor = 5 }
+    public enum ApplicationSandboxType { Unknown = 0, NotSandboxed = 1, Sandboxed = 2, SandboxBroken = 3 }
+    public enum StackTraceLogTypeUnused { }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public delegate void LowMemoryCallback();
+        public delegate void AdvertisingIdentifierCallback(string advertisingId, bool trackingEnabled, string errorMsg);
+
+        public static event LogCallback logMessageReceived;
+        public static event LogCallback logMessageReceivedThreaded;
+        public static event LowMemoryCallback lowMemory;
+        public static event Action<bool> focusChanged;
+        public static event Action<string> deepLinkActivated;
+        public static event Func<bool> wantsToQuit;
+        public static event Action quitting;
+        public static event Action unloading;
+        public static event Action onBeforeRender;
+
+        [ThreadStatic] static bool t_InLog;
+
+        internal static void RaiseLog(string condition, string stackTrace, LogType type)
+        {
+            if (t_InLog) return;
+            t_InLog = true;
+            try
+            {
+                logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
+                if (Engine.IsMainThread) logMessageReceived?.Invoke(condition, stackTrace, type);
+            }
+            catch { }
+            finally { t_InLog = false; }
+        }
+
+        internal static void RaiseFocus(bool focus) => focusChanged?.Invoke(focus);
+        internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
+        internal static void RaiseLowMemory() => lowMemory?.Invoke();
+        internal static void RaiseDeepLink(string url) { absoluteURL = url; deepLinkActivated?.Invoke(url); }
+
+        static string s_Root;
+        static string Root
+        {
+            get
+            {
+                if (s_Root != null) return s_Root;
+                string env = Environment.GetEnvironmentVariable("DRASARIO_DATA");
+                if (string.IsNullOrEmpty(env))
+                {
+                    string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                    if (string.IsNullOrEmpty(home)) home = Path.GetTempPath();
+                    env = Path.Combine(home, ".local", "share", "Drasario");
+                }
+                s_Root = env;
+                return s_Root;
+            }
+        }
+
+        static string Folder(string sub)
+        {
+            string p = Path.Combine(Root, sub);
+            try { Directory.CreateDirectory(p); } catch { }
+            return p;
+        }
+
+        static string AssemblyFolder => AppContext.BaseDirectory.TrimEnd('/', '\\');
+
+        public static string dataPath => Folder("Data");
+        public static string persistentDataPath => Folder("persistent");
+        public static string temporaryCachePath => Folder("cache");
+        public static string streamingAssetsPath
+        {
+            get
+            {
+                string beside = Path.Combine(AssemblyFolder, "StreamingAssets");
+                return Directory.Exists(beside) ? beside : Folder(Path.Combine("Data", "StreamingAssets"));
+            }
+        }
+        public static string consoleLogPath => Path.Combine(Folder("logs"), "Player.log");
+        public static string absoluteURL { get; private set; } = "";
+
+        public static RuntimePlatform platform
+        {
+            get
+            {
+                if (OperatingSystem.IsWindows()) return RuntimePlatform.WindowsPlayer;
+                if (OperatingSystem.IsMacOS()) return RuntimePlatform.OSXPlayer;
+                return RuntimePlatform.LinuxPlayer;
+            }
+        }
+        public static bool isEditor => false;
+        public static bool isPlaying => true;
+        public static bool isFocused { get; internal set; } = true;
+        public static bool isBatchMode => true;
+        public static bool isMobilePlatform => false;
+        public static bool isConsolePlatform => false;
+        public static bool isShowingSplashScreen => false;
+        public static bool runInBackground { get; set; } = true;
+        public static bool genuine => true;
+        public static bool genuineCheckAvailable => false;
+        public static string version { get; set; } = "1.0.0";
+        public static string buildGUID => "00000000000000000000000000000000";
+        public static string unityVersion => "6000.0.0f1";
+        public static string productName { get; set; } = "Drasario";
+        public static string companyName { get; set; } = "Drasario";
+        public static string identifier { get; set; } = "com.drasario.game";
+        public static string installerName => "";
+        public static string cloudProjectId => "";
+        public static ApplicationInstallMode installMode => ApplicationInstallMode.DeveloperBuild;
+        public static ApplicationSandboxType sandboxType => ApplicationSandboxType.NotSandboxed;
+        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
+        public static NetworkReachability internetReachability { get; set; } = NetworkReachability.NotReachable;
+        public static int targetFrameRate { get; set; } = -1;
+        public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.Normal;
+        public static bool isLoadingLevel => false;
+        public static int levelCount => SceneManagement.SceneManager.sceneCountInBuildSettings;
+        public static StackTraceLogType GetStackTraceLogType(LogType logType) => StackTraceLogType.ScriptOnly;
+        public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { }
+        public static bool HasUserAuthorization(UserAuthorization mode) => false;
+        public static AsyncOperation RequestUserAuthorization(UserAuthorization mode) { var op = new AsyncOperation(); op.Complete(); return op; }
+        public static bool CanStreamedLevelBeLoaded(string levelName) => SceneManagement.SceneUtility.GetBuildIndexByScenePath(levelName) >= 0;
+        public static bool CanStreamedLevelBeLoaded(int levelIndex) => levelIndex >= 0 && levelIndex < levelCount;
+        public static bool HasProLicense() => true;
+        public static bool RequestAdvertisingIdentifierAsync(AdvertisingIdentifierCallback delegateMethod) => false;
+
+        public static void OpenURL(string url) => Debug.Log($"Application.OpenURL: {url}");
+        public static void ExternalCall(string functionName, params object[] args) { }
+
+        public static void Quit() => Quit(0);
+        public static void Quit(int exitCode)
+        {
+            if (wantsToQuit != null)
+                foreach (Func<bool> f in wantsToQuit.GetInvocationList())
+                    if (!f()) return;
+            ExitCode = exitCode;
+            Engine.Quit();
+            quitting?.Invoke();
+            unloading?.Invoke();
+        }
+        public static void Unload() => Quit();
+
+        /// <summary>The exit code passed to Quit (stand-in only).</summary>
+        internal static int ExitCode { get; private set; }
+    }
+
+    [Flags] public enum UserAuthorization { WebCam = 1, Microphone = 2 }
+}

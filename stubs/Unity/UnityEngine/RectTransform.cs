@@ -1,0 +1,123 @@
+// Stand-in for the Unity engine (UnityEngine.RectTransform): not the engine; a Transform with the UI layout fields,
+// held as set; its rect is computed from the anchors and the parent's rect.
+using System;
+
+namespace UnityEngine
+{
+    public sealed class RectTransform : Transform
+    {
+        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
+        public enum Axis { Horizontal = 0, Vertical = 1 }
+        public delegate void ReapplyDrivenProperties(RectTransform driven);
+        public static event ReapplyDrivenProperties reapplyDrivenProperties;
+        internal static void RaiseReapply(RectTransform rt) => reapplyDrivenProperties?.Invoke(rt);
+
+        Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
+        Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
+        Vector2 m_AnchoredPosition = Vector2.zero;
+        Vector2 m_SizeDelta = new Vector2(100f, 100f);
+        Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
+
+        public RectTransform() { }
+
+        public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Dimensions(); } }
+        public Vector2 anchorMax { get => m_AnchorMax; set { m_AnchorMax = value; Dimensions(); } }
+        public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; Dimensions(); } }
+        public Vector2 pivot { get => m_Pivot; set { m_Pivot = value; Dimensions(); } }
+        public Vector2 anchoredPosition
+        {
+            get => m_AnchoredPosition;
+            set { m_AnchoredPosition = value; localPosition = new Vector3(value.x + AnchorOffset().x, value.y + AnchorOffset().y, localPosition.z); }
+        }
+        public Vector3 anchoredPosition3D
+        {
+            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, localPosition.z);
+            set { m_AnchoredPosition = new Vector2(value.x, value.y); localPosition = new Vector3(value.x + AnchorOffset().x, value.y + AnchorOffset().y, value.z); }
+        }
+
+        Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
+
+        Vector2 AnchorOffset()
+        {
+            Rect pr = ParentRect;
+            Vector2 anchorRef = new Vector2(Mathf.LerpUnclamped(m_AnchorMin.x, m_AnchorMax.x, m_Pivot.x), Mathf.LerpUnclamped(m_AnchorMin.y, m_AnchorMax.y, m_Pivot.y));
+            return new Vector2(pr.x + anchorRef.x * pr.width, pr.y + anchorRef.y * pr.height);
+        }
+
+        public Rect rect
+        {
+            get
+            {
+                Rect pr = ParentRect;
+                Vector2 size = m_SizeDelta + Vector2.Scale(m_AnchorMax - m_AnchorMin, pr.size);
+                return new Rect(-m_Pivot.x * size.x, -m_Pivot.y * size.y, size.x, size.y);
+            }
+        }
+
+        public Vector2 offsetMin
+        {
+            get => m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
+            set
+            {
+                Vector2 offset = value - (m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot));
+                m_SizeDelta -= offset;
+                anchoredPosition = m_AnchoredPosition + Vector2.Scale(offset, Vector2.one - m_Pivot);
+            }
+        }
+        public Vector2 offsetMax
+        {
+            get => m_AnchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot);
+            set
+            {
+                Vector2 offset = value - (m_AnchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot));
+                m_SizeDelta += offset;
+                anchoredPosition = m_AnchoredPosition + Vector2.Scale(offset, m_Pivot);
+            }
+        }
+
+        public Object drivenByObject { get; set; }
+
+        void Dimensions() => Engine_Dimensions(this);
+        static void Engine_Dimensions(RectTransform rt) => StandIn.Lifecycle.RectDimensionsChanged(rt);
+
+        public void ForceUpdateRectTransforms() { }
+
+        public void GetLocalCorners(Vector3[] fourCornersArray)
+        {
+            if (fourCornersArray == null || fourCornersArray.Length < 4) { Debug.LogError("Calling GetLocalCorners with an array that is null or has less than 4 elements."); return; }
+            Rect r = rect;
+            fourCornersArray[0] = new Vector3(r.x, r.y, 0f);
+            fourCornersArray[1] = new Vector3(r.x, r.yMax, 0f);
+            fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
+            fourCornersArray[3] = new Vector3(r.xMax, r.y, 0f);
+        }
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            if (fourCornersArray == null || fourCornersArray.Length < 4) { Debug.LogError("Calling GetWorldCorners with an array that is null or has less than 4 elements."); return; }
+            GetLocalCorners(fourCornersArray);
+            Matrix4x4 m = localToWorldMatrix;
+            for (int i = 0; i < 4; i++) fourCornersArray[i] = m.MultiplyPoint(fourCornersArray[i]);
+        }
+
+        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
+        {
+            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
+            bool end = edge == Edge.Top || edge == Edge.Right;
+            float anchorValue = end ? 1 : 0;
+            Vector2 amin = m_AnchorMin, amax = m_AnchorMax;
+            amin[axis] = anchorValue; amax[axis] = anchorValue;
+            m_AnchorMin = amin; m_AnchorMax = amax;
+            Vector2 sd = m_SizeDelta; sd[axis] = size; m_SizeDelta = sd;
+            Vector2 ap = m_AnchoredPosition;
+            ap[axis] = end ? -inset - size * (1 - m_Pivot[axis]) : inset + size * m_Pivot[axis];
+            anchoredPosition = ap;
+        }
+        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        {
+            int i = (int)axis;
+            Vector2 sd = m_SizeDelta;
+            sd[i] = size - ParentRect.size[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
+            sizeDelta = sd;
+        }
+    }
+}
