@@ -145,6 +145,18 @@ namespace UnityEngine
         public static float PerlinNoise1D(float x) => Perlin.Noise(x, 0f);
         public static float LinearToGammaSpace(float value) => value <= 0.0031308f ? 12.92f * value : 1.055f * Pow(value, 1f / 2.4f) - 0.055f;
         public static float GammaToLinearSpace(float value) => value <= 0.04045f ? value / 12.92f : Pow((value + 0.055f) / 1.055f, 2.4f);
+        public static Color CorrelatedColorTemperatureToRGB(float kelvin)
+        {
+            // Fit of the black-body colour (1000 K .. 40000 K), in linear space.
+            float t = Clamp(kelvin, 1000f, 40000f) / 100f;
+            float r, g, b;
+            if (t <= 66f) { r = 255f; g = 99.4708025861f * Log(t) - 161.1195681661f; }
+            else { r = 329.698727446f * Pow(t - 60f, -0.1332047592f); g = 288.1221695283f * Pow(t - 60f, -0.0755148492f); }
+            if (t >= 66f) b = 255f;
+            else if (t <= 19f) b = 0f;
+            else b = 138.5177312231f * Log(t - 10f) - 305.0447927307f;
+            return new Color(GammaToLinearSpace(Clamp01(r / 255f)), GammaToLinearSpace(Clamp01(g / 255f)), GammaToLinearSpace(Clamp01(b / 255f)), 1f);
+        }
         public static ushort FloatToHalf(float val) => BitConverter.HalfToUInt16Bits((Half)val);
         public static float HalfToFloat(ushort val) => (float)BitConverter.UInt16BitsToHalf(val);
 

@@ -27,7 +27,7 @@ namespace UnityEngine
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 
     [Serializable]
-    public class Object
+    public partial class Object
     {
         static int s_NextInstanceId = -2;
         internal static readonly HashSet<Object> s_Live = new HashSet<Object>();
