@@ -1,0 +1,46 @@
+// Stand-in for Unity.Mathematics (double2x2): not the package; the same public shape and arithmetic, written for this build.
+
+using System;
+
+namespace Unity.Mathematics
+{
+    [Serializable]
+    public partial struct double2x2 : IEquatable<double2x2>, IFormattable
+    {
+        public double2 c0;
+        public double2 c1;
+        public static readonly double2x2 zero;
+        public static readonly double2x2 identity = new double2x2(new double2(1.0, 0.0), new double2(0.0, 1.0));
+        public double2x2(double2 c0, double2 c1) { this.c0 = c0; this.c1 = c1; }
+        public double2x2(double m00, double m01, double m10, double m11) { this.c0 = new double2(m00, m10); this.c1 = new double2(m01, m11); }
+        public double2x2(double v) { this.c0 = v; this.c1 = v; }
+        public double2x2(float2x2 v) { this.c0 = (double2)v.c0; this.c1 = (double2)v.c1; }
+        public static implicit operator double2x2(double v) { return new double2x2(v); }
+        public static implicit operator double2x2(float2x2 v) { return new double2x2(v); }
+        public static double2x2 operator +(double2x2 a, double2x2 b) { return new double2x2(a.c0 + b.c0, a.c1 + b.c1); }
+        public static double2x2 operator +(double2x2 a, double b) { return new double2x2(a.c0 + b, a.c1 + b); }
+        public static double2x2 operator +(double a, double2x2 b) { return new double2x2(a + b.c0, a + b.c1); }
+        public static double2x2 operator -(double2x2 a, double2x2 b) { return new double2x2(a.c0 - b.c0, a.c1 - b.c1); }
+        public static double2x2 operator -(double2x2 a, double b) { return new double2x2(a.c0 - b, a.c1 - b); }
+        public static double2x2 operator -(double a, double2x2 b) { return new double2x2(a - b.c0, a - b.c1); }
+        public static double2x2 operator *(double2x2 a, double2x2 b) { return new double2x2(a.c0 * b.c0, a.c1 * b.c1); }
+        public static double2x2 operator *(double2x2 a, double b) { return new double2x2(a.c0 * b, a.c1 * b); }
+        public static double2x2 operator *(double a, double2x2 b) { return new double2x2(a * b.c0, a * b.c1); }
+        public static double2x2 operator /(double2x2 a, double2x2 b) { return new double2x2(a.c0 / b.c0, a.c1 / b.c1); }
+        public static double2x2 operator /(double2x2 a, double b) { return new double2x2(a.c0 / b, a.c1 / b); }
+        public static double2x2 operator /(double a, double2x2 b) { return new double2x2(a / b.c0, a / b.c1); }
+        public static double2x2 operator %(double2x2 a, double2x2 b) { return new double2x2(a.c0 % b.c0, a.c1 % b.c1); }
+        public static double2x2 operator %(double2x2 a, double b) { return new double2x2(a.c0 % b, a.c1 % b); }
+        public static double2x2 operator %(double a, double2x2 b) { return new double2x2(a % b.c0, a % b.c1); }
+        public static double2x2 operator -(double2x2 v) { return new double2x2(-v.c0, -v.c1); }
+        public unsafe ref double2 this[int index]
+        {
+            get { if ((uint)index >= 2) throw new ArgumentOutOfRangeException(nameof(index)); fixed (double2x2* p = &this) { return ref ((double2*)p)[index]; } }
+        }
+        public bool Equals(double2x2 rhs) { return c0.Equals(rhs.c0) && c1.Equals(rhs.c1); }
+        public override bool Equals(object o) { return o is double2x2 v && Equals(v); }
+        public override int GetHashCode() { int h = 17; h = h * 31 + c0.GetHashCode(); h = h * 31 + c1.GetHashCode(); return h; }
+        public override string ToString() { return "double2x2(" + c0.ToString() + ", " + c1.ToString() + ")"; }
+        public string ToString(string format, IFormatProvider formatProvider) { return "double2x2(" + c0.ToString(format, formatProvider) + ", " + c1.ToString(format, formatProvider) + ")"; }
+    }
+}

@@ -1,0 +1,46 @@
+// Stand-in for Unity.Mathematics (double2x3): not the package; the same public shape and arithmetic, written for this build.
+
+using System;
+
+namespace Unity.Mathematics
+{
+    [Serializable]
+    public partial struct double2x3 : IEquatable<double2x3>, IFormattable
+    {
+        public double2 c0;
+        public double2 c1;
+        public double2 c2;
+        public static readonly double2x3 zero;
+        public double2x3(double2 c0, double2 c1, double2 c2) { this.c0 = c0; this.c1 = c1; this.c2 = c2; }
+        public double2x3(double m00, double m01, double m02, double m10, double m11, double m12) { this.c0 = new double2(m00, m10); this.c1 = new double2(m01, m11); this.c2 = new double2(m02, m12); }
+        public double2x3(double v) { this.c0 = v; this.c1 = v; this.c2 = v; }
+        public double2x3(float2x3 v) { this.c0 = (double2)v.c0; this.c1 = (double2)v.c1; this.c2 = (double2)v.c2; }
+        public static implicit operator double2x3(double v) { return new double2x3(v); }
+        public static implicit operator double2x3(float2x3 v) { return new double2x3(v); }
+        public static double2x3 operator +(double2x3 a, double2x3 b) { return new double2x3(a.c0 + b.c0, a.c1 + b.c1, a.c2 + b.c2); }
+        public static double2x3 operator +(double2x3 a, double b) { return new double2x3(a.c0 + b, a.c1 + b, a.c2 + b); }
+        public static double2x3 operator +(double a, double2x3 b) { return new double2x3(a + b.c0, a + b.c1, a + b.c2); }
+        public static double2x3 operator -(double2x3 a, double2x3 b) { return new double2x3(a.c0 - b.c0, a.c1 - b.c1, a.c2 - b.c2); }
+        public static double2x3 operator -(double2x3 a, double b) { return new double2x3(a.c0 - b, a.c1 - b, a.c2 - b); }
+        public static double2x3 operator -(double a, double2x3 b) { return new double2x3(a - b.c0, a - b.c1, a - b.c2); }
+        public static double2x3 operator *(double2x3 a, double2x3 b) { return new double2x3(a.c0 * b.c0, a.c1 * b.c1, a.c2 * b.c2); }
+        public static double2x3 operator *(double2x3 a, double b) { return new double2x3(a.c0 * b, a.c1 * b, a.c2 * b); }
+        public static double2x3 operator *(double a, double2x3 b) { return new double2x3(a * b.c0, a * b.c1, a * b.c2); }
+        public static double2x3 operator /(double2x3 a, double2x3 b) { return new double2x3(a.c0 / b.c0, a.c1 / b.c1, a.c2 / b.c2); }
+        public static double2x3 operator /(double2x3 a, double b) { return new double2x3(a.c0 / b, a.c1 / b, a.c2 / b); }
+        public static double2x3 operator /(double a, double2x3 b) { return new double2x3(a / b.c0, a / b.c1, a / b.c2); }
+        public static double2x3 operator %(double2x3 a, double2x3 b) { return new double2x3(a.c0 % b.c0, a.c1 % b.c1, a.c2 % b.c2); }
+        public static double2x3 operator %(double2x3 a, double b) { return new double2x3(a.c0 % b, a.c1 % b, a.c2 % b); }
+        public static double2x3 operator %(double a, double2x3 b) { return new double2x3(a % b.c0, a % b.c1, a % b.c2); }
+        public static double2x3 operator -(double2x3 v) { return new double2x3(-v.c0, -v.c1, -v.c2); }
+        public unsafe ref double2 this[int index]
+        {
+            get { if ((uint)index >= 3) throw new ArgumentOutOfRangeException(nameof(index)); fixed (double2x3* p = &this) { return ref ((double2*)p)[index]; } }
+        }
+        public bool Equals(double2x3 rhs) { return c0.Equals(rhs.c0) && c1.Equals(rhs.c1) && c2.Equals(rhs.c2); }
+        public override bool Equals(object o) { return o is double2x3 v && Equals(v); }
+        public override int GetHashCode() { int h = 17; h = h * 31 + c0.GetHashCode(); h = h * 31 + c1.GetHashCode(); h = h * 31 + c2.GetHashCode(); return h; }
+        public override string ToString() { return "double2x3(" + c0.ToString() + ", " + c1.ToString() + ", " + c2.ToString() + ")"; }
+        public string ToString(string format, IFormatProvider formatProvider) { return "double2x3(" + c0.ToString(format, formatProvider) + ", " + c1.ToString(format, formatProvider) + ", " + c2.ToString(format, formatProvider) + ")"; }
+    }
+}

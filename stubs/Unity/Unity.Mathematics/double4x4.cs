@@ -1,0 +1,48 @@
+// Stand-in for Unity.Mathematics (double4x4): not the package; the same public shape and arithmetic, written for this build.
+
+using System;
+
+namespace Unity.Mathematics
+{
+    [Serializable]
+    public partial struct double4x4 : IEquatable<double4x4>, IFormattable
+    {
+        public double4 c0;
+        public double4 c1;
+        public double4 c2;
+        public double4 c3;
+        public static readonly double4x4 zero;
+        public static readonly double4x4 identity = new double4x4(new double4(1.0, 0.0, 0.0, 0.0), new double4(0.0, 1.0, 0.0, 0.0), new double4(0.0, 0.0, 1.0, 0.0), new double4(0.0, 0.0, 0.0, 1.0));
+        public double4x4(double4 c0, double4 c1, double4 c2, double4 c3) { this.c0 = c0; this.c1 = c1; this.c2 = c2; this.c3 = c3; }
+        public double4x4(double m00, double m01, double m02, double m03, double m10, double m11, double m12, double m13, double m20, double m21, double m22, double m23, double m30, double m31, double m32, double m33) { this.c0 = new double4(m00, m10, m20, m30); this.c1 = new double4(m01, m11, m21, m31); this.c2 = new double4(m02, m12, m22, m32); this.c3 = new double4(m03, m13, m23, m33); }
+        public double4x4(double v) { this.c0 = v; this.c1 = v; this.c2 = v; this.c3 = v; }
+        public double4x4(float4x4 v) { this.c0 = (double4)v.c0; this.c1 = (double4)v.c1; this.c2 = (double4)v.c2; this.c3 = (double4)v.c3; }
+        public static implicit operator double4x4(double v) { return new double4x4(v); }
+        public static implicit operator double4x4(float4x4 v) { return new double4x4(v); }
+        public static double4x4 operator +(double4x4 a, double4x4 b) { return new double4x4(a.c0 + b.c0, a.c1 + b.c1, a.c2 + b.c2, a.c3 + b.c3); }
+        public static double4x4 operator +(double4x4 a, double b) { return new double4x4(a.c0 + b, a.c1 + b, a.c2 + b, a.c3 + b); }
+        public static double4x4 operator +(double a, double4x4 b) { return new double4x4(a + b.c0, a + b.c1, a + b.c2, a + b.c3); }
+        public static double4x4 operator -(double4x4 a, double4x4 b) { return new double4x4(a.c0 - b.c0, a.c1 - b.c1, a.c2 - b.c2, a.c3 - b.c3); }
+        public static double4x4 operator -(double4x4 a, double b) { return new double4x4(a.c0 - b, a.c1 - b, a.c2 - b, a.c3 - b); }
+        public static double4x4 operator -(double a, double4x4 b) { return new double4x4(a - b.c0, a - b.c1, a - b.c2, a - b.c3); }
+        public static double4x4 operator *(double4x4 a, double4x4 b) { return new double4x4(a.c0 * b.c0, a.c1 * b.c1, a.c2 * b.c2, a.c3 * b.c3); }
+        public static double4x4 operator *(double4x4 a, double b) { return new double4x4(a.c0 * b, a.c1 * b, a.c2 * b, a.c3 * b); }
+        public static double4x4 operator *(double a, double4x4 b) { return new double4x4(a * b.c0, a * b.c1, a * b.c2, a * b.c3); }
+        public static double4x4 operator /(double4x4 a, double4x4 b) { return new double4x4(a.c0 / b.c0, a.c1 / b.c1, a.c2 / b.c2, a.c3 / b.c3); }
+        public static double4x4 operator /(double4x4 a, double b) { return new double4x4(a.c0 / b, a.c1 / b, a.c2 / b, a.c3 / b); }
+        public static double4x4 operator /(double a, double4x4 b) { return new double4x4(a / b.c0, a / b.c1, a / b.c2, a / b.c3); }
+        public static double4x4 operator %(double4x4 a, double4x4 b) { return new double4x4(a.c0 % b.c0, a.c1 % b.c1, a.c2 % b.c2, a.c3 % b.c3); }
+        public static double4x4 operator %(double4x4 a, double b) { return new double4x4(a.c0 % b, a.c1 % b, a.c2 % b, a.c3 % b); }
+        public static double4x4 operator %(double a, double4x4 b) { return new double4x4(a % b.c0, a % b.c1, a % b.c2, a % b.c3); }
+        public static double4x4 operator -(double4x4 v) { return new double4x4(-v.c0, -v.c1, -v.c2, -v.c3); }
+        public unsafe ref double4 this[int index]
+        {
+            get { if ((uint)index >= 4) throw new ArgumentOutOfRangeException(nameof(index)); fixed (double4x4* p = &this) { return ref ((double4*)p)[index]; } }
+        }
+        public bool Equals(double4x4 rhs) { return c0.Equals(rhs.c0) && c1.Equals(rhs.c1) && c2.Equals(rhs.c2) && c3.Equals(rhs.c3); }
+        public override bool Equals(object o) { return o is double4x4 v && Equals(v); }
+        public override int GetHashCode() { int h = 17; h = h * 31 + c0.GetHashCode(); h = h * 31 + c1.GetHashCode(); h = h * 31 + c2.GetHashCode(); h = h * 31 + c3.GetHashCode(); return h; }
+        public override string ToString() { return "double4x4(" + c0.ToString() + ", " + c1.ToString() + ", " + c2.ToString() + ", " + c3.ToString() + ")"; }
+        public string ToString(string format, IFormatProvider formatProvider) { return "double4x4(" + c0.ToString(format, formatProvider) + ", " + c1.ToString(format, formatProvider) + ", " + c2.ToString(format, formatProvider) + ", " + c3.ToString(format, formatProvider) + ")"; }
+    }
+}

@@ -1,0 +1,116 @@
+// Stand-in for Unity.Mathematics (float2): not the package; the same public shape and arithmetic, written for this build.
+
+using System;
+using System.Runtime.CompilerServices;
+
+namespace Unity.Mathematics
+{
+    [Serializable]
+    public partial struct float2 : IEquatable<float2>, IFormattable
+    {
+        public float x;
+        public float y;
+        public static readonly float2 zero;
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public float2(float x, float y) { this.x = x; this.y = y; }
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public float2(float2 xy) { this.x = xy.x; this.y = xy.y; }
+        public float2(float v) { this.x = v; this.y = v; }
+        public float2(int v) { this.x = (float)v; this.y = (float)v; }
+        public float2(int2 v) { this.x = (float)v.x; this.y = (float)v.y; }
+        public float2(uint v) { this.x = (float)v; this.y = (float)v; }
+        public float2(uint2 v) { this.x = (float)v.x; this.y = (float)v.y; }
+        public float2(half v) { this.x = (float)v; this.y = (float)v; }
+        public float2(half2 v) { this.x = (float)v.x; this.y = (float)v.y; }
+        public float2(double v) { this.x = (float)v; this.y = (float)v; }
+        public float2(double2 v) { this.x = (float)v.x; this.y = (float)v.y; }
+        public float2(bool v) { this.x = (v ? 1f : 0f); this.y = (v ? 1f : 0f); }
+        public float2(bool2 v) { this.x = (v.x ? 1f : 0f); this.y = (v.y ? 1f : 0f); }
+        public static implicit operator float2(float v) { return new float2(v); }
+        public static implicit operator float2(int v) { return new float2(v); }
+        public static implicit operator float2(int2 v) { return new float2(v); }
+        public static implicit operator float2(uint v) { return new float2(v); }
+        public static implicit operator float2(uint2 v) { return new float2(v); }
+        public static implicit operator float2(half v) { return new float2(v); }
+        public static implicit operator float2(half2 v) { return new float2(v); }
+        public static explicit operator float2(double v) { return new float2(v); }
+        public static explicit operator float2(double2 v) { return new float2(v); }
+        public static explicit operator float2(bool v) { return new float2(v); }
+        public static explicit operator float2(bool2 v) { return new float2(v); }
+        public static float2 operator +(float2 a, float2 b) { return new float2((a.x + b.x), (a.y + b.y)); }
+        public static float2 operator +(float2 a, float b) { return new float2((a.x + b), (a.y + b)); }
+        public static float2 operator +(float a, float2 b) { return new float2((a + b.x), (a + b.y)); }
+        public static float2 operator -(float2 a, float2 b) { return new float2((a.x - b.x), (a.y - b.y)); }
+        public static float2 operator -(float2 a, float b) { return new float2((a.x - b), (a.y - b)); }
+        public static float2 operator -(float a, float2 b) { return new float2((a - b.x), (a - b.y)); }
+        public static float2 operator *(float2 a, float2 b) { return new float2((a.x * b.x), (a.y * b.y)); }
+        public static float2 operator *(float2 a, float b) { return new float2((a.x * b), (a.y * b)); }
+        public static float2 operator *(float a, float2 b) { return new float2((a * b.x), (a * b.y)); }
+        public static float2 operator /(float2 a, float2 b) { return new float2((a.x / b.x), (a.y / b.y)); }
+        public static float2 operator /(float2 a, float b) { return new float2((a.x / b), (a.y / b)); }
+        public static float2 operator /(float a, float2 b) { return new float2((a / b.x), (a / b.y)); }
+        public static float2 operator %(float2 a, float2 b) { return new float2((a.x % b.x), (a.y % b.y)); }
+        public static float2 operator %(float2 a, float b) { return new float2((a.x % b), (a.y % b)); }
+        public static float2 operator %(float a, float2 b) { return new float2((a % b.x), (a % b.y)); }
+        public static float2 operator ++(float2 v) { return new float2((v.x + 1), (v.y + 1)); }
+        public static float2 operator --(float2 v) { return new float2((v.x - 1), (v.y - 1)); }
+        public static float2 operator -(float2 v) { return new float2(-v.x, -v.y); }
+        public static float2 operator +(float2 v) { return v; }
+        public static bool2 operator <(float2 a, float2 b) { return new bool2(a.x < b.x, a.y < b.y); }
+        public static bool2 operator <(float2 a, float b) { return new bool2(a.x < b, a.y < b); }
+        public static bool2 operator <(float a, float2 b) { return new bool2(a < b.x, a < b.y); }
+        public static bool2 operator <=(float2 a, float2 b) { return new bool2(a.x <= b.x, a.y <= b.y); }
+        public static bool2 operator <=(float2 a, float b) { return new bool2(a.x <= b, a.y <= b); }
+        public static bool2 operator <=(float a, float2 b) { return new bool2(a <= b.x, a <= b.y); }
+        public static bool2 operator >(float2 a, float2 b) { return new bool2(a.x > b.x, a.y > b.y); }
+        public static bool2 operator >(float2 a, float b) { return new bool2(a.x > b, a.y > b); }
+        public static bool2 operator >(float a, float2 b) { return new bool2(a > b.x, a > b.y); }
+        public static bool2 operator >=(float2 a, float2 b) { return new bool2(a.x >= b.x, a.y >= b.y); }
+        public static bool2 operator >=(float2 a, float b) { return new bool2(a.x >= b, a.y >= b); }
+        public static bool2 operator >=(float a, float2 b) { return new bool2(a >= b.x, a >= b.y); }
+        public static bool2 operator ==(float2 a, float2 b) { return new bool2(a.x == b.x, a.y == b.y); }
+        public static bool2 operator ==(float2 a, float b) { return new bool2(a.x == b, a.y == b); }
+        public static bool2 operator ==(float a, float2 b) { return new bool2(a == b.x, a == b.y); }
+        public static bool2 operator !=(float2 a, float2 b) { return new bool2(a.x != b.x, a.y != b.y); }
+        public static bool2 operator !=(float2 a, float b) { return new bool2(a.x != b, a.y != b); }
+        public static bool2 operator !=(float a, float2 b) { return new bool2(a != b.x, a != b.y); }
+        public float this[int index]
+        {
+            get { switch (index) { case 0: return x; case 1: return y; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
+            set { switch (index) { case 0: x = value; break; case 1: y = value; break; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
+        }
+        public bool Equals(float2 rhs) { return x == rhs.x && y == rhs.y; }
+        public override bool Equals(object o) { return o is float2 v && Equals(v); }
+        public override int GetHashCode() { return (int)math.hash(this); }
+        public override string ToString() { return string.Format("float2({0}f, {1}f)", x, y); }
+        public string ToString(string format, IFormatProvider formatProvider) { return string.Format("float2({0}f, {1}f)", x.ToString(format, formatProvider), y.ToString(format, formatProvider)); }
+        public float2 xx { get { return new float2(x, x); } }
+        public float2 xy { get { return new float2(x, y); } set { x = value.x; y = value.y; } }
+        public float2 yx { get { return new float2(y, x); } set { y = value.x; x = value.y; } }
+        public float2 yy { get { return new float2(y, y); } }
+        public float3 xxx { get { return new float3(x, x, x); } }
+        public float3 xxy { get { return new float3(x, x, y); } }
+        public float3 xyx { get { return new float3(x, y, x); } }
+        public float3 xyy { get { return new float3(x, y, y); } }
+        public float3 yxx { get { return new float3(y, x, x); } }
+        public float3 yxy { get { return new float3(y, x, y); } }
+        public float3 yyx { get { return new float3(y, y, x); } }
+        public float3 yyy { get { return new float3(y, y, y); } }
+        public float4 xxxx { get { return new float4(x, x, x, x); } }
+        public float4 xxxy { get { return new float4(x, x, x, y); } }
+        public float4 xxyx { get { return new float4(x, x, y, x); } }
+        public float4 xxyy { get { return new float4(x, x, y, y); } }
+        public float4 xyxx { get { return new float4(x, y, x, x); } }
+        public float4 xyxy { get { return new float4(x, y, x, y); } }
+        public float4 xyyx { get { return new float4(x, y, y, x); } }
+        public float4 xyyy { get { return new float4(x, y, y, y); } }
+        public float4 yxxx { get { return new float4(y, x, x, x); } }
+        public float4 yxxy { get { return new float4(y, x, x, y); } }
+        public float4 yxyx { get { return new float4(y, x, y, x); } }
+        public float4 yxyy { get { return new float4(y, x, y, y); } }
+        public float4 yyxx { get { return new float4(y, y, x, x); } }
+        public float4 yyxy { get { return new float4(y, y, x, y); } }
+        public float4 yyyx { get { return new float4(y, y, y, x); } }
+        public float4 yyyy { get { return new float4(y, y, y, y); } }
+    }
+}

@@ -1,0 +1,124 @@
+// Stand-in for Unity.Mathematics (int2): not the package; the same public shape and arithmetic, written for this build.
+
+using System;
+using System.Runtime.CompilerServices;
+
+namespace Unity.Mathematics
+{
+    [Serializable]
+    public partial struct int2 : IEquatable<int2>, IFormattable
+    {
+        public int x;
+        public int y;
+        public static readonly int2 zero;
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public int2(int x, int y) { this.x = x; this.y = y; }
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public int2(int2 xy) { this.x = xy.x; this.y = xy.y; }
+        public int2(int v) { this.x = v; this.y = v; }
+        public int2(float v) { this.x = (int)v; this.y = (int)v; }
+        public int2(float2 v) { this.x = (int)v.x; this.y = (int)v.y; }
+        public int2(double v) { this.x = (int)v; this.y = (int)v; }
+        public int2(double2 v) { this.x = (int)v.x; this.y = (int)v.y; }
+        public int2(uint v) { this.x = (int)v; this.y = (int)v; }
+        public int2(uint2 v) { this.x = (int)v.x; this.y = (int)v.y; }
+        public int2(bool v) { this.x = (v ? 1 : 0); this.y = (v ? 1 : 0); }
+        public int2(bool2 v) { this.x = (v.x ? 1 : 0); this.y = (v.y ? 1 : 0); }
+        public static implicit operator int2(int v) { return new int2(v); }
+        public static explicit operator int2(float v) { return new int2(v); }
+        public static explicit operator int2(float2 v) { return new int2(v); }
+        public static explicit operator int2(double v) { return new int2(v); }
+        public static explicit operator int2(double2 v) { return new int2(v); }
+        public static explicit operator int2(uint v) { return new int2(v); }
+        public static explicit operator int2(uint2 v) { return new int2(v); }
+        public static explicit operator int2(bool v) { return new int2(v); }
+        public static explicit operator int2(bool2 v) { return new int2(v); }
+        public static int2 operator +(int2 a, int2 b) { return new int2((a.x + b.x), (a.y + b.y)); }
+        public static int2 operator +(int2 a, int b) { return new int2((a.x + b), (a.y + b)); }
+        public static int2 operator +(int a, int2 b) { return new int2((a + b.x), (a + b.y)); }
+        public static int2 operator -(int2 a, int2 b) { return new int2((a.x - b.x), (a.y - b.y)); }
+        public static int2 operator -(int2 a, int b) { return new int2((a.x - b), (a.y - b)); }
+        public static int2 operator -(int a, int2 b) { return new int2((a - b.x), (a - b.y)); }
+        public static int2 operator *(int2 a, int2 b) { return new int2((a.x * b.x), (a.y * b.y)); }
+        public static int2 operator *(int2 a, int b) { return new int2((a.x * b), (a.y * b)); }
+        public static int2 operator *(int a, int2 b) { return new int2((a * b.x), (a * b.y)); }
+        public static int2 operator /(int2 a, int2 b) { return new int2((a.x / b.x), (a.y / b.y)); }
+        public static int2 operator /(int2 a, int b) { return new int2((a.x / b), (a.y / b)); }
+        public static int2 operator /(int a, int2 b) { return new int2((a / b.x), (a / b.y)); }
+        public static int2 operator %(int2 a, int2 b) { return new int2((a.x % b.x), (a.y % b.y)); }
+        public static int2 operator %(int2 a, int b) { return new int2((a.x % b), (a.y % b)); }
+        public static int2 operator %(int a, int2 b) { return new int2((a % b.x), (a % b.y)); }
+        public static int2 operator ++(int2 v) { return new int2((v.x + 1), (v.y + 1)); }
+        public static int2 operator --(int2 v) { return new int2((v.x - 1), (v.y - 1)); }
+        public static int2 operator -(int2 v) { return new int2(-v.x, -v.y); }
+        public static int2 operator +(int2 v) { return v; }
+        public static bool2 operator <(int2 a, int2 b) { return new bool2(a.x < b.x, a.y < b.y); }
+        public static bool2 operator <(int2 a, int b) { return new bool2(a.x < b, a.y < b); }
+        public static bool2 operator <(int a, int2 b) { return new bool2(a < b.x, a < b.y); }
+        public static bool2 operator <=(int2 a, int2 b) { return new bool2(a.x <= b.x, a.y <= b.y); }
+        public static bool2 operator <=(int2 a, int b) { return new bool2(a.x <= b, a.y <= b); }
+        public static bool2 operator <=(int a, int2 b) { return new bool2(a <= b.x, a <= b.y); }
+        public static bool2 operator >(int2 a, int2 b) { return new bool2(a.x > b.x, a.y > b.y); }
+        public static bool2 operator >(int2 a, int b) { return new bool2(a.x > b, a.y > b); }
+        public static bool2 operator >(int a, int2 b) { return new bool2(a > b.x, a > b.y); }
+        public static bool2 operator >=(int2 a, int2 b) { return new bool2(a.x >= b.x, a.y >= b.y); }
+        public static bool2 operator >=(int2 a, int b) { return new bool2(a.x >= b, a.y >= b); }
+        public static bool2 operator >=(int a, int2 b) { return new bool2(a >= b.x, a >= b.y); }
+        public static bool2 operator ==(int2 a, int2 b) { return new bool2(a.x == b.x, a.y == b.y); }
+        public static bool2 operator ==(int2 a, int b) { return new bool2(a.x == b, a.y == b); }
+        public static bool2 operator ==(int a, int2 b) { return new bool2(a == b.x, a == b.y); }
+        public static bool2 operator !=(int2 a, int2 b) { return new bool2(a.x != b.x, a.y != b.y); }
+        public static bool2 operator !=(int2 a, int b) { return new bool2(a.x != b, a.y != b); }
+        public static bool2 operator !=(int a, int2 b) { return new bool2(a != b.x, a != b.y); }
+        public static int2 operator &(int2 a, int2 b) { return new int2(a.x & b.x, a.y & b.y); }
+        public static int2 operator &(int2 a, int b) { return new int2(a.x & b, a.y & b); }
+        public static int2 operator &(int a, int2 b) { return new int2(a & b.x, a & b.y); }
+        public static int2 operator |(int2 a, int2 b) { return new int2(a.x | b.x, a.y | b.y); }
+        public static int2 operator |(int2 a, int b) { return new int2(a.x | b, a.y | b); }
+        public static int2 operator |(int a, int2 b) { return new int2(a | b.x, a | b.y); }
+        public static int2 operator ^(int2 a, int2 b) { return new int2(a.x ^ b.x, a.y ^ b.y); }
+        public static int2 operator ^(int2 a, int b) { return new int2(a.x ^ b, a.y ^ b); }
+        public static int2 operator ^(int a, int2 b) { return new int2(a ^ b.x, a ^ b.y); }
+        public static int2 operator ~(int2 v) { return new int2(~v.x, ~v.y); }
+        public static int2 operator <<(int2 a, int n) { return new int2(a.x << n, a.y << n); }
+        public static int2 operator >>(int2 a, int n) { return new int2(a.x >> n, a.y >> n); }
+        public int this[int index]
+        {
+            get { switch (index) { case 0: return x; case 1: return y; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
+            set { switch (index) { case 0: x = value; break; case 1: y = value; break; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
+        }
+        public bool Equals(int2 rhs) { return x == rhs.x && y == rhs.y; }
+        public override bool Equals(object o) { return o is int2 v && Equals(v); }
+        public override int GetHashCode() { return (int)math.hash(this); }
+        public override string ToString() { return string.Format("int2({0}, {1})", x, y); }
+        public string ToString(string format, IFormatProvider formatProvider) { return string.Format("int2({0}, {1})", x.ToString(format, formatProvider), y.ToString(format, formatProvider)); }
+        public int2 xx { get { return new int2(x, x); } }
+        public int2 xy { get { return new int2(x, y); } set { x = value.x; y = value.y; } }
+        public int2 yx { get { return new int2(y, x); } set { y = value.x; x = value.y; } }
+        public int2 yy { get { return new int2(y, y); } }
+        public int3 xxx { get { return new int3(x, x, x); } }
+        public int3 xxy { get { return new int3(x, x, y); } }
+        public int3 xyx { get { return new int3(x, y, x); } }
+        public int3 xyy { get { return new int3(x, y, y); } }
+        public int3 yxx { get { return new int3(y, x, x); } }
+        public int3 yxy { get { return new int3(y, x, y); } }
+        public int3 yyx { get { return new int3(y, y, x); } }
+        public int3 yyy { get { return new int3(y, y, y); } }
+        public int4 xxxx { get { return new int4(x, x, x, x); } }
+        public int4 xxxy { get { return new int4(x, x, x, y); } }
+        public int4 xxyx { get { return new int4(x, x, y, x); } }
+        public int4 xxyy { get { return new int4(x, x, y, y); } }
+        public int4 xyxx { get { return new int4(x, y, x, x); } }
+        public int4 xyxy { get { return new int4(x, y, x, y); } }
+        public int4 xyyx { get { return new int4(x, y, y, x); } }
+        public int4 xyyy { get { return new int4(x, y, y, y); } }
+        public int4 yxxx { get { return new int4(y, x, x, x); } }
+        public int4 yxxy { get { return new int4(y, x, x, y); } }
+        public int4 yxyx { get { return new int4(y, x, y, x); } }
+        public int4 yxyy { get { return new int4(y, x, y, y); } }
+        public int4 yyxx { get { return new int4(y, y, x, x); } }
+        public int4 yyxy { get { return new int4(y, y, x, y); } }
+        public int4 yyyx { get { return new int4(y, y, y, x); } }
+        public int4 yyyy { get { return new int4(y, y, y, y); } }
+    }
+}

@@ -1,0 +1,124 @@
+// Stand-in for Unity.Mathematics (uint2): not the package; the same public shape and arithmetic, written for this build.
+
+using System;
+using System.Runtime.CompilerServices;
+
+namespace Unity.Mathematics
+{
+    [Serializable]
+    public partial struct uint2 : IEquatable<uint2>, IFormattable
+    {
+        public uint x;
+        public uint y;
+        public static readonly uint2 zero;
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public uint2(uint x, uint y) { this.x = x; this.y = y; }
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public uint2(uint2 xy) { this.x = xy.x; this.y = xy.y; }
+        public uint2(uint v) { this.x = v; this.y = v; }
+        public uint2(float v) { this.x = (uint)v; this.y = (uint)v; }
+        public uint2(float2 v) { this.x = (uint)v.x; this.y = (uint)v.y; }
+        public uint2(double v) { this.x = (uint)v; this.y = (uint)v; }
+        public uint2(double2 v) { this.x = (uint)v.x; this.y = (uint)v.y; }
+        public uint2(int v) { this.x = (uint)v; this.y = (uint)v; }
+        public uint2(int2 v) { this.x = (uint)v.x; this.y = (uint)v.y; }
+        public uint2(bool v) { this.x = (v ? 1u : 0u); this.y = (v ? 1u : 0u); }
+        public uint2(bool2 v) { this.x = (v.x ? 1u : 0u); this.y = (v.y ? 1u : 0u); }
+        public static implicit operator uint2(uint v) { return new uint2(v); }
+        public static explicit operator uint2(float v) { return new uint2(v); }
+        public static explicit operator uint2(float2 v) { return new uint2(v); }
+        public static explicit operator uint2(double v) { return new uint2(v); }
+        public static explicit operator uint2(double2 v) { return new uint2(v); }
+        public static explicit operator uint2(int v) { return new uint2(v); }
+        public static explicit operator uint2(int2 v) { return new uint2(v); }
+        public static explicit operator uint2(bool v) { return new uint2(v); }
+        public static explicit operator uint2(bool2 v) { return new uint2(v); }
+        public static uint2 operator +(uint2 a, uint2 b) { return new uint2((uint)(a.x + b.x), (uint)(a.y + b.y)); }
+        public static uint2 operator +(uint2 a, uint b) { return new uint2((uint)(a.x + b), (uint)(a.y + b)); }
+        public static uint2 operator +(uint a, uint2 b) { return new uint2((uint)(a + b.x), (uint)(a + b.y)); }
+        public static uint2 operator -(uint2 a, uint2 b) { return new uint2((uint)(a.x - b.x), (uint)(a.y - b.y)); }
+        public static uint2 operator -(uint2 a, uint b) { return new uint2((uint)(a.x - b), (uint)(a.y - b)); }
+        public static uint2 operator -(uint a, uint2 b) { return new uint2((uint)(a - b.x), (uint)(a - b.y)); }
+        public static uint2 operator *(uint2 a, uint2 b) { return new uint2((uint)(a.x * b.x), (uint)(a.y * b.y)); }
+        public static uint2 operator *(uint2 a, uint b) { return new uint2((uint)(a.x * b), (uint)(a.y * b)); }
+        public static uint2 operator *(uint a, uint2 b) { return new uint2((uint)(a * b.x), (uint)(a * b.y)); }
+        public static uint2 operator /(uint2 a, uint2 b) { return new uint2((uint)(a.x / b.x), (uint)(a.y / b.y)); }
+        public static uint2 operator /(uint2 a, uint b) { return new uint2((uint)(a.x / b), (uint)(a.y / b)); }
+        public static uint2 operator /(uint a, uint2 b) { return new uint2((uint)(a / b.x), (uint)(a / b.y)); }
+        public static uint2 operator %(uint2 a, uint2 b) { return new uint2((uint)(a.x % b.x), (uint)(a.y % b.y)); }
+        public static uint2 operator %(uint2 a, uint b) { return new uint2((uint)(a.x % b), (uint)(a.y % b)); }
+        public static uint2 operator %(uint a, uint2 b) { return new uint2((uint)(a % b.x), (uint)(a % b.y)); }
+        public static uint2 operator ++(uint2 v) { return new uint2((uint)(v.x + 1), (uint)(v.y + 1)); }
+        public static uint2 operator --(uint2 v) { return new uint2((uint)(v.x - 1), (uint)(v.y - 1)); }
+        public static uint2 operator -(uint2 v) { return new uint2((uint)-v.x, (uint)-v.y); }
+        public static uint2 operator +(uint2 v) { return v; }
+        public static bool2 operator <(uint2 a, uint2 b) { return new bool2(a.x < b.x, a.y < b.y); }
+        public static bool2 operator <(uint2 a, uint b) { return new bool2(a.x < b, a.y < b); }
+        public static bool2 operator <(uint a, uint2 b) { return new bool2(a < b.x, a < b.y); }
+        public static bool2 operator <=(uint2 a, uint2 b) { return new bool2(a.x <= b.x, a.y <= b.y); }
+        public static bool2 operator <=(uint2 a, uint b) { return new bool2(a.x <= b, a.y <= b); }
+        public static bool2 operator <=(uint a, uint2 b) { return new bool2(a <= b.x, a <= b.y); }
+        public static bool2 operator >(uint2 a, uint2 b) { return new bool2(a.x > b.x, a.y > b.y); }
+        public static bool2 operator >(uint2 a, uint b) { return new bool2(a.x > b, a.y > b); }
+        public static bool2 operator >(uint a, uint2 b) { return new bool2(a > b.x, a > b.y); }
+        public static bool2 operator >=(uint2 a, uint2 b) { return new bool2(a.x >= b.x, a.y >= b.y); }
+        public static bool2 operator >=(uint2 a, uint b) { return new bool2(a.x >= b, a.y >= b); }
+        public static bool2 operator >=(uint a, uint2 b) { return new bool2(a >= b.x, a >= b.y); }
+        public static bool2 operator ==(uint2 a, uint2 b) { return new bool2(a.x == b.x, a.y == b.y); }
+        public static bool2 operator ==(uint2 a, uint b) { return new bool2(a.x == b, a.y == b); }
+        public static bool2 operator ==(uint a, uint2 b) { return new bool2(a == b.x, a == b.y); }
+        public static bool2 operator !=(uint2 a, uint2 b) { return new bool2(a.x != b.x, a.y != b.y); }
+        public static bool2 operator !=(uint2 a, uint b) { return new bool2(a.x != b, a.y != b); }
+        public static bool2 operator !=(uint a, uint2 b) { return new bool2(a != b.x, a != b.y); }
+        public static uint2 operator &(uint2 a, uint2 b) { return new uint2(a.x & b.x, a.y & b.y); }
+        public static uint2 operator &(uint2 a, uint b) { return new uint2(a.x & b, a.y & b); }
+        public static uint2 operator &(uint a, uint2 b) { return new uint2(a & b.x, a & b.y); }
+        public static uint2 operator |(uint2 a, uint2 b) { return new uint2(a.x | b.x, a.y | b.y); }
+        public static uint2 operator |(uint2 a, uint b) { return new uint2(a.x | b, a.y | b); }
+        public static uint2 operator |(uint a, uint2 b) { return new uint2(a | b.x, a | b.y); }
+        public static uint2 operator ^(uint2 a, uint2 b) { return new uint2(a.x ^ b.x, a.y ^ b.y); }
+        public static uint2 operator ^(uint2 a, uint b) { return new uint2(a.x ^ b, a.y ^ b); }
+        public static uint2 operator ^(uint a, uint2 b) { return new uint2(a ^ b.x, a ^ b.y); }
+        public static uint2 operator ~(uint2 v) { return new uint2(~v.x, ~v.y); }
+        public static uint2 operator <<(uint2 a, int n) { return new uint2(a.x << n, a.y << n); }
+        public static uint2 operator >>(uint2 a, int n) { return new uint2(a.x >> n, a.y >> n); }
+        public uint this[int index]
+        {
+            get { switch (index) { case 0: return x; case 1: return y; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
+            set { switch (index) { case 0: x = value; break; case 1: y = value; break; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
+        }
+        public bool Equals(uint2 rhs) { return x == rhs.x && y == rhs.y; }
+        public override bool Equals(object o) { return o is uint2 v && Equals(v); }
+        public override int GetHashCode() { return (int)math.hash(this); }
+        public override string ToString() { return string.Format("uint2({0}, {1})", x, y); }
+        public string ToString(string format, IFormatProvider formatProvider) { return string.Format("uint2({0}, {1})", x.ToString(format, formatProvider), y.ToString(format, formatProvider)); }
+        public uint2 xx { get { return new uint2(x, x); } }
+        public uint2 xy { get { return new uint2(x, y); } set { x = value.x; y = value.y; } }
+        public uint2 yx { get { return new uint2(y, x); } set { y = value.x; x = value.y; } }
+        public uint2 yy { get { return new uint2(y, y); } }
+        public uint3 xxx { get { return new uint3(x, x, x); } }
+        public uint3 xxy { get { return new uint3(x, x, y); } }
+        public uint3 xyx { get { return new uint3(x, y, x); } }
+        public uint3 xyy { get { return new uint3(x, y, y); } }
+        public uint3 yxx { get { return new uint3(y, x, x); } }
+        public uint3 yxy { get { return new uint3(y, x, y); } }
+        public uint3 yyx { get { return new uint3(y, y, x); } }
+        public uint3 yyy { get { return new uint3(y, y, y); } }
+        public uint4 xxxx { get { return new uint4(x, x, x, x); } }
+        public uint4 xxxy { get { return new uint4(x, x, x, y); } }
+        public uint4 xxyx { get { return new uint4(x, x, y, x); } }
+        public uint4 xxyy { get { return new uint4(x, x, y, y); } }
+        public uint4 xyxx { get { return new uint4(x, y, x, x); } }
+        public uint4 xyxy { get { return new uint4(x, y, x, y); } }
+        public uint4 xyyx { get { return new uint4(x, y, y, x); } }
+        public uint4 xyyy { get { return new uint4(x, y, y, y); } }
+        public uint4 yxxx { get { return new uint4(y, x, x, x); } }
+        public uint4 yxxy { get { return new uint4(y, x, x, y); } }
+        public uint4 yxyx { get { return new uint4(y, x, y, x); } }
+        public uint4 yxyy { get { return new uint4(y, x, y, y); } }
+        public uint4 yyxx { get { return new uint4(y, y, x, x); } }
+        public uint4 yyxy { get { return new uint4(y, y, x, y); } }
+        public uint4 yyyx { get { return new uint4(y, y, y, x); } }
+        public uint4 yyyy { get { return new uint4(y, y, y, y); } }
+    }
+}

@@ -1,0 +1,218 @@
+// Stand-in for Unity.Mathematics (uint3): not the package; the same public shape and arithmetic, written for this build.
+
+using System;
+using System.Runtime.CompilerServices;
+
+namespace Unity.Mathematics
+{
+    [Serializable]
+    public partial struct uint3 : IEquatable<uint3>, IFormattable
+    {
+        public uint x;
+        public uint y;
+        public uint z;
+        public static readonly uint3 zero;
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public uint3(uint x, uint y, uint z) { this.x = x; this.y = y; this.z = z; }
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public uint3(uint x, uint2 yz) { this.x = x; this.y = yz.x; this.z = yz.y; }
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public uint3(uint2 xy, uint z) { this.x = xy.x; this.y = xy.y; this.z = z; }
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public uint3(uint3 xyz) { this.x = xyz.x; this.y = xyz.y; this.z = xyz.z; }
+        public uint3(uint v) { this.x = v; this.y = v; this.z = v; }
+        public uint3(float v) { this.x = (uint)v; this.y = (uint)v; this.z = (uint)v; }
+        public uint3(float3 v) { this.x = (uint)v.x; this.y = (uint)v.y; this.z = (uint)v.z; }
+        public uint3(double v) { this.x = (uint)v; this.y = (uint)v; this.z = (uint)v; }
+        public uint3(double3 v) { this.x = (uint)v.x; this.y = (uint)v.y; this.z = (uint)v.z; }
+        public uint3(int v) { this.x = (uint)v; this.y = (uint)v; this.z = (uint)v; }
+        public uint3(int3 v) { this.x = (uint)v.x; this.y = (uint)v.y; this.z = (uint)v.z; }
+        public uint3(bool v) { this.x = (v ? 1u : 0u); this.y = (v ? 1u : 0u); this.z = (v ? 1u : 0u); }
+        public uint3(bool3 v) { this.x = (v.x ? 1u : 0u); this.y = (v.y ? 1u : 0u); this.z = (v.z ? 1u : 0u); }
+        public static implicit operator uint3(uint v) { return new uint3(v); }
+        public static explicit operator uint3(float v) { return new uint3(v); }
+        public static explicit operator uint3(float3 v) { return new uint3(v); }
+        public static explicit operator uint3(double v) { return new uint3(v); }
+        public static explicit operator uint3(double3 v) { return new uint3(v); }
+        public static explicit operator uint3(int v) { return new uint3(v); }
+        public static explicit operator uint3(int3 v) { return new uint3(v); }
+        public static explicit operator uint3(bool v) { return new uint3(v); }
+        public static explicit operator uint3(bool3 v) { return new uint3(v); }
+        public static uint3 operator +(uint3 a, uint3 b) { return new uint3((uint)(a.x + b.x), (uint)(a.y + b.y), (uint)(a.z + b.z)); }
+        public static uint3 operator +(uint3 a, uint b) { return new uint3((uint)(a.x + b), (uint)(a.y + b), (uint)(a.z + b)); }
+        public static uint3 operator +(uint a, uint3 b) { return new uint3((uint)(a + b.x), (uint)(a + b.y), (uint)(a + b.z)); }
+        public static uint3 operator -(uint3 a, uint3 b) { return new uint3((uint)(a.x - b.x), (uint)(a.y - b.y), (uint)(a.z - b.z)); }
+        public static uint3 operator -(uint3 a, uint b) { return new uint3((uint)(a.x - b), (uint)(a.y - b), (uint)(a.z - b)); }
+        public static uint3 operator -(uint a, uint3 b) { return new uint3((uint)(a - b.x), (uint)(a - b.y), (uint)(a - b.z)); }
+        public static uint3 operator *(uint3 a, uint3 b) { return new uint3((uint)(a.x * b.x), (uint)(a.y * b.y), (uint)(a.z * b.z)); }
+        public static uint3 operator *(uint3 a, uint b) { return new uint3((uint)(a.x * b), (uint)(a.y * b), (uint)(a.z * b)); }
+        public static uint3 operator *(uint a, uint3 b) { return new uint3((uint)(a * b.x), (uint)(a * b.y), (uint)(a * b.z)); }
+        public static uint3 operator /(uint3 a, uint3 b) { return new uint3((uint)(a.x / b.x), (uint)(a.y / b.y), (uint)(a.z / b.z)); }
+        public static uint3 operator /(uint3 a, uint b) { return new uint3((uint)(a.x / b), (uint)(a.y / b), (uint)(a.z / b)); }
+        public static uint3 operator /(uint a, uint3 b) { return new uint3((uint)(a / b.x), (uint)(a / b.y), (uint)(a / b.z)); }
+        public static uint3 operator %(uint3 a, uint3 b) { return new uint3((uint)(a.x % b.x), (uint)(a.y % b.y), (uint)(a.z % b.z)); }
+        public static uint3 operator %(uint3 a, uint b) { return new uint3((uint)(a.x % b), (uint)(a.y % b), (uint)(a.z % b)); }
+        public static uint3 operator %(uint a, uint3 b) { return new uint3((uint)(a % b.x), (uint)(a % b.y), (uint)(a % b.z)); }
+        public static uint3 operator ++(uint3 v) { return new uint3((uint)(v.x + 1), (uint)(v.y + 1), (uint)(v.z + 1)); }
+        public static uint3 operator --(uint3 v) { return new uint3((uint)(v.x - 1), (uint)(v.y - 1), (uint)(v.z - 1)); }
+        public static uint3 operator -(uint3 v) { return new uint3((uint)-v.x, (uint)-v.y, (uint)-v.z); }
+        public static uint3 operator +(uint3 v) { return v; }
+        public static bool3 operator <(uint3 a, uint3 b) { return new bool3(a.x < b.x, a.y < b.y, a.z < b.z); }
+        public static bool3 operator <(uint3 a, uint b) { return new bool3(a.x < b, a.y < b, a.z < b); }
+        public static bool3 operator <(uint a, uint3 b) { return new bool3(a < b.x, a < b.y, a < b.z); }
+        public static bool3 operator <=(uint3 a, uint3 b) { return new bool3(a.x <= b.x, a.y <= b.y, a.z <= b.z); }
+        public static bool3 operator <=(uint3 a, uint b) { return new bool3(a.x <= b, a.y <= b, a.z <= b); }
+        public static bool3 operator <=(uint a, uint3 b) { return new bool3(a <= b.x, a <= b.y, a <= b.z); }
+        public static bool3 operator >(uint3 a, uint3 b) { return new bool3(a.x > b.x, a.y > b.y, a.z > b.z); }
+        public static bool3 operator >(uint3 a, uint b) { return new bool3(a.x > b, a.y > b, a.z > b); }
+        public static bool3 operator >(uint a, uint3 b) { return new bool3(a > b.x, a > b.y, a > b.z); }
+        public static bool3 operator >=(uint3 a, uint3 b) { return new bool3(a.x >= b.x, a.y >= b.y, a.z >= b.z); }
+        public static bool3 operator >=(uint3 a, uint b) { return new bool3(a.x >= b, a.y >= b, a.z >= b); }
+        public static bool3 operator >=(uint a, uint3 b) { return new bool3(a >= b.x, a >= b.y, a >= b.z); }
+        public static bool3 operator ==(uint3 a, uint3 b) { return new bool3(a.x == b.x, a.y == b.y, a.z == b.z); }
+        public static bool3 operator ==(uint3 a, uint b) { return new bool3(a.x == b, a.y == b, a.z == b); }
+        public static bool3 operator ==(uint a, uint3 b) { return new bool3(a == b.x, a == b.y, a == b.z); }
+        public static bool3 operator !=(uint3 a, uint3 b) { return new bool3(a.x != b.x, a.y != b.y, a.z != b.z); }
+        public static bool3 operator !=(uint3 a, uint b) { return new bool3(a.x != b, a.y != b, a.z != b); }
+        public static bool3 operator !=(uint a, uint3 b) { return new bool3(a != b.x, a != b.y, a != b.z); }
+        public static uint3 operator &(uint3 a, uint3 b) { return new uint3(a.x & b.x, a.y & b.y, a.z & b.z); }
+        public static uint3 operator &(uint3 a, uint b) { return new uint3(a.x & b, a.y & b, a.z & b); }
+        public static uint3 operator &(uint a, uint3 b) { return new uint3(a & b.x, a & b.y, a & b.z); }
+        public static uint3 operator |(uint3 a, uint3 b) { return new uint3(a.x | b.x, a.y | b.y, a.z | b.z); }
+        public static uint3 operator |(uint3 a, uint b) { return new uint3(a.x | b, a.y | b, a.z | b); }
+        public static uint3 operator |(uint a, uint3 b) { return new uint3(a | b.x, a | b.y, a | b.z); }
+        public static uint3 operator ^(uint3 a, uint3 b) { return new uint3(a.x ^ b.x, a.y ^ b.y, a.z ^ b.z); }
+        public static uint3 operator ^(uint3 a, uint b) { return new uint3(a.x ^ b, a.y ^ b, a.z ^ b); }
+        public static uint3 operator ^(uint a, uint3 b) { return new uint3(a ^ b.x, a ^ b.y, a ^ b.z); }
+        public static uint3 operator ~(uint3 v) { return new uint3(~v.x, ~v.y, ~v.z); }
+        public static uint3 operator <<(uint3 a, int n) { return new uint3(a.x << n, a.y << n, a.z << n); }
+        public static uint3 operator >>(uint3 a, int n) { return new uint3(a.x >> n, a.y >> n, a.z >> n); }
+        public uint this[int index]
+        {
+            get { switch (index) { case 0: return x; case 1: return y; case 2: return z; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
+            set { switch (index) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
+        }
+        public bool Equals(uint3 rhs) { return x == rhs.x && y == rhs.y && z == rhs.z; }
+        public override bool Equals(object o) { return o is uint3 v && Equals(v); }
+        public override int GetHashCode() { return (int)math.hash(this); }
+        public override string ToString() { return string.Format("uint3({0}, {1}, {2})", x, y, z); }
+        public string ToString(string format, IFormatProvider formatProvider) { return string.Format("uint3({0}, {1}, {2})", x.ToString(format, formatProvider), y.ToString(format, formatProvider), z.ToString(format, formatProvider)); }
+        public uint2 xx { get { return new uint2(x, x); } }
+        public uint2 xy { get { return new uint2(x, y); } set { x = value.x; y = value.y; } }
+        public uint2 xz { get { return new uint2(x, z); } set { x = value.x; z = value.y; } }
+        public uint2 yx { get { return new uint2(y, x); } set { y = value.x; x = value.y; } }
+        public uint2 yy { get { return new uint2(y, y); } }
+        public uint2 yz { get { return new uint2(y, z); } set { y = value.x; z = value.y; } }
+        public uint2 zx { get { return new uint2(z, x); } set { z = value.x; x = value.y; } }
+        public uint2 zy { get { return new uint2(z, y); } set { z = value.x; y = value.y; } }
+        public uint2 zz { get { return new uint2(z, z); } }
+        public uint3 xxx { get { return new uint3(x, x, x); } }
+        public uint3 xxy { get { return new uint3(x, x, y); } }
+        public uint3 xxz { get { return new uint3(x, x, z); } }
+        public uint3 xyx { get { return new uint3(x, y, x); } }
+        public uint3 xyy { get { return new uint3(x, y, y); } }
+        public uint3 xyz { get { return new uint3(x, y, z); } set { x = value.x; y = value.y; z = value.z; } }
+        public uint3 xzx { get { return new uint3(x, z, x); } }
+        public uint3 xzy { get { return new uint3(x, z, y); } set { x = value.x; z = value.y; y = value.z; } }
+        public uint3 xzz { get { return new uint3(x, z, z); } }
+        public uint3 yxx { get { return new uint3(y, x, x); } }
+        public uint3 yxy { get { return new uint3(y, x, y); } }
+        public uint3 yxz { get { return new uint3(y, x, z); } set { y = value.x; x = value.y; z = value.z; } }
+        public uint3 yyx { get { return new uint3(y, y, x); } }
+        public uint3 yyy { get { return new uint3(y, y, y); } }
+        public uint3 yyz { get { return new uint3(y, y, z); } }
+        public uint3 yzx { get { return new uint3(y, z, x); } set { y = value.x; z = value.y; x = value.z; } }
+        public uint3 yzy { get { return new uint3(y, z, y); } }
+        public uint3 yzz { get { return new uint3(y, z, z); } }
+        public uint3 zxx { get { return new uint3(z, x, x); } }
+        public uint3 zxy { get { return new uint3(z, x, y); } set { z = value.x; x = value.y; y = value.z; } }
+        public uint3 zxz { get { return new uint3(z, x, z); } }
+        public uint3 zyx { get { return new uint3(z, y, x); } set { z = value.x; y = value.y; x = value.z; } }
+        public uint3 zyy { get { return new uint3(z, y, y); } }
+        public uint3 zyz { get { return new uint3(z, y, z); } }
+        public uint3 zzx { get { return new uint3(z, z, x); } }
+        public uint3 zzy { get { return new uint3(z, z, y); } }
+        public uint3 zzz { get { return new uint3(z, z, z); } }
+        public uint4 xxxx { get { return new uint4(x, x, x, x); } }
+        public uint4 xxxy { get { return new uint4(x, x, x, y); } }
+        public uint4 xxxz { get { return new uint4(x, x, x, z); } }
+        public uint4 xxyx { get { return new uint4(x, x, y, x); } }
+        public uint4 xxyy { get { return new uint4(x, x, y, y); } }
+        public uint4 xxyz { get { return new uint4(x, x, y, z); } }
+        public uint4 xxzx { get { return new uint4(x, x, z, x); } }
+        public uint4 xxzy { get { return new uint4(x, x, z, y); } }
+        public uint4 xxzz { get { return new uint4(x, x, z, z); } }
+        public uint4 xyxx { get { return new uint4(x, y, x, x); } }
+        public uint4 xyxy { get { return new uint4(x, y, x, y); } }
+        public uint4 xyxz { get { return new uint4(x, y, x, z); } }
+        public uint4 xyyx { get { return new uint4(x, y, y, x); } }
+        public uint4 xyyy { get { return new uint4(x, y, y, y); } }
+        public uint4 xyyz { get { return new uint4(x, y, y, z); } }
+        public uint4 xyzx { get { return new uint4(x, y, z, x); } }
+        public uint4 xyzy { get { return new uint4(x, y, z, y); } }
+        public uint4 xyzz { get { return new uint4(x, y, z, z); } }
+        public uint4 xzxx { get { return new uint4(x, z, x, x); } }
+        public uint4 xzxy { get { return new uint4(x, z, x, y); } }
+        public uint4 xzxz { get { return new uint4(x, z, x, z); } }
+        public uint4 xzyx { get { return new uint4(x, z, y, x); } }
+        public uint4 xzyy { get { return new uint4(x, z, y, y); } }
+        public uint4 xzyz { get { return new uint4(x, z, y, z); } }
+        public uint4 xzzx { get { return new uint4(x, z, z, x); } }
+        public uint4 xzzy { get { return new uint4(x, z, z, y); } }
+        public uint4 xzzz { get { return new uint4(x, z, z, z); } }
+        public uint4 yxxx { get { return new uint4(y, x, x, x); } }
+        public uint4 yxxy { get { return new uint4(y, x, x, y); } }
+        public uint4 yxxz { get { return new uint4(y, x, x, z); } }
+        public uint4 yxyx { get { return new uint4(y, x, y, x); } }
+        public uint4 yxyy { get { return new uint4(y, x, y, y); } }
+        public uint4 yxyz { get { return new uint4(y, x, y, z); } }
+        public uint4 yxzx { get { return new uint4(y, x, z, x); } }
+        public uint4 yxzy { get { return new uint4(y, x, z, y); } }
+        public uint4 yxzz { get { return new uint4(y, x, z, z); } }
+        public uint4 yyxx { get { return new uint4(y, y, x, x); } }
+        public uint4 yyxy { get { return new uint4(y, y, x, y); } }
+        public uint4 yyxz { get { return new uint4(y, y, x, z); } }
+        public uint4 yyyx { get { return new uint4(y, y, y, x); } }
+        public uint4 yyyy { get { return new uint4(y, y, y, y); } }
+        public uint4 yyyz { get { return new uint4(y, y, y, z); } }
+        public uint4 yyzx { get { return new uint4(y, y, z, x); } }
+        public uint4 yyzy { get { return new uint4(y, y, z, y); } }
+        public uint4 yyzz { get { return new uint4(y, y, z, z); } }
+        public uint4 yzxx { get { return new uint4(y, z, x, x); } }
+        public uint4 yzxy { get { return new uint4(y, z, x, y); } }
+        public uint4 yzxz { get { return new uint4(y, z, x, z); } }
+        public uint4 yzyx { get { return new uint4(y, z, y, x); } }
+        public uint4 yzyy { get { return new uint4(y, z, y, y); } }
+        public uint4 yzyz { get { return new uint4(y, z, y, z); } }
+        public uint4 yzzx { get { return new uint4(y, z, z, x); } }
+        public uint4 yzzy { get { return new uint4(y, z, z, y); } }
+        public uint4 yzzz { get { return new uint4(y, z, z, z); } }
+        public uint4 zxxx { get { return new uint4(z, x, x, x); } }
+        public uint4 zxxy { get { return new uint4(z, x, x, y); } }
+        public uint4 zxxz { get { return new uint4(z, x, x, z); } }
+        public uint4 zxyx { get { return new uint4(z, x, y, x); } }
+        public uint4 zxyy { get { return new uint4(z, x, y, y); } }
+        public uint4 zxyz { get { return new uint4(z, x, y, z); } }
+        public uint4 zxzx { get { return new uint4(z, x, z, x); } }
+        public uint4 zxzy { get { return new uint4(z, x, z, y); } }
+        public uint4 zxzz { get { return new uint4(z, x, z, z); } }
+        public uint4 zyxx { get { return new uint4(z, y, x, x); } }
+        public uint4 zyxy { get { return new uint4(z, y, x, y); } }
+        public uint4 zyxz { get { return new uint4(z, y, x, z); } }
+        public uint4 zyyx { get { return new uint4(z, y, y, x); } }
+        public uint4 zyyy { get { return new uint4(z, y, y, y); } }
+        public uint4 zyyz { get { return new uint4(z, y, y, z); } }
+        public uint4 zyzx { get { return new uint4(z, y, z, x); } }
+        public uint4 zyzy { get { return new uint4(z, y, z, y); } }
+        public uint4 zyzz { get { return new uint4(z, y, z, z); } }
+        public uint4 zzxx { get { return new uint4(z, z, x, x); } }
+        public uint4 zzxy { get { return new uint4(z, z, x, y); } }
+        public uint4 zzxz { get { return new uint4(z, z, x, z); } }
+        public uint4 zzyx { get { return new uint4(z, z, y, x); } }
+        public uint4 zzyy { get { return new uint4(z, z, y, y); } }
+        public uint4 zzyz { get { return new uint4(z, z, y, z); } }
+        public uint4 zzzx { get { return new uint4(z, z, z, x); } }
+        public uint4 zzzy { get { return new uint4(z, z, z, y); } }
+        public uint4 zzzz { get { return new uint4(z, z, z, z); } }
+    }
+}
