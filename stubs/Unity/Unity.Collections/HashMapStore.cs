@@ -1,0 +1,87 @@
+// Stand-in for Unity.Collections (hash map storage, KeyValue, KVPair, NativeKeyValueArrays): not the package;
+// the managed Dictionary behind the hash-map stand-ins, reached through a GCHandle.
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using Unity.Collections.LowLevel.Unsafe;
+
+namespace Unity.Collections
+{
+    internal sealed class HashMapStore<TKey, TValue> where TKey : unmanaged, IEquatable<TKey> where TValue : unmanaged
+    {
+        public readonly Dictionary<TKey, TValue> Map;
+        public int Capacity;
+        HashMapStore(int capacity) { Capacity = Math.Max(capacity, 0); Map = new Dictionary<TKey, TValue>(Capacity); }
+
+        public static IntPtr Create(int capacity) { return GCHandle.ToIntPtr(GCHandle.Alloc(new HashMapStore<TKey, TValue>(capacity))); }
+        public static HashMapStore<TKey, TValue> Get(IntPtr handle)
+        {
+            if (handle == IntPtr.Zero) throw new ObjectDisposedException("The hash map has not been created or has been disposed.");
+            return (HashMapStore<TKey, TValue>)GCHandle.FromIntPtr(handle).Target;
+        }
+        public static void Free(IntPtr handle) { if (handle != IntPtr.Zero) GCHandle.FromIntPtr(handle).Free(); }
+
+        public void SetCapacity(int capacity) { if (capacity < Map.Count) throw new ArgumentOutOfRangeException(nameof(capacity)); Capacity = capacity; }
+        public bool TryAdd(TKey key, TValue value)
+        {
+            if (!Map.TryAdd(key, value)) return false;
+            if (Map.Count > Capacity) Capacity = Math.Max(Map.Count, Capacity * 2);
+            return true;
+        }
+        public void Set(TKey key, TValue value) { Map[key] = value; if (Map.Count > Capacity) Capacity = Math.Max(Map.Count, Capacity * 2); }
+        public KeyValuePair<TKey, TValue>[] Snapshot() { var a = new KeyValuePair<TKey, TValue>[Map.Count]; int i = 0; foreach (var kv in Map) a[i++] = kv; return a; }
+        public NativeArray<TKey> GetKeyArray(AllocatorManager.AllocatorHandle allocator)
+        {
+            var a = new NativeArray<TKey>(Map.Count, allocator.ToAllocator, NativeArrayOptions.UninitializedMemory);
+            int i = 0; foreach (var k in Map.Keys) a[i++] = k;
+            return a;
+        }
+        public NativeArray<TValue> GetValueArray(AllocatorManager.AllocatorHandle allocator)
+        {
+            var a = new NativeArray<TValue>(Map.Count, allocator.ToAllocator, NativeArrayOptions.UninitializedMemory);
+            int i = 0; foreach (var v in Map.Values) a[i++] = v;
+            return a;
+        }
+        public NativeKeyValueArrays<TKey, TValue> GetKeyValueArrays(AllocatorManager.AllocatorHandle allocator)
+        {
+            var r = new NativeKeyValueArrays<TKey, TValue>(Map.Count, allocator, NativeArrayOptions.UninitializedMemory);
+            int i = 0;
+            foreach (var kv in Map) { r.Keys[i] = kv.Key; r.Values[i] = kv.Value; i++; }
+            return r;
+        }
+    }
+
+    public struct KeyValue<TKey, TValue> where TKey : unmanaged, IEquatable<TKey> where TValue : unmanaged
+    {
+        readonly TKey m_Key;
+        readonly TValue m_Value;
+        internal KeyValue(TKey key, TValue value) { m_Key = key; m_Value = value; }
+        public TKey Key => m_Key;
+        public TValue Value => m_Value;
+        public bool GetKeyValue(out TKey key, out TValue value) { key = m_Key; value = m_Value; return true; }
+    }
+
+    public struct KVPair<TKey, TValue> where TKey : unmanaged, IEquatable<TKey> where TValue : unmanaged
+    {
+        readonly TKey m_Key;
+        readonly TValue m_Value;
+        internal KVPair(TKey key, TValue value) { m_Key = key; m_Value = value; }
+        public TKey Key => m_Key;
+        public TValue Value => m_Value;
+        public bool GetKeyValue(out TKey key, out TValue value) { key = m_Key; value = m_Value; return true; }
+    }
+
+    public struct NativeKeyValueArrays<TKey, TValue> : IDisposable where TKey : unmanaged where TValue : unmanaged
+    {
+        public NativeArray<TKey> Keys;
+        public NativeArray<TValue> Values;
+        public int Length => Keys.Length;
+        public NativeKeyValueArrays(int length, AllocatorManager.AllocatorHandle allocator, NativeArrayOptions options)
+        {
+            Keys = new NativeArray<TKey>(length, allocator.ToAllocator, options);
+            Values = new NativeArray<TValue>(length, allocator.ToAllocator, options);
+        }
+        public void Dispose() { Keys.Dispose(); Values.Dispose(); }
+        public Unity.Jobs.JobHandle Dispose(Unity.Jobs.JobHandle inputDeps) { inputDeps.Complete(); Dispose(); return default; }
+    }
+}
