@@ -92,6 +92,8 @@ namespace UnityEngine.InputSystem
         /// <summary>Magnitude of the current value; -1 when the control has no magnitude.</summary>
         public virtual float EvaluateMagnitude() => -1f;
 
+        public float magnitude => EvaluateMagnitude();
+
         public bool CheckStateIsAtDefault() => IsAtDefault();
 
         internal abstract bool IsAtDefault();

@@ -1,8 +1,9 @@
 // Stand-in for Unity's Input System package (UnityEngine.InputSystem.Utilities.Observable): not the package; subscribes a plain callback to an observable.
 using System;
 
-namespace UnityEngine.InputSystem.Utilities
+namespace UnityEngine.InputSystem
 {
+    /// <summary>The package's Call extension; placed in UnityEngine.InputSystem so that part files importing only that namespace (InputManager) see it too.</summary>
     public static class Observable
     {
         public static IDisposable Call<TValue>(this IObservable<TValue> source, Action<TValue> action)
@@ -21,7 +22,10 @@ namespace UnityEngine.InputSystem.Utilities
             public void OnNext(TValue value) => m_Action(value);
         }
     }
+}
 
+namespace UnityEngine.InputSystem.Utilities
+{
     /// <summary>Observable with a list of observers; used for InputSystem.onAnyButtonPress.</summary>
     internal sealed class ObserverList<TValue> : IObservable<TValue>
     {
