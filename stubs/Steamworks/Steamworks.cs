@@ -1,0 +1,155 @@
+// Stand-in for the Steamworks.NET plug-in (Steamworks): not the Steam client or its API; no Steam client runs
+// here, so the user is not logged in (SteamID 0), nothing is owned or installed, and every asynchronous call
+// fails at once (its CallResult reports an I/O failure instead of waiting for a callback that never comes).
+using System;
+
+namespace Steamworks
+{
+    public struct AppId_t : IEquatable<AppId_t>
+    {
+        public uint m_AppId;
+        public AppId_t(uint value) { m_AppId = value; }
+        public bool Equals(AppId_t other) => m_AppId == other.m_AppId;
+        public override bool Equals(object obj) => obj is AppId_t o && Equals(o);
+        public override int GetHashCode() => m_AppId.GetHashCode();
+        public override string ToString() => m_AppId.ToString();
+    }
+
+    public struct CSteamID : IEquatable<CSteamID>
+    {
+        public static readonly CSteamID Nil = new CSteamID();
+        public ulong m_SteamID;
+        public CSteamID(ulong id) { m_SteamID = id; }
+        public bool Equals(CSteamID other) => m_SteamID == other.m_SteamID;
+        public override bool Equals(object obj) => obj is CSteamID o && Equals(o);
+        public override int GetHashCode() => m_SteamID.GetHashCode();
+        public override string ToString() => m_SteamID.ToString();
+        public static bool operator ==(CSteamID a, CSteamID b) => a.m_SteamID == b.m_SteamID;
+        public static bool operator !=(CSteamID a, CSteamID b) => a.m_SteamID != b.m_SteamID;
+    }
+
+    public struct SteamAPICall_t : IEquatable<SteamAPICall_t>
+    {
+        public static readonly SteamAPICall_t Invalid = new SteamAPICall_t(0);
+        public ulong m_SteamAPICall;
+        public SteamAPICall_t(ulong value) { m_SteamAPICall = value; }
+        public bool Equals(SteamAPICall_t other) => m_SteamAPICall == other.m_SteamAPICall;
+        public override bool Equals(object obj) => obj is SteamAPICall_t o && Equals(o);
+        public override int GetHashCode() => m_SteamAPICall.GetHashCode();
+    }
+
+    public struct SteamLeaderboard_t { public ulong m_SteamLeaderboard; public SteamLeaderboard_t(ulong value) { m_SteamLeaderboard = value; } }
+    public struct SteamLeaderboardEntries_t { public ulong m_SteamLeaderboardEntries; public SteamLeaderboardEntries_t(ulong value) { m_SteamLeaderboardEntries = value; } }
+
+    public enum ELeaderboardDataRequest
+    {
+        k_ELeaderboardDataRequestGlobal = 0,
+        k_ELeaderboardDataRequestGlobalAroundUser = 1,
+        k_ELeaderboardDataRequestFriends = 2,
+        k_ELeaderboardDataRequestUsers = 3,
+    }
+
+    public enum ELeaderboardUploadScoreMethod
+    {
+        k_ELeaderboardUploadScoreMethodNone = 0,
+        k_ELeaderboardUploadScoreMethodKeepBest = 1,
+        k_ELeaderboardUploadScoreMethodForceUpdate = 2,
+    }
+
+    public struct LeaderboardFindResult_t
+    {
+        public SteamLeaderboard_t m_hSteamLeaderboard;
+        public byte m_bLeaderboardFound;
+    }
+
+    public struct LeaderboardScoresDownloaded_t
+    {
+        public SteamLeaderboard_t m_hSteamLeaderboard;
+        public SteamLeaderboardEntries_t m_hSteamLeaderboardEntries;
+        public int m_cEntryCount;
+    }
+
+    public struct LeaderboardScoreUploaded_t
+    {
+        public byte m_bSuccess;
+        public SteamLeaderboard_t m_hSteamLeaderboard;
+        public int m_nScore;
+        public byte m_bScoreChanged;
+        public int m_nGlobalRankNew;
+        public int m_nGlobalRankPrevious;
+    }
+
+    public struct LeaderboardEntry_t
+    {
+        public CSteamID m_steamIDUser;
+        public int m_nGlobalRank;
+        public int m_nScore;
+        public int m_cDetails;
+    }
+
+    /// <summary>Waits for the result of one asynchronous Steam call. With no client every call handle is
+    /// invalid, so Set reports an I/O failure to the callback at once.</summary>
+    public sealed class CallResult<T> : IDisposable where T : struct
+    {
+        public delegate void APIDispatchDelegate(T param, bool bIOFailure);
+
+        private APIDispatchDelegate _func;
+        private SteamAPICall_t _handle = SteamAPICall_t.Invalid;
+
+        public CallResult(APIDispatchDelegate func = null) { _func = func; }
+
+        public bool IsActive() => !_handle.Equals(SteamAPICall_t.Invalid);
+
+        public void Set(SteamAPICall_t hAPICall, APIDispatchDelegate func = null)
+        {
+            if (func != null) _func = func;
+            _handle = hAPICall;
+            if (hAPICall.Equals(SteamAPICall_t.Invalid))
+            {
+                _handle = SteamAPICall_t.Invalid;
+                _func?.Invoke(default, true);
+            }
+        }
+
+        public void Cancel() { _handle = SteamAPICall_t.Invalid; }
+
+        public void Dispose() { Cancel(); _func = null; }
+    }
+
+    public static class SteamUser
+    {
+        /// <summary>Not logged in: the nil id.</summary>
+        public static CSteamID GetSteamID() => CSteamID.Nil;
+    }
+
+    public static class SteamFriends
+    {
+        public static string GetFriendPersonaName(CSteamID steamIDFriend) => string.Empty;
+    }
+
+    public static class SteamApps
+    {
+        /// <summary>Not owned, not installed.</summary>
+        public static bool BIsDlcInstalled(AppId_t appID) => false;
+    }
+
+    public static class SteamUtils
+    {
+        public static bool IsSteamRunningOnSteamDeck() => false;
+    }
+
+    public static class SteamUserStats
+    {
+        public static SteamAPICall_t FindLeaderboard(string pchLeaderboardName) => SteamAPICall_t.Invalid;
+
+        public static SteamAPICall_t DownloadLeaderboardEntries(SteamLeaderboard_t hSteamLeaderboard, ELeaderboardDataRequest eLeaderboardDataRequest, int nRangeStart, int nRangeEnd) => SteamAPICall_t.Invalid;
+
+        public static SteamAPICall_t UploadLeaderboardScore(SteamLeaderboard_t hSteamLeaderboard, ELeaderboardUploadScoreMethod eLeaderboardUploadScoreMethod, int nScore, int[] pScoreDetails, int cScoreDetailsCount) => SteamAPICall_t.Invalid;
+
+        public static bool GetDownloadedLeaderboardEntry(SteamLeaderboardEntries_t hSteamLeaderboardEntries, int index, out LeaderboardEntry_t pLeaderboardEntry, int[] pDetails, int cDetailsMax)
+        {
+            pLeaderboardEntry = default;
+            return false;
+        }
+    }
+}
