@@ -33,6 +33,21 @@ namespace Intel
             XESS_RESULT_ERROR_UNSUPPORTED_DRIVER = -2,
             XESS_RESULT_ERROR_UNINITIALIZED = -3,
             XESS_RESULT_ERROR_INVALID_ARGUMENT = -4,
+            XESS_RESULT_ERROR_UNKNOWN = -1000,
+        }
+
+        public enum xess_logging_level_t
+        {
+            XESS_LOGGING_LEVEL_DEBUG = 0,
+            XESS_LOGGING_LEVEL_INFO = 1,
+            XESS_LOGGING_LEVEL_WARNING = 2,
+            XESS_LOGGING_LEVEL_ERROR = 3,
+        }
+
+        public struct xess_coord_t
+        {
+            public uint x;
+            public uint y;
         }
 
         [Flags]
@@ -75,6 +90,12 @@ namespace Intel
             public uint resetHistory;
             public uint inputWidth;
             public uint inputHeight;
+            public xess_coord_t inputColorBase;
+            public xess_coord_t inputMotionVectorBase;
+            public xess_coord_t inputDepthBase;
+            public xess_coord_t inputResponsiveMaskBase;
+            public xess_coord_t reserved0;
+            public xess_coord_t outputColorBase;
         }
 
         /// <summary>A native context handle; none is ever created here.</summary>
