@@ -1,8 +1,9 @@
 // Stand-in for the Unity engine (UnityEngine.Networking.UnityWebRequest, UnityWebRequestAsyncOperation): not the
-// engine; a request is sent for real with System.Net.Http (a file:// URL or a local path is read from disk), on a
-// worker thread, and its operation finishes on the engine stand-in's main-thread SynchronizationContext (in the
-// frame loop) when the engine is running, else on the sender's context, else at once. Results and error texts follow the engine's: "Request timeout", "Request aborted",
-// "Cannot resolve destination host", "Cannot connect to destination host", "HTTP/1.1 404 Not Found".
+// engine; a request is sent for real with System.Net.Http on a worker thread (a file:// URL or a local path is read
+// from disk, and an asset-bundle request for a registered bundle gets that bundle). Its operation finishes on the
+// engine stand-in's main-thread SynchronizationContext (in the frame loop) when the engine runs, else on the
+// sender's context, else at once. Results and error texts follow the engine's: "Request timeout", "Request
+// aborted", "Cannot resolve destination host", "Cannot connect to destination host", "HTTP/1.1 404 Not Found".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -146,6 +147,12 @@ namespace UnityEngine.Networking
             try
             {
                 if (string.IsNullOrEmpty(url)) { Fail(Result.ConnectionError, "Cannot connect to destination host"); return; }
+                if (downloadHandler is DownloadHandlerAssetBundle && AssetBundle.IsRegistered(url))
+                {
+                    responseCode = 200;
+                    result = Result.Success;
+                    return;
+                }
                 if (IsLocalFile(out string path)) { ReadFile(path); return; }
 
                 using var message = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), url);
