@@ -315,15 +315,15 @@ namespace Drasario.Common
 			Type type = (Type)bindType;
 			return (
 			DtdTypeFlags.None |
-				(type.IsInterface ? DtdTypeFlags.IsInterface : 0) |
-				(type.IsGenericType ? DtdTypeFlags.IsGeneric : 0) |
-				(type.IsGenericTypeDefinition ? DtdTypeFlags.IsGenericDefinition : 0) |
-				(type.IsGenericParameter ? DtdTypeFlags.IsGenericParameter : 0) |
-				(type.IsValueType ? DtdTypeFlags.IsValueType : 0) |
-				(type.IsEnum ? DtdTypeFlags.IsEnum : 0) |
-				(type.IsPrimitive ? DtdTypeFlags.IsPrimitive : 0) |
-				(type == typeof(string) ? DtdTypeFlags.IsString : 0) |
-				(type.IsSerializable ? DtdTypeFlags.IsSerializable : 0)
+				(type.IsInterface ? DtdTypeFlags.Interface : 0) |
+				(type.IsGenericType ? DtdTypeFlags.Generic : 0) |
+				(type.IsGenericTypeDefinition ? DtdTypeFlags.GenericDefinition : 0) |
+				(type.IsGenericParameter ? DtdTypeFlags.GenericParameter : 0) |
+				(type.IsValueType ? DtdTypeFlags.ValueType : 0) |
+				(type.IsEnum ? DtdTypeFlags.Enum : 0) |
+				(type.IsPrimitive ? DtdTypeFlags.Primitive : 0) |
+				(type == typeof(string) ? DtdTypeFlags.String : 0) |
+				(type.IsSerializable ? DtdTypeFlags.Serializable : 0)
 			);
 		}
 

@@ -96,7 +96,7 @@ namespace Drasario.Dtd
         {
             // Reads with the version the data was saved in, not the current one, so older layouts
             // can still be decoded.
-            return new UnityDtdSerializer(buildMode, verifyTypes: false, use8Bit: false, versionCheck: _version);
+            return new UnityDtdSerializer(buildMode, version: _version);
         }
 
         public static bool BuildPostProcessing
@@ -162,7 +162,7 @@ namespace Drasario.Dtd
             // Rebuilds the whole buffer on every Unity serialize, so cost grows with the instance
             // size and edits are frequent.
             _buffer = Serialize(
-                new UnityDtdSerializer(isBuildPlatform: false, verifyTypes: false, use8Bit: false, versionCheck: CURRENT_VERSION),
+                new UnityDtdSerializer(buildMode: false, version: CURRENT_VERSION),
                 _objects);
         }
 

@@ -5,9 +5,9 @@ namespace Drasario.Common
     /// <summary>
     /// Disposing this reader also disposes the stream it was given.
     /// </summary>
-    public sealed class VelravexBinaryReader : BinaryReader
+    public sealed class DtdBinaryReader : BinaryReader
     {
-        public VelravexBinaryReader(Stream stream) : base(stream)
+        public DtdBinaryReader(Stream stream) : base(stream)
         {
         }
     }

@@ -11,7 +11,7 @@ namespace Drasario.Common
     /// catch edits made directly in memory.
     /// </summary>
     [Serializable]
-    public class VelravexObscuredVector3
+    public class DtdObscuredVector3
     {
         /// <summary>
         /// This static key encrypts new values and is used whenever 0 is passed as a key. Changing
@@ -21,15 +21,15 @@ namespace Drasario.Common
         private static int cryptoKey = 120207;
         private static readonly Vector3 zero = Vector3.zero;
 
-        [VelravexSerializeField]
+        [DtdSerializeField]
         private int currentCryptoKey;
-        [VelravexSerializeField]
+        [DtdSerializeField]
         private RawEncryptedVector3 hiddenValue;
-        [VelravexSerializeField]
+        [DtdSerializeField]
         private bool inited;
-        [VelravexSerializeField]
+        [DtdSerializeField]
         private Vector3 fakeValue;
-        [VelravexSerializeField]
+        [DtdSerializeField]
         private bool fakeValueActive;
 
         [Serializable]
@@ -40,7 +40,7 @@ namespace Drasario.Common
             public int z;
         }
 
-        private VelravexObscuredVector3(Vector3 value)
+        private DtdObscuredVector3(Vector3 value)
         {
             // The key is captured per instance, so a later SetNewCryptoKey does not change how
             // this value decrypts.
@@ -55,7 +55,7 @@ namespace Drasario.Common
             this.inited = true;
         }
 
-        public VelravexObscuredVector3(float x, float y, float z)
+        public DtdObscuredVector3(float x, float y, float z)
         {
             this.currentCryptoKey = cryptoKey;
             this.hiddenValue = Encrypt(x, y, z, this.currentCryptoKey);
@@ -179,7 +179,7 @@ namespace Drasario.Common
                     case 0: return this.x;
                     case 1: return this.y;
                     case 2: return this.z;
-                    default: throw new IndexOutOfRangeException("Invalid VelravexObscuredVector3 index!");
+                    default: throw new IndexOutOfRangeException("Invalid DtdObscuredVector3 index!");
                 }
             }
             set
@@ -189,7 +189,7 @@ namespace Drasario.Common
                     case 0: this.x = value; break;
                     case 1: this.y = value; break;
                     case 2: this.z = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid VelravexObscuredVector3 index!");
+                    default: throw new IndexOutOfRangeException("Invalid DtdObscuredVector3 index!");
                 }
             }
         }
@@ -223,9 +223,9 @@ namespace Drasario.Common
                 key = cryptoKey;
             return new RawEncryptedVector3
             {
-                x = VelravexObscuredFloat.Encrypt(x, key),
-                y = VelravexObscuredFloat.Encrypt(y, key),
-                z = VelravexObscuredFloat.Encrypt(z, key)
+                x = DtdObscuredFloat.Encrypt(x, key),
+                y = DtdObscuredFloat.Encrypt(y, key),
+                z = DtdObscuredFloat.Encrypt(z, key)
             };
         }
 
@@ -244,9 +244,9 @@ namespace Drasario.Common
                 key = cryptoKey;
             return new Vector3
             {
-                x = VelravexObscuredFloat.Decrypt(value.x, key),
-                y = VelravexObscuredFloat.Decrypt(value.y, key),
-                z = VelravexObscuredFloat.Decrypt(value.z, key)
+                x = DtdObscuredFloat.Decrypt(value.x, key),
+                y = DtdObscuredFloat.Decrypt(value.y, key),
+                z = DtdObscuredFloat.Decrypt(value.z, key)
             };
         }
 
@@ -321,9 +321,9 @@ namespace Drasario.Common
                 return zero;
             }
             Vector3 decrypted;
-            decrypted.x = VelravexObscuredFloat.Decrypt(this.hiddenValue.x, this.currentCryptoKey);
-            decrypted.y = VelravexObscuredFloat.Decrypt(this.hiddenValue.y, this.currentCryptoKey);
-            decrypted.z = VelravexObscuredFloat.Decrypt(this.hiddenValue.z, this.currentCryptoKey);
+            decrypted.x = DtdObscuredFloat.Decrypt(this.hiddenValue.x, this.currentCryptoKey);
+            decrypted.y = DtdObscuredFloat.Decrypt(this.hiddenValue.y, this.currentCryptoKey);
+            decrypted.z = DtdObscuredFloat.Decrypt(this.hiddenValue.z, this.currentCryptoKey);
             if (ObscuredCheatingDetector.IsRunning && this.fakeValueActive)
             {
                 // The whole-vector check needs every component strictly within epsilon, which is
@@ -353,7 +353,7 @@ namespace Drasario.Common
             int key = cryptoKey;
             if (this.currentCryptoKey != cryptoKey)
                 key = this.currentCryptoKey;
-            return VelravexObscuredFloat.Decrypt(encrypted, key);
+            return DtdObscuredFloat.Decrypt(encrypted, key);
         }
 
         /// <summary>
@@ -361,19 +361,19 @@ namespace Drasario.Common
         /// </summary>
         private int InternalEncryptField(float encrypted)
         {
-            return VelravexObscuredFloat.Encrypt(encrypted, cryptoKey);
+            return DtdObscuredFloat.Encrypt(encrypted, cryptoKey);
         }
 
-        public static implicit operator VelravexObscuredVector3(Vector3 value)
+        public static implicit operator DtdObscuredVector3(Vector3 value)
         {
-            return new VelravexObscuredVector3(value);
+            return new DtdObscuredVector3(value);
         }
 
         /// <summary>
         /// The parameter is a class, so converting null throws NullReferenceException instead of
         /// returning zero.
         /// </summary>
-        public static implicit operator Vector3(VelravexObscuredVector3 value)
+        public static implicit operator Vector3(DtdObscuredVector3 value)
         {
             return value.InternalDecrypt();
         }
@@ -382,52 +382,52 @@ namespace Drasario.Common
         /// Every operator decrypts its operands, which runs the detection checks, and returns a new
         /// instance through the implicit conversion, encrypted with the static key.
         /// </summary>
-        public static VelravexObscuredVector3 operator +(VelravexObscuredVector3 a, VelravexObscuredVector3 b)
+        public static DtdObscuredVector3 operator +(DtdObscuredVector3 a, DtdObscuredVector3 b)
         {
             return a.InternalDecrypt() + b.InternalDecrypt();
         }
 
-        public static VelravexObscuredVector3 operator +(Vector3 a, VelravexObscuredVector3 b)
+        public static DtdObscuredVector3 operator +(Vector3 a, DtdObscuredVector3 b)
         {
             return a + b.InternalDecrypt();
         }
 
-        public static VelravexObscuredVector3 operator +(VelravexObscuredVector3 a, Vector3 b)
+        public static DtdObscuredVector3 operator +(DtdObscuredVector3 a, Vector3 b)
         {
             return a.InternalDecrypt() + b;
         }
 
-        public static VelravexObscuredVector3 operator -(VelravexObscuredVector3 a, VelravexObscuredVector3 b)
+        public static DtdObscuredVector3 operator -(DtdObscuredVector3 a, DtdObscuredVector3 b)
         {
             return a.InternalDecrypt() - b.InternalDecrypt();
         }
 
-        public static VelravexObscuredVector3 operator -(Vector3 a, VelravexObscuredVector3 b)
+        public static DtdObscuredVector3 operator -(Vector3 a, DtdObscuredVector3 b)
         {
             return a - b.InternalDecrypt();
         }
 
-        public static VelravexObscuredVector3 operator -(VelravexObscuredVector3 a, Vector3 b)
+        public static DtdObscuredVector3 operator -(DtdObscuredVector3 a, Vector3 b)
         {
             return a.InternalDecrypt() - b;
         }
 
-        public static VelravexObscuredVector3 operator -(VelravexObscuredVector3 a)
+        public static DtdObscuredVector3 operator -(DtdObscuredVector3 a)
         {
             return -a.InternalDecrypt();
         }
 
-        public static VelravexObscuredVector3 operator *(VelravexObscuredVector3 a, float d)
+        public static DtdObscuredVector3 operator *(DtdObscuredVector3 a, float d)
         {
             return a.InternalDecrypt() * d;
         }
 
-        public static VelravexObscuredVector3 operator *(float d, VelravexObscuredVector3 a)
+        public static DtdObscuredVector3 operator *(float d, DtdObscuredVector3 a)
         {
             return d * a.InternalDecrypt();
         }
 
-        public static VelravexObscuredVector3 operator /(VelravexObscuredVector3 a, float d)
+        public static DtdObscuredVector3 operator /(DtdObscuredVector3 a, float d)
         {
             return a.InternalDecrypt() / d;
         }
@@ -435,39 +435,39 @@ namespace Drasario.Common
         /// <summary>
         /// A null operand throws here, so comparing against null does not simply return false.
         /// </summary>
-        public static bool operator ==(VelravexObscuredVector3 lhs, VelravexObscuredVector3 rhs)
+        public static bool operator ==(DtdObscuredVector3 lhs, DtdObscuredVector3 rhs)
         {
             return lhs.InternalDecrypt() == rhs.InternalDecrypt();
         }
 
-        public static bool operator ==(Vector3 lhs, VelravexObscuredVector3 rhs)
+        public static bool operator ==(Vector3 lhs, DtdObscuredVector3 rhs)
         {
             return lhs == rhs.InternalDecrypt();
         }
 
-        public static bool operator ==(VelravexObscuredVector3 lhs, Vector3 rhs)
+        public static bool operator ==(DtdObscuredVector3 lhs, Vector3 rhs)
         {
             return lhs.InternalDecrypt() == rhs;
         }
 
-        public static bool operator !=(VelravexObscuredVector3 lhs, VelravexObscuredVector3 rhs)
+        public static bool operator !=(DtdObscuredVector3 lhs, DtdObscuredVector3 rhs)
         {
             return lhs.InternalDecrypt() != rhs.InternalDecrypt();
         }
 
-        public static bool operator !=(Vector3 lhs, VelravexObscuredVector3 rhs)
+        public static bool operator !=(Vector3 lhs, DtdObscuredVector3 rhs)
         {
             return lhs != rhs.InternalDecrypt();
         }
 
-        public static bool operator !=(VelravexObscuredVector3 lhs, Vector3 rhs)
+        public static bool operator !=(DtdObscuredVector3 lhs, Vector3 rhs)
         {
             return lhs.InternalDecrypt() != rhs;
         }
 
         public override bool Equals(object other)
         {
-            // other is passed on unchanged, so comparing with another VelravexObscuredVector3
+            // other is passed on unchanged, so comparing with another DtdObscuredVector3
             // instance gives false; only a boxed Vector3 with equal components compares equal.
             return this.InternalDecrypt().Equals(other);
         }

@@ -2,12 +2,12 @@ namespace Drasario.Common
 {
     using System.IO;
 
-    public sealed class VelravexBinaryWriter : BinaryWriter
+    public sealed class DtdBinaryWriter : BinaryWriter
     {
         /// <summary>
         /// Always writes into its own MemoryStream; ToArray copies everything written so far.
         /// </summary>
-        public VelravexBinaryWriter() : base(new MemoryStream())
+        public DtdBinaryWriter() : base(new MemoryStream())
         {
         }
 

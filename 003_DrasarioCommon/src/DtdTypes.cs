@@ -10,7 +10,7 @@ namespace Drasario.Common
     /// Compares by identity, not Equals, so distinct but equal objects stay separate.
     /// RuntimeHelpers.GetHashCode matches that rule even when GetHashCode is overridden.
     /// </summary>
-    public class VelravexObjectReferenceEqualityComparer<Type> : IEqualityComparer<Type>
+    public class DtdObjectReferenceEqualityComparer<Type> : IEqualityComparer<Type>
     {
         public bool Equals(Type x, Type y)
         {
@@ -23,21 +23,21 @@ namespace Drasario.Common
         }
     }
 
-    public sealed class VelravexSourceAssembly : System.Attribute
+    public sealed class DtdSourceAssembly : System.Attribute
     {
         public readonly string Name;
 
-        public VelravexSourceAssembly(string name)
+        public DtdSourceAssembly(string name)
         {
             this.Name = name;
         }
     }
 
-    public sealed class VelravexFormerlySerializedAs : System.Attribute
+    public sealed class DtdFormerlySerializedAs : System.Attribute
     {
         public readonly string Name;
 
-        public VelravexFormerlySerializedAs(string name)
+        public DtdFormerlySerializedAs(string name)
         {
             this.Name = name;
         }
@@ -46,12 +46,12 @@ namespace Drasario.Common
     /// <summary>
     /// Both types are stored as given; nothing here checks them for null.
     /// </summary>
-    public sealed class VelravexFormerlyTypedAs : System.Attribute
+    public sealed class DtdFormerlyTypedAs : System.Attribute
     {
         public readonly Type FormerType;
         public readonly Type ConverterType;
 
-        public VelravexFormerlyTypedAs(Type formerType, Type converterType)
+        public DtdFormerlyTypedAs(Type formerType, Type converterType)
         {
             this.FormerType = formerType;
             this.ConverterType = converterType;
@@ -62,7 +62,7 @@ namespace Drasario.Common
     /// Lets a property editor rebuild an object from edited property values instead of changing the
     /// existing instance in place.
     /// </summary>
-    public class VelravexValueTypeTypeConverter : ExpandableObjectConverter
+    public class DtdValueTypeTypeConverter : ExpandableObjectConverter
     {
         public override bool GetCreateInstanceSupported(ITypeDescriptorContext context)
         {
@@ -96,15 +96,15 @@ namespace Drasario.Common
     /// A tree node whose Parent link and the parent's Children list are kept in step by the Parent
     /// setter.
     /// </summary>
-    public class VelravexTreeNode<Type> where Type : class
+    public class DtdTreeNode<Type> where Type : class
     {
-        private VelravexTreeNode<Type> _parent;
+        private DtdTreeNode<Type> _parent;
 
         public Type Data { get; set; }
 
-        public List<VelravexTreeNode<Type>> Children { get; set; }
+        public List<DtdTreeNode<Type>> Children { get; set; }
 
-        public VelravexTreeNode<Type> Parent
+        public DtdTreeNode<Type> Parent
         {
             get
             {
@@ -127,10 +127,10 @@ namespace Drasario.Common
             }
         }
 
-        public VelravexTreeNode(Type data)
+        public DtdTreeNode(Type data)
         {
             this.Data = data;
-            this.Children = new List<VelravexTreeNode<Type>>();
+            this.Children = new List<DtdTreeNode<Type>>();
         }
 
         /// <summary>
@@ -139,28 +139,28 @@ namespace Drasario.Common
         /// root without children. Items whose parents form a cycle end up unreachable from the
         /// root.
         /// </summary>
-        public static VelravexTreeNode<Type> CreateTreeFromParents(List<Type> items, Func<Type, Type> parentFunc)
+        public static DtdTreeNode<Type> CreateTreeFromParents(List<Type> items, Func<Type, Type> parentFunc)
         {
-            VelravexTreeNode<Type> res = new VelravexTreeNode<Type>(default(Type));
-            Dictionary<Type, VelravexTreeNode<Type>> lookup = new Dictionary<Type, VelravexTreeNode<Type>>();
+            DtdTreeNode<Type> res = new DtdTreeNode<Type>(default(Type));
+            Dictionary<Type, DtdTreeNode<Type>> lookup = new Dictionary<Type, DtdTreeNode<Type>>();
 
             for (int i = 0; i < items.Count; i++)
             {
                 Type root = items[i];
-                VelravexTreeNode<Type> current = null;
+                DtdTreeNode<Type> current = null;
                 if (!lookup.TryGetValue(root, out current))
                 {
-                    current = new VelravexTreeNode<Type>(root);
+                    current = new DtdTreeNode<Type>(root);
                     lookup.Add(root, current);
                 }
 
                 Type parent = parentFunc(root);
                 if (parent != null)
                 {
-                    VelravexTreeNode<Type> currentParent = null;
+                    DtdTreeNode<Type> currentParent = null;
                     if (!lookup.TryGetValue(parent, out currentParent))
                     {
-                        currentParent = new VelravexTreeNode<Type>(parent);
+                        currentParent = new DtdTreeNode<Type>(parent);
                         // A parent seen before its own entry in items hangs under the root for
                         // now. When it comes up in items, the Parent setter moves it under its own
                         // parent.
@@ -186,18 +186,18 @@ namespace Drasario.Common
     /// Describes one serialized field: its name, resolved type, default value and the
     /// binder-specific data it came from.
     /// </summary>
-    [TypeConverter(typeof(VelravexValueTypeTypeConverter))]
-    public class VelravexField
+    [TypeConverter(typeof(DtdValueTypeTypeConverter))]
+    public class DtdField
     {
         internal string _name;
-        public VelravexType _type;
+        public DtdType _type;
         internal int _defaultValue;
         internal int _attributes;
 
         public object _bindData;
 
-        internal VelravexWriteField _writer;
-        internal VelravexReadField _reader;
+        internal DtdWriteField _writer;
+        internal DtdReadField _reader;
 
         public String Name
         {
@@ -207,7 +207,7 @@ namespace Drasario.Common
             }
         }
 
-        public VelravexType Type
+        public DtdType Type
         {
             get
             {
@@ -233,54 +233,54 @@ namespace Drasario.Common
     }
 
     /// <summary>
-    /// Describes one type for the binary format. _index is its position in VelravexTypeCache._types.
+    /// Describes one type for the binary format. _index is its position in DtdTypeCache._types.
     /// </summary>
-    [TypeConverter(typeof(VelravexValueTypeTypeConverter))]
-    public class VelravexType
+    [TypeConverter(typeof(DtdValueTypeTypeConverter))]
+    public class DtdType
     {
         internal string _bindName;
         internal string _name;
         internal string _nameSpace;
         internal string _assembly;
 
-        internal VelravexType _enclosingType;
-        internal VelravexType _parentType;
-        internal VelravexType _genericDefinition;
+        internal DtdType _enclosingType;
+        internal DtdType _parentType;
+        internal DtdType _genericDefinition;
 
-        internal VelravexTypeFlags _flags;
-        internal List<VelravexType> _subTypes;
-        internal List<VelravexType> _interfaces;
+        internal DtdTypeFlags _flags;
+        internal List<DtdType> _subTypes;
+        internal List<DtdType> _interfaces;
 
         internal int _attributes;
         internal int _index;
-        internal List<VelravexField> _fields;
+        internal List<DtdField> _fields;
         internal object _bindData;
         internal object _defaultValue;
         internal List<object> _instances;
 
-        internal VelravexWriteInstance _writer;
-        internal VelravexReadInstance _reader;
-        internal VelravexSkipInstance _skiper;
-        internal VelravexEqualsInstance _equals;
+        internal DtdWriteInstance _writer;
+        internal DtdReadInstance _reader;
+        internal DtdSkipInstance _skiper;
+        internal DtdEqualsInstance _equals;
 
-        public VelravexWriteInstance _writerReference;
-        public VelravexReadInstance _readerReference;
-        internal VelravexSkipInstance _skiperReference;
+        public DtdWriteInstance _writerReference;
+        public DtdReadInstance _readerReference;
+        internal DtdSkipInstance _skiperReference;
 
         internal Dictionary<object, int> _instancesToIndex;
-        internal VelravexCreateInstance _instanceCreator;
+        internal DtdCreateInstance _instanceCreator;
 
-        public VelravexType()
+        public DtdType()
         {
-            this._subTypes = new List<VelravexType>();
-            this._interfaces = new List<VelravexType>();
-            this._fields = new List<VelravexField>();
+            this._subTypes = new List<DtdType>();
+            this._interfaces = new List<DtdType>();
+            this._fields = new List<DtdField>();
             this._instances = new List<object>();
             this._nameSpace = String.Empty;
             this._bindName = String.Empty;
             // Instances are indexed by identity, so equal but distinct objects get separate
             // indices.
-            this._instancesToIndex = new Dictionary<object, int>(new VelravexObjectReferenceEqualityComparer<object>());
+            this._instancesToIndex = new Dictionary<object, int>(new DtdObjectReferenceEqualityComparer<object>());
         }
 
         public String BindName
@@ -315,7 +315,7 @@ namespace Drasario.Common
             }
         }
 
-        public VelravexType EnclosingType
+        public DtdType EnclosingType
         {
             get
             {
@@ -323,7 +323,7 @@ namespace Drasario.Common
             }
         }
 
-        public VelravexType ParentType
+        public DtdType ParentType
         {
             get
             {
@@ -331,7 +331,7 @@ namespace Drasario.Common
             }
         }
 
-        public List<VelravexType> Interfaces
+        public List<DtdType> Interfaces
         {
             get
             {
@@ -339,7 +339,7 @@ namespace Drasario.Common
             }
         }
 
-        public List<VelravexType> SubTypes
+        public List<DtdType> SubTypes
         {
             get
             {
@@ -355,7 +355,7 @@ namespace Drasario.Common
             }
         }
 
-        public List<VelravexField> Fields
+        public List<DtdField> Fields
         {
             get
             {
@@ -387,7 +387,7 @@ namespace Drasario.Common
             }
         }
 
-        public VelravexWriteInstance Writer
+        public DtdWriteInstance Writer
         {
             get
             {
@@ -395,7 +395,7 @@ namespace Drasario.Common
             }
         }
 
-        public VelravexReadInstance Reader
+        public DtdReadInstance Reader
         {
             get
             {
@@ -403,7 +403,7 @@ namespace Drasario.Common
             }
         }
 
-        public VelravexWriteInstance WriterReference
+        public DtdWriteInstance WriterReference
         {
             get
             {
@@ -411,7 +411,7 @@ namespace Drasario.Common
             }
         }
 
-        public VelravexReadInstance ReaderReference
+        public DtdReadInstance ReaderReference
         {
             get
             {
@@ -419,7 +419,7 @@ namespace Drasario.Common
             }
         }
 
-        public VelravexSkipInstance SkiperReference
+        public DtdSkipInstance SkiperReference
         {
             get
             {
@@ -431,11 +431,11 @@ namespace Drasario.Common
         {
             get
             {
-                return HasFlag(VelravexTypeFlags.Primitive);
+                return HasFlag(DtdTypeFlags.Primitive);
             }
             set
             {
-                SetFlag(VelravexTypeFlags.Primitive, value);
+                SetFlag(DtdTypeFlags.Primitive, value);
             }
         }
 
@@ -443,11 +443,11 @@ namespace Drasario.Common
         {
             get
             {
-                return HasFlag(VelravexTypeFlags.Interface);
+                return HasFlag(DtdTypeFlags.Interface);
             }
             set
             {
-                SetFlag(VelravexTypeFlags.Interface, value);
+                SetFlag(DtdTypeFlags.Interface, value);
             }
         }
 
@@ -455,11 +455,11 @@ namespace Drasario.Common
         {
             get
             {
-                return HasFlag(VelravexTypeFlags.Generic);
+                return HasFlag(DtdTypeFlags.Generic);
             }
             set
             {
-                SetFlag(VelravexTypeFlags.Generic, value);
+                SetFlag(DtdTypeFlags.Generic, value);
             }
         }
 
@@ -467,11 +467,11 @@ namespace Drasario.Common
         {
             get
             {
-                return HasFlag(VelravexTypeFlags.GenericDefinition);
+                return HasFlag(DtdTypeFlags.GenericDefinition);
             }
             set
             {
-                SetFlag(VelravexTypeFlags.GenericDefinition, value);
+                SetFlag(DtdTypeFlags.GenericDefinition, value);
             }
         }
 
@@ -479,11 +479,11 @@ namespace Drasario.Common
         {
             get
             {
-                return HasFlag(VelravexTypeFlags.GenericParameter);
+                return HasFlag(DtdTypeFlags.GenericParameter);
             }
             set
             {
-                SetFlag(VelravexTypeFlags.GenericParameter, value);
+                SetFlag(DtdTypeFlags.GenericParameter, value);
             }
         }
 
@@ -491,11 +491,11 @@ namespace Drasario.Common
         {
             get
             {
-                return HasFlag(VelravexTypeFlags.ValueType);
+                return HasFlag(DtdTypeFlags.ValueType);
             }
             set
             {
-                SetFlag(VelravexTypeFlags.ValueType, value);
+                SetFlag(DtdTypeFlags.ValueType, value);
             }
         }
 
@@ -503,11 +503,11 @@ namespace Drasario.Common
         {
             get
             {
-                return HasFlag(VelravexTypeFlags.Enum);
+                return HasFlag(DtdTypeFlags.Enum);
             }
             set
             {
-                SetFlag(VelravexTypeFlags.Enum, value);
+                SetFlag(DtdTypeFlags.Enum, value);
             }
         }
 
@@ -515,11 +515,11 @@ namespace Drasario.Common
         {
             get
             {
-                return HasFlag(VelravexTypeFlags.String);
+                return HasFlag(DtdTypeFlags.String);
             }
             set
             {
-                SetFlag(VelravexTypeFlags.String, value);
+                SetFlag(DtdTypeFlags.String, value);
             }
         }
 
@@ -527,11 +527,11 @@ namespace Drasario.Common
         {
             get
             {
-                return HasFlag(VelravexTypeFlags.Serializable);
+                return HasFlag(DtdTypeFlags.Serializable);
             }
             set
             {
-                SetFlag(VelravexTypeFlags.Serializable, value);
+                SetFlag(DtdTypeFlags.Serializable, value);
             }
         }
 
@@ -548,7 +548,7 @@ namespace Drasario.Common
         {
             get
             {
-                // Only these types receive a separate reference writer in VelravexTypeCache; all
+                // Only these types receive a separate reference writer in DtdTypeCache; all
                 // others reuse their plain writer.
                 return !this.IsValueType && !this.IsEnum && !this.IsString;
             }
@@ -560,16 +560,16 @@ namespace Drasario.Common
             {
                 // A collection is recognized only by the binder's list or dictionary bind name,
                 // not by its interfaces.
-                return this._bindName == VelravexBinder.ListName || this._bindName == VelravexBinder.DictionaryName;
+                return this._bindName == DtdBinder.ListName || this._bindName == DtdBinder.DictionaryName;
             }
         }
 
-        public bool HasFlag(VelravexTypeFlags flag)
+        public bool HasFlag(DtdTypeFlags flag)
         {
             return (_flags & flag) != 0;
         }
 
-        public void SetFlag(VelravexTypeFlags flag, bool enable)
+        public void SetFlag(DtdTypeFlags flag, bool enable)
         {
             // Example: with flags Enum|ValueType, SetFlag(Enum, false) leaves only ValueType set.
             _flags = enable ? _flags | flag : _flags & ~flag;
@@ -612,7 +612,7 @@ namespace Drasario.Common
                     result += "<";
                     for (int i = 0; i < this._subTypes.Count; i++)
                     {
-                        VelravexType sub = this._subTypes[i];
+                        DtdType sub = this._subTypes[i];
                         result += sub.TypeName;
                         if (i != this._subTypes.Count - 1)
                         {
