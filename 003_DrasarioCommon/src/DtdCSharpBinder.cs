@@ -48,7 +48,7 @@ namespace Drasario.Common
 		// ---------------------------------------------------------------------
 		// Version
 		public List<IDtdVersionable> Versionables {get {return (_versionables);}}
-		public virtual int Version {get {return (global::Drasario.Serialization.Serializer.Version);}}
+		public virtual int Version {get {return (Serializer.Version);}}
 	
 		// ---------------------------------------------------------------------
 		// IDtdBindReader

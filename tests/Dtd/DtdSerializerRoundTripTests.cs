@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using Drasario.Common;
+using Drasario.Serialization;
+using Xunit;
+
+namespace Drasario.Tests.Dtd
+{
+    public class DtdSerializerRoundTripTests
+    {
+        public enum Kind { None, Road, Track }
+
+        public class Sample
+        {
+            public int Count;
+            public string Name;
+            public Kind Kind;
+            public List<int> Values = new List<int>();
+            public Sample Child;
+            [DtdSerializeField] private float _ratio;
+            private float _notSerialized;
+
+            public float Ratio { get => _ratio; set => _ratio = value; }
+            public float NotSerialized { get => _notSerialized; set => _notSerialized = value; }
+        }
+
+        [Fact]
+        public void ObjectWrittenToBytesReadsBackWithItsFields()
+        {
+            var sample = new Sample { Count = 7, Name = "lap", Kind = Kind.Track, Ratio = 0.25f, NotSerialized = 9f };
+            sample.Values.AddRange(new[] { 3, 1, 4 });
+            sample.Child = new Sample { Count = 2, Name = "child" };
+
+            byte[] bytes = new DtdSerializer().Serialize(sample);
+            Sample back = new DtdSerializer().Deserialize<Sample>(bytes);
+
+            Assert.Equal(7, back.Count);
+            Assert.Equal("lap", back.Name);
+            Assert.Equal(Kind.Track, back.Kind);
+            Assert.Equal(new[] { 3, 1, 4 }, back.Values);
+            Assert.Equal(0.25f, back.Ratio);
+            Assert.Equal(0f, back.NotSerialized);
+            Assert.Equal(2, back.Child.Count);
+            Assert.Equal("child", back.Child.Name);
+            Assert.Null(back.Child.Child);
+        }
+    }
+}
