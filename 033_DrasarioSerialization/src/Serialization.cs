@@ -1,4 +1,6 @@
 #nullable enable
+// BinaryFormatter is obsolete on .NET (SYSLIB0011 is an error there); the engine's compiler allows it.
+#pragma warning disable SYSLIB0011
 
 using Drasario.Serialization;
 using Newtonsoft.Json;
