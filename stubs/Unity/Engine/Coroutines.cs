@@ -54,6 +54,7 @@ namespace UnityEngine.StandIn
                     continue;
                 }
                 object y = top.Current;
+                co.m_YieldFrame = Time.frameCount;
                 switch (y)
                 {
                     case null:
@@ -108,6 +109,8 @@ namespace UnityEngine.StandIn
                 bool ready;
                 if (point == WaitKind.NextFrame)
                 {
+                    // Whatever was yielded this frame waits at least until the next one.
+                    if (co.m_YieldFrame >= Time.frameCount) continue;
                     if (co.m_WaitKind == WaitKind.NextFrame) ready = true;
                     else if (co.m_WaitKind == WaitKind.Condition)
                     {
@@ -121,7 +124,6 @@ namespace UnityEngine.StandIn
             }
         }
 
-        /// <summary>Marks the coroutines started this frame as started (they wait from the next point on).</summary>
         internal static int Count => s_Running.Count;
 
         internal static void Stop(MonoBehaviour owner, IEnumerator routine)

@@ -19,6 +19,7 @@ namespace UnityEngine
         internal bool m_Done;
         internal Func<bool> m_Wait;
         internal Coroutines.WaitKind m_WaitKind;
+        internal int m_YieldFrame;
         internal Coroutine() { }
     }
 
