@@ -46,7 +46,8 @@ namespace UnityEngine
         public void LogException(Exception exception, Object context) => Debug.Write(LogType.Exception, exception?.ToString(), context);
     }
 
-    public class Logger : ILogger
+    // Internal: the game has its own Logger class that it names next to `using UnityEngine;`.
+    internal class Logger : ILogger
     {
         public Logger(ILogHandler logHandler) { this.logHandler = logHandler; logEnabled = true; filterLogType = LogType.Log; }
         public ILogHandler logHandler { get; set; }
