@@ -31,7 +31,7 @@ namespace UnityEngine.StandIn
         /// <summary>True while a frame is running.</summary>
         public static bool InFrame { get; private set; }
 
-        public static bool IsMainThread => Thread.CurrentThread.ManagedThreadId == s_MainThreadId;
+        public static bool IsMainThread => !s_Initialized || Thread.CurrentThread.ManagedThreadId == s_MainThreadId;
         public static SynchronizationContext MainThreadContext => s_Context;
 
         /// <summary>Prepares the engine on the calling thread (which becomes the main thread). Called by the other calls.</summary>
@@ -80,6 +80,12 @@ namespace UnityEngine.StandIn
             build?.Invoke(go);
             return go;
         }
+
+        /// <summary>
+        /// Runs <paramref name="build"/> with the scripts' Awake and OnEnable held back until it returns, as when the
+        /// engine loads objects with their fields already set (scenes are built this way).
+        /// </summary>
+        public static void Build(Action build) => Lifecycle.Deferred(build);
 
         /// <summary>Runs one frame of the player loop.</summary>
         public static void RunFrame()
@@ -301,6 +307,17 @@ namespace UnityEngine.StandIn
             foreach (MonoBehaviour mb in Lifecycle.Snapshot())
                 if (!mb.m_Destroyed) Lifecycle.Call(mb, "OnApplicationQuit");
         }
+
+        /// <summary>Sends OnApplicationFocus(focus) to every active script and raises Application.focusChanged, as when the window gains or loses focus.</summary>
+        public static void SetApplicationFocus(bool focus)
+        {
+            Application.isFocused = focus;
+            SendToAll("OnApplicationFocus", focus);
+            Application.RaiseFocus(focus);
+        }
+
+        /// <summary>Sends OnApplicationPause(paused) to every active script, as when the application is paused or resumed.</summary>
+        public static void SetApplicationPause(bool paused) => SendToAll("OnApplicationPause", paused);
 
         internal static void SendToAll(string message, object arg)
         {

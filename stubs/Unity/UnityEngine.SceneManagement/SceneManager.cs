@@ -196,9 +196,13 @@ namespace UnityEngine.SceneManagement
             SceneData previousActive = s_Active;
             // Objects created while building the scene go into it.
             s_Active = data;
-            try { r.build?.Invoke(new Scene(data)); }
-            catch (Exception e) { Debug.LogException(e); }
+            // Awake and OnEnable come once every object of the scene exists, as when the engine loads a scene.
             data.isLoaded = true;
+            Lifecycle.Deferred(() =>
+            {
+                try { r.build?.Invoke(new Scene(data)); }
+                catch (Exception e) { Debug.LogException(e); }
+            });
             if (mode == LoadSceneMode.Single || previousActive == null)
             {
                 Time.s_TimeSinceLevelLoad0 = Time.time;
