@@ -12,7 +12,7 @@ namespace Drasario.Common
     {
         public static void LogError(string message)
         {
-            IDrasarioLogger.LogError<CommonRuntimeTags>(message);
+            UnityEngine.Debug.LogError(message);
         }
 
         /// <summary>
