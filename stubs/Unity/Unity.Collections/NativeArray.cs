@@ -36,11 +36,11 @@ namespace Unity.Collections
         public T this[int index]
         {
             get { CheckIndex(index); return UnsafeUtility.ReadArrayElement<T>(m_Buffer, index); }
-            set { CheckIndex(index); UnsafeUtility.WriteArrayElement(m_Buffer, index, value); }
+            readonly set { CheckIndex(index); UnsafeUtility.WriteArrayElement(m_Buffer, index, value); }
         }
 
         [Conditional("ENABLE_UNITY_COLLECTIONS_CHECKS"), Conditional("DEBUG")]
-        void CheckIndex(int index)
+        readonly void CheckIndex(int index)
         {
             if ((uint)index >= (uint)m_Length) throw new IndexOutOfRangeException($"Index {index} is out of range of '{m_Length}' Length.");
         }
@@ -216,12 +216,13 @@ namespace Unity.Collections.LowLevel.Unsafe
         public static void* GetUnsafePtr<T>(this NativeArray<T> nativeArray) where T : struct { return nativeArray.m_Buffer; }
         public static void* GetUnsafeReadOnlyPtr<T>(this NativeArray<T> nativeArray) where T : struct { return nativeArray.m_Buffer; }
         public static void* GetUnsafeReadOnlyPtr<T>(this NativeArray<T>.ReadOnly nativeArray) where T : struct { return nativeArray.m_Buffer; }
-        public static void* GetUnsafeBufferPointerWithoutChecks<T>(NativeArray<T> nativeArray) where T : struct { return nativeArray.m_Buffer; }
+        public static void* GetUnsafeBufferPointerWithoutChecks<T>(this NativeArray<T> nativeArray) where T : struct { return nativeArray.m_Buffer; }
         public static Allocator GetAllocator<T>(this NativeArray<T> nativeArray) where T : struct { return nativeArray.m_AllocatorLabel; }
     }
 
     public static unsafe class NativeArrayUnsafeExtensions
     {
+        public static Span<T> AsSpan<T>(this NativeArray<T> array) where T : struct { return new Span<T>(array.m_Buffer, array.m_Length); }
         public static ref T UnsafeElementAt<T>(this NativeArray<T> array, int index) where T : struct { return ref UnsafeUtility.ArrayElementAsRef<T>(array.m_Buffer, index); }
     }
 }

@@ -33,7 +33,7 @@ namespace Unity.Collections
         public T this[int index]
         {
             get => m_ListData->ElementAt(index);
-            set => m_ListData->ElementAt(index) = value;
+            readonly set => m_ListData->ElementAt(index) = value;
         }
         public ref T ElementAt(int index) { return ref m_ListData->ElementAt(index); }
         public UnsafeList<T>* GetUnsafeList() { return m_ListData; }

@@ -66,6 +66,10 @@ namespace Unity.Jobs
         { dependsOn.Complete(); RunAll(ref jobData, arrayLength, indicesPerJobCount); return default; }
         public static JobHandle ScheduleBatchByRef<T>(ref this T jobData, int arrayLength, int indicesPerJobCount, JobHandle dependsOn = default) where T : struct, IJobParallelForBatch
         { dependsOn.Complete(); RunAll(ref jobData, arrayLength, indicesPerJobCount); return default; }
+        public static JobHandle ScheduleParallel<T>(this T jobData, int arrayLength, int indicesPerJobCount, JobHandle dependsOn) where T : struct, IJobParallelForBatch
+        { dependsOn.Complete(); RunAll(ref jobData, arrayLength, indicesPerJobCount); return default; }
+        public static JobHandle ScheduleParallelByRef<T>(ref this T jobData, int arrayLength, int indicesPerJobCount, JobHandle dependsOn) where T : struct, IJobParallelForBatch
+        { dependsOn.Complete(); RunAll(ref jobData, arrayLength, indicesPerJobCount); return default; }
         public static void RunBatch<T>(this T jobData, int arrayLength) where T : struct, IJobParallelForBatch { jobData.Execute(0, arrayLength); }
         public static void RunBatchByRef<T>(ref this T jobData, int arrayLength) where T : struct, IJobParallelForBatch { jobData.Execute(0, arrayLength); }
     }

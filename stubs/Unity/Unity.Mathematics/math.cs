@@ -273,6 +273,38 @@ namespace Unity.Mathematics
         public static float3 forward(quaternion q) { return mul(q, new float3(0f, 0f, 1f)); }
         public static float3 up(quaternion q) { return mul(q, new float3(0f, 1f, 0f)); }
         public static float3 right(quaternion q) { return mul(q, new float3(1f, 0f, 0f)); }
+        /// <summary>Euler angles (radians) of a rotation for the given order; the inverse of quaternion.Euler.</summary>
+        public static float3 Euler(quaternion q, RotationOrder order = RotationOrder.Default)
+        {
+            float3x3 m = new float3x3(q);
+            int i, j, k;
+            switch (order)
+            {
+                case RotationOrder.XYZ: i = 0; j = 1; k = 2; break;
+                case RotationOrder.XZY: i = 0; j = 2; k = 1; break;
+                case RotationOrder.YXZ: i = 1; j = 0; k = 2; break;
+                case RotationOrder.YZX: i = 1; j = 2; k = 0; break;
+                case RotationOrder.ZYX: i = 2; j = 1; k = 0; break;
+                default: i = 2; j = 0; k = 1; break;
+            }
+            bool even = (j - i + 3) % 3 == 1;
+            float s = even ? 1f : -1f;
+            float b = asin(clamp(-s * m[i][k], -1f, 1f));
+            float a, c;
+            if (abs(m[i][k]) < 0.99999f)
+            {
+                a = atan2(s * m[j][k], m[k][k]);
+                c = atan2(s * m[i][j], m[i][i]);
+            }
+            else
+            {
+                a = atan2(-s * m[k][j], m[j][j]);
+                c = 0f;
+            }
+            float3 r = default;
+            r[i] = a; r[j] = b; r[k] = c;
+            return r;
+        }
         public static quaternion select(quaternion a, quaternion b, bool c) { return c ? b : a; }
 
         // ---- rigid transforms
