@@ -19,7 +19,6 @@ namespace Unity.Collections
         public static void Sort<T, U>(this NativeList<T> list, U comp) where T : unmanaged where U : IComparer<T> { Sort(list.m_ListData->Ptr, list.Length, comp); }
         public static void Sort<T>(this UnsafeList<T> list) where T : unmanaged, IComparable<T> { Sort(list.Ptr, list.Length); }
         public static void Sort<T, U>(this UnsafeList<T> list, U comp) where T : unmanaged where U : IComparer<T> { Sort(list.Ptr, list.Length, comp); }
-        public static void Sort<T>(ref this UnsafeList<T> list) where T : unmanaged, IComparable<T> { Sort(list.Ptr, list.Length); }
 
         public static SortJob<T, DefaultComparer<T>> SortJob<T>(this NativeArray<T> array) where T : unmanaged, IComparable<T> { return new SortJob<T, DefaultComparer<T>> { Data = (T*)array.m_Buffer, Length = array.Length, Comp = default }; }
         public static SortJob<T, U> SortJob<T, U>(this NativeArray<T> array, U comp) where T : unmanaged where U : IComparer<T> { return new SortJob<T, U> { Data = (T*)array.m_Buffer, Length = array.Length, Comp = comp }; }

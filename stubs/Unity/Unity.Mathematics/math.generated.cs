@@ -296,6 +296,10 @@ namespace Unity.Mathematics
         public static float smoothstep(float a, float b, float x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
         public static float modf(float x, out float i) { i = trunc(x); return x - i; }
         public static void sincos(float x, out float s, out float c) { s = sin(x); c = cos(x); }
+        public static float length(float x) { return abs(x); }
+        public static float lengthsq(float x) { return x * x; }
+        public static float distance(float x, float y) { return abs(y - x); }
+        public static float distancesq(float x, float y) { return (y - x) * (y - x); }
         public static float2 abs(float2 x) { return new float2(MathF.Abs(x.x), MathF.Abs(x.y)); }
         public static float2 sqrt(float2 x) { return new float2(MathF.Sqrt(x.x), MathF.Sqrt(x.y)); }
         public static float2 rsqrt(float2 x) { return new float2(1f / MathF.Sqrt(x.x), 1f / MathF.Sqrt(x.y)); }
@@ -500,6 +504,10 @@ namespace Unity.Mathematics
         public static double smoothstep(double a, double b, double x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
         public static double modf(double x, out double i) { i = trunc(x); return x - i; }
         public static void sincos(double x, out double s, out double c) { s = sin(x); c = cos(x); }
+        public static double length(double x) { return abs(x); }
+        public static double lengthsq(double x) { return x * x; }
+        public static double distance(double x, double y) { return abs(y - x); }
+        public static double distancesq(double x, double y) { return (y - x) * (y - x); }
         public static double2 abs(double2 x) { return new double2(Math.Abs(x.x), Math.Abs(x.y)); }
         public static double2 sqrt(double2 x) { return new double2(Math.Sqrt(x.x), Math.Sqrt(x.y)); }
         public static double2 rsqrt(double2 x) { return new double2(1.0 / Math.Sqrt(x.x), 1.0 / Math.Sqrt(x.y)); }
