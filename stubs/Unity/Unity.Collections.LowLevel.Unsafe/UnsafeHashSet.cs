@@ -15,16 +15,9 @@ namespace Unity.Collections.LowLevel.Unsafe
 
         public UnsafeHashSet(int initialCapacity, AllocatorManager.AllocatorHandle allocator)
         {
-            m_Handle = GCHandle.ToIntPtr(GCHandle.Alloc(new HashSet<T>(Math.Max(0, initialCapacity))));
+            m_Handle = ManagedHandles.Alloc(new HashSet<T>(Math.Max(0, initialCapacity)));
         }
-        HashSet<T> Set
-        {
-            get
-            {
-                if (m_Handle == IntPtr.Zero) throw new ObjectDisposedException("The hash set has not been created or has been disposed.");
-                return (HashSet<T>)GCHandle.FromIntPtr(m_Handle).Target;
-            }
-        }
+        HashSet<T> Set => ManagedHandles.Get<HashSet<T>>(m_Handle, "The hash set");
         public bool IsCreated => m_Handle != IntPtr.Zero;
         public bool IsEmpty => !IsCreated || Set.Count == 0;
         public int Count => Set.Count;
@@ -42,7 +35,7 @@ namespace Unity.Collections.LowLevel.Unsafe
             int i = 0; foreach (var v in Set) a[i++] = v;
             return a;
         }
-        public void Dispose() { if (m_Handle != IntPtr.Zero) GCHandle.FromIntPtr(m_Handle).Free(); m_Handle = IntPtr.Zero; }
+        public void Dispose() { ManagedHandles.Free(m_Handle); m_Handle = IntPtr.Zero; }
         public JobHandle Dispose(JobHandle inputDeps) { inputDeps.Complete(); Dispose(); return default; }
 
         public Enumerator GetEnumerator() { var a = new T[Set.Count]; Set.CopyTo(a); return new Enumerator { m_Items = a, m_Index = -1 }; }

@@ -12,17 +12,26 @@ namespace Unity.Collections.LowLevel.Unsafe
     {
         struct AlignOfHelper<T> where T : struct { public byte dummy; public T data; }
 
+        // Blocks handed out by Malloc and not yet freed: a second Free of the same block (for example through
+        // two copies of one container) or a Free of memory Malloc did not hand out is ignored, not a crash.
+        static readonly HashSet<IntPtr> s_Live = new HashSet<IntPtr>();
+
         public static void* Malloc(long size, int alignment, Allocator allocator)
         {
             if (size < 1) size = 1;
             nuint align = (nuint)Math.Max(16, alignment);
             if ((align & (align - 1)) != 0) align = 16;
-            return NativeMemory.AlignedAlloc((nuint)size, align);
+            void* p = NativeMemory.AlignedAlloc((nuint)size, align);
+            lock (s_Live) s_Live.Add((IntPtr)p);
+            return p;
         }
         public static void Free(void* memory, Allocator allocator)
         {
-            if (memory != null) NativeMemory.AlignedFree(memory);
+            if (memory == null) return;
+            lock (s_Live) { if (!s_Live.Remove((IntPtr)memory)) return; }
+            NativeMemory.AlignedFree(memory);
         }
+        internal static bool IsLive(void* memory) { lock (s_Live) return s_Live.Contains((IntPtr)memory); }
         public static bool IsValidAllocator(Allocator allocator) { return allocator > Allocator.None; }
 
         public static void MemCpy(void* destination, void* source, long size) { Buffer.MemoryCopy(source, destination, size, size); }

@@ -13,13 +13,9 @@ namespace Unity.Collections
         public int Capacity;
         HashMapStore(int capacity) { Capacity = Math.Max(capacity, 0); Map = new Dictionary<TKey, TValue>(Capacity); }
 
-        public static IntPtr Create(int capacity) { return GCHandle.ToIntPtr(GCHandle.Alloc(new HashMapStore<TKey, TValue>(capacity))); }
-        public static HashMapStore<TKey, TValue> Get(IntPtr handle)
-        {
-            if (handle == IntPtr.Zero) throw new ObjectDisposedException("The hash map has not been created or has been disposed.");
-            return (HashMapStore<TKey, TValue>)GCHandle.FromIntPtr(handle).Target;
-        }
-        public static void Free(IntPtr handle) { if (handle != IntPtr.Zero) GCHandle.FromIntPtr(handle).Free(); }
+        public static IntPtr Create(int capacity) { return ManagedHandles.Alloc(new HashMapStore<TKey, TValue>(capacity)); }
+        public static HashMapStore<TKey, TValue> Get(IntPtr handle) { return ManagedHandles.Get<HashMapStore<TKey, TValue>>(handle, "The hash map"); }
+        public static void Free(IntPtr handle) { ManagedHandles.Free(handle); }
 
         public void SetCapacity(int capacity) { if (capacity < Map.Count) throw new ArgumentOutOfRangeException(nameof(capacity)); Capacity = capacity; }
         public bool TryAdd(TKey key, TValue value)

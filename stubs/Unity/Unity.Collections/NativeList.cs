@@ -68,7 +68,7 @@ namespace Unity.Collections
         public void Dispose()
         {
             if (m_ListData == null) return;
-            UnsafeList<T>.Destroy(m_ListData);
+            if (UnsafeUtility.IsLive(m_ListData)) UnsafeList<T>.Destroy(m_ListData);
             m_ListData = null;
         }
         public JobHandle Dispose(JobHandle inputDeps) { inputDeps.Complete(); Dispose(); return default; }

@@ -11,15 +11,8 @@ namespace Unity.Collections
     {
         internal IntPtr m_Handle;
 
-        public NativeQueue(AllocatorManager.AllocatorHandle allocator) { m_Handle = GCHandle.ToIntPtr(GCHandle.Alloc(new Queue<T>())); }
-        Queue<T> Q
-        {
-            get
-            {
-                if (m_Handle == IntPtr.Zero) throw new ObjectDisposedException("The queue has not been created or has been disposed.");
-                return (Queue<T>)GCHandle.FromIntPtr(m_Handle).Target;
-            }
-        }
+        public NativeQueue(AllocatorManager.AllocatorHandle allocator) { m_Handle = ManagedHandles.Alloc(new Queue<T>()); }
+        Queue<T> Q => ManagedHandles.Get<Queue<T>>(m_Handle, "The queue");
         public bool IsCreated => m_Handle != IntPtr.Zero;
         public int Count => Q.Count;
         public bool IsEmpty() { return !IsCreated || Q.Count == 0; }
@@ -34,14 +27,14 @@ namespace Unity.Collections
             int i = 0; foreach (var v in Q) a[i++] = v;
             return a;
         }
-        public void Dispose() { if (m_Handle != IntPtr.Zero) GCHandle.FromIntPtr(m_Handle).Free(); m_Handle = IntPtr.Zero; }
+        public void Dispose() { ManagedHandles.Free(m_Handle); m_Handle = IntPtr.Zero; }
         public JobHandle Dispose(JobHandle inputDeps) { inputDeps.Complete(); Dispose(); return default; }
         public ParallelWriter AsParallelWriter() { return new ParallelWriter { m_Handle = m_Handle }; }
 
         public struct ParallelWriter
         {
             internal IntPtr m_Handle;
-            public void Enqueue(T value) { var q = (Queue<T>)GCHandle.FromIntPtr(m_Handle).Target; lock (q) q.Enqueue(value); }
+            public void Enqueue(T value) { var q = ManagedHandles.Get<Queue<T>>(m_Handle, "The queue"); lock (q) q.Enqueue(value); }
         }
     }
 }

@@ -3,7 +3,6 @@
 // transform job runs at once over every element on the calling thread.
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using Unity.Jobs;
 
 namespace UnityEngine.Jobs
@@ -14,7 +13,7 @@ namespace UnityEngine.Jobs
 
         public TransformAccessArray(int capacity, int desiredJobCount = -1)
         {
-            m_Handle = GCHandle.ToIntPtr(GCHandle.Alloc(new List<Transform>(Math.Max(0, capacity))));
+            m_Handle = Unity.Collections.ManagedHandles.Alloc(new List<Transform>(Math.Max(0, capacity)));
         }
         public TransformAccessArray(Transform[] transforms, int desiredJobCount = -1) : this(transforms.Length, desiredJobCount)
         {
@@ -22,14 +21,7 @@ namespace UnityEngine.Jobs
         }
         public static void Allocate(int capacity, int desiredJobCount, out TransformAccessArray array) { array = new TransformAccessArray(capacity, desiredJobCount); }
 
-        internal List<Transform> List
-        {
-            get
-            {
-                if (m_Handle == IntPtr.Zero) throw new ObjectDisposedException("TransformAccessArray has not been created or has been disposed.");
-                return (List<Transform>)GCHandle.FromIntPtr(m_Handle).Target;
-            }
-        }
+        internal List<Transform> List => Unity.Collections.ManagedHandles.Get<List<Transform>>(m_Handle, "TransformAccessArray");
         public bool isCreated => m_Handle != IntPtr.Zero;
         public int length => List.Count;
         public int capacity { get => List.Capacity; set => List.Capacity = Math.Max(value, List.Count); }
@@ -46,7 +38,7 @@ namespace UnityEngine.Jobs
         public void SetTransforms(Transform[] transforms) { List.Clear(); List.AddRange(transforms); }
         public void Dispose()
         {
-            if (m_Handle != IntPtr.Zero) GCHandle.FromIntPtr(m_Handle).Free();
+            Unity.Collections.ManagedHandles.Free(m_Handle);
             m_Handle = IntPtr.Zero;
         }
     }
