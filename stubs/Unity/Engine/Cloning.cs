@@ -176,6 +176,19 @@ namespace UnityEngine.StandIn
 
         internal static void CopySerialized(object from, object to, Dictionary<Object, Object> map, int depth = 0)
         {
+            if (from is ISerializationCallbackReceiver before) Guard(before.OnBeforeSerialize);
+            CopyFields(from, to, map, depth);
+            if (to is ISerializationCallbackReceiver after) Guard(after.OnAfterDeserialize);
+        }
+
+        static void Guard(Action a)
+        {
+            try { a(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+
+        static void CopyFields(object from, object to, Dictionary<Object, Object> map, int depth)
+        {
             foreach (FieldInfo f in SerializedFields(from.GetType()))
             {
                 object v = f.GetValue(from);
@@ -216,22 +229,14 @@ namespace UnityEngine.StandIn
             object instance;
             try { instance = Activator.CreateInstance(t, true); }
             catch { instance = RuntimeHelpers.GetUninitializedObject(t); }
+            if (v is ISerializationCallbackReceiver before) Guard(before.OnBeforeSerialize);
             CopyAllFields(v, instance, map, depth);
+            if (instance is ISerializationCallbackReceiver after) Guard(after.OnAfterDeserialize);
             return instance;
         }
 
-        // Plain serializable classes and structs: copy every serialized field, and the other fields as they are.
-        static void CopyAllFields(object from, object to, Dictionary<Object, Object> map, int depth)
-        {
-            for (Type t = from.GetType(); t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(InstanceFields))
-                {
-                    if (f.IsLiteral) continue;
-                    object v = f.GetValue(from);
-                    bool serialized = !f.IsNotSerialized && (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null || f.GetCustomAttribute<SerializeReference>() != null)
-                                      && IsSerializableType(f.FieldType, f.GetCustomAttribute<SerializeReference>() != null);
-                    f.SetValue(to, serialized ? CopyValue(v, map, depth + 1) : v);
-                }
-        }
+        // Plain serializable classes and structs: the serialized fields are copied; the others keep the values the
+        // new object was constructed with, as when the engine deserializes.
+        static void CopyAllFields(object from, object to, Dictionary<Object, Object> map, int depth) => CopyFields(from, to, map, depth);
     }
 }

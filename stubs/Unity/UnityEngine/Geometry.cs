@@ -100,14 +100,14 @@ namespace UnityEngine
     [Serializable]
     public struct Bounds : IEquatable<Bounds>, IFormattable
     {
-        Vector3 m_Center;
-        Vector3 m_Extents;
+        [SerializeField] Vector3 m_Center;
+        [SerializeField] Vector3 m_Extent;
 
-        public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
+        public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extent = size * 0.5f; }
 
         public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
+        public Vector3 size { get => m_Extent * 2f; set => m_Extent = value * 0.5f; }
+        public Vector3 extents { get => m_Extent; set => m_Extent = value; }
         public Vector3 min { get => center - extents; set => SetMinMax(value, max); }
         public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
 
@@ -158,7 +158,7 @@ namespace UnityEngine
         public override string ToString() => ToString(null, null);
         public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider) =>
-            $"Center: {m_Center.ToString(format, formatProvider)}, Extents: {m_Extents.ToString(format, formatProvider)}";
+            $"Center: {m_Center.ToString(format, formatProvider)}, Extents: {m_Extent.ToString(format, formatProvider)}";
     }
 
     [Serializable]

@@ -14,25 +14,25 @@ namespace UnityEngine
 
         Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
-        Vector2 m_AnchoredPosition = Vector2.zero;
         Vector2 m_SizeDelta = new Vector2(100f, 100f);
         Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
 
         public RectTransform() { }
 
-        public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Dimensions(); } }
-        public Vector2 anchorMax { get => m_AnchorMax; set { m_AnchorMax = value; Dimensions(); } }
+        // The anchored position is kept when the anchors or the pivot change, as the engine does.
+        public Vector2 anchorMin { get => m_AnchorMin; set { Vector2 ap = anchoredPosition; m_AnchorMin = value; anchoredPosition = ap; Dimensions(); } }
+        public Vector2 anchorMax { get => m_AnchorMax; set { Vector2 ap = anchoredPosition; m_AnchorMax = value; anchoredPosition = ap; Dimensions(); } }
         public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; Dimensions(); } }
-        public Vector2 pivot { get => m_Pivot; set { m_Pivot = value; Dimensions(); } }
+        public Vector2 pivot { get => m_Pivot; set { Vector2 ap = anchoredPosition; m_Pivot = value; anchoredPosition = ap; Dimensions(); } }
         public Vector2 anchoredPosition
         {
-            get => m_AnchoredPosition;
-            set { m_AnchoredPosition = value; localPosition = new Vector3(value.x + AnchorOffset().x, value.y + AnchorOffset().y, localPosition.z); }
+            get { Vector2 o = AnchorOffset(); return new Vector2(m_LocalPosition.x - o.x, m_LocalPosition.y - o.y); }
+            set { Vector2 o = AnchorOffset(); localPosition = new Vector3(value.x + o.x, value.y + o.y, m_LocalPosition.z); }
         }
         public Vector3 anchoredPosition3D
         {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, localPosition.z);
-            set { m_AnchoredPosition = new Vector2(value.x, value.y); localPosition = new Vector3(value.x + AnchorOffset().x, value.y + AnchorOffset().y, value.z); }
+            get { Vector2 ap = anchoredPosition; return new Vector3(ap.x, ap.y, m_LocalPosition.z); }
+            set { Vector2 o = AnchorOffset(); localPosition = new Vector3(value.x + o.x, value.y + o.y, value.z); }
         }
 
         Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
@@ -56,22 +56,22 @@ namespace UnityEngine
 
         public Vector2 offsetMin
         {
-            get => m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
+            get => anchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
             set
             {
-                Vector2 offset = value - (m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot));
+                Vector2 offset = value - (anchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot));
                 m_SizeDelta -= offset;
-                anchoredPosition = m_AnchoredPosition + Vector2.Scale(offset, Vector2.one - m_Pivot);
+                anchoredPosition = anchoredPosition + Vector2.Scale(offset, Vector2.one - m_Pivot);
             }
         }
         public Vector2 offsetMax
         {
-            get => m_AnchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot);
+            get => anchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot);
             set
             {
-                Vector2 offset = value - (m_AnchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot));
+                Vector2 offset = value - (anchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot));
                 m_SizeDelta += offset;
-                anchoredPosition = m_AnchoredPosition + Vector2.Scale(offset, m_Pivot);
+                anchoredPosition = anchoredPosition + Vector2.Scale(offset, m_Pivot);
             }
         }
 
@@ -108,7 +108,7 @@ namespace UnityEngine
             amin[axis] = anchorValue; amax[axis] = anchorValue;
             m_AnchorMin = amin; m_AnchorMax = amax;
             Vector2 sd = m_SizeDelta; sd[axis] = size; m_SizeDelta = sd;
-            Vector2 ap = m_AnchoredPosition;
+            Vector2 ap = anchoredPosition;
             ap[axis] = end ? -inset - size * (1 - m_Pivot[axis]) : inset + size * m_Pivot[axis];
             anchoredPosition = ap;
         }
