@@ -52,14 +52,39 @@ namespace UnityEngine
                 result = load();
                 if (result is GameObject go && type.IsSubclassOf(typeof(Component))) result = go.GetComponent(type);
             }
-            else if (type.IsAssignableFrom(typeof(TextAsset)))
+            else
             {
                 string file = FindFile(key);
-                if (file != null) result = new TextAsset(File.ReadAllBytes(file), Path.GetFileNameWithoutExtension(file));
+                if (file != null) result = FromFile(file, type);
             }
             if (result != null && !type.IsInstanceOfType(result)) result = null;
             if (result != null) s_Loaded[key] = result;
             return result;
+        }
+
+        // A ScriptableObject ships as <path>.json: its serialized fields in JSON, with "$type" naming its class when the
+        // caller does not say it. Any other file is a TextAsset.
+        static Object FromFile(string file, Type type)
+        {
+            string name = Path.GetFileNameWithoutExtension(file);
+            if (file.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
+            {
+                Newtonsoft.Json.Linq.JObject o = null;
+                try { o = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file)); } catch { }
+                string typeName = o != null ? (string)o["$type"] : null;
+                Type soType = typeName != null ? StandIn.Lifecycle.FindType(typeName) : type;
+                if (o != null && soType != null && typeof(ScriptableObject).IsAssignableFrom(soType) && !soType.IsAbstract && type.IsAssignableFrom(soType))
+                {
+                    var so = ScriptableObject.CreateInstance(soType);
+                    o.Remove("$type");
+                    try { JsonUtility.FromJsonOverwrite(o.ToString(), so); }
+                    catch (Exception e) { Debug.LogException(e); }
+                    so.name = name;
+                    return so;
+                }
+            }
+            if (type.IsAssignableFrom(typeof(TextAsset))) return new TextAsset(File.ReadAllBytes(file), name);
+            return null;
         }
 
         static string FindFile(string key)
