@@ -126,6 +126,11 @@ namespace UnityEngine.StandIn
 
         internal static int Count => s_Running.Count;
 
+        internal static void Clear()
+        {
+            foreach (Coroutine co in s_Running.ToArray()) Finish(co);
+        }
+
         internal static void Stop(MonoBehaviour owner, IEnumerator routine)
         {
             foreach (Coroutine co in s_Running.ToArray())
@@ -170,6 +175,8 @@ namespace UnityEngine.StandIn
             foreach (Entry e in s_Entries.ToArray())
                 if (e.Owner == owner && (method == null || e.Method == method)) { e.Cancelled = true; s_Entries.Remove(e); }
         }
+
+        internal static void Clear() => s_Entries.Clear();
 
         internal static bool IsInvoking(MonoBehaviour owner, string method) =>
             s_Entries.Any(e => e.Owner == owner && !e.Cancelled && (method == null || e.Method == method));

@@ -187,6 +187,9 @@ namespace UnityEngine.StandIn
             foreach (Object o in Object.AllLiveObjects())
                 if (o is ScriptableObject) Lifecycle.DestroyNow(o);
             Lifecycle.ProcessDestroyQueue();
+            Coroutines.Clear();
+            Invokes.Clear();
+            LowLevel.PlayerLoop.SetPlayerLoop(LowLevel.PlayerLoop.GetDefaultPlayerLoop());
             SceneManager.ResetAll();
             s_Scheduled.Clear();
             s_FixedAccumulator = 0f;
