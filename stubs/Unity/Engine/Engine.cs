@@ -87,6 +87,13 @@ namespace UnityEngine.StandIn
         /// </summary>
         public static void Build(Action build) => Lifecycle.Deferred(build);
 
+        /// <summary>Names a layer (0..31), as the project's settings do for the engine; LayerMask.NameToLayer finds it.</summary>
+        public static void DefineLayer(int layer, string name)
+        {
+            if (layer < 0 || layer > 31) throw new ArgumentOutOfRangeException(nameof(layer));
+            LayerMask.SetLayerName(layer, name);
+        }
+
         /// <summary>Runs one frame of the player loop.</summary>
         public static void RunFrame()
         {

@@ -15,8 +15,8 @@ namespace UnityEngine
             s_Names[0] = "Default"; s_Names[1] = "TransparentFX"; s_Names[2] = "Ignore Raycast"; s_Names[4] = "Water"; s_Names[5] = "UI";
         }
 
-        /// <summary>Names a layer (stand-in only: the engine reads them from the project's tag manager).</summary>
-        public static void SetLayerName(int layer, string name) { s_Names[layer] = name; }
+        // The engine reads the names from the project's settings; the stand-in's are set with Engine.DefineLayer.
+        internal static void SetLayerName(int layer, string name) { s_Names[layer] = name; }
 
         public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
