@@ -8,7 +8,7 @@ using Unity.Jobs;
 
 namespace Unity.Collections.LowLevel.Unsafe
 {
-    public unsafe struct UnsafeHashMap<TKey, TValue> : IDisposable, IEnumerable<KVPair<TKey, TValue>>
+    public unsafe struct UnsafeHashMap<TKey, TValue> : INativeDisposable, IEnumerable<KVPair<TKey, TValue>>
         where TKey : unmanaged, IEquatable<TKey>
         where TValue : unmanaged
     {

@@ -9,7 +9,7 @@ using Unity.Jobs;
 
 namespace Unity.Collections.LowLevel.Unsafe
 {
-    public unsafe struct UnsafeHashSet<T> : IDisposable, IEnumerable<T> where T : unmanaged, IEquatable<T>
+    public unsafe struct UnsafeHashSet<T> : INativeDisposable, IEnumerable<T> where T : unmanaged, IEquatable<T>
     {
         internal IntPtr m_Handle;
 

@@ -7,7 +7,7 @@ using Unity.Jobs;
 
 namespace Unity.Collections.LowLevel.Unsafe
 {
-    public unsafe struct UnsafeList<T> : IDisposable, IEnumerable<T> where T : unmanaged
+    public unsafe struct UnsafeList<T> : INativeDisposable, INativeList<T>, IEnumerable<T> where T : unmanaged
     {
         [NativeDisableUnsafePtrRestriction] public T* Ptr;
         public int m_length;
@@ -52,6 +52,7 @@ namespace Unity.Collections.LowLevel.Unsafe
         {
             get { CheckIndex(index); return ref Ptr[index]; }
         }
+        T INativeList<T>.this[int index] { get => ElementAt(index); set => ElementAt(index) = value; }
         public ref T ElementAt(int index) { CheckIndex(index); return ref Ptr[index]; }
         void CheckIndex(int index) { if ((uint)index >= (uint)m_length) throw new IndexOutOfRangeException($"Index {index} is out of range in UnsafeList of '{m_length}' Length."); }
 

@@ -68,7 +68,7 @@ namespace Unity.Collections
         public bool GetKeyValue(out TKey key, out TValue value) { key = m_Key; value = Value; return true; }
     }
 
-    public struct NativeKeyValueArrays<TKey, TValue> : IDisposable where TKey : unmanaged where TValue : unmanaged
+    public struct NativeKeyValueArrays<TKey, TValue> : INativeDisposable where TKey : unmanaged where TValue : unmanaged
     {
         public NativeArray<TKey> Keys;
         public NativeArray<TValue> Values;

@@ -10,7 +10,7 @@ using Unity.Jobs;
 namespace Unity.Collections
 {
     [DebuggerDisplay("Length = {Length}")]
-    public unsafe struct NativeArray<T> : IDisposable, IEnumerable<T>, IEquatable<NativeArray<T>> where T : struct
+    public unsafe struct NativeArray<T> : INativeDisposable, IEnumerable<T>, IEquatable<NativeArray<T>> where T : struct
     {
         internal void* m_Buffer;
         internal int m_Length;

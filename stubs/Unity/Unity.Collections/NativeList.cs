@@ -8,7 +8,7 @@ using Unity.Jobs;
 
 namespace Unity.Collections
 {
-    public unsafe struct NativeList<T> : IDisposable, IEnumerable<T> where T : unmanaged
+    public unsafe struct NativeList<T> : INativeDisposable, INativeList<T>, IEnumerable<T> where T : unmanaged
     {
         [NativeDisableUnsafePtrRestriction] internal UnsafeList<T>* m_ListData;
 

@@ -7,7 +7,7 @@ using Unity.Jobs;
 
 namespace Unity.Collections
 {
-    public unsafe struct NativeQueue<T> : IDisposable where T : unmanaged
+    public unsafe struct NativeQueue<T> : INativeDisposable where T : unmanaged
     {
         internal IntPtr m_Handle;
 
