@@ -21,8 +21,7 @@ namespace UnityEngine
                     var fields = t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                         .Where(f => !f.IsNotSerialized && !f.IsInitOnly && !f.IsLiteral &&
                                     (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null || f.GetCustomAttribute<SerializeReference>() != null) &&
-                                    !typeof(Delegate).IsAssignableFrom(f.FieldType) &&
-                                    !(f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(Dictionary<,>)));
+                                    StandIn.Cloning.IsSerializableType(f.FieldType, f.GetCustomAttribute<SerializeReference>() != null));
                     list.InsertRange(0, fields);
                 }
                 return list;
