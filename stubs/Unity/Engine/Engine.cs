@@ -25,6 +25,9 @@ namespace UnityEngine.StandIn
         /// <summary>Seconds of unscaled time that each frame advances (default 1/60).</summary>
         public static float FrameStep { get; set; } = 1f / 60f;
 
+        /// <summary>When true, each frame lasts at least FrameStep of real time (for code that waits on real time, e.g. Task.Delay).</summary>
+        public static bool PaceToRealTime { get; set; }
+
         /// <summary>True once Application.Quit was called.</summary>
         public static bool QuitRequested { get; internal set; }
 
@@ -100,6 +103,7 @@ namespace UnityEngine.StandIn
             Initialize();
             if (InFrame) throw new InvalidOperationException("A frame is already running.");
             InFrame = true;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
             try
             {
                 Time.BeginFrame(FrameStep);
@@ -107,6 +111,11 @@ namespace UnityEngine.StandIn
                 RunSystem(loop);
             }
             finally { InFrame = false; }
+            if (PaceToRealTime)
+            {
+                double left = FrameStep - watch.Elapsed.TotalSeconds;
+                if (left > 0) Thread.Sleep(TimeSpan.FromSeconds(left));
+            }
         }
 
         /// <summary>Runs <paramref name="frames"/> frames (fewer if Application.Quit is called).</summary>
