@@ -1,0 +1,127 @@
+// Stand-in for the Unity engine (UnityEngine.Rendering.RayTracingShader, RayTracingAccelerationStructure): not the
+// engine; the machine reports no ray tracing, so nothing here traces; instances added are counted only.
+using System;
+using System.Collections.Generic;
+using Unity.Collections;
+
+namespace UnityEngine.Rendering
+{
+    public sealed class RayTracingShader : Object
+    {
+        public float maxRecursionDepth => 1;
+        public void SetShaderPass(string passName) { }
+        public void SetFloat(int nameID, float val) { }
+        public void SetInt(int nameID, int val) { }
+        public void SetVector(int nameID, Vector4 val) { }
+        public void SetMatrix(int nameID, Matrix4x4 val) { }
+        public void SetTexture(int nameID, Texture texture) { }
+        public void SetBuffer(int nameID, ComputeBuffer buffer) { }
+        public void SetBuffer(int nameID, GraphicsBuffer buffer) { }
+        public void SetAccelerationStructure(int nameID, RayTracingAccelerationStructure accelerationStructure) { }
+        public void Dispatch(string rayGenFunctionName, int width, int height, int depth, Camera camera = null) { }
+    }
+
+    public sealed class RayTracingAccelerationStructure : IDisposable
+    {
+        public enum RayTracingModeMask { Nothing = 0, Static = 2, DynamicTransform = 4, DynamicGeometry = 8, Everything = 14 }
+        public enum ManagementMode { Manual = 0, Automatic = 1 }
+
+        public struct Settings
+        {
+            public ManagementMode managementMode;
+            public RayTracingModeMask rayTracingModeMask;
+            public int layerMask;
+            public RayTracingAccelerationStructureBuildFlags buildFlagsStaticGeometries;
+            public RayTracingAccelerationStructureBuildFlags buildFlagsDynamicGeometries;
+            public Settings(ManagementMode sceneManagementMode, RayTracingModeMask rayTracingModeMask, int layerMask)
+            { this = default; managementMode = sceneManagementMode; this.rayTracingModeMask = rayTracingModeMask; this.layerMask = layerMask; }
+        }
+
+        public struct BuildSettings
+        {
+            public RayTracingAccelerationStructureBuildFlags buildFlags { get; set; }
+            public Vector3 relativeOrigin { get; set; }
+        }
+
+        int m_NextHandle;
+        readonly HashSet<int> m_Instances = new HashSet<int>();
+
+        public RayTracingAccelerationStructure() { }
+        public RayTracingAccelerationStructure(Settings settings) { }
+        public void Dispose() { m_Instances.Clear(); }
+        public void Release() { m_Instances.Clear(); }
+        public void Build() { }
+        public void Build(Vector3 relativeOrigin) { }
+        public void Build(BuildSettings buildSettings) { }
+        public int AddInstance(Renderer targetRenderer, RayTracingSubMeshFlags[] subMeshFlags, bool enableTriangleCulling = true, bool frontTriangleCounterClockwise = false, uint mask = 255, uint id = 0xFFFFFFFF) => NewInstance();
+        public int AddInstance<T>(in RayTracingMeshInstanceConfig config, T instanceData, int startInstance = 0, int instanceCount = -1) where T : struct => NewInstance();
+        public int AddInstance(in RayTracingMeshInstanceConfig config, Matrix4x4 matrix, Matrix4x4? prevMatrix = null, uint id = 0xFFFFFFFF) => NewInstance();
+        public int AddInstance(in RayTracingGeometryInstanceConfig config, Matrix4x4 matrix, Matrix4x4? prevMatrix = null, uint id = 0xFFFFFFFF) => NewInstance();
+        public int AddInstances<T>(in RayTracingMeshInstanceConfig config, T[] instanceData, int instanceCount = -1, int startInstance = 0, uint id = 0xFFFFFFFF) where T : unmanaged => NewInstance();
+        public int AddInstances<T>(in RayTracingMeshInstanceConfig config, NativeArray<T> instanceData, int instanceCount = -1, int startInstance = 0, uint id = 0xFFFFFFFF) where T : unmanaged => NewInstance();
+        public int AddInstances<T>(in RayTracingGeometryInstanceConfig config, NativeArray<T> instanceData, int instanceCount = -1, int startInstance = 0, uint id = 0xFFFFFFFF) where T : unmanaged => NewInstance();
+        int NewInstance() { int h = ++m_NextHandle; m_Instances.Add(h); return h; }
+        public void RemoveInstance(int handle) => m_Instances.Remove(handle);
+        public void RemoveInstance(Renderer targetRenderer) { }
+        public void RemoveInstances(int layerMask, RayTracingModeMask rayTracingModeMask) { }
+        public void ClearInstances() => m_Instances.Clear();
+        public void UpdateInstanceTransform(int handle, Matrix4x4 matrix) { }
+        public void UpdateInstanceTransform(Renderer renderer) { }
+        public void UpdateInstanceID(int handle, uint instanceID) { }
+        public void UpdateInstanceMask(int handle, uint mask) { }
+        public void UpdateInstanceMask(Renderer renderer, uint mask) { }
+        public void UpdateInstanceID(Renderer renderer, uint instanceID) { }
+        public void UpdateInstancePropertyBlock(int handle, MaterialPropertyBlock properties) { }
+        public void UpdateInstanceGeometry(int handle) { }
+        public uint GetInstanceCount() => (uint)m_Instances.Count;
+        public ulong GetSize() => 0;
+        public RayTracingInstanceCullingResults CullInstances(ref RayTracingInstanceCullingConfig cullingConfig) => default;
+    }
+
+    public struct RayTracingMeshInstanceConfig
+    {
+        public RayTracingMeshInstanceConfig(Mesh mesh, uint subMeshIndex, Material material) { this = default; this.mesh = mesh; this.subMeshIndex = subMeshIndex; this.material = material; mask = 0xFF; enableTriangleCulling = true; }
+        public Mesh mesh;
+        public uint subMeshIndex;
+        public RayTracingSubMeshFlags subMeshFlags;
+        public bool dynamicGeometry;
+        public Material material;
+        public MaterialPropertyBlock materialProperties;
+        public bool enableTriangleCulling;
+        public bool frontTriangleCounterClockwise;
+        public uint layer;
+        public uint renderingLayerMask;
+        public uint mask;
+        public MotionVectorGenerationMode motionVectorMode;
+        public LightProbeUsage lightProbeUsage;
+        public RayTracingAccelerationStructureBuildFlags accelerationStructureBuildFlags;
+        public bool accelerationStructureBuildFlagsOverride;
+    }
+
+    public struct RayTracingGeometryInstanceConfig
+    {
+        public RayTracingGeometryInstanceConfig(GraphicsBuffer vertexBuffer, VertexAttributeDescriptor[] vertexAttributes, GraphicsBuffer indexBuffer, Material material)
+        { this = default; this.vertexBuffer = vertexBuffer; this.vertexAttributes = vertexAttributes; this.indexBuffer = indexBuffer; this.material = material; mask = 0xFF; vertexCount = -1; indexCount = -1; enableTriangleCulling = true; }
+        public GraphicsBuffer vertexBuffer;
+        public VertexAttributeDescriptor[] vertexAttributes;
+        public uint vertexStart;
+        public int vertexCount;
+        public GraphicsBuffer indexBuffer;
+        public uint indexStart;
+        public int indexCount;
+        public RayTracingSubMeshFlags subMeshFlags;
+        public bool dynamicGeometry;
+        public Material material;
+        public MaterialPropertyBlock materialProperties;
+        public bool enableTriangleCulling;
+        public bool frontTriangleCounterClockwise;
+        public uint layer;
+        public uint renderingLayerMask;
+        public uint mask;
+        public RayTracingAccelerationStructureBuildFlags accelerationStructureBuildFlags;
+        public bool accelerationStructureBuildFlagsOverride;
+    }
+
+    public struct RayTracingInstanceCullingConfig { }
+    public struct RayTracingInstanceCullingResults { }
+}

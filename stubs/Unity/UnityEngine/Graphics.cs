@@ -1,0 +1,230 @@
+// Stand-in for the Unity engine (UnityEngine.Graphics, GL, QualitySettings, ReflectionProbe): not the engine; draw,
+// blit and command-buffer calls draw nothing; quality settings hold the values set on them.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Experimental.Rendering;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public sealed class Graphics
+    {
+        public static RenderBuffer activeColorBuffer => default;
+        public static RenderBuffer activeDepthBuffer => default;
+        public static GraphicsTier activeTier { get; set; } = GraphicsTier.Tier3;
+        public static bool preserveFramebufferAlpha => false;
+        public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
+        public static void ExecuteCommandBufferAsync(CommandBuffer buffer, ComputeQueueType queueType) { }
+        public static void Blit(Texture source, RenderTexture dest) { }
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass = -1) { }
+        public static void Blit(Texture source, Material mat, int pass = -1) { }
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { }
+        public static void Blit(Texture source, RenderTexture dest, int sourceDepthSlice, int destDepthSlice) { }
+        public static void CopyTexture(Texture src, Texture dst) { }
+        public static void CopyTexture(Texture src, int srcElement, Texture dst, int dstElement) { }
+        public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip) { }
+        public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight, Texture dst, int dstElement, int dstMip, int dstX, int dstY) { }
+        public static bool ConvertTexture(Texture src, Texture dst) => false;
+        public static void CopyBuffer(GraphicsBuffer source, GraphicsBuffer dest) { }
+        public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
+        public static void SetRenderTarget(RenderTexture rt, int mipLevel) { RenderTexture.active = rt; }
+        public static void SetRenderTarget(RenderTexture rt, int mipLevel, CubemapFace face) { RenderTexture.active = rt; }
+        public static void SetRenderTarget(RenderTexture rt, int mipLevel, CubemapFace face, int depthSlice) { RenderTexture.active = rt; }
+        public static void SetRenderTarget(RenderBuffer colorBuffer, RenderBuffer depthBuffer) { }
+        public static void SetRenderTarget(RenderTargetSetup setup) { }
+        public static void SetRandomWriteTarget(int index, RenderTexture uav) { }
+        public static void SetRandomWriteTarget(int index, ComputeBuffer uav, bool preserveCounterValue = false) { }
+        public static void SetRandomWriteTarget(int index, GraphicsBuffer uav, bool preserveCounterValue = false) { }
+        public static void ClearRandomWriteTargets() { }
+        public static GraphicsFence CreateAsyncGraphicsFence() => new GraphicsFence();
+        public static GraphicsFence CreateAsyncGraphicsFence(SynchronisationStage stage) => new GraphicsFence();
+        public static GraphicsFence CreateGraphicsFence(GraphicsFenceType fenceType, SynchronisationStageFlags stage) => new GraphicsFence();
+        public static void WaitOnAsyncGraphicsFence(GraphicsFence fence) { }
+        public static void WaitOnAsyncGraphicsFence(GraphicsFence fence, SynchronisationStage stage) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true) { }
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true, Transform probeAnchor = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count = 1023, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
+        public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
+        public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, GraphicsBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
+        public static void DrawMeshInstancedProcedural(Mesh mesh, int submeshIndex, Material material, Bounds bounds, int count, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
+        public static void DrawProcedural(Material material, Bounds bounds, MeshTopology topology, int vertexCount, int instanceCount = 1, Camera camera = null, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0) { }
+        public static void DrawProceduralIndirect(Material material, Bounds bounds, MeshTopology topology, GraphicsBuffer bufferWithArgs, int argsOffset = 0, Camera camera = null, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0) { }
+        public static void DrawTexture(Rect screenRect, Texture texture, Material mat = null, int pass = -1) { }
+        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld, Matrix4x4? prevObjectToWorld = null) { }
+        public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, T[] instanceData, int instanceCount = -1, int startInstance = 0) where T : unmanaged { }
+        public static void RenderMeshIndirect(in RenderParams rparams, Mesh mesh, GraphicsBuffer commandBuffer, int commandCount = 1, int startCommand = 0) { }
+        public static void RenderPrimitives(in RenderParams rparams, MeshTopology topology, int vertexCount, int instanceCount = 1) { }
+    }
+
+    public enum GraphicsTier { Tier1 = 0, Tier2 = 1, Tier3 = 2 }
+
+    public struct RenderTargetSetup
+    {
+        public RenderBuffer[] color;
+        public RenderBuffer depth;
+        public int mipLevel;
+        public CubemapFace cubemapFace;
+        public int depthSlice;
+    }
+
+    public struct RenderParams
+    {
+        public RenderParams(Material mat) { this = default; material = mat; layer = 0; renderingLayerMask = 1; worldBounds = new Bounds(Vector3.zero, Vector3.zero); shadowCastingMode = ShadowCastingMode.On; receiveShadows = true; }
+        public int layer { get; set; }
+        public uint renderingLayerMask { get; set; }
+        public int rendererPriority { get; set; }
+        public Bounds worldBounds { get; set; }
+        public Camera camera { get; set; }
+        public MotionVectorGenerationMode motionVectorMode { get; set; }
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; }
+        public Material material { get; set; }
+        public MaterialPropertyBlock matProps { get; set; }
+        public ShadowCastingMode shadowCastingMode { get; set; }
+        public bool receiveShadows { get; set; }
+        public LightProbeUsage lightProbeUsage { get; set; }
+    }
+
+    public static class GL
+    {
+        public static bool wireframe { get; set; }
+        public static bool sRGBWrite { get; set; }
+        public static bool invertCulling { get; set; }
+        public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
+        public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1, LINE_STRIP = 2;
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f) { }
+        public static void ClearWithSkybox(bool clearDepth, Camera camera) { }
+        public static void Flush() { }
+        public static void IssuePluginEvent(IntPtr callback, int eventID) { }
+        public static void InvalidateState() { }
+        public static void PushMatrix() { }
+        public static void PopMatrix() { }
+        public static void LoadIdentity() { }
+        public static void LoadOrtho() { }
+        public static void LoadPixelMatrix() { }
+        public static void LoadProjectionMatrix(Matrix4x4 mat) { }
+        public static void MultMatrix(Matrix4x4 m) { }
+        public static void Viewport(Rect pixelRect) { }
+        public static void Begin(int mode) { }
+        public static void End() { }
+        public static void Vertex(Vector3 v) { }
+        public static void Vertex3(float x, float y, float z) { }
+        public static void Color(Color c) { }
+        public static void TexCoord(Vector3 v) { }
+        public static void TexCoord2(float x, float y) { }
+
+        /// <summary>Graphics API projection: D3D-style clip space (z in [0,1], reversed), y flipped when rendering into a texture.</summary>
+        public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture)
+        {
+            Matrix4x4 m = proj;
+            if (renderIntoTexture) { m.m10 = -m.m10; m.m11 = -m.m11; m.m12 = -m.m12; m.m13 = -m.m13; }
+            bool reversed = SystemInfo.usesReversedZBuffer;
+            // Remap z from [-1,1] (OpenGL) to [0,1] or reversed [1,0].
+            float s = reversed ? -0.5f : 0.5f;
+            float o = 0.5f;
+            m.m20 = m.m20 * s + m.m30 * o;
+            m.m21 = m.m21 * s + m.m31 * o;
+            m.m22 = m.m22 * s + m.m32 * o;
+            m.m23 = m.m23 * s + m.m33 * o;
+            return m;
+        }
+    }
+
+    public sealed class QualitySettings : Object
+    {
+        static int s_Level;
+        static readonly string[] s_Names = { "Low", "Medium", "High", "Ultra" };
+        public static string[] names => (string[])s_Names.Clone();
+        public static int count => s_Names.Length;
+        public static int GetQualityLevel() => s_Level;
+        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges)
+        {
+            int prev = s_Level;
+            s_Level = Mathf.Clamp(index, 0, s_Names.Length - 1);
+            if (prev != s_Level) activeQualityLevelChanged?.Invoke(prev, s_Level);
+        }
+        public static event Action<int, int> activeQualityLevelChanged;
+        public static RenderPipelineAsset renderPipeline { get; set; }
+        public static RenderPipelineAsset GetRenderPipelineAssetAt(int index) => renderPipeline;
+        public static int vSyncCount { get; set; } = 1;
+        public static int maxQueuedFrames { get; set; } = 2;
+        public static float lodBias { get; set; } = 1f;
+        public static int maximumLODLevel { get; set; }
+        public static bool enableLODCrossFade { get; set; } = true;
+        public static float shadowLODBias { get; set; } = 1f;
+        public static int shadowMaximumLODLevel { get; set; }
+        public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
+        public static int antiAliasing { get; set; }
+        public static int pixelLightCount { get; set; } = 4;
+        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
+        public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.High;
+        public static float shadowDistance { get; set; } = 150f;
+        public static int shadowCascades { get; set; } = 4;
+        public static bool softParticles { get; set; }
+        public static bool realtimeReflectionProbes { get; set; } = true;
+        public static bool billboardsFaceCameraPosition { get; set; } = true;
+        public static int globalTextureMipmapLimit { get; set; }
+        public static int masterTextureLimit { get; set; }
+        public static float resolutionScalingFixedDPIFactor { get; set; } = 1f;
+        public static bool streamingMipmapsActive { get; set; }
+        public static float streamingMipmapsMemoryBudget { get; set; } = 512f;
+        public static int asyncUploadTimeSlice { get; set; } = 2;
+        public static int asyncUploadBufferSize { get; set; } = 16;
+        public static bool asyncUploadPersistentBuffer { get; set; } = true;
+        public static SkinWeights skinWeights { get; set; } = SkinWeights.FourBones;
+        public static ColorSpace activeColorSpace => ColorSpace.Linear;
+        public static ColorSpace desiredColorSpace => ColorSpace.Linear;
+        static readonly Dictionary<string, TextureMipmapLimitSettings> s_MipLimits = new Dictionary<string, TextureMipmapLimitSettings>();
+        public static void SetTextureMipmapLimitSettings(string groupName, TextureMipmapLimitSettings textureMipmapLimitSettings) => s_MipLimits[groupName] = textureMipmapLimitSettings;
+        public static TextureMipmapLimitSettings GetTextureMipmapLimitSettings(string groupName) => s_MipLimits.TryGetValue(groupName, out var s) ? s : default;
+        public static void IncreaseLevel(bool applyExpensiveChanges = false) => SetQualityLevel(s_Level + 1, applyExpensiveChanges);
+        public static void DecreaseLevel(bool applyExpensiveChanges = false) => SetQualityLevel(s_Level - 1, applyExpensiveChanges);
+    }
+
+    public struct TextureMipmapLimitSettings
+    {
+        public TextureMipmapLimitBiasMode limitBiasMode { get; set; }
+        public int limitBias { get; set; }
+    }
+    public enum TextureMipmapLimitBiasMode { OffsetGlobalLimit = 0, OverrideGlobalLimit = 1 }
+    public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
+    public enum ShadowResolution { Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
+    public enum SkinWeights { None = 0, OneBone = 1, TwoBones = 2, FourBones = 4, Unlimited = 255 }
+    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+
+    public sealed class ReflectionProbe : Behaviour
+    {
+        public ReflectionProbeMode mode { get; set; } = ReflectionProbeMode.Baked;
+        public ReflectionProbeRefreshMode refreshMode { get; set; }
+        public ReflectionProbeTimeSlicingMode timeSlicingMode { get; set; }
+        public ReflectionProbeClearFlags clearFlags { get; set; } = ReflectionProbeClearFlags.Skybox;
+        public int resolution { get; set; } = 128;
+        public bool hdr { get; set; } = true;
+        public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
+        public Vector3 center { get; set; }
+        public bool boxProjection { get; set; }
+        public int importance { get; set; } = 1;
+        public float intensity { get; set; } = 1f;
+        public float blendDistance { get; set; } = 1f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public float shadowDistance { get; set; } = 100f;
+        public Color backgroundColor { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public bool renderDynamicObjects { get; set; }
+        public Texture bakedTexture { get; set; }
+        public Texture customBakedTexture { get; set; }
+        public RenderTexture realtimeTexture { get; set; }
+        public Texture texture => realtimeTexture != null ? (Texture)realtimeTexture : bakedTexture != null ? bakedTexture : customBakedTexture;
+        public Vector4 textureHDRDecodeValues => new Vector4(1f, 1f, 0f, 0f);
+        public Bounds bounds => new Bounds(transform.position + center, size);
+        public int RenderProbe() => RenderProbe(null);
+        public int RenderProbe(RenderTexture targetTexture) => 0;
+        public bool IsFinishedRendering(int renderId) => true;
+        public void Reset() { }
+        public static Texture defaultTexture => null;
+        public static Vector4 defaultTextureHDRDecodeValues => new Vector4(1f, 1f, 0f, 0f);
+    }
+}
