@@ -8,7 +8,7 @@ using Unity.Jobs;
 
 namespace Unity.Collections
 {
-    public unsafe struct NativeList<T> : IDisposable, IEnumerable<T> where T : unmanaged
+    public unsafe struct NativeList<T> : INativeDisposable, INativeList<T>, IEnumerable<T> where T : unmanaged
     {
         [NativeDisableUnsafePtrRestriction] internal UnsafeList<T>* m_ListData;
 
@@ -33,7 +33,7 @@ namespace Unity.Collections
         public T this[int index]
         {
             get => m_ListData->ElementAt(index);
-            set => m_ListData->ElementAt(index) = value;
+            readonly set => m_ListData->ElementAt(index) = value;
         }
         public ref T ElementAt(int index) { return ref m_ListData->ElementAt(index); }
         public UnsafeList<T>* GetUnsafeList() { return m_ListData; }
@@ -68,7 +68,7 @@ namespace Unity.Collections
         public void Dispose()
         {
             if (m_ListData == null) return;
-            UnsafeList<T>.Destroy(m_ListData);
+            if (UnsafeUtility.IsLive(m_ListData)) UnsafeList<T>.Destroy(m_ListData);
             m_ListData = null;
         }
         public JobHandle Dispose(JobHandle inputDeps) { inputDeps.Complete(); Dispose(); return default; }
