@@ -20,6 +20,7 @@ namespace UnityEngine.SocialPlatforms
         string title { get; }
         string achievedDescription { get; }
         string unachievedDescription { get; }
+        Texture2D image { get; }
         bool hidden { get; }
         int points { get; }
     }
