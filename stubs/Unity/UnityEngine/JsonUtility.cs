@@ -21,8 +21,7 @@ namespace UnityEngine
                     var fields = t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                         .Where(f => !f.IsNotSerialized && !f.IsInitOnly && !f.IsLiteral &&
                                     (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null || f.GetCustomAttribute<SerializeReference>() != null) &&
-                                    !typeof(Delegate).IsAssignableFrom(f.FieldType) &&
-                                    !(f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(Dictionary<,>)));
+                                    StandIn.Cloning.IsSerializableType(f.FieldType, f.GetCustomAttribute<SerializeReference>() != null));
                     list.InsertRange(0, fields);
                 }
                 return list;
@@ -40,6 +39,11 @@ namespace UnityEngine
             protected override JsonObjectContract CreateObjectContract(Type objectType)
             {
                 JsonObjectContract c = base.CreateObjectContract(objectType);
+                if (typeof(ISerializationCallbackReceiver).IsAssignableFrom(objectType))
+                {
+                    c.OnSerializingCallbacks.Add((o, _) => ((ISerializationCallbackReceiver)o).OnBeforeSerialize());
+                    c.OnDeserializedCallbacks.Add((o, _) => ((ISerializationCallbackReceiver)o).OnAfterDeserialize());
+                }
                 if (!objectType.IsValueType && objectType.GetConstructor(Type.EmptyTypes) == null)
                     c.DefaultCreator = () => System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(objectType);
                 return c;
