@@ -79,7 +79,17 @@ namespace UnityEngine.StandIn
                     t.rotation = wr;
                 }
             }
-            else SceneManagement.SceneManager.AddRoot(copy);
+            else
+            {
+                SceneManagement.SceneManager.AddRoot(copy);
+                if (original.m_Transform.m_Parent != null)
+                {
+                    // A copy of a child placed at the root keeps the original's place in the world.
+                    t.m_LocalPosition = original.m_Transform.position;
+                    t.m_LocalRotation = original.m_Transform.rotation;
+                    t.m_LocalScale = original.m_Transform.lossyScale;
+                }
+            }
             if (position != null) t.position = position.Value;
             if (rotation != null) t.rotation = rotation.Value;
 
