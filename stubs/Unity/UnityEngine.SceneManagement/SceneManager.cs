@@ -37,6 +37,7 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded;
         public bool isUnloading;
         public bool isDirty;
+        public bool isAuto; // the scene made for objects created before any scene was loaded
         public readonly List<GameObject> roots = new List<GameObject>();
     }
 
@@ -123,7 +124,7 @@ namespace UnityEngine.SceneManagement
         {
             if (s_Active == null)
             {
-                s_Active = new SceneData { name = "Untitled", path = "", isLoaded = true };
+                s_Active = new SceneData { name = "Untitled", path = "", isLoaded = true, isAuto = true };
                 s_Loaded.Add(s_Active);
             }
             return s_Active;
@@ -189,10 +190,19 @@ namespace UnityEngine.SceneManagement
             if (mode == LoadSceneMode.Single)
             {
                 foreach (SceneData s in s_Loaded.ToArray())
-                    if (s != data) Unload(s);
+                    if (s != data && s.isLoaded && !s.isAuto) Unload(s);
             }
             data ??= new SceneData { name = r.name, path = r.path, buildIndex = r.buildIndex };
             if (!s_Loaded.Contains(data)) s_Loaded.Add(data);
+            // Objects made before any scene was loaded (e.g. by BeforeSceneLoad hooks) join the first scene.
+            foreach (SceneData auto in s_Loaded.Where(x => x.isAuto).ToArray())
+            {
+                foreach (GameObject g in auto.roots.ToArray()) { g.m_Scene = data; data.roots.Add(g); }
+                auto.roots.Clear();
+                auto.isLoaded = false;
+                s_Loaded.Remove(auto);
+                if (s_Active == auto) s_Active = null;
+            }
             SceneData previousActive = s_Active;
             // Objects created while building the scene go into it.
             s_Active = data;
@@ -296,7 +306,9 @@ namespace UnityEngine.SceneManagement
                 Debug.LogError($"Scene '{what}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
                 return default;
             }
+            // The scene is listed (not loaded yet) from now on, as the engine does.
             var data = new SceneData { name = r.name, path = r.path, buildIndex = r.buildIndex };
+            s_Loaded.Add(data);
             s_Pending.Add(() => DoLoad(r, mode, data));
             return new Scene(data);
         }
@@ -317,6 +329,7 @@ namespace UnityEngine.SceneManagement
             }
             var op = new AsyncOperation();
             var data = new SceneData { name = r.name, path = r.path, buildIndex = r.buildIndex };
+            s_Loaded.Add(data);
             void Activate()
             {
                 DoLoad(r, mode, data);
