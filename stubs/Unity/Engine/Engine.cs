@@ -62,12 +62,24 @@ namespace UnityEngine.StandIn
         public static void Start(Assembly assembly, string firstScene = null, Action<MethodInfo> onHook = null)
         {
             Initialize();
-            LoadHooks.Run(assembly, RuntimeInitializeLoadType.SubsystemRegistration, onHook);
-            LoadHooks.Run(assembly, RuntimeInitializeLoadType.AfterAssembliesLoaded, onHook);
-            LoadHooks.Run(assembly, RuntimeInitializeLoadType.BeforeSplashScreen, onHook);
-            LoadHooks.Run(assembly, RuntimeInitializeLoadType.BeforeSceneLoad, onHook);
+            RunHooks(assembly, RuntimeInitializeLoadType.SubsystemRegistration, onHook);
+            RunHooks(assembly, RuntimeInitializeLoadType.AfterAssembliesLoaded, onHook);
+            RunHooks(assembly, RuntimeInitializeLoadType.BeforeSplashScreen, onHook);
+            RunHooks(assembly, RuntimeInitializeLoadType.BeforeSceneLoad, onHook);
             if (firstScene != null) SceneManager.LoadFirstScene(firstScene);
-            LoadHooks.Run(assembly, RuntimeInitializeLoadType.AfterSceneLoad, onHook);
+            RunHooks(assembly, RuntimeInitializeLoadType.AfterSceneLoad, onHook);
+        }
+
+        // A hook that throws is logged and the others still run, as in the engine.
+        static void RunHooks(Assembly assembly, RuntimeInitializeLoadType loadType, Action<MethodInfo> onHook)
+        {
+            foreach (MethodInfo hook in LoadHooks.Find(assembly, loadType))
+            {
+                onHook?.Invoke(hook);
+                try { hook.Invoke(null, null); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
         }
 
         /// <summary>Registers a scene built in code, by its path (its name is the file name without extension).</summary>
