@@ -1,0 +1,16 @@
+// Stand-in for Unity.Collections' Unity.Assertions (Assert): not the package; checks that throw on failure.
+using System;
+using System.Collections.Generic;
+
+namespace Unity.Assertions
+{
+    public static class Assert
+    {
+        public static void IsTrue(bool condition) { if (!condition) throw new InvalidOperationException("Assertion failed"); }
+        public static void IsTrue(bool condition, string message) { if (!condition) throw new InvalidOperationException(message); }
+        public static void IsFalse(bool condition) { if (condition) throw new InvalidOperationException("Assertion failed"); }
+        public static void IsFalse(bool condition, string message) { if (condition) throw new InvalidOperationException(message); }
+        public static void AreEqual<T>(T expected, T actual) { if (!EqualityComparer<T>.Default.Equals(expected, actual)) throw new InvalidOperationException($"Expected {expected} but got {actual}"); }
+        public static void AreNotEqual<T>(T expected, T actual) { if (EqualityComparer<T>.Default.Equals(expected, actual)) throw new InvalidOperationException($"Expected not {expected}"); }
+    }
+}
