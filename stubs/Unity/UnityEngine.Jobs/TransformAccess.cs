@@ -74,11 +74,11 @@ namespace UnityEngine.Jobs
             for (int i = 0; i < list.Count; i++) jobData.Execute(i, new TransformAccess(list[i]));
         }
         public static JobHandle Schedule<T>(this T jobData, TransformAccessArray transforms, JobHandle dependsOn = default) where T : struct, IJobParallelForTransform
-        { dependsOn.Complete(); RunAll(ref jobData, transforms); return default; }
+        { dependsOn.Complete(); RunAll(ref jobData, transforms); Unity.Jobs.JobCompletion<T>.Done(ref jobData); return default; }
         public static JobHandle ScheduleReadOnly<T>(this T jobData, TransformAccessArray transforms, int batchSize, JobHandle dependsOn = default) where T : struct, IJobParallelForTransform
-        { dependsOn.Complete(); RunAll(ref jobData, transforms); return default; }
+        { dependsOn.Complete(); RunAll(ref jobData, transforms); Unity.Jobs.JobCompletion<T>.Done(ref jobData); return default; }
         public static JobHandle ScheduleByRef<T>(ref this T jobData, TransformAccessArray transforms, JobHandle dependsOn = default) where T : struct, IJobParallelForTransform
-        { dependsOn.Complete(); RunAll(ref jobData, transforms); return default; }
+        { dependsOn.Complete(); RunAll(ref jobData, transforms); Unity.Jobs.JobCompletion<T>.Done(ref jobData); return default; }
         public static void RunReadOnly<T>(this T jobData, TransformAccessArray transforms) where T : struct, IJobParallelForTransform { RunAll(ref jobData, transforms); }
     }
 }
