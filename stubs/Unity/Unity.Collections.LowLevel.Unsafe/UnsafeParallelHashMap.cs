@@ -48,7 +48,7 @@ namespace Unity.Collections.LowLevel.Unsafe
         public ParallelWriter AsParallelWriter() { return new ParallelWriter { m_Handle = m_Handle }; }
         public ReadOnly AsReadOnly() { return new ReadOnly { m_Handle = m_Handle }; }
 
-        public Enumerator GetEnumerator() { return new Enumerator(Store); }
+        public Enumerator GetEnumerator() { return new Enumerator(m_Handle); }
         IEnumerator<KeyValue<TKey, TValue>> IEnumerable<KeyValue<TKey, TValue>>.GetEnumerator() { return GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
@@ -56,11 +56,12 @@ namespace Unity.Collections.LowLevel.Unsafe
         {
             KeyValuePair<TKey, TValue>[] m_Items;
             int m_Index;
-            internal Enumerator(HashMapStore<TKey, TValue> store) { m_Items = store.Snapshot(); m_Index = -1; }
+            IntPtr m_Handle;
+            internal Enumerator(IntPtr handle) { m_Handle = handle; m_Items = HashMapStore<TKey, TValue>.Get(handle).Snapshot(); m_Index = -1; }
             public void Dispose() { }
             public bool MoveNext() { return ++m_Index < m_Items.Length; }
             public void Reset() { m_Index = -1; }
-            public KeyValue<TKey, TValue> Current => new KeyValue<TKey, TValue>(m_Items[m_Index].Key, m_Items[m_Index].Value);
+            public KeyValue<TKey, TValue> Current => new KeyValue<TKey, TValue>(m_Handle, m_Items[m_Index].Key);
             object IEnumerator.Current => Current;
         }
 
@@ -88,7 +89,7 @@ namespace Unity.Collections.LowLevel.Unsafe
             public NativeArray<TKey> GetKeyArray(AllocatorManager.AllocatorHandle allocator) { return Store.GetKeyArray(allocator); }
             public NativeArray<TValue> GetValueArray(AllocatorManager.AllocatorHandle allocator) { return Store.GetValueArray(allocator); }
             public NativeKeyValueArrays<TKey, TValue> GetKeyValueArrays(AllocatorManager.AllocatorHandle allocator) { return Store.GetKeyValueArrays(allocator); }
-            public Enumerator GetEnumerator() { return new Enumerator(Store); }
+            public Enumerator GetEnumerator() { return new Enumerator(m_Handle); }
             IEnumerator<KeyValue<TKey, TValue>> IEnumerable<KeyValue<TKey, TValue>>.GetEnumerator() { return GetEnumerator(); }
             IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
         }

@@ -49,12 +49,13 @@ namespace Unity.Collections
 
     public struct KeyValue<TKey, TValue> where TKey : unmanaged, IEquatable<TKey> where TValue : unmanaged
     {
+        readonly IntPtr m_Handle;
         readonly TKey m_Key;
-        readonly TValue m_Value;
-        internal KeyValue(TKey key, TValue value) { m_Key = key; m_Value = value; }
+        internal KeyValue(IntPtr handle, TKey key) { m_Handle = handle; m_Key = key; }
         public TKey Key => m_Key;
-        public TValue Value => m_Value;
-        public bool GetKeyValue(out TKey key, out TValue value) { key = m_Key; value = m_Value; return true; }
+        /// <summary>The value stored in the map for this key; writing it writes the map.</summary>
+        public ref TValue Value => ref System.Runtime.InteropServices.CollectionsMarshal.GetValueRefOrNullRef(HashMapStore<TKey, TValue>.Get(m_Handle).Map, m_Key);
+        public bool GetKeyValue(out TKey key, out TValue value) { key = m_Key; value = Value; return true; }
     }
 
     public struct KVPair<TKey, TValue> where TKey : unmanaged, IEquatable<TKey> where TValue : unmanaged
