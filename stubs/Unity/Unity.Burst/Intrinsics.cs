@@ -1,4 +1,4 @@
-// Stand-in for Unity.Burst.Intrinsics (v128, X86, Arm): not Burst; the 128-bit value type and the
+// Stand-in for Unity.Burst.Intrinsics (v128, X86, Arm, Common): not Burst; the 128-bit value type and the
 // feature flags, which report no SIMD instruction set so callers take their portable path.
 using System;
 using System.Runtime.InteropServices;
@@ -54,5 +54,11 @@ namespace Unity.Burst.Intrinsics
     public static partial class Arm
     {
         public static partial class Neon { public static bool IsNeonSupported => false; }
+    }
+
+    public static class Common
+    {
+        /// <summary>Spin-wait hint.</summary>
+        public static void Pause() { System.Threading.Thread.SpinWait(1); }
     }
 }
