@@ -1,0 +1,261 @@
+// Stand-in for Unity Entities (BlobBuilder, BlobAssetReference<T>, BlobArray<T>, BlobPtr<T>, BlobString):
+// not the package; a blob is one block of unmanaged memory whose arrays and pointers are offsets
+// relative to themselves, laid out by the builder from its separate allocations.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Text;
+using Unity.Collections;
+
+namespace Unity.Entities
+{
+    internal unsafe struct BlobHeader
+    {
+        public int Length;
+        public int Reserved;
+        public ulong Hash;
+        public static readonly int Size = 16;
+    }
+
+    public unsafe struct BlobAssetReference<T> : IDisposable, IEquatable<BlobAssetReference<T>> where T : unmanaged
+    {
+        internal byte* m_Ptr;
+        internal BlobAssetReference(byte* data) { m_Ptr = data; }
+
+        public static BlobAssetReference<T> Null => default;
+        public bool IsCreated => m_Ptr != null;
+        public ref T Value
+        {
+            get
+            {
+                if (m_Ptr == null) throw new InvalidOperationException($"BlobAssetReference<{typeof(T).Name}> is not created");
+                return ref Unsafe.AsRef<T>(m_Ptr);
+            }
+        }
+        public void* GetUnsafePtr() => m_Ptr;
+        internal BlobHeader* Header => (BlobHeader*)(m_Ptr - BlobHeader.Size);
+        public int GetLength() => m_Ptr == null ? 0 : Header->Length;
+        public ulong GetHash64() => m_Ptr == null ? 0 : Header->Hash;
+
+        public void Dispose()
+        {
+            if (m_Ptr == null) return;
+            NativeMemory.Free(m_Ptr - BlobHeader.Size);
+            m_Ptr = null;
+        }
+
+        internal static BlobAssetReference<T> FromBytes(byte* src, int length)
+        {
+            var mem = (byte*)NativeMemory.AllocZeroed((nuint)(length + BlobHeader.Size + 16));
+            var data = mem + BlobHeader.Size;
+            if (length > 0) Buffer.MemoryCopy(src, data, length, length);
+            var h = (BlobHeader*)mem;
+            h->Length = length;
+            ulong hash = 14695981039346656037UL;
+            for (int i = 0; i < length; i++) { hash ^= data[i]; hash *= 1099511628211UL; }
+            h->Hash = hash;
+            return new BlobAssetReference<T>(data);
+        }
+
+        public static BlobAssetReference<T> Create(void* ptr, int length) => FromBytes((byte*)ptr, length);
+        public static BlobAssetReference<T> Create(byte[] data)
+        {
+            fixed (byte* p = data) return FromBytes(p, data.Length);
+        }
+        public static BlobAssetReference<T> Create(T value) => FromBytes((byte*)&value, sizeof(T));
+
+        public bool Equals(BlobAssetReference<T> other) => m_Ptr == other.m_Ptr;
+        public override bool Equals(object obj) => obj is BlobAssetReference<T> o && o.m_Ptr == m_Ptr;
+        public override int GetHashCode() => ((IntPtr)m_Ptr).GetHashCode();
+        public static bool operator ==(BlobAssetReference<T> a, BlobAssetReference<T> b) => a.m_Ptr == b.m_Ptr;
+        public static bool operator !=(BlobAssetReference<T> a, BlobAssetReference<T> b) => a.m_Ptr != b.m_Ptr;
+    }
+
+    public unsafe struct BlobArray<T> where T : unmanaged
+    {
+        internal int m_OffsetPtr;
+        internal int m_Length;
+
+        public int Length => m_Length;
+
+        public void* GetUnsafePtr()
+        {
+            if (m_OffsetPtr == 0) return null;
+            return (byte*)Unsafe.AsPointer(ref m_OffsetPtr) + m_OffsetPtr;
+        }
+
+        public ref T this[int index]
+        {
+            get
+            {
+                if ((uint)index >= (uint)m_Length)
+                    throw new IndexOutOfRangeException($"Index {index} is out of range of '{m_Length}' Length.");
+                return ref ((T*)GetUnsafePtr())[index];
+            }
+        }
+
+        public T[] ToArray()
+        {
+            var a = new T[m_Length];
+            for (int i = 0; i < m_Length; i++) a[i] = this[i];
+            return a;
+        }
+    }
+
+    public unsafe struct BlobPtr<T> where T : unmanaged
+    {
+        internal int m_OffsetPtr;
+        public bool IsValid => m_OffsetPtr != 0;
+        public ref T Value
+        {
+            get
+            {
+                if (m_OffsetPtr == 0) throw new InvalidOperationException("BlobPtr is not set");
+                return ref Unsafe.AsRef<T>((byte*)Unsafe.AsPointer(ref m_OffsetPtr) + m_OffsetPtr);
+            }
+        }
+        public void* GetUnsafePtr() => m_OffsetPtr == 0 ? null : (byte*)Unsafe.AsPointer(ref m_OffsetPtr) + m_OffsetPtr;
+    }
+
+    public unsafe struct BlobString
+    {
+        internal BlobArray<byte> Data;
+        public int Length => Math.Max(0, Data.Length - 1);
+        public override string ToString()
+        {
+            if (Data.Length == 0) return "";
+            return Encoding.UTF8.GetString((byte*)Data.GetUnsafePtr(), Length);
+        }
+        public void CopyTo(ref FixedString64Bytes dest) { dest = new FixedString64Bytes(ToString()); }
+    }
+
+    public unsafe struct BlobBuilderArray<T> where T : unmanaged
+    {
+        readonly T* _data;
+        readonly int _length;
+        internal BlobBuilderArray(void* data, int length) { _data = (T*)data; _length = length; }
+        public int Length => _length;
+        public void* GetUnsafePtr() => _data;
+        public ref T this[int index]
+        {
+            get
+            {
+                if ((uint)index >= (uint)_length)
+                    throw new IndexOutOfRangeException($"Index {index} is out of range of '{_length}' Length.");
+                return ref _data[index];
+            }
+        }
+    }
+
+    public unsafe struct BlobBuilder : IDisposable
+    {
+        sealed class Data
+        {
+            public readonly List<(IntPtr ptr, int size)> Allocs = new List<(IntPtr, int)>();
+            public readonly List<(IntPtr field, IntPtr target)> Patches = new List<(IntPtr, IntPtr)>();
+        }
+
+        Data _d;
+        Data D => _d ?? throw new InvalidOperationException("BlobBuilder is not created");
+
+        public BlobBuilder(Allocator allocator, int chunkSize = 65536) { _d = new Data(); }
+
+        byte* Alloc(int size)
+        {
+            int aligned = Math.Max(16, (size + 15) & ~15);
+            var p = (byte*)NativeMemory.AllocZeroed((nuint)aligned);
+            D.Allocs.Add(((IntPtr)p, aligned));
+            return p;
+        }
+
+        public ref T ConstructRoot<T>() where T : unmanaged
+        {
+            if (D.Allocs.Count > 0) throw new InvalidOperationException("ConstructRoot was already called on this BlobBuilder");
+            return ref Unsafe.AsRef<T>(Alloc(sizeof(T)));
+        }
+
+        public BlobBuilderArray<T> Allocate<T>(ref BlobArray<T> ptr, int length) where T : unmanaged
+        {
+            if (length < 0) throw new ArgumentOutOfRangeException(nameof(length));
+            ptr.m_Length = length;
+            if (length == 0) { ptr.m_OffsetPtr = 0; return new BlobBuilderArray<T>(null, 0); }
+            var data = Alloc(sizeof(T) * length);
+            D.Patches.Add(((IntPtr)Unsafe.AsPointer(ref ptr.m_OffsetPtr), (IntPtr)data));
+            ptr.m_OffsetPtr = (int)(data - (byte*)Unsafe.AsPointer(ref ptr.m_OffsetPtr)); // valid while building
+            return new BlobBuilderArray<T>(data, length);
+        }
+
+        public BlobBuilderArray<T> Allocate<T>(ref BlobArray<T> ptr, int length, int alignment) where T : unmanaged => Allocate(ref ptr, length);
+
+        public ref T Allocate<T>(ref BlobPtr<T> ptr) where T : unmanaged
+        {
+            var data = Alloc(sizeof(T));
+            D.Patches.Add(((IntPtr)Unsafe.AsPointer(ref ptr.m_OffsetPtr), (IntPtr)data));
+            ptr.m_OffsetPtr = (int)(data - (byte*)Unsafe.AsPointer(ref ptr.m_OffsetPtr));
+            return ref Unsafe.AsRef<T>(data);
+        }
+
+        public void SetPointer<T>(ref BlobPtr<T> ptr, ref T obj) where T : unmanaged
+        {
+            var target = (byte*)Unsafe.AsPointer(ref obj);
+            D.Patches.Add(((IntPtr)Unsafe.AsPointer(ref ptr.m_OffsetPtr), (IntPtr)target));
+            ptr.m_OffsetPtr = (int)(target - (byte*)Unsafe.AsPointer(ref ptr.m_OffsetPtr));
+        }
+
+        public void AllocateString(ref BlobString blobStr, string value)
+        {
+            var bytes = Encoding.UTF8.GetBytes(value ?? "");
+            var arr = Allocate(ref blobStr.Data, bytes.Length + 1);
+            for (int i = 0; i < bytes.Length; i++) arr[i] = bytes[i];
+            arr[bytes.Length] = 0;
+        }
+
+        int FindAlloc(byte* p, out int offset)
+        {
+            var allocs = D.Allocs;
+            for (int i = 0; i < allocs.Count; i++)
+            {
+                var start = (byte*)allocs[i].ptr;
+                if (p >= start && p < start + allocs[i].size) { offset = (int)(p - start); return i; }
+            }
+            throw new InvalidOperationException("BlobBuilder: a blob array or pointer was allocated for a field that is not inside this builder's blob (was the field copied out of the blob?)");
+        }
+
+        public BlobAssetReference<T> CreateBlobAssetReference<T>(Allocator allocator) where T : unmanaged
+        {
+            var allocs = D.Allocs;
+            if (allocs.Count == 0) throw new InvalidOperationException("BlobBuilder: ConstructRoot was not called");
+            var final = new int[allocs.Count];
+            int total = 0;
+            for (int i = 0; i < allocs.Count; i++) { final[i] = total; total += allocs[i].size; }
+            var tmp = (byte*)NativeMemory.AllocZeroed((nuint)total);
+            try
+            {
+                for (int i = 0; i < allocs.Count; i++)
+                    Buffer.MemoryCopy((void*)allocs[i].ptr, tmp + final[i], allocs[i].size, allocs[i].size);
+                foreach (var (field, target) in D.Patches)
+                {
+                    int fa = FindAlloc((byte*)field, out int fo);
+                    int ta = FindAlloc((byte*)target, out int to);
+                    int fieldPos = final[fa] + fo;
+                    int targetPos = final[ta] + to;
+                    *(int*)(tmp + fieldPos) = targetPos - fieldPos;
+                }
+                // the root's size is the blob's length as the package reports it
+                return BlobAssetReference<T>.FromBytes(tmp, total);
+            }
+            finally { NativeMemory.Free(tmp); }
+        }
+
+        public void Dispose()
+        {
+            if (_d == null) return;
+            foreach (var a in _d.Allocs) NativeMemory.Free((void*)a.ptr);
+            _d.Allocs.Clear();
+            _d.Patches.Clear();
+            _d = null;
+        }
+    }
+
+}

@@ -1,0 +1,94 @@
+// Stand-in for Unity Entities (Unity.Transforms: LocalTransform, LocalToWorld, Parent, PostTransformMatrix):
+// not the package; an entity's position, rotation and uniform scale and its world matrix.
+using Unity.Entities;
+using Unity.Mathematics;
+
+namespace Unity.Transforms
+{
+    public struct LocalTransform : IComponentData
+    {
+        public float3 Position;
+        public float Scale;
+        public quaternion Rotation;
+
+        public static readonly LocalTransform Identity = new LocalTransform { Scale = 1f, Rotation = quaternion.identity };
+
+        public static LocalTransform FromPosition(float3 position) => new LocalTransform { Position = position, Scale = 1f, Rotation = quaternion.identity };
+        public static LocalTransform FromPosition(float x, float y, float z) => FromPosition(new float3(x, y, z));
+        public static LocalTransform FromRotation(quaternion rotation) => new LocalTransform { Scale = 1f, Rotation = rotation };
+        public static LocalTransform FromScale(float scale) => new LocalTransform { Scale = scale, Rotation = quaternion.identity };
+        public static LocalTransform FromPositionRotation(float3 position, quaternion rotation) => new LocalTransform { Position = position, Scale = 1f, Rotation = rotation };
+        public static LocalTransform FromPositionRotationScale(float3 position, quaternion rotation, float scale) => new LocalTransform { Position = position, Scale = scale, Rotation = rotation };
+        public static LocalTransform FromMatrix(float4x4 matrix)
+        {
+            var pos = matrix.c3.xyz;
+            float scale = math.length(matrix.c0.xyz);
+            var rot = new quaternion(new float3x3(matrix.c0.xyz / scale, matrix.c1.xyz / scale, matrix.c2.xyz / scale));
+            return FromPositionRotationScale(pos, rot, scale);
+        }
+
+        public float3 Right() => TransformDirection(new float3(1, 0, 0));
+        public float3 Up() => TransformDirection(new float3(0, 1, 0));
+        public float3 Forward() => TransformDirection(new float3(0, 0, 1));
+
+        public float3 TransformPoint(float3 point) => Position + math.rotate(Rotation, point) * Scale;
+        public float3 InverseTransformPoint(float3 point) => math.rotate(math.inverse(Rotation), point - Position) / Scale;
+        public float3 TransformDirection(float3 direction) => math.rotate(Rotation, direction);
+        public float3 InverseTransformDirection(float3 direction) => math.rotate(math.inverse(Rotation), direction);
+        public quaternion TransformRotation(quaternion rotation) => math.mul(Rotation, rotation);
+        public LocalTransform TransformTransform(LocalTransform t) =>
+            FromPositionRotationScale(TransformPoint(t.Position), TransformRotation(t.Rotation), Scale * t.Scale);
+        public LocalTransform Inverse()
+        {
+            var inv = math.inverse(Rotation);
+            float invScale = 1f / Scale;
+            return FromPositionRotationScale(math.rotate(inv, -Position) * invScale, inv, invScale);
+        }
+
+        public float4x4 ToMatrix() => float4x4.TRS(Position, Rotation, new float3(Scale, Scale, Scale));
+        public float4x4 ToInverseMatrix() => math.inverse(ToMatrix());
+
+        public LocalTransform WithPosition(float3 position) { var t = this; t.Position = position; return t; }
+        public LocalTransform WithRotation(quaternion rotation) { var t = this; t.Rotation = rotation; return t; }
+        public LocalTransform WithScale(float scale) { var t = this; t.Scale = scale; return t; }
+        public LocalTransform Translate(float3 translation) { var t = this; t.Position += translation; return t; }
+        public LocalTransform Rotate(quaternion rotation) { var t = this; t.Rotation = math.mul(rotation, Rotation); return t; }
+        public LocalTransform ApplyScale(float scale) { var t = this; t.Scale *= scale; return t; }
+
+        public override string ToString() => $"Position={Position} Rotation={Rotation} Scale={Scale}";
+    }
+
+    public struct LocalToWorld : IComponentData
+    {
+        public float4x4 Value;
+        public float3 Right => math.normalize(Value.c0.xyz);
+        public float3 Up => math.normalize(Value.c1.xyz);
+        public float3 Forward => math.normalize(Value.c2.xyz);
+        public float3 Position => Value.c3.xyz;
+        public quaternion Rotation => new quaternion(new float3x3(math.normalize(Value.c0.xyz), math.normalize(Value.c1.xyz), math.normalize(Value.c2.xyz)));
+    }
+
+    public struct Parent : IComponentData
+    {
+        public Entity Value;
+    }
+
+    public struct PreviousParent : ICleanupComponentData
+    {
+        public Entity Value;
+    }
+
+    [InternalBufferCapacity(8)]
+    public struct Child : IBufferElementData
+    {
+        public Entity Value;
+    }
+
+    public struct PostTransformMatrix : IComponentData
+    {
+        public float4x4 Value;
+    }
+
+    /// <summary>Marks an entity whose transform the transform systems do not write.</summary>
+    public struct Static : IComponentData { }
+}
