@@ -7,56 +7,77 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using Unity.Collections;
+using Unity.Collections.LowLevel.Unsafe;
 
 namespace Unity.Entities
 {
-    internal unsafe struct BlobHeader
+    /// <summary>The header stored just before a blob's data (the package's layout: 32 bytes).</summary>
+    public unsafe struct BlobAssetHeader
     {
+        public void* ValidationPtr;
         public int Length;
-        public int Reserved;
+        public Allocator Allocator;
         public ulong Hash;
-        public static readonly int Size = 16;
+        private ulong Padding;
+
+        public static BlobAssetHeader CreateForSerialize(int length, ulong hash) =>
+            new BlobAssetHeader { ValidationPtr = null, Length = length, Allocator = Allocator.None, Hash = hash, Padding = 0 };
+    }
+
+    /// <summary>The pointer inside a BlobAssetReference: the blob's data, with its header just before.</summary>
+    public unsafe struct BlobAssetReferenceData
+    {
+        public byte* m_Ptr;
+        public long m_Align8Union;
+        public BlobAssetHeader* Header => ((BlobAssetHeader*)m_Ptr) - 1;
+        public bool IsCreated => m_Ptr != null;
+
+        internal static BlobAssetReferenceData FromBytes(byte* src, int length)
+        {
+            var mem = (byte*)UnsafeUtility.Malloc(length + sizeof(BlobAssetHeader), 16, Allocator.Persistent);
+            var data = mem + sizeof(BlobAssetHeader);
+            if (length > 0) Buffer.MemoryCopy(src, data, length, length);
+            var h = (BlobAssetHeader*)mem;
+            *h = default;
+            h->ValidationPtr = data;
+            h->Length = length;
+            h->Allocator = Allocator.Persistent;
+            ulong hash = 14695981039346656037UL;
+            for (int i = 0; i < length; i++) { hash ^= data[i]; hash *= 1099511628211UL; }
+            h->Hash = hash;
+            return new BlobAssetReferenceData { m_Ptr = data };
+        }
+
+        internal void Dispose()
+        {
+            if (m_Ptr == null) return;
+            UnsafeUtility.Free(Header, Allocator.Persistent);
+            m_Ptr = null;
+        }
     }
 
     public unsafe struct BlobAssetReference<T> : IDisposable, IEquatable<BlobAssetReference<T>> where T : unmanaged
     {
-        internal byte* m_Ptr;
-        internal BlobAssetReference(byte* data) { m_Ptr = data; }
+        public BlobAssetReferenceData m_data;
 
         public static BlobAssetReference<T> Null => default;
-        public bool IsCreated => m_Ptr != null;
+        public bool IsCreated => m_data.m_Ptr != null;
         public ref T Value
         {
             get
             {
-                if (m_Ptr == null) throw new InvalidOperationException($"BlobAssetReference<{typeof(T).Name}> is not created");
-                return ref Unsafe.AsRef<T>(m_Ptr);
+                if (m_data.m_Ptr == null) throw new InvalidOperationException($"BlobAssetReference<{typeof(T).Name}> is not created");
+                return ref Unsafe.AsRef<T>(m_data.m_Ptr);
             }
         }
-        public void* GetUnsafePtr() => m_Ptr;
-        internal BlobHeader* Header => (BlobHeader*)(m_Ptr - BlobHeader.Size);
-        public int GetLength() => m_Ptr == null ? 0 : Header->Length;
-        public ulong GetHash64() => m_Ptr == null ? 0 : Header->Hash;
+        public void* GetUnsafePtr() => m_data.m_Ptr;
+        public int GetLength() => m_data.m_Ptr == null ? 0 : m_data.Header->Length;
+        public ulong GetHash64() => m_data.m_Ptr == null ? 0 : m_data.Header->Hash;
 
-        public void Dispose()
-        {
-            if (m_Ptr == null) return;
-            NativeMemory.Free(m_Ptr - BlobHeader.Size);
-            m_Ptr = null;
-        }
+        /// <summary>Frees the blob. Copies of this reference still point at the freed memory, as in the package.</summary>
+        public void Dispose() => m_data.Dispose();
 
-        internal static BlobAssetReference<T> FromBytes(byte* src, int length)
-        {
-            var mem = (byte*)NativeMemory.AllocZeroed((nuint)(length + BlobHeader.Size + 16));
-            var data = mem + BlobHeader.Size;
-            if (length > 0) Buffer.MemoryCopy(src, data, length, length);
-            var h = (BlobHeader*)mem;
-            h->Length = length;
-            ulong hash = 14695981039346656037UL;
-            for (int i = 0; i < length; i++) { hash ^= data[i]; hash *= 1099511628211UL; }
-            h->Hash = hash;
-            return new BlobAssetReference<T>(data);
-        }
+        internal static BlobAssetReference<T> FromBytes(byte* src, int length) => new BlobAssetReference<T> { m_data = BlobAssetReferenceData.FromBytes(src, length) };
 
         public static BlobAssetReference<T> Create(void* ptr, int length) => FromBytes((byte*)ptr, length);
         public static BlobAssetReference<T> Create(byte[] data)
@@ -65,11 +86,11 @@ namespace Unity.Entities
         }
         public static BlobAssetReference<T> Create(T value) => FromBytes((byte*)&value, sizeof(T));
 
-        public bool Equals(BlobAssetReference<T> other) => m_Ptr == other.m_Ptr;
-        public override bool Equals(object obj) => obj is BlobAssetReference<T> o && o.m_Ptr == m_Ptr;
-        public override int GetHashCode() => ((IntPtr)m_Ptr).GetHashCode();
-        public static bool operator ==(BlobAssetReference<T> a, BlobAssetReference<T> b) => a.m_Ptr == b.m_Ptr;
-        public static bool operator !=(BlobAssetReference<T> a, BlobAssetReference<T> b) => a.m_Ptr != b.m_Ptr;
+        public bool Equals(BlobAssetReference<T> other) => m_data.m_Ptr == other.m_data.m_Ptr;
+        public override bool Equals(object obj) => obj is BlobAssetReference<T> o && o.m_data.m_Ptr == m_data.m_Ptr;
+        public override int GetHashCode() => ((IntPtr)m_data.m_Ptr).GetHashCode();
+        public static bool operator ==(BlobAssetReference<T> a, BlobAssetReference<T> b) => a.m_data.m_Ptr == b.m_data.m_Ptr;
+        public static bool operator !=(BlobAssetReference<T> a, BlobAssetReference<T> b) => a.m_data.m_Ptr != b.m_data.m_Ptr;
     }
 
     public unsafe struct BlobArray<T> where T : unmanaged

@@ -219,6 +219,12 @@ namespace Unity.Entities
             return Natives.ToArray(D.EntityList().Select(e => em.GetComponentData<T>(e)).ToList(), allocator);
         }
 
+        public NativeArray<T> ToComponentDataArrayAsync<T>(Allocator allocator, out JobHandle outJobHandle) where T : unmanaged, IComponentData
+        {
+            outJobHandle = default;
+            return ToComponentDataArray<T>(allocator);
+        }
+
         public NativeList<T> ToComponentDataListAsync<T>(Allocator allocator, out JobHandle outJobHandle) where T : unmanaged, IComponentData
         {
             outJobHandle = default;

@@ -26,7 +26,7 @@ namespace Unity.Entities
 
     public interface ISystemCompilerGenerated
     {
-        void OnCreateForCompiler(ref SystemState state);
+        void OnCreateForCompiler(ref SystemState state) { }
     }
 
     public struct SystemHandle : IEquatable<SystemHandle>, IComparable<SystemHandle>
@@ -128,6 +128,8 @@ namespace Unity.Entities
         public EntityQuery GetEntityQuery(params EntityQueryDesc[] queryDesc) => AddQuery(queryDesc);
         public EntityQuery GetEntityQuery(EntityQueryDesc queryDesc) => AddQuery(new[] { queryDesc });
         public EntityQuery GetEntityQuery(in EntityQueryBuilder builder) => AddQuery(builder.Descs());
+        /// <summary>The game passes a query already built on this state; it is returned as it is.</summary>
+        public EntityQuery GetEntityQuery(EntityQuery query) => query;
         public EntityQuery GetEntityQuery(NativeArray<ComponentType> componentTypes)
         {
             var a = new ComponentType[componentTypes.Length];
@@ -256,7 +258,6 @@ namespace Unity.Entities
         public ref SystemState CheckedStateRef => ref m_State.CheckedStateRef;
         public SystemHandle SystemHandle => m_State.SystemHandle;
         public bool Enabled { get => m_State.Enabled; set => m_State.Enabled = value; }
-        public ref readonly TimeData Time => ref m_State.World._time;
         public JobHandle Dependency { get => m_State.Dependency; set => m_State.Dependency = value; }
         public uint LastSystemVersion => m_State.LastSystemVersion;
         public uint GlobalSystemVersion => m_State.GlobalSystemVersion;
