@@ -25,13 +25,16 @@ namespace UnityEngine.StandIn
         /// <summary>Seconds of unscaled time that each frame advances (default 1/60).</summary>
         public static float FrameStep { get; set; } = 1f / 60f;
 
+        /// <summary>When true, each frame lasts at least FrameStep of real time (for code that waits on real time, e.g. Task.Delay).</summary>
+        public static bool PaceToRealTime { get; set; }
+
         /// <summary>True once Application.Quit was called.</summary>
         public static bool QuitRequested { get; internal set; }
 
         /// <summary>True while a frame is running.</summary>
         public static bool InFrame { get; private set; }
 
-        public static bool IsMainThread => Thread.CurrentThread.ManagedThreadId == s_MainThreadId;
+        public static bool IsMainThread => !s_Initialized || Thread.CurrentThread.ManagedThreadId == s_MainThreadId;
         public static SynchronizationContext MainThreadContext => s_Context;
 
         /// <summary>Prepares the engine on the calling thread (which becomes the main thread). Called by the other calls.</summary>
@@ -81,12 +84,26 @@ namespace UnityEngine.StandIn
             return go;
         }
 
+        /// <summary>
+        /// Runs <paramref name="build"/> with the scripts' Awake and OnEnable held back until it returns, as when the
+        /// engine loads objects with their fields already set (scenes are built this way).
+        /// </summary>
+        public static void Build(Action build) => Lifecycle.Deferred(build);
+
+        /// <summary>Names a layer (0..31), as the project's settings do for the engine; LayerMask.NameToLayer finds it.</summary>
+        public static void DefineLayer(int layer, string name)
+        {
+            if (layer < 0 || layer > 31) throw new ArgumentOutOfRangeException(nameof(layer));
+            LayerMask.SetLayerName(layer, name);
+        }
+
         /// <summary>Runs one frame of the player loop.</summary>
         public static void RunFrame()
         {
             Initialize();
             if (InFrame) throw new InvalidOperationException("A frame is already running.");
             InFrame = true;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
             try
             {
                 Time.BeginFrame(FrameStep);
@@ -94,6 +111,11 @@ namespace UnityEngine.StandIn
                 RunSystem(loop);
             }
             finally { InFrame = false; }
+            if (PaceToRealTime)
+            {
+                double left = FrameStep - watch.Elapsed.TotalSeconds;
+                if (left > 0) Thread.Sleep(TimeSpan.FromSeconds(left));
+            }
         }
 
         /// <summary>Runs <paramref name="frames"/> frames (fewer if Application.Quit is called).</summary>
@@ -181,6 +203,9 @@ namespace UnityEngine.StandIn
             foreach (Object o in Object.AllLiveObjects())
                 if (o is ScriptableObject) Lifecycle.DestroyNow(o);
             Lifecycle.ProcessDestroyQueue();
+            Coroutines.Clear();
+            Invokes.Clear();
+            LowLevel.PlayerLoop.SetPlayerLoop(LowLevel.PlayerLoop.GetDefaultPlayerLoop());
             SceneManager.ResetAll();
             s_Scheduled.Clear();
             s_FixedAccumulator = 0f;
@@ -301,6 +326,17 @@ namespace UnityEngine.StandIn
             foreach (MonoBehaviour mb in Lifecycle.Snapshot())
                 if (!mb.m_Destroyed) Lifecycle.Call(mb, "OnApplicationQuit");
         }
+
+        /// <summary>Sends OnApplicationFocus(focus) to every active script and raises Application.focusChanged, as when the window gains or loses focus.</summary>
+        public static void SetApplicationFocus(bool focus)
+        {
+            Application.isFocused = focus;
+            SendToAll("OnApplicationFocus", focus);
+            Application.RaiseFocus(focus);
+        }
+
+        /// <summary>Sends OnApplicationPause(paused) to every active script, as when the application is paused or resumed.</summary>
+        public static void SetApplicationPause(bool paused) => SendToAll("OnApplicationPause", paused);
 
         internal static void SendToAll(string message, object arg)
         {
