@@ -1,13 +1,8 @@
 // Stand-in for Unity's Input System package (UnityEngine.InputSystem.Controls): not the package; button, axis, stick and key controls holding their last written value.
-using UnityEngine.InputSystem.LowLevel;
-
 namespace UnityEngine.InputSystem.Controls
 {
     public class AxisControl : InputControl<float>
     {
-        public float? clamp;
-        public float? normalize;
-
         public override float EvaluateMagnitude() => Mathf.Abs(ReadValue());
     }
 
@@ -16,17 +11,11 @@ namespace UnityEngine.InputSystem.Controls
         internal int m_PressedFrame = -1;
         internal int m_ReleasedFrame = -1;
 
-        public float pressPoint = -1;
-
-        public float pressPointOrDefault => pressPoint > 0 ? pressPoint : InputSystem.settings.defaultButtonPressPoint;
-
-        public bool isPressed => IsValueConsideredPressed(ReadValue());
+        public bool isPressed => ReadValue() >= InputSystem.settings.defaultButtonPressPoint;
 
         public bool wasPressedThisFrame => m_PressedFrame == Time.frameCount;
 
         public bool wasReleasedThisFrame => m_ReleasedFrame == Time.frameCount;
-
-        public bool IsValueConsideredPressed(float value) => value >= pressPointOrDefault;
 
         internal override void WriteValue(float value)
         {
@@ -42,8 +31,6 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        public Key keyCode { get; internal set; }
-        public int scanCode => 0;
     }
 
     public class IntegerControl : InputControl<int>
@@ -65,7 +52,6 @@ namespace UnityEngine.InputSystem.Controls
 
         internal override void WriteValue(Vector2 value)
         {
-            m_PreviousValue = ReadCurrentValue();
             x.WriteValue(value.x);
             y.WriteValue(value.y);
             m_Value = value;
@@ -73,15 +59,6 @@ namespace UnityEngine.InputSystem.Controls
         }
 
         public override float EvaluateMagnitude() => ReadValue().magnitude;
-    }
-
-    public class Vector3Control : InputControl<Vector3>
-    {
-        public override float EvaluateMagnitude() => ReadValue().magnitude;
-    }
-
-    public class QuaternionControl : InputControl<Quaternion>
-    {
     }
 
     public class StickControl : Vector2Control
@@ -135,14 +112,6 @@ namespace UnityEngine.InputSystem.Controls
     }
 
     public class DeltaControl : Vector2Control
-    {
-    }
-
-    public class TouchPressControl : ButtonControl
-    {
-    }
-
-    public class TouchPhaseControl : InputControl<TouchPhase>
     {
     }
 }

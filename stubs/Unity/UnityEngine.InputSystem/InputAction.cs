@@ -35,11 +35,10 @@ namespace UnityEngine.InputSystem
     }
 
     [Serializable]
-    public sealed class InputAction : ICloneable, IDisposable
+    public sealed class InputAction : IDisposable
     {
         internal string m_Name;
         internal InputActionType m_Type;
-        internal string m_ExpectedControlType;
         internal Guid m_Id = Guid.NewGuid();
         internal string m_Processors;
         internal string m_Interactions;
@@ -49,21 +48,18 @@ namespace UnityEngine.InputSystem
         internal InputActionPhase m_Phase = InputActionPhase.Disabled;
         internal object m_Value;
         internal InputControl m_ActiveControl;
-        internal double m_StartTime;
         internal double m_LastTime;
-        internal int m_PressedFrame = -1;
         internal int m_ReleasedFrame = -1;
         internal int m_PerformedFrame = -1;
         internal bool m_IsPressed;
 
         public InputAction(string name = null, InputActionType type = default, string binding = null,
-            string interactions = null, string processors = null, string expectedControlType = null)
+            string interactions = null, string processors = null)
         {
             m_Name = name;
             m_Type = type;
             m_Interactions = interactions;
             m_Processors = processors;
-            m_ExpectedControlType = expectedControlType;
             if (!string.IsNullOrEmpty(binding))
                 m_Bindings.Add(new InputBinding(binding, name) { m_Interactions = interactions, m_Processors = processors });
         }
@@ -73,12 +69,8 @@ namespace UnityEngine.InputSystem
         public string name => m_Name;
         public InputActionType type => m_Type;
         public Guid id => m_Id;
-        public string expectedControlType { get => m_ExpectedControlType; set => m_ExpectedControlType = value; }
-        public string processors => m_Processors;
         public string interactions => m_Interactions;
         public InputActionMap actionMap => m_ActionMap;
-        public InputBinding? bindingMask { get; set; }
-        public bool wantsInitialStateCheck { get; set; }
 
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(m_Bindings.ToArray());
 
@@ -91,7 +83,7 @@ namespace UnityEngine.InputSystem
                 var devices = m_ActionMap?.devices ?? InputSystem.devices;
                 foreach (var binding in m_Bindings)
                 {
-                    if (binding.isComposite)
+                    if (binding.m_IsComposite)
                         continue;
                     var path = binding.effectivePath;
                     if (string.IsNullOrEmpty(path))
@@ -106,7 +98,6 @@ namespace UnityEngine.InputSystem
         }
 
         public InputControl activeControl => m_ActiveControl;
-        public Type activeValueType => m_Value?.GetType();
         public InputActionPhase phase => m_Phase;
         public bool inProgress => m_Phase == InputActionPhase.Started || m_Phase == InputActionPhase.Performed;
         public bool enabled => m_Enabled;
@@ -159,15 +150,9 @@ namespace UnityEngine.InputSystem
 
         public TValue ReadValue<TValue>() where TValue : struct => ConvertValue<TValue>(m_Value);
 
-        public object ReadValueAsObject() => m_Value;
-
         public bool IsPressed() => m_IsPressed;
-        public bool IsInProgress() => inProgress;
-        public bool WasPressedThisFrame() => m_PressedFrame == Time.frameCount;
         public bool WasReleasedThisFrame() => m_ReleasedFrame == Time.frameCount;
         public bool WasPerformedThisFrame() => m_PerformedFrame == Time.frameCount;
-        public float GetControlMagnitude() => Magnitude(m_Value);
-        public float GetTimeoutCompletionPercentage() => m_Phase == InputActionPhase.Performed ? 1f : 0f;
 
         /// <summary>
         /// Stand-in addition (not part of Unity's API): feeds the action a value as if a bound control
@@ -192,9 +177,7 @@ namespace UnityEngine.InputSystem
             var pressPoint = InputSystem.settings.defaultButtonPressPoint;
             var wasPressed = m_IsPressed;
             m_IsPressed = magnitude >= pressPoint;
-            if (!wasPressed && m_IsPressed)
-                m_PressedFrame = Time.frameCount;
-            else if (wasPressed && !m_IsPressed)
+            if (wasPressed && !m_IsPressed)
                 m_ReleasedFrame = Time.frameCount;
 
             m_Value = value;
@@ -211,7 +194,6 @@ namespace UnityEngine.InputSystem
             {
                 if (m_Phase == InputActionPhase.Waiting)
                 {
-                    m_StartTime = Now;
                     ChangePhase(InputActionPhase.Started, control);
                     ChangePhase(InputActionPhase.Performed, control);
                 }
@@ -234,7 +216,7 @@ namespace UnityEngine.InputSystem
         {
             m_Phase = newPhase;
             m_LastTime = Now;
-            var context = new CallbackContext(this, newPhase, m_Value, control ?? m_ActiveControl, m_LastTime, m_StartTime);
+            var context = new CallbackContext(this, newPhase, m_Value, control ?? m_ActiveControl, m_LastTime);
             Action<CallbackContext> handler;
             InputActionChange change;
             switch (newPhase)
@@ -294,15 +276,6 @@ namespace UnityEngine.InputSystem
                 $"Cannot read value of type '{typeof(TValue).Name}' from action holding a value of type '{value.GetType().Name}'");
         }
 
-        public InputAction Clone()
-        {
-            var clone = new InputAction(m_Name, m_Type, null, m_Interactions, m_Processors, m_ExpectedControlType);
-            clone.m_Bindings.AddRange(m_Bindings);
-            return clone;
-        }
-
-        object ICloneable.Clone() => Clone();
-
         public void Dispose()
         {
             Disable();
@@ -317,16 +290,14 @@ namespace UnityEngine.InputSystem
             private readonly object m_Value;
             private readonly InputControl m_Control;
             private readonly double m_Time;
-            private readonly double m_StartTime;
 
-            internal CallbackContext(InputAction action, InputActionPhase phase, object value, InputControl control, double time, double startTime)
+            internal CallbackContext(InputAction action, InputActionPhase phase, object value, InputControl control, double time)
             {
                 m_Action = action;
                 m_Phase = phase;
                 m_Value = value;
                 m_Control = control;
                 m_Time = time;
-                m_StartTime = startTime;
             }
 
             public InputActionPhase phase => m_Phase;
@@ -335,16 +306,9 @@ namespace UnityEngine.InputSystem
             public bool canceled => m_Phase == InputActionPhase.Canceled;
             public InputAction action => m_Action;
             public InputControl control => m_Control;
-            public IInputInteraction interaction => null;
             public double time => m_Time;
-            public double startTime => m_StartTime;
-            public double duration => m_Time - m_StartTime;
-            public Type valueType => m_Value?.GetType();
-            public int valueSizeInBytes => m_Value == null ? 0 : System.Runtime.InteropServices.Marshal.SizeOf(m_Value);
 
             public TValue ReadValue<TValue>() where TValue : struct => ConvertValue<TValue>(m_Value);
-            public object ReadValueAsObject() => m_Value;
-            public bool ReadValueAsButton() => Magnitude(m_Value) >= InputSystem.settings.defaultButtonPressPoint;
 
             public override string ToString() => $"{{ action={m_Action} phase={m_Phase} time={m_Time} control={m_Control} value={m_Value} }}";
         }

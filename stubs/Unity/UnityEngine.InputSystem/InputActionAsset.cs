@@ -9,8 +9,6 @@ namespace UnityEngine.InputSystem
 {
     public class InputActionAsset : ScriptableObject, IInputActionCollection2
     {
-        public const string Extension = "inputactions";
-
         internal readonly List<InputActionMap> m_ActionMaps = new List<InputActionMap>();
         internal readonly List<InputControlScheme> m_ControlSchemes = new List<InputControlScheme>();
         private ReadOnlyArray<InputDevice>? m_Devices;
@@ -125,14 +123,6 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        public InputActionMap FindActionMap(Guid id)
-        {
-            foreach (var map in m_ActionMaps)
-                if (map.id == id)
-                    return map;
-            return null;
-        }
-
         public int FindBinding(InputBinding mask, out InputAction action)
         {
             foreach (var map in m_ActionMaps)
@@ -145,18 +135,12 @@ namespace UnityEngine.InputSystem
             return -1;
         }
 
-        public int FindControlSchemeIndex(string name)
+        internal int FindControlSchemeIndex(string name)
         {
             for (var i = 0; i < m_ControlSchemes.Count; ++i)
                 if (string.Equals(m_ControlSchemes[i].name, name, StringComparison.OrdinalIgnoreCase))
                     return i;
             return -1;
-        }
-
-        public InputControlScheme? FindControlScheme(string name)
-        {
-            var index = FindControlSchemeIndex(name);
-            return index < 0 ? (InputControlScheme?)null : m_ControlSchemes[index];
         }
 
         public bool Contains(InputAction action) => action?.actionMap?.asset == this;
@@ -217,7 +201,7 @@ namespace UnityEngine.InputSystem
                             if (typeString != null)
                                 Enum.TryParse(typeString, true, out type);
                             var action = new InputAction(Str(actionJson, "name"), type, null, Str(actionJson, "interactions"),
-                                Str(actionJson, "processors"), Str(actionJson, "expectedControlType") ?? Str(actionJson, "expectedControlLayout"));
+                                Str(actionJson, "processors"));
                             if (Guid.TryParse(Str(actionJson, "id"), out var actionId))
                                 action.m_Id = actionId;
                             map.AddActionInternal(action);
@@ -252,81 +236,10 @@ namespace UnityEngine.InputSystem
                     var requirements = new List<InputControlScheme.DeviceRequirement>();
                     if (schemeJson.TryGetProperty("devices", out var devicesJson))
                         foreach (var deviceJson in devicesJson.EnumerateArray())
-                            requirements.Add(new InputControlScheme.DeviceRequirement
-                            {
-                                controlPath = Str(deviceJson, "devicePath"),
-                                isOptional = Bool(deviceJson, "isOptional"),
-                                isOR = Bool(deviceJson, "isOR"),
-                            });
-                    m_ControlSchemes.Add(new InputControlScheme(Str(schemeJson, "name"), requirements, Str(schemeJson, "bindingGroup")));
+                            requirements.Add(new InputControlScheme.DeviceRequirement { controlPath = Str(deviceJson, "devicePath") });
+                    m_ControlSchemes.Add(new InputControlScheme(Str(schemeJson, "name"), requirements));
                 }
             }
-        }
-
-        public string ToJson()
-        {
-            var maps = new List<object>();
-            foreach (var map in m_ActionMaps)
-            {
-                var actions = new List<object>();
-                var bindings = new List<object>();
-                foreach (var action in map.m_Actions)
-                {
-                    actions.Add(new Dictionary<string, object>
-                    {
-                        ["name"] = action.name ?? string.Empty,
-                        ["type"] = action.type.ToString(),
-                        ["id"] = action.id.ToString(),
-                        ["expectedControlType"] = action.expectedControlType ?? string.Empty,
-                        ["processors"] = action.processors ?? string.Empty,
-                        ["interactions"] = action.interactions ?? string.Empty,
-                    });
-                    foreach (var binding in action.m_Bindings)
-                        bindings.Add(new Dictionary<string, object>
-                        {
-                            ["name"] = binding.name ?? string.Empty,
-                            ["id"] = binding.m_Id ?? string.Empty,
-                            ["path"] = binding.path ?? string.Empty,
-                            ["interactions"] = binding.interactions ?? string.Empty,
-                            ["processors"] = binding.processors ?? string.Empty,
-                            ["groups"] = binding.groups ?? string.Empty,
-                            ["action"] = action.name ?? string.Empty,
-                            ["isComposite"] = binding.isComposite,
-                            ["isPartOfComposite"] = binding.isPartOfComposite,
-                        });
-                }
-                maps.Add(new Dictionary<string, object>
-                {
-                    ["name"] = map.name ?? string.Empty,
-                    ["id"] = map.id.ToString(),
-                    ["actions"] = actions,
-                    ["bindings"] = bindings,
-                });
-            }
-            var schemes = new List<object>();
-            foreach (var scheme in m_ControlSchemes)
-            {
-                var devices = new List<object>();
-                foreach (var requirement in scheme.deviceRequirements)
-                    devices.Add(new Dictionary<string, object>
-                    {
-                        ["devicePath"] = requirement.controlPath ?? string.Empty,
-                        ["isOptional"] = requirement.isOptional,
-                        ["isOR"] = requirement.isOR,
-                    });
-                schemes.Add(new Dictionary<string, object>
-                {
-                    ["name"] = scheme.name ?? string.Empty,
-                    ["bindingGroup"] = scheme.bindingGroup ?? string.Empty,
-                    ["devices"] = devices,
-                });
-            }
-            return JsonSerializer.Serialize(new Dictionary<string, object>
-            {
-                ["name"] = name ?? string.Empty,
-                ["maps"] = maps,
-                ["controlSchemes"] = schemes,
-            }, new JsonSerializerOptions { WriteIndented = true });
         }
 
         internal static string Str(JsonElement element, string property)
@@ -347,40 +260,16 @@ namespace UnityEngine.InputSystem
 
     public class InputActionReference : ScriptableObject
     {
-        private InputActionAsset m_Asset;
-        private string m_ActionId;
         private InputAction m_Action;
 
-        public InputActionAsset asset => m_Asset;
+        public InputActionAsset asset => m_Action?.actionMap?.asset;
 
-        public InputAction action
-        {
-            get
-            {
-                if (m_Action == null && m_Asset != null && m_ActionId != null)
-                    m_Action = m_Asset.FindAction(m_ActionId);
-                return m_Action;
-            }
-        }
-
-        public void Set(InputAction action)
-        {
-            m_Action = action;
-            m_Asset = action?.actionMap?.asset;
-            m_ActionId = action?.id.ToString();
-        }
-
-        public void Set(InputActionAsset asset, string mapName, string actionName)
-        {
-            m_Asset = asset;
-            m_Action = asset.FindActionMap(mapName, true).FindAction(actionName, true);
-            m_ActionId = m_Action.id.ToString();
-        }
+        public InputAction action => m_Action;
 
         public static InputActionReference Create(InputAction action)
         {
             var reference = CreateInstance<InputActionReference>();
-            reference.Set(action);
+            reference.m_Action = action;
             return reference;
         }
 
@@ -392,47 +281,21 @@ namespace UnityEngine.InputSystem
     }
 
     [Serializable]
-    public struct InputActionProperty
-    {
-        private InputAction m_Action;
-        private InputActionReference m_Reference;
-
-        public InputActionProperty(InputAction action)
-        {
-            m_Action = action;
-            m_Reference = null;
-        }
-
-        public InputActionProperty(InputActionReference reference)
-        {
-            m_Action = null;
-            m_Reference = reference;
-        }
-
-        public InputAction action => m_Reference != null ? m_Reference.action : m_Action;
-        public InputActionReference reference => m_Reference;
-    }
-
-    [Serializable]
     public struct InputControlScheme : IEquatable<InputControlScheme>
     {
-        private string m_Name;
-        private string m_BindingGroup;
-        private DeviceRequirement[] m_DeviceRequirements;
+        private readonly string m_Name;
+        private readonly DeviceRequirement[] m_DeviceRequirements;
 
-        public InputControlScheme(string name, IEnumerable<DeviceRequirement> devices = null, string bindingGroup = null)
+        internal InputControlScheme(string name, IEnumerable<DeviceRequirement> devices)
         {
             m_Name = name;
-            m_BindingGroup = string.IsNullOrEmpty(bindingGroup) ? name : bindingGroup;
             m_DeviceRequirements = devices == null ? Array.Empty<DeviceRequirement>() : new List<DeviceRequirement>(devices).ToArray();
         }
 
         public string name => m_Name;
-        public string bindingGroup { get => m_BindingGroup; set => m_BindingGroup = value; }
-        public ReadOnlyArray<DeviceRequirement> deviceRequirements => new ReadOnlyArray<DeviceRequirement>(m_DeviceRequirements ?? Array.Empty<DeviceRequirement>());
 
-        /// <summary>True when one of the scheme's device requirements names the device.</summary>
-        public bool SupportsDevice(InputDevice device)
+        /// <summary>True when one of the scheme's device paths (e.g. "&lt;Gamepad&gt;") names the device.</summary>
+        internal bool SupportsDevice(InputDevice device)
         {
             if (device == null || m_DeviceRequirements == null)
                 return false;
@@ -453,21 +316,16 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        public bool Equals(InputControlScheme other) => string.Equals(m_Name, other.m_Name, StringComparison.OrdinalIgnoreCase)
-            && string.Equals(m_BindingGroup, other.m_BindingGroup, StringComparison.OrdinalIgnoreCase);
+        public bool Equals(InputControlScheme other) => string.Equals(m_Name, other.m_Name, StringComparison.OrdinalIgnoreCase);
         public override bool Equals(object obj) => obj is InputControlScheme other && Equals(other);
         public override int GetHashCode() => m_Name?.ToLowerInvariant().GetHashCode() ?? 0;
         public static bool operator ==(InputControlScheme left, InputControlScheme right) => left.Equals(right);
         public static bool operator !=(InputControlScheme left, InputControlScheme right) => !left.Equals(right);
         public override string ToString() => m_Name;
 
-        [Serializable]
-        public struct DeviceRequirement
+        internal struct DeviceRequirement
         {
-            public string controlPath { get; set; }
-            public bool isOptional { get; set; }
-            public bool isOR { get; set; }
-            public bool isAND { get => !isOR; set => isOR = !value; }
+            public string controlPath;
         }
     }
 }

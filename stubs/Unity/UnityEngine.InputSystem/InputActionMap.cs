@@ -24,7 +24,7 @@ namespace UnityEngine.InputSystem
     }
 
     [Serializable]
-    public sealed class InputActionMap : ICloneable, IInputActionCollection2, IDisposable
+    public sealed class InputActionMap : IInputActionCollection2, IDisposable
     {
         internal string m_Name;
         internal Guid m_Id = Guid.NewGuid();
@@ -79,24 +79,7 @@ namespace UnityEngine.InputSystem
             set => m_Devices = value;
         }
 
-        public event Action<InputAction.CallbackContext> actionTriggered;
-
-        internal void RaiseActionTriggered(InputAction.CallbackContext context)
-        {
-            actionTriggered?.Invoke(context);
-            m_Asset?.RaiseActionTriggered(context);
-        }
-
-        public InputAction this[string actionNameOrId]
-        {
-            get
-            {
-                var action = FindAction(actionNameOrId);
-                if (action == null)
-                    throw new KeyNotFoundException($"Cannot find action '{actionNameOrId}' in '{this}'");
-                return action;
-            }
-        }
+        internal void RaiseActionTriggered(InputAction.CallbackContext context) => m_Asset?.RaiseActionTriggered(context);
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
@@ -118,7 +101,7 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        public InputAction FindAction(Guid id)
+        internal InputAction FindAction(Guid id)
         {
             foreach (var action in m_Actions)
                 if (action.m_Id == id)
@@ -161,16 +144,6 @@ namespace UnityEngine.InputSystem
             InputSystem.NotifyActionChange(this, InputActionChange.ActionMapDisabled);
         }
 
-        public InputActionMap Clone()
-        {
-            var clone = new InputActionMap(m_Name);
-            foreach (var action in m_Actions)
-                clone.AddActionInternal(action.Clone());
-            return clone;
-        }
-
-        object ICloneable.Clone() => Clone();
-
         internal void AddActionInternal(InputAction action)
         {
             action.m_ActionMap = this;
@@ -189,53 +162,5 @@ namespace UnityEngine.InputSystem
         public void Dispose() => Disable();
 
         public override string ToString() => m_Asset != null ? $"{m_Asset.name}:{m_Name}" : m_Name ?? "<Unnamed Action Map>";
-    }
-
-    public static class InputActionSetupExtensions
-    {
-        public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
-        {
-            if (asset == null) throw new ArgumentNullException(nameof(asset));
-            var map = new InputActionMap(name);
-            asset.AddActionMapInternal(map);
-            return map;
-        }
-
-        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default,
-            string binding = null, string interactions = null, string processors = null, string groups = null,
-            string expectedControlLayout = null)
-        {
-            if (map == null) throw new ArgumentNullException(nameof(map));
-            var action = new InputAction(name, type, null, interactions, processors, expectedControlLayout);
-            if (!string.IsNullOrEmpty(binding))
-                action.m_Bindings.Add(new InputBinding(binding, name, groups));
-            map.AddActionInternal(action);
-            return action;
-        }
-
-        public static BindingSyntax AddBinding(this InputAction action, string path, string interactions = null,
-            string processors = null, string groups = null)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            action.m_Bindings.Add(new InputBinding(path, action.name, groups, processors, interactions) { m_Id = Guid.NewGuid().ToString() });
-            return new BindingSyntax(action, action.m_Bindings.Count - 1);
-        }
-
-        public struct BindingSyntax
-        {
-            private readonly InputAction m_Action;
-            private readonly int m_BindingIndex;
-
-            internal BindingSyntax(InputAction action, int bindingIndex)
-            {
-                m_Action = action;
-                m_BindingIndex = bindingIndex;
-            }
-
-            public bool valid => m_Action != null && m_BindingIndex >= 0 && m_BindingIndex < m_Action.m_Bindings.Count;
-            public int bindingIndex => m_BindingIndex;
-            public InputBinding binding => m_Action.m_Bindings[m_BindingIndex];
-
-        }
     }
 }

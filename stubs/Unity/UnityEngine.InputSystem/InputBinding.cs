@@ -6,7 +6,7 @@ namespace UnityEngine.InputSystem
     [Serializable]
     public struct InputBinding : IEquatable<InputBinding>
     {
-        public const char Separator = ';';
+        internal const char Separator = ';';
 
         internal string m_Name;
         internal string m_Id;
@@ -21,7 +21,7 @@ namespace UnityEngine.InputSystem
         internal string m_OverrideInteractions;
         internal string m_OverrideProcessors;
 
-        public InputBinding(string path, string action = null, string groups = null, string processors = null,
+        internal InputBinding(string path, string action = null, string groups = null, string processors = null,
             string interactions = null, string name = null)
         {
             m_Path = path;
@@ -38,7 +38,7 @@ namespace UnityEngine.InputSystem
             m_OverrideProcessors = null;
         }
 
-        public string name { get => m_Name; set => m_Name = value; }
+        public string name => m_Name;
         public Guid id
         {
             get
@@ -47,29 +47,14 @@ namespace UnityEngine.InputSystem
                     return default;
                 return Guid.TryParse(m_Id, out var guid) ? guid : default;
             }
-            set => m_Id = value.ToString();
         }
-        public string path { get => m_Path; set => m_Path = value; }
-        public string overridePath { get => m_OverridePath; set => m_OverridePath = value; }
-        public string interactions { get => m_Interactions; set => m_Interactions = value; }
-        public string overrideInteractions { get => m_OverrideInteractions; set => m_OverrideInteractions = value; }
-        public string processors { get => m_Processors; set => m_Processors = value; }
-        public string overrideProcessors { get => m_OverrideProcessors; set => m_OverrideProcessors = value; }
-        public string groups { get => m_Groups; set => m_Groups = value; }
-        public string action { get => m_Action; set => m_Action = value; }
-        public bool isComposite { get => m_IsComposite; set => m_IsComposite = value; }
-        public bool isPartOfComposite { get => m_IsPartOfComposite; set => m_IsPartOfComposite = value; }
-        public bool hasOverrides => m_OverridePath != null || m_OverrideInteractions != null || m_OverrideProcessors != null;
+        public string path => m_Path;
         public string effectivePath => m_OverridePath ?? m_Path;
-        public string effectiveInteractions => m_OverrideInteractions ?? m_Interactions;
-        public string effectiveProcessors => m_OverrideProcessors ?? m_Processors;
-
-        public static InputBinding MaskByGroup(string group) => new InputBinding { m_Groups = group };
-
-        public static InputBinding MaskByGroups(params string[] groups) => new InputBinding { m_Groups = string.Join(Separator.ToString(), groups) };
+        internal string effectiveInteractions => m_OverrideInteractions ?? m_Interactions;
+        internal string effectiveProcessors => m_OverrideProcessors ?? m_Processors;
 
         /// <summary>True when every field set in this binding (used as a mask) matches the other binding.</summary>
-        public bool Matches(InputBinding binding)
+        internal bool Matches(InputBinding binding)
         {
             if (m_Name != null && !string.Equals(m_Name, binding.m_Name, StringComparison.OrdinalIgnoreCase))
                 return false;

@@ -10,30 +10,18 @@ namespace UnityEngine.InputSystem
         internal string m_Name;
         internal string m_Layout;
         internal string m_DisplayName;
-        internal string m_ShortDisplayName;
         internal InputDevice m_Device;
         internal InputControl m_Parent;
         internal readonly List<InputControl> m_Children = new List<InputControl>();
-        internal string[] m_Usages = Array.Empty<string>();
-        internal string[] m_Aliases = Array.Empty<string>();
-        internal bool m_Noisy;
-        internal bool m_Synthetic;
         internal int m_UpdatedFrame = -1;
 
         protected InputControl() { }
 
         public string name => m_Name;
         public string displayName => m_DisplayName ?? m_Name;
-        public string shortDisplayName => m_ShortDisplayName;
         public string layout => m_Layout;
-        public string variants => null;
         public InputDevice device => m_Device;
         public InputControl parent => m_Parent;
-        public ReadOnlyArray<InputControl> children => new ReadOnlyArray<InputControl>(m_Children.ToArray());
-        public ReadOnlyArray<string> usages => new ReadOnlyArray<string>(m_Usages);
-        public ReadOnlyArray<string> aliases => new ReadOnlyArray<string>(m_Aliases);
-        public bool noisy => m_Noisy;
-        public bool synthetic => m_Synthetic;
 
         public string path
         {
@@ -45,46 +33,6 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public InputControl this[string path]
-        {
-            get
-            {
-                var control = TryGetChildControl(path);
-                if (control == null)
-                    throw new KeyNotFoundException($"Cannot find control '{path}' as child of '{this}'");
-                return control;
-            }
-        }
-
-        public InputControl TryGetChildControl(string path)
-        {
-            if (string.IsNullOrEmpty(path))
-                return null;
-            var parts = path.Split('/');
-            InputControl current = this;
-            foreach (var part in parts)
-            {
-                if (part.Length == 0)
-                    continue;
-                InputControl next = null;
-                foreach (var child in current.m_Children)
-                {
-                    if (string.Equals(child.m_Name, part, StringComparison.OrdinalIgnoreCase))
-                    {
-                        next = child;
-                        break;
-                    }
-                }
-                if (next == null)
-                    return null;
-                current = next;
-            }
-            return current;
-        }
-
-        public TControl TryGetChildControl<TControl>(string path) where TControl : InputControl
-            => TryGetChildControl(path) as TControl;
-
         public abstract Type valueType { get; }
 
         public abstract object ReadValueAsObject();
@@ -93,8 +41,6 @@ namespace UnityEngine.InputSystem
         public virtual float EvaluateMagnitude() => -1f;
 
         public float magnitude => EvaluateMagnitude();
-
-        public bool CheckStateIsAtDefault() => IsAtDefault();
 
         internal abstract bool IsAtDefault();
 
@@ -138,7 +84,6 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         internal TValue m_Value;
-        internal TValue m_PreviousValue;
 
         public override Type valueType => typeof(TValue);
 
@@ -146,19 +91,12 @@ namespace UnityEngine.InputSystem
 
         public TValue ReadValue() => ReadCurrentValue();
 
-        public TValue ReadUnprocessedValue() => ReadCurrentValue();
-
-        public TValue ReadValueFromPreviousFrame() => m_PreviousValue;
-
-        public TValue ReadDefaultValue() => default;
-
         public override object ReadValueAsObject() => ReadValue();
 
         internal virtual TValue ReadCurrentValue() => m_Value;
 
         internal virtual void WriteValue(TValue value)
         {
-            m_PreviousValue = ReadCurrentValue();
             m_Value = value;
             m_UpdatedFrame = Time.frameCount;
             if (m_Device != null && !ReferenceEquals(m_Device, this))
@@ -188,10 +126,10 @@ namespace UnityEngine.InputSystem
             return IsActuated(control, buttonPressPoint <= 0 ? InputSystem.settings.defaultButtonPressPoint : buttonPressPoint);
         }
 
-        public static bool IsActuated(this InputControl control, float threshold = 0)
+        internal static bool IsActuated(this InputControl control, float threshold = 0)
         {
             if (control == null) throw new ArgumentNullException(nameof(control));
-            if (control.CheckStateIsAtDefault())
+            if (control.IsAtDefault())
                 return false;
             var magnitude = control.EvaluateMagnitude();
             if (magnitude < 0)
@@ -199,14 +137,6 @@ namespace UnityEngine.InputSystem
             if (Mathf.Approximately(threshold, 0))
                 return magnitude > 0;
             return magnitude >= threshold;
-        }
-
-        public static TControl FindInParentChain<TControl>(this InputControl control) where TControl : InputControl
-        {
-            for (var c = control; c != null; c = c.parent)
-                if (c is TControl t)
-                    return t;
-            return null;
         }
     }
 }

@@ -7,12 +7,11 @@ namespace UnityEngine.InputSystem
 {
     public static class InputControlPath
     {
-        public const string Wildcard = "*";
-        public const string DoubleWildcard = "**";
-        public const char Separator = '/';
+        private const string Wildcard = "*";
+        private const char Separator = '/';
 
         [Flags]
-        public enum HumanReadableStringOptions
+        internal enum HumanReadableStringOptions
         {
             None = 0,
             OmitDevice = 1 << 1,
@@ -66,21 +65,11 @@ namespace UnityEngine.InputSystem
                 !InputSystem.IsFirstLayoutBasedOnSecond(control.layout, component.layout))
                 return false;
             if (component.usage != null)
-            {
-                var found = false;
-                foreach (var usage in control.usages)
-                    if (string.Equals(usage, component.usage, StringComparison.OrdinalIgnoreCase))
-                        found = true;
-                if (!found)
-                    return false;
-            }
+                return false; // no control carries usages here
             if (component.name != null && component.name != Wildcard)
             {
                 if (string.Equals(component.name, control.name, StringComparison.OrdinalIgnoreCase))
                     return true;
-                foreach (var alias in control.aliases)
-                    if (string.Equals(alias, component.name, StringComparison.OrdinalIgnoreCase))
-                        return true;
                 if (control is InputDevice && component.layout == null &&
                     string.Equals(component.name, control.layout, StringComparison.OrdinalIgnoreCase))
                     return true;
@@ -121,18 +110,14 @@ namespace UnityEngine.InputSystem
             return false;
         }
 
-        public static InputControl TryFindControl(InputControl control, string path, int indexInPath = 0)
+        internal static InputControl TryFindControl(InputControl control, string path)
         {
             var found = TryFindControls(control, path);
             return found.Count > 0 ? found[0] : null;
         }
 
-        public static TControl TryFindControl<TControl>(InputControl control, string path, int indexInPath = 0)
-            where TControl : InputControl
-            => TryFindControl(control, path, indexInPath) as TControl;
-
         /// <summary>All controls under (and including) the given device or control that the path names.</summary>
-        public static List<InputControl> TryFindControls(InputControl root, string path)
+        internal static List<InputControl> TryFindControls(InputControl root, string path)
         {
             var result = new List<InputControl>();
             if (root == null || string.IsNullOrEmpty(path))
@@ -158,7 +143,7 @@ namespace UnityEngine.InputSystem
                     Descend(child, components, index + 1, result);
         }
 
-        public static string TryGetDeviceLayout(string path)
+        internal static string TryGetDeviceLayout(string path)
         {
             var components = Parse(path);
             if (components.Count == 0)
@@ -166,14 +151,6 @@ namespace UnityEngine.InputSystem
             if (components[0].layout != null)
                 return components[0].layout;
             return components[0].name != null && InputSystem.TryGetLayoutType(components[0].name) != null ? components[0].name : null;
-        }
-
-        public static string TryGetControlLayout(string path)
-        {
-            var components = Parse(path);
-            if (components.Count < 2)
-                return null;
-            return components[components.Count - 1].layout;
         }
 
         internal static string ControlPartOf(string path)
@@ -185,7 +162,7 @@ namespace UnityEngine.InputSystem
             return slash < 0 ? null : trimmed.Substring(slash + 1);
         }
 
-        public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None,
+        internal static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None,
             InputControl control = null)
         {
             if (string.IsNullOrEmpty(path))

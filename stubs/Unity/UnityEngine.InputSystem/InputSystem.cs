@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem.InputSystem): not the package; no device is connected (devices empty) until the game or a test adds one; layouts, processors, interactions and composites registered by the game are recorded and can be listed.
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem.InputSystem): not the package; no device is connected (devices is empty) until the game or a test adds one; the layouts, processors, interactions and composites the game registers are recorded and can be listed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +30,6 @@ namespace UnityEngine.InputSystem
             public Type type;
             public string baseLayout;
             public InputDeviceMatcher? matcher;
-            public string displayName;
         }
 
         private static readonly Dictionary<string, LayoutEntry> s_Layouts = new Dictionary<string, LayoutEntry>(StringComparer.OrdinalIgnoreCase);
@@ -38,7 +37,6 @@ namespace UnityEngine.InputSystem
         private static readonly Dictionary<string, Type> s_Interactions = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, Type> s_Composites = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
         private static readonly List<InputDevice> s_Devices = new List<InputDevice>();
-        private static readonly List<InputDevice> s_DisconnectedDevices = new List<InputDevice>();
         internal static readonly List<InputAction> s_EnabledActions = new List<InputAction>();
         private static readonly ObserverList<InputControl> s_AnyButtonPress = new ObserverList<InputControl>();
         private static int s_NextDeviceId = 1;
@@ -52,8 +50,6 @@ namespace UnityEngine.InputSystem
             AddBuiltIn("AnyKey", typeof(Controls.KeyControl), "Button");
             AddBuiltIn("Integer", typeof(Controls.IntegerControl), null);
             AddBuiltIn("Vector2", typeof(Controls.Vector2Control), null);
-            AddBuiltIn("Vector3", typeof(Controls.Vector3Control), null);
-            AddBuiltIn("Quaternion", typeof(Controls.QuaternionControl), null);
             AddBuiltIn("Delta", typeof(Controls.DeltaControl), "Vector2");
             AddBuiltIn("Stick", typeof(Controls.StickControl), "Vector2");
             AddBuiltIn("Dpad", typeof(Controls.DpadControl), "Vector2");
@@ -66,7 +62,6 @@ namespace UnityEngine.InputSystem
             AddBuiltIn("Touchscreen", typeof(Touchscreen), "Pointer");
             AddBuiltIn("Sensor", typeof(Sensor), null);
             AddBuiltIn("Gyroscope", typeof(Gyroscope), "Sensor");
-            AddBuiltIn("Accelerometer", typeof(Accelerometer), "Sensor");
             AddBuiltIn("XInputController", typeof(XInput.XInputController), "Gamepad");
             AddBuiltIn("DualShockGamepad", typeof(DualShock.DualShockGamepad), "Gamepad");
             AddBuiltIn("DualShock4GamepadHID", typeof(DualShock.DualShock4GamepadHID), "DualShockGamepad");
@@ -86,35 +81,15 @@ namespace UnityEngine.InputSystem
                     s_Settings = ScriptableObject.CreateInstance<InputSettings>();
                 return s_Settings;
             }
-            set
-            {
-                if (value == null) throw new ArgumentNullException(nameof(value));
-                s_Settings = value;
-                onSettingsChange?.Invoke();
-            }
         }
 
-        public static event Action onSettingsChange;
-
-        public static Version version => new Version(1, 7, 0);
-
-        public static float pollingFrequency { get; set; } = 60;
-
         public static ReadOnlyArray<InputDevice> devices => new ReadOnlyArray<InputDevice>(s_Devices.ToArray());
-
-        public static ReadOnlyArray<InputDevice> disconnectedDevices => new ReadOnlyArray<InputDevice>(s_DisconnectedDevices.ToArray());
 
         public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
 
         public static event Action<object, InputActionChange> onActionChange;
 
-        public static event Action<string, InputControlLayoutChange> onLayoutChange;
-
-        public static event Action onBeforeUpdate;
-
-        public static event Action onAfterUpdate;
-
-        /// <summary>Raised with a button control when a test or the game presses a button of an added device.</summary>
+        /// <summary>Reports each button of an added device that gets pressed (by InputState.Change or QueueStateEvent).</summary>
         public static IObservable<InputControl> onAnyButtonPress => s_AnyButtonPress;
 
         internal static void NotifyActionChange(object actionOrMap, InputActionChange change)
@@ -146,7 +121,7 @@ namespace UnityEngine.InputSystem
 
         private static void NotifyButtonPresses(InputControl control)
         {
-            if (control is Controls.ButtonControl button && button.wasPressedThisFrame && button.isPressed && !button.synthetic)
+            if (control is Controls.ButtonControl button && button.wasPressedThisFrame && button.isPressed)
                 s_AnyButtonPress.Notify(button);
             foreach (var child in control.m_Children)
                 NotifyButtonPresses(child);
@@ -163,77 +138,27 @@ namespace UnityEngine.InputSystem
         // ---- Layouts
 
         public static void RegisterLayout<T>(string name = null, InputDeviceMatcher? matches = null) where T : InputControl
-            => RegisterLayout(typeof(T), name, matches);
-
-        public static void RegisterLayout(Type type, string name = null, InputDeviceMatcher? matches = null)
         {
-            if (type == null) throw new ArgumentNullException(nameof(type));
+            var type = typeof(T);
             if (string.IsNullOrEmpty(name))
                 name = type.Name;
-            var existed = s_Layouts.ContainsKey(name);
             string baseLayout = null;
-            for (var t = type.BaseType; t != null && t != typeof(object); t = t.BaseType)
-            {
-                var entry = s_Layouts.Values.FirstOrDefault(e => e.type == t);
-                if (entry != null)
-                {
-                    baseLayout = entry.name;
-                    break;
-                }
-            }
-            var attribute = (InputControlLayoutAttribute)Attribute.GetCustomAttribute(type, typeof(InputControlLayoutAttribute), false);
-            s_Layouts[name] = new LayoutEntry
-            {
-                name = name,
-                type = type,
-                baseLayout = baseLayout,
-                matcher = matches,
-                displayName = attribute?.displayName,
-            };
-            onLayoutChange?.Invoke(name, existed ? InputControlLayoutChange.Replaced : InputControlLayoutChange.Added);
-        }
-
-        public static void RegisterLayoutMatcher(string layoutName, InputDeviceMatcher matcher)
-        {
-            if (s_Layouts.TryGetValue(layoutName, out var entry))
-                entry.matcher = matcher;
-        }
-
-        public static void RegisterLayoutMatcher<TDevice>(InputDeviceMatcher matcher) where TDevice : InputDevice
-        {
-            var entry = s_Layouts.Values.FirstOrDefault(e => e.type == typeof(TDevice));
-            if (entry != null)
-                entry.matcher = matcher;
+            for (var t = type.BaseType; t != null && t != typeof(object) && baseLayout == null; t = t.BaseType)
+                baseLayout = s_Layouts.Values.FirstOrDefault(e => e.type == t)?.name;
+            s_Layouts[name] = new LayoutEntry { name = name, type = type, baseLayout = baseLayout, matcher = matches };
         }
 
         public static void RemoveLayout(string name)
         {
             if (name == null) throw new ArgumentNullException(nameof(name));
-            if (s_Layouts.Remove(name))
-                onLayoutChange?.Invoke(name, InputControlLayoutChange.Removed);
+            s_Layouts.Remove(name);
         }
 
+        /// <summary>The names of the registered layouts (built-in and the game's).</summary>
         public static IEnumerable<string> ListLayouts() => s_Layouts.Keys.ToList();
-
-        public static IEnumerable<string> ListLayoutsBasedOn(string baseLayout)
-            => s_Layouts.Keys.Where(l => !string.Equals(l, baseLayout, StringComparison.OrdinalIgnoreCase) && IsFirstLayoutBasedOnSecond(l, baseLayout)).ToList();
 
         internal static Type TryGetLayoutType(string name)
             => name != null && s_Layouts.TryGetValue(name, out var entry) ? entry.type : null;
-
-        public static InputControlLayout LoadLayout(string name)
-            => name != null && s_Layouts.TryGetValue(name, out var entry)
-                ? new InputControlLayout(entry.name, entry.type, entry.baseLayout, entry.displayName)
-                : null;
-
-        public static InputControlLayout LoadLayout<TControl>() where TControl : InputControl
-        {
-            var entry = s_Layouts.Values.FirstOrDefault(e => e.type == typeof(TControl));
-            return entry == null ? null : new InputControlLayout(entry.name, entry.type, entry.baseLayout, entry.displayName);
-        }
-
-        public static string GetNameOfBaseLayout(string layoutName)
-            => layoutName != null && s_Layouts.TryGetValue(layoutName, out var entry) ? entry.baseLayout : null;
 
         /// <summary>True when the first layout is the second or derives from it (names compared without case).</summary>
         public static bool IsFirstLayoutBasedOnSecond(string firstLayoutName, string secondLayoutName)
@@ -251,7 +176,7 @@ namespace UnityEngine.InputSystem
             return false;
         }
 
-        public static string TryFindMatchingLayout(InputDeviceDescription deviceDescription)
+        private static string FindMatchingLayout(InputDeviceDescription description)
         {
             string best = null;
             var bestScore = 0f;
@@ -259,7 +184,7 @@ namespace UnityEngine.InputSystem
             {
                 if (entry.matcher == null)
                     continue;
-                var score = entry.matcher.Value.MatchPercentage(deviceDescription);
+                var score = entry.matcher.Value.MatchPercentage(description);
                 if (score > bestScore)
                 {
                     best = entry.name;
@@ -271,37 +196,19 @@ namespace UnityEngine.InputSystem
 
         // ---- Processors, interactions, composites
 
-        public static void RegisterProcessor<T>(string name = null) => RegisterProcessor(typeof(T), name);
-
-        public static void RegisterProcessor(Type type, string name = null)
-        {
-            if (type == null) throw new ArgumentNullException(nameof(type));
-            s_Processors[TrimName(name, type, "Processor")] = type;
-        }
+        public static void RegisterProcessor<T>(string name = null) => s_Processors[TrimName(name, typeof(T), "Processor")] = typeof(T);
 
         public static Type TryGetProcessor(string name) => name != null && s_Processors.TryGetValue(name, out var type) ? type : null;
 
         public static IEnumerable<string> ListProcessors() => s_Processors.Keys.ToList();
 
-        public static void RegisterInteraction<T>(string name = null) => RegisterInteraction(typeof(T), name);
-
-        public static void RegisterInteraction(Type type, string name = null)
-        {
-            if (type == null) throw new ArgumentNullException(nameof(type));
-            s_Interactions[TrimName(name, type, "Interaction")] = type;
-        }
+        public static void RegisterInteraction<T>(string name = null) => s_Interactions[TrimName(name, typeof(T), "Interaction")] = typeof(T);
 
         public static Type TryGetInteraction(string name) => name != null && s_Interactions.TryGetValue(name, out var type) ? type : null;
 
         public static IEnumerable<string> ListInteractions() => s_Interactions.Keys.ToList();
 
-        public static void RegisterBindingComposite<T>(string name = null) => RegisterBindingComposite(typeof(T), name);
-
-        public static void RegisterBindingComposite(Type type, string name)
-        {
-            if (type == null) throw new ArgumentNullException(nameof(type));
-            s_Composites[TrimName(name, type, "Composite")] = type;
-        }
+        public static void RegisterBindingComposite<T>(string name = null) => s_Composites[TrimName(name, typeof(T), "Composite")] = typeof(T);
 
         public static Type TryGetBindingComposite(string name) => name != null && s_Composites.TryGetValue(name, out var type) ? type : null;
 
@@ -319,7 +226,7 @@ namespace UnityEngine.InputSystem
 
         // ---- Devices
 
-        /// <summary>Adds a device of the given type (what a test does to connect one); raises onDeviceChange(Added).</summary>
+        /// <summary>Adds a device of the given type: what a test does to connect one. Raises onDeviceChange(Added).</summary>
         public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice
         {
             var entry = s_Layouts.Values.FirstOrDefault(e => e.type == typeof(TDevice));
@@ -342,7 +249,7 @@ namespace UnityEngine.InputSystem
         public static InputDevice AddDevice(InputDeviceDescription description)
         {
             if (description.empty) throw new ArgumentException("Description cannot be empty", nameof(description));
-            var layout = TryFindMatchingLayout(description);
+            var layout = FindMatchingLayout(description);
             if (layout == null)
                 throw new ArgumentException($"Cannot find layout matching device description '{description}'", nameof(description));
             var entry = s_Layouts[layout];
@@ -358,10 +265,8 @@ namespace UnityEngine.InputSystem
                 return;
             if (device.m_DeviceId == InputDevice.InvalidDeviceId)
                 device.m_DeviceId = s_NextDeviceId++;
-            s_DisconnectedDevices.Remove(device);
             s_Devices.Add(device);
             device.m_Added = true;
-            device.CallOnAdded();
             device.MakeCurrent();
             onDeviceChange?.Invoke(device, InputDeviceChange.Added);
         }
@@ -420,32 +325,6 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        public static InputDevice GetDevice(string nameOrLayout)
-        {
-            foreach (var device in s_Devices)
-                if (string.Equals(device.name, nameOrLayout, StringComparison.OrdinalIgnoreCase) ||
-                    IsFirstLayoutBasedOnSecond(device.layout, nameOrLayout))
-                    return device;
-            return null;
-        }
-
-        public static TDevice GetDevice<TDevice>() where TDevice : InputDevice
-        {
-            TDevice result = null;
-            foreach (var device in s_Devices)
-                if (device is TDevice typed && (result == null || typed.lastUpdateTime > result.lastUpdateTime))
-                    result = typed;
-            return result;
-        }
-
-        public static void ResetDevice(InputDevice device, bool alsoResetDontResetControls = false)
-        {
-            if (device == null) throw new ArgumentNullException(nameof(device));
-            foreach (var control in device.allControls)
-                control.WriteValueFromObject(null);
-            onDeviceChange?.Invoke(device, InputDeviceChange.SoftReset);
-        }
-
         /// <summary>Writes the state into the device at once (there is no event queue).</summary>
         public static void QueueStateEvent<TState>(InputDevice device, TState state, double time = -1)
             where TState : struct, IInputStateTypeInfo
@@ -456,85 +335,20 @@ namespace UnityEngine.InputSystem
             InputState.Change(device, state);
         }
 
-        public static void QueueDeltaStateEvent<TDelta>(InputControl control, TDelta delta, double time = -1)
-            where TDelta : struct
-        {
-            if (control == null) throw new ArgumentNullException(nameof(control));
-            if (control is InputControl<TDelta> typed)
-            {
-                typed.WriteValue(delta);
-                NotifyControlChanged(control);
-            }
-        }
-
-        /// <summary>Runs an input update: polls the devices that ask for it (IInputUpdateCallbackReceiver).</summary>
+        /// <summary>An input update, as the engine runs it each frame: polls the devices that ask for it (IInputUpdateCallbackReceiver).</summary>
         public static void Update()
         {
-            onBeforeUpdate?.Invoke();
             foreach (var device in s_Devices.ToArray())
                 if (device is IInputUpdateCallbackReceiver receiver)
                     receiver.OnUpdate();
-            onAfterUpdate?.Invoke();
         }
-
-        public static void PauseHaptics()
-        {
-            foreach (var device in s_Devices)
-                if (device is Haptics.IHaptics haptics)
-                    haptics.PauseHaptics();
-        }
-
-        public static void ResumeHaptics()
-        {
-            foreach (var device in s_Devices)
-                if (device is Haptics.IHaptics haptics)
-                    haptics.ResumeHaptics();
-        }
-
-        public static void ResetHaptics()
-        {
-            foreach (var device in s_Devices)
-                if (device is Haptics.IHaptics haptics)
-                    haptics.ResetHaptics();
-        }
-    }
-
-    public enum InputControlLayoutChange
-    {
-        Added,
-        Removed,
-        Replaced,
     }
 
     public class InputSettings : ScriptableObject
     {
-        public enum UpdateMode
-        {
-            ProcessEventsInDynamicUpdate = 1,
-            ProcessEventsInFixedUpdate,
-            ProcessEventsManually,
-        }
-
-        public enum BackgroundBehavior
-        {
-            ResetAndDisableNonBackgroundDevices = 0,
-            ResetAndDisableAllDevices = 1,
-            IgnoreFocus = 2,
-        }
-
-        public UpdateMode updateMode { get; set; } = UpdateMode.ProcessEventsInDynamicUpdate;
-        public BackgroundBehavior backgroundBehavior { get; set; }
-        public bool compensateForScreenOrientation { get; set; }
-        public float defaultDeadzoneMin { get; set; } = 0.125f;
-        public float defaultDeadzoneMax { get; set; } = 0.925f;
         public float defaultButtonPressPoint { get; set; } = 0.5f;
         public float buttonReleaseThreshold { get; set; } = 0.75f;
         public float defaultTapTime { get; set; } = 0.2f;
-        public float defaultSlowTapTime { get; set; } = 0.5f;
         public float defaultHoldTime { get; set; } = 0.4f;
-        public float tapRadius { get; set; } = 5;
-        public float multiTapDelayTime { get; set; } = 0.75f;
-        public int maxEventBytesPerUpdate { get; set; } = 5 * 1024 * 1024;
-        public int maxQueuedEventsPerUpdate { get; set; } = 1000;
     }
 }

@@ -1,7 +1,6 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem.Users.InputUser): not the package; users and their paired devices kept in a plain list, no platform accounts.
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem.Users.InputUser): not the package; users and the devices paired with them are kept in a plain list; there are no platform accounts.
 using System;
 using System.Collections.Generic;
-using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem.Users
@@ -32,28 +31,8 @@ namespace UnityEngine.InputSystem.Users
         UnpairCurrentDevicesFromUser = 1 << 3,
     }
 
-    public struct InputUserAccountHandle : IEquatable<InputUserAccountHandle>
-    {
-        public string apiName { get; }
-        public ulong handle { get; }
-
-        public InputUserAccountHandle(string apiName, ulong handle)
-        {
-            this.apiName = apiName;
-            this.handle = handle;
-        }
-
-        public bool Equals(InputUserAccountHandle other) => apiName == other.apiName && handle == other.handle;
-        public override bool Equals(object obj) => obj is InputUserAccountHandle other && Equals(other);
-        public override int GetHashCode() => HashCode.Combine(apiName, handle);
-        public static bool operator ==(InputUserAccountHandle left, InputUserAccountHandle right) => left.Equals(right);
-        public static bool operator !=(InputUserAccountHandle left, InputUserAccountHandle right) => !left.Equals(right);
-    }
-
     public struct InputUser : IEquatable<InputUser>
     {
-        public const uint InvalidId = 0;
-
         private sealed class UserData
         {
             public uint id;
@@ -64,7 +43,6 @@ namespace UnityEngine.InputSystem.Users
 
         private static readonly List<UserData> s_Users = new List<UserData>();
         private static uint s_NextId = 1;
-        private static int s_ListenForUnpaired;
 
         private readonly uint m_Id;
 
@@ -84,28 +62,10 @@ namespace UnityEngine.InputSystem.Users
             }
         }
 
-        public bool valid => m_Id != InvalidId && data != null;
-        public uint id => m_Id;
-        public int index
-        {
-            get
-            {
-                for (var i = 0; i < s_Users.Count; ++i)
-                    if (s_Users[i].id == m_Id)
-                        return i;
-                return -1;
-            }
-        }
-        public InputUserAccountHandle? platformUserAccountHandle => null;
-        public string platformUserAccountName => null;
-        public string platformUserAccountId => null;
+        public bool valid => m_Id != 0 && data != null;
 
         public ReadOnlyArray<InputDevice> pairedDevices
             => new ReadOnlyArray<InputDevice>(data?.devices.ToArray() ?? Array.Empty<InputDevice>());
-
-        public ReadOnlyArray<InputDevice> lostDevices => new ReadOnlyArray<InputDevice>(Array.Empty<InputDevice>());
-
-        public IInputActionCollection actions => data?.actions;
 
         public InputControlScheme? controlScheme => data?.controlScheme;
 
@@ -122,17 +82,17 @@ namespace UnityEngine.InputSystem.Users
 
         public static event Action<InputUser, InputUserChange, InputDevice> onChange;
 
-        public static int listenForUnpairedDeviceActivity
+        internal static InputUser CreateUserWithoutPairedDevices()
         {
-            get => s_ListenForUnpaired;
-            set
-            {
-                if (value < 0) throw new ArgumentOutOfRangeException(nameof(value));
-                s_ListenForUnpaired = value;
-            }
+            var d = new UserData { id = s_NextId++ };
+            s_Users.Add(d);
+            var user = new InputUser(d.id);
+            onChange?.Invoke(user, InputUserChange.Added, null);
+            return user;
         }
 
-        public void AssociateActionsWithUser(IInputActionCollection actions)
+        /// <summary>Ties the actions to the user: they then listen only to the user's paired devices.</summary>
+        internal void AssociateActionsWithUser(IInputActionCollection actions)
         {
             var d = data ?? throw new InvalidOperationException("User is not valid");
             d.actions = actions;
@@ -141,44 +101,23 @@ namespace UnityEngine.InputSystem.Users
             onChange?.Invoke(this, InputUserChange.ControlsChanged, null);
         }
 
-        public ControlSchemeChangeSyntax ActivateControlScheme(string schemeName)
-        {
-            var d = data ?? throw new InvalidOperationException("User is not valid");
-            if (string.IsNullOrEmpty(schemeName))
-            {
-                d.controlScheme = null;
-            }
-            else
-            {
-                InputControlScheme? found = null;
-                if (d.actions != null)
-                    foreach (var scheme in d.actions.controlSchemes)
-                        if (string.Equals(scheme.name, schemeName, StringComparison.OrdinalIgnoreCase))
-                            found = scheme;
-                d.controlScheme = found ?? throw new ArgumentException($"Cannot find control scheme '{schemeName}' in actions '{d.actions}'", nameof(schemeName));
-            }
-            onChange?.Invoke(this, InputUserChange.ControlSchemeChanged, null);
-            return new ControlSchemeChangeSyntax(m_Id);
-        }
-
-        public ControlSchemeChangeSyntax ActivateControlScheme(InputControlScheme scheme)
+        public void ActivateControlScheme(InputControlScheme scheme)
         {
             var d = data ?? throw new InvalidOperationException("User is not valid");
             d.controlScheme = scheme;
-            if (d.actions != null)
-                d.actions.bindingMask = InputBinding.MaskByGroup(scheme.bindingGroup);
             onChange?.Invoke(this, InputUserChange.ControlSchemeChanged, null);
-            return new ControlSchemeChangeSyntax(m_Id);
         }
 
-        public void UnpairDevice(InputDevice device)
+        internal void ActivateControlScheme(string schemeName)
         {
-            var d = data;
-            if (d == null || !d.devices.Remove(device))
-                return;
+            var d = data ?? throw new InvalidOperationException("User is not valid");
+            InputControlScheme? found = null;
             if (d.actions != null)
-                d.actions.devices = pairedDevices;
-            onChange?.Invoke(this, InputUserChange.DeviceUnpaired, device);
+                foreach (var scheme in d.actions.controlSchemes)
+                    if (string.Equals(scheme.name, schemeName, StringComparison.OrdinalIgnoreCase))
+                        found = scheme;
+            if (found != null)
+                ActivateControlScheme(found.Value);
         }
 
         public void UnpairDevices()
@@ -187,10 +126,15 @@ namespace UnityEngine.InputSystem.Users
             if (d == null)
                 return;
             foreach (var device in d.devices.ToArray())
-                UnpairDevice(device);
+            {
+                d.devices.Remove(device);
+                if (d.actions != null)
+                    d.actions.devices = pairedDevices;
+                onChange?.Invoke(this, InputUserChange.DeviceUnpaired, device);
+            }
         }
 
-        public void UnpairDevicesAndRemoveUser()
+        internal void UnpairDevicesAndRemoveUser()
         {
             UnpairDevices();
             var d = data;
@@ -200,25 +144,16 @@ namespace UnityEngine.InputSystem.Users
             onChange?.Invoke(this, InputUserChange.Removed, null);
         }
 
-        public static InputUser CreateUserWithoutPairedDevices()
-        {
-            var d = new UserData { id = s_NextId++ };
-            s_Users.Add(d);
-            var user = new InputUser(d.id);
-            onChange?.Invoke(user, InputUserChange.Added, null);
-            return user;
-        }
-
-        /// <summary>Pairs the device with the user (a new user when the given one is not valid).</summary>
+        /// <summary>Pairs the device with the user (a new user when the given one is not valid); raises onChange(DevicePaired).</summary>
         public static InputUser PerformPairingWithDevice(InputDevice device, InputUser user = default,
             InputUserPairingOptions options = InputUserPairingOptions.None)
         {
             if (device == null) throw new ArgumentNullException(nameof(device));
             if (!user.valid)
                 user = CreateUserWithoutPairedDevices();
-            var d = user.data;
             if ((options & InputUserPairingOptions.UnpairCurrentDevicesFromUser) != 0)
                 user.UnpairDevices();
+            var d = user.data;
             if (!d.devices.Contains(device))
             {
                 d.devices.Add(device);
@@ -229,20 +164,17 @@ namespace UnityEngine.InputSystem.Users
             return user;
         }
 
-        public static InputUser? FindUserPairedToDevice(InputDevice device)
-        {
-            foreach (var d in s_Users)
-                if (d.devices.Contains(device))
-                    return new InputUser(d.id);
-            return null;
-        }
-
         public static InputControlList<InputDevice> GetUnpairedInputDevices()
         {
             var list = new InputControlList<InputDevice>();
             foreach (var device in InputSystem.devices)
-                if (FindUserPairedToDevice(device) == null)
+            {
+                var paired = false;
+                foreach (var d in s_Users)
+                    paired |= d.devices.Contains(device);
+                if (!paired)
                     list.Add(device);
+            }
             return list;
         }
 
@@ -251,45 +183,27 @@ namespace UnityEngine.InputSystem.Users
         public override int GetHashCode() => (int)m_Id;
         public static bool operator ==(InputUser left, InputUser right) => left.m_Id == right.m_Id;
         public static bool operator !=(InputUser left, InputUser right) => left.m_Id != right.m_Id;
-        public override string ToString() => valid ? $"User #{index}" : "<Invalid>";
-
-        public struct ControlSchemeChangeSyntax
-        {
-            private readonly uint m_UserId;
-            internal ControlSchemeChangeSyntax(uint userId) { m_UserId = userId; }
-            public ControlSchemeChangeSyntax AndPairRemainingDevices() => this;
-        }
+        public override string ToString() => valid ? $"User #{m_Id}" : "<Invalid>";
     }
 }
 
 namespace UnityEngine.InputSystem
 {
     /// <summary>A list of controls (the package's pooled list; a plain list here).</summary>
-    public struct InputControlList<TControl> : IList<TControl>, IReadOnlyList<TControl>, IDisposable
+    public struct InputControlList<TControl> : IReadOnlyList<TControl>, IDisposable
         where TControl : InputControl
     {
         private List<TControl> m_List;
 
-        private List<TControl> List => m_List ??= new List<TControl>();
-
         public int Count => m_List?.Count ?? 0;
-        public int Capacity { get => List.Capacity; set => List.Capacity = value; }
-        public bool IsReadOnly => false;
 
-        public TControl this[int index] { get => List[index]; set => List[index] = value; }
+        public TControl this[int index] => m_List[index];
 
-        public void Add(TControl item) => List.Add(item);
-        public void Clear() => m_List?.Clear();
-        public bool Contains(TControl item) => m_List != null && m_List.Contains(item);
-        public void CopyTo(TControl[] array, int arrayIndex) => List.CopyTo(array, arrayIndex);
-        public int IndexOf(TControl item) => m_List?.IndexOf(item) ?? -1;
-        public void Insert(int index, TControl item) => List.Insert(index, item);
-        public bool Remove(TControl item) => m_List != null && m_List.Remove(item);
-        public void RemoveAt(int index) => List.RemoveAt(index);
-        public TControl[] ToArray() => m_List?.ToArray() ?? Array.Empty<TControl>();
+        public void Add(TControl item) => (m_List ??= new List<TControl>()).Add(item);
+
         public void Dispose() => m_List = null;
 
-        public IEnumerator<TControl> GetEnumerator() => List.GetEnumerator();
+        public IEnumerator<TControl> GetEnumerator() => (m_List ?? new List<TControl>()).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

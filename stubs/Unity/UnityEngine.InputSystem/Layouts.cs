@@ -43,22 +43,8 @@ namespace UnityEngine.InputSystem.Layouts
 
         public bool empty => m_Patterns == null || m_Patterns.Length == 0;
 
-        public IEnumerable<KeyValuePair<string, object>> patterns
-        {
-            get
-            {
-                if (m_Patterns == null)
-                    yield break;
-                foreach (var p in m_Patterns)
-                    yield return new KeyValuePair<string, object>(p.Key, p.Value);
-            }
-        }
-
         public InputDeviceMatcher WithInterface(string pattern, bool supportRegex = true) => With("interface", pattern);
-        public InputDeviceMatcher WithDeviceClass(string pattern, bool supportRegex = true) => With("deviceClass", pattern);
-        public InputDeviceMatcher WithManufacturer(string pattern, bool supportRegex = true) => With("manufacturer", pattern);
         public InputDeviceMatcher WithProduct(string pattern, bool supportRegex = true) => With("product", pattern);
-        public InputDeviceMatcher WithVersion(string pattern, bool supportRegex = true) => With("version", pattern);
 
         private InputDeviceMatcher With(string key, string pattern)
         {
@@ -170,24 +156,5 @@ namespace UnityEngine.InputSystem.Layouts
         public bool updateBeforeRender { get; set; }
         public bool canRunInBackground { get; set; }
         public bool isNoisy { get; set; }
-    }
-
-    /// <summary>A registered layout: its name, its type and the layout it is based on.</summary>
-    public class InputControlLayout
-    {
-        internal InputControlLayout(string name, Type type, string baseLayout, string displayName)
-        {
-            this.name = name;
-            this.type = type;
-            this.baseLayouts = baseLayout == null ? Array.Empty<string>() : new[] { baseLayout };
-            this.displayName = displayName;
-        }
-
-        public string name { get; }
-        public string displayName { get; }
-        public Type type { get; }
-        public IReadOnlyList<string> baseLayouts { get; }
-        public bool isDeviceLayout => typeof(InputDevice).IsAssignableFrom(type);
-        public bool isControlLayout => !isDeviceLayout;
     }
 }

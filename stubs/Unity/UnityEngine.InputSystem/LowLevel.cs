@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem.LowLevel): not the package; state writes go straight to the controls' values.
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem.LowLevel): not the package; there is no event queue, state writes go straight into the controls' values.
 using System;
 using UnityEngine.InputSystem.Controls;
 
@@ -14,18 +14,6 @@ namespace UnityEngine.InputSystem.LowLevel
         FourCC format { get; }
     }
 
-    [Flags]
-    public enum InputUpdateType
-    {
-        None = 0,
-        Dynamic = 1 << 0,
-        Fixed = 1 << 1,
-        BeforeRender = 1 << 2,
-        Editor = 1 << 3,
-        Manual = 1 << 4,
-        Default = Dynamic | Fixed | Editor,
-    }
-
     public struct FourCC : IEquatable<FourCC>
     {
         private readonly int m_Code;
@@ -35,11 +23,6 @@ namespace UnityEngine.InputSystem.LowLevel
         public FourCC(char a, char b = ' ', char c = ' ', char d = ' ')
         {
             m_Code = (a << 24) | (b << 16) | (c << 8) | d;
-        }
-
-        public FourCC(string str)
-            : this(str.Length > 0 ? str[0] : ' ', str.Length > 1 ? str[1] : ' ', str.Length > 2 ? str[2] : ' ', str.Length > 3 ? str[3] : ' ')
-        {
         }
 
         public static implicit operator int(FourCC fourCC) => fourCC.m_Code;
@@ -53,14 +36,6 @@ namespace UnityEngine.InputSystem.LowLevel
         public override int GetHashCode() => m_Code;
         public static bool operator ==(FourCC left, FourCC right) => left.m_Code == right.m_Code;
         public static bool operator !=(FourCC left, FourCC right) => left.m_Code != right.m_Code;
-    }
-
-    /// <summary>A pointer to a queued event; nothing is ever queued, so it is always invalid here.</summary>
-    public struct InputEventPtr
-    {
-        public bool valid => false;
-        public double time => 0;
-        public int deviceId => InputDevice.InvalidDeviceId;
     }
 
     public enum MouseButton
@@ -98,30 +73,24 @@ namespace UnityEngine.InputSystem.LowLevel
 
     public static class InputState
     {
-        public static double currentTime => Time.realtimeSinceStartup;
-
-        public static InputUpdateType currentUpdateType => InputUpdateType.Dynamic;
-
-        /// <summary>Writes the value into the control at once (no event queue).</summary>
-        public static void Change<TValue>(InputControl<TValue> control, TValue value, InputUpdateType updateType = default, InputEventPtr eventPtr = default)
-            where TValue : struct
+        /// <summary>Writes the value into the control at once, then feeds the enabled actions bound to it.</summary>
+        public static void Change<TValue>(InputControl<TValue> control, TValue value) where TValue : struct
         {
             if (control == null) throw new ArgumentNullException(nameof(control));
             control.WriteValue(value);
             InputSystem.NotifyControlChanged(control);
         }
 
-        /// <summary>Writes a whole device state; mouse states go into the mouse's controls.</summary>
-        public static void Change<TState>(InputDevice device, TState state, InputUpdateType updateType = default, InputEventPtr eventPtr = default)
-            where TState : struct
+        /// <summary>Writes a whole device state (a MouseState goes into a mouse's controls), then feeds the bound actions.</summary>
+        public static void Change<TState>(InputDevice device, TState state) where TState : struct
         {
             if (device == null) throw new ArgumentNullException(nameof(device));
-            InputDeviceStateWriter.Write(device, state);
+            DeviceState.Write(device, state);
             InputSystem.NotifyControlChanged(device);
         }
     }
 
-    internal static class InputDeviceStateWriter
+    internal static class DeviceState
     {
         internal static void Write<TState>(InputDevice device, TState state) where TState : struct
         {
@@ -139,7 +108,6 @@ namespace UnityEngine.InputSystem.LowLevel
                 mouse.press.WriteValue((mouseState.buttons & 1) != 0 ? 1f : 0f);
             }
             device.m_UpdatedFrame = Time.frameCount;
-            device.m_LastUpdateTime = Time.realtimeSinceStartup;
         }
 
         private static void WriteButton(ButtonControl button, ushort buttons, MouseButton which)
@@ -172,18 +140,11 @@ namespace UnityEngine.InputSystem
 {
     public static class InputDeviceStateExtensions
     {
-        /// <summary>Copies the device's current state (mouse states are rebuilt from the controls).</summary>
+        /// <summary>Copies the device's current state (a mouse's state is rebuilt from its controls).</summary>
         public static void CopyState<TState>(this InputDevice device, ref TState state) where TState : struct
         {
             if (device == null) throw new ArgumentNullException(nameof(device));
-            state = LowLevel.InputDeviceStateWriter.Read<TState>(device);
-        }
-
-        public static TState CopyState<TState>(this InputDevice device) where TState : struct
-        {
-            var state = default(TState);
-            CopyState(device, ref state);
-            return state;
+            state = LowLevel.DeviceState.Read<TState>(device);
         }
     }
 }

@@ -81,23 +81,4 @@ namespace UnityEngine.InputSystem.Utilities
             public void Dispose() { }
         }
     }
-
-    public static class ReadOnlyArrayExtensions
-    {
-        public static bool Contains<TValue>(this ReadOnlyArray<TValue> array, TValue value) where TValue : IEquatable<TValue>
-        {
-            for (var i = 0; i < array.Count; ++i)
-                if (array[i].Equals(value))
-                    return true;
-            return false;
-        }
-
-        public static bool ContainsReference<TValue>(this ReadOnlyArray<TValue> array, TValue value) where TValue : class
-        {
-            for (var i = 0; i < array.Count; ++i)
-                if (ReferenceEquals(array[i], value))
-                    return true;
-            return false;
-        }
-    }
 }
