@@ -33,6 +33,7 @@ namespace UnityEngine.EventSystems
 
         [SerializeField] GameObject m_FirstSelected;
         [SerializeField] bool m_sendNavigationEvents = true;
+        [SerializeField] int m_DragThreshold = 10;
 
         GameObject m_CurrentSelected;
         bool m_SelectionGuard;
@@ -56,7 +57,17 @@ namespace UnityEngine.EventSystems
             set => m_sendNavigationEvents = value;
         }
 
+        public int pixelDragThreshold
+        {
+            get => m_DragThreshold;
+            set => m_DragThreshold = value;
+        }
+
         public bool alreadySelecting => m_SelectionGuard;
+
+        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
+
+        public bool IsPointerOverGameObject(int pointerId) => m_CurrentInputModule != null && m_CurrentInputModule.IsPointerOverGameObject(pointerId);
 
         public void UpdateModules()
         {

@@ -259,12 +259,14 @@ namespace UnityEngine.UI
         protected void CalcAlongAxis(int axis, bool isVertical)
         {
             bool controlSize = axis == 0 ? m_ChildControlWidth : m_ChildControlHeight;
+            bool childForceExpandSize = axis == 0 ? m_ChildForceExpandWidth : m_ChildForceExpandHeight;
             bool alongOtherAxis = isVertical ^ (axis == 1);
             float totalMin = 0, totalPreferred = 0, totalFlexible = 0;
             var children = rectChildren;
             for (int i = 0; i < children.Count; i++)
             {
                 GetChildSizes(children[i], axis, controlSize, out float min, out float preferred, out float flexible);
+                if (childForceExpandSize) flexible = Mathf.Max(flexible, 1);
                 if (alongOtherAxis)
                 {
                     totalMin = Mathf.Max(min, totalMin);
