@@ -1,6 +1,7 @@
 // Stand-in for Unity's UI package (UnityEngine.UI layout: the layout interfaces, LayoutElement, LayoutGroup,
-// HorizontalLayoutGroup, GridLayoutGroup, ContentSizeFitter, LayoutRebuilder, LayoutUtility): not the engine; a plain layout pass that places the
-// children of a group in a row, a column or a grid from their preferred sizes and fits a rect to its content.
+// HorizontalLayoutGroup, GridLayoutGroup, ContentSizeFitter, LayoutRebuilder): not the engine; a plain layout
+// pass that places the children of a group in a row or a grid from their preferred and flexible sizes (no
+// padding or child alignment) and fits a rect to its content.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 

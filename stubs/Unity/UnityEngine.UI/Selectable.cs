@@ -308,9 +308,14 @@ namespace UnityEngine.UI
             if (sel != null && sel.IsActive()) eventData.selectedObject = sel.gameObject;
         }
 
+        // A Slider or Scrollbar moved along its own axis changes its value instead of the selection.
+        internal virtual bool MovesAlong(bool horizontal) => false;
+        internal virtual void StepAlong(bool towardsEnd) { }
+
         public virtual Selectable FindSelectableOnLeft()
         {
             if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnLeft;
+            if (m_Navigation.mode == Navigation.Mode.Automatic && MovesAlong(true)) return null;
             if ((m_Navigation.mode & Navigation.Mode.Horizontal) != 0) return FindSelectable(transform.rotation * Vector3.left);
             return null;
         }
@@ -318,6 +323,7 @@ namespace UnityEngine.UI
         public virtual Selectable FindSelectableOnRight()
         {
             if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnRight;
+            if (m_Navigation.mode == Navigation.Mode.Automatic && MovesAlong(true)) return null;
             if ((m_Navigation.mode & Navigation.Mode.Horizontal) != 0) return FindSelectable(transform.rotation * Vector3.right);
             return null;
         }
@@ -325,6 +331,7 @@ namespace UnityEngine.UI
         public virtual Selectable FindSelectableOnUp()
         {
             if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnUp;
+            if (m_Navigation.mode == Navigation.Mode.Automatic && MovesAlong(false)) return null;
             if ((m_Navigation.mode & Navigation.Mode.Vertical) != 0) return FindSelectable(transform.rotation * Vector3.up);
             return null;
         }
@@ -332,19 +339,25 @@ namespace UnityEngine.UI
         public virtual Selectable FindSelectableOnDown()
         {
             if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnDown;
+            if (m_Navigation.mode == Navigation.Mode.Automatic && MovesAlong(false)) return null;
             if ((m_Navigation.mode & Navigation.Mode.Vertical) != 0) return FindSelectable(transform.rotation * Vector3.down);
             return null;
         }
 
         public virtual void OnMove(AxisEventData eventData)
         {
+            Selectable next;
+            bool horizontal, towardsEnd;
             switch (eventData.moveDir)
             {
-                case MoveDirection.Right: Navigate(eventData, FindSelectableOnRight()); break;
-                case MoveDirection.Up: Navigate(eventData, FindSelectableOnUp()); break;
-                case MoveDirection.Left: Navigate(eventData, FindSelectableOnLeft()); break;
-                case MoveDirection.Down: Navigate(eventData, FindSelectableOnDown()); break;
+                case MoveDirection.Right: next = FindSelectableOnRight(); horizontal = true; towardsEnd = true; break;
+                case MoveDirection.Up: next = FindSelectableOnUp(); horizontal = false; towardsEnd = true; break;
+                case MoveDirection.Left: next = FindSelectableOnLeft(); horizontal = true; towardsEnd = false; break;
+                case MoveDirection.Down: next = FindSelectableOnDown(); horizontal = false; towardsEnd = false; break;
+                default: return;
             }
+            if (next == null && MovesAlong(horizontal) && IsActive() && IsInteractable()) StepAlong(towardsEnd);
+            else Navigate(eventData, next);
         }
 
         protected bool IsPressed()
