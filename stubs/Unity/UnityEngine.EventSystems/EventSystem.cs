@@ -139,6 +139,7 @@ namespace UnityEngine.EventSystems
         {
             base.OnEnable();
             m_EventSystems.Add(this);
+            UpdateModules();
         }
 
         protected override void OnDisable()
