@@ -14,7 +14,7 @@ namespace UnityEngine.UI
     {
         private static Selectable[] s_Selectables = new Selectable[10];
         private static int s_SelectableCount = 0;
-        private bool m_EnableCalled = false;
+        private bool m_Registered = false;
 
         private enum Transition
         {
@@ -118,7 +118,7 @@ namespace UnityEngine.UI
 
         protected override void OnEnable()
         {
-            if (m_EnableCalled) return;
+            if (m_Registered) return;
             base.OnEnable();
 
             if (s_SelectableCount == s_Selectables.Length)
@@ -136,7 +136,7 @@ namespace UnityEngine.UI
             s_SelectableCount++;
             isPointerDown = false;
             DoStateTransition(currentSelectionState, true);
-            m_EnableCalled = true;
+            m_Registered = true;
         }
 
         protected override void OnTransformParentChanged()
@@ -149,14 +149,14 @@ namespace UnityEngine.UI
 
         protected override void OnDisable()
         {
-            if (!m_EnableCalled) return;
+            if (!m_Registered) return;
             s_SelectableCount--;
             s_Selectables[s_SelectableCount].m_CurrentIndex = m_CurrentIndex;
             s_Selectables[m_CurrentIndex] = s_Selectables[s_SelectableCount];
             s_Selectables[s_SelectableCount] = null;
             InstantClearState();
             base.OnDisable();
-            m_EnableCalled = false;
+            m_Registered = false;
         }
 
         protected SelectionState currentSelectionState
