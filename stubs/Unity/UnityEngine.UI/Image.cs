@@ -13,7 +13,6 @@ namespace UnityEngine.UI
         }
 
         [SerializeField] private Sprite m_Sprite;
-        [System.NonSerialized] private Sprite m_OverrideSprite;
         [SerializeField] private Type m_Type = Type.Simple;
         [Range(0, 1)] [SerializeField] private float m_FillAmount = 1.0f;
 
@@ -29,20 +28,6 @@ namespace UnityEngine.UI
                 SetAllDirty();
             }
         }
-
-        // The sprite a Selectable's sprite swap shows in place of the sprite.
-        internal Sprite overrideSprite
-        {
-            get => activeSprite;
-            set
-            {
-                if (ReferenceEquals(m_OverrideSprite, value)) return;
-                m_OverrideSprite = value;
-                SetAllDirty();
-            }
-        }
-
-        private Sprite activeSprite => m_OverrideSprite != null ? m_OverrideSprite : sprite;
 
         public Type type
         {
@@ -66,7 +51,7 @@ namespace UnityEngine.UI
         {
             get
             {
-                if (activeSprite != null) return activeSprite.texture;
+                if (m_Sprite != null) return m_Sprite.texture;
                 if (material != null && material.mainTexture != null) return material.mainTexture;
                 return s_WhiteTexture;
             }

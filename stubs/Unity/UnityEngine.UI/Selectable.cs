@@ -1,6 +1,6 @@
 // Stand-in for Unity's UI package (UnityEngine.UI.Selectable): not the engine; the selectable registry,
 // interactable state (with the CanvasGroups above it), selection state from pointer and selection events,
-// automatic and explicit navigation, and the color tint / sprite swap transitions applied at once.
+// automatic and explicit navigation, and the color tint transition applied at once.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -16,14 +16,6 @@ namespace UnityEngine.UI
         private static int s_SelectableCount = 0;
         private bool m_Registered = false;
 
-        private enum Transition
-        {
-            None = 0,
-            ColorTint = 1,
-            SpriteSwap = 2,
-            Animation = 3,
-        }
-
         protected enum SelectionState
         {
             Normal = 0,
@@ -34,7 +26,6 @@ namespace UnityEngine.UI
         }
 
         [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
-        [SerializeField] private Transition m_Transition = Transition.ColorTint;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
         [SerializeField] private SpriteState m_SpriteState;
         [SerializeField] private bool m_Interactable = true;
@@ -115,7 +106,6 @@ namespace UnityEngine.UI
 
         public virtual bool IsInteractable() => GroupsAllowInteraction() && m_Interactable;
 
-
         protected override void OnEnable()
         {
             if (m_Registered) return;
@@ -176,72 +166,31 @@ namespace UnityEngine.UI
             isPointerInside = false;
             isPointerDown = false;
             hasSelection = false;
-            switch (m_Transition)
-            {
-                case Transition.ColorTint:
-                    StartColorTween(Color.white, true);
-                    break;
-                case Transition.SpriteSwap:
-                    DoSpriteSwap(null);
-                    break;
-            }
+            StartColorTween(Color.white, true);
         }
 
+        // The color tint transition (the engine's default).
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
             if (!gameObject.activeInHierarchy) return;
 
             Color tintColor;
-            Sprite transitionSprite;
             switch (state)
             {
-                case SelectionState.Normal:
-                    tintColor = m_Colors.normalColor;
-                    transitionSprite = null;
-                    break;
-                case SelectionState.Highlighted:
-                    tintColor = m_Colors.highlightedColor;
-                    transitionSprite = m_SpriteState.highlightedSprite;
-                    break;
-                case SelectionState.Pressed:
-                    tintColor = m_Colors.pressedColor;
-                    transitionSprite = m_SpriteState.pressedSprite;
-                    break;
-                case SelectionState.Selected:
-                    tintColor = m_Colors.selectedColor;
-                    transitionSprite = m_SpriteState.selectedSprite;
-                    break;
-                case SelectionState.Disabled:
-                    tintColor = m_Colors.disabledColor;
-                    transitionSprite = m_SpriteState.disabledSprite;
-                    break;
-                default:
-                    tintColor = Color.black;
-                    transitionSprite = null;
-                    break;
+                case SelectionState.Normal: tintColor = m_Colors.normalColor; break;
+                case SelectionState.Highlighted: tintColor = m_Colors.highlightedColor; break;
+                case SelectionState.Pressed: tintColor = m_Colors.pressedColor; break;
+                case SelectionState.Selected: tintColor = m_Colors.selectedColor; break;
+                case SelectionState.Disabled: tintColor = m_Colors.disabledColor; break;
+                default: tintColor = Color.black; break;
             }
-
-            switch (m_Transition)
-            {
-                case Transition.ColorTint:
-                    StartColorTween(tintColor * m_Colors.colorMultiplier, instant);
-                    break;
-                case Transition.SpriteSwap:
-                    DoSpriteSwap(transitionSprite);
-                    break;
-            }
+            StartColorTween(tintColor * m_Colors.colorMultiplier, instant);
         }
 
         private void StartColorTween(Color targetColor, bool instant)
         {
             if (m_TargetGraphic == null) return;
             m_TargetGraphic.CrossFadeColor(targetColor, instant ? 0f : m_Colors.fadeDuration, true, true);
-        }
-
-        private void DoSpriteSwap(Sprite newSprite)
-        {
-            if (image == null) return;
-            image.overrideSprite = newSprite;
         }
 
         private Selectable FindSelectable(Vector3 dir)
