@@ -1,6 +1,6 @@
 // Stand-in for the TextMesh Pro package (TMPro.TMP_InputField): not the package; the text (cut to the character
-// limit) with onValueChanged, and onEndEdit when focus is left; focus follows selection and
-// submit; no keyboard is connected.
+// limit) with onValueChanged, and onEndEdit when focus is left; focus follows selection and submit; no keyboard
+// is connected.
 using System;
 using UnityEngine;
 using UnityEngine.Events;

@@ -2,7 +2,6 @@
 // interactable state (with the CanvasGroups above it), selection state from pointer and selection events,
 // automatic and explicit navigation, and the color tint transition applied at once.
 using System;
-using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
