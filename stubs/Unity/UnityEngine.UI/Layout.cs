@@ -1,6 +1,7 @@
 // Stand-in for Unity's UI package (UnityEngine.UI layout: the layout interfaces, LayoutElement, LayoutGroup,
-// HorizontalLayoutGroup, GridLayoutGroup, ContentSizeFitter, LayoutRebuilder, LayoutUtility): not the engine; a plain layout pass that places the
-// children of a group in a row, a column or a grid from their preferred sizes and fits a rect to its content.
+// HorizontalLayoutGroup, GridLayoutGroup, ContentSizeFitter, LayoutRebuilder): not the engine; a plain layout
+// pass that places the children of a group in a row or a grid from their preferred and flexible sizes (no
+// padding or child alignment) and fits a rect to its content.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -259,12 +260,14 @@ namespace UnityEngine.UI
         protected void CalcAlongAxis(int axis, bool isVertical)
         {
             bool controlSize = axis == 0 ? m_ChildControlWidth : m_ChildControlHeight;
+            bool childForceExpandSize = axis == 0 ? m_ChildForceExpandWidth : m_ChildForceExpandHeight;
             bool alongOtherAxis = isVertical ^ (axis == 1);
             float totalMin = 0, totalPreferred = 0, totalFlexible = 0;
             var children = rectChildren;
             for (int i = 0; i < children.Count; i++)
             {
                 GetChildSizes(children[i], axis, controlSize, out float min, out float preferred, out float flexible);
+                if (childForceExpandSize) flexible = Mathf.Max(flexible, 1);
                 if (alongOtherAxis)
                 {
                     totalMin = Mathf.Max(min, totalMin);
