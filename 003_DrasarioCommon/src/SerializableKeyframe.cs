@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Drasario.Serialization;
-using Drasario.Math;
 
 namespace Drasario.Common
 {

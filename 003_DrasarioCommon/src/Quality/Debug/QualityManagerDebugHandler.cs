@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Common.Logging;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

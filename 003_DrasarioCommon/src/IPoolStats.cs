@@ -1,0 +1,9 @@
+namespace Drasario.Common
+{
+    /// <summary>
+    /// Marks a pool (the frame pools) whose use can be reported.
+    /// </summary>
+    public interface IPoolStats
+    {
+    }
+}
