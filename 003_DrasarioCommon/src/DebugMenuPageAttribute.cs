@@ -63,7 +63,7 @@ namespace Drasario.Common
         {
             // Every type with the attribute is scanned, inherited markers included as the true
             // argument requests.
-            System.Type[] types = ReflectionTools.FindTypesWithAttribute<DebugMenuPageAttribute>(true);
+            System.Type[] types = ReflectionTools.FindTypesWithAttribute<DebugMenuPageAttribute>(true).ToArray();
 
             for (int i = 0; i < types.Length; i++)
             {

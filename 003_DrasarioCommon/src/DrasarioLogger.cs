@@ -821,7 +821,7 @@ namespace Drasario.Common
                 // Add all the upper level in the mask.
                 while (lowestVerbosity > Verbosity.None)
                 {
-                    lowestVerbosity >>= 1;
+                    lowestVerbosity = (Verbosity)((int)lowestVerbosity >> 1);
                     mask |= lowestVerbosity;
                 }
             }

@@ -40,7 +40,7 @@ namespace Drasario.Common
         {
             switch (goEvent)
             {
-                case LifetimeEvent.AfterDelete:
+                case LifetimeEvent.OnDestroy:
                     _onDestroy.AddListener(callback);
                     break;
             }
@@ -52,7 +52,7 @@ namespace Drasario.Common
         {
             switch (goEvent)
             {
-                case LifetimeEvent.AfterDelete:
+                case LifetimeEvent.OnDestroy:
                     _onDestroy.RemoveListener(callback);
                     break;
             }

@@ -66,5 +66,43 @@ namespace Drasario.Common
             while ( list.Count < size )
                 list.Add( value );
         }
+
+        /// <summary>
+        /// Removes the element at index and returns it.
+        /// </summary>
+        public static T AcquireAt<T>( this List<T> list, int index )
+        {
+            T item = list[index];
+            list.RemoveAt( index );
+            return item;
+        }
+
+        /// <summary>
+        /// One output per entry, in the dictionary's enumeration order.
+        /// </summary>
+        public static List<TOutput> ConvertAll<TKey, TValue, TOutput>( this Dictionary<TKey, TValue> map, System.Func<KeyValuePair<TKey, TValue>, TOutput> converter )
+        {
+            List<TOutput> result = new List<TOutput>( map.Count );
+            foreach ( KeyValuePair<TKey, TValue> pair in map )
+                result.Add( converter( pair ) );
+            return result;
+        }
+
+        /// <summary>
+        /// The items' texts joined by separator, e.g. "a, b, c"; null items are written as "null".
+        /// </summary>
+        public static string ToEnumerationString<T>( this IEnumerable<T> items, string separator = ", " )
+        {
+            System.Text.StringBuilder builder = new System.Text.StringBuilder();
+            bool first = true;
+            foreach ( T item in items )
+            {
+                if ( !first )
+                    builder.Append( separator );
+                first = false;
+                builder.Append( item == null ? "null" : item.ToString() );
+            }
+            return builder.ToString();
+        }
     }
 }

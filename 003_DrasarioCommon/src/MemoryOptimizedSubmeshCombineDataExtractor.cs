@@ -61,7 +61,8 @@ namespace Drasario.Common
         }
 
         // Shared vertices reuse the index assigned on first sight, so triangles stay connected.
-        subMeshData.subMeshes[0][i] = subMeshVertexIndex;
+        var subMeshIndices = subMeshData.subMeshes[0];
+        subMeshIndices[i] = subMeshVertexIndex;
       }
 
       // Arrays are sized by the unique count, which is only known after the first pass.

@@ -20,7 +20,7 @@ namespace Drasario.Common
 			writer.Write(quaternion.z);
 		}
 
-		public static void Deserialize(ref Quaternion quaternion, SerializationReader reader)
+		public static void Deserialize(this ref Quaternion quaternion, SerializationReader reader)
 		{
 			quaternion.w = reader.ReadSingle();
 			quaternion.x = reader.ReadSingle();

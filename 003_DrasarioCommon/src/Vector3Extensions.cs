@@ -37,7 +37,7 @@ namespace Drasario.Common
             writer.Write(vector.z);
         }
 
-        public static void Deserialize(ref Vector3 vector, SerializationReader reader)
+        public static void Deserialize(this ref Vector3 vector, SerializationReader reader)
         {
             vector.x = reader.ReadSingle();
             vector.y = reader.ReadSingle();

@@ -17,5 +17,9 @@ namespace Drasario.Common
         LogWarning = 1 << 1,
         Log = 1 << 2,
         LogDebug = 1 << 3,
+        /// <summary>
+        /// Every level at once.
+        /// </summary>
+        Everything = LogError | LogWarning | Log | LogDebug,
     }
 }

@@ -15,6 +15,9 @@ namespace CodeStage.AntiCheat.Detectors
         /// <summary>Largest difference between a Vector3 component and its plain copy that is not cheating.</summary>
         public float vector3Epsilon = 0.1f;
 
+        /// <summary>Largest difference between a float and its plain copy that is not cheating.</summary>
+        public float floatEpsilon = 0.0001f;
+
         public bool isRunning;
 
         /// <summary>How many detections were reported since detection started.</summary>

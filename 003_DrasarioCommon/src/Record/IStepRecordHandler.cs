@@ -172,6 +172,26 @@ namespace Drasario.Common.Record
             return nextStep;
         }
 
+        /// <summary>
+        /// Records step after the current one and makes it current. After a rewind the step
+        /// replaces the one that follows the current index; otherwise it is appended (a full ring
+        /// drops its oldest step).
+        /// </summary>
+        protected virtual void AddStep(t_step step)
+        {
+            t_container steps = _record.Steps;
+            if (_currentStepIndex + 1 < steps.Count)
+            {
+                steps[_currentStepIndex + 1] = step;
+                _currentStepIndex++;
+            }
+            else
+            {
+                steps.Add(step);
+                _currentStepIndex = steps.Count - 1;
+            }
+        }
+
         protected virtual t_step GetStep(int index)
         {
             return _record.Steps[index];

@@ -227,8 +227,8 @@ namespace Drasario.Common.Quality.Debug
                     // Get all tag names in a list
                     var tags = tagset.Tags;
                     var tagNames = new List<string>(tags.Length + 1);
-                    foreach (var tag in tags)
-                        tagNames.Add(tag.Name);
+                    foreach (var tagInSet in tags)
+                        tagNames.Add(tagInSet.Name);
                     // The dropdown order is all tags, then Unset at index Tags.Length, then
                     // Restore at Tags.Length + 1. OnDropdownSelectionChanged depends on that
                     // layout; for 3 tags, 3 means Unset and 4 means Restore.
