@@ -53,6 +53,11 @@ namespace Drasario.Common
 
         public IEnumerator ExecuteOperationCoroutine(IAsyncOperation operation)
         {
+            // A finished operation raises Done no more, so it is not kept among the running ones.
+            if (operation.IsDone)
+            {
+                return operation.Run();
+            }
             _running.Add(operation);
             operation.Done += OnOperationDone;
             return operation.Run();

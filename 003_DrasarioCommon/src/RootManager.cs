@@ -156,6 +156,7 @@ namespace Drasario.Common
                 if (gameMgr != null)
                 {
                     _rootManager = gameMgr;
+                    _rootManagerScene = scene;
                     // Scenes are shown again only once a RootManager exists.
                     EnableLoadedScenes();
                     return true;
