@@ -51,6 +51,8 @@ namespace UnityEngine
 
         [ThreadStatic] static bool t_InLog;
 
+        internal static bool HasLogListeners => logMessageReceived != null || logMessageReceivedThreaded != null;
+
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             if (t_InLog) return;

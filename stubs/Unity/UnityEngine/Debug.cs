@@ -91,7 +91,7 @@ namespace UnityEngine
 
         internal static void Write(LogType type, string message, Object context)
         {
-            Application.RaiseLog(message, type == LogType.Exception ? "" : Environment.StackTrace, type);
+            if (Application.HasLogListeners) Application.RaiseLog(message, type == LogType.Exception ? "" : Environment.StackTrace, type);
             lock (s_Lock)
             {
                 string prefix = type switch
