@@ -153,8 +153,16 @@ namespace UnityEngine.StandIn
                 for (Type t = type; t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
                 {
                     if (t == typeof(MonoBehaviour) || t == typeof(Behaviour) || t == typeof(Component) || t == typeof(ScriptableObject)) break;
+                    bool engineType = t.Assembly == typeof(Object).Assembly;
                     foreach (FieldInfo f in t.GetFields(InstanceFields))
                     {
+                        if (engineType)
+                        {
+                            // The stand-ins' own components and assets: all their state is copied, as the engine
+                            // copies its native objects (event subscriptions excepted).
+                            if (!f.IsLiteral && !typeof(Delegate).IsAssignableFrom(f.FieldType)) list.Add(f);
+                            continue;
+                        }
                         if (f.IsInitOnly || f.IsLiteral || f.IsNotSerialized) continue;
                         if (f.GetCustomAttribute<CompilerGeneratedAttribute>() != null && f.GetCustomAttribute<SerializeField>() == null) continue;
                         bool serialized = f.IsPublic || f.GetCustomAttribute<SerializeField>() != null || f.GetCustomAttribute<SerializeReference>() != null;
@@ -181,6 +189,7 @@ namespace UnityEngine.StandIn
             if (t.Namespace != null && t.Namespace.StartsWith("UnityEngine") && t.IsValueType) return true;
             if (t.Namespace != null && t.Namespace.StartsWith("Unity.Mathematics")) return true;
             if (t.IsAbstract || t.IsInterface) return false;
+            if (t.Namespace != null && (t.Namespace == "System" || t.Namespace.StartsWith("System."))) return false;
             return t.IsSerializable || t.GetCustomAttribute<SerializableAttribute>() != null;
         }
 
@@ -226,6 +235,16 @@ namespace UnityEngine.StandIn
                 var copy = (IList)Activator.CreateInstance(t, src.Count);
                 foreach (object e in src) copy.Add(CopyValue(e, map, depth + 1));
                 return copy;
+            }
+            if (t.Namespace != null && (t.Namespace == "System" || t.Namespace.StartsWith("System.")))
+            {
+                // Other collections (in the stand-ins' own state): a copy with the same items; other values as they are.
+                if (t.IsGenericType && t.Namespace == "System.Collections.Generic" && !t.IsValueType)
+                {
+                    try { return Activator.CreateInstance(t, v); }
+                    catch { return v; }
+                }
+                return v;
             }
             if (t.IsValueType)
             {
