@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Gizmos, GUI, GUILayout, GUIStyle, GUIContent, Event, EventType,
+// Stand-in for the Unity engine (UnityEngine.Gizmos, GUI, GUILayout, GUILayoutUtility, GUIStyle, GUIStyleState, GUIContent, Event, EventType,
 // EventModifiers): not the engine; nothing is drawn and no GUI events arrive (Event.current is an empty event).
 using System;
 
@@ -42,6 +42,16 @@ namespace UnityEngine
     }
 
     public sealed class GUILayoutOption { internal GUILayoutOption() { } }
+
+    public sealed class GUIStyleState
+    {
+        public Color textColor { get; set; } = Color.black;
+    }
+
+    public class GUILayoutUtility
+    {
+        public static Rect GetLastRect() => new Rect(0, 0, 1, 1);
+    }
 
     public class GUI
     {
