@@ -188,10 +188,10 @@ namespace UnityEngine.StandIn
                 if (e.Cancelled) continue;
                 if (e.Owner == null || e.Owner.m_Destroyed) { s_Entries.Remove(e); continue; }
                 if (Time.time < e.Due) continue;
-                if (!e.Owner.isActiveAndEnabled && e.Repeat <= 0f) { s_Entries.Remove(e); continue; }
+                // Invoked even when the script is disabled; waits while its GameObject is inactive.
+                if (e.Owner.m_GameObject == null || !e.Owner.m_GameObject.activeInHierarchy) continue;
                 if (e.Repeat > 0f) e.Due += e.Repeat;
                 else s_Entries.Remove(e);
-                if (!e.Owner.isActiveAndEnabled) continue;
                 MethodInfo m = Lifecycle.Find(e.Owner.GetType(), e.Method);
                 if (m == null) { Debug.LogError($"Trying to Invoke method: {e.Owner.GetType().Name}.{e.Method} couldn't be called."); continue; }
                 Lifecycle.Call(e.Owner, e.Method);

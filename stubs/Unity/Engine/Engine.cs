@@ -11,7 +11,12 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine.StandIn
 {
-    /// <summary>The engine-side driver: start the game, register scenes and resources built in code, run frames.</summary>
+    /// <summary>
+    /// The engine-side driver: start the game, register scenes and resources built in code, run frames.
+    /// Typical use: <c>Engine.RegisterScene("Assets/Scenes/Boot.unity", scene => { ... build objects ... });</c>
+    /// then <c>Engine.Start(gameAssembly, "Boot");</c> then <c>Engine.RunFrames(n)</c> or
+    /// <c>Engine.RunUntil(() => done, maxFrames)</c>; <c>Engine.Reset()</c> between tests.
+    /// </summary>
     public static class Engine
     {
         static bool s_Initialized;
@@ -123,6 +128,7 @@ namespace UnityEngine.StandIn
                 RunSystem(loop);
             }
             finally { InFrame = false; }
+            if (QuitRequested) { Shutdown(); return; }
             if (PaceToRealTime)
             {
                 double left = FrameStep - watch.Elapsed.TotalSeconds;
@@ -222,6 +228,7 @@ namespace UnityEngine.StandIn
             s_Scheduled.Clear();
             s_FixedAccumulator = 0f;
             QuitRequested = false;
+            s_ShutDown = false;
             Time.s_Time = Time.s_UnscaledTime = Time.s_DeltaTime = Time.s_UnscaledDeltaTime = 0f;
             Time.s_TimeAsDouble = Time.s_UnscaledTimeAsDouble = 0;
             Time.s_FixedTime = Time.s_FixedUnscaledTime = 0f;
@@ -330,13 +337,33 @@ namespace UnityEngine.StandIn
             };
         }
 
-        /// <summary>Sends OnApplicationQuit to every script and raises Application.quitting.</summary>
-        internal static void Quit()
+        /// <summary>The exit code given to Application.Quit.</summary>
+        public static int ExitCode => Application.ExitCode;
+
+        /// <summary>Application.Quit: the engine quits at the end of the current frame (at once outside a frame).</summary>
+        internal static void RequestQuit()
         {
             if (QuitRequested) return;
             QuitRequested = true;
+            if (!InFrame) Shutdown();
+        }
+
+        /// <summary>
+        /// The engine's shutdown: OnApplicationQuit to every script, Application.quitting, then every object is
+        /// disabled and destroyed (OnDisable, OnDestroy).
+        /// </summary>
+        static bool s_ShutDown;
+
+        static void Shutdown()
+        {
+            if (s_ShutDown) return;
+            s_ShutDown = true;
             foreach (MonoBehaviour mb in Lifecycle.Snapshot())
                 if (!mb.m_Destroyed) Lifecycle.Call(mb, "OnApplicationQuit");
+            Application.RaiseQuitting();
+            foreach (Object o in Object.AllLiveObjects())
+                if (o is GameObject go && !go.m_Destroyed && go.m_Transform.m_Parent == null && go.isPartOfScene) Lifecycle.DestroyNow(go);
+            Lifecycle.ProcessDestroyQueue();
         }
 
         /// <summary>Sends OnApplicationFocus(focus) to every active script and raises Application.focusChanged, as when the window gains or loses focus.</summary>

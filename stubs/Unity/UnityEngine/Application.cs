@@ -166,13 +166,17 @@ namespace UnityEngine
                 foreach (Func<bool> f in wantsToQuit.GetInvocationList())
                     if (!f()) return;
             ExitCode = exitCode;
-            Engine.Quit();
-            quitting?.Invoke();
-            unloading?.Invoke();
+            Engine.RequestQuit();
+        }
+
+        internal static void RaiseQuitting()
+        {
+            try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
+            try { unloading?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
         }
         public static void Unload() => Quit();
 
-        /// <summary>The exit code passed to Quit (stand-in only).</summary>
+        /// <summary>The exit code passed to Quit (read by the engine side: Engine.ExitCode).</summary>
         internal static int ExitCode { get; private set; }
     }
 
