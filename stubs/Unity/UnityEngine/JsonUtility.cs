@@ -59,6 +59,8 @@ namespace UnityEngine
             FloatFormatHandling = FloatFormatHandling.DefaultValue,
             MissingMemberHandling = MissingMemberHandling.Ignore,
             Culture = System.Globalization.CultureInfo.InvariantCulture,
+            // A field whose value does not fit is skipped, as the engine does; malformed JSON still throws.
+            Error = (sender, e) => { if (e.ErrorContext.Member != null && !(e.ErrorContext.Error is JsonReaderException)) e.ErrorContext.Handled = true; },
         };
 
         static void CheckTopLevel(Type t)
@@ -81,7 +83,8 @@ namespace UnityEngine
             if (type == null) throw new ArgumentNullException(nameof(type));
             if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
             CheckTopLevel(type);
-            return JsonConvert.DeserializeObject(json, type, s_Settings);
+            try { return JsonConvert.DeserializeObject(json, type, s_Settings); }
+            catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
         }
 
         public static void FromJsonOverwrite(string json, object objectToOverwrite)
