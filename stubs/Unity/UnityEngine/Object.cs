@@ -123,7 +123,7 @@ namespace UnityEngine
         {
             if (target == null) return;
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go == null) return;
+            if (go == null || !go.isPartOfScene) return;
             Transform root = go.transform.root;
             SceneManager.MoveToDontDestroyOnLoad(root.gameObject);
         }
