@@ -43,7 +43,7 @@ namespace UnityEngine
             string msg = args == null || args.Length == 0 ? format : string.Format(format, args);
             Debug.Write(logType, msg, context);
         }
-        public void LogException(Exception exception, Object context) => Debug.Write(LogType.Exception, exception?.ToString(), context);
+        public void LogException(Exception exception, Object context) => Debug.WriteException(exception, context);
     }
 
     // Internal: the game has its own Logger class that it names next to `using UnityEngine;`.
@@ -88,6 +88,13 @@ namespace UnityEngine
         public static bool isDebugBuild => true;
         public static bool developerConsoleVisible { get; set; }
         public static bool developerConsoleEnabled { get; set; }
+
+        internal static void WriteException(Exception e, Object context)
+        {
+            if (e == null) { Write(LogType.Exception, "Null exception", context); return; }
+            if (Application.HasLogListeners) Application.RaiseLog($"{e.GetType().Name}: {e.Message}", e.StackTrace ?? "", LogType.Exception);
+            lock (s_Lock) Console.Error.WriteLine("[Exception] " + e);
+        }
 
         internal static void Write(LogType type, string message, Object context)
         {
