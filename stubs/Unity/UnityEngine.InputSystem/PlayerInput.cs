@@ -13,6 +13,7 @@ namespace UnityEngine.InputSystem
         [SerializeField] internal InputActionAsset m_Actions;
         [SerializeField] internal string m_DefaultControlScheme;
         [SerializeField] internal string m_DefaultActionMap;
+        [SerializeField] internal UI.InputSystemUIInputModule m_UIInputModule;
 
         private int m_PlayerIndex = -1;
         private InputUser m_InputUser;
@@ -55,6 +56,12 @@ namespace UnityEngine.InputSystem
         public InputActionMap currentActionMap => m_CurrentActionMap;
 
         public InputUser user => m_InputUser;
+
+        public UI.InputSystemUIInputModule uiInputModule
+        {
+            get => m_UIInputModule;
+            set => m_UIInputModule = value;
+        }
 
         public ReadOnlyArray<InputDevice> devices => m_InputUser.valid ? m_InputUser.pairedDevices : new ReadOnlyArray<InputDevice>(Array.Empty<InputDevice>());
 
