@@ -23,36 +23,3 @@ namespace UnityEngine.InputSystem
         }
     }
 }
-
-namespace UnityEngine.InputSystem.Utilities
-{
-    /// <summary>Observable with a list of observers; used for InputSystem.onAnyButtonPress.</summary>
-    internal sealed class ObserverList<TValue> : IObservable<TValue>
-    {
-        private readonly System.Collections.Generic.List<IObserver<TValue>> m_Observers = new System.Collections.Generic.List<IObserver<TValue>>();
-
-        public IDisposable Subscribe(IObserver<TValue> observer)
-        {
-            m_Observers.Add(observer);
-            return new Unsubscriber(this, observer);
-        }
-
-        public void Notify(TValue value)
-        {
-            foreach (var observer in m_Observers.ToArray())
-                observer.OnNext(value);
-        }
-
-        private sealed class Unsubscriber : IDisposable
-        {
-            private ObserverList<TValue> m_List;
-            private readonly IObserver<TValue> m_Observer;
-            public Unsubscriber(ObserverList<TValue> list, IObserver<TValue> observer) { m_List = list; m_Observer = observer; }
-            public void Dispose()
-            {
-                m_List?.m_Observers.Remove(m_Observer);
-                m_List = null;
-            }
-        }
-    }
-}

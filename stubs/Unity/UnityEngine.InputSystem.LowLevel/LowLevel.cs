@@ -135,16 +135,3 @@ namespace UnityEngine.InputSystem.LowLevel
         }
     }
 }
-
-namespace UnityEngine.InputSystem
-{
-    public static class InputDeviceStateExtensions
-    {
-        /// <summary>Copies the device's current state (a mouse's state is rebuilt from its controls).</summary>
-        public static void CopyState<TState>(this InputDevice device, ref TState state) where TState : struct
-        {
-            if (device == null) throw new ArgumentNullException(nameof(device));
-            state = LowLevel.DeviceState.Read<TState>(device);
-        }
-    }
-}

@@ -2,19 +2,6 @@
 using System;
 using UnityEngine.InputSystem.Utilities;
 
-namespace UnityEngine.InputSystem
-{
-    public enum TouchPhase
-    {
-        None,
-        Began,
-        Moved,
-        Ended,
-        Canceled,
-        Stationary,
-    }
-}
-
 namespace UnityEngine.InputSystem.EnhancedTouch
 {
     public static class EnhancedTouchSupport
