@@ -3,8 +3,8 @@ using System;
 
 namespace UnityEngine.InputSystem
 {
-    /// <summary>The package's Call extension; placed in UnityEngine.InputSystem so that part files importing only that namespace (InputManager) see it too.</summary>
-    public static class Observable
+    /// <summary>The package's Call extension (its Utilities.Observable); placed in UnityEngine.InputSystem, and named apart from UniRx's Observable, so that part files importing only UnityEngine.InputSystem (InputManager) see it too.</summary>
+    public static class InputObservableExtensions
     {
         public static IDisposable Call<TValue>(this IObservable<TValue> source, Action<TValue> action)
         {
