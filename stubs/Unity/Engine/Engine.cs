@@ -318,6 +318,7 @@ namespace UnityEngine.StandIn
         {
             s_BuiltIn[typeof(PlayerLoop.Initialization.PlayerUpdateTime)] = () => { };
             s_BuiltIn[typeof(PlayerLoop.EarlyUpdate.UpdatePreloading)] = SceneManager.ProcessPending;
+            s_BuiltIn[typeof(PlayerLoop.PreUpdate.NewInputUpdate)] = UnityEngine.InputSystem.InputSystem.Update;
             s_BuiltIn[typeof(PlayerLoop.FixedUpdate.ScriptRunBehaviourFixedUpdate)] = () => CallOnBehaviours("FixedUpdate");
             s_BuiltIn[typeof(PlayerLoop.FixedUpdate.ScriptRunDelayedFixedFrameRate)] = () => Coroutines.Resume(Coroutines.WaitKind.FixedUpdate);
             s_BuiltIn[typeof(PlayerLoop.Update.ScriptRunBehaviourUpdate)] = () => CallOnBehaviours("Update");
@@ -329,6 +330,7 @@ namespace UnityEngine.StandIn
             };
             s_BuiltIn[typeof(PlayerLoop.Update.ScriptRunDelayedTasks)] = () => s_Context.Pump();
             s_BuiltIn[typeof(PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate)] = () => CallOnBehaviours("LateUpdate");
+            s_BuiltIn[typeof(PlayerLoop.PostLateUpdate.PlayerUpdateCanvases)] = Canvas.ForceUpdateCanvases;
             s_BuiltIn[typeof(PlayerLoop.PostLateUpdate.PlayerSendFrameStarted)] = Lifecycle.ProcessDestroyQueue;
             s_BuiltIn[typeof(PlayerLoop.PostLateUpdate.FinishFrameRendering)] = () =>
             {
