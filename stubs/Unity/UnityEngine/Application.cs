@@ -51,6 +51,8 @@ namespace UnityEngine
 
         [ThreadStatic] static bool t_InLog;
 
+        internal static bool HasLogListeners => logMessageReceived != null || logMessageReceivedThreaded != null;
+
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             if (t_InLog) return;
@@ -164,13 +166,17 @@ namespace UnityEngine
                 foreach (Func<bool> f in wantsToQuit.GetInvocationList())
                     if (!f()) return;
             ExitCode = exitCode;
-            Engine.Quit();
-            quitting?.Invoke();
-            unloading?.Invoke();
+            Engine.RequestQuit();
+        }
+
+        internal static void RaiseQuitting()
+        {
+            try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
+            try { unloading?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
         }
         public static void Unload() => Quit();
 
-        /// <summary>The exit code passed to Quit (stand-in only).</summary>
+        /// <summary>The exit code passed to Quit (read by the engine side: Engine.ExitCode).</summary>
         internal static int ExitCode { get; private set; }
     }
 
