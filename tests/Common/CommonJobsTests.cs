@@ -1,0 +1,121 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using Drasario.Common;
+using Drasario.Common.Record;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Drasario.Tests.Common
+{
+    // The jobs of Common that run through the engine's frames share one collection: the engine
+    // stand-in, the root manager and the operation manager are process-wide.
+    [Collection("Engine")]
+    public class CommonJobsTests
+    {
+        const string RootScenePath = "Drasario/Runtime/Scenes/RootManagerScene";
+
+        static string ShippedProjectVariables()
+        {
+            for (var dir = new DirectoryInfo(System.AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+            {
+                string file = Path.Combine(dir.FullName, "003_DrasarioCommon", "src", "Resources", "ProjectVariables.json");
+                if (File.Exists(file)) return File.ReadAllText(file);
+            }
+            return null;
+        }
+
+        static void RegisterProjectAndRootScene()
+        {
+            string json = ShippedProjectVariables();
+            Assert.NotNull(json);
+            Engine.RegisterResource("ProjectVariables", () => new TextAsset(json));
+            Engine.RegisterScene(RootScenePath, scene => new GameObject("Managers").AddComponent<RootManager>());
+        }
+
+        [Fact]
+        public void GameLoadHookLoadsTheRootSceneAndShowsTheOtherScenesOnceItsManagerIsFound()
+        {
+            Engine.Reset();
+            RegisterProjectAndRootScene();
+            Engine.RegisterScene("Menu", scene => new GameObject("MenuRoot"));
+            SceneManager.LoadScene("Menu");
+            Engine.RunFrame();
+            GameObject menuRoot = GameObject.Find("MenuRoot");
+            Assert.NotNull(menuRoot);
+
+            Assert.Equal(RootScenePath, Project.RootManagerScenePath);
+            RootManager.OnGameLoad();
+            Assert.False(menuRoot.activeSelf);
+
+            Assert.True(Engine.RunUntil(RootManager.IsReady, 10));
+            Assert.True(menuRoot.activeSelf);
+            Scene rootScene = SceneManager.GetSceneByName("RootManagerScene");
+            Assert.True(rootScene.isLoaded);
+            Assert.True(RootManager.IsRootManagerScene(rootScene));
+        }
+
+        [Fact]
+        public void RootSceneAlreadyOpenIsRecognisedAsTheRootScene()
+        {
+            Engine.Reset();
+            RegisterProjectAndRootScene();
+            SceneManager.LoadScene(RootScenePath);
+            Engine.RunFrame();
+
+            RootManager.OnGameLoad();
+
+            Scene rootScene = SceneManager.GetSceneByName("RootManagerScene");
+            Assert.True(RootManager.IsReady());
+            // Scene loading leaves the root scene out of its unloads through this check.
+            Assert.True(RootManager.IsRootManagerScene(rootScene));
+        }
+
+        static IEnumerator Step(List<string> log, string name, int frames)
+        {
+            log.Add(name + " start");
+            for (int i = 0; i < frames; i++) yield return null;
+            log.Add(name + " end");
+        }
+
+        [Fact]
+        public void QueuedOperationsRunOneAfterAnotherInTheFrameLoop()
+        {
+            Engine.Reset();
+            new GameObject("UpdateManager").AddComponent<SceneUpdateManager>();
+            var log = new List<string>();
+            var queue = new QueuedAsyncOperations();
+            queue.AddOperation(new IAsyncOperation(Step(log, "a", 2), "a"));
+            queue.AddOperation(new IAsyncOperation(Step(log, "b", 1), "b"));
+            bool done = false;
+            queue.Done += op => done = true;
+
+            queue.Execute();
+
+            Assert.True(Engine.RunUntil(() => done, 20));
+            Assert.Equal(new[] { "a start", "a end", "b start", "b end" }, log);
+            Assert.True(queue.GetOperation(0).IsDone && queue.GetOperation(1).IsDone);
+        }
+
+        [Fact]
+        public void TimeRecordReplaysTheRecordedTimeBetweenSteps()
+        {
+            var record = new TimeRecordHandler<StepList<TimeStep>>(8);
+            record.Run();
+            record.Execute(0.1f);
+            record.Execute(0.1f);
+            record.Execute(0.1f);
+            Assert.Equal(3, record.StepsCount);
+            Assert.Equal(0.2f, record.GetStepTime(2), 5);
+
+            record.Write = false;
+            record.SetStepIndexAndRatio(0.15f);
+            record.Execute(0f);
+
+            Assert.Equal(1, record.CurrentStepIndex);
+            Assert.Equal(0.15f, record.Time, 5);
+        }
+    }
+}
