@@ -98,5 +98,20 @@ namespace Drasario.Common
         public static readonly float SToMS = 1000f;
         public static readonly float MSToS = 1f / 1000f;
         public static readonly float SoundVelocity = 340.29f;
+        /// <summary>
+        /// Memory size multipliers, in binary units: 1 KB is 1024 bytes.
+        /// </summary>
+        public static readonly float BytesToKilobyte = 1f / 1024f;
+        public static readonly float BytesToMegabyte = 1f / (1024f * 1024f);
+        public static readonly float BytesToGigabyte = 1f / (1024f * 1024f * 1024f);
+        /// <summary>
+        /// Wheels on one axle: left and right.
+        /// </summary>
+        public const int NbWheelsInAxle = 2;
+
+        public static class Int
+        {
+            public const int Five = 5;
+        }
     }
 }

@@ -55,5 +55,33 @@ namespace Drasario.Common
                     break;
             }
         }
+            public static float Square( this float value )
+        {
+            return value * value;
+        }
+
+        /// <summary>
+        /// Rounds to the nearest multiple of deviation, e.g. 12.4 with 5 gives 10 and 12.6 gives
+        /// 15. A deviation of 0 leaves the value as it is.
+        /// </summary>
+        public static float RoundWithDeviation( this float value, float deviation )
+        {
+            return deviation == 0f ? value : UnityEngine.Mathf.Round( value / deviation ) * deviation;
+        }
+
+        /// <summary>
+        /// Rounds up to the next multiple of deviation, e.g. 11 with 5 gives 15.
+        /// </summary>
+        public static float CeilWithDeviation( this float value, float deviation )
+        {
+            return deviation == 0f ? value : UnityEngine.Mathf.Ceil( value / deviation ) * deviation;
+        }
+            /// <summary>
+        /// Remainder that is never negative for a positive modulo, e.g. -1 modulo 4 gives 3.
+        /// </summary>
+        public static float Modulo( this float value, float modulo )
+        {
+            return value - modulo * UnityEngine.Mathf.Floor( value / modulo );
+        }
     }
 }

@@ -17,5 +17,22 @@ namespace Drasario.Common
         {
             return component.gameObject.GetComponentNoAlloc<T>();
         }
+            /// <summary>
+        /// Puts the object and all its children, at every depth, on layer.
+        /// </summary>
+        public static void SetLayerRecursively( this GameObject gameObject, int layer )
+        {
+            gameObject.layer = layer;
+            foreach ( Transform child in gameObject.transform )
+                child.gameObject.SetLayerRecursively( layer );
+        }
+            /// <summary>
+        /// Activates or deactivates each direct child; the object itself is left as it is.
+        /// </summary>
+        public static void EnableChildren( this GameObject gameObject, bool enable )
+        {
+            foreach ( Transform child in gameObject.transform )
+                child.gameObject.SetActive( enable );
+        }
     }
 }

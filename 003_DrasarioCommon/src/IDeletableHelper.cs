@@ -7,7 +7,7 @@ namespace Drasario.Common
         /// <summary>
         /// Calls Delete on each non-null entry, then empties the list. A null list does nothing.
         /// </summary>
-        public static void DeleteList<t_Entry>(List<t_Entry> list) where t_Entry : IDeletable
+        public static void DeleteList<t_Entry>(this List<t_Entry> list) where t_Entry : IDeletable
         {
             if (list == null)
             {

@@ -104,5 +104,54 @@ namespace Drasario.Common
             }
             return builder.ToString();
         }
+            public static T RemoveFirst<T>( this List<T> list )
+        {
+            return list.AcquireAt( 0 );
+        }
+
+        public static T RemoveLast<T>( this List<T> list )
+        {
+            return list.AcquireAt( list.Count - 1 );
+        }
+
+        public static void Swap<T>( this IList<T> list, int first, int second )
+        {
+            T item = list[first];
+            list[first] = list[second];
+            list[second] = item;
+        }
+
+        /// <summary>
+        /// Removes every element equal to item, in place and without a predicate allocation;
+        /// returns how many were removed.
+        /// </summary>
+        public static int RemoveAllNoAlloc<T>( this List<T> list, T item )
+        {
+            EqualityComparer<T> comparer = EqualityComparer<T>.Default;
+            int kept = 0;
+            for ( int i = 0; i < list.Count; i++ )
+            {
+                if ( !comparer.Equals( list[i], item ) )
+                    list[kept++] = list[i];
+            }
+            int removed = list.Count - kept;
+            list.RemoveRange( kept, removed );
+            return removed;
+        }
+
+        /// <summary>
+        /// The elements that are of type TOutput (or derive from it), in order; the others are
+        /// skipped.
+        /// </summary>
+        public static List<TOutput> ConvertAllSubClassOf<TOutput>( this System.Collections.IList list )
+        {
+            List<TOutput> result = new List<TOutput>( list.Count );
+            foreach ( object item in list )
+            {
+                if ( item is TOutput output )
+                    result.Add( output );
+            }
+            return result;
+        }
     }
 }

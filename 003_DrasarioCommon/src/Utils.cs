@@ -531,7 +531,7 @@ namespace Drasario.Common
 		/// Maps x from [startX, endX] onto [startY, endY] without clamping, so x outside that range
 		/// extrapolates. For example, x 15 on [10, 20] mapped to [0, 100] gives 50.
 		/// </summary>
-		public static float IntervalLerp(float x, float startX, float endX, float startY, float endY)
+		public static float IntervalLerp(this float x, float startX, float endX, float startY, float endY)
 		{
 			// Exact equality guards the division below; startX and endX that are nearly equal
 			// still divide by a tiny number.

@@ -8,7 +8,7 @@ namespace Drasario.Common.Record
     public enum RecordHandlerState : byte
     {
         Paused,
-        Executing,
+        Running,
         Finished
     }
 

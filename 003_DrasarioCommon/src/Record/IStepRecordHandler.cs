@@ -260,7 +260,7 @@ namespace Drasario.Common.Record
 
         public virtual void Run()
         {
-            _state = RecordHandlerState.Executing;
+            _state = RecordHandlerState.Running;
         }
 
         public virtual void Pause()
@@ -270,7 +270,7 @@ namespace Drasario.Common.Record
 
         public virtual void Resume()
         {
-            _state = RecordHandlerState.Executing;
+            _state = RecordHandlerState.Running;
         }
 
         public virtual void Stop()

@@ -98,9 +98,9 @@ namespace Drasario.Common.Record
             for (int i = 0; i < recordHandlerCount; i++)
             {
                 T_RecordHandler recordHandler = _IRecordHandler.At(i);
-                // Only handlers in the Executing state advance. Paused and finished handlers are
+                // Only handlers in the Running state advance. Paused and finished handlers are
                 // skipped.
-                if (recordHandler.State == RecordHandlerState.Executing)
+                if (recordHandler.State == RecordHandlerState.Running)
                     recordHandler.Execute(deltaTime);
             }
         }
