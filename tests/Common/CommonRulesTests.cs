@@ -1,0 +1,36 @@
+using System.Linq;
+using Drasario.Common;
+using UnityEngine;
+using Xunit;
+
+namespace Drasario.Tests.Common
+{
+    public class CommonRulesTests
+    {
+        [Fact]
+        public void ShuffleBagHandsOutEachValueOncePerCycle()
+        {
+            var bag = new ShuffleBag<int>(new[] { 1, 2, 3 });
+            int[] firstCycle = { bag.GetNext(), bag.GetNext(), bag.GetNext() };
+
+            Assert.Equal(new[] { 1, 2, 3 }, firstCycle.OrderBy(v => v));
+            Assert.Equal(0, bag.Cycles);
+            bag.GetNext();
+            Assert.Equal(1, bag.Cycles);
+        }
+
+        [Fact]
+        public void ComputeBufferPoolRoundsSizesUpAndHandsBackAStoredBuffer()
+        {
+            var pool = new ComputeBufferPool();
+            ComputeBuffer first = pool.New(300, 16, ComputeBufferType.Default);
+            Assert.Equal(512, first.count);
+
+            pool.Store(first);
+            ComputeBuffer again = pool.New(200, 16, ComputeBufferType.Default);
+
+            Assert.Same(first, again);
+            pool.Clear();
+        }
+    }
+}
