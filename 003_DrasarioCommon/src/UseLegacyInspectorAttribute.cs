@@ -1,0 +1,13 @@
+using System;
+
+namespace Drasario.Common
+{
+    /// <summary>
+    /// Marks a serializable type whose inspector is drawn the legacy way (IMGUI) rather than with
+    /// visual elements.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Field, Inherited = true)]
+    public class UseLegacyInspectorAttribute : Attribute
+    {
+    }
+}
