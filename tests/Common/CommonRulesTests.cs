@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using Drasario.Common;
 using UnityEngine;
 using Xunit;
@@ -31,6 +32,21 @@ namespace Drasario.Tests.Common
 
             Assert.Same(first, again);
             pool.Clear();
+        }
+
+        public interface ISpecializedProxy : IProjectProxy { }
+        public class BaseProxy : ISpecializedProxy { }
+        public class GameProxy : BaseProxy { }
+
+        public interface ISplitProxy : IProjectProxy { }
+        public class FirstSplitProxy : ISplitProxy { }
+        public class SecondSplitProxy : ISplitProxy { }
+
+        [Fact]
+        public void ProxyActivatorCreatesTheMostSpecializedProxyAndRefusesTwoHierarchies()
+        {
+            Assert.IsType<GameProxy>(ProxyActivator.Create<ISpecializedProxy>(typeof(ISpecializedProxy)));
+            Assert.Throws<AmbiguousMatchException>(() => ProxyActivator.Create<ISplitProxy>(typeof(ISplitProxy)));
         }
     }
 }
