@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using Drasario.Common;
+using Drasario.Common.Quality;
 using Drasario.Common.Record;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -116,6 +117,34 @@ namespace Drasario.Tests.Common
 
             Assert.Equal(1, record.CurrentStepIndex);
             Assert.Equal(0.15f, record.Time, 5);
+        }
+
+        public class ShadowQuality : Quality { }
+        public class FogQuality : Quality { }
+        public class WaterQuality : Quality { }
+
+        static ContextualQuality Contextual(Quality quality)
+        {
+            var contextual = new ContextualQuality();
+            typeof(ContextualQuality).GetField("_quality", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(contextual, quality);
+            return contextual;
+        }
+
+        [Fact]
+        public void QualityManagerHandsOutTheFirstQualityOfTheAskedTypeElseADefaultOne()
+        {
+            Engine.Reset();
+            var shadows = ScriptableObject.CreateInstance<ShadowQuality>();
+            var fog = ScriptableObject.CreateInstance<FogQuality>();
+            var manager = new GameObject("Quality").AddComponent<QualityManager>();
+            typeof(QualityManager).GetField("_allQualities", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(manager, new List<ContextualQuality> { Contextual(shadows), Contextual(fog) });
+            Engine.RunFrame();
+
+            Assert.Same(fog, QualityManager.GetQuality<FogQuality>());
+            WaterQuality water = QualityManager.GetQuality<WaterQuality>();
+            Assert.NotNull(water);
+            Assert.NotSame(water, QualityManager.GetQuality<WaterQuality>());
         }
     }
 }
