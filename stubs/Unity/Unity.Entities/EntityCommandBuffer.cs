@@ -33,6 +33,49 @@ namespace Unity.Entities
             lock (Commands) { int i = NextDeferred--; return new Entity { Index = i, Version = 1 }; }
         }
 
+        static readonly Dictionary<Type, bool> s_HasEntityFields = new Dictionary<Type, bool>();
+
+        static bool HasEntityFields(Type t)
+        {
+            lock (s_HasEntityFields)
+            {
+                if (s_HasEntityFields.TryGetValue(t, out bool b)) return b;
+                s_HasEntityFields[t] = false; // guards recursion
+                b = false;
+                foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+                {
+                    var ft = f.FieldType;
+                    if (ft == typeof(Entity) || (ft.IsValueType && !ft.IsPrimitive && !ft.IsEnum && !ft.IsPointer && HasEntityFields(ft))) { b = true; break; }
+                }
+                s_HasEntityFields[t] = b;
+                return b;
+            }
+        }
+
+        static object PatchBoxed(object boxed, Type t, Dictionary<int, Entity> map)
+        {
+            foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+            {
+                var ft = f.FieldType;
+                if (ft == typeof(Entity))
+                {
+                    var e = (Entity)f.GetValue(boxed);
+                    if (e.Index < 0 && map.TryGetValue(e.Index, out var real)) f.SetValue(boxed, real);
+                }
+                else if (ft.IsValueType && !ft.IsPrimitive && !ft.IsEnum && !ft.IsPointer && HasEntityFields(ft))
+                    f.SetValue(boxed, PatchBoxed(f.GetValue(boxed), ft, map));
+            }
+            return boxed;
+        }
+
+        /// <summary>Replaces the entities this buffer created (still deferred in recorded data) by the real ones.</summary>
+        public static T Patch<T>(T value, Dictionary<int, Entity> map)
+        {
+            if (map.Count == 0 || !HasEntityFields(typeof(T))) return value;
+            if (typeof(T) == typeof(Entity)) { var e = (Entity)(object)value; return (T)(object)Resolve(e, map); }
+            return (T)PatchBoxed(value, typeof(T), map);
+        }
+
         public static Entity Resolve(Entity e, Dictionary<int, Entity> map)
         {
             if (e.Index < 0)
@@ -118,7 +161,7 @@ namespace Unity.Entities
         }
 
         public void AddComponent<T>(Entity e) where T : unmanaged, IComponentData { D.Add(_sortKey, (em, m) => em.AddComponent<T>(R(e, m))); }
-        public void AddComponent<T>(Entity e, T component) where T : unmanaged, IComponentData { D.Add(_sortKey, (em, m) => em.AddComponentData(R(e, m), component)); }
+        public void AddComponent<T>(Entity e, T component) where T : unmanaged, IComponentData { D.Add(_sortKey, (em, m) => em.AddComponentData(R(e, m), EcbData.Patch(component, m))); }
         public void AddComponent(Entity e, ComponentType componentType) { D.Add(_sortKey, (em, m) => em.AddComponent(R(e, m), componentType)); }
         public void AddComponent(Entity e, ComponentTypeSet componentTypeSet) { D.Add(_sortKey, (em, m) => em.AddComponent(R(e, m), componentTypeSet)); }
         public void AddComponent<T>(NativeArray<Entity> entities) where T : unmanaged, IComponentData { for (int i = 0; i < entities.Length; i++) AddComponent<T>(entities[i]); }
@@ -127,7 +170,7 @@ namespace Unity.Entities
         public void AddComponent<T>(EntityQuery query, T component, EntityQueryCaptureMode mode = EntityQueryCaptureMode.AtRecord) where T : unmanaged, IComponentData { foreach (var e in query._d.EntityList()) AddComponent(e, component); }
         public void AddComponent(EntityQuery query, ComponentType componentType, EntityQueryCaptureMode mode = EntityQueryCaptureMode.AtRecord) { foreach (var e in query._d.EntityList()) AddComponent(e, componentType); }
 
-        public void SetComponent<T>(Entity e, T component) where T : unmanaged, IComponentData { D.Add(_sortKey, (em, m) => em.SetComponentData(R(e, m), component)); }
+        public void SetComponent<T>(Entity e, T component) where T : unmanaged, IComponentData { D.Add(_sortKey, (em, m) => em.SetComponentData(R(e, m), EcbData.Patch(component, m))); }
         public void SetComponentEnabled<T>(Entity e, bool value) where T : unmanaged, IEnableableComponent { D.Add(_sortKey, (em, m) => em.SetComponentEnabled<T>(R(e, m), value)); }
         public void SetComponentEnabled(Entity e, ComponentType componentType, bool value) { D.Add(_sortKey, (em, m) => em.SetComponentEnabled(R(e, m), componentType, value)); }
         public void RemoveComponent<T>(Entity e) { D.Add(_sortKey, (em, m) => em.RemoveComponent<T>(R(e, m))); }
@@ -156,10 +199,11 @@ namespace Unity.Entities
                 if (add) em.AddComponent<T>(target);
                 var b = em.GetBuffer<T>(target);
                 b.CopyFrom(recorded);
+                for (int i = 0; i < b.Length; i++) b[i] = EcbData.Patch(b[i], m);
             });
             return recorded;
         }
-        public void AppendToBuffer<T>(Entity e, T element) where T : unmanaged, IBufferElementData { D.Add(_sortKey, (em, m) => em.GetBuffer<T>(R(e, m)).Add(element)); }
+        public void AppendToBuffer<T>(Entity e, T element) where T : unmanaged, IBufferElementData { D.Add(_sortKey, (em, m) => em.GetBuffer<T>(R(e, m)).Add(EcbData.Patch(element, m))); }
 
         /// <summary>Records commands with a sort key; the package's version records from parallel jobs.</summary>
         public struct ParallelWriter
@@ -173,10 +217,10 @@ namespace Unity.Entities
             public Entity Instantiate(int sortKey, Entity e) => EntityCommandBuffer.InstantiateAt(D, sortKey, e);
             public void DestroyEntity(int sortKey, Entity e) { D.Add(sortKey, (em, m) => em.DestroyEntity(R(e, m))); }
             public void AddComponent<T>(int sortKey, Entity e) where T : unmanaged, IComponentData { D.Add(sortKey, (em, m) => em.AddComponent<T>(R(e, m))); }
-            public void AddComponent<T>(int sortKey, Entity e, T component) where T : unmanaged, IComponentData { D.Add(sortKey, (em, m) => em.AddComponentData(R(e, m), component)); }
+            public void AddComponent<T>(int sortKey, Entity e, T component) where T : unmanaged, IComponentData { D.Add(sortKey, (em, m) => em.AddComponentData(R(e, m), EcbData.Patch(component, m))); }
             public void AddComponent(int sortKey, Entity e, ComponentType componentType) { D.Add(sortKey, (em, m) => em.AddComponent(R(e, m), componentType)); }
             public void AddComponent(int sortKey, Entity e, ComponentTypeSet componentTypeSet) { D.Add(sortKey, (em, m) => em.AddComponent(R(e, m), componentTypeSet)); }
-            public void SetComponent<T>(int sortKey, Entity e, T component) where T : unmanaged, IComponentData { D.Add(sortKey, (em, m) => em.SetComponentData(R(e, m), component)); }
+            public void SetComponent<T>(int sortKey, Entity e, T component) where T : unmanaged, IComponentData { D.Add(sortKey, (em, m) => em.SetComponentData(R(e, m), EcbData.Patch(component, m))); }
             public void SetComponentEnabled<T>(int sortKey, Entity e, bool value) where T : unmanaged, IEnableableComponent { D.Add(sortKey, (em, m) => em.SetComponentEnabled<T>(R(e, m), value)); }
             public void RemoveComponent<T>(int sortKey, Entity e) { D.Add(sortKey, (em, m) => em.RemoveComponent<T>(R(e, m))); }
             public void RemoveComponent(int sortKey, Entity e, ComponentType componentType) { D.Add(sortKey, (em, m) => em.RemoveComponent(R(e, m), componentType)); }
@@ -184,7 +228,7 @@ namespace Unity.Entities
             public void SetSharedComponent<T>(int sortKey, Entity e, T sharedComponent) where T : unmanaged, ISharedComponentData { D.Add(sortKey, (em, m) => em.SetSharedComponentManaged(R(e, m), sharedComponent)); }
             public DynamicBuffer<T> AddBuffer<T>(int sortKey, Entity e) where T : unmanaged, IBufferElementData => EntityCommandBuffer.BufferAt<T>(D, sortKey, e, true);
             public DynamicBuffer<T> SetBuffer<T>(int sortKey, Entity e) where T : unmanaged, IBufferElementData => EntityCommandBuffer.BufferAt<T>(D, sortKey, e, false);
-            public void AppendToBuffer<T>(int sortKey, Entity e, T element) where T : unmanaged, IBufferElementData { D.Add(sortKey, (em, m) => em.GetBuffer<T>(R(e, m)).Add(element)); }
+            public void AppendToBuffer<T>(int sortKey, Entity e, T element) where T : unmanaged, IBufferElementData { D.Add(sortKey, (em, m) => em.GetBuffer<T>(R(e, m)).Add(EcbData.Patch(element, m))); }
             public void SetName(int sortKey, Entity e, FixedString64Bytes name) { var n = name.ToString(); D.Add(sortKey, (em, m) => em.SetName(R(e, m), n)); }
         }
     }

@@ -459,6 +459,8 @@ namespace Unity.Entities
                 }
                 else kv.Value.CopySlotTo(si, dcol, di);
             }
+            var prefab = TypeManager.GetTypeIndex<Prefab>();
+            if (c.Archetype.Has(prefab)) RemoveTypes(e, new[] { prefab });
             return e;
         }
 
