@@ -20,6 +20,8 @@ namespace Unity.Collections
         {
             if (length < 0) throw new ArgumentOutOfRangeException(nameof(length), "Length must be >= 0");
             if (allocator <= Allocator.None) throw new ArgumentException("Allocator must be Temp, TempJob or Persistent", nameof(allocator));
+            if (System.Runtime.CompilerServices.RuntimeHelpers.IsReferenceOrContainsReferences<T>())
+                throw new InvalidOperationException($"{typeof(T)} used in NativeArray<{typeof(T)}> must be unmanaged (contain no managed types).");
             long size = (long)UnsafeUtility.SizeOf<T>() * length;
             m_Buffer = UnsafeUtility.Malloc(size, UnsafeUtility.AlignOf<T>(), allocator);
             m_Length = length;
