@@ -58,7 +58,7 @@ namespace Unity.Burst.Intrinsics
 
     public static class Common
     {
+        /// <summary>Spin-wait hint.</summary>
         public static void Pause() { System.Threading.Thread.SpinWait(1); }
-        public static ulong umul128(ulong x, ulong y, out ulong high) { high = Math.BigMul(x, y, out ulong low); return low; }
     }
 }

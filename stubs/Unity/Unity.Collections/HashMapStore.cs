@@ -13,13 +13,9 @@ namespace Unity.Collections
         public int Capacity;
         HashMapStore(int capacity) { Capacity = Math.Max(capacity, 0); Map = new Dictionary<TKey, TValue>(Capacity); }
 
-        public static IntPtr Create(int capacity) { return GCHandle.ToIntPtr(GCHandle.Alloc(new HashMapStore<TKey, TValue>(capacity))); }
-        public static HashMapStore<TKey, TValue> Get(IntPtr handle)
-        {
-            if (handle == IntPtr.Zero) throw new ObjectDisposedException("The hash map has not been created or has been disposed.");
-            return (HashMapStore<TKey, TValue>)GCHandle.FromIntPtr(handle).Target;
-        }
-        public static void Free(IntPtr handle) { if (handle != IntPtr.Zero) GCHandle.FromIntPtr(handle).Free(); }
+        public static IntPtr Create(int capacity) { return ManagedHandles.Alloc(new HashMapStore<TKey, TValue>(capacity)); }
+        public static HashMapStore<TKey, TValue> Get(IntPtr handle) { return ManagedHandles.Get<HashMapStore<TKey, TValue>>(handle, "The hash map"); }
+        public static void Free(IntPtr handle) { ManagedHandles.Free(handle); }
 
         public void SetCapacity(int capacity) { if (capacity < Map.Count) throw new ArgumentOutOfRangeException(nameof(capacity)); Capacity = capacity; }
         public bool TryAdd(TKey key, TValue value)
@@ -53,12 +49,13 @@ namespace Unity.Collections
 
     public struct KeyValue<TKey, TValue> where TKey : unmanaged, IEquatable<TKey> where TValue : unmanaged
     {
+        readonly IntPtr m_Handle;
         readonly TKey m_Key;
-        readonly TValue m_Value;
-        internal KeyValue(TKey key, TValue value) { m_Key = key; m_Value = value; }
+        internal KeyValue(IntPtr handle, TKey key) { m_Handle = handle; m_Key = key; }
         public TKey Key => m_Key;
-        public TValue Value => m_Value;
-        public bool GetKeyValue(out TKey key, out TValue value) { key = m_Key; value = m_Value; return true; }
+        /// <summary>The value stored in the map for this key; writing it writes the map.</summary>
+        public ref TValue Value => ref System.Runtime.InteropServices.CollectionsMarshal.GetValueRefOrNullRef(HashMapStore<TKey, TValue>.Get(m_Handle).Map, m_Key);
+        public bool GetKeyValue(out TKey key, out TValue value) { key = m_Key; value = Value; return true; }
     }
 
     public struct KVPair<TKey, TValue> where TKey : unmanaged, IEquatable<TKey> where TValue : unmanaged
@@ -72,7 +69,7 @@ namespace Unity.Collections
         public bool GetKeyValue(out TKey key, out TValue value) { key = m_Key; value = Value; return true; }
     }
 
-    public struct NativeKeyValueArrays<TKey, TValue> : IDisposable where TKey : unmanaged where TValue : unmanaged
+    public struct NativeKeyValueArrays<TKey, TValue> : INativeDisposable where TKey : unmanaged where TValue : unmanaged
     {
         public NativeArray<TKey> Keys;
         public NativeArray<TValue> Values;
