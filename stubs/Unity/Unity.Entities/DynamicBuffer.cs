@@ -9,7 +9,7 @@ using Unity.Collections.LowLevel.Unsafe;
 
 namespace Unity.Entities
 {
-    public unsafe struct DynamicBuffer<T> : IQueryTypeParameter, IEnumerable<T> where T : unmanaged
+    public unsafe struct DynamicBuffer<T> : IQueryTypeParameter, IEnumerable<T>, INativeList<T> where T : unmanaged
     {
         readonly BufferHeader* _h;
         internal DynamicBuffer(BufferHeader* header) { _h = header; }

@@ -40,10 +40,17 @@ namespace Unity.Entities
         public readonly List<KeyValuePair<TypeIndex, int>> SharedFilter = new List<KeyValuePair<TypeIndex, int>>();
         public readonly List<TypeIndex> ChangeFilter = new List<TypeIndex>();
         public bool Disposed;
+        public readonly int Id;
+        static readonly Dictionary<int, QueryData> s_ById = new Dictionary<int, QueryData>();
+        static int s_NextId = 1;
+        internal static QueryData ById(int id) { if (id == 0) return null; lock (s_ById) return s_ById.TryGetValue(id, out var q) ? q : null; }
+        internal void Release() { Disposed = true; lock (s_ById) s_ById.Remove(Id); lock (Store.QueryIds) Store.QueryIds.Remove(Id); }
 
         public QueryData(EntityStore store, EntityQueryDesc[] descs)
         {
             Store = store;
+            lock (s_ById) { Id = s_NextId++; s_ById[Id] = this; }
+            lock (store.QueryIds) store.QueryIds.Add(Id);
             Descs = descs.Select(Normalize).ToArray();
         }
 
@@ -177,15 +184,16 @@ namespace Unity.Entities
 
     public unsafe struct EntityQuery : IDisposable, IEquatable<EntityQuery>
     {
-        internal QueryData _d;
-        internal EntityQuery(QueryData d) { _d = d; }
+        internal int _id;
+        internal EntityQuery(QueryData d) { _id = d?.Id ?? 0; }
+        internal QueryData _d => QueryData.ById(_id);
 
         QueryData D => _d ?? throw new InvalidOperationException("EntityQuery is not created");
         EntityManager EM => new EntityManager(D.Store);
 
         public bool IsEmpty => CalculateEntityCount() == 0;
         public bool IsEmptyIgnoreFilter => CalculateEntityCountWithoutFiltering() == 0;
-        public bool IsCreated => _d != null && !_d.Disposed;
+        public bool IsCreated => _d != null;
 
         public int CalculateEntityCount() => D.Entities().Count();
         public int CalculateEntityCountWithoutFiltering()
@@ -329,13 +337,12 @@ namespace Unity.Entities
 
         public void Dispose()
         {
-            if (_d == null) return;
-            _d.Disposed = true;
+            _d?.Release();
         }
 
-        public bool Equals(EntityQuery other) => ReferenceEquals(_d, other._d);
+        public bool Equals(EntityQuery other) => _id == other._id;
         public override bool Equals(object obj) => obj is EntityQuery q && Equals(q);
-        public override int GetHashCode() => _d == null ? 0 : _d.GetHashCode();
+        public override int GetHashCode() => _id;
         public static bool operator ==(EntityQuery a, EntityQuery b) => a.Equals(b);
         public static bool operator !=(EntityQuery a, EntityQuery b) => !a.Equals(b);
     }

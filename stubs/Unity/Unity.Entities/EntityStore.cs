@@ -217,6 +217,22 @@ namespace Unity.Entities
         public readonly List<object> SharedValues = new List<object> { null };
         public readonly Dictionary<object, int> SharedIndexOf = new Dictionary<object, int>();
         public int EntityCount;
+        public readonly HashSet<int> QueryIds = new HashSet<int>();
+
+        readonly Dictionary<Type, QueryData> _jobQueries = new Dictionary<Type, QueryData>();
+        public QueryData JobQuery(Type jobType, EntityQueryDesc desc)
+        {
+            if (!_jobQueries.TryGetValue(jobType, out var q) || q.Disposed)
+                _jobQueries[jobType] = q = new QueryData(this, new[] { desc });
+            return q;
+        }
+
+        public void ReleaseQueries()
+        {
+            int[] ids;
+            lock (QueryIds) ids = QueryIds.ToArray();
+            foreach (var id in ids) QueryData.ById(id)?.Release();
+        }
 
         public EntityStore(World world) { World = world; }
 

@@ -315,7 +315,7 @@ namespace Unity.Entities
                 var state = SystemState.Current;
                 var world = state?.World ?? World.DefaultGameObjectInjectionWorld
                     ?? throw new InvalidOperationException($"{typeof(T).Name} scheduled outside a system and with no default world");
-                qd = state != null ? state.JobQuery(typeof(T), plan.Desc) : new QueryData(world._store, new[] { plan.Desc });
+                qd = state != null ? state.JobQuery(typeof(T), plan.Desc) : world._store.JobQuery(typeof(T), plan.Desc);
                 if (plan.ChangeFilter.Length > 0) { qd.ChangeFilter.Clear(); qd.ChangeFilter.AddRange(plan.ChangeFilter); }
             }
 

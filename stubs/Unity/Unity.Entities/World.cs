@@ -128,6 +128,7 @@ namespace Unity.Entities
             if (!IsCreated) return;
             DestroyAllSystemsAndLogException();
             _store.DestroyAll();
+            _store.ReleaseQueries();
             IsCreated = false;
             s_All.Remove(this);
             if (DefaultGameObjectInjectionWorld == this) DefaultGameObjectInjectionWorld = null;
