@@ -198,6 +198,27 @@ namespace Unity.Entities
                 var exec = jobType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                     .Where(m => m.Name == "Execute" && m.DeclaringType == jobType).OrderByDescending(m => m.GetParameters().Length).FirstOrDefault();
                 if (exec == null) throw new InvalidOperationException($"{jobType.Name}: an IJobEntity needs an Execute method");
+                Type[] Attr<TA>(Func<TA, Type[]> f) where TA : Attribute =>
+                    jobType.GetCustomAttributes<TA>(true).SelectMany(f).ToArray();
+                var extra = new EntityQueryDesc
+                {
+                    All = Attr<WithAllAttribute>(a => a.Types).Select(ComponentType.ReadOnly).ToArray(),
+                    None = Attr<WithNoneAttribute>(a => a.Types).Select(ComponentType.ReadOnly).ToArray(),
+                    Any = Attr<WithAnyAttribute>(a => a.Types).Select(ComponentType.ReadOnly).ToArray(),
+                    Disabled = Attr<WithDisabledAttribute>(a => a.Types).Select(ComponentType.ReadOnly).ToArray(),
+                    Absent = Attr<WithAbsentAttribute>(a => a.Types).Select(ComponentType.ReadOnly).ToArray(),
+                    Present = Attr<WithPresentAttribute>(a => a.Types).Select(ComponentType.ReadOnly).ToArray(),
+                    Options = jobType.GetCustomAttribute<WithOptionsAttribute>()?.Options ?? EntityQueryOptions.Default,
+                };
+                plan = BuildPlan(jobType.Name, exec, extra);
+                plan.ChangeFilter = Attr<WithChangeFilterAttribute>(a => a.Types).Select(TypeManager.GetTypeIndex).ToArray();
+                s_Plans[jobType] = plan;
+                return plan;
+            }
+        }
+
+        static Plan BuildPlan(string owner, MethodInfo exec, EntityQueryDesc extra)
+        {
                 var all = new List<ComponentType>();
                 var present = new List<ComponentType>();
                 var ps = new List<Param>();
@@ -247,30 +268,35 @@ namespace Unity.Entities
                         param.WriteBack = p.ParameterType.IsByRef && !p.IsIn;
                         all.Add(param.WriteBack ? ComponentType.ReadWrite(t) : ComponentType.ReadOnly(t));
                     }
-                    else throw new NotSupportedException($"{jobType.Name}.Execute: parameter {p.Name} of type {t.Name} is not supported by this stand-in");
+                    else if (typeof(IBufferElementData).IsAssignableFrom(t))
+                        throw new NotSupportedException($"{owner}: parameter {p.Name}: a buffer element is taken as DynamicBuffer<{t.Name}>");
+                    else throw new NotSupportedException($"{owner}: parameter {p.Name} of type {t.Name} is not supported by this stand-in");
                     ps.Add(param);
                 }
-                var desc = new EntityQueryDesc();
-                Type[] Attr<TA>(Func<TA, Type[]> f) where TA : Attribute =>
-                    jobType.GetCustomAttributes<TA>(true).SelectMany(f).ToArray();
-                all.AddRange(Attr<WithAllAttribute>(a => a.Types).Select(ComponentType.ReadOnly));
-                desc.All = all.GroupBy(c => c.TypeIndex).Select(g => g.First()).ToArray();
-                desc.None = Attr<WithNoneAttribute>(a => a.Types).Select(ComponentType.ReadOnly).ToArray();
-                desc.Any = Attr<WithAnyAttribute>(a => a.Types).Select(ComponentType.ReadOnly).ToArray();
-                desc.Disabled = Attr<WithDisabledAttribute>(a => a.Types).Select(ComponentType.ReadOnly).ToArray();
-                desc.Absent = Attr<WithAbsentAttribute>(a => a.Types).Select(ComponentType.ReadOnly).ToArray();
-                desc.Present = Attr<WithPresentAttribute>(a => a.Types).Select(ComponentType.ReadOnly).Concat(present).ToArray();
-                desc.Options = jobType.GetCustomAttribute<WithOptionsAttribute>()?.Options ?? EntityQueryOptions.Default;
-                plan = new Plan
+                all.AddRange(extra.All ?? Array.Empty<ComponentType>());
+                var desc = new EntityQueryDesc
                 {
-                    Execute = exec,
-                    Params = ps.ToArray(),
-                    Desc = desc,
-                    ChangeFilter = Attr<WithChangeFilterAttribute>(a => a.Types).Select(TypeManager.GetTypeIndex).ToArray(),
+                    All = all.GroupBy(c => c.TypeIndex).Select(g => g.First()).ToArray(),
+                    None = extra.None ?? Array.Empty<ComponentType>(),
+                    Any = extra.Any ?? Array.Empty<ComponentType>(),
+                    Disabled = extra.Disabled ?? Array.Empty<ComponentType>(),
+                    Absent = extra.Absent ?? Array.Empty<ComponentType>(),
+                    Present = (extra.Present ?? Array.Empty<ComponentType>()).Concat(present).ToArray(),
+                    Options = extra.Options,
                 };
-                s_Plans[jobType] = plan;
-                return plan;
-            }
+                return new Plan { Execute = exec, Params = ps.ToArray(), Desc = desc, ChangeFilter = Array.Empty<TypeIndex>() };
+        }
+
+        /// <summary>Runs an Entities.ForEach lambda over the entities its parameters and the With* calls select.</summary>
+        internal static void RunDelegate(Delegate lambda, EntityQueryDesc extra, SystemState state)
+        {
+            if (lambda == null) throw new InvalidOperationException("Entities.ForEach was not given a lambda");
+            var plan = BuildPlan("Entities.ForEach", lambda.GetType().GetMethod("Invoke"), extra);
+            var world = state?.World ?? World.DefaultGameObjectInjectionWorld
+                ?? throw new InvalidOperationException("Entities.ForEach outside a system and with no default world");
+            var key = state != null ? state.ForEachQuery(lambda.Method, plan.Desc) : new QueryData(world._store, new[] { plan.Desc });
+            Iterate(plan, key, args => lambda.DynamicInvoke(args));
+            if (state == null) key.Release();
         }
 
         static object BuildAspect(AspectPlan a, Chunk c, int i)
@@ -304,22 +330,8 @@ namespace Unity.Entities
             return box;
         }
 
-        internal static void Run<T>(ref T job, EntityQuery? explicitQuery) where T : struct, IJobEntity
+        static void Iterate(Plan plan, QueryData qd, Func<object[], object> invoke)
         {
-            var plan = GetPlan(typeof(T));
-            QueryData qd;
-            if (explicitQuery.HasValue)
-                qd = explicitQuery.Value._d ?? throw new InvalidOperationException("IJobEntity scheduled on a query that is not created");
-            else
-            {
-                var state = SystemState.Current;
-                var world = state?.World ?? World.DefaultGameObjectInjectionWorld
-                    ?? throw new InvalidOperationException($"{typeof(T).Name} scheduled outside a system and with no default world");
-                qd = state != null ? state.JobQuery(typeof(T), plan.Desc) : world._store.JobQuery(typeof(T), plan.Desc);
-                if (plan.ChangeFilter.Length > 0) { qd.ChangeFilter.Clear(); qd.ChangeFilter.AddRange(plan.ChangeFilter); }
-            }
-
-            object boxed = job;
             var args = new object[plan.Params.Length];
             int entityInQuery = 0;
             var chunks = qd.Chunks();
@@ -351,7 +363,7 @@ namespace Unity.Entities
                             case Kind.Aspect: args[k] = BuildAspect(p.Aspect, c, i); break;
                         }
                     }
-                    try { plan.Execute.Invoke(boxed, args); }
+                    try { invoke(args); }
                     catch (TargetInvocationException e) when (e.InnerException != null)
                     {
                         System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
@@ -369,6 +381,25 @@ namespace Unity.Entities
                     entityInQuery++;
                 }
             }
+        }
+
+        internal static void Run<T>(ref T job, EntityQuery? explicitQuery) where T : struct, IJobEntity
+        {
+            var plan = GetPlan(typeof(T));
+            QueryData qd;
+            if (explicitQuery.HasValue)
+                qd = explicitQuery.Value._d ?? throw new InvalidOperationException("IJobEntity scheduled on a query that is not created");
+            else
+            {
+                var state = SystemState.Current;
+                var world = state?.World ?? World.DefaultGameObjectInjectionWorld
+                    ?? throw new InvalidOperationException($"{typeof(T).Name} scheduled outside a system and with no default world");
+                qd = state != null ? state.JobQuery(typeof(T), plan.Desc) : world._store.JobQuery(typeof(T), plan.Desc);
+                if (plan.ChangeFilter.Length > 0) { qd.ChangeFilter.Clear(); qd.ChangeFilter.AddRange(plan.ChangeFilter); }
+            }
+
+            object boxed = job;
+            Iterate(plan, qd, args => plan.Execute.Invoke(boxed, args));
             job = (T)boxed;
         }
     }

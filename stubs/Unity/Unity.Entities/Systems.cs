@@ -104,6 +104,17 @@ namespace Unity.Entities
             return q;
         }
 
+        internal readonly Dictionary<MethodInfo, QueryData> _forEachQueries = new Dictionary<MethodInfo, QueryData>();
+        internal QueryData ForEachQuery(MethodInfo lambda, EntityQueryDesc desc)
+        {
+            if (!_forEachQueries.TryGetValue(lambda, out var q))
+            {
+                q = new QueryData(_world._store, new[] { desc }) { Owner = this };
+                _forEachQueries.Add(lambda, q);
+            }
+            return q;
+        }
+
         internal readonly Dictionary<Type, EntityQuery> _singletonQueries = new Dictionary<Type, EntityQuery>();
         internal EntityQuery SingletonQuery(Type t)
         {
@@ -285,6 +296,8 @@ namespace Unity.Entities
 
         public ComponentLookup<T> GetComponentLookup<T>(bool isReadOnly = false) where T : unmanaged, IComponentData => m_State.GetComponentLookup<T>(isReadOnly);
         public BufferLookup<T> GetBufferLookup<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => m_State.GetBufferLookup<T>(isReadOnly);
+        /// <summary>The package's lambda job over entities (source-generated there; run here when scheduled).</summary>
+        protected ForEachLambdaJobDescription Entities => new ForEachLambdaJobDescription(this);
         public ComponentTypeHandle<T> GetComponentTypeHandle<T>(bool isReadOnly = false) where T : unmanaged, IComponentData => m_State.GetComponentTypeHandle<T>(isReadOnly);
         public BufferTypeHandle<T> GetBufferTypeHandle<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => m_State.GetBufferTypeHandle<T>(isReadOnly);
         public SharedComponentTypeHandle<T> GetSharedComponentTypeHandle<T>() where T : struct, ISharedComponentData => m_State.GetSharedComponentTypeHandle<T>();
