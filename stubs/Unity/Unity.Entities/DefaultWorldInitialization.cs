@@ -164,67 +164,134 @@ namespace Unity.Entities
         }
     }
 
-    /// <summary>The package's hook-up of a world to the engine's player loop; here a list the frame loop walks.</summary>
+    /// <summary>
+    /// The package's hook-up of a world to the engine's player loop: the world's three root groups are added
+    /// at the end of the Initialization, Update and PreLateUpdate phases of UnityEngine.LowLevel.PlayerLoop,
+    /// which the engine runs each frame.
+    /// </summary>
     public static class ScriptBehaviourUpdateOrder
     {
         internal static readonly List<World> s_Worlds = new List<World>();
 
-        public static void AppendWorldToCurrentPlayerLoop(World world)
+        /// <summary>Marks the player loop entries added for a world.</summary>
+        sealed class WorldUpdate
         {
-            if (world != null && !s_Worlds.Contains(world)) s_Worlds.Add(world);
+            public readonly World World;
+            public readonly Type Group;
+            public WorldUpdate(World world, Type group) { World = world; Group = group; }
+            public void Run()
+            {
+                if (!World.IsCreated || World.QuitUpdate) return;
+                (World.GetExistingSystemManaged(Group) as ComponentSystemGroup)?.Update();
+            }
         }
 
-        public static void RemoveWorldFromCurrentPlayerLoop(World world) => s_Worlds.Remove(world);
-        public static bool IsWorldInCurrentPlayerLoop(World world) => s_Worlds.Contains(world);
+        public static void AppendWorldToCurrentPlayerLoop(World world)
+        {
+            if (world == null) return;
+            var loop = UnityEngine.LowLevel.PlayerLoop.GetCurrentPlayerLoop();
+            AppendWorldToPlayerLoop(world, ref loop);
+            UnityEngine.LowLevel.PlayerLoop.SetPlayerLoop(loop);
+        }
+
+        public static void AppendWorldToPlayerLoop(World world, ref UnityEngine.LowLevel.PlayerLoopSystem playerLoop)
+        {
+            if (world == null) return;
+            if (!s_Worlds.Contains(world)) s_Worlds.Add(world);
+            RemoveWorldFromPlayerLoop(world, ref playerLoop);
+            Append(ref playerLoop, typeof(UnityEngine.PlayerLoop.Initialization), new WorldUpdate(world, typeof(InitializationSystemGroup)), typeof(InitializationSystemGroup));
+            Append(ref playerLoop, typeof(UnityEngine.PlayerLoop.Update), new WorldUpdate(world, typeof(SimulationSystemGroup)), typeof(SimulationSystemGroup));
+            Append(ref playerLoop, typeof(UnityEngine.PlayerLoop.PreLateUpdate), new WorldUpdate(world, typeof(PresentationSystemGroup)), typeof(PresentationSystemGroup));
+        }
+
+        static void Append(ref UnityEngine.LowLevel.PlayerLoopSystem loop, Type phase, WorldUpdate update, Type groupType)
+        {
+            var subs = loop.subSystemList;
+            if (subs == null) return;
+            for (int i = 0; i < subs.Length; i++)
+            {
+                if (subs[i].type != phase) continue;
+                var list = new List<UnityEngine.LowLevel.PlayerLoopSystem>(subs[i].subSystemList ?? Array.Empty<UnityEngine.LowLevel.PlayerLoopSystem>());
+                list.Add(new UnityEngine.LowLevel.PlayerLoopSystem { type = groupType, updateDelegate = update.Run });
+                subs[i].subSystemList = list.ToArray();
+                return;
+            }
+        }
+
+        static bool IsFor(UnityEngine.LowLevel.PlayerLoopSystem s, World world) =>
+            s.updateDelegate != null && s.updateDelegate.Target is WorldUpdate u && (world == null || u.World == world);
+
+        static void Remove(ref UnityEngine.LowLevel.PlayerLoopSystem loop, World world)
+        {
+            if (loop.subSystemList == null) return;
+            var kept = new List<UnityEngine.LowLevel.PlayerLoopSystem>();
+            foreach (var sub in loop.subSystemList)
+            {
+                if (IsFor(sub, world)) continue;
+                var copy = sub;
+                Remove(ref copy, world);
+                kept.Add(copy);
+            }
+            loop.subSystemList = kept.ToArray();
+        }
+
+        public static void RemoveWorldFromPlayerLoop(World world, ref UnityEngine.LowLevel.PlayerLoopSystem playerLoop) => Remove(ref playerLoop, world);
+
+        public static void RemoveWorldFromCurrentPlayerLoop(World world)
+        {
+            s_Worlds.Remove(world);
+            var loop = UnityEngine.LowLevel.PlayerLoop.GetCurrentPlayerLoop();
+            Remove(ref loop, world);
+            UnityEngine.LowLevel.PlayerLoop.SetPlayerLoop(loop);
+        }
+
+        static bool Contains(UnityEngine.LowLevel.PlayerLoopSystem loop, World world)
+        {
+            if (IsFor(loop, world)) return true;
+            if (loop.subSystemList != null)
+                foreach (var sub in loop.subSystemList) if (Contains(sub, world)) return true;
+            return false;
+        }
+
+        public static bool IsWorldInCurrentPlayerLoop(World world) => Contains(UnityEngine.LowLevel.PlayerLoop.GetCurrentPlayerLoop(), world);
+        public static bool IsWorldInPlayerLoop(World world, in UnityEngine.LowLevel.PlayerLoopSystem playerLoop) => Contains(playerLoop, world);
+    }
+
+    /// <summary>The package's automatic start-up: makes the default world before the first scene loads.</summary>
+    public static class AutomaticWorldBootstrap
+    {
+        [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.BeforeSceneLoad)]
+        public static void Initialize()
+        {
+            var w = World.DefaultGameObjectInjectionWorld;
+            if (w != null && w.IsCreated) return;
+            DefaultWorldInitialization.Initialize("Default World", false);
+        }
     }
 }
 
 namespace Unity.Entities.StandIn
 {
     /// <summary>
-    /// The engine-side calls of the frame loop for the worlds added to the player loop: Initialization
-    /// runs at the start of the frame, Simulation after MonoBehaviour.Update, Presentation after LateUpdate.
+    /// Engine-side calls for the worlds: the default world's start-up (the package does it before the first
+    /// scene loads) and the disposal of every world (on quit). Once made, a world is updated by the
+    /// UnityEngine.LowLevel.PlayerLoop entries that ScriptBehaviourUpdateOrder added (Initialization, Update,
+    /// PreLateUpdate phases).
     /// </summary>
     public static class WorldPlayerLoop
     {
-        static IEnumerable<World> Worlds() =>
-            ScriptBehaviourUpdateOrder.s_Worlds.Where(w => w.IsCreated && !w.QuitUpdate).ToArray();
-
         /// <summary>Creates the default world the way the package does at start-up, if there is none yet.</summary>
-        public static World EnsureDefaultWorld(string name = "Default World")
+        public static World EnsureDefaultWorld()
         {
-            var w = World.DefaultGameObjectInjectionWorld;
-            if (w != null && w.IsCreated) return w;
-            return DefaultWorldInitialization.Initialize(name);
+            AutomaticWorldBootstrap.Initialize();
+            return World.DefaultGameObjectInjectionWorld;
         }
 
-        public static void Initialization()
-        {
-            foreach (var w in Worlds()) w.GetExistingSystemManaged<InitializationSystemGroup>()?.Update();
-        }
-
-        public static void Simulation()
-        {
-            foreach (var w in Worlds()) w.GetExistingSystemManaged<SimulationSystemGroup>()?.Update();
-        }
-
-        public static void Presentation()
-        {
-            foreach (var w in Worlds()) w.GetExistingSystemManaged<PresentationSystemGroup>()?.Update();
-        }
-
-        /// <summary>The three phases one after the other.</summary>
-        public static void Frame()
-        {
-            Initialization();
-            Simulation();
-            Presentation();
-        }
-
-        /// <summary>Disposes every world (the engine does this on quit).</summary>
+        /// <summary>Takes every world out of the player loop and disposes it (the engine does this on quit).</summary>
         public static void Shutdown()
         {
-            ScriptBehaviourUpdateOrder.s_Worlds.Clear();
+            foreach (var w in ScriptBehaviourUpdateOrder.s_Worlds.ToArray())
+                ScriptBehaviourUpdateOrder.RemoveWorldFromCurrentPlayerLoop(w);
             World.DisposeAllWorlds();
         }
     }

@@ -126,6 +126,7 @@ namespace Unity.Entities
         public void Dispose()
         {
             if (!IsCreated) return;
+            if (ScriptBehaviourUpdateOrder.s_Worlds.Contains(this)) ScriptBehaviourUpdateOrder.RemoveWorldFromCurrentPlayerLoop(this);
             DestroyAllSystemsAndLogException();
             _store.DestroyAll();
             _store.ReleaseQueries();
