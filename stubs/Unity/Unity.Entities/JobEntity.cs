@@ -135,9 +135,21 @@ namespace Unity.Entities
             return (Func<IntPtr, object>)m.CreateDelegate(typeof(Func<IntPtr, object>));
         }
 
-        static object MakeEnabled(bool rw, Type t, Column c, int i) =>
-            typeof(JobEntityRunner).GetMethod(rw ? nameof(MakeEnabledRW) : nameof(MakeEnabledRO), BindingFlags.NonPublic | BindingFlags.Static)
-                .MakeGenericMethod(t).Invoke(null, new object[] { c, i });
+        static readonly Dictionary<(bool, Type), Func<Column, int, object>> s_EnabledMakers = new Dictionary<(bool, Type), Func<Column, int, object>>();
+        static object MakeEnabled(bool rw, Type t, Column c, int i)
+        {
+            Func<Column, int, object> f;
+            lock (s_EnabledMakers)
+            {
+                if (!s_EnabledMakers.TryGetValue((rw, t), out f))
+                {
+                    var m = typeof(JobEntityRunner).GetMethod(rw ? nameof(MakeEnabledRW) : nameof(MakeEnabledRO), BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(t);
+                    f = (Func<Column, int, object>)m.CreateDelegate(typeof(Func<Column, int, object>));
+                    s_EnabledMakers[(rw, t)] = f;
+                }
+            }
+            return f(c, i);
+        }
 
         static bool IsGeneric(Type t, Type def) => t.IsGenericType && t.GetGenericTypeDefinition() == def;
 

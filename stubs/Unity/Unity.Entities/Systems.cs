@@ -162,8 +162,8 @@ namespace Unity.Entities
         {
             if (_required.Count > 0 || _requiredAny.Count > 0)
             {
-                foreach (var q in _required) if (q.IsEmpty) return false;
-                foreach (var any in _requiredAny) if (any.All(q => q.IsEmpty)) return false;
+                foreach (var q in _required) if (q.IsEmptyIgnoreFilter) return false;
+                foreach (var any in _requiredAny) if (any.All(q => q.IsEmptyIgnoreFilter)) return false;
                 return true;
             }
             if (_requireMatching && _queries.Count > 0) return _queries.Any(q => !q.IsEmptyIgnoreFilter);
