@@ -670,8 +670,8 @@ namespace Unity.Mathematics
         public static double4 project(double4 a, double4 ontoB) { return (dot(a, ontoB) / dot(ontoB, ontoB)) * ontoB; }
         public static double4 projectsafe(double4 a, double4 ontoB, double4 defaultValue = default) { var proj = project(a, ontoB); return all(isfinite(proj)) ? proj : defaultValue; }
         public static double4 faceforward(double4 n, double4 i, double4 ng) { return dot(ng, i) >= 0 ? -n : n; }
-        public static float min(float x, float y) { return MathF.Min(x, y); }
-        public static float max(float x, float y) { return MathF.Max(x, y); }
+        public static float min(float x, float y) { return float.IsNaN(y) || x < y ? x : y; }
+        public static float max(float x, float y) { return float.IsNaN(y) || x > y ? x : y; }
         public static float clamp(float x, float a, float b) { return max(a, min(b, x)); }
         public static float mad(float a, float b, float c) { return a * b + c; }
         public static float select(float a, float b, bool c) { return c ? b : a; }
@@ -716,8 +716,8 @@ namespace Unity.Mathematics
         public static float csum(float4 x) { return (float)(x.x + x.y + x.z + x.w); }
         public static bool any(float4 x) { return x.x != 0 || x.y != 0 || x.z != 0 || x.w != 0; }
         public static bool all(float4 x) { return x.x != 0 && x.y != 0 && x.z != 0 && x.w != 0; }
-        public static double min(double x, double y) { return Math.Min(x, y); }
-        public static double max(double x, double y) { return Math.Max(x, y); }
+        public static double min(double x, double y) { return double.IsNaN(y) || x < y ? x : y; }
+        public static double max(double x, double y) { return double.IsNaN(y) || x > y ? x : y; }
         public static double clamp(double x, double a, double b) { return max(a, min(b, x)); }
         public static double mad(double a, double b, double c) { return a * b + c; }
         public static double select(double a, double b, bool c) { return c ? b : a; }
