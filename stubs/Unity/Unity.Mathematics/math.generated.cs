@@ -280,7 +280,7 @@ namespace Unity.Mathematics
         public static float log10(float x) { return MathF.Log10(x); }
         public static float radians(float x) { return x * 0.0174532925f; }
         public static float degrees(float x) { return x * 57.295779513f; }
-        public static float saturate(float x) { return Math.Clamp(x, 0f, 1f); }
+        public static float saturate(float x) { return clamp(x, 0f, 1f); }
         public static float square(float x) { return x * x; }
         public static float sign(float x) { return (x > 0 ? 1f : (x < 0 ? -1f : 0f)); }
         public static float atan2(float x, float y) { return MathF.Atan2(x, y); }
@@ -326,7 +326,7 @@ namespace Unity.Mathematics
         public static float2 log10(float2 x) { return new float2(MathF.Log10(x.x), MathF.Log10(x.y)); }
         public static float2 radians(float2 x) { return new float2(x.x * 0.0174532925f, x.y * 0.0174532925f); }
         public static float2 degrees(float2 x) { return new float2(x.x * 57.295779513f, x.y * 57.295779513f); }
-        public static float2 saturate(float2 x) { return new float2(Math.Clamp(x.x, 0f, 1f), Math.Clamp(x.y, 0f, 1f)); }
+        public static float2 saturate(float2 x) { return new float2(clamp(x.x, 0f, 1f), clamp(x.y, 0f, 1f)); }
         public static float2 square(float2 x) { return new float2(x.x * x.x, x.y * x.y); }
         public static float2 sign(float2 x) { return new float2((x.x > 0 ? 1f : (x.x < 0 ? -1f : 0f)), (x.y > 0 ? 1f : (x.y < 0 ? -1f : 0f))); }
         public static float2 atan2(float2 x, float2 y) { return new float2(MathF.Atan2(x.x, y.x), MathF.Atan2(x.y, y.y)); }
@@ -380,7 +380,7 @@ namespace Unity.Mathematics
         public static float3 log10(float3 x) { return new float3(MathF.Log10(x.x), MathF.Log10(x.y), MathF.Log10(x.z)); }
         public static float3 radians(float3 x) { return new float3(x.x * 0.0174532925f, x.y * 0.0174532925f, x.z * 0.0174532925f); }
         public static float3 degrees(float3 x) { return new float3(x.x * 57.295779513f, x.y * 57.295779513f, x.z * 57.295779513f); }
-        public static float3 saturate(float3 x) { return new float3(Math.Clamp(x.x, 0f, 1f), Math.Clamp(x.y, 0f, 1f), Math.Clamp(x.z, 0f, 1f)); }
+        public static float3 saturate(float3 x) { return new float3(clamp(x.x, 0f, 1f), clamp(x.y, 0f, 1f), clamp(x.z, 0f, 1f)); }
         public static float3 square(float3 x) { return new float3(x.x * x.x, x.y * x.y, x.z * x.z); }
         public static float3 sign(float3 x) { return new float3((x.x > 0 ? 1f : (x.x < 0 ? -1f : 0f)), (x.y > 0 ? 1f : (x.y < 0 ? -1f : 0f)), (x.z > 0 ? 1f : (x.z < 0 ? -1f : 0f))); }
         public static float3 atan2(float3 x, float3 y) { return new float3(MathF.Atan2(x.x, y.x), MathF.Atan2(x.y, y.y), MathF.Atan2(x.z, y.z)); }
@@ -434,7 +434,7 @@ namespace Unity.Mathematics
         public static float4 log10(float4 x) { return new float4(MathF.Log10(x.x), MathF.Log10(x.y), MathF.Log10(x.z), MathF.Log10(x.w)); }
         public static float4 radians(float4 x) { return new float4(x.x * 0.0174532925f, x.y * 0.0174532925f, x.z * 0.0174532925f, x.w * 0.0174532925f); }
         public static float4 degrees(float4 x) { return new float4(x.x * 57.295779513f, x.y * 57.295779513f, x.z * 57.295779513f, x.w * 57.295779513f); }
-        public static float4 saturate(float4 x) { return new float4(Math.Clamp(x.x, 0f, 1f), Math.Clamp(x.y, 0f, 1f), Math.Clamp(x.z, 0f, 1f), Math.Clamp(x.w, 0f, 1f)); }
+        public static float4 saturate(float4 x) { return new float4(clamp(x.x, 0f, 1f), clamp(x.y, 0f, 1f), clamp(x.z, 0f, 1f), clamp(x.w, 0f, 1f)); }
         public static float4 square(float4 x) { return new float4(x.x * x.x, x.y * x.y, x.z * x.z, x.w * x.w); }
         public static float4 sign(float4 x) { return new float4((x.x > 0 ? 1f : (x.x < 0 ? -1f : 0f)), (x.y > 0 ? 1f : (x.y < 0 ? -1f : 0f)), (x.z > 0 ? 1f : (x.z < 0 ? -1f : 0f)), (x.w > 0 ? 1f : (x.w < 0 ? -1f : 0f))); }
         public static float4 atan2(float4 x, float4 y) { return new float4(MathF.Atan2(x.x, y.x), MathF.Atan2(x.y, y.y), MathF.Atan2(x.z, y.z), MathF.Atan2(x.w, y.w)); }
@@ -488,7 +488,7 @@ namespace Unity.Mathematics
         public static double log10(double x) { return Math.Log10(x); }
         public static double radians(double x) { return x * 0.017453292519943296; }
         public static double degrees(double x) { return x * 57.295779513082320876798154814105; }
-        public static double saturate(double x) { return Math.Clamp(x, 0.0, 1.0); }
+        public static double saturate(double x) { return clamp(x, 0.0, 1.0); }
         public static double square(double x) { return x * x; }
         public static double sign(double x) { return (x > 0 ? 1.0 : (x < 0 ? -1.0 : 0.0)); }
         public static double atan2(double x, double y) { return Math.Atan2(x, y); }
@@ -534,7 +534,7 @@ namespace Unity.Mathematics
         public static double2 log10(double2 x) { return new double2(Math.Log10(x.x), Math.Log10(x.y)); }
         public static double2 radians(double2 x) { return new double2(x.x * 0.017453292519943296, x.y * 0.017453292519943296); }
         public static double2 degrees(double2 x) { return new double2(x.x * 57.295779513082320876798154814105, x.y * 57.295779513082320876798154814105); }
-        public static double2 saturate(double2 x) { return new double2(Math.Clamp(x.x, 0.0, 1.0), Math.Clamp(x.y, 0.0, 1.0)); }
+        public static double2 saturate(double2 x) { return new double2(clamp(x.x, 0.0, 1.0), clamp(x.y, 0.0, 1.0)); }
         public static double2 square(double2 x) { return new double2(x.x * x.x, x.y * x.y); }
         public static double2 sign(double2 x) { return new double2((x.x > 0 ? 1.0 : (x.x < 0 ? -1.0 : 0.0)), (x.y > 0 ? 1.0 : (x.y < 0 ? -1.0 : 0.0))); }
         public static double2 atan2(double2 x, double2 y) { return new double2(Math.Atan2(x.x, y.x), Math.Atan2(x.y, y.y)); }
@@ -588,7 +588,7 @@ namespace Unity.Mathematics
         public static double3 log10(double3 x) { return new double3(Math.Log10(x.x), Math.Log10(x.y), Math.Log10(x.z)); }
         public static double3 radians(double3 x) { return new double3(x.x * 0.017453292519943296, x.y * 0.017453292519943296, x.z * 0.017453292519943296); }
         public static double3 degrees(double3 x) { return new double3(x.x * 57.295779513082320876798154814105, x.y * 57.295779513082320876798154814105, x.z * 57.295779513082320876798154814105); }
-        public static double3 saturate(double3 x) { return new double3(Math.Clamp(x.x, 0.0, 1.0), Math.Clamp(x.y, 0.0, 1.0), Math.Clamp(x.z, 0.0, 1.0)); }
+        public static double3 saturate(double3 x) { return new double3(clamp(x.x, 0.0, 1.0), clamp(x.y, 0.0, 1.0), clamp(x.z, 0.0, 1.0)); }
         public static double3 square(double3 x) { return new double3(x.x * x.x, x.y * x.y, x.z * x.z); }
         public static double3 sign(double3 x) { return new double3((x.x > 0 ? 1.0 : (x.x < 0 ? -1.0 : 0.0)), (x.y > 0 ? 1.0 : (x.y < 0 ? -1.0 : 0.0)), (x.z > 0 ? 1.0 : (x.z < 0 ? -1.0 : 0.0))); }
         public static double3 atan2(double3 x, double3 y) { return new double3(Math.Atan2(x.x, y.x), Math.Atan2(x.y, y.y), Math.Atan2(x.z, y.z)); }
@@ -642,7 +642,7 @@ namespace Unity.Mathematics
         public static double4 log10(double4 x) { return new double4(Math.Log10(x.x), Math.Log10(x.y), Math.Log10(x.z), Math.Log10(x.w)); }
         public static double4 radians(double4 x) { return new double4(x.x * 0.017453292519943296, x.y * 0.017453292519943296, x.z * 0.017453292519943296, x.w * 0.017453292519943296); }
         public static double4 degrees(double4 x) { return new double4(x.x * 57.295779513082320876798154814105, x.y * 57.295779513082320876798154814105, x.z * 57.295779513082320876798154814105, x.w * 57.295779513082320876798154814105); }
-        public static double4 saturate(double4 x) { return new double4(Math.Clamp(x.x, 0.0, 1.0), Math.Clamp(x.y, 0.0, 1.0), Math.Clamp(x.z, 0.0, 1.0), Math.Clamp(x.w, 0.0, 1.0)); }
+        public static double4 saturate(double4 x) { return new double4(clamp(x.x, 0.0, 1.0), clamp(x.y, 0.0, 1.0), clamp(x.z, 0.0, 1.0), clamp(x.w, 0.0, 1.0)); }
         public static double4 square(double4 x) { return new double4(x.x * x.x, x.y * x.y, x.z * x.z, x.w * x.w); }
         public static double4 sign(double4 x) { return new double4((x.x > 0 ? 1.0 : (x.x < 0 ? -1.0 : 0.0)), (x.y > 0 ? 1.0 : (x.y < 0 ? -1.0 : 0.0)), (x.z > 0 ? 1.0 : (x.z < 0 ? -1.0 : 0.0)), (x.w > 0 ? 1.0 : (x.w < 0 ? -1.0 : 0.0))); }
         public static double4 atan2(double4 x, double4 y) { return new double4(Math.Atan2(x.x, y.x), Math.Atan2(x.y, y.y), Math.Atan2(x.z, y.z), Math.Atan2(x.w, y.w)); }
