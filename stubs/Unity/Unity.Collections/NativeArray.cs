@@ -41,7 +41,6 @@ namespace Unity.Collections
             readonly set { CheckIndex(index); UnsafeUtility.WriteArrayElement(m_Buffer, index, value); }
         }
 
-        [Conditional("ENABLE_UNITY_COLLECTIONS_CHECKS"), Conditional("DEBUG")]
         readonly void CheckIndex(int index)
         {
             if ((uint)index >= (uint)m_Length) throw new IndexOutOfRangeException($"Index {index} is out of range of '{m_Length}' Length.");
