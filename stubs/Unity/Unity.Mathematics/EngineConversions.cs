@@ -1,4 +1,5 @@
 // Stand-in for Unity.Mathematics (conversions to and from the engine's Vector2/3/4, Quaternion, Matrix4x4): not
+#pragma warning disable CS8981 // the package's type names are lower-case
 // the package; the implicit conversions the package declares on its own types.
 using UnityEngine;
 

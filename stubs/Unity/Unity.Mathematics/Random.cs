@@ -1,4 +1,5 @@
 // Stand-in for Unity.Mathematics (Random): not the package; a deterministic xorshift generator seeded by a non-zero uint.
+#pragma warning disable CS8981 // the package's type names are lower-case
 using System;
 
 namespace Unity.Mathematics

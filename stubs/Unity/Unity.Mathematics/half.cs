@@ -1,4 +1,5 @@
 // Stand-in for Unity.Mathematics (half, half2..4): not the package; 16-bit floats held as System.Half bits.
+#pragma warning disable CS8981 // the package's type names are lower-case
 using System;
 
 namespace Unity.Mathematics

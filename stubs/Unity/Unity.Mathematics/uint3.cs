@@ -1,4 +1,5 @@
 // Stand-in for Unity.Mathematics (uint3): not the package; the same public shape and arithmetic, written for this build.
+#pragma warning disable CS8981 // the package's type names are lower-case
 
 using System;
 using System.Runtime.CompilerServices;
