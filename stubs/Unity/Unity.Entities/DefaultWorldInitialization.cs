@@ -100,8 +100,9 @@ namespace Unity.Entities
                 catch (Exception e) { UnityEngine.Debug.LogException(e is TargetInvocationException tie && tie.InnerException != null ? tie.InnerException : e); }
             }
 
-            foreach (var s in states)
+            for (int si = 0; si < states.Count; si++)
             {
+                var s = states[si];
                 var attrs = s._type.GetCustomAttributes<UpdateInGroupAttribute>(true).ToArray();
                 if (attrs.Length == 0)
                 {
@@ -113,7 +114,12 @@ namespace Unity.Entities
                     var groupState = world.StateOf(a.GroupType);
                     if (groupState == null && typeof(ComponentSystemGroup).IsAssignableFrom(a.GroupType) && !a.GroupType.IsAbstract)
                     {
-                        try { groupState = world.GetOrCreate(a.GroupType); } catch (Exception e) { UnityEngine.Debug.LogException(e); }
+                        try
+                        {
+                            groupState = world.GetOrCreate(a.GroupType);
+                            if (!states.Contains(groupState)) states.Add(groupState); // placed in its own group below
+                        }
+                        catch (Exception e) { UnityEngine.Debug.LogException(e); }
                     }
                     if (groupState?._instance is ComponentSystemGroup g) g.AddSystemToUpdateList(s);
                 }
