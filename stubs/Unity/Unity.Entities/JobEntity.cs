@@ -351,6 +351,10 @@ namespace Unity.Entities
             {
                 var c = chunks[ci];
                 int count = c.Count;
+                foreach (var p in plan.Params)
+                    if (p.Type.Value != 0 && !c.Archetype.Has(p.Type))
+                        throw new InvalidOperationException(
+                            $"{plan.Execute.DeclaringType?.Name}.{plan.Execute.Name}: the query matched entities without {TypeManager.GetType(p.Type)?.Name}, which a parameter needs");
                 for (int i = 0; i < count && i < c.Count; i++)
                 {
                     if (!qd.EntityMatches(c, i)) continue;
