@@ -35,6 +35,8 @@ namespace Unity.Entities
         internal SystemHandle(int id) { m_Id = id; }
         public static SystemHandle Null => default;
         internal SystemState State => SystemState.ById(m_Id);
+        /// <summary>Updates the system now (as its group would).</summary>
+        public void Update(WorldUnmanaged world) => State?.Update();
         public bool Equals(SystemHandle other) => m_Id == other.m_Id;
         public override bool Equals(object obj) => obj is SystemHandle h && h.m_Id == m_Id;
         public override int GetHashCode() => m_Id;
