@@ -130,9 +130,20 @@ namespace Unity.Entities
         }
 
         // ---- queries
+        static string Key(EntityQueryDesc[] descs) => string.Join("|", descs.Select(d =>
+            string.Join(";", new[] { d.All, d.Any, d.None, d.Disabled, d.Absent, d.Present }.Select(list =>
+                string.Join(",", (list ?? Array.Empty<ComponentType>()).Select(c => c.TypeIndex.Value * 4 + (int)c.AccessModeType).OrderBy(x => x))))
+            + ";" + (int)d.Options));
+
+        readonly Dictionary<string, EntityQuery> _queryByKey = new Dictionary<string, EntityQuery>();
+
+        /// <summary>A system asking twice for the same query gets the same one, as in the package.</summary>
         internal EntityQuery AddQuery(EntityQueryDesc[] descs)
         {
+            var key = Key(descs);
+            if (_queryByKey.TryGetValue(key, out var existing) && existing.IsCreated) return existing;
             var q = EntityManager.CreateEntityQuery(descs);
+            _queryByKey[key] = q;
             q._d.Owner = this;
             _queries.Add(q);
             return q;
