@@ -1,5 +1,5 @@
-// The start: does the engine's part and no more. It runs the game assembly's
-// [RuntimeInitializeOnLoadMethod] hooks in the engine's order and prints each one it runs.
+// The start: does the engine's part and no more. It runs the load hooks in the engine's order
+// (printing each one), then runs frames of the player loop.
 using System;
 using System.Reflection;
 using UnityEngine.StandIn;
@@ -12,13 +12,15 @@ namespace Drasario.Player
         {
             Assembly game = Assembly.Load("Drasario");
             int ran = 0;
-            LoadHooks.RunAll(game, hook =>
+            Engine.Start(game, null, hook =>
             {
                 ran++;
                 Console.WriteLine($"load hook: {hook.DeclaringType.FullName}.{hook.Name}");
             });
             Console.WriteLine($"load hooks run: {ran}");
-            return 0;
+            Engine.RunFrames(60);
+            Console.WriteLine("frames run: 60");
+            return Engine.ExitCode;
         }
     }
 }

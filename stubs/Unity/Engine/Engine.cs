@@ -75,10 +75,14 @@ namespace UnityEngine.StandIn
             RunHooks(assembly, RuntimeInitializeLoadType.AfterSceneLoad, onHook);
         }
 
-        // A hook that throws is logged and the others still run, as in the engine.
+        // A hook that throws is logged and the others still run, as in the engine. The packages'
+        // own hooks (in these stand-ins, e.g. the entities world bootstrap) run with the game's.
         static void RunHooks(Assembly assembly, RuntimeInitializeLoadType loadType, Action<MethodInfo> onHook)
         {
-            foreach (MethodInfo hook in LoadHooks.Find(assembly, loadType))
+            var hooks = new List<MethodInfo>();
+            if (assembly != typeof(Engine).Assembly) hooks.AddRange(LoadHooks.Find(typeof(Engine).Assembly, loadType));
+            hooks.AddRange(LoadHooks.Find(assembly, loadType));
+            foreach (MethodInfo hook in hooks)
             {
                 onHook?.Invoke(hook);
                 try { hook.Invoke(null, null); }
