@@ -25,6 +25,9 @@ namespace UnityEngine.StandIn
         /// <summary>Seconds of unscaled time that each frame advances (default 1/60).</summary>
         public static float FrameStep { get; set; } = 1f / 60f;
 
+        /// <summary>When true, each frame lasts at least FrameStep of real time (for code that waits on real time, e.g. Task.Delay).</summary>
+        public static bool PaceToRealTime { get; set; }
+
         /// <summary>True once Application.Quit was called.</summary>
         public static bool QuitRequested { get; internal set; }
 
@@ -87,12 +90,20 @@ namespace UnityEngine.StandIn
         /// </summary>
         public static void Build(Action build) => Lifecycle.Deferred(build);
 
+        /// <summary>Names a layer (0..31), as the project's settings do for the engine; LayerMask.NameToLayer finds it.</summary>
+        public static void DefineLayer(int layer, string name)
+        {
+            if (layer < 0 || layer > 31) throw new ArgumentOutOfRangeException(nameof(layer));
+            LayerMask.SetLayerName(layer, name);
+        }
+
         /// <summary>Runs one frame of the player loop.</summary>
         public static void RunFrame()
         {
             Initialize();
             if (InFrame) throw new InvalidOperationException("A frame is already running.");
             InFrame = true;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
             try
             {
                 Time.BeginFrame(FrameStep);
@@ -100,6 +111,11 @@ namespace UnityEngine.StandIn
                 RunSystem(loop);
             }
             finally { InFrame = false; }
+            if (PaceToRealTime)
+            {
+                double left = FrameStep - watch.Elapsed.TotalSeconds;
+                if (left > 0) Thread.Sleep(TimeSpan.FromSeconds(left));
+            }
         }
 
         /// <summary>Runs <paramref name="frames"/> frames (fewer if Application.Quit is called).</summary>
@@ -187,6 +203,9 @@ namespace UnityEngine.StandIn
             foreach (Object o in Object.AllLiveObjects())
                 if (o is ScriptableObject) Lifecycle.DestroyNow(o);
             Lifecycle.ProcessDestroyQueue();
+            Coroutines.Clear();
+            Invokes.Clear();
+            LowLevel.PlayerLoop.SetPlayerLoop(LowLevel.PlayerLoop.GetDefaultPlayerLoop());
             SceneManager.ResetAll();
             s_Scheduled.Clear();
             s_FixedAccumulator = 0f;
