@@ -103,15 +103,26 @@ namespace UnityEngine.Rendering
         // ---- keywords ----
         public void EnableShaderKeyword(string keyword) => Shader.EnableKeyword(keyword);
         public void DisableShaderKeyword(string keyword) => Shader.DisableKeyword(keyword);
-        public void EnableKeyword(in GlobalKeyword keyword) => Shader.EnableKeyword(keyword);
-        public void DisableKeyword(in GlobalKeyword keyword) => Shader.DisableKeyword(keyword);
-        public void SetKeyword(in GlobalKeyword keyword, bool value) => Shader.SetKeyword(keyword, value);
-        public void EnableKeyword(Material material, in LocalKeyword keyword) => material.EnableKeyword(keyword);
-        public void DisableKeyword(Material material, in LocalKeyword keyword) => material.DisableKeyword(keyword);
-        public void SetKeyword(Material material, in LocalKeyword keyword, bool value) => material.SetKeyword(keyword, value);
-        public void EnableKeyword(ComputeShader computeShader, in LocalKeyword keyword) => computeShader.EnableKeyword(keyword);
-        public void DisableKeyword(ComputeShader computeShader, in LocalKeyword keyword) => computeShader.DisableKeyword(keyword);
-        public void SetKeyword(ComputeShader computeShader, in LocalKeyword keyword, bool value) => computeShader.SetKeyword(keyword, value);
+        // Keyword calls are written three ways by callers (by value, `ref`, `in`): by value and `ref` are members here,
+        // `in` is in CommandBufferKeywordExtensions.
+        public void EnableKeyword(GlobalKeyword keyword) => Shader.EnableKeyword(keyword.name);
+        public void EnableKeyword(ref GlobalKeyword keyword) => Shader.EnableKeyword(keyword.name);
+        public void DisableKeyword(GlobalKeyword keyword) => Shader.DisableKeyword(keyword.name);
+        public void DisableKeyword(ref GlobalKeyword keyword) => Shader.DisableKeyword(keyword.name);
+        public void SetKeyword(GlobalKeyword keyword, bool value) => Shader.SetKeyword(keyword, value);
+        public void SetKeyword(ref GlobalKeyword keyword, bool value) => Shader.SetKeyword(keyword, value);
+        public void EnableKeyword(Material material, LocalKeyword keyword) => material.EnableKeyword(keyword);
+        public void EnableKeyword(Material material, ref LocalKeyword keyword) => material.EnableKeyword(keyword);
+        public void DisableKeyword(Material material, LocalKeyword keyword) => material.DisableKeyword(keyword);
+        public void DisableKeyword(Material material, ref LocalKeyword keyword) => material.DisableKeyword(keyword);
+        public void SetKeyword(Material material, LocalKeyword keyword, bool value) => material.SetKeyword(keyword, value);
+        public void SetKeyword(Material material, ref LocalKeyword keyword, bool value) => material.SetKeyword(keyword, value);
+        public void EnableKeyword(ComputeShader computeShader, LocalKeyword keyword) => computeShader.EnableKeyword(keyword);
+        public void EnableKeyword(ComputeShader computeShader, ref LocalKeyword keyword) => computeShader.EnableKeyword(keyword);
+        public void DisableKeyword(ComputeShader computeShader, LocalKeyword keyword) => computeShader.DisableKeyword(keyword);
+        public void DisableKeyword(ComputeShader computeShader, ref LocalKeyword keyword) => computeShader.DisableKeyword(keyword);
+        public void SetKeyword(ComputeShader computeShader, LocalKeyword keyword, bool value) => computeShader.SetKeyword(keyword, value);
+        public void SetKeyword(ComputeShader computeShader, ref LocalKeyword keyword, bool value) => computeShader.SetKeyword(keyword, value);
 
         // ---- targets and draws ----
         public void SetRenderTarget(RenderTargetIdentifier rt) { }
@@ -222,5 +233,25 @@ namespace UnityEngine.Rendering
         public void BeginRenderPass(int width, int height, int samples, NativeArray<AttachmentDescriptor> attachments, int depthAttachmentIndex, NativeArray<SubPassDescriptor> subPasses) { }
         public void BeginRenderPass(int width, int height, int volumeDepth, int samples, NativeArray<AttachmentDescriptor> attachments, int depthAttachmentIndex, NativeArray<SubPassDescriptor> subPasses) { }
         public void EndRenderPass() { }
+        public void WaitAllAsyncReadbackRequests() { }
+        public void SetRayTracingBufferParam(RayTracingShader rayTracingShader, int nameID, GraphicsBufferHandle bufferHandle) { }
+    }
+}
+
+namespace UnityEngine
+{
+    using UnityEngine.Rendering;
+
+    public static class CommandBufferKeywordExtensions
+    {
+        public static void EnableKeyword(this CommandBuffer cmd, in GlobalKeyword keyword) => Shader.EnableKeyword(keyword.name);
+        public static void DisableKeyword(this CommandBuffer cmd, in GlobalKeyword keyword) => Shader.DisableKeyword(keyword.name);
+        public static void SetKeyword(this CommandBuffer cmd, in GlobalKeyword keyword, bool value) => Shader.SetKeyword(keyword, value);
+        public static void EnableKeyword(this CommandBuffer cmd, Material material, in LocalKeyword keyword) => material.EnableKeyword(keyword);
+        public static void DisableKeyword(this CommandBuffer cmd, Material material, in LocalKeyword keyword) => material.DisableKeyword(keyword);
+        public static void SetKeyword(this CommandBuffer cmd, Material material, in LocalKeyword keyword, bool value) => material.SetKeyword(keyword, value);
+        public static void EnableKeyword(this CommandBuffer cmd, ComputeShader computeShader, in LocalKeyword keyword) => computeShader.EnableKeyword(keyword);
+        public static void DisableKeyword(this CommandBuffer cmd, ComputeShader computeShader, in LocalKeyword keyword) => computeShader.DisableKeyword(keyword);
+        public static void SetKeyword(this CommandBuffer cmd, ComputeShader computeShader, in LocalKeyword keyword, bool value) => computeShader.SetKeyword(keyword, value);
     }
 }

@@ -12,6 +12,8 @@ namespace UnityEngine.Rendering
         public void SetShaderPass(string passName) { }
         public void SetFloat(int nameID, float val) { }
         public void SetInt(int nameID, int val) { }
+        public void SetBool(int nameID, bool val) { }
+        public void SetBool(string name, bool val) { }
         public void SetVector(int nameID, Vector4 val) { }
         public void SetMatrix(int nameID, Matrix4x4 val) { }
         public void SetTexture(int nameID, Texture texture) { }
@@ -118,10 +120,95 @@ namespace UnityEngine.Rendering
         public uint layer;
         public uint renderingLayerMask;
         public uint mask;
+        public MotionVectorGenerationMode motionVectorMode;
+        public LightProbeUsage lightProbeUsage;
         public RayTracingAccelerationStructureBuildFlags accelerationStructureBuildFlags;
         public bool accelerationStructureBuildFlagsOverride;
     }
 
-    public struct RayTracingInstanceCullingConfig { }
-    public struct RayTracingInstanceCullingResults { }
+    public struct RayTracingInstanceCullingConfig
+    {
+        public RayTracingInstanceCullingFlags flags;
+        public Vector3 sphereCenter;
+        public float sphereRadius;
+        public Plane[] planes;
+        public RayTracingInstanceCullingTest[] instanceTests;
+        public RayTracingInstanceCullingMaterialTest materialTest;
+        public RayTracingInstanceMaterialConfig transparentMaterialConfig;
+        public RayTracingInstanceMaterialConfig alphaTestedMaterialConfig;
+        public RayTracingSubMeshFlagsConfig subMeshFlagsConfig;
+        public RayTracingInstanceTriangleCullingConfig triangleCullingConfig;
+        public LODParameters lodParameters;
+    }
+
+    public struct RayTracingInstanceCullingTest
+    {
+        public uint instanceMask;
+        public int layerMask;
+        public int shadowCastingModeMask;
+        public bool allowOpaqueMaterials;
+        public bool allowTransparentMaterials;
+        public bool allowAlphaTestedMaterials;
+        public bool allowVisualEffects;
+    }
+
+    public struct RayTracingInstanceCullingMaterialTest
+    {
+        public string[] deniedShaderPasses;
+        public RayTracingInstanceCullingShaderTagConfig[] requiredShaderTags;
+    }
+
+    public struct RayTracingInstanceCullingShaderTagConfig
+    {
+        public ShaderTagId tagId;
+        public ShaderTagId tagValueId;
+    }
+
+    public struct RayTracingInstanceMaterialConfig
+    {
+        public int renderQueueLowerBound;
+        public int renderQueueUpperBound;
+        public string[] optionalShaderKeywords;
+    }
+
+    public struct RayTracingSubMeshFlagsConfig
+    {
+        public RayTracingSubMeshFlags opaqueMaterials;
+        public RayTracingSubMeshFlags transparentMaterials;
+        public RayTracingSubMeshFlags alphaTestedMaterials;
+    }
+
+    public struct RayTracingInstanceTriangleCullingConfig
+    {
+        public string[] optionalDoubleSidedShaderKeywords;
+        public bool frontTriangleCounterClockwise;
+        public bool checkDoubleSidedGIMaterial;
+        public bool forceDoubleSided;
+    }
+
+    public struct RayTracingInstanceCullingResults
+    {
+        public RayTracingInstanceMaterialCRC[] materialsCRC;
+        public bool transformsChanged;
+    }
+
+    public struct RayTracingInstanceMaterialCRC
+    {
+        public int instanceID;
+        public int crc;
+    }
+
+    public struct LODParameters : IEquatable<LODParameters>
+    {
+        public bool isOrthographic { get; set; }
+        public Vector3 cameraPosition { get; set; }
+        public float fieldOfView { get; set; }
+        public float orthoSize { get; set; }
+        public int cameraPixelHeight { get; set; }
+        public bool Equals(LODParameters o) => isOrthographic == o.isOrthographic && cameraPosition == o.cameraPosition && fieldOfView == o.fieldOfView && orthoSize == o.orthoSize && cameraPixelHeight == o.cameraPixelHeight;
+        public override bool Equals(object obj) => obj is LODParameters l && Equals(l);
+        public override int GetHashCode() => HashCode.Combine(isOrthographic, cameraPosition, fieldOfView, orthoSize, cameraPixelHeight);
+    }
+
+    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
 }

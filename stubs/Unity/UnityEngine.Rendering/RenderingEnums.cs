@@ -63,9 +63,6 @@ namespace UnityEngine.Rendering
     public enum BatchCullingProjectionType { Unknown = 0, Perspective = 1, Orthographic = 2 }
     public enum BatchCullingViewType { Unknown = 0, Camera = 1, Light = 2, Picking = 3, SelectionOutline = 4, Filtering = 5 }
     public enum CameraHDRMode { Default = 0, R16G16B16A16 = 1, R11G11B10 = 2 }
-    public enum ColorGamut { sRGB = 0, Rec709 = 1, Rec2020 = 2, DisplayP3 = 3, HDR10 = 4, DolbyHDR = 5, P3D65G22 = 6 }
-    [Flags] public enum HDRDisplaySupportFlags { None = 0, Supported = 1, RuntimeSwitchable = 2, AutomaticTonemapping = 4 }
-    public enum HDRDisplayBitDepth { BitDepth10 = 0, BitDepth16 = 1 }
     public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4, Int = 5 }
     public enum GizmoSubset { PreImageEffects = 0, PostImageEffects = 1 }
     public enum RenderTextureSubElement { Color = 0, Depth = 1, Stencil = 2, Default = 3 }
@@ -73,6 +70,6 @@ namespace UnityEngine.Rendering
     [Flags] public enum RayTracingSubMeshFlags { Disabled = 0, Enabled = 1, ClosestHitOnly = 2, UniqueAnyHitCalls = 4 }
     [Flags] public enum RayTracingAccelerationStructureBuildFlags { None = 0, PreferFastTrace = 1, PreferFastBuild = 2, MinimizeMemory = 4 }
     [Flags] public enum RayTracingInstanceCullingFlags { None = 0, EnableSphereCulling = 1, EnablePlaneCulling = 2, EnableLODCulling = 4, ComputeMaterialsCRC = 8, IgnoreReflectionProbes = 16 }
-    [Flags] public enum CullingOptions { None = 0, ForceEvenIfCameraIsNotActive = 1, OcclusionCull = 2, NeedsLighting = 4, NeedsReflectionProbes = 8, Stereo = 16, DisablePerObjectCulling = 32, ShadowCasters = 64 }
+    [Flags] public enum CullingOptions { None = 0, ForceEvenIfCameraIsNotActive = 1, OcclusionCull = 2, NeedsLighting = 4, NeedsReflectionProbes = 8, Stereo = 16, DisablePerObjectCulling = 32, ShadowCasters = 64, DisableCulling = 128 }
     [Flags] public enum RenderingLayerMaskEnum { Nothing = 0 }
 }

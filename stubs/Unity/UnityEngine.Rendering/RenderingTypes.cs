@@ -198,6 +198,9 @@ namespace UnityEngine.Rendering
         public int cullingPlaneCount { get; set; }
         public Vector4 cullingSphere { get; set; }
         public float shadowCascadeBlendCullingFactor { get; set; }
+        public float cullingNearPlane { get; set; }
+        public Matrix4x4 cullingMatrix { get; set; }
+        public static int maximumCullingPlaneCount => 10;
         Plane[] m_Planes;
         public Plane GetCullingPlane(int index) => m_Planes == null ? default : m_Planes[index];
         public void SetCullingPlane(int index, Plane plane) { m_Planes ??= new Plane[10]; m_Planes[index] = plane; }

@@ -221,6 +221,7 @@ namespace UnityEngine
         }
 
         public void Render() { }
+        public void RenderDontRestore() { }
         public void RenderWithShader(Shader shader, string replacementTag) { }
         public bool RenderToCubemap(RenderTexture cubemap, int faceMask = 63) => false;
         public bool RenderToCubemap(Cubemap cubemap, int faceMask = 63) => false;

@@ -33,10 +33,14 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) { lock (m_Keywords) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { lock (m_Keywords) m_Keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { lock (m_Keywords) return m_Keywords.Contains(keyword); }
-        public void EnableKeyword(in LocalKeyword keyword) => EnableKeyword(keyword.name);
-        public void DisableKeyword(in LocalKeyword keyword) => DisableKeyword(keyword.name);
-        public bool IsKeywordEnabled(in LocalKeyword keyword) => IsKeywordEnabled(keyword.name);
-        public void SetKeyword(in LocalKeyword keyword, bool value) { if (value) EnableKeyword(keyword.name); else DisableKeyword(keyword.name); }
+        public void EnableKeyword(LocalKeyword keyword) => EnableKeyword(keyword.name);
+        public void EnableKeyword(ref LocalKeyword keyword) => EnableKeyword(keyword.name);
+        public void DisableKeyword(LocalKeyword keyword) => DisableKeyword(keyword.name);
+        public void DisableKeyword(ref LocalKeyword keyword) => DisableKeyword(keyword.name);
+        public bool IsKeywordEnabled(LocalKeyword keyword) => IsKeywordEnabled(keyword.name);
+        public bool IsKeywordEnabled(ref LocalKeyword keyword) => IsKeywordEnabled(keyword.name);
+        public void SetKeyword(LocalKeyword keyword, bool value) { if (value) EnableKeyword(keyword.name); else DisableKeyword(keyword.name); }
+        public void SetKeyword(ref LocalKeyword keyword, bool value) => SetKeyword(keyword, value);
 
         public void SetFloat(int nameID, float val) => m_Props.Set(nameID, val);
         public void SetFloat(string name, float val) => SetFloat(Shader.PropertyToID(name), val);
@@ -74,5 +78,13 @@ namespace UnityEngine
         public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
         public void DispatchIndirect(int kernelIndex, ComputeBuffer argsBuffer, uint argsOffset = 0) { }
         public void DispatchIndirect(int kernelIndex, GraphicsBuffer argsBuffer, uint argsOffset = 0) { }
+    }
+
+    public static class ComputeShaderKeywordExtensions
+    {
+        public static void EnableKeyword(this ComputeShader target, in LocalKeyword keyword) => target.EnableKeyword(keyword.name);
+        public static void DisableKeyword(this ComputeShader target, in LocalKeyword keyword) => target.DisableKeyword(keyword.name);
+        public static bool IsKeywordEnabled(this ComputeShader target, in LocalKeyword keyword) => target.IsKeywordEnabled(keyword.name);
+        public static void SetKeyword(this ComputeShader target, in LocalKeyword keyword, bool value) => target.SetKeyword(keyword, value);
     }
 }

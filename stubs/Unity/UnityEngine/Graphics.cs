@@ -58,6 +58,11 @@ namespace UnityEngine
         public static void RenderPrimitives(in RenderParams rparams, MeshTopology topology, int vertexCount, int instanceCount = 1) { }
     }
 
+    public static class FrameDebugger
+    {
+        public static bool enabled => false;
+    }
+
     public enum GraphicsTier { Tier1 = 0, Tier2 = 1, Tier3 = 2 }
 
     public struct RenderTargetSetup

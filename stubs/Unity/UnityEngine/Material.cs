@@ -128,10 +128,14 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) { lock (m_Keywords) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { lock (m_Keywords) m_Keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { lock (m_Keywords) return m_Keywords.Contains(keyword); }
-        public void EnableKeyword(in LocalKeyword keyword) => EnableKeyword(keyword.name);
-        public void DisableKeyword(in LocalKeyword keyword) => DisableKeyword(keyword.name);
-        public bool IsKeywordEnabled(in LocalKeyword keyword) => IsKeywordEnabled(keyword.name);
-        public void SetKeyword(in LocalKeyword keyword, bool value) { if (value) EnableKeyword(keyword.name); else DisableKeyword(keyword.name); }
+        public void EnableKeyword(LocalKeyword keyword) => EnableKeyword(keyword.name);
+        public void EnableKeyword(ref LocalKeyword keyword) => EnableKeyword(keyword.name);
+        public void DisableKeyword(LocalKeyword keyword) => DisableKeyword(keyword.name);
+        public void DisableKeyword(ref LocalKeyword keyword) => DisableKeyword(keyword.name);
+        public bool IsKeywordEnabled(LocalKeyword keyword) => IsKeywordEnabled(keyword.name);
+        public bool IsKeywordEnabled(ref LocalKeyword keyword) => IsKeywordEnabled(keyword.name);
+        public void SetKeyword(LocalKeyword keyword, bool value) { if (value) EnableKeyword(keyword.name); else DisableKeyword(keyword.name); }
+        public void SetKeyword(ref LocalKeyword keyword, bool value) => SetKeyword(keyword, value);
 
         // ---- passes and tags ----
         public int FindPass(string passName) => -1;
@@ -199,5 +203,13 @@ namespace UnityEngine
         public void SetMatrixArray(int nameID, List<Matrix4x4> values) => m_Props.Set(nameID, values?.ToArray());
         public Matrix4x4[] GetMatrixArray(int nameID) => m_Props.Get<Matrix4x4[]>(nameID);
         internal void CopyTo(MaterialPropertyBlock other) => other.m_Props.CopyFrom(m_Props);
+    }
+
+    public static class MaterialKeywordExtensions
+    {
+        public static void EnableKeyword(this Material target, in LocalKeyword keyword) => target.EnableKeyword(keyword.name);
+        public static void DisableKeyword(this Material target, in LocalKeyword keyword) => target.DisableKeyword(keyword.name);
+        public static bool IsKeywordEnabled(this Material target, in LocalKeyword keyword) => target.IsKeywordEnabled(keyword.name);
+        public static void SetKeyword(this Material target, in LocalKeyword keyword, bool value) => target.SetKeyword(keyword, value);
     }
 }

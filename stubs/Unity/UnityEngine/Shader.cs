@@ -68,10 +68,14 @@ namespace UnityEngine
         public static void EnableKeyword(string keyword) { lock (s_Keywords) s_Keywords.Add(keyword); }
         public static void DisableKeyword(string keyword) { lock (s_Keywords) s_Keywords.Remove(keyword); }
         public static bool IsKeywordEnabled(string keyword) { lock (s_Keywords) return s_Keywords.Contains(keyword); }
-        public static void EnableKeyword(in GlobalKeyword keyword) => EnableKeyword(keyword.name);
-        public static void DisableKeyword(in GlobalKeyword keyword) => DisableKeyword(keyword.name);
-        public static bool IsKeywordEnabled(in GlobalKeyword keyword) => IsKeywordEnabled(keyword.name);
-        public static void SetKeyword(in GlobalKeyword keyword, bool value) { if (value) EnableKeyword(keyword.name); else DisableKeyword(keyword.name); }
+        public static void EnableKeyword(GlobalKeyword keyword) => EnableKeyword(keyword.name);
+        public static void EnableKeyword(ref GlobalKeyword keyword) => EnableKeyword(keyword.name);
+        public static void DisableKeyword(GlobalKeyword keyword) => DisableKeyword(keyword.name);
+        public static void DisableKeyword(ref GlobalKeyword keyword) => DisableKeyword(keyword.name);
+        public static bool IsKeywordEnabled(GlobalKeyword keyword) => IsKeywordEnabled(keyword.name);
+        public static bool IsKeywordEnabled(ref GlobalKeyword keyword) => IsKeywordEnabled(keyword.name);
+        public static void SetKeyword(GlobalKeyword keyword, bool value) { if (value) EnableKeyword(keyword.name); else DisableKeyword(keyword.name); }
+        public static void SetKeyword(ref GlobalKeyword keyword, bool value) => SetKeyword(keyword, value);
         public static GlobalKeyword[] enabledGlobalKeywords { get { lock (s_Keywords) { var r = new List<GlobalKeyword>(); foreach (string k in s_Keywords) r.Add(GlobalKeyword.Create(k)); return r.ToArray(); } } }
 
         // ---- globals ----

@@ -175,6 +175,7 @@ namespace UnityEngine
         public TextureFormat format => GraphicsFormatUtility.GetTextureFormat(graphicsFormat);
         public static Texture3D CreateExternalTexture(int width, int height, int depth, TextureFormat format, bool mipChain, IntPtr nativeTex) => new Texture3D(width, height, depth, format, mipChain);
         public void SetPixels(Color[] colors, int miplevel = 0) { }
+        public NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct => new NativeArray<T>(0, Allocator.Temp);
         public void SetPixelData<T>(NativeArray<T> data, int mipLevel, int sourceDataStartIndex = 0) where T : struct { }
         public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct { }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { IncrementUpdateCount(); }
@@ -193,6 +194,7 @@ namespace UnityEngine
         public static Texture2DArray CreateExternalTexture(int width, int height, int depth, TextureFormat format, bool mipChain, bool linear, IntPtr nativeTex) => new Texture2DArray(width, height, depth, format, mipChain, linear);
         public void SetPixels(Color[] colors, int arrayElement, int miplevel = 0) { }
         public void SetPixels32(Color32[] colors, int arrayElement, int miplevel = 0) { }
+        public NativeArray<T> GetPixelData<T>(int mipLevel, int element) where T : struct => new NativeArray<T>(0, Allocator.Temp);
         public void SetPixelData<T>(NativeArray<T> data, int mipLevel, int element, int sourceDataStartIndex = 0) where T : struct { }
         public void SetPixelData<T>(T[] data, int mipLevel, int element, int sourceDataStartIndex = 0) where T : struct { }
         public Color[] GetPixels(int arrayElement, int miplevel = 0) => new Color[Math.Max(0, m_Width * m_Height)];
@@ -207,6 +209,7 @@ namespace UnityEngine
         public TextureFormat format => GraphicsFormatUtility.GetTextureFormat(graphicsFormat);
         public static Cubemap CreateExternalTexture(int width, TextureFormat format, bool mipmap, IntPtr nativeTex) => new Cubemap(width, format, mipmap);
         public void SetPixels(Color[] colors, CubemapFace face, int miplevel = 0) { }
+        public NativeArray<T> GetPixelData<T>(int mipLevel, CubemapFace face) where T : struct => new NativeArray<T>(0, Allocator.Temp);
         public void SetPixelData<T>(NativeArray<T> data, int mipLevel, CubemapFace face, int sourceDataStartIndex = 0) where T : struct { }
         public void SetPixelData<T>(T[] data, int mipLevel, CubemapFace face, int sourceDataStartIndex = 0) where T : struct { }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { IncrementUpdateCount(); }
@@ -264,6 +267,8 @@ namespace UnityEngine
         public RenderTextureMemoryless memorylessMode { get => m_Desc.memoryless; set => m_Desc.memoryless = value; }
         public bool isPowerOfTwo { get; set; }
         public bool enableShadingRate { get; set; }
+        public bool useDynamicScaleExplicit { get => m_Desc.useDynamicScaleExplicit; set => m_Desc.useDynamicScaleExplicit = value; }
+        public void ApplyDynamicScale() { }
         public RenderBuffer colorBuffer => default;
         public RenderBuffer depthBuffer => default;
         public bool IsCreated() => m_Created;
