@@ -26,7 +26,7 @@ namespace Unity.Entities
 
     public interface ISystemCompilerGenerated
     {
-        void OnCreateForCompiler(ref SystemState state);
+        void OnCreateForCompiler(ref SystemState state) { }
     }
 
     public struct SystemHandle : IEquatable<SystemHandle>, IComparable<SystemHandle>
@@ -104,6 +104,17 @@ namespace Unity.Entities
             return q;
         }
 
+        internal readonly Dictionary<MethodInfo, QueryData> _forEachQueries = new Dictionary<MethodInfo, QueryData>();
+        internal QueryData ForEachQuery(MethodInfo lambda, EntityQueryDesc desc)
+        {
+            if (!_forEachQueries.TryGetValue(lambda, out var q))
+            {
+                q = new QueryData(_world._store, new[] { desc }) { Owner = this };
+                _forEachQueries.Add(lambda, q);
+            }
+            return q;
+        }
+
         internal readonly Dictionary<Type, EntityQuery> _singletonQueries = new Dictionary<Type, EntityQuery>();
         internal EntityQuery SingletonQuery(Type t)
         {
@@ -128,6 +139,8 @@ namespace Unity.Entities
         public EntityQuery GetEntityQuery(params EntityQueryDesc[] queryDesc) => AddQuery(queryDesc);
         public EntityQuery GetEntityQuery(EntityQueryDesc queryDesc) => AddQuery(new[] { queryDesc });
         public EntityQuery GetEntityQuery(in EntityQueryBuilder builder) => AddQuery(builder.Descs());
+        /// <summary>The game passes a query already built on this state; it is returned as it is.</summary>
+        public EntityQuery GetEntityQuery(EntityQuery query) => query;
         public EntityQuery GetEntityQuery(NativeArray<ComponentType> componentTypes)
         {
             var a = new ComponentType[componentTypes.Length];
@@ -149,8 +162,8 @@ namespace Unity.Entities
         {
             if (_required.Count > 0 || _requiredAny.Count > 0)
             {
-                foreach (var q in _required) if (q.IsEmpty) return false;
-                foreach (var any in _requiredAny) if (any.All(q => q.IsEmpty)) return false;
+                foreach (var q in _required) if (q.IsEmptyIgnoreFilter) return false;
+                foreach (var any in _requiredAny) if (any.All(q => q.IsEmptyIgnoreFilter)) return false;
                 return true;
             }
             if (_requireMatching && _queries.Count > 0) return _queries.Any(q => !q.IsEmptyIgnoreFilter);
@@ -256,7 +269,6 @@ namespace Unity.Entities
         public ref SystemState CheckedStateRef => ref m_State.CheckedStateRef;
         public SystemHandle SystemHandle => m_State.SystemHandle;
         public bool Enabled { get => m_State.Enabled; set => m_State.Enabled = value; }
-        public ref readonly TimeData Time => ref m_State.World._time;
         public JobHandle Dependency { get => m_State.Dependency; set => m_State.Dependency = value; }
         public uint LastSystemVersion => m_State.LastSystemVersion;
         public uint GlobalSystemVersion => m_State.GlobalSystemVersion;
@@ -284,6 +296,8 @@ namespace Unity.Entities
 
         public ComponentLookup<T> GetComponentLookup<T>(bool isReadOnly = false) where T : unmanaged, IComponentData => m_State.GetComponentLookup<T>(isReadOnly);
         public BufferLookup<T> GetBufferLookup<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => m_State.GetBufferLookup<T>(isReadOnly);
+        /// <summary>The package's lambda job over entities (source-generated there; run here when scheduled).</summary>
+        protected ForEachLambdaJobDescription Entities => new ForEachLambdaJobDescription(this);
         public ComponentTypeHandle<T> GetComponentTypeHandle<T>(bool isReadOnly = false) where T : unmanaged, IComponentData => m_State.GetComponentTypeHandle<T>(isReadOnly);
         public BufferTypeHandle<T> GetBufferTypeHandle<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => m_State.GetBufferTypeHandle<T>(isReadOnly);
         public SharedComponentTypeHandle<T> GetSharedComponentTypeHandle<T>() where T : struct, ISharedComponentData => m_State.GetSharedComponentTypeHandle<T>();
