@@ -67,7 +67,7 @@ namespace Unity.Physics.GraphicsIntegration
         {
             if (!EntityManager.Exists(_singleton)) return;
             var buffer = EntityManager.GetBuffer<MostRecentFixedTime>(_singleton);
-            var value = new MostRecentFixedTime { ElapsedTime = Time.ElapsedTime, DeltaTime = Time.DeltaTime };
+            var value = new MostRecentFixedTime { ElapsedTime = World.Time.ElapsedTime, DeltaTime = World.Time.DeltaTime };
             if (buffer.Length == 0) buffer.Add(value); else buffer[0] = value;
         }
     }

@@ -210,7 +210,7 @@ namespace Unity.Physics.Systems
         {
             var state = PhysicsStepState.For(World);
             if (!state.Enabled) return;
-            float dt = Time.DeltaTime;
+            float dt = World.Time.DeltaTime;
             if (dt <= 0f) return;
             var em = EntityManager;
             foreach (var e in state.DynamicEntities)
