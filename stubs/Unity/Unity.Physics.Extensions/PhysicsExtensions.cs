@@ -108,19 +108,8 @@ namespace Unity.Physics.Extensions
             return math.rotate(world.MotionDatas[rigidBodyIndex].WorldFromMotion.rot, world.MotionVelocities[rigidBodyIndex].AngularVelocity);
         }
 
-        /// <summary>The velocities that bring the body from its pose in the world to the target in one step of 1/timestep.</summary>
         public static void CalculateVelocityToTarget(this in PhysicsWorld world, int rigidBodyIndex, in RigidTransform targetTransform, in float timestep,
-            out float3 requiredLinearVelocity, out float3 requiredAngularVelocity)
-        {
-            requiredLinearVelocity = float3.zero;
-            requiredAngularVelocity = float3.zero;
-            if (!(0 <= rigidBodyIndex && rigidBodyIndex < world.NumDynamicBodies) || timestep <= 0f) return;
-            var md = world.MotionDatas[rigidBodyIndex];
-            var body = world.Bodies[rigidBodyIndex];
-            var mass = new PhysicsMass { Transform = md.BodyFromMotion };
-            var v = PhysicsVelocity.CalculateVelocityToTarget(mass, body.WorldFromBody.pos, body.WorldFromBody.rot, targetTransform, 1f / timestep);
-            requiredLinearVelocity = v.Linear;
-            requiredAngularVelocity = math.rotate(md.WorldFromMotion.rot, v.Angular);
-        }
+            out float3 requiredLinearVelocity, out float3 requiredAngularVelocity) =>
+            world.CalculateVelocityToTarget(rigidBodyIndex, targetTransform, timestep, out requiredLinearVelocity, out requiredAngularVelocity);
     }
 }

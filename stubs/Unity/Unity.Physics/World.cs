@@ -222,6 +222,21 @@ namespace Unity.Physics
 
         public int GetRigidBodyIndex(Entity entity) => CollisionWorld.GetRigidBodyIndex(entity);
 
+        /// <summary>The velocities that bring a dynamic body from its pose in this world to the target in one step.</summary>
+        public void CalculateVelocityToTarget(int rigidBodyIndex, in RigidTransform targetTransform, in float timestep,
+            out float3 requiredLinearVelocity, out float3 requiredAngularVelocity)
+        {
+            requiredLinearVelocity = float3.zero;
+            requiredAngularVelocity = float3.zero;
+            if (!(0 <= rigidBodyIndex && rigidBodyIndex < NumDynamicBodies) || timestep <= 0f) return;
+            var md = MotionDatas[rigidBodyIndex];
+            var body = Bodies[rigidBodyIndex];
+            var mass = new PhysicsMass { Transform = md.BodyFromMotion };
+            var v = PhysicsVelocity.CalculateVelocityToTarget(mass, body.WorldFromBody.pos, body.WorldFromBody.rot, targetTransform, 1f / timestep);
+            requiredLinearVelocity = v.Linear;
+            requiredAngularVelocity = math.rotate(md.WorldFromMotion.rot, v.Angular);
+        }
+
         public bool CastRay(RaycastInput input) => CollisionWorld.CastRay(input);
         public bool CastRay(RaycastInput input, out RaycastHit closestHit) => CollisionWorld.CastRay(input, out closestHit);
         public bool CastRay(RaycastInput input, ref NativeList<RaycastHit> allHits) => CollisionWorld.CastRay(input, ref allHits);
