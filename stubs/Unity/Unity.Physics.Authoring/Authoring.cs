@@ -1,5 +1,5 @@
 // Stand-in for Unity Physics authoring (Unity.Physics.Authoring: PhysicsCategoryTags, CustomPhysicsMaterialTags,
-// CustomPhysicsBodyTags, ShapeType, BodyMotionType, BodySmoothing, PhysicsBodyAuthoring): not the package; the tag
+// ShapeType, BodyMotionType, BodySmoothing, PhysicsBodyAuthoring): not the package; the tag
 // sets as 32/8 named bits and the body component's settings. The shape and material-template components use the
 // game's own PhysicsMaterialCoefficient and geometry types, so they are not part of this stand-in.
 using System;
@@ -111,17 +111,6 @@ namespace Unity.Physics.Authoring
         public override int GetHashCode() => Value;
     }
 
-    [Serializable]
-    public struct CustomPhysicsBodyTags : IEquatable<CustomPhysicsBodyTags>
-    {
-        public static CustomPhysicsBodyTags Everything => new CustomPhysicsBodyTags { Value = unchecked((byte)~0) };
-        public static CustomPhysicsBodyTags Nothing => new CustomPhysicsBodyTags { Value = 0 };
-        public byte Value;
-        public bool Equals(CustomPhysicsBodyTags other) => Value == other.Value;
-        public override bool Equals(object obj) => obj is CustomPhysicsBodyTags other && Equals(other);
-        public override int GetHashCode() => Value;
-    }
-
     public enum ShapeType
     {
         Box = 0,
@@ -164,7 +153,6 @@ namespace Unity.Physics.Authoring
         [SerializeField] bool m_OverrideDefaultMassDistribution;
         [SerializeField] MassDistribution m_CustomMassDistribution;
         [SerializeField] uint m_WorldIndex = 0;
-        [SerializeField] CustomPhysicsBodyTags m_CustomTags = CustomPhysicsBodyTags.Nothing;
 
         public BodyMotionType MotionType { get => m_MotionType; set => m_MotionType = value; }
         public BodySmoothing Smoothing { get => m_Smoothing; set => m_Smoothing = value; }
@@ -187,7 +175,6 @@ namespace Unity.Physics.Authoring
             set { m_CustomMassDistribution = value; m_OverrideDefaultMassDistribution = true; }
         }
         public uint WorldIndex { get => m_WorldIndex; set => m_WorldIndex = value; }
-        public CustomPhysicsBodyTags CustomTags { get => m_CustomTags; set => m_CustomTags = value; }
     }
 }
 

@@ -168,8 +168,7 @@ namespace Unity.Physics.Systems
                 Collider = em.GetComponentData<PhysicsCollider>(e).Value,
                 WorldFromBody = t,
                 Entity = e,
-                Scale = scale,
-                CustomTags = em.HasComponent<PhysicsCustomTags>(e) ? em.GetComponentData<PhysicsCustomTags>(e).Value : (byte)0
+                Scale = scale
             };
         }
     }
@@ -218,10 +217,6 @@ namespace Unity.Physics.Systems
                 if (!em.Exists(e) || !em.HasComponent<PhysicsVelocity>(e) || !em.HasComponent<LocalTransform>(e)) continue;
                 var vel = em.GetComponentData<PhysicsVelocity>(e);
                 var mass = em.HasComponent<PhysicsMass>(e) ? em.GetComponentData<PhysicsMass>(e) : PhysicsMass.CreateKinematic(MassProperties.UnitSphere);
-                if (em.HasComponent<PhysicsMassOverride>(e) && em.GetComponentData<PhysicsMassOverride>(e).IsKinematic != 0)
-                {
-                    mass.InverseMass = 0f; mass.InverseInertia = float3.zero;
-                }
                 float gravityFactor = em.HasComponent<PhysicsGravityFactor>(e) ? em.GetComponentData<PhysicsGravityFactor>(e).Value : 1f;
                 if (mass.InverseMass > 0f) vel.Linear += state.Gravity * gravityFactor * dt;
                 if (em.HasComponent<PhysicsDamping>(e))

@@ -103,8 +103,6 @@ namespace Unity.Physics
 
         public CollisionFilter Filter { get => GetCollisionFilter(); set => SetCollisionFilter(value); }
 
-        public bool RespondsToCollision => m_Material.CollisionResponse != CollisionResponsePolicy.None || m_Type == ColliderType.Compound;
-
         public CollisionFilter GetCollisionFilter() => m_Filter;
 
         public CollisionFilter GetCollisionFilter(ColliderKey colliderKey)
@@ -139,28 +137,10 @@ namespace Unity.Physics
                 for (int i = 0; i < m_NumChildren; i++) ChildrenPtr[i].Collider->SetMaterial(material);
         }
 
-        public void SetCollisionResponse(CollisionResponsePolicy response)
-        {
-            m_Material.CollisionResponse = response;
-            if (m_Type == ColliderType.Compound)
-                for (int i = 0; i < m_NumChildren; i++) ChildrenPtr[i].Collider->SetCollisionResponse(response);
-        }
-
         public CollisionResponsePolicy GetCollisionResponse() => m_Material.CollisionResponse;
 
         public uint NumColliderKeyBits => m_Type == ColliderType.Compound ? NumBits(m_NumChildren) + MaxChildBits() :
             m_Type == ColliderType.Mesh ? NumBits(m_NumTriangles) : 0u;
-
-        public uint TotalNumberOfLeaves
-        {
-            get
-            {
-                if (m_Type != ColliderType.Compound) return 1;
-                uint n = 0;
-                for (int i = 0; i < m_NumChildren; i++) n += ChildrenPtr[i].Collider->TotalNumberOfLeaves;
-                return n;
-            }
-        }
 
         static uint NumBits(int count) { uint bits = 0; while ((1 << (int)bits) < count + 1) bits++; return math.max(bits, 1u); }
         uint MaxChildBits() { uint m = 0; for (int i = 0; i < m_NumChildren; i++) m = math.max(m, ChildrenPtr[i].Collider->NumColliderKeyBits); return m; }
@@ -380,20 +360,6 @@ namespace Unity.Physics
 
     // ---------------------------------------------------------------- kinds
 
-    public unsafe struct ConvexCollider
-    {
-        internal Collider m_Header;
-        public ColliderType Type => m_Header.m_Type;
-        public CollisionType CollisionType => m_Header.m_CollisionType;
-        public CollisionFilter Filter { get => m_Header.m_Filter; set => m_Header.m_Filter = value; }
-        public Material Material { get => m_Header.m_Material; set => m_Header.m_Material = value; }
-        public BlobArrayAccessor<Plane> Planes => new BlobArrayAccessor<Plane>(m_Header.PlanesPtr, m_Header.m_NumPlanes);
-        public BlobArrayAccessor<float3> Vertices => new BlobArrayAccessor<float3>(m_Header.VerticesPtr, m_Header.m_NumVertices);
-        public MassProperties MassProperties => m_Header.m_MassProperties;
-        public Aabb CalculateAabb() => m_Header.m_LocalAabb;
-        public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
-    }
-
     /// <summary>Triangles and quads; its Planes accessor also reads the face planes of any convex leaf.</summary>
     public unsafe struct PolygonCollider
     {
@@ -408,17 +374,6 @@ namespace Unity.Physics
         public BlobArrayAccessor<float3> Vertices => new BlobArrayAccessor<float3>(m_Header.VerticesPtr, m_Header.m_NumVertices);
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
         public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
-
-        public static BlobAssetReference<Collider> CreateTriangle(float3 vertex0, float3 vertex1, float3 vertex2) => CreateTriangle(vertex0, vertex1, vertex2, CollisionFilter.Default, Material.Default);
-        public static BlobAssetReference<Collider> CreateTriangle(float3 vertex0, float3 vertex1, float3 vertex2, CollisionFilter filter, Material material)
-        {
-            var h = Collider.Header(ColliderType.Triangle, CollisionType.Convex, filter, material);
-            var aabb = Aabb.Empty; aabb.Include(vertex0); aabb.Include(vertex1); aabb.Include(vertex2);
-            h.m_LocalAabb = aabb;
-            var n = math.normalizesafe(math.cross(vertex1 - vertex0, vertex2 - vertex0));
-            h.m_MassProperties = new MassProperties { MassDistribution = new MassDistribution { Transform = new RigidTransform(quaternion.identity, (vertex0 + vertex1 + vertex2) / 3f), InertiaTensor = new float3(1f) }, AngularExpansionFactor = math.length(aabb.Extents) * 0.5f };
-            return Collider.Build(h, new[] { new Plane(n, -math.dot(n, vertex0)), new Plane(-n, math.dot(n, vertex0)) }, new[] { vertex0, vertex1, vertex2 });
-        }
     }
 
     public unsafe struct BoxCollider

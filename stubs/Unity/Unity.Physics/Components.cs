@@ -82,12 +82,6 @@ namespace Unity.Physics
         }
     }
 
-    public struct PhysicsMassOverride : IComponentData
-    {
-        public byte IsKinematic;
-        public byte SetVelocityToZero;
-    }
-
     public struct PhysicsCollider : IComponentData
     {
         public BlobAssetReference<Collider> Value;
@@ -105,11 +99,6 @@ namespace Unity.Physics
     public struct PhysicsGravityFactor : IComponentData
     {
         public float Value;
-    }
-
-    public struct PhysicsCustomTags : IComponentData
-    {
-        public byte Value;
     }
 
     /// <summary>Which physics world a body belongs to (0 is the default world).</summary>
@@ -183,7 +172,6 @@ namespace Unity.Physics
         public bool CastRay(RaycastInput input, out RaycastHit closestHit) => PhysicsWorld.CastRay(input, out closestHit);
         public bool CastRay(RaycastInput input, ref Unity.Collections.NativeList<RaycastHit> allHits) => PhysicsWorld.CastRay(input, ref allHits);
         public bool CastCollider(ColliderCastInput input, out ColliderCastHit closestHit) => PhysicsWorld.CastCollider(input, out closestHit);
-        public bool CalculateDistance(PointDistanceInput input, out DistanceHit closestHit) => PhysicsWorld.CalculateDistance(input, out closestHit);
     }
 
     /// <summary>The simulation of the last step, as a singleton component: its type and its events.</summary>

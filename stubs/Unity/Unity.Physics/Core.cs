@@ -167,7 +167,6 @@ namespace Unity.Physics
         public float3 Center => (Max + Min) * 0.5f;
         public bool IsValid => math.all(Min <= Max);
         public bool IsEmpty => !IsValid;
-        public float SurfaceArea { get { var d = Max - Min; return 2f * math.dot(d, d.yzx); } }
 
         public static Aabb Union(Aabb a, Aabb b) { a.Include(b); return a; }
         public void Intersect(Aabb aabb) { Min = math.max(Min, aabb.Min); Max = math.min(Max, aabb.Max); }
@@ -178,13 +177,6 @@ namespace Unity.Physics
         public bool Contains(Aabb aabb) => math.all((Min <= aabb.Min) & (Max >= aabb.Max));
         public bool Overlaps(Aabb aabb) => math.all(Max >= aabb.Min & Min <= aabb.Max);
         public float3 ClosestPoint(float3 position) => math.min(Max, math.max(Min, position));
-
-        public static Aabb CreateFromPoints(float3x4 points)
-        {
-            var aabb = new Aabb { Min = points.c0, Max = points.c0 };
-            aabb.Include(points.c1); aabb.Include(points.c2); aabb.Include(points.c3);
-            return aabb;
-        }
 
         public bool Equals(Aabb other) => Min.Equals(other.Min) && Max.Equals(other.Max);
         public override bool Equals(object obj) => obj is Aabb a && Equals(a);
@@ -301,35 +293,11 @@ namespace Unity.Physics
                 AngularExpansionFactor = math.length(size * 0.5f)
             };
         }
-
-        public static MassProperties CreateSphere(float radius) => new MassProperties
-        {
-            MassDistribution = new MassDistribution { Transform = RigidTransform.identity, InertiaTensor = new float3(0.4f * radius * radius) },
-            Volume = 4f / 3f * math.PI * radius * radius * radius,
-            AngularExpansionFactor = 0f
-        };
     }
 
     /// <summary>Rigid transforms and helpers of the package's Math class that callers use.</summary>
     public static partial class Math
     {
-        public struct MTransform
-        {
-            public float3x3 Rotation;
-            public float3 Translation;
-            public static MTransform Identity => new MTransform { Rotation = float3x3.identity, Translation = float3.zero };
-            public MTransform(RigidTransform transform) { Rotation = new float3x3(transform.rot); Translation = transform.pos; }
-            public MTransform(quaternion rotation, float3 translation) { Rotation = new float3x3(rotation); Translation = translation; }
-            public MTransform(float3x3 rotation, float3 translation) { Rotation = rotation; Translation = translation; }
-            public float3x3 InverseRotation => math.transpose(Rotation);
-        }
-
-        public static float3 Mul(MTransform a, float3 x) => math.mul(a.Rotation, x) + a.Translation;
-        public static MTransform Mul(MTransform a, MTransform b) => new MTransform(math.mul(a.Rotation, b.Rotation), math.mul(a.Rotation, b.Translation) + a.Translation);
-        public static MTransform Inverse(MTransform a) { var inv = math.transpose(a.Rotation); return new MTransform(inv, math.mul(inv, -a.Translation)); }
-        public static float3 TransformPoint(RigidTransform t, float3 p) => math.transform(t, p);
-
-        public static float Dotxyz1(float4 a, float3 b) => math.dot(a, new float4(b, 1f));
         public static bool IsNormalized(float3 v) => math.abs(math.lengthsq(v) - 1f) < 1e-4f;
 
         public static Plane PlaneFromDirection(float3 origin, float3 direction)
@@ -340,12 +308,6 @@ namespace Unity.Physics
 
         public static Plane PlaneFromTwoEdges(float3 origin, float3 edgeA, float3 edgeB) => PlaneFromDirection(origin, math.cross(edgeA, edgeB));
 
-        public static Plane TransformPlane(RigidTransform transform, Plane plane)
-        {
-            var normal = math.rotate(transform.rot, plane.Normal);
-            return new Plane(normal, plane.Distance - math.dot(normal, transform.pos));
-        }
-
         public static Aabb TransformAabb(RigidTransform transform, Aabb aabb)
         {
             var m = new float3x3(transform.rot);
@@ -355,7 +317,7 @@ namespace Unity.Physics
             return new Aabb { Min = c - halfOut, Max = c + halfOut };
         }
 
-        public static RigidTransform DecomposeRigidBodyTransform(in float4x4 transform) =>
+        internal static RigidTransform DecomposeRigidBodyTransform(in float4x4 transform) =>
             new RigidTransform(quaternion.LookRotationSafe(transform.c2.xyz, transform.c1.xyz), transform.c3.xyz);
 
         public static float3 ToEulerAngles(quaternion q, math.RotationOrder order = math.RotationOrder.Default)

@@ -1,4 +1,4 @@
-// Stand-in for Unity Physics (RaycastInput/RaycastHit, ColliderCastInput/ColliderCastHit, DistanceHit and the ray
+// Stand-in for Unity Physics (RaycastInput/RaycastHit, ColliderCastInput/ColliderCastHit and the ray
 // tests against each collider kind): not the package; brute-force ray tests, exact for spheres, capsules, boxes,
 // cylinders, convex planes, triangles, meshes, terrains and compounds.
 using System;
@@ -16,16 +16,7 @@ namespace Unity.Physics
         public override string ToString() => $"RaycastInput {{ Start = {Start}, End = {End}, Filter = {Filter} }}";
     }
 
-    public interface IQueryResult
-    {
-        float Fraction { get; }
-        int RigidBodyIndex { get; }
-        ColliderKey ColliderKey { get; }
-        Material Material { get; }
-        Entity Entity { get; }
-    }
-
-    public struct RaycastHit : IQueryResult
+    public struct RaycastHit
     {
         public float Fraction { get; set; }
         public float3 Position;
@@ -53,11 +44,9 @@ namespace Unity.Physics
         }
 
         public ColliderCastInput(BlobAssetReference<Collider> collider, float3 start, float3 end) : this(collider, start, end, quaternion.identity) { }
-
-        public void SetCollider(BlobAssetReference<Collider> collider) { m_Collider = collider.IsCreated ? (Collider*)collider.GetUnsafePtr() : null; }
     }
 
-    public struct ColliderCastHit : IQueryResult
+    public struct ColliderCastHit
     {
         public float Fraction { get; set; }
         public float3 Position;
@@ -67,25 +56,6 @@ namespace Unity.Physics
         public ColliderKey QueryColliderKey;
         public Material Material { get; set; }
         public Entity Entity { get; set; }
-    }
-
-    public struct DistanceHit : IQueryResult
-    {
-        public float Fraction { get; set; }
-        public float Distance { get => Fraction; set => Fraction = value; }
-        public float3 Position;
-        public float3 SurfaceNormal;
-        public int RigidBodyIndex { get; set; }
-        public ColliderKey ColliderKey { get; set; }
-        public Material Material { get; set; }
-        public Entity Entity { get; set; }
-    }
-
-    public struct PointDistanceInput
-    {
-        public float3 Position;
-        public float MaxDistance;
-        public CollisionFilter Filter;
     }
 
     internal static unsafe class ColliderQueries

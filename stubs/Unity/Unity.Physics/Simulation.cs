@@ -72,7 +72,6 @@ namespace Unity.Physics
     public struct ModifiableContactHeader
     {
         internal ContactHeader ContactHeader;
-        internal EntityPair m_EntityPair;
 
         public Entity EntityA => ContactHeader.EntityPair.EntityA;
         public Entity EntityB => ContactHeader.EntityPair.EntityB;
@@ -283,8 +282,6 @@ namespace Unity.Physics
             return default;
         }
 
-        public static JobHandle Schedule<T>(this T jobData, ISimulation simulation, ref PhysicsWorld world, JobHandle inputDeps) where T : struct, IContactsJob => Schedule(jobData, default(SimulationSingleton), ref world, inputDeps);
-
         static void Run<T>(ref T jobData, SimulationSingleton simulationSingleton) where T : struct, IContactsJob
         {
             var sim = simulationSingleton.Simulation;
@@ -329,6 +326,4 @@ namespace Unity.Physics
 
         public static void Run<T>(this T jobData, SimulationSingleton simulation) where T : struct, ITriggerEventsJob => Schedule(jobData, simulation, default).Complete();
     }
-
-    public interface ISimulation { }
 }

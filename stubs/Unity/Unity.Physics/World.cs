@@ -79,7 +79,6 @@ namespace Unity.Physics
         public int NumDynamicBodies => m_NumDynamicBodies;
         public int NumStaticBodies => NumBodies - m_NumDynamicBodies;
         public NativeArray<RigidBody> DynamicBodies => m_Bodies.IsCreated ? m_Bodies.GetSubArray(0, m_NumDynamicBodies) : default;
-        public NativeArray<RigidBody> StaticBodies => m_Bodies.IsCreated ? m_Bodies.GetSubArray(m_NumDynamicBodies, NumBodies - m_NumDynamicBodies) : default;
 
         public CollisionWorld(int numStaticBodies, int numDynamicBodies)
         {
@@ -136,45 +135,7 @@ namespace Unity.Physics
             return true;
         }
 
-        public bool CalculateDistance(PointDistanceInput input, out DistanceHit closestHit)
-        {
-            closestHit = default;
-            float best = input.MaxDistance; bool found = false;
-            for (int i = 0; i < NumBodies; i++)
-            {
-                var b = m_Bodies[i];
-                if (!b.Collider.IsCreated || !CollisionFilter.IsCollisionEnabled(input.Filter, b.Collider.Value.GetCollisionFilter())) continue;
-                var aabb = b.CalculateAabb();
-                var p = aabb.ClosestPoint(input.Position);
-                float dist = math.distance(p, input.Position);
-                if (dist <= best)
-                {
-                    best = dist; found = true;
-                    closestHit = new DistanceHit { Fraction = dist, Position = p, SurfaceNormal = math.normalizesafe(input.Position - p), RigidBodyIndex = i, Entity = b.Entity, ColliderKey = ColliderKey.Empty, Material = b.Collider.Value.GetMaterial(ColliderKey.Empty) };
-                }
-            }
-            return found;
-        }
-
-        public bool OverlapAabb(OverlapAabbInput input, ref NativeList<int> allHits)
-        {
-            bool any = false;
-            for (int i = 0; i < NumBodies; i++)
-            {
-                var b = m_Bodies[i];
-                if (!b.Collider.IsCreated || !CollisionFilter.IsCollisionEnabled(input.Filter, b.Collider.Value.GetCollisionFilter())) continue;
-                if (b.CalculateAabb().Overlaps(input.Aabb)) { allHits.Add(i); any = true; }
-            }
-            return any;
-        }
-
         public void Dispose() { if (m_Bodies.IsCreated) m_Bodies.Dispose(); m_Bodies = default; m_NumDynamicBodies = 0; }
-    }
-
-    public struct OverlapAabbInput
-    {
-        public Aabb Aabb;
-        public CollisionFilter Filter;
     }
 
     public struct DynamicsWorld : IDisposable
@@ -213,9 +174,7 @@ namespace Unity.Physics
         public int NumBodies => CollisionWorld.NumBodies;
         public int NumStaticBodies => CollisionWorld.NumStaticBodies;
         public int NumDynamicBodies => CollisionWorld.NumDynamicBodies;
-        public int NumJoints => 0;
         public NativeArray<RigidBody> Bodies => CollisionWorld.Bodies;
-        public NativeArray<RigidBody> StaticBodies => CollisionWorld.StaticBodies;
         public NativeArray<RigidBody> DynamicBodies => CollisionWorld.DynamicBodies;
         public NativeArray<MotionData> MotionDatas => DynamicsWorld.MotionDatas;
         public NativeArray<MotionVelocity> MotionVelocities => DynamicsWorld.MotionVelocities;
@@ -242,8 +201,6 @@ namespace Unity.Physics
         public bool CastRay(RaycastInput input, ref NativeList<RaycastHit> allHits) => CollisionWorld.CastRay(input, ref allHits);
         public bool CastCollider(ColliderCastInput input) => CollisionWorld.CastCollider(input);
         public bool CastCollider(ColliderCastInput input, out ColliderCastHit closestHit) => CollisionWorld.CastCollider(input, out closestHit);
-        public bool CalculateDistance(PointDistanceInput input, out DistanceHit closestHit) => CollisionWorld.CalculateDistance(input, out closestHit);
-        public bool OverlapAabb(OverlapAabbInput input, ref NativeList<int> allHits) => CollisionWorld.OverlapAabb(input, ref allHits);
 
         public void Dispose() { CollisionWorld.Dispose(); DynamicsWorld.Dispose(); }
     }
