@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Collider and its kinds Box/Sphere/Capsule/Mesh/Terrain/Wheel, PhysicsMaterial,
+// Stand-in for the Unity engine (UnityEngine.Collider and its kinds Box/Sphere/Capsule/Mesh/Terrain, PhysicsMaterial,
 // PhysicsMaterialCombine): not the engine; shapes that hold their settings and answer bounds, closest points and ray
 // tests in the world pose of their transform.
 using System;
@@ -33,8 +33,6 @@ namespace UnityEngine
         public PhysicsMaterial sharedMaterial { get; set; }
         public PhysicsMaterial material { get => sharedMaterial ??= new PhysicsMaterial(); set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => gameObject != null ? gameObject.GetComponentInParent<Rigidbody>() : null;
-        public LayerMask includeLayers { get; set; }
-        public LayerMask excludeLayers { get; set; }
 
         /// <summary>World bounds of the shape.</summary>
         public virtual Bounds bounds
@@ -300,61 +298,4 @@ namespace UnityEngine
 
     /// <summary>The terrain's collider; its heights are the terrain's, which this stand-in does not read.</summary>
     public class TerrainCollider : Collider { }
-
-    public struct JointSpring
-    {
-        public float spring;
-        public float damper;
-        public float targetPosition;
-    }
-
-    public struct WheelFrictionCurve
-    {
-        public float extremumSlip;
-        public float extremumValue;
-        public float asymptoteSlip;
-        public float asymptoteValue;
-        public float stiffness;
-    }
-
-    public struct WheelHit
-    {
-        public Collider collider;
-        public Vector3 point;
-        public Vector3 normal;
-        public Vector3 forwardDir;
-        public Vector3 sidewaysDir;
-        public float force;
-        public float forwardSlip;
-        public float sidewaysSlip;
-    }
-
-    /// <summary>A wheel's settings; with no physics scene it never touches ground.</summary>
-    public class WheelCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float suspensionDistance { get; set; } = 0.3f;
-        public JointSpring suspensionSpring { get; set; } = new JointSpring { spring = 35000f, damper = 4500f, targetPosition = 0.5f };
-        public float forceAppPointDistance { get; set; }
-        public float mass { get; set; } = 20f;
-        public float wheelDampingRate { get; set; } = 0.25f;
-        public WheelFrictionCurve forwardFriction { get; set; }
-        public WheelFrictionCurve sidewaysFriction { get; set; }
-        public float motorTorque { get; set; }
-        public float brakeTorque { get; set; }
-        public float steerAngle { get; set; }
-        public bool isGrounded => false;
-        public float rpm => 0f;
-        public float sprungMass => 0f;
-
-        public bool GetGroundHit(out WheelHit hit) { hit = default; return false; }
-
-        public void GetWorldPose(out Vector3 pos, out Quaternion quat)
-        {
-            var m = LocalToWorld;
-            pos = m.MultiplyPoint3x4(center) - (transform != null ? transform.up : Vector3.up) * suspensionDistance * suspensionSpring.targetPosition;
-            quat = transform != null ? transform.rotation * Quaternion.Euler(0f, steerAngle, 0f) : Quaternion.Euler(0f, steerAngle, 0f);
-        }
-    }
 }

@@ -57,11 +57,8 @@ namespace UnityEngine
         public GameObject gameObject => collider != null ? collider.gameObject : null;
         public Vector3 relativeVelocity { get; internal set; }
         public Vector3 impulse { get; internal set; }
-        public int contactCount => m_Contacts.Length;
         public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
         public ContactPoint GetContact(int index) => m_Contacts[index];
-        public int GetContacts(ContactPoint[] contacts) { int n = Math.Min(contacts.Length, m_Contacts.Length); Array.Copy(m_Contacts, contacts, n); return n; }
-        public int GetContacts(List<ContactPoint> contacts) { contacts.Clear(); contacts.AddRange(m_Contacts); return m_Contacts.Length; }
     }
 
     public static class Physics
@@ -79,18 +76,6 @@ namespace UnityEngine
         public static int defaultSolverVelocityIterations { get; set; } = 1;
         public static bool autoSyncTransforms { get; set; }
         public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
-
-        public static void SyncTransforms() { }
-        public static void Simulate(float step) { }
-
-        static readonly HashSet<long> s_IgnoredLayerPairs = new HashSet<long>();
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            long key = Math.Min(layer1, layer2) * 32L + Math.Max(layer1, layer2);
-            if (ignore) s_IgnoredLayerPairs.Add(key); else s_IgnoredLayerPairs.Remove(key);
-        }
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_IgnoredLayerPairs.Contains(Math.Min(layer1, layer2) * 32L + Math.Max(layer1, layer2));
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
 
         internal static bool IsLive(Collider c) => c != null && c.gameObject != null && c.gameObject.activeInHierarchy;
 
@@ -158,12 +143,6 @@ namespace UnityEngine
             return n;
         }
 
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
-
         // ---- SphereCast
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -191,14 +170,6 @@ namespace UnityEngine
             foreach (var c in Candidates(layerMask, queryTriggerInteraction))
                 if ((c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) result.Add(c);
             return result.ToArray();
-        }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var all = OverlapSphere(position, radius, layerMask, queryTriggerInteraction);
-            int n = Math.Min(all.Length, results.Length);
-            Array.Copy(all, results, n);
-            return n;
         }
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
