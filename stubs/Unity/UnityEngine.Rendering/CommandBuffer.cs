@@ -224,6 +224,8 @@ namespace UnityEngine.Rendering
         public void RequestAsyncReadback(GraphicsBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback) => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
         public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback) where T : struct => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
         public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback) where T : struct => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
+        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, Texture src, Action<AsyncGPUReadbackRequest> callback) where T : struct => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
+        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, Texture src, int mipIndex, Action<AsyncGPUReadbackRequest> callback) where T : struct => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
         public GraphicsFence CreateGraphicsFence(GraphicsFenceType fenceType, SynchronisationStageFlags stage) => new GraphicsFence();
         public GraphicsFence CreateAsyncGraphicsFence() => new GraphicsFence();
         public GraphicsFence CreateAsyncGraphicsFence(SynchronisationStage stage) => new GraphicsFence();

@@ -243,6 +243,7 @@ namespace UnityEngine
         public void SetReplacementShader(Shader shader, string replacementTag) { }
         public void ResetReplacementShader() { }
         public void SetTargetBuffers(RenderBuffer colorBuffer, RenderBuffer depthBuffer) { }
+        public void SetTargetBuffers(RenderBuffer[] colorBuffer, RenderBuffer depthBuffer) { }
     }
 
     public enum StereoTargetEyeMask { None = 0, Left = 1, Right = 2, Both = 3 }

@@ -138,54 +138,17 @@ namespace UnityEngine
 
     public sealed class QualitySettings : Object
     {
-        static int s_Level;
-        static readonly string[] s_Names = { "Low", "Medium", "High", "Ultra" };
-        public static string[] names => (string[])s_Names.Clone();
-        public static int count => s_Names.Length;
-        public static int GetQualityLevel() => s_Level;
-        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges)
-        {
-            int prev = s_Level;
-            s_Level = Mathf.Clamp(index, 0, s_Names.Length - 1);
-            if (prev != s_Level) activeQualityLevelChanged?.Invoke(prev, s_Level);
-        }
-        public static event Action<int, int> activeQualityLevelChanged;
         public static RenderPipelineAsset renderPipeline { get; set; }
-        public static RenderPipelineAsset GetRenderPipelineAssetAt(int index) => renderPipeline;
         public static int vSyncCount { get; set; } = 1;
         public static int maxQueuedFrames { get; set; } = 2;
         public static float lodBias { get; set; } = 1f;
         public static int maximumLODLevel { get; set; }
-        public static bool enableLODCrossFade { get; set; } = true;
         public static float shadowLODBias { get; set; } = 1f;
         public static int shadowMaximumLODLevel { get; set; }
         public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
-        public static int antiAliasing { get; set; }
-        public static int pixelLightCount { get; set; } = 4;
-        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
-        public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.High;
-        public static float shadowDistance { get; set; } = 150f;
-        public static int shadowCascades { get; set; } = 4;
-        public static bool softParticles { get; set; }
-        public static bool realtimeReflectionProbes { get; set; } = true;
-        public static bool billboardsFaceCameraPosition { get; set; } = true;
-        public static int globalTextureMipmapLimit { get; set; }
-        public static int masterTextureLimit { get; set; }
-        public static float resolutionScalingFixedDPIFactor { get; set; } = 1f;
-        public static bool streamingMipmapsActive { get; set; }
-        public static float streamingMipmapsMemoryBudget { get; set; } = 512f;
-        public static int asyncUploadTimeSlice { get; set; } = 2;
-        public static int asyncUploadBufferSize { get; set; } = 16;
-        public static bool asyncUploadPersistentBuffer { get; set; } = true;
-        public static SkinWeights skinWeights { get; set; } = SkinWeights.FourBones;
-        public static ColorSpace activeColorSpace => ColorSpace.Linear;
-        public static ColorSpace desiredColorSpace => ColorSpace.Linear;
         static readonly Dictionary<string, TextureMipmapLimitSettings> s_MipLimits = new Dictionary<string, TextureMipmapLimitSettings>();
         public static void SetTextureMipmapLimitSettings(string groupName, TextureMipmapLimitSettings textureMipmapLimitSettings) => s_MipLimits[groupName] = textureMipmapLimitSettings;
         public static TextureMipmapLimitSettings GetTextureMipmapLimitSettings(string groupName) => s_MipLimits.TryGetValue(groupName, out var s) ? s : default;
-        public static void IncreaseLevel(bool applyExpensiveChanges = false) => SetQualityLevel(s_Level + 1, applyExpensiveChanges);
-        public static void DecreaseLevel(bool applyExpensiveChanges = false) => SetQualityLevel(s_Level - 1, applyExpensiveChanges);
     }
 
     public struct TextureMipmapLimitSettings
@@ -194,10 +157,6 @@ namespace UnityEngine
         public int limitBias { get; set; }
     }
     public enum TextureMipmapLimitBiasMode { OffsetGlobalLimit = 0, OverrideGlobalLimit = 1 }
-    public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
-    public enum ShadowResolution { Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
-    public enum SkinWeights { None = 0, OneBone = 1, TwoBones = 2, FourBones = 4, Unlimited = 255 }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
 
     public sealed class ReflectionProbe : Behaviour
     {

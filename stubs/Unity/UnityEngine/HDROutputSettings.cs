@@ -62,6 +62,7 @@ namespace UnityEngine.Experimental.Rendering
     public sealed class GraphicsStateCollection : Object
     {
         public int totalGraphicsStateCount => 0;
+        public int variantCount => 0;
         public int completedWarmupCount { get; private set; }
         public bool isTracing => false;
         public Unity.Jobs.JobHandle WarmUp(Unity.Jobs.JobHandle dependency = default) => default;
