@@ -221,6 +221,7 @@ namespace UnityEngine.Rendering
         public void RequestAsyncReadback(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback) => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
         public void RequestAsyncReadback(Texture src, Action<AsyncGPUReadbackRequest> callback) => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
         public void RequestAsyncReadback(Texture src, int mipIndex, Action<AsyncGPUReadbackRequest> callback) => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
+        public void RequestAsyncReadback(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth, Action<AsyncGPUReadbackRequest> callback) => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
         public void RequestAsyncReadback(GraphicsBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback) => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
         public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback) where T : struct => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
         public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback) where T : struct => callback?.Invoke(AsyncGPUReadbackRequest.Failed());

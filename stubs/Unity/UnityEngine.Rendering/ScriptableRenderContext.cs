@@ -25,6 +25,7 @@ namespace UnityEngine.Rendering
         public RendererList CreateRendererList(RendererListDesc desc) => RendererList.nullRendererList;
         public RendererList CreateRendererList(ref RendererListParams param) => RendererList.nullRendererList;
         public RendererList CreateSkyboxRendererList(Camera camera) => RendererList.nullRendererList;
+        public RendererList CreateSkyboxRendererList(Camera camera, Matrix4x4 projectionMatrix, Matrix4x4 viewMatrix) => RendererList.nullRendererList;
         public RendererList CreateSkyboxRendererList(Camera camera, Matrix4x4 projectionMatrixL, Matrix4x4 viewMatrixL, Matrix4x4 projectionMatrixR, Matrix4x4 viewMatrixR) => RendererList.nullRendererList;
         public RendererList CreateShadowRendererList(ref ShadowDrawingSettings settings) => RendererList.nullRendererList;
         public RendererList CreateUIOverlayRendererList(Camera camera) => RendererList.nullRendererList;

@@ -166,6 +166,13 @@ namespace UnityEngine
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
         public void SetColors(Color32[] inColors) => colors32 = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
+        public void SetColors<T>(NativeArray<T> inColors) where T : struct => SetColors(inColors, 0, inColors.Length);
+        public void SetColors<T>(NativeArray<T> inColors, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
+        {
+            T[] a = inColors.ToArray(); var r = new Color[length];
+            for (int i = 0; i < length; i++) { object o = a[start + i]; r[i] = o is Color c ? c : o is Color32 c32 ? (Color)c32 : o is Vector4 v ? (Color)v : default; }
+            m_Colors = r;
+        }
         public void GetColors(List<Color> outColors) { outColors.Clear(); outColors.AddRange(m_Colors); }
         public void SetUVs(int channel, Vector2[] uvs) => SetUV2(channel, uvs);
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV2(channel, uvs?.ToArray());
