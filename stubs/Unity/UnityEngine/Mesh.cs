@@ -391,7 +391,14 @@ namespace UnityEngine
             public int GetVertexBufferStride(int stream) => m_S.Stride(stream);
             public void GetVertices(NativeArray<Vector3> outVertices) { if (m_S.Source == null) return; var v = m_S.Source.m_Vertices; for (int i = 0; i < Math.Min(v.Length, outVertices.Length); i++) outVertices[i] = v[i]; }
             public void GetNormals(NativeArray<Vector3> outNormals) { if (m_S.Source == null) return; var v = m_S.Source.m_Normals; for (int i = 0; i < Math.Min(v.Length, outNormals.Length); i++) outNormals[i] = v[i]; }
+            public void GetTangents(NativeArray<Vector4> outTangents) { if (m_S.Source == null) return; var v = m_S.Source.m_Tangents; for (int i = 0; i < Math.Min(v.Length, outTangents.Length); i++) outTangents[i] = v[i]; }
+            public void GetColors(NativeArray<Color> outColors) { if (m_S.Source == null) return; var v = m_S.Source.m_Colors; for (int i = 0; i < Math.Min(v.Length, outColors.Length); i++) outColors[i] = v[i]; }
+            public void GetColors(NativeArray<Color32> outColors) { if (m_S.Source == null) return; var v = m_S.Source.m_Colors; for (int i = 0; i < Math.Min(v.Length, outColors.Length); i++) outColors[i] = v[i]; }
+            public void GetUVs(int channel, NativeArray<Vector2> outUVs) { var v = m_S.Source?.m_UVs[channel]; if (v == null) return; for (int i = 0; i < Math.Min(v.Length, outUVs.Length); i++) outUVs[i] = new Vector2(v[i].x, v[i].y); }
+            public void GetUVs(int channel, NativeArray<Vector3> outUVs) { var v = m_S.Source?.m_UVs[channel]; if (v == null) return; for (int i = 0; i < Math.Min(v.Length, outUVs.Length); i++) outUVs[i] = v[i]; }
+            public void GetUVs(int channel, NativeArray<Vector4> outUVs) { var v = m_S.Source?.m_UVs[channel]; if (v == null) return; for (int i = 0; i < Math.Min(v.Length, outUVs.Length); i++) outUVs[i] = v[i]; }
             public void GetIndices(NativeArray<int> outIndices, int submesh, bool applyBaseVertex = true) { if (m_S.Source == null) return; var v = m_S.Source.GetIndices(submesh); for (int i = 0; i < Math.Min(v.Length, outIndices.Length); i++) outIndices[i] = v[i]; }
+            public void GetIndices(NativeArray<ushort> outIndices, int submesh, bool applyBaseVertex = true) { if (m_S.Source == null) return; var v = m_S.Source.GetIndices(submesh); for (int i = 0; i < Math.Min(v.Length, outIndices.Length); i++) outIndices[i] = (ushort)v[i]; }
             internal void ApplyTo(Mesh mesh, MeshUpdateFlags flags)
             {
                 if (mesh == null) return;

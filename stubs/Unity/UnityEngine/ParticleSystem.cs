@@ -126,6 +126,7 @@ namespace UnityEngine
             public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value.constant; }
             public float rateOverTimeMultiplier { get => s.rateOverTime; set => s.rateOverTime = value; }
             public MinMaxCurve rateOverDistance { get => s.rateOverDistance; set => s.rateOverDistance = value.constant; }
+            public float rateOverDistanceMultiplier { get => s.rateOverDistance; set => s.rateOverDistance = value; }
         }
     }
 
