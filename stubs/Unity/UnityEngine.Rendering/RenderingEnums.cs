@@ -37,7 +37,6 @@ namespace UnityEngine.Rendering
     public enum ComputeQueueType { Default = 0, Background = 1, Urgent = 2 }
     public enum SinglePassStereoMode { None = 0, SideBySide, Instancing, Multiview }
     public enum ShadowSamplingMode { CompareDepths = 0, RawDepth = 1, None = 2 }
-    public enum ShadowObjectsFilter { AllObjects = 0, DynamicOnly = 1, StaticOnly = 2 }
     [Flags] public enum PerObjectData
     {
         None = 0, LightProbe = 1, ReflectionProbes = 2, LightProbeProxyVolume = 4, Lightmaps = 8, LightData = 16, MotionVectors = 32,
@@ -72,4 +71,10 @@ namespace UnityEngine.Rendering
     [Flags] public enum RayTracingInstanceCullingFlags { None = 0, EnableSphereCulling = 1, EnablePlaneCulling = 2, EnableLODCulling = 4, ComputeMaterialsCRC = 8, IgnoreReflectionProbes = 16 }
     [Flags] public enum CullingOptions { None = 0, ForceEvenIfCameraIsNotActive = 1, OcclusionCull = 2, NeedsLighting = 4, NeedsReflectionProbes = 8, Stereo = 16, DisablePerObjectCulling = 32, ShadowCasters = 64, DisableCulling = 128 }
     [Flags] public enum RenderingLayerMaskEnum { Nothing = 0 }
+}
+
+namespace UnityEngine
+{
+    // The game names it both as UnityEngine.ShadowObjectsFilter and unqualified next to UnityEngine.Rendering.
+    public enum ShadowObjectsFilter { AllObjects = 0, DynamicOnly = 1, StaticOnly = 2, RenderersOnly = 3 }
 }

@@ -26,31 +26,24 @@ namespace UnityEngine
             public float aspect { get; set; }
         }
 
-        static readonly List<Camera> s_All = new List<Camera>();
-
         float m_Fov = 60f, m_Near = 0.3f, m_Far = 1000f, m_OrthoSize = 5f;
         float? m_Aspect;
         Matrix4x4? m_Projection, m_WorldToCamera, m_CullingMatrix;
         Rect m_Rect = new Rect(0f, 0f, 1f, 1f);
         Matrix4x4[] m_StereoView = new Matrix4x4[2], m_StereoProj = new Matrix4x4[2];
 
-        public Camera() { lock (s_All) s_All.Add(this); }
-
         public static Camera main
         {
             get
             {
-                lock (s_All)
-                {
-                    foreach (Camera c in s_All)
-                        if (c != null && c.isActiveAndEnabled && c.CompareTag("MainCamera")) return c;
-                }
+                foreach (Camera c in FindObjectsOfType<Camera>())
+                    if (c.isActiveAndEnabled && c.CompareTag("MainCamera")) return c;
                 return null;
             }
         }
         public static Camera current => null;
         public static int allCamerasCount => GetAllCameras(null);
-        public static Camera[] allCameras { get { var r = new List<Camera>(); lock (s_All) foreach (Camera c in s_All) if (c != null && c.isActiveAndEnabled) r.Add(c); return r.ToArray(); } }
+        public static Camera[] allCameras { get { var r = new List<Camera>(); foreach (Camera c in FindObjectsOfType<Camera>()) if (c.isActiveAndEnabled) r.Add(c); return r.ToArray(); } }
         public static int GetAllCameras(Camera[] cameras)
         {
             Camera[] all = allCameras;

@@ -14,6 +14,7 @@ namespace UnityEngine
         readonly Dictionary<string, string> m_Tags = new Dictionary<string, string>();
         Shader m_Shader;
         int m_RenderQueue = -1;
+        internal Renderer m_InstanceOwner;   // the renderer whose .material/.materials made this copy
 
         public Material(Shader shader) { m_Shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source)

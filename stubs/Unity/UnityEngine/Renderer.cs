@@ -75,16 +75,13 @@ namespace UnityEngine
             set => sharedMaterial = value;
         }
         public Material[] materials { get { MakeInstances(); return (Material[])m_Materials.Clone(); } set => sharedMaterials = value; }
-        readonly HashSet<Material> m_Instances = new HashSet<Material>();
         void MakeInstances()
         {
             for (int i = 0; i < m_Materials.Length; i++)
             {
                 Material m = m_Materials[i];
-                if (m == null || m_Instances.Contains(m)) continue;
-                var inst = new Material(m) { name = m.name + " (Instance)" };
-                m_Instances.Add(inst);
-                m_Materials[i] = inst;
+                if (m == null || ReferenceEquals(m.m_InstanceOwner, this)) continue;
+                m_Materials[i] = new Material(m) { name = m.name + " (Instance)", m_InstanceOwner = this };
             }
         }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }

@@ -6,6 +6,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
+    [Serializable]
     internal sealed class PropertyTable
     {
         readonly Dictionary<int, object> m_Values = new Dictionary<int, object>();
