@@ -188,7 +188,7 @@ namespace Unity.Physics
         {
             closestHit = default;
             if (!CollisionFilter.IsCollisionEnabled(input.Filter, m_Filter) && m_Type != ColliderType.Compound) return false;
-            if (!ColliderQueries.RayCollider(input.Start, input.End - input.Start, input.Filter, (Collider*)Base, ColliderKey.Empty, out var fraction, out var normal, out var key))
+            if (!ColliderQueries.RayCollider(input.Start, input.End - input.Start, input.Filter, (Collider*)Base, out var fraction, out var normal, out var key))
                 return false;
             closestHit = new RaycastHit
             {

@@ -61,7 +61,7 @@ namespace Unity.Physics
     internal static unsafe class ColliderQueries
     {
         /// <summary>Ray (origin, displacement) in the collider's space: closest hit fraction in [0, 1].</summary>
-        internal static bool RayCollider(float3 o, float3 d, CollisionFilter filter, Collider* c, ColliderKey keyPrefix, out float fraction, out float3 normal, out ColliderKey key)
+        internal static bool RayCollider(float3 o, float3 d, CollisionFilter filter, Collider* c, out float fraction, out float3 normal, out ColliderKey key)
         {
             fraction = 1f; normal = default; key = ColliderKey.Empty;
             if (c->m_Type != ColliderType.Compound && !CollisionFilter.IsCollisionEnabled(filter, c->m_Filter)) return false;
@@ -97,7 +97,7 @@ namespace Unity.Physics
                         if (RayTriangle(o, d, c->VerticesPtr[t.x], c->VerticesPtr[t.y], c->VerticesPtr[t.z], ref fraction, ref normal))
                         {
                             hit = true;
-                            key = keyPrefix; key.PushSubKey(bits, (uint)i);
+                            key = ColliderKey.Empty; key.PushSubKey(bits, (uint)i);
                         }
                     }
                     return hit;
@@ -114,10 +114,11 @@ namespace Unity.Physics
                         var inv = math.inverse(child.CompoundFromChild);
                         var lo = math.transform(inv, o);
                         var ld = math.rotate(inv.rot, d);
-                        var childKey = keyPrefix; childKey.PushSubKey(bits, (uint)i);
-                        if (RayCollider(lo, ld, filter, child.Collider, childKey, out float f, out float3 n, out var k) && f < fraction)
+                        if (RayCollider(lo, ld, filter, child.Collider, out float f, out float3 n, out var k) && f < fraction)
                         {
-                            fraction = f; normal = math.rotate(child.CompoundFromChild.rot, n); key = k == ColliderKey.Empty ? childKey : k; hit = true;
+                            // The child's index goes above the child's own key bits.
+                            k.PushSubKey(bits, (uint)i);
+                            fraction = f; normal = math.rotate(child.CompoundFromChild.rot, n); key = k; hit = true;
                         }
                     }
                     return hit;

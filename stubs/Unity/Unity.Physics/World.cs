@@ -32,7 +32,7 @@ namespace Unity.Physics
             var inv = math.inverse(WorldFromBody);
             var o = math.transform(inv, input.Start) / scale;
             var d = math.rotate(inv.rot, input.End - input.Start) / scale;
-            if (!ColliderQueries.RayCollider(o, d, input.Filter, (Collider*)Collider.GetUnsafePtr(), ColliderKey.Empty, out float f, out float3 n, out var key))
+            if (!ColliderQueries.RayCollider(o, d, input.Filter, (Collider*)Collider.GetUnsafePtr(), out float f, out float3 n, out var key))
                 return false;
             closestHit = new RaycastHit
             {
