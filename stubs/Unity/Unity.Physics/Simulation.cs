@@ -212,7 +212,7 @@ namespace Unity.Physics
 
                     var pair = new BodyIndexPair { BodyIndexA = a, BodyIndexB = b };
                     var entities = new EntityPair { EntityA = ba.Entity, EntityB = bb.Entity };
-                    var keys = new ColliderKeyPair { ColliderKeyA = ColliderKey.Empty, ColliderKeyB = ColliderKey.Empty };
+                    var keys = new ColliderKeyPair { ColliderKeyA = LeafKey(ba, aabbs[b]), ColliderKeyB = LeafKey(bb, aabbs[a]) };
                     if (ra == CollisionResponsePolicy.RaiseTriggerEvents || rb == CollisionResponsePolicy.RaiseTriggerEvents)
                     {
                         Triggers.Add(new TriggerEvent { m_Entities = entities, m_Bodies = pair, m_Keys = keys });
@@ -239,6 +239,56 @@ namespace Unity.Physics
                     Points.Add(new[] { new ContactPoint { Position = overlap.Center, Distance = -depth[axis] } });
                 }
             }
+        }
+
+        /// <summary>For a composite body, the key of its first leaf (child or triangle) whose bounds meet the other body's bounds.</summary>
+        static unsafe ColliderKey LeafKey(in RigidBody body, Aabb other)
+        {
+            if (!body.Collider.IsCreated) return ColliderKey.Empty;
+            return LeafKey((Collider*)body.Collider.GetUnsafePtr(), body.WorldFromBody, other, out var key) ? key : ColliderKey.Empty;
+        }
+
+        static unsafe bool LeafKey(Collider* c, RigidTransform worldFromCollider, Aabb other, out ColliderKey key)
+        {
+            key = ColliderKey.Empty;
+            if (c->m_Type == ColliderType.Compound)
+            {
+                uint bits = c->NumColliderKeyBits - MaxChildBits(c);
+                for (int i = 0; i < c->m_NumChildren; i++)
+                {
+                    var child = c->ChildrenPtr[i];
+                    var t = math.mul(worldFromCollider, child.CompoundFromChild);
+                    if (!child.Collider->CalculateAabb(t).Overlaps(other)) continue;
+                    LeafKey(child.Collider, t, other, out key);
+                    key.PushSubKey(bits, (uint)i);
+                    return true;
+                }
+                return false;
+            }
+            if (c->m_Type == ColliderType.Mesh)
+            {
+                uint bits = c->NumColliderKeyBits;
+                for (int i = 0; i < c->m_NumTriangles; i++)
+                {
+                    var tri = c->TrianglesPtr[i];
+                    var aabb = Aabb.Empty;
+                    aabb.Include(math.transform(worldFromCollider, c->VerticesPtr[tri.x]));
+                    aabb.Include(math.transform(worldFromCollider, c->VerticesPtr[tri.y]));
+                    aabb.Include(math.transform(worldFromCollider, c->VerticesPtr[tri.z]));
+                    if (!aabb.Overlaps(other)) continue;
+                    key.PushSubKey(bits, (uint)i);
+                    return true;
+                }
+                return false;
+            }
+            return true;
+        }
+
+        static unsafe uint MaxChildBits(Collider* c)
+        {
+            uint m = 0;
+            for (int i = 0; i < c->m_NumChildren; i++) m = math.max(m, c->ChildrenPtr[i].Collider->NumColliderKeyBits);
+            return m;
         }
 
         /// <summary>Collision events of the contacts left enabled after the contact jobs ran.</summary>
