@@ -371,7 +371,6 @@ namespace Unity.Physics
         public CollisionFilter Filter { get => m_Header.m_Filter; set => m_Header.m_Filter = value; }
         public Material Material { get => m_Header.m_Material; set => m_Header.m_Material = value; }
         public BlobArrayAccessor<Plane> Planes => new BlobArrayAccessor<Plane>(m_Header.PlanesPtr, m_Header.m_NumPlanes);
-        public BlobArrayAccessor<float3> Vertices => new BlobArrayAccessor<float3>(m_Header.VerticesPtr, m_Header.m_NumVertices);
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
         public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
     }
@@ -387,18 +386,6 @@ namespace Unity.Physics
         public quaternion Orientation => m_Header.m_Orientation;
         public float3 Size => m_Header.m_Vec;
         public float BevelRadius => m_Header.m_BevelRadius;
-        public BoxGeometry Geometry
-        {
-            get => new BoxGeometry { Center = Center, Orientation = Orientation, Size = Size, BevelRadius = BevelRadius };
-            set
-            {
-                m_Header.m_Center = value.Center; m_Header.m_Orientation = value.Orientation; m_Header.m_Vec = value.Size; m_Header.m_BevelRadius = value.BevelRadius;
-                m_Header.m_LocalAabb = Collider.BoxAabb(value.Center, value.Orientation, value.Size);
-                m_Header.m_MassProperties = Collider.BoxMass(value.Center, value.Orientation, value.Size);
-                var planes = Collider.BoxPlanes(value.Center, value.Orientation, value.Size);
-                for (int i = 0; i < 6 && i < m_Header.m_NumPlanes; i++) m_Header.PlanesPtr[i] = planes[i];
-            }
-        }
         public BlobArrayAccessor<Plane> Planes => new BlobArrayAccessor<Plane>(m_Header.PlanesPtr, m_Header.m_NumPlanes);
         public MassProperties MassProperties => m_Header.m_MassProperties;
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
@@ -427,11 +414,6 @@ namespace Unity.Physics
         public Material Material { get => m_Header.m_Material; set => m_Header.m_Material = value; }
         public float3 Center => m_Header.m_Center;
         public float Radius => m_Header.m_Radius;
-        public SphereGeometry Geometry
-        {
-            get => new SphereGeometry { Center = Center, Radius = Radius };
-            set { m_Header.m_Center = value.Center; m_Header.m_Radius = value.Radius; m_Header.m_LocalAabb = new Aabb { Min = value.Center - value.Radius, Max = value.Center + value.Radius }; }
-        }
         public MassProperties MassProperties => m_Header.m_MassProperties;
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
         public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
@@ -464,7 +446,6 @@ namespace Unity.Physics
         public float3 Vertex0 => m_Header.m_Center;
         public float3 Vertex1 => m_Header.m_Vec;
         public float Radius => m_Header.m_Radius;
-        public CapsuleGeometry Geometry => new CapsuleGeometry { Vertex0 = Vertex0, Vertex1 = Vertex1, Radius = Radius };
         public MassProperties MassProperties => m_Header.m_MassProperties;
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
         public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
@@ -508,7 +489,6 @@ namespace Unity.Physics
         public float Radius => m_Header.m_Radius;
         public float BevelRadius => m_Header.m_BevelRadius;
         public int SideCount => m_Header.m_SideCount;
-        public CylinderGeometry Geometry => new CylinderGeometry { Center = Center, Orientation = Orientation, Height = Height, Radius = Radius, BevelRadius = BevelRadius, SideCount = SideCount };
         public MassProperties MassProperties => m_Header.m_MassProperties;
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
         public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
@@ -542,8 +522,6 @@ namespace Unity.Physics
         public CollisionType CollisionType => m_Header.m_CollisionType;
         public CollisionFilter Filter { get => m_Header.m_Filter; set => m_Header.m_Filter = value; }
         public MassProperties MassProperties => m_Header.m_MassProperties;
-        public BlobArrayAccessor<float3> Vertices => new BlobArrayAccessor<float3>(m_Header.VerticesPtr, m_Header.m_NumVertices);
-        public BlobArrayAccessor<int3> Triangles => new BlobArrayAccessor<int3>(m_Header.TrianglesPtr, m_Header.m_NumTriangles);
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
         public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
 
