@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.Animation, AnimationState, AnimationClip, AnimationEvent, PlayMode):
-// not the engine; clips and states are held and time runs while playing, but no property is sampled.
+// not the engine; clips and states are held and their time runs while playing (in the frame loop), but no property
+// is sampled.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -96,7 +97,24 @@ namespace UnityEngine
     /// <summary>The legacy animation component: holds clips by name and advances the playing states' time each frame.</summary>
     public sealed class Animation : Behaviour, IEnumerable
     {
+        static readonly List<Animation> s_All = new List<Animation>();
+        static bool s_Hooked;
         readonly List<AnimationState> m_States = new List<AnimationState>();
+
+        public Animation()
+        {
+            s_All.Add(this);
+            if (s_Hooked) return;
+            s_Hooked = true;
+            UnityEngine.StandIn.Engine.SetBuiltIn(typeof(PlayerLoop.PreLateUpdate.LegacyAnimationUpdate), () =>
+            {
+                foreach (var a in s_All.ToArray())
+                {
+                    if (a == null) { s_All.Remove(a); continue; }
+                    if (a.isActiveAndEnabled) a.Advance(Time.deltaTime);
+                }
+            });
+        }
 
         public AnimationClip clip { get; set; }
         public bool playAutomatically { get; set; } = true;
@@ -164,9 +182,8 @@ namespace UnityEngine
         public bool IsPlaying(string name) => this[name]?.enabled ?? false;
         public IEnumerator GetEnumerator() => m_States.ToArray().GetEnumerator();
 
-        void Update()
+        void Advance(float dt)
         {
-            float dt = Time.deltaTime;
             foreach (var s in m_States)
             {
                 if (!s.enabled) continue;
