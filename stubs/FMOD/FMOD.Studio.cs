@@ -94,6 +94,7 @@ namespace FMOD.Studio
         }
 
         public bool hasHandle() => handle != IntPtr.Zero;
+        public void clearHandle() => handle = IntPtr.Zero;
         public bool isValid() => Data != null;
         public RESULT getID(out GUID id) { var d = Data; id = d?.Guid ?? default; return d != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT getPath(out string path) { var d = Data; path = d?.Path ?? ""; return d != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }

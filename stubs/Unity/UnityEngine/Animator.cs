@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.Animator, AnimatorStateInfo, AnimatorClipInfo, AnimatorControllerParameter,
-// RuntimeAnimatorController, AnimatorOverrideController, StateMachineBehaviour, Avatar, HumanBodyBones): not the engine;
+// RuntimeAnimatorController, AnimatorOverrideController, StateMachineBehaviour, SharedBetweenAnimatorsAttribute, Avatar,
+// HumanBodyBones): not the engine;
 // no pose is evaluated, but the parameters the game sets are held and read back.
 using System;
 using System.Collections.Generic;
@@ -84,6 +85,9 @@ namespace UnityEngine
     }
 
     public enum AvatarIKGoal { LeftFoot = 0, RightFoot = 1, LeftHand = 2, RightHand = 3 }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class SharedBetweenAnimatorsAttribute : Attribute { }
 
     public abstract class StateMachineBehaviour : ScriptableObject
     {

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.AudioSource, AudioClip, AudioListener, AudioRolloffMode): not the engine;
+// Stand-in for the Unity engine (UnityEngine.AudioSource, AudioClip, AudioListener, AudioRolloffMode, AudioReverbPreset): not the engine;
 // no sound device, nothing is heard. The fields the game sets are held, and a source reports isPlaying from Play
 // until Stop, or until a non-looping clip's length has elapsed.
 using System;
@@ -141,6 +141,13 @@ namespace UnityEngine
         }
         public void GetOutputData(float[] samples, int channel) { if (samples != null) Array.Clear(samples, 0, samples.Length); }
         public void GetSpectrumData(float[] samples, int channel, FFTWindow window) { if (samples != null) Array.Clear(samples, 0, samples.Length); }
+    }
+
+    public enum AudioReverbPreset
+    {
+        Off = 0, Generic, PaddedCell, Room, Bathroom, Livingroom, Stoneroom, Auditorium, Concerthall, Cave, Arena, Hangar,
+        CarpetedHallway, Hallway, StoneCorridor, Alley, Forest, City, Mountains, Quarry, Plain, ParkingLot, SewerPipe,
+        Underwater, Drugged, Dizzy, Psychotic, User = 27,
     }
 
     public enum FFTWindow { Rectangular = 0, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
