@@ -1,8 +1,7 @@
 // Stand-in for Unity's UI package (UnityEngine.UI.Selectable): not the engine; the selectable registry,
 // interactable state (with the CanvasGroups above it), selection state from pointer and selection events,
-// automatic and explicit navigation, and the color tint / sprite swap transitions applied at once.
+// automatic and explicit navigation, and the color tint transition applied at once.
 using System;
-using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -14,15 +13,7 @@ namespace UnityEngine.UI
     {
         private static Selectable[] s_Selectables = new Selectable[10];
         private static int s_SelectableCount = 0;
-        private bool m_EnableCalled = false;
-
-        private enum Transition
-        {
-            None = 0,
-            ColorTint = 1,
-            SpriteSwap = 2,
-            Animation = 3,
-        }
+        private bool m_Registered = false;
 
         protected enum SelectionState
         {
@@ -34,7 +25,6 @@ namespace UnityEngine.UI
         }
 
         [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
-        [SerializeField] private Transition m_Transition = Transition.ColorTint;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
         [SerializeField] private SpriteState m_SpriteState;
         [SerializeField] private bool m_Interactable = true;
@@ -115,10 +105,9 @@ namespace UnityEngine.UI
 
         public virtual bool IsInteractable() => GroupsAllowInteraction() && m_Interactable;
 
-
         protected override void OnEnable()
         {
-            if (m_EnableCalled) return;
+            if (m_Registered) return;
             base.OnEnable();
 
             if (s_SelectableCount == s_Selectables.Length)
@@ -136,7 +125,7 @@ namespace UnityEngine.UI
             s_SelectableCount++;
             isPointerDown = false;
             DoStateTransition(currentSelectionState, true);
-            m_EnableCalled = true;
+            m_Registered = true;
         }
 
         protected override void OnTransformParentChanged()
@@ -149,14 +138,14 @@ namespace UnityEngine.UI
 
         protected override void OnDisable()
         {
-            if (!m_EnableCalled) return;
+            if (!m_Registered) return;
             s_SelectableCount--;
             s_Selectables[s_SelectableCount].m_CurrentIndex = m_CurrentIndex;
             s_Selectables[m_CurrentIndex] = s_Selectables[s_SelectableCount];
             s_Selectables[s_SelectableCount] = null;
             InstantClearState();
             base.OnDisable();
-            m_EnableCalled = false;
+            m_Registered = false;
         }
 
         protected SelectionState currentSelectionState
@@ -176,72 +165,31 @@ namespace UnityEngine.UI
             isPointerInside = false;
             isPointerDown = false;
             hasSelection = false;
-            switch (m_Transition)
-            {
-                case Transition.ColorTint:
-                    StartColorTween(Color.white, true);
-                    break;
-                case Transition.SpriteSwap:
-                    DoSpriteSwap(null);
-                    break;
-            }
+            StartColorTween(Color.white, true);
         }
 
+        // The color tint transition (the engine's default).
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
             if (!gameObject.activeInHierarchy) return;
 
             Color tintColor;
-            Sprite transitionSprite;
             switch (state)
             {
-                case SelectionState.Normal:
-                    tintColor = m_Colors.normalColor;
-                    transitionSprite = null;
-                    break;
-                case SelectionState.Highlighted:
-                    tintColor = m_Colors.highlightedColor;
-                    transitionSprite = m_SpriteState.highlightedSprite;
-                    break;
-                case SelectionState.Pressed:
-                    tintColor = m_Colors.pressedColor;
-                    transitionSprite = m_SpriteState.pressedSprite;
-                    break;
-                case SelectionState.Selected:
-                    tintColor = m_Colors.selectedColor;
-                    transitionSprite = m_SpriteState.selectedSprite;
-                    break;
-                case SelectionState.Disabled:
-                    tintColor = m_Colors.disabledColor;
-                    transitionSprite = m_SpriteState.disabledSprite;
-                    break;
-                default:
-                    tintColor = Color.black;
-                    transitionSprite = null;
-                    break;
+                case SelectionState.Normal: tintColor = m_Colors.normalColor; break;
+                case SelectionState.Highlighted: tintColor = m_Colors.highlightedColor; break;
+                case SelectionState.Pressed: tintColor = m_Colors.pressedColor; break;
+                case SelectionState.Selected: tintColor = m_Colors.selectedColor; break;
+                case SelectionState.Disabled: tintColor = m_Colors.disabledColor; break;
+                default: tintColor = Color.black; break;
             }
-
-            switch (m_Transition)
-            {
-                case Transition.ColorTint:
-                    StartColorTween(tintColor * m_Colors.colorMultiplier, instant);
-                    break;
-                case Transition.SpriteSwap:
-                    DoSpriteSwap(transitionSprite);
-                    break;
-            }
+            StartColorTween(tintColor * m_Colors.colorMultiplier, instant);
         }
 
         private void StartColorTween(Color targetColor, bool instant)
         {
             if (m_TargetGraphic == null) return;
             m_TargetGraphic.CrossFadeColor(targetColor, instant ? 0f : m_Colors.fadeDuration, true, true);
-        }
-
-        private void DoSpriteSwap(Sprite newSprite)
-        {
-            if (image == null) return;
-            image.overrideSprite = newSprite;
         }
 
         private Selectable FindSelectable(Vector3 dir)
@@ -308,9 +256,14 @@ namespace UnityEngine.UI
             if (sel != null && sel.IsActive()) eventData.selectedObject = sel.gameObject;
         }
 
+        // A Slider or Scrollbar moved along its own axis changes its value instead of the selection.
+        internal virtual bool MovesAlong(bool horizontal) => false;
+        internal virtual void StepAlong(bool towardsEnd) { }
+
         public virtual Selectable FindSelectableOnLeft()
         {
             if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnLeft;
+            if (m_Navigation.mode == Navigation.Mode.Automatic && MovesAlong(true)) return null;
             if ((m_Navigation.mode & Navigation.Mode.Horizontal) != 0) return FindSelectable(transform.rotation * Vector3.left);
             return null;
         }
@@ -318,6 +271,7 @@ namespace UnityEngine.UI
         public virtual Selectable FindSelectableOnRight()
         {
             if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnRight;
+            if (m_Navigation.mode == Navigation.Mode.Automatic && MovesAlong(true)) return null;
             if ((m_Navigation.mode & Navigation.Mode.Horizontal) != 0) return FindSelectable(transform.rotation * Vector3.right);
             return null;
         }
@@ -325,6 +279,7 @@ namespace UnityEngine.UI
         public virtual Selectable FindSelectableOnUp()
         {
             if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnUp;
+            if (m_Navigation.mode == Navigation.Mode.Automatic && MovesAlong(false)) return null;
             if ((m_Navigation.mode & Navigation.Mode.Vertical) != 0) return FindSelectable(transform.rotation * Vector3.up);
             return null;
         }
@@ -332,19 +287,25 @@ namespace UnityEngine.UI
         public virtual Selectable FindSelectableOnDown()
         {
             if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnDown;
+            if (m_Navigation.mode == Navigation.Mode.Automatic && MovesAlong(false)) return null;
             if ((m_Navigation.mode & Navigation.Mode.Vertical) != 0) return FindSelectable(transform.rotation * Vector3.down);
             return null;
         }
 
         public virtual void OnMove(AxisEventData eventData)
         {
+            Selectable next;
+            bool horizontal, towardsEnd;
             switch (eventData.moveDir)
             {
-                case MoveDirection.Right: Navigate(eventData, FindSelectableOnRight()); break;
-                case MoveDirection.Up: Navigate(eventData, FindSelectableOnUp()); break;
-                case MoveDirection.Left: Navigate(eventData, FindSelectableOnLeft()); break;
-                case MoveDirection.Down: Navigate(eventData, FindSelectableOnDown()); break;
+                case MoveDirection.Right: next = FindSelectableOnRight(); horizontal = true; towardsEnd = true; break;
+                case MoveDirection.Up: next = FindSelectableOnUp(); horizontal = false; towardsEnd = true; break;
+                case MoveDirection.Left: next = FindSelectableOnLeft(); horizontal = true; towardsEnd = false; break;
+                case MoveDirection.Down: next = FindSelectableOnDown(); horizontal = false; towardsEnd = false; break;
+                default: return;
             }
+            if (next == null && MovesAlong(horizontal) && IsActive() && IsInteractable()) StepAlong(towardsEnd);
+            else Navigate(eventData, next);
         }
 
         protected bool IsPressed()
