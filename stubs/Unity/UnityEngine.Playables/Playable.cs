@@ -62,6 +62,10 @@ namespace UnityEngine.Playables
         public readonly List<PlayableNode> Inputs = new List<PlayableNode>();
         public readonly List<float> Weights = new List<float>();
         public PlayableNode Output;
+        // A timeline clip's playable: its span on the timeline, and whether its behaviour is playing.
+        public double ClipStart = double.NaN, ClipEnd;
+        public bool ClipActive;
+        public Object Track;
     }
 
     public struct PlayableHandle : IEquatable<PlayableHandle>
@@ -306,6 +310,38 @@ namespace UnityEngine.Playables
             m_Data.Destroyed = true;
         }
         public void DestroyPlayable<U>(U playable) where U : struct, IPlayable => playable.Destroy();
+
+        /// <summary>Marks a playable as a timeline clip spanning [start, end).</summary>
+        internal static void SetClipSpan(Playable playable, double start, double end)
+        {
+            var n = playable.m_Handle.m_Node;
+            if (n == null) return;
+            n.ClipStart = start;
+            n.ClipEnd = end;
+        }
+
+        /// <summary>Brings the clips' behaviours to the timeline time: Play on entering a clip while playing, Pause on
+        /// leaving it (or when playback pauses or stops), and PrepareFrame/ProcessFrame for the clips under the time.</summary>
+        internal void SyncClips(double time, float deltaTime, bool playing, Func<PlayableNode, object> playerData)
+        {
+            if (m_Data == null) return;
+            foreach (var n in m_Data.Nodes.ToArray())
+            {
+                if (n.Destroyed || double.IsNaN(n.ClipStart) || !(n.Behaviour is IPlayableBehaviour b)) continue;
+                var p = new Playable(new PlayableHandle { m_Node = n });
+                bool inside = time >= n.ClipStart && time < n.ClipEnd;
+                var info = new FrameData { m_DeltaTime = deltaTime, m_Weight = 1f, m_EffectiveWeight = 1f, m_FrameId = (ulong)Time.frameCount,
+                    m_EvaluationType = playing ? FrameData.EvaluationType.Playback : FrameData.EvaluationType.Evaluate };
+                if (inside) n.Time = time - n.ClipStart;
+                if (playing && inside && !n.ClipActive) { n.ClipActive = true; b.OnBehaviourPlay(p, info); }
+                else if ((!playing || !inside) && n.ClipActive) { n.ClipActive = false; b.OnBehaviourPause(p, info); }
+                if (inside)
+                {
+                    b.PrepareFrame(p, info);
+                    b.ProcessFrame(p, info, playerData?.Invoke(n));
+                }
+            }
+        }
     }
 
     public abstract class PlayableBehaviour : IPlayableBehaviour, ICloneable

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine.Playables.PlayableDirector): not the engine; nothing is animated, but
 // while playing, the director's time advances in the frame loop (unless its update mode is Manual), wraps or stops
-// at the asset's duration by its extrapolation mode, and played/paused/stopped are raised.
+// at the asset's duration by its extrapolation mode, and played/paused/stopped are raised. A timeline's clip
+// behaviours are played, paused and processed as the time crosses them.
 using System;
 using System.Collections.Generic;
 
@@ -60,20 +61,25 @@ namespace UnityEngine.Playables
             time += dt;
             m_Graph.Evaluate(dt);
             double length = duration;
-            if (time < length) return;
-            switch (extrapolationMode)
+            if (time >= length)
             {
-                case DirectorWrapMode.Loop:
-                    time = length > 0 ? time % length : 0;
-                    break;
-                case DirectorWrapMode.Hold:
-                    time = length;
-                    break;
-                default:
-                    Stop();
-                    break;
+                switch (extrapolationMode)
+                {
+                    case DirectorWrapMode.Loop:
+                        time = length > 0 ? time % length : 0;
+                        break;
+                    case DirectorWrapMode.Hold:
+                        time = length;
+                        break;
+                    default:
+                        Stop();
+                        return;
+                }
             }
+            Sync(dt);
         }
+
+        void Sync(float dt) => m_Graph.SyncClips(time, dt, m_State == PlayState.Playing, n => GetGenericBinding(n.Track));
 
         public void Play()
         {
@@ -85,6 +91,7 @@ namespace UnityEngine.Playables
             m_Started = true;
             m_Graph.Play();
             if (!s_Playing.Contains(this)) s_Playing.Add(this);
+            Sync(0f);
             if (!wasPlaying) played?.Invoke(this);
         }
         public void Play(PlayableAsset asset)
@@ -102,6 +109,7 @@ namespace UnityEngine.Playables
         {
             if (m_State != PlayState.Playing) return;
             m_State = PlayState.Paused;
+            Sync(0f);
             paused?.Invoke(this);
         }
 
@@ -109,6 +117,7 @@ namespace UnityEngine.Playables
         {
             if (!m_Started || m_State == PlayState.Playing) return;
             m_State = PlayState.Playing;
+            Sync(0f);
             played?.Invoke(this);
         }
 
@@ -118,6 +127,7 @@ namespace UnityEngine.Playables
             bool wasStarted = m_Started;
             m_Started = false;
             m_State = PlayState.Paused;
+            Sync(0f);
             time = initialTime;
             DestroyGraph();
             if (wasStarted) stopped?.Invoke(this);
@@ -129,8 +139,14 @@ namespace UnityEngine.Playables
             m_Graph = default;
         }
 
-        public void Evaluate() { }
-        public void DeferredEvaluate() { }
+        /// <summary>Brings the clips to the current time (building the graph first if needed).</summary>
+        public void Evaluate()
+        {
+            if (playableAsset == null) return;
+            if (!m_Graph.IsValid()) RebuildGraph();
+            Sync(0f);
+        }
+        public void DeferredEvaluate() => Evaluate();
 
         public void RebuildGraph()
         {
@@ -140,6 +156,11 @@ namespace UnityEngine.Playables
             m_Graph.SetResolver(this);
             m_Graph.SetTimeUpdateMode(timeUpdateMode);
             playableAsset.CreatePlayable(m_Graph, gameObject);
+            if (m_State == PlayState.Playing)
+            {
+                m_Graph.Play();
+                Sync(0f);
+            }
         }
 
         public void SetGenericBinding(Object key, Object value) { if (key != null) m_Bindings[key] = value; }

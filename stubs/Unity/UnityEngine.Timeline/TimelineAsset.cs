@@ -1,6 +1,7 @@
 // Stand-in for Unity's Timeline package (UnityEngine.Timeline: TimelineAsset, TrackAsset, TimelineClip, ClipCaps,
 // ITimelineClipAsset and the track attributes): not the package; a timeline holds its tracks and their clips, and its
-// duration is the end of the last clip. Nothing is played back through them.
+// duration is the end of the last clip. Playing it through a director calls its clips' behaviours (OnBehaviourPlay
+// on entering a clip, OnBehaviourPause on leaving it, PrepareFrame/ProcessFrame in between); nothing is animated.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Playables;
@@ -158,7 +159,13 @@ namespace UnityEngine.Timeline
                 if (track.muted) continue;
                 var mixer = track.CreateTrackMixer(graph, go, 0);
                 foreach (var clip in track.m_Clips)
-                    if (clip.asset is IPlayableAsset pa) mixer.AddInput(pa.CreatePlayable(graph, go), 0, 1f);
+                {
+                    if (!(clip.asset is IPlayableAsset pa)) continue;
+                    Playable clipPlayable = pa.CreatePlayable(graph, go);
+                    PlayableGraph.SetClipSpan(clipPlayable, clip.start, clip.end);
+                    if (clipPlayable.m_Handle.m_Node != null) clipPlayable.m_Handle.m_Node.Track = track;
+                    mixer.AddInput(clipPlayable, 0, 1f);
+                }
                 root.AddInput(mixer, 0, 1f);
             }
             return root;
