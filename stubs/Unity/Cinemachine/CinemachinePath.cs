@@ -113,7 +113,6 @@ namespace Cinemachine
         }
     }
 
-    [TrackBindingType(typeof(CinemachineBrain), TrackBindingFlags.None)]
     [TrackColor(0.53f, 0f, 0.08f)]
     public class CinemachineTrack : TrackAsset
     {

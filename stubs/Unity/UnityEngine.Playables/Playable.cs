@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine.Playables: Playable, PlayableGraph, ScriptPlayable<T>, PlayableBehaviour,
-// PlayableAsset, FrameData, PlayState, PlayableOutput, INotification, INotificationReceiver...): not the engine; a graph
-// holds the playables made in it with their behaviours, times and play states; nothing is animated or heard.
+// PlayableAsset, FrameData, PlayState, DirectorWrapMode, DirectorUpdateMode): not the engine; a graph holds the
+// playables made in it with their behaviours and times, and calls the behaviours of timeline clips as a director's
+// time crosses them; nothing is animated or heard.
 using System;
 using System.Collections.Generic;
 
@@ -11,6 +12,7 @@ namespace UnityEngine.Playables
     public enum DirectorUpdateMode { DSPClock = 0, GameTime = 1, UnscaledGameTime = 2, Manual = 3 }
 
     public interface IPlayable { PlayableHandle GetHandle(); }
+
     public interface IPlayableBehaviour
     {
         void OnGraphStart(Playable playable);
@@ -22,32 +24,11 @@ namespace UnityEngine.Playables
         void PrepareFrame(Playable playable, FrameData info);
         void ProcessFrame(Playable playable, FrameData info, object playerData);
     }
+
     public interface IPlayableAsset
     {
         Playable CreatePlayable(PlayableGraph graph, GameObject owner);
         double duration { get; }
-        IEnumerable<PlayableBinding> outputs { get; }
-    }
-    public interface INotification { PropertyName id { get; } }
-    public interface INotificationReceiver { void OnNotify(Playable origin, INotification notification, object context); }
-    public interface IExposedPropertyTable
-    {
-        void SetReferenceValue(PropertyName id, Object value);
-        Object GetReferenceValue(PropertyName id, out bool idValid);
-        void ClearReferenceValue(PropertyName id);
-    }
-
-    public struct PropertyName : IEquatable<PropertyName>
-    {
-        readonly int m_Id;
-        public PropertyName(string name) { m_Id = name == null ? 0 : Animator.StringToHash(name); }
-        public static implicit operator PropertyName(string name) => new PropertyName(name);
-        public static bool IsNullOrEmpty(PropertyName prop) => prop.m_Id == 0;
-        public bool Equals(PropertyName other) => m_Id == other.m_Id;
-        public override bool Equals(object obj) => obj is PropertyName p && Equals(p);
-        public override int GetHashCode() => m_Id;
-        public static bool operator ==(PropertyName a, PropertyName b) => a.m_Id == b.m_Id;
-        public static bool operator !=(PropertyName a, PropertyName b) => a.m_Id != b.m_Id;
     }
 
     /// <summary>The per-playable record a graph holds; a Playable is a handle to one.</summary>
@@ -56,13 +37,10 @@ namespace UnityEngine.Playables
         public PlayableGraph.GraphData Graph;
         public object Behaviour;
         public double Time, Duration = double.MaxValue;
-        public double Speed = 1;
-        public PlayState State = PlayState.Playing;
         public bool Destroyed;
         public readonly List<PlayableNode> Inputs = new List<PlayableNode>();
-        public readonly List<float> Weights = new List<float>();
         public PlayableNode Output;
-        // A timeline clip's playable: its span on the timeline, and whether its behaviour is playing.
+        // A timeline clip's playable: its span on the timeline, its track, and whether its behaviour is playing.
         public double ClipStart = double.NaN, ClipEnd;
         public bool ClipActive;
         public Object Track;
@@ -84,16 +62,15 @@ namespace UnityEngine.Playables
     {
         internal PlayableHandle m_Handle;
         internal Playable(PlayableHandle handle) { m_Handle = handle; }
+        internal Playable(PlayableNode node) { m_Handle = new PlayableHandle { m_Node = node }; }
         public static Playable Null => default;
-        public static Playable Create(PlayableGraph graph, int inputCount = 0) => new Playable(graph.CreateNode(null, inputCount));
+        public static Playable Create(PlayableGraph graph, int inputCount = 0) => new Playable(graph.CreateNode(null));
         public PlayableHandle GetHandle() => m_Handle;
-        public bool IsNull() => !m_Handle.IsValid();
         public bool Equals(Playable other) => m_Handle == other.m_Handle;
         public override bool Equals(object obj) => obj is Playable p && Equals(p);
         public override int GetHashCode() => m_Handle.GetHashCode();
         public static bool operator ==(Playable a, Playable b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Playable a, Playable b) => a.m_Handle != b.m_Handle;
-        public Type GetPlayableType() => m_Handle.m_Node?.Behaviour?.GetType();
     }
 
     public struct ScriptPlayable<T> : IPlayable, IEquatable<ScriptPlayable<T>> where T : class, IPlayableBehaviour, new()
@@ -104,8 +81,9 @@ namespace UnityEngine.Playables
         public static ScriptPlayable<T> Create(PlayableGraph graph, int inputCount = 0) => Create(graph, new T(), inputCount);
         public static ScriptPlayable<T> Create(PlayableGraph graph, T template, int inputCount = 0)
         {
-            var p = new ScriptPlayable<T>(graph.CreateNode(template ?? new T(), inputCount));
-            (template ?? (T)p.m_Handle.m_Node.Behaviour).OnPlayableCreate(p);
+            T behaviour = template ?? new T();
+            var p = new ScriptPlayable<T>(graph.CreateNode(behaviour));
+            behaviour.OnPlayableCreate(p);
             return p;
         }
         public PlayableHandle GetHandle() => m_Handle;
@@ -121,224 +99,124 @@ namespace UnityEngine.Playables
     {
         static PlayableNode N<U>(U p) where U : struct, IPlayable => p.GetHandle().m_Node;
         public static bool IsValid<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().IsValid();
-        public static bool IsNull<U>(this U playable) where U : struct, IPlayable => !playable.GetHandle().IsValid();
         public static void Destroy<U>(this U playable) where U : struct, IPlayable
         {
             var n = N(playable);
             if (n == null || n.Destroyed) return;
             n.Destroyed = true;
-            (n.Behaviour as IPlayableBehaviour)?.OnPlayableDestroy(new Playable(playable.GetHandle()));
+            (n.Behaviour as IPlayableBehaviour)?.OnPlayableDestroy(new Playable(n));
         }
-        public static PlayableGraph GetGraph<U>(this U playable) where U : struct, IPlayable => new PlayableGraph(N(playable)?.Graph);
         public static double GetTime<U>(this U playable) where U : struct, IPlayable => N(playable)?.Time ?? 0;
         public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.Time = value; }
         public static double GetDuration<U>(this U playable) where U : struct, IPlayable => N(playable)?.Duration ?? 0;
         public static void SetDuration<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.Duration = value; }
-        public static double GetSpeed<U>(this U playable) where U : struct, IPlayable => N(playable)?.Speed ?? 0;
-        public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.Speed = value; }
-        public static PlayState GetPlayState<U>(this U playable) where U : struct, IPlayable => N(playable)?.State ?? PlayState.Paused;
-        public static void Play<U>(this U playable) where U : struct, IPlayable { var n = N(playable); if (n != null) n.State = PlayState.Playing; }
-        public static void Pause<U>(this U playable) where U : struct, IPlayable { var n = N(playable); if (n != null) n.State = PlayState.Paused; }
-        public static bool IsDone<U>(this U playable) where U : struct, IPlayable { var n = N(playable); return n != null && n.Time >= n.Duration; }
-        public static int GetInputCount<U>(this U playable) where U : struct, IPlayable => N(playable)?.Inputs.Count ?? 0;
-        public static void SetInputCount<U>(this U playable, int value) where U : struct, IPlayable
-        {
-            var n = N(playable);
-            if (n == null) return;
-            while (n.Inputs.Count < value) { n.Inputs.Add(null); n.Weights.Add(0f); }
-            while (n.Inputs.Count > value) { n.Inputs.RemoveAt(n.Inputs.Count - 1); n.Weights.RemoveAt(n.Weights.Count - 1); }
-        }
-        public static Playable GetInput<U>(this U playable, int inputPort) where U : struct, IPlayable
-        {
-            var n = N(playable);
-            return n != null && inputPort >= 0 && inputPort < n.Inputs.Count && n.Inputs[inputPort] != null
-                ? new Playable(new PlayableHandle { m_Node = n.Inputs[inputPort] }) : Playable.Null;
-        }
-        public static Playable GetOutput<U>(this U playable, int outputPort) where U : struct, IPlayable
-        {
-            var n = N(playable);
-            return n?.Output != null ? new Playable(new PlayableHandle { m_Node = n.Output }) : Playable.Null;
-        }
-        public static float GetInputWeight<U>(this U playable, int inputIndex) where U : struct, IPlayable
-        {
-            var n = N(playable);
-            return n != null && inputIndex >= 0 && inputIndex < n.Weights.Count ? n.Weights[inputIndex] : 0f;
-        }
-        public static void SetInputWeight<U>(this U playable, int inputIndex, float weight) where U : struct, IPlayable
-        {
-            var n = N(playable);
-            if (n != null && inputIndex >= 0 && inputIndex < n.Weights.Count) n.Weights[inputIndex] = weight;
-        }
-        public static void ConnectInput<U, V>(this U playable, int inputIndex, V sourcePlayable, int sourceOutputIndex, float weight = 0f)
+        public static int AddInput<U, V>(this U playable, V sourcePlayable, int sourceOutputIndex, float weight = 0f)
             where U : struct, IPlayable where V : struct, IPlayable
         {
             var n = N(playable);
             var s = N(sourcePlayable);
-            if (n == null) return;
-            if (inputIndex >= n.Inputs.Count) SetInputCount(playable, inputIndex + 1);
-            n.Inputs[inputIndex] = s;
-            n.Weights[inputIndex] = weight;
+            if (n == null) return -1;
+            n.Inputs.Add(s);
             if (s != null) s.Output = n;
-        }
-        public static int AddInput<U, V>(this U playable, V sourcePlayable, int sourceOutputIndex, float weight = 0f)
-            where U : struct, IPlayable where V : struct, IPlayable
-        {
-            int index = GetInputCount(playable);
-            ConnectInput(playable, index, sourcePlayable, sourceOutputIndex, weight);
-            return index;
+            return n.Inputs.Count - 1;
         }
     }
 
     public struct FrameData
     {
         public enum EvaluationType { Evaluate = 0, Playback = 1 }
-        internal float m_DeltaTime, m_Weight, m_EffectiveWeight;
+        internal float m_DeltaTime, m_Weight;
         internal ulong m_FrameId;
         internal EvaluationType m_EvaluationType;
-        internal PlayableOutput m_Output;
         public ulong frameId => m_FrameId;
         public float deltaTime => m_DeltaTime;
         public float weight => m_Weight;
-        public float effectiveWeight => m_EffectiveWeight;
-        public float effectiveParentSpeed => 1f;
-        public float effectiveSpeed => 1f;
+        public float effectiveWeight => m_Weight;
         public EvaluationType evaluationType => m_EvaluationType;
-        public bool seekOccurred => false;
-        public bool timeLooped => false;
-        public bool timeHeld => false;
-        public PlayableOutput output => m_Output;
-        public PlayState effectivePlayState => PlayState.Playing;
     }
 
-    public struct PlayableOutput : IEquatable<PlayableOutput>
-    {
-        internal object m_Target;
-        internal Object m_UserData;
-        internal Playable m_Source;
-        public static PlayableOutput Null => default;
-        public bool IsOutputNull() => m_Target == null && m_Source == Playable.Null;
-        public bool IsOutputValid() => !IsOutputNull();
-        public Object GetUserData() => m_UserData;
-        public void SetUserData(Object value) => m_UserData = value;
-        public Playable GetSourcePlayable() => m_Source;
-        public bool Equals(PlayableOutput other) => Equals(m_Target, other.m_Target) && m_Source == other.m_Source;
-        public override bool Equals(object obj) => obj is PlayableOutput o && Equals(o);
-        public override int GetHashCode() => m_Source.GetHashCode();
-    }
-
-    public struct PlayableBinding
-    {
-        public static readonly PlayableBinding[] None = new PlayableBinding[0];
-        public static readonly double DefaultDuration = double.PositiveInfinity;
-        public string streamName { get; set; }
-        public Object sourceObject { get; set; }
-        public Type outputTargetType { get; internal set; }
-    }
-
-    /// <summary>A graph made by a director or by the game: holds its playables and its play state.</summary>
+    /// <summary>A graph made by a director: holds its playables and whether it plays.</summary>
     public struct PlayableGraph
     {
         internal sealed class GraphData
         {
-            public string Name;
             public bool Playing, Destroyed;
-            public DirectorUpdateMode UpdateMode = DirectorUpdateMode.GameTime;
-            public IExposedPropertyTable Resolver;
             public readonly List<PlayableNode> Nodes = new List<PlayableNode>();
-            public readonly List<PlayableOutput> Outputs = new List<PlayableOutput>();
         }
 
         internal GraphData m_Data;
         internal PlayableGraph(GraphData data) { m_Data = data; }
 
-        public static PlayableGraph Create() => Create(null);
-        public static PlayableGraph Create(string name) => new PlayableGraph(new GraphData { Name = name });
+        public static PlayableGraph Create() => new PlayableGraph(new GraphData());
+        public static PlayableGraph Create(string name) => Create();
 
-        internal PlayableHandle CreateNode(object behaviour, int inputCount)
+        internal PlayableHandle CreateNode(object behaviour)
         {
             var node = new PlayableNode { Graph = m_Data, Behaviour = behaviour };
-            for (int i = 0; i < inputCount; i++) { node.Inputs.Add(null); node.Weights.Add(0f); }
             m_Data?.Nodes.Add(node);
             return new PlayableHandle { m_Node = node };
         }
 
         public bool IsValid() => m_Data != null && !m_Data.Destroyed;
         public bool IsPlaying() => m_Data != null && m_Data.Playing;
-        public bool IsDone() => false;
-        public string GetEditorName() => m_Data?.Name;
-        public IExposedPropertyTable GetResolver() => m_Data?.Resolver;
-        public DirectorUpdateMode GetTimeUpdateMode() => m_Data?.UpdateMode ?? DirectorUpdateMode.GameTime;
-        public void SetTimeUpdateMode(DirectorUpdateMode value) { if (m_Data != null) m_Data.UpdateMode = value; }
-        public void SetResolver(IExposedPropertyTable value) { if (m_Data != null) m_Data.Resolver = value; }
-        public int GetPlayableCount() => m_Data?.Nodes.Count ?? 0;
-        public int GetRootPlayableCount() => m_Data?.Nodes.FindAll(n => n.Output == null).Count ?? 0;
-        public Playable GetRootPlayable(int index)
-        {
-            var roots = m_Data?.Nodes.FindAll(n => n.Output == null);
-            return roots != null && index >= 0 && index < roots.Count ? new Playable(new PlayableHandle { m_Node = roots[index] }) : Playable.Null;
-        }
-        public int GetOutputCount() => m_Data?.Outputs.Count ?? 0;
-        public PlayableOutput GetOutput(int index) => m_Data != null && index >= 0 && index < m_Data.Outputs.Count ? m_Data.Outputs[index] : PlayableOutput.Null;
 
         public void Play()
         {
             if (m_Data == null || m_Data.Playing) return;
             m_Data.Playing = true;
             foreach (var n in m_Data.Nodes.ToArray())
-                (n.Behaviour as IPlayableBehaviour)?.OnGraphStart(new Playable(new PlayableHandle { m_Node = n }));
+                (n.Behaviour as IPlayableBehaviour)?.OnGraphStart(new Playable(n));
         }
+
         public void Stop()
         {
             if (m_Data == null || !m_Data.Playing) return;
             m_Data.Playing = false;
             foreach (var n in m_Data.Nodes.ToArray())
-                (n.Behaviour as IPlayableBehaviour)?.OnGraphStop(new Playable(new PlayableHandle { m_Node = n }));
+                (n.Behaviour as IPlayableBehaviour)?.OnGraphStop(new Playable(n));
         }
-        public void Evaluate() => Evaluate(0f);
-        public void Evaluate(float deltaTime)
-        {
-            if (m_Data == null) return;
-            foreach (var n in m_Data.Nodes.ToArray())
-                if (!n.Destroyed && n.State == PlayState.Playing) n.Time += deltaTime * n.Speed;
-        }
+
         public void Destroy()
         {
             if (m_Data == null || m_Data.Destroyed) return;
             Stop();
-            foreach (var n in m_Data.Nodes.ToArray())
-                if (!n.Destroyed) new Playable(new PlayableHandle { m_Node = n }).Destroy();
+            foreach (var n in m_Data.Nodes.ToArray()) new Playable(n).Destroy();
             m_Data.Destroyed = true;
         }
-        public void DestroyPlayable<U>(U playable) where U : struct, IPlayable => playable.Destroy();
 
-        /// <summary>Marks a playable as a timeline clip spanning [start, end).</summary>
-        internal static void SetClipSpan(Playable playable, double start, double end)
+        /// <summary>Marks a playable as a timeline clip of a track, spanning [start, end).</summary>
+        internal static void SetClip(Playable playable, Object track, double start, double end)
         {
             var n = playable.m_Handle.m_Node;
             if (n == null) return;
+            n.Track = track;
             n.ClipStart = start;
             n.ClipEnd = end;
+            n.Duration = end - start;
         }
 
         /// <summary>Brings the clips' behaviours to the timeline time: Play on entering a clip while playing, Pause on
         /// leaving it (or when playback pauses or stops), and PrepareFrame/ProcessFrame for the clips under the time.</summary>
-        internal void SyncClips(double time, float deltaTime, bool playing, Func<PlayableNode, object> playerData)
+        internal void SyncClips(double time, float deltaTime, bool playing, Func<Object, object> playerData)
         {
             if (m_Data == null) return;
             foreach (var n in m_Data.Nodes.ToArray())
             {
                 if (n.Destroyed || double.IsNaN(n.ClipStart) || !(n.Behaviour is IPlayableBehaviour b)) continue;
-                var p = new Playable(new PlayableHandle { m_Node = n });
+                var p = new Playable(n);
                 bool inside = time >= n.ClipStart && time < n.ClipEnd;
-                var info = new FrameData { m_DeltaTime = deltaTime, m_Weight = 1f, m_EffectiveWeight = 1f, m_FrameId = (ulong)Time.frameCount,
-                    m_EvaluationType = playing ? FrameData.EvaluationType.Playback : FrameData.EvaluationType.Evaluate };
+                var info = new FrameData
+                {
+                    m_DeltaTime = deltaTime, m_Weight = 1f, m_FrameId = (ulong)Time.frameCount,
+                    m_EvaluationType = playing ? FrameData.EvaluationType.Playback : FrameData.EvaluationType.Evaluate,
+                };
                 if (inside) n.Time = time - n.ClipStart;
                 if (playing && inside && !n.ClipActive) { n.ClipActive = true; b.OnBehaviourPlay(p, info); }
                 else if ((!playing || !inside) && n.ClipActive) { n.ClipActive = false; b.OnBehaviourPause(p, info); }
                 if (inside)
                 {
                     b.PrepareFrame(p, info);
-                    b.ProcessFrame(p, info, playerData?.Invoke(n));
+                    b.ProcessFrame(p, info, playerData?.Invoke(n.Track));
                 }
             }
         }
@@ -360,22 +238,6 @@ namespace UnityEngine.Playables
     public abstract class PlayableAsset : ScriptableObject, IPlayableAsset
     {
         public abstract Playable CreatePlayable(PlayableGraph graph, GameObject owner);
-        public virtual double duration => PlayableBinding.DefaultDuration;
-        public virtual IEnumerable<PlayableBinding> outputs => PlayableBinding.None;
-    }
-
-    public struct ExposedReference<T> where T : Object
-    {
-        public PropertyName exposedName;
-        public Object defaultValue;
-        public T Resolve(IExposedPropertyTable resolver)
-        {
-            if (resolver != null)
-            {
-                Object o = resolver.GetReferenceValue(exposedName, out bool valid);
-                if (valid) return o as T;
-            }
-            return defaultValue as T;
-        }
+        public virtual double duration => double.PositiveInfinity;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Animation, AnimationState, AnimationClip, AnimationEvent, PlayMode):
+// Stand-in for the Unity engine (UnityEngine.Animation, AnimationState, AnimationClip, PlayMode):
 // not the engine; clips and states are held and their time runs while playing (in the frame loop), but no property
 // is sampled.
 using System;
@@ -8,48 +8,16 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
-    public enum QueueMode { CompleteOthers = 0, PlayNow = 2 }
-    public enum AnimationBlendMode { Blend = 0, Additive = 1 }
-    public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1 }
 
-    public sealed class AnimationEvent
-    {
-        public string functionName { get; set; } = "";
-        public string stringParameter { get; set; } = "";
-        public float floatParameter { get; set; }
-        public int intParameter { get; set; }
-        public Object objectReferenceParameter { get; set; }
-        public float time { get; set; }
-        public AnimationState animationState { get; internal set; }
-        public AnimatorStateInfo animatorStateInfo { get; internal set; }
-        public AnimatorClipInfo animatorClipInfo { get; internal set; }
-    }
-
-    public class Motion : Object
-    {
-        public bool isLooping => false;
-        public float averageDuration => 0f;
-    }
-
-    public sealed class AnimationClip : Motion
+    public sealed class AnimationClip : Object
     {
         internal readonly List<(string path, Type type, string property, AnimationCurve curve)> m_Curves =
             new List<(string, Type, string, AnimationCurve)>();
-        readonly List<AnimationEvent> m_Events = new List<AnimationEvent>();
         float m_Length;
 
         public bool legacy { get; set; }
-        public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
-        public Bounds localBounds { get; set; }
-        public bool empty => m_Curves.Count == 0;
-        public bool humanMotion => false;
         public float length => m_Length;
-        public AnimationEvent[] events
-        {
-            get => m_Events.ToArray();
-            set { m_Events.Clear(); if (value != null) m_Events.AddRange(value); }
-        }
 
         public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
         {
@@ -58,13 +26,9 @@ namespace UnityEngine
             m_Curves.Add((relativePath, type, propertyName, curve));
             if (curve.length > 0) m_Length = Mathf.Max(m_Length, curve[curve.length - 1].time);
         }
-        public void ClearCurves() { m_Curves.Clear(); m_Length = 0f; }
-        public void AddEvent(AnimationEvent evt) { if (evt != null) m_Events.Add(evt); }
-        public void SampleAnimation(GameObject go, float time) { }
-        public void EnsureQuaternionContinuity() { }
     }
 
-    public sealed class AnimationState : TrackedReference
+    public sealed class AnimationState
     {
         internal AnimationClip m_Clip;
         internal string m_Name;
@@ -78,20 +42,10 @@ namespace UnityEngine
             set => time = value * length;
         }
         public float speed { get; set; } = 1f;
-        public float normalizedSpeed
-        {
-            get => length > 0f ? speed / length : 0f;
-            set => speed = value * length;
-        }
         public float length => m_Clip != null ? m_Clip.length : 0f;
         public int layer { get; set; }
         public AnimationClip clip => m_Clip;
         public string name { get => m_Name; set => m_Name = value; }
-        public AnimationBlendMode blendMode { get; set; }
-    }
-
-    public class TrackedReference
-    {
     }
 
     /// <summary>The legacy animation component: holds clips by name and advances the playing states' time each frame.</summary>
@@ -119,9 +73,6 @@ namespace UnityEngine
         public AnimationClip clip { get; set; }
         public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
-        public bool animatePhysics { get; set; }
-        public AnimationCullingType cullingType { get; set; }
-        public Bounds localBounds { get; set; }
         public bool isPlaying
         {
             get { foreach (var s in m_States) if (s.enabled) return true; return false; }
@@ -132,18 +83,14 @@ namespace UnityEngine
             get { foreach (var s in m_States) if (s.m_Name == name) return s; return null; }
         }
 
-        public int GetClipCount() => m_States.Count;
         public AnimationClip GetClip(string name) => this[name]?.m_Clip;
 
         public void AddClip(AnimationClip clip, string newName)
         {
             if (clip == null) return;
-            RemoveClip(newName);
+            m_States.RemoveAll(s => s.m_Name == newName);
             m_States.Add(new AnimationState { m_Clip = clip, m_Name = newName, wrapMode = clip.wrapMode });
         }
-        public void AddClip(AnimationClip clip, string newName, int firstFrame, int lastFrame, bool addLoopFrame = false) => AddClip(clip, newName);
-        public void RemoveClip(string clipName) => m_States.RemoveAll(s => s.m_Name == clipName);
-        public void RemoveClip(AnimationClip clip) => m_States.RemoveAll(s => s.m_Clip == clip);
 
         public bool Play() => clip != null ? PlayState(FindByClip(clip)) : (m_States.Count > 0 && PlayState(m_States[0]));
         public bool Play(PlayMode mode) => Play();
@@ -166,18 +113,9 @@ namespace UnityEngine
             return true;
         }
 
-        public void CrossFade(string animation, float fadeLength = 0.3f, PlayMode mode = PlayMode.StopSameLayer) => Play(animation);
-        public AnimationState PlayQueued(string animation, QueueMode queue = QueueMode.CompleteOthers, PlayMode mode = PlayMode.StopSameLayer)
-        {
-            var s = this[animation];
-            PlayState(s);
-            return s;
-        }
-        public void Blend(string animation, float targetWeight = 1f, float fadeLength = 0.3f) { var s = this[animation]; if (s != null) { s.enabled = true; s.weight = targetWeight; } }
         public void Stop() { foreach (var s in m_States) { s.enabled = false; s.time = 0f; } }
         public void Stop(string name) { var s = this[name]; if (s != null) { s.enabled = false; s.time = 0f; } }
         public void Rewind() { foreach (var s in m_States) s.time = 0f; }
-        public void Rewind(string name) { var s = this[name]; if (s != null) s.time = 0f; }
         public void Sample() { }
         public bool IsPlaying(string name) => this[name]?.enabled ?? false;
         public IEnumerator GetEnumerator() => m_States.ToArray().GetEnumerator();

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.Animator, AnimatorStateInfo, AnimatorClipInfo, AnimatorControllerParameter,
-// RuntimeAnimatorController, AnimatorOverrideController, StateMachineBehaviour, SharedBetweenAnimatorsAttribute, Avatar,
-// HumanBodyBones): not the engine;
+// RuntimeAnimatorController, AnimatorOverrideController, StateMachineBehaviour, SharedBetweenAnimatorsAttribute): not
+// the engine;
 // no pose is evaluated, but the parameters the game sets are held and read back.
 using System;
 using System.Collections.Generic;
@@ -9,16 +9,12 @@ namespace UnityEngine
 {
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
 
     public class AnimatorControllerParameter
     {
         public string name { get; set; } = "";
         public int nameHash => Animator.StringToHash(name);
         public AnimatorControllerParameterType type { get; set; }
-        public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
-        public bool defaultBool { get; set; }
     }
 
     public struct AnimatorStateInfo
@@ -32,11 +28,7 @@ namespace UnityEngine
         public float normalizedTime => m_NormalizedTime;
         public float length => m_Length;
         public float speed => m_Speed;
-        public float speedMultiplier => 1f;
         public bool loop => m_Loop;
-        public int tagHash => 0;
-        public bool IsName(string name) => Animator.StringToHash(name) == m_ShortName || Animator.StringToHash(name) == m_FullPath;
-        public bool IsTag(string tag) => false;
     }
 
     public struct AnimatorClipInfo
@@ -63,28 +55,7 @@ namespace UnityEngine
             get => m_Overrides.TryGetValue(name, out var c) ? c : null;
             set => m_Overrides[name] = value;
         }
-        public AnimationClip this[AnimationClip clip]
-        {
-            get => clip == null ? null : this[clip.name];
-            set { if (clip != null) this[clip.name] = value; }
-        }
-        public int overridesCount => m_Overrides.Count;
     }
-
-    public class Avatar : Object
-    {
-        public bool isValid => false;
-        public bool isHuman => false;
-    }
-
-    public enum HumanBodyBones
-    {
-        Hips = 0, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
-        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
-        LeftToes, RightToes, LeftEye, RightEye, Jaw, UpperChest = 54, LastBone = 55
-    }
-
-    public enum AvatarIKGoal { LeftFoot = 0, RightFoot = 1, LeftHand = 2, RightHand = 3 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class SharedBetweenAnimatorsAttribute : Attribute { }
@@ -94,8 +65,6 @@ namespace UnityEngine
         public virtual void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
         public virtual void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
         public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
-        public virtual void OnStateMove(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
-        public virtual void OnStateIK(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
         public virtual void OnStateMachineEnter(Animator animator, int stateMachinePathHash) { }
         public virtual void OnStateMachineExit(Animator animator, int stateMachinePathHash) { }
     }
@@ -128,18 +97,10 @@ namespace UnityEngine
         }
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public Avatar avatar { get; set; }
         public float speed { get; set; } = 1f;
         public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
-        public bool applyRootMotion { get; set; }
         public bool keepAnimatorStateOnDisable { get; set; }
-        public bool writeDefaultValuesOnDisable { get; set; }
-        public bool fireEvents { get; set; } = true;
-        public bool logWarnings { get; set; } = true;
         public bool isInitialized => runtimeAnimatorController != null;
-        public bool hasBoundPlayables => false;
-        public bool isHuman => false;
         public int layerCount => runtimeAnimatorController != null ? 1 : 0;
         public int parameterCount => parameters.Length;
         public AnimatorControllerParameter[] parameters
@@ -162,8 +123,6 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => m_Floats[id] = value;
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
-        public void SetFloat(int id, float value, float dampTime, float deltaTime) => SetFloat(id, value);
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => m_Floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
@@ -180,8 +139,6 @@ namespace UnityEngine
         public void ResetTrigger(int id) => m_Triggers.Remove(id);
         /// <summary>Whether a trigger is set and not yet reset (no state machine consumes it here).</summary>
         public bool IsTriggerSet(int id) => m_Triggers.Contains(id);
-        public bool IsParameterControlledByCurve(string name) => false;
-        public bool IsParameterControlledByCurve(int id) => false;
 
         public void Play(string stateName) => Play(StringToHash(stateName), -1, 0f);
         public void Play(string stateName, int layer) => Play(StringToHash(stateName), layer, 0f);
@@ -193,24 +150,11 @@ namespace UnityEngine
             if (float.IsNegativeInfinity(normalizedTime)) normalizedTime = 0f;
             m_States[layer < 0 ? 0 : layer] = new AnimatorStateInfo { m_ShortName = stateNameHash, m_FullPath = stateNameHash, m_NormalizedTime = normalizedTime, m_Speed = 1f };
         }
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) => Play(stateName, layer, normalizedTimeOffset);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) => Play(stateHashName, layer, normalizedTimeOffset);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => Play(stateName, layer, 0f);
-        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => Play(stateHashName, layer, 0f);
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => m_States.TryGetValue(layerIndex, out var s) ? s : default;
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => Array.Empty<AnimatorClipInfo>();
-        public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layerIndex) => Array.Empty<AnimatorClipInfo>();
-        public bool IsInTransition(int layerIndex) => false;
         public bool HasState(int layerIndex, int stateID) => false;
-        public int GetLayerIndex(string layerName) => -1;
-        public string GetLayerName(int layerIndex) => null;
-        public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : 0f;
-        public void SetLayerWeight(int layerIndex, float weight) { }
         public void Update(float deltaTime) { }
         public void Rebind() { }
-        public void WriteDefaultValues() { }
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
 
         public T GetBehaviour<T>() where T : StateMachineBehaviour
         {
