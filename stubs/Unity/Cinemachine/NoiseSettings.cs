@@ -1,18 +1,11 @@
-// Stand-in for Unity's Cinemachine package (Cinemachine.NoiseSettings, SignalSourceAsset): not the package; noise
-// profiles hold their channels, and the combined filter is computed as a sum of cosine (constant) or Perlin
-// (varying) waves per axis.
+// Stand-in for Unity's Cinemachine package (Cinemachine.NoiseSettings): not the package; a noise profile holds its
+// channels, and the combined filter is a sum per axis of cosine waves (constant channels) or Perlin noise.
 using System;
 using UnityEngine;
 
 namespace Cinemachine
 {
-    public abstract class SignalSourceAsset : ScriptableObject
-    {
-        public abstract float SignalDuration { get; }
-        public abstract void GetSignal(float timeSinceSignalStart, out Vector3 pos, out Quaternion rot);
-    }
-
-    public sealed class NoiseSettings : SignalSourceAsset
+    public sealed class NoiseSettings : ScriptableObject
     {
         [Serializable]
         public struct NoiseParams
@@ -21,7 +14,7 @@ namespace Cinemachine
             public float Amplitude;
             public bool Constant;
 
-            public float GetValueAt(float time, float timeOffset)
+            internal float GetValueAt(float time, float timeOffset)
             {
                 float t = Frequency * time + timeOffset;
                 if (Constant) return Mathf.Cos(t * 2f * Mathf.PI) * Amplitude * 0.5f;
@@ -35,9 +28,6 @@ namespace Cinemachine
             public NoiseParams X;
             public NoiseParams Y;
             public NoiseParams Z;
-
-            public Vector3 GetValueAt(float time, Vector3 timeOffsets) =>
-                new Vector3(X.GetValueAt(time, timeOffsets.x), Y.GetValueAt(time, timeOffsets.y), Z.GetValueAt(time, timeOffsets.z));
         }
 
         public TransformNoiseParams[] PositionNoise = new TransformNoiseParams[0];
@@ -45,18 +35,11 @@ namespace Cinemachine
 
         public static Vector3 GetCombinedFilterResults(TransformNoiseParams[] noiseParams, float time, Vector3 timeOffsets)
         {
-            Vector3 pos = Vector3.zero;
+            Vector3 sum = Vector3.zero;
             if (noiseParams != null)
-                foreach (var p in noiseParams) pos += p.GetValueAt(time, timeOffsets);
-            return pos;
-        }
-
-        public override float SignalDuration => 0f;
-
-        public override void GetSignal(float timeSinceSignalStart, out Vector3 pos, out Quaternion rot)
-        {
-            pos = GetCombinedFilterResults(PositionNoise, timeSinceSignalStart, Vector3.zero);
-            rot = Quaternion.Euler(GetCombinedFilterResults(OrientationNoise, timeSinceSignalStart, Vector3.zero));
+                foreach (var p in noiseParams)
+                    sum += new Vector3(p.X.GetValueAt(time, timeOffsets.x), p.Y.GetValueAt(time, timeOffsets.y), p.Z.GetValueAt(time, timeOffsets.z));
+            return sum;
         }
     }
 }
