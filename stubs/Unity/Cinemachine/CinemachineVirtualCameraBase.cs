@@ -20,6 +20,8 @@ namespace Cinemachine
         public abstract Transform Follow { get; set; }
         public abstract CameraState State { get; }
         public GameObject VirtualCameraGameObject => this == null ? null : gameObject;
+        /// <summary>Whether damping may use the previous frame's state; setting it false makes the next frame a cut (held only).</summary>
+        public bool PreviousStateIsValid { get; set; }
         internal CinemachineVirtualCameraBase ParentCamera => transform.parent != null ? transform.parent.GetComponentInParent<CinemachineVirtualCameraBase>() : null;
 
         protected CinemachineVirtualCameraBase() { m_ActivationStamp = ++s_ActivationCounter; }

@@ -28,6 +28,7 @@ namespace UnityEngine
         public float normalizedTime => m_NormalizedTime;
         public float length => m_Length;
         public float speed => m_Speed;
+        public float speedMultiplier => 1f;
         public bool loop => m_Loop;
     }
 
