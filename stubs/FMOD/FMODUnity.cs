@@ -1,7 +1,7 @@
 // Stand-in for the FMOD for Unity integration (FMODUnity: RuntimeManager, RuntimeUtils, EventReference,
 // StudioEventEmitter, EventRefAttribute, BankRefAttribute, ParamRef, EventNotFoundException, BankLoadException): not
-// FMOD; no sound device. Banks "load" at once (their names are held), every event path resolves to a GUID stable per path, and
-// instances hold their parameters and playback state.
+// FMOD; no sound device. Banks "load" at once (their names are held), every event path resolves to a GUID stable
+// per path, and instances hold their parameters and playback state.
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
