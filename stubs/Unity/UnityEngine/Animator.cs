@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.Animator, AnimatorStateInfo, AnimatorClipInfo, AnimatorControllerParameter,
 // RuntimeAnimatorController, AnimatorOverrideController, StateMachineBehaviour, SharedBetweenAnimatorsAttribute): not
-// the engine;
-// no pose is evaluated, but the parameters the game sets are held and read back.
+// the engine; no pose is evaluated, but the parameters the game sets are held and read back.
 using System;
 using System.Collections.Generic;
 
@@ -19,17 +18,13 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        internal int m_FullPath, m_ShortName;
-        internal float m_NormalizedTime, m_Length, m_Speed;
-        internal bool m_Loop;
-        public int fullPathHash => m_FullPath;
+        internal int m_ShortName;
+        internal float m_NormalizedTime, m_Speed;
         public int shortNameHash => m_ShortName;
         public int nameHash => m_ShortName;
         public float normalizedTime => m_NormalizedTime;
-        public float length => m_Length;
         public float speed => m_Speed;
         public float speedMultiplier => 1f;
-        public bool loop => m_Loop;
     }
 
     public struct AnimatorClipInfo
@@ -42,7 +37,6 @@ namespace UnityEngine
 
     public class RuntimeAnimatorController : Object
     {
-        public AnimationClip[] animationClips => Array.Empty<AnimationClip>();
     }
 
     public class AnimatorOverrideController : RuntimeAnimatorController
@@ -149,7 +143,7 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer, float normalizedTime)
         {
             if (float.IsNegativeInfinity(normalizedTime)) normalizedTime = 0f;
-            m_States[layer < 0 ? 0 : layer] = new AnimatorStateInfo { m_ShortName = stateNameHash, m_FullPath = stateNameHash, m_NormalizedTime = normalizedTime, m_Speed = 1f };
+            m_States[layer < 0 ? 0 : layer] = new AnimatorStateInfo { m_ShortName = stateNameHash, m_NormalizedTime = normalizedTime, m_Speed = 1f };
         }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => m_States.TryGetValue(layerIndex, out var s) ? s : default;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => Array.Empty<AnimatorClipInfo>();
