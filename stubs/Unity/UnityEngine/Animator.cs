@@ -19,10 +19,11 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         internal int m_ShortName;
-        internal float m_NormalizedTime, m_Speed;
+        internal float m_NormalizedTime, m_Speed, m_Length;
         public int shortNameHash => m_ShortName;
         public int nameHash => m_ShortName;
         public float normalizedTime => m_NormalizedTime;
+        public float length => m_Length;
         public float speed => m_Speed;
         public float speedMultiplier => 1f;
     }
