@@ -75,10 +75,14 @@ namespace UnityEngine.StandIn
             RunHooks(assembly, RuntimeInitializeLoadType.AfterSceneLoad, onHook);
         }
 
-        // A hook that throws is logged and the others still run, as in the engine.
+        // A hook that throws is logged and the others still run, as in the engine. The packages'
+        // own hooks (in these stand-ins, e.g. the entities world bootstrap) run with the game's.
         static void RunHooks(Assembly assembly, RuntimeInitializeLoadType loadType, Action<MethodInfo> onHook)
         {
-            foreach (MethodInfo hook in LoadHooks.Find(assembly, loadType))
+            var hooks = new List<MethodInfo>();
+            if (assembly != typeof(Engine).Assembly) hooks.AddRange(LoadHooks.Find(typeof(Engine).Assembly, loadType));
+            hooks.AddRange(LoadHooks.Find(assembly, loadType));
+            foreach (MethodInfo hook in hooks)
             {
                 onHook?.Invoke(hook);
                 try { hook.Invoke(null, null); }
@@ -318,6 +322,7 @@ namespace UnityEngine.StandIn
         {
             s_BuiltIn[typeof(PlayerLoop.Initialization.PlayerUpdateTime)] = () => { };
             s_BuiltIn[typeof(PlayerLoop.EarlyUpdate.UpdatePreloading)] = SceneManager.ProcessPending;
+            s_BuiltIn[typeof(PlayerLoop.PreUpdate.NewInputUpdate)] = UnityEngine.InputSystem.InputSystem.Update;
             s_BuiltIn[typeof(PlayerLoop.FixedUpdate.ScriptRunBehaviourFixedUpdate)] = () => CallOnBehaviours("FixedUpdate");
             s_BuiltIn[typeof(PlayerLoop.FixedUpdate.ScriptRunDelayedFixedFrameRate)] = () => Coroutines.Resume(Coroutines.WaitKind.FixedUpdate);
             s_BuiltIn[typeof(PlayerLoop.Update.ScriptRunBehaviourUpdate)] = () => CallOnBehaviours("Update");
@@ -329,6 +334,7 @@ namespace UnityEngine.StandIn
             };
             s_BuiltIn[typeof(PlayerLoop.Update.ScriptRunDelayedTasks)] = () => s_Context.Pump();
             s_BuiltIn[typeof(PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate)] = () => CallOnBehaviours("LateUpdate");
+            s_BuiltIn[typeof(PlayerLoop.PostLateUpdate.PlayerUpdateCanvases)] = Canvas.ForceUpdateCanvases;
             s_BuiltIn[typeof(PlayerLoop.PostLateUpdate.PlayerSendFrameStarted)] = Lifecycle.ProcessDestroyQueue;
             s_BuiltIn[typeof(PlayerLoop.PostLateUpdate.FinishFrameRendering)] = () =>
             {

@@ -35,6 +35,8 @@ namespace Unity.Entities
         internal SystemHandle(int id) { m_Id = id; }
         public static SystemHandle Null => default;
         internal SystemState State => SystemState.ById(m_Id);
+        /// <summary>Updates the system now (as its group would).</summary>
+        public void Update(WorldUnmanaged world) => State?.Update();
         public bool Equals(SystemHandle other) => m_Id == other.m_Id;
         public override bool Equals(object obj) => obj is SystemHandle h && h.m_Id == m_Id;
         public override int GetHashCode() => m_Id;
@@ -104,6 +106,17 @@ namespace Unity.Entities
             return q;
         }
 
+        internal readonly Dictionary<MethodInfo, QueryData> _forEachQueries = new Dictionary<MethodInfo, QueryData>();
+        internal QueryData ForEachQuery(MethodInfo lambda, EntityQueryDesc desc)
+        {
+            if (!_forEachQueries.TryGetValue(lambda, out var q))
+            {
+                q = new QueryData(_world._store, new[] { desc }) { Owner = this };
+                _forEachQueries.Add(lambda, q);
+            }
+            return q;
+        }
+
         internal readonly Dictionary<Type, EntityQuery> _singletonQueries = new Dictionary<Type, EntityQuery>();
         internal EntityQuery SingletonQuery(Type t)
         {
@@ -117,9 +130,20 @@ namespace Unity.Entities
         }
 
         // ---- queries
+        static string Key(EntityQueryDesc[] descs) => string.Join("|", descs.Select(d =>
+            string.Join(";", new[] { d.All, d.Any, d.None, d.Disabled, d.Absent, d.Present }.Select(list =>
+                string.Join(",", (list ?? Array.Empty<ComponentType>()).Select(c => c.TypeIndex.Value * 4 + (int)c.AccessModeType).OrderBy(x => x))))
+            + ";" + (int)d.Options));
+
+        readonly Dictionary<string, EntityQuery> _queryByKey = new Dictionary<string, EntityQuery>();
+
+        /// <summary>A system asking twice for the same query gets the same one, as in the package.</summary>
         internal EntityQuery AddQuery(EntityQueryDesc[] descs)
         {
+            var key = Key(descs);
+            if (_queryByKey.TryGetValue(key, out var existing) && existing.IsCreated) return existing;
             var q = EntityManager.CreateEntityQuery(descs);
+            _queryByKey[key] = q;
             q._d.Owner = this;
             _queries.Add(q);
             return q;
@@ -151,8 +175,8 @@ namespace Unity.Entities
         {
             if (_required.Count > 0 || _requiredAny.Count > 0)
             {
-                foreach (var q in _required) if (q.IsEmpty) return false;
-                foreach (var any in _requiredAny) if (any.All(q => q.IsEmpty)) return false;
+                foreach (var q in _required) if (q.IsEmptyIgnoreFilter) return false;
+                foreach (var any in _requiredAny) if (any.All(q => q.IsEmptyIgnoreFilter)) return false;
                 return true;
             }
             if (_requireMatching && _queries.Count > 0) return _queries.Any(q => !q.IsEmptyIgnoreFilter);
@@ -285,6 +309,8 @@ namespace Unity.Entities
 
         public ComponentLookup<T> GetComponentLookup<T>(bool isReadOnly = false) where T : unmanaged, IComponentData => m_State.GetComponentLookup<T>(isReadOnly);
         public BufferLookup<T> GetBufferLookup<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => m_State.GetBufferLookup<T>(isReadOnly);
+        /// <summary>The package's lambda job over entities (source-generated there; run here when scheduled).</summary>
+        protected ForEachLambdaJobDescription Entities => new ForEachLambdaJobDescription(this);
         public ComponentTypeHandle<T> GetComponentTypeHandle<T>(bool isReadOnly = false) where T : unmanaged, IComponentData => m_State.GetComponentTypeHandle<T>(isReadOnly);
         public BufferTypeHandle<T> GetBufferTypeHandle<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => m_State.GetBufferTypeHandle<T>(isReadOnly);
         public SharedComponentTypeHandle<T> GetSharedComponentTypeHandle<T>() where T : struct, ISharedComponentData => m_State.GetSharedComponentTypeHandle<T>();

@@ -1,28 +1,5 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem.Utilities.Observable): not the package; subscribes a plain callback to an observable.
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem.Utilities): not the package; the observable behind InputSystem.onAnyButtonPress.
 using System;
-
-namespace UnityEngine.InputSystem
-{
-    /// <summary>The package's Call extension; placed in UnityEngine.InputSystem so that part files importing only that namespace (InputManager) see it too.</summary>
-    public static class Observable
-    {
-        public static IDisposable Call<TValue>(this IObservable<TValue> source, Action<TValue> action)
-        {
-            if (source == null) throw new ArgumentNullException(nameof(source));
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            return source.Subscribe(new CallObserver<TValue>(action));
-        }
-
-        private sealed class CallObserver<TValue> : IObserver<TValue>
-        {
-            private readonly Action<TValue> m_Action;
-            public CallObserver(Action<TValue> action) { m_Action = action; }
-            public void OnCompleted() { }
-            public void OnError(Exception error) { }
-            public void OnNext(TValue value) => m_Action(value);
-        }
-    }
-}
 
 namespace UnityEngine.InputSystem.Utilities
 {
