@@ -126,8 +126,10 @@ namespace Unity.Entities
         public void Dispose()
         {
             if (!IsCreated) return;
+            if (ScriptBehaviourUpdateOrder.s_Worlds.Contains(this)) ScriptBehaviourUpdateOrder.RemoveWorldFromCurrentPlayerLoop(this);
             DestroyAllSystemsAndLogException();
             _store.DestroyAll();
+            _store.ReleaseQueries();
             IsCreated = false;
             s_All.Remove(this);
             if (DefaultGameObjectInjectionWorld == this) DefaultGameObjectInjectionWorld = null;
