@@ -83,5 +83,12 @@ namespace Drasario.Common
         {
             return value - modulo * UnityEngine.Mathf.Floor( value / modulo );
         }
+            public static float Sum( this float[] values )
+        {
+            float sum = 0f;
+            for ( int i = 0; i < values.Length; i++ )
+                sum += values[i];
+            return sum;
+        }
     }
 }

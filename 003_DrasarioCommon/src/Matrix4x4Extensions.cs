@@ -64,6 +64,8 @@ namespace Drasario.Common
             return Matrix4x4.Translate( pivot ) * Matrix4x4.Rotate( rotation ) * Matrix4x4.Translate( -pivot );
         }
 
+        public static Matrix4x4 Multiply( this Matrix4x4 matrix, Matrix4x4 other ) { return matrix * other; }
+
         public static Vector3 PostMultiplyPoint( this Matrix4x4 matrix, Vector3 point ) { return matrix.MultiplyPoint( point ); }
         public static Vector3 PostMultiplyPoint3x4( this Matrix4x4 matrix, Vector3 point ) { return matrix.MultiplyPoint3x4( point ); }
         public static Vector3 PostMultiplyVector( this Matrix4x4 matrix, Vector3 vector ) { return matrix.MultiplyVector( vector ); }
