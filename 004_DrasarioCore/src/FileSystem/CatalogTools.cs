@@ -4,6 +4,7 @@ using System.IO;
 using UnityEngine;
 
 using Drasario.Serialization;
+using BinaryWriter = Drasario.Serialization.BinaryWriter;
 
 namespace Drasario.Core.FileSystem
 {

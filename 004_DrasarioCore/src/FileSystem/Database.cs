@@ -1,7 +1,6 @@
 using Drasario.Common;
 using Drasario.Core.Network;
 using Drasario.Core.Security;
-using Drasario.Core.Sound;
 using Drasario.Serialization;
 using System;
 using System.Collections.Generic;

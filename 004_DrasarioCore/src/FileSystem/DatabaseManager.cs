@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.Core.Savegame;
 using Drasario.Serialization;
-using Drasario.Settings;
 
 using UnityEngine;
 

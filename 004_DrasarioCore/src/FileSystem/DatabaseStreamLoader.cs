@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 
 using Drasario.Common;
-using Drasario.Settings;
 
 using UnityEngine;
 using UnityEngine.Networking;

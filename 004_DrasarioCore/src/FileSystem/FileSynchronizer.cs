@@ -9,27 +9,6 @@ using UnityEngine;
 namespace Drasario.Core.FileSystem
 {
 	/// <summary>
-	/// Represents the state of the file downloading process.
-	/// </summary>
-	public enum FileSynchronizerState
-	{
-		/// <summary>
-		/// The system is currently retrieving the list of files from the remote server.
-		/// </summary>
-		Downloading = 0,
-
-		/// <summary>
-		/// No download is running.
-		/// </summary>
-		Idle,
-
-		/// <summary>
-		/// The system is still initialized but is currently offline and will not download any files.
-		/// </summary>
-		Offline,
-	}
-
-	/// <summary>
 	/// Runs in edit mode too, so the constructor's offline setup and event wiring also happen in
 	/// the editor.
 	/// </summary>

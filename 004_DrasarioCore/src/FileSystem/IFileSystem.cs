@@ -32,19 +32,6 @@ namespace Drasario.Core.FileSystem
     }
 
     /// <summary>
-    /// Callback after a list of ids is fetched, passing through the callback and custom data it was
-    /// given.
-    /// </summary>
-    public delegate void ListOfIDAsyncDelegate(int[] ids, bool isSuccess, ListOfIDAsyncCallback callback, object customData);
-
-    /// <summary>
-    /// isFileCreation tells a newly created file apart from one that was loaded.
-    /// </summary>
-    public delegate void FileLoadedAsyncDelegate(IFile fileLoaded, bool isSuccess, bool isFileCreation, FileProcessAsyncCallback callback, object customData);
-
-    public delegate void FilesLoadedAsyncDelegate(IFile[] filesLoaded, bool isSuccess, bool isFileCreation, FilesProcessAsyncCallback callback, object customData);
-
-    /// <summary>
     /// OutDated means ready, with newer server data available.
     /// </summary>
     public enum FileManagerState

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Drasario.Common;
 using Drasario.Serialization;
+using BinaryWriter = Drasario.Serialization.BinaryWriter;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Serialization;

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using Drasario.Common;
-using Drasario.Foundation;
 using Drasario.Serialization;
+using BinaryWriter = Drasario.Serialization.BinaryWriter;
 using UnityEngine;
 
 

@@ -4,7 +4,6 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Users;
 using UnityEngine.LowLevel;
 using Drasario.Common;
-using Drasario.Common.Control.Extensions;
 
 #if UNITY_EDITOR
 using UnityEditor;

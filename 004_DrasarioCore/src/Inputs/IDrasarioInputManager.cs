@@ -4,7 +4,6 @@ using UnityEngine.InputSystem;
 using UnityEngine.LowLevel;
 using UnityEngine.PlayerLoop;
 using Drasario.Common;
-using Drasario.Common.Extensions;
 
 namespace Drasario.Core.Inputs
 {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;
-using Drasario.Common.Extensions;
 using Drasario.Common;
 
 namespace Drasario.Core.Inputs

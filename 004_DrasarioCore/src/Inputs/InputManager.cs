@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Drasario.Libraries.UnityPackage.Common;
 
 using UnityEngine;
 using UnityEngine.InputSystem;

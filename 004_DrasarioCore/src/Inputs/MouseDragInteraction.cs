@@ -1,4 +1,3 @@
-using Drasario.Common.Control.Extensions;
 using System;
 using UnityEngine;
 using UnityEngine.InputSystem;

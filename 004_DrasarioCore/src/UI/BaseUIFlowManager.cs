@@ -4,7 +4,6 @@ using Drasario.Core.Game;
 using UnityEngine.AddressableAssets;
 using Drasario.Common;
 using Drasario.Core.Localization;
-using Drasario.Debug;
 using UnityEngine.SceneManagement;
 using TMPro;
 

@@ -5,7 +5,6 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using System;
 using Drasario.Common;
-using Drasario.Common.DrasarioDebug.Log;
 using Drasario.Core.Localization;
 
 namespace Drasario.Core.UI

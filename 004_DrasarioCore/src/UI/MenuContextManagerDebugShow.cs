@@ -1,6 +1,5 @@
 using UnityEngine;
 using Rewired;
-using Drasario.Common.DrasarioDebug.Log;
 using Drasario.Common;
 using DG.Tweening;
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Drasario.Core.Settings;
 using TMPro;
 
 namespace Drasario.Core.UI
