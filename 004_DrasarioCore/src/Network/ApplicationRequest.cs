@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.Libraries.Network;
 using Newtonsoft.Json;
-using Serialization;
 
 namespace Drasario.Core.Network
 {

@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Drasario.Common;
 using Newtonsoft.Json;
-using Serialization;
 
 namespace Drasario.Core.Network
 {

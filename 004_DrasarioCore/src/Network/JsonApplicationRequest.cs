@@ -1,6 +1,5 @@
 using System.Text;
 using Drasario.Libraries.Network;
-using Serialization;
 
 namespace Drasario.Core.Network
 {

@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.Core.Savegame;
-using TypeExtensions = Drasario.Common.TypeExtensions;
 
 namespace Drasario.Core.Network
 {

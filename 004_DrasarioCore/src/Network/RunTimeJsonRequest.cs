@@ -1,4 +1,3 @@
-using Serialization;
 
 namespace Drasario.Core.Network
 {

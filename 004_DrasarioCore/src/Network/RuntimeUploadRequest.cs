@@ -1,5 +1,4 @@
 using Drasario.Core.FileSystem;
-using Serialization;
 
 namespace Drasario.Core.Network
 {

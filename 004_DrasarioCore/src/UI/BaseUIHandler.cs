@@ -236,6 +236,15 @@ namespace Drasario.Core.UI
             }
         }
 
+        /// <summary>
+        /// The selectable focused first when the handler gets focus: the default selectable set on
+        /// the handler, or none.
+        /// </summary>
+        public virtual GameObject GetFirstSelectable()
+        {
+            return _defaultSelectable != null ? _defaultSelectable.gameObject : null;
+        }
+
         public GameObject GetCurrentSelectable()
         {
             if (_menuContext == null)

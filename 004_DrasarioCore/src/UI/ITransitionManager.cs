@@ -1,7 +1,6 @@
 using Drasario.Common;
 using Drasario.Core.Game;
 
-using TransitionType = Drasario.Core.UI.MenuTransiting.ETransitionType;
 
 namespace Drasario.Core.UI
 {
