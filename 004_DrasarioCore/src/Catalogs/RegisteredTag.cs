@@ -34,7 +34,7 @@ namespace Drasario.Core.Catalogs
 	    /// </summary>
 	    public RegisteredTag(int uniqueId)
 	    {
-		    _uniqueId = uniqueId;
+		    _uniqueId = (UniqueId)uniqueId;
 	    }
 
 	    public override string ToString()

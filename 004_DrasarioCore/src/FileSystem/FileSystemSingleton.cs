@@ -242,7 +242,7 @@ namespace Drasario.Core.FileSystem
 
 			// Busy-waits one frame at a time until the synchronizer leaves its blank state; never
 			// returns if it stays blank.
-			while (FileSynchronizer.Instance.State == ESingletonState.Blank)
+			while (FileSynchronizer.Instance.State == FileSynchronizerState.NotReady)
 				await Task.Yield();
 
 			_state = FileManagerState.NotReady;

@@ -1,21 +1,17 @@
-using System;
-
 namespace Drasario.Core.FileSystem
 {
     /// <summary>
     /// Extra data a project adds to a description without changing its class; a description holds
     /// its extensions in a DescriptionExtensionsList and finds one with GetExtension.
     /// </summary>
-    [Serializable]
-    public abstract class IDescriptionExtension
+    public interface IDescriptionExtension
     {
     }
 
     /// <summary>
     /// An extension meant for descriptions of one kind.
     /// </summary>
-    [Serializable]
-    public abstract class IDescriptionExtension<t_description> : IDescriptionExtension
+    public interface IDescriptionExtension<t_description> : IDescriptionExtension
         where t_description : IDescription
     {
     }

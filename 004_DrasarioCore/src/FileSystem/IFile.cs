@@ -1,4 +1,5 @@
 using Drasario.Serialization;
+using BinaryWriter = Drasario.Serialization.BinaryWriter;
 using System;
 using System.IO;
 using System.Security.Cryptography;

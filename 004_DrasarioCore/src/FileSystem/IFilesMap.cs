@@ -307,7 +307,7 @@ namespace Drasario.Core.FileSystem
             // do not share entries.
             Clear(false);
 
-            foreach (var metaFile in sourceFilesMap._filesDictionary)
+            foreach (var metaFile in sourceFilesMap._filesDictionary.Values)
             {
                 MetaFile newMetaFile = new MetaFile();
                 newMetaFile.CopyFrom(metaFile);

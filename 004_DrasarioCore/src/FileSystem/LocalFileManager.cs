@@ -63,7 +63,7 @@ namespace Drasario.Core.FileSystem
 		{
 			// The map is chosen by category, since a new file is not yet known by name.
 			IFilesMap filesMap = _fileManager.GetFilesMap(fileCategory);
-			IFile file = new IFile(fileName, fileCategory);
+			IFile file = new IFile(fileName, fileCategory, 0);
 
 			if (saveFile)
 			{

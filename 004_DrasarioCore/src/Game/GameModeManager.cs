@@ -530,7 +530,7 @@ namespace Drasario.Core.Game
                 {
                     if (_optionalScenesRefCount.HasReferenceForKey(scene.name))
                     {
-                        Logger.LogDebug<CoreTags.GameMode>(GetType().Name, "Deactivating scene " + scene.name + " since it is only optional.");
+                        IDrasarioLogger.LogDebug<CoreTags.GameMode>(GetType().Name, "Deactivating scene " + scene.name + " since it is only optional.");
                         scene.SetRootsActive(false);
                     }
                     else
@@ -561,7 +561,7 @@ namespace Drasario.Core.Game
                     _mandatoryScenesRefCount.ReleaseRange(_mandatoryScenesCache);
                     _optionalScenesRefCount.ReleaseRange(_optionalScenesCache);
                 }
-                Logger.LogDebug<CoreTags.GameMode>(GetType().Name,
+                IDrasarioLogger.LogDebug<CoreTags.GameMode>(GetType().Name,
                     "Scenes " + (retain ? "added to" : "removed from") + " RefCounts: Mandatory=" + _mandatoryScenesCache.ToEnumerationString() + ", Optional=" + _optionalScenesCache.ToEnumerationString() + ".\n"
                     + $"_mandatoryScenesRefCount is now {_mandatoryScenesRefCount}.\n"
                     + $"_optionalScenesRefCount is now {_optionalScenesRefCount}.\n");
@@ -602,7 +602,7 @@ namespace Drasario.Core.Game
             }
             else
             {
-                Logger.LogWarning<CoreTags.GameMode>($"Could not find an active scene for game mode {gameModeType}");
+                IDrasarioLogger.LogWarning<CoreTags.GameMode>($"Could not find an active scene for game mode {gameModeType}");
                 return string.Empty;
             }
         }

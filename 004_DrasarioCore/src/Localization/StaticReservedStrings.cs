@@ -13,7 +13,18 @@ namespace Drasario.Core.Localization
 
         public static string GetOsDependentSocialNetworkIcon()
         {
-            return DisableSocialnetworkNote.ICON;
+            // The platform's own social network: Game Center on Apple devices, Google Play on
+            // Android, none elsewhere.
+            switch (Application.platform)
+            {
+                case RuntimePlatform.IPhonePlayer:
+                case RuntimePlatform.tvOS:
+                    return TextIcon.GAME_CENTER;
+                case RuntimePlatform.Android:
+                    return TextIcon.GOOGLE_PLAY;
+                default:
+                    return string.Empty;
+            }
         }
 
         /// <summary>

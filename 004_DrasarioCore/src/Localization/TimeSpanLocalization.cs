@@ -20,10 +20,10 @@ namespace Drasario.Core.Localization
             { HandledTimeSpanUnits.Seconds, "s"}
         };
 
-        [Drasario.Common.EnumArray(typeof(HandledTimeSpanUnits))]
+        [EnumArray(typeof(HandledTimeSpanUnits))]
         [SerializeField]
         private LocalizedString[] _unitsShort = new LocalizedString[System.Enum.GetValues(typeof(HandledTimeSpanUnits)).Length];
-        [Drasario.Common.EnumArray(typeof(HandledTimeSpanUnits))]
+        [EnumArray(typeof(HandledTimeSpanUnits))]
         [SerializeField]
         private LocalizedString[] _unitsLong = new LocalizedString[System.Enum.GetValues(typeof(HandledTimeSpanUnits)).Length];
 

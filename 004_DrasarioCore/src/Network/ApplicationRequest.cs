@@ -43,7 +43,7 @@ namespace Drasario.Core.Network
 
     internal virtual void TriggerConnectionError()
     {
-      BaseSceneSingleton<INetworkManager>.Instance.RaiseConnectionError();
+      Singleton<INetworkManager>.Instance.RaiseConnectionError();
     }
   }
 
@@ -104,7 +104,7 @@ namespace Drasario.Core.Network
     public ApplicationRequest(RequestConfiguration requestConfiguration, string endpoint) : this(requestConfiguration)
     {
       _requestConfiguration = requestConfiguration;    
-      NewHttpRequest(BaseSceneSingleton<INetworkManager>.Instance.ServerUrl + endpoint);
+      NewHttpRequest(Singleton<INetworkManager>.Instance.ServerUrl + endpoint);
     }
 
     protected OutputType ResponseData { set => _responseData = value; }
@@ -136,13 +136,13 @@ namespace Drasario.Core.Network
 
     public override bool CanRetry()
     {
-      return IsRetryable() && _retryCount < BaseSceneSingleton<INetworkManager>.Instance.RequestRetryCount;
+      return IsRetryable() && _retryCount < Singleton<INetworkManager>.Instance.RequestRetryCount;
     }
 
     public override async Task PrepareForRetry()
     {
       _retryCount++;
-      Logger.Log(GetType().Name, $"Retrying request {_retryCount}/{BaseSceneSingleton<INetworkManager>.Instance.RequestRetryCount}");
+      Logger.Log(GetType().Name, $"Retrying request {_retryCount}/{Singleton<INetworkManager>.Instance.RequestRetryCount}");
       
       await Task.Delay(GetRetryDelayTimeMs());
     }
@@ -159,16 +159,16 @@ namespace Drasario.Core.Network
       IsCompleted = true;
       if (!Result.IsSuccess)
       {
-        BaseSceneSingleton<INetworkManager>.Instance.HttpErrorHandler.HandleError(this, (uint)Result.Error.HttpCode, Result.Error.Message);
+        Singleton<INetworkManager>.Instance.HttpErrorHandler.HandleError(this, (uint)Result.Error.HttpCode, Result.Error.Message);
       }
     }
 
     public async Task<RequestResult<OutputType>> Perform()
     {
-      if (BaseSceneSingleton<INetworkManager>.Instance.UseRouteApi && Security == SecurityLevel.None && string.IsNullOrEmpty(BaseSceneSingleton<INetworkManager>.Instance.RoutedHost))
+      if (Singleton<INetworkManager>.Instance.UseRouteApi && Security == SecurityLevel.None && string.IsNullOrEmpty(Singleton<INetworkManager>.Instance.RoutedHost))
       {
-        await BaseSceneSingleton<INetworkManager>.Instance.LoadRouteUrl(default);
-        if (string.IsNullOrEmpty(BaseSceneSingleton<INetworkManager>.Instance.RoutedHost))
+        await Singleton<INetworkManager>.Instance.LoadRouteUrl(default);
+        if (string.IsNullOrEmpty(Singleton<INetworkManager>.Instance.RoutedHost))
         {
           ParseError();
           ErrorResult();
@@ -179,13 +179,13 @@ namespace Drasario.Core.Network
         NewHttpRequest(url);
       }
 
-      if (_allowDirectExecution || BaseSceneSingleton<INetworkManager>.Instance.OfflineMode)
+      if (_allowDirectExecution || Singleton<INetworkManager>.Instance.OfflineMode)
       {
-        await BaseSceneSingleton<ApplicationRequestExecutor>.Instance.ExecuteNow(this);
+        await Singleton<ApplicationRequestExecutor>.Instance.ExecuteNow(this);
       }
       else
       {
-        await BaseSceneSingleton<ApplicationRequestExecutor>.Instance.QueuedExecution(this);
+        await Singleton<ApplicationRequestExecutor>.Instance.QueuedExecution(this);
       }
 
       return _result;
@@ -204,18 +204,18 @@ namespace Drasario.Core.Network
     private void NewHttpRequest(string fullUrl)
     {
       var savedRequestData = HttpRequest?.RequestData;
-      HttpRequest = BaseSceneSingleton<INetworkManager>.Instance.NewHttpRequestInstance(_requestConfiguration, fullUrl);
+      HttpRequest = Singleton<INetworkManager>.Instance.NewHttpRequestInstance(_requestConfiguration, fullUrl);
       HttpRequest.CallingClassName = GetType().Name;
       HttpRequest.RequestData = savedRequestData;
     }
 
     private string BuildEndpointUrl()
     {
-      var url = BaseSceneSingleton<INetworkManager>.Instance.ServerUrl;
+      var url = Singleton<INetworkManager>.Instance.ServerUrl;
 
       if (Endpoint != null)
       {
-        url = BaseSceneSingleton<INetworkManager>.Instance.ServerUrl + Endpoint;
+        url = Singleton<INetworkManager>.Instance.ServerUrl + Endpoint;
       }
       
       return url;

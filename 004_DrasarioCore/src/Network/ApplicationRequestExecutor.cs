@@ -75,14 +75,14 @@ namespace Drasario.Core.Network
 
     private async Task<RequestType> PerformRequest<RequestType>(RequestType request) where RequestType : ApplicationRequest
     {
-      if (BaseSceneSingleton<INetworkManager>.Instance == null)
+      if (Singleton<INetworkManager>.Instance == null)
       {
         Logger.LogError(GetType().Name, "You should have a Network Manager in your application to use Application Requests!");
         throw new ApplicationNetworkException("Network manager must be instantiated to use application request");
       }
 
       // If we are not logged and this is an authenticated request we just fail, no need to try ;)
-      if (!BaseSceneSingleton<INetworkManager>.Instance.IsSignedIn && request.Security != SecurityLevel.None)
+      if (!Singleton<INetworkManager>.Instance.IsSignedIn && request.Security != SecurityLevel.None)
       {
         Logger.LogError(GetType().Name, "Can't execute application requests, you need to log in first");
         request.ParseError();
@@ -95,7 +95,7 @@ namespace Drasario.Core.Network
         return request;
       }
 
-      if (BaseSceneSingleton<INetworkManager>.Instance.OfflineMode)
+      if (Singleton<INetworkManager>.Instance.OfflineMode)
       {
         request.OfflineResult();
         if (_currentRunningRequest == request)
@@ -238,7 +238,7 @@ namespace Drasario.Core.Network
 
     private string ComputeSign(string data, long requestTime)
     {
-      string dataToSign = BaseSceneSingleton<INetworkManager>.Instance.AuthTokenSession
+      string dataToSign = Singleton<INetworkManager>.Instance.AuthTokenSession
                           + requestTime
                           + SIGNATURE_SECRET_SALT
                           + data;
@@ -270,7 +270,7 @@ namespace Drasario.Core.Network
 
       request.HttpRequest.SetHeader(
         ApplicationRequestConst.AUTHORIZATION_HEADER_NAME,
-        BaseSceneSingleton<INetworkManager>.Instance.AuthTokenSession);
+        Singleton<INetworkManager>.Instance.AuthTokenSession);
     }
 
     private void AddSignature(ApplicationRequest request, string computedSignature)

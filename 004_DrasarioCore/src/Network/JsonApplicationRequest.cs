@@ -59,14 +59,14 @@ namespace Drasario.Core.Network
 
     public override void ParseResponse()
     {
-      ResponseData = BaseSceneSingleton<INetworkManager>.Instance.JsonLib.ToObject<OutputType>(HttpRequest.ResponseDataAsString);
+      ResponseData = Singleton<INetworkManager>.Instance.JsonLib.ToObject<OutputType>(HttpRequest.ResponseDataAsString);
     }
 
     public override void ParseError()
     {
       base.ParseError();
       
-      FunctionalError = BaseSceneSingleton<INetworkManager>.Instance.JsonLib.ToObject<ErrorType>(HttpRequest.ResponseDataAsString);
+      FunctionalError = Singleton<INetworkManager>.Instance.JsonLib.ToObject<ErrorType>(HttpRequest.ResponseDataAsString);
     }
 
     protected override bool IsRetryable()
@@ -88,7 +88,7 @@ namespace Drasario.Core.Network
     {
       if (FunctionalError != null && FunctionalError.functionalErrorCode.HasValue)
       {
-        BaseSceneSingleton<INetworkManager>.Instance.RaiseFunctionalError((int)FunctionalError.functionalErrorCode);
+        Singleton<INetworkManager>.Instance.RaiseFunctionalError((int)FunctionalError.functionalErrorCode);
       }
     }
   }

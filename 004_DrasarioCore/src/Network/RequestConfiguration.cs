@@ -8,5 +8,10 @@ namespace Drasario.Core.Network
         None = 0,
         Json = 1,
         Upload = 2,
+
+        /// <summary>The configuration a request gets when it names none: a plain request.</summary>
+        Default = None,
+        /// <summary>A request that posts a JSON body and reads a JSON answer.</summary>
+        Post = Json,
     }
 }

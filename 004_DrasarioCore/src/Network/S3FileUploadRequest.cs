@@ -16,7 +16,7 @@ namespace Drasario.Core.Network
 
     public S3FileUploadRequest(string url)
     {
-      _httpRequest = BaseSceneSingleton<INetworkManager>.Instance.NewHttpRequestInstance(
+      _httpRequest = Singleton<INetworkManager>.Instance.NewHttpRequestInstance(
         RequestConfiguration.Upload,
         url);
 
@@ -27,13 +27,13 @@ namespace Drasario.Core.Network
 
     public async Task<RequestResult<bool>> Perform(byte[] data)
     {
-      if (BaseSceneSingleton<INetworkManager>.Instance == null)
+      if (Singleton<INetworkManager>.Instance == null)
       {
         Logger.LogError(GetType().Name, "You should have a Network Manager in your application to use Application Requests!");
         throw new ApplicationNetworkException("Network manager must be instantiated to use application request");
       }
 
-      if (BaseSceneSingleton<INetworkManager>.Instance.OfflineMode)
+      if (Singleton<INetworkManager>.Instance.OfflineMode)
       {
         Logger.Log(GetType().Name, "offline mode : do not perform request");
         return new RequestResult<bool>(true);

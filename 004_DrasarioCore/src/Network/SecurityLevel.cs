@@ -10,6 +10,8 @@ namespace Drasario.Core.Network
     {
         Authentified = 1,
         Integrity = 1 << 1,
+        /// <summary>The answer carries a signature that is checked.</summary>
+        ResponseSignature = 1 << 2,
         All = Integrity | Authentified,
         None = 0
     }

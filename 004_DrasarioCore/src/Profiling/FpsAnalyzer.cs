@@ -1,6 +1,7 @@
 using TMPro;
 using UnityEngine;
 using Drasario.Graphics;
+using FrameTiming = Drasario.Graphics.FrameTiming;
 using Drasario.Common;
 
 namespace Drasario.Core.Profiling

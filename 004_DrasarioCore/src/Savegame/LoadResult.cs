@@ -13,5 +13,7 @@ namespace Drasario.Core.Savegame
         UnsupportedType,
         JSONParsingError,
         Cancelled,
+        /// <summary>The file exists but holds nothing.</summary>
+        Empty,
     }
 }
