@@ -120,11 +120,72 @@ namespace Steamworks
     {
         /// <summary>Not logged in: the nil id.</summary>
         public static CSteamID GetSteamID() => CSteamID.Nil;
+
+        public static bool BLoggedOn() => false;
+
+        /// <summary>No client to issue a ticket: the invalid handle.</summary>
+        public static HAuthTicket GetAuthTicketForWebApi(string pchIdentity) => HAuthTicket.Invalid;
+
+        public static void CancelAuthTicket(HAuthTicket hAuthTicket) { }
     }
 
     public static class SteamFriends
     {
         public static string GetFriendPersonaName(CSteamID steamIDFriend) => string.Empty;
+
+        public static string GetPersonaName() => string.Empty;
+    }
+
+    /// <summary>The Steam API's start: with no client running, Init fails.</summary>
+    public static class SteamAPI
+    {
+        public static bool Init() => false;
+        public static void RunCallbacks() { }
+        public static void Shutdown() { }
+    }
+
+    public struct HAuthTicket : IEquatable<HAuthTicket>
+    {
+        public static readonly HAuthTicket Invalid = new HAuthTicket(0);
+        public uint m_HAuthTicket;
+        public HAuthTicket(uint value) { m_HAuthTicket = value; }
+        public bool Equals(HAuthTicket other) => m_HAuthTicket == other.m_HAuthTicket;
+        public override bool Equals(object obj) => obj is HAuthTicket o && Equals(o);
+        public override int GetHashCode() => m_HAuthTicket.GetHashCode();
+        public static bool operator ==(HAuthTicket a, HAuthTicket b) => a.m_HAuthTicket == b.m_HAuthTicket;
+        public static bool operator !=(HAuthTicket a, HAuthTicket b) => a.m_HAuthTicket != b.m_HAuthTicket;
+    }
+
+    public enum EResult
+    {
+        k_EResultNone = 0,
+        k_EResultOK = 1,
+        k_EResultFail = 2,
+    }
+
+    public struct GetTicketForWebApiResponse_t
+    {
+        public HAuthTicket m_hAuthTicket;
+        public EResult m_eResult;
+        public int m_cubTicket;
+        public byte[] m_rgubTicket;
+    }
+
+    /// <summary>Listens for one kind of Steam callback. With no client no callback is ever posted, so the
+    /// listener is only kept until disposed.</summary>
+    public sealed class Callback<T> : IDisposable where T : struct
+    {
+        public delegate void DispatchDelegate(T param);
+
+        private DispatchDelegate _func;
+
+        private Callback(DispatchDelegate func) { _func = func; }
+
+        public static Callback<T> Create(DispatchDelegate func) => new Callback<T>(func);
+
+        public void Unregister() { _func = null; }
+
+        public void Dispose() { Unregister(); }
     }
 
     public static class SteamApps
@@ -140,6 +201,11 @@ namespace Steamworks
 
     public static class SteamUserStats
     {
+        /// <summary>No client: nothing is set or stored.</summary>
+        public static bool SetAchievement(string pchName) => false;
+
+        public static bool StoreStats() => false;
+
         public static SteamAPICall_t FindLeaderboard(string pchLeaderboardName) => SteamAPICall_t.Invalid;
 
         public static SteamAPICall_t DownloadLeaderboardEntries(SteamLeaderboard_t hSteamLeaderboard, ELeaderboardDataRequest eLeaderboardDataRequest, int nRangeStart, int nRangeEnd) => SteamAPICall_t.Invalid;

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Exceptions;
 
 namespace Drasario.StoreCommon
 {
