@@ -14,8 +14,9 @@ using Xunit;
 
 namespace Drasario.Tests.Store
 {
-    // The store singleton is process-wide: these tests run one after the other.
-    [Collection("Store")]
+    // The store singleton is process-wide, and the settings assets are engine objects that an
+    // engine reset destroys: these tests run in the engine's collection, one after the other.
+    [Collection("Engine")]
     public class StoreBootTests
     {
         static readonly DrasarioGUID OwnedNowhere = new DrasarioGUID(1, 2, 3, 4);
