@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.GCU3;
 using Drasario.GCU3.Analytics.LoginServices;
+using Drasario.GCU3.Game.Boot;
 using Drasario.Store.Leaderboard;
 using Drasario.Store.Leaderboard.Steam;
 using Drasario.StoreAchievement;
@@ -74,6 +75,12 @@ namespace Drasario.Tests.Store
                 Assert.False(await login.SignIn());
                 Assert.Equal(string.Empty, login.Nickname);
                 Assert.False(SteamSystem.Initialized);
+
+                // The boot's sign-in step asks again, is refused, and the boot goes on.
+                var signInStep = new GCU3StoreSignInBootStep();
+                await signInStep.Process();
+                Assert.True(signInStep.IsDone);
+                Assert.False(login.IsLoggedIn);
 
                 Assert.True(store.TryGetService(out ILeaderboardStoreService leaderboard));
                 Assert.IsType<SteamLeaderboardService>(leaderboard);
