@@ -5,7 +5,6 @@ using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.Game.Save;
-using GameRuntime;
 
 namespace Drasario.Game.OnBoarding
 {

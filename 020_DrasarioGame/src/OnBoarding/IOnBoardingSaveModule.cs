@@ -1,10 +1,7 @@
 using System;
 using System.Text;
 using System.Threading.Tasks;
-using ApiUtils;
 using Drasario.Common;
-using Drasario.Common.Extensions;
-using Drasario.Core.Game.Platforms;
 using Drasario.Core.Platforms;
 using Drasario.Core.Savegame;
 using Drasario.Game.Save;
@@ -77,17 +74,17 @@ namespace Drasario.Game.OnBoarding
             {
                 case LoadResult.Success:
                     // decode if possible
-                    if (!_decoder.SerializeAll(_data, ref _saveData))
+                    if (!FastJsonDecoder.SerializeAll(_decoder, _data, ref _saveData, ONBOARDING_SAVE_FILE))
                     {
                         IDrasarioLogger.LogError<GameTags.Save>($"Issue while trying to decode JSON {_localFilePath}. Check formatting. Full JSON = {_data}.");
-                        _result = LoadResult.Failure;
+                        _result = LoadResult.Error;
                     }
                     // Releases the decoder's hold on the parsed text after each load.
                     _decoder.Data = null;
                     break;
                 // A missing file is not logged as an error but still makes the method return
                 // false; the save data stays as it was.
-                case LoadResult.FileNotFound:
+                case LoadResult.NoFile:
                     break;
                 default:
                     IDrasarioLogger.LogError<GameTags.Save>($"Issue while trying to load OnBoarding data from file {_localFilePath}. Result was {_result}.");
@@ -114,12 +111,12 @@ namespace Drasario.Game.OnBoarding
 
             string _encodedData           = default;
             bool _success                   = false;
-            SaveResult _result = SaveResult.Failure;
-            if (_encoder.SerializeAll(ref _saveData, ref _encodedData))
+            SaveResult _result = SaveResult.Error;
+            if (JsonEncoder.SerializeAll(_encoder, ref _saveData, ONBOARDING_SAVE_FILE, out _encodedData))
             {
                 // The path is cached on first use, so whichever of load or save runs first sets
                 // the file path for both.
-                _localFilePath ??= Strategy.FormatLocalPath(ONBOARDING_SAVE_FILE);
+                _localFilePath ??= Strategy.FormatLocalPath($"{ONBOARDING_SAVE_FILE}.json");
 
                 if(SavegameWriter.Instance.HandleAsync)
                     _result = await SavegameWriter.Instance.SaveAsync(_encodedData, _localFilePath);

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core.FileSystem;
-using Drasario.Core.Tags;
 using Drasario.Core.Tools;
 using Drasario.Serialization;
 

@@ -1,7 +1,6 @@
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.Tools;
-using Drasario.Game.OnBoarding.Persistence;
 using Drasario.Serialization;
 using UnityEngine;
 

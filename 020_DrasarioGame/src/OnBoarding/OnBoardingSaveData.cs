@@ -156,7 +156,7 @@ namespace Drasario.Game.OnBoarding
                 if (containerSaveData.State == OnBoardingContainerSaveData.ContainerState.NotStarted)
                 {
                     // refresh if it is allow
-                    OnBoardingContainer container = onBoardingCatalog.GetDescription(containerSaveData.UniqueId);
+                    OnBoardingContainer container = onBoardingCatalog.GetDescription((Core.UniqueId)containerSaveData.UniqueId);
                     if (container != null && container.CanRegenerateStepSystemVersion())
                     {
                         containerSaveData.CreateDefaultValues(container);
@@ -181,7 +181,7 @@ namespace Drasario.Game.OnBoarding
                 OnBoardingContainerSaveData containerSaveData = _containerSaveDataList[i];
                 if(containerSaveData.State != OnBoardingContainerSaveData.ContainerState.Finished)
                 {
-                    OnBoardingContainer container = onBoardingCatalog.GetDescription(containerSaveData.UniqueId);
+                    OnBoardingContainer container = onBoardingCatalog.GetDescription((Core.UniqueId)containerSaveData.UniqueId);
                     if (container != null && container.EvaluateAutoValidationCondition())
                     {
                         containerSaveData.SetStateFinished();

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core;
-using Drasario.Game.OnBoarding.Persistence;
 using Logger = Drasario.Common.Logger;
 
 namespace Drasario.Game.OnBoarding

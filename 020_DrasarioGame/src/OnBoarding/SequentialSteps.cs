@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Drasario.Core.Tools;
-using Drasario.Game.OnBoarding.Persistence;
 using Drasario.Serialization;
 using UnityEngine;
 

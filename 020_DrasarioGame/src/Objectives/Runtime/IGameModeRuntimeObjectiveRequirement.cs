@@ -61,6 +61,16 @@ namespace Drasario.Game.Objectives.Runtime
             OnGameModeStopped(Core.Game.GameModeManager.Instance.CurrentGameMode);
         }
 
+        void OnGameModeStarted(Core.Game.IGameMode gameMode)
+        {
+            // Only a mode of the target type is tracked; the start callback fires once it is held.
+            if (gameMode is T_GameMode targetGameMode)
+            {
+                _gameMode = targetGameMode;
+                OnTargetGameModeStarted();
+            }
+        }
+
         void OnGameModeStopped(Core.Game.IGameMode gameMode)
         {
             // The stop callback fires only when a mode of the target type was being tracked. The

@@ -191,7 +191,7 @@ namespace Drasario.Common.Objectives
             }
             else
             {
-                await _catalog.LoadAsync();
+                await _catalog.LoadAsync(ICatalog.LoadingType.Full);
             }
 
             return _catalog;
