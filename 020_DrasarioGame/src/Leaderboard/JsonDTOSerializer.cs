@@ -21,7 +21,7 @@ namespace Drasario.Game.Leaderboard
             _filterFieldIdArray = filterFieldIdArray;
         }
 
-        public (SerializationResult result, Leaderboard leaderboard) Deserialize(JsonDTOLeaderboard jsonLeaderboard)
+        public (SerializationResult, Leaderboard) Deserialize(JsonDTOLeaderboard jsonLeaderboard)
         {
             #region PARAM_VALIDATION
             // A null input returns Failed with a null leaderboard rather than throwing.
@@ -69,7 +69,7 @@ namespace Drasario.Game.Leaderboard
             return (SerializationResult.Success, leaderboard);
         }
 
-        public (SerializationResult result, JsonDTOLeaderboard jsonLeaderboard) Serialize(Leaderboard leaderboard)
+        public (SerializationResult, JsonDTOLeaderboard) Serialize(Leaderboard leaderboard)
         {
             #region PARAM_VALIDATION
             // A null leaderboard returns Failed with a null result.

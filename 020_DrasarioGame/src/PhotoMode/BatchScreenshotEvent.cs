@@ -1,5 +1,4 @@
 using Drasario.Core;
-using Drasario.Debugging;
 using System;
 using UnityEngine;
 using UnityEngine.Events;

@@ -3,8 +3,6 @@ using Drasario.Serialization;
 using System;
 using UnityEngine;
 using UnityEngine.Events;
-using Drasario.Debugging;
-using Drasario.Environment;
 
 namespace Drasario.Game.PhotoMode
 {

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Debugging;
 using Drasario.Serialization;
 using System.IO;
 using UnityEngine;
@@ -39,7 +38,7 @@ namespace Drasario.Game.PhotoMode
             // check if the file exist and skip if not
             if (!File.Exists(filePath))
             {
-                this.LogWarning(GameTags.PhotoMode, $"file {filePath} doesn't exist");
+                IDrasarioLogger.LogWarning<GameTags.PhotoMode>($"file {filePath} doesn't exist");
                 return null;
             }
 
@@ -51,7 +50,7 @@ namespace Drasario.Game.PhotoMode
             bool hasLoaded = FastJsonDecoder.SerializeAll(externalData, ref _loadedData, JSON_KEY);
             if (!hasLoaded)
             {
-                this.LogWarning(GameTags.PhotoMode, "data not loaded");
+                IDrasarioLogger.LogWarning<GameTags.PhotoMode>("data not loaded");
             }
 
             _photoModePresetDataLoaded.Invoke(_loadedData);
@@ -62,7 +61,7 @@ namespace Drasario.Game.PhotoMode
         public void SaveData(string folderPath, string filePath, PhotoModePresetData dataToSave)
         {
             string data = null;
-            bool hasSerializedProperly = JsonEncoder.SerializeAll(true, ref dataToSave, JSON_KEY, ref data);
+            bool hasSerializedProperly = JsonEncoder.SerializeAll(true, ref dataToSave, JSON_KEY, out data);
 
             // Nothing is written when serialization fails, so an existing file keeps its old
             // contents.

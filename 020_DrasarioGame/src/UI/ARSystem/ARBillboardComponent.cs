@@ -3,6 +3,8 @@ using UnityEngine;
 
 namespace Drasario.Game.UI.ARSystem
 {
+    using Camera = UnityEngine.Camera;
+
     /// <summary>
     /// Turns the root to face the camera each update.
     /// </summary>

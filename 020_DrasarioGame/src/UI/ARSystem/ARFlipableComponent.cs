@@ -3,6 +3,8 @@ using Drasario.Core;
 using UnityEngine;
 
 namespace Drasario.Game.UI.ARSystem {
+    using Camera = UnityEngine.Camera;
+
     public class ARFlipableComponent : IARComponent {
         private Transform _cameraTransform = null;
 

@@ -4,6 +4,8 @@ using Drasario.Common;
 using UnityEngine;
 
 namespace Drasario.Game.UI.ARSystem {
+    using Camera = UnityEngine.Camera;
+
     /// <summary>
     /// Screen overlay that owns its markers. Each frame it places them at their targets' screen
     /// positions, shows only those in front of the camera, and orders them so nearer markers draw

@@ -4,6 +4,8 @@ using Drasario.Core;
 using UnityEngine;
 
 namespace Drasario.Game.UI.ARSystem {
+    using Camera = UnityEngine.Camera;
+
     /// <summary>
     /// Marker that follows a world target with an optional local offset and compares by camera
     /// distance for draw order.

@@ -3,6 +3,8 @@ using Drasario.Core;
 using UnityEngine;
 
 namespace Drasario.Game.UI.ARSystem {
+    using Camera = UnityEngine.Camera;
+
     /// <summary>
     /// Base for behaviours attached to a marker. Nothing runs until Init has supplied the owning
     /// element.

@@ -5,6 +5,8 @@ using Drasario.Core;
 using UnityEngine;
 
 namespace Drasario.Game.UI.ARSystem {
+    using Camera = UnityEngine.Camera;
+
     /// <summary>
     /// Base marker with timed alpha fades on its own CanvasGroup. Visibility needs both the owner's
     /// permission and the caller's wish; a fade lock freezes the state.

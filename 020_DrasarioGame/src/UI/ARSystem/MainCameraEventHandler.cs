@@ -3,6 +3,8 @@ using Drasario.Common;
 using UnityEngine;
 
 namespace Drasario.Game.UI.ARSystem {
+    using Camera = UnityEngine.Camera;
+
     /// <summary>
     /// Polls Camera.main every frame and raises one event per change, including a change to null.
     /// </summary>
