@@ -179,14 +179,14 @@ namespace Drasario.Core.FileSystem
 
         protected virtual void HandleDeletedFile(MetaFile file)
         {
-            _data.RemoveDescription(file.UniqueId);
+            _data.RemoveDescription((UniqueId)file.UniqueId);
         }
 
         protected sealed override async Task LoadFilesTask(LoadingType loadingType, bool loadExcludedFiles)
         {
             // Any non-FULL type runs the incremental path, which is synchronous and does not call
             // AllFilesLoaded.
-            if (loadingType == LoadingType.FULL)
+            if (loadingType == LoadingType.Full)
                 await LoadFilesFullTask(loadExcludedFiles);
             else
                 LoadFilesIncremental();

@@ -195,7 +195,7 @@ namespace Drasario.Core.FileSystem
 				_isLoading = true;
 
 				// wait for file manager to be loaded.
-				while(fileManager.State == global::Singleton.Manager.ManagerState.NOT_CONSTRUCTED)
+				while(fileManager.State == FileManagerState.NotReady)
 				{
 					await Task.Yield();
                 }

@@ -26,9 +26,9 @@ namespace Drasario.Core.Inputs
                         {
                             // A handler attached to the context takes precedence over the
                             // context's own escape behaviour.
-                            menuContext.Handler.OnEscape();
+                            menuContext.Handler.OnEscape(new UnityEngine.EventSystems.BaseEventData(UnityEngine.EventSystems.EventSystem.current));
                         }else
-                            menuContext.OnEscape();
+                            menuContext.OnEscape(new UnityEngine.EventSystems.BaseEventData(UnityEngine.EventSystems.EventSystem.current));
                     }
                 }
                 //VALIDATE
@@ -41,9 +41,9 @@ namespace Drasario.Core.Inputs
                     {
                         if (menuContext.Handler != null)
                         {
-                            menuContext.Handler.OnSubmit();
+                            menuContext.Handler.OnSubmit(new UnityEngine.EventSystems.BaseEventData(UnityEngine.EventSystems.EventSystem.current));
                         }else
-                            menuContext.OnSubmit();
+                            menuContext.OnSubmit(new UnityEngine.EventSystems.BaseEventData(UnityEngine.EventSystems.EventSystem.current));
                     }
                 }
             }

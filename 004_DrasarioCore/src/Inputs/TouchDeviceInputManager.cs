@@ -171,7 +171,7 @@ namespace Drasario.Core.Inputs
 
 
 		// Pinch
-		public static		bool			IsPinching()	{ return BaseSceneSingleton<TouchDeviceInputManager, SingletonNotAutoCreatable>.Instance._pincher.pinch.phase != TouchPhase.Began; }
+		public static		bool			IsPinching()	{ return BaseSceneSingleton<TouchDeviceInputManager, SingletonNotAutoCreatable>.Instance._pincher.pinch.phase != Pinch.PinchPhase.None; }
 		public static		Pinch			GetPinch()		{ return BaseSceneSingleton<TouchDeviceInputManager, SingletonNotAutoCreatable>.Instance._pincher.pinch; }
 
 		// Shortcuts.

@@ -234,7 +234,7 @@ namespace Drasario.Core.Localization
             if (LanguageManager.Instance != null)
             {
                 LanguageManager languageManager = LanguageManager.Instance;
-                if (unit == SpeedUnit.KPH)
+                if (unit == SpeedUnit.KMH)
                 {
                     return languageManager != null && languageManager.Units != null && languageManager.Units.Kph != null ? languageManager.Units.Kph.Text : Speed.UnitToString(unit);
                 }
@@ -252,7 +252,7 @@ namespace Drasario.Core.Localization
             {
                 switch (unit)
                 {
-                    case SpeedUnit.KPH:
+                    case SpeedUnit.KMH:
                         return Speed.UnitToString(unit);
                     default:
                         return Speed.UnitToString(unit);
