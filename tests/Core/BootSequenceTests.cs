@@ -1,0 +1,82 @@
+using System.Collections.Generic;
+using System.IO;
+using Drasario.Common;
+using Drasario.Core;
+using Drasario.Core.Boot;
+using Drasario.Core.FileSystem;
+using Drasario.Core.Savegame;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Drasario.Tests.Core
+{
+    /// <summary>
+    /// The core boot path: a boot sequence on a scene object runs its steps in order (main thread,
+    /// database loading, save mounting, system of units) and reports them as it goes.
+    /// </summary>
+    [Collection("Engine")]
+    public class BootSequenceTests
+    {
+        private sealed class CoreBootSequence : IBootSequence
+        {
+            private List<IBootStep> _steps;
+
+            protected override List<IBootStep> StepQueue => _steps;
+
+            protected override void Awake()
+            {
+                base.Awake();
+                _steps = new List<IBootStep>
+                {
+                    new SetMainThreadStep(),
+                    new DatabaseLoadingStep(),
+                    new MountSaveStep(),
+                    new SetupSystemOfUnitsStep(),
+                };
+            }
+        }
+
+        private static void ForgetPreviousRuns()
+        {
+            string database = DatabaseManager.GetPersistentDatabaseFilePath();
+            if (File.Exists(database)) File.Delete(database);
+            PlayerPrefs.DeleteAll();
+        }
+
+        [Fact]
+        public void BootRunsEveryStepInOrderThenWritesTheDatabaseAndMountsTheSave()
+        {
+            Engine.Reset();
+            ForgetPreviousRuns();
+            var boot = new GameObject("Boot");
+            boot.AddComponent<FileSynchronizer>();
+            var databaseManager = boot.AddComponent<DatabaseManager>();
+            var sequence = boot.AddComponent<CoreBootSequence>();
+
+            var started = new List<string>();
+            var finished = new List<string>();
+            bool bootFinished = false;
+            sequence.StepStartedEvent += step => started.Add(step.Name);
+            sequence.StepFinishedEvent += step => finished.Add(step.Name);
+            sequence.BootFinishedEvent += () => bootFinished = true;
+
+            Assert.True(Engine.RunUntil(() => sequence.IsFinished && SavegameWriter.IsMounted, 600));
+
+            var names = new[] { "Set main thread for loggers", "Database loading", "Mount Save", "Setup system of units" };
+            Assert.Equal(names, started);
+            Assert.Equal(names, finished);
+            Assert.True(bootFinished);
+            Assert.Null(sequence.CurrentStep);
+            Assert.Equal(1f, sequence.Progress);
+            Assert.True(MainThread.IsOnMainThread());
+
+            // No catalog is registered on the manager, so the shipped database cannot be read; the
+            // empty database is still written to the persistent folder for the next launch.
+            Assert.True(databaseManager.IsDatabaseCorrupt);
+            Assert.True(databaseManager.IsDatabaseLoaded);
+            Assert.True(File.Exists(DatabaseManager.GetPersistentDatabaseFilePath()));
+            Assert.NotNull(SystemOfUnits.CurrentSystem);
+        }
+    }
+}

@@ -1,0 +1,45 @@
+using System.Threading.Tasks;
+using Drasario.Core.Savegame;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Drasario.Tests.Core
+{
+    /// <summary>
+    /// Saves go to the folder under the persistent data path once the save is mounted, and not
+    /// before.
+    /// </summary>
+    [Collection("Engine")]
+    public class SavegameWriterTests
+    {
+        private static T Run<T>(Task<T> task)
+        {
+            Assert.True(Engine.RunUntil(() => task.IsCompleted, 600));
+            return task.Result;
+        }
+
+        [Fact]
+        public void SaveIsRefusedUntilMountedThenReadsBack()
+        {
+            Engine.Reset();
+            SavegameWriter.Nullify();
+            SavegameWriter writer = SavegameWriter.Instance;
+
+            Assert.Equal(SaveResult.NotMounted, writer.Save("{}", "core-tests/slot"));
+
+            Assert.True(Run(writer.MountAsync()));
+            Assert.Equal(SaveResult.Success, writer.Save("{\"money\":12}", "core-tests/slot"));
+            // A shorter save replaces the whole content.
+            Assert.Equal(SaveResult.Success, writer.Save("{}", "core-tests/slot"));
+
+            StringAsyncLoadResult loaded = Run(writer.LoadStringAsync("core-tests/slot"));
+            Assert.Equal(LoadResult.Success, loaded.LoadResult);
+            Assert.Equal("{}", loaded.LoadOutput);
+
+            Assert.Equal(LoadResult.NoFile, Run(writer.LoadStringAsync("core-tests/none")).LoadResult);
+
+            writer.Delete("core-tests/slot");
+            Assert.False(writer.HasSave("core-tests/slot"));
+        }
+    }
+}
