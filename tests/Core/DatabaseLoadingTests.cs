@@ -65,5 +65,24 @@ namespace Drasario.Tests.Core
             // The database is written again, so the launch after this one reads a sound file.
             Assert.True(new FileInfo(DatabaseManager.GetPersistentDatabaseFilePath()).Length > 5);
         }
+
+        [Fact]
+        public void ShippedDatabaseFileReadsAsADatabase()
+        {
+            // StreamingAssets/Configs/Database/Database.db at the root of the project.
+            var dir = new DirectoryInfo(System.AppContext.BaseDirectory);
+            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "StreamingAssets", "Configs", "Database", "Database.db")))
+                dir = dir.Parent;
+            Assert.NotNull(dir);
+            byte[] shipped = File.ReadAllBytes(Path.Combine(dir.FullName, "StreamingAssets", "Configs", "Database", "Database.db"));
+
+            NewManager();
+            var deserializer = new DatabaseAsyncDeserializer(shipped);
+            deserializer.Deserialize();
+
+            Assert.NotNull(deserializer.Database);
+            Assert.Equal(0, deserializer.Database.Version);
+            Assert.True(deserializer.Database.IsLoaded());
+        }
     }
 }
