@@ -191,7 +191,7 @@ namespace Drasario.Core.Audio
 
                             if (deleteAudioSource)
                             {
-                                Destroy(audioSourcesStopped[i].gameObject);
+                                UnityEngine.Object.Destroy(audioSourcesStopped[i].gameObject);
                             }
                         }
                     }
@@ -358,7 +358,7 @@ namespace Drasario.Core.Audio
                 if (!_currentAudioSources.ContainsKey(key))
                 {
                     // If it's the first time that we're trying to play this AudioSource, create a new list
-                    var audioSource = Instantiate(audioSourcePrefab);
+                    var audioSource = UnityEngine.Object.Instantiate(audioSourcePrefab);
                     audioSource.transform.SetParent(prefabParent.transform);
                     audioSource.transform.localPosition = Vector3.zero;
 
@@ -437,7 +437,7 @@ namespace Drasario.Core.Audio
                             // Create a new AudioSource only if we find a free space in the list and we haven't reach the max
                             if (!shouldReturnFirstAudioSource && audioSources.Count < MAX_AUDIOSOURCE_INSTANCES)
                             {
-                                var newAudioSource = Instantiate(audioSourcePrefab);
+                                var newAudioSource = UnityEngine.Object.Instantiate(audioSourcePrefab);
                                 newAudioSource.transform.SetParent(prefabParent.transform);
                                 newAudioSource.transform.localPosition = Vector3.zero;
                                 _currentAudioSources[key].Add(newAudioSource);
@@ -569,7 +569,7 @@ namespace Drasario.Core.Audio
 
             if (deleteAudioSource)
             {
-                Destroy(audioSource.gameObject);
+                UnityEngine.Object.Destroy(audioSource.gameObject);
             }
 
             _isFadingOut = false;

@@ -84,7 +84,7 @@ namespace Drasario.Core.Audio
         {
             // Only requests flagged removeAtNextLoading are expected to go here; anything left
             // afterwards is logged and then wiped anyway.
-            _ = _pauseModeActivator.RemoveAll(e => e.RemoveAtNextLoading);
+            _pauseModeActivator.RemoveAll(e => e.RemoveAtNextLoading);
 
             if(!((IPreventer<object>)_pauseModeActivator).IsEmpty())
             {

@@ -20,7 +20,16 @@ namespace Drasario.Core.Game
 		[SerializeField]
 		private Transform	_gameObjectRoot = null;
 
+		[Header("Music")]
+		[SerializeField]
+		private Drasario.Core.Audio.MusicPlaylist	_gameModePlaylist = new Drasario.Core.Audio.MusicPlaylist();
+
 		#endregion Inspector
+
+		/// <summary>
+		/// The music the music manager plays while this mode runs.
+		/// </summary>
+		public Drasario.Core.Audio.MusicPlaylist GameModePlaylist => _gameModePlaylist;
 
 		#region Internal
 
