@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using Drasario.Core.Network;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Drasario.Tests.Core
+{
+    /// <summary>
+    /// With the route API on, the network manager asks the route server (here on this machine) for
+    /// the host that serves this client version, and takes it unless that host is down.
+    /// </summary>
+    [Collection("Engine")]
+    public class RouteApiTests
+    {
+        public enum Environment { Local }
+
+        public sealed class LocalEnvironment : IServerEnvironmentDescription<Environment>
+        {
+            public string AppContext => "/game";
+            public Dictionary<Environment, string> DefineNfiDownloadUrls() => new Dictionary<Environment, string> { { Environment.Local, "http://127.0.0.1/nfi" } };
+            public Dictionary<Environment, string> DefineServerUrls() => new Dictionary<Environment, string> { { Environment.Local, "http://127.0.0.1/game" } };
+        }
+
+        private sealed class LocalNetworkManager : BaseNetworkManager<Environment, LocalEnvironment>
+        {
+            public override ICatalogSynchronizer CatalogSynchronizer => null;
+        }
+
+        private static string Routes(string state) =>
+            "{\"routes\":{\"old.example\":{\"versions\":[\"0.9.0\"],\"state\":\"RUNNING\"}," +
+            "\"game.example\":{\"versions\":[\"1.0.0\"],\"state\":\"" + state + "\"}}}";
+
+        private static LocalNetworkManager ResolveRoute(string state, out List<int> errors)
+        {
+            Engine.Reset();
+            Application.version = "1.0.0";
+            var listener = new HttpListener();
+            int port = 0;
+            for (int attempt = 0; attempt < 20; attempt++)
+            {
+                port = new System.Random().Next(20000, 60000);
+                listener = new HttpListener();
+                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                try { listener.Start(); break; } catch (HttpListenerException) { }
+            }
+            Task serving = Task.Run(() =>
+            {
+                HttpListenerContext context = listener.GetContext();
+                byte[] body = Encoding.UTF8.GetBytes(Routes(state));
+                context.Response.ContentType = "application/json";
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+
+            var manager = new GameObject("Network").AddComponent<LocalNetworkManager>();
+            typeof(INetworkManager).GetField("_useRouteApi", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, true);
+            typeof(INetworkManager).GetField("_serverRouteUrl", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, $"http://127.0.0.1:{port}/routes");
+            var raised = new List<int>();
+            manager.FunctionalErrorRaised += raised.Add;
+
+            Task loading = manager.LoadRouteUrl();
+            // The answer comes in real time, on another thread: frames wait for it.
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return loading.IsCompleted; }, 5000));
+            Assert.Null(loading.Exception);
+            serving.Wait(5000);
+            listener.Stop();
+            errors = raised;
+            return manager;
+        }
+
+        [Fact]
+        public void RunningRouteForThisVersionGivesTheServerHost()
+        {
+            LocalNetworkManager manager = ResolveRoute("RUNNING", out List<int> errors);
+
+            Assert.Empty(errors);
+            Assert.Equal("game.example", manager.RoutedHost);
+            Assert.Equal("https://game.example/game", manager.ServerUrl);
+        }
+
+        [Fact]
+        public void RouteInMaintenanceIsRefused()
+        {
+            LocalNetworkManager manager = ResolveRoute("maintenance", out List<int> errors);
+
+            Assert.Equal(new[] { (int)FunctionalErrorCode.ServerInMaintenance }, errors);
+            Assert.Null(manager.RoutedHost);
+        }
+    }
+}
