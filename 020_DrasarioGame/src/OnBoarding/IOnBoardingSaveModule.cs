@@ -116,7 +116,7 @@ namespace Drasario.Game.OnBoarding
             {
                 // The path is cached on first use, so whichever of load or save runs first sets
                 // the file path for both.
-                _localFilePath ??= Strategy.FormatLocalPath($"{ONBOARDING_SAVE_FILE}.json");
+                _localFilePath ??= Strategy.FormatLocalPath(ONBOARDING_SAVE_FILE);
 
                 if(SavegameWriter.Instance.HandleAsync)
                     _result = await SavegameWriter.Instance.SaveAsync(_encodedData, _localFilePath);
