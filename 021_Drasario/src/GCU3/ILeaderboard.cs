@@ -94,7 +94,7 @@ namespace Drasario.GCU3
 				{ "racerVehicleModel", vehicleModelName },
 				{ "racerVehicleIp", vehicleIp },
 				{ "racerRank", int.MaxValue },
-				{ "racerTime", uint.MaxValue },
+				{ "racerTime", float.MaxValue },
 				{ "ranking", float.MaxValue }
 			};
 
@@ -111,7 +111,6 @@ namespace Drasario.GCU3
 				return;
 			}
 
-			// racerTime is written as a float here but starts as a uint in AddRacer.
 			item.SetField(("racerHasFinishRace", hasFinishRace));
 			item.SetField(("racerTime", timeIns));
 			
