@@ -8,37 +8,73 @@ namespace UnityEngine.Experimental.Rendering
     public enum GraphicsFormat
     {
         None = 0,
-        R8_SRGB = 1, R8G8_SRGB = 2, R8G8B8_SRGB = 3, R8G8B8A8_SRGB = 4,
-        R8_UNorm = 5, R8G8_UNorm = 6, R8G8B8_UNorm = 7, R8G8B8A8_UNorm = 8,
-        R8_SNorm = 9, R8G8_SNorm = 10, R8G8B8_SNorm = 11, R8G8B8A8_SNorm = 12,
-        R8_UInt = 13, R8G8_UInt = 14, R8G8B8_UInt = 15, R8G8B8A8_UInt = 16,
-        R8_SInt = 17, R8G8_SInt = 18, R8G8B8_SInt = 19, R8G8B8A8_SInt = 20,
-        R16_UNorm = 21, R16G16_UNorm = 22, R16G16B16_UNorm = 23, R16G16B16A16_UNorm = 24,
-        R16_SNorm = 25, R16G16_SNorm = 26, R16G16B16_SNorm = 27, R16G16B16A16_SNorm = 28,
-        R16_UInt = 29, R16G16_UInt = 30, R16G16B16_UInt = 31, R16G16B16A16_UInt = 32,
-        R16_SInt = 33, R16G16_SInt = 34, R16G16B16_SInt = 35, R16G16B16A16_SInt = 36,
-        R32_UInt = 37, R32G32_UInt = 38, R32G32B32_UInt = 39, R32G32B32A32_UInt = 40,
-        R32_SInt = 41, R32G32_SInt = 42, R32G32B32_SInt = 43, R32G32B32A32_SInt = 44,
-        R16_SFloat = 45, R16G16_SFloat = 46, R16G16B16_SFloat = 47, R16G16B16A16_SFloat = 48,
-        R32_SFloat = 49, R32G32_SFloat = 50, R32G32B32_SFloat = 51, R32G32B32A32_SFloat = 52,
-        B8G8R8_SRGB = 56, B8G8R8A8_SRGB = 57, B8G8R8_UNorm = 58, B8G8R8A8_UNorm = 59,
-        R4G4B4A4_UNormPack16 = 64, B5G6R5_UNormPack16 = 67, R5G5B5A1_UNormPack16 = 70,
-        E5B9G9R9_UFloatPack32 = 73, B10G11R11_UFloatPack32 = 74,
-        A2B10G10R10_UNormPack32 = 75, A2B10G10R10_UIntPack32 = 76, A2R10G10B10_UNormPack32 = 78,
-        D16_UNorm = 90, D24_UNorm = 91, D24_UNorm_S8_UInt = 92, D32_SFloat = 93, D32_SFloat_S8_UInt = 94, S8_UInt = 95,
-        RGBA_DXT1_SRGB = 96, RGBA_DXT1_UNorm = 97, RGBA_DXT3_SRGB = 98, RGBA_DXT3_UNorm = 99, RGBA_DXT5_SRGB = 100, RGBA_DXT5_UNorm = 101,
-        R_BC4_UNorm = 102, R_BC4_SNorm = 103, RG_BC5_UNorm = 104, RG_BC5_SNorm = 105,
-        RGB_BC6H_UFloat = 106, RGB_BC6H_SFloat = 107, RGBA_BC7_SRGB = 108, RGBA_BC7_UNorm = 109,
-        RGBA_ASTC4X4_SRGB = 145, RGBA_ASTC4X4_UNorm = 146, RGBA_ASTC5X5_SRGB = 147, RGBA_ASTC5X5_UNorm = 148,
-        RGBA_ASTC6X6_SRGB = 149, RGBA_ASTC6X6_UNorm = 150, RGBA_ASTC8X8_SRGB = 151, RGBA_ASTC8X8_UNorm = 152,
-        RGBA_ASTC10X10_SRGB = 153, RGBA_ASTC10X10_UNorm = 154, RGBA_ASTC12X12_SRGB = 155, RGBA_ASTC12X12_UNorm = 156,
+        R8G8B8_SRGB = 3,
+        R8G8B8A8_SRGB = 4,
+        R8_UNorm = 5,
+        R8G8_UNorm = 6,
+        R8G8B8_UNorm = 7,
+        R8G8B8A8_UNorm = 8,
+        R8_UInt = 13,
+        R8G8B8A8_UInt = 16,
+        R16_UNorm = 21,
+        R16G16_UNorm = 22,
+        R16G16B16A16_UNorm = 24,
+        R16_UInt = 29,
+        R32_UInt = 37,
+        R32G32B32A32_UInt = 40,
+        R32_SInt = 41,
+        R32G32_SInt = 42,
+        R32G32B32A32_SInt = 44,
+        R16_SFloat = 45,
+        R16G16_SFloat = 46,
+        R16G16B16A16_SFloat = 48,
+        R32_SFloat = 49,
+        R32G32_SFloat = 50,
+        R32G32B32_SFloat = 51,
+        R32G32B32A32_SFloat = 52,
+        B8G8R8A8_SRGB = 57,
+        B8G8R8A8_UNorm = 59,
+        R4G4B4A4_UNormPack16 = 64,
+        B5G6R5_UNormPack16 = 67,
+        R5G5B5A1_UNormPack16 = 70,
+        E5B9G9R9_UFloatPack32 = 73,
+        B10G11R11_UFloatPack32 = 74,
+        A2B10G10R10_UNormPack32 = 75,
+        D16_UNorm = 90,
+        D24_UNorm = 91,
+        D24_UNorm_S8_UInt = 92,
+        D32_SFloat = 93,
+        D32_SFloat_S8_UInt = 94,
+        RGBA_DXT1_SRGB = 96,
+        RGBA_DXT1_UNorm = 97,
+        RGBA_DXT3_SRGB = 98,
+        RGBA_DXT3_UNorm = 99,
+        RGBA_DXT5_SRGB = 100,
+        RGBA_DXT5_UNorm = 101,
+        R_BC4_UNorm = 102,
+        R_BC4_SNorm = 103,
+        RG_BC5_UNorm = 104,
+        RGB_BC6H_UFloat = 106,
+        RGB_BC6H_SFloat = 107,
+        RGBA_BC7_SRGB = 108,
+        RGBA_BC7_UNorm = 109,
+        RGBA_ASTC4X4_SRGB = 145,
+        RGBA_ASTC4X4_UNorm = 146,
+        RGBA_ASTC6X6_SRGB = 149,
+        RGBA_ASTC6X6_UNorm = 150,
+        RGBA_ASTC8X8_SRGB = 151,
+        RGBA_ASTC8X8_UNorm = 152,
+        RGBA_ASTC10X10_SRGB = 153,
+        RGBA_ASTC10X10_UNorm = 154,
+        RGBA_ASTC12X12_SRGB = 155,
+        RGBA_ASTC12X12_UNorm = 156,
         D16_UNorm_S8_UInt = 164,
-    }
+}
 
-    [Flags] public enum TextureCreationFlags { None = 0, MipChain = 1, DontInitializePixels = 4, Crunch = 64, DontUploadUponCreate = 1024, IgnoreMipmapLimit = 2048 }
+    [Flags] public enum TextureCreationFlags { None = 0, MipChain = 1, DontInitializePixels = 4, DontUploadUponCreate = 1024 }
     public enum DefaultFormat { LDR = 0, HDR = 1, DepthStencil = 2, Shadow = 3, Video = 4 }
-    [Flags] public enum GraphicsFormatUsage { None = 0, Sample = 1, Linear = 2, Sparse = 4, Render = 16, Blend = 32, GetPixels = 64, SetPixels = 128, SetPixels32 = 256, ReadPixels = 512, LoadStore = 1024, MSAA2x = 2048, MSAA4x = 4096, MSAA8x = 8192, StencilSampling = 65536 }
-    [Flags] public enum FormatUsage { Sample = 0, Linear = 1, Sparse = 2, Render = 4, Blend = 5, GetPixels = 6, SetPixels = 7, SetPixels32 = 8, ReadPixels = 9, LoadStore = 10, MSAA2x = 11, MSAA4x = 12, MSAA8x = 13, StencilSampling = 16 }
+    [Flags] public enum GraphicsFormatUsage { None = 0, Sample = 1, Linear = 2, Render = 16, Blend = 32, GetPixels = 64, SetPixels = 128, SetPixels32 = 256, ReadPixels = 512, LoadStore = 1024 }
+    [Flags] public enum FormatUsage { Sample = 0, Linear = 1, Render = 4, Blend = 5, GetPixels = 6, SetPixels = 7, SetPixels32 = 8, ReadPixels = 9, LoadStore = 10 }
 
     public static class GraphicsFormatUtility
     {
@@ -129,12 +165,7 @@ namespace UnityEngine.Experimental.Rendering
         public static bool IsSRGBFormat(GraphicsFormat format) => N(format).Contains("SRGB");
         public static bool IsCompressedFormat(GraphicsFormat format) => format >= GraphicsFormat.RGBA_DXT1_SRGB && format <= GraphicsFormat.RGBA_ASTC12X12_UNorm;
         public static bool IsDepthFormat(GraphicsFormat format) => format >= GraphicsFormat.D16_UNorm && format <= GraphicsFormat.D32_SFloat_S8_UInt || format == GraphicsFormat.D16_UNorm_S8_UInt;
-        public static bool IsStencilFormat(GraphicsFormat format) => N(format).Contains("S8_UInt");
         public static bool IsIntegerFormat(GraphicsFormat format) { string n = N(format); return n.EndsWith("UInt") || n.EndsWith("SInt"); }
-        public static bool IsHDRFormat(GraphicsFormat format) => N(format).Contains("Float");
-        public static bool HasAlphaChannel(GraphicsFormat format) { string n = N(format); return n.Contains("A"); }
-        public static GraphicsFormat GetLinearFormat(GraphicsFormat format) { if (!IsSRGBFormat(format)) return format; return Enum.TryParse(N(format).Replace("SRGB", "UNorm"), out GraphicsFormat f) ? f : format; }
-        public static GraphicsFormat GetSRGBFormat(GraphicsFormat format) { if (IsSRGBFormat(format)) return format; return Enum.TryParse(N(format).Replace("UNorm", "SRGB"), out GraphicsFormat f) ? f : format; }
 
         public static uint GetBlockWidth(GraphicsFormat format)
         {

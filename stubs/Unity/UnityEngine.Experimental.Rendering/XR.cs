@@ -10,19 +10,13 @@ namespace UnityEngine.Experimental.Rendering
     {
         public RenderTargetIdentifier renderTarget;
         public RenderTextureDescriptor renderTargetDesc;
-        public ScriptableCullingParameters cullingParameters;
-        public Material occlusionMeshMaterial;
-        public float occlusionMeshScale;
-        public bool renderTargetIsRenderTexture;
         public int multipassId;
         public int cullingPassId;
-        public bool copyDepth;
     }
 
     public class XRPass
     {
         static readonly XRPass s_Empty = new XRPass();
-        public static XRPass emptyPass => s_Empty;
         readonly List<(Matrix4x4 view, Matrix4x4 proj, Rect viewport)> m_Views = new List<(Matrix4x4, Matrix4x4, Rect)>();
 
         public static XRPass CreateDefault(XRPassCreateInfo createInfo)
@@ -37,9 +31,6 @@ namespace UnityEngine.Experimental.Rendering
         public int cullingPassIndex { get; private set; }
         public RenderTargetIdentifier renderTarget { get; private set; }
         public RenderTextureDescriptor renderTargetDesc { get; private set; }
-        public bool copyDepth => false;
-        public bool hasValidOcclusionMesh => false;
-        public bool supportsFoveatedRendering => false;
         public Matrix4x4 GetProjMatrix(int viewIndex = 0) => viewIndex < m_Views.Count ? m_Views[viewIndex].proj : Matrix4x4.identity;
         public Matrix4x4 GetViewMatrix(int viewIndex = 0) => viewIndex < m_Views.Count ? m_Views[viewIndex].view : Matrix4x4.identity;
         public Rect GetViewport(int viewIndex = 0) => viewIndex < m_Views.Count ? m_Views[viewIndex].viewport : default;
@@ -57,7 +48,6 @@ namespace UnityEngine.Experimental.Rendering
             var info = new XRPassCreateInfo { renderTarget = camera.targetTexture != null ? new RenderTargetIdentifier(camera.targetTexture) : new RenderTargetIdentifier(BuiltinRenderTextureType.CameraTarget), multipassId = 0, cullingPassId = 0 };
             m_Passes.Add((camera, XRSystem.CreatePass(info)));
         }
-        public void ReconfigurePass(XRPass xrPass, Camera camera) { }
         public List<(Camera, XRPass)> GetActivePasses() => m_Passes;
         internal void Clear() => m_Passes.Clear();
     }
@@ -66,10 +56,6 @@ namespace UnityEngine.Experimental.Rendering
     {
         static Func<XRPassCreateInfo, XRPass> s_CreatePass = XRPass.CreateDefault;
         static readonly XRLayout s_Layout = new XRLayout();
-        public static bool displayActive => false;
-        public static bool isHDRDisplayOutputActive => false;
-        public static bool singlePassAllowed { get; set; } = true;
-        public static FoveatedRenderingCaps foveatedRenderingCaps => FoveatedRenderingCaps.None;
         public static void Initialize(Func<XRPassCreateInfo, XRPass> passAllocator, Shader occlusionMeshPS, Shader mirrorViewPS, Shader occlusionMeshMotionVectorPS = null) { s_CreatePass = passAllocator ?? XRPass.CreateDefault; }
         internal static XRPass CreatePass(XRPassCreateInfo info) => s_CreatePass(info);
         public static XRLayout NewLayout() { s_Layout.Clear(); return s_Layout; }
@@ -78,5 +64,4 @@ namespace UnityEngine.Experimental.Rendering
         public static void Dispose() { }
     }
 
-    [Flags] public enum FoveatedRenderingCaps { None = 0, FoveationImage = 1, NonUniformRaster = 2 }
 }

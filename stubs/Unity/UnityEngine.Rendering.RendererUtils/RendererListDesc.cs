@@ -22,7 +22,6 @@ namespace UnityEngine.Rendering.RendererUtils
         public bool excludeObjectMotionVectors;
         public int layerMask;
         public uint renderingLayerMask;
-        public uint batchLayerMask;
         public int overrideMaterialPassIndex;
         public int overrideShaderPassIndex;
         public CullingResults cullingResult { get; set; }
@@ -30,6 +29,5 @@ namespace UnityEngine.Rendering.RendererUtils
         public ShaderTagId passName { get; set; }
         public ShaderTagId[] passNames { get; set; }
         public bool IsValid() => camera != null;
-        public static RendererListParams ConvertToParameters(in RendererListDesc desc) => RendererListParams.Invalid;
     }
 }

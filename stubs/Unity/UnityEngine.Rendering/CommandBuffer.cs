@@ -32,15 +32,12 @@ namespace UnityEngine.Rendering
         public void SetComputeIntParams(ComputeShader computeShader, string name, params int[] values) { }
         public void SetComputeFloatParam(ComputeShader computeShader, int nameID, float val) { }
         public void SetComputeFloatParam(ComputeShader computeShader, string name, float val) { }
-        public void SetComputeFloatParams(ComputeShader computeShader, int nameID, params float[] values) { }
-        public void SetComputeFloatParams(ComputeShader computeShader, string name, params float[] values) { }
         public void SetComputeVectorParam(ComputeShader computeShader, int nameID, Vector4 val) { }
         public void SetComputeVectorParam(ComputeShader computeShader, string name, Vector4 val) { }
         public void SetComputeVectorArrayParam(ComputeShader computeShader, int nameID, Vector4[] values) { }
         public void SetComputeVectorArrayParam(ComputeShader computeShader, string name, Vector4[] values) { }
         public void SetComputeMatrixParam(ComputeShader computeShader, int nameID, Matrix4x4 val) { }
         public void SetComputeMatrixParam(ComputeShader computeShader, string name, Matrix4x4 val) { }
-        public void SetComputeMatrixArrayParam(ComputeShader computeShader, int nameID, Matrix4x4[] values) { }
         public void SetComputeConstantBufferParam(ComputeShader computeShader, int nameID, ComputeBuffer buffer, int offset, int size) { }
         public void SetComputeConstantBufferParam(ComputeShader computeShader, string name, ComputeBuffer buffer, int offset, int size) { }
         public void SetComputeConstantBufferParam(ComputeShader computeShader, int nameID, GraphicsBuffer buffer, int offset, int size) { }
@@ -187,8 +184,6 @@ namespace UnityEngine.Rendering
         public void CopyTexture(RenderTargetIdentifier src, int srcElement, int srcMip, RenderTargetIdentifier dst, int dstElement, int dstMip) { }
         public void CopyTexture(RenderTargetIdentifier src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight, RenderTargetIdentifier dst, int dstElement, int dstMip, int dstX, int dstY) { }
         public void CopyBuffer(GraphicsBuffer source, GraphicsBuffer dest) { }
-        public void CopyCounterValue(ComputeBuffer src, ComputeBuffer dst, uint dstOffsetBytes) { }
-        public void CopyCounterValue(GraphicsBuffer src, GraphicsBuffer dst, uint dstOffsetBytes) { }
         public void SetBufferData(ComputeBuffer buffer, Array data) => buffer?.SetData(data);
         public void SetBufferData(ComputeBuffer buffer, Array data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) => buffer?.SetData(data, managedBufferStartIndex, graphicsBufferStartIndex, count);
         public void SetBufferData(GraphicsBuffer buffer, Array data) => buffer?.SetData(data);
@@ -197,8 +192,6 @@ namespace UnityEngine.Rendering
         public void SetBufferData<T>(ComputeBuffer buffer, NativeArray<T> data, int nativeBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct => buffer?.SetData(data, nativeBufferStartIndex, graphicsBufferStartIndex, count);
         public void SetBufferData<T>(GraphicsBuffer buffer, NativeArray<T> data) where T : struct => buffer?.SetData(data);
         public void SetBufferData<T>(GraphicsBuffer buffer, NativeArray<T> data, int nativeBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct => buffer?.SetData(data, nativeBufferStartIndex, graphicsBufferStartIndex, count);
-        public void SetBufferCounterValue(ComputeBuffer buffer, uint counterValue) { }
-        public void SetBufferCounterValue(GraphicsBuffer buffer, uint counterValue) { }
         public void GenerateMips(RenderTargetIdentifier rt) { }
         public void GenerateMips(RenderTexture rt) { }
         public void SetRandomWriteTarget(int index, RenderTargetIdentifier rt) { }

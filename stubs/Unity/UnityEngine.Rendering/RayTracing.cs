@@ -8,8 +8,6 @@ namespace UnityEngine.Rendering
 {
     public sealed class RayTracingShader : Object
     {
-        public float maxRecursionDepth => 1;
-        public void SetShaderPass(string passName) { }
         public void SetFloat(int nameID, float val) { }
         public void SetInt(int nameID, int val) { }
         public void SetBool(int nameID, bool val) { }
@@ -19,13 +17,12 @@ namespace UnityEngine.Rendering
         public void SetTexture(int nameID, Texture texture) { }
         public void SetBuffer(int nameID, ComputeBuffer buffer) { }
         public void SetBuffer(int nameID, GraphicsBuffer buffer) { }
-        public void SetAccelerationStructure(int nameID, RayTracingAccelerationStructure accelerationStructure) { }
         public void Dispatch(string rayGenFunctionName, int width, int height, int depth, Camera camera = null) { }
     }
 
     public sealed class RayTracingAccelerationStructure : IDisposable
     {
-        public enum RayTracingModeMask { Nothing = 0, Static = 2, DynamicTransform = 4, DynamicGeometry = 8, Everything = 14 }
+        public enum RayTracingModeMask { Nothing = 0, Static = 2, DynamicTransform = 4, Everything = 14 }
         public enum ManagementMode { Manual = 0, Automatic = 1 }
 
         public struct Settings
@@ -41,8 +38,6 @@ namespace UnityEngine.Rendering
 
         public struct BuildSettings
         {
-            public RayTracingAccelerationStructureBuildFlags buildFlags { get; set; }
-            public Vector3 relativeOrigin { get; set; }
         }
 
         int m_NextHandle;
@@ -59,23 +54,12 @@ namespace UnityEngine.Rendering
         public int AddInstance<T>(in RayTracingMeshInstanceConfig config, T instanceData, int startInstance = 0, int instanceCount = -1) where T : struct => NewInstance();
         public int AddInstance(in RayTracingMeshInstanceConfig config, Matrix4x4 matrix, Matrix4x4? prevMatrix = null, uint id = 0xFFFFFFFF) => NewInstance();
         public int AddInstance(in RayTracingGeometryInstanceConfig config, Matrix4x4 matrix, Matrix4x4? prevMatrix = null, uint id = 0xFFFFFFFF) => NewInstance();
-        public int AddInstances<T>(in RayTracingMeshInstanceConfig config, T[] instanceData, int instanceCount = -1, int startInstance = 0, uint id = 0xFFFFFFFF) where T : unmanaged => NewInstance();
-        public int AddInstances<T>(in RayTracingMeshInstanceConfig config, NativeArray<T> instanceData, int instanceCount = -1, int startInstance = 0, uint id = 0xFFFFFFFF) where T : unmanaged => NewInstance();
-        public int AddInstances<T>(in RayTracingGeometryInstanceConfig config, NativeArray<T> instanceData, int instanceCount = -1, int startInstance = 0, uint id = 0xFFFFFFFF) where T : unmanaged => NewInstance();
         int NewInstance() { int h = ++m_NextHandle; m_Instances.Add(h); return h; }
         public void RemoveInstance(int handle) => m_Instances.Remove(handle);
         public void RemoveInstance(Renderer targetRenderer) { }
-        public void RemoveInstances(int layerMask, RayTracingModeMask rayTracingModeMask) { }
         public void ClearInstances() => m_Instances.Clear();
         public void UpdateInstanceTransform(int handle, Matrix4x4 matrix) { }
         public void UpdateInstanceTransform(Renderer renderer) { }
-        public void UpdateInstanceID(int handle, uint instanceID) { }
-        public void UpdateInstanceMask(int handle, uint mask) { }
-        public void UpdateInstanceMask(Renderer renderer, uint mask) { }
-        public void UpdateInstanceID(Renderer renderer, uint instanceID) { }
-        public void UpdateInstancePropertyBlock(int handle, MaterialPropertyBlock properties) { }
-        public void UpdateInstanceGeometry(int handle) { }
-        public uint GetInstanceCount() => (uint)m_Instances.Count;
         public ulong GetSize() => 0;
         public RayTracingInstanceCullingResults CullInstances(ref RayTracingInstanceCullingConfig cullingConfig) => default;
     }
@@ -149,7 +133,6 @@ namespace UnityEngine.Rendering
         public bool allowOpaqueMaterials;
         public bool allowTransparentMaterials;
         public bool allowAlphaTestedMaterials;
-        public bool allowVisualEffects;
     }
 
     public struct RayTracingInstanceCullingMaterialTest
@@ -168,7 +151,6 @@ namespace UnityEngine.Rendering
     {
         public int renderQueueLowerBound;
         public int renderQueueUpperBound;
-        public string[] optionalShaderKeywords;
     }
 
     public struct RayTracingSubMeshFlagsConfig
@@ -182,20 +164,10 @@ namespace UnityEngine.Rendering
     {
         public string[] optionalDoubleSidedShaderKeywords;
         public bool frontTriangleCounterClockwise;
-        public bool checkDoubleSidedGIMaterial;
-        public bool forceDoubleSided;
     }
 
     public struct RayTracingInstanceCullingResults
     {
-        public RayTracingInstanceMaterialCRC[] materialsCRC;
-        public bool transformsChanged;
-    }
-
-    public struct RayTracingInstanceMaterialCRC
-    {
-        public int instanceID;
-        public int crc;
     }
 
     public struct LODParameters : IEquatable<LODParameters>

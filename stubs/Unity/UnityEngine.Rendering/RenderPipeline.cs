@@ -12,7 +12,6 @@ namespace UnityEngine.Rendering
         protected abstract void Render(ScriptableRenderContext context, Camera[] cameras);
         protected virtual void Render(ScriptableRenderContext context, List<Camera> cameras) => Render(context, cameras.ToArray());
         protected virtual void ProcessRenderRequests<RequestData>(ScriptableRenderContext context, Camera camera, RequestData renderRequest) { }
-        public virtual bool IsRenderRequestSupported<RequestData>(Camera camera, RequestData data) => false;
         protected static void BeginFrameRendering(ScriptableRenderContext context, Camera[] cameras) => RenderPipelineManager.RaiseBeginFrame(context, cameras);
         protected static void EndFrameRendering(ScriptableRenderContext context, Camera[] cameras) => RenderPipelineManager.RaiseEndFrame(context, cameras);
         protected static void BeginContextRendering(ScriptableRenderContext context, List<Camera> cameras) => RenderPipelineManager.RaiseBeginContext(context, cameras);
@@ -32,29 +31,13 @@ namespace UnityEngine.Rendering
         protected virtual void OnValidate() { }
         protected virtual void OnDisable() { }
         public virtual Type pipelineType => null;
-        public virtual string renderPipelineShaderTag => "";
-        public virtual int terrainBrushPassIndex => 0;
-        public virtual string[] renderingLayerMaskNames => null;
-        public virtual string[] prefixedRenderingLayerMaskNames => null;
         public virtual Material defaultMaterial => null;
         public virtual Shader autodeskInteractiveShader => null;
         public virtual Shader autodeskInteractiveTransparentShader => null;
         public virtual Shader autodeskInteractiveMaskedShader => null;
-        public virtual Shader terrainDetailLitShader => null;
-        public virtual Shader terrainDetailGrassShader => null;
-        public virtual Shader terrainDetailGrassBillboardShader => null;
-        public virtual Material defaultParticleMaterial => null;
-        public virtual Material defaultLineMaterial => null;
         public virtual Material defaultTerrainMaterial => null;
         public virtual Material defaultUIMaterial => null;
-        public virtual Material defaultUIOverdrawMaterial => null;
-        public virtual Material defaultUIETC1SupportedMaterial => null;
-        public virtual Material default2DMaterial => null;
-        public virtual Material default2DMaskMaterial => null;
         public virtual Shader defaultShader => null;
-        public virtual Shader defaultSpeedTree7Shader => null;
-        public virtual Shader defaultSpeedTree8Shader => null;
-        public virtual Shader defaultSpeedTree9Shader => null;
     }
 
     public abstract class RenderPipelineAsset<TRenderPipeline> : RenderPipelineAsset where TRenderPipeline : RenderPipeline
@@ -92,8 +75,6 @@ namespace UnityEngine.Rendering
         void Reset() { }
     }
 
-    public interface IRenderPipelineResources : IRenderPipelineGraphicsSettings { }
-
     [Serializable]
     public class RenderPipelineGraphicsSettingsContainer
     {
@@ -126,20 +107,11 @@ namespace UnityEngine.Rendering
 
     public static class GraphicsSettings
     {
-        public static RenderPipelineAsset defaultRenderPipeline { get; set; }
-        public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline != null ? QualitySettings.renderPipeline : defaultRenderPipeline;
         public static bool lightsUseColorTemperature { get; set; }
         public static bool lightsUseLinearIntensity { get; set; }
         public static bool useScriptableRenderPipelineBatching { get; set; }
-        public static bool logWhenShaderIsCompiled { get; set; }
-        public static bool disableBuiltinCustomRenderTextureUpdate { get; set; }
-        public static TransparencySortMode transparencySortMode { get; set; }
-        public static Vector3 transparencySortAxis { get; set; }
         public static uint defaultRenderingLayerMask { get; set; } = 1;
         internal static RenderPipelineGlobalSettings currentGlobalSettings { get; set; }
-        public static void RegisterRenderPipelineSettings<T>(RenderPipelineGlobalSettings settings) where T : RenderPipeline => currentGlobalSettings = settings;
-        public static void UnregisterRenderPipelineSettings<T>() where T : RenderPipeline => currentGlobalSettings = null;
-        public static RenderPipelineGlobalSettings GetSettingsForRenderPipeline<T>() where T : RenderPipeline => currentGlobalSettings;
         public static T GetRenderPipelineSettings<T>() where T : class, IRenderPipelineGraphicsSettings
             => TryGetRenderPipelineSettings(out T s) ? s : null;
         public static bool TryGetRenderPipelineSettings<T>(out T settings) where T : class, IRenderPipelineGraphicsSettings
@@ -149,11 +121,7 @@ namespace UnityEngine.Rendering
             settings = s as T;
             return settings != null;
         }
-        public static bool HasShaderDefine(BuiltinShaderDefine defineHash) => false;
     }
-
-    public enum TransparencySortMode { Default = 0, Perspective = 1, Orthographic = 2, CustomAxis = 3 }
-    public enum BuiltinShaderDefine { UNITY_NO_DXT5nm = 0 }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class SupportedOnRenderPipelineAttribute : Attribute
@@ -174,35 +142,27 @@ namespace UnityEngine.Rendering
         public ReflectionProbeModes reflectionProbeModes { get; set; }
         public LightmapMixedBakeModes defaultMixedLightingModes { get; set; }
         public LightmapMixedBakeModes mixedLightingModes { get; set; } = LightmapMixedBakeModes.IndirectOnly | LightmapMixedBakeModes.Subtractive | LightmapMixedBakeModes.Shadowmask;
-        public LightmapBakeType lightmapBakeTypes { get; set; } = LightmapBakeType.Realtime | LightmapBakeType.Baked | LightmapBakeType.Mixed;
-        public LightmapsMode lightmapsModes { get; set; } = LightmapsMode.CombinedDirectional;
         public bool enlighten { get; set; } = true;
         public bool lightProbeProxyVolumes { get; set; } = true;
         public bool motionVectors { get; set; } = true;
         public bool receiveShadows { get; set; } = true;
         public bool reflectionProbes { get; set; } = true;
         public bool reflectionProbesBlendDistance { get; set; } = true;
-        public bool rendererPriority { get; set; }
         public bool rendersUIOverlay { get; set; }
         public bool overridesEnvironmentLighting { get; set; }
         public bool overridesFog { get; set; }
         public bool overridesRealtimeReflectionProbes { get; set; }
         public bool overridesOtherLightingSettings { get; set; }
-        public bool editableMaterialRenderQueue { get; set; } = true;
         public bool overridesLODBias { get; set; }
         public bool overridesMaximumLODLevel { get; set; }
         public bool overridesEnableLODCrossFade { get; set; }
         public bool rendererProbes { get; set; } = true;
-        public bool particleSystemInstancing { get; set; } = true;
         public bool ambientProbeBaking { get; set; } = true;
         public bool defaultReflectionProbeBaking { get; set; } = true;
         public bool overridesShadowmask { get; set; }
         public bool overridesLightProbeSystem { get; set; }
         public bool supportsHDR { get; set; }
-        public bool supportsClouds { get; set; }
         public bool skyOcclusion { get; set; }
-        public bool autoAmbientProbeBaking { get; set; } = true;
-        public bool autoDefaultReflectionProbeBaking { get; set; } = true;
         public string overrideShadowmaskMessage { get; set; } = "";
         public string overridesLightProbeSystemWarningMessage { get; set; } = "";
     }

@@ -22,7 +22,6 @@ namespace UnityEngine.Rendering
         public LocalKeyword(ComputeShader shader, string name) { m_Name = name; m_Valid = shader != null && name != null; }
         public string name => m_Name;
         public bool isValid => m_Valid;
-        public bool isOverridable => true;
         public bool Equals(LocalKeyword rhs) => m_Name == rhs.m_Name;
         public override bool Equals(object o) => o is LocalKeyword k && Equals(k);
         public override int GetHashCode() => m_Name?.GetHashCode() ?? 0;
@@ -33,7 +32,6 @@ namespace UnityEngine.Rendering
 
     public struct RenderTargetIdentifier : IEquatable<RenderTargetIdentifier>
     {
-        public const int AllDepthSlices = -1;
         BuiltinRenderTextureType m_Type;
         int m_NameID;
         object m_Object;
@@ -97,7 +95,6 @@ namespace UnityEngine.Rendering
         public int indexStart { get; set; }
         public int indexCount { get; set; }
         public int baseVertex { get; set; }
-        public int firstVertex { get; set; }
         public int vertexCount { get; set; }
         public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
         { this = default; this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology; }
@@ -133,11 +130,9 @@ namespace UnityEngine.Rendering
         public bool done => m_Done;
         public bool hasError => m_Error;
         public int layerCount => 0;
-        public int layerDataSize => 0;
         public int width => 0;
         public int height => 0;
         public int depth => 0;
-        public bool forcePlayerLoopUpdate { get; set; }
         public void Update() { }
         public void WaitForCompletion() { }
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct => new NativeArray<T>(0, Allocator.Temp);
@@ -148,7 +143,6 @@ namespace UnityEngine.Rendering
         public static AsyncGPUReadbackRequest Request(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback = null) { var r = AsyncGPUReadbackRequest.Failed(); callback?.Invoke(r); return r; }
         public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback = null) { var r = AsyncGPUReadbackRequest.Failed(); callback?.Invoke(r); return r; }
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null) { var r = AsyncGPUReadbackRequest.Failed(); callback?.Invoke(r); return r; }
-        public static void WaitAllRequests() { }
     }
 
     public struct GraphicsFence
@@ -189,8 +183,6 @@ namespace UnityEngine.Rendering
         public RenderQueueRange(int lowerBound, int upperBound) { this.lowerBound = lowerBound; this.upperBound = upperBound; }
         public int lowerBound { get; set; }
         public int upperBound { get; set; }
-        public const int minimumBound = 0;
-        public const int maximumBound = 5000;
     }
 
     public struct ShadowSplitData
@@ -220,14 +212,10 @@ namespace UnityEngine.Rendering
         public AttachmentDescriptor(GraphicsFormat format) { this = default; graphicsFormat = format; }
         public AttachmentDescriptor(RenderTextureFormat format) { this = default; this.format = format; }
         public void ConfigureTarget(RenderTargetIdentifier target, bool loadExistingContents, bool storeResults) { loadStoreTarget = target; }
-        public void ConfigureResolveTarget(RenderTargetIdentifier target) { resolveTarget = target; }
-        public void ConfigureClear(Color clearColor, float clearDepth = 1f, uint clearStencil = 0) { this.clearColor = clearColor; this.clearDepth = clearDepth; this.clearStencil = clearStencil; loadAction = RenderBufferLoadAction.Clear; }
     }
 
     public struct AttachmentIndexArray
     {
-        public static AttachmentIndexArray Emtpy = default;
-        public const int MaxAttachments = 8;
         int[] m_Values;
         public AttachmentIndexArray(int numAttachments) { m_Values = new int[numAttachments]; Length = numAttachments; }
         public AttachmentIndexArray(int[] attachments) { m_Values = (int[])attachments.Clone(); Length = attachments.Length; }
@@ -243,14 +231,12 @@ namespace UnityEngine.Rendering
         public SubPassFlags flags;
     }
 
-    [Flags] public enum SubPassFlags { None = 0, ReadOnlyDepth = 2, ReadOnlyStencil = 4, ReadOnlyDepthStencil = 6 }
+    [Flags] public enum SubPassFlags { None = 0 }
 
     public struct RenderStateBlock
     {
         public RenderStateBlock(RenderStateMask mask) { this = default; this.mask = mask; }
         public RenderStateMask mask { get; set; }
-        public BlendState blendState { get; set; }
-        public RasterState rasterState { get; set; }
         public DepthState depthState { get; set; }
         public StencilState stencilState { get; set; }
         public int stencilReference { get; set; }

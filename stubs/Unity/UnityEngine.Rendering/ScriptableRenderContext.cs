@@ -12,15 +12,11 @@ namespace UnityEngine.Rendering
         public void ExecuteCommandBuffer(CommandBuffer commandBuffer) { }
         public void ExecuteCommandBufferAsync(CommandBuffer commandBuffer, ComputeQueueType queueType) { }
         public void Submit() { }
-        public bool SubmitForRenderPassValidation() => true;
         public CullingResults Cull(ref ScriptableCullingParameters parameters) => new CullingResults();
         public void SetupCameraProperties(Camera camera, bool stereoSetup = false) { }
         public void SetupCameraProperties(Camera camera, bool stereoSetup, int eye) { }
         public void DrawGizmos(Camera camera, GizmoSubset gizmoSubset) { }
         public void DrawUIOverlay(Camera camera) { }
-        public void DrawSkybox(Camera camera) { }
-        public void DrawRenderers(CullingResults cullingResults, ref DrawingSettings drawingSettings, ref FilteringSettings filteringSettings) { }
-        public void DrawRenderers(CullingResults cullingResults, ref DrawingSettings drawingSettings, ref FilteringSettings filteringSettings, ref RenderStateBlock stateBlock) { }
         public void DrawShadows(ref ShadowDrawingSettings settings) { }
         public RendererList CreateRendererList(RendererListDesc desc) => RendererList.nullRendererList;
         public RendererList CreateRendererList(ref RendererListParams param) => RendererList.nullRendererList;
@@ -30,7 +26,6 @@ namespace UnityEngine.Rendering
         public RendererList CreateShadowRendererList(ref ShadowDrawingSettings settings) => RendererList.nullRendererList;
         public RendererList CreateUIOverlayRendererList(Camera camera) => RendererList.nullRendererList;
         public RendererList CreateUIOverlayRendererList(Camera camera, UISubset uiSubset) => RendererList.nullRendererList;
-        public RendererList CreateGizmoRendererList(Camera camera, GizmoSubset gizmoSubset) => RendererList.nullRendererList;
         public void PrepareRendererListsAsync(List<RendererList> rendererLists) { }
         public RendererListStatus QueryRendererListStatus(RendererList rendererList) => RendererListStatus.kRendererListEmpty;
         public void BeginRenderPass(int width, int height, int samples, NativeArray<AttachmentDescriptor> attachments, int depthAttachmentIndex = -1) { }
@@ -40,7 +35,6 @@ namespace UnityEngine.Rendering
         public void BeginSubPass(NativeArray<int> colors, NativeArray<int> inputs, bool isDepthReadOnly, bool isStencilReadOnly) { }
         public void EndSubPass() { }
         public void EndRenderPass() { }
-        public static void EmitWorldGeometryForSceneView(Camera cam) { }
         public bool Equals(ScriptableRenderContext other) => true;
         public override bool Equals(object obj) => obj is ScriptableRenderContext;
         public override int GetHashCode() => 0;
@@ -48,9 +42,9 @@ namespace UnityEngine.Rendering
         public static bool operator !=(ScriptableRenderContext a, ScriptableRenderContext b) => false;
     }
 
-    [Flags] public enum UISubset { UIToolkit_UGUI = 1, LowLevel = 2, All = -1 }
+    [Flags] public enum UISubset { LowLevel = 2, All = -1 }
 
-    public enum RendererListStatus { kRendererListInvalid = -2, kRendererListProcessing = -1, kRendererListEmpty = 0, kRendererListPopulated = 1 }
+    public enum RendererListStatus { kRendererListProcessing = -1, kRendererListEmpty = 0, kRendererListPopulated = 1 }
 
     public struct RendererList
     {
@@ -61,15 +55,8 @@ namespace UnityEngine.Rendering
     public struct CullingResults : IEquatable<CullingResults>
     {
         public NativeArray<VisibleLight> visibleLights => new NativeArray<VisibleLight>(0, Allocator.Temp);
-        public NativeArray<VisibleLight> visibleOffscreenVertexLights => new NativeArray<VisibleLight>(0, Allocator.Temp);
-        public NativeArray<VisibleReflectionProbe> visibleReflectionProbes => new NativeArray<VisibleReflectionProbe>(0, Allocator.Temp);
-        public int lightIndexCount => 0;
-        public int reflectionProbeIndexCount => 0;
-        public int lightAndReflectionProbeIndexCount => 0;
         public NativeArray<int> GetLightIndexMap(Allocator allocator) => new NativeArray<int>(0, allocator);
         public void SetLightIndexMap(NativeArray<int> lightIndexMap) { }
-        public NativeArray<int> GetReflectionProbeIndexMap(Allocator allocator) => new NativeArray<int>(0, allocator);
-        public void SetReflectionProbeIndexMap(NativeArray<int> lightIndexMap) { }
         public bool GetShadowCasterBounds(int lightIndex, out Bounds outBounds) { outBounds = default; return false; }
         public bool ComputeDirectionalShadowMatricesAndCullingPrimitives(int activeLightIndex, int splitIndex, int splitCount, Vector3 splitRatio, int shadowResolution, float shadowNearPlaneOffset, out Matrix4x4 viewMatrix, out Matrix4x4 projMatrix, out ShadowSplitData shadowSplitData)
         { viewMatrix = Matrix4x4.identity; projMatrix = Matrix4x4.identity; shadowSplitData = default; return false; }
@@ -97,20 +84,7 @@ namespace UnityEngine.Rendering
         public override int GetHashCode() => light == null ? 0 : light.GetHashCode();
     }
 
-    [Flags] public enum VisibleLightFlags { None = 0, IntersectsNearPlane = 1, IntersectsFarPlane = 2, ForcedVisible = 4 }
-
-    public struct VisibleReflectionProbe
-    {
-        public ReflectionProbe reflectionProbe { get; set; }
-        public Texture texture { get; set; }
-        public Bounds bounds { get; set; }
-        public Matrix4x4 localToWorldMatrix { get; set; }
-        public Vector4 hdrData { get; set; }
-        public Vector3 center { get; set; }
-        public float blendDistance { get; set; }
-        public int importance { get; set; }
-        public bool isBoxProjection { get; set; }
-    }
+    [Flags] public enum VisibleLightFlags { None = 0 }
 
     public struct ScriptableCullingParameters
     {
@@ -120,30 +94,14 @@ namespace UnityEngine.Rendering
         public void SetCullingPlane(int index, Plane plane) { m_Planes ??= new Plane[10]; m_Planes[index] = plane; }
         public CullingOptions cullingOptions { get; set; }
         public int cullingMask { get; set; }
-        public ulong sceneMask { get; set; }
-        public uint viewID { get; set; }
-        public int maximumVisibleLights { get; set; }
         public float shadowDistance { get; set; }
-        public float shadowNearPlaneOffset { get; set; }
         public bool isOrthographic { get; set; }
         public float lodBias { get; set; }
         public int maximumLODLevel { get; set; }
-        public float accurateOcclusionThreshold { get; set; }
-        public int maximumPortalCullingJobs { get; set; }
         public Matrix4x4 cullingMatrix { get; set; }
         public Vector3 origin { get; set; }
-        public ReflectionProbeSortingCriteria reflectionProbeSortingCriteria { get; set; }
-        public Matrix4x4 stereoViewMatrix { get; set; }
-        public Matrix4x4 stereoProjectionMatrix { get; set; }
-        public float stereoSeparationDistance { get; set; }
-        public int numIterationsEnclosingSphere { get; set; }
-        public float conservativeEnclosingSphere { get; set; }
         float[] m_LayerCullDistances;
-        public float GetLayerCullingDistance(int layerIndex) => m_LayerCullDistances == null ? 0f : m_LayerCullDistances[layerIndex];
-        public void SetLayerCullingDistance(int layerIndex, float distance) { m_LayerCullDistances ??= new float[32]; m_LayerCullDistances[layerIndex] = distance; }
     }
-
-    public enum ReflectionProbeSortingCriteria { None = 0, Importance = 1, Size = 2, ImportanceThenSize = 3 }
 
     public struct DrawingSettings
     {
@@ -151,16 +109,12 @@ namespace UnityEngine.Rendering
         ShaderTagId[] m_Passes;
         public DrawingSettings(ShaderTagId shaderPassName, SortingSettings sortingSettings) { this = default; this.sortingSettings = sortingSettings; SetShaderPassName(0, shaderPassName); enableInstancing = true; }
         public SortingSettings sortingSettings { get; set; }
-        public PerObjectData perObjectData { get; set; }
         public bool enableDynamicBatching { get; set; }
         public bool enableInstancing { get; set; }
         public Material overrideMaterial { get; set; }
         public Shader overrideShader { get; set; }
         public int overrideMaterialPassIndex { get; set; }
         public int overrideShaderPassIndex { get; set; }
-        public int mainLightIndex { get; set; }
-        public int lodCrossFadeStencilMask { get; set; }
-        public ShaderTagId GetShaderPassName(int index) => m_Passes == null ? default : m_Passes[index];
         public void SetShaderPassName(int index, ShaderTagId shaderPassName) { m_Passes ??= new ShaderTagId[maxShaderPasses]; m_Passes[index] = shaderPassName; }
     }
 
@@ -169,12 +123,8 @@ namespace UnityEngine.Rendering
         public SortingSettings(Camera camera) { this = default; criteria = SortingCriteria.CommonOpaque; }
         public Matrix4x4 worldToCameraMatrix { get; set; }
         public Vector3 cameraPosition { get; set; }
-        public Vector3 customAxis { get; set; }
         public SortingCriteria criteria { get; set; }
-        public DistanceMetric distanceMetric { get; set; }
     }
-
-    public enum DistanceMetric { Perspective = 0, Orthographic = 1, CustomAxis = 2 }
 
     public struct FilteringSettings
     {
@@ -190,9 +140,7 @@ namespace UnityEngine.Rendering
         public RenderQueueRange renderQueueRange { get; set; }
         public int layerMask { get; set; }
         public uint renderingLayerMask { get; set; }
-        public uint batchLayerMask { get; set; }
         public bool excludeMotionVectorObjects { get; set; }
-        public bool forceAllMotionVectorObjects { get; set; }
         public SortingLayerRange sortingLayerRange { get; set; }
     }
 
@@ -225,8 +173,5 @@ namespace UnityEngine.Rendering
         public DrawingSettings drawSettings;
         public FilteringSettings filteringSettings;
         public ShaderTagId tagName;
-        public bool isPassTagName;
-        public NativeArray<ShaderTagId>? tagValues;
-        public NativeArray<RenderStateBlock>? stateBlocks;
     }
 }

@@ -40,8 +40,8 @@ namespace UnityEngine.Rendering
 
     // ---- adaptive probe volumes ----
     public enum ProbeVolumeSHBands { SphericalHarmonicsL1 = 1, SphericalHarmonicsL2 = 2 }
-    public enum ProbeVolumeTextureMemoryBudget { MemoryBudgetLow = 512, MemoryBudgetMedium = 1024, MemoryBudgetHigh = 2048 }
-    public enum ProbeVolumeBlendingTextureMemoryBudget { MemoryBudgetLow = 128, MemoryBudgetMedium = 256, MemoryBudgetHigh = 512 }
+    public enum ProbeVolumeTextureMemoryBudget { MemoryBudgetMedium = 1024 }
+    public enum ProbeVolumeBlendingTextureMemoryBudget { MemoryBudgetMedium = 256 }
 
     public interface IProbeVolumeEnabledRenderPipeline
     {
@@ -102,8 +102,6 @@ namespace UnityEngine.Rendering
         static readonly DebugManager s_Instance = new DebugManager();
         public static DebugManager instance => s_Instance;
         public bool enableRuntimeUI { get; set; }
-        public bool displayRuntimeUI { get; set; }
-        public bool isAnyDebugUIActive => false;
     }
 
     public class DebugUI
@@ -111,20 +109,17 @@ namespace UnityEngine.Rendering
         public abstract class Widget
         {
             public string displayName { get; set; }
-            public string queryPath { get; set; }
         }
         public class Value : Widget
         {
             public Func<object> getter { get; set; }
             public float refreshRate = 0.1f;
-            public string formatString;
             public virtual object GetValue() => getter?.Invoke();
         }
         public class ValueTuple : Widget
         {
             public Value[] values;
             public int numElements => values?.Length ?? 0;
-            public Func<int> pinnedElementIndex;
         }
     }
 
@@ -133,7 +128,6 @@ namespace UnityEngine.Rendering
     {
         public ProfilingSampler(string name) { this.name = name; }
         public string name { get; }
-        public bool enableRecording { get; set; }
         public static ProfilingSampler Get<TEnum>(TEnum marker) where TEnum : Enum => new ProfilingSampler(marker.ToString());
         public void Begin(CommandBuffer cmd) { }
         public void End(CommandBuffer cmd) { }
@@ -141,22 +135,17 @@ namespace UnityEngine.Rendering
 
     // ---- dynamic resolution ----
     public enum DynamicResolutionType : byte { Software = 0, Hardware = 1 }
-    public enum DynamicResUpscaleFilter : byte { CatmullRom = 0, ContrastAdaptiveSharpen = 2, EdgeAdaptiveScalingUpres = 3, TAAU = 4 }
+    public enum DynamicResUpscaleFilter : byte { CatmullRom = 0 }
 
     [Serializable]
     public struct GlobalDynamicResolutionSettings
     {
         public bool enabled;
-        public bool useMipBias;
         public float maxPercentage;
         public float minPercentage;
         public DynamicResolutionType dynResType;
-        public DynamicResUpscaleFilter upsampleFilter;
         public bool forceResolution;
         public float forcedPercentage;
-        public float lowResTransparencyMinimumThreshold;
-        public float rayTracingHalfResThreshold;
-        public static GlobalDynamicResolutionSettings NewDefault() => new GlobalDynamicResolutionSettings { maxPercentage = 100f, minPercentage = 100f, forcedPercentage = 100f };
     }
 
     public class DynamicResolutionHandler
@@ -166,29 +155,20 @@ namespace UnityEngine.Rendering
         GlobalDynamicResolutionSettings m_Settings;
         float m_Scale = 1f;
         public DynamicResUpscaleFilter filter { get; set; }
-        public Vector2Int finalViewport { get; set; }
-        public bool runUpscalerFilterOnFullResolution { get; set; }
         public void Update(GlobalDynamicResolutionSettings settings, Action OnResolutionChange = null)
         {
             m_Settings = settings;
             float pct = settings.enabled ? (settings.forceResolution ? settings.forcedPercentage : settings.maxPercentage) : 100f;
             m_Scale = Mathf.Clamp(pct / 100f, 0.01f, 1f);
         }
-        public bool DynamicResolutionEnabled() => m_Settings.enabled;
         public bool HardwareDynamicResIsEnabled() => false;
-        public bool SoftwareDynamicResIsEnabled() => m_Settings.enabled && m_Settings.dynResType == DynamicResolutionType.Software;
         public bool RequestsHardwareDynamicResolution() => m_Settings.enabled && m_Settings.dynResType == DynamicResolutionType.Hardware;
         public float GetResolvedScale() => m_Settings.enabled ? m_Scale : 1f;
-        public Vector2 GetResolvedScale2D() => new Vector2(GetResolvedScale(), GetResolvedScale());
-        public Vector2Int GetScaledSize(Vector2Int size) => ApplyScalesOnSize(size);
         public Vector2Int ApplyScalesOnSize(Vector2Int size)
         {
             float s = GetResolvedScale();
             return new Vector2Int(Math.Max(1, Mathf.CeilToInt(size.x * s)), Math.Max(1, Mathf.CeilToInt(size.y * s)));
         }
-        public void SetCurrentCameraRequest(bool cameraRequest) { }
-        public static void SetDynamicResScaler(Func<float> scaler, int scalerType = 0) { }
-        public static void UpdateAndUseCamera(Camera camera, GlobalDynamicResolutionSettings? settings = null, Action OnResolutionChange = null) { if (settings.HasValue) s_Instance.Update(settings.Value); }
     }
 }
 

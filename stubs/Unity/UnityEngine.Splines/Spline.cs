@@ -31,7 +31,6 @@ namespace UnityEngine.Splines
         public bool Closed { get => m_Closed; set => m_Closed = value; }
         public int Count => m_Knots.Count;
         public BezierKnot this[int index] { get => m_Knots[index]; set => m_Knots[index] = value; }
-        public IEnumerable<BezierKnot> Knots => m_Knots;
         public void Add(BezierKnot knot) => m_Knots.Add(knot);
         public void Insert(int index, BezierKnot knot) => m_Knots.Insert(index, knot);
         public void RemoveAt(int index) => m_Knots.RemoveAt(index);
@@ -124,7 +123,6 @@ namespace UnityEngine.Splines
     {
         public static float3 EvaluatePosition(Spline spline, float t) => spline.EvaluatePosition(t);
         public static float3 EvaluateTangent(Spline spline, float t) => spline.EvaluateTangent(t);
-        public static float CalculateLength(Spline spline, float4x4 transform) => spline.GetLength();
 
         /// <summary>Walks `relativeDistance` along the spline from normalized time `fromT`; returns the point reached.</summary>
         public static float3 GetPointAtLinearDistance(Spline spline, float fromT, float relativeDistance, out float resultPointT)
@@ -146,7 +144,6 @@ namespace UnityEngine.Splines
     public class SplineAnimate : MonoBehaviour
     {
         public SplineContainer Container { get; set; }
-        public bool PlayOnAwake { get; set; } = true;
         public float Duration { get; set; } = 1f;
         public float NormalizedTime { get; set; }
         public float ElapsedTime { get => NormalizedTime * Duration; set => NormalizedTime = Duration <= 0f ? 0f : value / Duration; }

@@ -4,13 +4,12 @@ using System;
 
 namespace UnityEngine.Video
 {
-    public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2, APIOnly = 3 }
-    public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
+    public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2 }
+    public enum VideoRenderMode { CameraFarPlane = 0, RenderTexture = 2 }
     public enum VideoSource { VideoClip = 0, Url = 1 }
 
     public sealed class VideoClip : Object
     {
-        public string originalPath => name;
         public ulong frameCount => 0;
         public double frameRate => 30.0;
         public double length => 0.0;
@@ -35,13 +34,9 @@ namespace UnityEngine.Video
         public string url { get => m_Url; set { m_Url = value; source = VideoSource.Url; m_Prepared = false; } }
         public VideoRenderMode renderMode { get; set; } = VideoRenderMode.CameraFarPlane;
         public RenderTexture targetTexture { get; set; }
-        public Camera targetCamera { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
         public bool isLooping { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool waitForFirstFrame { get; set; } = true;
-        public bool skipOnDrop { get; set; } = true;
-        public float playbackSpeed { get; set; } = 1f;
         public bool isPrepared => m_Prepared;
         public bool isPlaying => m_Playing;
         public bool isPaused => m_Paused;
@@ -70,9 +65,6 @@ namespace UnityEngine.Video
         }
         public void Pause() { if (m_Playing) m_Paused = true; }
         public void Stop() { m_Playing = false; m_Paused = false; m_Prepared = false; time = 0; frame = 0; }
-        public void StepForward() { }
-        public void SetDirectAudioMute(ushort trackIndex, bool mute) { }
-        public void SetDirectAudioVolume(ushort trackIndex, float volume) { }
         internal void RaiseUnused() { errorReceived?.Invoke(this, null); frameReady?.Invoke(this, 0); }
     }
 }

@@ -9,15 +9,13 @@ namespace UnityEngine
 {
     public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, MotionVectors = 4 }
 
     public sealed class Camera : Behaviour
     {
         public enum StereoscopicEye { Left = 0, Right = 1 }
         public enum MonoOrStereoscopicEye { Left = 0, Right = 1, Mono = 2 }
-        public enum GateFitMode { Vertical = 1, Horizontal = 2, Fill = 3, Overscan = 4, None = 0 }
-        public enum FieldOfViewAxis { Vertical = 0, Horizontal = 1 }
+        public enum GateFitMode { Vertical = 1, Horizontal = 2, Fill = 3, None = 0 }
 
         public struct GateFitParameters
         {
@@ -42,7 +40,6 @@ namespace UnityEngine
             }
         }
         public static Camera current => null;
-        public static int allCamerasCount => GetAllCameras(null);
         public static Camera[] allCameras { get { var r = new List<Camera>(); foreach (Camera c in FindObjectsOfType<Camera>()) if (c.isActiveAndEnabled) r.Add(c); return r.ToArray(); } }
         public static int GetAllCameras(Camera[] cameras)
         {
@@ -60,44 +57,24 @@ namespace UnityEngine
         public float orthographicSize { get => m_OrthoSize; set => m_OrthoSize = value; }
         public float depth { get; set; }
         public float aspect { get => m_Aspect ?? (pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight); set => m_Aspect = value; }
-        public void ResetAspect() => m_Aspect = null;
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public ulong overrideSceneCullingMask { get; set; }
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public CameraType cameraType { get; set; } = CameraType.Game;
         public DepthTextureMode depthTextureMode { get; set; }
-        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
-        public RenderingPath actualRenderingPath => RenderingPath.Forward;
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
         public bool allowDynamicResolution { get; set; }
-        public bool forceIntoRenderTexture { get; set; }
         public bool useOcclusionCulling { get; set; } = true;
-        public bool usePhysicalProperties { get; set; }
         public float focalLength { get; set; } = 50f;
         public Vector2 sensorSize { get; set; } = new Vector2(36f, 24f);
-        public Vector2 lensShift { get; set; }
-        public GateFitMode gateFit { get; set; } = GateFitMode.Horizontal;
-        public float focusDistance { get; set; } = 10f;
         public int iso { get; set; } = 200;
         public float shutterSpeed { get; set; } = 0.005f;
         public float aperture { get; set; } = 16f;
-        public int bladeCount { get; set; } = 5;
         public Vector2 curvature { get; set; } = new Vector2(2f, 11f);
-        public float barrelClipping { get; set; } = 0.25f;
-        public float anamorphism { get; set; }
         public RenderTexture targetTexture { get; set; }
-        public int targetDisplay { get; set; }
-        public float stereoSeparation { get; set; } = 0.022f;
-        public float stereoConvergence { get; set; } = 10f;
         public bool stereoEnabled => false;
-        public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
-        public MonoOrStereoscopicEye stereoActiveEye => MonoOrStereoscopicEye.Mono;
-        public OpaqueSortMode opaqueSortMode { get; set; }
-        public TransparencySortMode transparencySortMode { get; set; }
-        public Vector3 transparencySortAxis { get; set; } = new Vector3(0f, 0f, 1f);
         public float[] layerCullDistances { get; set; } = new float[32];
         public bool layerCullSpherical { get; set; }
         public uint renderingLayerMask { get; set; } = 0xFFFFFFFF;
@@ -114,8 +91,6 @@ namespace UnityEngine
         }
         public int pixelWidth => Mathf.RoundToInt(pixelRect.width);
         public int pixelHeight => Mathf.RoundToInt(pixelRect.height);
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
         float TargetWidth() => targetTexture != null ? targetTexture.width : Screen.width;
         float TargetHeight() => targetTexture != null ? targetTexture.height : Screen.height;
 
@@ -124,7 +99,6 @@ namespace UnityEngine
             get => m_WorldToCamera ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
             set => m_WorldToCamera = value;
         }
-        public void ResetWorldToCameraMatrix() => m_WorldToCamera = null;
         public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
         public Matrix4x4 projectionMatrix
         {
@@ -136,19 +110,10 @@ namespace UnityEngine
             }
             set => m_Projection = value;
         }
-        public Matrix4x4 nonJitteredProjectionMatrix { get => projectionMatrix; set { } }
-        public bool useJitteredProjectionMatrixForTransparentRendering { get; set; } = true;
-        public void ResetProjectionMatrix() => m_Projection = null;
         public Matrix4x4 cullingMatrix { get => m_CullingMatrix ?? projectionMatrix * worldToCameraMatrix; set => m_CullingMatrix = value; }
-        public void ResetCullingMatrix() => m_CullingMatrix = null;
 
-        public Matrix4x4 GetStereoViewMatrix(StereoscopicEye eye) => m_StereoView[(int)eye];
         public void SetStereoViewMatrix(StereoscopicEye eye, Matrix4x4 matrix) => m_StereoView[(int)eye] = matrix;
-        public Matrix4x4 GetStereoProjectionMatrix(StereoscopicEye eye) => m_StereoProj[(int)eye];
         public void SetStereoProjectionMatrix(StereoscopicEye eye, Matrix4x4 matrix) => m_StereoProj[(int)eye] = matrix;
-        public Matrix4x4 GetStereoNonJitteredProjectionMatrix(StereoscopicEye eye) => m_StereoProj[(int)eye];
-        public void ResetStereoViewMatrices() { }
-        public void ResetStereoProjectionMatrices() { }
 
         // ---- conversions ----
         public Vector3 WorldToViewportPoint(Vector3 position) => WorldToViewportPoint(position, MonoOrStereoscopicEye.Mono);
@@ -176,8 +141,6 @@ namespace UnityEngine
             else { float t = Mathf.Approximately(dir.z, 0f) ? 0f : (-position.z - nearView.z) / dir.z; view = nearView + dir * t; if (Mathf.Approximately(nearView.z, 0f)) view = nearView; }
             return cameraToWorldMatrix.MultiplyPoint3x4(view);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-        public Vector3 ScreenToWorldPoint(Vector3 position, MonoOrStereoscopicEye eye) => ScreenToWorldPoint(position);
         public Ray ViewportPointToRay(Vector3 pos) => ViewportPointToRay(pos, MonoOrStereoscopicEye.Mono);
         public Ray ViewportPointToRay(Vector3 pos, MonoOrStereoscopicEye eye)
         {
@@ -190,9 +153,7 @@ namespace UnityEngine
         public Ray ScreenPointToRay(Vector2 pos) => ScreenPointToRay((Vector3)pos);
 
         public static float FocalLengthToFieldOfView(float focalLength, float sensorSize) => focalLength <= 0f ? 0f : 2f * Mathf.Atan(sensorSize * 0.5f / focalLength) * Mathf.Rad2Deg;
-        public static float FieldOfViewToFocalLength(float fieldOfView, float sensorSize) => sensorSize * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
         public static float VerticalToHorizontalFieldOfView(float verticalFieldOfView, float aspectRatio) => 2f * Mathf.Atan(Mathf.Tan(verticalFieldOfView * Mathf.Deg2Rad * 0.5f) * aspectRatio) * Mathf.Rad2Deg;
-        public static float HorizontalToVerticalFieldOfView(float horizontalFieldOfView, float aspectRatio) => 2f * Mathf.Atan(Mathf.Tan(horizontalFieldOfView * Mathf.Deg2Rad * 0.5f) / aspectRatio) * Mathf.Rad2Deg;
         public static void CalculateProjectionMatrixFromPhysicalProperties(out Matrix4x4 output, float focalLength, Vector2 sensorSize, Vector2 lensShift, float nearClip, float farClip, GateFitParameters gateFitParameters = default)
             => output = Matrix4x4.Perspective(FocalLengthToFieldOfView(focalLength, sensorSize.y), sensorSize.x / sensorSize.y, nearClip, farClip);
         public void CalculateFrustumCorners(Rect viewport, float z, MonoOrStereoscopicEye eye, Vector3[] outCorners)
@@ -215,7 +176,6 @@ namespace UnityEngine
 
         public void Render() { }
         public void RenderDontRestore() { }
-        public void RenderWithShader(Shader shader, string replacementTag) { }
         public bool RenderToCubemap(RenderTexture cubemap, int faceMask = 63) => false;
         public bool RenderToCubemap(Cubemap cubemap, int faceMask = 63) => false;
         public void CopyFrom(Camera other)
@@ -227,19 +187,9 @@ namespace UnityEngine
             transform.position = other.transform.position; transform.rotation = other.transform.rotation;
         }
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) { }
-        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { }
-        public void RemoveCommandBuffers(CameraEvent evt) { }
-        public void RemoveAllCommandBuffers() { }
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => Array.Empty<CommandBuffer>();
-        public bool TryGetCullingParameters_ForStereo() => false;
-        public void SubmitRenderRequest<RequestData>(RequestData renderRequest) { }
-        public void SetReplacementShader(Shader shader, string replacementTag) { }
-        public void ResetReplacementShader() { }
         public void SetTargetBuffers(RenderBuffer colorBuffer, RenderBuffer depthBuffer) { }
         public void SetTargetBuffers(RenderBuffer[] colorBuffer, RenderBuffer depthBuffer) { }
     }
-
-    public enum StereoTargetEyeMask { None = 0, Left = 1, Right = 2, Both = 3 }
 
     public static partial class GeometryUtility
     {

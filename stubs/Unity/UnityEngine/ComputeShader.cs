@@ -27,9 +27,7 @@ namespace UnityEngine
         public bool HasKernel(string name) => true;
         public void GetKernelThreadGroupSizes(int kernelIndex, out uint x, out uint y, out uint z) { x = 8; y = 8; z = 1; }
         public bool IsSupported(int kernelIndex) => true;
-        public LocalKeywordSpace keywordSpace => new LocalKeywordSpace();
         public string[] shaderKeywords { get { lock (m_Keywords) return new List<string>(m_Keywords).ToArray(); } set { lock (m_Keywords) { m_Keywords.Clear(); if (value != null) foreach (string k in value) m_Keywords.Add(k); } } }
-        public LocalKeyword[] enabledKeywords { get { var r = new List<LocalKeyword>(); foreach (string k in shaderKeywords) r.Add(new LocalKeyword(this, k)); return r.ToArray(); } }
         public void EnableKeyword(string keyword) { lock (m_Keywords) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { lock (m_Keywords) m_Keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { lock (m_Keywords) return m_Keywords.Contains(keyword); }
@@ -52,29 +50,15 @@ namespace UnityEngine
         public void SetVector(string name, Vector4 val) => SetVector(Shader.PropertyToID(name), val);
         public void SetMatrix(int nameID, Matrix4x4 val) => m_Props.Set(nameID, val);
         public void SetMatrix(string name, Matrix4x4 val) => SetMatrix(Shader.PropertyToID(name), val);
-        public void SetFloats(int nameID, params float[] values) => m_Props.Set(nameID, values);
-        public void SetFloats(string name, params float[] values) => SetFloats(Shader.PropertyToID(name), values);
-        public void SetInts(int nameID, params int[] values) => m_Props.Set(nameID, values);
-        public void SetInts(string name, params int[] values) => SetInts(Shader.PropertyToID(name), values);
-        public void SetVectorArray(int nameID, Vector4[] values) => m_Props.Set(nameID, values);
-        public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
-        public void SetMatrixArray(int nameID, Matrix4x4[] values) => m_Props.Set(nameID, values);
-        public void SetMatrixArray(string name, Matrix4x4[] values) => SetMatrixArray(Shader.PropertyToID(name), values);
         public void SetTexture(int kernelIndex, int nameID, Texture texture) => m_Props.Set(nameID, texture);
         public void SetTexture(int kernelIndex, string name, Texture texture) => SetTexture(kernelIndex, Shader.PropertyToID(name), texture);
         public void SetTexture(int kernelIndex, int nameID, Texture texture, int mipLevel) => m_Props.Set(nameID, texture);
         public void SetTexture(int kernelIndex, string name, Texture texture, int mipLevel) => SetTexture(kernelIndex, Shader.PropertyToID(name), texture);
         public void SetTexture(int kernelIndex, int nameID, RenderTexture texture, int mipLevel, RenderTextureSubElement element) => m_Props.Set(nameID, (Texture)texture);
-        public void SetTextureFromGlobal(int kernelIndex, int nameID, int globalTextureNameID) { }
-        public void SetTextureFromGlobal(int kernelIndex, string name, string globalTextureName) { }
         public void SetBuffer(int kernelIndex, int nameID, ComputeBuffer buffer) => m_Props.Set(nameID, buffer);
         public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) => SetBuffer(kernelIndex, Shader.PropertyToID(name), buffer);
         public void SetBuffer(int kernelIndex, int nameID, GraphicsBuffer buffer) => m_Props.Set(nameID, buffer);
         public void SetBuffer(int kernelIndex, string name, GraphicsBuffer buffer) => SetBuffer(kernelIndex, Shader.PropertyToID(name), buffer);
-        public void SetConstantBuffer(int nameID, ComputeBuffer buffer, int offset, int size) => m_Props.Set(nameID, buffer);
-        public void SetConstantBuffer(string name, ComputeBuffer buffer, int offset, int size) => SetConstantBuffer(Shader.PropertyToID(name), buffer, offset, size);
-        public void SetConstantBuffer(int nameID, GraphicsBuffer buffer, int offset, int size) => m_Props.Set(nameID, buffer);
-        public void SetConstantBuffer(string name, GraphicsBuffer buffer, int offset, int size) => SetConstantBuffer(Shader.PropertyToID(name), buffer, offset, size);
         public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
         public void DispatchIndirect(int kernelIndex, ComputeBuffer argsBuffer, uint argsOffset = 0) { }
         public void DispatchIndirect(int kernelIndex, GraphicsBuffer argsBuffer, uint argsOffset = 0) { }

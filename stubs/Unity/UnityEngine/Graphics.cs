@@ -9,10 +9,6 @@ namespace UnityEngine
 {
     public sealed class Graphics
     {
-        public static RenderBuffer activeColorBuffer => default;
-        public static RenderBuffer activeDepthBuffer => default;
-        public static GraphicsTier activeTier { get; set; } = GraphicsTier.Tier3;
-        public static bool preserveFramebufferAlpha => false;
         public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
         public static void ExecuteCommandBufferAsync(CommandBuffer buffer, ComputeQueueType queueType) { }
         public static void Blit(Texture source, RenderTexture dest) { }
@@ -24,7 +20,6 @@ namespace UnityEngine
         public static void CopyTexture(Texture src, int srcElement, Texture dst, int dstElement) { }
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip) { }
         public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight, Texture dst, int dstElement, int dstMip, int dstX, int dstY) { }
-        public static bool ConvertTexture(Texture src, Texture dst) => false;
         public static void CopyBuffer(GraphicsBuffer source, GraphicsBuffer dest) { }
         public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
         public static void SetRenderTarget(RenderTexture rt, int mipLevel) { RenderTexture.active = rt; }
@@ -52,18 +47,12 @@ namespace UnityEngine
         public static void DrawProcedural(Material material, Bounds bounds, MeshTopology topology, int vertexCount, int instanceCount = 1, Camera camera = null, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0) { }
         public static void DrawProceduralIndirect(Material material, Bounds bounds, MeshTopology topology, GraphicsBuffer bufferWithArgs, int argsOffset = 0, Camera camera = null, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat = null, int pass = -1) { }
-        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld, Matrix4x4? prevObjectToWorld = null) { }
-        public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, T[] instanceData, int instanceCount = -1, int startInstance = 0) where T : unmanaged { }
-        public static void RenderMeshIndirect(in RenderParams rparams, Mesh mesh, GraphicsBuffer commandBuffer, int commandCount = 1, int startCommand = 0) { }
-        public static void RenderPrimitives(in RenderParams rparams, MeshTopology topology, int vertexCount, int instanceCount = 1) { }
     }
 
     public static class FrameDebugger
     {
         public static bool enabled => false;
     }
-
-    public enum GraphicsTier { Tier1 = 0, Tier2 = 1, Tier3 = 2 }
 
     public struct RenderTargetSetup
     {
@@ -79,13 +68,10 @@ namespace UnityEngine
         public RenderParams(Material mat) { this = default; material = mat; layer = 0; renderingLayerMask = 1; worldBounds = new Bounds(Vector3.zero, Vector3.zero); shadowCastingMode = ShadowCastingMode.On; receiveShadows = true; }
         public int layer { get; set; }
         public uint renderingLayerMask { get; set; }
-        public int rendererPriority { get; set; }
         public Bounds worldBounds { get; set; }
         public Camera camera { get; set; }
         public MotionVectorGenerationMode motionVectorMode { get; set; }
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; }
         public Material material { get; set; }
-        public MaterialPropertyBlock matProps { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; }
@@ -93,30 +79,13 @@ namespace UnityEngine
 
     public static class GL
     {
-        public static bool wireframe { get; set; }
-        public static bool sRGBWrite { get; set; }
-        public static bool invertCulling { get; set; }
-        public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
-        public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1, LINE_STRIP = 2;
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f) { }
-        public static void ClearWithSkybox(bool clearDepth, Camera camera) { }
         public static void Flush() { }
-        public static void IssuePluginEvent(IntPtr callback, int eventID) { }
-        public static void InvalidateState() { }
-        public static void PushMatrix() { }
-        public static void PopMatrix() { }
-        public static void LoadIdentity() { }
-        public static void LoadOrtho() { }
-        public static void LoadPixelMatrix() { }
-        public static void LoadProjectionMatrix(Matrix4x4 mat) { }
-        public static void MultMatrix(Matrix4x4 m) { }
         public static void Viewport(Rect pixelRect) { }
         public static void Begin(int mode) { }
         public static void End() { }
         public static void Vertex(Vector3 v) { }
-        public static void Vertex3(float x, float y, float z) { }
         public static void Color(Color c) { }
-        public static void TexCoord(Vector3 v) { }
         public static void TexCoord2(float x, float y) { }
 
         /// <summary>Graphics API projection: D3D-style clip space (z in [0,1], reversed), y flipped when rendering into a texture.</summary>
@@ -148,7 +117,6 @@ namespace UnityEngine
         public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
         static readonly Dictionary<string, TextureMipmapLimitSettings> s_MipLimits = new Dictionary<string, TextureMipmapLimitSettings>();
         public static void SetTextureMipmapLimitSettings(string groupName, TextureMipmapLimitSettings textureMipmapLimitSettings) => s_MipLimits[groupName] = textureMipmapLimitSettings;
-        public static TextureMipmapLimitSettings GetTextureMipmapLimitSettings(string groupName) => s_MipLimits.TryGetValue(groupName, out var s) ? s : default;
     }
 
     public struct TextureMipmapLimitSettings
@@ -156,7 +124,7 @@ namespace UnityEngine
         public TextureMipmapLimitBiasMode limitBiasMode { get; set; }
         public int limitBias { get; set; }
     }
-    public enum TextureMipmapLimitBiasMode { OffsetGlobalLimit = 0, OverrideGlobalLimit = 1 }
+    public enum TextureMipmapLimitBiasMode { OffsetGlobalLimit = 0 }
 
     public sealed class ReflectionProbe : Behaviour
     {
@@ -168,7 +136,6 @@ namespace UnityEngine
         public bool hdr { get; set; } = true;
         public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
         public Vector3 center { get; set; }
-        public bool boxProjection { get; set; }
         public int importance { get; set; } = 1;
         public float intensity { get; set; } = 1f;
         public float blendDistance { get; set; } = 1f;
@@ -177,18 +144,11 @@ namespace UnityEngine
         public float shadowDistance { get; set; } = 100f;
         public Color backgroundColor { get; set; }
         public int cullingMask { get; set; } = -1;
-        public bool renderDynamicObjects { get; set; }
         public Texture bakedTexture { get; set; }
         public Texture customBakedTexture { get; set; }
         public RenderTexture realtimeTexture { get; set; }
         public Texture texture => realtimeTexture != null ? (Texture)realtimeTexture : bakedTexture != null ? bakedTexture : customBakedTexture;
-        public Vector4 textureHDRDecodeValues => new Vector4(1f, 1f, 0f, 0f);
         public Bounds bounds => new Bounds(transform.position + center, size);
-        public int RenderProbe() => RenderProbe(null);
-        public int RenderProbe(RenderTexture targetTexture) => 0;
-        public bool IsFinishedRendering(int renderId) => true;
         public void Reset() { }
-        public static Texture defaultTexture => null;
-        public static Vector4 defaultTextureHDRDecodeValues => new Vector4(1f, 1f, 0f, 0f);
     }
 }

@@ -84,9 +84,17 @@ namespace UnityEngine
         [Flags]
         public enum Target
         {
-            Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32, Append = 64, Counter = 128,
-            IndirectArguments = 256, Constant = 512,
-        }
+            Vertex = 1,
+            Index = 2,
+            CopySource = 4,
+            CopyDestination = 8,
+            Structured = 16,
+            Raw = 32,
+            Append = 64,
+            Counter = 128,
+            IndirectArguments = 256,
+            Constant = 512,
+}
 
         [Flags]
         public enum UsageFlags { None = 0, LockBufferForWrite = 1 }
@@ -99,16 +107,6 @@ namespace UnityEngine
             public uint instanceCount { get; set; }
             public uint startIndex { get; set; }
             public uint baseVertexIndex { get; set; }
-            public uint startInstance { get; set; }
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        public struct IndirectDrawArgs
-        {
-            public const int size = 16;
-            public uint vertexCountPerInstance { get; set; }
-            public uint instanceCount { get; set; }
-            public uint startVertex { get; set; }
             public uint startInstance { get; set; }
         }
 
@@ -136,9 +134,6 @@ namespace UnityEngine
         public void Release() { m_Valid = false; }
         public void Dispose() { m_Valid = false; }
         public IntPtr GetNativeBufferPtr() => IntPtr.Zero;
-        public void SetCounterValue(uint counterValue) { }
-        public static void CopyCount(GraphicsBuffer src, GraphicsBuffer dst, int dstOffsetBytes) { }
-        public static void CopyCount(ComputeBuffer src, GraphicsBuffer dst, int dstOffsetBytes) { }
 
         public void SetData(Array data) => m_Bytes.Write(data, 0, 0, -1);
         public void SetData<T>(List<T> data) where T : struct => m_Bytes.Write(data, 0, 0, data.Count);
@@ -178,8 +173,6 @@ namespace UnityEngine
         public void Release() { m_Valid = false; }
         public void Dispose() { m_Valid = false; }
         public IntPtr GetNativeBufferPtr() => IntPtr.Zero;
-        public void SetCounterValue(uint counterValue) { }
-        public static void CopyCount(ComputeBuffer src, ComputeBuffer dst, int dstOffsetBytes) { }
 
         public void SetData(Array data) => m_Bytes.Write(data, 0, 0, -1);
         public void SetData<T>(List<T> data) where T : struct => m_Bytes.Write(data, 0, 0, data.Count);
@@ -189,7 +182,5 @@ namespace UnityEngine
         public void SetData<T>(NativeArray<T> data, int nativeBufferStartIndex, int computeBufferStartIndex, int count) where T : struct => m_Bytes.Write(data, nativeBufferStartIndex, computeBufferStartIndex, count);
         public void GetData(Array data) => m_Bytes.Read(data, 0, 0, -1);
         public void GetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count) => m_Bytes.Read(data, managedBufferStartIndex, computeBufferStartIndex, count);
-        public NativeArray<T> BeginWrite<T>(int computeBufferStartIndex, int count) where T : struct => m_Bytes.Lock<T>(computeBufferStartIndex, count);
-        public void EndWrite<T>(int countWritten) where T : struct => m_Bytes.Unlock<T>(countWritten);
     }
 }

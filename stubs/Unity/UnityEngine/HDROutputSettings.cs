@@ -7,9 +7,8 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
-    public enum ColorGamut { sRGB = 0, Rec709 = 1, Rec2020 = 2, DisplayP3 = 3, HDR10 = 4, DolbyHDR = 5, P3D65G22 = 6 }
-    [Flags] public enum HDRDisplaySupportFlags { None = 0, Supported = 1, RuntimeSwitchable = 2, AutomaticTonemapping = 4 }
-    public enum HDRDisplayBitDepth { BitDepth10 = 0, BitDepth16 = 1 }
+    public enum ColorGamut { sRGB = 0, Rec709 = 1, Rec2020 = 2, DisplayP3 = 3, HDR10 = 4, DolbyHDR = 5 }
+    [Flags] public enum HDRDisplaySupportFlags { None = 0, Supported = 1, RuntimeSwitchable = 2 }
 
     public class HDROutputSettings
     {
@@ -21,11 +20,8 @@ namespace UnityEngine
         public ColorGamut displayColorGamut => ColorGamut.sRGB;
         public RenderTextureFormat format => RenderTextureFormat.ARGB32;
         public GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_UNorm;
-        public float paperWhiteNits { get; set; } = 160f;
         public int maxFullFrameToneMapLuminance => 0;
         public int maxToneMapLuminance => 0;
-        public int minToneMapLuminance => 0;
-        public bool HDRModeChangeRequested => false;
         public void RequestHDRModeChange(bool enabled) { }
     }
 
@@ -47,7 +43,6 @@ namespace UnityEngine
                 return s_Names.Count - 1;
             }
         }
-        public static string RenderingLayerToName(int layer) { lock (s_Names) return layer >= 0 && layer < s_Names.Count ? s_Names[layer] : ""; }
         public static uint GetMask(params string[] renderingLayerNames) { uint m = 0; foreach (string n in renderingLayerNames) { int i = NameToRenderingLayer(n); if (i >= 0) m |= 1u << i; } return m; }
         public static implicit operator uint(RenderingLayerMask mask) => mask.m_Bits;
         public static implicit operator RenderingLayerMask(uint intVal) => new RenderingLayerMask { m_Bits = intVal };
@@ -64,7 +59,6 @@ namespace UnityEngine.Experimental.Rendering
         public int totalGraphicsStateCount => 0;
         public int variantCount => 0;
         public int completedWarmupCount { get; private set; }
-        public bool isTracing => false;
         public Unity.Jobs.JobHandle WarmUp(Unity.Jobs.JobHandle dependency = default) => default;
         public Unity.Jobs.JobHandle WarmUpProgressively(int count, Unity.Jobs.JobHandle dependency = default)
         {

@@ -4,7 +4,6 @@ using System;
 
 namespace UnityEngine
 {
-    public enum LODFadeMode { None = 0, CrossFade = 1, SpeedTree = 2 }
 
     public struct LOD
     {
@@ -18,14 +17,10 @@ namespace UnityEngine
     {
         LOD[] m_LODs = Array.Empty<LOD>();
         bool m_Enabled = true;
-        public static float crossFadeAnimationDuration { get; set; } = 0.5f;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Vector3 localReferencePoint { get; set; }
         public float size { get; set; } = 1f;
         public int lodCount => m_LODs.Length;
-        public LODFadeMode fadeMode { get; set; }
-        public bool animateCrossFading { get; set; }
-        public bool lastLODBillboard { get; set; }
         public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
         public void SetLODs(LOD[] lods) { m_LODs = lods == null ? Array.Empty<LOD>() : (LOD[])lods.Clone(); }
         public void RecalculateBounds()
@@ -37,6 +32,5 @@ namespace UnityEngine
                         if (r != null) { if (b == null) b = r.bounds; else { Bounds t = b.Value; t.Encapsulate(r.bounds); b = t; } }
             if (b.HasValue) { localReferencePoint = transform.InverseTransformPoint(b.Value.center); Vector3 s = b.Value.size; size = Mathf.Max(s.x, Mathf.Max(s.y, s.z)); }
         }
-        public void ForceLOD(int index) { }
     }
 }

@@ -30,34 +30,17 @@ namespace UnityEngine
 
         public Shader shader { get => m_Shader; set => m_Shader = value; }
         public int renderQueue { get => m_RenderQueue < 0 ? (m_Shader != null ? m_Shader.renderQueue : 2000) : m_RenderQueue; set => m_RenderQueue = value; }
-        public int rawRenderQueue => m_RenderQueue;
         public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
         public int passCount => m_Shader != null ? m_Shader.passCount : 0;
         public Material parent { get; set; }
-        public bool isVariant => parent != null;
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
         public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
 
         public bool HasProperty(int nameID) => m_Props.Has(nameID);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasFloat(int nameID) => m_Props.HasOf<float>(nameID);
-        public bool HasFloat(string name) => HasFloat(Shader.PropertyToID(name));
-        public bool HasInt(int nameID) => m_Props.HasOf<float>(nameID);
-        public bool HasInt(string name) => HasInt(Shader.PropertyToID(name));
-        public bool HasInteger(int nameID) => m_Props.HasOf<int>(nameID);
-        public bool HasInteger(string name) => HasInteger(Shader.PropertyToID(name));
-        public bool HasColor(int nameID) => m_Props.HasOf<Color>(nameID);
-        public bool HasColor(string name) => HasColor(Shader.PropertyToID(name));
-        public bool HasVector(int nameID) => m_Props.HasOf<Vector4>(nameID);
-        public bool HasVector(string name) => HasVector(Shader.PropertyToID(name));
-        public bool HasTexture(int nameID) => m_Props.HasOf<Texture>(nameID);
-        public bool HasTexture(string name) => HasTexture(Shader.PropertyToID(name));
-        public bool HasMatrix(int nameID) => m_Props.HasOf<Matrix4x4>(nameID);
         public bool HasBuffer(int nameID) => m_Props.Has(nameID);
 
         public void SetFloat(int nameID, float value) => m_Props.Set(nameID, value);
@@ -101,31 +84,17 @@ namespace UnityEngine
         public void SetBuffer(string name, ComputeBuffer value) => SetBuffer(Shader.PropertyToID(name), value);
         public void SetBuffer(int nameID, GraphicsBuffer value) => m_Props.Set(nameID, value);
         public void SetBuffer(string name, GraphicsBuffer value) => SetBuffer(Shader.PropertyToID(name), value);
-        public void SetConstantBuffer(int nameID, ComputeBuffer value, int offset, int size) => m_Props.Set(nameID, value);
-        public void SetConstantBuffer(int nameID, GraphicsBuffer value, int offset, int size) => m_Props.Set(nameID, value);
-        public void SetConstantBuffer(string name, GraphicsBuffer value, int offset, int size) => SetConstantBuffer(Shader.PropertyToID(name), value, offset, size);
-        public void SetFloatArray(int nameID, float[] values) => m_Props.Set(nameID, values?.Clone());
-        public void SetFloatArray(string name, float[] values) => SetFloatArray(Shader.PropertyToID(name), values);
-        public void SetFloatArray(int nameID, List<float> values) => m_Props.Set(nameID, values?.ToArray());
         public float[] GetFloatArray(int nameID) => m_Props.Get<float[]>(nameID);
         public float[] GetFloatArray(string name) => GetFloatArray(Shader.PropertyToID(name));
-        public void SetVectorArray(int nameID, Vector4[] values) => m_Props.Set(nameID, values?.Clone());
-        public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
-        public void SetVectorArray(int nameID, List<Vector4> values) => m_Props.Set(nameID, values?.ToArray());
         public Vector4[] GetVectorArray(int nameID) => m_Props.Get<Vector4[]>(nameID);
         public Vector4[] GetVectorArray(string name) => GetVectorArray(Shader.PropertyToID(name));
-        public void SetColorArray(int nameID, Color[] values) => m_Props.Set(nameID, values?.Clone());
-        public void SetColorArray(string name, Color[] values) => SetColorArray(Shader.PropertyToID(name), values);
         public Color[] GetColorArray(int nameID) => m_Props.Get<Color[]>(nameID);
         public Color[] GetColorArray(string name) => GetColorArray(Shader.PropertyToID(name));
-        public void SetMatrixArray(int nameID, Matrix4x4[] values) => m_Props.Set(nameID, values?.Clone());
-        public void SetMatrixArray(string name, Matrix4x4[] values) => SetMatrixArray(Shader.PropertyToID(name), values);
         public Matrix4x4[] GetMatrixArray(int nameID) => m_Props.Get<Matrix4x4[]>(nameID);
         public Matrix4x4[] GetMatrixArray(string name) => GetMatrixArray(Shader.PropertyToID(name));
 
         // ---- keywords ----
         public string[] shaderKeywords { get { lock (m_Keywords) return new List<string>(m_Keywords).ToArray(); } set { lock (m_Keywords) { m_Keywords.Clear(); if (value != null) foreach (string k in value) m_Keywords.Add(k); } } }
-        public LocalKeyword[] enabledKeywords { get { var r = new List<LocalKeyword>(); foreach (string k in shaderKeywords) r.Add(new LocalKeyword(m_Shader, k)); return r.ToArray(); } }
         public void EnableKeyword(string keyword) { lock (m_Keywords) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { lock (m_Keywords) m_Keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { lock (m_Keywords) return m_Keywords.Contains(keyword); }
@@ -142,18 +111,14 @@ namespace UnityEngine
         public int FindPass(string passName) => -1;
         public string GetPassName(int pass) => "";
         public void SetShaderPassEnabled(string passName, bool enabled) { lock (m_PassEnabled) m_PassEnabled[passName] = enabled; }
-        public bool GetShaderPassEnabled(string passName) { lock (m_PassEnabled) return !m_PassEnabled.TryGetValue(passName, out bool e) || e; }
-        public void SetOverrideTag(string tag, string val) { lock (m_Tags) m_Tags[tag] = val; }
         public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) { lock (m_Tags) return m_Tags.TryGetValue(tag, out string v) ? v : defaultValue; }
-        public bool SetPass(int pass) => false;
         public void CopyPropertiesFromMaterial(Material mat) { if (mat != null) m_Props.CopyFrom(mat.m_Props); }
-        public void CopyMatchingPropertiesFromMaterial(Material mat) => CopyPropertiesFromMaterial(mat);
         public void Lerp(Material start, Material end, float t) { }
     }
 
     [Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+    public enum MaterialGlobalIlluminationFlags { None = 0 }
 
     public sealed class MaterialPropertyBlock
     {
@@ -189,19 +154,8 @@ namespace UnityEngine
         public void SetBuffer(string name, ComputeBuffer value) => SetBuffer(Shader.PropertyToID(name), value);
         public void SetBuffer(int nameID, GraphicsBuffer value) => m_Props.Set(nameID, value);
         public void SetBuffer(string name, GraphicsBuffer value) => SetBuffer(Shader.PropertyToID(name), value);
-        public void SetConstantBuffer(int nameID, GraphicsBuffer value, int offset, int size) => m_Props.Set(nameID, value);
-        public void SetConstantBuffer(int nameID, ComputeBuffer value, int offset, int size) => m_Props.Set(nameID, value);
-        public void SetFloatArray(int nameID, float[] values) => m_Props.Set(nameID, values?.Clone());
-        public void SetFloatArray(string name, float[] values) => SetFloatArray(Shader.PropertyToID(name), values);
-        public void SetFloatArray(int nameID, List<float> values) => m_Props.Set(nameID, values?.ToArray());
         public float[] GetFloatArray(int nameID) => m_Props.Get<float[]>(nameID);
-        public void SetVectorArray(int nameID, Vector4[] values) => m_Props.Set(nameID, values?.Clone());
-        public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
-        public void SetVectorArray(int nameID, List<Vector4> values) => m_Props.Set(nameID, values?.ToArray());
         public Vector4[] GetVectorArray(int nameID) => m_Props.Get<Vector4[]>(nameID);
-        public void SetMatrixArray(int nameID, Matrix4x4[] values) => m_Props.Set(nameID, values?.Clone());
-        public void SetMatrixArray(string name, Matrix4x4[] values) => SetMatrixArray(Shader.PropertyToID(name), values);
-        public void SetMatrixArray(int nameID, List<Matrix4x4> values) => m_Props.Set(nameID, values?.ToArray());
         public Matrix4x4[] GetMatrixArray(int nameID) => m_Props.Get<Matrix4x4[]>(nameID);
         internal void CopyTo(MaterialPropertyBlock other) => other.m_Props.CopyFrom(m_Props);
     }

@@ -32,7 +32,6 @@ namespace UnityEngine
         public int subMeshIndex { get; set; }
         public Matrix4x4 transform { get; set; }
         public Vector4 lightmapScaleOffset { get; set; }
-        public Vector4 realtimeLightmapScaleOffset { get; set; }
     }
 
     public sealed class Mesh : Object
@@ -68,10 +67,6 @@ namespace UnityEngine
         }
         public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
         public int vertexBufferCount => Math.Max(1, m_Layout.Length == 0 ? 1 : MaxStream() + 1);
-        public int vertexAttributeCount => m_Layout.Length;
-        public int blendShapeCount => 0;
-        public GraphicsBuffer.Target vertexBufferTarget { get; set; } = GraphicsBuffer.Target.Vertex;
-        public GraphicsBuffer.Target indexBufferTarget { get; set; } = GraphicsBuffer.Target.Index;
         int MaxStream() { int m = 0; foreach (var a in m_Layout) m = Math.Max(m, a.stream); return m; }
 
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set { m_Vertices = value == null ? Array.Empty<Vector3>() : (Vector3[])value.Clone(); RecalculateBounds(); } }
@@ -87,10 +82,6 @@ namespace UnityEngine
         public Vector2[] uv2 { get => GetUV2(1); set => SetUV2(1, value); }
         public Vector2[] uv3 { get => GetUV2(2); set => SetUV2(2, value); }
         public Vector2[] uv4 { get => GetUV2(3); set => SetUV2(3, value); }
-        public Vector2[] uv5 { get => GetUV2(4); set => SetUV2(4, value); }
-        public Vector2[] uv6 { get => GetUV2(5); set => SetUV2(5, value); }
-        public Vector2[] uv7 { get => GetUV2(6); set => SetUV2(6, value); }
-        public Vector2[] uv8 { get => GetUV2(7); set => SetUV2(7, value); }
         Vector2[] GetUV2(int ch) { var s = m_UVs[ch]; if (s == null) return Array.Empty<Vector2>(); var r = new Vector2[s.Length]; for (int i = 0; i < s.Length; i++) r[i] = new Vector2(s[i].x, s[i].y); return r; }
         void SetUV2(int ch, Vector2[] v) { if (v == null) { m_UVs[ch] = null; return; } var r = new Vector4[v.Length]; for (int i = 0; i < v.Length; i++) r[i] = new Vector4(v[i].x, v[i].y, 0f, 0f); m_UVs[ch] = r; m_UVDims[ch] = 2; }
 
@@ -113,11 +104,7 @@ namespace UnityEngine
             m_Bounds = default;
         }
         public void MarkDynamic() { }
-        public void MarkModified() { }
         public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
-        public void OptimizeIndexBuffers() { }
-        public void OptimizeReorderVertexBuffer() { }
 
         public void RecalculateBounds() => RecalculateBounds(MeshUpdateFlags.Default);
         public void RecalculateBounds(MeshUpdateFlags flags)
@@ -141,10 +128,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             m_Normals = n;
         }
-        public void RecalculateTangents() { m_Tangents = new Vector4[m_Vertices.Length]; for (int i = 0; i < m_Tangents.Length; i++) m_Tangents[i] = new Vector4(1f, 0f, 0f, 1f); }
-        public void RecalculateTangents(MeshUpdateFlags flags) => RecalculateTangents();
-        public void RecalculateUVDistributionMetrics(float uvAreaThreshold = 1e-9f) { }
-        public float GetUVDistributionMetric(int uvSetIndex) => 1f;
 
         // ---- list accessors ----
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
@@ -183,9 +166,6 @@ namespace UnityEngine
         public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(GetUV2(channel)); }
         public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); if (m_UVs[channel] != null) foreach (var v in m_UVs[channel]) uvs.Add(v); }
         public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (m_UVs[channel] != null) uvs.AddRange(m_UVs[channel]); }
-        public void SetBoneWeights(NativeArray<byte> bonesPerVertex, NativeArray<BoneWeight1> weights) { }
-        public void GetBindposes(List<Matrix4x4> bindposes) { bindposes.Clear(); bindposes.AddRange(m_Bindposes); }
-        public void GetBoneWeights(List<BoneWeight> boneWeights) { boneWeights.Clear(); boneWeights.AddRange(m_BoneWeights); }
 
         static Vector3 ToV3<T>(T v)
         {
@@ -236,18 +216,11 @@ namespace UnityEngine
         public MeshTopology GetTopology(int submesh) => m_SubMeshes[submesh].topology;
         public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default) { if (index >= subMeshCount) subMeshCount = index + 1; m_SubMeshes[index] = desc; }
         public SubMeshDescriptor GetSubMesh(int index) => m_SubMeshes[index];
-        public void SetSubMeshes(SubMeshDescriptor[] desc, MeshUpdateFlags flags = MeshUpdateFlags.Default) { subMeshCount = desc.Length; for (int i = 0; i < desc.Length; i++) m_SubMeshes[i] = desc[i]; }
-        public void SetSubMeshes(List<SubMeshDescriptor> desc, MeshUpdateFlags flags = MeshUpdateFlags.Default) => SetSubMeshes(desc.ToArray(), flags);
 
         // ---- advanced buffers ----
         public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes) { m_VertexBufferCount = vertexCount; m_Layout = (VertexAttributeDescriptor[])attributes.Clone(); }
         public void SetVertexBufferParams(int vertexCount, NativeArray<VertexAttributeDescriptor> attributes) { m_VertexBufferCount = vertexCount; m_Layout = attributes.ToArray(); }
-        public void SetVertexBufferData<T>(NativeArray<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct { }
-        public void SetVertexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct { }
-        public void SetVertexBufferData<T>(List<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct { }
         public void SetIndexBufferParams(int indexCount, IndexFormat format) { indexFormat = format; }
-        public void SetIndexBufferData<T>(NativeArray<T> data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct { }
-        public void SetIndexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct { }
         public VertexAttributeDescriptor[] GetVertexAttributes() => (VertexAttributeDescriptor[])m_Layout.Clone();
         public int GetVertexAttributes(List<VertexAttributeDescriptor> attributes) { attributes.Clear(); attributes.AddRange(m_Layout); return m_Layout.Length; }
         public bool HasVertexAttribute(VertexAttribute attr)
@@ -262,8 +235,6 @@ namespace UnityEngine
                 default: int ch = attr - VertexAttribute.TexCoord0; return ch >= 0 && ch < 8 && m_UVs[ch] != null;
             }
         }
-        public int GetVertexAttributeDimension(VertexAttribute attr) { foreach (var a in m_Layout) if (a.attribute == attr) return a.dimension; return 0; }
-        public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) { foreach (var a in m_Layout) if (a.attribute == attr) return a.format; return VertexAttributeFormat.Float32; }
         public int GetVertexAttributeStream(VertexAttribute attr) { foreach (var a in m_Layout) if (a.attribute == attr) return a.stream; return -1; }
         public int GetVertexAttributeOffset(VertexAttribute attr)
         {
@@ -281,10 +252,6 @@ namespace UnityEngine
                 default: return 1;
             }
         }
-        public GraphicsBuffer GetVertexBuffer(int index) => new GraphicsBuffer(vertexBufferTarget, Math.Max(1, vertexCount), Math.Max(4, GetVertexBufferStride(index)));
-        public GraphicsBuffer GetIndexBuffer() => new GraphicsBuffer(indexBufferTarget, Math.Max(1, m_Indices.Count == 0 ? 1 : triangles.Length), indexFormat == IndexFormat.UInt16 ? 2 : 4);
-        public IntPtr GetNativeVertexBufferPtr(int index) => IntPtr.Zero;
-        public IntPtr GetNativeIndexBufferPtr() => IntPtr.Zero;
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true, false);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true, false);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices) => CombineMeshes(combine, mergeSubMeshes, useMatrices, false);
@@ -384,8 +351,6 @@ namespace UnityEngine
             public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default) { if (index >= subMeshCount) subMeshCount = index + 1; m_S.SubMeshes[index] = desc; }
             public SubMeshDescriptor GetSubMesh(int index) => m_S.SubMeshes[index];
             public bool HasVertexAttribute(VertexAttribute attr) { foreach (var a in m_S.Layout) if (a.attribute == attr) return true; return m_S.Source != null && m_S.Source.HasVertexAttribute(attr); }
-            public int GetVertexAttributeDimension(VertexAttribute attr) { foreach (var a in m_S.Layout) if (a.attribute == attr) return a.dimension; return 0; }
-            public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) { foreach (var a in m_S.Layout) if (a.attribute == attr) return a.format; return VertexAttributeFormat.Float32; }
             public int GetVertexAttributeStream(VertexAttribute attr) { foreach (var a in m_S.Layout) if (a.attribute == attr) return a.stream; return -1; }
             public int GetVertexAttributeOffset(VertexAttribute attr) { int off = 0, st = GetVertexAttributeStream(attr); foreach (var a in m_S.Layout) { if (a.attribute == attr) return off; if (a.stream == st) off += FormatSize(a.format) * a.dimension; } return -1; }
             public int GetVertexBufferStride(int stream) => m_S.Stride(stream);
@@ -410,9 +375,4 @@ namespace UnityEngine
         }
     }
 
-    public struct BoneWeight1
-    {
-        public float weight { get; set; }
-        public int boneIndex { get; set; }
-    }
 }

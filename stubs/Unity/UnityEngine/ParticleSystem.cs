@@ -5,12 +5,9 @@ using System;
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Mesh = 4, None = 5 }
 
     public sealed class ParticleSystem : Component
     {
@@ -19,15 +16,11 @@ namespace UnityEngine
         readonly EmissionState m_Emission = new EmissionState();
 
         public bool isPlaying => m_Playing && !m_Paused;
-        public bool isEmitting => m_Emitting;
         public bool isStopped => !m_Playing;
         public bool isPaused => m_Paused;
-        public int particleCount => 0;
         public float time { get; set; }
         public float totalTime => time;
         public uint randomSeed { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
-        public bool proceduralSimulationSupported => true;
 
         public void Play() => Play(true);
         public void Play(bool withChildren) { m_Playing = true; m_Paused = false; m_Emitting = true; if (withChildren) ForChildren(p => p.Play(false)); }
@@ -58,12 +51,6 @@ namespace UnityEngine
         {
             public float duration = 5f, startDelay, startLifetime = 5f, startSpeed = 5f, startSize = 1f, simulationSpeed = 1f, gravityModifier;
             public bool loop = true, playOnAwake = true, prewarm;
-            public Color startColor = Color.white;
-            public int maxParticles = 1000;
-            public ParticleSystemSimulationSpace simulationSpace;
-            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
-            public ParticleSystemStopAction stopAction;
-            public bool useUnscaledTime;
         }
         internal sealed class EmissionState { public bool enabled = true; public float rateOverTime = 10f, rateOverDistance; }
 
@@ -101,21 +88,8 @@ namespace UnityEngine
             public bool loop { get => s.loop; set => s.loop = value; }
             public bool prewarm { get => s.prewarm; set => s.prewarm = value; }
             public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
-            public MinMaxCurve startDelay { get => s.startDelay; set => s.startDelay = value.constant; }
-            public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value.constant; }
-            public float startLifetimeMultiplier { get => s.startLifetime; set => s.startLifetime = value; }
-            public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value.constant; }
-            public float startSpeedMultiplier { get => s.startSpeed; set => s.startSpeed = value; }
             public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value.constant; }
-            public float startSizeMultiplier { get => s.startSize; set => s.startSize = value; }
-            public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value.color; }
-            public MinMaxCurve gravityModifier { get => s.gravityModifier; set => s.gravityModifier = value.constant; }
             public float simulationSpeed { get => s.simulationSpeed; set => s.simulationSpeed = value; }
-            public int maxParticles { get => s.maxParticles; set => s.maxParticles = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => s.simulationSpace; set => s.simulationSpace = value; }
-            public ParticleSystemScalingMode scalingMode { get => s.scalingMode; set => s.scalingMode = value; }
-            public ParticleSystemStopAction stopAction { get => s.stopAction; set => s.stopAction = value; }
-            public bool useUnscaledTime { get => s.useUnscaledTime; set => s.useUnscaledTime = value; }
         }
 
         public struct EmissionModule
@@ -123,9 +97,7 @@ namespace UnityEngine
             readonly EmissionState s;
             internal EmissionModule(EmissionState s) { this.s = s; }
             public bool enabled { get => s.enabled; set => s.enabled = value; }
-            public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value.constant; }
             public float rateOverTimeMultiplier { get => s.rateOverTime; set => s.rateOverTime = value; }
-            public MinMaxCurve rateOverDistance { get => s.rateOverDistance; set => s.rateOverDistance = value.constant; }
             public float rateOverDistanceMultiplier { get => s.rateOverDistance; set => s.rateOverDistance = value; }
         }
     }
@@ -134,10 +106,5 @@ namespace UnityEngine
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public Mesh mesh { get; set; }
-        public Material trailMaterial { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public float sortingFudge { get; set; }
-        public bool enableGPUInstancing { get; set; } = true;
     }
 }

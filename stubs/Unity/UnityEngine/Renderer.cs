@@ -8,12 +8,8 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
-    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
-    public enum SpriteMaskInteraction { None = 0, VisibleInsideMask = 1, VisibleOutsideMask = 2 }
-    public enum SpriteSortPoint { Center = 0, Pivot = 1 }
-    public enum LineAlignment { View = 0, Local = 1, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3, Static = 4 }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum LineAlignment { View = 0, Local = 1 }
+    public enum SkinQuality { Auto = 0 }
 
     public class Renderer : Component
     {
@@ -29,29 +25,16 @@ namespace UnityEngine
         public bool staticShadowCaster { get; set; }
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public uint renderingLayerMask { get; set; } = 1;
-        public int rendererPriority { get; set; }
         public RayTracingMode rayTracingMode { get; set; } = RayTracingMode.DynamicTransform;
-        public RayTracingAccelerationStructureBuildFlags rayTracingAccelerationStructureBuildFlags { get; set; }
-        public bool rayTracingAccelerationStructureBuildFlagsOverride { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int sortingLayerID { get; set; }
         public int sortingOrder { get; set; }
         public int lightmapIndex { get; set; } = -1;
-        public int realtimeLightmapIndex { get; set; } = -1;
         public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1f, 1f, 0f, 0f);
-        public Vector4 realtimeLightmapScaleOffset { get; set; } = new Vector4(1f, 1f, 0f, 0f);
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public bool isPartOfStaticBatch => false;
-        public GameObject lightProbeProxyVolumeOverride { get; set; }
-        public Transform probeAnchor { get; set; }
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         internal virtual Bounds LocalMeshBounds => new Bounds(Vector3.zero, Vector3.zero);
         public Bounds localBounds { get => m_LocalBounds ?? LocalMeshBounds; set => m_LocalBounds = value; }
-        public void ResetLocalBounds() => m_LocalBounds = null;
         public Bounds bounds
         {
             get
@@ -65,7 +48,6 @@ namespace UnityEngine
             }
             set => m_WorldBounds = value;
         }
-        public void ResetBounds() => m_WorldBounds = null;
 
         public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone(); }
@@ -86,30 +68,16 @@ namespace UnityEngine
         }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
         public void GetMaterials(List<Material> m) { MakeInstances(); m.Clear(); m.AddRange(m_Materials); }
-        public void SetSharedMaterials(List<Material> materials) => sharedMaterials = materials?.ToArray();
         public void SetMaterials(List<Material> materials) => sharedMaterials = materials?.ToArray();
 
         MaterialPropertyBlock m_Block;
         readonly Dictionary<int, MaterialPropertyBlock> m_SubBlocks = new Dictionary<int, MaterialPropertyBlock>();
-        public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
-        public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) { m_Block = null; return; } m_Block = new MaterialPropertyBlock(); properties.CopyTo(m_Block); }
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { if (properties == null) { m_SubBlocks.Remove(materialIndex); return; } var b = new MaterialPropertyBlock(); properties.CopyTo(b); m_SubBlocks[materialIndex] = b; }
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); m_Block?.CopyTo(dest); }
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) { dest.Clear(); if (m_SubBlocks.TryGetValue(materialIndex, out var b)) b.CopyTo(dest); }
     }
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-        public Mesh enlightenVertexStream { get; set; }
-        public int subMeshStartIndex => 0;
-        public float scaleInLightmap { get; set; } = 1f;
-        public ReceiveGI receiveGI { get; set; }
-        public bool stitchLightmapSeams { get; set; }
         internal override Bounds LocalMeshBounds { get { var f = GetComponent<MeshFilter>(); return f != null && f.sharedMesh != null ? f.sharedMesh.bounds : base.LocalMeshBounds; } }
     }
-
-    public enum ReceiveGI { Lightmaps = 1, LightProbes = 2 }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -117,17 +85,9 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = Array.Empty<Transform>();
         public Transform rootBone { get; set; }
         public SkinQuality quality { get; set; }
-        public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
-        public bool forceMatrixRecalculationPerRender { get; set; }
-        public GraphicsBuffer.Target vertexBufferTarget { get; set; } = GraphicsBuffer.Target.Vertex;
         readonly Dictionary<int, float> m_Weights = new Dictionary<int, float>();
-        public float GetBlendShapeWeight(int index) => m_Weights.TryGetValue(index, out float w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) => m_Weights[index] = value;
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         public void BakeMesh(Mesh mesh, bool useScale) { if (mesh == null || sharedMesh == null) return; mesh.Clear(); mesh.vertices = sharedMesh.vertices; mesh.normals = sharedMesh.normals; mesh.triangles = sharedMesh.triangles; }
-        public GraphicsBuffer GetVertexBuffer() => null;
-        public GraphicsBuffer GetPreviousVertexBuffer() => null;
         internal override Bounds LocalMeshBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalMeshBounds;
     }
 
@@ -161,66 +121,31 @@ namespace UnityEngine
     {
         Vector3[] m_Positions = Array.Empty<Vector3>();
         public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, Math.Max(0, value)); }
-        public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; }
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; }
-        public int numCornerVertices { get; set; }
-        public int numCapVertices { get; set; }
         public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
         public Vector2 textureScale { get; set; } = Vector2.one;
         public float shadowBias { get; set; }
-        public bool generateLightingData { get; set; }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public Vector3 GetPosition(int index) => m_Positions[index];
-        public void SetPositions(Vector3[] positions) { m_Positions = positions == null ? Array.Empty<Vector3>() : (Vector3[])positions.Clone(); }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Positions.Length); Array.Copy(m_Positions, positions, n); return n; }
-        public void Simplify(float tolerance) { }
         public void BakeMesh(Mesh mesh, bool useTransform = false) { }
     }
 
     public sealed class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; }
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; }
-        public bool autodestruct { get; set; }
         public bool emitting { get; set; } = true;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public int numCornerVertices { get; set; }
-        public int numCapVertices { get; set; }
         public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
         public int positionCount => 0;
         public void Clear() { }
         public void AddPosition(Vector3 position) { }
-        public void AddPositions(Vector3[] positions) { }
         public Vector3 GetPosition(int index) => default;
-        public int GetPositions(Vector3[] positions) => 0;
     }
 
     public sealed class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get; set; }
-        public bool adaptiveModeThreshold { get; set; }
-        public SpriteMaskInteraction maskInteraction { get; set; }
-        public SpriteSortPoint spriteSortPoint { get; set; }
         internal override Bounds LocalMeshBounds => sprite != null ? sprite.bounds : base.LocalMeshBounds;
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
         public void Set(int id, object v) { lock (m_Values) m_Values[id] = v; }
         public T Get<T>(int id, T fallback = default) { lock (m_Values) return m_Values.TryGetValue(id, out object v) && v is T t ? t : fallback; }
         public bool Has(int id) { lock (m_Values) return m_Values.ContainsKey(id); }
-        public bool HasOf<T>(int id) { lock (m_Values) return m_Values.TryGetValue(id, out object v) && v is T; }
         public void Clear() { lock (m_Values) m_Values.Clear(); }
         public bool IsEmpty { get { lock (m_Values) return m_Values.Count == 0; } }
         public void CopyFrom(PropertyTable other) { lock (other.m_Values) lock (m_Values) foreach (var kv in other.m_Values) m_Values[kv.Key] = kv.Value is Array a ? a.Clone() : kv.Value; }
@@ -53,17 +52,8 @@ namespace UnityEngine
             }
         }
 
-        public bool isSupported => true;
-        public int maximumLOD { get; set; }
-        public static int globalMaximumLOD { get; set; }
         public int renderQueue => 2000;
         public int passCount => 1;
-        public int subshaderCount => 1;
-        public LocalKeywordSpace keywordSpace => new LocalKeywordSpace();
-        public int FindPropertyIndex(string propertyName) => -1;
-        public int GetPropertyCount() => 0;
-        public ShaderTagId FindPassTagValue(int passIndex, ShaderTagId tagName) => ShaderTagId.none;
-        public static void WarmupAllShaders() { }
 
         // ---- keywords ----
         public static void EnableKeyword(string keyword) { lock (s_Keywords) s_Keywords.Add(keyword); }
@@ -77,7 +67,6 @@ namespace UnityEngine
         public static bool IsKeywordEnabled(ref GlobalKeyword keyword) => IsKeywordEnabled(keyword.name);
         public static void SetKeyword(GlobalKeyword keyword, bool value) { if (value) EnableKeyword(keyword.name); else DisableKeyword(keyword.name); }
         public static void SetKeyword(ref GlobalKeyword keyword, bool value) => SetKeyword(keyword, value);
-        public static GlobalKeyword[] enabledGlobalKeywords { get { lock (s_Keywords) { var r = new List<GlobalKeyword>(); foreach (string k in s_Keywords) r.Add(GlobalKeyword.Create(k)); return r.ToArray(); } } }
 
         // ---- globals ----
         public static void SetGlobalFloat(int nameID, float value) => s_Globals.Set(nameID, value);
@@ -109,27 +98,10 @@ namespace UnityEngine
         public static void SetGlobalVectorArray(int nameID, List<Vector4> values) => s_Globals.Set(nameID, values?.ToArray());
         public static void SetGlobalMatrixArray(int nameID, Matrix4x4[] values) => s_Globals.Set(nameID, values?.Clone());
         public static void SetGlobalMatrixArray(string name, Matrix4x4[] values) => SetGlobalMatrixArray(PropertyToID(name), values);
-        public static float GetGlobalFloat(int nameID) => s_Globals.Get<float>(nameID);
-        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
-        public static int GetGlobalInt(int nameID) => (int)s_Globals.Get<float>(nameID);
-        public static int GetGlobalInteger(int nameID) => s_Globals.Get<int>(nameID);
-        public static Vector4 GetGlobalVector(int nameID) => s_Globals.Get<Vector4>(nameID);
-        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
-        public static Color GetGlobalColor(int nameID) => s_Globals.Get<Color>(nameID);
-        public static Matrix4x4 GetGlobalMatrix(int nameID) => s_Globals.Get<Matrix4x4>(nameID);
-        public static Texture GetGlobalTexture(int nameID) => s_Globals.Get<Texture>(nameID);
-        public static Texture GetGlobalTexture(string name) => GetGlobalTexture(PropertyToID(name));
     }
 
 }
 
 namespace UnityEngine.Rendering
 {
-    public readonly struct LocalKeywordSpace
-    {
-        public LocalKeyword[] keywords => Array.Empty<LocalKeyword>();
-        public string[] keywordNames => Array.Empty<string>();
-        public uint keywordCount => 0;
-        public LocalKeyword FindKeyword(string name) => default;
-    }
 }

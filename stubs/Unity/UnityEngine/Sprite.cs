@@ -4,8 +4,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
-    public enum SpritePackingMode { Tight = 0, Rectangle = 1 }
+    public enum SpriteMeshType { Tight = 1 }
 
     public sealed class Sprite : Object
     {
@@ -23,16 +22,13 @@ namespace UnityEngine
         }
 
         public Texture2D texture { get; private set; }
-        public Texture2D associatedAlphaSplitTexture => null;
         public Rect rect { get; private set; }
         public Rect textureRect { get; private set; }
         public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
-        public float spriteAtlasTextureScale => 1f;
         public Vector4 border { get; private set; }
         public bool packed => false;
-        public SpritePackingMode packingMode => SpritePackingMode.Rectangle;
         public Vector2[] uv
         {
             get
@@ -62,6 +58,5 @@ namespace UnityEngine
                 return new Bounds(center, size);
             }
         }
-        public int GetPhysicsShapeCount() => 0;
     }
 }

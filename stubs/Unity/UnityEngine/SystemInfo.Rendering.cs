@@ -10,19 +10,11 @@ namespace UnityEngine
     {
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Direct3D12;
         public static HDRDisplaySupportFlags hdrDisplaySupportFlags => HDRDisplaySupportFlags.None;
-        public static CopyTextureSupport copyTextureSupport => CopyTextureSupport.Basic | CopyTextureSupport.Copy3D | CopyTextureSupport.DifferentTypes | CopyTextureSupport.TextureToRT | CopyTextureSupport.RTToTexture;
-        public static bool SupportsTextureFormat(TextureFormat format) => true;
-        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
-        public static bool SupportsBlendingOnRenderTextureFormat(RenderTextureFormat format) => true;
-        public static bool SupportsRandomWriteOnRenderTextureFormat(RenderTextureFormat format) => true;
         public static bool IsFormatSupported(GraphicsFormat format, FormatUsage usage) => format != GraphicsFormat.None;
         public static bool IsFormatSupported(GraphicsFormat format, GraphicsFormatUsage usage) => format != GraphicsFormat.None;
         public static GraphicsFormat GetCompatibleFormat(GraphicsFormat format, FormatUsage usage) => format;
         public static GraphicsFormat GetCompatibleFormat(GraphicsFormat format, GraphicsFormatUsage usage) => format;
         public static GraphicsFormat GetGraphicsFormat(DefaultFormat format) => GraphicsFormatUtility.GetGraphicsFormat(format);
-        public static int GetRenderTextureSupportedMSAASampleCount(RenderTextureDescriptor desc) => 8;
-        public static bool SupportsVertexAttributeFormat(VertexAttributeFormat format, int dimension) => true;
     }
 
-    [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
 }

@@ -11,15 +11,7 @@ namespace UnityEngine
     public class Texture : Object
     {
         internal int m_Width, m_Height;
-        public static int masterTextureLimit { get; set; }
         public static AnisotropicFiltering anisotropicFiltering { get; set; }
-        public static bool allowThreadedTextureCreation => true;
-        public static ulong totalTextureMemory => 0;
-        public static ulong currentTextureMemory => 0;
-        public static ulong desiredTextureMemory => 0;
-        public static bool streamingTextureForceLoadAll { get; set; }
-        public static bool streamingTextureDiscardUnusedMips { get; set; }
-        public static void SetGlobalAnisotropicFilteringLimits(int forcedMin, int globalMax) { }
 
         protected Texture() { }
         public virtual int width { get => m_Width; set => m_Width = value; }
@@ -30,14 +22,10 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
         public TextureWrapMode wrapMode { get; set; }
-        public TextureWrapMode wrapModeU { get; set; }
-        public TextureWrapMode wrapModeV { get; set; }
-        public TextureWrapMode wrapModeW { get; set; }
         public float mipMapBias { get; set; }
         public int mipmapCount { get; internal set; } = 1;
         public Vector2 texelSize => new Vector2(m_Width == 0 ? 0f : 1f / m_Width, m_Height == 0 ? 0f : 1f / m_Height);
         public uint updateCount { get; internal set; }
-        public bool isDataSRGB => GraphicsFormatUtility.IsSRGBFormat(graphicsFormat);
         public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
         public void IncrementUpdateCount() => updateCount++;
     }
@@ -74,19 +62,10 @@ namespace UnityEngine
 
         public TextureFormat format => m_Format;
         public override bool isReadable => true;
-        public bool alphaIsTransparency { get; set; }
-        public bool streamingMipmaps => false;
-        public int requestedMipmapLevel { get; set; }
-        public int desiredMipmapLevel => 0;
-        public int loadedMipmapLevel => 0;
-        public bool vtOnly => false;
 
         public static Texture2D whiteTexture => s_White ??= Solid("UnityWhite", Color.white);
         public static Texture2D blackTexture => s_Black ??= Solid("UnityBlack", new Color(0f, 0f, 0f, 0f));
-        public static Texture2D grayTexture => s_Gray ??= Solid("UnityGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f));
-        public static Texture2D linearGrayTexture => s_LinearGray ??= Solid("UnityLinearGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f));
         public static Texture2D normalTexture => s_Normal ??= Solid("UnityNormalMap", new Color(0.5f, 0.5f, 1f, 0.5f));
-        public static Texture2D redTexture => s_Red ??= Solid("UnityRed", Color.red);
         static Texture2D Solid(string name, Color c)
         {
             var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
@@ -96,7 +75,6 @@ namespace UnityEngine
 
         public static Texture2D CreateExternalTexture(int width, int height, TextureFormat format, bool mipChain, bool linear, IntPtr nativeTex)
             => new Texture2D(width, height, format, mipChain, linear);
-        public void UpdateExternalTexture(IntPtr nativeTex) { }
 
         public Color GetPixel(int x, int y)
         {
@@ -115,7 +93,6 @@ namespace UnityEngine
             Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
             return Color.Lerp(a, b, ty);
         }
-        public Color GetPixelBilinear(float u, float v, int mipLevel) => GetPixelBilinear(u, v);
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
@@ -145,9 +122,6 @@ namespace UnityEngine
         public NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct => new NativeArray<T>(0, Allocator.Temp);
         public NativeArray<T> GetRawTextureData<T>() where T : struct => new NativeArray<T>(0, Allocator.Temp);
         public byte[] GetRawTextureData() => Array.Empty<byte>();
-        public void LoadRawTextureData(byte[] data) { }
-        public void LoadRawTextureData(IntPtr data, int size) { }
-        public void LoadRawTextureData<T>(NativeArray<T> data) where T : struct { }
         public void Apply() { IncrementUpdateCount(); }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { IncrementUpdateCount(); }
         public bool Reinitialize(int width, int height) { m_Width = width; m_Height = height; m_Pixels = new Color[Math.Max(0, width * height)]; return true; }
@@ -156,11 +130,7 @@ namespace UnityEngine
         public bool Resize(int width, int height) => Reinitialize(width, height);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
         public void Compress(bool highQuality) { }
-        public void ClearRequestedMipmapLevel() { }
         public byte[] EncodeToPNG() => Array.Empty<byte>();
-        public byte[] EncodeToJPG() => Array.Empty<byte>();
-        public byte[] EncodeToJPG(int quality) => Array.Empty<byte>();
-        public byte[] EncodeToEXR() => Array.Empty<byte>();
         public bool LoadImage(byte[] data) => LoadImage(data, false);
         public bool LoadImage(byte[] data, bool markNonReadable) => data != null && data.Length > 0;
     }
@@ -183,7 +153,6 @@ namespace UnityEngine
 
     public sealed class Texture2DArray : Texture
     {
-        public static int allSlices => -1;
         public Texture2DArray(int width, int height, int depth, TextureFormat textureFormat, bool mipChain) : this(width, height, depth, textureFormat, mipChain, false) { }
         public Texture2DArray(int width, int height, int depth, TextureFormat textureFormat, bool mipChain, bool linear) { m_Width = width; m_Height = height; this.depth = depth; graphicsFormat = GraphicsFormatUtility.GetGraphicsFormat(textureFormat, !linear); dimension = TextureDimension.Tex2DArray; mipmapCount = mipChain ? Texture2D.MipCount(width, height) : 1; }
         public Texture2DArray(int width, int height, int depth, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, depth, textureFormat, mipCount != 1, linear) { mipmapCount = mipCount < 0 ? Texture2D.MipCount(width, height) : mipCount; }
@@ -226,7 +195,6 @@ namespace UnityEngine
 
     public struct RenderBuffer
     {
-        public IntPtr GetNativeRenderBufferPtr() => IntPtr.Zero;
     }
 
     public class RenderTexture : Texture
@@ -264,9 +232,6 @@ namespace UnityEngine
         public bool useDynamicScale { get => m_Desc.useDynamicScale; set => m_Desc.useDynamicScale = value; }
         public bool bindTextureMS { get => m_Desc.bindMS; set => m_Desc.bindMS = value; }
         public VRTextureUsage vrUsage { get => m_Desc.vrUsage; set => m_Desc.vrUsage = value; }
-        public RenderTextureMemoryless memorylessMode { get => m_Desc.memoryless; set => m_Desc.memoryless = value; }
-        public bool isPowerOfTwo { get; set; }
-        public bool enableShadingRate { get; set; }
         public bool useDynamicScaleExplicit { get => m_Desc.useDynamicScaleExplicit; set => m_Desc.useDynamicScaleExplicit = value; }
         public void ApplyDynamicScale() { }
         public RenderBuffer colorBuffer => default;
@@ -277,11 +242,6 @@ namespace UnityEngine
         public void DiscardContents() { }
         public void DiscardContents(bool discardColor, bool discardDepth) { }
         public void GenerateMips() { }
-        public void ResolveAntiAliasedSurface() { }
-        public void ResolveAntiAliasedSurface(RenderTexture target) { }
-        public void SetGlobalShaderProperty(string propertyName) { }
-        public IntPtr GetNativeDepthBufferPtr() => IntPtr.Zero;
-        public static bool SupportsStencil(RenderTexture rt) => rt != null && rt.m_Desc.depthBufferBits >= 24;
 
         public static RenderTexture GetTemporary(RenderTextureDescriptor desc) { var rt = new RenderTexture(desc); rt.Create(); return rt; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => GetTemporary(new RenderTextureDescriptor(width, height, RenderTextureFormat.Default, depthBuffer));
@@ -326,43 +286,98 @@ namespace UnityEngine
         public ShadowSamplingMode shadowSamplingMode { get; set; }
         public VRTextureUsage vrUsage { get; set; }
         public RenderTextureCreationFlags flags { get; set; }
-        public RenderTextureMemoryless memoryless { get; set; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; }
         public bool enableRandomWrite { get; set; }
-        public bool enableShadingRate { get; set; }
         public bool bindMS { get; set; }
         public bool useDynamicScale { get; set; }
         public bool useDynamicScaleExplicit { get; set; }
     }
 
-    [Flags] public enum RenderTextureCreationFlags { MipMap = 1, AutoGenerateMips = 2, SRGB = 4, EyeTexture = 8, EnableRandomWrite = 16, CreatedFromScript = 32, AllowVerticalFlip = 128, NoResolvedColorSurface = 256, DynamicallyScalable = 1024, BindMS = 2048 }
-    [Flags] public enum RenderTextureMemoryless { None = 0, Color = 1, Depth = 2, MSAA = 4 }
-    public enum VRTextureUsage { None = 0, OneEye = 1, TwoEyes = 2, DeviceSpecific = 3 }
+    [Flags] public enum RenderTextureCreationFlags { SRGB = 4 }
+    public enum VRTextureUsage { None = 0 }
     public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum CubemapFace { Unknown = -1, PositiveX = 0, NegativeX = 1, PositiveY = 2, NegativeY = 3, PositiveZ = 4, NegativeZ = 5 }
-    public enum AnisotropicFiltering { Disable = 0, Enable = 1, ForceEnable = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2 }
+    public enum CubemapFace { Unknown = -1, PositiveX = 0, NegativeZ = 5 }
+    public enum AnisotropicFiltering { Disable = 0, Enable = 1 }
 
     public enum RenderTextureFormat
     {
-        ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8,
-        DefaultHDR = 9, ARGB64 = 10, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, ARGBInt = 17,
-        RGInt = 18, RInt = 19, BGRA32 = 20, RGB111110Float = 22, RG32 = 23, RGBAUShort = 24, RG16 = 25, BGRA10101010_XR = 26,
-        BGR101010_XR = 27, R16 = 28,
-    }
+        ARGB32 = 0,
+        Depth = 1,
+        ARGBHalf = 2,
+        Shadowmap = 3,
+        RGB565 = 4,
+        ARGB4444 = 5,
+        ARGB1555 = 6,
+        Default = 7,
+        ARGB2101010 = 8,
+        DefaultHDR = 9,
+        ARGB64 = 10,
+        ARGBFloat = 11,
+        RGFloat = 12,
+        RGHalf = 13,
+        RFloat = 14,
+        RHalf = 15,
+        R8 = 16,
+        ARGBInt = 17,
+        RGInt = 18,
+        RInt = 19,
+        BGRA32 = 20,
+        RGB111110Float = 22,
+        RG32 = 23,
+        RG16 = 25,
+        R16 = 28,
+}
 
     public enum TextureFormat
     {
-        Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13,
-        BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, YUY2 = 21, RGB9e5Float = 22,
-        BC6H = 24, BC7 = 25, BC4 = 26, BC5 = 27, DXT1Crunched = 28, DXT5Crunched = 29, PVRTC_RGB2 = 30, PVRTC_RGBA2 = 31,
-        PVRTC_RGB4 = 32, PVRTC_RGBA4 = 33, ETC_RGB4 = 34, EAC_R = 41, EAC_R_SIGNED = 42, EAC_RG = 43, EAC_RG_SIGNED = 44,
-        ETC2_RGB = 45, ETC2_RGBA1 = 46, ETC2_RGBA8 = 47, ASTC_4x4 = 48, ASTC_5x5 = 49, ASTC_6x6 = 50, ASTC_8x8 = 51,
-        ASTC_10x10 = 52, ASTC_12x12 = 53, RG16 = 62, R8 = 63, ETC_RGB4Crunched = 64, ETC2_RGBA8Crunched = 65,
-        ASTC_HDR_4x4 = 66, ASTC_HDR_5x5 = 67, ASTC_HDR_6x6 = 68, ASTC_HDR_8x8 = 69, ASTC_HDR_10x10 = 70, ASTC_HDR_12x12 = 71,
-        RG32 = 72, RGB48 = 73, RGBA64 = 74, R8_SIGNED = 75, RG16_SIGNED = 76, RGB24_SIGNED = 77, RGBA32_SIGNED = 78,
-        R16_SIGNED = 79, RG32_SIGNED = 80, RGB48_SIGNED = 81, RGBA64_SIGNED = 82,
-    }
+        Alpha8 = 1,
+        ARGB4444 = 2,
+        RGB24 = 3,
+        RGBA32 = 4,
+        ARGB32 = 5,
+        RGB565 = 7,
+        R16 = 9,
+        DXT1 = 10,
+        DXT5 = 12,
+        RGBA4444 = 13,
+        BGRA32 = 14,
+        RHalf = 15,
+        RGHalf = 16,
+        RGBAHalf = 17,
+        RFloat = 18,
+        RGFloat = 19,
+        RGBAFloat = 20,
+        RGB9e5Float = 22,
+        BC6H = 24,
+        BC7 = 25,
+        BC4 = 26,
+        BC5 = 27,
+        DXT1Crunched = 28,
+        DXT5Crunched = 29,
+        PVRTC_RGB2 = 30,
+        PVRTC_RGBA2 = 31,
+        PVRTC_RGB4 = 32,
+        PVRTC_RGBA4 = 33,
+        ETC_RGB4 = 34,
+        ASTC_4x4 = 48,
+        ASTC_5x5 = 49,
+        ASTC_6x6 = 50,
+        ASTC_8x8 = 51,
+        ASTC_10x10 = 52,
+        ASTC_12x12 = 53,
+        RG16 = 62,
+        R8 = 63,
+        ASTC_HDR_4x4 = 66,
+        ASTC_HDR_5x5 = 67,
+        ASTC_HDR_6x6 = 68,
+        ASTC_HDR_8x8 = 69,
+        ASTC_HDR_10x10 = 70,
+        ASTC_HDR_12x12 = 71,
+        RG32 = 72,
+        RGB48 = 73,
+        RGBA64 = 74,
+}
 }
