@@ -1,81 +1,87 @@
 // Stand-in for the Unity engine (UnityEngine.GraphicsBuffer, UnityEngine.ComputeBuffer): not the engine; a buffer is
-// plain memory of count * stride bytes that keeps what SetData writes and returns it from GetData. No GPU.
+// plain memory of count * stride bytes that keeps what SetData (or a locked write) puts there and returns it from
+// GetData. No GPU.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Unity.Collections;
+using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    internal sealed class BufferBytes
+    /// <summary>A buffer's memory: unmanaged, allocated on first use, freed on Release. Start indices count elements
+    /// of the data's own type, as the engine does.</summary>
+    internal sealed unsafe class BufferBytes
     {
-        public byte[] Data;
-        public int Stride;
-        object m_Locked; int m_LockStart;
-        public BufferBytes(int count, int stride) { Stride = stride; Data = new byte[Math.Max(0, count) * Math.Max(0, stride)]; }
+        readonly long m_Size;
+        byte* m_Ptr;
+        bool m_Freed;
+        public BufferBytes(int count, int stride) { m_Size = (long)Math.Max(0, count) * Math.Max(0, stride); }
+        ~BufferBytes() => Free();
 
-        static int SizeOf<T>() where T : struct => Marshal.SizeOf<T>();
+        byte* Ptr
+        {
+            get
+            {
+                if (m_Ptr == null && !m_Freed && m_Size > 0) m_Ptr = (byte*)NativeMemory.AllocZeroed((nuint)m_Size);
+                return m_Ptr;
+            }
+        }
+
+        public void Free()
+        {
+            if (m_Ptr != null) NativeMemory.Free(m_Ptr);
+            m_Ptr = null; m_Freed = true;
+        }
+
+        void Copy(byte* src, long srcBytes, long dstOffset, bool toBuffer, byte* other)
+        {
+            byte* p = Ptr;
+            if (p == null || dstOffset < 0 || dstOffset >= m_Size) return;
+            long n = Math.Min(srcBytes, m_Size - dstOffset);
+            if (n <= 0) return;
+            if (toBuffer) Buffer.MemoryCopy(src, p + dstOffset, n, n);
+            else Buffer.MemoryCopy(p + dstOffset, other, n, n);
+        }
 
         public void Write(Array data, int srcStart, int dstStart, int count)
         {
-            if (data == null || Data.Length == 0) return;
-            Type t = data.GetType().GetElementType();
-            int es = Marshal.SizeOf(t);
+            if (data == null) return;
+            int es = Marshal.SizeOf(data.GetType().GetElementType());
             int n = count < 0 ? data.Length - srcStart : count;
             GCHandle h = GCHandle.Alloc(data, GCHandleType.Pinned);
-            try
-            {
-                int bytes = Math.Min(n * es, Data.Length - dstStart * Stride);
-                if (bytes > 0) Marshal.Copy(h.AddrOfPinnedObject() + srcStart * es, Data, dstStart * Stride, bytes);
-            }
+            try { Copy((byte*)h.AddrOfPinnedObject() + (long)srcStart * es, (long)n * es, (long)dstStart * es, true, null); }
             finally { h.Free(); }
         }
 
         public void Read(Array data, int dstStart, int srcStart, int count)
         {
-            if (data == null || Data.Length == 0) return;
-            Type t = data.GetType().GetElementType();
-            int es = Marshal.SizeOf(t);
+            if (data == null) return;
+            int es = Marshal.SizeOf(data.GetType().GetElementType());
             int n = count < 0 ? data.Length - dstStart : count;
             GCHandle h = GCHandle.Alloc(data, GCHandleType.Pinned);
-            try
-            {
-                int bytes = Math.Min(n * es, Data.Length - srcStart * Stride);
-                if (bytes > 0) Marshal.Copy(Data, srcStart * Stride, h.AddrOfPinnedObject() + dstStart * es, bytes);
-            }
+            try { Copy(null, (long)n * es, (long)srcStart * es, false, (byte*)h.AddrOfPinnedObject() + (long)dstStart * es); }
             finally { h.Free(); }
         }
 
-        public void Write<T>(NativeArray<T> data, int srcStart, int dstStart, int count) where T : struct => Write(data.ToArray(), srcStart, dstStart, count);
+        public void Write<T>(NativeArray<T> data, int srcStart, int dstStart, int count) where T : struct
+        {
+            int es = Unsafe.SizeOf<T>();
+            Copy((byte*)NativeArrayUnsafeUtility.GetUnsafeReadOnlyPtr(data) + (long)srcStart * es, (long)count * es, (long)dstStart * es, true, null);
+        }
+
         public void Write<T>(List<T> data, int srcStart, int dstStart, int count) where T : struct => Write(data.ToArray(), srcStart, dstStart, count);
 
+        /// <summary>A view straight onto the buffer's memory: what the caller writes is the buffer's content.</summary>
         public NativeArray<T> Lock<T>(int start, int count) where T : struct
         {
-            var arr = new T[count];
-            int es = SizeOf<T>();
-            GCHandle h = GCHandle.Alloc(arr, GCHandleType.Pinned);
-            try { int off = start * es; int bytes = Math.Min(count * es, Data.Length - off); if (bytes > 0) Marshal.Copy(Data, off, h.AddrOfPinnedObject(), bytes); }
-            finally { h.Free(); }
-            var na = new NativeArray<T>(count, Allocator.Persistent);
-            for (int i = 0; i < count; i++) na[i] = arr[i];
-            m_Locked = na; m_LockStart = start;
-            return na;
-        }
-
-        public void Unlock<T>(int countWritten) where T : struct
-        {
-            if (m_Locked is NativeArray<T> na)
-            {
-                T[] arr = na.ToArray();
-                int es = SizeOf<T>();
-                int n = Math.Min(countWritten, arr.Length);
-                GCHandle h = GCHandle.Alloc(arr, GCHandleType.Pinned);
-                try { int off = m_LockStart * es; int bytes = Math.Min(n * es, Data.Length - off); if (bytes > 0) Marshal.Copy(h.AddrOfPinnedObject(), Data, off, bytes); }
-                finally { h.Free(); }
-                na.Dispose();
-            }
-            m_Locked = null;
+            int es = Unsafe.SizeOf<T>();
+            long off = (long)start * es;
+            byte* p = Ptr;
+            if (p == null || off < 0 || off + (long)count * es > m_Size) throw new ArgumentOutOfRangeException(nameof(count), "The locked range is outside the buffer.");
+            return NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<T>(p + off, count, Allocator.None);
         }
     }
 
@@ -131,8 +137,8 @@ namespace UnityEngine
         public string name { get; set; }
         public GraphicsBufferHandle bufferHandle { get; }
         public bool IsValid() => m_Valid;
-        public void Release() { m_Valid = false; }
-        public void Dispose() { m_Valid = false; }
+        public void Release() { m_Valid = false; m_Bytes.Free(); }
+        public void Dispose() { m_Valid = false; m_Bytes.Free(); }
         public IntPtr GetNativeBufferPtr() => IntPtr.Zero;
 
         public void SetData(Array data) => m_Bytes.Write(data, 0, 0, -1);
@@ -144,7 +150,7 @@ namespace UnityEngine
         public void GetData(Array data) => m_Bytes.Read(data, 0, 0, -1);
         public void GetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count) => m_Bytes.Read(data, managedBufferStartIndex, computeBufferStartIndex, count);
         public NativeArray<T> LockBufferForWrite<T>(int bufferStartIndex, int count) where T : struct => m_Bytes.Lock<T>(bufferStartIndex, count);
-        public void UnlockBufferAfterWrite<T>(int countWritten) where T : struct => m_Bytes.Unlock<T>(countWritten);
+        public void UnlockBufferAfterWrite<T>(int countWritten) where T : struct { }
     }
 
     public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16, IndirectArguments = 256 }
@@ -170,8 +176,8 @@ namespace UnityEngine
         public ComputeBufferMode mode { get; }
         public string name { get; set; }
         public bool IsValid() => m_Valid;
-        public void Release() { m_Valid = false; }
-        public void Dispose() { m_Valid = false; }
+        public void Release() { m_Valid = false; m_Bytes.Free(); }
+        public void Dispose() { m_Valid = false; m_Bytes.Free(); }
         public IntPtr GetNativeBufferPtr() => IntPtr.Zero;
 
         public void SetData(Array data) => m_Bytes.Write(data, 0, 0, -1);
