@@ -32,7 +32,8 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        Color[] m_Pixels;
+        Color[] m_Pixels;   // allocated on first use: large textures that are only drawn cost nothing
+        Color[] Pixels => m_Pixels ??= new Color[Math.Max(0, m_Width * m_Height)];
         TextureFormat m_Format;
         static Texture2D s_White, s_Black, s_Gray, s_Normal, s_Red, s_LinearGray;
 
@@ -45,7 +46,6 @@ namespace UnityEngine
             m_Width = width; m_Height = height; m_Format = textureFormat;
             graphicsFormat = GraphicsFormatUtility.GetGraphicsFormat(textureFormat, !linear);
             mipmapCount = mipCount < 0 ? MipCount(width, height) : Math.Max(1, mipCount);
-            m_Pixels = new Color[Math.Max(0, width * height)];
         }
         public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear, bool createUninitialized) : this(width, height, textureFormat, mipCount, linear) { }
         public Texture2D(int width, int height, GraphicsFormat format, TextureCreationFlags flags) : this(width, height, format, (flags & TextureCreationFlags.MipChain) != 0 ? -1 : 1, flags) { }
@@ -54,7 +54,6 @@ namespace UnityEngine
             m_Width = width; m_Height = height; graphicsFormat = format;
             m_Format = GraphicsFormatUtility.GetTextureFormat(format);
             mipmapCount = mipCount < 0 ? MipCount(width, height) : Math.Max(1, mipCount);
-            m_Pixels = new Color[Math.Max(0, width * height)];
         }
         public Texture2D(int width, int height, DefaultFormat format, TextureCreationFlags flags) : this(width, height, GraphicsFormat.R8G8B8A8_SRGB, flags) { }
 
@@ -69,7 +68,7 @@ namespace UnityEngine
         static Texture2D Solid(string name, Color c)
         {
             var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
-            for (int i = 0; i < t.m_Pixels.Length; i++) t.m_Pixels[i] = c;
+            Color[] px = t.Pixels; for (int i = 0; i < px.Length; i++) px[i] = c;
             return t;
         }
 
@@ -80,7 +79,7 @@ namespace UnityEngine
         {
             if (m_Width <= 0 || m_Height <= 0) return default;
             x = Mathf.Clamp(x, 0, m_Width - 1); y = Mathf.Clamp(y, 0, m_Height - 1);
-            return m_Pixels[y * m_Width + x];
+            return m_Pixels == null ? default : m_Pixels[y * m_Width + x];
         }
         public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
         public Color GetPixelBilinear(float u, float v)
@@ -96,10 +95,10 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            m_Pixels[y * m_Width + x] = color;
+            Pixels[y * m_Width + x] = color;
         }
         public void SetPixel(int x, int y, Color color, int mipLevel) { if (mipLevel == 0) SetPixel(x, y, color); }
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
+        public Color[] GetPixels() => (Color[])Pixels.Clone();
         public Color[] GetPixels(int miplevel) => GetPixels();
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
@@ -107,16 +106,16 @@ namespace UnityEngine
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = GetPixel(x + i, y + j);
             return r;
         }
-        public Color32[] GetPixels32() { var r = new Color32[m_Pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i]; return r; }
+        public Color32[] GetPixels32() { Color[] px = Pixels; var r = new Color32[px.Length]; for (int i = 0; i < r.Length; i++) r[i] = px[i]; return r; }
         public Color32[] GetPixels32(int miplevel) => GetPixels32();
         public void SetPixels(Color[] colors) { SetPixels(colors, 0); }
-        public void SetPixels(Color[] colors, int miplevel) { if (miplevel == 0) Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length)); }
+        public void SetPixels(Color[] colors, int miplevel) { if (miplevel == 0) Array.Copy(colors, Pixels, Math.Min(colors.Length, Pixels.Length)); }
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel = 0)
         {
             if (miplevel != 0) return;
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
         }
-        public void SetPixels32(Color32[] colors, int miplevel = 0) { if (miplevel != 0) return; for (int i = 0; i < Math.Min(colors.Length, m_Pixels.Length); i++) m_Pixels[i] = colors[i]; }
+        public void SetPixels32(Color32[] colors, int miplevel = 0) { if (miplevel != 0) return; for (int i = 0; i < Math.Min(colors.Length, Pixels.Length); i++) Pixels[i] = colors[i]; }
         public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct { }
         public void SetPixelData<T>(NativeArray<T> data, int mipLevel, int sourceDataStartIndex = 0) where T : struct { }
         public NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct => new NativeArray<T>(0, Allocator.Temp);
@@ -124,7 +123,7 @@ namespace UnityEngine
         public byte[] GetRawTextureData() => Array.Empty<byte>();
         public void Apply() { IncrementUpdateCount(); }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { IncrementUpdateCount(); }
-        public bool Reinitialize(int width, int height) { m_Width = width; m_Height = height; m_Pixels = new Color[Math.Max(0, width * height)]; return true; }
+        public bool Reinitialize(int width, int height) { m_Width = width; m_Height = height; m_Pixels = null; return true; }
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { m_Format = format; return Reinitialize(width, height); }
         public bool Reinitialize(int width, int height, GraphicsFormat format, bool hasMipMap) { graphicsFormat = format; return Reinitialize(width, height); }
         public bool Resize(int width, int height) => Reinitialize(width, height);
