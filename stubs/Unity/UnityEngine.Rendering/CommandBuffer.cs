@@ -210,16 +210,16 @@ namespace UnityEngine.Rendering
         public void SetViewMatrix(Matrix4x4 view) { }
         public void SetSinglePassStereo(SinglePassStereoMode mode) { }
         public void SetExecutionFlags(CommandBufferExecutionFlags flags) { }
-        public void RequestAsyncReadback(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback) => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
-        public void RequestAsyncReadback(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback) => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
-        public void RequestAsyncReadback(Texture src, Action<AsyncGPUReadbackRequest> callback) => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
-        public void RequestAsyncReadback(Texture src, int mipIndex, Action<AsyncGPUReadbackRequest> callback) => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
-        public void RequestAsyncReadback(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth, Action<AsyncGPUReadbackRequest> callback) => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
-        public void RequestAsyncReadback(GraphicsBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback) => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
-        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback) where T : struct => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
-        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback) where T : struct => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
-        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, Texture src, Action<AsyncGPUReadbackRequest> callback) where T : struct => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
-        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, Texture src, int mipIndex, Action<AsyncGPUReadbackRequest> callback) where T : struct => callback?.Invoke(AsyncGPUReadbackRequest.Failed());
+        public void RequestAsyncReadback(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback) => AsyncGPUReadbackRequest.FailLater(callback);
+        public void RequestAsyncReadback(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback) => AsyncGPUReadbackRequest.FailLater(callback);
+        public void RequestAsyncReadback(Texture src, Action<AsyncGPUReadbackRequest> callback) => AsyncGPUReadbackRequest.FailLater(callback);
+        public void RequestAsyncReadback(Texture src, int mipIndex, Action<AsyncGPUReadbackRequest> callback) => AsyncGPUReadbackRequest.FailLater(callback);
+        public void RequestAsyncReadback(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth, Action<AsyncGPUReadbackRequest> callback) => AsyncGPUReadbackRequest.FailLater(callback);
+        public void RequestAsyncReadback(GraphicsBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback) => AsyncGPUReadbackRequest.FailLater(callback);
+        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback) where T : struct => AsyncGPUReadbackRequest.FailLater(callback);
+        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback) where T : struct => AsyncGPUReadbackRequest.FailLater(callback);
+        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, Texture src, Action<AsyncGPUReadbackRequest> callback) where T : struct => AsyncGPUReadbackRequest.FailLater(callback);
+        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, Texture src, int mipIndex, Action<AsyncGPUReadbackRequest> callback) where T : struct => AsyncGPUReadbackRequest.FailLater(callback);
         public GraphicsFence CreateGraphicsFence(GraphicsFenceType fenceType, SynchronisationStageFlags stage) => new GraphicsFence();
         public GraphicsFence CreateAsyncGraphicsFence() => new GraphicsFence();
         public GraphicsFence CreateAsyncGraphicsFence(SynchronisationStage stage) => new GraphicsFence();

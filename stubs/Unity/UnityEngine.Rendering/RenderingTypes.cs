@@ -127,6 +127,13 @@ namespace UnityEngine.Rendering
     {
         bool m_Done, m_Error;
         internal static AsyncGPUReadbackRequest Failed() => new AsyncGPUReadbackRequest { m_Done = true, m_Error = true };
+        /// <summary>No GPU to read from: the request fails, and its callback runs in the next frame, as the engine's do.</summary>
+        internal static AsyncGPUReadbackRequest FailLater(Action<AsyncGPUReadbackRequest> callback)
+        {
+            AsyncGPUReadbackRequest r = Failed();
+            if (callback != null) UnityEngine.StandIn.Engine.Schedule(0f, () => callback(r));
+            return r;
+        }
         public bool done => m_Done;
         public bool hasError => m_Error;
         public int layerCount => 0;
@@ -140,9 +147,9 @@ namespace UnityEngine.Rendering
 
     public static class AsyncGPUReadback
     {
-        public static AsyncGPUReadbackRequest Request(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback = null) { var r = AsyncGPUReadbackRequest.Failed(); callback?.Invoke(r); return r; }
-        public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback = null) { var r = AsyncGPUReadbackRequest.Failed(); callback?.Invoke(r); return r; }
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null) { var r = AsyncGPUReadbackRequest.Failed(); callback?.Invoke(r); return r; }
+        public static AsyncGPUReadbackRequest Request(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback = null) => AsyncGPUReadbackRequest.FailLater(callback);
+        public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback = null) => AsyncGPUReadbackRequest.FailLater(callback);
+        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null) => AsyncGPUReadbackRequest.FailLater(callback);
     }
 
     public struct GraphicsFence
