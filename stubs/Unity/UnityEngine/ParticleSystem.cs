@@ -31,8 +31,8 @@ namespace UnityEngine
         public void Pause(bool withChildren) { if (m_Playing) m_Paused = true; if (withChildren) ForChildren(p => p.Pause(false)); }
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { if (withChildren) ForChildren(p => p.Clear(false)); }
-        public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren) => m_Playing;
+        public new bool IsAlive() => IsAlive(true);
+        public new bool IsAlive(bool withChildren) => m_Playing;
         public void Emit(int count) { }
         public void Simulate(float t) => Simulate(t, true, true, true);
         public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
