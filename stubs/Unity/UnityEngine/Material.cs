@@ -24,6 +24,7 @@ namespace UnityEngine
             m_Props.CopyFrom(source.m_Props);
             foreach (string k in source.m_Keywords) m_Keywords.Add(k);
             foreach (var kv in source.m_PassEnabled) m_PassEnabled[kv.Key] = kv.Value;
+            m_Passes.AddRange(source.m_Passes);
             foreach (var kv in source.m_Tags) m_Tags[kv.Key] = kv.Value;
             enableInstancing = source.enableInstancing; globalIlluminationFlags = source.globalIlluminationFlags;
         }
@@ -32,14 +33,16 @@ namespace UnityEngine
         public int renderQueue { get => m_RenderQueue < 0 ? (m_Shader != null ? m_Shader.renderQueue : 2000) : m_RenderQueue; set => m_RenderQueue = value; }
         public bool enableInstancing { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
-        public int passCount => m_Shader != null ? m_Shader.passCount : 0;
+        public int passCount { get { lock (m_Passes) return m_Shader == null ? 0 : Math.Max(1, m_Passes.Count); } }
         public Material parent { get; set; }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
 
-        public bool HasProperty(int nameID) => m_Props.Has(nameID);
+        // The shader is not compiled here, so its property list is unknown: a material with a shader is taken to declare
+        // every property asked about (callers ask before setting what their shader is written with).
+        public bool HasProperty(int nameID) => m_Shader != null || m_Props.Has(nameID);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasBuffer(int nameID) => m_Props.Has(nameID);
 
@@ -108,8 +111,20 @@ namespace UnityEngine
         public void SetKeyword(ref LocalKeyword keyword, bool value) => SetKeyword(keyword, value);
 
         // ---- passes and tags ----
-        public int FindPass(string passName) => -1;
-        public string GetPassName(int pass) => "";
+        // Like its properties, the shader's passes are unknown here: each pass name asked for gets the next index.
+        readonly List<string> m_Passes = new List<string>();
+        public int FindPass(string passName)
+        {
+            if (m_Shader == null || string.IsNullOrEmpty(passName)) return -1;
+            lock (m_Passes)
+            {
+                int i = m_Passes.IndexOf(passName);
+                if (i >= 0) return i;
+                m_Passes.Add(passName);
+                return m_Passes.Count - 1;
+            }
+        }
+        public string GetPassName(int pass) { lock (m_Passes) return pass >= 0 && pass < m_Passes.Count ? m_Passes[pass] : ""; }
         public void SetShaderPassEnabled(string passName, bool enabled) { lock (m_PassEnabled) m_PassEnabled[passName] = enabled; }
         public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) { lock (m_Tags) return m_Tags.TryGetValue(tag, out string v) ? v : defaultValue; }
