@@ -129,7 +129,57 @@ namespace UnityEngine
         public bool Resize(int width, int height) => Reinitialize(width, height);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
         public void Compress(bool highQuality) { }
-        public byte[] EncodeToPNG() => Array.Empty<byte>();
+        /// <summary>An 8-bit RGBA PNG of the pixels (top row first, as image files are).</summary>
+        public byte[] EncodeToPNG()
+        {
+            int w = Math.Max(0, m_Width), h = Math.Max(0, m_Height);
+            Color[] px = Pixels;
+            var raw = new byte[h * (w * 4 + 1)];
+            for (int y = 0; y < h; y++)
+            {
+                int row = y * (w * 4 + 1);
+                raw[row] = 0;
+                for (int x = 0; x < w; x++)
+                {
+                    Color32 c = px[(h - 1 - y) * w + x];
+                    int o = row + 1 + x * 4;
+                    raw[o] = c.r; raw[o + 1] = c.g; raw[o + 2] = c.b; raw[o + 3] = c.a;
+                }
+            }
+            using var png = new System.IO.MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+            var ihdr = new byte[13];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr, w);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4), h);
+            ihdr[8] = 8; ihdr[9] = 6;
+            PngChunk(png, "IHDR", ihdr);
+            using (var z = new System.IO.MemoryStream())
+            {
+                using (var zs = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Fastest, true)) zs.Write(raw);
+                PngChunk(png, "IDAT", z.ToArray());
+            }
+            PngChunk(png, "IEND", Array.Empty<byte>());
+            return png.ToArray();
+        }
+
+        static void PngChunk(System.IO.Stream s, string type, byte[] data)
+        {
+            var len = new byte[4];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(len, data.Length);
+            s.Write(len);
+            byte[] t = System.Text.Encoding.ASCII.GetBytes(type);
+            s.Write(t); s.Write(data);
+            uint crc = 0xFFFFFFFF;
+            foreach (byte[] part in new[] { t, data })
+                foreach (byte b in part)
+                {
+                    crc ^= b;
+                    for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
+                }
+            var c = new byte[4];
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(c, ~crc);
+            s.Write(c);
+        }
         public bool LoadImage(byte[] data) => LoadImage(data, false);
         public bool LoadImage(byte[] data, bool markNonReadable) => data != null && data.Length > 0;
     }
