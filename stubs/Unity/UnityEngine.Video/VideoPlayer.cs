@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine.Video: VideoPlayer, VideoClip): not the engine; there is no video decoder,
-// so Prepare reports prepared at once and Play reaches the end of the clip at once (raising loopPointReached).
+// so Prepare reports prepared at once and a played clip ends in the next frame (raising started, then loopPointReached).
 using System;
 
 namespace UnityEngine.Video
@@ -50,21 +50,31 @@ namespace UnityEngine.Video
         string m_Url;
         bool m_Prepared, m_Playing, m_Paused;
 
+        int m_Run;   // bumped by Play and Stop, so a callback scheduled by an earlier Play does not fire
+
         public void Prepare()
         {
+            if (m_Prepared) return;
             m_Prepared = true;
-            prepareCompleted?.Invoke(this);
+            int run = m_Run;
+            UnityEngine.StandIn.Engine.Schedule(0f, () => { if (run == m_Run) prepareCompleted?.Invoke(this); });
         }
         public void Play()
         {
-            if (!m_Prepared) Prepare();
+            if (m_Playing && !m_Paused) return;
+            if (!m_Prepared) m_Prepared = true;
             m_Playing = true; m_Paused = false;
-            started?.Invoke(this);
-            loopPointReached?.Invoke(this);
-            if (!isLooping) m_Playing = false;
+            int run = ++m_Run;
+            UnityEngine.StandIn.Engine.Schedule(0f, () =>
+            {
+                if (run != m_Run || !m_Playing) return;
+                started?.Invoke(this);
+                if (!isLooping) m_Playing = false;
+                loopPointReached?.Invoke(this);
+            });
         }
         public void Pause() { if (m_Playing) m_Paused = true; }
-        public void Stop() { m_Playing = false; m_Paused = false; m_Prepared = false; time = 0; frame = 0; }
+        public void Stop() { m_Run++; m_Playing = false; m_Paused = false; m_Prepared = false; time = 0; frame = 0; }
         internal void RaiseUnused() { errorReceived?.Invoke(this, null); frameReady?.Invoke(this, 0); }
     }
 }
