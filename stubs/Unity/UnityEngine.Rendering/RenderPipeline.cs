@@ -55,17 +55,18 @@ namespace UnityEngine.Rendering
         public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering;
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
+#pragma warning disable CS0067 // the active pipeline never changes here
         public static event Action activeRenderPipelineTypeChanged;
         public static event Action<RenderPipelineAsset, RenderPipelineAsset> activeRenderPipelineAssetChanged;
         public static event Action activeRenderPipelineCreated;
         public static event Action activeRenderPipelineDisposed;
+#pragma warning restore CS0067
         internal static void RaiseBeginFrame(ScriptableRenderContext c, Camera[] cams) => beginFrameRendering?.Invoke(c, cams);
         internal static void RaiseEndFrame(ScriptableRenderContext c, Camera[] cams) => endFrameRendering?.Invoke(c, cams);
         internal static void RaiseBeginContext(ScriptableRenderContext c, List<Camera> cams) => beginContextRendering?.Invoke(c, cams);
         internal static void RaiseEndContext(ScriptableRenderContext c, List<Camera> cams) => endContextRendering?.Invoke(c, cams);
         internal static void RaiseBeginCamera(ScriptableRenderContext c, Camera cam) => beginCameraRendering?.Invoke(c, cam);
         internal static void RaiseEndCamera(ScriptableRenderContext c, Camera cam) => endCameraRendering?.Invoke(c, cam);
-        internal static void RaiseOthers() { activeRenderPipelineTypeChanged?.Invoke(); activeRenderPipelineAssetChanged?.Invoke(null, null); activeRenderPipelineCreated?.Invoke(); activeRenderPipelineDisposed?.Invoke(); }
     }
 
     public interface IRenderPipelineGraphicsSettings

@@ -26,8 +26,10 @@ namespace UnityEngine.Video
         public event EventHandler prepareCompleted;
         public event EventHandler loopPointReached;
         public event EventHandler started;
+#pragma warning disable CS0067 // no decoder: no errors, no frames
         public event ErrorEventHandler errorReceived;
         public event FrameReadyEventHandler frameReady;
+#pragma warning restore CS0067
 
         public VideoSource source { get; set; }
         public VideoClip clip { get => m_Clip; set { m_Clip = value; source = VideoSource.VideoClip; m_Prepared = false; } }
@@ -75,6 +77,5 @@ namespace UnityEngine.Video
         }
         public void Pause() { if (m_Playing) m_Paused = true; }
         public void Stop() { m_Run++; m_Playing = false; m_Paused = false; m_Prepared = false; time = 0; frame = 0; }
-        internal void RaiseUnused() { errorReceived?.Invoke(this, null); frameReady?.Invoke(this, 0); }
     }
 }
