@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Drasario.Common;
 using Drasario.Serialization;
+using BinaryWriter = Drasario.Serialization.BinaryWriter;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Serialization;
@@ -306,7 +307,7 @@ namespace Drasario.Core.FileSystem
             // do not share entries.
             Clear(false);
 
-            foreach (var metaFile in sourceFilesMap._filesDictionary)
+            foreach (var metaFile in sourceFilesMap._filesDictionary.Values)
             {
                 MetaFile newMetaFile = new MetaFile();
                 newMetaFile.CopyFrom(metaFile);
