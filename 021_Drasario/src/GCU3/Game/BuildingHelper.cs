@@ -1,4 +1,3 @@
-using Drasario.Common.Extensions;
 using Drasario.Core;
 using Drasario.Core.Catalogs;
 using Drasario.Core.FileSystem;

@@ -1,16 +1,10 @@
 using Drasario.Common;
-using Drasario.Common.Extensions;
 using Drasario.Core;
 using Drasario.Core.Audio;
 using Drasario.Core.Inputs;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.Chronos;
-using Drasario.GCU3.Config;
-using Drasario.GCU3.DTO;
 using Drasario.GCU3.Game.PerformanceShop;
 using Drasario.GCU3.Game.Save;
-using Drasario.GCU3.Monos;
-using Drasario.GCU3.Monos.Analytic;
 using Drasario.GCU3.Save;
 using Drasario.GCU3.Tools;
 using Drasario.GCU3.UI;

@@ -2,7 +2,7 @@ namespace Drasario.GCU3.Game
 {
     using System;
     using System.Collections.Generic;
-    using Racing.Racer;
+    using Drasario.Racing.Racer;
     using UnityEngine;
 
     #region CameraHandler

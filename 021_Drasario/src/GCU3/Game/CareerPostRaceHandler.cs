@@ -6,12 +6,10 @@ using System.Threading.Tasks;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
-using Drasario.Core.UniqueIdManagement;
 
 using Drasario.Common;
 
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.Name;
 using Drasario.GCU3.Game.PriorityManagement;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.GameModes;
@@ -25,36 +23,18 @@ using Drasario.GCU3.Vehicle;
 using Drasario.GCU3.Actor;
 using Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story;
 using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
-using Drasario.GCU3.PerformanceShop.UI.RaceRecapChartRenderer;
-using Drasario.GCU3.GameModes.EmergentStories;
-using Drasario.GCU3.Race.Persistent;
-using Drasario.GCU3.ScoreCalculation;
-using Drasario.GCU3.Game.Leaderboard;
-using Drasario.GCU3.Performance;
-using Drasario.GCU3.Race.Material;
-using Drasario.GCU3.CommonDataModule.FreelanceData;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Game.Credits;
 using Drasario.GCU3.Game.PerformanceShop;
-using Drasario.GCU3.Game.Player;
 using Drasario.GCU3.Game.Radio;
-using Drasario.GCU3.Game.Story;
 using Drasario.GCU3.Game.TitleScreen;
-using Drasario.GCU3.Game.RaceCompletionObjectives;
 using Drasario.GCU3.UI;
-using Drasario.GCU3.UniqueIdIncrementStorage;
 
 using Drasario.Racing.Game;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Event;
-using Drasario.Racing.Leaderboard;
-using Drasario.Racing.Progression;
-using Drasario.Racing.Team;
-using Drasario.Racing.Trigger;
 using Drasario.Racing.Race;
 using Drasario.Racing.Racer;
 
-using DrasarioUtils.StringUtils;
 
 namespace Drasario.GCU3.Game
 {

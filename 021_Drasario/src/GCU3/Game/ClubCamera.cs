@@ -4,11 +4,8 @@ using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Game;
 using Drasario.Game.Camera;
-using Drasario.Game.Common;
-using Drasario.GCU3.DTO;
 using Drasario.GCU3.Tools;
 using Drasario.GCU3.UI;
-using Drasario.Mobile.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -41,7 +38,7 @@ namespace Drasario.GCU3.Game
         /// <summary>
         /// Looked up lazily from the main camera frame and cached.
         /// </summary>
-        public Camera Camera
+        public UnityEngine.Camera Camera
         {
             get
             {
@@ -82,7 +79,7 @@ namespace Drasario.GCU3.Game
 
         private Collider _confinmentCollider;
         private Preventer<object> _motionPreventer;
-        private Camera _selfCamera;
+        private UnityEngine.Camera _selfCamera;
         private bool _cameraUpdated = false;
         private bool _paused = false;
 

@@ -1,7 +1,6 @@
 using System;
 using Drasario.Common;
 using Drasario.Core.FiniteStateMachine;
-using Drasario.Core.Utilities;
 using Drasario.GCU3.Game.Engineers.States;
 using UnityEngine;
 using UnityEngine.AI;

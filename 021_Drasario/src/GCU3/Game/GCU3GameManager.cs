@@ -8,6 +8,7 @@ namespace Drasario.GCU3.Game
     using Core.Game;
     using Core.Game.Player;
     using GCU3.GameModes.Modules;
+    using RaceSelectionData = Drasario.GCU3.GameModes.Modules.RaceSelectionData;
     using Tools;
 
     /// <summary>

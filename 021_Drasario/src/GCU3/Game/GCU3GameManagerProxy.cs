@@ -3,7 +3,7 @@ namespace Drasario.GCU3.Game
     using System.Collections.Generic;
     using Common;
     using Core.Game;
-    using Racing.Game;
+    using Drasario.Racing.Game;
 
     /// <summary>
     /// Registers every project mode's implementation type and settings type with the game-mode

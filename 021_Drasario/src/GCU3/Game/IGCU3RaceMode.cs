@@ -10,7 +10,6 @@ using Drasario.GCU3.GameModes;
 using Drasario.GCU3.GameModes.Common;
 using Drasario.GCU3.GameModes.Modules;
 using Drasario.GCU3.GameModes.RaceModes;
-using Drasario.GCU3.post.Scripts;
 using Drasario.GCU3.RaceMode;
 using Drasario.GCU3.RaceMode.Traffic;
 using Drasario.GCU3.Racing;

@@ -5,8 +5,8 @@ namespace Drasario.GCU3.Game
     using Common;
     using Core;
     using Core.Game;
-    using Racing.Game;
-    using Racing.Racer;
+    using Drasario.Racing.Game;
+    using Drasario.Racing.Racer;
     using UnityEngine;
     using UnityEngine.Events;
 

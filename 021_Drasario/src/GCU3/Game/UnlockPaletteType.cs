@@ -1,6 +1,6 @@
 using Drasario.Common;
 using Drasario.Core;
-using Drasario.GCU3.Catalogs.TypedPalettes;
+using static Drasario.GCU3.Catalogs.TypedPalettes;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Vehicle;
 using Drasario.Serialization;

@@ -3,7 +3,6 @@ using Drasario.Common;
 using Drasario.Core.AddressablesHelpers;
 using Drasario.Core.Boot;
 using Drasario.Core.FileSystem;
-using Drasario.GCU3.Game.UI;
 using UnityEngine;
 
 namespace Drasario.GCU3.Game.Boot

@@ -21,7 +21,7 @@ namespace Drasario.GCU3.Game.BuildingPreview
         public float RotationSpeed => _rotationSpeed;
 
         [SerializeField]
-        private Camera _camera;
+        private UnityEngine.Camera _camera;
         [SerializeField]
         private Transform _buildingRoot;
         public Transform BuildingRoot => _buildingRoot;
@@ -80,7 +80,7 @@ namespace Drasario.GCU3.Game.BuildingPreview
         /// <summary>
         /// The playerId is ignored; all players share one camera.
         /// </summary>
-        public Camera GetRenderCamera(in int playerId)
+        public UnityEngine.Camera GetRenderCamera(in int playerId)
         {
             return _camera;
         }

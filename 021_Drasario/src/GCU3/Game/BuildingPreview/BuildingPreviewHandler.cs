@@ -27,7 +27,7 @@ namespace Drasario.GCU3.Game.BuildingPreview
         private BuildingPreview      _buildingPreview;
         private BuildingPreviewModule _buildingPreviewModule;
         private RenderTexture        _renderTexture;
-        private Camera               _renderCamera;
+        private UnityEngine.Camera               _renderCamera;
 
         // Cache to avoid allocation
         private Vector3[] _cornersCache = new Vector3[4];

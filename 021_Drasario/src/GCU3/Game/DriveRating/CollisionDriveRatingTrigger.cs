@@ -1,4 +1,3 @@
-using Drasario.Core.Input;
 using Drasario.Core.Localization;
 using Drasario.DOTS;
 using Drasario.GCU3.Factory;

@@ -2,7 +2,6 @@ using System;
 
 using UnityEngine;
 
-using Drasario.Core.DriveRating;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Common;
 

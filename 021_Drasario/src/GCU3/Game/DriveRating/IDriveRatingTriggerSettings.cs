@@ -1,7 +1,6 @@
 using UnityEngine;
 
 using Drasario.Core.Localization;
-using Drasario.GCU3.Game.Race;
 using Drasario.Common;
 
 

@@ -9,17 +9,6 @@ using UnityEngine;
 namespace Drasario.GCU3.Game.LoadingScreen
 {
     /// <summary>
-    /// A rule that is checked to determine if a LoadingScreen in a pool should be displayed or not.
-    /// </summary>
-    public interface IGCU3LoadingScreenSingleRule
-    {
-        /// <summary>
-        /// Parameters are passed by in reference; implementations may ignore any of them.
-        /// </summary>
-        bool Validates(in ProjectSpecificGameMode sourceMode, in ProjectSpecificGameMode targetMode, in IGameModeData gameModeData);
-    }
-    
-    /// <summary>
     /// Rule checking what game mode were involved in the transition
     /// </summary>
     [Serializable]

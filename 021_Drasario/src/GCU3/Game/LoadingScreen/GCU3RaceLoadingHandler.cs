@@ -1,9 +1,7 @@
 using System;
 using Drasario.Common;
-using Drasario.Core.Catalog;
 using Drasario.Core.Game;
 using Drasario.GCU3.GameModes;
-using Drasario.GCU3.MapKeys;
 using Drasario.GCU3.Racing;
 using Drasario.GCU3.Traffic;
 using Drasario.Racing.Game;

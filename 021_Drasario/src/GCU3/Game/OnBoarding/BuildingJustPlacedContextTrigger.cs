@@ -6,7 +6,6 @@ using Drasario.Game.OnBoarding;
 using Drasario.GCU3;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Game.PerformanceShop;
-using Drasario.GCU3.UI.RaceMenu;
 using Drasario.Serialization;
 
 namespace Drasario.GCU3.Game.OnBoarding

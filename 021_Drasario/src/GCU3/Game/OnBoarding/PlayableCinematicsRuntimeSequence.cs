@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Drasario.Common;
-using Drasario.Common.Platforms;
 using Drasario.Core.Catalogs;
 using Drasario.Core.Game;
 using Drasario.Core.UI;

@@ -1,5 +1,4 @@
 using Drasario.Core.Game;
-using Drasario.Core.States;
 using Drasario.GCU3.RaceMode;
 using Drasario.Game.OnBoarding;
 

@@ -1,7 +1,6 @@
 using Drasario.Core.Game;
 using Drasario.Game.OnBoarding;
 using Drasario.GCU3.UI;
-using Drasario.GCU3.UI.RaceMenu;
 using Drasario.Common;
 using Drasario.Core.UI;
 using Drasario.Core;

@@ -2,7 +2,6 @@ using Drasario.Core.UI;
 using Drasario.Game.OnBoarding;
 using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
 using Drasario.GCU3.UI;
-using Drasario.GCU3.UI.RaceMenu;
 
 namespace Drasario.GCU3.Game.OnBoarding
 {

@@ -8,7 +8,6 @@ using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Game.PerformanceShop;
 using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
 using Drasario.GCU3.UI;
-using Drasario.GCU3.UI.RaceMenu;
 using Drasario.Serialization;
 using UnityEngine;
 

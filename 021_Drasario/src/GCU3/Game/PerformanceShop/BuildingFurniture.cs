@@ -1,7 +1,5 @@
 using Drasario.Common;
-using Drasario.Common.TransformMatching;
 using Drasario.GCU3.Catalogs;
-using Drasario.Utils;
 using UnityEngine;
 
 using System;
@@ -9,11 +7,9 @@ using System.Collections.Generic;
 
 namespace Drasario.GCU3.Game.PerformanceShop
 {
-	using Car;
 	using Engineers;
+	using Drasario.GCU3.UI;
 	using Input;
-	using Input.Context;
-	using UI;
 	using Debug = UnityEngine.Debug;
 
 	public class BuildingFurniture : IBuilding

@@ -7,7 +7,6 @@ namespace Drasario.GCU3.Game.PerformanceShop
 	using Drasario.GCU3.UI;
 	using Drasario.Game.UI;
 
-	using Drasario.GCU3.Game.UI;
 
 	using Drasario.Core;
 	using Drasario.Core.Game;

@@ -1,23 +1,9 @@
-using Drasario.GCU3.Game.Analytics;
 using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
-using Drasario.GCU3.GameModes.Modules.WarehouseData;
-using Drasario.GCU3.Game.Modifiers;
-using Drasario.GCU3.Saving;
-using Drasario.GCU3.Store.Game.ShopInventoryModifier.ModifierEvents;
-using Drasario.GCU3.Timer;
 using Drasario.GCU3.UI;
-using GTS;
-using GTS.Data;
 using Drasario.Core.Audio;
 using Drasario.Core.Game;
-using Drasario.Core.Sounds;
-using Drasario.Core.Timer;
 using Drasario.Core.UI;
 using Drasario.Common;
-using Game.UI.LevelSelection;
-using Game.UI.LevelSelection.Components;
-using UI.LocalizationSystem;
-using UI.Tools.ActionBlockers;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,22 +1,5 @@
-using DataVisualization;
 using Drasario.Common;
-using Drasario.Core.Input;
-using Drasario.Core.Logger;
-using Drasario.Core.Utils;
-using Drasario.GCU3.Game.Analytics;
-using Drasario.GCU3.Game.Modifiers;
-using Drasario.GCU3.Game.PlayerControls.Race;
-using Drasario.GCU3.Saving;
-using Drasario.GCU3.Serialization.Data;
-using Drasario.GCU3.Store.Game.ShopInventoryModifier.ModifierEvents;
-using Drasario.GCU3.Timer;
 using Drasario.GCU3.UI;
-using Drasario.GCU3.UI.HubDebugMenu;
-using GTS;
-using GTS.Data;
-using Game.UI.GarageMenu.Components;
-using RacingLineRuntime;
-using UI.LocalizationSystem;
 using UnityEngine;
 using UnityEngine.UI;
 

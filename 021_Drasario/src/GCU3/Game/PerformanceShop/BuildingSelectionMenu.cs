@@ -5,7 +5,6 @@ using Drasario.Core.Audio.FMOD;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.Core.Localization;
-using Drasario.Core.Physics.Raycast;
 using Drasario.Core.UI;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Currency;

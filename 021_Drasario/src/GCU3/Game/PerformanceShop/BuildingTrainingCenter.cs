@@ -1,13 +1,6 @@
 using System.Collections.Generic;
-using Drasario.GCU3.Game.UI;
-using GTS;
-using GTS.Data;
-using Drasario.Core.Input;
-using Drasario.Core.Sounds;
 using Drasario.Core.UI;
-using Drasario.Core.Utils;
 using Drasario.Common;
-using UI.LocalizationSystem;
 using UnityEngine;
 
 namespace Drasario.GCU3.Game.PerformanceShop {

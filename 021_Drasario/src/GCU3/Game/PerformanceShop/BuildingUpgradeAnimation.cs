@@ -1,5 +1,4 @@
 using Drasario.Core.Localization;
-using Drasario.Core.ObjectPooling;
 using Drasario.Core.UI;
 using Drasario.GCU3.Cinematics;
 using UnityEngine;

@@ -1,8 +1,6 @@
 using Drasario.Common;
-using Drasario.Common.BezierCurves;
 using Drasario.Core.Game;
 using Drasario.Core.Inputs;
-using Drasario.Core.Utils;
 using Drasario.Game.Camera;
 using Drasario.GCU3.Tools;
 using System.Collections;
@@ -534,7 +532,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             }
         }
 
-        public Camera Camera
+        public UnityEngine.Camera Camera
         {
             get
             {
@@ -700,7 +698,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         private bool _paused = false;
         protected bool _alreadyAimed = false;
 
-        private Camera _selfCamera = null;
+        private UnityEngine.Camera _selfCamera = null;
 
         /// <summary>
         /// Keys are the flag values 1 and 2, not 0 and 1, so indexing must use

@@ -1,6 +1,5 @@
 using Drasario.Core.Game;
 using Drasario.Core.UI;
-using Drasario.Game.Buildings.Shop;
 using Drasario.Game.Camera;
 using Drasario.GCU3.GameModes.PerformanceShop;
 using Drasario.GCU3.UI;

@@ -2,7 +2,6 @@ namespace Drasario.GCU3.Game.PerformanceShop
 {
 	using Drasario.GCU3.Save;
 	using Drasario.GCU3.Game.Save;
-	using Drasario.Game.GameModes;
 	using Drasario.Core.UI;
 	using System.Collections.Generic;
 

@@ -11,9 +11,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 	using Drasario.Core;
 	using Drasario.Core.Game;
 
-	using Drasario.Game.GameModes;
 	using Drasario.Game.UI;
-	using Drasario.GCU3.Game.UI;
 
 	/// <summary>
 	/// Input context for CarDragMenu: submit or left click drops, cancel or back pops the drag, and

@@ -1,7 +1,6 @@
 using Drasario.Core.Game;
 using Drasario.Core.Inputs;
 using Drasario.Game.Camera;
-using Drasario.GCU3.Game.Inputs;
 using Drasario.UI.PerformanceShop;
 using UnityEngine;
 

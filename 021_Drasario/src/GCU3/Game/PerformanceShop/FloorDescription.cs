@@ -1,10 +1,8 @@
 #region Namespace
 
 using Drasario.Core;
-using Drasario.Generation;
 using Drasario.Serialization;
 using Drasario.Core.FileSystem;
-using Drasario.UI.Localization;
 using UnityEngine;
 using System;
 using Drasario.Core.Purchase;

@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core.Inputs;
-using Drasario.Core.Debug;
-using Drasario.Game.AI.Character;
-using Drasario.Game.Audio;
 using Drasario.Game.Camera;
-using Drasario.Game.RacingGame;
 using Drasario.GCU3.Game.Actor;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.UI;

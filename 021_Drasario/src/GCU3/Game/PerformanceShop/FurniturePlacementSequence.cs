@@ -12,28 +12,14 @@ using Drasario.Core.Inputs;
 using Drasario.Core.Audio.FMOD;
 using Drasario.Core.FileSystem;
 using Drasario.Game;
-using Drasario.GearClub.Game;
-using Drasario.GearClub.Game.Racing;
-using Drasario.GearClub.Game.Catalogs;
-using Drasario.Core.Persistent;
 using Drasario.Game.UI;
-using Drasario.GearClubCommon.UI.Chrono;
-using Drasario.GearClub.Game.GTI;
-using Drasario.GearClubCommon.Game.GTI;
-using Drasario.GearClubCommon.UI.ReflectionsEditor;
 using Drasario.UI;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.Game.Catalogs;
-using Drasario.GCU3.Game.PlayerData64;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
 using Drasario.GCU3.Game.PerformanceShop;
-using Drasario.GCU3.Game.Profile;
 using Drasario.GCU3.GameModes.PerformanceShop;
-using Drasario.GCU3.Game.PerformanceShopCourse;
-using Drasario.GCU3.Game.OwnedItems64;
 using Drasario.GCU3.UI.PerformanceShop;
-using Drasario.Game.MarkPlace;
 
 namespace Drasario.GCU3.Game.PerformanceShop
 {

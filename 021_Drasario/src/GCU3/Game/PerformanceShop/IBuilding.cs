@@ -12,10 +12,8 @@ using Drasario.Core.Game;
 using Drasario.Core.FileSystem;
 using Drasario.Game.Save;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.Game.Accounts;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Game.Engineers;
-using Drasario.GCU3.Game.Purchase;
 using Drasario.GCU3.UI;
 using Drasario.GCU3.UI.PerformanceShop;
 

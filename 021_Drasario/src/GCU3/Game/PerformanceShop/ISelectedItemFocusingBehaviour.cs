@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Drasario.Common;
 
 using Drasario.Core;
-using Drasario.Core.Camera;
 using Drasario.Core.FileSystem;
 using Drasario.Core.UI;
 
@@ -156,7 +155,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             }
         }
 
-        private Camera _runtimeCamera;
+        private UnityEngine.Camera _runtimeCamera;
         private CinemachineVirtualCamera _focusedCamera;
         private float _startingCamAltitude;
 

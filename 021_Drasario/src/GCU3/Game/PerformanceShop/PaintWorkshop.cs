@@ -10,7 +10,6 @@ using Drasario.Racing.Catalogs;
 using Drasario.Common;
 using Drasario.Racing.Vehicle.Save;
 using Drasario.GCU3.Catalogs;
-using Drasario.Core.Types;
 using Drasario.GCU3.Currency;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.GameModes;

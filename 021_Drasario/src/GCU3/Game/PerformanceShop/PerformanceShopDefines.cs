@@ -3,7 +3,6 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Game.PerformanceShop
 {
-    using GCU3.GameModes.Buildings.UI;
     using GCU3.UI.PerformanceShop;
 
     /// <summary>

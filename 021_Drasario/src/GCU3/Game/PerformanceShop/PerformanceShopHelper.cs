@@ -1,17 +1,11 @@
 using System;
 using System.Collections.Generic;
-using GameProfile;
-using GCU3.UI;
 using UnityEngine;
 using Drasario.Common;
-using Drasario.Common.Narrative;
 using Drasario.Core.Inputs;
 using Drasario.GCU3.AI;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.Common;
-using Drasario.GCU3.InputsAction;
 using Drasario.GCU3.Inputs;
-using Drasario.GCU3.PublicData;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
 using Unity.Entities;

@@ -5,7 +5,6 @@ using Drasario.GCU3.UI;
 using Drasario.GearClubCommon.UI;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Common;
-using Drasario.GCU3.CameraSystem.LookAt;
 using Drasario.GCU3.Catalogs;
 using UnityEngine;
 

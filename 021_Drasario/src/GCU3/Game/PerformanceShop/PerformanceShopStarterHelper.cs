@@ -3,7 +3,6 @@ using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.Common;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.Common;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
 

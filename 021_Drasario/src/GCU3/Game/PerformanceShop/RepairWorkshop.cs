@@ -7,7 +7,6 @@ using UnityEngine;
 
 using Drasario.Game.Actor;
 
-using Drasario.Racing.Services;
 using Drasario.Racing.UI;
 
 

@@ -4,7 +4,6 @@ using Drasario.Common;
 
 using Drasario.Core;
 using Drasario.Core.FileSystem;
-using Drasario.Core.Logging;
 
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Actor.VehicleActor;

@@ -10,7 +10,6 @@ using Drasario.GCU3.Catalogs;
 using Drasario.Serialization;
 using Drasario.GCU3;
 using Drasario.GCU3.Game.PerformanceShop;
-using DOTS.Common;
 using Unity.Entities;
 
 namespace Drasario.GCU3.Game.PerformanceShop

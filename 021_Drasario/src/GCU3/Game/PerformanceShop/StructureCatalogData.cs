@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Serialization;
 

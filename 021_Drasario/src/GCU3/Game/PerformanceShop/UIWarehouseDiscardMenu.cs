@@ -32,7 +32,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         /// toggles on a change.
         /// </summary>
         private State _currentState = State.Normal;
-        private Camera _canvasCamera;
+        private UnityEngine.Camera _canvasCamera;
         
         #region Properties
 

@@ -1,7 +1,6 @@
 using System.Collections;
 using UnityEngine;
 using Drasario.Common;
-using Drasario.Common.VisualEffect;
 using Drasario.Racing.Actor.VehicleActor;
 
 namespace Drasario.GCU3.Game.PerformanceShop

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
-using Drasario.Game.GameTags;
+using static Drasario.Game.GameTags;
 using Drasario.Game.Save;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Game.PerformanceShop;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Drasario.Game.Save;
-using Drasario.GCU3.Game.Wallet;
 using Drasario.Serialization;
 using Debug = UnityEngine.Debug;
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Drasario.Core;
-using Drasario.Core.Persistence.Json;
 using Drasario.Game.Save;
-using Drasario.GCU3.Definition;
 using Drasario.Serialization;
 
 namespace Drasario.GCU3.Game.Save

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Drasario.Common;
-using Drasario.Common.Services.Json;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Game;

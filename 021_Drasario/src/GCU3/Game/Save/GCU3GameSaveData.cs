@@ -1,6 +1,5 @@
 using System;
 using Drasario.Game.Save;
-using Drasario.GCU3.Game.Races;
 using Drasario.Serialization;
 using Drasario.Vehicle;
 using UnityEngine.InputSystem;

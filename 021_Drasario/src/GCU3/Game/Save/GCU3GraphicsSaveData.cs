@@ -8,7 +8,7 @@ using Drasario.Graphics.FSR;
 using Drasario.Graphics.Streamline;
 using Drasario.GCU3.Graphics;
 using Drasario.Serialization;
-using Intel.XeSS;
+using static Intel.XeSS;
 using UnityEngine;
 
 namespace Drasario.GCU3.Game.Save

@@ -1,5 +1,4 @@
 using Drasario.Game.Save;
-using Drasario.GCU3.Game.Wallet;
 using UnityEngine;
 
 namespace Drasario.GCU3.Game.Save

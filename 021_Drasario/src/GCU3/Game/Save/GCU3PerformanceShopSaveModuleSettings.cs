@@ -1,6 +1,5 @@
 using Drasario.Game.Save;
 using Drasario.GCU3.Game.PerformanceShop;
-using Drasario.GCU3.Game.Wallet;
 using JetBrains.Annotations;
 using UnityEngine;
 

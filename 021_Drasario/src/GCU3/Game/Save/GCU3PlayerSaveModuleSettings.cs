@@ -1,11 +1,9 @@
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core;
-using Drasario.Core.Attributes;
 using Drasario.Core.FileSystem;
 using Drasario.Game.Save;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.Definition;
 using Drasario.GCU3.Vehicle.Configuration;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Vehicle.Save;

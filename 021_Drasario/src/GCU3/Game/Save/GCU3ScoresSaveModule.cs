@@ -1,7 +1,6 @@
 using Drasario.Common;
 using Drasario.Game.Save;
 using Drasario.GCU3.Vehicle;
-using Drasario.Store.Common;
 using System.Threading.Tasks;
 using UnityEngine;
 

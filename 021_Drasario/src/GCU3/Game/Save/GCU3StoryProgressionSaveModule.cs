@@ -6,7 +6,6 @@ using Drasario.Core.FileSystem;
 using Drasario.Game.Save;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Save;
-using Drasario.Game.Singleton;
 
 namespace Drasario.GCU3.Game.Save
 {

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.Core.Game;
-using Drasario.Core.Popup;
 using Drasario.Core.UI;
 using Drasario.CoreUI;
 using Drasario.GCU3.Game.Boot;

@@ -1,8 +1,6 @@
 using System;
 using Drasario.GCU3.Animations;
 using Drasario.Common;
-using GCU3Tags.PerformanceShop;
-using Drasario.GCU3.Shared;
 using UnityEngine;
 
 namespace Drasario.GCU3.Game.Engineers.States
