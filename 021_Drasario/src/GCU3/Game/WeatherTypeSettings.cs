@@ -55,7 +55,7 @@ namespace Drasario.GCU3.Game
 
         #region Protected and private fields
 
-        [SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.InlineFoldout)]
+        [SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.FoldoutsOnItems)]
         private List<WeatherLocalizedKey> _weathersLocalizedNames = new List<WeatherLocalizedKey>();
 
         /// <summary>

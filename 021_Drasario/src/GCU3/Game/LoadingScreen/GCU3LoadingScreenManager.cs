@@ -27,7 +27,7 @@ namespace Drasario.GCU3.Game.LoadingScreen
         [SerializeField, Tooltip("When loading ends, dealy before going fading 'black to game'. Can help with messy stuff going on at Start.")]
         private float _fadeOutDelay = 0.1f;
         [SerializeField] private AssetReference _defaultLoadingScreen = null;
-        [SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.RemoveMiddleOnly)] private List<GCU3LoadingScreensPool> _specificLoadingScreens = null;
+        [SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.FoldoutsOnItems)] private List<GCU3LoadingScreensPool> _specificLoadingScreens = null;
 
         /// <summary>
         /// Set by chapter changes and read once when picking the next loading screen, then reset to

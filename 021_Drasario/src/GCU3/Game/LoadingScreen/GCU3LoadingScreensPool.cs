@@ -20,7 +20,7 @@ namespace Drasario.GCU3.Game.LoadingScreen
         private List<IGCU3LoadingScreenSingleRule> _rules = new List<IGCU3LoadingScreenSingleRule>();
         
         [Tooltip("List of all screens in the pool. One will be randomly selected if the rule is valid")]
-        [SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.Never)] 
+        [SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.NoFoldoutOnList)] 
         private List<AssetReference> _loadingScreens = new List<AssetReference>();
 
         public override string ToString()

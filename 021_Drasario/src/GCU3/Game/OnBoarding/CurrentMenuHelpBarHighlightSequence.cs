@@ -10,7 +10,7 @@ namespace Drasario.GCU3.Game.OnBoarding
     /// Editor data naming which help-bar element to highlight in the current menu.
     /// </summary>
     [MenuPath("Menu/Current Menu HelpBar Highlight")]
-    public class CurrentMenuHelpBarHighlightSequence : ISequence
+    public class CurrentMenuHelpBarHighlightSequence : Drasario.Game.OnBoarding.ISequence
     {
         #region SerializableFields
 

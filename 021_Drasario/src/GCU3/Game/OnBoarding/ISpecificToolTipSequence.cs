@@ -7,7 +7,7 @@ namespace Drasario.GCU3.Game.OnBoarding
     /// <summary>
     /// Holds the localized hint text shared by every hint step.
     /// </summary>
-    public abstract class ISpecificToolTipSequence : ISequence
+    public abstract class ISpecificToolTipSequence : Drasario.Game.OnBoarding.ISequence
     {
         #region SerializableFields
 

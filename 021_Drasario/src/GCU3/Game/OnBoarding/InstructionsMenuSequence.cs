@@ -11,7 +11,7 @@ namespace Drasario.GCU3.Game.OnBoarding
     /// Editor data for an ordered list of instruction pages.
     /// </summary>
     [MenuPath("Menus/Instructions")]
-    public sealed class InstructionsMenuSequence : ISequence
+    public sealed class InstructionsMenuSequence : Drasario.Game.OnBoarding.ISequence
     {
         #region SerializableFields
 

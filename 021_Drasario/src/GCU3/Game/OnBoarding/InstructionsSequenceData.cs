@@ -25,7 +25,7 @@ namespace Drasario.GCU3.Game.OnBoarding
         /// If a particular language needs a specific bg to be displayed, then it is possible to map a languageUniqueId with a AddressableReference of an image bg.
         /// Leave this empty if all languages need the same background image.
         /// </summary>
-        [DtdSerializeField, UniqueIdLinker(typeof(Localization))]
+        [DtdSerializeField, UniqueIdLinker(typeof(Drasario.Core.Localization.Localization))]
         private Dictionary<UniqueId, AddressableReference> _backgroundImageReferencesLanguageOverride = new();
         [DtdSerializeField] private AddressableReference _additionalPanelReference = AddressableReference.Default;
 

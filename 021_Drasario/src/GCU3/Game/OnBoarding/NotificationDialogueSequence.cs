@@ -10,7 +10,7 @@ namespace Drasario.GCU3.Game.OnBoarding
     /// runtime instance.
     /// </summary>
     [MenuPath("Dialogues/Notification Dialogue")]
-    public class NotificationDialogueSequence : ISequence
+    public class NotificationDialogueSequence : Drasario.Game.OnBoarding.ISequence
     {
         #region SerializableFields
 

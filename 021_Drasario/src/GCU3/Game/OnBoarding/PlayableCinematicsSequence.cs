@@ -10,7 +10,7 @@ namespace Drasario.GCU3.Game.OnBoarding
     /// Editor data for a cinematic step: which prefab to load and whether it can be skipped.
     /// </summary>
     [MenuPath("Cinematics/Playable Cinematics")]
-    public class PlayableCinematicsSequence : ISequence
+    public class PlayableCinematicsSequence : Drasario.Game.OnBoarding.ISequence
     {
         #region SerializedFields
 

@@ -7,7 +7,7 @@ namespace Drasario.GCU3.Game.OnBoarding
     /// Editor entry for the stop step; it has no settings of its own.
     /// </summary>
     [MenuPath("Dialogues/Stop Notification Dialogue")]
-    public class StopNotificationDialogueSequence : ISequence
+    public class StopNotificationDialogueSequence : Drasario.Game.OnBoarding.ISequence
     {
 
         #region ISequence

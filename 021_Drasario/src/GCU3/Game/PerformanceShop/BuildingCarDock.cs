@@ -48,7 +48,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         #endregion
 
         #region Runtime Fields
-        Racing.Actor.VehicleActor.VehicleActor _dockedActor = null;
+        Drasario.Racing.Actor.VehicleActor.VehicleActor _dockedActor = null;
         bool _vehicleLocked = false;
         Coroutine _dockBackCoroutine = null;
         #endregion
@@ -153,7 +153,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             }
         }
         [HideInInspector]
-        public Racing.Actor.VehicleActor.VehicleActor DockedActor
+        public Drasario.Racing.Actor.VehicleActor.VehicleActor DockedActor
         {
             get
             {
@@ -386,11 +386,11 @@ namespace Drasario.GCU3.Game.PerformanceShop
 		#endregion
 
 		#region Functional Helpers
-		async void SetDockedActor(Racing.Actor.VehicleActor.VehicleActor actor)
+		async void SetDockedActor(Drasario.Racing.Actor.VehicleActor.VehicleActor actor)
         {
             if (actor != _dockedActor)
             {
-                Racing.Actor.VehicleActor.VehicleActor preceedingDockedActor = _dockedActor;
+                Drasario.Racing.Actor.VehicleActor.VehicleActor preceedingDockedActor = _dockedActor;
                 _dockedActor = actor;
 
                 VehicleEngineHoodOpenerActorModule engineOpenerModule;
@@ -447,7 +447,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 				buildingSnapHotspot = transform;
 			}
 
-			Racing.Actor.VehicleActor.VehicleActor vehicleActor = actor as Racing.Actor.VehicleActor.VehicleActor;
+			Drasario.Racing.Actor.VehicleActor.VehicleActor vehicleActor = actor as Drasario.Racing.Actor.VehicleActor.VehicleActor;
 			if (vehicleActor == null)
 			{
 				Drasario.Common.Logger.LogError(GetType().Name, "Actor is not VehicleActor");
@@ -536,7 +536,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 return _carDockType;
             }
         }
-        private Transform RetrieveDockOnCar(Racing.Actor.VehicleActor.VehicleActor vehicleActor, CarDockType dockType)
+        private Transform RetrieveDockOnCar(Drasario.Racing.Actor.VehicleActor.VehicleActor vehicleActor, CarDockType dockType)
         {
             // Count acts as "no hotspot": the car is aligned by its own root, and it is also the
             // default value of the field.

@@ -71,7 +71,7 @@ namespace Drasario.GCU3.Game.PerformanceShop {
             _graphicAnimator.SetBool("IsDocked", false);
         }
 
-        private void OnActorDocked(Game.Actor.IActor actor) {
+        private void OnActorDocked(Drasario.Game.Actor.IActor actor) {
             if (_graphicAnimator == null) { return; }
 
             _graphicAnimator.SetBool("IsDocked", true);

@@ -161,7 +161,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             _cursorSelectionFlags = cursorSelectionFlags;
         }
 
-        private void OnContainerInstantiated(UI.PerformanceShop.PerformanceShopMenuContainer container)
+        private void OnContainerInstantiated(Drasario.GCU3.UI.PerformanceShop.PerformanceShopMenuContainer container)
         {
             // The module is fetched again because the handler only receives the container
             // instance.

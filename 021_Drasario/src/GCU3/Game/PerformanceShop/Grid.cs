@@ -5,8 +5,6 @@ using Drasario.GCU3.Catalogs;
 using Drasario.RacingLine;
 using Unity.Mathematics;
 using UnityEngine;
-using EventExtensions = Drasario.Common.EventExtensions;
-using MathfExtensions = Drasario.Common.MathfExtensions;
 
 namespace Drasario.GCU3.Game.PerformanceShop
 {

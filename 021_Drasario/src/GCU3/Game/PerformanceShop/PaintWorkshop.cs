@@ -266,9 +266,9 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
         #region ScrollableItemsData
 
-        public override async Task<ScrollableItemsData.ScrollableItemsData> CreateScrollableItemsData()
+        public override async Task<ScrollableItemsData> CreateScrollableItemsData()
         {
-            ScrollableItemsData.ScrollableItemsData scrollableItemsData = await base.CreateScrollableItemsData();
+            ScrollableItemsData scrollableItemsData = await base.CreateScrollableItemsData();
             VehiclePaintsCatalog vehiclePaintsCatalog = DatabaseManager.Instance.GetCatalog<VehiclePaintsCatalog>();
             VehicleActorCustomizationModule actorCustomizationModule = DockedActor.CustomizationModule as VehicleActorCustomizationModule;
             ItemPricesData itemPricesData = DatabaseManager.Instance.GetScriptableObject<ItemPricesData>();

@@ -4,8 +4,8 @@ namespace Drasario.GCU3.Game.ScenaricBehaviours
 {
     public abstract class IRaceScenaricBehaviour : IScenaricBehaviour
     {
-        protected RaceMode RaceMode => _raceMode;
-        private RaceMode _raceMode;
+        protected Drasario.Racing.Game.RaceMode RaceMode => _raceMode;
+        private Drasario.Racing.Game.RaceMode _raceMode;
 
         /// <summary>
         /// Public entry points forward to the protected hooks, so subclasses override only the
