@@ -25,7 +25,7 @@ namespace Drasario.GCU3.Audio
         /// Does nothing when no manager exists. Parameters are applied after a play so they attach
         /// to this layer's entry, including when the music was already playing.
         /// </summary>
-        public void PlayMusic(bool forceImmediateStop)
+        public void PlayMusic(bool forceImmediateStop = false)
         {
             if (GCU3MusicManager.HasInstance)
             {

@@ -77,7 +77,7 @@ namespace Drasario.GCU3.Game.Boot
                 new GCU3SaveBootStep(),
 
                 // Start splashes
-                new SplashesStep(_splashesStepParameters),
+                new SplashesStep(_splashesStepParameters, false),
 
                 // Load persistent UI
                 new PersistentPanelsLoaderBootStep(transform),

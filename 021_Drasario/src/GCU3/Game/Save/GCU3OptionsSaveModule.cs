@@ -14,6 +14,10 @@ namespace Drasario.GCU3.Game.Save
 
     public sealed class GCU3OptionsSaveModule : ISaveModule<GCU3OptionsSaveModuleSettings>
     {
+        private GCU3OptionsSaveData _optionsSaveData;
+
+        public GCU3OptionsSaveModule(in Drasario.Game.Save.ISaveStrategy strategy, in GCU3OptionsSaveModuleSettings settings) : base(in strategy, in settings, "Options") { }
+
         public GCU3OptionsSaveData OptionsSaveData => _optionsSaveData;
 
         private void OnVolumesModified() => ApplyVolumes();

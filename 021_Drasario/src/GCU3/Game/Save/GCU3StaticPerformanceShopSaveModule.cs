@@ -15,6 +15,8 @@ namespace Drasario.GCU3.Game.Save
   /// </summary>
   public sealed class GCU3StaticPerformanceShopSaveModule : ISaveModule<GCU3PerformanceShopSaveModuleSettings>
   {
+    public GCU3StaticPerformanceShopSaveModule(in ISaveStrategy strategy, in GCU3PerformanceShopSaveModuleSettings settings) : base(in strategy, in settings, SAVE_FILE_NAME) { }
+
     public GCU3PerformanceShopSaveData PerfShopSaveData
     {
       get => _perfShopSaveData;

@@ -54,7 +54,7 @@ namespace Drasario.GCU3.Game.TitleScreen
             // TRC : On a déjà affiché le cgu une fois, heureusement c'est sauvegardé !
             //       nous n'allons pas l'afficher deux fois.
 
-            if (!GameManager.Instance.GameSettingsContainer.TryGetSettings(out GCU3PriorityManagerSettings priorityManagerSettings))
+            if (!IGameManager.Instance.GameSettingsContainer.TryGetSettings(out GCU3PriorityManagerSettings priorityManagerSettings))
             {
                 // Missing priority settings are treated as a configuration error and thrown, not
                 // logged.
