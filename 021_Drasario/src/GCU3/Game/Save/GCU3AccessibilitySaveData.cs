@@ -55,7 +55,7 @@ namespace Drasario.GCU3.Game.Save
             _selectedLanguage = LanguageManager.Instance.SelectedLanguageCode;
 
             if (RegionInfo.CurrentRegion.IsMetric)
-                _currentUnitSystem = (int)GCU3UnitSystem.Standard;
+                _currentUnitSystem = (int)GCU3UnitSystem.Metric;
             else
                 _currentUnitSystem = (int)GCU3UnitSystem.Imperial;
         }

@@ -60,7 +60,7 @@ namespace Drasario.GCU3.Game.Save
         {
             if (!await base.TryLoad())
             {
-                IDrasarioLogger.Log<Game.GameTags.Save>(
+                IDrasarioLogger.Log<Drasario.Game.GameTags.Save>(
                     $"Base failed to load, Strategy is {Strategy}; Settings are {Settings}");
                 return false;
             }
@@ -73,7 +73,7 @@ namespace Drasario.GCU3.Game.Save
             }
             else
             {
-                IDrasarioLogger.LogError<Game.GameTags.Save>(
+                IDrasarioLogger.LogError<Drasario.Game.GameTags.Save>(
                     $"Failed to decode AnalyticsSaveData with Strategy :{Strategy}; Settings are {Settings}");
             }
 
@@ -93,7 +93,7 @@ namespace Drasario.GCU3.Game.Save
         {
             if (!await base.TrySave())
             {
-                IDrasarioLogger.Log<Game.GameTags.Save>(
+                IDrasarioLogger.Log<Drasario.Game.GameTags.Save>(
                     $"Base failed to save, Strategy is {Strategy}; Settings are {Settings}");
                 return false;
             }

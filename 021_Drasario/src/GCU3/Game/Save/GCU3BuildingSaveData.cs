@@ -310,7 +310,7 @@ namespace Drasario.GCU3.Game.Save
             {
                 // Older saves stored associated engineers after the fields above, so this extra
                 // read must stay last to line up with that layout.
-                if (serializedVersion < GCU3BuildingSaveVersions.Version1)
+                if (serializedVersion < GCU3BuildingSaveVersions.v1_RemoveEngineersFromBuildingSaveData)
                 {
                     // Before we had a save by building level & a save by building type (to manage what manufacturer we owned).
                     // Now we merged the save of the engineers into the building + add new associated engineers

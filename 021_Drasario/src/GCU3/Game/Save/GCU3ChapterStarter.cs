@@ -49,7 +49,7 @@ namespace Drasario.GCU3.Game.Save
             BookDescription bookDescription = default;
             // Return values are ignored; a missing book leaves bookDescription at its default and
             // the next call relies on it.
-            GCU3StoryCatalog.TryRetrieveDescription(ref _bookUniqueId, ref bookDescription);
+            StoryCatalog.TryRetrieveDescription(in _bookUniqueId, out bookDescription);
             bookDescription.TryGetChapterDescription(_chapterUniqueId, out ChapterDescription chapterDescription);
 
             GCU3SaveStrategy saveStrategy = TrueSingleton<GCU3SaveStrategy>.Instance;

@@ -124,16 +124,16 @@ namespace Drasario.GCU3.Game.Save
 
             // Each field exists only from the format version that introduced it; older saves keep
             // the in-memory defaults for the missing fields.
-            if (serializedVersion >= GCU3ControlSaveVersions.v2_vibrations)
+            if (serializedVersion >= GCU3ControlSaveVersions.v1_Added_Vibrations)
                 serializer.Serialize(ref _enableGamepadVibrations, "enableVibrations");
 
-            if (serializedVersion >= GCU3ControlSaveVersions.v3_remaping_save)
+            if (serializedVersion >= GCU3ControlSaveVersions.v2_Added_Rebind)
                 serializer.SerializeObjects(ref _keyRemappings, "keyRemappings");
 
             // Writing always includes the wheel block. Reading expects it only from v4, so older
             // saves keep the current wheel values.
-            if (serializer.IsReading() is false || serializedVersion >= GCU3ControlSaveVersions.v4_racingWheels)
-                serializer.SerializeObject(ref _racingWheelSettings);
+            if (serializer.IsReading() is false || serializedVersion >= GCU3ControlSaveVersions.v3_Added_RacingWheel)
+                serializer.SerializeObject(ref _racingWheelSettings, "racingWheelSettings");
         }
     }
 }

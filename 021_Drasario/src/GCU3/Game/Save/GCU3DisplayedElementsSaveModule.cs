@@ -43,7 +43,7 @@ namespace Drasario.GCU3.Game.Save
         {
             if (!await base.TryLoad())
             {
-                IDrasarioLogger.Log<Game.GameTags.Save>(
+                IDrasarioLogger.Log<Drasario.Game.GameTags.Save>(
                     $"Base failed to load, Strategy is {Strategy}; Settings are {Settings}");
                 return false;
             }
@@ -68,7 +68,7 @@ namespace Drasario.GCU3.Game.Save
         {
             if (!await base.TrySave())
             {
-                IDrasarioLogger.Log<Game.GameTags.Save>(
+                IDrasarioLogger.Log<Drasario.Game.GameTags.Save>(
                     $"Base failed to save, Strategy is {Strategy}; Settings are {Settings}");
                 return false;
             }

@@ -47,11 +47,11 @@ namespace Drasario.GCU3.Game.Save
         protected override void SerializeVersionned(ISerializer serializer, GCU3EngineerSaveVersions serializedVersion)
         {
             //From GCU3EngineerSaveVersions.v1_Initial
-            serializer.SerializeObject(ref _engineerPersonalID);
+            serializer.SerializeObject(ref _engineerPersonalID, "engineerPersonalID");
             
             //From GCU3EngineerSaveVersions.v2_EngineerDescriptionUId
-            if (serializedVersion >= GCU3EngineerSaveVersions.v2_EngineerDescriptionUId)
-                serializer.SerializeObject(ref _engineerDescriptionUId);
+            if (serializedVersion >= GCU3EngineerSaveVersions.v1_AddedDescription)
+                serializer.SerializeObject(ref _engineerDescriptionUId, "engineerDescriptionUId");
             else
             {
                 // Saves older than v2 have no description, so reading one assigns a random
@@ -62,8 +62,8 @@ namespace Drasario.GCU3.Game.Save
             }
             
             //From GCU3EngineerSaveVersions.v3_LastVisitedPerformanceShop
-            if (serializedVersion >= GCU3EngineerSaveVersions.v3_LastVisitedPerformanceShop)
-                serializer.SerializeObject(ref _lastVisitedPerformanceShopUId);
+            if (serializedVersion >= GCU3EngineerSaveVersions.v2_AddedVisitedShop)
+                serializer.SerializeObject(ref _lastVisitedPerformanceShopUId, "lastVisitedPerformanceShopUId");
         }
     }
 }

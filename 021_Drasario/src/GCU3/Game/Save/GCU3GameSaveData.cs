@@ -131,17 +131,17 @@ namespace Drasario.GCU3.Game.Save
                 serializer.Serialize(ref temp, "gamepadProfile");
             }
             
-            if (serializedVersion >= GCU3GameSaveVersions.v3_preferredHotspot)
+            if (serializedVersion >= GCU3GameSaveVersions.v3_preferredHotspotsAdded)
                 serializer.Serialize(ref _preferredHotspots, "preferredHotspots");
             
-            if (serializedVersion >= GCU3GameSaveVersions.v4_assitanceSystem)
+            if (serializedVersion >= GCU3GameSaveVersions.v4_AssistancesMoved)
             {
                 serializer.Serialize(ref _assistanceBraking, "assistanceBraking");
                 serializer.Serialize(ref _assistanceSteering, "assistanceSteering");
                 serializer.Serialize(ref _assistanceDrift, "assistanceDrift");
             }
             
-            if (serializedVersion >= GCU3GameSaveVersions.v5_gearBoxType)
+            if (serializedVersion >= GCU3GameSaveVersions.v5_GearBoxAdded)
             {
                 // Stored as an int through a temporary, because the serializer takes the value by
                 // reference.

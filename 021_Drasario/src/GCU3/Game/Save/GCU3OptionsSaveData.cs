@@ -48,10 +48,10 @@ namespace Drasario.GCU3.Game.Save
         protected override void SerializeVersionned(ISerializer serializer, GCU3OptionsSaveVersions serializedVersion)
         {
             // From GCU3OptionsSaveVersions.v1_Initial
-            serializer.SerializeObject(ref _accessibilitySaveData);
-            serializer.SerializeObject(ref _audioSaveData);
-            serializer.SerializeObject(ref _gameSaveData);
-            serializer.SerializeObject(ref _controlSaveData);
+            serializer.SerializeObject(ref _accessibilitySaveData, "accessibilitySaveData");
+            serializer.SerializeObject(ref _audioSaveData, "audioSaveData");
+            serializer.SerializeObject(ref _gameSaveData, "gameSaveData");
+            serializer.SerializeObject(ref _controlSaveData, "controlSaveData");
 
         }
     }

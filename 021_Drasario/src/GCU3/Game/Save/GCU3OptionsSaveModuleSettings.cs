@@ -33,5 +33,13 @@ namespace Drasario.GCU3.Game.Save
         [SerializeField] private float _defaultRaceMusicVolume = 1.0f;
 
         public float DefaultRaceMusicVolume => _defaultRaceMusicVolume;
+
+        /// <summary>
+        /// A new save starts from the default values of these settings.
+        /// </summary>
+        public void CreateNew(ref GCU3OptionsSaveData saveData)
+        {
+            saveData.SetDefaultValues(this);
+        }
     }
 }

@@ -179,7 +179,7 @@ namespace Drasario.GCU3.Game.Save
             // ones.
             serializer.Serialize(ref _engineerPersonalIDCounter, "engineerPersonalIDCounter");
             // Saves from before v1 have no building assignments, so the current list is kept.
-            if (serializedVersion >= GCU3OwnedEngineersSaveVersions.v1_Added)
+            if (serializedVersion >= GCU3OwnedEngineersSaveVersions.v1_MutualizeStaffsAccrossCountries)
             {
                 serializer.SerializeObjects(ref _buildingEngineers, "buildingEngineers");
             }

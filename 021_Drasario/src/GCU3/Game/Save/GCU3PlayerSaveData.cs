@@ -138,7 +138,7 @@ namespace Drasario.GCU3.Game.Save
 
             // Saves before v2 kept two separate passive sets. They are read in that order and
             // merged into one set.
-            if (serializer.IsReading() && serializedVersion < GCU3PlayerSaveVersions.v2_Added)
+            if (serializer.IsReading() && serializedVersion < GCU3PlayerSaveVersions.v2_ConcatenatePassives)
             {
                 var francePassivesSaveData = new GCU3OwnedPassivesSaveData();
                 var japanPassivesSaveData = new GCU3OwnedPassivesSaveData();

@@ -122,7 +122,7 @@ namespace Drasario.GCU3.Game.Save
                 // entries are ignored. Subclasses do not match.
                 foreach (InputDevice device in UnityEngine.InputSystem.InputSystem.devices)
                 {
-                    IList<SpecificWheelDefaultSettings> specificWheelDefaultSettings =
+                    IReadOnlyList<SpecificWheelDefaultSettings> specificWheelDefaultSettings =
                             (RacingWheelManager.Instance as GCU3RacingWheelManager).SpecificWheelDefaultSettings;
                     foreach (SpecificWheelDefaultSettings wheelSettings in specificWheelDefaultSettings)
                     {
