@@ -103,8 +103,6 @@ namespace Unity.Physics
 
         public CollisionFilter Filter { get => GetCollisionFilter(); set => SetCollisionFilter(value); }
 
-        public bool RespondsToCollision => m_Material.CollisionResponse != CollisionResponsePolicy.None || m_Type == ColliderType.Compound;
-
         public CollisionFilter GetCollisionFilter() => m_Filter;
 
         public CollisionFilter GetCollisionFilter(ColliderKey colliderKey)
@@ -139,28 +137,10 @@ namespace Unity.Physics
                 for (int i = 0; i < m_NumChildren; i++) ChildrenPtr[i].Collider->SetMaterial(material);
         }
 
-        public void SetCollisionResponse(CollisionResponsePolicy response)
-        {
-            m_Material.CollisionResponse = response;
-            if (m_Type == ColliderType.Compound)
-                for (int i = 0; i < m_NumChildren; i++) ChildrenPtr[i].Collider->SetCollisionResponse(response);
-        }
-
         public CollisionResponsePolicy GetCollisionResponse() => m_Material.CollisionResponse;
 
         public uint NumColliderKeyBits => m_Type == ColliderType.Compound ? NumBits(m_NumChildren) + MaxChildBits() :
             m_Type == ColliderType.Mesh ? NumBits(m_NumTriangles) : 0u;
-
-        public uint TotalNumberOfLeaves
-        {
-            get
-            {
-                if (m_Type != ColliderType.Compound) return 1;
-                uint n = 0;
-                for (int i = 0; i < m_NumChildren; i++) n += ChildrenPtr[i].Collider->TotalNumberOfLeaves;
-                return n;
-            }
-        }
 
         static uint NumBits(int count) { uint bits = 0; while ((1 << (int)bits) < count + 1) bits++; return math.max(bits, 1u); }
         uint MaxChildBits() { uint m = 0; for (int i = 0; i < m_NumChildren; i++) m = math.max(m, ChildrenPtr[i].Collider->NumColliderKeyBits); return m; }
@@ -208,7 +188,7 @@ namespace Unity.Physics
         {
             closestHit = default;
             if (!CollisionFilter.IsCollisionEnabled(input.Filter, m_Filter) && m_Type != ColliderType.Compound) return false;
-            if (!ColliderQueries.RayCollider(input.Start, input.End - input.Start, input.Filter, (Collider*)Base, ColliderKey.Empty, out var fraction, out var normal, out var key))
+            if (!ColliderQueries.RayCollider(input.Start, input.End - input.Start, input.Filter, (Collider*)Base, out var fraction, out var normal, out var key))
                 return false;
             closestHit = new RaycastHit
             {
@@ -380,20 +360,6 @@ namespace Unity.Physics
 
     // ---------------------------------------------------------------- kinds
 
-    public unsafe struct ConvexCollider
-    {
-        internal Collider m_Header;
-        public ColliderType Type => m_Header.m_Type;
-        public CollisionType CollisionType => m_Header.m_CollisionType;
-        public CollisionFilter Filter { get => m_Header.m_Filter; set => m_Header.m_Filter = value; }
-        public Material Material { get => m_Header.m_Material; set => m_Header.m_Material = value; }
-        public BlobArrayAccessor<Plane> Planes => new BlobArrayAccessor<Plane>(m_Header.PlanesPtr, m_Header.m_NumPlanes);
-        public BlobArrayAccessor<float3> Vertices => new BlobArrayAccessor<float3>(m_Header.VerticesPtr, m_Header.m_NumVertices);
-        public MassProperties MassProperties => m_Header.m_MassProperties;
-        public Aabb CalculateAabb() => m_Header.m_LocalAabb;
-        public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
-    }
-
     /// <summary>Triangles and quads; its Planes accessor also reads the face planes of any convex leaf.</summary>
     public unsafe struct PolygonCollider
     {
@@ -405,20 +371,8 @@ namespace Unity.Physics
         public CollisionFilter Filter { get => m_Header.m_Filter; set => m_Header.m_Filter = value; }
         public Material Material { get => m_Header.m_Material; set => m_Header.m_Material = value; }
         public BlobArrayAccessor<Plane> Planes => new BlobArrayAccessor<Plane>(m_Header.PlanesPtr, m_Header.m_NumPlanes);
-        public BlobArrayAccessor<float3> Vertices => new BlobArrayAccessor<float3>(m_Header.VerticesPtr, m_Header.m_NumVertices);
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
         public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
-
-        public static BlobAssetReference<Collider> CreateTriangle(float3 vertex0, float3 vertex1, float3 vertex2) => CreateTriangle(vertex0, vertex1, vertex2, CollisionFilter.Default, Material.Default);
-        public static BlobAssetReference<Collider> CreateTriangle(float3 vertex0, float3 vertex1, float3 vertex2, CollisionFilter filter, Material material)
-        {
-            var h = Collider.Header(ColliderType.Triangle, CollisionType.Convex, filter, material);
-            var aabb = Aabb.Empty; aabb.Include(vertex0); aabb.Include(vertex1); aabb.Include(vertex2);
-            h.m_LocalAabb = aabb;
-            var n = math.normalizesafe(math.cross(vertex1 - vertex0, vertex2 - vertex0));
-            h.m_MassProperties = new MassProperties { MassDistribution = new MassDistribution { Transform = new RigidTransform(quaternion.identity, (vertex0 + vertex1 + vertex2) / 3f), InertiaTensor = new float3(1f) }, AngularExpansionFactor = math.length(aabb.Extents) * 0.5f };
-            return Collider.Build(h, new[] { new Plane(n, -math.dot(n, vertex0)), new Plane(-n, math.dot(n, vertex0)) }, new[] { vertex0, vertex1, vertex2 });
-        }
     }
 
     public unsafe struct BoxCollider
@@ -432,18 +386,6 @@ namespace Unity.Physics
         public quaternion Orientation => m_Header.m_Orientation;
         public float3 Size => m_Header.m_Vec;
         public float BevelRadius => m_Header.m_BevelRadius;
-        public BoxGeometry Geometry
-        {
-            get => new BoxGeometry { Center = Center, Orientation = Orientation, Size = Size, BevelRadius = BevelRadius };
-            set
-            {
-                m_Header.m_Center = value.Center; m_Header.m_Orientation = value.Orientation; m_Header.m_Vec = value.Size; m_Header.m_BevelRadius = value.BevelRadius;
-                m_Header.m_LocalAabb = Collider.BoxAabb(value.Center, value.Orientation, value.Size);
-                m_Header.m_MassProperties = Collider.BoxMass(value.Center, value.Orientation, value.Size);
-                var planes = Collider.BoxPlanes(value.Center, value.Orientation, value.Size);
-                for (int i = 0; i < 6 && i < m_Header.m_NumPlanes; i++) m_Header.PlanesPtr[i] = planes[i];
-            }
-        }
         public BlobArrayAccessor<Plane> Planes => new BlobArrayAccessor<Plane>(m_Header.PlanesPtr, m_Header.m_NumPlanes);
         public MassProperties MassProperties => m_Header.m_MassProperties;
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
@@ -472,11 +414,6 @@ namespace Unity.Physics
         public Material Material { get => m_Header.m_Material; set => m_Header.m_Material = value; }
         public float3 Center => m_Header.m_Center;
         public float Radius => m_Header.m_Radius;
-        public SphereGeometry Geometry
-        {
-            get => new SphereGeometry { Center = Center, Radius = Radius };
-            set { m_Header.m_Center = value.Center; m_Header.m_Radius = value.Radius; m_Header.m_LocalAabb = new Aabb { Min = value.Center - value.Radius, Max = value.Center + value.Radius }; }
-        }
         public MassProperties MassProperties => m_Header.m_MassProperties;
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
         public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
@@ -509,7 +446,6 @@ namespace Unity.Physics
         public float3 Vertex0 => m_Header.m_Center;
         public float3 Vertex1 => m_Header.m_Vec;
         public float Radius => m_Header.m_Radius;
-        public CapsuleGeometry Geometry => new CapsuleGeometry { Vertex0 = Vertex0, Vertex1 = Vertex1, Radius = Radius };
         public MassProperties MassProperties => m_Header.m_MassProperties;
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
         public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
@@ -553,7 +489,6 @@ namespace Unity.Physics
         public float Radius => m_Header.m_Radius;
         public float BevelRadius => m_Header.m_BevelRadius;
         public int SideCount => m_Header.m_SideCount;
-        public CylinderGeometry Geometry => new CylinderGeometry { Center = Center, Orientation = Orientation, Height = Height, Radius = Radius, BevelRadius = BevelRadius, SideCount = SideCount };
         public MassProperties MassProperties => m_Header.m_MassProperties;
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
         public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
@@ -587,8 +522,6 @@ namespace Unity.Physics
         public CollisionType CollisionType => m_Header.m_CollisionType;
         public CollisionFilter Filter { get => m_Header.m_Filter; set => m_Header.m_Filter = value; }
         public MassProperties MassProperties => m_Header.m_MassProperties;
-        public BlobArrayAccessor<float3> Vertices => new BlobArrayAccessor<float3>(m_Header.VerticesPtr, m_Header.m_NumVertices);
-        public BlobArrayAccessor<int3> Triangles => new BlobArrayAccessor<int3>(m_Header.TrianglesPtr, m_Header.m_NumTriangles);
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
         public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity Physics (RaycastInput/RaycastHit, ColliderCastInput/ColliderCastHit, DistanceHit and the ray
+// Stand-in for Unity Physics (RaycastInput/RaycastHit, ColliderCastInput/ColliderCastHit and the ray
 // tests against each collider kind): not the package; brute-force ray tests, exact for spheres, capsules, boxes,
 // cylinders, convex planes, triangles, meshes, terrains and compounds.
 using System;
@@ -16,16 +16,7 @@ namespace Unity.Physics
         public override string ToString() => $"RaycastInput {{ Start = {Start}, End = {End}, Filter = {Filter} }}";
     }
 
-    public interface IQueryResult
-    {
-        float Fraction { get; }
-        int RigidBodyIndex { get; }
-        ColliderKey ColliderKey { get; }
-        Material Material { get; }
-        Entity Entity { get; }
-    }
-
-    public struct RaycastHit : IQueryResult
+    public struct RaycastHit
     {
         public float Fraction { get; set; }
         public float3 Position;
@@ -53,11 +44,9 @@ namespace Unity.Physics
         }
 
         public ColliderCastInput(BlobAssetReference<Collider> collider, float3 start, float3 end) : this(collider, start, end, quaternion.identity) { }
-
-        public void SetCollider(BlobAssetReference<Collider> collider) { m_Collider = collider.IsCreated ? (Collider*)collider.GetUnsafePtr() : null; }
     }
 
-    public struct ColliderCastHit : IQueryResult
+    public struct ColliderCastHit
     {
         public float Fraction { get; set; }
         public float3 Position;
@@ -69,29 +58,10 @@ namespace Unity.Physics
         public Entity Entity { get; set; }
     }
 
-    public struct DistanceHit : IQueryResult
-    {
-        public float Fraction { get; set; }
-        public float Distance { get => Fraction; set => Fraction = value; }
-        public float3 Position;
-        public float3 SurfaceNormal;
-        public int RigidBodyIndex { get; set; }
-        public ColliderKey ColliderKey { get; set; }
-        public Material Material { get; set; }
-        public Entity Entity { get; set; }
-    }
-
-    public struct PointDistanceInput
-    {
-        public float3 Position;
-        public float MaxDistance;
-        public CollisionFilter Filter;
-    }
-
     internal static unsafe class ColliderQueries
     {
         /// <summary>Ray (origin, displacement) in the collider's space: closest hit fraction in [0, 1].</summary>
-        internal static bool RayCollider(float3 o, float3 d, CollisionFilter filter, Collider* c, ColliderKey keyPrefix, out float fraction, out float3 normal, out ColliderKey key)
+        internal static bool RayCollider(float3 o, float3 d, CollisionFilter filter, Collider* c, out float fraction, out float3 normal, out ColliderKey key)
         {
             fraction = 1f; normal = default; key = ColliderKey.Empty;
             if (c->m_Type != ColliderType.Compound && !CollisionFilter.IsCollisionEnabled(filter, c->m_Filter)) return false;
@@ -127,7 +97,7 @@ namespace Unity.Physics
                         if (RayTriangle(o, d, c->VerticesPtr[t.x], c->VerticesPtr[t.y], c->VerticesPtr[t.z], ref fraction, ref normal))
                         {
                             hit = true;
-                            key = keyPrefix; key.PushSubKey(bits, (uint)i);
+                            key = ColliderKey.Empty; key.PushSubKey(bits, (uint)i);
                         }
                     }
                     return hit;
@@ -144,10 +114,11 @@ namespace Unity.Physics
                         var inv = math.inverse(child.CompoundFromChild);
                         var lo = math.transform(inv, o);
                         var ld = math.rotate(inv.rot, d);
-                        var childKey = keyPrefix; childKey.PushSubKey(bits, (uint)i);
-                        if (RayCollider(lo, ld, filter, child.Collider, childKey, out float f, out float3 n, out var k) && f < fraction)
+                        if (RayCollider(lo, ld, filter, child.Collider, out float f, out float3 n, out var k) && f < fraction)
                         {
-                            fraction = f; normal = math.rotate(child.CompoundFromChild.rot, n); key = k == ColliderKey.Empty ? childKey : k; hit = true;
+                            // The child's index goes above the child's own key bits.
+                            k.PushSubKey(bits, (uint)i);
+                            fraction = f; normal = math.rotate(child.CompoundFromChild.rot, n); key = k; hit = true;
                         }
                     }
                     return hit;
