@@ -159,7 +159,7 @@ namespace Drasario.GCU3.Game
 
             // Game pauses here and is resumed only in Stop or when the free race end menu is
             // hidden.
-            PauseManager.Instance.PauseGame(isMenuPause : false);
+            PauseManager.Instance.PauseGame(false);
 
             _currentRaceMode = Core.Game.GameModeManager.Instance.CurrentGameMode as IGCU3RaceMode;
             // Only logged, not returned. A null race mode still reaches the HasGiveUp check below
@@ -255,7 +255,7 @@ namespace Drasario.GCU3.Game
                             }
                             else
                             {
-                                return new GameModeRadioData(radioIds, Core.UniqueId.Invalid, Core.UniqueId.Invalid, startSongFromBeginning: false);
+                                return new GameModeRadioData(radioIds, Core.UniqueId.Invalid, Core.UniqueId.Invalid, startFromBeginning: false);
                             }
                         }
                     }
@@ -309,7 +309,7 @@ namespace Drasario.GCU3.Game
 
             // Passes this handler on so the next race selection can carry the same post-race
             // handler.
-            raceSelectionData.Initialize(new CareerRaceSelectionDataBuilder(in countryId), new CareerVehicleSelectionDataBuilder(), postRaceHandler: this);
+            raceSelectionData.Initialize(new CareerRaceSelectionDataBuilder(in countryId, string.Empty, string.Empty), new CareerVehicleSelectionDataBuilder(), postRaceHandler: this);
         }
 
         private async Task ManageRewards(EventDescription eventDescription)
@@ -317,7 +317,7 @@ namespace Drasario.GCU3.Game
             Core.UniqueId countryId = GetTrackCountryFromEvent(eventDescription);
             // Rewards depend on the track's country; an event whose track or topology cannot be
             // resolved grants nothing.
-            if (!countryId.IsValid())
+            if (countryId == Core.UniqueId.Invalid)
             {
                 IDrasarioLogger.LogError<GCU3Tags.UI>(nameof(IPostRaceHandler), $"Country ID invalid, cannot assign rewards");
                 return;
@@ -329,7 +329,7 @@ namespace Drasario.GCU3.Game
                 return;
             }
 
-            IRacer player = racerManagement.GetFirstRacer(ActorType.Player);
+            IRacer player = racerManagement.GetFirstRacer(ActorType.RacePlayer);
             // Stays 1.0, so rewards are unscaled, unless the drive rating module exists and has
             // triggers.
             double drMultiplier = 1.0;
@@ -352,7 +352,7 @@ namespace Drasario.GCU3.Game
             GCU3StoryProgressionHelper.TryIsEventCompleted(in _eventUniqueId, out var isAlreadyCompleted);
 
             ListReward lootingRewards = eventDescription.GetEventBaseRewards(_currentRaceMode.RacePosition(), _currentRaceMode.HasWinRaceMode());
-            ListReward specialRewards = eventDescription.GetEventSpecialRewards(_currentRaceMode.HasWinRaceMode(), isFirstCompletion: !isAlreadyCompleted);
+            ListReward specialRewards = eventDescription.GetEventSpecialRewards(_currentRaceMode.HasWinRaceMode(), isFirstTimeReachingObjective: !isAlreadyCompleted);
 
             var currencyMapper = DatabaseManager.Instance.GetScriptableObject<CurrencyTypeDataMapper>();
 
@@ -415,7 +415,7 @@ namespace Drasario.GCU3.Game
                 eventCompleted = currentPlayingEvent.EventProgressCondition.CanProgress();
             }
 
-            if (!Core.Game.GameManager.Instance.GameSettingsContainer.TryGetSettings<GCU3PriorityManagerSettings>(out var priorityManagerSettings))
+            if (!Core.Game.IGameManager.Instance.GameSettingsContainer.TryGetSettings<GCU3PriorityManagerSettings>(out var priorityManagerSettings))
             {
                 throw new Exception("Couldn't find priorityManagerSettings in the gameSettingsContainer.");
             }
@@ -591,7 +591,7 @@ namespace Drasario.GCU3.Game
                 creditsMenuPlayer.MenuHidden -= OnCreditsFinished;
             }
 
-            if (!Core.Game.GameManager.Instance.GameSettingsContainer.TryGetSettings<GCU3PriorityManagerSettings>(out var priorityManagerSettings))
+            if (!Core.Game.IGameManager.Instance.GameSettingsContainer.TryGetSettings<GCU3PriorityManagerSettings>(out var priorityManagerSettings))
             {
                 throw new Exception("Couldn't find priorityManagerSettings in the gameSettingsContainer.");
             }

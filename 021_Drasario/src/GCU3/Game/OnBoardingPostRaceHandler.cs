@@ -271,11 +271,11 @@ namespace Drasario.GCU3.Game
         {
             if (BaseSceneSingleton<DatabaseManager,SingletonNotAutoCreatable>.Instance.GetCatalog<StoryCatalog>().Data.TryGetEventDescription(eventUniqueId, out EventDescription eventDescription))
             {
-                if (DatabaseManager.TryRetrieveDescription(eventDescription.RaceContext.TrackUID, out TrackDescription trackDescription))
+                if (TracksCatalog.TryRetrieveDescription(eventDescription.RaceContext.TrackUID, out TrackDescription trackDescription))
                 {
-                    if (DatabaseManager.TryRetrieveDescription(trackDescription.Topology, out TopologyDescription topologyDescription))
+                    if (TopologiesCatalog.TryRetrieveDescription(trackDescription.Topology, out TopologyDescription topologyDescription))
                     {
-                        if (DatabaseManager.TryRetrieveConfiguration(out RadioCatalogConfiguration radioCatalogConfiguration) &&
+                        if (IConfigurationBuildableCatalog<RadioCatalog, RadioCatalogData, RadioDescription, RadioCatalogConfiguration>.TryRetrieveConfiguration(out RadioCatalogConfiguration radioCatalogConfiguration) &&
                             radioCatalogConfiguration.TryRetrieveCountryRadios(topologyDescription.CountryUniqueId, out var availableRadioIds))
                         {
                             if (eventDescription.TryGetFirstExtraInfo(out RadioPreferencesEventExtraInfo radioPreferencesEventExtraInfo))

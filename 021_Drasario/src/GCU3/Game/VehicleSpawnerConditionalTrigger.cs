@@ -48,7 +48,7 @@ namespace Drasario.GCU3.Game
                 return;
 
             UniqueId characterUniqueId = _characterVehicle.CharacterUniqueId;
-            if (!CharacterCatalog.TryRetrieveDescription(ref characterUniqueId, out CharacterDescription characterDescription)
+            if (!CharacterCatalog.TryRetrieveDescription(in characterUniqueId, out CharacterDescription characterDescription)
                 || !characterDescription.CharacterRacingDescription.TryGetCharacterVehicle(_characterVehicle.CharacterVehicleUniqueId, out var characterVehicle))
                 return;
 

@@ -38,6 +38,7 @@ namespace Drasario.GCU3.Game.LoadingScreen
         private ILoadingScreen _loadingScreen = null;
         private GameObject _loadingScreenGO = null;
         private AssetReference _loadingScreenAssetRef = null;
+        private GCU3StoryProgressionSaveModule _storyProgressionSaveModule = null;
         
         public UniqueId LastCompletedChapter => _lastCompletedChapter;
         
@@ -76,7 +77,7 @@ namespace Drasario.GCU3.Game.LoadingScreen
         {
             // The save system may not be ready at Start; in that case we wait for its state change
             // and retry.
-            if(GCU3SaveStrategy.Instance.CurrentState != Drasario.Game.Save.SaveStrategy.State.Ready)
+            if(GCU3SaveStrategy.Instance.CurrentState != Drasario.Game.Save.SaveStrategy.State.Loaded)
             {
                 GCU3SaveStrategy.Instance.StateChanged += OnSaveStrategyStateChanged;
                 return false;

@@ -37,7 +37,7 @@ namespace Drasario.GCU3.Game.Radio
                 // foreach variable does not allow.
                 var uidForRetrieval = uid;
 
-                if (RadioCatalog.TryRetrieveDescription(ref uidForRetrieval, out RadioDescription radioDesc))
+                if (RadioCatalog.TryRetrieveDescription(in uidForRetrieval, out RadioDescription radioDesc))
                 {
                     if (_radios == null)
                         _radios = new List<RadioDescription>();
@@ -51,7 +51,7 @@ namespace Drasario.GCU3.Game.Radio
 
             // The starting radio is looked up in the catalog independently, so it does not need to
             // be one of the ids in radioIds.
-            if (startingRadioId != UniqueId.Invalid && RadioCatalog.TryRetrieveDescription(ref startingRadioId, out RadioDescription startingRadio))
+            if (startingRadioId != UniqueId.Invalid && RadioCatalog.TryRetrieveDescription(in startingRadioId, out RadioDescription startingRadio))
                 _startingRadio = startingRadio;
 
             // The starting song is searched for only within the starting radio's songs; with no

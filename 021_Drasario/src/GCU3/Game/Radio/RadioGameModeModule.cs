@@ -201,7 +201,7 @@ namespace Drasario.GCU3.Game.Radio
 
             //Add silent radio
             var silentRadioId = _parameters.SilentRadioUniqueId;
-            if(RadioCatalog.TryRetrieveDescription(ref silentRadioId, out RadioDescription silentRadio))
+            if(RadioCatalog.TryRetrieveDescription(in silentRadioId, out RadioDescription silentRadio))
             {
                 // The silent radio is appended last, so its index equals the count before the
                 // append.
@@ -213,14 +213,14 @@ namespace Drasario.GCU3.Game.Radio
             if (!eventRef.IsNull)
             {
                 _radioSwitchEventHandler = new FMODEventHandler();
-                _radioSwitchEventHandler.TryCreateInstance(ref eventRef, GameMode.transform);
+                _radioSwitchEventHandler.TryCreateInstance(in eventRef, GameMode.transform);
             }
 
             eventRef = _parameters.RadioOffSoundEventRef;
             if (!eventRef.IsNull)
             {
                 _radioOffEventHandler = new FMODEventHandler();
-                _radioOffEventHandler.TryCreateInstance(ref eventRef, GameMode.transform);
+                _radioOffEventHandler.TryCreateInstance(in eventRef, GameMode.transform);
             }
 
             // Unity's int Random.Range excludes the maximum, so with three stations the result is
@@ -233,7 +233,7 @@ namespace Drasario.GCU3.Game.Radio
             _currentSongs = _radios[_currentRadioIndex].Songs;
             // Shuffles the station's own Songs list in place, so the order persists on the shared
             // description.
-            _currentSongs.Shuffle();
+            Drasario.Core.Maths.RandomTools.Shuffle(ref _currentSongs);
             // The starting song is found after the shuffle, so its index reflects the shuffled
             // order.
             _currentSongIndex = _radioData.StartingSong != null && _currentSongs.Contains(_radioData.StartingSong) ? _currentSongs.IndexOf(_radioData.StartingSong)
@@ -382,7 +382,7 @@ namespace Drasario.GCU3.Game.Radio
             _currentSongs = _radios![radioIndex].Songs;
             // Switching always reshuffles and starts at song 0, so the configured starting song
             // only applies at the initial start.
-            _currentSongs.Shuffle();
+            Drasario.Core.Maths.RandomTools.Shuffle(ref _currentSongs);
             _currentSongIndex = 0;
 
             // Banks for the new station are retained before the old ones are released, so songs
@@ -438,7 +438,7 @@ namespace Drasario.GCU3.Game.Radio
             {
                 GCU3MusicManager gcu3MusicManager = BaseSceneSingleton<GCU3MusicManager, SingletonNotAutoCreatable>.Instance;
 
-                if (gcu3MusicManager.TryPlayMusic(_parameters.RadioMusicLayer, song.DefaultEventRef, initialPosition: initialPosition).Played())
+                if (gcu3MusicManager.TryPlayMusic(_parameters.RadioMusicLayer, song.DefaultEventRef, startPercentage: initialPosition).Played())
                     _songStartedEvent?.Invoke(_currentSongs![_currentSongIndex], _radios![_currentRadioIndex]);
             }
         }
