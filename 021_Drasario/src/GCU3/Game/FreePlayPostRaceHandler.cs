@@ -112,9 +112,9 @@ namespace Drasario.GCU3.Game
             if (!BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.HasInstance) return;
             if (BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode is not IGCU3RaceMode gcu3RaceMode) return;
 
-            if (gcu3RaceMode.TryGetFirstModuleOfType<Racing.Game.RacersManagementModule>(out var racersManagement))
+            if (gcu3RaceMode.TryGetFirstModuleOfType<Drasario.Racing.Game.RacersManagementModule>(out var racersManagement))
             {
-                System.Collections.Generic.List<Racing.Racer.IRacer> playerList = new System.Collections.Generic.List<Racing.Racer.IRacer>();
+                System.Collections.Generic.List<Drasario.Racing.Racer.IRacer> playerList = new System.Collections.Generic.List<Drasario.Racing.Racer.IRacer>();
                 racersManagement.GetPlayerRacers(ref playerList);
 
                 var saveModule = TrueSingleton<GCU3SaveStrategy>.Instance.GetModule<GCU3FreePlayEngineDistanceSaveModule>();

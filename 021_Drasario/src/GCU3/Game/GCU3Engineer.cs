@@ -386,10 +386,9 @@ namespace Drasario.GCU3.Game
         {
             switch(status)
             {
-                // Occupied and unreachable keep the current spot; only destruction drops it, and
-                // any other status throws.
-                case Engineers.EngineerPOIStatus.Invalid_Occupied:
-                case Engineers.EngineerPOIStatus.Invalid_Unreachable:
+                // Inaccessible keeps the current spot; only destruction drops it, and any other
+                // status throws.
+                case Engineers.EngineerPOIStatus.Invalid_Inaccessible:
                     break;
                 case Engineers.EngineerPOIStatus.Invalid_Destroyed:
                     SetCurrentPOI(null);

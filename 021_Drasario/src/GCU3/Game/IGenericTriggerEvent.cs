@@ -156,9 +156,9 @@ namespace Drasario.GCU3.Game
         
         private bool TryGetActorFromEntity(Unity.Entities.Entity entity, out IActor actor)
         {
-            Dynamics dynamics = null;
+            Drasario.Vehicle.Dynamics dynamics = null;
             // Linear scan over every registered Dynamics for each event.
-            foreach(Dynamics tested in DynamicsSingleton.Instance.DynamicsList)
+            foreach(Drasario.Vehicle.Dynamics tested in Drasario.Vehicle.DynamicsSingleton.Instance.DynamicsList)
             {
                 if (tested.EntityECS == entity)
                 {

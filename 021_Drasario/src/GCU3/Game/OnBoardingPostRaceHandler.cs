@@ -161,7 +161,7 @@ namespace Drasario.GCU3.Game
             IRacersManagementModule racersManagementModule;
             BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode.TryGetFirstModuleOfType(out racersManagementModule);
             // The module from TryGetFirstModuleOfType is used without checking the result.
-            var playerRacer = racersManagementModule.GetFirstRacer(Racing.Actor.VehicleActor.ActorType.Player);
+            var playerRacer = racersManagementModule.GetFirstRacer(Drasario.Racing.Actor.VehicleActor.ActorType.RacePlayer);
 
             // The default of 1 leaves rewards unscaled when the vehicle has no drive rating module
             // or the module has no triggers.

@@ -107,7 +107,7 @@ namespace Drasario.GCU3.Game.DriveRating
             bool isValid = false;
             // A contact counts as a vehicle hit when the other entity has dynamics registered,
             // even if the event did not flag it as such.
-            bool collidedWithVehicle = collisionEventArgs.IsCollidingDynamics || DynamicsSingleton.Instance.GetDynamicsByEntity(collisionEventArgs.OtherEntity) != null;
+            bool collidedWithVehicle = collisionEventArgs.IsCollidingDynamics || Drasario.Vehicle.DynamicsSingleton.Instance.GetDynamicsByEntity(collisionEventArgs.OtherEntity) != null;
             isValid |= collidedWithVehicle && Data.CollideWithVehicles;
             isValid |= collisionEventArgs.IsCollidingGround && Data.CollideWithGround;
             isValid |= collisionEventArgs.IsCollidingWall && Data.CollideWithWalls;

@@ -164,7 +164,7 @@ namespace Drasario.GCU3.Game.DriveRating
                     IDriveRatingTriggerData ratingData = isHighway ? setting.HighwayRatingData : setting.RoadRatingData;
                     if (ratingData != null)
                     {
-                        _triggers.Add(IFactory<IDriveRatingTriggerSettings, IDriveRatingTrigger>.Create(setting, new object[] { setting, ratingData, _actor, this }));
+                        _triggers.Add(Drasario.GCU3.Factory.IFactory<IDriveRatingTriggerSettings, IDriveRatingTrigger>.Create(setting, new object[] { setting, ratingData, _actor, this }));
                     }
                 }
                 

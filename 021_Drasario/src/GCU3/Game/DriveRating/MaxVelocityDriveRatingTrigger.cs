@@ -53,7 +53,7 @@ namespace Drasario.GCU3.Game.DriveRating
 
             if (Actor.DynamicsModule != null)
             {
-                Dynamics dynamics = Actor.DynamicsModule.Dynamics;
+                Drasario.Vehicle.Dynamics dynamics = Actor.DynamicsModule.Dynamics;
                 DynamicsData dynamicsData = dynamics.DynamicsData;
                 DynamicSettings dynamicSettings = dynamics.DynamicSettings;
                 LinearMotionParamsDataContainer linearMotionParamsDataContainer = dynamicsData.LinearMotionParamsDataContainer;

@@ -20,7 +20,7 @@ namespace Drasario.GCU3.Game.DriveRating
         /// </summary>
         public RegisterDriveRatingTriggerAttribute(Type triggerSettings, Type trigger)
         {
-            IFactory<IDriveRatingTriggerSettings, IDriveRatingTrigger>.RegisterFactoryAssociation(triggerSettings, trigger);
+            Drasario.GCU3.Factory.IFactory<IDriveRatingTriggerSettings, IDriveRatingTrigger>.RegisterFactoryAssociation(triggerSettings, trigger);
         }
 
         static bool _initialized = false;

@@ -49,7 +49,7 @@ namespace Drasario.GCU3.Game.DriveRating
             
             // Reads the oldest cached frame, so the wrong-way status reaches this check with a
             // delay.
-            if (!_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, ref racingLineUserData)) return false;
+            if (!_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, out racingLineUserData)) return false;
 
             if (racingLineUserData.isOnWrongWay)
             {

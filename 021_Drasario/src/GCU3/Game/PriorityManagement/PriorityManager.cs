@@ -230,7 +230,7 @@ namespace Drasario.GCU3.Game.PriorityManagement
                         IDrasarioLogger.LogError<GCU3Tags.PriorityManagement>(GetType().Name, 
                             $"An exception occured while executing a priority request" +
                             $" context {currentRequest.Request.Parameters.ContextUid}" +
-                            $" element {currentRequest.Request.Parameters.ElementUid}: {Environment.NewLine} " +
+                            $" element {currentRequest.Request.Parameters.ElementUid}: {System.Environment.NewLine} " +
                             $"{e}");
                     }
                     finally

@@ -139,7 +139,7 @@ namespace Drasario.GCU3.Game.Engineers.States
             // Set before the transition so OnExitState skips deleting the loader it handed over.
             _exitingPOIDestroyed = true;
             Engineer.POIDestroyedState.SetupOutMotion(_controllerLoader);
-            ParentFsm.TryTransitionToState((int)GCU3Engineer.States.Recreative_POIDestroyed);
+            ParentFsm.TryTransitionToState((int)GCU3Engineer.States.POIDestroyed);
             break;
           }
         default:

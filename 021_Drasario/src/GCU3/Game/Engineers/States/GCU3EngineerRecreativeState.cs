@@ -129,7 +129,7 @@ namespace Drasario.GCU3.Game.Engineers.States
           // The flag stops OnExitState from also handing the loader to the leaving state.
           _recreativePOIDestroyed = true;
           Engineer.POIDestroyedState.SetupOutMotion(_controllerLoader);
-          ParentFsm.TryTransitionToState((int)GCU3Engineer.States.Recreative_POIDestroyed);
+          ParentFsm.TryTransitionToState((int)GCU3Engineer.States.POIDestroyed);
           break;
         default:
           throw new NotImplementedException();

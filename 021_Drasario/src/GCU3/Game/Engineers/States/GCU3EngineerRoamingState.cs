@@ -480,7 +480,7 @@ namespace Drasario.GCU3.Game.Engineers.States
                     // Passes the target state on, so the CantReachPOI state keeps what the
                     // engineer was heading for.
                     Engineer.CannotReachPOIState.SetInaccessiblePOI(_targetPOI, _currentTravelData.Value.NextState);
-                    ParentFsm.TryTransitionToState((int)GCU3Engineer.States.CantReachPOI);
+                    ParentFsm.TryTransitionToState((int)GCU3Engineer.States.CannotReachPOI);
                     break;
                 case EngineerPOIStatus.Invalid_Destroyed:
                     ParentFsm.TryTransitionToState((int)GCU3Engineer.States.POIDestroyed);
