@@ -11,7 +11,7 @@ namespace Drasario.GCU3.Game.Credits
     public class CreditsMenuContext : MenuContext
     {
         public CreditsMenuContext(BaseUIHandler handler, MenuContext ownerContext = null)
-            : base(handler, ownerContext, ActionFlags.USE_BACK_AND_MENU) 
+            : base(handler, ownerContext, ActionFlags.UseBack | ActionFlags.UseMenu) 
         {
             IsUsingBack = true;
         }
