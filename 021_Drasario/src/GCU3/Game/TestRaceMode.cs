@@ -84,15 +84,15 @@ namespace Drasario.GCU3.Game
             // the race start state moves on to Race.
             var cameraInputUnlockState = new GCU3CameraInputManagementState((int)States.CameraInputUnlock, this, true);
 
-            _ = preraceFsm.AddState(inputLockState);
-            _ = preraceFsm.AddState(trackStreamingState);
-            _ = preraceFsm.AddState(cameraInputLockState);
-            _ = preraceFsm.AddState(placementState);
-            _ = preraceFsm.AddState(cinematicIntroState);
-            _ = preraceFsm.AddState(racePreparationState);
-            _ = preraceFsm.AddState(raceCountDownState);
-            _ = preraceFsm.AddState(inputUnlockState);
-            _ = preraceFsm.AddState(cameraInputUnlockState);
+            preraceFsm.AddState(inputLockState);
+            preraceFsm.AddState(trackStreamingState);
+            preraceFsm.AddState(cameraInputLockState);
+            preraceFsm.AddState(placementState);
+            preraceFsm.AddState(cinematicIntroState);
+            preraceFsm.AddState(racePreparationState);
+            preraceFsm.AddState(raceCountDownState);
+            preraceFsm.AddState(inputUnlockState);
+            preraceFsm.AddState(cameraInputUnlockState);
 
             _ = preraceFsm.AddTransition(inputLockState, trackStreamingState);
             _ = preraceFsm.AddTransition(trackStreamingState, cameraInputLockState);
@@ -102,7 +102,7 @@ namespace Drasario.GCU3.Game
             _ = preraceFsm.AddTransition(racePreparationState, raceCountDownState);
             _ = preraceFsm.AddTransition(raceCountDownState, inputUnlockState);
             _ = preraceFsm.AddTransition(inputUnlockState, cameraInputUnlockState);
-            _ = raceStartState.AddChildFsm(preraceFsm);
+            raceStartState.AddChildFsm(preraceFsm);
 
             // Race
             var raceState = new GCU3RaceState((int)States.Race, this, (int)States.RaceEnd);
@@ -117,18 +117,18 @@ namespace Drasario.GCU3.Game
             var cameraInputEndLockState = new GCU3CameraInputManagementState((int)States.CameraInputLock, this, false, (int)States.RaceEndUI);
             var raceResultsScreenState = new GCU3RaceEndUIState<TestRaceEndUIModule, TestRaceEndMenu>((int)States.RaceEndUI, this);
 
-            _ = raceEndFsm.AddState(endInputLockState);
-            _ = raceEndFsm.AddState(cameraInputEndLockState);
-            _ = raceEndFsm.AddState(raceResultsScreenState);
+            raceEndFsm.AddState(endInputLockState);
+            raceEndFsm.AddState(cameraInputEndLockState);
+            raceEndFsm.AddState(raceResultsScreenState);
 
             _ = raceEndFsm.AddTransition(endInputLockState, cameraInputEndLockState);
             _ = raceEndFsm.AddTransition(cameraInputEndLockState, raceResultsScreenState);
 
-            _ = raceEndState.AddChildFsm(raceEndFsm);
+            raceEndState.AddChildFsm(raceEndFsm);
 
-            _ = raceLoopFsm.AddState(raceStartState);
-            _ = raceLoopFsm.AddState(raceState);
-            _ = raceLoopFsm.AddState(raceEndState);
+            raceLoopFsm.AddState(raceStartState);
+            raceLoopFsm.AddState(raceState);
+            raceLoopFsm.AddState(raceEndState);
 
             _ = raceLoopFsm.AddTransition(raceStartState, raceState);
             _ = raceLoopFsm.AddTransition(raceState, raceEndState);
@@ -137,11 +137,11 @@ namespace Drasario.GCU3.Game
             _ = raceLoopFsm.AddTransition(raceState, raceStartState);
             _ = raceLoopFsm.AddTransition(raceEndState, raceStartState);
 
-            _ = raceLoopState.AddChildFsm(raceLoopFsm);
+            raceLoopState.AddChildFsm(raceLoopFsm);
 
             var gameModeFsm = new FiniteStateMachine((int)States.Initialization);
-            _ = gameModeFsm.AddState(initializationState);
-            _ = gameModeFsm.AddState(raceLoopState);
+            gameModeFsm.AddState(initializationState);
+            gameModeFsm.AddState(raceLoopState);
             _ = gameModeFsm.AddTransition(initializationState, raceLoopState);
 
             return gameModeFsm;

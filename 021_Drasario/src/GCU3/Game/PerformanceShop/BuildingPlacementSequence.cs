@@ -987,7 +987,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                     // The phase is written before destroying, so the save data records the
                     // building as disassembled rather than in preview.
                     _selectedBuilding.BuildingSaveData.Phase = BuildingPhase.Disassembled;
-                    _selectedBuilding.DestroyBuilding();
+                    _selectedBuilding.DestroyBuilding(true);
                     _selectedBuilding = null;
                 }
             }

@@ -138,7 +138,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             GameMode.TryGetFirstModuleOfType(out _assignementModule);
             // Instantiation runs as a required pre-start operation so that _instantiatedEngineers
             // is complete before OnGameModeStart spawns and assigns them.
-            gameModeRequiredOperations.AddOperation(new AsyncOperationTask(InstantiateEngineersTask));
+            gameModeRequiredOperations.AddOperation(new AsyncOperationTask(InstantiateEngineersTask, "Instantiate engineers"));
         }
         
         /// <summary>

@@ -167,7 +167,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             List<VehiclePart> installableVehicleParts = new List<VehiclePart>();
             List<VehiclePartsGroup> vehiclePartGroup = new List<VehiclePartsGroup>();
             Dictionary<VehiclePartsGroup, Dictionary<VehiclePart, WorkshopInfos>> vehiclePartsDictionary = new Dictionary<VehiclePartsGroup, Dictionary<VehiclePart, WorkshopInfos>>();
-            _ = DockedActor.VehicleModel.RetrieveInstallableParts(partTypeUniqueId, ref installableVehicleParts);
+            DockedActor.VehicleModel.RetrieveInstallableParts(partTypeUniqueId, ref installableVehicleParts);
             foreach (VehiclePart installableVehiclePart in installableVehicleParts)
             {
                 vehiclePartGroupData.TryGetVehiclePartsGroupForVehiclePart(installableVehiclePart.UniqueId, installableVehiclePart.PartTypeId, out VehiclePartsGroup vehiclePartsGroup);
@@ -522,11 +522,11 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 // it in the other list would show the part as buyable again.
                 if (partDescription.HasDynamicInfluences)
                 {
-                    _ = gCU3PlayerSaveModule.PlayerSaveData.CraftedParts.AddCraftedPartId(vehicleData.VehiclePart.UniqueId);
+                    gCU3PlayerSaveModule.PlayerSaveData.CraftedParts.AddCraftedPartId(vehicleData.VehiclePart.UniqueId);
                 }
                 else
                 {
-                    _ = gCU3PlayerSaveModule.PlayerSaveData.OwnedCosmetics.AddCosmeticPartId(vehicleData.VehiclePart.UniqueId);
+                    gCU3PlayerSaveModule.PlayerSaveData.OwnedCosmetics.AddCosmeticPartId(vehicleData.VehiclePart.UniqueId);
                 }
             }
 
@@ -590,7 +590,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             VehiclePart vehiclePartFound = null;
             foreach (VehiclePartSaveData vehiclePartSaveData in DockedActor.SaveData.PartsData)
             {
-                if (DockedActor.VehicleModel.VehicleDescription.TryGetPart(vehiclePartSaveData.CurrentPartUniqueID, ref vehiclePartFound, false))
+                if (DockedActor.VehicleModel.VehicleDescription.TryGetPart(vehiclePartSaveData.CurrentPartUniqueID, out vehiclePartFound, false))
                 {
                     equippedList.Add(vehiclePartFound);
                 }

@@ -854,22 +854,22 @@ namespace Drasario.GCU3.Game.PerformanceShop {
             PerformanceShopGameModeSettings settings = ModeSettings as PerformanceShopGameModeSettings;
 
             // Required Modules
-            TryAddModule(new VehiclePreviewModule(this, _raceVehiclePreviewModuleParameters, required: true));
-            TryAddModule(new PerformanceShopVehiclePreviewModule(this, _performanceShopVehiclePreviewModuleParameters, required: true));
-            TryAddModule(new MapPreviewModule(this, _mapPreviewModuleParameters, required: true));
+            TryAddModule(new VehiclePreviewModule(this, _raceVehiclePreviewModuleParameters, preload: true));
+            TryAddModule(new PerformanceShopVehiclePreviewModule(this, _performanceShopVehiclePreviewModuleParameters, preload: true));
+            TryAddModule(new MapPreviewModule(this, _mapPreviewModuleParameters, preload: true));
             TryAddModule(new CareerRaceSelectionDataModule(this, _raceSelectionDataModuleParameters));
-            TryAddModule(new OptionsMenusContainerModule(this, _optionsMenuModuleParameters, required: true));
-            TryAddModule(new RaceSelectionMenusContainerModule(this, _raceSelectionMenusContainerModuleParameters, required: true));
-            TryAddModule(new VehicleSelectionMenuModule(this, _raceVehicleSelectionMenuModuleParameters, required: true));
-            TryAddModule(new PerformanceShopVehicleSelectionMenuModule(this, _performanceShopVehicleSelectionMenuModuleParameters, required: true));
+            TryAddModule(new OptionsMenusContainerModule(this, _optionsMenuModuleParameters, true));
+            TryAddModule(new RaceSelectionMenusContainerModule(this, _raceSelectionMenusContainerModuleParameters, true));
+            TryAddModule(new VehicleSelectionMenuModule(this, _raceVehicleSelectionMenuModuleParameters, true));
+            TryAddModule(new PerformanceShopVehicleSelectionMenuModule(this, _performanceShopVehicleSelectionMenuModuleParameters, true));
 
-            TryAddModule(new PerformanceShopMenuContainerModule(this, _performanceShopMenuContainerPrefabAsset, required: true));
+            TryAddModule(new PerformanceShopMenuContainerModule(this, _performanceShopMenuContainerPrefabAsset, true));
 
             TryAddModule(new PerformanceShopVehicleActorCreationModule(this, _vehiclePrefab.gameObject, _vehicleActorAdditionalSettings));
 
-            TryAddModule(new ModalConfirmMenuModule(this, _modalConfirmMenuModuleParameters, required: true));
-            TryAddModule(new SkippableCinematicMenuModule(this, _skippableCinematicMenuModuleParameters, required: true));
-            TryAddModule(new VehicleInteriorViewMenuModule(this, _vehicleInteriorViewMenuModuleParameters, required: true));
+            TryAddModule(new ModalConfirmMenuModule(this, _modalConfirmMenuModuleParameters, true));
+            TryAddModule(new SkippableCinematicMenuModule(this, _skippableCinematicMenuModuleParameters, true));
+            TryAddModule(new VehicleInteriorViewMenuModule(this, _vehicleInteriorViewMenuModuleParameters, true));
 
             PerformanceShopQuickNavModule performanceShopQuickNavModule = new PerformanceShopQuickNavModule(this, _quickNavParameters);
             performanceShopQuickNavModule.AddSubModule(new BuildingMapperModule(this));
@@ -877,7 +877,7 @@ namespace Drasario.GCU3.Game.PerformanceShop {
             TryAddModule(new PassivesGamemodeModule(this));
 
             // Optionnal modules
-            TryAddModule(new BuildingPreviewModule(this, _buildingPreviewModuleParameters, required: true));
+            TryAddModule(new BuildingPreviewModule(this, _buildingPreviewModuleParameters, true));
 
 
             TryAddModule(new EngineersAssignementGamemodeModule(this));
@@ -897,17 +897,17 @@ namespace Drasario.GCU3.Game.PerformanceShop {
                 TryAddModule(new SceneEngineersModule(this, engineersToCreate, _gridZoningRestriction));
             }
             TryAddModule(new EngineersPOIModule(this, _engineersPOIParameters));
-            TryAddModule(new EngineersAssignementMenuModule(this, _engineersManagementParameters,required: true));
-            TryAddModule(new PerformanceShopBuildingUpgradeAnimationModule(this, _upgradeAnimationModuleSettings, required: true));
+            TryAddModule(new EngineersAssignementMenuModule(this, _engineersManagementParameters,true));
+            TryAddModule(new PerformanceShopBuildingUpgradeAnimationModule(this, _upgradeAnimationModuleSettings, true));
             TryAddModule(new CursorSelectionModule<IBuilding>(this));
             TryAddModule(new OutlinerGameModeModule(this));
-            CameraHandlerModule cameraHandlerModule = new CameraHandlerModule(this, settings.CameraModuleSettings, required: true);
+            CameraHandlerModule cameraHandlerModule = new CameraHandlerModule(this, settings.CameraModuleSettings, true);
             TryAddModule(cameraHandlerModule);
             // Unsubscribed in OnCameraInstantiated after the first call, or in OnGameModeStop if
             // that never happened.
             cameraHandlerModule.PrefabInstantiated += OnCameraInstantiated;
             TryAddModule(new FreeRoamCameraConfinmentModule(this, _freeRoamCameraConfinmentParameters));
-            TryAddModule(new PerformanceShopGridGraphicsModule(this, settings.GridGraphicsParameters, required: true));
+            TryAddModule(new PerformanceShopGridGraphicsModule(this, settings.GridGraphicsParameters, true));
         }
         #endregion
 
@@ -1458,7 +1458,7 @@ namespace Drasario.GCU3.Game.PerformanceShop {
             }
             // With alsoRemoveFromProfile false, the destruction counts as a player sale and the
             // save entry is kept.
-            building.DestroyBuilding(isSellForPlayer: !alsoRemoveFromProfile);
+            building.DestroyBuilding(!alsoRemoveFromProfile);
             if (alsoRemoveFromProfile) {
                 Debug.Log("Remove " + building.BuildingSaveData.BuildingCategory);
                 PerformanceShopSaveData.Buildings.Remove(building.BuildingSaveData);
