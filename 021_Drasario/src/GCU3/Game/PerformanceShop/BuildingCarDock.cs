@@ -440,7 +440,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 			actor.transform.position = Vector3.zero;
 			actor.transform.rotation = Quaternion.identity;
 
-			Transform buildingSnapHotspot = transform.FindChildRecursively(BuildingSnapHotspotName, recursive: true);
+			Transform buildingSnapHotspot = transform.FindChildRecursively(BuildingSnapHotspotName);
 			if (buildingSnapHotspot == null)
 			{
 				Debug.Log("This building is a Car Dock (" + this + "), but has no hotspot named " + BuildingSnapHotspotName);
@@ -461,7 +461,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 			Vector3 deltaPosFromDock = -dockOnCarHotspot.position;
 			Quaternion deltaRotToDock = Quaternion.Inverse(dockOnCarHotspot.rotation);
 
-			if (TurnWhenRearEngine && vehicleActor.VehicleModel.VehicleDescription.Gameplay.EngineLocation == Racing.Catalogs.EngineLocation.REAR)
+			if (TurnWhenRearEngine && vehicleActor.VehicleModel.VehicleDescription.Gameplay.EngineLocation == Drasario.Racing.Catalogs.EngineLocation.Rear)
 			{
 				// Rear-engine cars are spun half a turn about vertical so their engine side faces
 				// the same way as front-engine cars.
@@ -547,11 +547,11 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
             // The enum value indexes CarDockHotspotName directly, so enum order must match that
             // array.
-            Transform dockOnCarHotspot = vehicleActor.transform.FindChildRecursively(CarDockHotspotName[(int)dockType], recursive: true);
+            Transform dockOnCarHotspot = vehicleActor.transform.FindChildRecursively(CarDockHotspotName[(int)dockType]);
             if (dockOnCarHotspot == null)
             {
                 dockOnCarHotspot = vehicleActor.transform;
-                if (vehicleActor.Builder.CurrentCreationStep != VehicleBuilderStep.COMPLETED)
+                if (!vehicleActor.Builder.IsCreationComplete)
                 {
                     // An unfinished car may not have its dock hotspot yet; it is snapped by its
                     // root for now and snapped again once building completes.
@@ -614,7 +614,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         }
         private bool TryReSnapDockedVehicle()
         {
-            if ((_dockedActor != null) && transform.FindChildRecursively(BuildingSnapHotspotName, recursive: true) != null)
+            if ((_dockedActor != null) && transform.FindChildRecursively(BuildingSnapHotspotName) != null)
             {
                 ReSnapVehicle(_dockedActor);
                 // Success means the car ended up parented; ReSnapVehicle can leave it unparented

@@ -58,7 +58,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
 		public void Initialize (Drasario.Racing.Actor.VehicleActor.VehicleActor vehicleActor, CarDragSequence carDragSequence)
 		{
-			GameMode currentMode = Drasario.Core.Game.GameModeManager.Instance.CurrentGameMode;
+			Drasario.Core.Game.IGameMode currentMode = Drasario.Core.Game.GameModeManager.Instance.CurrentGameMode;
 
 			_carDragSequence = carDragSequence;
 

@@ -322,8 +322,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
             // the car had.
             _draggedVehicle.transform.rotation = Quaternion.LookRotation(_draggedVehicle.transform.forward, Vector3.up);
 
-            Shop.HideUI(PerformanceShopGameMode.UI.BuildPanel, true);
-            Shop.HideUI(PerformanceShopGameMode.UI.Warehouse, true);
+            Shop.HideUI(UI.BuildPanel, true);
+            Shop.HideUI(UI.Warehouse, true);
 
             InstantiateHoverContextualMenu();
 
@@ -352,8 +352,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
             DestroyHoverContextualMenu();
 
-            Shop.ShowUI(PerformanceShopGameMode.UI.BuildPanel, true);
-            Shop.ShowUI(PerformanceShopGameMode.UI.Warehouse, true);
+            Shop.ShowUI(UI.BuildPanel, true);
+            Shop.ShowUI(UI.Warehouse, true);
 
             // A cancelled drag restores the car: to its starting dock unless it went into the
             // inventory, or back to the warehouse when it came from there.
