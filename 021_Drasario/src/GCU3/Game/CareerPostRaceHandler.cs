@@ -309,7 +309,7 @@ namespace Drasario.GCU3.Game
 
             // Passes this handler on so the next race selection can carry the same post-race
             // handler.
-            raceSelectionData.Initialize(new CareerRaceSelectionDataBuilder(in countryId, string.Empty, string.Empty), new CareerVehicleSelectionDataBuilder(), postRaceHandler: this);
+            raceSelectionData.Initialize(new CareerRaceSelectionDataBuilder(in countryId, string.Empty, string.Empty), new CareerVehicleSelectionDataBuilder(), postRaceHandler: this, useRaceSettingsMenu: false, saveLastSelectedVehicle: false);
         }
 
         private async Task ManageRewards(EventDescription eventDescription)

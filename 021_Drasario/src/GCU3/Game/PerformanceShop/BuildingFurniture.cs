@@ -469,7 +469,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 			bool result = base.OnEngineerDropped(dropCandidate);
 			if (!result)
 			{
-				string strContractId = dropCandidate.Contract;
+				string strContractId = dropCandidate.Contract.ToString();
 			}
 			return result;
 		}

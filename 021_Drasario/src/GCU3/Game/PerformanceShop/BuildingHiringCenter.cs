@@ -239,7 +239,7 @@ namespace Drasario.GCU3.Game.PerformanceShop {
 						CustomCamera.gameObject.SetActive(true);
 					}
 					selectionData.CameraPolicy = SelectionCameraPolicy.Specific;
-					selectionData.SpecificCamera = CustomCamera.GetComponent<Camera>();
+					selectionData.SpecificCamera = CustomCamera.GetComponent<UnityEngine.Camera>();
 
 					Vector3 wantedPosition;
 					// The camera aims at the first free locker. When every locker is filled it

@@ -824,7 +824,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 }
                 else if (OrbitalCamLimitsMerged.IsLimitsValid(this._cameraLimitsNear, this._cameraLimitsFar))
                 {
-                    this._orbitalCamLimitsMerged = new OrbitalCamLimitsMerged(this._cameraLimitsNear, this._cameraLimitsFar);
+                    this._orbitalCamLimitsMerged = new OrbitalCamLimitsMerged(this._cameraLimitsNear, this._cameraLimitsFar, 0f);
                 }
                 else
                 {

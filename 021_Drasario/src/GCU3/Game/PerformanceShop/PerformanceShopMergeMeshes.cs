@@ -122,8 +122,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 //destroy the renderers of the merged objects
                 for (int i = 0; i < chunkToMerge.TemporaryMergeList.Count; i++)
                 {
-                    var renderers = chunkToMerge.TemporaryMergeList[i].GetComponentsInChildren<Renderer>();
-                    foreach (var renderer in renderers)
+                    var mergedRenderers = chunkToMerge.TemporaryMergeList[i].GetComponentsInChildren<Renderer>();
+                    foreach (var renderer in mergedRenderers)
                     {
                         UnityEngine.Object.Destroy(renderer);
                     }

@@ -78,7 +78,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             // The car is built for display with a zero rotation and an invalid network setup, so
             // it runs without networking.
             var parameters = new VehicleActorBuildParameters(_actorPrefab, vehicleSaveData, "Perfshop Actor", spawnPosition, Vector3.zero, false, parentTransform, null, IVehicleActorNetworkModule.NetworkInitializationParameters.INVALID, null, true, _parameters);
-            var request = PrepareBuildRequest<DisplayVehicleActorBuildRequest>(parameters);
+            var request = PrepareBuildRequest<DisplayVehicleActorBuildRequest>(parameters, false);
             return CreateActorAsyncOperation(request.Id) as VehicleActorCreationAsyncOperation;
         }
 

@@ -56,7 +56,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         /// <summary>
         /// Which camera to use and where to look
         /// </summary>
-        private SelectionCameraPolicy _cameraPolicy = null;
+        private SelectionCameraPolicy _cameraPolicy = default;
 
         /// <summary>
         /// Which camera to use
@@ -66,7 +66,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         /// <summary>
         /// Specify if we have to change the transition between Exterior to interior (camera movments)
         /// </summary>
-        private SelectionNavigationPolicy _navigationPolicy = null;
+        private SelectionNavigationPolicy _navigationPolicy = default;
 
         /// <summary>
         /// Is the building print needed
@@ -101,17 +101,17 @@ namespace Drasario.GCU3.Game.PerformanceShop
         /// <summary>
         /// Statistics UI policy
         /// </summary>
-        private SelectionStatisticsPolicy _statisticsUIPolicy = null;
+        private SelectionStatisticsPolicy _statisticsUIPolicy = default;
 
         /// <summary>
         /// Which prefix and which suffix to use for the selection name and brand
         /// </summary>
-        private SelectionNameAndBrandPolicy _nameAndBrandPolicy = null;
+        private SelectionNameAndBrandPolicy _nameAndBrandPolicy = default;
 
         /// <summary>
         /// Incompatible Vehicle message policy
         /// </summary>
-        private IncompatibleVehiclePolicy _incompatibleVehiclePolicy = null;
+        private IncompatibleVehiclePolicy _incompatibleVehiclePolicy = default;
 
         /// <summary>
         /// Incompatible Vehicle message

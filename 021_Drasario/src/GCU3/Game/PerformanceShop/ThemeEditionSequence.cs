@@ -352,7 +352,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             }
 
             // Either previewed theme or theme saved in shop save
-            Shop.ChangeAllFloors(displayedTheme.FloorDescription);
+            Shop.ChangeAllFloors(displayedTheme.FloorDescription, false);
 
             if (_loadThemeOperation != null && !_loadThemeOperation.IsDone)
             {
