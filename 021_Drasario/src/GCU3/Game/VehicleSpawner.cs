@@ -147,7 +147,7 @@ namespace Drasario.GCU3.Game
             }
 
             VehicleActorBuildParameters parameters = new(_vehiclePrefab.gameObject,
-                vehicleSaveData, "SpawnerActor", transform);
+                vehicleSaveData, "SpawnerActor", transform, null, IVehicleActorNetworkModule.NetworkInitializationParameters.INVALID, null);
 
             return factory.CreateBuildRequest<DisplayVehicleActorBuildRequest>(parameters);
         }

@@ -43,21 +43,21 @@ namespace Drasario.GCU3.Game.PerformanceShop
         {
             GCU3PerformanceShopSaveData performanceShopSaveData;
 
-            if (!ProfileSaveManager.Instance.GetModule<GCU3EditablePerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId.ContainsKey(countryUniqueId))
+            if (!GCU3SaveStrategy.Instance.GetModule<GCU3EditablePerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId.ContainsKey(countryUniqueId))
             {
-                if (!ProfileSaveManager.Instance.GetModule<GCU3StaticPerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId.ContainsKey(countryUniqueId))
+                if (!GCU3SaveStrategy.Instance.GetModule<GCU3StaticPerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId.ContainsKey(countryUniqueId))
                 {
                     IDrasarioLogger.LogError<GCU3Tags.UI>("Unknow Country " + countryUniqueId.ToString());
                     return null;
                 }
                 else
                 {
-                    performanceShopSaveData = ProfileSaveManager.Instance.GetModule<GCU3StaticPerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId[countryUniqueId];
+                    performanceShopSaveData = GCU3SaveStrategy.Instance.GetModule<GCU3StaticPerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId[countryUniqueId];
                 }
             }
             else
             {
-                performanceShopSaveData = ProfileSaveManager.Instance.GetModule<GCU3EditablePerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId[countryUniqueId];
+                performanceShopSaveData = GCU3SaveStrategy.Instance.GetModule<GCU3EditablePerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId[countryUniqueId];
             }
 
             return new PerformanceShopGameModeData(performanceShopSaveData, countryUniqueId);
