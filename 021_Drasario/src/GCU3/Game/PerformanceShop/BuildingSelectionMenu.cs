@@ -445,7 +445,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                     wallet.SetCurrencyToWallet(currency.CurrencyTypeId, currency.Credits);
                 }
 
-                _ownedBuildingsSaveData.AddBuildingSaveData(item.BuildingSaveData, save: true);
+                _ownedBuildingsSaveData.AddBuildingSaveData(item.BuildingSaveData, bought: true);
                 await walletModule.TrySave();
 
                 StartPlacingBuilding(item.BuildingSaveData);

@@ -48,7 +48,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 for (int i = 0; i < _wantedBuildingIdList.Count; i++)
                 {
                     _chosenDock = PerformanceShopHelper.SelectBestDockCandidateWithBuildingId(shopOwnerProfile, (int)_dockingVehicleUID, out _dockPolicy, _wantedBuildingIdList[i]);
-                    if (_chosenDock != null && _dockPolicy < PerformanceShopHelper.VehicleDockPolicy.FailMustReroute)
+                    if (_chosenDock != null && _dockPolicy < PerformanceShopHelper.VehicleDockPolicy.Forbidden)
                         break;
                     else
                         _chosenDock = null;
