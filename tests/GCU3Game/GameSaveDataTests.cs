@@ -1,0 +1,38 @@
+using System.Reflection;
+using Drasario.GCU3.Game.Save;
+using Drasario.Serialization;
+using Drasario.Vehicle;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Drasario.Tests.GCU3Game
+{
+    public class GameSaveDataTests
+    {
+        [Fact]
+        public void GameOptionsWrittenToTheSaveReadBackWithEveryVersionedField()
+        {
+            Engine.Reset();
+            var inputManager = new GameObject("Input").AddComponent<PlayerInputManager>();
+            typeof(PlayerInputManager).GetField("m_MaxPlayerCount", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(inputManager, 2);
+
+            var saved = new GCU3GameSaveData();
+            saved.EnableRacingLine(true);
+            saved.SetAssistances(0.5f, 0.25f);
+            saved.SetGearBoxType(GearBoxType.Manual);
+            saved.PreferredHotspots[1] = 3;
+
+            Assert.True(BinaryEncoder.SerializeAll(1024, ref saved, "Game", out byte[] bytes));
+            var loaded = new GCU3GameSaveData();
+            Assert.True(BinaryDecoder.SerializeAll(bytes, ref loaded, "Game"));
+
+            Assert.True(loaded.RacingLineEnabled);
+            Assert.Equal(0.5f, loaded.AssistanceBraking);
+            Assert.Equal(0.25f, loaded.AssistanceDrift);
+            Assert.Equal(GearBoxType.Manual, loaded.GearBoxType);
+            Assert.Equal(new[] { 0, 3 }, loaded.PreferredHotspots);
+        }
+    }
+}
