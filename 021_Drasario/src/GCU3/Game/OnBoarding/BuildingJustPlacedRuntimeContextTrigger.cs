@@ -18,14 +18,14 @@ namespace Drasario.GCU3.Game.OnBoarding
         public BuildingJustPlacedRuntimeContextTrigger(BuildingJustPlacedContextTrigger contextTrigger) : base(contextTrigger) { }
 
         /// <summary>
-        /// Other sequence types are ignored; only Starting and Stopped of a placement are used.
+        /// Other sequence types are ignored; only Started and Stopped of a placement are used.
         /// </summary>
         private void OnSequenceChanged(ISequence sequence, Sequencer.SequenceEventType eventType)
         {
             BuildingPlacementSequence buildingPlacementSequence = sequence as BuildingPlacementSequence;
             if (buildingPlacementSequence != null)
             {
-                if (eventType == Sequencer.SequenceEventType.Starting)
+                if (eventType == Sequencer.SequenceEventType.Started)
                 {
                     IBuilding selectedBuilding = buildingPlacementSequence.SelectedBuilding;
                     // With no selected building the previous id stays; it is normally Invalid

@@ -41,7 +41,7 @@ namespace Drasario.GCU3.Game.OnBoarding
         /// </summary>
         protected void ApplyHelpBarHighlight()
         {
-            MenuContext lastContext = MenuContextManager.Instance.GetLastContext(hiddenContextTypesToIgnore: null);
+            MenuContext lastContext = MenuContextManager.Instance.GetLastContext(ignoreList: null);
             if (lastContext == null)
             {
                 return;

@@ -47,7 +47,7 @@ namespace Drasario.GCU3.Game.OnBoarding
 			// The check uses the manager's current mode rather than the argument, and requires it
 			// to be fully loaded, so a performance shop that is still loading does not count.
 			return performanceShopGameMode != null && 
-				performanceShopGameMode.CurrentState == IGameMode.State.Loaded;
+				performanceShopGameMode.CurrentState == IGameMode.State.Active;
 		}
 
 		#endregion
