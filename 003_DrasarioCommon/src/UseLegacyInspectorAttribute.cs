@@ -3,9 +3,10 @@ using System;
 namespace Drasario.Common
 {
     /// <summary>
-    /// Marks a type whose inspector is drawn the legacy way rather than with visual elements.
+    /// Marks a serializable type whose inspector is drawn the legacy way (IMGUI) rather than with
+    /// visual elements.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct, Inherited = true)]
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Field, Inherited = true)]
     public class UseLegacyInspectorAttribute : Attribute
     {
     }
