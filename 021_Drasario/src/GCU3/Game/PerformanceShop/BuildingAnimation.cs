@@ -244,7 +244,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         {
             // this is the case when building object is loaded later
             // and needs to inject controllers
-            if (eventType == BuildingEventType.GraphicsUpdated)
+            if (eventType == BuildingEventType.GraphicsCreated)
             {
                 ReInitAnimators();
             }

@@ -423,7 +423,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 		}
 		private void OnBuildingUpdated(IBuilding building, BuildingEventType eventType)
 		{
-			if (eventType == BuildingEventType.Constructed || eventType == BuildingEventType.GraphicsRefreshed)
+			if (eventType == BuildingEventType.ConstructionComplete || eventType == BuildingEventType.GraphicsRefreshed)
 			{
 				// Unsubscribes first, so the collider and offset are computed once, on the first
 				// construction or graphics refresh.

@@ -278,7 +278,7 @@ namespace Drasario.GCU3.Game.PerformanceShop {
                 case BuildingEventType.ConstructionStarted:
                     SetIconWIPDisplayed(CanDisplayWIP());
                     break;
-                case BuildingEventType.Updated:
+                case BuildingEventType.GraphicsCreated:
                     if (_building != null) {
                         // Re-placing follows changed building bounds; each anchor is only moved if
                         // it currently exists.

@@ -969,7 +969,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         /// <see cref="EndSelection"/> this instance of <see cref="IBuilding"/>.</summary>
         protected virtual void ConstructionSuccessful()
         {
-            BuildingEventType type = ProfilePhase == BuildingPhase.ReDeploying ? BuildingEventType.Relocated : BuildingEventType.Constructed;
+            BuildingEventType type = ProfilePhase == BuildingPhase.ReDeploying ? BuildingEventType.RedeploymentComplete : BuildingEventType.ConstructionComplete;
             _buildingUpdatedEvent?.Invoke(this, type);
             EndSelection();
         }
