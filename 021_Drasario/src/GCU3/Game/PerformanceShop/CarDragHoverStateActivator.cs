@@ -21,9 +21,9 @@ namespace Drasario.GCU3.Game.PerformanceShop
 		private List<ChildActivationRule> _activationRules = new List<ChildActivationRule>();
 
 		/// <summary>
-		/// Starts as Undefined, so the first SetState with any other state applies its rules.
+		/// Starts as Nothing, so the first SetState with any other state applies its rules.
 		/// </summary>
-		private CarDragHoverState _currentState = CarDragHoverState.Undefined;
+		private CarDragHoverState _currentState = CarDragHoverState.Nothing;
 
 		public List<ChildActivationRule> ActivationRules => _activationRules;
 

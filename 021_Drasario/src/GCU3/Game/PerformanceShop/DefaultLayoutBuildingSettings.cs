@@ -35,7 +35,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         public int                      Rank                                {get{ return _rank;}}
 
         [SerializeField]
-        private BuildingOrientation     _orientation                        = BuildingOrientation.TopLeft;
+        private BuildingOrientation     _orientation                        = BuildingOrientation.Normal;
         public BuildingOrientation      Orientation                         {get{ return _orientation;}}
         
         [SerializeField]

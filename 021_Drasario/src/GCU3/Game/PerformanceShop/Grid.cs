@@ -1099,8 +1099,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
         public static bool IsDeployedInShop(this BuildingPhase phase)
         {
 #pragma warning disable 618
-            // Any phase other than undeployed or disassembled counts as being in the shop.
-            return phase != BuildingPhase.Undeployed && phase != BuildingPhase.Disassembled;
+            // Any phase other than disassembled counts as being in the shop.
+            return phase != BuildingPhase.Disassembled;
 #pragma warning restore 618
         }
 

@@ -201,7 +201,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         #region Static Methods
         public static BuildingOrientation CycleOrientation(BuildingOrientation orientation, RotationWay rotationWay)
         {
-            if (rotationWay == RotationWay.Clockwise)
+            if (rotationWay == RotationWay.ClockWise)
             {
                 // The values wrap modulo 4: for example, CW_270 (3) plus one gives World (0).
                 return (BuildingOrientation)(((int)orientation + 1) % 4);
@@ -890,7 +890,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             _groundBounds.center = transform.TransformPoint(boundsCenter);
             
             // Check the orientation of the building & compute its different global boundaries against it
-            if (orientation == BuildingOrientation.World || orientation == BuildingOrientation.CW_180)
+            if (orientation == BuildingOrientation.Normal || orientation == BuildingOrientation.CW_180)
             {
                 // Rotations of 90 and 270 degrees swap the world footprint. For example, a 3x2
                 // building at CW_90 covers 2 along x and 3 along z.
@@ -1353,7 +1353,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         {
             // The notice shows only when upgrading is permitted and available, the rank is not
             // locked and no construction is running.
-            bool show = CanBeUpgraded() && UpgradabilityDatas.Upgradability == BuildingUpgradability.Available
+            bool show = CanBeUpgraded() && UpgradabilityDatas.Upgradability == BuildingUpgradability.Possible
                                              && !ProfileRankCommon.IsRankLockedOnBuilding(_currentSaveData) && !ProfilePhase.IsUnderConstruction();
             
             var flag = _currentUpgradeNotification != null;

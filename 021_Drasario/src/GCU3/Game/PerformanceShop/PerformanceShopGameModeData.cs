@@ -24,7 +24,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         
         private PerformanceShopGridSettings _gridSettings = null;
         
-        private PermissionFlags _permissions = PermissionFlags.Nothing;
+        private PermissionFlags _permissions = PermissionFlags.SeeOnly;
         
         private List<PermissionFilter> _filters = new List<PermissionFilter>();
 
