@@ -25,7 +25,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
 		public BuildingPlacementMenuContext (BaseUIHandler handler, MenuContext ownerContext)
 			: base (handler, ownerContext, 
-				ActionFlags.Cancel | ActionFlags.Submit, 
+				ActionFlags.UseBack | ActionFlags.UseSubmit, 
 				OptionFlags.None)
 		{
 			IsUsingBack = true;

@@ -23,7 +23,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
 		public CarDragMenuContext (CarDragMenu handler, MenuContext ownerContext = null)
 			: base (handler, ownerContext, 
-				ActionFlags.Cancel | ActionFlags.Submit, 
+				ActionFlags.UseBack | ActionFlags.UseSubmit, 
 				OptionFlags.None)
 		{
 			IsUsingBack = true;
