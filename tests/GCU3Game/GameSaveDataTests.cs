@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Drasario.Tests.GCU3Game
 {
+    [Collection("Engine")]
     public class GameSaveDataTests
     {
         [Fact]

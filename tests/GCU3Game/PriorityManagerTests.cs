@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Drasario.Tests.GCU3Game
 {
+    [Collection("Engine")]
     public class PriorityManagerTests
     {
         static void Set(object target, string field, object value) =>
