@@ -1,38 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Drasario.GCU3.Game.Achievement;
-using Drasario.GCU3.Game.Analytics;
 using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
-using Drasario.GCU3.GameModes.Modules.WarehouseData;
-using Drasario.GCU3.Game.Modifiers;
-using Drasario.GCU3.SceneManagement;
-using Drasario.GCU3.Saving;
-using Drasario.GCU3.Serialization;
-using Drasario.GCU3.Store.Game.ShopInventoryModifier.ModifierEvents;
-using Drasario.GCU3.Store.Leaderboard.Common;
-using Drasario.GCU3.Timer;
 using Drasario.GCU3.UI;
-using Drasario.GCU3.UI.GTShop;
-using Drasario.GCU3.UI.HubDebugMenu;
-using GTS;
-using GTS.Data;
 using Drasario.Core;
 using Drasario.Core.Audio;
-using Drasario.Core.Input;
-using Drasario.Core.Sounds;
-using Drasario.Core.Timer;
 using Drasario.Core.UI;
-using Drasario.Core.UI.ScrollBar;
-using Drasario.Core.UI.Tabs;
-using Drasario.Core.Utils;
-using DrasarioInput;
-using DrasarioInput.Glyphs;
-using DataVisualization;
 using Drasario.Common;
-using Game.UI.LevelSelection.Components;
-using UI.LocalizationSystem;
-using UI.Tools.ActionBlockers;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -265,7 +239,7 @@ namespace Drasario.GCU3.Game.PerformanceShop {
 						CustomCamera.gameObject.SetActive(true);
 					}
 					selectionData.CameraPolicy = SelectionCameraPolicy.Specific;
-					selectionData.SpecificCamera = CustomCamera.GetComponent<Camera>();
+					selectionData.SpecificCamera = CustomCamera.GetComponent<UnityEngine.Camera>();
 
 					Vector3 wantedPosition;
 					// The camera aims at the first free locker. When every locker is filled it

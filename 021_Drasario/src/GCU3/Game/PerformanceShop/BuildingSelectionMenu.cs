@@ -5,7 +5,6 @@ using Drasario.Core.Audio.FMOD;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.Core.Localization;
-using Drasario.Core.Physics.Raycast;
 using Drasario.Core.UI;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Currency;
@@ -446,7 +445,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                     wallet.SetCurrencyToWallet(currency.CurrencyTypeId, currency.Credits);
                 }
 
-                _ownedBuildingsSaveData.AddBuildingSaveData(item.BuildingSaveData, save: true);
+                _ownedBuildingsSaveData.AddBuildingSaveData(item.BuildingSaveData, bought: true);
                 await walletModule.TrySave();
 
                 StartPlacingBuilding(item.BuildingSaveData);

@@ -3,17 +3,8 @@ using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.GCU3.Catalogs;
 using Drasario.RacingLine;
-using lib.Common;
-using lib.Common.Extensions;
-using lib.Common.GizmosHelper;
-using lib.CoreApplication;
-using lib.CoreApplication.AdvancedDataBase;
-using lib.Gameplay.Start;
-using lib.GraphicsEngine.CameraSystem;
 using Unity.Mathematics;
 using UnityEngine;
-using EventExtensions = Drasario.Common.EventExtensions;
-using MathfExtensions = Drasario.Common.MathfExtensions;
 
 namespace Drasario.GCU3.Game.PerformanceShop
 {
@@ -1108,8 +1099,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
         public static bool IsDeployedInShop(this BuildingPhase phase)
         {
 #pragma warning disable 618
-            // Any phase other than undeployed or disassembled counts as being in the shop.
-            return phase != BuildingPhase.Undeployed && phase != BuildingPhase.Disassembled;
+            // Any phase other than disassembled counts as being in the shop.
+            return phase != BuildingPhase.Disassembled;
 #pragma warning restore 618
         }
 

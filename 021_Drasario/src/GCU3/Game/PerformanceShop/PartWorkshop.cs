@@ -1,63 +1,34 @@
-using Drasario.Api.Game.Analytic;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
-using Drasario.Core.Game.Localization;
-using Drasario.Core.Multiplayer;
 using Drasario.Core.UI;
-using Drasario.Camera;
 using Drasario.Game.Actor;
 using Drasario.Game.Save;
-using Drasario.GCU3.Core.Common.Analytics;
-using Drasario.GCU3.Core.Common.Race;
-using Drasario.GCU3.Core.Common.Vehicle;
 using Drasario.GCU3.Currency;
-using Drasario.GCU3.Game.Analytics;
-using Drasario.GCU3.Game.AudioManagement;
-using Drasario.GCU3.Game.Common;
 using Drasario.GCU3.Game.Engineers;
-using Drasario.GCU3.Game.Main;
 using Drasario.GCU3.Game.Save;
-using Drasario.GCU3.Game.UI;
 using Drasario.GCU3.GameModes;
 using Drasario.GCU3.GameModes.Modules.ScrollableItemsData;
 using Drasario.GCU3.Race;
 using Drasario.GCU3.Save;
-using Drasario.GCU3.UI.Race;
-using Drasario.Racing.Actor.SituableActor;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Vehicle.Save;
 using Drasario.StoreCommon;
 using Drasario.StoreContent;
-using Drasario.StorePlayer;
 using Drasario.TrackCommon;
-using Drasario.Vehicle.Catalog;
-using Drasario.Vehicle.Proxy;
-using Drasario.Vehicle.Proxy.Vehicle;
-using HDRP.Graphics.Volumes;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
-using Drasario.Animations;
-using Drasario.GCU3.Core.Runtime.Race;
-using Drasario.GCU3.Game.Catalogs.Decorators;
-using Drasario.GCU3.Game.Catalogs.Decorators.Vehicle;
 using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
 using Drasario.GCU3.GameModes.PerformanceShop;
-using Drasario.GCU3.Racing.Actor.VehicleActor;
 using Drasario.GCU3.UI;
 using Drasario.GCU3.UI.PerformanceShop;
 using Drasario.GCU3.Vehicle;
 using Drasario.GCU3.Vehicle.Configuration;
-using Drasario.Proxy.UI.Conditional;
-using Drasario.Proxy.UI.Page;
-using Drasario.SteamBuild;
-using Drasario.Racing.Utilities;
-using Drasario.SteamCommon;
 
 namespace Drasario.GCU3.Game.PerformanceShop
 {
@@ -196,7 +167,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             List<VehiclePart> installableVehicleParts = new List<VehiclePart>();
             List<VehiclePartsGroup> vehiclePartGroup = new List<VehiclePartsGroup>();
             Dictionary<VehiclePartsGroup, Dictionary<VehiclePart, WorkshopInfos>> vehiclePartsDictionary = new Dictionary<VehiclePartsGroup, Dictionary<VehiclePart, WorkshopInfos>>();
-            _ = DockedActor.VehicleModel.RetrieveInstallableParts(partTypeUniqueId, ref installableVehicleParts);
+            DockedActor.VehicleModel.RetrieveInstallableParts(partTypeUniqueId, ref installableVehicleParts);
             foreach (VehiclePart installableVehiclePart in installableVehicleParts)
             {
                 vehiclePartGroupData.TryGetVehiclePartsGroupForVehiclePart(installableVehiclePart.UniqueId, installableVehiclePart.PartTypeId, out VehiclePartsGroup vehiclePartsGroup);
@@ -551,11 +522,11 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 // it in the other list would show the part as buyable again.
                 if (partDescription.HasDynamicInfluences)
                 {
-                    _ = gCU3PlayerSaveModule.PlayerSaveData.CraftedParts.AddCraftedPartId(vehicleData.VehiclePart.UniqueId);
+                    gCU3PlayerSaveModule.PlayerSaveData.CraftedParts.AddCraftedPartId(vehicleData.VehiclePart.UniqueId);
                 }
                 else
                 {
-                    _ = gCU3PlayerSaveModule.PlayerSaveData.OwnedCosmetics.AddCosmeticPartId(vehicleData.VehiclePart.UniqueId);
+                    gCU3PlayerSaveModule.PlayerSaveData.OwnedCosmetics.AddCosmeticPartId(vehicleData.VehiclePart.UniqueId);
                 }
             }
 
@@ -619,7 +590,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             VehiclePart vehiclePartFound = null;
             foreach (VehiclePartSaveData vehiclePartSaveData in DockedActor.SaveData.PartsData)
             {
-                if (DockedActor.VehicleModel.VehicleDescription.TryGetPart(vehiclePartSaveData.CurrentPartUniqueID, ref vehiclePartFound, false))
+                if (DockedActor.VehicleModel.VehicleDescription.TryGetPart(vehiclePartSaveData.CurrentPartUniqueID, out vehiclePartFound, false))
                 {
                     equippedList.Add(vehiclePartFound);
                 }
