@@ -2,13 +2,11 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Drasario.Core;
-using Drasario.Core.Extensions;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
 using Drasario.Common;
 using Drasario.Game.Actor;
-using Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.PriorityManagement;
 using Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Currency;
@@ -26,9 +24,7 @@ using Drasario.GCU3.Race.UI;
 using Drasario.GCU3.Save;
 using Drasario.Racing.Game;
 using Drasario.Racing.Race.UI;
-using Drasario.Racing.Race.UI.RaceMenus;
 using Drasario.Racing.Racer;
-using GCU3.Runtime.Scripts.Game.Events;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -165,7 +161,7 @@ namespace Drasario.GCU3.Game
             IRacersManagementModule racersManagementModule;
             BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode.TryGetFirstModuleOfType(out racersManagementModule);
             // The module from TryGetFirstModuleOfType is used without checking the result.
-            var playerRacer = racersManagementModule.GetFirstRacer(Racing.Actor.VehicleActor.ActorType.Player);
+            var playerRacer = racersManagementModule.GetFirstRacer(Drasario.Racing.Actor.VehicleActor.ActorType.RacePlayer);
 
             // The default of 1 leaves rewards unscaled when the vehicle has no drive rating module
             // or the module has no triggers.
@@ -275,11 +271,11 @@ namespace Drasario.GCU3.Game
         {
             if (BaseSceneSingleton<DatabaseManager,SingletonNotAutoCreatable>.Instance.GetCatalog<StoryCatalog>().Data.TryGetEventDescription(eventUniqueId, out EventDescription eventDescription))
             {
-                if (DatabaseManager.TryRetrieveDescription(eventDescription.RaceContext.TrackUID, out TrackDescription trackDescription))
+                if (TracksCatalog.TryRetrieveDescription(eventDescription.RaceContext.TrackUID, out TrackDescription trackDescription))
                 {
-                    if (DatabaseManager.TryRetrieveDescription(trackDescription.Topology, out TopologyDescription topologyDescription))
+                    if (TopologiesCatalog.TryRetrieveDescription(trackDescription.Topology, out TopologyDescription topologyDescription))
                     {
-                        if (DatabaseManager.TryRetrieveConfiguration(out RadioCatalogConfiguration radioCatalogConfiguration) &&
+                        if (IConfigurationBuildableCatalog<RadioCatalog, RadioCatalogData, RadioDescription, RadioCatalogConfiguration>.TryRetrieveConfiguration(out RadioCatalogConfiguration radioCatalogConfiguration) &&
                             radioCatalogConfiguration.TryRetrieveCountryRadios(topologyDescription.CountryUniqueId, out var availableRadioIds))
                         {
                             if (eventDescription.TryGetFirstExtraInfo(out RadioPreferencesEventExtraInfo radioPreferencesEventExtraInfo))

@@ -27,7 +27,7 @@ namespace Drasario.GCU3.Game.LoadingScreen
         [SerializeField, Tooltip("When loading ends, dealy before going fading 'black to game'. Can help with messy stuff going on at Start.")]
         private float _fadeOutDelay = 0.1f;
         [SerializeField] private AssetReference _defaultLoadingScreen = null;
-        [SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.RemoveMiddleOnly)] private List<GCU3LoadingScreensPool> _specificLoadingScreens = null;
+        [SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.FoldoutsOnItems)] private List<GCU3LoadingScreensPool> _specificLoadingScreens = null;
 
         /// <summary>
         /// Set by chapter changes and read once when picking the next loading screen, then reset to
@@ -38,6 +38,7 @@ namespace Drasario.GCU3.Game.LoadingScreen
         private ILoadingScreen _loadingScreen = null;
         private GameObject _loadingScreenGO = null;
         private AssetReference _loadingScreenAssetRef = null;
+        private GCU3StoryProgressionSaveModule _storyProgressionSaveModule = null;
         
         public UniqueId LastCompletedChapter => _lastCompletedChapter;
         
@@ -76,7 +77,7 @@ namespace Drasario.GCU3.Game.LoadingScreen
         {
             // The save system may not be ready at Start; in that case we wait for its state change
             // and retry.
-            if(GCU3SaveStrategy.Instance.CurrentState != Drasario.Game.Save.SaveStrategy.State.Ready)
+            if(GCU3SaveStrategy.Instance.CurrentState != Drasario.Game.Save.SaveStrategy.State.Loaded)
             {
                 GCU3SaveStrategy.Instance.StateChanged += OnSaveStrategyStateChanged;
                 return false;

@@ -10,7 +10,6 @@ using Drasario.Racing.Catalogs;
 using Drasario.Common;
 using Drasario.Racing.Vehicle.Save;
 using Drasario.GCU3.Catalogs;
-using Drasario.Core.Types;
 using Drasario.GCU3.Currency;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.GameModes;
@@ -267,9 +266,9 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
         #region ScrollableItemsData
 
-        public override async Task<ScrollableItemsData.ScrollableItemsData> CreateScrollableItemsData()
+        public override async Task<ScrollableItemsData> CreateScrollableItemsData()
         {
-            ScrollableItemsData.ScrollableItemsData scrollableItemsData = await base.CreateScrollableItemsData();
+            ScrollableItemsData scrollableItemsData = await base.CreateScrollableItemsData();
             VehiclePaintsCatalog vehiclePaintsCatalog = DatabaseManager.Instance.GetCatalog<VehiclePaintsCatalog>();
             VehicleActorCustomizationModule actorCustomizationModule = DockedActor.CustomizationModule as VehicleActorCustomizationModule;
             ItemPricesData itemPricesData = DatabaseManager.Instance.GetScriptableObject<ItemPricesData>();
