@@ -47,7 +47,7 @@ namespace Drasario.CoreUI.Animation
         {
             _type = animatedPropertyType;
             // Position and size default to relative offsets from the current value.
-            _isRelative = (_type == AnimatedPropertyType.Position || _type == AnimatedPropertyType.Size);
+            _isRelative = (_type == AnimatedPropertyType.Position2D || _type == AnimatedPropertyType.PositionZ || _type == AnimatedPropertyType.Size);
             // Scale defaults to a delta of (1, 1, 1) rather than zero, since a zero scale would
             // collapse the element.
             if (_type == AnimatedPropertyType.Scale) _deltaVector.Set(1, 1, 1);

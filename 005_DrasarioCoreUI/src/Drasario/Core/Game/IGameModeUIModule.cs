@@ -114,3 +114,18 @@ namespace Drasario.Core.Game
         }
     }
 }
+
+namespace Drasario.Core.Game
+{
+    /// <summary>
+    /// A game mode module with a UI that UI states show and hide without knowing its type.
+    /// </summary>
+    public interface IGameModeUIModule
+    {
+        void Show();
+
+        void Hide();
+
+        void ShowAsync();
+    }
+}

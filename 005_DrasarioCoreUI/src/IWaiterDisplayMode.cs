@@ -1,0 +1,10 @@
+namespace Drasario.CoreUI
+{
+    /// <summary>
+    /// How a waiter menu is asked to show itself; each waiter menu accepts its own kind
+    /// (see <see cref="SimpleWaiterDisplayMode"/>).
+    /// </summary>
+    public interface IWaiterDisplayMode
+    {
+    }
+}
