@@ -1,10 +1,11 @@
-using UI = UnityEngine.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Drasario.Common;
 
 namespace Drasario.CoreUI
 {
+    using UI = UnityEngine.UI;
+
     /// <summary>
     /// This component, placed on an item of a ScrollRect, tracks whether the item is visible in the ScrollRect viewport.
     /// </summary>

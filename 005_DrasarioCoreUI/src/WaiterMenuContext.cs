@@ -7,13 +7,13 @@ using UnityEngine;
 namespace Drasario.CoreUI
 {
     /// <summary>
-    /// Menu context for the waiter: it accepts only Next and Previous actions and ignores back and
+    /// Menu context for the waiter: it accepts only the next and previous (tab) actions and ignores back and
     /// menu input.
     /// </summary>
     public class WaiterMenuContext : MenuContext
     {
         public WaiterMenuContext(BaseUIHandler handler, MenuContext ownerContext = null) :
-            base(handler, ownerContext, ActionFlags.Next | ActionFlags.Previous, OptionFlags.None)
+            base(handler, ownerContext, ActionFlags.UseTab, OptionFlags.None)
         {
             // Turning off back and menu input means players cannot dismiss the waiter themselves.
             IsUsingBack = false;

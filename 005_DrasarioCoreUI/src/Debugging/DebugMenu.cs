@@ -2,10 +2,7 @@ using UnityEngine;
 using Drasario.Common;
 using UnityEngine.Events;
 using Drasario.Core.UI;
-using Drasario.Data;
-using Drasario.CoreUI.Contexts;
 using Drasario.CoreUI.DragAndDrop;
-using Drasario.Login;
 
 namespace Drasario.CoreUI.Debugging
 {

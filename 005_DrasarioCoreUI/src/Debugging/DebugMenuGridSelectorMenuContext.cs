@@ -7,7 +7,7 @@ namespace Drasario.CoreUI.Debugging
 	/// </summary>
 	public class DebugMenuGridSelectorMenuContext : MenuContext
 	{
-		public DebugMenuGridSelectorMenuContext(BaseUIHandler handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.NoneAction | ActionFlags.Cancel, OptionFlags.None)
+		public DebugMenuGridSelectorMenuContext(BaseUIHandler handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.None | ActionFlags.UseBack, OptionFlags.None)
 		{
 			IsUsingBack = true;
 		}

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Drasario.Core.Inputs;
-using Drasario.Core.Components;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

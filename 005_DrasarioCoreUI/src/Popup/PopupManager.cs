@@ -50,7 +50,7 @@ namespace Drasario.CoreUI.Popup
             foreach (AssetReferenceGameObject assetReference in _prefabAssetReferencesList)
             {
                 //Load request with addressables
-                AddressablesHelpers.AddressableLoader<GameObject> _adressableLoader = new AddressablesHelpers.AddressableLoader<GameObject>(assetReference);
+                Core.AddressablesHelpers.AddressableLoader<GameObject> _adressableLoader = new Core.AddressablesHelpers.AddressableLoader<GameObject>(assetReference);
                 _adressableLoader.TryLoadAsset();
                 await _adressableLoader.LoadingHandle.Task;
                 // The loaded prefab must carry an IPopup component, or a null entry ends up in the

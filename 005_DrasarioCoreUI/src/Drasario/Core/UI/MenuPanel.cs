@@ -65,10 +65,10 @@ namespace Drasario.Core.UI
                 return _selectableHandler.GetFirstSelectable();
 
             // The order is remembered, then default, then the first selectable child found.
-            if ( BaseUIHandler.IsNotNullAndSelectable(ref _lastSelectable) )
+            if ( BaseUIHandler.IsNotNullAndSelectable(in _lastSelectable) )
                 return _lastSelectable;
 
-            if ( BaseUIHandler.IsNotNullAndSelectable(ref _defaultSelectable) )
+            if ( BaseUIHandler.IsNotNullAndSelectable(in _defaultSelectable) )
                 return _defaultSelectable;
 
             if ( _allowSearchSelectablesInChildrens )
@@ -88,7 +88,7 @@ namespace Drasario.Core.UI
                 for ( int i = 0, imax = selectableComponentArray.Length; i < imax; ++i )
                 {
                     Selectable selectable = selectableComponentArray[i];
-                    if ( BaseUIHandler.IsNotNullAndSelectable( ref selectable ) )
+                    if ( BaseUIHandler.IsNotNullAndSelectable( in selectable ) )
                     {
                         return selectable;
                     }
