@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Drasario.CoreUI.Animation;
+using Drasario.CoreUI.Popup;
+using Drasario.CoreUI.TextMeshPro;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Drasario.Tests.CoreUI
+{
+    public class TestPopup : IPopup
+    {
+    }
+
+    [Collection("Engine")]
+    public class CoreUIJobsTests
+    {
+        static void Set(object target, string field, object value)
+        {
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (info != null)
+                {
+                    info.SetValue(target, value);
+                    return;
+                }
+            }
+            throw new MissingFieldException(target.GetType().Name, field);
+        }
+
+        static T Run<T>(Task<T> task)
+        {
+            Assert.True(Engine.RunUntil(() => task.IsCompleted, 600));
+            return task.Result;
+        }
+
+        [Fact]
+        public void PopupManagerShowsTheRequestedPopupUntilItIsAcceptedThenDisposesIt()
+        {
+            Engine.Reset();
+            Addressables.ClearRegistry();
+            var prefab = Engine.CreatePrefab("TestPopup", go => go.AddComponent<TestPopup>());
+            Addressables.RegisterAsset("test-popup", prefab);
+
+            PopupManager manager = null;
+            Engine.Build(() =>
+            {
+                manager = new GameObject("Popups").AddComponent<PopupManager>();
+                Set(manager, "_anchor", manager.transform);
+                Set(manager, "_prefabAssetReferencesList", new List<AssetReferenceGameObject> { new AssetReferenceGameObject("test-popup") });
+            });
+            Engine.RunFrame();
+            Assert.Same(manager, PopupManager.Instance);
+
+            Assert.True(Run(manager.TryPreloadAssets()));
+            Assert.False(Run(manager.TryPreloadAssets()));
+
+            Task<PopupResult> request = manager.RequestPopup<TestPopup>();
+            Engine.RunFrames(3);
+            Assert.False(request.IsCompleted);
+            Assert.Equal(1, manager.PopupCount);
+
+            TestPopup shown = manager.GetComponentInChildren<TestPopup>();
+            Assert.NotNull(shown);
+            shown.OnAccept();
+
+            Assert.Equal(PopupResult.Accept, Run(request));
+            Assert.Equal(0, manager.PopupCount);
+            Engine.RunFrame();
+            Assert.True(shown == null);
+        }
+
+        [Fact]
+        public void PopupRequestForATypeWithNoPrefabEndsInError()
+        {
+            Engine.Reset();
+            Addressables.ClearRegistry();
+            PopupManager manager = null;
+            Engine.Build(() => manager = new GameObject("Popups").AddComponent<PopupManager>());
+            Engine.RunFrame();
+            Assert.True(Run(manager.TryPreloadAssets()));
+
+            Assert.Equal(PopupResult.Error, Run(manager.RequestPopup<TestPopup>()));
+        }
+
+        [Fact]
+        public void CancelledPopupEndsWithCancel()
+        {
+            Engine.Reset();
+            TestPopup popup = new GameObject("Popup").AddComponent<TestPopup>();
+            popup.Init();
+            using var cancellation = new CancellationTokenSource();
+            Task<PopupResult> shown = popup.Show(cancellation.Token);
+            Engine.RunFrame();
+            cancellation.Cancel();
+
+            Assert.Equal(PopupResult.Cancel, Run(shown));
+        }
+
+        static GeneratedAnimation SlideAnimation(string id, GeneratedAnimation.TriggerType trigger, float deltaX, float duration)
+        {
+            var property = new AnimatedProperty(AnimatedPropertyType.Position2D) { IsEnabled = true };
+            Set(property, "_deltaVector", new Vector3(deltaX, 0, 0));
+            var animation = new GeneratedAnimation();
+            Set(animation, "_id", id);
+            Set(animation, "_trigger", trigger);
+            Set(animation, "_globalDuration", duration);
+            animation.AnimatedProperties.Add(property);
+            return animation;
+        }
+
+        static AnimationGenerator CreateGenerator(params GeneratedAnimation[] animations)
+        {
+            AnimationGenerator generator = null;
+            Engine.Build(() =>
+            {
+                var go = new GameObject("Animated", typeof(RectTransform));
+                go.AddComponent<UnityEngine.Animation>();
+                generator = go.AddComponent<AnimationGenerator>();
+                Set(generator, "_generatedAnimations", new List<GeneratedAnimation>(animations));
+            });
+            Engine.RunFrame();
+            return generator;
+        }
+
+        [Fact]
+        public void AnimationGeneratorPlaysTheGeneratedClipToItsEndAndReportsCompletion()
+        {
+            Engine.Reset();
+            var slide = SlideAnimation("slide", GeneratedAnimation.TriggerType.ScriptCalled, 100, 0.5f);
+            var events = new List<string>();
+            slide.OnStarted.AddListener(() => events.Add("started"));
+            slide.OnCompletedForward.AddListener(() => events.Add("forward"));
+            slide.OnCompletedBackwards.AddListener(() => events.Add("backwards"));
+            var generator = CreateGenerator(slide);
+
+            generator.PlayForwardByID("slide");
+            var animation = generator.GetComponent<UnityEngine.Animation>();
+            Assert.NotNull(animation.GetClip("slide"));
+            Assert.Equal(0.5f, animation.GetClip("slide").length, 3);
+
+            Assert.True(Engine.RunUntil(() => events.Contains("forward"), 600));
+            Assert.Equal(new[] { "started", "forward" }, events);
+            Assert.False(animation.isPlaying);
+        }
+
+        [Fact]
+        public void AnimationGeneratorWithTwoOnEnableAnimationsDisablesItself()
+        {
+            Engine.Reset();
+            var generator = CreateGenerator(
+                SlideAnimation("a", GeneratedAnimation.TriggerType.OnEnable, 10, 1),
+                SlideAnimation("b", GeneratedAnimation.TriggerType.OnEnable, 20, 1));
+
+            Assert.True(generator.CheckForDuplicateTriggers(true));
+            Assert.False(generator.enabled);
+            Assert.Null(generator.GetComponent<UnityEngine.Animation>().GetClip("a"));
+        }
+
+        [Fact]
+        public void ScriptCalledAnimationsMayRepeat()
+        {
+            Engine.Reset();
+            var generator = CreateGenerator(
+                SlideAnimation("a", GeneratedAnimation.TriggerType.ScriptCalled, 10, 1),
+                SlideAnimation("b", GeneratedAnimation.TriggerType.ScriptCalled, 20, 1));
+
+            Assert.False(generator.CheckForDuplicateTriggers(true));
+            Assert.True(generator.enabled);
+        }
+
+        [Theory]
+        [InlineData("<b><color=#FFFFFF>", "</color></b>", true)]
+        [InlineData("<b><i>", "</b>", false)]
+        [InlineData("<b><br>", "</b>", true)]
+        [InlineData("<b>", "</i>", false)]
+        [InlineData("", "", true)]
+        public void CreditsTagsMatchOnlyWhenEachOpeningTagIsClosed(string opening, string closing, bool expected)
+        {
+            Assert.Equal(expected, RichTextHelper.DoOpeningTagsMatchClosingTags(opening, closing));
+        }
+    }
+}
