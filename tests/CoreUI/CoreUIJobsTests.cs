@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Drasario.CoreUI;
 using Drasario.CoreUI.Animation;
 using Drasario.CoreUI.Popup;
 using Drasario.CoreUI.TextMeshPro;
@@ -101,6 +102,46 @@ namespace Drasario.Tests.CoreUI
             cancellation.Cancel();
 
             Assert.Equal(PopupResult.Cancel, Run(shown));
+        }
+
+        [Fact]
+        public void WaiterStaysShownAtTheFirstRequestedPlaceUntilTheLastRequesterFreesIt()
+        {
+            Engine.Reset();
+            WaiterManager manager = null;
+            SimpleWaiterMenu menu = null;
+            GameObject center = null, bottomLeft = null;
+            Engine.Build(() =>
+            {
+                var menuObject = new GameObject("Waiter", typeof(RectTransform), typeof(Canvas));
+                menu = menuObject.AddComponent<SimpleWaiterMenu>();
+                Set(menu, "_useMenuContext", false);
+                center = new GameObject("Center", typeof(RectTransform));
+                center.transform.SetParent(menuObject.transform);
+                bottomLeft = new GameObject("BottomLeft", typeof(RectTransform));
+                bottomLeft.transform.SetParent(menuObject.transform);
+                Set(menu, "_panelCenter", center);
+                Set(menu, "_panelBottomLeft", bottomLeft);
+                manager = new GameObject("Waiters").AddComponent<WaiterManager>();
+                Set(manager, "_cleanPreventersAtEachLoadingStart", false);
+                Set(manager, "_waiterMenu", menu);
+            });
+            Engine.RunFrame();
+            object first = new object(), second = new object();
+
+            manager.RequestWaiter(first, SimpleWaiterDisplayMode.Center);
+            manager.RequestWaiter(second, SimpleWaiterDisplayMode.BottomLeft);
+            Assert.True(menu.Enabled);
+            Assert.True(center.activeSelf);
+            Assert.False(bottomLeft.activeSelf);
+
+            manager.FreeWaiter(first);
+            Assert.True(menu.Enabled);
+            Assert.True(manager.HasWaiter(second));
+
+            manager.FreeWaiter(second);
+            Assert.False(menu.Enabled);
+            Assert.Same(SimpleWaiterDisplayMode.Invisible, menu.CurrentDisplayMode);
         }
 
         static GeneratedAnimation SlideAnimation(string id, GeneratedAnimation.TriggerType trigger, float deltaX, float duration)
