@@ -6,7 +6,7 @@ namespace Drasario.CoreUI.Input
     /// <summary>
     /// Lookups the input prompts make between an action's bindings and a device's controls.
     /// </summary>
-    public static class InputControlExtensions
+    public static class InputActionControlExtensions
     {
         /// <summary>
         /// The control that the binding at bindingIndex resolves to: on the given device, or among
