@@ -2,7 +2,6 @@ namespace Drasario.CoreUI.Popup
 {
     /// <summary>
     /// How a popup request ended: None while it is still shown; Error when no popup could be shown.
-    /// First is the first of a popup's buttons.
     /// </summary>
     public enum PopupResult
     {
@@ -11,6 +10,10 @@ namespace Drasario.CoreUI.Popup
         Cancel,
         Close,
         Error,
-        First,
+
+        /// <summary>
+        /// The first button of a popup is its accept button (<see cref="IPopup.OnAccept"/>).
+        /// </summary>
+        First = Accept,
     }
 }
