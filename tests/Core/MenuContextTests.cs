@@ -1,0 +1,36 @@
+using Drasario.Core.UI;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Drasario.Tests.Core
+{
+    /// <summary>
+    /// Menu contexts stack up as menus open; back returns to the context under the top one.
+    /// </summary>
+    [Collection("Engine")]
+    public class MenuContextTests
+    {
+        [Fact]
+        public void PushedContextsStackAndBackReturnsToTheOneBelow()
+        {
+            Engine.Reset();
+            var manager = new GameObject("UI").AddComponent<MenuContextManager>();
+            var title = new MenuContext(null);
+            var options = new MenuContext(null, title);
+            MenuContext lastPushed = null;
+            manager.ContextPushed += context => lastPushed = context;
+
+            manager.PushContext(title);
+            manager.PushContext(options);
+            Engine.RunFrames(1);
+
+            Assert.Same(options, lastPushed);
+            Assert.Same(options, manager.GetLastContext());
+
+            manager.Back();
+            Engine.RunFrames(1);
+            Assert.Same(title, manager.GetLastContext());
+        }
+    }
+}
