@@ -61,7 +61,7 @@ namespace Drasario.Tests.Core
             sequence.StepFinishedEvent += step => finished.Add(step.Name);
             sequence.BootFinishedEvent += () => bootFinished = true;
 
-            Assert.True(Engine.RunUntil(() => sequence.IsFinished && SavegameWriter.IsMounted, 600));
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return sequence.IsFinished && SavegameWriter.IsMounted; }, 5000));
 
             var names = new[] { "Set main thread for loggers", "Database loading", "Mount Save", "Setup system of units" };
             Assert.Equal(names, started);

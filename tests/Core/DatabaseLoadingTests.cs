@@ -25,7 +25,7 @@ namespace Drasario.Tests.Core
         private static void Load(DatabaseManager manager)
         {
             Task loading = manager.LoadingOperation();
-            Assert.True(Engine.RunUntil(() => loading.IsCompleted, 600));
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return loading.IsCompleted; }, 5000));
             Assert.Null(loading.Exception);
         }
 

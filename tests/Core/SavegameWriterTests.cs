@@ -14,7 +14,8 @@ namespace Drasario.Tests.Core
     {
         private static T Run<T>(Task<T> task)
         {
-            Assert.True(Engine.RunUntil(() => task.IsCompleted, 600));
+            // File reads finish in real time, on another thread: frames wait for them.
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return task.IsCompleted; }, 5000));
             return task.Result;
         }
 
