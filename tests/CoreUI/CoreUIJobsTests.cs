@@ -9,6 +9,7 @@ using Drasario.CoreUI.Popup;
 using Drasario.CoreUI.TextMeshPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.UI;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -142,6 +143,31 @@ namespace Drasario.Tests.CoreUI
             manager.FreeWaiter(second);
             Assert.False(menu.Enabled);
             Assert.Same(SimpleWaiterDisplayMode.Invisible, menu.CurrentDisplayMode);
+        }
+
+        [Fact]
+        public void VerticalScrollContentStacksItemsDownwardAndGrowsByTheirHeight()
+        {
+            Engine.Reset();
+            var scroll = new GameObject("Scroll", typeof(RectTransform)).AddComponent<ScrollRect>();
+            var content = new GameObject("Content", typeof(RectTransform)).GetComponent<RectTransform>();
+            content.SetParent(scroll.transform, false);
+            content.anchorMin = new Vector2(0, 1);
+            content.anchorMax = new Vector2(1, 1);
+            content.sizeDelta = Vector2.zero;
+            scroll.content = content;
+
+            var positions = new List<float>();
+            for (int i = 0; i < 3; i++)
+            {
+                var item = new GameObject("Item" + i, typeof(RectTransform)).GetComponent<RectTransform>();
+                item.sizeDelta = new Vector2(100, 50);
+                scroll.AddContentVertical(item);
+                positions.Add(item.anchoredPosition.y);
+            }
+
+            Assert.Equal(150f, content.rect.height, 3);
+            Assert.Equal(new[] { -25f, -75f, -125f }, positions);
         }
 
         static GeneratedAnimation SlideAnimation(string id, GeneratedAnimation.TriggerType trigger, float deltaX, float duration)
