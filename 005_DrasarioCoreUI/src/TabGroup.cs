@@ -375,8 +375,8 @@ namespace Drasario.CoreUI
                 return;
             }
 
-            //Start with first index or 0 + the RuntimeTab  count (so that we skip preset list)
-            int minIndex = _staticTabList.Count > 0 ? _staticTabList.Count - 1 : 0;
+            //Start after the preset (static) tabs, which come first in the runtime list
+            int minIndex = _staticTabList.Count;
             for (int i = RuntimeTabList.Count - 1; i >= minIndex; i--)
             {
                 RemoveDynamicTab(GetTabAtIndex(i));

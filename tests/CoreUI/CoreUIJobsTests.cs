@@ -170,6 +170,48 @@ namespace Drasario.Tests.CoreUI
             Assert.Equal(new[] { -25f, -75f, -125f }, positions);
         }
 
+        [Fact]
+        public void TabGroupNextSkipsUnavailableTabsAndWrapsOnlyWhenCyclic()
+        {
+            Engine.Reset();
+            TabGroup group = null;
+            var tabs = new List<Tab>();
+            var pages = new List<GameObject>();
+            Engine.Build(() =>
+            {
+                var groupObject = new GameObject("Tabs");
+                for (int i = 0; i < 3; i++)
+                {
+                    var tab = new GameObject("Tab" + i).AddComponent<Tab>();
+                    tab.transform.SetParent(groupObject.transform);
+                    var page = new GameObject("Page" + i);
+                    Set(tab, "_toggableObject", page);
+                    tabs.Add(tab);
+                    pages.Add(page);
+                }
+                tabs[1].gameObject.SetActive(false);
+                group = groupObject.AddComponent<TabGroup>();
+                Set(group, "_staticTabList", new List<Tab>(tabs));
+                Set(group, "_isCyclic", true);
+            });
+            Engine.RunFrame();
+            Assert.Same(tabs[0], group.GetCurrentTab());
+            Assert.True(pages[0].activeSelf);
+            Assert.False(pages[2].activeSelf);
+
+            Assert.True(group.TrySelectNext());
+            Assert.Same(tabs[2], group.GetCurrentTab());
+            Assert.False(pages[0].activeSelf);
+            Assert.True(pages[2].activeSelf);
+
+            Assert.True(group.TrySelectNext());
+            Assert.Same(tabs[0], group.GetCurrentTab());
+
+            Set(group, "_isCyclic", false);
+            Assert.False(group.TrySelectPrevious());
+            Assert.Same(tabs[0], group.GetCurrentTab());
+        }
+
         static GeneratedAnimation SlideAnimation(string id, GeneratedAnimation.TriggerType trigger, float deltaX, float duration)
         {
             var property = new AnimatedProperty(AnimatedPropertyType.Position2D) { IsEnabled = true };
