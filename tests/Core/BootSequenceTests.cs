@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.Boot;
@@ -77,6 +79,49 @@ namespace Drasario.Tests.Core
             Assert.True(databaseManager.IsDatabaseLoaded);
             Assert.True(File.Exists(DatabaseManager.GetPersistentDatabaseFilePath()));
             Assert.NotNull(SystemOfUnits.CurrentSystem);
+        }
+
+        private sealed class FailingStep : IBootStep
+        {
+            public FailingStep() : base("Failing") { }
+            protected override async Task InternalProcess()
+            {
+                await Task.Yield();
+                throw new InvalidOperationException("step failed");
+            }
+        }
+
+        private sealed class MarkStep : IBootStep
+        {
+            public MarkStep(string name) : base(name) { }
+            protected override Task InternalProcess() => Task.CompletedTask;
+        }
+
+        private sealed class FailingBootSequence : IBootSequence
+        {
+            private List<IBootStep> _steps;
+            protected override List<IBootStep> StepQueue => _steps;
+            protected override void Awake()
+            {
+                base.Awake();
+                _steps = new List<IBootStep> { new MarkStep("Before"), new FailingStep(), new MarkStep("After") };
+            }
+        }
+
+        [Fact]
+        public void FailingStepStopsTheBoot()
+        {
+            Engine.Reset();
+            var sequence = new GameObject("Boot").AddComponent<FailingBootSequence>();
+            var finished = new List<string>();
+            sequence.StepFinishedEvent += step => finished.Add(step.Name);
+
+            Engine.RunFrames(30);
+
+            Assert.Equal(new[] { "Before" }, finished);
+            Assert.False(sequence.IsFinished);
+            Assert.Equal("Failing", sequence.CurrentStep.Name);
+            Assert.False(sequence.CurrentStep.IsDone);
         }
     }
 }
