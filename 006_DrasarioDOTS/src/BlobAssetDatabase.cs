@@ -130,7 +130,7 @@ namespace Drasario.DOTS
         }
 
         public bool TryRegisterBlobifiable<t_BlobAssetType>(int blobifiableId, int blobifiableSubId, IBlobifiable blobifiable) 
-            where t_BlobAssetType : struct
+            where t_BlobAssetType : unmanaged
         {
             BlobifiableInfo blobifiableInfo = BlobifiableInfo.CreateBlobifiableInfo<t_BlobAssetType>(blobifiableId, blobifiableSubId);
             return TryRegisterBlobifiable(blobifiableInfo, blobifiable);

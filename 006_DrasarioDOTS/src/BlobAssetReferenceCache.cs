@@ -78,7 +78,7 @@ namespace Drasario.DOTS
         /// Check whether a BlobAssetReference of the required type and id exist in cache
         /// </summary>
         /// <returns>Whether the BlobAssetReference exist</returns>
-        public bool Contains<T>(int assetID) where T : struct
+        public bool Contains<T>(int assetID) where T : unmanaged
         {
             Unity.Entities.Hash128 hash = IntToHash(assetID);
 

@@ -15,13 +15,13 @@ namespace Drasario.DOTS
         }
 
         public static bool TryAdd<t_BlobAssetType>(int Id, int subId, IBlobifiable<t_BlobAssetType> blobifiable, BlobAssetDatabase blobAssetDatabase)
-            where t_BlobAssetType : struct
+            where t_BlobAssetType : unmanaged
         {
             return TryAdd(BlobifiableInfo.CreateBlobifiableInfo<t_BlobAssetType>(Id, subId), blobifiable, blobAssetDatabase);
         }
 
         public static bool TryAdd<t_BlobAssetType>(IBlobifiableWithInfo<t_BlobAssetType> blobifiable, BlobAssetDatabase blobAssetDatabase)
-            where t_BlobAssetType : struct
+            where t_BlobAssetType : unmanaged
         {
             // The key comes from the blobifiable itself, so the registered key follows whatever
             // GetBlobifiableInfo returns.
@@ -30,7 +30,7 @@ namespace Drasario.DOTS
 
         public static bool TryAdd<t_BlobifiableType, t_BlobAssetType>(IList<t_BlobifiableType> blobifiableList, BlobAssetDatabase blobAssetDatabase)
             where t_BlobifiableType : class, IBlobifiableWithInfo<t_BlobAssetType>
-            where t_BlobAssetType : struct
+            where t_BlobAssetType : unmanaged
         {
             // Every item is tried even after one fails; the result is true only if all of them
             // succeeded, and true for an empty list.
@@ -60,7 +60,7 @@ namespace Drasario.DOTS
 
         public static bool TryRemove<t_BlobifiableType, t_BlobAssetType>(IList<t_BlobifiableType> blobifiableList, BlobAssetDatabase blobAssetDatabase)
             where t_BlobifiableType : class, IBlobifiableWithInfo<t_BlobAssetType>
-            where t_BlobAssetType : struct
+            where t_BlobAssetType : unmanaged
         {
             bool returnValue = true;
             int blobifiableCount = blobifiableList.Count;
@@ -77,7 +77,7 @@ namespace Drasario.DOTS
         }
 
         public static bool TryRemove<t_BlobAssetType>(IBlobifiableWithInfo<t_BlobAssetType> blobifiable, BlobAssetDatabase blobAssetDatabase)
-            where t_BlobAssetType : struct
+            where t_BlobAssetType : unmanaged
         {
             return TryRemove(blobifiable.GetBlobifiableInfo(), blobAssetDatabase);
         }

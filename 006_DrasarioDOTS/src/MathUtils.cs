@@ -149,7 +149,7 @@ namespace Drasario.DOTS
         {
             // The cosine is clamped so that rounding just past ±1 cannot make acos return NaN. A
             // zero-length input still gives NaN.
-            return math.acos((math.dot(a, b) / (math.length(a) * math.length(b))).Clamp(-1f, 1f));
+            return math.acos(math.clamp(math.dot(a, b) / (math.length(a) * math.length(b)), -1f, 1f));
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

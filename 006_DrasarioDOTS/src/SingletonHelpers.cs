@@ -1,6 +1,5 @@
 using System;
 using Unity.Entities;
-using Drasario.DOTS.Utils;
 using Unity.Collections;
 using Unity.Transforms;
 using Drasario.Serialization;

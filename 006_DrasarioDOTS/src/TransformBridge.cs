@@ -1,4 +1,3 @@
-using Drasario.DOTS.Utils;
 using Unity.Entities;
 using Drasario.Serialization;
 using UnityEngine.Jobs;
