@@ -148,6 +148,7 @@ namespace UnityEngine
         public void GetNormals(List<Vector3> outNormals) { outNormals.Clear(); outNormals.AddRange(m_Normals); }
         public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
         public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
+        public void SetTangents<T>(NativeArray<T> inTangents) where T : struct { object[] a = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<object>(inTangents.ToArray())); var r = new Vector4[a.Length]; for (int i = 0; i < a.Length; i++) r[i] = a[i] is Vector4 v ? v : a[i] is Unity.Mathematics.float4 f ? new Vector4(f.x, f.y, f.z, f.w) : default; tangents = r; }
         public void GetTangents(List<Vector4> outTangents) { outTangents.Clear(); outTangents.AddRange(m_Tangents); }
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
@@ -167,6 +168,7 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector3> uvs) => SetUVs(channel, uvs?.ToArray());
         public void SetUVs(int channel, Vector4[] uvs) { DropRaw(); m_UVs[channel] = (Vector4[])uvs?.Clone(); m_UVDims[channel] = 4; }
         public void SetUVs(int channel, List<Vector4> uvs) { DropRaw(); m_UVs[channel] = uvs?.ToArray(); m_UVDims[channel] = 4; }
+        public void SetUVs<T>(int channel, NativeArray<T> uvs) where T : struct { object[] a = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<object>(uvs.ToArray())); var r = new Vector2[a.Length]; for (int i = 0; i < a.Length; i++) r[i] = a[i] is Vector2 v ? v : a[i] is Unity.Mathematics.float2 f ? new Vector2(f.x, f.y) : default; SetUV2(channel, r); }
         public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(GetUV2(channel)); }
         public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); if (m_UVs[channel] != null) foreach (var v in m_UVs[channel]) uvs.Add(v); }
         public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (m_UVs[channel] != null) uvs.AddRange(m_UVs[channel]); }
