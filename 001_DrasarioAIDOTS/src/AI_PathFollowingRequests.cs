@@ -1,14 +1,12 @@
 using System.Runtime.CompilerServices;
 using Drasario.Serialization;
 using Drasario.Vehicle.DOTS;
-using Drasario.Vehicle.DOTS.Aero;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
-using Side = Drasario.Ai.DOTS.SignalAnticipationManagementData.Side;
 
 namespace Drasario.Ai.DOTS
 {

@@ -70,7 +70,7 @@ namespace Drasario.Ai.DOTS {
             _jobCallbacks.Add(callback);
         }
 
-        public void AddJobsCallback(System.Func<JobHandle, JobHandle>[] callback) {
+        public void AddJobsCallback(params System.Func<JobHandle, JobHandle>[] callback) {
             if (null == _jobCallbacks) {
                 _jobCallbacks = new List<System.Func<JobHandle, JobHandle>>();
             }

@@ -1,4 +1,3 @@
-using Drasario.Maths;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;

@@ -5,7 +5,6 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Burst;
 using Drasario.DOTS;
-using Drasario.Exceptions.Debug;
 using Drasario.RacingLine.DOTS;
 using Math = Drasario.Math.Math;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.DOTS;
-using Drasario.Health.Collider;
 using Drasario.RacingLine.DOTS;
 using Drasario.Vehicle.DOTS;
 using Unity.Burst;
@@ -661,7 +660,7 @@ namespace Drasario.Ai.DOTS
                 AiBehaviourId aiBehaviourIdRef = aiBehaviourId;
                 // Each behaviour id and each dynamics entity must be recorded only once, as these
                 // Add calls do not overwrite an existing key.
-                _aiBehaviourIds.Add(ref aiBehaviourIdRef);
+                _aiBehaviourIds.Add(aiBehaviourIdRef);
                 _aiBehaviourIdToCreationParameters.Add(aiBehaviourId, aiCreationParameters);
                 _aiBehaviourIdToDynamicsEntity.Add(aiBehaviourId, aiCreationParameters.DynamicsEntity);
                 _dynamicsEntityToAiBehaviourId.Add(aiCreationParameters.DynamicsEntity, aiBehaviourId);

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using Drasario.AI.Physics.DOTS;
-using Drasario.Collections.DOTS;
 using Drasario.DOTS;
 using Drasario.RacingLine.DOTS;
 using Drasario.Vehicle.DOTS;

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Drasario.Components;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;
 using Unity.Collections;

@@ -1,4 +1,3 @@
-using Drasario.Collections;
 using Drasario.DOTS;
 using Unity.Entities;
 using Unity.Burst;

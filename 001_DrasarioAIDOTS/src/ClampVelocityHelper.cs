@@ -45,7 +45,7 @@ namespace Drasario.Ai.DOTS
                 }
                 // Several requests for the same car within one frame are all kept; the job applies
                 // them in order, so the last one wins.
-                IAiManager.Instance.CachedClampedVelocityDataCommandList.Add(ref setClampedVelocityDataCommand);
+                IAiManager.Instance.CachedClampedVelocityDataCommandList.Add(setClampedVelocityDataCommand);
 
                 // A callback is registered on every request, so several requests in one frame can
                 // schedule the job more than once.

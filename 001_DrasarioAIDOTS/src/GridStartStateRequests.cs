@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using AOT;
-using Drasario.Gameplay;
-using Racing.Line;
 using Unity.Burst;
 using Unity.Mathematics;
 using Unity.Transforms;

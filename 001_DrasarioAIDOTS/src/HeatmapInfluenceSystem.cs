@@ -1,4 +1,3 @@
-using Drasario.ExtendedUnity.DOTS;
 using Drasario.RacingLine.DOTS;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;

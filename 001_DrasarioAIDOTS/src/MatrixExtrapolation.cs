@@ -6,7 +6,6 @@ using Unity.Collections;
 using Unity.Jobs;
 using Unity.Burst;
 using Drasario.DOTS;
-using Drasario.Exceptions.Debug;
 using Drasario.RacingLine.DOTS;
 
 namespace Drasario.Ai.DOTS

@@ -2,7 +2,6 @@ using Unity.Entities;
 using Unity.Burst;
 using Unity.Mathematics;
 using Drasario.DOTS;
-using Drasario.Math;
 
 namespace Drasario.Ai.DOTS
 {

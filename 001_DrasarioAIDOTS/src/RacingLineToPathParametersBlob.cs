@@ -1,4 +1,3 @@
-using RacingLine;
 
 namespace Drasario.Ai.DOTS
 {

@@ -1,4 +1,3 @@
-using Drasario.Scene.DOTS;
 using Drasario.Vehicle.DOTS;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;
@@ -9,7 +8,6 @@ using Unity.Physics;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.Profiling;
-using Side = Drasario.Ai.DOTS.SignalAnticipationManagementData.Side;
 
 namespace Drasario.Ai.DOTS
 {

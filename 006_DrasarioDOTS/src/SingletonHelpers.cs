@@ -202,7 +202,7 @@ namespace Drasario.DOTS
         /// The query must match exactly one entity for TryGetSingleton to succeed. Matching several
         /// entities counts as failure here and leads to creating one more.
         /// </summary>
-        public static t_Singleton GetOrCreateSingleton<t_Singleton>(EntityQuery stateQuery) where t_Singleton : unmanaged, IComponentData
+        public static t_Singleton GetOrCreateSingleton<t_Singleton>(this EntityQuery stateQuery) where t_Singleton : unmanaged, IComponentData
         {
             var world = CommonDOTSManager.Instance.GetMainWorld();
 
