@@ -21,7 +21,7 @@ namespace Drasario.Common
         /// </summary>
         /// <param name="taskFunc">The function creating the task to wrap in this operation.</param>
         /// <param name="name">The descriptive name of this operation.</param>
-        public AsyncOperationTask(Func<Task> taskFunc, string name)
+        public AsyncOperationTask(Func<Task> taskFunc, string name = null)
         {
             Name = name;
             _taskFunc = taskFunc;

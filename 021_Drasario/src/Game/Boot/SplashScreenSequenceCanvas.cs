@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Drasario.Common;
 using Drasario.Core.Audio.FMOD;
 using Drasario.CoreUI;
 using Drasario.Game.Boot;
@@ -210,7 +211,7 @@ namespace Drasario.Game.Boot
 
 			var clipAudioHandler = new FMODEventHandler();
 
-			clipAudioHandler.TryCreateInstance(ref @event);
+			clipAudioHandler.TryCreateInstance(in @event, null);
 			clipAudioHandler.TryStart();
 
 			return clipAudioHandler;

@@ -10,7 +10,7 @@ namespace Drasario.Game.Boot
 		private SplashesStepParameters _splashesStepParameters;
 		private SplashScreenSequenceCanvas _splashScreenSequenceCanvas;
 
-		public SplashesStep(SplashesStepParameters parameters, bool isNonBlocking) : base("SplashScreensStep", isNonBlocking)
+		public SplashesStep(SplashesStepParameters parameters, bool isNonBlocking = false) : base("SplashScreensStep", isNonBlocking)
 		{
 			_splashesStepParameters = parameters;
 		}
