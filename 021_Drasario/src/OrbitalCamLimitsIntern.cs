@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Component.Common;
 using Drasario.Core.Maths;
 using GCU3.Drasario.Common;
 using System;

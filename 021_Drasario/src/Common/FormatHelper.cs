@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Drasario.Common.Localization;
-using Drasario.Common.Pages;
-using Drasario.Common.ResourcesSystem;
-using Drasario.Common.ResourcesSystem.Purchase;
 using Drasario.Common.Tools;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
@@ -14,8 +10,6 @@ using Drasario.Core.Localization;
 using Drasario.Core.UI;
 using Store;
 using UnityEngine;
-using Drasario.Core.Serialization;
-using Drasario.Progression;
 using Drasario.UI;
 
 namespace Drasario.Common

@@ -3,7 +3,6 @@ using Drasario.Common;
 using Drasario.Core.Savegame;
 using Drasario.Serialization;
 using Drasario.Store;
-using Drasario.Tutorial;
 
 namespace GTSProfile
 {

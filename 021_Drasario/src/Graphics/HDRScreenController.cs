@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Drasario.Common;
-using Drasario.Common.Timeline;
 using Drasario.Core.Game;
 using Drasario.Game.Save;
 using Drasario.GCU3.Game.PriorityManagement;

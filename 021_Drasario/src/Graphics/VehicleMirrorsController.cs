@@ -1,14 +1,9 @@
 using System.Collections.Generic;
 using Drasario.Core.Game;
 using Drasario.Common;
-using Drasario.Common.Attributes;
-using Drasario.Core.Analytics;
-using Drasario.Core.Pooling;
-using Drasario.GCU3.Car;
 using Drasario.Game.Camera;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Cars;
 using Drasario.Racing.Game;
 using Unity.Mathematics;
 using UnityEngine;
@@ -17,7 +12,6 @@ using System.Diagnostics;
 using Debug = UnityEngine.Debug;
 using Drasario.GCU3.Graphics;
 using Drasario.Graphics.Quality;
-using Drasario.Racing.Cinematic;
 using static Drasario.Common.Quality.QualitySwitchFieldAttribute;
 using static Drasario.Common.Quality.UserQualityUsageTagsAttribute;
 

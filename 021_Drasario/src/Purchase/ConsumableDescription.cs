@@ -4,7 +4,6 @@ using Drasario.Common;
 using Drasario.Core.Savegame;
 using Drasario.Serialization;
 using Drasario.Core;
-using Drasario.Localization;
 using Drasario.Core.Purchase;
 
 namespace Purchase

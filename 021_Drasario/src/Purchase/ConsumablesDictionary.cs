@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Store;
 using Drasario.Core.Purchase;
-using Drasario.Core.Resources;
 
 namespace Purchase
 {

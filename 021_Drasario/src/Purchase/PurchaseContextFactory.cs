@@ -1,5 +1,4 @@
 using Drasario.Core.Events;
-using Drasario.Core.Resources;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Game.PerformanceShop;
 using Drasario.GCU3.Game.Save;

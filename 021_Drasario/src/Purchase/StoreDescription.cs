@@ -1,9 +1,6 @@
 using System.Linq;
 using Drasario.Core;
-using Drasario.Core.Common;
 using Drasario.Core.Purchase;
-using Drasario.PluginManager;
-using Drasario.PluginManager.Purchase;
 using Drasario.Serialization;
 using UnityEngine;
 

@@ -2,10 +2,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using Drasario.Common;
 using Drasario.Core.Purchase;
-using Drasario.GameProgression.Tierer;
 using Drasario.Store;
 
-using Drasario.GCU3.Game.Difficulty;
 using Store.Internal;
 using Store.Internal.Local;
 

@@ -16,8 +16,6 @@ using Drasario.RacingLine.DOTS;
 using Drasario.Vehicle.DOTS;
 using Drasario.Vehicle;
 
-using Environment = Drasario.Vehicle.DOTS.Environment;
-using Force = Drasario.Physics.DOTS.Force;
 
 namespace Drasario.Ai.DOTS
 {
@@ -673,7 +671,7 @@ namespace Drasario.Ai.DOTS
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static OvertakingRouteCorridorData ComputeRouteCorridorFromRouteRange(in OvertakingRouteRange routeRange, float vehicleWidth,
-            byte mapResolution, in MapTrackData mapTrackData, in RacingLineRegistrationData racingLineRegistrationData, in RacingLine racingLine, in CorridorComputationParameters corridorComputationParameters)
+            byte mapResolution, in MapTrackData mapTrackData, in RacingLineRegistrationData racingLineRegistrationData, in RacingLine.DOTS.RacingLine racingLine, in CorridorComputationParameters corridorComputationParameters)
         {
             // Map cells are converted to lateral deviations around the path centre cell. Take a
             // track width of 16 and a resolution of 32: each cell is 0.5 wide, and index 10 with

@@ -1,9 +1,6 @@
 using System;
 using Drasario.Core;
 using Drasario.DOTS;
-using Drasario.Graphics.RacingLineRuntime.DOTS;
-using Drasario.Graphics.Terrain.DOTS;
-using Drasario.Graphics.Track.DOTS;
 using Drasario.Serialization;
 using Unity.Entities;
 using Unity.Mathematics;

@@ -129,27 +129,6 @@ public interface IVehicleSelectionOverride
 	List<GCU3VehicleSaveData> AvailableVehicles();
 }
 }
-namespace Drasario.GCU3.Catalogs
-{
-    /// <summary>
-    ///     Restrict when the building can be build/deployed.
-    ///     For a custom behavior, add an <see cref="IBuildingRestriction"/> to
-    ///     <see cref="BuildingCatalogEntry.BuildingRestrictions"/> and use <see cref="BuildingRestrictionType.CustomCondition"/>.
-    /// </summary>
-    public enum BuildingRestrictionType
-    {
-        /// <summary>
-        /// The zero default, so an unset restriction means no restriction.
-        /// </summary>
-        Unrestricted,
-        CannotBuild,
-        Seasonal,
-        /// <summary>
-        /// Only applies when custom restrictions are supplied in the catalog entry.
-        /// </summary>
-        CustomCondition
-    }
-}
 public interface IWalletOwnerProfile : IRootPlayerOwnerProfile
 {
 	/// <summary>

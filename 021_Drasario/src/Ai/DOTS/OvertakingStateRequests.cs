@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using AOT;
 using Drasario.DOTS;
-using Drasario.Graphics.RacingLineRuntime.DOTS;
 using Unity.Burst;
 using Unity.Entities;
 using Unity.Mathematics;

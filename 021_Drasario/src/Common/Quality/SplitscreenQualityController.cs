@@ -1,15 +1,8 @@
 using Drasario.Common;
-using Drasario.Common.Dependency;
-using Drasario.Common.Localization;
-using Drasario.Common.Modes;
 using Drasario.Common.Quality.Debug;
 using Drasario.Common.Tools;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
-using Drasario.Core.UI.Catalog;
-using Drasario.Graphic;
-using Drasario.Racing.Car;
-using Drasario.Racing.Data;
 using Drasario.Racing.Game;
 using Drasario.UI;
 using UnityEngine;

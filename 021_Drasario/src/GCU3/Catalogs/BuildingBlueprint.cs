@@ -25,27 +25,6 @@ namespace Drasario.GCU3.Catalogs
     }
 
     /// <summary>
-    /// Used only to group buildings in UI displays.
-    /// </summary>
-    public enum BuildingCategory
-    {
-        /// <summary>
-        /// Default value when no category has been picked.
-        /// </summary>
-        Undefined,
-        Workshop, 
-        PartShop,
-        PaintShop,
-        ResourceBuilding,
-        TeamStore,
-        LivingArea,
-        GarageArea,
-        Infrastructure,
-        StaffBuilding,
-        EventBuilding
-    }
-
-    /// <summary>
     /// Base for building definitions; subclasses hold the data and the rank list, and this class
     /// keeps only the id.
     /// </summary>

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Common.Extensions;
 using Drasario.Common.Quality;
 using Drasario.GCU3.Game.Save;
 using Drasario.Graphics;

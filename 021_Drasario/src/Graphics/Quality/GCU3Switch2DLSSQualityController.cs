@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Common.Quality;
-using Drasario.GCU3.Game.Season;
 using UnityEngine;
 
 namespace Drasario.Graphics.Quality

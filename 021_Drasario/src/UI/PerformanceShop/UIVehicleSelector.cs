@@ -1,7 +1,5 @@
 using System;
 using UnityEngine;
-using Drasario.Gameplay;
-using Drasario.Gameplay.PerformanceShop;
 
 namespace Drasario.UI.PerformanceShop
 {

@@ -1,7 +1,5 @@
 using Drasario.Ai.DOTS;
 using Drasario.Core.DOTS;
-using Drasario.Core.Serialization;
-using Drasario.DOTS.Common;
 using Drasario.GCU3.Ai.DOTS;
 using Drasario.RacingLine.DOTS;
 using Unity.Entities;
