@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Core.Maths;
-using GCU3.Drasario.Common;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Core.Maths;
-using GCU3.Drasario.Common;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -107,7 +106,7 @@ public class OrbitalCamLimitsExtern : OrbitalCamLimits
             p1 = Get2DVec(GetVertexPos(v1));
             Transform rtrans = GetRelativeTransform();
             var res = SegmentTool.GetSegments2DIntersection(t2, e2, p0, p1);
-            if (res.result == SegmentTool.Seg2DIntersResult.YES)
+            if (res.result == SegmentTool.Seg2DIntersResult.Intersection)
             {
                 // The intersection lies in world x/z, and the transform's height is used for y
                 // before converting back to local space.

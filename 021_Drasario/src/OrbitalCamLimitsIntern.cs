@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Core.Maths;
-using GCU3.Drasario.Common;
 using System;
 using UnityEngine;
 
@@ -145,7 +144,7 @@ public class OrbitalCamLimitsIntern : OrbitalCamLimits
             p0 = Get2DVec(GetVertexPos(v0));
             p1 = Get2DVec(GetVertexPos(v1));
             var res = SegmentTool.GetSegments2DIntersection(t2, e2, p0, p1);
-            if (res.result == SegmentTool.Seg2DIntersResult.YES)
+            if (res.result == SegmentTool.Seg2DIntersResult.Intersection)
             {
                 // Only the last crossed edge in loop order determines the result.
                 minDistance = OrbitalCamLimits.GetBezierDistance(_bezierList, targetPoint, new Vector3(res.point.x, 0, res.point.y), i, GetRelativeTransform());

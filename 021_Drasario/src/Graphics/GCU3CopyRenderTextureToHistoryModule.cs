@@ -52,22 +52,22 @@ namespace Drasario.Graphics
         protected override void GetInputTypesInternal(ref Unity.Collections.NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count)
         {
             // slot index
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.INT, false);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.SignedInteger, false);
             // render texture
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RENDERTEXTURE, false);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false);
             // resolution
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.VECTOR2INT, true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.Vector2i, true);
             // floating point control 
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.INT, true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.SignedInteger, true);
             // command buffer
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.COMMAND_BUFFER, true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true);
         }
 
         protected override void GetOutputTypesInternal(ref Unity.Collections.NativeArray<GraphicsDataType> graphicsDataTypes, ref int count) { }
 
         public override bool IsCreated()
         {
-            return ComputeKernel.IsValid(ref _kernel) && ComputeKernel.IsValid(ref _kernelCopyExposure);
+            return ComputeKernel.IsValid(_kernel) && ComputeKernel.IsValid(_kernelCopyExposure);
         }
 
         protected override bool CreateInternal(ref CommandBufferDataPool commandBufferDataPool)
@@ -123,19 +123,19 @@ namespace Drasario.Graphics
                 _cheapReflectionsTransparentQuality != null && !_cheapReflectionsTransparentQuality.RayMarcherQuality.enabled)
                 return true;
 
-            int slotIndex = GetData<int>(ref moduleParams, ref inputs[0]);
+            int slotIndex = GetData<int>(moduleParams, inputs[0]);
 
-            RenderTextureData renderTextureData = GetData<RenderTextureData>(ref moduleParams, ref inputs[1]);
+            RenderTextureData renderTextureData = GetData<RenderTextureData>(moduleParams, inputs[1]);
 
-            var cbufferData = GetCommandBuffer(ref moduleParams, ref inputs[4]);
-            var cbuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref cbufferData);
+            var cbufferData = GetCommandBuffer(moduleParams, inputs[4]);
+            var cbuffer = CommandBufferDataPool.GetCommandBuffer(commandBufferDataPool, cbufferData);
             if (cbuffer == null)
                 return false;
 
             var resolution = Vector2Int.zero;
             if (inputs[2].valid)
             {
-                resolution = GetData<Vector2Int>(ref moduleParams, ref inputs[2]);
+                resolution = GetData<Vector2Int>(moduleParams, inputs[2]);
                 // A zero or negative target size would create an empty history texture and a
                 // zero-sized dispatch. Such a frame is skipped, not treated as an error.
                 if (resolution.x <= 0 || resolution.y <= 0)
@@ -183,7 +183,7 @@ namespace Drasario.Graphics
 
             if (inputs[3].valid)
             {
-                int floatingPointControl = GetData<int>(ref moduleParams, ref inputs[3]);
+                int floatingPointControl = GetData<int>(moduleParams, inputs[3]);
                 // One structured element sized like the exposure struct holds a single exposure
                 // snapshot. The int input selects which history buffer entry is updated.
                 var historyBuffer = moduleParams.srpCamera.UpdateHistoryBuffer(floatingPointControl, GraphicsBuffer.Target.Structured, 1, UnsafeUtility.SizeOf<ExposureHandler.Exposure>(), out int currentIndex);

@@ -97,7 +97,7 @@ namespace Drasario.Graphics
             if (_blitMesh == null ||
                 _colorBlitMaterial == null ||
                 (_depthBlitShader != null && _depthBlitMaterial == null) ||
-                (_useSharpeningComputeShader && !ComputeKernel.IsValid(ref _kernel)))
+                (_useSharpeningComputeShader && !ComputeKernel.IsValid(_kernel)))
                 return false;
 
             return true;
@@ -148,12 +148,12 @@ namespace Drasario.Graphics
 
             _blitMesh = null;
 
-            if (ComputeKernel.IsValid(ref _kernel))
+            if (ComputeKernel.IsValid(_kernel))
             {
                 ComputeKernel.Dispose(ref _kernel);
             }
 
-            if (ComputeKernel.IsValid(ref _accumulationKernel))
+            if (ComputeKernel.IsValid(_accumulationKernel))
             {
                 ComputeKernel.Dispose(ref _accumulationKernel);
             }
@@ -170,13 +170,13 @@ namespace Drasario.Graphics
             if (!inputs[0].valid) 
                 return false;
 
-            var cbufferData = GetCommandBuffer(ref moduleParams, ref inputs[2]);
-            var cbuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref cbufferData);
+            var cbufferData = GetCommandBuffer(moduleParams, inputs[2]);
+            var cbuffer = CommandBufferDataPool.GetCommandBuffer(commandBufferDataPool, cbufferData);
             if (cbuffer == null)
                 return false;
 
             // NOTE: We do not support dynamic resolution.
-            RenderTextureData colorTextureData = GetData<RenderTextureData>(ref moduleParams, ref inputs[0]);
+            RenderTextureData colorTextureData = GetData<RenderTextureData>(moduleParams, inputs[0]);
             // A dynamically scaled source would not match the descriptor sizes used for the
             // viewport and CAS scale, so such frames are refused.
             if (colorTextureData.Descriptor.useDynamicScale)
@@ -215,7 +215,7 @@ namespace Drasario.Graphics
                 // frames keeps its precision.
                 var desc = new RenderTextureDescriptor((int)scissorsRect.width, (int)scissorsRect.height, GraphicsFormat.R32G32B32A32_SFloat, 0);
                 desc.enableRandomWrite = true;
-                historyTextureAccumulation = moduleParams.srpCamera.UpdateHistoryTexture(HistoryTexture.CameraAccumulation, desc, ref historyIndex);
+                historyTextureAccumulation = moduleParams.srpCamera.UpdateHistoryTexture(HistoryTexture.CameraAccumulation, desc, out historyIndex);
             }
 
             if (!_useSharpeningComputeShader)
@@ -327,7 +327,7 @@ namespace Drasario.Graphics
 
             if (inputs[1].valid && _depthBlitMaterial != null && shouldDrawDepth)
             {
-                RenderTextureData depthTextureData = GetData<RenderTextureData>(ref moduleParams, ref inputs[1]);
+                RenderTextureData depthTextureData = GetData<RenderTextureData>(moduleParams, inputs[1]);
                 cbuffer.SetGlobalTexture(Uniforms.DepthTextureProperty, depthTextureData.RenderTargetID);
                 if (xrEnabled)
                 {
@@ -350,10 +350,10 @@ namespace Drasario.Graphics
         {
             // Returns false only when the kernel still cannot be created. A valid kernel is
             // reused.
-            if (!ComputeKernel.IsValid(ref _accumulationKernel))
+            if (!ComputeKernel.IsValid(_accumulationKernel))
             {
                 _accumulationKernel = ComputeKernel.TryCreate(_accumulationComputeShader, _accumulationKernelName);
-                return ComputeKernel.IsValid(ref _accumulationKernel);
+                return ComputeKernel.IsValid(_accumulationKernel);
             }
 
             return true;
@@ -390,11 +390,11 @@ namespace Drasario.Graphics
         protected override void GetInputTypesInternal(ref Unity.Collections.NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count)
         {
             // render texture
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RENDERTEXTURE, false);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false);
             // depth texture
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RENDERTEXTURE, true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, true);
             // command buffer
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.COMMAND_BUFFER, true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true);
         }
 
         protected override void GetOutputTypesInternal(ref Unity.Collections.NativeArray<GraphicsDataType> graphicsDataTypes, ref int count) { }

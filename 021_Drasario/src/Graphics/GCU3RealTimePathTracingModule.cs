@@ -188,7 +188,7 @@ namespace Drasario.Graphics
 				return ByPassInternal(ref context, in commandBufferDataPool, ref moduleParams, inputs, ref outputs);
 			}
 
-			var accessFlag = GetCommandBuffer(ref moduleParams, in inputs[12]);
+			var accessFlag = GetCommandBuffer(moduleParams, inputs[12]);
 			var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(commandBufferDataPool, accessFlag);
 			if (cmdBuffer == null)
 			{
@@ -199,7 +199,7 @@ namespace Drasario.Graphics
 			// here so later passes do not inherit it.
 			cmdBuffer.DisableKeyword(GlobalKeywords.LayeredGBufferKeyword);
 
-			var rtas = inputs[0].valid ? GetManagedData<RayTracingAccelerationStructure>(ref moduleParams, in inputs[0]) : null;
+			var rtas = inputs[0].valid ? GetManagedData<RayTracingAccelerationStructure>(moduleParams, inputs[0]) : null;
 			if (rtas == null)
 			{
 				IDrasarioLogger.LogError<GraphicsLogTag>(GetType().Name, "Ray Tracing Acceleration Structure is null!");
@@ -208,19 +208,19 @@ namespace Drasario.Graphics
 
 			// Ray reconstruction is chosen only under DLSS with a preset that uses it; every other
 			// mode goes through NRD and the final composition.
-			bool raytracingPriority = _antiAliasingQuality.Mode is AntiAliasingQuality.AntiAliasingMode.DLSS_DP && StreamlinePlugin.UseRayReconstruction(_antiAliasingQuality.DLSSQuality.preset);
+			bool raytracingPriority = _antiAliasingQuality.Mode is AntiAliasingQuality.AntiAliasingMode.DLSS && StreamlinePlugin.UseRayReconstruction(_antiAliasingQuality.DLSSQuality.preset);
 
-			var baseColorRT = GetData<RenderTextureData>(ref moduleParams, in inputs[1]);
-			var normalRT = GetData<RenderTextureData>(ref moduleParams, in inputs[2]);
-			var materialRT = GetData<RenderTextureData>(ref moduleParams, in inputs[3]);
-			var customDataRT = GetData<RenderTextureData>(ref moduleParams, in inputs[4]);
-			var secondaryLayerRT = GetData<RenderTextureData>(ref moduleParams, in inputs[5]);
-			var depthRT = GetData<RenderTextureData>(ref moduleParams, in inputs[6]);
-			var motionRT = GetData<RenderTextureData>(ref moduleParams, in inputs[7]);
-			var outputRT = GetData<RenderTextureData>(ref moduleParams, in inputs[8]);
-			var imageInfiniteLight = GetData<GPUImageInfineLight>(ref moduleParams, in inputs[9]);
-			var historyNormalRT = inputs[10].valid ? GetData<RenderTextureData>(ref moduleParams, in inputs[10]) : RenderTextureData.Invalid;
-			var historyDepth = inputs[11].valid ? GetData<RenderTextureData>(ref moduleParams, in inputs[11]) : RenderTextureData.Invalid;
+			var baseColorRT = GetData<RenderTextureData>(moduleParams, inputs[1]);
+			var normalRT = GetData<RenderTextureData>(moduleParams, inputs[2]);
+			var materialRT = GetData<RenderTextureData>(moduleParams, inputs[3]);
+			var customDataRT = GetData<RenderTextureData>(moduleParams, inputs[4]);
+			var secondaryLayerRT = GetData<RenderTextureData>(moduleParams, inputs[5]);
+			var depthRT = GetData<RenderTextureData>(moduleParams, inputs[6]);
+			var motionRT = GetData<RenderTextureData>(moduleParams, inputs[7]);
+			var outputRT = GetData<RenderTextureData>(moduleParams, inputs[8]);
+			var imageInfiniteLight = GetData<GPUImageInfineLight>(moduleParams, inputs[9]);
+			var historyNormalRT = inputs[10].valid ? GetData<RenderTextureData>(moduleParams, inputs[10]) : RenderTextureData.Invalid;
+			var historyDepth = inputs[11].valid ? GetData<RenderTextureData>(moduleParams, inputs[11]) : RenderTextureData.Invalid;
 			if (!baseColorRT.IsValid || !normalRT.IsValid || !depthRT.IsValid || !materialRT.IsValid || !customDataRT.IsValid || !secondaryLayerRT.IsValid || !motionRT.IsValid || !outputRT.IsValid)
 			{
 				return false;
@@ -290,9 +290,9 @@ namespace Drasario.Graphics
 				// like Off.
 				var resampleMode = _quality.restirDiMode switch
 				{
-					RealTimePathTracingQuality.ReSTIR_DI_Mode.Off => ReSTIR_DI.ResamplingMode.None,
-					RealTimePathTracingQuality.ReSTIR_DI_Mode.TemporalAndSpatial => ReSTIR_DI.ResamplingMode.TemporalAndSpatial,
-					RealTimePathTracingQuality.ReSTIR_DI_Mode.FusedSpatioTemporal => ReSTIR_DI.ResamplingMode.None,
+					RealTimePathTracingQuality.ReSTIR_DI_Mode.RISOnly => ReSTIR_DI.ResamplingMode.None,
+					RealTimePathTracingQuality.ReSTIR_DI_Mode.Split => ReSTIR_DI.ResamplingMode.TemporalAndSpatial,
+					RealTimePathTracingQuality.ReSTIR_DI_Mode.Fused => ReSTIR_DI.ResamplingMode.None,
 					_ => ReSTIR_DI.ResamplingMode.None
 				};
 				// When no resampling runs, the trace uses the RIS ray-generation variants and
@@ -338,10 +338,10 @@ namespace Drasario.Graphics
 
 					var result = PathTrace_RayReconstruction(cmdBuffer, in settings, in _restirDI, useBackBufferForFirstFrame, in _radianceCache, sharcSettings, ref _profilingMarkers);
 
-					outputs[0] = CreateData(ref moduleParams, result.albedo, in accessFlag);
-					outputs[1] = CreateData(ref moduleParams, result.specularAlbedo, in accessFlag);
-					outputs[2] = CreateData(ref moduleParams, result.normalRoughness, in accessFlag);
-					outputs[3] = CreateData(ref moduleParams, result.specularHitDistance, in accessFlag);
+					outputs[0] = CreateData(moduleParams, result.albedo, accessFlag);
+					outputs[1] = CreateData(moduleParams, result.specularAlbedo, accessFlag);
+					outputs[2] = CreateData(moduleParams, result.normalRoughness, accessFlag);
+					outputs[3] = CreateData(moduleParams, result.specularHitDistance, accessFlag);
 
 					valid = true;
 				}
@@ -360,7 +360,7 @@ namespace Drasario.Graphics
 					var normalRoughness = PathTrace_NRD(ref context, cmdBuffer, in settings, in _restirDI, useBackBufferForFirstFrame, in _radianceCache, sharcSettings, in _nrd, nrdSettings, ref _profilingMarkers);
 					outputs[0] = new GraphicsData(GraphicsDataType.RenderTexture);
 					outputs[1] = new GraphicsData(GraphicsDataType.RenderTexture);
-					outputs[2] = normalRoughness.IsValid ? CreateData(ref moduleParams, normalRoughness, in accessFlag) : new GraphicsData(GraphicsDataType.RenderTexture);
+					outputs[2] = normalRoughness.IsValid ? CreateData(moduleParams, normalRoughness, accessFlag) : new GraphicsData(GraphicsDataType.RenderTexture);
 					outputs[3] = new GraphicsData(GraphicsDataType.RenderTexture);
 
 					valid = normalRoughness.IsValid;
@@ -859,7 +859,7 @@ namespace Drasario.Graphics
 		/// <summary> 获取输入类型</summary>
 		protected override void GetInputTypesInternal(ref NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count)
 		{
-			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.TLAS, true); // 加速结构
+			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.AccelerationStructure, true); // 加速结构
 			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture); // 反射率
 			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture); // 法线
 			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture); // 材质属性

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Drasario.Common;
+using Drasario.GCU3;
 using Drasario.Core.Game;
 using Drasario.Game.Save;
 using Drasario.GCU3.Game.PriorityManagement;
@@ -31,14 +32,14 @@ namespace Drasario.Graphics
         {
             if (_saveData == null)
             {
-                if (GCU3SaveStrategy.Instance.CurrentState != SaveStrategy.State.Initialized)
+                if (GCU3SaveStrategy.Instance.CurrentState != SaveStrategy.State.Started)
                 {
                     GCU3SaveStrategy.Instance.StateChanged += Init;
                     _hasSaveSubscription = true;
                 }
                 else
                 {
-                    Init(SaveStrategy.State.Initialized, SaveStrategy.State.Initialized);
+                    Init(SaveStrategy.State.Started, SaveStrategy.State.Started);
                 }
             }
         }
@@ -101,7 +102,7 @@ namespace Drasario.Graphics
         /// </summary>
         public void Init(SaveStrategy.State newState, SaveStrategy.State previousState)
         {
-            if (newState != SaveStrategy.State.Initialized)
+            if (newState != SaveStrategy.State.Started)
             {
                 return;
             }

@@ -10,10 +10,9 @@ using UnityEngine;
 
 using System.Diagnostics;
 using Debug = UnityEngine.Debug;
+using Drasario.GCU3;
 using Drasario.GCU3.Graphics;
 using Drasario.Graphics.Quality;
-using static Drasario.Common.Quality.QualitySwitchFieldAttribute;
-using static Drasario.Common.Quality.UserQualityUsageTagsAttribute;
 
 using QualityLevelEnum = Drasario.GCU3.Graphics.VehicleMirrorsQuality.QualityLevelEnum;
 
@@ -67,7 +66,7 @@ namespace Drasario.Graphics
             public static int AspectRatioProperty  = Shader.PropertyToID("_AspectRatio");
         }
 
-        private Actor.VehicleActor.VehicleActor _vehicleActor;
+        private VehicleActor _vehicleActor;
         private VehicleMirrorsQuality _mirrorQuality;
 
         //  Optims 
@@ -406,7 +405,7 @@ namespace Drasario.Graphics
             for(int i = 0; i < foundRenderers.Length; ++i)
             {
                 // Get materials
-                var foundMats = foundRenderers[i].GetInstantiatedMaterials();
+                var foundMats = GraphicsHelper.GetInstantiatedMaterials(foundRenderers[i]);
                 var isMirrorShaderFound = false;
 
                 // Register materials tagged...
@@ -845,7 +844,7 @@ namespace Drasario.Graphics
 			FillMirrorsMaterialsAndRenderingLayers();
             // The actor lookup happens in Start, so OnEnable runs without it on the first
             // activation.
-            _vehicleActor = GetComponent<Actor.VehicleActor.VehicleActor>();
+            _vehicleActor = GetComponent<VehicleActor>();
 
             if(_vehicleActor != null)
                 _vehicleActor.CreationCompletedEvent += OnCreationCompleted;

@@ -3,6 +3,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Drasario.Core.Inputs;
 using Drasario.Common;
+using Drasario.GCU3.Game.PerformanceShop;
 
 namespace Drasario.UI
 {

@@ -92,7 +92,7 @@ namespace Vehicle
 		/// </summary>
 		public PaintState ComputePaintState(VehiclePaintPalette paintDescription)
 		{
-			PerformanceShopSaveData saveData = null;
+			Drasario.GCU3.Game.Save.GCU3PerformanceShopSaveData saveData = null;
 			if (PerformanceShopGameMode.Current != null)
 				saveData = PerformanceShopGameMode.Current.PerformanceShopSaveData;
 

@@ -214,7 +214,7 @@ namespace Drasario.Graphics.Quality
         /// </summary>
         private void OnSaveStateChanged(SaveStrategy.State newState, SaveStrategy.State previousState)
         {
-            if (newState != SaveStrategy.State.Initialized)
+            if (newState != SaveStrategy.State.Started)
                 return;
 
             Init();
@@ -268,7 +268,7 @@ namespace Drasario.Graphics.Quality
                 
                 // A named preset is reloaded from the shared assets so stale saved values are
                 // replaced; Custom keeps what was saved.
-                if (_saveData.Preset.QualityPreset != GraphicsPresetEnum.Custom)
+                if (_saveData.Preset.QualityPreset != GraphicsQualityPreset.Custom)
                 {
                     _saveData.Preset = GCU3GraphicsSharedAssets.Instance.GetGraphicsPreset(_saveData.Preset.QualityPreset).Preset;
                 } 
@@ -328,7 +328,7 @@ namespace Drasario.Graphics.Quality
         {
             if (_saveData == null)
             {
-                if (GCU3SaveStrategy.Instance.CurrentState != SaveStrategy.State.Initialized)
+                if (GCU3SaveStrategy.Instance.CurrentState != SaveStrategy.State.Started)
                 {
                     GCU3SaveStrategy.Instance.StateChanged += OnSaveStateChanged;
                 }

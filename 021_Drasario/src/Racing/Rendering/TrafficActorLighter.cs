@@ -299,7 +299,7 @@ namespace Drasario.Racing.Rendering
             {
                 // Per-renderer instanced materials, so setting the mask here does not light up
                 // other cars using the same asset material.
-                Material[] materials = renderer.GetInstantiatedMaterials();
+                Material[] materials = Drasario.Graphics.GraphicsHelper.GetInstantiatedMaterials(renderer);
                 for (int iMat = 0; iMat < materials.Length; ++iMat)
                 {
                     if (materials[iMat] != null && materials[iMat].shader != null

@@ -1,6 +1,5 @@
 using Drasario.Core.Tools;
 using Drasario.GCU3.Save;
-using AttributesNames = Drasario.Core.Tools.Conditions.AttributesNames;
 using Drasario.Common;
 using Drasario.GCU3.Game.Save;
 
