@@ -408,10 +408,10 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
             }
         }
         
-        // The statistics, name and brand, and incompatible vehicle policies are all Disabled
+        // The statistics, name and brand, and incompatible vehicle policies are all None
         // whenever the data has no statistics actor, even when a mode is active.
         var neededStatisticsPolicy = (_currentSelectionMode != BuildingSelectionMode.None && _currentSelectionData.StatisticsUIActor != null) ?
-            _currentSelectionData.StatisticsPolicy : SelectionStatisticsPolicy.Disabled;
+            _currentSelectionData.StatisticsPolicy : SelectionStatisticsPolicy.None;
         if(neededStatisticsPolicy != _currentStatisticsPolicy)
         {
             ApplyStatisticsPolicy(_currentStatisticsPolicy, neededStatisticsPolicy);
@@ -420,14 +420,14 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
 
 
         var neededNameAndBrandPolicy = (_currentSelectionMode != BuildingSelectionMode.None && _currentSelectionData.StatisticsUIActor != null) ?
-            _currentSelectionData.NameAndBrandPolicy : SelectionNameAndBrandPolicy.Disabled;
+            _currentSelectionData.NameAndBrandPolicy : SelectionNameAndBrandPolicy.None;
         if(neededNameAndBrandPolicy != _currentNameAndBrandPolicy)
         {
             ApplyNameAndBrandPolicy(_currentNameAndBrandPolicy, neededNameAndBrandPolicy);
         }
 
         var neededIncompatibleVehiclePolicy = (_currentSelectionMode != BuildingSelectionMode.None && _currentSelectionData.StatisticsUIActor != null) ?
-            _currentSelectionData.IncompatibleVehiclePolicy : IncompatibleVehiclePolicy.Disabled;
+            _currentSelectionData.IncompatibleVehiclePolicy : IncompatibleVehiclePolicy.None;
         if(neededIncompatibleVehiclePolicy != _currentIncompatibleVehiclePolicy)
         {
             ApplyIncompatibleVehiclePolicy(_currentIncompatibleVehiclePolicy, neededIncompatibleVehiclePolicy);
@@ -485,8 +485,8 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
         BaseSceneSingleton<TouchDeviceInputManager, SingletonNotAutoCreatable>.Instance.PinchedEvent += OnPinch;
         // The build panel and warehouse are hidden during close-up and shown again in
         // DeactivateCloseUp.
-        Shop.HideUI(UI.BuildPanel, instant: true);
-        Shop.HideUI(UI.Warehouse, instant: true);
+        Shop.HideUI(UI.BuildPanel, fade: false);
+        Shop.HideUI(UI.Warehouse, fade: false);
 
         EnableCloseUpBehaviors();
 
@@ -519,8 +519,8 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
         
 
         DisableCloseUpBehaviors();
-        Shop.ShowUI(UI.BuildPanel, instant: true);
-        Shop.ShowUI(UI.Warehouse, instant: true);
+        Shop.ShowUI(UI.BuildPanel, fade: false);
+        Shop.ShowUI(UI.Warehouse, fade: false);
         _selected.BuildingUpdated -= OnBuildingUpdatedWhileCloseUp;
         EnableGraphicsQuality(false);
 
@@ -781,7 +781,7 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
 
     private void OnPinch(Pinch pinch)
     {
-        if (pinch.phase == Pinch.PinchPhase.Started)
+        if (pinch.phase == Pinch.PinchPhase.Began)
         {
             _pinchStarted = true;
             // Pinching out can only count toward leaving when the close-up camera is already at
@@ -812,14 +812,14 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
 
     private void OnBuildingUpdatedWhileCloseUp(IBuilding refreshedBuilding, BuildingEventType eventType)
     {
-        // Graphics being deleted restores the materials, and refreshed or reshaped graphics get
+        // Graphics being deleted restores the materials, and refreshed or created graphics get
         // the close-up keyword again, because renderers and materials may have changed.
         if(eventType == BuildingEventType.GraphicsDeleted)
         {
             EnableGraphicsQuality(false);
         }
         else if(eventType == BuildingEventType.GraphicsRefreshed ||
-            eventType == BuildingEventType.ShapeModified)
+            eventType == BuildingEventType.GraphicsCreated)
         {
             EnableGraphicsQuality(true);
         }

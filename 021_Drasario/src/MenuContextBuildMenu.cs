@@ -13,10 +13,10 @@ public class MenuContextBuildMenu : MenuContext
     /// </summary>
     public MenuContextBuildMenu(UIBuildMenu handler, MenuContext ownerContext = null)
         : base(handler, ownerContext, 
-            ActionFlags.AlternativeAxis |
-            ActionFlags.Menu |
-            ActionFlags.ContextDependent |
-            ActionFlags.ConfirmCancel,
+            ActionFlags.UseAlternativeAxisRight | ActionFlags.UseAlternativeAxisLeft |
+            ActionFlags.UseMenu |
+            ActionFlags.UseAlternativeMenu | ActionFlags.UseAlternativeMenu2 |
+            ActionFlags.UseSubmit | ActionFlags.UseBack,
             OptionFlags.None)
     {
         IsUsingBack = true;

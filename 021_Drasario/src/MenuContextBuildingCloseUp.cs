@@ -87,7 +87,7 @@ public class MenuContextBuildingCloseUp : MenuContextBuildingSpecializedSelectio
         _building.EndSelection();
 
         // Playes the same sound as normaly fail
-        BaseSceneSingleton<UISoundManagerFMOD, SingletonNotAutoCreatable>.Instance.PlayUIAction(UISoundAction.Fail);
+        BaseSceneSingleton<UISoundManagerFMOD, SingletonNotAutoCreatable>.Instance.PlayUIAction(UISoundAction.ActionWrong);
         base._OnCancel(eventData);
     }
 

@@ -162,7 +162,7 @@ namespace Drasario
                         AngularVelocity = math.clamp(angle / deltaTime, -trafficDynamicsDataBlobReference.Value.MaxAngularVelocity, trafficDynamicsDataBlobReference.Value.MaxAngularVelocity);
 
                         AddAxisAngularImpulseFromLocalAngularVelocity(ref nativeDynamics, dynamicsDataBlobReference, trafficDynamicsDataBlobReference,
-                            Drasario.Common.Axis.y, AngularVelocity, steeringMultiplier);
+                            Drasario.Common.Axis.Vertical, AngularVelocity, steeringMultiplier);
                     }
 
                     // Impulses gathered above are applied together here, so they must all be added

@@ -52,12 +52,12 @@ namespace Drasario.Common
         /// </summary>
         private static readonly Dictionary<Purchase.Consumable, string> TextIconByCurrency = new Dictionary<Purchase.Consumable, string>()
         {
-	        {Purchase.Consumable.Cash, TextIcon.CURRENCY_DOLLAR},
-	        {Purchase.Consumable.Coins, TextIcon.GOLD},
-	        {Purchase.Consumable.F1Tickets, TextIcon.F1_TICKETS},
-	        {Purchase.Consumable.Rewinds, TextIcon.REWIND},
-	        {Purchase.Consumable.Experience, TextIcon.XP_CURRENCY},
-	        {Purchase.Consumable.Stars, TextIcon.STAR},
+	        {Purchase.Consumable.Dollar, TextIcon.CURRENCY_DOLLAR},
+	        {Purchase.Consumable.Gold, TextIcon.GOLD},
+	        {Purchase.Consumable.Ticket, TextIcon.F1_TICKETS},
+	        {Purchase.Consumable.Rewind, TextIcon.REWIND},
+	        {Purchase.Consumable.XP, TextIcon.XP_CURRENCY},
+	        {Purchase.Consumable.Star, TextIcon.STAR},
 	        {Purchase.Consumable.LeaguePoint, TextIcon.LEAGUE_POINTS},
 	        {Purchase.Consumable.EventPoint, TextIcon.EVENT_POINTS},
 	        {Purchase.Consumable.LegendPoint, TextIcon.LEGEND_POINTS}

@@ -11,5 +11,15 @@ namespace GTSProfile
 	/// </summary>
 	public sealed class GTSPlayerProfile : IPlayerProfile, IGTSJobsOwnerProfile, IPerformanceShopOwnerProfile
 	{
+		private GTSPerformanceShopProfile _performanceShopProfile = new GTSPerformanceShopProfile();
+
+		public GTSPerformanceShopProfile PerformanceShopProfile => _performanceShopProfile;
+
+		public bool IsDefaultPerformanceShopProfile { get; set; }
+
+		public void CleanDirtyPerformanceShop()
+		{
+			_performanceShopProfile._CleanDirty();
+		}
 	}
 }

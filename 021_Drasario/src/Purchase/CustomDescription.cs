@@ -15,7 +15,7 @@ namespace Purchase
     {
 		[DtdSerializeField]
 		[HideInInspector]
-		protected CustomPurchaseType _customType = CustomPurchaseType.Unknown;
+		protected CustomPurchaseType _customType = CustomPurchaseType.Default;
 		public virtual CustomPurchaseType CustomType { get { return _customType; } }
 
 		[DtdSerializeField]

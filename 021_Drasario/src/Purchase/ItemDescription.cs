@@ -268,7 +268,7 @@ namespace Purchase
                 !_showInCashShop.Equals(itemDesc._showInCashShop) ||
                 !_placeInInventory.Equals(itemDesc._placeInInventory) ||
                 !_saveHistory.Equals(itemDesc._saveHistory) ||
-                !Utils.Equals<string>(_imagesPath.ToArray(), itemDesc._imagesPath.ToArray()) ||
+                !Utils.Equals<string>(_imagesPath, itemDesc._imagesPath) ||
                 !ListExtensions.DtdEquals((IList<IPurchaseAction>)_purchaseActions, (IList<IPurchaseAction>)itemDesc._purchaseActions))
                 return false;
 

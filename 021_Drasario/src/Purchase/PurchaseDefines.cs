@@ -28,6 +28,7 @@ namespace Purchase
         Gold = 1,
         Ticket = 2,
         XP = 3,
+        Item = 4,
         Real = 5,
         Star = 6,
         TimeUnit = 7,

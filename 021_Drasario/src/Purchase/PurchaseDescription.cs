@@ -428,8 +428,8 @@ namespace Purchase
                     Logger.LogError(GetType().Name, "Cannot find an item with this id : " + itemId);
                 }
             }
-            // Unknown ids fall back to Consumed.
-            return ConsumableState.Consumed;
+            // Unknown ids fall back to Consumable.
+            return ConsumableState.Consumable;
         }
 
         public bool PlaceInInventory(string itemId)

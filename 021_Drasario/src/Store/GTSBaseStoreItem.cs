@@ -52,7 +52,7 @@ namespace Store
 
 		public virtual PurchaseType InGamePurchaseType
 		{
-			get { return (_purchasable != null) ? _purchasable.GetPurchasableType() : PurchaseType.None; }
+			get { return (_purchasable != null) ? _purchasable.GetPurchasableType() : PurchaseType.Default; }
 		}
 
 		/// <summary>

@@ -592,7 +592,7 @@ namespace Drasario.UI
 
                     _translateRatio = Mathf.Clamp01(_translateRatio + Time.deltaTime / duration);
 
-                    DragabbleTransform.localPosition = Vector3.Lerp(startingLocalPosition, targetLocalPosition, Easing.EaseOut(_translateRatio));
+                    DragabbleTransform.localPosition = Vector3.Lerp(startingLocalPosition, targetLocalPosition, Easing.EaseOut(_translateRatio, EasingType.Sine));
                 }
             }
 

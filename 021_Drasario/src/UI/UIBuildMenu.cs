@@ -26,6 +26,15 @@ namespace Drasario.UI
     {
         public class UIBuildMenuItem
         {
+            /// <summary>
+            /// Raised when the item is asked to show its building's info panel.
+            /// </summary>
+            public event Action<UIBuildMenuItem> BuildingInfoPanelRequested;
+
+            public void DisplayBuildingInfoPanel()
+            {
+                BuildingInfoPanelRequested?.Invoke(this);
+            }
         }
         public class UIBuildMenuThemesContent
         {
@@ -34,6 +43,17 @@ namespace Drasario.UI
         }
         public class UIBuildMenuBlueprintsContent : UIBehaviour
         {
+            /// <summary>
+            /// Selects the first selectable item of the content, as a newly shown tab does.
+            /// </summary>
+            public void SelectItemAtTabInit()
+            {
+                Selectable firstItem = GetComponentInChildren<Selectable>();
+                if (firstItem != null && EventSystem.current != null)
+                {
+                    EventSystem.current.SetSelectedGameObject(firstItem.gameObject);
+                }
+            }
         }
 
         /// <summary>
@@ -57,5 +77,53 @@ namespace Drasario.UI
         /// When set, the first item gets focus on the next frame instead of right away.
         /// </summary>
         public bool FocusFirstItemNextFrame { get; internal set; }
+
+        private Tab _currentTab = Tab.Workshops;
+
+        public Tab GetCurrentTab()
+        {
+            return _currentTab;
+        }
+
+        /// <summary>
+        /// Tabs cycle through Workshops..Themes (None is never shown); the tab left is reported
+        /// hidden, then the new one shown.
+        /// </summary>
+        public void GoToNextTab()
+        {
+            SetCurrentTab(_currentTab >= Tab.Themes ? Tab.Workshops : _currentTab + 1);
+        }
+
+        public void GoToPreviousTab()
+        {
+            SetCurrentTab(_currentTab <= Tab.Workshops ? Tab.Themes : _currentTab - 1);
+        }
+
+        private void SetCurrentTab(Tab tab)
+        {
+            Tab previousTab = _currentTab;
+            _currentTab = tab;
+            TabVisibilityChanged?.Invoke(previousTab, false);
+            TabVisibilityChanged?.Invoke(tab, true);
+        }
+
+        /// <summary>
+        /// A touch device opens the menu itself through the touch translator; any other device
+        /// needs it forced open.
+        /// </summary>
+        public bool CanDeviceOpenBuildMenu()
+        {
+            return TouchTranslator != null;
+        }
+
+        public void ForceOpen()
+        {
+            Show();
+        }
+
+        public void ForceClose()
+        {
+            Hide();
+        }
     }
 }

@@ -380,7 +380,7 @@ namespace Drasario.UI
         private void OnPlayerVehiclesChanged(GTSVehicleProfile profile, VehicleChange change)
         {
             // Only added cars trigger a refresh; other change kinds are ignored.
-            if (change == VehicleChange.Added)
+            if (change == VehicleChange.Add)
             {
                 RefreshStoredVehicles();
                 RefreshState();

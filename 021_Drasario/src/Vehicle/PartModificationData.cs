@@ -134,9 +134,9 @@ namespace Vehicle
 			if (description.UniqueId == CurrentPart.UniqueId)
 				return PartInstallState.Current;
 			
-			// Only continuous progression locks parts above the next buyable level; frame
+			// Only linear progression locks parts above the next buyable level; linear cumulative
 			// progression never locks here.
-			if (PartType.PartsProgression == PartTypePartsProgression.Continuous && description.Level > _nextBuyableLevel)
+			if (PartType.PartsProgression == PartTypePartsProgression.Linear && description.Level > _nextBuyableLevel)
 				return PartInstallState.Locked_Part;
 			
 			return PartInstallState.Default;
@@ -148,7 +148,7 @@ namespace Vehicle
 		/// </summary>
 		private int ComputeNextBuyableLevel(VehicleActor modifiedActor)
 		{
-			if (PartType.PartsProgression == PartTypePartsProgression.Continuous || PartType.PartsProgression == PartTypePartsProgression.Frame)
+			if (PartType.PartsProgression == PartTypePartsProgression.Linear || PartType.PartsProgression == PartTypePartsProgression.LinearCumulative)
 			{
 				VehiclePart bestBoughtPart = null;
 				

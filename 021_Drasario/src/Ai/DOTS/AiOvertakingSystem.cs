@@ -183,9 +183,9 @@ namespace Drasario.Ai.DOTS
                 return;
 
             JobHandle indexToOwnerIdHandle = default;
-            aiManager.TryGetIndexToOpponentDataOwnerIdHashMap(ref _indexToOpponentDataOwnerId, ref indexToOwnerIdHandle);
+            aiManager.TryGetIndexToOpponentDataOwnerIdHashMap(out _indexToOpponentDataOwnerId, out indexToOwnerIdHandle);
             JobHandle behaviourIdToEntityHandle = default;
-            aiManager.TryGetAiBehaviourMainEntityHashMap(ref _aiBehaviourIdToEntity, ref behaviourIdToEntityHandle);
+            aiManager.TryGetAiBehaviourMainEntityHashMap(out _aiBehaviourIdToEntity, out behaviourIdToEntityHandle);
             state.Dependency = JobHandle.CombineDependencies(state.Dependency, indexToOwnerIdHandle, behaviourIdToEntityHandle);
         }
 

@@ -131,6 +131,14 @@ namespace Drasario.Ai.DOTS
             /// </summary>
             [Optional]
             private readonly RefRW<AiAssistedPlayerInputs> _aiAssistedPlayerInputsRefRW;
+
+            public bool HasAiAssistedPlayerInputsRefRO => _aiAssistedPlayerInputsRefRW.IsValid;
+
+            public AiAssistedPlayerInputs AiAssistedPlayerInputs
+            {
+                get => _aiAssistedPlayerInputsRefRW.ValueRO;
+                set => _aiAssistedPlayerInputsRefRW.ValueRW = value;
+            }
         }
         #endregion // DOTS_Post_Integration
 
@@ -195,10 +203,10 @@ namespace Drasario.Ai.DOTS
                 SynchronizeMotionData(dynamicsComponentData, dynamicsInfosComponentData.NativeVehicleDynamicsInfos, localToWorld, out aiLocalToWorld, out aiMotion);
                 // Racing line data, including the lateral deviation, is copied from the dynamics
                 // entity into the AI's own components.
-                DataSynchronizationHelpers.SynchronizeRacingLineData(ref racingLineContainer, ref racingLineRegistration, ref racingLineLateralDeviation, ref aiRacingLineContainer, ref aiRacingLineRegistration);
+                DataSynchronizationHelpers.SynchronizeRacingLineData(racingLineContainer, racingLineRegistration, racingLineLateralDeviation, out aiRacingLineContainer, out aiRacingLineRegistration);
                 // The previous status, the traveled distance and the live route status together
                 // produce the AI's route status and traveled distance.
-                DataSynchronizationHelpers.SynchronizeRouteData(ref status, ref racingLineTraveledDistance, ref routeStatus, ref aiRouteStatus, ref aiRacingLineTraveledDistance);
+                DataSynchronizationHelpers.SynchronizeRouteData(status, racingLineTraveledDistance, routeStatus, out aiRouteStatus, out aiRacingLineTraveledDistance);
 
                 // Both checks are needed. The player input lookup covers cars with no player
                 // controller, and the aspect's component is optional, so AI entities without
@@ -209,7 +217,7 @@ namespace Drasario.Ai.DOTS
                     // Build a fresh struct each frame. Any field the helper does not set ends up
                     // at its default instead of keeping last frame's value.
                     var aiAssistedPlayerInputs = new AiAssistedPlayerInputs();
-                    DataSynchronizationHelpers.SynchronizePlayerInputData(ref playerInputControllerData, ref aiAssistedPlayerInputs);
+                    DataSynchronizationHelpers.SynchronizePlayerInputData(playerInputControllerData, out aiAssistedPlayerInputs);
                     synchronizeAiDataJobAspect.AiAssistedPlayerInputs = aiAssistedPlayerInputs;
                 }
             }

@@ -75,7 +75,7 @@ namespace Drasario.Ai.DOTS
             // StartUsingOvertakingCorridor call.
             if (newState == OvertakingSubState.Waiting ||
                 newState == OvertakingSubState.Cancelled ||
-                newState == OvertakingSubState.Uninitialized)
+                newState == OvertakingSubState.None)
                 StopUsingOvertakingCorridor(); // Stopping using corridor early if the overtaking sub state change to one of these
             // The state is written after the corridor flag is cleared. Setting the same state
             // twice is harmless, because the method checks only the new state and never the old

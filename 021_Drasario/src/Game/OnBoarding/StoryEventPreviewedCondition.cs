@@ -34,7 +34,7 @@ namespace Drasario.Game.OnBoarding
                 return false;
             }
 
-            if (!context.Handler.TryGetCurrentlyPreviewedEventUid(out var uid))
+            if (!((RaceSelectionMenu)context.Handler).TryGetCurrentlyPreviewedEventUid(out var uid))
             {
                 return false;
             }
@@ -77,7 +77,7 @@ namespace Drasario.Game.OnBoarding
                 return false;
             }
 
-            if (!context.Handler.TryGetCurrentlyPreviewedEventUid(out var uid))
+            if (!((RaceSelectionMenu)context.Handler).TryGetCurrentlyPreviewedEventUid(out var uid))
             {
                 return false;
             }

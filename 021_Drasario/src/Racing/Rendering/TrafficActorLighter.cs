@@ -67,7 +67,7 @@ namespace Drasario.Racing.Rendering
         
         private TrafficActor _vehicleActor = null;
 
-        private Dynamics _dynamics = null;
+        private Drasario.Vehicle.Dynamics _dynamics = null;
         [SerializeField] private bool _isEngineTurnedOn = true;
         private Material[] _lightMaterials;
 
@@ -407,7 +407,7 @@ namespace Drasario.Racing.Rendering
         /// </summary>
         private bool TryGrabDynamic()
         {
-            _dynamics = GetComponent<Dynamics>();
+            _dynamics = GetComponent<Drasario.Vehicle.Dynamics>();
 
             return _dynamics != null;
         }

@@ -29,7 +29,7 @@ namespace Drasario.GCA.Racing.Catalogs
         public float Roughness => _roughness;
         
         //ClearCoat
-        [DtdSerializeField, OptionalModule(defaultValue: true, useDefaultWhenNoValueIsCachedInPendingST: false, moduleName: "Clear Coat")]
+        [DtdSerializeField, OptionalModule(true, false, label: "Clear Coat")]
         private GCAVehicleClearCoatSettings _clearCoatSettings;
         
         /// <summary>
@@ -38,7 +38,7 @@ namespace Drasario.GCA.Racing.Catalogs
         public GCAVehicleClearCoatSettings ClearCoatSettings => _clearCoatSettings;
 
         //Tattoo
-        [DtdSerializeField, OptionalModule(defaultValue: true, useDefaultWhenNoValueIsCachedInPendingST: false, moduleName: "Tattoo")]
+        [DtdSerializeField, OptionalModule(true, false, label: "Tattoo")]
         private GCAVehicleTattooSettings _tattooSettings;
 
         /// <summary>
