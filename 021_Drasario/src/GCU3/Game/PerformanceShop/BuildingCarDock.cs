@@ -1,18 +1,11 @@
 using Drasario.Common;
 using Drasario.Core;
-using Drasario.FMOD.Runtime;
-using Drasario.FMOD.Runtime.Builders;
 using Drasario.Game.Actor;
 using Drasario.GCU3.Actor.VehicleActor;
 using Drasario.GCU3.Game.Actor;
 using Drasario.GCU3.Game.Save;
-using Drasario.GCU3.Game.VehicleBuilder;
 using Drasario.GCU3.Save;
-using Drasario.GCU3.Scripts.Game.PerformanceShop;
-using Drasario.GCU3.Scripts.Save;
-using Drasario.PerformanceShop.Customization;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Catalogs.Upgrades;
 using Drasario.UI;
 using System;
 using System.Collections;
@@ -55,7 +48,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         #endregion
 
         #region Runtime Fields
-        Racing.Actor.VehicleActor.VehicleActor _dockedActor = null;
+        Drasario.Racing.Actor.VehicleActor.VehicleActor _dockedActor = null;
         bool _vehicleLocked = false;
         Coroutine _dockBackCoroutine = null;
         #endregion
@@ -160,7 +153,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             }
         }
         [HideInInspector]
-        public Racing.Actor.VehicleActor.VehicleActor DockedActor
+        public Drasario.Racing.Actor.VehicleActor.VehicleActor DockedActor
         {
             get
             {
@@ -393,11 +386,11 @@ namespace Drasario.GCU3.Game.PerformanceShop
 		#endregion
 
 		#region Functional Helpers
-		async void SetDockedActor(Racing.Actor.VehicleActor.VehicleActor actor)
+		async void SetDockedActor(Drasario.Racing.Actor.VehicleActor.VehicleActor actor)
         {
             if (actor != _dockedActor)
             {
-                Racing.Actor.VehicleActor.VehicleActor preceedingDockedActor = _dockedActor;
+                Drasario.Racing.Actor.VehicleActor.VehicleActor preceedingDockedActor = _dockedActor;
                 _dockedActor = actor;
 
                 VehicleEngineHoodOpenerActorModule engineOpenerModule;
@@ -447,14 +440,14 @@ namespace Drasario.GCU3.Game.PerformanceShop
 			actor.transform.position = Vector3.zero;
 			actor.transform.rotation = Quaternion.identity;
 
-			Transform buildingSnapHotspot = transform.FindChildRecursively(BuildingSnapHotspotName, recursive: true);
+			Transform buildingSnapHotspot = transform.FindChildRecursively(BuildingSnapHotspotName);
 			if (buildingSnapHotspot == null)
 			{
 				Debug.Log("This building is a Car Dock (" + this + "), but has no hotspot named " + BuildingSnapHotspotName);
 				buildingSnapHotspot = transform;
 			}
 
-			Racing.Actor.VehicleActor.VehicleActor vehicleActor = actor as Racing.Actor.VehicleActor.VehicleActor;
+			Drasario.Racing.Actor.VehicleActor.VehicleActor vehicleActor = actor as Drasario.Racing.Actor.VehicleActor.VehicleActor;
 			if (vehicleActor == null)
 			{
 				Drasario.Common.Logger.LogError(GetType().Name, "Actor is not VehicleActor");
@@ -468,7 +461,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 			Vector3 deltaPosFromDock = -dockOnCarHotspot.position;
 			Quaternion deltaRotToDock = Quaternion.Inverse(dockOnCarHotspot.rotation);
 
-			if (TurnWhenRearEngine && vehicleActor.VehicleModel.VehicleDescription.Gameplay.EngineLocation == Racing.Catalogs.EngineLocation.REAR)
+			if (TurnWhenRearEngine && vehicleActor.VehicleModel.VehicleDescription.Gameplay.EngineLocation == Drasario.Racing.Catalogs.EngineLocation.Rear)
 			{
 				// Rear-engine cars are spun half a turn about vertical so their engine side faces
 				// the same way as front-engine cars.
@@ -543,7 +536,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 return _carDockType;
             }
         }
-        private Transform RetrieveDockOnCar(Racing.Actor.VehicleActor.VehicleActor vehicleActor, CarDockType dockType)
+        private Transform RetrieveDockOnCar(Drasario.Racing.Actor.VehicleActor.VehicleActor vehicleActor, CarDockType dockType)
         {
             // Count acts as "no hotspot": the car is aligned by its own root, and it is also the
             // default value of the field.
@@ -554,11 +547,11 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
             // The enum value indexes CarDockHotspotName directly, so enum order must match that
             // array.
-            Transform dockOnCarHotspot = vehicleActor.transform.FindChildRecursively(CarDockHotspotName[(int)dockType], recursive: true);
+            Transform dockOnCarHotspot = vehicleActor.transform.FindChildRecursively(CarDockHotspotName[(int)dockType]);
             if (dockOnCarHotspot == null)
             {
                 dockOnCarHotspot = vehicleActor.transform;
-                if (vehicleActor.Builder.CurrentCreationStep != VehicleBuilderStep.COMPLETED)
+                if (!vehicleActor.Builder.IsCreationComplete)
                 {
                     // An unfinished car may not have its dock hotspot yet; it is snapped by its
                     // root for now and snapped again once building completes.
@@ -621,7 +614,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         }
         private bool TryReSnapDockedVehicle()
         {
-            if ((_dockedActor != null) && transform.FindChildRecursively(BuildingSnapHotspotName, recursive: true) != null)
+            if ((_dockedActor != null) && transform.FindChildRecursively(BuildingSnapHotspotName) != null)
             {
                 ReSnapVehicle(_dockedActor);
                 // Success means the car ended up parented; ReSnapVehicle can leave it unparented

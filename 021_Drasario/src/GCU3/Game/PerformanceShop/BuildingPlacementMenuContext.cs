@@ -7,7 +7,6 @@ namespace Drasario.GCU3.Game.PerformanceShop
 	using Drasario.GCU3.UI;
 	using Drasario.Game.UI;
 
-	using Drasario.GCU3.Game.UI;
 
 	using Drasario.Core;
 	using Drasario.Core.Game;
@@ -26,7 +25,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
 		public BuildingPlacementMenuContext (BaseUIHandler handler, MenuContext ownerContext)
 			: base (handler, ownerContext, 
-				ActionFlags.Cancel | ActionFlags.Submit, 
+				ActionFlags.UseBack | ActionFlags.UseSubmit, 
 				OptionFlags.None)
 		{
 			IsUsingBack = true;

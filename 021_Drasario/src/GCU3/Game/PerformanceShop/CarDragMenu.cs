@@ -2,7 +2,6 @@ namespace Drasario.GCU3.Game.PerformanceShop
 {
 	using Drasario.GCU3.Save;
 	using Drasario.GCU3.Game.Save;
-	using Drasario.Game.GameModes;
 	using Drasario.Core.UI;
 	using System.Collections.Generic;
 
@@ -59,7 +58,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
 		public void Initialize (Drasario.Racing.Actor.VehicleActor.VehicleActor vehicleActor, CarDragSequence carDragSequence)
 		{
-			GameMode currentMode = Drasario.Core.Game.GameModeManager.Instance.CurrentGameMode;
+			Drasario.Core.Game.IGameMode currentMode = Drasario.Core.Game.GameModeManager.Instance.CurrentGameMode;
 
 			_carDragSequence = carDragSequence;
 

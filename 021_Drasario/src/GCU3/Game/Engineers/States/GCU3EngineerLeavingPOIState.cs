@@ -1,8 +1,6 @@
 using System;
 using Drasario.GCU3.Animations;
 using Drasario.Common;
-using GCU3Tags.PerformanceShop;
-using Drasario.GCU3.Shared;
 using UnityEngine;
 
 namespace Drasario.GCU3.Game.Engineers.States
@@ -141,7 +139,7 @@ namespace Drasario.GCU3.Game.Engineers.States
             // Set before the transition so OnExitState skips deleting the loader it handed over.
             _exitingPOIDestroyed = true;
             Engineer.POIDestroyedState.SetupOutMotion(_controllerLoader);
-            ParentFsm.TryTransitionToState((int)GCU3Engineer.States.Recreative_POIDestroyed);
+            ParentFsm.TryTransitionToState((int)GCU3Engineer.States.POIDestroyed);
             break;
           }
         default:
