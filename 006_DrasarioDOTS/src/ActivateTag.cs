@@ -2,11 +2,11 @@ using Unity.Entities;
 
 namespace Drasario.DOTS
 {
-	/// <summary>
-	/// Marks an entity as active: systems that carry it in their queries only process entities
-	/// that have it (see ECSUtils.ActivateEntity).
-	/// </summary>
-	public struct ActivateTag : IComponentData
-	{
-	}
+    /// <summary>
+    /// Marks an entity as active: the systems that carry it in their queries (AI, heatmaps,
+    /// occlusion raycasts, drift and friction contexts) process only entities that have it.
+    /// </summary>
+    public struct ActivateTag : IComponentData
+    {
+    }
 }
