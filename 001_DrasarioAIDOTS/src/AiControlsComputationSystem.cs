@@ -76,6 +76,8 @@ namespace Drasario.Ai.DOTS
          /// Optional, so entities lacking the modifier still match the query.
          /// </summary>
          [Unity.Entities.Optional] private readonly RefRO<ReactionTimeSkillModifierCurrentValues> _reactionTimeSkillModifierCurrentValuesRefRO;
+         internal bool HasReactionTimeSkillModifierCurrentValues => _reactionTimeSkillModifierCurrentValuesRefRO.IsValid;
+         internal ReactionTimeSkillModifierCurrentValues ReactionTimeSkillModifierCurrentValues => _reactionTimeSkillModifierCurrentValuesRefRO.ValueRO;
       }
 
       [BurstCompile]

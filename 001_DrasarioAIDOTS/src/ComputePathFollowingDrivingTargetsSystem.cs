@@ -70,6 +70,8 @@ namespace Drasario.Ai.DOTS {
             // Optional, if no component -> the grip safety coefficient defaults to 1
             [Optional]
             readonly RefRO<GripSafetyCoefficient> _gripSafetyCoefficientComponentRefRO;
+            internal bool IsValid => _gripSafetyCoefficientComponentRefRO.IsValid;
+            internal GripSafetyCoefficient GripSafetyCoefficient => _gripSafetyCoefficientComponentRefRO.ValueRO;
         }
 
         [BurstCompile]

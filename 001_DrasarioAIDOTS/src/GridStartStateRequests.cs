@@ -73,6 +73,13 @@ namespace Drasario.Ai.DOTS
         [AOT.MonoPInvokeCallback(typeof(FsmStateDelegate))]
         public static unsafe void ComputeGridStartUtilityScore(AiFsmState* aiFsmState) => ComputeGridStartUtilityScoreDirectCall.Invoke(aiFsmState);
 
+        /// <summary>
+        /// The grid start holds the lateral target seeded on entry, so there is nothing to update.
+        /// </summary>
+        internal static unsafe void UpdateGridStartStateManaged(AiFsmState* aiFsmState)
+        {
+        }
+
         [BurstCompile]
         [AOT.MonoPInvokeCallback(typeof(FsmStateDelegate))]
         public static unsafe void UpdateGridStartState(AiFsmState* aiFsmState) => UpdateGridStartStateDirectCall.Invoke(aiFsmState);
@@ -115,6 +122,11 @@ namespace Drasario.Ai.DOTS
         internal static partial class ExecuteGridStartEnterStateDirectCall
         {
             /// <summary>
+            /// Runs the managed body: the compiled pointer wraps the public entry, which calls back here.
+            /// </summary>
+            public static unsafe void Invoke(AiFsmState* aiFsmState) => ExecuteGridStartEnterStateManaged(aiFsmState);
+
+            /// <summary>
             /// Caches the compiled function pointer; 0 means it has not been compiled yet.
             /// </summary>
             private static nint Pointer;
@@ -144,6 +156,8 @@ namespace Drasario.Ai.DOTS
 
         internal static partial class ExecuteGridStartExitStateDirectCall
         {
+            public static unsafe void Invoke(AiFsmState* aiFsmState) => ExecuteGridStartExitStateManaged(aiFsmState);
+
             private static nint Pointer;
             
             [BurstDiscard]
@@ -165,6 +179,8 @@ namespace Drasario.Ai.DOTS
 
         internal static partial class ComputeGridStartUtilityScoreDirectCall
         {
+            public static unsafe void Invoke(AiFsmState* aiFsmState) => ComputeGridStartUtilityScoreManaged(aiFsmState);
+
             private static nint Pointer;
             
             [BurstDiscard]
@@ -186,6 +202,8 @@ namespace Drasario.Ai.DOTS
 
         internal static partial class UpdateGridStartStateDirectCall
         {
+            public static unsafe void Invoke(AiFsmState* aiFsmState) => UpdateGridStartStateManaged(aiFsmState);
+
             private static nint Pointer;
             
             [BurstDiscard]
@@ -207,6 +225,8 @@ namespace Drasario.Ai.DOTS
 
         internal static partial class ComputeInfluenceDirectCall
         {
+            public static float Invoke(float maxInfluence, int index, float width, int startIndex, int endIndex) => ComputeInfluenceManaged(maxInfluence, index, width, startIndex, endIndex);
+
             private static nint Pointer;
             
             [BurstDiscard]

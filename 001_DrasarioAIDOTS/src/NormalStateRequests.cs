@@ -47,6 +47,11 @@ namespace Drasario.Ai.DOTS
         
         internal static partial class ComputeNormalUtilityScoreDirectCall
         {
+            /// <summary>
+            /// Runs the managed body: the compiled pointer wraps the public entry, which calls back here.
+            /// </summary>
+            public static unsafe void Invoke(AiFsmState* aiFsmState) => ComputeNormalUtilityScoreManaged(aiFsmState);
+
             private static nint Pointer;
             
             [BurstDiscard]

@@ -504,6 +504,21 @@ namespace Drasario.Ai.DOTS
         #region Utilities
 
         /// <summary>
+        /// Index of the node with this id in the buffer, or -1 when it is not there.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public static int GetPathNodeIndex<T>(PathNodeId pathNodeId, T pathNodes) where T : unmanaged, INativeList<PathNode>
+        {
+            int pathNodesLength = pathNodes.Length;
+            for (int i = 0; i < pathNodesLength; ++i)
+            {
+                if (pathNodes[i].id == pathNodeId)
+                    return i;
+            }
+            return -1;
+        }
+
+        /// <summary>
         /// Returns the index of the first curve with a matching id, or -1 when there is none.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -11,10 +11,53 @@ namespace Drasario.Ai.DOTS {
     /// <returns>True if the position where the required distance ends up in the path was found</returns>
     [MethodImpl (MethodImplOptions.AggressiveInlining)]
     public static bool TryTraversePath<T> (PathRegistrationData fromRegistration, float traversalDistance, T pathNodes,
-      out IndexedPathRegistrationData destinationRegistration) where T : struct,
+      out IndexedPathRegistrationData destinationRegistration) where T : unmanaged,
       Unity.Collections.INativeList<PathNode> {
       // Resolves the node index up front; the final false is passed to the overload unchanged.
       return TryTraversePath (PathHelpers.ComputeIndexedPathRegistration (fromRegistration, pathNodes), traversalDistance, pathNodes, out destinationRegistration, false);
+    }
+
+    /// <summary>
+    /// Moves traversalDistance along the path (backwards when negative) from a registration whose
+    /// node index is known. Leaving the path fails, unless clampToPathEnds stops it on the first or
+    /// last node.
+    /// </summary>
+    public static bool TryTraversePath<T> (IndexedPathRegistrationData fromRegistration, float traversalDistance, T pathNodes,
+      out IndexedPathRegistrationData destinationRegistration, bool clampToPathEnds) where T : unmanaged,
+      Unity.Collections.INativeList<PathNode> {
+      destinationRegistration = IndexedPathRegistrationData.NULL;
+      var pathNodesLength = pathNodes.Length;
+      var fromRegistrationData = fromRegistration.pathRegistrationData;
+      int index = fromRegistration.crossedNodeIndex;
+      // The stored index is trusted only while it still points at the registered node.
+      if (index >= pathNodesLength || pathNodes[index].id != fromRegistrationData.pathNodeId)
+        index = PathHelpers.GetPathNodeIndex (fromRegistrationData.pathNodeId, pathNodes);
+      if (index < 0 || pathNodesLength < 2)
+        return false;
+
+      var segmentLength = index + 1 < pathNodesLength ? pathNodes[index + 1].distanceToPreviousNode : 0.0f;
+      var targetDistance = pathNodes[index].distanceToPathRoot + fromRegistrationData.ratioToNextNode * segmentLength + traversalDistance;
+      var firstDistance = pathNodes[0].distanceToPathRoot;
+      var lastDistance = pathNodes[pathNodesLength - 1].distanceToPathRoot;
+      if (targetDistance < firstDistance || targetDistance > lastDistance) {
+        if (!clampToPathEnds)
+          return false;
+        targetDistance = math.clamp (targetDistance, firstDistance, lastDistance);
+      }
+
+      while (index > 0 && pathNodes[index].distanceToPathRoot > targetDistance)
+        index--;
+      while (index < pathNodesLength - 1 && pathNodes[index + 1].distanceToPathRoot <= targetDistance)
+        index++;
+
+      var ratioToNextNode = 0.0f;
+      if (index < pathNodesLength - 1) {
+        var nextSegmentLength = pathNodes[index + 1].distanceToPreviousNode;
+        ratioToNextNode = nextSegmentLength > 0.0f ? (targetDistance - pathNodes[index].distanceToPathRoot) / nextSegmentLength : 0.0f;
+      }
+
+      destinationRegistration = new IndexedPathRegistrationData (pathNodes[index].id, (byte) index, ratioToNextNode);
+      return true;
     }
 
     [MethodImpl (MethodImplOptions.AggressiveInlining)]

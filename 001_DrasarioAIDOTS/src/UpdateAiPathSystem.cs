@@ -58,6 +58,8 @@ namespace Drasario.Ai.DOTS {
 			[Optional] private readonly RefRO<AiLaneComponentData> _aiLaneComponentDataRefRO;
 			internal bool HasPathNodeBufferRW => _pathNodeBufferRW.IsCreated;
 			internal DynamicBuffer<PathNode> PathNodes => _pathNodeBufferRW;
+			internal bool HasAiLaneComponentDataRefRO => _aiLaneComponentDataRefRO.IsValid;
+			internal AiLaneComponentData AiLaneComponentData => _aiLaneComponentDataRefRO.ValueRO;
 		}
 
 		[WithAll( typeof( ActivateTag ),

@@ -55,7 +55,7 @@ namespace Drasario.DOTS
         /// Computes the relative position of the given position by the given transformation matrix
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static float3 GetRelativePosition(float4x4 transformationMatrix, float3 position)
+        public static float3 GetRelativePosition(this float4x4 transformationMatrix, float3 position)
         {
             return math.transform(transformationMatrix, position);
         }
@@ -64,7 +64,7 @@ namespace Drasario.DOTS
         /// Computes the relative direction of the given direction by the given rotation matrix
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static float3 GetRelativeDirection(float4x4 rotationMatrix, float3 direction)
+        public static float3 GetRelativeDirection(this float4x4 rotationMatrix, float3 direction)
         {
             return math.rotate(rotationMatrix, direction);
         }
