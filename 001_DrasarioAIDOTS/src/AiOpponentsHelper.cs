@@ -130,6 +130,41 @@ namespace Drasario.Ai.DOTS
         }
 
         /// <summary>
+        /// Avoidance for a pair without racing-line data: the target's longitudinal offset in the
+        /// owner's space stands in for the distance along the racing line. Lane, follow-speed and
+        /// eligibility fields need racing-line and motion data and are left as they were. Pushes one
+        /// closing-rate sample per call.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        internal static void ComputeAvoidanceData(ref AiOpponentAvoidanceData avoidanceData, ref AiOpponentClrData clrData,
+            ref DynamicBuffer<AiOpponentClrDistance> clrDistances, AiOpponentData opponentData, AiBound ownerBound, AiBound targetBound)
+        {
+            float3 opponentRelativePosition = opponentData.relativePosition;
+            float opponentRelativeDistance = opponentRelativePosition.z;
+
+            float ownerHalfWidth = math.abs(ownerBound.value.Extents.x) * 0.5f;
+            float ownerHalfLength = math.abs(ownerBound.value.Extents.z) * 0.5f;
+            float targetHalfWidth = math.abs(targetBound.value.Extents.x) * 0.5f;
+            float targetHalfLength = math.abs(targetBound.value.Extents.z) * 0.5f;
+            avoidanceData.vehicleHalfWidth = targetHalfWidth;
+
+            bool isOpponentAhead = ComputeIsOpponentAheadOnRacingLine(opponentRelativeDistance);
+            bool isOpponentOnSide = ComputeIsOpponentOnSide(opponentRelativePosition.z, targetHalfLength, ownerHalfLength, opponentRelativeDistance);
+            avoidanceData.isOpponentInFront = ComputeIsOpponentInFront(isOpponentAhead, opponentRelativeDistance, avoidanceData.longitudinalVelocity, opponentRelativePosition.x, targetHalfWidth, ownerHalfWidth);
+            avoidanceData.isOpponentOnSide = isOpponentOnSide;
+            avoidanceData.isOpponentBoundOverlaping = ComputeIsOpponentBoundsOverlaping(opponentData.relativeLateralDeviation, ownerHalfWidth, targetHalfWidth, isOpponentOnSide);
+            avoidanceData.isOpponentAhead = isOpponentAhead;
+            avoidanceData.pathRelativeDistance = opponentRelativeDistance;
+
+            float noseToTail = ComputeNoseToTail(isOpponentAhead, opponentRelativeDistance, ownerBound.value.Center.z, ownerHalfLength, targetBound.value.Center.z, targetHalfLength);
+            avoidanceData.noseToTail = noseToTail;
+
+            UpdateClrData(noseToTail, ref clrData, ref clrDistances);
+            avoidanceData.clr = clrData.currentCLR;
+            avoidanceData.timeToCollision = ComputeTimeToCollision(isOpponentAhead, isOpponentOnSide, math.abs(noseToTail), clrData.currentCLR);
+        }
+
+        /// <summary>
         /// Fills the avoidance flags and distances for one owner/target pair and pushes one sample
         /// into the closing-rate history per call, so it should run once per sampling tick.
         /// </summary>

@@ -189,7 +189,7 @@ namespace Drasario.Ai.DOTS
             {
                 var mapResolution = heatmapsData[0].heatmapIdentity.heatmapSettingsBlobReference.Value.heatmapResolution;
                 var currentLateralDeviationIndex = heatmapsData[0].heatMapOwnerLocationData.centerIndex;
-                var newLateralDeviationTargetIndex = currentLateralDeviationIndex;
+                int newLateralDeviationTargetIndex = currentLateralDeviationIndex;
 
                 switch (lateralDeviationComputionStrategyContainer.value)
                 {
@@ -477,14 +477,14 @@ namespace Drasario.Ai.DOTS
             {
                 // When the path cannot be traversed at this distance, the value is returned
                 // unclamped.
-                if (!PathTraversalRequests.TryTraversePath(indexedPathRegistration.value, steeringTargetDistance, in pathNodes, out var indexedDistance))
+                if (!PathTraversalRequests.TryTraversePath(indexedPathRegistration.value, steeringTargetDistance, pathNodes, out var indexedDistance, false))
                 {
                     return lateralDeviationTarget;
                 }
 
                 var limits = !useRacingLimits
-                                 ? PathHelpers.GetLerpedTrackLimit(in pathNodes, in indexedDistance)
-                                 : PathHelpers.GetLerpedRacingLimit(in pathNodes, in indexedDistance);
+                                 ? PathHelpers.GetLerpedTrackLimit(pathNodes, indexedDistance)
+                                 : PathHelpers.GetLerpedRacingLimit(pathNodes, indexedDistance);
                 // Half of the bounds' x extent is used as the margin taken off each limit.
                 var vehicleHalfWidth = aiBounds.value.Extents.x * .5f;
                 // The left limit is kept at or below 0 and the right limit at or above 0. This way

@@ -14,7 +14,7 @@ namespace Drasario.Ai.DOTS
   {
     private const float DISTANCE_EPSILON = 0.05f;
     /// <summary>
-    /// Margin in m/s above the target speed within which braking counts as Smooth rather than Hard.
+    /// Margin in m/s above the target speed within which braking counts as Coast rather than Braking.
     /// </summary>
     private const float VELOCITY_THRESHOLD_MPS = 5f;
     /// <summary>
@@ -168,7 +168,7 @@ namespace Drasario.Ai.DOTS
         float brakingDistance = 0f;
         // If no braking distance can be estimated, lookAheadDistance stays 0, the loop breaks on
         // its first segment, and the current link's max velocity is used.
-        if (MotionDataAnalysisHelpers.TryEstimateBrakingDistance(aiMotion.longitudinalVelocity, 0f, ref motionDataContainer.globalLevelMotionData, ref brakingDistance, steeringPosition))
+        if (MotionDataAnalysisHelpers.TryEstimateBrakingDistance(aiMotion.longitudinalVelocity, 0f, ref motionDataContainer.globalLevelMotionData, out brakingDistance, steeringPosition))
         {
           // Looks ahead over the full stop distance plus a safety margin (10 m by default), since
           // any slower corner beyond it can still be braked for later.
@@ -258,7 +258,7 @@ namespace Drasario.Ai.DOTS
           float absAngle = MathUtils.ComputeAbsAngleFromCurvatureRadius(absCurvatureRadius, steeringTargetDistance);
           float steeringPosition = steeringControl.GetPositionFromAngle(absAngle, refinedVelocity * Drasario.Common.Constants.MpsToKmph);
 
-          if (!MotionDataAnalysisHelpers.TryEstimateBrakingDeceleration(refinedVelocity, steeringPosition, ref motionDataContainer.globalLevelMotionData, ref brakingDeceleration, ref decelerationOffset))
+          if (!MotionDataAnalysisHelpers.TryEstimateBrakingDeceleration(refinedVelocity, steeringPosition, ref motionDataContainer.globalLevelMotionData, out brakingDeceleration, out decelerationOffset))
           {
             break;
           }
@@ -277,10 +277,10 @@ namespace Drasario.Ai.DOTS
           reachedRegistration = PathHelpers.IsPathRegistrationLocatedAfter(in registration.pathRegistrationData, in traversedRegistration.pathRegistrationData);
         }
 
-        // Smooth when the simulated speed ends within VELOCITY_THRESHOLD_MPS (5 m/s) above the
-        // target, otherwise Hard. Example: target 30, simulated 33 gives Smooth; simulated 36
-        // gives Hard.
-        brakingStrategy = simulatedVelocity < targetVelocity + VELOCITY_THRESHOLD_MPS ? BrakingStrategy.Smooth : BrakingStrategy.Hard;
+        // Coast when the simulated speed ends within VELOCITY_THRESHOLD_MPS (5 m/s) above the
+        // target, otherwise Braking. Example: target 30, simulated 33 gives Coast; simulated 36
+        // gives Braking.
+        brakingStrategy = simulatedVelocity < targetVelocity + VELOCITY_THRESHOLD_MPS ? BrakingStrategy.Coast : BrakingStrategy.Braking;
         return refinedVelocity;
       }
 

@@ -108,7 +108,7 @@ namespace Drasario.Ai.DOTS {
                 var brakingPosition = 0f;
 
                 // Compute the throttle and brake control values from the two velocities : Current and target
-                if (!MotionDataAnalysisHelpers.TryComputeVelocityControls(motion, targetVelocity, timeToReachVelocity, ref motionDataContainer.globalLevelMotionData, ref throttlePosition, ref brakingPosition)) {
+                if (!MotionDataAnalysisHelpers.TryComputeVelocityControls(motion, targetVelocity, timeToReachVelocity, ref motionDataContainer.globalLevelMotionData, out throttlePosition, out brakingPosition)) {
                     // If the velocity controls cannot be computed, all three controls are written
                     // as zero and the rest of the step, braking strategy included, is skipped, so
                     // the vehicle neither steers nor accelerates this step.

@@ -854,7 +854,7 @@ namespace Drasario.Ai.DOTS
                     hasFinished = true;
                     break;
                 }
-                var linkRouteIdData = RacingLineAnalysisHelpers.GetRouteData(racingLine, linkRouteId);
+                RacingLineAnalysisHelpers.FillRouteData(in racingLine, linkRouteId, out var linkRouteIdData);
                 #endregion
 
                 int selectedLinkIndex = FindNextGateLinkFromPreferredRoutes(
@@ -999,7 +999,7 @@ namespace Drasario.Ai.DOTS
             {
                 var preferredRouteId = preferredRoutes[routeIndex].RouteId;
 
-                RouteData routeData = RacingLineAnalysisHelpers.GetRouteData(racingLine, preferredRouteId);
+                RacingLineAnalysisHelpers.FillRouteData(in racingLine, preferredRouteId, out RouteData routeData);
                 // Select branching exit if alternative preferred routes
                 if (preferredRouteId != startRouteId)
                 {

@@ -211,7 +211,7 @@ namespace Drasario.Ai.DOTS {
 						var traversalOutput = default( TraversalRequestOuput );
 						if ( !RacingLineTraversalRequests.TraverseRacingLine( racingLine,
 							new TraversalRequestInput( resultRegistrationData.racingLineRegistrationData, startDistance, preferredRoutes ),
-							ref traversalOutput ) ) {
+							out traversalOutput ) ) {
 							break;
 						}
 
@@ -317,15 +317,16 @@ namespace Drasario.Ai.DOTS {
 				resultRegistrationData = RacingLineRegistrationDataResult.NULL;
 				// The existing registration is advanced first; a full fresh registration is only
 				// tried when that update fails.
+				var overlappingRegistrations = default( DynamicBuffer<RacingLineOverlappingRegistration> );
 				if ( !RacingLineRegistrationRequests.TryUpdateRacingLineRegistration( in position,
 					in racingLine,
 					in currentRegistration,
 					in racingLineRegistrationProjectParameters,
 					in preferredRoutes,
-					default( DynamicBuffer<RacingLineOverlappingRegistration> ),
-					ref resultRegistrationData ) ) {
+					ref overlappingRegistrations,
+					out resultRegistrationData ) ) {
 					return RacingLineRegistrationRequests.TryRegisterOnRacingLine( in position, in racingLine, in racingLineRegistrationParameters,
-						ref resultRegistrationData );
+						out resultRegistrationData );
 				}
 
 				return true;

@@ -100,7 +100,7 @@ namespace Drasario.Ai.DOTS
                     out var mapPlaneData,
                     out var mapTrackData,
                     out var heatMapOwnerLocationData,
-                    clampToRacingLimits: steeringTargetClampSettings.clampToRacingLimits);
+                    isSteeringClampToRacingLimits: steeringTargetClampSettings.clampToRacingLimits);
 
                 // Distance restarts at zero every time the base data is rebuilt.
                 heatMapData.heatMapDistance = new HeatMapDistance { value = 0.0f };

@@ -144,6 +144,15 @@ namespace Drasario.DOTS
                    + a02 * Determinant3x3(a10, a11, a13, a20, a21, a23, a30, a31, a33)
                    - a03 * Determinant3x3(a10, a11, a12, a20, a21, a22, a30, a31, a32);
         }
+        /// <summary>
+        /// A value within deviation of zero becomes exactly zero; any other value is kept.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public static float TruncateWithDeviation(this float value, float deviation)
+        {
+            return math.abs(value) < deviation ? 0.0f : value;
+        }
+
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static float Angle(float3 a, float3 b)
         {
