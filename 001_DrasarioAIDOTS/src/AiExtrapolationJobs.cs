@@ -6,7 +6,6 @@ using Unity.Mathematics;
 using Unity.Burst;
 using Drasario.DOTS;
 using Drasario.RacingLine.DOTS;
-using Math = Drasario.Math.Math;
 
 namespace Drasario.Ai.DOTS
 {
