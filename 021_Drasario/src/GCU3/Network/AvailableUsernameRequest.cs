@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Drasario.Common;
+using Drasario.Libraries.Network;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -11,7 +12,7 @@ namespace Drasario.GCU3.Network
     /// </summary>
     public class AvailableUsernameRequest : AbstractDorvoliaAccessRequest
     {
-        private const string API_URL = "https://account-service.example/v2/user/isUsernameAvailable";
+        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.AVAILABLE_USERNAME;
         private string _usernameParameter;
 
         public AvailableUsernameRequest(string username) : base(true)

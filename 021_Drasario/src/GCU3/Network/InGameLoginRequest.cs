@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Drasario.Common;
+using Drasario.Libraries.Network;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -12,7 +13,7 @@ namespace Drasario.GCU3.Network
     public class InGameLoginRequest : AbstractDorvoliaAccessRequest
     {
         private const string PLATFORME = "/steam";
-        private const string API_URL = "https://account-service.example/v2/user/ingame/login" + PLATFORME;
+        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.IN_GAME + UrlPaths.LOGIN + PLATFORME;
 
         private ILoginRequest _request;
 

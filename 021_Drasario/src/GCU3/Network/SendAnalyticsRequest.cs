@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Drasario.Common;
+using Drasario.Libraries.Network;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -11,7 +12,7 @@ namespace Drasario.GCU3.Network
     /// </summary>
     public class SendAnalyticsRequest : AbstractDorvoliaAccessRequest
     {
-        private const string API_URL = "https://accounts-service.example/v2/analytics";
+        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.ANALYTICS;
         private string _jsonBody;
 
         public SendAnalyticsRequest(string jsonBody) : base(true)

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Drasario.Common;
+using Drasario.Libraries.Network;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -7,7 +8,7 @@ namespace Drasario.GCU3.Network
 {
     public class SendConfirmationRequest : AbstractDorvoliaAccessRequest
     {
-        private const string API_URL = "https://accounts-service.example/v2/user/sendConfirmMail";
+        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.SEND_CONFIRMATION_MAIL;
         private string _emailParameter;
 
         public SendConfirmationRequest(string email) : base(true)

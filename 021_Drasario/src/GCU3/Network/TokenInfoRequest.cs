@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Drasario.Common;
+using Drasario.Libraries.Network;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -10,7 +11,7 @@ namespace Drasario.GCU3.Network
     /// </summary>
     public class TokenInfoRequest : AbstractDorvoliaAccessRequest
     {
-        private const string API_URL = "https://accounts-service.example/v2/auth/validateToken";
+        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.AUTH + UrlPaths.VALIDATE_TOKEN;
         private string _token;
 
         public TokenInfoRequest(string token) : base(true)

@@ -2,6 +2,7 @@ namespace Drasario.GCU3.Network
 {
     using System.Threading.Tasks;
     using Drasario.Common;
+    using Drasario.Libraries.Network;
     using UnityEngine;
     using UnityEngine.Networking;
 
@@ -22,7 +23,7 @@ namespace Drasario.GCU3.Network
         #endregion
 
         #region Variables
-        private const string API_URL = "https://account-service.example/v2/user/validate/email";
+        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.VALIDATE_EMAIL_FORMAT;
 
         private ValidateEmailFormatRequestDTO _requestBody;
         #endregion

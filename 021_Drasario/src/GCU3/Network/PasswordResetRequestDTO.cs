@@ -1,0 +1,10 @@
+using System;
+
+namespace Drasario.GCU3.Network
+{
+    [Serializable]
+    public class PasswordResetRequestDTO
+    {
+        public string email;
+    }
+}
