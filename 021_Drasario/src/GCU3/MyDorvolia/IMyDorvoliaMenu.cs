@@ -12,7 +12,7 @@ namespace Drasario.GCU3.MyDorvolia
     /// </summary>
     public abstract class IMyDorvoliaMenuContext : MenuContext
     {
-        public IMyDorvoliaMenuContext(BaseUIHandler handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.Submit | ActionFlags.Cancel)
+        public IMyDorvoliaMenuContext(BaseUIHandler handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.UseSubmit | ActionFlags.UseBack)
         {
             IsUsingMenu = false;
             IsUsingBack = true;

@@ -3,7 +3,7 @@ using Drasario.Common;
 using Drasario.Core.AddressablesHelpers;
 using Drasario.GCU3.Save;
 using UnityEngine;
-using Tags = GCU3Tags.MyDorvolia;
+using Tags = Drasario.GCU3.GCU3Tags.MyDorvolia;
 
 namespace Drasario.GCU3.MyDorvolia
 {

@@ -3,7 +3,6 @@ using Drasario.Core.Game;
 using Drasario.GCU3.Game.PriorityManagement;
 using Drasario.GCU3.Network;
 using Drasario.GCU3.Save;
-using Drasario.GCU3.Services.Lifecycle;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -39,7 +38,7 @@ namespace Drasario.GCU3.MyDorvolia
         {
             // A missing priority settings entry throws because the flow could never be scheduled;
             // a missing title module or save module is only logged.
-            if (!GameManager.Instance.GameSettingsContainer.TryGetSettings<GCU3PriorityManagerSettings>(out var priorityManagerSettings))
+            if (!IGameManager.Instance.GameSettingsContainer.TryGetSettings<GCU3PriorityManagerSettings>(out var priorityManagerSettings))
             {
                 throw new Exception($"Couldn't find {nameof(priorityManagerSettings)} in the gameSettingsContainer.");
             }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Drasario.Core;
 using Drasario.Core.Game.Player;
-using Drasario.Core.Game.Store;
-using GTSBO;
 using GTSProfile;
 
 namespace Drasario.GCU3.Save

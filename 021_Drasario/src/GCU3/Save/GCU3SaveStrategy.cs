@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.Game.Save;
-using Drasario.GCU3.Common.Boosters;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.MyDorvolia;
 

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.GCU3.Common.Boosters;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.MyDorvolia;
 using UnityEngine;

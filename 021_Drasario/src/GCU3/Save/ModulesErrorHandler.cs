@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.CoreUI.Popup;
 using Drasario.Game.Save;
-using Drasario.Game.GameTags;
 using UnityEngine;
 
 namespace Drasario.GCU3.Save
@@ -53,7 +52,7 @@ namespace Drasario.GCU3.Save
                 var errorsBuilder = new StringBuilder(headerWhenErrors);
                 errorsBuilder.AppendLine(ToString());
                 IDrasarioLogger.LogError<Drasario.Game.GameTags.Save>($"Error with modules : {errorsBuilder}.");
-                await PopupManager.Instance.ShowSystemPopup(SystemPopupLevel.Error, 0, text: errorsBuilder.ToString());
+                await PopupManager.Instance.ShowSystemPopup(SystemPopupLevel.Error, 0, message: errorsBuilder.ToString());
             }
         }
         

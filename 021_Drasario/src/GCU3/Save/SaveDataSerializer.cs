@@ -46,7 +46,7 @@ namespace Drasario.GCU3.Save
         /// </summary>
         protected void UpdateSaveReachability(LoadResult loadResult)
         {
-            _saveUnreachable = loadResult == LoadResult.NETWORK_ERROR  || loadResult == LoadResult.NOT_ENOUGH_SPACE_ON_DEVICE_STORAGE || loadResult == LoadResult.PROTOCOL_ERROR_HTTP;
+            _saveUnreachable = loadResult == LoadResult.NotMounted || loadResult == LoadResult.NotAvailable;
         }
 
         protected bool CanEncode()
@@ -56,7 +56,7 @@ namespace Drasario.GCU3.Save
                 return true;
             }
 
-            IDrasarioLogger.LogWarning<Game.GameTags.Save>($"Aborting the save of {_localFilePath} : the last load couldn't reach the storage, writing now would overwrite the existing save.");
+            IDrasarioLogger.LogWarning<Drasario.Game.GameTags.Save>($"Aborting the save of {_localFilePath} : the last load couldn't reach the storage, writing now would overwrite the existing save.");
             return false;
         }
     }

@@ -17,9 +17,9 @@ namespace Drasario.GCU3.Save
         public override async Task<bool> TryDecode(ISaveData saveData, string key = "", CancellationToken cancellationToken = default)
         {
             byte[] content = new byte[] { };
-            // Stays CLIENT_ERROR_HTTP only if neither load call assigns a result. Any exception
-            // replaces it with UNKNOWN_ERROR, which does not block later saves.
-            LoadResult loadResult = LoadResult.CLIENT_ERROR_HTTP;
+            // Stays Error only if neither load call assigns a result. Any exception
+            // replaces it with Error, which does not block later saves.
+            LoadResult loadResult = LoadResult.Error;
             try
             {
                 if (SavegameWriter.Instance.HandleAsync)
@@ -30,18 +30,18 @@ namespace Drasario.GCU3.Save
                 }
                 else
                 {
-                    loadResult = SavegameWriter.Instance.Load(out content, _localFilePath);
+                    loadResult = SavegameWriter.Instance.Load(ref content, _localFilePath);
                 }
 
                 switch (loadResult)
                 {
-                    case LoadResult.RESULT_OK:
-                        // Data read successfully but undecodable becomes UNKNOWN_ERROR, so
+                    case LoadResult.Success:
+                        // Data read successfully but undecodable becomes Error, so
                         // TryDecode returns false while saving stays allowed.
                         if (BinaryDecoder.SerializeAll(_decoder, content, ref saveData, key) == false)
                         {
                             IDrasarioLogger.LogError<GameTags.Save>($"Issue while trying to decode Binary {_localFilePath}. Check formatting. Full Binary = {content}.");
-                            loadResult = LoadResult.UNKNOWN_ERROR;
+                            loadResult = LoadResult.Error;
                         }
                         // Releases the loaded content held by the reused decoder, whether decoding
                         // succeeded or not.
@@ -49,7 +49,7 @@ namespace Drasario.GCU3.Save
                         break;
 
                     //Exception while loading save.
-                    case LoadResult.RESULT_NOK:
+                    case LoadResult.Error:
                     default:
                         IDrasarioLogger.LogError<GameTags.Save>($"Issue while trying to load player save from file {_localFilePath}. Result was {loadResult}.");
                         break;
@@ -58,12 +58,12 @@ namespace Drasario.GCU3.Save
             catch (Exception ex)
             {
                 IDrasarioLogger.LogError<GameTags.Save>(GetType().Name, $"Exception while decoding save. Full ex : {ex}");
-                loadResult = LoadResult.UNKNOWN_ERROR;
+                loadResult = LoadResult.Error;
             }
             // Runs on every path, including exceptions, so each decode refreshes the reachability
             // flag.
             UpdateSaveReachability(loadResult);
-            return loadResult == LoadResult.RESULT_OK;
+            return loadResult == LoadResult.Success;
         }
 
         public override async Task<bool> TryEncode(ISaveData saveData, string key = "")
@@ -81,8 +81,8 @@ namespace Drasario.GCU3.Save
                 return false;
             }
 
-            // Stays RESULT_NOK when encoding fails or throws, so any of those cases returns false.
-            SaveResult saveResult = SaveResult.RESULT_NOK;
+            // Stays Error when encoding fails or throws, so any of those cases returns false.
+            SaveResult saveResult = SaveResult.Error;
             try
             {
                 if (BinaryEncoder.SerializeAll(_encoder, ref saveData, key, out var serializedSaveData) == false)
@@ -100,7 +100,7 @@ namespace Drasario.GCU3.Save
                         saveResult = SavegameWriter.Instance.Save(serializedSaveData, _localFilePath);
                     }
 
-                    if (saveResult != SaveResult.RESULT_OK)
+                    if (saveResult != SaveResult.Success)
                     {
                         IDrasarioLogger.LogWarning<GameTags.Save>($"Issue while trying to save player save to file {_localFilePath}. Result was {saveResult}.");
                     }
@@ -110,7 +110,7 @@ namespace Drasario.GCU3.Save
             {
                 IDrasarioLogger.LogError<GameTags.Save>(GetType().Name, $"Exception while attempting to serialize Binary. Full Ex {ex}");
             }
-            return saveResult == SaveResult.RESULT_OK;
+            return saveResult == SaveResult.Success;
         }
     }
 }

@@ -30,7 +30,7 @@ namespace Drasario.GCU3.Save
         public override async Task<bool> TryDecode(ISaveData saveData, string key = "", CancellationToken cancellationToken = default)
         {
             string content = string.Empty;
-            LoadResult loadResult = LoadResult.CLIENT_ERROR_HTTP;
+            LoadResult loadResult = LoadResult.Error;
 
             try
             {
@@ -44,20 +44,20 @@ namespace Drasario.GCU3.Save
                 }
                 else
                 {
-                    loadResult = SavegameWriter.Instance.Load(out content, _localFilePath);
+                    loadResult = SavegameWriter.Instance.Load(ref content, _localFilePath);
                 }
 
                 switch (loadResult)
                 {
-                    case LoadResult.RESULT_OK:
+                    case LoadResult.Success:
                         // A decode failure logs the full JSON content and turns the result into
-                        // UNKNOWN_ERROR. That failure does not block saving.
+                        // Error. That failure does not block saving.
                         if (FastJsonDecoder.SerializeAll(_decoder, content, ref saveData, key) == false)
                         {
                             IDrasarioLogger.LogError<GameTags.Save>(
                                 "Issue while trying to decode JSON " + _localFilePath + ". Check formatting. Full JSON = " + content + "."
                             );
-                            loadResult = LoadResult.UNKNOWN_ERROR;
+                            loadResult = LoadResult.Error;
                         }
                         // Drops the loaded JSON from the reused decoder, whether decoding
                         // succeeded or not.
@@ -65,7 +65,7 @@ namespace Drasario.GCU3.Save
                         break;
 
                     //Exception while loading save.
-                    case LoadResult.RESULT_NOK:
+                    case LoadResult.Error:
                     default:
                         IDrasarioLogger.LogError<GameTags.Save>($"Issue while trying to load player save from file {_localFilePath}. Result was {loadResult}.");
                         break;
@@ -74,10 +74,10 @@ namespace Drasario.GCU3.Save
             catch (Exception ex)
             {
                 IDrasarioLogger.LogError<GameTags.Save>(GetType().Name, $"Exception while decoding save. Full ex : {ex}");
-                loadResult = LoadResult.UNKNOWN_ERROR;
+                loadResult = LoadResult.Error;
             }
             UpdateSaveReachability(loadResult);
-            return loadResult == LoadResult.RESULT_OK;
+            return loadResult == LoadResult.Success;
         }
 
         public override async Task<bool> TryEncode(ISaveData saveData, string key = "")
@@ -93,7 +93,7 @@ namespace Drasario.GCU3.Save
                 return false;
             }
 
-            SaveResult saveResult = SaveResult.RESULT_NOK;
+            SaveResult saveResult = SaveResult.Error;
             try
             {
                 if (JsonEncoder.SerializeAll(_encoder, ref saveData, key, out var serializedSaveData) == false)
@@ -114,7 +114,7 @@ namespace Drasario.GCU3.Save
                     // Clears the builder only after a successful encode. If encoding fails or
                     // throws, its contents remain in the builder.
                     _encoderBuilder.Clear();
-                    if (saveResult != SaveResult.RESULT_OK)
+                    if (saveResult != SaveResult.Success)
                     {
                         IDrasarioLogger.LogWarning<GameTags.Save>($"Issue while trying to save player save to file {_localFilePath}. Result was {saveResult}.");
                     }
@@ -124,7 +124,7 @@ namespace Drasario.GCU3.Save
             {
                 IDrasarioLogger.LogError<GameTags.Save>(GetType().Name, $"Exception while attempting to serialize Json. Full Ex {ex}");
             }
-            return saveResult == SaveResult.RESULT_OK;
+            return saveResult == SaveResult.Success;
         }
     }
 }
