@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Drasario.Common.Extensions;
 
 namespace Drasario.GCU3.Factory
 {

@@ -12,6 +12,11 @@ namespace Drasario.GCU3.Network
         /// </summary>
         public GCU3NetworkManagerState CurrentNetworkState => GCU3NetworkManagerState.Offline;
 
+        /// <summary>
+        /// The game plays offline and keeps no server catalog, so there is none to synchronise.
+        /// </summary>
+        public override ICatalogSynchronizer CatalogSynchronizer => null;
+
         protected override void Awake()
         {
             base.Awake();

@@ -2,6 +2,7 @@ using System;
 using Drasario.Common;
 
 using Random = System.Random;
+using Drasario.GCU3.Sensors.Attributes;
 
 namespace Drasario.GCU3.Sensors
 {

@@ -1,6 +1,7 @@
 using Drasario.Common;
 using Drasario.Game.Actor;
 using Drasario.GCU3.Racing;
+using Drasario.GCU3.Sensors.Attributes;
 
 namespace Drasario.GCU3.Sensors
 {

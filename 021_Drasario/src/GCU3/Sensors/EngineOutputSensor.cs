@@ -2,6 +2,7 @@ using Drasario.Common;
 using Drasario.Game.Actor;
 using Drasario.GCU3.Racing;
 using UnityEngine;
+using Drasario.GCU3.Sensors.Attributes;
 
 namespace Drasario.GCU3.Sensors
 {

@@ -4,6 +4,7 @@ using Drasario.Vehicle;
 using Drasario.Vehicle.AI;
 using Unity.Mathematics;
 using UnityEngine;
+using Drasario.GCU3.Sensors.Attributes;
 
 namespace Drasario.GCU3.Sensors
 {

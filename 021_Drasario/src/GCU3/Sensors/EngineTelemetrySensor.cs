@@ -1,4 +1,5 @@
 using UnityEngine;
+using Drasario.GCU3.Sensors.Attributes;
 
 namespace Drasario.GCU3.Sensors
 {

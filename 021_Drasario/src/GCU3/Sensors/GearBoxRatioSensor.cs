@@ -5,6 +5,7 @@ using Drasario.Vehicle.Dynamics;
 using Drasario.Vehicle.Switches;
 using Unity.Entities;
 using UnityEngine;
+using Drasario.GCU3.Sensors.Attributes;
 namespace Drasario.GCU3.Sensors
 {
   [RegisterForAsset(typeof(GearBoxRatioSensorAsset), typeof(GearBoxRatioSensor))]

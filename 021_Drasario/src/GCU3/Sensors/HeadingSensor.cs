@@ -2,6 +2,7 @@ using Cinemachine;
 using Drasario.Common;
 using Drasario.Game.Actor;
 using UnityEngine;
+using Drasario.GCU3.Sensors.Attributes;
 namespace Drasario.GCU3.Sensors
 {
   [RegisterForAsset(typeof(HeadingSensorAsset), typeof(HeadingSensor))]

@@ -1,6 +1,5 @@
 using System;
 using Drasario.Game.Actor;
-using GCU3Runtime.Anticheat.Sensors;
 
 namespace Drasario.GCU3.Sensors
 {

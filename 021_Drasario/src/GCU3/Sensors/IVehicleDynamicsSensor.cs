@@ -1,5 +1,6 @@
 using Drasario.Game.Actor;
 using Drasario.Racing.Actor;
+using VehicleActor = Drasario.Racing.Actor.VehicleActor;
 
 namespace Drasario.GCU3.Sensors
 {
