@@ -1,8 +1,6 @@
 using Drasario.Common;
 using Drasario.DOTS;
 using Drasario.Game.Actor;
-using Drasario.Vehicle.Dynamics;
-using Drasario.Vehicle.Switches;
 using Unity.Entities;
 using UnityEngine;
 using Drasario.GCU3.Sensors.Attributes;
@@ -31,9 +29,9 @@ namespace Drasario.GCU3.Sensors
       if (VehicleDynamics == null)
         return DEFAULT_VALUE;
 
-      // The raw native state is cast through the switch enum, so the reported number follows that
+      // The raw native state is cast through the engine state enum, so the reported number follows that
       // enum's values.
-      EngineStateSwitch.VehicleEngineInternalState engState = (EngineStateSwitch.VehicleEngineInternalState)VehicleDynamics.Dynamics.NativeEngine.State;
+      Drasario.Vehicle.EngineState engState = (Drasario.Vehicle.EngineState)VehicleDynamics.Dynamics.NativeEngine.State;
       return (int)engState;
     }
   }

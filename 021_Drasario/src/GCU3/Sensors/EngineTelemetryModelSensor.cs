@@ -1,7 +1,6 @@
 using System;
 using Drasario.Game.Actor;
 using Drasario.Vehicle;
-using Drasario.Vehicle.AI;
 using Unity.Mathematics;
 using UnityEngine;
 using Drasario.GCU3.Sensors.Attributes;
@@ -141,7 +140,7 @@ namespace Drasario.GCU3.Sensors
         return;
       }
 
-      Dynamics dynamics = VehicleDynamics.Dynamics;
+      Drasario.Vehicle.Dynamics dynamics = VehicleDynamics.Dynamics;
       EngineSample sample = new EngineSample(dynamics.NativeEngine, Math.Abs(dynamics.LongitudinalVelocity),
         dynamics.SelectedRatio != dynamics.TargetRatio);
 
@@ -472,7 +471,7 @@ namespace Drasario.GCU3.Sensors
       public readonly float Speed;
       public readonly bool IsShifting;
 
-      public EngineSample(in Vehicle.DOTS.NativeEngine engine, float speed, bool isShifting)
+      public EngineSample(in Drasario.Vehicle.DOTS.NativeEngine engine, float speed, bool isShifting)
       {
         EngineControl control = engine.Control;
 

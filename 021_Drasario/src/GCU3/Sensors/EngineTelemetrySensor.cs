@@ -18,7 +18,7 @@ namespace Drasario.GCU3.Sensors
     /// The model is looked up by its asset through the actor's sensors module, so channel readers
     /// use the model that module returns.
     /// </summary>
-    public void Setup(ISensorAsset sensorAsset, Game.Actor.IActor actor)
+    public void Setup(ISensorAsset sensorAsset, Drasario.Game.Actor.IActor actor)
     {
       EngineTelemetrySensorAsset asset = (EngineTelemetrySensorAsset)sensorAsset;
 

@@ -1,8 +1,6 @@
 using Drasario.Common;
 using Drasario.DOTS;
 using Drasario.Game.Actor;
-using Drasario.Vehicle.Dynamics;
-using Drasario.Vehicle.Switches;
 using Unity.Entities;
 using UnityEngine;
 using Drasario.GCU3.Sensors.Attributes;

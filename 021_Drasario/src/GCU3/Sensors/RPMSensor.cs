@@ -50,9 +50,9 @@ namespace Drasario.GCU3.Sensors
         
         private float RetrieveFilteredRPM()
         {
-            // While control is enabled the raw rpm is returned; the filtered value is used only
-            // when control mode is Disabled.
-            return VehicleDynamics.Dynamics.ControlMode != Vehicle.ControlMode.Disabled ? 
+            // While the vehicle is controlled the raw rpm is returned; the filtered value is used
+            // only when a record drives it.
+            return VehicleDynamics.Dynamics.ControlMode != Drasario.Vehicle.ControlMode.Record ? 
                 VehicleDynamics.Dynamics.NativeEngine.Rpm 
                 : VehicleDynamics.Dynamics.NativeEngine.RpmFiltered;
         }

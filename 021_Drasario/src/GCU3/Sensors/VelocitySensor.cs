@@ -23,10 +23,10 @@ namespace Drasario.GCU3.Sensors
 
             switch (SensorAsset.SpeedUnit)
             {
-                case SpeedUnit.KilometresPerHour:
+                case SpeedUnit.KMH:
                     retrievedValue *= Constants.MpsToKmph;
                     break;
-                case SpeedUnit.MilesPerHour:
+                case SpeedUnit.MPH:
                     retrievedValue *= Constants.MpsToMph;
                     break;
             }
