@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Drasario.Core;
-using Drasario.Core.Singleton;
 using Drasario.Serialization;
 using UnityEngine;
 using Drasario.Terrain;
 using Drasario.GCU3;
-using Drasario.GCU3.Keys;
-using Drasario.GCU3.SaveData;
 using Drasario.Core.Game;
 using UnityEngine.AddressableAssets;
 using Drasario.Common;

@@ -1,16 +1,12 @@
 using Drasario.Common;
 using Drasario.Core;
-using Drasario.Core.Singleton;
 using Drasario.Serialization;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Drasario.Terrain;
 using Drasario.GCU3;
-using Drasario.GCU3.Keys;
-using Drasario.GCU3.SaveData;
 using Drasario.Core.Game;
 using UnityEngine.AddressableAssets;
-using Drasario.Terrain.Generation.PostProcess;
 
 namespace Drasario.GCU3
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Drasario.Graphics;
 using UnityEngine.Rendering.RenderGraphModule;
-using Drasario.Bestagon.Graphics;
 
 namespace Drasario.GCU3
 {

@@ -6,8 +6,6 @@ using UnityEngine.Rendering.RenderGraphModule;
 using UnityEngine.Rendering;
 using Drasario.Graphics;
 using Drasario.Common;
-using Drasario.Setup;
-using Drasario.Bestagon.Graphics;
 
 namespace Drasario.GCU3
 {

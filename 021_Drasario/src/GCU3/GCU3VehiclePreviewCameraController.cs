@@ -1,4 +1,3 @@
-using Drasario.Bestagon.Graphics;
 using Drasario.GCU3.Graphics;
 using Drasario.Graphics;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Core.Config;
 using Drasario.Core.Localization;
 using Drasario.GCU3.Catalogs;
 

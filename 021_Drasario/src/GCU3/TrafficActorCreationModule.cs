@@ -2,7 +2,6 @@ using System;
 using Drasario.Common;
 using Drasario.Core.Game;
 using Drasario.GCU3.Actor;
-using Drasario.Management;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Actor.VehicleActor;
 using UnityEngine;

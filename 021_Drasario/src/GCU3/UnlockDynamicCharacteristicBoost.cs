@@ -8,7 +8,6 @@ using Drasario.GCU3.Graphics;
 using Drasario.Game.Save;
 using Drasario.Racing.Catalogs;
 using Drasario.GCU3.UI;
-using Drasario.GCU3.VFX;
 using Drasario.GCU3.Catalogs;
 
 namespace Drasario.GCU3

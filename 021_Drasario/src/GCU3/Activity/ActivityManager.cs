@@ -1,7 +1,6 @@
 namespace Drasario.GCU3.Activity
 {
   using Drasario.Common;
-  using Drasario.Common.Store;
   using Drasario.Core;
   using Drasario.Core.Boot;
   using Drasario.GCU3.Catalogs;

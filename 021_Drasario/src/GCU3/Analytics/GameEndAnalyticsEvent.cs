@@ -2,7 +2,6 @@ using Drasario.Core.Game;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.PerformanceShop;
 using Drasario.GCU3.GameModes;
-using Drasario.GCU3.Race.Game;
 using Drasario.Serialization;
 using UnityEngine;
 

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
-using Drasario.GCU3.Controls;
 using Drasario.Serialization;
 using Drasario.StoreCommon;
 using Drasario.StoreContent;

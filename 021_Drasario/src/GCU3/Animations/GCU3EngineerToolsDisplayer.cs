@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.GCU3.PerformanceShop.Engineers;
 using System.Collections.Generic;
 using UnityEngine;
 

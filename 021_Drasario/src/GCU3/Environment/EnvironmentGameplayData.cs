@@ -2,7 +2,6 @@ using System;
 using Drasario.Core;
 using Drasario.Core.Catalogs;
 using Drasario.Core.Localization;
-using Drasario.Game.GameTags;
 using UnityEngine;
 
 namespace Drasario.GCU3.Environment

@@ -4,7 +4,6 @@ using System.Linq;
 using Drasario.Common.Quality;
 using Drasario.Game.Save;
 using Drasario.Serialization;
-using Drasario.Game.Preferences;
 
 using UnityEngine;
 

@@ -1,6 +1,4 @@
 using Drasario.Graphics;
-using Drasario.Graphics.Framegraph;
-using Drasario.Graphics.GPUResourceManager;
 using System.Collections.Generic;
 using UnityEngine;
 using static Drasario.GCU3.Graphics.GCU3GraphicsPreset;

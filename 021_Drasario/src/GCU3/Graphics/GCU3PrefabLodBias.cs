@@ -8,7 +8,6 @@ using UnityEngine.Rendering;
 
 using Drasario.Graphics;
 using Drasario.Graphics.ClusterInstancing;
-using Drasario.Graphics.Culling;
 using Drasario.Graphics.Quality;
 
 namespace Drasario.GCU3.Graphics

@@ -3,7 +3,6 @@ using AOT;
 
 using Drasario.Graphics;
 using Drasario.Graphics.ClusterInstancing;
-using Drasario.Graphics.Culling;
 using Drasario.Graphics.StreamingVirtualTextures;
 
 using Unity.Collections;

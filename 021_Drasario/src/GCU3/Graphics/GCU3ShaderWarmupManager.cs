@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.Graphics;
-using Drasario.Graphics.GPUResourceManager;
 using Drasario.Graphics.Quality;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

@@ -1,6 +1,5 @@
 using Drasario.Graphics;
 using Drasario.Graphics.ClusterInstancing;
-using Drasario.Graphics.Culling;
 
 using Unity.Collections;
 

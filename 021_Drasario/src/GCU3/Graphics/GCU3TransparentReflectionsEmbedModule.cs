@@ -1,13 +1,7 @@
 using Drasario.Common.NodeGraph.Scriptable;
 using Drasario.Graphics;
-using Drasario.Graphics.Collections;
-using Drasario.Graphics.Context;
-using Drasario.Graphics.Debugging.Editors;
-using Drasario.Graphics.Framegraph;
 using Drasario.Graphics.Framegraph.Modules;
 using Drasario.Graphics.Framegraph.Widgets;
-using Drasario.Graphics.Helpers;
-using Drasario.Graphics.Pipelines;
 using Drasario.Graphics.Quality;
 using Drasario.Graphics.Reflections;
 using UnityEngine;

@@ -1,7 +1,5 @@
 using System.Runtime.InteropServices;
 using Drasario.Graphics;
-using Drasario.Graphics.Debugging;
-using Drasario.Graphics.Debugging.Editors;
 using Drasario.Graphics.Framegraph.Modules;
 using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;

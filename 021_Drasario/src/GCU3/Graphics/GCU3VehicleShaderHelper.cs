@@ -1,17 +1,6 @@
 using Drasario.Common.NodeGraph.Scriptable;
-using Drasario.Graphics.Buffer;
-using Drasario.Graphics.Collections;
-using Drasario.Graphics.Context;
-using Drasario.Graphics.Culling;
-using Drasario.Graphics.Debugging;
-using Drasario.Graphics.Framegraph;
 using Drasario.Graphics.Framegraph.Modules;
 using Drasario.Graphics.Framegraph.Widgets;
-using Drasario.Graphics.GPUResourceManager;
-using Drasario.Graphics.GPUResourceManager.Handles;
-using Drasario.Graphics.Instancing;
-using Drasario.Graphics.Instancing.Instances;
-using Drasario.Graphics.PostProcessing.ScreenSpaceTransparentReflection;
 using Drasario.Graphics.Quality;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Drasario.Graphics;
-using Drasario.Graphics.Debugging;
 
 namespace Drasario.GCU3.Graphics
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Toolkit;
 
 namespace Drasario.GCU3.Input
 {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Layouts;
-using Toolkit;
 
 namespace Drasario.GCU3.Input
 {

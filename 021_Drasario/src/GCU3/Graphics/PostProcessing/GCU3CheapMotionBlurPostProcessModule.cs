@@ -1,9 +1,7 @@
 using Drasario.Common.Quality;
-using Drasario.Core.Graphics.Camera.SRPCamera;
 using Drasario.Graphics;
 using Drasario.Graphics.PostProcessing;
 using Drasario.Graphics.Quality;
-using Drasario.SerializationRuntime.Core;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Assertions;

@@ -1,8 +1,5 @@
 using System;
 using Drasario.Common.Quality;
-using Drasario.GameRuntime;
-using Drasario.Graphics.Helpers;
-using Drasario.Utils;
 using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using UnityEngine.Assertions;

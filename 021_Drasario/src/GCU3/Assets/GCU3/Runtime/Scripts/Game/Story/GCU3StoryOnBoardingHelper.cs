@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Drasario.Color;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.Game;
