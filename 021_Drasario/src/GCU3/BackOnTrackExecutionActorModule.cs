@@ -35,7 +35,7 @@ namespace Drasario.GCU3
         private float _currentFlickerTime;
 
         private bool _wasGhostingEnabled;
-        private RaceMode _raceMode;
+        private Drasario.Racing.Game.RaceMode _raceMode;
 
         /// <summary>
         /// The buffer is refilled for each object and copied into the list to avoid per-call
@@ -75,7 +75,7 @@ namespace Drasario.GCU3
         {
             var world = BaseSceneSingleton<CommonDOTSManager, SingletonNotAutoCreatable>.Instance.GetMainWorld();
             _backOnTrackExportSystemHandle = world.Unmanaged.GetExistingUnmanagedSystem<BackOnTrackExportSystem>();
-            _raceMode = BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as RaceMode;
+            _raceMode = BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
 
             if (_raceMode != null)
             {

@@ -11,6 +11,7 @@ using Drasario.Core.Game;
 using Drasario.GCU3.Save;
 using Drasario.Common;
 using Drasario.Racing.Catalogs;
+using Drasario.GCU3.Game;
 
 namespace Drasario.GCU3
 {
@@ -21,6 +22,8 @@ namespace Drasario.GCU3
 
 
 
+        GCU3EditablePerformanceShopSaveModule _editablePerformanceShopSaveModule;
+        GCU3StaticPerformanceShopSaveModule _staticPerformanceShopSaveModule;
         GCU3OwnedBuildingSaveData _ownedBuildingSaveData;
         GCU3OwnedEngineersSaveData _ownedEngineersSaveData;
 

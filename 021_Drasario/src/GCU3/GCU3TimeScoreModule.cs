@@ -9,7 +9,7 @@ namespace Drasario.GCU3
 {
 	public sealed class GCU3TimeScoreModule : IScoreModule
 	{
-		private RaceMode _raceMode;
+		private Drasario.Racing.Game.RaceMode _raceMode;
 		
 		/// <summary>
 		/// -1 until the race starts, so no racer matches as the hero before then.
@@ -57,7 +57,7 @@ namespace Drasario.GCU3
 
 		public override ILeaderboard Leaderboard => _leaderboard;
 
-		public GCU3TimeScoreModule(RaceMode raceMode) : base(raceMode)
+		public GCU3TimeScoreModule(Drasario.Racing.Game.RaceMode raceMode) : base(raceMode)
 		{
 			_raceMode = raceMode;
 			_raceMode.RaceStarted += OnRaceStarted;
@@ -111,7 +111,7 @@ namespace Drasario.GCU3
 				return;
 			}
 
-			var firstRacer = _racersManagementModule.GetFirstRacer();
+			var firstRacer = _racersManagementModule.GetFirstRacer(Drasario.Racing.Actor.VehicleActor.ActorType.RacePlayer);
 			// The first racer from the management module is treated as the hero.
 			_heroId = firstRacer.Id;
 		}

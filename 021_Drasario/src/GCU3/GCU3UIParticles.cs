@@ -28,7 +28,7 @@ namespace Drasario.GCU3
         private static readonly string _CameraGameObjectName = "UIParticlesCamera";
         private static readonly Type[] _CameraComponents =
         {
-            typeof(Camera),
+            typeof(UnityEngine.Camera),
             typeof(DrasarioSRPCamera)
         };
 
@@ -126,7 +126,7 @@ namespace Drasario.GCU3
             _cameraNode.hideFlags = HideFlags.DontSave;
             _cameraNode.layer = layer;
 
-            var cam = _cameraNode.GetComponent<Camera>();
+            var cam = _cameraNode.GetComponent<UnityEngine.Camera>();
             cam.targetTexture = _renderTexture;
             cam.clearFlags = CameraClearFlags.SolidColor;
             // A transparent clear lets the RawImage blend the particles over the UI behind it.

@@ -36,7 +36,7 @@ namespace Drasario.GCU3
 			var gameMode = GameModeManager.Instance.CurrentGameMode;
 			// A mode that has already started is copied from at once; otherwise the copy waits for
 			// GameModeStarted and then unsubscribes.
-			if (gameMode != null && gameMode.CurrentState == IGameMode.State.Started)
+			if (gameMode != null && gameMode.CurrentState == IGameMode.State.Active)
 			{
 				TryTransformCopy();
 			}

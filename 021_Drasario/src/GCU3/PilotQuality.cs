@@ -7,7 +7,7 @@ namespace Drasario.GCU3
     /// <summary>
     /// Quality settings that choose how the pilot model is rendered inside the car.
     /// </summary>
-    public sealed class PilotQuality : Quality
+    public sealed class PilotQuality : Drasario.Common.Quality.Quality
     {
         public enum PilotQualityMode
         {

@@ -11,7 +11,7 @@ namespace Drasario.GCU3
     public class WallImpactActorModule : IActorModule
     {
         private Entity _entity;
-        private RaceMode _raceMode;
+        private Drasario.Racing.Game.RaceMode _raceMode;
 
         public void Activate()
         {
@@ -32,7 +32,7 @@ namespace Drasario.GCU3
         public void OnModuleAttached()
         {
             var world = BaseSceneSingleton<CommonDOTSManager, SingletonNotAutoCreatable>.Instance.GetMainWorld();
-            _raceMode = BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as RaceMode;
+            _raceMode = BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
 
             if (_raceMode != null)
             {

@@ -21,6 +21,7 @@ namespace Drasario.GCU3.Activity
     [SerializeField] private string _storyActivityId= "StoryMode";
 
     private GCU3SaveBootStep _saveStep;
+    private GCU3StoryProgressionSaveModule _storySaveModule;
     private GCU3StoryProgressionSaveData _storySaveData;
     private Queue<EventRequest> _requestsQueue;
     private Task _currentTask;

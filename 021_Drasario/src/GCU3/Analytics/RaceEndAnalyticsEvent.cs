@@ -151,7 +151,7 @@ namespace Drasario.GCU3.Analytics
         {
             _giveUp = gaveUp;
 
-            IRacer racer = _raceMode.RacersManagementModule.GetFirstRacer(ActorType.Player);
+            IRacer racer = _raceMode.RacersManagementModule.GetFirstRacer(ActorType.RacePlayer);
             VehicleActor playerActor = racer.VehicleActor as VehicleActor;
             CinemachineRacingCamera racingCamera = racer.View.RacingCamera as CinemachineRacingCamera;
             var device = InputManager.Instance.MainDevice;

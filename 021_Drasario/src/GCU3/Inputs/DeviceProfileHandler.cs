@@ -52,6 +52,7 @@ namespace Drasario.GCU3.Inputs
         [SerializeField] private string VehicleJoyConProfileActionMap = "VehicleGamepadProfile_joycon";
 
         
+        private GCU3OptionsSaveModule _optionsSaveModule = null;
         private GCU3OptionsSaveData _optionsSaveData = null;
 
         /// <summary>

@@ -33,6 +33,6 @@ namespace Drasario.GCU3.Platforms
 		}
 		
 		private static bool IsEnvironmentVariableEnabled(string variableName)
-		=> Environment.GetEnvironmentVariable(variableName) == ENABLED_ENVIRONMENT_VALUE;
+		=> System.Environment.GetEnvironmentVariable(variableName) == ENABLED_ENVIRONMENT_VALUE;
 	}
 }

@@ -331,7 +331,7 @@ namespace Drasario.GCU3.Input.PlayerDevice
             }
 
             Core.Game.GameModeManager gameModeManager = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance;
-            if (gameModeManager.CurrentGameMode == false || gameModeManager.CurrentGameMode.CurrentState != Core.Game.IGameMode.State.RUNNING)
+            if (gameModeManager.CurrentGameMode == false || gameModeManager.CurrentGameMode.CurrentState != Core.Game.IGameMode.State.Active)
             {
                 return false;
             }

@@ -69,7 +69,7 @@ namespace Drasario.GCU3.Input.PlayerDevice
             }
 
             Core.Game.GameModeManager gameModeManager = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance;
-            if (gameModeManager.CurrentGameMode == false || gameModeManager.CurrentGameMode.CurrentState != Core.Game.IGameMode.State.RUNNING)
+            if (gameModeManager.CurrentGameMode == false || gameModeManager.CurrentGameMode.CurrentState != Core.Game.IGameMode.State.Active)
             {
                 return false;
             }
@@ -174,7 +174,7 @@ namespace Drasario.GCU3.Input.PlayerDevice
                 PlayerInput player = PlayerInput.GetPlayerByIndex(0);
                 InputUser.PerformPairingWithDevice(device, player.user, InputUserPairingOptions.None);
 
-                Drasario.Common.IDrasarioLogger.Log<Drasario.GCU3Tags.Input>($"Device paired back: {device}");
+                Drasario.Common.IDrasarioLogger.Log<Drasario.GCU3.GCU3Tags.Input>($"Device paired back: {device}");
             }
 
             base.OnActiveDeviceReconnected(device);
