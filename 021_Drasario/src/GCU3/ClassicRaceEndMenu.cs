@@ -78,7 +78,7 @@ namespace Drasario.GCU3
         /// Allows down and cancel actions but turns off back and menu use. The mouse is always
         /// displayed.
         /// </summary>
-        public ClassicRaceEndMenuContext(ClassicRaceEndMenu handler, MenuContext ownerContext = null) : base(handler: handler, ownerContext, ActionFlags.AllowDown | ActionFlags.AllowCancel)
+        public ClassicRaceEndMenuContext(ClassicRaceEndMenu handler, MenuContext ownerContext = null) : base(handler: handler, ownerContext, ActionFlags.UseDirectionDown | ActionFlags.UseBack)
         {
             IsUsingBack = false;
             IsUsingMenu = false;

@@ -41,5 +41,10 @@ namespace Drasario.GCU3
         public int CounterDelay => _counterDelay;
         public int TotalLife => _totalLife;
         public UniqueId IaVehiclePresetBankId => _iaVehiclePresetBankId;
+
+        /// <summary>
+        /// A copy with the same delay, life and vehicle bank; the traffic setup is shared.
+        /// </summary>
+        public override IRaceModeSetup Clone() => (DuelRaceModeSetup)MemberwiseClone();
     }
 }

@@ -58,7 +58,7 @@ namespace Drasario.GCU3
 
         private void StartTrackStreaming()
         {
-            if (_gameMode.TryGetFirstModuleOfType(out ITrackManagementModule trackManager) == false
+            if (GameMode.TryGetFirstModuleOfType(out ITrackManagementModule trackManager) == false
                 || !(trackManager is GCU3TrackManagementModule gcu3TMM))
             {
                 // Without a GCU3TrackManagementModule there is nothing to stream, so the state
@@ -87,7 +87,7 @@ namespace Drasario.GCU3
 
         private void OnTrackStreamingFinished()
         {
-            if (_gameMode.TryGetFirstModuleOfType(out ITrackManagementModule trackManager))
+            if (GameMode.TryGetFirstModuleOfType(out ITrackManagementModule trackManager))
             {
                 if (trackManager is GCU3TrackManagementModule gcu3TMM)
                 {

@@ -1,5 +1,6 @@
 using System;
 
+using Drasario.Common;
 using Drasario.Core;
 using Drasario.GCU3.Catalogs;
 

@@ -1,5 +1,6 @@
 using Drasario.Common;
 using Drasario.Racing.Racer;
+using Drasario.GCU3.Race;
 using UnityEngine;
 using Logger = Drasario.Common.Logger;
 

@@ -335,7 +335,7 @@ namespace Drasario.GCU3.Audio
             catch (EventNotFoundException e)
             {
                 IDrasarioLogger.LogError<GCU3Tags.Audio>(
-                    tag: this.GetType().Name,
+                    context: this.GetType().Name,
                     $"Exception during CreateInstance for event {eventGUID}: {e.Message}"
                 );
                 return RESULT.ERR_EVENT_NOTFOUND;
@@ -343,7 +343,7 @@ namespace Drasario.GCU3.Audio
             catch (System.Exception e)
             {
                 IDrasarioLogger.LogError<GCU3Tags.Audio>(
-                    tag: this.GetType().Name,
+                    context: this.GetType().Name,
                     $"Exception during CreateInstance for event {eventGUID}: {e.Message}"
                 );
                 return RESULT.ERR_INTERNAL;

@@ -21,7 +21,7 @@ namespace Drasario.GCU3.Audio
         {
             // Resolved once when the event is created; if the FMOD event has no "velocity"
             // parameter this fails.
-            return EventHandler.TryGetParameterDescription(VELOCITY_PARAMETER_NAME, ref _velocityAeroParameter);
+            return EventHandler.TryGetParameterDescription(VELOCITY_PARAMETER_NAME, out _velocityAeroParameter);
         }
 
         #endregion

@@ -20,7 +20,7 @@ namespace Drasario.GCU3.Audio
         protected override bool CheckParameters()
         {
             // The engine event must expose a parameter with this exact name, or creating it fails.
-            return EventHandler.TryGetParameterDescription(VELOCITY_PARAMETER_NAME, ref _velocityEngineParameter);
+            return EventHandler.TryGetParameterDescription(VELOCITY_PARAMETER_NAME, out _velocityEngineParameter);
         }
 
         #endregion

@@ -24,8 +24,8 @@ namespace Drasario.GCU3.Audio
         {
             // Both parameters must exist; the ground material is not looked up when the velocity
             // lookup fails.
-            return EventHandler.TryGetParameterDescription(VELOCITY_PARAMETER_NAME, ref _velocityRollingParameter) &&
-                   EventHandler.TryGetParameterDescription(GROUND_MATERIAL_PARAMETER_NAME, ref _groundMaterialRollingParameter);
+            return EventHandler.TryGetParameterDescription(VELOCITY_PARAMETER_NAME, out _velocityRollingParameter) &&
+                   EventHandler.TryGetParameterDescription(GROUND_MATERIAL_PARAMETER_NAME, out _groundMaterialRollingParameter);
         }
 
         #endregion

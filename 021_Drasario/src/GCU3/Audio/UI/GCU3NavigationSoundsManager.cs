@@ -21,11 +21,11 @@ namespace Drasario.GCU3.Audio.UI
         [SerializeField]
         private UISoundAction _submitSoundAction;
         [SerializeField]
-        private UISoundAction _hoverSoundAction = UISoundAction.Selection;
+        private UISoundAction _hoverSoundAction = UISoundAction.Hover;
         [SerializeField]
         private UISoundAction _pressSoundAction;
         [SerializeField]
-        private UISoundAction _cancelSoundAction = UISoundAction.Cancel;
+        private UISoundAction _cancelSoundAction = UISoundAction.Back;
 
         private InputSystemCustomUIInputModule _inputModule;
         private Selectable _lastSelectable;
@@ -156,7 +156,7 @@ namespace Drasario.GCU3.Audio.UI
         }
 
         /// <summary>
-        /// Each handler is hooked only when its action is not NoSound. Since the fields are read
+        /// Each handler is hooked only when its action is not None. Since the fields are read
         /// once here, later changes to them have no effect.
         /// </summary>
         private void InitializeEvents()
@@ -168,20 +168,20 @@ namespace Drasario.GCU3.Audio.UI
                 return;
             }
 
-            if (_hoverSoundAction != UISoundAction.NoSound)
+            if (_hoverSoundAction != UISoundAction.None)
             {
                 _inputModule.PointedGameObjectChanged += OnPointedGameObjectChangedEvent;
             }
-            if (_navigationSoundAction != UISoundAction.NoSound)
+            if (_navigationSoundAction != UISoundAction.None)
             {
                 _inputModule.SelectableChanged += OnMovedOnNewSelectable;
             }
-            if (_submitSoundAction != UISoundAction.NoSound)
+            if (_submitSoundAction != UISoundAction.None)
             {
                 _submitInputAction = _inputModule.submit.action;
                 _submitInputAction.performed += OnSubmitPerformed;
             }
-            if (_cancelSoundAction != UISoundAction.NoSound && MenuContextManager.HasInstance)
+            if (_cancelSoundAction != UISoundAction.None && MenuContextManager.HasInstance)
             {
                 MenuContextManager.Instance.ContextCancelled += OnMenuContextCancelled;
             }

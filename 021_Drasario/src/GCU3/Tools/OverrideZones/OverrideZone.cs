@@ -1,5 +1,6 @@
 using Drasario.Common;
 using Drasario.GCU3.BiomeLibraries;
+using Drasario.GCU3.Extensions;
 using Drasario.GCU3.RoadPresets;
 using Drasario.Terrain;
 using System.Collections.Generic;
