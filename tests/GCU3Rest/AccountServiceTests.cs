@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Drasario.GCU3.Network;
+using Xunit;
+
+namespace Drasario.Tests.GCU3Rest
+{
+    // The account service is reached on this machine only: each test answers from a listener on a free local port
+    // and points the service's host setting (UrlPaths.DORVOLIA_DOMAIN_NAME) at it.
+    [Collection("Engine")]
+    public class AccountServiceTests
+    {
+        sealed class LocalServer : IDisposable
+        {
+            readonly HttpListener _listener = new HttpListener();
+            public string Path, Method, Body, ApiKey;
+            public readonly string Url;
+
+            public LocalServer(int status, string reply)
+            {
+                int port = FreePort();
+                Url = $"http://127.0.0.1:{port}";
+                _listener.Prefixes.Add(Url + "/");
+                _listener.Start();
+                _ = Task.Run(async () =>
+                {
+                    var context = await _listener.GetContextAsync();
+                    Path = context.Request.Url.PathAndQuery;
+                    Method = context.Request.HttpMethod;
+                    ApiKey = context.Request.Headers["X-Api-Key"];
+                    using (var reader = new StreamReader(context.Request.InputStream)) Body = reader.ReadToEnd();
+                    var bytes = Encoding.UTF8.GetBytes(reply);
+                    context.Response.StatusCode = status;
+                    context.Response.ContentType = "application/json";
+                    await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                });
+                UrlPaths.DORVOLIA_DOMAIN_NAME = Url;
+            }
+
+            public void Dispose() => _listener.Close();
+        }
+
+        static int FreePort()
+        {
+            var socket = new TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            int port = ((IPEndPoint)socket.LocalEndpoint).Port;
+            socket.Stop();
+            return port;
+        }
+
+        static async Task<T> Within<T>(Task<T> task)
+        {
+            var finished = await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(20)));
+            Assert.Same(task, finished);
+            return await task;
+        }
+
+        [Fact]
+        public void The_account_service_host_is_this_machine()
+        {
+            Assert.Equal("127.0.0.1", new Uri(UrlPaths.DORVOLIA_BASE_PATH).Host);
+        }
+
+        [Fact]
+        public async Task Token_check_posts_the_token_and_reads_the_account_details()
+        {
+            using var server = new LocalServer(200, "{\"success\":true,\"data\":{\"is_active\":true,\"username\":\"pilot\"}}");
+
+            var response = await Within(DorvoliaService.Instance.TokenInfo("abc"));
+
+            Assert.True(response.IsSuccess);
+            Assert.True(response.Response.data.is_active);
+            Assert.Equal("pilot", response.Response.data.username);
+            Assert.Equal("/v2/auth/validateToken", server.Path);
+            Assert.Equal("POST", server.Method);
+            Assert.Contains("\"token\":\"abc\"", server.Body);
+            Assert.False(string.IsNullOrEmpty(server.ApiKey));
+        }
+
+        [Fact]
+        public async Task Refused_sign_in_reads_the_reason_code()
+        {
+            using var server = new LocalServer(401, "{\"success\":false,\"message\":{\"code\":\"invalid_credentials\",\"reason\":\"Wrong password\"}}");
+
+            var response = await Within(DorvoliaService.Instance.AuthenticateUser(new AuthenticateRequestDTO { email = "a@b.c", password = "x" }));
+
+            Assert.False(response.IsSuccess);
+            Assert.False(response.IsNetworkError);
+            Assert.Equal(AuthenticateRequest.AuthenticateUserError.INVALID_CREDENTIALS, response.FunctionalErrorCode);
+            Assert.Equal("/v2/user/authenticate", server.Path);
+        }
+
+        [Fact]
+        public async Task Email_availability_escapes_the_address_in_the_query()
+        {
+            using var server = new LocalServer(200, "{\"success\":true,\"data\":true}");
+
+            var response = await Within(DorvoliaService.Instance.IsEmailAvailable("a+b@c.d"));
+
+            Assert.True(response.IsSuccess);
+            Assert.True(response.Response.data);
+            Assert.Equal("/v2/user/isEmailAvailable?email=a%2bb%40c.d", server.Path.ToLowerInvariant());
+        }
+
+        [Fact]
+        public async Task Password_refusal_gives_the_failed_rule_and_its_reason()
+        {
+            using var server = new LocalServer(400, "{\"success\":false,\"message\":{\"codes\":[\"password_too_short\"],\"reasons\":[\"At least 8 characters\"]}}");
+
+            var response = await Within(DorvoliaService.Instance.ValidatePasswordRequirements(new ValidatePasswordRequirementsRequestDTO { password = "x" }));
+
+            Assert.False(response.IsSuccess);
+            Assert.Equal(ValidatePasswordRequirementsRequest.ValidatePasswordRequirementsError.PASSWORD_TOO_SHORT, response.FunctionalErrorCode);
+            Assert.Equal(new[] { "At least 8 characters" }, response.Response.Reasons);
+        }
+
+        [Fact]
+        public async Task No_server_is_a_network_error()
+        {
+            UrlPaths.DORVOLIA_DOMAIN_NAME = $"http://127.0.0.1:{FreePort()}";
+
+            var response = await Within(DorvoliaService.Instance.IsAccountConfirmed("a@b.c"));
+
+            Assert.True(response.IsNetworkError);
+            Assert.False(response.IsSuccess);
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using Drasario.GCU3.Inputs;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace Drasario.Tests.GCU3Rest
+{
+    [Collection("Engine")]
+    public class InputActionsTests
+    {
+        [Fact]
+        public void Wrapper_holds_every_profile_map_and_finds_actions_by_path()
+        {
+            using var actions = new GCU3InputActions();
+
+            foreach (var map in new[] { "VehicleProfile_default", "VehicleRacingWheelProfile", "VehicleGamepadProfile_1",
+                         "VehicleGamepadProfile_5", "VehicleGamepadProfile_joycon", "UI" })
+                Assert.NotNull(actions.asset.FindActionMap(map));
+            Assert.Same(actions.UI.Submit, actions.FindAction("UI/Submit"));
+            Assert.Equal(InputActionType.Value, actions.FindAction("VehicleGamepadProfile_2/Steering").type);
+            Assert.True(actions.Contains(actions.UI.Cancel));
+        }
+
+        [Fact]
+        public void UI_map_enables_and_disables_through_the_wrapper()
+        {
+            using var actions = new GCU3InputActions();
+
+            actions.UI.Enable();
+            Assert.True(actions.UI.enabled);
+            Assert.True(actions.UI.Submit.enabled);
+            Assert.False(actions.asset.FindActionMap("VehicleProfile_default").enabled);
+
+            actions.Disable();
+            Assert.False(actions.UI.enabled);
+        }
+    }
+}
