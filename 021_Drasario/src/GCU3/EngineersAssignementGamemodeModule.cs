@@ -91,7 +91,7 @@ namespace Drasario.GCU3
                 return;
                 
             }
-            if (!CountryCatalog.TryRetrieveDescription(ref _countryId, out CountryDescription _))
+            if (!CountryCatalog.TryRetrieveDescription(in _countryId, out CountryDescription _))
             {
                 IDrasarioLogger.LogError<GCU3Tags.Passives>($"There is no CountryDescription associated with this id [{_countryId}] !");
                 return;

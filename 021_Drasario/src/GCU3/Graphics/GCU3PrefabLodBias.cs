@@ -150,7 +150,7 @@ namespace Drasario.GCU3.Graphics
                 ClusterInstancingPrefabConfiguration config;
                 _loader.GetConfiguration(out configuration, out instanceData, out config);
 
-                if (ClusterInstancingBigFile.TryGetLoadedData(ref configuration.clusterBigFile, out data, out desc))
+                if (ClusterInstancingBigFile.TryGetLoadedData(configuration.clusterBigFile, out data, out desc))
                 {
                     var scratch = new NativeArray<uint>(desc.lodGroupCount, Allocator.Temp, NativeArrayOptions.UninitializedMemory);
                     // The memory is uninitialized, so it is zeroed first. Groups not listed then

@@ -63,10 +63,10 @@ namespace Drasario.GCU3.Graphics
 
         protected override bool ExecuteInternal(ref ScriptableRenderContext context, ref GraphicsCullingParams cullingParams, in CommandBufferDataPool commandBufferDataPool, ref GraphicsModuleParams moduleParams, GraphicsData[] inputs, ref GraphicsData[] outputs)
         {
-            var cbufferdata = GetCommandBuffer(ref moduleParams, ref inputs[2]);
-            var cbuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, ref cbufferdata);
+            var cbufferdata = GetCommandBuffer(moduleParams, inputs[2]);
+            var cbuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, cbufferdata);
 
-            var cullingResultsIndex = GetData<int>(ref moduleParams, ref inputs[0]);
+            var cullingResultsIndex = GetData<int>(moduleParams, inputs[0]);
 
             // -1 means there are no culling results for this view, so the frame is treated as
             // done.
@@ -77,7 +77,7 @@ namespace Drasario.GCU3.Graphics
                 return true;
 
             // Get data from cluster sort
-            var graphicsBuffer = GetManagedData<GraphicsBuffer>(ref moduleParams, ref inputs[1]);
+            var graphicsBuffer = GetManagedData<GraphicsBuffer>(moduleParams, inputs[1]);
             // Returning false asks the graph to run this module again next frame.
             if (graphicsBuffer == null)
             {
@@ -145,10 +145,10 @@ namespace Drasario.GCU3.Graphics
         protected override void GetInputTypesInternal(ref NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count)
         {
             // Culling
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.Int32, false); // Culling Results
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.SignedInteger, false); // Culling Results
 
             // Sorted clusters
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.ManagedReference, true); // ClusterSortedEntries
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.Custom, true); // ClusterSortedEntries
 
             // Command buffer
             graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true); // Command buffer

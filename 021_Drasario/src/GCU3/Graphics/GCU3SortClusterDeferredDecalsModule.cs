@@ -53,16 +53,16 @@ namespace Drasario.GCU3.Graphics
         protected override bool ByPassInternal(ref ScriptableRenderContext context, in CommandBufferDataPool commandBufferDataPool, ref GraphicsModuleParams moduleParams, GraphicsData[] inputs, ref GraphicsData[] outputs)
         {
           
-            outputs[0] = new GraphicsData(GraphicsDataType.ManagedReference);
+            outputs[0] = new GraphicsData(GraphicsDataType.Custom);
             return base.ByPassInternal(ref context, in commandBufferDataPool, ref moduleParams, inputs, ref outputs);
         }
 
         protected override bool ExecuteInternal(ref ScriptableRenderContext context, ref GraphicsCullingParams cullingParams, in CommandBufferDataPool commandBufferDataPool, ref GraphicsModuleParams moduleParams, GraphicsData[] inputs, ref GraphicsData[] outputs)
         {
-            var cbufferdata = GetCommandBuffer(ref moduleParams, ref inputs[1]);
-            var cbuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, ref cbufferdata);
+            var cbufferdata = GetCommandBuffer(moduleParams, inputs[1]);
+            var cbuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, cbufferdata);
 
-            var cullingResultsIndex = GetData<int>(ref moduleParams, ref inputs[0]);
+            var cullingResultsIndex = GetData<int>(moduleParams, inputs[0]);
 
             if (cullingResultsIndex == -1)
                 return true;
@@ -77,7 +77,7 @@ namespace Drasario.GCU3.Graphics
             ref readonly var component = ref ClusterInstancing.component;
             var passArray = clusterCullingResults.useVisibility ? component.visibilityShaders : component.shaders;
 
-            var instances = ClusterInstanceStreamerCPU.GetUnityVideoBuffer(ref ClusterInstancing.instanceStreamer.system);
+            var instances = ClusterInstanceStreamerCPU.GetUnityVideoBuffer(ClusterInstancing.instanceStreamer.system);
 
             var count = passArray.Length;
 
@@ -106,7 +106,7 @@ namespace Drasario.GCU3.Graphics
                         projMatrix = clusterCullingResults.camera.projectionMatrix
                     };
 
-                    final = ClusterInstancingTransparencySorting.Execute(ref ClusterInstancing.sortTransparency, cbuffer, ref sortTransparencyInputData);
+                    final = ClusterInstancingTransparencySorting.Execute(ref ClusterInstancing.sortTransparency, cbuffer, sortTransparencyInputData);
                     // Only one decal material is sorted, and it must be the same one the render
                     // module draws.
                     break;
@@ -115,11 +115,11 @@ namespace Drasario.GCU3.Graphics
 
             if (final == null)
             {
-                outputs[0] = new GraphicsData(GraphicsDataType.ManagedReference);
+                outputs[0] = new GraphicsData(GraphicsDataType.Custom);
             }
             else
             {
-                outputs[0] = CreateData(ref moduleParams, final);
+                outputs[0] = CreateData(moduleParams, final);
             }
 
 
@@ -130,7 +130,7 @@ namespace Drasario.GCU3.Graphics
         protected override void GetInputTypesInternal(ref NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count)
         {
             // Culling
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.Int32, false); // Culling Results
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.SignedInteger, false); // Culling Results
 
             // Command buffer
             graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true); // Command buffer
@@ -138,7 +138,7 @@ namespace Drasario.GCU3.Graphics
 
         protected override void GetOutputTypesInternal(ref NativeArray<GraphicsDataType> graphicsDataTypes, ref int count)
         {
-            graphicsDataTypes[count++] = GraphicsDataType.ManagedReference;
+            graphicsDataTypes[count++] = GraphicsDataType.Custom;
         }
     }
 }

@@ -109,7 +109,7 @@ namespace Drasario.GCU3.Graphics
                 {
                     // Passed by ref, so the manager sees the serialized seed element itself rather
                     // than a copy.
-                    _lightHandles[lp] = GraphicsObjectManager<LightsManager, LightData, DrasarioLight>.Register(ref _lightSpawnSeeds[lp]);
+                    _lightHandles[lp] = GraphicsObjectManager<LightsManager, LightData, DrasarioLight>.Register(_lightSpawnSeeds[lp]);
                 }
             }
         }
@@ -177,7 +177,7 @@ namespace Drasario.GCU3.Graphics
                                 ref var textureData = ref root.texturesData[(int)index];
                                 asyncInfo.hash = textureHash;
                                 asyncInfo.description = textureData.description;
-                                asyncInfo.fileHandle = TextureCubeBigFile.GetFileHandle(ref climateData.reflectionProbesBigFile, TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse, index, ref asyncInfo.fileOffset);
+                                asyncInfo.fileHandle = TextureCubeBigFile.GetFileHandle(ref climateData.reflectionProbesBigFile, TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse, index, out asyncInfo.fileOffset);
                                 // The file is closed after the read only for the Default big file
                                 // type.
                                 asyncInfo.closeFile = TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse == StreamingPreferencesSettings.BigFileType.Default;
@@ -187,7 +187,7 @@ namespace Drasario.GCU3.Graphics
                             }
                         }
 
-                        _reflectionProbeHandles[rp] = GraphicsObjectManager<ReflectionProbesManager, ReflectionProbeData, DrasarioReflectionProbe>.Register(ref climateData.reflectionProbesSpawnSeeds[rp].data);
+                        _reflectionProbeHandles[rp] = GraphicsObjectManager<ReflectionProbesManager, ReflectionProbeData, DrasarioReflectionProbe>.Register(climateData.reflectionProbesSpawnSeeds[rp].data);
                     }
                 }
 

@@ -152,23 +152,23 @@ namespace Drasario.GCU3.Graphics
             // outputs are marked invalid so readers can test for that.
             if (quality == null || quality.RayMarcherQuality.enabled == false)
             {
-                outputs[0] = CreateData(ref moduleParams, RenderTextureData.Invalid);
-                outputs[1] = CreateData(ref moduleParams, RenderTextureData.Invalid);
+                outputs[0] = CreateData(moduleParams, RenderTextureData.Invalid);
+                outputs[1] = CreateData(moduleParams, RenderTextureData.Invalid);
                 return true;
             }
 
             // Slots 0..8 follow the order in GetInputTypesInternal; an invalid slot becomes
             // Invalid, null, or a command buffer with index -1, which the In module treats as
             // absent.
-            _inModuleData.rtDepth = inputs[0].valid ? GetData<RenderTextureData>(ref moduleParams, ref inputs[0]) : RenderTextureData.Invalid;
-            _inModuleData.rtPreviousColor = inputs[1].valid ? GetData<RenderTextureData>(ref moduleParams, ref inputs[1]) : RenderTextureData.Invalid;
-            _inModuleData.rtHiZ = inputs[2].valid ? GetData<RenderTextureData>(ref moduleParams, ref inputs[2]) : RenderTextureData.Invalid;
-            _inModuleData.rtNormal = inputs[3].valid ? GetData<RenderTextureData>(ref moduleParams, ref inputs[3]) : RenderTextureData.Invalid;
-            _inModuleData.rtMaterial = inputs[4].valid ? GetData<RenderTextureData>(ref moduleParams, ref inputs[4]) : RenderTextureData.Invalid;
-            _inModuleData.rtMotionVectors = inputs[5].valid ? GetData<RenderTextureData>(ref moduleParams, ref inputs[5]) : RenderTextureData.Invalid;
-            _inModuleData.exposure = inputs[6].valid ? GetManagedData<GraphicsBuffer>(ref moduleParams, ref inputs[6]) : null;
-            _inModuleData.waterCullingResult = inputs[7].valid ? GetManagedData<Water.WaterCullingResult>(ref moduleParams, ref inputs[7]) : null;
-            _inModuleData.cmdBufferData = inputs[8].valid ? GetCommandBuffer(ref moduleParams, ref inputs[8])  : new CommandBufferData() {index = -1};
+            _inModuleData.rtDepth = inputs[0].valid ? GetData<RenderTextureData>(moduleParams, inputs[0]) : RenderTextureData.Invalid;
+            _inModuleData.rtPreviousColor = inputs[1].valid ? GetData<RenderTextureData>(moduleParams, inputs[1]) : RenderTextureData.Invalid;
+            _inModuleData.rtHiZ = inputs[2].valid ? GetData<RenderTextureData>(moduleParams, inputs[2]) : RenderTextureData.Invalid;
+            _inModuleData.rtNormal = inputs[3].valid ? GetData<RenderTextureData>(moduleParams, inputs[3]) : RenderTextureData.Invalid;
+            _inModuleData.rtMaterial = inputs[4].valid ? GetData<RenderTextureData>(moduleParams, inputs[4]) : RenderTextureData.Invalid;
+            _inModuleData.rtMotionVectors = inputs[5].valid ? GetData<RenderTextureData>(moduleParams, inputs[5]) : RenderTextureData.Invalid;
+            _inModuleData.exposure = inputs[6].valid ? GetManagedData<GraphicsBuffer>(moduleParams, inputs[6]) : null;
+            _inModuleData.waterCullingResult = inputs[7].valid ? GetManagedData<Water.WaterCullingResult>(moduleParams, inputs[7]) : null;
+            _inModuleData.cmdBufferData = inputs[8].valid ? GetCommandBuffer(moduleParams, inputs[8])  : new CommandBufferData() {index = -1};
             
             // Works on a copy so the inner graph uses its own data buffer and the caller's pointer
             // is left unchanged.
@@ -194,8 +194,8 @@ namespace Drasario.GCU3.Graphics
 
             // Reads textures the Out module filled during this Execute, so these lines must stay
             // after it.
-            outputs[0] = CreateData(ref moduleParams, outModule.reflectionsRT);
-            outputs[1] = CreateData(ref moduleParams, outModule.reflectionsValidityRT);
+            outputs[0] = CreateData(moduleParams, outModule.reflectionsRT);
+            outputs[1] = CreateData(moduleParams, outModule.reflectionsValidityRT);
 
             return true;
         }
@@ -210,7 +210,7 @@ namespace Drasario.GCU3.Graphics
             graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false); // normal
             graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false); // material
             graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false); // motion vectors
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.Managed, true); // exposure
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.Custom, true); // exposure
             graphicsDataDescriptions[count++] = new GraphicsDataDescription(true); // water culling result (can be null)
             graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true); // sequencing command buffer
         }

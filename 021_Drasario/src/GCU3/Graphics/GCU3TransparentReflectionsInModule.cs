@@ -49,20 +49,20 @@ namespace Drasario.GCU3.Graphics
         {
             // A missing value yields an empty GraphicsData of the declared type, so later nodes
             // see a typed slot that is not valid.
-            outputs[0] = embeddedInputs.rtDepth.IsValid ? CreateData(ref moduleParams, embeddedInputs.rtDepth) : new GraphicsData(GraphicsDataType.RenderTexture);
-            outputs[1] = embeddedInputs.rtPreviousColor.IsValid ? CreateData(ref moduleParams, embeddedInputs.rtPreviousColor) : new GraphicsData(GraphicsDataType.RenderTexture);
-            outputs[2] = embeddedInputs.rtHiZ.IsValid ? CreateData(ref moduleParams, embeddedInputs.rtHiZ) : new GraphicsData(GraphicsDataType.RenderTexture);
-            outputs[3] = embeddedInputs.rtNormal.IsValid ? CreateData(ref moduleParams, embeddedInputs.rtNormal) : new GraphicsData(GraphicsDataType.RenderTexture);
-            outputs[4] = embeddedInputs.rtMaterial.IsValid ? CreateData(ref moduleParams, embeddedInputs.rtMaterial) : new GraphicsData(GraphicsDataType.RenderTexture);
-            outputs[5] = embeddedInputs.rtMotionVectors.IsValid ? CreateData(ref moduleParams, embeddedInputs.rtMotionVectors) : new GraphicsData(GraphicsDataType.RenderTexture);
+            outputs[0] = embeddedInputs.rtDepth.IsValid ? CreateData(moduleParams, embeddedInputs.rtDepth) : new GraphicsData(GraphicsDataType.RenderTexture);
+            outputs[1] = embeddedInputs.rtPreviousColor.IsValid ? CreateData(moduleParams, embeddedInputs.rtPreviousColor) : new GraphicsData(GraphicsDataType.RenderTexture);
+            outputs[2] = embeddedInputs.rtHiZ.IsValid ? CreateData(moduleParams, embeddedInputs.rtHiZ) : new GraphicsData(GraphicsDataType.RenderTexture);
+            outputs[3] = embeddedInputs.rtNormal.IsValid ? CreateData(moduleParams, embeddedInputs.rtNormal) : new GraphicsData(GraphicsDataType.RenderTexture);
+            outputs[4] = embeddedInputs.rtMaterial.IsValid ? CreateData(moduleParams, embeddedInputs.rtMaterial) : new GraphicsData(GraphicsDataType.RenderTexture);
+            outputs[5] = embeddedInputs.rtMotionVectors.IsValid ? CreateData(moduleParams, embeddedInputs.rtMotionVectors) : new GraphicsData(GraphicsDataType.RenderTexture);
             // An absent exposure still has isManaged set, so its slot stays like a present managed
             // value.
-            outputs[6] = embeddedInputs.exposure != null ? CreateData(ref moduleParams, embeddedInputs.exposure) : new GraphicsData(GraphicsDataType.Managed) {isManaged = true};
+            outputs[6] = embeddedInputs.exposure != null ? CreateData(moduleParams, embeddedInputs.exposure) : new GraphicsData(GraphicsDataType.Custom) {isManaged = true};
             // Water is passed as a boxed object in a Data slot; the empty slot's stride equals a
             // GCHandle so its layout matches a filled slot.
-            outputs[7] = embeddedInputs.waterCullingResult != null ? CreateData(ref moduleParams, (object)embeddedInputs.waterCullingResult) : new GraphicsData(GraphicsDataType.Data) { stride = UnsafeUtility.SizeOf<GCHandle>() };
+            outputs[7] = embeddedInputs.waterCullingResult != null ? CreateData(moduleParams, (object)embeddedInputs.waterCullingResult) : new GraphicsData(GraphicsDataType.Custom) { stride = UnsafeUtility.SizeOf<GCHandle>() };
             // Index -1 is the Embed module's marker for no sequencing command buffer.
-            outputs[8] = embeddedInputs.cmdBufferData.index != -1 ? CreateData(ref moduleParams, embeddedInputs.cmdBufferData) : new GraphicsData(GraphicsDataType.CommandBuffer);
+            outputs[8] = embeddedInputs.cmdBufferData.index != -1 ? CreateData(moduleParams, embeddedInputs.cmdBufferData) : new GraphicsData(GraphicsDataType.CommandBuffer);
             return true;
         }
 
@@ -78,8 +78,8 @@ namespace Drasario.GCU3.Graphics
             graphicsDataTypes[count++] = GraphicsDataType.RenderTexture; // normal
             graphicsDataTypes[count++] = GraphicsDataType.RenderTexture; // material
             graphicsDataTypes[count++] = GraphicsDataType.RenderTexture; // motion vectors
-            graphicsDataTypes[count++] = GraphicsDataType.Managed; // exposure
-            graphicsDataTypes[count++] = GraphicsDataType.Data; // water culling result
+            graphicsDataTypes[count++] = GraphicsDataType.Custom; // exposure
+            graphicsDataTypes[count++] = GraphicsDataType.Custom; // water culling result
             graphicsDataTypes[count++] = GraphicsDataType.CommandBuffer; // sequencing command buffer
         }
     }

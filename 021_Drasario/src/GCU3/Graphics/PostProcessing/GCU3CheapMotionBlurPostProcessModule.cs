@@ -108,9 +108,9 @@ namespace Drasario.GCU3.Graphics.PostProcessing
         /// <inheritdoc/>
         protected override bool ExecuteInternal(ref ScriptableRenderContext context, ref GraphicsCullingParams cullingParams, in CommandBufferDataPool commandBufferDataPool, ref GraphicsModuleParams moduleParams, GraphicsData[] inputs, ref GraphicsData[] outputs)
         {
-            var sourceRTData = GetData<RenderTextureData>(ref moduleParams, ref inputs[0]);
-            var motionRTData = GetData<RenderTextureData>(ref moduleParams, ref inputs[1]);
-            var maskRTData = GetData<RenderTextureData>(ref moduleParams, ref inputs[2]);
+            var sourceRTData = GetData<RenderTextureData>(moduleParams, inputs[0]);
+            var motionRTData = GetData<RenderTextureData>(moduleParams, inputs[1]);
+            var maskRTData = GetData<RenderTextureData>(moduleParams, inputs[2]);
             
             // Dynamically scaled sources are not handled; the module returns false instead of
             // bypassing.
@@ -119,8 +119,8 @@ namespace Drasario.GCU3.Graphics.PostProcessing
                 return false;
             }
 
-            var commandBufferData = GetCommandBuffer(ref moduleParams, ref inputs[3]);
-            var commandBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, ref commandBufferData);
+            var commandBufferData = GetCommandBuffer(moduleParams, inputs[3]);
+            var commandBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, commandBufferData);
             if (commandBuffer == null)
             {
                 return false;
@@ -198,7 +198,7 @@ namespace Drasario.GCU3.Graphics.PostProcessing
 
             // The output refers to the temporary reconstructed target by property ID.
             var data = new RenderTextureData(Uniforms.ReconstructedRenderTarget, sourceRTData.Descriptor, false);
-            outputs[0] = CreateData(ref moduleParams, data, commandBufferData);
+            outputs[0] = CreateData(moduleParams, data, commandBufferData);
             return true;
         }
         

@@ -336,8 +336,8 @@ namespace Drasario.GCU3.Graphics.Water
                     && WaterGPUBuffer<float>.IsCreated(_subdivideDistancesBuffer)
                     && WaterGPUBuffer<GraphicsBuffer.IndirectDrawIndexedArgs>.IsCreated(_rectIndirectArgsBuffer)
                     && WaterGPUBuffer<GraphicsBuffer.IndirectDrawIndexedArgs>.IsCreated(_infiniteIndirectArgsBuffer)
-                    && AsyncIndirectBuffer.IsValid(ref _rectIndirectArgs)
-                    && AsyncIndirectBuffer.IsValid(ref _infiniteIndirectArgs)
+                    && AsyncIndirectBuffer.IsValid(_rectIndirectArgs)
+                    && AsyncIndirectBuffer.IsValid(_infiniteIndirectArgs)
                     && WaterTileMemory.IsCreated(_tileMemory)
                     && DrasarioSRPProfileMarker.IsValid(_marker)
                     && _cullingResult != null;
@@ -375,7 +375,7 @@ namespace Drasario.GCU3.Graphics.Water
         {
             // Output 0 is always custom data sized for a GCHandle, matching what CreateData
             // produces in ExecuteInternal, so consumers see the same type when nothing is drawn.
-            outputs[0] = new GraphicsData(GraphicsDataType.CustomData)
+            outputs[0] = new GraphicsData(GraphicsDataType.Custom)
                          {
                              stride = UnsafeUtility.SizeOf<GCHandle>()
                          };
@@ -387,7 +387,7 @@ namespace Drasario.GCU3.Graphics.Water
         {
             // Input 1 is the command buffer and input 0 is the HiZ texture, matching the order in
             // GetInputTypesInternal; both are optional at runtime.
-            CommandBufferData commandBufferData = GetCommandBuffer(ref moduleParams, in inputs[1]);
+            CommandBufferData commandBufferData = GetCommandBuffer(moduleParams, in inputs[1]);
             CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
 
             if (cmdBuffer == null) { return false; }
@@ -397,7 +397,7 @@ namespace Drasario.GCU3.Graphics.Water
             const int hizInputIndex = 0;
             if (inputs[hizInputIndex].valid)
             {
-                renderTextureData = GetData<RenderTextureData>(ref moduleParams, in inputs[hizInputIndex]);
+                renderTextureData = GetData<RenderTextureData>(moduleParams, in inputs[hizInputIndex]);
             }
 
             // With no rect and no infinite zones, the module emits the empty bypass output instead
@@ -508,20 +508,20 @@ namespace Drasario.GCU3.Graphics.Water
                                       waterMaterialBuffer = _waterMaterialBuffer.gpu,
                                       waveBuffer = _waveBuffer.gpu,
                                   };
-            outputs[0] = CreateData(ref moduleParams, _cullingResult);
+            outputs[0] = CreateData(moduleParams, _cullingResult);
             
             return true;
         }
 
         protected override void GetInputTypesInternal(ref NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count)
         {
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.HiZ, optionalAtRuntime: true);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, optionalAtRuntime: true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, isOptional: true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, isOptional: true);
         }
 
         protected override void GetOutputTypesInternal(ref NativeArray<GraphicsDataType> graphicsDataTypes, ref int count)
         {
-            graphicsDataTypes[count++] = GraphicsDataType.CustomData;
+            graphicsDataTypes[count++] = GraphicsDataType.Custom;
         }
 
         /// <summary>

@@ -138,8 +138,8 @@ namespace Drasario.GCU3.Graphics.Water
 		}
 
 		protected override bool ExecuteInternal(ref ScriptableRenderContext context, ref GraphicsCullingParams cullingParams, in CommandBufferDataPool commandBufferDataPool, ref GraphicsModuleParams moduleParams, GraphicsData[] inputs, ref GraphicsData[] outputs) {
-			RenderTextureData colorBuffer = GetData<RenderTextureData>(ref moduleParams, ref inputs[0]);
-			RenderTextureData depthBuffer = GetData<RenderTextureData>(ref moduleParams, ref inputs[1]);
+			RenderTextureData colorBuffer = GetData<RenderTextureData>(moduleParams, inputs[0]);
+			RenderTextureData depthBuffer = GetData<RenderTextureData>(moduleParams, inputs[1]);
 
 			if (!depthBuffer.IsValid)
 				return false;
@@ -152,15 +152,15 @@ namespace Drasario.GCU3.Graphics.Water
 			
 			WaterCullingResult cullResult = null;
 			if (inputs[2].valid) {
-				cullResult = GetManagedData<WaterCullingResult>(ref moduleParams, ref inputs[2]);
+				cullResult = GetManagedData<WaterCullingResult>(moduleParams, inputs[2]);
 			}
 
 			RenderTextureData normalData = RenderTextureData.Invalid;
 			if (inputs[3].valid) {
-				normalData = GetData<RenderTextureData>(ref moduleParams, ref inputs[3]);
+				normalData = GetData<RenderTextureData>(moduleParams, inputs[3]);
 			}
 			
-			CommandBufferData commandBufferData = GetCommandBuffer(ref moduleParams, ref inputs[4]);
+			CommandBufferData commandBufferData = GetCommandBuffer(moduleParams, inputs[4]);
 			
 			CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
 			if (cmdBuffer == null) {
@@ -265,11 +265,11 @@ namespace Drasario.GCU3.Graphics.Water
 				}
 				
 				if (_renderMeshesOnly) {
-					outputs[0] = CreateData(ref moduleParams, RenderTextureData.Invalid);
+					outputs[0] = CreateData(moduleParams, RenderTextureData.Invalid);
 				}
 				else {
 					RenderTextureData denoiseData = new RenderTextureData(Uniforms.OutputTexProperty, desc2, false);
-					outputs[0] = CreateData(ref moduleParams, denoiseData, commandBufferData);
+					outputs[0] = CreateData(moduleParams, denoiseData, commandBufferData);
 				}
 				
 				DrasarioSRPProfileMarker.End(ref _marker, cmdBuffer);
@@ -324,11 +324,11 @@ namespace Drasario.GCU3.Graphics.Water
 			DrasarioSRPProfileMarker.End(ref _marker, cmdBuffer);
 			
 			if (_renderMeshesOnly) {
-				outputs[0] = CreateData(ref moduleParams, RenderTextureData.Invalid);
+				outputs[0] = CreateData(moduleParams, RenderTextureData.Invalid);
 			}
 			else {
 				RenderTextureData denoiseData = new RenderTextureData(Uniforms.OutputTexProperty, desc2, false);
-				outputs[0] = CreateData(ref moduleParams, denoiseData, commandBufferData);
+				outputs[0] = CreateData(moduleParams, denoiseData, commandBufferData);
 			}
 				
 			
@@ -393,7 +393,7 @@ namespace Drasario.GCU3.Graphics.Water
 			cmdBuffer.SetGlobalFloat(Uniforms.FarPlaneDistanceProperty, camera.farClipPlane);
 
 			// Must run before any indirect draw reads the consumer buffer for this zone type.
-			AsyncIndirectBuffer.PrepareForDraw(ref cullResult.indirectArgsBuffer, cmdBuffer);
+			AsyncIndirectBuffer.PrepareForDraw(cullResult.indirectArgsBuffer, cmdBuffer);
 
 			
 			// Caustics need the main sun; the same condition at the end releases the caustic
@@ -443,12 +443,12 @@ namespace Drasario.GCU3.Graphics.Water
 					col2 = new float4(cos(sunAngle), sin(sunAngle), 0, 0);
 					cmdBuffer.SetGlobalVector(Uniforms.CausticsIncidentDirectionProperty, col2);
 					
-					cmdBuffer.DrawMeshInstancedIndirect(_patchMesh, 0, _material, (int)ShaderPass.Caustics,  AsyncIndirectBuffer.GetConsumerBuffer(ref cullResult.indirectArgsBuffer), 0);
+					cmdBuffer.DrawMeshInstancedIndirect(_patchMesh, 0, _material, (int)ShaderPass.Caustics,  AsyncIndirectBuffer.GetConsumerBuffer(cullResult.indirectArgsBuffer), 0);
 				}
 				// Built after drawing caustics so the shader can map world positions into the
 				// caustic texture with the same view and projection used to fill it.
 				Matrix4x4 causticsVPMatrix = new Matrix4x4();
-				ShadowUtility.GetShadowMatrix(projection, view, new Rect(0.0f, 0.0f, 1.0f, 1.0f), ref causticsVPMatrix);
+				ShadowUtility.GetShadowMatrix(projection, view, new Rect(0.0f, 0.0f, 1.0f, 1.0f), out causticsVPMatrix);
 				// Switches back to the water output with the copied depth; caustic drawing left
 				// the render target on the caustic texture.
 				cmdBuffer.SetRenderTarget(Uniforms.OutputTexProperty, depthRTID);
@@ -475,7 +475,7 @@ namespace Drasario.GCU3.Graphics.Water
 			
 			// draw water
 			if (_shaderPassIndex != -1)
-				cmdBuffer.DrawMeshInstancedIndirect(_patchMesh, 0, _material, _shaderPassIndex, AsyncIndirectBuffer.GetConsumerBuffer(ref cullResult.indirectArgsBuffer), 0);
+				cmdBuffer.DrawMeshInstancedIndirect(_patchMesh, 0, _material, _shaderPassIndex, AsyncIndirectBuffer.GetConsumerBuffer(cullResult.indirectArgsBuffer), 0);
 			
 			if (causticsEnabled && shadowedLights.HasMainDirectionalLight && !_renderMeshesOnly) {
 				RenderTextureAllocator.ReleaseTemporaryRT(cmdBuffer, Identifier, Uniforms.CausticTextureProperty);
