@@ -117,7 +117,7 @@ namespace Drasario.GCU3.Graphics
 
                 if (passIndex >= 0)
                 {
-					cbuffer.EnableKeyword(ref Keywords.UseSortedCluster);
+					cbuffer.EnableKeyword(Keywords.UseSortedCluster);
 					// The stencil value is (material index + 1) shifted left by 3, so index 0
 					// gives 8 and index 2 gives 24. The +1 keeps it from ever being zero.
 					cbuffer.SetGlobalInt(Uniforms.ClusterVisibilityStencilProperty, ((i + 1) << 3));
@@ -125,7 +125,7 @@ namespace Drasario.GCU3.Graphics
 					var mat = shader.material;
 					// Each material layer has its own IndirectDrawArguments slot, found at index
 					// multiplied by the struct size.
-					int indirectArgsOffset = i * UnsafeUtility.SizeOf<IndirectDrawArguments>();
+					int indirectArgsOffset = i * UnsafeUtility.SizeOf<Drasario.Graphics.ClusterInstancing.IndirectDrawArguments>();
 
                     _materialPropertyBlock.SetInt(Uniforms.DrawIndexProperty, i);
                     cbuffer.DrawProceduralIndirect(Matrix4x4.identity, mat, passIndex, MeshTopology.Triangles, clusterCullingResults.output.indirectArgs, indirectArgsOffset, _materialPropertyBlock);

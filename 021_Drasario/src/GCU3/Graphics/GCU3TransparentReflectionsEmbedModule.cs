@@ -1,7 +1,5 @@
 using Drasario.Common.NodeGraph.Scriptable;
 using Drasario.Graphics;
-using Drasario.Graphics.Framegraph.Modules;
-using Drasario.Graphics.Framegraph.Widgets;
 using Drasario.Graphics.Quality;
 using Drasario.Graphics.Reflections;
 using UnityEngine;
@@ -183,7 +181,7 @@ namespace Drasario.GCU3.Graphics
             // Set before Execute, since the In module reads these values when the inner graph runs
             // it.
             inModule.embeddedInputs = _inModuleData;
-            _framegraph.Execute(ref context, ref cullingParams, ref commandBufferDataPool, ref localParams, _inputs, ref _outputs);
+            _framegraph.Execute(ref context, ref cullingParams, commandBufferDataPool, ref localParams, _inputs, ref _outputs);
 
             var originalDataBuffer = moduleParams.graphicsDataBuffer;
 

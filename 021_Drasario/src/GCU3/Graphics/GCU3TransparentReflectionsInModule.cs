@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using Drasario.Graphics;
-using Drasario.Graphics.Framegraph.Modules;
 using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -1,6 +1,4 @@
 using Drasario.Common.NodeGraph.Scriptable;
-using Drasario.Graphics.Framegraph.Modules;
-using Drasario.Graphics.Framegraph.Widgets;
 using Drasario.Graphics.Quality;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -31,7 +31,7 @@ namespace Drasario.GCU3.Graphics {
 		
 		private GameObject _reflectionProbe = null;
 		private GameObject _reflectionProbePrefab = null;
-		private RaceMode _raceMode = null;
+		private Drasario.Racing.Game.RaceMode _raceMode = null;
 		private IRaceStartPlacingModule _raceStartPlacingModule = null;
 		private bool _isRacing = false;
 		private bool _isInteriorHotSpot = false;
@@ -135,7 +135,7 @@ namespace Drasario.GCU3.Graphics {
 		}
 
 		private void SubscribeToRaceMode() {
-			this._raceMode = BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as RaceMode;
+			this._raceMode = BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
 			// Picks up a race already in progress when subscribing late.
 			this._isRacing = this._raceMode != null && this._raceMode.IsRaceStarted;
 			if (this._raceMode != null) {

@@ -9,7 +9,7 @@ using UnityEngine.Rendering.HighDefinition;
 namespace Drasario.GCU3.Graphics
 {
     [CreateAssetMenu(fileName = "VehicleMirrorsQuality", menuName = "Drasario/GCU3/Graphics/VehicleMirrorsQuality", order = 0)]
-    public class VehicleMirrorsQuality : Quality
+    public class VehicleMirrorsQuality : Drasario.Common.Quality.Quality
     {
         public enum QualityLevelEnum
         {

@@ -408,7 +408,7 @@ namespace Drasario.GCU3.Graphics.Water
                 return ByPassInternal(ref context, in commandBufferDataPool, ref moduleParams, inputs, ref outputs);
             }
 
-            Camera camera = moduleParams.camera;
+            UnityEngine.Camera camera = moduleParams.camera;
 
             ExtractFrustumPlanes(camera, _frustumPlanes);
 
@@ -593,7 +593,7 @@ namespace Drasario.GCU3.Graphics.Water
         }
 
         private static void CullWater(CommandBuffer cmdBuffer,
-                                      Camera camera,
+                                      UnityEngine.Camera camera,
                                       in RenderTextureData hizRenderTexture,
                                       in WaterComputeKernels kernels,
                                       in WaterTileMemory tileMemory,

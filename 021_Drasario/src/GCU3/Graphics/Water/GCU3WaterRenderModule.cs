@@ -162,7 +162,7 @@ namespace Drasario.GCU3.Graphics.Water
 			
 			CommandBufferData commandBufferData = GetCommandBuffer(moduleParams, inputs[4]);
 			
-			CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
+			CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(commandBufferDataPool, commandBufferData);
 			if (cmdBuffer == null) {
 				return false;
 			}
@@ -176,7 +176,7 @@ namespace Drasario.GCU3.Graphics.Water
 				return true;
 			}
 
-			var desc = new RendererUtils.RendererListDesc(_shaderTagId, cullingParams.srpCullingResults, moduleParams.camera) {
+			var desc = new UnityEngine.Rendering.RendererUtils.RendererListDesc(_shaderTagId, cullingParams.srpCullingResults, moduleParams.camera) {
 				renderQueueRange         = queueRange,
 				layerMask                = (int)_layerMask,
 				excludeObjectMotionVectors = false,
@@ -200,7 +200,7 @@ namespace Drasario.GCU3.Graphics.Water
 				RenderTextureAllocator.GetTemporaryRT(cmdBuffer, Identifier, Uniforms.TmpWaterDepthTexProperty, desc3, false, FilterMode.Trilinear);
 			}
 				
-			Camera camera = moduleParams.camera;
+			UnityEngine.Camera camera = moduleParams.camera;
 
 			DrasarioSRPProfileMarker.Begin(ref _marker, cmdBuffer);
 
@@ -374,7 +374,7 @@ namespace Drasario.GCU3.Graphics.Water
 		}
 		
 		private void DrawWater(
-			CommandBuffer cmdBuffer, Camera camera, ShadowedLights shadowedLights, RenderTargetIdentifier depthRTID,
+			CommandBuffer cmdBuffer, UnityEngine.Camera camera, ShadowedLights shadowedLights, RenderTargetIdentifier depthRTID,
 			ref WaterCullingResult.WaterCullingOutput cullResult,
 			GraphicsBuffer waterMaterialBuffer, GraphicsBuffer waveBuffer,
 			Texture foamTexture, float causticsFarDistance, CausticsResolution causticsResolution, bool causticsEnabled, float infiniteFarDistance,
@@ -491,7 +491,7 @@ namespace Drasario.GCU3.Graphics.Water
 		private static float CausticsProjectionPlaneOffsetFactor = 0.1f;
 	
 		private static void GetCausticsMatrices(
-			Camera camera, float causticsFarDistance,
+			UnityEngine.Camera camera, float causticsFarDistance,
 			float causticsResolution, in Matrix4x4 lightLocalToWorld,
 			out Matrix4x4 view, out Matrix4x4 projection, out float4 causticsCamPos) {
 
@@ -548,7 +548,7 @@ namespace Drasario.GCU3.Graphics.Water
 		// The view matrix is the inverse of the flipped projector frame, looking straight down
 		// along world -Y.
 		view = math.inverse(cookieToWorld);
-		projection = float4x4.OrthoOffCenter(-orthoHalfWidth, orthoHalfWidth, -orthoHalfHeight, orthoHalfHeight, offsetCoef, farClipCoef);
+		projection = Unity.Mathematics.float4x4.OrthoOffCenter(-orthoHalfWidth, orthoHalfWidth, -orthoHalfHeight, orthoHalfHeight, offsetCoef, farClipCoef);
 		
 	}
 	#endregion
