@@ -46,7 +46,7 @@ namespace Drasario.GCU3.Graphics {
 		public AntiAliasingQuality.TAAQualityMode TaaQuality { get { return this._taaQuality; } }
 
 		[SerializeField]
-		public StreamlinePlugin.DLSSMode _dlssQuality = StreamlinePlugin.DLSSMode.UltraQuality;
+		public StreamlinePlugin.DLSSMode _dlssQuality = StreamlinePlugin.DLSSMode.MaxQuality;
 		public StreamlinePlugin.DLSSMode DlssQuality { get { return this._dlssQuality; } }
 
 		[SerializeField]

@@ -307,11 +307,11 @@ namespace Drasario.GCU3.Graphics
                 case UpscalerRatio.NativeAA:
                     return StreamlinePlugin.DLSSMode.DLAA;
                 case UpscalerRatio.Quality:
-                    return StreamlinePlugin.DLSSMode.Quality;
+                    return StreamlinePlugin.DLSSMode.MaxQuality;
                 case UpscalerRatio.Balanced:
                     return StreamlinePlugin.DLSSMode.Balanced;
                 case UpscalerRatio.Performance:
-                    return StreamlinePlugin.DLSSMode.Performance;
+                    return StreamlinePlugin.DLSSMode.MaxPerformance;
                 // UltraPerformance and any value outside the enum both map to the lowest mode.
                 default:
                     return StreamlinePlugin.DLSSMode.UltraPerformance;
@@ -342,7 +342,7 @@ namespace Drasario.GCU3.Graphics
                 // NativeAA maps to no upscaling in FSR, and to the AA-only modes for DLSS and
                 // XeSS.
                 case UpscalerRatio.NativeAA:
-                    return FSRPlugin.Quality.DoNotUpscale;
+                    return FSRPlugin.Quality.NativeAA;
                 case UpscalerRatio.Quality:
                     return FSRPlugin.Quality.Quality;
                 case UpscalerRatio.Balanced:

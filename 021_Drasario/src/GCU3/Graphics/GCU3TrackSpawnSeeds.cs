@@ -178,9 +178,9 @@ namespace Drasario.GCU3.Graphics
                                 asyncInfo.hash = textureHash;
                                 asyncInfo.description = textureData.description;
                                 asyncInfo.fileHandle = TextureCubeBigFile.GetFileHandle(ref climateData.reflectionProbesBigFile, TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse, index, out asyncInfo.fileOffset);
-                                // The file is closed after the read only for the Default big file
+                                // The file is closed after the read only for the Shattered big file
                                 // type.
-                                asyncInfo.closeFile = TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse == StreamingPreferencesSettings.BigFileType.Default;
+                                asyncInfo.closeFile = TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse == StreamingPreferencesSettings.BigFileType.Shattered;
                                 // asyncInfo is reused for every probe and copied into each seed,
                                 // so every field is set on each pass.
                                 climateData.reflectionProbesSpawnSeeds[rp].data.customTextureAsyncInfo = asyncInfo;

@@ -207,7 +207,7 @@ namespace Drasario.GCU3.Graphics {
 				// scene at the wrong moment, so it is skipped until racing starts.
 				if (this._raceMode == null || !this._isRacing) {
 					DrasarioReflectionProbe reflectionProbe = prefab.GetComponent<DrasarioReflectionProbe>();
-					if (reflectionProbe.Data.refreshMode == ReflectionProbeRefreshMode.OnAwake) {
+					if (reflectionProbe.Data.refreshMode == ReflectionProbeRefreshMode.OnStart) {
 						prefab = null;
 					}
 				}

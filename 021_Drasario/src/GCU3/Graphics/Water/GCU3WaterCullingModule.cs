@@ -960,7 +960,7 @@ namespace Drasario.GCU3.Graphics.Water
                                                           Vector3.one),
                     bounds = localBounds,
                     materialId = (uint)materialId,
-                    zoneType = (uint)WaterZone.Type.Rect
+                    zoneType = (uint)GCU3WaterZone.WaterType.Rect
                 };
             }
 
@@ -1006,7 +1006,7 @@ namespace Drasario.GCU3.Graphics.Water
                                                           Vector3.one),
                     bounds = infiniteBounds,
                     materialId = (uint)materialId,
-                    zoneType = (uint)WaterZone.Type.Infinite
+                    zoneType = (uint)GCU3WaterZone.WaterType.Infinite
                 };
             }
 
