@@ -105,7 +105,7 @@ namespace Drasario.Tests.GCU3Rest
 
             Assert.True(response.IsSuccess);
             Assert.True(response.Response.data);
-            Assert.Equal("/v2/user/isEmailAvailable?email=a%2bb%40c.d", server.Path.ToLowerInvariant());
+            Assert.Equal("/v2/user/isemailavailable?email=a%2bb%40c.d", server.Path.ToLowerInvariant());
         }
 
         [Fact]
