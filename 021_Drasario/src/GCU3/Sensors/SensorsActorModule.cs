@@ -53,7 +53,7 @@ namespace Drasario.GCU3.Sensors
             // two sensors.
             if (!_sensors.TryGetValue(sensorAsset, out ISensor sensor))
             {
-                sensor = IFactory<ISensorAsset, ISensor>.Create(sensorAsset);
+                sensor = Drasario.GCU3.Factory.IFactory<ISensorAsset, ISensor>.Create(sensorAsset);
                 // Setup runs before the sensor is cached; if it throws, nothing is added and the
                 // next call retries.
                 sensor.Setup(sensorAsset, _actor);

@@ -20,7 +20,7 @@ namespace Drasario.GCU3.Sensors.Attributes
         {
             // Registration happens in the constructor, which runs only when the attribute is
             // instantiated, for example by GetCustomAttributes.
-            IFactory<ISensorAsset, ISensor>.RegisterFactoryAssociation(sensorAssetType, sensorType);
+            Drasario.GCU3.Factory.IFactory<ISensorAsset, ISensor>.RegisterFactoryAssociation(sensorAssetType, sensorType);
         }
         
         /// <summary>
