@@ -117,7 +117,7 @@ namespace Drasario.GCU3.Graphics
                     _buffer.Dispose();
 
                 //Create a buffer for shader use, with a single entry per lod group.
-                _buffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, count, HLSLTypeLibrary.SizeOf(HLSLType._uint));
+                _buffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, count, sizeof(uint));
                 _buffer.name = "GCU3PrefabLodBias";
 
                 bufferChanged = true;

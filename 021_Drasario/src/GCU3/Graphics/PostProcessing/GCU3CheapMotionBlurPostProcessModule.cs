@@ -67,7 +67,7 @@ namespace Drasario.GCU3.Graphics.PostProcessing
         /// the blurred colour.
         /// </summary>
         private GCU3CheapMotionBlurPostProcessModule()
-            : base(inputsCount: 4, outputsCount: 1)
+            : base(inputCount: 4, outputCount: 1)
         {
         }
         
