@@ -1,4 +1,4 @@
-using Intel.XeSS;
+using static Intel.XeSS;
 using UnityEngine;
 using Drasario.Graphics.AntiAliasing;
 using Drasario.Graphics.FSR;
