@@ -3,7 +3,6 @@ using Drasario.Common;
 using Drasario.Core.Savegame;
 using Drasario.Serialization;
 using Drasario.Store;
-using Drasario.Tutorial;
 
 namespace GTSProfile
 {
@@ -12,5 +11,15 @@ namespace GTSProfile
 	/// </summary>
 	public sealed class GTSPlayerProfile : IPlayerProfile, IGTSJobsOwnerProfile, IPerformanceShopOwnerProfile
 	{
+		private GTSPerformanceShopProfile _performanceShopProfile = new GTSPerformanceShopProfile();
+
+		public GTSPerformanceShopProfile PerformanceShopProfile => _performanceShopProfile;
+
+		public bool IsDefaultPerformanceShopProfile { get; set; }
+
+		public void CleanDirtyPerformanceShop()
+		{
+			_performanceShopProfile._CleanDirty();
+		}
 	}
 }

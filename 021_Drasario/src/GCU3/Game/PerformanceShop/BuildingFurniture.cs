@@ -1,7 +1,5 @@
 using Drasario.Common;
-using Drasario.Common.TransformMatching;
 using Drasario.GCU3.Catalogs;
-using Drasario.Utils;
 using UnityEngine;
 
 using System;
@@ -9,11 +7,9 @@ using System.Collections.Generic;
 
 namespace Drasario.GCU3.Game.PerformanceShop
 {
-	using Car;
 	using Engineers;
+	using Drasario.GCU3.UI;
 	using Input;
-	using Input.Context;
-	using UI;
 	using Debug = UnityEngine.Debug;
 
 	public class BuildingFurniture : IBuilding
@@ -427,7 +423,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 		}
 		private void OnBuildingUpdated(IBuilding building, BuildingEventType eventType)
 		{
-			if (eventType == BuildingEventType.Constructed || eventType == BuildingEventType.GraphicsRefreshed)
+			if (eventType == BuildingEventType.ConstructionComplete || eventType == BuildingEventType.GraphicsRefreshed)
 			{
 				// Unsubscribes first, so the collider and offset are computed once, on the first
 				// construction or graphics refresh.
@@ -473,7 +469,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 			bool result = base.OnEngineerDropped(dropCandidate);
 			if (!result)
 			{
-				string strContractId = dropCandidate.Contract;
+				string strContractId = dropCandidate.Contract.ToString();
 			}
 			return result;
 		}

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core.Audio;
 using Drasario.Core.Audio.FMOD;
-using Drasario.Core.Database;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.Core.Inputs;
 using Drasario.Core.UI;
-using Drasario.CoreUI.UI.Screen;
 using Drasario.Game;
 using Drasario.Game.Save;
 using Drasario.GCU3.Catalogs;
@@ -18,11 +16,7 @@ using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.GameModes.PerformanceShop;
 using Drasario.GCU3.Save;
 using Drasario.GCU3.UI;
-using Drasario.Store.Common;
-using Drasario.Store.Steam.Common;
-using Drasario.System;
 using Drasario.UI;
-using Drasario.UI.Buildings;
 using UnityEngine;
 using UnityEngine.UI;
 using Vector3Extensions = Drasario.Common.Vector3Extensions;
@@ -993,7 +987,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                     // The phase is written before destroying, so the save data records the
                     // building as disassembled rather than in preview.
                     _selectedBuilding.BuildingSaveData.Phase = BuildingPhase.Disassembled;
-                    _selectedBuilding.DestroyBuilding();
+                    _selectedBuilding.DestroyBuilding(true);
                     _selectedBuilding = null;
                 }
             }
