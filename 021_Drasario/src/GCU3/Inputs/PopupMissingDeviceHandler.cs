@@ -36,7 +36,7 @@ namespace Drasario.GCU3.Inputs
                 PauseManager.Instance.ResumeGame();
             }
             // Only an accepted popup counts as success; cancel and any other result return false.
-            return result == PopupResult.Accepted; 
+            return result == PopupResult.Accept; 
         }
     }
 }
