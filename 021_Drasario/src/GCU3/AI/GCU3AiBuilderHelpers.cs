@@ -21,6 +21,7 @@ using Unity.Collections;
 using Unity.Entities;
 
 namespace Drasario.GCU3.Ai {
+    using Dynamics = Drasario.Vehicle.Dynamics;
 
   public static class GCU3AiBuilderHelpers {
     /// <summary>

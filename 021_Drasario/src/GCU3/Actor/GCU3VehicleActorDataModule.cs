@@ -6,6 +6,7 @@ using Drasario.Racing.Actor.VehicleActor;
 
 namespace Drasario.GCU3.Actor
 {
+    using VehicleActor = Drasario.Racing.Actor.VehicleActor.VehicleActor;
     /// <summary>
     /// Tracks the driven distance of the player's vehicle and writes it to its save data when the
     /// module is deleted.

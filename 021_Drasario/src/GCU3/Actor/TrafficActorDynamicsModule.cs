@@ -3,7 +3,6 @@ using Drasario.Game.Actor;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Dynamics;
 using Drasario.Physics.Dynamics;
-using GCU3Tags;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,6 +10,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Actor
 {
+    using Vehicle = Drasario.GCU3.GCU3Tags.Vehicle;
     /// <summary>
     /// Traffic actor module taking care of <see cref="TrafficDynamics"/>.
     ///     Creation, initialization and modifications on it.

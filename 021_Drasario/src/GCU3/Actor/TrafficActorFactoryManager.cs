@@ -12,6 +12,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Actor
 {
+	using RaceMode = Drasario.Racing.Game.RaceMode;
     /// <summary>
     /// Singleton manager that owns the traffic actor factories and the creator paired with each
     /// one. Factories are built in Awake, while creators are built lazily on the first preload.

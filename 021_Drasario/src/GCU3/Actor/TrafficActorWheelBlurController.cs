@@ -8,6 +8,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Actor
 {
+    using Dynamics = Drasario.Vehicle.Dynamics;
     [RequireComponent(typeof(TrafficActor))]
     public class TrafficActorWheelBlurController : MonoBehaviour
     {

@@ -5,7 +5,6 @@ using Drasario.Core.Localization;
 using Drasario.Core.Tools;
 using Drasario.GCU3.Dynamics;
 using Drasario.Serialization;
-using Drasario.UIFramework;
 using UnityEngine;
 
 namespace Drasario.GCU3.Catalogs
@@ -22,27 +21,6 @@ namespace Drasario.GCU3.Catalogs
         OnePerRace,
         OnePerTEPerRace,
         OnePerInstancePerRace
-    }
-
-    /// <summary>
-    /// Used only to group buildings in UI displays.
-    /// </summary>
-    public enum BuildingCategory
-    {
-        /// <summary>
-        /// Default value when no category has been picked.
-        /// </summary>
-        Undefined,
-        Workshop, 
-        PartShop,
-        PaintShop,
-        ResourceBuilding,
-        TeamStore,
-        LivingArea,
-        GarageArea,
-        Infrastructure,
-        StaffBuilding,
-        EventBuilding
     }
 
     /// <summary>

@@ -9,6 +9,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.CinemachineCamera
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// Turns the dashboard camera, mirrors and graphics interior mode on or off by whether this
     /// camera's hotspot is inside the car.

@@ -107,7 +107,7 @@ namespace Drasario.GCU3.CinemachineCamera
             }
 
             _eventHandler = new FMODEventHandler();
-            _eventHandler.TryCreateInstance(ref eventRef, this.transform);
+            _eventHandler.TryCreateInstance(in eventRef, this.transform);
             // Remembered so the next Initialize can skip recreating an identical instance.
             _eventGuid = eventRef.Guid;
             

@@ -118,7 +118,7 @@ namespace Drasario.GCU3.Dynamics
 			var dynamicsInfosComponentData = new DynamicsInfosComponentData();
 			// Infos are bound to NativeDynamics before validity is checked, so they reflect the
 			// same native instance added below.
-			dynamicsInfosComponentData.Init(ref dynamicsDataComponentData.NativeDynamics);
+			dynamicsInfosComponentData.Init(in dynamicsDataComponentData.NativeDynamics);
 
 			if (dynamicsDataComponentData.NativeDynamics.IsValid == false)
 				Debug.LogError("TrafficDynamics : NativeDynamics is not valid ! Check if Traffic Dynamics Data blob has been loaded !");

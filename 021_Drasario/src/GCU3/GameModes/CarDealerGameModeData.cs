@@ -28,7 +28,7 @@ namespace Drasario.GCU3.GameModes
       _carDealerUId = carDealerUId;
       // Looks up the description by id; both values are passed by ref, so the lookup may change
       // the id as well.
-      IBuildableCatalog<CarDealerCatalog, CarDealerCatalogData, CarDealerDescription>.TryRetrieveDescription(ref _carDealerUId, ref _carDealerDescription);
+      IBuildableCatalog<CarDealerCatalog, CarDealerCatalogData, CarDealerDescription>.TryRetrieveDescription(in _carDealerUId, out _carDealerDescription);
     }
 
     public void Delete()

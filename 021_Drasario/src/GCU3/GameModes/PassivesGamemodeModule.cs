@@ -185,7 +185,7 @@ namespace Drasario.GCU3.GameModes
 
 			// The country and configuration checks only gate the result; the returned data comes
 			// from the player save whatever country is chosen.
-			if (!IBuildableCatalog<CountryCatalog, CountryCatalogData, CountryDescription>.TryRetrieveDescription(ref countryId, out CountryDescription countryDescription))
+			if (!IBuildableCatalog<CountryCatalog, CountryCatalogData, CountryDescription>.TryRetrieveDescription(in countryId, out CountryDescription countryDescription))
 			{
 				IDrasarioLogger.LogError<GCU3Tags.Passives>($"There is no {nameof(CountryDescription)} associated with this id [{countryId}] !");
 				return null;

@@ -7,6 +7,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Pilot
 {
+    using Dynamics = Drasario.Vehicle.Dynamics;
     /// <summary>
     /// Drives the steering wheel transform and the pilot animator parameter from the first wheel's
     /// steering angle, smoothed and with noise added.

@@ -205,7 +205,7 @@ namespace Drasario.GCU3.Race
 
             var countryID = GCU3RaceModeHelpers.GetTrackCountry(race);
             Catalogs.CountryDescription country = null;
-            if (!CountryCatalog.TryRetrieveDescription(ref countryID, ref country))
+            if (!CountryCatalog.TryRetrieveDescription(in countryID, out country))
             {
                 IDrasarioLogger.LogError<GCU3Tags.Passives>($"There is no {nameof(Catalogs.CountryDescription)} associated with this id [{countryID}] !");
                 return;
@@ -257,7 +257,7 @@ namespace Drasario.GCU3.Race
 
             var countryID = GCU3RaceModeHelpers.GetTrackCountry(race);
             Catalogs.CountryDescription country = null;
-            if (!CountryCatalog.TryRetrieveDescription(ref countryID, ref country))
+            if (!CountryCatalog.TryRetrieveDescription(in countryID, out country))
             {
                 IDrasarioLogger.LogError<GCU3Tags.Passives>($"There is no {nameof(Catalogs.CountryDescription)} associated with this id [{countryID}] !");
                 return;

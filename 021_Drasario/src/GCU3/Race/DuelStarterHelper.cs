@@ -105,7 +105,7 @@ namespace Drasario.GCU3.Race
 
                 // Opponent names come from the track country's name bank, so a missing country
                 // description aborts adding the opponent.
-                if (!IBuildableCatalog<CountryCatalog, CountryCatalogData, CountryDescription>.TryRetrieveDescription(ref trackCountry, ref countryDescription))
+                if (!IBuildableCatalog<CountryCatalog, CountryCatalogData, CountryDescription>.TryRetrieveDescription(in trackCountry, out countryDescription))
                 {
                     IDrasarioLogger.LogError<GCU3Tags.Passives>($"There is no CountryDescription associated with this id [{trackCountry}] !");
                     return;

@@ -192,7 +192,7 @@ namespace Drasario.GCU3.Race
         public static List<string> ComputeRequiredScenes(Drasario.Racing.Catalogs.IRace race)
 		{
 			var trackUid = race.TrackUID;
-			if (!(IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(ref trackUid, out var trackDescription)))
+			if (!(IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(in trackUid, out var trackDescription)))
 			{
 				return null;
 			}
@@ -204,7 +204,7 @@ namespace Drasario.GCU3.Race
 
 			var topologyUid = trackDescription.Topology;
 			if (!(IBuildableCatalog<TopologiesCatalog, TopologiesCatalogData, TopologyDescription>.TryRetrieveDescription(
-				    ref topologyUid, out var topologyDescription)))
+				    in topologyUid, out var topologyDescription)))
 			{
 				return neededScenes;
 			}

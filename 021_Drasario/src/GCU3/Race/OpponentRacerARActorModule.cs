@@ -21,6 +21,7 @@ using UnityEngine.UIElements;
 
 namespace Drasario.GCU3.Race
 {
+    using RaceMode = Drasario.Racing.Game.RaceMode;
     /// <summary>
     /// Per-vehicle module that shows floating tags above rival racers once the race starts. It
     /// loads one tag prefab per enabled display mode and creates tags only after every enabled

@@ -7,6 +7,7 @@ using Drasario.Racing.Racer;
 
 namespace Drasario.GCU3.RaceMode
 {
+    using GameController = Drasario.Game.Actor.Controller.GameController;
     /// <summary>
     /// One-shot state that blocks or unblocks camera control for every racer, then ends at once.
     /// </summary>

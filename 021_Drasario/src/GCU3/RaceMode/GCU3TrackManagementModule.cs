@@ -13,6 +13,7 @@ using Drasario.Common;
 
 namespace Drasario.GCU3.RaceMode
 {
+	using Camera = UnityEngine.Camera;
 	/// <summary>
 	/// Streams the track and terrain around the race start so the first frames are ready before
 	/// play.

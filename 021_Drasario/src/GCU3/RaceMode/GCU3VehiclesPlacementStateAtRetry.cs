@@ -20,6 +20,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.RaceMode
 {
+    using Track = Drasario.TrackNetwork.Track;
     /// <summary>
     /// Vehicle placement state used with GCU3-specific behaviors when a retry begins.
     /// Places the vehicles for the race start, then restarts the streaming around the hero's

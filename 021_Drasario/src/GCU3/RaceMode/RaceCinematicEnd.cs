@@ -1,12 +1,12 @@
 using System;
 using Drasario.Common;
-using GCU3Tags;
 using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.Timeline;
 
 namespace Drasario.GCU3.RaceMode
 {
+	using Camera = UnityEngine.Camera;
 	/// <summary>
 	/// Plays the race-ending timeline through the player's camera by binding its CinemachineBrain
 	/// to every Cinemachine track.

@@ -16,6 +16,7 @@ using UnityEngine.Timeline;
 
 namespace Drasario.GCU3.RaceMode
 {
+	using Camera = UnityEngine.Camera;
 	/// <summary>
 	/// Plays a track's intro timeline on the player camera, toggles its shot objects and starts
 	/// country-specific intro music.

@@ -12,6 +12,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.RaceMode
 {
+    using RaceMode = Drasario.Racing.Game.RaceMode;
     /// <summary>
     /// Loads the race's scenaric behaviour prefabs, instantiates them, and forwards game-mode and
     /// race events to each behaviour.

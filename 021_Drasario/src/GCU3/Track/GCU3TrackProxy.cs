@@ -22,6 +22,7 @@ using Logger = Drasario.Common.Logger;
 
 namespace Drasario.GCU3.Track
 {
+    using RaceMode = Drasario.Racing.Game.RaceMode;
     public sealed class GCU3TrackProxy : TrackCommon.TrackProxy
     {
         private delegate TrackNetwork.Block BlockIndexingDelegate(int index);

@@ -322,7 +322,7 @@ namespace Drasario.GCU3.Traffic
             RacingLineRegistrationParameters racingLineRegistrationParameters = new(gateLinkEligibilityParameters, RouteEligibilityParameters.NULL, true);
             // position and racingLine are passed by ref to copies held in this method, so the
             // caller's values are untouched.
-            if (RacingLineRegistrationRequests.TryRegisterOnRacingLine(ref position, ref racingLine, ref racingLineRegistrationParameters, out racingLineRegistrationDataResult))
+            if (RacingLineRegistrationRequests.TryRegisterOnRacingLine(in position, in racingLine, in racingLineRegistrationParameters, out racingLineRegistrationDataResult))
             {
                 return true;
             }

@@ -7,6 +7,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Vehicle
 {
+    using Dynamics = Drasario.Vehicle.Dynamics;
     /// <summary>
     /// Runs the dashboard components of one vehicle and passes them its sensors, dynamics and
     /// physical transform.

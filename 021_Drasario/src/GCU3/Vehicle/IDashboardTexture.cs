@@ -7,6 +7,7 @@ using UnityEngine.AddressableAssets;
 
 namespace Drasario.GCU3.Vehicle
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// Renders the canvas through a camera loaded as an Addressable into a RenderTexture, which
     /// subclasses then put on materials.

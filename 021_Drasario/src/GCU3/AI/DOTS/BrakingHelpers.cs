@@ -128,7 +128,7 @@ namespace Drasario.GCU3.Ai.DOTS
                 lastIndexedPathRegistration = neighbourIndexedPathRegistration;
                 totalDistance += distanceStep;
                 
-                if(!PathHelpers.TryComputeAheadCurvatureFromPathNodes(ref neighbourIndexedPathRegistration, pathNodes, in steeringTargetData, out float curvature, out float _))
+                if(!PathHelpers.TryComputeAheadCurvatureFromPathNodes(in neighbourIndexedPathRegistration, pathNodes, in steeringTargetData, out float curvature, out float _))
                 {
                     brakingDistanceComputationResult = new BrakingDistanceComputationResult(brakingDistanceComputationParameters.brakingPointVelocity);
                     return false;

@@ -239,14 +239,14 @@ namespace Drasario.GCU3.Ai.DOTS
             // The owner id is a shared component, so every entity in this chunk holds data about
             // targets seen by the same owner. One lookup per chunk is therefore enough.
             var aiOpponentDataOwnerIdIndex = chunk.GetSharedComponentIndex(AiOpponentDataOwnerIdTypeRO);
-            var aiOpponentDataOwnerId = AiManagerHelpers.GetAiOpponentDataOwnerId(ref opponentDataOwnerIndexToIdBuffer, aiOpponentDataOwnerIdIndex);
+            var aiOpponentDataOwnerId = AiManagerHelpers.GetAiOpponentDataOwnerId(in opponentDataOwnerIndexToIdBuffer, aiOpponentDataOwnerIdIndex);
             var nullEntity = Entity.Null;
             // The early returns leave the owner's AiFollowSpeedComponentData unchanged from the
             // previous frame; it is not reset to false. They also come before the Temp list is
             // allocated, so nothing needs disposing.
             if (aiOpponentDataOwnerId.Equals(AiOpponentDataOwnerId.NULL)
-                || !AiManagerHelpers.TryGetAiMainEntity(ref aiBehaviourIdToMainEntityBuffer, 
-                                                          ref aiOpponentDataOwnerId.value,
+                || !AiManagerHelpers.TryGetAiMainEntity(in aiBehaviourIdToMainEntityBuffer, 
+                                                          in aiOpponentDataOwnerId.value,
                                                           ref nullEntity))
             {
                return;

@@ -131,13 +131,13 @@ namespace Drasario.GCU3.Ai.DOTS
                 // entity's buffer, rather than reading the shared component value inside the job.
                 int chunkAiOpponentDataOwnerIdSharedComponentIndex = chunk.GetSharedComponentIndex(AiOpponentDataOwnerIdTypeRO);
 
-                AiOpponentDataOwnerId ownerAiBehaviourId = GetAiOpponentDataOwnerId(ref opponentDataOwnerIndexToIdBuffer,
+                AiOpponentDataOwnerId ownerAiBehaviourId = GetAiOpponentDataOwnerId(in opponentDataOwnerIndexToIdBuffer,
                     chunkAiOpponentDataOwnerIdSharedComponentIndex);
                 // Every entity in a chunk shares one owner through the shared component, so the
                 // owner is resolved once per chunk. If it is NULL or has no main entity, the whole
                 // chunk is left untouched.
                 if (ownerAiBehaviourId.Equals(AiOpponentDataOwnerId.NULL) ||
-                    !TryGetAiMainEntity(ref aiBehaviourIdToMainEntityBuffer, ref ownerAiBehaviourId.value, out Entity ownerMainEntity))
+                    !TryGetAiMainEntity(in aiBehaviourIdToMainEntityBuffer, in ownerAiBehaviourId.value, out Entity ownerMainEntity))
                 {
                     return;
                 }
@@ -154,7 +154,7 @@ namespace Drasario.GCU3.Ai.DOTS
                     // entity is not traffic-controlled, are skipped. Their followSpeed keeps
                     // whatever value it held before this update.
                     if (targetAiBehaviourId.Equals(ownerAiBehaviourId.value) ||
-                        !TryGetAiMainEntity(ref aiBehaviourIdToMainEntityBuffer, ref targetAiBehaviourId,
+                        !TryGetAiMainEntity(in aiBehaviourIdToMainEntityBuffer, in targetAiBehaviourId,
                             out Entity targetMainEntity) || !TrafficAiTagFromEntityRO.HasComponent(targetMainEntity))
                     {
                         continue;

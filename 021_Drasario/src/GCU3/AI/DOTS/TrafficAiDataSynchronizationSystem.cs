@@ -150,7 +150,7 @@ namespace Drasario.GCU3.Ai.DOTS
                 var racingLineRegistration = RacingLineRegistrationFromEntityRO[aiBehaviourDynamicsEntity.value];
                 var racingLineLateralDeviation = RacingLineLateralDeviationFromEntityRO[aiBehaviourDynamicsEntity.value];
 
-                DataSynchronizationHelpers.SynchronizeRacingLineData(ref racingLineContainer, ref racingLineRegistration, ref racingLineLateralDeviation,
+                DataSynchronizationHelpers.SynchronizeRacingLineData(in racingLineContainer, in racingLineRegistration, in racingLineLateralDeviation,
                     ref aiRacingLineContainer, ref aiRacingLineRegistration);
 
                 // The route helper receives both a copy of the current AI route status and the
@@ -162,7 +162,7 @@ namespace Drasario.GCU3.Ai.DOTS
                 // AI-side result is written to a local that is dropped after the call.
                 var racingLineTraveledDistance = new RacingLineTraveledDistance { value = 0f};
                 AiRacingLineTraveledDistance _aiRacingLineTraveledDistance = new AiRacingLineTraveledDistance();
-                DataSynchronizationHelpers.SynchronizeRouteData(ref tempAiRouteStatus, ref racingLineTraveledDistance, ref racingLineRouteStatus, ref aiRouteStatus, ref _aiRacingLineTraveledDistance);
+                DataSynchronizationHelpers.SynchronizeRouteData(in tempAiRouteStatus, in racingLineTraveledDistance, in racingLineRouteStatus, ref aiRouteStatus, ref _aiRacingLineTraveledDistance);
             }
 
             /// <summary>

@@ -149,7 +149,7 @@ namespace Drasario.GCU3.Dynamics.System
 							averageNormal += nativeVehicleDynamicsA.Up;
 						else
 						{
-							var p = carDynamicsA.NativeCarDynamics.ComputeAverageGround(ref nativeVehicleDynamicsA);
+							var p = carDynamicsA.NativeCarDynamics.ComputeAverageGround(in nativeVehicleDynamicsA);
 
 							// Seen from bottom, floor normal is wrong
 							float3 normalA = p.normal;
@@ -172,7 +172,7 @@ namespace Drasario.GCU3.Dynamics.System
 							averageNormal += nativeVehicleDynamicsB.Up;
 						else
 						{
-							var p = carDynamicsB.NativeCarDynamics.ComputeAverageGround(ref nativeVehicleDynamicsB);
+							var p = carDynamicsB.NativeCarDynamics.ComputeAverageGround(in nativeVehicleDynamicsB);
 
 							// Seen from bottom, floor normal is wrong
 							float3 normalB = p.normal;

@@ -11,6 +11,7 @@ using RacingLine = Drasario.RacingLine.DOTS.RacingLine;
 
 namespace Drasario.GCU3.Dynamics.System
 {
+    using RacingLine = Drasario.RacingLine.DOTS.RacingLine;
     public static class TrafficSuspensionUpdateHelper
     {
         #region Interface
@@ -167,7 +168,7 @@ namespace Drasario.GCU3.Dynamics.System
             // we align the vehicle based on the target direction provided earlier. Important to note
             // that if we want to "disable" the manual differential. One could set the target direction
             // to the current model forward.
-            if (NativeDynamicsHelper.CanUpdateDifferentialCalculations(ref nativeDynamics) && math.lengthsq(direction) > 0 && deltaTime > 0)
+            if (NativeDynamicsHelper.CanUpdateDifferentialCalculations(in nativeDynamics) && math.lengthsq(direction) > 0 && deltaTime > 0)
             {
                 // get the predicted rotation when Compute Angular Velocity
                 MathUtils.Rotate(nativeDynamics.Rotation, nativeDynamics.AngularVelocity, deltaTime);

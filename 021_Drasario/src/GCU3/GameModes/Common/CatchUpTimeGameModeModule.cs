@@ -8,6 +8,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.GameModes.Common
 {
+	using RaceMode = Drasario.Racing.Game.RaceMode;
 	/// <summary>
 	/// Switches the simulation's catch-up-time mode back on once a race has started, whenever
 	/// physics lags behind scenario time or the window regains focus.

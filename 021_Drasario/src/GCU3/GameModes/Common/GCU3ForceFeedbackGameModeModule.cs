@@ -10,6 +10,7 @@ using System.Collections.Generic;
 
 namespace Drasario.GCU3.GameModes.Common
 {
+	using RaceMode = Drasario.Racing.Game.RaceMode;
 	/// <summary>
 	/// Turns wheel force feedback on for the race and off at its finish, and switches each player's
 	/// wheel steering reset strategy between the pre-race and in-race phases.

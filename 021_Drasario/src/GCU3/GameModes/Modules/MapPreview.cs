@@ -10,6 +10,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.GameModes.Modules
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// Map preview for race selection. Track elements are enabled per selectable race, one is
     /// selected, and only the current track's country object stays active.

@@ -7,6 +7,7 @@ using Drasario.GCU3.Catalogs;
 
 namespace Drasario.GCU3.GameModes.Modules
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// One selectable track on the map, with handlers for the selected and main-race states and its
     /// own virtual camera.

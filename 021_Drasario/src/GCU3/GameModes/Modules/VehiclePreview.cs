@@ -11,6 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace Drasario.GCU3.GameModes.Modules
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// Turntable stage with one vehicle root, rotator and render camera per split-screen player.
     /// Player ids 0 and 1 map to Player1 and Player2; other ids get no rotation.

@@ -5,6 +5,7 @@ using Drasario.Vehicle;
 
 namespace Drasario.GCU3.GameModes.RaceModes
 {
+    using Dynamics = Drasario.Vehicle.Dynamics;
     /// <summary>
     /// Applies the saved gearbox type to the hero vehicle at start and on every change.
     /// </summary>

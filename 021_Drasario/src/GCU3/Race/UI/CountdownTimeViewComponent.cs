@@ -14,6 +14,7 @@ using UnityEngine.Events;
 
 namespace Drasario.GCU3.Race.UI
 {
+    using RaceMode = Drasario.Racing.Game.RaceMode;
     /// <summary>
     /// HUD countdown for a countdown race mode; recolours the time texts and fires events as the
     /// remaining time crosses the bad and very bad thresholds.

@@ -14,6 +14,7 @@ using UnityEngine.Events;
 
 namespace Drasario.GCU3.Race.UI
 {
+    using RaceMode = Drasario.Racing.Game.RaceMode;
     /// <summary>
     /// HUD for a duel race mode: shows the life timer of the racer and the distance between the two
     /// players.

@@ -1,10 +1,10 @@
 using Drasario.Common;
 using Drasario.RacingLine.DOTS;
-using GCU3Tags.RaceModes;
 using System.Collections.Generic;
 using UnityEngine;
 namespace Drasario.GCU3.RaceMode.Traffic
 {
+    using RacingLine = Drasario.RacingLine.DOTS.RacingLine;
     /// <summary>
     /// Route entry that sorts by the route's origin gate link on a racing line; equality compares
     /// only the route id.
@@ -61,7 +61,7 @@ namespace Drasario.GCU3.RaceMode.Traffic
             // error and compares as equal.
             if (!_racingLine.Equals(other._racingLine))
             {
-                IDrasarioLogger.LogError<global::GCU3Tags.RaceModes.Highway>("This should not happen, should not compare RouteInformation with different racingLines.", null);
+                IDrasarioLogger.LogError<GCU3Tags.RaceModes.Highway>("This should not happen, should not compare RouteInformation with different racingLines.", null);
                 return 0;
             }
 

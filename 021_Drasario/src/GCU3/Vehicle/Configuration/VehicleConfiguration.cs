@@ -82,7 +82,7 @@ namespace Drasario.GCU3.Vehicle.Configuration
                         VehiclePartTypeDescription typeDescription = new VehiclePartTypeDescription();
                         // The type description is looked up only to give a readable error message.
                         // The exception is thrown either way.
-                        if (DatabaseManager.TryRetrieveDescription(ref typeUID, ref typeDescription))
+                        if (DatabaseManager.TryRetrieveDescription(in typeUID, out typeDescription))
                         {
                             throw new Exception($"Exception when generating parts save data for vehicle model {model}. " +
                                 $"No part found for part type {typeDescription}!");

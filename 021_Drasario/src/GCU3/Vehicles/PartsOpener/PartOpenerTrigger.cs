@@ -375,7 +375,7 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
             if (_partState == PartState.Closed)
             {
                 var soundHandler = new FMODEventHandler();
-                soundHandler.TryCreateInstance(ref _openSound, transform, null, null, 0, 1f);
+                soundHandler.TryCreateInstance(in _openSound, transform, null, null, 0, 1f);
                 soundHandler.TryStart();
             }
 
@@ -389,7 +389,7 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
             if (_partState == PartState.Closed)
             {
                 var soundHandler = new FMODEventHandler();
-                soundHandler.TryCreateInstance(ref _closeSound, transform, null, null, 0, 1f);
+                soundHandler.TryCreateInstance(in _closeSound, transform, null, null, 0, 1f);
                 soundHandler.TryStart();
             }
         }

@@ -81,14 +81,14 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
 
             UniqueId eventUniqueId = eventDescription.RaceContext.TrackUID;
             TrackDescription trackDescription = default;
-            if (!IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(ref eventUniqueId, ref trackDescription))
+            if (!IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(in eventUniqueId, out trackDescription))
             {
                 return null;
             }
 
             UniqueId topologyUID = trackDescription.Topology;
             TopologyDescription topologyDescription = default;
-            if (!IBuildableCatalog<TopologiesCatalog, TopologiesCatalogData, TopologyDescription>.TryRetrieveDescription(ref topologyUID, ref topologyDescription))
+            if (!IBuildableCatalog<TopologiesCatalog, TopologiesCatalogData, TopologyDescription>.TryRetrieveDescription(in topologyUID, out topologyDescription))
             {
                 return null;
             }
