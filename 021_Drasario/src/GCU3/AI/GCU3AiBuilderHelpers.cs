@@ -2,16 +2,13 @@ using System;
 using System.Collections.Generic;
 using Drasario.Ai.DOTS;
 using Drasario.Common;
-using Drasario.Componants;
 using Drasario.Core;
 using Drasario.Core.DOTS;
 using Drasario.Core.FileSystem;
 using Drasario.DOTS;
 using Drasario.GCU3.Ai.DOTS;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.Tags;
 using Drasario.Racing.Ai.DOTS;
-using Drasario.Racing.Ai.DOTS.Routes;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Catalogs.Ai;
 using Drasario.Racing.Racer;
@@ -21,6 +18,7 @@ using Unity.Collections;
 using Unity.Entities;
 
 namespace Drasario.GCU3.Ai {
+    using RacingLine = Drasario.RacingLine;
     using Dynamics = Drasario.Vehicle.Dynamics;
 
   public static class GCU3AiBuilderHelpers {

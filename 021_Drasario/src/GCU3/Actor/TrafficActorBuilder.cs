@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.Game.Actor;
 using Drasario.GCU3.Dynamics;
-using Drasario.Management;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Dynamics;

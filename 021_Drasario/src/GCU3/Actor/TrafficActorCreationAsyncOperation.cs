@@ -1,6 +1,5 @@
 using System.Collections;
 using Drasario.Common;
-using Drasario.Management;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Actor.VehicleActor;
 

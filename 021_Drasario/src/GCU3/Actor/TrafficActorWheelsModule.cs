@@ -6,8 +6,6 @@ using Drasario.Game.Actor;
 using Drasario.Vehicle;
 using Drasario.GCU3.Dynamics;
 using Drasario.GCU3.Catalogs;
-using Drasario.Vehicle.Driving;
-using Drasario.Vehicle.Driving.Input;
 
 namespace Drasario.GCU3.Actor
 {

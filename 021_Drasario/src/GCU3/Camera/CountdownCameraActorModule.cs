@@ -4,7 +4,6 @@ using Drasario.Game;
 using Drasario.Game.Actor;
 using Drasario.Game.Camera;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Cinemachine;
 using Drasario.Racing.CinemachineCamera;
 using Drasario.Racing.Racer;
 using UnityEngine;

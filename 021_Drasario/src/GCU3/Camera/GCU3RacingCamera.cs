@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
-using Drasario.Racing.A75Api;
 using Drasario.Racing.Camera;
 using Drasario.Racing.CinemachineCamera;
-using Drasario.Sound;
 using UnityEngine;
 
 namespace Drasario.GCU3.Camera

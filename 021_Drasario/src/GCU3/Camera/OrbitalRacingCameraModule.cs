@@ -1,12 +1,10 @@
 using Cinemachine;
 using Drasario.Common;
-using Drasario.Game.Inputs;
 using Drasario.GCU3.GameController;
 using Drasario.GCU3.InputController;
 using Drasario.GCU3.UI;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Camera;
-using Drasario.Racing.Team;
 using UnityEngine;
 using UnityEngine.Assertions;
 

@@ -4,7 +4,6 @@ using Drasario.DOTS;
 using Drasario.Serialization;
 using Unity.Entities;
 using UnityEngine;
-using Drasario.Core.Utilities;
 
 namespace Drasario.GCU3.Catalogs
 {

@@ -1,6 +1,4 @@
-using Drasario.Anticheat.DOTS.Attributes;
 using Drasario.Core.FileSystem;
-using Drasario.FileSystem;
 using Drasario.DOTS;
 using Drasario.Serialization;
 

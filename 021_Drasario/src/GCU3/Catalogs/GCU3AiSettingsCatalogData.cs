@@ -1,4 +1,3 @@
-using Drasario.FileSystem;
 using Drasario.Common;
 using Drasario.Core.FileSystem;
 using Drasario.Serialization;

@@ -1,5 +1,4 @@
 using Drasario.Ai.DOTS;
-using Drasario.Anticheat.DOTS.Attributes;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.DOTS;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Drasario.Ai.DOTS;
-using Drasario.Anticheat.DOTS.Attributes;
 using Drasario.Core;
 using Drasario.DOTS;
 using Drasario.Serialization;

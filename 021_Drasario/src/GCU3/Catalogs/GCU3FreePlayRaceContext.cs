@@ -9,6 +9,7 @@ using Drasario.GCU3.Game;
 
 namespace Drasario.GCU3.Catalogs
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// Wraps a base race for free play and overrides lap count, mode setup and weather.
     /// </summary>

@@ -5,13 +5,13 @@ using Drasario.Common;
 using Drasario.Serialization;
 using Drasario.Core;
 using Drasario.Core.Localization;
-using Drasario.Private;
 
 using UnityEngine;
 using Drasario.GCU3.Game;
 
 namespace Drasario.GCU3.Catalogs
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// A context that points to a race by id and can override its name, mode setup, weather and
     /// vehicles.

@@ -2,7 +2,6 @@ using Drasario.Core;
 using Drasario.Core.Catalogs;
 using Drasario.GCU3.Save;
 using Drasario.GCU3.Vehicle.Configuration;
-using Drasario.Racing.SaveData;
 using System.Collections.Generic;
 
 namespace Drasario.GCU3.Catalogs

@@ -6,7 +6,6 @@ using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Catalogs;
-using Drasario.Racing.SaveData;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -12,6 +12,7 @@ using Drasario.GCU3.Game;
 
 namespace Drasario.GCU3.Catalogs
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// Catalog entry for a race: the track, the weather and a setup that holds the laps and mode.
     /// </summary>

@@ -1,5 +1,4 @@
 using Drasario.Core.FileSystem;
-using Drasario.Serialization.Versioning;
 #nullable enable
 
 namespace Drasario.GCU3.Catalogs

@@ -1,7 +1,6 @@
 using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.GCU3.Save;
-using Drasario.Serialization.Versioning;
 using System;
 
 #nullable enable

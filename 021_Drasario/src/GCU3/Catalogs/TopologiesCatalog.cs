@@ -5,7 +5,6 @@ using Drasario.Core.Quality;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Save;
 using Drasario.Racing.Catalogs;
-using Drasario.Serialization.Versioning;
 using System.Diagnostics.CodeAnalysis;
 using UnityEngine;
 

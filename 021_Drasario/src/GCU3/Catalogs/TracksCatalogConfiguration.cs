@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Drasario.Common;
-using Drasario.Common.Runtime;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Serialization;

@@ -3,7 +3,6 @@ using Drasario.DOTS;
 using Drasario.Physics.DOTS;
 using Drasario.RacingLine.DOTS;
 using Drasario.Vehicle.DOTS;
-using Drasario.Vehicle.DOTS.Sets;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

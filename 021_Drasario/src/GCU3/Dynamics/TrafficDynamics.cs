@@ -3,7 +3,6 @@ using Drasario.Core.DOTS;
 using Drasario.Physics.Dynamics;
 using Drasario.Physics;
 using Drasario.Physics.DOTS;
-using Drasario.Physics.Authoring;
 using Unity.Entities;
 using Unity.Collections;
 using Unity.Physics;

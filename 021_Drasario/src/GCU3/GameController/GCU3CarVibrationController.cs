@@ -11,6 +11,7 @@ using UnityEngine.InputSystem;
 
 namespace Drasario.GCU3.GameController
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// Car vibration controller that listens to the race countdown and applies the saved vibration
     /// option to each racer.

@@ -4,7 +4,6 @@ using Drasario.Core;
 using Drasario.Core.Animation;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
-using Drasario.Core.WorldToScreen;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Racing;
 using Drasario.GCU3.RaceMode;
@@ -17,6 +16,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Race
 {
+	using RacingLine = Drasario.RacingLine;
 	public static class GCU3RaceModeHelpers
 	{
 		/// <summary>

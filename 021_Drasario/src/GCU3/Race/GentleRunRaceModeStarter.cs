@@ -6,7 +6,6 @@ using Drasario.GCU3.Game;
 using Drasario.GCU3.Racing;
 using Drasario.GCU3.Vehicle.Configuration;
 using Drasario.GCU3.Vehicle;
-using Drasario.Racing.Track;
 using System.Collections.Generic;
 using UnityEngine;
 using Drasario.Common;

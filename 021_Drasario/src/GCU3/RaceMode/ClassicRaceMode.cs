@@ -72,7 +72,7 @@ namespace Drasario.GCU3.RaceMode
             TryAddModule(new RacersOrderingModule(this));
             // HasWinRaceMode and RacePosition both read the leaderboard from this module and fail
             // without it.
-            TryAddModule(new Race.GCU3TimeScoreModule(this));
+            TryAddModule(new GCU3TimeScoreModule(this));
         }
 
         protected override Drasario.Core.FiniteStateMachine.FiniteStateMachine BuildFiniteStateMachine()
@@ -304,9 +304,9 @@ namespace Drasario.GCU3.RaceMode
             if (HasGiveUp)
                 return false;
 
-            if (!TryGetFirstModuleOfType<Race.GCU3TimeScoreModule>(out var scoreModule))
+            if (!TryGetFirstModuleOfType<GCU3TimeScoreModule>(out var scoreModule))
             {
-                Common.IDrasarioLogger.LogError<GCU3Tags.RaceModes.Classic>($"There is no {nameof(Race.GCU3TimeScoreModule)} !");
+                Common.IDrasarioLogger.LogError<GCU3Tags.RaceModes.Classic>($"There is no {nameof(GCU3TimeScoreModule)} !");
                 return false;
             }
 
@@ -341,9 +341,9 @@ namespace Drasario.GCU3.RaceMode
         /// </summary>
         public override int RacePosition()
         {
-            if (!TryGetFirstModuleOfType<Race.GCU3TimeScoreModule>(out var scoreModule))
+            if (!TryGetFirstModuleOfType<GCU3TimeScoreModule>(out var scoreModule))
             {
-                Common.IDrasarioLogger.LogError<GCU3Tags.RaceModes.Classic>($"There is no {nameof(Race.GCU3TimeScoreModule)} !");
+                Common.IDrasarioLogger.LogError<GCU3Tags.RaceModes.Classic>($"There is no {nameof(GCU3TimeScoreModule)} !");
                 return int.MaxValue;
             }
 

@@ -12,7 +12,6 @@ using Drasario.GCU3.Race.UI;
 using Drasario.GCU3.UI;
 using Drasario.GCU3.Game.PriorityManagement;
 using Drasario.Racing.Actor;
-using Drasario.Racing.Camera.GameModule;
 using Drasario.Racing.Controller;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;

@@ -2,7 +2,6 @@ using Drasario.Common;
 using Drasario.Core.Audio.FMOD;
 using Drasario.Core.Game;
 using Drasario.Game.Camera;
-using Drasario.Game.Camera.States;
 using Drasario.GCU3.Audio;
 using Drasario.GCU3.Camera;
 using Drasario.GCU3.Game;

@@ -1,7 +1,6 @@
 using Drasario.Core.Game;
 using Drasario.Racing.Game;
 using Drasario.Common.Inputs;
-using Drasario.GCU3.Race.Common;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Controller;

@@ -6,7 +6,6 @@ using Drasario.Racing.Catalogs;
 using Drasario.Racing.Game;
 using Drasario.Terrain;
 using Drasario.TrackCommon;
-using Drasario.Racing.Streaming;
 using Drasario.GCU3.Race;
 using UnityEngine;
 using Drasario.Common;

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Drasario.Core.Game;
-using Drasario.GCU3.TrackCommon;
 using Drasario.Racing;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
-using Drasario.TrackCommon.TrackStreaming;
 using Drasario.TrackNetwork;
-using Drasario.TrackNetwork.Streaming;
 using Drasario.UI;
 using Drasario.Common;
 using UnityEngine;

@@ -11,10 +11,8 @@ using Drasario.Racing.Racer;
 using Drasario.Racing.RacingTags;
 
 using Drasario.RoadGraph;
-using Drasario.TrackCommon.TrackStreaming;
 
 using Drasario.TrackNetwork;
-using Drasario.TrackNetwork.Streaming;
 
 using UnityEngine;
 

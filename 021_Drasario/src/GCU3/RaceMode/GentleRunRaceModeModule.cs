@@ -21,6 +21,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.RaceMode
 {
+    using RacingLine = Drasario.RacingLine;
     /// <summary>
     /// Race mode module, handling the race concerning the Gentle Run rules:
     /// - Timer going progressively down as the races goes

@@ -1,16 +1,11 @@
 using Drasario.Core.Game;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.TrackCommon;
 using Drasario.GCU3.UI;
 using Drasario.Racing;
 using Drasario.RoadGraph;
-using Drasario.RoadGraph.RacingLine.Racing;
-using Drasario.Source.Audio;
 using Drasario.TrackNetwork;
-using Drasario.UI.Configuration;
 using FMODUnity;
 using UnityEngine;
-using Drasario.Track.Timeline;
 using System;
 using Drasario.Common;
 

@@ -1,7 +1,6 @@
 using Drasario.Common;
 using Drasario.Core.Game;
 using Drasario.Core.FiniteStateMachine;
-using Drasario.Core.Logging;
 using Drasario.GCU3.GameModes;
 using Drasario.GCU3.GameModes.Common;
 using Drasario.GCU3.Race;
@@ -10,7 +9,6 @@ using Drasario.Racing.Game;
 using UnityEngine;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Racing;
-using DrasarioVehicle;
 
 namespace Drasario.GCU3.RaceMode
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Drasario.Core.Game;
-using Drasario.GCU3.Core;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Racing;
 using Drasario.GCU3.Race;

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using Drasario.Core;
 using Drasario.Core.Catalogs;
-using Drasario.Franchising.Catalogs;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.Franchising.Catalog;
 using Drasario.GCU3.Game;
 using Drasario.Racing.Game;
 using Drasario.Racing.Game.VehiclesPlacement;

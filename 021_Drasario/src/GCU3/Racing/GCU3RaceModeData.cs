@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using Drasario.Core;
 using Drasario.Core.Catalogs;
 using Drasario.Core.Game;
-using Drasario.Franchising.Catalogs;
-using Drasario.GCU3.Franchising.Catalog;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.Radio;
 using Drasario.GCU3.Race;

@@ -7,6 +7,7 @@ using Unity.Entities;
 
 namespace Drasario.GCU3.RacingLine
 {
+    using RacingLine = Drasario.RacingLine;
     /// <summary>
     /// Static helpers that place AI traffic on the racing line: lane offsets, route membership and
     /// which exit route to take.

@@ -6,6 +6,7 @@ using Unity.Collections;
 
 namespace Drasario.GCU3.RacingLine
 {
+    using RacingLine = Drasario.RacingLine;
     [UseVisualElements()]
     public sealed class GCU3RacingLineLengthDisplayer : MonoBehaviour
     {

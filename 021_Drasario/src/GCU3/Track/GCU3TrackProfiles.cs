@@ -1,6 +1,5 @@
 using Drasario.TrackCommon;
 using Drasario.TrackNetwork;
-using Drasario.TrackNetwork.Metadatas;
 
 namespace Drasario.GCU3.Track
 {

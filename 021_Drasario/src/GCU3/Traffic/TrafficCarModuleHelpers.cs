@@ -1,8 +1,6 @@
 using Drasario.Ai.DOTS;
-using Drasario.AI.GCU3;
 using Drasario.DOTS;
 using Drasario.Common;
-using Drasario.Common.Fundamentals;
 using Drasario.Core.Game;
 using Drasario.GCU3.Actor;
 using Drasario.GCU3.Ai.DOTS;
@@ -21,6 +19,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Traffic
 {
+    using Racing = Drasario.Racing;
     using RacingLine = Drasario.RacingLine.DOTS.RacingLine;
 
     /// <summary>

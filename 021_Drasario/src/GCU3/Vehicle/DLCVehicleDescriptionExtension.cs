@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core.FileSystem;
-using Drasario.Core.FileSystem.Extension;
-using Drasario.Core.IO;
 using Drasario.Racing.Catalogs;
 using Drasario.Serialization;
 using Drasario.StoreContent;

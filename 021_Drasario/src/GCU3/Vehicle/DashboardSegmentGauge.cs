@@ -1,6 +1,3 @@
-using Drasario.Core.LowLevel;
-using Drasario.Elements;
-using Drasario.Input;
 using UnityEngine;
 using UnityEngine.UI;
 

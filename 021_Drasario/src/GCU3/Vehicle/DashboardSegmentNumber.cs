@@ -1,7 +1,4 @@
 using System;
-using Drasario.Core.LowLevel;
-using Drasario.Elements;
-using Drasario.Input;
 using UnityEngine;
 
 namespace Drasario.GCU3.Vehicle

@@ -1,5 +1,3 @@
-using Drasario.Core.LowLevel;
-using Drasario.Elements;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,7 +1,5 @@
 using Drasario.Common;
 using Drasario.Core.Tools;
-using Drasario.Elements;
-using Drasario.Input;
 using UnityEngine;
 
 namespace Drasario.GCU3.Vehicle

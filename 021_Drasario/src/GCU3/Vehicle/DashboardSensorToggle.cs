@@ -1,5 +1,3 @@
-using Drasario.Elements;
-using Drasario.Input;
 using UnityEngine;
 
 namespace Drasario.GCU3.Vehicle

@@ -1,6 +1,4 @@
 using System;
-using Drasario.Elements;
-using Drasario.Input;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,6 +1,5 @@
 using Drasario.Core;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.SaveSystem;
 using Drasario.GCU3.Game.Save;
 using Drasario.Racing.Catalogs;
 using Drasario.GCU3.Save;

@@ -4,7 +4,6 @@ using Drasario.GCU3.Actor.VehicleActor;
 using Drasario.GCU3.Graphics;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Vehicle.Characteristics;
-using Drasario.Racing.Vehicle.Damages;
 using UnityEngine;
 
 namespace Drasario.GCU3.Vehicle

@@ -13,8 +13,6 @@ using Drasario.GCU3.Vehicles;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Vehicle.Characteristics;
-using Drasario.Racing.Vehicle.Damages;
-using Drasario.Racing.Vehicle.Dynamics;
 using Unity.Entities;
 using UnityEngine;
 

@@ -3,8 +3,6 @@ using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.AddressablesHelpers;
 using Drasario.Core.Catalogs;
-using Drasario.Core.Game.Modes;
-using Drasario.Core.Serialization;
 using Drasario.Game.Actor;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Actor.VehicleActor;

@@ -8,6 +8,7 @@ using Unity.Mathematics;
 
 namespace Drasario.GCU3.Ai.DOTS
 {
+    using RacingLine = Drasario.RacingLine;
     public struct BrakingPointData
     {
         public PathDataPointId dataPointId;

@@ -1,8 +1,6 @@
 using Drasario.Ai.DOTS;
-using Drasario.Collections.DOTS;
 using Drasario.DOTS;
 using Drasario.Vehicle.DOTS;
-using Drasario.VirtualTrack;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;
 using Unity.Collections;

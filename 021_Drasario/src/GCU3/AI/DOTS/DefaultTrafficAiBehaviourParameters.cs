@@ -1,5 +1,4 @@
 using Drasario.Ai.DOTS;
-using Drasario.Core.NativeCollections;
 using Unity.Entities;
 
 namespace Drasario.GCU3.Ai.DOTS

@@ -13,6 +13,7 @@ using Unity.Jobs;
 
 namespace Drasario.GCU3.AI.DOTS
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// AI manager that builds AI entities for every racer and schedules the countdown jobs through
     /// the fixed-step command buffer system.

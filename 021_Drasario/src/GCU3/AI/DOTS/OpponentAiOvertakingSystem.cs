@@ -1,12 +1,6 @@
-using AIDOTS.BlobAssets;
-using AIDOTS.Heatmap;
 using Drasario.Ai.DOTS;
-using Drasario.Dots.Fixed.Core;
 using Drasario.DOTS;
-using Drasario.DOTS.Extensions;
-using Drasario.DOTS.Physics;
 using Drasario.TrackCommon;
-using Drasario.TrackNetwork.DOTS;
 using Drasario.Vehicle.DOTS;
 using Unity.Collections;
 using Unity.Burst;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Drasario.Ai.DOTS;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
-using Drasario.Core.NativeCollections;
 using Drasario.GCU3.Actor;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Dynamics;
@@ -13,7 +12,6 @@ using Drasario.Racing.Catalogs.Ai;
 using Drasario.Racing.Dynamics;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
-using Drasario.Racing.VehicleMotionController;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
@@ -21,6 +19,7 @@ using Unity.Jobs;
 
 namespace Drasario.GCU3.Ai.DOTS
 {
+	using RacingLine = Drasario.RacingLine;
 	public sealed class TrafficAiManager : IAiManager
 	{
 		// Members

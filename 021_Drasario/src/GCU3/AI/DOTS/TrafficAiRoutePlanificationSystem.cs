@@ -1,5 +1,4 @@
 using Drasario.Ai.DOTS;
-using Drasario.Utils;
 using Drasario.DOTS;
 using Drasario.RacingLine.DOTS;
 

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Drasario.Ai.DOTS;
-using Drasario.Core.DataStructures.Collections.DOTS;
 using Drasario.GCU3.RacingLine;
 using Drasario.GCU3.Traffic;
 using Drasario.RacingLine.DOTS;

@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.DOTS;
-using Drasario.GCU3.Common.DOTS.Jobs;
 using Drasario.Physics;
 using Drasario.Physics.DOTS;
 using Drasario.Physics.Dynamics;

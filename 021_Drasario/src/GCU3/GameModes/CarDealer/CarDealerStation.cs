@@ -15,6 +15,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.GameModes.CarDealer
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// One display slot in the showroom: spawns a vehicle or a cover at its hotspot, drives the
     /// paint menu while selected and owns the close-up camera for it.

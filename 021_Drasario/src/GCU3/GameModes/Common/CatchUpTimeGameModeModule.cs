@@ -1,4 +1,3 @@
-using Drasario.Core.BurstAOT;
 using Drasario.Core.Game;
 using Drasario.DOTS;
 using Drasario.Physics;

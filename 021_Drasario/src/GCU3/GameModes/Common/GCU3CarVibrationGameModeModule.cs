@@ -9,6 +9,7 @@ using UnityEngine.InputSystem;
 
 namespace Drasario.GCU3.GameModes.Common
 {
+	using Racing = Drasario.Racing;
 	using RaceMode = Drasario.Racing.Game.RaceMode;
 	public sealed partial class GCU3CarVibrationGameModeModule : CarVibrationGameModeModule
 	{

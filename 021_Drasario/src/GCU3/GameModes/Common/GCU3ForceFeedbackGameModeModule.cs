@@ -1,8 +1,6 @@
 using Drasario.Common;
-using Drasario.Core.BurstAOT;
 using Drasario.Core.Game;
 using Drasario.Racing;
-using Drasario.Racing.Communication;
 using Drasario.Racing.Controller;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;

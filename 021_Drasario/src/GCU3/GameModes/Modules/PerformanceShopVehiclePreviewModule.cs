@@ -4,6 +4,7 @@ using Drasario.Racing.Actor.VehicleActor;
 
 namespace Drasario.GCU3.GameModes.Modules
 {
+    using Racing = Drasario.Racing;
     public sealed class PerformanceShopVehiclePreviewModule : VehiclePreviewModule
     {
         private Transform _vehicleSpawn = null;

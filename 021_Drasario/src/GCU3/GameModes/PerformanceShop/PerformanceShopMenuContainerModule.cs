@@ -1,16 +1,11 @@
 using System;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
-using Drasario.Core.UI.VisualElements;
-using Drasario.Core.Utils.Extensions;
 using Drasario.GCU3.Game.PerformanceShop;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.GameModes.Modules;
-using Drasario.GCU3.Privilege;
 using Drasario.GCU3.Save;
-using Drasario.GCU3.Scene;
 using Drasario.GCU3.UI;
-using Drasario.GCU3.UI.Catalogs;
 using Drasario.GCU3.UI.PerformanceShop;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

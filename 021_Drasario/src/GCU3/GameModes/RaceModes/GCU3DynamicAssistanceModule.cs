@@ -5,6 +5,7 @@ using Drasario.Vehicle;
 
 namespace Drasario.GCU3.GameModes.RaceModes
 {
+    using Racing = Drasario.Racing;
     using Dynamics = Drasario.Vehicle.Dynamics;
     /// <summary>
     /// Applies the saved driving assists to the hero vehicle at mode start and again whenever the

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Drasario.CoreUI;
 using Drasario.Game.Leaderboard;
-using Drasario.Racing.Race.Score;
 using Drasario.GCU3.Game;
 using UnityEngine;
 using UnityEngine.UI;

@@ -6,6 +6,7 @@ using Logger = Drasario.Common.Logger;
 
 namespace Drasario.GCU3.Race.UI
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// Chooses between a progress display and a lap counter by the race lap count.
     /// </summary>

@@ -12,7 +12,6 @@ using Drasario.GCU3.UI;
 using Drasario.GCU3.UI.DriveRating;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Race.Score;
 using Drasario.Racing.Racer;
 using TMPro;
 using UnityEngine;

@@ -7,6 +7,7 @@ using Drasario.RoadGraph;
 
 namespace Drasario.GCU3.RaceMode.Traffic
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// Creates the traffic AI manager and drives the revving job around the countdown.
     /// </summary>

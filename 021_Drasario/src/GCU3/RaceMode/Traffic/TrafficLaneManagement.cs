@@ -1,11 +1,8 @@
 using System.Collections.Generic;
 using Drasario.Common;
-using Drasario.Core.CommonInterfaces;
 using Drasario.Core.Game;
 using Drasario.DOTS;
 using Drasario.GCU3.Actor;
-using Drasario.GCU3.Manager;
-using Drasario.GCU3.RaceMode.GrandPrix;
 using Drasario.GCU3.RacingLine;
 using Drasario.GCU3.Traffic;
 using Drasario.RacingLine.DOTS;

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Drasario.Core.WorldManagement;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.DOTS;
-using Drasario.Duel;
 using Drasario.Ai;
 using Drasario.Ai.DOTS;
 using Drasario.GCU3.Race;
@@ -24,6 +22,8 @@ using Drasario.GCU3.Actor;
 
 namespace Drasario.GCU3.RaceMode.Traffic
 {
+    using Racing = Drasario.Racing;
+    using RacingLine = Drasario.RacingLine;
     /// <summary>
     /// Game mode module that keeps a pool of traffic cars and one lane manager per lane, and moves
     /// each lane's spawn window with the racers. It also ends the race when the racers stay too far

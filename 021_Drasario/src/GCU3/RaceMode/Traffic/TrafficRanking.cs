@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Drasario.Actor;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.Game;
@@ -9,7 +8,6 @@ using Drasario.GCU3.Ai.DOTS;
 using Drasario.GCU3.Actor;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.RoadGraph;
-using Drasario.RoadGraph.DOTS;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
@@ -20,6 +18,7 @@ using IComparer = System.Collections.Generic.IComparer<Drasario.GCU3.RaceMode.Tr
 
 namespace Drasario.GCU3.RaceMode.Traffic
 {
+    using RacingLine = Drasario.RacingLine;
     /// <summary>
     /// Orders traffic actors by distance along the racing line, with the farthest first.
     /// </summary>

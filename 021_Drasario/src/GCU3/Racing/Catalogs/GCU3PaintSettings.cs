@@ -1,9 +1,7 @@
 using System;
-using Drasario.Collections;
 using Drasario.Common;
 using Drasario.Core.Catalogs;
 using Drasario.Racing.Catalogs;
-using Drasario.RecyclePool;
 using Drasario.Serialization;
 using UnityEngine;
 

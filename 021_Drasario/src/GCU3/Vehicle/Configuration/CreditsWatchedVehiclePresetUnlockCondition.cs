@@ -1,5 +1,4 @@
 using Drasario.Core;
-using Drasario.Currency;
 using Drasario.GCU3.Currency;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;

@@ -10,6 +10,7 @@ using Drasario.Common;
 
 namespace Drasario.GCU3.Vehicle.Configuration
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// Authored description of a vehicle. Ids left Invalid are filled with defaults from the model
     /// when save data is built.

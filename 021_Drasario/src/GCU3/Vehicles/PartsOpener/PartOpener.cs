@@ -8,6 +8,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Vehicles.PartsOpener
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// Creates a grab-or-toggle trigger for each openable body part of the showcase car and relays
     /// trigger events to part commands and listeners.

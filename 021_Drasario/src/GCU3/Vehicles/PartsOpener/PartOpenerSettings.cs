@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Core;
-using Racing.Catalogs.Bags;
 using UnityEngine;
 
 namespace Drasario.GCU3.Vehicles.PartsOpener

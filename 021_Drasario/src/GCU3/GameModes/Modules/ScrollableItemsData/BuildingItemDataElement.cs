@@ -5,7 +5,6 @@ using Drasario.Game.Save;
 using Drasario.GCU3.Currency;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.Save;
-using Drasario.Utility;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
