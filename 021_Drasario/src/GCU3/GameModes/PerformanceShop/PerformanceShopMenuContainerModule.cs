@@ -10,7 +10,6 @@ using Drasario.GCU3.UI.PerformanceShop;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.UIElements;
-using ICatalogService = Drasario.Core.Catalogs.Parsers.ICatalogService;
 
 namespace Drasario.GCU3.GameModes.PerformanceShop
 {
