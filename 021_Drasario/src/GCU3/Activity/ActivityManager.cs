@@ -1,7 +1,6 @@
 namespace Drasario.GCU3.Activity
 {
   using Drasario.Common;
-  using Drasario.Common.Store;
   using Drasario.Core;
   using Drasario.Core.Boot;
   using Drasario.GCU3.Catalogs;
@@ -22,6 +21,7 @@ namespace Drasario.GCU3.Activity
     [SerializeField] private string _storyActivityId= "StoryMode";
 
     private GCU3SaveBootStep _saveStep;
+    private GCU3StoryProgressionSaveModule _storySaveModule;
     private GCU3StoryProgressionSaveData _storySaveData;
     private Queue<EventRequest> _requestsQueue;
     private Task _currentTask;

@@ -1,10 +1,9 @@
 using Drasario.Common;
 using Drasario.DOTS;
 using Drasario.Game.Actor;
-using Drasario.Vehicle.Dynamics;
-using Drasario.Vehicle.Switches;
 using Unity.Entities;
 using UnityEngine;
+using Drasario.GCU3.Sensors.Attributes;
 namespace Drasario.GCU3.Sensors
 {
   [RegisterForAsset(typeof(GearBoxTypeSensorAsset), typeof(GearBoxTypeSensor))]
