@@ -3,6 +3,7 @@ using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story;
 using Drasario.GCU3.Catalogs;
+using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.PerformanceShop;
 using Drasario.GCU3.Game.Radio;
 using Drasario.GCU3.Game.Save;
@@ -138,13 +139,13 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
             }
             else
             {
-                GCU3StoryOnBoardingHelper.StartNextOnBoardingRace();
+                GCU3StoryOnBoardingHelper.StartNextOnBoardingRace(null);
             }
         }
 
         public void ShowRaceSelectionMenu()
         {
-            SetRaceSelectionMenuData(raceModelType: null, enableDefaultRaceMode: true);
+            SetRaceSelectionMenuData(forcedRaceMode: null, show: true);
         }
 
         public override void Travel(TravelSelectionDataElement travelSelectionDataElement)
