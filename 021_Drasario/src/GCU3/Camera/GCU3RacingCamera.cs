@@ -8,6 +8,7 @@ namespace Drasario.GCU3.Camera
 {
 public sealed partial class GCU3RacingCamera : CinemachineRacingCamera
 {
+    private GCU3OptionsSaveModule _optionsSaveModule;
     /// <summary>
     /// Orbital and cockpit modules are optional; a null list just skips their initialization.
     /// </summary>

@@ -1,3 +1,4 @@
+using Drasario.Racing.Actor.VehicleActor;
 using Cinemachine;
 using Drasario.Common;
 using Drasario.GCU3.GameController;
@@ -10,6 +11,7 @@ using UnityEngine.Assertions;
 
 namespace Drasario.GCU3.Camera
 {
+    using VehicleActor = Drasario.Racing.Actor.VehicleActor;
 /// <summary>
 /// Initialize reads the transposer from this virtual camera, so its body must be a
 /// CinemachineTransposer.

@@ -1,3 +1,4 @@
+using Drasario.Core;
 using System;
 using Drasario.Common;
 using Drasario.Core.Catalogs;

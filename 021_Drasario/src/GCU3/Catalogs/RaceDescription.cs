@@ -1,3 +1,4 @@
+using Drasario.Core.FileSystem;
 using System.Collections.Generic;
 
 using Drasario.Core.Catalogs;

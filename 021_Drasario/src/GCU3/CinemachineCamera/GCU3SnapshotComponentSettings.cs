@@ -1,3 +1,4 @@
+using Drasario.Common;
 using System.Collections.Generic;
 using Drasario.Core;
 using Drasario.Racing.Actor.VehicleActor;

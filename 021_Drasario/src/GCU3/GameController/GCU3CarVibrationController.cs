@@ -18,6 +18,7 @@ namespace Drasario.GCU3.GameController
     /// </summary>
     public sealed class GCU3CarVibrationController : CarVibrationController
     {
+        private GCU3OptionsSaveModule _optionsSaveModule;
         private GCU3ControlSaveData _controlSaveData;
         private CountdownModule _countdownModule;
 

@@ -1,3 +1,4 @@
+using Drasario.Common;
 namespace Drasario.GCU3.GameModes
 {
   using System.Collections;

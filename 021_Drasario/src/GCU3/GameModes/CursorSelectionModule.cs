@@ -1,3 +1,4 @@
+using Drasario.GCU3.Game;
 namespace Drasario.GCU3.GameModes
 {
   using System;

@@ -1,3 +1,4 @@
+using Drasario.GCU3.UI;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.FiniteStateMachine;

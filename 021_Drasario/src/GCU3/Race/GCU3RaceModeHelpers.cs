@@ -1,3 +1,4 @@
+using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Ai.DOTS;
 using Drasario.Common;
 using Drasario.Core;
@@ -16,6 +17,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Race
 {
+	using VehicleActor = Drasario.Racing.Actor.VehicleActor;
 	using RacingLine = Drasario.RacingLine;
 	public static class GCU3RaceModeHelpers
 	{

@@ -1,3 +1,4 @@
+using Drasario.GCU3.Game;
 using Drasario.Common;
 using Drasario.Core.FileSystem;
 using Drasario.Core;

@@ -1,3 +1,4 @@
+using Drasario.Racing.Actor.VehicleActor;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
@@ -22,6 +23,7 @@ using UnityEngine.Timeline;
 
 namespace Drasario.GCU3.RaceMode
 {
+    using VehicleActor = Drasario.Racing.Actor.VehicleActor;
     /// <summary>
     /// Intro state: plays the intro timeline with a skip menu, then fades out, places the player
     /// cameras at their countdown start pose, waits for terrain streaming and ends. On a restart
@@ -221,7 +223,7 @@ namespace Drasario.GCU3.RaceMode
 
             if (_racersManagementModule != null)
             {
-                IRacer firstPlayer = ((IRacersManagementModule)_racersManagementModule).GetFirstRacer(VehicleActor.ActorType.User);
+                IRacer firstPlayer = ((IRacersManagementModule)_racersManagementModule).GetFirstRacer(VehicleActor.ActorType.RacePlayer);
                 if (firstPlayer != null && firstPlayer.View.GlobalUIGameObject)
                 {
                     // Hides the first user's global UI while the cinematic plays; PopInterface
@@ -266,7 +268,7 @@ namespace Drasario.GCU3.RaceMode
             
             if (_racersManagementModule != null)
             {
-                IRacer firstPlayer = ((IRacersManagementModule)_racersManagementModule).GetFirstRacer(VehicleActor.ActorType.User);
+                IRacer firstPlayer = ((IRacersManagementModule)_racersManagementModule).GetFirstRacer(VehicleActor.ActorType.RacePlayer);
 
                 if (firstPlayer != null && firstPlayer.View.GlobalUIGameObject)
                 {

@@ -1,3 +1,4 @@
+using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Common;
 using Drasario.Core.Audio.FMOD;
 using Drasario.Core.Game;
@@ -16,6 +17,7 @@ using UnityEngine.Playables;
 
 namespace Drasario.GCU3.RaceMode
 {
+    using VehicleActor = Drasario.Racing.Actor.VehicleActor;
     /// <summary>
     /// End cinematic state: hides the first user's global UI and starts the end timeline looping.
     /// The state ends immediately while the cinematic keeps playing in the background.
@@ -76,7 +78,7 @@ namespace Drasario.GCU3.RaceMode
             
             if (_racersManagementModule != null)
             {
-                IRacer firstPlayer = ((IRacersManagementModule)_racersManagementModule).GetFirstRacer(VehicleActor.ActorType.User);
+                IRacer firstPlayer = ((IRacersManagementModule)_racersManagementModule).GetFirstRacer(VehicleActor.ActorType.RacePlayer);
                 if (firstPlayer != null && firstPlayer.View.GlobalUIGameObject)
                 {
                     firstPlayer.View.GlobalUIGameObject.SetActive(false);

@@ -1,3 +1,4 @@
+using Drasario.Game.Actor;
 namespace Drasario.GCU3.RaceMode
 {
     using Game.Actor;

@@ -23,6 +23,7 @@ namespace Drasario.GCU3.RaceMode
 {
     public sealed partial class TimeAttackRaceModeModule : IRaceModeModule
     {
+        private GCU3ScoresSaveModule _scoresSaveModule;
         /// <summary>
         /// Marks "no time yet"; any value of zero or below is treated as not a valid score when
         /// saving.

@@ -1,3 +1,4 @@
+using Drasario.Racing.Actor.VehicleActor;
 using System;
 using System.Collections.Generic;
 using Drasario.Core.Game;
@@ -15,6 +16,7 @@ using Logger = Drasario.Common.Logger;
 
 namespace Drasario.GCU3.Track
 {
+    using VehicleActor = Drasario.Racing.Actor.VehicleActor;
     using RaceMode = Drasario.Racing.Game.RaceMode;
     public sealed class GCU3TrackProxy : TrackCommon.TrackProxy
     {
@@ -1023,7 +1025,7 @@ namespace Drasario.GCU3.Track
             {
                 // Picks the first racer of the Player actor type. This is the racer behind
                 // MainVehicle and velocity queries.
-                firstPlayer = currentRaceMode.RacersManagementModule.GetFirstRacer(VehicleActor.ActorType.Player);
+                firstPlayer = currentRaceMode.RacersManagementModule.GetFirstRacer(VehicleActor.ActorType.RacePlayer);
             }
             else
             {

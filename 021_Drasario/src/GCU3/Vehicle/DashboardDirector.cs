@@ -1,3 +1,4 @@
+using Drasario.Racing;
 using Drasario.Common;
 using Drasario.GCU3.Sensors;
 using Drasario.Racing.Actor.VehicleActor;

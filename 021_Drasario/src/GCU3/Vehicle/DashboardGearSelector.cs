@@ -1,3 +1,4 @@
+using Drasario.Vehicle;
 using Drasario.GCU3.Sensors;
 using TMPro;
 using UnityEngine;

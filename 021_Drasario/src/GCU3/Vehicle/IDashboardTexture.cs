@@ -1,3 +1,4 @@
+using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.AddressablesHelpers;
 using Drasario.Graphics;

@@ -1,3 +1,5 @@
+using Drasario.Common;
+using UnityEngine;
 using System.Runtime.CompilerServices;
 using Drasario.Ai.DOTS;
 using Drasario.DOTS;

@@ -13,6 +13,7 @@ namespace Drasario.GCU3.GameModes.Common
 	using RaceMode = Drasario.Racing.Game.RaceMode;
 	public sealed partial class GCU3CarVibrationGameModeModule : CarVibrationGameModeModule
 	{
+		private GCU3OptionsSaveModule _optionsSaveModule;
 		private RaceMode                    _raceMode          = null;
 		private GCU3ControlSaveData         _controlSaveData   = null;
 

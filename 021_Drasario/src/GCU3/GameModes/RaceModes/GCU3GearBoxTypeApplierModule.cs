@@ -1,3 +1,4 @@
+using Drasario.Racing.Game;
 using Drasario.Common;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;

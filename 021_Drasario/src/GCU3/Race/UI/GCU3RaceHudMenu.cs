@@ -1,3 +1,4 @@
+using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Common;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
@@ -13,6 +14,7 @@ using UnityEngine.Events;
 
 namespace Drasario.GCU3.Race.UI
 {
+    using VehicleActor = Drasario.Racing.Actor.VehicleActor;
     /// <summary>
     /// Race HUD menu; the global preventer can hide the whole HUD, and the other preventers are
     /// exposed for other parts to block single features.
@@ -137,7 +139,7 @@ namespace Drasario.GCU3.Race.UI
             if (!BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode.TryGetFirstModuleOfType<RacersManagementModule>(out RacersManagementModule racersManagementModule))
                 return null;
 
-            return racersManagementModule.GetFirstRacer(VehicleActor.ActorType.Hero).View.RaceUIGameObject.GetComponent<GCU3RaceHudMenu>();
+            return racersManagementModule.GetFirstRacer(VehicleActor.ActorType.RacePlayer).View.RaceUIGameObject.GetComponent<GCU3RaceHudMenu>();
         }
 
         private void OnRaceStarted()

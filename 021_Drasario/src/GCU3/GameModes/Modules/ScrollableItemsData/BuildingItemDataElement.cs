@@ -1,3 +1,4 @@
+using Drasario.GCU3.UI;
 using Cysharp.Threading.Tasks;
 using Drasario.Core.Localization;
 using Drasario.Game;
