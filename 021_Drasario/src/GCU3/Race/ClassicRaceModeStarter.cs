@@ -362,7 +362,7 @@ namespace Drasario.GCU3.Race
             _gameModeUIModule.PrefabInstantiated += RaceEndUICreated;
 
             UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<GameObject> handle = default;
-            _gameModeUIModule.TryLoadPrefab(ref handle, true);
+            _gameModeUIModule.TryLoadPrefab(out handle, true);
         }
 
         public override void OnExitState()

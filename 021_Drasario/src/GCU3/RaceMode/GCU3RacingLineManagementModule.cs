@@ -110,7 +110,7 @@ namespace Drasario.GCU3.RaceMode
 
         private void InitRouteConfiguration(int settingsId)
         {
-            if (!BaseSceneSingleton<BlobAssetManager, SingletonNotAutoCreatable>.Instance.TryGetBlobAssetReference(settingsId, ref _routeConfiguration))
+            if (!BaseSceneSingleton<BlobAssetManager, SingletonNotAutoCreatable>.Instance.TryGetBlobAssetReference(settingsId, out _routeConfiguration))
             {
                 throw new GameModuleException(nameof(GCU3RacingLineManagementModule), $"There is no {nameof(RacingLineProjectSetting)} in the scriptable object part of {nameof(GCU3DatabaseManager)}. Please add one and make sure a {nameof(RouteConfiguration)} exists with id {settingsId}.");
             }
@@ -119,7 +119,7 @@ namespace Drasario.GCU3.RaceMode
         // Get the basic parameters to add new racer
         private void InitRegistrationSetting(int settingsId)
         {
-            if (!BaseSceneSingleton<BlobAssetManager, SingletonNotAutoCreatable>.Instance.TryGetBlobAssetReference(settingsId, ref _registrationParameters))
+            if (!BaseSceneSingleton<BlobAssetManager, SingletonNotAutoCreatable>.Instance.TryGetBlobAssetReference(settingsId, out _registrationParameters))
             {
                 throw new GameModuleException(nameof(GCU3RacingLineManagementModule), $"There is no {nameof(RacingLineProjectSetting)} in the scriptable object part of {nameof(GCU3DatabaseManager)}. Please add one and make sure a {nameof(RouteConfiguration)} exists with id {settingsId}.");
             }

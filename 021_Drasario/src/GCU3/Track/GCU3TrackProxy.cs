@@ -167,7 +167,7 @@ namespace Drasario.GCU3.Track
                     var raceDistance = trackRaces.CurrentlyAppliedRaceData.PathLength * time;
                     // The path item is kept in a field and passed by ref so repeated queries can
                     // reuse it. This makes the method unsuitable for concurrent callers.
-                    trackRaces.CurrentlyAppliedRaceData.PathStart.GetPositionRec(raceDistance, ref _bufferedPathItem);
+                    trackRaces.CurrentlyAppliedRaceData.PathStart.GetPositionRec(raceDistance, out _bufferedPathItem);
                     if (_bufferedPathItem != null)
                     {
                         return _bufferedPathItem.GetTransformRoadCenter();       

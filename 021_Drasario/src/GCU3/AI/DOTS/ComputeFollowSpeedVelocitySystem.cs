@@ -202,7 +202,7 @@ namespace Drasario.GCU3.Ai.DOTS
                     currentVelocity,
                     targetVelocity,
                     ref globalLevelMotionData,
-                    ref brakingDistance,
+                    out brakingDistance,
                     steeringPosition);
 
                 // With no braking estimate the emergency stop is not requested, so with several

@@ -207,7 +207,7 @@ namespace Drasario.GCU3.Ai.DOTS
                 float targetVelocity = brakingVelocityData.targetVelocity;
                 float brakingDistance = 0;
                 if (MotionDataAnalysisHelpers.TryEstimateBrakingDistance(actualVelocity, targetVelocity,
-                        ref motionDataContainer.globalLevelMotionData, ref brakingDistance))
+                        ref motionDataContainer.globalLevelMotionData, out brakingDistance))
                 {
                     // starting to brake near future points
 

@@ -183,7 +183,7 @@ namespace Drasario.GCU3.AI.DOTS
                     // Racers without an AI entity are skipped.
                     Entity aiEntity = new Entity();
 
-                    if(TryGetAiBehaviourMainEntityFromDynamicsEntity(dynamicsEntity, ref aiEntity))
+                    if(TryGetAiBehaviourMainEntityFromDynamicsEntity(dynamicsEntity, out aiEntity))
                     {
                         ScheduleEnableRevvJob(aiEntity, enable);
                     }

@@ -241,7 +241,7 @@ namespace Drasario.GCU3.Ai.DOTS
             if (aiOpponentDataOwnerId.Equals(AiOpponentDataOwnerId.NULL)
                 || !AiManagerHelpers.TryGetAiMainEntity(in aiBehaviourIdToMainEntityBuffer, 
                                                           in aiOpponentDataOwnerId.value,
-                                                          ref nullEntity))
+                                                          out nullEntity))
             {
                return;
             }

@@ -151,7 +151,7 @@ namespace Drasario.GCU3.Ai.DOTS
                 var racingLineLateralDeviation = RacingLineLateralDeviationFromEntityRO[aiBehaviourDynamicsEntity.value];
 
                 DataSynchronizationHelpers.SynchronizeRacingLineData(in racingLineContainer, in racingLineRegistration, in racingLineLateralDeviation,
-                    ref aiRacingLineContainer, ref aiRacingLineRegistration);
+                    out aiRacingLineContainer, out aiRacingLineRegistration);
 
                 // The route helper receives both a copy of the current AI route status and the
                 // live one by ref, so it can read the previous state while writing the new one
@@ -162,7 +162,7 @@ namespace Drasario.GCU3.Ai.DOTS
                 // AI-side result is written to a local that is dropped after the call.
                 var racingLineTraveledDistance = new RacingLineTraveledDistance { value = 0f};
                 AiRacingLineTraveledDistance _aiRacingLineTraveledDistance = new AiRacingLineTraveledDistance();
-                DataSynchronizationHelpers.SynchronizeRouteData(in tempAiRouteStatus, in racingLineTraveledDistance, in racingLineRouteStatus, ref aiRouteStatus, ref _aiRacingLineTraveledDistance);
+                DataSynchronizationHelpers.SynchronizeRouteData(in tempAiRouteStatus, in racingLineTraveledDistance, in racingLineRouteStatus, out aiRouteStatus, out _aiRacingLineTraveledDistance);
             }
 
             /// <summary>

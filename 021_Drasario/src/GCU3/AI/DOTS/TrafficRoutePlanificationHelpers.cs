@@ -30,7 +30,7 @@ namespace Drasario.GCU3.Ai.DOTS
             {
                 var input = new TraversalRequestInput(targetRegistration, 30f, preferedRoutes);
                 var output = default(TraversalRequestOuput);
-                var traversalSuccess = RacingLineTraversalRequests.TraverseRacingLine(racingLine, input, ref output);
+                var traversalSuccess = RacingLineTraversalRequests.TraverseRacingLine(racingLine, input, out output);
                 // Both the call result and the output flag must succeed. Otherwise the original
                 // link and waypoint are kept.
                 if (traversalSuccess && output.isSuccess)
@@ -107,7 +107,7 @@ namespace Drasario.GCU3.Ai.DOTS
                     if (targetRouteId != racingLine.GetMainRouteId() && targetRouteId != RacingLineRouteId.NULL)
                     {
                         RacingLineRouteId linkId = default;
-                        if (racingLine.TryGetRouteIdFromLink(targetRegistrationData.linkId, ref linkId) && linkId == targetRouteId)
+                        if (racingLine.TryGetRouteIdFromLink(targetRegistrationData.linkId, out linkId) && linkId == targetRouteId)
                         {
                             routeTransition.transitionMainToExit = true;
                             routeTransition.transitionMainToMain = false;
@@ -126,7 +126,7 @@ namespace Drasario.GCU3.Ai.DOTS
                 else if (transitionEntranceToMain && !routeTransition.transitionEntranceToMain)
                 {
                     RacingLineRouteId routeId = default;
-                    if (racingLine.TryGetRouteIdFromLink(currentLinkId, ref routeId) && routeId != racingLine.GetMainRouteId())
+                    if (racingLine.TryGetRouteIdFromLink(currentLinkId, out routeId) && routeId != racingLine.GetMainRouteId())
                     {
                         routeTransition.transitionEntranceToMain = true;
                         routeTransition.transitionMainToMain = false;

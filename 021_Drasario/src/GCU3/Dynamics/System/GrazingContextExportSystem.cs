@@ -35,7 +35,7 @@ namespace Drasario.GCU3.Dynamics.System
         {
             UnsafeParallelHashMap<Entity, GrazingContextInfos> grazingContextInfosPerEntity = default;
             // Index 1 is the frame already finished and index 0 is the frame being filled now.
-            if (_bufferedGrazingContextInfosPerEntityContainer.TryReadCachedData(ref grazingContextInfosPerEntity, (uint)(usePreviousFrame ? 1 : 0)))
+            if (_bufferedGrazingContextInfosPerEntityContainer.TryReadCachedData(out grazingContextInfosPerEntity, (uint)(usePreviousFrame ? 1 : 0)))
             {
                 return grazingContextInfosPerEntity.TryGetValue(entity, out grazingContextInfos);
             }

@@ -56,7 +56,7 @@ namespace Drasario.GCU3.Dynamics.System
 			UnsafeParallelHashMap<Entity, TrafficDynamicsExportInfos> currentTrafficInfos = default;
 			// Index 0 is the buffer written this frame and 1 is the previous frame's buffer. The
 			// call returns false when no data is cached, and the out value is then default.
-			if (_bufferedTrafficDynamicsInfosPerEntityContainer.TryReadCachedData(ref currentTrafficInfos, usePreviousFrame ? 1u : 0u))
+			if (_bufferedTrafficDynamicsInfosPerEntityContainer.TryReadCachedData(out currentTrafficInfos, usePreviousFrame ? 1u : 0u))
 			{
 				return currentTrafficInfos.TryGetValue(entity, out dynamicsInfos);
 			}
@@ -93,7 +93,7 @@ namespace Drasario.GCU3.Dynamics.System
 			UnsafeParallelHashMap<Entity, TrafficDynamicsExportInfos> trafficDynamicsInfosPerEntity = default;
 			// This obtains the buffer to fill this frame. It must be paired with
 			// EndDataBufferingScheduling below.
-			_bufferedTrafficDynamicsInfosPerEntityContainer.PrepareDataBufferingScheduling(ref trafficDynamicsInfosPerEntity);
+			_bufferedTrafficDynamicsInfosPerEntityContainer.PrepareDataBufferingScheduling(out trafficDynamicsInfosPerEntity);
 
 			// Buffers are reused across frames, so stale entries from two frames ago are cleared
 			// first.

@@ -242,7 +242,7 @@ namespace Drasario.GCU3.Dynamics.System
             float3 intersection = default;
             if (MathUtils.IntersectLineSegmentPlane(
                     new MathUtils.LineSegment(raycastInput.Start, raycastInput.End),
-                    interestPoint, interestPointNormal, ref intersection))
+                    interestPoint, interestPointNormal, out intersection))
             {
                 groundNextFrame =
                     DOTSPhysicsHelper.PlaneFromNormalizedDirection(intersection, interestPointNormal);

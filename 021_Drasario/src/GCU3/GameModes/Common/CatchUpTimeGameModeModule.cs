@@ -67,7 +67,7 @@ namespace Drasario.GCU3.GameModes.Common
 			if (PhysicsManager.HasInstance)
 			{
 				PhysicsGraphicalSmoothingSingletonComponentData physicsGraphicalSmoothingSingletonComponentData = default;
-				if (DOTSSingletonHelper.TryGetSingleton(PhysicsManager.Instance.PhysicsGraphicalSmoothingSingletonRW, ref physicsGraphicalSmoothingSingletonComponentData))
+				if (DOTSSingletonHelper.TryGetSingleton(PhysicsManager.Instance.PhysicsGraphicalSmoothingSingletonRW, out physicsGraphicalSmoothingSingletonComponentData))
 				{
 					// Catch-up triggers only when the gap strictly exceeds the threshold; with the
 					// default of 1, a lag of exactly 1 second does not trigger it.

@@ -521,7 +521,7 @@ namespace Drasario.GCU3.RaceMode.Traffic
             if (!spawnAtLimits)
             {
                 RacingLineRouteId racingLineRouteId = default;
-                _racingLine.TryGetRouteIdFromLink(racingLineRegistrationData.linkId, ref racingLineRouteId);
+                _racingLine.TryGetRouteIdFromLink(racingLineRegistrationData.linkId, out racingLineRouteId);
                 _trafficManagementModule.ComputeLaneIndexesFromRouteId(ref _tempLaneIndexes, racingLineRouteId, racingLineRegistrationData);
 
                 laneCount = _tempLaneIndexes.Count;
@@ -609,7 +609,7 @@ namespace Drasario.GCU3.RaceMode.Traffic
                                                                                     patternSpawnDistance,
                                                                                     _mainRouteId);
             TraversalRequestOuput traversalRequestOutput = default;
-            if (RacingLineTraversalRequests.TraverseRacingLine(_racingLine, traversalRequestInput, ref traversalRequestOutput)
+            if (RacingLineTraversalRequests.TraverseRacingLine(_racingLine, traversalRequestInput, out traversalRequestOutput)
                 && traversalRequestOutput.isSuccess)
             {
                 mainSpawnNormalizedDistance = RacingLineHelpers.GetNormalizedDistance(traversalRequestOutput.racingLineRegistrationData, _racingLine);
@@ -634,7 +634,7 @@ namespace Drasario.GCU3.RaceMode.Traffic
                 // Steps back from the max limit so the car appears just inside the spawn window.
                 TraversalRequestInput input = new TraversalRequestInput(_maxLaneSpawnLimitData.RegistrationData, -DEFAULT_OFFSET_SPAWN, _maxLaneSpawnLimitData.RouteId);
                 TraversalRequestOuput output = default;
-                if (RacingLineTraversalRequests.TraverseRacingLine(_racingLine, input, ref output))
+                if (RacingLineTraversalRequests.TraverseRacingLine(_racingLine, input, out output))
                 {
                     if (output.isSuccess)
                     {
@@ -656,7 +656,7 @@ namespace Drasario.GCU3.RaceMode.Traffic
                 isInFront = false;
                 TraversalRequestInput input = new TraversalRequestInput(_minLaneSpawnLimitData.RegistrationData, DEFAULT_OFFSET_SPAWN, _minLaneSpawnLimitData.RouteId);
                 TraversalRequestOuput output = default;
-                if (RacingLineTraversalRequests.TraverseRacingLine(_racingLine, input, ref output))
+                if (RacingLineTraversalRequests.TraverseRacingLine(_racingLine, input, out output))
                 {
                     if (output.isSuccess)
                     {
@@ -856,7 +856,7 @@ namespace Drasario.GCU3.RaceMode.Traffic
 
                 TraversalRequestInput input = new TraversalRequestInput(_minLaneSpawnLimitData.RegistrationData, totalPatternLength, preferredRoutes);
                 TraversalRequestOuput output = default;
-                if (RacingLineTraversalRequests.TraverseRacingLine(_racingLine, input, ref output)
+                if (RacingLineTraversalRequests.TraverseRacingLine(_racingLine, input, out output)
                     && IsSpawnLimitValid(output.racingLineRegistrationData))
                 {
                     SpawnCar(_trafficLaneData.ActorToSpawn, true, output.racingLineRegistrationData, _trafficLaneData.PatternToSpawn, false);

@@ -411,14 +411,14 @@ namespace Drasario.GCU3.RaceMode.Traffic
             TraversalRequestOuput maxReqOutput = new TraversalRequestOuput();
 
             // When a traversal fails, the previous limit is kept rather than reset.
-            if (RacingLineTraversalRequests.TraverseRacingLine(_racingLine, minLimitTraversalRequest, ref minReqOutput))
+            if (RacingLineTraversalRequests.TraverseRacingLine(_racingLine, minLimitTraversalRequest, out minReqOutput))
             {
                 RacingLineRegistrationData projectedRegistrationData = 
                     TrafficCarModuleHelpers.GetRacingLineRegistrationProjectedOntoMain(_racingLine, minReqOutput.racingLineRegistrationData);
                 _currentMinRegistrationOnMain = projectedRegistrationData;
             }
 
-            if (RacingLineTraversalRequests.TraverseRacingLine(_racingLine, maxLimitTraversalRequest, ref maxReqOutput))
+            if (RacingLineTraversalRequests.TraverseRacingLine(_racingLine, maxLimitTraversalRequest, out maxReqOutput))
             {
                 RacingLineRegistrationData projectedRegistrationData = 
                     TrafficCarModuleHelpers.GetRacingLineRegistrationProjectedOntoMain(_racingLine, maxReqOutput.racingLineRegistrationData);
@@ -589,9 +589,9 @@ namespace Drasario.GCU3.RaceMode.Traffic
             var maxLimitReqInput = new TraversalRequestInput(playerRegistration, _trafficSettings.MaxDistance, _mainRouteId);
 
             TraversalRequestOuput minLimitOutPut = default;
-                           RacingLineTraversalRequests.TraverseRacingLine(_racingLine, minLimitReqInput, ref minLimitOutPut);
+                           RacingLineTraversalRequests.TraverseRacingLine(_racingLine, minLimitReqInput, out minLimitOutPut);
             TraversalRequestOuput maxLimitOutPut = default;
-            RacingLineTraversalRequests.TraverseRacingLine(_racingLine, maxLimitReqInput, ref maxLimitOutPut);
+            RacingLineTraversalRequests.TraverseRacingLine(_racingLine, maxLimitReqInput, out maxLimitOutPut);
 
             _minInitialRegistrationData = minLimitOutPut.racingLineRegistrationData;
             _maxInitialRegistrationData = maxLimitOutPut.racingLineRegistrationData;
