@@ -18,8 +18,8 @@ namespace Drasario.Vehicle
 
         public bool IsAngularVelocityControlled
         {
-            get => _flags.GetBit((int)FlagId.IsAngularVelocityControlled);
-            internal set => _flags.SetBit((int)FlagId.IsAngularVelocityControlled, value);
+            get => _flags.GetBit((int)HubFlag.AngularVelocityControlled);
+            internal set => _flags.SetBit((int)HubFlag.AngularVelocityControlled, value);
         }
 
         private float _drivenCoefficient;

@@ -16,8 +16,8 @@ namespace Drasario.Vehicle
 
         internal bool IsVelocityControlled
         {
-            get => _flags.GetBit((int)FlagId.IsVelocityControlled);
-            private set => _flags.SetBit((int)FlagId.IsVelocityControlled, value);
+            get => _flags.GetBit((int)ShaftAnchorFlag.OutputVelocityControlled);
+            private set => _flags.SetBit((int)ShaftAnchorFlag.OutputVelocityControlled, value);
         }
 
         internal float Ratio

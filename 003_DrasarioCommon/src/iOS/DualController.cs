@@ -49,7 +49,8 @@ namespace Drasario.Common
         /// <summary>
         /// Count is the number of real axes, 3, and is not an axis itself.
         /// </summary>
-        Lateral, Vertical, Longitudinal, Count
+        Lateral, Vertical, Longitudinal, Count,
+        X = Lateral, Y = Vertical, Z = Longitudinal
     }
     
     public enum EasingType

@@ -434,54 +434,54 @@ namespace Drasario.Vehicle.DOTS
 
 		public bool IsRotatingVerySlowly
 		{
-			get => _flags.GetBit(DynamicsOptionFlags.IsRotatingVerySlowlyExperimental);
-			private set => _flags.SetBit(DynamicsOptionFlags.IsRotatingVerySlowlyExperimental, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.RotatingVerySlowly);
+			private set => _flags.SetBit((ulong)DynamicsFlag.RotatingVerySlowly, value);
 		}
 
 		public bool NotMoving
 		{
-			get => _flags.GetBit(DynamicsOptionFlags.NotMoving);
-			private set => _flags.SetBit(DynamicsOptionFlags.NotMoving, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.NotMoving);
+			private set => _flags.SetBit((ulong)DynamicsFlag.NotMoving, value);
 		}
 
         public bool IsMovingVerySlowly
         {
-			get => _flags.GetBit(DynamicsOptionFlags.IsMovingVerySlowlyExperimental);
-			private set => _flags.SetBit(DynamicsOptionFlags.IsMovingVerySlowlyExperimental, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.MovingVerySlowly);
+			private set => _flags.SetBit((ulong)DynamicsFlag.MovingVerySlowly, value);
         }
 
         public bool IsMovingSlowly
         {
-			get => _flags.GetBit(DynamicsOptionFlags.IsMovingSlowlyExperimental);
-			private set => _flags.SetBit(DynamicsOptionFlags.IsMovingSlowlyExperimental, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.MovingSlowly);
+			private set => _flags.SetBit((ulong)DynamicsFlag.MovingSlowly, value);
         }
 
         public bool IsMotionLocked
         {
-            get => _flags.GetBit(DynamicsOptionFlags.IsMotionLocked);
-            internal set => _flags.SetBit(DynamicsOptionFlags.IsMotionLocked, value);
+            get => _flags.GetBit((ulong)DynamicsFlag.MotionLocked);
+            internal set => _flags.SetBit((ulong)DynamicsFlag.MotionLocked, value);
         }
 
 		public bool IsSimulationPaused
 		{
-			get => _flags.GetBit(DynamicsOptionFlags.IsSimulationPaused);
-			private set => _flags.SetBit(DynamicsOptionFlags.IsSimulationPaused, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.SimulationPaused);
+			private set => _flags.SetBit((ulong)DynamicsFlag.SimulationPaused, value);
 		}
 
 		public bool DontApplyGraphicalSmoothing
 		{
-			get => _flags.GetBit(DynamicsOptionFlags.DontApplyGraphicalSmoothing);
-			set => _flags.SetBit(DynamicsOptionFlags.DontApplyGraphicalSmoothing, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.DontApplyGraphicalSmoothing);
+			set => _flags.SetBit((ulong)DynamicsFlag.DontApplyGraphicalSmoothing, value);
 		}
 
 		public bool HasCollision
 		{
-			get => _flags.GetBit(DynamicsOptionFlags.HasCollision);
-			internal set => _flags.SetBit(DynamicsOptionFlags.HasCollision, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.HasCollision);
+			internal set => _flags.SetBit((ulong)DynamicsFlag.HasCollision, value);
 		}
 
 
-		public bool IsHero => _flags.GetBit(DynamicsOptionFlags.IsHero);
+		public bool IsHero => _flags.GetBit((ulong)DynamicsFlag.Hero);
         #endregion
 
         /// <summary>
