@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.Ai.DOTS
 {

@@ -4,6 +4,7 @@ using System;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.Ai.DOTS
 {

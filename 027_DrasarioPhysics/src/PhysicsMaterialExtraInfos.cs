@@ -11,6 +11,7 @@ namespace Drasario.Physics {
 
   using Unity.Physics.Authoring;
   using Unity.Collections.LowLevel.Unsafe;
+  using AnimationCurve = UnityEngine.AnimationCurve;
 
   /// <summary>
   /// Per-material physics settings for ground and wall surfaces; curves keyed by Kmph take speed in

@@ -3,6 +3,7 @@ using Drasario.DOTS;
 using Drasario.Serialization;
 using Unity.Entities;
 using UnityEngine;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.Vehicle
 {

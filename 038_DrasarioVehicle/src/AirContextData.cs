@@ -4,6 +4,7 @@ using Drasario.DOTS;
 using Drasario.Serialization;
 using Unity.Entities;
 using Drasario.Vehicle.DOTS;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 
 

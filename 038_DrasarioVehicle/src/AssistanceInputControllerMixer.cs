@@ -1,6 +1,5 @@
 using UnityEngine;
 using Unity.Entities;
-using Drasario.Physics.Itf;
 using Drasario.Vehicle.DOTS;
 using Unity.Physics.Systems;
 

@@ -1,12 +1,12 @@
 using System;
 using Drasario.Common;
-using Drasario.Common.Reporter;
 using Drasario.DOTS;
 using Drasario.Serialization;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Assertions;
 using Assert = UnityEngine.Assertions.Assert;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.Vehicle
 {

@@ -6,7 +6,6 @@ using UnityEngine.Assertions;
 using Unity.Physics;
 using Unity.Entities;
 using Unity.Mathematics;
-using Util = Drasario.Common.Util;
 
 namespace Drasario.Vehicle
 {

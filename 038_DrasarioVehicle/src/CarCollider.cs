@@ -15,6 +15,7 @@ using BoxCollider = Unity.Physics.BoxCollider;
 using CapsuleCollider = Unity.Physics.CapsuleCollider;
 using Material = Unity.Physics.Material;
 using Plane = UnityEngine.Plane;
+using RigidTransform = Unity.Mathematics.RigidTransform;
 
 namespace Drasario.Vehicle
 {

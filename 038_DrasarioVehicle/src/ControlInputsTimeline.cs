@@ -6,7 +6,6 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Burst;
 
-using Drasario.Common.DOTS;
 
 namespace Drasario.Vehicle
 {

@@ -4,6 +4,7 @@ using Drasario.DOTS;
 using Drasario.Serialization;
 using Drasario.Vehicle.DOTS;
 using UnityEngine;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.Vehicle
 {

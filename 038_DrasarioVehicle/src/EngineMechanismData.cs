@@ -4,6 +4,7 @@ using Drasario.DOTS;
 using Drasario.Serialization;
 using System;
 using UnityEngine;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.Vehicle
 {

@@ -7,11 +7,11 @@ using Unity.Burst.Intrinsics;
 using Unity.Mathematics;
 using System.Runtime.CompilerServices;
 using UnityEngine.Scripting;
-using Drasario.Physics.Itf;
 using Drasario.Physics.Dynamics;
 using Drasario.Serialization;
 using Drasario.Vehicle.DOTS;
 using Drasario.DOTS;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.Vehicle
 {

@@ -3,6 +3,7 @@ using Drasario.DOTS;
 using Drasario.Serialization;
 using System;
 using UnityEngine;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.Vehicle
 {

@@ -4,6 +4,7 @@ using Drasario.Common;
 using Drasario.DOTS;
 using Drasario.Serialization;
 using Drasario.Vehicle.DOTS;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 
 namespace Drasario.Vehicle

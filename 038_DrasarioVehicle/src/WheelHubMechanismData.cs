@@ -103,7 +103,7 @@ namespace Drasario.Vehicle
 		/// </summary>
 		internal float ComputeCriticalDamping(float mass, float springForceAtRest)
 		{
-			var g = Mathf.Abs(mass * Physics.gravity.y);
+			var g = Mathf.Abs(mass * UnityEngine.Physics.gravity.y);
 			var m = mass * (springForceAtRest / g);
 			return 2f * Mathf.Sqrt(SpringStiffnessAtRest * m);
 		}

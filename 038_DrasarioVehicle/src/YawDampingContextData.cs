@@ -3,6 +3,7 @@ using Drasario.DOTS;
 using Drasario.Serialization;
 using Unity.Entities;
 using Drasario.Vehicle.DOTS;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.Vehicle
 {

@@ -8,6 +8,7 @@ using Drasario.Physics.DOTS;
 using Drasario.Vehicle.DOTS;
 using Unity.Mathematics;
 using UnityEngine;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.Racing.Game
 {

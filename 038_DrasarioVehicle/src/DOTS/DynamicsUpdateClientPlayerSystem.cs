@@ -1,8 +1,6 @@
 using Drasario.Common;
-using Drasario.Common.DOTS;
 using Drasario.DOTS;
 using Drasario.Physics.Dynamics;
-using Drasario.Physics.Dynamics.DOTS;
 using System.Runtime.CompilerServices;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using Drasario.DOTS;
 using Drasario.Physics.Dynamics;
 using Drasario.Physics.DOTS;
-using Drasario.DOTS.DebugDrawSystem;
+using static Drasario.DOTS.DebugDrawSystem;
 using Drasario.RacingLine.DOTS;
 
 using Unity.Entities;

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using Drasario.Common;
 using Drasario.DOTS;
 using Drasario.Physics.Dynamics;
-using Drasario.Utilities;
 using Unity.Burst.Intrinsics;
 using Unity.Collections;
 using Unity.Entities;

@@ -5,13 +5,10 @@ using Unity.Mathematics;
 using System.Diagnostics;
 using Debug = UnityEngine.Debug;
 using Unity.Collections;
-using Drasario.Utils;
 using System.Runtime.CompilerServices;
 using Unity.Jobs;
 using Unity.Collections.LowLevel.Unsafe;
-using Drasario.DevTools;
 using Drasario.DOTS;
-using Assertions = Drasario.DOTS.Assertions;
 
 
 namespace Drasario.Vehicle.DOTS

@@ -7,7 +7,6 @@ using Unity.Mathematics;
 
 using UnityEngine;
 
-using static Drasario.Utils.BasicMath;
 
 namespace Drasario.Vehicle.DOTS
 {

@@ -2,10 +2,7 @@ using System;
 using Drasario.DOTS;
 using Unity.Mathematics;
 using UnityEngine;
-using Drasario.DOTS.Serialization;
 using Drasario.Physics.DOTS;
-using Drasario.Vehicle.Common;
-using Drasario.Vehicle.DOTS.Controllers;
 using Unity.Collections;
 using Unity.Entities;
 

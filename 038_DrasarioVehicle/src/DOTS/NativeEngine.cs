@@ -1,14 +1,11 @@
 using System;
 using Drasario.Common;
 using Drasario.DOTS;
-using Drasario.DOTS.Serialization;
 using Drasario.Physics.DOTS;
-using Drasario.Vehicle.Common;
 using Unity.Assertions;
 using Unity.Burst;
 using UnityEngine;
 using Unity.Mathematics;
-using Drasario.Vehicle.DOTS.Controllers; 
 
 namespace Drasario.Vehicle.DOTS
 {

@@ -1,4 +1,3 @@
-using Drasario.Math;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Collections;

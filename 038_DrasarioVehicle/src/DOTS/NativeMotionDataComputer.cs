@@ -1,4 +1,3 @@
-using Drasario.Mathematics.Extensions;
 using System.Runtime.CompilerServices;
 using Unity.Entities;
 using Unity.Mathematics;

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using Drasario.Common;
 using Drasario.DOTS;
-using Drasario.Runtime;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Physics;
@@ -1008,11 +1007,11 @@ namespace Drasario.Vehicle.DOTS
             return math.dot(velocityOffsetVectorOut, velocityOffsetVector);
         }
 
-        public void GetVelocityOffset(float3 impulseAnchorIn, float3 impulseIn, float3 velocityOffsetAnchorIn, out float3 velocityOffsetOut, out float3 angularVelocityOffsetOut)
+        public void GetVelocityOffset(float3 impulseAnchorIn, float3 impulseIn, float3 offsetDirection, ref float3 velocityOffsetOut, ref float3 angularVelocityOffsetOut)
         {
             float3 angularImpulse = math.cross(impulseAnchorIn, impulseIn);
             angularVelocityOffsetOut = GetAngularVelocityOffset(angularImpulse);
-            velocityOffsetOut = GetVelocityOffsetAtPosition(impulseIn, velocityOffsetAnchorIn, angularVelocityOffsetOut);
+            velocityOffsetOut = GetVelocityOffsetAtPosition(impulseIn, offsetDirection, angularVelocityOffsetOut);
         }
 
         /// <summary>

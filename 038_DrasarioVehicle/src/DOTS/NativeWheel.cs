@@ -6,9 +6,10 @@ using Drasario.Physics.DOTS;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
-using static Drasario.Common.NumericalExtensions;
 using static Drasario.Common.Constants;
 using static Unity.Mathematics.math;
+using quaternion = Unity.Mathematics.quaternion;
+using float4x4 = Unity.Mathematics.float4x4;
 
 namespace Drasario.Vehicle.DOTS
 {

@@ -9,9 +9,7 @@ using Unity.Mathematics;
 using UnityEngine;
 
 using Drasario.Common;
-using Drasario.Utils;
 
-using static Drasario.Vehicle.VehicleTelemetryComputeSystem;
 
 namespace Drasario.Vehicle.DOTS
 {

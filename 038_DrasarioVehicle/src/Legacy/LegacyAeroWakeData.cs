@@ -1,5 +1,4 @@
 using System;
-using Drasario.Storage.AssetDataBase;
 
 using UnityEngine;
 using Drasario.Serialization;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Drasario.Storage.AssetDataBase;
 using Drasario.Serialization;
 
 namespace Drasario.Vehicle.Legacy

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 
-using Drasario.Storage.AssetDataBase;
 using Drasario.Serialization;
 
 namespace Drasario.Vehicle.Legacy

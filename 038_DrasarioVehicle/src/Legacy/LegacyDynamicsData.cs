@@ -1,4 +1,3 @@
-using Drasario.Storage.AssetDataBase;
 
 using UnityEngine;
 using Drasario.Serialization;

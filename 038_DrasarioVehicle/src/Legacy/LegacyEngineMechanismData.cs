@@ -1,6 +1,5 @@
 using System;
 
-using Drasario.Storage.AssetDataBase;
 using Drasario.Serialization;
 using Drasario.Common.Tools;
 

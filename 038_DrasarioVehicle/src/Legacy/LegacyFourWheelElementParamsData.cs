@@ -2,6 +2,7 @@ using UnityEngine;
 using Drasario.Common;
 using Drasario.DOTS;
 using Drasario.Serialization;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 
 namespace Drasario.Vehicle.Legacy

@@ -93,7 +93,7 @@ namespace Drasario.Vehicle.Record
                 // The array may not exist yet when loading into a step that was never initialised.
                 if (!CarMotion.IsCreated)
                 {
-                    CarMotion = new NativeArray<global::Drasario.Vehicle.Record.CarMotion>(1, Allocator.Persistent, NativeArrayOptions.ClearMemory);
+                    CarMotion = new NativeArray<global::Drasario.Vehicle.CarMotion>(1, Allocator.Persistent, NativeArrayOptions.ClearMemory);
                 }
             }
 

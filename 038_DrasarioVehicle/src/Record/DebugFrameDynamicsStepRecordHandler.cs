@@ -2,7 +2,6 @@ using Drasario.Common.Record;
 using Drasario.Serialization;
 
 using UnityEngine;
-using Drasario.Input;
 
 namespace Drasario.Vehicle.Record
 {

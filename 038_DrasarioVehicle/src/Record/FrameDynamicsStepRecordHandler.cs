@@ -13,7 +13,6 @@ using Unity.Mathematics;
 
 using UnityEngine;
 
-using Drasario.Input;
 
 namespace Drasario.Vehicle.Record
 {

@@ -21,6 +21,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using Discrete_Random = System.Random;
 using Random = UnityEngine.Random;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.GCU3.Race
 {

@@ -18,6 +18,7 @@ using Drasario.Racing.Racer;
 using Unity.Entities;
 
 using UnityEngine;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.GCU3.RaceMode
 {
