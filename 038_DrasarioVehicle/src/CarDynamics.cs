@@ -490,7 +490,7 @@ namespace Drasario.Vehicle
             // The sine of the signed angle between forward and the command about the right axis.
             // asin keeps the result within ±90°, so targets behind the car give at most a quarter
             // turn.
-            return Mathf.Asin(Vector3.Dot(Vector3.Cross(GetAxis(Axis.Forward), directionCommand.normalized), GetAxis(Axis.Right)));
+            return Mathf.Asin(Vector3.Dot(Vector3.Cross(GetAxis(Axis.Z), directionCommand.normalized), GetAxis(Axis.X)));
         }
 
         /// <inheritdoc />
@@ -520,7 +520,7 @@ namespace Drasario.Vehicle
             // Measured from the front axle, not the body centre, because that is where steering
             // acts.
             Vector3 directionCommand = (targetCommand - steeringControlOrigin).normalized;
-            float sinus = Vector3.Dot(Vector3.Cross(GetAxis(Axis.Forward), directionCommand), GetAxis(Axis.Right));
+            float sinus = Vector3.Dot(Vector3.Cross(GetAxis(Axis.Z), directionCommand), GetAxis(Axis.X));
             float steeringControlPosition = SteeringControl.GetPositionFromAngle(Mathf.Asin(sinus));
             if (Mathf.Sign(LongitudinalVelocity) != 1f)
             {

@@ -12,9 +12,9 @@ namespace Drasario.Vehicle
     public class ClutchMotion : ISerializable
     {
         /// <summary>
-        /// A new instance starts in the Locked state with a zero position and timer.
+        /// A new instance starts in the Engaged state with a zero position and timer.
         /// </summary>
-        int _state = (int)ClutchState.Locked;
+        int _state = (int)ClutchState.Engaged;
         float _position;
         float _stateTimer;
 

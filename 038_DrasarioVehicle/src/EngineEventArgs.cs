@@ -91,7 +91,7 @@ namespace Drasario.Vehicle
         {
             get
             {
-                // Only Running passes the pedal through; Limited, Stalling and Stopped report zero
+                // Only Started passes the pedal through; Limited, Stalling and Stopped report zero
                 // load even when the pedal is pressed. Any unknown state, including the Count
                 // sentinel, also falls through to the pedal value.
                 switch(_state)
@@ -100,7 +100,7 @@ namespace Drasario.Vehicle
                     case EngineState.Stalling:
                     case EngineState.Stopped:
                         return 0.0f;
-                    case EngineState.Running:
+                    case EngineState.Started:
                     default:
                         return _pedalPosition;
                 }

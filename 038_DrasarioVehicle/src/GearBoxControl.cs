@@ -244,7 +244,7 @@ namespace Drasario.Vehicle
                         _shifingTimer = 0.0f;
                     }
 
-                    _isShifting = clutchControl.State != ClutchState.Engaged && clutchControl.State != ClutchState.Neutral;
+                    _isShifting = clutchControl.State != ClutchState.Engaged && clutchControl.State != ClutchState.Disengaged;
                 }
                 else if (clutchControl.Type == ClutchType.Manual)
                 {

@@ -235,6 +235,20 @@ namespace Drasario.Vehicle
             dynamics.NativeDynamics = nativeDynamics;
         }
 
+        public void ApplyNativeToComponentData(Entity entityECS)
+        {
+            // The entity's component is a value copy, so it is written back after the change.
+            EntityManager entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
+            var vehicleDynamicsComponentData = entityManager.GetComponentData<VehicleDynamicsComponentData>(entityECS);
+            ApplyNative(ref vehicleDynamicsComponentData.NativeVehicleDynamics);
+            entityManager.SetComponentData(entityECS, vehicleDynamicsComponentData);
+        }
+
+        public void FillFromNativeComponentData(Entity entityECS)
+        {
+            FillFromNative(World.DefaultGameObjectInjectionWorld.EntityManager.GetComponentData<VehicleDynamicsComponentData>(entityECS).NativeVehicleDynamics);
+        }
+
         public void FillFromNativeDynamics(Dynamics dynamics)
         {
             FillFromNative(dynamics.NativeDynamics);
@@ -274,7 +288,7 @@ namespace Drasario.Vehicle
 
         public Vector3 GetVelocity(MotionType type)
         {
-            if (type == MotionType.LINEAR)
+            if (type == MotionType.Linear)
             {
                 return _velocity;
             }

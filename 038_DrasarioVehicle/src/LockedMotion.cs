@@ -82,6 +82,20 @@ namespace Drasario.Vehicle
             dynamics.NativeDynamics = nativeDynamics;
         }
 
+        public void ApplyNativeToComponentData(Entity entityECS)
+        {
+            EntityManager entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
+            var vehicleDynamicsComponentData = entityManager.GetComponentData<VehicleDynamicsComponentData>(entityECS);
+            vehicleDynamicsComponentData.NativeVehicleDynamics.Position = _position;
+            vehicleDynamicsComponentData.NativeVehicleDynamics.Rotation = _rotation;
+            entityManager.SetComponentData(entityECS, vehicleDynamicsComponentData);
+        }
+
+        public void FillFromNativeComponentData(Entity entityECS)
+        {
+            FillFromNative(World.DefaultGameObjectInjectionWorld.EntityManager.GetComponentData<VehicleDynamicsComponentData>(entityECS).NativeVehicleDynamics);
+        }
+
         public void FillFromNativeDynamics(Dynamics dynamics)
         {
             FillFromNative(dynamics.NativeDynamics);

@@ -156,6 +156,30 @@ namespace Drasario.Vehicle
             dynamics.NativeGearBox = nativeGearBox;
         }
 
+        /// <summary>
+        /// The same as ApplyNativeToDynamics on the entity's vehicle and car components.
+        /// </summary>
+        public void ApplyNativeToComponentData(Entity entityECS)
+        {
+            EntityManager entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
+            var vehicleDynamicsComponentData = entityManager.GetComponentData<VehicleDynamicsComponentData>(entityECS);
+            var carDynamicsComponentData = entityManager.GetComponentData<CarDynamicsComponentData>(entityECS);
+            ref NativeCarDynamics nativeCarDynamics = ref carDynamicsComponentData.NativeCarDynamics;
+
+            ApplyToNative(ref vehicleDynamicsComponentData.NativeVehicleDynamics, ref nativeCarDynamics.NativeClutch, ref nativeCarDynamics.NativeEngine, ref nativeCarDynamics.NativeGearBox);
+
+            entityManager.SetComponentData(entityECS, vehicleDynamicsComponentData);
+            entityManager.SetComponentData(entityECS, carDynamicsComponentData);
+        }
+
+        public void FillFromNativeComponentData(Entity entityECS)
+        {
+            EntityManager entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
+            var nativeDynamics = entityManager.GetComponentData<VehicleDynamicsComponentData>(entityECS).NativeVehicleDynamics;
+            var nativeCarDynamics = entityManager.GetComponentData<CarDynamicsComponentData>(entityECS).NativeCarDynamics;
+            FillFromNative(nativeDynamics, nativeCarDynamics.NativeClutch, nativeCarDynamics.NativeEngine, nativeCarDynamics.NativeGearBox);
+        }
+
         public void FillFromNativeDynamics(Dynamics dynamics) =>
             FillFromNative(dynamics.NativeDynamics, dynamics.NativeClutch, dynamics.NativeEngine, dynamics.NativeGearBox);
 
@@ -183,7 +207,7 @@ namespace Drasario.Vehicle
             nativeDynamics.ElapsedTime = _elapsedTime;
         }
 
-        internal Vector3 GetVelocity(MotionType type) => type == MotionType.Translation ? Velocity : AngularVelocity;
+        internal Vector3 GetVelocity(MotionType type) => type == MotionType.Linear ? Velocity : AngularVelocity;
         /// <summary>
         /// Rigid-body point velocity v + ω × r, where anchor is an offset from the body origin in
         /// world axes, not a world point.

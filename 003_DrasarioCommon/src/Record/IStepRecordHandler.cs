@@ -197,6 +197,23 @@ namespace Drasario.Common.Record
             return _record.Steps[index];
         }
 
+        /// <summary>
+        /// Records of steps version 1 kept only each step's delta: a step's time is rebuilt as the
+        /// sum of the deltas before it, as Execute advances Time after writing a step.
+        /// </summary>
+        protected void FillTimeFromDeltaTime()
+        {
+            var steps = _record.Steps;
+            float time = 0f;
+            for (int i = 0; i < steps.Count; i++)
+            {
+                t_step step = steps[i];
+                step.Time = time;
+                steps[i] = step;
+                time += step.DeltaTime;
+            }
+        }
+
         public virtual float GetStepTime(int index)
         {
             return _record.Steps[index].Time;

@@ -20,6 +20,9 @@ namespace Drasario.Vehicle.DOTS
         [Optional]
         readonly RefRO<CurrentInputControllerComponentData> _currentInputControllerComponentDataRefRO;
 
+        public bool HasCurrentInputControllerComponentDataRefRO => _currentInputControllerComponentDataRefRO.IsValid;
+        public CurrentInputControllerComponentData CurrentInputControllerComponentData => _currentInputControllerComponentDataRefRO.ValueRO;
+
         public CurrentInputControllerComponentDataAspect(RefRO<CurrentInputControllerComponentData> currentinputcontrollercomponentdataaspect__currentinputcontrollercomponentdatarefroRef)
         {
             _currentInputControllerComponentDataRefRO = currentinputcontrollercomponentdataaspect__currentinputcontrollercomponentdatarefroRef;

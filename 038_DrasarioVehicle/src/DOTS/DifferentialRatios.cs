@@ -47,7 +47,7 @@ namespace Drasario.Vehicle.DOTS
             const Allocator allocator = Allocator.Persistent;
             const NativeArrayOptions clear = NativeArrayOptions.ClearMemory;
             if (!_gearInertiaArray.IsCreated) {
-                _gearInertiaArray = new NativeArray<float>((int)DifferentialGear.COUNT, allocator, options: clear);
+                _gearInertiaArray = new NativeArray<float>((int)DifferentialGear.Count, allocator, options: clear);
             }
             if (!_gearRatioArray.IsCreated) {
                 _gearRatioArray = new NativeArray<float>((int)DifferentialGearRatio.Count, allocator, options: clear);

@@ -1,10 +1,12 @@
 namespace Drasario.Vehicle.DOTS
 {
     /// <summary>
-    /// Internal, with only one member so far.
+    /// Internal. Cars are built in Hub mode; Free is the mode in which both axles'
+    /// lateral friction is solved together.
     /// </summary>
     internal enum GroundContactType
     {
-        Hub
+        Hub,
+        Free
     }
 }

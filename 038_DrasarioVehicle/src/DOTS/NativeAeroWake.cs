@@ -188,7 +188,6 @@ namespace Drasario.Vehicle.DOTS
                     }
                     return float.NaN;
                 // Only the rectangle shape is evaluated. Any other shape reports not in the wake.
-                case AeroWakeShape.CONE_ELLIPSE:
                 default:
                     return float.NaN;
             }

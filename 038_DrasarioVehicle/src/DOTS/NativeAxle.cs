@@ -53,7 +53,7 @@ namespace Drasario.Vehicle.DOTS
         /// In Contact mode the hub holds the merged patch values. Otherwise each wheel keeps its
         /// own patch, so the two wheels are averaged.
         /// </summary>
-        public float   DriftCoefficient               => _groundContactType == GroundContactType.Contact
+        public float   DriftCoefficient               => _groundContactType == GroundContactType.Hub
                                                        ? _hubSimulate.DriftCoefficient
                                                        : (_leftWheel.NativeContactPatch.DriftCoefficient + _rightWheel.NativeContactPatch.DriftCoefficient) * 0.5f;
         public bool    IsAngularVelocityControlled    => _hubSimulate.IsAngularVelocityControlled;
@@ -98,7 +98,7 @@ namespace Drasario.Vehicle.DOTS
         /// In Contact mode the single hub constraint carries the axle's impulse. Otherwise the two
         /// per-wheel impulses are summed.
         /// </summary>
-        public float3 LateralFrictionImpulse                    => _groundContactType == GroundContactType.Contact
+        public float3 LateralFrictionImpulse                    => _groundContactType == GroundContactType.Hub
                                                                  ? _hubSimulate.NativeContactPatch.NativeJointConstraint.Impulse
                                                                  : _leftWheel.NativeContactPatch.NativeJointConstraint.Impulse
                                                                  + _rightWheel.NativeContactPatch.NativeJointConstraint.Impulse;
@@ -319,21 +319,21 @@ namespace Drasario.Vehicle.DOTS
             }
             
             var leftWheelPhysicsMaterialExtraInfosCategory = _leftWheel.GetPhysicsMaterialExtraInfosCategroy();
-            if (materialCategoryFilter == PhysicsMaterialCategory.None || leftWheelPhysicsMaterialExtraInfosCategory == materialCategoryFilter)
+            if (materialCategoryFilter == PhysicsMaterialCategory.Invalid || leftWheelPhysicsMaterialExtraInfosCategory == materialCategoryFilter)
             {
                 leftWheelPhysicsMaterialExtraInfosBlob = _leftWheel.PhysicsMaterialExtraInfosBlob;
             }
             
             var rightWheelPhysicsMaterialExtraInfosCategory = _rightWheel.GetPhysicsMaterialExtraInfosCategroy();
-            if ( materialCategoryFilter == PhysicsMaterialCategory.None || rightWheelPhysicsMaterialExtraInfosCategory == materialCategoryFilter)
+            if ( materialCategoryFilter == PhysicsMaterialCategory.Invalid || rightWheelPhysicsMaterialExtraInfosCategory == materialCategoryFilter)
             {
                 rightWheelPhysicsMaterialExtraInfosBlob = _rightWheel.PhysicsMaterialExtraInfosBlob;
             }
 
-            // A blob that was not picked up keeps the default category of None, so this check
+            // A blob that was not picked up keeps the default category of Invalid, so this check
             // catches the case where neither wheel matched.
-            if (leftWheelPhysicsMaterialExtraInfosBlob.MaterialCategory == PhysicsMaterialCategory.None &&
-                rightWheelPhysicsMaterialExtraInfosBlob.MaterialCategory == PhysicsMaterialCategory.None)
+            if (leftWheelPhysicsMaterialExtraInfosBlob.MaterialCategory == PhysicsMaterialCategory.Invalid &&
+                rightWheelPhysicsMaterialExtraInfosBlob.MaterialCategory == PhysicsMaterialCategory.Invalid)
             {
                 return false;
             }
@@ -366,9 +366,9 @@ namespace Drasario.Vehicle.DOTS
             float kmphLongitudinalSpeed         = UnityEngine.Mathf.Abs(nativeDynamics.LongitudinalVelocity) * Constants.MpsToKmph;
             _hubSimulate.SetBrakingSlipRatioFromCurve(kmphLongitudinalSpeed);
 
-            // Per-wheel simulation and the hub pass run only in Contact mode. In the other modes
+            // Per-wheel simulation and the hub pass run only in Hub mode. In the other modes
             // this step does nothing beyond updating the braking slip ratio.
-            if (_groundContactType == GroundContactType.Contact){ 
+            if (_groundContactType == GroundContactType.Hub){ 
                 _leftWheel.Simulate(timeStep, dynamicsSimulationMode, ref nativeDynamics);
                 _rightWheel.Simulate(timeStep, dynamicsSimulationMode, ref nativeDynamics);
                 // The suspension is refreshed after the wheels have simulated, so the hub receives

@@ -315,7 +315,7 @@ namespace Drasario.Vehicle.DOTS
 						var collisionEventArgs = collisionEventArgsBuffer[i];
 						if (collisionEventArgs.IsCollidingWall)
 						{
-							if (collisionEventArgs.CollisionType == CollisionType.Damping)
+							if (collisionEventArgs.CollisionType == CollisionType.Friction)
 							{
 								maxWallLongitudinalDampingRatio = math.max(
 									collisionEventArgs.GetLongitudinalDampingRatioFromVelocity(
@@ -506,7 +506,7 @@ namespace Drasario.Vehicle.DOTS
 			ref NativeAxle frontAxle, ref NativeAxle rearAxle,
 			ref float extraLongitudinalDampingCoefficient, ref float extraLateralDampingCoefficient)
 		{
-			if (frontAxle.TryGetGroundPhysicalMaterialExtraInfos(PhysicsMaterialCategory.All,
+			if (frontAxle.TryGetGroundPhysicalMaterialExtraInfos(PhysicsMaterialCategory.Invalid,
 				out var frontAxleLeftWheelPhysicsMaterialExtraInfosBlobReference,
 				out var frontAxleRightWheelPhysicsMaterialExtraInfosBlobReference))
 			{
@@ -531,7 +531,7 @@ namespace Drasario.Vehicle.DOTS
 					 frontAxleRightWheelExtraLateralDampingCoefficient) * 0.5f;
 			}
 
-			if (rearAxle.TryGetGroundPhysicalMaterialExtraInfos(PhysicsMaterialCategory.All,
+			if (rearAxle.TryGetGroundPhysicalMaterialExtraInfos(PhysicsMaterialCategory.Invalid,
 				out var rearAxleLeftWheelPhysicsMaterialExtraInfosBlobReference,
 				out var rearAxleRightWheelPhysicsMaterialExtraInfosBlobReference))
 			{

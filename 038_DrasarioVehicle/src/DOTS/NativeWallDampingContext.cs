@@ -57,7 +57,7 @@ namespace Drasario.Vehicle.DOTS
         }
 
         /// <summary>
-        /// Only events flagged as a wall hit and typed CAR activate the context. An empty buffer
+        /// Only events flagged as a wall hit and typed Impact activate the context. An empty buffer
         /// never does.
         /// </summary>
         bool IsActivatable(in DynamicBuffer<CollisionEventArgs> collisionEventArgsBuffer)
@@ -66,7 +66,7 @@ namespace Drasario.Vehicle.DOTS
             for (int i = 0; i < length; i++)
             {
                 var collisionEventArgs = collisionEventArgsBuffer[i];
-                if (collisionEventArgs.IsCollidingWall && collisionEventArgs.CollisionType == CollisionType.CAR)
+                if (collisionEventArgs.IsCollidingWall && collisionEventArgs.CollisionType == CollisionType.Impact)
                 {
                     return true;
                 }

@@ -101,9 +101,9 @@ namespace Drasario.Vehicle.DOTS
             {
                 Physics.Dynamics.CollisionEventArgs collisionEventArgs = collisionEventArgsBuffer[index];
 
-                // Only dynamic wall contacts whose speed maps to a positive reduction count; slow
+                // Only wall impacts whose speed maps to a positive reduction count; slow
                 // touches that evaluate to zero add nothing.
-                if (collisionEventArgs.IsCollidingWall && collisionEventArgs.CollisionType == Physics.Dynamics.CollisionType.Dynamic && GearboxEfficiencyReductionRatioVersusImpactNormalVelocityInKmphNative.Evaluate(collisionEventArgs.NormalVelocityInKmph) > 0.0f)
+                if (collisionEventArgs.IsCollidingWall && collisionEventArgs.CollisionType == Physics.Dynamics.CollisionType.Impact && GearboxEfficiencyReductionRatioVersusImpactNormalVelocityInKmphNative.Evaluate(collisionEventArgs.NormalVelocityInKmph) > 0.0f)
                 {
                     // With several hits in one step the largest deactivation time and the largest
                     // reduction are kept, and these may come from different contacts.

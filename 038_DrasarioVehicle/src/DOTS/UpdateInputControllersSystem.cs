@@ -51,6 +51,27 @@ namespace Drasario.Vehicle.DOTS
             private readonly RefRO<PlayerInputControllerComponentData> _playerInputControllerComponentDataRefRO;
             [Unity.Entities.Optional]
             private readonly RefRO<ShouldBypassPlayerInputsComponentData> _shouldBypassPlayerInputsComponentDataRefRO;
+
+            public CurrentInputControllerComponentData CurrentInputControllerComponentData
+            {
+                get => _currentInputControllerComponentDataRefRW.ValueRO;
+                set => _currentInputControllerComponentDataRefRW.ValueRW = value;
+            }
+            public AiInputControllerComponentData AiInputControllerComponentData => _aiInputControllerComponentDataRefRO.ValueRO;
+            public AssistanceInputControllersMixingComponentData AssistanceInputControllersMixingComponentData => _assistanceInputControllersMixingComponentDataRefRO.ValueRO;
+            public AssistanceRatiosMultipliersComponentData AssistanceRatiosMultipliersComponentData => _assistanceRatiosMultipliersComponentDataRefRO.ValueRO;
+            public PlayerInputControllerComponentData PlayerInputControllerComponentData => _playerInputControllerComponentDataRefRO.ValueRO;
+            public ShouldBypassPlayerInputsComponentData ShouldBypassPlayerInputsComponentData => _shouldBypassPlayerInputsComponentDataRefRO.ValueRO;
+
+            /// <summary>
+            /// Blending reads the player, AI, mixing, multipliers and bypass components, so all of
+            /// them must be present.
+            /// </summary>
+            public bool IsPlayerInputWithAssistance => _playerInputControllerComponentDataRefRO.IsValid && _aiInputControllerComponentDataRefRO.IsValid
+                && _assistanceInputControllersMixingComponentDataRefRO.IsValid && _assistanceRatiosMultipliersComponentDataRefRO.IsValid
+                && _shouldBypassPlayerInputsComponentDataRefRO.IsValid;
+            public bool IsPlayerInput => _playerInputControllerComponentDataRefRO.IsValid;
+            public bool IsAiInput => _aiInputControllerComponentDataRefRO.IsValid;
         }
 
         [BurstCompile]

@@ -103,8 +103,8 @@ namespace Drasario.Vehicle.DOTS
                 var vehicleDynamics = vehicleDynamicsComponentData.NativeVehicleDynamics;
                 var position = vehicleDynamics.Position;
                 // Forward is taken as the negation of the back axis.
-                var forward = -vehicleDynamics.GetAxis(Axis.Back);
-                var upward = vehicleDynamics.GetAxis(Axis.Up);
+                var forward = vehicleDynamics.GetAxis(Axis.Z);
+                var upward = vehicleDynamics.GetAxis(Axis.Y);
                 var speedInKmph = vehicleDynamics.LongitudinalVelocity * Constants.MpsToKmph;
                 
                 aeroWakeComponentData.Update(position, upward, forward, speedInKmph);
