@@ -48,7 +48,7 @@ namespace Drasario.GCU3.Dynamics
             }
 
             if (nativeCarDynamics.IsInTheAir() &&
-                nativeBackOnTrackExecutionContext.NativeContext.State == ContextState.Inactive)
+                nativeBackOnTrackExecutionContext.NativeContext.State == ContextState.Disabled)
             {
                 ElapsedAirTime += deltaTime;
             }

@@ -28,7 +28,7 @@ namespace Drasario.GCU3.Dynamics
 
         public void Reset()
         {
-            ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.DEACTIVATED);
+            ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Disabled);
             IsBackOnTrackRequired = false;
         }
 
@@ -42,7 +42,7 @@ namespace Drasario.GCU3.Dynamics
                 ContextUpdateHelper.UpdateState(ref NativeContext, deltaTime);
                 switch (NativeContext.State)
                 {
-                    case ContextState.ACTIVATED:
+                    case ContextState.Activated:
 
                         SetVehicleOnBackOnTrack(ref nativeVehicleDynamics, ref localToWorld, ref localTransform, ref physicsVelocity);
                         SetVehicleDynamics(ref nativeCarDynamics, ref nativeVehicleDynamics, deltaTime, physicsWorld);
@@ -50,12 +50,12 @@ namespace Drasario.GCU3.Dynamics
                         // Forces the racing line to pick a new route from the reset position.
                         racingLineRouteStatus.ForceRouteChange = true;
                         break;
-                    case ContextState.DEACTIVATING:
+                    case ContextState.Deactivation:
                         // Collisions stay rejected through DEACTIVATING so the car is not hit
                         // while settling at the reset point.
                         DisableCollisions(ref collisionsRejectionFilterComponentData);
                         break;
-                    case ContextState.DEACTIVATED:
+                    case ContextState.Disabled:
                         break;
                 }
 
@@ -66,11 +66,11 @@ namespace Drasario.GCU3.Dynamics
                 {
                     if (NativeContext.ActivationTime > 0.0f)
                     {
-                        ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.ACTIVATING);
+                        ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Activation);
                     }
                     else
                     {
-                        ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.ACTIVATED);
+                        ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Activated);
                     }
                 }
                 else if (IsDeactivatable())
@@ -80,11 +80,11 @@ namespace Drasario.GCU3.Dynamics
                     // deactivation time was set.
                     if (NativeContext.ActivationTime > 0.0f)
                     {
-                        ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.DEACTIVATING);
+                        ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Deactivation);
                     }
                     else
                     {
-                        ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.DEACTIVATED);
+                        ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Disabled);
                     }
                 }
 
@@ -97,12 +97,12 @@ namespace Drasario.GCU3.Dynamics
 
         private bool IsActivatable()
         {
-            return IsBackOnTrackRequired && NativeContext.State == ContextState.DEACTIVATED;
+            return IsBackOnTrackRequired && NativeContext.State == ContextState.Disabled;
         }
 
         private bool IsDeactivatable()
         {
-            return NativeContext.State == ContextState.ACTIVATED;
+            return NativeContext.State == ContextState.Activated;
         }
 
         private void SetVehicleOnBackOnTrack(ref NativeVehicleDynamics nativeVehicleDynamics, ref LocalToWorld localToWorld, ref LocalTransform localTransform, ref PhysicsVelocity physicsVelocity)

@@ -38,11 +38,11 @@ namespace Drasario.GCU3.Dynamics
                 case ContextState.Activated:
                     UpdateFrictionCoefficients(ref nativeVehicleDynamics);
                     break;
-                case ContextState.Deactivated:
+                case ContextState.Disabled:
                     break;
-                case ContextState.Deactivating:
+                case ContextState.Deactivation:
                     break;
-                case ContextState.Activating:
+                case ContextState.Activation:
                     break;
             }
 
@@ -52,7 +52,7 @@ namespace Drasario.GCU3.Dynamics
             {
                 if (NativeContext.ActivationTime > 0)
                 {
-                    ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Activating);
+                    ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Activation);
                 }
                 else
                 {
@@ -65,11 +65,11 @@ namespace Drasario.GCU3.Dynamics
                 // straight to Deactivated only when ActivationTime is zero or less.
                 if (NativeContext.ActivationTime > 0)
                 {
-                    ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Deactivating);
+                    ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Deactivation);
                 }
                 else
                 {
-                    ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Deactivated);
+                    ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Disabled);
                 }
             }
         }

@@ -81,11 +81,11 @@ namespace Drasario.GCU3.Dynamics
             // activates.
             if (IsTheVehicleCollidingTheParentOfGrazingZone || !IsTheVehicleInsideAGrazingZone)
             {
-                ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Deactivating);
+                ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Deactivation);
             }
             else if (IsTheVehicleInsideAGrazingZone)
             {
-                ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Activating);
+                ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Activation);
             }
 
             // Previous-step values are saved before the per-step inputs are reset, so edge

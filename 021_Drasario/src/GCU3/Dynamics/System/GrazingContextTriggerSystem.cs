@@ -130,7 +130,7 @@ namespace Drasario.GCU3.Dynamics.System
                         BackOnTrackExecutionContextComponentData backOnTrackExecutionContextComponentData = default;
                         
                         // Check if vehicle is BackOnTrack
-                        bool backOnTrackOnTrackVehicle = BackOnTrackExecutionContextComponentDataFromEntityRO.TryGetComponent(vehicleEntity, out backOnTrackExecutionContextComponentData) && backOnTrackExecutionContextComponentData.NativeBackOnTrackExecutionContext.NativeContext.State != ContextState.Null;
+                        bool backOnTrackOnTrackVehicle = BackOnTrackExecutionContextComponentDataFromEntityRO.TryGetComponent(vehicleEntity, out backOnTrackExecutionContextComponentData) && backOnTrackExecutionContextComponentData.NativeBackOnTrackExecutionContext.NativeContext.State != ContextState.Disabled;
                         
                         if (backOnTrackOnTrackVehicle)
                         {
