@@ -3,17 +3,8 @@ using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.GCU3.Catalogs;
 using Drasario.RacingLine;
-using lib.Common;
-using lib.Common.Extensions;
-using lib.Common.GizmosHelper;
-using lib.CoreApplication;
-using lib.CoreApplication.AdvancedDataBase;
-using lib.Gameplay.Start;
-using lib.GraphicsEngine.CameraSystem;
 using Unity.Mathematics;
 using UnityEngine;
-using EventExtensions = Drasario.Common.EventExtensions;
-using MathfExtensions = Drasario.Common.MathfExtensions;
 
 namespace Drasario.GCU3.Game.PerformanceShop
 {
