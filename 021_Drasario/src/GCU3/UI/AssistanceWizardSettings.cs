@@ -5,7 +5,6 @@ using Drasario.Core.Localization;
 using Drasario.Common;
 using UnityEngine;
 using UnityEngine.Assertions;
-using GCU3.Settings;
 
 namespace Drasario.GCU3.UI
 {

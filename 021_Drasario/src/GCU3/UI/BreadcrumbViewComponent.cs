@@ -7,7 +7,7 @@ using Drasario.Racing.Game;
 namespace Drasario.GCU3.UI
 {
 [Common.UseVisualElements]
-public class BreadcrumbViewComponent : MonoBehaviour, Racing.Race.UI.IRacerViewComponent
+public class BreadcrumbViewComponent : MonoBehaviour, Drasario.Racing.Race.UI.IRacerViewComponent
 {
 [SerializeField] CheckpointBreadcrumb _breadCrumbPrefab;
 [SerializeField] HorizontalLayoutGroup _breadcrumbsLayoutGroup;
@@ -15,7 +15,7 @@ private List<CheckpointBreadcrumb> _breadcrumbs;
 private Int32 _currentCheckpointIndex;
 private Boolean _disableLayoutGroupNextUpdate;
 private RaceMode _raceMode;
-public void Initialize(Racing.Racer.RacerView racerView)
+public void Initialize(Drasario.Racing.Racer.RacerView racerView)
 {
 Int32 checkpointCount;
 if (!Race.GCU3RaceModeHelpers.TryGetCheckpointsCount(out checkpointCount)) {
@@ -25,8 +25,8 @@ return;
 InitBreadcrumbs(checkpointCount);
 // Both events route to the same handler, so a new lap moves the current crumb like a checkpoint
 // does.
-Racing.Racer.RacerProgression.CheckpointEvent += OnNewCheckpoint;
-Racing.Racer.RacerProgression.NewLapEvent += OnNewCheckpoint;
+Drasario.Racing.Racer.RacerProgression.CheckpointEvent += OnNewCheckpoint;
+Drasario.Racing.Racer.RacerProgression.NewLapEvent += OnNewCheckpoint;
 _raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as RaceMode;
 // Assumes a RaceMode; in any other mode this throws.
 _raceMode.RestartRace += OnRaceRestarted;
@@ -38,8 +38,8 @@ if (_breadcrumbs != null) {
 _breadcrumbs.Clear();
 _breadcrumbs = null;
 }
-Racing.Racer.RacerProgression.CheckpointEvent -= OnNewCheckpoint;
-Racing.Racer.RacerProgression.NewLapEvent -= OnNewCheckpoint;
+Drasario.Racing.Racer.RacerProgression.CheckpointEvent -= OnNewCheckpoint;
+Drasario.Racing.Racer.RacerProgression.NewLapEvent -= OnNewCheckpoint;
 if (_raceMode != null) {
 _raceMode.RestartRace -= OnRaceRestarted;
 _raceMode = null;
@@ -52,7 +52,7 @@ for (Int32 i = 0; i < _breadcrumbs.Count; i++) {
 _breadcrumbs[i].Init(i == 0 ? BreadcrumbState.Current : BreadcrumbState.Incoming);
 }
 }
-private void OnNewCheckpoint(Racing.Racer.RacerLapData data)
+private void OnNewCheckpoint(Drasario.Racing.Racer.RacerLapData data)
 {
 OnCheckpointCrossed(data.markerIndex);
 }

@@ -1,8 +1,6 @@
 using Drasario.Core.UI;
 using Drasario.Core.UI.Tools;
 using Drasario.GCU3.Tools;
-using Drasario.GCU3.Tools.UI;
-using Drasario.GCU3.UI.Tools;
 using Drasario.Racing.Catalogs;
 using TMPro;
 using UnityEngine;

@@ -5,7 +5,6 @@ using UnityEngine.UI;
 using Drasario.Racing.Game;
 using Drasario.Racing.Markers;
 using Drasario.GCU3.Race;
-using Drasario.UIProcess;
 using Drasario.Vehicle;
 namespace Drasario.GCU3.UI
 {
@@ -31,22 +30,22 @@ NextLap,
 [SerializeField] Core.Localization.LocalizedString _checkpointLocalizedString;
 [SerializeField] Core.Localization.LocalizedString _finishLocalizedString;
 [SerializeField] Core.Localization.LocalizedString _nextLapLocalizedString;
-Racing.Markers.RaceChrono _raceChrono;
-Racing.Markers.IRaceMarker _currentRaceMarker;
-Game.UI.ARSystem.AROverlayElement _overlayElement;
-Racing.Game.RaceMode _raceMode;
+Drasario.Racing.Markers.RaceChrono _raceChrono;
+Drasario.Racing.Markers.IRaceMarker _currentRaceMarker;
+Drasario.Game.UI.ARSystem.AROverlayElement _overlayElement;
+Drasario.Racing.Game.RaceMode _raceMode;
 ICheckpointARTextModule _checkpointText;
-Racing.Racer.IRacer _hero;
+Drasario.Racing.Racer.IRacer _hero;
 Int32 _lapCount;
 Color _infoColor;
 String _infoString = string.Empty;
 Boolean _isActive = true;
 MarkerType _currentMarkerType;
-protected Racing.Markers.IRaceMarker CurrentRaceMarker => _currentRaceMarker;
-protected Racing.Racer.IRacer Hero => _hero;
+protected Drasario.Racing.Markers.IRaceMarker CurrentRaceMarker => _currentRaceMarker;
+protected Drasario.Racing.Racer.IRacer Hero => _hero;
 protected Boolean IsActive => _isActive;
 protected MarkerType CurrentMarkerType => _currentMarkerType;
-private void OnNewMarker(Racing.Markers.IRaceMarker marker, Boolean startAsCheckpoint, Racing.Racer.RacerLapData data)
+private void OnNewMarker(Drasario.Racing.Markers.IRaceMarker marker, Boolean startAsCheckpoint, Drasario.Racing.Racer.RacerLapData data)
 {
 // The event is static and fires for every racer; only the hero's progress matters.
 if (data.racer != _hero) {
@@ -55,12 +54,12 @@ return;
 // markerIndex can run past one lap; the modulo wraps it. With 5 checkpoints, index 7 targets
 // checkpoint 2.
 Int32 index = data.markerIndex % _raceChrono.CheckpointSequence.Length;
-Racing.Markers.IRaceMarker newCheckpoint = _raceChrono.CheckpointSequence[index];
+Drasario.Racing.Markers.IRaceMarker newCheckpoint = _raceChrono.CheckpointSequence[index];
 if (newCheckpoint == null) {
 return;
 }
 // The type comes from the marker just activated, while the target is the next one in the sequence.
-if (marker is Racing.Markers.RaceCheckpoint) {
+if (marker is Drasario.Racing.Markers.RaceCheckpoint) {
 SetCheckpointType();
 } else if (startAsCheckpoint) {
 SetCheckpointType();
@@ -77,7 +76,7 @@ private void OnRaceRestarted()
 _currentRaceMarker = _raceChrono.CheckpointSequence[0];
 UpdateOverlay(_currentRaceMarker);
 }
-public override void Initialize(Racing.Markers.RaceChrono raceChrono, ICheckpointARTextModule checkpointText)
+public override void Initialize(Drasario.Racing.Markers.RaceChrono raceChrono, ICheckpointARTextModule checkpointText)
 {
 _hero = Race.GCU3RaceModeHelpers.TryRetrieveHero();
 if (_hero == null) {
@@ -98,7 +97,7 @@ _raceMode.RestartRace += OnRaceRestarted;
 _lapCount = _raceMode.GetLapCount();
 }
 // Static event: it must be unsubscribed in OnDestroy, or destroyed elements keep receiving calls.
-Racing.Racer.RacerProgression.ActivateNextMarkerEvent += OnNewMarker;
+Drasario.Racing.Racer.RacerProgression.ActivateNextMarkerEvent += OnNewMarker;
 // Without a text module the info label and its background stay hidden for the whole race.
 if (_checkpointText == null) {
 _infoText.gameObject.SetActive(false);
@@ -116,7 +115,7 @@ if (_raceMode != null) {
 _raceMode.RestartRace -= OnRaceRestarted;
 _raceMode = null;
 }
-Racing.Racer.RacerProgression.ActivateNextMarkerEvent -= OnNewMarker;
+Drasario.Racing.Racer.RacerProgression.ActivateNextMarkerEvent -= OnNewMarker;
 }
 protected virtual void Update()
 {
@@ -128,7 +127,7 @@ _infoText.SetAllDirty();
 _infoImageBackground.color = _infoColor;
 }
 }
-public override void SetOverlayElement(Game.UI.ARSystem.AROverlayElement overlayElement)
+public override void SetOverlayElement(Drasario.Game.UI.ARSystem.AROverlayElement overlayElement)
 {
 _overlayElement = overlayElement;
 }
@@ -143,7 +142,7 @@ return null;
 }
 return _currentRaceMarker.transform;
 }
-void UpdateOverlay(Racing.Markers.IRaceMarker raceMarker)
+void UpdateOverlay(Drasario.Racing.Markers.IRaceMarker raceMarker)
 {
 if (_overlayElement != null && raceMarker != null) {
 _overlayElement.SetTarget(raceMarker.transform);

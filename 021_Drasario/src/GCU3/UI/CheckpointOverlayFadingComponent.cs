@@ -3,28 +3,27 @@ using System.Collections;
 using Unity.Entities;
 using UnityEngine;
 using Drasario.RacingLine.DOTS;
-using Drasario.UIProcess;
 namespace Drasario.GCU3.UI
 {
 /// <summary>
 /// Fades its overlay by the forward distance along the racing line from the hero's vehicle to the
 /// marker set through SetCheckpoint.
 /// </summary>
-public sealed class CheckpointOverlayFadingComponent : Game.UI.ARSystem.AROverlayFadingComponent
+public sealed class CheckpointOverlayFadingComponent : Drasario.Game.UI.ARSystem.AROverlayFadingComponent
 {
 private const Int32 MAX_FRAMES_TO_WAIT = 100;
-Racing.Markers.RaceChrono _raceChrono;
+Drasario.Racing.Markers.RaceChrono _raceChrono;
 CoroutineEx _retrieveRacingLineCoroutine;
 RacingLineDataCacheSystem _racingLineDataCacheSystem;
-RacingLine.DOTS.RacingLine _racingLine;
+Drasario.RacingLine.DOTS.RacingLine _racingLine;
 RacingLineRegistrationData _markerRegistrationData;
 Entity _dynamicsEntity;
-public override void Init(Game.UI.ARSystem.IARElement element)
+public override void Init(Drasario.Game.UI.ARSystem.IARElement element)
 {
 base.Init(element);
 // Only a RaceMode carries the chrono; in any other mode the component stays without a chrono and
 // SetCheckpoint logs and returns.
-Racing.Game.RaceMode raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as Racing.Game.RaceMode;
+Drasario.Racing.Game.RaceMode raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
 if (raceMode == null) {
 Common.IDrasarioLogger.LogError<GCU3Tags.UI>(GetType().Name, "Not a RaceMode");
 return;
@@ -53,7 +52,7 @@ _retrieveRacingLineCoroutine = null;
 }
 base.OnDestroy();
 }
-public void SetCheckpoint(Racing.Markers.IRaceMarker raceMarker)
+public void SetCheckpoint(Drasario.Racing.Markers.IRaceMarker raceMarker)
 {
 if (_raceChrono == null) {
 Common.IDrasarioLogger.LogError<GCU3Tags.UI>(GetType().Name, "No RaceChrono");
@@ -67,7 +66,7 @@ if (!Race.GCU3RaceModeHelpers.TryGetCurrentRacingLineDataContainer(out racingLin
 Debug.LogError("No Racing Line !!!!!! Should never happen !");
 return;
 }
-_racingLine = new RacingLine.DOTS.RacingLine(racingLineDataContainer);
+_racingLine = new Drasario.RacingLine.DOTS.RacingLine(racingLineDataContainer);
 // On failure _markerRegistrationData keeps its previous value, so distances may still point at the
 // last marker.
 if (!_racingLine.TryGetCheckpointRegistrationData(checkpointIndex, ref _markerRegistrationData)) {
@@ -121,7 +120,7 @@ if (!Race.GCU3RaceModeHelpers.TryGetCurrentRacingLineDataContainer(out racingLin
 Common.IDrasarioLogger.LogError<GCU3Tags.UI>("Racing Line Data container not found : sould never happen !");
 return;
 }
-_racingLine = new RacingLine.DOTS.RacingLine(racingLineDataContainer);
+_racingLine = new Drasario.RacingLine.DOTS.RacingLine(racingLineDataContainer);
 }
 }
 }

@@ -63,7 +63,7 @@ namespace Drasario.GCU3.UI
 			Ray ray = camera.Camera.ScreenPointToRay(cursor.GetCursorScreenPosition());
 			float radius = cursor.SelectionRayRadius;
 			// This cast uses all layers, unlike the interaction-layer mask in GetComponentAimedAt.
-			RaycastHit[] allSpheresHits = Physics.SphereCastAll(ray, radius, k_Distance);
+			RaycastHit[] allSpheresHits = UnityEngine.Physics.SphereCastAll(ray, radius, k_Distance);
 			// Hits are sorted by cast distance, but the nearest building is picked below by
 			// distance from the camera position to the hit point.
 			System.Array.Sort(allSpheresHits, delegate (RaycastHit x, RaycastHit y) { return x.distance.CompareTo(y.distance); });
@@ -91,7 +91,7 @@ namespace Drasario.GCU3.UI
 			{
 				// second test but with a larger cone in order to make it easier to leave a building.
 				float radiusBigger = cursor.SelectionRayRadiusBigger;
-				RaycastHit[] allSpheresHitsBigger = Physics.SphereCastAll(ray, radiusBigger, k_Distance);
+				RaycastHit[] allSpheresHitsBigger = UnityEngine.Physics.SphereCastAll(ray, radiusBigger, k_Distance);
 				System.Array.Sort(allSpheresHitsBigger, delegate (RaycastHit x, RaycastHit y) { return x.distance.CompareTo(y.distance); });
 
 				foreach (RaycastHit hit in allSpheresHitsBigger)
@@ -135,7 +135,7 @@ namespace Drasario.GCU3.UI
 			T_Component target = default(T_Component);
 
 			RaycastHit raycastHit;
-			if (Physics.SphereCast(ray, radius, out raycastHit, rayDistance, interactionLayer))
+			if (UnityEngine.Physics.SphereCast(ray, radius, out raycastHit, rayDistance, interactionLayer))
 			{
 				T_Component comp = raycastHit.collider.gameObject.GetComponent<T_Component>();
 				if (comp != null)
@@ -151,7 +151,7 @@ namespace Drasario.GCU3.UI
 				// The retry uses the far-camera radius, which is 0.8 by default on FixedCursor,
 				// smaller than the first radius of 1.25.
 				float radiusBigger = cursor.SelectionRayRadiusCamFar;
-				if (Physics.SphereCast(ray, radiusBigger, out raycastHit, rayDistance, interactionLayer))
+				if (UnityEngine.Physics.SphereCast(ray, radiusBigger, out raycastHit, rayDistance, interactionLayer))
 				{
 					T_Component comp = raycastHit.collider.gameObject.GetComponent<T_Component>();
 					if (comp != null)

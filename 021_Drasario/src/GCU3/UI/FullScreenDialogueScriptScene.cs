@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using Drasario.Core;
 using Drasario.Serialization;
-using GCU3.Catalogs;
+using Drasario.GCU3.Catalogs;
 using UnityEngine;
 
 namespace Drasario.GCU3.UI

@@ -5,7 +5,7 @@ using Drasario.Core;
 using Drasario.Core.Formatting.ReplacementString;
 using Drasario.Core.Localization;
 using Drasario.Serialization;
-using GCU3.Catalogs;
+using Drasario.GCU3.Catalogs;
 using UnityEngine;
 
 namespace Drasario.GCU3.UI

@@ -6,9 +6,8 @@ using Drasario.Core.AddressablesHelpers;
 using Drasario.Core.Catalogs;
 using Drasario.Core.UI;
 using Drasario.CoreUI;
-using Drasario.GCU3.LifecycleManagement;
 using Drasario.GCU3.UI.FullscreenDialogue;
-using GCU3.Catalogs;
+using Drasario.GCU3.Catalogs;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Assertions;
 

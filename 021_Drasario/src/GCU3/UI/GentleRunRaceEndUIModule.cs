@@ -1,4 +1,3 @@
-using Drasario.Addressable;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
 using UnityEngine.AddressableAssets;

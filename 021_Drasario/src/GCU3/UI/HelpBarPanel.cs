@@ -8,7 +8,6 @@ using Drasario.Core.Game;
 using Drasario.Core.Localization;
 using Drasario.Core.UI;
 using Drasario.CoreUI;
-using GCU3Tags;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -3,7 +3,6 @@ using UnityEngine;
 
 using Drasario.CoreUI;
 using System.Collections.Generic;
-using Drasario.GCU3.Game.UI.Options;
 
 namespace Drasario.GCU3.UI
 {

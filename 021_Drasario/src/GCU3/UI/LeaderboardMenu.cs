@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
-using Drasario.Core.InputsManagement;
 using Drasario.Core.Localization;
 using Drasario.Core.UI;
 using Drasario.GCU3.Catalogs;
@@ -393,7 +392,7 @@ namespace Drasario.GCU3.UI
         public void RefreshVehicleCategoryText()
         {
             var extension = BaseSceneSingleton<DatabaseManager>.Instance
-                .GetCatalog<Racing.Catalogs.VehicleCatalog>().Data.Configuration
+                .GetCatalog<Drasario.Racing.Catalogs.VehicleCatalog>().Data.Configuration
                 .GetExtension<GCU3VehicleCatalogConfigurationExtension>();
 
             UniqueId vehicleCategoryId = GetVehicleCategoryId();

@@ -4,7 +4,6 @@ using Drasario.Core;
 using Drasario.Core.Localization;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.Save;
-using Drasario.GCU3.Game.UI.Options;
 using Drasario.Game.Save;
 
 using UnityEngine;

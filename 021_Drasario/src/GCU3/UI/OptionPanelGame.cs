@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.Core.Localization;
-using Drasario.Core.Save;
-using Drasario.GCU3.APIData;
 using Drasario.GCU3.Game.Save;
-using Drasario.GCU3.Game.UI.Options;
 using Drasario.GCU3.RaceSettings;
 using Drasario.GCU3.UI;
 using Drasario.Game.Save;
-using Drasario.Input;
 using Drasario.Vehicle;
 
 using UnityEngine;

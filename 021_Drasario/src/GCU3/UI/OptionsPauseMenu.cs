@@ -3,10 +3,7 @@ using Drasario.Core;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
 using Drasario.GCU3.Game;
-using Drasario.GCU3.Game.UI;
 using Drasario.GCU3.GameModes.Common;
-using Drasario.GCU3.GameModes.Race.AIRace;
-using Drasario.GCU3.GameModes.Race.TimeTrial;
 using Drasario.GCU3.UI;
 using Drasario.CoreUI;
 
@@ -21,7 +18,6 @@ using static Drasario.GCU3.UI.OptionsMenuHelper;
 
 using Object = UnityEngine.Object;
 using Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story;
-using Drasario.GCU3.Game.Story;
 
 namespace Drasario.GCU3.UI
 {

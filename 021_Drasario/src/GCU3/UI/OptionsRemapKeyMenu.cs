@@ -1,7 +1,5 @@
 using Drasario.Common;
 using Drasario.Core;
-using Drasario.Core.InputSystem;
-using Drasario.Core.Save;
 using Drasario.Core.UI;
 using Drasario.CoreUI;
 using Drasario.GCU3.Game.Save;

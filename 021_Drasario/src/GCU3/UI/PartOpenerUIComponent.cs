@@ -35,7 +35,7 @@ namespace Drasario.GCU3.UI
 		private List<PartOpenerTriggerAR> _triggerARs = null;
 		private List<PartOpenerTriggerAR> _currentARs = null;
 
-		private Racing.Actor.VehicleActor.VehicleActor _currentVehicleActor = null;
+		private Drasario.Racing.Actor.VehicleActor.VehicleActor _currentVehicleActor = null;
 		private PartOpener _currentPartOpener = null;
 
 		#endregion
@@ -85,7 +85,7 @@ namespace Drasario.GCU3.UI
 			}
 		}
 
-		public void Initialize(Racing.Actor.VehicleActor.VehicleActor vehicleActor)
+		public void Initialize(Drasario.Racing.Actor.VehicleActor.VehicleActor vehicleActor)
 		{
 			if (!_firstInitializationDone)
 			{

@@ -5,7 +5,6 @@ using Drasario.Core.FileSystem;
 using Drasario.Core.UI;
 using Drasario.CoreUI;
 using Drasario.Common;
-using Drasario.GCU3.FileSystem;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Catalogs;

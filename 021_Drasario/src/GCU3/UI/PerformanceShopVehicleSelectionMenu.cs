@@ -9,7 +9,6 @@ using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Vehicle.Statistics;
-using Drasario.Utility;
 using System;
 using System.Threading;
 using UnityEngine;

@@ -215,7 +215,7 @@ namespace Drasario.GCU3.UI
         /// <summary>
         /// Clones the prefab model; each model gets its own instance per race.
         /// </summary>
-        private ICheckpointARElement CreateARCheckpointItem(Racing.Markers.RaceChrono raceChrono, ICheckpointARTextModule checkpointARTextModule, ICheckpointARElement elementModel)
+        private ICheckpointARElement CreateARCheckpointItem(Drasario.Racing.Markers.RaceChrono raceChrono, ICheckpointARTextModule checkpointARTextModule, ICheckpointARElement elementModel)
         {
             var checkpoint = GameObject.Instantiate(elementModel);
             checkpoint.Initialize(raceChrono, checkpointARTextModule);

@@ -4,8 +4,6 @@ using Drasario.Core.FileSystem;
 using Drasario.Common;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Game;
-using Drasario.GCU3.GameModes.Modifiers;
-using Drasario.GCU3.Session.Challenge;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Catalogs;
 using UnityEngine;

@@ -3,7 +3,6 @@ using Drasario.Core;
 using Drasario.Core.Audio;
 using Drasario.Core.Audio.FMOD;
 using Drasario.CoreUI;
-using Drasario.GCU3.Menus.UI.Buttons;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -153,7 +153,7 @@ namespace Drasario.GCU3.UI
         }
 
         public void Initialize(RacerView racerView) => Initialize(racerView.RacingCamera, racerView.Racer.VehicleActor);
-        public void Initialize(Racing.Camera.IRacingCamera racingCamera, Racing.Actor.VehicleActor.IVehicleActor vehicleActor)
+        public void Initialize(Drasario.Racing.Camera.IRacingCamera racingCamera, Drasario.Racing.Actor.VehicleActor.IVehicleActor vehicleActor)
         {
             if (racingCamera is CinemachineRacingCamera cinemachineRacingCamera)
             {

@@ -5,19 +5,14 @@ using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
 
 using Drasario.Common;
-using Drasario.AssetManagement.Loading;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
-using Drasario.Core.UI.Input;
-using Drasario.Core.UI.Transitions;
 using Drasario.CoreUI.Input;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Actor;
-using Drasario.Store.Common;
 using Drasario.CoreUI;
-using Drasario.Split;
 
 using System.Collections.Generic;
 

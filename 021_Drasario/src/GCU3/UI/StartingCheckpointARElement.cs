@@ -2,19 +2,18 @@ using System;
 using UnityEngine;
 using Drasario.Racing.Game;
 using Drasario.GCU3.Race;
-using Drasario.UIProcess;
 namespace Drasario.GCU3.UI
 {
 [Common.UseVisualElements]
 public class StartingCheckpointARElement : ICheckpointARElement
 {
-Racing.Markers.RaceChrono _raceChrono;
-Racing.Markers.IRaceMarker _currentRaceMarker;
-Game.UI.ARSystem.AROverlayElement _overlayElement;
+Drasario.Racing.Markers.RaceChrono _raceChrono;
+Drasario.Racing.Markers.IRaceMarker _currentRaceMarker;
+Drasario.Game.UI.ARSystem.AROverlayElement _overlayElement;
 RaceMode _raceMode;
-Racing.Actor.VehicleActor.IVehicleActorRaceModule _raceModule;
+Drasario.Racing.Actor.VehicleActor.IVehicleActorRaceModule _raceModule;
 RaceModeRecordModule _recordModule;
-Racing.Racer.IRacer _hero;
+Drasario.Racing.Racer.IRacer _hero;
 [Header("UI")]
 [SerializeField] GameObject _visibilityPanel;
 protected virtual void OnDestroy()
@@ -36,7 +35,7 @@ _recordModule.ReadStopped -= OnRewindFinished;
 _recordModule = null;
 }
 }
-public override void Initialize(Racing.Markers.RaceChrono raceChrono, ICheckpointARTextModule checkpointText)
+public override void Initialize(Drasario.Racing.Markers.RaceChrono raceChrono, ICheckpointARTextModule checkpointText)
 {
 _hero = Race.GCU3RaceModeHelpers.TryRetrieveHero();
 _raceModule = _hero.VehicleActor.RaceModule;
@@ -59,7 +58,7 @@ _recordModule.ReadStopped += OnRewindFinished;
 }
 UpdateIsActive(true);
 }
-public override void SetOverlayElement(Game.UI.ARSystem.AROverlayElement overlayElement)
+public override void SetOverlayElement(Drasario.Game.UI.ARSystem.AROverlayElement overlayElement)
 {
 _overlayElement = overlayElement;
 }
@@ -74,7 +73,7 @@ return null;
 }
 return _currentRaceMarker.transform;
 }
-void UpdateOverlay(Racing.Markers.IRaceMarker raceMarker)
+void UpdateOverlay(Drasario.Racing.Markers.IRaceMarker raceMarker)
 {
 if (_overlayElement != null && raceMarker != null) {
 _overlayElement.SetTarget(raceMarker.transform);
@@ -82,16 +81,16 @@ _overlayElement.SetTarget(raceMarker.transform);
 }
 private Boolean ShouldBeActive()
 {
-Racing.Racer.RacerProgression progression = _hero.Progression;
+Drasario.Racing.Racer.RacerProgression progression = _hero.Progression;
 return !progression.CrossedStartingLine;
 }
 private void UpdateIsActive(Boolean isActive)
 {
 _visibilityPanel.SetActive(isActive);
 }
-private void OnMarkerCrossed(object sender, Racing.Markers.RaceMarkerCrossedEventArgs args)
+private void OnMarkerCrossed(object sender, Drasario.Racing.Markers.RaceMarkerCrossedEventArgs args)
 {
-if (args.RaceMarker is not Racing.Markers.RaceStart) {
+if (args.RaceMarker is not Drasario.Racing.Markers.RaceStart) {
 return;
 }
 UpdateIsActive(false);

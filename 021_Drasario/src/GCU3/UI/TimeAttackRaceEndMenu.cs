@@ -5,8 +5,6 @@ using Drasario.Core;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
 using Drasario.CoreUI;
-using Drasario.CoreUI.Witness;
-using Drasario.Game.Data;
 using Drasario.GCU3.Race;
 using Drasario.GCU3.Racing;
 using Drasario.GCU3.RaceMode;

@@ -5,10 +5,8 @@ using Drasario.Core;
 using Drasario.Core.UI;
 using Drasario.CoreUI;
 using Drasario.Core.Game;
-using Drasario.Core.Data;
 using Drasario.Common;
 using Drasario.Core.Localization;
-using Drasario.GCU3.Time;
 using TMPro;
 
 namespace Drasario.GCU3.UI

@@ -22,7 +22,7 @@ namespace Drasario.GCU3.UI
                 return;
             }
 
-            Racing.Catalogs.VehicleConstructor vehicleConstructor = ((IVehicleActor)vehicleActor).VehicleModel.VehicleDescription.Gameplay.Constructor;
+            Drasario.Racing.Catalogs.VehicleConstructor vehicleConstructor = ((IVehicleActor)vehicleActor).VehicleModel.VehicleDescription.Gameplay.Constructor;
             if (vehicleConstructor == null)
             {
                 IDrasarioLogger.LogError<GCU3Tags.UI>(GetType().Name, $"Constructor is not set in the vehicle description {((IVehicleActor)vehicleActor).VehicleModel.VehicleDescription}.", null);
@@ -43,7 +43,7 @@ namespace Drasario.GCU3.UI
             await SetLogoImage(assetRef.AssetGUID);
         }
 
-        public async System.Threading.Tasks.Task Initialize(Racing.Catalogs.VehicleConstructor constructor)
+        public async System.Threading.Tasks.Task Initialize(Drasario.Racing.Catalogs.VehicleConstructor constructor)
         {
             if (constructor == null)
             {

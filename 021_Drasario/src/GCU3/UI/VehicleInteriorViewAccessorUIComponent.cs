@@ -1,7 +1,6 @@
 using Drasario.Core.Game;
 using Drasario.Core.UI;
 using Drasario.Game.Actor;
-using Drasario.Game.Actor.AssetManagement;
 using Drasario.Game.Camera;
 using Drasario.Game.Rendering;
 using Drasario.Game.UI;
@@ -9,7 +8,6 @@ using Drasario.Game.UI.ARSystem;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.GameModes.Common;
 using Drasario.GCU3.Vehicle;
-using Drasario.Racing.Actor.VehiclePart;
 using Drasario.Racing.Actor.VehicleActor;
 using UnityEngine;
 using UnityEngine.Scripting;

@@ -1,11 +1,9 @@
 using Drasario.Common;
 using Drasario.Core.UI;
 using Drasario.Game.Actor;
-using Drasario.Game.Actor.AssetManagement;
 using Drasario.Game.Rendering;
 using Drasario.Game.UI;
 using Drasario.Game.UI.ARSystem;
-using Drasario.Racing.Actor.VehiclePart;
 using UnityEngine;
 using UnityEngine.Scripting;
 

@@ -5,7 +5,6 @@ using Drasario.Graphics;
 using Drasario.Graphics.Atmosphere;
 using UnityEngine;
 using Drasario.Core.Game;
-using Drasario.Core.Player;
 using Drasario.GCU3.GameModes.Modules;
 
 namespace Drasario.GCU3.UI

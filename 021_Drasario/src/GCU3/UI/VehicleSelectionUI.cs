@@ -1,16 +1,12 @@
-using Drasario.Core.Common.Extensions;
 using Drasario.Core.Game;
-using Drasario.Core.Save;
 using Drasario.Core.UI;
 using Drasario.Core.UI.Tools;
 using Drasario.GCU3.GameModes.Modules;
 using Drasario.GCU3.GameModes.Modules.ScrollableItemsData;
-using Drasario.GCU3.Tools.UI;
 using Drasario.GCU3.UI;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Catalogs;
-using Drasario.Racing.Save;
 using Drasario.Racing.Vehicle.Statistics;
 using System;
 using System.Collections.Generic;

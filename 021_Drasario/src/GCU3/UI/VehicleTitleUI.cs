@@ -1,5 +1,4 @@
 using Drasario.Core;
-using Drasario.Core.Utils;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Catalogs;

@@ -8,7 +8,6 @@ using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.Save;
 using System.Collections.Generic;
 using TMPro;
-using Drasario.Core.Data;
 using Drasario.GCU3.Tools;
 
 namespace Drasario.GCU3.UI

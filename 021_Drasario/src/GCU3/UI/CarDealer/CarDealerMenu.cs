@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Common.Extensions;
 using Drasario.Core.Audio.FMOD;
 using Drasario.Core.Game;
 using Drasario.Core.Inputs;
@@ -8,8 +7,6 @@ using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.CarDealer;
 using Drasario.GCU3.GameModes;
 using Drasario.GCU3.GameModes.CarDealer;
-using Drasario.Serialization.DataManagement;
-using Drasario.WorldPersistance;
 using UnityEngine;
 
 namespace Drasario.GCU3.UI.CarDealer

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Drasario.Common;
-using Drasario.Common.Extensions;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Common.Extensions;
 using Drasario.Core.Audio.FMOD;
 using UnityEngine.EventSystems;
 using Drasario.Core.Game;

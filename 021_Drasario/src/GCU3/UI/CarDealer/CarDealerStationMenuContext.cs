@@ -11,7 +11,6 @@ using Drasario.GCU3.Game.CarDealer;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.GameModes.CarDealer;
 using Drasario.GCU3.GameModes.Modules;
-using Drasario.GCU3.Menu.UI.PaintShop;
 using Drasario.GCU3.Save;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;

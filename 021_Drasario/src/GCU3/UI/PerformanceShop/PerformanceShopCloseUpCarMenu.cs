@@ -2,17 +2,10 @@ using Drasario.Common;
 using Drasario.Core.UI;
 using Drasario.CoreUI;
 using Drasario.Game.Actor;
-using Drasario.Game.Input;
-using Drasario.Game.Runtime.Actor.Owner;
 using Drasario.GCU3.Game;
-using Drasario.GCU3.Game.Gameplay;
 using Drasario.GCU3.GameModes;
-using Drasario.GCU3.GameModes.Input;
 using Drasario.GCU3.Input;
-using Drasario.MobileUI;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.VehicleClass;
-using Drasario.Toolkit.Input;
 using UnityEngine;
 using UnityEngine.Events;
 

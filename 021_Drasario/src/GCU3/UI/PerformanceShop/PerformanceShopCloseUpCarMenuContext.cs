@@ -1,13 +1,9 @@
 using Drasario.Core.UI;
 using Drasario.CoreUI;
 using Drasario.GCU3.Game;
-using Drasario.GCU3.Game.Gameplay.PerformanceShop;
 using Drasario.GCU3.Game.PerformanceShop;
 using Drasario.GCU3.GameModes;
-using Drasario.GCU3.GameModes.Gameplay;
-using Drasario.GCU3.GameModes.Input;
 using Drasario.GCU3.Input;
-using Drasario.GCU3.State;
 using UnityEngine.EventSystems;
 
 namespace Drasario.GCU3.UI.PerformanceShop

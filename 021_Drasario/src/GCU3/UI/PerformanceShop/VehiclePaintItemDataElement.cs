@@ -62,7 +62,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
         /// The preview uses the first zoned paint only; with no zoned paints or no palette it
         /// returns null.
         /// </summary>
-        public Racing.Catalogs.IPaintSettings PaintSettings => _vehiclePaintPalette?.ZonedPaints.Count > 0 ? _vehiclePaintPalette?.ZonedPaints[0]?.PaintDescription?.PaintSettings : null;
+        public Drasario.Racing.Catalogs.IPaintSettings PaintSettings => _vehiclePaintPalette?.ZonedPaints.Count > 0 ? _vehiclePaintPalette?.ZonedPaints[0]?.PaintDescription?.PaintSettings : null;
         public UniqueId VehicleDescriptionId => _vehicleDescriptionUniqueId;
         public VehiclePartItemDataElement.VehiclePartLockStatus LockStatus { get => _vehiclePaintLockStatus; set { _vehiclePaintLockStatus = value; } }
         public IReadOnlyList<GCU3Currency> Prices => _prices;
