@@ -8,7 +8,7 @@ namespace Drasario.GCU3.UI
     /// </summary>
     public sealed class AssistanceWizardMenuContext : MenuContext
     {
-        public AssistanceWizardMenuContext(AssistanceWizardMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.Back | ActionFlags.Menu, OptionFlags.None)
+        public AssistanceWizardMenuContext(AssistanceWizardMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.UseBack | ActionFlags.UseMenu, OptionFlags.None)
         {
             IsUsingMenu = false;
             IsUsingBack = false;

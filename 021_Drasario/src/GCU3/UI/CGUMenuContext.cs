@@ -7,7 +7,7 @@ namespace Drasario.GCU3.UI
     public sealed class CGUMenuContext : MenuContext
     {
         public CGUMenuContext( CGUMenu handler, MenuContext ownerContext = null )
-            : base( handler, ownerContext, ActionFlags.Menu | ActionFlags.Back )
+            : base( handler, ownerContext, ActionFlags.UseMenu | ActionFlags.UseBack )
         {
             IsUsingMenu = false;
             IsUsingBack = false;

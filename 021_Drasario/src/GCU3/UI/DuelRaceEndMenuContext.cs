@@ -7,7 +7,7 @@ namespace Drasario.GCU3.UI
    /// </summary>
    public class DuelRaceEndMenuContext : MenuContext, IVirtualMouseDisplayerMenuContext
    {
-      public DuelRaceEndMenuContext(DuelRaceEndMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.Validate | ActionFlags.Cancel)
+      public DuelRaceEndMenuContext(DuelRaceEndMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.UseSubmit | ActionFlags.UseBack)
       {
          // Back and menu inputs are disabled, so the results screen cannot be dismissed through
          // them.

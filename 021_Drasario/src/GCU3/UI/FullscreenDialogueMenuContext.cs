@@ -13,7 +13,7 @@ namespace Drasario.GCU3.UI
         /// Submit and cancel-hold are overridden: submit advances, holding cancel skips; back and
         /// menu are disabled.
         /// </summary>
-        public FullscreenDialogueMenuContext(FullscreenDialogueMenu handler, MenuContext? ownerContext = null) : base(handler, ownerContext, overridenActions: ActionFlags.Submit | ActionFlags.CancelHold)
+        public FullscreenDialogueMenuContext(FullscreenDialogueMenu handler, MenuContext? ownerContext = null) : base(handler, ownerContext, actionFlags: ActionFlags.UseSubmit | ActionFlags.UseCancelHoldReady)
         {
             _fullscreenDialogueMenu = handler;
 

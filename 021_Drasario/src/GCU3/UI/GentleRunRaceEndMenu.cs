@@ -136,7 +136,7 @@ namespace Drasario.GCU3.UI
             : base(
                 handler,
                 ownerContext,
-                MenuContext.ActionFlags.Menu | MenuContext.ActionFlags.Back,
+                MenuContext.ActionFlags.UseMenu | MenuContext.ActionFlags.UseBack,
                 MenuContext.OptionFlags.None
             )
         {

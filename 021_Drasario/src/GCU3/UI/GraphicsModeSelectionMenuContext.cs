@@ -9,7 +9,7 @@ namespace Drasario.GCU3.UI
         /// turned off.
         /// </summary>
         public GraphicsModeSelectionMenuContext(GraphicsModeSelectionMenu handler, MenuContext ownerContext = null)
-            : base(handler, ownerContext, ActionFlags.CloseMode | ActionFlags.Menu, OptionFlags.None)
+            : base(handler, ownerContext, ActionFlags.UseBack | ActionFlags.UseMenu, OptionFlags.None)
         {
             IsUsingMenu = false;
             IsUsingBack = false;

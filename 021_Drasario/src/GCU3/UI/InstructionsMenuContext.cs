@@ -10,7 +10,7 @@ namespace Drasario.GCU3.UI
         /// <summary>
         /// Back maps to previous page, submit to next.
         /// </summary>
-        public InstructionsMenuContext(InstructionsMenu handler, MenuContext? ownerContext = null) : base(handler, ownerContext, overridenActions: ActionFlags.Submit | ActionFlags.Back)
+        public InstructionsMenuContext(InstructionsMenu handler, MenuContext? ownerContext = null) : base(handler, ownerContext, actionFlags: ActionFlags.UseSubmit | ActionFlags.UseBack)
         {
             IsUsingMenu = false;
             IsUsingBack = true;

@@ -422,7 +422,7 @@ namespace Drasario.GCU3.UI
 
         public LeaderboardMenuContext(LeaderboardMenu handler, MenuContext ownerContext = null)
             : base(handler, ownerContext,
-                ActionFlags.CancelDown,
+                ActionFlags.UseBack,
                 OptionFlags.None)
         {
             IsUsingBack = true;

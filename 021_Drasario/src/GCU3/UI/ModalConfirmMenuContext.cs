@@ -9,7 +9,7 @@ namespace Drasario.GCU3.UI
         #region Constructor & Destructor
 
         public ModalConfirmMenuContext(ModalConfirmMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext,
-            ActionFlags.Cancel | ActionFlags.Submit)
+            ActionFlags.UseBack | ActionFlags.UseSubmit)
         {
             IsUsingBack = true;
         }

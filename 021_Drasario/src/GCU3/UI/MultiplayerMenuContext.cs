@@ -28,7 +28,7 @@ namespace Drasario.GCU3.UI
         public bool IsMouseDisplayed { get => true; }
 
         public MultiplayerMenuContext(BaseUIHandler handler, MenuContext ownerContext) :
-            base(handler, ownerContext, ActionFlags.Back | ActionFlags.Menu, OptionFlags.None)
+            base(handler, ownerContext, ActionFlags.UseBack | ActionFlags.UseMenu, OptionFlags.None)
         {
             _lastSelectablesByEventSystems = new Dictionary<MultiplayerEventSystem, GameObject>();
         }

@@ -9,7 +9,7 @@ namespace Drasario.GCU3.UI
 	/// </summary>
 	public sealed class OptionsHDRCalibrationMenuContext : MenuContext
 	{
-		public OptionsHDRCalibrationMenuContext(OptionsHDRCalibrationMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.SubmitHold|ActionFlags.Submit, OptionFlags.None)
+		public OptionsHDRCalibrationMenuContext(OptionsHDRCalibrationMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.UseSubmitHoldReady|ActionFlags.UseSubmit, OptionFlags.None)
 		{
 			IsUsingSubmitHoldReady = true;
 			IsUsingBack = false;

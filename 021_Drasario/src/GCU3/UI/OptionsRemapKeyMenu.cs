@@ -12,7 +12,7 @@ namespace Drasario.GCU3.UI
         /// <summary>
         /// Only submit and cancel actions are handled by this context.
         /// </summary>
-        public OptionsRemapKeyMenuContext(OptionsPauseMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.Submit | ActionFlags.Cancel,
+        public OptionsRemapKeyMenuContext(OptionsPauseMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.UseSubmit | ActionFlags.UseBack,
             OptionFlags.None)
         {
             IsUsingBack = true;

@@ -15,7 +15,7 @@ namespace Drasario.GCU3.UI
         public bool IsMouseDisplayed => true;
 
         public PerformanceShopVehicleSelectionMenuContext(PerformanceShopVehicleSelectionMenu handler, MenuContext ownerContext = null)
-        : base(handler, ownerContext, ActionFlags.Back | ActionFlags.AlternativeAxis, OptionFlags.None)
+        : base(handler, ownerContext, ActionFlags.UseBack | ActionFlags.UseAlternativeAxisLeft | ActionFlags.UseAlternativeAxisRight, OptionFlags.None)
         {
             IsUsingMenu = true;
             IsUsingBack = true;

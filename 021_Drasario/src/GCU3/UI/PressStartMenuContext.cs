@@ -9,7 +9,7 @@ namespace Drasario.GCU3.UI
         /// Back is registered but disabled, so only the menu action responds, and it hides the
         /// screen like the start button does.
         /// </summary>
-        public PressStartMenuContext(PressStartMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.Menu | ActionFlags.Back)
+        public PressStartMenuContext(PressStartMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.UseMenu | ActionFlags.UseBack)
         {
             IsUsingMenu = true;
             IsUsingBack = false;

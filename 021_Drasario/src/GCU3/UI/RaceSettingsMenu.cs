@@ -698,7 +698,7 @@ namespace Drasario.GCU3.UI
         public RaceSettingsMenuContext(RaceSettingsMenu handler, MenuContext ownerContext = null) : base(
             handler,
             ownerContext,
-            ActionFlags.Cancel | ActionFlags.Navigate,
+            ActionFlags.UseBack | ActionFlags.UsePrimaryMove,
             OptionFlags.None)
         {
             IsUsingMenu = true;

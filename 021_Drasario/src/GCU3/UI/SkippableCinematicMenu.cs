@@ -53,7 +53,7 @@ namespace Drasario.GCU3.UI
     
     public sealed class SkippableCinematicMenuContext : Core.UI.MenuContext, IOutlinePreventerMenuContext, ICursorDisableContext
     {
-        public SkippableCinematicMenuContext(SkippableCinematicMenu handler, Core.UI.MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.Next | ActionFlags.Quit)
+        public SkippableCinematicMenuContext(SkippableCinematicMenu handler, Core.UI.MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.UseSubmit | ActionFlags.UseBack)
         {
             IsUsingBack = false;
         }

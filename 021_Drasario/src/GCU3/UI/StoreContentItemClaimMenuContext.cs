@@ -8,7 +8,7 @@ namespace Drasario.GCU3.UI
     public sealed class StoreContentItemClaimMenuContext : MenuContext
     {
         public StoreContentItemClaimMenuContext( StoreContentItemClaimMenu handler, MenuContext ownerContext = null )
-            : base( handler, ownerContext, ActionFlags.Menu | ActionFlags.Back )
+            : base( handler, ownerContext, ActionFlags.UseMenu | ActionFlags.UseBack )
         {
             // Submit and Back are off, so the popup closes only through the invisible button after
             // the delay.

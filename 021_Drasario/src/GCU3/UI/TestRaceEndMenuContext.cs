@@ -9,7 +9,7 @@ namespace Drasario.GCU3.UI
         /// results screen cannot be dismissed with those buttons.
         /// </summary>
         public TestRaceEndMenuContext( TestRaceEndMenu handler, MenuContext ownerContext = null )
-            : base( handler, ownerContext, ActionFlags.Menu | ActionFlags.Back )
+            : base( handler, ownerContext, ActionFlags.UseMenu | ActionFlags.UseBack )
         {
             IsUsingBack = false;
             IsUsingMenu = false;

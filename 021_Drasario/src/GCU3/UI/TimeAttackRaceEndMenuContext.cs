@@ -9,7 +9,7 @@ namespace Drasario.GCU3.UI
         /// addition, the virtual mouse is always displayed on this menu.
         /// </summary>
         public TimeAttackRaceEndMenuContext( TimeAttackRaceEndMenu handler, MenuContext ownerContext = null )
-            : base( handler, ownerContext, ActionFlags.Menu | ActionFlags.Back )
+            : base( handler, ownerContext, ActionFlags.UseMenu | ActionFlags.UseBack )
         {
             IsUsingBack = false;
             IsUsingMenu = false;

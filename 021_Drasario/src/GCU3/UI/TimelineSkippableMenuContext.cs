@@ -6,7 +6,7 @@ namespace Drasario.GCU3.UI
     public sealed class TimelineSkippableMenuContext : MenuContext
     {
         public TimelineSkippableMenuContext(TimelineSkippableMenu handler, MenuContext ownerContext = null) :
-            base(handler, ownerContext, ActionFlags.Cancel | ActionFlags.Submit, OptionFlags.None)
+            base(handler, ownerContext, ActionFlags.UseBack | ActionFlags.UseSubmit, OptionFlags.None)
         {
             // Lets the back action reach _OnCancel, which is how the player skips the cutscene.
             IsUsingBack = true;

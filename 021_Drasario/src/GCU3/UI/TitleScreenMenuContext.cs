@@ -10,7 +10,7 @@ namespace Drasario.GCU3.UI
     /// </summary>
     public sealed class TitleScreenMenuContext : MenuContext, IVirtualMouseDisplayerMenuContext
     {
-        public TitleScreenMenuContext(TitleScreenMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.Menu | ActionFlags.Back)
+        public TitleScreenMenuContext(TitleScreenMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.UseMenu | ActionFlags.UseBack)
         {
             IsUsingMenu = true;
             IsUsingBack = false;

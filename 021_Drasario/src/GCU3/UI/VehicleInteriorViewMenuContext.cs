@@ -9,7 +9,7 @@ namespace Drasario.GCU3.UI
     /// </summary>
     public sealed class VehicleInteriorViewMenuContext : MenuContext, IOutlinePreventerMenuContext
     {
-        public VehicleInteriorViewMenuContext(BaseUIHandler handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.Menu | ActionFlags.Back)
+        public VehicleInteriorViewMenuContext(BaseUIHandler handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.UseMenu | ActionFlags.UseBack)
         {
             IsUsingBack = true;
             IsUsingSecondaryMove = true;

@@ -499,8 +499,8 @@ namespace Drasario.GCU3.UI
             : base(
                 handler,
                 ownerContext,
-                flags: ActionFlags.UsingMenu_And_UsingBack | ActionFlags.UsingAltOne_And_UsingAltTwo
-                       | ActionFlags.UsingPrimaryMove_And_UsingSecondaryMove | ActionFlags.UsingPointerClick
+                actionFlags: ActionFlags.UseMenu | ActionFlags.UseBack | ActionFlags.UseAlternativeMenu | ActionFlags.UseAlternativeMenu2
+                       | ActionFlags.UsePrimaryMove | ActionFlags.UseSecondaryMove | ActionFlags.UsePointerClick
             )
         {
             this.IsUsingMenu = true;

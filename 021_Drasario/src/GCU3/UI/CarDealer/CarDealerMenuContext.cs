@@ -40,7 +40,7 @@ namespace Drasario.GCU3.UI.CarDealer
         /// leaving this context.
         /// </summary>
         public CarDealerMenuContext(CarDealerMenu handler, MenuContext ownerContext = null)
-            : base(handler, ownerContext, ActionFlags.Submit | ActionFlags.Menu | ActionFlags.Cancel | ActionFlags.AlternativeMenu2)
+            : base(handler, ownerContext, ActionFlags.UseSubmit | ActionFlags.UseMenu | ActionFlags.UseBack | ActionFlags.UseAlternativeMenu2)
         {
             // BACK
             base.IsUsingBack = true;

@@ -14,7 +14,7 @@ namespace Drasario.GCU3.UI.CarDealer
     {
         #region Constructors
         public CarDealerStationInteractionMenuContext(BaseUIHandler handler, MenuContext ownerContext = null)
-            : base(handler, ownerContext, ActionFlags.Submit | ActionFlags.Menu | ActionFlags.Cancel | ActionFlags.AlternativeMenu2)
+            : base(handler, ownerContext, ActionFlags.UseSubmit | ActionFlags.UseMenu | ActionFlags.UseBack | ActionFlags.UseAlternativeMenu2)
         {
             // MOVE
             IsUsingSecondaryMove = true;

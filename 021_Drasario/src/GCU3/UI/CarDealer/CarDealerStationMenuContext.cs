@@ -38,7 +38,7 @@ namespace Drasario.GCU3.UI.CarDealer
         /// matching _On handlers are not reached.
         /// </summary>
         public CarDealerStationMenuContext(CarDealerStationMenu handler, MenuContext ownerContext = null)
-            : base(handler, ownerContext, ActionFlags.AllowNavigationAndInteraction)
+            : base(handler, ownerContext, ActionFlags.UsePrimaryMove | ActionFlags.UseSubmit | ActionFlags.UseInteraction)
         {
             IsUsingBack = true;
             IsUsingSecondaryMove = true;

@@ -38,8 +38,8 @@ namespace Drasario.GCU3.UI.PerformanceShop
 
         public FreeRoamMenuContext(FreeRoamMenu handler, MenuContext ownerContext = null)
             : base(handler, ownerContext,
-                MenuContext.ActionFlags.UsingCancel |
-                MenuContext.ActionFlags.UsingMenu)
+                MenuContext.ActionFlags.UseBack |
+                MenuContext.ActionFlags.UseMenu)
         {
             IsUsingSecondaryMove = true;
             IsUsingZoomAxis = true;

@@ -22,7 +22,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
 
 		public bool IsMouseDisplayed => true;
 
-		public IPerformanceShopCameraCloseUpMenuContext(BaseUIHandler handler, MenuContext ownerContext = null) : base(handler, ownerContext, Drasario.Core.UI.MenuContext.ActionFlags.None | Drasario.Core.UI.MenuContext.ActionFlags.Cancel | Drasario.Core.UI.MenuContext.ActionFlags.SecondaryMove | Drasario.Core.UI.MenuContext.ActionFlags.Zoom, Drasario.Core.UI.MenuContext.OptionFlags.None)
+		public IPerformanceShopCameraCloseUpMenuContext(BaseUIHandler handler, MenuContext ownerContext = null) : base(handler, ownerContext, Drasario.Core.UI.MenuContext.ActionFlags.None | Drasario.Core.UI.MenuContext.ActionFlags.UseBack | Drasario.Core.UI.MenuContext.ActionFlags.UseSecondaryMove | Drasario.Core.UI.MenuContext.ActionFlags.UseZoom, Drasario.Core.UI.MenuContext.OptionFlags.None)
 		{
 			IsUsingPrimaryMove = true;
 			IsUsingSecondaryMove = true;

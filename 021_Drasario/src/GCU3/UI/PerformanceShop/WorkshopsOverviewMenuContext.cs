@@ -9,7 +9,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
     public sealed class WorkshopsOverviewMenuContext : MenuContext
     {
         public WorkshopsOverviewMenuContext(WorkshopsOverviewMenu handler, MenuContext ownerContext = null)
-            : base(handler, ownerContext, ActionFlags.Cancel | ActionFlags.LeftStickPress)
+            : base(handler, ownerContext, ActionFlags.UseBack | ActionFlags.UseLeftStickPress)
         {
             IsUsingBack = true;
             IsUsingLeftStickPress = true;
