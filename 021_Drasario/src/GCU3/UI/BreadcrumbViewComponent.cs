@@ -14,7 +14,7 @@ public class BreadcrumbViewComponent : MonoBehaviour, Drasario.Racing.Race.UI.IR
 private List<CheckpointBreadcrumb> _breadcrumbs;
 private Int32 _currentCheckpointIndex;
 private Boolean _disableLayoutGroupNextUpdate;
-private RaceMode _raceMode;
+private Drasario.Racing.Game.RaceMode _raceMode;
 public void Initialize(Drasario.Racing.Racer.RacerView racerView)
 {
 Int32 checkpointCount;
@@ -27,7 +27,7 @@ InitBreadcrumbs(checkpointCount);
 // does.
 Drasario.Racing.Racer.RacerProgression.CheckpointEvent += OnNewCheckpoint;
 Drasario.Racing.Racer.RacerProgression.NewLapEvent += OnNewCheckpoint;
-_raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as RaceMode;
+_raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
 // Assumes a RaceMode; in any other mode this throws.
 _raceMode.RestartRace += OnRaceRestarted;
 OnRaceRestarted();

@@ -91,7 +91,7 @@ return;
 }
 _currentRaceMarker = _raceChrono.CheckpointSequence[0];
 UpdateOverlay(_currentRaceMarker);
-_raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as RaceMode;
+_raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
 if (_raceMode != null) {
 _raceMode.RestartRace += OnRaceRestarted;
 _lapCount = _raceMode.GetLapCount();

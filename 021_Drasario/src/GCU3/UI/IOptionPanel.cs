@@ -2,6 +2,7 @@ using Drasario.Core;
 using UnityEngine;
 
 using Drasario.CoreUI;
+using Drasario.GCU3.Game.Save;
 using System.Collections.Generic;
 
 namespace Drasario.GCU3.UI
@@ -27,6 +28,11 @@ namespace Drasario.GCU3.UI
         [Header("Option UI")]
         [SerializeField]
         private ScrollRectTranslator _scrollRectTranslator = default;
+
+        /// <summary>
+        /// Options save module the panel reads in Initialize and saves when it is disabled.
+        /// </summary>
+        protected GCU3OptionsSaveModule _optionsSaveModule;
 
         private bool _initialized = false;
         /// <summary>

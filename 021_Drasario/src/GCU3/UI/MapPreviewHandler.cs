@@ -21,7 +21,7 @@ namespace Drasario.GCU3.UI
         
         private MapPreview _mapPreview;
         private UniqueId _targetMapCountry = UniqueId.Invalid;
-        private RaceSelectionData.RaceSelectionDataElement _displayedRaceElement;
+        private GameModes.Modules.RaceSelectionData.RaceSelectionDataElement _displayedRaceElement;
         private CancellationTokenSource _mapCountryCTS;
         
 #region Monobehaviour
@@ -49,7 +49,7 @@ namespace Drasario.GCU3.UI
             _mapPreview?.Show();
         }
 
-        public void Display(RaceSelectionData.RaceSelectionDataElement raceSelectionDataElement)
+        public void Display(GameModes.Modules.RaceSelectionData.RaceSelectionDataElement raceSelectionDataElement)
         {
             if (raceSelectionDataElement == null || _mapPreview == null)
                 return;

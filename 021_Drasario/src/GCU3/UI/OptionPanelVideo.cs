@@ -235,6 +235,7 @@ namespace Drasario.GCU3.UI
         private bool _enableUpscaler = true;
 
         private GCU3GraphicsSaveData _saveData;
+        private GCU3GraphicsSaveModule _graphicsSaveModule;
         private bool _stopUpdate;
 
         // Pending values (mirror the save model's fields). Set on selector change,

@@ -19,6 +19,7 @@ namespace Drasario.GCU3.UI
 		
 		#region Attributes
 		GCU3GraphicsSaveData _saveData;
+		GCU3GraphicsSaveModule _graphicsSaveModule;
 		bool _needResumeGameAtHide;
 		#endregion
 

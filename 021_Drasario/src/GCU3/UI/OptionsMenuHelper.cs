@@ -142,7 +142,7 @@ namespace Drasario.GCU3.UI
             }
 
             // Non-race game modes return null, and the callers then skip input blocking.
-            var raceMode = BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as RaceMode;
+            var raceMode = BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
 
             if (raceMode == null)
             {

@@ -19,7 +19,7 @@ namespace Drasario.GCU3.UI
         private const string RACER_GROUP_NAME = "Racers";
         private const string CHECKPOINT_GROUP_NAME = "Checkpoints";
 
-        private RaceMode _raceMode;
+        private Drasario.Racing.Game.RaceMode _raceMode;
         private RaceARModuleParameters _arModuleParameters;
 
         private RaceModeSettings _raceModeSettings;
@@ -37,7 +37,7 @@ namespace Drasario.GCU3.UI
 
         public override bool HasUpdate { get => _arModuleParameters != null && _arModuleParameters.AREnabled; }
 
-        public RaceARModule(RaceMode raceMode, RaceARModuleParameters arModuleParameters) : base(raceMode)
+        public RaceARModule(Drasario.Racing.Game.RaceMode raceMode, RaceARModuleParameters arModuleParameters) : base(raceMode)
         {
             _raceMode = raceMode;
             _arModuleParameters = arModuleParameters;

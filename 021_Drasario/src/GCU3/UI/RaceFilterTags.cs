@@ -8,7 +8,7 @@ namespace Drasario.GCU3.UI
         [SerializeField]
         private CarRestrictionTag _carRestrictionTag;
 
-        public void Initialize(in RaceSelectionData.RaceSelectionDataElement raceSelectionDataElement)
+        public void Initialize(in GameModes.Modules.RaceSelectionData.RaceSelectionDataElement raceSelectionDataElement)
         {
             bool isActive = false;
 

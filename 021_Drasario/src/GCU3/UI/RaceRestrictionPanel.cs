@@ -41,7 +41,7 @@ namespace Drasario.GCU3.UI
 
         #endregion
         
-        public void Initialize(RaceSelectionData.RaceSelectionDataElement raceSelectionDataElement)
+        public void Initialize(GameModes.Modules.RaceSelectionData.RaceSelectionDataElement raceSelectionDataElement)
         {
             // The visitor is built once and kept for later calls; Reset below clears what the
             // previous selection spawned.

@@ -37,7 +37,7 @@ namespace Drasario.GCU3.UI
         /// A null element, a null race or an unknown track leaves the panel showing whatever the
         /// previous selection set.
         /// </summary>
-        public void Initialize(in RaceSelectionData.RaceSelectionDataElement raceSelectionDataElement, in bool showRaceModeName)
+        public void Initialize(in GameModes.Modules.RaceSelectionData.RaceSelectionDataElement raceSelectionDataElement, in bool showRaceModeName)
         {
             if (raceSelectionDataElement == null)
                 return;

@@ -10,7 +10,7 @@ public class StartingCheckpointARElement : ICheckpointARElement
 Drasario.Racing.Markers.RaceChrono _raceChrono;
 Drasario.Racing.Markers.IRaceMarker _currentRaceMarker;
 Drasario.Game.UI.ARSystem.AROverlayElement _overlayElement;
-RaceMode _raceMode;
+Drasario.Racing.Game.RaceMode _raceMode;
 Drasario.Racing.Actor.VehicleActor.IVehicleActorRaceModule _raceModule;
 RaceModeRecordModule _recordModule;
 Drasario.Racing.Racer.IRacer _hero;
@@ -47,7 +47,7 @@ return;
 }
 _currentRaceMarker = _raceChrono.CheckpointSequence[0];
 UpdateOverlay(_currentRaceMarker);
-_raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as RaceMode;
+_raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
 if (_raceMode != null) {
 _raceMode.RestartRace += OnRaceRestarted;
 }

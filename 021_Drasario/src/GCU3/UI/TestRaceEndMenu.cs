@@ -33,7 +33,7 @@ namespace Drasario.GCU3.UI
         [Preserve]
         public void RequestRaceRetry()
         {
-            var gameMode = Core.Game.GameModeManager.Instance.CurrentGameMode as RaceMode;
+            var gameMode = Core.Game.GameModeManager.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
         
             // Retry happens only when the current mode is a RaceMode; in any other mode the button
             // does nothing.

@@ -41,9 +41,9 @@ namespace Drasario.GCU3.UI
         [SerializeField] private CanvasGroup _scrollablePanelCanvasGroup;
         [SerializeField] private GameObject _vehicleSelectionUIContainer;
 
-        private Action<RaceSelectionData.VehicleSelectionDataElement> _vehicleSelectionChangedEvent;
-        private Action<RaceSelectionData.VehicleSelectionDataElement> _vehicleSelectionPreviewedEvent;
-        public event Action<RaceSelectionData.VehicleSelectionDataElement> VehicleSelectionChanged
+        private Action<GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement> _vehicleSelectionChangedEvent;
+        private Action<GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement> _vehicleSelectionPreviewedEvent;
+        public event Action<GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement> VehicleSelectionChanged
         {
             // Removing before adding keeps each handler subscribed at most once, so calling
             // Initialize again cannot make listeners fire twice.
@@ -57,7 +57,7 @@ namespace Drasario.GCU3.UI
                 _vehicleSelectionChangedEvent -= value;
             }
         }
-        public event Action<RaceSelectionData.VehicleSelectionDataElement> VehicleSelectionPreviewed
+        public event Action<GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement> VehicleSelectionPreviewed
         {
             add
             {
@@ -99,7 +99,7 @@ namespace Drasario.GCU3.UI
             }
         }
 
-        private RaceSelectionData.VehicleSelectionDataElement _currentButtonData;
+        private GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement _currentButtonData;
         private bool _firstInitializeDone = false;
         private SplitVehiclePreviewModule _vehiclePreviewModule;
         private GCU3VehicleSaveData _pendingVehicleSaveData;
@@ -319,7 +319,7 @@ namespace Drasario.GCU3.UI
         /// </summary>
         public void OnButtonPreviewed(ItemButton itemButton)
         {
-            RaceSelectionData.VehicleSelectionDataElement vehicleSelectionDataElement = itemButton?.ItemButtonData as RaceSelectionData.VehicleSelectionDataElement;
+            GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement vehicleSelectionDataElement = itemButton?.ItemButtonData as GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement;
             if (vehicleSelectionDataElement != null)
             {
                 if (_currentButtonData != null)
