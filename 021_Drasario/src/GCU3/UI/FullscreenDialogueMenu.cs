@@ -186,7 +186,7 @@ namespace Drasario.GCU3.UI
             if (_currentDisplayCTS is null || _currentDisplayCTS.IsCancellationRequested)
                 return; //Avoid double skip
 
-            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Cancel);
+            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Back);
 
             _canAdvanceDialogue = false;
             _currentDisplayCTS.Cancel();

@@ -180,7 +180,7 @@ namespace Drasario.GCU3.UI
             if (_useSkipInsteadOfNext)
             {
                 _instructionFinishedEvent?.Invoke();
-                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Click);
+                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.ActionValid);
             }
         }
 
@@ -192,7 +192,7 @@ namespace Drasario.GCU3.UI
             if (!_useSkipInsteadOfNext)
             {
                 _instructionFinishedEvent?.Invoke();
-                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Click);
+                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.ActionValid);
             }
         }
 
@@ -203,7 +203,7 @@ namespace Drasario.GCU3.UI
                 return;
 
             _previousRequestedEvent?.Invoke();
-            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Click);
+            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Back);
         }
 
         public void ForceShowAnimation()

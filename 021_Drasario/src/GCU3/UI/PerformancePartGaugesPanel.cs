@@ -193,7 +193,7 @@ namespace Drasario.GCU3.UI
 
             if (_tabGroup.TrySelectNext())
             {
-                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.SwitchTab);
+                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.TabChange);
             }
         }
 

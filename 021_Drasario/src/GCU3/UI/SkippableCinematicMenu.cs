@@ -46,7 +46,7 @@ namespace Drasario.GCU3.UI
         
         private void OnSkipActionPerformed(InputAction.CallbackContext context)
         {
-            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Ok);
+            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.ActionValid);
             _skippedEvent?.Invoke();
         }
     }

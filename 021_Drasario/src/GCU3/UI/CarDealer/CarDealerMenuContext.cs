@@ -14,7 +14,7 @@ using Drasario.GCU3.GameModes;
 using Drasario.GCU3.GameModes.CarDealer;
 using Drasario.Core.Game;
 using Drasario.GCU3.UI;
-using Drasario.Game.GameTags;
+using static Drasario.Game.GameTags;
 
 namespace Drasario.GCU3.UI.CarDealer
 {
@@ -134,7 +134,7 @@ namespace Drasario.GCU3.UI.CarDealer
             {
                 if (_nearestObject is CarDealerStation carDealerStation && carDealerStation.CurrentActor != null)
                 {
-                    UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Submit);
+                    UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.ActionValid);
                     carDealerStation.Select();
                     // Removing before adding keeps exactly one subscription if the same station is
                     // picked again before its menu opens.
@@ -147,7 +147,7 @@ namespace Drasario.GCU3.UI.CarDealer
                 }
                 else if (_nearestObject is CursorNavigatorButtonAR cursorNavigatorButtonAR)
                 {
-                    UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Submit);
+                    UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.ActionValid);
                     cursorNavigatorButtonAR.Click();
                     return true;
                 }
@@ -300,11 +300,11 @@ namespace Drasario.GCU3.UI.CarDealer
             // cannot be submitted.
             if (newObject is CarDealerStation carDealerStation && carDealerStation.CurrentActor != null)
             {
-                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.FocusEnter);
+                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Hover);
             }
             else if (newObject is CursorNavigatorButtonAR cursorNavigatorButtonAR)
             {
-                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.FocusEnter);
+                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Hover);
                 cursorNavigatorButtonAR.HoverEnter();
             }
 

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Drasario.Core.FileSystem;
 using Drasario.Common;
 using Drasario.Store;
-using Drasario.GCU3.Catalogs.TypedPalettes;
+using static Drasario.GCU3.Catalogs.TypedPalettes;
 using Drasario.GCU3.Currency;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.Save;

@@ -7,7 +7,7 @@ using Drasario.Core.Audio.FMOD;
 using Drasario.Core.Game;
 using Drasario.Core.Inputs;
 using Drasario.Core.UI;
-using Drasario.Game.GameTags;
+using static Drasario.Game.GameTags;
 using Drasario.Game.Save;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.PerformanceShop;
@@ -150,7 +150,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
                 return;
             }
 
-            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Validate);
+            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.ActionValid);
             _selectedBuilding.ForceSelection();
         }
 
@@ -170,7 +170,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
             // dragging a car, which disables the UI.
             if (_selectedBuilding != null && handler.Enabled && _selectedBuilding.CanBeSelected())
             {
-                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.PilHover);
+                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Hover);
             }
             
             if (_selectedBuilding == null)
@@ -370,7 +370,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
                 return;
             }
 
-            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Validate);
+            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.ActionValid);
             _selectedBuilding.ForceSelection();
 
         }

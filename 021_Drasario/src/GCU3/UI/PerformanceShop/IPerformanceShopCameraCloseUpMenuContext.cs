@@ -72,7 +72,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
 
 			_building.EndSelection();
 
-			UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Cancel);
+			UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Back);
 
 			base._OnCancel(eventData);
 		}

@@ -5,7 +5,7 @@ using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Game;
 using Drasario.Game.Save;
-using Drasario.GCU3.Catalogs.TypedPalettes;
+using static Drasario.GCU3.Catalogs.TypedPalettes;
 using Drasario.GCU3.Currency;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.Save;

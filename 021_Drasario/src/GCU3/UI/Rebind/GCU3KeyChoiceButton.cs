@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.CoreUI.CoreUITags;
 using Drasario.CoreUI.Inputs.Remapping;
 using Drasario.CoreUI.Input;
 using Drasario.CoreUI.Popup;

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using Drasario.CoreUI.Inputs.Remapping;
 using Drasario.Common;
-using Drasario.CoreUI.CoreUITags;
 using Drasario.CoreUI.Input;
 using Drasario.Core.Localization;
 using Drasario.CoreUI.Popup;
@@ -29,7 +28,7 @@ namespace Drasario.GCU3.UI.Rebing
         /// <returns>true if the conflicting binding can be overriden</returns>
         public override async Task<bool> AcceptOverride(InputAction conflictingAction, InputBinding conflictingBinding, int conflictingBindingIndex)
         {
-            IDrasarioLogger.Log<CoreUITags.Inputs.Remapping>("remapping conflict " + conflictingBinding.effectivePath);
+            IDrasarioLogger.Log<Drasario.CoreUI.CoreUITags.Inputs.Remapping>("remapping conflict " + conflictingBinding.effectivePath);
 
             var actionName = "";
             // When the action has no catalog text, the popup shows "UNKNOWN_ACTION" in place of

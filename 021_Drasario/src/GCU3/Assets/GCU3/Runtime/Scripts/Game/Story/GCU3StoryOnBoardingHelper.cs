@@ -24,7 +24,7 @@ namespace Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story
         /// <summary>
         /// Start the next onBoarding race, the one from the current onBoarding progression.
         /// </summary>
-        public static async void StartNextOnBoardingRace(IPostRaceHandler postRaceHandler)
+        public static async void StartNextOnBoardingRace(IPostRaceHandler postRaceHandler = null)
         {
             GCU3OnBoardingManager gcu3OnBoardingManager = BaseSceneSingleton<IOnBoardingManager, SingletonNotAutoCreatable>.TryGetInstance
                 as GCU3OnBoardingManager;
