@@ -188,6 +188,15 @@ namespace Drasario.Core.UI
         }
 
         /// <summary>
+        /// Writes the time into the "MM:SS.UUU" that ends the string (any prefix before it is kept).
+        /// </summary>
+        public static void FormatTimeCounterMMSSUUU(ref string timeStr, TimeSpan time)
+        {
+            int length = timeStr.Length;
+            FormatTimeCounterMMSSUUU(ref timeStr, time, length - 9, length - 6, length - 3);
+        }
+
+        /// <summary>
         /// The indices point at the first digit of each field. For "00:00.000" with no prefix they
         /// are 0, 3 and 6. TimeSpan.Minutes excludes hours, so the display wraps after 59:59.999.
         /// </summary>

@@ -325,7 +325,7 @@ namespace Drasario.GCU3.Race
 		/// <summary>
 		/// Fails when the current mode is not an IGCU3RaceMode or has no racing line module.
 		/// </summary>
-		public  static bool TryGetCurrentRacingLineDataContainer(out RacingLine.DOTS.RacingLineDataContainer racingLineDataContainer)
+		public  static bool TryGetCurrentRacingLineDataContainer(out Drasario.RacingLine.DOTS.RacingLineDataContainer racingLineDataContainer)
 		{
 			if (false == BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode is IGCU3RaceMode gcaRaceMode)
 			{

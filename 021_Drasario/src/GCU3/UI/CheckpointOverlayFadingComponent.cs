@@ -35,7 +35,7 @@ _racingLineDataCacheSystem = world.GetExistingSystemManaged<RacingLineDataCacheS
 RacingLineDataCacheSystem.RacingLineUserData userData = default;
 // The cache may not hold this vehicle's data in the first frame, so the racing line is fetched now
 // or polled for by a coroutine.
-if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, ref userData)) {
+if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, out userData)) {
 RetrieveRacingLine();
 } else {
 _retrieveRacingLineCoroutine = CoroutineManager.Start(WaitForRacingLineData());
@@ -69,8 +69,8 @@ return;
 _racingLine = new Drasario.RacingLine.DOTS.RacingLine(racingLineDataContainer);
 // On failure _markerRegistrationData keeps its previous value, so distances may still point at the
 // last marker.
-if (!_racingLine.TryGetCheckpointRegistrationData(checkpointIndex, ref _markerRegistrationData)) {
-Common.IDrasarioLogger.LogError<global::GCU3Tags.UI>(GetType().Name, "Can't retrieve marker registration data");
+if (!_racingLine.TryGetCheckpointRegistrationData(checkpointIndex, out _markerRegistrationData)) {
+Common.IDrasarioLogger.LogError<GCU3Tags.UI>(GetType().Name, "Can't retrieve marker registration data");
 }
 }
 protected override float GetDistance()
@@ -85,7 +85,7 @@ if (_racingLineDataCacheSystem == null) {
 return Single.MaxValue;
 }
 RacingLineDataCacheSystem.RacingLineUserData racingLineUserData = default;
-if (!_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, ref racingLineUserData)) {
+if (!_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, out racingLineUserData)) {
 Common.IDrasarioLogger.LogError<GCU3Tags.UI>(GetType().Name, $"Can't retrieve data from racing line cache system");
 return Single.MaxValue;
 }
@@ -104,7 +104,7 @@ while (maxFramesToWait < MAX_FRAMES_TO_WAIT) {
 RacingLineDataCacheSystem.RacingLineUserData racingLineUserData = default;
 // Yield before checking, since Init already checked this frame.
 yield return null;
-if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, ref racingLineUserData)) {
+if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, out racingLineUserData)) {
 RetrieveRacingLine();
 _retrieveRacingLineCoroutine = null;
 yield break;

@@ -20,7 +20,7 @@ namespace Drasario.GCU3.UI
         private List<ConditionalInputSprite> _inputSpriteConditionalActivatorList = new List<ConditionalInputSprite>();
         
         [SerializeField] 
-        private InputStyle _currentInputStyle = InputStyle.None;
+        private InputStyle _currentInputStyle = InputStyle.Unknown;
         public InputStyle CurrentInputStyle => _currentInputStyle;
         
         public void Start()
@@ -44,10 +44,10 @@ namespace Drasario.GCU3.UI
         /// </summary>
         public void HideDevice()
         {
-            _currentInputStyle = InputStyle.None;
+            _currentInputStyle = InputStyle.Unknown;
             foreach (var inputSprite in _inputSpriteConditionalActivatorList)
             {
-                inputSprite.Activate(InputStyle.None);
+                inputSprite.Activate(InputStyle.Unknown);
             }
         }
     }

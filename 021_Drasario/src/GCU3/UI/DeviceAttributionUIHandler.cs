@@ -157,7 +157,7 @@ namespace Drasario.GCU3.UI
                 }
             }
 
-            _playersAttributionsUI[index].ShowDevice(InputStyle.None);
+            _playersAttributionsUI[index].ShowDevice(InputStyle.Unknown);
             return false;
 
         }

@@ -106,7 +106,7 @@ namespace Drasario.GCU3.UI
             text = timeGapStrings.TimeStringNeutral;
             // Normal checkpoints use the checkpoint colour when no gap is available; the other
             // marker types use the neutral colour.
-            color = currentMarkerType == CheckpointARElement.MarkerType.Normal ? _colorCheckpoint : _colorNeutral;
+            color = currentMarkerType == CheckpointARElement.MarkerType.Checkpoint ? _colorCheckpoint : _colorNeutral;
         }
 
         public override void Update(float deltaTime)

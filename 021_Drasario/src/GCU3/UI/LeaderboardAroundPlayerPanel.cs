@@ -108,8 +108,7 @@ namespace Drasario.GCU3.UI
                     entry = new LeaderboardEntry(
                         user: new User(string.Empty, string.Empty), // intialize empty user
                         rank: (uint?)currentRankNumber, // put the current rank number
-                        score: 0, // leave at 0
-                        createdAt: default); // leave default;
+                        value: 0); // leave at 0
 
                 }
                 leaderboardEntries.Add(entry);

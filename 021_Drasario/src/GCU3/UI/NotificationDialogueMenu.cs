@@ -91,7 +91,7 @@ namespace Drasario.GCU3.UI
 			UniqueId speakerUid = messageRuntimeInfos.CharacterUniqueId;
 			// An unknown or invalid speaker shows the line with no name and the base colour, and
 			// keeps any previous portrait.
-			if (!IBuildableCatalog<CharacterCatalog, CharacterCatalogData, CharacterDescription>.TryRetrieveDescription(ref speakerUid, out GCU3.Catalogs.CharacterDescription characterDescription))
+			if (!IBuildableCatalog<CharacterCatalog, CharacterCatalogData, CharacterDescription>.TryRetrieveDescription(in speakerUid, out GCU3.Catalogs.CharacterDescription characterDescription))
 			{
 				_speakerNameText.text = "";
 

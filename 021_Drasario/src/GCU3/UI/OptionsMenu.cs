@@ -280,7 +280,7 @@ namespace Drasario.GCU3.UI
             // A new handler per press, disposed once the flow has completed.
             var myDorvoliaFlowHandler = new MyDorvoliaFlowHandler(_myDorvoliaSettings);
 
-            var currentState = await IsConnectedToMyDorvolia() ? MyDorvoliaStates.Connected : MyDorvoliaStates.None;
+            var currentState = await IsConnectedToMyDorvolia() ? MyDorvoliaStates.LoggedIn : MyDorvoliaStates.Email;
 
             await myDorvoliaFlowHandler.ProcessMyDorvolia(currentState);
 

@@ -78,7 +78,7 @@ namespace Drasario.GCU3.UI
             TrackDescription trackDescription = default;
             UniqueId trackId = race.TrackUID;
 
-            if (TracksCatalog.TryRetrieveDescription(ref trackId, ref trackDescription))
+            if (TracksCatalog.TryRetrieveDescription(in trackId, out trackDescription))
             {
                 _trackNameText.text = trackDescription.LocalizedName.Text;
                 nameSet = true;

@@ -53,7 +53,7 @@ namespace Drasario.GCU3.UI
             UniqueId trackUniqueId = race.TrackUID;
             TrackDescription trackDescription = default;
 
-            if (!IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(ref trackUniqueId, ref trackDescription))
+            if (!IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(in trackUniqueId, out trackDescription))
                 return;
 
             _trackNameLocalizedText.SetUniqueId(trackDescription.LocalizedName.Identifier);

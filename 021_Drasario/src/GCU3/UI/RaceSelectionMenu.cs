@@ -442,7 +442,7 @@ namespace Drasario.GCU3.UI
             if (_currentButtonRaceSelectionData.Race is not RaceDescription race)
                 return;
 
-            leaderboardMenuModule.PrefabInstance.Init(race.UniqueId);
+            leaderboardMenuModule.PrefabInstance.Init(race.UniqueId, false);
             leaderboardMenuModule.PrefabInstance.Show();
         }
 

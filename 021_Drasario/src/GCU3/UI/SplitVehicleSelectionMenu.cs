@@ -97,14 +97,14 @@ namespace Drasario.GCU3.UI
             foreach (MainDeviceInputActionSprite mainDeviceInputActionSprite in _firstPlayerRootObject.GetComponentsInChildren<MainDeviceInputActionSprite>())
             {
                 int playerIndex = 0;
-                mainDeviceInputActionSprite.SetExclusivePlayerMode(ref playerIndex);
+                mainDeviceInputActionSprite.SetExclusivePlayerMode(in playerIndex);
             }
             _firstPlayerRootObject.SelectFirstSelectable();
 
             foreach (MainDeviceInputActionSprite mainDeviceInputActionSprite in _secondPlayerRootObject.GetComponentsInChildren<MainDeviceInputActionSprite>())
             {
                 int playerIndex = 1;
-                mainDeviceInputActionSprite.SetExclusivePlayerMode(ref playerIndex);
+                mainDeviceInputActionSprite.SetExclusivePlayerMode(in playerIndex);
             }
             _secondPlayerRootObject.SelectFirstSelectable();
         }

@@ -34,7 +34,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
 
             PassiveDescription blueprintPassiveDescription = default;
             // Both arguments are passed by ref, so the stored id may be rewritten by the lookup.
-            if(!IBuildableCatalog<PassiveCatalog, PassiveCatalogData, PassiveDescription>.TryRetrieveDescription(ref _passive, ref blueprintPassiveDescription))
+            if(!IBuildableCatalog<PassiveCatalog, PassiveCatalogData, PassiveDescription>.TryRetrieveDescription(in _passive, out blueprintPassiveDescription))
             {
                 IDrasarioLogger.LogError<Drasario.GCU3.GCU3Tags.Passives>($"{nameof(WorkshopOverviewPassiveTextReplacer)} could not retrieve the {nameof(PassiveDescription)} for UniqueId {_passive}, verify setup!", this);
                 return;
