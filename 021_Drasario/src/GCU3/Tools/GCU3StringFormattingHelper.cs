@@ -27,8 +27,8 @@ namespace Drasario.GCU3.Tools
         {
             switch (style)
             {
-                case CurrencyFormatStyle.ICON:
-                case CurrencyFormatStyle.ICON_SCALE:
+                case CurrencyFormatStyle.FrontEndPurchase:
+                case CurrencyFormatStyle.FrontEndReward:
                     // Clears the shared builder so no text from an earlier call leaks into this
                     // result.
                     _stringBuilder.Length = 0;
@@ -45,7 +45,7 @@ namespace Drasario.GCU3.Tools
                     return _stringBuilder.ToString();
             }
 
-            // Only the icon styles are handled; any other style throws.
+            // Both front-end styles get the icon form; any other value throws.
             throw new ArgumentOutOfRangeException(nameof(style), style, "Unsupported currency format style.");
         }
 

@@ -26,7 +26,7 @@ namespace Drasario.GCU3.UI
 		{
 			// The value is cast to int, so fractions are truncated toward zero. For example, 12.9
 			// becomes 12.
-			return GCU3StringFormattingHelper.FormatGCU3Currency(new GCU3Currency((int)value, _currencyType));
+			return GCU3StringFormattingHelper.FormatGCU3Currency(new GCU3Currency((int)value, _currencyType), Drasario.Game.CurrencyFormatStyle.FrontEndReward);
 		}
 
 		#endregion ITextFormatter IMPLEMENTATION

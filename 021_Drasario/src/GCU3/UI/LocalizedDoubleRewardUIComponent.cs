@@ -57,9 +57,9 @@ namespace Drasario.GCU3.UI
         {
             switch (_comparisonOperator)
             {
-                case ComparisonOperator.LesserThan:
+                case ComparisonOperator.Less:
                     return leftValue < rightValue;
-                case ComparisonOperator.LesserOrEqual:
+                case ComparisonOperator.LessOrEqual:
                     return leftValue <= rightValue;
                 case ComparisonOperator.Equal:
                     // Exact double equality, so computed values may never match an Equal or
@@ -67,7 +67,7 @@ namespace Drasario.GCU3.UI
                     return leftValue == rightValue;
                 case ComparisonOperator.GreaterOrEqual:
                     return leftValue >= rightValue;
-                case ComparisonOperator.GreaterThan:
+                case ComparisonOperator.Greater:
                     return leftValue > rightValue;
                 case ComparisonOperator.NotEqual:
                     return leftValue != rightValue;

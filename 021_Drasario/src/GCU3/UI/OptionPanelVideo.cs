@@ -158,21 +158,21 @@ namespace Drasario.GCU3.UI
 
         private static StreamlinePlugin.DLSSMode LocToDLSSToQuality(int locIndex) => locIndex switch
         {
-            0 => StreamlinePlugin.DLSSMode.ultraPerformance,
-            1 => StreamlinePlugin.DLSSMode.performance,
-            2 => StreamlinePlugin.DLSSMode.balanced,
-            3 => StreamlinePlugin.DLSSMode.quality,
-            4 => StreamlinePlugin.DLSSMode.dlaa,
-            _ => StreamlinePlugin.DLSSMode.balanced
+            0 => StreamlinePlugin.DLSSMode.UltraPerformance,
+            1 => StreamlinePlugin.DLSSMode.MaxPerformance,
+            2 => StreamlinePlugin.DLSSMode.Balanced,
+            3 => StreamlinePlugin.DLSSMode.MaxQuality,
+            4 => StreamlinePlugin.DLSSMode.DLAA,
+            _ => StreamlinePlugin.DLSSMode.Balanced
         };
 
         private static int DLSSToLoc(StreamlinePlugin.DLSSMode dlssMode) => dlssMode switch
         {
-            StreamlinePlugin.DLSSMode.ultraPerformance => 0,
-            StreamlinePlugin.DLSSMode.performance => 1,
-            StreamlinePlugin.DLSSMode.balanced => 2,
-            StreamlinePlugin.DLSSMode.quality => 3,
-            StreamlinePlugin.DLSSMode.dlaa => 4,
+            StreamlinePlugin.DLSSMode.UltraPerformance => 0,
+            StreamlinePlugin.DLSSMode.MaxPerformance => 1,
+            StreamlinePlugin.DLSSMode.Balanced => 2,
+            StreamlinePlugin.DLSSMode.MaxQuality => 3,
+            StreamlinePlugin.DLSSMode.DLAA => 4,
             _ => 2
         };
 
@@ -206,7 +206,7 @@ namespace Drasario.GCU3.UI
             1 => FSRPlugin.Quality.Performance,
             2 => FSRPlugin.Quality.Balanced,
             3 => FSRPlugin.Quality.Quality,
-            4 => FSRPlugin.Quality.UltraQuality,
+            4 => FSRPlugin.Quality.NativeAA,
             _ => FSRPlugin.Quality.Balanced
         };
 
@@ -216,7 +216,7 @@ namespace Drasario.GCU3.UI
             FSRPlugin.Quality.Performance => 1,
             FSRPlugin.Quality.Balanced => 2,
             FSRPlugin.Quality.Quality => 3,
-            FSRPlugin.Quality.UltraQuality => 4,
+            FSRPlugin.Quality.NativeAA => 4,
             _ => 2
         };
 
@@ -243,7 +243,7 @@ namespace Drasario.GCU3.UI
         private int _pendingVSyncCount = 1;
         private int _pendingFpsLimiterNoVsync = 60;
         private GCU3GraphicsPreset.GraphicsUpscalerType _pendingUpscaler = GCU3GraphicsPreset.GraphicsUpscalerType.TAA;
-        private StreamlinePlugin.DLSSMode _pendingDlssQuality = StreamlinePlugin.DLSSMode.balanced;
+        private StreamlinePlugin.DLSSMode _pendingDlssQuality = StreamlinePlugin.DLSSMode.Balanced;
         private xess_quality_settings_t _pendingXessQuality = xess_quality_settings_t.XESS_QUALITY_SETTING_BALANCED;
         private FSRPlugin.Quality _pendingFsrQuality = FSRPlugin.Quality.Balanced;
         private GCU3GraphicsPreset.GraphicsModeOption _pendingGraphicsMode = GCU3GraphicsPreset.GraphicsModeOption.Quality;

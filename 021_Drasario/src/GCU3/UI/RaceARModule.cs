@@ -63,12 +63,12 @@ namespace Drasario.GCU3.UI
                 return;
 
             // Overlays were registered as racers were generated, which happens before start, so
-            // they can be switched to FixedUpdate here.
-            if (_arModuleParameters.DisplayMode == ARDisplayMode.AR_Overlay && _raceHudAROverlay != null)
+            // they can be switched to LateUpdate here.
+            if (_arModuleParameters.DisplayMode == ARDisplayMode.Overlay && _raceHudAROverlay != null)
             {
                 foreach (AROverlay raceHudAROverlay in _raceHudAROverlay)
                 {
-                    raceHudAROverlay.SetAutoUpdateMode(AROverlay.UpdateMode.FixedUpdate);
+                    raceHudAROverlay.SetAutoUpdateMode(AROverlay.UpdateMode.LateUpdate);
                 }
             }
 
@@ -103,13 +103,13 @@ namespace Drasario.GCU3.UI
             {
                 foreach (AROverlay raceHudAROverlay in _raceHudAROverlay)
                 {
-                    raceHudAROverlay.SetAutoUpdateMode(AROverlay.UpdateMode.Manual);
+                    raceHudAROverlay.SetAutoUpdateMode(AROverlay.UpdateMode.None);
                 }
             }
 
             if (_arModuleParameters.AREnabledDuringIntro && _raceIntroCinematicAROverlay != null)
             {
-                _raceIntroCinematicAROverlay.SetAutoUpdateMode(AROverlay.UpdateMode.Manual);
+                _raceIntroCinematicAROverlay.SetAutoUpdateMode(AROverlay.UpdateMode.None);
             }
         }
 
@@ -149,7 +149,7 @@ namespace Drasario.GCU3.UI
         private void OnRacerGenerated(IRacer racer)
         {
             // Only player-controlled racers get an overlay; AI racers have no HUD to draw on.
-            if (racer.VehicleActor.IsControlledByPlayer && _arModuleParameters.DisplayMode == ARDisplayMode.AR_Overlay)
+            if (racer.VehicleActor.IsControlledByPlayer && _arModuleParameters.DisplayMode == ARDisplayMode.Overlay)
             {
                 InitializePlayerOverlay(racer);
             }
@@ -224,7 +224,7 @@ namespace Drasario.GCU3.UI
 
         private void AddARCheckpointToDisplay(ICheckpointARElement checkpointElement)
         {
-            if (_arModuleParameters.DisplayMode == ARDisplayMode.AR_Overlay)
+            if (_arModuleParameters.DisplayMode == ARDisplayMode.Overlay)
             {
                 if (_raceHudAROverlay != null)
                 {

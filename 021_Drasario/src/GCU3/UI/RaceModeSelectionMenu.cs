@@ -146,7 +146,7 @@ namespace Drasario.GCU3.UI
 
             //If GameMode does not exist or has not yet been started
             //This is useful when this menu needed to be initialized before the game mode has started to initialize some element right away.
-            if (currentGameMode == null || currentGameMode.CurrentState != IGameMode.State.RUNNING)
+            if (currentGameMode == null || currentGameMode.CurrentState != IGameMode.State.Active)
             {
                 return;
             }
@@ -197,7 +197,7 @@ namespace Drasario.GCU3.UI
 
                 if (currentGameMode != null) //Can be null while destroying because GameModeManager might be destroyed before.
                 {
-                    if (currentGameMode is IGCU3RaceMode gCU3RaceGameMode && currentGameMode.CurrentState == IGameMode.State.RUNNING)
+                    if (currentGameMode is IGCU3RaceMode gCU3RaceGameMode && currentGameMode.CurrentState == IGameMode.State.Active)
                     {
                         //Enable SFX bus to prevent silence when going back to main menu from race mode
                         GCU3AudioSaveData audioSaveData = GCU3SaveStrategy.Instance.GetModule<GCU3OptionsSaveModule>().OptionsSaveData.AudioSaveData;

@@ -201,14 +201,14 @@ namespace Drasario.GCU3.UI
         private void UpdateRaceLengthText(Core.Distance totalDistance)
         {
             var accessibilitySettings = GCU3SaveStrategy.Instance.GetModule<GCU3OptionsSaveModule>().OptionsSaveData.AccessibilitySaveData;
-            DistanceUnit unit = DistanceUnit.Kilometers;
+            DistanceUnit unit = DistanceUnit.Kilometer;
             switch (accessibilitySettings.CurrentUnitSystem)
             {
                 case GCU3UnitSystem.Metric:
-                    unit = DistanceUnit.Kilometers;
+                    unit = DistanceUnit.Kilometer;
                     break;
                 case GCU3UnitSystem.Imperial:
-                    unit = DistanceUnit.Miles;
+                    unit = DistanceUnit.Mile;
                     break;
             }
 

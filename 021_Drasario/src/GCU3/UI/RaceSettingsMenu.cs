@@ -111,7 +111,7 @@ namespace Drasario.GCU3.UI
                 isAdaptativeCategory,
                 gameModeDifficultySettings?.GentleRunTimerModifierCurveModifier,
                 trafficSetup,
-                (WeatherType)(weatherIndex ?? (int)WeatherType.None)
+                (WeatherType)(weatherIndex ?? (int)WeatherType.SunnyLightClouds)
             );
             _settingsConfirmedEvent?.Invoke(_raceSettingsChoosedDatas, vehicleFilters);
         }

@@ -16,7 +16,7 @@ namespace Drasario.GCU3.UI
 			Core.Game.GameModeManager.Instance.CurrentGameMode.TryGetFirstModuleOfType(out racersModule);
 			// Uses the first racer of type Player, so it assumes one exists in the current game
 			// mode.
-			IRacer player = racersModule.GetFirstRacer(ActorType.Player);
+			IRacer player = racersModule.GetFirstRacer(ActorType.RacePlayer);
 
 			_driveRatingMultiplier.Initialize(player.View);
 

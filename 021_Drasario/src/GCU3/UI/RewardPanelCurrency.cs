@@ -53,7 +53,7 @@ namespace Drasario.GCU3.UI
 
         private static string Format(in Catalogs.CurrencyReward currencyReward)
         {
-            return currencyReward.Currency.Format();
+            return currencyReward.Currency.Format(Drasario.Game.CurrencyFormatStyle.FrontEndReward);
         }
     }
 }

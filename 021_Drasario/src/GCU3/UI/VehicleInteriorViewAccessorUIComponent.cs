@@ -111,7 +111,7 @@ namespace Drasario.GCU3.UI
             AROverlayElement trackingRightAROverlayElement = _arOverlay.AddARElement(_rightVehicleInteriorViewTriggerAR.Rect, transform, VEHICLE_INTERIOR_VIEW_ACCESSOR_GROUP_NAME);
             _rightVehicleInteriorViewTriggerAR.Initialize(this, trackingRightAROverlayElement);
             
-            _arOverlay.SetAutoUpdateMode(AROverlay.UpdateMode.FIXED);
+            _arOverlay.SetAutoUpdateMode(AROverlay.UpdateMode.LateUpdate);
             
             _firstInitializationDone = true;
         }

@@ -103,11 +103,11 @@ namespace Drasario.GCU3.UI
             {
                 switch (SystemOfUnits.CurrentSystem.DefaultSpeedUnit)
                 {
-                    case SpeedUnit.KilometerPerHour:
+                    case SpeedUnit.KMH:
                         return $"{maxSpeed:0.0} kmh";
-                    case SpeedUnit.MilesPerHour:
+                    case SpeedUnit.MPH:
                         return $"{maxSpeed:0.0} mph";
-                    case SpeedUnit.MeterPerSecond:
+                    case SpeedUnit.MS:
                         return $"{maxSpeed:0.0} ms";
                     default:
                         throw new System.NotImplementedException();
@@ -117,11 +117,11 @@ namespace Drasario.GCU3.UI
             {
                 switch (SystemOfUnits.CurrentSystem.DefaultSpeedUnit)
                 {
-                    case SpeedUnit.KilometerPerHour:
+                    case SpeedUnit.KMH:
                         return $"{maxSpeed:0.0}";
-                    case SpeedUnit.MilesPerHour:
+                    case SpeedUnit.MPH:
                         return $"{maxSpeed:0.0}";
-                    case SpeedUnit.MeterPerSecond:
+                    case SpeedUnit.MS:
                         return $"{maxSpeed:0.0}";
                     default:
                         throw new System.NotImplementedException();
@@ -292,7 +292,7 @@ namespace Drasario.GCU3.UI
                         return $"{weight:0} oz";
                     case WeightUnit.Pound:
                         return $"{weight:0} lb";
-                    case WeightUnit.ShortTon:
+                    case WeightUnit.Ton:
                         return $"{weight:0} tons";
                     case WeightUnit.Tonne:
                         return $"{weight:0} t";
@@ -314,7 +314,7 @@ namespace Drasario.GCU3.UI
                         return $"{weight:0}";
                     case WeightUnit.Pound:
                         return $"{weight:0}";
-                    case WeightUnit.ShortTon:
+                    case WeightUnit.Ton:
                         return $"{weight:0}";
                     case WeightUnit.Tonne:
                         return $"{weight:0}";

@@ -94,7 +94,7 @@ namespace Drasario.GCU3.UI
 			// If a game mode is already in game, the save data is read now. Otherwise
 			// initialization waits for the first GameModeStarted.
 			if (gameModeManager.CurrentGameMode != null
-				&& gameModeManager.CurrentGameMode.CurrentState == IGameMode.State.Ingame)
+				&& gameModeManager.CurrentGameMode.CurrentState == IGameMode.State.Active)
 			{
 				Initialize();
 			}

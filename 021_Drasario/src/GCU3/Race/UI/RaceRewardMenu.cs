@@ -262,7 +262,7 @@ namespace Drasario.GCU3.Race.UI
                 switch (currentSpecialReward)
                 {
                     case CurrencyReward currencyReward:
-                        _specialRewardText.text = currencyReward.Currency.Format(CurrencyFormatStyle.WithIcon);
+                        _specialRewardText.text = currencyReward.Currency.Format(CurrencyFormatStyle.FrontEndReward);
                         break;
                     case VehicleModelReward vehicleRewardedModel:
                         _specialRewardText.text = GCU3VehicleNameHelper.ComputeVehicleNameFromModelId(vehicleRewardedModel.VehicleConfiguration.ModelUniqueId);

@@ -523,7 +523,7 @@ namespace Drasario.GCU3.UI.CarDealer
 			// currency is affordable.
 			_buyButton.onClick.RemoveAllListeners();
 			_priceText.text = "";
-			PlayerSaveData playerSaveData = SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData;
+			GCU3PlayerSaveData playerSaveData = SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData;
 			_currentCarPrices = null;
 			UniqueId vehicleModelId = _currentStation.CurrentActor.VehicleModel.UniqueId;
 			GCU3WalletSaveData walletSaveData = playerSaveData.Wallet;
@@ -584,7 +584,7 @@ namespace Drasario.GCU3.UI.CarDealer
 				canBuy &= canAfford;
 				// Each price is formatted with its own affordability flag, so unaffordable
 				// currencies can render differently from affordable ones.
-				priceText += vehicleModelPrice.Format(CurrencyFormatStyle.TextMeshPro_SkinnyFont, canAfford);
+				priceText += vehicleModelPrice.Format(Drasario.Game.CurrencyFormatStyle.FrontEndPurchase, canAfford);
 
 				// Prices are joined by a single space, with no trailing space after the last one.
 				if (i < _currentCarPrices.Count - 1)

@@ -83,7 +83,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
                         {
                             GCU3Currency price = _prices[i];
                             bool isEnough = GCU3CurrencyHelper.CanBuy(wallet.Currencies, price);
-                            formattedCurrency.Append(price.Format(isEnough: isEnough));
+                            formattedCurrency.Append(price.Format(Drasario.Game.CurrencyFormatStyle.FrontEndPurchase, isEnough));
                             // Two spaces go between prices and none after the last one.
                             if (i < length - 1)
                                 formattedCurrency.Append("  ");

@@ -58,7 +58,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
                         {
                             GCU3Currency price = _price[i];
                             bool isEnough = GCU3CurrencyHelper.CanBuy(wallet.Currencies, price);
-                            formattedCurrency.Append(price.Format(isEnough: isEnough));
+                            formattedCurrency.Append(price.Format(Drasario.Game.CurrencyFormatStyle.FrontEndPurchase, isEnough));
                             if (i < length - 1)
                                 formattedCurrency.Append(" ");
                         }
