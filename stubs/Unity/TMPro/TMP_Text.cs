@@ -69,6 +69,7 @@ namespace TMPro
                 m_text = value ?? string.Empty;
                 SetVerticesDirty();
                 SetLayoutDirty();
+                TMPro_EventManager.ON_TEXT_CHANGED(this);
             }
         }
 

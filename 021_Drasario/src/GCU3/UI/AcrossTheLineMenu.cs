@@ -100,8 +100,7 @@ namespace Drasario.GCU3.UI
                 // The music is played on channel 0 without preparing it first.
                 GCU3MusicManager.Instance.TryPlayMusic(
                     0,
-                    in _musicEventRef,
-                    prepare: false
+                    in _musicEventRef
                 );
             }
         }

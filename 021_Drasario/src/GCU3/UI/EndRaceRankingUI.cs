@@ -64,7 +64,7 @@ namespace Drasario.GCU3.UI
 			}
 			// If the ordinal text is empty, the ranking labels are hidden instead of showing a
 			// blank.
-			string formattedRanking = ranking.FormatOrdinal();
+			string formattedRanking = LocalizationTools.FormatOrdinal(ranking);
 			if (_rankingTexts != null)
 			{
 				foreach (var text in _rankingTexts)

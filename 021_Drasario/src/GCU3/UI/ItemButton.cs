@@ -22,7 +22,7 @@ namespace Drasario.GCU3.UI
         /// <summary>
         /// Owned by this button: it is deleted when the button is destroyed.
         /// </summary>
-        private ScrollableItemsData.IItemDataElement _itemButtonData;
+        private GameModes.Modules.ScrollableItemsData.IItemDataElement _itemButtonData;
 
         /// <summary>
         /// Triggered when the button is clicked
@@ -39,7 +39,7 @@ namespace Drasario.GCU3.UI
             remove => _buttonPressedEvent -= value;
         }
 
-        public ScrollableItemsData.IItemDataElement ItemButtonData => _itemButtonData;
+        public GameModes.Modules.ScrollableItemsData.IItemDataElement ItemButtonData => _itemButtonData;
 
         public Transform TopLeftAnchorTransform => _topLeftAnchor;
         public Transform TopRightAnchorTransform => _topRightAnchor;
@@ -53,7 +53,7 @@ namespace Drasario.GCU3.UI
             _buttonPressedEvent?.Invoke(this);
         }
 
-        public void Initialize(in ScrollableItemsData.IItemDataElement itemButtonData)
+        public void Initialize(in GameModes.Modules.ScrollableItemsData.IItemDataElement itemButtonData)
         {
             // Takes ownership of the data. The old data is not deleted here, only on destroy.
             _itemButtonData = itemButtonData;

@@ -100,7 +100,7 @@ namespace Drasario.GCU3.UI
                     TrueSingleton<PauseManager>.Instance.PauseGame(false);
                     
                     var racersManagementModule = TryGetRacersManagementModule();
-                    ((IRacersManagementModule)racersManagementModule)?.AddPreventerToAllInputsForAllRacers(fonctionCaller);
+                    ((IRacersManagementModule)racersManagementModule)?.AddPreventerToAllInputsForAllRacers(fonctionCaller, IRacersManagementModule.PreventerApplier.All);
                 }
             }
 
@@ -122,7 +122,7 @@ namespace Drasario.GCU3.UI
                     TrueSingleton<PauseManager>.Instance.ResumeGame();
                     
                     var racersManagementModule = TryGetRacersManagementModule();
-                    ((IRacersManagementModule)racersManagementModule)?.RemovePreventerToAllInputsForAllRacers(fonctionCaller);
+                    ((IRacersManagementModule)racersManagementModule)?.RemovePreventerToAllInputsForAllRacers(fonctionCaller, IRacersManagementModule.PreventerApplier.All);
                 }
             }
 

@@ -136,7 +136,7 @@ namespace Drasario.GCU3.UI
             // Passing false keeps the local transform, so the vehicle takes the spawn point's
             // position.
             vehicleActor.transform.SetParent(_spawnTransform, false);
-            GCU3VehicleSaveData saveData = vehicleActor.SaveData;
+            GCU3VehicleSaveData saveData = vehicleActor.SaveData as GCU3VehicleSaveData;
 
             //Make gauges visible again
             _performancePartGaugesPanel.gameObject.SetActive(true);

@@ -60,7 +60,7 @@ namespace Drasario.GCU3.UI
             // is empty and the panel is hidden.
             if (storyCatalog.Data.TryGetEventDescription(raceSelectionDataElement.EventUniqueId, out EventDescription eventDescription))
             {
-                EventVehicleRequirement eventVehicleRequirement = eventDescription.VehicleRequirements;
+                IVehicleFilter eventVehicleRequirement = eventDescription.VehicleRequirements;
                 eventVehicleRequirement?.Accept(_uiVisitor);
             }
 

@@ -150,7 +150,7 @@ namespace Drasario.GCU3.UI
             }
 
             _autoScrollNextUpdateCounter--;
-            _scrollRectTranslator.TranslateTo(_currentAutoScrollRectTransform, smooth: true);
+            _scrollRectTranslator.TranslateTo(_currentAutoScrollRectTransform, teleport: false);
 
             // Once the counter runs out, the target is dropped so later frames stop moving the
             // scroll.

@@ -105,7 +105,7 @@ namespace Drasario.GCU3.UI
 
             // The game object's instance ID is passed along with the request so it can be told
             // apart from other handlers.
-            VehicleSnapshotManager.Instance.SnapshotDatabase.LoadOrRefreshSnapshot(vehicleSaveData, OnSnapshotTaken, instanceID: gameObject.GetInstanceID());
+            VehicleSnapshotManager.Instance.SnapshotDatabase.LoadOrRefreshSnapshot(vehicleSaveData, OnSnapshotTaken, claimantObjectInstanceId: gameObject.GetInstanceID());
         }
     }
 

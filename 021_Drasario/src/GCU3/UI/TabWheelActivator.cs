@@ -76,7 +76,7 @@ namespace Drasario.GCU3.UI
             foreach (var device in UnityEngine.InputSystem.InputSystem.devices)
             {
                 // Only these wheel device types count; any other wheel type keeps the tab hidden.
-                if (device is DIRacingWheel.DIRacingWheelDevice  ||
+                if (device is Drasario.Core.Inputs.DIRacingWheel.DIRacingWheelDevice  ||
                     device is FanatecRacingWheelDevice           ||
                     device is LogitechG29RacingWheelDevice       ||
                     device is LogitechG920RacingWheelDevice      ||

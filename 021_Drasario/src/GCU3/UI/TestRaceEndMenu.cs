@@ -1,3 +1,4 @@
+using Drasario.Common;
 using Drasario.Core.UI;
 using Drasario.CoreUI;
 using Drasario.Racing.Game;
@@ -16,7 +17,7 @@ namespace Drasario.GCU3.UI
         /// </summary>
         public override void Show()
         {
-            PauseManager.Instance?.PauseGame( muteAudio:false );
+            PauseManager.Instance?.PauseGame();
             base.Show();
         }
 

@@ -51,7 +51,7 @@ namespace Drasario.GCU3.UI
         /// </summary>
         public override void Show()
         {
-            PauseManager.Instance?.PauseGame( muteAudio:false );
+            PauseManager.Instance?.PauseGame();
             base.Show();
             
             GCU3RaceModeHelpers.TryGetGCU3RaceModeData( out GCU3RaceModeData raceModeData );

@@ -3,6 +3,7 @@ using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Catalogs;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
 using UnityEngine;

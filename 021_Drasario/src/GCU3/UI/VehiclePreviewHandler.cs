@@ -129,7 +129,7 @@ namespace Drasario.GCU3.UI
             _vehiclePreview.gameObject.SetActive(true);
             _vehiclePreview.RegisterPlayerUse(_playerId);
 
-            Camera frameCamera = _vehiclePreview.GetRenderCamera(playerId);
+            UnityEngine.Camera frameCamera = _vehiclePreview.GetRenderCamera(playerId);
             if (vehiclePreviewMode == VehiclePreviewMode.SplitScreen)
             {
                 if(_playerId == 0)

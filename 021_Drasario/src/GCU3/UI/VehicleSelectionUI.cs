@@ -351,7 +351,7 @@ namespace Drasario.GCU3.UI
         /// </summary>
         private void OnActionTriggered(InputAction.CallbackContext context)
         {
-            GameMode gameMode = GameModeManager.Instance.CurrentGameMode;
+            IGameMode gameMode = GameModeManager.Instance.CurrentGameMode;
             gameMode.TryGetFirstModuleOfType(out SplitVehicleSelectionMenuModule splitVehicleSelectionMenuModule);
             if (splitVehicleSelectionMenuModule != null)
             {

@@ -597,7 +597,11 @@ namespace Drasario.Racing.Actor.VehicleActor
     {
         private VehicleActor _vehicleActor;
         public VehicleActor VehicleActor => _vehicleActor;
-        
+
+        /// <summary>
+        /// Done, neither aborted nor failed, and holding the built actor.
+        /// </summary>
+        public bool IsSuccessFull => IsDone && !IsAborted && Error == null && _vehicleActor != null;
         
         public VehicleActorCreationAsyncOperation(VehicleActor vehicleActor, IEnumerator enumerator, string name) : base(enumerator, name)
         {

@@ -276,7 +276,7 @@ namespace Drasario.GCU3.UI.DriveRating
                     {
                         // During-activation triggers on a side notification are initialized but
                         // never shown.
-                        notification.Show(animate: true, minimumDisplayDurationInS: _minimumDisplayDurationInS, false);
+                        notification.Show(animate: true, duration: _minimumDisplayDurationInS, false);
                     }
 
                     return;
@@ -297,7 +297,7 @@ namespace Drasario.GCU3.UI.DriveRating
             // On activation trigger: show notifications if needed based on scoring model
             if (settings.ScoringType == TriggerScoringType.OnActivation)
             {
-                _mainNotification.Show(animate: true, minimumDisplayDurationInS: _minimumDisplayDurationInS, false);
+                _mainNotification.Show(animate: true, duration: _minimumDisplayDurationInS, false);
             }
 
             // During activation trigger: start checking till the trigger is deactivated or its cumulated points go back to 0

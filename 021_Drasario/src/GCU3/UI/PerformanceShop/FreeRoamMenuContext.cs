@@ -177,7 +177,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
             {
                 // The event must be triggered even if there is no building selected, so we can display the right mode in the toolbox
                 handler.SetCursorSelectionFlags(selectionFlags);
-                handler.RefreshUI();
+                handler.RefreshUI(null);
                 return;
             }
             else

@@ -482,7 +482,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
 		private int GetAssignedEngineersCount(IBuilding building)
 		{
 			// A building with no saved engineer entry counts as zero.
-			if (GCU3GameSaveManager.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.OwnedEngineers.TryGetBuildingEngineersSaveDataFromBuildingUID(building.BuildingUId, out GCU3BuildingEngineersSaveData savedData))
+			if (GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.OwnedEngineers.TryGetBuildingEngineersSaveDataFromBuildingUID(building.BuildingUId, out GCU3BuildingEngineersSaveData savedData))
 			{
 				return savedData.AssociatedEngineers.Count;
 			}

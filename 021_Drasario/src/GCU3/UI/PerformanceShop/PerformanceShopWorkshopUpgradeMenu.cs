@@ -258,7 +258,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
             }
 
             // Show modal
-            _modalConfirmMenu.Initialize(itemButton.TopRightAnchorTransform, canBeLayered: true, customData: itemButton);
+            _modalConfirmMenu.Initialize(itemButton.TopRightAnchorTransform, isTransformTopLeftAnchor: true, customData: itemButton);
             _modalConfirmMenu.ConfirmationChoosed += OnUpgradeConfirmationChoosed;
             _modalConfirmMenu.Show();
         }

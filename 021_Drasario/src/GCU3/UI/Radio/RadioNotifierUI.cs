@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Drasario.Common;
+using Drasario.Core.Game;
 using Drasario.Core.AddressablesHelpers;
 using Drasario.Game.Actor;
 using Drasario.GCU3.Catalogs;

@@ -56,7 +56,7 @@ namespace Drasario.GCU3.UI.Rebind
         async void OnButtonPressed()
         {
             string actionName = "";
-            if (!InputActionText.TryGetActionText(_remapKey.RemapAction(), _keyCatalogContextFilter, out actionName))
+            if (!InputActionText.TryGetActionText(_remapKey.RemapAction(false), _keyCatalogContextFilter, out actionName))
             {
                 actionName = "UNKNOWN_ACTION";
             }

@@ -71,7 +71,7 @@ namespace Drasario.GCU3.UI.Rebind
             }
 
             // Sent once after all removals so listeners refresh a single time.
-            InputManager.Instance.SendBindingChangedEvent();
+            InputManager.Instance.SendBindingChangedEvent(null);
         }
 
         public void SetOwningPlayerIndex(int owningPlayerIndex)
