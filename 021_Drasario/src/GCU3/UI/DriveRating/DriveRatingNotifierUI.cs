@@ -305,7 +305,7 @@ namespace Drasario.GCU3.UI.DriveRating
             {
                 // A negative minimum duration keeps the notification up until deactivation rather
                 // than for a fixed time.
-                _mainNotification.Show(animate: true, minimumDisplayDurationInS: -1, true);
+                _mainNotification.Show(animate: true, duration: -1, true);
             }
         }
 
