@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Drasario.Common;
-using Drasario.Common.UI.Elements;
 using Drasario.Core;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Game.Save;

@@ -7,7 +7,6 @@ using Drasario.Core;
 using Drasario.Core.Game;
 using Drasario.GCU3.UI;
 using Drasario.GCU3.Save;
-using Drasario.GCU3.Save.Strategy;
 
 #pragma warning disable IDE0079
 #pragma warning disable IDE0130
