@@ -64,5 +64,35 @@ namespace Drasario.Tests.GCU3UI
             Assert.Empty(activations);
             Assert.Equal(0f, group.alpha);
         }
+            [Fact]
+        public void PanelsCanvasIsShownOnlyWhileTheFadeCoversTheScreen()
+        {
+            Engine.Reset();
+            var fadeObject = new GameObject("Fade");
+            var group = fadeObject.AddComponent<CanvasGroup>();
+            var fader = new CanvasGroupFader();
+            Set(fader, "_fadingGroup", group);
+            var manager = fadeObject.AddComponent<GCU3FadeManager>();
+            Set(manager, "_fader", fader);
+
+            var panels = new GameObject("PersistentPanels");
+            panels.SetActive(false);
+            var canvas = panels.AddComponent<Canvas>();
+            var handler = panels.AddComponent<CanvasActivationHandler>();
+            Set(handler, "_canvas", canvas);
+            Set(handler, "_disableCanvasMode", CanvasActivationHandler.DisableMode.Component);
+            Set(handler, "_canvasActivationElementGameObjectsList", new List<GameObject> { fadeObject });
+            panels.SetActive(true);
+            Engine.RunFrames(1);
+            Assert.False(canvas.enabled);
+
+            object loading = new object();
+            manager.RegisterFaderRequest(loading, 0f);
+            Assert.True(canvas.enabled);
+
+            Task fadeOut = manager.UnregisterFaderRequest(loading, 0f);
+            Assert.True(Engine.RunUntil(() => fadeOut.IsCompleted, 10));
+            Assert.False(canvas.enabled);
+        }
     }
 }
