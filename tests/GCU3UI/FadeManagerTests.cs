@@ -64,7 +64,8 @@ namespace Drasario.Tests.GCU3UI
             Assert.Empty(activations);
             Assert.Equal(0f, group.alpha);
         }
-            [Fact]
+
+        [Fact]
         public void PanelsCanvasIsShownOnlyWhileTheFadeCoversTheScreen()
         {
             Engine.Reset();
