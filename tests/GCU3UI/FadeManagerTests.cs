@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Drasario.Tests.GCU3UI
 {
+    [Collection("Engine")]
     public class FadeManagerTests
     {
         static void Set(object target, string field, object value) =>
