@@ -1,8 +1,8 @@
 namespace Drasario.GCU3.Catalogs
 {
     /// <summary>
-    /// Extra data attached to an event description (radio preferences, race objective...); the
-    /// event looks entries up by their concrete type.
+    /// Extra information an event description carries (radio preferences, race objective...);
+    /// readers pick the first one of the kind they need.
     /// </summary>
     public interface IEventExtraInfo
     {

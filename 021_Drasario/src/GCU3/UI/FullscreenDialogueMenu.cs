@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Drasario.Core;
@@ -9,11 +10,9 @@ using Drasario.Core.Audio;
 using Drasario.Core.Audio.FMOD;
 using Drasario.Core.AddressablesHelpers;
 using Drasario.Core.UI;
-using Drasario.GCU3.ContentData;
-using Drasario.GCU3.LifecycleManagement;
 using Drasario.GCU3.UI.FullscreenDialogue;
 using Drasario.Serialization;
-using GCU3.Catalogs;
+using Drasario.GCU3.Catalogs;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Assertions;
@@ -188,7 +187,7 @@ namespace Drasario.GCU3.UI
             if (_currentDisplayCTS is null || _currentDisplayCTS.IsCancellationRequested)
                 return; //Avoid double skip
 
-            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Cancel);
+            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Back);
 
             _canAdvanceDialogue = false;
             _currentDisplayCTS.Cancel();

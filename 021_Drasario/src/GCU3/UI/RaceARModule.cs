@@ -19,7 +19,7 @@ namespace Drasario.GCU3.UI
         private const string RACER_GROUP_NAME = "Racers";
         private const string CHECKPOINT_GROUP_NAME = "Checkpoints";
 
-        private RaceMode _raceMode;
+        private Drasario.Racing.Game.RaceMode _raceMode;
         private RaceARModuleParameters _arModuleParameters;
 
         private RaceModeSettings _raceModeSettings;
@@ -37,7 +37,7 @@ namespace Drasario.GCU3.UI
 
         public override bool HasUpdate { get => _arModuleParameters != null && _arModuleParameters.AREnabled; }
 
-        public RaceARModule(RaceMode raceMode, RaceARModuleParameters arModuleParameters) : base(raceMode)
+        public RaceARModule(Drasario.Racing.Game.RaceMode raceMode, RaceARModuleParameters arModuleParameters) : base(raceMode)
         {
             _raceMode = raceMode;
             _arModuleParameters = arModuleParameters;
@@ -63,12 +63,12 @@ namespace Drasario.GCU3.UI
                 return;
 
             // Overlays were registered as racers were generated, which happens before start, so
-            // they can be switched to FixedUpdate here.
-            if (_arModuleParameters.DisplayMode == ARDisplayMode.AR_Overlay && _raceHudAROverlay != null)
+            // they can be switched to LateUpdate here.
+            if (_arModuleParameters.DisplayMode == ARDisplayMode.Overlay && _raceHudAROverlay != null)
             {
                 foreach (AROverlay raceHudAROverlay in _raceHudAROverlay)
                 {
-                    raceHudAROverlay.SetAutoUpdateMode(AROverlay.UpdateMode.FixedUpdate);
+                    raceHudAROverlay.SetAutoUpdateMode(AROverlay.UpdateMode.LateUpdate);
                 }
             }
 
@@ -103,13 +103,13 @@ namespace Drasario.GCU3.UI
             {
                 foreach (AROverlay raceHudAROverlay in _raceHudAROverlay)
                 {
-                    raceHudAROverlay.SetAutoUpdateMode(AROverlay.UpdateMode.Manual);
+                    raceHudAROverlay.SetAutoUpdateMode(AROverlay.UpdateMode.None);
                 }
             }
 
             if (_arModuleParameters.AREnabledDuringIntro && _raceIntroCinematicAROverlay != null)
             {
-                _raceIntroCinematicAROverlay.SetAutoUpdateMode(AROverlay.UpdateMode.Manual);
+                _raceIntroCinematicAROverlay.SetAutoUpdateMode(AROverlay.UpdateMode.None);
             }
         }
 
@@ -149,7 +149,7 @@ namespace Drasario.GCU3.UI
         private void OnRacerGenerated(IRacer racer)
         {
             // Only player-controlled racers get an overlay; AI racers have no HUD to draw on.
-            if (racer.VehicleActor.IsControlledByPlayer && _arModuleParameters.DisplayMode == ARDisplayMode.AR_Overlay)
+            if (racer.VehicleActor.IsControlledByPlayer && _arModuleParameters.DisplayMode == ARDisplayMode.Overlay)
             {
                 InitializePlayerOverlay(racer);
             }
@@ -215,7 +215,7 @@ namespace Drasario.GCU3.UI
         /// <summary>
         /// Clones the prefab model; each model gets its own instance per race.
         /// </summary>
-        private ICheckpointARElement CreateARCheckpointItem(Racing.Markers.RaceChrono raceChrono, ICheckpointARTextModule checkpointARTextModule, ICheckpointARElement elementModel)
+        private ICheckpointARElement CreateARCheckpointItem(Drasario.Racing.Markers.RaceChrono raceChrono, ICheckpointARTextModule checkpointARTextModule, ICheckpointARElement elementModel)
         {
             var checkpoint = GameObject.Instantiate(elementModel);
             checkpoint.Initialize(raceChrono, checkpointARTextModule);
@@ -224,7 +224,7 @@ namespace Drasario.GCU3.UI
 
         private void AddARCheckpointToDisplay(ICheckpointARElement checkpointElement)
         {
-            if (_arModuleParameters.DisplayMode == ARDisplayMode.AR_Overlay)
+            if (_arModuleParameters.DisplayMode == ARDisplayMode.Overlay)
             {
                 if (_raceHudAROverlay != null)
                 {

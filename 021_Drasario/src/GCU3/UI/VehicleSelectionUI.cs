@@ -1,16 +1,12 @@
-using Drasario.Core.Common.Extensions;
 using Drasario.Core.Game;
-using Drasario.Core.Save;
 using Drasario.Core.UI;
 using Drasario.Core.UI.Tools;
 using Drasario.GCU3.GameModes.Modules;
 using Drasario.GCU3.GameModes.Modules.ScrollableItemsData;
-using Drasario.GCU3.Tools.UI;
 using Drasario.GCU3.UI;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Catalogs;
-using Drasario.Racing.Save;
 using Drasario.Racing.Vehicle.Statistics;
 using System;
 using System.Collections.Generic;
@@ -45,9 +41,9 @@ namespace Drasario.GCU3.UI
         [SerializeField] private CanvasGroup _scrollablePanelCanvasGroup;
         [SerializeField] private GameObject _vehicleSelectionUIContainer;
 
-        private Action<RaceSelectionData.VehicleSelectionDataElement> _vehicleSelectionChangedEvent;
-        private Action<RaceSelectionData.VehicleSelectionDataElement> _vehicleSelectionPreviewedEvent;
-        public event Action<RaceSelectionData.VehicleSelectionDataElement> VehicleSelectionChanged
+        private Action<GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement> _vehicleSelectionChangedEvent;
+        private Action<GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement> _vehicleSelectionPreviewedEvent;
+        public event Action<GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement> VehicleSelectionChanged
         {
             // Removing before adding keeps each handler subscribed at most once, so calling
             // Initialize again cannot make listeners fire twice.
@@ -61,7 +57,7 @@ namespace Drasario.GCU3.UI
                 _vehicleSelectionChangedEvent -= value;
             }
         }
-        public event Action<RaceSelectionData.VehicleSelectionDataElement> VehicleSelectionPreviewed
+        public event Action<GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement> VehicleSelectionPreviewed
         {
             add
             {
@@ -103,7 +99,7 @@ namespace Drasario.GCU3.UI
             }
         }
 
-        private RaceSelectionData.VehicleSelectionDataElement _currentButtonData;
+        private GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement _currentButtonData;
         private bool _firstInitializeDone = false;
         private SplitVehiclePreviewModule _vehiclePreviewModule;
         private GCU3VehicleSaveData _pendingVehicleSaveData;
@@ -323,7 +319,7 @@ namespace Drasario.GCU3.UI
         /// </summary>
         public void OnButtonPreviewed(ItemButton itemButton)
         {
-            RaceSelectionData.VehicleSelectionDataElement vehicleSelectionDataElement = itemButton?.ItemButtonData as RaceSelectionData.VehicleSelectionDataElement;
+            GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement vehicleSelectionDataElement = itemButton?.ItemButtonData as GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement;
             if (vehicleSelectionDataElement != null)
             {
                 if (_currentButtonData != null)
@@ -355,7 +351,7 @@ namespace Drasario.GCU3.UI
         /// </summary>
         private void OnActionTriggered(InputAction.CallbackContext context)
         {
-            GameMode gameMode = GameModeManager.Instance.CurrentGameMode;
+            IGameMode gameMode = GameModeManager.Instance.CurrentGameMode;
             gameMode.TryGetFirstModuleOfType(out SplitVehicleSelectionMenuModule splitVehicleSelectionMenuModule);
             if (splitVehicleSelectionMenuModule != null)
             {

@@ -1,11 +1,9 @@
 using System.Collections.Generic;
 using Drasario.Common;
+using Drasario.Core.Game;
 using Drasario.Core.AddressablesHelpers;
 using Drasario.Game.Actor;
-using Drasario.Game.AnalyticsHandling;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.Game.Analytics;
-using Drasario.GCU3.Game.Analytics.AnalyticsParameters;
 using Drasario.GCU3.Game.Radio;
 using Drasario.Racing.Race;
 using Drasario.Racing.Race.UI;

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.CoreUI.CoreUITags;
 using Drasario.CoreUI.Inputs.Remapping;
 using Drasario.CoreUI.Input;
 using Drasario.CoreUI.Popup;
@@ -57,7 +56,7 @@ namespace Drasario.GCU3.UI.Rebind
         async void OnButtonPressed()
         {
             string actionName = "";
-            if (!InputActionText.TryGetActionText(_remapKey.RemapAction(), _keyCatalogContextFilter, out actionName))
+            if (!InputActionText.TryGetActionText(_remapKey.RemapAction(false), _keyCatalogContextFilter, out actionName))
             {
                 actionName = "UNKNOWN_ACTION";
             }
