@@ -8,6 +8,7 @@ using Drasario.GCU3.UI;
 using Drasario.Racing;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
+using static Drasario.Racing.RacingTags;
 using Drasario.Racing.RacingTags;
 
 using Drasario.RoadGraph;

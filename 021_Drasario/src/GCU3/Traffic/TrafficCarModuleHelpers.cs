@@ -372,7 +372,7 @@ namespace Drasario.GCU3.Traffic
         {
             if (liveRanking == null)
             {
-                Drasario.Common.Logger.LogError(nameof(GCARaceModeHelpers), "GetRacerDistance : No LiveRanking");
+                Drasario.Common.Logger.LogError(nameof(Race.GCU3RaceModeHelpers), "GetRacerDistance : No LiveRanking");
                 return 0;
             }
 

@@ -131,7 +131,7 @@ public sealed class RubberbandingGameModeModule : IRaceModeModule
         IRacer playerRacer             = _players[0];
         int    playerRacerRankingIndex = _raceModeRankingModule.Ranking.PlayerActiveIndex;
 
-        NativeArray<RacerDistanceData> currentDistancesRecord = _raceModeRankingModule.Ranking.RacersRacerDistanceData;
+        NativeArray<LiveRanking.RacerDistanceData> currentDistancesRecord = _raceModeRankingModule.Ranking.RacersRacerDistanceData;
 
         int distancesRecordListLenght = currentDistancesRecord.Length;
 
@@ -139,7 +139,7 @@ public sealed class RubberbandingGameModeModule : IRaceModeModule
         // also the rank index used to pick the curve.
         for (int i = 0; i < playerRacerRankingIndex; i++)
         {
-            RacerDistanceData racerDistanceData = currentDistancesRecord[i];
+            LiveRanking.RacerDistanceData racerDistanceData = currentDistancesRecord[i];
             IRacer currentOpponent = _raceModeRankingModule.Ranking.GetRacerFormRacerDistanceData(racerDistanceData);
 
             if (playerRacer == currentOpponent)
