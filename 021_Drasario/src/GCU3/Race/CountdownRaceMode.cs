@@ -82,7 +82,7 @@ namespace Drasario.GCU3.Race
             // cannot move while results are computed and shown.
             var raceEndFsm = new FiniteStateMachine((int)States.InputLock);
             
-            var raceEndInputLockState = new GCU3RacersInputManagementState((int)States.InputLock, this, false, (int)States.CameraInputLock, IRacersManagementModule.PreventerApplier.None);
+            var raceEndInputLockState = new GCU3RacersInputManagementState((int)States.InputLock, this, false, (int)States.CameraInputLock, IRacersManagementModule.PreventerApplier.All);
             var raceEndCameraInputLockState = new GCU3CameraInputManagementState((int)States.CameraInputLock, this, false, (int)States.ScoreAssignment);
             var scoreAssignment = new GCU3HeroScoreAssignmentState((int)States.ScoreAssignment, this, (int)States.AcrossTheLine);
             var acrossTheLine = new GCU3AcrossTheLineState((int)States.AcrossTheLine, this, (int)States.RaceEndUI);
@@ -105,7 +105,7 @@ namespace Drasario.GCU3.Race
             ((IHierarchicalFSMState)raceEndState).AddChildFsm(raceEndFsm);
             
             var vehiclePlacementState = new GCU3VehiclesPlacementState((int)States.VehiclePlacement, this, (int)States.CinematicIntro);
-            var inputManagementState = new GCU3RacersInputManagementState((int)States.InputLock, this, false, (int)States.TrackStreaming, IRacersManagementModule.PreventerApplier.None);
+            var inputManagementState = new GCU3RacersInputManagementState((int)States.InputLock, this, false, (int)States.TrackStreaming, IRacersManagementModule.PreventerApplier.All);
             var cameraInputState = new GCU3CameraInputManagementState((int)States.CameraInputLock, this, false, (int)States.VehiclePlacement);
             var trackStreamerState = new GCU3RaceTrackStreamingState((int)States.TrackStreaming, this, (int)States.CameraInputLock);
             
@@ -119,10 +119,10 @@ namespace Drasario.GCU3.Race
             var physicsTimeSyncState = new GCU3PhysicsTimeSynchronizationState((int)States.PhysicsTimeSync, this, (int)States.InputUnlock);
             // Player input is unlocked before the countdown and AI input only after it. The
             // RaceStart preventer appears to hold players until the countdown ends.
-            var inputUnlockState = new GCU3RacersInputManagementState((int)States.InputUnlock, this, true, (int)States.RaceCountdown, IRacersManagementModule.PreventerApplier.RaceStart);
+            var inputUnlockState = new GCU3RacersInputManagementState((int)States.InputUnlock, this, true, (int)States.RaceCountdown, IRacersManagementModule.PreventerApplier.Player);
         
             var countdownRaceState = new GCU3RaceCountdownState((int)States.RaceCountdown, this, (int)States.InputAiUnlock);
-            var inputAiUnlockState = new GCU3RacersInputManagementState((int)States.InputAiUnlock, this, true, (int)States.CameraInputUnlock, IRacersManagementModule.PreventerApplier.AIRaceStart);
+            var inputAiUnlockState = new GCU3RacersInputManagementState((int)States.InputAiUnlock, this, true, (int)States.CameraInputUnlock, IRacersManagementModule.PreventerApplier.AI);
             // -1 ends the boot machine. Because the camera is unlocked last, the racer keeps no
             // camera control during placement, the intro or the countdown.
             var cameraInputUnlockState = new GCU3CameraInputManagementState((int)States.CameraInputUnlock, this, true, -1);

@@ -94,8 +94,8 @@ namespace Drasario.GCU3.Race
                 var racePreparation = new RacePreparationState((int)States.RacersPreparation, this, (int)States.PhysicsTimeSync);
                 var physicsSyncState = new GCU3PhysicsTimeSynchronizationState((int)States.PhysicsTimeSync, this, (int)States.InputUnlock);
                 // Player input is unlocked before AI input, and both before the countdown.
-                var inputUnlock = new GCU3RacersInputManagementState((int)States.InputUnlock, this, true, (int)States.InputAiUnlock, IRacersManagementModule.PreventerApplier.Unlock);
-                var inputAiUnlock = new GCU3RacersInputManagementState((int)States.InputAiUnlock, this, true, (int)States.RaceCountdown, IRacersManagementModule.PreventerApplier.Race);
+                var inputUnlock = new GCU3RacersInputManagementState((int)States.InputUnlock, this, true, (int)States.InputAiUnlock, IRacersManagementModule.PreventerApplier.Player);
+                var inputAiUnlock = new GCU3RacersInputManagementState((int)States.InputAiUnlock, this, true, (int)States.RaceCountdown, IRacersManagementModule.PreventerApplier.AI);
                 var raceCountdown = new GCU3RaceCountdownState((int)States.RaceCountdown, this, (int)States.CameraInputUnlock);
                 // -1 marks the last state of this flow; there is no next state.
                 var cameraInputUnlock = new GCU3CameraInputManagementState((int)States.CameraInputUnlock, this, true, -1);

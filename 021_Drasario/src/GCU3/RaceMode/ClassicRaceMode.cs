@@ -120,7 +120,7 @@ namespace Drasario.GCU3.RaceMode
 
             GCU3RacersInputManagementState raceInitLockInputState
                = new GCU3RacersInputManagementState((int)States.InputLock, this, false, (int)States.TrackStreaming,
-                   Drasario.Racing.Game.IRacersManagementModule.PreventerApplier.RaceStart);
+                   Drasario.Racing.Game.IRacersManagementModule.PreventerApplier.All);
 
             GCU3RaceTrackStreamingState raceInitStreamingTrackState
                    = new GCU3RaceTrackStreamingState((int)States.TrackStreaming, this, (int)States.CameraInputLock);
@@ -146,11 +146,11 @@ namespace Drasario.GCU3.RaceMode
             // input already released.
             GCU3RacersInputManagementState raceStartUnlockInputState
               = new GCU3RacersInputManagementState((int)States.InputUnlock, this, true, (int)States.InputAiUnlock,
-                  Drasario.Racing.Game.IRacersManagementModule.PreventerApplier.RaceInit);
+                  Drasario.Racing.Game.IRacersManagementModule.PreventerApplier.Player);
 
             GCU3RacersInputManagementState aiUnlockInputState
                 = new GCU3RacersInputManagementState((int)States.InputAiUnlock, this, true, (int)States.RaceCountdown,
-                 Drasario.Racing.Game.IRacersManagementModule.PreventerApplier.RaceCountdown);
+                 Drasario.Racing.Game.IRacersManagementModule.PreventerApplier.AI);
 
             GCU3RaceCountdownState countdownState
                 = new GCU3RaceCountdownState((int)States.RaceCountdown, this, (int)States.CameraInputUnlock);
@@ -208,7 +208,7 @@ namespace Drasario.GCU3.RaceMode
 
             GCU3RacersInputManagementState raceEndLockInputState
                 = new GCU3RacersInputManagementState((int)States.InputLock, this, false, (int)States.CameraInputLock,
-                    Drasario.Racing.Game.IRacersManagementModule.PreventerApplier.RaceStart);
+                    Drasario.Racing.Game.IRacersManagementModule.PreventerApplier.All);
 
             GCU3CameraInputManagementState finishCameraLockInputState
                 = new GCU3CameraInputManagementState((int)States.CameraInputLock, this, false, (int)States.ScoreAssignment);

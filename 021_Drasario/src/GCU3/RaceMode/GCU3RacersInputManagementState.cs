@@ -19,7 +19,7 @@ namespace Drasario.GCU3.RaceMode
         private IRacersManagementModule.PreventerApplier _preventerApplier;
         private IRacersManagementModule                 _racersManagementModule;
 
-        public GCU3RacersInputManagementState(int stateId, IGameMode gameMode, bool activateInput, int nextStateId = int.MinValue, IRacersManagementModule.PreventerApplier preventerApplier = IRacersManagementModule.PreventerApplier.Preventer)
+        public GCU3RacersInputManagementState(int stateId, IGameMode gameMode, bool activateInput, int nextStateId = int.MinValue, IRacersManagementModule.PreventerApplier preventerApplier = IRacersManagementModule.PreventerApplier.All)
             : base(stateId, gameMode, nextStateId)
         {
             _activateInput = activateInput;

@@ -86,18 +86,18 @@ namespace Drasario.GCU3.RaceMode
             {
                 skipCinematicInRetry = gcu3RaceData.SkipCinematicIntroOnRetry;
             }
-            GCU3RacersInputManagementState inputLockState = new GCU3RacersInputManagementState((int)States.InputLock, this, activate: false, (int)States.TrackStreaming);
+            GCU3RacersInputManagementState inputLockState = new GCU3RacersInputManagementState((int)States.InputLock, this, activateInput: false, (int)States.TrackStreaming);
             GCU3RaceTrackStreamingState trackStreamingState = new GCU3RaceTrackStreamingState((int)States.TrackStreaming, this, (int)States.CameraInputLock);
-            GCU3CameraInputManagementState cameraInputLockState = new GCU3CameraInputManagementState((int)States.CameraInputLock, this, activate: false, (int)States.VehiclePlacement);
+            GCU3CameraInputManagementState cameraInputLockState = new GCU3CameraInputManagementState((int)States.CameraInputLock, this, activateInput: false, (int)States.VehiclePlacement);
             GCU3VehiclesPlacementState vehiclePlacementState = new GCU3VehiclesPlacementState((int)States.VehiclePlacement, this, (int)States.CinematicIntro);
             GCU3RaceCinematicIntroState cutsceneState = new GCU3RaceCinematicIntroState((int)States.CinematicIntro, this, skipCinematicInRetry, HalfFadeToCountdownDuration, (int)States.RacersPreparation);
-            RacePreparationState racersPreparationState = new RacePreparationState((int)States.RacersPreparation, this, nextState: (int)States.PhysicsTimeSync);
-            GCU3PhysicsTimeSynchronizationState physicsTimeSynchronizationState = new GCU3PhysicsTimeSynchronizationState((int)States.PhysicsTimeSync, this, nextState: (int)States.InputUnlock);
+            RacePreparationState racersPreparationState = new RacePreparationState((int)States.RacersPreparation, this, nextStateId: (int)States.PhysicsTimeSync);
+            GCU3PhysicsTimeSynchronizationState physicsTimeSynchronizationState = new GCU3PhysicsTimeSynchronizationState((int)States.PhysicsTimeSync, this, nextStateId: (int)States.InputUnlock);
 
-            GCU3RacersInputManagementState inputUnlockState = new GCU3RacersInputManagementState((int)States.InputUnlock, this, activate: true, (int)States.RaceCountdown, IRacersManagementModule.PreventerApplier.Human);
+            GCU3RacersInputManagementState inputUnlockState = new GCU3RacersInputManagementState((int)States.InputUnlock, this, activateInput: true, (int)States.RaceCountdown, IRacersManagementModule.PreventerApplier.Player);
             GCU3RaceCountdownState countdownState = new GCU3RaceCountdownState((int)States.RaceCountdown, this, (int)States.InputAiUnlock);
-            GCU3RacersInputManagementState activateAiInputState = new GCU3RacersInputManagementState((int)States.InputAiUnlock, this, activate: true, (int)States.CameraInputUnlock, IRacersManagementModule.PreventerApplier.AI);
-            GCU3CameraInputManagementState cameraInputUnlockState = new GCU3CameraInputManagementState((int)States.CameraInputUnlock, this, activate: true);
+            GCU3RacersInputManagementState activateAiInputState = new GCU3RacersInputManagementState((int)States.InputAiUnlock, this, activateInput: true, (int)States.CameraInputUnlock, IRacersManagementModule.PreventerApplier.AI);
+            GCU3CameraInputManagementState cameraInputUnlockState = new GCU3CameraInputManagementState((int)States.CameraInputUnlock, this, activateInput: true);
 
             startFSM.AddState(inputLockState);
             startFSM.AddState(trackStreamingState);
@@ -132,8 +132,8 @@ namespace Drasario.GCU3.RaceMode
             FiniteStateMachine endFSM = new FiniteStateMachine((int)States.InputLock);
 
             //disable input
-            GCU3RacersInputManagementState stopInputLockState = new GCU3RacersInputManagementState((int)States.InputLock, this, activate: false, (int)States.CameraInputLock);
-            GCU3CameraInputManagementState stopCameraInputLockState = new GCU3CameraInputManagementState((int)States.CameraInputLock, this, activate: false, (int)States.ScoreAssignment);
+            GCU3RacersInputManagementState stopInputLockState = new GCU3RacersInputManagementState((int)States.InputLock, this, activateInput: false, (int)States.CameraInputLock);
+            GCU3CameraInputManagementState stopCameraInputLockState = new GCU3CameraInputManagementState((int)States.CameraInputLock, this, activateInput: false, (int)States.ScoreAssignment);
             GCU3HeroScoreAssignmentState heroScoreAssignmentState = new GCU3HeroScoreAssignmentState((int)States.ScoreAssignment, this, (int)States.AcrossTheLine);
             GCU3AcrossTheLineState acrossTheLineState = new GCU3AcrossTheLineState((int)States.AcrossTheLine, this, (int)States.RaceEndUI);
             GCU3RaceEndUIState<TimeAttackRaceEndMenuModule, TimeAttackRaceEndMenu> raceEndUIState = new GCU3RaceEndUIState<TimeAttackRaceEndMenuModule, TimeAttackRaceEndMenu>((int)States.RaceEndUI, this, (int)States.Leaderboard);

@@ -106,52 +106,52 @@ namespace Drasario.GCU3.Vehicle
         }
         
         /// <summary>
-        /// Paired characteristics scale a bonus by one minus its opposing malus. Example: Weight
-        /// 0.8 and SloppyWeight 0.25 give MassLevel 0.8 × 0.75 = 0.6.
+        /// Paired characteristics scale a bonus by one minus its opposing malus. Example: BodyMassReduction
+        /// 0.8 and BodyMassReductionDegradation 0.25 give MassLevel 0.8 × 0.75 = 0.6.
         /// </summary>
         public void UpdateDynamicSettings(DynamicSettings dynamicSettings)
         {
             dynamicSettings.MassLevel =
-                GetDynamicLevel(DynamicCharacteristic.Weight) * (1f -
-                                                                 GetDynamicLevel(DynamicCharacteristic.SloppyWeight));
+                GetDynamicLevel(DynamicCharacteristic.BodyMassReduction) * (1f -
+                                                                 GetDynamicLevel(DynamicCharacteristic.BodyMassReductionDegradation));
 
-            dynamicSettings.EngineRpmLevel = GetDynamicLevel(DynamicCharacteristic.RevRange);
+            dynamicSettings.EngineRpmLevel = GetDynamicLevel(DynamicCharacteristic.RPMMax);
 
             dynamicSettings.EngineLowRpmTorqueCurveLevel =
-                GetDynamicLevel(DynamicCharacteristic.LowRpmTorque) * (1f -
+                GetDynamicLevel(DynamicCharacteristic.TorqueLowRPM) * (1f -
                                                                        GetDynamicLevel(DynamicCharacteristic
-                                                                           .StraightSlower));
+                                                                           .TorqueLowRPMDegradation));
             dynamicSettings.EngineHighRpmTorqueCurveLevel =
-                GetDynamicLevel(DynamicCharacteristic.HighRpmTorque) * (1f -
+                GetDynamicLevel(DynamicCharacteristic.TorqueHighRPM) * (1f -
                                                                         GetDynamicLevel(DynamicCharacteristic
-                                                                            .StraightFaster));
+                                                                            .TorqueHighRPMDegradation));
 
             dynamicSettings.GearBoxEfficiencyLevel =
-                GetDynamicLevel(DynamicCharacteristic.TransmissionEfficiency) * (1f -
+                GetDynamicLevel(DynamicCharacteristic.GearEfficiency) * (1f -
                                                                                  GetDynamicLevel(
                                                                                      DynamicCharacteristic
-                                                                                         .TransmissionInefficiency));
+                                                                                         .GearEfficiencyDegradation));
             dynamicSettings.GearBoxRatioLevel =
-                GetDynamicLevel(DynamicCharacteristic.StraightCutter) * (1f -
+                GetDynamicLevel(DynamicCharacteristic.GearRatio) * (1f -
                                                                          GetDynamicLevel(
-                                                                             DynamicCharacteristic.CornerCutter));
-            dynamicSettings.GearBoxShiftingLevel = GetDynamicLevel(DynamicCharacteristic.FastShiftingGearBox);
+                                                                             DynamicCharacteristic.GearRatioDegradation));
+            dynamicSettings.GearBoxShiftingLevel = GetDynamicLevel(DynamicCharacteristic.GearShifting);
             dynamicSettings.DriftToLongitudinalBoostLevel =
                 GetDynamicLevel(DynamicCharacteristic
-                    .HandlingBackLink);
-            dynamicSettings.BrakingLevel = GetDynamicLevel(DynamicCharacteristic.GreatBrakes) *
-                                           (1f - GetDynamicLevel(DynamicCharacteristic.PoorBrakes));
-            dynamicSettings.KersLevel = GetDynamicLevel(DynamicCharacteristic.Kers);
+                    .SpeedLateralToLongitudinalConversion);
+            dynamicSettings.BrakingLevel = GetDynamicLevel(DynamicCharacteristic.Brake) *
+                                           (1f - GetDynamicLevel(DynamicCharacteristic.BrakeDegradation));
+            dynamicSettings.KersLevel = GetDynamicLevel(DynamicCharacteristic.KERSEfficiency);
             dynamicSettings.AeroLoadLevel =
-                GetDynamicLevel(DynamicCharacteristic.AerodynamicLoad) * (1f - GetDynamicLevel(DynamicCharacteristic
-                    .LowAerodynamicLoad));
-            dynamicSettings.AeroDampingLevel = GetDynamicLevel(DynamicCharacteristic.AerodynamicDamping);
-            dynamicSettings.AeroLateralDampingLevel = GetDynamicLevel(DynamicCharacteristic.LateralAerodynamicDamping);
-            dynamicSettings.LateralFrictionLevel = GetDynamicLevel(DynamicCharacteristic.Adherence) *
+                GetDynamicLevel(DynamicCharacteristic.AeroLoad) * (1f - GetDynamicLevel(DynamicCharacteristic
+                    .AeroLoadDegradation));
+            dynamicSettings.AeroDampingLevel = GetDynamicLevel(DynamicCharacteristic.AeroDamping);
+            dynamicSettings.AeroLateralDampingLevel = GetDynamicLevel(DynamicCharacteristic.AeroLateralDamping);
+            dynamicSettings.LateralFrictionLevel = GetDynamicLevel(DynamicCharacteristic.FrictionLateral) *
                                                    (1f - GetDynamicLevel(DynamicCharacteristic
-                                                       .HandlingSquirrelly));
-            dynamicSettings.LongitudinalFrictionLevel = GetDynamicLevel(DynamicCharacteristic.HandlingGrippy) *
-                                                        (1f - GetDynamicLevel(DynamicCharacteristic.DriftProne));
+                                                       .FrictionLateralDegradation));
+            dynamicSettings.LongitudinalFrictionLevel = GetDynamicLevel(DynamicCharacteristic.FrictionLongitudinal) *
+                                                        (1f - GetDynamicLevel(DynamicCharacteristic.FrictionLongitudinalDegradation));
         }
 
         /// <summary>
