@@ -45,6 +45,16 @@ namespace Drasario.GCU3
         /// <summary>
         /// A copy with the same delay, life and vehicle bank; the traffic setup is shared.
         /// </summary>
+        public DuelRaceModeSetup() { }
+
+        public DuelRaceModeSetup(in DuelRaceModeSetup other, in TrafficDataSetup trafficDataSetupOverride, in UniqueId? iaVehiclePresetBankIdOverride)
+            : base(other, trafficDataSetupOverride)
+        {
+            _counterDelay = other._counterDelay;
+            _totalLife = other._totalLife;
+            _iaVehiclePresetBankId = iaVehiclePresetBankIdOverride ?? other._iaVehiclePresetBankId;
+        }
+
         public override IRaceModeSetup Clone() => (DuelRaceModeSetup)MemberwiseClone();
     }
 }

@@ -40,5 +40,22 @@ namespace Drasario.GCU3.Catalogs
         public int OpponentCount => _opponentCount;
         public int PlayerPlacement => _playerPlacement;
         public UniqueId IaVehiclePresetBankId => _iaVehiclePresetBankId;
+
+        public ClassicRaceModeSetup() { }
+
+        /// <summary>
+        /// Copies the setup; a given override replaces the copied value.
+        /// </summary>
+        public ClassicRaceModeSetup(in ClassicRaceModeSetup other, in TrafficDataSetup trafficDataSetupOverride,
+            in int? opponentCountOverride, in UniqueId? iaVehiclePresetBankIdOverride)
+            : base(other, trafficDataSetupOverride)
+        {
+            _minimumRankingToWin = other._minimumRankingToWin;
+            _opponentCount = opponentCountOverride ?? other._opponentCount;
+            _playerPlacement = other._playerPlacement;
+            _iaVehiclePresetBankId = iaVehiclePresetBankIdOverride ?? other._iaVehiclePresetBankId;
+        }
+
+        public override IRaceModeSetup Clone() => new ClassicRaceModeSetup(this, null, null, null);
     }
 }

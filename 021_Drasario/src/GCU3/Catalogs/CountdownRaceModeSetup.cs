@@ -22,5 +22,15 @@ namespace Drasario.GCU3.Catalogs
         private float _targetTime;
 
         public float TargetTime => _targetTime;
+
+        public CountdownRaceModeSetup() { }
+
+        public CountdownRaceModeSetup(in CountdownRaceModeSetup other, in TrafficDataSetup trafficDataSetupOverride)
+            : base(other, trafficDataSetupOverride)
+        {
+            _targetTime = other._targetTime;
+        }
+
+        public override IRaceModeSetup Clone() => new CountdownRaceModeSetup(this, null);
     }
 }

@@ -15,5 +15,14 @@ namespace Drasario.GCU3.Catalogs
         public override ProjectSpecificGameMode GameMode => GCU3SpecificGameModes.FreeRoaming;
 
         #endregion IRaceModeSetup
+
+        public FreeRoamingRaceModeSetup() { }
+
+        public FreeRoamingRaceModeSetup(in FreeRoamingRaceModeSetup other, in TrafficDataSetup trafficDataSetupOverride)
+            : base(other, trafficDataSetupOverride)
+        {
+        }
+
+        public override IRaceModeSetup Clone() => new FreeRoamingRaceModeSetup(this, null);
     }
 }

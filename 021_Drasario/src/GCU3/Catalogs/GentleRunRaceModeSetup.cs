@@ -1,12 +1,10 @@
 namespace Drasario.GCU3.Catalogs
 {
     using Drasario.Common;
-    using Drasario.Common.Exceptions;
     using Drasario.Core;
     using Drasario.Core.Catalogs;
     using Drasario.Core.Game;
     using Drasario.GCU3.Game;
-    using Drasario.GCU3.Game.RaceModes.GentleRun;
     using Drasario.GCU3.Game.Save;
     using Drasario.Serialization;
     using UnityEngine;
@@ -65,6 +63,28 @@ namespace Drasario.GCU3.Catalogs
         private float _splitScreenDecreaseSpeedMultiplier = 1.5f;
 
         #endregion Members
+
+        public GentleRunRaceModeSetup() { }
+
+        /// <summary>
+        /// Copies the setup; a curve modifier scales the copied timer modifier curve.
+        /// </summary>
+        public GentleRunRaceModeSetup(in GentleRunRaceModeSetup other, in TrafficDataSetup trafficDataSetupOverride,
+            in float? timerModifierCurveModifier)
+            : base(other, trafficDataSetupOverride)
+        {
+            _defaultTimerValue = other._defaultTimerValue;
+            _timerMaxValue = other._timerMaxValue;
+            _scoreToReachInSolo = other._scoreToReachInSolo;
+            _scoreToReachInSplitScreen = other._scoreToReachInSplitScreen;
+            _allowNegativeScore = other._allowNegativeScore;
+            _timerModifierCurve = timerModifierCurveModifier.HasValue
+                ? ScaleCurve(other._timerModifierCurve, timerModifierCurveModifier.Value)
+                : other._timerModifierCurve;
+            _splitScreenDecreaseSpeedMultiplier = other._splitScreenDecreaseSpeedMultiplier;
+        }
+
+        public override IRaceModeSetup Clone() => new GentleRunRaceModeSetup(this, null, null);
 
 
         /// <summary>

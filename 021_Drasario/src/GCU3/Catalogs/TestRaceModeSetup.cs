@@ -12,5 +12,14 @@ namespace Drasario.GCU3.Catalogs
     public class TestRaceModeSetup : IRaceModeSetup
     {
         public override ProjectSpecificGameMode GameMode => GCU3SpecificGameModes.Test;
+
+        public TestRaceModeSetup() { }
+
+        public TestRaceModeSetup(in TestRaceModeSetup other, in TrafficDataSetup trafficDataSetupOverride)
+            : base(other, trafficDataSetupOverride)
+        {
+        }
+
+        public override IRaceModeSetup Clone() => new TestRaceModeSetup(this, null);
     }
 }

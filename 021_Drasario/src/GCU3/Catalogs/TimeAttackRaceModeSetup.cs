@@ -15,5 +15,14 @@ namespace Drasario.GCU3.Catalogs
         public override ProjectSpecificGameMode GameMode => GCU3SpecificGameModes.TimeAttack;
 
         #endregion IRaceModeSetup
+
+        public TimeAttackRaceModeSetup() { }
+
+        public TimeAttackRaceModeSetup(in TimeAttackRaceModeSetup other, in TrafficDataSetup trafficDataSetupOverride)
+            : base(other, trafficDataSetupOverride)
+        {
+        }
+
+        public override IRaceModeSetup Clone() => new TimeAttackRaceModeSetup(this, null);
     }
 }
