@@ -44,7 +44,7 @@ namespace Drasario.GCU3.Race
 				return null;
 			}
 
-			return racersManagementModule.GetFirstRacer(ActorType.MainPlayer);
+			return racersManagementModule.GetFirstRacer(ActorType.RacePlayer);
 		}
 
 		public static bool TryRetrieveHero(out IRacer hero)
