@@ -5,7 +5,6 @@ using Drasario.Core.Localization;
 using Drasario.Core.Tools;
 using Drasario.GCU3.Dynamics;
 using Drasario.Serialization;
-using Drasario.UIFramework;
 using UnityEngine;
 
 namespace Drasario.GCU3.Catalogs

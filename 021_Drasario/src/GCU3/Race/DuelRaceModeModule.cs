@@ -5,8 +5,6 @@ using Drasario.Core;
 using Drasario.Core.Game;
 using Drasario.DOTS;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.Vehicle.Controls;
-using Drasario.Common.Mathematics;
 using Drasario.Physics.Dynamics;
 using Drasario.Racing;
 using Drasario.Racing.Catalogs;
@@ -14,13 +12,13 @@ using Drasario.Racing.Game;
 using Drasario.Racing.Race;
 using Drasario.Racing.Racer;
 using Drasario.RacingLine.DOTS;
-using Drasario.Vehicle.Actor;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
 using Discrete_Random = System.Random;
 using Random = UnityEngine.Random;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.GCU3.Race
 {

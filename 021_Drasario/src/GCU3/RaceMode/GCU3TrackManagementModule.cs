@@ -6,13 +6,13 @@ using Drasario.Racing.Catalogs;
 using Drasario.Racing.Game;
 using Drasario.Terrain;
 using Drasario.TrackCommon;
-using Drasario.Racing.Streaming;
 using Drasario.GCU3.Race;
 using UnityEngine;
 using Drasario.Common;
 
 namespace Drasario.GCU3.RaceMode
 {
+	using Camera = UnityEngine.Camera;
 	/// <summary>
 	/// Streams the track and terrain around the race start so the first frames are ready before
 	/// play.

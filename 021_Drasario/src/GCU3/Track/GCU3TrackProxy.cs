@@ -1,20 +1,14 @@
+using Drasario.Racing.Actor.VehicleActor;
 using System;
 using System.Collections.Generic;
-using Drasario.GCU3.Anticheat;
 using Drasario.Core.Game;
-using Drasario.Core.Racing;
-using Drasario.Core.Store.Game;
-using Drasario.Core.Store.Online;
 using Drasario.Game.Camera;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Game;
 using Drasario.Racing.Markers;
 using Drasario.Racing.Racer;
 using Drasario.RoadGraph;
-using Drasario.SignalSystem;
-using Drasario.SignalSystem.Discovery;
 using Drasario.Common;
-using Drasario.Ghost;
 using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.Rendering;
@@ -22,6 +16,8 @@ using Logger = Drasario.Common.Logger;
 
 namespace Drasario.GCU3.Track
 {
+    using VehicleActor = Drasario.Racing.Actor.VehicleActor;
+    using RaceMode = Drasario.Racing.Game.RaceMode;
     public sealed class GCU3TrackProxy : TrackCommon.TrackProxy
     {
         private delegate TrackNetwork.Block BlockIndexingDelegate(int index);
@@ -171,7 +167,7 @@ namespace Drasario.GCU3.Track
                     var raceDistance = trackRaces.CurrentlyAppliedRaceData.PathLength * time;
                     // The path item is kept in a field and passed by ref so repeated queries can
                     // reuse it. This makes the method unsuitable for concurrent callers.
-                    trackRaces.CurrentlyAppliedRaceData.PathStart.GetPositionRec(raceDistance, ref _bufferedPathItem);
+                    trackRaces.CurrentlyAppliedRaceData.PathStart.GetPositionRec(raceDistance, out _bufferedPathItem);
                     if (_bufferedPathItem != null)
                     {
                         return _bufferedPathItem.GetTransformRoadCenter();       
@@ -1029,7 +1025,7 @@ namespace Drasario.GCU3.Track
             {
                 // Picks the first racer of the Player actor type. This is the racer behind
                 // MainVehicle and velocity queries.
-                firstPlayer = currentRaceMode.RacersManagementModule.GetFirstRacer(VehicleActor.ActorType.Player);
+                firstPlayer = currentRaceMode.RacersManagementModule.GetFirstRacer(VehicleActor.ActorType.RacePlayer);
             }
             else
             {

@@ -1,8 +1,6 @@
 using Drasario.Ai.DOTS;
-using Drasario.AI.GCU3;
 using Drasario.DOTS;
 using Drasario.Common;
-using Drasario.Common.Fundamentals;
 using Drasario.Core.Game;
 using Drasario.GCU3.Actor;
 using Drasario.GCU3.Ai.DOTS;
@@ -21,6 +19,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Traffic
 {
+    using Racing = Drasario.Racing;
     using RacingLine = Drasario.RacingLine.DOTS.RacingLine;
 
     /// <summary>
@@ -322,7 +321,7 @@ namespace Drasario.GCU3.Traffic
             RacingLineRegistrationParameters racingLineRegistrationParameters = new(gateLinkEligibilityParameters, RouteEligibilityParameters.NULL, true);
             // position and racingLine are passed by ref to copies held in this method, so the
             // caller's values are untouched.
-            if (RacingLineRegistrationRequests.TryRegisterOnRacingLine(ref position, ref racingLine, ref racingLineRegistrationParameters, out racingLineRegistrationDataResult))
+            if (RacingLineRegistrationRequests.TryRegisterOnRacingLine(in position, in racingLine, in racingLineRegistrationParameters, out racingLineRegistrationDataResult))
             {
                 return true;
             }
@@ -373,7 +372,7 @@ namespace Drasario.GCU3.Traffic
         {
             if (liveRanking == null)
             {
-                Drasario.Common.Logger.LogError(nameof(GCARaceModeHelpers), "GetRacerDistance : No LiveRanking");
+                Drasario.Common.Logger.LogError(nameof(Race.GCU3RaceModeHelpers), "GetRacerDistance : No LiveRanking");
                 return 0;
             }
 

@@ -3,28 +3,27 @@ using System.Collections;
 using Unity.Entities;
 using UnityEngine;
 using Drasario.RacingLine.DOTS;
-using Drasario.UIProcess;
 namespace Drasario.GCU3.UI
 {
 /// <summary>
 /// Fades its overlay by the forward distance along the racing line from the hero's vehicle to the
 /// marker set through SetCheckpoint.
 /// </summary>
-public sealed class CheckpointOverlayFadingComponent : Game.UI.ARSystem.AROverlayFadingComponent
+public sealed class CheckpointOverlayFadingComponent : Drasario.Game.UI.ARSystem.AROverlayFadingComponent
 {
 private const Int32 MAX_FRAMES_TO_WAIT = 100;
-Racing.Markers.RaceChrono _raceChrono;
+Drasario.Racing.Markers.RaceChrono _raceChrono;
 CoroutineEx _retrieveRacingLineCoroutine;
 RacingLineDataCacheSystem _racingLineDataCacheSystem;
-RacingLine.DOTS.RacingLine _racingLine;
+Drasario.RacingLine.DOTS.RacingLine _racingLine;
 RacingLineRegistrationData _markerRegistrationData;
 Entity _dynamicsEntity;
-public override void Init(Game.UI.ARSystem.IARElement element)
+public override void Init(Drasario.Game.UI.ARSystem.IARElement element)
 {
 base.Init(element);
 // Only a RaceMode carries the chrono; in any other mode the component stays without a chrono and
 // SetCheckpoint logs and returns.
-Racing.Game.RaceMode raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as Racing.Game.RaceMode;
+Drasario.Racing.Game.RaceMode raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
 if (raceMode == null) {
 Common.IDrasarioLogger.LogError<GCU3Tags.UI>(GetType().Name, "Not a RaceMode");
 return;
@@ -36,7 +35,7 @@ _racingLineDataCacheSystem = world.GetExistingSystemManaged<RacingLineDataCacheS
 RacingLineDataCacheSystem.RacingLineUserData userData = default;
 // The cache may not hold this vehicle's data in the first frame, so the racing line is fetched now
 // or polled for by a coroutine.
-if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, ref userData)) {
+if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, out userData)) {
 RetrieveRacingLine();
 } else {
 _retrieveRacingLineCoroutine = CoroutineManager.Start(WaitForRacingLineData());
@@ -53,7 +52,7 @@ _retrieveRacingLineCoroutine = null;
 }
 base.OnDestroy();
 }
-public void SetCheckpoint(Racing.Markers.IRaceMarker raceMarker)
+public void SetCheckpoint(Drasario.Racing.Markers.IRaceMarker raceMarker)
 {
 if (_raceChrono == null) {
 Common.IDrasarioLogger.LogError<GCU3Tags.UI>(GetType().Name, "No RaceChrono");
@@ -67,11 +66,11 @@ if (!Race.GCU3RaceModeHelpers.TryGetCurrentRacingLineDataContainer(out racingLin
 Debug.LogError("No Racing Line !!!!!! Should never happen !");
 return;
 }
-_racingLine = new RacingLine.DOTS.RacingLine(racingLineDataContainer);
+_racingLine = new Drasario.RacingLine.DOTS.RacingLine(racingLineDataContainer);
 // On failure _markerRegistrationData keeps its previous value, so distances may still point at the
 // last marker.
-if (!_racingLine.TryGetCheckpointRegistrationData(checkpointIndex, ref _markerRegistrationData)) {
-Common.IDrasarioLogger.LogError<global::GCU3Tags.UI>(GetType().Name, "Can't retrieve marker registration data");
+if (!_racingLine.TryGetCheckpointRegistrationData(checkpointIndex, out _markerRegistrationData)) {
+Common.IDrasarioLogger.LogError<GCU3Tags.UI>(GetType().Name, "Can't retrieve marker registration data");
 }
 }
 protected override float GetDistance()
@@ -86,7 +85,7 @@ if (_racingLineDataCacheSystem == null) {
 return Single.MaxValue;
 }
 RacingLineDataCacheSystem.RacingLineUserData racingLineUserData = default;
-if (!_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, ref racingLineUserData)) {
+if (!_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, out racingLineUserData)) {
 Common.IDrasarioLogger.LogError<GCU3Tags.UI>(GetType().Name, $"Can't retrieve data from racing line cache system");
 return Single.MaxValue;
 }
@@ -105,7 +104,7 @@ while (maxFramesToWait < MAX_FRAMES_TO_WAIT) {
 RacingLineDataCacheSystem.RacingLineUserData racingLineUserData = default;
 // Yield before checking, since Init already checked this frame.
 yield return null;
-if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, ref racingLineUserData)) {
+if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, out racingLineUserData)) {
 RetrieveRacingLine();
 _retrieveRacingLineCoroutine = null;
 yield break;
@@ -121,7 +120,7 @@ if (!Race.GCU3RaceModeHelpers.TryGetCurrentRacingLineDataContainer(out racingLin
 Common.IDrasarioLogger.LogError<GCU3Tags.UI>("Racing Line Data container not found : sould never happen !");
 return;
 }
-_racingLine = new RacingLine.DOTS.RacingLine(racingLineDataContainer);
+_racingLine = new Drasario.RacingLine.DOTS.RacingLine(racingLineDataContainer);
 }
 }
 }

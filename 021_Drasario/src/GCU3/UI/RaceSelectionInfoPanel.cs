@@ -37,7 +37,7 @@ namespace Drasario.GCU3.UI
         /// A null element, a null race or an unknown track leaves the panel showing whatever the
         /// previous selection set.
         /// </summary>
-        public void Initialize(in RaceSelectionData.RaceSelectionDataElement raceSelectionDataElement, in bool showRaceModeName)
+        public void Initialize(in GameModes.Modules.RaceSelectionData.RaceSelectionDataElement raceSelectionDataElement, in bool showRaceModeName)
         {
             if (raceSelectionDataElement == null)
                 return;
@@ -53,7 +53,7 @@ namespace Drasario.GCU3.UI
             UniqueId trackUniqueId = race.TrackUID;
             TrackDescription trackDescription = default;
 
-            if (!IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(ref trackUniqueId, ref trackDescription))
+            if (!IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(in trackUniqueId, out trackDescription))
                 return;
 
             _trackNameLocalizedText.SetUniqueId(trackDescription.LocalizedName.Identifier);
@@ -201,14 +201,14 @@ namespace Drasario.GCU3.UI
         private void UpdateRaceLengthText(Core.Distance totalDistance)
         {
             var accessibilitySettings = GCU3SaveStrategy.Instance.GetModule<GCU3OptionsSaveModule>().OptionsSaveData.AccessibilitySaveData;
-            DistanceUnit unit = DistanceUnit.Kilometers;
+            DistanceUnit unit = DistanceUnit.Kilometer;
             switch (accessibilitySettings.CurrentUnitSystem)
             {
                 case GCU3UnitSystem.Metric:
-                    unit = DistanceUnit.Kilometers;
+                    unit = DistanceUnit.Kilometer;
                     break;
                 case GCU3UnitSystem.Imperial:
-                    unit = DistanceUnit.Miles;
+                    unit = DistanceUnit.Mile;
                     break;
             }
 

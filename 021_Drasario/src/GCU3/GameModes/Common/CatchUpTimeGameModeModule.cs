@@ -1,4 +1,3 @@
-using Drasario.Core.BurstAOT;
 using Drasario.Core.Game;
 using Drasario.DOTS;
 using Drasario.Physics;
@@ -8,6 +7,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.GameModes.Common
 {
+	using RaceMode = Drasario.Racing.Game.RaceMode;
 	/// <summary>
 	/// Switches the simulation's catch-up-time mode back on once a race has started, whenever
 	/// physics lags behind scenario time or the window regains focus.
@@ -67,7 +67,7 @@ namespace Drasario.GCU3.GameModes.Common
 			if (PhysicsManager.HasInstance)
 			{
 				PhysicsGraphicalSmoothingSingletonComponentData physicsGraphicalSmoothingSingletonComponentData = default;
-				if (DOTSSingletonHelper.TryGetSingleton(PhysicsManager.Instance.PhysicsGraphicalSmoothingSingletonRW, ref physicsGraphicalSmoothingSingletonComponentData))
+				if (DOTSSingletonHelper.TryGetSingleton(PhysicsManager.Instance.PhysicsGraphicalSmoothingSingletonRW, out physicsGraphicalSmoothingSingletonComponentData))
 				{
 					// Catch-up triggers only when the gap strictly exceeds the threshold; with the
 					// default of 1, a lag of exactly 1 second does not trigger it.

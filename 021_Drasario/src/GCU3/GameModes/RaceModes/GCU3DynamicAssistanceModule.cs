@@ -1,3 +1,4 @@
+using Drasario.Racing.Game;
 using Drasario.Common;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -5,6 +6,8 @@ using Drasario.Vehicle;
 
 namespace Drasario.GCU3.GameModes.RaceModes
 {
+    using Racing = Drasario.Racing;
+    using Dynamics = Drasario.Vehicle.Dynamics;
     /// <summary>
     /// Applies the saved driving assists to the hero vehicle at mode start and again whenever the
     /// saved assists change.

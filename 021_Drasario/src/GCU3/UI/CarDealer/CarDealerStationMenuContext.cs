@@ -11,7 +11,6 @@ using Drasario.GCU3.Game.CarDealer;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.GameModes.CarDealer;
 using Drasario.GCU3.GameModes.Modules;
-using Drasario.GCU3.Menu.UI.PaintShop;
 using Drasario.GCU3.Save;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;
@@ -39,7 +38,7 @@ namespace Drasario.GCU3.UI.CarDealer
         /// matching _On handlers are not reached.
         /// </summary>
         public CarDealerStationMenuContext(CarDealerStationMenu handler, MenuContext ownerContext = null)
-            : base(handler, ownerContext, ActionFlags.AllowNavigationAndInteraction)
+            : base(handler, ownerContext, ActionFlags.UsePrimaryMove | ActionFlags.UseSubmit | ActionFlags.UseInteraction)
         {
             IsUsingBack = true;
             IsUsingSecondaryMove = true;

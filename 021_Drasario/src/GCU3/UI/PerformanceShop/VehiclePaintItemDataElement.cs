@@ -5,7 +5,7 @@ using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Game;
 using Drasario.Game.Save;
-using Drasario.GCU3.Catalogs.TypedPalettes;
+using static Drasario.GCU3.Catalogs.TypedPalettes;
 using Drasario.GCU3.Currency;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.Save;
@@ -62,7 +62,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
         /// The preview uses the first zoned paint only; with no zoned paints or no palette it
         /// returns null.
         /// </summary>
-        public Racing.Catalogs.IPaintSettings PaintSettings => _vehiclePaintPalette?.ZonedPaints.Count > 0 ? _vehiclePaintPalette?.ZonedPaints[0]?.PaintDescription?.PaintSettings : null;
+        public Drasario.Racing.Catalogs.IPaintSettings PaintSettings => _vehiclePaintPalette?.ZonedPaints.Count > 0 ? _vehiclePaintPalette?.ZonedPaints[0]?.PaintDescription?.PaintSettings : null;
         public UniqueId VehicleDescriptionId => _vehicleDescriptionUniqueId;
         public VehiclePartItemDataElement.VehiclePartLockStatus LockStatus { get => _vehiclePaintLockStatus; set { _vehiclePaintLockStatus = value; } }
         public IReadOnlyList<GCU3Currency> Prices => _prices;
@@ -83,7 +83,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
                         {
                             bool canBuy = GCU3CurrencyHelper.CanBuy(availableMoney.Currencies, _prices[i]);
                             GCU3Currency price = _prices[i];
-                            priceString.Append(price.Format(CurrencyFormatStyle.Full, canBuy));
+                            priceString.Append(price.Format(CurrencyFormatStyle.FrontEndPurchase, canBuy));
 
                             if (i < _prices.Count - 1)
                             {
