@@ -87,6 +87,57 @@ namespace Drasario.GCU3.UI
             }
         }
 
+        /// <summary>
+        /// Hands each half of the screen its player's vehicle list (player 0 on the first half,
+        /// player 1 on the second), with that player's input and event system, and listens to
+        /// both halves and to the start-race action until the menu is hidden.
+        /// </summary>
+        public void Initialize(in GameModes.Modules.ScrollableItemsData.ScrollableItemsData firstPlayerData, in GameModes.Modules.ScrollableItemsData.ScrollableItemsData secondPlayerData,
+            int firstPlayerDataPageToShow = 0, int secondPlayerDataPageToShow = 0)
+        {
+            _firstPlayerVehicle = null;
+            _secondPlayerVehicle = null;
+            _firstPlayerVehicleDataElement = null;
+            _secondPlayerVehicleDataElement = null;
+            _playersFirstVehicleSpawnedCount = 0;
+
+            PlayerInput firstPlayerInput = PlayerInput.GetPlayerByIndex(0);
+            PlayerInput secondPlayerInput = PlayerInput.GetPlayerByIndex(1);
+
+            _firstPlayerRootObject.VehicleSelectionChanged += OnFirstVehicleSelectionChanged;
+            _firstPlayerRootObject.VehicleSelectionPreviewed += OnFirstVehicleSelectionPreviewed;
+            _firstPlayerRootObject.FirstVehiclesSpawned += OnPlayerFirstVehicleSpawned;
+            _firstPlayerRootObject.Initialize(in firstPlayerData, firstPlayerInput.GetComponent<MultiplayerEventSystem>(), firstPlayerInput, firstPlayerDataPageToShow);
+
+            _secondPlayerRootObject.VehicleSelectionChanged += OnSecondVehicleSelectionChanged;
+            _secondPlayerRootObject.VehicleSelectionPreviewed += OnSecondVehicleSelectionPreviewed;
+            _secondPlayerRootObject.FirstVehiclesSpawned += OnPlayerFirstVehicleSpawned;
+            _secondPlayerRootObject.Initialize(in secondPlayerData, secondPlayerInput.GetComponent<MultiplayerEventSystem>(), secondPlayerInput, secondPlayerDataPageToShow);
+
+            _startRaceInputActionReference.action.performed -= OnStartRaceRequested;
+            _startRaceInputActionReference.action.performed += OnStartRaceRequested;
+            _startRaceInputActionReference.action.Enable();
+
+            CheckSelectionState();
+        }
+
+        public override void Hide()
+        {
+            _startRaceInputActionReference.action.performed -= OnStartRaceRequested;
+
+            _firstPlayerRootObject.VehicleSelectionChanged -= OnFirstVehicleSelectionChanged;
+            _firstPlayerRootObject.VehicleSelectionPreviewed -= OnFirstVehicleSelectionPreviewed;
+            _firstPlayerRootObject.FirstVehiclesSpawned -= OnPlayerFirstVehicleSpawned;
+            _firstPlayerRootObject.Uninitialize();
+
+            _secondPlayerRootObject.VehicleSelectionChanged -= OnSecondVehicleSelectionChanged;
+            _secondPlayerRootObject.VehicleSelectionPreviewed -= OnSecondVehicleSelectionPreviewed;
+            _secondPlayerRootObject.FirstVehiclesSpawned -= OnPlayerFirstVehicleSpawned;
+            _secondPlayerRootObject.Uninitialize();
+
+            base.Hide();
+        }
+
         public override void Show()
         {
             base.Show();

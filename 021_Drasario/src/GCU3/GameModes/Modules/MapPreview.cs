@@ -17,7 +17,7 @@ namespace Drasario.GCU3.GameModes.Modules
     public sealed class MapPreview : MonoBehaviour
     {
         public UniqueId CurrentCountryUniqueId => _currentCountryUniqueId;
-        public Camera Camera => _camera;
+        public UnityEngine.Camera Camera => _camera;
         public MapPreviewElement MapPreviewElementPrefab => _mapPreviewElementPrefab;
         public MapCountry ActiveMapCountry => _activeMapCountry;
 
@@ -33,7 +33,7 @@ namespace Drasario.GCU3.GameModes.Modules
         [SerializeField] private List<MapPreviewElement> _mapPreviewElementsList = new();
         [SerializeField] private MapPreviewElement _mapPreviewElementPrefab = null;
 
-        [SerializeField] private Camera _camera = null;
+        [SerializeField] private UnityEngine.Camera _camera = null;
 
         /// <summary>
         /// Starts Invalid, so the first SetCurrentTrack with a real country always counts as a

@@ -43,7 +43,7 @@ namespace Drasario.GCU3.GameModes.Modules
         /// PreviousStateIsValid is cleared in between. This makes Cinemachine snap to the new shot
         /// instead of blending from the old one.
         /// </summary>
-        public void TeleportCamera(in Camera camera)
+        public void TeleportCamera(in UnityEngine.Camera camera)
         {
             _virtualCamera.enabled = false;
             camera.gameObject.SetActive(false);

@@ -79,7 +79,7 @@ namespace Drasario.GCU3.GameModes.Modules
             _isPlaying = false;
             // The sound is skipped without error when no UI sound manager exists.
             if (UISoundManagerFMOD.HasInstance)
-                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.PerformanceShopPurchase);
+                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.ActionValid);
         }
 
         protected override void OnCinematicPaused()

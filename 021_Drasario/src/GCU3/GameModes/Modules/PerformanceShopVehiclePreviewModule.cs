@@ -27,7 +27,7 @@ namespace Drasario.GCU3.GameModes.Modules
         /// spawn point; if SetVehicleTransform was not called yet, the parent is null and the actor
         /// goes to the scene root.
         /// </summary>
-        private void OnVehicleSpawned(Racing.Vehicle.Save.VehicleSaveData data, VehicleActor actor)
+        private void OnVehicleSpawned(Drasario.GCU3.Vehicle.GCU3VehicleSaveData data, VehicleActor actor)
         {
             actor.transform.SetParent(_vehicleSpawn, false);
         }

@@ -26,7 +26,7 @@ namespace Drasario.GCU3.GameModes.Modules
         /// 0) gives (0, 25, 0).
         /// </summary>
         [SerializeField] private float _stickRotationSpeedMultiplier = 50.0f;
-        [SerializeField] private Camera _cameraPrefab = null;
+        [SerializeField] private UnityEngine.Camera _cameraPrefab = null;
         [SerializeField] private VehicleSpawner _vehicleSpawnerPrefab = null;
         [SerializeField] private Transform _player1VehicleRoot = null;
         [SerializeField] private Transform _player2VehicleRoot = null;
@@ -35,7 +35,7 @@ namespace Drasario.GCU3.GameModes.Modules
         [SerializeField] private AnimationEulerRotator _player1AnimationEulerRotator = null;
         [SerializeField] private AnimationEulerRotator _player2AnimationEulerRotator = null;
 
-        private Dictionary<int, Camera> _cameraPerPlayerId = null;
+        private Dictionary<int, UnityEngine.Camera> _cameraPerPlayerId = null;
         private Dictionary<int, VehicleSpawner> _vehicleSpawnerPerPlayerId = null;
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace Drasario.GCU3.GameModes.Modules
             }
         }
 
-        public Camera GetRenderCamera(in int playerId)
+        public UnityEngine.Camera GetRenderCamera(in int playerId)
         {
             if (_cameraPerPlayerId.ContainsKey(playerId))
             {
@@ -87,7 +87,7 @@ namespace Drasario.GCU3.GameModes.Modules
         {
             if (!_cameraPerPlayerId.ContainsKey(playerId))
             {
-                Camera camera = Object.Instantiate(_cameraPrefab, transform);
+                UnityEngine.Camera camera = Object.Instantiate(_cameraPrefab, transform);
                 _cameraPerPlayerId.Add(playerId, camera);
             }
 

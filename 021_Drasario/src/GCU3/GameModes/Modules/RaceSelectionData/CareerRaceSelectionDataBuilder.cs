@@ -49,7 +49,7 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
             BookDescription data = default;
             // If the main book or its current chapter cannot be resolved, this returns a data set
             // with one empty page and no buttons.
-            if (!IBuildableCatalog<StoryCatalog, StoryCatalogData, BookDescription>.TryRetrieveDescription(ref mainBook, ref data)
+            if (!IBuildableCatalog<StoryCatalog, StoryCatalogData, BookDescription>.TryRetrieveDescription(in mainBook, out data)
                 || !GCU3StoryProgressionHelper.TryGetCurrentChapterDescription(in mainBook, out ChapterDescription chapter))
             {
                 return raceSelectionData;
@@ -177,10 +177,10 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
             foreach (OptionalEventDescription eventDescription in eventDescriptions)
             {
                 UniqueId trackId = eventDescription.RaceContext.TrackUID;
-                if (IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(ref trackId, ref trackDescription))
+                if (IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(in trackId, out trackDescription))
                 {
                     UniqueId topologyId = trackDescription.Topology;
-                    if (IBuildableCatalog<TopologiesCatalog, TopologiesCatalogData, TopologyDescription>.TryRetrieveDescription(ref topologyId, ref topologyDescription)
+                    if (IBuildableCatalog<TopologiesCatalog, TopologiesCatalogData, TopologyDescription>.TryRetrieveDescription(in topologyId, out topologyDescription)
                         && topologyDescription.CountryUniqueId == _countryUniqueId)
                     {
                         correctEventDescription.Add(eventDescription);
@@ -199,10 +199,10 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
             TrackDescription trackDescription = default;
             TopologyDescription topologyDescription = default;
             UniqueId trackId = eventDescription.RaceContext.TrackUID;
-            if (IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(ref trackId, ref trackDescription))
+            if (IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(in trackId, out trackDescription))
             {
                 UniqueId topologyId = trackDescription.Topology;
-                if (IBuildableCatalog<TopologiesCatalog, TopologiesCatalogData, TopologyDescription>.TryRetrieveDescription(ref topologyId, ref topologyDescription))
+                if (IBuildableCatalog<TopologiesCatalog, TopologiesCatalogData, TopologyDescription>.TryRetrieveDescription(in topologyId, out topologyDescription))
                 {
                     return topologyDescription.CountryUniqueId == _countryUniqueId;
                 }

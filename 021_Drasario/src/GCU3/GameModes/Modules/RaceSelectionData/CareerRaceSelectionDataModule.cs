@@ -3,6 +3,7 @@ using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story;
 using Drasario.GCU3.Catalogs;
+using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.PerformanceShop;
 using Drasario.GCU3.Game.Radio;
 using Drasario.GCU3.Game.Save;
@@ -81,14 +82,14 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
 
             UniqueId eventUniqueId = eventDescription.RaceContext.TrackUID;
             TrackDescription trackDescription = default;
-            if (!IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(ref eventUniqueId, ref trackDescription))
+            if (!IBuildableCatalog<TracksCatalog, TracksCatalogData, TrackDescription>.TryRetrieveDescription(in eventUniqueId, out trackDescription))
             {
                 return null;
             }
 
             UniqueId topologyUID = trackDescription.Topology;
             TopologyDescription topologyDescription = default;
-            if (!IBuildableCatalog<TopologiesCatalog, TopologiesCatalogData, TopologyDescription>.TryRetrieveDescription(ref topologyUID, ref topologyDescription))
+            if (!IBuildableCatalog<TopologiesCatalog, TopologiesCatalogData, TopologyDescription>.TryRetrieveDescription(in topologyUID, out topologyDescription))
             {
                 return null;
             }
@@ -144,7 +145,7 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
 
         public void ShowRaceSelectionMenu()
         {
-            SetRaceSelectionMenuData(raceModelType: null, enableDefaultRaceMode: true);
+            SetRaceSelectionMenuData(forcedRaceMode: null, show: true);
         }
 
         public override void Travel(TravelSelectionDataElement travelSelectionDataElement)

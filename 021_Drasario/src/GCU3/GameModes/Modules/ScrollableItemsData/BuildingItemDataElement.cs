@@ -5,7 +5,7 @@ using Drasario.Game.Save;
 using Drasario.GCU3.Currency;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.Save;
-using Drasario.Utility;
+using Drasario.GCU3.UI;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
