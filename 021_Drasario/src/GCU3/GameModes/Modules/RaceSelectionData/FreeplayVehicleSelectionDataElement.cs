@@ -3,7 +3,7 @@ using Drasario.GCU3.Vehicle;
 
 namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
 {
-	public sealed class FreeplayVehicleSelectionDataElement : VehicleSelectionDataElement, ICarouselUIDataProvider
+	public sealed partial class FreeplayVehicleSelectionDataElement : VehicleSelectionDataElement, ICarouselUIDataProvider
 	{
 		public override GCU3VehicleSaveData VehicleSaveData => _vehicleSaveDataList[_currentSaveDataIndex];
 		public bool ShowCarouselIcons => _vehicleSaveDataList.Count > 1;
