@@ -1,7 +1,5 @@
-using Drasario.Omega.Simulation;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Camera;
-using Drasario.Racing.UI.HUD;
 using Drasario.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;

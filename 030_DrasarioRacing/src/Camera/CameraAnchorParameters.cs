@@ -1,4 +1,3 @@
-using Drasario.Vehicles;
 using System;
 using UnityEngine;
 

@@ -30,7 +30,7 @@ namespace Drasario.Racing.Camera
 
         private float _lookAtForwardOffset;
 
-        private Vehicle.Dynamics _dynamics;
+        private Drasario.Vehicle.Dynamics _dynamics;
 
         // Constructor
         // ===========================================================================

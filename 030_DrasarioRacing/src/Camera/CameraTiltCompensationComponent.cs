@@ -4,7 +4,6 @@ namespace Drasario.Racing.Camera
     using Drasario.Game.Actor.Controller;
     using Drasario.Racing.Actor.VehicleActor;
     using Drasario.Racing.Racer;
-    using Drasario.Utilities;
     using UnityEngine;
 
     /// <summary>

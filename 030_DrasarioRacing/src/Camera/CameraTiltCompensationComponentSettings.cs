@@ -3,7 +3,6 @@ namespace Drasario.Racing.Camera
     using UnityEngine;
     using Drasario.Racing.Actor.VehicleActor;
     using Drasario.Racing.Racer;
-    using Drasario.Utilities;
 
     /// <summary>
     /// Compensates z-axis rotation when device is rotated, by ease of use.

@@ -1,6 +1,5 @@
 namespace Drasario.Racing.Camera
 {
-    using Drasario.Utilities;
     using UnityEngine;
 
     /// <summary>

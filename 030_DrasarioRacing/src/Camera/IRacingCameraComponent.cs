@@ -1,10 +1,7 @@
 namespace Drasario.Racing.Camera
 {
-    using Drasario.Debugging;
-    using Drasario.Debugging.Charts;
     using Drasario.Racing.Actor.VehicleActor;
     using Drasario.Racing.Racer;
-    using Drasario.Utilities;
     using UnityEngine;
 
     /// <summary>

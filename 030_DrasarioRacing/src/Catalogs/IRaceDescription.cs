@@ -2,10 +2,8 @@ using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Serialization;
-using Drasario.Track.RacingTrack;
 using Drasario.Racing.Game.VehiclesPlacement;
 using UnityEngine;
-using Drasario.Racing.RoadGraph;
 
 namespace Drasario.Racing.Catalogs
 {

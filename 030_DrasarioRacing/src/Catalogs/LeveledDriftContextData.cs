@@ -1,4 +1,4 @@
-using Drasario.Racing.Dynamics;
+using Drasario.Racing.DynamicsContext;
 
 using Drasario.Common;
 using Drasario.Core;

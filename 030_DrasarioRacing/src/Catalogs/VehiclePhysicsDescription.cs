@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Drasario.Common;
-using Drasario.Common.EditorAttributes;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
-using Drasario.Racing.Dynamics;
+using Drasario.Racing.DynamicsContext;
 using Drasario.Serialization;
 using Drasario.Vehicle;
 using UnityEngine;

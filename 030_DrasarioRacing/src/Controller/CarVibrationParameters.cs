@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.Inputs;
-using Drasario.Game.Actor.Module.Vehicle;
 using Drasario.Physics;
-using Drasario.Physics.PhysicsMaterials;
 using UnityEngine;
 
 namespace Drasario.Racing.Controller

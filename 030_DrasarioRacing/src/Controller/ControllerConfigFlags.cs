@@ -1,5 +1,4 @@
 using Drasario.Game.Actor.Controller;
-using Drasario.Game.Actor.Module;
 
 namespace Drasario.Racing.Controller
 {

@@ -11,7 +11,7 @@ namespace Drasario.Racing.Controller
         private DorvoliaRevosimCameraControlHandler _dorvoliaRevosimCameraControlHandler = null;
         private DorvoliaRevosimRewindControlHandler _dorvoliaRevosimRewindControlHandler = null;
 
-        public DefaultDorvoliaRevosimControllerModule(Game.Actor.Controller.GameController parentGameController, DorvoliaRevosimVehicleControllerModuleSettings settings) : base(parentGameController, settings)
+        public DefaultDorvoliaRevosimControllerModule(Drasario.Game.Actor.Controller.GameController parentGameController, DorvoliaRevosimVehicleControllerModuleSettings settings) : base(parentGameController, settings)
         {
         }
 

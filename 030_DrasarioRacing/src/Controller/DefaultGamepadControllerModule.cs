@@ -12,7 +12,7 @@ namespace Drasario.Racing.Controller
         private GamepadCameraControlHandler _gamepadCameraControlHandler = null;
         private GamepadRewindControlHandler _gamepadRewindControlHandler = null;
 
-        public DefaultGamepadControllerModule(Game.Actor.Controller.GameController parentGameController, GamepadVehicleControllerModuleSettings settings) : base(parentGameController, settings)
+        public DefaultGamepadControllerModule(Drasario.Game.Actor.Controller.GameController parentGameController, GamepadVehicleControllerModuleSettings settings) : base(parentGameController, settings)
         {
 
         }

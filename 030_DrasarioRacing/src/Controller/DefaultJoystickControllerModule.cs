@@ -12,7 +12,7 @@ namespace Drasario.Racing.Controller
         private JoystickCameraControlHandler _joystickCameraControlHandler = null;
         private JoystickRewindControlHandler _joystickRewindControlHandler = null;
 
-        public DefaultJoystickControllerModule(Game.Actor.Controller.GameController parentGameController, JoystickVehicleControllerModuleSettings settings) : base(parentGameController, settings)
+        public DefaultJoystickControllerModule(Drasario.Game.Actor.Controller.GameController parentGameController, JoystickVehicleControllerModuleSettings settings) : base(parentGameController, settings)
         {
         }
 

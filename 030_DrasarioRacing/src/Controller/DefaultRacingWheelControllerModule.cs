@@ -11,7 +11,7 @@ namespace Drasario.Racing.Controller
         private RacingWheelCameraControlHandler _racingWheelCameraControlHandler = null;
         private RacingWheelRewindControlHandler _racingWheelRewindControlHandler = null;
 
-        public DefaultRacingWheelControllerModule(Game.Actor.Controller.GameController parentGameController, RacingWheelVehicleControllerModuleSettings settings) : base(parentGameController, settings)
+        public DefaultRacingWheelControllerModule(Drasario.Game.Actor.Controller.GameController parentGameController, RacingWheelVehicleControllerModuleSettings settings) : base(parentGameController, settings)
         {
         }
 

@@ -13,7 +13,6 @@ using Drasario.Common;
 using Drasario.Game.Actor.Controller;
 using Drasario.Racing.Game;
 using Drasario.DOTS;
-using Drasario.DOTS.Physics.VehicleDomain;
 using ValueType = Drasario.Core.Physics.Racing.Inputs.ValueType;
 
 namespace Drasario.Racing.Controller

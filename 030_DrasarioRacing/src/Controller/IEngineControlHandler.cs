@@ -1,6 +1,5 @@
 using Drasario.Game.Actor;
 using Drasario.Game.Actor.Controller;
-using Drasario.Game.Robj.Data;
 using Drasario.Common;
 
 namespace Drasario.Racing.Controller

@@ -1,6 +1,5 @@
 using Drasario.Game.Actor.Controller;
 using Drasario.Game.Actor;
-using Drasario.Game.Robj.Data;
 using Drasario.Common;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Vehicle.DOTS;

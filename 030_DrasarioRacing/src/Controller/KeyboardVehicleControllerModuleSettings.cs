@@ -1,6 +1,5 @@
 using Drasario.Core.Inputs;
 using Drasario.Game.Actor.Controller;
-using Drasario.Racing.Actors.Vehicles;
 using Drasario.Racing.Inputs;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using Drasario.Game.Actor.Controller;
-using Drasario.Game.Actor.Vehicle;
 using Drasario.Common;
 using System.Collections.Generic;
 using UnityEngine.InputSystem;

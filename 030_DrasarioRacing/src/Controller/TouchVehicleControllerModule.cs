@@ -8,7 +8,6 @@ using Drasario.Game.Actor;
 using Drasario.Game.Actor.Controller;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Game;
-using Drasario.Utils;
 using Drasario.Vehicle;
 using UnityEngine;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Drasario.Common.Inputs;
 using Drasario.Core.Inputs;
 using Drasario.Vehicle;
-using Drasario.Vehicle.Mechanics.Dynamics.TwoWheeled.Common;
 
 namespace Drasario.Racing.Controller
 {

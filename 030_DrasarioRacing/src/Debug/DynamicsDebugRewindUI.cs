@@ -7,16 +7,14 @@ using Drasario.DOTS;
 using Drasario.Racing.UI;
 using Drasario.Vehicle;
 using Cinemachine;
-using Drasario.Camera;
 using Drasario.Core;
-using Drasario.Core.Component;
 using Drasario.Serialization;
 using Drasario.Vehicle.Record;
 using Unity.Entities;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace Drasario.Racing.Debug
+namespace Drasario.Racing.DebugUI
 {
     /// <summary>
     /// Permet de gérer le rewind du jeu.

@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Logger = Drasario.Common.Logger;
 
-namespace Drasario.Racing.Debug
+namespace Drasario.Racing.DebugUI
 {
     /// <summary>
     /// This class allows to display UI informations about the current telemetry state

@@ -5,7 +5,7 @@ using Drasario.Racing.Markers;
 using Drasario.RacingLine;
 using Drasario.RacingLine.DOTS;
 using Drasario.Vehicle;
-using Drasario.Racing.RacingTags;
+using static Drasario.Racing.RacingTags;
 using Unity.Entities;
 
 namespace Drasario

@@ -1,12 +1,11 @@
 using Drasario.Core.FileSystem;
-using Drasario.Core.Misc;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Vehicle.Profile;
 using Drasario.Vehicle;
 using System.Collections;
 using UnityEngine;
 
-namespace Drasario.Racing.Dynamics
+namespace Drasario.Racing.DynamicsContext
 {
     public class DynamicsInstantiator : MonoBehaviour
     {

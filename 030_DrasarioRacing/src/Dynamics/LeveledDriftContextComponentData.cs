@@ -1,11 +1,10 @@
 using Drasario.DOTS;
-using Drasario.Racing.Vehicle.DOTS;
 using Drasario.Vehicle;
 using Drasario.Vehicle.DOTS;
 
 using Unity.Entities;
 
-namespace Drasario.Racing.Dynamics
+namespace Drasario.Racing.DynamicsContext
 {
     /// <summary>
     /// ECS component holding two levels of drift tuning plus the ratio that chooses between them,

@@ -3,7 +3,6 @@ using Drasario.DOTS;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Ai.DOTS;
 using Drasario.Racing.RacingLine;
-using Drasario.Racing.TrackSurface;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
@@ -11,7 +10,7 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using UnityEngine;
 
-namespace Drasario.Racing.Dynamics
+namespace Drasario.Racing.DynamicsContext
 {
     /// <summary>
     /// System used to update the LeveledDriftContext.

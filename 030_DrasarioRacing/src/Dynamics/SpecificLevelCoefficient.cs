@@ -1,11 +1,10 @@
-using Drasario.Racing.Vehicle.DOTS;
 using Drasario.Vehicle;
 using System;
 using UnityEngine;
 using Unity.Mathematics;
 using Drasario.Serialization;
 
-namespace Drasario.Racing.Dynamics
+namespace Drasario.Racing.DynamicsContext
 {
     /// <summary>
     /// Pairs a dynamics settings level with a coefficient that the inspector limits to the range 0

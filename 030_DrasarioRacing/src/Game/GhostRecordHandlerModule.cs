@@ -533,12 +533,12 @@ namespace Drasario.Racing.Game
             _recordHandlerSystem.Update(deltaTime);
         }
 
-        private void OnRecordHandlerRun(bool write, Vehicle.Dynamics dynamics)
+        private void OnRecordHandlerRun(bool write, Drasario.Vehicle.Dynamics dynamics)
         {
             dynamics.DontApplyGraphicalSmoothing = false;
         }
 
-        private void OnRecordHandlerStopped(bool write, Vehicle.Dynamics dynamics)
+        private void OnRecordHandlerStopped(bool write, Drasario.Vehicle.Dynamics dynamics)
         {
             dynamics.DontApplyGraphicalSmoothing = true;
         }

@@ -1,9 +1,7 @@
 using Drasario.Common;
 using Drasario.Core.Game;
-using Drasario.Interactions;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
-using Drasario.Racing.Studio.RaceOptions;
 using Drasario.Racing.Vehicle.Save;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Core.Game;
-using Drasario.Input;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Racer;
 

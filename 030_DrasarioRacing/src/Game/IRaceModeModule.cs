@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Core.Game;
-using Drasario.Core.Modularity;
 
 
 namespace Drasario.Racing.Game

@@ -1,5 +1,4 @@
 using Drasario.Core.Game;
-using Drasario.Core.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Game.VehiclesPlacement;
 using Drasario.Racing.Racer;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core.Game;
-using Drasario.Input;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Ai;
 using Drasario.Racing.Racer;

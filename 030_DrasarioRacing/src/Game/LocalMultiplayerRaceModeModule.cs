@@ -1,12 +1,8 @@
 using Cinemachine;
-using Drasario.CameraManagement;
 using Drasario.Common;
 using Drasario.Core.Game;
 using Drasario.Racing.Racer;
 using UnityEngine;
-using Drasario.Configuration;
-using Drasario.Racing.Camera.Refactoring;
-using Drasario.Racing.Studio.RaceOptions;
 
 namespace Drasario.Racing.Game
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 
 using Drasario.Common;
-using Drasario.Common.UI;
 using Drasario.Core.Game;
 using Drasario.Racing.UI;
 

@@ -1,9 +1,7 @@
 using Drasario.Core.Game;
-using Drasario.Core.Sound;
 using Drasario.Common;
 using Drasario.Racing.UI;
 using Drasario.Racing.Audio;
-using Drasario.Racing.Booster;
 using Drasario.Racing.Markers;
 using Drasario.Racing.Racer;
 using Drasario.Racing.Catalogs;

@@ -2,7 +2,6 @@ using Drasario.Common;
 using Drasario.Core.Game;
 using Drasario.Racing.Racer;
 using UnityEngine;
-using Drasario.Racing.RaceHud;
 
 namespace Drasario.Racing.Game
 {

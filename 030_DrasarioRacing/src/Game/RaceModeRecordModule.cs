@@ -4,7 +4,6 @@ using Drasario.Common;
 using Drasario.Common.Record;
 using Drasario.Core.Game;
 using Drasario.DOTS;
-using Drasario.Racing.Inputs.Modes;
 using Drasario.Racing.Racer;
 using Unity.Entities;
 

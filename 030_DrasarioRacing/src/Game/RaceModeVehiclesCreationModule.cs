@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Drasario.Common;
-using Drasario.Common.Core;
 using Drasario.Core.Game;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Markers;

@@ -1,8 +1,6 @@
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Game.Splits;
 using Drasario.Racing.Racer;
 using UnityEngine;
-using Drasario.Racing.Actor.CharacterActor;
 using Drasario.Common;
 using Drasario.Core.Game;
 

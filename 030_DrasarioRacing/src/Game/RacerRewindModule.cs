@@ -91,7 +91,7 @@ namespace Drasario.Racing.Game
 		/// Smoothing is applied only while writing, so recorded positions are shown exactly as
 		/// stored during playback.
 		/// </summary>
-		private void OnRecordHandlerRun(bool write, Vehicle.Dynamics dynamics)
+		private void OnRecordHandlerRun(bool write, Drasario.Vehicle.Dynamics dynamics)
 		{
 			if (write)
 			{
@@ -106,7 +106,7 @@ namespace Drasario.Racing.Game
 		/// <summary>
 		/// Stopping always restores smoothing, whichever direction was running.
 		/// </summary>
-		private void OnRecordHandlerStopped(bool write, Vehicle.Dynamics dynamics)
+		private void OnRecordHandlerStopped(bool write, Drasario.Vehicle.Dynamics dynamics)
 		{
 			dynamics.DontApplyGraphicalSmoothing = false;
 		}

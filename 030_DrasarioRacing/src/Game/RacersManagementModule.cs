@@ -6,10 +6,7 @@ using System.Collections.Generic;
 using Drasario.Core.Game;
 
 using Drasario.Racing.Racer;
-using Drasario.Racing.Managers;
-using Drasario.Racing.RaceCheckpoint;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Inputs.Modes;
 using Drasario.Common;
 using Logger = Drasario.Common.Logger;
 

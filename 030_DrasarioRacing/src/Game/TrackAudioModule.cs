@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Core.Audio.FMOD;
-using Drasario.Core.Audio.FMOD.VCAs;
 using Drasario.Core.Game;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Audio;

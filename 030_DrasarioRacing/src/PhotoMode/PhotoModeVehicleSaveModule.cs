@@ -3,7 +3,7 @@ using Drasario.Game.PhotoMode;
 using Drasario.Serialization;
 using UnityEngine.Events;
 using Drasario.Game;
-using Drasario.Game.GameTags;
+using static Drasario.Game.GameTags;
 using Drasario.Common;
 using Drasario.Racing.Actor.VehicleActor;
 

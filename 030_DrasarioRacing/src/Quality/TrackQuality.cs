@@ -1,8 +1,5 @@
 using Drasario.Common.Quality;
-using Drasario.Track.Race;
 using UnityEngine;
-using Drasario.Track.Track;
-using Drasario.Track.Track.Settings;
 using System.Text;
 
 namespace Drasario.Racing.Quality

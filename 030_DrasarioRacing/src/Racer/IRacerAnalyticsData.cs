@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Game.Sensing.Eye;
 
 namespace Drasario.Racing.Racer
 {

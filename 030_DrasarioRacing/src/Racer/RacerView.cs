@@ -1,11 +1,8 @@
-using Drasario.AWE.CinemachineCamera;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.Game.Camera;
-using Drasario.Rendering.Camera;
-using Drasario.Rendering.View;
 using Drasario.Racing.Camera;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.CinemachineCamera;

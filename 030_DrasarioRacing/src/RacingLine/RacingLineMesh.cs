@@ -16,7 +16,6 @@ namespace Drasario.Racing.RacingLine
     using Drasario.Vehicle;
 
     using Drasario.Common;
-    using Drasario.DOTS.HandleExtension;
     using Drasario.RacingLine.DOTS;
     using Drasario.Core.Game;
     using Drasario.Racing.Game;

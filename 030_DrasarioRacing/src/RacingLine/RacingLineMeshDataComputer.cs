@@ -13,12 +13,9 @@ namespace Drasario.Racing.RacingLine
     using Drasario.Ai.DOTS;
     using Drasario.Vehicle;
 
-    using static Drasario.Mathematics.Math;
-    using Drasario.DOTS.Uber;
     using UnityEngine.Rendering;
     using Drasario.RacingLine.DOTS;
     using Drasario.Vehicle.DOTS;
-    using Drasario.DOTS.HandleExtension;
     
     /// <summary>
     /// One per buffer. This is native storage for the mesh vertices and colors plus per-image data,

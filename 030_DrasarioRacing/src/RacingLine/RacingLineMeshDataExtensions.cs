@@ -5,8 +5,6 @@ namespace Drasario.Racing.RacingLine
     using Unity.Collections;
     using Unity.Mathematics;
     using Drasario.DOTS;
-    using Drasario.DOTS.Collections;
-    using Drasario.DOTS.HandleExtension;
     using Drasario.RacingLine.DOTS;
     using UnityEngine;
 

@@ -3,7 +3,6 @@ using Drasario.Racing.Actor;
 using Drasario.Racing.Racer;
 using Drasario.Racing.Race.UI;
 using Drasario.RacingLine.DOTS;
-using Drasario.RacingLine.View;
 using Unity.Entities;
 using UnityEngine;
 
@@ -255,9 +254,9 @@ namespace Drasario.Racing.RacingLine
 
             if (dynamics != null)
             {
-                var dynamicsWorld = Vehicle.Dynamics.GetDynamicsWorld(dynamics);
+                var dynamicsWorld = Drasario.Vehicle.Dynamics.GetDynamicsWorld(dynamics);
                 dynamicsWorld.GetExistingSystemManaged<RacingLineAnalysisEventsSystem>()
-                    .RegisterToRacingLineAnalysisEvents(Vehicle.Dynamics.GetRacingLineAnalysisEntity(dynamics),
+                    .RegisterToRacingLineAnalysisEvents(Drasario.Vehicle.Dynamics.GetRacingLineAnalysisEntity(dynamics),
                         OnRacingLineAnalysisEvent);
             }
         }
@@ -273,11 +272,11 @@ namespace Drasario.Racing.RacingLine
 
             if (dynamics != null)
             {
-                var dynamicsWorld = Vehicle.Dynamics.GetDynamicsWorld(dynamics);
+                var dynamicsWorld = Drasario.Vehicle.Dynamics.GetDynamicsWorld(dynamics);
                 if (dynamicsWorld != null)
                 {
                     dynamicsWorld.GetExistingSystemManaged<RacingLineAnalysisEventsSystem>()
-                        .UnregisterToRacingLineAnalysisEvents(Vehicle.Dynamics.GetRacingLineAnalysisEntity(dynamics),
+                        .UnregisterToRacingLineAnalysisEvents(Drasario.Vehicle.Dynamics.GetRacingLineAnalysisEntity(dynamics),
                             OnRacingLineAnalysisEvent);
                 }
             }

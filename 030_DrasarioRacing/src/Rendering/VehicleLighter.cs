@@ -44,7 +44,7 @@ namespace Drasario.Racing.Rendering
         private Color _appliedLightMask2 = new Color(0.0f, 0.0f, 0.0f, 0.0f);
 
         private Drasario.Racing.Actor.VehicleActor.VehicleActor _vehicleActor;
-        private Vehicle.Dynamics _dynamics;
+        private Drasario.Vehicle.Dynamics _dynamics;
         private Material[] _lightMaterials;
         private Material[] _dashBoardMaterials;
         private DrasarioLight[][] _lights;
@@ -366,7 +366,7 @@ namespace Drasario.Racing.Rendering
 
         private bool TryGrabDynamic()
         {
-            _dynamics = gameObject.GetComponent<Vehicle.Dynamics>();
+            _dynamics = gameObject.GetComponent<Drasario.Vehicle.Dynamics>();
             return _dynamics != null;
         }
 

@@ -7,7 +7,6 @@ namespace Vehicle
     using Drasario.Racing.Actor;
     using Drasario.Racing.Game;
     using Drasario.Racing.Rendering;
-    using Drasario.Racing.Utilities;
     using UnityEngine;
 
     /// <summary>

@@ -9,7 +9,7 @@ using Drasario.GCU3.Dynamics;
 using Drasario.Management;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Dynamics;
+using Drasario.Racing.DynamicsContext;
 using Drasario.Serialization;
 using Drasario.Vehicle;
 using UnityEngine;

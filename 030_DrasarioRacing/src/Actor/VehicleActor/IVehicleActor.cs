@@ -6,7 +6,6 @@ using System;
 using Drasario.Racing.Vehicle.Save;
 using Drasario.Common.Quality;
 using Drasario.Common;
-using Drasario.Racing.Actor.VehicleActor.VehiclePartEntity;
 
 namespace Drasario.Racing.Actor.VehicleActor
 {
@@ -145,7 +144,7 @@ public abstract class IVehicleActor : IActor, IBuilderAccessor
 	public event Action<IBuilderAccessor> CreationCompletedEvent { add { _builderAccessorCreationCompletedEvent -= value; _builderAccessorCreationCompletedEvent += value; } remove{ _builderAccessorCreationCompletedEvent -= value; } }
 	public event Action<IBuilderAccessor, int> CreationStepChangedEvent { add { _builderCreationStepChangedEvent -= value; _builderCreationStepChangedEvent += value; } remove => _builderCreationStepChangedEvent -= value; }
 	
-	public abstract void SetGameController(Game.Actor.Controller.GameController gameController);
+	public abstract void SetGameController(Drasario.Game.Actor.Controller.GameController gameController);
 	public abstract void PostStopRaceMode();
 	public abstract void SetPersistentMode();
 	public abstract string GameObjectName { get; }

@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Racing.Vehicle.Save;
-using Drasario.Vehicle.Data;
 using UnityEngine;
 
 namespace Drasario.Racing.Actor.VehicleActor

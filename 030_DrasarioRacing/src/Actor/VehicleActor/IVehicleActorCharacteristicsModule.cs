@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Game.Actor;
-using Drasario.Game.DYN;
 using Drasario.Racing.Vehicle.Characteristics;
 using Drasario.Vehicle;
 using UnityEngine;

@@ -1,7 +1,5 @@
 using Drasario.Game.Actor;
-using Drasario.Game.Actor.Components;
 using Drasario.Physics.Dynamics;
-using Drasario.Racing.Actor.VehicleActor.VehiclePartEntity;
 using Drasario.Racing.Catalogs;
 using Drasario.TrackNetwork;
 using System;
@@ -83,7 +81,7 @@ public abstract class IVehicleActorDynamicsModule : IActorModule, IDeletable
 		SetTransformWithVelocity(transform.position, transform.rotation, initializeTransform, frontPosition, initialLongitudinalVelocity);
 	}
 
-	public abstract void SetGameController(Game.Actor.Controller.GameController gameController);
+	public abstract void SetGameController(Drasario.Game.Actor.Controller.GameController gameController);
 	public abstract void UpdateVisibilityData(ref bool isVisible);
 
 	public abstract void SetTransformWithVelocity(Vector3 position, Quaternion rotation, bool initializeTransform, bool frontPosition = false, float initialLongitudinalVelocity = 0);

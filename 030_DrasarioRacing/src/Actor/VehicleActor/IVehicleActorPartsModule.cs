@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Game.Actor;
-using Drasario.Racing.Actor.VehicleActor.VehiclePartEntity;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Vehicle.Save;
 

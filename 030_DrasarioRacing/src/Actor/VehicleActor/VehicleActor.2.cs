@@ -8,24 +8,11 @@ using Drasario.Common.Quality;
 using Drasario.Game;
 using Drasario.Game.Actor;
 using Drasario.Game.Actor.Controller;
-using Drasario.Game.Actor.Fx;
-using Drasario.Game.Physic;
 using Drasario.Racing.Catalogs;
-using Drasario.Racing.Catalogs.Descriptions;
-using Drasario.Racing.CatalogServices;
-using Drasario.Racing.Data;
 using Drasario.Racing.Quality;
-using Drasario.Racing.RacingTags;
-using Drasario.Racing.Statistics;
-using Drasario.Racing.Vehicle.CameraEffects;
-using Drasario.Racing.Vehicle.Graphics;
-using Drasario.Racing.Vehicle.Loading;
+using static Drasario.Racing.RacingTags;
 using Drasario.Racing.Vehicle.Save;
-using Drasario.Racing.Vehicle.Telemetry;
-using Drasario.Racing.Vehicle.UI;
 using Drasario.Vehicle;
-using Drasario.Vehicle.VehicleDynamics;
-using Drasario.Vehicle.VehicleDynamics.Sheet;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -667,7 +654,7 @@ namespace Drasario.Racing.Actor.VehicleActor
             _vehicleModel = vehicleSaveData.VehicleModel;
             if (_vehicleModel == null)
             {
-                Common.Logger.LogError(LogTag.Actor, $"TryLoadVehicleModel : VehicleModel {vehicleSaveData.ModelDescUniqueID} not present in catalog");
+                Common.Logger.LogError(GetType().Name, $"TryLoadVehicleModel : VehicleModel {vehicleSaveData.ModelDescUniqueID} not present in catalog");
                 return false;
             }
 

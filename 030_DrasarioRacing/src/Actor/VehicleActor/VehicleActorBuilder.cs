@@ -7,7 +7,7 @@ using Drasario.Core.Game;
 using Drasario.Game.Actor;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
-using Drasario.Racing.RacingTags;
+using static Drasario.Racing.RacingTags;
 using Drasario.Racing.Vehicle.Save;
 using Drasario.Vehicle;
 using UnityEngine;

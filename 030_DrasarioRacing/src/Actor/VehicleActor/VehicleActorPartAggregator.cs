@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Core.AddressablesHelpers;
-using Drasario.Racing.Actor.Bundle.Parts;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Quality;
 using System;

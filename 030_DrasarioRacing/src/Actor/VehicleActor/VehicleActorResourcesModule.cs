@@ -1,12 +1,7 @@
 using Drasario.Common;
 using Drasario.Common.Quality;
-using Drasario.Events.Games.Races;
 using Drasario.Game;
 using Drasario.Racing.Audio;
-using Drasario.Racing.CareerData;
-using Drasario.Racing.Skins;
-using Drasario.Racing.Vehicle.Customization;
-using Drasario.Racing.Vehicle.Grading;
 using Drasario.Racing.Vehicle.Save;
 using System.Threading.Tasks;
 using UnityEngine;

@@ -2,7 +2,6 @@ using Drasario.Common;
 using Drasario.Common.Quality;
 using Drasario.Game.Actor;
 using Drasario.Racing.Quality;
-using Drasario.Game.Actor.Components;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Vehicle.Save;
 using System;

@@ -1,8 +1,5 @@
 using Drasario.Common;
-using Drasario.Common.Audio;
-using Drasario.Common.Pooling;
 using Drasario.Core.Audio.FMOD;
-using Drasario.Data;
 using Drasario.Game;
 using Drasario.Physics.Dynamics;
 using Drasario.Racing.Audio;

@@ -3,7 +3,7 @@ using Drasario.Core.Audio.FMOD;
 using Drasario.Core.Catalogs;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Catalogs;
-using Drasario.Racing.RacingTags;
+using static Drasario.Racing.RacingTags;
 using Drasario.Racing.Vehicle.Save;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,9 +1,5 @@
 using Drasario.Common;
-using Drasario.Common.Bundle;
-using Drasario.Common.Data.Resources;
-using Drasario.Common.Pooling;
 using Drasario.Game.Actor;
-using Drasario.Physics.Dynamics.CRC;
 using Drasario.Racing.Controller;
 using Drasario.Racing.Vehicle.Statistics;
 using System;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Drasario.Common;
-using Drasario.Common.DI;
 using Drasario.Graphics;
 using Drasario.Vehicle;
 using UnityEngine;

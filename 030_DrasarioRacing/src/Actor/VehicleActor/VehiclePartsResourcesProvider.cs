@@ -5,7 +5,6 @@ using Drasario.Common;
 using Drasario.Common.Quality;
 using Drasario.Core.FileSystem;
 using Drasario.Racing.Catalogs;
-using Drasario.Racing.CatalogServices;
 using Drasario.Racing.Quality;
 using Drasario.Racing.Vehicle.Save;
 

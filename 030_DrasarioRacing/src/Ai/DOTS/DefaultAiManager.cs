@@ -7,7 +7,7 @@ using Drasario.Core.FileSystem;
 using Drasario.DOTS;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Catalogs.Ai;
-using Drasario.Racing.Dynamics;
+using Drasario.Racing.DynamicsContext;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
 using Drasario.Vehicle;

@@ -1,11 +1,6 @@
 using Drasario.Common;
-using Drasario.Core.Serialization.Storage;
-using Drasario.Core.SharedData;
 using Drasario.Racing.Game;
 using Drasario.Racing.Ghosts;
-using Drasario.Racing.Hero;
-using Drasario.Racing.Replay;
-using Drasario.Racing.Vehicles.AudioControllers;
 
 namespace Drasario.Racing.Ghosts.Debug
 {

@@ -1,4 +1,3 @@
-using Drasario.Core.Haptic;
 using Drasario.Core.Inputs.Haptics;
 using System;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Common.AssetReference;
 using Drasario.Game.Objectives.Requirements;
 using Drasario.Game.Objectives.Runtime;
 

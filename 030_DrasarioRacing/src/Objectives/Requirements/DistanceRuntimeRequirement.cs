@@ -1,5 +1,5 @@
 using Drasario.Common;
-using Drasario.Game.Objectives.ObjectivesLoggerTag;
+using static Drasario.Game.Objectives.ObjectivesLoggerTag;
 using Drasario.Game.Objectives.Runtime;
 
 namespace Drasario.Racing.Objectives.Requirements

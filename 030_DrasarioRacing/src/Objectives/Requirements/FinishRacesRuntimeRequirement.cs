@@ -1,5 +1,5 @@
 using Drasario.Common;
-using Drasario.Game.Objectives.ObjectivesLoggerTag;
+using static Drasario.Game.Objectives.ObjectivesLoggerTag;
 using Drasario.Game.Objectives.Runtime;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Racer;

@@ -1,4 +1,3 @@
-using Drasario.Game.Mode;
 using Drasario.Game.Objectives.Requirements;
 using Drasario.Game.Objectives.Runtime;
 using Drasario.Racing.Game;

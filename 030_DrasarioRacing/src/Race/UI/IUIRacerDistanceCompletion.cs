@@ -8,7 +8,6 @@ using Drasario.RacingLine.DOTS;
 using Drasario.Racing.Race.UI;
 using Drasario.Racing.Racer;
 using Drasario.Vehicle;
-using Drasario.VehicleSensors.DOTS;
 using TMPro;
 using Unity.Entities;
 using Unity.Mathematics;

@@ -1,7 +1,6 @@
 using Drasario.Core;
 using Drasario.Core.Maths;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Controllers;
 using Drasario.Vehicle;
 using TMPro;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Core;
 using Drasario.Racing.Racer;
 using UnityEngine;
 using UnityEngine.Assertions;

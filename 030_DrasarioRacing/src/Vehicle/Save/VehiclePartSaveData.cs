@@ -4,7 +4,6 @@ using Drasario.Core;
 using Drasario.Game.Save;
 using Drasario.Racing.Catalogs;
 using Drasario.Serialization;
-using Drasario.Racing.Serialization;
 using Drasario.Racing.Vehicle.Profile;
 using UnityEngine;
 

@@ -4,13 +4,11 @@ using System.IO;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
-using Drasario.Core.Patterns;
 using Drasario.Core.Savegame;
 using Drasario.Game.Save;
 using Drasario.Racing.Catalogs;
 using Drasario.Serialization;
 using UnityEngine;
-using Drasario.Racing.Serialization;
 using Drasario.Racing.Vehicle.Profile;
 
 namespace Drasario.Racing.Vehicle.Save

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.Racing.Catalogs;
-using Drasario.Racing.Resources;
 using Drasario.Racing.Vehicle.Characteristics;
 using Drasario.Racing.Vehicle.Save;
 using Drasario.Serialization;

@@ -1,7 +1,6 @@
 using Drasario.Common;
 using Drasario.Graphics;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.ModelData;
 using Drasario.Racing.Vehicle.VehicleSnapshot.Helpers;
 using System.Collections.Generic;
 using UnityEngine;

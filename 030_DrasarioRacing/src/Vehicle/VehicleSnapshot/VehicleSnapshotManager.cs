@@ -18,7 +18,6 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
     using UnityEngine;
     using UnityEngine.SceneManagement;
     using Drasario.Racing.Actor.VehicleActor;
-    using Drasario.Racing.Vehicle.ACL;
     using System.Text.RegularExpressions;
     using Drasario.Core.Platforms;
 

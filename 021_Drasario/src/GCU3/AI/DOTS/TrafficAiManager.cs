@@ -10,7 +10,7 @@ using Drasario.GCU3.RaceMode.Traffic;
 using Drasario.Racing.Ai;
 using Drasario.Racing.Ai.DOTS;
 using Drasario.Racing.Catalogs.Ai;
-using Drasario.Racing.Dynamics;
+using Drasario.Racing.DynamicsContext;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
 using Drasario.Racing.VehicleMotionController;

@@ -68,7 +68,7 @@ namespace Drasario.GCU3.GameModes.RaceModes
             assistanceInputControllerMixer.ThrottleAssistanceRatio = gameSaveData.AssistanceBraking;
             assistanceInputControllerMixer.SteeringAssistanceRatio = gameSaveData.AssistanceStreering;
 
-            Racing.Dynamics.LeveledDriftContextComponentData.UpdateDriftContextRatio(vehicleDynamics.EntityECS, gameSaveData.AssistanceDrift);
+            Racing.DynamicsContext.LeveledDriftContextComponentData.UpdateDriftContextRatio(vehicleDynamics.EntityECS, gameSaveData.AssistanceDrift);
         }
 
         /// <summary>

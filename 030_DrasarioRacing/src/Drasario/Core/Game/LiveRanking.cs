@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Drasario.Common;
-using Drasario.Racing.Utilities;
 using Drasario.Racing.Racer;
 using Drasario.RacingLine.DOTS;
 using Unity.Burst;

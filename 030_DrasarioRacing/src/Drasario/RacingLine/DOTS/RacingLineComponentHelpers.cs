@@ -1,6 +1,5 @@
 namespace Drasario.RacingLine.DOTS
 {
-    using Drasario.Racing.RacingLine.DOTS;
     using UnityEngine;
     using UnityEngine.SceneManagement;
 

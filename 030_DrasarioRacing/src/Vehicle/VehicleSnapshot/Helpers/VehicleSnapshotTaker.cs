@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core;
-using Drasario.Core.Abstractions;
 using Drasario.CoreUI;
 using Drasario.Game.Actor;
 using Drasario.Racing.Actor.VehicleActor;
