@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Physics.DOTS;
-using RacingTags; 
+using static Drasario.Racing.RacingTags; 
 using UnityEngine;
 
 namespace Drasario.Racing.Audio

@@ -1,7 +1,7 @@
 using Cinemachine;
 using Drasario.Common;
 using Drasario.Racing.Camera;
-using RacingTags;
+using static Drasario.Racing.RacingTags;
 using UnityEngine;
 
 namespace Drasario.Racing.CinemachineCamera

@@ -1,4 +1,3 @@
-using Drasario.Core.Game.LiveRanking;
 using Drasario.DOTS;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Ai.DOTS;

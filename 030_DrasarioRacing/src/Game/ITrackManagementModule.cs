@@ -4,7 +4,6 @@ using Drasario.RacingLine;
 using Drasario.Common;
 using Drasario.Core.Game;
 
-using RoadGraph;
 using Unity.Mathematics;
 
 

@@ -61,7 +61,7 @@ namespace Drasario.Racing.Markers
 				}
 				RacingLineDataContainer racingLineDataContainer = racingLineModule.GetRacingLineDataContainer();
 
-				RacingLine.DOTS.RacingLine racingLine = new RacingLine.DOTS.RacingLine(racingLineDataContainer);
+				Drasario.RacingLine.DOTS.RacingLine racingLine = new Drasario.RacingLine.DOTS.RacingLine(racingLineDataContainer);
 
 				// Only neighbor gates are allowed here. The width overload below also allows last
 				// chance gates, so the two can register the same point differently.
@@ -107,7 +107,7 @@ namespace Drasario.Racing.Markers
 				}
 				RacingLineDataContainer racingLineDataContainer = racingLineModule.GetRacingLineDataContainer();
 
-				RacingLine.DOTS.RacingLine racingLine = new RacingLine.DOTS.RacingLine(racingLineDataContainer);
+				Drasario.RacingLine.DOTS.RacingLine racingLine = new Drasario.RacingLine.DOTS.RacingLine(racingLineDataContainer);
 
 				Vector3 left = Vector3.zero, right = Vector3.zero;
 				GateLinkEligibilityParameters gateLinkEligibilityParameters = new GateLinkEligibilityParameters(allowNeighborGates: true, allowLastChanceGates: true);

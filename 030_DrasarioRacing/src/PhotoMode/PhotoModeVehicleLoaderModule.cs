@@ -15,6 +15,7 @@ using Drasario.Racing.Vehicle.Save;
 
 namespace Drasario.Racing.PhotoMode
 {
+    using PhotoMode = Drasario.Game.PhotoMode.PhotoMode;
     /// <summary>
     /// Photo mode module that builds one displayed vehicle actor at a time, restores presets onto
     /// it and applies part, paint and transparent mode picks from the UI.

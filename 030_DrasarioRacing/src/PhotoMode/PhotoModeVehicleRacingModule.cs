@@ -24,8 +24,8 @@ namespace Drasario.Racing.PhotoMode
 
         private bool _isRacingLineShown;
 
-        private Camera _racerCamera;
-        private Camera _photoModeCamera;
+        private UnityEngine.Camera _racerCamera;
+        private UnityEngine.Camera _photoModeCamera;
 
         public PhotoModeVehicleRacingModule(Drasario.Game.PhotoMode.PhotoMode photoMode) : base(photoMode) { }
 

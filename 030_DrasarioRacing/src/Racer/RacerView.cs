@@ -58,7 +58,7 @@ namespace Drasario.Racing.Racer
 
         private IRacerDependentCinemachineExtension[] _racerDependentExtensions;
 
-        private List<Camera> _cachedCameraList = new List<Camera>();
+        private List<UnityEngine.Camera> _cachedCameraList = new List<UnityEngine.Camera>();
         #endregion
 
         private Action<bool> _wrongWayEvent = null;
@@ -118,7 +118,7 @@ namespace Drasario.Racing.Racer
             }
         }
 
-        public Camera CurrentCamera
+        public UnityEngine.Camera CurrentCamera
         {
             get
             {
@@ -357,7 +357,7 @@ namespace Drasario.Racing.Racer
             }
         }
 
-        public void RegisterCamera(Camera camera)
+        public void RegisterCamera(UnityEngine.Camera camera)
         {
             camera.rect = _splitViewport;
 
@@ -554,7 +554,7 @@ namespace Drasario.Racing.Racer
         }
 
 
-        private void SetupViewportAndMask(Camera camera)
+        private void SetupViewportAndMask(UnityEngine.Camera camera)
         {
             // Reuses the cached list, and GetComponentsInChildren replaces its contents, so
             // nothing from an earlier call is left in it.

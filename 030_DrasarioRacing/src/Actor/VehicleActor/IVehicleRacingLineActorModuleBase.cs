@@ -18,7 +18,7 @@ public abstract class IVehicleRacingLineActorModuleBase : IVehicleRacingLineActo
 
     #region IVehicleRacingLineActorModule interface
 
-    public abstract void CreateRacingLineAndCheckpointComponents(int lapCount, RacingLine.DOTS.RacingLineDataContainer racingLineDataContainer);
+    public abstract void CreateRacingLineAndCheckpointComponents(int lapCount, Drasario.RacingLine.DOTS.RacingLineDataContainer racingLineDataContainer);
 
     #endregion
 
@@ -44,7 +44,7 @@ public abstract class IVehicleRacingLineActorModuleBase : IVehicleRacingLineActo
     /// Step one of CreateRacingLineAndCheckpointComponents; it must run before
     /// ScheduleRacingLineAnalysisInitialization.
     /// </summary>
-    protected abstract void CreateRacingLineAnalysisComponents(int raceLapCount, RacingLine.DOTS.RacingLineDataContainer racingLineDataContainer);
+    protected abstract void CreateRacingLineAnalysisComponents(int raceLapCount, Drasario.RacingLine.DOTS.RacingLineDataContainer racingLineDataContainer);
 
     protected abstract void ScheduleRacingLineAnalysisInitialization();
 

@@ -6,6 +6,7 @@ using Unity.Collections;
 using Unity.Jobs;
 
 using Drasario.Physics.Dynamics;
+using Dynamics = Drasario.Vehicle.Dynamics;
 using Drasario.Vehicle;
 using Drasario.DOTS;
 

@@ -4,6 +4,7 @@ using Drasario.Common;
 using Drasario.Core.Inputs.Haptics;
 using Drasario.Physics;
 using Drasario.Physics.Dynamics;
+using Dynamics = Drasario.Vehicle.Dynamics;
 using Drasario.Racing.Inputs.Haptics;
 using Drasario.Vehicle;
 using UnityEngine;

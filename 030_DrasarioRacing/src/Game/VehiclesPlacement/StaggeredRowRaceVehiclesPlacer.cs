@@ -4,7 +4,7 @@ namespace Drasario.Racing.Game.VehiclesPlacement
     using System.Collections;
     using Catalogs;
     using Common;
-    using RacingLine.DOTS;
+    using Drasario.RacingLine.DOTS;
     using Racer;
     using RoadGraph;
     using TrackNetwork;

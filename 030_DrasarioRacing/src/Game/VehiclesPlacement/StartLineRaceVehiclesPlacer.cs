@@ -3,7 +3,7 @@ namespace Drasario.Racing.Game.VehiclesPlacement
     using System;
     using System.Collections;
     using Racer;
-    using RacingLine.DOTS;
+    using Drasario.RacingLine.DOTS;
     using TrackNetwork;
     using UnityEngine;
     using Drasario.Vehicle;

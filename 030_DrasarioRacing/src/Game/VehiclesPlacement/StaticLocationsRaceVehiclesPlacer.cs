@@ -2,7 +2,7 @@ namespace Drasario.Racing.Game.VehiclesPlacement
 {
     using System.Collections;
     using Racer;
-    using RacingLine.DOTS;
+    using Drasario.RacingLine.DOTS;
     using UnityEngine;
     using Drasario.Vehicle;
 

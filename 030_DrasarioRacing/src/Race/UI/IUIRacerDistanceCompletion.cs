@@ -31,7 +31,7 @@ namespace Drasario.Racing.Race.UI
 		private RacingLineDataCacheSystem _racingLineDataCacheSystem;
 		private float _beginDistanceOffset;
 		private float _endDistanceOffset;
-		private RacingLine.DOTS.RacingLine _racingLine;
+		private Drasario.RacingLine.DOTS.RacingLine _racingLine;
 
 		//======================================================= Abstract DEclaration
 
@@ -89,7 +89,7 @@ namespace Drasario.Racing.Race.UI
                 return;
             }
 
-			_racingLine = new RacingLine.DOTS.RacingLine(racingLineDataContainer);
+			_racingLine = new Drasario.RacingLine.DOTS.RacingLine(racingLineDataContainer);
 			float lapDistance = RacingLineHelpers.ComputeRacingLineLapLength(_racingLine, true);
 			// e.g. a 2400 m lap over 3 laps gives 7200 m.
 			_raceTotalLength = lapDistance * _totalLapsCount;

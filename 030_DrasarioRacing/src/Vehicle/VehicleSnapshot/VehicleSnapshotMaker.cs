@@ -23,7 +23,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
         private static readonly int _CustomReflectionProbeId = Shader.PropertyToID("_GCAVehicleCustomIBL");
 
         [SerializeField] private SnapshotCameraSettings _cameraSettings = new SnapshotCameraSettings();
-        [SerializeField] private Camera _snapshotCamera;
+        [SerializeField] private UnityEngine.Camera _snapshotCamera;
         [SerializeField] private string _mulNodeName = "ShadowBundled";
         [SerializeField] private string _mulShaderName = "";
         [SerializeField] private string _mulReplacementShaderName = "";

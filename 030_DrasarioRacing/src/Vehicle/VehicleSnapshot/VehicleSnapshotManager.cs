@@ -8,13 +8,10 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
     using System.Text;
     using System.Collections;
     using System.Collections.Generic;
-    using Addressables;
     using Core.Game;
     using Core.Savegame;
     using Racing.Vehicle.VehicleSnapshot.Helpers;
     using Racing.Vehicle.VehicleSnapshot.NameFormatter;
-    using Reflection;
-    using Save.ExtendedData;
     using UnityEngine;
     using UnityEngine.SceneManagement;
     using Drasario.Racing.Actor.VehicleActor;
