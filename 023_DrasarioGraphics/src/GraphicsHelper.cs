@@ -15,7 +15,7 @@ using CameraType = UnityEngine.CameraType;
 
 namespace Drasario.Graphics
 {
-    public class GraphicsHelper
+    public static class GraphicsHelper
     {
         public struct Vertex_PUv1
         {
@@ -1403,7 +1403,7 @@ namespace Drasario.Graphics
 
 
         #region Material Grabber
-        public static Material[] GetInstantiatedMaterials(Renderer renderer)
+        public static Material[] GetInstantiatedMaterials(this Renderer renderer)
         {
             if (renderer != null)
             {

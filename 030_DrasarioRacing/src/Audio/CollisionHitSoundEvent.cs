@@ -22,7 +22,7 @@ namespace Drasario.Racing.Audio
                 return true;
             }
             
-            if (eventArgs.CollisionType != CollisionType.OnCollisionEnter)
+            if (eventArgs.CollisionType != CollisionType.Impact)
             {
                 return true;
             }

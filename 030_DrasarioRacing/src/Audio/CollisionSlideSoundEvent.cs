@@ -36,13 +36,13 @@ namespace Drasario.Racing.Audio
                 return true;
             }
 
-            if (eventArgs.CollisionType == CollisionType.OnCollisionExit)
+            if (eventArgs.CollisionType == CollisionType.Exit)
             {
                 HandleExitCollision();
                 return true;
             }
             
-            if (eventArgs.CollisionType != CollisionType.OnCollisionStay)
+            if (eventArgs.CollisionType != CollisionType.Friction)
             {
                 return true;
             }

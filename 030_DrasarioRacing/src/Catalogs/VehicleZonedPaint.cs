@@ -1,3 +1,4 @@
+using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.FileSystem;

@@ -1,3 +1,4 @@
+using Drasario.Racing.Actor.VehicleActor;
 using Cinemachine;
 using Drasario.Common;
 using Drasario.Game;

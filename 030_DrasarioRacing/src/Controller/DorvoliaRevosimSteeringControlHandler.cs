@@ -1,3 +1,4 @@
+using Drasario.Game.Actor;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Unity.Mathematics;

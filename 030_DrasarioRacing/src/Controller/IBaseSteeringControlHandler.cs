@@ -1,3 +1,4 @@
+using Drasario.Game.Actor;
 using Drasario.Core;
 using Drasario.Common;
 using Drasario.Game.Actor.Controller;

@@ -1,3 +1,4 @@
+using Drasario.Core.Localization;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.Game;
@@ -90,7 +91,7 @@ namespace Drasario.Racing.Game
 				opponentsData.Add(opponentRacerData);
 			}
 			RaceMode raceMode = GameMode as RaceMode;
-			return raceModeVehiclesCreationModule.CreateOpponentsVehicles(opponentsData, raceMode.GhostPrefab);
+			return raceModeVehiclesCreationModule.CreateOpponentsVehicles(opponentsData, raceMode.GhostPrefab, new(raceMode.RaceModeData.IsMultiplayer(), true));
 		}
 	}
 }

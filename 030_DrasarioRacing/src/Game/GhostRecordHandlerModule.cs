@@ -241,7 +241,7 @@ namespace Drasario.Racing.Game
         {
             // Here start and last step in record may not be the same if rewind has been used
             var recordHandler = new FrameDynamicsStepRecordHandler<StepList<CarFrameDynamicsStep>>(
-                                                                racer.VehicleActor.DynamicsModule.Dynamics, ControlMode.Forzes, true, 108000);
+                                                                racer.VehicleActor.DynamicsModule.Dynamics, ControlMode.Input, true, 108000);
 
             recordHandler.RunEventHandler += OnRecordHandlerRun;
             recordHandler.StopEventHandler += OnRecordHandlerStopped;

@@ -191,7 +191,7 @@ namespace Drasario.Racing.Game
             if (_hero != null)
             {
                 // We save the race every restart
-                _ghostRecordHandlerModule.TryRestartHandlerForRacer( _hero);
+                _ghostRecordHandlerModule.TryRestartHandlerForRacer( _hero, true, true);
 
                 if (_addHeroGhost && _heroGhostRecordData != null)
                 {
@@ -216,7 +216,7 @@ namespace Drasario.Racing.Game
                     _bestRecordSavedTime = recordTime;
                     _heroGhostRecordData = _ghostRecordHandlerModule.GetRecordData(_hero);
                     _heroGhost.VehicleActor.Activate();
-                    _ghostRecordHandlerModule.TryReadRecord( _heroGhost, _heroGhostRecordData);
+                    _ghostRecordHandlerModule.TryReadRecord( _heroGhost, _heroGhostRecordData, 1f);
                 }
             }
         }

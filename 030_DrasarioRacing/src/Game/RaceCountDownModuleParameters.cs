@@ -1,3 +1,4 @@
+using Drasario.Core.Game;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 

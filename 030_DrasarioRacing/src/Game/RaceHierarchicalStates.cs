@@ -18,7 +18,7 @@ namespace Drasario.Racing.Game
 		#region State methods
 		//---------------------------------------------------------------------
 
-		public RaceCinematicIntroState(int stateId, IGameMode gameMode, int nextStateId = IGameModeFsmState.UNSPECIFIED_STATE_ID) : base(stateId, gameMode, nextStateId)
+		public RaceCinematicIntroState(int stateId, IGameMode gameMode, int nextStateId = IGameModeFsmState.INVALID_STATE_ID) : base(stateId, gameMode, nextStateId)
 		{
 		}
 
@@ -42,7 +42,7 @@ namespace Drasario.Racing.Game
 		#region Construction/Destruction
 		//---------------------------------------------------------------------
 
-		public RaceInitializationState(int stateId, IGameMode gameMode, int nextStateId = IGameModeFsmState.UNSPECIFIED_STATE_ID) : base(stateId, gameMode, nextStateId)
+		public RaceInitializationState(int stateId, IGameMode gameMode, int nextStateId = IGameModeFsmState.INVALID_STATE_ID) : base(stateId, gameMode, nextStateId)
 		{
 			// The management module is looked up but not used in this state.
 			gameMode.TryGetFirstModuleOfType(out _racersManagementModule);
@@ -94,7 +94,7 @@ namespace Drasario.Racing.Game
 		#region Construction/Destruction/Init
 		//---------------------------------------------------------------------
 
-		public RaceIntroCameraState(int stateId, IGameMode gameMode, int nextStateId = IGameModeFsmState.UNSPECIFIED_STATE_ID) : base(stateId, gameMode, nextStateId)
+		public RaceIntroCameraState(int stateId, IGameMode gameMode, int nextStateId = IGameModeFsmState.INVALID_STATE_ID) : base(stateId, gameMode, nextStateId)
 		{
 			// Must exist: OnEnterState calls it with no null check.
 			gameMode.TryGetFirstModuleOfType(out _raceIntroCameraModule);
@@ -155,7 +155,7 @@ namespace Drasario.Racing.Game
 		#region Constructions/Destruction/Init
 		//---------------------------------------------------------------------
 
-		public RaceCountdownState(int stateId, IVehicleGameMode gameMode, int nextStateId = IGameModeFsmState.UNSPECIFIED_STATE_ID) : base(stateId, gameMode, nextStateId)
+		public RaceCountdownState(int stateId, IVehicleGameMode gameMode, int nextStateId = IGameModeFsmState.INVALID_STATE_ID) : base(stateId, gameMode, nextStateId)
 		{
 			// Must exist: every override calls it with no null check.
 			gameMode.TryGetFirstModuleOfType(out _countDownModule);
@@ -237,7 +237,7 @@ namespace Drasario.Racing.Game
 		#region Contruction/Destruction
 		//---------------------------------------------------------------------
 
-		public RaceEndState(int stateId, IVehicleGameMode gameMode, int nextStateId = IGameModeFsmState.UNSPECIFIED_STATE_ID) : base(stateId, gameMode, nextStateId)
+		public RaceEndState(int stateId, IVehicleGameMode gameMode, int nextStateId = IGameModeFsmState.INVALID_STATE_ID) : base(stateId, gameMode, nextStateId)
 		{
 			// A missing module is only logged.
 			if (!gameMode.TryGetFirstModuleOfType(out _racersManagementModule))
@@ -289,7 +289,7 @@ namespace Drasario.Racing.Game
 		#region Construction/Destruction/Init
 		//---------------------------------------------------------------------
 
-		public RaceEndUIState(int stateId, IGameMode gameMode, int nextStateId = IGameModeFsmState.UNSPECIFIED_STATE_ID) : base(stateId, gameMode, nextStateId)
+		public RaceEndUIState(int stateId, IGameMode gameMode, int nextStateId = IGameModeFsmState.INVALID_STATE_ID) : base(stateId, gameMode, nextStateId)
 		{
 			// A missing module is only logged, yet OnEnterState uses it unchecked.
 			if (!gameMode.TryGetFirstModuleOfType(out _raceEndUIModule))
@@ -330,8 +330,8 @@ namespace Drasario.Racing.Game
 				// Subscribed before the load starts so a load that ends at once is still caught.
 				_raceEndUIModule.PrefabInstantiated += RaceEndUICreated;
 				AsyncOperationHandle<UnityEngine.GameObject> loadHandle = default;
-				// The handle starts as default and is passed by ref for the module to fill.
-				_raceEndUIModule.TryLoadPrefab(ref loadHandle, true);
+				// The handle is passed out for the module to fill.
+				_raceEndUIModule.TryLoadPrefab(out loadHandle, true);
 			}
 		}
 
@@ -390,7 +390,7 @@ namespace Drasario.Racing.Game
 		#region Construction/Destruction/Init
 		//---------------------------------------------------------------------
 
-		public RaceLoopState(int stateId, IVehicleGameMode gameMode, int nextStateId = IGameModeFsmState.UNSPECIFIED_STATE_ID) : base(stateId, gameMode, nextStateId)
+		public RaceLoopState(int stateId, IVehicleGameMode gameMode, int nextStateId = IGameModeFsmState.INVALID_STATE_ID) : base(stateId, gameMode, nextStateId)
 		{
 		}
 
@@ -414,7 +414,7 @@ namespace Drasario.Racing.Game
 		#region Construction/Destruction
 		//---------------------------------------------------------------------
 
-		public RacePreparationState(int stateId, IVehicleGameMode gameMode, int nextStateId = IGameModeFsmState.UNSPECIFIED_STATE_ID) : base(stateId, gameMode, nextStateId)
+		public RacePreparationState(int stateId, IVehicleGameMode gameMode, int nextStateId = IGameModeFsmState.INVALID_STATE_ID) : base(stateId, gameMode, nextStateId)
 		{
 			// Must exist: OnEnterState calls it with no null check.
 			gameMode.TryGetFirstModuleOfType(out _racersManagementModule);
@@ -470,7 +470,7 @@ namespace Drasario.Racing.Game
 		#region Construction/Destruction/Init
 		//---------------------------------------------------------------------
 
-		public RaceStartState(int stateId, IVehicleGameMode gameMode, int nextStateId = IGameModeFsmState.UNSPECIFIED_STATE_ID) : base(stateId, gameMode, nextStateId)
+		public RaceStartState(int stateId, IVehicleGameMode gameMode, int nextStateId = IGameModeFsmState.INVALID_STATE_ID) : base(stateId, gameMode, nextStateId)
 		{
 		}
 
@@ -510,7 +510,7 @@ namespace Drasario.Racing.Game
 		/// Initializes a new instance of the <see cref="RaceState"/> class.
 		/// Constructor
 		/// </summary>
-		public RaceState(int stateId, IVehicleGameMode gameMode, int nextStateId = IGameModeFsmState.UNSPECIFIED_STATE_ID) : base(stateId, gameMode, nextStateId)
+		public RaceState(int stateId, IVehicleGameMode gameMode, int nextStateId = IGameModeFsmState.INVALID_STATE_ID) : base(stateId, gameMode, nextStateId)
 		{
 			// The race is read in Initialize, not here.
 			gameMode.TryGetFirstModuleOfType(out _racersManagementModule);

@@ -130,7 +130,7 @@ namespace Drasario.Racing.Game
 				int currentDevicesCount = UnityEngine.InputSystem.InputSystem.devices.Count;
 				
 				var raceModeData = (GameMode as RaceMode).RaceModeData;
-				if (currentDevicesCount < raceModeData.GetLocalPlayerCount() && raceModeData.IsLocalMultiplayer() && GameMode.CurrentState == IGameMode.State.Started)
+				if (currentDevicesCount < raceModeData.GetLocalPlayerCount() && raceModeData.IsLocalMultiplayer() && GameMode.CurrentState == IGameMode.State.Active)
 				{
                     Debug.Log("IRaceMode : OnDeviceSystemSelectionShown() : Exit game mode because not enough pad to continue");
                     ReturnToMainMenu();

@@ -183,7 +183,7 @@ namespace Drasario.Racing.Game
 			Transform parentTransform = raceMode.GameObjectRoot != null ? raceMode.GameObjectRoot : raceMode.transform;
 			
 			RacerPlacementData racerPlacementData = racerData.RacerPlacementData;
-			if (RaceStartPlacingModule != null && RaceStartPlacingModule.TryGetRaceStartSpawnLocation(racerPlacementData, out Vector3 location, out Quaternion rotation))
+			if (RaceStartPlacingModule != null && RaceStartPlacingModule.TryGetRaceStartSpawnLocation(racerPlacementData, out Vector3 location, out Vector3 rotation))
 			{
 				RacerCreationData creationData = racerData.RacerCreationData;
 				

@@ -72,10 +72,10 @@ namespace Drasario.Racing.Game
 
 				// Racers driven by a record read their frames back, and every other racer writes
 				// its own driving.
-				ControlMode controlMode = ControlMode.WRITING;
+				ControlMode controlMode = ControlMode.Input;
 				if (actor.IsControlledByRecord)
 				{
-					controlMode = ControlMode.READING;
+					controlMode = ControlMode.Record;
 				}
 
 				// Each buffer holds FramesToRecord steps, taken from the rewind module's settings.

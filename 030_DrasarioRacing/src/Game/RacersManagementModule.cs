@@ -30,7 +30,7 @@ namespace Drasario.Racing.Game
 		/// Each list here must hold the same racers as _racers for its type; TryAddRacer keeps both
 		/// in step.
 		/// </summary>
-		private Dictionary<VehicleActor.ActorType, List<IRacer>> _filteredRacers = new Dictionary<VehicleActor.ActorType, List<IRacer>>(); // For optimization proposes
+		private Dictionary<ActorType, List<IRacer>> _filteredRacers = new Dictionary<ActorType, List<IRacer>>(); // For optimization proposes
 
 		/// <summary>
 		/// Manager of Racer and tools to use them
@@ -273,7 +273,7 @@ namespace Drasario.Racing.Game
 			}
 		}
 
-		public override IRacer GetFirstRacer(VehicleActor.ActorType actorType)
+		public override IRacer GetFirstRacer(ActorType actorType)
 		{
 			int racersCount = _racers.Count;
 			for (int i = 0; i < racersCount; i++)

@@ -31,7 +31,7 @@ namespace Drasario.Racing.Game
             AudioManagerFMOD.Instance.LoadBank(AMBIANCE_BANK_PATH);
 
             AsyncOperationHandle<GameObject> loadTrackAudioHandle = default;
-            if (TryLoadPrefab(ref loadTrackAudioHandle))
+            if (TryLoadPrefab(out loadTrackAudioHandle))
             {
                 loadTrackAudioHandle.Completed += OnTrackAudioLoadDone;
                 var asyncOp = new IAsyncOperation(loadTrackAudioHandle, "load TrackAudio");

@@ -1,3 +1,4 @@
+using Drasario.Common;
 using System;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Racer;

@@ -736,7 +736,7 @@ namespace Drasario.Core.Audio.FMOD
             return false;
         }
 
-        public bool TryStopIfNotAlreadyStopped(STOP_MODE stopMode)
+        public bool TryStopIfNotAlreadyStopped(STOP_MODE stopMode = STOP_MODE.ALLOWFADEOUT)
         {
             if (TryGetPlaybackState(out PLAYBACK_STATE playbackState))
             {

@@ -102,12 +102,12 @@ namespace Drasario.Racing.Actor.VehicleActor
         public override VehicleModel VehicleModel => _vehicleModel;
         public override bool IsControllable => DynamicsModule != null && DynamicsModule.Dynamics != null;
         /// <summary>
-        /// AI and player control share ControlMode.AI; the only thing that tells them apart is
+        /// AI and player control share ControlMode.Input; the only thing that tells them apart is
         /// whether a game controller is attached.
         /// </summary>
-        public override bool IsControlledByAI => IsControllable && DynamicsModule.Dynamics.ControlMode == ControlMode.AI && _gameController == null;
+        public override bool IsControlledByAI => IsControllable && DynamicsModule.Dynamics.ControlMode == ControlMode.Input && _gameController == null;
         public override bool IsControlledByRecord => IsControllable && DynamicsModule.Dynamics.ControlMode == ControlMode.Record;
-        public override bool IsControlledByPlayer => IsControllable && DynamicsModule.Dynamics.ControlMode == ControlMode.AI && _gameController != null;
+        public override bool IsControlledByPlayer => IsControllable && DynamicsModule.Dynamics.ControlMode == ControlMode.Input && _gameController != null;
         public override bool IsPersistent => _isPersistent;
 
         /// <summary>
@@ -370,7 +370,7 @@ namespace Drasario.Racing.Actor.VehicleActor
 
             if (DynamicsModule != null && DynamicsModule.HasDynamics)
             {
-                VehicleData vehicleData = DynamicsModule.Dynamics;
+                var vehicleData = DynamicsModule.Dynamics;
             DynamicsModule.Initialize();
                 DynamicsModule.IsAutomatic = _isAutomatic;
 

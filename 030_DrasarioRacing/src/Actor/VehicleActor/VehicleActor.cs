@@ -259,7 +259,7 @@ namespace Drasario.Racing.Actor.VehicleActor
             if (materialData.IsGround)
             {
                 // ignore ground collision if not in the air
-                isCollisionValid = ((materialData.MaterialCategory != TrackMaterialCategory.Ice && dynamics.IsInTheAir) 
+                isCollisionValid = ((materialData.MaterialCategory != TrackMaterialCategory.Road && dynamics.IsInTheAir) 
                     || dynamics.GetWheelJointBrokenCount() > 0);
             }
             else

@@ -330,7 +330,7 @@ namespace Drasario.Racing.Actor.VehicleActor
                 dynamicsTransform.rotation = Quaternion.identity;
                 _localBoundsInitialized =
                     BaseCollider.TryComputeBodyLocalBounds(dynamicsTransform, BaseCollider.BodyMeshRendererNames,
-                        BaseCollider.BodyMeshRendererNamesToExclude, ref _localBounds);
+                        BaseCollider.BodyMeshRendererNamesToExclude, out _localBounds);
                 dynamicsTransform.position = workingPosition;
                 dynamicsTransform.rotation = workingRotation;
             }

@@ -1,3 +1,4 @@
+using Drasario.Racing.Catalogs;
 using Drasario.Common;
 using Drasario.Common.Quality;
 using Drasario.Core.AddressablesHelpers;

@@ -200,7 +200,7 @@ namespace Drasario.Racing.Actor.VehicleActor
 				return;
 
 			var mergeDomain = _renderingAccessor.GetActorMergeDomain();
-			if (mergeDomain != ActorMergeDomain.None && _renderingAccessor.GetActorRenderingModule().IsMergeAllowed)
+			if (mergeDomain != ActorMergeDomain.Nothing && _renderingAccessor.GetActorRenderingModule().IsMergeAllowed)
 			{
 				// With the External domain, meshes are not merged here, but the LOD group is still
 				// rebuilt.

@@ -239,9 +239,9 @@ namespace Drasario.Racing.Actor.VehicleActor
             // surface that was hit, and Guid.Empty means none is active.
             if (collisionEventArgs.OtherPhysicsMaterialExtraInfosGuid != _curCollisionMaterialGuid)
             {//This is a new collision material
-                // A Stop event for a material that is not current is ignored, because there is
+                // An Exit event for a material that is not current is ignored, because there is
                 // nothing playing for it to stop.
-                if (collisionEventArgs.CollisionType != CollisionType.Stop)
+                if (collisionEventArgs.CollisionType != CollisionType.Exit)
                 {//This is a new material and a plain collision
                     TryPlayCollisionParticleSystem(collisionEventArgs);
                 }
@@ -252,7 +252,7 @@ namespace Drasario.Racing.Actor.VehicleActor
             }
             else
             {//This is the same collision material
-                if (collisionEventArgs.CollisionType == CollisionType.Stop)
+                if (collisionEventArgs.CollisionType == CollisionType.Exit)
                 {
                     // The stop keeps live particles, so they fade out naturally instead of
                     // vanishing.

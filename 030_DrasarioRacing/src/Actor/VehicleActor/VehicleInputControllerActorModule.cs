@@ -80,7 +80,7 @@ namespace Drasario.Racing.Actor.VehicleActor
 
             if (config.HasConfigFlag<FullManualTransmissionConfigFlag>())
             {
-                inputController.GearBox.Type = GearBoxType.FullManual;
+                inputController.GearBox.Type = GearBoxType.Manual;
             }
             else if (config.HasConfigFlag<SemiAutomaticTransmissionConfigFlag>())
             {
@@ -88,7 +88,7 @@ namespace Drasario.Racing.Actor.VehicleActor
             }
             else
             {
-                inputController.GearBox.Type = GearBoxType.FullAutomatic;
+                inputController.GearBox.Type = GearBoxType.Automatic;
             }
         }
 

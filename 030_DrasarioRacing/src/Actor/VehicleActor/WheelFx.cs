@@ -59,7 +59,7 @@ namespace Drasario.Racing.Actor.VehicleActor
         #region Private fields & properties
         VehicleFx _owner;
         int _wheelId;
-        FourWheelAxle _wheelAxle = FourWheelAxle.RearOrFront;
+        FourWheelAxle _wheelAxle = FourWheelAxle.Rear;
         Dynamics _dynamics;
 
         Transform _wheelTransform;

@@ -1,4 +1,5 @@
 #region Using Statements
+using Drasario.Common;
 using Drasario.Common.Record;
 using Drasario.Serialization;
 using UnityEngine;
