@@ -114,6 +114,18 @@ namespace Drasario.Common
             return list.AcquireAt( list.Count - 1 );
         }
 
+        /// <summary>
+        /// Appends the items the list does not hold yet, each once.
+        /// </summary>
+        public static void AddRangeDiscardingDuplicates<T>( this List<T> list, IEnumerable<T> items )
+        {
+            foreach ( T item in items )
+            {
+                if ( !list.Contains( item ) )
+                    list.Add( item );
+            }
+        }
+
         public static void Swap<T>( this IList<T> list, int first, int second )
         {
             T item = list[first];

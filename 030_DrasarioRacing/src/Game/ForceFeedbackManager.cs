@@ -275,7 +275,7 @@ namespace Drasario.Racing.Game
                 BaseSceneSingleton<ForceFeedbackManager, SingletonNotAutoCreatable>.Instance.NormalizedLongitudinalPhysicalSlipWithoutFriction,
                 BaseSceneSingleton<ForceFeedbackManager, SingletonNotAutoCreatable>.Instance.NormalizedLateralPhysicalSlipWithoutFriction -
                 slipAngleInRad, extraLongFriction, extraLateralFriction,
-                out float2 physicalSlipRatio);
+                out float2 physicalSlipRatio, out _);
 
             wheelOutput.PhysicalSlipRatio = physicalSlipRatio;
             

@@ -98,7 +98,7 @@ namespace Drasario.Racing.Game
         {
             if (_aiManager != null)
                 // It means that race initialization has been completed : we can notify the AI Manager
-                _aiManager.RaiseEvent(AiEvents.Race_Initialized);
+                _aiManager.RaiseEvent((int)IAiManager.EventType.RaceInit);
         }
 
         /// <summary>
@@ -108,7 +108,7 @@ namespace Drasario.Racing.Game
         {
             if (_aiManager != null)
             {
-                _aiManager.RaiseEvent(AiEvents.Race_Positioned);
+                _aiManager.RaiseEvent((int)IAiManager.EventType.VehiclesPlacedForRaceStart);
                 
                 // The race is launched : we can manage pending activation change
                 PerformAiPendingActivationStatusChange();
@@ -118,7 +118,7 @@ namespace Drasario.Racing.Game
         public void OnRaceRetried()
         {
             if (_aiManager != null)
-                _aiManager.RaiseEvent(AiEvents.Race_Restarted);
+                _aiManager.RaiseEvent((int)IAiManager.EventType.RaceRetried);
         }
         
         /// <summary>

@@ -87,7 +87,7 @@ namespace Drasario.Racing.Racer
 			if (device.deviceId == _deviceId && _gameController != null)
 			{
 				// When the bound device is detached, SetInputDevice is called with no device.
-				_gameController.SetInputDevice();
+				_gameController.SetInputDevice(null);
 			}
 		}
 

@@ -145,7 +145,7 @@ namespace Drasario.Racing.Game.VehiclesPlacement
                 {
                     Vector3 approximatePosition = RacingLineHelpers.GetApproximatePosition(racingLine, traversalRequestOuput.racingLineRegistrationData);
                     Vector3 upVector = RacingLineHelpers.GetUp(racingLine, traversalRequestOuput.racingLineRegistrationData);
-                    Vector3 tangent = RacingLineHelpers.GetTangent(racingLine, traversalRequestOuput.racingLineRegistrationData);
+                    Vector3 tangent = RacingLineHelpers.GetNormal(racingLine, traversalRequestOuput.racingLineRegistrationData);
                     Vector3 normal = RacingLineHelpers.GetNormal(racingLine, traversalRequestOuput.racingLineRegistrationData);
                     
                     Quaternion tangentQuaternion = Quaternion.LookRotation(tangent, upVector);

@@ -130,7 +130,7 @@ namespace Drasario.Racing.Game.VehiclesPlacement
             var traverseInput = new TraversalRequestInput(startCheckpointRegistrationData, -placementSettings.MaxRacingLineTraversalDistance);
             TraversalRequestOuput traverseOutput = default;
             
-            if (RacingLineTraversalRequests.TraverseRacingLine(racingLine, traverseInput, ref traverseOutput))
+            if (RacingLineTraversalRequests.TraverseRacingLine(racingLine, traverseInput, out traverseOutput))
             {
                 Vector3 approximateStartPosition = RacingLineHelpers.GetApproximatePosition(racingLine, traverseOutput.racingLineRegistrationData);
                 SplineLocation startNearestSpline = NearestSpline.GetNearest(roadGraph, startCheckpointPosition);
