@@ -28,7 +28,7 @@ namespace Drasario.Racing.Audio
         {
             // Looks up the FMOD parameter by name; if the lookup fails, TryCreateEvent logs a
             // warning and returns false.
-            return EventHandler.TryGetParameterDescription(VELOCITY_PARAMETER_NAME, ref _velocityParameter);
+            return EventHandler.TryGetParameterDescription(VELOCITY_PARAMETER_NAME, out _velocityParameter);
         }
 
         // FIELDS

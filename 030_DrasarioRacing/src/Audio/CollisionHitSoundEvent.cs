@@ -50,8 +50,8 @@ namespace Drasario.Racing.Audio
         private float _lastTimeEvent = -1;
         protected override bool CheckParameters()
         {
-            return EventHandler.TryGetParameterDescription(NORMAL_VELOCITY_PARAMETER_NAME, ref _normalVelocityParameter) &&
-                   EventHandler.TryGetParameterDescription(WALL_MATERIAL_PARAMETER_NAME, ref _wallMaterialParameter);
+            return EventHandler.TryGetParameterDescription(NORMAL_VELOCITY_PARAMETER_NAME, out _normalVelocityParameter) &&
+                   EventHandler.TryGetParameterDescription(WALL_MATERIAL_PARAMETER_NAME, out _wallMaterialParameter);
         }
         
         private const string NORMAL_VELOCITY_PARAMETER_NAME = "normalVelocity";

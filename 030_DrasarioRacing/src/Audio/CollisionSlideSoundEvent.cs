@@ -102,8 +102,8 @@ namespace Drasario.Racing.Audio
         
         protected override bool CheckParameters()
         {
-            return EventHandler.TryGetParameterDescription(TANGENTIAL_VELOCITY_PARAMETER_NAME, ref _tangentialVelocityParameter) &&
-                   EventHandler.TryGetParameterDescription(WALL_MATERIAL_PARAMETER_NAME, ref _wallMaterialParameter);
+            return EventHandler.TryGetParameterDescription(TANGENTIAL_VELOCITY_PARAMETER_NAME, out _tangentialVelocityParameter) &&
+                   EventHandler.TryGetParameterDescription(WALL_MATERIAL_PARAMETER_NAME, out _wallMaterialParameter);
         }
         
         /// <summary>

@@ -27,8 +27,8 @@ namespace Drasario.Racing.Audio
 
         protected override bool CheckParameters()
         {
-            return EventHandler.TryGetParameterDescription(RPM_PARAMETER_NAME, ref _rpmEngineParameter) &&
-                   EventHandler.TryGetParameterDescription(LOAD_PARAMETER_NAME, ref _loadEngineParameter);
+            return EventHandler.TryGetParameterDescription(RPM_PARAMETER_NAME, out _rpmEngineParameter) &&
+                   EventHandler.TryGetParameterDescription(LOAD_PARAMETER_NAME, out _loadEngineParameter);
         }
 
         // FIELDS

@@ -67,8 +67,8 @@ namespace Drasario.Racing.Audio
 
         protected override bool CheckParameters()
         {
-            return EventHandler.TryGetParameterDescription(GEAR_SHIFT_PARAMETER_NAME, ref _gearShiftGearBoxParameter) &&
-                   EventHandler.TryGetParameterDescription(OUTPUT_SHAFT_RPM_PARAMETER_NAME, ref _outputShaftRPMGearBoxParameter);
+            return EventHandler.TryGetParameterDescription(GEAR_SHIFT_PARAMETER_NAME, out _gearShiftGearBoxParameter) &&
+                   EventHandler.TryGetParameterDescription(OUTPUT_SHAFT_RPM_PARAMETER_NAME, out _outputShaftRPMGearBoxParameter);
         }
 
         public override void Delete()

@@ -35,7 +35,7 @@ namespace Drasario.Racing.Catalogs
                 // The warning is raised only when the catalog is loaded, so an early access before
                 // loading stays quiet and is tried again later.
                 if(_paintDescription == null
-                    && !IBuildableCatalog<VehiclePaintsCatalog, VehiclePaintsCatalogData, VehiclePaintsDescription>.TryRetrieveDescription(ref _paintDescriptionUniqueId, ref _paintDescription))
+                    && !IBuildableCatalog<VehiclePaintsCatalog, VehiclePaintsCatalogData, VehiclePaintsDescription>.TryRetrieveDescription(_paintDescriptionUniqueId, out _paintDescription))
                 {
                     VehiclePaintsCatalog catalog = DatabaseManager.Instance.GetCatalog<VehiclePaintsCatalog>();
                     if (catalog.IsCatalogLoaded)
@@ -58,7 +58,7 @@ namespace Drasario.Racing.Catalogs
                     VehiclePaintsConfigurationDescription>.TryRetrieveConfiguration(out configurationDescription))
                 {
                     if(!configurationDescription.TryGetPaintZone(_zoneUniqueId, out _paintZone))
-                        IDrasarioLogger.LogWarning<VehicleActor.ActorTags.Paints>($"VehicleZonedPaint is registered for PaintZone ({_zoneUniqueId}) that was not found. Expect issues if you use this paint. It is linked to paint {(PaintDescription != null ? PaintDescription.ToString() : _paintDescriptionUniqueId.ToString())}.");
+                        IDrasarioLogger.LogWarning<ActorTags.Paints>($"VehicleZonedPaint is registered for PaintZone ({_zoneUniqueId}) that was not found. Expect issues if you use this paint. It is linked to paint {(PaintDescription != null ? PaintDescription.ToString() : _paintDescriptionUniqueId.ToString())}.");
                 }
 
                 return _paintZone;

@@ -16,16 +16,16 @@ namespace Drasario.Racing.CinemachineCamera
     [HelpURL("https://wiki.example/pages/Camera+Extensions")]
     public sealed class CameraGearShiftCinemachineExtension : IRacingCameraCinemachineExtension<CameraGearShiftComponentSettings>
     {
-        private VehicleActor.IVehicleActorDynamicsModule _dynamicsModule;
+        private IVehicleActorDynamicsModule _dynamicsModule;
 
         private float _offset;
         private Vector3 _deltaPosition = Vector3.zero;
 
         /// <summary>
-        /// Starting at Shifting means the first frame cannot look like a Disengaged-to-Shifting
+        /// Starting at Engaging means the first frame cannot look like a Disengaged-to-Engaging
         /// transition.
         /// </summary>
-        private ClutchState _previousClutchState = ClutchState.Shifting;
+        private ClutchState _previousClutchState = ClutchState.Engaging;
 
         private bool _compress;
         private float _releaseTime;
@@ -50,10 +50,10 @@ namespace Drasario.Racing.CinemachineCamera
         private void UpdateClutchInfo()
         {
             ClutchState currentClutchState = _dynamicsModule.Dynamics.ClutchControlState;
-            // && binds tighter than ||, so this triggers on every Engaged frame, or on Shifting
-            // right after Disengaged.
+            // && binds tighter than ||, so this triggers on every Engaged frame, or on
+            // Engaging right after Disengaged.
             bool shouldCompress = currentClutchState == ClutchState.Engaged
-                                    || currentClutchState == ClutchState.Shifting
+                                    || currentClutchState == ClutchState.Engaging
                                     && _previousClutchState == ClutchState.Disengaged;
 
             // The ratio comparison decides direction. When both flags are set, gear-down settings

@@ -27,7 +27,7 @@ namespace Drasario.Racing.CinemachineCamera
         private float _noiseRatio;
         private float _noiseRatioVelocity;
 
-        private VehicleActor.IVehicleActorCameraEffectsModule _vehicleActorCameraEffectsModule;
+        private IVehicleActorCameraEffectsModule _vehicleActorCameraEffectsModule;
 
         /// <summary>
         /// Unsubscribes from collisions so the actor module does not keep calling into a destroyed
@@ -95,7 +95,7 @@ namespace Drasario.Racing.CinemachineCamera
                     }
                 case NoiseMode.Rumble:
                     {
-                        noiseFactor = _vehicleActorCameraEffectsModule.DrivingSurface == VehicleActor.DrivingSurface.Rumble ? noiseAmplitudeFromSpeed : 0f;
+                        noiseFactor = _vehicleActorCameraEffectsModule.DrivingSurface == DrivingSurface.Rumble ? noiseAmplitudeFromSpeed : 0f;
                         break;
                     }
                 case NoiseMode.Drift:

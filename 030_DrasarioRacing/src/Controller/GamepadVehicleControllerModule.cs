@@ -207,7 +207,7 @@ namespace Drasario.Racing.Controller
                 return;
             }
 
-            if (gearboxType == GearBoxType.NoGearbox)
+            if (gearboxType == GearBoxType.Automatic)
             {
                 _gamepadGearboxControlHandler.IsGearboxHandlerEnabled = false;
             }

@@ -12,7 +12,7 @@ namespace Drasario.Racing.Controller
         public class InputStyleSteering
         {
             [SerializeField]
-            private InputStyle _style = InputStyle.Joystick;
+            private InputStyle _style = InputStyle.DefaultGamepad;
             [SerializeField]
             private IControllerSteeringSetup _setup = null;
 

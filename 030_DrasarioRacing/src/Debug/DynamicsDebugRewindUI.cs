@@ -384,13 +384,13 @@ namespace Drasario.Racing.DebugUI
                 }
                 case RECORD_TYPE.Normal:
                 {
-                    newHandler = new FrameDynamicsStepRecordHandler<StepCircularList<CarFrameDynamicsStep>>(dynamics, ControlMode.Normal , true, _nbFramesToRecord);
+                    newHandler = new FrameDynamicsStepRecordHandler<StepCircularList<CarFrameDynamicsStep>>(dynamics, ControlMode.Input , true, _nbFramesToRecord);
                     break;
 
                 }
                 case RECORD_TYPE.Debug:
                 {
-                    newHandler = new DebugFrameDynamicsStepRecordHandler<StepCircularList<CarDebugFrameDynamicsStep>>(dynamics, ControlMode.Normal , true, _nbFramesToRecord);
+                    newHandler = new DebugFrameDynamicsStepRecordHandler<StepCircularList<CarDebugFrameDynamicsStep>>(dynamics, ControlMode.Input , true, _nbFramesToRecord);
                     break;
 
                 }

@@ -25,8 +25,8 @@ namespace Drasario.Racing.DynamicsContext
         /// </summary>
         public LeveledDriftContextComponentData(DriftContextData driftContextDataLevel0, DriftContextData driftContextDataLevel1, float defaultDriftContextRatio)
         {
-            NativeDriftContextLevel0 = new NativeDriftContext(ref driftContextDataLevel0);
-            NativeDriftContextLevel1 = new NativeDriftContext(ref driftContextDataLevel1);
+            NativeDriftContextLevel0 = new NativeDriftContext(driftContextDataLevel0);
+            NativeDriftContextLevel1 = new NativeDriftContext(driftContextDataLevel1);
             OversteeringReductionRatio = 0.0f;
             AssistanceRatio = 0.0f;
             ExtraLongitudinalAcceleration = 0.0f;

@@ -208,7 +208,7 @@ namespace Drasario.Racing.Markers
 			if(GameModeManager.Instance != null)
 			{
 				if((GameModeManager.Instance.CurrentGameMode is RaceMode) &&
-				   (GameModeManager.Instance.CurrentGameMode.CurrentState == IGameMode.State.Started))
+				   (GameModeManager.Instance.CurrentGameMode.CurrentState == IGameMode.State.Active))
 				{
 					OnGameModeStarted(GameModeManager.Instance.CurrentGameMode);
 				}

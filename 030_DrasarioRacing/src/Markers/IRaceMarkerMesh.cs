@@ -69,7 +69,7 @@ namespace Drasario.Racing.Markers
 				RacingLineRegistrationParameters racingLineRegistrationParameters = new RacingLineRegistrationParameters(gateLinkEligibilityParameters);
 				if (RacingLineRegistrationRequests.TryRegisterOnRacingLine(
 					transform.GetPosition(),
-					ref racingLine,
+					racingLine,
 					racingLineRegistrationParameters,
 					out RacingLineRegistrationDataResult racingLineRegistrationDataResult))
 				{
@@ -114,7 +114,7 @@ namespace Drasario.Racing.Markers
 				RacingLineRegistrationParameters racingLineRegistrationParameters = new RacingLineRegistrationParameters(gateLinkEligibilityParameters);
 				if (RacingLineRegistrationRequests.TryRegisterOnRacingLine(
 					transform.GetPosition(),
-					ref racingLine,
+					racingLine,
 					racingLineRegistrationParameters,
 					out RacingLineRegistrationDataResult racingLineRegistrationDataResult))
 				{

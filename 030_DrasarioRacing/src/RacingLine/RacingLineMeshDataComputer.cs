@@ -238,14 +238,14 @@ namespace Drasario.Racing.RacingLine
             }
             
             RacingLineHelpers.GetApproximatePositions(
-                ref this.RacingLine,
-                ref this.RacingLineMeshTopologyData.requestRegistrationDataList,
+                this.RacingLine,
+                this.RacingLineMeshTopologyData.requestRegistrationDataList,
                 ref this.RacingLineMeshTopologyData.requestRegistrationDataPositions
             );
             
             RacingLineHelpers.GetRightDirections(
-                ref this.RacingLine,
-                ref this.RacingLineMeshTopologyData.requestRegistrationDataList,
+                this.RacingLine,
+                this.RacingLineMeshTopologyData.requestRegistrationDataList,
                 ref this.RacingLineMeshTopologyData.requestRegistrationDataRightDirections
             );
             

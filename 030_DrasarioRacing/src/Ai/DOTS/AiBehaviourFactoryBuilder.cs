@@ -212,7 +212,7 @@ namespace Drasario.Racing.Ai.DOTS
             {
                 // aiEntity is passed by ref, so this call may replace the entity that the later
                 // components are added to.
-                PathHelpers.AddPathComponentsToEntity(entityCommandBuffer, ref aiEntity, drivingSettingsRef);
+                PathHelpers.AddPathComponentsToEntity(entityCommandBuffer, aiEntity, drivingSettingsRef);
             }
 
             entityCommandBuffer.AddComponent<AiThrottlePosition>(aiEntity);

@@ -65,7 +65,7 @@ namespace Drasario.Racing.Race.UI
 			RacingLineDataCacheSystem.RacingLineUserData racingLineUserData = default;
 			// If no racing-line data exists yet, the length is computed later on the first
 			// GetCompletion that finds data.
-			if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, ref racingLineUserData))
+			if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, out racingLineUserData))
 			{
 				ComputeTotalRaceLength(racingLineUserData);
 			}
@@ -141,7 +141,7 @@ namespace Drasario.Racing.Race.UI
 		{
 			// Update raceTotalLength with data available at that moment
 			RacingLineDataCacheSystem.RacingLineUserData data = default;
-			if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, ref data) == false)
+			if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, out data) == false)
 			{
 				return 0.0f;
 			}

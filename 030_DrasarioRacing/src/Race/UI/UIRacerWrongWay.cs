@@ -45,7 +45,7 @@ namespace Drasario.Racing.Race.UI
 
             RacingLineDataCacheSystem.RacingLineUserData racingLineDataCacheSystemUserData = new RacingLineDataCacheSystem.RacingLineUserData();
             // Uses the oldest cached frame; when no data is found the state stays as it was.
-            if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, ref racingLineDataCacheSystemUserData))
+            if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, out racingLineDataCacheSystemUserData))
             {
                 // Acts only on a change of state, so Start and Stop are called once for each
                 // change.

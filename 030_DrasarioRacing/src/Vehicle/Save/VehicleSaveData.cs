@@ -266,7 +266,7 @@ namespace Drasario.Racing.Vehicle.Save
 		/// </summary>
 		public void SetDecalUniqueID(DecalTarget target, UniqueId uniqueID)
 		{
-			if (target == DecalTarget.Body)
+			if (target == DecalTarget.BodyComplete)
 			{
 				DecalBodyCompleteUniqueID = uniqueID;
 			}
@@ -278,7 +278,7 @@ namespace Drasario.Racing.Vehicle.Save
 
 		public UniqueId GetDecalUniqueID(DecalTarget target)
 		{
-			if (target == DecalTarget.Body)
+			if (target == DecalTarget.BodyComplete)
 			{
 				return DecalBodyCompleteUniqueID;
 			}

@@ -88,7 +88,7 @@ namespace Drasario.Racing.Vehicle.Statistics
 
 		public override string ToString()
 		{
-			return $"IP: {_ip}\n Mass: {_mass.ToString(WeightUnit.Kilogram)}\n Max speed: {_maxSpeed.ToString(SpeedUnit.Kmh)}\n 0->100: {_timeTo100Kph:0.00}s\n Braking distance: {_brakingDistanceAt100Kph.ToString(DistanceUnit.Meter)}\n Handling : {_handling.ToString()}";
+			return $"IP: {_ip}\n Mass: {_mass.ToString(WeightUnit.Kilogram)}\n Max speed: {_maxSpeed.ToString(SpeedUnit.KMH)}\n 0->100: {_timeTo100Kph:0.00}s\n Braking distance: {_brakingDistanceAt100Kph.ToString(DistanceUnit.Meter)}\n Handling : {_handling.ToString()}";
 		}
 
 		/// <summary>

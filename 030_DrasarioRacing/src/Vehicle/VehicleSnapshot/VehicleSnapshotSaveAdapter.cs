@@ -18,7 +18,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
         public static SaveResult SaveCarSnapshot(byte[] data, string filename)
         {
             if (!DeviceHelper.HasLocalStorage())
-                return SaveResult.PlatformError;
+                return SaveResult.NotAvailable;
 
             if (TrueSingleton<SavegameWriter>.Instance.GetAuthorizeSave())
             {
@@ -27,13 +27,13 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
                 return result;
             }
 
-            return SaveResult.PlatformError;
+            return SaveResult.SaveNotAuthorized;
         }
 
         public static SaveResult SaveCarSnapshotData(byte[] carSnapshotData, string filename)
         {
             // Without local storage this reports Success while writing nothing, unlike
-            // SaveCarSnapshot, which reports PlatformError.
+            // SaveCarSnapshot, which reports NotAvailable.
             if (!DeviceHelper.HasLocalStorage())
                 return SaveResult.Success;
 
@@ -45,11 +45,11 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
         public static LoadResult LoadCarSnapshot(ref byte[] carSnapshotData, string filename)
         {
             if (!DeviceHelper.HasLocalStorage())
-                return LoadResult.Unavailable;
+                return LoadResult.NotAvailable;
 
             var path = GenerateCarSnapshotPath(filename);
 
-            return TrueSingleton<SavegameWriter>.Instance.Load(out carSnapshotData, path);
+            return TrueSingleton<SavegameWriter>.Instance.Load(ref carSnapshotData, path);
         }
 
         public static void DeleteSnapshot(string filename)
@@ -73,7 +73,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
         public static SaveResult SaveVehicleSnapshotIndex(byte[] snapshotIndexData)
         {
             if (!DeviceHelper.HasLocalStorage())
-                return SaveResult.PlatformError;
+                return SaveResult.NotAvailable;
 
             if (TrueSingleton<SavegameWriter>.Instance.GetAuthorizeSave())
             {
@@ -82,15 +82,15 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
                 return result;
             }
 
-            return SaveResult.PlatformError;
+            return SaveResult.SaveNotAuthorized;
         }
 
         public static LoadResult LoadVehicleSnapshotIndex(ref byte[] snapshotIndexData)
         {
             if (!DeviceHelper.HasLocalStorage())
-                return LoadResult.Unavailable;
+                return LoadResult.NotAvailable;
 
-            return TrueSingleton<SavegameWriter>.Instance.Load(out snapshotIndexData, VehicleSnapshotManager.SnapshotIndexPath);
+            return TrueSingleton<SavegameWriter>.Instance.Load(ref snapshotIndexData, VehicleSnapshotManager.SnapshotIndexPath);
         }
 
         public static bool DoesSnapshotExist(string filename)
