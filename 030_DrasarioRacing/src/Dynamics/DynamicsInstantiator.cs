@@ -76,7 +76,7 @@ namespace Drasario.Racing.DynamicsContext
                 yield return null;
             }
             _physicsCatalog = DatabaseManager.Instance.GetCatalog<VehiclePhysicsCatalog>();
-            VehiclePhysicsDescription description = _physicsCatalog.Data.GetDescription(_physicsDescriptionId);
+            VehiclePhysicsDescription description = _physicsCatalog.Data.GetDescription((UniqueId)_physicsDescriptionId);
 
             TryCreateRequiredComponents();
 
@@ -87,7 +87,7 @@ namespace Drasario.Racing.DynamicsContext
             _dynamics.InstantiateComponents(
                 true,
                 dynamicsData, 
-                dynamicsMode.BuildContextsDataDescription(_physicsDescriptionId), 
+                dynamicsMode.BuildContextsDataDescription((UniqueId)_physicsDescriptionId), 
                 _inputController,
                 _vehicleDynamicsProfile.UseSimplifiedCollider, 
                 _vehicleDynamicsProfile.HasCollision, 

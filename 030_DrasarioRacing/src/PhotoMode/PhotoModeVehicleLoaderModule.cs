@@ -264,14 +264,16 @@ namespace Drasario.Racing.PhotoMode
                 true,
                 null,
                 null,
-                InverseMassScale: 1.0f));
+                collisionMassScale: 1.0f));
 
             IVehicleActorBuildParameters buildParameters = new VehicleActorBuildParameters(
                     _vehiclePrefab.gameObject,
                     vehicleSaveData,
                     "PhotoModeActor",
                     _spawnTransform,
-                    dynamicsInitializationParameters);
+                    dynamicsInitializationParameters,
+                    IVehicleActorNetworkModule.NetworkInitializationParameters.INVALID,
+                    null);
 
             return _factory.CreateBuildRequest<VehicleActorBuildRequest>(buildParameters, null);
         }
@@ -339,17 +341,17 @@ namespace Drasario.Racing.PhotoMode
         /// </summary>
         async public Task SwitchVehiclePart(VehiclePart part)
         {
-            await _partsModule.SwitchPartsAsync(new List<VehiclePart>() { part });
+            await _partsModule.SwitchPartsAsync(new List<VehiclePart>() { part }, true);
         }
 
         async public Task SwitchVehicleParts(List<VehiclePart> parts)
         {
-            await _partsModule.SwitchPartsAsync(parts);
+            await _partsModule.SwitchPartsAsync(parts, true);
         }
 
         private void SwitchVehiclePaint(VehiclePaintPalette paint)
         {
-            _customizationModule.SwitchPaint(paint);
+            _customizationModule.SwitchPaint(paint, true);
         }
 
         /// <summary>
@@ -362,7 +364,7 @@ namespace Drasario.Racing.PhotoMode
             {
                 if (paint != null)
                 {
-                    _customizationModule.SwitchPaint(paint);
+                    _customizationModule.SwitchPaint(paint, true);
                 }
             }
         }
@@ -509,7 +511,7 @@ namespace Drasario.Racing.PhotoMode
         private void OnPaintPicked(VehiclePaintPalette paint)
         {
             // Throws if no car has been built yet, since _customizationModule is still null.
-            _customizationModule.SwitchPaint(paint);
+            _customizationModule.SwitchPaint(paint, true);
         }
         #endregion
     }

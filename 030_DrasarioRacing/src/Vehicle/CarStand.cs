@@ -135,8 +135,7 @@ namespace Drasario.Racing.Vehicle
                 false,
                 false,
                 true,
-                false,
-                dynamicsPoweredEnabled: true);
+                false);
 
             return CreateBuildRequest(vehicleSaveData, dynamicsProfile);
         }
@@ -149,7 +148,10 @@ namespace Drasario.Racing.Vehicle
                 _spawnPoint.position,
                 _spawnPoint.rotation.eulerAngles,
                 false,
-                _spawnPoint);
+                _spawnPoint,
+                new VehicleActorDynamicsModule.DynamicsInitializationParameters(vehicleDynamicsProfile),
+                IVehicleActorNetworkModule.NetworkInitializationParameters.INVALID,
+                null);
 
             return MainFactory.CreateBuildRequest<VehicleActorBuildRequest>(buildParameters);
         }

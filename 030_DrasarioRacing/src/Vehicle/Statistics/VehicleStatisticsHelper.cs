@@ -15,7 +15,7 @@ namespace Drasario.Racing.Vehicle.Statistics
 		public static async Task<VehicleStatisticsData> ComputeStatisticsAsync(VehiclePhysicsDescription vehiclePhysicsDescription, float dynamicsLevel)
 		{
 			var dynamicsData = vehiclePhysicsDescription
-				.GetDynamicsDataDynamicsMode()
+				.GetDynamicsDataDynamicsMode(VehiclePhysicsDescription.DynamicsMode.Normal)
 				.DynamicsData;
 
 			DynamicSettings settings = new DynamicSettings(dynamicsLevel);
@@ -24,7 +24,7 @@ namespace Drasario.Racing.Vehicle.Statistics
 
 		public static async Task<VehicleStatisticsData> ComputeStatisticsAsync(VehiclePhysicsDescription vehiclePhysicsDescription, DynamicSettings settings)
 		{
-			var data = vehiclePhysicsDescription.GetDynamicsDataDynamicsMode();
+			var data = vehiclePhysicsDescription.GetDynamicsDataDynamicsMode(VehiclePhysicsDescription.DynamicsMode.Normal);
 			return await ComputeStatisticsAsync(data.DynamicsData, settings);
 		}
 
@@ -33,7 +33,7 @@ namespace Drasario.Racing.Vehicle.Statistics
 			TelemetryConfigurationSingleton config = SingletonScriptableObject<TelemetryConfigurationSingleton>.Instance;
 			// Curve radii and the burn-start flag come from the shared telemetry configuration, so
 			// every request uses the same test track shape.
-			Task<TelemetryGenerationComponent> telemetryRequestTask = TelemetryGenerationJob.AddRequest(dynamicsData, settings, config.SharpCurveRadius, config.MediumCurveRadius, config.WideCurveRadius, config.StartWithBurn);
+			Task<TelemetryGenerationComponent> telemetryRequestTask = TelemetryGenerationJob.AddRequest(dynamicsData, settings, config.SharpCurveRadius, config.MediumCurveRadius, config.WideCurveRadius, config.StartWithBurn, 0f);
 
 			await telemetryRequestTask;
 

@@ -278,7 +278,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
                 if (filenameParts.Length > 0 
                 && int.TryParse(filenameParts[filenameParts.Length - 1], out int id))
                 {
-                    result = id;
+                    result = (UniqueId)id;
                 }
             }
             return result;
