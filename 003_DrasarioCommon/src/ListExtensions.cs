@@ -126,6 +126,16 @@ namespace Drasario.Common
             }
         }
 
+        /// <summary>
+        /// Takes the item at oldIndex out and puts it back at newIndex; the items between shift by one.
+        /// </summary>
+        public static void Move<T>( this List<T> list, int oldIndex, int newIndex )
+        {
+            T item = list[oldIndex];
+            list.RemoveAt( oldIndex );
+            list.Insert( newIndex, item );
+        }
+
         public static void Swap<T>( this IList<T> list, int first, int second )
         {
             T item = list[first];

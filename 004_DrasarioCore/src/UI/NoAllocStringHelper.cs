@@ -191,7 +191,7 @@ namespace Drasario.Core.UI
         /// The indices point at the first digit of each field. For "00:00.000" with no prefix they
         /// are 0, 3 and 6. TimeSpan.Minutes excludes hours, so the display wraps after 59:59.999.
         /// </summary>
-        public static unsafe void FormatTimeCounterMMSSUUU(ref string timeStr, TimeSpan time, int minutesIndex, int secondsIndex, int millithsIndex)
+        public static unsafe void FormatTimeCounterMMSSUUU(ref string timeStr, TimeSpan time, int minutesIndex = 0, int secondsIndex = 3, int millithsIndex = 6)
         {
             FormatDigits(time.Minutes, ref _buffer, digitCount: 2);
             fixed (char* raw = timeStr)

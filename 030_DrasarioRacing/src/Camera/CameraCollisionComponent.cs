@@ -41,7 +41,7 @@ namespace Drasario.Racing.Camera
             _collisionFilter = new CollisionFilter()
             {
                 BelongsTo = ~0u,
-                CollidesWith = Vehicle.VehicleDynamicsManager.Instance.VehicleRaycastCollideWith.Value,
+                CollidesWith = Drasario.Vehicle.VehicleDynamicsManager.Instance.VehicleRaycastCollideWith.Value,
                 GroupIndex = 0
             };
         }
@@ -78,7 +78,7 @@ namespace Drasario.Racing.Camera
 
             var physicsWorldSingleton = DOTS.DOTSSingletonHelper.GetOrCreateSingleton<PhysicsWorldSingleton>();
             // Only the closest hit is used. Fraction is measured along the ray, from 0 to 1.
-            if (physicsWorldSingleton.PhysicsWorld.CollisionWorld.CastRay(input, out RaycastHit raycastHit))
+            if (physicsWorldSingleton.PhysicsWorld.CollisionWorld.CastRay(input, out Unity.Physics.RaycastHit raycastHit))
             {
                 var fraction = raycastHit.Fraction;
 

@@ -90,7 +90,7 @@ namespace Drasario.Racing.Camera
         private AnimationCurve _speedInfluence = AnimationCurve.EaseInOut(0, 1, 200, 0);
 
         [SerializeField]
-        private Drasario.Vehicle.GearBoxRatio _previousGearBoxRatio = Drasario.Vehicle.GearBoxRatio.N;
+        private Drasario.Vehicle.GearBoxRatio _previousGearBoxRatio = Drasario.Vehicle.GearBoxRatio.Neutral;
 
         private Vector3 _deltaPosition = Vector3.zero;
         private Vector3 _deltaRotation = Vector3.zero;

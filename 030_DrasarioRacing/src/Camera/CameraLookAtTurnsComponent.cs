@@ -61,7 +61,7 @@ namespace Drasario.Racing.Camera
             var steering = Actor.DynamicsModule.Dynamics.SteeringControl.Position;
 
             // The "as" cast yields null when the input controller is of another type.
-            var inputController = Actor.VehicleInputControllerActorModule.InputController as Vehicle.VehicleInputController;
+            var inputController = Actor.VehicleInputControllerActorModule.InputController as Drasario.Vehicle.VehicleInputController;
             _steeringPosition = inputController.Steering.Position;
 
             // Maps steering from -1..1 to 0..1; -1 gives 0 (full left), 0 gives 0.5 (centre, angle

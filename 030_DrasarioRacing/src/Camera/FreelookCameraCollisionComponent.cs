@@ -79,7 +79,7 @@ namespace Drasario.Racing.Camera
             // Triggers are included, so trigger volumes can react as well. The hit order from
             // RaycastNonAlloc is not sorted by distance, which means a slot can switch objects
             // between frames.
-            int hitCount = Physics.RaycastNonAlloc(new Ray(origin, direction.normalized), _raycastsArray, direction.magnitude, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide);
+            int hitCount = UnityEngine.Physics.RaycastNonAlloc(new Ray(origin, direction.normalized), _raycastsArray, direction.magnitude, UnityEngine.Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide);
             for (int i = 0; i < hitCount; ++i)
             {
                 if (_activeHandlers[i] != null)

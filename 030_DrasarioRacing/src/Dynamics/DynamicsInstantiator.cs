@@ -1,3 +1,4 @@
+using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Vehicle.Profile;

@@ -219,7 +219,7 @@ namespace Drasario.Racing.RacingLine
         {
             // Options from RaceFxManager take precedence, with game settings as the fallback. The
             // field stays null if neither provides them.
-            _racingLineDrawOptions = VehicleActor.RaceFxManager.GetRacingLineDrawOptions();
+            _racingLineDrawOptions = Actor.VehicleActor.RaceFxManager.GetRacingLineDrawOptions();
 
             if (_racingLineDrawOptions != null)
             {
@@ -237,7 +237,7 @@ namespace Drasario.Racing.RacingLine
 
         private void OnRacingLineAnalysisEvent(RacingLineAnalysisEventType eventType)
         {
-            if (eventType != RacingLineAnalysisEventType.RacingLineLoaded)
+            if (eventType != RacingLineAnalysisEventType.ComponentsCreated)
             {
                 return;
             }

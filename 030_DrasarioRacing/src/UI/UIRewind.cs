@@ -228,7 +228,7 @@ namespace Drasario.Racing.UI
         protected override void OnEnable()
         {
             base.OnEnable();
-            gameObject.EnableChildren(_defaultBehaviourOnEnable == MenuEnableBehaviour.EnableChildren);
+            gameObject.EnableChildren(_defaultBehaviourOnEnable == MenuEnableBehaviour.Show);
 
             _slider.onValueChanged.AddListener(OnSliderValueChanged);
 

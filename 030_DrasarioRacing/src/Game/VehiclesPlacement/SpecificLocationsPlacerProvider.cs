@@ -13,7 +13,7 @@ namespace Drasario.Racing.Game.VehiclesPlacement
     [Serializable, UseVisualElements]
     public sealed class SpecificLocationsPlacerProvider : IRaceVehiclesPlacerProvider
     {
-        [DtdSerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.AllOpenAndNotReorderable)]
+        [DtdSerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.FoldoutsOnItems)]
         List<SpecificLocation> _raceStartLocations = new List<SpecificLocation>();
 
         #region Methods

@@ -169,7 +169,7 @@ namespace Drasario.Racing.Vehicle.Save
 		public byte[] LightSerialize()
 		{
 			using (MemoryStream stream = new MemoryStream())
-			using (BinaryWriter writer = new BinaryWriter(stream))
+			using (var writer = new System.IO.BinaryWriter(stream))
 			{
 				writer.Write((int) _uniqueID);
 				writer.Write((int) _modelDescUniqueID);

@@ -259,7 +259,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot.Helpers
 				IDrasarioLogger.LogError<RacingTags.SnapshotTags.TakingSnapshot>(GetType().Name, "No Creator was found");
 				return null;
 			}
-			VehicleActorBuildRequest request = _creator.PrepareBuildRequest<VehicleActorBuildRequest>(buildParameters);
+			VehicleActorBuildRequest request = _creator.PrepareBuildRequest<VehicleActorBuildRequest>(buildParameters, false);
 			return _creator.CreateActorAsyncOperation(request.Id);
 		}
 
@@ -272,7 +272,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot.Helpers
 				IDrasarioLogger.LogError<RacingTags.SnapshotTags.TakingSnapshot>(GetType().Name, "The async operation is not of the right type");
 				return null;
 			}
-			if (!vehicleActorCreationAsyncOperation.IsSuccessFull)
+			if (vehicleActorCreationAsyncOperation.IsAborted || vehicleActorCreationAsyncOperation.Error != null)
 			{
 				IDrasarioLogger.LogError<RacingTags.SnapshotTags.TakingSnapshot>(GetType().Name, "The actor creation async operation has failed");
 			}
