@@ -39,6 +39,7 @@ namespace Drasario.Core.Platforms
         VisionOS = 1 << 26,
         PS5 = 1 << 27,
         GameCoreXboxSeries = 1 << 28,
-        Switch2 = 1 << 29
+        Switch2 = 1 << 29,
+        All = (1 << 30) - 1
     }
 }

@@ -89,7 +89,7 @@ namespace Drasario.Racing.Catalogs
         /// </summary>
         public RaceMarkerData Clone()
         {
-            return this.DtdDeepCopy();
+            return ObjectCopier.DtdDeepCopy(this);
         }
     }
 }

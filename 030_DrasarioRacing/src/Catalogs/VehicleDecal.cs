@@ -126,7 +126,7 @@ namespace Drasario.Racing.Catalogs
 
         public void OnPostDeserialize()
         {
-            // Orders the entries by level through an extension defined elsewhere on the
+            // Orders the entries by level through the Drasario.Common extension on the
             // dictionary.
             this.Sort(CompareDecalByLevel);
         }

@@ -14,7 +14,7 @@ namespace Drasario.Racing.Catalogs
 		[DtdSerializeField] UniqueId _uniqueId = UniqueId.NeedsRegistration;
 		[DtdSerializeField] LocalizedString _name = new LocalizedString();
 		[DtdSerializeField] string _editorName = string.Empty;
-		[DtdSerializeField] AddressableReference _nationalityIconRef = null;
+		[DtdSerializeField] AddressableReference _nationalityIconRef = default;
 		
 		public UniqueId UniqueId => _uniqueId;
 		public LocalizedString Name => _name;

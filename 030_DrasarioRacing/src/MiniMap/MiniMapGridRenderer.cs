@@ -23,7 +23,7 @@ namespace Drasario.Racing.MiniMap
         public override void Initialize(MiniMapRenderer miniMap)
         {
             _actorTransform = miniMap.DisplayedActor.transform;
-            _mesh = GraphicsHelper.BuildQuadMesh();
+            _mesh = GraphicsHelper.BuildQuadMesh(1);
         }
 
         public override void Release()

@@ -61,7 +61,7 @@ namespace Drasario.Racing.MiniMap
 
             this._matrices = new Matrix4x4[MaxInstancesPerDraw];
 
-            _mesh = GraphicsHelper.BuildQuadMesh();
+            _mesh = GraphicsHelper.BuildQuadMesh(1);
             this._isInitialized = true;
         }
 

@@ -128,7 +128,7 @@ using UnityEngine.Rendering;
 
 		private Mesh GenerateMesh(List<IRaceMarker> markers)
 		{
-			RoadGraph.RoadGraph track = ((TrackGraph)Track.Current).RoadGraph;
+			RoadGraph track = ((TrackGraph)Track.Current).RoadGraph;
 			int markerCount = markers.Count;
 
 			Mesh mesh = new Mesh

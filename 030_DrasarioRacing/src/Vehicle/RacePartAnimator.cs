@@ -198,7 +198,7 @@ namespace Vehicle
                     break;
                 case RaceModeTrigger.Countdown:
                     break;
-                case RaceModeTrigger.Neutral:
+                case RaceModeTrigger.WarmUp:
                     RaceModeEnabled = true;
                     break;
             }
