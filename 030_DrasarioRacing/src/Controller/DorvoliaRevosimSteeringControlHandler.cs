@@ -1,3 +1,4 @@
+using Drasario.Game.Actor;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Unity.Mathematics;
@@ -13,7 +14,6 @@ using Drasario.Common;
 using Drasario.Game.Actor.Controller;
 using Drasario.Racing.Game;
 using Drasario.DOTS;
-using Drasario.DOTS.Physics.VehicleDomain;
 using ValueType = Drasario.Core.Physics.Racing.Inputs.ValueType;
 
 namespace Drasario.Racing.Controller

@@ -1,9 +1,9 @@
+using Drasario.Common;
 using System;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Racer;
 using Drasario.Racing.Race.UI;
 using Drasario.RacingLine.DOTS;
-using Drasario.RacingLine.View;
 using Unity.Entities;
 using UnityEngine;
 
@@ -219,7 +219,7 @@ namespace Drasario.Racing.RacingLine
         {
             // Options from RaceFxManager take precedence, with game settings as the fallback. The
             // field stays null if neither provides them.
-            _racingLineDrawOptions = VehicleActor.RaceFxManager.GetRacingLineDrawOptions();
+            _racingLineDrawOptions = Actor.VehicleActor.RaceFxManager.GetRacingLineDrawOptions();
 
             if (_racingLineDrawOptions != null)
             {
@@ -237,7 +237,7 @@ namespace Drasario.Racing.RacingLine
 
         private void OnRacingLineAnalysisEvent(RacingLineAnalysisEventType eventType)
         {
-            if (eventType != RacingLineAnalysisEventType.RacingLineLoaded)
+            if (eventType != RacingLineAnalysisEventType.ComponentsCreated)
             {
                 return;
             }
@@ -255,9 +255,9 @@ namespace Drasario.Racing.RacingLine
 
             if (dynamics != null)
             {
-                var dynamicsWorld = Vehicle.Dynamics.GetDynamicsWorld(dynamics);
+                var dynamicsWorld = Drasario.Vehicle.Dynamics.GetDynamicsWorld(dynamics);
                 dynamicsWorld.GetExistingSystemManaged<RacingLineAnalysisEventsSystem>()
-                    .RegisterToRacingLineAnalysisEvents(Vehicle.Dynamics.GetRacingLineAnalysisEntity(dynamics),
+                    .RegisterToRacingLineAnalysisEvents(Drasario.Vehicle.Dynamics.GetRacingLineAnalysisEntity(dynamics),
                         OnRacingLineAnalysisEvent);
             }
         }
@@ -273,11 +273,11 @@ namespace Drasario.Racing.RacingLine
 
             if (dynamics != null)
             {
-                var dynamicsWorld = Vehicle.Dynamics.GetDynamicsWorld(dynamics);
+                var dynamicsWorld = Drasario.Vehicle.Dynamics.GetDynamicsWorld(dynamics);
                 if (dynamicsWorld != null)
                 {
                     dynamicsWorld.GetExistingSystemManaged<RacingLineAnalysisEventsSystem>()
-                        .UnregisterToRacingLineAnalysisEvents(Vehicle.Dynamics.GetRacingLineAnalysisEntity(dynamics),
+                        .UnregisterToRacingLineAnalysisEvents(Drasario.Vehicle.Dynamics.GetRacingLineAnalysisEntity(dynamics),
                             OnRacingLineAnalysisEvent);
                 }
             }
