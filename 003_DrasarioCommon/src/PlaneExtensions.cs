@@ -77,7 +77,7 @@ namespace Drasario.Common
 		/// <returns>The average plane.</returns>
 		/// <param name="firstPlane">First plane.</param>
 		/// <param name="secondPlane">Second plane.</param>
-		public static Plane ComputeAveragePlane(Plane firstPlane, Plane secondPlane)
+		public static Plane ComputeAveragePlane(this Plane firstPlane, Plane secondPlane)
 		{
 			Vector3 avgNormal = (firstPlane.normal + secondPlane.normal).normalized;
 			float avgDistance = 0.5f * (firstPlane.distance + secondPlane.distance);

@@ -153,7 +153,7 @@ namespace Drasario.DOTS
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static quaternion Rotate(quaternion rotation, float3 angularVelocity, float deltaTime)
+        public static quaternion Rotate(this quaternion rotation, float3 angularVelocity, float deltaTime)
         {
             float angularVelocityLength = math.length(angularVelocity);
             // Below epsilon the rotation axis cannot be normalized, so the rotation is returned
@@ -268,7 +268,7 @@ namespace Drasario.DOTS
         /// Projects a vector onto a plane defined by its normal. Non normalized.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static float3 ProjectOnPlane(float3 vector, float3 planeNormal)
+        public static float3 ProjectOnPlane(this float3 vector, float3 planeNormal)
         {
             float sqrMag = math.dot(planeNormal, planeNormal); 
             // A normal that is near zero defines no plane, so the vector is returned unprojected.

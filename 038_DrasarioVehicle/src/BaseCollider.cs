@@ -6,6 +6,7 @@ using UnityEngine.Assertions;
 using Unity.Physics;
 using Unity.Entities;
 using Unity.Mathematics;
+using Plane = UnityEngine.Plane;
 
 namespace Drasario.Vehicle
 {

@@ -555,6 +555,16 @@ namespace Drasario.Vehicle
             return _fourWheelElementTransform.GetWheelTransform(wheelId);
         }
 
+        /// <summary>
+        /// Points at the axle inside this object's native car state, like GetNativeWheelPtr.
+        /// </summary>
+        private unsafe NativeAxle* GetAxle(FourWheelAxle axle)
+        {
+            return axle == FourWheelAxle.Front
+                ? (NativeAxle*)Unity.Collections.LowLevel.Unsafe.UnsafeUtility.AddressOf(ref _nativeCarDynamics.NativeFrontAxle)
+                : (NativeAxle*)Unity.Collections.LowLevel.Unsafe.UnsafeUtility.AddressOf(ref _nativeCarDynamics.NativeRearAxle);
+        }
+
         /// <inheritdoc />
         public override unsafe NativeWheel GetNativeWheel(int id)
         {

@@ -1,4 +1,5 @@
 using Drasario.Common;
+using Drasario.DOTS;
 using Drasario.Serialization;
 using System.Runtime.CompilerServices;
 using Unity.Mathematics;

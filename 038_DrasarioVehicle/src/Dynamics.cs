@@ -13,6 +13,7 @@ using Unity.Physics.GraphicsIntegration;
 using Unity.Transforms;
 using UnityEngine;
 using CollisionEvent = Drasario.Physics.Dynamics.CollisionEventArgs;
+using Plane = UnityEngine.Plane;
 
 namespace Drasario.Vehicle
 {
@@ -890,7 +891,7 @@ namespace Drasario.Vehicle
             Position = _transform.position;
             Rotation = _transform.rotation;
 
-            _gearBoxRatios = new GearBoxRatios(_dynamicsData.GearBoxData);
+            _gearBoxRatios = new GearBoxRatios(_dynamicsData.GearBoxData, _dynamicSettings.GearBoxRatioLevel);
 
             InitializeColliders(_dynamicsData, transform, isColliderSimplified, collideWithVehicle,
                                 VehicleDynamicsManager.Instance.VehicleCollidesWithWall,

@@ -69,7 +69,7 @@ namespace Drasario.Vehicle
             
             // Projects the received motion forward by the frames elapsed since it arrived plus the
             // latency, then measures how far the local position is from that point.
-            float distanceError = math.length(_nativeDynamics.Position - (float3)_liteMotionReceived.ExtrapolatePosition(_nbFrameSinceMsgReceived * _deltaTime + _latencyBetweenTwoPlayers));
+            float distanceError = math.length(_nativeDynamics.Position - (float3)_liteMotionReceived.ExtrapolatePosition(_nbFrameSinceMsgReceived * _deltaTime + _latencyBetweenTwoPlayers, default));
             
             String strDistance = "DistanceError : " + distanceError.ToString("F2");
             

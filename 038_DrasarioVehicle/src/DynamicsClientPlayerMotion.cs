@@ -68,7 +68,7 @@ namespace Drasario.Vehicle
             // Must stay in the same order as Deserialize. Angular acceleration is left out of the
             // wire format.
             _liteMotion.Serialize(writer);
-            _linearAcceleration.Serialize(writer);
+            ((Vector3)_linearAcceleration).Serialize(writer);
             _mechanismsClientPlayerMotion.Serialize(writer);
             _inputControlClientPlayerMotion.Serialize(writer);
         }
@@ -76,7 +76,9 @@ namespace Drasario.Vehicle
         internal void Deserialize(SerializationReader reader)
         {
             _liteMotion.Deserialize(reader);
-            _linearAcceleration.Deserialize(reader);
+            Vector3 linearAcceleration = default;
+            linearAcceleration.Deserialize(reader);
+            _linearAcceleration = linearAcceleration;
             _mechanismsClientPlayerMotion.Deserialize(reader);
             _inputControlClientPlayerMotion.Deserialize(reader);
         }

@@ -79,7 +79,7 @@ namespace Drasario.Vehicle
             Guid deserializedGuid = new Guid(guidString);
             // The blob is looked up again from the singleton using the Guid, so only the Guid is
             // stored; this runs on both write and read.
-            SingletonScriptableObject<PhysicsMaterialExtraInfosSingleton>.Instance.TryGetPhysicsMaterialExtraInfosBlob(deserializedGuid, ref _physicsMaterialExtraInfosBlob);
+            SingletonScriptableObject<PhysicsMaterialExtraInfosSingleton>.Instance.TryGetPhysicsMaterialExtraInfosBlob(deserializedGuid, out _physicsMaterialExtraInfosBlob);
         }
     }
 }

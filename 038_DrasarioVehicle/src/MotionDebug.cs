@@ -250,10 +250,10 @@ namespace Drasario.Vehicle
                 if (angVelocityMagnitude > Common.Constants.Epsilon)
                 {
                     float angleRad = angVelocityMagnitude * _timeStep;
-                    Vector3 axis = angVelocity / angVelocityMagnitude;
+                    Vector3 stepAxis = angVelocity / angVelocityMagnitude;
                     // Angular velocity is in rad/s, while AngleAxis expects degrees.
                     // Left-multiplying applies the rotation about a world-space axis.
-                    wsRotation = Quaternion.AngleAxis(angleRad * Common.Constants.RadToDeg, axis)*wsRotation;
+                    wsRotation = Quaternion.AngleAxis(angleRad * Common.Constants.RadToDeg, stepAxis)*wsRotation;
                 }
                 angVelocity += angVelocityStep;
                 _rotations[i] = wsRotation;

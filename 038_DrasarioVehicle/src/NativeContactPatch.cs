@@ -943,7 +943,7 @@ namespace Drasario.Vehicle
 
             // Apply impulse
             float3 impulse = contactInfos.ContactLongitudinal * frictionState.CombinedLongitudinalFrictionImpulse;
-            nativeDynamics.AddImpulseAtAnchor(impulse, localAnchor, out float3 angularImpulse);
+            nativeDynamics.AddImpulseAtAnchor(impulse, localAnchor, out float3 angularImpulse, -1.0f, -1.0f);
 
             return true;
         }

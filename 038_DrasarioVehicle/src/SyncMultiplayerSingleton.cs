@@ -234,10 +234,9 @@ namespace Drasario.Vehicle
         ISyncMultiplayerWrapper _wrapper = null;
 
         /// <summary>
-        /// Created as a server message so that received buffers are read with the server-side
-        /// layout.
+        /// Its type and id are read from each received buffer.
         /// </summary>
-        ClientMessage _messageReader = new ClientMessage(GameMessageType.None, isServerMessage: true);
+        ClientMessage _messageReader = new ClientMessage(0);
         #endregion
     }
 }

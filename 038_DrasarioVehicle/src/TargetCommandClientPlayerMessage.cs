@@ -28,7 +28,7 @@ namespace Drasario.Vehicle
 
 		short _vehicleStatus = -1;
 
-		public TargetCommandClientPlayerMessage(byte id, Dynamics dynamics) : base((byte)ClientPlayerMessageType.TargetCommand, id, isReliable: false, dataBufferSize: DataBufferSize)
+		public TargetCommandClientPlayerMessage(byte id, Dynamics dynamics) : base((byte)NetworkClientPlayerMessageType.TargetCommand, id, isReliable: false, dataBufferSize: DataBufferSize)
 		{
 			_dynamics = dynamics;
 		}

@@ -307,7 +307,7 @@ namespace Drasario.Vehicle.DOTS
                     for (int itemCount = NativeStreamEventReader.BeginForEachIndex(foreachIndex), itemIt = 0; itemIt < itemCount; ++itemIt)
                     {
                         var eventArgs = NativeStreamEventReader.Read<T>();
-                        NativeList.Add(ref eventArgs);
+                        NativeList.Add(in eventArgs);
                     }
                 }
 

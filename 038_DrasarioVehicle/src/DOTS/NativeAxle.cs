@@ -460,6 +460,16 @@ namespace Drasario.Vehicle.DOTS
             _rightWheel.Reset();
         }
 
+        /// <summary>
+        /// Points at the wheel of that side inside this axle.
+        /// </summary>
+        internal unsafe NativeWheel* GetWheel(AxleSide axleSide)
+        {
+            return axleSide == AxleSide.Left
+                ? (NativeWheel*)UnsafeUtility.AddressOf(ref _leftWheel)
+                : (NativeWheel*)UnsafeUtility.AddressOf(ref _rightWheel);
+        }
+
         internal Plane ComputeAverageGround()
         {
             return _leftWheel.Ground.ComputeAveragePlane(_rightWheel.Ground);

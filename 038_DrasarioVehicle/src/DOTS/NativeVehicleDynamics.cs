@@ -103,6 +103,8 @@ namespace Drasario.Vehicle.DOTS
         /// [40;1]
         /// Lateral behavior ratio. Neutral = 1. Push = 0. Snatched = 40.0f; 
         /// </summary>
+        public float ExtraDampingCoefficient;
+        public float ExtraAccelerationCoefficient;
         public float WallDampingRatio;
         /// <summary>
         /// [0.0f;(MaxImpactAngle - MinImpactAngle)/2.0f.
@@ -674,7 +676,7 @@ namespace Drasario.Vehicle.DOTS
             _currentAntiRollCoefficient = _defaultAntiRollCoefficient;
 
             // The data is in km/h and the stored cap is in m/s.
-            _maxVelocity = dynamicsData.ComputeMaxVelocityInKmph() * Constants.KmphToMps;
+            _maxVelocity = dynamicsData.ComputeMaxVelocityInKmph(dynamicsSettings.Level) * Constants.KmphToMps;
 
             _maxPenaltyCoefficient = dynamicsData.MaxPenaltyCoefficient;
 
@@ -788,7 +790,7 @@ namespace Drasario.Vehicle.DOTS
             }
 			// The info update reads this struct after the pose is refreshed, so it sees the new
 			// frame's transform.
-			dynamicsInfos.Update(deltaTime, in this);
+			dynamicsInfos.Update(deltaTime, this);
         }
         #endregion
 
@@ -987,7 +989,8 @@ namespace Drasario.Vehicle.DOTS
         /// </summary>
         public float GetImpulseToVelocityCoefficient(float3 impulseAnchor, float3 impulseVector, float3 velocityOffsetAnchor, float3 velocityOffsetVector)
         {
-            GetVelocityOffset(impulseAnchor, impulseVector, velocityOffsetAnchor, out float3 velocityOffsetVectorIn, out float3 velocityOffsetAngularVectorOut);
+            float3 velocityOffsetVectorIn = default, velocityOffsetAngularVectorOut = default;
+            GetVelocityOffset(impulseAnchor, impulseVector, velocityOffsetAnchor, ref velocityOffsetVectorIn, ref velocityOffsetAngularVectorOut);
             return math.dot(velocityOffsetVectorIn, velocityOffsetVector);
         }
 

@@ -6,6 +6,7 @@ using Drasario.Physics.DOTS;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
+using static Drasario.Common.NumericalExtensions;
 using static Drasario.Common.Constants;
 using static Unity.Mathematics.math;
 using quaternion = Unity.Mathematics.quaternion;

@@ -66,7 +66,7 @@ namespace Drasario.Vehicle.DOTS
             // so it must be set up first.
             nativeDynamics.Init(carDynamicsData, dynamicSettings, new Unity.Entities.Entity(), float4x4.identity);
             nativeDynamicsInfos.Init(nativeDynamics);
-            nativeCarDynamics.Init(ref nativeDynamics, carDynamicsData, DynamicsSimulationMode.Normal, ControlMode.Input, gearBoxRatios, dynamicSettings, differentialRatios);
+            nativeCarDynamics.Init(ref nativeDynamics, carDynamicsData, DynamicsSimulationMode.Normal, ControlMode.Input, gearBoxRatios, dynamicSettings, differentialRatios, null);
 
             // One slot per target speed plus one more. The job reads that last slot as the
             // top-speed state.
