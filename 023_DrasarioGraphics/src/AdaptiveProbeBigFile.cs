@@ -246,12 +246,12 @@ namespace Drasario.Graphics
                     var fileHandle = bigFileProbeData.GetFileHandle();
                     // The file handle belongs to the data entry and is kept open across calls; it
                     // is only reopened once it has been closed.
-                    if (AsyncFileHandle.IsClosed(ref fileHandle.asyncHandle))
+                    if (AsyncFileHandle.IsClosed(in fileHandle.asyncHandle))
                     {
                         fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath, DrasarioAsyncReadManager.ThreadIndex.Background);
                     }
 
-                    if (!AsyncFileHandle.HasFailed(ref fileHandle.asyncHandle))
+                    if (!AsyncFileHandle.HasFailed(in fileHandle.asyncHandle))
                     {
                         scaleOffset.scale = math.rcp(bigFileProbeData.description.scale);
                         scaleOffset.offset = bigFileProbeData.description.offset;

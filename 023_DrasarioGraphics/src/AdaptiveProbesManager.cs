@@ -128,8 +128,8 @@ namespace Drasario.Graphics
 
             // Both keywords are always written, so disabling the feature or changing bands clears
             // whichever variant was set for the previous camera.
-            cmdBuffer.SetKeyword(ref Keywords.AdaptiveProbeVolumesSHL1, enableAPV && _settings.AdaptiveProbeVolumes.sphericalHarmonicsBands == ProbeVolumeSHBands.SphericalHarmonicsL1);
-            cmdBuffer.SetKeyword(ref Keywords.AdaptiveProbeVolumesSHL2, enableAPV && _settings.AdaptiveProbeVolumes.sphericalHarmonicsBands == ProbeVolumeSHBands.SphericalHarmonicsL2);
+            cmdBuffer.SetKeyword(Keywords.AdaptiveProbeVolumesSHL1, enableAPV && _settings.AdaptiveProbeVolumes.sphericalHarmonicsBands == ProbeVolumeSHBands.SphericalHarmonicsL1);
+            cmdBuffer.SetKeyword(Keywords.AdaptiveProbeVolumesSHL2, enableAPV && _settings.AdaptiveProbeVolumes.sphericalHarmonicsBands == ProbeVolumeSHBands.SphericalHarmonicsL2);
             
             if(enableAPV)
             {

@@ -6,11 +6,6 @@ using UnityEngine.Rendering;
 
 namespace Drasario.Graphics
 {
-    public interface IGraphicsObject<T> : IBufferElementData<T> where T : struct
-    {
-        T Default { get; }
-    }
-
     public static class GraphicsObjectHandle
     {
         /// <summary>

@@ -55,8 +55,8 @@ namespace Drasario.Graphics
             Shader.SetGlobalTexture(Uniforms.Texture, Texture2D.whiteTexture);
             Shader.SetGlobalInteger(Uniforms.TypeProp, 0);
 
-            Shader.SetKeyword(ref Keywords.Enabled, false);
-            Shader.SetKeyword(ref Keywords.MultiEnabled, false);
+            Shader.SetKeyword(Keywords.Enabled, false);
+            Shader.SetKeyword(Keywords.MultiEnabled, false);
         }
 
         static void Apply()
@@ -83,8 +83,8 @@ namespace Drasario.Graphics
 
             Shader.SetGlobalMatrix(Uniforms.TransformationMatrix, _transformation);
 
-            Shader.SetKeyword(ref Keywords.Enabled, _regionCount <= 1);
-            Shader.SetKeyword(ref Keywords.MultiEnabled, _regionCount > 1);
+            Shader.SetKeyword(Keywords.Enabled, _regionCount <= 1);
+            Shader.SetKeyword(Keywords.MultiEnabled, _regionCount > 1);
             Shader.SetGlobalInteger(Uniforms.TypeProp, _regionCount > 1 ? 2 : 1);
 
             // Choosen using this method to avoid bias form cascaded shadow map that use max spheres method

@@ -61,8 +61,8 @@ namespace Drasario.Graphics
         {
             bigFile.textureHashesToIndices = null;
             if (bigFile._fileHandle != null
-                && !AsyncFileHandle.HasFailed(ref bigFile._fileHandle.asyncHandle)
-                && !AsyncFileHandle.IsClosed(ref bigFile._fileHandle.asyncHandle))
+                && !AsyncFileHandle.HasFailed(in bigFile._fileHandle.asyncHandle)
+                && !AsyncFileHandle.IsClosed(in bigFile._fileHandle.asyncHandle))
             {
                 AsyncFileHandle.ScheduleCloseFile(ref bigFile._fileHandle.asyncHandle);
             }

@@ -260,12 +260,12 @@ namespace Drasario.Graphics
             bool success                                    = false;
             if(GraphicsPoolAllocator<UploadElement>.HasSpace(in pool.elements))
             {
-                if(AsyncFileHandle.IsClosed(ref fileHandle))
+                if(AsyncFileHandle.IsClosed(in fileHandle))
                 {
                     AsyncFileHandle.ScheduleOpenFile(ref fileHandle, filePath, DrasarioAsyncReadManager.ThreadIndex.StreamingSystemTest);
                 }
 
-                if(!AsyncFileHandle.HasFailed(ref fileHandle))
+                if(!AsyncFileHandle.HasFailed(in fileHandle))
                 {
                     // Prepare upload.
                     var textureDesc                         = new NativeGraphics.TextureDescription
@@ -522,12 +522,12 @@ namespace Drasario.Graphics
                 {
                     // A closed file is scheduled to open here so it can be in flight before
                     // Execute submits the reads; a file that has failed is rejected.
-                    if(AsyncFileHandle.IsClosed(ref fileHandle))
+                    if(AsyncFileHandle.IsClosed(in fileHandle))
                     {
                         AsyncFileHandle.ScheduleOpenFile(ref fileHandle, filePath, DrasarioAsyncReadManager.ThreadIndex.StreamingSystemTest);
                     }
 
-                    if(!AsyncFileHandle.HasFailed(ref fileHandle))
+                    if(!AsyncFileHandle.HasFailed(in fileHandle))
                     {
                         // Registration only queues the element; reads start in Execute once a copy
                         // texture and an array slot are available.

@@ -1,7 +1,7 @@
 using System;
 using Drasario.Graphics.Streamline;
 using Drasario.Graphics.XESS;
-using Intel.XeSS;
+using static Intel.XeSS;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -363,12 +363,12 @@ namespace Drasario.Graphics.ClusterInstancing
             // Keywords are global, so every one is set on each call whether true or false; a
             // keyword left over from a previous component or camera would otherwise change which
             // shader variant the next dispatches use.
-            cmdBuffer.SetKeyword(ref Keywords.DrasarioUseLocalTransform, (component.flags & ClusterComponent.ClusterFlags.UseLocalTransform) > 0);
-            cmdBuffer.SetKeyword(ref Keywords.DrasarioUseHiZOcclusionCulling, occlusion.occlusionType == ClusterCullingResults.CameraOcclusionType.Depth);
-            cmdBuffer.SetKeyword(ref Keywords.DrasarioUseGPUInstanceCount, instanceParams.instanceCountType == InstanceCountType.GraphicsBuffer);
+            cmdBuffer.SetKeyword(Keywords.DrasarioUseLocalTransform, (component.flags & ClusterComponent.ClusterFlags.UseLocalTransform) > 0);
+            cmdBuffer.SetKeyword(Keywords.DrasarioUseHiZOcclusionCulling, occlusion.occlusionType == ClusterCullingResults.CameraOcclusionType.Depth);
+            cmdBuffer.SetKeyword(Keywords.DrasarioUseGPUInstanceCount, instanceParams.instanceCountType == InstanceCountType.GraphicsBuffer);
             // LOD streaming is enabled for every preloading mode except All, where nothing is
             // streamed and the state checks can be compiled out.
-            cmdBuffer.SetKeyword(ref Keywords.DrasarioUseLODStreaming, meshStreamer.preloadingMode != ClusterMeshStreamer.PreloadingMode.All);
+            cmdBuffer.SetKeyword(Keywords.DrasarioUseLODStreaming, meshStreamer.preloadingMode != ClusterMeshStreamer.PreloadingMode.All);
 
             // Update constant buffer
             var cbPtr = (ConstantBuffer*)NativeArrayUnsafeUtility.GetUnsafePtr(clusterPopulate.constantBufferData);

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Drasario.Graphics.AntiAliasing.FSR;
+using static Drasario.Graphics.AntiAliasing.FSR;
 using Drasario.Graphics.Streamline;
 
 namespace Drasario.Graphics.FSR

@@ -5,7 +5,7 @@ using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Drasario.Common;
-using Drasario.Graphics.AntiAliasing.Switch2DLSS;
+using static Drasario.Graphics.AntiAliasing.Switch2DLSS;
 using Drasario.Graphics.Streamline;
 namespace Drasario.Graphics.Switch2DLSS
 {

@@ -6,7 +6,7 @@ using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Drasario.Common;
-using Drasario.Graphics.AntiAliasing.XESS;
+using static Drasario.Graphics.AntiAliasing.XESS;
 using Drasario.Graphics.Streamline;
 using Intel;
 using static Intel.XeSS;

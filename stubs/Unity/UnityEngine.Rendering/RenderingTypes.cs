@@ -34,7 +34,7 @@ namespace UnityEngine.Rendering
     {
         BuiltinRenderTextureType m_Type;
         int m_NameID;
-        object m_Object;
+        int m_InstanceID; // the engine's identifier holds the texture's instance id, so it stays unmanaged
         int m_MipLevel;
         CubemapFace m_CubeFace;
         int m_DepthSlice;
@@ -45,7 +45,7 @@ namespace UnityEngine.Rendering
         public RenderTargetIdentifier(int nameID) { this = default; m_Type = BuiltinRenderTextureType.PropertyName; m_NameID = nameID; }
         public RenderTargetIdentifier(int nameID, int mipLevel = 0, CubemapFace cubeFace = CubemapFace.Unknown, int depthSlice = 0) { this = default; m_Type = BuiltinRenderTextureType.PropertyName; m_NameID = nameID; m_MipLevel = mipLevel; m_CubeFace = cubeFace; m_DepthSlice = depthSlice; }
         public RenderTargetIdentifier(RenderTargetIdentifier renderTargetIdentifier, int mipLevel, CubemapFace cubeFace = CubemapFace.Unknown, int depthSlice = 0) { this = renderTargetIdentifier; m_MipLevel = mipLevel; m_CubeFace = cubeFace; m_DepthSlice = depthSlice; }
-        public RenderTargetIdentifier(Texture tex) { this = default; m_Type = tex == null ? BuiltinRenderTextureType.None : BuiltinRenderTextureType.BindableTexture; m_NameID = -1; m_Object = tex; }
+        public RenderTargetIdentifier(Texture tex) { this = default; m_Type = tex == null ? BuiltinRenderTextureType.None : BuiltinRenderTextureType.BindableTexture; m_NameID = -1; m_InstanceID = tex == null ? 0 : tex.GetInstanceID(); }
         public RenderTargetIdentifier(Texture tex, int mipLevel = 0, CubemapFace cubeFace = CubemapFace.Unknown, int depthSlice = 0) { this = new RenderTargetIdentifier(tex); m_MipLevel = mipLevel; m_CubeFace = cubeFace; m_DepthSlice = depthSlice; }
         public RenderTargetIdentifier(RenderBuffer buf, int mipLevel = 0, CubemapFace cubeFace = CubemapFace.Unknown, int depthSlice = 0) { this = default; m_Type = BuiltinRenderTextureType.BufferPtr; m_NameID = -1; m_MipLevel = mipLevel; m_CubeFace = cubeFace; m_DepthSlice = depthSlice; }
 
@@ -55,9 +55,9 @@ namespace UnityEngine.Rendering
         public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
         public static implicit operator RenderTargetIdentifier(RenderBuffer buf) => new RenderTargetIdentifier(buf);
 
-        public bool Equals(RenderTargetIdentifier rhs) => m_Type == rhs.m_Type && m_NameID == rhs.m_NameID && ReferenceEquals(m_Object, rhs.m_Object) && m_MipLevel == rhs.m_MipLevel && m_CubeFace == rhs.m_CubeFace && m_DepthSlice == rhs.m_DepthSlice;
+        public bool Equals(RenderTargetIdentifier rhs) => m_Type == rhs.m_Type && m_NameID == rhs.m_NameID && m_InstanceID == rhs.m_InstanceID && m_MipLevel == rhs.m_MipLevel && m_CubeFace == rhs.m_CubeFace && m_DepthSlice == rhs.m_DepthSlice;
         public override bool Equals(object obj) => obj is RenderTargetIdentifier r && Equals(r);
-        public override int GetHashCode() => HashCode.Combine(m_Type, m_NameID, m_Object, m_MipLevel, m_CubeFace, m_DepthSlice);
+        public override int GetHashCode() => HashCode.Combine(m_Type, m_NameID, m_InstanceID, m_MipLevel, m_CubeFace, m_DepthSlice);
         public static bool operator ==(RenderTargetIdentifier lhs, RenderTargetIdentifier rhs) => lhs.Equals(rhs);
         public static bool operator !=(RenderTargetIdentifier lhs, RenderTargetIdentifier rhs) => !lhs.Equals(rhs);
         public override string ToString() => $"Type {m_Type} NameID {m_NameID}";
