@@ -85,6 +85,40 @@ namespace Drasario.Graphics
             return handle;
         }
 
+        /// <summary>
+        /// Pushes the index back on the free stack; an invalid handle is ignored.
+        /// </summary>
+        public static unsafe void Free(GraphicsIndexAllocator* allocator, in AllocationHandle allocation)
+        {
+            if (allocation.index == AllocationHandle.NoSpace)
+                return;
+            allocator->freeIndices[allocator->freeCount++] = allocation.index;
+        }
+
+        /// <summary>
+        /// Allocate for several threads at once: the free count is taken with an interlocked
+        /// decrement, and given back when the stack was already empty.
+        /// </summary>
+        public static unsafe AllocationHandle Allocate_Atomic(GraphicsIndexAllocator* allocator)
+        {
+            int* freeCount = (int*)&allocator->freeCount;
+            int slot = Interlocked.Decrement(ref *freeCount);
+            if (slot < 0)
+            {
+                Interlocked.Increment(ref *freeCount);
+                return AllocationHandle.Invalid;
+            }
+            return new AllocationHandle { index = allocator->freeIndices[slot] };
+        }
+
+        public static unsafe void Free_Atomic(GraphicsIndexAllocator* allocator, in AllocationHandle allocation)
+        {
+            if (allocation.index == AllocationHandle.NoSpace)
+                return;
+            int slot = Interlocked.Increment(ref *(int*)&allocator->freeCount) - 1;
+            allocator->freeIndices[slot] = allocation.index;
+        }
+
         public static unsafe bool HasSpace(GraphicsIndexAllocator* allocator)
         {
             return allocator->freeCount != 0;

@@ -18,7 +18,7 @@ namespace Drasario.Graphics
             GraphicsReadback<T> readback = default;
             // Only the backend matching type is created; the other stays default, so type must not
             // change after Create.
-            readback.native = fallbackType != NativeFallbackType.None ?
+            readback.native = fallbackType != NativeFallbackType.Native ?
                 default : NativeReadback<T>.Create(FrameBuffering.Triple, count, true);
             readback.unity = fallbackType != NativeFallbackType.Unity ?
                 default : UnityReadback<T>.Create(count);
@@ -28,9 +28,9 @@ namespace Drasario.Graphics
 
         public static void Dispose(ref GraphicsReadback<T> readback)
         {
-            // Any type other than None is routed to the engine backend here, but Create only
+            // Any type other than Native is routed to the engine backend here, but Create only
             // builds that backend for the Unity type.
-            if (readback.type == NativeFallbackType.None)
+            if (readback.type == NativeFallbackType.Native)
                 NativeReadback<T>.Dispose(ref readback.native);
             else
                 UnityReadback<T>.Dispose(ref readback.unity);
@@ -41,7 +41,7 @@ namespace Drasario.Graphics
             CommandBuffer cmdBuffer, 
             NativeGraphics.ResourceStageFlags bufferState)
         {
-            if (readback.type == NativeFallbackType.None)
+            if (readback.type == NativeFallbackType.Native)
                 NativeReadback<T>.CopyToReadback(ref readback.native, source, cmdBuffer, bufferState);
             else
                 UnityReadback<T>.CopyToReadback(ref readback.unity, source.unity, cmdBuffer);
@@ -53,7 +53,7 @@ namespace Drasario.Graphics
            uint mip, uint firstLayer, uint layerCount,
             NativeGraphics.ResourceStageFlags textureState)
         {
-            if (readback.type == NativeFallbackType.None)
+            if (readback.type == NativeFallbackType.Native)
                 NativeReadback<T>.CopyToReadback(ref readback.native, source, cmdBuffer, mip, 1, firstLayer, layerCount, textureState);
             else
                 UnityReadback<T>.CopyToReadback(ref readback.unity, source.unity, cmdBuffer, mip, firstLayer, layerCount);
@@ -64,14 +64,14 @@ namespace Drasario.Graphics
         /// </summary>
         public static T* BeginRead(in GraphicsReadback<T> readback)
         {
-            return readback.type == NativeFallbackType.None ?
+            return readback.type == NativeFallbackType.Native ?
                 NativeReadback<T>.BeginRead(readback.native) :
                 UnityReadback<T>.BeginRead(readback.unity);
         }
 
         public static void EndRead(in GraphicsReadback<T> readback)
         {
-            if (readback.type == NativeFallbackType.None)
+            if (readback.type == NativeFallbackType.Native)
                 NativeReadback<T>.EndRead(readback.native);
             else
                 UnityReadback<T>.EndRead(readback.unity);
@@ -79,7 +79,7 @@ namespace Drasario.Graphics
 
         public static void RefreshCount(ref GraphicsReadback<T> readback, uint count, byte initialValue)
         {
-            if (readback.type == NativeFallbackType.None)
+            if (readback.type == NativeFallbackType.Native)
                 NativeReadback<T>.RefreshCount(ref readback.native, count, initialValue);
             else
                 UnityReadback<T>.RefreshCount(ref readback.unity, count, initialValue);

@@ -18,7 +18,7 @@ namespace Drasario.Graphics
             NativeFallbackType fallbackType = NativeFallbackHelper.GetType(flags);
             GraphicsReadbackWithCount<T> readback = default;
             // Only the backend matching type is built; the other stays default.
-            readback.native = fallbackType != NativeFallbackType.None ?
+            readback.native = fallbackType != NativeFallbackType.Native ?
                 default : NativeReadbackWithCount<T>.Create(FrameBuffering.Triple, count);
             readback.unity = fallbackType != NativeFallbackType.Unity ?
                 default : UnityReadbackWithCount<T>.Create(count);
@@ -28,7 +28,7 @@ namespace Drasario.Graphics
 
         public static void Dispose(ref GraphicsReadbackWithCount<T> readback)
         {
-            if (readback.type == NativeFallbackType.None)
+            if (readback.type == NativeFallbackType.Native)
                 NativeReadbackWithCount<T>.Dispose(ref readback.native);
             else
                 UnityReadbackWithCount<T>.Dispose(ref readback.unity);
@@ -36,7 +36,7 @@ namespace Drasario.Graphics
 
         public static bool IsValid(in GraphicsReadbackWithCount<T> readback)
         {
-            return readback.type == NativeFallbackType.None ?
+            return readback.type == NativeFallbackType.Native ?
                 NativeReadbackWithCount<T>.IsValid(readback.native) :
                 UnityReadbackWithCount<T>.IsValid(readback.unity);
         }
@@ -47,7 +47,7 @@ namespace Drasario.Graphics
             CommandBuffer cmdBuffer,
            NativeGraphics.ResourceStageFlags bufferState)
         {
-            if (readback.type == NativeFallbackType.None)
+            if (readback.type == NativeFallbackType.Native)
                 NativeReadbackWithCount<T>.CopyToReadback(ref readback.native, sourceData, sourceCount, cmdBuffer, bufferState);
             else
                 UnityReadbackWithCount<T>.CopyToReadback(ref readback.unity, sourceData.unity, sourceCount.unity, cmdBuffer);
@@ -59,14 +59,14 @@ namespace Drasario.Graphics
         /// </summary>
         public static T* BeginRead(in GraphicsReadbackWithCount<T> readback, out uint count)
         {
-            return readback.type == NativeFallbackType.None ?
+            return readback.type == NativeFallbackType.Native ?
                 NativeReadbackWithCount<T>.BeginRead(readback.native, out count) :
                 UnityReadbackWithCount<T>.BeginRead(readback.unity, out count);
         }
 
         public static void EndRead(in GraphicsReadbackWithCount<T> readback)
         {
-            if (readback.type == NativeFallbackType.None)
+            if (readback.type == NativeFallbackType.Native)
                 NativeReadbackWithCount<T>.EndRead(readback.native);
             else
                 UnityReadbackWithCount<T>.EndRead(readback.unity);
@@ -74,7 +74,7 @@ namespace Drasario.Graphics
 
         public static void RefreshCount(ref GraphicsReadbackWithCount<T> readback, uint count, byte initialValue)
         {
-            if (readback.type == NativeFallbackType.None)
+            if (readback.type == NativeFallbackType.Native)
                 NativeReadbackWithCount<T>.RefreshCount(ref readback.native, count, initialValue);
             else
                 UnityReadbackWithCount<T>.RefreshCount(ref readback.unity, count, initialValue);

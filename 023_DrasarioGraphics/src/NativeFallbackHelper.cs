@@ -11,7 +11,7 @@ namespace Drasario.Graphics
         /// </summary>
         public static NativeFallbackType GetType(NativeFallbackFlags flags)
         {
-            NativeFallbackType type = IsNativeSupported() ? NativeFallbackType.Normal : NativeFallbackType.Unity;
+            NativeFallbackType type = IsNativeSupported() ? NativeFallbackType.Native : NativeFallbackType.Unity;
             type = (flags & NativeFallbackFlags.OnlyUnity) > 0 ? NativeFallbackType.Unity : type;
             return type;
         }

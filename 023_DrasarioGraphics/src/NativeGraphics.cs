@@ -34,6 +34,12 @@ namespace Drasario.Graphics
             Indirect = 32,
             Index = 64,
             Vertex = 128,
+            // Names the callers use for the same bits.
+            CopySource = CopyRead,
+            CopyDest = CopyWrite,
+            TransferSource = CopyRead,
+            TransferDestination = CopyWrite,
+            IndirectArguments = Indirect,
             All = 0xFFFFFFFF
         }
 
@@ -91,7 +97,8 @@ namespace Drasario.Graphics
             Video = 0,
             Upload = 1,
             Readback = 2,
-            SharedGPUOnly = 3
+            SharedGPUOnly = 3,
+            GpuWritable = Video
         }
 
         public struct Resource
@@ -122,7 +129,8 @@ namespace Drasario.Graphics
             AllowRenderTarget = 1,
             AllowDepthStencil = 2,
             Writable = 4,
-            DisallowShaderView = 8
+            DisallowShaderView = 8,
+            AllowWrite = Writable
         }
 
         /// <summary>
@@ -169,7 +177,13 @@ namespace Drasario.Graphics
             MemoryRead = 524288,
             MemoryWrite = 1048576,
             Common = 2097152,
-            CopyTransition = 4194304
+            CopyTransition = 4194304,
+            // Names the callers use for the same stages.
+            CopySource = CopyRead,
+            CopyDest = CopyWrite,
+            Transfer = CopyWrite,
+            ShaderResource = ShaderRead,
+            UnorderedAccess = ShaderWrite
         }
 
         public enum ResourceType : uint
@@ -217,7 +231,8 @@ namespace Drasario.Graphics
         {
             None = 0,
             Bindless = 2,
-            UseMips = 4
+            UseMips = 4,
+            GenerateMipMaps = UseMips
         }
 
         /// <summary>

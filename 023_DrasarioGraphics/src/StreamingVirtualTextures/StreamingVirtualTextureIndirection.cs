@@ -345,8 +345,8 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                                 // Only the first copy transitions the resource on entry and only
                                 // the last transitions it on exit, so the copies in between are
                                 // batched under one barrier pair.
-                                var leadingFlags = i == 0 ? NativeGraphics.ResourceStageFlags.Transition : NativeGraphics.ResourceStageFlags.SkipTransition;
-                                var trailingFlags = i == (stack.frameModifiedTextureCount - 1) ? NativeGraphics.ResourceStageFlags.Transition : NativeGraphics.ResourceStageFlags.SkipTransition;
+                                var leadingFlags = i == 0 ? NativeGraphics.ResourceStageFlags.ShaderRead : NativeGraphics.ResourceStageFlags.CopyWrite;
+                                var trailingFlags = i == (stack.frameModifiedTextureCount - 1) ? NativeGraphics.ResourceStageFlags.ShaderRead : NativeGraphics.ResourceStageFlags.CopyWrite;
                                 NativeUploadBuffer.CopyToVideo(stack.buffer.native, cmdBuffer, offset, count, leadingFlags, trailingFlags);
                             }
                         }
