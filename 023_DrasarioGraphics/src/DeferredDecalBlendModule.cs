@@ -17,6 +17,21 @@ namespace Drasario.Graphics
     /// </summary>
     public class DeferredDecalBlendModule : IGraphicsModule
     {
+        /// <summary>
+        /// Input slots, in the order GetInputTypesInternal lists them.
+        /// </summary>
+        private enum DeferredDecalInputs
+        {
+            DecalBaseColorRT,
+            DecalNormalRT,
+            DecalMaterialRT,
+            BaseColorRT,
+            NormalRT,
+            MaterialRT,
+            CommandBuffer,
+            Size
+        }
+
         private const string Identifier = "DeferredDecal/Blend";  
 
         private const string DefaultComputeShaderName = "DeferredDecalBlend"; 

@@ -18,6 +18,19 @@ namespace Drasario.Graphics
     /// </summary>
     public class DeferredProjectedDecalRenderModule : IGraphicsModule
     {
+        /// <summary>
+        /// Input slots, in the order GetInputTypesInternal lists them.
+        /// </summary>
+        private enum DecalSRPInputs
+        {
+            CommandBuffer,
+            DepthBW,
+            BaseColorRT,
+            NormalRT,
+            MaterialRT,
+            Size
+        }
+
         private static readonly string Identifier = "Draw/Deferred Projected Decals Render";
 
         private static readonly string _ShaderTag = "DeferredProjectedDecal";

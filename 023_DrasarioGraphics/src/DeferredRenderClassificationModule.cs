@@ -16,6 +16,24 @@ namespace Drasario.Graphics
     public class DeferredRenderClassificationModule : IGraphicsModule
     {
         /// <summary>
+        /// Input and output slots, in the order GetInputTypesInternal and GetOutputTypesInternal
+        /// list them.
+        /// </summary>
+        private enum DeferredRenderClassificationInputs
+        {
+            CommandBuffer,
+            SelectionLayerTexture,
+            Max
+        }
+
+        private enum DeferredRenderClassificationOutputs
+        {
+            IntermediaryIndirectionTexture,
+            ClassifiedTileIndirectArgs,
+            Max
+        }
+
+        /// <summary>
         /// Must equal LIGHT_VARIANTS_COUNT in DeferredRenderModule, which computes bucket offsets
         /// as kernel * 3 + variant.
         /// </summary>
@@ -298,8 +316,8 @@ namespace Drasario.Graphics
 
         protected override void GetInputTypesInternal(ref NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count)
         {
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, managed: true);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, managed: false);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false);
         }
 
         protected override void GetOutputTypesInternal(ref NativeArray<GraphicsDataType> graphicsDataTypes, ref int count)

@@ -14,6 +14,23 @@ namespace Drasario.Graphics
     public class DeferredRenderModule : IGraphicsModule
     {
         /// <summary>
+        /// Input slots, in the order GetInputTypesInternal lists them.
+        /// </summary>
+        private enum DeferredRenderInputs
+        {
+            CommandBuffer,
+            BaseColorTexture,
+            NormalTexture,
+            MaterialTexture,
+            CustomDataTexture,
+            DepthTexture,
+            DeferredLightingOutput,
+            ClassifiedTileRT,
+            ClassifiedTileIndirectionArgs,
+            Max
+        }
+
+        /// <summary>
         /// Must match DeferredRenderClassificationModule.LIGHT_VARIANTS_COUNT, since the bucket
         /// offsets are computed by the same formula there.
         /// </summary>
@@ -309,15 +326,15 @@ namespace Drasario.Graphics
 
         protected override void GetInputTypesInternal(ref NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count)
         {
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, managed: true);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, managed: false);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, managed: false);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, managed: false);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, managed: false);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, managed: false);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, managed: false);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, managed: true);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.GraphicsBuffer, managed: true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.GraphicsBuffer, true);
         }
 
         protected override void GetOutputTypesInternal(ref NativeArray<GraphicsDataType> graphicsDataTypes, ref int count) { }

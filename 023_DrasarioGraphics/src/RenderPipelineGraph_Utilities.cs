@@ -158,7 +158,7 @@ namespace Drasario.Graphics
 
         public int              stride;
 
-        public GraphicsDataDescription(GraphicsDataType type, bool isOptional)
+        public GraphicsDataDescription(GraphicsDataType type, bool isOptional = false)
         {
             this.type       = type;
             this.stride     = GetStride(type);

@@ -132,7 +132,7 @@ namespace Drasario.Graphics.ClusterInstancing
 		{
 			// Optional input, which matches the null check on the command buffer in
 			// ExecuteInternal.
-			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, optional: true);
+			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true);
 		}
 
 		protected override void GetOutputTypesInternal(ref NativeArray<GraphicsDataType> graphicsDataTypes, ref int count)

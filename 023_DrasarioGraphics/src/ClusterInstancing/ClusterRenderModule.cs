@@ -45,10 +45,10 @@ namespace Drasario.Graphics.ClusterInstancing
             graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.SignedInteger);
             // The visibility buffer is required only in full-screen visibility mode, where
             // ExecuteInternal returns false if it is missing or invalid.
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, optional: _renderMode != RenderMode.VisibilityFullScreenMesh);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, optional: true);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.SignedInteger, optional: true);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, optional: true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, _renderMode != RenderMode.VisibilityFullScreenMesh);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.SignedInteger, true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true);
         }
 
         protected override void GetOutputTypesInternal(ref Unity.Collections.NativeArray<GraphicsDataType> graphicsDataTypes, ref int count)

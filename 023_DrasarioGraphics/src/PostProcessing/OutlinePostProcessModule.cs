@@ -22,6 +22,17 @@ namespace Drasario.Graphics.PostProcessing
     /// </summary>
     public class OutlinePostProcessModule : IGraphicsModule
     {
+        private enum InputIndex
+        {
+            ColorRT,
+            SwapBuffers
+        }
+
+        private enum OutputIndex
+        {
+            ColorRT
+        }
+
         [Serializable]
         public class OutlineSettings
         {
