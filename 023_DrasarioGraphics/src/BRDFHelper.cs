@@ -1,6 +1,5 @@
 using System;
 using Drasario.Graphics;
-using Drasario.Graphics.Assets;
 using UnityEngine;
 using Unity.Mathematics;
 

@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Experimental.Rendering;
 using Unity.Mathematics;
-using Drasario.Mathematics;
 
 namespace Drasario.Graphics
 {

@@ -4,8 +4,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.RenderGraphModule;
 using UnityEngine.Serialization;
-using Drasario.Graphics.LineDrawSRP;
-using Drasario.Graphics.LineDrawSRP.HDRP;
 using Drasario.Graphics.Quality;
 using Unity.Collections.LowLevel.Unsafe;
 

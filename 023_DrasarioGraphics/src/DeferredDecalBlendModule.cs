@@ -7,7 +7,6 @@ using UnityEngine.Rendering;
 using UnityEngine.Serialization;
 
 using Drasario.Graphics.Quality;
-using Drasario.Graphics.LineDrawSRP;
 
 namespace Drasario.Graphics 
 {

@@ -8,7 +8,6 @@ using UnityEngine.Rendering.RenderGraphModule;
 using UnityEngine.Serialization;
 using RendererUtils = UnityEngine.Rendering.RendererUtils;
 
-using Drasario.Graphics.LineDrawSRP;
 
 namespace Drasario.Graphics
 {

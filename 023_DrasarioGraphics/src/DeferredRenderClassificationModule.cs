@@ -1,5 +1,4 @@
 using System;
-using Drasario.Assets.Rendering;
 using Drasario.Common;
 using Unity.Collections;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using Drasario.Assets.Rendering;
 using Drasario.Common;
 using Unity.Collections;
 using UnityEngine;

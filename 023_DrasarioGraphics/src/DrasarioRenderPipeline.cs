@@ -11,8 +11,6 @@ using Unity.Profiling;
 using Unity.Collections;
 using Drasario.Graphics.AntiAliasing;
 using Drasario.Graphics.Quality;
-using Drasario.Graphics.Skybox;
-using Drasario.Graphics.Skybox.Clouds;
 using Drasario.Graphics.Streamline;
 using Drasario.Graphics.HDR;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,3 @@
-using Ingame.Jobs;
 using Unity.Collections;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;

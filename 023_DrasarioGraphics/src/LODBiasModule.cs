@@ -1,5 +1,4 @@
 using Drasario.Graphics.Quality;
-using Ingame.Jobs;
 using Unity.Collections;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;

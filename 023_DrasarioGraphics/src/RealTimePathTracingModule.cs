@@ -5,8 +5,6 @@ using Drasario.Graphics.Denoisers;
 using Drasario.Graphics.Pathtracing;
 using Drasario.Graphics.Quality;
 using Drasario.Graphics.Streamline;
-using Drasario.Math;
-using Drasario.Platform;
 using Drasario.Serialization;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;

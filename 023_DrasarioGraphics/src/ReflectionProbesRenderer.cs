@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Graphics.Atmosphere;
-using Drasario.Graphics.Lighting;
 using Drasario.Graphics.Quality;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -3,7 +3,6 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Drasario.Common;
-using Drasario.Common.Runtime.Extensions;
 using Drasario.Graphics.Denoisers;
 using Drasario.Graphics.Quality;
 using Drasario.Graphics.Tools;

@@ -10,8 +10,6 @@ using RendererUtils = UnityEngine.Rendering.RendererUtils;
 using RenderQueueRange = UnityEngine.Rendering.RenderQueueRange;
 using SortingCriteria = UnityEngine.Rendering.SortingCriteria;
 using ProfilingSampler = UnityEngine.Rendering.ProfilingSampler;
-using Drasario.Graphics.LineDrawSRP;
-using Drasario.Graphics.LineDrawSRP.HDRP;
 using Drasario.Graphics.Quality;
 using Drasario.Graphics.Shadow;
 using Unity.Burst.Intrinsics;

@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.Experimental.Rendering;
 using AOT;
 using UnityEngine.Rendering;
-using Ingame.Collections;
 using Unity.Collections;
 using Unity.Burst;
 using Object = UnityEngine.Object;

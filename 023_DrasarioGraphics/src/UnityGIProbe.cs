@@ -9,10 +9,7 @@ using System;
 
 using Tag = Drasario.Graphics.GraphicsLogTag;
 using ScriptingGrid = Drasario.Graphics.ProbeUniformGrid;
-using Drasario.Math;
-using Drasario.Common.Scripting;
 using Unity.Collections;
-using Drasario.Common.Scripting.Packed;
 
 namespace Drasario.Graphics
 {

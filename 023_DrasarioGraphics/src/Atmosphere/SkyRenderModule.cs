@@ -6,7 +6,6 @@ using Unity.Collections;
 using Unity.Mathematics;
 using static Unity.Mathematics.math;
 using Drasario.Graphics.Quality;
-using Drasario.Graphics.VoxelCloud;
 
 namespace Drasario.Graphics.Atmosphere
 {

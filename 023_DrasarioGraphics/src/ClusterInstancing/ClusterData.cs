@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Unity.Mathematics;
-using Braritec.Common;
 using Drasario.Graphics;
 
 namespace Drasario.Graphics.ClusterInstancing

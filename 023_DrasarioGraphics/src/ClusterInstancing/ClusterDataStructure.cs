@@ -2,7 +2,6 @@ using System;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Kk.HandyMath;
 using Drasario.Common;
 
 namespace Drasario.Graphics.ClusterInstancing

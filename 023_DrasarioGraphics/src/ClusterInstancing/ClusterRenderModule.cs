@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Graphics.DynamicResolution;
 using UnityEngine;
 using UnityEngine.Rendering;
 namespace Drasario.Graphics.ClusterInstancing

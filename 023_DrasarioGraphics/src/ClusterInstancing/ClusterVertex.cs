@@ -1,6 +1,5 @@
 using System;
 
-using Braritec.Common;
 
 using UnityEngine;
 using Unity.Mathematics;

@@ -1,4 +1,3 @@
-using Braritec.Common;
 
 using UnityEngine;
 

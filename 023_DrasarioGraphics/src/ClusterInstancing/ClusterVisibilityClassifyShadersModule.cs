@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Graphics.DynamicResolution;
 using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using UnityEngine.Experimental.Rendering;

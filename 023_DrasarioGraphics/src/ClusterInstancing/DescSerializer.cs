@@ -5,8 +5,6 @@ using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Serialization;
 using Drasario.Serialization;
-using Drasario.Serialization.Utility;
-using Drasario.Serialization.Binary;
 using Unity.Collections.LowLevel.Unsafe;
 using UnityObject = UnityEngine.Object;
 

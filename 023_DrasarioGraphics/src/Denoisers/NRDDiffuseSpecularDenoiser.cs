@@ -1,5 +1,4 @@
 using System;
-using Drasario.Serialization.BlockSerialization;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -1,6 +1,5 @@
 using System;
 using Drasario.Graphics.Denoisers;
-using Drasario.Graphics.Settings;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Assertions;

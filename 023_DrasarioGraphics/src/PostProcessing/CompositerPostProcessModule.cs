@@ -1,5 +1,3 @@
-using Drasario.CommonAddressableReferences;
-using Drasario.Utils;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;

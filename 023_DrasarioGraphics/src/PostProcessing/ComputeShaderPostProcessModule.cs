@@ -1,4 +1,3 @@
-using Drasario.CommonAddressableReferences;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;

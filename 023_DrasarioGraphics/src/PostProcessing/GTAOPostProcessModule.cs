@@ -1,7 +1,5 @@
 using Drasario.Common;
 using Drasario.Graphics.Quality;
-using Drasario.Graphics.Serialization;
-using Drasario.SRP;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Mathematics;

@@ -1,6 +1,5 @@
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Mathematics;
-using Unity.Seometrical;
 using UnityEngine;
 
 namespace Drasario.Graphics.PostProcessing {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Mathematics;
-using Unity.Seometrical;
 using UnityEngine;
 
 namespace Drasario.Graphics.PostProcessing {

@@ -1,5 +1,4 @@
 using Drasario.Graphics.Quality;
-using Drasario.Graphics.Settings;
 using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using Drasario.Mathematics;
 
 namespace Drasario.Graphics.PostProcessing
 {

@@ -1,7 +1,6 @@
 using System;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Mathematics;
-using Unity.Seometrical;
 using UnityEngine;
 
 namespace Drasario.Graphics.PostProcessing {

@@ -5,7 +5,6 @@ using UnityEngine.Assertions;
 using Unity.Mathematics;
 using Unity.Collections;
 
-using Drasario.Serialization.Binary;
 
 namespace Drasario.Graphics.PostProcessing
 {

@@ -3,7 +3,6 @@ using UnityEngine.Rendering;
 using UnityEngine.Experimental.Rendering;
 
 using Unity.Mathematics;
-using Drasario.Mathematics;
 
 namespace Drasario.Graphics.PostProcessing
 {

@@ -4,8 +4,6 @@ using UnityEngine.Rendering;
 using Unity.Mathematics;
 using Unity.Collections;
 
-using Drasario.Mathematics;
-using Drasario.Serialization.Binary;
 
 using Drasario.Graphics.Quality;
 

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 
 using Unity.Mathematics;
-using Drasario.Mathematics;
 
 using Unity.Collections;
 

@@ -1,5 +1,4 @@
 using Drasario.Graphics.Quality;
-using Drasario.Graphics.Streaming;
 using Unity.Mathematics;
 using UnityEngine;
 

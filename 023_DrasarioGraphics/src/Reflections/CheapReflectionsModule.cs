@@ -4,8 +4,6 @@ using Drasario.Core;
 using Drasario.Graphics.Denoisers;
 using Drasario.Graphics.Quality;
 using Drasario.Graphics.Tools;
-using Drasario.Graphics.UI.DebugMenuExtensions;
-using Drasario.Profiling;
 using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;

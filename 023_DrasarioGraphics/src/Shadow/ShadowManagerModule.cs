@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Graphics.Culling;
 using Drasario.Graphics.Quality;
 
 using Unity.Collections;

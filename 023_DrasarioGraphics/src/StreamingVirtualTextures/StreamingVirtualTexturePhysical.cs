@@ -9,7 +9,6 @@ using UnityEngine;
 using Debug = UnityEngine.Debug;
 using static Drasario.Graphics.NativeGraphics;
 using static Drasario.Graphics.NativeGraphicsHelper;
-using static Drasario.Graphics.NativeFallback;
 using static Drasario.Graphics.NativeFallbackHelper;
 
 

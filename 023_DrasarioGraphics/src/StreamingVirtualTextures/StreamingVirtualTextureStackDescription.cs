@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 
-using Braritec.Common;
 
 
 namespace Drasario.Graphics.StreamingVirtualTextures

@@ -1,4 +1,3 @@
-using Drasario.Graphics.Extension;
 using UnityEngine;
 using UnityEngine.Rendering;
 

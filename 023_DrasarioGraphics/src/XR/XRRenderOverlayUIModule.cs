@@ -1,4 +1,3 @@
-using Drasario.Graphics.Extension;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;
 using Unity.Collections;
