@@ -8,7 +8,7 @@ namespace Drasario.Graphics
     /// Per-quality-level pipeline settings, read-only at runtime through the properties below.
     /// </summary>
     [CreateAssetMenu(fileName = "DrasarioRenderPipelineQuality", menuName = "Drasario/Graphics/SRP/Quality/Drasario Render Pipeline Quality", order = 0)]
-    public class DrasarioRenderPipelineQuality : Quality
+    public class DrasarioRenderPipelineQuality : Common.Quality.Quality
     {
         [SerializeField]
         private Framegraph _framegraph;

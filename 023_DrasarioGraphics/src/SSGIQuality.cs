@@ -9,7 +9,7 @@ namespace Drasario.Graphics
     /// </summary>
     [CreateAssetMenu(fileName = "SSGIQuality",
         menuName = "Drasario/Graphics/SRP/Quality/GlobalIllumination/SSGIQuality", order = 0)]
-    public class SSGIQuality : Quality
+    public class SSGIQuality : Common.Quality.Quality
     {
         #region Serialized Fields
 

@@ -6,7 +6,7 @@ using Drasario.Common.Quality;
 namespace Drasario.Graphics
 {
     [CreateAssetMenu(fileName = "ShaderQuality", menuName = "Drasario/Graphics/SRP/Quality/Shader Quality", order = 0)]
-    public class ShaderQuality : Quality
+    public class ShaderQuality : Common.Quality.Quality
     {
         public string keyword;
         public GraphicsShaderDefine[] defines;

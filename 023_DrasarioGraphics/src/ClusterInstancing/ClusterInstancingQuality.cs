@@ -5,7 +5,7 @@ namespace Drasario.Graphics.ClusterInstancing
 {
     [CreateAssetMenu(fileName = "ClusterInstancingQuality", menuName = "Drasario/Graphics/SRP/Quality/ClusterInstancingQuality",
         order = 1)]
-    public class ClusterInstancingQuality : Quality
+    public class ClusterInstancingQuality : Common.Quality.Quality
     {
         [System.Serializable]
         public struct Settings

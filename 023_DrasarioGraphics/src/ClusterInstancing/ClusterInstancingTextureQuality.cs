@@ -6,7 +6,7 @@ namespace Drasario.Graphics.ClusterInstancing
     [CreateAssetMenu(fileName = "ClusterInstancingTextureQuality",
         menuName = "Drasario/Graphics/SRP/Quality/ClusterInstancingTextureQuality",
         order = 1)]
-    public class ClusterInstancingTextureQuality : Quality
+    public class ClusterInstancingTextureQuality : Common.Quality.Quality
     {
         [System.Serializable]
         public struct Settings

@@ -9,7 +9,7 @@ namespace Drasario.Graphics.PostProcessing
     /// Per-quality-level switch for post-processing and the default settings used when no volume
     /// applies.
     /// </summary>
-    public class PostProcessQuality : Quality
+    public class PostProcessQuality : Common.Quality.Quality
     {
         [SerializeField] 
         private bool _enabled = true;

@@ -238,7 +238,7 @@ namespace Drasario.Graphics.Switch2DLSS
 
         public static bool AcquireViewport(CommandBuffer cmdBuffer, 
             int outputWidth, int outputHeight, RenderTextureDescriptor descriptor,
-            DrasarioSRPCamera srpCamera, Quality quality, out int viewportId, out StreamlineResolution resolution, out Switch2DLSSTextures textures)
+            DrasarioSRPCamera srpCamera, AntiAliasing.Switch2DLSS.Quality quality, out int viewportId, out StreamlineResolution resolution, out Switch2DLSSTextures textures)
         {
             if (!_isSupported || outputWidth < MINIMUM_DLSS_RESOLUTION || outputHeight < MINIMUM_DLSS_RESOLUTION)
             {

@@ -88,7 +88,7 @@ namespace Drasario.Graphics.XESS
         /// Returns false and leaves the input size equal to the output size when unsupported or
         /// when the query fails, so callers can still render at full size.
         /// </summary>
-        public static bool GetResolution(Quality quality, int outputWidth, int outputHeight, out int inputWidth, out int inputHeight)
+        public static bool GetResolution(AntiAliasing.XESS.Quality quality, int outputWidth, int outputHeight, out int inputWidth, out int inputHeight)
         {
             inputWidth = outputWidth;
             inputHeight = outputHeight;
@@ -260,7 +260,7 @@ namespace Drasario.Graphics.XESS
         /// frame even if viewportId is valid.
         /// </summary>
         public static bool AcquireViewport(CommandBuffer cmdBuffer, int outputWidth, int outputHeight, RenderTextureDescriptor descriptor, 
-            DrasarioSRPCamera srpCamera, Quality quality, out int viewportId, out XESSResolution resolution, 
+            DrasarioSRPCamera srpCamera, AntiAliasing.XESS.Quality quality, out int viewportId, out XESSResolution resolution, 
             out StreamlineTextures textures) 
         {
             if (!_isSupported || outputWidth < MINIMUM_RESOLUTION || outputHeight < MINIMUM_RESOLUTION)
