@@ -209,7 +209,7 @@ namespace Drasario.Graphics.Shadow
                 return false;
             }
 
-            CommandBufferData commandBufferData = moduleParams.GetCommandBuffer(in inputs[0]);
+            CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
             CommandBuffer cmdBuffer = commandBufferDataPool.GetCommandBuffer(in commandBufferData);
             if (cmdBuffer == null)
             {
@@ -242,7 +242,7 @@ namespace Drasario.Graphics.Shadow
             RayTracingAccelerationStructure accelerationStructure = null;
             if (useRTDirShadows)
             {
-                accelerationStructure = inputs[4].valid ? moduleParams.GetManagedData<RayTracingAccelerationStructure>(in inputs[4]) : null;
+                accelerationStructure = inputs[4].valid ? GetManagedData<RayTracingAccelerationStructure>(in moduleParams, in inputs[4]) : null;
                 if (accelerationStructure == null || !inputs[1].valid || !inputs[2].valid || !inputs[3].valid)
                 {
                     useRTDirShadows = false;
@@ -269,7 +269,7 @@ namespace Drasario.Graphics.Shadow
             {
                 ref var mainDirectionalLight = ref LightsManager.Get(shadowedLights.MainDirectionalLightHandle);
 
-                RenderTextureData depthTexture = inputs[1].valid ? moduleParams.GetData<RenderTextureData>(in inputs[1]) : RenderTextureData.Invalid;
+                RenderTextureData depthTexture = inputs[1].valid ? GetData<RenderTextureData>(in moduleParams, in inputs[1]) : RenderTextureData.Invalid;
                 drewDirSpotShadows = _directionalShadowRenderer.DrawShadows(ref context, cmdBuffer, in mainDirectionalLight, (int)shadowedLights.UnityMainDirectionalLightIndex, moduleParams.camera, in cullingResults, _useRenderingLayerMaskTest, ref moduleParams, depthTexture);
             }
 
@@ -288,15 +288,15 @@ namespace Drasario.Graphics.Shadow
             {
                 // Safe to read unchecked: DrawShadows received this same input, and the
                 // screen-space paths are gated on depth validity.
-                RenderTextureData depthTexture = moduleParams.GetData<RenderTextureData>(in inputs[1]);
+                RenderTextureData depthTexture = GetData<RenderTextureData>(in moduleParams, in inputs[1]);
 
                 // Ray tracing takes priority over contact and screen-space shadows; if its
                 // renderer fails to initialize, the code drops to the raster path.
                 if (useRTDirShadows && LazyInitHybridRTDirectionalShadowsRenderer())
                 {
                     DrasarioSRPProfileMarker.Begin(ref _markerRTShadows, cmdBuffer);
-                    RenderTextureData normalsTexture = moduleParams.GetData<RenderTextureData>(in inputs[2]);
-                    RenderTextureData depthPyramid = moduleParams.GetData<RenderTextureData>(in inputs[3]);
+                    RenderTextureData normalsTexture = GetData<RenderTextureData>(in moduleParams, in inputs[2]);
+                    RenderTextureData depthPyramid = GetData<RenderTextureData>(in moduleParams, in inputs[3]);
                     screenSpaceShadowTexture = _hybridRTDirectionalShadowRenderer.RenderScreenSpaceShadow(cmdBuffer, moduleParams.camera, moduleParams.srpCamera, depthTexture, normalsTexture, depthPyramid, _directionalShadowRenderer, accelerationStructure);
                     DrasarioSRPProfileMarker.End(ref _markerRTShadows, cmdBuffer);
                 }
@@ -312,7 +312,7 @@ namespace Drasario.Graphics.Shadow
 
                     if (useScreenSpaceShadow)
                     {
-                        RenderTextureData normalsTexture = moduleParams.GetData<RenderTextureData>(in inputs[2]);
+                        RenderTextureData normalsTexture = GetData<RenderTextureData>(in moduleParams, in inputs[2]);
                         screenSpaceShadowTexture = GenerateScreenSpaceShadows(cmdBuffer, ref moduleParams, depthTexture, normalsTexture, contactShadowData);
                         // Contact shadows have been merged into the screen-space texture by now,
                         // so their temporary target is released at once.
@@ -343,11 +343,11 @@ namespace Drasario.Graphics.Shadow
 
             if (!screenSpaceShadowTexture.IsValid)
             {
-                outputs[0] = moduleParams.CreateData(RenderTextureData.Invalid);
+                outputs[0] = CreateData(in moduleParams, RenderTextureData.Invalid);
             }
             else
             {
-                outputs[0] = moduleParams.CreateData(screenSpaceShadowTexture, commandBufferData);
+                outputs[0] = CreateData(in moduleParams, screenSpaceShadowTexture, commandBufferData);
             }
             return true;
         }
@@ -374,7 +374,7 @@ namespace Drasario.Graphics.Shadow
 
         protected override bool ByPassInternal(ref ScriptableRenderContext context, in CommandBufferDataPool commandBufferDataPool, ref GraphicsModuleParams moduleParams, GraphicsData[] inputs, ref GraphicsData[] outputs)
         {
-            CommandBufferData commandBufferData = moduleParams.GetCommandBuffer(in inputs[0]);
+            CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
             CommandBuffer cmdBuffer = commandBufferDataPool.GetCommandBuffer(in commandBufferData);
             if (cmdBuffer == null)
             {
@@ -384,7 +384,7 @@ namespace Drasario.Graphics.Shadow
             // Binds the fully lit texture so shaders that read _ScreenSpaceShadow keep working
             // when shadows are skipped.
             cmdBuffer.SetGlobalTexture(Uniforms.ScreenSpaceShadowProperty, Texture2D.whiteTexture);
-            outputs[0] = moduleParams.CreateData(RenderTextureData.Invalid);
+            outputs[0] = CreateData(in moduleParams, RenderTextureData.Invalid);
 
             return base.ByPassInternal(ref context, in commandBufferDataPool, ref moduleParams, inputs, ref outputs);
         }
