@@ -139,7 +139,7 @@ namespace Drasario.Graphics
                         offset = AdaptiveProbeBigFileIndirectionData.GetMonolithicFileOffset(bigFileProbeRoot.indirectionData);
                     }
 
-                    var asyncfHandle = AsyncFileHandle.ScheduleOpenFile(filePath, DrasarioAsyncReadManager.ThreadIndex.Unspecified);
+                    var asyncfHandle = AsyncFileHandle.ScheduleOpenFile(filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                     if (!AsyncFileHandle.HasFailed(ref asyncfHandle))
                     {
                         // Example: a 16x8x16 grid holds 2048 cells, which is 4096 bytes at 2 bytes
@@ -248,7 +248,7 @@ namespace Drasario.Graphics
                     // is only reopened once it has been closed.
                     if (AsyncFileHandle.IsClosed(in fileHandle.asyncHandle))
                     {
-                        fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath, DrasarioAsyncReadManager.ThreadIndex.Background);
+                        fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                     }
 
                     if (!AsyncFileHandle.HasFailed(in fileHandle.asyncHandle))

@@ -23,8 +23,8 @@ namespace Drasario.Graphics
             this.Data.generationMode = generationMode;
             this.Data.refreshMode = refreshMode;
             this.Data.timeSlicingMode = timeSlicingMode;
-            // An empty binding name selects Local binding; any other name selects Atlas.
-            this.Data.bindingMode = customBindingName.Length == 0 ? ReflectionProbeBindingMode.Local : ReflectionProbeBindingMode.Atlas;
+            // An empty binding name selects Local binding; any other name selects Custom.
+            this.Data.bindingMode = customBindingName.Length == 0 ? ReflectionProbeBindingMode.Local : ReflectionProbeBindingMode.Custom;
             this.Data.customBindingName = customBindingName;
         }
 

@@ -472,7 +472,7 @@ namespace Drasario.Graphics
                     IGraphicsModule currentModule = currentNode.Module;
 
                     IGraphicsModule.ValidationResult validationResult = currentModule.Prepare(ref context, ref cullingParams, buffer, moduleParams.srpCamera);
-                    if(validationResult != IGraphicsModule.ValidationResult.Valid)
+                    if(validationResult != IGraphicsModule.ValidationResult.Success)
                     {
                         IDrasarioLogger.LogError<GraphicsLogTag.FramegraphTag>(nameof(Framegraph), string.Format("{0}. Could not prepare graphics module {1} in framegraph {2}.", validationResult, currentNode.Name, Name), null);
                         continue;
@@ -508,7 +508,7 @@ namespace Drasario.Graphics
                     GetDatas(currentNode, currentNodeIndex, ref inputs);
 
                     IGraphicsModule.ValidationResult validationResult = currentModule.Execute(ref context, ref cullingParams, in commandBufferDataPool, ref moduleParams, inputs, ref outputs, in _inputDataDescriptions, in _outputDataTypes);
-                    if(validationResult != IGraphicsModule.ValidationResult.Valid)
+                    if(validationResult != IGraphicsModule.ValidationResult.Success)
                     {
                         IDrasarioLogger.LogError<GraphicsLogTag.FramegraphTag>(nameof(Framegraph), string.Format("{0}. Could not execute graphics module {1} in framegraph {2}.", validationResult, currentNode.Name, Name), null);
                     }

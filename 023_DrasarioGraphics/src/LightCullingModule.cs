@@ -186,7 +186,7 @@ namespace Drasario.Graphics
             // Both a missing quality object and Mode Off free every GPU buffer, so nothing stays
             // allocated while partitioning is disabled. ExecuteInternal checks the same condition
             // and bypasses before any buffer is touched.
-            if (_partitioningQuality == null || _partitioningQuality.Mode == PartitioningQuality.PartitioningMode.Off)
+            if (_partitioningQuality == null || _partitioningQuality.Mode == PartitioningQuality.PartitioningMode.None)
             {
                 ReleaseBuffers();
 
@@ -285,7 +285,7 @@ namespace Drasario.Graphics
                 return false;
             }
 
-            if (_partitioningQuality == null || _partitioningQuality.Mode == PartitioningQuality.PartitioningMode.Off)
+            if (_partitioningQuality == null || _partitioningQuality.Mode == PartitioningQuality.PartitioningMode.None)
             {
                 return ByPassInternal(ref context, commandBufferDataPool, ref moduleParams, inputs, ref outputs);
             }

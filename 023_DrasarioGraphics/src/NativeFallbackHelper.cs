@@ -6,13 +6,13 @@ namespace Drasario.Graphics
     {
 
         /// <summary>
-        /// The native path is chosen only when the device is Direct3D12. The OnlyUnity flag forces
+        /// The native path is chosen only when the device is Direct3D12. The ForceUnity flag forces
         /// the Unity path even on Direct3D12.
         /// </summary>
         public static NativeFallbackType GetType(NativeFallbackFlags flags)
         {
             NativeFallbackType type = IsNativeSupported() ? NativeFallbackType.Native : NativeFallbackType.Unity;
-            type = (flags & NativeFallbackFlags.OnlyUnity) > 0 ? NativeFallbackType.Unity : type;
+            type = (flags & NativeFallbackFlags.ForceUnity) > 0 ? NativeFallbackType.Unity : type;
             return type;
         }
 

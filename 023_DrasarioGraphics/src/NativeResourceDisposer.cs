@@ -88,7 +88,7 @@ namespace Drasario.Graphics
                 {
                     switch(disposeType)
                     {
-                        case DisposeType.Immediate:
+                        case DisposeType.ImmediateNoGPUFlush:
                             break;
                         case DisposeType.ImmediateWithPriorGPUFlush:
                             // Flushes the pipeline before freeing, so commands already recorded

@@ -35,7 +35,7 @@ namespace Drasario.Graphics
         private Framegraph _framegraph;
 
         [SerializeField]
-        private ReflectionProbesAtlas.SlotResolution _atlasSlotResolution = ReflectionProbesAtlas.SlotResolution.Normal;
+        private ReflectionProbesAtlas.SlotResolution _atlasSlotResolution = ReflectionProbesAtlas.SlotResolution.Full;
 
         [SerializeField]
         [Min(0)]

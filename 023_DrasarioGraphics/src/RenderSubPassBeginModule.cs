@@ -66,7 +66,7 @@ namespace Drasario.Graphics
                                 if (_attachments[i] == SubPassAttachmentType.Input)
                                         inputAttachmentCount++;
                                 else
-                                if (_attachments[i] == SubPassAttachmentType.RenderTarget)
+                                if (_attachments[i] == SubPassAttachmentType.Target)
                                         renderTargetAttachmentCount++;
                         }
 
@@ -85,7 +85,7 @@ namespace Drasario.Graphics
                                 var i = 0;
                                 for (var j = 0; j < _attachmentCount; j++)
                                 {
-                                        if (_attachments[j] == SubPassAttachmentType.RenderTarget)
+                                        if (_attachments[j] == SubPassAttachmentType.Target)
                                                 renderTargetIndices[i++] = GetData<int>(in moduleParams, in inputs[j]);
                                 }
                         }

@@ -262,7 +262,7 @@ namespace Drasario.Graphics
             {
                 if(AsyncFileHandle.IsClosed(in fileHandle))
                 {
-                    AsyncFileHandle.ScheduleOpenFile(ref fileHandle, filePath, DrasarioAsyncReadManager.ThreadIndex.StreamingSystemTest);
+                    AsyncFileHandle.ScheduleOpenFile(ref fileHandle, filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                 }
 
                 if(!AsyncFileHandle.HasFailed(in fileHandle))
@@ -524,7 +524,7 @@ namespace Drasario.Graphics
                     // Execute submits the reads; a file that has failed is rejected.
                     if(AsyncFileHandle.IsClosed(in fileHandle))
                     {
-                        AsyncFileHandle.ScheduleOpenFile(ref fileHandle, filePath, DrasarioAsyncReadManager.ThreadIndex.StreamingSystemTest);
+                        AsyncFileHandle.ScheduleOpenFile(ref fileHandle, filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                     }
 
                     if(!AsyncFileHandle.HasFailed(in fileHandle))

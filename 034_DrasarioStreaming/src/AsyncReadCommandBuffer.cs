@@ -204,6 +204,15 @@ namespace Drasario.Streaming {
 				cmdCount = 0
 			};
 		}
+		/// <summary>
+		/// Queues a read of size bytes at fileOffset into buffer; it runs at the next Submit.
+		/// </summary>
+		public static unsafe CommandHandle AddCommand(ref AsyncReadCommandBuffer cmdBuffer, void* buffer, long fileOffset, long size) {
+			if (cmdBuffer.cmdCount >= cmdBuffer.cmdMaxCount)
+				throw new InvalidOperationException($"AsyncReadCommandBuffer holds at most {cmdBuffer.cmdMaxCount} commands.");
+			cmdBuffer.cmds[cmdBuffer.cmdCount] = new ReadCommand { Buffer = buffer, Offset = fileOffset, Size = size };
+			return new CommandHandle { index = cmdBuffer.cmdCount++ };
+		}
 		public static unsafe void Clear(ref AsyncReadCommandBuffer cmdBuffer) {
 			fixed (AsyncReadCommandBuffer* ptr = &cmdBuffer) {
 				Clear(ptr);
