@@ -140,7 +140,7 @@ namespace Drasario.Graphics
                     }
 
                     var asyncfHandle = AsyncFileHandle.ScheduleOpenFile(filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
-                    if (!AsyncFileHandle.HasFailed(ref asyncfHandle))
+                    if (!AsyncFileHandle.HasFailed(in asyncfHandle))
                     {
                         // Example: a 16x8x16 grid holds 2048 cells, which is 4096 bytes at 2 bytes
                         // per cell.

@@ -72,7 +72,7 @@ namespace Drasario.Graphics
             if(hashElement != null)
             {
                 GraphicsIndexAllocator.AllocationHandle hashHandle = GraphicsPoolAllocator<HashElement>.GetAllocationHandle(hash.elements, hashElement);
-                GraphicsUnsafeHashTable.Remove(ref hash.table, hashKey, hashHandle.index);
+                GraphicsUnsafeHashTable.Remove(ref hash.table, TableKey(hashKey), hashHandle.index);
                 GraphicsPoolAllocator<HashElement>.Free(ref hash.elements, hashHandle);
 
                 *hashElement = default;
@@ -114,7 +114,7 @@ namespace Drasario.Graphics
 
             HashElement* hashElement;
             GraphicsIndexAllocator.AllocationHandle allocHandle = GraphicsPoolAllocator<HashElement>.Allocate(ref hash.elements, out hashElement);
-            GraphicsUnsafeHashTable.AddElement(ref hash.table, hashKey, allocHandle.index);
+            GraphicsUnsafeHashTable.AddElement(ref hash.table, TableKey(hashKey), allocHandle.index);
 
             hashElement->hashKey = hashKey;
             hashElement->key = *key;

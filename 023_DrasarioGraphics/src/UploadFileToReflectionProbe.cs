@@ -127,7 +127,7 @@ namespace Drasario.Graphics
                     // registered and false is returned.
                     if (fileHandle.IsClosed())
                     {
-                        fileHandle.ScheduleOpenFile(filePath, DrasarioAsyncReadManager.ThreadIndex.Invalid);
+                        AsyncFileHandle.ScheduleOpenFile(ref fileHandle, filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                     }
                     if (!fileHandle.HasFailed())
                     {

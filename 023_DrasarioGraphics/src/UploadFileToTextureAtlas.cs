@@ -166,7 +166,7 @@ namespace Drasario.Graphics
                     // point.
                     if (fileHandle.IsClosed())
                     {
-                        fileHandle.ScheduleOpenFile(filePath, DrasarioAsyncReadManager.ThreadIndex.Zero);
+                        AsyncFileHandle.ScheduleOpenFile(ref fileHandle, filePath, DrasarioAsyncReadManager.ThreadIndex.Zero);
                     }
 
                     if (!fileHandle.HasFailed())

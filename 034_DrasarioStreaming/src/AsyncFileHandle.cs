@@ -63,6 +63,11 @@ namespace Drasario.Streaming
             return false;
         }
 
+        // Instance forms of the checks above, as some callers write them.
+        public bool IsClosed() => IsClosed(in this);
+        public bool HasFailed() => HasFailed(in this);
+        public void ScheduleCloseFile() => ScheduleCloseFile(ref this);
+
         public static void ScheduleCloseFile(ref AsyncFileHandle file)
         {
             // Status is set before Close, so IsClosed reports true immediately.
