@@ -385,7 +385,7 @@ namespace Drasario.Graphics
                     if (drasarioLightData.lightmapBakeType == LightmapBakeType.Baked)
                     {
                         lightData[bakedLightCount++] = drasarioLightData.Pack(float3.zero, 1.0f,
-                            drasarioLightData.shadowType != DrasarioLight.ShadowType.None, drasarioLightData.lightmapBakeType);
+                            drasarioLightData.shadowType != ShadowType.None, drasarioLightData.lightmapBakeType);
                     }
                 }
 
@@ -403,7 +403,7 @@ namespace Drasario.Graphics
                         // tell the two groups apart by BakedLightCount. For 3 baked and 2 mixed
                         // lights, indices 0 to 2 are baked and 3 to 4 are mixed.
                         lightData[bakedLightCount + mixedLightCount++] = drasarioLightData.Pack(float3.zero, 1.0f,
-                            drasarioLightData.shadowType != DrasarioLight.ShadowType.None, drasarioLightData.lightmapBakeType);
+                            drasarioLightData.shadowType != ShadowType.None, drasarioLightData.lightmapBakeType);
                     }
                 }
 

@@ -87,13 +87,13 @@ namespace Drasario.Graphics
                         continue;
                     // Only lights with shadows are registered here; lights without shadows are
                     // left for LightsManager.FillData to add afterwards.
-                    if (lightProperty.shadowType == LightShadowType.None)
+                    if (lightProperty.shadowType == ShadowType.None)
                         continue;
 
                     if (skipBakedLights && lightProperty.lightmapBakeType == LightmapBakeType.Baked)
                         continue;
 
-                    if (lightProperty.type == LightType.Directional)
+                    if (lightProperty.type == DrasarioLightType.Directional)
                     {
                         // Stores this handle only if the slot still holds -1, so with parallel
                         // batches which directional light becomes main depends on scheduling
@@ -148,7 +148,7 @@ namespace Drasario.Graphics
                 for (int i = startIndex; i < startIndex + count; i++)
                 {
                     ref LightData lightProperty = ref LightsManager.GetShadowedLightData(i);
-                    enabled[i] = lightProperty.type == LightType.Directional || PunctualShadowRenderer.IsVisible(in lightProperty, cameraPosition, halfScreenViewHeight, lodRatios);
+                    enabled[i] = lightProperty.type == DrasarioLightType.Directional || PunctualShadowRenderer.IsVisible(in lightProperty, cameraPosition, halfScreenViewHeight, lodRatios);
                 }
             }
 

@@ -259,7 +259,7 @@ namespace Drasario.Graphics
 		{
 			// Does not throw if quality settings are missing here. OnQualityChanged fetches them
 			// again later.
-			_quality = GraphicsQuality.GetQuality<DrasarioRenderPipelineQuality>(null, throwErrorIfNotFound: false);
+			_quality = GraphicsQuality.GetQuality<DrasarioRenderPipelineQuality>(null, false);
 
 			_unityLightPool = new UnityLightPool();
 			_unityLightPool.Create();
@@ -290,7 +290,7 @@ namespace Drasario.Graphics
 		protected override void OnRegister(int handle)
 		{
 			var data = Get(handle);
-			if (data.shadowType != DrasarioShadowType.None)
+			if (data.shadowType != ShadowType.None)
 			{
 				AcquireUnityLight(handle);
 			}
@@ -299,7 +299,7 @@ namespace Drasario.Graphics
 		protected override void OnUnregister(int handle)
 		{
 			var data = Get(handle);
-			if (data.shadowType != DrasarioShadowType.None)
+			if (data.shadowType != ShadowType.None)
 			{
 				ReleaseUnityLight(handle);
 			}
@@ -308,7 +308,7 @@ namespace Drasario.Graphics
 		protected override unsafe void OnTransform(int handle)
 		{
 			ref var data = ref Get(handle);
-			if (data.shadowType != DrasarioShadowType.None && GraphicsUnsafeHash<int, int>.TryGetUniqueElement(in _handleToUnityPoolIDs, &handle, out var poolID))
+			if (data.shadowType != ShadowType.None && GraphicsUnsafeHash<int, int>.TryGetUniqueElement(in _handleToUnityPoolIDs, &handle, out var poolID))
 			{
 				var unityLight = _unityLightPool.GetLight(*poolID);
 				var matrix = (Matrix4x4)data.localToWorldMatrix;
@@ -327,7 +327,7 @@ namespace Drasario.Graphics
 			var hasAssociatedUnityLight = GraphicsUnsafeHash<int, int>.TryGetUniqueElement(in _handleToUnityPoolIDs, &handle, out var poolID);
 			// Shadow type changes decide the pool light: turning shadows on gets one, turning them
 			// off gives it back.
-			if (data.shadowType != DrasarioShadowType.None)
+			if (data.shadowType != ShadowType.None)
 			{
 				if (hasAssociatedUnityLight)
 				{

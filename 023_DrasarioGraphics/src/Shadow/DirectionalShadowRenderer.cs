@@ -122,7 +122,7 @@ namespace Drasario.Graphics.Shadow
         /// </summary>
         public void PrepareShadows(ref ScriptableRenderContext context, in CullingResults cullingResults, CommandBuffer cmdBuffer, in LightData light, int unityLightIndex, Camera camera, bool useRenderingLayerMaskTest)
         {
-            if (light.shadowType == LightShadowType.NoShadow)
+            if (light.shadowType == ShadowType.None)
                 return;
             
             // The texture exists only after OnQualityChanged has run with shadows enabled. Until
@@ -173,7 +173,7 @@ namespace Drasario.Graphics.Shadow
             Camera camera, in CullingResults cullingResults, bool useRenderingLayerMaskTest,
             ref GraphicsModuleParams moduleParams, RenderTextureData depthRT)
         {
-            if (light.shadowType == LightShadowType.NoShadow)
+            if (light.shadowType == ShadowType.None)
                 return false;
             
             if (_shadowmapRenderTexture == null)
