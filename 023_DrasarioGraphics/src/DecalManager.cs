@@ -128,7 +128,7 @@ namespace Drasario.Graphics
             get
             {
                 CheckInitialized();
-                return DecalTextures.ChannelCount;
+                return (int)DecalMaterialData.ChannelType.Count;
             }
         }
 
@@ -312,7 +312,7 @@ namespace Drasario.Graphics
             _loadingDecalsCount = 0;
             // There is one slot per decal per channel, the most loads that can finish between two
             // updates when each decal waits on every channel once.
-            _loadedTextures = new DecalManager.LoadedTexture[size * DecalTextures.ChannelCount];
+            _loadedTextures = new DecalManager.LoadedTexture[size * (int)DecalMaterialData.ChannelType.Count];
             _loadedTexturesCount = 0;
 
             // Invalid marks a free slot. Register and unregister scan for it, and their loops skip
@@ -413,7 +413,7 @@ namespace Drasario.Graphics
             for (int i = oldLoadingDecalCount; i < size; ++i)
                 _loadingDecals[i] = GraphicsObjectHandle.Invalid;
 
-            ResizeArray(ref _loadedTextures, size * DecalTextures.ChannelCount);
+            ResizeArray(ref _loadedTextures, size * (int)DecalMaterialData.ChannelType.Count);
 
             _decalIDs.Dispose();
             _decalIDs = new GraphicsBuffer(GraphicsBuffer.Target.Structured, size, sizeof(uint));
@@ -459,7 +459,7 @@ namespace Drasario.Graphics
             ref var gpu = ref _decalsData[handle];
 
             uint loadingTextures = 0;
-            for (int c = 0, count = DecalTextures.ChannelCount; c < count; ++c)
+            for (int c = 0, count = (int)DecalMaterialData.ChannelType.Count; c < count; ++c)
             {
                 ref var textureData = ref DecalGPUData.GetTextureData(ref gpu, c);
                 ref var channel = ref DecalMaterialData.GetChannel(ref decal.materialData, c);
@@ -525,7 +525,7 @@ namespace Drasario.Graphics
             // and re-sort, so the decal leaves the sorted list.
             gpu.flags = 0;
 
-            for (int c = 0, count = DecalTextures.ChannelCount; c < count; ++c)
+            for (int c = 0, count = (int)DecalMaterialData.ChannelType.Count; c < count; ++c)
             {
                 ref var channel = ref DecalMaterialData.GetChannel(ref decal.materialData, c);
                 _textures.UnregisterTexture(c, channel.slotId);
@@ -709,7 +709,7 @@ namespace Drasario.Graphics
             gpu.mraoOpacity = decal.materialData.mraoOpacity;
             gpu.normalOpacity = decal.materialData.normalOpacity;
 
-            for (int c = 0; c < DecalTextures.ChannelCount; ++c)
+            for (int c = 0; c < (int)DecalMaterialData.ChannelType.Count; ++c)
             {
                 ref var channel = ref DecalMaterialData.GetChannel(ref decal.materialData, c);
                 ref var textureData = ref DecalGPUData.GetTextureData(ref gpu, c);

@@ -156,9 +156,9 @@ namespace Drasario.Graphics
 
             // These keywords are set on every execution, so a change to the pipeline asset takes
             // effect the next frame without recreating the module.
-            bool affectRoughness = DrasarioSRP.renderPipelineAsset.IsRoughnessDecalBlendAffected();
-            bool affectMetalness = DrasarioSRP.renderPipelineAsset.IsMetalnessDecalBlendAffected();
-            bool affectAO = DrasarioSRP.renderPipelineAsset.IsAODecalBlendAffected();
+            bool affectRoughness = GraphicsQuality.renderPipelineAsset.IsRoughnessDecalBlendAffected();
+            bool affectMetalness = GraphicsQuality.renderPipelineAsset.IsMetalnessDecalBlendAffected();
+            bool affectAO = GraphicsQuality.renderPipelineAsset.IsAODecalBlendAffected();
 
             cmdBuffer.SetKeyword(_shader, _keywords.affectRoughness, affectRoughness);
             cmdBuffer.SetKeyword(_shader, _keywords.affectMetalness, affectMetalness);

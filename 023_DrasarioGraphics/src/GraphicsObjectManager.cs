@@ -144,6 +144,16 @@ public abstract class GraphicsObjectManager<TManager, TGraphicsObject, TGraphics
         _Instance.OnModify(handle, ref previousItem);
     }
 
+    /// <summary>
+    /// Takes only the new matrix of item into the slot, then lets the subclass push it.
+    /// </summary>
+    public static void Transform(int handle, in TGraphicsObject item)
+    {
+        CheckInitialized();
+        _items[handle].LocalToWorldMatrix = item.LocalToWorldMatrix;
+        _Instance.OnTransform(handle);
+    }
+
     public static void Refresh(int handle)
     {
         CheckInitialized();

@@ -287,7 +287,7 @@ namespace Drasario.Graphics
 
             // When denoising is off, the denoised buffer is freed here, but Update on the line
             // above recreates it every frame.
-            if (_denoiseType == OfflineDenoiserProcessor.DrasarioDenoiserType.Disabled)
+            if (_denoiseType == OfflineDenoiserProcessor.DrasarioDenoiserType.None)
                 GraphicsHelper.DisposeRenderTexture(ref cameraRTData.denoisedHistoryBuffer);
 
             bool requestDenoise = false;
@@ -435,7 +435,7 @@ namespace Drasario.Graphics
 
         private static void DenoisePass(CommandBuffer cmdBuffer, int pixelWidth, int pixelHeight, ref CameraRTData cameraRTData, ComputeKernel normalizeNormalKernel, OfflineDenoiserProcessor.DrasarioDenoiserType denoiseType, bool requestDenoise)
         {
-            if (denoiseType == OfflineDenoiserProcessor.DrasarioDenoiserType.Disabled)
+            if (denoiseType == OfflineDenoiserProcessor.DrasarioDenoiserType.None)
             {
                 cameraRTData.denoisedHistoryBufferHasResult = false;
 

@@ -782,7 +782,7 @@ namespace Drasario.Graphics
                 width, height);
         }
 
-        public static Vector4 GetTextureTexelSize(Vector2Int size)
+        public static Vector4 GetTextureTexelSize(this Vector2Int size)
         {
             return GetTextureTexelSize(size.x, size.y);
         }

@@ -224,7 +224,7 @@ namespace Drasario.Graphics.AntiAliasing
             // backend. In that case the module falls back to plain upscaling below, and that
             // result replaces any earlier one.
             bool componentSkipped = false;
-            if (aaMode == AntiAliasingQuality.AntiAliasingMode.NONE)
+            if (aaMode == AntiAliasingQuality.AntiAliasingMode.None)
             {
                 // No AA selected, skip this pass
                 componentSkipped = true;

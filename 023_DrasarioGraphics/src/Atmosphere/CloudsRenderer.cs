@@ -264,7 +264,7 @@ namespace Drasario.Graphics.Atmosphere
 			modified |= _enabled == false;
 			_enabled = true;
 
-			modified |= _quality.Mode == AtmosphereQuality.SkyMode.Static && atmosphere.CloudsSettings.Wind != Vector2.zero;
+			modified |= _quality.Mode == AtmosphereQuality.SkyMode.Baked && atmosphere.CloudsSettings.Wind != Vector2.zero;
 			
 			DrasarioSRPProfileMarker.Begin(ref _markerPrepare, cmdBuffer);
 			
@@ -283,7 +283,7 @@ namespace Drasario.Graphics.Atmosphere
 			parameters.weatherMapOffset = atmosphere.CloudsSettings.WeatherMapOffset;
 			parameters.weatherMapScale = 1.0f / atmosphere.CloudsSettings.WeatherMapSize;
 			parameters.altitudeDistortion = atmosphere.CloudsSettings.AltitudeDistortion;
-			parameters.wind = _quality.Mode != AtmosphereQuality.SkyMode.Static ? Vector2.zero : atmosphere.CloudsSettings.Wind / 3600.0f;
+			parameters.wind = _quality.Mode != AtmosphereQuality.SkyMode.Baked ? Vector2.zero : atmosphere.CloudsSettings.Wind / 3600.0f;
 			parameters.densityTexScale = 1.0f / atmosphere.CloudsSettings.DensitySize;
 			parameters.detailsTexScale = 1.0f / atmosphere.CloudsSettings.DetailsSize;
 			parameters.displacementTexScale = 1.0f / atmosphere.CloudsSettings.DisplacementSize;

@@ -51,7 +51,7 @@ namespace Drasario.Graphics.ClusterInstancing
                 (input.clusters != null) &&
                 (input.clusterCullingDatas != null);
 
-            if (((flags & ClusterComponentFlags.SupportsLocalTransform) > ClusterComponentFlags.None))
+            if (((flags & ClusterComponentFlags.LocalTransforms) > 0))
             {
                 valid &= input.clusterLocalTransformIndices != null && input.clusterLocalTransforms != null;
             }
@@ -222,7 +222,7 @@ namespace Drasario.Graphics.ClusterInstancing
             {
                 input.customClustersData = GraphicsUnsafeUtility.CreateBufferFromPtr<uint>(data.customClustersData, dataDesc.customDataCount);
             }
-            if (((flags & ClusterComponentFlags.SupportsLocalTransform) > ClusterComponentFlags.None))
+            if (((flags & ClusterComponentFlags.LocalTransforms) > 0))
             {
                 input.clusterLocalTransforms = GraphicsUnsafeUtility.CreateBufferFromPtr<PackedTransform>(data.clusterLocalTransforms, dataDesc.localTransformCount);
                 input.clusterLocalTransformIndices = GraphicsUnsafeUtility.CreateBufferFromPtr<uint>(data.clusterLocalTransformIndices, dataDesc.clusterCount);

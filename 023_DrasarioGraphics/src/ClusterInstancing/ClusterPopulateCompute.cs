@@ -363,7 +363,7 @@ namespace Drasario.Graphics.ClusterInstancing
             // Keywords are global, so every one is set on each call whether true or false; a
             // keyword left over from a previous component or camera would otherwise change which
             // shader variant the next dispatches use.
-            cmdBuffer.SetKeyword(Keywords.DrasarioUseLocalTransform, (component.flags & ClusterComponent.ClusterFlags.UseLocalTransform) > 0);
+            cmdBuffer.SetKeyword(Keywords.DrasarioUseLocalTransform, (component.flags & ClusterComponentFlags.LocalTransforms) > 0);
             cmdBuffer.SetKeyword(Keywords.DrasarioUseHiZOcclusionCulling, occlusion.occlusionType == ClusterCullingResults.CameraOcclusionType.Depth);
             cmdBuffer.SetKeyword(Keywords.DrasarioUseGPUInstanceCount, instanceParams.instanceCountType == InstanceCountType.GraphicsBuffer);
             // LOD streaming is enabled for every preloading mode except All, where nothing is
@@ -522,7 +522,7 @@ namespace Drasario.Graphics.ClusterInstancing
             populateClustersKernel.SetComputeBufferParam(cmdBuffer, Uniforms.ClusterCullingDatasProperty, component.input.clusterCullingDatas);
             // Local transform buffers are only bound when the flag is set, matching the keyword
             // chosen at the top; with the flag clear, the component may have no such buffers.
-            if ((component.flags & ClusterComponent.ClusterFlags.UseLocalTransform) > 0)
+            if ((component.flags & ClusterComponentFlags.LocalTransforms) > 0)
             {
                 populateClustersKernel.SetComputeBufferParam(cmdBuffer, Uniforms.ClusterLocalTransformsProperty, component.input.clusterLocalTransforms);
                 populateClustersKernel.SetComputeBufferParam(cmdBuffer, Uniforms.ClusterLocalTransformsIndicesProperty, component.input.clusterLocalTransformIndices);

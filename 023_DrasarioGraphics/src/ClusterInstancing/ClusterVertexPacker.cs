@@ -114,7 +114,7 @@ namespace Drasario.Graphics.ClusterInstancing
                     case ClusterVertexPackAttribute.Normal:
                         // With EncodeNormal the normal is stored as one 4-byte octahedral value
                         // instead of a 12-byte float3.
-                        if ((desc.flags & ClusterVertexFlags.EncodeNormal) > 0)
+                        if ((desc.flags & ClusterVertexFlags.Compress) > 0)
                         {
                             uint packedNormal = PackNormal(source.normal);
                             UnsafeUtility.MemCpy(dest + offset, &packedNormal, attributeSize);
@@ -124,7 +124,7 @@ namespace Drasario.Graphics.ClusterInstancing
                     case ClusterVertexPackAttribute.Tangent:
                         // Tangents follow the same flag as normals; the packed form keeps the w
                         // sign in the top bit.
-                        if ((desc.flags & ClusterVertexFlags.EncodeNormal) > 0)
+                        if ((desc.flags & ClusterVertexFlags.Compress) > 0)
                         {
                             uint packedTangent = PackTangent(source.tangent);
                             UnsafeUtility.MemCpy(dest + offset, &packedTangent, attributeSize);
@@ -226,7 +226,7 @@ namespace Drasario.Graphics.ClusterInstancing
         }
         private static uint GetAttributeSize(ClusterVertexPackAttribute attribute, ClusterVertexFlags flags)
         {
-            if ((flags & ClusterVertexFlags.EncodeNormal) <= 0)
+            if ((flags & ClusterVertexFlags.Compress) <= 0)
                 return GetUncompressedAttributeSize(attribute);
             return GetCompressedAttributeSize(attribute);
         }
