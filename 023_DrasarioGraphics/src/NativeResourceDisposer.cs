@@ -33,6 +33,40 @@ namespace Drasario.Graphics
 
         static GraphicsPoolAllocator<ResourcetWithFrameCounter> _postponedDisposePool;
 
+        /// <summary>
+        /// Called once a frame: each postponed entry ages by one frame and is freed (without a
+        /// flush) once it is DisposeFrameCount frames old, when the GPU no longer uses it.
+        /// </summary>
+        public static unsafe void Update()
+        {
+            if (_postponedDisposePool.memory == null)
+                return;
+
+            uint maxCount = GraphicsPoolAllocator<ResourcetWithFrameCounter>.GetMaxCount(_postponedDisposePool);
+            for (uint i = 0; i < maxCount; i++)
+            {
+                ResourcetWithFrameCounter* entry = _postponedDisposePool.memory + i;
+                if (!entry->_allocated || ++entry->_frameCount < DisposeFrameCount)
+                    continue;
+
+                switch (entry->_resType)
+                {
+                    case DisposeResourceType.Memory:
+                        Dispose(&entry->memory, DisposeResourceType.Memory, DisposeType.ImmediateNoGPUFlush);
+                        break;
+                    case DisposeResourceType.Buffer:
+                        Dispose(&entry->buffer, DisposeResourceType.Buffer, DisposeType.ImmediateNoGPUFlush);
+                        break;
+                    case DisposeResourceType.Texture:
+                        Dispose(&entry->texture, DisposeResourceType.Texture, DisposeType.ImmediateNoGPUFlush);
+                        break;
+                }
+
+                *entry = default;
+                GraphicsPoolAllocator<ResourcetWithFrameCounter>.Free(ref _postponedDisposePool, entry);
+            }
+        }
+
         public static unsafe void Dispose(void* resource, DisposeResourceType resType, DisposeType disposeType)
         {
             // The pool is created on first use and zeroed, so every entry starts as not allocated.

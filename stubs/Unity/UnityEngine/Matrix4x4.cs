@@ -7,6 +7,31 @@ namespace UnityEngine
     [Serializable]
     public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
     {
+        /// <summary>
+        /// The near-plane extents and clip distances of a projection matrix (perspective or
+        /// orthographic, as Perspective/Ortho build them).
+        /// </summary>
+        public FrustumPlanes decomposeProjection
+        {
+            get
+            {
+                FrustumPlanes p;
+                if (m33 == 1f)
+                {
+                    p.left = (-1f - m03) / m00; p.right = (1f - m03) / m00;
+                    p.bottom = (-1f - m13) / m11; p.top = (1f - m13) / m11;
+                    p.zNear = (m23 + 1f) / m22; p.zFar = (m23 - 1f) / m22;
+                }
+                else
+                {
+                    p.zNear = m23 / (m22 - 1f); p.zFar = m23 / (m22 + 1f);
+                    p.left = p.zNear * (m02 - 1f) / m00; p.right = p.zNear * (m02 + 1f) / m00;
+                    p.bottom = p.zNear * (m12 - 1f) / m11; p.top = p.zNear * (m12 + 1f) / m11;
+                }
+                return p;
+            }
+        }
+
         public float m00, m10, m20, m30;
         public float m01, m11, m21, m31;
         public float m02, m12, m22, m32;
