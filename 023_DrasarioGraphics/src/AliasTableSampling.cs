@@ -30,6 +30,61 @@ namespace Drasario.Graphics
 
         public NativeArray<Bin> bins;
 
+        /// <summary>
+        /// Builds the table from count non-negative weights (Vose's method): p is each weight over
+        /// the total, q the share of a bin kept by its own index, and the rest of the bin goes to
+        /// its alias. The bins are allocated Persistent; a zero total gives uniform bins.
+        /// </summary>
+        public static unsafe AliasTableSampling Create(float* weights, uint count)
+        {
+            var sampling = new AliasTableSampling { bins = new NativeArray<Bin>((int)count, Allocator.Persistent) };
+            if (count == 0)
+                return sampling;
+
+            double total = 0.0;
+            for (uint i = 0; i < count; i++)
+                total += math.max(weights[i], 0.0f);
+
+            var scaled = new NativeArray<double>((int)count, Allocator.Temp);
+            var small = new NativeArray<int>((int)count, Allocator.Temp);
+            var large = new NativeArray<int>((int)count, Allocator.Temp);
+            int smallCount = 0, largeCount = 0;
+
+            for (int i = 0; i < count; i++)
+            {
+                double p = total > 0.0 ? math.max(weights[i], 0.0f) / total : 1.0 / count;
+                scaled[i] = p * count;
+                sampling.bins[i] = new Bin { p = (float)p, q = 1.0f, alias = i };
+                if (scaled[i] < 1.0)
+                    small[smallCount++] = i;
+                else
+                    large[largeCount++] = i;
+            }
+
+            while (smallCount > 0 && largeCount > 0)
+            {
+                int s = small[--smallCount];
+                int l = large[--largeCount];
+
+                Bin bin = sampling.bins[s];
+                bin.q = (float)scaled[s];
+                bin.alias = l;
+                sampling.bins[s] = bin;
+
+                scaled[l] = scaled[l] + scaled[s] - 1.0;
+                if (scaled[l] < 1.0)
+                    small[smallCount++] = l;
+                else
+                    large[largeCount++] = l;
+            }
+
+            // Whatever is left keeps its whole bin (q = 1), up to rounding.
+            scaled.Dispose();
+            small.Dispose();
+            large.Dispose();
+            return sampling;
+        }
+
         public static void Dispose(ref AliasTableSampling sampling)
         {
             if (sampling.bins.IsCreated)

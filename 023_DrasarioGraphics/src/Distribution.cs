@@ -56,7 +56,7 @@ namespace Drasario.Graphics
             // Returning early at the centre avoids the 0/0 in the angle ratios below.
             if (uOffset.x == 0.0f && uOffset.y == 0.0f)
             {
-                return float2.zero;
+                return float2(0);
             }
 
             float theta;

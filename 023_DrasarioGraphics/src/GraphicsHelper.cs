@@ -1484,6 +1484,13 @@ namespace Drasario.Graphics
             }
         }
 
+        public static void Swap<T>(ref T a, ref T b)
+        {
+            T tmp = a;
+            a = b;
+            b = tmp;
+        }
+
         /// <summary>
         /// Get the total memory size of a GraphicsBuffer.
         /// </summary>

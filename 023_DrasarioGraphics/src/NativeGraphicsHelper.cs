@@ -222,7 +222,7 @@ namespace Drasario.Graphics
         /// stride 16 give 16384 bytes. Both operands are uint, so in an unchecked context a product
         /// above 4294967295 wraps around instead of throwing.
         /// </summary>
-        public static uint GetBufferSize(in NativeGraphics.Buffer buffer)
+        public static uint GetBufferSize(this in NativeGraphics.Buffer buffer)
         {
             return buffer.count * buffer.stride;
         }

@@ -206,6 +206,61 @@ namespace Drasario.Graphics
             }
         }
 
+        /// <summary>
+        /// After the cameras of the frame: keeps the sky probe current, picks the probes nearest
+        /// to the reference cameras seen in the last frames (the sky probe first), as many as the
+        /// atlas holds, and lets the renderer register and render them.
+        /// </summary>
+        public static void PostUpdate(ScriptableRenderContext context)
+        {
+            CheckInitialized();
+
+            if (_quality == null || !_quality.Enabled || _renderer == null)
+                return;
+
+            bool isGlobalProbeUpToDate = UpdateGlobalReflectionProbe();
+
+            int probeCount = Count;
+            for (int i = 0; i < probeCount; i++)
+            {
+                int handle = GetHandle(i);
+                ref ReflectionProbeData data = ref Get(handle);
+                float3 position = data.localToWorldMatrix.c3.xyz;
+
+                float nearest = float.MaxValue;
+                for (int c = 0; c < _MaximumReferenceCameras; c++)
+                {
+                    ref ReferenceCamera reference = ref _referenceCameras[c];
+                    if (reference.camera == null || reference.camera.Camera == null
+                        || DrasarioRenderPipeline.RenderedFrameIndex - reference.frameIndex > _ReferenceCameraFrameValidityThreshold)
+                        continue;
+                    nearest = math.min(nearest, math.distancesq(position, (float3)reference.camera.Camera.transform.position));
+                }
+
+                _sortedProbes[i] = new Probe
+                {
+                    handle = handle,
+                    weight = data.bindingMode == ReflectionProbeBindingMode.Global ? 0u : (uint)math.min(nearest, (float)(uint.MaxValue - 1)) + 1u,
+                };
+            }
+
+            Array.Sort(_sortedProbes, 0, probeCount, ProbeWeightComparer.Instance);
+
+            _renderedProbesCount = math.min(probeCount, _renderedProbes.Length);
+            for (int i = 0; i < _renderedProbesCount; i++)
+                _renderedProbes[i] = _sortedProbes[i].handle;
+
+            _renderer.Update(context, _commandBuffer, _renderedProbes, _renderedProbesCount, isGlobalProbeUpToDate);
+            context.ExecuteCommandBuffer(_commandBuffer);
+            _commandBuffer.Clear();
+        }
+
+        private sealed class ProbeWeightComparer : System.Collections.Generic.IComparer<Probe>
+        {
+            public static readonly ProbeWeightComparer Instance = new ProbeWeightComparer();
+            public int Compare(Probe a, Probe b) => a.weight.CompareTo(b.weight);
+        }
+
         protected override void OnCreate(int size)
         {
             // create command buffer

@@ -162,7 +162,7 @@ namespace Drasario.Graphics
             };
 
             int previousIndex = 0;
-            var perObjectMotionMaskHistoryRT = moduleParams.srpCamera.UpdateHistoryTexture(HistoryTexture.PerObjectMotionMask, in perObjectMotionMaskDesc, out previousIndex);
+            var perObjectMotionMaskHistoryRT = moduleParams.srpCamera.UpdateHistoryTexture(HistoryTexture.PerObjectMotionMask, perObjectMotionMaskDesc, out previousIndex);
 
             DrasarioSRPProfileMarker.Begin(ref _marker, cmdBuffer);
 

@@ -141,7 +141,7 @@ namespace Drasario.Graphics.Atmosphere
 		/// <summary>
 		/// One required command buffer input, with room for one optional input.
 		/// </summary>
-		private SkyPrepareModule() : base(minInputsSize: 1, maxInputsSize: 2) { }
+		private SkyPrepareModule() : base(1, 2) { }
 
 		protected override void GetInputTypesInternal(ref NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count)
 		{

@@ -90,7 +90,7 @@ namespace Drasario.Graphics.PostProcessing
         /// Input 0 is the color texture and input 1 is the command buffer, matching the order in
         /// GetInputTypesInternal. This module has no outputs.
         /// </summary>
-        private AutoExposurePostProcessModule() : base(numInputs: 2, numOutputs: 0) { }
+        private AutoExposurePostProcessModule() : base(2, 0) { }
 
         public override bool IsCreated()
         {

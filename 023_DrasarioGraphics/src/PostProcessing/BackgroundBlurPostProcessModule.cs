@@ -42,7 +42,7 @@ namespace Drasario.Graphics.PostProcessing
         /// Inputs are color, depth and command buffer, in that order. The single output is the
         /// blurred texture, or the input when bypassed.
         /// </summary>
-        private BackgroundBlurPostProcessModule() : base(numInputs: 3, numOutputs: 1) { }
+        private BackgroundBlurPostProcessModule() : base(3, 1) { }
 
         public override bool IsCreated() => ComputeKernel.IsValid(in _kernel) && DrasarioSRPProfileMarker.IsValid(_marker);
 
@@ -169,7 +169,7 @@ namespace Drasario.Graphics.PostProcessing
             DrasarioSRPProfileMarker.End(ref _marker, cmdBuffer);
 
             // Reuses the input descriptor. This matches the temporary texture allocated above.
-            RenderTextureData outputRenderTextureData = new RenderTextureData( Uniforms.OutputTexProperty, inputTexture.Descriptor, useMipMap: false );
+            RenderTextureData outputRenderTextureData = new RenderTextureData( Uniforms.OutputTexProperty, inputTexture.Descriptor, false);
             outputs[0] = CreateData(in moduleParams, outputRenderTextureData, cmdBufferData);
 
             return true;

@@ -291,14 +291,14 @@ namespace Drasario.Graphics.PostProcessing
 
             // The descriptor still holds the last upsample size, which is level 0 at a quarter of
             // the source resolution.
-            var bloomData = new RenderTextureData(lastShaderID, renderTextureDescriptor, isTemporary: false);
+            var bloomData = new RenderTextureData(lastShaderID, renderTextureDescriptor, false);
 
             // In compositor mode the keywords and global properties stay set, so the later
             // composite pass can read them. The bloom texture is handed on without being released
             // here.
             if (_appliedByCompositer)
             {
-                outputs[0] = Preserve(ref inputs[0]);
+                outputs[0] = GraphicsData.Preserve(ref inputs[0]);
                 outputs[1] = CreateData(in moduleParams, bloomData, commandBufferData);
             }
             else
@@ -326,7 +326,7 @@ namespace Drasario.Graphics.PostProcessing
 
                 commandBuffer.EndSample("Apply");
 
-                var compositeBuffer = new RenderTextureData(Uniforms.BloomOutputRTProperty, compsiteDescriptor, isTemporary: false);
+                var compositeBuffer = new RenderTextureData(Uniforms.BloomOutputRTProperty, compsiteDescriptor, false);
 
                 outputs[0] = CreateData(in moduleParams, compositeBuffer, commandBufferData);
                 outputs[1] = CreateData(in moduleParams, RenderTextureData.Invalid);
@@ -345,7 +345,7 @@ namespace Drasario.Graphics.PostProcessing
 
         protected override bool ByPassInternal(ref ScriptableRenderContext context, in CommandBufferDataPool commandBufferDataPool, ref GraphicsModuleParams moduleParams, GraphicsData[] inputs, ref GraphicsData[] outputs)
         {
-            outputs[0] = Preserve(ref inputs[0]);
+            outputs[0] = GraphicsData.Preserve(ref inputs[0]);
             outputs[1] = CreateData(in moduleParams, RenderTextureData.Invalid);
 
             return true;

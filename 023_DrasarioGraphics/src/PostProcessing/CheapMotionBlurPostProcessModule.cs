@@ -131,7 +131,7 @@ namespace Drasario.Graphics.PostProcessing
 
             DrasarioSRPProfileMarker.End(ref _marker, commandBuffer);
 
-            var motionBlurData = new RenderTextureData(Uniforms.ReconstructedRenderTarget, data.Descriptor, isTemporary: false);
+            var motionBlurData = new RenderTextureData(Uniforms.ReconstructedRenderTarget, data.Descriptor, false);
             outputs[0] = CreateData(in moduleParams, motionBlurData, commandBufferData);
 
             return true;
@@ -139,7 +139,7 @@ namespace Drasario.Graphics.PostProcessing
 
         protected override bool ByPassInternal(ref ScriptableRenderContext context, in CommandBufferDataPool commandBufferDataPool, ref GraphicsModuleParams moduleParams, GraphicsData[] inputs, ref GraphicsData[] outputs)
         {
-            outputs[0] = Preserve(ref inputs[0]);
+            outputs[0] = GraphicsData.Preserve(ref inputs[0]);
 
             return true;
         }

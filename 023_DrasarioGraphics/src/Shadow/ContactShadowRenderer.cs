@@ -358,7 +358,7 @@ namespace Drasario.Graphics.Shadow
                 _kernel.Dispatch(cmdBuffer, dispatchList.Dispatch[i].WaveCount);
             }
 
-            sunContactShadowsRenderTexture = new RenderTextureData(Uniforms.SunContactShadowsTextureProperty, outputDescriptor, transient: true);
+            sunContactShadowsRenderTexture = new RenderTextureData(Uniforms.SunContactShadowsTextureProperty, outputDescriptor, true);
 
             cmdBuffer.EndSample("Compute Sun Contact Shadows");
 

@@ -137,7 +137,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                 sharedMemorySize = GraphicsTextureBuffer.GetSharedMemorySize(in system.io.textureSharedBuffer);
 
                 // SVT Feedbacks size
-                videoMemorySize = system.feedback.clearCounterBuffer.GetGraphicsBufferSize();
+                videoMemorySize = GraphicsHelper.GetGraphicsBufferSize(system.feedback.clearCounterBuffer);
 
                 // Feedback readbacks (only on compute dispatch mode)
                 readbackMemorySize = 0uL;
@@ -149,8 +149,8 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                     readbackMemorySize += feedbackStack.readbacks.type == StreamingVirtualTextureFeedback.FeedbackStack.Readbacks.Type.Compute ? (uint)feedbackStack.readbacks.native.data.buffers[0].readbackBuffer.GetBufferSize() * (uint)feedbackStack.readbacks.native.data.buffers.Length : 0;
 
                     // Feedback buffers
-                    videoMemorySize += feedbackStack.resolvedDataBuffer.unity.GetGraphicsBufferSize();
-                    videoMemorySize += feedbackStack.countBuffer.unity.GetGraphicsBufferSize();
+                    videoMemorySize += GraphicsHelper.GetGraphicsBufferSize(feedbackStack.resolvedDataBuffer.unity);
+                    videoMemorySize += GraphicsHelper.GetGraphicsBufferSize(feedbackStack.countBuffer.unity);
                 }
 
                 // Indirection buffers

@@ -44,6 +44,7 @@ namespace UnityEngine
         public static Hash128 Compute(int val) { var h = new Hash128(); h.Append(val); return h; }
         public static Hash128 Compute(float val) { var h = new Hash128(); h.Append(val); return h; }
         public static Hash128 Compute<T>(T val) where T : unmanaged { var h = new Hash128(); h.Append(ref val); return h; }
+        public static Hash128 Compute<T>(ref T val) where T : unmanaged { var h = new Hash128(); h.Append(ref val); return h; }
         public static Hash128 Compute<T>(T[] data) where T : unmanaged { var h = new Hash128(); h.Append(data); return h; }
         public static unsafe Hash128 Compute(void* data, ulong size) { var h = new Hash128(); h.Append(data, size); return h; }
 

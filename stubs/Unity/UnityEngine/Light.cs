@@ -28,7 +28,7 @@ namespace UnityEngine
         public float shadowNormalBias { get; set; } = 0.4f;
         public LightShadowResolution shadowResolution { get; set; } = LightShadowResolution.FromQualitySettings;
         public int cullingMask { get; set; } = -1;
-        public uint renderingLayerMask { get; set; } = 1;
+        public int renderingLayerMask { get; set; } = 1;
         public LightRenderMode renderMode { get; set; }
         public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
         public Vector2 areaSize { get; set; } = Vector2.one;
