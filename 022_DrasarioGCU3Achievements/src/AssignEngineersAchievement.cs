@@ -83,7 +83,7 @@ namespace Drasario.GCU3.Achievements
             for (int buildingEngineersSaveDataIndex = 0; buildingEngineersSaveDataIndex < _ownedEngineersSaveData.BuildingEngineersSaveData.Count; buildingEngineersSaveDataIndex++)
             {
                 GCU3BuildingEngineersSaveData buildingEngineersSaveData = _ownedEngineersSaveData.BuildingEngineersSaveData[buildingEngineersSaveDataIndex];
-                IReadOnlyList<GCU3AssociatedEngineer> associatedEngineers = buildingEngineersSaveData.AssociatedEngineers;
+                IReadOnlyList<UniqueId> associatedEngineers = buildingEngineersSaveData.AssociatedEngineers;
 
                 int associatedEngineersCount = associatedEngineers.Count;
                 buildingEngineersCount += associatedEngineersCount;

@@ -74,9 +74,9 @@ namespace Drasario.GCU3.Achievements
 
 		private bool EvaluateCondition(IBuilding building, PlacementIntention intention)
 		{
-			// Moving an existing building fires the same event, so only PlaceNew counts toward the
+			// Moving an existing building fires the same event, so only a new placement counts toward the
 			// achievement.
-			return intention == PlacementIntention.PlaceNew &&
+			return intention.IsErection() &&
 				IsValidBuilding(building);
 		}
 

@@ -137,7 +137,7 @@ namespace Drasario.GCU3.Achievements
 
 			// When the helper cannot resolve the chapter, nothing is unlocked and no error is
 			// logged.
-			if (GCU3StoryProgressionHelper.TryIsChapterCompleted(ref chapterId, ref isChapterCompleted))
+			if (GCU3StoryProgressionHelper.TryIsChapterCompleted(chapterId, out isChapterCompleted))
 			{
 				if(isChapterCompleted)
 				{

@@ -111,7 +111,7 @@ namespace Drasario.GCU3.Achievements
 
 		private bool IsParking(GCU3BuildingSaveData buildingSaveData)
 		{
-			return buildingSaveData.BuildingCategory == BuildingCategory.Parking;
+			return buildingSaveData.BuildingCategory == BuildingCategory.CarPark;
 		}
 
 		private bool HasDockedCar(GCU3BuildingSaveData buildingSaveData)
@@ -171,7 +171,7 @@ namespace Drasario.GCU3.Achievements
 			}
 
 			// Car docks of other categories are skipped, matching the parking-only count.
-			if (carDock.BuildingSaveData.BuildingCategory != BuildingCategory.Parking)
+			if (carDock.BuildingSaveData.BuildingCategory != BuildingCategory.CarPark)
 			{
 				return;
 			}

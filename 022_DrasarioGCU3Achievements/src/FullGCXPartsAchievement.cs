@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core;
-using Drasario.Core.Common;
 using Drasario.Racing.Catalogs;
 using UnityEngine;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Drasario.Core;
 using Drasario.Racing.Catalogs;
-using Drasario.Store.Achievement.Data;
 using UnityEngine;
 
 namespace Drasario.GCU3.Achievements

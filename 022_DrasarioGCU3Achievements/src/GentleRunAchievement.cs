@@ -1,7 +1,5 @@
 using Drasario.Common;
 using Drasario.Core;
-using Drasario.Core.Common;
-using Drasario.Game.DriveRating;
 using Drasario.GCU3.Game.DriveRating;
 
 namespace Drasario.GCU3.Achievements

@@ -1,8 +1,6 @@
 using Drasario.Common;
 using Drasario.Core;
-using Drasario.Core.Common;
 using Drasario.Core.Game;
-using Drasario.Game.DriveRating;
 using Drasario.GCU3.Game.DriveRating;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Race;

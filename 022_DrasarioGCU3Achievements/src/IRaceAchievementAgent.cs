@@ -74,12 +74,12 @@ namespace Drasario.GCU3.Achievements
 
 
         /// <summary>
-        /// A failed hero lookup is only logged; HeroRacer then keeps whatever value it held before.
+        /// A failed hero lookup is only logged; HeroRacer is then null.
         /// </summary>
         protected virtual void OnRaceStarted()
         {
             // Retrieve the hero racer.
-            if (!GCU3RaceModeHelpers.TryRetrieveHero(ref _heroRacer))
+            if (!GCU3RaceModeHelpers.TryRetrieveHero(out _heroRacer))
             {
                 // We failed to retrieve the hero racer.
                 IDrasarioLogger.LogError<GCU3AchievementLoggerTag>(GetType().Name, "Failed to retrieve a IRacer for the hero.", null);

@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Core;
-using Drasario.Core.Common;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Race;
 using Drasario.GCU3.Save;

@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Core;
-using Drasario.Core.Common;
 using Drasario.Core.Game;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.GameModes;

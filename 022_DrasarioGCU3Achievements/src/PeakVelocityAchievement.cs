@@ -1,4 +1,3 @@
-using Drasario.Core.Common;
 using Drasario.Racing.Actor.VehicleActor;
 
 namespace Drasario.GCU3.Achievements

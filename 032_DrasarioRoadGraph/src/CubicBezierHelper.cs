@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Drasario.Common;
-using Drasario.DataStructures;
 using Unity.Mathematics;
 using UnityEngine.Splines;
 

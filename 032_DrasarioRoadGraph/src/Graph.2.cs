@@ -3,7 +3,6 @@ using UnityEngine;
 using Common = Drasario.Common;
 using Serialization = Drasario.Serialization;
 using Dtd = Drasario.Dtd;
-using DebugEx = Drasario.Common.DebugEx;
 using Drasario.Serialization;
 
 namespace Drasario.RoadGraph
@@ -260,12 +259,12 @@ namespace Drasario.RoadGraph
         /// </summary>
         public void AssertValid()
         {
-            foreach (var arc in Arcs)
+            foreach (TArc arc in Arcs)
             {
                 TNode source = arc.SourceNode;
                 TNode target = arc.TargetNode;
-                Drasario.Common.DebugEx.Assert(source.Arcs.Contains(arc), "Source node doesn't contain arc");
-                Drasario.Common.DebugEx.Assert(target.Arcs.Contains(arc), "Target node doesn't contain arc");
+                Drasario.Common.Utils.Assert(source.Arcs.Contains(arc), "Source node doesn't contain arc");
+                Drasario.Common.Utils.Assert(target.Arcs.Contains(arc), "Target node doesn't contain arc");
             }
         }
 

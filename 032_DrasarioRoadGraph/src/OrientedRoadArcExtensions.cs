@@ -92,7 +92,7 @@ namespace Drasario.RoadGraph
             lateralLocalPosition.y += Mathf.Sin(angle) * distance;
 
             // Transform local relative position into world position
-            Drasario.Splines.CubicBezier bezier = arc.GetBezier<TNode, TArc>();
+            CubicBezier bezier = arc.GetBezier<TNode, TArc>();
             Vector3 forward = bezier.GetTangent(time);
             Vector3 center = bezier.GetPosition(time);
             Matrix4x4 m = Matrix4x4.identity;

@@ -1,4 +1,3 @@
-using Drasario.Splines;
 using UnityEngine;
 
 namespace Drasario.RoadGraph

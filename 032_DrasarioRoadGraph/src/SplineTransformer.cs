@@ -76,7 +76,7 @@ namespace Drasario.RoadGraph
 
                 if (arc.IsTangentForwarded(arc.SourceNode != node))
                 {
-                    arcMatrix = arcMatrix.InverseForward();
+                    arcMatrix = MathTools.InverseForward(arcMatrix);
                 }
                 Transform(neighbour, node.Node, arcWorld * arcMatrix);
             }
@@ -119,7 +119,7 @@ namespace Drasario.RoadGraph
         {
             Vector3 pos, scl;
             Quaternion rot;
-            localMatrix.Decompose(out pos, out rot, out scl);
+            pos = localMatrix.GetPosition(); rot = localMatrix.GetRotation(); scl = localMatrix.GetScale();
 
             var rotMatrix = Matrix4x4.Rotate((parentWorld * Matrix4x4.Rotate(rot)).GetRotation());
 

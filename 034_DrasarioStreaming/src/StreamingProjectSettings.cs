@@ -2,7 +2,6 @@ using UnityEngine;
 using Drasario.Common;
 
 using static Drasario.Streaming.StreamingPreferencesSettings;
-using static Drasario.Common.PortableProjectSettings;
 
 namespace Drasario.Streaming
 {

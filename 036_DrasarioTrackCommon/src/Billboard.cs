@@ -359,7 +359,7 @@ namespace Drasario.TrackCommon
             _cameraDistance = Vector3.Distance(_worldPosition, CameraPosition);
             _cameraDistance -= _billboardBlock.SortAreaOffset;
             var indexDimension = Easing.EaseOut(_cameraDistance / _billboardBlock.SortAreaSize, EasingType.Cubic) * dimension;
-            if (Manager.BillboardSortMode == BillboardSortMode.NearestFirst)
+            if (Manager.BillboardSortMode == BillboardTrackManager.SortMode.FrontToBack)
                 return Mathf.Clamp((int)(dimension - indexDimension), 0, (int)dimension - 1);
             else
                 return Mathf.Clamp((int)indexDimension, 0, (int)dimension - 1);

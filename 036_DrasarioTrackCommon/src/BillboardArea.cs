@@ -934,12 +934,12 @@ namespace Drasario.TrackCommon
         }
 
         /// <summary>
-        /// Only cutout rendering offsets the queue by the sort position; any other render type uses
+        /// Only transparent rendering offsets the queue by the sort position; any other render type uses
         /// queue 2000, the opaque Geometry queue.
         /// </summary>
         public void ApplyRenderQueue(int position)
         {
-            if (Manager.RenderType == BillboardTrackRenderType.TransparentCutout)
+            if (Manager.RenderType == BillboardTrackManager.BillboardRenderType.Transparent)
             {
                 _instantiatedMaterial.renderQueue = _instantiatedMaterial.shader.renderQueue + position;
             }

@@ -19,7 +19,7 @@ namespace Drasario.TrackCommon
 
         [SerializeField]
         [HideInInspector]
-        private BillboardAttribute _worldPositionAttribute = null;
+        private BillboardAttribute _worldPositionAttribute = BillboardAttribute.None;
 
         [SerializeField]
         [HideInInspector]

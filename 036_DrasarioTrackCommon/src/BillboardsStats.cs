@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
 
@@ -260,7 +261,7 @@ namespace Drasario.TrackCommon
             builder.AppendLine("Total billboards : " + TotalBillboards.ToString());
 
 
-            foreach (var v in _blockData)
+            foreach (KeyValuePair<int, BlockStats> v in _blockData)
             {
                 builder.AppendLine("  Block[" + v.Key + "] : Billboards = " + v.Value.BillboardsCount + " / Vertex = " + v.Value.VertexCount + " / Index = " + v.Value.IndicesCount);
             }

@@ -12,7 +12,7 @@ namespace Drasario.TrackCommon
     /// </summary>
     public interface TrackProxy
     {
-        Track.TrackSystem CurrentTrackSystem { get; }
+        TrackSystem CurrentTrackSystem { get; }
         GameObject GameObject { get; }
 
         bool HasCurrentTrack { get; }

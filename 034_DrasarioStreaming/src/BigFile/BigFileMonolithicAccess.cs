@@ -1,6 +1,7 @@
 using Drasario.Serialization;
 using System;
 using System.IO;
+using BinaryWriter = Drasario.Serialization.BinaryWriter;
 
 namespace Drasario.Streaming.BigFile
 {

@@ -1,6 +1,7 @@
 using Drasario.Common;
 using Drasario.Serialization;
 using System.IO;
+using BinaryWriter = Drasario.Serialization.BinaryWriter;
 
 namespace Drasario.Streaming.BigFile
 {

@@ -84,7 +84,7 @@ namespace Drasario.Streaming.BigFile
                         // DateTime.MinValue.
                         if (_sourceFilesTimeStamp.Count != longValues.Length)
                         {
-                            _sourceFilesTimeStamp.Resize(longValues.Length, DateTime.MinValue);
+                            DtdTools.Resize(_sourceFilesTimeStamp, longValues.Length, DateTime.MinValue);
                         }
                         
                         for (var i = 0; i < longValues.Length; i++)

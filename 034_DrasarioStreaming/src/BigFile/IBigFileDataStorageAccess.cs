@@ -1,4 +1,5 @@
 using System.IO;
+using BinaryWriter = Drasario.Serialization.BinaryWriter;
 using Drasario.Serialization;
 using UnityEngine.Assertions;
 

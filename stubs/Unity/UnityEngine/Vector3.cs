@@ -130,6 +130,12 @@ namespace UnityEngine
             tangent = Normalize(tangent - Project(tangent, normal));
             if (tangent.sqrMagnitude < kEpsilon) tangent = Normalize(Cross(normal, Math.Abs(normal.x) < 0.9f ? right : up));
         }
+        public static void OrthoNormalize(ref Vector3 normal, ref Vector3 tangent, ref Vector3 binormal)
+        {
+            OrthoNormalize(ref normal, ref tangent);
+            binormal = binormal - Project(binormal, normal) - Project(binormal, tangent);
+            binormal = binormal.sqrMagnitude < kEpsilon ? Cross(normal, tangent) : Normalize(binormal);
+        }
         public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
             => SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
         public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed)
