@@ -47,10 +47,14 @@ namespace Drasario.Libraries.RealTimeNetwork
             else
                remoteEP = anyIPv6;
 
-            if (udpClient.Client.EndReceiveFrom(ar, ref remoteEP) > Buffer.Length)
+            int received = udpClient.Client.EndReceiveFrom(ar, ref remoteEP);
+            if (received > Buffer.Length)
                Logger.LogError(typeof(NoGarbageUDPReader).Name, "Buffer overflow");
 
-            return Buffer;
+            // Only the bytes of this datagram are handed on.
+            byte[] datagram = ByteArrayPools.Instance.Get(received);
+            System.Array.Copy(Buffer, datagram, received);
+            return datagram;
          }, null);
       }
    }

@@ -1,0 +1,47 @@
+using Drasario.RoadGraph;
+using UnityEngine;
+using Xunit;
+
+namespace Drasario.Tests.RoadGraph
+{
+    public class RoadGraphPathTests
+    {
+        private static RoadNode Node(Drasario.RoadGraph.RoadGraph graph, float x, float z)
+        {
+            var node = new RoadNode();
+            node.SetPosition(new Vector3(x, 0f, z));
+            node.SetForward(Vector3.right);
+            graph.AddNode(node);
+            return node;
+        }
+
+        private static RoadArc Arc(Drasario.RoadGraph.RoadGraph graph, RoadNode source, RoadNode target)
+        {
+            var arc = new RoadArc(source, target, null);
+            graph.AddArc(arc);
+            arc.SetDefaultTangents();
+            return arc;
+        }
+
+        [Fact]
+        public void ShortestPathTakesTheShortRouteAndWalksTheLastArcBackward()
+        {
+            // n0 - n1 - n2 along x; n1 - n3 goes far out, and n3 - n2 comes back.
+            var graph = new Drasario.RoadGraph.RoadGraph();
+            RoadNode n0 = Node(graph, 0f, 0f), n1 = Node(graph, 10f, 0f), n2 = Node(graph, 20f, 0f), n3 = Node(graph, 10f, 40f);
+            RoadArc a0 = Arc(graph, n0, n1), a1 = Arc(graph, n1, n2), a2 = Arc(graph, n1, n3), a3 = Arc(graph, n3, n2);
+
+            var finder = new ShortestPathFinder<RoadNode, RoadArc>(graph);
+            var path = new Path<RoadNode, RoadArc>();
+            finder.FindPath(SplineLocation.FromArcTime<RoadNode, RoadArc>(a0, 0.2f),
+                            SplineLocation.FromArcTime<RoadNode, RoadArc>(a3, 0.5f), path);
+
+            Assert.Equal(new[] { a0, a1, a3 }, path.Arcs);
+            Assert.False(path.IsReversed(0));
+            Assert.False(path.IsReversed(1));
+            Assert.True(path.IsReversed(2));
+            Assert.Same(n0, path.StartNode);
+            Assert.Same(n3, path.EndNode);
+        }
+    }
+}
