@@ -54,11 +54,11 @@ namespace Drasario.Tests.GCU3Rest
             return port;
         }
 
-        static async Task<T> Within<T>(Task<T> task)
+        // The request ends in the engine's frame loop, so frames run while it is awaited.
+        static Task<T> Within<T>(Task<T> task)
         {
-            var finished = await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(20)));
-            Assert.Same(task, finished);
-            return await task;
+            Assert.True(UnityEngine.StandIn.Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return task.IsCompleted; }, 20000));
+            return task;
         }
 
         [Fact]

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-namespace Drasario.Tests.Drasario
+namespace Drasario.Tests.Outside
 {
     /// <summary>
     /// The phase stack of a Sequencer on a scene object: pushing a phase stops the current one and

@@ -10,7 +10,7 @@ using UnityEngine.UI;
 using UnityEngine.Video;
 using Xunit;
 
-namespace Drasario.Tests.Drasario
+namespace Drasario.Tests.Outside
 {
     /// <summary>
     /// The splashes boot step: its canvas loads the configured clips (a blank placeholder for the

@@ -1,7 +1,7 @@
 using Purchase;
 using Xunit;
 
-namespace Drasario.Tests.Drasario
+namespace Drasario.Tests.Outside
 {
     /// <summary>
     /// The price curves of the purchase descriptions: a pivot curve reaches the pivot cost at the

@@ -1,7 +1,7 @@
 using Purchase;
 using Xunit;
 
-namespace Drasario.Tests.Drasario
+namespace Drasario.Tests.Outside
 {
     /// <summary>
     /// The regional price tree: a price is looked up on the rule of the asked area, an unknown

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-namespace Drasario.Tests.Drasario
+namespace Drasario.Tests.Outside
 {
     /// <summary>
     /// A game mode's required operation built from a task (as the engineers module builds it, with
