@@ -2,8 +2,6 @@ namespace Drasario.Physics {
   using System;
   using UnityEngine;
   using Drasario.Common;
-  using PhysicsRuntimeTags = Drasario.Physics.DOTS.PhysicsRuntimeTags;
-  using CommonDOTS = Drasario.DOTS.CommonDOTS;
   using Drasario.DOTS;
   using Drasario.Physics.DOTS;
 

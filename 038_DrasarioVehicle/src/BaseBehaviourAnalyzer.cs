@@ -3,7 +3,6 @@ using UnityEngine;
 using Unity.Entities;
 using Drasario.Physics.Dynamics;
 using Unity.Mathematics;
-using Drasario.AI;
 using Drasario.Serialization;
 using Unity.Physics;
 

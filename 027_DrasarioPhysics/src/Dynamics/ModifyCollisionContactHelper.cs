@@ -3,6 +3,8 @@ using Unity.Mathematics;
 using static Unity.Mathematics.math;
 
 namespace Drasario.Physics.Dynamics {
+	using Collider = Unity.Physics.Collider;
+	using CollisionType = Unity.Physics.CollisionType;
 	public static class ModifyCollisionContactHelper {
 		/// <summary>
 		/// 类似boxBody撞上了hullBody,hullBody角度无关自己吸附的问题，使Normal方向始终为hullBody->boxBody的方向
