@@ -3,11 +3,11 @@ using Drasario.Physics.DOTS;
 using Unity.Entities;
 using Unity.Physics;
 using UnityEngine;
-using Collider = Unity.Physics.Collider;
 using Material = Unity.Physics.Material;
 
 namespace Drasario.Physics.Dynamics
 {
+    using Collider = Unity.Physics.Collider;
     public class BaseCollider
     {
         public BaseCollider() {}

@@ -5,16 +5,15 @@ using Unity.Mathematics;
 using Unity.Physics;
 using Unity.Physics.Authoring;
 using UnityEngine;
-using Collider = Unity.Physics.Collider;
 using Material = Unity.Physics.Material;
 using Random = UnityEngine.Random;
 using Constants = Drasario.Common.Constants;
 using Drasario.Physics.Dynamics;
-using Drasario.Common.Tags;
 using Unity.Collections;
 
 namespace Drasario.Physics.Dynamics
 {
+    using Collider = Unity.Physics.Collider;
 
     /// <summary>
     /// Turns BaseColliderData into Unity Physics colliders and attaches them to entities.

@@ -8,11 +8,11 @@ using Unity.Mathematics;
 using Unity.Physics;
 using Unity.Transforms;
 using UnityEngine;
-using Collider = Unity.Physics.Collider;
 using EventOverlapState = Drasario.Physics.DOTS.EventOverlapState;
 
 namespace Drasario.Physics.Dynamics
 {
+    using Collider = Unity.Physics.Collider;
     public static partial class PhysicsHelper
     {
         // -------------------------------------------------------------------------------------------------------------
