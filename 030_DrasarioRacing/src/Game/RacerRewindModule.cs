@@ -72,10 +72,10 @@ namespace Drasario.Racing.Game
 
 				// Racers driven by a record read their frames back, and every other racer writes
 				// its own driving.
-				ControlMode controlMode = ControlMode.WRITING;
+				ControlMode controlMode = ControlMode.Input;
 				if (actor.IsControlledByRecord)
 				{
-					controlMode = ControlMode.READING;
+					controlMode = ControlMode.Record;
 				}
 
 				// Each buffer holds FramesToRecord steps, taken from the rewind module's settings.
@@ -91,7 +91,7 @@ namespace Drasario.Racing.Game
 		/// Smoothing is applied only while writing, so recorded positions are shown exactly as
 		/// stored during playback.
 		/// </summary>
-		private void OnRecordHandlerRun(bool write, Vehicle.Dynamics dynamics)
+		private void OnRecordHandlerRun(bool write, Drasario.Vehicle.Dynamics dynamics)
 		{
 			if (write)
 			{
@@ -106,7 +106,7 @@ namespace Drasario.Racing.Game
 		/// <summary>
 		/// Stopping always restores smoothing, whichever direction was running.
 		/// </summary>
-		private void OnRecordHandlerStopped(bool write, Vehicle.Dynamics dynamics)
+		private void OnRecordHandlerStopped(bool write, Drasario.Vehicle.Dynamics dynamics)
 		{
 			dynamics.DontApplyGraphicalSmoothing = false;
 		}

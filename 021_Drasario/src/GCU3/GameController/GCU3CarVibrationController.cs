@@ -11,12 +11,14 @@ using UnityEngine.InputSystem;
 
 namespace Drasario.GCU3.GameController
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// Car vibration controller that listens to the race countdown and applies the saved vibration
     /// option to each racer.
     /// </summary>
     public sealed class GCU3CarVibrationController : CarVibrationController
     {
+        private GCU3OptionsSaveModule _optionsSaveModule;
         private GCU3ControlSaveData _controlSaveData;
         private CountdownModule _countdownModule;
 

@@ -8,7 +8,6 @@ using UnityEngine.Rendering;
 
 using Drasario.Graphics;
 using Drasario.Graphics.ClusterInstancing;
-using Drasario.Graphics.Culling;
 using Drasario.Graphics.Quality;
 
 namespace Drasario.GCU3.Graphics
@@ -118,7 +117,7 @@ namespace Drasario.GCU3.Graphics
                     _buffer.Dispose();
 
                 //Create a buffer for shader use, with a single entry per lod group.
-                _buffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, count, HLSLTypeLibrary.SizeOf(HLSLType._uint));
+                _buffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, count, sizeof(uint));
                 _buffer.name = "GCU3PrefabLodBias";
 
                 bufferChanged = true;
@@ -151,7 +150,7 @@ namespace Drasario.GCU3.Graphics
                 ClusterInstancingPrefabConfiguration config;
                 _loader.GetConfiguration(out configuration, out instanceData, out config);
 
-                if (ClusterInstancingBigFile.TryGetLoadedData(ref configuration.clusterBigFile, out data, out desc))
+                if (ClusterInstancingBigFile.TryGetLoadedData(configuration.clusterBigFile, out data, out desc))
                 {
                     var scratch = new NativeArray<uint>(desc.lodGroupCount, Allocator.Temp, NativeArrayOptions.UninitializedMemory);
                     // The memory is uninitialized, so it is zeroed first. Groups not listed then

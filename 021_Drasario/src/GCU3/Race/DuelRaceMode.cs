@@ -1,32 +1,18 @@
+using Drasario.GCU3.UI;
 using Drasario.Common;
-using Drasario.Common.Steam;
 using Drasario.Core;
-using Drasario.Core.Common;
 using Drasario.Core.FiniteStateMachine;
 using Drasario.Core.Game;
 using Drasario.Game;
 using Drasario.Store.Leaderboard;
-using Drasario.Device;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Racing;
 using Drasario.GCU3.RaceMode;
-using Drasario.GCU3.Store;
-using Drasario.Racer;
-using Drasario.Racing.Constants;
 using Drasario.Racing.Game;
-using Drasario.Racing.IA;
-using Drasario.Racing.RaceMode;
 using Drasario.RacingLine;
 using Drasario.Racing.Racer;
-using Drasario.StageManagement;
 using Drasario.Streaming;
-using Drasario.StreamingTraits.Local;
-using Drasario.System;
-using Drasario.Track;
-using Drasario.Unsafe;
 using Drasario.Vehicle;
-using Science.Mathematics;
-using Drasario.Track.TrackNetworkSection.Dynamic;
 using UnityEngine;
 
 namespace Drasario.GCU3.Race
@@ -108,8 +94,8 @@ namespace Drasario.GCU3.Race
                 var racePreparation = new RacePreparationState((int)States.RacersPreparation, this, (int)States.PhysicsTimeSync);
                 var physicsSyncState = new GCU3PhysicsTimeSynchronizationState((int)States.PhysicsTimeSync, this, (int)States.InputUnlock);
                 // Player input is unlocked before AI input, and both before the countdown.
-                var inputUnlock = new GCU3RacersInputManagementState((int)States.InputUnlock, this, true, (int)States.InputAiUnlock, IRacersManagementModule.PreventerApplier.Unlock);
-                var inputAiUnlock = new GCU3RacersInputManagementState((int)States.InputAiUnlock, this, true, (int)States.RaceCountdown, IRacersManagementModule.PreventerApplier.Race);
+                var inputUnlock = new GCU3RacersInputManagementState((int)States.InputUnlock, this, true, (int)States.InputAiUnlock, IRacersManagementModule.PreventerApplier.Player);
+                var inputAiUnlock = new GCU3RacersInputManagementState((int)States.InputAiUnlock, this, true, (int)States.RaceCountdown, IRacersManagementModule.PreventerApplier.AI);
                 var raceCountdown = new GCU3RaceCountdownState((int)States.RaceCountdown, this, (int)States.CameraInputUnlock);
                 // -1 marks the last state of this flow; there is no next state.
                 var cameraInputUnlock = new GCU3CameraInputManagementState((int)States.CameraInputUnlock, this, true, -1);

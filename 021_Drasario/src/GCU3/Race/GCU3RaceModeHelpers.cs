@@ -1,10 +1,10 @@
+using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Ai.DOTS;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.Animation;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
-using Drasario.Core.WorldToScreen;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Racing;
 using Drasario.GCU3.RaceMode;
@@ -17,6 +17,8 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Race
 {
+	using VehicleActor = Drasario.Racing.Actor.VehicleActor;
+	using RacingLine = Drasario.RacingLine;
 	public static class GCU3RaceModeHelpers
 	{
 		/// <summary>
@@ -42,7 +44,7 @@ namespace Drasario.GCU3.Race
 				return null;
 			}
 
-			return racersManagementModule.GetFirstRacer(ActorType.MainPlayer);
+			return racersManagementModule.GetFirstRacer(ActorType.RacePlayer);
 		}
 
 		public static bool TryRetrieveHero(out IRacer hero)
@@ -325,7 +327,7 @@ namespace Drasario.GCU3.Race
 		/// <summary>
 		/// Fails when the current mode is not an IGCU3RaceMode or has no racing line module.
 		/// </summary>
-		public  static bool TryGetCurrentRacingLineDataContainer(out RacingLine.DOTS.RacingLineDataContainer racingLineDataContainer)
+		public  static bool TryGetCurrentRacingLineDataContainer(out Drasario.RacingLine.DOTS.RacingLineDataContainer racingLineDataContainer)
 		{
 			if (false == BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode is IGCU3RaceMode gcaRaceMode)
 			{

@@ -1,3 +1,4 @@
+using Drasario.Racing.Actor.VehicleActor;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
@@ -12,7 +13,6 @@ using Drasario.GCU3.Race.UI;
 using Drasario.GCU3.UI;
 using Drasario.GCU3.Game.PriorityManagement;
 using Drasario.Racing.Actor;
-using Drasario.Racing.Camera.GameModule;
 using Drasario.Racing.Controller;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
@@ -23,6 +23,7 @@ using UnityEngine.Timeline;
 
 namespace Drasario.GCU3.RaceMode
 {
+    using VehicleActor = Drasario.Racing.Actor.VehicleActor;
     /// <summary>
     /// Intro state: plays the intro timeline with a skip menu, then fades out, places the player
     /// cameras at their countdown start pose, waits for terrain streaming and ends. On a restart
@@ -222,7 +223,7 @@ namespace Drasario.GCU3.RaceMode
 
             if (_racersManagementModule != null)
             {
-                IRacer firstPlayer = ((IRacersManagementModule)_racersManagementModule).GetFirstRacer(VehicleActor.ActorType.User);
+                IRacer firstPlayer = ((IRacersManagementModule)_racersManagementModule).GetFirstRacer(VehicleActor.ActorType.RacePlayer);
                 if (firstPlayer != null && firstPlayer.View.GlobalUIGameObject)
                 {
                     // Hides the first user's global UI while the cinematic plays; PopInterface
@@ -267,7 +268,7 @@ namespace Drasario.GCU3.RaceMode
             
             if (_racersManagementModule != null)
             {
-                IRacer firstPlayer = ((IRacersManagementModule)_racersManagementModule).GetFirstRacer(VehicleActor.ActorType.User);
+                IRacer firstPlayer = ((IRacersManagementModule)_racersManagementModule).GetFirstRacer(VehicleActor.ActorType.RacePlayer);
 
                 if (firstPlayer != null && firstPlayer.View.GlobalUIGameObject)
                 {

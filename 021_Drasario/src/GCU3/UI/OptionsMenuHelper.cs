@@ -100,7 +100,7 @@ namespace Drasario.GCU3.UI
                     TrueSingleton<PauseManager>.Instance.PauseGame(false);
                     
                     var racersManagementModule = TryGetRacersManagementModule();
-                    ((IRacersManagementModule)racersManagementModule)?.AddPreventerToAllInputsForAllRacers(fonctionCaller);
+                    ((IRacersManagementModule)racersManagementModule)?.AddPreventerToAllInputsForAllRacers(fonctionCaller, IRacersManagementModule.PreventerApplier.All);
                 }
             }
 
@@ -122,7 +122,7 @@ namespace Drasario.GCU3.UI
                     TrueSingleton<PauseManager>.Instance.ResumeGame();
                     
                     var racersManagementModule = TryGetRacersManagementModule();
-                    ((IRacersManagementModule)racersManagementModule)?.RemovePreventerToAllInputsForAllRacers(fonctionCaller);
+                    ((IRacersManagementModule)racersManagementModule)?.RemovePreventerToAllInputsForAllRacers(fonctionCaller, IRacersManagementModule.PreventerApplier.All);
                 }
             }
 
@@ -142,7 +142,7 @@ namespace Drasario.GCU3.UI
             }
 
             // Non-race game modes return null, and the callers then skip input blocking.
-            var raceMode = BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as RaceMode;
+            var raceMode = BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
 
             if (raceMode == null)
             {

@@ -1,3 +1,4 @@
+using Drasario.Racing;
 using Drasario.Common;
 using Drasario.GCU3.Sensors;
 using Drasario.Racing.Actor.VehicleActor;
@@ -7,6 +8,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Vehicle
 {
+    using Dynamics = Drasario.Vehicle.Dynamics;
     /// <summary>
     /// Runs the dashboard components of one vehicle and passes them its sensors, dynamics and
     /// physical transform.

@@ -1,3 +1,4 @@
+using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.AddressablesHelpers;
 using Drasario.Graphics;
@@ -7,6 +8,7 @@ using UnityEngine.AddressableAssets;
 
 namespace Drasario.GCU3.Vehicle
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// Renders the canvas through a camera loaded as an Addressable into a RenderTexture, which
     /// subclasses then put on materials.

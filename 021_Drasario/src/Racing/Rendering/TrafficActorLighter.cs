@@ -67,7 +67,7 @@ namespace Drasario.Racing.Rendering
         
         private TrafficActor _vehicleActor = null;
 
-        private Dynamics _dynamics = null;
+        private Drasario.Vehicle.Dynamics _dynamics = null;
         [SerializeField] private bool _isEngineTurnedOn = true;
         private Material[] _lightMaterials;
 
@@ -299,7 +299,7 @@ namespace Drasario.Racing.Rendering
             {
                 // Per-renderer instanced materials, so setting the mask here does not light up
                 // other cars using the same asset material.
-                Material[] materials = renderer.GetInstantiatedMaterials();
+                Material[] materials = Drasario.Graphics.GraphicsHelper.GetInstantiatedMaterials(renderer);
                 for (int iMat = 0; iMat < materials.Length; ++iMat)
                 {
                     if (materials[iMat] != null && materials[iMat].shader != null
@@ -407,7 +407,7 @@ namespace Drasario.Racing.Rendering
         /// </summary>
         private bool TryGrabDynamic()
         {
-            _dynamics = GetComponent<Dynamics>();
+            _dynamics = GetComponent<Drasario.Vehicle.Dynamics>();
 
             return _dynamics != null;
         }

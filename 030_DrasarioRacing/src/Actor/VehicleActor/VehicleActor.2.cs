@@ -8,24 +8,11 @@ using Drasario.Common.Quality;
 using Drasario.Game;
 using Drasario.Game.Actor;
 using Drasario.Game.Actor.Controller;
-using Drasario.Game.Actor.Fx;
-using Drasario.Game.Physic;
 using Drasario.Racing.Catalogs;
-using Drasario.Racing.Catalogs.Descriptions;
-using Drasario.Racing.CatalogServices;
-using Drasario.Racing.Data;
 using Drasario.Racing.Quality;
-using Drasario.Racing.RacingTags;
-using Drasario.Racing.Statistics;
-using Drasario.Racing.Vehicle.CameraEffects;
-using Drasario.Racing.Vehicle.Graphics;
-using Drasario.Racing.Vehicle.Loading;
+using static Drasario.Racing.RacingTags;
 using Drasario.Racing.Vehicle.Save;
-using Drasario.Racing.Vehicle.Telemetry;
-using Drasario.Racing.Vehicle.UI;
 using Drasario.Vehicle;
-using Drasario.Vehicle.VehicleDynamics;
-using Drasario.Vehicle.VehicleDynamics.Sheet;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -115,12 +102,12 @@ namespace Drasario.Racing.Actor.VehicleActor
         public override VehicleModel VehicleModel => _vehicleModel;
         public override bool IsControllable => DynamicsModule != null && DynamicsModule.Dynamics != null;
         /// <summary>
-        /// AI and player control share ControlMode.AI; the only thing that tells them apart is
+        /// AI and player control share ControlMode.Input; the only thing that tells them apart is
         /// whether a game controller is attached.
         /// </summary>
-        public override bool IsControlledByAI => IsControllable && DynamicsModule.Dynamics.ControlMode == ControlMode.AI && _gameController == null;
+        public override bool IsControlledByAI => IsControllable && DynamicsModule.Dynamics.ControlMode == ControlMode.Input && _gameController == null;
         public override bool IsControlledByRecord => IsControllable && DynamicsModule.Dynamics.ControlMode == ControlMode.Record;
-        public override bool IsControlledByPlayer => IsControllable && DynamicsModule.Dynamics.ControlMode == ControlMode.AI && _gameController != null;
+        public override bool IsControlledByPlayer => IsControllable && DynamicsModule.Dynamics.ControlMode == ControlMode.Input && _gameController != null;
         public override bool IsPersistent => _isPersistent;
 
         /// <summary>
@@ -383,7 +370,7 @@ namespace Drasario.Racing.Actor.VehicleActor
 
             if (DynamicsModule != null && DynamicsModule.HasDynamics)
             {
-                VehicleData vehicleData = DynamicsModule.Dynamics;
+                var vehicleData = DynamicsModule.Dynamics;
             DynamicsModule.Initialize();
                 DynamicsModule.IsAutomatic = _isAutomatic;
 
@@ -667,7 +654,7 @@ namespace Drasario.Racing.Actor.VehicleActor
             _vehicleModel = vehicleSaveData.VehicleModel;
             if (_vehicleModel == null)
             {
-                Common.Logger.LogError(LogTag.Actor, $"TryLoadVehicleModel : VehicleModel {vehicleSaveData.ModelDescUniqueID} not present in catalog");
+                Common.Logger.LogError(GetType().Name, $"TryLoadVehicleModel : VehicleModel {vehicleSaveData.ModelDescUniqueID} not present in catalog");
                 return false;
             }
 

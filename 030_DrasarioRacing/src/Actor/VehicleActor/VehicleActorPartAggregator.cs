@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Core.AddressablesHelpers;
-using Drasario.Racing.Actor.Bundle.Parts;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Quality;
 using System;
@@ -201,7 +200,7 @@ namespace Drasario.Racing.Actor.VehicleActor
 				return;
 
 			var mergeDomain = _renderingAccessor.GetActorMergeDomain();
-			if (mergeDomain != ActorMergeDomain.None && _renderingAccessor.GetActorRenderingModule().IsMergeAllowed)
+			if (mergeDomain != ActorMergeDomain.Nothing && _renderingAccessor.GetActorRenderingModule().IsMergeAllowed)
 			{
 				// With the External domain, meshes are not merged here, but the LOD group is still
 				// rebuilt.

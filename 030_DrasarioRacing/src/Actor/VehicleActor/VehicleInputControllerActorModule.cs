@@ -2,12 +2,8 @@ using Drasario.Common;
 using Drasario.Common.Inputs;
 using Drasario.Game.Actor;
 using Drasario.Game.Actor.Controller;
-using Drasario.Game.Actor.Controller.Inputs;
 using Drasario.Physics.Dynamics;
-using Drasario.Racing.Category;
 using Drasario.Racing.Controller;
-using Drasario.Racing.Controller.Inputs;
-using Drasario.Racing.Model.Tachometer;
 using Drasario.Racing.Racer;
 using Drasario.Vehicle;
 using System;
@@ -84,7 +80,7 @@ namespace Drasario.Racing.Actor.VehicleActor
 
             if (config.HasConfigFlag<FullManualTransmissionConfigFlag>())
             {
-                inputController.GearBox.Type = GearBoxType.FullManual;
+                inputController.GearBox.Type = GearBoxType.Manual;
             }
             else if (config.HasConfigFlag<SemiAutomaticTransmissionConfigFlag>())
             {
@@ -92,7 +88,7 @@ namespace Drasario.Racing.Actor.VehicleActor
             }
             else
             {
-                inputController.GearBox.Type = GearBoxType.FullAutomatic;
+                inputController.GearBox.Type = GearBoxType.Automatic;
             }
         }
 

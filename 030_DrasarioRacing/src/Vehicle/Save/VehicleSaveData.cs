@@ -4,13 +4,11 @@ using System.IO;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
-using Drasario.Core.Patterns;
 using Drasario.Core.Savegame;
 using Drasario.Game.Save;
 using Drasario.Racing.Catalogs;
 using Drasario.Serialization;
 using UnityEngine;
-using Drasario.Racing.Serialization;
 using Drasario.Racing.Vehicle.Profile;
 
 namespace Drasario.Racing.Vehicle.Save
@@ -171,7 +169,7 @@ namespace Drasario.Racing.Vehicle.Save
 		public byte[] LightSerialize()
 		{
 			using (MemoryStream stream = new MemoryStream())
-			using (BinaryWriter writer = new BinaryWriter(stream))
+			using (var writer = new System.IO.BinaryWriter(stream))
 			{
 				writer.Write((int) _uniqueID);
 				writer.Write((int) _modelDescUniqueID);
@@ -268,7 +266,7 @@ namespace Drasario.Racing.Vehicle.Save
 		/// </summary>
 		public void SetDecalUniqueID(DecalTarget target, UniqueId uniqueID)
 		{
-			if (target == DecalTarget.Body)
+			if (target == DecalTarget.BodyComplete)
 			{
 				DecalBodyCompleteUniqueID = uniqueID;
 			}
@@ -280,7 +278,7 @@ namespace Drasario.Racing.Vehicle.Save
 
 		public UniqueId GetDecalUniqueID(DecalTarget target)
 		{
-			if (target == DecalTarget.Body)
+			if (target == DecalTarget.BodyComplete)
 			{
 				return DecalBodyCompleteUniqueID;
 			}

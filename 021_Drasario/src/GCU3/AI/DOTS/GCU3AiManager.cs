@@ -13,6 +13,7 @@ using Unity.Jobs;
 
 namespace Drasario.GCU3.AI.DOTS
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// AI manager that builds AI entities for every racer and schedules the countdown jobs through
     /// the fixed-step command buffer system.
@@ -182,7 +183,7 @@ namespace Drasario.GCU3.AI.DOTS
                     // Racers without an AI entity are skipped.
                     Entity aiEntity = new Entity();
 
-                    if(TryGetAiBehaviourMainEntityFromDynamicsEntity(dynamicsEntity, ref aiEntity))
+                    if(TryGetAiBehaviourMainEntityFromDynamicsEntity(dynamicsEntity, out aiEntity))
                     {
                         ScheduleEnableRevvJob(aiEntity, enable);
                     }

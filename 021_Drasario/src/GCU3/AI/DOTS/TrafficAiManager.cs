@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Drasario.Ai.DOTS;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
-using Drasario.Core.NativeCollections;
 using Drasario.GCU3.Actor;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Dynamics;
@@ -10,10 +9,9 @@ using Drasario.GCU3.RaceMode.Traffic;
 using Drasario.Racing.Ai;
 using Drasario.Racing.Ai.DOTS;
 using Drasario.Racing.Catalogs.Ai;
-using Drasario.Racing.Dynamics;
+using Drasario.Racing.DynamicsContext;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
-using Drasario.Racing.VehicleMotionController;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
@@ -21,6 +19,7 @@ using Unity.Jobs;
 
 namespace Drasario.GCU3.Ai.DOTS
 {
+	using RacingLine = Drasario.RacingLine;
 	public sealed class TrafficAiManager : IAiManager
 	{
 		// Members

@@ -9,8 +9,11 @@ using UnityEngine.InputSystem;
 
 namespace Drasario.GCU3.GameModes.Common
 {
+	using Racing = Drasario.Racing;
+	using RaceMode = Drasario.Racing.Game.RaceMode;
 	public sealed partial class GCU3CarVibrationGameModeModule : CarVibrationGameModeModule
 	{
+		private GCU3OptionsSaveModule _optionsSaveModule;
 		private RaceMode                    _raceMode          = null;
 		private GCU3ControlSaveData         _controlSaveData   = null;
 

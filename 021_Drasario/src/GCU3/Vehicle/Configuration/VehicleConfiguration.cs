@@ -10,6 +10,7 @@ using Drasario.Common;
 
 namespace Drasario.GCU3.Vehicle.Configuration
 {
+    using Racing = Drasario.Racing;
     /// <summary>
     /// Authored description of a vehicle. Ids left Invalid are filled with defaults from the model
     /// when save data is built.
@@ -82,7 +83,7 @@ namespace Drasario.GCU3.Vehicle.Configuration
                         VehiclePartTypeDescription typeDescription = new VehiclePartTypeDescription();
                         // The type description is looked up only to give a readable error message.
                         // The exception is thrown either way.
-                        if (DatabaseManager.TryRetrieveDescription(ref typeUID, ref typeDescription))
+                        if (DatabaseManager.TryRetrieveDescription(in typeUID, out typeDescription))
                         {
                             throw new Exception($"Exception when generating parts save data for vehicle model {model}. " +
                                 $"No part found for part type {typeDescription}!");
