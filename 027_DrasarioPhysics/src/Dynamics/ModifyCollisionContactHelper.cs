@@ -4,7 +4,6 @@ using static Unity.Mathematics.math;
 
 namespace Drasario.Physics.Dynamics {
 	using Collider = Unity.Physics.Collider;
-	using CollisionType = Unity.Physics.CollisionType;
 	public static class ModifyCollisionContactHelper {
 		/// <summary>
 		/// 类似boxBody撞上了hullBody,hullBody角度无关自己吸附的问题，使Normal方向始终为hullBody->boxBody的方向
@@ -13,8 +12,8 @@ namespace Drasario.Physics.Dynamics {
 			// The normal is flipped for convex-versus-mesh pairs, and for mesh-versus-mesh pairs
 			// where A has more collider key bits than B, so it always points from the mesh toward
 			// the other body.
-			if (colliderBodyA.CollisionType == CollisionType.Convex && colliderBodyB.CollisionType == CollisionType.Composite ||
-			    colliderBodyA.CollisionType == CollisionType.Composite && colliderBodyB.CollisionType == CollisionType.Composite &&
+			if (colliderBodyA.CollisionType == Unity.Physics.CollisionType.Convex && colliderBodyB.CollisionType == Unity.Physics.CollisionType.Composite ||
+			    colliderBodyA.CollisionType == Unity.Physics.CollisionType.Composite && colliderBodyB.CollisionType == Unity.Physics.CollisionType.Composite &&
 			    colliderBodyA.NumColliderKeyBits > colliderBodyB.NumColliderKeyBits) {
 				return -normal;
 			}
