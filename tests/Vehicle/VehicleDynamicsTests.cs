@@ -1,0 +1,109 @@
+using Drasario.DOTS;
+using Drasario.Vehicle.DOTS;
+using Unity.Entities;
+using Xunit;
+
+namespace Drasario.Tests.Vehicle
+{
+    public class VehicleDynamicsTests
+    {
+        static Entity CreateAssistedVehicle(EntityManager entityManager, NativeInputControllers player, NativeInputControllers ai,
+            AssistanceInputControllersMixingComponentData mixing, AssistanceRatiosMultipliersComponentData multipliers)
+        {
+            Entity vehicle = entityManager.CreateEntity();
+            entityManager.AddComponent<ActivateTag>(vehicle);
+            entityManager.AddComponentData(vehicle, new CurrentInputControllerComponentData());
+            entityManager.AddComponentData(vehicle, new PlayerInputControllerComponentData { inputControllerData = player });
+            entityManager.AddComponentData(vehicle, new AiInputControllerComponentData { nativeInputControllers = ai });
+            entityManager.AddComponentData(vehicle, mixing);
+            entityManager.AddComponentData(vehicle, multipliers);
+            entityManager.AddComponentData(vehicle, new ShouldBypassPlayerInputsComponentData { value = false });
+            return vehicle;
+        }
+
+        // The vehicle's input job: each active car's current controls are the player's, blended
+        // toward the AI's by the assistance ratios times their multipliers.
+        [Fact]
+        public void AssistedPlayerInputsAreBlendedTowardTheAiInputs()
+        {
+            using var world = new World("VehicleInputs");
+            var player = new NativeInputControllers();
+            player.Engine.PedalPosition = 0.2f;
+            player.Braking.PedalPosition = 0.2f;
+            player.Braking.HandbrakePosition = 1.0f;
+            var ai = new NativeInputControllers();
+            ai.Engine.PedalPosition = 1.0f;
+            ai.Braking.PedalPosition = 0.6f;
+            ai.Steering.Position = 1.0f;
+            Entity vehicle = CreateAssistedVehicle(world.EntityManager, player, ai,
+                new AssistanceInputControllersMixingComponentData(0.25f, 1.0f, 0.5f),
+                new AssistanceRatiosMultipliersComponentData(1.0f, 0.5f, 1.0f));
+
+            world.CreateSystem<UpdateInputControllersSystem>().Update(world.Unmanaged);
+
+            NativeInputControllers current = world.EntityManager.GetComponentData<CurrentInputControllerComponentData>(vehicle).inputControllerData;
+            Assert.Equal(0.4f, current.Engine.PedalPosition, 3);
+            Assert.Equal(0.4f, current.Braking.PedalPosition, 3);
+            Assert.Equal(1.0f, current.Braking.HandbrakePosition, 3);
+            Assert.Equal(0.5f, current.Steering.Position, 3);
+        }
+
+        // Assistance may raise the player's braking but never lower it; once it owns braking
+        // fully, the player's handbrake is dropped.
+        [Fact]
+        public void FullBrakingAssistanceKeepsHarderPlayerBrakingAndDropsTheHandbrake()
+        {
+            using var world = new World("VehicleBraking");
+            var player = new NativeInputControllers();
+            player.Braking.PedalPosition = 0.8f;
+            player.Braking.HandbrakePosition = 1.0f;
+            var ai = new NativeInputControllers();
+            ai.Braking.PedalPosition = 0.3f;
+            Entity vehicle = CreateAssistedVehicle(world.EntityManager, player, ai,
+                new AssistanceInputControllersMixingComponentData(0.0f, 1.0f, 0.0f),
+                new AssistanceRatiosMultipliersComponentData(1.0f, 1.0f, 1.0f));
+
+            world.CreateSystem<UpdateInputControllersSystem>().Update(world.Unmanaged);
+
+            NativeInputControllers current = world.EntityManager.GetComponentData<CurrentInputControllerComponentData>(vehicle).inputControllerData;
+            Assert.Equal(0.8f, current.Braking.PedalPosition, 3);
+            Assert.Equal(0.0f, current.Braking.HandbrakePosition, 3);
+        }
+
+        // A context fading in that is turned off half way fades out from the same ratio.
+        [Fact]
+        public void ContextReversedMidFadeKeepsItsRatioAndFadesOutToDisabled()
+        {
+            var context = new NativeContext(1.0f, 0.5f);
+            Assert.True(ContextUpdateHelper.TrySetState(ref context, ContextState.Activation));
+            ContextUpdateHelper.UpdateState(ref context, 0.5f);
+            Assert.Equal(0.5f, context.GetRatio(), 3);
+
+            Assert.True(ContextUpdateHelper.TryDeactivate(ref context));
+            Assert.Equal(ContextState.Deactivation, context.State);
+            Assert.Equal(0.5f, context.GetRatio(), 3);
+
+            ContextUpdateHelper.UpdateState(ref context, 0.25f);
+            Assert.Equal(ContextState.Disabled, context.State);
+            Assert.Equal(0.0f, context.GetRatio());
+            Assert.False(ContextUpdateHelper.TrySetState(ref context, ContextState.Deactivation));
+        }
+
+        // Speed marks are timed by interpolating between the two samples around the crossing, and
+        // only on the first crossing from below.
+        [Fact]
+        public void AccelerationMarkIsInterpolatedOnceOnTheFirstCrossing()
+        {
+            var acceleration = new NativeTelemetryAccelerationData();
+            acceleration.Clear();
+            acceleration.AddNextMeasure(4.0f, 95.0f, 100.0f, 100.0f, 1200.0f);
+            acceleration.AddNextMeasure(4.2f, 105.0f, 100.0f, 105.0f, 1200.0f);
+            Assert.Equal(4.1f, acceleration.TimeTo100Kmph, 3);
+
+            acceleration.AddNextMeasure(5.0f, 90.0f, 100.0f, 110.0f, 1200.0f);
+            acceleration.AddNextMeasure(6.0f, 110.0f, 100.0f, 120.0f, 1200.0f);
+            Assert.Equal(4.1f, acceleration.TimeTo100Kmph, 3);
+            Assert.Equal(-1.0f, acceleration.TimeTo150Kmph);
+        }
+    }
+}
