@@ -24,11 +24,11 @@ namespace Drasario.Ai.DOTS
             // data.
             EnableSystemSorting = false;
 
-            AddSystemToUpdateList(World.GetExistingSystemManaged<AiSynchronizationSystemGroup>());
-            AddSystemToUpdateList(World.GetExistingSystemManaged<AiInitializationSystemGroup>());
-            AddSystemToUpdateList(World.GetExistingSystemManaged<AiStrategicLayerSystemGroup>());
-            AddSystemToUpdateList(World.GetExistingSystemManaged<AiTacticalLayerSystemGroup>());
-            AddSystemToUpdateList(World.GetExistingSystemManaged<AiControlLayerSystemGroup>());
+            AddSystemToUpdateList(World.GetOrCreateSystemManaged<AiSynchronizationSystemGroup>());
+            AddSystemToUpdateList(World.GetOrCreateSystemManaged<AiInitializationSystemGroup>());
+            AddSystemToUpdateList(World.GetOrCreateSystemManaged<AiStrategicLayerSystemGroup>());
+            AddSystemToUpdateList(World.GetOrCreateSystemManaged<AiTacticalLayerSystemGroup>());
+            AddSystemToUpdateList(World.GetOrCreateSystemManaged<AiControlLayerSystemGroup>());
             // The input controller data system is created here rather than looked up, so it is the
             // only member this group creates itself.
             AddSystemToUpdateList(World.CreateSystem<UpdateAiInputControllersDataSystem>());

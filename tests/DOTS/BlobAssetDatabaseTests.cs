@@ -46,7 +46,7 @@ namespace Drasario.Tests.DOTS
             Assert.Equal(1, settings.Builds);
             Assert.Equal(7, first.Value.Id);
             Assert.Equal(2f, second.Value.Scales[1]);
-            Assert.False(database.TryGetBlobAssetReference(7, 2, out BlobAssetReference<ScaleBlob> _, logSearchFail: false));
+            Assert.False(database.TryGetBlobAssetReference(BlobifiableInfo.CreateBlobifiableInfo<ScaleBlob>(7, 2), out BlobAssetReference<ScaleBlob> _, logSearchFail: false));
         }
 
         [Fact]
