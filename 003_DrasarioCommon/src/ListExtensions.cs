@@ -114,6 +114,28 @@ namespace Drasario.Common
             return list.AcquireAt( list.Count - 1 );
         }
 
+        /// <summary>
+        /// Appends the items the list does not hold yet, each once.
+        /// </summary>
+        public static void AddRangeDiscardingDuplicates<T>( this List<T> list, IEnumerable<T> items )
+        {
+            foreach ( T item in items )
+            {
+                if ( !list.Contains( item ) )
+                    list.Add( item );
+            }
+        }
+
+        /// <summary>
+        /// Takes the item at oldIndex out and puts it back at newIndex; the items between shift by one.
+        /// </summary>
+        public static void Move<T>( this List<T> list, int oldIndex, int newIndex )
+        {
+            T item = list[oldIndex];
+            list.RemoveAt( oldIndex );
+            list.Insert( newIndex, item );
+        }
+
         public static void Swap<T>( this IList<T> list, int first, int second )
         {
             T item = list[first];

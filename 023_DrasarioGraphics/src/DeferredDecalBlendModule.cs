@@ -7,7 +7,6 @@ using UnityEngine.Rendering;
 using UnityEngine.Serialization;
 
 using Drasario.Graphics.Quality;
-using Drasario.Graphics.LineDrawSRP;
 
 namespace Drasario.Graphics 
 {
@@ -17,6 +16,21 @@ namespace Drasario.Graphics
     /// </summary>
     public class DeferredDecalBlendModule : IGraphicsModule
     {
+        /// <summary>
+        /// Input slots, in the order GetInputTypesInternal lists them.
+        /// </summary>
+        private enum DeferredDecalInputs
+        {
+            DecalBaseColorRT,
+            DecalNormalRT,
+            DecalMaterialRT,
+            BaseColorRT,
+            NormalRT,
+            MaterialRT,
+            CommandBuffer,
+            Size
+        }
+
         private const string Identifier = "DeferredDecal/Blend";  
 
         private const string DefaultComputeShaderName = "DeferredDecalBlend"; 
@@ -142,9 +156,9 @@ namespace Drasario.Graphics
 
             // These keywords are set on every execution, so a change to the pipeline asset takes
             // effect the next frame without recreating the module.
-            bool affectRoughness = DrasarioSRP.renderPipelineAsset.IsRoughnessDecalBlendAffected();
-            bool affectMetalness = DrasarioSRP.renderPipelineAsset.IsMetalnessDecalBlendAffected();
-            bool affectAO = DrasarioSRP.renderPipelineAsset.IsAODecalBlendAffected();
+            bool affectRoughness = GraphicsQuality.renderPipelineAsset.IsRoughnessDecalBlendAffected();
+            bool affectMetalness = GraphicsQuality.renderPipelineAsset.IsMetalnessDecalBlendAffected();
+            bool affectAO = GraphicsQuality.renderPipelineAsset.IsAODecalBlendAffected();
 
             cmdBuffer.SetKeyword(_shader, _keywords.affectRoughness, affectRoughness);
             cmdBuffer.SetKeyword(_shader, _keywords.affectMetalness, affectMetalness);

@@ -1,12 +1,12 @@
+using Drasario.Core;
 using Drasario.Core.FileSystem;
-using Drasario.Core.Misc;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Vehicle.Profile;
 using Drasario.Vehicle;
 using System.Collections;
 using UnityEngine;
 
-namespace Drasario.Racing.Dynamics
+namespace Drasario.Racing.DynamicsContext
 {
     public class DynamicsInstantiator : MonoBehaviour
     {
@@ -77,7 +77,7 @@ namespace Drasario.Racing.Dynamics
                 yield return null;
             }
             _physicsCatalog = DatabaseManager.Instance.GetCatalog<VehiclePhysicsCatalog>();
-            VehiclePhysicsDescription description = _physicsCatalog.Data.GetDescription(_physicsDescriptionId);
+            VehiclePhysicsDescription description = _physicsCatalog.Data.GetDescription((UniqueId)_physicsDescriptionId);
 
             TryCreateRequiredComponents();
 
@@ -88,7 +88,7 @@ namespace Drasario.Racing.Dynamics
             _dynamics.InstantiateComponents(
                 true,
                 dynamicsData, 
-                dynamicsMode.BuildContextsDataDescription(_physicsDescriptionId), 
+                dynamicsMode.BuildContextsDataDescription((UniqueId)_physicsDescriptionId), 
                 _inputController,
                 _vehicleDynamicsProfile.UseSimplifiedCollider, 
                 _vehicleDynamicsProfile.HasCollision, 

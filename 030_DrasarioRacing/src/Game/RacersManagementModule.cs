@@ -6,10 +6,7 @@ using System.Collections.Generic;
 using Drasario.Core.Game;
 
 using Drasario.Racing.Racer;
-using Drasario.Racing.Managers;
-using Drasario.Racing.RaceCheckpoint;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Inputs.Modes;
 using Drasario.Common;
 using Logger = Drasario.Common.Logger;
 
@@ -33,7 +30,7 @@ namespace Drasario.Racing.Game
 		/// Each list here must hold the same racers as _racers for its type; TryAddRacer keeps both
 		/// in step.
 		/// </summary>
-		private Dictionary<VehicleActor.ActorType, List<IRacer>> _filteredRacers = new Dictionary<VehicleActor.ActorType, List<IRacer>>(); // For optimization proposes
+		private Dictionary<ActorType, List<IRacer>> _filteredRacers = new Dictionary<ActorType, List<IRacer>>(); // For optimization proposes
 
 		/// <summary>
 		/// Manager of Racer and tools to use them
@@ -276,7 +273,7 @@ namespace Drasario.Racing.Game
 			}
 		}
 
-		public override IRacer GetFirstRacer(VehicleActor.ActorType actorType)
+		public override IRacer GetFirstRacer(ActorType actorType)
 		{
 			int racersCount = _racers.Count;
 			for (int i = 0; i < racersCount; i++)

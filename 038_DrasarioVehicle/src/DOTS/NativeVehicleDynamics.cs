@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using Drasario.Common;
 using Drasario.DOTS;
-using Drasario.Runtime;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Physics;
@@ -104,6 +103,8 @@ namespace Drasario.Vehicle.DOTS
         /// [40;1]
         /// Lateral behavior ratio. Neutral = 1. Push = 0. Snatched = 40.0f; 
         /// </summary>
+        public float ExtraDampingCoefficient;
+        public float ExtraAccelerationCoefficient;
         public float WallDampingRatio;
         /// <summary>
         /// [0.0f;(MaxImpactAngle - MinImpactAngle)/2.0f.
@@ -434,54 +435,54 @@ namespace Drasario.Vehicle.DOTS
 
 		public bool IsRotatingVerySlowly
 		{
-			get => _flags.GetBit(DynamicsOptionFlags.IsRotatingVerySlowlyExperimental);
-			private set => _flags.SetBit(DynamicsOptionFlags.IsRotatingVerySlowlyExperimental, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.RotatingVerySlowly);
+			private set => _flags.SetBit((ulong)DynamicsFlag.RotatingVerySlowly, value);
 		}
 
 		public bool NotMoving
 		{
-			get => _flags.GetBit(DynamicsOptionFlags.NotMoving);
-			private set => _flags.SetBit(DynamicsOptionFlags.NotMoving, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.NotMoving);
+			private set => _flags.SetBit((ulong)DynamicsFlag.NotMoving, value);
 		}
 
         public bool IsMovingVerySlowly
         {
-			get => _flags.GetBit(DynamicsOptionFlags.IsMovingVerySlowlyExperimental);
-			private set => _flags.SetBit(DynamicsOptionFlags.IsMovingVerySlowlyExperimental, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.MovingVerySlowly);
+			private set => _flags.SetBit((ulong)DynamicsFlag.MovingVerySlowly, value);
         }
 
         public bool IsMovingSlowly
         {
-			get => _flags.GetBit(DynamicsOptionFlags.IsMovingSlowlyExperimental);
-			private set => _flags.SetBit(DynamicsOptionFlags.IsMovingSlowlyExperimental, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.MovingSlowly);
+			private set => _flags.SetBit((ulong)DynamicsFlag.MovingSlowly, value);
         }
 
         public bool IsMotionLocked
         {
-            get => _flags.GetBit(DynamicsOptionFlags.IsMotionLocked);
-            internal set => _flags.SetBit(DynamicsOptionFlags.IsMotionLocked, value);
+            get => _flags.GetBit((ulong)DynamicsFlag.MotionLocked);
+            internal set => _flags.SetBit((ulong)DynamicsFlag.MotionLocked, value);
         }
 
 		public bool IsSimulationPaused
 		{
-			get => _flags.GetBit(DynamicsOptionFlags.IsSimulationPaused);
-			private set => _flags.SetBit(DynamicsOptionFlags.IsSimulationPaused, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.SimulationPaused);
+			private set => _flags.SetBit((ulong)DynamicsFlag.SimulationPaused, value);
 		}
 
 		public bool DontApplyGraphicalSmoothing
 		{
-			get => _flags.GetBit(DynamicsOptionFlags.DontApplyGraphicalSmoothing);
-			set => _flags.SetBit(DynamicsOptionFlags.DontApplyGraphicalSmoothing, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.DontApplyGraphicalSmoothing);
+			set => _flags.SetBit((ulong)DynamicsFlag.DontApplyGraphicalSmoothing, value);
 		}
 
 		public bool HasCollision
 		{
-			get => _flags.GetBit(DynamicsOptionFlags.HasCollision);
-			internal set => _flags.SetBit(DynamicsOptionFlags.HasCollision, value);
+			get => _flags.GetBit((ulong)DynamicsFlag.HasCollision);
+			internal set => _flags.SetBit((ulong)DynamicsFlag.HasCollision, value);
 		}
 
 
-		public bool IsHero => _flags.GetBit(DynamicsOptionFlags.IsHero);
+		public bool IsHero => _flags.GetBit((ulong)DynamicsFlag.Hero);
         #endregion
 
         /// <summary>
@@ -675,7 +676,7 @@ namespace Drasario.Vehicle.DOTS
             _currentAntiRollCoefficient = _defaultAntiRollCoefficient;
 
             // The data is in km/h and the stored cap is in m/s.
-            _maxVelocity = dynamicsData.ComputeMaxVelocityInKmph() * Constants.KmphToMps;
+            _maxVelocity = dynamicsData.ComputeMaxVelocityInKmph(dynamicsSettings.Level) * Constants.KmphToMps;
 
             _maxPenaltyCoefficient = dynamicsData.MaxPenaltyCoefficient;
 
@@ -789,7 +790,7 @@ namespace Drasario.Vehicle.DOTS
             }
 			// The info update reads this struct after the pose is refreshed, so it sees the new
 			// frame's transform.
-			dynamicsInfos.Update(deltaTime, in this);
+			dynamicsInfos.Update(deltaTime, this);
         }
         #endregion
 
@@ -988,7 +989,8 @@ namespace Drasario.Vehicle.DOTS
         /// </summary>
         public float GetImpulseToVelocityCoefficient(float3 impulseAnchor, float3 impulseVector, float3 velocityOffsetAnchor, float3 velocityOffsetVector)
         {
-            GetVelocityOffset(impulseAnchor, impulseVector, velocityOffsetAnchor, out float3 velocityOffsetVectorIn, out float3 velocityOffsetAngularVectorOut);
+            float3 velocityOffsetVectorIn = default, velocityOffsetAngularVectorOut = default;
+            GetVelocityOffset(impulseAnchor, impulseVector, velocityOffsetAnchor, ref velocityOffsetVectorIn, ref velocityOffsetAngularVectorOut);
             return math.dot(velocityOffsetVectorIn, velocityOffsetVector);
         }
 
@@ -1008,11 +1010,11 @@ namespace Drasario.Vehicle.DOTS
             return math.dot(velocityOffsetVectorOut, velocityOffsetVector);
         }
 
-        public void GetVelocityOffset(float3 impulseAnchorIn, float3 impulseIn, float3 velocityOffsetAnchorIn, out float3 velocityOffsetOut, out float3 angularVelocityOffsetOut)
+        public void GetVelocityOffset(float3 impulseAnchorIn, float3 impulseIn, float3 offsetDirection, ref float3 velocityOffsetOut, ref float3 angularVelocityOffsetOut)
         {
             float3 angularImpulse = math.cross(impulseAnchorIn, impulseIn);
             angularVelocityOffsetOut = GetAngularVelocityOffset(angularImpulse);
-            velocityOffsetOut = GetVelocityOffsetAtPosition(impulseIn, velocityOffsetAnchorIn, angularVelocityOffsetOut);
+            velocityOffsetOut = GetVelocityOffsetAtPosition(impulseIn, offsetDirection, angularVelocityOffsetOut);
         }
 
         /// <summary>

@@ -2,22 +2,14 @@ using DG.Tweening;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.Game;
-using Drasario.Store.Leaderboard.Display;
 using Drasario.GCU3.Audio;
 using Drasario.Core.FileSystem;
-using Drasario.GCU3.Assets.Catalogs;
-using Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.MiscData;
 using Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story;
-using Drasario.GCU3.Assets.GCU3.Runtime.Scripts.UI.MetaDynamicElement.Standalone;
-using Drasario.GCU3.Assets.PlayerStart.Scripts;
-using Drasario.GCU3.Assets.Store.Catalogs.Blackout;
-using Drasario.GCU3.Assets.Store.Components;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.GameModes;
 using Drasario.GCU3.GameModes.Common;
 using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
 using Drasario.GCU3.GameModes.Modules.ScrollableItemsData;
-using Drasario.GCU3.Menus.MainMenu;
 using Drasario.GCU3.Save;
 using JetBrains.Annotations;
 using MoreMountains.Feedbacks;
@@ -28,18 +20,7 @@ using UnityEngine;
 using UnityEngine.Timeline;
 using UnityEngine.UI;
 using I2.Loc;
-using Drasario.GCU3.NetworkViewer;
-using Content.Store.Storefront.Common.MessageQueueEvents.Events;
-using Drasario.Store.Leaderboard.Communications.API;
-using Drasario.Store.Leaderboard.Communications;
-using Drasario.GCU3.Feature.UI.Systems.Items.Buttons.Inputs;
-using Drasario.GCU3.Feature.Systems.Story.Common.Holders;
-using Drasario.GCU3.Assets.Core.Graphics.MotionPointFilters.GCU3MotionPointFilters;
 using Drasario.GCU3.Game.Save;
-using Drasario.GCU3.Feature.UI.Systems.Items.Buttons.Inputs.Actions;
-using Drasario.GCU3.Assets.Gameplay.UI.MetaDynamicElement.Scripts.Interactive;
-using Drasario.GCU3.Assets.Gameplay.UI.MetaDynamicElement.Scripts;
-using Drasario.GCU3.Minigames.Story.EngineersAssignement;
 
 namespace Drasario.GCU3.UI
 {
@@ -461,7 +442,7 @@ namespace Drasario.GCU3.UI
             if (_currentButtonRaceSelectionData.Race is not RaceDescription race)
                 return;
 
-            leaderboardMenuModule.PrefabInstance.Init(race.UniqueId);
+            leaderboardMenuModule.PrefabInstance.Init(race.UniqueId, false);
             leaderboardMenuModule.PrefabInstance.Show();
         }
 

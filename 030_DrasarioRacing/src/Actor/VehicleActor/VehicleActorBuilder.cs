@@ -7,7 +7,7 @@ using Drasario.Core.Game;
 using Drasario.Game.Actor;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
-using Drasario.Racing.RacingTags;
+using static Drasario.Racing.RacingTags;
 using Drasario.Racing.Vehicle.Save;
 using Drasario.Vehicle;
 using UnityEngine;
@@ -330,7 +330,7 @@ namespace Drasario.Racing.Actor.VehicleActor
                 dynamicsTransform.rotation = Quaternion.identity;
                 _localBoundsInitialized =
                     BaseCollider.TryComputeBodyLocalBounds(dynamicsTransform, BaseCollider.BodyMeshRendererNames,
-                        BaseCollider.BodyMeshRendererNamesToExclude, ref _localBounds);
+                        BaseCollider.BodyMeshRendererNamesToExclude, out _localBounds);
                 dynamicsTransform.position = workingPosition;
                 dynamicsTransform.rotation = workingRotation;
             }
@@ -597,7 +597,11 @@ namespace Drasario.Racing.Actor.VehicleActor
     {
         private VehicleActor _vehicleActor;
         public VehicleActor VehicleActor => _vehicleActor;
-        
+
+        /// <summary>
+        /// Done, neither aborted nor failed, and holding the built actor.
+        /// </summary>
+        public bool IsSuccessFull => IsDone && !IsAborted && Error == null && _vehicleActor != null;
         
         public VehicleActorCreationAsyncOperation(VehicleActor vehicleActor, IEnumerator enumerator, string name) : base(enumerator, name)
         {

@@ -8,17 +8,13 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
     using System.Text;
     using System.Collections;
     using System.Collections.Generic;
-    using Addressables;
     using Core.Game;
     using Core.Savegame;
     using Racing.Vehicle.VehicleSnapshot.Helpers;
     using Racing.Vehicle.VehicleSnapshot.NameFormatter;
-    using Reflection;
-    using Save.ExtendedData;
     using UnityEngine;
     using UnityEngine.SceneManagement;
     using Drasario.Racing.Actor.VehicleActor;
-    using Drasario.Racing.Vehicle.ACL;
     using System.Text.RegularExpressions;
     using Drasario.Core.Platforms;
 
@@ -282,7 +278,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
                 if (filenameParts.Length > 0 
                 && int.TryParse(filenameParts[filenameParts.Length - 1], out int id))
                 {
-                    result = id;
+                    result = (UniqueId)id;
                 }
             }
             return result;

@@ -1,8 +1,6 @@
 using Drasario.Common;
-using Drasario.Core.BurstAOT;
 using Drasario.Core.Game;
 using Drasario.Racing;
-using Drasario.Racing.Communication;
 using Drasario.Racing.Controller;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
@@ -10,6 +8,7 @@ using System.Collections.Generic;
 
 namespace Drasario.GCU3.GameModes.Common
 {
+	using RaceMode = Drasario.Racing.Game.RaceMode;
 	/// <summary>
 	/// Turns wheel force feedback on for the race and off at its finish, and switches each player's
 	/// wheel steering reset strategy between the pre-race and in-race phases.

@@ -1,3 +1,4 @@
+using Drasario.Racing.Game;
 using Drasario.Common;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -5,6 +6,8 @@ using Drasario.Vehicle;
 
 namespace Drasario.GCU3.GameModes.RaceModes
 {
+    using Racing = Drasario.Racing;
+    using Dynamics = Drasario.Vehicle.Dynamics;
     /// <summary>
     /// Applies the saved driving assists to the hero vehicle at mode start and again whenever the
     /// saved assists change.
@@ -68,7 +71,7 @@ namespace Drasario.GCU3.GameModes.RaceModes
             assistanceInputControllerMixer.ThrottleAssistanceRatio = gameSaveData.AssistanceBraking;
             assistanceInputControllerMixer.SteeringAssistanceRatio = gameSaveData.AssistanceStreering;
 
-            Racing.Dynamics.LeveledDriftContextComponentData.UpdateDriftContextRatio(vehicleDynamics.EntityECS, gameSaveData.AssistanceDrift);
+            Racing.DynamicsContext.LeveledDriftContextComponentData.UpdateDriftContextRatio(vehicleDynamics.EntityECS, gameSaveData.AssistanceDrift);
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using Drasario.Racing.Game;
 using Drasario.Common;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -5,6 +6,7 @@ using Drasario.Vehicle;
 
 namespace Drasario.GCU3.GameModes.RaceModes
 {
+    using Dynamics = Drasario.Vehicle.Dynamics;
     /// <summary>
     /// Applies the saved gearbox type to the hero vehicle at start and on every change.
     /// </summary>

@@ -12,7 +12,6 @@ using Drasario.GCU3.UI;
 using Drasario.GCU3.UI.DriveRating;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Race.Score;
 using Drasario.Racing.Racer;
 using TMPro;
 using UnityEngine;
@@ -262,7 +261,7 @@ namespace Drasario.GCU3.Race.UI
                 switch (currentSpecialReward)
                 {
                     case CurrencyReward currencyReward:
-                        _specialRewardText.text = currencyReward.Currency.Format(CurrencyFormatStyle.WithIcon);
+                        _specialRewardText.text = currencyReward.Currency.Format(CurrencyFormatStyle.FrontEndReward);
                         break;
                     case VehicleModelReward vehicleRewardedModel:
                         _specialRewardText.text = GCU3VehicleNameHelper.ComputeVehicleNameFromModelId(vehicleRewardedModel.VehicleConfiguration.ModelUniqueId);

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Common.Extensions;
 using Drasario.Core.Audio.FMOD;
 using UnityEngine.EventSystems;
 using Drasario.Core.Game;
@@ -15,7 +14,7 @@ namespace Drasario.GCU3.UI.CarDealer
     {
         #region Constructors
         public CarDealerStationInteractionMenuContext(BaseUIHandler handler, MenuContext ownerContext = null)
-            : base(handler, ownerContext, ActionFlags.Submit | ActionFlags.Menu | ActionFlags.Cancel | ActionFlags.AlternativeMenu2)
+            : base(handler, ownerContext, ActionFlags.UseSubmit | ActionFlags.UseMenu | ActionFlags.UseBack | ActionFlags.UseAlternativeMenu2)
         {
             // MOVE
             IsUsingSecondaryMove = true;
