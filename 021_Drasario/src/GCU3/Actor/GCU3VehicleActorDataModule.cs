@@ -6,7 +6,6 @@ using Drasario.Racing.Actor.VehicleActor;
 
 namespace Drasario.GCU3.Actor
 {
-    using VehicleActor = Drasario.Racing.Actor.VehicleActor.VehicleActor;
     /// <summary>
     /// Tracks the driven distance of the player's vehicle and writes it to its save data when the
     /// module is deleted.
@@ -22,7 +21,7 @@ namespace Drasario.GCU3.Actor
         public float InitialDistance => _initialDistance;
         public float TotalDistance => _totalDistance;
 
-        public GCU3VehicleActorDataModule(VehicleActor vehicleActor, bool isPlayer)
+        public GCU3VehicleActorDataModule(Drasario.Racing.Actor.VehicleActor.VehicleActor vehicleActor, bool isPlayer)
             : base(vehicleActor)
         {
             _isPlayer = isPlayer;

@@ -103,10 +103,10 @@ namespace Drasario.GCU3.Actor
             // All four lookups always run, because &= does not short-circuit. Any single failure
             // leaves the module uninitialized, and Update then does nothing.
             _isInitialized = true;
-            _isInitialized &= TryGetFrontWheel(AxleSide.LEFT_WHEEL, out _leftFrontWheel);
-            _isInitialized &= TryGetFrontWheel(AxleSide.RIGHT_WHEEL, out _rightFrontWheel);
-            _isInitialized &= TryGetRearWheels(AxleSide.LEFT_WHEEL, out _leftRearWheelList);
-            _isInitialized &= TryGetRearWheels(AxleSide.RIGHT_WHEEL, out _rightRearWheelList);
+            _isInitialized &= TryGetFrontWheel(AxleSide.Left, out _leftFrontWheel);
+            _isInitialized &= TryGetFrontWheel(AxleSide.Right, out _rightFrontWheel);
+            _isInitialized &= TryGetRearWheels(AxleSide.Left, out _leftRearWheelList);
+            _isInitialized &= TryGetRearWheels(AxleSide.Right, out _rightRearWheelList);
 
             _trafficActor.transform.position = parentPreviousPosition;
             _trafficActor.transform.rotation = parentPreviousRotation;
@@ -124,7 +124,7 @@ namespace Drasario.GCU3.Actor
         private bool TryGetFrontWheel(AxleSide axleSide, out TrafficWheel trafficWheel)
         {
             trafficWheel = new TrafficWheel();
-            string wheelName = GetHotspotWheelName(FourWheelAxle.FRONT_AXLE, axleSide);
+            string wheelName = GetHotspotWheelName(FourWheelAxle.Front, axleSide);
 
             Transform wheeltransform = TrafficDynamics.Transform.FindChildRecursively(wheelName, false);
             if (wheeltransform != null)
@@ -139,7 +139,7 @@ namespace Drasario.GCU3.Actor
         private bool TryGetRearWheels(AxleSide axleSide, out List<TrafficWheel> trafficWheelList)
         {
             trafficWheelList = new List<TrafficWheel>();
-            string wheelName = GetHotspotWheelName(FourWheelAxle.REAR_AXLE, axleSide);
+            string wheelName = GetHotspotWheelName(FourWheelAxle.Rear, axleSide);
 
             List<Transform> wheelTransformList = new List<Transform>();
             // A side may have several rear wheels, for example on multi-axle vehicles, so every

@@ -9,7 +9,7 @@ namespace Drasario.GCU3.Dynamics
     /// Authored tuning values for traffic car motion, in editor-friendly units; the blob holds the
     /// runtime form used by the jobs.
     /// </summary>
-    [System.Serializable]
+    [global::System.Serializable]
     public class TrafficDynamicsData
     {
         [DtdSerializeField]

@@ -9,7 +9,6 @@ using Drasario.Racing;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
 using static Drasario.Racing.RacingTags;
-using Drasario.Racing.RacingTags;
 
 using Drasario.RoadGraph;
 

@@ -11,7 +11,7 @@ namespace Drasario.GCU3.Vehicle
     {
         [SerializeField] private GameObject _element;
         [SerializeField] private float _comparaisonValue;
-        [SerializeField] private ComparisonOperator _comparaisonOperator = ComparisonOperator.EQUAL_TO;
+        [SerializeField] private ComparisonOperator _comparaisonOperator = ComparisonOperator.Equal;
 
         private bool _isEnable = false;
 
@@ -71,24 +71,24 @@ namespace Drasario.GCU3.Vehicle
         {
             switch (_comparaisonOperator)
             {
-                case ComparisonOperator.LOWER_THAN:
+                case ComparisonOperator.Less:
                     return value < _comparaisonValue;
 
-                case ComparisonOperator.LOWER_THAN_OR_EQUAL_TO:
+                case ComparisonOperator.LessOrEqual:
                     return value <= _comparaisonValue;
 
-                case ComparisonOperator.EQUAL_TO:
-                    // Exact float equality is used, so EQUAL_TO and NOT_EQUAL_TO fit integer-like
+                case ComparisonOperator.Equal:
+                    // Exact float equality is used, so Equal and NotEqual fit integer-like
                     // sensor values such as flags or gears, not continuous readings.
                     return value == _comparaisonValue;
 
-                case ComparisonOperator.HIGHER_THAN_OR_EQUAL_TO:
+                case ComparisonOperator.GreaterOrEqual:
                     return value >= _comparaisonValue;
 
-                case ComparisonOperator.HIGHER_THAN:
+                case ComparisonOperator.Greater:
                     return value > _comparaisonValue;
 
-                case ComparisonOperator.NOT_EQUAL_TO:
+                case ComparisonOperator.NotEqual:
                     return value != _comparaisonValue;
 
                 default:

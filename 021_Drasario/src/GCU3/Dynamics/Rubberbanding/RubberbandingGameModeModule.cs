@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Drasario.Core.Game;
-using Drasario.Core.Game.LiveRanking;
 using Drasario.DOTS;
 using Drasario.GCU3.Dynamics.Rubberbanding;
 using Drasario.GCU3.RaceMode;

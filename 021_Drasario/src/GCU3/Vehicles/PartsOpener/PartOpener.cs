@@ -138,7 +138,7 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
                     .GetScriptableObject<GCU3PartOpenerCarLinker>();
             if (!partOpenerCarLinker.TryGetCarPartOpenerFromId(vehicleModelID, out _openerParameters))
             {
-                IDrasarioLogger.LogError<Vehicle.VehicleRuntimeTags.Vehicle>(GetType().Name, $"Couldn't retrieve car parameters for car of ID {vehicleModelID}");
+                IDrasarioLogger.LogError<Drasario.Vehicle.VehicleRuntimeTags.Vehicle>(GetType().Name, $"Couldn't retrieve car parameters for car of ID {vehicleModelID}");
                 return;
             }
 
@@ -166,7 +166,7 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
 
         private void ToggleOpenClose(PartState state, PartOpenerCommand partOpenerCommand)
         {
-            if (state == PartState.Open)
+            if (state == PartState.Opened)
             {
                 StartCoroutine(partOpenerCommand.CloseOverTimeCoroutine(_openCloseDuration));
             }
@@ -204,7 +204,7 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
 
             foreach (PartOpenerTrigger trigger in _triggers)
             {
-                if (trigger.PartState == PartState.Open)
+                if (trigger.PartState == PartState.Opened)
                 {
                     StartCoroutine(trigger.PartOpenerCommand.CloseOverTimeCoroutine(_openCloseDuration));
                 }
