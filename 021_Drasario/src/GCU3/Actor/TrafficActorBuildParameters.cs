@@ -43,7 +43,7 @@ namespace Drasario.GCU3.Actor
 
         private bool _destroyMergedMeshes = false;
 
-        private TrafficCarType _trafficCarType = TrafficCarType.Default;
+        private TrafficCarType _trafficCarType = TrafficCarType.None;
 
         private Action<TrafficActor> _trafficActorInstantiatedEvent;
 

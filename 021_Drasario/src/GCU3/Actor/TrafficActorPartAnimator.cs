@@ -75,7 +75,7 @@ namespace Drasario.GCU3.Actor
                     return;
                 }
                 _raceModeEnabled = value;
-                SetFresh(PartAnimatorParameter.RaceModeEnabled, true);
+                SetFresh(PartAnimatorParameter.RaceMode, true);
             }
         }
         
@@ -108,7 +108,7 @@ namespace Drasario.GCU3.Actor
                 }
 
                 _vehicleSpeed = value;
-                SetFresh(PartAnimatorParameter.VehicleSpeed, true);
+                SetFresh(PartAnimatorParameter.Speed, true);
             } 
         }
 
@@ -162,7 +162,7 @@ namespace Drasario.GCU3.Actor
         {
             UpdateParameters();
 
-            if (ShouldUpdate(PartAnimatorParameter.RaceModeEnabled, out var parameters))
+            if (ShouldUpdate(PartAnimatorParameter.RaceMode, out var parameters))
             {
                 foreach (var parameter in parameters)
                 {
@@ -171,7 +171,7 @@ namespace Drasario.GCU3.Actor
 
                 // The fresh bit is cleared only when animators were found for the parameter; with
                 // no animators the bit stays set and is checked again each frame.
-                SetFresh(PartAnimatorParameter.RaceModeEnabled, false);
+                SetFresh(PartAnimatorParameter.RaceMode, false);
             }
             
             if (ShouldUpdate(PartAnimatorParameter.BrakePedal, out parameters))
@@ -184,14 +184,14 @@ namespace Drasario.GCU3.Actor
                 SetFresh(PartAnimatorParameter.BrakePedal, false);
             }
             
-            if (ShouldUpdate(PartAnimatorParameter.VehicleSpeed, out parameters))
+            if (ShouldUpdate(PartAnimatorParameter.Speed, out parameters))
             {
                 foreach (var parameter in parameters)
                 {
                     parameter.Animator.SetFloat(parameter.Hash, _vehicleSpeed);
                 }
                 
-                SetFresh(PartAnimatorParameter.VehicleSpeed, false);
+                SetFresh(PartAnimatorParameter.Speed, false);
             }
             
             if (ShouldUpdate(PartAnimatorParameter.Direction, out parameters))

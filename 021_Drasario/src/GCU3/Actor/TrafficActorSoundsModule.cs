@@ -159,7 +159,7 @@ namespace Drasario.GCU3.Actor
             }
             // An alternate path from the vehicle's audio overrides both the traffic-type path and
             // the common fallback.
-            if (useAlternateEventPaths && _alternateVehicleCommonEvents.TryGetValue(VehicleAudioCommonEventType.Aero, out string alternateAeroEvent))
+            if (useAlternateEventPaths && _alternateVehicleCommonEvents.TryGetValue(VehicleAudioCommonEventType.AERO, out string alternateAeroEvent))
             {
                 aeroEvent = alternateAeroEvent;
             }
@@ -177,7 +177,7 @@ namespace Drasario.GCU3.Actor
                 // fallback.
                 rollingEvent = _vehicleCommonSoundEventSettings.AeroEventPath;
             }
-            if (useAlternateEventPaths && _alternateVehicleCommonEvents.TryGetValue(VehicleAudioCommonEventType.Rolling, out string alternateRollingEvent))
+            if (useAlternateEventPaths && _alternateVehicleCommonEvents.TryGetValue(VehicleAudioCommonEventType.ROLLING, out string alternateRollingEvent))
             {
                 rollingEvent = alternateRollingEvent;
             }

@@ -1523,7 +1523,7 @@ namespace Drasario.GCU3.Traffic
                 AddRacingLineAnalysisComponents(entity, racingLine, entityCommandsBuffer, creationData);
 
                 // Add the new event data to the list
-                racingLineEventDataList.Add(new RacinglineAnalysisEventData() { entity = entity, eventType = RacingLineAnalysisEventType.Creation });
+                racingLineEventDataList.Add(new RacinglineAnalysisEventData() { entity = entity, eventType = RacingLineAnalysisEventType.ComponentsCreated });
             }
         }
     }

@@ -71,7 +71,7 @@ namespace Drasario.GCU3.Vehicles
         /// <summary>
         /// The last gear ratio seen. Upshifts are detected by comparing each new ratio against it.
         /// </summary>
-        private GearBoxRatio _gearBoxRatio = GearBoxRatio.One;
+        private GearBoxRatio _gearBoxRatio = GearBoxRatio.First;
         
         public VehicleBackfireExhaustActorModule(VehicleActor vehicleActor, VehicleBackfireExhaustExtensionData vehicleBackfireExhaustExtensionData)
         {
@@ -223,7 +223,7 @@ namespace Drasario.GCU3.Vehicles
             // Ratios at or below One are only recorded and never fire. An upshift out of them,
             // such as the first forward gear, also does not fire, because the stored ratio is then
             // at or below One.
-            if (args.Ratio <= GearBoxRatio.One)
+            if (args.Ratio <= GearBoxRatio.First)
             {
                 _gearBoxRatio = args.Ratio;
                 return;

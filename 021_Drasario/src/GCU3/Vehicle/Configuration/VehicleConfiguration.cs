@@ -152,7 +152,7 @@ namespace Drasario.GCU3.Vehicle.Configuration
             // every candidate is excluded, this loop never ends.
             while (HasExcludedPaint(palette))
             {
-                palette = model.GetRandomDefaultPaint(paintZoneUniqueId, VehicleModel.DefaultPaintPolicy.DefaultFirst); // rechoose with default paint
+                palette = model.GetRandomDefaultPaint(paintZoneUniqueId, VehicleModel.DefaultPaintPolicy.First); // rechoose with default paint
 
                 if (palette == null)
                 {
@@ -214,7 +214,7 @@ namespace Drasario.GCU3.Vehicle.Configuration
         private List<VehicleConfigurationPaint> _paints = new List<VehicleConfigurationPaint>();
 
         [DtdSerializeField, SerializeField]
-        private VehicleModel.DefaultPaintPolicy _paintsDefaultPolicy = VehicleModel.DefaultPaintPolicy.DefaultFirst;
+        private VehicleModel.DefaultPaintPolicy _paintsDefaultPolicy = VehicleModel.DefaultPaintPolicy.First;
 
         [DtdSerializeField, SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.DISCLOSED)]
         private List<VehicleConfigurationDecal> _decals = new List<VehicleConfigurationDecal>();
