@@ -5,9 +5,7 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Burst;
 using Drasario.DOTS;
-using Drasario.Exceptions.Debug;
 using Drasario.RacingLine.DOTS;
-using Math = Drasario.Math.Math;
 
 namespace Drasario.Ai.DOTS
 {

@@ -90,7 +90,7 @@ namespace Drasario.Graphics.PostProcessing
         /// Input 0 is the color texture and input 1 is the command buffer, matching the order in
         /// GetInputTypesInternal. This module has no outputs.
         /// </summary>
-        private AutoExposurePostProcessModule() : base(numInputs: 2, numOutputs: 0) { }
+        private AutoExposurePostProcessModule() : base(2, 0) { }
 
         public override bool IsCreated()
         {
@@ -373,8 +373,8 @@ namespace Drasario.Graphics.PostProcessing
 
         protected override void GetInputTypesInternal(ref NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count)
         {
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, bypassable: false);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, bypassable: true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true);
         }
 
         protected override void GetOutputTypesInternal(ref NativeArray<GraphicsDataType> graphicsDataTypes, ref int count)

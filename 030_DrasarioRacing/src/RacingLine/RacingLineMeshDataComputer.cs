@@ -13,12 +13,9 @@ namespace Drasario.Racing.RacingLine
     using Drasario.Ai.DOTS;
     using Drasario.Vehicle;
 
-    using static Drasario.Mathematics.Math;
-    using Drasario.DOTS.Uber;
     using UnityEngine.Rendering;
     using Drasario.RacingLine.DOTS;
     using Drasario.Vehicle.DOTS;
-    using Drasario.DOTS.HandleExtension;
     
     /// <summary>
     /// One per buffer. This is native storage for the mesh vertices and colors plus per-image data,
@@ -241,14 +238,14 @@ namespace Drasario.Racing.RacingLine
             }
             
             RacingLineHelpers.GetApproximatePositions(
-                ref this.RacingLine,
-                ref this.RacingLineMeshTopologyData.requestRegistrationDataList,
+                this.RacingLine,
+                this.RacingLineMeshTopologyData.requestRegistrationDataList,
                 ref this.RacingLineMeshTopologyData.requestRegistrationDataPositions
             );
             
             RacingLineHelpers.GetRightDirections(
-                ref this.RacingLine,
-                ref this.RacingLineMeshTopologyData.requestRegistrationDataList,
+                this.RacingLine,
+                this.RacingLineMeshTopologyData.requestRegistrationDataList,
                 ref this.RacingLineMeshTopologyData.requestRegistrationDataRightDirections
             );
             

@@ -7,7 +7,6 @@ namespace Vehicle
     using Drasario.Racing.Actor;
     using Drasario.Racing.Game;
     using Drasario.Racing.Rendering;
-    using Drasario.Racing.Utilities;
     using UnityEngine;
 
     /// <summary>
@@ -199,7 +198,7 @@ namespace Vehicle
                     break;
                 case RaceModeTrigger.Countdown:
                     break;
-                case RaceModeTrigger.Neutral:
+                case RaceModeTrigger.WarmUp:
                     RaceModeEnabled = true;
                     break;
             }

@@ -45,7 +45,7 @@ namespace Drasario.GCU3.Tools
                     return _stringBuilder.ToString();
             }
 
-            // Both front-end styles get the icon form; any other value throws.
+            // Only the front-end (icon) styles are handled; any other style throws.
             throw new ArgumentOutOfRangeException(nameof(style), style, "Unsupported currency format style.");
         }
 

@@ -4,7 +4,7 @@ using Drasario.GCU3.Vehicle;
 
 namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
 {
-	public sealed class FreeplayVehicleSelectionDataElement : VehicleSelectionDataElement, ICarouselUIDataProvider
+	public sealed partial class FreeplayVehicleSelectionDataElement : VehicleSelectionDataElement, ICarouselUIDataProvider
 	{
 		/// <summary>
 		/// One menu entry for several kits of a car: the carousel switches between them, the first
