@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Drasario.GCU3.UI;
 using Drasario.GCU3.Vehicle;
 
@@ -6,21 +5,6 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
 {
 	public sealed partial class FreeplayVehicleSelectionDataElement : VehicleSelectionDataElement, ICarouselUIDataProvider
 	{
-		/// <summary>
-		/// One menu entry for several kits of a car: the carousel switches between them, the first
-		/// one showing first.
-		/// </summary>
-		public FreeplayVehicleSelectionDataElement(List<GCU3VehicleSaveData> vehicleSaveDataList, int? specificPlayerIndex)
-			: base(vehicleSaveDataList[0], false, false, specificPlayerIndex)
-		{
-			_vehicleSaveDataList = vehicleSaveDataList;
-		}
-
-		private List<GCU3VehicleSaveData> _vehicleSaveDataList;
-		private int _currentSaveDataIndex;
-		private bool _isLeftPressRequested;
-		private bool _isRightPressRequested;
-
 		public override GCU3VehicleSaveData VehicleSaveData => _vehicleSaveDataList[_currentSaveDataIndex];
 		public bool ShowCarouselIcons => _vehicleSaveDataList.Count > 1;
 		public bool IsLeftPressRequested { get => _isLeftPressRequested; set => _isLeftPressRequested = value; }
