@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core.FileSystem;

@@ -325,7 +325,7 @@ namespace Drasario.GCU3.Race
 			RacingLineDataCacheSystem.RacingLineUserData data = default;
 			foreach (RacerDuelDatas racerData in _sortedRacerDatas)
 			{
-				if (!_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(racerData.Racer.VehicleActor.DynamicsModule.Dynamics.EntityECS, ref data))
+				if (!_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(racerData.Racer.VehicleActor.DynamicsModule.Dynamics.EntityECS, out data))
 				{
 					IDrasarioLogger.LogError<GCU3Tags.RaceModes.Duel>($"Can't find any RacingLineUserData for the racer [{racerData.Racer.Id}]");
 					continue;

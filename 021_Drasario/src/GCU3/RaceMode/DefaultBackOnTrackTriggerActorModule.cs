@@ -84,7 +84,7 @@ namespace Drasario.GCU3.RaceMode
             _entity = entity;
 
             BackOnTrackTriggerRaceCatalog backOnTrackTriggerRaceCatalog = DatabaseManager.Instance.GetCatalog<BackOnTrackTriggerRaceCatalog>();
-            backOnTrackTriggerRaceCatalog.GetDescription(332783).AddComponentData(entityManager, entity);
+            backOnTrackTriggerRaceCatalog.GetDescription((UniqueId)332783).AddComponentData(entityManager, entity);
 
             _isInitialized = true;
         }
@@ -92,7 +92,7 @@ namespace Drasario.GCU3.RaceMode
         protected virtual void RemoveComponents()
         {
             BackOnTrackTriggerRaceCatalog backOnTrackTriggerRaceCatalog = DatabaseManager.Instance.GetCatalog<BackOnTrackTriggerRaceCatalog>();
-            backOnTrackTriggerRaceCatalog.GetDescription(332783).RemoveComponentData(_entityManager, _entity);
+            backOnTrackTriggerRaceCatalog.GetDescription((UniqueId)332783).RemoveComponentData(_entityManager, _entity);
         }
 
     }

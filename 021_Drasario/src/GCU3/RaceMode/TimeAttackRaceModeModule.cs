@@ -320,7 +320,7 @@ namespace Drasario.GCU3.RaceMode
             // its low 16 bits go into the context.
             vehicleIp = (int)vehicleActor.StatisticsModule.LatestData.Ip;
             
-            basicContext = LeaderboardHelper.PackBasicContext((uint)vehicleModelId, (ushort)vehicleIp, isFromCareer);
+            basicContext = LeaderboardHelper.PackBasicContext((uint)(int)vehicleModelId, (ushort)vehicleIp, isFromCareer);
             IDrasarioLogger.Log<GCU3Tags.Leaderboards>( message: $"[TimeAttackRaceModeModule] Basic context has been build with : model [{vehicleModelId}] - vehicle ip [{vehicleIp}] - isFromCareer [{isFromCareer}]");
             return true;
         }

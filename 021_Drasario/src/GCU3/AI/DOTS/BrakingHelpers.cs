@@ -1,5 +1,4 @@
 using Drasario.Common;
-using UnityEngine;
 using System.Runtime.CompilerServices;
 using Drasario.Ai.DOTS;
 using Drasario.DOTS;

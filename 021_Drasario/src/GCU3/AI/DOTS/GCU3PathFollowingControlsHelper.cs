@@ -50,7 +50,7 @@ namespace Drasario.GCU3.Ai.DOTS
             // Same fallback as the braking zone, but it uses the curve's own time to reach
             // velocity.
             if (MotionDataAnalysisHelpers.TryComputeVelocityControls(aiLongitudinalVelocity, targetVelocity, curveDrivingData.curveTimeToReachVelocity,
-                    in motionDataContainer.globalLevelMotionData, out var throttleLevelTarget, out var brakingLevelTarget))
+                    ref motionDataContainer.globalLevelMotionData, out var throttleLevelTarget, out var brakingLevelTarget))
             {
                 controlsPositionResult = new ControlsPosition(steeringPositionTarget, throttleLevelTarget, brakingLevelTarget);
             }
