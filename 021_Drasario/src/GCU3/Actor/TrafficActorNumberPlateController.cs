@@ -160,7 +160,7 @@ namespace Drasario.GCU3.Actor
             // Outside a GCU3 race mode, the plate uses the France format.
             if (GCU3RaceModeHelpers.TryGetGCU3RaceModeData(out var gcu3RaceModeData))
             {
-                countryId = gcu3RaceModeData.Race.GetTrackCountry();
+                countryId = GCU3RaceModeHelpers.GetTrackCountry(gcu3RaceModeData.Race);
             }
             else
             {

@@ -1,3 +1,4 @@
+using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.DOTS;
 using Drasario.Game.Actor;

@@ -29,7 +29,7 @@ namespace Drasario.GCU3.Ai.DOTS
             // If no velocity controls can be computed, the raw throttle and brake are kept, and
             // the steering is always the raw value.
             if (MotionDataAnalysisHelpers.TryComputeVelocityControls(aiLongitudinalVelocity, targetVelocity, brakingZoneDrivingData.brakingZoneTimeToReachVelocity,
-                    in motionDataContainer.globalLevelMotionData, out var throttleLevelTarget, out var brakingLevelTarget))
+                    ref motionDataContainer.globalLevelMotionData, out var throttleLevelTarget, out var brakingLevelTarget))
             {
                 controlsPosition = new ControlsPosition(steeringPositionTarget, throttleLevelTarget, brakingLevelTarget);
             }
