@@ -20,7 +20,7 @@ namespace Drasario.GCU3.Catalogs
         [DtdSerializeField]
         string                  _name = string.Empty;
         [DtdSerializeField]
-        [ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.Collapse)]
+        [ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.FoldoutOnList)]
         List<ChapterDescription>   _chapters = new List<ChapterDescription>();
         [DtdSerializeField]
         int                     _engineerGainLimit;

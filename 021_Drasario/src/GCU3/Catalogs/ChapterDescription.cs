@@ -31,11 +31,11 @@ namespace Drasario.GCU3.Catalogs
         [OptionalModule]
         IChapterIntroBehavior _chapterIntroBehavior;
         [DtdSerializeField]
-        [ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.Collapse)]
+        [ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.FoldoutOnList)]
         [Tooltip("List of all mandatory events of the chapter. The order of the list is the order at which they are played.")]
         List<EventDescription> _mandatoryEvents = new List<EventDescription>();
         [DtdSerializeField]
-        [ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.Collapse)]
+        [ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.FoldoutOnList)]
         [Tooltip("List of all mandatory events of the chapter. The order of the list doesn't matter, only the variable 'MandatoryEventsCountToUnlock' is used to compute availability.")]
         List<OptionalEventDescription> _optionalEvents = new List<OptionalEventDescription>();
         [DtdSerializeField]

@@ -31,7 +31,7 @@ namespace Drasario.GCU3.Catalogs
 		/// </summary>
 		[DtdSerializeField] private string _editionName = string.Empty;
 
-		[ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.CollapsedAndClosed)]
+		[ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.FoldoutOnList)]
 		[DtdSerializeField]
 		private List<EngineerCountryOutfit> _countryOutfits = new List<EngineerCountryOutfit>();
 	}

@@ -29,7 +29,7 @@ namespace Drasario.GCU3.RaceMode
                     UniqueId triggerUid = _triggerUniqueId[triggerIndex];
                     // The lookup result is not checked, so a failed lookup still adds an entry to
                     // the list, one per stored id.
-                    BackOnTrackTriggerHighwayDescription.TryRetrieveDescription(in triggerUid, out BackOnTrackTriggerHighwayDescription triggerDescription);
+                    BackOnTrackTriggerHighwayCatalog.TryRetrieveDescription(in triggerUid, out BackOnTrackTriggerHighwayDescription triggerDescription);
                     trigger.Add(triggerDescription);
                 }
 

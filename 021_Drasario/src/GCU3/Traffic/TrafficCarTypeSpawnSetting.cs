@@ -9,7 +9,7 @@ namespace Drasario.GCU3.Traffic
     [Serializable]
     public sealed class TrafficCarTypeSpawnSetting
     {
-        [ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.Free)]
+        [ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.NoFoldoutOnList)]
         [SerializeField]
         private List<TrafficCarModelSpawnSetting> _trafficModelsToSpawn = new List<TrafficCarModelSpawnSetting>();
 

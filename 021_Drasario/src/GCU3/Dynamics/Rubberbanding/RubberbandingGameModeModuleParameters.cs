@@ -9,7 +9,7 @@ namespace Drasario.GCU3.Dynamics.Rubberbanding
     [UseVisualElements]
     public sealed class RubberbandingGameModeModuleParameters : IGameModeModuleParameters
     {
-        [SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.WindowsList)]
+        [SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.FoldoutsOnItems)]
         [Tooltip("Each index represents a max level pedal by rank and distance ahead of the player.")]
         List<RankedMaxPedalVsDistanceAhead> _rankedRubberBandingValues = new List<RankedMaxPedalVsDistanceAhead>();
 

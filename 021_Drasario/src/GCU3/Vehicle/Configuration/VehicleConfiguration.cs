@@ -83,7 +83,7 @@ namespace Drasario.GCU3.Vehicle.Configuration
                         VehiclePartTypeDescription typeDescription = new VehiclePartTypeDescription();
                         // The type description is looked up only to give a readable error message.
                         // The exception is thrown either way.
-                        if (DatabaseManager.TryRetrieveDescription(in typeUID, out typeDescription))
+                        if (typeUID.TryRetrieveDescription(out typeDescription))
                         {
                             throw new Exception($"Exception when generating parts save data for vehicle model {model}. " +
                                 $"No part found for part type {typeDescription}!");
@@ -204,19 +204,19 @@ namespace Drasario.GCU3.Vehicle.Configuration
         [DtdSerializeField, SerializeField, UniqueIdLinker(typeof(VehicleModel))]
         private UniqueId _modelUniqueId = UniqueId.Invalid;
 
-        [DtdSerializeField, SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.DISCLOSED)]
+        [DtdSerializeField, SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.NoFoldoutOnList)]
         private List<VehicleConfigurationPart> _parts = new List<VehicleConfigurationPart>();
 
         [DtdSerializeField, SerializeField]
         private VehicleModel.DefaultPartPolicy _partsDefaultPolicy;
 
-        [DtdSerializeField, SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.DISCLOSED)]
+        [DtdSerializeField, SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.NoFoldoutOnList)]
         private List<VehicleConfigurationPaint> _paints = new List<VehicleConfigurationPaint>();
 
         [DtdSerializeField, SerializeField]
         private VehicleModel.DefaultPaintPolicy _paintsDefaultPolicy = VehicleModel.DefaultPaintPolicy.First;
 
-        [DtdSerializeField, SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.DISCLOSED)]
+        [DtdSerializeField, SerializeField, ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.NoFoldoutOnList)]
         private List<VehicleConfigurationDecal> _decals = new List<VehicleConfigurationDecal>();
         #endregion
     }
