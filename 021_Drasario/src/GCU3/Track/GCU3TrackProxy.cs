@@ -788,7 +788,7 @@ namespace Drasario.GCU3.Track
             }
         }
 
-        TrackCommon.TrackRaceModeStatus TrackCommon.TrackProxy.RaceModeStatus => TrackCommon.TrackRaceModeStatus.Race;
+        TrackCommon.TrackRaceModeStatus TrackCommon.TrackProxy.RaceModeStatus => TrackCommon.TrackRaceModeStatus.Play;
 
         #endregion
 
