@@ -77,7 +77,7 @@ namespace Drasario.GCU3.Race
 
             TryAddOpponents(duelRaceModeSetup, race, ref racersData, eventDescription);
 
-            return new GCU3RaceModeData(race, postRaceHandler: postRaceHandler, useRaceManagement: true, racersData: racersData.ToArray());
+            return new GCU3RaceModeData(race, null, null, null, postRaceHandler, true, racersData.ToArray());
         }
 
         private static void TryAddOpponents(DuelRaceModeSetup duelRaceModeSetup, GCU3Race race, ref List<IRacerData> racersData, EventDescription eventDescription = null)

@@ -50,7 +50,7 @@ namespace Drasario.GCU3.Race
 
             var racersData = GCU3RaceModeStarterHelper.GeneratePlayerRacerData(vehiclesSaveData);
 
-            return new GCU3RaceModeData(race, postRaceHandler: postRaceHandler, useRaceManagement: true, racersData: racersData.ToArray());
+            return new GCU3RaceModeData(race, null, null, null, postRaceHandler, true, racersData.ToArray());
         }
         #endregion
     }
