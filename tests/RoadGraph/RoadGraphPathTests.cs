@@ -1,4 +1,5 @@
 using Drasario.RoadGraph;
+using Graph = Drasario.RoadGraph.RoadGraph;
 using UnityEngine;
 using Xunit;
 
@@ -6,7 +7,7 @@ namespace Drasario.Tests.RoadGraph
 {
     public class RoadGraphPathTests
     {
-        private static RoadNode Node(Drasario.RoadGraph.RoadGraph graph, float x, float z)
+        private static RoadNode Node(Graph graph, float x, float z)
         {
             var node = new RoadNode();
             node.SetPosition(new Vector3(x, 0f, z));
@@ -15,7 +16,7 @@ namespace Drasario.Tests.RoadGraph
             return node;
         }
 
-        private static RoadArc Arc(Drasario.RoadGraph.RoadGraph graph, RoadNode source, RoadNode target)
+        private static RoadArc Arc(Graph graph, RoadNode source, RoadNode target)
         {
             var arc = new RoadArc(source, target, null);
             graph.AddArc(arc);
@@ -27,7 +28,7 @@ namespace Drasario.Tests.RoadGraph
         public void ShortestPathTakesTheShortRouteAndWalksTheLastArcBackward()
         {
             // n0 - n1 - n2 along x; n1 - n3 goes far out, and n3 - n2 comes back.
-            var graph = new Drasario.RoadGraph.RoadGraph();
+            var graph = new Graph();
             RoadNode n0 = Node(graph, 0f, 0f), n1 = Node(graph, 10f, 0f), n2 = Node(graph, 20f, 0f), n3 = Node(graph, 10f, 40f);
             RoadArc a0 = Arc(graph, n0, n1), a1 = Arc(graph, n1, n2), a2 = Arc(graph, n1, n3), a3 = Arc(graph, n3, n2);
 
