@@ -44,5 +44,27 @@ namespace Drasario.Tests.RoadGraph
             Assert.Same(n0, path.StartNode);
             Assert.Same(n3, path.EndNode);
         }
-    }
+    
+        [Fact]
+        public void ANodeFirstReachedByALongArcIsRelaxedThroughAShorterRouteFoundLater()
+        {
+            var graph = new Graph();
+            RoadNode n0 = Node(graph, 0f, 0f), n1 = Node(graph, 10f, 10f), n2 = Node(graph, 20f, 0f), n3 = Node(graph, 30f, 0f);
+            // Listed first at n0, and made long by its wide tangents.
+            RoadArc detour = Arc(graph, n0, n2);
+            detour.TangentInLength = 60f;
+            detour.TangentOutLength = -60f;
+            RoadArc a0 = Arc(graph, n0, n1), a1 = Arc(graph, n1, n2), a2 = Arc(graph, n2, n3);
+            Assert.True(detour.Length > a0.Length + a1.Length);
+
+            var finder = new ShortestPathFinder<RoadNode, RoadArc>(graph);
+            var path = new Path<RoadNode, RoadArc>();
+            SplineLocation start = SplineLocation.FromArcTime<RoadNode, RoadArc>(a0, 0.1f);
+            finder.FindPath(start, SplineLocation.FromArcTime<RoadNode, RoadArc>(a2, 0.5f), path);
+
+            Assert.Equal(new[] { a0, a1, a2 }, path.Arcs);
+            // Distances run from the start location, not from its arc's node.
+            Assert.Equal(a0.Length - start.BezierLength + a1.Length, finder.GetDistance(n2), 3);
+        }
+}
 }
