@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using AOT;
-using Drasario.Gameplay;
 using Unity.Burst;
 using Unity.Mathematics;
 using Unity.Transforms;
@@ -48,6 +47,11 @@ namespace Drasario.Ai.DOTS
         
         internal static partial class ComputeNormalUtilityScoreDirectCall
         {
+            /// <summary>
+            /// Runs the managed body: the compiled pointer wraps the public entry, which calls back here.
+            /// </summary>
+            public static unsafe void Invoke(AiFsmState* aiFsmState) => ComputeNormalUtilityScoreManaged(aiFsmState);
+
             private static nint Pointer;
             
             [BurstDiscard]

@@ -8,7 +8,6 @@ using UnityEngine.Rendering.RenderGraphModule;
 using UnityEngine.Serialization;
 using RendererUtils = UnityEngine.Rendering.RendererUtils;
 
-using Drasario.Graphics.LineDrawSRP;
 
 namespace Drasario.Graphics
 {
@@ -18,6 +17,19 @@ namespace Drasario.Graphics
     /// </summary>
     public class DeferredProjectedDecalRenderModule : IGraphicsModule
     {
+        /// <summary>
+        /// Input slots, in the order GetInputTypesInternal lists them.
+        /// </summary>
+        private enum DecalSRPInputs
+        {
+            CommandBuffer,
+            DepthBW,
+            BaseColorRT,
+            NormalRT,
+            MaterialRT,
+            Size
+        }
+
         private static readonly string Identifier = "Draw/Deferred Projected Decals Render";
 
         private static readonly string _ShaderTag = "DeferredProjectedDecal";

@@ -6,7 +6,7 @@ using UnityEngine.Assertions;
 using Unity.Physics;
 using Unity.Entities;
 using Unity.Mathematics;
-using Util = Drasario.Common.Util;
+using Plane = UnityEngine.Plane;
 
 namespace Drasario.Vehicle
 {

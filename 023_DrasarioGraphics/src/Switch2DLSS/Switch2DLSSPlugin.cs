@@ -5,7 +5,7 @@ using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Drasario.Common;
-using Drasario.Graphics.AntiAliasing.Switch2DLSS;
+using static Drasario.Graphics.AntiAliasing.Switch2DLSS;
 using Drasario.Graphics.Streamline;
 namespace Drasario.Graphics.Switch2DLSS
 {
@@ -238,7 +238,7 @@ namespace Drasario.Graphics.Switch2DLSS
 
         public static bool AcquireViewport(CommandBuffer cmdBuffer, 
             int outputWidth, int outputHeight, RenderTextureDescriptor descriptor,
-            DrasarioSRPCamera srpCamera, Quality quality, out int viewportId, out StreamlineResolution resolution, out Switch2DLSSTextures textures)
+            DrasarioSRPCamera srpCamera, AntiAliasing.Switch2DLSS.Quality quality, out int viewportId, out StreamlineResolution resolution, out Switch2DLSSTextures textures)
         {
             if (!_isSupported || outputWidth < MINIMUM_DLSS_RESOLUTION || outputHeight < MINIMUM_DLSS_RESOLUTION)
             {

@@ -1,11 +1,10 @@
 using Drasario.DOTS;
-using Drasario.Racing.Vehicle.DOTS;
 using Drasario.Vehicle;
 using Drasario.Vehicle.DOTS;
 
 using Unity.Entities;
 
-namespace Drasario.Racing.Dynamics
+namespace Drasario.Racing.DynamicsContext
 {
     /// <summary>
     /// ECS component holding two levels of drift tuning plus the ratio that chooses between them,
@@ -26,8 +25,8 @@ namespace Drasario.Racing.Dynamics
         /// </summary>
         public LeveledDriftContextComponentData(DriftContextData driftContextDataLevel0, DriftContextData driftContextDataLevel1, float defaultDriftContextRatio)
         {
-            NativeDriftContextLevel0 = new NativeDriftContext(ref driftContextDataLevel0);
-            NativeDriftContextLevel1 = new NativeDriftContext(ref driftContextDataLevel1);
+            NativeDriftContextLevel0 = new NativeDriftContext(driftContextDataLevel0);
+            NativeDriftContextLevel1 = new NativeDriftContext(driftContextDataLevel1);
             OversteeringReductionRatio = 0.0f;
             AssistanceRatio = 0.0f;
             ExtraLongitudinalAcceleration = 0.0f;

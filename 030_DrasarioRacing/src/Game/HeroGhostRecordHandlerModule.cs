@@ -1,9 +1,7 @@
 using Drasario.Common;
 using Drasario.Core.Game;
-using Drasario.Interactions;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
-using Drasario.Racing.Studio.RaceOptions;
 using Drasario.Racing.Vehicle.Save;
 using UnityEngine;
 
@@ -193,7 +191,7 @@ namespace Drasario.Racing.Game
             if (_hero != null)
             {
                 // We save the race every restart
-                _ghostRecordHandlerModule.TryRestartHandlerForRacer( _hero);
+                _ghostRecordHandlerModule.TryRestartHandlerForRacer( _hero, true, true);
 
                 if (_addHeroGhost && _heroGhostRecordData != null)
                 {
@@ -218,7 +216,7 @@ namespace Drasario.Racing.Game
                     _bestRecordSavedTime = recordTime;
                     _heroGhostRecordData = _ghostRecordHandlerModule.GetRecordData(_hero);
                     _heroGhost.VehicleActor.Activate();
-                    _ghostRecordHandlerModule.TryReadRecord( _heroGhost, _heroGhostRecordData);
+                    _ghostRecordHandlerModule.TryReadRecord( _heroGhost, _heroGhostRecordData, 1f);
                 }
             }
         }

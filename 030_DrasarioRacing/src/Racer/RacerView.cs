@@ -1,11 +1,8 @@
-using Drasario.AWE.CinemachineCamera;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.Game.Camera;
-using Drasario.Rendering.Camera;
-using Drasario.Rendering.View;
 using Drasario.Racing.Camera;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.CinemachineCamera;
@@ -61,7 +58,7 @@ namespace Drasario.Racing.Racer
 
         private IRacerDependentCinemachineExtension[] _racerDependentExtensions;
 
-        private List<Camera> _cachedCameraList = new List<Camera>();
+        private List<UnityEngine.Camera> _cachedCameraList = new List<UnityEngine.Camera>();
         #endregion
 
         private Action<bool> _wrongWayEvent = null;
@@ -121,7 +118,7 @@ namespace Drasario.Racing.Racer
             }
         }
 
-        public Camera CurrentCamera
+        public UnityEngine.Camera CurrentCamera
         {
             get
             {
@@ -360,7 +357,7 @@ namespace Drasario.Racing.Racer
             }
         }
 
-        public void RegisterCamera(Camera camera)
+        public void RegisterCamera(UnityEngine.Camera camera)
         {
             camera.rect = _splitViewport;
 
@@ -557,7 +554,7 @@ namespace Drasario.Racing.Racer
         }
 
 
-        private void SetupViewportAndMask(Camera camera)
+        private void SetupViewportAndMask(UnityEngine.Camera camera)
         {
             // Reuses the cached list, and GetComponentsInChildren replaces its contents, so
             // nothing from an earlier call is left in it.

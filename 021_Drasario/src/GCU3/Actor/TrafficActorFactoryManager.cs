@@ -2,9 +2,6 @@ using System.Collections.Generic;
 using Drasario.Core.Game;
 using Drasario.Common;
 using Drasario.Game.Actor;
-using Drasario.Vehicle.Driving;
-using Drasario.Vehicle.Driving.Input;
-using Drasario.Traffic.Actor;
 using Drasario.Racing;
 using Drasario.Racing.Game;
 using Drasario.Racing.Vehicle.Save;
@@ -12,6 +9,7 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Actor
 {
+	using RaceMode = Drasario.Racing.Game.RaceMode;
     /// <summary>
     /// Singleton manager that owns the traffic actor factories and the creator paired with each
     /// one. Factories are built in Awake, while creators are built lazily on the first preload.

@@ -1,15 +1,14 @@
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
-using Drasario.Racing.A75Api;
 using Drasario.Racing.Camera;
 using Drasario.Racing.CinemachineCamera;
-using Drasario.Sound;
 using UnityEngine;
 
 namespace Drasario.GCU3.Camera
 {
 public sealed partial class GCU3RacingCamera : CinemachineRacingCamera
 {
+    private GCU3OptionsSaveModule _optionsSaveModule;
     /// <summary>
     /// Orbital and cockpit modules are optional; a null list just skips their initialization.
     /// </summary>

@@ -1,17 +1,17 @@
+using Drasario.Racing.Actor.VehicleActor;
 using Cinemachine;
 using Drasario.Common;
-using Drasario.Game.Inputs;
 using Drasario.GCU3.GameController;
 using Drasario.GCU3.InputController;
 using Drasario.GCU3.UI;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Camera;
-using Drasario.Racing.Team;
 using UnityEngine;
 using UnityEngine.Assertions;
 
 namespace Drasario.GCU3.Camera
 {
+    using VehicleActor = Drasario.Racing.Actor.VehicleActor;
 /// <summary>
 /// Initialize reads the transposer from this virtual camera, so its body must be a
 /// CinemachineTransposer.

@@ -8,22 +8,16 @@ using Drasario.Core.Game;
 using Drasario.Core.Localization;
 using UnityEngine;
 using Drasario.Racing.Game;
-using Drasario.Core.Store;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Ai.DOTS;
-using Drasario.Racing.Track;
 using Drasario.Racing.Vehicle.Profile;
 using Drasario.GCU3.Racing;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.Definitions;
-using Drasario.GCU3.Definitions.Regions;
 using Drasario.GCU3.Vehicle;
 using Drasario.GCU3.Vehicle.Configuration;
-using Drasario.Racing.Grid.Platform.Rules;
 using Drasario.Racing.Racer;
 using Drasario.Racing.Vehicle.Save;
 using Drasario.GCU3.Game;
-using Drasario.GCU3.Regions;
 using Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story;
 using Drasario.Game.Camera;
 
@@ -205,7 +199,7 @@ namespace Drasario.GCU3.Race
 
             var countryID = GCU3RaceModeHelpers.GetTrackCountry(race);
             Catalogs.CountryDescription country = null;
-            if (!CountryCatalog.TryRetrieveDescription(ref countryID, ref country))
+            if (!CountryCatalog.TryRetrieveDescription(in countryID, out country))
             {
                 IDrasarioLogger.LogError<GCU3Tags.Passives>($"There is no {nameof(Catalogs.CountryDescription)} associated with this id [{countryID}] !");
                 return;
@@ -257,7 +251,7 @@ namespace Drasario.GCU3.Race
 
             var countryID = GCU3RaceModeHelpers.GetTrackCountry(race);
             Catalogs.CountryDescription country = null;
-            if (!CountryCatalog.TryRetrieveDescription(ref countryID, ref country))
+            if (!CountryCatalog.TryRetrieveDescription(in countryID, out country))
             {
                 IDrasarioLogger.LogError<GCU3Tags.Passives>($"There is no {nameof(Catalogs.CountryDescription)} associated with this id [{countryID}] !");
                 return;
@@ -368,7 +362,7 @@ namespace Drasario.GCU3.Race
             _gameModeUIModule.PrefabInstantiated += RaceEndUICreated;
 
             UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<GameObject> handle = default;
-            _gameModeUIModule.TryLoadPrefab(ref handle, true);
+            _gameModeUIModule.TryLoadPrefab(out handle, true);
         }
 
         public override void OnExitState()

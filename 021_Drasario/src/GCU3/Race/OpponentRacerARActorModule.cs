@@ -12,15 +12,14 @@ using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
 using Drasario.Racing.UI.ARSystem;
-using Drasario.Store.Core.Analytics;
 using Drasario.GCU3.Game;
-using Drasario.Racing.Game.UI;
 using UnityEngine;
 using UnityEngine.InputSystem.HID;
 using UnityEngine.UIElements;
 
 namespace Drasario.GCU3.Race
 {
+    using RaceMode = Drasario.Racing.Game.RaceMode;
     /// <summary>
     /// Per-vehicle module that shows floating tags above rival racers once the race starts. It
     /// loads one tag prefab per enabled display mode and creates tags only after every enabled

@@ -18,9 +18,11 @@ using Drasario.Racing.Racer;
 using Unity.Entities;
 
 using UnityEngine;
+using AnimationCurve = UnityEngine.AnimationCurve;
 
 namespace Drasario.GCU3.RaceMode
 {
+    using RacingLine = Drasario.RacingLine;
     /// <summary>
     /// Race mode module, handling the race concerning the Gentle Run rules:
     /// - Timer going progressively down as the races goes

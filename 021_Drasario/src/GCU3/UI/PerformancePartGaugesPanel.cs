@@ -5,7 +5,6 @@ using Drasario.Core.FileSystem;
 using Drasario.Core.UI;
 using Drasario.CoreUI;
 using Drasario.Common;
-using Drasario.GCU3.FileSystem;
 using Drasario.GCU3.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Catalogs;
@@ -194,7 +193,7 @@ namespace Drasario.GCU3.UI
 
             if (_tabGroup.TrySelectNext())
             {
-                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.SwitchTab);
+                UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.TabChange);
             }
         }
 
@@ -462,9 +461,9 @@ namespace Drasario.GCU3.UI
         }
 
         /// <summary>
-        /// Returns 0 when no actor is given. Otherwise it gets the mass from the base dynamics
-        /// mode, at a level equal to the dynamics level times one minus the traction level. For
-        /// example, 0.8 and 0.25 give 0.6.
+        /// Returns 0 when no actor is given. Otherwise it gets the mass from the normal dynamics
+        /// mode, at a level equal to the body mass reduction level times one minus its degradation
+        /// level. For example, 0.8 and 0.25 give 0.6.
         /// </summary>
         private float ComputeWeight(VehicleActor vehicleActor)
         {
@@ -474,8 +473,8 @@ namespace Drasario.GCU3.UI
             }
 
             IVehicleCharacteristicsComputationData dataComputations = vehicleActor.CharacteristicsModule.CharacteristicsComputationData;
-            float dynamicLevelDynamicsMode = dataComputations.GetDynamicLevel(DynamicCharacteristic.Dynamics) * (1.0f - dataComputations.GetDynamicLevel(DynamicCharacteristic.Traction));
-            return vehicleActor.SaveData.FindVehiclePhysicsDescription().GetDynamicsDataDynamicsMode(VehiclePhysicsDescription.DynamicsMode.Base).DynamicsData.ComputeMass(dynamicLevelDynamicsMode);
+            float dynamicLevelDynamicsMode = dataComputations.GetDynamicLevel(DynamicCharacteristic.BodyMassReduction) * (1.0f - dataComputations.GetDynamicLevel(DynamicCharacteristic.BodyMassReductionDegradation));
+            return vehicleActor.SaveData.FindVehiclePhysicsDescription().GetDynamicsDataDynamicsMode(VehiclePhysicsDescription.DynamicsMode.Normal).DynamicsData.ComputeMass(dynamicLevelDynamicsMode);
         }
 
         /// <summary>

@@ -3,16 +3,13 @@ using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
-using Drasario.Store.Leaderboard.Display;
 using Drasario.GCU3.Audio;
 using Drasario.Core.FileSystem;
-using Drasario.GCU3.Assets.PlayerStart.Scripts;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.GameModes;
 using Drasario.GCU3.GameModes.Common;
 using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
 using Drasario.GCU3.GameModes.Modules.ScrollableItemsData;
-using Drasario.GCU3.Menus.MainMenu;
 using Drasario.GCU3.Save;
 using JetBrains.Annotations;
 using MoreMountains.Feedbacks;
@@ -23,32 +20,11 @@ using UnityEngine;
 using UnityEngine.Timeline;
 using UnityEngine.UI;
 using I2.Loc;
-using Drasario.GCU3.Game.Achievement;
-using Analytics;
-using Drasario.GCU3.Followups;
 using Drasario.Core.Graphics;
-using Drasario.Core.Tutorials;
-using Drasario.GCU3.Game.Tripwires;
 using FMODUnity;
 using MoreMountains.Tools;
-using Drasario.GCU3.Graphics.Fleuve;
-using Drasario.GCU3.Assets.Core.Graphics.MotionPointFilters.GCU3MotionPointFilters;
-using Drasario.GCU3.Assets.Mine.Common.Scripts;
-using Drasario.GCU3.Assets.Core.Input;
-using Drasario.GCU3.Assets.Racing.Graphics.RacingCheckpoints;
-using Drasario.GCU3.Assets.Gameplay.GameMode.GameModes.Story;
-using Drasario.GCU3.Common;
 using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.Save;
-using Drasario.GCU3.Racing.Misc;
-using Drasario.GCU3.Runtime.Tutorials;
-using Drasario.GCU3.Assets.Gameplay.UI.MetaDynamicElement.Scripts;
-using Drasario.GCU3.Feature.Display.Mine.GCU3FadeToBlackMine;
-using Drasario.GCU3.Assets.Store.Leaderboard.Runtime.Display.Animation;
-using Drasario.Core.FileSystem.DatabaseElementRef;
-using Drasario.GCU3.Assets.Core.Directions.Scripts.DynamicDirection;
-using Drasario.GCU3.Assets.Game.Save;
-using Drasario.GCU3.Feature.UI.Systems.Items.Effects;
 
 namespace Drasario.GCU3.UI
 {
@@ -170,7 +146,7 @@ namespace Drasario.GCU3.UI
 
             //If GameMode does not exist or has not yet been started
             //This is useful when this menu needed to be initialized before the game mode has started to initialize some element right away.
-            if (currentGameMode == null || currentGameMode.CurrentState != IGameMode.State.RUNNING)
+            if (currentGameMode == null || currentGameMode.CurrentState != IGameMode.State.Active)
             {
                 return;
             }
@@ -221,7 +197,7 @@ namespace Drasario.GCU3.UI
 
                 if (currentGameMode != null) //Can be null while destroying because GameModeManager might be destroyed before.
                 {
-                    if (currentGameMode is IGCU3RaceMode gCU3RaceGameMode && currentGameMode.CurrentState == IGameMode.State.RUNNING)
+                    if (currentGameMode is IGCU3RaceMode gCU3RaceGameMode && currentGameMode.CurrentState == IGameMode.State.Active)
                     {
                         //Enable SFX bus to prevent silence when going back to main menu from race mode
                         GCU3AudioSaveData audioSaveData = GCU3SaveStrategy.Instance.GetModule<GCU3OptionsSaveModule>().OptionsSaveData.AudioSaveData;

@@ -1,3 +1,4 @@
+using Drasario.Common;
 using Drasario.Core.UI;
 using Drasario.CoreUI;
 using Drasario.Racing.Game;
@@ -16,7 +17,7 @@ namespace Drasario.GCU3.UI
         /// </summary>
         public override void Show()
         {
-            PauseManager.Instance?.PauseGame( muteAudio:false );
+            PauseManager.Instance?.PauseGame();
             base.Show();
         }
 
@@ -33,7 +34,7 @@ namespace Drasario.GCU3.UI
         [Preserve]
         public void RequestRaceRetry()
         {
-            var gameMode = Core.Game.GameModeManager.Instance.CurrentGameMode as RaceMode;
+            var gameMode = Core.Game.GameModeManager.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
         
             // Retry happens only when the current mode is a RaceMode; in any other mode the button
             // does nothing.

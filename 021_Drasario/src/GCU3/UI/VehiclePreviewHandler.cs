@@ -5,7 +5,6 @@ using Drasario.Graphics;
 using Drasario.Graphics.Atmosphere;
 using UnityEngine;
 using Drasario.Core.Game;
-using Drasario.Core.Player;
 using Drasario.GCU3.GameModes.Modules;
 
 namespace Drasario.GCU3.UI
@@ -130,7 +129,7 @@ namespace Drasario.GCU3.UI
             _vehiclePreview.gameObject.SetActive(true);
             _vehiclePreview.RegisterPlayerUse(_playerId);
 
-            Camera frameCamera = _vehiclePreview.GetRenderCamera(playerId);
+            UnityEngine.Camera frameCamera = _vehiclePreview.GetRenderCamera(playerId);
             if (vehiclePreviewMode == VehiclePreviewMode.SplitScreen)
             {
                 if(_playerId == 0)

@@ -8,15 +8,12 @@ using Drasario.Common;
 using Drasario.Core.Game;
 using Drasario.Core.Localization;
 using Drasario.CoreUI;
-using Drasario.Core.UI.Action;
 using Drasario.GCU3.Game;
-using Drasario.GCU3.GameModes.Career;
 using Drasario.GCU3.GameModes.Common;
 using Drasario.GCU3.GameModes.Modules;
 using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
 using Drasario.GCU3.GameModes.Modules.ScrollableItemsData;
 using Drasario.GCU3.Vehicle;
-using Drasario.GCU3.Vehicle.UI.Common;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Vehicle.Characteristics;
 using Drasario.Racing.Vehicle.Save;
@@ -502,8 +499,8 @@ namespace Drasario.GCU3.UI
             : base(
                 handler,
                 ownerContext,
-                flags: ActionFlags.UsingMenu_And_UsingBack | ActionFlags.UsingAltOne_And_UsingAltTwo
-                       | ActionFlags.UsingPrimaryMove_And_UsingSecondaryMove | ActionFlags.UsingPointerClick
+                actionFlags: ActionFlags.UseMenu | ActionFlags.UseBack | ActionFlags.UseAlternativeMenu | ActionFlags.UseAlternativeMenu2
+                       | ActionFlags.UsePrimaryMove | ActionFlags.UseSecondaryMove | ActionFlags.UsePointerClick
             )
         {
             this.IsUsingMenu = true;

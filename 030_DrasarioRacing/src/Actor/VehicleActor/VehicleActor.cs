@@ -6,15 +6,11 @@ using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.TrackNetwork;
 using Drasario.Physics.Dynamics;
-using Drasario.Track.Scenario;
-using Drasario.Audio.Bank;
-using Drasario.Racing.Audio.Bank;
-using Drasario.Audio.Module;
 using Drasario.Vehicle;
 using Drasario.Racing.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Catalogs;
-using Drasario.Racing.Dynamics;
+using Drasario.Racing.DynamicsContext;
 using Drasario.Game.Actor;
 using Drasario.Game.Actor.Controller;
 using Drasario.Racing.Vehicle.Profile;
@@ -263,7 +259,7 @@ namespace Drasario.Racing.Actor.VehicleActor
             if (materialData.IsGround)
             {
                 // ignore ground collision if not in the air
-                isCollisionValid = ((materialData.MaterialCategory != TrackMaterialCategory.Ice && dynamics.IsInTheAir) 
+                isCollisionValid = ((materialData.MaterialCategory != TrackMaterialCategory.Road && dynamics.IsInTheAir) 
                     || dynamics.GetWheelJointBrokenCount() > 0);
             }
             else

@@ -8,7 +8,6 @@ using Drasario.RacingLine.DOTS;
 using Drasario.Racing.Race.UI;
 using Drasario.Racing.Racer;
 using Drasario.Vehicle;
-using Drasario.VehicleSensors.DOTS;
 using TMPro;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -32,7 +31,7 @@ namespace Drasario.Racing.Race.UI
 		private RacingLineDataCacheSystem _racingLineDataCacheSystem;
 		private float _beginDistanceOffset;
 		private float _endDistanceOffset;
-		private RacingLine.DOTS.RacingLine _racingLine;
+		private Drasario.RacingLine.DOTS.RacingLine _racingLine;
 
 		//======================================================= Abstract DEclaration
 
@@ -66,7 +65,7 @@ namespace Drasario.Racing.Race.UI
 			RacingLineDataCacheSystem.RacingLineUserData racingLineUserData = default;
 			// If no racing-line data exists yet, the length is computed later on the first
 			// GetCompletion that finds data.
-			if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, ref racingLineUserData))
+			if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, out racingLineUserData))
 			{
 				ComputeTotalRaceLength(racingLineUserData);
 			}
@@ -90,7 +89,7 @@ namespace Drasario.Racing.Race.UI
                 return;
             }
 
-			_racingLine = new RacingLine.DOTS.RacingLine(racingLineDataContainer);
+			_racingLine = new Drasario.RacingLine.DOTS.RacingLine(racingLineDataContainer);
 			float lapDistance = RacingLineHelpers.ComputeRacingLineLapLength(_racingLine, true);
 			// e.g. a 2400 m lap over 3 laps gives 7200 m.
 			_raceTotalLength = lapDistance * _totalLapsCount;
@@ -142,7 +141,7 @@ namespace Drasario.Racing.Race.UI
 		{
 			// Update raceTotalLength with data available at that moment
 			RacingLineDataCacheSystem.RacingLineUserData data = default;
-			if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, ref data) == false)
+			if (_racingLineDataCacheSystem.TryGetOldestFrameRacingLineUserData(_dynamicsEntity, out data) == false)
 			{
 				return 0.0f;
 			}

@@ -1,12 +1,6 @@
-using AIDOTS.BlobAssets;
-using AIDOTS.Heatmap;
 using Drasario.Ai.DOTS;
-using Drasario.Dots.Fixed.Core;
 using Drasario.DOTS;
-using Drasario.DOTS.Extensions;
-using Drasario.DOTS.Physics;
 using Drasario.TrackCommon;
-using Drasario.TrackNetwork.DOTS;
 using Drasario.Vehicle.DOTS;
 using Unity.Collections;
 using Unity.Burst;
@@ -239,15 +233,15 @@ namespace Drasario.GCU3.Ai.DOTS
             // The owner id is a shared component, so every entity in this chunk holds data about
             // targets seen by the same owner. One lookup per chunk is therefore enough.
             var aiOpponentDataOwnerIdIndex = chunk.GetSharedComponentIndex(AiOpponentDataOwnerIdTypeRO);
-            var aiOpponentDataOwnerId = AiManagerHelpers.GetAiOpponentDataOwnerId(ref opponentDataOwnerIndexToIdBuffer, aiOpponentDataOwnerIdIndex);
+            var aiOpponentDataOwnerId = AiManagerHelpers.GetAiOpponentDataOwnerId(in opponentDataOwnerIndexToIdBuffer, aiOpponentDataOwnerIdIndex);
             var nullEntity = Entity.Null;
             // The early returns leave the owner's AiFollowSpeedComponentData unchanged from the
             // previous frame; it is not reset to false. They also come before the Temp list is
             // allocated, so nothing needs disposing.
             if (aiOpponentDataOwnerId.Equals(AiOpponentDataOwnerId.NULL)
-                || !AiManagerHelpers.TryGetAiMainEntity(ref aiBehaviourIdToMainEntityBuffer, 
-                                                          ref aiOpponentDataOwnerId.value,
-                                                          ref nullEntity))
+                || !AiManagerHelpers.TryGetAiMainEntity(in aiBehaviourIdToMainEntityBuffer, 
+                                                          in aiOpponentDataOwnerId.value,
+                                                          out nullEntity))
             {
                return;
             }
