@@ -22,6 +22,14 @@ namespace Drasario.Graphics
         }
 
         /// <summary>
+        /// Hashes and compares keys bytewise (HashFunc, KeyEquals), for keys without padding.
+        /// </summary>
+        public static GraphicsUnsafeHash<K, V> Create(uint capacity, uint tableCount, Allocator allocator = Allocator.Persistent)
+        {
+            return Create(&KeyEquals, &HashFunc, capacity, tableCount, allocator);
+        }
+
+        /// <summary>
         /// The table keys a slot on the first 32 bits of the 128-bit hash.
         /// </summary>
         private static GraphicsUnsafeHashTable.HashKey TableKey(Hash128 hashKey)

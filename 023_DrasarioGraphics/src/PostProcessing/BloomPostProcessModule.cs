@@ -143,7 +143,7 @@ namespace Drasario.Graphics.PostProcessing
             var data = GetData<RenderTextureData>(in moduleParams, in inputs[0]);
             // Any missing or disabled setting falls back to passing the scene colour through
             // unchanged, with an invalid bloom output.
-            if (_quality == null || !_quality.Enabled || !moduleParams.srpCamera.IsPostProcessingAllowed() || !PostProcessVolumesManager.TryGetSettings(in BloomSettings.Type, moduleParams.srpCamera, (BloomSettings)_quality.DefaultSettings, out var bloomSettings, out var parameters))
+            if (_quality == null || !_quality.Enabled || !moduleParams.srpCamera.IsPostProcessingAllowed() || !PostProcessVolumesManager.TryGetSettings<BloomSettings, BloomSettings.Parameters>(in BloomSettings.Type, moduleParams.srpCamera, (BloomSettings)_quality.DefaultSettings, out var bloomSettings, out var parameters))
             {
                 return ByPassInternal(ref context, in commandBufferDataPool, ref moduleParams, inputs, ref outputs);
             }

@@ -239,6 +239,7 @@ namespace UnityEngine
             Quaternion q = Quaternion.LookRotation(to - from, up);
             return TRS(from, q, Vector3.one);
         }
+        public static Matrix4x4 Frustum(FrustumPlanes fp) => Frustum(fp.left, fp.right, fp.bottom, fp.top, fp.zNear, fp.zFar);
         public static Matrix4x4 Frustum(float left, float right, float bottom, float top, float zNear, float zFar)
         {
             Matrix4x4 m = zero;
