@@ -52,7 +52,7 @@ namespace Drasario.Graphics
         protected abstract bool ExecuteInternal(ref ScriptableRenderContext context, ref GraphicsCullingParams cullingParams, in CommandBufferDataPool commandBufferDataPool, ref GraphicsModuleParams moduleParams, GraphicsData[] inputs, ref GraphicsData[] outputs);
         protected abstract void DestroyInternal(ref CommandBufferDataPool commandBufferDataPool);
 
-        protected IGraphicsModule(int inputCount, int outputCount)
+        protected IGraphicsModule(int inputCount, int outputCount = 0)
         {
             // Counts are stored with the reserved slot included. For example, base(5, 0) stores 6
             // inputs and 1 output, and Execute validates 5 and 0 data slots.

@@ -727,7 +727,7 @@ namespace Drasario.Graphics
             return result;
         }
 
-        public static int GetTextureMipmapsCount(int width, int height)
+        public static int GetTextureMipmapsCount(this int width, int height)
         {
             return GetTextureMipmapsCount(Mathf.Max(width, height));
         }

@@ -61,7 +61,7 @@ namespace Drasario.Graphics.Controllers
         {
             // Nothing is applied while no quality is set, depth of field is disabled, or no
             // settings resolve for this camera.
-            if (_quality == null || !_quality.Enabled || !PostProcessVolumesManager.TryGetSettings<DepthOfFieldSettings, DepthOfFieldSettings.Parameters>(in DepthOfFieldSettings.Type, _srpCamera, _quality.DefaultSettings, out var settings, out var settingsParameters))
+            if (_quality == null || !_quality.Enabled || !PostProcessVolumesManager.TryGetSettings<DepthOfFieldSettings, DepthOfFieldSettings.Parameters>(in DepthOfFieldSettings.Type, _srpCamera, (DepthOfFieldSettings)_quality.DefaultSettings, out var settings, out var settingsParameters))
             {
                 return;
             }

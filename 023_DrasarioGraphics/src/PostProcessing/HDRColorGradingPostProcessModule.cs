@@ -238,7 +238,7 @@ namespace Drasario.Graphics.PostProcessing
                 !PostProcessVolumesManager.TryGetSettings<TonemappingSettings, TonemappingSettings.Parameters>(
                     TonemappingSettings.Type,
                     moduleParams.srpCamera,
-                    _tonemappingQuality.DefaultSettings,
+                    (TonemappingSettings)_tonemappingQuality.DefaultSettings,
                     out var tonemappingVolumeSettings,
                     out var tonemappingParams) ||
                 tonemappingParams.algorithm != TonemappingSettings.Algorithm.GranTurismo ||

@@ -210,7 +210,7 @@ namespace Drasario.Graphics.Shadow
             }
 
             CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
-            CommandBuffer cmdBuffer = commandBufferDataPool.GetCommandBuffer(in commandBufferData);
+            CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
             if (cmdBuffer == null)
             {
                 return false;
@@ -375,7 +375,7 @@ namespace Drasario.Graphics.Shadow
         protected override bool ByPassInternal(ref ScriptableRenderContext context, in CommandBufferDataPool commandBufferDataPool, ref GraphicsModuleParams moduleParams, GraphicsData[] inputs, ref GraphicsData[] outputs)
         {
             CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
-            CommandBuffer cmdBuffer = commandBufferDataPool.GetCommandBuffer(in commandBufferData);
+            CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
             if (cmdBuffer == null)
             {
                 return false;

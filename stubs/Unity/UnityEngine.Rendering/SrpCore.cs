@@ -163,10 +163,10 @@ namespace UnityEngine.Rendering
         }
         public bool HardwareDynamicResIsEnabled() => false;
         public bool RequestsHardwareDynamicResolution() => m_Settings.enabled && m_Settings.dynResType == DynamicResolutionType.Hardware;
-        public float GetResolvedScale() => m_Settings.enabled ? m_Scale : 1f;
+        public Vector2 GetResolvedScale() { float s = m_Settings.enabled ? m_Scale : 1f; return new Vector2(s, s); }
         public Vector2Int ApplyScalesOnSize(Vector2Int size)
         {
-            float s = GetResolvedScale();
+            float s = GetResolvedScale().x;
             return new Vector2Int(Math.Max(1, Mathf.CeilToInt(size.x * s)), Math.Max(1, Mathf.CeilToInt(size.y * s)));
         }
     }
