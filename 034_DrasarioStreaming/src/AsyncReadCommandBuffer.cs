@@ -213,6 +213,7 @@ namespace Drasario.Streaming {
 			cmdBuffer.cmds[cmdBuffer.cmdCount] = new ReadCommand { Buffer = buffer, Offset = fileOffset, Size = size };
 			return new CommandHandle { index = cmdBuffer.cmdCount++ };
 		}
+		public unsafe CommandHandle AddCommand(void* buffer, long fileOffset, long size) => AddCommand(ref this, buffer, fileOffset, size);
 		public static unsafe void Clear(ref AsyncReadCommandBuffer cmdBuffer) {
 			fixed (AsyncReadCommandBuffer* ptr = &cmdBuffer) {
 				Clear(ptr);

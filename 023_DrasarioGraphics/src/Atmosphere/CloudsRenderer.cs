@@ -148,20 +148,20 @@ namespace Drasario.Graphics.Atmosphere
 			}
 
 			_kernels = new Kernels();
-			if (!_kernels.RenderClouds.TryCreate(_computeShader) ||
-				!_kernels.Reconstruct.TryCreate(_computeShader) ||
-				!_kernels.TemporalFilter.TryCreate(_computeShader) ||
-				!_kernels.Upsample.TryCreate(_computeShader) ||
-				!_kernels.RenderShadows.TryCreate(_computeShader))
+			if (!ComputeShaderKernel.TryCreate(ref _kernels.RenderClouds, _computeShader) ||
+				!ComputeShaderKernel.TryCreate(ref _kernels.Reconstruct, _computeShader) ||
+				!ComputeShaderKernel.TryCreate(ref _kernels.TemporalFilter, _computeShader) ||
+				!ComputeShaderKernel.TryCreate(ref _kernels.Upsample, _computeShader) ||
+				!ComputeShaderKernel.TryCreate(ref _kernels.RenderShadows, _computeShader))
 			{
 				return false;
 			}
 
 			_keywords = new Keywords();
-			_keywords.EnableDepthRT.Create(_computeShader);
-			_keywords.EnableTemporalFilter.Create(_computeShader);
-			_keywords.EnableReconstruction.Create(_computeShader);
-			_keywords.PreviousFrameHizAvailable.Create(_computeShader);
+			ShaderLocalKeyword.Create(ref _keywords.EnableDepthRT, _computeShader);
+			ShaderLocalKeyword.Create(ref _keywords.EnableTemporalFilter, _computeShader);
+			ShaderLocalKeyword.Create(ref _keywords.EnableReconstruction, _computeShader);
+			ShaderLocalKeyword.Create(ref _keywords.PreviousFrameHizAvailable, _computeShader);
 			
 			_parametersArray = new NativeArray<Parameters>(1, Allocator.Persistent);
 			_parametersBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Constant, GraphicsBuffer.UsageFlags.None, 1, Parameters.Size);
@@ -396,7 +396,7 @@ namespace Drasario.Graphics.Atmosphere
 			
 			Vector3 viewPosition = camPosition + lightDir * (minTop - nearPlane);
 			Matrix4x4 inverseShadows = new Matrix4x4();
-			inverseShadows.SetTRS(viewPosition, mainDirectionalLight.localToWorldMatrix.rotation, Vector3.one);
+			inverseShadows.SetTRS(viewPosition, ((Matrix4x4)mainDirectionalLight.localToWorldMatrix).rotation, Vector3.one);
 			inverseShadows = inverseShadows.inverse;
 			Matrix4x4 shadowsViewProjectionMatrix = depthProjectionMatrix * inverseShadows;
 			
