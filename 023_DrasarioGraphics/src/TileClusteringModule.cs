@@ -251,7 +251,7 @@ namespace Drasario.Graphics
             GraphicsData[] inputs,
             ref GraphicsData[] outputs)
         {
-            outputs[0] = CreateData<GraphicsBuffer>(in moduleParams, default(GraphicsBuffer));
+            outputs[0] = CreateData(in moduleParams, default(GraphicsBuffer));
             outputs[1] = CreateData<Vector4>(in moduleParams, Vector4.zero);
 
             return true;

@@ -67,7 +67,7 @@ namespace Drasario.Graphics
                 pool.elements[i] = new UploadElement
                 {
                     state = UploadElementState.Free,
-                    cmdBuffer = AsyncReadCommandBuffer.Create(maxMipCount, AsyncReadCommandBuffer.Flags.Default),
+                    cmdBuffer = AsyncReadCommandBuffer.Create(maxMipCount, AsyncReadCommandBuffer.Flags.Everything),
                     transientTexture = TextureCubeCopyPool.Handle.Invalid
                 };
             }

@@ -127,7 +127,7 @@ namespace Drasario.Graphics.ClusterInstancing
             graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.SignedInteger);
             graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture);
             graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer,
-                optional: true);
+                true);
         }
 
         protected override void GetOutputTypesInternal(ref NativeArray<GraphicsDataType> graphicsDataTypes,

@@ -86,7 +86,7 @@ namespace Drasario.Graphics.HDR
             cmdBuffer.SetViewport(new Rect(0, 0, Screen.width, Screen.height));
             cmdBuffer.DisableScissorRect();
             // The flipped blit mesh is drawn with an identity matrix, using submesh 0 and pass 0.
-            cmdBuffer.DrawMesh(GraphicsHelper.GetBlitMesh(flipMesh: true), Matrix4x4.identity, _colorBlitMaterial, 0, 0);
+            cmdBuffer.DrawMesh(GraphicsHelper.GetBlitMesh(true), Matrix4x4.identity, _colorBlitMaterial, 0, 0);
         }
 
         static class Uniforms

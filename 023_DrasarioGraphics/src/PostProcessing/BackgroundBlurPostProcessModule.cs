@@ -142,14 +142,14 @@ namespace Drasario.Graphics.PostProcessing
             // The output has the same size and color format as the input, so downstream modules
             // can use the input's descriptor for it.
             RenderTextureAllocator.GetTemporaryRT(
-                cmd: cmdBuffer,
-                identifier: Identifier,
-                nameID: Uniforms.OutputTexProperty,
-                width: width,
-                height: height,
-                depth: 0,
-                filter: FilterMode.Bilinear,
-                format: inputTexture.Descriptor.colorFormat
+                cmdBuffer,
+                Identifier,
+                Uniforms.OutputTexProperty,
+                width,
+                height,
+                0,
+                FilterMode.Bilinear,
+                inputTexture.Descriptor.colorFormat
             );
 
             // The keyword is set on the shader each frame from quality, so a quality change takes

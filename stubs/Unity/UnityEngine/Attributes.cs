@@ -10,6 +10,7 @@ namespace UnityEngine
     public sealed class SerializeReference : Attribute { }
 
     public sealed class HideInInspector : Attribute { }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class PreferBinarySerializationAttribute : Attribute { }
 
     public abstract class PropertyAttribute : Attribute
     {
