@@ -84,7 +84,7 @@ namespace Drasario.Graphics
         private ComputeKernel _accumulationKernel = default;
 
         private PresentToScreenModule()
-            : base(ModuleFlags.FilterByCameraType, 0)
+            : base(3, 0)
         {
         }
 

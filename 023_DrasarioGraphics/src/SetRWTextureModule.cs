@@ -17,7 +17,7 @@ namespace Drasario.Graphics
         /// </summary>
         [SerializeField] private int[] _uavRegisters = new int[MaxRWTexturesCount] { -1, -1, -1, -1, -1, -1, -1, -1 };
 
-        private SetRWTextureModule() : base((int)Stage.BindAttachment, 0)
+        private SetRWTextureModule() : base(MaxRWTexturesCount + 1, 0)
         {}
 
         public override bool IsCreated()

@@ -18,7 +18,7 @@ namespace Drasario.Graphics
         [SerializeField] private bool _bindCameraTarget = false;
         private RenderTargetIdentifier[] _mrts = null;
 
-        private SetRenderTextureModule() : base((int)Stage.BindRenderTarget, 0)
+        private SetRenderTextureModule() : base(MultipleRenderTargetMaxCount + DepthIndex + 1, 0)
         { }
 
         public override bool IsCreated()

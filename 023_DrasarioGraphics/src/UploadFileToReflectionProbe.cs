@@ -324,9 +324,9 @@ namespace Drasario.Graphics
                     ref UploadElement element = ref pool.elements[i];
                     if (element.state == UploadElementState.Loading)
                     {
-                        fixed (AsyncReadCommandBuffer* cmdBuffer = &element.cmdBuffer)
+                        fixed (AsyncReadCommandBuffer* readCmdBuffer = &element.cmdBuffer)
                         {
-                            if (AsyncReadCommandBuffer.IsComplete(cmdBuffer))
+                            if (AsyncReadCommandBuffer.IsComplete(readCmdBuffer))
                             {
                                 UnityEngine.Cubemap dest = TextureCubeCopyPool.GetTexture(ref pool.textures, element.transientTexture);
                                 // Only the pixel data read from the file is uploaded: no mip
