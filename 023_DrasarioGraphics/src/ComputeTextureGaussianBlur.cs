@@ -112,7 +112,7 @@ namespace Drasario.Graphics
 			TextureFormat textureFormat = source.format;
 			// The compressed formats listed here are processed in an uncompressed format that can
 			// be written by the GPU, and the result keeps that format.
-			if ((textureAttribute.flags & TextureFlags.NotReadable) > 0)
+			if ((textureAttribute.flags & TextureAttributeFlags.Compressed) > 0)
 			{
 				if (source.format == TextureFormat.BC4 || 
 				    source.format == TextureFormat.BC6H ||

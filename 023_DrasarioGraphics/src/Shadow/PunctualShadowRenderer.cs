@@ -470,7 +470,7 @@ namespace Drasario.Graphics.Shadow
             float nearClipPlane = 0.1f;
             float maskAngle = ShadowUtility.ComputeGuardAnglePerspective(spotAngle, viewportSize.x, guardPixels, normalBiasMax, 180f - spotAngle);
             // When using a punctual light, the guard angle won't change between faces so we can use the spotAngle
-            ShadowUtility.ComputeSpotShadowMatrices(localToWorldMatrix, range, invSphericalCapOffset: 0f, spotAngle, nearClipPlane, maskAngle, aspectRatio, out outViewMatrix, out outProjMatrix, out outSplitData);
+            ShadowUtility.ComputeSpotShadowMatrices(localToWorldMatrix, range, 0f, spotAngle, nearClipPlane, maskAngle, aspectRatio, out outViewMatrix, out outProjMatrix, out outSplitData);
         }
 
         private static void ComputeRectangleAreaShadowMatricesAndCullingPrimitives(float4x4 localToWorldMatrix, float range, float areaLightShadowCone, Vector2 shapeSize, Vector2 viewportSize, float normalBiasMax, out Matrix4x4 outViewMatrix, out Matrix4x4 outProjection, out ShadowSplitData outSplitData)

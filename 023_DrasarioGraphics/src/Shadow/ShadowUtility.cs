@@ -147,6 +147,43 @@ namespace Drasario.Graphics.Shadow
         /// <param name="aspectRatio">cone aspect ratio</param>
         /// <param name="guardAngle">guard angle</param>
         /// <returns></returns>
+        /// <summary>
+        /// Runs the prepare step of every registered additional renderer (function-pointer ones,
+        /// then managed ones) before a shadow map is drawn.
+        /// </summary>
+        public static unsafe void PrepareAdditionalShadowRenderers(CommandBuffer commandBuffer, in ShadowRenderParameters parameters)
+        {
+            for (int i = 0; i < _activeShadowRenderers.Count; i++)
+            {
+                var renderer = _activeShadowRenderers[i];
+                if (renderer.prepareShadows != null)
+                    renderer.prepareShadows(commandBuffer, parameters);
+            }
+
+            for (int i = 0; i < _activeManagedShadowRenderers.Count; i++)
+                _activeManagedShadowRenderers[i].PrepareShadow(commandBuffer, parameters);
+        }
+
+        /// <summary>
+        /// Draws every registered additional renderer into the shadow map being rendered:
+        /// function-pointer ones, managed ones, then module ones.
+        /// </summary>
+        public static unsafe void DrawAdditionalShadowRenderers(CommandBuffer commandBuffer, in ShadowRenderParameters parameters)
+        {
+            for (int i = 0; i < _activeShadowRenderers.Count; i++)
+            {
+                var renderer = _activeShadowRenderers[i];
+                if (renderer.drawShadows != null)
+                    renderer.drawShadows(commandBuffer, parameters);
+            }
+
+            for (int i = 0; i < _activeManagedShadowRenderers.Count; i++)
+                _activeManagedShadowRenderers[i].DrawShadow(commandBuffer, parameters);
+
+            for (int i = 0; i < _moduleManagedShadowRenderers.Count; i++)
+                _moduleManagedShadowRenderers[i].DrawShadow(commandBuffer, parameters);
+        }
+
         public static float4x4 ComputeSpotLightProjectionMatrix(float range, float spotAngle, float nearPlane, float aspectRatio, float guardAngle)
         {
             // spotAngle is the full cone angle plus the guard. The half angle comes from the /2 in
