@@ -254,6 +254,28 @@ namespace Drasario.Graphics.Shadow
             return true;
         }
 
+        /// <summary>
+        /// Fits the cascade's view, projection and culling split to the camera (split ratios,
+        /// cascade resolution, and the cascade's near plane offset). False when the light has no
+        /// shadow volume for this cascade. Each cascade fills its own whole array slice.
+        /// </summary>
+        private bool ShouldRenderCascade(in CullingResults cullingResults, in LightData light, int cascadeIndex, int cascadeCount,
+            Vector3 splitRatios, ref ShadowRenderParameters shadowRenderParameters)
+        {
+            int resolution = _directionalShadowQuality.cascadeResolution;
+            if (!cullingResults.ComputeDirectionalShadowMatricesAndCullingPrimitives(shadowRenderParameters.unityLightIndex,
+                    cascadeIndex, cascadeCount, splitRatios, resolution, _directionalShadowQuality.nearPlaneOffset[cascadeIndex],
+                    out Matrix4x4 viewMatrix, out Matrix4x4 projectionMatrix, out ShadowSplitData splitData))
+                return false;
+
+            shadowRenderParameters.viewMatrix = viewMatrix;
+            shadowRenderParameters.projectionMatrix = projectionMatrix;
+            shadowRenderParameters.splitData = splitData;
+            shadowRenderParameters.viewport = new Rect(0f, 0f, 1f, 1f);
+            shadowRenderParameters.pixelRect = new Rect(0f, 0f, resolution, resolution);
+            return true;
+        }
+
         private void PrepareCascade(ref ScriptableRenderContext context, CullingResults cullingResults, CommandBuffer cmdBuffer,
             in LightData light, int cascadeIndex, int cascadeCount, Vector3 splitRatios, ref ShadowRenderParameters shadowRenderParameters)
         {
