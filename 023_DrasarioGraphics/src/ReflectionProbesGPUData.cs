@@ -132,6 +132,50 @@ namespace Drasario.Graphics
             }
         }
 
+        /// <summary>
+        /// Writes the probe's GPU entry for its atlas viewport and returns its GPU handle: a known
+        /// handle updates its entry, otherwise a new handle is given (or -1 when the buffer is
+        /// full). Entries stay ordered by importance, smallest box first.
+        /// </summary>
+        public int Register(ScriptableRenderContext context, CommandBuffer cmdBuffer, in ReflectionProbeData probe, int gpuHandle, UnityEngine.Vector4 viewport)
+        {
+            int index = -1;
+            for (int id = 0; id < _probesCount; ++id)
+            {
+                if (_probesData[id].handle == gpuHandle)
+                {
+                    index = id;
+                    break;
+                }
+            }
+
+            if (index < 0)
+            {
+                if (_probesCount >= _probesData.Length)
+                    return -1;
+                gpuHandle = ++_currentHandle;
+                index = _probesCount++;
+            }
+
+            Data probeData = ComputeProbeData(probe, gpuHandle, viewport);
+            _probesData[index] = probeData;
+
+            // Insertion step: the entry moves to its place in importance order.
+            while (index > 0 && _probesData[index - 1].importance > probeData.importance)
+            {
+                _probesData[index] = _probesData[index - 1];
+                _probesData[--index] = probeData;
+            }
+            while (index < _probesCount - 1 && _probesData[index + 1].importance < probeData.importance)
+            {
+                _probesData[index] = _probesData[index + 1];
+                _probesData[++index] = probeData;
+            }
+
+            _areProbesDataModified = true;
+            return gpuHandle;
+        }
+
         public bool NeedRecreate(ReflectionProbesQuality quality)
         {
             return _probesDataBuffer == null || _probesDataBuffer.count != quality.AtlasMaximumNodeCount;
