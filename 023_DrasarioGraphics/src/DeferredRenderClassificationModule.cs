@@ -130,7 +130,7 @@ namespace Drasario.Graphics
         {
             // useBitmask is false because the bitmask texture is filled here by FillBitmask and
             // bound to the classify kernel before Execute.
-            _classification = GPUTileClassification.Create(_computeShader, useBitmask: false);
+            _classification = GPUTileClassification.Create(_computeShader, false);
             _fillBitmaskKernel = ComputeKernel.TryCreate(_computeShader, KernelNames.FillBitmask);
 
             // Holds BUCKETS_COUNT triples of uint dispatch counts. A bucket is read at byte offset
@@ -264,9 +264,8 @@ namespace Drasario.Graphics
                 mipCount = 1,
             };
 
-            // clear: true matters because FillBitmask writes bits per tile, and a stale bitmask
-            // from a previous frame would leak shading models into tiles.
-            RenderTextureAllocator.GetTemporaryRT(cmd, Identifier, TextureIDs.ShadingModelBitmaskTex, shadingModelBitmaskDesc, clear: true, FilterMode.Trilinear);
+            // Allocated for use across command buffers, as the RenderTargetID taken below is.
+            RenderTextureAllocator.GetTemporaryRT(cmd, Identifier, TextureIDs.ShadingModelBitmaskTex, shadingModelBitmaskDesc, true, FilterMode.Trilinear);
             RenderTargetIdentifier shadingModelBitmaskTexTarget = RenderTextureAllocator.RenderTargetID(TextureIDs.ShadingModelBitmaskTex);
 
             cmd.BeginSample("Fill Bitmask");
@@ -279,7 +278,7 @@ namespace Drasario.Graphics
 
             RenderTextureDescriptor indirectionTexDesc = GPUTileClassification.GetIndirectionDesc(numTiles, BUCKETS_COUNT);
 
-            RenderTextureAllocator.GetTemporaryRT(cmd, Identifier, TextureIDs.IndirectionTex, indirectionTexDesc, clear: true, FilterMode.Trilinear);
+            RenderTextureAllocator.GetTemporaryRT(cmd, Identifier, TextureIDs.IndirectionTex, indirectionTexDesc, true, FilterMode.Trilinear);
             RenderTextureData intermediaryIndirectionTexData = new RenderTextureData(TextureIDs.IndirectionTex, indirectionTexDesc, true);
 
             // The bitmask must be bound on the classify kernel before Execute dispatches it. It is

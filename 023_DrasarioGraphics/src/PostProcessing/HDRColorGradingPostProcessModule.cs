@@ -98,7 +98,7 @@ namespace Drasario.Graphics.PostProcessing
             new int[_MaximumBlendedLUTCount];
 
         private HDRColorGradingPostProcessModule()
-            : base((int)GraphicStageMask.AfterColorGrading, 1)
+            : base(3, 1)
         {
         }
 
