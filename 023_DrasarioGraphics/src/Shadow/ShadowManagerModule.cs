@@ -406,7 +406,7 @@ namespace Drasario.Graphics.Shadow
             };
             // Allocated under the same property ID that is later bound globally, so consumers read
             // this texture.
-            RenderTextureAllocator.GetTemporaryRT(cmdBuffer, Identifier, Uniforms.ScreenSpaceShadowProperty, screenSpaceShadowDescriptor, true, FilterMode.Point, useDynamicResolutionScale);
+            RenderTextureAllocator.GetTemporaryRT(cmdBuffer, Identifier, Uniforms.ScreenSpaceShadowProperty, screenSpaceShadowDescriptor, true, FilterMode.Point);
 
             // Compute dispatch size.
             Vector2Int drsSize = DynamicResolutionScaler.GetDRSSize(width, height, useDynamicResolutionScale);
