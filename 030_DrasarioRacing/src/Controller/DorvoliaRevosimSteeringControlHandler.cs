@@ -14,7 +14,6 @@ using Drasario.Common;
 using Drasario.Game.Actor.Controller;
 using Drasario.Racing.Game;
 using Drasario.DOTS;
-using ValueType = Drasario.Core.Physics.Racing.Inputs.ValueType;
 
 namespace Drasario.Racing.Controller
 {
