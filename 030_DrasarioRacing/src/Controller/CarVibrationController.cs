@@ -1,3 +1,4 @@
+using DynamicsSingleton = Drasario.Vehicle.DynamicsSingleton;
 using System;
 using System.Collections.Generic;
 using Drasario.Common;
@@ -39,7 +40,7 @@ namespace Drasario.Racing.Controller
             public void Clear()
             {
                 IsValid       = false;
-                State         = GearBoxState.Idle;
+                State         = GearBoxState.Neutral;
                 SelectedRatio = GearBoxRatio.Neutral;
                 TargerRatio   = GearBoxRatio.Neutral;
                 ClutchState   = ClutchState.Disengaged;
@@ -133,7 +134,7 @@ namespace Drasario.Racing.Controller
 
         private void OnRaceStateChanged(IGameMode.State raceState)
         {
-            if (raceState == IGameMode.State.Play)
+            if (raceState == IGameMode.State.Active)
             {
                 _isRaceOver = false;
                 ResumeVibrations();
@@ -373,7 +374,7 @@ namespace Drasario.Racing.Controller
                 float normalizedRpm = math.clamp( _carDynamics.NativeEngine.Rpm / _carDynamics.NativeEngine.RedLineRpm, 0f, 1f);
                 // HasShiftedUp reads the snapshots just refreshed by UpdateInternal, so it reports
                 // only the frame in which the shift began, not every frame of the shift.
-                carVibrationControl.Update(Time.deltaTime, normalizedRpm, _carDynamics.NativeEngine.IsLimited, _gearBoxVibrationInfos.HasShiftedUp(_previousGearBoxVibrationInfos), _carDynamics.NativeGearBox.GearBoxControl.State == GearBoxState.Turnoff);
+                carVibrationControl.Update(Time.deltaTime, normalizedRpm, _carDynamics.NativeEngine.IsLimited, _gearBoxVibrationInfos.HasShiftedUp(_previousGearBoxVibrationInfos), _carDynamics.NativeGearBox.GearBoxControl.State == GearBoxState.Reverse);
             }
             else
             {
@@ -540,7 +541,7 @@ namespace Drasario.Racing.Controller
             {
                 if (_carDynamics.GetNativeWheel(i).IsOnGround)
                 {
-                    if (((FourWheel)i).ComputeAxleSide() == AxleSide.Right)
+                    if (FourWheelElementUtils.ComputeAxleSide((FourWheel)i) == AxleSide.Right)
                     {
                         // On each side, the first grounded wheel gives the material, but a wheel
                         // on the road side overrides it. Once a road-side wheel is found, only

@@ -305,11 +305,11 @@ namespace Drasario.Racing.RacingLine
                 if (_isShown)
                 {
                     _meshGameObject.SetActive(true);
-                    _alpha = IntervalLerp(_fadeTime, 0.0f, _initialFadeTime, 1.0f, 0.0f);
+                    _alpha = _fadeTime.IntervalLerp(0.0f, _initialFadeTime, 1.0f, 0.0f);
                 }
                 else
                 {
-                    _alpha = IntervalLerp(_fadeTime, 0.0f, _initialFadeTime, 0.0f, 1.0f);
+                    _alpha = _fadeTime.IntervalLerp(0.0f, _initialFadeTime, 0.0f, 1.0f);
                     // The object is switched off only once a fade-out has fully ended, so the last
                     // faded frames still render.
                     if (_fadeTime <= 0.0f)
