@@ -30,7 +30,7 @@ namespace Drasario.Racing.Inputs.Haptics
         private int _triggerMinVelocity = default;
 
         [SerializeField]
-        private HapticTypes _type = HapticTypes.Impact;
+        private HapticTypes _type = HapticTypes.MediumImpact;
 
         [SerializeField]
         private bool _isOneShot = false;

@@ -334,7 +334,7 @@ namespace Drasario.Racing.Inputs.Haptics
             if (AreHapticsSupported && AreHapticsEnabled && (_hapticsQuality == null || _hapticsQuality.EnableCollisionHaptics))
             {
                 // Only valid vehicle-to-vehicle hits at or above the configured speed vibrate.
-                if (collision.IsValid && collision.CollisionType == CollisionType.Vehicle && collision.NormalVelocityInKmph >= _collisionHaptic.TriggerMinVelocity)
+                if (collision.IsValid && collision.IsCollidingDynamics && collision.NormalVelocityInKmph >= _collisionHaptic.TriggerMinVelocity)
                 {
                     // The same collision can be reported several times in one frame; Equals on the
                     // event args decides duplicates.
