@@ -252,12 +252,12 @@ namespace Drasario.Racing.UI.Camera
             // Assumes a module was found earlier; before that the field is unset.
             if (_cameraModule.IsEnabled)
             {
-                if (pinch.phase == Pinch.PinchPhase.Begin)
+                if (pinch.phase == Pinch.PinchPhase.Began)
                 {
                     _camTouchControl.HandleStartPinch();
                 }
 
-                if (pinch.phase == Pinch.PinchPhase.Update)
+                if (pinch.phase == Pinch.PinchPhase.Hold)
                 {
                     // Only update phases pass a magnitude; the end phase is ignored here.
                     _camTouchControl.HandlePinch(pinch.deltaMagnitude);

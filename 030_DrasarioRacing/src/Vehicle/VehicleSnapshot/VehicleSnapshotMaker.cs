@@ -71,7 +71,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
                 _snapshotCamera.targetTexture = null;
 
                 RenderTexture downsample = RenderTexture.GetTemporary((int)snapshotInfo.Size.x, (int)snapshotInfo.Size.y, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default);
-                Graphics.Blit(rt, downsample);
+                UnityEngine.Graphics.Blit(rt, downsample);
                 RenderTexture.ReleaseTemporary(rt);
 
                 // ReadPixels reads from the active render texture, so the downsampled target is
