@@ -77,7 +77,7 @@ namespace Drasario.Racing.Audio
 
             if (_dopplerVelocity != null)
             {
-                _dopplerVelocity.Dispose();
+                _dopplerVelocity.Destroy();
                 _dopplerVelocity = null;
             }
         }
@@ -136,7 +136,7 @@ namespace Drasario.Racing.Audio
             // origin.
             _lastFramePosition = vehicleTransform.position;
             // The recorder averages the velocity over the given number of frames.
-            _dopplerVelocity = doppler ? new FMOD.Vector3Recorder(dopplerFrameAverage) : null;
+            _dopplerVelocity = doppler ? new Vector3Recorder(dopplerFrameAverage) : null;
             return _eventHandler.TryCreateInstance(eventPath, vehicleTransform, null, _dopplerVelocity);
         }
         
@@ -144,7 +144,7 @@ namespace Drasario.Racing.Audio
 
         private FMODEventHandler _eventHandler;
         private Transform _vehicleTransform;
-        private FMOD.Vector3Recorder _dopplerVelocity;
+        private Vector3Recorder _dopplerVelocity;
         private bool _isVehicleSoundEnabled = true;
         private Vector3 _lastFramePosition = Vector3.zero;
         private RaceModeRecordModule _rewindModule;
