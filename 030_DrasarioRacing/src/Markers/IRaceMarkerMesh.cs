@@ -52,7 +52,7 @@ namespace Drasario.Racing.Markers
 			var raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as RaceMode;
 			if (raceMode != null)
 			{
-				Matrix4x4 transform = roadGraph.GetTransformRoadCenter(time);
+				Matrix4x4 transform = RoadGraphTools.GetTransformRoadCenter(roadGraph, time);
 
 				if (!raceMode.TryGetFirstModuleOfType(out Racing.Game.IRacingLineManagementModule racingLineModule))
 				{
@@ -98,7 +98,7 @@ namespace Drasario.Racing.Markers
 			var raceMode = BaseSceneSingleton<Core.Game.GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode as RaceMode;
 			if (raceMode != null)
 			{
-				Matrix4x4 transform = roadGraph.GetTransformRoadCenter(time);
+				Matrix4x4 transform = RoadGraphTools.GetTransformRoadCenter(roadGraph, time);
 
 				if (!raceMode.TryGetFirstModuleOfType(out Racing.Game.IRacingLineManagementModule racingLineModule))
 				{
