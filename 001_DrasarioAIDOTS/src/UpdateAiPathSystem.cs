@@ -58,6 +58,8 @@ namespace Drasario.Ai.DOTS {
 			[Optional] private readonly RefRO<AiLaneComponentData> _aiLaneComponentDataRefRO;
 			internal bool HasPathNodeBufferRW => _pathNodeBufferRW.IsCreated;
 			internal DynamicBuffer<PathNode> PathNodes => _pathNodeBufferRW;
+			internal bool HasAiLaneComponentDataRefRO => _aiLaneComponentDataRefRO.IsValid;
+			internal AiLaneComponentData AiLaneComponentData => _aiLaneComponentDataRefRO.ValueRO;
 		}
 
 		[WithAll( typeof( ActivateTag ),
@@ -209,7 +211,7 @@ namespace Drasario.Ai.DOTS {
 						var traversalOutput = default( TraversalRequestOuput );
 						if ( !RacingLineTraversalRequests.TraverseRacingLine( racingLine,
 							new TraversalRequestInput( resultRegistrationData.racingLineRegistrationData, startDistance, preferredRoutes ),
-							ref traversalOutput ) ) {
+							out traversalOutput ) ) {
 							break;
 						}
 
@@ -315,15 +317,16 @@ namespace Drasario.Ai.DOTS {
 				resultRegistrationData = RacingLineRegistrationDataResult.NULL;
 				// The existing registration is advanced first; a full fresh registration is only
 				// tried when that update fails.
+				var overlappingRegistrations = default( DynamicBuffer<RacingLineOverlappingRegistration> );
 				if ( !RacingLineRegistrationRequests.TryUpdateRacingLineRegistration( in position,
 					in racingLine,
 					in currentRegistration,
 					in racingLineRegistrationProjectParameters,
 					in preferredRoutes,
-					default( DynamicBuffer<RacingLineOverlappingRegistration> ),
-					ref resultRegistrationData ) ) {
+					ref overlappingRegistrations,
+					out resultRegistrationData ) ) {
 					return RacingLineRegistrationRequests.TryRegisterOnRacingLine( in position, in racingLine, in racingLineRegistrationParameters,
-						ref resultRegistrationData );
+						out resultRegistrationData );
 				}
 
 				return true;

@@ -55,7 +55,7 @@ namespace Drasario.DOTS
         /// Computes the relative position of the given position by the given transformation matrix
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static float3 GetRelativePosition(float4x4 transformationMatrix, float3 position)
+        public static float3 GetRelativePosition(this float4x4 transformationMatrix, float3 position)
         {
             return math.transform(transformationMatrix, position);
         }
@@ -64,7 +64,7 @@ namespace Drasario.DOTS
         /// Computes the relative direction of the given direction by the given rotation matrix
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static float3 GetRelativeDirection(float4x4 rotationMatrix, float3 direction)
+        public static float3 GetRelativeDirection(this float4x4 rotationMatrix, float3 direction)
         {
             return math.rotate(rotationMatrix, direction);
         }
@@ -144,16 +144,25 @@ namespace Drasario.DOTS
                    + a02 * Determinant3x3(a10, a11, a13, a20, a21, a23, a30, a31, a33)
                    - a03 * Determinant3x3(a10, a11, a12, a20, a21, a22, a30, a31, a32);
         }
+        /// <summary>
+        /// A value within deviation of zero becomes exactly zero; any other value is kept.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public static float TruncateWithDeviation(this float value, float deviation)
+        {
+            return math.abs(value) < deviation ? 0.0f : value;
+        }
+
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static float Angle(float3 a, float3 b)
         {
             // The cosine is clamped so that rounding just past ±1 cannot make acos return NaN. A
             // zero-length input still gives NaN.
-            return math.acos((math.dot(a, b) / (math.length(a) * math.length(b))).Clamp(-1f, 1f));
+            return math.acos(math.clamp(math.dot(a, b) / (math.length(a) * math.length(b)), -1f, 1f));
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static quaternion Rotate(quaternion rotation, float3 angularVelocity, float deltaTime)
+        public static quaternion Rotate(this quaternion rotation, float3 angularVelocity, float deltaTime)
         {
             float angularVelocityLength = math.length(angularVelocity);
             // Below epsilon the rotation axis cannot be normalized, so the rotation is returned
@@ -268,7 +277,7 @@ namespace Drasario.DOTS
         /// Projects a vector onto a plane defined by its normal. Non normalized.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static float3 ProjectOnPlane(float3 vector, float3 planeNormal)
+        public static float3 ProjectOnPlane(this float3 vector, float3 planeNormal)
         {
             float sqrMag = math.dot(planeNormal, planeNormal); 
             // A normal that is near zero defines no plane, so the vector is returned unprojected.

@@ -139,8 +139,8 @@ namespace Drasario.Graphics
                         offset = AdaptiveProbeBigFileIndirectionData.GetMonolithicFileOffset(bigFileProbeRoot.indirectionData);
                     }
 
-                    var asyncfHandle = AsyncFileHandle.ScheduleOpenFile(filePath, DrasarioAsyncReadManager.ThreadIndex.Unspecified);
-                    if (!AsyncFileHandle.HasFailed(ref asyncfHandle))
+                    var asyncfHandle = AsyncFileHandle.ScheduleOpenFile(filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
+                    if (!AsyncFileHandle.HasFailed(in asyncfHandle))
                     {
                         // Example: a 16x8x16 grid holds 2048 cells, which is 4096 bytes at 2 bytes
                         // per cell.
@@ -246,12 +246,12 @@ namespace Drasario.Graphics
                     var fileHandle = bigFileProbeData.GetFileHandle();
                     // The file handle belongs to the data entry and is kept open across calls; it
                     // is only reopened once it has been closed.
-                    if (AsyncFileHandle.IsClosed(ref fileHandle.asyncHandle))
+                    if (AsyncFileHandle.IsClosed(in fileHandle.asyncHandle))
                     {
-                        fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath, DrasarioAsyncReadManager.ThreadIndex.Background);
+                        fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                     }
 
-                    if (!AsyncFileHandle.HasFailed(ref fileHandle.asyncHandle))
+                    if (!AsyncFileHandle.HasFailed(in fileHandle.asyncHandle))
                     {
                         scaleOffset.scale = math.rcp(bigFileProbeData.description.scale);
                         scaleOffset.offset = bigFileProbeData.description.offset;

@@ -5,12 +5,12 @@ namespace Drasario.Physics {
   using UnityEngine.Assertions;
 
   using Drasario.Common;
-  using Drasario.Common.NotSupported;
   using Drasario.Common.Tools;
   using Drasario.DOTS;
 
   using Unity.Physics.Authoring;
   using Unity.Collections.LowLevel.Unsafe;
+  using AnimationCurve = UnityEngine.AnimationCurve;
 
   /// <summary>
   /// Per-material physics settings for ground and wall surfaces; curves keyed by Kmph take speed in

@@ -1,7 +1,8 @@
 namespace Drasario.Core.Savegame
 {
     /// <summary>
-    /// Marks the data that goes into a save (profiles and their parts).
+    /// Marks a profile whose data is saved with the player's savegame (wallet, inventory, vehicle,
+    /// performance shop and dynamics profiles).
     /// </summary>
     public interface ISavable
     {

@@ -1,25 +1,18 @@
 using System.Collections.Generic;
 using Drasario.Core.Game;
 using Drasario.Common;
-using Drasario.Common.Attributes;
-using Drasario.Core.Analytics;
-using Drasario.Core.Pooling;
-using Drasario.GCU3.Car;
 using Drasario.Game.Camera;
 using Drasario.Racing.Actor;
 using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Cars;
 using Drasario.Racing.Game;
 using Unity.Mathematics;
 using UnityEngine;
 
 using System.Diagnostics;
 using Debug = UnityEngine.Debug;
+using Drasario.GCU3;
 using Drasario.GCU3.Graphics;
 using Drasario.Graphics.Quality;
-using Drasario.Racing.Cinematic;
-using static Drasario.Common.Quality.QualitySwitchFieldAttribute;
-using static Drasario.Common.Quality.UserQualityUsageTagsAttribute;
 
 using QualityLevelEnum = Drasario.GCU3.Graphics.VehicleMirrorsQuality.QualityLevelEnum;
 
@@ -73,7 +66,7 @@ namespace Drasario.Graphics
             public static int AspectRatioProperty  = Shader.PropertyToID("_AspectRatio");
         }
 
-        private Actor.VehicleActor.VehicleActor _vehicleActor;
+        private VehicleActor _vehicleActor;
         private VehicleMirrorsQuality _mirrorQuality;
 
         //  Optims 
@@ -412,7 +405,7 @@ namespace Drasario.Graphics
             for(int i = 0; i < foundRenderers.Length; ++i)
             {
                 // Get materials
-                var foundMats = foundRenderers[i].GetInstantiatedMaterials();
+                var foundMats = GraphicsHelper.GetInstantiatedMaterials(foundRenderers[i]);
                 var isMirrorShaderFound = false;
 
                 // Register materials tagged...
@@ -851,7 +844,7 @@ namespace Drasario.Graphics
 			FillMirrorsMaterialsAndRenderingLayers();
             // The actor lookup happens in Start, so OnEnable runs without it on the first
             // activation.
-            _vehicleActor = GetComponent<Actor.VehicleActor.VehicleActor>();
+            _vehicleActor = GetComponent<VehicleActor>();
 
             if(_vehicleActor != null)
                 _vehicleActor.CreationCompletedEvent += OnCreationCompleted;

@@ -7,7 +7,6 @@ using Unity.Mathematics;
 
 using UnityEngine;
 
-using static Drasario.Utils.BasicMath;
 
 namespace Drasario.Vehicle.DOTS
 {
@@ -189,7 +188,6 @@ namespace Drasario.Vehicle.DOTS
                     }
                     return float.NaN;
                 // Only the rectangle shape is evaluated. Any other shape reports not in the wake.
-                case AeroWakeShape.CONE_ELLIPSE:
                 default:
                     return float.NaN;
             }

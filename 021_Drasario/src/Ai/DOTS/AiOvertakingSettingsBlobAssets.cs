@@ -129,27 +129,6 @@ public interface IVehicleSelectionOverride
 	List<GCU3VehicleSaveData> AvailableVehicles();
 }
 }
-namespace Drasario.GCU3.Catalogs
-{
-    /// <summary>
-    ///     Restrict when the building can be build/deployed.
-    ///     For a custom behavior, add an <see cref="IBuildingRestriction"/> to
-    ///     <see cref="BuildingCatalogEntry.BuildingRestrictions"/> and use <see cref="BuildingRestrictionType.CustomCondition"/>.
-    /// </summary>
-    public enum BuildingRestrictionType
-    {
-        /// <summary>
-        /// The zero default, so an unset restriction means no restriction.
-        /// </summary>
-        Unrestricted,
-        CannotBuild,
-        Seasonal,
-        /// <summary>
-        /// Only applies when custom restrictions are supplied in the catalog entry.
-        /// </summary>
-        CustomCondition
-    }
-}
 public interface IWalletOwnerProfile : IRootPlayerOwnerProfile
 {
 	/// <summary>
@@ -811,23 +790,6 @@ namespace Drasario.GCU3.Game
 		IDeletable
 	{
 		UniqueId CountryId { get; }
-	}
-}
-namespace Drasario.GCU3.Game.LoadingScreen
-{
-	/// <summary>
-	/// Validate a transition from a game mode to another looking at both game mode without behaving in a specific way given the source or the target.
-	/// </summary>
-	public interface IGCU3LoadingScreenSingleRule
-	{
-		/// <summary>
-		/// Check if the rule validate a transition from a game mode to another looking at both game mode without behaving in a specific way given the source or the target.
-		/// </summary>
-		/// <param name="sourceMode">The source game mode (comming from)</param>
-		/// <param name="targetMode">The target game mode (entering in)</param>
-		/// <param name="gameModeData">The game mode data of the target mode.</param>
-		/// <returns>True if the rule validate the transition from the specific game mode to another.</returns>
-		bool Validates( in ProjectSpecificGameMode sourceMode, in ProjectSpecificGameMode targetMode, in IGameModeData gameModeData );
 	}
 }
 namespace Drasario.GCU3.Game.PerformanceShop

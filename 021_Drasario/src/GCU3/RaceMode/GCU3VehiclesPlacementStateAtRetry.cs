@@ -8,18 +8,18 @@ using Drasario.GCU3.UI;
 using Drasario.Racing;
 using Drasario.Racing.Game;
 using Drasario.Racing.Racer;
+using static Drasario.Racing.RacingTags;
 using Drasario.Racing.RacingTags;
 
 using Drasario.RoadGraph;
-using Drasario.TrackCommon.TrackStreaming;
 
 using Drasario.TrackNetwork;
-using Drasario.TrackNetwork.Streaming;
 
 using UnityEngine;
 
 namespace Drasario.GCU3.RaceMode
 {
+    using Track = Drasario.TrackNetwork.Track;
     /// <summary>
     /// Vehicle placement state used with GCU3-specific behaviors when a retry begins.
     /// Places the vehicles for the race start, then restarts the streaming around the hero's

@@ -5,9 +5,7 @@ using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.GCU3.Actor.VehicleActor;
-using Drasario.GCU3.Anticheat;
 using Drasario.GCU3.Game.Save;
-using Drasario.GCU3.Game.Save.Data;
 using Drasario.GCU3.Racing;
 using Drasario.GCU3.Race;
 using Drasario.GCU3.Save;
@@ -25,6 +23,7 @@ namespace Drasario.GCU3.RaceMode
 {
     public sealed partial class TimeAttackRaceModeModule : IRaceModeModule
     {
+        private GCU3ScoresSaveModule _scoresSaveModule;
         /// <summary>
         /// Marks "no time yet"; any value of zero or below is treated as not a valid score when
         /// saving.

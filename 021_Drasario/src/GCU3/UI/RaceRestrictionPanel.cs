@@ -41,7 +41,7 @@ namespace Drasario.GCU3.UI
 
         #endregion
         
-        public void Initialize(RaceSelectionData.RaceSelectionDataElement raceSelectionDataElement)
+        public void Initialize(GameModes.Modules.RaceSelectionData.RaceSelectionDataElement raceSelectionDataElement)
         {
             // The visitor is built once and kept for later calls; Reset below clears what the
             // previous selection spawned.
@@ -60,7 +60,7 @@ namespace Drasario.GCU3.UI
             // is empty and the panel is hidden.
             if (storyCatalog.Data.TryGetEventDescription(raceSelectionDataElement.EventUniqueId, out EventDescription eventDescription))
             {
-                EventVehicleRequirement eventVehicleRequirement = eventDescription.VehicleRequirements;
+                IVehicleFilter eventVehicleRequirement = eventDescription.VehicleRequirements;
                 eventVehicleRequirement?.Accept(_uiVisitor);
             }
 

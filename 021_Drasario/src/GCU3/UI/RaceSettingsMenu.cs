@@ -7,9 +7,7 @@ using Drasario.Core.FileSystem;
 using Drasario.Core.UI;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Game;
-using Drasario.GCU3.Game.Announcer;
 using Drasario.GCU3.Race;
-using Drasario.GCU3.Rhythms.RhythmMusicCues;
 using Drasario.GCU3.Traffic;
 using Drasario.GCU3.UI;
 using UnityEngine;
@@ -113,7 +111,7 @@ namespace Drasario.GCU3.UI
                 isAdaptativeCategory,
                 gameModeDifficultySettings?.GentleRunTimerModifierCurveModifier,
                 trafficSetup,
-                (WeatherType)(weatherIndex ?? (int)WeatherType.None)
+                (WeatherType)(weatherIndex ?? (int)WeatherType.SunnyLightClouds)
             );
             _settingsConfirmedEvent?.Invoke(_raceSettingsChoosedDatas, vehicleFilters);
         }
@@ -700,7 +698,7 @@ namespace Drasario.GCU3.UI
         public RaceSettingsMenuContext(RaceSettingsMenu handler, MenuContext ownerContext = null) : base(
             handler,
             ownerContext,
-            ActionFlags.Cancel | ActionFlags.Navigate,
+            ActionFlags.UseBack | ActionFlags.UsePrimaryMove,
             OptionFlags.None)
         {
             IsUsingMenu = true;

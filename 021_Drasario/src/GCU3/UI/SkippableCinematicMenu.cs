@@ -3,7 +3,6 @@ using Drasario.Core;
 using Drasario.Core.Audio;
 using Drasario.Core.Audio.FMOD;
 using Drasario.CoreUI;
-using Drasario.GCU3.Menus.UI.Buttons;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -47,14 +46,14 @@ namespace Drasario.GCU3.UI
         
         private void OnSkipActionPerformed(InputAction.CallbackContext context)
         {
-            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.Ok);
+            UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.ActionValid);
             _skippedEvent?.Invoke();
         }
     }
     
     public sealed class SkippableCinematicMenuContext : Core.UI.MenuContext, IOutlinePreventerMenuContext, ICursorDisableContext
     {
-        public SkippableCinematicMenuContext(SkippableCinematicMenu handler, Core.UI.MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.Next | ActionFlags.Quit)
+        public SkippableCinematicMenuContext(SkippableCinematicMenu handler, Core.UI.MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.UseSubmit | ActionFlags.UseBack)
         {
             IsUsingBack = false;
         }

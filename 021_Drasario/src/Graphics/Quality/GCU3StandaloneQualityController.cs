@@ -2,24 +2,16 @@ using UnityEngine;
 using Drasario.Graphics.PostProcessing;
 using System.Collections.Generic;
 using Drasario.Common;
-using Drasario.Common.Actions;
-using Drasario.Common.Extensions;
 using Drasario.Common.Quality;
-using Drasario.Game.Input;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Graphics;
 using Drasario.GCU3.Inputs;
-using Drasario.GCU3.UI.Quality.Updaters;
 using Drasario.Graphics;
 using static Drasario.GCU3.Graphics.GCU3GraphicsPreset;
 using Drasario.Game.Save;
 using Drasario.GCU3.Save;
 using Drasario.GCU3.UI;
-using Drasario.GCU3.UI.Input;
 using Drasario.Graphics.Streamline;
-using Drasario.RenderPipelines;
-using Drasario.RenderPipelines.DLSS;
-using Drasario.RenderPipelines.HDRP;
 using Unity.Mathematics;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
@@ -222,7 +214,7 @@ namespace Drasario.Graphics.Quality
         /// </summary>
         private void OnSaveStateChanged(SaveStrategy.State newState, SaveStrategy.State previousState)
         {
-            if (newState != SaveStrategy.State.Initialized)
+            if (newState != SaveStrategy.State.Started)
                 return;
 
             Init();
@@ -276,7 +268,7 @@ namespace Drasario.Graphics.Quality
                 
                 // A named preset is reloaded from the shared assets so stale saved values are
                 // replaced; Custom keeps what was saved.
-                if (_saveData.Preset.QualityPreset != GraphicsPresetEnum.Custom)
+                if (_saveData.Preset.QualityPreset != GraphicsQualityPreset.Custom)
                 {
                     _saveData.Preset = GCU3GraphicsSharedAssets.Instance.GetGraphicsPreset(_saveData.Preset.QualityPreset).Preset;
                 } 
@@ -336,7 +328,7 @@ namespace Drasario.Graphics.Quality
         {
             if (_saveData == null)
             {
-                if (GCU3SaveStrategy.Instance.CurrentState != SaveStrategy.State.Initialized)
+                if (GCU3SaveStrategy.Instance.CurrentState != SaveStrategy.State.Started)
                 {
                     GCU3SaveStrategy.Instance.StateChanged += OnSaveStateChanged;
                 }

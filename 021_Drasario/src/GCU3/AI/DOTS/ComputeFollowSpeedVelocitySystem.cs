@@ -1,8 +1,6 @@
 using Drasario.Ai.DOTS;
-using Drasario.Collections.DOTS;
 using Drasario.DOTS;
 using Drasario.Vehicle.DOTS;
-using Drasario.VirtualTrack;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;
 using Unity.Collections;
@@ -204,7 +202,7 @@ namespace Drasario.GCU3.Ai.DOTS
                     currentVelocity,
                     targetVelocity,
                     ref globalLevelMotionData,
-                    ref brakingDistance,
+                    out brakingDistance,
                     steeringPosition);
 
                 // With no braking estimate the emergency stop is not requested, so with several
