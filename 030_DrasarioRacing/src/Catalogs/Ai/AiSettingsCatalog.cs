@@ -56,7 +56,7 @@ namespace Drasario.Racing.Catalogs.Ai
         {
             // The key is this preset's unique id and index 0; the remove path in
             // UnregisterFromDatabase has to rebuild this same key to find the blob.
-            return BlobifiableInfo.CreateBlobifiableInfo<PidSettingsBlob>(_uniqueId, 0);
+            return BlobifiableInfo.CreateBlobifiableInfo<PidSettingsBlob>((int)_uniqueId, 0);
         }
     }
 

@@ -48,7 +48,7 @@ namespace Drasario.Racing.Catalogs.Ai
         {
             // Gets the same id and index 0 as the curve blob, and only the blob type tells the two
             // keys apart.
-            return BlobifiableInfo.CreateBlobifiableInfo<SkillPaceBlob>(_uniqueId, 0);
+            return BlobifiableInfo.CreateBlobifiableInfo<SkillPaceBlob>((int)_uniqueId, 0);
         }
 
         void IBlobifiableWithInfo<SkillPaceBlob>.BuildBlob(ref BlobBuilder blobBuilder)
@@ -63,7 +63,7 @@ namespace Drasario.Racing.Catalogs.Ai
 
         BlobifiableInfo IBlobifiableWithInfo<AnimationCurveBlob>.GetBlobifiableInfo()
         {
-            return BlobifiableInfo.CreateBlobifiableInfo<AnimationCurveBlob>(_uniqueId, 0);
+            return BlobifiableInfo.CreateBlobifiableInfo<AnimationCurveBlob>((int)_uniqueId, 0);
         }
 
         void IBlobifiableWithInfo<AnimationCurveBlob>.BuildBlob(ref BlobBuilder blobBuilder)

@@ -76,8 +76,8 @@ namespace Drasario.Racing.Catalogs.Ai
             // Variant 0 with the state id: one blob per state settings entry, keyed by the owning
             // VehicleAiStateSettings id, not by this object.
             return BlobifiableInfo.CreateBlobifiableInfo<AssistanceStateSettingsBlob>(
-                stateId: (int)stateId,
-                variant: 0);
+                id: (int)stateId,
+                subId: 0);
         }
 
         public override void BuildBlob(ref BlobBuilder blobBuilder, UniqueId stateId)
@@ -138,8 +138,8 @@ namespace Drasario.Racing.Catalogs.Ai
         public override BlobifiableInfo GetBlobifiableInfo(UniqueId stateId)
         {
             return BlobifiableInfo.CreateBlobifiableInfo<GridStartStateSettingsBlob>(
-                stateId: (int)stateId,
-                variant: 0);
+                id: (int)stateId,
+                subId: 0);
         }
 
         public override void BuildBlob(ref BlobBuilder blobBuilder, UniqueId stateId)
@@ -195,8 +195,8 @@ namespace Drasario.Racing.Catalogs.Ai
         public override BlobifiableInfo GetBlobifiableInfo(UniqueId stateId)
         {
             return BlobifiableInfo.CreateBlobifiableInfo<NormalStateSettingsBlob>(
-                stateId: (int)stateId,
-                variant: 0);
+                id: (int)stateId,
+                subId: 0);
         }
 
         public override void BuildBlob(ref BlobBuilder blobBuilder, UniqueId stateId)
@@ -223,8 +223,8 @@ namespace Drasario.Racing.Catalogs.Ai
         public override BlobifiableInfo GetBlobifiableInfo(UniqueId stateId)
         {
             return BlobifiableInfo.CreateBlobifiableInfo<OvertakingStateSettingsBlob>(
-                stateId: (int)stateId,
-                variant: 0);
+                id: (int)stateId,
+                subId: 0);
         }
 
         public override void BuildBlob(ref BlobBuilder blobBuilder, UniqueId stateId)

@@ -80,7 +80,7 @@ namespace Drasario.Racing.Catalogs.Ai
         public BlobifiableInfo GetBlobifiableInfo()
         {
             // Keyed by the structure settings id, so presets sharing a structure share one blob.
-            BlobifiableInfo blobifiableInfo = BlobifiableInfo.CreateBlobifiableInfo<AiFsmTransitionsBlob>(_vehicleAiFsmStructureSettings.UniqueId);
+            BlobifiableInfo blobifiableInfo = BlobifiableInfo.CreateBlobifiableInfo<AiFsmTransitionsBlob>((int)_vehicleAiFsmStructureSettings.UniqueId);
 
             return blobifiableInfo;
         }
