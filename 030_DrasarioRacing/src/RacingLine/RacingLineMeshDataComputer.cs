@@ -222,9 +222,9 @@ namespace Drasario.Racing.RacingLine
             );
 
             var shouldContinue = RacingLineTraversalRequests.DoMultipleRacingLineTraversals(
-                ref this.RacingLine,
-                ref racingLineUserData.racingLineRegistrationData,
-                ref this.RacingLineMeshTopologyData.requestDistances,
+                this.RacingLine,
+                racingLineUserData.racingLineRegistrationData,
+                this.RacingLineMeshTopologyData.requestDistances,
                 ref this.RacingLineMeshTopologyData.requestRegistrationDataList
             );
 

@@ -172,7 +172,7 @@ namespace Drasario.Racing.RacingLine
                         ? 100000f
                         : Mathf.Abs(turn.PseudoCurvatureRadius) / velocityCautionCoefficient;
                 var turnMaxVelocity = VelocityEstimationsHelpers.GetCarMaxCurveVelocity(
-                    ref dynamicsInfosComponentData.NativeVehicleDynamicsInfos, ref dynamicsComponentData.NativeVehicleDynamics,
+                    dynamicsInfosComponentData.NativeVehicleDynamicsInfos, dynamicsComponentData.NativeVehicleDynamics,
                     curvatureRadius, timeStep);
                 turnMaxVelocity *= turnMaxVelocityCoefficient;
 
@@ -180,7 +180,7 @@ namespace Drasario.Racing.RacingLine
                 curvatureRadius = curvatureRadius / turnCurvatureCoefficient;
                 if (!Mathf.Approximately(curvatureRadius, 0f) && MotionDataAnalysisHelpers.TryEstimateBrakingDistance(longitudinalVelocity,
                     turnMaxVelocity, ref motionDataIntervalContainer.brakingLevelMotionData,
-                    ref targetIntervalBrakingDistance) && !Mathf.Approximately(targetIntervalBrakingDistance,0f))
+                    out targetIntervalBrakingDistance) && !Mathf.Approximately(targetIntervalBrakingDistance,0f))
                 {
                     // 1 / radius is used as an angle in radians, so large radii give a factor near
                     // 1. Example: radius 2 gives cos(0.5) ≈ 0.878, which lengthens the distance by
@@ -215,7 +215,7 @@ namespace Drasario.Racing.RacingLine
                         colorCoefficient = 0,
                     };
                     previousFirstImageIndex =
-                        ExtensionMethods.Modulo(previousFirstImageIndex + 1, imagesCount);
+                        (int)FloatExtensions.Modulo(previousFirstImageIndex + 1, imagesCount);
                 }
             }
             else
@@ -282,7 +282,7 @@ namespace Drasario.Racing.RacingLine
             var imagesCount = imagesSettings.ImagesCount;
             for (var imageOffset = 0; imageOffset < imagesCount; imageOffset++)
             {
-                var imageIndex = ExtensionMethods.Modulo(firstImageIndex + imageOffset, imagesCount);
+                var imageIndex = (int)FloatExtensions.Modulo(firstImageIndex + imageOffset, imagesCount);
                 var imageData = imagesData[imageIndex];
 
                 relativeStart = currentLength - imageInitialStart;
