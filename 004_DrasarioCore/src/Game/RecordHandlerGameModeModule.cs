@@ -81,7 +81,7 @@ namespace Drasario.Core.Game
             // without time updates.
             if (!GameMode.TryGetFirstModuleOfType(out _timeHandlerGameModeModule))
             {
-                Logger.LogError<CoreTags.RecordHandler>("There is no TimeHandlerGameModeModule in this game mode");
+                IDrasarioLogger.LogError<CoreTags.RecordHandler>("There is no TimeHandlerGameModeModule in this game mode");
             }
 
             GameMode.TryGetFirstModuleOfType(out _rewindModule);
@@ -152,13 +152,13 @@ namespace Drasario.Core.Game
                     return true;
                 }
 
-                Logger.LogError<CoreTags.RecordHandler>(GetType().Name, " compressedData from file " + filePath + " is null!");
+                IDrasarioLogger.LogError<CoreTags.RecordHandler>(GetType().Name, " compressedData from file " + filePath + " is null!");
 
                 return false;
             }
             catch (Exception exception)
             {
-                Logger.LogError<CoreTags.RecordHandler>(GetType().Name, " loading streamed raw data at path " + filePath + " failed with exception: " + exception);
+                IDrasarioLogger.LogError<CoreTags.RecordHandler>(GetType().Name, " loading streamed raw data at path " + filePath + " failed with exception: " + exception);
                 return false;
             }
         }
