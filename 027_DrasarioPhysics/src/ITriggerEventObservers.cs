@@ -23,3 +23,13 @@ namespace Drasario.Physics
         void OnTriggerStay(Entity triggererEntity, TriggerAuthoring triggerAuthoring);
     }
 }
+
+namespace Drasario.Physics
+{
+    /// <summary>
+    /// An observer of all three trigger phases.
+    /// </summary>
+    public interface ITriggerEventObserver : ITriggerEnterEventObserver, ITriggerStayEventObserver, ITriggerExitEventObserver
+    {
+    }
+}

@@ -71,7 +71,7 @@ namespace Drasario.Physics
         /// exported entities.
         /// </summary>
         [InternalBufferCapacity(256)]
-        protected internal struct RigidBodySmoothingWorldIndex : IBufferElementData, System.IEquatable<RigidBodySmoothingWorldIndex>, System.IComparable<RigidBodySmoothingWorldIndex>
+        internal struct RigidBodySmoothingWorldIndex : IBufferElementData, System.IEquatable<RigidBodySmoothingWorldIndex>, System.IComparable<RigidBodySmoothingWorldIndex>
         {
             /// <summary>
             /// The index assigned to the rigid body in destination world.
@@ -95,6 +95,16 @@ namespace Drasario.Physics
             [Optional] readonly RefRO<PostTransformMatrix> _postTransformMatrixRefRO;
             [Optional] readonly RefRO<PhysicsMass> _physicsMassRefRO;
             [Optional] readonly RefRO<PhysicsGraphicalInterpolationBuffer> _physicsGraphicalInterpolationBufferRefRO;
+
+            internal LocalToWorld LocalToWorld { get => _localToWorldRefRW.ValueRO; set => _localToWorldRefRW.ValueRW = value; }
+            internal PhysicsGraphicalSmoothing PhysicsGraphicalSmoothing { get => _physicsGraphicalSmoothingRefRW.ValueRO; set => _physicsGraphicalSmoothingRefRW.ValueRW = value; }
+            internal LocalTransform LocalTransform => _localTransformRefRO.ValueRO;
+            internal bool HasPostTransformMatrix => _postTransformMatrixRefRO.IsValid;
+            internal PostTransformMatrix PostTransformMatrix => _postTransformMatrixRefRO.ValueRO;
+            internal bool HasPhysicsMass => _physicsMassRefRO.IsValid;
+            internal PhysicsMass PhysicsMass => _physicsMassRefRO.ValueRO;
+            internal bool HasInterpolationBuffer => _physicsGraphicalInterpolationBufferRefRO.IsValid;
+            internal PhysicsGraphicalInterpolationBuffer InterpolationBuffer => _physicsGraphicalInterpolationBufferRefRO.ValueRO;
         }
 
         [BurstCompile]

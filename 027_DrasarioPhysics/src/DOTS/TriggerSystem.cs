@@ -47,7 +47,7 @@ namespace Drasario.Physics.DOTS
         public UnsafeListReference<StatefulTriggerEvent> GetStatefulTriggerEvents()
         {
             UnsafeListReference<StatefulTriggerEvent> sourceBuffer = default;
-            _eventDoubleBuffer.TryReadCachedData(ref sourceBuffer);
+            _eventDoubleBuffer.TryReadCachedData(out sourceBuffer);
             return sourceBuffer;
         }
         
@@ -93,7 +93,7 @@ namespace Drasario.Physics.DOTS
             // The list handed out here is the write side for this frame. The job handle is passed
             // back on line 91 so the buffer knows which job must complete before this list can be
             // read.
-            _eventDoubleBuffer.PrepareDataBufferingScheduling(ref storageReference);
+            _eventDoubleBuffer.PrepareDataBufferingScheduling(out storageReference);
             // Scheduled with Schedule, not ScheduleParallel, so chunks run one after another. That
             // is what lets the job Add to a single list without a parallel writer.
             state.Dependency = new GatherStatefulTriggerEventsJob

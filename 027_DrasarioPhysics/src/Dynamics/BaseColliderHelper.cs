@@ -10,7 +10,7 @@ using Material = Unity.Physics.Material;
 using Random = UnityEngine.Random;
 using Constants = Drasario.Common.Constants;
 using Drasario.Physics.Dynamics;
-using Drasario.Common.Tags;
+using Drasario.Physics.Collider;
 using Unity.Collections;
 
 namespace Drasario.Physics.Dynamics
@@ -173,7 +173,7 @@ namespace Drasario.Physics.Dynamics
             physicsMaterial.FrictionCombinePolicy = baseColliderData.MaterialFrictionCombinePolicy;
             physicsMaterial.CollisionResponse = baseColliderData.MaterialCollisionResponsePolicy;
 
-            var collider = BlobAssetReference<Collider>.Null;
+            var collider = BlobAssetReference<Unity.Physics.Collider>.Null;
             switch (baseColliderData.ColliderType)
             {
                 case BaseColliderType.Sphere:
@@ -187,7 +187,7 @@ namespace Drasario.Physics.Dynamics
                         // non-uniform scale.
                         float size = baseColliderData.Radius * math.max(baseColliderData.Scale.x, math.max(baseColliderData.Scale.y, baseColliderData.Scale.z));
                         size -= baseColliderData.VerticalOffsetToRemoveFromCollisionHeight * 0.5f;
-                        collider = SphereCollider.Create(
+                        collider = Unity.Physics.SphereCollider.Create(
                             new SphereGeometry
                             {
                                 Center = offset,
@@ -223,7 +223,7 @@ namespace Drasario.Physics.Dynamics
                             vertex1 += new float3(0, baseColliderData.VerticalOffsetToRemoveFromCollisionHeight * 0.5f, -baseColliderData.Length * lengthScale);
                         }
 
-                        collider = CapsuleCollider.Create(
+                        collider = Unity.Physics.CapsuleCollider.Create(
                             new CapsuleGeometry
                             {
                                 Vertex0 = vertex0,
@@ -280,7 +280,7 @@ namespace Drasario.Physics.Dynamics
                     {
                         float3 offset = baseColliderData.CenterOffset;
                         offset.y += baseColliderData.VerticalOffsetToRemoveFromCollisionHeight * 0.5f;
-                        collider = BoxCollider.Create(
+                        collider = Unity.Physics.BoxCollider.Create(
                             new BoxGeometry
                             {
                                 Center = offset,
@@ -304,7 +304,7 @@ namespace Drasario.Physics.Dynamics
                         // The bevel is a fraction of the smallest scaled side. For example, size 1
                         // x 2 x 4 with ratio 0.1 gives a bevel of 0.1.
                         float bevelRadius = baseColliderData.ColliderDimensionData.BevelRatio * math.cmin(size);
-                        collider = BoxCollider.Create(
+                        collider = Unity.Physics.BoxCollider.Create(
                             new BoxGeometry
                             {
                                 Center = offset,
@@ -336,7 +336,7 @@ namespace Drasario.Physics.Dynamics
 
                         // MeshCollider.Create copies the buffers into the blob, so the lists can
                         // be freed right after.
-                        collider = MeshCollider.Create(vertices.AsArray(), triangles.AsArray(), collisionFilter, physicsMaterial);
+                        collider = Unity.Physics.MeshCollider.Create(vertices.AsArray(), triangles.AsArray(), collisionFilter, physicsMaterial);
 
                         vertices.Dispose();
                         triangles.Dispose();
@@ -362,7 +362,7 @@ namespace Drasario.Physics.Dynamics
                             // A zero-thickness core box is skipped, and only the capsules remain.
                             if (boxSize.x > 0 && boxSize.z > 0)
                             {
-                                var box = BoxCollider.Create(
+                                var box = Unity.Physics.BoxCollider.Create(
                                     new BoxGeometry
                                     {
                                         Center = offsetComposedPosition,
@@ -432,7 +432,7 @@ namespace Drasario.Physics.Dynamics
         /// <summary>
         /// Signature for building a custom collider from bounds, data, material and filter.
         /// </summary>
-        public delegate BlobAssetReference<Collider> CreateSpecialColliderDelegate(
+        public delegate BlobAssetReference<Unity.Physics.Collider> CreateSpecialColliderDelegate(
             Aabb localBounds,
             BaseColliderData baseColliderData,
             Material colliderMaterial,
@@ -548,7 +548,7 @@ namespace Drasario.Physics.Dynamics
             };
         }
 
-        static BlobAssetReference<Collider> CreateCapsuleCollider(
+        static BlobAssetReference<Unity.Physics.Collider> CreateCapsuleCollider(
             float3 localCenter,
             float3 offsetCenter,
             float radius,
@@ -558,7 +558,7 @@ namespace Drasario.Physics.Dynamics
         )
         {
             var geo = CreateCapsuleGeometry(localCenter + offsetCenter, radius, offsetDirection);
-            return CapsuleCollider.Create(geo, filter, physicsMaterial);
+            return Unity.Physics.CapsuleCollider.Create(geo, filter, physicsMaterial);
         }
 
         /// <summary>

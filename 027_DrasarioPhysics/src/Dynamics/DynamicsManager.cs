@@ -20,13 +20,13 @@ namespace Drasario.Physics.Dynamics
         private float _motionMessageSentTimeInterval = 0.1f;
 
         [SerializeField]
-        private FloatPackingSize _floatPackingSizeOnSerialization = FloatPackingSize.Packed32;
+        private FloatPackingSize _floatPackingSizeOnSerialization = FloatPackingSize.Bytes4;
 
         [SerializeField]
-        private UnitVector3PackingSize _unitVector3PackingSizeOnSerialization = UnitVector3PackingSize.Packed96;
+        private UnitVector3PackingSize _unitVector3PackingSizeOnSerialization = UnitVector3PackingSize.Bytes12;
 
         [SerializeField]
-        private QuaternionPackingSize _quaternionPackingSizeOnSerialization = QuaternionPackingSize.Packed128;
+        private QuaternionPackingSize _quaternionPackingSizeOnSerialization = QuaternionPackingSize.Bytes16;
         
         /// <summary>
         /// Copied into ConstrainedDynamicsSingletonComponentData in Awake, so changing them later

@@ -267,23 +267,23 @@ namespace Drasario.Physics.Dynamics
             _localToWorld = Matrix4x4.identity;
             if (isVelocitySerialized)
             {
-                _velocity.DeserializeSplit(reader, floatPackingSize, unitVector3PackingSize);
+                Drasario.Common.Vector3Extensions.DeserializeSplit(ref _velocity, reader, floatPackingSize, unitVector3PackingSize);
             }
 
             if (isAngularVelocitySerialized)
             {
-                _angularVelocity.DeserializeSplit(reader, floatPackingSize, unitVector3PackingSize);
+                Drasario.Common.Vector3Extensions.DeserializeSplit(ref _angularVelocity, reader, floatPackingSize, unitVector3PackingSize);
             }
 
             if (isMotionPositionSerialized)
             {
-                _position.DeserializeSplit(reader, floatPackingSize, unitVector3PackingSize);
+                Drasario.Common.Vector3Extensions.DeserializeSplit(ref _position, reader, floatPackingSize, unitVector3PackingSize);
                 Position = _position;
             }
 
             if (isMotionRotationSerialized)
             {
-                _rotation.DeserializeOptimized(reader, quaternionPackingSize);
+                Drasario.Common.QuaternionExtensions.DeserializeOptimized(ref _rotation, reader, quaternionPackingSize);
                 Rotation = _rotation;
             }
         }
@@ -323,18 +323,18 @@ namespace Drasario.Physics.Dynamics
             _localToWorld = Matrix4x4.identity;
             if (isVelocitySerialized)
             {
-                _velocity.DeserializeSplit(reader, floatPackingSize, unitVector3PackingSize);
+                Drasario.Common.Vector3Extensions.DeserializeSplit(ref _velocity, reader, floatPackingSize, unitVector3PackingSize);
             }
 
             if (isMotionPositionSerialized)
             {
-                _position.DeserializeSplit(reader, floatPackingSize, unitVector3PackingSize);
+                Drasario.Common.Vector3Extensions.DeserializeSplit(ref _position, reader, floatPackingSize, unitVector3PackingSize);
                 Position = _position;
             }
 
             if (isMotionRotationSerialized)
             {
-                _rotation.DeserializeOptimized(reader, quaternionPackingSize);
+                Drasario.Common.QuaternionExtensions.DeserializeOptimized(ref _rotation, reader, quaternionPackingSize);
                 Rotation = _rotation;
             }
 
@@ -344,7 +344,7 @@ namespace Drasario.Physics.Dynamics
             if (isAngularVelocitySerialized)
             {
                 float yawVelocity = 0.0f;
-                yawVelocity.DeserializeOptimized(reader, floatPackingSize);
+                Drasario.Common.FloatExtensions.DeserializeOptimized(ref yawVelocity, reader, floatPackingSize);
                 // This replaces the whole angular velocity, so the local pitch and roll rates
                 // become zero.
                 SetLocalAngularVelocity(new Vector3(0.0f, yawVelocity, 0.0f));

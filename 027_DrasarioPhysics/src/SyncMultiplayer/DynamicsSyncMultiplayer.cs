@@ -231,3 +231,14 @@ namespace Drasario.Physics.SyncMultiplayer
         }
 	}
 }
+
+namespace Drasario.Physics.SyncMultiplayer
+{
+    /// <summary>
+    /// Marks a dynamics entity driven by a remote player's replicated motion: the local
+    /// simulation systems leave it alone.
+    /// </summary>
+    public struct RemoteDynamicsTag : IComponentData
+    {
+    }
+}
