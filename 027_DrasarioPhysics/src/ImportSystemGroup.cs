@@ -1,5 +1,4 @@
 using Unity.Entities;
-using Drasario.Common.Multiplayer;
 using UnityEngine.Scripting;
 using Drasario.DOTS;
 

@@ -4,8 +4,6 @@ namespace Drasario.Physics {
   using Unity.Entities;
   using UnityEngine;
   using Drasario.Common;
-  using PhysicsRuntimeTags = Drasario.Physics.DOTS.PhysicsRuntimeTags;
-  using CommonDOTS = Drasario.DOTS.CommonDOTS;
   using Drasario.DOTS;
   using Drasario.Physics.DOTS;
   using AbstractSceneManager = BaseSceneSingleton<Drasario.DOTS.CommonDOTSManager, SingletonNotAutoCreatable>;
@@ -125,8 +123,8 @@ namespace Drasario.Physics {
 
     private void DisposeSingletonEntities() {
       if(AbstractSceneManager.HasInstance) {
-        _physicsTimeSingletonRW.DestroySingletonEntity<PhysicsTimeComponentData>();
-        _physicsGraphicalSmoothingSingletonRW.DestroySingletonEntity<PhysicsGraphicalSmoothingSingletonComponentData>();
+        DOTSSingletonHelper.DestroySingletonEntity<PhysicsTimeComponentData>(_physicsTimeSingletonRW);
+        DOTSSingletonHelper.DestroySingletonEntity<PhysicsGraphicalSmoothingSingletonComponentData>(_physicsGraphicalSmoothingSingletonRW);
       }
     }
 

@@ -10,6 +10,8 @@ namespace Drasario.Physics
         Offroad = 2,
         Road = 3,
         RoadSide = 4,
-        Wall = 5
+        Wall = 5,
+        SandPit = 6,
+        OffRoadInPit = 7
     }
 }

@@ -5,7 +5,6 @@ namespace Drasario.Physics {
   using UnityEngine.Assertions;
 
   using Drasario.Common;
-  using Drasario.Common.NotSupported;
   using Drasario.Common.Tools;
   using Drasario.DOTS;
 

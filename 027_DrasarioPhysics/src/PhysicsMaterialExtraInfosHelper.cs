@@ -2,8 +2,6 @@ namespace Drasario.Physics {
   using System;
   using UnityEngine;
   using Drasario.Common;
-  using PhysicsRuntimeTags = Drasario.Physics.DOTS.PhysicsRuntimeTags;
-  using CommonDOTS = Drasario.DOTS.CommonDOTS;
   using Drasario.DOTS;
   using Drasario.Physics.DOTS;
 
@@ -17,12 +15,12 @@ namespace Drasario.Physics {
     /// checks.
     /// </summary>
     public static bool IsGround(PhysicsMaterialCategory physicsMaterialCategory) => physicsMaterialCategory switch {
-      PhysicsMaterialCategory.Road or PhysicsMaterialCategory.OffRoad or PhysicsMaterialCategory.SandPit or PhysicsMaterialCategory.OffRoadInPit => true,
+      PhysicsMaterialCategory.Road or PhysicsMaterialCategory.Offroad or PhysicsMaterialCategory.SandPit or PhysicsMaterialCategory.OffRoadInPit => true,
       _ => false,
     };
     public static bool IsOnRoadSide(PhysicsMaterialCategory physicsMaterialCategory) => physicsMaterialCategory == PhysicsMaterialCategory.RoadSide;
     public static bool IsWall(PhysicsMaterialCategory physicsMaterialCategory) => physicsMaterialCategory == PhysicsMaterialCategory.Wall;
-    public static bool IsValid(PhysicsMaterialCategory physicsMaterialCategory) => physicsMaterialCategory != PhysicsMaterialCategory.InValid;
+    public static bool IsValid(PhysicsMaterialCategory physicsMaterialCategory) => physicsMaterialCategory != PhysicsMaterialCategory.Invalid;
 
     /// <summary>
     /// Null or empty gives Guid.Empty; any other text goes to Guid.Parse, which throws when the

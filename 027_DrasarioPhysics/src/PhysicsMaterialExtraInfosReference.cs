@@ -2,7 +2,6 @@ namespace Drasario.Physics {
   using System;
   using UnityEngine;
 
-  using NotSupportedException = Drasario.Common.NotSupported.NotSupportedException;
   using Drasario.Common;
 
   [Serializable]

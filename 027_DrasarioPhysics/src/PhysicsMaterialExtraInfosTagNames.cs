@@ -5,5 +5,5 @@ namespace Drasario.Physics
     /// <summary>
     /// Concrete BitNames type with no members of its own.
     /// </summary>
-    public class PhysicsMaterialExtraInfosTagNames : BitArrayWithNamedBits.BitNames { }
+    public class PhysicsMaterialExtraInfosTagNames : Drasario.Common.BitArrayWithNamedBits.BitNames { }
 }

@@ -62,7 +62,7 @@ namespace Drasario.Physics
             float beta = -dot(ray.Origin, plane.Normal) - plane.Distance;
             // A ray nearly parallel to the plane has no usable intersection; dividing by an alpha
             // this small would give an enormous or infinite distance.
-            if (alpha.Approximately(0f, 9.536743e-07f))
+            if (Approximately(alpha, 0f, 9.536743e-07f))
             {
                 distance = 0.0f;
                 return false;

@@ -2,6 +2,7 @@ using Drasario.DOTS;
 using Drasario.Physics.Dynamics;
 using Unity.Burst;
 using Unity.Collections;
+using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 using Unity.Jobs;
 using Unity.Mathematics;

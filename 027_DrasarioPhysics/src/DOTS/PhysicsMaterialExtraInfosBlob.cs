@@ -366,7 +366,7 @@ namespace Drasario.Physics.DOTS
 	                      _amplitudeMutiplier.CurrentRandomizedMultiplier;
 	        // Once the evaluation reaches the end of a period, the caller is told how far to
 	        // rewind its distance, and new multipliers are drawn for the next period.
-	        if (timeAbscissaBound == NativePeriodicCurve.TimeAbscissaBound.UpperBound)
+	        if (timeAbscissaBound == NativePeriodicCurve.TimeAbscissaBound.UpperThanTimeMax)
 	        {
 		        // Reported in stretched distance, matching the division above: period 10 times
 		        // multiplier 2 gives 20.

@@ -15,7 +15,7 @@ namespace Drasario.Physics.DOTS
     /// Replaces the terrain's built-in collider with a Unity Physics terrain collider living in the
     /// main DOTS world.
     /// </summary>
-    [RequireComponent(typeof(Terrain))]
+    [RequireComponent(typeof(UnityEngine.Terrain))]
     public class PhysicsTerrainAuthoring : MonoBehaviour
     {
         private Entity _terrainEntity = Entity.Null;
@@ -25,7 +25,7 @@ namespace Drasario.Physics.DOTS
 
         private void Start()
         {
-	        Terrain terrain = GetComponent<Terrain>();
+	        UnityEngine.Terrain terrain = GetComponent<UnityEngine.Terrain>();
 	        _world = BaseSceneSingleton<CommonDOTSManager, SingletonNotAutoCreatable>.Instance.GetMainWorld();
 	        CreateTerrainColliderEntity(CreateTerrainCollider(terrain));
 	        // The built-in collider is removed only after the DOTS collider exists, so the terrain
@@ -36,7 +36,7 @@ namespace Drasario.Physics.DOTS
 	        }
         }
         
-        private PhysicsCollider CreateTerrainCollider(Terrain terrain)
+        private PhysicsCollider CreateTerrainCollider(UnityEngine.Terrain terrain)
         {
 	        // GetHeights returns values normalized to 0..1; heightmapScale passed below turns them
 	        // into world heights.

@@ -104,7 +104,7 @@ namespace Drasario.Physics.DOTS
             private unsafe void CheckAndUpdateCollisionFilter(ref ModifiableContactHeader contactHeader, ref CollisionsRejectionFilterComponentData collisionFilterComponentData, RigidBody otherRigidBody) {
                 var allowedCollision = !collisionFilterComponentData.KeepCurrentCollisionFilter;
 
-                var otherCollider = (Collider*)otherRigidBody.Collider.GetUnsafePtr();
+                var otherCollider = (Unity.Physics.Collider*)otherRigidBody.Collider.GetUnsafePtr();
                 // When KeepCurrentCollisionFilter is set, the restore exemption never applies.
                 var restoredCollision = allowedCollision && Dynamics.PhysicsHelper.RestoreCollisionPostFilter(otherCollider, CollisionResponsePolicy.RaiseTriggerEvents);
                 

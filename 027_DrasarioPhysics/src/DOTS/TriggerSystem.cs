@@ -127,7 +127,7 @@ namespace Drasario.Physics.DOTS
                         var triggerEvent = triggerEvents[i];
                         // Events are appended in chunk order, then entity order, then buffer
                         // order. Readers should not rely on any other order.
-                        StatefulTriggerEventsListRW.Add(ref triggerEvent);
+                        StatefulTriggerEventsListRW.Add(in triggerEvent);
                     }
                 }
             }

@@ -11,7 +11,6 @@ using Object = UnityEngine.Object;
 using static Unity.Mathematics.math;
 using static Drasario.Physics.Dynamics.BaseColliderType;
 using static Unity.Physics.Math;
-using static Drasario.Maths.Wrappers.Hypot;
 using Unity.Transforms;
 using UnityEngine.Serialization;
 using UnityEngine.UIElements;

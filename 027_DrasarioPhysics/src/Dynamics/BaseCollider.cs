@@ -39,11 +39,11 @@ namespace Drasario.Physics.Dynamics
         /// Subclasses with a special collider type must override this; the base only logs and
         /// returns a null reference.
         /// </summary>
-        public virtual BlobAssetReference<Collider> CreateSpecialCollider(Bounds localBounds,
+        public virtual BlobAssetReference<Unity.Physics.Collider> CreateSpecialCollider(Bounds localBounds,
             BaseColliderData baseColliderData, Material colliderMaterial, CollisionFilter collisionFilter)
         {
             IDrasarioLogger.LogError<PhysicsRuntimeTags.DynamicsLoggerTag>("Do set special ColliderType if you do not override this function");
-            return BlobAssetReference<Collider>.Null;
+            return BlobAssetReference<Unity.Physics.Collider>.Null;
         }
 
         /// <summary>

@@ -75,7 +75,7 @@ namespace Drasario.Physics.Dynamics
                 {
                     CollisionEventBuffer collisionEventBuffer = new CollisionEventBuffer
                     {
-                        CalculateDetails = CollisionEventBuffer.CalculateDetailsType.WithDetails,
+                        CalculateDetails = 1,
                     };
                     var _entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
                     _entityManager.AddComponentData(EntityECS, collisionEventBuffer);

@@ -43,7 +43,7 @@ namespace Drasario.Physics.Dynamics
     /// One collision record as seen from _entity. It is valid only after a Fill call, and Clear
     /// resets it without touching _entity.
     /// </summary>
-    public struct CollisionEventArgs : Common.IEventArgs, System.IEquatable<CollisionEventArgs>, IBufferElementData
+    public struct CollisionEventArgs : IEventArgs, System.IEquatable<CollisionEventArgs>, IBufferElementData
     {
         internal CollisionEventArgs(Entity entity)
         {

@@ -103,7 +103,7 @@ namespace Drasario.Physics.Dynamics
             // when creation did not happen.
             DOTSSingletonHelper.GetOrCreateSingleton<ConstrainedDynamicsSingletonComponentData>(_constrainedDynamicsSingletonRW);
             if (DOTSSingletonHelper.TryGetSingletonRW<ConstrainedDynamicsSingletonComponentData>(
-                _constrainedDynamicsSingletonRW, ref singletonRW))
+                _constrainedDynamicsSingletonRW, out singletonRW))
             {
                 singletonRW.ValueRW.GroundColliderProportionalCorrectionCoefficient = _groundColliderProportionalCorrectionCoefficient;
                 singletonRW.ValueRW.GroundColliderRaisingDamperCoefficient = _groundColliderRaisingDamperCoefficient;
@@ -116,7 +116,7 @@ namespace Drasario.Physics.Dynamics
 
             DOTSSingletonHelper.GetOrCreateSingleton<PhysicsTagsComponentData>(_physicsTagsSingletonRW);
             if (DOTSSingletonHelper.TryGetSingletonRW<PhysicsTagsComponentData>(
-                _physicsTagsSingletonRW, ref singletonRW_))
+                _physicsTagsSingletonRW, out singletonRW_))
             {
                 singletonRW_.ValueRW.GroundBelongsTo = _groundBelongsTo;
                 singletonRW_.ValueRW.DynamicsRaycastBelongsTo = _raycastBelongsTo;

@@ -79,7 +79,7 @@ namespace Drasario.Physics.Dynamics {
                     if (IsCollidingWall(collisionEventArgs) &&
                         nativeDynamics.Ground.SignedDistanceToPoint(collisionEventArgs.Position) > (float)0.0f)
                     {
-                        averageImpactNormal += collisionEventArgs.Normal;
+                        averageImpactNormal += (float3)collisionEventArgs.Normal;
                         isColliding = true;
                     }
                 }

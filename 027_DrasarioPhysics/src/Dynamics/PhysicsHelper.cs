@@ -197,7 +197,7 @@ namespace Drasario.Physics.Dynamics
 
         [BurstCompile]
         public static unsafe bool RestoreCollisionPostFilter(
-            [NoAlias] Collider* collider,
+            [NoAlias] Unity.Physics.Collider* collider,
             CollisionResponsePolicy collisionResponsePolicy = CollisionResponsePolicy.RaiseTriggerEvents)
         {
             switch (collider->Type)
@@ -208,7 +208,7 @@ namespace Drasario.Physics.Dynamics
 
                         // Composite compounds and terrain always pass; other compounds pass if any
                         // child has the requested policy.
-                        if (compoundCollider->CollisionType == CollisionType.Composite)
+                        if (compoundCollider->CollisionType == Unity.Physics.CollisionType.Composite)
                             return true;
                         
                         bool isValid = false;
@@ -228,6 +228,11 @@ namespace Drasario.Physics.Dynamics
 
             return GetCollisionResponsePolicy(collider) == collisionResponsePolicy;
         }
+
+        /// <summary>
+        /// The collision response of the collider's material.
+        /// </summary>
+        static unsafe CollisionResponsePolicy GetCollisionResponsePolicy(Unity.Physics.Collider* collider) => collider->GetCollisionResponse();
 
         public static PhysicsMass CreateDynamicsPhysicMassComponent(Aabb localAabb, float3 localCenterOfMass, float mass, float3 intertiaTensorScale)
         {
