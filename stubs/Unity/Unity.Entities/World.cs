@@ -155,14 +155,14 @@ namespace Unity.Entities
         public Allocator UpdateAllocator => Allocator.Temp;
         internal World World => _w;
 
-        public ref T GetUnsafeSystemRef<T>(SystemHandle id) where T : unmanaged, ISystem
+        public ref T GetUnsafeSystemRef<T>(SystemHandle id) where T : struct, ISystem
         {
             var s = id.State ?? throw new InvalidOperationException("System handle is not valid");
             return ref Unsafe.Unbox<T>(s._instance);
         }
-        public SystemHandle GetExistingUnmanagedSystem<T>() where T : unmanaged, ISystem => _w.GetExistingSystem<T>();
+        public SystemHandle GetExistingUnmanagedSystem<T>() where T : struct, ISystem => _w.GetExistingSystem<T>();
         public SystemHandle GetExistingUnmanagedSystem(Type t) => _w.GetExistingSystem(t);
-        public SystemHandle GetOrCreateUnmanagedSystem<T>() where T : unmanaged, ISystem => _w.GetOrCreateSystem<T>();
+        public SystemHandle GetOrCreateUnmanagedSystem<T>() where T : struct, ISystem => _w.GetOrCreateSystem<T>();
         public SystemHandle GetExistingSystem<T>() => _w.GetExistingSystem<T>();
         public ref SystemState ResolveSystemStateRef(SystemHandle id) => ref id.State.CheckedStateRef;
         public SystemState ResolveSystemState(SystemHandle id) => id.State;
