@@ -448,12 +448,12 @@ namespace Drasario.RacingLine {
 		}
 
 		private void RaiseMainWayEvent(bool isOnMainWay) {
-			EventType eventType = isOnMainWay ? EventType.OnMainWay : EventType.OffMainWay;
+			EventType eventType = isOnMainWay ? EventType.RecoverMainWay : EventType.LeaveMainWay;
 			RaiseEvent(eventType);
 		}
 	
 		private void RaiseWidthLimitEvent(bool isInWidthLimit) {
-			EventType eventType = isInWidthLimit ? EventType.OnWidthLimit : EventType.OffWidthLimit;
+			EventType eventType = isInWidthLimit ? EventType.RecoverWidthLimit : EventType.LeaveWidthLimit;
 			RaiseEvent(eventType);
 		}
 
@@ -462,7 +462,7 @@ namespace Drasario.RacingLine {
 				return false;
 			}
 
-			EventType eventType = isOnWrongWay ? EventType.OnWrongWay : EventType.OffWrongWay;
+			EventType eventType = isOnWrongWay ? EventType.StartWrongWay : EventType.StopWrongWay;
 			RaiseEvent(eventType);
 
 			return true;
@@ -940,7 +940,7 @@ namespace Drasario.RacingLine {
 				int itemCount = _racingLine.ItemCount;
 				// In a looping race, indices near the two ends are close across the seam. Example
 				// with 100 items: 2 and 97 are 5 apart through the wrap, within a range of 10.
-				if (Math.Min(ExtensionMethods.Modulo(itemIndex2 - itemIndex1, itemCount), ExtensionMethods.Modulo(itemIndex1 - itemIndex2, itemCount)) <= range) {
+				if (Math.Min(MathHelper.PositiveModulo(itemIndex2 - itemIndex1, itemCount), MathHelper.PositiveModulo(itemIndex1 - itemIndex2, itemCount)) <= range) {
 					return true;
 				}
 			}
@@ -1127,10 +1127,10 @@ namespace Drasario.RacingLine {
 			// lerp of 0.
 			if (lerpCoefficient == 1f) {
 				lerpCoefficient = 0f;
-				position = nextRacingLineItem.GetPositionRec(nearestPositionGoal, distance, distance, coefficient, lateralDeviationCoefficient, minDistanceToConsiderCurvature, turnAbsMaxCurvatureRadius, ref turnDistance, ref planeDistance, ref tightestTurnDistance, ref tightestTurnMinSignedCurvatureRadius, ref tightestTurnMinSignedCurvatureRadiusDistance, ref maxNegativeSlopeRadius, ref maxNegativeSlopeRadiusDistance, out item, ref lerpCoefficient, ref nextBrakingPointItem);
+				position = nextRacingLineItem.GetPositionRec(nearestPositionGoal, distance, distance, coefficient, lateralDeviationCoefficient, minDistanceToConsiderCurvature, turnAbsMaxCurvatureRadius, ref turnDistance, ref planeDistance, ref tightestTurnDistance, ref tightestTurnMinSignedCurvatureRadius, ref tightestTurnMinSignedCurvatureRadiusDistance, ref maxNegativeSlopeRadius, ref maxNegativeSlopeRadiusDistance, out item, ref lerpCoefficient, ref nextBrakingPointItem, 0);
 			}
 			else {
-				position = _nearestItem.GetPositionRec(nearestPositionGoal, distance, distance, coefficient, lateralDeviationCoefficient, minDistanceToConsiderCurvature, turnAbsMaxCurvatureRadius, ref turnDistance, ref planeDistance, ref tightestTurnDistance, ref tightestTurnMinSignedCurvatureRadius, ref tightestTurnMinSignedCurvatureRadiusDistance, ref maxNegativeSlopeRadius, ref maxNegativeSlopeRadiusDistance, out item, ref lerpCoefficient, ref nextBrakingPointItem);
+				position = _nearestItem.GetPositionRec(nearestPositionGoal, distance, distance, coefficient, lateralDeviationCoefficient, minDistanceToConsiderCurvature, turnAbsMaxCurvatureRadius, ref turnDistance, ref planeDistance, ref tightestTurnDistance, ref tightestTurnMinSignedCurvatureRadius, ref tightestTurnMinSignedCurvatureRadiusDistance, ref maxNegativeSlopeRadius, ref maxNegativeSlopeRadiusDistance, out item, ref lerpCoefficient, ref nextBrakingPointItem, 0);
 			}
 
 			return position;

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.RacingLine.RacingLineAnalysis;
 using Drasario.RoadGraph;
 using Drasario.TrackCommon;
 using Drasario.TrackNetwork;
@@ -584,7 +583,7 @@ namespace Drasario.RacingLine
                     int toNodeIndex = usedGatesIndicesPerId[toGateId];
                     RoadNode fromNode = roadNodes[fromNodeIndex];
                     RoadNode toNode = roadNodes[toNodeIndex];
-                    RoadArc roadArc = new RoadArc(fromNode, toNode);
+                    RoadArc roadArc = new RoadArc(fromNode, toNode, null);
                     roadArcs.Add(roadArc);
                     roadGraph.AddArc(roadArc);
 
@@ -604,7 +603,8 @@ namespace Drasario.RacingLine
             // neighbours.
             foreach (RoadArc roadArc in roadArcs)
             {
-                roadArc.TryUpdateTangents();
+                roadArc.TryUpdateTangents(true);
+                roadArc.TryUpdateTangents(false);
             }
 
             Vector3[] nodesPositions = new Vector3[roadNodes.Count];
@@ -954,7 +954,7 @@ namespace Drasario.RacingLine
                         float leftRoadWidth = 0f;
                         Vector3 rightPosition = Vector3.zero;
                         float rightRoadWidth = 0f;
-                        blockRoadGraphTools.GetWidthData(pathIndex, curvilinearCoordinate, ref leftPosition, ref leftRoadWidth, ref rightPosition, ref rightRoadWidth);
+                        blockRoadGraphTools.GetWidthData(pathIndex, curvilinearCoordinate, out leftPosition, out leftRoadWidth, out rightPosition, out rightRoadWidth);
 
                         racingLineBuilder.AddItem(blockIndex, curvilinearCoordinate, pathCount, false, isRoundabout, pathIndex, leftPosition, leftRoadWidth, rightPosition, rightRoadWidth, false, roadSidesAsRoad, forbiddenRoadSides);
                     }
@@ -975,7 +975,7 @@ namespace Drasario.RacingLine
                         float leftRoadWidth = 0f;
                         Vector3 rightPosition = Vector3.zero;
                         float rightRoadWidth = 0f;
-                        blockRoadGraphTools.GetWidthData(pathIndex, curvilinearCoordinate, ref leftPosition, ref leftRoadWidth, ref rightPosition, ref rightRoadWidth);
+                        blockRoadGraphTools.GetWidthData(pathIndex, curvilinearCoordinate, out leftPosition, out leftRoadWidth, out rightPosition, out rightRoadWidth);
 
                         racingLineBuilder.AddItem(blockIndex, curvilinearCoordinate, pathCount, false, isRoundabout, pathIndex, rightPosition, -rightRoadWidth, leftPosition, -leftRoadWidth, true, roadSidesAsRoad, forbiddenRoadSides);
                     }
@@ -1002,7 +1002,7 @@ namespace Drasario.RacingLine
                     float leftRoadWidth = 0f;
                     Vector3 rightPosition = Vector3.zero;
                     float rightRoadWidth = 0f;
-                    blockRoadGraphTools.GetWidthData(0, curvilinearCoordinate, ref leftPosition, ref leftRoadWidth, ref rightPosition, ref rightRoadWidth);
+                    blockRoadGraphTools.GetWidthData(0, curvilinearCoordinate, out leftPosition, out leftRoadWidth, out rightPosition, out rightRoadWidth);
                     _racingLineBuilder.AddItem(blockIndex, curvilinearCoordinate, pathCount, true, false, pathIndex, leftPosition, leftRoadWidth, rightPosition, rightRoadWidth, false, roadSidesAsRoad, forbiddenRoadSides);
                 }
                 pathIndex = 1;
@@ -1013,7 +1013,7 @@ namespace Drasario.RacingLine
                     float leftRoadWidth = 0f;
                     Vector3 rightPosition = Vector3.zero;
                     float rightRoadWidth = 0f;
-                    blockRoadGraphTools.GetWidthData(0, curvilinearCoordinate, ref leftPosition, ref leftRoadWidth, ref rightPosition, ref rightRoadWidth);
+                    blockRoadGraphTools.GetWidthData(0, curvilinearCoordinate, out leftPosition, out leftRoadWidth, out rightPosition, out rightRoadWidth);
                     _racingLineBuilder.AddItem(blockIndex, curvilinearCoordinate, pathCount, true, false, pathIndex, rightPosition, -rightRoadWidth, leftPosition, -leftRoadWidth, false, roadSidesAsRoad, forbiddenRoadSides);
                 }
             }
@@ -1029,7 +1029,7 @@ namespace Drasario.RacingLine
                     float leftRoadWidth = 0f;
                     Vector3 rightPosition = Vector3.zero;
                     float rightRoadWidth = 0f;
-                    blockRoadGraphTools.GetWidthData(0, curvilinearCoordinate, ref leftPosition, ref leftRoadWidth, ref rightPosition, ref rightRoadWidth);
+                    blockRoadGraphTools.GetWidthData(0, curvilinearCoordinate, out leftPosition, out leftRoadWidth, out rightPosition, out rightRoadWidth);
                     _racingLineBuilder.AddItem(blockIndex, curvilinearCoordinate, pathCount, true, false, pathIndex, rightPosition, -rightRoadWidth, leftPosition, -leftRoadWidth, true, roadSidesAsRoad, forbiddenRoadSides);
                 }
                 pathIndex = 1;
@@ -1040,7 +1040,7 @@ namespace Drasario.RacingLine
                     float leftRoadWidth = 0f;
                     Vector3 rightPosition = Vector3.zero;
                     float rightRoadWidth = 0f;
-                    blockRoadGraphTools.GetWidthData(0, curvilinearCoordinate, ref leftPosition, ref leftRoadWidth, ref rightPosition, ref rightRoadWidth);
+                    blockRoadGraphTools.GetWidthData(0, curvilinearCoordinate, out leftPosition, out leftRoadWidth, out rightPosition, out rightRoadWidth);
                     _racingLineBuilder.AddItem(blockIndex, curvilinearCoordinate, pathCount, true, false, pathIndex, leftPosition, leftRoadWidth, rightPosition, rightRoadWidth, true, roadSidesAsRoad, forbiddenRoadSides);
                 }
             }
