@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Drasario.RacingLine.DOTS.Mathematics;
-using Drasario.RacingLine.DOTS.Utility;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

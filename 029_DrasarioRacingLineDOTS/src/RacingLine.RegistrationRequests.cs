@@ -1,6 +1,4 @@
 using System.Runtime.CompilerServices;
-using CommonRuntime;
-using Drasario.RacingLine.DOTS.Toolkit;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;

@@ -1,4 +1,3 @@
-using Drasario.Interaction.DOTS;
 using Drasario.Serialization;
 using Unity.Burst;
 using Unity.Collections;

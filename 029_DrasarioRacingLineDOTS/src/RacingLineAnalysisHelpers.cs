@@ -1,9 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using Drasario.Common;
-using Drasario.Common.Array;
-using Drasario.Common.Burst;
-using Drasario.Common.Collections;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

@@ -1,5 +1,4 @@
 using Drasario.DOTS;
-using Drasario.RacingLine.Jobs;
 using Unity.Assertions;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;

@@ -1,5 +1,4 @@
 using System;
-using Drasario.RacingLine.Jobs;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Jobs;

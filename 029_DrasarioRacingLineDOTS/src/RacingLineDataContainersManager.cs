@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.DOTS;
-using Drasario.RacingLine.Serialization;
-using RacingLine.Common;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;
 using Unity.Collections;

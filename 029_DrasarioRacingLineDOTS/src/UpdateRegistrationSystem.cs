@@ -1,8 +1,4 @@
 using Drasario.DOTS;
-using Drasario.Math;
-using Drasario.RacingLine.Domain;
-using Drasario.RacingLine.DOTS.Hybrid;
-using RacingLine.Hybrid;
 using System;
 using Unity.Assertions;
 using Unity.Burst;
