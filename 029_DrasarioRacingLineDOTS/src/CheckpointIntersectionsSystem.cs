@@ -12,7 +12,7 @@ namespace Drasario.RacingLine.DOTS
 {
     //Compute intersection with checkpoints and update last & target checkpoints
     [UpdateInGroup(typeof(RacingLineSystemGroup))]
-    [UpdateAfter(typeof(CheckpointInitializationSystem))]
+    [UpdateAfter(typeof(RacingLineInitializationSystem))]
     public partial class CheckpointIntersectionsSystem : SystemBase
     {
         private CheckpointEventsSystem _checkpointEventsSystem;

@@ -45,12 +45,12 @@ namespace Drasario.RacingLine.DOTS
 
 		public void RegisterToDatabase(BlobAssetDatabase blobAssetDatabase)
 		{
-			this.TryAdd(blobAssetDatabase);
+			BlobifiableHelpers.TryAdd(this, blobAssetDatabase);
 		}
 
 		public void UnregisterFromDatabase(BlobAssetDatabase blobAssetDatabase)
 		{
-			this.TryRemove(blobAssetDatabase);
+			BlobifiableHelpers.TryRemove(this, blobAssetDatabase);
 		}
 
 		public void BuildBlob(ref Unity.Entities.BlobBuilder blobBuilder)
@@ -67,7 +67,7 @@ namespace Drasario.RacingLine.DOTS
 		public BlobifiableInfo GetBlobifiableInfo()
 		{
 			// Version stays 0, so a change to the blob layout is not reflected in the key.
-			return BlobifiableInfo.CreateBlobifiableInfo<RacingLineRegistrationParametersBlob>(_uniqueId, version: 0);
+			return BlobifiableInfo.CreateBlobifiableInfo<RacingLineRegistrationParametersBlob>(_uniqueId, subId: 0);
 		}
 	}
 }

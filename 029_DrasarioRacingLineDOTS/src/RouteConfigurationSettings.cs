@@ -63,12 +63,12 @@ namespace Drasario.RacingLine.DOTS
 		/// </summary>
 		void IBlobAssetDatabaseRegistrar.RegisterToDatabase(BlobAssetDatabase blobAssetDatabase)
 		{
-			this.TryAdd(blobAssetDatabase);
+			BlobifiableHelpers.TryAdd(this, blobAssetDatabase);
 		}
 
 		void IBlobAssetDatabaseRegistrar.UnregisterFromDatabase(BlobAssetDatabase blobAssetDatabase)
 		{
-			this.TryRemove(blobAssetDatabase);
+			BlobifiableHelpers.TryRemove(this, blobAssetDatabase);
 		}
 
 		public void BuildBlob(ref Unity.Entities.BlobBuilder blobBuilder)
