@@ -47,24 +47,24 @@ namespace Drasario.RacingLine.DOTS
 
             // The limits and bounds offsets of 20 are fixed here; only the height, lateral and
             // above-line settings come from the project blob.
-            var gateLinkEligibilityParameters = new GateLinkEligibilityParameters(useGatesWaypoints: true,
-                                                                                  trackLimitsOffset: 20,
-                                                                                  maxTrackBoundsOffset: 20,
-                                                                                  useRightDirectionCrossProduct: true,
-                                                                                  shouldTestIfProjectedPositionIsInsideGate: true,
+            var gateLinkEligibilityParameters = new GateLinkEligibilityParameters(true,
+                                                                                  20,
+                                                                                  20,
+                                                                                  true,
+                                                                                  true,
                                                                                   shouldRegisterAboveRacingLine,
                                                                                   lateralBoundsFactor,
                                                                                   maxRegistrationHeight,
                                                                                   bottomOffset);
             // Preferred routes count as present only if the array is allocated and not empty, so a
             // default or empty array makes every route eligible under the no-preference rule.
-            var routeEligibilityParameters = new RouteEligibilityParameters(preferredRoutesExist: racingLinePreferredRouteArray.IsCreated && racingLinePreferredRouteArray.Length > 0,
+            var routeEligibilityParameters = new RouteEligibilityParameters(racingLinePreferredRouteArray.IsCreated && racingLinePreferredRouteArray.Length > 0,
                                                                             racingLinePreferredRouteArray,
-                                                                            concatenateRoutePriorities: false);
+                                                                            false);
             // With stopOnFirstEligibleResult, each route scan keeps the first eligible link rather
             // than the nearest one, so the link order along the route decides the result.
-            var racingLineRegistrationParameters = new RacingLineRegistrationParameters(in gateLinkEligibilityParameters,
-                                                                                        in routeEligibilityParameters,
+            var racingLineRegistrationParameters = new RacingLineRegistrationParameters(gateLinkEligibilityParameters,
+                                                                                        routeEligibilityParameters,
                                                                                         stopOnFirstEligibleResult: true);
 
             return TryRegisterOnRacingLine(in position,
@@ -86,7 +86,7 @@ namespace Drasario.RacingLine.DOTS
                                                              out RacingLineRegistrationDataResult registrationDataResult)
         {
             DynamicBuffer<RacingLineOverlappingRegistration> overlappingRoutes = default;
-            var racingLineUpdateRegistrationParameters = new UpdateRacingLineRegistrationParameters(10, 30, in racingLineRegistrationParameters);
+            var racingLineUpdateRegistrationParameters = new UpdateRacingLineRegistrationParameters(10, 30, racingLineRegistrationParameters);
 
             return TryUpdateRacingLineRegistration(in position,
                                                    in racingLine,
@@ -114,24 +114,24 @@ namespace Drasario.RacingLine.DOTS
             var maxRegistrationHeight = racingLineRegistrationProjectParameters.MaxRegistrationHeight;
             var bottomOffset = racingLineRegistrationProjectParameters.BottomOffset;
 
-            var gateLinkEligibilityParameters = new GateLinkEligibilityParameters(useGatesWaypoints: true,
-                                                                                  trackLimitsOffset: 20,
-                                                                                  maxTrackBoundsOffset: 20,
-                                                                                  useRightDirectionCrossProduct: true,
-                                                                                  shouldTestIfProjectedPositionIsInsideGate: true,
+            var gateLinkEligibilityParameters = new GateLinkEligibilityParameters(true,
+                                                                                  20,
+                                                                                  20,
+                                                                                  true,
+                                                                                  true,
                                                                                   shouldRegisterAboveRacingLine,
                                                                                   lateralBoundsFactor,
                                                                                   maxRegistrationHeight,
                                                                                   bottomOffset);
-            var routeEligibilityParameters = new RouteEligibilityParameters(preferredRoutesExist: racingLinePreferredRouteArray.IsCreated && racingLinePreferredRouteArray.Length > 0,
+            var routeEligibilityParameters = new RouteEligibilityParameters(racingLinePreferredRouteArray.IsCreated && racingLinePreferredRouteArray.Length > 0,
                                                                             racingLinePreferredRouteArray,
-                                                                            concatenateRoutePriorities: false);
-            var racingLineRegistrationParameters = new RacingLineRegistrationParameters(in gateLinkEligibilityParameters,
-                                                                                        in routeEligibilityParameters,
+                                                                            false);
+            var racingLineRegistrationParameters = new RacingLineRegistrationParameters(gateLinkEligibilityParameters,
+                                                                                        routeEligibilityParameters,
                                                                                         stopOnFirstEligibleResult: true);
             // The arguments are the backward and forward link offsets in that order, matching
             // MaxBackwardLinkIndexOffset and MaxForwardLinkIndexOffset as they are read below.
-            var racingLineUpdateRegistrationParameters = new UpdateRacingLineRegistrationParameters(30, 100, in racingLineRegistrationParameters);
+            var racingLineUpdateRegistrationParameters = new UpdateRacingLineRegistrationParameters(30, 100, racingLineRegistrationParameters);
 
             return TryUpdateRacingLineRegistration(in position,
                                                    in racingLine,

@@ -55,6 +55,9 @@ namespace Drasario.RacingLine.DOTS
             readonly RefRO<ActivateTag> _activateTagRefRO;
             [Optional]
             readonly RefRW<RacingLineWrongWayStatus> _racingLineWrongWayStatusRefRW;
+
+            internal bool HasRacingLineWrongWayStatusRefRW => _racingLineWrongWayStatusRefRW.IsValid;
+            internal RacingLineWrongWayStatus RacingLineWrongWayStatus { get => _racingLineWrongWayStatusRefRW.ValueRO; set => _racingLineWrongWayStatusRefRW.ValueRW = value; }
         }
 
         [BurstCompile]

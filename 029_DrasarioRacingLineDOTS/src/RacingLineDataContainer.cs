@@ -745,8 +745,8 @@ namespace Drasario.RacingLine.DOTS
 
             // The same eligibility settings are used for the start registration and for every
             // distance request, so all checkpoints are placed under the same rules.
-            GateLinkEligibilityParameters gateLinkEligibilityParameters = new GateLinkEligibilityParameters(isMainLink: true, maxCostBackward: 50f, maxCostFoward: 50f, useLinkIgnoreMask: true, useProgressSign: true, useLinkEligibilityRules: true, orientationWeight: 1f, middleDistanceWeight: 17, relativeOnTargetSideWeight: -3);
-            RacingLineRegistrationParameters racingLineRegistrationParameters = new RacingLineRegistrationParameters(gateLinkEligibilityParameters, RouteEligibilityParameters.NULL, useRouteIdFilter: false);
+            GateLinkEligibilityParameters gateLinkEligibilityParameters = new GateLinkEligibilityParameters(true, 50f, 50f, true, true, true, 1f, 17, -3);
+            RacingLineRegistrationParameters racingLineRegistrationParameters = new RacingLineRegistrationParameters(gateLinkEligibilityParameters, RouteEligibilityParameters.NULL, false);
             if (!RacingLineRegistrationRequests.TryRegisterOnRacingLine(checkpointsPositions[startCheckpointIndexTmp], racingLine, racingLineRegistrationParameters, out RacingLineRegistrationDataResult registrationDataResult))
             {
                 // The builder is disposed before throwing so its temporary memory is not leaked.

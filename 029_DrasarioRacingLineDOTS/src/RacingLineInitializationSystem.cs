@@ -135,6 +135,7 @@ namespace Drasario.RacingLine.DOTS
             /// </summary>
             [Optional]
             private readonly RefRO<CrossedCheckpoint> _crossedCheckpointRefRO;
+            internal bool HasCrossedCheckpointRefRO => _crossedCheckpointRefRO.IsValid;
 
             #endregion
 
