@@ -96,15 +96,15 @@ namespace Drasario.Physics
             [Optional] readonly RefRO<PhysicsMass> _physicsMassRefRO;
             [Optional] readonly RefRO<PhysicsGraphicalInterpolationBuffer> _physicsGraphicalInterpolationBufferRefRO;
 
-            internal LocalToWorld LocalToWorld { get => _localToWorldRefRW.ValueRO; set => _localToWorldRefRW.ValueRW = value; }
-            internal PhysicsGraphicalSmoothing PhysicsGraphicalSmoothing { get => _physicsGraphicalSmoothingRefRW.ValueRO; set => _physicsGraphicalSmoothingRefRW.ValueRW = value; }
-            internal LocalTransform LocalTransform => _localTransformRefRO.ValueRO;
-            internal bool HasPostTransformMatrix => _postTransformMatrixRefRO.IsValid;
-            internal PostTransformMatrix PostTransformMatrix => _postTransformMatrixRefRO.ValueRO;
-            internal bool HasPhysicsMass => _physicsMassRefRO.IsValid;
-            internal PhysicsMass PhysicsMass => _physicsMassRefRO.ValueRO;
-            internal bool HasInterpolationBuffer => _physicsGraphicalInterpolationBufferRefRO.IsValid;
-            internal PhysicsGraphicalInterpolationBuffer InterpolationBuffer => _physicsGraphicalInterpolationBufferRefRO.ValueRO;
+            public LocalToWorld LocalToWorld { get => _localToWorldRefRW.ValueRO; set => _localToWorldRefRW.ValueRW = value; }
+            public PhysicsGraphicalSmoothing PhysicsGraphicalSmoothing { get => _physicsGraphicalSmoothingRefRW.ValueRO; set => _physicsGraphicalSmoothingRefRW.ValueRW = value; }
+            public LocalTransform LocalTransform => _localTransformRefRO.ValueRO;
+            public bool HasPostTransformMatrix => _postTransformMatrixRefRO.IsValid;
+            public PostTransformMatrix PostTransformMatrix => _postTransformMatrixRefRO.ValueRO;
+            public bool HasPhysicsMass => _physicsMassRefRO.IsValid;
+            public PhysicsMass PhysicsMass => _physicsMassRefRO.ValueRO;
+            public bool HasInterpolationBuffer => _physicsGraphicalInterpolationBufferRefRO.IsValid;
+            public PhysicsGraphicalInterpolationBuffer InterpolationBuffer => _physicsGraphicalInterpolationBufferRefRO.ValueRO;
         }
 
         [BurstCompile]

@@ -1,4 +1,5 @@
 using Drasario.RoadGraph;
+using Graph = Drasario.RoadGraph.RoadGraph;
 using UnityEngine;
 using Xunit;
 
@@ -6,7 +7,7 @@ namespace Drasario.Tests.RoadGraph
 {
     public class RoadGraphPathTests
     {
-        private static RoadNode Node(Drasario.RoadGraph.RoadGraph graph, float x, float z)
+        private static RoadNode Node(Graph graph, float x, float z)
         {
             var node = new RoadNode();
             node.SetPosition(new Vector3(x, 0f, z));
@@ -15,7 +16,7 @@ namespace Drasario.Tests.RoadGraph
             return node;
         }
 
-        private static RoadArc Arc(Drasario.RoadGraph.RoadGraph graph, RoadNode source, RoadNode target)
+        private static RoadArc Arc(Graph graph, RoadNode source, RoadNode target)
         {
             var arc = new RoadArc(source, target, null);
             graph.AddArc(arc);
@@ -27,7 +28,7 @@ namespace Drasario.Tests.RoadGraph
         public void ShortestPathTakesTheShortRouteAndWalksTheLastArcBackward()
         {
             // n0 - n1 - n2 along x; n1 - n3 goes far out, and n3 - n2 comes back.
-            var graph = new Drasario.RoadGraph.RoadGraph();
+            var graph = new Graph();
             RoadNode n0 = Node(graph, 0f, 0f), n1 = Node(graph, 10f, 0f), n2 = Node(graph, 20f, 0f), n3 = Node(graph, 10f, 40f);
             RoadArc a0 = Arc(graph, n0, n1), a1 = Arc(graph, n1, n2), a2 = Arc(graph, n1, n3), a3 = Arc(graph, n3, n2);
 
@@ -43,5 +44,27 @@ namespace Drasario.Tests.RoadGraph
             Assert.Same(n0, path.StartNode);
             Assert.Same(n3, path.EndNode);
         }
-    }
+    
+        [Fact]
+        public void ANodeFirstReachedByALongArcIsRelaxedThroughAShorterRouteFoundLater()
+        {
+            var graph = new Graph();
+            RoadNode n0 = Node(graph, 0f, 0f), n1 = Node(graph, 10f, 10f), n2 = Node(graph, 20f, 0f), n3 = Node(graph, 30f, 0f);
+            // Listed first at n0, and made long by its wide tangents.
+            RoadArc detour = Arc(graph, n0, n2);
+            detour.TangentInLength = 60f;
+            detour.TangentOutLength = -60f;
+            RoadArc a0 = Arc(graph, n0, n1), a1 = Arc(graph, n1, n2), a2 = Arc(graph, n2, n3);
+            Assert.True(detour.Length > a0.Length + a1.Length);
+
+            var finder = new ShortestPathFinder<RoadNode, RoadArc>(graph);
+            var path = new Path<RoadNode, RoadArc>();
+            SplineLocation start = SplineLocation.FromArcTime<RoadNode, RoadArc>(a0, 0.1f);
+            finder.FindPath(start, SplineLocation.FromArcTime<RoadNode, RoadArc>(a2, 0.5f), path);
+
+            Assert.Equal(new[] { a0, a1, a2 }, path.Arcs);
+            // Distances run from the start location, not from its arc's node.
+            Assert.Equal(a0.Length - start.BezierLength + a1.Length, finder.GetDistance(n2), 3);
+        }
+}
 }

@@ -5,7 +5,6 @@ using Unity.Mathematics;
 using Unity.Physics;
 using Unity.Physics.Authoring;
 using UnityEngine;
-using Collider = Unity.Physics.Collider;
 using Material = Unity.Physics.Material;
 using Random = UnityEngine.Random;
 using Constants = Drasario.Common.Constants;
@@ -15,6 +14,7 @@ using Unity.Collections;
 
 namespace Drasario.Physics.Dynamics
 {
+    using Collider = Unity.Physics.Collider;
 
     /// <summary>
     /// Turns BaseColliderData into Unity Physics colliders and attaches them to entities.

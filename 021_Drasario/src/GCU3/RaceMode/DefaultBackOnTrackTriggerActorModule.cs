@@ -1,3 +1,4 @@
+using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.DOTS;
 using Drasario.Game.Actor;
@@ -84,7 +85,7 @@ namespace Drasario.GCU3.RaceMode
             _entity = entity;
 
             BackOnTrackTriggerRaceCatalog backOnTrackTriggerRaceCatalog = DatabaseManager.Instance.GetCatalog<BackOnTrackTriggerRaceCatalog>();
-            backOnTrackTriggerRaceCatalog.GetDescription(332783).AddComponentData(entityManager, entity);
+            backOnTrackTriggerRaceCatalog.GetDescription((UniqueId)332783).AddComponentData(entityManager, entity);
 
             _isInitialized = true;
         }
@@ -92,7 +93,7 @@ namespace Drasario.GCU3.RaceMode
         protected virtual void RemoveComponents()
         {
             BackOnTrackTriggerRaceCatalog backOnTrackTriggerRaceCatalog = DatabaseManager.Instance.GetCatalog<BackOnTrackTriggerRaceCatalog>();
-            backOnTrackTriggerRaceCatalog.GetDescription(332783).RemoveComponentData(_entityManager, _entity);
+            backOnTrackTriggerRaceCatalog.GetDescription((UniqueId)332783).RemoveComponentData(_entityManager, _entity);
         }
 
     }
