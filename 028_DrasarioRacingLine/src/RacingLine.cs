@@ -173,7 +173,7 @@ namespace Drasario.RacingLine
                 // The ray starts one unit above the item and reaches ten units down, so ground up
                 // to one unit above or nine units below the item is found; items with no hit stay
                 // where they are.
-                if ( Physics.Raycast(hItem.Position + Vector3.up, Vector3.down, out hHit, 10) )
+                if ( UnityEngine.Physics.Raycast(hItem.Position + Vector3.up, Vector3.down, out hHit, 10) )
                 {
                     Vector3 hToHitPoint = hHit.point - hItem.Position;
 
@@ -521,7 +521,7 @@ namespace Drasario.RacingLine
                 hOtherItem.PreviousItemCoItemIndex = 0;
                 hOtherItem.NextItemCoItemIndex = 0;
 
-                hItem = new RacingLineItemCollection(hItem.ArcIndex, hItem.ArcTime, hItem, hOtherItem);
+                hItem = new RacingLineItemCollection(hItem.ArcIndex, hItem.ArcTime, hItem, hOtherItem, hItem.IsJunctionItem);
 
                 hMergedRacingLine.Add(hItem);
             }

@@ -91,7 +91,7 @@ namespace Drasario.RacingLine
 				_racingLineOptimizers		=	null;
 			}
 
-			var eventArgs = new BaseEventArgs<RacingLineBuilderEventType>(_isTaskCompleted ? RacingLineBuilderEventType.Completed : RacingLineBuilderEventType.Canceled);
+			var eventArgs = new BaseEventArgs<RacingLineBuilderEventType>(_isTaskCompleted ? RacingLineBuilderEventType.ComputationCompleted : RacingLineBuilderEventType.StopComputing);
 			RaiseEvent(eventArgs);
 		}
 
@@ -533,7 +533,7 @@ namespace Drasario.RacingLine
 
 						// Where a section has several lanes, only its first half is flagged as a
 						// junction.
-						_ = AddItem(0, stepT, numWays, false, isOnBottleneck && stepT <= .5f, wayIndex, leftPosition, leftWidth, rightPosition, rightWidth, false, roadSidesAsRoad, forbiddenRoadSides).SetPosition(position, true);
+						AddItem(0, stepT, numWays, false, isOnBottleneck && stepT <= .5f, wayIndex, leftPosition, leftWidth, rightPosition, rightWidth, false, roadSidesAsRoad, forbiddenRoadSides).SetPosition(position, true);
 					}
 				}
 			}
