@@ -210,7 +210,7 @@ namespace Drasario.Graphics.Shadow
             }
 
             CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
-            CommandBuffer cmdBuffer = commandBufferDataPool.GetCommandBuffer(in commandBufferData);
+            CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
             if (cmdBuffer == null)
             {
                 return false;
@@ -375,7 +375,7 @@ namespace Drasario.Graphics.Shadow
         protected override bool ByPassInternal(ref ScriptableRenderContext context, in CommandBufferDataPool commandBufferDataPool, ref GraphicsModuleParams moduleParams, GraphicsData[] inputs, ref GraphicsData[] outputs)
         {
             CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
-            CommandBuffer cmdBuffer = commandBufferDataPool.GetCommandBuffer(in commandBufferData);
+            CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
             if (cmdBuffer == null)
             {
                 return false;
@@ -406,7 +406,7 @@ namespace Drasario.Graphics.Shadow
             };
             // Allocated under the same property ID that is later bound globally, so consumers read
             // this texture.
-            RenderTextureAllocator.GetTemporaryRT(cmdBuffer, Identifier, Uniforms.ScreenSpaceShadowProperty, screenSpaceShadowDescriptor, true, FilterMode.Point, useDynamicResolutionScale);
+            RenderTextureAllocator.GetTemporaryRT(cmdBuffer, Identifier, Uniforms.ScreenSpaceShadowProperty, screenSpaceShadowDescriptor, true, FilterMode.Point);
 
             // Compute dispatch size.
             Vector2Int drsSize = DynamicResolutionScaler.GetDRSSize(width, height, useDynamicResolutionScale);
