@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using Drasario.LevelEditor;
 using Drasario.Streaming;
 using Drasario.Streaming.BigFile;
 using Unity.Mathematics;
@@ -9,11 +8,8 @@ using Drasario.Serialization;
 using System.Diagnostics;
 using Drasario.Graphics;
 using Debug = UnityEngine.Debug;
-using Drasario.EditorUtility;
-using Drasario.Graphics.DecalTextures;
 using UnityEngine.Rendering;
 using Drasario.Common;
-using Drasario.Singleton;
 
 namespace Drasario.Terrain
 {
@@ -128,7 +124,7 @@ namespace Drasario.Terrain
 
             // Registers with the changed texture info, then records the handle so Unspawn can
             // release it.
-            int manageItemInstanceHandle = GraphicsObjectManager<DecalManager, DecalData, DrasarioDecal>.Register(ref decalSeed.data);
+            int manageItemInstanceHandle = GraphicsObjectManager<DecalManager, DecalData, DrasarioDecal>.Register(in decalSeed.data);
 
             livingInstances.Add(seed, new WorldSpawner.LivingInstanceData(manageItemInstanceHandle));
         }

@@ -1,14 +1,12 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using Drasario.LevelEditor;
 using Drasario.Streaming;
 using Drasario.Streaming.BigFile;
 using Unity.Mathematics;
 using Drasario.Serialization;
 using Drasario.Graphics;
 using UnityEngine;
-using Drasario.EditorUtility;
 using Drasario.Common;
 
 namespace Drasario.Terrain
@@ -86,7 +84,7 @@ namespace Drasario.Terrain
                 return;
             }
 
-            int manageItemInstanceHandle = GraphicsObjectManager<LightsManager, LightData, DrasarioLight>.Register(ref lightSeed.data);
+            int manageItemInstanceHandle = GraphicsObjectManager<LightsManager, LightData, DrasarioLight>.Register(in lightSeed.data);
             livingInstances.Add(lightSeed, new WorldSpawner.LivingInstanceData(manageItemInstanceHandle));
         }
 

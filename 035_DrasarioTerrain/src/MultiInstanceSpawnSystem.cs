@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using Drasario.Common;
-using Drasario.Collection;
 using Drasario.Graphics.ClusterInstancing;
 using Drasario.Serialization;
 
@@ -107,7 +106,7 @@ namespace Drasario.Terrain
             // int.MaxValue is the "no batch" marker that Unspawn checks before removing a batch.
             int batchHandleIndex = int.MaxValue;
             var instances = multiInstanceSeed.ToNativeArray();
-            ClusterInstanceStreamerCPU.Feedback feedback = ClusterInstancing.AddNativeArrayInstanceBatch(ref instances);
+            ClusterInstanceStreamerCPU.Feedback feedback = ClusterInstancing.AddNativeArrayInstanceBatch(in instances);
 
             if(feedback.result == ClusterInstanceStreamerCPU.FeedbackResult.Succeeded)
             {
@@ -131,7 +130,7 @@ namespace Drasario.Terrain
                 if (livingInstanceData._instanceHandle != int.MaxValue)
                 {
                     var handle = new ClusterInstanceStreamerCPU.BatchHandle { index = (uint)livingInstanceData._instanceHandle };
-                    ClusterInstancing.RemoveInstanceBatch(ref handle);
+                    ClusterInstancing.RemoveInstanceBatch(in handle);
                 }
 
                 livingInstances.Remove(seed);

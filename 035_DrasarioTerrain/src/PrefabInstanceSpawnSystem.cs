@@ -132,7 +132,7 @@ namespace Drasario.Terrain
                 if (livingInstanceData._instanceHandle != int.MaxValue)
                 {
                     var handle = new ClusterInstanceStreamerCPU.BatchHandle { index = (uint)livingInstanceData._instanceHandle };
-                    ClusterInstancing.RemoveInstanceBatch(ref handle);
+                    ClusterInstancing.RemoveInstanceBatch(in handle);
                 }
 
                 livingInstances.Remove(seed);

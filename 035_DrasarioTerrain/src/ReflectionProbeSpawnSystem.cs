@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Drasario.Common;
-using Drasario.IO;
 using UnityEngine;
 using System.Collections.Generic;
 using Drasario.Graphics;
@@ -133,7 +132,7 @@ namespace Drasario.Terrain
 
             // Registers the seed's data by ref, so the async info set above is included. The
             // returned handle is what Unspawn unregisters.
-            int instanceHandle = GraphicsObjectManager<ReflectionProbesManager, ReflectionProbeData, DrasarioReflectionProbe>.Register(ref reflectionProbeSeed.data);
+            int instanceHandle = GraphicsObjectManager<ReflectionProbesManager, ReflectionProbeData, DrasarioReflectionProbe>.Register(in reflectionProbeSeed.data);
             livingInstances.Add(seed, new WorldSpawner.LivingInstanceData(instanceHandle));
         }
 

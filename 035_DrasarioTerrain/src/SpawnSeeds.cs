@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System;
 using Drasario.Serialization;
-using Drasario.Singleton;
 using System.Linq;
 
 namespace Drasario.Terrain

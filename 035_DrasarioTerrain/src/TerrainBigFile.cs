@@ -1,12 +1,10 @@
 using UnityEngine;
 using Drasario.Streaming.BigFile;
 using Drasario.Streaming;
-using Drasario.Math;
 using Unity.Mathematics;
 using Unity.Collections;
 #if UNITY_EDITOR
 #endif
-using Drasario.Streaming.Scene;
 using System.Runtime.InteropServices;
 using Drasario.Physics.DOTS;
 using Drasario.Graphics;

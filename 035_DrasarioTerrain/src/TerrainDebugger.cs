@@ -3,8 +3,6 @@ using Drasario.Common;
 using Drasario.Graphics;
 using UnityEngine;
 using UnityEngine.Assertions;
-using static Drasario.Graphics.GraphicsDebugger;
-using static Drasario.Graphics.Profiling.GraphicsProfiling;
 using Object = UnityEngine.Object;
 
 namespace Drasario.Terrain

@@ -79,7 +79,7 @@ namespace Drasario.Terrain
         {
             // The command buffer to record into comes from the first declared input, the
             // CommandBuffer slot added in GetInputTypesInternal.
-            CommandBufferData commandBufferData = GetCommandBuffer(ref moduleParams, ref inputs[0]);
+            CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
             CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
             if(cmdBuffer == null)
             {

@@ -618,7 +618,7 @@ namespace Drasario.Terrain
                     {
                         // BeginRead yields null when no readback copy is ready yet. The request
                         // handlers are then skipped for this frame, but EndRead still runs.
-                        var read = GraphicsReadback<uint>.BeginRead(ref _gpuRequestsReadback);
+                        var read = GraphicsReadback<uint>.BeginRead(in _gpuRequestsReadback);
                         if (read != null)
                         {
                             // The four block offsets come from TerrainGlobals and must agree with
@@ -637,7 +637,7 @@ namespace Drasario.Terrain
 
                     // EndRead sits outside the try, so it pairs with BeginRead even when a handler
                     // throws.
-                    GraphicsReadback<uint>.EndRead(ref _gpuRequestsReadback);
+                    GraphicsReadback<uint>.EndRead(in _gpuRequestsReadback);
                 }
             }
 
@@ -994,18 +994,18 @@ namespace Drasario.Terrain
             // runs even when PostLoad never allocated it.
             _lod0LoadedNodes = new UnsafeHashSet<int>(maxTextureElements, Allocator.Persistent);
 
-            if (!ComputeKernel.IsValid(ref _buildNormalMapKernel))
+            if (!ComputeKernel.IsValid(in _buildNormalMapKernel))
             {
                 _buildNormalMapKernel =
                     ComputeKernel.TryCreate(TerrainBigFile.BuildNormalMapShader, "NormalmapFromHeightmap");
             }
 
-            if (!ComputeKernel.IsValid(ref _nodesStreamingRequestsFrameStartKernel))
+            if (!ComputeKernel.IsValid(in _nodesStreamingRequestsFrameStartKernel))
             {
                 _nodesStreamingRequestsFrameStartKernel =
                     ComputeKernel.TryCreate(TerrainBigFile.TerrainNodesStreamingRequestsShader, "NodesStreamingRequestsFrameStart");
             }
-            if (!ComputeKernel.IsValid(ref _nodesStreamingRequestsFrameEndKernel))
+            if (!ComputeKernel.IsValid(in _nodesStreamingRequestsFrameEndKernel))
             {
                 _nodesStreamingRequestsFrameEndKernel =
                     ComputeKernel.TryCreate(TerrainBigFile.TerrainNodesStreamingRequestsShader, "NodesStreamingRequestsFrameEnd");
@@ -1041,7 +1041,7 @@ namespace Drasario.Terrain
             }
 
             // Release drawcall indirect data
-            if (AsyncIndirectBuffer.IsValid(ref _indirectDrawArgsFarAndNear))
+            if (AsyncIndirectBuffer.IsValid(in _indirectDrawArgsFarAndNear))
             {
                 AsyncIndirectBuffer.Dispose(ref _indirectDrawArgsFarAndNear);
                 _indirectDrawArgsFarAndNear = default;
@@ -1368,7 +1368,7 @@ namespace Drasario.Terrain
                         {
                             ClusterInstanceStreamerCPU.BatchHandle handle = new ClusterInstanceStreamerCPU.BatchHandle()
                                 { index = (uint)livingInstantiation };
-                            ClusterInstancing.SetLayerMaskToBatch(ref handle, visMask);
+                            ClusterInstancing.SetLayerMaskToBatch(in handle, visMask);
                         }
                         else
                         {
@@ -1421,7 +1421,7 @@ namespace Drasario.Terrain
                         {
                             ClusterInstanceStreamerCPU.BatchHandle handle = new ClusterInstanceStreamerCPU.BatchHandle()
                                 { index = (uint)livingInstantiation };
-                            ClusterInstancing.UnsetLayerMaskToBatch(ref handle, visMask);
+                            ClusterInstancing.UnsetLayerMaskToBatch(in handle, visMask);
                         }
                         else
                         {
@@ -1549,7 +1549,7 @@ namespace Drasario.Terrain
                _frameAdditionalCmdBuffer.BeginSample("Native readback copy");
                if (_readbackEnabled && _gpuRequests != null)
                {
-                   GraphicsReadback<uint>.CopyToReadback(ref _gpuRequestsReadback, ref _gpuRequestsNative, _frameAdditionalCmdBuffer, Drasario.Graphics.NativeGraphics.ResourceStageFlags.Transfer);
+                   GraphicsReadback<uint>.CopyToReadback(ref _gpuRequestsReadback, in _gpuRequestsNative, _frameAdditionalCmdBuffer, Drasario.Graphics.NativeGraphics.ResourceStageFlags.Transfer);
                }
                _frameAdditionalCmdBuffer.EndSample("Native readback copy");
 

@@ -584,12 +584,12 @@ namespace Drasario.Terrain
             var handle = GetFileHandle();
             if (handle != null)
             {
-                if (AsyncFileHandle.IsClosed(ref handle.asyncHandle))
+                if (AsyncFileHandle.IsClosed(in handle.asyncHandle))
                 {
                     // Reopens the file lazily if its handle has been closed.
                     handle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(handle.filePath, DrasarioAsyncReadManager.ThreadIndex.HighPrioColdStorage);
                 }
-                if (!AsyncFileHandle.HasFailed(ref handle.asyncHandle))
+                if (!AsyncFileHandle.HasFailed(in handle.asyncHandle))
                 {
                     var dstAddr = (byte*)rawData.GetUnsafePtr();
                     // offset from start of data section

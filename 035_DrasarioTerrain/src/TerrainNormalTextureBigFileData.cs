@@ -2,10 +2,10 @@ using Unity.Mathematics;
 using UnityEngine.Rendering;
 using System.Threading.Tasks;
 using Drasario.Graphics;
-using Drasario.Graphics.NativeUnityResource;
+using static Drasario.Graphics.NativeUnityResource;
 using Drasario.Streaming.BigFile;
 using UnityEngine.Experimental.Rendering;
-using Drasario.Graphics.NativeGraphics;
+using static Drasario.Graphics.NativeGraphics;
 using System.Threading;
 
 namespace Drasario.Terrain

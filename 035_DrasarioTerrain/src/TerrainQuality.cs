@@ -18,10 +18,10 @@ namespace Drasario.Terrain
         /// </summary>
         [FormerlySerializedAs("_decalAndDetailTextureResolution")]
         [SerializeField]
-        private DecalAndDetailTextureResolution _decalTextureResolution = DecalAndDetailTextureResolution.Divided_By_1;
+        private DecalAndDetailTextureResolution _decalTextureResolution = DecalAndDetailTextureResolution.FullRes;
         [FormerlySerializedAs("_decalAndDetailTextureResolution")]
         [SerializeField]
-        private DecalAndDetailTextureResolution _detailTextureResolution = DecalAndDetailTextureResolution.Divided_By_1;
+        private DecalAndDetailTextureResolution _detailTextureResolution = DecalAndDetailTextureResolution.FullRes;
         [SerializeField]
         private bool _decalHexTiling = true;
         [SerializeField]

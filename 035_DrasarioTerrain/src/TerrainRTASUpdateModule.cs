@@ -87,7 +87,7 @@ namespace Drasario.Terrain
 				return true;
 			}
 
-			CommandBufferData commandBufferData = IGraphicsModule.GetCommandBuffer(ref moduleParams, ref inputs[1]);
+			CommandBufferData commandBufferData = IGraphicsModule.GetCommandBuffer(in moduleParams, in inputs[1]);
 			CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
 
 						
@@ -99,7 +99,7 @@ namespace Drasario.Terrain
 		
 
 			// RTAS update
-			RayTracingAccelerationStructure rtas = inputs[0].valid ? IGraphicsModule.GetManagedData<RayTracingAccelerationStructure>(ref moduleParams, ref inputs[0]) : null;
+			RayTracingAccelerationStructure rtas = inputs[0].valid ? IGraphicsModule.GetManagedData<RayTracingAccelerationStructure>(in moduleParams, in inputs[0]) : null;
 			if (rtas == null)
 			{
 				IDrasarioLogger.LogError<GraphicsLogTag>(GetType().Name, "Ray Tracing Acceleration Structure is null!");

@@ -117,7 +117,7 @@ namespace Drasario.Terrain
 
 		public bool IsCreated()
 		{
-			return ComputeKernel.IsValid(ref _buildTerrainTileKernel) &&
+			return ComputeKernel.IsValid(in _buildTerrainTileKernel) &&
 				_material != null &&
 				_loadedNodeDictonary != null &&
 				_tilesToRebuild != null &&

@@ -141,7 +141,7 @@ namespace Drasario.Terrain
         {
             //fetch the terrain to render from the scene
             //for now if null -> ciao bye bye
-            CommandBufferData commandBufferData = GetCommandBuffer(ref moduleParams, ref inputs[0]);
+            CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
             CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
             
             // Returning false when no command buffer is available reports that nothing was
@@ -202,7 +202,7 @@ namespace Drasario.Terrain
                     AsyncIndirectBuffer indirectDrawArgs = terrainLoader.IndirectDrawArgsFarAndNear;
                     // Must run before any draw that reads the consumer buffer from the indirect
                     // args.
-                    AsyncIndirectBuffer.PrepareForDraw(ref indirectDrawArgs, cmdBuffer);
+                    AsyncIndirectBuffer.PrepareForDraw(in indirectDrawArgs, cmdBuffer);
 
                     // With a depth prepass the depth is already written, so colour passes test
                     // Equal and skip depth writes; without one they must test LessEqual and write
@@ -264,7 +264,7 @@ namespace Drasario.Terrain
                         // the earlier copy.
                         indirectDrawArgs = terrainLoader.IndirectDrawArgsFarAndNear;
                         cmdBuffer.DrawMeshInstancedIndirect(terrainLoader.PatchMesh, 0, nearRuntimeMaterial, passNear, 
-                                                            AsyncIndirectBuffer.GetConsumerBuffer(ref indirectDrawArgs), 
+                                                            AsyncIndirectBuffer.GetConsumerBuffer(in indirectDrawArgs), 
                                                             20);
                     }
 
@@ -286,7 +286,7 @@ namespace Drasario.Terrain
                     if (passFar != -1 && terrainLoader.NbNodesLoaded > 0)
                     {
                         indirectDrawArgs = terrainLoader.IndirectDrawArgsFarAndNear;
-                        cmdBuffer.DrawMeshInstancedIndirect(terrainLoader.PatchMesh, 0, farRuntimeMaterial, passFar, AsyncIndirectBuffer.GetConsumerBuffer(ref indirectDrawArgs));
+                        cmdBuffer.DrawMeshInstancedIndirect(terrainLoader.PatchMesh, 0, farRuntimeMaterial, passFar, AsyncIndirectBuffer.GetConsumerBuffer(in indirectDrawArgs));
                     }
                     
                     cmdBuffer.EndSample("Draw far");
@@ -342,7 +342,7 @@ namespace Drasario.Terrain
                 if (farRuntimeMaterial != null)
                 {
                     indirectDrawArgs = terrainLoader.IndirectDrawArgsFarAndNear;
-                    AsyncIndirectBuffer.PrepareForDraw(ref indirectDrawArgs, cmdBuffer);
+                    AsyncIndirectBuffer.PrepareForDraw(in indirectDrawArgs, cmdBuffer);
                     // Shadow casters always write depth, overriding any Equal/no-write state left
                     // by the main pass on the same material.
                     farRuntimeMaterial.SetInt(Uniforms.ZTestProperty, (int)CompareFunction.LessEqual);
@@ -353,7 +353,7 @@ namespace Drasario.Terrain
                     {
                         cmdBuffer.SetGlobalBuffer(Uniforms.PatchesToDrawProperty, terrainLoader.PatchesToDrawFar);
                         indirectDrawArgs = terrainLoader.IndirectDrawArgsFarAndNear;
-                        cmdBuffer.DrawMeshInstancedIndirect(terrainLoader.PatchMesh, 0, farRuntimeMaterial, passFar, AsyncIndirectBuffer.GetConsumerBuffer(ref indirectDrawArgs));
+                        cmdBuffer.DrawMeshInstancedIndirect(terrainLoader.PatchMesh, 0, farRuntimeMaterial, passFar, AsyncIndirectBuffer.GetConsumerBuffer(in indirectDrawArgs));
                     }
                 }
                 
@@ -377,7 +377,7 @@ namespace Drasario.Terrain
                         // layout the main pass uses; dropping it would draw near patches with the
                         // far instance count.
                         cmdBuffer.DrawMeshInstancedIndirect(terrainLoader.PatchMesh, 0, nearRuntimeMaterial, passNear, 
-                                                            AsyncIndirectBuffer.GetConsumerBuffer(ref indirectDrawArgs), 
+                                                            AsyncIndirectBuffer.GetConsumerBuffer(in indirectDrawArgs), 
                                                             20);
                     }
                 }

@@ -265,7 +265,7 @@ namespace Drasario.Terrain
             _freeList = new UnsafeList<int>(MAX_TEXTURES_IN_POOL, Unity.Collections.Allocator.Persistent);
             for (int i = 0; i < MAX_TEXTURES_IN_POOL; i++)
             {
-                _freeList.Add(ref i);
+                _freeList.Add(in i);
             }
         }
         public void Dispose()
@@ -336,7 +336,7 @@ namespace Drasario.Terrain
                 {
                     if (_entries[i].Texture.GetInstanceID() == entry.Texture.GetInstanceID())
                     {
-                        _freeList.Add(ref i);
+                        _freeList.Add(in i);
                         return;
                     }
                 }

@@ -7,8 +7,8 @@ using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Experimental.Rendering;
-using Drasario.Graphics.NativeGraphics;
-using Drasario.Graphics.StreamingVirtualTextures.StreamingVirtualTexturePhysical;
+using static Drasario.Graphics.NativeGraphics;
+using static Drasario.Graphics.StreamingVirtualTextures.StreamingVirtualTexturePhysical;
 
 
 #pragma warning disable 0414
@@ -83,8 +83,8 @@ namespace Drasario.Terrain
 
 		private GraphicsUploadTexture[] _rvtPhysicalTextures = new GraphicsUploadTexture[(int)PhysicalTextureTypes.count];
 
-		public Texture2D Physical1 => GraphicsUploadTexture.GetUnityTexture(ref _rvtPhysicalTextures[0]);
-		public Texture2D Physical2 => GraphicsUploadTexture.GetUnityTexture(ref _rvtPhysicalTextures[1]);
+		public Texture2D Physical1 => GraphicsUploadTexture.GetUnityTexture(in _rvtPhysicalTextures[0]);
+		public Texture2D Physical2 => GraphicsUploadTexture.GetUnityTexture(in _rvtPhysicalTextures[1]);
 
 		private bool _virtualToPhysicalFullUpdate = true;
 		private readonly int[] _virtualToPhysicalUpdateOffset = new int[2];
@@ -224,23 +224,23 @@ namespace Drasario.Terrain
 			_rvtComputeShader = terrainBigFile.TerrainRVTComputeShader;
 			if (_rvtComputeShader != null)
 			{
-				if (!ComputeKernel.IsValid(ref _rvtFeedbackInitVirtualPageNeededFlagsKernel))
+				if (!ComputeKernel.IsValid(in _rvtFeedbackInitVirtualPageNeededFlagsKernel))
 				{
 					_rvtFeedbackInitVirtualPageNeededFlagsKernel = ComputeKernel.TryCreate(_rvtComputeShader, "RVTFeedbackInitPageNeededFlags");
 				}
-				if (!ComputeKernel.IsValid(ref _rvtFeedbackInitFeedbackDataKernel))
+				if (!ComputeKernel.IsValid(in _rvtFeedbackInitFeedbackDataKernel))
 				{
 					_rvtFeedbackInitFeedbackDataKernel = ComputeKernel.TryCreate(_rvtComputeShader, "RVTFeedbackInitFeedbackData");
 				}
-				if (!ComputeKernel.IsValid(ref _rvtFeedbackGatherKernel))
+				if (!ComputeKernel.IsValid(in _rvtFeedbackGatherKernel))
 				{
 					_rvtFeedbackGatherKernel = ComputeKernel.TryCreate(_rvtComputeShader, "RVTFeedbackGather");
 				}
-				if (!ComputeKernel.IsValid(ref _rvtUpdateVirtualToPhysicalKernel))
+				if (!ComputeKernel.IsValid(in _rvtUpdateVirtualToPhysicalKernel))
 				{
 					_rvtUpdateVirtualToPhysicalKernel = ComputeKernel.TryCreate(_rvtComputeShader, "RVTUpdateVirtualToPhysical");
 				}
-				if (!ComputeKernel.IsValid(ref _rvtHeightBlendDecalsToTerrainAndPack))
+				if (!ComputeKernel.IsValid(in _rvtHeightBlendDecalsToTerrainAndPack))
 				{
 					_rvtHeightBlendDecalsToTerrainAndPack = ComputeKernel.TryCreate(_rvtComputeShader, "RVTHeightBlendDecalsToTerrainAndPack");
 				}
@@ -266,7 +266,7 @@ namespace Drasario.Terrain
 					TextureDescription description = PhysicalTexture.GetDescription(_rvtPhysicalSideSizeInTexels, GraphicsFormat.R8G8B8A8_UNorm);
 					_rvtPhysicalTextures[(int)type] = GraphicsUploadTexture.Create(&description);
 				}
-				GraphicsUploadTexture.GetUnityTexture(ref _rvtPhysicalTextures[(int)type]).name = "rvtPhysical_" + type;
+				GraphicsUploadTexture.GetUnityTexture(in _rvtPhysicalTextures[(int)type]).name = "rvtPhysical_" + type;
 			}
 
 			_doHeightBlendKeyword = new LocalKeyword(_rvtComputeShader, "DRASARIO_TERRAIN_DO_HEIGHT_BLEND");
@@ -291,7 +291,7 @@ namespace Drasario.Terrain
 					{
 						width = PAGE_SIDE_SIZE_IN_TEXELS,
 						height = PAGE_SIDE_SIZE_IN_TEXELS,
-						format = NativeGraphicsHelper.GetTextureFormat(GraphicsUploadTexture.GetUnityTexture(ref _rvtPhysicalTextures[physicalTextureIndex]).graphicsFormat),
+						format = NativeGraphicsHelper.GetTextureFormat(GraphicsUploadTexture.GetUnityTexture(in _rvtPhysicalTextures[physicalTextureIndex]).graphicsFormat),
 						mipCount = 1u,
 						clear = default,
 						depthOrSlice = 1u,
@@ -347,7 +347,7 @@ namespace Drasario.Terrain
 				_bcnCompresser?.Release();
 				_bcnCompresser = null;
 				
-				if (NativeUnityResource.GraphicsBuffer.IsValid(ref _bcnCompressedBufferNative))
+				if (NativeUnityResource.GraphicsBuffer.IsValid(in _bcnCompressedBufferNative))
 				{
 					NativeUnityResource.GraphicsBuffer.Dispose(ref _bcnCompressedBufferNative);
 				}
@@ -411,11 +411,11 @@ namespace Drasario.Terrain
 				cmd.BeginSample("Copy feedback data to readback");
 
 				//the count is the first element of the buffer
-				GraphicsReadback<uint>.CopyToReadback(ref _rvtFeedbackDataReadback, ref _rvtFeedbackDataNative, cmd);
+				GraphicsReadback<uint>.CopyToReadback(ref _rvtFeedbackDataReadback, in _rvtFeedbackDataNative, cmd, ResourceStageFlags.UnorderedAccess);
 
 				//Read back
-				GetFeedbackData(GraphicsReadback<uint>.BeginRead(ref _rvtFeedbackDataReadback));
-				GraphicsReadback<uint>.EndRead(ref _rvtFeedbackDataReadback);
+				GetFeedbackData(GraphicsReadback<uint>.BeginRead(in _rvtFeedbackDataReadback));
+				GraphicsReadback<uint>.EndRead(in _rvtFeedbackDataReadback);
 				cmd.EndSample("Copy feedback data to readback");
 				
 				//update current pages or create some/remove some and update indirection table and texture
@@ -425,7 +425,7 @@ namespace Drasario.Terrain
 			GraphicsModuleDebugger<TerrainDebugger>.IsEnabled();
 
 			//Reinitialize buffers (useful after RVT resizes)
-			if (ComputeKernel.IsValid(ref _rvtFeedbackInitVirtualPageNeededFlagsKernel) && ComputeKernel.IsValid(ref _rvtFeedbackInitFeedbackDataKernel))
+			if (ComputeKernel.IsValid(in _rvtFeedbackInitVirtualPageNeededFlagsKernel) && ComputeKernel.IsValid(in _rvtFeedbackInitFeedbackDataKernel))
 			{
 				cmd.BeginSample("Clear buffers");
 			
@@ -947,8 +947,8 @@ namespace Drasario.Terrain
 						else
 						{
 							//No need of compression so we copy from RT directly to physical texture
-							cmd.CopyTexture(Uniforms.RvtPhysicalRT1Property, 0, 0, 0, 0, (int)PAGE_SIDE_SIZE_IN_TEXELS, (int)PAGE_SIDE_SIZE_IN_TEXELS, GraphicsUploadTexture.GetUnityTexture(ref _rvtPhysicalTextures[(int)PhysicalTextureTypes.Physical1]), 0, 0, physicalCoordinates.x, physicalCoordinates.y);
-							cmd.CopyTexture(Uniforms.RvtPhysicalRT2Property, 0, 0, 0, 0, (int)PAGE_SIDE_SIZE_IN_TEXELS, (int)PAGE_SIDE_SIZE_IN_TEXELS, GraphicsUploadTexture.GetUnityTexture(ref _rvtPhysicalTextures[(int)PhysicalTextureTypes.Physical2]), 0, 0, physicalCoordinates.x, physicalCoordinates.y);
+							cmd.CopyTexture(Uniforms.RvtPhysicalRT1Property, 0, 0, 0, 0, (int)PAGE_SIDE_SIZE_IN_TEXELS, (int)PAGE_SIDE_SIZE_IN_TEXELS, GraphicsUploadTexture.GetUnityTexture(in _rvtPhysicalTextures[(int)PhysicalTextureTypes.Physical1]), 0, 0, physicalCoordinates.x, physicalCoordinates.y);
+							cmd.CopyTexture(Uniforms.RvtPhysicalRT2Property, 0, 0, 0, 0, (int)PAGE_SIDE_SIZE_IN_TEXELS, (int)PAGE_SIDE_SIZE_IN_TEXELS, GraphicsUploadTexture.GetUnityTexture(in _rvtPhysicalTextures[(int)PhysicalTextureTypes.Physical2]), 0, 0, physicalCoordinates.x, physicalCoordinates.y);
 						}
 
 						//remove any old page associated

@@ -78,7 +78,7 @@ namespace Drasario.Terrain
             GraphicsData[] inputs,
             ref GraphicsData[] outputs)
         {
-            CommandBufferData commandBufferData = GetCommandBuffer(ref moduleParams, ref inputs[0]);
+            CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
             var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
             // Returning false signals that no command buffer was available to record the update.
             if (cmdBuffer is null)

@@ -80,7 +80,7 @@ namespace Drasario.Terrain
             GraphicsData[] inputs,
             ref GraphicsData[] outputs)
         {
-            CommandBufferData commandBufferData = GetCommandBuffer(ref moduleParams, ref inputs[0]);
+            CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
             var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
             // Without a command buffer nothing can be recorded, so the step reports failure.
             if (cmdBuffer is null)

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Spawning;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;

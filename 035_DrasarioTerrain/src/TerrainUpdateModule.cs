@@ -954,70 +954,70 @@ namespace Drasario.Terrain
         /// </summary>
         private void UpdateInternals()
         {
-            if (!ComputeKernel.IsValid(ref _buildLODMapInitKernel))
+            if (!ComputeKernel.IsValid(in _buildLODMapInitKernel))
             {
                 _buildLODMapInitKernel = ComputeKernel.TryCreate(_buildLODMapShader, "BuildLODMapInit");
             }
 
-            if (!ComputeKernel.IsValid(ref _buildLODMapKernel))
+            if (!ComputeKernel.IsValid(in _buildLODMapKernel))
             {
                 _buildLODMapKernel = ComputeKernel.TryCreate(_buildLODMapShader, "BuildLODMap");
             }
             
-            if (!ComputeKernel.IsValid(ref _buildNodeListInitKernel))
+            if (!ComputeKernel.IsValid(in _buildNodeListInitKernel))
             {
                 _buildNodeListInitKernel = ComputeKernel.TryCreate(_buildNodeListShader, "BuildNodeListInit");
             }
 
-            if (!ComputeKernel.IsValid(ref _buildNodeListPropagateInitKernel))
+            if (!ComputeKernel.IsValid(in _buildNodeListPropagateInitKernel))
             {
                 _buildNodeListPropagateInitKernel = ComputeKernel.TryCreate(_buildNodeListShader, "BuildNodeListPropagateInit");
             }
 
-            if (!ComputeKernel.IsValid(ref _buildNodeListPropagateKernel))
+            if (!ComputeKernel.IsValid(in _buildNodeListPropagateKernel))
             {
                 _buildNodeListPropagateKernel = ComputeKernel.TryCreate(_buildNodeListShader, "BuildNodeListPropagate");
             }
 
-            if (!ComputeKernel.IsValid(ref _tileCullInitKernel))
+            if (!ComputeKernel.IsValid(in _tileCullInitKernel))
             {
                 _tileCullInitKernel = ComputeKernel.TryCreate(_cullShader, "TileCullingInit");
             }
 
-            if (!ComputeKernel.IsValid(ref _tileCullKernel))
+            if (!ComputeKernel.IsValid(in _tileCullKernel))
             {
                 _tileCullKernel = ComputeKernel.TryCreate(_cullShader, "TileCulling");
             }
 
-            if (!ComputeKernel.IsValid(ref _patchCullInitKernel))
+            if (!ComputeKernel.IsValid(in _patchCullInitKernel))
             {
                 _patchCullInitKernel = ComputeKernel.TryCreate(_cullShader, "PatchCullingInit");
             }
 
-            if (!ComputeKernel.IsValid(ref _patchCullKernel))
+            if (!ComputeKernel.IsValid(in _patchCullKernel))
             {
                 _patchCullKernel = ComputeKernel.TryCreate(_cullShader, "PatchCulling");
             }
             
-            if (!ComputeKernel.IsValid(ref _buildDisplacementSubPatchesInitKernel))
+            if (!ComputeKernel.IsValid(in _buildDisplacementSubPatchesInitKernel))
             {
                 _buildDisplacementSubPatchesInitKernel = ComputeKernel.TryCreate(_displacementShader, "BuildDisplacementSubPatchesInit");
             }
 
-            if (!ComputeKernel.IsValid(ref _buildDisplacementSubPatchesPropagateInitKernel))
+            if (!ComputeKernel.IsValid(in _buildDisplacementSubPatchesPropagateInitKernel))
             {
                 _buildDisplacementSubPatchesPropagateInitKernel = ComputeKernel.TryCreate(_displacementShader, "BuildDisplacementSubPatchesPropagateInit");
             }
-            if (!ComputeKernel.IsValid(ref _buildDisplacementSubPatchesPropagateKernel))
+            if (!ComputeKernel.IsValid(in _buildDisplacementSubPatchesPropagateKernel))
             {
                 _buildDisplacementSubPatchesPropagateKernel = ComputeKernel.TryCreate(_displacementShader, "BuildDisplacementSubPatchesPropagate");
             }
             
-            if (!ComputeKernel.IsValid(ref _stitchDisplacementSubPatchesInitKernel))
+            if (!ComputeKernel.IsValid(in _stitchDisplacementSubPatchesInitKernel))
             {
                 _stitchDisplacementSubPatchesInitKernel = ComputeKernel.TryCreate(_displacementShader, "StitchDisplacementSubPatchesInit");
             }
-            if (!ComputeKernel.IsValid(ref _stitchDisplacementSubPatchesRunKernel))
+            if (!ComputeKernel.IsValid(in _stitchDisplacementSubPatchesRunKernel))
             {
                 _stitchDisplacementSubPatchesRunKernel = ComputeKernel.TryCreate(_displacementShader, "StitchDisplacementSubPatchesRun");
             }

@@ -395,7 +395,7 @@ namespace Drasario.TrackNetwork
                         // job before playing back the buffer.
                         ecbSystem.AddJobHandleForProducer(jobHandle);
 
-                        _entityColliderRootBlockIndexList.Add(ref newEntityColliderRootBlockIndex);
+                        _entityColliderRootBlockIndexList.Add(in newEntityColliderRootBlockIndex);
 
                         vertices.Dispose(jobHandle);
                         triangles.Dispose(jobHandle);
@@ -491,7 +491,7 @@ namespace Drasario.TrackNetwork
 
                 ecbSystem.AddJobHandleForProducer(jobHandle);
 
-                _entityColliderRootBlockIndexList.Add(ref newEntityColliderRootBlockIndex);
+                _entityColliderRootBlockIndexList.Add(in newEntityColliderRootBlockIndex);
 
                 // The returned handle covers both the collider job and freeing the buffers, so a
                 // caller that waits on it also knows the memory is gone.
