@@ -19,7 +19,7 @@ namespace Drasario.Terrain
 
         public GPUDataBigFileTreeNodeDataLoader(IBigFileTreeNode owner) : base(owner)
         {
-            LoadState = DataLoadState.NotLoaded;
+            LoadState = DataLoadState.DataUnloaded;
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace Drasario.Terrain
         {
             TerrainLoader terrainLoader = TerrainBigFile?.TerrainLoader;
 
-            if (LoadState == DataLoadState.NotLoaded)
+            if (LoadState == DataLoadState.DataUnloaded)
             {
                 BeginLoad();
 
@@ -41,7 +41,7 @@ namespace Drasario.Terrain
                 var nodeIndex = TerrainBigFileQuadTreeNode.NodeAbsoluteIndex;
                 // Setting LOADING and uploading this one entry lets GPU readers see the node is in
                 // flight before any texture exists.
-                terrainLoader.QuadTreeCPUData[nodeIndex].flags |= (int)TerrainLoader.GPUTerrainNodeFlags.LOADING;
+                terrainLoader.QuadTreeCPUData[nodeIndex].flags |= (int)TerrainLoader.QuadTreeNodeFlag.NodeLoading;
                 terrainLoader.QuadTreeCPUWriteGPUReadNodesData.SetData(terrainLoader.QuadTreeCPUData, nodeIndex, nodeIndex, 1);
 
                 // Every stream starts as a completed task so that absent data, or a cancellation
@@ -194,8 +194,8 @@ namespace Drasario.Terrain
                 terrainLoader.QuadTreeCPUData[nodeIndex].minHeight = TerrainBigFileQuadTreeNode.HeightData != null ? TerrainBigFileQuadTreeNode.HeightData.MinMaxHeight[0] : 0f;
                 terrainLoader.QuadTreeCPUData[nodeIndex].maxHeight = TerrainBigFileQuadTreeNode.HeightData != null ? TerrainBigFileQuadTreeNode.HeightData.MinMaxHeight[1] : 0f;
 
-                terrainLoader.QuadTreeCPUData[nodeIndex].flags &= ~(int)TerrainLoader.GPUTerrainNodeFlags.LOADING;
-                terrainLoader.QuadTreeCPUData[nodeIndex].flags |= (int)TerrainLoader.GPUTerrainNodeFlags.LOADED;
+                terrainLoader.QuadTreeCPUData[nodeIndex].flags &= ~(int)TerrainLoader.QuadTreeNodeFlag.NodeLoading;
+                terrainLoader.QuadTreeCPUData[nodeIndex].flags |= (int)TerrainLoader.QuadTreeNodeFlag.NodeLoaded;
                 terrainLoader.QuadTreeCPUWriteGPUReadNodesData.SetData(terrainLoader.QuadTreeCPUData, nodeIndex, nodeIndex, 1);
 
                 terrainLoader.NodeLoaded(TerrainBigFileQuadTreeNode.NodeAbsoluteIndex);
@@ -223,17 +223,17 @@ namespace Drasario.Terrain
 
             // Normally only loaded nodes are released; when the whole terrain is unloading, nodes
             // still loading are torn down as well.
-            bool unload = LoadState == DataLoadState.Loaded;
+            bool unload = LoadState == DataLoadState.DataLoaded;
             if (terrainLoader.IsTerrainUnloading)
             {
-                unload |= LoadState == DataLoadState.Loading;
+                unload |= LoadState == DataLoadState.DataLoading;
             }
 
             if (unload)
             {
                 // NodeNoMoreLoaded is reported only for nodes that reached Loaded, matching the
                 // NodeLoaded call in ValidateLoading.
-                if (LoadState == DataLoadState.Loaded)
+                if (LoadState == DataLoadState.DataLoaded)
                 {
                     terrainLoader.NodeNoMoreLoaded(TerrainBigFileQuadTreeNode.NodeAbsoluteIndex);
                 }
@@ -297,8 +297,8 @@ namespace Drasario.Terrain
                 terrainLoader.QuadTreeCPUData[nodeIndex].minHeight = 0f;
                 terrainLoader.QuadTreeCPUData[nodeIndex].maxHeight = 0f;
 
-                terrainLoader.QuadTreeCPUData[nodeIndex].flags &= ~(int)TerrainLoader.GPUTerrainNodeFlags.LOADING;
-                terrainLoader.QuadTreeCPUData[nodeIndex].flags &= ~(int)TerrainLoader.GPUTerrainNodeFlags.LOADED;
+                terrainLoader.QuadTreeCPUData[nodeIndex].flags &= ~(int)TerrainLoader.QuadTreeNodeFlag.NodeLoading;
+                terrainLoader.QuadTreeCPUData[nodeIndex].flags &= ~(int)TerrainLoader.QuadTreeNodeFlag.NodeLoaded;
                 terrainLoader.QuadTreeCPUWriteGPUReadNodesData.SetData(terrainLoader.QuadTreeCPUData, nodeIndex, nodeIndex, 1);
 
                 EndUnload();

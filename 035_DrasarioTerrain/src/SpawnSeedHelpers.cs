@@ -3,6 +3,7 @@ using System;
 using Unity.Mathematics;
 using System.IO;
 using Drasario.Serialization;
+using BinaryWriter = System.IO.BinaryWriter;
 
 namespace Drasario.Terrain
 {

@@ -18,7 +18,7 @@ namespace Drasario.Terrain
 
         public SpawnSeedsBigFileTreeNodeDataLoader(IBigFileTreeNode owner) : base(owner)
         {
-            LoadState = DataLoadState.NotLoaded;
+            LoadState = DataLoadState.DataUnloaded;
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace Drasario.Terrain
             TerrainLoader terrainLoader = TerrainBigFile?.TerrainLoader;
             WorldSpawner worldSpawner = terrainLoader?.WorldSpawner;
 
-            if (worldSpawner != null && LoadState == DataLoadState.NotLoaded)
+            if (worldSpawner != null && LoadState == DataLoadState.DataUnloaded)
             {
                 BeginLoad();
 
@@ -78,10 +78,10 @@ namespace Drasario.Terrain
 
             // Same rule as terrain data: only Loaded nodes are released, plus Loading ones while
             // the whole terrain unloads.
-            var unload = LoadState == DataLoadState.Loaded;
+            var unload = LoadState == DataLoadState.DataLoaded;
             if (terrainLoader.IsTerrainUnloading)
             {
-                unload |= LoadState == DataLoadState.Loading;
+                unload |= LoadState == DataLoadState.DataLoading;
             }
 
             if (unload)

@@ -86,7 +86,7 @@ namespace Drasario.Terrain
 		/// This constructor does not touch QuadTreeNodeCount; only the owner-taking constructor
 		/// increments it.
 		/// </summary>
-		public TerrainBigFileQuadTreeNode() : base((BigFile.BigFile)null)
+		public TerrainBigFileQuadTreeNode() : base((BigFile)null)
 		{
 		}
 
@@ -94,7 +94,7 @@ namespace Drasario.Terrain
 		/// Every node built with an owner adds one to the owner's node count. The owner must be a
 		/// TerrainBigFile or the cast throws.
 		/// </summary>
-		public TerrainBigFileQuadTreeNode(BigFile.BigFile owner) : base(owner)
+		public TerrainBigFileQuadTreeNode(BigFile owner) : base(owner)
 		{
 			TerrainBigFile terrainBigFile = (TerrainBigFile)_owner;
 			terrainBigFile.QuadTreeNodeCount++;
@@ -387,7 +387,7 @@ namespace Drasario.Terrain
 		/// Re-links the whole subtree to the owning file and every data block to this node after
 		/// reading. Children are assumed non-null here.
 		/// </summary>
-		public override void SetOwner(BigFile.BigFile owner)
+		public override void SetOwner(BigFile owner)
 		{
 			base.SetOwner(owner);
 			
@@ -514,7 +514,7 @@ namespace Drasario.Terrain
 		/// </summary>
 		public async void LoadGPUData()
 		{
-			if (GpuDataLoader.LoadState == IBigFileTreeNodeDataLoader.DataLoadState.NotLoaded)
+			if (GpuDataLoader.LoadState == IBigFileTreeNodeDataLoader.DataLoadState.DataUnloaded)
 			{
 				GpuDataLoader.Load();
 				// Spawn seed loading is deferred to a later continuation, after the GPU load has

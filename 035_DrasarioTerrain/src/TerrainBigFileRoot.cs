@@ -30,7 +30,7 @@ namespace Drasario.Terrain
 		/// Creating the root node through the owner-taking constructor already counts it in
 		/// QuadTreeNodeCount.
 		/// </summary>
-		public TerrainBigFileRoot(BigFile.BigFile owner, int terrainWidthInTiles, int terrainHeightInTiles, int terrainXOriginInTiles, int terrainYOriginInTiles) : base(owner)
+		public TerrainBigFileRoot(BigFile owner, int terrainWidthInTiles, int terrainHeightInTiles, int terrainXOriginInTiles, int terrainYOriginInTiles) : base(owner)
 		{
 			_quadTreeRoot = new TerrainBigFileQuadTreeNode(owner);
 			_terrainWidthInTiles = terrainWidthInTiles;

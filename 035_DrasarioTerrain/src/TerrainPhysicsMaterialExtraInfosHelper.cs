@@ -1,3 +1,4 @@
+using Drasario.Terrain.DOTS;
 using Unity.Entities;
 using Drasario.Physics.DOTS;
 

@@ -1,3 +1,4 @@
+using Drasario.Terrain.DOTS;
 using Drasario.Graphics;
 using Drasario.Graphics.Quality;
 using System.Collections.Generic;

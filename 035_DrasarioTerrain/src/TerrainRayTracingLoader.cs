@@ -1,3 +1,4 @@
+using Drasario.Terrain.DOTS;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Unity.Collections;

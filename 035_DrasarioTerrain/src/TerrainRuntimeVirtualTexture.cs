@@ -860,7 +860,7 @@ namespace Drasario.Terrain
 						var loader = _terrainBigFile.NodesLinearDirectAccess[index]?.GpuDataLoader;
 						if (loader != null && loader.HasData)
 						{
-							if (loader.LoadState != IBigFileTreeNodeDataLoader.DataLoadState.Loaded)
+							if (loader.LoadState != IBigFileTreeNodeDataLoader.DataLoadState.DataLoaded)
 							{
 								hasToBeLoaded = true;
 								break;

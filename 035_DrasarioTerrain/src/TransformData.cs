@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.IO;
 using Drasario.Serialization;
+using BinaryWriter = System.IO.BinaryWriter;
 
 namespace Drasario.Terrain
 {

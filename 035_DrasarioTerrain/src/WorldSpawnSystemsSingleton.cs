@@ -8,6 +8,7 @@ using Drasario.Streaming;
 using Drasario.Common;
 using UnityEngine;
 using Drasario.Serialization;
+using BinaryWriter = System.IO.BinaryWriter;
 using Unity.Collections;
 
 namespace Drasario.Terrain

@@ -38,7 +38,7 @@ namespace Drasario.Streaming.BigFile
         /// </summary>
         public async override Task Load()
         {
-            if (LoadState == DataLoadState.Unload)
+            if (LoadState == DataLoadState.DataUnloaded)
             {
                 BeginLoad();
 
@@ -75,7 +75,7 @@ namespace Drasario.Streaming.BigFile
         /// </summary>
         public async override Task Unload()
         {
-            if (LoadState == DataLoadState.Loaded)
+            if (LoadState == DataLoadState.DataLoaded)
             {
                 BeginUnload();
                 if(_heightMapRaw.IsCreated)
