@@ -114,7 +114,7 @@ namespace Drasario.Graphics
         /// </summary>
         /// <param name="camera"></param>
         /// <returns></returns>
-        public static bool Is3DCamera(Camera camera)
+        public static bool Is3DCamera(this Camera camera)
         {
             // A camera counts as 3D only when it culls the Default layer and is not the UI camera.
             return (camera.cullingMask & _3DCameraMask) > 0 && !IsUICamera(camera);

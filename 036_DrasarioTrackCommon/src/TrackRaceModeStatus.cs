@@ -9,6 +9,11 @@ namespace Drasario.TrackCommon
         Stop = 1,
         Replay = 2,
         Pause = 3,
-        Rewind = 4
+        Rewind = 4,
+        Editing,
+        Starting,
+        Running,
+        Finishing,
+        Finished
     }
 }

@@ -728,7 +728,7 @@ namespace Drasario.TrackNetwork
             TrackTools.Encapsulate(ref bounds, localToWorld, mesh);
 
             // Do first checks with unity bounds
-            if (Physics.CheckSphere(bounds.center, bounds.size.magnitude * 0.5f, ~(TrackMeshColliders.WaterLayerMask)))
+            if (UnityEngine.Physics.CheckSphere(bounds.center, bounds.size.magnitude * 0.5f, ~(TrackMeshColliders.WaterLayerMask)))
             {
                 // Exit when model has billboards
                 if (onlyBoundingSphere)
@@ -750,7 +750,7 @@ namespace Drasario.TrackNetwork
                         bounds.Encapsulate(localToWorld.MultiplyPoint(vertices[subMesh[i + 2]]));
 
                         // Just do a sphere test (more precise solution is too slow)
-                        if (Physics.CheckSphere(bounds.center, bounds.size.magnitude * 0.5f, ~(TrackMeshColliders.WaterLayerMask)))
+                        if (UnityEngine.Physics.CheckSphere(bounds.center, bounds.size.magnitude * 0.5f, ~(TrackMeshColliders.WaterLayerMask)))
                             return true;
                     }
                 }

@@ -100,7 +100,7 @@ namespace Drasario.TrackNetwork
                         // The ray starts 100 units above the pivot. Water higher than that is
                         // missed, and a model finding no water below is skipped entirely.
                         crosspoint.y += 100;
-                        if (!Physics.Raycast(crosspoint + Block.Transform.position, Vector3.down, out var hitInfo, float.PositiveInfinity, TrackMeshColliders.WaterLayerMask))
+                        if (!UnityEngine.Physics.Raycast(crosspoint + Block.Transform.position, Vector3.down, out var hitInfo, float.PositiveInfinity, TrackMeshColliders.WaterLayerMask))
                             continue;
 
                         // The hit is converted back to block-relative height.

@@ -485,7 +485,7 @@ namespace Drasario.TrackNetwork
                     
                 // A negative distance steps back along the path, placing the sign before the
                 // roundabout entry.
-                item.GetPositionRec(-_signDistanceBeforeTurn, ref result);
+                item.GetPositionRec(-_signDistanceBeforeTurn, out result);
 
                 var turn = new SplineGraphTurn<RoadNode, RoadArc>();
                 List<SplineGraphTurn<RoadNode, RoadArc>> list = new List<SplineGraphTurn<RoadNode, RoadArc>>();
@@ -628,10 +628,10 @@ namespace Drasario.TrackNetwork
                     // start for the first turn.
                     if (turn.FirstItem.ComputeDistance(startItem) > minDistance)
                     {
-                        startItem.GetPositionRec(StraigthRoadSignDistance, ref firstShowItem);
+                        startItem.GetPositionRec(StraigthRoadSignDistance, out firstShowItem);
                         // The end sign is set back by the turn-warning distance as well, so it
                         // stays ahead of the warning sign for that turn.
-                        turn.FirstItem.GetPositionRec(-(StraigthRoadSignDistance + SignDistanceBeforeTurn), ref lastShowItem);
+                        turn.FirstItem.GetPositionRec(-(StraigthRoadSignDistance + SignDistanceBeforeTurn), out lastShowItem);
                         // Straight signs are skipped on any stretch that crosses a village block.
                         if (!FindVillage(track, firstShowItem, lastShowItem))
                         {
@@ -743,7 +743,7 @@ namespace Drasario.TrackNetwork
                 }
             }
             PathItem<RoadNode, RoadArc> signItem = default(PathItem<RoadNode, RoadArc>);
-            turn.FirstItem.GetPositionRec(-_signDistanceBeforeTurn, ref signItem);
+            turn.FirstItem.GetPositionRec(-_signDistanceBeforeTurn, out signItem);
 
             // The merged turn is written back so the caller's list reflects the combined
             // succession.
@@ -772,9 +772,9 @@ namespace Drasario.TrackNetwork
 
             PathItem<RoadNode, RoadArc> firstItem = turn.FirstItem;
             // The same variable is both the source and the ref target, so the item moves in place.
-            firstItem.GetPositionRec(_stripeBeginDistance, ref firstItem);
+            firstItem.GetPositionRec(_stripeBeginDistance, out firstItem);
             PathItem<RoadNode, RoadArc> lastItem = turn.LastItem;
-            lastItem.GetPositionRec(-_stripeEndDistance, ref lastItem);
+            lastItem.GetPositionRec(-_stripeEndDistance, out lastItem);
 
             stripeDelegate(parameters, firstItem, lastItem);
         }
@@ -814,7 +814,7 @@ namespace Drasario.TrackNetwork
                     UnityEngine.Gizmos.DrawCube(position + (position - item.Position).normalized * 4f + UnityEngine.Vector3.up * 2f, new UnityEngine.Vector3(2f, 2f, 2f));
                     // Dividing by count - 1 spaces the cubes so the first sits at the first item
                     // and the last reaches the last item.
-                    item.GetPositionRec(distance / (count - 1), ref item);
+                    item.GetPositionRec(distance / (count - 1), out item);
                 }
             }
         }
@@ -865,7 +865,7 @@ namespace Drasario.TrackNetwork
                         UnityEngine.Gizmos.DrawWireSphere(right + up * 1f, 1.5f);
                 }
                 // Ten samples spread evenly from the first item to the last item of the turn.
-                item.GetPositionRec(distance / (count - 1), ref item);
+                item.GetPositionRec(distance / (count - 1), out item);
             }
         }
 

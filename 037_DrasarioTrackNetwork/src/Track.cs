@@ -34,14 +34,14 @@ namespace Drasario.TrackNetwork
         /// </summary>
         [DtdSerializeField] private uint _currentUniqueId = 0;
         [DtdSerializeField] private BlockFactory _blockFactory;
-        [DtdSerializeField] private Tools.MaterialPool _materialPool;
+        [DtdSerializeField] private Drasario.Common.Tools.MaterialPool _materialPool;
         [DtdSerializeField] private bool _overrideEnableInstancing;
         [DtdSerializeField] private bool _enableInstancing;
 
         private TrackProfile _profile;
 
         [HideInInspector]
-        public Tools.MaterialPool MaterialPool => _materialPool;
+        public Drasario.Common.Tools.MaterialPool MaterialPool => _materialPool;
 
         [ShowInDebug]
         public IEnumerable<UnityEngine.Object> AssetsOnLoad => ((DtdComponent)Component).DtdInstance.Objects;
@@ -174,7 +174,7 @@ namespace Drasario.TrackNetwork
 
             // The profile is set before the components are gathered and before base creation.
             UpdateProfile();
-            _materialPool = new Tools.MaterialPool();
+            _materialPool = new Drasario.Common.Tools.MaterialPool();
             
             _meshColliders = GetComponent<TrackMeshColliders>();
             _streaming = GetComponent<TrackStreaming>();

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Drasario.Serialization;
 using Drasario.Dtd;
-using Drasario.Archetypes;
 using Drasario.TrackCommon.Track;
 
 namespace Drasario.TrackNetwork

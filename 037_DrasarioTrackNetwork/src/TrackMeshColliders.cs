@@ -360,7 +360,7 @@ namespace Drasario.TrackNetwork
 
                         Guid physicsMaterialExtraInfosGuid = SingletonScriptableObject<PhysicsMaterialExtraInfosSingleton>.Instance.GetPhysicsMaterialExtraInfos(materialName, true).GUID;
                         PhysicsMaterialExtraInfosTemplate physicsMaterialExtraInfosTemplate = SingletonScriptableObject<PhysicsMaterialExtraInfosSingleton>.Instance.GetPhysicsMaterialExtraInfosTemplate(physicsMaterialExtraInfosGuid);
-                        SingletonScriptableObject<PhysicsMaterialExtraInfosSingleton>.Instance.TryGetPhysicsMaterialExtraInfosBlob(physicsMaterialExtraInfosTemplate.GUID, ref physicsMaterialExtraInfosBlob);
+                        SingletonScriptableObject<PhysicsMaterialExtraInfosSingleton>.Instance.TryGetPhysicsMaterialExtraInfosBlob(physicsMaterialExtraInfosTemplate.GUID, out physicsMaterialExtraInfosBlob);
 
                         EntityManager entityManager = CommonDOTSManager.Instance.GetMainWorld().EntityManager;
                         EntityArchetype entityArchetype = entityManager.CreateArchetype(
@@ -458,7 +458,7 @@ namespace Drasario.TrackNetwork
 
                 PhysicsMaterialExtraInfosBlob physicsMaterialExtraInfosBlob = default;
                 SingletonScriptableObject<PhysicsMaterialExtraInfosSingleton>.Instance.TryGetPhysicsMaterialExtraInfosBlob(physicsMaterialExtraInfosGuid,
-                    ref physicsMaterialExtraInfosBlob);
+                    out physicsMaterialExtraInfosBlob);
 
                 EntityManager entityManager = CommonDOTSManager.Instance.GetMainWorld().EntityManager;
                 EntityArchetype entityArchetype = entityManager.CreateArchetype(

@@ -1,9 +1,7 @@
 using Drasario.Common;
 using System.Collections.Generic;
 using Drasario.Serialization;
-using Drasario.Geometry;
 using Drasario.Dtd;
-using Drasario.Track;
 using Drasario.TrackCommon;
 using UnityEngine;
 
@@ -629,7 +627,7 @@ namespace Drasario.TrackNetwork
 
     public class VerticesDeformerCache
     {
-        public Geometry.VerticesDeformer Data;
-        public System.Threading.Tasks.Task<Geometry.VerticesDeformer> CreateVerticeDeformerDataTask;
+        public VerticesDeformer Data;
+        public System.Threading.Tasks.Task<VerticesDeformer> CreateVerticeDeformerDataTask;
     }
 }

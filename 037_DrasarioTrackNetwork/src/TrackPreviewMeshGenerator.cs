@@ -144,7 +144,7 @@ namespace Drasario.TrackNetwork
                     // the recorder visits are written back.
                     Utils.MemSet<int>(_indices, 0, _indices.Length, 4);
                     _indexArrayOffset = 0;
-                    _distanceRecorder.Start(_nearestLocation, StartingArcForcedDirection.NONE);
+                    _distanceRecorder.Start(_nearestLocation, StartingArcForcedDirection.None);
                     _distanceRecorder.Clear();
                     // Reassigned after the visits, since Unity copies the index array when
                     // triangles is set.

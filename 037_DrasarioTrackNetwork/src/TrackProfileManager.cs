@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Drasario.Atlasing;
 using Drasario.Common;
 using Drasario.RoadGraph;
 using Drasario.TrackCommon;

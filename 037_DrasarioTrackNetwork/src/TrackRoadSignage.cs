@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Drasario.Common;
 using Drasario.Serialization;
-using Drasario.Effects;
-using Drasario.Arch;
 using Unity.Mathematics;
 using Drasario.RoadGraph;
 

@@ -1,6 +1,5 @@
 using Drasario.Common;
 using Drasario.Dtd;
-using Drasario.Genes.Extensions;
 using Drasario.RoadGraph;
 using Drasario.Serialization;
 using System;

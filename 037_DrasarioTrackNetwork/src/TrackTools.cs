@@ -49,7 +49,7 @@ namespace Drasario.TrackNetwork
                 bounds.Encapsulate(matrix.MultiplyPoint(vertices[i]));
         }
 
-        public static GameObject GetCompiledObject(GameObject gameObject)
+        public static GameObject GetCompiledObject(this GameObject gameObject)
         {
             return TrackPlugin.Proxy.GetCompiledObject(gameObject);
         }

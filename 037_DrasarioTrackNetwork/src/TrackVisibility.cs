@@ -4,7 +4,6 @@ using UnityEngine;
 using Drasario.TrackCommon;
 using Drasario.Serialization;
 using Drasario.Common;
-using Drasario.Genes.Extensions;
 using Drasario.RoadGraph;
 
 namespace Drasario.TrackNetwork
