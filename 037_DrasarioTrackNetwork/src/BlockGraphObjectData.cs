@@ -180,7 +180,7 @@ namespace Drasario.TrackNetwork
                 }
 
                 var model = FrameObjectPool<BlockModel, Track>.New();
-                model.Create(block.Track, modelPrefab);
+                model.Create(block.Track, modelPrefab, null);
                 model.EditorNotMergeable = editorNotMergeable;
             
                 model.DeformPart = DeformPart.Road;
@@ -299,8 +299,8 @@ namespace Drasario.TrackNetwork
 
                 // Independent deformations run first, block by block. Joint ones need every
                 // block's jobs finished, hence the wait below.
-                yield return block.SubBlocks.Deform(block, context, track.Settings.FastMode);
-                yield return block.DynamicSubBlocks.Deform(block, context, track.Settings.FastMode);
+                yield return block.SubBlocks.Deform(block, context, track.Settings.FastMode, new TrackStreamingElapsedTime(0f, true));
+                yield return block.DynamicSubBlocks.Deform(block, context, track.Settings.FastMode, new TrackStreamingElapsedTime(0f, true));
             }
 
             // Perform joint deformations that need to access other blocks or roads 

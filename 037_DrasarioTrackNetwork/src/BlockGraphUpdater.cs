@@ -134,8 +134,8 @@ namespace Drasario.TrackNetwork
 						}
 					}
 				}
-				arc.SetTangentIn(matchSplineArc.TangentIn, surpressEvent: true);
-				arc.SetTangentOut(matchSplineArc.TangentOut, surpressEvent: true);
+				arc.SetTangentIn(matchSplineArc.TangentIn, update: false);
+				arc.SetTangentOut(matchSplineArc.TangentOut, update: false);
 				roadNode0.Position = matchSplineArc.SourceNode.Position;
 				roadNode1.Position = matchSplineArc.TargetNode.Position;
 
@@ -276,7 +276,7 @@ namespace Drasario.TrackNetwork
 							}
 							else
 							{
-								linkNode.Graph.Weld(linkNode, node, surpressEvent: true);
+								linkNode.Graph.Weld(linkNode, node, postWeld: false);
 							}
 						}
 					}
@@ -398,7 +398,7 @@ namespace Drasario.TrackNetwork
 				// all searches, so two searches reaching the same end share it.
 				nodes.Add(roadNode, node);
 				connections.Add(node);
-				node.SetPosition(roadNode.Position, surpressEvent: true);
+				node.SetPosition(roadNode.Position, update: false);
 			}
 
 			return node;
@@ -458,7 +458,7 @@ namespace Drasario.TrackNetwork
 										if (otherArc != null && otherArc.SourceNode == blockSplineNode)
 										{
 											float tangentMagnitude = otherArc.TangentIn.magnitude;
-											otherArc.SetTangentIn((-matchAITangentOut).normalized * tangentMagnitude, surpressEvent: true);
+											otherArc.SetTangentIn((-matchAITangentOut).normalized * tangentMagnitude, update: false);
 										}
 									}
 

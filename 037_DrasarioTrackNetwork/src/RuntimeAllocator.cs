@@ -135,7 +135,7 @@ namespace Drasario.TrackNetwork
             return gameObject;
         }
 
-        protected override Mesh CreateNewMesh()
+        protected internal override Mesh CreateNewMesh()
         {
             return _meshAllocator.New();
         }

@@ -58,7 +58,7 @@ namespace Drasario.TrackNetwork
             splineLocation.Initialized = true;
             splineLocation.ArcIndex    = arc.Index;
             splineLocation.BezierTime  = bezierTime;
-            splineLocation.BezierLength = bezier.ComputeTimeToLength(bezierTime);
+            splineLocation.BezierLength = bezier.ComputeTimeToLength(bezierTime, 10);
             splineLocation.Position     = bezier.GetPosition(bezierTime);
 
             return true;

@@ -250,7 +250,7 @@ namespace Drasario.TrackNetwork
         /// </summary>
         private bool GetTime(PathItem<RoadNode, RoadArc> item, out float time)
         {
-            var blockIndex = item.BlockIndex();
+            var blockIndex = item.GetBlockIndex();
             if (blockIndex < 0 || blockIndex >= _track.Blocks.Count)
             {
                 time = 0;

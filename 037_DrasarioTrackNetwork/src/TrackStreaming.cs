@@ -356,7 +356,7 @@ namespace Drasario.TrackNetwork
 			Track track = _track;
 			NodeLinkList<Block> allBlocks = new NodeLinkList<Block>();
 			TrackBlocksMerger blocksMerger = track.BlocksMerger;
-			NodeLinkList<Block>[] topologies = blocksMerger.Topologies;
+			List<NodeLinkList<Block>> topologies = blocksMerger.Topologies;
 			BlockMergeMeshesOperations mergeGroup = new StreamingBlockMergeMeshesOperations(_rendererPool, _meshAllocator);
 			mergeGroup.GenerateName = Debug.isDebugBuild || Application.isEditor;
 			mergeGroup.AutoClearMaterialsNames = false;
@@ -501,7 +501,7 @@ namespace Drasario.TrackNetwork
 			Track track = _track;
 			List<GameObject> rootBlockMeshes = new List<GameObject>(256);
 			TrackBlocksMerger blocksMerger = track.BlocksMerger;
-			NodeLinkList<Block>[] topologies = blocksMerger.Topologies;
+			List<NodeLinkList<Block>> topologies = blocksMerger.Topologies;
 			while (track != null && track.Component.enabled)
 			{
 				if (_blocksToUnload.Count == 0)
@@ -529,7 +529,7 @@ namespace Drasario.TrackNetwork
 					continue;
 				}
 				int rootBlockIndex = _blocksToUnload.Dequeue();
-				IList<Block> allBlocks = track.Blocks;
+				NodeLinkCollection<Block> allBlocks = track.Blocks;
 				GameObject rootBlockMesh = track.BlocksMerger.RootBlockMeshes.transform.GetChild(rootBlockIndex).gameObject;
 				// The root block mesh became visible again while queued, so its built data is
 				// kept.

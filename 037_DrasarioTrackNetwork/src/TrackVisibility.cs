@@ -80,7 +80,7 @@ namespace Drasario.TrackNetwork
 		protected virtual void UpdateCameraLocation(int cameraInstanceId, Vector3 position)
 		{
 			SplineLocation seed = _locationTracker.GetSeed(cameraInstanceId);
-			_cameraLocation = _track.RoadGraph.GetNearest(position, seed);
+			_cameraLocation = NearestSpline.GetNearest(_track.RoadGraph, position, seed);
 			_locationTracker.Store(cameraInstanceId, _cameraLocation);
 		}
 
