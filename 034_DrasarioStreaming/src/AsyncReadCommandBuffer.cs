@@ -214,6 +214,13 @@ namespace Drasario.Streaming {
 			return new CommandHandle { index = cmdBuffer.cmdCount++ };
 		}
 		public unsafe CommandHandle AddCommand(void* buffer, long fileOffset, long size) => AddCommand(ref this, buffer, fileOffset, size);
+		// Instance forms of the calls below, for callers holding the buffer itself; the file stays open.
+		public void Submit(AsyncFileHandle fileHandle) => Submit(ref this, ref fileHandle, false);
+		public void Clear() => Clear(ref this);
+		public unsafe bool IsValid() { fixed (AsyncReadCommandBuffer* ptr = &this) return IsValid(ptr); }
+		public unsafe bool IsComplete() { fixed (AsyncReadCommandBuffer* ptr = &this) return IsComplete(ptr); }
+		public unsafe void Cancel() { fixed (AsyncReadCommandBuffer* ptr = &this) Cancel(ptr); }
+		public unsafe void Dispose() { fixed (AsyncReadCommandBuffer* ptr = &this) Dispose(ptr); }
 		public static unsafe void Clear(ref AsyncReadCommandBuffer cmdBuffer) {
 			fixed (AsyncReadCommandBuffer* ptr = &cmdBuffer) {
 				Clear(ptr);

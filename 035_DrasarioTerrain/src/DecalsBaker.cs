@@ -243,7 +243,7 @@ namespace Drasario.Terrain
 
         public static class Keywords
         {
-            public static readonly GlobalKeyword DrasarioTerrainUseVertexColorKeyword = GlobalKeyword.Create("DRASARIO_TERRAIN_USE_VERTEX_COLOR");
+            public static GlobalKeyword DrasarioTerrainUseVertexColorKeyword = GlobalKeyword.Create("DRASARIO_TERRAIN_USE_VERTEX_COLOR");
         }
     }
 }

@@ -80,7 +80,7 @@ namespace Drasario.Terrain
             // The command buffer to record into comes from the first declared input, the
             // CommandBuffer slot added in GetInputTypesInternal.
             CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
-            CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
+            CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
             if(cmdBuffer == null)
             {
                 return false;

@@ -323,15 +323,15 @@ namespace Drasario.Terrain
 
         public static class Keywords
         {
-            public static readonly GlobalKeyword DrasarioTerrainEnabled = GlobalKeyword.Create("DRASARIO_TERRAIN_ENABLED");            // Enable/disable the terrain subsystem
+            public static GlobalKeyword DrasarioTerrainEnabled = GlobalKeyword.Create("DRASARIO_TERRAIN_ENABLED");            // Enable/disable the terrain subsystem
 
             public static readonly GlobalKeyword DrasarioTerrainDisplacementDisabledKeyword = GlobalKeyword.Create("DRASARIO_TERRAIN_DISPLACEMENT_DISABLED");        // Enable/disable world displacement
 
-            public static readonly GlobalKeyword DrasarioTerrainDisplacementEnabledKeyword = GlobalKeyword.Create("DRASARIO_TERRAIN_DISPLACEMENT_ENABLED");        // Enable/disable world displacement
+            public static GlobalKeyword DrasarioTerrainDisplacementEnabledKeyword = GlobalKeyword.Create("DRASARIO_TERRAIN_DISPLACEMENT_ENABLED");        // Enable/disable world displacement
 
-            public static readonly GlobalKeyword DrasarioTerrainForceUseFarBakingKeyword = GlobalKeyword.Create("DRASARIO_TERRAIN_FORCE_USE_FAR_BAKING");    // Force the use of far baking, allowing to see terrain further away
+            public static GlobalKeyword DrasarioTerrainForceUseFarBakingKeyword = GlobalKeyword.Create("DRASARIO_TERRAIN_FORCE_USE_FAR_BAKING");    // Force the use of far baking, allowing to see terrain further away
 
-            public static readonly GlobalKeyword DrasarioTerrainHextilingEnabledKeyword = GlobalKeyword.Create("DRASARIO_TERRAIN_HEXTILING_ENABLED");    // Enable use of hextiling for texture tiling
+            public static GlobalKeyword DrasarioTerrainHextilingEnabledKeyword = GlobalKeyword.Create("DRASARIO_TERRAIN_HEXTILING_ENABLED");    // Enable use of hextiling for texture tiling
         }
 
     }

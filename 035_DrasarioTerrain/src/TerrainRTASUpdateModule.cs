@@ -89,7 +89,7 @@ namespace Drasario.Terrain
 			}
 
 			CommandBufferData commandBufferData = IGraphicsModule.GetCommandBuffer(in moduleParams, in inputs[1]);
-			CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
+			CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
 
 						
 			if (cmdBuffer == null)

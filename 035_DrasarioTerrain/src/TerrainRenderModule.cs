@@ -142,7 +142,7 @@ namespace Drasario.Terrain
             //fetch the terrain to render from the scene
             //for now if null -> ciao bye bye
             CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
-            CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
+            CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
             
             // Returning false when no command buffer is available reports that nothing was
             // executed.

@@ -79,7 +79,7 @@ namespace Drasario.Terrain
             ref GraphicsData[] outputs)
         {
             CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
-            var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
+            var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
             // Returning false signals that no command buffer was available to record the update.
             if (cmdBuffer is null)
             {

@@ -81,7 +81,7 @@ namespace Drasario.Terrain
             ref GraphicsData[] outputs)
         {
             CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
-            var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
+            var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
             // Without a command buffer nothing can be recorded, so the step reports failure.
             if (cmdBuffer is null)
             {

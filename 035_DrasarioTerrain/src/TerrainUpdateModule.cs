@@ -150,7 +150,7 @@ namespace Drasario.Terrain
             TerrainQuality terrainQuality = TrueSingleton<TerrainGlobals>.Instance.TerrainQuality;
             if (terrainQuality == null)
             {
-                return ByPassInternal(ref context, ref commandBufferDataPool, ref moduleParams, inputs, ref outputs);
+                return ByPassInternal(ref context, in commandBufferDataPool, ref moduleParams, inputs, ref outputs);
             }
 
             RenderTextureData hizRenderTexture = RenderTextureData.Invalid;
