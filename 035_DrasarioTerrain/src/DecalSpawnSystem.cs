@@ -119,7 +119,7 @@ namespace Drasario.Terrain
                 asyncTextureInfo.description = textureBigFileData.description;
                 asyncTextureInfo.handle = TextureBigFile.GetFileHandle(ref terrainBigFile.DecalTextureBigFile, TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse, index, out asyncTextureInfo.fileOffset);
                 // The file is closed after each read only when Unity stream files are used.
-                asyncTextureInfo.closeFile = TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse == StreamingPreferencesSettings.BigFileType.UnityStream;
+                asyncTextureInfo.closeFile = TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse == StreamingPreferencesSettings.BigFileType.Shattered;
             }
 
             // Registers with the changed texture info, then records the handle so Unspawn can

@@ -124,7 +124,7 @@ namespace Drasario.Terrain
                     // info.
                     asyncInfo.fileHandle  = TextureCubeBigFile.GetFileHandle(ref terrainBigFile.ReflectionProbeTextureBigFile, StreamingPreferencesSettings.Instance.BigFileTypeToUse, index, out asyncInfo.fileOffset);
                     // The file is closed after loading only in asynchronous big-file mode.
-                    asyncInfo.closeFile   = StreamingPreferencesSettings.Instance.BigFileTypeToUse == StreamingPreferencesSettings.BigFileType.Asynchronous;
+                    asyncInfo.closeFile   = StreamingPreferencesSettings.Instance.BigFileTypeToUse == StreamingPreferencesSettings.BigFileType.Shattered;
 
                     reflectionProbeSeed.data.customTextureAsyncInfo = asyncInfo;
                 }

@@ -457,7 +457,7 @@ namespace Drasario.Terrain
             if (DeserializeTOC(rootDir, Toc))
             {
                 _nodesLinearDirectAccess = new TerrainBigFileQuadTreeNode[QuadTreeNodeCount];
-                ((TerrainBigFileRoot)Toc.Root).QuadTreeRoot.FillLinearDirectAccessArray(_lodCount - 1);
+                ((TerrainBigFileRoot)Toc.Root).QuadTreeRoot.FillLinearDirectAccessArray(_lodCount - 1, 0, 0);
 
                 TOC = Toc;
 
@@ -467,7 +467,7 @@ namespace Drasario.Terrain
             var cmd = new UnityEngine.Rendering.CommandBuffer();
             cmd.name = "Terrain Initialize";
 
-            TrueSingleton<TerrainGlobals>.Instance.BindToShaders(cmd, this);
+            TrueSingleton<TerrainGlobals>.Instance.BindToShaders(cmd, this, null);
 
             UnityEngine.Graphics.ExecuteCommandBuffer(cmd);
 

@@ -666,7 +666,7 @@ namespace Drasario.Terrain
                         // If some data loadings are still in progress we cancel it now up full recursive tree, 
                         // this will be taken into account at next IO Loading (cancel DataLoading async state directly)
                         if (_terrainBigFile != null)
-                            _terrainBigFile?.TOC?.Root?.QuadTreeRoot?.TriggerPendingLoadingCancellation(true);                        
+                            (_terrainBigFile?.TOC?.Root as TerrainBigFileRoot)?.QuadTreeRoot?.TriggerPendingLoadingCancellation(true);                        
                         
                         return false;
                     }
@@ -1519,7 +1519,7 @@ namespace Drasario.Terrain
             if (_frameAdditionalCmdBuffer != null) // Perf wise if we do that teach us that binding DATA is better to do per frame
             {
                 // Require here to use running globals datas to bind and execute it (GPU to CPU readback first and independant in its frame life cycle)
-                TrueSingleton<TerrainGlobals>.Instance.BindToShaders(_frameAdditionalCmdBuffer, _terrainBigFile);
+                TrueSingleton<TerrainGlobals>.Instance.BindToShaders(_frameAdditionalCmdBuffer, _terrainBigFile, null);
 
                 // The frame-end kernel is recorded only on a frame where the quadtree node update
                 // ran. That flag is reset at the end of this method, so it must be raised again on

@@ -587,7 +587,7 @@ namespace Drasario.Terrain
                 if (AsyncFileHandle.IsClosed(in handle.asyncHandle))
                 {
                     // Reopens the file lazily if its handle has been closed.
-                    handle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(handle.filePath, DrasarioAsyncReadManager.ThreadIndex.HighPrioColdStorage);
+                    handle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(handle.filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                 }
                 if (!AsyncFileHandle.HasFailed(in handle.asyncHandle))
                 {

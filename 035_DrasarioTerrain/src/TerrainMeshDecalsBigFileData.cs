@@ -97,7 +97,7 @@ namespace Drasario.Terrain
 				{
 					if (fileHandle.asyncHandle.IsClosed())
 					{
-						fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath, DrasarioAsyncReadManager.ThreadIndex.Any);
+						fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
 					}
 
 					if (!fileHandle.asyncHandle.HasFailed())
@@ -106,7 +106,7 @@ namespace Drasario.Terrain
 						// async reads have no cursor of their own, so every field's position
 						// depends on that running total.
 						long byteOffset = ((BigFileMonolithicAccess)_bigFileDataStorageAccess).OffsetInFile;
-						int dataSize = ((IBigFileDataStorageAccess)((BigFileMonolithicAccess)_bigFileDataStorageAccess)).GetDataSize();
+						int dataSize = (int)((IBigFileDataStorageAccess)((BigFileMonolithicAccess)_bigFileDataStorageAccess)).GetDataSize();
 
 						_readCmdBuffer = AsyncReadCommandBuffer.Create(ASYNC_READ_MANAGER_MAX_COMMAND_COUNT);
 						NativeArray<byte> nbVersion = new NativeArray<byte>(1, Allocator.Persistent);

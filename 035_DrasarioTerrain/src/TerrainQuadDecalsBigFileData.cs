@@ -259,7 +259,7 @@ namespace Drasario.Terrain
             {
                 if (fileHandle.asyncHandle.IsClosed())
                 {
-                    fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath, DrasarioAsyncReadManager.ThreadIndex.SECONDARY);
+                    fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                 }
 
                 if (!fileHandle.asyncHandle.HasFailed())
@@ -275,7 +275,7 @@ namespace Drasario.Terrain
 
                         NativeArray<int> nbQuadDecals = new NativeArray<int>(1, Allocator.Persistent);
                         dataOffset += sizeof(byte); // skip version
-                        _readCmdBuffer.AddCommand(NativeArrayUnsafeUtility.GetUnsafePtr(nbQuadDecals), dataOffset, (long)sizeof(int));
+                        unsafe { _readCmdBuffer.AddCommand(NativeArrayUnsafeUtility.GetUnsafePtr(nbQuadDecals), dataOffset, (long)sizeof(int)); }
                         dataOffset += sizeof(int);
 
                         _readCmdBuffer.Submit(fileHandle.asyncHandle);
@@ -302,7 +302,7 @@ namespace Drasario.Terrain
                         
                         for (int quadI = 0; quadI < nbQuadDecals[0]; ++quadI)
                         {
-                            _readCmdBuffer.AddCommand(NativeArrayUnsafeUtility.GetUnsafePtr(nativeCPUData), dataOffset, QuadDecalCPUData.QuadDecalData.Stride);
+                            unsafe { _readCmdBuffer.AddCommand(NativeArrayUnsafeUtility.GetUnsafePtr(nativeCPUData), dataOffset, QuadDecalCPUData.QuadDecalData.Stride); }
                             dataOffset += QuadDecalCPUData.QuadDecalData.Stride;
                             _readCmdBuffer.Submit(fileHandle.asyncHandle);
 

@@ -155,13 +155,13 @@ namespace Drasario.Terrain
                 if (fileHandle.asyncHandle.IsClosed())
                 {
                     fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath,
-                                                                              DrasarioAsyncReadManager.ThreadIndex.Terrain);
+                                                                              DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                 }
                 // We have to test again because if the file has already be opened we won't see it
                 if (!fileHandle.asyncHandle.HasFailed())
                 {
-                    long dataOffset = GetStorageAccess<BigFileMonolithicAccess>().OffsetInFile;
-                    long dataSize = GetStorageAccess<IBigFileDataStorageAccess>().GetDataSize();
+                    long dataOffset = ((BigFileMonolithicAccess)_bigFileDataStorageAccess).OffsetInFile;
+                    long dataSize = _bigFileDataStorageAccess.GetDataSize();
                     byte* p_RawDataDest = (byte*)rawData.GetUnsafePtr<byte>();
                     
                     // Space for two commands: the main data read, plus one a subclass may add in

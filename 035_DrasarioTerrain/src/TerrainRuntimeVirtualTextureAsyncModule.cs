@@ -61,7 +61,7 @@ namespace Drasario.Terrain
             {
                 // The texture is chosen per camera on every prepare, so execute uses the view
                 // prepared last.
-                _rvt = terrainLoader.GetViewRVT(camera.Camera);
+                _rvt = terrainLoader.GetViewRVT(camera.Camera, true);
             }
             else
             {

@@ -63,7 +63,7 @@ namespace Drasario.Terrain
             if (terrainLoader != null && terrainLoader.IsValid())
             {
                 // The texture is chosen per camera, so it is picked again on every prepare.
-                _rvt = terrainLoader.GetViewRVT(camera.Camera);
+                _rvt = terrainLoader.GetViewRVT(camera.Camera, true);
             }
             else
             {

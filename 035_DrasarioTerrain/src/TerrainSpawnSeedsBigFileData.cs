@@ -49,7 +49,7 @@ namespace Drasario.Terrain
             {
                 if (fileHandle.asyncHandle.IsClosed())
                 {
-                    fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath, DrasarioAsyncReadManager.ThreadIndex.SECONDARY);
+                    fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                 }
 
                 if (!fileHandle.asyncHandle.HasFailed())
@@ -63,7 +63,7 @@ namespace Drasario.Terrain
 
                     _readCmdBuffer = AsyncReadCommandBuffer.Create(NB_INPUT_DATA_LAYERS);
 
-                    _readCmdBuffer.AddCommand(NativeArrayUnsafeUtility.GetUnsafePtr(nativeArray), dataOffset, dataSize);
+                    unsafe { _readCmdBuffer.AddCommand(NativeArrayUnsafeUtility.GetUnsafePtr(nativeArray), dataOffset, dataSize); }
 
                     _readCmdBuffer.Submit(fileHandle.asyncHandle);
 

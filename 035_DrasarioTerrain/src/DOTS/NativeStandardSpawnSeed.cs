@@ -16,7 +16,7 @@ namespace Drasario.Terrain.DOTS
             Guid = guid;
             // The offset shifts the seed's stored position, for example (1,0,2) + (100,0,0) gives
             // (101,0,2).
-            Position = seed.TransformData.Pos + offset;
+            Position = (float3)seed.TransformData.Pos + offset;
             Rotation = seed.TransformData.Rot;
             // Only the x component of scale is kept, so non-uniform scale is reduced to uniform.
             Scale = seed.TransformData.Scale.x;
