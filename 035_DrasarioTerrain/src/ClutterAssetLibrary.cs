@@ -32,7 +32,7 @@ namespace Drasario.Terrain
         public int ChannelDensity => _channelDensity;
 
         [SerializeField]         
-        private ProceduralPlacementQuality.LayerQualityImportance _layerQualityImportance = ProceduralPlacementQuality.LayerQualityImportance.Mid;
+        private ProceduralPlacementQuality.LayerQualityImportance _layerQualityImportance = ProceduralPlacementQuality.LayerQualityImportance.Medium;
         public ProceduralPlacementQuality.LayerQualityImportance LayerQualityImportance => _layerQualityImportance;
 
         private List<ClutterAssetLibraryElement> _clutterAssetLibraryElements;

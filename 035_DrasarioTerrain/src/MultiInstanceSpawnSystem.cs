@@ -108,7 +108,7 @@ namespace Drasario.Terrain
             var instances = multiInstanceSeed.ToNativeArray();
             ClusterInstanceStreamerCPU.Feedback feedback = ClusterInstancing.AddNativeArrayInstanceBatch(in instances);
 
-            if(feedback.result == ClusterInstanceStreamerCPU.FeedbackResult.Succeeded)
+            if(feedback.result == ClusterInstanceStreamerCPU.FeedbackResult.Success)
             {
                 batchHandleIndex = (int)feedback.handle.index;
                 livingInstances.Add(seed, new WorldSpawner.LivingInstanceData(batchHandleIndex));

@@ -47,9 +47,7 @@ namespace Drasario.Terrain
 
 
         private TerrainDecalsRenderModule()
-            : base(
-                  version: 1,
-                  orderingIndex: 0)
+            : base(inputCount: 1, outputCount: 0)
         {
         }
 

@@ -22,9 +22,7 @@ namespace Drasario.Terrain
         /// from the module base type.
         /// </summary>
         private TerrainEditorRenderModule()
-            : base(
-                  version: 1,
-                  orderingIndex: 0)
+            : base(inputCount: 1, outputCount: 0)
         {
         }
 

@@ -34,7 +34,7 @@ public class TerrainNormalTextureBigFileData : TerrainTextureBigFileData
     }
 
     private static BCnCompresser _bcnCompresser = null;
-    private static GraphicsBuffer _bcnCompressedBufferNative = null;
+    private static GraphicsBuffer _bcnCompressedBufferNative = default;
     private static TextureDescription _bcnCompressedBufferNativeDesc = new TextureDescription();
     public async Task BuildNormalMapOnGpuAtRuntime(TerrainLoader terrainLoader, TerrainHeightTextureBigFileData heightData, CommandBuffer cmd, CancellationToken loadCancellationToken)
     {
@@ -77,7 +77,7 @@ public class TerrainNormalTextureBigFileData : TerrainTextureBigFileData
                         _bcnCompresser.InitGPUBuffers((normalMapWidth * normalMapHeight) / (16), 0);
                     }
 
-                    if (!GraphicsBuffer.IsValid(ref _bcnCompressedBufferNative))
+                    if (!GraphicsBuffer.IsValid(in _bcnCompressedBufferNative))
                     {
                         _bcnCompressedBufferNative = GraphicsBuffer.Create(_bcnCompresser.FinalOutputBuffer);
 

@@ -179,7 +179,7 @@ namespace Drasario.Terrain
 				// free the GPU memory
 				fixed (GraphicsIndexAllocator* freeList = &_vertexBufferFreeList)
 				{
-					GraphicsIndexAllocator.Free(freeList, ref tileData.VertexBufferAllocationHandle);
+					GraphicsIndexAllocator.Free(freeList, in tileData.VertexBufferAllocationHandle);
 				}
 				
 				// Unloading a child brings the parent back so the area stays covered.

@@ -165,7 +165,7 @@ namespace Drasario.Terrain
 			_rvtShiftVirtualPagesToRemove = new UnsafeHashSet<uint>((int)_rvtPhysicalPagesCount, Allocator.Persistent);
 			_rvtShiftVirtualPagesToAdd = new UnsafeHashMap<uint, VirtualPageInfo>((int)_rvtPhysicalPagesCount, Allocator.Persistent);
 
-			_splatMapBaker = new SplatMapBaker(terrainBigFile.BakeSplatMapRuntimeShader);
+			_splatMapBaker = new SplatMapBaker(terrainBigFile.BakeSplatMapRuntimeShader, false);
 			_decalsBaker = new DecalsBaker();
 
 			//RVT virtual texture size in meter
@@ -259,12 +259,12 @@ namespace Drasario.Terrain
 					}
 		
 					TextureDescription description = PhysicalTexture.GetDescription(_rvtPhysicalSideSizeInTexels, format);
-					_rvtPhysicalTextures[(int)type] = GraphicsUploadTexture.Create(&description);
+					_rvtPhysicalTextures[(int)type] = GraphicsUploadTexture.Create(&description, 0);
 				}
 				else
 				{
 					TextureDescription description = PhysicalTexture.GetDescription(_rvtPhysicalSideSizeInTexels, GraphicsFormat.R8G8B8A8_UNorm);
-					_rvtPhysicalTextures[(int)type] = GraphicsUploadTexture.Create(&description);
+					_rvtPhysicalTextures[(int)type] = GraphicsUploadTexture.Create(&description, 0);
 				}
 				GraphicsUploadTexture.GetUnityTexture(in _rvtPhysicalTextures[(int)type]).name = "rvtPhysical_" + type;
 			}

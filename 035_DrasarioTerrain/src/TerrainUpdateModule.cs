@@ -119,7 +119,7 @@ namespace Drasario.Terrain
         /// Must declare the same three inputs that GetInputTypesInternal lists; there are no
         /// outputs.
         /// </summary>
-        private TerrainUpdateModule() : base(numInputs: 3, numOutputs: 0)
+        private TerrainUpdateModule() : base(inputCount: 3, outputCount: 0)
         {
         }
 
@@ -156,7 +156,7 @@ namespace Drasario.Terrain
             RenderTextureData hizRenderTexture = RenderTextureData.Invalid;
             if (inputs[1].valid)
             {
-                hizRenderTexture = moduleParams.GetData<RenderTextureData>(inputs[1]);
+                hizRenderTexture = GetData<RenderTextureData>(in moduleParams, in inputs[1]);
             }
 
             Vector4 hizRenderTextureSize = Vector4.one;
@@ -167,7 +167,7 @@ namespace Drasario.Terrain
             {
                 if (inputs[2].valid)
                 {
-                    hizRenderTextureSize = moduleParams.GetData<Vector4>(inputs[2]);
+                    hizRenderTextureSize = GetData<Vector4>(in moduleParams, in inputs[2]);
                 }
                 else
                 {
@@ -179,8 +179,8 @@ namespace Drasario.Terrain
                 }
             }
 
-            var cmdBufferData = moduleParams.GetCommandBuffer(inputs[0]);
-            var cmdBuffer = commandBufferDataPool.GetCommandBuffer(ref cmdBufferData);
+            var cmdBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
+            var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in cmdBufferData);
             // With no command buffer nothing can be recorded, so the method reports failure.
             if (cmdBuffer == null)
                 return false;
@@ -596,7 +596,7 @@ namespace Drasario.Terrain
             _patchCullInitKernel.SetComputeBufferParam(
                 cmdBuffer,
                 Uniforms.IndirectDrawArgsFarAndNearProperty,
-                terrainLoader.IndirectDrawArgsFarAndNear.GetProducerBuffer());
+                AsyncIndirectBuffer.GetProducerBuffer(terrainLoader.IndirectDrawArgsFarAndNear));
 
             _patchCullInitKernel.SetComputeBufferParam(
                 cmdBuffer,
@@ -648,7 +648,7 @@ namespace Drasario.Terrain
             _patchCullKernel.SetComputeBufferParam(
                 cmdBuffer,
                 Uniforms.IndirectDrawArgsFarAndNearProperty,
-                terrainLoader.IndirectDrawArgsFarAndNear.GetProducerBuffer());
+                AsyncIndirectBuffer.GetProducerBuffer(terrainLoader.IndirectDrawArgsFarAndNear));
 
             _patchCullKernel.SetComputeBufferParam(
                 cmdBuffer,
@@ -873,7 +873,7 @@ namespace Drasario.Terrain
                 _stitchDisplacementSubPatchesRunKernel.SetComputeBufferParam(
                     cmdBuffer,
                     Uniforms.IndirectDrawArgsFarAndNearProperty,
-                    terrainLoader.IndirectDrawArgsFarAndNear.GetProducerBuffer());
+                    AsyncIndirectBuffer.GetProducerBuffer(terrainLoader.IndirectDrawArgsFarAndNear));
 
                 _stitchDisplacementSubPatchesRunKernel.SetComputeBufferParam(
                     cmdBuffer,
@@ -1057,9 +1057,9 @@ namespace Drasario.Terrain
         {
             // Inputs, in order: 0 the command buffer, 1 the HiZ texture, 2 its size vector.
             // ExecuteInternal reads them by these indexes, so this order must be kept.
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, optional: true);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, optional: true);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.Vector4, optional: true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, isOptional: true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, isOptional: true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.Vector4, isOptional: true);
         }
         
         protected override void GetOutputTypesInternal(ref NativeArray<GraphicsDataType> graphicsDataTypes, ref int count)

@@ -141,6 +141,7 @@ namespace Unity.Mathematics
         public static float3x3 EulerZXY(float3 xyz) { return new float3x3(quaternion.EulerZXY(xyz)); }
         public static float3x3 EulerZYX(float3 xyz) { return new float3x3(quaternion.EulerZYX(xyz)); }
         public static float3x3 Euler(float3 xyz, math.RotationOrder order = math.RotationOrder.Default) { return new float3x3(quaternion.Euler(xyz, order)); }
+        public static float3x3 Euler(float x, float y, float z, math.RotationOrder order = math.RotationOrder.Default) { return Euler(new float3(x, y, z), order); }
         public static float3x3 RotateX(float angle) { return new float3x3(quaternion.RotateX(angle)); }
         public static float3x3 RotateY(float angle) { return new float3x3(quaternion.RotateY(angle)); }
         public static float3x3 RotateZ(float angle) { return new float3x3(quaternion.RotateZ(angle)); }
