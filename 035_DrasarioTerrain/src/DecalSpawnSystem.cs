@@ -7,6 +7,7 @@ using Unity.Mathematics;
 using Drasario.Serialization;
 using System.Diagnostics;
 using Drasario.Graphics;
+using static Drasario.Graphics.DecalTextures;
 using Debug = UnityEngine.Debug;
 using UnityEngine.Rendering;
 using Drasario.Common;
@@ -111,7 +112,7 @@ namespace Drasario.Terrain
                     continue;
                 }
 
-                ref TextureBigFileData textureBigFileData = ref textureBigFileRoot.texturesData[(int)index];
+                ref Drasario.Graphics.TextureBigFileData textureBigFileData = ref textureBigFileRoot.texturesData[(int)index];
 
                 // The hash is replaced by the stored source hash, and the read handle and file
                 // offset are taken from the big file entry.

@@ -129,7 +129,7 @@ namespace Drasario.Terrain
 					{
 						// Only enabled nodes are added, so a parent and its four children are
 						// never both present.
-						int instanceID = rtas.AddInstance(ref nodeData.rtasGeometryConfig, nodeData.trsMatrix, id: (uint)item.Key);
+						int instanceID = rtas.AddInstance(in nodeData.rtasGeometryConfig, nodeData.trsMatrix, id: (uint)item.Key);
 						_lastUpdateInstanceID.Add(instanceID);
 					}
 				}
@@ -141,7 +141,7 @@ namespace Drasario.Terrain
 
 		protected override void GetInputTypesInternal(ref NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count)
 		{
-			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RayTracingAccelerationStructure, false);
+			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.AccelerationStructure, false);
 			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true);
 		}
 		 
