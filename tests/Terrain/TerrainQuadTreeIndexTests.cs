@@ -1,0 +1,26 @@
+using Drasario.Terrain;
+using Xunit;
+
+namespace Drasario.Tests.Terrain
+{
+    public class TerrainQuadTreeIndexTests
+    {
+        [Fact]
+        public void NodeIndexSkipsFinerLodsAndReadsBackToTileAndLod()
+        {
+            // Side 8: LOD 0 holds 64 nodes, so LOD 1 tile (1,2) is 64 + 1 + 2*4.
+            int index = TerrainHelpers.GetAbsoluteIndex(1, 2, 1, 8u);
+            Assert.Equal(73, index);
+
+            TerrainHelpers.GetTileXYAndLOD(index, 8u, out int x, out int y, out int lod);
+            Assert.Equal((1, 2, 1), (x, y, lod));
+        }
+
+        [Fact]
+        public void LodCountCoversTheLargerSide()
+        {
+            Assert.Equal(4, TerrainHelpers.GetTerrainLODCount(5, 3));
+            Assert.Equal(8, TerrainHelpers.GetEncompassingPowOf2SideSize(5, 3));
+        }
+    }
+}
