@@ -1,19 +1,16 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using Drasario.LevelEditor;
 using Drasario.Streaming;
 using Drasario.Streaming.BigFile;
 using Unity.Mathematics;
 using Drasario.Serialization;
 using System.Diagnostics;
 using Drasario.Graphics;
+using static Drasario.Graphics.DecalTextures;
 using Debug = UnityEngine.Debug;
-using Drasario.EditorUtility;
-using Drasario.Graphics.DecalTextures;
 using UnityEngine.Rendering;
 using Drasario.Common;
-using Drasario.Singleton;
 
 namespace Drasario.Terrain
 {
@@ -115,7 +112,7 @@ namespace Drasario.Terrain
                     continue;
                 }
 
-                ref TextureBigFileData textureBigFileData = ref textureBigFileRoot.texturesData[(int)index];
+                ref Drasario.Graphics.TextureBigFileData textureBigFileData = ref textureBigFileRoot.texturesData[(int)index];
 
                 // The hash is replaced by the stored source hash, and the read handle and file
                 // offset are taken from the big file entry.
@@ -123,12 +120,12 @@ namespace Drasario.Terrain
                 asyncTextureInfo.description = textureBigFileData.description;
                 asyncTextureInfo.handle = TextureBigFile.GetFileHandle(ref terrainBigFile.DecalTextureBigFile, TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse, index, out asyncTextureInfo.fileOffset);
                 // The file is closed after each read only when Unity stream files are used.
-                asyncTextureInfo.closeFile = TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse == StreamingPreferencesSettings.BigFileType.UnityStream;
+                asyncTextureInfo.closeFile = TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse == StreamingPreferencesSettings.BigFileType.Shattered;
             }
 
             // Registers with the changed texture info, then records the handle so Unspawn can
             // release it.
-            int manageItemInstanceHandle = GraphicsObjectManager<DecalManager, DecalData, DrasarioDecal>.Register(ref decalSeed.data);
+            int manageItemInstanceHandle = GraphicsObjectManager<DecalManager, DecalData, DrasarioDecal>.Register(in decalSeed.data);
 
             livingInstances.Add(seed, new WorldSpawner.LivingInstanceData(manageItemInstanceHandle));
         }

@@ -1,3 +1,4 @@
+using Drasario.Terrain.DOTS;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Unity.Collections;
@@ -117,7 +118,7 @@ namespace Drasario.Terrain
 
 		public bool IsCreated()
 		{
-			return ComputeKernel.IsValid(ref _buildTerrainTileKernel) &&
+			return ComputeKernel.IsValid(in _buildTerrainTileKernel) &&
 				_material != null &&
 				_loadedNodeDictonary != null &&
 				_tilesToRebuild != null &&
@@ -178,7 +179,7 @@ namespace Drasario.Terrain
 				// free the GPU memory
 				fixed (GraphicsIndexAllocator* freeList = &_vertexBufferFreeList)
 				{
-					GraphicsIndexAllocator.Free(freeList, ref tileData.VertexBufferAllocationHandle);
+					GraphicsIndexAllocator.Free(freeList, in tileData.VertexBufferAllocationHandle);
 				}
 				
 				// Unloading a child brings the parent back so the area stays covered.

@@ -155,13 +155,13 @@ namespace Drasario.Terrain
                 if (fileHandle.asyncHandle.IsClosed())
                 {
                     fileHandle.asyncHandle = AsyncFileHandle.ScheduleOpenFile(fileHandle.filePath,
-                                                                              DrasarioAsyncReadManager.ThreadIndex.Terrain);
+                                                                              DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                 }
                 // We have to test again because if the file has already be opened we won't see it
                 if (!fileHandle.asyncHandle.HasFailed())
                 {
-                    long dataOffset = GetStorageAccess<BigFileMonolithicAccess>().OffsetInFile;
-                    long dataSize = GetStorageAccess<IBigFileDataStorageAccess>().GetDataSize();
+                    long dataOffset = ((BigFileMonolithicAccess)_bigFileDataStorageAccess).OffsetInFile;
+                    long dataSize = _bigFileDataStorageAccess.GetDataSize();
                     byte* p_RawDataDest = (byte*)rawData.GetUnsafePtr<byte>();
                     
                     // Space for two commands: the main data read, plus one a subclass may add in
@@ -265,7 +265,7 @@ namespace Drasario.Terrain
             _freeList = new UnsafeList<int>(MAX_TEXTURES_IN_POOL, Unity.Collections.Allocator.Persistent);
             for (int i = 0; i < MAX_TEXTURES_IN_POOL; i++)
             {
-                _freeList.Add(ref i);
+                _freeList.Add(in i);
             }
         }
         public void Dispose()
@@ -336,7 +336,7 @@ namespace Drasario.Terrain
                 {
                     if (_entries[i].Texture.GetInstanceID() == entry.Texture.GetInstanceID())
                     {
-                        _freeList.Add(ref i);
+                        _freeList.Add(in i);
                         return;
                     }
                 }

@@ -61,7 +61,7 @@ namespace Drasario.Terrain
             {
                 // The texture is chosen per camera on every prepare, so execute uses the view
                 // prepared last.
-                _rvt = terrainLoader.GetViewRVT(camera.Camera);
+                _rvt = terrainLoader.GetViewRVT(camera.Camera, true);
             }
             else
             {
@@ -78,8 +78,8 @@ namespace Drasario.Terrain
             GraphicsData[] inputs,
             ref GraphicsData[] outputs)
         {
-            CommandBufferData commandBufferData = GetCommandBuffer(ref moduleParams, ref inputs[0]);
-            var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
+            CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
+            var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
             // Returning false signals that no command buffer was available to record the update.
             if (cmdBuffer is null)
             {

@@ -180,7 +180,7 @@ namespace Drasario.TrackNetwork
                 }
 
                 var model = FrameObjectPool<BlockModel, Track>.New();
-                model.Create(block.Track, modelPrefab);
+                model.Create(block.Track, modelPrefab, null);
                 model.EditorNotMergeable = editorNotMergeable;
             
                 model.DeformPart = DeformPart.Road;
@@ -299,8 +299,8 @@ namespace Drasario.TrackNetwork
 
                 // Independent deformations run first, block by block. Joint ones need every
                 // block's jobs finished, hence the wait below.
-                yield return block.SubBlocks.Deform(block, context, track.Settings.FastMode);
-                yield return block.DynamicSubBlocks.Deform(block, context, track.Settings.FastMode);
+                yield return block.SubBlocks.Deform(block, context, track.Settings.FastMode, new TrackStreamingElapsedTime(0f, true));
+                yield return block.DynamicSubBlocks.Deform(block, context, track.Settings.FastMode, new TrackStreamingElapsedTime(0f, true));
             }
 
             // Perform joint deformations that need to access other blocks or roads 
@@ -728,7 +728,7 @@ namespace Drasario.TrackNetwork
             TrackTools.Encapsulate(ref bounds, localToWorld, mesh);
 
             // Do first checks with unity bounds
-            if (Physics.CheckSphere(bounds.center, bounds.size.magnitude * 0.5f, ~(TrackMeshColliders.WaterLayerMask)))
+            if (UnityEngine.Physics.CheckSphere(bounds.center, bounds.size.magnitude * 0.5f, ~(TrackMeshColliders.WaterLayerMask)))
             {
                 // Exit when model has billboards
                 if (onlyBoundingSphere)
@@ -750,7 +750,7 @@ namespace Drasario.TrackNetwork
                         bounds.Encapsulate(localToWorld.MultiplyPoint(vertices[subMesh[i + 2]]));
 
                         // Just do a sphere test (more precise solution is too slow)
-                        if (Physics.CheckSphere(bounds.center, bounds.size.magnitude * 0.5f, ~(TrackMeshColliders.WaterLayerMask)))
+                        if (UnityEngine.Physics.CheckSphere(bounds.center, bounds.size.magnitude * 0.5f, ~(TrackMeshColliders.WaterLayerMask)))
                             return true;
                     }
                 }
