@@ -43,6 +43,22 @@ namespace Drasario.Graphics
             return asset;
         }
 
+        /// <summary>
+        /// Inverse of Create: 32 lower-case hex characters, low nibble of each byte first.
+        /// </summary>
+        public static unsafe string ToString(AssetGUID guid)
+        {
+            const string hexChars = "0123456789abcdef";
+            char* chars = stackalloc char[(int)GUIDStringCharSize];
+            for (uint byteIndex = 0; byteIndex < GUIDByteSize; ++byteIndex)
+            {
+                byte b = guid.value[byteIndex];
+                chars[byteIndex * CharCountForEachByte] = hexChars[(int)(b & BitMask)];
+                chars[byteIndex * CharCountForEachByte + 1] = hexChars[(int)((b >> (int)BitIncrement) & BitMask)];
+            }
+            return new string(chars, 0, (int)GUIDStringCharSize);
+        }
+
         static bool TryConvertHexCharToByte(char c, out byte b)
         {
             bool converted = false;

@@ -59,6 +59,44 @@ namespace Drasario.Graphics
         }
 
         /// <summary>
+        /// Sub-frustum between the fractions nearRatio and farRatio of each near-to-far corner edge
+        /// (0 = near face, 1 = far face), in the same corner order.
+        /// </summary>
+        public static unsafe Corners Split(ref Corners corners, float nearRatio, float farRatio)
+        {
+            Corners output = new Corners();
+            fixed (float* src = corners.points)
+            {
+                float3* i = (float3*)src;
+                float3* o = (float3*)output.points;
+                for (int c = 0; c < 4; ++c)
+                {
+                    o[c]     = math.lerp(i[c], i[c + 4], nearRatio);
+                    o[c + 4] = math.lerp(i[c], i[c + 4], farRatio);
+                }
+            }
+            return output;
+        }
+
+        /// <summary>
+        /// Sphere (xyz centre, w radius) around the eight corners: centred on their mean, reaching
+        /// the farthest one.
+        /// </summary>
+        public static unsafe float4 ComputeSphere(ref Corners corners)
+        {
+            fixed (float* src = corners.points)
+            {
+                float3* p = (float3*)src;
+                float3 center = 0;
+                for (int c = 0; c < CornerCount; ++c) center += p[c];
+                center /= CornerCount;
+                float radiusSq = 0;
+                for (int c = 0; c < CornerCount; ++c) radiusSq = math.max(radiusSq, math.distancesq(center, p[c]));
+                return new float4(center, math.sqrt(radiusSq));
+            }
+        }
+
+        /// <summary>
         /// Extracts planes from the rows of `matrix`. In Unity.Mathematics, matrix[c][r] is column
         /// c, row r, so matrix[0][3] is row 3, column 0. Each plane is row3 ± row k, normalised,
         /// giving dot(n, p) + w ≥ 0 for points inside. The output order follows Face. A zero-length

@@ -87,6 +87,11 @@ namespace Drasario.Core.Inputs
             remove { _selectableChangedEvent -= value; }
         }
 
+        private GameObject _pointedGameObject;
+
+        /// <summary>Raised with (last, new) when the object under the mouse pointer changes.</summary>
+        public event Action<GameObject, GameObject> PointedGameObjectChanged;
+
         public event Action<bool> MouseVisibilityChanged
         {
             // Same once-only subscription as SelectableChanged.
@@ -333,6 +338,14 @@ namespace Drasario.Core.Inputs
             // The custom navigation chain runs next, and the custom action chain runs only when no
             // navigation event was used, so one input triggers at most one chain.
             base.Process();
+
+            var pointedGameObject = GetMousePointerEventData(0).GetButtonState(PointerEventData.InputButton.Left).EventData.ButtonData.pointerCurrentRaycast.gameObject;
+            if (pointedGameObject != _pointedGameObject)
+            {
+                var lastGameObject = _pointedGameObject;
+                _pointedGameObject = pointedGameObject;
+                PointedGameObjectChanged?.Invoke(lastGameObject, pointedGameObject);
+            }
 
             if (base.eventSystem.sendNavigationEvents)
             {

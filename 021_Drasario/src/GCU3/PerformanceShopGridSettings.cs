@@ -2,6 +2,7 @@ using Drasario.Common;
 using Drasario.Core;
 using System.Collections.Generic;
 using UnityEngine;
+using Drasario.GCU3.Game.PerformanceShop;
 
 namespace Drasario.GCU3
 {

@@ -132,7 +132,7 @@ namespace Drasario.GCU3.Graphics.PostProcessing
                 !_quality.Enabled ||
                  !moduleParams.srpCamera.IsPostProcessingAllowed() ||
                 (moduleParams.xrPass.enabled && moduleParams.xrPass.singlePassEnabled) ||
-                !moduleParams.camera.IsCameraAlwaysRefreshEnabled() ||
+                !GraphicsHelper.IsCameraAlwaysRefreshEnabled(moduleParams.camera) ||
                 moduleParams.srpCamera.AccumulationEnabled)
             {
                 return ByPassInternal(ref context, in commandBufferDataPool, ref moduleParams, inputs, ref outputs);

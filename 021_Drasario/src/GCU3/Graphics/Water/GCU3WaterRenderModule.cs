@@ -51,9 +51,7 @@ namespace Drasario.GCU3.Graphics.Water
 
 		#region GraphicsModule interface
 
-		private GCU3WaterRenderModule() : base(
-			(uint) GraphicsViewFlag.PlanarReflection,
-			(uint) GraphicsPassFlag.AfterPrepass) { }
+		private GCU3WaterRenderModule() : base(5, 1) { }
 
 		public override bool IsCreated() {
 			if (_patchMesh == null || _material == null || _shader == null || _material == null || !DrasarioSRPProfileMarker.IsValid(_marker)) return false;
