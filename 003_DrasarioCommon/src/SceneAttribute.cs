@@ -7,9 +7,14 @@ namespace Drasario.Common
     {
         public bool DisplayLabel { get; }
 
-        public SceneAttribute(bool displayLabel = true)
+        public bool IsTopologyScene { get; }
+        public bool GetValueFromSceneManager { get; }
+
+        public SceneAttribute(bool displayLabel = true, bool isTopologyScene = false, bool getValueFromSceneManager = false)
         {
             this.DisplayLabel = displayLabel;
+            this.IsTopologyScene = isTopologyScene;
+            this.GetValueFromSceneManager = getValueFromSceneManager;
         }
     }
 }

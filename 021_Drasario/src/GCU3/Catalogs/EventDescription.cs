@@ -58,7 +58,7 @@ namespace Drasario.GCU3.Catalogs
 		/// </summary>
 		[DtdSerializeField]
 		[Tooltip("Lists of vehicles from the CharacterCatalog that will be competing in the event. If there isn't enough to complete the number of participants of a race, the rest will be taken from then random pool of the chapter.")]
-		[ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.Expand)]
+		[ListFoldoutModule(ListFoldoutModuleAttribute.FoldoutBehaviour.FoldoutOnList)]
 		List<CharacterWithVehicle>		 _racingVehicles = new List<CharacterWithVehicle>();
 
         //////////////////////////////
