@@ -32,7 +32,7 @@ namespace Drasario.Graphics
                 _ => (int)RenderTextureFormat.ARGBHalf,
             };
             
-            if (TextureHelper.GetValidatedTextureFormat((RenderTextureFormat)renderTextureFormat, hdr: true, out _, out GraphicsFormat textureFormat))
+            if (TextureHelper.GetValidatedTextureFormat((RenderTextureFormat)renderTextureFormat, requireReadWrite: true, out _, out GraphicsFormat textureFormat))
             {
                 return textureFormat;
             }
@@ -120,7 +120,7 @@ namespace Drasario.Graphics
             m_SlotResolution = quality.AtlasSlotResolution;
             _atlas = new GraphicsTextureAtlas("Reflection Probes Atlas", 
                 quality.AtlasResolution, quality.AtlasSplit, quality.AtlasDepth, 8, GetGraphicsFormat(quality.Format), FilterMode.Trilinear,
-                anisoBias: 1, useMipMaps: true);
+                anisoLevel: 1, useRenderTexture: true);
             
             // Globals are set right away so shaders sample the new atlas before the first Update
             // runs.

@@ -248,11 +248,11 @@ namespace Drasario.Graphics
             // Compression is read from the formats of the first two textures. Buffers never set
             // compression flags.
             compressionFlags |= (samplingProperties.type == SamplingType.Texture && samplingProperties.textures[0].format == TextureFormat.BC6H) ? IrradianceProbeEncoder.CompressionFlags.L0 : 0;
-            compressionFlags |= (samplingProperties.type == SamplingType.Texture && samplingProperties.textures[1].format == TextureFormat.BC7) ? IrradianceProbeEncoder.CompressionFlags.L1 : 0;
+            compressionFlags |= (samplingProperties.type == SamplingType.Texture && samplingProperties.textures[1].format == TextureFormat.BC7) ? IrradianceProbeEncoder.CompressionFlags.L1L2 : 0;
 
             var settings = new IrradianceProbeEncoder.Settings
             {
-                type = samplingProperties.isPacked ? (((remapData.dcScale).useHDRP > 0.5f) ? IrradianceProbeEncoder.EncodingType.PackedHDRP : IrradianceProbeEncoder.EncodingType.PackedURP) : IrradianceProbeEncoder.EncodingType.Raw,
+                type = samplingProperties.isPacked ? (((remapData.dcScale).useHDRP > 0.5f) ? IrradianceProbeEncoder.EncodingType.PackedHDRP : IrradianceProbeEncoder.EncodingType.PackedActivision2020) : IrradianceProbeEncoder.EncodingType.Raw,
                 useTexture = samplingProperties.type == SamplingType.Texture,
                 compressionFlags = compressionFlags,
                 useHalfForUncompressedHDRFormat = samplingProperties.useHalfFloat,
