@@ -72,12 +72,12 @@ namespace Drasario.Graphics
                         shStride = (uint)bigFileProbeRoot.irradianceHeader.shStride,
                         remapData = new IrradianceProbeRemap.SHRemapData()
                         {
-                            type = bigFileProbeRoot.irradianceHeader.useDCScale ? IrradianceProbeRemap.RemapType.SHL2_DC_SCALE : IrradianceProbeRemap.RemapType.Default,
+                            type = bigFileProbeRoot.irradianceHeader.useDCScale ? IrradianceProbeRemap.RemapType.DCScale : IrradianceProbeRemap.RemapType.None,
                             dcScale = bigFileProbeRoot.irradianceHeader.dcScale
                         },
                         compressionFlags = (bigFileProbeRoot.irradianceHeader.compressedL0 ? IrradianceProbeEncoder.CompressionFlags.L0 : 0) | (bigFileProbeRoot.irradianceHeader.compressedL1L2 ? IrradianceProbeEncoder.CompressionFlags.L1L2 : 0),
                         useHalf = bigFileProbeRoot.irradianceHeader.useHalfFormat,
-                        encodingType = bigFileProbeRoot.irradianceHeader.isPacked ? IrradianceProbeEncoder.EncodingType.Packed : IrradianceProbeEncoder.EncodingType.Simple,
+                        encodingType = bigFileProbeRoot.irradianceHeader.isPacked ? (bigFileProbeRoot.irradianceHeader.dcScale.useHDRP > 0.5f ? IrradianceProbeEncoder.EncodingType.PackedHDRP : IrradianceProbeEncoder.EncodingType.PackedActivision2020) : IrradianceProbeEncoder.EncodingType.Raw,
                         useTextures = bigFileProbeRoot.irradianceHeader.useTextures,
                     },
                     shadowDesc = new ShadowDescription()

@@ -269,7 +269,7 @@ namespace Drasario.Graphics
             }
 
             if (_supportsNVSER)
-                NVAPIPlugin.SetupNVAPI(_rayTracingShader);
+                NVAPIPlugin.SetupNVAPI(_rayTracingShader, 1u);
             _rayTracingShader.SetBool(Uniforms.UseNVSERProperty, _supportsNVSER);
 
             var dlssData = inputs[2].valid ? GetData<RenderTextureData>(moduleParams, inputs[2]) : new RenderTextureData();
