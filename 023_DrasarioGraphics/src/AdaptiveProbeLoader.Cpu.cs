@@ -150,7 +150,7 @@ namespace Drasario.Graphics
             {
                 if (_bigFile != null)
                 {
-                    var bigFileType = TrueSingleton<StreamingPreferencesSettings>.Instance != null ? TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse : StreamingPreferencesSettings.BigFileType.Main;
+                    var bigFileType = TrueSingleton<StreamingPreferencesSettings>.Instance != null ? TrueSingleton<StreamingPreferencesSettings>.Instance.BigFileTypeToUse : StreamingPreferencesSettings.BigFileType.Monolithic;
                     uint3 offset = default;
 
                     // Description and offset are only read when loading; a rebind reuses the
