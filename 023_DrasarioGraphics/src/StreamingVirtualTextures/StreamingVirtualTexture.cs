@@ -94,10 +94,10 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                                 // gives index 8 + 2*3 + 1 = 15.
                                 uint indirectionTextureIdx = stack.bufferDesc.firstTextureIndex + texIndex * stack.bufferDesc.textureCount + descIndex;
                                 ref var desc = ref system.indirection.textures[indirectionTextureIdx];
-                                if (desc.texture.IsValid())
+                                if (GraphicsBindlessTexture.IsValid(desc.texture))
                                 {
                                     TextureBigFile.GetFileHandle(ref bigFile, streamingMode, desc.handle.index, out int width, out int height, out int mipmapCount, out GraphicsFormat format, out long offsetInFile);
-                                    desc.texture.Unpack(out uint physicalTextureIdx, out uint stackIdx, out int slice);
+                                    GraphicsBindlessTexture.Unpack(desc.texture, out uint physicalTextureIdx, out uint stackIdx, out int slice);
                                     // The physical texture is looked up with the stack index of
                                     // this loop and the physical texture index unpacked from the
                                     // descriptor, so a source texture is compared against the
@@ -446,7 +446,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                 for (uint textureIndex = 0u; textureIndex < request.textureCount; ++textureIndex)
                 {
                     ref var texDesc = ref system.indirection.textures[request.firstTexture + textureIndex];
-                    if (texDesc.texture.IsValid())
+                    if (GraphicsBindlessTexture.IsValid(texDesc.texture))
                     {
                         var handle = TextureBigFile.GetFileHandle(ref bigFile, streamingMode, texDesc.handle.index, out int width, out int height, out int mipmapCount, out GraphicsFormat format, out long offsetInFile);
                         if (handle != null)
