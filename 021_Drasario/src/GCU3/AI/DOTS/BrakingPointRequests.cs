@@ -110,7 +110,7 @@ namespace Drasario.GCU3.Ai.DOTS
         /// after the given registration.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        internal static void FindClosestBrakingPoint(ref ClosestZoneData closestZoneData, in DynamicBuffer<PathDataPointData> pathDataPointData, in IndexedPathRegistrationData pathRegistrationData)
+        internal static void FindClosestBrakingPoint(ref Drasario.Ai.DOTS.ClosestZoneData closestZoneData, in DynamicBuffer<PathDataPointData> pathDataPointData, in IndexedPathRegistrationData pathRegistrationData)
         {
             bool hasfoundValidPathRegistration = false;
             bool hasFoundNextBrakingPoint = false;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Drasario.GCU3.UI;
 using Drasario.GCU3.Vehicle;
 
@@ -5,6 +6,17 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
 {
 	public sealed partial class FreeplayVehicleSelectionDataElement : VehicleSelectionDataElement, ICarouselUIDataProvider
 	{
+		public FreeplayVehicleSelectionDataElement(List<GCU3VehicleSaveData> vehicleSaveDataList, int? specificPlayerIndex)
+			: base(vehicleSaveDataList != null && vehicleSaveDataList.Count > 0 ? vehicleSaveDataList[0] : null, specificPlayerIndex: specificPlayerIndex)
+		{
+			_vehicleSaveDataList = vehicleSaveDataList;
+		}
+
+		private readonly List<GCU3VehicleSaveData> _vehicleSaveDataList;
+		private int _currentSaveDataIndex;
+		private bool _isLeftPressRequested;
+		private bool _isRightPressRequested;
+
 		public override GCU3VehicleSaveData VehicleSaveData => _vehicleSaveDataList[_currentSaveDataIndex];
 		public bool ShowCarouselIcons => _vehicleSaveDataList.Count > 1;
 		public bool IsLeftPressRequested { get => _isLeftPressRequested; set => _isLeftPressRequested = value; }
