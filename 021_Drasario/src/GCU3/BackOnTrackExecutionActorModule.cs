@@ -196,9 +196,9 @@ namespace Drasario.GCU3
                 return false;
             }
 
-            // Ghosting lasts while the back-on-track context is restarting or pending.
-            return backOnTrackExportInfos.ContextState == ContextState.Restart ||
-                   backOnTrackExportInfos.ContextState == ContextState.Pending;
+            // Ghosting lasts while the back-on-track context is activated (placing) or in activation (pending).
+            return backOnTrackExportInfos.ContextState == ContextState.Activated ||
+                   backOnTrackExportInfos.ContextState == ContextState.Activation;
         }
 
         /// <summary>

@@ -12,6 +12,7 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Physics;
 using UnityEngine;
+using DynamicsData = Drasario.Physics.Dynamics.DynamicsData;
 
 namespace Drasario.GCU3.Catalogs
 {

@@ -94,7 +94,7 @@ namespace Drasario.GCU3.GameModes.Common
 			{
 				// A restart returns wheels to the same ForceFeedback strategy they are given when
 				// first created, undoing the Torque switch made at race start.
-				racingWheelVehicleControllerModule.RacingWheelSteeringControlHandler.SteeringResetStrategy = SteeringResetStrategy.ForceFeedback;
+				racingWheelVehicleControllerModule.RacingWheelSteeringControlHandler.SteeringResetStrategy = SteeringResetStrategy.On;
 			}
 		}
 
@@ -103,7 +103,7 @@ namespace Drasario.GCU3.GameModes.Common
 			foreach (IRacingWheelVehicleControllerModule racingWheelVehicleControllerModule in _racingWheelVehicleControllerModules)
 			{
 				// Once racing, the steering reset uses Torque instead of ForceFeedback.
-				racingWheelVehicleControllerModule.RacingWheelSteeringControlHandler.SteeringResetStrategy = SteeringResetStrategy.Torque;
+				racingWheelVehicleControllerModule.RacingWheelSteeringControlHandler.SteeringResetStrategy = SteeringResetStrategy.Off;
 			}
 		}
 
@@ -122,7 +122,7 @@ namespace Drasario.GCU3.GameModes.Common
 				if (controllerModule is IRacingWheelVehicleControllerModule wheelVehicleControllerModule
 				    && wheelVehicleControllerModule.RacingWheelSteeringControlHandler != null)
 				{
-					wheelVehicleControllerModule.RacingWheelSteeringControlHandler.SteeringResetStrategy = SteeringResetStrategy.ForceFeedback;
+					wheelVehicleControllerModule.RacingWheelSteeringControlHandler.SteeringResetStrategy = SteeringResetStrategy.On;
 					// No duplicate check: a racer generated twice would add its module twice,
 					// which only repeats an idempotent assignment.
 					_racingWheelVehicleControllerModules.Add(wheelVehicleControllerModule);

@@ -15,7 +15,7 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
     /// </summary>
     public class PartOpenerCommand : IDeletable
     {
-        private const EasingType PART_MOVEMENT_EASE = EasingType.EaseInOutCubic;
+        private const EasingType PART_MOVEMENT_EASE = EasingType.Cubic;
 
         private Vector3 _rotationAxis = Vector3.zero;
         private float _ratio = 0.0f;
