@@ -12,7 +12,8 @@ namespace Drasario.Physics.Dynamics
     {
         Input,
         Record,
-        Network
+        Network,
+        FromLocalTransform
     }
 
     /// <summary>

@@ -127,15 +127,15 @@ namespace Drasario.GCU3.Catalogs
         {
             // TryAdd leaves registration of the other blob type going even if one is already
             // present.
-            this.TryAdd<DynamicsDataBlob>(blobAssetDatabase);
-            this.TryAdd<TrafficDynamicsDataBlob>(blobAssetDatabase);
+            BlobifiableHelpers.TryAdd<DynamicsDataBlob>(this, blobAssetDatabase);
+            BlobifiableHelpers.TryAdd<TrafficDynamicsDataBlob>(this, blobAssetDatabase);
         }
 
         public void UnregisterFromDatabase(IBlobAssetDatabaseRegistrar registrar, BlobAssetDatabase blobAssetDatabase)
         {
             // Removal runs in reverse of registration order.
-            this.TryRemove<TrafficDynamicsDataBlob>(blobAssetDatabase);
-            this.TryRemove<DynamicsDataBlob>(blobAssetDatabase);
+            BlobifiableHelpers.TryRemove<TrafficDynamicsDataBlob>(this, blobAssetDatabase);
+            BlobifiableHelpers.TryRemove<DynamicsDataBlob>(this, blobAssetDatabase);
         }
         //--------------------------------------------------------------------------------------------------------------
 #endregion

@@ -193,7 +193,7 @@ namespace Drasario.GCU3.Dynamics.System
                 correctionAngularVelocity.y = nativeDynamics.GetLocalAngularVelocity().y;
 
                 // Set Angular Velocity (as to get to a specific local angular velocity)
-                nativeDynamics.ForceAngularImpulseFromLocalAngularVelocity(ref dynamicsDataBlobReference,
+                nativeDynamics.ForceAngularImpulseFromLocalAngularVelocity(in dynamicsDataBlobReference,
                     correctionAngularVelocity);
             }
 
@@ -220,15 +220,11 @@ namespace Drasario.GCU3.Dynamics.System
             // update.
             DynamicBuffer<RacingLineOverlappingRegistration> racingLineOverlappingRegistrations = default;
 
-            ref RacingLine racingLine = ref racingLineContainer.racingLine;
-            ref RacingLineRegistrationData racingLineRegistrationData = ref racingLineRegistration.value;
-            RacingLineRegistrationDataResult racingLineRegistrationDataResult = new RacingLineRegistrationDataResult();
-
             if (!RacingLineRegistrationRequests.TryUpdateRacingLineRegistration(
-                    ref dynamicsNextPosition, ref racingLine, ref racingLineRegistrationData,
-                    ref registrationParameters.blobReference.Value,
-                    ref racingLinePreferredRouteArray, ref racingLineOverlappingRegistrations,
-                    ref racingLineRegistrationDataResult))
+                    in dynamicsNextPosition, in racingLineContainer.racingLine, in racingLineRegistration.value,
+                    in registrationParameters.blobReference.Value,
+                    in racingLinePreferredRouteArray, ref racingLineOverlappingRegistrations,
+                    out RacingLineRegistrationDataResult racingLineRegistrationDataResult))
             {
                 return false;
             }

@@ -155,8 +155,8 @@ namespace Drasario.GCU3.Dynamics.System
                 // Impulses are applied before the speed limits so that the limits cap the velocity
                 // that includes this step's impulses, and the ground prediction below then works
                 // from that capped motion.
-                dynamicsComponentData.NativeDynamics.ApplyImpulse(ref dynamicsDataBlobContainer.BlobReference);
-                dynamicsComponentData.NativeDynamics.ApplyAngularImpulse(ref dynamicsDataBlobContainer.BlobReference);
+                dynamicsComponentData.NativeDynamics.ApplyImpulse(in dynamicsDataBlobContainer.BlobReference);
+                dynamicsComponentData.NativeDynamics.ApplyAngularImpulse(in dynamicsDataBlobContainer.BlobReference);
 
                 if (dynamicsComponentData.NativeDynamics.HasMaxVelocity)
                 {
