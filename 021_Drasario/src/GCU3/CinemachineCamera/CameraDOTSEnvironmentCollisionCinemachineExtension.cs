@@ -45,7 +45,7 @@ namespace Drasario.GCU3.CinemachineCamera
 
             public void Execute()
             {
-                bool hasHit = PhysicsWorldRO.CastRay(RaycastInputRO, out RaycastHit raycastHit);
+                bool hasHit = PhysicsWorldRO.CastRay(RaycastInputRO, out Unity.Physics.RaycastHit raycastHit);
                 RaycastOutput[0] = new CameraCollisionData(hasHit, raycastHit.Position, raycastHit.SurfaceNormal);
             }
         }

@@ -143,7 +143,7 @@ namespace Drasario.GCU3.Dynamics
 			entityManager.AddComponentData(entity, transformRefComponentData);
 
 			var trafficDynamicsComponentData = new TrafficDynamicsComponentData();
-			trafficDynamicsComponentData.Init(ref dynamicsDataComponentData.NativeDynamics, trafficDynamicsDescription.TrafficDynamicsData,
+			trafficDynamicsComponentData.Init(ref dynamicsDataComponentData, trafficDynamicsDescription.TrafficDynamicsData,
 				targetLongitudinalVelocityInKmph, initialLongitudinalVelocityInKmph);
 
 			// Added only after TrafficDynamicsComponentData.Init has used NativeDynamics, so the
