@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Drasario.Common;
-using Drasario.IO;
 using UnityEngine;
 using System.Collections.Generic;
 using Drasario.Graphics;
@@ -125,7 +124,7 @@ namespace Drasario.Terrain
                     // info.
                     asyncInfo.fileHandle  = TextureCubeBigFile.GetFileHandle(ref terrainBigFile.ReflectionProbeTextureBigFile, StreamingPreferencesSettings.Instance.BigFileTypeToUse, index, out asyncInfo.fileOffset);
                     // The file is closed after loading only in asynchronous big-file mode.
-                    asyncInfo.closeFile   = StreamingPreferencesSettings.Instance.BigFileTypeToUse == StreamingPreferencesSettings.BigFileType.Asynchronous;
+                    asyncInfo.closeFile   = StreamingPreferencesSettings.Instance.BigFileTypeToUse == StreamingPreferencesSettings.BigFileType.Shattered;
 
                     reflectionProbeSeed.data.customTextureAsyncInfo = asyncInfo;
                 }
@@ -133,7 +132,7 @@ namespace Drasario.Terrain
 
             // Registers the seed's data by ref, so the async info set above is included. The
             // returned handle is what Unspawn unregisters.
-            int instanceHandle = GraphicsObjectManager<ReflectionProbesManager, ReflectionProbeData, DrasarioReflectionProbe>.Register(ref reflectionProbeSeed.data);
+            int instanceHandle = GraphicsObjectManager<ReflectionProbesManager, ReflectionProbeData, DrasarioReflectionProbe>.Register(in reflectionProbeSeed.data);
             livingInstances.Add(seed, new WorldSpawner.LivingInstanceData(instanceHandle));
         }
 

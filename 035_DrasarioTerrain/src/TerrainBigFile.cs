@@ -1,12 +1,10 @@
 using UnityEngine;
 using Drasario.Streaming.BigFile;
 using Drasario.Streaming;
-using Drasario.Math;
 using Unity.Mathematics;
 using Unity.Collections;
 #if UNITY_EDITOR
 #endif
-using Drasario.Streaming.Scene;
 using System.Runtime.InteropServices;
 using Drasario.Physics.DOTS;
 using Drasario.Graphics;
@@ -459,7 +457,7 @@ namespace Drasario.Terrain
             if (DeserializeTOC(rootDir, Toc))
             {
                 _nodesLinearDirectAccess = new TerrainBigFileQuadTreeNode[QuadTreeNodeCount];
-                ((TerrainBigFileRoot)Toc.Root).QuadTreeRoot.FillLinearDirectAccessArray(_lodCount - 1);
+                ((TerrainBigFileRoot)Toc.Root).QuadTreeRoot.FillLinearDirectAccessArray(_lodCount - 1, 0, 0);
 
                 TOC = Toc;
 
@@ -469,7 +467,7 @@ namespace Drasario.Terrain
             var cmd = new UnityEngine.Rendering.CommandBuffer();
             cmd.name = "Terrain Initialize";
 
-            TrueSingleton<TerrainGlobals>.Instance.BindToShaders(cmd, this);
+            TrueSingleton<TerrainGlobals>.Instance.BindToShaders(cmd, this, null);
 
             UnityEngine.Graphics.ExecuteCommandBuffer(cmd);
 

@@ -47,9 +47,7 @@ namespace Drasario.Terrain
 
 
         private TerrainDecalsRenderModule()
-            : base(
-                  version: 1,
-                  orderingIndex: 0)
+            : base(inputCount: 1, outputCount: 0)
         {
         }
 
@@ -79,8 +77,8 @@ namespace Drasario.Terrain
         {
             // The command buffer to record into comes from the first declared input, the
             // CommandBuffer slot added in GetInputTypesInternal.
-            CommandBufferData commandBufferData = GetCommandBuffer(ref moduleParams, ref inputs[0]);
-            CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
+            CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
+            CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
             if(cmdBuffer == null)
             {
                 return false;

@@ -1,3 +1,4 @@
+using Drasario.Terrain.DOTS;
 using Drasario.Graphics;
 using Drasario.Graphics.Quality;
 using System.Collections.Generic;
@@ -87,8 +88,8 @@ namespace Drasario.Terrain
 				return true;
 			}
 
-			CommandBufferData commandBufferData = IGraphicsModule.GetCommandBuffer(ref moduleParams, ref inputs[1]);
-			CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
+			CommandBufferData commandBufferData = IGraphicsModule.GetCommandBuffer(in moduleParams, in inputs[1]);
+			CommandBuffer cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
 
 						
 			if (cmdBuffer == null)
@@ -99,7 +100,7 @@ namespace Drasario.Terrain
 		
 
 			// RTAS update
-			RayTracingAccelerationStructure rtas = inputs[0].valid ? IGraphicsModule.GetManagedData<RayTracingAccelerationStructure>(ref moduleParams, ref inputs[0]) : null;
+			RayTracingAccelerationStructure rtas = inputs[0].valid ? IGraphicsModule.GetManagedData<RayTracingAccelerationStructure>(in moduleParams, in inputs[0]) : null;
 			if (rtas == null)
 			{
 				IDrasarioLogger.LogError<GraphicsLogTag>(GetType().Name, "Ray Tracing Acceleration Structure is null!");
@@ -128,7 +129,7 @@ namespace Drasario.Terrain
 					{
 						// Only enabled nodes are added, so a parent and its four children are
 						// never both present.
-						int instanceID = rtas.AddInstance(ref nodeData.rtasGeometryConfig, nodeData.trsMatrix, id: (uint)item.Key);
+						int instanceID = rtas.AddInstance(in nodeData.rtasGeometryConfig, nodeData.trsMatrix, id: (uint)item.Key);
 						_lastUpdateInstanceID.Add(instanceID);
 					}
 				}
@@ -140,7 +141,7 @@ namespace Drasario.Terrain
 
 		protected override void GetInputTypesInternal(ref NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count)
 		{
-			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RayTracingAccelerationStructure, false);
+			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.AccelerationStructure, false);
 			graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true);
 		}
 		 

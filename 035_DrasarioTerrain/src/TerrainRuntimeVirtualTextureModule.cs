@@ -63,7 +63,7 @@ namespace Drasario.Terrain
             if (terrainLoader != null && terrainLoader.IsValid())
             {
                 // The texture is chosen per camera, so it is picked again on every prepare.
-                _rvt = terrainLoader.GetViewRVT(camera.Camera);
+                _rvt = terrainLoader.GetViewRVT(camera.Camera, true);
             }
             else
             {
@@ -80,8 +80,8 @@ namespace Drasario.Terrain
             GraphicsData[] inputs,
             ref GraphicsData[] outputs)
         {
-            CommandBufferData commandBufferData = GetCommandBuffer(ref moduleParams, ref inputs[0]);
-            var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(ref commandBufferDataPool, ref commandBufferData);
+            CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
+            var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
             // Without a command buffer nothing can be recorded, so the step reports failure.
             if (cmdBuffer is null)
             {

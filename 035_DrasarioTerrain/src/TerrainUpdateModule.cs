@@ -119,7 +119,7 @@ namespace Drasario.Terrain
         /// Must declare the same three inputs that GetInputTypesInternal lists; there are no
         /// outputs.
         /// </summary>
-        private TerrainUpdateModule() : base(numInputs: 3, numOutputs: 0)
+        private TerrainUpdateModule() : base(inputCount: 3, outputCount: 0)
         {
         }
 
@@ -150,13 +150,13 @@ namespace Drasario.Terrain
             TerrainQuality terrainQuality = TrueSingleton<TerrainGlobals>.Instance.TerrainQuality;
             if (terrainQuality == null)
             {
-                return ByPassInternal(ref context, ref commandBufferDataPool, ref moduleParams, inputs, ref outputs);
+                return ByPassInternal(ref context, in commandBufferDataPool, ref moduleParams, inputs, ref outputs);
             }
 
             RenderTextureData hizRenderTexture = RenderTextureData.Invalid;
             if (inputs[1].valid)
             {
-                hizRenderTexture = moduleParams.GetData<RenderTextureData>(inputs[1]);
+                hizRenderTexture = GetData<RenderTextureData>(in moduleParams, in inputs[1]);
             }
 
             Vector4 hizRenderTextureSize = Vector4.one;
@@ -167,7 +167,7 @@ namespace Drasario.Terrain
             {
                 if (inputs[2].valid)
                 {
-                    hizRenderTextureSize = moduleParams.GetData<Vector4>(inputs[2]);
+                    hizRenderTextureSize = GetData<Vector4>(in moduleParams, in inputs[2]);
                 }
                 else
                 {
@@ -179,8 +179,8 @@ namespace Drasario.Terrain
                 }
             }
 
-            var cmdBufferData = moduleParams.GetCommandBuffer(inputs[0]);
-            var cmdBuffer = commandBufferDataPool.GetCommandBuffer(ref cmdBufferData);
+            var cmdBufferData = GetCommandBuffer(in moduleParams, in inputs[0]);
+            var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in cmdBufferData);
             // With no command buffer nothing can be recorded, so the method reports failure.
             if (cmdBuffer == null)
                 return false;
@@ -596,7 +596,7 @@ namespace Drasario.Terrain
             _patchCullInitKernel.SetComputeBufferParam(
                 cmdBuffer,
                 Uniforms.IndirectDrawArgsFarAndNearProperty,
-                terrainLoader.IndirectDrawArgsFarAndNear.GetProducerBuffer());
+                AsyncIndirectBuffer.GetProducerBuffer(terrainLoader.IndirectDrawArgsFarAndNear));
 
             _patchCullInitKernel.SetComputeBufferParam(
                 cmdBuffer,
@@ -648,7 +648,7 @@ namespace Drasario.Terrain
             _patchCullKernel.SetComputeBufferParam(
                 cmdBuffer,
                 Uniforms.IndirectDrawArgsFarAndNearProperty,
-                terrainLoader.IndirectDrawArgsFarAndNear.GetProducerBuffer());
+                AsyncIndirectBuffer.GetProducerBuffer(terrainLoader.IndirectDrawArgsFarAndNear));
 
             _patchCullKernel.SetComputeBufferParam(
                 cmdBuffer,
@@ -873,7 +873,7 @@ namespace Drasario.Terrain
                 _stitchDisplacementSubPatchesRunKernel.SetComputeBufferParam(
                     cmdBuffer,
                     Uniforms.IndirectDrawArgsFarAndNearProperty,
-                    terrainLoader.IndirectDrawArgsFarAndNear.GetProducerBuffer());
+                    AsyncIndirectBuffer.GetProducerBuffer(terrainLoader.IndirectDrawArgsFarAndNear));
 
                 _stitchDisplacementSubPatchesRunKernel.SetComputeBufferParam(
                     cmdBuffer,
@@ -954,70 +954,70 @@ namespace Drasario.Terrain
         /// </summary>
         private void UpdateInternals()
         {
-            if (!ComputeKernel.IsValid(ref _buildLODMapInitKernel))
+            if (!ComputeKernel.IsValid(in _buildLODMapInitKernel))
             {
                 _buildLODMapInitKernel = ComputeKernel.TryCreate(_buildLODMapShader, "BuildLODMapInit");
             }
 
-            if (!ComputeKernel.IsValid(ref _buildLODMapKernel))
+            if (!ComputeKernel.IsValid(in _buildLODMapKernel))
             {
                 _buildLODMapKernel = ComputeKernel.TryCreate(_buildLODMapShader, "BuildLODMap");
             }
             
-            if (!ComputeKernel.IsValid(ref _buildNodeListInitKernel))
+            if (!ComputeKernel.IsValid(in _buildNodeListInitKernel))
             {
                 _buildNodeListInitKernel = ComputeKernel.TryCreate(_buildNodeListShader, "BuildNodeListInit");
             }
 
-            if (!ComputeKernel.IsValid(ref _buildNodeListPropagateInitKernel))
+            if (!ComputeKernel.IsValid(in _buildNodeListPropagateInitKernel))
             {
                 _buildNodeListPropagateInitKernel = ComputeKernel.TryCreate(_buildNodeListShader, "BuildNodeListPropagateInit");
             }
 
-            if (!ComputeKernel.IsValid(ref _buildNodeListPropagateKernel))
+            if (!ComputeKernel.IsValid(in _buildNodeListPropagateKernel))
             {
                 _buildNodeListPropagateKernel = ComputeKernel.TryCreate(_buildNodeListShader, "BuildNodeListPropagate");
             }
 
-            if (!ComputeKernel.IsValid(ref _tileCullInitKernel))
+            if (!ComputeKernel.IsValid(in _tileCullInitKernel))
             {
                 _tileCullInitKernel = ComputeKernel.TryCreate(_cullShader, "TileCullingInit");
             }
 
-            if (!ComputeKernel.IsValid(ref _tileCullKernel))
+            if (!ComputeKernel.IsValid(in _tileCullKernel))
             {
                 _tileCullKernel = ComputeKernel.TryCreate(_cullShader, "TileCulling");
             }
 
-            if (!ComputeKernel.IsValid(ref _patchCullInitKernel))
+            if (!ComputeKernel.IsValid(in _patchCullInitKernel))
             {
                 _patchCullInitKernel = ComputeKernel.TryCreate(_cullShader, "PatchCullingInit");
             }
 
-            if (!ComputeKernel.IsValid(ref _patchCullKernel))
+            if (!ComputeKernel.IsValid(in _patchCullKernel))
             {
                 _patchCullKernel = ComputeKernel.TryCreate(_cullShader, "PatchCulling");
             }
             
-            if (!ComputeKernel.IsValid(ref _buildDisplacementSubPatchesInitKernel))
+            if (!ComputeKernel.IsValid(in _buildDisplacementSubPatchesInitKernel))
             {
                 _buildDisplacementSubPatchesInitKernel = ComputeKernel.TryCreate(_displacementShader, "BuildDisplacementSubPatchesInit");
             }
 
-            if (!ComputeKernel.IsValid(ref _buildDisplacementSubPatchesPropagateInitKernel))
+            if (!ComputeKernel.IsValid(in _buildDisplacementSubPatchesPropagateInitKernel))
             {
                 _buildDisplacementSubPatchesPropagateInitKernel = ComputeKernel.TryCreate(_displacementShader, "BuildDisplacementSubPatchesPropagateInit");
             }
-            if (!ComputeKernel.IsValid(ref _buildDisplacementSubPatchesPropagateKernel))
+            if (!ComputeKernel.IsValid(in _buildDisplacementSubPatchesPropagateKernel))
             {
                 _buildDisplacementSubPatchesPropagateKernel = ComputeKernel.TryCreate(_displacementShader, "BuildDisplacementSubPatchesPropagate");
             }
             
-            if (!ComputeKernel.IsValid(ref _stitchDisplacementSubPatchesInitKernel))
+            if (!ComputeKernel.IsValid(in _stitchDisplacementSubPatchesInitKernel))
             {
                 _stitchDisplacementSubPatchesInitKernel = ComputeKernel.TryCreate(_displacementShader, "StitchDisplacementSubPatchesInit");
             }
-            if (!ComputeKernel.IsValid(ref _stitchDisplacementSubPatchesRunKernel))
+            if (!ComputeKernel.IsValid(in _stitchDisplacementSubPatchesRunKernel))
             {
                 _stitchDisplacementSubPatchesRunKernel = ComputeKernel.TryCreate(_displacementShader, "StitchDisplacementSubPatchesRun");
             }
@@ -1057,9 +1057,9 @@ namespace Drasario.Terrain
         {
             // Inputs, in order: 0 the command buffer, 1 the HiZ texture, 2 its size vector.
             // ExecuteInternal reads them by these indexes, so this order must be kept.
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, optional: true);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, optional: true);
-            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.Vector4, optional: true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, isOptional: true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, isOptional: true);
+            graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.Vector4, isOptional: true);
         }
         
         protected override void GetOutputTypesInternal(ref NativeArray<GraphicsDataType> graphicsDataTypes, ref int count)

@@ -360,7 +360,7 @@ namespace Drasario.TrackNetwork
 
                         Guid physicsMaterialExtraInfosGuid = SingletonScriptableObject<PhysicsMaterialExtraInfosSingleton>.Instance.GetPhysicsMaterialExtraInfos(materialName, true).GUID;
                         PhysicsMaterialExtraInfosTemplate physicsMaterialExtraInfosTemplate = SingletonScriptableObject<PhysicsMaterialExtraInfosSingleton>.Instance.GetPhysicsMaterialExtraInfosTemplate(physicsMaterialExtraInfosGuid);
-                        SingletonScriptableObject<PhysicsMaterialExtraInfosSingleton>.Instance.TryGetPhysicsMaterialExtraInfosBlob(physicsMaterialExtraInfosTemplate.GUID, ref physicsMaterialExtraInfosBlob);
+                        SingletonScriptableObject<PhysicsMaterialExtraInfosSingleton>.Instance.TryGetPhysicsMaterialExtraInfosBlob(physicsMaterialExtraInfosTemplate.GUID, out physicsMaterialExtraInfosBlob);
 
                         EntityManager entityManager = CommonDOTSManager.Instance.GetMainWorld().EntityManager;
                         EntityArchetype entityArchetype = entityManager.CreateArchetype(
@@ -395,7 +395,7 @@ namespace Drasario.TrackNetwork
                         // job before playing back the buffer.
                         ecbSystem.AddJobHandleForProducer(jobHandle);
 
-                        _entityColliderRootBlockIndexList.Add(ref newEntityColliderRootBlockIndex);
+                        _entityColliderRootBlockIndexList.Add(in newEntityColliderRootBlockIndex);
 
                         vertices.Dispose(jobHandle);
                         triangles.Dispose(jobHandle);
@@ -458,7 +458,7 @@ namespace Drasario.TrackNetwork
 
                 PhysicsMaterialExtraInfosBlob physicsMaterialExtraInfosBlob = default;
                 SingletonScriptableObject<PhysicsMaterialExtraInfosSingleton>.Instance.TryGetPhysicsMaterialExtraInfosBlob(physicsMaterialExtraInfosGuid,
-                    ref physicsMaterialExtraInfosBlob);
+                    out physicsMaterialExtraInfosBlob);
 
                 EntityManager entityManager = CommonDOTSManager.Instance.GetMainWorld().EntityManager;
                 EntityArchetype entityArchetype = entityManager.CreateArchetype(
@@ -491,7 +491,7 @@ namespace Drasario.TrackNetwork
 
                 ecbSystem.AddJobHandleForProducer(jobHandle);
 
-                _entityColliderRootBlockIndexList.Add(ref newEntityColliderRootBlockIndex);
+                _entityColliderRootBlockIndexList.Add(in newEntityColliderRootBlockIndex);
 
                 // The returned handle covers both the collider job and freeing the buffers, so a
                 // caller that waits on it also knows the memory is gone.

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Drasario.Common;
 using Drasario.Serialization;
-using Drasario.Effects;
-using Drasario.Arch;
 using Unity.Mathematics;
 using Drasario.RoadGraph;
 
@@ -252,7 +250,7 @@ namespace Drasario.TrackNetwork
         /// </summary>
         private bool GetTime(PathItem<RoadNode, RoadArc> item, out float time)
         {
-            var blockIndex = item.BlockIndex();
+            var blockIndex = item.GetBlockIndex();
             if (blockIndex < 0 || blockIndex >= _track.Blocks.Count)
             {
                 time = 0;

@@ -37,4 +37,10 @@ namespace Drasario.Physics.DOTS
 
         public bool Equals(StatefulTriggerEvent other) => BodyIndexA == other.BodyIndexA && BodyIndexB == other.BodyIndexB;
     }
+    /// <summary>
+    /// An entity with this tag keeps its StatefulTriggerEvent buffer untouched by the conversion.
+    /// </summary>
+    public struct ExcludeFromTriggerEventConversion : IComponentData
+    {
+    }
 }

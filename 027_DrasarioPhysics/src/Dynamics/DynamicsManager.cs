@@ -20,13 +20,13 @@ namespace Drasario.Physics.Dynamics
         private float _motionMessageSentTimeInterval = 0.1f;
 
         [SerializeField]
-        private FloatPackingSize _floatPackingSizeOnSerialization = FloatPackingSize.Packed32;
+        private FloatPackingSize _floatPackingSizeOnSerialization = FloatPackingSize.Bytes4;
 
         [SerializeField]
-        private UnitVector3PackingSize _unitVector3PackingSizeOnSerialization = UnitVector3PackingSize.Packed96;
+        private UnitVector3PackingSize _unitVector3PackingSizeOnSerialization = UnitVector3PackingSize.Bytes12;
 
         [SerializeField]
-        private QuaternionPackingSize _quaternionPackingSizeOnSerialization = QuaternionPackingSize.Packed128;
+        private QuaternionPackingSize _quaternionPackingSizeOnSerialization = QuaternionPackingSize.Bytes16;
         
         /// <summary>
         /// Copied into ConstrainedDynamicsSingletonComponentData in Awake, so changing them later
@@ -103,7 +103,7 @@ namespace Drasario.Physics.Dynamics
             // when creation did not happen.
             DOTSSingletonHelper.GetOrCreateSingleton<ConstrainedDynamicsSingletonComponentData>(_constrainedDynamicsSingletonRW);
             if (DOTSSingletonHelper.TryGetSingletonRW<ConstrainedDynamicsSingletonComponentData>(
-                _constrainedDynamicsSingletonRW, ref singletonRW))
+                _constrainedDynamicsSingletonRW, out singletonRW))
             {
                 singletonRW.ValueRW.GroundColliderProportionalCorrectionCoefficient = _groundColliderProportionalCorrectionCoefficient;
                 singletonRW.ValueRW.GroundColliderRaisingDamperCoefficient = _groundColliderRaisingDamperCoefficient;
@@ -116,7 +116,7 @@ namespace Drasario.Physics.Dynamics
 
             DOTSSingletonHelper.GetOrCreateSingleton<PhysicsTagsComponentData>(_physicsTagsSingletonRW);
             if (DOTSSingletonHelper.TryGetSingletonRW<PhysicsTagsComponentData>(
-                _physicsTagsSingletonRW, ref singletonRW_))
+                _physicsTagsSingletonRW, out singletonRW_))
             {
                 singletonRW_.ValueRW.GroundBelongsTo = _groundBelongsTo;
                 singletonRW_.ValueRW.DynamicsRaycastBelongsTo = _raycastBelongsTo;

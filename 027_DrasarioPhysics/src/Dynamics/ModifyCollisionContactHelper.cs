@@ -8,7 +8,7 @@ namespace Drasario.Physics.Dynamics {
 		/// <summary>
 		/// 类似boxBody撞上了hullBody,hullBody角度无关自己吸附的问题，使Normal方向始终为hullBody->boxBody的方向
 		/// </summary>
-		public static float3 ComputeCollisionNormal(ref Collider colliderBodyA, ref Collider colliderBodyB, float3 normal) {
+		public static float3 ComputeCollisionNormal(ref Unity.Physics.Collider colliderBodyA, ref Unity.Physics.Collider colliderBodyB, float3 normal) {
 			// The normal is flipped for convex-versus-mesh pairs, and for mesh-versus-mesh pairs
 			// where A has more collider key bits than B, so it always points from the mesh toward
 			// the other body.
