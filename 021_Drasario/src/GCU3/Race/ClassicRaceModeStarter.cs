@@ -233,7 +233,7 @@ namespace Drasario.GCU3.Race
 
                     // Racer ids here are i + 1, so they start at 1 above the player's.
                     RacerCreationData racerCreationData = new RacerCreationData(i + 1, false, true,
-                        RacerNetworkSettings.NoBroadcast, true, true, racerAiSetting);
+                        RacerNetworkSettings.Local, true, true, racerAiSetting);
                     RacerPlacementData placementData = new RacerPlacementData(placementSlotArray.TryGetLowerSlot());
                     OpponentRacerData opponentRacerData = new OpponentRacerData(opponentVehiclePreset.GenerateVehicleSaveData(), dynamicProfile, racerCreationData, GCU3RaceModeStarterHelper.GetRandomNameInList(availableNames), placementData);
                     racersData.Add(opponentRacerData);
@@ -289,7 +289,7 @@ namespace Drasario.GCU3.Race
                 // Racer ids continue after the players. For example, with 2 players the opponents
                 // get ids 2, 3 and so on.
                 RacerCreationData racerCreationData = new RacerCreationData(playerRacerCount + i, false, true,
-                    RacerNetworkSettings.NoBroadcast, true, true, racerAiSetting);
+                    RacerNetworkSettings.Local, true, true, racerAiSetting);
                 RacerPlacementData placementData = new RacerPlacementData(placementSlotArray.TryGetLowerSlot());
                 OpponentRacerData opponentRacerData = new OpponentRacerData(opponentVehicleSaveData, dynamicProfile, racerCreationData, localizedName, placementData);
                 racersData.Add(opponentRacerData);
