@@ -84,7 +84,7 @@ namespace Drasario.GCU3.Camera
             var localRotation = Quaternion.Euler(4.517f, 178.26f, -26.703f);
 
             if(!raceMode.TryGetFirstModuleOfType<RaceStartPlacingModule>(out var raceStartPlacingModule) ||
-                !raceStartPlacingModule.RaceVehiclesPlacer.TryGetRaceStartSpawnLocation(racer.Data.RacerPlacementData, out var referencePosition, out var referenceRotation))
+                !raceStartPlacingModule.RaceVehiclesPlacer.TryGetRaceStartSpawnLocation(racer.Data.RacerPlacementData, out var referencePosition, out var referenceEulerAngles))
             {
                 worldPosition = racer.VehicleActor.transform.position;
                 worldRotation = racer.VehicleActor.transform.rotation;
@@ -92,6 +92,7 @@ namespace Drasario.GCU3.Camera
             }
 
             // Local to world, so the shot follows each racer's grid slot.
+            Quaternion referenceRotation = Quaternion.Euler(referenceEulerAngles);
             worldPosition = referencePosition + referenceRotation * localPosition;
             worldRotation = referenceRotation * localRotation;
             return true;

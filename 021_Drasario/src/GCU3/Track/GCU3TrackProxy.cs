@@ -1068,7 +1068,7 @@ namespace Drasario.GCU3.Track
                 var list = new List<Delegate>();
                 // Flattens the multicast invocation list so each subscribed proxy can be matched
                 // against the caller's original handler.
-                parent.GetDelegates(list);
+                Drasario.Common.ReflectionTools.GetDelegates(parent, list);
 
                 foreach (var del in list)
                 {

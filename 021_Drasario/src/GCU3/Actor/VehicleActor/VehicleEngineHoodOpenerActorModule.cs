@@ -1,3 +1,4 @@
+using Drasario.Common;
 using Drasario.Core.FileSystem;
 using Drasario.GCU3.Vehicles.PartsOpener;
 using Drasario.Racing.Catalogs;

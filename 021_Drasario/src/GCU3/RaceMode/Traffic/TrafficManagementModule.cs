@@ -461,7 +461,7 @@ namespace Drasario.GCU3.RaceMode.Traffic
         {
             // The order is shuffled every frame, so no lane always gets first pick from a small
             // pool.
-            _laneManagers.Shuffle();
+            Drasario.Core.Maths.RandomTools.Shuffle(ref _laneManagers);
 
             foreach (var laneManager in _laneManagers)
             {

@@ -104,7 +104,7 @@ namespace Drasario.GCU3.Vehicle.Configuration
                 shuffledPresets.AddRange(_vehiclePresets);
             }
 
-            shuffledPresets.Shuffle();
+            Drasario.Core.Maths.RandomTools.Shuffle(ref shuffledPresets);
             // E.g. 3 presets and count 5 give 6 items after two copies; one random item is dropped
             // after the shuffle.
             shuffledPresets = shuffledPresets.GetRange(0, count);
