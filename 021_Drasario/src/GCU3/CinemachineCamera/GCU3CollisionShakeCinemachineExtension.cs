@@ -82,7 +82,7 @@ namespace Drasario.GCU3.CinemachineCamera
                 _startShaking = false;
                 // The flag is cleared before the call so one collision triggers at most one HUD
                 // shake.
-                _ = _shakeController.TriggerShake(Settings.UIDuration, Settings.UIAmplitude, Settings.UIIntensityCurve);
+                _shakeController.TriggerShake(Settings.UIDuration, Settings.UIAmplitude, Settings.UIIntensityCurve);
             }
 
             // Camera Shake

@@ -81,12 +81,7 @@ namespace Drasario.GCU3.Dynamics
         [BurstCompile]
         public void OnUpdate(ref SystemState systemState)
         {
-            // When the container declines to hand out a write buffer, this frame exports nothing
-            // and readers keep the older data.
-            if (!_bufferedBackOnTrackExportInfosPerEntityContainer.PrepareDataBufferingScheduling(out var backOnTrackExportInfosPerEntity))
-            {
-                return;
-            }
+            _bufferedBackOnTrackExportInfosPerEntityContainer.PrepareDataBufferingScheduling(out var backOnTrackExportInfosPerEntity);
             
             // Cleared first so entities that stopped matching the query do not linger from the
             // frame this buffer last held.

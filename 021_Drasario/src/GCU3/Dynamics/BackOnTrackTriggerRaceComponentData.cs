@@ -72,8 +72,8 @@ namespace Drasario.GCU3.Dynamics
                     0,
                     1);
 
-                float3 normal = racingLineContainer.racingLine.GetNormal(racingLineRegistrationData);
-                float3 up = racingLineContainer.racingLine.GetUp(racingLineRegistrationData);
+                float3 normal = RacingLineHelpers.GetNormal(racingLineContainer.racingLine, racingLineRegistrationData);
+                float3 up = RacingLineHelpers.GetUp(racingLineContainer.racingLine, racingLineRegistrationData);
                 // The car faces along the racing-line normal with the line's up vector, and
                 // forward speed is zeroed.
                 nativeBackOnTrackExecutionContext.BackOnTrackRotation = quaternion.LookRotation(normal, up);

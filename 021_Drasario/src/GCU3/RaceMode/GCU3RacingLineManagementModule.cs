@@ -112,7 +112,7 @@ namespace Drasario.GCU3.RaceMode
         {
             if (!BaseSceneSingleton<BlobAssetManager, SingletonNotAutoCreatable>.Instance.TryGetBlobAssetReference(settingsId, out _routeConfiguration))
             {
-                throw new GameModuleException(nameof(GCU3RacingLineManagementModule), $"There is no {nameof(RacingLineProjectSetting)} in the scriptable object part of {nameof(GCU3DatabaseManager)}. Please add one and make sure a {nameof(RouteConfiguration)} exists with id {settingsId}.");
+                throw new GameModuleException(nameof(GCU3RacingLineManagementModule), $"There is no RacingLineProjectSetting in the scriptable object part of GCU3DatabaseManager. Please add one and make sure a {nameof(RouteConfiguration)} exists with id {settingsId}.");
             }
         }
 
@@ -121,7 +121,7 @@ namespace Drasario.GCU3.RaceMode
         {
             if (!BaseSceneSingleton<BlobAssetManager, SingletonNotAutoCreatable>.Instance.TryGetBlobAssetReference(settingsId, out _registrationParameters))
             {
-                throw new GameModuleException(nameof(GCU3RacingLineManagementModule), $"There is no {nameof(RacingLineProjectSetting)} in the scriptable object part of {nameof(GCU3DatabaseManager)}. Please add one and make sure a {nameof(RouteConfiguration)} exists with id {settingsId}.");
+                throw new GameModuleException(nameof(GCU3RacingLineManagementModule), $"There is no RacingLineProjectSetting in the scriptable object part of GCU3DatabaseManager. Please add one and make sure a {nameof(RouteConfiguration)} exists with id {settingsId}.");
             }
         }
 

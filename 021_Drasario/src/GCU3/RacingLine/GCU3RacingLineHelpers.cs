@@ -337,7 +337,7 @@ namespace Drasario.GCU3.RacingLine
             var routeStart = racingLine.GetRoute(nearestRouteToMainFromLinkId);
             var routeStartIds = racingLine.GetGateLinkGatesIds(routeStart.fromGateLinkId);
             var startRouteLaneCount = GetLaneCountFromGateWaypoint(racingLine.GetWaypoint(routeStartIds.fromGateId).flags, laneComponentData.laneCount);
-            var isRouteOnRight = TrafficCarModuleHelpers.IsRouteOnRight(in racingLine, nearestRouteToMainFromLinkId);
+            var isRouteOnRight = TrafficCarModuleHelpers.IsRouteOnRight(racingLine, nearestRouteToMainFromLinkId);
             var maximumLaneExit = TrafficCarModuleHelpers.GetLaneCountFromRouteTag(racingLine, nearestRouteToMainFromLinkId);
                 
             if (!IsRouteEligible(isRouteOnRight, startRouteLaneCount, maximumLaneExit, laneComponentData))

@@ -523,7 +523,7 @@ namespace Drasario.GCU3.RaceMode.Traffic
             }
 
             var paintPalette = palettes[UnityEngine.Random.Range(0, palettes.Count)];
-            customizationModule.SwitchPaint(paintPalette);
+            customizationModule.SwitchPaint(paintPalette, applyToSave: false);
         }
 
         void InitializeFields()
