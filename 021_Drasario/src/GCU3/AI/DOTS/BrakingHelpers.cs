@@ -120,7 +120,7 @@ namespace Drasario.GCU3.Ai.DOTS
                 // A negative distance traverses the path backward. Running off the path start
                 // aborts with the "no braking" result.
                 if (!PathTraversalRequests.TryTraversePath(lastIndexedPathRegistration, -distanceStep, pathNodes,
-                    out neighbourIndexedPathRegistration))
+                    out neighbourIndexedPathRegistration, clampToPathEnds: false))
                 {
                     brakingDistanceComputationResult = new BrakingDistanceComputationResult(brakingDistanceComputationParameters.brakingPointVelocity);
                     return false;
