@@ -15,7 +15,7 @@ namespace Drasario.GCU3.Vehicle
 
         [Tooltip("The lerper converting input (the sensor value) the float parameter given to the animator")]
         [SerializeField]
-        private IntervalLerper _valueToParameterLerper = new IntervalLerper(inMin: 0.0f, inMax: 1.0f, outMin: 2.0f, outMax: 30.0f);
+        private IntervalLerper _valueToParameterLerper = new IntervalLerper(intervalMinValue: 0.0f, intervalMaxValue: 1.0f, outputAtMinValue: 2.0f, outputAtMaxValue: 30.0f);
 
         /// <summary>
         /// Stays int.MinValue until Initialize hashes the parameter name, so no parameter is set

@@ -65,7 +65,7 @@ namespace Drasario.GCU3.Ai.DOTS
 				TraversalRequestOuput result = new TraversalRequestOuput();
 				// Both the call's return value and the success flag must hold before the result
 				// registration is used.
-				if (racingLine.TraverseRacingLine(traversalRequest, ref result) && result.isSuccess)
+				if (RacingLineTraversalRequests.TraverseRacingLine(racingLine, traversalRequest, out result) && result.isSuccess)
 				{
 					ref var gatePositionArray = ref racingLine.GetGatePositionsArray();
 					ref var gateRightDirectionArray = ref racingLine.GetGateRightDirectionArray();

@@ -129,15 +129,15 @@ namespace Drasario.GCU3.Ai.DOTS
                     && !aiRouteTransition.transitionMainToMain
                     && !aiRouteTransition.transitionMainToExit
                     && !aiRouteTransition.isInTransition
-                    && !racingLineContainer.racingLine.IsRouteExit(aiRouteSelection.targetRouteId))
+                    && !TrafficCarModuleHelpers.IsRouteExit(racingLineContainer.racingLine, aiRouteSelection.targetRouteId))
                 {
                     // Else we select closest route with intended link id
                     var closestRoute = GCU3RacingLineHelpers.GetClosestRouteFromLinkId(
                         racingLine: racingLineContainer.racingLine,
-                        linkId: currentRouteId,
-                        laneData: aiLaneComponentData,
+                        currentRouteId: currentRouteId,
+                        laneComponentData: aiLaneComponentData,
                         registration: registration,
-                        maxDistance: MAX_ROUTE_DISTANCE_TO_AI
+                        maxRouteDistanceFromAi: MAX_ROUTE_DISTANCE_TO_AI
                     );
 
                     // The current route id is used as the link id. Routes farther than
