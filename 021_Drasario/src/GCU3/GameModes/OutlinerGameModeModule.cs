@@ -183,7 +183,7 @@ namespace Drasario.GCU3.GameModes
 							// Free docks and occupied docks that allow a swap count as valid drop
 							// targets; every other hover state shows the invalid colour.
 							if (hoverState == CarDragHoverState.Dock_Empty ||
-								hoverState == CarDragHoverState.Dock_Occupied_SwapDealer ||
+								hoverState == CarDragHoverState.Dock_Occupied ||
 								hoverState == CarDragHoverState.Dock_Occupied_SwapWarehouse)
 							{
 								color = dragSequence.ValidColor;
