@@ -201,7 +201,7 @@ namespace Drasario.GCU3.Catalogs
         public PurchaseType GetPurchasableType()
         {
             // Tells the purchase code to handle this item as a building blueprint.
-            return PurchaseType.BuildingBlueprint;
+            return PurchaseType.Building;
         }
 
         /// <inheritdoc/>

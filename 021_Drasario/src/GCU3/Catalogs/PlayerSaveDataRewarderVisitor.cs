@@ -89,7 +89,7 @@ namespace Drasario.GCU3.Catalogs
         {
             if (!TryGetVehiclePartFromVehicleCatalog(_parameters.VehicleCatalog, vehiclePartReward.VehiclePartId, out VehiclePart? vehiclePart))
             {
-                this.LogError($"Could not retrieve the vehicle part for the reward of id : {vehiclePartReward.VehiclePartId}");
+                Drasario.Common.Logger.LogError(GetType().Name, $"Could not retrieve the vehicle part for the reward of id : {vehiclePartReward.VehiclePartId}");
                 return;
             }
 
