@@ -12,7 +12,7 @@ namespace Drasario.GCU3.Catalogs
     public sealed class ModelVehicleFilter : IVehicleFilter
     {
         [DtdSerializeField]
-        [UniqueIdLinker(typeof(Racing.Catalogs.VehicleModel))]
+        [UniqueIdLinker(typeof(Drasario.Racing.Catalogs.VehicleModel))]
         private List<UniqueId> _eligibleVehicleModelUIDs = new List<UniqueId>();
         public IReadOnlyList<UniqueId> EligibleVehicleModelUIDs => _eligibleVehicleModelUIDs;
 

@@ -19,7 +19,7 @@ namespace Drasario.GCU3.Catalogs
         #region Members
 
         [DtdSerializeField]
-        [UniqueIdLinker(typeof(Racing.Catalogs.VehicleNationality))]
+        [UniqueIdLinker(typeof(Drasario.Racing.Catalogs.VehicleNationality))]
         private UniqueId _nationalityUId = UniqueId.Invalid;
 
         #endregion Members

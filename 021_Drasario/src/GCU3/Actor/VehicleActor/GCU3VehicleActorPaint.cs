@@ -2,9 +2,7 @@ namespace Drasario.GCU3.Actor.VehicleActor
 {
     using Drasario.Core;
     using Drasario.Core.FileSystem;
-    using Drasario.Store.Common.Purchaser;
     using Drasario.Racing.Catalogs;
-    using Drasario.Racing.Customisation;
     using Drasario.Racing.Vehicle.Save;
     using Drasario.GCU3.Catalogs;
     using System.Collections.Generic;
