@@ -7,6 +7,6 @@ namespace Drasario.TrackCommon
 	{
 		Normal = 0,
 		OffRoad, 
-		Circuit
+		Circuit, Pipe
 	}
 }

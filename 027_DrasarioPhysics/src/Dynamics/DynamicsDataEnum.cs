@@ -25,7 +25,8 @@ namespace Drasario.Physics.Dynamics
         Invalid,
         Impact,
         Friction,
-        Exit
+        Exit,
+        WallFrontal, CornerContact, RollOver
     }
 
     /// <summary>

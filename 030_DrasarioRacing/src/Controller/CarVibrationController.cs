@@ -103,6 +103,7 @@ namespace Drasario.Racing.Controller
         bool _hasRaceStartGo;
         public Racer.Racer CurrentRacer                                 =>  _racer;
         public bool        IsVibrationAllowedBySettings { get => _isVibrationAllowedBySettings; set => _isVibrationAllowedBySettings = value; }
+        private bool CanAddVibration() => _isVibrationAllowedBySettings;
 
         #endregion
 
@@ -472,7 +473,7 @@ namespace Drasario.Racing.Controller
                         _impactHandler = AddVibrationSource(_impactHandler, side, vibrationParameters.VibrationData, amplitude, pitch);
                         break;
                     }
-                    case CollisionType.Slide:
+                    case CollisionType.Friction:
                     {
                         CarVibrationParameters vibrationParameters = null;
                         if (isVehicle)
@@ -514,7 +515,7 @@ namespace Drasario.Racing.Controller
                         break;
                     }
 
-                    case CollisionType.Jump:
+                    case CollisionType.Exit:
                     {
                         // We do not illustrate the jump collision
                         if (_slideHandler != null && _slideHandler.IsPlay())
@@ -758,11 +759,11 @@ namespace Drasario.Racing.Controller
                 _collisionImpactData = eventArgs;
                 
             }
-            else if (eventArgs.CollisionType == CollisionType.Slide)
+            else if (eventArgs.CollisionType == CollisionType.Friction)
             {
                 _collisionFrictionData = eventArgs;
             }
-            else if (eventArgs.CollisionType == CollisionType.Jump)
+            else if (eventArgs.CollisionType == CollisionType.Exit)
             {
                 // A jump drops any pending impact or slide, so no collision vibration plays for
                 // that frame.

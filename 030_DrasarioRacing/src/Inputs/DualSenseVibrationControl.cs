@@ -199,7 +199,7 @@ namespace Drasario.Racing.Inputs
             }
             else
             {
-                dualSenseTriggerState.EffectType = DualSenseTriggerEffectType.Off;
+                dualSenseTriggerState.EffectType = DualSenseTriggerEffectType.NoResistance;
             }
 
             return dualSenseTriggerState;

@@ -63,10 +63,8 @@ namespace Drasario.Racing.Markers
 
 				Drasario.RacingLine.DOTS.RacingLine racingLine = new Drasario.RacingLine.DOTS.RacingLine(racingLineDataContainer);
 
-				// Only neighbor gates are allowed here. The width overload below also allows last
-				// chance gates, so the two can register the same point differently.
-				GateLinkEligibilityParameters gateLinkEligibilityParameters = new GateLinkEligibilityParameters(allowNeighborGates: true);
-				RacingLineRegistrationParameters racingLineRegistrationParameters = new RacingLineRegistrationParameters(gateLinkEligibilityParameters);
+				GateLinkEligibilityParameters gateLinkEligibilityParameters = GateLinkEligibilityParameters.NULL;
+				RacingLineRegistrationParameters racingLineRegistrationParameters = new RacingLineRegistrationParameters(gateLinkEligibilityParameters, RouteEligibilityParameters.NULL);
 				if (RacingLineRegistrationRequests.TryRegisterOnRacingLine(
 					transform.GetPosition(),
 					racingLine,
@@ -110,8 +108,8 @@ namespace Drasario.Racing.Markers
 				Drasario.RacingLine.DOTS.RacingLine racingLine = new Drasario.RacingLine.DOTS.RacingLine(racingLineDataContainer);
 
 				Vector3 left = Vector3.zero, right = Vector3.zero;
-				GateLinkEligibilityParameters gateLinkEligibilityParameters = new GateLinkEligibilityParameters(allowNeighborGates: true, allowLastChanceGates: true);
-				RacingLineRegistrationParameters racingLineRegistrationParameters = new RacingLineRegistrationParameters(gateLinkEligibilityParameters);
+				GateLinkEligibilityParameters gateLinkEligibilityParameters = GateLinkEligibilityParameters.NULL;
+				RacingLineRegistrationParameters racingLineRegistrationParameters = new RacingLineRegistrationParameters(gateLinkEligibilityParameters, RouteEligibilityParameters.NULL);
 				if (RacingLineRegistrationRequests.TryRegisterOnRacingLine(
 					transform.GetPosition(),
 					racingLine,

@@ -105,17 +105,17 @@ namespace Drasario.Racing.Ai.DOTS
                 });
                 entityCommandBuffer.AddComponent(aiEntity, default(AiAssistanceRatiosMultipliers));
                 entityCommandBuffer.AddComponent(aiEntity, default(AiAssistedPlayerInputs));
-                // Player-driven opponents measure lateral deviation as an angle, others in metres.
+                // Player-driven vehicles keep their current lateral deviation, others avoid obstacles.
                 entityCommandBuffer.AddComponent(aiEntity, new LateralDeviationComputionStrategyContainer()
                 {
-                    value = LateralDeviationComputationStrategy.Angular,
+                    value = LateralDeviationComputationStrategy.FollowCurrentDeviation,
                 });
             }
             else
             {
                 entityCommandBuffer.AddComponent(aiEntity, new LateralDeviationComputionStrategyContainer()
                 {
-                    value = Drasario.Ai.DOTS.LateralDeviationComputationStrategy.Metric,
+                    value = Drasario.Ai.DOTS.LateralDeviationComputationStrategy.AvoidObstacles,
                 });
             }
 

@@ -149,9 +149,8 @@ namespace Drasario.Racing.Game.VehiclesPlacement
                     GetDistanceFromStartForRacerIndex(racerIndex, placementSettings);
                 float roadCenterLateralOffset = GetLateralDeviationForRacerIndex(racerIndex, placementSettings);
 
-                // Moves back from the start by the racer's distance. The returned value is
-                // discarded; only the resulting path item is used.
-                _ = pathItem0.GetPositionRec(-distanceFromStartForRacerIndex, out PathItem<RoadNode, RoadArc> pathItem);
+                // Moves back from the start by the racer's distance; only the resulting path item is used.
+                pathItem0.GetPositionRec(-distanceFromStartForRacerIndex, out PathItem<RoadNode, RoadArc> pathItem);
                 Vector3 pathItemPosition = pathItem.Position;
 
                 // A positive offset means right. It is clamped so the car stays at least
@@ -202,15 +201,12 @@ namespace Drasario.Racing.Game.VehiclesPlacement
             // The NativeArray uses Allocator.TempJob.
             var racingLineRegistrationParameters = new RacingLineRegistrationParameters(
                 // registrationEligibilityParameters...
-                new GateLinkEligibilityParameters(enableTransverseGateLinkRegistration:true, maxXGateLinkRadius:100.0f, 
-                    maxYGateLinkRadius:100.0f, canUseUnidirectionalMeshLinks:true, canUseBidirectionalMeshLinks:true, 
-                    onlyRegisterToSpecificTrajectories:false, xGateLinkRegistrationWeightForDualCheck:1.0f, 
-                    yGateLinkRegistrationWeightForDualCheck:100.0f, yDeviationCorrectionThreshold:0.0f),
-                // routeEligibilityParameters
-                new RouteEligibilityParameters(registerOnOtherRoutes:true, 
+                new GateLinkEligibilityParameters(useEligibilityParameters:true, eligiblePositionMaxDistance:100.0f,
+                    maxLateralDistanceToLink:100.0f, shouldBeBetweenGates:false, shouldBeInLinkWidth:false),
+                // routeEligibilityParameters: the main route is preferred, other routes stay eligible
+                new RouteEligibilityParameters(true,
                     new NativeArray<RacingLinePreferredRoute>(1, Allocator.TempJob){[0] = new RacingLinePreferredRoute{RouteId = racingLine.GetMainRouteId()}},
-                    useVehicleAnticipationToGetNextRoutes:false),
-                enableFallbackInvalidRegistrationModeForSameRoute:false);
+                    discardUnspecifiedRoutes:false));
             
             var registrationResult = new RacingLineRegistrationDataResult();
             
