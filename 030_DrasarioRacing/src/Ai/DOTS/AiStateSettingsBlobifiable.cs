@@ -10,7 +10,7 @@ namespace Drasario.Racing.Ai.DOTS
     /// Wraps one state's settings so they can be built into a blob under that state's id. Usable
     /// only until Dispose, which clears the settings data.
     /// </summary>
-    public class AiStateSettingsBlobifiable<t_blobAssetType> : IDisposable, IBlobifiableWithInfo<t_blobAssetType> where t_blobAssetType : struct
+    public class AiStateSettingsBlobifiable<t_blobAssetType> : IDisposable, IBlobifiableWithInfo<t_blobAssetType> where t_blobAssetType : unmanaged
     {
         private IVehicleAiStateSettingsData _stateSettingsData;
         private UniqueId _stateId = UniqueId.Invalid;
