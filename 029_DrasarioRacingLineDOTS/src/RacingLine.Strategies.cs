@@ -1,5 +1,4 @@
 using System;
-using Drasario.RacingLine.DOTS.Toolkit;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;

@@ -1,11 +1,7 @@
 using System.Runtime.CompilerServices;
 using Drasario.Common;
-using Drasario.Common.Extensions;
 using Drasario.DOTS;
-using Drasario.DOTS.Extensions;
-using Drasario.DOTS.Physics;
 using Drasario.RacingLine.DOTS.Mathematics;
-using Drasario.RacingLine.Jobs;
 using Drasario.Serialization;
 using Unity.Burst;
 using Unity.Collections;

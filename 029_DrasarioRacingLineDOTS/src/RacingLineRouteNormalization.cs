@@ -1,4 +1,3 @@
-using Drasario.Common.Extensions;
 using Drasario.DOTS;
 using Unity.Collections;
 using Unity.Entities;

@@ -1,5 +1,4 @@
 using Drasario.DOTS;
-using Drasario.RacingLine.GateLinkGraph;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;

@@ -1,7 +1,5 @@
 using Drasario.Common;
 using Drasario.DOTS;
-using Drasario.RacingLine.Serialization;
-using RacingLine.Common;
 using Unity.Mathematics;
 
 namespace Drasario.RacingLine.DOTS
