@@ -1,7 +1,7 @@
 namespace Drasario.Core.Audio
 {
     /// <summary>
-    /// Explicit values keep sound mappings stable; None is last at 31.
+    /// Explicit values keep sound mappings stable; None stays at 31, later actions follow it.
     /// </summary>
     public enum UISoundAction
     {
@@ -49,5 +49,36 @@ namespace Drasario.Core.Audio
         /// Means no sound.
         /// </summary>
         None = 31,
+        BackHomeMenu = 32,
+        BuildingActionCancelTry = 33,
+        BuildingBack = 34,
+        BuildingCancel = 35,
+        BuildingConstruct = 36,
+        BuildingDeployedCancel = 37,
+        BuildingDrop = 38,
+        BuildingLifted = 39,
+        BuildingPickup = 40,
+        BuildingPlaced = 41,
+        BuildingPositionned = 42,
+        BuildingRotate = 43,
+        Car_DockSpaceClosed = 44,
+        Car_DockSpaceDropped = 45,
+        Car_DockSpaceFocused = 46,
+        Car_DockSpaceLifted = 47,
+        Car_DockSpaceLockedDown = 48,
+        Car_DockSpaceUnfocused = 49,
+        ClosePopup = 50,
+        Drop = 51,
+        Error = 52,
+        MENU_OPEN_S = 53,
+        MenuSelection = 54,
+        OkCoach = 55,
+        OpenCarSelectionMenu = 56,
+        Popup = 57,
+        Randomize = 58,
+        SELECT = 59,
+        UIError = 60,
+        UI_CREDITS_FULLY_VIEWED = 61,
+        VehicleLaunchToMenu = 62,
     }
 }

@@ -8,6 +8,9 @@ namespace Drasario.Core.Purchase
         Consumable,
         PaidOnce,
         BoughtOnce,
-        Subscription
+        Subscription,
+        NotConsumable,
+        Unblockable,
+        WithCash
     }
 }

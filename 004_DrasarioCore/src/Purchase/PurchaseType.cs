@@ -28,6 +28,10 @@ namespace Drasario.Core.Purchase
         DailyEventRetry = 170,
         Lottery = 180,
         PerformancePart = 190,
+        Color = 192,
+        Room = 194,
+        Theme = 196,
+        Features = 198,
 
         /// <summary>
         /// Count sits at 210, above every real kind; new kinds must take values below it and keep

@@ -981,13 +981,12 @@ namespace Drasario.Core.UI
 		}
 
 		/// <summary>
-		/// Flag bits for the inputs a context reacts to. UseScroll sits on bit 31, the sign bit of
-		/// the int backing type, so a set with it is negative and All (~0) equals -1. GetFlagValue
-		/// tests against zero rather than greater than zero, so every bit, the sign bit included,
-		/// reads correctly.
+		/// Flag bits for the inputs a context reacts to, on a long: the input bits fill 0 to 31 and
+		/// the behaviour bits follow from 32. All (~0) equals -1. GetFlagValue tests against zero
+		/// rather than greater than zero, so every bit, the sign bit included, reads correctly.
 		/// </summary>
 		[System.Flags]
-		public enum ActionFlags
+		public enum ActionFlags : long
 		{
 			None = 0,
 			UseSubmit = 1 << 0,
@@ -1021,7 +1020,16 @@ namespace Drasario.Core.UI
 			UsePointerUp = 1 << 28,
 			UsePointerClick = 1 << 29,
 			UsePointerDrag = 1 << 30,
-			UseScroll = 1 << 31,
+			UseScroll = 1L << 31,
+			IsInteractable = 1L << 32,
+			CanEnableDisableUIOnLostEnteredFocus = 1L << 33,
+			Input = 1L << 34,
+			EnterExit = 1L << 35,
+			Navigation = 1L << 36,
+			Validation = 1L << 37,
+			IsUsingNextAction = 1L << 38,
+			DisableUIOnLostFocus = 1L << 39,
+			ChangeFocusToOwnerOnUIDisabled = 1L << 40,
 			All = ~0,
 		}
 
