@@ -1,12 +1,15 @@
 // The start: does the engine's part and no more. It registers the root scene (built in code, as
 // the scene file would hold it), runs the load hooks in the engine's order (the game's own start,
-// RootManager.OnGameLoad, loads the root scene), then runs frames of the player loop until the boot
+// RootManager.OnGameLoad, loads the root scene), prints how many systems the default world created and
+// in which root groups, then runs frames of the player loop until the boot
 // sequence has finished, printing each boot step and where the game goes after it.
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using Drasario.Common;
 using Drasario.Core.Boot;
 using Drasario.Core.Game;
+using Unity.Entities;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
@@ -37,6 +40,7 @@ namespace Drasario.Player
                 Console.WriteLine($"load hook: {hook.DeclaringType.FullName}.{hook.Name}");
             });
             Console.WriteLine($"load hooks run: {ran}");
+            PrintDefaultWorld();
 
             bool finished = Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return bootFinished || Engine.QuitRequested; }, maxFrames);
             Console.WriteLine($"root manager ready: {RootManager.IsReady()}");
@@ -53,6 +57,40 @@ namespace Drasario.Player
                 Console.WriteLine($"game mode: {GameModeManager.Instance.CurrentGameMode.GetType().Name}");
             }
             return Engine.ExitCode;
+        }
+
+        /// <summary>How many systems the default world created, and how many each root group updates (nested groups included).</summary>
+        static void PrintDefaultWorld()
+        {
+            World world = World.DefaultGameObjectInjectionWorld;
+            if (world == null || !world.IsCreated)
+            {
+                Console.WriteLine("default world: none");
+                return;
+            }
+            var all = world.GetAllSystems();
+            Console.WriteLine($"default world: {all.Length} systems");
+            var placed = new HashSet<SystemHandle>();
+            foreach (Type root in new[] { typeof(InitializationSystemGroup), typeof(SimulationSystemGroup), typeof(PresentationSystemGroup) })
+            {
+                var group = world.GetExistingSystemManaged(root) as ComponentSystemGroup;
+                placed.Add(world.GetExistingSystem(root));
+                int before = placed.Count;
+                if (group != null) CollectGroup(world, group, placed);
+                Console.WriteLine($"  {root.Name}: {placed.Count - before} systems");
+            }
+            int outside = 0;
+            foreach (SystemHandle h in all) if (!placed.Contains(h)) outside++;
+            if (outside > 0) Console.WriteLine($"  in no root group: {outside} systems");
+        }
+
+        static void CollectGroup(World world, ComponentSystemGroup group, HashSet<SystemHandle> placed)
+        {
+            foreach (SystemHandle h in group.GetAllSystems())
+            {
+                if (!placed.Add(h)) continue;
+                if (world.GetExistingSystemManaged(world.Unmanaged.ResolveSystemState(h).Type) is ComponentSystemGroup sub) CollectGroup(world, sub, placed);
+            }
         }
     }
 }

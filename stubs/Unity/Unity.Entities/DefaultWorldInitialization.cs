@@ -93,12 +93,7 @@ namespace Unity.Entities
 
             // creation order: groups first (so a system's OnCreate finds its group), then CreateAfter/CreateBefore
             var ordered = CreationOrder(all);
-            var states = new List<SystemState>();
-            foreach (var t in ordered)
-            {
-                try { states.Add(world.GetOrCreate(t)); }
-                catch (Exception e) { UnityEngine.Debug.LogException(e is TargetInvocationException tie && tie.InnerException != null ? tie.InnerException : e); }
-            }
+            var states = world.GetOrCreateSystemsAndLogException(ordered);
 
             for (int si = 0; si < states.Count; si++)
             {

@@ -243,7 +243,7 @@ namespace Unity.Entities
             }
             finally
             {
-                LastSystemVersion = _world._store.GlobalSystemVersion;
+                if (run) LastSystemVersion = _world._store.GlobalSystemVersion; // as the package: only a system that ran
                 Current = prev;
             }
         }

@@ -55,6 +55,14 @@ namespace Unity.Entities
 
         internal SystemState CreateSystemInternal(Type type)
         {
+            var state = AllocateSystemInternal(type);
+            state.Create();
+            return state;
+        }
+
+        /// <summary>Makes the system's instance and record and registers it, without calling its OnCreate.</summary>
+        SystemState AllocateSystemInternal(Type type)
+        {
             if (!IsCreated) throw new InvalidOperationException("World is disposed");
             var state = new SystemState(this, type);
             object instance;
@@ -71,11 +79,38 @@ namespace Unity.Entities
             state.InitSelf();
             _systemStates.Add(state);
             if (!_byType.ContainsKey(type) || _byType[type]._destroyed) _byType[type] = state;
-            state.Create();
             return state;
         }
 
         internal SystemState GetOrCreate(Type type) => StateOf(type) ?? CreateSystemInternal(type);
+
+        /// <summary>
+        /// As the package creates a world's systems: every system is allocated first (so each OnCreate finds the
+        /// others, created or not, by GetExistingSystem), then each OnCreate runs in the given order; an exception is
+        /// logged and the next system goes on. Returns the systems that exist, in the given order.
+        /// </summary>
+        internal List<SystemState> GetOrCreateSystemsAndLogException(IReadOnlyList<Type> types)
+        {
+            var states = new List<SystemState>();
+            var allocated = new HashSet<SystemState>();
+            foreach (var t in types)
+            {
+                try
+                {
+                    var s = StateOf(t);
+                    if (s == null) { s = AllocateSystemInternal(t); allocated.Add(s); }
+                    if (!states.Contains(s)) states.Add(s);
+                }
+                catch (Exception e) { UnityEngine.Debug.LogException(e is System.Reflection.TargetInvocationException tie && tie.InnerException != null ? tie.InnerException : e); }
+            }
+            foreach (var s in states)
+            {
+                if (!allocated.Contains(s) || s._created || s._destroyed) continue;
+                try { s.Create(); }
+                catch (Exception e) { UnityEngine.Debug.LogException(e); }
+            }
+            return states;
+        }
 
         public T GetExistingSystemManaged<T>() where T : SystemBase => StateOf(typeof(T))?._instance as T;
         public SystemBase GetExistingSystemManaged(Type type) => StateOf(type)?._instance as SystemBase;
