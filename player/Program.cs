@@ -52,7 +52,7 @@ namespace Drasario.Player
             {
                 Console.WriteLine($"game mode: {GameModeManager.Instance.CurrentGameMode.GetType().Name}");
             }
-            return Engine.ExitCode;
+            return bootFinished ? Engine.ExitCode : 1;
         }
     }
 }

@@ -13,6 +13,13 @@ namespace Drasario.Player
     {
         private static Assembly _game;
 
+        /// <summary>The catalogs the database manager holds: those the boot and the title screen read.</summary>
+        private static readonly string[] Catalogs =
+        {
+            "Drasario.Core.Localization.LocalizationCatalog",
+            "Drasario.Game.OnBoarding.OnBoardingCatalog",
+        };
+
         /// <summary>The managers the boot steps reach, each on its own object of the root scene.</summary>
         private static readonly string[] Managers =
         {
@@ -25,7 +32,7 @@ namespace Drasario.Player
             "Drasario.GCU3.Game.GCU3LoadingScreenManager",
             "Drasario.GCU3.Audio.GCU3MusicManager",
             "Drasario.GCU3.Input.GCU3InputManager",
-            "Drasario.GCU3.Audio.UISoundManagerFMOD",
+            "Drasario.Core.Audio.FMOD.UISoundManagerFMOD",
         };
 
         public static void Build(Assembly game, Action<Component> onBootSequence)
@@ -36,7 +43,15 @@ namespace Drasario.Player
 
             foreach (string manager in Managers)
             {
-                Add(new GameObject(manager.Substring(manager.LastIndexOf('.') + 1)), manager);
+                Component component = Add(new GameObject(manager.Substring(manager.LastIndexOf('.') + 1)), manager);
+                if (manager == "Drasario.Core.FileSystem.DatabaseManager" && Get(Get(component, "_database"), "_catalogs") is IList catalogs)
+                {
+                    foreach (string catalog in Catalogs)
+                    {
+                        ScriptableObject asset = Asset(catalog);
+                        if (asset != null) catalogs.Add(asset);
+                    }
+                }
             }
 
             var bootObject = new GameObject("BootSequence");
@@ -57,24 +72,7 @@ namespace Drasario.Player
             onBootSequence(boot);
         }
 
-        private static Type Find(string typeName)
-        {
-            Type type = _game.GetType(typeName);
-            if (type == null)
-            {
-                foreach (Type t in SafeTypes())
-                {
-                    if (t.Name == typeName.Substring(typeName.LastIndexOf('.') + 1)) return t;
-                }
-            }
-            return type;
-        }
-
-        private static Type[] SafeTypes()
-        {
-            try { return _game.GetTypes(); }
-            catch (ReflectionTypeLoadException e) { return Array.FindAll(e.Types, t => t != null); }
-        }
+        private static Type Find(string typeName) => _game.GetType(typeName);
 
         private static Component Add(GameObject gameObject, string typeName)
         {
@@ -119,7 +117,7 @@ namespace Drasario.Player
             return null;
         }
 
-        private static object Get(object target, string name) => Field(target, name)?.GetValue(target);
+        private static object Get(object target, string name) => target == null ? null : Field(target, name)?.GetValue(target);
 
         private static void Set(object target, string name, object value)
         {

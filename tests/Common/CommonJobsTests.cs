@@ -4,6 +4,9 @@ using System.IO;
 using Drasario.Common;
 using Drasario.Common.Quality;
 using Drasario.Common.Record;
+using Drasario.GCU3;
+using Drasario.GCU3.Graphics.Water;
+using Drasario.Terrain;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
@@ -119,10 +122,6 @@ namespace Drasario.Tests.Common
             Assert.Equal(0.15f, record.Time, 5);
         }
 
-        public class ShadowQuality : Quality { }
-        public class FogQuality : Quality { }
-        public class WaterQuality : Quality { }
-
         static ContextualQuality Contextual(Quality quality)
         {
             var contextual = new ContextualQuality();
@@ -134,17 +133,17 @@ namespace Drasario.Tests.Common
         public void QualityManagerHandsOutTheFirstQualityOfTheAskedTypeElseADefaultOne()
         {
             Engine.Reset();
-            var shadows = ScriptableObject.CreateInstance<ShadowQuality>();
-            var fog = ScriptableObject.CreateInstance<FogQuality>();
+            var pilot = ScriptableObject.CreateInstance<PilotQuality>();
+            var terrain = ScriptableObject.CreateInstance<TerrainQuality>();
             var manager = new GameObject("Quality").AddComponent<QualityManager>();
             typeof(QualityManager).GetField("_allQualities", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(manager, new List<ContextualQuality> { Contextual(shadows), Contextual(fog) });
+                .SetValue(manager, new List<ContextualQuality> { Contextual(pilot), Contextual(terrain) });
             Engine.RunFrame();
 
-            Assert.Same(fog, QualityManager.GetQuality<FogQuality>());
-            WaterQuality water = QualityManager.GetQuality<WaterQuality>();
+            Assert.Same(terrain, QualityManager.GetQuality<TerrainQuality>());
+            GCU3WaterQuality water = QualityManager.GetQuality<GCU3WaterQuality>();
             Assert.NotNull(water);
-            Assert.NotSame(water, QualityManager.GetQuality<WaterQuality>());
+            Assert.NotSame(water, QualityManager.GetQuality<GCU3WaterQuality>());
         }
     }
 }

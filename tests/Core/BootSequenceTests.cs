@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.Boot;
 using Drasario.Core.FileSystem;
+using Drasario.Core.Localization;
 using Drasario.Core.Savegame;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -20,6 +22,7 @@ namespace Drasario.Tests.Core
     [Collection("Engine")]
     public class BootSequenceTests
     {
+        // Stands for the game's GCU3BootSequence, still left out (LeftOut.props): its core steps.
         private sealed class CoreBootSequence : IBootSequence
         {
             private List<IBootStep> _steps;
@@ -54,6 +57,8 @@ namespace Drasario.Tests.Core
             var boot = new GameObject("Boot");
             boot.AddComponent<FileSynchronizer>();
             var databaseManager = boot.AddComponent<DatabaseManager>();
+            DatabaseLoadingTests.AddRootSceneCatalogs(databaseManager);
+            SystemOfUnits.CurrentSystem = default;
             var sequence = boot.AddComponent<CoreBootSequence>();
 
             var started = new List<string>();
@@ -73,12 +78,13 @@ namespace Drasario.Tests.Core
             Assert.Equal(1f, sequence.Progress);
             Assert.True(MainThread.IsOnMainThread());
 
-            // No catalog is registered on the manager, so the shipped database cannot be read; the
-            // empty database is still written to the persistent folder for the next launch.
-            Assert.True(databaseManager.IsDatabaseCorrupt);
+            // The shipped database is read and written to the persistent folder for the next launch.
+            Assert.False(databaseManager.IsDatabaseCorrupt);
             Assert.True(databaseManager.IsDatabaseLoaded);
+            Assert.True(databaseManager.GetCatalog<LocalizationCatalog>().IsCatalogLoaded);
             Assert.True(File.Exists(DatabaseManager.GetPersistentDatabaseFilePath()));
-            Assert.NotNull(SystemOfUnits.CurrentSystem);
+            // The units follow the region of this machine.
+            Assert.Equal(RegionInfo.CurrentRegion.IsMetric ? SpeedUnit.KMH : SpeedUnit.MPH, SystemOfUnits.CurrentSystem.DefaultSpeedUnit);
         }
 
         private sealed class FailingStep : IBootStep

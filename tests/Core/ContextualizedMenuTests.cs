@@ -12,6 +12,7 @@ namespace Drasario.Tests.Core
     [Collection("Engine")]
     public class ContextualizedMenuTests
     {
+        // Stand for the game's TitleScreenMenu and its context, still left out (LeftOut.props).
         private sealed class TitleContext : MenuContext
         {
             public TitleContext(BaseUIHandler handler, MenuContext ownerContext = null) : base(handler, ownerContext) { }

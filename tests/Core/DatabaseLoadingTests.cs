@@ -1,6 +1,8 @@
 using System.IO;
 using System.Threading.Tasks;
 using Drasario.Core.FileSystem;
+using Drasario.Core.Localization;
+using Drasario.Game.OnBoarding;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -8,18 +10,44 @@ using Xunit;
 namespace Drasario.Tests.Core
 {
     /// <summary>
-    /// The database manager keeps the database it loaded in the persistent folder and reads it
-    /// back on the next launch of the same build.
+    /// The database manager, holding the catalogs of the root scene, reads the shipped database
+    /// (StreamingAssets/Configs/Database/Database.db) on the first launch, keeps it in the
+    /// persistent folder and reads it back on the next launch of the same build.
     /// </summary>
     [Collection("Engine")]
     public class DatabaseLoadingTests
     {
+        /// <summary>The catalogs that the root scene's database manager holds (player/RootScene.cs).</summary>
+        internal static void AddRootSceneCatalogs(DatabaseManager manager)
+        {
+            manager.Catalogs.Add(ScriptableObject.CreateInstance<LocalizationCatalog>());
+            manager.Catalogs.Add(ScriptableObject.CreateInstance<OnBoardingCatalog>());
+        }
+
         private static DatabaseManager NewManager()
         {
             Engine.Reset();
             var go = new GameObject("Database");
             go.AddComponent<FileSynchronizer>();
-            return go.AddComponent<DatabaseManager>();
+            DatabaseManager manager = go.AddComponent<DatabaseManager>();
+            AddRootSceneCatalogs(manager);
+            return manager;
+        }
+
+        private static void AssertHoldsTheShippedCatalogs(DatabaseManager manager)
+        {
+            Assert.False(manager.IsDatabaseCorrupt);
+            Assert.True(manager.IsDatabaseLoaded);
+            Assert.Equal("1.0.0", manager.Database.ClientVersion);
+            // Each catalog gets its data from the file: the configurations, no language and no
+            // onboarding container yet.
+            LocalizationCatalog localization = manager.GetCatalog<LocalizationCatalog>();
+            Assert.True(localization.IsCatalogLoaded);
+            Assert.NotNull(localization.Data.Configuration);
+            Assert.Empty(localization.Localizations);
+            OnBoardingCatalog onBoarding = manager.GetCatalog<OnBoardingCatalog>();
+            Assert.True(onBoarding.IsCatalogLoaded);
+            Assert.Empty(onBoarding.Data.Configuration.ConstructContainerOrderedList());
         }
 
         private static void Load(DatabaseManager manager)
@@ -29,26 +57,34 @@ namespace Drasario.Tests.Core
             Assert.Null(loading.Exception);
         }
 
-        private static void FirstLaunch()
+        private static DatabaseManager FirstLaunch()
         {
             string path = DatabaseManager.GetPersistentDatabaseFilePath();
             if (File.Exists(path)) File.Delete(path);
             PlayerPrefs.DeleteAll();
-            Load(NewManager());
+            DatabaseManager manager = NewManager();
+            Load(manager);
             Assert.True(File.Exists(path));
+            return manager;
+        }
+
+        [Fact]
+        public void FirstLaunchReadsTheShippedDatabase()
+        {
+            AssertHoldsTheShippedCatalogs(FirstLaunch());
         }
 
         [Fact]
         public void NextLaunchReadsTheDatabaseKeptByTheFirst()
         {
-            FirstLaunch();
+            DatabaseManager first = FirstLaunch();
 
             DatabaseManager manager = NewManager();
             Load(manager);
 
-            Assert.False(manager.IsDatabaseCorrupt);
-            Assert.True(manager.IsDatabaseLoaded);
-            Assert.Equal("1.0.0", manager.Database.ClientVersion);
+            AssertHoldsTheShippedCatalogs(manager);
+            // Stamped when the first launch wrote it, not when the shipped file was made.
+            Assert.Equal(first.Database.GenerationDate, manager.Database.GenerationDate);
         }
 
         [Fact]
@@ -60,29 +96,10 @@ namespace Drasario.Tests.Core
             DatabaseManager manager = NewManager();
             Load(manager);
 
-            // Nothing readable in the persistent folder and no catalog to read the package with.
-            Assert.True(manager.IsDatabaseCorrupt);
-            // The database is written again, so the launch after this one reads a sound file.
+            // Nothing readable in the persistent folder: the shipped database is read instead and
+            // written again, so the launch after this one reads a sound file.
+            AssertHoldsTheShippedCatalogs(manager);
             Assert.True(new FileInfo(DatabaseManager.GetPersistentDatabaseFilePath()).Length > 5);
-        }
-
-        [Fact]
-        public void ShippedDatabaseFileReadsAsADatabase()
-        {
-            // StreamingAssets/Configs/Database/Database.db at the root of the project.
-            var dir = new DirectoryInfo(System.AppContext.BaseDirectory);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "StreamingAssets", "Configs", "Database", "Database.db")))
-                dir = dir.Parent;
-            Assert.NotNull(dir);
-            byte[] shipped = File.ReadAllBytes(Path.Combine(dir.FullName, "StreamingAssets", "Configs", "Database", "Database.db"));
-
-            NewManager();
-            var deserializer = new DatabaseAsyncDeserializer(shipped);
-            deserializer.Deserialize();
-
-            Assert.NotNull(deserializer.Database);
-            Assert.Equal(0, deserializer.Database.Version);
-            Assert.True(deserializer.Database.IsLoaded());
         }
     }
 }

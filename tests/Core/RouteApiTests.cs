@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Drasario.Core.Network;
+using Drasario.GCU3.Network;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -18,25 +19,11 @@ namespace Drasario.Tests.Core
     [Collection("Engine")]
     public class RouteApiTests
     {
-        public enum Environment { Local }
-
-        public sealed class LocalEnvironment : IServerEnvironmentDescription<Environment>
-        {
-            public string AppContext => "/game";
-            public Dictionary<Environment, string> DefineNfiDownloadUrls() => new Dictionary<Environment, string> { { Environment.Local, "http://127.0.0.1/nfi" } };
-            public Dictionary<Environment, string> DefineServerUrls() => new Dictionary<Environment, string> { { Environment.Local, "http://127.0.0.1/game" } };
-        }
-
-        private sealed class LocalNetworkManager : BaseNetworkManager<Environment, LocalEnvironment>
-        {
-            public override ICatalogSynchronizer CatalogSynchronizer => null;
-        }
-
         private static string Routes(string state) =>
             "{\"routes\":{\"old.example\":{\"versions\":[\"0.9.0\"],\"state\":\"RUNNING\"}," +
             "\"game.example\":{\"versions\":[\"1.0.0\"],\"state\":\"" + state + "\"}}}";
 
-        private static LocalNetworkManager ResolveRoute(string state, out List<int> errors)
+        private static GCU3NetworkManager ResolveRoute(string state, out List<int> errors)
         {
             Engine.Reset();
             Application.version = "1.0.0";
@@ -58,7 +45,7 @@ namespace Drasario.Tests.Core
                 context.Response.Close();
             });
 
-            var manager = new GameObject("Network").AddComponent<LocalNetworkManager>();
+            var manager = new GameObject("Network").AddComponent<GCU3NetworkManager>();
             typeof(INetworkManager).GetField("_useRouteApi", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, true);
             typeof(INetworkManager).GetField("_serverRouteUrl", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, $"http://127.0.0.1:{port}/routes");
             var raised = new List<int>();
@@ -77,17 +64,17 @@ namespace Drasario.Tests.Core
         [Fact]
         public void RunningRouteForThisVersionGivesTheServerHost()
         {
-            LocalNetworkManager manager = ResolveRoute("RUNNING", out List<int> errors);
+            GCU3NetworkManager manager = ResolveRoute("RUNNING", out List<int> errors);
 
             Assert.Empty(errors);
             Assert.Equal("game.example", manager.RoutedHost);
-            Assert.Equal("https://game.example/game", manager.ServerUrl);
+            Assert.Equal("https://game.example/GCU3", manager.ServerUrl);
         }
 
         [Fact]
         public void RouteInMaintenanceIsRefused()
         {
-            LocalNetworkManager manager = ResolveRoute("maintenance", out List<int> errors);
+            GCU3NetworkManager manager = ResolveRoute("maintenance", out List<int> errors);
 
             Assert.Equal(new[] { (int)FunctionalErrorCode.ServerInMaintenance }, errors);
             Assert.Null(manager.RoutedHost);

@@ -14,6 +14,7 @@ namespace Drasario.Tests.Core
     [Collection("Engine")]
     public class VibrationTests
     {
+        // Stands for the game's CarVibrationController, still left out (LeftOut.props).
         private sealed class PadVibrationController : IVibrationController
         {
             public void Use(InputDevice device)

@@ -3,11 +3,14 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Drasario.Core.Inputs;
+using Drasario.Core.UI;
 using Drasario.CoreUI;
 using Drasario.CoreUI.Animation;
 using Drasario.CoreUI.Popup;
 using Drasario.CoreUI.TextMeshPro;
 using UnityEngine;
+using TMPro;
 using UnityEngine.AddressableAssets;
 using UnityEngine.UI;
 using UnityEngine.StandIn;
@@ -15,10 +18,6 @@ using Xunit;
 
 namespace Drasario.Tests.CoreUI
 {
-    public class TestPopup : IPopup
-    {
-    }
-
     [Collection("Engine")]
     public class CoreUIJobsTests
     {
@@ -42,35 +41,67 @@ namespace Drasario.Tests.CoreUI
             return task.Result;
         }
 
-        [Fact]
-        public void PopupManagerShowsTheRequestedPopupUntilItIsAcceptedThenDisposesIt()
+        static T Part<T>(GameObject root, string name) where T : Component
         {
-            Engine.Reset();
+            GameObject part = Engine.CreatePrefab(name, null, true);
+            part.transform.SetParent(root.transform);
+            return part.AddComponent<T>();
+        }
+
+        /// <summary>The system popup's prefab as the game's popup list holds it: a menu with its canvas, texts and accept button.</summary>
+        static GameObject SystemPopupPrefab()
+        {
+            var parameters = ScriptableObject.CreateInstance<ContextualizedPopupParameters>();
+            return Engine.CreatePrefab("SystemPopup", go =>
+            {
+                go.AddComponent<Canvas>();
+                go.AddComponent<IMenu>();
+                var popup = go.AddComponent<SystemPopup>();
+                Set(popup, "_parameters", parameters);
+                Set(popup, "_titleText", Part<TextMeshProUGUI>(go, "Title"));
+                Set(popup, "_messageText", Part<TextMeshProUGUI>(go, "Message"));
+                Set(popup, "_acceptButton", Part<Button>(go, "Accept"));
+            }, true);
+        }
+
+        static PopupManager PopupManagerWithTheSystemPopup()
+        {
             Addressables.ClearRegistry();
-            var prefab = Engine.CreatePrefab("TestPopup", go => go.AddComponent<TestPopup>());
-            Addressables.RegisterAsset("test-popup", prefab);
+            Addressables.RegisterAsset("system-popup", SystemPopupPrefab());
 
             PopupManager manager = null;
             Engine.Build(() =>
             {
+                var ui = new GameObject("UI");
+                ui.AddComponent<MenuContextManager>();
+                ui.AddComponent<DrasarioPlayerInputManager>();
+                ui.AddComponent<InputManager>();
                 manager = new GameObject("Popups").AddComponent<PopupManager>();
                 Set(manager, "_anchor", manager.transform);
-                Set(manager, "_prefabAssetReferencesList", new List<AssetReferenceGameObject> { new AssetReferenceGameObject("test-popup") });
+                Set(manager, "_prefabAssetReferencesList", new List<AssetReferenceGameObject> { new AssetReferenceGameObject("system-popup") });
             });
             Engine.RunFrame();
-            Assert.Same(manager, PopupManager.Instance);
-
             Assert.True(Run(manager.TryPreloadAssets()));
+            return manager;
+        }
+
+        [Fact]
+        public void SystemPopupShowsItsMessageUntilAcceptedThenIsDisposed()
+        {
+            Engine.Reset();
+            PopupManager manager = PopupManagerWithTheSystemPopup();
+            Assert.Same(manager, PopupManager.Instance);
             Assert.False(Run(manager.TryPreloadAssets()));
 
-            Task<PopupResult> request = manager.RequestPopup<TestPopup>();
+            Task<PopupResult> request = manager.ShowSystemPopup(SystemPopupLevel.Error, 12, "No space left");
             Engine.RunFrames(3);
             Assert.False(request.IsCompleted);
             Assert.Equal(1, manager.PopupCount);
 
-            TestPopup shown = manager.GetComponentInChildren<TestPopup>();
+            SystemPopup shown = manager.GetComponentInChildren<SystemPopup>();
             Assert.NotNull(shown);
-            shown.OnAccept();
+            Assert.Equal("(12) No space left", shown.transform.Find("Message").GetComponent<TextMeshProUGUI>().text);
+            shown.transform.Find("Accept").GetComponent<Button>().onClick.Invoke();
 
             Assert.Equal(PopupResult.Accept, Run(request));
             Assert.Equal(0, manager.PopupCount);
@@ -88,17 +119,16 @@ namespace Drasario.Tests.CoreUI
             Engine.RunFrame();
             Assert.True(Run(manager.TryPreloadAssets()));
 
-            Assert.Equal(PopupResult.Error, Run(manager.RequestPopup<TestPopup>()));
+            Assert.Equal(PopupResult.Error, Run(manager.ShowSystemPopup(SystemPopupLevel.Error, 1, "")));
         }
 
         [Fact]
         public void CancelledPopupEndsWithCancel()
         {
             Engine.Reset();
-            TestPopup popup = new GameObject("Popup").AddComponent<TestPopup>();
-            popup.Init();
+            PopupManager manager = PopupManagerWithTheSystemPopup();
             using var cancellation = new CancellationTokenSource();
-            Task<PopupResult> shown = popup.Show(cancellation.Token);
+            Task<PopupResult> shown = manager.ShowSystemPopup(SystemPopupLevel.Info, 3, "Cancelled", cancellation.Token);
             Engine.RunFrame();
             cancellation.Cancel();
 
@@ -273,26 +303,11 @@ namespace Drasario.Tests.CoreUI
         }
 
         [Fact]
-        public void ScriptCalledAnimationsMayRepeat()
+        public void CreditsTagsMatchOnlyWhenEachOpeningTagIsClosed()
         {
-            Engine.Reset();
-            var generator = CreateGenerator(
-                SlideAnimation("a", GeneratedAnimation.TriggerType.ScriptCalled, 10, 1),
-                SlideAnimation("b", GeneratedAnimation.TriggerType.ScriptCalled, 20, 1));
-
-            Assert.False(generator.CheckForDuplicateTriggers(true));
-            Assert.True(generator.enabled);
-        }
-
-        [Theory]
-        [InlineData("<b><color=#FFFFFF>", "</color></b>", true)]
-        [InlineData("<b><i>", "</b>", false)]
-        [InlineData("<b><br>", "</b>", true)]
-        [InlineData("<b>", "</i>", false)]
-        [InlineData("", "", true)]
-        public void CreditsTagsMatchOnlyWhenEachOpeningTagIsClosed(string opening, string closing, bool expected)
-        {
-            Assert.Equal(expected, RichTextHelper.DoOpeningTagsMatchClosingTags(opening, closing));
+            // Attributes and line breaks are no tags to close.
+            Assert.True(RichTextHelper.DoOpeningTagsMatchClosingTags("<b><br><color=#FFFFFF>", "</color></b>"));
+            Assert.False(RichTextHelper.DoOpeningTagsMatchClosingTags("<b>", "</i>"));
         }
     }
 }

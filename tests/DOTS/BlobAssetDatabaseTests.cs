@@ -1,5 +1,8 @@
+using Drasario.Ai.DOTS;
 using Drasario.DOTS;
 using Unity.Entities;
+using Unity.Mathematics;
+using UnityEngine;
 using Xunit;
 
 namespace Drasario.Tests.DOTS
@@ -12,55 +15,34 @@ namespace Drasario.Tests.DOTS
     [Collection("Engine")]
     public class BlobAssetDatabaseTests
     {
-        private struct ScaleBlob
-        {
-            public int Id;
-            public BlobArray<float> Scales;
-        }
-
-        private sealed class ScaleSettings : IBlobifiable<ScaleBlob>
-        {
-            public int Builds;
-            public float[] Scales;
-
-            public void BuildBlob(ref BlobBuilder blobBuilder, in BlobifiableInfo blobifiableInfo)
-            {
-                Builds++;
-                ref ScaleBlob root = ref blobBuilder.ConstructRoot<ScaleBlob>();
-                root.Id = blobifiableInfo.Id;
-                var scales = blobBuilder.Allocate(ref root.Scales, Scales.Length);
-                for (int i = 0; i < Scales.Length; i++) scales[i] = Scales[i];
-            }
-        }
-
         [Fact]
         public void RegisteredSettingsBuildTheirBlobOnceAndAreFoundById()
         {
             using var database = new BlobAssetDatabase();
-            var settings = new ScaleSettings { Scales = new[] { 0.5f, 2f } };
-            Assert.True(BlobifiableHelpers.TryAdd<ScaleBlob>(7, 1, settings, database));
+            new PathFollowingSettings().RegisterToDatabase(database);
 
-            Assert.True(database.TryGetBlobAssetReference(7, 1, out BlobAssetReference<ScaleBlob> first));
-            Assert.True(database.TryGetBlobAssetReference(7, 1, out BlobAssetReference<ScaleBlob> second));
+            Assert.True(database.TryGetBlobAssetReference(200, 0, out BlobAssetReference<SteeringTargetSettingsBlob> first));
+            Assert.True(database.TryGetBlobAssetReference(200, 0, out BlobAssetReference<SteeringTargetSettingsBlob> second));
 
-            Assert.Equal(1, settings.Builds);
-            Assert.Equal(7, first.Value.Id);
-            Assert.Equal(2f, second.Value.Scales[1]);
-            Assert.False(database.TryGetBlobAssetReference(BlobifiableInfo.CreateBlobifiableInfo<ScaleBlob>(7, 2), out BlobAssetReference<ScaleBlob> _, logSearchFail: false));
+            Assert.True(first == second);
+            Assert.Equal(new float2(8f, 15f), first.Value.distanceInterval);
+            Assert.False(database.TryGetBlobAssetReference(BlobifiableInfo.CreateBlobifiableInfo<SteeringTargetSettingsBlob>(200, 1), out BlobAssetReference<SteeringTargetSettingsBlob> _, logSearchFail: false));
         }
 
         [Fact]
         public void SecondRegistrationUnderTheSameInfoKeepsTheFirst()
         {
             using var database = new BlobAssetDatabase();
-            var first = new ScaleSettings { Scales = new[] { 1f } };
-            var second = new ScaleSettings { Scales = new[] { 3f } };
+            var first = new PathFollowingSettings();
+            var second = new PathFollowingSettings();
+            typeof(PathFollowingSettings).GetField("_targetDistanceInterval", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(second, new Vector2(1f, 2f));
 
-            Assert.True(database.TryRegisterBlobifiable<ScaleBlob>(4, 0, first));
-            Assert.False(database.TryRegisterBlobifiable<ScaleBlob>(4, 0, second));
-            Assert.True(database.TryGetBlobAssetReference(4, 0, out BlobAssetReference<ScaleBlob> blob));
+            Assert.True(BlobifiableHelpers.TryAdd<SteeringTargetSettingsBlob>(first, database));
+            Assert.False(BlobifiableHelpers.TryAdd<SteeringTargetSettingsBlob>(second, database));
+            Assert.True(database.TryGetBlobAssetReference(200, 0, out BlobAssetReference<SteeringTargetSettingsBlob> blob));
 
-            Assert.Equal(1f, blob.Value.Scales[0]);
+            Assert.Equal(new float2(8f, 15f), blob.Value.distanceInterval);
             Assert.Equal(1, database.Size);
         }
     }

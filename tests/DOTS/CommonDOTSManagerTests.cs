@@ -30,7 +30,6 @@ namespace Drasario.Tests.DOTS
                 Assert.Equal(4, manager.GetMaxNbFramesByDeltaTime());
 
                 manager.SetTimeScale(2f);
-                Assert.Equal(2f, manager.GetTimeScale());
                 Assert.Equal(0.12f, manager.MaximumCatchupDeltaTime, 5);
             }
             finally

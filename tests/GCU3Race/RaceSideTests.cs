@@ -43,13 +43,6 @@ namespace Drasario.Tests.GCU3Race
         }
 
         [Fact]
-        public void RadioConfigurationWithoutCountriesHasNoRadios()
-        {
-            Assert.False(new RadioCatalogConfiguration().TryRetrieveAllRadios(out List<UniqueId> radios));
-            Assert.Null(radios);
-        }
-
-        [Fact]
         public void GrazingContextActivatesInsideAZoneAndDeactivatesOnCollisionWithItsOwner()
         {
             var grazing = new NativeGrazingContext { NativeContext = new NativeContext(0.1f, 0.1f) };

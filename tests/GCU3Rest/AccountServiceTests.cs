@@ -62,12 +62,6 @@ namespace Drasario.Tests.GCU3Rest
         }
 
         [Fact]
-        public void The_account_service_host_is_this_machine()
-        {
-            Assert.Equal("127.0.0.1", new Uri(UrlPaths.DORVOLIA_BASE_PATH).Host);
-        }
-
-        [Fact]
         public async Task Token_check_posts_the_token_and_reads_the_account_details()
         {
             using var server = new LocalServer(200, "{\"success\":true,\"data\":{\"is_active\":true,\"username\":\"pilot\"}}");

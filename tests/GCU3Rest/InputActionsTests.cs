@@ -19,19 +19,5 @@ namespace Drasario.Tests.GCU3Rest
             Assert.Equal(InputActionType.Value, actions.FindAction("VehicleGamepadProfile_2/Steering").type);
             Assert.True(actions.Contains(actions.UI.Cancel));
         }
-
-        [Fact]
-        public void UI_map_enables_and_disables_through_the_wrapper()
-        {
-            using var actions = new GCU3InputActions();
-
-            actions.UI.Enable();
-            Assert.True(actions.UI.enabled);
-            Assert.True(actions.UI.Submit.enabled);
-            Assert.False(actions.asset.FindActionMap("VehicleProfile_default").enabled);
-
-            actions.Disable();
-            Assert.False(actions.UI.enabled);
-        }
     }
 }

@@ -2,24 +2,20 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Drasario.Core.Savegame;
-using Drasario.Game.OnBoarding;
 using Drasario.Game.Save;
+using Drasario.GCU3.Game.Save;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
 namespace Drasario.Tests.Game
 {
-    public sealed class TestOnBoardingSaveModule : IOnBoardingSaveModule
-    {
-        public TestOnBoardingSaveModule(ISaveStrategy strategy) : base(strategy) { }
-    }
-
+    // Stands for the game's GCU3SaveStrategy, still left out (LeftOut.props): its onboarding module.
     public sealed class TestSaveStrategy : SaveStrategy<TestSaveStrategy>
     {
         protected override async Task<List<ISaveModule>> Initialize()
         {
-            return new List<ISaveModule> { new TestOnBoardingSaveModule(this) };
+            return new List<ISaveModule> { new GCU3OnBoardingSaveModule(this) };
         }
     }
 
@@ -36,7 +32,7 @@ namespace Drasario.Tests.Game
             return task.Result;
         }
 
-        private static TestOnBoardingSaveModule Boot()
+        private static GCU3OnBoardingSaveModule Boot()
         {
             TestSaveStrategy.Nullify();
             Assert.True(Run(SavegameWriter.Instance.MountAsync()));
@@ -44,7 +40,7 @@ namespace Drasario.Tests.Game
             Assert.True(Run(TestSaveStrategy.Instance.TryStart()));
             Assert.Equal(SaveStrategy.State.Started, TestSaveStrategy.Instance.CurrentState);
             Assert.Same(TestSaveStrategy.Instance, SaveStrategy.Instance);
-            return SaveStrategy.Instance.GetModule<TestOnBoardingSaveModule>();
+            return SaveStrategy.Instance.GetModule<GCU3OnBoardingSaveModule>();
         }
 
         [Fact]
@@ -55,7 +51,7 @@ namespace Drasario.Tests.Game
             SavegameWriter.Instance.Delete("OnBoarding.json");
 
             // First run: nothing on disk, the module starts fresh and writes its save.
-            TestOnBoardingSaveModule module = Boot();
+            GCU3OnBoardingSaveModule module = Boot();
             Assert.NotNull(module);
             Assert.True(Run(module.TrySave()));
             Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "OnBoarding.json")));
@@ -74,7 +70,7 @@ namespace Drasario.Tests.Game
             SavegameWriter.Instance.Delete("OnBoarding.json");
             Assert.True(Run(SavegameWriter.Instance.MountAsync()));
 
-            var module = new TestOnBoardingSaveModule(TestSaveStrategy.Instance);
+            var module = new GCU3OnBoardingSaveModule(TestSaveStrategy.Instance);
             Assert.True(Run(module.TrySave()));
             Assert.True(Run(module.TryLoad()));
         }

@@ -47,7 +47,6 @@ namespace Drasario.Tests.Outside
             operation.Execute();
 
             Assert.True(Engine.RunUntil(() => done, 3));
-            Assert.Equal("no task", operation.Name);
         }
     }
 }

@@ -12,6 +12,7 @@ namespace Drasario.Tests.Outside
     [Collection("Engine")]
     public class SequencerTests
     {
+        // Stands for the game's sequences (IPerformanceShopSequence and the onboarding ones), still left out (LeftOut.props).
         private sealed class Phase : ISequence
         {
             public List<string> Log;

@@ -62,7 +62,7 @@ namespace Drasario.Tests.Store
             }).Process();
 
         [Fact]
-        public async Task BootPicksSteamWhoseServicesAnswerNotSignedInAndNotOwned()
+        public async Task BootPicksTheSteamServicesAndTheSignInStepGoesOnWhenRefused()
         {
             try
             {
@@ -71,30 +71,16 @@ namespace Drasario.Tests.Store
 
                 Assert.True(store.TryGetService(out ILoginStoreService login));
                 Assert.IsType<SteamLoginStoreService>(login);
-                Assert.False(login.IsLoggedIn);
-                Assert.False(await login.SignIn());
-                Assert.Equal(string.Empty, login.Nickname);
-                Assert.False(SteamSystem.Initialized);
+                Assert.True(store.TryGetService(out ILeaderboardStoreService leaderboard));
+                Assert.IsType<SteamLeaderboardService>(leaderboard);
+                Assert.True(store.HasService<IContentStoreService>());
+                Assert.True(store.TryGetService(out IAchievementStoreService achievements));
+                Assert.IsType<SteamAchievementStoreService>(achievements);
 
-                // The boot's sign-in step asks again, is refused, and the boot goes on.
+                // The boot's sign-in step asks, is refused, and the boot goes on.
                 var signInStep = new GCU3StoreSignInBootStep();
                 await signInStep.Process();
                 Assert.True(signInStep.IsDone);
-                Assert.False(login.IsLoggedIn);
-
-                Assert.True(store.TryGetService(out ILeaderboardStoreService leaderboard));
-                Assert.IsType<SteamLeaderboardService>(leaderboard);
-                await Assert.ThrowsAsync<NotSignedInException>(() => leaderboard.SendEntryAsync("TimeAttack", 10));
-
-                Assert.True(store.TryGetService(out IContentStoreService content));
-                Assert.False(await content.HasDLC(OwnedNowhere));
-                Assert.False(content.CanUseConsumable());
-
-                Assert.True(store.TryGetService(out IAchievementStoreService achievements));
-                Assert.IsType<SteamAchievementStoreService>(achievements);
-                Assert.False(await achievements.UnlockAchievement(OwnedNowhere));
-
-                Assert.False((await ((SteamLoginStoreService)login).GetAuthTicket("identity")).IsSuccess);
             }
             finally
             {

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine.Application): not the engine; the paths are folders on this machine
-// (under $DRASARIO_DATA, else ~/.local/share/Drasario), the platform is the desktop player, Quit ends the loop.
+// (under $DRASARIO_DATA, else the UserData folder beside the assembly, never the user's own data), the platform is the desktop player, Quit ends the loop.
 using System;
 using System.IO;
 using System.Reflection;
@@ -78,12 +78,7 @@ namespace UnityEngine
             {
                 if (s_Root != null) return s_Root;
                 string env = Environment.GetEnvironmentVariable("DRASARIO_DATA");
-                if (string.IsNullOrEmpty(env))
-                {
-                    string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                    if (string.IsNullOrEmpty(home)) home = Path.GetTempPath();
-                    env = Path.Combine(home, ".local", "share", "Drasario");
-                }
+                if (string.IsNullOrEmpty(env)) env = Path.Combine(AssemblyFolder, "UserData");
                 s_Root = env;
                 return s_Root;
             }
