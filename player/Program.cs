@@ -56,7 +56,7 @@ namespace Drasario.Player
             {
                 Console.WriteLine($"game mode: {GameModeManager.Instance.CurrentGameMode.GetType().Name}");
             }
-            return Engine.ExitCode;
+            return bootFinished ? Engine.ExitCode : 1;
         }
 
         /// <summary>How many systems the default world created, and how many each root group updates (nested groups included).</summary>
