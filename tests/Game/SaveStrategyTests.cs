@@ -28,7 +28,8 @@ namespace Drasario.Tests.Game
     {
         private static T Run<T>(Task<T> task)
         {
-            Assert.True(Engine.RunUntil(() => task.IsCompleted, 600));
+            // File work runs off the main thread: each frame waits a moment for it, as real frames take time.
+            Assert.True(Engine.RunUntil(() => { if (!task.IsCompleted) System.Threading.Thread.Sleep(1); return task.IsCompleted; }, 600));
             return task.Result;
         }
 
