@@ -54,6 +54,12 @@ namespace Drasario.Core.AddressablesHelpers
             _assetAddress = assetReference.RuntimeKey as string;
         }
 
+        public AddressableLoader(object runtimeKey)
+        {
+            // A runtime key that is not a string gives a null address.
+            _assetAddress = runtimeKey as string;
+        }
+
         //------------------------
         // Implementation
         //------------------------

@@ -8,5 +8,9 @@ namespace Drasario.Game.OnBoarding
     public abstract class IMenuContextContextTrigger<t_menuContext> : IContextTrigger
         where t_menuContext : MenuContext
     {
+        public override bool EvaluateTriggerCondition()
+        {
+            return MenuContextManager.HasInstance && MenuContextManager.Instance.IsLastContextOfType(typeof(t_menuContext));
+        }
     }
 }

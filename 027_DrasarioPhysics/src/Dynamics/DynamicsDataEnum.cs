@@ -26,7 +26,8 @@ namespace Drasario.Physics.Dynamics
         Impact,
         Friction,
         Exit,
-        WallFrontal, CornerContact, RollOver
+        WallFrontal, CornerContact, RollOver,
+        Debris
     }
 
     /// <summary>

@@ -353,6 +353,7 @@ namespace Drasario.Racing.Catalogs
         {
             Normal,
             OffRoad,
+            Arcade,
             Count
         }
     }

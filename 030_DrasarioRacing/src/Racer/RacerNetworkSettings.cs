@@ -7,6 +7,7 @@ namespace Drasario.Racing.Racer
     {
         Local,
         Remote,
+        AllClients,
         Count
     }
 }

@@ -792,6 +792,23 @@ namespace Drasario.GCU3.Game
 		UniqueId CountryId { get; }
 	}
 }
+namespace Drasario.GCU3.Game.LoadingScreen
+{
+	/// <summary>
+	/// Validate a transition from a game mode to another looking at both game mode without behaving in a specific way given the source or the target.
+	/// </summary>
+	public interface IGCU3LoadingScreenSingleRule
+	{
+		/// <summary>
+		/// Check if the rule validate a transition from a game mode to another looking at both game mode without behaving in a specific way given the source or the target.
+		/// </summary>
+		/// <param name="sourceMode">The source game mode (comming from)</param>
+		/// <param name="targetMode">The target game mode (entering in)</param>
+		/// <param name="gameModeData">The game mode data of the target mode.</param>
+		/// <returns>True if the rule validate the transition from the specific game mode to another.</returns>
+		bool Validates( in ProjectSpecificGameMode sourceMode, in ProjectSpecificGameMode targetMode, in IGameModeData gameModeData );
+	}
+}
 namespace Drasario.GCU3.Game.PerformanceShop
 {
 	public enum IncompatibleVehiclePolicy

@@ -176,6 +176,15 @@ namespace Drasario.GCU3.Audio
             return true;
         }
 
+        /// <summary>
+        /// Stop the music being played, on the top layer
+        /// </summary>
+        /// <param name="updateImmediate"> stop immediately instead of fading out </param>
+        public bool TryStopMusic(bool updateImmediate)
+        {
+            return TryStopMusic(TopLayer, updateImmediate);
+        }
+
         /// <param name="restartIfCurrent"> false when the eventGUID param is the current music being played on the top layer, the method returns ALREADY_PLAYING with no operation ; true when the eventGUID is the same one being played, and cause the music being restarted from the beginning </param>
         /// <returns> SUCCESS when the requested music has been started, or the reason why it was not </returns>
         public PlayResult TryPlayMusic(byte layer, in EventReference eventReference, bool forceImmediateStop = false, bool restartIfCurrent = false, float startPercentage = 0f)

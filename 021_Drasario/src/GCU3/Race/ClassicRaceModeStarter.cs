@@ -185,12 +185,12 @@ namespace Drasario.GCU3.Race
             placementSlotArray.TryRemoveSpecificSlot(playerPlacement);
 
             VehicleDynamicsProfile dynamicProfile = new VehicleDynamicsProfile(
-                physicsMode: VehiclePhysicsDescription.DynamicsMode.Arcade,
-                canUseAcceleration: false,
-                canUseBrakes: true,
-                canUseFullSteering: true,
-                canUseSteering: true,
-                canUseSteeringHelp: true);
+                VehiclePhysicsDescription.DynamicsMode.Arcade,
+                false,
+                true,
+                true,
+                true,
+                true);
 
             if (!GCU3RaceModeHelpers.TryGetIaVehiclePresetBank(classicRaceModeSetup.IaVehiclePresetBankId, out var vehiclePresetBank))
             {
@@ -263,12 +263,12 @@ namespace Drasario.GCU3.Race
             RacerPlacementSlot placementSlotArray = new RacerPlacementSlot(opponentCount + racersData.Count);
 
             VehicleDynamicsProfile dynamicProfile = new VehicleDynamicsProfile(
-                physicsMode: VehiclePhysicsDescription.DynamicsMode.Arcade,
-                canUseAcceleration: false,
-                canUseBrakes: true,
-                canUseFullSteering: true,
-                canUseSteering: true,
-                canUseSteeringHelp: true);
+                VehiclePhysicsDescription.DynamicsMode.Arcade,
+                false,
+                true,
+                true,
+                true,
+                true);
 
             List<LocalizedString> availableNames = new List<LocalizedString>(country.RandomPersonNamesBank);
 

@@ -212,7 +212,7 @@ namespace Drasario.GCU3.Race
             }
             // Relies on TryRetrieveHero returning a hero; a null hero throws here before the
             // module lookup can help.
-            DuelRacer duelHero = raceModeModule.GetDuelRacerFromID(hero.Id);
+            RacerDuelDatas duelHero = raceModeModule.GetDuelRacerFromID(hero.Id);
             return duelHero.HasWin;
         }
 

@@ -132,7 +132,7 @@ namespace Drasario.GCU3.Race
 
                     // Input id 1 follows the player's id 0; the racer is flagged both AI and
                     // player.
-                    RacerCreationData creationData = new RacerCreationData(controllerInputId: 1, fixedInputController: false, isAi: true, networkSettings: RacerNetworkSettings.AllClients, isPlayer: true, isMine: true, aiCreationSettings: aiCreationSettings);
+                    RacerCreationData creationData = new RacerCreationData(1, false, true, RacerNetworkSettings.AllClients, true, true, aiCreationSettings);
 
                     int racerId = placementSlot.TryGetLowerSlot();
                     RacerPlacementData placementData = new RacerPlacementData(racerId);

@@ -5,6 +5,7 @@ using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Game;
 using Drasario.GCU3.Actor.VehicleActor;
+using Drasario.GCU3.Anticheat;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Racing;
 using Drasario.GCU3.Race;

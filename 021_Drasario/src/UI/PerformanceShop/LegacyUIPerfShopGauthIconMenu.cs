@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Drasario.Core.UI;
 using UnityEngine;
 
@@ -26,6 +27,36 @@ namespace Drasario.UI.PerformanceShop
             Rewards_Collectible,
             Incentive,
             Count
+        }
+
+        [SerializeField]
+        private TMPButton[] _iconPrefabs = new TMPButton[(int)PerfShopIconType.Count];
+
+        private readonly List<KeyValuePair<TMPButton, Transform>> _icons = new List<KeyValuePair<TMPButton, Transform>>();
+
+        /// <summary>
+        /// Adds an icon of the given type, kept over the target on screen; the caller removes it by destroying its game object.
+        /// </summary>
+        public TMPButton AddIcon(PerfShopIconType iconType, Transform target)
+        {
+            TMPButton icon = Instantiate(_iconPrefabs[(int)iconType], transform);
+            _icons.Add(new KeyValuePair<TMPButton, Transform>(icon, target));
+            return icon;
+        }
+
+        protected override void Update()
+        {
+            base.Update();
+            _icons.RemoveAll(icon => icon.Key == null || icon.Value == null);
+            Camera camera = Camera.main;
+            if (camera == null)
+            {
+                return;
+            }
+            foreach (KeyValuePair<TMPButton, Transform> icon in _icons)
+            {
+                icon.Key.transform.position = camera.WorldToScreenPoint(icon.Value.position);
+            }
         }
     }
 }

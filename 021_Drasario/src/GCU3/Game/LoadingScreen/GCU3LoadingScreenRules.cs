@@ -8,6 +8,20 @@ using UnityEngine;
 
 namespace Drasario.GCU3.Game.LoadingScreen
 {
+// Repeat of IGCU3LoadingScreenSingleRule, not built: the copy in 021_Drasario/src/Ai/DOTS/AiOvertakingSettingsBlobAssets.cs is (it documents each parameter).
+#if DRASARIO_REPEATS
+    /// <summary>
+    /// A rule that is checked to determine if a LoadingScreen in a pool should be displayed or not.
+    /// </summary>
+    public interface IGCU3LoadingScreenSingleRule
+    {
+        /// <summary>
+        /// Parameters are passed by in reference; implementations may ignore any of them.
+        /// </summary>
+        bool Validates(in ProjectSpecificGameMode sourceMode, in ProjectSpecificGameMode targetMode, in IGameModeData gameModeData);
+    }
+#endif
+    
     /// <summary>
     /// Rule checking what game mode were involved in the transition
     /// </summary>

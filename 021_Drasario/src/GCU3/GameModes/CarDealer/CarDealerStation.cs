@@ -154,7 +154,7 @@ namespace Drasario.GCU3.GameModes.CarDealer
 
             SelectedVehiclePaintZone = paintRowDataElement.PaintPalette.GetMainZone();
 
-            if (paintRowDataElement.LockStatus == Modules.ScrollableItemsData.ScrollableItemLockingStatus.Locked)
+            if (paintRowDataElement.LockStatus == VehiclePartItemDataElement.VehiclePartLockStatus.Locked)
             {
                 return false;
             }

@@ -167,7 +167,7 @@ namespace Drasario.GCU3.Race.UI
             // ReSharper disable once UnusedVariable
             riggedRacer.VehicleActor.TryGetFirstModule(out DriveRatingActorModule driveRatingActorModule);
 
-            _rewardDriveRatingTiers.Hide(initAtStart: false, playAudio: false);
+            _rewardDriveRatingTiers.Hide(false, false);
             
             // This reads StartingPoints without a null check, so the current game mode must have a
             // drive rating module.
@@ -237,7 +237,7 @@ namespace Drasario.GCU3.Race.UI
             [Preserve]
             public async void ShowDriveRatingTiers()
             {
-                await _rewardDriveRatingTiers.Show(initAtStart: true, playAudio: true, withFanfare: true);
+                await _rewardDriveRatingTiers.Show(true, true, true);
                 _rewardPanelResources.MultiplyResources();
             }
 
@@ -385,7 +385,7 @@ namespace Drasario.GCU3.Race.UI
         }
         
         /// <returns>True if main currency present, false if not</returns>
-        private bool InitMainCurrencyReward(in IReadOnlyList<IReward> rewards, CurrencyTypeDataMapper currencyTypeDataMapper)
+        private bool InitMainCurrencyReward(in List<IReward> rewards, CurrencyTypeDataMapper currencyTypeDataMapper)
         {
             // Depth first: the first main currency reward found, including ones in nested lists,
             // sets the texts and ends the search.
