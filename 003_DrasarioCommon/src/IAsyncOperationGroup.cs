@@ -24,6 +24,11 @@ namespace Drasario.Common
             }
         }
 
+        public void RemoveAllOperations()
+        {
+            _operations.Clear();
+        }
+
         public override bool HasProgress => true;
 
         public override float Progress

@@ -56,6 +56,17 @@ namespace Drasario.Common
         }
 
         /// <summary>
+        /// An element picked at random (UnityEngine.Random), or the default value when the list is
+        /// empty.
+        /// </summary>
+        public static T GetRandomElement<T>( this IReadOnlyList<T> list )
+        {
+            if ( list.Count == 0 )
+                return default;
+            return list[UnityEngine.Random.Range( 0, list.Count )];
+        }
+
+        /// <summary>
         /// Gives the list exactly size elements: extra elements are removed from the end, and
         /// missing ones are added as value. Elements already in place are kept.
         /// </summary>

@@ -1477,7 +1477,12 @@ namespace Drasario.GCU3.Catalogs
 		PaintShop,
 		CosmeticShop,
 		RaceSelection,
-		CarDealer
+		CarDealer,
+		GarageMechanical,
+		GarageBody,
+		GarageTuning,
+		PerformanceShop,
+		PartsDesignerPerfShop
 	}
 
 	public interface IBackOnTrackTriggerHighwayData

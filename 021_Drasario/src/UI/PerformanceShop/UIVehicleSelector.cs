@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace Drasario.UI.PerformanceShop
@@ -10,6 +11,13 @@ namespace Drasario.UI.PerformanceShop
         /// </summary>
         public Action VehicleDraggedOut { get; internal set; }
         public VehicleSelectorData SelectedVehicleData { get; internal set; }
+
+        /// <summary>
+        /// The vehicles the selector lists.
+        /// </summary>
+        private readonly List<VehicleSelectorData> _vehicles = new List<VehicleSelectorData>();
+
+        public int VehicleCount => _vehicles.Count;
 
         /// <summary>
         /// Add and remove do nothing, so handlers are never stored or called.

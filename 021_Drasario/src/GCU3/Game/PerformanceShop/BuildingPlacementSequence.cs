@@ -459,7 +459,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             // Debug with mouse on any compatible touch platform
             else
             {
-                touchPosition = (Vector2) Input.mousePosition;
+                touchPosition = (Vector2) UnityEngine.Input.mousePosition;
             }
             
             Vector3 worldPositionOnGrid = Shop.Grid.ScreenPointToWorldPositionOnGrid(touchPosition);

@@ -311,7 +311,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                         var buildingSaveData = new GCU3BuildingSaveData(buildingBlueprint.UniqueId, 0);
                         var isFirstSelectedOverride = _currentBuildingItemData != null && _currentBuildingItemData.BuildingSaveData.BlueprintUID == buildingSaveData.BlueprintUID;
                         var dataElement = new BuildingItemDataElement(buildingSaveData,
-                            localizedName, quantity, prices, BuildingItemDataElement.BuildingLockStatus.Locked, buildingBlueprint.GetUnlockConditionsToolTipIdentifier(), isFirstSelectedOverride);
+                            localizedName, quantity, prices, BuildingItemDataElement.BuildingLockStatus.Locked, ToolTipsBlueprintExtension.GetUnlockConditionsToolTipIdentifier(buildingBlueprint), isFirstSelectedOverride);
                         if (isFirstSelectedOverride)
                         {
                             _currentBuildingItemData = dataElement;
@@ -329,7 +329,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                         {
                             var isFirstSelectedOverride = _currentBuildingItemData != null && _currentBuildingItemData.BuildingSaveData.BlueprintUID == buildingSaveData.BlueprintUID;
                             prices = buildingPrice.RankPrice;
-                            var dataElement = new BuildingItemDataElement(buildingSaveData, localizedName, quantity, prices, BuildingItemDataElement.BuildingLockStatus.Buyable, buildingBlueprint.GetBuyInfosToolTipIdentifier(), isFirstSelectedOverride);
+                            var dataElement = new BuildingItemDataElement(buildingSaveData, localizedName, quantity, prices, BuildingItemDataElement.BuildingLockStatus.Buyable, ToolTipsBlueprintExtension.GetBuyInfosToolTipIdentifier(buildingBlueprint), isFirstSelectedOverride);
                             if (isFirstSelectedOverride)
                             {
                                 _currentBuildingItemData = dataElement;
@@ -409,7 +409,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                     return;
                 }
 
-                _modalConfirmMenu.Initialize(button.TopRightAnchorTransform, showTitlebackground: true, dataPassedInOutput: item, _purchaseConfirmationPopupTitle.Identifier);
+                _modalConfirmMenu.Initialize(button.TopRightAnchorTransform, isTransformTopLeftAnchor: true, customData: item, _purchaseConfirmationPopupTitle.Identifier);
                 // This is unsubscribed in OnBuyBuildingConfirmation, so each press adds exactly
                 // one handler.
                 _modalConfirmMenu.ConfirmationChoosed += OnBuyBuildingConfirmation;

@@ -78,6 +78,17 @@ namespace Drasario.GCU3.Game.PerformanceShop
             return true;
         }
 
+        /// <summary>
+        /// Whether this filter lets the blueprint be built: a listed blueprint is allowed only by
+        /// DenyConstructionToUnfiltered, an unlisted one only by DenyConstructionToFiltered. A null
+        /// set lists nothing.
+        /// </summary>
+        public bool CanConstruct(BuildingBlueprint blueprint)
+        {
+            bool isFiltered = _filteredBuildingsUIDs != null && _filteredBuildingsUIDs.Contains((int)blueprint.UniqueId);
+            return _filter == FilterType.DenyConstructionToUnfiltered ? isFiltered : !isFiltered;
+        }
+
         public override void Delete()
         {
             

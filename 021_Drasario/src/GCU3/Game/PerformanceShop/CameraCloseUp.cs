@@ -1015,7 +1015,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             int colisionMask = 1 << 13;
             // Only layer 13 is tested, and only trigger hits change the result. Solid colliders
             // are ignored.
-            if (Physics.Raycast(_ray, out _rayHitInfo, distance, colisionMask))
+            if (UnityEngine.Physics.Raycast(_ray, out _rayHitInfo, distance, colisionMask))
             {
                 if (_rayHitInfo.collider.isTrigger)
                 {
@@ -1135,12 +1135,12 @@ namespace Drasario.GCU3.Game.PerformanceShop
         {
 			StopZoom();
 
-			if (CanMove && pinch.phase == Pinch.PinchPhase.Start)
+			if (CanMove && pinch.phase == Pinch.PinchPhase.Began)
             {
                 _touching = true;
                 _inertia = false;
             }
-            else if (pinch.phase == Pinch.PinchPhase.Inertia)
+            else if (pinch.phase == Pinch.PinchPhase.Hold)
             {
                 // The pinch is measured as a fraction of the screen width, so it does not depend
                 // on resolution. Spreading the fingers gives a shorter distance.
@@ -1159,7 +1159,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                     _touchMotion += pinch.deltaPosition;
                 }
             }
-            else if (pinch.phase == Pinch.PinchPhase.End)
+            else if (pinch.phase == Pinch.PinchPhase.Ended)
             {
                 // Inertia only starts after every finger has lifted, so lifting one finger of a
                 // pinch does not release the camera.

@@ -1926,7 +1926,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                     this._wantedDistance = Mathf.Clamp(this._wantedDistance + deltaDistance, this.MinDistance, this.MaxDistance);
                 }
             }
-            else if ((pinchPhase == Pinch.PinchPhase.Began || pinchPhase == Pinch.PinchPhase.Moved) && (this.CanMove || this.CanZoom))
+            else if ((pinchPhase == Pinch.PinchPhase.Began || pinchPhase == Pinch.PinchPhase.Hold) && (this.CanMove || this.CanZoom))
             {
                 this.GripStarted(pinch.position, ControlType.PinchGrip);
             }

@@ -505,7 +505,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
         private void TryTranferToTouchControl(Vector2 touchPosition)
         {
-            if(Physics.Raycast(Shop.CameraFreeRoam.Camera.ScreenPointToRay(touchPosition), out RaycastHit raycastHit, 50))
+            if(UnityEngine.Physics.Raycast(Shop.CameraFreeRoam.Camera.ScreenPointToRay(touchPosition), out RaycastHit raycastHit, 50))
             {
                 // If the touch uprising is not done on the vehicle, simply ignore the call
                 if(raycastHit.collider.gameObject.GetComponentInParent<IActor>() != _draggedVehicle)

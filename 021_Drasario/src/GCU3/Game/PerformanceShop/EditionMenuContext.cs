@@ -3,6 +3,7 @@ using Drasario.Core.Audio.FMOD;
 using Drasario.Core.Game;
 using Drasario.Core.Inputs;
 using Drasario.Core.UI;
+using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.UI;
 using Drasario.GCU3.UI.PerformanceShop;
 

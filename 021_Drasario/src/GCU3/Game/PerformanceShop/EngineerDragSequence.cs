@@ -104,7 +104,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 // so the drop test is centered on the tile under the finger rather than up in the
                 // air.
                 Vector3 gridTilePositionAboveAnchor = DraggedEngineer.transform.position - Vector3.up * (_engineerSuspensionHeight - DraggedEngineer.Height);
-                Collider[] overlappingColliders = Physics.OverlapSphere(gridTilePositionAboveAnchor, _validDropToleranceRadius);
+                Collider[] overlappingColliders = UnityEngine.Physics.OverlapSphere(gridTilePositionAboveAnchor, _validDropToleranceRadius);
                 // Sort overlapping drop handlers by distance
                 System.Collections.Generic.List<Pair<float, IEngineerDropHandler>> sortedHandlers = new System.Collections.Generic.List<Pair<float, IEngineerDropHandler>>();
                 for (int i = 0; i < overlappingColliders.Length; i++)

@@ -18,6 +18,7 @@ using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
 using Drasario.GCU3.Game.PerformanceShop;
+using Drasario.GCU3.GameModes;
 using Drasario.GCU3.GameModes.PerformanceShop;
 using Drasario.GCU3.UI.PerformanceShop;
 
@@ -475,7 +476,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             }
             else
             {
-                touchPosition = Input.mousePosition;
+                touchPosition = UnityEngine.Input.mousePosition;
             }
 
             Vector3 gripPosition = Vector3.zero;     

@@ -1009,7 +1009,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         
         protected virtual string UpgradeText()
         {
-            return UpgradabilityDatas.PurchasePrices.FormatPrice(FormatHelper.ConsumablesSeparator.LargeSpace, FormatHelper.ConsumablesFormatting.Default);
+            return FormatHelper.FormatPrice(UpgradabilityDatas.PurchasePrices, FormatHelper.ConsumablesSeparator.LargeSpace, FormatHelper.ConsumablesFormatting.Default);
         }
         
         protected virtual void DetailsAsked() { }
@@ -1354,7 +1354,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             // The notice shows only when upgrading is permitted and available, the rank is not
             // locked and no construction is running.
             bool show = CanBeUpgraded() && UpgradabilityDatas.Upgradability == BuildingUpgradability.Possible
-                                             && !ProfileRankCommon.IsRankLockedOnBuilding(_currentSaveData) && !ProfilePhase.IsUnderConstruction();
+                                             && !PerformanceShopHelper.IsRankLockedOnBuilding(ProfileRankCommon, _currentSaveData) && !ProfilePhase.IsUnderConstruction();
             
             var flag = _currentUpgradeNotification != null;
             if (show != flag)

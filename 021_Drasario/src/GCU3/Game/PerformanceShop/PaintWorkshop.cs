@@ -93,7 +93,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         private bool TryGetVehicleActorPaintForPaintZone(VehiclePaintZone paintZone,
             VehicleActorCustomizationModule customizationModule, out VehicleActorPaint vehicleActorPaintResult)
         {
-            VehicleActorPaint[] vehicleActorPaints = customizationModule.SortedPaintPalettes;
+            List<VehicleActorPaint> vehicleActorPaints = customizationModule.SortedPaintPalettes;
             foreach (VehicleActorPaint vehicleActorPaint in vehicleActorPaints)
             {
                 if (vehicleActorPaint.MainPaintZone == paintZone)
@@ -126,7 +126,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         /// </summary>
         private bool IsItemProhibited(VehicleItemCurrencyData vehicleItemCurrencyData, CurrencyTypeDataMapper currencyMapper)
         {
-            int currenciesLength = vehicleItemCurrencyData.VehicleItemPrice.Length;
+            int currenciesLength = vehicleItemCurrencyData.VehicleItemPrice.Count;
             for (int i = 0; i < currenciesLength; i++)
             {
                 GCU3Currency itemCurrency = vehicleItemCurrencyData.VehicleItemPrice[i];
@@ -236,7 +236,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                         status = VehiclePartItemDataElement.VehiclePartLockStatus.Equipped;
                     }
                     else if (HasPaint(playerSaveModule.PlayerSaveData.OwnedCosmetics.PaintsList, vehiclePaint.UniqueId) ||
-                             vehiclePaintPriceData.VehicleItemPrice.IsFree())
+                             GCU3Currency.IsFree(vehiclePaintPriceData.VehicleItemPrice))
                     {
                         status = VehiclePartItemDataElement.VehiclePartLockStatus.Equip;
                     }
@@ -391,7 +391,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 {
                     // CanBuy is checked before the confirm dialog so the player is not asked to
                     // confirm an unaffordable purchase.
-                    if (vehiclePaintItemDataElement.Prices.CanBuy() == false)
+                    if (GCU3CurrencyHelper.CanBuy(vehiclePaintItemDataElement.Prices) == false)
                     {
                         return false;
                     }
@@ -404,7 +404,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                     }
 
                     GCU3WalletSaveData walletData = playerSaveModule.PlayerSaveData.Wallet;
-                    if (vehiclePaintItemDataElement.Prices.TryBuyItem(walletData.Currencies,
+                    if (GCU3CurrencyHelper.TryBuyItem(walletData.Currencies, vehiclePaintItemDataElement.Prices,
                             out List<GCU3Currency> currencyUsed) == false)
                     {
                         return false;

@@ -1337,7 +1337,7 @@ namespace Drasario.GCU3.Game.PerformanceShop {
         private void OnPinch(Pinch pinch) {
 
             // Pinch tracking starts only while ReturnToMap is granted.
-            if (pinch.phase == Pinch.PinchPhase.Started && HasPermissions(PermissionFlags.ReturnToMap)) {
+            if (pinch.phase == Pinch.PinchPhase.Began && HasPermissions(PermissionFlags.ReturnToMap)) {
                 _pinchStarted = true;
                 _curPinchDeltaMagnitude = 0f;
             }

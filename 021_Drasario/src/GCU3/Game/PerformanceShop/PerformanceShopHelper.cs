@@ -103,7 +103,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         {
             GTSPerformanceShopProfile shopProfile = shopOwnerProfile.PerformanceShopProfile;
             PerformanceShopSettings shopSettings = GetPerformanceShopSettings(shopOwnerProfile);
-            if (shopSettings.ExpansionType == LayoutExpansionType.ConstructibleExtensions)
+            if (shopSettings.ExpansionType == PerformanceShopSettings.ShopExpansionType.ConstructibleExtensions)
             {
                 int extensionX = shopSettings.ExtensionsSizeX;
                 int extensionZ = shopSettings.ExtensionsSizeZ;
@@ -285,7 +285,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             var vehicleDocks = shopProfile.Buildings.ConvertAllSubClassOf<GTSBuildingDockableProfile>();
             foreach (GTSBuildingDockableProfile dockProfile in vehicleDocks)
             {
-                int vehicleID = dockProfile.DockedUId;
+                int vehicleID = dockProfile.DockedUID;
             }
 
             return dockedVehicles;

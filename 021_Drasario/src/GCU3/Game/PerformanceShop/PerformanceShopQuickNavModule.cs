@@ -279,7 +279,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
         private void OnCursorSelectionUpdated()
         {
-            var building = _cursorNavigator.GetCursorAimedBuilding();
+            var building = CursorNavigatorHelper.GetCursorAimedBuilding(_cursorNavigator);
             if (building != null)
             {
                 UpdateIndexes(building);

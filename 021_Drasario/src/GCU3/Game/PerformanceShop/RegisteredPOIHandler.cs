@@ -148,7 +148,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             if (_occupiedRegisteredPOI.Contains(engineerPOI))
                 return false;
 
-            if (engineerPOI.Status != EngineerPOIStatus.Free)
+            if (engineerPOI.Status != EngineerPOIStatus.Valid)
                 return false;
 
             if (!engineerPOI.MatchesUsage(usageFlags))

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 using Drasario.Core;
 using Drasario.Core.FileSystem;
@@ -357,6 +358,91 @@ namespace Drasario.GCU3.Game.PerformanceShop
             }
         }
         #endregion // Themes
+
+        #region Loading
+        /// <summary>
+        /// The file categories of floors and themes: the description type's name without
+        /// "Description", as ICatalog.ComputeFileCategory gives it.
+        /// </summary>
+        private const string FLOOR_FILE_CATEGORY = "Floor";
+        private const string THEME_FILE_CATEGORY = "Theme";
+
+        private static readonly List<string> _allHandledFileCategories = new List<string> { FLOOR_FILE_CATEGORY, THEME_FILE_CATEGORY };
+
+        public override List<string> AllHandledFileCategories => _allHandledFileCategories;
+
+        public override async Task Build(LoadingType loadingType, bool loadExcludedFiles)
+        {
+            await LoadCatalogOperationAsync(loadingType, loadExcludedFiles);
+        }
+
+        /// <summary>
+        /// Full loading reads every floor and theme file; incremental loading removes the deleted
+        /// files' descriptions, then reads the updated files.
+        /// </summary>
+        protected override async Task LoadFilesTask(LoadingType loadingType, bool loadExcludedFiles)
+        {
+            if (loadingType == LoadingType.Full)
+            {
+                FileSystemSingleton fileManager = FileSystemSingleton.Instance;
+                foreach (string fileCategory in AllHandledFileCategories)
+                {
+                    foreach (string fileName in fileManager.GetVersionedFilesNameFromCategory(fileCategory, loadExcludedFiles))
+                    {
+                        HandleLoadedFile(fileCategory, await fileManager.Local.GetFileAsync(fileName, loadExcludedFiles));
+                    }
+                }
+                return;
+            }
+
+            foreach (KeyValuePair<string, List<MetaFile>> deletedFiles in GetDeletedFiles())
+            {
+                foreach (MetaFile metaFile in deletedFiles.Value)
+                {
+                    if (deletedFiles.Key == FLOOR_FILE_CATEGORY)
+                    {
+                        RemoveFloorDescription((UniqueId)metaFile.UniqueId);
+                    }
+                    else
+                    {
+                        RemoveThemeDescription((UniqueId)metaFile.UniqueId);
+                    }
+                }
+            }
+
+            foreach (KeyValuePair<string, HashSet<IFile>> updatedFiles in GetUpdatedFiles())
+            {
+                foreach (IFile file in updatedFiles.Value)
+                {
+                    HandleLoadedFile(updatedFiles.Key, file);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds the floor or theme that the file holds; a later file with the same id replaces
+        /// the earlier one.
+        /// </summary>
+        private void HandleLoadedFile(string fileCategory, IFile loadedFile)
+        {
+            if (loadedFile == null)
+            {
+                Drasario.Common.Logger.LogError(GetType().Name, "Unable to load the description from file.");
+                return;
+            }
+
+            if (fileCategory == FLOOR_FILE_CATEGORY)
+            {
+                FloorDescription floorDescription = DtdTools.Deserialize<FloorDescription>(loadedFile.BytesContent);
+                AddFloorDescription(floorDescription.UniqueId, floorDescription);
+            }
+            else
+            {
+                ThemeDescription themeDescription = DtdTools.Deserialize<ThemeDescription>(loadedFile.BytesContent);
+                AddThemeDescription(themeDescription.UniqueId, themeDescription);
+            }
+        }
+        #endregion // Loading
 
         /// <summary>
         /// Clears the stored data.

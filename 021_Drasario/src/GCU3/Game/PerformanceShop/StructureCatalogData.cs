@@ -52,5 +52,78 @@ namespace Drasario.GCU3.Game.PerformanceShop
         {
             
         }
+
+        // Floors and themes are IUnique, not IDescription: they are held in the dictionaries above
+        // and reached through StructureCatalog, so the IDescription view of this data holds none.
+        // Ids name a floor or a theme.
+
+        public int DescriptionCount => 0;
+
+        public Type GetDescriptionType()
+        {
+            return typeof(IDescription);
+        }
+
+        /// <summary>
+        /// Floors and themes have no add and remove hooks.
+        /// </summary>
+        public void OnPreRemove()
+        {
+
+        }
+
+        public void OnPostAdd()
+        {
+
+        }
+
+        public void AddDescription(IDescription description)
+        {
+            // As the other catalog data do for a description of another type: logged, not added.
+            Drasario.Common.Logger.LogError(GetType().Name, "You tried adding a description of the wrong type to the database data. Expected: " + nameof(FloorDescription) + " or " + nameof(ThemeDescription) + ", actual: " + description.GetType().Name);
+        }
+
+        public bool RemoveDescription(UniqueId uniqueId)
+        {
+            if (_floorDescriptions.Remove(uniqueId) | _themeDescriptions.Remove(uniqueId))
+            {
+                return true;
+            }
+
+            Drasario.Common.Logger.LogError(GetType().Name, "An error occurred while removing the description with Unique ID " + uniqueId);
+            return false;
+        }
+
+        public bool HasDescription(UniqueId uniqueId)
+        {
+            return _floorDescriptions.ContainsKey(uniqueId) || _themeDescriptions.ContainsKey(uniqueId);
+        }
+
+        public IDescription GetConfiguration()
+        {
+            return null;
+        }
+
+        public IReadOnlyList<IDescription> GetIDescriptions()
+        {
+            return Array.Empty<IDescription>();
+        }
+
+        public IDescription GetIDescription(UniqueId uniqueId)
+        {
+            return null;
+        }
+
+        public IDescription GetIDescriptionAt(int index)
+        {
+            // No range check, as in the other catalog data: there is no index to read.
+            return GetIDescriptions()[index];
+        }
+
+        public void Clear()
+        {
+            _floorDescriptions.Clear();
+            _themeDescriptions.Clear();
+        }
     }
 }

@@ -95,7 +95,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         [DtdSerializeField]
         private bool _canBePurchased = true;
         [DtdSerializeField]
-        private DevicePlatform _allowedPlatforms = DevicePlatform.AllPlatform;
+        private DevicePlatform _allowedPlatforms = DevicePlatform.All;
 
         FloorDescription _floorDescription;
         #endregion // Private Members
@@ -240,9 +240,9 @@ namespace Drasario.GCU3.Game.PerformanceShop
             // logging.
             if (Application.isPlaying && BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.HasInstance)
             {
-                if (BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Drasario.GCU3.Purchase.PurchaseCatalog>() != null)
+                if (BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Purchase.PurchaseCatalog>() != null)
                 {
-                    Reward reward = BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Drasario.GCU3.Purchase.PurchaseCatalog>().GetDescription().GetReward(GetItemId(), Drasario.GCU3.Purchase.Consumable.XP);
+                    Reward reward = BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Purchase.PurchaseCatalog>().GetDescription().GetReward(GetItemId(), Purchase.Consumable.XP);
                     // The reward value is cast to uint, so a missing reward gives 0.
                     return reward != null ? (uint)reward.Value : 0;
                 }
@@ -263,9 +263,9 @@ namespace Drasario.GCU3.Game.PerformanceShop
         {
             if (Application.isPlaying && BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.HasInstance)
             {
-                if (BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Drasario.GCU3.Purchase.PurchaseCatalog>() != null)
+                if (BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Purchase.PurchaseCatalog>() != null)
                 {
-                    return BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Drasario.GCU3.Purchase.PurchaseCatalog>().GetDescription().IsInstantRewards(GetItemId());
+                    return BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Purchase.PurchaseCatalog>().GetDescription().IsInstantRewards(GetItemId());
                 }
                 else
                 {
@@ -283,9 +283,9 @@ namespace Drasario.GCU3.Game.PerformanceShop
         {
             if (Application.isPlaying && BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.HasInstance)
             {
-                if (BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Drasario.GCU3.Purchase.PurchaseCatalog>() != null)
+                if (BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Purchase.PurchaseCatalog>() != null)
                 {
-                    return BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Drasario.GCU3.Purchase.PurchaseCatalog>().GetDescription().GetConsumableState(GetItemId());
+                    return BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Purchase.PurchaseCatalog>().GetDescription().GetConsumableState(GetItemId());
                 }
                 else
                 {
@@ -304,9 +304,9 @@ namespace Drasario.GCU3.Game.PerformanceShop
         {
             if (Application.isPlaying && BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.HasInstance)
             {
-                if (BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Drasario.GCU3.Purchase.PurchaseCatalog>() != null)
+                if (BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Purchase.PurchaseCatalog>() != null)
                 {
-                    return BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Drasario.GCU3.Purchase.PurchaseCatalog>().GetDescription().PlaceInInventory(GetItemId());
+                    return BaseSceneSingleton<Core.FileSystem.DatabaseManager, SingletonNotAutoCreatable>.Instance.GetCatalog<Purchase.PurchaseCatalog>().GetDescription().PlaceInInventory(GetItemId());
                 }
                 else
                 {

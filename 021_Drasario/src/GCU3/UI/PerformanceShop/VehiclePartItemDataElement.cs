@@ -26,7 +26,8 @@ namespace Drasario.GCU3.UI.PerformanceShop
             Locked,
             Buyable,
             Equip,
-            Equipped
+            Equipped,
+            Undefined
         }
 
         private VehiclePart _vehiclePart;
