@@ -1494,7 +1494,12 @@ namespace Drasario.GCU3.Catalogs
 		PaintShop,
 		CosmeticShop,
 		RaceSelection,
-		CarDealer
+		CarDealer,
+		GarageMechanical,
+		GarageBody,
+		GarageTuning,
+		PerformanceShop,
+		PartsDesignerPerfShop
 	}
 
 	public interface IBackOnTrackTriggerHighwayData
