@@ -195,9 +195,9 @@ namespace Drasario.Graphics
                         {
                             if (load)
                             {
-                                // The count depends only on whether higher-order coefficients
-                                // (anything past L0) are stored.
-                                uint textureCount = IrradianceProbeShaderUtils.GetTextureCount(_bigFileDescription.irradianceDesc.encodingType != IrradianceProbeEncoder.Type.L0);
+                                // The count depends only on whether the coefficients are
+                                // stored packed.
+                                uint textureCount = IrradianceProbeShaderUtils.GetTextureCount(_bigFileDescription.irradianceDesc.encodingType != IrradianceProbeEncoder.EncodingType.Raw);
                                 var textures = new Texture3D[textureCount];
                                 _texsProp = textures;
 
@@ -365,11 +365,11 @@ namespace Drasario.Graphics
 
                             if (_regionCount <= 1)
                             {
-                                IrradianceProbeShaderUtils.Apply(_bigFileDescription.irradianceDesc.remapData, _bigFileDescription.transformation, _bigFileDescription.resolution, _buffer, _bigFileDescription.irradianceDesc.encodingType != IrradianceProbeEncoder.Type.L0, _bigFileDescription.irradianceDesc.useHalf, _irradianceNormalBias);
+                                IrradianceProbeShaderUtils.Apply(_bigFileDescription.irradianceDesc.remapData, _bigFileDescription.transformation, _bigFileDescription.resolution, _buffer, _bigFileDescription.irradianceDesc.encodingType != IrradianceProbeEncoder.EncodingType.Raw, _bigFileDescription.irradianceDesc.useHalf, _irradianceNormalBias);
                             }
                             else
                             {
-                                IrradianceProbeShaderUtils.Apply(_bigFileDescription.irradianceDesc.remapData, _bigFileDescription.transformation, _scaleOffsetBuffer, _indirection, _bigFileDescription.resolution, _buffer, _bigFileDescription.irradianceDesc.encodingType != IrradianceProbeEncoder.Type.L0, _bigFileDescription.irradianceDesc.useHalf, _irradianceNormalBias);
+                                IrradianceProbeShaderUtils.Apply(_bigFileDescription.irradianceDesc.remapData, _bigFileDescription.transformation, _scaleOffsetBuffer, _indirection, _bigFileDescription.resolution, _buffer, _bigFileDescription.irradianceDesc.encodingType != IrradianceProbeEncoder.EncodingType.Raw, _bigFileDescription.irradianceDesc.useHalf, _irradianceNormalBias);
                             }
                         }
 
@@ -415,7 +415,7 @@ namespace Drasario.Graphics
                             {
                                 // In each region's record, the shadow bytes come right after that
                                 // region's irradiance bytes.
-                                AdaptiveProbeBigFile.LoadDataImmediate(ref _bigFile, i, bigFileType, offset: _bigFileDescription.irradianceDesc.regionSizeInBytes, ref data, 0, _bigFileDescription.shadowDesc.regionSizeInBytes, out var scaleOffset);
+                                AdaptiveProbeBigFile.LoadDataImmediate(ref _bigFile, i, bigFileType, srcOffset: _bigFileDescription.irradianceDesc.regionSizeInBytes, ref data, 0, _bigFileDescription.shadowDesc.regionSizeInBytes, out var scaleOffset);
 
                                 var textureOffset = IrradianceProbeShaderUtils.GetTextureOffset(_shadowRegionResolution, i, _bigFileDescription.regionCount);
 

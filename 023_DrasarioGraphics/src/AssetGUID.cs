@@ -59,6 +59,16 @@ namespace Drasario.Graphics
             return new string(chars, 0, (int)GUIDStringCharSize);
         }
 
+        public static unsafe bool AreEquals(in AssetGUID a, in AssetGUID b)
+        {
+            for (uint byteIndex = 0; byteIndex < GUIDByteSize; ++byteIndex)
+            {
+                if (a.value[byteIndex] != b.value[byteIndex])
+                    return false;
+            }
+            return true;
+        }
+
         static bool TryConvertHexCharToByte(char c, out byte b)
         {
             bool converted = false;

@@ -98,6 +98,12 @@ namespace Drasario.Graphics
         private static Mesh _blitMesh = null;
         private static Mesh _tileMesh = null;
 
+        /// <summary>
+        /// Set while an SRP debugging session (frame capture outside play mode) asks modules to
+        /// render at full resolution.
+        /// </summary>
+        public static bool SRPDebuggingModeRequested = false;
+
         #endregion
 
 

@@ -31,6 +31,11 @@ namespace Drasario.Graphics
         public RenderTargetIdentifier RenderTargetID;
         // Used for apply resizes.
         public RenderTextureDescriptor Descriptor;
+
+        /// <summary>
+        /// Texel size of the part of the texture in use under dynamic resolution.
+        /// </summary>
+        public Vector4 DRSTexelSize => DynamicResolutionScaler.GetDRSSize(Descriptor).GetTextureTexelSize();
         
         /// <summary>
         /// A temporary texture is valid for a positive name ID; others are compared against the

@@ -18,6 +18,18 @@ namespace Drasario.Graphics
         {
             public ResourceRequestState state;
             public T data;
+
+            /// <summary>
+            /// Fills a request that was launched ahead (reserved); false when it is not executing.
+            /// </summary>
+            public bool TryLaunchRequest(in T requestData)
+            {
+                if (state != ResourceRequestState.Executing)
+                    return false;
+
+                data = requestData;
+                return true;
+            }
         }
 
         GraphicsPoolAllocator<ResourceRequest> requests;
@@ -114,6 +126,12 @@ namespace Drasario.Graphics
         {
             return request->state == ResourceRequestState.Executing ;
         }
+
+        public uint PendingRequestCount() => PendingRequestCount(in this);
+
+        public ResourceRequest* GetFirstRequest() => GetFirstRequest(in this);
+
+        public void ResolveRequest(ResourceRequest* request) => ResolveRequest(ref this, request);
 
         /// <summary>
         /// Resolve the pending request

@@ -66,6 +66,8 @@ namespace Drasario.Graphics
 			EnableLightDisk = 1 << 0,
 			EnableStars = 1 << 1,
 			RenderToCubemap = 1 << 2,
+			GenerateProcedural = 1 << 3,
+			IncludeHDRI = 1 << 4,
 			/// <summary>
 			/// All bits set, so each flag test against it is true.
 			/// </summary>

@@ -27,6 +27,18 @@ namespace Drasario.Terrain
                 public static readonly int AbsoluteTileIDProperty = Shader.PropertyToID("_AbsoluteTileID");
             }
 
+            public ClusterInstancingProceduralDensityMapStreamer.TileStreamerCallback GetCallback()
+            {
+                return new ClusterInstancingProceduralDensityMapStreamer.TileStreamerCallback
+                {
+                    bindGlobals = BindGlobals,
+                    bindLocals = BindLocals,
+                    getTileBounds = GetTileBounds,
+                    getTileWorldCenterPos = GetTileWorldCenterPos,
+                    isTileLoaded = IsTileLoaded,
+                };
+            }
+
             /// <summary>
             /// Binds the terrain texture arrays; false means no valid loader, so the caller cannot
             /// run the kernel.

@@ -154,7 +154,7 @@ public class TerrainNormalTextureBigFileData : TerrainTextureBigFileData
     {
         fixed (Graphics.NativeGraphics.Buffer* src = &_bcnCompressedBufferNative.native)
             fixed (Texture* dst = &terrainLoader._normalTextureArrayNative.native)
-                NativeGraphicsTextureHelper.CopyUnalignedBufferToTexture(cmd, src, 0, dst, 0, 1, arraySliceIndex, 1);
+                NativeGraphicsPlugin.CopyBufferToTexture(cmd, src, 0, dst, 0, 1, arraySliceIndex, 1);
     }
 
     protected override BCnCompresser.CompressionFormat GetTextureCompressionFormat()

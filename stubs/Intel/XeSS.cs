@@ -34,6 +34,8 @@ namespace Intel
             XESS_RESULT_ERROR_UNINITIALIZED = -3,
             XESS_RESULT_ERROR_INVALID_ARGUMENT = -4,
             XESS_RESULT_ERROR_UNKNOWN = -1000,
+            XESS_RESULT_ERROR_CSHARP_WRAPPER = -2000,
+            XESS_RESULT_ERROR_CSHARP_INVALID_ARGUMENT = -2001,
         }
 
         public enum xess_logging_level_t

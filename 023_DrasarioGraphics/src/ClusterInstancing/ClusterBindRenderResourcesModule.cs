@@ -102,7 +102,7 @@ namespace Drasario.Graphics.ClusterInstancing
 
 
 			cmd.SetGlobalBuffer(Uniforms.ClusterLODGroupDescriptionsProperty, component.input.lodGroupDescriptions);
-			cmd.SetGlobalBuffer(Uniforms.ClusterPrefabDataProperty, Drasario.Graphics.ClusterInstancingProceduralPlacement.populate.prefabBuffer);
+			cmd.SetGlobalBuffer(Uniforms.ClusterPrefabDataProperty, ClusterInstancingProceduralPlacement.populate.prefabBuffer);
 			if (component.input.clusterSplines is not null)
 			{
 				cmd.SetGlobalBuffer(Uniforms.ClusterSplinesDataProperty, component.input.clusterSplines);

@@ -8,8 +8,9 @@ namespace Drasario.Graphics.ClusterInstancing
       LocalTransforms = 1 << 0,
       GPUCull = 1 << 1,
       /// <summary>
-      /// Bit 2 is skipped, so flag values are not contiguous.
+      /// Culls instances during LOD selection, bounded by the LOD feedback capacity.
       /// </summary>
+      EnableLimiter = 1 << 2,
       EnableRaytracing = 1 << 3,
 
    }

@@ -103,7 +103,7 @@ namespace Drasario.Graphics.ClusterInstancing
         {
             var streamer = new ClusterInstanceStreamerCPU()
             {
-                instanceBuffer = GraphicsDoubleBuffering<ClusterInstance>.Create(settings.maxInstanceCount, settings.computeShader),
+                instanceBuffer = GraphicsDoubleBuffering<ClusterInstance>.Create(settings.maxInstanceCount, settings.computeShader, !settings.asyncCommandBuffer),
                 batches = Allocate<Batch>(settings.maxBatchCount),
                 batchIndirectionBuffer = Allocate<uint>(settings.maxBatchCount),
                 batchIndirectionIndexBuffer = Allocate<uint>(settings.maxBatchCount),

@@ -191,7 +191,7 @@ namespace Drasario.Graphics.ClusterInstancing
                     clusterCount = (uint)dataDesc.clusterCount
                 };
                 
-                if ((component.flags & ClusterInstancingFlags.EnableRaytracing) > 0)
+                if ((component.flags & ClusterComponentFlags.EnableRaytracing) > 0)
                 {
                     var rSettings = new ClusterInstancingRaytracing.Settings()
                     {
@@ -466,13 +466,13 @@ namespace Drasario.Graphics.ClusterInstancing
             }
             else
             {
-                IDrasarioLogger.LogError<GraphicsLogTag>(nameof(ClusterComponentRenderer), "Too much culling requests.");
+                IDrasarioLogger.LogError<GraphicsLogTag>("ClusterComponentRenderer", "Too much culling requests.");
             }
 
             return i;
         }
         
-        public static void Draw(CommandBuffer cmdBuffer, int cullResultIndex, ClusterShaderTagId shaderTagId, ClusterRenderingFlags renderingFlags, ClusterSortedMode sortedMode, ClusterInstancingDepthState depthState)
+        public static void Draw(CommandBuffer cmdBuffer, int cullResultIndex, ClusterShaderTagId shaderTagId, ClusterRenderingFlags renderingFlags, ClusterSortedMode sortedMode, ClusterInstancingDepthState depthState = ClusterInstancingDepthState.Default)
         {
             if (!ClusterComponent.IsValid(in component) || cullResultIndex == -1)
             {

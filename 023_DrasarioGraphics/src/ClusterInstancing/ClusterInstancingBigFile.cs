@@ -84,7 +84,7 @@ namespace Drasario.Graphics.ClusterInstancing
                         break;
                 }
 
-                var fileHandle = AsyncFileHandle.ScheduleOpenFile(totalPath);
+                var fileHandle = AsyncFileHandle.ScheduleOpenFile(totalPath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                 // On failure to open, nothing is allocated and false is returned.
                 if (!AsyncFileHandle.HasFailed(ref fileHandle))
                 {
@@ -92,7 +92,7 @@ namespace Drasario.Graphics.ClusterInstancing
                     // calling this again while _data is set replaces the pointer without freeing
                     // the old block.
                     bigFile._data = UnsafeUtility.Malloc(clusterInstancingBigFileRoot.data.header.totalSize, 16, Allocator.Persistent);
-                    var cmdBuffer = AsyncReadCommandBuffer.Create();
+                    var cmdBuffer = AsyncReadCommandBuffer.Create(1);
                     AsyncReadCommandBuffer.AddCommand(ref cmdBuffer, (byte*)bigFile._data, 0, (long)clusterInstancingBigFileRoot.data.header.totalSize);
                     // Submitted then waited on, so the read finishes on the calling thread before
                     // this method returns.
@@ -103,7 +103,7 @@ namespace Drasario.Graphics.ClusterInstancing
                     // FreeData.
                     if (AsyncReadCommandBuffer.IsComplete(&cmdBuffer))
                     {
-                        if (ClusterInstancingBigFileData.FromBytePtr(clusterInstancingBigFileRoot.data.desc, clusterInstancingBigFileRoot.data.header, (byte*)bigFile._data, out data))
+                        if (ClusterInstancingBigFileData.FromBytePtr(clusterInstancingBigFileRoot.data.desc, clusterInstancingBigFileRoot.data.header, (byte*)bigFile._data, ref data))
                         {
                             desc = clusterInstancingBigFileRoot.data.desc;
                             success = true;
@@ -138,7 +138,7 @@ namespace Drasario.Graphics.ClusterInstancing
             {
                 ClusterInstancingBigFileRoot clusterInstancingBigFileRoot = (ClusterInstancingBigFileRoot)bigFile.TOC.Root;
                 // The returned data points into _data, so it is invalid after FreeData.
-                if(ClusterInstancingBigFileData.FromBytePtr(clusterInstancingBigFileRoot.data.desc, clusterInstancingBigFileRoot.data.header, (byte*)bigFile._data, out data))
+                if(ClusterInstancingBigFileData.FromBytePtr(clusterInstancingBigFileRoot.data.desc, clusterInstancingBigFileRoot.data.header, (byte*)bigFile._data, ref data))
                 {
                     dataDesc = clusterInstancingBigFileRoot.data.desc;
                     success = true;

@@ -20,7 +20,7 @@ namespace Drasario.Graphics.ClusterInstancing
         [SerializeField] private uint _maxConcurrentMeshLoad = 64;
         [SerializeField] private uint _meshLoadBufferSizeInBytes = 16 * 1024 * 1024;
 
-        private StreamingPreferencesSettings.BigFileType _bigFileType = StreamingPreferencesSettings.BigFileType.UseIndividualFile;
+        private StreamingPreferencesSettings.BigFileType _bigFileType = StreamingPreferencesSettings.BigFileType.Shattered;
         private ClusterInstancingResourcesLoader _resourcesLoader;
         private bool _alreadyLoadedOnce = false;
 
@@ -112,7 +112,7 @@ namespace Drasario.Graphics.ClusterInstancing
             }
 
             // Without streaming preferences, each big file is read as an individual file.
-            _bigFileType = StreamingPreferencesSettings.Instance != null ? StreamingPreferencesSettings.Instance.BigFileTypeToUse : StreamingPreferencesSettings.BigFileType.UseIndividualFile;
+            _bigFileType = StreamingPreferencesSettings.Instance != null ? StreamingPreferencesSettings.Instance.BigFileTypeToUse : StreamingPreferencesSettings.BigFileType.Shattered;
 
             _data = new ClusterSerializedData();
             _dataDesc = new ClusterSerializedDataDescription();

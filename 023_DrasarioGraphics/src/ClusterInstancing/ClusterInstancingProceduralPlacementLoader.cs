@@ -37,9 +37,9 @@ namespace Drasario.Graphics.ClusterInstancing
                 return;
             }
 
-            // When no streaming preferences instance exists, StreamingAssets is used.
+            // When no streaming preferences instance exists, the monolithic file in StreamingAssets is used.
             var type = TrueSingleton<StreamingPreferencesSettings>.Instance?.BigFileTypeToUse ??
-                       StreamingPreferencesSettings.BigFileType.StreamingAssets;
+                       StreamingPreferencesSettings.BigFileType.Monolithic;
             
             // Without a big file the system is never initialized, and OnDisable checks the same
             // condition before disposing.

@@ -54,7 +54,7 @@ namespace Drasario.Graphics.ClusterInstancing
 		public static ulong GetReadbackMemory(in GraphicsReadbackWithCount<uint> readback)
 		{
 			ulong memory = 0;
-			if (readback.type == ReadbackHandlerType.Native)
+			if (readback.type == NativeFallbackType.Native)
 			{
 				// Every native readback buffer is taken to be the size of the first, so the total
 				// is one size times the buffer count.

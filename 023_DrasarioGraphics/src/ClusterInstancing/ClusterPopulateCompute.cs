@@ -428,7 +428,7 @@ namespace Drasario.Graphics.ClusterInstancing
 
             // With the limiter enabled, culling takes place during LOD selection; without it,
             // every instance goes on to per cluster culling.
-            if ((component.flags & ClusterComponent.ClusterFlags.EnableLimiter) > 0)
+            if ((component.flags & ClusterComponentFlags.EnableLimiter) > 0)
             {
                 ComputeKernel cullAndSelectClusterLODsKernel = clusterPopulate.cullAndSelectClusterLODsKernel;
                 cullAndSelectClusterLODsKernel.SetComputeBufferParam(cmdBuffer, Uniforms.ClusterLODVisibilityProperty, meshStreamer.feedback.feedbackDataBuffer);

@@ -57,10 +57,10 @@ namespace Drasario.Graphics.ClusterInstancing
             ulong uploadBufferVideoMemorySize = 0;
             {
                 // The upload buffer size is reported under shared and video memory both, and under
-                // CPU memory as well when the shared flag is set, so these totals overlap.
+                // CPU memory as well when it keeps a RAM copy, so these totals overlap.
                 var videoUploadBuffer = GraphicsUploadBuffer.GetVideoGraphicsBuffer(in raytracing.uploadBuffer);
                 uploadBufferVideoMemorySize = GraphicsHelper.GetGraphicsBufferSize(in videoUploadBuffer);
-                if ((raytracing.uploadBuffer.flags & GraphicsUploadBuffer.Flags.HasShared) > 0)
+                if ((raytracing.uploadBuffer.flags & GraphicsUploadBuffer.Flags.UseRAM) > 0)
                     stats.nativeCpuMemory += uploadBufferVideoMemorySize;
                 stats.gpuSharedMemory = uploadBufferVideoMemorySize;
                 stats.gpuVideoMemory = uploadBufferVideoMemorySize;

@@ -21,17 +21,17 @@ namespace Intel
             /// Each query below forwards its pointers unchanged; the caller owns the memory they
             /// point to and must keep it valid for the duration of the call.
             /// </summary>
-            internal override XeSS.xess_result_t GetIntelXeFXVersion(IntPtr hContext, IntPtr pVersion)
+            public override XeSS.xess_result_t GetIntelXeFXVersion(IntPtr hContext, IntPtr pVersion)
             {
                 return LibXeSSWrapper.xessGetIntelXeFXVersion(hContext, pVersion);
             }
 
-            internal override XeSS.xess_result_t GetProperties(IntPtr hContext, IntPtr pOutputResolution, IntPtr pBindingProperties)
+            public override XeSS.xess_result_t GetProperties(IntPtr hContext, IntPtr pOutputResolution, IntPtr pBindingProperties)
             {
                 return LibXeSSWrapper.xessGetProperties(hContext, pOutputResolution, pBindingProperties);
             }
 
-            internal override XeSS.xess_result_t GetInputResolution(IntPtr hContext, IntPtr pOutputResolution, XeSS.xess_quality_settings_t qualitySettings, IntPtr pInputResolution)
+            public override XeSS.xess_result_t GetInputResolution(IntPtr hContext, IntPtr pOutputResolution, XeSS.xess_quality_settings_t qualitySettings, IntPtr pInputResolution)
             {
                 return LibXeSSWrapper.xessGetInputResolution(hContext,
                     pOutputResolution,
@@ -39,7 +39,7 @@ namespace Intel
                     pInputResolution);
             }
 
-            internal override XeSS.xess_result_t GetOptimalInputResolution(IntPtr hContext,
+            public override XeSS.xess_result_t GetOptimalInputResolution(IntPtr hContext,
                 IntPtr pOutputResolution,
                 XeSS.xess_quality_settings_t qualitySettings,
                 IntPtr pInputResolutionOptimal,
@@ -54,32 +54,32 @@ namespace Intel
                     pInputResolutionMax);
             }
 
-            internal override XeSS.xess_result_t GetJitterScale(IntPtr hContext, IntPtr pX, IntPtr pY)
+            public override XeSS.xess_result_t GetJitterScale(IntPtr hContext, IntPtr pX, IntPtr pY)
             {
                 return LibXeSSWrapper.xessGetJitterScale(hContext, pX, pY);
             }
 
-            internal override XeSS.xess_result_t GetVelocityScale(IntPtr hContext, IntPtr pX, IntPtr pY)
+            public override XeSS.xess_result_t GetVelocityScale(IntPtr hContext, IntPtr pX, IntPtr pY)
             {
                 return LibXeSSWrapper.xessGetVelocityScale(hContext, pX, pY);
             }
 
-            internal override XeSS.xess_result_t SetJitterScale(IntPtr hContext, float x, float y)
+            public override XeSS.xess_result_t SetJitterScale(IntPtr hContext, float x, float y)
             {
                 return LibXeSSWrapper.xessSetJitterScale(hContext, x, y);
             }
 
-            internal override XeSS.xess_result_t SetVelocityScale(IntPtr hContext, float x, float y)
+            public override XeSS.xess_result_t SetVelocityScale(IntPtr hContext, float x, float y)
             {
                 return LibXeSSWrapper.xessSetVelocityScale(hContext, x, y);
             }
 
-            internal override XeSS.xess_result_t SetLoggingCallback(IntPtr hContext, XeSS.xess_logging_level_t loggingLevel, IntPtr loggingCallback)
+            public override XeSS.xess_result_t SetLoggingCallback(IntPtr hContext, XeSS.xess_logging_level_t loggingLevel, IntPtr loggingCallback)
             {
                 return LibXeSSWrapper.xessSetLoggingCallback(hContext, loggingLevel, loggingCallback);
             }
 
-            internal override XeSS.xess_result_t IsOptimalDriver(IntPtr hContext)
+            public override XeSS.xess_result_t IsOptimalDriver(IntPtr hContext)
             {
                 return LibXeSSWrapper.xessIsOptimalDriver(hContext);
             }
@@ -87,7 +87,7 @@ namespace Intel
             /// Reads the init parameters through an unmanaged scratch block sized to the native
             /// layout, then copies them out to the managed struct.
             /// </summary>
-            internal override XeSS.xess_result_t GetInitParams(XeSS.xess_context_handle_t hContext, out XeSS.xess_init_params_t pInitParams)
+            public override XeSS.xess_result_t GetInitParams(XeSS.xess_context_handle_t hContext, out XeSS.xess_init_params_t pInitParams)
             {
                 IntPtr pNativeParams = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(xess_native_init_params_t)));
                 // If the allocation yields a null pointer, nothing is called and the default
@@ -116,7 +116,7 @@ namespace Intel
             /// Records initialization into the command buffer instead of running it now; the
             /// SUCCESS returned only means the event was queued.
             /// </summary>
-            internal override unsafe XeSS.xess_result_t Initialize(XeSS.xess_context_handle_t hContext, CommandBuffer commandBuffer, XeSS.xess_init_params_t pInitParams)
+            public override unsafe XeSS.xess_result_t Initialize(XeSS.xess_context_handle_t hContext, CommandBuffer commandBuffer, XeSS.xess_init_params_t pInitParams)
             {
                 // Without a command buffer there is nowhere to queue the event, so the call is
                 // rejected as an invalid argument.
@@ -163,7 +163,7 @@ namespace Intel
             /// Same slot scheme as Initialize, but there is no null check on commandBuffer, so the
             /// caller must always supply one.
             /// </summary>
-            internal override unsafe XeSS.xess_result_t Execute(XeSS.xess_context_handle_t hContext, CommandBuffer commandBuffer, XeSS.xess_execute_params_t pExecParams)
+            public override unsafe XeSS.xess_result_t Execute(XeSS.xess_context_handle_t hContext, CommandBuffer commandBuffer, XeSS.xess_execute_params_t pExecParams)
             {
                 int eventIndex = hContext.AllocEventParam();
                 if(hContext.pEventParams_internal[eventIndex] != IntPtr.Zero &&

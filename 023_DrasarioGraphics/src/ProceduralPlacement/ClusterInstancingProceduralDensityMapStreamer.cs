@@ -201,6 +201,203 @@ namespace Drasario.Graphics.ProceduralPlacement
             }
         }
 
+        /// <summary>
+        /// A source of density map tiles (the terrain, a sample world): registered in
+        /// GraphicsSettingsContainer under its type and asked through its callbacks for the tiles
+        /// that ProcessRequests populates.
+        /// </summary>
+        public interface ITileStreamer : IGraphicsSettings
+        {
+            TileStreamerCallback GetCallback();
+        }
+
+        public delegate bool BindGlobalsCallback(in ITileStreamer streamer, CommandBuffer cmdBuffer, in ComputeKernel kernel);
+        public delegate void BindLocalsCallback(in ITileStreamer streamer, CommandBuffer cmdBuffer, in ComputeKernel kernel, in DensityMapKey key);
+        public delegate Bounds GetTileBoundsCallback(in ITileStreamer streamer, in DensityMapKey key);
+        public delegate float3 GetTileWorldCenterPosCallback(in ITileStreamer streamer, in DensityMapKey key);
+        public delegate bool IsTileLoadedCallback(in ITileStreamer streamer, in DensityMapKey key);
+
+        public struct TileStreamerCallback
+        {
+            public BindGlobalsCallback bindGlobals;
+            public BindLocalsCallback bindLocals;
+            public GetTileBoundsCallback getTileBounds;
+            public GetTileWorldCenterPosCallback getTileWorldCenterPos;
+            public IsTileLoadedCallback isTileLoaded;
+        }
+
+        /// <summary>
+        /// Unloads a tile: the requests of its layers are resolved (which removes their instances)
+        /// and its per-layer memory is freed. A tile that was never added is ignored.
+        /// </summary>
+        public static unsafe void RemoveLoadedDensity(short tileX, short tileY, short lodLevel)
+        {
+            if (!IsValid())
+            {
+                return;
+            }
+
+            DensityMapKey densityMapKey = new DensityMapKey
+            {
+                tileX = tileX,
+                tileY = tileY,
+                lodLevel = lodLevel,
+            };
+
+            if (!GraphicsUnsafeHash<DensityMapKey, DensityMap>.TryGetUniqueElement(in _loadedHashElements, &densityMapKey, out DensityMap* densityMap))
+            {
+                return;
+            }
+
+            for (int i = 0; i < densityMap->layerCount; ++i)
+            {
+                if (ClusterInstancingProceduralPlacement.RequestHandle.IsValid(in densityMap->layerRequests[i]))
+                {
+                    ClusterInstancingProceduralPlacement.ResolveRequest(ref densityMap->layerRequests[i], PackPlacementData((short)i, tileX, tileY, lodLevel));
+                }
+            }
+
+            GraphicsUnsafeUtility.Free(densityMap->layerRequests, Allocator.Persistent);
+            GraphicsUnsafeUtility.Free(densityMap->layerRefCounts, Allocator.Persistent);
+            densityMap->layerRequests = null;
+            densityMap->layerRefCounts = null;
+            densityMap->layerCount = 0;
+            densityMap->state = DensityMap.State.Unloaded;
+
+            GraphicsUnsafeHash<DensityMapKey, DensityMap>.RemoveUniqueElement(ref _loadedHashElements, &densityMapKey);
+        }
+
+        /// <summary>
+        /// Drops every running request and camera reference, so the next ProcessRequests launches
+        /// them again with the current quality.
+        /// </summary>
+        public static unsafe void RefreshRequest()
+        {
+            if (!IsValid())
+            {
+                return;
+            }
+
+            var elementCount = _loadedHashElements.elements.allocator.count;
+            for (uint e = 0; e < elementCount; ++e)
+            {
+                var element = _loadedHashElements.elements.memory + e;
+                var densityMap = &element->value;
+                if (densityMap->state != DensityMap.State.Loaded)
+                {
+                    continue;
+                }
+
+                var key = element->key;
+                for (int i = 0; i < densityMap->layerCount; ++i)
+                {
+                    if (ClusterInstancingProceduralPlacement.RequestHandle.IsValid(in densityMap->layerRequests[i]))
+                    {
+                        ClusterInstancingProceduralPlacement.ResolveRequest(ref densityMap->layerRequests[i], PackPlacementData((short)i, key.tileX, key.tileY, key.lodLevel));
+                    }
+
+                    for (int j = 0; j < MAX_LAYER_CAMERA_REF_COUNT; j++)
+                    {
+                        densityMap->layerRefCounts[MAX_LAYER_CAMERA_REF_COUNT * i + j] = INVALID_CAMERA_ID;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// For one camera: each layer of each loaded tile within the layer's culling distance
+        /// (scaled by its quality) takes a camera reference and launches its request; a layer out
+        /// of range drops the reference and, once no camera uses it, resolves its request. Then the
+        /// waiting requests of this type are populated on the GPU.
+        /// </summary>
+        public static unsafe void ProcessRequests(CommandBuffer cmdBuffer,
+            in float3 cameraPosition,
+            in TileStreamerCallback callback,
+            ITileStreamer streamer,
+            in ClusterInstancingProceduralPlacement.RequestType requestType,
+            uint layerCount,
+            int cameraId,
+            ProceduralPlacementQuality.LayerQuality[] layerQualities)
+        {
+            if (!IsValid() || !ClusterInstancingProceduralPlacement.IsValid())
+            {
+                return;
+            }
+
+            var elementCount = _loadedHashElements.elements.allocator.count;
+            for (uint e = 0; e < elementCount; ++e)
+            {
+                var element = _loadedHashElements.elements.memory + e;
+                var densityMap = &element->value;
+                if (densityMap->state != DensityMap.State.Loaded)
+                {
+                    continue;
+                }
+
+                var key = element->key;
+                var isTileLoaded = callback.isTileLoaded(in streamer, in key);
+                var distance = math.distance(cameraPosition, callback.getTileWorldCenterPos(in streamer, in key));
+
+                var tileLayerCount = math.min((int)layerCount, densityMap->layerCount);
+                for (int i = 0; i < tileLayerCount; ++i)
+                {
+                    var layerParams = ClusterInstancingProceduralPlacement.layerParams[i];
+                    var layerQuality = layerQualities[layerParams.QualityIndex];
+                    var userData = PackPlacementData((short)i, key.tileX, key.tileY, key.lodLevel);
+
+                    if (isTileLoaded && layerQuality.enabled && distance <= layerParams.CullingDistance * layerQuality.maxDistanceRatio)
+                    {
+                        densityMap->AddCamera(i, cameraId);
+                        if (!ClusterInstancingProceduralPlacement.RequestHandle.IsValid(in densityMap->layerRequests[i]))
+                        {
+                            densityMap->layerRequests[i] = ClusterInstancingProceduralPlacement.LaunchRequest(userData, requestType);
+                        }
+                    }
+                    else if (densityMap->RemoveCamera(i, cameraId) == 0 &&
+                             ClusterInstancingProceduralPlacement.RequestHandle.IsValid(in densityMap->layerRequests[i]))
+                    {
+                        ClusterInstancingProceduralPlacement.ResolveRequest(ref densityMap->layerRequests[i], userData);
+                    }
+                }
+            }
+
+            // The density map is read by the discretize pass, so the tile streamer binds its
+            // textures on that kernel.
+            var kernel = ClusterInstancingProceduralPlacement.populate.discretize.orderedDitheringKernel;
+            var globalsBound = false;
+            var requestCount = ClusterInstancingProceduralPlacement.GetTotalRequestCount();
+            for (uint r = 0; r < requestCount; ++r)
+            {
+                var request = ClusterInstancingProceduralPlacement.GetRequest(r);
+                if (request->state != ClusterInstancingProceduralPlacement.RequestState.WaitForProcessing ||
+                    !ClusterInstancingProceduralPlacement.RequestType.AreEquals(request->type, requestType))
+                {
+                    continue;
+                }
+
+                if (!globalsBound)
+                {
+                    if (!callback.bindGlobals(in streamer, cmdBuffer, in kernel))
+                    {
+                        return;
+                    }
+                    globalsBound = true;
+                }
+
+                UnpackPlacementData(request->userData, out var layerIndex, out var tileX, out var tileY, out var lodLevel);
+                var key = new DensityMapKey { tileX = tileX, tileY = tileY, lodLevel = lodLevel };
+                callback.bindLocals(in streamer, cmdBuffer, in kernel, in key);
+
+                var inputData = new ProceduralPlacementPopulate.InputData
+                {
+                    bounds = callback.getTileBounds(in streamer, in key),
+                    layerIndex = (uint)layerIndex,
+                };
+                var layerQuality = layerQualities[ClusterInstancingProceduralPlacement.layerParams[layerIndex].QualityIndex];
+                ClusterInstancingProceduralPlacement.ProcessRequest(cmdBuffer, request, ref inputData, (uint)layerIndex, layerQuality);
+            }
+        }
+
         private static ulong PackPlacementData(short layerId, short tileX, short tileY, short lodLevel)
         {
             // Each field takes 16 bits: tileX in bits 0-15, tileY in 16-31, lodLevel in 32-47,

@@ -203,6 +203,17 @@ namespace Drasario.Graphics.ProceduralPlacement
                 ClusterInstancingProceduralDensityMapStreamer.RemoveLoadedDensity((short)xy.x, (short)xy.y, 0);
             }
         }
+        public ClusterInstancingProceduralDensityMapStreamer.TileStreamerCallback GetCallback()
+        {
+            return new ClusterInstancingProceduralDensityMapStreamer.TileStreamerCallback
+            {
+                bindGlobals = BindGlobals,
+                bindLocals = BindLocals,
+                getTileBounds = GetTileBounds,
+                getTileWorldCenterPos = GetTileWorldCenterPos,
+                isTileLoaded = IsTileLoaded,
+            };
+        }
         private static bool BindGlobals(in ClusterInstancingProceduralDensityMapStreamer.ITileStreamer streamer, CommandBuffer cmdBuffer, in ComputeKernel kernel)
         {
             // This is a direct cast, so a wrong type throws rather than giving null. The null

@@ -78,7 +78,7 @@ namespace Drasario.Graphics.ProceduralPlacement
                         break;
                 }
                 
-                var asyncReadHandle = AsyncFileHandle.ScheduleOpenFile(filePath, DrasarioAsyncReadManager.IMMEDIATE_PRIORITY_THREAD_INDEX);
+                var asyncReadHandle = AsyncFileHandle.ScheduleOpenFile(filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
 
                 if (!AsyncFileHandle.HasFailed(ref asyncReadHandle))
                 {

@@ -146,7 +146,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                     ref var feedbackStack = ref system.feedback.stacks[feedbackIndex];
 
                     // Readback
-                    readbackMemorySize += feedbackStack.readbacks.type == StreamingVirtualTextureFeedback.FeedbackStack.Readbacks.Type.Compute ? (uint)feedbackStack.readbacks.native.data.buffers[0].readbackBuffer.GetBufferSize() * (uint)feedbackStack.readbacks.native.data.buffers.Length : 0;
+                    readbackMemorySize += feedbackStack.readbacks.type == NativeFallbackType.Native ? (uint)feedbackStack.readbacks.native.data.buffers[0].readbackBuffer.GetBufferSize() * (uint)feedbackStack.readbacks.native.data.buffers.Length : 0;
 
                     // Feedback buffers
                     videoMemorySize += GraphicsHelper.GetGraphicsBufferSize(feedbackStack.resolvedDataBuffer.unity);
@@ -159,8 +159,8 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                     ref var stack = ref system.indirection.stacks[indirectionStackIndex];
                     // The indirection buffer is counted twice: once as shared memory (count times
                     // stride) and once as video memory.
-                    sharedMemorySize += (uint)stack.buffer.GetVideoGraphicsBuffer().count * (uint)stack.buffer.GetVideoGraphicsBuffer().stride;
-                    videoMemorySize += stack.buffer.GetVideoGraphicsBuffer().GetGraphicsBufferSize();
+                    sharedMemorySize += (uint)GraphicsUploadBuffer.GetVideoGraphicsBuffer(in stack.buffer).count * (uint)GraphicsUploadBuffer.GetVideoGraphicsBuffer(in stack.buffer).stride;
+                    videoMemorySize += GraphicsHelper.GetGraphicsBufferSize(GraphicsUploadBuffer.GetVideoGraphicsBuffer(in stack.buffer));
                 }
             }
         }
@@ -252,7 +252,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                 for (uint stackIndex = 0u; stackIndex < system.stacks.Length; ++stackIndex)
                 {
                     ref var stack = ref system.indirection.stacks[stackIndex];
-                    cmdBuffer.SetGlobalBuffer(stack.propertyNameID, stack.buffer.GetVideoGraphicsBuffer());
+                    cmdBuffer.SetGlobalBuffer(stack.propertyNameID, GraphicsUploadBuffer.GetVideoGraphicsBuffer(in stack.buffer));
                     cmdBuffer.SetGlobalInt(stack.sizePropertyNameID, (int)stack.bufferDesc.indirectionSize);
                     // The mip bias is cast to int before being set as a float, so any fractional
                     // part of the bias is dropped.

@@ -167,7 +167,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                 ref var feedbackStack = ref system.feedback.stacks[i];
                 // Readback buffers exist only for native readbacks, so other readback types add
                 // nothing to the shared memory total.
-                if (feedbackStack.readbacks.type == GraphicsReadbackType.Native)
+                if (feedbackStack.readbacks.type == NativeFallbackType.Native)
                 {
                     for (uint j = 0; j < feedbackStack.readbacks.native.data.buffers.Length; j++)
                         feedbackSharedMemorySize += NativeGraphicsHelper.GetBufferSize(in feedbackStack.readbacks.native.data.buffers[(int)j].readbackBuffer);

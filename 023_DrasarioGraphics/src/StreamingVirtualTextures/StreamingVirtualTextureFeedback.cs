@@ -63,7 +63,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                 }
 
                 RenderTextureData rtData = new RenderTextureData(view.rt, desc);
-                ClearBufferCompute.Execute(in clear, cmdBuffer, rtData);
+                ClearBufferCompute.Execute(in clear, cmdBuffer, rtData, unchecked((int)FeedbackData.InvalidValue));
             }
 
             // Dispose need to be called, because we refresh the render target size, so they might need to be freed
@@ -135,7 +135,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
             public static void Refresh(ref FeedbackStack stack, CommandBuffer cmdBuffer, in ClearBufferCompute clear, GraphicsBuffer clearCounterBuffer, uint stateCount, uint indirectionSize, uint pageCountPerTextureMipChain)
             {
                 var countBuffer = stack.countBuffer.unity;
-                ClearBufferCompute.Execute(in clear, cmdBuffer, countBuffer);
+                ClearBufferCompute.Execute(in clear, cmdBuffer, countBuffer, 0);
 
                 if (stack.bitFieldState == null || (uint)stack.bitFieldState.count != stateCount)
                 {
@@ -144,7 +144,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                     stack.bitFieldState.name = "SVT.FeedbackBitFieldState";
                 }
                 
-                ClearBufferCompute.Execute(in clear, cmdBuffer, stack.bitFieldState);
+                ClearBufferCompute.Execute(in clear, cmdBuffer, stack.bitFieldState, 0);
 
                 stack.indirectionSize = indirectionSize;
                 stack.pageCountPerTextureMipChain = pageCountPerTextureMipChain;

@@ -55,6 +55,41 @@ namespace Drasario.Graphics.StreamingVirtualTextures
             return (uint)math.log2((float)size) + 1;
         }
 
+        /// <summary>
+        /// Sorts the first count entries by weight, highest first, keeping the order of equal
+        /// weights; tmp is scratch memory of at least count entries.
+        /// </summary>
+        public static unsafe void Sort(uint count, SortEntry* entries, SortEntry* tmp)
+        {
+            var src = entries;
+            var dst = tmp;
+            for (uint width = 1; width < count; width *= 2)
+            {
+                for (uint left = 0; left < count; left += 2 * width)
+                {
+                    uint mid = math.min(left + width, count);
+                    uint right = math.min(left + 2 * width, count);
+                    uint i = left, j = mid, k = left;
+                    while (i < mid && j < right)
+                        dst[k++] = src[i].weight >= src[j].weight ? src[i++] : src[j++];
+                    while (i < mid)
+                        dst[k++] = src[i++];
+                    while (j < right)
+                        dst[k++] = src[j++];
+                }
+
+                var swap = src;
+                src = dst;
+                dst = swap;
+            }
+
+            if (src != entries)
+            {
+                for (uint i = 0; i < count; ++i)
+                    entries[i] = src[i];
+            }
+        }
+
         public static uint GetSwapChainBufferCount()
         {
             return 3;

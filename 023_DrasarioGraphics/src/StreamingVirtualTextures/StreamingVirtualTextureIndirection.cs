@@ -27,6 +27,31 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                 binIndex = index >> 5;
                 bitIndex = index - (binIndex << 5);
             }
+
+            /// <summary>
+            /// Reads bit index of the array that starts at this word.
+            /// </summary>
+            public bool Get(uint index)
+            {
+                ComputeIndices(index, out uint binIndex, out uint bitIndex);
+                fixed (BoolArray32* words = &this)
+                {
+                    return (words[binIndex].bitfield & (1u << (int)bitIndex)) > 0;
+                }
+            }
+
+            /// <summary>
+            /// Sets bit index of the array that starts at this word; atomic, since the feedback
+            /// jobs set bits of one array side by side.
+            /// </summary>
+            public void MakeResident(uint index)
+            {
+                ComputeIndices(index, out uint binIndex, out uint bitIndex);
+                fixed (BoolArray32* words = &this)
+                {
+                    StreamingVirtualTextureProcessFeedbackWork.InterlockedOr(&words[binIndex].bitfield, 1u << (int)bitIndex);
+                }
+            }
         }
 
         public struct BitfieldArray
@@ -300,7 +325,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
         /// The upload must happen after Unmap, so the CPU writes are complete before the copy is
         /// recorded.
         /// </summary>
-        public static void UnmapIndirections(ref StreamingVirtualTextureIndirection indirection, CommandBuffer cmdBuffer, UploadType uploadType)
+        public static void UnmapIndirections(ref StreamingVirtualTextureIndirection indirection, CommandBuffer cmdBuffer = null, UploadType uploadType = UploadType.None)
         {
             for (uint stackIndex = 0; stackIndex < indirection.stacks.Length; ++stackIndex)
             {
