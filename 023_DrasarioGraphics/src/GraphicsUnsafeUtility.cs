@@ -14,7 +14,7 @@ namespace Drasario.Graphics
          * COPIES
          */
 
-        public unsafe static void SetToByteNativeArray<T>(NativeArray<byte> dest, int index, T source) where T : unmanaged
+        public unsafe static void SetToByteNativeArray<T>(this NativeArray<byte> dest, int index, T source) where T : unmanaged
         {
             T* s = (&source);
             // Both pointers are typed as T*, so d + index advances by index * sizeof(T) bytes, not
@@ -25,14 +25,14 @@ namespace Drasario.Graphics
             UnsafeUtility.MemCpy(d + index, s, size);
         }
 
-        public unsafe static T GetFromByteNativeArray<T>(NativeArray<byte> source, int index) where T : unmanaged
+        public unsafe static T GetFromByteNativeArray<T>(this NativeArray<byte> source, int index) where T : unmanaged
         {
             T* s = (T*)NativeArrayUnsafeUtility.GetUnsafeBufferPointerWithoutChecks(source);
             // Here too, index counts T-sized elements, and no bounds check is done.
             return s[index];
         }
 
-        public unsafe static void SetToByteNativeArray(NativeArray<byte> dest, int index, byte* src, int stride)
+        public unsafe static void SetToByteNativeArray(this NativeArray<byte> dest, int index, byte* src, int stride)
         {
             byte* d = (byte*)NativeArrayUnsafeUtility.GetUnsafeBufferPointerWithoutChecks(dest);
             // The stride form addresses element index * stride in bytes, so one record layout can
@@ -40,7 +40,7 @@ namespace Drasario.Graphics
             UnsafeUtility.MemCpy(d + (index * stride), src, stride);
         }
 
-        public unsafe static byte* GetFromByteNativeArray(NativeArray<byte> source, int index, int stride)
+        public unsafe static byte* GetFromByteNativeArray(this NativeArray<byte> source, int index, int stride)
         {
             byte* src = (byte*)NativeArrayUnsafeUtility.GetUnsafeBufferPointerWithoutChecks(source);
             return src + (index * stride);

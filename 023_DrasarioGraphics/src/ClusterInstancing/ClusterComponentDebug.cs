@@ -74,12 +74,12 @@ namespace Drasario.Graphics.ClusterInstancing
 			DebugClusterAABBIndirectDrawArgs.SetData(argsData);
 			argsData.Dispose();
 
-			// One slot per view of every culling result: MaxCullingResults times 128. The CPU
+			// One slot per view of every culling result: MaxCullingResultsPerFrame times 128. The CPU
 			// array below must keep the same length, because the readback copies the whole buffer
 			// into it.
-			compute = ClusterCullingDebugCompute.Create(shader, ClusterCullingInterface.MaxCullingResults * MaxViewPerCulling);
+			compute = ClusterCullingDebugCompute.Create(shader, ClusterInstancing.MaxCullingResultsPerFrame * MaxViewPerCulling);
 			maxTransientClusterCount = new int[1];
-			cullingViewResults = new int2[ClusterCullingInterface.MaxCullingResults * MaxViewPerCulling];
+			cullingViewResults = new int2[ClusterInstancing.MaxCullingResultsPerFrame * MaxViewPerCulling];
 
             Shader.SetGlobalBuffer(ShaderProperties.ClusterDebugMaxTransientClusterCount, debugMaxTransientClusterCount);
             Shader.SetGlobalBuffer(ShaderProperties.ClusterAABBIndirectDrawArgs, DebugClusterAABBIndirectDrawArgs);

@@ -119,7 +119,7 @@ namespace Drasario.Graphics.ClusterInstancing
 			string statistics = "<b><color=#FFA500>Clusters</color></b>\n" +
 				string.Format("Visibility Shaders Count : {0}\n", stats.visibilityShadersCount) +
                 string.Format("Shaders Count : {0}\n", stats.shadersCount) +
-				ClusterComponentDebug.ColorizeValue("Culling Results Created", (uint)stats.gpuOutputCount, ClusterCullingInterface.MaxCullingResults) +
+				ClusterComponentDebug.ColorizeValue("Culling Results Created", (uint)stats.gpuOutputCount, (uint)ClusterInstancing.MaxCullingResultsPerFrame) +
 				ClusterComponentDebug.ColorizeValue("Streamed Instance Count", stats.instanceCount, stats.maxInstanceCount) +
                 ClusterComponentDebug.ColorizeValue("Streamed Instance Batch Count", stats.instanceBatchCount, stats.maxInstanceBatchCount) +
 				"Instance Memory: " + GraphicsHelper.MemoryToString(stats.instanceMemorySize) + "\n" +

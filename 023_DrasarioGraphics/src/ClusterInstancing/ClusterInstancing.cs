@@ -472,7 +472,10 @@ namespace Drasario.Graphics.ClusterInstancing
             return i;
         }
         
-        public static void Draw(CommandBuffer cmdBuffer, int cullResultIndex, ClusterShaderTagId shaderTagId, ClusterRenderingFlags renderingFlags, ClusterSortedMode sortedMode, ClusterInstancingDepthState depthState = ClusterInstancingDepthState.Default)
+        public static void Draw(CommandBuffer cmdBuffer, int cullResultIndex, ClusterShaderTagId shaderTagId, ClusterRenderingFlags renderingFlags, ClusterSortedMode sortedMode)
+            => Draw(cmdBuffer, cullResultIndex, shaderTagId, renderingFlags, sortedMode, ClusterInstancingDepthState.Default);
+
+        public static void Draw(CommandBuffer cmdBuffer, int cullResultIndex, ClusterShaderTagId shaderTagId, ClusterRenderingFlags renderingFlags, ClusterSortedMode sortedMode, ClusterInstancingDepthState depthState)
         {
             if (!ClusterComponent.IsValid(in component) || cullResultIndex == -1)
             {

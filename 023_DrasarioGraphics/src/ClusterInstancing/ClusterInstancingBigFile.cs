@@ -86,7 +86,7 @@ namespace Drasario.Graphics.ClusterInstancing
 
                 var fileHandle = AsyncFileHandle.ScheduleOpenFile(totalPath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
                 // On failure to open, nothing is allocated and false is returned.
-                if (!AsyncFileHandle.HasFailed(ref fileHandle))
+                if (!AsyncFileHandle.HasFailed(in fileHandle))
                 {
                     // Allocated for the whole file at 16 byte alignment, freed only by FreeData;
                     // calling this again while _data is set replaces the pointer without freeing

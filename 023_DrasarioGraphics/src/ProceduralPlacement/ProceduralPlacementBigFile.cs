@@ -80,7 +80,7 @@ namespace Drasario.Graphics.ProceduralPlacement
                 
                 var asyncReadHandle = AsyncFileHandle.ScheduleOpenFile(filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
 
-                if (!AsyncFileHandle.HasFailed(ref asyncReadHandle))
+                if (!AsyncFileHandle.HasFailed(in asyncReadHandle))
                 {
                     // Any earlier _data is not freed here, so calling FreeData between loads
                     // prevents a leak.
