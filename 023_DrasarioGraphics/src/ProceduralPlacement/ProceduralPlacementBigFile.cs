@@ -78,9 +78,9 @@ namespace Drasario.Graphics.ProceduralPlacement
                         break;
                 }
                 
-                var asyncReadHandle = AsyncFileHandle.ScheduleOpenFile(filePath, DrasarioAsyncReadManager.IMMEDIATE_PRIORITY_THREAD_INDEX);
+                var asyncReadHandle = AsyncFileHandle.ScheduleOpenFile(filePath, DrasarioAsyncReadManager.ThreadIndex.AutoAssign);
 
-                if (!AsyncFileHandle.HasFailed(ref asyncReadHandle))
+                if (!AsyncFileHandle.HasFailed(in asyncReadHandle))
                 {
                     // Any earlier _data is not freed here, so calling FreeData between loads
                     // prevents a leak.
