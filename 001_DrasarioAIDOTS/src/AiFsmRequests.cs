@@ -106,6 +106,11 @@ namespace Drasario.Ai.DOTS
         {
             return x.value != y.value;
         }
+
+        public static explicit operator int(AiFsmStateId id)
+        {
+            return id.value;
+        }
     }
 
     public readonly struct AiFsmFunctions : IBufferElementData
@@ -117,6 +122,10 @@ namespace Drasario.Ai.DOTS
         public readonly FunctionPointer<FsmStateDelegate> ExitFunction;
         public readonly FunctionPointer<FsmStateDelegate> UpdateFunction;
         public readonly FunctionPointer<FsmStateDelegate> UtilityFunction;
+        /// <summary>
+        /// The state function AiFsmSystem calls, the buffer being indexed by state id.
+        /// </summary>
+        public readonly FunctionPointer<FsmStateFunctionDelegate> Value;
 
         #endregion
 
@@ -133,6 +142,7 @@ namespace Drasario.Ai.DOTS
             ExitFunction = exitFunction;
             UpdateFunction = updateFunction;
             UtilityFunction = utilityFunction;
+            Value = default;
         }
 
         #endregion

@@ -113,94 +113,46 @@ namespace Drasario.Ai.DOTS
                 // Apply and remove any request to pause or to resume the current AI behaviour.
                 EndAiFsmManagement(ref aiFsmStateRef, ref aiBehavioursToPause, ref aiBehavioursToResume, in aiBehaviourIdContainer);
 
-                // Optional components: IsValid is false when the entity lacks them, and the
-                // record then keeps a default value.
-                var aiAssistedPlayerInputsRefRO = aiFsmSystemAspect.AiAssistedPlayerInputsRefRO;
-                var aiAssistanceRatiosMultipliersRefRW = aiFsmSystemAspect.AiAssistanceRatiosMultipliersRefRW;
-                bool assisted = aiAssistedPlayerInputsRefRO.IsValid;
-                bool modifiable = aiAssistanceRatiosMultipliersRefRW.IsValid;
-
-                // The state routines only see the FSM record, so the entity's data is copied in
-                // before they run and their results copied back after.
-                aiFsmStateRef.DeltaTime = DeltaTime;
-                aiFsmStateRef.Owner = aiFsmSystemAspect.Entity;
-                aiFsmStateRef.RaceElapsedTime = AiElapsedTimeSinceStartupFromEntityRO.HasComponent(AiManagementEntity) ? AiElapsedTimeSinceStartupFromEntityRO[AiManagementEntity].Value : 0.0f;
-                aiFsmStateRef.PathLateralDeviationTarget = pathLateralDeviationTarget;
-                aiFsmStateRef.MaxPathLateralDeviationChangeSpeedCoef = maxPathLateralDeviationChangeSpeedCoef;
-                aiFsmStateRef.LateralDeviationStrategyContainer = lateralDeviationComputionStrategyContainer;
-                aiFsmStateRef.PathLateralDeviation = pathLateralDeviation;
-                aiFsmStateRef.AiInputsPriority = aiInputsPriority;
-                aiFsmStateRef.TrackCurvatureRadius = trackCurvatureRadius;
-                aiFsmStateRef.AiBound = aiBound;
-                aiFsmStateRef.AiAssistedPlayerInputs = assisted ? aiAssistedPlayerInputsRefRO.ValueRO : default;
-                aiFsmStateRef.AssistanceRatioMultipliers = modifiable ? aiAssistanceRatiosMultipliersRefRW.ValueRO : default;
-
                 // Within a FSM child, change its state if possible (as long as the NONE state isn't involved)
-                var previousStateId = aiFsmStateRef.CurrentStateId;
                 ChangeFsmState(ref aiFsmStateRef);
 
-                if (aiFsmStateRef.CurrentStatus == AiFsmStatus.Running)
-                {
-                    RunStateFunctions(ref aiFsmStateRef, previousStateId, in aiFsmFunctions);
-                }
+                // Execute
+                var aiAssistedPlayerInputsRefRO = aiFsmSystemAspect.AiAssistedPlayerInputsRefRO;
+                var aiAssistanceRatiosMultipliersRefRW = aiFsmSystemAspect.AiAssistanceRatiosMultipliersRefRW;
 
-                pathLateralDeviationTarget = aiFsmStateRef.PathLateralDeviationTarget;
-                maxPathLateralDeviationChangeSpeedCoef = aiFsmStateRef.MaxPathLateralDeviationChangeSpeedCoef;
-                lateralDeviationComputionStrategyContainer = aiFsmStateRef.LateralDeviationStrategyContainer;
-                if (modifiable)
-                {
-                    aiAssistanceRatiosMultipliersRefRW.ValueRW = aiFsmStateRef.AssistanceRatioMultipliers;
-                }
-            }
+                AiAssistedPlayerInputs aiAssistedPlayerInputs;
+                // IsValid is false when the optional component is absent on this entity. The
+                // default value is only a placeholder and is never passed on while the flag is
+                // false.
+                bool assisted = aiAssistedPlayerInputsRefRO.IsValid;
+                aiAssistedPlayerInputs = assisted ? aiAssistedPlayerInputsRefRO.ValueRO : default;
 
-            /// <summary>
-            /// On a state change, exits the previous state and enters the new one; then updates the
-            /// current state and lets every state score itself, the best becoming the target that
-            /// the next step's ChangeFsmState applies.
-            /// </summary>
-            private static unsafe void RunStateFunctions(ref AiFsmState aiFsmState, AiFsmStateId previousStateId, in DynamicBuffer<AiFsmFunctions> aiFsmFunctions)
-            {
-                fixed (AiFsmState* aiFsmStatePtr = &aiFsmState)
-                {
-                    int functionsCount = aiFsmFunctions.Length;
-                    if (previousStateId != aiFsmState.CurrentStateId)
-                    {
-                        for (int i = 0; i < functionsCount; i++)
-                        {
-                            var functions = aiFsmFunctions[i];
-                            if (functions.StateId == previousStateId && functions.ExitFunction.IsCreated)
-                            {
-                                functions.ExitFunction.Invoke(aiFsmStatePtr);
-                            }
-                        }
-                        for (int i = 0; i < functionsCount; i++)
-                        {
-                            var functions = aiFsmFunctions[i];
-                            if (functions.StateId == aiFsmState.CurrentStateId && functions.EnterFunction.IsCreated)
-                            {
-                                functions.EnterFunction.Invoke(aiFsmStatePtr);
-                            }
-                        }
-                    }
+                AiAssistanceRatiosMultipliers multipliers;
+                bool modifiable = aiAssistanceRatiosMultipliersRefRW.IsValid;
+                multipliers = modifiable ? aiAssistanceRatiosMultipliersRefRW.ValueRO : default;
 
-                    for (int i = 0; i < functionsCount; i++)
-                    {
-                        var functions = aiFsmFunctions[i];
-                        if (functions.StateId == aiFsmState.CurrentStateId && functions.UpdateFunction.IsCreated)
-                        {
-                            functions.UpdateFunction.Invoke(aiFsmStatePtr);
-                        }
-                    }
-
-                    for (int i = 0; i < functionsCount; i++)
-                    {
-                        var functions = aiFsmFunctions[i];
-                        if (functions.UtilityFunction.IsCreated)
-                        {
-                            functions.UtilityFunction.Invoke(aiFsmStatePtr);
-                        }
-                    }
-                }
+                // The function buffer is indexed by the current state id cast to int, so it needs
+                // an entry at every index a current state id can take, including the value of
+                // NONE.
+                aiFsmFunctions[(int)aiFsmStateRef.CurrentStateId].Value.Invoke(
+                        ref aiFsmStateRef,
+                        ref pathLateralDeviationTarget.Value,
+                        ref maxPathLateralDeviationChangeSpeedCoef.Value,
+                        in aiBehaviourIdContainer.id,
+                        in pathLateralDeviation.Value,
+                        in aiInputsPriority,
+                        in trackCurvatureRadius.Value,
+                        in aiBound,
+                        in aiBehaviourHeatmapEntities,
+                        in lateralDeviationComputionStrategyContainer.Value,
+                        deltaTime: DeltaTime,
+                        aiElapsedTimeSinceStartupRO: AiElapsedTimeSinceStartupFromEntityRO,
+                        heatmapElementRegisteredFromEntityRW: HeatmapElementRegisteredFromEntityRW,
+                        assistRatiosMultipliers: (assisted || modifiable) ? new PathAssistancesRatios(
+                                assisted ? aiAssistedPlayerInputs.Value.PathAssistanceRatioInput : default,
+                                modifiable ? multipliers.PathLateralDeviationAssistCoef : 1f,
+                                modifiable ? multipliers.MaxPathLateralDeviationAssistChangeSpeedCoef : 1f
+                            ) : (PathAssistancesRatios?)null);
             }
 
             /// <summary>

@@ -11,7 +11,5 @@ namespace Drasario.DOTS
 		public BlobArray<float> KeyframesTime;
 		public BlobArray<KeyframeData> KeyframesData;
 		public AnimationCurveType CurveType;
-
-		public int KeyframeCount => KeyframesTime.Length;
 	}
 }

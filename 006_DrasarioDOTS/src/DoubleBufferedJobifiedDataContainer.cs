@@ -65,7 +65,8 @@ namespace Drasario.DOTS
         /// Will complete the dependency if we try to write buffer data to fast e.g will wait until a data has been read
         /// </summary>
         /// <param name="data">The managed struct that contain the data to buffer</param>
-        public void PrepareDataBufferingScheduling(out t_dataType data)
+        /// <returns>True when a buffer is handed out to write; as the job still using the slot is waited for, one always is</returns>
+        public bool PrepareDataBufferingScheduling(out t_dataType data)
         {
             // Toggles 0 and 1; advanced before completing so the older slot is the one reused.
             _writtenBufferIndex = ++_writtenBufferIndex % 2; // Always do it before complete job!
@@ -89,6 +90,8 @@ namespace Drasario.DOTS
             {
                 _jobHandle0 = default;
             }
+
+            return true;
         }
 
         /// <summary>

@@ -76,15 +76,5 @@ namespace Drasario.StoreCommon
 			loginSettings = null;
 			return false;
 		}
-
-		/// <summary>
-		/// Each type can be added only once. The type needs a public parameterless constructor.
-		/// </summary>
-		internal void AddSettings(Type type)
-		{
-			var instance = (IStoreLoginSettings)Activator.CreateInstance(type);
-			_loginSettings.Add(instance);
-			_typedLoginSettings.Add(type, instance);
-		}
 	}
 }

@@ -180,7 +180,7 @@ namespace Drasario.Serialization
         public void Close()
         {
             // After this the decoder can be opened again with new Data.
-            _reader?.Close();
+            _reader.Close();
             _reader = null;
         }
 

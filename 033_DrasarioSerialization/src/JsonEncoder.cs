@@ -123,7 +123,7 @@ namespace Drasario.Serialization
 
         public void Close()
         {
-            _writer?.Close();
+            _writer.Close();
             this._writer = null;
         }
 

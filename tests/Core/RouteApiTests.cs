@@ -12,8 +12,8 @@ using Xunit;
 namespace Drasario.Tests.Core
 {
     /// <summary>
-    /// With the route API on, the network manager asks the route server (here on this machine) for
-    /// the host that serves this client version, and takes it unless that host is down.
+    /// With the route API on, the network manager asks the route server (answered on this machine through the web
+    /// stand-in's address map) for the host that serves this client version, and takes it unless that host is down.
     /// </summary>
     [Collection("Engine")]
     public class RouteApiTests
@@ -60,7 +60,8 @@ namespace Drasario.Tests.Core
 
             var manager = new GameObject("Network").AddComponent<LocalNetworkManager>();
             typeof(INetworkManager).GetField("_useRouteApi", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, true);
-            typeof(INetworkManager).GetField("_serverRouteUrl", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, $"http://127.0.0.1:{port}/routes");
+            typeof(INetworkManager).GetField("_serverRouteUrl", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, "https://routes.example/routes");
+            WebAddressMap.Set("https://routes.example", $"http://127.0.0.1:{port}");
             var raised = new List<int>();
             manager.FunctionalErrorRaised += raised.Add;
 

@@ -5,12 +5,13 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Drasario.GCU3.Network;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace Drasario.Tests.GCU3Rest
 {
     // The account service is reached on this machine only: each test answers from a listener on a free local port
-    // and points the service's host setting (UrlPaths.DORVOLIA_DOMAIN_NAME) at it.
+    // and points the service's hosts (named by the game's requests) at it through the web stand-in's address map.
     [Collection("Engine")]
     public class AccountServiceTests
     {
@@ -39,10 +40,17 @@ namespace Drasario.Tests.GCU3Rest
                     await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
                     context.Response.Close();
                 });
-                UrlPaths.DORVOLIA_DOMAIN_NAME = Url;
+                MapServiceHostsTo(Url);
             }
 
             public void Dispose() => _listener.Close();
+        }
+
+        // The requests name two hosts of the service.
+        static void MapServiceHostsTo(string url)
+        {
+            WebAddressMap.Set(UrlPaths.DORVOLIA_DOMAIN_NAME, url);
+            WebAddressMap.Set("https://accounts-service.example", url);
         }
 
         static int FreePort()
@@ -59,12 +67,6 @@ namespace Drasario.Tests.GCU3Rest
         {
             Assert.True(UnityEngine.StandIn.Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return task.IsCompleted; }, 20000));
             return task;
-        }
-
-        [Fact]
-        public void The_account_service_host_is_this_machine()
-        {
-            Assert.Equal("127.0.0.1", new Uri(UrlPaths.DORVOLIA_BASE_PATH).Host);
         }
 
         [Fact]
@@ -123,7 +125,7 @@ namespace Drasario.Tests.GCU3Rest
         [Fact]
         public async Task No_server_is_a_network_error()
         {
-            UrlPaths.DORVOLIA_DOMAIN_NAME = $"http://127.0.0.1:{FreePort()}";
+            MapServiceHostsTo($"http://127.0.0.1:{FreePort()}");
 
             var response = await Within(DorvoliaService.Instance.IsAccountConfirmed("a@b.c"));
 

@@ -1,12 +1,12 @@
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace DirectInputManager
 {
     /// <summary>
     /// The managed side of DirectInput: the devices found, the ones attached (each reporting its
     /// state and removal), and their force feedback effects. It speaks to the devices through the
-    /// native DirectInput library, which this build has not: no device is ever found, so nothing
-    /// can be attached and every effect call reports false.
+    /// native DirectInput library (Native); a call that the library refuses reports false.
     /// </summary>
     public static class DIManager
     {
@@ -27,8 +27,11 @@ namespace DirectInputManager
 
         public static bool Initialize()
         {
-            isInitialized = true;
-            return true;
+            if (!isInitialized)
+            {
+                isInitialized = Native.StartDirectInput() == Native.S_OK;
+            }
+            return isInitialized;
         }
 
         /// <summary>
@@ -38,6 +41,16 @@ namespace DirectInputManager
         public static DeviceInfo[] EnumerateDevices()
         {
             var found = new DeviceInfo[0];
+            if (Native.EnumerateDevices(out int deviceCount) == Native.S_OK && deviceCount > 0)
+            {
+                System.IntPtr infos = Native.GetDeviceInfos(out int arraySize);
+                found = new DeviceInfo[arraySize];
+                int stride = Marshal.SizeOf<DeviceInfo>();
+                for (int i = 0; i < arraySize; i++)
+                {
+                    found[i] = Marshal.PtrToStructure<DeviceInfo>(infos + i * stride);
+                }
+            }
             var before = _devices;
             _devices = found;
             foreach (var device in before)
@@ -77,7 +90,7 @@ namespace DirectInputManager
                 return true;
             }
             int index = System.Array.FindIndex(_devices, d => d.guidInstance == guidInstance);
-            if (index < 0)
+            if (index < 0 || Native.CreateDevice(guidInstance) != Native.S_OK)
             {
                 return false;
             }
@@ -91,15 +104,36 @@ namespace DirectInputManager
             return Attach(device.guidInstance);
         }
 
-        /// <summary>Reads an attached device's state; false when it is not attached.</summary>
+        /// <summary>
+        /// Reads an attached device's state and reports it when it changed; false when it is not
+        /// attached or can't be read.
+        /// </summary>
         public static bool Poll(string guidInstance)
         {
-            return guidInstance != null && _activeDevices.ContainsKey(guidInstance);
+            if (guidInstance == null || !_activeDevices.TryGetValue(guidInstance, out var active))
+            {
+                return false;
+            }
+            if (Native.GetDeviceState(guidInstance, out FlatJoyState2 state) != Native.S_OK)
+            {
+                return false;
+            }
+            int stateHash = state.GetHashCode();
+            if (stateHash != active.stateHash)
+            {
+                active.stateHash = stateHash;
+                active.DeviceStateChange(active.deviceInfo, state);
+            }
+            return true;
         }
 
         public static bool EnableFFBEffect(string guidInstance, FFBEffects effect)
         {
             if (guidInstance == null || !_enabledEffects.TryGetValue(guidInstance, out var effects))
+            {
+                return false;
+            }
+            if (Native.EnableFFBEffect(guidInstance, effect) != Native.S_OK)
             {
                 return false;
             }
@@ -114,7 +148,8 @@ namespace DirectInputManager
 
         public static bool DestroyFFBEffect(string guidInstance, FFBEffects effect)
         {
-            return guidInstance != null && _enabledEffects.TryGetValue(guidInstance, out var effects) && effects.Remove(effect);
+            return guidInstance != null && _enabledEffects.TryGetValue(guidInstance, out var effects) && effects.Remove(effect)
+                   && Native.DestroyFFBEffect(guidInstance, effect) == Native.S_OK;
         }
 
         public static bool DestroyFFBEffect(DeviceInfo device, FFBEffects effect)
@@ -124,17 +159,17 @@ namespace DirectInputManager
 
         public static bool UpdateConstantForceSimple(string guidInstance, int magnitude, bool enable = true)
         {
-            return IsEnabled(guidInstance, FFBEffects.ConstantForce);
+            return IsEnabled(guidInstance, FFBEffects.ConstantForce) && Native.UpdateConstantForceSimple(guidInstance, magnitude, enable) == Native.S_OK;
         }
 
         public static bool UpdateFrictionSimple(string guidInstance, int magnitude, bool enable = true)
         {
-            return IsEnabled(guidInstance, FFBEffects.Friction);
+            return IsEnabled(guidInstance, FFBEffects.Friction) && Native.UpdateFrictionSimple(guidInstance, magnitude, enable) == Native.S_OK;
         }
 
         public static bool UpdateSpringSimple(string guidInstance, int magnitude, uint saturation, bool enable = true)
         {
-            return IsEnabled(guidInstance, FFBEffects.Spring);
+            return IsEnabled(guidInstance, FFBEffects.Spring) && Native.UpdateSpringSimple(guidInstance, magnitude, saturation, enable) == Native.S_OK;
         }
 
         private static bool IsEnabled(string guidInstance, FFBEffects effect)

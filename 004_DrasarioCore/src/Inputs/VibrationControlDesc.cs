@@ -25,8 +25,6 @@ namespace Drasario.Core.Inputs
             FrequencyHigh = frequencyHigh;
         }
 
-        public bool IsZero => AmplitudeLow <= 0f && AmplitudeHigh <= 0f;
-
         public void SetZero()
         {
             AmplitudeLow = 0f;

@@ -44,7 +44,6 @@ namespace Drasario.CoreUI.Animation
         public List<AnimatedProperty> AnimatedProperties => _animatedProperties;
 
         public UnityEvent OnStarted => _onStarted;
-        public UnityEvent OnStopped => _onStopped;
         public UnityEvent OnCompleted => _onCompleted;
         public UnityEvent OnCompletedForward => _onCompletedForward;
         public UnityEvent OnCompletedBackwards => _onCompletedBackwards;

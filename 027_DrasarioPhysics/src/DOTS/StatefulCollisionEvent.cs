@@ -41,11 +41,6 @@ namespace Drasario.Physics.DOTS
         /// </summary>
         public Entity GetOtherEntity(Entity entity) => entity == EntityB ? EntityA : EntityB;
 
-        /// <summary>
-        /// The normal points from A to B; seen from B it is reversed.
-        /// </summary>
-        public float3 GetNormalFrom(Entity entity) => entity == EntityB ? -Normal : Normal;
-
         public bool TryGetDetails(out Details details)
         {
             details = CollisionDetails;

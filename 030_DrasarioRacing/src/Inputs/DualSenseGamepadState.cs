@@ -35,9 +35,10 @@ namespace Drasario.Core.Inputs.DualSense
             LightBarColor = Color.black,
         };
 
-        /// <summary>Sends the state to the pad. The input stand-in takes no output reports, so nothing is sent.</summary>
+        /// <summary>Sends the state to the pad as one output command through the input system.</summary>
         public static void SetGamepadState(DualShockGamepad gamepad, DualSenseGamepadState state)
         {
+            gamepad.ExecuteCommand(ref state);
         }
     }
 }

@@ -199,7 +199,7 @@ namespace Drasario.Racing.Inputs
             }
             else
             {
-                dualSenseTriggerState.EffectType = DualSenseTriggerEffectType.NoResistance;
+                dualSenseTriggerState.EffectType = DualSenseTriggerEffectType.Off;
             }
 
             return dualSenseTriggerState;

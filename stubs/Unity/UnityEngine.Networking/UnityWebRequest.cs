@@ -2,7 +2,8 @@
 // engine; a request is sent for real with System.Net.Http on a worker thread (a file:// URL or a local path is read
 // from disk, and an asset-bundle request for a registered bundle gets that bundle). Its operation finishes on the
 // engine stand-in's main-thread SynchronizationContext (in the frame loop) when the engine runs, else on the
-// sender's context, else at once. Results and error texts follow the engine's: "Request timeout", "Request
+// sender's context, else at once. An address that the game names is sent where WebAddressMap points it (a local
+// server for a run or a test). Results and error texts follow the engine's: "Request timeout", "Request
 // aborted", "Cannot resolve destination host", "Cannot connect to destination host", "HTTP/1.1 404 Not Found".
 using System;
 using System.Collections.Generic;
@@ -155,7 +156,7 @@ namespace UnityEngine.Networking
                 }
                 if (IsLocalFile(out string path)) { ReadFile(path); return; }
 
-                using var message = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), url);
+                using var message = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), UnityEngine.StandIn.WebAddressMap.Apply(url));
                 if (uploadHandler?.data != null)
                 {
                     message.Content = new ByteArrayContent(uploadHandler.data);

@@ -10,5 +10,6 @@ namespace Drasario.Core.Inputs.DualSense
         SectionResistance = 0x02,
         EffectEx = 0x03,
         Calibrate = 0x04,
+        Off = 0x05,
     }
 }

@@ -219,8 +219,9 @@ namespace Drasario.Core.Savegame.Internal
         {
             var                   data          = string.Empty;
             var                   loadResult    = LoadResult.Error;
-            // Resolved as Save(string) and Load(ref string) do, so a text save is found again.
-            var                   filepath      = FormatPath(filename, false, false);
+            // Unlike Load(ref string), this resolves the name without appending ".json", so a name
+            // saved without an extension through Save(string) is not found here.
+            var                   filepath      = FormatPath(filename, true, false);
 
             if (File.Exists(filepath))
             {

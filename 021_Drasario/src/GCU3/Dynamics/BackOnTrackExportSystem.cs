@@ -8,6 +8,8 @@ using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
+using UpdateInGroup = Unity.Entities.UpdateInGroupAttribute;
+using UpdateAfter = Unity.Entities.UpdateAfterAttribute;
 
 namespace Drasario.GCU3.Dynamics
 {
@@ -81,7 +83,12 @@ namespace Drasario.GCU3.Dynamics
         [BurstCompile]
         public void OnUpdate(ref SystemState systemState)
         {
-            _bufferedBackOnTrackExportInfosPerEntityContainer.PrepareDataBufferingScheduling(out var backOnTrackExportInfosPerEntity);
+            // When the container declines to hand out a write buffer, this frame exports nothing
+            // and readers keep the older data.
+            if (!_bufferedBackOnTrackExportInfosPerEntityContainer.PrepareDataBufferingScheduling(out var backOnTrackExportInfosPerEntity))
+            {
+                return;
+            }
             
             // Cleared first so entities that stopped matching the query do not linger from the
             // frame this buffer last held.

@@ -91,8 +91,8 @@ namespace Drasario.GCU3.MyDorvolia
                     // Expected refusals such as a missing account link are logged at normal level;
                     // only unlisted codes are logged as errors.
                     case InGameLoginRequest.InGameLoginError.UNAUTHORIZED:
-                    case InGameLoginRequest.InGameLoginError.INVALID_CREDENTIALS:
-                    case InGameLoginRequest.InGameLoginError.UNKNOWN_USER:
+                    case InGameLoginRequest.InGameLoginError.INVALID_TICKET:
+                    case InGameLoginRequest.InGameLoginError.UNASSOCIATED:
                     case InGameLoginRequest.InGameLoginError.UNEXPECTED_ERROR:
                         IDrasarioLogger.Log<GCU3Tags.MyDorvolia>(GetType().Name, $"Failed to login to MyDorvolia from platform ({inGameResponse.FunctionalErrorCode})");
                         return false;

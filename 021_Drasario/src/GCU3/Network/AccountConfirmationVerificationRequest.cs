@@ -11,7 +11,7 @@ namespace Drasario.GCU3.Network
     /// </summary>
     public class AccountConfirmationVerificationRequest : AbstractDorvoliaAccessRequest
     {
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.ACCOUNT_CONFIRMATION_VERIFICATION;
+        private const string API_URL = UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.ACCOUNT_CONFIRMATION_VERIFICATION;
         private string _emailParameter;
 
         public AccountConfirmationVerificationRequest(string email) : base(true)

@@ -16,7 +16,7 @@ namespace Drasario.GCU3.Network
         /// <summary>
         /// The platform suffix is fixed, so this always targets the "/steam" endpoint.
         /// </summary>
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.IN_GAME + UrlPaths.ASSOCIATE + PLATFORME;
+        private const string API_URL = "https://account-service.example/v2/user/ingame/associate" + PLATFORME;
 
         private ILoginRequest _request;
         private string _token;

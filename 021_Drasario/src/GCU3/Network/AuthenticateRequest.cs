@@ -12,7 +12,7 @@ namespace Drasario.GCU3.Network
     /// </summary>
     public class AuthenticateRequest : AbstractDorvoliaAccessRequest
     {
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.AUTHENTICATE;
+        private const string API_URL = UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.AUTHENTICATE;
 
         private AuthenticateRequestDTO _requestBody;
 

@@ -11,7 +11,7 @@ namespace Drasario.GCU3.Network
     /// </summary>
     public class AvailableMailRequest : AbstractDorvoliaAccessRequest
     {
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.AVAILABLE_EMAIL;
+        private const string API_URL = UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.AVAILABLE_EMAIL;
         private string _emailParameter;
 
         public AvailableMailRequest(string email) : base(true)

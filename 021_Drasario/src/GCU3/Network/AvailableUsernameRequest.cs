@@ -12,7 +12,7 @@ namespace Drasario.GCU3.Network
     /// </summary>
     public class AvailableUsernameRequest : AbstractDorvoliaAccessRequest
     {
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.AVAILABLE_USERNAME;
+        private const string API_URL = "https://account-service.example/v2/user/isUsernameAvailable";
         private string _usernameParameter;
 
         public AvailableUsernameRequest(string username) : base(true)

@@ -12,7 +12,7 @@ namespace Drasario.GCU3.Network
     /// </summary>
     public class CreateUserRequest : AbstractDorvoliaAccessRequest
     {
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER;
+        private const string API_URL = "https://account-service.example/v2/user";
 
         private CreateUserRequestDTO _requestBody;
 

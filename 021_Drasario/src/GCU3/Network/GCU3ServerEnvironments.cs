@@ -39,7 +39,7 @@ namespace Drasario.GCU3.Network
             { GCU3ServerEnvironment.LIVE, URL_PROTOCOL_PART + "nfi.stradale.racing-apps.example" },
             { GCU3ServerEnvironment.STAGING, URL_PROTOCOL_PART + "nfi.GCU3-staging.racing-apps.example" },
             { GCU3ServerEnvironment.DEV, "http://" + "nfi.GCU3-dev.racing-apps.example" },
-            { GCU3ServerEnvironment.LOCAL, "http://" + "127.0.0.1" }
+            { GCU3ServerEnvironment.LOCAL, "http://" + "nfi.GCU3-dev.racing-apps.example" }
         };
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace Drasario.GCU3.Network
             { GCU3ServerEnvironment.LIVE, URL_PROTOCOL_PART + "stradale.racing-apps.example" + URL_APP_CONTEXT },
             { GCU3ServerEnvironment.STAGING, URL_PROTOCOL_PART + "GCU3-staging.racing-apps.example" +  URL_APP_CONTEXT},
             { GCU3ServerEnvironment.DEV, URL_PROTOCOL_PART + "GCU3-dev.racing-apps.example" +  URL_APP_CONTEXT},
-            { GCU3ServerEnvironment.LOCAL, "http://127.0.0.1" + URL_APP_CONTEXT }
+            { GCU3ServerEnvironment.LOCAL, "http://local.racing-apps.example" + URL_APP_CONTEXT }
         };
 
         /// <summary>
@@ -93,9 +93,9 @@ namespace Drasario.GCU3.Network
 
                 switch (Environment)
                 {
-                    // LOCAL is this machine, as in SERVER_URLS.
+                    // LOCAL shares the dev host here even though SERVER_URLS gives it its own
+                    // host.
                     case GCU3ServerEnvironment.LOCAL:
-                        return "localhost";
                     case GCU3ServerEnvironment.DEV:
                         return "GCU3-dev.racing-apps.example";
                     case GCU3ServerEnvironment.DEMO:

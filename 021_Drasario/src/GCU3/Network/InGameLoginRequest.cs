@@ -13,7 +13,7 @@ namespace Drasario.GCU3.Network
     public class InGameLoginRequest : AbstractDorvoliaAccessRequest
     {
         private const string PLATFORME = "/steam";
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.IN_GAME + UrlPaths.LOGIN + PLATFORME;
+        private const string API_URL = "https://account-service.example/v2/user/ingame/login" + PLATFORME;
 
         private ILoginRequest _request;
 
@@ -107,7 +107,9 @@ namespace Drasario.GCU3.Network
             NOT_CONFIRMED,
             INACTIVE_ACCOUNT,
             UNKNOWN_USER,
-            UNEXPECTED_ERROR
+            UNEXPECTED_ERROR,
+            INVALID_TICKET,
+            UNASSOCIATED
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Drasario.GCU3.Network
     /// </summary>
     public class PasswordResetRequest : AbstractDorvoliaAccessRequest
     {
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.RESET_PASSWORD;
+        private const string API_URL = "https://accounts-service.example/v2/user/requestPasswordReset";
         private PasswordResetRequestDTO _requestBody;
 
         public PasswordResetRequest(PasswordResetRequestDTO requestDTO) : base(true)

@@ -12,7 +12,7 @@ namespace Drasario.GCU3.Network
     /// </summary>
     public class SendAnalyticsRequest : AbstractDorvoliaAccessRequest
     {
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.ANALYTICS;
+        private const string API_URL = "https://accounts-service.example/v2/analytics";
         private string _jsonBody;
 
         public SendAnalyticsRequest(string jsonBody) : base(true)

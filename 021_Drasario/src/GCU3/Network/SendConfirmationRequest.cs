@@ -8,7 +8,7 @@ namespace Drasario.GCU3.Network
 {
     public class SendConfirmationRequest : AbstractDorvoliaAccessRequest
     {
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.SEND_CONFIRMATION_MAIL;
+        private const string API_URL = "https://accounts-service.example/v2/user/sendConfirmMail";
         private string _emailParameter;
 
         public SendConfirmationRequest(string email) : base(true)

@@ -11,7 +11,7 @@ namespace Drasario.GCU3.Network
     /// </summary>
     public class TokenInfoRequest : AbstractDorvoliaAccessRequest
     {
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.AUTH + UrlPaths.VALIDATE_TOKEN;
+        private const string API_URL = "https://accounts-service.example/v2/auth/validateToken";
         private string _token;
 
         public TokenInfoRequest(string token) : base(true)

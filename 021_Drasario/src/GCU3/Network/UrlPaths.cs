@@ -7,16 +7,13 @@ namespace Drasario.GCU3.Network
     public sealed class UrlPaths
     {
         #region Variables
-        /// <summary>
-        /// Host of the account service: this machine. A run or a test may point it at another
-        /// local address (its own port) before the requests are sent.
-        /// </summary>
-        public static string DORVOLIA_DOMAIN_NAME = "http://127.0.0.1";
+        public const string DORVOLIA_DOMAIN_NAME = "https://account-service.example";
         public const string DORVOLIA_API_VERSION = "/v2";
         /// <summary>
-        /// Read at each request, so it follows DORVOLIA_DOMAIN_NAME.
+        /// Concatenation of constants, so this stays a compile-time constant usable in other const
+        /// expressions.
         /// </summary>
-        public static string DORVOLIA_BASE_PATH => DORVOLIA_DOMAIN_NAME + DORVOLIA_API_VERSION;
+        public const string DORVOLIA_BASE_PATH = DORVOLIA_DOMAIN_NAME + DORVOLIA_API_VERSION;
 
         public const string USER = "/user";
 

@@ -12,7 +12,7 @@ namespace Drasario.GCU3.Network
     /// </summary>
     public sealed class ValidateDateOfBirthRequest : AbstractDorvoliaAccessRequest
     {
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.VALIDATE_DATE_OF_BIRTH;
+        private const string API_URL = "https://accounts-service.example/v2/user/validate/minimalAge";
         private ValidateDateOfBirthRequestDTO _requestBody;
 
         public ValidateDateOfBirthRequest(ValidateDateOfBirthRequestDTO requestDTO) : base(true)

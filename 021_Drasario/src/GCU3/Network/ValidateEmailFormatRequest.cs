@@ -23,7 +23,7 @@ namespace Drasario.GCU3.Network
         #endregion
 
         #region Variables
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.VALIDATE_EMAIL_FORMAT;
+        private const string API_URL = "https://account-service.example/v2/user/validate/email";
 
         private ValidateEmailFormatRequestDTO _requestBody;
         #endregion

@@ -31,7 +31,7 @@ namespace Drasario.GCU3.Network
         #endregion
 
         #region Variables
-        private static string API_URL => UrlPaths.DORVOLIA_BASE_PATH + UrlPaths.USER + UrlPaths.VALIDATE_PASSWORD_REQUIREMENT;
+        private const string API_URL = "https://account-service.example/v2/user/validate/password";
 
         private ValidatePasswordRequirementsRequestDTO _requestBody;
         #endregion

@@ -201,12 +201,15 @@ namespace Drasario.Racing.Game.VehiclesPlacement
             // The NativeArray uses Allocator.TempJob.
             var racingLineRegistrationParameters = new RacingLineRegistrationParameters(
                 // registrationEligibilityParameters...
-                new GateLinkEligibilityParameters(useEligibilityParameters:true, eligiblePositionMaxDistance:100.0f,
-                    maxLateralDistanceToLink:100.0f, shouldBeBetweenGates:false, shouldBeInLinkWidth:false),
-                // routeEligibilityParameters: the main route is preferred, other routes stay eligible
-                new RouteEligibilityParameters(true,
+                new GateLinkEligibilityParameters(enableTransverseGateLinkRegistration:true, maxXGateLinkRadius:100.0f, 
+                    maxYGateLinkRadius:100.0f, canUseUnidirectionalMeshLinks:true, canUseBidirectionalMeshLinks:true, 
+                    onlyRegisterToSpecificTrajectories:false, xGateLinkRegistrationWeightForDualCheck:1.0f, 
+                    yGateLinkRegistrationWeightForDualCheck:100.0f, yDeviationCorrectionThreshold:0.0f),
+                // routeEligibilityParameters
+                new RouteEligibilityParameters(registerOnOtherRoutes:true, 
                     new NativeArray<RacingLinePreferredRoute>(1, Allocator.TempJob){[0] = new RacingLinePreferredRoute{RouteId = racingLine.GetMainRouteId()}},
-                    discardUnspecifiedRoutes:false));
+                    useVehicleAnticipationToGetNextRoutes:false),
+                enableFallbackInvalidRegistrationModeForSameRoute:false);
             
             var registrationResult = new RacingLineRegistrationDataResult();
             

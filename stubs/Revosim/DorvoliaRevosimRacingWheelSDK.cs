@@ -1,17 +1,11 @@
+// Stand-in for the Revosim racing wheel's SDK (its native library: finding the wheel, its angle and lights, its force
+// feedback): not the SDK; no wheel is connected, so GetDevice answers 0 and the calls on a handle do nothing.
 using System;
 
 namespace Drasario.Core.Inputs.Dorvolia
 {
-    /// <summary>
-    /// The Revosim wheel's SDK: finding the wheel, its angle and lights, and its force feedback.
-    /// It speaks to the wheel through the maker's native library, which this build has not: no
-    /// wheel is ever connected (GetDevice answers 0) and the calls on a handle do nothing.
-    /// </summary>
     public static class DorvoliaRevosimRacingWheelSDK
     {
-        /// <summary>What GetDevice answers when a wheel is connected.</summary>
-        public const int DEVICE_CONNECTED = 1;
-
         public static int GetDevice()
         {
             return 0;

@@ -1,3 +1,5 @@
+// Stand-in for the DirectInputManager plug-in's device data (DirectInputManager.FlatJoyState2, FFBEffects): not the
+// plug-in; the joystick state its native library fills and the force feedback effects it plays. No device is connected.
 using System;
 using System.Runtime.InteropServices;
 
