@@ -26,21 +26,21 @@ namespace Drasario.Tests.Core
             SavegameWriter.Nullify();
             SavegameWriter writer = SavegameWriter.Instance;
 
-            Assert.Equal(SaveResult.NotMounted, writer.Save("{}", "core-tests/slot"));
+            Assert.Equal(SaveResult.NotMounted, writer.Save("{}", "core-tests/slot.json"));
 
             Assert.True(Run(writer.MountAsync()));
-            Assert.Equal(SaveResult.Success, writer.Save("{\"money\":12}", "core-tests/slot"));
+            Assert.Equal(SaveResult.Success, writer.Save("{\"money\":12}", "core-tests/slot.json"));
             // A shorter save replaces the whole content.
-            Assert.Equal(SaveResult.Success, writer.Save("{}", "core-tests/slot"));
+            Assert.Equal(SaveResult.Success, writer.Save("{}", "core-tests/slot.json"));
 
-            StringAsyncLoadResult loaded = Run(writer.LoadStringAsync("core-tests/slot"));
+            StringAsyncLoadResult loaded = Run(writer.LoadStringAsync("core-tests/slot.json"));
             Assert.Equal(LoadResult.Success, loaded.LoadResult);
             Assert.Equal("{}", loaded.LoadOutput);
 
             Assert.Equal(LoadResult.NoFile, Run(writer.LoadStringAsync("core-tests/none")).LoadResult);
 
-            writer.Delete("core-tests/slot");
-            Assert.False(writer.HasSave("core-tests/slot"));
+            writer.Delete("core-tests/slot.json");
+            Assert.False(writer.HasSave("core-tests/slot.json"));
         }
     }
 }
