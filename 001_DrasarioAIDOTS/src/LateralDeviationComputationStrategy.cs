@@ -10,6 +10,8 @@ namespace Drasario.Ai.DOTS
         AvoidObstacles = 0,
         FollowPathCenter,
         FollowCurrentDeviation,
+        PointToCurvilienar,
+        None,
     }
 
     /// <summary>

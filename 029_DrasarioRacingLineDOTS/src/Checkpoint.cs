@@ -37,10 +37,10 @@ namespace Drasario.RacingLine.DOTS
 
         public static readonly CheckpointIntersectionBounds NULL = new CheckpointIntersectionBounds()
         {
-            LocalFrontCenter = float3.zero,
-            LocalRightCenter = float3.zero,
-            LocalLeftCenter = float3.zero,
-            LocalRearCenter = float3.zero
+            LocalFrontCenter = Unity.Mathematics.float3.zero,
+            LocalRightCenter = Unity.Mathematics.float3.zero,
+            LocalLeftCenter = Unity.Mathematics.float3.zero,
+            LocalRearCenter = Unity.Mathematics.float3.zero
         };
     }
 

@@ -86,6 +86,8 @@ namespace Drasario.Vehicle
         Automatic = 0,
         Manual,
         SemiAutomatic,
+        Cycle,
+        Sequential,
         Count
     }
 

@@ -93,11 +93,11 @@ namespace Drasario.Physics.Dynamics
             BaseColliderType colliderType,
             ColliderDimensionData colliderDimensionData,
             CollisionResponsePolicy materialCollisionResponsePolicy,
-            bool isCollisionEventPerEntityPairActivated,
-            Material.CombinePolicy materialFrictionCombinePolicy,
-            Material.CombinePolicy materialRestitutionCombinePolicy,
-            float materialFriction,
-            float materialRestitution
+            bool isCollisionEventPerEntityPairActivated = false,
+            Material.CombinePolicy materialFrictionCombinePolicy = Material.CombinePolicy.ArithmeticMean,
+            Material.CombinePolicy materialRestitutionCombinePolicy = Material.CombinePolicy.ArithmeticMean,
+            float materialFriction = 0f,
+            float materialRestitution = 0f
         )
         {
             _colliderType = colliderType;

@@ -17,7 +17,8 @@ namespace Drasario.Physics.Dynamics
         Box,
         FourCapsuleOneBox,
         BeveledBox,
-        Mesh
+        Mesh,
+        None
     }
 
     public enum CollisionType

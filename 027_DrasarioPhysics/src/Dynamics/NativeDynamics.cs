@@ -85,6 +85,11 @@ namespace Drasario.Physics.Dynamics
             }
         }
         public bool IsActive => PhysicsState != DynamicsPhysicsState.Deactivated;
+
+        /// <summary>
+        /// Set up by Init for an entity and not destroyed since.
+        /// </summary>
+        public bool IsValid => EntityECS != Entity.Null && PhysicsState != DynamicsPhysicsState.Destroyed;
         public int FrameCountAtClear => _frameCountAtClear;
 
         /// <summary>

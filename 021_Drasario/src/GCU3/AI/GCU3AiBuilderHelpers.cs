@@ -185,7 +185,7 @@ namespace Drasario.GCU3.Ai {
       MotionCreationParameters settings = default;
       var dynamicsData = dynamics.DynamicsData;
       var globalLevelMotionDataBlobAssetReference = dynamicsData.LinearMotionParamsDataContainer.CreateNativeMotionDataBlobAsset(dynamics.LevelCoefficient);
-      var brakingLevelMotionDataBlobAssetReference = dynamicsData.LinearMotionParamsDataContainer.CreateNativeMotionDataBlobAsset(dynamics.GetSpecificLevelCoefficient(LevelingBrakingModel.LevelTypes.Braking));
+      var brakingLevelMotionDataBlobAssetReference = dynamicsData.LinearMotionParamsDataContainer.CreateNativeMotionDataBlobAsset(dynamics.GetSpecificLevelCoefficient(LevelingBrakingModel.LevelTypes));
       settings.BrakingLevelMotionDataBlobReference = brakingLevelMotionDataBlobAssetReference;
       settings.GlobalLevelmotionDataBlobReference = globalLevelMotionDataBlobAssetReference;
       return settings;

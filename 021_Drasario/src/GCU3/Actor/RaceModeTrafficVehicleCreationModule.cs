@@ -155,9 +155,9 @@ namespace Drasario.GCU3.Actor
                                                    trafficVehicleSaveData, trafficCarType,
                                                    "Traffic",
                                                    spawnPosition, spawnEulerAngles,
-                                                   dynamicBoost: false,
+                                                   useFrontPosition: false,
                                                    parentTransform: raceModeRoot,
-                                                   makeCameraSplit: true);
+                                                   destroyMergedMeshes: true);
         }
 
         private void OnTrafficActorCreated(IAsyncOperation asyncOperation)

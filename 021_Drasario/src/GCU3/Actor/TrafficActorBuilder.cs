@@ -322,7 +322,7 @@ namespace Drasario.GCU3.Actor
                 while (!asyncOp.IsDone)
                     await Task.Yield();
 
-                RacingLineModule racingLineModule = _trafficActorInstance.RacingLineModule;
+                VehicleRacingLineActorModule racingLineModule = _trafficActorInstance.RacingLineModule;
             }
 
             //Initialize wheels

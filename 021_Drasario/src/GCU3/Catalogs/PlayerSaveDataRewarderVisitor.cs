@@ -162,9 +162,9 @@ namespace Drasario.GCU3.Catalogs
         private async Task ComputePiAndUpdateSaveData(GCU3VehicleSaveData vehicleSaveData)
         {
             // PI is set before AddVehicle, so the stored vehicle always carries a computed PI.
-            vehicleSaveData.PI = await GCU3PIComputingSingleton.Instance.ComputePiFromVehicleSaveData(vehicleSaveData, includeCraftedParts: true);
+            vehicleSaveData.PI = await GCU3PIComputingSingleton.Instance.ComputePiFromVehicleSaveData(vehicleSaveData, forceComputing: true);
 
-            _parameters.PlayerSaveData.AddVehicle(vehicleSaveData, forceChange: false);
+            _parameters.PlayerSaveData.AddVehicle(vehicleSaveData, isVehicleBought: false);
         }
     }
 }

@@ -8,7 +8,6 @@ using Drasario.Physics;
 using Drasario.Physics.Dynamics;
 using Drasario.Serialization;
 using Drasario.Vehicle;
-using DynamicsData = Drasario.Physics.Dynamics.DynamicsData;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Physics;

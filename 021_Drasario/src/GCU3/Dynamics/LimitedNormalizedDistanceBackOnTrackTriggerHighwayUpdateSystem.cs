@@ -15,6 +15,9 @@ namespace Drasario.GCU3.Dynamics
 {
     [UpdateInGroup(typeof(ContextSystemGroup), OrderFirst = true)]
     [UpdateBefore(typeof(BackOnTrackExecutionUpdateSystem))]
+    // Runs after the highway triggers, so it limits the requests they raise this frame.
+    [UpdateAfter(typeof(DistanceBackOnTrackTriggerHighwayUpdateSystem))]
+    [UpdateAfter(typeof(WrongWayBackOnTrackTriggerHighwayUpdateSystem))]
     [BurstCompile]
     [SuppressMessage("ReSharper", "InconsistentNaming")]
     public partial struct LimitedNormalizedDistanceBackOnTrackTriggerHighwayUpdateSystem : ISystem

@@ -350,9 +350,9 @@ namespace Drasario.GCU3.RacingLine
         
         /// <summary>
         /// The lowest set lane bit wins when several are set. With no lane bit set, the caller's
-        /// count is returned unchanged.
+        /// count is returned unchanged (one lane when the caller gives none).
         /// </summary>
-        public static uint GetLaneCountFromGateWaypoint(byte waypointFlag, uint currentLaneCount)
+        public static uint GetLaneCountFromGateWaypoint(this byte waypointFlag, uint currentLaneCount = 1)
         {
             if ((waypointFlag & GATE_ONE_LANE_MASK) != 0)
             {

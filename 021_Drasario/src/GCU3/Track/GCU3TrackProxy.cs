@@ -82,7 +82,7 @@ namespace Drasario.GCU3.Track
             var block = GetTrackNetworkBlock(blockIndexer);
             if (block != null)
             {
-                return block.GetModelLocalToWorld();
+                return TrackNetwork.BlockGraphUpdater.GetModelLocalToWorld(block);
             }
 
             return Matrix4x4.identity;

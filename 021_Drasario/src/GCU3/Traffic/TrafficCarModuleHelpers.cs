@@ -306,18 +306,18 @@ namespace Drasario.GCU3.Traffic
         /// <param name="racingLineRegistrationDataResult">The resulting registered position.</param>
         public static bool TryGetPositionOnRacingLine(RacingLine racingLine, float3 position, out RacingLineRegistrationDataResult racingLineRegistrationDataResult)
         {
-            // The wide 100 error margins let positions far off the line still register. The
-            // vertical distance is 0.
+            // The wide 100 distance margins let positions far off the line still register. The
+            // bottom offset is 0.
             GateLinkEligibilityParameters gateLinkEligibilityParameters = new GateLinkEligibilityParameters(
-                applyGateLinkTags: true,
-                portalXZError: 100f,
-                portalYError: 100f,
-                shouldTryPortalXZErrorFirst: true,
-                previousRegistrationMustBeYNeighbor: false,
-                excludePreviousLinkIdFromRegistrationSearch: false,
-                zRegistrationLimits: 1f,
-                maxEdgeDistance: 100f,
-                maxVerticalDistance: 0f);
+                useEligibilityParameters: true,
+                eligiblePositionMaxDistance: 100f,
+                maxLateralDistanceToLink: 100f,
+                shouldBeBetweenGates: true,
+                shouldBeInLinkWidth: false,
+                shouldBeAboveGates: false,
+                linkBoundsMultiplierFactor: 1f,
+                maxHeight: 100f,
+                bottomOffset: 0f);
             RacingLineRegistrationParameters racingLineRegistrationParameters = new(gateLinkEligibilityParameters, RouteEligibilityParameters.NULL, true);
             // position and racingLine are passed by ref to copies held in this method, so the
             // caller's values are untouched.

@@ -79,6 +79,11 @@ namespace Drasario.GCU3.Dynamics.System
         {
             [Optional] private readonly RefRO<GrazingCrossableTrigger> _grazingCrossableTriggerRefRO;
             private readonly RefRO<CarryColliderComponentData> _carryColliderComponentDataRefRO;
+
+            // A zone is a crossable chunk when it carries the optional crossable trigger.
+            public bool IsCrossableZoneChunk => _grazingCrossableTriggerRefRO.IsValid;
+            public GrazingCrossableTrigger GrazingCrossableTrigger => _grazingCrossableTriggerRefRO.ValueRO;
+            public CarryColliderComponentData CarryColliderComponentData => _carryColliderComponentDataRefRO.ValueRO;
         }
         
         [BurstCompile]

@@ -39,7 +39,7 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
         /// While any object sits in the preventer, touches are ignored; the opener is added for the
         /// length of each motion.
         /// </summary>
-        private IPreventer<object> _touchPreventer = new Preventer<object>();
+        private Preventer<object> _touchPreventer = new Preventer<object>();
         private Transform _partTransform = null;
         private float _distance = 0f;
         private bool _canGrabHandle = false;
@@ -248,7 +248,7 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
             
             // Non-alloc hits are not sorted by distance, so "first hit" means first in the buffer,
             // not the nearest.
-            int hitResults = Physics.RaycastNonAlloc(ray, _hits, RAYCAST_DISTANCE);
+            int hitResults = UnityEngine.Physics.RaycastNonAlloc(ray, _hits, RAYCAST_DISTANCE);
 
             int triggerHitIndex = -1;
             for (int i = 0; i < hitResults; i++)
