@@ -1,6 +1,7 @@
 using Drasario.Racing.Actor.VehicleActor;
 using System;
 using System.Collections.Generic;
+using Drasario.GCU3.Anticheat;
 using Drasario.Core.Game;
 using Drasario.Game.Camera;
 using Drasario.Racing.Actor;
@@ -82,7 +83,7 @@ namespace Drasario.GCU3.Track
             var block = GetTrackNetworkBlock(blockIndexer);
             if (block != null)
             {
-                return block.GetModelLocalToWorld();
+                return TrackNetwork.BlockGraphUpdater.GetModelLocalToWorld(block);
             }
 
             return Matrix4x4.identity;
