@@ -8,8 +8,6 @@ using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
-using UpdateInGroup = Unity.Entities.UpdateInGroupAttribute;
-using UpdateAfter = Unity.Entities.UpdateAfterAttribute;
 
 namespace Drasario.GCU3.Dynamics
 {
