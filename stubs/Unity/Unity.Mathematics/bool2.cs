@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics (bool2): not the package; the same public shape and arithmetic, written for this build.
+// Stand-in for Unity.Mathematics (bool2): not the package; the members the game calls, with the same arithmetic, written for this build.
 #pragma warning disable CS8981 // the package's type names are lower-case
 
 using System;
@@ -45,31 +45,8 @@ namespace Unity.Mathematics
         public string ToString(string format, IFormatProvider formatProvider) { return ToString(); }
         public bool2 xx { get { return new bool2(x, x); } }
         public bool2 xy { get { return new bool2(x, y); } set { x = value.x; y = value.y; } }
-        public bool2 yx { get { return new bool2(y, x); } set { y = value.x; x = value.y; } }
         public bool2 yy { get { return new bool2(y, y); } }
         public bool3 xxx { get { return new bool3(x, x, x); } }
-        public bool3 xxy { get { return new bool3(x, x, y); } }
-        public bool3 xyx { get { return new bool3(x, y, x); } }
-        public bool3 xyy { get { return new bool3(x, y, y); } }
-        public bool3 yxx { get { return new bool3(y, x, x); } }
-        public bool3 yxy { get { return new bool3(y, x, y); } }
-        public bool3 yyx { get { return new bool3(y, y, x); } }
-        public bool3 yyy { get { return new bool3(y, y, y); } }
-        public bool4 xxxx { get { return new bool4(x, x, x, x); } }
-        public bool4 xxxy { get { return new bool4(x, x, x, y); } }
-        public bool4 xxyx { get { return new bool4(x, x, y, x); } }
-        public bool4 xxyy { get { return new bool4(x, x, y, y); } }
-        public bool4 xyxx { get { return new bool4(x, y, x, x); } }
-        public bool4 xyxy { get { return new bool4(x, y, x, y); } }
-        public bool4 xyyx { get { return new bool4(x, y, y, x); } }
-        public bool4 xyyy { get { return new bool4(x, y, y, y); } }
-        public bool4 yxxx { get { return new bool4(y, x, x, x); } }
-        public bool4 yxxy { get { return new bool4(y, x, x, y); } }
-        public bool4 yxyx { get { return new bool4(y, x, y, x); } }
-        public bool4 yxyy { get { return new bool4(y, x, y, y); } }
-        public bool4 yyxx { get { return new bool4(y, y, x, x); } }
-        public bool4 yyxy { get { return new bool4(y, y, x, y); } }
-        public bool4 yyyx { get { return new bool4(y, y, y, x); } }
         public bool4 yyyy { get { return new bool4(y, y, y, y); } }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics (double2): not the package; the same public shape and arithmetic, written for this build.
+// Stand-in for Unity.Mathematics (double2): not the package; the members the game calls, with the same arithmetic, written for this build.
 #pragma warning disable CS8981 // the package's type names are lower-case
 
 using System;
@@ -87,31 +87,8 @@ namespace Unity.Mathematics
         public string ToString(string format, IFormatProvider formatProvider) { return string.Format("double2({0}, {1})", x.ToString(format, formatProvider), y.ToString(format, formatProvider)); }
         public double2 xx { get { return new double2(x, x); } }
         public double2 xy { get { return new double2(x, y); } set { x = value.x; y = value.y; } }
-        public double2 yx { get { return new double2(y, x); } set { y = value.x; x = value.y; } }
         public double2 yy { get { return new double2(y, y); } }
         public double3 xxx { get { return new double3(x, x, x); } }
-        public double3 xxy { get { return new double3(x, x, y); } }
-        public double3 xyx { get { return new double3(x, y, x); } }
-        public double3 xyy { get { return new double3(x, y, y); } }
-        public double3 yxx { get { return new double3(y, x, x); } }
-        public double3 yxy { get { return new double3(y, x, y); } }
-        public double3 yyx { get { return new double3(y, y, x); } }
-        public double3 yyy { get { return new double3(y, y, y); } }
-        public double4 xxxx { get { return new double4(x, x, x, x); } }
-        public double4 xxxy { get { return new double4(x, x, x, y); } }
-        public double4 xxyx { get { return new double4(x, x, y, x); } }
-        public double4 xxyy { get { return new double4(x, x, y, y); } }
-        public double4 xyxx { get { return new double4(x, y, x, x); } }
-        public double4 xyxy { get { return new double4(x, y, x, y); } }
-        public double4 xyyx { get { return new double4(x, y, y, x); } }
-        public double4 xyyy { get { return new double4(x, y, y, y); } }
-        public double4 yxxx { get { return new double4(y, x, x, x); } }
-        public double4 yxxy { get { return new double4(y, x, x, y); } }
-        public double4 yxyx { get { return new double4(y, x, y, x); } }
-        public double4 yxyy { get { return new double4(y, x, y, y); } }
-        public double4 yyxx { get { return new double4(y, y, x, x); } }
-        public double4 yyxy { get { return new double4(y, y, x, y); } }
-        public double4 yyyx { get { return new double4(y, y, y, x); } }
         public double4 yyyy { get { return new double4(y, y, y, y); } }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics (float2): not the package; the same public shape and arithmetic, written for this build.
+// Stand-in for Unity.Mathematics (float2): not the package; the members the game calls, with the same arithmetic, written for this build.
 #pragma warning disable CS8981 // the package's type names are lower-case
 
 using System;
@@ -87,31 +87,8 @@ namespace Unity.Mathematics
         public string ToString(string format, IFormatProvider formatProvider) { return string.Format("float2({0}f, {1}f)", x.ToString(format, formatProvider), y.ToString(format, formatProvider)); }
         public float2 xx { get { return new float2(x, x); } }
         public float2 xy { get { return new float2(x, y); } set { x = value.x; y = value.y; } }
-        public float2 yx { get { return new float2(y, x); } set { y = value.x; x = value.y; } }
         public float2 yy { get { return new float2(y, y); } }
         public float3 xxx { get { return new float3(x, x, x); } }
-        public float3 xxy { get { return new float3(x, x, y); } }
-        public float3 xyx { get { return new float3(x, y, x); } }
-        public float3 xyy { get { return new float3(x, y, y); } }
-        public float3 yxx { get { return new float3(y, x, x); } }
-        public float3 yxy { get { return new float3(y, x, y); } }
-        public float3 yyx { get { return new float3(y, y, x); } }
-        public float3 yyy { get { return new float3(y, y, y); } }
-        public float4 xxxx { get { return new float4(x, x, x, x); } }
-        public float4 xxxy { get { return new float4(x, x, x, y); } }
-        public float4 xxyx { get { return new float4(x, x, y, x); } }
-        public float4 xxyy { get { return new float4(x, x, y, y); } }
-        public float4 xyxx { get { return new float4(x, y, x, x); } }
-        public float4 xyxy { get { return new float4(x, y, x, y); } }
-        public float4 xyyx { get { return new float4(x, y, y, x); } }
-        public float4 xyyy { get { return new float4(x, y, y, y); } }
-        public float4 yxxx { get { return new float4(y, x, x, x); } }
-        public float4 yxxy { get { return new float4(y, x, x, y); } }
-        public float4 yxyx { get { return new float4(y, x, y, x); } }
-        public float4 yxyy { get { return new float4(y, x, y, y); } }
-        public float4 yyxx { get { return new float4(y, y, x, x); } }
-        public float4 yyxy { get { return new float4(y, y, x, y); } }
-        public float4 yyyx { get { return new float4(y, y, y, x); } }
         public float4 yyyy { get { return new float4(y, y, y, y); } }
     }
 }

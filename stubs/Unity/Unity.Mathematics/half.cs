@@ -11,8 +11,6 @@ namespace Unity.Mathematics
         public static readonly half zero = new half();
         public static float MaxValue => 65504f;
         public static float MinValue => -65504f;
-        public static half MaxValueAsHalf => new half(65504f);
-        public static half MinValueAsHalf => new half(-65504f);
         public half(half x) { value = x.value; }
         public half(float v) { value = BitConverter.HalfToUInt16Bits((System.Half)v); }
         public half(double v) { value = BitConverter.HalfToUInt16Bits((System.Half)v); }

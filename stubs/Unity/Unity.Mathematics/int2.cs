@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics (int2): not the package; the same public shape and arithmetic, written for this build.
+// Stand-in for Unity.Mathematics (int2): not the package; the members the game calls, with the same arithmetic, written for this build.
 #pragma warning disable CS8981 // the package's type names are lower-case
 
 using System;
@@ -95,31 +95,8 @@ namespace Unity.Mathematics
         public string ToString(string format, IFormatProvider formatProvider) { return string.Format("int2({0}, {1})", x.ToString(format, formatProvider), y.ToString(format, formatProvider)); }
         public int2 xx { get { return new int2(x, x); } }
         public int2 xy { get { return new int2(x, y); } set { x = value.x; y = value.y; } }
-        public int2 yx { get { return new int2(y, x); } set { y = value.x; x = value.y; } }
         public int2 yy { get { return new int2(y, y); } }
         public int3 xxx { get { return new int3(x, x, x); } }
-        public int3 xxy { get { return new int3(x, x, y); } }
-        public int3 xyx { get { return new int3(x, y, x); } }
-        public int3 xyy { get { return new int3(x, y, y); } }
-        public int3 yxx { get { return new int3(y, x, x); } }
-        public int3 yxy { get { return new int3(y, x, y); } }
-        public int3 yyx { get { return new int3(y, y, x); } }
-        public int3 yyy { get { return new int3(y, y, y); } }
-        public int4 xxxx { get { return new int4(x, x, x, x); } }
-        public int4 xxxy { get { return new int4(x, x, x, y); } }
-        public int4 xxyx { get { return new int4(x, x, y, x); } }
-        public int4 xxyy { get { return new int4(x, x, y, y); } }
-        public int4 xyxx { get { return new int4(x, y, x, x); } }
-        public int4 xyxy { get { return new int4(x, y, x, y); } }
-        public int4 xyyx { get { return new int4(x, y, y, x); } }
-        public int4 xyyy { get { return new int4(x, y, y, y); } }
-        public int4 yxxx { get { return new int4(y, x, x, x); } }
-        public int4 yxxy { get { return new int4(y, x, x, y); } }
-        public int4 yxyx { get { return new int4(y, x, y, x); } }
-        public int4 yxyy { get { return new int4(y, x, y, y); } }
-        public int4 yyxx { get { return new int4(y, y, x, x); } }
-        public int4 yyxy { get { return new int4(y, y, x, y); } }
-        public int4 yyyx { get { return new int4(y, y, y, x); } }
         public int4 yyyy { get { return new int4(y, y, y, y); } }
     }
 }

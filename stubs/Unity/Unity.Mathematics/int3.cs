@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics (int3): not the package; the same public shape and arithmetic, written for this build.
+// Stand-in for Unity.Mathematics (int3): not the package; the members the game calls, with the same arithmetic, written for this build.
 #pragma warning disable CS8981 // the package's type names are lower-case
 
 using System;
@@ -101,119 +101,19 @@ namespace Unity.Mathematics
         public int2 xx { get { return new int2(x, x); } }
         public int2 xy { get { return new int2(x, y); } set { x = value.x; y = value.y; } }
         public int2 xz { get { return new int2(x, z); } set { x = value.x; z = value.y; } }
-        public int2 yx { get { return new int2(y, x); } set { y = value.x; x = value.y; } }
         public int2 yy { get { return new int2(y, y); } }
         public int2 yz { get { return new int2(y, z); } set { y = value.x; z = value.y; } }
-        public int2 zx { get { return new int2(z, x); } set { z = value.x; x = value.y; } }
-        public int2 zy { get { return new int2(z, y); } set { z = value.x; y = value.y; } }
         public int2 zz { get { return new int2(z, z); } }
         public int3 xxx { get { return new int3(x, x, x); } }
-        public int3 xxy { get { return new int3(x, x, y); } }
-        public int3 xxz { get { return new int3(x, x, z); } }
-        public int3 xyx { get { return new int3(x, y, x); } }
-        public int3 xyy { get { return new int3(x, y, y); } }
         public int3 xyz { get { return new int3(x, y, z); } set { x = value.x; y = value.y; z = value.z; } }
-        public int3 xzx { get { return new int3(x, z, x); } }
         public int3 xzy { get { return new int3(x, z, y); } set { x = value.x; z = value.y; y = value.z; } }
-        public int3 xzz { get { return new int3(x, z, z); } }
-        public int3 yxx { get { return new int3(y, x, x); } }
-        public int3 yxy { get { return new int3(y, x, y); } }
-        public int3 yxz { get { return new int3(y, x, z); } set { y = value.x; x = value.y; z = value.z; } }
-        public int3 yyx { get { return new int3(y, y, x); } }
-        public int3 yyy { get { return new int3(y, y, y); } }
-        public int3 yyz { get { return new int3(y, y, z); } }
         public int3 yzx { get { return new int3(y, z, x); } set { y = value.x; z = value.y; x = value.z; } }
-        public int3 yzy { get { return new int3(y, z, y); } }
-        public int3 yzz { get { return new int3(y, z, z); } }
-        public int3 zxx { get { return new int3(z, x, x); } }
         public int3 zxy { get { return new int3(z, x, y); } set { z = value.x; x = value.y; y = value.z; } }
-        public int3 zxz { get { return new int3(z, x, z); } }
-        public int3 zyx { get { return new int3(z, y, x); } set { z = value.x; y = value.y; x = value.z; } }
-        public int3 zyy { get { return new int3(z, y, y); } }
-        public int3 zyz { get { return new int3(z, y, z); } }
-        public int3 zzx { get { return new int3(z, z, x); } }
-        public int3 zzy { get { return new int3(z, z, y); } }
-        public int3 zzz { get { return new int3(z, z, z); } }
-        public int4 xxxx { get { return new int4(x, x, x, x); } }
-        public int4 xxxy { get { return new int4(x, x, x, y); } }
-        public int4 xxxz { get { return new int4(x, x, x, z); } }
-        public int4 xxyx { get { return new int4(x, x, y, x); } }
-        public int4 xxyy { get { return new int4(x, x, y, y); } }
-        public int4 xxyz { get { return new int4(x, x, y, z); } }
-        public int4 xxzx { get { return new int4(x, x, z, x); } }
-        public int4 xxzy { get { return new int4(x, x, z, y); } }
-        public int4 xxzz { get { return new int4(x, x, z, z); } }
-        public int4 xyxx { get { return new int4(x, y, x, x); } }
-        public int4 xyxy { get { return new int4(x, y, x, y); } }
-        public int4 xyxz { get { return new int4(x, y, x, z); } }
-        public int4 xyyx { get { return new int4(x, y, y, x); } }
-        public int4 xyyy { get { return new int4(x, y, y, y); } }
-        public int4 xyyz { get { return new int4(x, y, y, z); } }
         public int4 xyzx { get { return new int4(x, y, z, x); } }
-        public int4 xyzy { get { return new int4(x, y, z, y); } }
-        public int4 xyzz { get { return new int4(x, y, z, z); } }
-        public int4 xzxx { get { return new int4(x, z, x, x); } }
-        public int4 xzxy { get { return new int4(x, z, x, y); } }
-        public int4 xzxz { get { return new int4(x, z, x, z); } }
-        public int4 xzyx { get { return new int4(x, z, y, x); } }
-        public int4 xzyy { get { return new int4(x, z, y, y); } }
-        public int4 xzyz { get { return new int4(x, z, y, z); } }
-        public int4 xzzx { get { return new int4(x, z, z, x); } }
-        public int4 xzzy { get { return new int4(x, z, z, y); } }
-        public int4 xzzz { get { return new int4(x, z, z, z); } }
-        public int4 yxxx { get { return new int4(y, x, x, x); } }
-        public int4 yxxy { get { return new int4(y, x, x, y); } }
-        public int4 yxxz { get { return new int4(y, x, x, z); } }
-        public int4 yxyx { get { return new int4(y, x, y, x); } }
-        public int4 yxyy { get { return new int4(y, x, y, y); } }
-        public int4 yxyz { get { return new int4(y, x, y, z); } }
-        public int4 yxzx { get { return new int4(y, x, z, x); } }
-        public int4 yxzy { get { return new int4(y, x, z, y); } }
-        public int4 yxzz { get { return new int4(y, x, z, z); } }
-        public int4 yyxx { get { return new int4(y, y, x, x); } }
-        public int4 yyxy { get { return new int4(y, y, x, y); } }
-        public int4 yyxz { get { return new int4(y, y, x, z); } }
-        public int4 yyyx { get { return new int4(y, y, y, x); } }
         public int4 yyyy { get { return new int4(y, y, y, y); } }
-        public int4 yyyz { get { return new int4(y, y, y, z); } }
-        public int4 yyzx { get { return new int4(y, y, z, x); } }
-        public int4 yyzy { get { return new int4(y, y, z, y); } }
-        public int4 yyzz { get { return new int4(y, y, z, z); } }
-        public int4 yzxx { get { return new int4(y, z, x, x); } }
         public int4 yzxy { get { return new int4(y, z, x, y); } }
         public int4 yzxz { get { return new int4(y, z, x, z); } }
-        public int4 yzyx { get { return new int4(y, z, y, x); } }
-        public int4 yzyy { get { return new int4(y, z, y, y); } }
-        public int4 yzyz { get { return new int4(y, z, y, z); } }
-        public int4 yzzx { get { return new int4(y, z, z, x); } }
-        public int4 yzzy { get { return new int4(y, z, z, y); } }
-        public int4 yzzz { get { return new int4(y, z, z, z); } }
-        public int4 zxxx { get { return new int4(z, x, x, x); } }
-        public int4 zxxy { get { return new int4(z, x, x, y); } }
-        public int4 zxxz { get { return new int4(z, x, x, z); } }
-        public int4 zxyx { get { return new int4(z, x, y, x); } }
         public int4 zxyy { get { return new int4(z, x, y, y); } }
         public int4 zxyz { get { return new int4(z, x, y, z); } }
-        public int4 zxzx { get { return new int4(z, x, z, x); } }
-        public int4 zxzy { get { return new int4(z, x, z, y); } }
-        public int4 zxzz { get { return new int4(z, x, z, z); } }
-        public int4 zyxx { get { return new int4(z, y, x, x); } }
-        public int4 zyxy { get { return new int4(z, y, x, y); } }
-        public int4 zyxz { get { return new int4(z, y, x, z); } }
-        public int4 zyyx { get { return new int4(z, y, y, x); } }
-        public int4 zyyy { get { return new int4(z, y, y, y); } }
-        public int4 zyyz { get { return new int4(z, y, y, z); } }
-        public int4 zyzx { get { return new int4(z, y, z, x); } }
-        public int4 zyzy { get { return new int4(z, y, z, y); } }
-        public int4 zyzz { get { return new int4(z, y, z, z); } }
-        public int4 zzxx { get { return new int4(z, z, x, x); } }
-        public int4 zzxy { get { return new int4(z, z, x, y); } }
-        public int4 zzxz { get { return new int4(z, z, x, z); } }
-        public int4 zzyx { get { return new int4(z, z, y, x); } }
-        public int4 zzyy { get { return new int4(z, z, y, y); } }
-        public int4 zzyz { get { return new int4(z, z, y, z); } }
-        public int4 zzzx { get { return new int4(z, z, z, x); } }
-        public int4 zzzy { get { return new int4(z, z, z, y); } }
-        public int4 zzzz { get { return new int4(z, z, z, z); } }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics (math): not the package; the same public shape and arithmetic, written for this build.
+// Stand-in for Unity.Mathematics (math): not the package; the members the game calls, with the same arithmetic, written for this build.
 #pragma warning disable CS8981 // the package's type names are lower-case
 using System;
 using System.Runtime.CompilerServices;
@@ -8,29 +8,14 @@ namespace Unity.Mathematics
     public static partial class math
     {
         public const double E_DBL = 2.71828182845904523536;
-        public const double LOG2E_DBL = 1.44269504088896340736;
-        public const double LOG10E_DBL = 0.434294481903251827651;
-        public const double LN2_DBL = 0.693147180559945309417;
-        public const double LN10_DBL = 2.30258509299404568402;
         public const double PI_DBL = 3.14159265358979323846;
         public const double PI2_DBL = PI_DBL * 2.0;
-        public const double PIHALF_DBL = PI_DBL * 0.5;
-        public const double TAU_DBL = PI2_DBL;
-        public const double TODEGREES_DBL = 57.29577951308232;
         public const double TORADIANS_DBL = 0.017453292519943296;
         public const double SQRT2_DBL = 1.41421356237309504880;
-        public const double EPSILON_DBL = 2.22044604925031308085e-16;
         public const double INV_PI_DBL = 1.0 / PI_DBL;
         public const float E = (float)E_DBL;
-        public const float LOG2E = (float)LOG2E_DBL;
-        public const float LOG10E = (float)LOG10E_DBL;
-        public const float LN2 = (float)LN2_DBL;
-        public const float LN10 = (float)LN10_DBL;
         public const float PI = (float)PI_DBL;
         public const float PI2 = (float)PI2_DBL;
-        public const float PIHALF = (float)PIHALF_DBL;
-        public const float TAU = (float)TAU_DBL;
-        public const float TODEGREES = (float)TODEGREES_DBL;
         public const float TORADIANS = (float)TORADIANS_DBL;
         public const float SQRT2 = (float)SQRT2_DBL;
         public const float INV_PI = (float)INV_PI_DBL;
@@ -38,12 +23,8 @@ namespace Unity.Mathematics
         public const float INFINITY = float.PositiveInfinity;
         public const float NAN = float.NaN;
         public const float FLT_MIN_NORMAL = 1.175494351e-38F;
-        public const double INFINITY_DBL = double.PositiveInfinity;
-        public const double NAN_DBL = double.NaN;
-        public const double DBL_MIN_NORMAL = 2.2250738585072014e-308;
 
         public enum RotationOrder : byte { XYZ, XZY, YXZ, YZX, ZXY, ZYX, Default = ZXY }
-        public enum ShuffleComponent : byte { LeftX, LeftY, LeftZ, LeftW, RightX, RightY, RightZ, RightW }
 
         public static long abs(long x) { return x < 0 ? -x : x; }
         public static long min(long x, long y) { return x < y ? x : y; }
@@ -63,10 +44,6 @@ namespace Unity.Mathematics
         public static bool ispow2(ulong x) { return x > 0 && (x & (x - 1)) == 0; }
         public static long ceilpow2(long x) { x -= 1; x |= x >> 1; x |= x >> 2; x |= x >> 4; x |= x >> 8; x |= x >> 16; x |= x >> 32; return x + 1; }
         public static ulong ceilpow2(ulong x) { x -= 1; x |= x >> 1; x |= x >> 2; x |= x >> 4; x |= x >> 8; x |= x >> 16; x |= x >> 32; return x + 1; }
-        public static int floorlog2(int x) { return 31 - lzcnt((uint)x); }
-        public static int floorlog2(uint x) { return 31 - lzcnt(x); }
-        public static int ceillog2(int x) { return 32 - lzcnt((uint)x - 1); }
-        public static int ceillog2(uint x) { return 32 - lzcnt(x - 1); }
 
         public static uint asuint(int x) { return (uint)x; }
         public static uint asuint(float x) { return BitConverter.SingleToUInt32Bits(x); }
@@ -76,8 +53,6 @@ namespace Unity.Mathematics
         public static float asfloat(uint x) { return BitConverter.UInt32BitsToSingle(x); }
         public static ulong asulong(long x) { return (ulong)x; }
         public static ulong asulong(double x) { return BitConverter.DoubleToUInt64Bits(x); }
-        public static long aslong(ulong x) { return (long)x; }
-        public static long aslong(double x) { return BitConverter.DoubleToInt64Bits(x); }
         public static double asdouble(long x) { return BitConverter.Int64BitsToDouble(x); }
         public static double asdouble(ulong x) { return BitConverter.UInt64BitsToDouble(x); }
 
@@ -207,12 +182,6 @@ namespace Unity.Mathematics
         }
         public static float3 rotate(float4x4 a, float3 b) { return (a.c0 * b.x + a.c1 * b.y + a.c2 * b.z).xyz; }
         public static float3 transform(float4x4 a, float3 b) { return (a.c0 * b.x + a.c1 * b.y + a.c2 * b.z + a.c3).xyz; }
-        public static float3x3 orthonormalize(float3x3 i)
-        {
-            float3 c0 = normalize(i.c0);
-            float3 c1 = normalize(i.c1 - c0 * dot(c0, i.c1));
-            return new float3x3(c0, c1, cross(c0, c1));
-        }
         public static float4x4 float4x4(quaternion rotation, float3 translation) { return new float4x4(rotation, translation); }
         public static float4x4 float4x4(float3x3 rotation, float3 translation) { return new float4x4(rotation, translation); }
         public static float4x4 float4x4(RigidTransform transform) { return new float4x4(transform); }
@@ -232,9 +201,7 @@ namespace Unity.Mathematics
         public static quaternion normalize(quaternion q) { float4 x = q.value; return new quaternion(rsqrt(dot(x, x)) * x); }
         public static quaternion normalizesafe(quaternion q) { float4 x = q.value; float len = dot(x, x); return len > FLT_MIN_NORMAL ? new quaternion(x * rsqrt(len)) : Mathematics.quaternion.identity; }
         public static quaternion normalizesafe(quaternion q, quaternion defaultvalue) { float4 x = q.value; float len = dot(x, x); return len > FLT_MIN_NORMAL ? new quaternion(x * rsqrt(len)) : defaultvalue; }
-        public static quaternion unitexp(quaternion q) { float vRcpLen = rsqrt(dot(q.value.xyz, q.value.xyz)); float vLen = rcp(vRcpLen); sincos(vLen, out float s, out float c); return new quaternion(new float4(q.value.xyz * vRcpLen * s, c)); }
         public static quaternion exp(quaternion q) { float vRcpLen = rsqrt(dot(q.value.xyz, q.value.xyz)); float vLen = rcp(vRcpLen); sincos(vLen, out float s, out float c); return new quaternion(new float4(q.value.xyz * vRcpLen * s, c) * exp(q.value.w)); }
-        public static quaternion unitlog(quaternion q) { float w = clamp(q.value.w, -1f, 1f); float s = acos(w) * rsqrt(1f - w * w); return new quaternion(new float4(q.value.xyz * s, 0f)); }
         public static quaternion log(quaternion q) { float v_len_sq = dot(q.value.xyz, q.value.xyz); float q_len_sq = v_len_sq + q.value.w * q.value.w; float s = acos(clamp(q.value.w * rsqrt(q_len_sq), -1f, 1f)) * rsqrt(v_len_sq); return new quaternion(new float4(q.value.xyz * s, 0.5f * log(q_len_sq))); }
         public static quaternion mul(quaternion a, quaternion b)
         {

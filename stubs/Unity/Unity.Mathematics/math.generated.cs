@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics (math, generated overloads): not the package; the same public shape and arithmetic, written for this build.
+// Stand-in for Unity.Mathematics (math, generated overloads): not the package; the members the game calls, with the same arithmetic, written for this build.
 #pragma warning disable CS8981 // the package's type names are lower-case
 
 using System;
@@ -262,7 +262,6 @@ namespace Unity.Mathematics
         public static float floor(float x) { return MathF.Floor(x); }
         public static float ceil(float x) { return MathF.Ceiling(x); }
         public static float round(float x) { return MathF.Round(x, MidpointRounding.ToEven); }
-        public static float trunc(float x) { return MathF.Truncate(x); }
         public static float frac(float x) { return x - MathF.Floor(x); }
         public static float sin(float x) { return MathF.Sin(x); }
         public static float cos(float x) { return MathF.Cos(x); }
@@ -270,15 +269,9 @@ namespace Unity.Mathematics
         public static float asin(float x) { return MathF.Asin(x); }
         public static float acos(float x) { return MathF.Acos(x); }
         public static float atan(float x) { return MathF.Atan(x); }
-        public static float sinh(float x) { return MathF.Sinh(x); }
-        public static float cosh(float x) { return MathF.Cosh(x); }
-        public static float tanh(float x) { return MathF.Tanh(x); }
         public static float exp(float x) { return MathF.Exp(x); }
-        public static float exp2(float x) { return MathF.Pow(2, x); }
-        public static float exp10(float x) { return MathF.Pow(10, x); }
         public static float log(float x) { return MathF.Log(x); }
         public static float log2(float x) { return MathF.Log2(x); }
-        public static float log10(float x) { return MathF.Log10(x); }
         public static float radians(float x) { return x * 0.0174532925f; }
         public static float degrees(float x) { return x * 57.295779513f; }
         public static float saturate(float x) { return clamp(x, 0f, 1f); }
@@ -295,7 +288,6 @@ namespace Unity.Mathematics
         public static float unlerp(float a, float b, float x) { return (x - a) / (b - a); }
         public static float remap(float a, float b, float c, float d, float x) { return lerp(c, d, unlerp(a, b, x)); }
         public static float smoothstep(float a, float b, float x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
-        public static float modf(float x, out float i) { i = trunc(x); return x - i; }
         public static void sincos(float x, out float s, out float c) { s = sin(x); c = cos(x); }
         public static float length(float x) { return abs(x); }
         public static float lengthsq(float x) { return x * x; }
@@ -308,7 +300,6 @@ namespace Unity.Mathematics
         public static float2 floor(float2 x) { return new float2(MathF.Floor(x.x), MathF.Floor(x.y)); }
         public static float2 ceil(float2 x) { return new float2(MathF.Ceiling(x.x), MathF.Ceiling(x.y)); }
         public static float2 round(float2 x) { return new float2(MathF.Round(x.x, MidpointRounding.ToEven), MathF.Round(x.y, MidpointRounding.ToEven)); }
-        public static float2 trunc(float2 x) { return new float2(MathF.Truncate(x.x), MathF.Truncate(x.y)); }
         public static float2 frac(float2 x) { return new float2(x.x - MathF.Floor(x.x), x.y - MathF.Floor(x.y)); }
         public static float2 sin(float2 x) { return new float2(MathF.Sin(x.x), MathF.Sin(x.y)); }
         public static float2 cos(float2 x) { return new float2(MathF.Cos(x.x), MathF.Cos(x.y)); }
@@ -316,15 +307,9 @@ namespace Unity.Mathematics
         public static float2 asin(float2 x) { return new float2(MathF.Asin(x.x), MathF.Asin(x.y)); }
         public static float2 acos(float2 x) { return new float2(MathF.Acos(x.x), MathF.Acos(x.y)); }
         public static float2 atan(float2 x) { return new float2(MathF.Atan(x.x), MathF.Atan(x.y)); }
-        public static float2 sinh(float2 x) { return new float2(MathF.Sinh(x.x), MathF.Sinh(x.y)); }
-        public static float2 cosh(float2 x) { return new float2(MathF.Cosh(x.x), MathF.Cosh(x.y)); }
-        public static float2 tanh(float2 x) { return new float2(MathF.Tanh(x.x), MathF.Tanh(x.y)); }
         public static float2 exp(float2 x) { return new float2(MathF.Exp(x.x), MathF.Exp(x.y)); }
-        public static float2 exp2(float2 x) { return new float2(MathF.Pow(2, x.x), MathF.Pow(2, x.y)); }
-        public static float2 exp10(float2 x) { return new float2(MathF.Pow(10, x.x), MathF.Pow(10, x.y)); }
         public static float2 log(float2 x) { return new float2(MathF.Log(x.x), MathF.Log(x.y)); }
         public static float2 log2(float2 x) { return new float2(MathF.Log2(x.x), MathF.Log2(x.y)); }
-        public static float2 log10(float2 x) { return new float2(MathF.Log10(x.x), MathF.Log10(x.y)); }
         public static float2 radians(float2 x) { return new float2(x.x * 0.0174532925f, x.y * 0.0174532925f); }
         public static float2 degrees(float2 x) { return new float2(x.x * 57.295779513f, x.y * 57.295779513f); }
         public static float2 saturate(float2 x) { return new float2(clamp(x.x, 0f, 1f), clamp(x.y, 0f, 1f)); }
@@ -342,7 +327,6 @@ namespace Unity.Mathematics
         public static float2 unlerp(float2 a, float2 b, float2 x) { return (x - a) / (b - a); }
         public static float2 remap(float2 a, float2 b, float2 c, float2 d, float2 x) { return lerp(c, d, unlerp(a, b, x)); }
         public static float2 smoothstep(float2 a, float2 b, float2 x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
-        public static float2 modf(float2 x, out float2 i) { i = trunc(x); return x - i; }
         public static void sincos(float2 x, out float2 s, out float2 c) { s = sin(x); c = cos(x); }
         public static float length(float2 x) { return MathF.Sqrt(dot(x, x)); }
         public static float lengthsq(float2 x) { return dot(x, x); }
@@ -351,10 +335,7 @@ namespace Unity.Mathematics
         public static float2 normalize(float2 x) { return rsqrt(dot(x, x)) * x; }
         public static float2 normalizesafe(float2 x, float2 defaultvalue = default) { float len = dot(x, x); return len > FLT_MIN_NORMAL ? x * rsqrt(len) : defaultvalue; }
         public static float2 reflect(float2 i, float2 n) { return i - 2 * n * dot(i, n); }
-        public static float2 refract(float2 i, float2 n, float indexOfRefraction) { float ni = dot(n, i); float k = 1 - indexOfRefraction * indexOfRefraction * (1 - ni * ni); return k >= 0 ? indexOfRefraction * i - (indexOfRefraction * ni + MathF.Sqrt(k)) * n : default(float2); }
         public static float2 project(float2 a, float2 ontoB) { return (dot(a, ontoB) / dot(ontoB, ontoB)) * ontoB; }
-        public static float2 projectsafe(float2 a, float2 ontoB, float2 defaultValue = default) { var proj = project(a, ontoB); return all(isfinite(proj)) ? proj : defaultValue; }
-        public static float2 faceforward(float2 n, float2 i, float2 ng) { return dot(ng, i) >= 0 ? -n : n; }
         public static float3 abs(float3 x) { return new float3(MathF.Abs(x.x), MathF.Abs(x.y), MathF.Abs(x.z)); }
         public static float3 sqrt(float3 x) { return new float3(MathF.Sqrt(x.x), MathF.Sqrt(x.y), MathF.Sqrt(x.z)); }
         public static float3 rsqrt(float3 x) { return new float3(1f / MathF.Sqrt(x.x), 1f / MathF.Sqrt(x.y), 1f / MathF.Sqrt(x.z)); }
@@ -362,7 +343,6 @@ namespace Unity.Mathematics
         public static float3 floor(float3 x) { return new float3(MathF.Floor(x.x), MathF.Floor(x.y), MathF.Floor(x.z)); }
         public static float3 ceil(float3 x) { return new float3(MathF.Ceiling(x.x), MathF.Ceiling(x.y), MathF.Ceiling(x.z)); }
         public static float3 round(float3 x) { return new float3(MathF.Round(x.x, MidpointRounding.ToEven), MathF.Round(x.y, MidpointRounding.ToEven), MathF.Round(x.z, MidpointRounding.ToEven)); }
-        public static float3 trunc(float3 x) { return new float3(MathF.Truncate(x.x), MathF.Truncate(x.y), MathF.Truncate(x.z)); }
         public static float3 frac(float3 x) { return new float3(x.x - MathF.Floor(x.x), x.y - MathF.Floor(x.y), x.z - MathF.Floor(x.z)); }
         public static float3 sin(float3 x) { return new float3(MathF.Sin(x.x), MathF.Sin(x.y), MathF.Sin(x.z)); }
         public static float3 cos(float3 x) { return new float3(MathF.Cos(x.x), MathF.Cos(x.y), MathF.Cos(x.z)); }
@@ -370,15 +350,9 @@ namespace Unity.Mathematics
         public static float3 asin(float3 x) { return new float3(MathF.Asin(x.x), MathF.Asin(x.y), MathF.Asin(x.z)); }
         public static float3 acos(float3 x) { return new float3(MathF.Acos(x.x), MathF.Acos(x.y), MathF.Acos(x.z)); }
         public static float3 atan(float3 x) { return new float3(MathF.Atan(x.x), MathF.Atan(x.y), MathF.Atan(x.z)); }
-        public static float3 sinh(float3 x) { return new float3(MathF.Sinh(x.x), MathF.Sinh(x.y), MathF.Sinh(x.z)); }
-        public static float3 cosh(float3 x) { return new float3(MathF.Cosh(x.x), MathF.Cosh(x.y), MathF.Cosh(x.z)); }
-        public static float3 tanh(float3 x) { return new float3(MathF.Tanh(x.x), MathF.Tanh(x.y), MathF.Tanh(x.z)); }
         public static float3 exp(float3 x) { return new float3(MathF.Exp(x.x), MathF.Exp(x.y), MathF.Exp(x.z)); }
-        public static float3 exp2(float3 x) { return new float3(MathF.Pow(2, x.x), MathF.Pow(2, x.y), MathF.Pow(2, x.z)); }
-        public static float3 exp10(float3 x) { return new float3(MathF.Pow(10, x.x), MathF.Pow(10, x.y), MathF.Pow(10, x.z)); }
         public static float3 log(float3 x) { return new float3(MathF.Log(x.x), MathF.Log(x.y), MathF.Log(x.z)); }
         public static float3 log2(float3 x) { return new float3(MathF.Log2(x.x), MathF.Log2(x.y), MathF.Log2(x.z)); }
-        public static float3 log10(float3 x) { return new float3(MathF.Log10(x.x), MathF.Log10(x.y), MathF.Log10(x.z)); }
         public static float3 radians(float3 x) { return new float3(x.x * 0.0174532925f, x.y * 0.0174532925f, x.z * 0.0174532925f); }
         public static float3 degrees(float3 x) { return new float3(x.x * 57.295779513f, x.y * 57.295779513f, x.z * 57.295779513f); }
         public static float3 saturate(float3 x) { return new float3(clamp(x.x, 0f, 1f), clamp(x.y, 0f, 1f), clamp(x.z, 0f, 1f)); }
@@ -396,7 +370,6 @@ namespace Unity.Mathematics
         public static float3 unlerp(float3 a, float3 b, float3 x) { return (x - a) / (b - a); }
         public static float3 remap(float3 a, float3 b, float3 c, float3 d, float3 x) { return lerp(c, d, unlerp(a, b, x)); }
         public static float3 smoothstep(float3 a, float3 b, float3 x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
-        public static float3 modf(float3 x, out float3 i) { i = trunc(x); return x - i; }
         public static void sincos(float3 x, out float3 s, out float3 c) { s = sin(x); c = cos(x); }
         public static float length(float3 x) { return MathF.Sqrt(dot(x, x)); }
         public static float lengthsq(float3 x) { return dot(x, x); }
@@ -405,10 +378,7 @@ namespace Unity.Mathematics
         public static float3 normalize(float3 x) { return rsqrt(dot(x, x)) * x; }
         public static float3 normalizesafe(float3 x, float3 defaultvalue = default) { float len = dot(x, x); return len > FLT_MIN_NORMAL ? x * rsqrt(len) : defaultvalue; }
         public static float3 reflect(float3 i, float3 n) { return i - 2 * n * dot(i, n); }
-        public static float3 refract(float3 i, float3 n, float indexOfRefraction) { float ni = dot(n, i); float k = 1 - indexOfRefraction * indexOfRefraction * (1 - ni * ni); return k >= 0 ? indexOfRefraction * i - (indexOfRefraction * ni + MathF.Sqrt(k)) * n : default(float3); }
         public static float3 project(float3 a, float3 ontoB) { return (dot(a, ontoB) / dot(ontoB, ontoB)) * ontoB; }
-        public static float3 projectsafe(float3 a, float3 ontoB, float3 defaultValue = default) { var proj = project(a, ontoB); return all(isfinite(proj)) ? proj : defaultValue; }
-        public static float3 faceforward(float3 n, float3 i, float3 ng) { return dot(ng, i) >= 0 ? -n : n; }
         public static float4 abs(float4 x) { return new float4(MathF.Abs(x.x), MathF.Abs(x.y), MathF.Abs(x.z), MathF.Abs(x.w)); }
         public static float4 sqrt(float4 x) { return new float4(MathF.Sqrt(x.x), MathF.Sqrt(x.y), MathF.Sqrt(x.z), MathF.Sqrt(x.w)); }
         public static float4 rsqrt(float4 x) { return new float4(1f / MathF.Sqrt(x.x), 1f / MathF.Sqrt(x.y), 1f / MathF.Sqrt(x.z), 1f / MathF.Sqrt(x.w)); }
@@ -416,7 +386,6 @@ namespace Unity.Mathematics
         public static float4 floor(float4 x) { return new float4(MathF.Floor(x.x), MathF.Floor(x.y), MathF.Floor(x.z), MathF.Floor(x.w)); }
         public static float4 ceil(float4 x) { return new float4(MathF.Ceiling(x.x), MathF.Ceiling(x.y), MathF.Ceiling(x.z), MathF.Ceiling(x.w)); }
         public static float4 round(float4 x) { return new float4(MathF.Round(x.x, MidpointRounding.ToEven), MathF.Round(x.y, MidpointRounding.ToEven), MathF.Round(x.z, MidpointRounding.ToEven), MathF.Round(x.w, MidpointRounding.ToEven)); }
-        public static float4 trunc(float4 x) { return new float4(MathF.Truncate(x.x), MathF.Truncate(x.y), MathF.Truncate(x.z), MathF.Truncate(x.w)); }
         public static float4 frac(float4 x) { return new float4(x.x - MathF.Floor(x.x), x.y - MathF.Floor(x.y), x.z - MathF.Floor(x.z), x.w - MathF.Floor(x.w)); }
         public static float4 sin(float4 x) { return new float4(MathF.Sin(x.x), MathF.Sin(x.y), MathF.Sin(x.z), MathF.Sin(x.w)); }
         public static float4 cos(float4 x) { return new float4(MathF.Cos(x.x), MathF.Cos(x.y), MathF.Cos(x.z), MathF.Cos(x.w)); }
@@ -424,15 +393,9 @@ namespace Unity.Mathematics
         public static float4 asin(float4 x) { return new float4(MathF.Asin(x.x), MathF.Asin(x.y), MathF.Asin(x.z), MathF.Asin(x.w)); }
         public static float4 acos(float4 x) { return new float4(MathF.Acos(x.x), MathF.Acos(x.y), MathF.Acos(x.z), MathF.Acos(x.w)); }
         public static float4 atan(float4 x) { return new float4(MathF.Atan(x.x), MathF.Atan(x.y), MathF.Atan(x.z), MathF.Atan(x.w)); }
-        public static float4 sinh(float4 x) { return new float4(MathF.Sinh(x.x), MathF.Sinh(x.y), MathF.Sinh(x.z), MathF.Sinh(x.w)); }
-        public static float4 cosh(float4 x) { return new float4(MathF.Cosh(x.x), MathF.Cosh(x.y), MathF.Cosh(x.z), MathF.Cosh(x.w)); }
-        public static float4 tanh(float4 x) { return new float4(MathF.Tanh(x.x), MathF.Tanh(x.y), MathF.Tanh(x.z), MathF.Tanh(x.w)); }
         public static float4 exp(float4 x) { return new float4(MathF.Exp(x.x), MathF.Exp(x.y), MathF.Exp(x.z), MathF.Exp(x.w)); }
-        public static float4 exp2(float4 x) { return new float4(MathF.Pow(2, x.x), MathF.Pow(2, x.y), MathF.Pow(2, x.z), MathF.Pow(2, x.w)); }
-        public static float4 exp10(float4 x) { return new float4(MathF.Pow(10, x.x), MathF.Pow(10, x.y), MathF.Pow(10, x.z), MathF.Pow(10, x.w)); }
         public static float4 log(float4 x) { return new float4(MathF.Log(x.x), MathF.Log(x.y), MathF.Log(x.z), MathF.Log(x.w)); }
         public static float4 log2(float4 x) { return new float4(MathF.Log2(x.x), MathF.Log2(x.y), MathF.Log2(x.z), MathF.Log2(x.w)); }
-        public static float4 log10(float4 x) { return new float4(MathF.Log10(x.x), MathF.Log10(x.y), MathF.Log10(x.z), MathF.Log10(x.w)); }
         public static float4 radians(float4 x) { return new float4(x.x * 0.0174532925f, x.y * 0.0174532925f, x.z * 0.0174532925f, x.w * 0.0174532925f); }
         public static float4 degrees(float4 x) { return new float4(x.x * 57.295779513f, x.y * 57.295779513f, x.z * 57.295779513f, x.w * 57.295779513f); }
         public static float4 saturate(float4 x) { return new float4(clamp(x.x, 0f, 1f), clamp(x.y, 0f, 1f), clamp(x.z, 0f, 1f), clamp(x.w, 0f, 1f)); }
@@ -450,7 +413,6 @@ namespace Unity.Mathematics
         public static float4 unlerp(float4 a, float4 b, float4 x) { return (x - a) / (b - a); }
         public static float4 remap(float4 a, float4 b, float4 c, float4 d, float4 x) { return lerp(c, d, unlerp(a, b, x)); }
         public static float4 smoothstep(float4 a, float4 b, float4 x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
-        public static float4 modf(float4 x, out float4 i) { i = trunc(x); return x - i; }
         public static void sincos(float4 x, out float4 s, out float4 c) { s = sin(x); c = cos(x); }
         public static float length(float4 x) { return MathF.Sqrt(dot(x, x)); }
         public static float lengthsq(float4 x) { return dot(x, x); }
@@ -459,10 +421,7 @@ namespace Unity.Mathematics
         public static float4 normalize(float4 x) { return rsqrt(dot(x, x)) * x; }
         public static float4 normalizesafe(float4 x, float4 defaultvalue = default) { float len = dot(x, x); return len > FLT_MIN_NORMAL ? x * rsqrt(len) : defaultvalue; }
         public static float4 reflect(float4 i, float4 n) { return i - 2 * n * dot(i, n); }
-        public static float4 refract(float4 i, float4 n, float indexOfRefraction) { float ni = dot(n, i); float k = 1 - indexOfRefraction * indexOfRefraction * (1 - ni * ni); return k >= 0 ? indexOfRefraction * i - (indexOfRefraction * ni + MathF.Sqrt(k)) * n : default(float4); }
         public static float4 project(float4 a, float4 ontoB) { return (dot(a, ontoB) / dot(ontoB, ontoB)) * ontoB; }
-        public static float4 projectsafe(float4 a, float4 ontoB, float4 defaultValue = default) { var proj = project(a, ontoB); return all(isfinite(proj)) ? proj : defaultValue; }
-        public static float4 faceforward(float4 n, float4 i, float4 ng) { return dot(ng, i) >= 0 ? -n : n; }
         public static double abs(double x) { return Math.Abs(x); }
         public static double sqrt(double x) { return Math.Sqrt(x); }
         public static double rsqrt(double x) { return 1.0 / Math.Sqrt(x); }
@@ -470,7 +429,6 @@ namespace Unity.Mathematics
         public static double floor(double x) { return Math.Floor(x); }
         public static double ceil(double x) { return Math.Ceiling(x); }
         public static double round(double x) { return Math.Round(x, MidpointRounding.ToEven); }
-        public static double trunc(double x) { return Math.Truncate(x); }
         public static double frac(double x) { return x - Math.Floor(x); }
         public static double sin(double x) { return Math.Sin(x); }
         public static double cos(double x) { return Math.Cos(x); }
@@ -478,15 +436,9 @@ namespace Unity.Mathematics
         public static double asin(double x) { return Math.Asin(x); }
         public static double acos(double x) { return Math.Acos(x); }
         public static double atan(double x) { return Math.Atan(x); }
-        public static double sinh(double x) { return Math.Sinh(x); }
-        public static double cosh(double x) { return Math.Cosh(x); }
-        public static double tanh(double x) { return Math.Tanh(x); }
         public static double exp(double x) { return Math.Exp(x); }
-        public static double exp2(double x) { return Math.Pow(2, x); }
-        public static double exp10(double x) { return Math.Pow(10, x); }
         public static double log(double x) { return Math.Log(x); }
         public static double log2(double x) { return Math.Log2(x); }
-        public static double log10(double x) { return Math.Log10(x); }
         public static double radians(double x) { return x * 0.017453292519943296; }
         public static double degrees(double x) { return x * 57.295779513082320876798154814105; }
         public static double saturate(double x) { return clamp(x, 0.0, 1.0); }
@@ -503,7 +455,6 @@ namespace Unity.Mathematics
         public static double unlerp(double a, double b, double x) { return (x - a) / (b - a); }
         public static double remap(double a, double b, double c, double d, double x) { return lerp(c, d, unlerp(a, b, x)); }
         public static double smoothstep(double a, double b, double x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
-        public static double modf(double x, out double i) { i = trunc(x); return x - i; }
         public static void sincos(double x, out double s, out double c) { s = sin(x); c = cos(x); }
         public static double length(double x) { return abs(x); }
         public static double lengthsq(double x) { return x * x; }
@@ -516,7 +467,6 @@ namespace Unity.Mathematics
         public static double2 floor(double2 x) { return new double2(Math.Floor(x.x), Math.Floor(x.y)); }
         public static double2 ceil(double2 x) { return new double2(Math.Ceiling(x.x), Math.Ceiling(x.y)); }
         public static double2 round(double2 x) { return new double2(Math.Round(x.x, MidpointRounding.ToEven), Math.Round(x.y, MidpointRounding.ToEven)); }
-        public static double2 trunc(double2 x) { return new double2(Math.Truncate(x.x), Math.Truncate(x.y)); }
         public static double2 frac(double2 x) { return new double2(x.x - Math.Floor(x.x), x.y - Math.Floor(x.y)); }
         public static double2 sin(double2 x) { return new double2(Math.Sin(x.x), Math.Sin(x.y)); }
         public static double2 cos(double2 x) { return new double2(Math.Cos(x.x), Math.Cos(x.y)); }
@@ -524,15 +474,9 @@ namespace Unity.Mathematics
         public static double2 asin(double2 x) { return new double2(Math.Asin(x.x), Math.Asin(x.y)); }
         public static double2 acos(double2 x) { return new double2(Math.Acos(x.x), Math.Acos(x.y)); }
         public static double2 atan(double2 x) { return new double2(Math.Atan(x.x), Math.Atan(x.y)); }
-        public static double2 sinh(double2 x) { return new double2(Math.Sinh(x.x), Math.Sinh(x.y)); }
-        public static double2 cosh(double2 x) { return new double2(Math.Cosh(x.x), Math.Cosh(x.y)); }
-        public static double2 tanh(double2 x) { return new double2(Math.Tanh(x.x), Math.Tanh(x.y)); }
         public static double2 exp(double2 x) { return new double2(Math.Exp(x.x), Math.Exp(x.y)); }
-        public static double2 exp2(double2 x) { return new double2(Math.Pow(2, x.x), Math.Pow(2, x.y)); }
-        public static double2 exp10(double2 x) { return new double2(Math.Pow(10, x.x), Math.Pow(10, x.y)); }
         public static double2 log(double2 x) { return new double2(Math.Log(x.x), Math.Log(x.y)); }
         public static double2 log2(double2 x) { return new double2(Math.Log2(x.x), Math.Log2(x.y)); }
-        public static double2 log10(double2 x) { return new double2(Math.Log10(x.x), Math.Log10(x.y)); }
         public static double2 radians(double2 x) { return new double2(x.x * 0.017453292519943296, x.y * 0.017453292519943296); }
         public static double2 degrees(double2 x) { return new double2(x.x * 57.295779513082320876798154814105, x.y * 57.295779513082320876798154814105); }
         public static double2 saturate(double2 x) { return new double2(clamp(x.x, 0.0, 1.0), clamp(x.y, 0.0, 1.0)); }
@@ -550,7 +494,6 @@ namespace Unity.Mathematics
         public static double2 unlerp(double2 a, double2 b, double2 x) { return (x - a) / (b - a); }
         public static double2 remap(double2 a, double2 b, double2 c, double2 d, double2 x) { return lerp(c, d, unlerp(a, b, x)); }
         public static double2 smoothstep(double2 a, double2 b, double2 x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
-        public static double2 modf(double2 x, out double2 i) { i = trunc(x); return x - i; }
         public static void sincos(double2 x, out double2 s, out double2 c) { s = sin(x); c = cos(x); }
         public static double length(double2 x) { return Math.Sqrt(dot(x, x)); }
         public static double lengthsq(double2 x) { return dot(x, x); }
@@ -559,10 +502,7 @@ namespace Unity.Mathematics
         public static double2 normalize(double2 x) { return rsqrt(dot(x, x)) * x; }
         public static double2 normalizesafe(double2 x, double2 defaultvalue = default) { double len = dot(x, x); return len > FLT_MIN_NORMAL ? x * rsqrt(len) : defaultvalue; }
         public static double2 reflect(double2 i, double2 n) { return i - 2 * n * dot(i, n); }
-        public static double2 refract(double2 i, double2 n, double indexOfRefraction) { double ni = dot(n, i); double k = 1 - indexOfRefraction * indexOfRefraction * (1 - ni * ni); return k >= 0 ? indexOfRefraction * i - (indexOfRefraction * ni + Math.Sqrt(k)) * n : default(double2); }
         public static double2 project(double2 a, double2 ontoB) { return (dot(a, ontoB) / dot(ontoB, ontoB)) * ontoB; }
-        public static double2 projectsafe(double2 a, double2 ontoB, double2 defaultValue = default) { var proj = project(a, ontoB); return all(isfinite(proj)) ? proj : defaultValue; }
-        public static double2 faceforward(double2 n, double2 i, double2 ng) { return dot(ng, i) >= 0 ? -n : n; }
         public static double3 abs(double3 x) { return new double3(Math.Abs(x.x), Math.Abs(x.y), Math.Abs(x.z)); }
         public static double3 sqrt(double3 x) { return new double3(Math.Sqrt(x.x), Math.Sqrt(x.y), Math.Sqrt(x.z)); }
         public static double3 rsqrt(double3 x) { return new double3(1.0 / Math.Sqrt(x.x), 1.0 / Math.Sqrt(x.y), 1.0 / Math.Sqrt(x.z)); }
@@ -570,7 +510,6 @@ namespace Unity.Mathematics
         public static double3 floor(double3 x) { return new double3(Math.Floor(x.x), Math.Floor(x.y), Math.Floor(x.z)); }
         public static double3 ceil(double3 x) { return new double3(Math.Ceiling(x.x), Math.Ceiling(x.y), Math.Ceiling(x.z)); }
         public static double3 round(double3 x) { return new double3(Math.Round(x.x, MidpointRounding.ToEven), Math.Round(x.y, MidpointRounding.ToEven), Math.Round(x.z, MidpointRounding.ToEven)); }
-        public static double3 trunc(double3 x) { return new double3(Math.Truncate(x.x), Math.Truncate(x.y), Math.Truncate(x.z)); }
         public static double3 frac(double3 x) { return new double3(x.x - Math.Floor(x.x), x.y - Math.Floor(x.y), x.z - Math.Floor(x.z)); }
         public static double3 sin(double3 x) { return new double3(Math.Sin(x.x), Math.Sin(x.y), Math.Sin(x.z)); }
         public static double3 cos(double3 x) { return new double3(Math.Cos(x.x), Math.Cos(x.y), Math.Cos(x.z)); }
@@ -578,15 +517,9 @@ namespace Unity.Mathematics
         public static double3 asin(double3 x) { return new double3(Math.Asin(x.x), Math.Asin(x.y), Math.Asin(x.z)); }
         public static double3 acos(double3 x) { return new double3(Math.Acos(x.x), Math.Acos(x.y), Math.Acos(x.z)); }
         public static double3 atan(double3 x) { return new double3(Math.Atan(x.x), Math.Atan(x.y), Math.Atan(x.z)); }
-        public static double3 sinh(double3 x) { return new double3(Math.Sinh(x.x), Math.Sinh(x.y), Math.Sinh(x.z)); }
-        public static double3 cosh(double3 x) { return new double3(Math.Cosh(x.x), Math.Cosh(x.y), Math.Cosh(x.z)); }
-        public static double3 tanh(double3 x) { return new double3(Math.Tanh(x.x), Math.Tanh(x.y), Math.Tanh(x.z)); }
         public static double3 exp(double3 x) { return new double3(Math.Exp(x.x), Math.Exp(x.y), Math.Exp(x.z)); }
-        public static double3 exp2(double3 x) { return new double3(Math.Pow(2, x.x), Math.Pow(2, x.y), Math.Pow(2, x.z)); }
-        public static double3 exp10(double3 x) { return new double3(Math.Pow(10, x.x), Math.Pow(10, x.y), Math.Pow(10, x.z)); }
         public static double3 log(double3 x) { return new double3(Math.Log(x.x), Math.Log(x.y), Math.Log(x.z)); }
         public static double3 log2(double3 x) { return new double3(Math.Log2(x.x), Math.Log2(x.y), Math.Log2(x.z)); }
-        public static double3 log10(double3 x) { return new double3(Math.Log10(x.x), Math.Log10(x.y), Math.Log10(x.z)); }
         public static double3 radians(double3 x) { return new double3(x.x * 0.017453292519943296, x.y * 0.017453292519943296, x.z * 0.017453292519943296); }
         public static double3 degrees(double3 x) { return new double3(x.x * 57.295779513082320876798154814105, x.y * 57.295779513082320876798154814105, x.z * 57.295779513082320876798154814105); }
         public static double3 saturate(double3 x) { return new double3(clamp(x.x, 0.0, 1.0), clamp(x.y, 0.0, 1.0), clamp(x.z, 0.0, 1.0)); }
@@ -604,7 +537,6 @@ namespace Unity.Mathematics
         public static double3 unlerp(double3 a, double3 b, double3 x) { return (x - a) / (b - a); }
         public static double3 remap(double3 a, double3 b, double3 c, double3 d, double3 x) { return lerp(c, d, unlerp(a, b, x)); }
         public static double3 smoothstep(double3 a, double3 b, double3 x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
-        public static double3 modf(double3 x, out double3 i) { i = trunc(x); return x - i; }
         public static void sincos(double3 x, out double3 s, out double3 c) { s = sin(x); c = cos(x); }
         public static double length(double3 x) { return Math.Sqrt(dot(x, x)); }
         public static double lengthsq(double3 x) { return dot(x, x); }
@@ -613,10 +545,7 @@ namespace Unity.Mathematics
         public static double3 normalize(double3 x) { return rsqrt(dot(x, x)) * x; }
         public static double3 normalizesafe(double3 x, double3 defaultvalue = default) { double len = dot(x, x); return len > FLT_MIN_NORMAL ? x * rsqrt(len) : defaultvalue; }
         public static double3 reflect(double3 i, double3 n) { return i - 2 * n * dot(i, n); }
-        public static double3 refract(double3 i, double3 n, double indexOfRefraction) { double ni = dot(n, i); double k = 1 - indexOfRefraction * indexOfRefraction * (1 - ni * ni); return k >= 0 ? indexOfRefraction * i - (indexOfRefraction * ni + Math.Sqrt(k)) * n : default(double3); }
         public static double3 project(double3 a, double3 ontoB) { return (dot(a, ontoB) / dot(ontoB, ontoB)) * ontoB; }
-        public static double3 projectsafe(double3 a, double3 ontoB, double3 defaultValue = default) { var proj = project(a, ontoB); return all(isfinite(proj)) ? proj : defaultValue; }
-        public static double3 faceforward(double3 n, double3 i, double3 ng) { return dot(ng, i) >= 0 ? -n : n; }
         public static double4 abs(double4 x) { return new double4(Math.Abs(x.x), Math.Abs(x.y), Math.Abs(x.z), Math.Abs(x.w)); }
         public static double4 sqrt(double4 x) { return new double4(Math.Sqrt(x.x), Math.Sqrt(x.y), Math.Sqrt(x.z), Math.Sqrt(x.w)); }
         public static double4 rsqrt(double4 x) { return new double4(1.0 / Math.Sqrt(x.x), 1.0 / Math.Sqrt(x.y), 1.0 / Math.Sqrt(x.z), 1.0 / Math.Sqrt(x.w)); }
@@ -624,7 +553,6 @@ namespace Unity.Mathematics
         public static double4 floor(double4 x) { return new double4(Math.Floor(x.x), Math.Floor(x.y), Math.Floor(x.z), Math.Floor(x.w)); }
         public static double4 ceil(double4 x) { return new double4(Math.Ceiling(x.x), Math.Ceiling(x.y), Math.Ceiling(x.z), Math.Ceiling(x.w)); }
         public static double4 round(double4 x) { return new double4(Math.Round(x.x, MidpointRounding.ToEven), Math.Round(x.y, MidpointRounding.ToEven), Math.Round(x.z, MidpointRounding.ToEven), Math.Round(x.w, MidpointRounding.ToEven)); }
-        public static double4 trunc(double4 x) { return new double4(Math.Truncate(x.x), Math.Truncate(x.y), Math.Truncate(x.z), Math.Truncate(x.w)); }
         public static double4 frac(double4 x) { return new double4(x.x - Math.Floor(x.x), x.y - Math.Floor(x.y), x.z - Math.Floor(x.z), x.w - Math.Floor(x.w)); }
         public static double4 sin(double4 x) { return new double4(Math.Sin(x.x), Math.Sin(x.y), Math.Sin(x.z), Math.Sin(x.w)); }
         public static double4 cos(double4 x) { return new double4(Math.Cos(x.x), Math.Cos(x.y), Math.Cos(x.z), Math.Cos(x.w)); }
@@ -632,15 +560,9 @@ namespace Unity.Mathematics
         public static double4 asin(double4 x) { return new double4(Math.Asin(x.x), Math.Asin(x.y), Math.Asin(x.z), Math.Asin(x.w)); }
         public static double4 acos(double4 x) { return new double4(Math.Acos(x.x), Math.Acos(x.y), Math.Acos(x.z), Math.Acos(x.w)); }
         public static double4 atan(double4 x) { return new double4(Math.Atan(x.x), Math.Atan(x.y), Math.Atan(x.z), Math.Atan(x.w)); }
-        public static double4 sinh(double4 x) { return new double4(Math.Sinh(x.x), Math.Sinh(x.y), Math.Sinh(x.z), Math.Sinh(x.w)); }
-        public static double4 cosh(double4 x) { return new double4(Math.Cosh(x.x), Math.Cosh(x.y), Math.Cosh(x.z), Math.Cosh(x.w)); }
-        public static double4 tanh(double4 x) { return new double4(Math.Tanh(x.x), Math.Tanh(x.y), Math.Tanh(x.z), Math.Tanh(x.w)); }
         public static double4 exp(double4 x) { return new double4(Math.Exp(x.x), Math.Exp(x.y), Math.Exp(x.z), Math.Exp(x.w)); }
-        public static double4 exp2(double4 x) { return new double4(Math.Pow(2, x.x), Math.Pow(2, x.y), Math.Pow(2, x.z), Math.Pow(2, x.w)); }
-        public static double4 exp10(double4 x) { return new double4(Math.Pow(10, x.x), Math.Pow(10, x.y), Math.Pow(10, x.z), Math.Pow(10, x.w)); }
         public static double4 log(double4 x) { return new double4(Math.Log(x.x), Math.Log(x.y), Math.Log(x.z), Math.Log(x.w)); }
         public static double4 log2(double4 x) { return new double4(Math.Log2(x.x), Math.Log2(x.y), Math.Log2(x.z), Math.Log2(x.w)); }
-        public static double4 log10(double4 x) { return new double4(Math.Log10(x.x), Math.Log10(x.y), Math.Log10(x.z), Math.Log10(x.w)); }
         public static double4 radians(double4 x) { return new double4(x.x * 0.017453292519943296, x.y * 0.017453292519943296, x.z * 0.017453292519943296, x.w * 0.017453292519943296); }
         public static double4 degrees(double4 x) { return new double4(x.x * 57.295779513082320876798154814105, x.y * 57.295779513082320876798154814105, x.z * 57.295779513082320876798154814105, x.w * 57.295779513082320876798154814105); }
         public static double4 saturate(double4 x) { return new double4(clamp(x.x, 0.0, 1.0), clamp(x.y, 0.0, 1.0), clamp(x.z, 0.0, 1.0), clamp(x.w, 0.0, 1.0)); }
@@ -658,7 +580,6 @@ namespace Unity.Mathematics
         public static double4 unlerp(double4 a, double4 b, double4 x) { return (x - a) / (b - a); }
         public static double4 remap(double4 a, double4 b, double4 c, double4 d, double4 x) { return lerp(c, d, unlerp(a, b, x)); }
         public static double4 smoothstep(double4 a, double4 b, double4 x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
-        public static double4 modf(double4 x, out double4 i) { i = trunc(x); return x - i; }
         public static void sincos(double4 x, out double4 s, out double4 c) { s = sin(x); c = cos(x); }
         public static double length(double4 x) { return Math.Sqrt(dot(x, x)); }
         public static double lengthsq(double4 x) { return dot(x, x); }
@@ -667,10 +588,7 @@ namespace Unity.Mathematics
         public static double4 normalize(double4 x) { return rsqrt(dot(x, x)) * x; }
         public static double4 normalizesafe(double4 x, double4 defaultvalue = default) { double len = dot(x, x); return len > FLT_MIN_NORMAL ? x * rsqrt(len) : defaultvalue; }
         public static double4 reflect(double4 i, double4 n) { return i - 2 * n * dot(i, n); }
-        public static double4 refract(double4 i, double4 n, double indexOfRefraction) { double ni = dot(n, i); double k = 1 - indexOfRefraction * indexOfRefraction * (1 - ni * ni); return k >= 0 ? indexOfRefraction * i - (indexOfRefraction * ni + Math.Sqrt(k)) * n : default(double4); }
         public static double4 project(double4 a, double4 ontoB) { return (dot(a, ontoB) / dot(ontoB, ontoB)) * ontoB; }
-        public static double4 projectsafe(double4 a, double4 ontoB, double4 defaultValue = default) { var proj = project(a, ontoB); return all(isfinite(proj)) ? proj : defaultValue; }
-        public static double4 faceforward(double4 n, double4 i, double4 ng) { return dot(ng, i) >= 0 ? -n : n; }
         public static float min(float x, float y) { return float.IsNaN(y) || x < y ? x : y; }
         public static float max(float x, float y) { return float.IsNaN(y) || x > y ? x : y; }
         public static float clamp(float x, float a, float b) { return max(a, min(b, x)); }
@@ -777,9 +695,6 @@ namespace Unity.Mathematics
         public static int tzcnt(int x) { return x == 0 ? 32 : BitOperations.TrailingZeroCount((uint)x); }
         public static bool ispow2(int x) { return x > 0 && (x & (x - 1)) == 0; }
         public static int ceilpow2(int x) { x -= 1; x |= x >> 1; x |= x >> 2; x |= x >> 4; x |= x >> 8; x |= x >> 16; return x + 1; }
-        public static int reversebits(int x) { uint v = (uint)x; uint r = 0; for (int i = 0; i < 32; i++) { r = (r << 1) | (v & 1); v >>= 1; } return (int)r; }
-        public static int rol(int x, int n) { return (int)BitOperations.RotateLeft((uint)x, n); }
-        public static int ror(int x, int n) { return (int)BitOperations.RotateRight((uint)x, n); }
         public static int2 min(int2 x, int2 y) { return new int2(min(x.x, y.x), min(x.y, y.y)); }
         public static int2 max(int2 x, int2 y) { return new int2(max(x.x, y.x), max(x.y, y.y)); }
         public static int2 clamp(int2 x, int2 a, int2 b) { return max(a, min(b, x)); }
@@ -852,9 +767,6 @@ namespace Unity.Mathematics
         public static int tzcnt(uint x) { return x == 0 ? 32 : BitOperations.TrailingZeroCount((uint)x); }
         public static bool ispow2(uint x) { return x > 0 && (x & (x - 1)) == 0; }
         public static uint ceilpow2(uint x) { x -= 1; x |= x >> 1; x |= x >> 2; x |= x >> 4; x |= x >> 8; x |= x >> 16; return x + 1; }
-        public static uint reversebits(uint x) { uint v = (uint)x; uint r = 0; for (int i = 0; i < 32; i++) { r = (r << 1) | (v & 1); v >>= 1; } return (uint)r; }
-        public static uint rol(uint x, int n) { return (uint)BitOperations.RotateLeft((uint)x, n); }
-        public static uint ror(uint x, int n) { return (uint)BitOperations.RotateRight((uint)x, n); }
         public static uint2 min(uint2 x, uint2 y) { return new uint2(min(x.x, y.x), min(x.y, y.y)); }
         public static uint2 max(uint2 x, uint2 y) { return new uint2(max(x.x, y.x), max(x.y, y.y)); }
         public static uint2 clamp(uint2 x, uint2 a, uint2 b) { return max(a, min(b, x)); }

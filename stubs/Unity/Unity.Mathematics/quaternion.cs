@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics (quaternion): not the package; the same public shape and arithmetic, written for this build.
+// Stand-in for Unity.Mathematics (quaternion): not the package; the members the game calls, with the same arithmetic, written for this build.
 #pragma warning disable CS8981 // the package's type names are lower-case
 using System;
 
@@ -192,17 +192,6 @@ namespace Unity.Mathematics
                 0f, 2f * rcpdy, 0f, -(top + bottom) * rcpdy,
                 0f, 0f, -2f * rcpdz, -(far + near) * rcpdz,
                 0f, 0f, 0f, 1f);
-        }
-        public static float4x4 PerspectiveFov(float verticalFov, float aspect, float near, float far)
-        {
-            float cotangent = 1f / MathF.Tan(verticalFov * 0.5f);
-            float rcpdz = 1f / (near - far);
-            return new float4x4(cotangent / aspect, 0f, 0f, 0f, 0f, cotangent, 0f, 0f, 0f, 0f, (far + near) * rcpdz, 2f * near * far * rcpdz, 0f, 0f, -1f, 0f);
-        }
-        public static float4x4 PerspectiveOffCenter(float left, float right, float bottom, float top, float near, float far)
-        {
-            float rcpdz = 1f / (near - far), rcpWidth = 1f / (right - left), rcpHeight = 1f / (top - bottom);
-            return new float4x4(2f * near * rcpWidth, 0f, (left + right) * rcpWidth, 0f, 0f, 2f * near * rcpHeight, (bottom + top) * rcpHeight, 0f, 0f, 0f, (far + near) * rcpdz, 2f * near * far * rcpdz, 0f, 0f, -1f, 0f);
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics (uint2): not the package; the same public shape and arithmetic, written for this build.
+// Stand-in for Unity.Mathematics (uint2): not the package; the members the game calls, with the same arithmetic, written for this build.
 #pragma warning disable CS8981 // the package's type names are lower-case
 
 using System;
@@ -95,31 +95,8 @@ namespace Unity.Mathematics
         public string ToString(string format, IFormatProvider formatProvider) { return string.Format("uint2({0}, {1})", x.ToString(format, formatProvider), y.ToString(format, formatProvider)); }
         public uint2 xx { get { return new uint2(x, x); } }
         public uint2 xy { get { return new uint2(x, y); } set { x = value.x; y = value.y; } }
-        public uint2 yx { get { return new uint2(y, x); } set { y = value.x; x = value.y; } }
         public uint2 yy { get { return new uint2(y, y); } }
         public uint3 xxx { get { return new uint3(x, x, x); } }
-        public uint3 xxy { get { return new uint3(x, x, y); } }
-        public uint3 xyx { get { return new uint3(x, y, x); } }
-        public uint3 xyy { get { return new uint3(x, y, y); } }
-        public uint3 yxx { get { return new uint3(y, x, x); } }
-        public uint3 yxy { get { return new uint3(y, x, y); } }
-        public uint3 yyx { get { return new uint3(y, y, x); } }
-        public uint3 yyy { get { return new uint3(y, y, y); } }
-        public uint4 xxxx { get { return new uint4(x, x, x, x); } }
-        public uint4 xxxy { get { return new uint4(x, x, x, y); } }
-        public uint4 xxyx { get { return new uint4(x, x, y, x); } }
-        public uint4 xxyy { get { return new uint4(x, x, y, y); } }
-        public uint4 xyxx { get { return new uint4(x, y, x, x); } }
-        public uint4 xyxy { get { return new uint4(x, y, x, y); } }
-        public uint4 xyyx { get { return new uint4(x, y, y, x); } }
-        public uint4 xyyy { get { return new uint4(x, y, y, y); } }
-        public uint4 yxxx { get { return new uint4(y, x, x, x); } }
-        public uint4 yxxy { get { return new uint4(y, x, x, y); } }
-        public uint4 yxyx { get { return new uint4(y, x, y, x); } }
-        public uint4 yxyy { get { return new uint4(y, x, y, y); } }
-        public uint4 yyxx { get { return new uint4(y, y, x, x); } }
-        public uint4 yyxy { get { return new uint4(y, y, x, y); } }
-        public uint4 yyyx { get { return new uint4(y, y, y, x); } }
         public uint4 yyyy { get { return new uint4(y, y, y, y); } }
     }
 }

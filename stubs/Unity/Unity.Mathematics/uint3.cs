@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics (uint3): not the package; the same public shape and arithmetic, written for this build.
+// Stand-in for Unity.Mathematics (uint3): not the package; the members the game calls, with the same arithmetic, written for this build.
 #pragma warning disable CS8981 // the package's type names are lower-case
 
 using System;
@@ -101,119 +101,19 @@ namespace Unity.Mathematics
         public uint2 xx { get { return new uint2(x, x); } }
         public uint2 xy { get { return new uint2(x, y); } set { x = value.x; y = value.y; } }
         public uint2 xz { get { return new uint2(x, z); } set { x = value.x; z = value.y; } }
-        public uint2 yx { get { return new uint2(y, x); } set { y = value.x; x = value.y; } }
         public uint2 yy { get { return new uint2(y, y); } }
         public uint2 yz { get { return new uint2(y, z); } set { y = value.x; z = value.y; } }
-        public uint2 zx { get { return new uint2(z, x); } set { z = value.x; x = value.y; } }
-        public uint2 zy { get { return new uint2(z, y); } set { z = value.x; y = value.y; } }
         public uint2 zz { get { return new uint2(z, z); } }
         public uint3 xxx { get { return new uint3(x, x, x); } }
-        public uint3 xxy { get { return new uint3(x, x, y); } }
-        public uint3 xxz { get { return new uint3(x, x, z); } }
-        public uint3 xyx { get { return new uint3(x, y, x); } }
-        public uint3 xyy { get { return new uint3(x, y, y); } }
         public uint3 xyz { get { return new uint3(x, y, z); } set { x = value.x; y = value.y; z = value.z; } }
-        public uint3 xzx { get { return new uint3(x, z, x); } }
         public uint3 xzy { get { return new uint3(x, z, y); } set { x = value.x; z = value.y; y = value.z; } }
-        public uint3 xzz { get { return new uint3(x, z, z); } }
-        public uint3 yxx { get { return new uint3(y, x, x); } }
-        public uint3 yxy { get { return new uint3(y, x, y); } }
-        public uint3 yxz { get { return new uint3(y, x, z); } set { y = value.x; x = value.y; z = value.z; } }
-        public uint3 yyx { get { return new uint3(y, y, x); } }
-        public uint3 yyy { get { return new uint3(y, y, y); } }
-        public uint3 yyz { get { return new uint3(y, y, z); } }
         public uint3 yzx { get { return new uint3(y, z, x); } set { y = value.x; z = value.y; x = value.z; } }
-        public uint3 yzy { get { return new uint3(y, z, y); } }
-        public uint3 yzz { get { return new uint3(y, z, z); } }
-        public uint3 zxx { get { return new uint3(z, x, x); } }
         public uint3 zxy { get { return new uint3(z, x, y); } set { z = value.x; x = value.y; y = value.z; } }
-        public uint3 zxz { get { return new uint3(z, x, z); } }
-        public uint3 zyx { get { return new uint3(z, y, x); } set { z = value.x; y = value.y; x = value.z; } }
-        public uint3 zyy { get { return new uint3(z, y, y); } }
-        public uint3 zyz { get { return new uint3(z, y, z); } }
-        public uint3 zzx { get { return new uint3(z, z, x); } }
-        public uint3 zzy { get { return new uint3(z, z, y); } }
-        public uint3 zzz { get { return new uint3(z, z, z); } }
-        public uint4 xxxx { get { return new uint4(x, x, x, x); } }
-        public uint4 xxxy { get { return new uint4(x, x, x, y); } }
-        public uint4 xxxz { get { return new uint4(x, x, x, z); } }
-        public uint4 xxyx { get { return new uint4(x, x, y, x); } }
-        public uint4 xxyy { get { return new uint4(x, x, y, y); } }
-        public uint4 xxyz { get { return new uint4(x, x, y, z); } }
-        public uint4 xxzx { get { return new uint4(x, x, z, x); } }
-        public uint4 xxzy { get { return new uint4(x, x, z, y); } }
-        public uint4 xxzz { get { return new uint4(x, x, z, z); } }
-        public uint4 xyxx { get { return new uint4(x, y, x, x); } }
-        public uint4 xyxy { get { return new uint4(x, y, x, y); } }
-        public uint4 xyxz { get { return new uint4(x, y, x, z); } }
-        public uint4 xyyx { get { return new uint4(x, y, y, x); } }
-        public uint4 xyyy { get { return new uint4(x, y, y, y); } }
-        public uint4 xyyz { get { return new uint4(x, y, y, z); } }
         public uint4 xyzx { get { return new uint4(x, y, z, x); } }
-        public uint4 xyzy { get { return new uint4(x, y, z, y); } }
-        public uint4 xyzz { get { return new uint4(x, y, z, z); } }
-        public uint4 xzxx { get { return new uint4(x, z, x, x); } }
-        public uint4 xzxy { get { return new uint4(x, z, x, y); } }
-        public uint4 xzxz { get { return new uint4(x, z, x, z); } }
-        public uint4 xzyx { get { return new uint4(x, z, y, x); } }
-        public uint4 xzyy { get { return new uint4(x, z, y, y); } }
-        public uint4 xzyz { get { return new uint4(x, z, y, z); } }
-        public uint4 xzzx { get { return new uint4(x, z, z, x); } }
-        public uint4 xzzy { get { return new uint4(x, z, z, y); } }
-        public uint4 xzzz { get { return new uint4(x, z, z, z); } }
-        public uint4 yxxx { get { return new uint4(y, x, x, x); } }
-        public uint4 yxxy { get { return new uint4(y, x, x, y); } }
-        public uint4 yxxz { get { return new uint4(y, x, x, z); } }
-        public uint4 yxyx { get { return new uint4(y, x, y, x); } }
-        public uint4 yxyy { get { return new uint4(y, x, y, y); } }
-        public uint4 yxyz { get { return new uint4(y, x, y, z); } }
-        public uint4 yxzx { get { return new uint4(y, x, z, x); } }
-        public uint4 yxzy { get { return new uint4(y, x, z, y); } }
-        public uint4 yxzz { get { return new uint4(y, x, z, z); } }
-        public uint4 yyxx { get { return new uint4(y, y, x, x); } }
-        public uint4 yyxy { get { return new uint4(y, y, x, y); } }
-        public uint4 yyxz { get { return new uint4(y, y, x, z); } }
-        public uint4 yyyx { get { return new uint4(y, y, y, x); } }
         public uint4 yyyy { get { return new uint4(y, y, y, y); } }
-        public uint4 yyyz { get { return new uint4(y, y, y, z); } }
-        public uint4 yyzx { get { return new uint4(y, y, z, x); } }
-        public uint4 yyzy { get { return new uint4(y, y, z, y); } }
-        public uint4 yyzz { get { return new uint4(y, y, z, z); } }
-        public uint4 yzxx { get { return new uint4(y, z, x, x); } }
         public uint4 yzxy { get { return new uint4(y, z, x, y); } }
         public uint4 yzxz { get { return new uint4(y, z, x, z); } }
-        public uint4 yzyx { get { return new uint4(y, z, y, x); } }
-        public uint4 yzyy { get { return new uint4(y, z, y, y); } }
-        public uint4 yzyz { get { return new uint4(y, z, y, z); } }
-        public uint4 yzzx { get { return new uint4(y, z, z, x); } }
-        public uint4 yzzy { get { return new uint4(y, z, z, y); } }
-        public uint4 yzzz { get { return new uint4(y, z, z, z); } }
-        public uint4 zxxx { get { return new uint4(z, x, x, x); } }
-        public uint4 zxxy { get { return new uint4(z, x, x, y); } }
-        public uint4 zxxz { get { return new uint4(z, x, x, z); } }
-        public uint4 zxyx { get { return new uint4(z, x, y, x); } }
         public uint4 zxyy { get { return new uint4(z, x, y, y); } }
         public uint4 zxyz { get { return new uint4(z, x, y, z); } }
-        public uint4 zxzx { get { return new uint4(z, x, z, x); } }
-        public uint4 zxzy { get { return new uint4(z, x, z, y); } }
-        public uint4 zxzz { get { return new uint4(z, x, z, z); } }
-        public uint4 zyxx { get { return new uint4(z, y, x, x); } }
-        public uint4 zyxy { get { return new uint4(z, y, x, y); } }
-        public uint4 zyxz { get { return new uint4(z, y, x, z); } }
-        public uint4 zyyx { get { return new uint4(z, y, y, x); } }
-        public uint4 zyyy { get { return new uint4(z, y, y, y); } }
-        public uint4 zyyz { get { return new uint4(z, y, y, z); } }
-        public uint4 zyzx { get { return new uint4(z, y, z, x); } }
-        public uint4 zyzy { get { return new uint4(z, y, z, y); } }
-        public uint4 zyzz { get { return new uint4(z, y, z, z); } }
-        public uint4 zzxx { get { return new uint4(z, z, x, x); } }
-        public uint4 zzxy { get { return new uint4(z, z, x, y); } }
-        public uint4 zzxz { get { return new uint4(z, z, x, z); } }
-        public uint4 zzyx { get { return new uint4(z, z, y, x); } }
-        public uint4 zzyy { get { return new uint4(z, z, y, y); } }
-        public uint4 zzyz { get { return new uint4(z, z, y, z); } }
-        public uint4 zzzx { get { return new uint4(z, z, z, x); } }
-        public uint4 zzzy { get { return new uint4(z, z, z, y); } }
-        public uint4 zzzz { get { return new uint4(z, z, z, z); } }
     }
 }
