@@ -1,4 +1,4 @@
-// Stand-in for Unity.Burst (attributes, BurstCompiler, FunctionPointer<T>, SharedStatic<T>, BurstRuntime): not the
+// Stand-in for Unity.Burst (attributes, BurstCompiler, FunctionPointer<T>, SharedStatic<T>): not the
 // Burst compiler; code runs as ordinary .NET code, a function pointer calls its delegate, a shared static holds a
 // real value in unmanaged memory.
 using System;
@@ -8,23 +8,11 @@ using Unity.Collections.LowLevel.Unsafe;
 
 namespace Unity.Burst
 {
-    public enum FloatMode { Default = 0, Strict = 1, Deterministic = 2, Fast = 3 }
-    public enum FloatPrecision { Standard = 0, High = 1, Medium = 2, Low = 3 }
-    public enum OptimizeFor { Default = 0, Performance = 1, Size = 2, FastCompilation = 3, Balanced = 4 }
-
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Assembly)]
     public class BurstCompileAttribute : Attribute
     {
-        public BurstCompileAttribute() { }
-        public BurstCompileAttribute(FloatPrecision floatPrecision, FloatMode floatMode) { FloatPrecision = floatPrecision; FloatMode = floatMode; }
-        public FloatMode FloatMode { get; set; }
-        public FloatPrecision FloatPrecision { get; set; }
         public bool CompileSynchronously { get; set; }
         public bool Debug { get; set; }
-        public bool DisableSafetyChecks { get; set; }
-        public bool DisableDirectCall { get; set; }
-        public OptimizeFor OptimizeFor { get; set; }
-        public string[] Options { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
@@ -33,25 +21,10 @@ namespace Unity.Burst
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter | AttributeTargets.Struct | AttributeTargets.ReturnValue)]
     public class NoAliasAttribute : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Method)]
-    public class BurstAuthorizedExternalMethodAttribute : Attribute { }
-
-    public sealed class BurstCompilerOptions
-    {
-        public bool EnableBurstCompilation { get; set; }
-        public bool EnableBurstCompileSynchronously { get; set; }
-        public bool EnableBurstSafetyChecks { get; set; }
-        public bool ForceEnableBurstSafetyChecks { get; set; }
-        public bool IsEnabled => false;
-    }
-
     public static class BurstCompiler
     {
         static readonly Dictionary<IntPtr, Delegate> s_Delegates = new Dictionary<IntPtr, Delegate>();
         static readonly List<GCHandle> s_Handles = new List<GCHandle>();
-        public static readonly BurstCompilerOptions Options = new BurstCompilerOptions();
-        public static bool IsEnabled => false;
-        public static bool IsLoadAdditionalLibrarySupported() { return false; }
 
         public static FunctionPointer<T> CompileFunctionPointer<T>(T delegateMethod) where T : class
         {
@@ -94,7 +67,6 @@ namespace Unity.Burst
         readonly void* _buffer;
         SharedStatic(void* buffer) { _buffer = buffer; }
         public ref T Data => ref UnsafeUtility.AsRef<T>(_buffer);
-        public void* UnsafeDataPointer => _buffer;
 
         static SharedStatic<T> Get(Type context, Type subContext, uint alignment)
         {
@@ -116,68 +88,11 @@ namespace Unity.Burst
         public static SharedStatic<T> GetOrCreate<TContext, TSubContext>(uint alignment = 0) { return Get(typeof(TContext), typeof(TSubContext), alignment); }
         public static SharedStatic<T> GetOrCreate(Type contextType, uint alignment = 0) { return Get(contextType, null, alignment); }
         public static SharedStatic<T> GetOrCreate(Type contextType, Type subContextType, uint alignment = 0) { return Get(contextType, subContextType, alignment); }
-        public static SharedStatic<T> GetOrCreateUnsafe(uint alignment, long hashCode, long subHashCode) { return Get(typeof(SharedStatic<T>), typeof(T), alignment); }
-    }
-
-    public static class BurstRuntime
-    {
-        public static int GetHashCode32<T>() { return (int)GetHashCode64<T>(); }
-        public static int GetHashCode32(Type type) { return (int)GetHashCode64(type); }
-        public static long GetHashCode64<T>() { return GetHashCode64(typeof(T)); }
-        public static long GetHashCode64(Type type) { return HashString64(type.AssemblyQualifiedName); }
-        public static long HashStringWithFNV1A64(string text) { return HashString64(text); }
-        static long HashString64(string text)
-        {
-            unchecked
-            {
-                ulong h = 14695981039346656037UL;
-                foreach (char c in text) { h ^= c; h *= 1099511628211UL; }
-                return (long)h;
-            }
-        }
-        public static bool IsLoadAdditionalLibrarySupported() { return false; }
     }
 }
 
+// Unity.Burst.CompilerServices: part files import the namespace but call none of its members; one type holds it.
 namespace Unity.Burst.CompilerServices
 {
-    public static class Hint
-    {
-        public static bool Likely(bool condition) { return condition; }
-        public static bool Unlikely(bool condition) { return condition; }
-        public static void Assume(bool condition) { }
-    }
-
-    public static class Constant
-    {
-        public static bool IsConstantExpression<T>(T t) where T : unmanaged { return false; }
-        public static unsafe bool IsConstantExpression(void* t) { return false; }
-    }
-
-    public static class Loop
-    {
-        public static void ExpectVectorized() { }
-        public static void ExpectNotVectorized() { }
-    }
-
-    public static class Aliasing
-    {
-        public static unsafe void ExpectAliased(void* a, void* b) { }
-        public static unsafe void ExpectNotAliased(void* a, void* b) { }
-        public static void ExpectAliased<A, B>(in A a, in B b) where A : struct where B : struct { }
-        public static void ExpectNotAliased<A, B>(in A a, in B b) where A : struct where B : struct { }
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class SkipLocalsInitAttribute : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue)]
-    public sealed class AssumeRangeAttribute : Attribute
-    {
-        public AssumeRangeAttribute(long min, long max) { }
-        public AssumeRangeAttribute(ulong min, ulong max) { }
-    }
-
-    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-    public sealed class IgnoreWarningAttribute : Attribute { public IgnoreWarningAttribute(int warning) { } }
+    public static class Hint { }
 }

@@ -40,7 +40,6 @@ namespace Unity.Collections.LowLevel.Unsafe
         public bool ContainsKey(TKey key) { return Store.Map.ContainsKey(key); }
         public void Clear() { Store.Map.Clear(); }
         public NativeArray<TKey> GetKeyArray(AllocatorManager.AllocatorHandle allocator) { return Store.GetKeyArray(allocator); }
-        public NativeArray<TValue> GetValueArray(AllocatorManager.AllocatorHandle allocator) { return Store.GetValueArray(allocator); }
         public NativeKeyValueArrays<TKey, TValue> GetKeyValueArrays(AllocatorManager.AllocatorHandle allocator) { return Store.GetKeyValueArrays(allocator); }
         public void Dispose() { HashMapStore<TKey, TValue>.Free(m_Handle); m_Handle = IntPtr.Zero; }
         public JobHandle Dispose(JobHandle inputDeps) { inputDeps.Complete(); Dispose(); return default; }
@@ -68,7 +67,7 @@ namespace Unity.Collections.LowLevel.Unsafe
         public struct ParallelWriter
         {
             internal IntPtr m_Handle;
-            [NativeSetThreadIndex] internal int m_ThreadIndex;
+            internal int m_ThreadIndex;
             public int ThreadIndex => m_ThreadIndex;
             public int Capacity => HashMapStore<TKey, TValue>.Get(m_Handle).Capacity;
             public bool TryAdd(TKey key, TValue item) { var s = HashMapStore<TKey, TValue>.Get(m_Handle); lock (s) return s.TryAdd(key, item); }
@@ -87,7 +86,6 @@ namespace Unity.Collections.LowLevel.Unsafe
             public bool TryGetValue(TKey key, out TValue item) { return Store.Map.TryGetValue(key, out item); }
             public bool ContainsKey(TKey key) { return Store.Map.ContainsKey(key); }
             public NativeArray<TKey> GetKeyArray(AllocatorManager.AllocatorHandle allocator) { return Store.GetKeyArray(allocator); }
-            public NativeArray<TValue> GetValueArray(AllocatorManager.AllocatorHandle allocator) { return Store.GetValueArray(allocator); }
             public NativeKeyValueArrays<TKey, TValue> GetKeyValueArrays(AllocatorManager.AllocatorHandle allocator) { return Store.GetKeyValueArrays(allocator); }
             public Enumerator GetEnumerator() { return new Enumerator(m_Handle); }
             IEnumerator<KVPair<TKey, TValue>> IEnumerable<KVPair<TKey, TValue>>.GetEnumerator() { return GetEnumerator(); }

@@ -28,7 +28,6 @@ namespace Unity.Collections.LowLevel.Unsafe
         public void Clear() { Set.Clear(); }
         public void UnionWith(UnsafeHashSet<T> other) { Set.UnionWith(other.Set); }
         public void IntersectWith(UnsafeHashSet<T> other) { Set.IntersectWith(other.Set); }
-        public void ExceptWith(UnsafeHashSet<T> other) { Set.ExceptWith(other.Set); }
         public NativeArray<T> ToNativeArray(AllocatorManager.AllocatorHandle allocator)
         {
             var a = new NativeArray<T>(Set.Count, allocator.ToAllocator, NativeArrayOptions.UninitializedMemory);

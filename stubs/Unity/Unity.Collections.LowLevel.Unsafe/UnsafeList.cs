@@ -76,7 +76,6 @@ namespace Unity.Collections.LowLevel.Unsafe
             int cap = Math.Max(Math.Max(needed, m_capacity * 2), 64 / Math.Max(1, sizeof(T)));
             SetCapacity(cap);
         }
-        public void TrimExcess() { if (m_capacity != m_length) SetCapacity(m_length); }
         public void Resize(int length, NativeArrayOptions options = NativeArrayOptions.UninitializedMemory)
         {
             int old = m_length;
@@ -92,7 +91,6 @@ namespace Unity.Collections.LowLevel.Unsafe
         public void AddRange(UnsafeList<T> list) { AddRange(list.Ptr, list.Length); }
         public void AddRangeNoResize(void* ptr, int count) { if (m_length + count > m_capacity) throw new InvalidOperationException("AddRangeNoResize: list is full"); AddRange(ptr, count); }
         public void AddRangeNoResize(UnsafeList<T> list) { AddRangeNoResize(list.Ptr, list.Length); }
-        public void AddReplicate(in T value, int count) { Grow(m_length + count); for (int i = 0; i < count; i++) Ptr[m_length++] = value; }
         public void InsertRangeWithBeginEnd(int begin, int end)
         {
             int items = end - begin; if (items < 1) return;
@@ -137,7 +135,6 @@ namespace Unity.Collections.LowLevel.Unsafe
         }
 
         public ReadOnly AsReadOnly() { return new ReadOnly(Ptr, m_length); }
-        public ParallelReader AsParallelReader() { return new ParallelReader(Ptr, m_length); }
         public ParallelWriter AsParallelWriter() { fixed (UnsafeList<T>* p = &this) return new ParallelWriter(p); }
 
         public Enumerator GetEnumerator() { return new Enumerator { m_Ptr = Ptr, m_Length = m_length, m_Index = -1 }; }

@@ -47,7 +47,6 @@ namespace Unity.Collections
         public void Append(float f) { Append(f.ToString(System.Globalization.CultureInfo.InvariantCulture)); }
 
         public override string ToString() { fixed (byte* p = bytes) return Encoding.UTF8.GetString(p, utf8LengthInBytes); }
-        public string ConvertToString() { return ToString(); }
         public bool Equals(FixedString64Bytes other)
         {
             if (utf8LengthInBytes != other.utf8LengthInBytes) return false;

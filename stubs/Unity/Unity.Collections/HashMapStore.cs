@@ -32,12 +32,6 @@ namespace Unity.Collections
             int i = 0; foreach (var k in Map.Keys) a[i++] = k;
             return a;
         }
-        public NativeArray<TValue> GetValueArray(AllocatorManager.AllocatorHandle allocator)
-        {
-            var a = new NativeArray<TValue>(Map.Count, allocator.ToAllocator, NativeArrayOptions.UninitializedMemory);
-            int i = 0; foreach (var v in Map.Values) a[i++] = v;
-            return a;
-        }
         public NativeKeyValueArrays<TKey, TValue> GetKeyValueArrays(AllocatorManager.AllocatorHandle allocator)
         {
             var r = new NativeKeyValueArrays<TKey, TValue>(Map.Count, allocator, NativeArrayOptions.UninitializedMemory);
@@ -55,7 +49,6 @@ namespace Unity.Collections
         public TKey Key => m_Key;
         /// <summary>The value stored in the map for this key; writing it writes the map.</summary>
         public ref TValue Value => ref System.Runtime.InteropServices.CollectionsMarshal.GetValueRefOrNullRef(HashMapStore<TKey, TValue>.Get(m_Handle).Map, m_Key);
-        public bool GetKeyValue(out TKey key, out TValue value) { key = m_Key; value = Value; return true; }
     }
 
     public struct KVPair<TKey, TValue> where TKey : unmanaged, IEquatable<TKey> where TValue : unmanaged
@@ -66,7 +59,6 @@ namespace Unity.Collections
         public TKey Key => m_Key;
         /// <summary>The value stored in the map for this key; writing it writes the map.</summary>
         public ref TValue Value => ref System.Runtime.InteropServices.CollectionsMarshal.GetValueRefOrNullRef(HashMapStore<TKey, TValue>.Get(m_Handle).Map, m_Key);
-        public bool GetKeyValue(out TKey key, out TValue value) { key = m_Key; value = Value; return true; }
     }
 
     public struct NativeKeyValueArrays<TKey, TValue> : INativeDisposable where TKey : unmanaged where TValue : unmanaged

@@ -87,11 +87,8 @@ namespace Unity.Collections
             long bytes = (long)m_Length * expectedTypeSize;
             return new NativeArray<U> { m_Buffer = m_Buffer, m_Length = (int)(bytes / UnsafeUtility.SizeOf<U>()), m_AllocatorLabel = Allocator.None };
         }
-        public U ReinterpretLoad<U>(int sourceIndex) where U : struct { return UnsafeUtility.ReadUnaligned<U>((byte*)m_Buffer + (long)sourceIndex * UnsafeUtility.SizeOf<T>()); }
-        public void ReinterpretStore<U>(int destIndex, U data) where U : struct { UnsafeUtility.WriteUnaligned((byte*)m_Buffer + (long)destIndex * UnsafeUtility.SizeOf<T>(), data); }
         public ReadOnly AsReadOnly() { return new ReadOnly(m_Buffer, m_Length); }
         public Span<T> AsSpan() { return new Span<T>(m_Buffer, m_Length); }
-        public ReadOnlySpan<T> AsReadOnlySpan() { return new ReadOnlySpan<T>(m_Buffer, m_Length); }
 
         public Enumerator GetEnumerator() { return new Enumerator(ref this); }
         IEnumerator<T> IEnumerable<T>.GetEnumerator() { return GetEnumerator(); }
@@ -171,12 +168,10 @@ namespace Unity.Collections
             {
                 get { if ((uint)index >= (uint)m_Length) throw new IndexOutOfRangeException(); return UnsafeUtility.ReadArrayElement<T>(m_Buffer, index); }
             }
-            public ref readonly T UnsafeElementAt(int index) { return ref UnsafeUtility.ArrayElementAsRef<T>(m_Buffer, index); }
             public void CopyTo(T[] array) { for (int i = 0; i < m_Length; i++) array[i] = this[i]; }
             public void CopyTo(NativeArray<T> array) { NativeArray<T>.Copy(this, array); }
             public T[] ToArray() { var a = new T[m_Length]; CopyTo(a); return a; }
             public NativeArray<U>.ReadOnly Reinterpret<U>() where U : struct { return new NativeArray<U>.ReadOnly(m_Buffer, (int)((long)m_Length * UnsafeUtility.SizeOf<T>() / UnsafeUtility.SizeOf<U>())); }
-            public ReadOnlySpan<T> AsReadOnlySpan() { return new ReadOnlySpan<T>(m_Buffer, m_Length); }
             public Enumerator GetEnumerator() { var a = new NativeArray<T> { m_Buffer = m_Buffer, m_Length = m_Length, m_AllocatorLabel = Allocator.None }; return new Enumerator(ref a); }
             IEnumerator<T> IEnumerable<T>.GetEnumerator() { return GetEnumerator(); }
             IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
@@ -196,12 +191,6 @@ namespace Unity.Collections
                 if (UnsafeUtility.ReadArrayElement<T>(ptr, i).Equals(value)) return i;
             return -1;
         }
-        public static bool ArraysEqual<T>(this NativeArray<T> container, NativeArray<T> other) where T : struct, IEquatable<T>
-        {
-            if (container.Length != other.Length) return false;
-            for (int i = 0; i < container.Length; i++) if (!container[i].Equals(other[i])) return false;
-            return true;
-        }
         public static void CopyFrom<T>(this NativeArray<T> array, NativeList<T> list) where T : unmanaged { array.CopyFrom(list.AsArray()); }
     }
 }
@@ -218,12 +207,10 @@ namespace Unity.Collections.LowLevel.Unsafe
         public static void* GetUnsafeReadOnlyPtr<T>(this NativeArray<T> nativeArray) where T : struct { return nativeArray.m_Buffer; }
         public static void* GetUnsafeReadOnlyPtr<T>(this NativeArray<T>.ReadOnly nativeArray) where T : struct { return nativeArray.m_Buffer; }
         public static void* GetUnsafeBufferPointerWithoutChecks<T>(this NativeArray<T> nativeArray) where T : struct { return nativeArray.m_Buffer; }
-        public static Allocator GetAllocator<T>(this NativeArray<T> nativeArray) where T : struct { return nativeArray.m_AllocatorLabel; }
     }
 
     public static unsafe class NativeArrayUnsafeExtensions
     {
         public static Span<T> AsSpan<T>(this NativeArray<T> array) where T : struct { return new Span<T>(array.m_Buffer, array.m_Length); }
-        public static ref T UnsafeElementAt<T>(this NativeArray<T> array, int index) where T : struct { return ref UnsafeUtility.ArrayElementAsRef<T>(array.m_Buffer, index); }
     }
 }

@@ -36,7 +36,6 @@ namespace Unity.Collections
             readonly set => m_ListData->ElementAt(index) = value;
         }
         public ref T ElementAt(int index) { return ref m_ListData->ElementAt(index); }
-        public UnsafeList<T>* GetUnsafeList() { return m_ListData; }
 
         public void Add(in T value) { m_ListData->Add(in value); }
         public void AddNoResize(T value) { m_ListData->AddNoResize(value); }
@@ -44,7 +43,6 @@ namespace Unity.Collections
         public void AddRange(void* ptr, int count) { m_ListData->AddRange(ptr, count); }
         public void AddRangeNoResize(void* ptr, int count) { m_ListData->AddRangeNoResize(ptr, count); }
         public void AddRangeNoResize(NativeList<T> list) { m_ListData->AddRangeNoResize(*list.m_ListData); }
-        public void AddReplicate(in T value, int count) { m_ListData->AddReplicate(value, count); }
         public void InsertRangeWithBeginEnd(int begin, int end) { m_ListData->InsertRangeWithBeginEnd(begin, end); }
         public void InsertRange(int index, int count) { m_ListData->InsertRange(index, count); }
         public void RemoveAt(int index) { m_ListData->RemoveAt(index); }
@@ -55,10 +53,8 @@ namespace Unity.Collections
         public void Resize(int length, NativeArrayOptions options) { m_ListData->Resize(length, options); }
         public void ResizeUninitialized(int length) { m_ListData->Resize(length, NativeArrayOptions.UninitializedMemory); }
         public void SetCapacity(int capacity) { m_ListData->SetCapacity(capacity); }
-        public void TrimExcess() { m_ListData->TrimExcess(); }
 
         public NativeArray<T> AsArray() { return NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<T>(m_ListData->Ptr, m_ListData->Length, Allocator.None); }
-        public NativeArray<T> AsDeferredJobArray() { return AsArray(); }
         public NativeArray<T>.ReadOnly AsReadOnly() { return AsArray().AsReadOnly(); }
         public NativeArray<T> ToArray(AllocatorManager.AllocatorHandle allocator) { return m_ListData->ToArray(allocator); }
         public void CopyFrom(in NativeArray<T> other) { m_ListData->CopyFrom(other); }
@@ -96,7 +92,6 @@ namespace Unity.Collections
     {
         public static bool Contains<T, U>(this NativeList<T> list, U value) where T : unmanaged, IEquatable<U> { return NativeArrayExtensions.IndexOf<T, U>(list.m_ListData->Ptr, list.Length, value) != -1; }
         public static int IndexOf<T, U>(this NativeList<T> list, U value) where T : unmanaged, IEquatable<U> { return NativeArrayExtensions.IndexOf<T, U>(list.m_ListData->Ptr, list.Length, value); }
-        public static bool ArraysEqual<T>(this NativeList<T> container, NativeList<T> other) where T : unmanaged, IEquatable<T> { return container.AsArray().ArraysEqual(other.AsArray()); }
     }
 }
 
@@ -106,6 +101,5 @@ namespace Unity.Collections.LowLevel.Unsafe
     {
         public static T* GetUnsafePtr<T>(this NativeList<T> list) where T : unmanaged { return list.m_ListData->Ptr; }
         public static T* GetUnsafeReadOnlyPtr<T>(this NativeList<T> list) where T : unmanaged { return list.m_ListData->Ptr; }
-        public static void* GetInternalListDataPtrUnchecked<T>(ref NativeList<T> list) where T : unmanaged { return list.m_ListData; }
     }
 }

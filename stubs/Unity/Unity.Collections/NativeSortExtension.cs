@@ -22,9 +22,6 @@ namespace Unity.Collections
 
         public static SortJob<T, DefaultComparer<T>> SortJob<T>(this NativeArray<T> array) where T : unmanaged, IComparable<T> { return new SortJob<T, DefaultComparer<T>> { Data = (T*)array.m_Buffer, Length = array.Length, Comp = default }; }
         public static SortJob<T, U> SortJob<T, U>(this NativeArray<T> array, U comp) where T : unmanaged where U : IComparer<T> { return new SortJob<T, U> { Data = (T*)array.m_Buffer, Length = array.Length, Comp = comp }; }
-
-        public static int BinarySearch<T>(this NativeArray<T> array, T value) where T : unmanaged, IComparable<T> { return new ReadOnlySpan<T>(array.m_Buffer, array.Length).BinarySearch(value); }
-        public static int BinarySearch<T, U>(this NativeArray<T> array, T value, U comp) where T : unmanaged where U : IComparer<T> { return new ReadOnlySpan<T>(array.m_Buffer, array.Length).BinarySearch(value, comp); }
     }
 
     public unsafe struct SortJob<T, U> where T : unmanaged where U : IComparer<T>
@@ -37,14 +34,9 @@ namespace Unity.Collections
 
     public static class CollectionHelper
     {
-        public const int CacheLineSize = 64;
         public static int Align(int size, int alignmentPowerOfTwo) { return (size + alignmentPowerOfTwo - 1) & ~(alignmentPowerOfTwo - 1); }
         public static ulong Align(ulong size, ulong alignmentPowerOfTwo) { return (size + alignmentPowerOfTwo - 1) & ~(alignmentPowerOfTwo - 1); }
-        public static int Log2Floor(int value) { return 31 - System.Numerics.BitOperations.LeadingZeroCount((uint)value); }
-        public static int Log2Ceil(int value) { return 32 - System.Numerics.BitOperations.LeadingZeroCount((uint)value - 1); }
         public static bool IsPowerOfTwo(int value) { return value > 0 && (value & (value - 1)) == 0; }
-        public static NativeArray<T> CreateNativeArray<T>(int length, AllocatorManager.AllocatorHandle allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory) where T : unmanaged
-        { return new NativeArray<T>(length, allocator.ToAllocator, options); }
         public static unsafe NativeArray<T> ConvertExistingDataToNativeArray<T>(void* dataPointer, int length, AllocatorManager.AllocatorHandle allocator, bool setTempMemoryHandle = false) where T : unmanaged
         { return NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<T>(dataPointer, length, allocator.ToAllocator); }
     }

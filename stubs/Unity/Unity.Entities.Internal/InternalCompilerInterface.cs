@@ -25,8 +25,6 @@ namespace Unity.Entities.Internal
                 => jobData.ScheduleParallel(query, dependsOn);
             public static void RunWithoutJobsInternal<T>(ref T jobData, ref EntityQuery query) where T : struct, IJobChunk
                 => JobChunkExtensions.RunChunks(ref jobData, query);
-            public static void RunByRefWithoutJobs<T>(ref T jobData, EntityQuery query) where T : struct, IJobChunk
-                => JobChunkExtensions.RunChunks(ref jobData, query);
         }
 
         public static IntPtr AddressOf<T>(ref T value) where T : struct => (IntPtr)Unsafe.AsPointer(ref value);

@@ -23,8 +23,6 @@ namespace Unity.Entities
         ForEachLambdaJobDescription Add(List<ComponentType> l, params Type[] types) { l.AddRange(types.Select(ComponentType.ReadOnly)); return this; }
 
         public ForEachLambdaJobDescription WithName(string name) => this;
-        public ForEachLambdaJobDescription WithoutBurst() => this;
-        public ForEachLambdaJobDescription WithBurst() => this;
         public ForEachLambdaJobDescription WithStructuralChanges() => this;
         public ForEachLambdaJobDescription WithReadOnly<T>(T captured) => this;
         public ForEachLambdaJobDescription WithDisposeOnCompletion<T>(T captured) => this;

@@ -15,13 +15,10 @@ namespace Unity.Jobs
         public static void CompleteAll(ref JobHandle job0, ref JobHandle job1, ref JobHandle job2) { job0.Complete(); job1.Complete(); job2.Complete(); }
         public static void CompleteAll(NativeArray<JobHandle> jobs) { for (int i = 0; i < jobs.Length; i++) jobs[i].Complete(); }
         public static void ScheduleBatchedJobs() { }
-        public static void ScheduleBatchedJobsAndComplete(ref JobHandle job) { job.Complete(); }
-        public static bool ScheduleBatchedJobsAndIsCompleted(ref JobHandle job) { return true; }
         public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) { return default; }
         public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1, JobHandle job2) { return default; }
         public static JobHandle CombineDependencies(NativeArray<JobHandle> jobs) { return default; }
         public static JobHandle CombineDependencies(NativeArray<JobHandle>.ReadOnly jobs) { return default; }
-        public static bool CheckFenceIsDependencyOrDidSyncFence(JobHandle jobHandle, JobHandle dependsOn) { return true; }
         public bool Equals(JobHandle other) { return jobGroup == other.jobGroup && version == other.version; }
         public override bool Equals(object obj) { return obj is JobHandle h && Equals(h); }
         public override int GetHashCode() { return jobGroup.GetHashCode() ^ version; }

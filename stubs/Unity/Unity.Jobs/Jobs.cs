@@ -6,19 +6,14 @@ using Unity.Jobs.LowLevel.Unsafe;
 
 namespace Unity.Jobs
 {
-    [JobProducerType(typeof(IJobExtensions))]
     public interface IJob { void Execute(); }
 
-    [JobProducerType(typeof(IJobParallelForExtensions))]
     public interface IJobParallelFor { void Execute(int index); }
 
-    [JobProducerType(typeof(IJobForExtensions))]
     public interface IJobFor { void Execute(int index); }
 
-    [JobProducerType(typeof(IJobParallelForBatchExtensions))]
     public interface IJobParallelForBatch { void Execute(int startIndex, int count); }
 
-    [JobProducerType(typeof(IJobParallelForDeferExtensions))]
     public interface IJobParallelForDefer { void Execute(int index); }
 
 
@@ -44,19 +39,14 @@ namespace Unity.Jobs
     public static class IJobExtensions
     {
         public static JobHandle Schedule<T>(this T jobData, JobHandle dependsOn = default) where T : struct, IJob { dependsOn.Complete(); jobData.Execute(); JobCompletion<T>.Done(ref jobData); return default; }
-        public static JobHandle ScheduleByRef<T>(ref this T jobData, JobHandle dependsOn = default) where T : struct, IJob { dependsOn.Complete(); jobData.Execute(); JobCompletion<T>.Done(ref jobData); return default; }
         public static void Run<T>(this T jobData) where T : struct, IJob { jobData.Execute(); }
-        public static void RunByRef<T>(ref this T jobData) where T : struct, IJob { jobData.Execute(); }
     }
 
     public static class IJobParallelForExtensions
     {
         public static JobHandle Schedule<T>(this T jobData, int arrayLength, int innerloopBatchCount, JobHandle dependsOn = default) where T : struct, IJobParallelFor
         { dependsOn.Complete(); for (int i = 0; i < arrayLength; i++) jobData.Execute(i); JobCompletion<T>.Done(ref jobData); return default; }
-        public static JobHandle ScheduleByRef<T>(ref this T jobData, int arrayLength, int innerloopBatchCount, JobHandle dependsOn = default) where T : struct, IJobParallelFor
-        { dependsOn.Complete(); for (int i = 0; i < arrayLength; i++) jobData.Execute(i); JobCompletion<T>.Done(ref jobData); return default; }
         public static void Run<T>(this T jobData, int arrayLength) where T : struct, IJobParallelFor { for (int i = 0; i < arrayLength; i++) jobData.Execute(i); }
-        public static void RunByRef<T>(ref this T jobData, int arrayLength) where T : struct, IJobParallelFor { for (int i = 0; i < arrayLength; i++) jobData.Execute(i); }
     }
 
     public static class IJobForExtensions
@@ -65,12 +55,9 @@ namespace Unity.Jobs
         { dependency.Complete(); for (int i = 0; i < arrayLength; i++) jobData.Execute(i); JobCompletion<T>.Done(ref jobData); return default; }
         public static JobHandle ScheduleParallel<T>(this T jobData, int arrayLength, int innerloopBatchCount, JobHandle dependency) where T : struct, IJobFor
         { dependency.Complete(); for (int i = 0; i < arrayLength; i++) jobData.Execute(i); JobCompletion<T>.Done(ref jobData); return default; }
-        public static JobHandle ScheduleByRef<T>(ref this T jobData, int arrayLength, JobHandle dependency) where T : struct, IJobFor
-        { dependency.Complete(); for (int i = 0; i < arrayLength; i++) jobData.Execute(i); JobCompletion<T>.Done(ref jobData); return default; }
         public static JobHandle ScheduleParallelByRef<T>(ref this T jobData, int arrayLength, int innerloopBatchCount, JobHandle dependency) where T : struct, IJobFor
         { dependency.Complete(); for (int i = 0; i < arrayLength; i++) jobData.Execute(i); JobCompletion<T>.Done(ref jobData); return default; }
         public static void Run<T>(this T jobData, int arrayLength) where T : struct, IJobFor { for (int i = 0; i < arrayLength; i++) jobData.Execute(i); }
-        public static void RunByRef<T>(ref this T jobData, int arrayLength) where T : struct, IJobFor { for (int i = 0; i < arrayLength; i++) jobData.Execute(i); }
     }
 
     public static class IJobParallelForBatchExtensions
@@ -80,18 +67,12 @@ namespace Unity.Jobs
             if (indicesPerJobCount <= 0) indicesPerJobCount = Math.Max(1, arrayLength);
             for (int start = 0; start < arrayLength; start += indicesPerJobCount) jobData.Execute(start, Math.Min(indicesPerJobCount, arrayLength - start));
         }
-        public static JobHandle ScheduleBatch<T>(this T jobData, int arrayLength, int indicesPerJobCount, JobHandle dependsOn = default) where T : struct, IJobParallelForBatch
-        { dependsOn.Complete(); RunAll(ref jobData, arrayLength, indicesPerJobCount); JobCompletion<T>.Done(ref jobData); return default; }
         public static JobHandle Schedule<T>(this T jobData, int arrayLength, int indicesPerJobCount, JobHandle dependsOn = default) where T : struct, IJobParallelForBatch
-        { dependsOn.Complete(); RunAll(ref jobData, arrayLength, indicesPerJobCount); JobCompletion<T>.Done(ref jobData); return default; }
-        public static JobHandle ScheduleBatchByRef<T>(ref this T jobData, int arrayLength, int indicesPerJobCount, JobHandle dependsOn = default) where T : struct, IJobParallelForBatch
         { dependsOn.Complete(); RunAll(ref jobData, arrayLength, indicesPerJobCount); JobCompletion<T>.Done(ref jobData); return default; }
         public static JobHandle ScheduleParallel<T>(this T jobData, int arrayLength, int indicesPerJobCount, JobHandle dependsOn) where T : struct, IJobParallelForBatch
         { dependsOn.Complete(); RunAll(ref jobData, arrayLength, indicesPerJobCount); JobCompletion<T>.Done(ref jobData); return default; }
         public static JobHandle ScheduleParallelByRef<T>(ref this T jobData, int arrayLength, int indicesPerJobCount, JobHandle dependsOn) where T : struct, IJobParallelForBatch
         { dependsOn.Complete(); RunAll(ref jobData, arrayLength, indicesPerJobCount); JobCompletion<T>.Done(ref jobData); return default; }
-        public static void RunBatch<T>(this T jobData, int arrayLength) where T : struct, IJobParallelForBatch { jobData.Execute(0, arrayLength); }
-        public static void RunBatchByRef<T>(ref this T jobData, int arrayLength) where T : struct, IJobParallelForBatch { jobData.Execute(0, arrayLength); }
     }
 
     public static unsafe class IJobParallelForDeferExtensions
@@ -100,32 +81,16 @@ namespace Unity.Jobs
         { dependsOn.Complete(); int n = list.Length; for (int i = 0; i < n; i++) jobData.Execute(i); JobCompletion<T>.Done(ref jobData); return default; }
         public static JobHandle Schedule<T>(this T jobData, int* forEachCount, int innerloopBatchCount, JobHandle dependsOn = default) where T : struct, IJobParallelForDefer
         { dependsOn.Complete(); int n = *forEachCount; for (int i = 0; i < n; i++) jobData.Execute(i); JobCompletion<T>.Done(ref jobData); return default; }
-        public static JobHandle ScheduleByRef<T, U>(ref this T jobData, NativeList<U> list, int innerloopBatchCount, JobHandle dependsOn = default) where T : struct, IJobParallelForDefer where U : unmanaged
-        { dependsOn.Complete(); int n = list.Length; for (int i = 0; i < n; i++) jobData.Execute(i); JobCompletion<T>.Done(ref jobData); return default; }
     }
 }
 
 namespace Unity.Jobs.LowLevel.Unsafe
 {
-    [AttributeUsage(AttributeTargets.Interface)]
-    public sealed class JobProducerTypeAttribute : Attribute
-    {
-        public Type ProducerType { get; }
-        public JobProducerTypeAttribute(Type producerType) { ProducerType = producerType; }
-    }
-
     public static class JobsUtility
     {
-        public const int MaxJobThreadCount = 128;
-        public const int CacheLineSize = 64;
         static int s_WorkerCount = Math.Max(1, Environment.ProcessorCount - 1);
         public static int JobWorkerMaximumCount => Math.Max(1, Environment.ProcessorCount - 1);
         public static int JobWorkerCount { get => s_WorkerCount; set => s_WorkerCount = Math.Max(0, Math.Min(value, JobWorkerMaximumCount)); }
-        public static void ResetJobWorkerCount() { s_WorkerCount = JobWorkerMaximumCount; }
-        public static bool JobCompilerEnabled { get; set; } = true;
-        public static bool JobDebuggerEnabled { get; set; }
-        public static bool IsExecutingJob => false;
         public static int ThreadIndex => 0;
-        public static int ThreadIndexCount => MaxJobThreadCount;
     }
 }

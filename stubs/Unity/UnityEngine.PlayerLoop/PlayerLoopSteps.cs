@@ -25,7 +25,6 @@ namespace UnityEngine.PlayerLoop
         public struct GpuTimestamp { }
         public struct AnalyticsCoreStatsUpdate { }
         public struct UnityWebRequestUpdate { }
-        public struct ExecuteMainThreadJobs { }
         public struct ProcessMouseInWindow { }
         public struct ClearIntermediateRenderers { }
         public struct ClearLines { }
@@ -101,7 +100,6 @@ namespace UnityEngine.PlayerLoop
         public struct DirectorUpdateAnimationEnd { }
         public struct DirectorDeferredEvaluate { }
         public struct UIElementsUpdatePanels { }
-        public struct EndGraphicsJobsAfterScriptUpdate { }
         public struct ConstraintManagerUpdate { }
         public struct ParticleSystemBeginUpdateAll { }
         public struct ScriptRunBehaviourLateUpdate { }
@@ -118,7 +116,6 @@ namespace UnityEngine.PlayerLoop
         public struct UpdateAudio { }
         public struct VFXUpdate { }
         public struct ParticleSystemEndUpdateAll { }
-        public struct EndGraphicsJobsAfterScriptLateUpdate { }
         public struct UpdateCustomRenderTextures { }
         public struct XRPostLateUpdate { }
         public struct UpdateAllRenderers { }
