@@ -32,8 +32,6 @@ namespace Unity.Entities.Internal
 
         public static IntPtr UnsafeGetChunkNativeArrayIntPtr<T>(ArchetypeChunk chunk, ref ComponentTypeHandle<T> typeHandle) where T : unmanaged, IComponentData
             => (IntPtr)chunk.GetComponentDataPtrRW(ref typeHandle);
-        public static IntPtr UnsafeGetChunkNativeArrayReadOnlyIntPtr<T>(ArchetypeChunk chunk, ref ComponentTypeHandle<T> typeHandle) where T : unmanaged, IComponentData
-            => (IntPtr)chunk.GetComponentDataPtrRO(ref typeHandle);
         public static IntPtr UnsafeGetChunkEntityArrayIntPtr(ArchetypeChunk chunk, EntityTypeHandle typeHandle)
             => (IntPtr)chunk.GetEntityDataPtrRO(typeHandle);
         public static ref T UnsafeGetRefToNativeArrayPtrElement<T>(IntPtr nativeArrayPtr, int elementIndex) where T : unmanaged
@@ -79,9 +77,6 @@ namespace Unity.Entities.Internal
             }
         }
 
-        public static RefRW<T> GetComponentRefRW<T>(ref ComponentLookup<T> lookup, Entity entity) where T : unmanaged, IComponentData => lookup.GetRefRW(entity);
-        public static RefRO<T> GetComponentRefRO<T>(ref ComponentLookup<T> lookup, Entity entity) where T : unmanaged, IComponentData => lookup.GetRefRO(entity);
-        public static RefRW<T> GetComponentRefRWOptional<T>(ref ComponentLookup<T> lookup, Entity entity) where T : unmanaged, IComponentData => lookup.GetRefRWOptional(entity);
         public static RefRO<T> GetComponentRefROOptional<T>(ref ComponentLookup<T> lookup, Entity entity) where T : unmanaged, IComponentData => lookup.GetRefROOptional(entity);
     }
 

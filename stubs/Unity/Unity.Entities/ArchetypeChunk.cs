@@ -14,7 +14,6 @@ namespace Unity.Entities
         internal Chunk _c => Chunk.ById(_id);
 
         public int Count => _c?.Count ?? 0;
-        public int ChunkEntityCount => Count;
         public int Capacity => Chunk.Capacity;
         public bool Invalid() => _c == null;
         public ulong SequenceNumber => (ulong)(_c?.SequenceNumber ?? 0);
@@ -38,11 +37,6 @@ namespace Unity.Entities
                 return NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<Entity>(p, _c.Count, Allocator.None);
         }
 
-        public T* GetComponentDataPtrRO<T>(ref ComponentTypeHandle<T> typeHandle) where T : unmanaged, IComponentData
-        {
-            var col = Col(typeHandle.TypeIndex);
-            return col == null ? null : (T*)col.SlotPtr(0);
-        }
         public T* GetComponentDataPtrRW<T>(ref ComponentTypeHandle<T> typeHandle) where T : unmanaged, IComponentData
         {
             var col = Col(typeHandle.TypeIndex);
@@ -50,8 +44,6 @@ namespace Unity.Entities
             col.Version = typeHandle.GlobalSystemVersion;
             return (T*)col.SlotPtr(0);
         }
-        public T* GetRequiredComponentDataPtrRO<T>(ref ComponentTypeHandle<T> typeHandle) where T : unmanaged, IComponentData => GetComponentDataPtrRO(ref typeHandle);
-        public T* GetRequiredComponentDataPtrRW<T>(ref ComponentTypeHandle<T> typeHandle) where T : unmanaged, IComponentData => GetComponentDataPtrRW(ref typeHandle);
         public Entity* GetEntityDataPtrRO(EntityTypeHandle typeHandle) => (Entity*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref _c.Entities[0]);
 
         public BufferAccessor<T> GetBufferAccessor<T>(ref BufferTypeHandle<T> bufferTypeHandle) where T : unmanaged, IBufferElementData
@@ -79,7 +71,6 @@ namespace Unity.Entities
             var col = Col(typeHandle.TypeIndex);
             return col != null && ChangeVersionUtility.DidChange(col.Version, version);
         }
-        public uint GetChangeVersion<T>(ref ComponentTypeHandle<T> typeHandle) where T : unmanaged, IComponentData => Col(typeHandle.TypeIndex)?.Version ?? 0;
 
         public bool IsComponentEnabled<T>(ref ComponentTypeHandle<T> typeHandle, int entityIndexInChunk) where T : unmanaged, IComponentData
             => Col(typeHandle.TypeIndex)?.Enabled[entityIndexInChunk] ?? false;
@@ -95,7 +86,6 @@ namespace Unity.Entities
             var col = Col(typeHandle.TypeIndex);
             if (col != null) col.Enabled[entityIndexInChunk] = value;
         }
-        public EnabledMask GetEnabledMask<T>(ref ComponentTypeHandle<T> typeHandle) where T : unmanaged, IComponentData => new EnabledMask(Col(typeHandle.TypeIndex));
 
         public int GetSharedComponentIndex<T>(SharedComponentTypeHandle<T> typeHandle) where T : struct, ISharedComponentData
             => _c.SharedIndexOf(TypeManager.GetTypeIndex<T>());
@@ -209,8 +199,6 @@ namespace Unity.Entities
         internal EnabledMask(Column col) { _col = col; }
         public bool GetBit(int index) => _col != null && _col.Enabled[index];
         public void SetBit(int index, bool value) { if (_col != null) _col.Enabled[index] = value; }
-        public EnabledRefRW<T> GetEnabledRefRW<T>(int index) where T : unmanaged, IComponentData, IEnableableComponent => new EnabledRefRW<T>(_col, index);
-        public EnabledRefRO<T> GetEnabledRefRO<T>(int index) where T : unmanaged, IComponentData, IEnableableComponent => new EnabledRefRO<T>(_col, index);
     }
 
     public struct EnabledRefRW<T> : IQueryTypeParameter where T : unmanaged, IEnableableComponent

@@ -13,7 +13,4 @@ namespace Unity.Entities
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class OptionalAttribute : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class DisableGenerationAttribute : Attribute { }
 }

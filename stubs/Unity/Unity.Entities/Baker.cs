@@ -24,9 +24,6 @@ namespace Unity.Entities
     [AttributeUsage(AttributeTargets.Struct | AttributeTargets.Class)]
     public sealed class TemporaryBakingTypeAttribute : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BakeDerivedTypesAttribute : Attribute { }
-
     public abstract class IBaker
     {
         internal EntityManager _em;
@@ -49,15 +46,6 @@ namespace Unity.Entities
         internal abstract Type AuthoringType { get; }
         internal abstract void InvokeBake(Component authoring);
 
-        /// <summary>Runs the baker on an authoring component, into the given EntityManager.</summary>
-        public Entity BakeInto(EntityManager entityManager, Component authoring)
-        {
-            _em = entityManager;
-            _authoring = authoring;
-            InvokeBake(authoring);
-            return GetEntity(TransformUsageFlags.None);
-        }
-
         public Entity GetEntity(TransformUsageFlags flags) => GetEntity(_authoring != null ? _authoring.gameObject : null, flags);
         public Entity GetEntity(Component authoring, TransformUsageFlags flags) => GetEntity(authoring != null ? authoring.gameObject : null, flags);
         public Entity GetEntity(GameObject authoring, TransformUsageFlags flags)
@@ -70,8 +58,6 @@ namespace Unity.Entities
             }
             return e;
         }
-        public Entity GetEntityWithoutDependency() => GetEntity(TransformUsageFlags.None);
-        public Entity CreateAdditionalEntity(TransformUsageFlags flags, bool bakingOnlyEntity = false, string entityName = "") => EM.CreateEntity();
 
         public void AddComponent<T>(Entity entity) where T : unmanaged, IComponentData => EM.AddComponent<T>(entity);
         public void AddComponent<T>(Entity entity, in T component) where T : unmanaged, IComponentData => EM.AddComponentData(entity, component);
@@ -89,10 +75,6 @@ namespace Unity.Entities
         public void AppendToBuffer<T>(Entity entity, T element) where T : unmanaged, IBufferElementData => EM.GetBuffer<T>(entity).Add(element);
         public void AddSharedComponent<T>(Entity entity, T component) where T : unmanaged, ISharedComponentData => EM.AddSharedComponent(entity, component);
         public void AddSharedComponentManaged<T>(Entity entity, T component) where T : struct, ISharedComponentData => EM.AddSharedComponentManaged(entity, component);
-        public void AddBlobAsset<T>(ref BlobAssetReference<T> blobAssetReference, out Hash128 objectHash) where T : unmanaged
-        {
-            objectHash = new Hash128((uint)blobAssetReference.GetHash64(), (uint)(blobAssetReference.GetHash64() >> 32), 0, 0);
-        }
 
         public T GetComponent<T>() where T : Component => _authoring != null ? _authoring.GetComponent<T>() : null;
         public T GetComponent<T>(Component component) where T : Component => component != null ? component.GetComponent<T>() : null;

@@ -217,21 +217,6 @@ namespace Unity.Entities
             return ref Unsafe.AsRef<T>(data);
         }
 
-        public void SetPointer<T>(ref BlobPtr<T> ptr, ref T obj) where T : unmanaged
-        {
-            var target = (byte*)Unsafe.AsPointer(ref obj);
-            D.Patches.Add(((IntPtr)Unsafe.AsPointer(ref ptr.m_OffsetPtr), (IntPtr)target));
-            ptr.m_OffsetPtr = (int)(target - (byte*)Unsafe.AsPointer(ref ptr.m_OffsetPtr));
-        }
-
-        public void AllocateString(ref BlobString blobStr, string value)
-        {
-            var bytes = Encoding.UTF8.GetBytes(value ?? "");
-            var arr = Allocate(ref blobStr.Data, bytes.Length + 1);
-            for (int i = 0; i < bytes.Length; i++) arr[i] = bytes[i];
-            arr[bytes.Length] = 0;
-        }
-
         int FindAlloc(byte* p, out int offset)
         {
             var allocs = D.Allocs;

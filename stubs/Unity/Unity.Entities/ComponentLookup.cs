@@ -63,26 +63,6 @@ namespace Unity.Entities
             return TryGetComponent(entity, out componentData);
         }
 
-        public RefRW<T> GetRefRW(Entity entity)
-        {
-            var col = Col(entity, out int i);
-            if (col == null) throw new ArgumentException($"{entity} has no component {typeof(T).Name}");
-            col.Version = _version;
-            return new RefRW<T>(col.SlotPtr(i));
-        }
-        public RefRO<T> GetRefRO(Entity entity)
-        {
-            var col = Col(entity, out int i);
-            if (col == null) throw new ArgumentException($"{entity} has no component {typeof(T).Name}");
-            return new RefRO<T>(col.SlotPtr(i));
-        }
-        public RefRW<T> GetRefRWOptional(Entity entity)
-        {
-            var col = Col(entity, out int i);
-            if (col == null) return default;
-            col.Version = _version;
-            return new RefRW<T>(col.SlotPtr(i));
-        }
         public RefRO<T> GetRefROOptional(Entity entity)
         {
             var col = Col(entity, out int i);
@@ -101,12 +81,6 @@ namespace Unity.Entities
             if (col == null) throw new ArgumentException($"{entity} has no component {typeof(T).Name}");
             col.Enabled[i] = value;
         }
-        public EnabledRefRW<T2> GetEnabledRefRW<T2>(Entity entity) where T2 : unmanaged, IComponentData, IEnableableComponent
-            => new EnabledRefRW<T2>(Col(entity, out int i), i);
-        public EnabledRefRO<T2> GetEnabledRefRO<T2>(Entity entity) where T2 : unmanaged, IComponentData, IEnableableComponent
-            => new EnabledRefRO<T2>(Col(entity, out int i), i);
-        public EnabledRefRW<T2> GetEnabledRefRWOptional<T2>(Entity entity) where T2 : unmanaged, IComponentData, IEnableableComponent
-            => new EnabledRefRW<T2>(Col(entity, out int i), i);
 
         public bool DidChange(Entity entity, uint version)
         {
@@ -169,8 +143,6 @@ namespace Unity.Entities
             return TryGetBuffer(entity, out bufferData);
         }
 
-        public bool IsBufferEnabled(Entity entity) { var col = Col(entity, out int i); return col != null && col.Enabled[i]; }
-        public void SetBufferEnabled(Entity entity, bool value) { var col = Col(entity, out int i); if (col != null) col.Enabled[i] = value; }
         public bool DidChange(Entity entity, uint version) { var col = Col(entity, out _); return col != null && ChangeVersionUtility.DidChange(col.Version, version); }
 
         public void Update(ref SystemState state) { }

@@ -27,8 +27,6 @@ namespace Unity.Entities
             return l;
         }
 
-        internal IEnumerable<SystemState> SystemStates => _systems;
-
         public void AddSystemToUpdateList(SystemBase sys)
         {
             if (sys == null) throw new ArgumentNullException(nameof(sys));
@@ -44,9 +42,6 @@ namespace Unity.Entities
             _systems.Add(state);
             _sortNeeded = true;
         }
-
-        public void RemoveSystemFromUpdateList(SystemBase sys) { if (sys != null && _systems.Remove(sys.m_State)) _sortNeeded = true; }
-        public void RemoveSystemFromUpdateList(SystemHandle sys) { if (_systems.Remove(sys.State)) _sortNeeded = true; }
 
         public void SortSystems()
         {

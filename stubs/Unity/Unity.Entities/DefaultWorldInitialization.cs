@@ -253,9 +253,6 @@ namespace Unity.Entities
                 foreach (var sub in loop.subSystemList) if (Contains(sub, world)) return true;
             return false;
         }
-
-        public static bool IsWorldInCurrentPlayerLoop(World world) => Contains(UnityEngine.LowLevel.PlayerLoop.GetCurrentPlayerLoop(), world);
-        public static bool IsWorldInPlayerLoop(World world, in UnityEngine.LowLevel.PlayerLoopSystem playerLoop) => Contains(playerLoop, world);
     }
 
     /// <summary>The package's automatic start-up: makes the default world before the first scene loads.</summary>
@@ -281,13 +278,6 @@ namespace Unity.Entities.StandIn
     /// </summary>
     public static class WorldPlayerLoop
     {
-        /// <summary>Creates the default world the way the package does at start-up, if there is none yet.</summary>
-        public static World EnsureDefaultWorld()
-        {
-            AutomaticWorldBootstrap.Initialize();
-            return World.DefaultGameObjectInjectionWorld;
-        }
-
         /// <summary>Takes every world out of the player loop and disposes it (the engine does this on quit).</summary>
         public static void Shutdown()
         {

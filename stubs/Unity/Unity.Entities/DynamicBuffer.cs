@@ -110,7 +110,6 @@ namespace Unity.Entities
         }
 
         public void EnsureCapacity(int length) => BufferHeader.EnsureCapacity(H, length, sizeof(T));
-        public void TrimExcess() { }
 
         public NativeArray<T> AsNativeArray()
         {

@@ -24,7 +24,6 @@ namespace Unity.Entities
     public interface IBufferElementData { }
     public interface ISharedComponentData : IQueryTypeParameter { }
     public interface IEnableableComponent { }
-    public interface ICleanupComponentData : IComponentData { }
     public interface IQueryTypeParameter { }
 
     [AttributeUsage(AttributeTargets.Struct)]
@@ -40,7 +39,4 @@ namespace Unity.Entities
         public Type TargetType;
         public WriteGroupAttribute(Type targetType) { TargetType = targetType; }
     }
-
-    [AttributeUsage(AttributeTargets.Struct | AttributeTargets.Class)]
-    public sealed class GenerateAuthoringComponentAttribute : Attribute { }
 }

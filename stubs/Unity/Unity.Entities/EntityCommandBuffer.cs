@@ -18,7 +18,6 @@ namespace Unity.Entities
         public int Seq;
         public bool Disposed;
         public bool PlayedBack;
-        public bool NoPlayback;
         public PlaybackPolicy Policy;
         public readonly List<IntPtr> TempBuffers = new List<IntPtr>();
 
@@ -121,7 +120,6 @@ namespace Unity.Entities
         EcbData D => _d ?? throw new InvalidOperationException("EntityCommandBuffer is not created");
 
         public bool IsCreated => _d != null && !_d.Disposed;
-        public bool ShouldPlayback { get => _d == null || !_d.NoPlayback; set { if (_d != null) _d.NoPlayback = !value; } }
         public bool IsEmpty => _d == null || _d.Commands.Count == 0;
 
         public void Dispose() { _d?.Dispose(); }
@@ -181,8 +179,6 @@ namespace Unity.Entities
 
         public void AddSharedComponent<T>(Entity e, T sharedComponent) where T : unmanaged, ISharedComponentData { D.Add(_sortKey, (em, m) => em.AddSharedComponentManaged(R(e, m), sharedComponent)); }
         public void AddSharedComponentManaged<T>(Entity e, T sharedComponent) where T : struct, ISharedComponentData { D.Add(_sortKey, (em, m) => em.AddSharedComponentManaged(R(e, m), sharedComponent)); }
-        public void SetSharedComponent<T>(Entity e, T sharedComponent) where T : unmanaged, ISharedComponentData { D.Add(_sortKey, (em, m) => em.SetSharedComponentManaged(R(e, m), sharedComponent)); }
-        public void SetSharedComponentManaged<T>(Entity e, T sharedComponent) where T : struct, ISharedComponentData { D.Add(_sortKey, (em, m) => em.SetSharedComponentManaged(R(e, m), sharedComponent)); }
 
         public void SetName(Entity e, FixedString64Bytes name) { var n = name.ToString(); D.Add(_sortKey, (em, m) => em.SetName(R(e, m), n)); }
 
@@ -225,7 +221,6 @@ namespace Unity.Entities
             public void RemoveComponent<T>(int sortKey, Entity e) { D.Add(sortKey, (em, m) => em.RemoveComponent<T>(R(e, m))); }
             public void RemoveComponent(int sortKey, Entity e, ComponentType componentType) { D.Add(sortKey, (em, m) => em.RemoveComponent(R(e, m), componentType)); }
             public void AddSharedComponent<T>(int sortKey, Entity e, T sharedComponent) where T : unmanaged, ISharedComponentData { D.Add(sortKey, (em, m) => em.AddSharedComponentManaged(R(e, m), sharedComponent)); }
-            public void SetSharedComponent<T>(int sortKey, Entity e, T sharedComponent) where T : unmanaged, ISharedComponentData { D.Add(sortKey, (em, m) => em.SetSharedComponentManaged(R(e, m), sharedComponent)); }
             public DynamicBuffer<T> AddBuffer<T>(int sortKey, Entity e) where T : unmanaged, IBufferElementData => EntityCommandBuffer.BufferAt<T>(D, sortKey, e, true);
             public DynamicBuffer<T> SetBuffer<T>(int sortKey, Entity e) where T : unmanaged, IBufferElementData => EntityCommandBuffer.BufferAt<T>(D, sortKey, e, false);
             public void AppendToBuffer<T>(int sortKey, Entity e, T element) where T : unmanaged, IBufferElementData { D.Add(sortKey, (em, m) => em.GetBuffer<T>(R(e, m)).Add(EcbData.Patch(element, m))); }

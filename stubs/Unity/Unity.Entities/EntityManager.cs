@@ -13,10 +13,6 @@ namespace Unity.Entities
         internal Archetype _a;
         internal EntityArchetype(Archetype a) { _a = a; }
         public bool Valid => _a != null;
-        public int ChunkCount => _a?.Chunks.Count ?? 0;
-        public int ChunkCapacity => Chunk.Capacity;
-        public NativeArray<ComponentType> GetComponentTypes(Allocator allocator = Allocator.Temp) =>
-            Natives.ToArray(_a.AllTypes.Select(ComponentType.FromTypeIndex).ToList(), allocator);
         public bool Equals(EntityArchetype other) => _a == other._a;
         public override bool Equals(object obj) => obj is EntityArchetype a && a._a == _a;
         public override int GetHashCode() => _a?.Id ?? -1;
@@ -34,8 +30,6 @@ namespace Unity.Entities
         public World World => _s?.World;
         public bool IsCreated => _s != null && _s.World.IsCreated;
         public uint GlobalSystemVersion => S.GlobalSystemVersion;
-        public EntityQuery UniversalQuery => CreateEntityQuery(new EntityQueryDesc { Options = EntityQueryOptions.IncludeDisabledEntities | EntityQueryOptions.IncludePrefab });
-        public int Debug_EntityCount => S.EntityCount;
 
         // ---- creation / destruction
         public Entity CreateEntity() => S.CreateEntity(S.EmptyArchetype);
@@ -65,8 +59,6 @@ namespace Unity.Entities
             SetComponentData(e, componentData);
             return e;
         }
-        public Entity CreateSingletonBuffer<T>(FixedString64Bytes name = default) where T : unmanaged, IBufferElementData
-            => CreateEntity(ComponentType.ReadWrite<T>());
 
         public Entity Instantiate(Entity srcEntity) => S.Instantiate(srcEntity);
         public void Instantiate(Entity srcEntity, NativeArray<Entity> outputEntities)
@@ -77,7 +69,6 @@ namespace Unity.Entities
         public void DestroyEntity(Entity entity) => S.DestroyEntity(entity);
         public void DestroyEntity(NativeArray<Entity> entities) { for (int i = 0; i < entities.Length; i++) S.DestroyEntity(entities[i]); }
         public void DestroyEntity(EntityQuery query) { foreach (var e in query._d.EntityList()) S.DestroyEntity(e); }
-        public void DestroyAndResetAllEntities() => S.DestroyAll();
 
         public bool Exists(Entity entity) => _s != null && _s.Exists(entity);
         public bool IsQueryValid(EntityQuery query) => query._d != null && !query._d.Disposed && query._d.Store == _s;
@@ -178,9 +169,6 @@ namespace Unity.Entities
             foreach (var e in query._d.EntityList()) AddSharedComponentManaged(e, componentData);
         }
         public void AddSharedComponent<T>(EntityQuery query, T componentData) where T : unmanaged, ISharedComponentData => AddSharedComponentManaged(query, componentData);
-        public void SetSharedComponent<T>(Entity entity, T componentData) where T : unmanaged, ISharedComponentData => SetSharedComponentManaged(entity, componentData);
-        public void SetSharedComponentManaged<T>(Entity entity, T componentData) where T : struct, ISharedComponentData
-            => S.SetShared(entity, TypeManager.GetTypeIndex<T>(), componentData);
         public T GetSharedComponent<T>(Entity entity) where T : unmanaged, ISharedComponentData => GetSharedComponentManaged<T>(entity);
         public T GetSharedComponentManaged<T>(Entity entity) where T : struct, ISharedComponentData
         {
@@ -188,11 +176,6 @@ namespace Unity.Entities
             int k = c.SharedIndexOf(TypeManager.GetTypeIndex<T>());
             if (k < 0) throw new ArgumentException($"{entity} has no shared component {typeof(T).Name}");
             return (T)S.GetSharedValue(typeof(T), k);
-        }
-        public void GetAllUniqueSharedComponentsManaged<T>(List<T> sharedComponentValues) where T : struct, ISharedComponentData
-        {
-            sharedComponentValues.Add(default);
-            foreach (var v in S.SharedValues.Skip(1)) if (v is T t) sharedComponentValues.Add(t);
         }
 
         // ---- queries and handles
@@ -210,13 +193,6 @@ namespace Unity.Entities
         public EntityTypeHandle GetEntityTypeHandle() => new EntityTypeHandle(S);
         public ComponentLookup<T> GetComponentLookup<T>(bool isReadOnly = false) where T : unmanaged, IComponentData => new ComponentLookup<T>(S, isReadOnly);
         public BufferLookup<T> GetBufferLookup<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => new BufferLookup<T>(S, isReadOnly);
-        public EntityStorageInfoLookup GetEntityStorageInfoLookup() => new EntityStorageInfoLookup(S);
-
-        public NativeArray<Entity> GetAllEntities(Allocator allocator = Allocator.Temp) => Natives.ToArray(S.AllEntities().ToList(), allocator);
-        public NativeArray<ComponentType> GetComponentTypes(Entity entity, Allocator allocator = Allocator.Temp) =>
-            Natives.ToArray(S.ChunkOf(entity).Archetype.AllTypes.Select(ComponentType.FromTypeIndex).ToList(), allocator);
-        public EntityArchetype GetChunkArchetype(Entity entity) => new EntityArchetype(S.ChunkOf(entity).Archetype);
-        public ArchetypeChunk GetChunk(Entity entity) => new ArchetypeChunk(S.ChunkOf(entity));
 
         // ---- jobs: every job has already run when it was scheduled
         public void CompleteAllTrackedJobs() { }
@@ -234,11 +210,6 @@ namespace Unity.Entities
     public struct Prefab : IComponentData { }
     /// <summary>Tag that keeps an entity out of queries unless they ask for disabled entities.</summary>
     public struct Disabled : IComponentData { }
-    public struct LinkedEntityGroup : IBufferElementData
-    {
-        public Entity Value;
-        public static implicit operator LinkedEntityGroup(Entity e) => new LinkedEntityGroup { Value = e };
-    }
 
     public unsafe struct EntityStorageInfoLookup
     {

@@ -65,8 +65,6 @@ namespace Unity.Entities
             Options = d.Options,
         };
 
-        public IEnumerable<ComponentType> RequiredTypes => Descs.SelectMany(d => d.All);
-
         static bool Mentions(EntityQueryDesc d, TypeIndex t) =>
             d.All.Any(c => c.TypeIndex == t) || d.Any.Any(c => c.TypeIndex == t) || d.Disabled.Any(c => c.TypeIndex == t) || d.Present.Any(c => c.TypeIndex == t);
 
@@ -203,8 +201,6 @@ namespace Unity.Entities
                 for (int i = 0; i < c.Count; i++) if (D.EntityMatches(c, i)) n++;
             return n;
         }
-        public int CalculateChunkCount() => D.Chunks().Count;
-        public int CalculateChunkCountWithoutFiltering() => D.Chunks(false).Count;
         public bool Matches(Entity e)
         {
             if (!D.Store.Exists(e)) return false;
@@ -261,8 +257,6 @@ namespace Unity.Entities
         public void CopyFromComponentDataListAsync<T>(NativeList<T> list, JobHandle additionalInputDep, out JobHandle outJobHandle) where T : unmanaged, IComponentData
             => CopyFromComponentDataListAsync(list, out outJobHandle);
 
-        public NativeArray<ArchetypeChunk> ToArchetypeChunkArray(Allocator allocator) =>
-            Natives.ToArray(D.Chunks().Select(c => new ArchetypeChunk(c)).ToList(), allocator);
         public NativeList<ArchetypeChunk> ToArchetypeChunkListAsync(Allocator allocator, out JobHandle outJobHandle)
         {
             outJobHandle = default;
@@ -282,9 +276,7 @@ namespace Unity.Entities
         public T GetSingleton<T>() where T : unmanaged, IComponentData => EM.GetComponentData<T>(SingleEntity("GetSingleton<" + typeof(T).Name + ">"));
         public RefRW<T> GetSingletonRW<T>() where T : unmanaged, IComponentData => EM.GetComponentDataRW<T>(SingleEntity("GetSingletonRW<" + typeof(T).Name + ">"));
         public Entity GetSingletonEntity() => SingleEntity("GetSingletonEntity");
-        public DynamicBuffer<T> GetSingletonBuffer<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => EM.GetBuffer<T>(SingleEntity("GetSingletonBuffer"));
         public void SetSingleton<T>(T value) where T : unmanaged, IComponentData => EM.SetComponentData(SingleEntity("SetSingleton<" + typeof(T).Name + ">"), value);
-        public bool HasSingleton<T>() => D.EntityList().Count == 1;
 
         public bool TryGetSingleton<T>(out T value) where T : unmanaged, IComponentData
         {
@@ -307,33 +299,8 @@ namespace Unity.Entities
             value = list[0];
             return true;
         }
-        public bool TryGetSingletonBuffer<T>(out DynamicBuffer<T> value, bool isReadOnly = false) where T : unmanaged, IBufferElementData
-        {
-            var list = D.EntityList();
-            if (list.Count != 1) { value = default; return false; }
-            value = EM.GetBuffer<T>(list[0]);
-            return true;
-        }
-
-        public void SetSharedComponentFilter<T>(T sharedComponent) where T : unmanaged, ISharedComponentData => SetSharedComponentFilterManaged(sharedComponent);
-        public void SetSharedComponentFilterManaged<T>(T sharedComponent) where T : ISharedComponentData
-        {
-            var t = TypeManager.GetTypeIndex<T>();
-            D.SharedFilter.RemoveAll(kv => kv.Key == t);
-            D.SharedFilter.Add(new KeyValuePair<TypeIndex, int>(t, D.Store.GetSharedIndex(sharedComponent)));
-        }
-        public void AddSharedComponentFilter<T>(T sharedComponent) where T : unmanaged, ISharedComponentData => SetSharedComponentFilterManaged(sharedComponent);
-        public void AddSharedComponentFilterManaged<T>(T sharedComponent) where T : ISharedComponentData => SetSharedComponentFilterManaged(sharedComponent);
-        public void SetChangedVersionFilter(ComponentType componentType) { D.ChangeFilter.Clear(); D.ChangeFilter.Add(componentType.TypeIndex); }
-        public void SetChangedVersionFilter(ComponentType[] componentTypes) { D.ChangeFilter.Clear(); D.ChangeFilter.AddRange(componentTypes.Select(c => c.TypeIndex)); }
-        public void AddChangedVersionFilter(ComponentType componentType) => D.ChangeFilter.Add(componentType.TypeIndex);
-        public void ResetFilter() { D.SharedFilter.Clear(); D.ChangeFilter.Clear(); }
 
         public void CompleteDependency() { }
-        public JobHandle GetDependency() => default;
-        public void AddDependency(JobHandle job) { }
-
-        public EntityQueryDesc GetEntityQueryDesc() => D.Descs[0];
 
         public void Dispose()
         {
@@ -374,30 +341,8 @@ namespace Unity.Entities
         public EntityQueryBuilder WithAll<T1, T2, T3, T4, T5, T6, T7>() => Add(D.All, ComponentType.ReadOnly<T1>(), ComponentType.ReadOnly<T2>(), ComponentType.ReadOnly<T3>(), ComponentType.ReadOnly<T4>(), ComponentType.ReadOnly<T5>(), ComponentType.ReadOnly<T6>(), ComponentType.ReadOnly<T7>());
         public EntityQueryBuilder WithAllRW<T1>() => Add(D.All, ComponentType.ReadWrite<T1>());
         public EntityQueryBuilder WithAllRW<T1, T2>() => Add(D.All, ComponentType.ReadWrite<T1>(), ComponentType.ReadWrite<T2>());
-        public EntityQueryBuilder WithAny<T1>() => Add(D.Any, ComponentType.ReadOnly<T1>());
-        public EntityQueryBuilder WithAny<T1, T2>() => Add(D.Any, ComponentType.ReadOnly<T1>(), ComponentType.ReadOnly<T2>());
-        public EntityQueryBuilder WithAny<T1, T2, T3>() => Add(D.Any, ComponentType.ReadOnly<T1>(), ComponentType.ReadOnly<T2>(), ComponentType.ReadOnly<T3>());
-        public EntityQueryBuilder WithAnyRW<T1>() => Add(D.Any, ComponentType.ReadWrite<T1>());
-        public EntityQueryBuilder WithAnyRW<T1, T2>() => Add(D.Any, ComponentType.ReadWrite<T1>(), ComponentType.ReadWrite<T2>());
-        public EntityQueryBuilder WithNone<T1>() => Add(D.None, ComponentType.ReadOnly<T1>());
-        public EntityQueryBuilder WithNone<T1, T2>() => Add(D.None, ComponentType.ReadOnly<T1>(), ComponentType.ReadOnly<T2>());
-        public EntityQueryBuilder WithNone<T1, T2, T3>() => Add(D.None, ComponentType.ReadOnly<T1>(), ComponentType.ReadOnly<T2>(), ComponentType.ReadOnly<T3>());
-        public EntityQueryBuilder WithDisabled<T1>() => Add(D.Disabled, ComponentType.ReadOnly<T1>());
-        public EntityQueryBuilder WithDisabledRW<T1>() => Add(D.Disabled, ComponentType.ReadWrite<T1>());
-        public EntityQueryBuilder WithAbsent<T1>() => Add(D.Absent, ComponentType.ReadOnly<T1>());
-        public EntityQueryBuilder WithPresent<T1>() => Add(D.Present, ComponentType.ReadOnly<T1>());
-        public EntityQueryBuilder WithPresentRW<T1>() => Add(D.Present, ComponentType.ReadWrite<T1>());
         public EntityQueryBuilder WithAll(ref NativeArray<ComponentType> types) { for (int i = 0; i < types.Length; i++) D.All.Add(types[i]); return this; }
         public EntityQueryBuilder WithOptions(EntityQueryOptions options) { D.Options = options; return this; }
-
-        public EntityQueryBuilder AddAdditionalQuery()
-        {
-            D.Done.Add(Current());
-            D.All = new List<ComponentType>(); D.Any = new List<ComponentType>(); D.None = new List<ComponentType>();
-            D.Disabled = new List<ComponentType>(); D.Absent = new List<ComponentType>(); D.Present = new List<ComponentType>();
-            D.Options = default;
-            return this;
-        }
 
         EntityQueryDesc Current() => new EntityQueryDesc
         {

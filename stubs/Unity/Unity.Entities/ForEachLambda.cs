@@ -23,20 +23,9 @@ namespace Unity.Entities
         ForEachLambdaJobDescription Add(List<ComponentType> l, params Type[] types) { l.AddRange(types.Select(ComponentType.ReadOnly)); return this; }
 
         public ForEachLambdaJobDescription WithName(string name) => this;
-        public ForEachLambdaJobDescription WithStructuralChanges() => this;
-        public ForEachLambdaJobDescription WithReadOnly<T>(T captured) => this;
-        public ForEachLambdaJobDescription WithDisposeOnCompletion<T>(T captured) => this;
-        public ForEachLambdaJobDescription WithNativeDisableParallelForRestriction<T>(T captured) => this;
-        public ForEachLambdaJobDescription WithEntityQueryOptions(EntityQueryOptions options) { _options = options; return this; }
         public ForEachLambdaJobDescription WithAll<T0>() => Add(_all, typeof(T0));
         public ForEachLambdaJobDescription WithAll<T0, T1>() => Add(_all, typeof(T0), typeof(T1));
         public ForEachLambdaJobDescription WithAll<T0, T1, T2>() => Add(_all, typeof(T0), typeof(T1), typeof(T2));
-        public ForEachLambdaJobDescription WithAny<T0>() => Add(_any, typeof(T0));
-        public ForEachLambdaJobDescription WithAny<T0, T1>() => Add(_any, typeof(T0), typeof(T1));
-        public ForEachLambdaJobDescription WithAny<T0, T1, T2>() => Add(_any, typeof(T0), typeof(T1), typeof(T2));
-        public ForEachLambdaJobDescription WithNone<T0>() => Add(_none, typeof(T0));
-        public ForEachLambdaJobDescription WithNone<T0, T1>() => Add(_none, typeof(T0), typeof(T1));
-        public ForEachLambdaJobDescription WithNone<T0, T1, T2>() => Add(_none, typeof(T0), typeof(T1), typeof(T2));
 
         internal ForEachLambdaJobDescription With(Delegate lambda) { _lambda = lambda; return this; }
 

@@ -62,11 +62,8 @@ namespace Unity.Entities
         public static JobHandle ScheduleParallel<T>(this T jobData, EntityQuery query, NativeArray<int> chunkBaseEntityIndices, JobHandle dependsOn) where T : struct, IJobChunk
         { dependsOn.Complete(); RunChunks(ref jobData, query); return default; }
         public static void Run<T>(this T jobData, EntityQuery query) where T : struct, IJobChunk => RunChunks(ref jobData, query);
-        public static JobHandle ScheduleByRef<T>(ref this T jobData, EntityQuery query, JobHandle dependsOn = default) where T : struct, IJobChunk
-        { dependsOn.Complete(); RunChunks(ref jobData, query); return default; }
         public static JobHandle ScheduleParallelByRef<T>(ref this T jobData, EntityQuery query, JobHandle dependsOn = default) where T : struct, IJobChunk
         { dependsOn.Complete(); RunChunks(ref jobData, query); return default; }
-        public static void RunByRef<T>(ref this T jobData, EntityQuery query) where T : struct, IJobChunk => RunChunks(ref jobData, query);
     }
 
     public static class JobEntityExtensions
@@ -81,12 +78,8 @@ namespace Unity.Entities
         public static JobHandle ScheduleParallel<T>(this T job, EntityQuery query, JobHandle dependsOn) where T : struct, IJobEntity { dependsOn.Complete(); JobEntityRunner.Run(ref job, query); return default; }
         public static void Run<T>(this T job) where T : struct, IJobEntity => JobEntityRunner.Run(ref job, null);
         public static void Run<T>(this T job, EntityQuery query) where T : struct, IJobEntity => JobEntityRunner.Run(ref job, query);
-        public static JobHandle ScheduleByRef<T>(ref this T job, JobHandle dependsOn = default) where T : struct, IJobEntity { dependsOn.Complete(); JobEntityRunner.Run(ref job, null); return default; }
-        public static JobHandle ScheduleByRef<T>(ref this T job, EntityQuery query, JobHandle dependsOn) where T : struct, IJobEntity { dependsOn.Complete(); JobEntityRunner.Run(ref job, query); return default; }
         public static JobHandle ScheduleParallelByRef<T>(ref this T job, JobHandle dependsOn = default) where T : struct, IJobEntity { dependsOn.Complete(); JobEntityRunner.Run(ref job, null); return default; }
         public static JobHandle ScheduleParallelByRef<T>(ref this T job, EntityQuery query, JobHandle dependsOn) where T : struct, IJobEntity { dependsOn.Complete(); JobEntityRunner.Run(ref job, query); return default; }
-        public static void RunByRef<T>(ref this T job) where T : struct, IJobEntity => JobEntityRunner.Run(ref job, null);
-        public static void RunByRef<T>(ref this T job, EntityQuery query) where T : struct, IJobEntity => JobEntityRunner.Run(ref job, query);
     }
 
     /// <summary>Reads an IJobEntity's Execute signature and calls it for each matching entity.</summary>

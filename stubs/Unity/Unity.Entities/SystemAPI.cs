@@ -16,13 +16,10 @@ namespace Unity.Entities
         public static T GetSingleton<T>() where T : unmanaged, IComponentData => State.SingletonQuery(typeof(T)).GetSingleton<T>();
         public static RefRW<T> GetSingletonRW<T>() where T : unmanaged, IComponentData => State.SingletonQuery(typeof(T)).GetSingletonRW<T>();
         public static Entity GetSingletonEntity<T>() => State.SingletonQuery(typeof(T)).GetSingletonEntity();
-        public static DynamicBuffer<T> GetSingletonBuffer<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => State.SingletonQuery(typeof(T)).GetSingletonBuffer<T>(isReadOnly);
         public static void SetSingleton<T>(T value) where T : unmanaged, IComponentData => State.SingletonQuery(typeof(T)).SetSingleton(value);
-        public static bool HasSingleton<T>() => State.SingletonQuery(typeof(T)).CalculateEntityCount() == 1;
         public static bool TryGetSingleton<T>(out T value) where T : unmanaged, IComponentData => State.SingletonQuery(typeof(T)).TryGetSingleton(out value);
         public static bool TryGetSingletonRW<T>(out RefRW<T> value) where T : unmanaged, IComponentData => State.SingletonQuery(typeof(T)).TryGetSingletonRW(out value);
         public static bool TryGetSingletonEntity<T>(out Entity value) => State.SingletonQuery(typeof(T)).TryGetSingletonEntity<T>(out value);
-        public static bool TryGetSingletonBuffer<T>(out DynamicBuffer<T> value, bool isReadOnly = false) where T : unmanaged, IBufferElementData => State.SingletonQuery(typeof(T)).TryGetSingletonBuffer(out value, isReadOnly);
 
         public static ComponentLookup<T> GetComponentLookup<T>(bool isReadOnly = false) where T : unmanaged, IComponentData => State.GetComponentLookup<T>(isReadOnly);
         public static BufferLookup<T> GetBufferLookup<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => State.GetBufferLookup<T>(isReadOnly);
@@ -30,17 +27,10 @@ namespace Unity.Entities
         public static BufferTypeHandle<T> GetBufferTypeHandle<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => State.GetBufferTypeHandle<T>(isReadOnly);
         public static SharedComponentTypeHandle<T> GetSharedComponentTypeHandle<T>() where T : struct, ISharedComponentData => State.GetSharedComponentTypeHandle<T>();
         public static EntityTypeHandle GetEntityTypeHandle() => State.GetEntityTypeHandle();
-        public static EntityStorageInfoLookup GetEntityStorageInfoLookup() => State.GetEntityStorageInfoLookup();
 
         public static bool Exists(Entity entity) => EM.Exists(entity);
         public static bool HasComponent<T>(Entity entity) where T : unmanaged, IComponentData => EM.HasComponent<T>(entity);
         public static T GetComponent<T>(Entity entity) where T : unmanaged, IComponentData => EM.GetComponentData<T>(entity);
-        public static RefRW<T> GetComponentRW<T>(Entity entity) where T : unmanaged, IComponentData => EM.GetComponentDataRW<T>(entity);
-        public static RefRO<T> GetComponentRO<T>(Entity entity) where T : unmanaged, IComponentData
-        {
-            var rw = EM.GetComponentDataRW<T>(entity);
-            unsafe { return new RefRO<T>(System.Runtime.CompilerServices.Unsafe.AsPointer(ref rw.ValueRW)); }
-        }
         public static void SetComponent<T>(Entity entity, T component) where T : unmanaged, IComponentData => EM.SetComponentData(entity, component);
         public static bool HasBuffer<T>(Entity entity) where T : unmanaged, IBufferElementData => EM.HasComponent<T>(entity);
         public static DynamicBuffer<T> GetBuffer<T>(Entity entity) where T : unmanaged, IBufferElementData => EM.GetBuffer<T>(entity);

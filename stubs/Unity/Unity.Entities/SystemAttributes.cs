@@ -47,9 +47,6 @@ namespace Unity.Entities
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct)]
     public sealed class RequireMatchingQueriesForUpdateAttribute : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct)]
-    public sealed class AlwaysUpdateSystemAttribute : Attribute { }
-
     [Flags]
     public enum WorldSystemFilterFlags : uint
     {

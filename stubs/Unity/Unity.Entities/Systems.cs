@@ -78,20 +78,16 @@ namespace Unity.Entities
         public WorldUnmanaged WorldUnmanaged => _world.Unmanaged;
         public EntityManager EntityManager => _world.EntityManager;
         public SystemHandle SystemHandle => new SystemHandle(_id);
-        public SystemHandle SystemHandleUntyped => SystemHandle;
         public bool Enabled { get; set; } = true;
         public JobHandle Dependency { get; set; }
         public uint LastSystemVersion { get; internal set; }
         public uint GlobalSystemVersion => _world._store.GlobalSystemVersion;
         public string DebugName => _type.Name;
         public Type Type => _type;
-        public bool IsSystemBase => _instance is SystemBase;
         public ref TimeData Time => ref _world._time;
         public ref SystemState CheckedStateRef => ref _self;
         SystemState _self;
         internal void InitSelf() { _self = this; }
-        public Allocator WorldUpdateAllocator => Allocator.Temp;
-        public NativeArray<EntityQuery> EntityQueries => Natives.ToArray(_queries, Allocator.Temp);
 
         public void CompleteDependency() { Dependency.Complete(); }
 
@@ -190,7 +186,6 @@ namespace Unity.Entities
         public BufferTypeHandle<T> GetBufferTypeHandle<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => EntityManager.GetBufferTypeHandle<T>(isReadOnly);
         public SharedComponentTypeHandle<T> GetSharedComponentTypeHandle<T>() where T : struct, ISharedComponentData => EntityManager.GetSharedComponentTypeHandle<T>();
         public EntityTypeHandle GetEntityTypeHandle() => EntityManager.GetEntityTypeHandle();
-        public EntityStorageInfoLookup GetEntityStorageInfoLookup() => EntityManager.GetEntityStorageInfoLookup();
 
         // ---- lifecycle, driven by the world
         internal void Create()
@@ -305,7 +300,6 @@ namespace Unity.Entities
         protected void RequireForUpdate(EntityQuery query) => m_State.RequireForUpdate(query);
         protected void RequireForUpdate<T>() => m_State.RequireForUpdate<T>();
         protected void RequireAnyForUpdate(params EntityQuery[] queries) => m_State.RequireAnyForUpdate(queries);
-        public EntityQuery[] EntityQueries => m_State._queries.ToArray();
 
         public ComponentLookup<T> GetComponentLookup<T>(bool isReadOnly = false) where T : unmanaged, IComponentData => m_State.GetComponentLookup<T>(isReadOnly);
         public BufferLookup<T> GetBufferLookup<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData => m_State.GetBufferLookup<T>(isReadOnly);
@@ -369,28 +363,9 @@ namespace Unity.Entities
             }
         }
 
-        /// <summary>Runs the group once per update with a fixed delta time.</summary>
-        public class FixedRateSimpleManager : IRateManager
-        {
-            float _timestep;
-            double _elapsed;
-            bool _didPushTime;
-            public FixedRateSimpleManager(float fixedDeltaTime) { Timestep = fixedDeltaTime; }
-            public float Timestep { get => _timestep; set => _timestep = value; }
-            public bool ShouldGroupUpdate(ComponentSystemGroup group)
-            {
-                if (_didPushTime) { group.World.PopTime(); _didPushTime = false; return false; }
-                group.World.PushTime(new TimeData(_elapsed, _timestep));
-                _elapsed += _timestep;
-                _didPushTime = true;
-                return true;
-            }
-        }
-
         /// <summary>Runs the group once every given number of milliseconds.</summary>
         public class VariableRateManager : IRateManager
         {
-            public const uint MinUpdateRateMS = 1;
             readonly float _rate;
             double _last = double.NegativeInfinity;
             bool _didPushTime;

@@ -11,7 +11,6 @@ namespace Unity.Entities
         public static TypeIndex Null => default;
         public int Index => Value;
         public bool IsEnableable => TypeManager.GetInfo(this).IsEnableable;
-        public bool IsBuffer => TypeManager.GetInfo(this).Kind == TypeManager.TypeCategory.BufferData;
         public bool IsSharedComponentType => TypeManager.GetInfo(this).Kind == TypeManager.TypeCategory.ISharedComponentData;
         public bool IsZeroSized => TypeManager.GetInfo(this).IsZeroSized;
         public bool Equals(TypeIndex other) => Value == other.Value;
@@ -76,7 +75,6 @@ namespace Unity.Entities
         public static Type GetType(TypeIndex typeIndex) => GetInfo(typeIndex)?.Type;
         public static bool IsEnableable(TypeIndex typeIndex) => GetInfo(typeIndex).IsEnableable;
         public static bool IsSharedComponentType(TypeIndex typeIndex) => typeIndex.IsSharedComponentType;
-        public static bool IsBuffer(TypeIndex typeIndex) => typeIndex.IsBuffer;
         public static void Initialize() { }
         public static void Shutdown() { }
 
@@ -107,13 +105,9 @@ namespace Unity.Entities
         public static ComponentType Exclude(Type type) => new ComponentType(type, AccessMode.Exclude);
         public static ComponentType ReadWrite(TypeIndex typeIndex) => new ComponentType { TypeIndex = typeIndex };
         public static ComponentType ReadOnly(TypeIndex typeIndex) => new ComponentType { TypeIndex = typeIndex, AccessModeType = AccessMode.ReadOnly };
-        public static ComponentType FromTypeIndex(TypeIndex typeIndex) => new ComponentType { TypeIndex = typeIndex };
 
         public static implicit operator ComponentType(Type type) => new ComponentType(type);
 
-        public Type GetManagedType() => TypeManager.GetType(TypeIndex);
-        public bool IsBuffer => TypeIndex.IsBuffer;
-        public bool IsSharedComponent => TypeIndex.IsSharedComponentType;
         public bool IsEnableable => TypeIndex.IsEnableable;
         public bool IsZeroSized => TypeIndex.IsZeroSized;
 

@@ -41,7 +41,6 @@ namespace Unity.Entities
         public EntityManager EntityManager => new EntityManager(IsCreated ? _store : null);
         public WorldUnmanaged Unmanaged => new WorldUnmanaged(this);
         public ref TimeData Time => ref _time;
-        public Allocator UpdateAllocator => Allocator.Temp;
         public IReadOnlyList<ComponentSystemBase> Systems => _systemStates.Select(s => s._instance as ComponentSystemBase).Where(s => s != null).ToList();
 
         public override string ToString() => Name;
@@ -116,18 +115,12 @@ namespace Unity.Entities
         public SystemBase GetExistingSystemManaged(Type type) => StateOf(type)?._instance as SystemBase;
         public T GetOrCreateSystemManaged<T>() where T : SystemBase => (T)GetOrCreate(typeof(T))._instance;
         public SystemBase GetOrCreateSystemManaged(Type type) => (SystemBase)GetOrCreate(type)._instance;
-        public T CreateSystemManaged<T>() where T : SystemBase, new() => (T)CreateSystemInternal(typeof(T))._instance;
-        public SystemBase CreateSystemManaged(Type type) => (SystemBase)CreateSystemInternal(type)._instance;
 
         public SystemHandle GetExistingSystem<T>() => StateOf(typeof(T))?.SystemHandle ?? default;
         public SystemHandle GetExistingSystem(Type type) => StateOf(type)?.SystemHandle ?? default;
-        public SystemHandle GetOrCreateSystem<T>() => GetOrCreate(typeof(T)).SystemHandle;
-        public SystemHandle GetOrCreateSystem(Type type) => GetOrCreate(type).SystemHandle;
         public SystemHandle CreateSystem<T>() => CreateSystemInternal(typeof(T)).SystemHandle;
         public SystemHandle CreateSystem(Type type) => CreateSystemInternal(type).SystemHandle;
 
-        public void DestroySystemManaged(SystemBase system) => DestroySystemState(system.m_State);
-        public void DestroySystem(SystemHandle handle) => DestroySystemState(handle.State);
         void DestroySystemState(SystemState state)
         {
             if (state == null || state._destroyed) return;
@@ -187,7 +180,6 @@ namespace Unity.Entities
         public WorldFlags Flags => _w.Flags;
         public ulong SequenceNumber => _w.SequenceNumber;
         public float MaximumDeltaTime => _w.MaximumDeltaTime;
-        public Allocator UpdateAllocator => Allocator.Temp;
         internal World World => _w;
 
         public ref T GetUnsafeSystemRef<T>(SystemHandle id) where T : struct, ISystem
@@ -197,7 +189,6 @@ namespace Unity.Entities
         }
         public SystemHandle GetExistingUnmanagedSystem<T>() where T : struct, ISystem => _w.GetExistingSystem<T>();
         public SystemHandle GetExistingUnmanagedSystem(Type t) => _w.GetExistingSystem(t);
-        public SystemHandle GetOrCreateUnmanagedSystem<T>() where T : struct, ISystem => _w.GetOrCreateSystem<T>();
         public SystemHandle GetExistingSystem<T>() => _w.GetExistingSystem<T>();
         public ref SystemState ResolveSystemStateRef(SystemHandle id) => ref id.State.CheckedStateRef;
         public SystemState ResolveSystemState(SystemHandle id) => id.State;

@@ -13,11 +13,6 @@ namespace Unity.Transforms
 
         public static readonly LocalTransform Identity = new LocalTransform { Scale = 1f, Rotation = quaternion.identity };
 
-        public static LocalTransform FromPosition(float3 position) => new LocalTransform { Position = position, Scale = 1f, Rotation = quaternion.identity };
-        public static LocalTransform FromPosition(float x, float y, float z) => FromPosition(new float3(x, y, z));
-        public static LocalTransform FromRotation(quaternion rotation) => new LocalTransform { Scale = 1f, Rotation = rotation };
-        public static LocalTransform FromScale(float scale) => new LocalTransform { Scale = scale, Rotation = quaternion.identity };
-        public static LocalTransform FromPositionRotation(float3 position, quaternion rotation) => new LocalTransform { Position = position, Scale = 1f, Rotation = rotation };
         public static LocalTransform FromPositionRotationScale(float3 position, quaternion rotation, float scale) => new LocalTransform { Position = position, Scale = scale, Rotation = rotation };
         public static LocalTransform FromMatrix(float4x4 matrix)
         {
@@ -35,9 +30,6 @@ namespace Unity.Transforms
         public float3 InverseTransformPoint(float3 point) => math.rotate(math.inverse(Rotation), point - Position) / Scale;
         public float3 TransformDirection(float3 direction) => math.rotate(Rotation, direction);
         public float3 InverseTransformDirection(float3 direction) => math.rotate(math.inverse(Rotation), direction);
-        public quaternion TransformRotation(quaternion rotation) => math.mul(Rotation, rotation);
-        public LocalTransform TransformTransform(LocalTransform t) =>
-            FromPositionRotationScale(TransformPoint(t.Position), TransformRotation(t.Rotation), Scale * t.Scale);
         public LocalTransform Inverse()
         {
             var inv = math.inverse(Rotation);
@@ -46,14 +38,9 @@ namespace Unity.Transforms
         }
 
         public float4x4 ToMatrix() => float4x4.TRS(Position, Rotation, new float3(Scale, Scale, Scale));
-        public float4x4 ToInverseMatrix() => math.inverse(ToMatrix());
 
-        public LocalTransform WithPosition(float3 position) { var t = this; t.Position = position; return t; }
-        public LocalTransform WithRotation(quaternion rotation) { var t = this; t.Rotation = rotation; return t; }
-        public LocalTransform WithScale(float scale) { var t = this; t.Scale = scale; return t; }
         public LocalTransform Translate(float3 translation) { var t = this; t.Position += translation; return t; }
         public LocalTransform Rotate(quaternion rotation) { var t = this; t.Rotation = math.mul(rotation, Rotation); return t; }
-        public LocalTransform ApplyScale(float scale) { var t = this; t.Scale *= scale; return t; }
 
         public override string ToString() => $"Position={Position} Rotation={Rotation} Scale={Scale}";
     }
@@ -69,11 +56,6 @@ namespace Unity.Transforms
     }
 
     public struct Parent : IComponentData
-    {
-        public Entity Value;
-    }
-
-    public struct PreviousParent : ICleanupComponentData
     {
         public Entity Value;
     }
