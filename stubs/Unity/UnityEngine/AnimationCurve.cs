@@ -68,30 +68,11 @@ namespace UnityEngine
             Sort();
             return m_Keys.IndexOf(key);
         }
-        public int MoveKey(int index, Keyframe key)
-        {
-            m_Keys.RemoveAt(index);
-            m_Keys.Add(key);
-            Sort();
-            return m_Keys.IndexOf(key);
-        }
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
-        public void ClearKeys() => m_Keys.Clear();
         public void CopyFrom(AnimationCurve other)
         {
             m_Keys = new List<Keyframe>(other.m_Keys);
             m_PreWrapMode = other.m_PreWrapMode; m_PostWrapMode = other.m_PostWrapMode;
         }
-        public void SmoothTangents(int index, float weight)
-        {
-            if (index <= 0 || index >= m_Keys.Count - 1) return;
-            Keyframe p = m_Keys[index - 1], k = m_Keys[index], n = m_Keys[index + 1];
-            float t = (n.value - p.value) / Math.Max(1e-6f, n.time - p.time);
-            k.inTangent = t; k.outTangent = t;
-            m_Keys[index] = k;
-        }
-        public int GetKeys(Span<Keyframe> keys) { int n = Math.Min(keys.Length, m_Keys.Count); for (int i = 0; i < n; i++) keys[i] = m_Keys[i]; return n; }
-        public void SetKeys(ReadOnlySpan<Keyframe> keys) { m_Keys = new List<Keyframe>(keys.ToArray()); Sort(); }
 
         float Wrap(float time)
         {
@@ -176,11 +157,7 @@ namespace UnityEngine
 
         public Gradient() { }
 
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_ColorKeys.Clone(); set => m_ColorKeys = (value ?? Array.Empty<GradientColorKey>()).OrderBy(k => k.time).ToArray(); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_AlphaKeys.Clone(); set => m_AlphaKeys = (value ?? Array.Empty<GradientAlphaKey>()).OrderBy(k => k.time).ToArray(); }
         public GradientMode mode { get; set; } = GradientMode.Blend;
-
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
 
         public Color Evaluate(float time)
         {

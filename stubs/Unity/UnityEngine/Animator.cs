@@ -131,10 +131,6 @@ namespace UnityEngine
         public bool GetBool(int id) => m_Bools.TryGetValue(id, out var v) && v;
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void SetTrigger(int id) => m_Triggers.Add(id);
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) => m_Triggers.Remove(id);
-        /// <summary>Whether a trigger is set and not yet reset (no state machine consumes it here).</summary>
-        public bool IsTriggerSet(int id) => m_Triggers.Contains(id);
 
         public void Play(string stateName) => Play(StringToHash(stateName), -1, 0f);
         public void Play(string stateName, int layer) => Play(StringToHash(stateName), layer, 0f);

@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         internal Object[] m_Result;
         public Object[] Result => m_Result;
-        public bool IsWaitingForSceneActivation() => false;
         public void WaitForCompletion() { }
         public void Cancel() { }
     }

@@ -40,15 +40,8 @@ namespace UnityEngine
             }
         }
         public static Camera current => null;
-        public static Camera[] allCameras { get { var r = new List<Camera>(); foreach (Camera c in FindObjectsOfType<Camera>()) if (c.isActiveAndEnabled) r.Add(c); return r.ToArray(); } }
-        public static int GetAllCameras(Camera[] cameras)
-        {
-            Camera[] all = allCameras;
-            if (cameras != null) Array.Copy(all, cameras, Math.Min(all.Length, cameras.Length));
-            return all.Length;
-        }
         public delegate void CameraCallback(Camera cam);
-        public static CameraCallback onPreCull, onPreRender, onPostRender;
+        public static CameraCallback onPreCull, onPreRender;
 
         public float fieldOfView { get => m_Fov; set => m_Fov = value; }
         public float nearClipPlane { get => m_Near; set => m_Near = value; }
@@ -58,7 +51,6 @@ namespace UnityEngine
         public float depth { get; set; }
         public float aspect { get => m_Aspect ?? (pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight); set => m_Aspect = value; }
         public int cullingMask { get; set; } = -1;
-        public ulong overrideSceneCullingMask { get; set; }
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public CameraType cameraType { get; set; } = CameraType.Game;
@@ -152,17 +144,7 @@ namespace UnityEngine
         public Ray ScreenPointToRay(Vector3 pos, MonoOrStereoscopicEye eye) => ScreenPointToRay(pos);
         public Ray ScreenPointToRay(Vector2 pos) => ScreenPointToRay((Vector3)pos);
 
-        public static float FocalLengthToFieldOfView(float focalLength, float sensorSize) => focalLength <= 0f ? 0f : 2f * Mathf.Atan(sensorSize * 0.5f / focalLength) * Mathf.Rad2Deg;
         public static float VerticalToHorizontalFieldOfView(float verticalFieldOfView, float aspectRatio) => 2f * Mathf.Atan(Mathf.Tan(verticalFieldOfView * Mathf.Deg2Rad * 0.5f) * aspectRatio) * Mathf.Rad2Deg;
-        public static void CalculateProjectionMatrixFromPhysicalProperties(out Matrix4x4 output, float focalLength, Vector2 sensorSize, Vector2 lensShift, float nearClip, float farClip, GateFitParameters gateFitParameters = default)
-            => output = Matrix4x4.Perspective(FocalLengthToFieldOfView(focalLength, sensorSize.y), sensorSize.x / sensorSize.y, nearClip, farClip);
-        public void CalculateFrustumCorners(Rect viewport, float z, MonoOrStereoscopicEye eye, Vector3[] outCorners)
-        {
-            float h = Mathf.Tan(m_Fov * 0.5f * Mathf.Deg2Rad) * z, w = h * aspect;
-            float x0 = (viewport.x * 2f - 1f) * w, x1 = ((viewport.x + viewport.width) * 2f - 1f) * w;
-            float y0 = (viewport.y * 2f - 1f) * h, y1 = ((viewport.y + viewport.height) * 2f - 1f) * h;
-            outCorners[0] = new Vector3(x0, y0, z); outCorners[1] = new Vector3(x0, y1, z); outCorners[2] = new Vector3(x1, y1, z); outCorners[3] = new Vector3(x1, y0, z);
-        }
 
         public bool TryGetCullingParameters(out ScriptableCullingParameters cullingParameters) => TryGetCullingParameters(false, out cullingParameters);
         public bool TryGetCullingParameters(bool stereoAware, out ScriptableCullingParameters cullingParameters)

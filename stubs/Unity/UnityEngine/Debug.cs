@@ -83,11 +83,8 @@ namespace UnityEngine
         static readonly ILogger s_Logger = new Logger(new ConsoleLogHandler());
         static readonly object s_Lock = new object();
 
-        public static ILogger unityLogger => s_Logger;
         public static ILogger logger => s_Logger;
         public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
-        public static bool developerConsoleEnabled { get; set; }
 
         internal static void WriteException(Exception e, Object context)
         {
@@ -121,18 +118,12 @@ namespace UnityEngine
         public static void LogFormat(LogType logType, LogOption logOptions, Object context, string format, params object[] args) => ((Logger)s_Logger).LogFormat(logType, context, format, args);
         public static void LogWarning(object message) => s_Logger.Log(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => s_Logger.Log(LogType.Warning, message, context);
-        public static void LogWarningFormat(string format, params object[] args) => s_Logger.LogFormat(LogType.Warning, format, args);
-        public static void LogWarningFormat(Object context, string format, params object[] args) => ((Logger)s_Logger).LogFormat(LogType.Warning, context, format, args);
         public static void LogError(object message) => s_Logger.Log(LogType.Error, message);
         public static void LogError(object message, Object context) => s_Logger.Log(LogType.Error, message, context);
-        public static void LogErrorFormat(string format, params object[] args) => s_Logger.LogFormat(LogType.Error, format, args);
-        public static void LogErrorFormat(Object context, string format, params object[] args) => ((Logger)s_Logger).LogFormat(LogType.Error, context, format, args);
         public static void LogException(Exception exception) => s_Logger.LogException(exception);
         public static void LogException(Exception exception, Object context) => ((Logger)s_Logger).LogException(exception, context);
         public static void LogAssertion(object message) => s_Logger.Log(LogType.Assert, message);
         public static void LogAssertion(object message, Object context) => s_Logger.Log(LogType.Assert, message, context);
-        public static void LogAssertionFormat(string format, params object[] args) => s_Logger.LogFormat(LogType.Assert, format, args);
-        public static void LogAssertionFormat(Object context, string format, params object[] args) => ((Logger)s_Logger).LogFormat(LogType.Assert, context, format, args);
 
         public static void Assert(bool condition) { if (!condition) s_Logger.Log(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, Object context) { if (!condition) s_Logger.Log(LogType.Assert, (object)"Assertion failed", context); }
@@ -140,12 +131,7 @@ namespace UnityEngine
         public static void Assert(bool condition, string message) { if (!condition) s_Logger.Log(LogType.Assert, message); }
         public static void Assert(bool condition, object message, Object context) { if (!condition) s_Logger.Log(LogType.Assert, message, context); }
         public static void Assert(bool condition, string message, Object context) { if (!condition) s_Logger.Log(LogType.Assert, (object)message, context); }
-        public static void AssertFormat(bool condition, string format, params object[] args) { if (!condition) s_Logger.LogFormat(LogType.Assert, format, args); }
-        public static void AssertFormat(bool condition, Object context, string format, params object[] args) { if (!condition) ((Logger)s_Logger).LogFormat(LogType.Assert, context, format, args); }
 
-        public static void Break() { }
-        public static void DebugBreak() { }
-        public static void ClearDeveloperConsole() { }
         public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }

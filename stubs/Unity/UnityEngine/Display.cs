@@ -9,32 +9,17 @@ namespace UnityEngine
         internal Display() { }
         public static Display[] displays { get; } = { new Display() };
         public static Display main => displays[0];
-        public static int activeEditorGameViewTarget => -1;
-        public int renderingWidth => Screen.width;
-        public int renderingHeight => Screen.height;
         public int systemWidth => 1920;
         public int systemHeight => 1080;
         public bool active => true;
-        public bool requiresBlitToBackbuffer => false;
-        public bool requiresSrgbBlitToBackbuffer => false;
         public void Activate() { }
         public void Activate(int width, int height, RefreshRate refreshRate) { }
-        public void SetParams(int width, int height, int x, int y) { }
-        public void SetRenderingResolution(int w, int h) { }
     }
 
     public struct FrameTiming
     {
-        public ulong cpuTimePresentCalled;
         public double cpuFrameTime;
-        public double cpuMainThreadFrameTime;
-        public double cpuMainThreadPresentWaitTime;
-        public double cpuRenderThreadFrameTime;
         public double gpuFrameTime;
-        public ulong frameStartTimestamp;
-        public ulong firstSubmitTimestamp;
-        public ulong cpuTimeFrameComplete;
-        public uint syncInterval;
         public float heightScale;
         public float widthScale;
     }
@@ -44,9 +29,6 @@ namespace UnityEngine
         public static bool IsFeatureEnabled() => false;
         public static void CaptureFrameTimings() { }
         public static uint GetLatestTimings(uint numFrames, FrameTiming[] timings) => 0;
-        public static float GetVSyncsPerSecond() => 60f;
-        public static ulong GetGpuTimerFrequency() => 0;
-        public static ulong GetCpuTimerFrequency() => (ulong)System.Diagnostics.Stopwatch.Frequency;
     }
 
     public static partial class GeometryUtility
@@ -81,30 +63,6 @@ namespace UnityEngine
                 float len = n.magnitude;
                 planes[i] = len > 0 ? new Plane(n / len, raw[i].w / len) : new Plane(Vector3.up, 0f);
             }
-        }
-
-        public static Bounds CalculateBounds(Vector3[] positions, Matrix4x4 transform)
-        {
-            if (positions == null || positions.Length == 0) return default;
-            Vector3 first = transform.MultiplyPoint3x4(positions[0]);
-            var b = new Bounds(first, Vector3.zero);
-            for (int i = 1; i < positions.Length; i++) b.Encapsulate(transform.MultiplyPoint3x4(positions[i]));
-            return b;
-        }
-
-        public static bool TryCreatePlaneFromPolygon(Vector3[] vertices, out Plane plane)
-        {
-            plane = default;
-            if (vertices == null || vertices.Length < 3) return false;
-            Vector3 normal = Vector3.zero;
-            for (int i = 0; i < vertices.Length; i++)
-            {
-                Vector3 a = vertices[i], b = vertices[(i + 1) % vertices.Length];
-                normal += new Vector3((a.y - b.y) * (a.z + b.z), (a.z - b.z) * (a.x + b.x), (a.x - b.x) * (a.y + b.y));
-            }
-            if (normal.sqrMagnitude < 1e-12f) return false;
-            plane = new Plane(normal.normalized, vertices[0]);
-            return true;
         }
     }
 }

@@ -98,7 +98,6 @@ namespace UnityEngine
                 return s != null ? new Scene(s) : default;
             }
         }
-        public ulong sceneCullingMask => ulong.MaxValue;
 
         // ---- components ----
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -179,10 +178,6 @@ namespace UnityEngine
         public void GetComponents(Type type, List<Component> results) { results.Clear(); results.AddRange(m_Components.Where(c => Matches(c, type))); }
         public T[] GetComponents<T>() => m_Components.Where(c => !c.m_Destroyed).OfType<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(m_Components.Where(c => !c.m_Destroyed).OfType<T>()); }
-        public int GetComponentCount() => m_Components.Count;
-        public Component GetComponentAtIndex(int index) => m_Components[index];
-        public T GetComponentAtIndex<T>(int index) where T : Component => (T)m_Components[index];
-        public int GetComponentIndex(Component component) => m_Components.IndexOf(component);
 
         IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
@@ -246,20 +241,6 @@ namespace UnityEngine
                 if (c is MonoBehaviour mb && !mb.m_Destroyed) any |= Lifecycle.SendMessageTo(mb, methodName, value);
             if (!any && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError($"SendMessage {methodName} has no receiver!");
-        }
-        public void SendMessageUpwards(string methodName) => SendMessageUpwards(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessageUpwards(string methodName, object value) => SendMessageUpwards(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessageUpwards(string methodName, SendMessageOptions options) => SendMessageUpwards(methodName, null, options);
-        public void SendMessageUpwards(string methodName, object value, SendMessageOptions options)
-        {
-            foreach (GameObject g in SelfAndAncestors(false).ToArray()) g.SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
-        }
-        public void BroadcastMessage(string methodName) => BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void BroadcastMessage(string methodName, object parameter) => BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver);
-        public void BroadcastMessage(string methodName, SendMessageOptions options) => BroadcastMessage(methodName, null, options);
-        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-        {
-            foreach (GameObject g in SelfAndDescendants(false).ToArray()) g.SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
         }
 
         // ---- finding ----

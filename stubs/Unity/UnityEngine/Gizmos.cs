@@ -14,10 +14,6 @@ namespace UnityEngine
         public static void DrawSphere(Vector3 center, float radius) { }
         public static void DrawWireSphere(Vector3 center, float radius) { }
         public static void DrawCube(Vector3 center, Vector3 size) { }
-        public static void DrawWireCube(Vector3 center, Vector3 size) { }
-        public static void DrawIcon(Vector3 center, string name) { }
-        public static void DrawIcon(Vector3 center, string name, bool allowScaling) { }
-        public static void DrawFrustum(Vector3 center, float fov, float maxRange, float minRange, float aspect) { }
     }
 
     public class GUIContent
@@ -45,12 +41,10 @@ namespace UnityEngine
 
     public sealed class GUIStyleState
     {
-        public Color textColor { get; set; } = Color.black;
     }
 
     public class GUILayoutUtility
     {
-        public static Rect GetLastRect() => new Rect(0, 0, 1, 1);
     }
 
     public class GUI
@@ -68,7 +62,6 @@ namespace UnityEngine
         public static void Box(Rect position, GUIContent content) { }
         public static bool Button(Rect position, string text) => false;
         public static bool Toggle(Rect position, bool value, string text) => value;
-        public static string TextField(Rect position, string text) => text;
     }
 
     public class GUILayout
@@ -78,21 +71,12 @@ namespace UnityEngine
         public static void Label(GUIContent content, params GUILayoutOption[] options) { }
         public static bool Button(string text, params GUILayoutOption[] options) => false;
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-        public static string TextField(string text, params GUILayoutOption[] options) => text;
         public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndVertical() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
-        public static void BeginArea(Rect screenRect) { }
-        public static void EndArea() { }
         public static GUILayoutOption Width(float width) => new GUILayoutOption();
         public static GUILayoutOption Height(float height) => new GUILayoutOption();
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption();
     }
 
     public enum EventType
@@ -124,8 +108,6 @@ namespace UnityEngine
         public bool control => (modifiers & EventModifiers.Control) != 0;
         public bool alt => (modifiers & EventModifiers.Alt) != 0;
         public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
         public void Use() { type = EventType.Used; }
     }
 }

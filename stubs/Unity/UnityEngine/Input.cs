@@ -6,10 +6,7 @@ namespace UnityEngine
         private static readonly LegacyGyroscope s_Gyro = new LegacyGyroscope();
 
         public static Vector3 mousePosition => Vector3.zero;
-        public static Vector2 mouseScrollDelta => Vector2.zero;
-        public static bool mousePresent => false;
         public static bool anyKey => false;
-        public static bool anyKeyDown => false;
         public static bool touchSupported => false;
         public static bool touchPressureSupported => false;
         public static int touchCount => 0;
@@ -26,21 +23,13 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => false;
         public static bool GetMouseButtonUp(int button) => false;
         public static float GetAxis(string axisName) => 0f;
-        public static float GetAxisRaw(string axisName) => 0f;
         public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
 
         /// <summary>The gyroscope behind Input.gyro (the engine calls it Gyroscope; renamed here so it does not clash with the Input System's Gyroscope in files that use both namespaces).</summary>
         public sealed class LegacyGyroscope
         {
             public bool enabled { get; set; }
             public Vector3 gravity => Vector3.zero;
-            public Vector3 rotationRate => Vector3.zero;
-            public Vector3 rotationRateUnbiased => Vector3.zero;
-            public Vector3 userAcceleration => Vector3.zero;
-            public Quaternion attitude => Quaternion.identity;
-            public float updateInterval { get; set; }
         }
     }
 

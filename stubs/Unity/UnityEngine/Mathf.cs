@@ -47,37 +47,16 @@ namespace UnityEngine
         public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float LerpAngle(float a, float b, float t)
-        {
-            float delta = Repeat(b - a, 360f);
-            if (delta > 180f) delta -= 360f;
-            return a + delta * Clamp01(t);
-        }
         public static float MoveTowards(float current, float target, float maxDelta)
         {
             if (Math.Abs(target - current) <= maxDelta) return target;
             return current + Sign(target - current) * maxDelta;
-        }
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float deltaAngle = DeltaAngle(current, target);
-            if (-maxDelta < deltaAngle && deltaAngle < maxDelta) return target;
-            target = current + deltaAngle;
-            return MoveTowards(current, target, maxDelta);
         }
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);
             t = -2f * t * t * t + 3f * t * t;
             return to * t + from * (1f - t);
-        }
-        public static float Gamma(float value, float absmax, float gamma)
-        {
-            bool negative = value < 0f;
-            float absval = Abs(value);
-            if (absval > absmax) return negative ? -absval : absval;
-            float result = Pow(absval / absmax, gamma) * absmax;
-            return negative ? -result : result;
         }
         public static bool Approximately(float a, float b) =>
             Math.Abs(b - a) < Math.Max(0.000001f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
@@ -142,7 +121,6 @@ namespace UnityEngine
             return value - prev < next - value ? prev : next;
         }
         public static float PerlinNoise(float x, float y) => Perlin.Noise(x, y);
-        public static float PerlinNoise1D(float x) => Perlin.Noise(x, 0f);
         public static float LinearToGammaSpace(float value) => value <= 0.0031308f ? 12.92f * value : 1.055f * Pow(value, 1f / 2.4f) - 0.055f;
         public static float GammaToLinearSpace(float value) => value <= 0.04045f ? value / 12.92f : Pow((value + 0.055f) / 1.055f, 2.4f);
         public static Color CorrelatedColorTemperatureToRGB(float kelvin)
@@ -158,7 +136,6 @@ namespace UnityEngine
             return new Color(GammaToLinearSpace(Clamp01(r / 255f)), GammaToLinearSpace(Clamp01(g / 255f)), GammaToLinearSpace(Clamp01(b / 255f)), 1f);
         }
         public static ushort FloatToHalf(float val) => BitConverter.HalfToUInt16Bits((Half)val);
-        public static float HalfToFloat(ushort val) => (float)BitConverter.UInt16BitsToHalf(val);
 
         static class Perlin
         {

@@ -162,8 +162,6 @@ namespace UnityEngine
             }
         }
         public Vector3 lossyScale => new Vector3(new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
-        public bool isIdentity => this == identity;
-        public bool ValidTRS() => !float.IsNaN(m00) && determinant != 0f;
 
         public float determinant
         {

@@ -17,11 +17,6 @@ namespace UnityEngine
         internal long m_Sequence;
         CancellationTokenSource m_DestroyCts;
 
-        public bool useGUILayout { get; set; } = true;
-        public bool runInEditMode { get; set; }
-        public bool didAwake => m_Awoken;
-        public bool didStart => m_Started;
-
         public CancellationToken destroyCancellationToken
         {
             get
@@ -56,7 +51,6 @@ namespace UnityEngine
             if (e == null) { Debug.LogError($"Coroutine '{methodName}' couldn't be started!"); return null; }
             return Coroutines.Start(this, e, methodName);
         }
-        public Coroutine StartCoroutine_Auto(IEnumerator routine) => StartCoroutine(routine);
         public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
         public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, routine);
         public void StopCoroutine(string methodName) => Coroutines.Stop(this, methodName);
@@ -64,36 +58,6 @@ namespace UnityEngine
 
         // ---- Invoke ----
         public void Invoke(string methodName, float time) => Invokes.Add(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            if (repeatRate <= 0.00001f && repeatRate != 0f) throw new UnityException("Invoke repeat rate has to be larger than 0.00001F");
-            Invokes.Add(this, methodName, time, repeatRate);
-        }
-        public void CancelInvoke() => Invokes.Cancel(this, null);
-        public void CancelInvoke(string methodName) => Invokes.Cancel(this, methodName);
-        public bool IsInvoking(string methodName) => Invokes.IsInvoking(this, methodName);
-        public bool IsInvoking() => Invokes.IsInvoking(this, null);
-    }
-
-    public class UnityException : SystemException
-    {
-        public UnityException() : base("A Unity Runtime error occurred!") { }
-        public UnityException(string message) : base(message) { }
-        public UnityException(string message, Exception innerException) : base(message, innerException) { }
-    }
-
-    public class MissingReferenceException : SystemException
-    {
-        public MissingReferenceException() { }
-        public MissingReferenceException(string message) : base(message) { }
-        public MissingReferenceException(string message, Exception innerException) : base(message, innerException) { }
-    }
-
-    public class MissingComponentException : SystemException
-    {
-        public MissingComponentException() { }
-        public MissingComponentException(string message) : base(message) { }
-        public MissingComponentException(string message, Exception innerException) : base(message, innerException) { }
     }
 
     public class UnassignedReferenceException : SystemException

@@ -56,7 +56,6 @@ namespace UnityEngine
         internal virtual void SetNameInternal(string value) { m_Name = value; }
 
         public int GetInstanceID() => m_InstanceID;
-        public int GetEntityId() => m_InstanceID;
 
         internal bool IsAlive => !m_Destroyed;
 
@@ -117,7 +116,6 @@ namespace UnityEngine
             if (obj == null) return;
             Lifecycle.DestroyNow(obj);
         }
-        public static void DestroyObject(Object obj) => Destroy(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -168,10 +166,6 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
         public static Object FindFirstObjectByType(Type type) => FindObjectOfType(type);
         public static Object FindFirstObjectByType(Type type, FindObjectsInactive findObjectsInactive) => FindObjectOfType(type, findObjectsInactive == FindObjectsInactive.Include);
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-        public static Object FindAnyObjectByType(Type type) => FindObjectOfType(type);
-        public static Object FindAnyObjectByType(Type type, FindObjectsInactive findObjectsInactive) => FindObjectOfType(type, findObjectsInactive == FindObjectsInactive.Include);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
         public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsOfType(type);

@@ -8,9 +8,6 @@ namespace UnityEngine
     {
         public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
         public enum Axis { Horizontal = 0, Vertical = 1 }
-        public delegate void ReapplyDrivenProperties(RectTransform driven);
-        public static event ReapplyDrivenProperties reapplyDrivenProperties;
-        internal static void RaiseReapply(RectTransform rt) => reapplyDrivenProperties?.Invoke(rt);
 
         Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
@@ -75,12 +72,8 @@ namespace UnityEngine
             }
         }
 
-        public Object drivenByObject { get; set; }
-
         void Dimensions() => Engine_Dimensions(this);
         static void Engine_Dimensions(RectTransform rt) => StandIn.Lifecycle.RectDimensionsChanged(rt);
-
-        public void ForceUpdateRectTransforms() { }
 
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
@@ -99,19 +92,6 @@ namespace UnityEngine
             for (int i = 0; i < 4; i++) fourCornersArray[i] = m.MultiplyPoint(fourCornersArray[i]);
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchorValue = end ? 1 : 0;
-            Vector2 amin = m_AnchorMin, amax = m_AnchorMax;
-            amin[axis] = anchorValue; amax[axis] = anchorValue;
-            m_AnchorMin = amin; m_AnchorMax = amax;
-            Vector2 sd = m_SizeDelta; sd[axis] = size; m_SizeDelta = sd;
-            Vector2 ap = anchoredPosition;
-            ap[axis] = end ? -inset - size * (1 - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-            anchoredPosition = ap;
-        }
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {
             int i = (int)axis;

@@ -71,7 +71,6 @@ namespace UnityEngine
         public void SetMaterials(List<Material> materials) => sharedMaterials = materials?.ToArray();
 
         MaterialPropertyBlock m_Block;
-        readonly Dictionary<int, MaterialPropertyBlock> m_SubBlocks = new Dictionary<int, MaterialPropertyBlock>();
     }
 
     public class MeshRenderer : Renderer
@@ -85,7 +84,6 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = Array.Empty<Transform>();
         public Transform rootBone { get; set; }
         public SkinQuality quality { get; set; }
-        readonly Dictionary<int, float> m_Weights = new Dictionary<int, float>();
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         public void BakeMesh(Mesh mesh, bool useScale) { if (mesh == null || sharedMesh == null) return; mesh.Clear(); mesh.vertices = sharedMesh.vertices; mesh.normals = sharedMesh.normals; mesh.triangles = sharedMesh.triangles; }
         internal override Bounds LocalMeshBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalMeshBounds;

@@ -129,8 +129,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public static T GetBuiltinResource<T>(string path) where T : Object => (T)LoadAny(path, typeof(T));
-        public static Object GetBuiltinResource(Type type, string path) => LoadAny(path, type);
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.AllLiveObjects().Where(type.IsInstanceOfType).ToArray();
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.AllLiveObjects().OfType<T>().ToArray();
         public static void UnloadAsset(Object assetToUnload) { }
@@ -140,6 +138,5 @@ namespace UnityEngine
             StandIn.Engine.Schedule(0f, op.Complete);
             return op;
         }
-        public static Object InstanceIDToObject(int instanceID) => Object.AllLiveObjects().FirstOrDefault(o => o.GetInstanceID() == instanceID);
     }
 }

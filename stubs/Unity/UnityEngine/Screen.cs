@@ -9,7 +9,6 @@ namespace UnityEngine
     public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
     public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5, Unknown = 0, Landscape = 3 }
     public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
-    public enum CursorMode { Auto = 0, ForceSoftware = 1 }
 
     [Serializable]
     public struct RefreshRate : IEquatable<RefreshRate>, IComparable<RefreshRate>
@@ -62,20 +61,11 @@ namespace UnityEngine
             new Resolution { width = 1920, height = 1080, refreshRateRatio = s_Rate },
         };
         public static FullScreenMode fullScreenMode { get => s_Mode; set => s_Mode = value; }
-        public static bool fullScreen { get => s_Mode != FullScreenMode.Windowed; set => s_Mode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         public static Rect safeArea => new Rect(0, 0, s_Width, s_Height);
-        public static Rect[] cutouts => Array.Empty<Rect>();
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static bool autorotateToPortrait { get; set; }
-        public static bool autorotateToPortraitUpsideDown { get; set; }
-        public static bool autorotateToLandscapeLeft { get; set; } = true;
-        public static bool autorotateToLandscapeRight { get; set; } = true;
         public static int sleepTimeout { get; set; } = -2;
         public static float brightness { get; set; } = 1f;
         public static DisplayInfo mainWindowDisplayInfo => new DisplayInfo { handle = 1, width = s_Width, height = s_Height, refreshRate = s_Rate, workArea = new RectInt(0, 0, s_Width, s_Height), name = "Stand-in display" };
-        public static Vector2Int mainWindowPosition => Vector2Int.zero;
-        public static void GetDisplayLayout(List<DisplayInfo> displayLayout) { displayLayout.Clear(); displayLayout.Add(mainWindowDisplayInfo); }
-        public static AsyncOperation MoveMainWindowTo(in DisplayInfo display, Vector2Int position) { var op = new AsyncOperation(); op.Complete(); return op; }
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, RefreshRate preferredRefreshRate) { s_Width = width; s_Height = height; s_Mode = fullscreenMode; }
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) => SetResolution(width, height, fullscreenMode, s_Rate);

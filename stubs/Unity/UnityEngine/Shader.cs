@@ -40,7 +40,6 @@ namespace UnityEngine
                 return id;
             }
         }
-        internal static string IDToName(int id) { lock (s_Ids) return id >= 0 && id < s_Names.Count ? s_Names[id] : null; }
 
         public static Shader Find(string name)
         {

@@ -35,7 +35,7 @@ namespace UnityEngine
         Color[] m_Pixels;   // allocated on first use: large textures that are only drawn cost nothing
         Color[] Pixels => m_Pixels ??= new Color[Math.Max(0, m_Width * m_Height)];
         TextureFormat m_Format;
-        static Texture2D s_White, s_Black, s_Gray, s_Normal, s_Red, s_LinearGray;
+        static Texture2D s_White, s_Black, s_Gray, s_Normal, s_Red;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -82,16 +82,6 @@ namespace UnityEngine
             return m_Pixels == null ? default : m_Pixels[y * m_Width + x];
         }
         public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-        public Color GetPixelBilinear(float u, float v)
-        {
-            if (m_Width <= 0 || m_Height <= 0) return default;
-            float fx = u * m_Width - 0.5f, fy = v * m_Height - 0.5f;
-            int x0 = Mathf.FloorToInt(fx), y0 = Mathf.FloorToInt(fy);
-            float tx = fx - x0, ty = fy - y0;
-            Color a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx);
-            Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
-            return Color.Lerp(a, b, ty);
-        }
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;

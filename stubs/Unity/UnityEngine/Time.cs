@@ -31,22 +31,14 @@ namespace UnityEngine
         }
 
         public static float time => s_InFixedTimeStep ? s_FixedTime : s_Time;
-        public static double timeAsDouble => s_InFixedTimeStep ? s_FixedTimeAsDouble : s_TimeAsDouble;
-        public static float timeSinceLevelLoad => time - s_TimeSinceLevelLoad0;
-        public static double timeSinceLevelLoadAsDouble => timeSinceLevelLoad;
         public static float deltaTime => s_InFixedTimeStep ? fixedDeltaTime : s_DeltaTime;
         public static float unscaledTime => s_InFixedTimeStep ? s_FixedUnscaledTime : s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_UnscaledTimeAsDouble;
         public static float unscaledDeltaTime => s_InFixedTimeStep ? fixedUnscaledDeltaTime : s_UnscaledDeltaTime;
         public static float fixedTime => s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTimeAsDouble;
-        public static float fixedUnscaledTime => s_FixedUnscaledTime;
-        public static double fixedUnscaledTimeAsDouble => s_FixedUnscaledTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedUnscaledDeltaTime => s_TimeScale > 0f ? fixedDeltaTime / s_TimeScale : fixedDeltaTime;
         public static float smoothDeltaTime => s_DeltaTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
         public static float timeScale
         {
             get => s_TimeScale;
@@ -58,10 +50,6 @@ namespace UnityEngine
         }
         public static int frameCount => s_FrameCount;
         public static int renderedFrameCount => s_FrameCount;
-        public static float captureDeltaTime { get; set; }
-        public static int captureFramerate { get; set; }
-        public static bool inFixedTimeStep => s_InFixedTimeStep;
-        public static bool fixedUpdateInProgress => s_InFixedTimeStep;
 
         /// <summary>The simulated unscaled time plus the real time spent in the current frame (never going back).</summary>
         public static float realtimeSinceStartup

@@ -37,7 +37,6 @@ namespace UnityEngine
         }
 
         public bool hasChanged { get; set; } = true;
-        public int hierarchyCapacity { get; set; } = 1;
         public int hierarchyCount { get { int n = 1; foreach (Transform c in m_Children) n += c.hierarchyCount; return n; } }
 
         void Changed()
@@ -88,7 +87,6 @@ namespace UnityEngine
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { m_LocalPosition = localPosition; m_LocalRotation = Quaternion.Normalize(localRotation); Changed(); }
         public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = m_LocalPosition; localRotation = m_LocalRotation; }
 
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
@@ -213,13 +211,7 @@ namespace UnityEngine
             for (Transform t = this; t != null; t = t.m_Parent) if (t == parent) return true;
             return false;
         }
-        public void DetachChildren() { foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true); }
 
-        public int GetSiblingIndex()
-        {
-            if (m_Parent != null) return m_Parent.m_Children.IndexOf(this);
-            return SceneManager.RootIndex(m_GameObject);
-        }
         public void SetSiblingIndex(int index)
         {
             if (m_Parent == null) { SceneManager.SetRootIndex(m_GameObject, index); return; }
@@ -229,7 +221,6 @@ namespace UnityEngine
             list.Insert(index, this);
             Lifecycle.ChildrenChanged(m_Parent);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
