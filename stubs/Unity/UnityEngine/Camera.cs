@@ -40,8 +40,6 @@ namespace UnityEngine
             }
         }
         public static Camera current => null;
-        public delegate void CameraCallback(Camera cam);
-        public static CameraCallback onPreCull, onPreRender;
 
         public float fieldOfView { get => m_Fov; set => m_Fov = value; }
         public float nearClipPlane { get => m_Near; set => m_Near = value; }

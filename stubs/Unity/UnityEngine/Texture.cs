@@ -35,7 +35,7 @@ namespace UnityEngine
         Color[] m_Pixels;   // allocated on first use: large textures that are only drawn cost nothing
         Color[] Pixels => m_Pixels ??= new Color[Math.Max(0, m_Width * m_Height)];
         TextureFormat m_Format;
-        static Texture2D s_White, s_Black, s_Gray, s_Normal, s_Red;
+        static Texture2D s_White, s_Black, s_Normal;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
