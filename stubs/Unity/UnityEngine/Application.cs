@@ -37,7 +37,6 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public delegate void LowMemoryCallback();
-        public delegate void AdvertisingIdentifierCallback(string advertisingId, bool trackingEnabled, string errorMsg);
 
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
@@ -124,8 +123,6 @@ namespace UnityEngine
         public static bool isConsolePlatform => false;
         public static bool isShowingSplashScreen => false;
         public static bool runInBackground { get; set; } = true;
-        public static bool genuine => true;
-        public static bool genuineCheckAvailable => false;
         public static string version { get; set; } = "1.0.0";
         public static string buildGUID => "00000000000000000000000000000000";
         public static string unityVersion => "6000.0.0f1";
@@ -148,8 +145,6 @@ namespace UnityEngine
         public static AsyncOperation RequestUserAuthorization(UserAuthorization mode) { var op = new AsyncOperation(); op.Complete(); return op; }
         public static bool CanStreamedLevelBeLoaded(string levelName) => SceneManagement.SceneUtility.GetBuildIndexByScenePath(levelName) >= 0;
         public static bool CanStreamedLevelBeLoaded(int levelIndex) => levelIndex >= 0 && levelIndex < levelCount;
-        public static bool HasProLicense() => true;
-        public static bool RequestAdvertisingIdentifierAsync(AdvertisingIdentifierCallback delegateMethod) => false;
 
         public static void OpenURL(string url) => Debug.Log($"Application.OpenURL: {url}");
         public static void ExternalCall(string functionName, params object[] args) { }
