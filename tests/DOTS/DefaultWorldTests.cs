@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Drasario.Common;
+using Drasario.DOTS;
+using Drasario.Physics;
 using Unity.Entities;
 using Unity.Entities.StandIn;
 using UnityEngine;
@@ -11,15 +13,14 @@ using Xunit;
 namespace Drasario.Tests.DOTS
 {
     /// <summary>
-    /// The package's load hook makes the default world with every system of the game in its group; each
-    /// part's systems are created and updated by the frames of the player loop, and no creation or update
-    /// logs an exception.
+    /// The package's load hook makes the default world with every system of the game in its group; with the
+    /// scene's DOTS managers awake (they make the time singletons that the systems read), each part's systems
+    /// are created and updated by the frames of the player loop, and no creation or update logs an exception.
     /// </summary>
     [Collection("Engine")]
     public class DefaultWorldTests
     {
-        // The parts that have systems, told by the systems' namespaces and names; a part whose system files
-        // are still left out of the build is checked once they come in.
+        // The parts that have systems, told by the systems' namespaces and names.
         static readonly (string Part, Func<Type, bool> Holds)[] Parts =
         {
             ("AI", t => !IsTraffic(t) && (t.Namespace.StartsWith("Drasario.Ai.") || t.Namespace.StartsWith("Drasario.GCU3.Ai."))),
@@ -51,6 +52,9 @@ namespace Drasario.Tests.DOTS
                 AutomaticWorldBootstrap.Initialize();
                 World world = World.DefaultGameObjectInjectionWorld;
                 Assert.NotNull(world);
+                // as the scene holds them: they make the fixed step, time scale and physics time singletons
+                new GameObject("CommonDOTSManager").AddComponent<CommonDOTSManager>();
+                new GameObject("PhysicsManager").AddComponent<PhysicsManager>();
                 Engine.RunFrames(10);
 
                 // each system the root groups update, with the group that updates it
@@ -70,17 +74,14 @@ namespace Drasario.Tests.DOTS
                 Walk(world.GetExistingSystemManaged<PresentationSystemGroup>());
 
                 Type[] gameSystems = typeof(RootManager).Assembly.GetTypes().Where(IsSystem).ToArray();
-                var checkedParts = new List<string>();
                 foreach (var (part, holds) in Parts)
                 {
                     Type[] systems = gameSystems.Where(holds).ToArray();
-                    if (systems.Length == 0) continue;
-                    checkedParts.Add(part);
+                    Assert.True(systems.Length > 0, $"the build holds no {part} system");
                     Type updated = systems.FirstOrDefault(t => world.GetExistingSystem(t) != SystemHandle.Null && groupOf.ContainsKey(t) &&
                         world.Unmanaged.ResolveSystemStateRef(world.GetExistingSystem(groupOf[t])).LastSystemVersion > 0);
                     Assert.True(updated != null, $"no {part} system is created and updated by a group of the default world");
                 }
-                Assert.Subset(new HashSet<string>(checkedParts), new HashSet<string> { "AI", "racing line", "vehicle", "physics", "terrain" });
                 Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
             }
             finally
