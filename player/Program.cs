@@ -25,6 +25,7 @@ namespace Drasario.Player
             bool bootFinished = false;
             IBootSequence boot = null;
 
+            Assets.Register();
             Engine.RegisterScene(Project.RootManagerScenePath, scene => RootScene.Build(game, component =>
             {
                 boot = (IBootSequence)component;

@@ -136,12 +136,10 @@ namespace Drasario.Physics {
 
 
         /// <summary>
-        /// Returns a default blob silently when there is no default template or it has no matching
-        /// filter entry, because the result of the lookup is ignored.
+        /// Returns a default blob silently when the default template has no matching filter entry,
+        /// because the result of the lookup is ignored.
         /// </summary>
         public PhysicsMaterialExtraInfosBlob GetDefaultPhysicsMaterialExtraInfosBlob() {
-            if (_defaultPhysicsMaterialsExtraTemplate == null)
-                return default;
             TryGetPhysicsMaterialExtraInfosBlob(_defaultPhysicsMaterialsExtraTemplate.GUID, out var blob);
             return blob;
         }

@@ -49,6 +49,7 @@ namespace Drasario.Tests.DOTS
             Application.logMessageReceived += onLog;
             try
             {
+                Drasario.Player.Assets.Register();
                 AutomaticWorldBootstrap.Initialize();
                 World world = World.DefaultGameObjectInjectionWorld;
                 Assert.NotNull(world);
