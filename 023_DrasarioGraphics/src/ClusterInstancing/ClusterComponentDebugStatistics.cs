@@ -26,6 +26,39 @@ namespace Drasario.Graphics.ClusterInstancing
 		public int highestViewVisibleClusterCount;
 		public int maxRoughlyViewTriangleCount;
 
+        /// <summary>
+        /// Counters of one culling result from the read back debug data: cullingViewResults holds
+        /// MaxViewPerCulling views per result (x clusters, y indices), maxTransientClusterCount
+        /// the highest transient count seen.
+        /// </summary>
+        public static ClusterCullingDebugStatistics Generate(in ClusterComponent component, in ClusterCullingResults cullResults, int cullingResultIndex, int validCullingResultCount, int[] maxTransientClusterCount, int2[] cullingViewResults)
+        {
+            var stats = new ClusterCullingDebugStatistics
+            {
+                renderingFlags = cullResults.flags,
+                cullingViewCount = ClusterInstancing.GetCullingViewCount(cullingResultIndex),
+                isOrthographic = cullResults.camera.isOrthographic,
+                maxVisibleClusterCount = (int)component.maxVisibleClusterCount,
+                highestTransientClusterCount = maxTransientClusterCount[0],
+                maxTransientClusterCount = component.transient.clustersFromSelectedLOD.count,
+                maxRoughlyViewTriangleCount = (int)component.maxVisibleClusterCount * PackedCluster.TriangleCountPerCluster,
+            };
+
+            int firstView = cullingResultIndex * ClusterComponentDebug.MaxViewPerCulling;
+            // The array is allocated pinned, so the pointer stays valid.
+            stats.cullingViews = (int2*)UnsafeUtility.AddressOf(ref cullingViewResults[firstView]);
+            for (int j = 0; j < stats.cullingViewCount; ++j)
+            {
+                var view = cullingViewResults[firstView + j];
+                stats.totalVisibleClusterCount += view.x;
+                stats.totalVisibleTriangleCount += view.y / 3;
+                stats.highestViewVisibleClusterCount = Mathf.Max(stats.highestViewVisibleClusterCount, view.x);
+                stats.highestViewVisibleTriangleCount = Mathf.Max(stats.highestViewVisibleTriangleCount, view.y / 3);
+            }
+
+            return stats;
+        }
+
         public static string ToString(in ClusterCullingDebugStatistics stats, bool showAllCullingStats)
         {
 			string projectionType = stats.isOrthographic ? "Orthographic" : "Perspective";

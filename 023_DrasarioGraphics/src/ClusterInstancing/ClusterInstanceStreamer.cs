@@ -2,6 +2,7 @@ using UnityEngine;
 using Drasario.Common;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
+using UnityEngine.Rendering;
 
 namespace Drasario.Graphics.ClusterInstancing
 {
@@ -115,6 +116,15 @@ namespace Drasario.Graphics.ClusterInstancing
             return feedback;
         }
 
+        public static unsafe ClusterInstanceStreamerCPU.Feedback AddArrayInstanceBatch(ref ClusterInstanceStreamer streamer, in ClusterInstance[] instances, uint instanceOffset, uint instanceCount)
+        {
+            // The instances are copied onto the stack before the array is unpinned.
+            fixed (ClusterInstance* ptr = instances)
+            {
+                return AddInstanceBatch(ref streamer, ptr, instanceOffset, instanceCount);
+            }
+        }
+
         public static unsafe ClusterInstanceStreamerCPU.Feedback AddNativeArrayInstanceBatch(ref ClusterInstanceStreamer streamer, in NativeArray<ClusterInstance> instances, uint instanceOffset, uint instanceCount)
         {
             // Uses the array's pointer without a copy into managed memory, so the array has to
@@ -145,6 +155,78 @@ namespace Drasario.Graphics.ClusterInstancing
             }
 
             return feedback;
+        }
+
+        /// <summary>
+        /// Runs once a frame: removes the batches asked for (a batch queued in this frame is
+        /// removed in the next one, after its upload), packs the remaining instances, then copies
+        /// the queued batches in their order into the instance buffer. A GPU batch whose data is
+        /// not available is removed; its finalize callback is told whether it was uploaded.
+        /// </summary>
+        public static unsafe void Execute(ref ClusterInstanceStreamer streamer, CommandBuffer cmdBuffer)
+        {
+            ClusterInstanceStreamerCPU.BeginFrame(ref streamer.system);
+
+            for (var i = 0u; i < streamer.batchesToRemoveNextFrame.elementCount; ++i)
+            {
+                ClusterInstanceStreamerCPU.RemoveInstanceBatch(ref streamer.system, in streamer.batchesToRemoveNextFrame.elements[i]);
+            }
+
+            GraphicsUnsafeStack<ClusterInstanceStreamerCPU.BatchHandle>.Clear(ref streamer.batchesToRemoveNextFrame);
+
+            for (var i = 0u; i < streamer.batchesToRemove.elementCount; ++i)
+            {
+                var handle = streamer.batchesToRemove.elements[i];
+                if (handle.index < streamer.system.settings.maxBatchCount && streamer.batchFrameIndices[handle.index] == streamer.frameIndex)
+                {
+                    GraphicsUnsafeStack<ClusterInstanceStreamerCPU.BatchHandle>.AddElement(ref streamer.batchesToRemoveNextFrame, in handle);
+                }
+                else
+                {
+                    ClusterInstanceStreamerCPU.RemoveInstanceBatch(ref streamer.system, in handle);
+                }
+            }
+
+            GraphicsUnsafeStack<ClusterInstanceStreamerCPU.BatchHandle>.Clear(ref streamer.batchesToRemove);
+
+            ClusterInstanceStreamerCPU.UpdateVideoBufferState(ref streamer.system, cmdBuffer, NativeGraphics.ResourceStageFlags.CopyWrite);
+            ClusterInstanceStreamerCPU.Defragment(ref streamer.system, cmdBuffer);
+
+            var instances = NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<ClusterInstance>(
+                streamer.instancesToAdd.elements, (int)streamer.instancesToAdd.elementCount, Allocator.None);
+
+            for (var i = 0u; i < streamer.batchesToAdd.elementCount; ++i)
+            {
+                var batch = streamer.batchesToAdd.elements[i];
+                ClusterInstanceStreamerCPU.ComputeBatch(ref streamer.system, in batch.handle, out var baseInstance, out var instanceCount);
+
+                if (batch.type == BatchToAddType.CPU)
+                {
+                    ClusterInstanceStreamerCPU.CopyInstanceFromNativeArray(ref streamer.system, cmdBuffer, baseInstance, instanceCount, in instances, batch.cpu.instanceHandle.index);
+                    continue;
+                }
+
+                var getData = (delegate*<void*, out NativeUnityResource.GraphicsBuffer, out uint, bool>)batch.gpu.getData;
+                var uploaded = getData(batch.gpu.handle, out var buffer, out var instanceOffset);
+                if (uploaded)
+                {
+                    ClusterInstanceStreamerCPU.CopyInstanceFromGraphicsBuffer(ref streamer.system, cmdBuffer, baseInstance, instanceCount, in buffer, instanceOffset);
+                }
+                else
+                {
+                    ClusterInstanceStreamerCPU.RemoveInstanceBatch(ref streamer.system, in batch.handle);
+                    ClusterInstanceStreamerCPU.Defragment(ref streamer.system, cmdBuffer);
+                }
+
+                ((delegate*<void*, bool, void>)batch.gpu.finalize)(batch.gpu.handle, uploaded);
+            }
+
+            GraphicsUnsafeStack<BatchToAdd>.Clear(ref streamer.batchesToAdd);
+            GraphicsUnsafeStack<ClusterInstance>.Clear(ref streamer.instancesToAdd);
+
+            ClusterInstanceStreamerCPU.UpdateVideoBufferState(ref streamer.system, cmdBuffer, NativeGraphics.ResourceStageFlags.ShaderRead);
+            ClusterInstanceStreamerCPU.EndFrame(ref streamer.system);
+            ++streamer.frameIndex;
         }
 
         /// <summary>

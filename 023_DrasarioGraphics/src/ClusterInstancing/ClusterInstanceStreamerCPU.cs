@@ -200,6 +200,100 @@ namespace Drasario.Graphics.ClusterInstancing
             return Feedback.Create(index);
         }
 
+        /// <summary>
+        /// The instance range that a live batch holds in the instance buffer now; it moves down when
+        /// batches before it are removed.
+        /// </summary>
+        public static unsafe void ComputeBatch(ref ClusterInstanceStreamerCPU streamer, in BatchHandle handle, out uint firstInstance, out uint instanceCount)
+        {
+            var batch = streamer.batches[handle.index];
+            firstInstance = batch.baseInstance;
+            instanceCount = batch.instanceCount;
+        }
+
+        /// <summary>
+        /// Unlinks a live batch and gives its index back to the free list; the instances after it
+        /// are moved down by Defragment.
+        /// </summary>
+        public static unsafe void RemoveInstanceBatch(ref ClusterInstanceStreamerCPU streamer, in BatchHandle handle)
+        {
+            var indirectionIndex = handle.index < streamer.settings.maxBatchCount ? streamer.batchIndirectionIndexBuffer[handle.index] : uint.MaxValue;
+            if (indirectionIndex >= streamer.batchCount || streamer.batchIndirectionBuffer[indirectionIndex] != handle.index)
+            {
+                IDrasarioLogger.LogError<GraphicsLogTag>(nameof(ClusterInstanceStreamerCPU), "Removing a batch that is not present");
+                return;
+            }
+
+            for (var i = indirectionIndex + 1; i < streamer.batchCount; ++i)
+            {
+                var index = streamer.batchIndirectionBuffer[i];
+                streamer.batchIndirectionBuffer[i - 1] = index;
+                streamer.batchIndirectionIndexBuffer[index] = i - 1;
+            }
+
+            --streamer.batchCount;
+            streamer.freeBatchList[streamer.batchCount] = handle.index;
+            ++streamer.batchesVersion[handle.index];
+            streamer.shouldUpdateBatches = true;
+        }
+
+        /// <summary>
+        /// Packs the live batches one after the other in their order of addition. The instances
+        /// already in the buffer (the first uploadedInstanceCount) are moved by defragment steps;
+        /// the batches not uploaded yet only get their new base instance.
+        /// </summary>
+        public static unsafe void Defragment(ref ClusterInstanceStreamerCPU streamer, CommandBuffer cmdBuffer)
+        {
+            if (!streamer.shouldUpdateBatches)
+            {
+                return;
+            }
+
+            streamer.instanceCountBeforeRemoval = streamer.instanceCount;
+            var uploadedCount = 0u;
+            var baseInstance = 0u;
+            for (var i = 0u; i < streamer.batchCount; ++i)
+            {
+                ref var batch = ref streamer.batches[streamer.batchIndirectionBuffer[i]];
+                if (batch.baseInstance < streamer.instanceCountBeforeRemoval)
+                {
+                    if (batch.baseInstance != baseInstance)
+                    {
+                        streamer.defragmentSteps[streamer.defragmentStepCount++] = new DefragmentStep()
+                        {
+                            sourceOffset = batch.baseInstance,
+                            destOffset = baseInstance,
+                            count = batch.instanceCount
+                        };
+                    }
+
+                    uploadedCount = baseInstance + batch.instanceCount;
+                }
+
+                batch.baseInstance = baseInstance;
+                baseInstance += batch.instanceCount;
+            }
+
+            // Through the shared buffer, so that no step reads a range that another one has
+            // already overwritten.
+            for (var i = 0u; i < streamer.defragmentStepCount; ++i)
+            {
+                var step = streamer.defragmentSteps[i];
+                GraphicsDoubleBuffering<ClusterInstance>.CopyToShared(in streamer.instanceBuffer, cmdBuffer, step.sourceOffset, step.destOffset, step.count);
+            }
+
+            for (var i = 0u; i < streamer.defragmentStepCount; ++i)
+            {
+                var step = streamer.defragmentSteps[i];
+                GraphicsDoubleBuffering<ClusterInstance>.CopyToVideo(in streamer.instanceBuffer, cmdBuffer, step.destOffset, step.destOffset, step.count);
+            }
+
+            streamer.defragmentStepCount = 0;
+            streamer.instanceCount = uploadedCount;
+            streamer.baseInstanceCount = baseInstance;
+            streamer.shouldUpdateBatches = false;
+        }
+
         public static void UpdateVideoBufferState(
             ref ClusterInstanceStreamerCPU streamer,
             CommandBuffer cmdBuffer,

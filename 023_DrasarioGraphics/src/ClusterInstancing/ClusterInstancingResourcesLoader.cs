@@ -222,7 +222,7 @@ namespace Drasario.Graphics.ClusterInstancing
         private static bool LoadTextureTo2DArray(in StreamingTextureArraySystem system, ref UploadFileToTextureArray pool, 
             ref TextureBigFile bigFile, StreamingPreferencesSettings.BigFileType streamingMode, in GraphicsBindlessTextureDescription desc)
         {
-            var fileHandle = bigFile.GetFileHandle(streamingMode, desc.handle.index, 
+            var fileHandle = TextureBigFile.GetFileHandle(ref bigFile, streamingMode, desc.handle.index, 
                 out int width, out int height, out int mipCount, out GraphicsFormat format, out long offsetInBytes);
             
             // Each file path is recorded once, so the handle is closed only once in Dispose
@@ -250,7 +250,7 @@ namespace Drasario.Graphics.ClusterInstancing
                 slice = slice,
             };
 
-            var success = pool.RegisterTextureUpload(in srcDesc, ref fileHandle.asyncHandle, fileHandle.path,
+            var success = UploadFileToTextureArray.RegisterTextureUpload(ref pool, in srcDesc, ref fileHandle.asyncHandle, fileHandle.path,
                 offsetInBytes, false, in dstDesc, out var _);
             return success;
         }
@@ -312,7 +312,7 @@ namespace Drasario.Graphics.ClusterInstancing
         private static unsafe bool LoadMesh(ref ClusterMeshStreamer streamer, ref UploadFileToMeshBuffer pool,
             ref MeshBigFile bigFile, StreamingPreferencesSettings.BigFileType streamingMode, in ClusterMeshRequest meshRequest)
         {
-            var fileHandle = bigFile.GetFileHandle(streamingMode, meshRequest.desc.handle.index, 
+            var fileHandle = MeshBigFile.GetFileHandle(ref bigFile, streamingMode, meshRequest.desc.handle.index, 
                 out int vertexCount, out int vertexStride, out int indexCount, out int indexStride, out long offsetInBytes);
             
             // The open-file set is shared with textures, so a path already opened for textures is
