@@ -12,7 +12,7 @@ namespace Drasario.Graphics.ClusterInstancing
     /// Binds the textures for cluster materials, from either a virtual texture stack or a static
     /// streaming texture array, and maps each render texture to its bindless texture.
     /// </summary>
-    public struct ClusterTextureStreamer
+    public partial struct ClusterTextureStreamer
     {
         /// <summary>
         /// A single texture slot of a shader; whether it is a virtual or an array texture depends

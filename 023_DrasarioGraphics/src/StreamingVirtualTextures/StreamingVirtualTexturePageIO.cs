@@ -125,6 +125,33 @@ namespace Drasario.Graphics.StreamingVirtualTextures
             public CopyPageDescription                 page;
             public CopyPageToPhysicalSlotHandle        slotHandle;
 
+            /// <summary>
+            /// An available element with one page reader (of commandCount read commands) and one
+            /// source entry for each texture a page of a stack can hold.
+            /// </summary>
+            public static CopyPageToPhysicalElement Create(uint sourceMaxCount, uint commandCount)
+            {
+                var element = new CopyPageToPhysicalElement
+                {
+                    state = CopyPageToPhysicalElementState.Available,
+                    cmdBufferCount = sourceMaxCount,
+                    cmdBuffers = GraphicsUnsafeUtility.Malloc<AsyncReadCommandBuffer>(sourceMaxCount, Allocator.Persistent),
+                    uploadingTime = 0,
+                    allocation = GraphicsOffsetAllocator.AllocationHandle.Invalid,
+                    sourceCount = 0,
+                    sources = GraphicsUnsafeUtility.Malloc<CopyPageSourceTexture>(sourceMaxCount, Allocator.Persistent),
+                    page = default,
+                    slotHandle = new CopyPageToPhysicalSlotHandle { ptr = null },
+                };
+
+                for (uint i = 0; i < sourceMaxCount; ++i)
+                {
+                    element.cmdBuffers[i] = AsyncReadCommandBuffer.Create(commandCount, AsyncReadCommandBuffer.Flags.None);
+                }
+
+                return element;
+            }
+
             public static void Dispose(ref CopyPageToPhysicalElement element)
             {
                 element.state = CopyPageToPhysicalElementState.Available;
@@ -219,6 +246,36 @@ namespace Drasario.Graphics.StreamingVirtualTextures
             }
 
             return pageIO;
+        }
+
+        /// <summary>
+        /// Cancels the reads in flight and releases the elements, the staging memory and buffer.
+        /// </summary>
+        public static void Dispose(ref StreamingVirtualTexturePageIO pageIO)
+        {
+            if (pageIO.elements.memory != null)
+            {
+                for (int elementIndex = 0; elementIndex < pageIO.elements.allocator.count; ++elementIndex)
+                {
+                    CopyPageToPhysicalElement.Dispose(ref pageIO.elements.memory[elementIndex]);
+                }
+                GraphicsPoolAllocator<CopyPageToPhysicalElement>.Dispose(ref pageIO.elements);
+            }
+
+            if (pageIO.textureCPUMemory != null)
+            {
+                GraphicsUnsafeUtility.Free(pageIO.textureCPUMemory, Allocator.Persistent);
+                pageIO.textureCPUMemory = null;
+                fixed (GraphicsOffsetAllocator* textureAllocator = &pageIO.textureAllocator)
+                {
+                    GraphicsOffsetAllocator.Dispose(textureAllocator);
+                }
+                GraphicsTextureBuffer.Dispose(ref pageIO.textureSharedBuffer);
+            }
+
+            TextureFileCache.Dispose(ref pageIO.fileCache);
+            pageIO.loadingElementCount = 0;
+            pageIO.uploadingElementCount = 0;
         }
 
         public static uint ComputePageReadCommandCount

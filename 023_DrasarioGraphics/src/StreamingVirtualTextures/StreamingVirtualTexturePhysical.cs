@@ -292,6 +292,31 @@ namespace Drasario.Graphics.StreamingVirtualTextures
 
 
         /// <summary>
+        /// Orders the slots of every stack by weight, most important first, so pages are loaded
+        /// into the slots at the end of sortedSlots (never used, then least recently seen) first;
+        /// sortedSlotUsedCount counts the slots handed out since.
+        /// </summary>
+        public static unsafe void SortPhysicalSlots(ref StreamingVirtualTexturePhysical physical)
+        {
+            for (uint s = 0; s < physical.stacks.Length; ++s)
+            {
+                ref var stack = ref physical.stacks[s];
+                for (uint i = 0; i < stack.slotMaxCount; ++i)
+                {
+                    stack.sortedSlots[i] = new StreamingVirtualTextureHelper.SortEntry
+                    {
+                        weight = PhysicalTextureSlot.ComputeWeight(in stack.slots[i]),
+                        index = i
+                    };
+                }
+
+                StreamingVirtualTextureHelper.Sort(stack.slotMaxCount, stack.sortedSlots, stack.tmpSortedSlots);
+                stack.sortedSlotUsedCount = 0;
+            }
+        }
+
+
+        /// <summary>
         /// The stacks array reference stays set after its stacks are freed; each stack keeps its
         /// own null guards, so calling Dispose a second time frees nothing.
         /// </summary>
