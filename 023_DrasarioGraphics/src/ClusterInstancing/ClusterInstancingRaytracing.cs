@@ -223,6 +223,13 @@ namespace Drasario.Graphics.ClusterInstancing
                 UnsafeUtility.Free(raytracing.visibleRenderers, Allocator.Persistent);
                 raytracing.visibleRenderers = null;
             }
+
+            raytracing.trackedBatchCount = 0;
+            if (raytracing.trackedBatches != null)
+            {
+                UnsafeUtility.Free(raytracing.trackedBatches, Allocator.Persistent);
+                raytracing.trackedBatches = null;
+            }
         }
 
         /// <summary>

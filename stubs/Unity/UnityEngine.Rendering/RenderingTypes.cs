@@ -149,6 +149,7 @@ namespace UnityEngine.Rendering
     {
         public static AsyncGPUReadbackRequest Request(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback = null) => AsyncGPUReadbackRequest.FailLater(callback);
         public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback = null) => AsyncGPUReadbackRequest.FailLater(callback);
+        public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback = null) => AsyncGPUReadbackRequest.FailLater(callback);
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null) => AsyncGPUReadbackRequest.FailLater(callback);
     }
 
