@@ -132,6 +132,7 @@ namespace Drasario.Graphics.ClusterInstancing
                     {
                         fixed (GraphicsPoolAllocator<RaytracingRenderer>* renderers = &raytracing.renderers)
                         fixed (GraphicsPoolWithIndirectionAllocator<GraphicsIndexAllocator.AllocationHandle>* renderersToUpload = &raytracing.renderersToUpload)
+                        fixed (uint* clusterToMeshIndices = meshStreamer.clusterToMeshIndices)
                         {
                             var job = new AddRaytracingInstanceBatchJob
                             {
@@ -144,7 +145,7 @@ namespace Drasario.Graphics.ClusterInstancing
                                 renderersToUpload = renderersToUpload,
                                 instances = raytracing.instances,
                                 batches = system.batches,
-                                clusterToMeshIndices = (uint*)UnsafeUtility.AddressOf(ref meshStreamer.clusterToMeshIndices[0]),
+                                clusterToMeshIndices = clusterToMeshIndices,
                                 sourceInstances = (ClusterInstance*)request.instances.GetUnsafeReadOnlyPtr(),
                             };
                             job.ScheduleParallel((int)request.instanceCount, 64, default).Complete();
