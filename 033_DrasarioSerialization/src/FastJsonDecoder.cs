@@ -154,6 +154,17 @@ namespace Drasario.Serialization
             return true;
         }
 
+        /// <summary>
+        /// Reads <typeparamref name="T"/> from <paramref name="data"/> with this decoder: the session
+        /// opens and closes within the call, and <see cref="Data"/> keeps the text until the caller
+        /// clears it.
+        /// </summary>
+        public bool SerializeAll<T>(string data, ref T obj, byte parentDataVersion = 0) where T : ISerializable
+        {
+            _data = data;
+            return SerializeAll(this, ref obj, typeof(T).Name, parentDataVersion);
+        }
+
 
         /// <summary>
         /// Starts a read session. The reader is positioned on the outer '{' and then on the version

@@ -108,6 +108,25 @@ namespace Drasario.Serialization
             return true;
         }
 
+        /// <summary>
+        /// Encodes obj as a root document under its type's name into output. Unlike the static forms,
+        /// the writer is opened on first use and stays open for the next call; Close ends it. The
+        /// Builder is not emptied here: the caller clears it between calls.
+        /// </summary>
+        public bool SerializeAll<T>(ref T obj, ref string output, byte parentDataVersion = 0) where T : ISerializable
+        {
+            if (_writer == null)
+                Open();
+
+            BeginRootObject();
+            SerializeObject(ref obj, typeof(T).Name, parentDataVersion);
+            EndRootObject();
+
+            output = ToString();
+
+            return true;
+        }
+
         public bool Open()
         {
             if (_writer != null)

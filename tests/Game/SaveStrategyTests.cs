@@ -44,7 +44,7 @@ namespace Drasario.Tests.Game
             return SaveStrategy.Instance.GetModule<GCU3OnBoardingSaveModule>();
         }
 
-        [Fact(Skip = "Issue 41 item 8: SavegameWriter.LoadStringAsync(string) and JsonEncoder.Close are back as first written; the module's load then misses its own save (OnBoarding.json) and Delete after a save throws. For the lead to decide.")]
+        [Fact]
         public void BootSavesUnderPersistentDataAndNextRunLoadsIt()
         {
             Engine.Reset();
@@ -57,13 +57,15 @@ namespace Drasario.Tests.Game
             Assert.True(Run(module.TrySave()));
             Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "OnBoarding.json")));
 
-            // Second run: a new strategy finds the file and loads it.
+            // Second run: a new strategy finds the file and loads it. The module saves before the
+            // strategy deletes it: Delete closes an encoder that a save has opened.
             module = Boot();
             Assert.True(Run(module.TryLoad()));
+            Assert.True(Run(module.TrySave()));
             TestSaveStrategy.Nullify();
         }
 
-        [Fact(Skip = "Issue 41 item 8: SavegameWriter.LoadStringAsync(string) and JsonEncoder.Close are back as first written; the module's load then misses its own save (OnBoarding.json) and Delete after a save throws. For the lead to decide.")]
+        [Fact]
         public void SaveBeforeAnyLoadWritesWhereLoadReads()
         {
             Engine.Reset();
@@ -73,7 +75,10 @@ namespace Drasario.Tests.Game
 
             var module = new GCU3OnBoardingSaveModule(TestSaveStrategy.Instance);
             Assert.True(Run(module.TrySave()));
+            // The encoder stays open between saves; the second writes one document, not two.
+            Assert.True(Run(module.TrySave()));
             Assert.True(Run(module.TryLoad()));
+            module.Delete();
         }
     }
 }

@@ -74,7 +74,7 @@ namespace Drasario.Game.OnBoarding
             {
                 case LoadResult.Success:
                     // decode if possible
-                    if (!FastJsonDecoder.SerializeAll(_decoder, _data, ref _saveData, ONBOARDING_SAVE_FILE))
+                    if (!_decoder.SerializeAll(_data, ref _saveData))
                     {
                         IDrasarioLogger.LogError<GameTags.Save>($"Issue while trying to decode JSON {_localFilePath}. Check formatting. Full JSON = {_data}.");
                         _result = LoadResult.Error;
@@ -112,11 +112,11 @@ namespace Drasario.Game.OnBoarding
             string _encodedData           = default;
             bool _success                   = false;
             SaveResult _result = SaveResult.Error;
-            if (JsonEncoder.SerializeAll(_encoder, ref _saveData, ONBOARDING_SAVE_FILE, out _encodedData))
+            if (_encoder.SerializeAll(ref _saveData, ref _encodedData))
             {
                 // The path is cached on first use, so whichever of load or save runs first sets
                 // the file path for both.
-                _localFilePath ??= Strategy.FormatLocalPath(ONBOARDING_SAVE_FILE);
+                _localFilePath ??= Strategy.FormatLocalPath($"{ONBOARDING_SAVE_FILE}.json");
 
                 if(SavegameWriter.Instance.HandleAsync)
                     _result = await SavegameWriter.Instance.SaveAsync(_encodedData, _localFilePath);
