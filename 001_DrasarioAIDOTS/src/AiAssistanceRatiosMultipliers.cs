@@ -19,5 +19,13 @@ namespace Drasario.Ai.DOTS
         /// Ratio modifier for AI steering assistance
         /// </summary>
         public float steeringAssistanceRatioMultiplier;
+        /// <summary>
+        /// Coefficient applied to the AI path lateral deviation assistance
+        /// </summary>
+        public float PathLateralDeviationAssistCoef;
+        /// <summary>
+        /// Coefficient applied to the max change speed of the AI path lateral deviation assistance
+        /// </summary>
+        public float MaxPathLateralDeviationAssistChangeSpeedCoef;
     }
 }

@@ -21,5 +21,12 @@ namespace Drasario.Ai.DOTS
         /// Final steering after AI assistance
         /// </summary>
         public float steering;
+
+        /// <summary>
+        /// Path assistance ratio asked by the player's input
+        /// </summary>
+        public float PathAssistanceRatioInput;
+
+        public AiAssistedPlayerInputs Value => this;
     }
 }

@@ -1,5 +1,6 @@
 namespace Drasario.Ai.DOTS
 {
+    using Unity.Collections.LowLevel.Unsafe;
     using Unity.Entities;
 
     /// <summary>
@@ -18,5 +19,10 @@ namespace Drasario.Ai.DOTS
     public struct LateralDeviationComputionStrategyContainer : IComponentData, IQueryTypeParameter
     {
         public LateralDeviationComputationStrategy value;
+
+        /// <summary>
+        /// The value field, under the name AiFsmSystem's state call passes by reference.
+        /// </summary>
+        public unsafe ref LateralDeviationComputationStrategy Value => ref ((LateralDeviationComputionStrategyContainer*)UnsafeUtility.AddressOf(ref this))->value;
     }
 }

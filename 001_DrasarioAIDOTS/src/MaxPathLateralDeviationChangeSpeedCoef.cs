@@ -1,5 +1,6 @@
 namespace Drasario.Ai.DOTS
 {
+    using Unity.Collections.LowLevel.Unsafe;
     using Unity.Entities;
 
     /// <summary>
@@ -8,5 +9,10 @@ namespace Drasario.Ai.DOTS
     public struct MaxPathLateralDeviationChangeSpeedCoef : IComponentData, IQueryTypeParameter
     {
         public float value;
+
+        /// <summary>
+        /// The value field, under the name AiFsmSystem's state call passes by reference.
+        /// </summary>
+        public unsafe ref float Value => ref ((MaxPathLateralDeviationChangeSpeedCoef*)UnsafeUtility.AddressOf(ref this))->value;
     }
 }

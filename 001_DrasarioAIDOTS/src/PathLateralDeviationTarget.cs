@@ -1,3 +1,4 @@
+using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 
 namespace Drasario.Ai.DOTS
@@ -9,5 +10,10 @@ namespace Drasario.Ai.DOTS
     {
         public float value;
         public float previousValue;
+
+        /// <summary>
+        /// The value field, under the name AiFsmSystem's state call passes by reference.
+        /// </summary>
+        public unsafe ref float Value => ref ((PathLateralDeviationTarget*)UnsafeUtility.AddressOf(ref this))->value;
     }
 }

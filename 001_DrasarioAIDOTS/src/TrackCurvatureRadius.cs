@@ -1,3 +1,4 @@
+using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 
 namespace Drasario.Ai.DOTS
@@ -9,5 +10,11 @@ namespace Drasario.Ai.DOTS
     {
         public float targetCurvatureRadius;
         public float signCoef;
+
+        /// <summary>
+        /// The curvature radius, which AiFsmSystem's state call passes by reference as the track
+        /// curvature radius.
+        /// </summary>
+        public unsafe ref float Value => ref ((TrackCurvatureRadius*)UnsafeUtility.AddressOf(ref this))->targetCurvatureRadius;
     }
 }
