@@ -11,6 +11,8 @@ namespace Drasario.Core.Savegame
         NotAvailable,
         UnsupportedType,
         GhostTooBig,
-        SaveNotAuthorized
+        SaveNotAuthorized,
+        /// <summary>The platform refuses the save: no local storage, or saving not authorized.</summary>
+        PlatformError
     }
 }

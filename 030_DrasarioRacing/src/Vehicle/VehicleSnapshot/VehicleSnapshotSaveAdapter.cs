@@ -18,7 +18,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
         public static SaveResult SaveCarSnapshot(byte[] data, string filename)
         {
             if (!DeviceHelper.HasLocalStorage())
-                return SaveResult.NotAvailable;
+                return SaveResult.PlatformError;
 
             if (TrueSingleton<SavegameWriter>.Instance.GetAuthorizeSave())
             {
@@ -27,13 +27,13 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
                 return result;
             }
 
-            return SaveResult.SaveNotAuthorized;
+            return SaveResult.PlatformError;
         }
 
         public static SaveResult SaveCarSnapshotData(byte[] carSnapshotData, string filename)
         {
             // Without local storage this reports Success while writing nothing, unlike
-            // SaveCarSnapshot, which reports NotAvailable.
+            // SaveCarSnapshot, which reports PlatformError.
             if (!DeviceHelper.HasLocalStorage())
                 return SaveResult.Success;
 
@@ -73,7 +73,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
         public static SaveResult SaveVehicleSnapshotIndex(byte[] snapshotIndexData)
         {
             if (!DeviceHelper.HasLocalStorage())
-                return SaveResult.NotAvailable;
+                return SaveResult.PlatformError;
 
             if (TrueSingleton<SavegameWriter>.Instance.GetAuthorizeSave())
             {
@@ -82,7 +82,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
                 return result;
             }
 
-            return SaveResult.SaveNotAuthorized;
+            return SaveResult.PlatformError;
         }
 
         public static LoadResult LoadVehicleSnapshotIndex(ref byte[] snapshotIndexData)
