@@ -201,15 +201,15 @@ namespace Drasario.Racing.Game.VehiclesPlacement
             // The NativeArray uses Allocator.TempJob.
             var racingLineRegistrationParameters = new RacingLineRegistrationParameters(
                 // registrationEligibilityParameters...
-                new GateLinkEligibilityParameters(enableTransverseGateLinkRegistration:true, maxXGateLinkRadius:100.0f, 
-                    maxYGateLinkRadius:100.0f, canUseUnidirectionalMeshLinks:true, canUseBidirectionalMeshLinks:true, 
-                    onlyRegisterToSpecificTrajectories:false, xGateLinkRegistrationWeightForDualCheck:1.0f, 
-                    yGateLinkRegistrationWeightForDualCheck:100.0f, yDeviationCorrectionThreshold:0.0f),
+                new GateLinkEligibilityParameters(useEligibilityParameters:true, eligiblePositionMaxDistance:100.0f, 
+                    maxLateralDistanceToLink:100.0f, shouldBeBetweenGates:true, shouldBeInLinkWidth:true, 
+                    shouldBeAboveGates:false, linkBoundsMultiplierFactor:1.0f, 
+                    maxHeight:100.0f, bottomOffset:0.0f),
                 // routeEligibilityParameters
-                new RouteEligibilityParameters(registerOnOtherRoutes:true, 
+                new RouteEligibilityParameters(useRouteEligibilityParameters:true, 
                     new NativeArray<RacingLinePreferredRoute>(1, Allocator.TempJob){[0] = new RacingLinePreferredRoute{RouteId = racingLine.GetMainRouteId()}},
-                    useVehicleAnticipationToGetNextRoutes:false),
-                enableFallbackInvalidRegistrationModeForSameRoute:false);
+                    discardUnspecifiedRoutes:false),
+                stopOnFirstEligibleResult:false);
             
             var registrationResult = new RacingLineRegistrationDataResult();
             
