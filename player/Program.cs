@@ -26,6 +26,7 @@ namespace Drasario.Player
             IBootSequence boot = null;
 
             Assets.Register();
+            AccountServerSetting.Apply();
             Engine.RegisterScene(Project.RootManagerScenePath, scene => RootScene.Build(game, component =>
             {
                 boot = (IBootSequence)component;
