@@ -16,10 +16,16 @@ namespace Drasario.Ai.DOTS
     public struct PathFollowingControlTargets : IComponentData
     {
         public ControlsPosition value;
+        public bool enableExternalBrake;
+        public bool enableExternalTorqueMotor;
+        public bool enableExternalTorqueBrakes;
 
         public PathFollowingControlTargets(ControlsPosition value)
         {
             this.value = value;
+            enableExternalBrake = false;
+            enableExternalTorqueMotor = false;
+            enableExternalTorqueBrakes = false;
         }
     }
 

@@ -71,15 +71,15 @@ namespace Drasario.GCU3.Ai.DOTS {
 
 				// The indexer requires the linked vehicle to have VehicleDynamicsComponentData. If
 				// it is missing, the lookup fails instead of returning a default.
-				var dynamicData = VehicleDynamicsComponentDataFromEntityRO[movementBehaviourEntity.VehicleEntity];
+				var dynamicData = VehicleDynamicsComponentDataFromEntityRO[movementBehaviourEntity.value];
 
 
 				float acceleratorRef = 0;
 				float brake = 0;
 
-				// A nonzero StandStill means the car is stopped, so the speed controller is
-				// skipped and the car is held with full brake and no throttle.
-				if (dynamicData.StandStill == 0) {
+				// A car whose motion is locked (held still) skips the speed controller and is
+				// held with full brake and no throttle.
+				if (!dynamicData.NativeVehicleDynamics.IsMotionLocked) {
 					// The helper gets maxSpeedKph by ref and may change it. Starting it at zero
 					// keeps each entity's call independent, and the value is thrown away after the
 					// call.
@@ -96,8 +96,8 @@ namespace Drasario.GCU3.Ai.DOTS {
 					acceleratorRef = 0;
 					brake = 1.0f;
 				}
-				pathFollowingControlTargets.accelerator = acceleratorRef;
-				pathFollowingControlTargets.brake = brake;
+				pathFollowingControlTargets.value.throttlePosition = acceleratorRef;
+				pathFollowingControlTargets.value.brakingPosition = brake;
 			}
 
 

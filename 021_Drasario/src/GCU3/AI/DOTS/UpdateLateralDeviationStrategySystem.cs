@@ -78,9 +78,15 @@ namespace Drasario.GCU3.Ai.DOTS
 		public float baseTargetVelocity;
 		public float followSpeedTargetVelocity;
 		public float timeToCollisionInS;
+		/// <summary>
+		/// The speed the follow speed control holds, as a proportion [0;1] of the reference speed.
+		/// </summary>
+		public float SpeedProportionReference;
+		public MotionOption MotionOption;
 
 		/// <summary>
-		/// Only the flag is set; the velocities and time to collision start at zero.
+		/// Only the flag is set; the velocities, time to collision and speed proportion start at
+		/// zero, on the global level motion data.
 		/// </summary>
 		public AiFollowSpeedComponentData(bool useFollowSpeed)
 		{
@@ -88,6 +94,8 @@ namespace Drasario.GCU3.Ai.DOTS
 			baseTargetVelocity = 0.0f;
 			followSpeedTargetVelocity = 0.0f;
 			timeToCollisionInS = 0.0f;
+			SpeedProportionReference = 0.0f;
+			MotionOption = MotionOption.GlobalLevel;
 		}
 	}
 }
