@@ -26,6 +26,8 @@ namespace Drasario.Player
             "Drasario.Core.FileSystem.FileSynchronizer",
             "Drasario.Core.FileSystem.DatabaseManager",
             "Drasario.Core.DOTS.BlobAssetManager",
+            "Drasario.DOTS.CommonDOTSManager",
+            "Drasario.Physics.PhysicsManager",
             "Drasario.GCU3.Game.GCU3GameManager",
             "Drasario.GCU3.Game.GCU3GameModeManager",
             "Drasario.GCU3.Game.PriorityManagement.PriorityManager",
