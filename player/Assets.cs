@@ -1,11 +1,13 @@
 // The assets that the build ships under Resources and that hold references to other assets, made in code
-// as their asset files would hold them (the JSON resources of the stand-in hold no object references).
+// as their asset files would hold them (the JSON resources of the stand-in hold no object references): the
+// game's singleton settings, each at the Resources path it loads from.
 using System.IO;
 using System.Reflection;
 using Drasario.Common;
 using Drasario.Physics;
 using UnityEngine;
 using UnityEngine.StandIn;
+using static Drasario.Player.SceneFile;
 
 namespace Drasario.Player
 {
@@ -21,6 +23,29 @@ namespace Drasario.Player
                     .SetValue(singleton, ScriptableObject.CreateInstance<PhysicsMaterialExtraInfosTemplate>());
                 return singleton;
             });
+
+            // the save strategy's settings: each save module's settings, at their defaults
+            Singleton("Drasario.GCU3.Save.GCU3SaveStrategySettings",
+                ("_playerSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3PlayerSaveModuleSettings")),
+                ("_analyticsSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3AnalyticsSaveModuleSettings")),
+                ("_progressionSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3StoryProgressionSaveModuleSettings")),
+                ("_performanceShopSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3PerformanceShopSaveModuleSettings",
+                    ("_defaultJapanPerformanceShopGridSettings", PerformanceShopGrid()),
+                    ("_defaultFrancePerformanceShopGridSettings", PerformanceShopGrid()))),
+                ("_scoresSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3ScoresSaveModuleSettings")),
+                ("_optionsSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3OptionsSaveModuleSettings")),
+                ("_graphicsSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3GraphicsSaveModuleSettings")),
+                ("_displayedElementsSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3DisplayedElementsSaveModuleSettings")),
+                ("_myDorvoliaSaveModuleSettings", Asset("Drasario.GCU3.MyDorvolia.GCU3MyDorvoliaSaveModuleSettings")),
+                ("_freePlayEngineDistanceSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3FreePlayEngineDistanceSaveModuleSettings")));
         }
+
+        /// <summary>A SingletonScriptableObject's asset, at the Resources path it loads from.</summary>
+        private static void Singleton(string typeName, params (string, object)[] fields) =>
+            Engine.RegisterResource(Path.Combine(Paths.SingletonScriptableObjectFolderName, "Singleton_" + typeName), () => Asset(typeName, fields));
+
+        /// <summary>A performance shop's grid: its default layout holds no building yet.</summary>
+        private static ScriptableObject PerformanceShopGrid() => Asset("Drasario.GCU3.PerformanceShopGridSettings",
+            ("_performanceShopSettings", F(("_defaultLayoutSettings", Asset("Drasario.GCU3.Game.PerformanceShop.PerformanceShopDefaultLayoutSettings")))));
     }
 }

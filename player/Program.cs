@@ -1,14 +1,17 @@
-// The start: does the engine's part and no more. It registers the root scene (built in code, as
-// the scene file would hold it), runs the load hooks in the engine's order (the game's own start,
-// RootManager.OnGameLoad, loads the root scene), prints how many systems the default world created and
-// in which root groups, then runs frames of the player loop until the boot
-// sequence has finished, printing each boot step and where the game goes after it.
+// The start: does the engine's part and no more. It registers the root scene and the scenes, prefabs and
+// assets the game loads (built in code, as their files would hold them), runs the load hooks in the engine's
+// order (the game's own start, RootManager.OnGameLoad, loads the root scene), prints how many systems the
+// default world created and in which root groups, then runs frames of the player loop until the boot
+// sequence has finished and the game mode it starts shows its menu, printing each boot step, the game mode,
+// the menu, and whether the save of an earlier run was found and loaded.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using Drasario.Common;
 using Drasario.Core.Boot;
 using Drasario.Core.Game;
+using Drasario.Core.UI;
 using Unity.Entities;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -24,15 +27,43 @@ namespace Drasario.Player
             Assembly game = typeof(RootManager).Assembly;
             bool bootFinished = false;
             IBootSequence boot = null;
+            string menuShown = null;
 
+            // The save that an earlier run wrote, if any (the player save is the first module written).
+            string saveFolder = Application.persistentDataPath;
+            bool earlierSave = File.Exists(Path.Combine(saveFolder, "Player.bin"));
+            Console.WriteLine(earlierSave ? $"save: found in {saveFolder}" : $"save: none yet in {saveFolder}");
+
+            SceneFile.Game = game;
             Assets.Register();
-            Engine.RegisterScene(Project.RootManagerScenePath, scene => RootScene.Build(game, component =>
+            TitleScreen.Register();
+            Engine.RegisterScene(Project.RootManagerScenePath, scene => RootScene.Build(component =>
             {
                 boot = (IBootSequence)component;
-                boot.StepStartedEvent += step => Console.WriteLine($"boot step started: {step.Name}");
+                boot.StepStartedEvent += step =>
+                {
+                    Console.WriteLine($"boot step started: {step.Name}");
+                    if (step is StartGameStep)
+                    {
+                        GameModeManager.Instance.GameModeStarted += mode =>
+                        {
+                            Console.WriteLine($"game mode started: {mode.GetType().Name}");
+                            MenuContextManager.Instance.ContextChange += context =>
+                            {
+                                if (context?.Handler == null) return;
+                                menuShown = context.Handler.GetType().Name;
+                                Console.WriteLine($"menu shown: {menuShown}");
+                            };
+                        };
+                    }
+                };
                 boot.StepFinishedEvent += step => Console.WriteLine($"boot step finished: {step.Name}");
                 boot.BootFinishedEvent += () => bootFinished = true;
             }));
+
+            // The machine's keyboard and mouse, as the engine's input backend reports them.
+            UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Keyboard>();
+            UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Mouse>();
 
             int ran = 0;
             Engine.Start(game, null, hook =>
@@ -43,7 +74,7 @@ namespace Drasario.Player
             Console.WriteLine($"load hooks run: {ran}");
             PrintDefaultWorld();
 
-            bool finished = Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return bootFinished || Engine.QuitRequested; }, maxFrames);
+            bool finished = Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return bootFinished && menuShown != null || Engine.QuitRequested; }, maxFrames);
             Console.WriteLine($"root manager ready: {RootManager.IsReady()}");
             Console.WriteLine(boot == null
                 ? "boot sequence: missing from the root scene"
@@ -57,7 +88,20 @@ namespace Drasario.Player
             {
                 Console.WriteLine($"game mode: {GameModeManager.Instance.CurrentGameMode.GetType().Name}");
             }
-            return bootFinished ? Engine.ExitCode : 1;
+            Console.WriteLine(menuShown != null ? $"menu: {menuShown}" : "menu: none shown");
+            PrintSave(saveFolder, earlierSave);
+            return bootFinished && menuShown != null ? Engine.ExitCode : 1;
+        }
+
+        /// <summary>Whether the save was loaded from an earlier run or written anew: each run that loads the save
+        /// counts one more analytics session in it.</summary>
+        static void PrintSave(string saveFolder, bool earlierSave)
+        {
+            Type manager = SceneFile.Find("Drasario.GCU3.Analytics.AnalyticsEventManager");
+            object session = manager == null ? null : manager.GetProperty("SessionId")?.GetValue(UnityEngine.Object.FindObjectOfType(manager));
+            Console.WriteLine(earlierSave
+                ? $"save: loaded the save of an earlier run from {saveFolder} (analytics session {session})"
+                : $"save: new save written to {saveFolder} (analytics session {session})");
         }
 
         /// <summary>How many systems the default world created, and how many each root group updates (nested groups included).</summary>

@@ -1,0 +1,47 @@
+// The input assets, as the project holds them: the game's input actions (its maps and actions, from the
+// asset its generated class wraps), the references to the UI actions, and the player prefab that the player
+// input manager makes for each player who joins (its input, event system and UI input module).
+using System;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using static Drasario.Player.SceneFile;
+
+namespace Drasario.Player
+{
+    public static class Inputs
+    {
+        private static InputActionAsset _actions;
+
+        /// <summary>The game's input actions asset.</summary>
+        public static InputActionAsset Actions =>
+            _actions ??= (InputActionAsset)Find("Drasario.GCU3.Inputs.GCU3InputActions").GetProperty("asset").GetValue(Activator.CreateInstance(Find("Drasario.GCU3.Inputs.GCU3InputActions")));
+
+        /// <summary>A reference to one of the actions, e.g. "UI/Submit".</summary>
+        public static InputActionReference Action(string path) => InputActionReference.Create(Actions.FindAction(path, true));
+
+        /// <summary>The UI input module's actions: the engine's own (move, submit, pointer) and the game's.</summary>
+        private static readonly (string field, string action)[] UIModuleActions =
+        {
+            ("m_PointAction", "Point"), ("m_MoveAction", "MoveDigital"), ("m_SubmitAction", "Submit"), ("m_CancelAction", "Cancel"),
+            ("m_LeftClickAction", "Click"), ("m_MiddleClickAction", "MiddleClick"), ("m_RightClickAction", "RightClick"), ("m_ScrollWheelAction", "ScrollWheel"),
+            ("_menu", "Menu"), ("_backMenu", "BackMenu"), ("_debugMenu", "DebugMenu"), ("_pause", "Pause"), ("_interact", "Interact"), ("_zoom", "Zoom"),
+            ("_alternativeMenu", "AlternativeMenu"), ("_alternativeMenu2", "AlternativeMenu2"), ("_alternativeMenu3", "AlternativeMenu3"), ("_alternativeMenu4", "AlternativeMenu4"),
+            ("_alternativeAxisRight", "AlternativeAxisRight"), ("_alternativeAxisLeft", "AlternativeAxisLeft"), ("_tabMove", "TabMove"),
+            ("_pagePrevious", "PagePrevious"), ("_pageNext", "PageNext"), ("_primaryDirection", "PrimaryDirection"), ("_secondaryDirection", "SecondaryDirection"),
+            ("_dPadDirection", "DPadDirection"), ("_holdSubmit", "SubmitHold"), ("_longHoldSubmit", "SubmitLongHold"), ("_holdCancel", "CancelHold"),
+            ("_holdAlternativeMenu", "AlternativeMenuHold"), ("_holdAlternativeMenu2", "AlternativeMenu2Hold"), ("_tabPrevious", "TabPrevious"), ("_tabNext", "TabNext"),
+            ("_leftStickPress", "LeftStickPress"), ("_rightStickPress", "RightStickPress"),
+        };
+
+        /// <summary>The player prefab: the player's input on the UI map, its event system and UI input module.</summary>
+        public static GameObject PlayerPrefab() => UnityEngine.StandIn.Engine.CreatePrefab("Player", root =>
+        {
+            Add(root, "UnityEngine.EventSystems.EventSystem");
+            var fields = new (string, object)[UIModuleActions.Length + 1];
+            fields[0] = ("m_ActionsAsset", Actions);
+            for (int i = 0; i < UIModuleActions.Length; i++) fields[i + 1] = (UIModuleActions[i].field, Action("UI/" + UIModuleActions[i].action));
+            Component module = Add(root, "Drasario.Core.Inputs.InputSystemCustomUIInputModule", fields);
+            Add(root, "UnityEngine.InputSystem.PlayerInput", ("m_Actions", Actions), ("m_DefaultActionMap", "UI"), ("m_UIInputModule", module));
+        });
+    }
+}
