@@ -34,7 +34,6 @@ namespace Drasario.Player
             bool earlierSave = File.Exists(Path.Combine(saveFolder, "Player.bin"));
             Console.WriteLine(earlierSave ? $"save: found in {saveFolder}" : $"save: none yet in {saveFolder}");
 
-            SceneFile.Game = game;
             Assets.Register();
             TitleScreen.Register();
             Engine.RegisterScene(Project.RootManagerScenePath, scene => RootScene.Build(component =>

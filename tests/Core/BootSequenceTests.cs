@@ -1,90 +1,79 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using Drasario.Common;
-using Drasario.Core;
 using Drasario.Core.Boot;
-using Drasario.Core.FileSystem;
-using Drasario.Core.Localization;
-using Drasario.Core.Savegame;
+using Drasario.Core.Game;
+using Drasario.Core.UI;
+using Drasario.GCU3.Game.Boot;
+using Drasario.GCU3.Game.TitleScreen;
+using Drasario.GCU3.UI;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
 namespace Drasario.Tests.Core
 {
     /// <summary>
-    /// The core boot path: a boot sequence on a scene object runs its steps in order (main thread,
-    /// database loading, save mounting, system of units) and reports them as it goes.
+    /// The game's start: RootManager.OnGameLoad loads the root scene (as the player registers it), whose
+    /// GCU3BootSequence runs every step in order, the last one starting the title screen game mode, which
+    /// shows its press-start menu; the save is written to the persistent folder for the next launch.
     /// </summary>
     [Collection("Engine")]
     public class BootSequenceTests
     {
-        // Stands for the game's GCU3BootSequence, still left out (LeftOut.props): its core steps.
-        private sealed class CoreBootSequence : IBootSequence
+        private static readonly string[] GameBootSteps =
         {
-            private List<IBootStep> _steps;
-
-            protected override List<IBootStep> StepQueue => _steps;
-
-            protected override void Awake()
-            {
-                base.Awake();
-                _steps = new List<IBootStep>
-                {
-                    new SetMainThreadStep(),
-                    new DatabaseLoadingStep(),
-                    new MountSaveStep(),
-                    new SetupSystemOfUnitsStep(),
-                };
-            }
-        }
-
-        private static void ForgetPreviousRuns()
-        {
-            string database = DatabaseManager.GetPersistentDatabaseFilePath();
-            if (File.Exists(database)) File.Delete(database);
-            PlayerPrefs.DeleteAll();
-        }
+            "Set main thread for loggers", "Database loading", "BlobAssetBootStep", "Store", "GCU3StoreSignInBootStep",
+            "GCU3SaveBootStep", "SplashScreensStep", "PersistentPanelsLoaderBootStep", "OnBoarding Initialize Game", "Start game",
+        };
 
         [Fact]
-        public void BootRunsEveryStepInOrderThenWritesTheDatabaseAndMountsTheSave()
+        public void GameBootsThroughEveryStepToTheTitleScreenMenu()
         {
             Engine.Reset();
-            ForgetPreviousRuns();
-            var boot = new GameObject("Boot");
-            boot.AddComponent<FileSynchronizer>();
-            var databaseManager = boot.AddComponent<DatabaseManager>();
-            DatabaseLoadingTests.AddRootSceneCatalogs(databaseManager);
-            SystemOfUnits.CurrentSystem = default;
-            var sequence = boot.AddComponent<CoreBootSequence>();
+            if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
+            PlayerPrefs.DeleteAll();
+            var exceptions = new List<string>();
+            Application.LogCallback onLog = (condition, stackTrace, type) =>
+            {
+                if (type == LogType.Exception) exceptions.Add(condition + "\n" + stackTrace);
+            };
+            Application.logMessageReceived += onLog;
+            try
+            {
+                IBootSequence boot = null;
+                var started = new List<string>();
+                var finished = new List<string>();
+                Drasario.Player.Assets.Register();
+                Drasario.Player.TitleScreen.Register();
+                Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component =>
+                {
+                    boot = (IBootSequence)component;
+                    boot.StepStartedEvent += step => started.Add(step.Name);
+                    boot.StepFinishedEvent += step => finished.Add(step.Name);
+                }));
+                InputSystem.AddDevice<Keyboard>();
+                Engine.Start(typeof(RootManager).Assembly);
+                // The title screen waits for the music break after the splashes (real time), as the player does.
+                Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return boot != null && boot.IsFinished; }, 3000));
+                // The title screen shows its press-start menu through the priority manager, once the game mode has started.
+                Assert.True(Engine.RunUntil(() => MenuContextManager.Instance.FindContext(typeof(PressStartMenuContext)) != null, 600));
 
-            var started = new List<string>();
-            var finished = new List<string>();
-            bool bootFinished = false;
-            sequence.StepStartedEvent += step => started.Add(step.Name);
-            sequence.StepFinishedEvent += step => finished.Add(step.Name);
-            sequence.BootFinishedEvent += () => bootFinished = true;
-
-            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return sequence.IsFinished && SavegameWriter.IsMounted; }, 5000));
-
-            var names = new[] { "Set main thread for loggers", "Database loading", "Mount Save", "Setup system of units" };
-            Assert.Equal(names, started);
-            Assert.Equal(names, finished);
-            Assert.True(bootFinished);
-            Assert.Null(sequence.CurrentStep);
-            Assert.Equal(1f, sequence.Progress);
-            Assert.True(MainThread.IsOnMainThread());
-
-            // The shipped database is read and written to the persistent folder for the next launch.
-            Assert.False(databaseManager.IsDatabaseCorrupt);
-            Assert.True(databaseManager.IsDatabaseLoaded);
-            Assert.True(databaseManager.GetCatalog<LocalizationCatalog>().IsCatalogLoaded);
-            Assert.True(File.Exists(DatabaseManager.GetPersistentDatabaseFilePath()));
-            // The units follow the region of this machine.
-            Assert.Equal(RegionInfo.CurrentRegion.IsMetric ? SpeedUnit.KMH : SpeedUnit.MPH, SystemOfUnits.CurrentSystem.DefaultSpeedUnit);
+                Assert.IsType<GCU3BootSequence>(boot);
+                Assert.Equal(GameBootSteps, started);
+                Assert.Equal(GameBootSteps, finished);
+                Assert.IsType<TitleScreenGameMode>(GameModeManager.Instance.CurrentGameMode);
+                Assert.IsType<PressStartMenu>(MenuContextManager.Instance.FindContext(typeof(PressStartMenuContext)).Handler);
+                Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "Player.bin")));
+                Assert.Empty(exceptions);
+            }
+            finally
+            {
+                Application.logMessageReceived -= onLog;
+            }
         }
 
         private sealed class FailingStep : IBootStep

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Localization;
 using Drasario.Game.OnBoarding;
+using Drasario.GCU3.Catalogs;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -22,6 +23,8 @@ namespace Drasario.Tests.Core
         {
             manager.Catalogs.Add(ScriptableObject.CreateInstance<LocalizationCatalog>());
             manager.Catalogs.Add(ScriptableObject.CreateInstance<OnBoardingCatalog>());
+            manager.Catalogs.Add(ScriptableObject.CreateInstance<CountryCatalog>());
+            manager.Catalogs.Add(ScriptableObject.CreateInstance<StoryCatalog>());
         }
 
         private static DatabaseManager NewManager()
@@ -39,15 +42,20 @@ namespace Drasario.Tests.Core
             Assert.False(manager.IsDatabaseCorrupt);
             Assert.True(manager.IsDatabaseLoaded);
             Assert.Equal("1.0.0", manager.Database.ClientVersion);
-            // Each catalog gets its data from the file: the configurations, no language and no
-            // onboarding container yet.
+            // Each catalog gets its data from the file: the configurations, English with no strings
+            // yet, no onboarding container, the two countries of the performance shops, no book.
             LocalizationCatalog localization = manager.GetCatalog<LocalizationCatalog>();
             Assert.True(localization.IsCatalogLoaded);
             Assert.NotNull(localization.Data.Configuration);
-            Assert.Empty(localization.Localizations);
+            Assert.Equal(new[] { "eng" }, localization.LoadedLanguages);
             OnBoardingCatalog onBoarding = manager.GetCatalog<OnBoardingCatalog>();
             Assert.True(onBoarding.IsCatalogLoaded);
             Assert.Empty(onBoarding.Data.Configuration.ConstructContainerOrderedList());
+            CountryCatalog countries = manager.GetCatalog<CountryCatalog>();
+            Assert.True(countries.IsCatalogLoaded);
+            Assert.Equal(new[] { countries.Data.Configuration.FranceCountryDescriptionUid, countries.Data.Configuration.JapanCountryDescriptionUid },
+                countries.Data.Descriptions.ConvertAll(country => country.UniqueId));
+            Assert.True(manager.GetCatalog<StoryCatalog>().IsCatalogLoaded);
         }
 
         private static void Load(DatabaseManager manager)
