@@ -36,6 +36,7 @@ namespace Drasario.Player
 
             Assets.Register();
             TitleScreen.Register();
+            AccountServerSetting.Apply();
             Engine.RegisterScene(Project.RootManagerScenePath, scene => RootScene.Build(component =>
             {
                 boot = (IBootSequence)component;
