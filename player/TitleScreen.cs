@@ -53,15 +53,15 @@ namespace Drasario.Player
                     "_modalConfirmMenuModulePrefabAsset", "ModalConfirmMenu", root => HiddenMenu(root, "Drasario.GCU3.UI.ModalConfirmMenu"))),
                 ("_raceSelectionDataModuleParameters", Asset("Drasario.GCU3.GameModes.Modules.RaceSelectionDataModuleParameters")),
                 ("_leaderboardMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.LeaderboardMenuModuleParameters",
-                    "_leaderboardMenuAsset", "LeaderboardMenu", root => HiddenMenu(root, "Drasario.GCU3.UI.LeaderboardMenu"))),
+                    "_leaderboardMenuAsset", "LeaderboardMenu", Menus.Leaderboards.Build)),
                 ("_splitVehicleSelectionMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.Modules.SplitVehicleSelectionMenuModuleParameters",
                     "_splitVehicleSelectionMenuPrefabRef", "SplitVehicleSelectionMenu", root => HiddenMenu(root, "Drasario.GCU3.UI.SplitVehicleSelectionMenu",
                         ("_startRaceInputActionReference", Inputs.Action("UI/Menu"))))),
                 ("_storeContentModuleParameters", Parameters("Drasario.GCU3.Game.Store.StoreContentModuleParameters",
-                    "_storeRewardMenuAsset", "StoreContentItemClaimMenu", root => HiddenMenu(root, "Drasario.GCU3.UI.StoreContentItemClaimMenu"))),
+                    "_storeRewardMenuAsset", "StoreContentItemClaimMenu", Menus.StoreContent.Build)),
                 ("_cguModuleParameters", Asset("Drasario.GCU3.Game.TitleScreen.CGUModuleParameters")),
                 ("_myDorvoliaSettings", Parameters("Drasario.GCU3.MyDorvolia.MyDorvoliaSettings",
-                    "_myDorvoliaMenusContainer", "MyDorvoliaMenusContainer", root => Add(root, "Drasario.GCU3.MyDorvolia.MyDorvoliaMenusContainer"))));
+                    "_myDorvoliaMenusContainer", "MyDorvoliaMenusContainer", Menus.Account.Build)));
         }
 
         /// <summary>A module's parameters asset, whose reference field names the prefab (registered by the GUID of its path).</summary>

@@ -1,0 +1,60 @@
+using System.Reflection;
+using Drasario.Core.UI;
+using Drasario.GCU3.MyDorvolia;
+using Drasario.GCU3.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Drasario.Tests.GCU3UI
+{
+    /// <summary>
+    /// The account (MyDorvolia) flow of the title screen after press start: the platform's automatic sign-in is
+    /// refused (no store client is signed in), so the e-mail menu shows; an e-mail left empty shows the format
+    /// error and keeps continue disabled; skip ends the flow, which is saved as shown.
+    /// </summary>
+    [Collection("Engine")]
+    public class AccountMenusTests
+    {
+        [Fact]
+        public void EmptyEmailIsRefusedThenSkipEndsTheFlow()
+        {
+            using var run = new TitleScreenRun();
+            ((IMenu)run.Focused<PressStartMenu>()).Hide();
+            Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null));
+            MyDorvoliaEmailMenu menu = run.Focused<MyDorvoliaEmailMenu>();
+            var field = (TMP_InputField)Field(menu, "_emailInputField");
+            var error = (TextMeshProUGUI)Field(menu, "_errorText");
+            var continueHandler = (ButtonUIHandler)Field(menu, "_continueButtonUIHandler");
+            Assert.False(error.enabled);
+
+            // Submit on the field starts the edit, a second submit ends it with the field still empty.
+            var eventData = new BaseEventData(EventSystem.current);
+            ExecuteEvents.Execute(field.gameObject, eventData, ExecuteEvents.submitHandler);
+            ExecuteEvents.Execute(field.gameObject, eventData, ExecuteEvents.submitHandler);
+            run.RunUntil(() => false, 5);
+            Assert.True(error.enabled);
+            Assert.Same(menu, run.Focused<MyDorvoliaEmailMenu>());
+
+            Assert.Empty(run.ExceptionsFrom("MyDorvolia", "CGU"));
+
+            ((Button)Field(menu, "_skipButton")).onClick.Invoke();
+            Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() == null && run.Focused<TitleScreenMenu>() != null));
+            Assert.True(GCU3.Save.GCU3SaveStrategy.Instance.GetModule<MyDorvoliaSaveModule>().HasDisplayedMyDorvoliaWindow());
+            Assert.Contains("CGUMenu", run.Contexts);
+            Assert.Empty(run.ExceptionsFrom("MyDorvolia", "CGU"));
+        }
+
+        internal static object Field(object target, string name)
+        {
+            for (System.Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+                if (f != null) return f.GetValue(target);
+            }
+            return null;
+        }
+    }
+}

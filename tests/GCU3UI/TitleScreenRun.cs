@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Drasario.Common;
+using Drasario.Core.Boot;
+using Drasario.Core.UI;
+using Drasario.GCU3.UI;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Drasario.Tests.GCU3UI
+{
+    /// <summary>
+    /// The game started as the player starts it (tests/Core/BootSequenceTests.cs), with a fresh save, up to the
+    /// title screen's press-start menu; the menu contexts the game focuses and the exceptions it logs are kept.
+    /// </summary>
+    public sealed class TitleScreenRun : IDisposable
+    {
+        public readonly List<string> Exceptions = new List<string>();
+        public readonly List<string> Contexts = new List<string>();
+        private readonly Application.LogCallback _onLog;
+
+        public TitleScreenRun()
+        {
+            Engine.Reset();
+            if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
+            PlayerPrefs.DeleteAll();
+            _onLog = (condition, stackTrace, type) =>
+            {
+                if (type == LogType.Exception) Exceptions.Add(condition + "\n" + stackTrace);
+            };
+            Application.logMessageReceived += _onLog;
+            IBootSequence boot = null;
+            Drasario.Player.Assets.Register();
+            Drasario.Player.TitleScreen.Register();
+            Drasario.Player.AccountServerSetting.Apply();
+            Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component => boot = (IBootSequence)component));
+            InputSystem.AddDevice<Keyboard>();
+            Engine.Start(typeof(RootManager).Assembly);
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return boot != null && boot.IsFinished; }, 3000));
+            Assert.True(Engine.RunUntil(() => MenuContextManager.Instance.FindContext(typeof(PressStartMenuContext)) != null, 600));
+            MenuContextManager.Instance.ContextChange += context => Contexts.Add(context?.Handler?.GetType().Name);
+        }
+
+        /// <summary>Runs frames (real time passing, as the account requests and the flow's ticks need) until the condition holds.</summary>
+        public bool RunUntil(Func<bool> condition, int frames = 1500) =>
+            Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return condition(); }, frames);
+
+        /// <summary>The exceptions thrown from the named parts' code (the title screen's other menus are other jobs).</summary>
+        public List<string> ExceptionsFrom(params string[] parts) => Exceptions.FindAll(e => Array.Exists(parts, e.Contains));
+
+        public T Focused<T>() where T : class => MenuContextManager.Instance.GetLastContext()?.Handler as T;
+
+        public void Dispose() => Application.logMessageReceived -= _onLog;
+    }
+}
