@@ -22,7 +22,7 @@ namespace Drasario.Tests.GCU3UI
         public readonly List<string> Contexts = new List<string>();
         private readonly Application.LogCallback _onLog;
 
-        public TitleScreenRun()
+        public TitleScreenRun(Action<Component> onBootSequence = null)
         {
             Engine.Reset();
             if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
@@ -36,7 +36,11 @@ namespace Drasario.Tests.GCU3UI
             Drasario.Player.Assets.Register();
             Drasario.Player.TitleScreen.Register();
             Drasario.Player.AccountServerSetting.Apply();
-            Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component => boot = (IBootSequence)component));
+            Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component =>
+            {
+                boot = (IBootSequence)component;
+                onBootSequence?.Invoke(component);
+            }));
             InputSystem.AddDevice<Keyboard>();
             Engine.Start(typeof(RootManager).Assembly);
             Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return boot != null && boot.IsFinished; }, 3000));
