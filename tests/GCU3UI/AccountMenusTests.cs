@@ -47,6 +47,29 @@ namespace Drasario.Tests.GCU3UI
             Assert.Empty(run.ExceptionsFrom("MyDorvolia", "CGU"));
         }
 
+        /// <summary>
+        /// A typed address goes to the account server (the stand-in on this machine): it checks the address and, holding
+        /// no account, finds it free, so the flow goes on to a new account's date of birth.
+        /// </summary>
+        [Fact]
+        public void TypedEmailIsCheckedByTheServerAndLeadsToANewAccount()
+        {
+            using var run = new TitleScreenRun();
+            ((IMenu)run.Focused<PressStartMenu>()).Hide();
+            Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null));
+            MyDorvoliaEmailMenu menu = run.Focused<MyDorvoliaEmailMenu>();
+            var field = (TMP_InputField)Field(menu, "_emailInputField");
+            var eventData = new BaseEventData(EventSystem.current);
+            ExecuteEvents.Execute(field.gameObject, eventData, ExecuteEvents.submitHandler);
+            field.text = "driver@example.com";
+            ExecuteEvents.Execute(field.gameObject, eventData, ExecuteEvents.submitHandler);
+            Assert.False(((TextMeshProUGUI)Field(menu, "_errorText")).enabled);
+
+            ((Button)Field(menu, "_continueButton")).onClick.Invoke();
+            Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaNewAccountDateOfBirthMenu>() != null, 3000));
+            Assert.Empty(run.ExceptionsFrom("MyDorvolia"));
+        }
+
         internal static object Field(object target, string name)
         {
             for (System.Type t = target.GetType(); t != null; t = t.BaseType)

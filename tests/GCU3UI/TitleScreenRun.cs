@@ -24,7 +24,15 @@ namespace Drasario.Tests.GCU3UI
 
         public TitleScreenRun(Action<Component> onBootSequence = null)
         {
+            // An earlier test's game ends as its process would (the game's quit handlers release its singletons).
+            Application.Quit();
             Engine.Reset();
+            // A fresh engine is a fresh process for the game: its once-per-process start hook (the [StaticConstructor]
+            // methods, e.g. the update manager's host object that drives the game's coroutines) runs again at start,
+            // and the title screen's first start queues the press-start menu again.
+            const System.Reflection.BindingFlags StaticField = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
+            typeof(StaticConstructorAttribute).GetField("_initialized", StaticField).SetValue(null, false);
+            typeof(Drasario.GCU3.GameModes.TitleScreen.TitleScreenModule).GetField("_firstInitialization", StaticField).SetValue(null, true);
             if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
             PlayerPrefs.DeleteAll();
             _onLog = (condition, stackTrace, type) =>
@@ -57,6 +65,10 @@ namespace Drasario.Tests.GCU3UI
 
         public T Focused<T>() where T : class => MenuContextManager.Instance.GetLastContext()?.Handler as T;
 
-        public void Dispose() => Application.logMessageReceived -= _onLog;
+        public void Dispose()
+        {
+            Application.logMessageReceived -= _onLog;
+            Application.Quit();
+        }
     }
 }
