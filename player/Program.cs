@@ -2,7 +2,8 @@
 // the scene file would hold it), runs the load hooks in the engine's order (the game's own start,
 // RootManager.OnGameLoad, loads the root scene), prints how many systems the default world created and
 // in which root groups, then runs frames of the player loop until the boot
-// sequence has finished, printing each boot step and where the game goes after it.
+// sequence has finished, printing each boot step and where the game goes after it. Given an input file,
+// it plays it (InputScript) and runs on to 60 frames past its last line; it prints the screen as it changes (ScreenPrinter).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -20,7 +21,13 @@ namespace Drasario.Player
     {
         public static int Main(string[] args)
         {
-            int maxFrames = args.Length > 0 && int.TryParse(args[0], out int n) ? n : 3000;
+            int maxFrames = 3000;
+            InputScript input = null;
+            foreach (string arg in args)
+            {
+                if (int.TryParse(arg, out int n)) maxFrames = n;
+                else input = InputScript.Load(arg);
+            }
             Assembly game = typeof(RootManager).Assembly;
             bool bootFinished = false;
             IBootSequence boot = null;
@@ -33,6 +40,8 @@ namespace Drasario.Player
                 boot.BootFinishedEvent += () => bootFinished = true;
             }));
 
+            input?.Connect();
+            ScreenPrinter.Start();
             int ran = 0;
             Engine.Start(game, null, hook =>
             {
@@ -43,6 +52,7 @@ namespace Drasario.Player
             PrintDefaultWorld();
 
             bool finished = Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return bootFinished || Engine.QuitRequested; }, maxFrames);
+            if (input != null) Engine.RunUntil(() => Time.frameCount > input.LastFrame + 60 || Engine.QuitRequested, input.LastFrame + 61);
             Console.WriteLine($"root manager ready: {RootManager.IsReady()}");
             Console.WriteLine(boot == null
                 ? "boot sequence: missing from the root scene"

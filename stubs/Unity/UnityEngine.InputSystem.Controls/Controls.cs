@@ -31,6 +31,12 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
+        internal override void WriteValue(float value)
+        {
+            base.WriteValue(value);
+            if (device is Keyboard keyboard && keyboard.anyKey != null && keyboard.anyKey != this)
+                keyboard.KeyChanged();
+        }
     }
 
     public class IntegerControl : InputControl<int>

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem.UI): not the package; the UI input module reads its actions (submit, cancel, move) when they are performed and sends the matching events to the selected object; no pointer device is connected.
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem.UI): not the package; each frame the UI input module reads its actions as the package's does: move, submit and cancel go to the selected object, the pointer's position and left click to what a raycast finds under it (enter, exit, down, up, click).
 using System;
 using UnityEngine.EventSystems;
 
@@ -37,109 +37,138 @@ namespace UnityEngine.InputSystem.UI
             public BaseEventData eventData;
         }
 
-        private bool m_Hooked;
-
         public InputActionAsset actionsAsset
         {
             get => m_ActionsAsset;
-            set
-            {
-                if (m_ActionsAsset == value)
-                    return;
-                Unhook();
-                m_ActionsAsset = value;
-                if (isActiveAndEnabled)
-                    Hook();
-            }
+            set => m_ActionsAsset = value;
         }
 
-        public InputActionReference point { get => m_PointAction; set => SwapAction(ref m_PointAction, value); }
-        public InputActionReference move { get => m_MoveAction; set => SwapAction(ref m_MoveAction, value); }
-        public InputActionReference submit { get => m_SubmitAction; set => SwapAction(ref m_SubmitAction, value); }
-        public InputActionReference cancel { get => m_CancelAction; set => SwapAction(ref m_CancelAction, value); }
-        public InputActionReference leftClick { get => m_LeftClickAction; set => SwapAction(ref m_LeftClickAction, value); }
-        public InputActionReference middleClick { get => m_MiddleClickAction; set => SwapAction(ref m_MiddleClickAction, value); }
-        public InputActionReference rightClick { get => m_RightClickAction; set => SwapAction(ref m_RightClickAction, value); }
-        public InputActionReference scrollWheel { get => m_ScrollWheelAction; set => SwapAction(ref m_ScrollWheelAction, value); }
-        public InputActionReference trackedDevicePosition { get => m_TrackedDevicePositionAction; set => SwapAction(ref m_TrackedDevicePositionAction, value); }
-        public InputActionReference trackedDeviceOrientation { get => m_TrackedDeviceOrientationAction; set => SwapAction(ref m_TrackedDeviceOrientationAction, value); }
+        public InputActionReference point { get => m_PointAction; set => m_PointAction = value; }
+        public InputActionReference move { get => m_MoveAction; set => m_MoveAction = value; }
+        public InputActionReference submit { get => m_SubmitAction; set => m_SubmitAction = value; }
+        public InputActionReference cancel { get => m_CancelAction; set => m_CancelAction = value; }
+        public InputActionReference leftClick { get => m_LeftClickAction; set => m_LeftClickAction = value; }
+        public InputActionReference middleClick { get => m_MiddleClickAction; set => m_MiddleClickAction = value; }
+        public InputActionReference rightClick { get => m_RightClickAction; set => m_RightClickAction = value; }
+        public InputActionReference scrollWheel { get => m_ScrollWheelAction; set => m_ScrollWheelAction = value; }
+        public InputActionReference trackedDevicePosition { get => m_TrackedDevicePositionAction; set => m_TrackedDevicePositionAction = value; }
+        public InputActionReference trackedDeviceOrientation { get => m_TrackedDeviceOrientationAction; set => m_TrackedDeviceOrientationAction = value; }
 
         public bool deselectOnBackgroundClick { get => m_DeselectOnBackgroundClick; set => m_DeselectOnBackgroundClick = value; }
         public UIPointerBehavior pointerBehavior { get => m_PointerBehavior; set => m_PointerBehavior = value; }
         public float moveRepeatDelay { get => m_MoveRepeatDelay; set => m_MoveRepeatDelay = value; }
         public float moveRepeatRate { get => m_MoveRepeatRate; set => m_MoveRepeatRate = value; }
 
-        private void SwapAction(ref InputActionReference field, InputActionReference value)
-        {
-            if (field == value)
-                return;
-            var hooked = m_Hooked;
-            Unhook();
-            field = value;
-            if (hooked)
-                Hook();
-        }
-
         protected override void OnEnable()
         {
             base.OnEnable();
             m_SubmitCancelState.eventData = new BaseEventData(eventSystem);
-            Hook();
         }
 
-        protected override void OnDisable()
-        {
-            Unhook();
-            base.OnDisable();
-        }
+        private PointerEventData m_PointerData;
+        private MoveDirection m_LastMoveDirection = MoveDirection.None;
+        private float m_NextMoveTime;
 
-        private void Hook()
-        {
-            if (m_Hooked)
-                return;
-            m_Hooked = true;
-            if (m_SubmitAction?.action != null) m_SubmitAction.action.performed += OnSubmitPerformed;
-            if (m_CancelAction?.action != null) m_CancelAction.action.performed += OnCancelPerformed;
-            if (m_MoveAction?.action != null) m_MoveAction.action.performed += OnMovePerformed;
-        }
-
-        private void Unhook()
-        {
-            if (!m_Hooked)
-                return;
-            m_Hooked = false;
-            if (m_SubmitAction?.action != null) m_SubmitAction.action.performed -= OnSubmitPerformed;
-            if (m_CancelAction?.action != null) m_CancelAction.action.performed -= OnCancelPerformed;
-            if (m_MoveAction?.action != null) m_MoveAction.action.performed -= OnMovePerformed;
-        }
-
-        private void OnSubmitPerformed(InputAction.CallbackContext context) => SendToSelected(ExecuteEvents.submitHandler);
-
-        private void OnCancelPerformed(InputAction.CallbackContext context) => SendToSelected(ExecuteEvents.cancelHandler);
-
-        private void OnMovePerformed(InputAction.CallbackContext context)
+        /// <summary>
+        /// Each frame, as the package's module: move, submit and cancel from their actions go to the selected
+        /// object (move at once, then repeated after moveRepeatDelay every moveRepeatRate while held); the
+        /// pointer (the point action's position) enters and exits what a raycast finds under it, and the left
+        /// click action presses what is under it and clicks it when released over the same object.
+        /// </summary>
+        public override void Process()
         {
             var system = eventSystem;
-            if (system == null || system.currentSelectedGameObject == null)
+            if (system == null)
                 return;
-            var value = context.ReadValue<Vector2>();
-            var data = GetAxisEventData(value.x, value.y, 0.6f);
-            if (data.moveDir != MoveDirection.None)
-                ExecuteEvents.Execute(system.currentSelectedGameObject, data, ExecuteEvents.moveHandler);
+            if (system.sendNavigationEvents)
+                ProcessNavigation(system);
+            ProcessPointer(system);
         }
 
-        private void SendToSelected<THandler>(ExecuteEvents.EventFunction<THandler> handler) where THandler : IEventSystemHandler
+        private static bool Performed(InputActionReference reference)
+            => reference != null && reference.action != null && reference.action.enabled && reference.action.WasPerformedThisFrame();
+
+        private void ProcessNavigation(EventSystem system)
         {
-            var system = eventSystem;
-            if (system == null || system.currentSelectedGameObject == null)
-                return;
+            var selected = system.currentSelectedGameObject;
+            var moveAction = m_MoveAction?.action;
+            if (moveAction != null && moveAction.enabled)
+            {
+                var value = moveAction.ReadValue<Vector2>();
+                var direction = DetermineMoveDirection(value.x, value.y, 0.6f);
+                var now = Time.unscaledTime;
+                if (direction == MoveDirection.None)
+                    m_LastMoveDirection = MoveDirection.None;
+                else if (direction != m_LastMoveDirection || now >= m_NextMoveTime)
+                {
+                    m_NextMoveTime = now + (direction != m_LastMoveDirection ? m_MoveRepeatDelay : m_MoveRepeatRate);
+                    m_LastMoveDirection = direction;
+                    if (selected != null)
+                        ExecuteEvents.Execute(selected, GetAxisEventData(value.x, value.y, 0.6f), ExecuteEvents.moveHandler);
+                }
+            }
+
             var data = m_SubmitCancelState.eventData ?? (m_SubmitCancelState.eventData = new BaseEventData(system));
             data.Reset();
-            ExecuteEvents.Execute(system.currentSelectedGameObject, data, handler);
+            if (selected == null)
+                return;
+            if (Performed(m_CancelAction))
+                ExecuteEvents.Execute(selected, data, ExecuteEvents.cancelHandler);
+            if (!data.used && Performed(m_SubmitAction))
+                ExecuteEvents.Execute(selected, data, ExecuteEvents.submitHandler);
         }
 
-        /// <summary>No pointer device: nothing to poll. Navigation comes from the actions' performed callbacks.</summary>
-        public override void Process() { }
+        private void ProcessPointer(EventSystem system)
+        {
+            var pointAction = m_PointAction?.action;
+            if (pointAction == null || !pointAction.enabled)
+                return;
+            var data = m_PointerData ?? (m_PointerData = new PointerEventData(system) { pointerId = 0, button = PointerEventData.InputButton.Left });
+            var position = pointAction.ReadValue<Vector2>();
+            data.delta = position - data.position;
+            data.position = position;
+            system.RaycastAll(data, m_RaycastResultCache);
+            data.pointerCurrentRaycast = FindFirstRaycast(m_RaycastResultCache);
+            m_RaycastResultCache.Clear();
+            var over = data.pointerCurrentRaycast.gameObject;
+            HandlePointerExitAndEnter(data, over);
+
+            var click = m_LeftClickAction?.action;
+            if (click == null || !click.enabled)
+                return;
+            if (click.WasPerformedThisFrame())
+            {
+                data.eligibleForClick = true;
+                data.delta = Vector2.zero;
+                data.dragging = false;
+                data.pressPosition = data.position;
+                data.pointerPressRaycast = data.pointerCurrentRaycast;
+                // Clicking elsewhere than the selection deselects it (what is pressed selects itself).
+                if (m_DeselectOnBackgroundClick && ExecuteEvents.GetEventHandler<ISelectHandler>(over) != system.currentSelectedGameObject)
+                    system.SetSelectedGameObject(null, data);
+                var pressed = ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.pointerDownHandler);
+                var clickHandler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
+                data.pointerPress = pressed != null ? pressed : clickHandler;
+                data.rawPointerPress = over;
+                data.pointerClick = clickHandler;
+                data.clickTime = Time.unscaledTime;
+                data.clickCount = 1;
+            }
+            if (click.WasReleasedThisFrame())
+            {
+                ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
+                var clickHandler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
+                if (data.pointerClick != null && data.pointerClick == clickHandler && data.eligibleForClick)
+                    ExecuteEvents.Execute(data.pointerClick, data, ExecuteEvents.pointerClickHandler);
+                data.eligibleForClick = false;
+                data.pointerPress = null;
+                data.rawPointerPress = null;
+                data.pointerClick = null;
+            }
+        }
+
+        public override bool IsPointerOverGameObject(int pointerId)
+            => m_PointerData != null && m_PointerData.pointerEnter != null;
     }
 
     public class MultiplayerEventSystem : EventSystem

@@ -35,6 +35,13 @@ namespace UnityEngine.InputSystem
 
         public abstract Type valueType { get; }
 
+        /// <summary>The control at the path below this one ("enter", "dpad/down"; names compared without case), or null.</summary>
+        public InputControl TryGetChildControl(string path)
+        {
+            if (string.IsNullOrEmpty(path)) throw new ArgumentNullException(nameof(path));
+            return InputControlPath.TryFindControl(this, "/" + m_Name + "/" + path.TrimStart('/'));
+        }
+
         public abstract object ReadValueAsObject();
 
         /// <summary>Magnitude of the current value; -1 when the control has no magnitude.</summary>

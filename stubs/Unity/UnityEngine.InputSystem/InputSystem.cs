@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem.InputSystem): not the package; no device is connected (devices is empty) until the game or a test adds one; the layouts, processors, interactions and composites the game registers are recorded and can be listed.
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem.InputSystem): not the package; no device is connected (devices is empty) until the game, a test or the player adds one; the enabled actions read the controls their bindings name (a composite's parts give its 2D vector or 1D axis); the layouts, processors, interactions and composites the game registers are recorded and can be listed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -102,21 +102,92 @@ namespace UnityEngine.InputSystem
             if (control == null)
                 return;
             NotifyButtonPresses(control);
+            FeedActions(control);
+            // A key also moves the keyboard's synthetic anyKey, which actions can be bound to.
+            if (control is Controls.KeyControl && control.device is Keyboard keyboard && control != keyboard.anyKey)
+                FeedActions(keyboard.anyKey);
+        }
+
+        /// <summary>Feeds each enabled action bound to the control, its parents or its children: a plain binding
+        /// gives the bound control's value, a part of a composite the value of its whole composite.</summary>
+        private static void FeedActions(InputControl control)
+        {
             if (s_EnabledActions.Count == 0)
                 return;
             foreach (var action in s_EnabledActions.ToArray())
             {
                 if (!action.enabled)
                     continue;
-                foreach (var bound in action.controls)
+                var scope = action.m_ActionMap?.devices;
+                var bindings = action.m_Bindings;
+                for (var i = 0; i < bindings.Count; ++i)
                 {
-                    if (ReferenceEquals(bound, control) || IsAncestor(bound, control) || IsAncestor(control, bound))
+                    if (bindings[i].m_IsComposite)
                     {
-                        action.Feed(bound.ReadValueAsObject(), bound);
-                        break;
+                        var parts = new List<(string part, InputControl control)>();
+                        var touched = false;
+                        for (var j = i + 1; j < bindings.Count && bindings[j].m_IsPartOfComposite; ++j)
+                            foreach (var bound in BoundControls(bindings[j], scope))
+                            {
+                                parts.Add((bindings[j].m_Name, bound));
+                                touched |= Related(bound, control);
+                            }
+                        if (touched)
+                        {
+                            action.Feed(CompositeValue(bindings[i].effectivePath, parts), control);
+                            break;
+                        }
+                    }
+                    else if (!bindings[i].m_IsPartOfComposite)
+                    {
+                        var fed = false;
+                        foreach (var bound in BoundControls(bindings[i], scope))
+                            if (Related(bound, control))
+                            {
+                                action.Feed(bound.ReadValueAsObject(), bound);
+                                fed = true;
+                                break;
+                            }
+                        if (fed)
+                            break;
                     }
                 }
             }
+        }
+
+        private static IEnumerable<InputControl> BoundControls(InputBinding binding, ReadOnlyArray<InputDevice>? scope)
+        {
+            var path = binding.effectivePath;
+            if (string.IsNullOrEmpty(path))
+                yield break;
+            foreach (var device in scope ?? InputSystem.devices)
+                foreach (var bound in InputControlPath.TryFindControls(device, path))
+                    yield return bound;
+        }
+
+        private static bool Related(InputControl bound, InputControl control)
+            => ReferenceEquals(bound, control) || IsAncestor(bound, control) || IsAncestor(control, bound);
+
+        /// <summary>The value of a composite from its parts: "2DVector" (or "Dpad") from up/down/left/right, normalized
+        /// as the package's default digital mode does; "1DAxis" from negative/positive.</summary>
+        private static object CompositeValue(string composite, List<(string part, InputControl control)> parts)
+        {
+            float Part(string name)
+            {
+                var value = 0f;
+                foreach (var (part, control) in parts)
+                    if (string.Equals(part, name, StringComparison.OrdinalIgnoreCase) && control.IsPressed())
+                        value = 1f;
+                return value;
+            }
+            var name = composite ?? string.Empty;
+            var paren = name.IndexOf('(');
+            if (paren >= 0)
+                name = name.Substring(0, paren);
+            if (string.Equals(name, "1DAxis", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "Axis", StringComparison.OrdinalIgnoreCase))
+                return Part("positive") - Part("negative");
+            var vector = new Vector2(Part("right") - Part("left"), Part("up") - Part("down"));
+            return vector.sqrMagnitude > 1f ? vector.normalized : vector;
         }
 
         private static void NotifyButtonPresses(InputControl control)

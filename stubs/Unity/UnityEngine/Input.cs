@@ -1,11 +1,11 @@
-// Stand-in for the Unity engine's legacy input (UnityEngine.Input, KeyCode, TouchPhase): not the engine; no keyboard, mouse, touchscreen or sensor is connected, so keys and buttons are never held and positions and axes read zero.
+// Stand-in for the Unity engine's legacy input (UnityEngine.Input, KeyCode, TouchPhase): not the engine; the legacy API reads no keyboard, touchscreen or sensor, so keys and buttons are never held and axes read zero; the mouse position is the Input System's mouse, the one pointer there is (zero while none is connected).
 namespace UnityEngine
 {
     public static class Input
     {
         private static readonly LegacyGyroscope s_Gyro = new LegacyGyroscope();
 
-        public static Vector3 mousePosition => Vector3.zero;
+        public static Vector3 mousePosition => InputSystem.Mouse.current != null ? (Vector3)InputSystem.Mouse.current.position.ReadValue() : Vector3.zero;
         public static Vector2 mouseScrollDelta => Vector2.zero;
         public static bool mousePresent => false;
         public static bool anyKey => false;

@@ -1,0 +1,146 @@
+// A user's input, played from a file: the engine's part of a keyboard, a gamepad and a mouse that are
+// connected for the run. Each line holds a frame, then a key, button or pointer action and its target:
+//     400 key Enter                  a key of the keyboard (its control name: enter, escape, upArrow, a, ...)
+//     450 gamepad buttonSouth        a control of the gamepad (buttonSouth, start, dpad/down, leftStick/left, ...)
+//     500 click Canvas/Menu/Play     the mouse moves over the object at that path and its left button is pressed
+// On that frame (Time.frameCount, at the input update of the player loop) the control is pressed on the
+// device, and on the next frame released; the game reads it through its own input actions as it reads a
+// real device. Empty lines and lines starting with # are skipped.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.InputSystem.LowLevel;
+using UnityEngine.StandIn;
+
+namespace Drasario.Player
+{
+    public sealed class InputScript
+    {
+        /// <summary>The game's input actions asset with its bindings, shipped beside the assembly.</summary>
+        public const string ActionsFile = "GCU3InputActions.inputactions";
+
+        private static InputActionAsset s_Actions;
+
+        /// <summary>The game's input actions asset as the engine loads it for the scenes that reference it (one for the run).</summary>
+        public static InputActionAsset Actions
+            => s_Actions ??= InputActionAsset.FromJson(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, ActionsFile)));
+
+        /// <summary>A reference to an action of the asset ("UI/Submit"), as a scene's serialized field holds one.</summary>
+        public static InputActionReference Reference(string actionPath) => InputActionReference.Create(Actions.FindAction(actionPath, true));
+
+        private readonly struct Line
+        {
+            public Line(int frame, string kind, string target) { Frame = frame; Kind = kind; Target = target; }
+            public int Frame { get; }
+            public string Kind { get; }
+            public string Target { get; }
+        }
+
+        private readonly List<Line> _lines = new List<Line>();
+        private readonly List<Action> _releases = new List<Action>();
+        private readonly List<string> _performed = new List<string>();
+        private Keyboard _keyboard;
+        private Gamepad _gamepad;
+        private Mouse _mouse;
+        private int _next;
+
+        /// <summary>The last frame that the file presses something on.</summary>
+        public int LastFrame { get; private set; }
+
+        /// <summary>Reads the file; a line that is not "frame kind target" stops the run with its line number.</summary>
+        public static InputScript Load(string path)
+        {
+            var script = new InputScript();
+            string[] lines = File.ReadAllLines(path);
+            for (int i = 0; i < lines.Length; i++)
+            {
+                string line = lines[i].Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                string[] parts = line.Split(new[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length < 3 || !int.TryParse(parts[0], out int frame) || frame < 1
+                    || Array.IndexOf(new[] { "key", "gamepad", "click" }, parts[1].ToLowerInvariant()) < 0)
+                    throw new FormatException($"{path}:{i + 1}: expected \"<frame> key|gamepad|click <target>\", found \"{line}\"");
+                script._lines.Add(new Line(frame, parts[1].ToLowerInvariant(), parts[2].Trim()));
+            }
+            script._lines.Sort((a, b) => a.Frame.CompareTo(b.Frame));
+            script.LastFrame = script._lines.Count > 0 ? script._lines[script._lines.Count - 1].Frame : 0;
+            return script;
+        }
+
+        /// <summary>Connects the keyboard, gamepad and mouse for the run and plays the lines at the input update of each frame.</summary>
+        public void Connect()
+        {
+            _keyboard = InputSystem.AddDevice<Keyboard>();
+            _gamepad = InputSystem.AddDevice<Gamepad>();
+            _mouse = InputSystem.AddDevice<Mouse>();
+            Console.WriteLine($"input devices connected: {_keyboard.name}, {_gamepad.name}, {_mouse.name}");
+            InputSystem.onActionChange += (actionOrMap, change) =>
+            {
+                if (change == InputActionChange.ActionPerformed && actionOrMap is InputAction action && !_performed.Contains(action.ToString()))
+                    _performed.Add(action.ToString());
+            };
+            Engine.SetBuiltIn(typeof(UnityEngine.PlayerLoop.PreUpdate.NewInputUpdate), Update);
+        }
+
+        private void Update()
+        {
+            foreach (Action release in _releases) release();
+            _releases.Clear();
+            while (_next < _lines.Count && _lines[_next].Frame <= Time.frameCount)
+            {
+                Line line = _lines[_next++];
+                _performed.Clear();
+                string problem = Press(line);
+                string read = problem ?? (_performed.Count > 0 ? "performed " + string.Join(", ", _performed) : "no enabled action of the game reads it");
+                Console.WriteLine($"input at frame {Time.frameCount}: {line.Kind} {line.Target}: {read}");
+            }
+        }
+
+        /// <summary>Presses the line's control (released on the next frame); the problem, if it cannot be pressed.</summary>
+        private string Press(Line line)
+        {
+            if (line.Kind == "click")
+            {
+                GameObject target = GameObject.Find(line.Target);
+                if (target == null) return "no object at that path on screen";
+                InputState.Change(_mouse.position, ScreenPoint(target));
+                InputState.Change(_mouse.leftButton, 1f);
+                _releases.Add(() => InputState.Change(_mouse.leftButton, 0f));
+                return null;
+            }
+
+            InputDevice device = line.Kind == "key" ? _keyboard : (InputDevice)_gamepad;
+            if (!(device.TryGetChildControl(line.Target) is ButtonControl button)) return $"the {device.name} has no button named so";
+
+            // A direction of a stick or d-pad: the device reports the whole stick's position.
+            if (button.parent is Vector2Control stick)
+            {
+                Vector2 direction = button.name == "up" ? Vector2.up : button.name == "down" ? Vector2.down : button.name == "left" ? Vector2.left : Vector2.right;
+                InputState.Change(stick, direction);
+                _releases.Add(() => InputState.Change(stick, Vector2.zero));
+                return null;
+            }
+            InputState.Change(button, 1f);
+            _releases.Add(() => InputState.Change(button, 0f));
+            return null;
+        }
+
+        /// <summary>The screen point at the middle of the object's rectangle (its position, for an object without one).</summary>
+        private static Vector2 ScreenPoint(GameObject target)
+        {
+            Vector3 world = target.transform.position;
+            if (target.transform is RectTransform rect)
+            {
+                var corners = new Vector3[4];
+                rect.GetWorldCorners(corners);
+                world = (corners[0] + corners[2]) * 0.5f;
+            }
+            Canvas canvas = target.GetComponentInParent<Canvas>();
+            Camera camera = canvas != null && canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.rootCanvas.worldCamera : null;
+            return camera != null ? (Vector2)camera.WorldToScreenPoint(world) : (Vector2)world;
+        }
+    }
+}
