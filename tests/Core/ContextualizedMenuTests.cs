@@ -1,27 +1,20 @@
 using Drasario.Core.Inputs;
 using Drasario.Core.UI;
+using Drasario.GCU3.UI;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using static Drasario.Player.SceneFile;
 
 namespace Drasario.Tests.Core
 {
     /// <summary>
-    /// A contextualized menu pushes its own menu context when shown and removes it when hidden.
+    /// A contextualized menu pushes its own menu context when shown and removes it when hidden: the title
+    /// screen's menu, as the title screen's menus container holds it.
     /// </summary>
     [Collection("Engine")]
     public class ContextualizedMenuTests
     {
-        // Stand for the game's TitleScreenMenu and its context, still left out (LeftOut.props).
-        private sealed class TitleContext : MenuContext
-        {
-            public TitleContext(BaseUIHandler handler, MenuContext ownerContext = null) : base(handler, ownerContext) { }
-        }
-
-        private sealed class TitleMenu : IContextualizedMenu<TitleContext>
-        {
-        }
-
         [Fact]
         public void ShownMenuHoldsTheTopContextUntilHidden()
         {
@@ -29,15 +22,15 @@ namespace Drasario.Tests.Core
             var ui = new GameObject("UI");
             var manager = ui.AddComponent<MenuContextManager>();
             ui.AddComponent<DrasarioPlayerInputManager>();
-            var menuObject = new GameObject("Title");
-            menuObject.AddComponent<CanvasGroup>();
-            var menu = menuObject.AddComponent<TitleMenu>();
+            GameObject canvas = Obj("TitleScreenMenusContainer", null, true);
+            Add(canvas, "UnityEngine.Canvas");
+            var menu = (TitleScreenMenu)Drasario.Player.TitleScreen.HiddenMenu(Obj("TitleScreenMenu", canvas.transform, true), typeof(TitleScreenMenu).FullName);
             Engine.RunFrames(1);
 
             menu.Show();
             Engine.RunFrames(1);
             MenuContext context = manager.GetLastContext();
-            Assert.IsType<TitleContext>(context);
+            Assert.IsType<TitleScreenMenuContext>(context);
             Assert.Same(menu, context.Handler);
 
             menu.Hide();

@@ -14,7 +14,9 @@ namespace Drasario.Tests.Core
     [Collection("Engine")]
     public class VibrationTests
     {
-        // Stands for the game's CarVibrationController, still left out (LeftOut.props).
+        // The game's only controller, CarVibrationController, plays only in a race (it is given a Racer with
+        // its vehicle's CarDynamics and the RaceMode, and reads them each frame), which the player does not
+        // build yet; this subclass drives the Core controller's own vibration job with the device alone.
         private sealed class PadVibrationController : IVibrationController
         {
             public void Use(InputDevice device)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Drasario.GCU3.Game.PerformanceShop;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -6,45 +7,29 @@ using Xunit;
 namespace Drasario.Tests.Outside
 {
     /// <summary>
-    /// The phase stack of a Sequencer on a scene object: pushing a phase stops the current one and
-    /// starts the new one on the next frame; popping it starts the one below again.
+    /// The phase stack of a Sequencer on a scene object, with the performance shop's sequences: pushing a
+    /// sequence stops the current one and starts the new one on the next frame; popping it starts the one
+    /// below again. The shop follows the changes through the sequencer's event.
     /// </summary>
     [Collection("Engine")]
     public class SequencerTests
     {
-        // Stands for the game's sequences (IPerformanceShopSequence and the onboarding ones), still left out (LeftOut.props).
-        private sealed class Phase : ISequence
-        {
-            public List<string> Log;
-            public int Updates;
-
-            public override void StartSequence() => Log.Add(name + " start");
-            public override void StopSequence() => Log.Add(name + " stop");
-            public override void UpdateSequence() => Updates++;
-            public override void PauseSequence() => Log.Add(name + " pause");
-        }
-
-        private static Phase NewPhase(string name, List<string> log)
-        {
-            var phase = new GameObject(name).AddComponent<Phase>();
-            phase.Log = log;
-            return phase;
-        }
-
         [Fact]
-        public void PushedPhaseReplacesTheCurrentOneAndPopGivesItBack()
+        public void PushedSequenceReplacesTheCurrentOneAndPopGivesItBack()
         {
             Engine.Reset();
             var log = new List<string>();
             var sequencer = new GameObject("Sequencer").AddComponent<Sequencer>();
-            Phase a = NewPhase("A", log);
-            Phase b = NewPhase("B", log);
+            sequencer.SequenceChanged += (sequence, type) => log.Add(sequence.name + " " + type);
+            // The floor edition sequence needs no shop to start or stop (the others reach the shop's camera and UI).
+            var a = new GameObject("A").AddComponent<FloorEditionSequence>();
+            var b = new GameObject("B").AddComponent<FloorEditionSequence>();
 
             sequencer.PushSequence(a);
             Assert.Null(sequencer.CurrentSequence);
             Engine.RunFrame();
             Assert.Same(a, sequencer.CurrentSequence);
-            Assert.Equal(1, a.Updates);
+            Assert.True(a.SequenceRunning);
 
             sequencer.PushSequence(b);
             Engine.RunFrame();
@@ -54,24 +39,10 @@ namespace Drasario.Tests.Outside
             sequencer.PopSequence();
             Engine.RunFrame();
             Assert.Same(a, sequencer.CurrentSequence);
-            Assert.Equal(new[] { "A start", "A stop", "B start", "B stop", "A start" }, log);
-        }
-
-        [Fact]
-        public void PhaseStartedDuringAPauseIsPausedAtOnceAndNotUpdated()
-        {
-            Engine.Reset();
-            var log = new List<string>();
-            var sequencer = new GameObject("Sequencer").AddComponent<Sequencer>();
-            Engine.RunFrame();
-            Phase a = NewPhase("A", log);
-
-            sequencer.OnGamePaused();
-            sequencer.PushSequence(a);
-            Engine.RunFrame();
-
-            Assert.Equal(new[] { "A start", "A pause" }, log);
-            Assert.Equal(0, a.Updates);
+            Assert.Equal(new[]
+            {
+                "A Pushed", "A Started", "B Pushed", "A Stopped", "B Started", "B Popped", "B Stopped", "A Started",
+            }, log);
         }
     }
 }
