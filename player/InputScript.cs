@@ -1,4 +1,4 @@
-// A user's input, played from a file: the engine's part of a keyboard, a gamepad and a mouse that are
+// A user's input, played from a file: the engine's part of the keyboard, mouse and gamepad that are
 // connected for the run. Each line holds a frame, then a key, button or pointer action and its target:
 //     400 key Enter                  a key of the keyboard (its control name: enter, escape, upArrow, a, ...)
 //     450 gamepad buttonSouth        a control of the gamepad (buttonSouth, start, dpad/down, leftStick/left, ...)
@@ -19,18 +19,6 @@ namespace Drasario.Player
 {
     public sealed class InputScript
     {
-        /// <summary>The game's input actions asset with its bindings, shipped beside the assembly.</summary>
-        public const string ActionsFile = "GCU3InputActions.inputactions";
-
-        private static InputActionAsset s_Actions;
-
-        /// <summary>The game's input actions asset as the engine loads it for the scenes that reference it (one for the run).</summary>
-        public static InputActionAsset Actions
-            => s_Actions ??= InputActionAsset.FromJson(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, ActionsFile)));
-
-        /// <summary>A reference to an action of the asset ("UI/Submit"), as a scene's serialized field holds one.</summary>
-        public static InputActionReference Reference(string actionPath) => InputActionReference.Create(Actions.FindAction(actionPath, true));
-
         private readonly struct Line
         {
             public Line(int frame, string kind, string target) { Frame = frame; Kind = kind; Target = target; }
@@ -70,19 +58,29 @@ namespace Drasario.Player
             return script;
         }
 
-        /// <summary>Connects the keyboard, gamepad and mouse for the run and plays the lines at the input update of each frame.</summary>
+        /// <summary>Uses the machine's keyboard and mouse (connected if they are not yet) and connects a gamepad if the
+        /// file presses one; plays the lines at the input update of each frame.</summary>
         public void Connect()
         {
-            _keyboard = InputSystem.AddDevice<Keyboard>();
-            _gamepad = InputSystem.AddDevice<Gamepad>();
-            _mouse = InputSystem.AddDevice<Mouse>();
-            Console.WriteLine($"input devices connected: {_keyboard.name}, {_gamepad.name}, {_mouse.name}");
+            _keyboard = Device<Keyboard>(true);
+            _mouse = Device<Mouse>(true);
+            _gamepad = Device<Gamepad>(_lines.Exists(l => l.Kind == "gamepad"));
+            Console.WriteLine($"input devices: {_keyboard.name}, {_mouse.name}" + (_gamepad != null ? $", {_gamepad.name}" : string.Empty));
             InputSystem.onActionChange += (actionOrMap, change) =>
             {
                 if (change == InputActionChange.ActionPerformed && actionOrMap is InputAction action && !_performed.Contains(action.ToString()))
                     _performed.Add(action.ToString());
             };
             Engine.SetBuiltIn(typeof(UnityEngine.PlayerLoop.PreUpdate.NewInputUpdate), Update);
+        }
+
+        private static TDevice Device<TDevice>(bool needed) where TDevice : InputDevice
+        {
+            foreach (InputDevice device in InputSystem.devices)
+            {
+                if (device is TDevice found) return found;
+            }
+            return needed ? InputSystem.AddDevice<TDevice>() : null;
         }
 
         private void Update()
