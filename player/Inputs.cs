@@ -1,5 +1,5 @@
-// The input assets, as the project holds them: the game's input actions (its maps and actions, from the
-// asset its generated class wraps), the references to the UI actions, and the player prefab that the player
+// The input assets, as the project holds them: the game's input actions (its maps, actions and bindings, from
+// the shipped GCU3InputActions.inputactions), the references to the UI actions, and the player prefab that the player
 // input manager makes for each player who joins (its input, event system and UI input module).
 using System;
 using UnityEngine;
@@ -12,9 +12,10 @@ namespace Drasario.Player
     {
         private static InputActionAsset _actions;
 
-        /// <summary>The game's input actions asset.</summary>
+        /// <summary>The game's input actions asset, with its bindings: the maps and actions its generated class wraps,
+        /// as the project's GCU3InputActions.inputactions holds them (shipped beside the assembly).</summary>
         public static InputActionAsset Actions =>
-            _actions ??= (InputActionAsset)Find("Drasario.GCU3.Inputs.GCU3InputActions").GetProperty("asset").GetValue(Activator.CreateInstance(Find("Drasario.GCU3.Inputs.GCU3InputActions")));
+            _actions ??= InputActionAsset.FromJson(System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "GCU3InputActions.inputactions")));
 
         /// <summary>A reference to one of the actions, e.g. "UI/Submit".</summary>
         public static InputActionReference Action(string path) => InputActionReference.Create(Actions.FindAction(path, true));
