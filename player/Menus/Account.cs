@@ -38,6 +38,21 @@ namespace Drasario.Player.Menus
                     : new (string, object)[] { ("_continueButton", button), ("_continueButtonUIHandler", buttonHandler) });
             }
             Add(root, "Drasario.GCU3.MyDorvolia.MyDorvoliaMenusContainer", ("_myDorvoliaMenus", menus));
+
+            // The e-mail menu's form, top to bottom: the field (selected first), continue, skip.
+            Component email = menus[0];
+            var field = (Component)Get(email, "_emailInputField");
+            Set(email, ("_defaultSelectable", field));
+            Place(field, 100f);
+            Place((Component)Get(email, "_continueButton"), 0f);
+            Place((Component)Get(email, "_skipButton"), -100f);
+        }
+
+        private static void Place(Component part, float y)
+        {
+            var rect = (RectTransform)part.transform;
+            rect.sizeDelta = new Vector2(400f, 80f);
+            rect.anchoredPosition = new Vector2(0f, y);
         }
     }
 }

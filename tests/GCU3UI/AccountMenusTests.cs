@@ -55,17 +55,18 @@ namespace Drasario.Tests.GCU3UI
         public void TypedEmailIsCheckedByTheServerAndLeadsToANewAccount()
         {
             using var run = new TitleScreenRun();
-            ((IMenu)run.Focused<PressStartMenu>()).Hide();
+            run.Gamepad("start");
             Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null));
             MyDorvoliaEmailMenu menu = run.Focused<MyDorvoliaEmailMenu>();
             var field = (TMP_InputField)Field(menu, "_emailInputField");
-            var eventData = new BaseEventData(EventSystem.current);
-            ExecuteEvents.Execute(field.gameObject, eventData, ExecuteEvents.submitHandler);
+            // The address is typed into the field while it is edited (the keyboard stand-in types no text).
+            run.Key("enter");
             field.text = "driver@example.com";
-            ExecuteEvents.Execute(field.gameObject, eventData, ExecuteEvents.submitHandler);
+            run.Key("enter");
             Assert.False(((TextMeshProUGUI)Field(menu, "_errorText")).enabled);
 
-            ((Button)Field(menu, "_continueButton")).onClick.Invoke();
+            run.Key("downArrow");
+            run.Key("enter");
             Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaNewAccountDateOfBirthMenu>() != null, 3000));
             Assert.Empty(run.ExceptionsFrom("MyDorvolia"));
         }

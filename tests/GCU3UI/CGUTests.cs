@@ -22,7 +22,7 @@ namespace Drasario.Tests.GCU3UI
             Assert.False(displayed.CGUDisplayed);
             Assert.DoesNotContain("CGUMenu", run.Contexts);
 
-            ((IMenu)run.Focused<PressStartMenu>()).Hide();
+            run.Gamepad("start");
             Assert.True(run.RunUntil(() => run.Contexts.Contains("CGUMenu") && run.Focused<CGUMenu>() == null && displayed.CGUDisplayed));
             Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu>() != null));
             Assert.Empty(run.ExceptionsFrom("CGU"));

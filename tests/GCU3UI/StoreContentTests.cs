@@ -36,11 +36,12 @@ namespace Drasario.Tests.GCU3UI
             });
             var displayed = GCU3SaveStrategy.Instance.GetModule<GCU3DisplayedElementsSaveModule>().DisplayedElementsSaveData;
 
-            ((IMenu)run.Focused<PressStartMenu>()).Hide();
+            run.Gamepad("start");
             Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu>() != null));
             // The store content's turn comes after the account flow's, which the player skips.
-            var emailMenu = run.Focused<Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu>();
-            ((UnityEngine.UI.Button)AccountMenusTests.Field(emailMenu, "_skipButton")).onClick.Invoke();
+            run.Key("downArrow");
+            run.Key("downArrow");
+            run.Key("enter");
             Assert.True(run.RunUntil(() => !displayed.StoreContentDisplayed.Contains(lost.DLCGuid)));
 
             Assert.DoesNotContain(dlc.DLCGuid, displayed.StoreContentDisplayed);

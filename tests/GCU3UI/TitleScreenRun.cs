@@ -21,6 +21,9 @@ namespace Drasario.Tests.GCU3UI
         public readonly List<string> Exceptions = new List<string>();
         public readonly List<string> Contexts = new List<string>();
         private readonly Application.LogCallback _onLog;
+        private readonly Keyboard _keyboard;
+        private readonly Gamepad _gamepad;
+        private readonly Mouse _mouse;
 
         public TitleScreenRun(Action<Component> onBootSequence = null)
         {
@@ -33,6 +36,8 @@ namespace Drasario.Tests.GCU3UI
             const System.Reflection.BindingFlags StaticField = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
             typeof(StaticConstructorAttribute).GetField("_initialized", StaticField).SetValue(null, false);
             typeof(Drasario.GCU3.GameModes.TitleScreen.TitleScreenModule).GetField("_firstInitialization", StaticField).SetValue(null, true);
+            // The input actions asset is loaded anew, as a new process loads it (the earlier one went with the engine).
+            typeof(Drasario.Player.Inputs).GetField("_actions", StaticField).SetValue(null, null);
             if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
             PlayerPrefs.DeleteAll();
             _onLog = (condition, stackTrace, type) =>
@@ -49,11 +54,44 @@ namespace Drasario.Tests.GCU3UI
                 boot = (IBootSequence)component;
                 onBootSequence?.Invoke(component);
             }));
-            InputSystem.AddDevice<Keyboard>();
+            // The devices of a player run: the machine's keyboard and mouse, and a gamepad.
+            _keyboard = InputSystem.AddDevice<Keyboard>();
+            _mouse = InputSystem.AddDevice<Mouse>();
+            _gamepad = InputSystem.AddDevice<Gamepad>();
             Engine.Start(typeof(RootManager).Assembly);
             Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return boot != null && boot.IsFinished; }, 3000));
             Assert.True(Engine.RunUntil(() => MenuContextManager.Instance.FindContext(typeof(PressStartMenuContext)) != null, 600));
             MenuContextManager.Instance.ContextChange += context => Contexts.Add(context?.Handler?.GetType().Name);
+            // A user presses start a moment after the menu shows.
+            Engine.RunUntil(() => { System.Threading.Thread.Sleep(10); return false; }, 30);
+        }
+
+        /// <summary>Presses a key of the keyboard (its control name, as an input file names it) for a frame, as a user does.</summary>
+        public void Key(string control) => Press(_keyboard, control);
+
+        /// <summary>Presses a control of the gamepad for a frame.</summary>
+        public void Gamepad(string control) => Press(_gamepad, control);
+
+        /// <summary>The presses and releases for the next frame's input update, where the player's input file plays them.</summary>
+        private static readonly List<Action> s_InputUpdate = new List<Action>();
+        private static bool s_Hooked;
+
+        private static void Press(InputDevice device, string control)
+        {
+            if (!s_Hooked)
+            {
+                s_Hooked = true;
+                Engine.SetBuiltIn(typeof(UnityEngine.PlayerLoop.PreUpdate.NewInputUpdate), () =>
+                {
+                    foreach (Action a in s_InputUpdate.ToArray()) a();
+                    s_InputUpdate.Clear();
+                });
+            }
+            var button = (UnityEngine.InputSystem.Controls.ButtonControl)device.TryGetChildControl(control);
+            s_InputUpdate.Add(() => UnityEngine.InputSystem.LowLevel.InputState.Change(button, 1f));
+            Engine.RunFrames(1);
+            s_InputUpdate.Add(() => UnityEngine.InputSystem.LowLevel.InputState.Change(button, 0f));
+            Engine.RunFrames(1);
         }
 
         /// <summary>Runs frames (real time passing, as the account requests and the flow's ticks need) until the condition holds.</summary>
@@ -69,6 +107,9 @@ namespace Drasario.Tests.GCU3UI
         {
             Application.logMessageReceived -= _onLog;
             Application.Quit();
+            InputSystem.RemoveDevice(_keyboard);
+            InputSystem.RemoveDevice(_gamepad);
+            InputSystem.RemoveDevice(_mouse);
         }
     }
 }
