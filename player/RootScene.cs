@@ -37,6 +37,7 @@ namespace Drasario.Player
             "Drasario.GCU3.Audio.GCU3MusicManager",
             "Drasario.Core.Inputs.DrasarioInputManager",
             "Drasario.Core.Audio.FMOD.UISoundManagerFMOD",
+            "Drasario.GCU3.PlayGo.PlayGoManager",
         };
 
         public static void Build(Action<Component> onBootSequence)
@@ -47,6 +48,8 @@ namespace Drasario.Player
                 Add(Obj(manager.Substring(manager.LastIndexOf('.') + 1)), manager);
             }
 
+            Add(Obj("GCU3AudioManager"), "Drasario.GCU3.Audio.GCU3AudioManager", ("_neutralSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/Neutral")),
+                ("_pauseSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/Pause")), ("_raceEndSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/RaceEnd")));
             Add(Obj("LanguageManager"), "Drasario.Core.Localization.LanguageManager", ("_whiteList", new[] { "eng" }));
             Add(Obj("GCU3GameManager"), "Drasario.GCU3.Game.GCU3GameManager", ("_gameSettingsContainer", Settings.GameSettingsContainer()));
             Add(Obj("GCU3GameModeManager"), "Drasario.GCU3.Game.GCU3GameModeManager", ("_rulesSet", Asset("Drasario.Core.Game.GameModeRulesSet",

@@ -40,9 +40,7 @@ namespace Drasario.Player
                 ("_titleScreenContainerModuleParameter", Parameters("Drasario.GCU3.GameModes.TitleScreen.TitleScreenMenusContainerModuleParameters",
                     "_titleScreenMenusContainerPrefabAsset", "TitleScreenMenusContainer", TitleScreenMenus)),
                 ("_optionsMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.Common.OptionsMenuModuleParameters",
-                    "_optionsMenuPrefabAsset", "OptionsMenusContainer", root => Container(root, "Drasario.GCU3.UI.OptionsMenusContainer",
-                        ("_optionsMenu", "Drasario.GCU3.UI.OptionsMenu"), ("_optionsPauseMenu", "Drasario.GCU3.UI.OptionsPauseMenu"),
-                        ("_optionsHDRCalibrationMenu", "Drasario.GCU3.UI.OptionsHDRCalibrationMenu")))),
+                    "_optionsMenuPrefabAsset", "OptionsMenusContainer", Menus.OptionsMenus.Build)),
                 ("_raceSelectionMenusContainerModuleParameters", Parameters("Drasario.GCU3.GameModes.Common.RaceSelectionMenusContainerModuleParameters",
                     "_raceSelectionMenusContainerPrefabAsset", "RaceSelectionMenusContainer", root => Container(root, "Drasario.GCU3.UI.RaceSelectionMenusContainer",
                         ("_raceModeSelectionMenu", "Drasario.GCU3.UI.RaceModeSelectionMenu"), ("_raceSelectionMenu", "Drasario.GCU3.UI.RaceSelectionMenu"),
@@ -50,7 +48,7 @@ namespace Drasario.Player
                 ("_vehicleSelectionMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.Common.VehicleSelectionMenuModuleParameters",
                     "_vehicleSelectionMenuPrefabAsset", "VehicleSelectionMenu", root => HiddenMenu(root, "Drasario.GCU3.UI.VehicleSelectionMenu"))),
                 ("_modalConfirmMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.Common.ModalConfirmMenuModuleParameters",
-                    "_modalConfirmMenuModulePrefabAsset", "ModalConfirmMenu", root => HiddenMenu(root, "Drasario.GCU3.UI.ModalConfirmMenu"))),
+                    "_modalConfirmMenuModulePrefabAsset", "ModalConfirmMenu", Menus.ModalConfirm.Build)),
                 ("_raceSelectionDataModuleParameters", Asset("Drasario.GCU3.GameModes.Modules.RaceSelectionDataModuleParameters")),
                 ("_leaderboardMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.LeaderboardMenuModuleParameters",
                     "_leaderboardMenuAsset", "LeaderboardMenu", root => HiddenMenu(root, "Drasario.GCU3.UI.LeaderboardMenu"))),
@@ -99,8 +97,8 @@ namespace Drasario.Player
         {
             Add(root, "UnityEngine.Canvas");
             Add(root, "Drasario.GCU3.UI.TitleScreenMenusContainer",
-                ("_pressStartMenu", Menu(root, "PressStartMenu", "Drasario.GCU3.UI.PressStartMenu", true)),
-                ("_titleScreenMenu", Menu(root, "TitleScreenMenu", "Drasario.GCU3.UI.TitleScreenMenu", true)),
+                ("_pressStartMenu", Menus.TitleScreenMenus.PressStartMenu(root)),
+                ("_titleScreenMenu", Menus.TitleScreenMenus.TitleScreenMenu(root)),
                 ("_playModeSelectionMenu", Menu(root, "PlayModeSelectionMenu", "Drasario.GCU3.UI.PlayModeSelectionMenu", false)),
                 ("_deviceAttributionMenu", Menu(root, "DeviceAttributionMenu", "Drasario.GCU3.UI.DeviceAttributionMenu", false)));
         }

@@ -248,7 +248,9 @@ namespace UnityEngine.StandIn
             }
             if (t.IsValueType)
             {
-                if (t.Namespace != null && (t.Namespace.StartsWith("UnityEngine") || t.Namespace.StartsWith("Unity."))) return v;
+                // The engine's own value types are copied as they are, less those that refer to objects (a selectable's
+                // navigation), whose references are mapped to the copies as the engine maps them.
+                if (t.Namespace != null && (t.Namespace.StartsWith("UnityEngine") || t.Namespace.StartsWith("Unity.")) && !RefersToObjects(t)) return v;
                 if (!(t.IsSerializable)) return v;
                 object boxed = RuntimeHelpers.GetUninitializedObject(t);
                 CopyAllFields(v, boxed, map, depth);
@@ -263,6 +265,8 @@ namespace UnityEngine.StandIn
             if (instance is ISerializationCallbackReceiver after) Guard(after.OnAfterDeserialize);
             return instance;
         }
+
+        static bool RefersToObjects(Type t) => Array.Exists(SerializedFields(t), f => typeof(Object).IsAssignableFrom(f.FieldType));
 
         // Plain serializable classes and structs: the serialized fields are copied; the others keep the values the
         // new object was constructed with, as when the engine deserializes.

@@ -238,6 +238,7 @@ namespace UnityEngine.StandIn
             Time.s_FixedTime = Time.s_FixedUnscaledTime = 0f;
             Time.s_FixedTimeAsDouble = 0;
             Time.s_FrameCount = 0;
+            Time.s_LastRealtime = 0f;
             Time.timeScale = 1f;
             s_Context.Clear();
         }

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.Events.UnityEvent, UnityAction, UnityEventBase): not the engine;
-// events with listeners added in code, invoked in the order added.
+// events with listeners added in code, invoked in the order added, after the persistent calls that a scene or
+// prefab file holds (a target object and the name of its method, copied with the object that holds the event).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -19,6 +20,7 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase : ISerializationCallbackReceiver
     {
         [NonSerialized] internal readonly List<Delegate> m_Listeners = new List<Delegate>();
+        [SerializeField] internal PersistentCallGroup m_PersistentCalls = new PersistentCallGroup();
 
         protected UnityEventBase() { }
 
@@ -30,11 +32,27 @@ namespace UnityEngine.Events
         }
         internal Delegate[] Snapshot() => m_Listeners.ToArray();
 
-        public int GetPersistentEventCount() => 0;
-        public Object GetPersistentTarget(int index) => null;
-        public string GetPersistentMethodName(int index) => "";
-        public UnityEventCallState GetPersistentListenerState(int index) => UnityEventCallState.RuntimeOnly;
-        public void SetPersistentListenerState(int index, UnityEventCallState state) { }
+        public int GetPersistentEventCount() => m_PersistentCalls.m_Calls.Count;
+        public Object GetPersistentTarget(int index) => m_PersistentCalls.m_Calls[index].m_Target;
+        public string GetPersistentMethodName(int index) => m_PersistentCalls.m_Calls[index].m_MethodName;
+        public UnityEventCallState GetPersistentListenerState(int index) => m_PersistentCalls.m_Calls[index].m_CallState;
+        public void SetPersistentListenerState(int index, UnityEventCallState state) => m_PersistentCalls.m_Calls[index].m_CallState = state;
+
+        /// <summary>The persistent calls, in the file's order: the target's method, with the event's arguments
+        /// (EventDefined) or none (Void); a call that is off, has no target or no such method is skipped.</summary>
+        internal void InvokePersistent(object[] arguments)
+        {
+            foreach (PersistentCall call in m_PersistentCalls.m_Calls.ToArray())
+            {
+                if (call.m_CallState == UnityEventCallState.Off || call.m_Target == null || string.IsNullOrEmpty(call.m_MethodName)) continue;
+                object[] args = call.m_Mode == PersistentListenerMode.Void ? Array.Empty<object>() : arguments;
+                Type[] types = Array.ConvertAll(args, a => a?.GetType() ?? typeof(object));
+                MethodInfo method = GetValidMethodInfo(call.m_Target, call.m_MethodName, types);
+                if (method == null) continue;
+                try { method.Invoke(call.m_Target, args); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            }
+        }
         public void RemoveAllListeners() => m_Listeners.Clear();
         public static MethodInfo GetValidMethodInfo(object obj, string functionName, Type[] argumentTypes) =>
             obj?.GetType().GetMethod(functionName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, argumentTypes, null);
@@ -43,6 +61,7 @@ namespace UnityEngine.Events
 
         protected void Invoke(object[] parameters)
         {
+            InvokePersistent(parameters);
             foreach (Delegate d in Snapshot())
             {
                 try { d.DynamicInvoke(parameters); }
@@ -61,6 +80,23 @@ namespace UnityEngine.Events
         }
     }
 
+    /// <summary>The persistent calls of an event, as the file holds them.</summary>
+    [Serializable]
+    internal sealed class PersistentCallGroup
+    {
+        [SerializeField] internal List<PersistentCall> m_Calls = new List<PersistentCall>();
+    }
+
+    /// <summary>One persistent call: the target object, its method's name, how the method takes its arguments.</summary>
+    [Serializable]
+    internal sealed class PersistentCall
+    {
+        [SerializeField] internal Object m_Target;
+        [SerializeField] internal string m_MethodName;
+        [SerializeField] internal PersistentListenerMode m_Mode = PersistentListenerMode.Void;
+        [SerializeField] internal UnityEventCallState m_CallState = UnityEventCallState.RuntimeOnly;
+    }
+
     [Serializable]
     public class UnityEvent : UnityEventBase
     {
@@ -69,6 +105,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction call) => RemoveDelegate(call);
         public void Invoke()
         {
+            InvokePersistent(Array.Empty<object>());
             foreach (Delegate d in Snapshot()) Call(() => ((UnityAction)d)());
         }
     }
@@ -81,6 +118,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0> call) => RemoveDelegate(call);
         public void Invoke(T0 arg0)
         {
+            InvokePersistent(new object[] { arg0 });
             foreach (Delegate d in Snapshot()) Call(() => ((UnityAction<T0>)d)(arg0));
         }
     }
@@ -93,6 +131,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0, T1> call) => RemoveDelegate(call);
         public void Invoke(T0 arg0, T1 arg1)
         {
+            InvokePersistent(new object[] { arg0, arg1 });
             foreach (Delegate d in Snapshot()) Call(() => ((UnityAction<T0, T1>)d)(arg0, arg1));
         }
     }
@@ -105,6 +144,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0, T1, T2> call) => RemoveDelegate(call);
         public void Invoke(T0 arg0, T1 arg1, T2 arg2)
         {
+            InvokePersistent(new object[] { arg0, arg1, arg2 });
             foreach (Delegate d in Snapshot()) Call(() => ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2));
         }
     }
@@ -117,6 +157,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0, T1, T2, T3> call) => RemoveDelegate(call);
         public void Invoke(T0 arg0, T1 arg1, T2 arg2, T3 arg3)
         {
+            InvokePersistent(new object[] { arg0, arg1, arg2, arg3 });
             foreach (Delegate d in Snapshot()) Call(() => ((UnityAction<T0, T1, T2, T3>)d)(arg0, arg1, arg2, arg3));
         }
     }

@@ -15,7 +15,7 @@ namespace UnityEngine
         internal static bool s_InFixedTimeStep;
         internal static float s_TimeSinceLevelLoad0;
         static float s_TimeScale = 1f;
-        static float s_LastRealtime;
+        internal static float s_LastRealtime;
         static readonly Stopwatch s_FrameWatch = Stopwatch.StartNew();
 
         internal static void BeginFrame(float step)
