@@ -20,7 +20,8 @@ namespace Drasario.Tests.GCU3UI
 {
     /// <summary>
     /// The title screen's menus from the start, as the player builds them: press start, the title menu and its
-    /// entries, the options menu (a volume that is changed is applied and saved), driven as the UI input module drives them (submit and moves to the selected object, cancel to the
+    /// entries, the options menu (a volume that is changed is applied and saved, and the next run starts with
+    /// it), driven as the UI input module drives them (submit and moves to the selected object, cancel to the
     /// focused menu).
     /// </summary>
     [Collection("Engine")]
@@ -32,7 +33,10 @@ namespace Drasario.Tests.GCU3UI
         internal static void BootToPressStart(List<string> exceptions)
         {
             Engine.Reset();
-            // A new process: the title screen's first start shows the press-start menu again.
+            // A new process (the statics that an earlier boot of this one set are set anew): the load hook runs the
+            // static constructors again (the update manager that runs the game's coroutines), and the title screen's
+            // first start shows the press-start menu again.
+            typeof(StaticConstructorAttribute).GetField("_initialized", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             typeof(TitleScreenModule).GetField("_firstInitialization", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, true);
             Application.logMessageReceived += (condition, stackTrace, type) =>
             {
@@ -80,7 +84,7 @@ namespace Drasario.Tests.GCU3UI
         }
 
         [Fact]
-        public void MusicVolumeChangedInTheOptionsIsAppliedAndSaved()
+        public void MusicVolumeChangedInTheOptionsIsAppliedSavedAndKeptByTheNextRun()
         {
             if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
             PlayerPrefs.DeleteAll();
@@ -102,8 +106,8 @@ namespace Drasario.Tests.GCU3UI
             var options = (OptionsMenu)Focused().Handler;
             Assert.Contains("MUSIC", Texts(options));
             Assert.Equal(1f, Volume(MusicVolume));
-            string options = Path.Combine(Application.persistentDataPath, "Options.bin");
-            DateTime savedBefore = File.GetLastWriteTimeUtc(options);
+            string optionsSave = Path.Combine(Application.persistentDataPath, "Options.bin");
+            DateTime savedBefore = File.GetLastWriteTimeUtc(optionsSave);
 
             // The music volume goes one step down, and closing the menu applies and saves it.
             Move(MoveDirection.Down);
@@ -116,7 +120,11 @@ namespace Drasario.Tests.GCU3UI
             Assert.IsType<TitleScreenMenuContext>(Focused());
             Assert.False(options.Enabled);
             Assert.Equal(0.9f, Volume(MusicVolume), 3);
-            Assert.True(File.GetLastWriteTimeUtc(options) > savedBefore);
+            Assert.True(File.GetLastWriteTimeUtc(optionsSave) > savedBefore);
+
+            // Next run: the save of the first is loaded and the volume applied before any menu opens.
+            BootToPressStart(exceptions);
+            Assert.Equal(0.9f, Volume(MusicVolume), 3);
             Assert.Empty(exceptions);
         }
     }
