@@ -15,7 +15,8 @@ namespace Drasario.Player
         /// <summary>The game's input actions asset, with its bindings: the maps and actions its generated class wraps,
         /// as the project's GCU3InputActions.inputactions holds them (shipped beside the assembly).</summary>
         public static InputActionAsset Actions =>
-            _actions ??= InputActionAsset.FromJson(System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "GCU3InputActions.inputactions")));
+            // Loaded anew once the engine has destroyed it (a test's new run).
+            _actions != null ? _actions : _actions = InputActionAsset.FromJson(System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "GCU3InputActions.inputactions")));
 
         /// <summary>A reference to one of the actions, e.g. "UI/Submit".</summary>
         public static InputActionReference Action(string path) => InputActionReference.Create(Actions.FindAction(path, true));
