@@ -1,16 +1,14 @@
 // Stand-in for the Anti-Cheat Toolkit plug-in (CodeStage.AntiCheat.Detectors.ObscuredCheatingDetector): not the
-// toolkit; a plain detector that is off until StartDetection is called and then reports each detection to its
-// callback. The obscured values themselves are the game's own code.
-using System;
-
+// toolkit; no game file starts detection, so the detector never runs (Instance stays null, IsRunning false).
+// The obscured values themselves are the game's own code.
 namespace CodeStage.AntiCheat.Detectors
 {
     public class ObscuredCheatingDetector
     {
-        /// <summary>The running detector, or null when detection was never started.</summary>
-        public static ObscuredCheatingDetector Instance { get; private set; }
+        /// <summary>The running detector: null, since detection is never started.</summary>
+        public static ObscuredCheatingDetector Instance { get; }
 
-        public static bool IsRunning => Instance != null && Instance.isRunning;
+        public static bool IsRunning => Instance != null;
 
         /// <summary>Largest difference between a Vector3 component and its plain copy that is not cheating.</summary>
         public float vector3Epsilon = 0.1f;
@@ -18,31 +16,7 @@ namespace CodeStage.AntiCheat.Detectors
         /// <summary>Largest difference between a float and its plain copy that is not cheating.</summary>
         public float floatEpsilon = 0.0001f;
 
-        public bool isRunning;
-
-        /// <summary>How many detections were reported since detection started.</summary>
-        public int DetectionsCount { get; private set; }
-
-        private Action _onDetected;
-
-        public static ObscuredCheatingDetector StartDetection(Action onDetected = null)
-        {
-            if (Instance == null) Instance = new ObscuredCheatingDetector();
-            Instance._onDetected = onDetected;
-            Instance.isRunning = true;
-            return Instance;
-        }
-
-        public static void StopDetection()
-        {
-            if (Instance != null) Instance.isRunning = false;
-        }
-
-        public void OnCheatingDetected()
-        {
-            if (!isRunning) return;
-            DetectionsCount++;
-            _onDetected?.Invoke();
-        }
+        /// <summary>Reports a detection: with detection never started there is no callback to tell.</summary>
+        public void OnCheatingDetected() { }
     }
 }

@@ -142,9 +142,7 @@ namespace FMOD.Studio
 
         public RESULT getPaused(out bool paused) { var d = Data; paused = d?.Paused ?? false; return d != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT setPaused(bool paused) => With(d => d.Paused = paused);
-        public RESULT getVolume(out float volume) { var d = Data; volume = d?.Volume ?? 0f; return d != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT setVolume(float volume) => With(d => d.Volume = volume);
-        public RESULT getTimelinePosition(out int position) { var d = Data; position = d?.TimelinePosition ?? 0; return d != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT setTimelinePosition(int position) => With(d => d.TimelinePosition = position);
         public RESULT set3DAttributes(ATTRIBUTES_3D attributes) => With(d => d.Attributes = attributes);
         public RESULT setReverbLevel(int index, float level) => With(d => d.ReverbLevels[index] = level);
@@ -152,15 +150,6 @@ namespace FMOD.Studio
         public RESULT setParameterByID(PARAMETER_ID id, float value, bool ignoreseekspeed = false) => With(d => d.Parameters[id] = value);
         public RESULT setParameterByName(string name, float value, bool ignoreseekspeed = false)
             => string.IsNullOrEmpty(name) ? RESULT.ERR_EVENT_NOTFOUND : setParameterByID(PARAMETER_ID.FromName(name), value, ignoreseekspeed);
-        public RESULT getParameterByID(PARAMETER_ID id, out float value)
-        {
-            var d = Data;
-            value = 0f;
-            if (d == null) return RESULT.ERR_INVALID_HANDLE;
-            d.Parameters.TryGetValue(id, out value);
-            return RESULT.OK;
-        }
-        public RESULT getParameterByName(string name, out float value) => getParameterByID(PARAMETER_ID.FromName(name), out value);
 
         public override string ToString() => Data is InstanceData d ? $"EventInstance({d.Description?.Path ?? d.Description?.Guid.ToString()}, {d.State})" : "EventInstance(invalid)";
     }
@@ -176,7 +165,6 @@ namespace FMOD.Studio
         public IntPtr handle;
         VolumeData Data => Handles.Get<VolumeData>(handle);
         public bool isValid() => Data != null;
-        public RESULT getVolume(out float volume) { var d = Data; volume = d?.Volume ?? 0f; return d != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT setVolume(float volume) { var d = Data; if (d == null) return RESULT.ERR_INVALID_HANDLE; d.Volume = volume; return RESULT.OK; }
     }
 
@@ -186,7 +174,6 @@ namespace FMOD.Studio
         public IntPtr handle;
         VolumeData Data => Handles.Get<VolumeData>(handle);
         public bool isValid() => Data != null;
-        public RESULT getVolume(out float volume) { var d = Data; volume = d?.Volume ?? 0f; return d != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
         public RESULT setVolume(float volume) { var d = Data; if (d == null) return RESULT.ERR_INVALID_HANDLE; d.Volume = volume; return RESULT.OK; }
     }
 

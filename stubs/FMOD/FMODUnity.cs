@@ -112,7 +112,6 @@ namespace FMODUnity
 
         public static void DetachInstanceFromGameObject(EventInstance instance) => s_Attached.Remove(instance.handle);
 
-        public static Bus GetBus(string path) => new Bus { handle = MixerStrips.For("bus", path ?? "") };
         public static VCA GetVCA(string path) => new VCA { handle = MixerStrips.For("vca", path ?? "") };
 
         public static void PauseAllEvents(bool paused) => IsPaused = paused;

@@ -59,7 +59,6 @@ namespace Steamworks
     public struct LeaderboardFindResult_t
     {
         public SteamLeaderboard_t m_hSteamLeaderboard;
-        public byte m_bLeaderboardFound;
     }
 
     public struct LeaderboardScoresDownloaded_t
@@ -71,12 +70,8 @@ namespace Steamworks
 
     public struct LeaderboardScoreUploaded_t
     {
-        public byte m_bSuccess;
         public SteamLeaderboard_t m_hSteamLeaderboard;
         public int m_nScore;
-        public byte m_bScoreChanged;
-        public int m_nGlobalRankNew;
-        public int m_nGlobalRankPrevious;
     }
 
     public struct LeaderboardEntry_t
@@ -84,7 +79,6 @@ namespace Steamworks
         public CSteamID m_steamIDUser;
         public int m_nGlobalRank;
         public int m_nScore;
-        public int m_cDetails;
     }
 
     /// <summary>Waits for the result of one asynchronous Steam call. With no client every call handle is

@@ -114,7 +114,6 @@ namespace Cinemachine
     public abstract class CinemachineComponentBase : MonoBehaviour
     {
         public CinemachineVirtualCameraBase VirtualCamera => GetComponentInParent<CinemachineVirtualCameraBase>();
-        public Transform FollowTarget => VirtualCamera != null ? VirtualCamera.Follow : null;
         public Transform LookAtTarget => VirtualCamera != null ? VirtualCamera.LookAt : null;
     }
 

@@ -159,8 +159,6 @@ namespace Unity.Physics.Authoring
         public float Mass { get => m_MotionType == BodyMotionType.Dynamic ? m_Mass : float.PositiveInfinity; set => m_Mass = math.max(k_MinimumMass, value); }
         public float LinearDamping { get => m_LinearDamping; set => m_LinearDamping = math.max(0f, value); }
         public float AngularDamping { get => m_AngularDamping; set => m_AngularDamping = math.max(0f, value); }
-        public float3 InitialLinearVelocity { get => m_InitialLinearVelocity; set => m_InitialLinearVelocity = value; }
-        public float3 InitialAngularVelocity { get => m_InitialAngularVelocity; set => m_InitialAngularVelocity = value; }
         public float GravityFactor { get => m_MotionType == BodyMotionType.Dynamic ? m_GravityFactor : 0f; set => m_GravityFactor = value; }
         public bool OverrideDefaultMassDistribution { get => m_OverrideDefaultMassDistribution; set => m_OverrideDefaultMassDistribution = value; }
         public MassDistribution CustomMassDistribution
@@ -174,7 +172,6 @@ namespace Unity.Physics.Authoring
             };
             set { m_CustomMassDistribution = value; m_OverrideDefaultMassDistribution = true; }
         }
-        public uint WorldIndex { get => m_WorldIndex; set => m_WorldIndex = value; }
     }
 }
 

@@ -173,12 +173,6 @@ namespace Unity.Physics.Systems
         }
     }
 
-    [UpdateInGroup(typeof(PhysicsCreateBodyPairsGroup))]
-    public partial class CreateBodyPairsSystem : SystemBase
-    {
-        protected internal override void OnUpdate() { }
-    }
-
     /// <summary>Finds the step's contacts and trigger events.</summary>
     [UpdateInGroup(typeof(PhysicsCreateContactsGroup), OrderFirst = true)]
     public partial class CreateContactsSystem : SystemBase

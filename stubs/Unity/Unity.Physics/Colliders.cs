@@ -98,7 +98,6 @@ namespace Unity.Physics
 
         public ColliderType Type => m_Type;
         public CollisionType CollisionType => m_CollisionType;
-        public int MemorySize => m_MemorySize;
         public MassProperties MassProperties => m_MassProperties;
 
         public CollisionFilter Filter { get => GetCollisionFilter(); set => SetCollisionFilter(value); }
@@ -366,8 +365,6 @@ namespace Unity.Physics
         internal Collider m_Header;
         public ColliderType Type => m_Header.m_Type;
         public CollisionType CollisionType => m_Header.m_CollisionType;
-        public bool IsTriangle => m_Header.m_Type == ColliderType.Triangle;
-        public bool IsQuad => m_Header.m_Type == ColliderType.Quad;
         public CollisionFilter Filter { get => m_Header.m_Filter; set => m_Header.m_Filter = value; }
         public Material Material { get => m_Header.m_Material; set => m_Header.m_Material = value; }
         public BlobArrayAccessor<Plane> Planes => new BlobArrayAccessor<Plane>(m_Header.PlanesPtr, m_Header.m_NumPlanes);
@@ -628,7 +625,6 @@ namespace Unity.Physics
         public CollisionFilter Filter { get => m_Header.m_Filter; set => m_Header.SetCollisionFilter(value); }
         public MassProperties MassProperties => m_Header.m_MassProperties;
         public BlobArrayAccessor<Child> Children => new BlobArrayAccessor<Child>(m_Header.ChildrenPtr, m_Header.m_NumChildren);
-        public int NumChildren => m_Header.m_NumChildren;
         public uint NumColliderKeyBits => m_Header.NumColliderKeyBits;
         public Aabb CalculateAabb() => m_Header.m_LocalAabb;
         public Aabb CalculateAabb(RigidTransform transform) => m_Header.CalculateAabb(transform);

@@ -69,24 +69,12 @@ namespace Unity.Physics
             AngularExpansionFactor = massProperties.AngularExpansionFactor
         };
 
-        public PhysicsMass ApplyScale(float scale)
-        {
-            var m = this;
-            if (scale <= 0f || scale == 1f) return m;
-            m.Transform.pos *= scale;
-            float s3 = scale * scale * scale;
-            m.InverseMass /= s3;
-            m.InverseInertia /= s3 * scale * scale;
-            m.AngularExpansionFactor *= scale;
-            return m;
-        }
     }
 
     public struct PhysicsCollider : IComponentData
     {
         public BlobAssetReference<Collider> Value;
         public bool IsValid => Value.IsCreated;
-        public unsafe Collider* ColliderPtr => (Collider*)Value.GetUnsafePtr();
         public MassProperties MassProperties => Value.IsCreated ? Value.Value.MassProperties : MassProperties.UnitSphere;
     }
 
@@ -129,8 +117,6 @@ namespace Unity.Physics
         public byte MultiThreaded;
         public bool SynchronizeCollisionWorld;
         public float CollisionTolerance;
-        public bool IncrementalDynamicBroadphase;
-        public bool IncrementalStaticBroadphase;
 
         public static readonly PhysicsStep Default = new PhysicsStep
         {
@@ -164,7 +150,6 @@ namespace Unity.Physics
         public CollisionWorld CollisionWorld => PhysicsWorld.CollisionWorld;
         public DynamicsWorld DynamicsWorld => PhysicsWorld.DynamicsWorld;
         public int NumBodies => PhysicsWorld.NumBodies;
-        public int NumStaticBodies => PhysicsWorld.NumStaticBodies;
         public int NumDynamicBodies => PhysicsWorld.NumDynamicBodies;
         public Unity.Collections.NativeArray<RigidBody> Bodies => PhysicsWorld.Bodies;
         public int GetRigidBodyIndex(Entity entity) => PhysicsWorld.GetRigidBodyIndex(entity);
@@ -180,6 +165,5 @@ namespace Unity.Physics
         public SimulationType Type;
         internal int m_SimulationId;
         internal Simulation Simulation => Simulation.Get(m_SimulationId);
-        public Simulation AsSimulation() => Simulation;
     }
 }

@@ -208,7 +208,6 @@ namespace Unity.Physics
 
         public Plane(float3 normal, float distance) { m_NormalAndDistance = new float4(normal, distance); }
 
-        public Plane Flipped => new Plane { m_NormalAndDistance = -m_NormalAndDistance };
         public float SignedDistanceToPoint(float3 point) => math.dot(m_NormalAndDistance, new float4(point, 1f));
         public float3 Projection(float3 point) => point - Normal * SignedDistanceToPoint(point);
 
@@ -298,7 +297,6 @@ namespace Unity.Physics
     /// <summary>Rigid transforms and helpers of the package's Math class that callers use.</summary>
     public static partial class Math
     {
-        public static bool IsNormalized(float3 v) => math.abs(math.lengthsq(v) - 1f) < 1e-4f;
 
         public static Plane PlaneFromDirection(float3 origin, float3 direction)
         {

@@ -77,8 +77,6 @@ namespace Unity.Physics
         public NativeArray<RigidBody> Bodies => m_Bodies;
         public int NumBodies => m_Bodies.IsCreated ? m_Bodies.Length : 0;
         public int NumDynamicBodies => m_NumDynamicBodies;
-        public int NumStaticBodies => NumBodies - m_NumDynamicBodies;
-        public NativeArray<RigidBody> DynamicBodies => m_Bodies.IsCreated ? m_Bodies.GetSubArray(0, m_NumDynamicBodies) : default;
 
         public CollisionWorld(int numStaticBodies, int numDynamicBodies)
         {
@@ -143,8 +141,6 @@ namespace Unity.Physics
         internal NativeArray<MotionData> m_MotionDatas;
         internal NativeArray<MotionVelocity> m_MotionVelocities;
         public NativeArray<MotionData> MotionDatas => m_MotionDatas;
-        public NativeArray<MotionVelocity> MotionVelocities => m_MotionVelocities;
-        public int NumMotions => m_MotionDatas.IsCreated ? m_MotionDatas.Length : 0;
 
         public DynamicsWorld(int numMotions)
         {
@@ -172,12 +168,9 @@ namespace Unity.Physics
         }
 
         public int NumBodies => CollisionWorld.NumBodies;
-        public int NumStaticBodies => CollisionWorld.NumStaticBodies;
         public int NumDynamicBodies => CollisionWorld.NumDynamicBodies;
         public NativeArray<RigidBody> Bodies => CollisionWorld.Bodies;
-        public NativeArray<RigidBody> DynamicBodies => CollisionWorld.DynamicBodies;
         public NativeArray<MotionData> MotionDatas => DynamicsWorld.MotionDatas;
-        public NativeArray<MotionVelocity> MotionVelocities => DynamicsWorld.MotionVelocities;
 
         public int GetRigidBodyIndex(Entity entity) => CollisionWorld.GetRigidBodyIndex(entity);
 

@@ -31,12 +31,7 @@ namespace Unity.Profiling
     }
 }
 
-namespace Unity.Profiling.LowLevel
-{
-    [Flags]
-    public enum MarkerFlags : ushort { Default = 0 }
-}
-
+// Unity.Profiling.LowLevel.Unsafe (which also makes Unity.Profiling.LowLevel a namespace): part files import both and call nothing in them.
 namespace Unity.Profiling.LowLevel.Unsafe
 {
     public static class ProfilerUnsafeUtility { }

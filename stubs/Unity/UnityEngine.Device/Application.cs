@@ -5,8 +5,6 @@ namespace UnityEngine.Device
     public static class Application
     {
         public static RuntimePlatform platform => UnityEngine.Application.platform;
-        public static bool isMobilePlatform => UnityEngine.Application.isMobilePlatform;
-        public static bool isConsolePlatform => UnityEngine.Application.isConsolePlatform;
         public static bool isEditor => UnityEngine.Application.isEditor;
         public static SystemLanguage systemLanguage => UnityEngine.Application.systemLanguage;
     }

@@ -12,9 +12,6 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
     public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
-    public enum PersistentListenerMode { EventDefined = 0, Void = 1, Object = 2, Int = 3, Float = 4, String = 5, Bool = 6 }
-    public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
-
     [Serializable]
     public abstract class UnityEventBase : ISerializationCallbackReceiver
     {
@@ -30,16 +27,7 @@ namespace UnityEngine.Events
         }
         internal Delegate[] Snapshot() => m_Listeners.ToArray();
 
-        public int GetPersistentEventCount() => 0;
-        public Object GetPersistentTarget(int index) => null;
-        public string GetPersistentMethodName(int index) => "";
-        public UnityEventCallState GetPersistentListenerState(int index) => UnityEventCallState.RuntimeOnly;
-        public void SetPersistentListenerState(int index, UnityEventCallState state) { }
         public void RemoveAllListeners() => m_Listeners.Clear();
-        public static MethodInfo GetValidMethodInfo(object obj, string functionName, Type[] argumentTypes) =>
-            obj?.GetType().GetMethod(functionName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, argumentTypes, null);
-        public static MethodInfo GetValidMethodInfo(Type objectType, string functionName, Type[] argumentTypes) =>
-            objectType?.GetMethod(functionName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, argumentTypes, null);
 
         protected void Invoke(object[] parameters)
         {

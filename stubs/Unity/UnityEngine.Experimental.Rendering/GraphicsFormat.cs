@@ -200,7 +200,6 @@ namespace UnityEngine.Experimental.Rendering
             }
             return total / 8;
         }
-        public static uint GetComponentCount(GraphicsFormat format) { string c = N(format).Split('_')[0]; int k = 0; foreach (char ch in c) if (char.IsLetter(ch)) k++; return (uint)k; }
         public static uint ComputeMipmapSize(int width, int height, GraphicsFormat format)
         {
             uint bw = GetBlockWidth(format), bh = GetBlockHeight(format);

@@ -16,7 +16,6 @@ namespace UnityEngine.Experimental.Rendering
 
     public class XRPass
     {
-        static readonly XRPass s_Empty = new XRPass();
         readonly List<(Matrix4x4 view, Matrix4x4 proj, Rect viewport)> m_Views = new List<(Matrix4x4, Matrix4x4, Rect)>();
 
         public static XRPass CreateDefault(XRPassCreateInfo createInfo)

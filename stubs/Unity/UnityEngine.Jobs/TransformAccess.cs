@@ -35,7 +35,6 @@ namespace UnityEngine.Jobs
             list[index] = list[last];
             list.RemoveAt(last);
         }
-        public void SetTransforms(Transform[] transforms) { List.Clear(); List.AddRange(transforms); }
         public void Dispose()
         {
             Unity.Collections.ManagedHandles.Free(m_Handle);
@@ -58,7 +57,6 @@ namespace UnityEngine.Jobs
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { m_Transform.SetPositionAndRotation(position, rotation); }
         public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { m_Transform.GetPositionAndRotation(out position, out rotation); }
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { m_Transform.localPosition = localPosition; m_Transform.localRotation = localRotation; }
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = m_Transform.localPosition; localRotation = m_Transform.localRotation; }
     }
 
     public interface IJobParallelForTransform
@@ -75,10 +73,5 @@ namespace UnityEngine.Jobs
         }
         public static JobHandle Schedule<T>(this T jobData, TransformAccessArray transforms, JobHandle dependsOn = default) where T : struct, IJobParallelForTransform
         { dependsOn.Complete(); RunAll(ref jobData, transforms); Unity.Jobs.JobCompletion<T>.Done(ref jobData); return default; }
-        public static JobHandle ScheduleReadOnly<T>(this T jobData, TransformAccessArray transforms, int batchSize, JobHandle dependsOn = default) where T : struct, IJobParallelForTransform
-        { dependsOn.Complete(); RunAll(ref jobData, transforms); Unity.Jobs.JobCompletion<T>.Done(ref jobData); return default; }
-        public static JobHandle ScheduleByRef<T>(ref this T jobData, TransformAccessArray transforms, JobHandle dependsOn = default) where T : struct, IJobParallelForTransform
-        { dependsOn.Complete(); RunAll(ref jobData, transforms); Unity.Jobs.JobCompletion<T>.Done(ref jobData); return default; }
-        public static void RunReadOnly<T>(this T jobData, TransformAccessArray transforms) where T : struct, IJobParallelForTransform { RunAll(ref jobData, transforms); }
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine.LowLevel
         public PlayerLoopSystem[] subSystemList;
         public UpdateFunction updateDelegate;
         public IntPtr updateFunction;
-        public IntPtr loopConditionFunction;
 
         public override string ToString() => type?.Name ?? "";
     }

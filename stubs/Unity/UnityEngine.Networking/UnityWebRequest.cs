@@ -29,7 +29,6 @@ namespace UnityEngine.Networking
         public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
         public const string kHttpVerbDELETE = "DELETE";
 
         public enum Result
@@ -84,16 +83,11 @@ namespace UnityEngine.Networking
         public UploadHandler uploadHandler { get; set; }
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public bool disposeUploadHandlerOnDispose { get; set; } = true;
-        public int redirectLimit { get; set; } = 32;
-        public bool useHttpContinue { get; set; } = true;
 
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public bool isDone => _operation != null && _operation.isDone;
-        public bool isModifiable => _operation == null;
-        public float downloadProgress => isDone ? 1f : (_operation == null ? -1f : 0f);
-        public float uploadProgress => isDone ? 1f : (_operation == null ? -1f : 0f);
         public ulong downloadedBytes { get; private set; }
         public ulong uploadedBytes { get; private set; }
 
@@ -284,6 +278,5 @@ namespace UnityEngine.Networking
         /// <summary>Escapes a string for a URL query, with '+' for spaces.</summary>
         public static string EscapeURL(string s) => s == null ? null : WebUtility.UrlEncode(s);
 
-        public static string UnEscapeURL(string s) => s == null ? null : WebUtility.UrlDecode(s);
     }
 }

@@ -109,7 +109,6 @@ namespace UnityEngine.Playables
         public static double GetTime<U>(this U playable) where U : struct, IPlayable => N(playable)?.Time ?? 0;
         public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.Time = value; }
         public static double GetDuration<U>(this U playable) where U : struct, IPlayable => N(playable)?.Duration ?? 0;
-        public static void SetDuration<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.Duration = value; }
         public static int AddInput<U, V>(this U playable, V sourcePlayable, int sourceOutputIndex, float weight = 0f)
             where U : struct, IPlayable where V : struct, IPlayable
         {
@@ -131,8 +130,6 @@ namespace UnityEngine.Playables
         public ulong frameId => m_FrameId;
         public float deltaTime => m_DeltaTime;
         public float weight => m_Weight;
-        public float effectiveWeight => m_Weight;
-        public EvaluationType evaluationType => m_EvaluationType;
     }
 
     /// <summary>A graph made by a director: holds its playables and whether it plays.</summary>

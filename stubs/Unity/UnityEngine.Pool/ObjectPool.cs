@@ -36,7 +36,6 @@ namespace UnityEngine.Pool
         }
 
         public int CountAll { get; private set; }
-        public int CountActive => CountAll - CountInactive;
         public int CountInactive => m_Stack.Count;
 
         public T Get()
@@ -72,7 +71,6 @@ namespace UnityEngine.Pool
     }
 
     public class ListPool<T> : CollectionPool<List<T>, T> { }
-    public class HashSetPool<T> : CollectionPool<HashSet<T>, T> { }
     public class DictionaryPool<TKey, TValue> : CollectionPool<Dictionary<TKey, TValue>, KeyValuePair<TKey, TValue>> { }
 
     public class GenericPool<T> where T : class, new()

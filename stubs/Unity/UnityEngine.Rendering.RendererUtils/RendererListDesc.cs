@@ -17,13 +17,10 @@ namespace UnityEngine.Rendering.RendererUtils
         public PerObjectData rendererConfiguration;
         public RenderQueueRange renderQueueRange;
         public RenderStateBlock? stateBlock;
-        public Shader overrideShader;
-        public Material overrideMaterial;
         public bool excludeObjectMotionVectors;
         public int layerMask;
         public uint renderingLayerMask;
         public int overrideMaterialPassIndex;
-        public int overrideShaderPassIndex;
         public CullingResults cullingResult { get; set; }
         public Camera camera { get; set; }
         public ShaderTagId passName { get; set; }

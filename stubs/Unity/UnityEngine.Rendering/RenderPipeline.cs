@@ -11,22 +11,18 @@ namespace UnityEngine.Rendering
         public bool disposed { get; private set; }
         protected abstract void Render(ScriptableRenderContext context, Camera[] cameras);
         protected virtual void Render(ScriptableRenderContext context, List<Camera> cameras) => Render(context, cameras.ToArray());
-        protected virtual void ProcessRenderRequests<RequestData>(ScriptableRenderContext context, Camera camera, RequestData renderRequest) { }
         protected static void BeginFrameRendering(ScriptableRenderContext context, Camera[] cameras) => RenderPipelineManager.RaiseBeginFrame(context, cameras);
-        protected static void EndFrameRendering(ScriptableRenderContext context, Camera[] cameras) => RenderPipelineManager.RaiseEndFrame(context, cameras);
         protected static void BeginContextRendering(ScriptableRenderContext context, List<Camera> cameras) => RenderPipelineManager.RaiseBeginContext(context, cameras);
         protected static void EndContextRendering(ScriptableRenderContext context, List<Camera> cameras) => RenderPipelineManager.RaiseEndContext(context, cameras);
         protected static void BeginCameraRendering(ScriptableRenderContext context, Camera camera) => RenderPipelineManager.RaiseBeginCamera(context, camera);
         protected static void EndCameraRendering(ScriptableRenderContext context, Camera camera) => RenderPipelineManager.RaiseEndCamera(context, camera);
         protected virtual void Dispose(bool disposing) { }
-        internal void DisposeInternal() { Dispose(true); disposed = true; }
         public virtual RenderPipelineGlobalSettings defaultSettings => null;
     }
 
     public abstract class RenderPipelineAsset : ScriptableObject
     {
         protected abstract RenderPipeline CreatePipeline();
-        internal RenderPipeline InternalCreatePipeline() => CreatePipeline();
         protected virtual void EnsureGlobalSettings() { }
         protected virtual void OnValidate() { }
         protected virtual void OnDisable() { }
@@ -50,19 +46,11 @@ namespace UnityEngine.Rendering
         static RenderPipeline s_Current;
         public static RenderPipeline currentPipeline { get => s_Current; internal set => s_Current = value; }
         public static event Action<ScriptableRenderContext, Camera[]> beginFrameRendering;
-        public static event Action<ScriptableRenderContext, Camera[]> endFrameRendering;
         public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering;
         public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering;
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
-#pragma warning disable CS0067 // the active pipeline never changes here
-        public static event Action activeRenderPipelineTypeChanged;
-        public static event Action<RenderPipelineAsset, RenderPipelineAsset> activeRenderPipelineAssetChanged;
-        public static event Action activeRenderPipelineCreated;
-        public static event Action activeRenderPipelineDisposed;
-#pragma warning restore CS0067
         internal static void RaiseBeginFrame(ScriptableRenderContext c, Camera[] cams) => beginFrameRendering?.Invoke(c, cams);
-        internal static void RaiseEndFrame(ScriptableRenderContext c, Camera[] cams) => endFrameRendering?.Invoke(c, cams);
         internal static void RaiseBeginContext(ScriptableRenderContext c, List<Camera> cams) => beginContextRendering?.Invoke(c, cams);
         internal static void RaiseEndContext(ScriptableRenderContext c, List<Camera> cams) => endContextRendering?.Invoke(c, cams);
         internal static void RaiseBeginCamera(ScriptableRenderContext c, Camera cam) => beginCameraRendering?.Invoke(c, cam);
@@ -128,7 +116,6 @@ namespace UnityEngine.Rendering
     public class SupportedOnRenderPipelineAttribute : Attribute
     {
         public SupportedOnRenderPipelineAttribute(Type renderPipeline) { renderPipelineTypes = new[] { renderPipeline }; }
-        public SupportedOnRenderPipelineAttribute(params Type[] renderPipeline) { renderPipelineTypes = renderPipeline; }
         public Type[] renderPipelineTypes { get; }
     }
 
@@ -150,21 +137,15 @@ namespace UnityEngine.Rendering
         public bool reflectionProbes { get; set; } = true;
         public bool reflectionProbesBlendDistance { get; set; } = true;
         public bool rendersUIOverlay { get; set; }
-        public bool overridesEnvironmentLighting { get; set; }
         public bool overridesFog { get; set; }
         public bool overridesRealtimeReflectionProbes { get; set; }
         public bool overridesOtherLightingSettings { get; set; }
-        public bool overridesLODBias { get; set; }
-        public bool overridesMaximumLODLevel { get; set; }
         public bool overridesEnableLODCrossFade { get; set; }
         public bool rendererProbes { get; set; } = true;
         public bool ambientProbeBaking { get; set; } = true;
         public bool defaultReflectionProbeBaking { get; set; } = true;
-        public bool overridesShadowmask { get; set; }
         public bool overridesLightProbeSystem { get; set; }
         public bool supportsHDR { get; set; }
         public bool skyOcclusion { get; set; }
-        public string overrideShadowmaskMessage { get; set; } = "";
-        public string overridesLightProbeSystemWarningMessage { get; set; } = "";
     }
 }

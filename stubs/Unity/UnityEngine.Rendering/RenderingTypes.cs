@@ -110,7 +110,6 @@ namespace UnityEngine.Rendering
             set => Coefficients[rgb * 9 + coefficient] = value;
         }
         public void Clear() { m_Coefficients = null; }
-        public void AddAmbientLight(Color color) { this[0, 0] += color.r; this[1, 0] += color.g; this[2, 0] += color.b; }
         public void Evaluate(Vector3[] directions, Color[] results) { for (int i = 0; i < results.Length; i++) results[i] = new Color(this[0, 0], this[1, 0], this[2, 0], 1f); }
         public bool Equals(SphericalHarmonicsL2 other)
         {
@@ -250,7 +249,6 @@ namespace UnityEngine.Rendering
         public int stencilReference { get; set; }
     }
 
-    public struct BlendState { public static BlendState defaultValue => default; }
     public struct RasterState
     {
         public static readonly RasterState defaultValue = new RasterState(CullMode.Back);

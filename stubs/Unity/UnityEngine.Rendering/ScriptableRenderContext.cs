@@ -62,8 +62,6 @@ namespace UnityEngine.Rendering
         { viewMatrix = Matrix4x4.identity; projMatrix = Matrix4x4.identity; shadowSplitData = default; return false; }
         public bool ComputeSpotShadowMatricesAndCullingPrimitives(int activeLightIndex, out Matrix4x4 viewMatrix, out Matrix4x4 projMatrix, out ShadowSplitData shadowSplitData)
         { viewMatrix = Matrix4x4.identity; projMatrix = Matrix4x4.identity; shadowSplitData = default; return false; }
-        public bool ComputePointShadowMatricesAndCullingPrimitives(int activeLightIndex, CubemapFace cubemapFace, float fovBias, out Matrix4x4 viewMatrix, out Matrix4x4 projMatrix, out ShadowSplitData shadowSplitData)
-        { viewMatrix = Matrix4x4.identity; projMatrix = Matrix4x4.identity; shadowSplitData = default; return false; }
         public bool Equals(CullingResults other) => true;
         public override bool Equals(object obj) => obj is CullingResults;
         public override int GetHashCode() => 0;
@@ -111,10 +109,7 @@ namespace UnityEngine.Rendering
         public SortingSettings sortingSettings { get; set; }
         public bool enableDynamicBatching { get; set; }
         public bool enableInstancing { get; set; }
-        public Material overrideMaterial { get; set; }
-        public Shader overrideShader { get; set; }
         public int overrideMaterialPassIndex { get; set; }
-        public int overrideShaderPassIndex { get; set; }
         public void SetShaderPassName(int index, ShaderTagId shaderPassName) { m_Passes ??= new ShaderTagId[maxShaderPasses]; m_Passes[index] = shaderPassName; }
     }
 

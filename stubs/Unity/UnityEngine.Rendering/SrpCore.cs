@@ -17,7 +17,6 @@ namespace UnityEngine.Rendering
     public sealed class VolumeProfile : ScriptableObject
     {
         public List<VolumeComponent> components = new List<VolumeComponent>();
-        public bool isDirty = true;
         public bool TryGet<T>(out T component) where T : VolumeComponent => TryGet(typeof(T), out component);
         public bool TryGet<T>(Type type, out T component) where T : VolumeComponent
         {

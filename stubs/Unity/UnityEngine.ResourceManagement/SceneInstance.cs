@@ -10,13 +10,6 @@ namespace UnityEngine.ResourceManagement.ResourceProviders
 
         public Scene Scene { get; internal set; }
 
-        /// <summary>Lets a scene loaded with activateOnLoad false become active.</summary>
-        public AsyncOperation ActivateAsync()
-        {
-            if (m_Operation != null) m_Operation.allowSceneActivation = true;
-            return m_Operation;
-        }
-
         public override int GetHashCode() => Scene.GetHashCode();
         public override bool Equals(object obj) => obj is SceneInstance other && other.Scene.Equals(Scene);
     }

@@ -8,8 +8,8 @@ namespace UnityEngine.Scripting
     public class PreserveAttribute : Attribute { }
 }
 
+// UnityEngine.Scripting.APIUpdating: part files import it and name nothing in it; one type holds it.
 namespace UnityEngine.Scripting.APIUpdating
 {
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum | AttributeTargets.Interface | AttributeTargets.Delegate)]
     public class MovedFromAttribute : Attribute { }
 }

@@ -32,7 +32,6 @@ namespace UnityEngine.Timeline
     public class TimelineClip
     {
         public Object asset { get; set; }
-        public TrackAsset parentTrack { get; internal set; }
         public double start { get; set; }
         public double duration { get; set; }
         public double end => start + duration;
@@ -50,18 +49,6 @@ namespace UnityEngine.Timeline
         }
         public override double duration => end;
 
-        public IEnumerable<TimelineClip> GetClips() => m_Clips.ToArray();
-
-        /// <summary>Adds a clip for a new asset of type T after the last clip (as the Timeline window would).</summary>
-        public TimelineClip CreateClip<T>() where T : ScriptableObject, IPlayableAsset, new()
-        {
-            var asset = ScriptableObject.CreateInstance<T>();
-            double d = asset.duration;
-            var clip = new TimelineClip { asset = asset, parentTrack = this, start = end, duration = double.IsInfinity(d) || d <= 0 ? 5.0 : d };
-            m_Clips.Add(clip);
-            return clip;
-        }
-
         public override Playable CreatePlayable(PlayableGraph graph, GameObject go) => Playable.Create(graph);
         public virtual Playable CreateTrackMixer(PlayableGraph graph, GameObject go, int inputCount) => Playable.Create(graph, inputCount);
     }
@@ -78,16 +65,6 @@ namespace UnityEngine.Timeline
 
         /// <summary>The tracks; the sequence is a TrackAsset[] (callers cast it).</summary>
         public IEnumerable<TrackAsset> GetOutputTracks() => m_Tracks.ToArray();
-
-        public T CreateTrack<T>(TrackAsset parent, string name) where T : TrackAsset, new()
-        {
-            var track = ScriptableObject.CreateInstance<T>();
-            track.name = name ?? typeof(T).Name;
-            track.timelineAsset = this;
-            m_Tracks.Add(track);
-            return track;
-        }
-        public T CreateTrack<T>(string name) where T : TrackAsset, new() => CreateTrack<T>(null, name);
 
         public override Playable CreatePlayable(PlayableGraph graph, GameObject go)
         {

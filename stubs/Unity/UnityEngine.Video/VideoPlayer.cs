@@ -11,7 +11,6 @@ namespace UnityEngine.Video
     public sealed class VideoClip : Object
     {
         public ulong frameCount => 0;
-        public double frameRate => 30.0;
         public double length => 0.0;
         public uint width => 0;
         public uint height => 0;
@@ -20,16 +19,10 @@ namespace UnityEngine.Video
     public sealed class VideoPlayer : Behaviour
     {
         public delegate void EventHandler(VideoPlayer source);
-        public delegate void ErrorEventHandler(VideoPlayer source, string message);
-        public delegate void FrameReadyEventHandler(VideoPlayer source, long frameIdx);
 
         public event EventHandler prepareCompleted;
         public event EventHandler loopPointReached;
         public event EventHandler started;
-#pragma warning disable CS0067 // no decoder: no errors, no frames
-        public event ErrorEventHandler errorReceived;
-        public event FrameReadyEventHandler frameReady;
-#pragma warning restore CS0067
 
         public VideoSource source { get; set; }
         public VideoClip clip { get => m_Clip; set { m_Clip = value; source = VideoSource.VideoClip; m_Prepared = false; } }

@@ -28,25 +28,16 @@ namespace UnityEngine
         Unknown = 43,
     }
 
-    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
-    public enum ApplicationInstallMode { Unknown = 0, Store = 1, DeveloperBuild = 2, Adhoc = 3, Enterprise = 4, Editor = 5 }
-    public enum ApplicationSandboxType { Unknown = 0, NotSandboxed = 1, Sandboxed = 2, SandboxBroken = 3 }
-    public enum StackTraceLogTypeUnused { }
-
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public delegate void LowMemoryCallback();
 
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
-        public static event LowMemoryCallback lowMemory;
         public static event Action<bool> focusChanged;
-        public static event Action<string> deepLinkActivated;
         public static event Func<bool> wantsToQuit;
         public static event Action quitting;
         public static event Action unloading;
-        public static event Action onBeforeRender;
 
         [ThreadStatic] static bool t_InLog;
 
@@ -66,9 +57,6 @@ namespace UnityEngine
         }
 
         internal static void RaiseFocus(bool focus) => focusChanged?.Invoke(focus);
-        internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
-        internal static void RaiseLowMemory() => lowMemory?.Invoke();
-        internal static void RaiseDeepLink(string url) { absoluteURL = url; deepLinkActivated?.Invoke(url); }
 
         static string s_Root;
         static string Root
@@ -103,8 +91,6 @@ namespace UnityEngine
                 return Directory.Exists(beside) ? beside : Folder(Path.Combine("Data", "StreamingAssets"));
             }
         }
-        public static string consoleLogPath => Path.Combine(Folder("logs"), "Player.log");
-        public static string absoluteURL { get; private set; } = "";
 
         public static RuntimePlatform platform
         {
@@ -118,36 +104,16 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static bool isPlaying => true;
         public static bool isFocused { get; internal set; } = true;
-        public static bool isBatchMode => true;
-        public static bool isMobilePlatform => false;
-        public static bool isConsolePlatform => false;
-        public static bool isShowingSplashScreen => false;
-        public static bool runInBackground { get; set; } = true;
         public static string version { get; set; } = "1.0.0";
         public static string buildGUID => "00000000000000000000000000000000";
-        public static string unityVersion => "6000.0.0f1";
         public static string productName { get; set; } = "Drasario";
-        public static string companyName { get; set; } = "Drasario";
         public static string identifier { get; set; } = "com.drasario.game";
-        public static string installerName => "";
-        public static string cloudProjectId => "";
-        public static ApplicationInstallMode installMode => ApplicationInstallMode.DeveloperBuild;
-        public static ApplicationSandboxType sandboxType => ApplicationSandboxType.NotSandboxed;
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
-        public static NetworkReachability internetReachability { get; set; } = NetworkReachability.NotReachable;
         public static int targetFrameRate { get; set; } = -1;
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.Normal;
-        public static bool isLoadingLevel => false;
         public static int levelCount => SceneManagement.SceneManager.sceneCountInBuildSettings;
-        public static StackTraceLogType GetStackTraceLogType(LogType logType) => StackTraceLogType.ScriptOnly;
-        public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { }
-        public static bool HasUserAuthorization(UserAuthorization mode) => false;
-        public static AsyncOperation RequestUserAuthorization(UserAuthorization mode) { var op = new AsyncOperation(); op.Complete(); return op; }
-        public static bool CanStreamedLevelBeLoaded(string levelName) => SceneManagement.SceneUtility.GetBuildIndexByScenePath(levelName) >= 0;
-        public static bool CanStreamedLevelBeLoaded(int levelIndex) => levelIndex >= 0 && levelIndex < levelCount;
 
         public static void OpenURL(string url) => Debug.Log($"Application.OpenURL: {url}");
-        public static void ExternalCall(string functionName, params object[] args) { }
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
@@ -170,5 +136,4 @@ namespace UnityEngine
         internal static int ExitCode { get; private set; }
     }
 
-    [Flags] public enum UserAuthorization { WebCam = 1, Microphone = 2 }
 }

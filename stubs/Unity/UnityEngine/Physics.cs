@@ -32,10 +32,7 @@ namespace UnityEngine
         public float distance { get => m_Distance; set => m_Distance = value; }
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
-        public Vector3 barycentricCoordinate => Vector3.zero;
         public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
     }
 
     public struct ContactPoint
@@ -43,7 +40,6 @@ namespace UnityEngine
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
         public float separation { get; internal set; }
-        public Collider thisCollider { get; internal set; }
         public Collider otherCollider { get; internal set; }
         public Vector3 impulse { get; internal set; }
     }
@@ -58,7 +54,6 @@ namespace UnityEngine
         public Vector3 relativeVelocity { get; internal set; }
         public Vector3 impulse { get; internal set; }
         public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
-        public ContactPoint GetContact(int index) => m_Contacts[index];
     }
 
     public static class Physics
@@ -69,12 +64,6 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float bounceThreshold { get; set; } = 2f;
-        public static int defaultSolverIterations { get; set; } = 6;
-        public static int defaultSolverVelocityIterations { get; set; } = 1;
-        public static bool autoSyncTransforms { get; set; }
         public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
 
         internal static bool IsLive(Collider c) => c != null && c.gameObject != null && c.gameObject.activeInHierarchy;

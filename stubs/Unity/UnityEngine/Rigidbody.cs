@@ -53,18 +53,9 @@ namespace UnityEngine
         public float linearDamping { get; set; }
         public float drag { get => linearDamping; set => linearDamping = value; }
         public float angularDamping { get; set; } = 0.05f;
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
-        public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public float maxAngularVelocity { get; set; } = 7f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public Vector3 centerOfMass { get => m_CenterOfMass; set => m_CenterOfMass = value; }
-        public Vector3 worldCenterOfMass => transform != null ? transform.TransformPoint(m_CenterOfMass) : m_CenterOfMass;
 
         public Vector3 position
         {
@@ -79,7 +70,6 @@ namespace UnityEngine
         }
 
         public void Sleep() { linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
 
         static Vector3 Delta(Vector3 amount, float m, ForceMode mode)
         {
