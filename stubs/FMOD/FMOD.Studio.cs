@@ -1,7 +1,7 @@
 // Stand-in for the FMOD Studio API (FMOD.Studio: EventInstance, EventDescription, PARAMETER_DESCRIPTION,
-// PARAMETER_ID, STOP_MODE, PLAYBACK_STATE, Bus, VCA): not FMOD; no sound device. Handles carry the state the game
-// computes with: an instance's parameters (set/get), its playback state (PLAYING after start until stop), paused
-// flag, volume and timeline position; bus and VCA volumes.
+// PARAMETER_ID, STOP_MODE, PLAYBACK_STATE, VCA): not FMOD; no sound device. Handles carry the state the game
+// computes with: an instance's parameters, its playback state (PLAYING after start until stop), paused
+// flag, volume and timeline position; VCA volumes.
 using System;
 using System.Collections.Generic;
 
@@ -157,15 +157,6 @@ namespace FMOD.Studio
     internal sealed class VolumeData
     {
         public float Volume = 1f;
-    }
-
-    /// <summary>A mixer bus: its volume is held per path.</summary>
-    public struct Bus
-    {
-        public IntPtr handle;
-        VolumeData Data => Handles.Get<VolumeData>(handle);
-        public bool isValid() => Data != null;
-        public RESULT setVolume(float volume) { var d = Data; if (d == null) return RESULT.ERR_INVALID_HANDLE; d.Volume = volume; return RESULT.OK; }
     }
 
     /// <summary>A VCA: its volume is held per path.</summary>

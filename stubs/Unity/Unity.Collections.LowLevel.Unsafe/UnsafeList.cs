@@ -164,13 +164,6 @@ namespace Unity.Collections.LowLevel.Unsafe
             IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
         }
 
-        public struct ParallelReader
-        {
-            public readonly T* Ptr;
-            public readonly int Length;
-            internal ParallelReader(T* ptr, int length) { Ptr = ptr; Length = length; }
-        }
-
         public struct ParallelWriter
         {
             public readonly void* Ptr => ListData->Ptr;

@@ -57,7 +57,6 @@ namespace Unity.Collections.LowLevel.Unsafe
 
         public static void* AddressOf<T>(ref T output) where T : struct { return SUnsafe.AsPointer(ref output); }
         public static ref T AsRef<T>(void* ptr) where T : struct { return ref SUnsafe.AsRef<T>(ptr); }
-        public static ref T As<U, T>(ref U from) { return ref SUnsafe.As<U, T>(ref from); }
         public static T ReadArrayElement<T>(void* source, int index) { return SUnsafe.ReadUnaligned<T>((byte*)source + (long)index * SUnsafe.SizeOf<T>()); }
         public static void WriteArrayElement<T>(void* destination, int index, T value) { SUnsafe.WriteUnaligned((byte*)destination + (long)index * SUnsafe.SizeOf<T>(), value); }
         public static void CopyStructureToPtr<T>(ref T input, void* ptr) where T : struct { SUnsafe.WriteUnaligned(ptr, input); }

@@ -1,4 +1,4 @@
-// Stand-in for Unity Entities (BlobBuilder, BlobAssetReference<T>, BlobArray<T>, BlobPtr<T>, BlobString):
+// Stand-in for Unity Entities (BlobBuilder, BlobAssetReference<T>, BlobArray<T>, BlobPtr<T>):
 // not the package; a blob is one block of unmanaged memory whose arrays and pointers are offsets
 // relative to themselves, laid out by the builder from its separate allocations.
 using System;
@@ -137,18 +137,6 @@ namespace Unity.Entities
             }
         }
         public void* GetUnsafePtr() => m_OffsetPtr == 0 ? null : (byte*)Unsafe.AsPointer(ref m_OffsetPtr) + m_OffsetPtr;
-    }
-
-    public unsafe struct BlobString
-    {
-        internal BlobArray<byte> Data;
-        public int Length => Math.Max(0, Data.Length - 1);
-        public override string ToString()
-        {
-            if (Data.Length == 0) return "";
-            return Encoding.UTF8.GetString((byte*)Data.GetUnsafePtr(), Length);
-        }
-        public void CopyTo(ref FixedString64Bytes dest) { dest = new FixedString64Bytes(ToString()); }
     }
 
     public unsafe struct BlobBuilderArray<T> where T : unmanaged

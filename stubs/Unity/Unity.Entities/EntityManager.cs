@@ -211,13 +211,4 @@ namespace Unity.Entities
     /// <summary>Tag that keeps an entity out of queries unless they ask for disabled entities.</summary>
     public struct Disabled : IComponentData { }
 
-    public unsafe struct EntityStorageInfoLookup
-    {
-        internal EntityStore _s;
-        internal EntityStorageInfoLookup(EntityStore s) { _s = s; }
-        public bool Exists(Entity entity) => _s != null && _s.Exists(entity);
-        public bool EntityExists(Entity entity) => Exists(entity);
-        public void Update(ref SystemState state) { }
-        public void Update(SystemBase system) { }
-    }
 }

@@ -287,7 +287,6 @@ namespace Unity.Mathematics
         public static float lerp(float x, float y, float s) { return x + s * (y - x); }
         public static float unlerp(float a, float b, float x) { return (x - a) / (b - a); }
         public static float remap(float a, float b, float c, float d, float x) { return lerp(c, d, unlerp(a, b, x)); }
-        public static float smoothstep(float a, float b, float x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
         public static void sincos(float x, out float s, out float c) { s = sin(x); c = cos(x); }
         public static float length(float x) { return abs(x); }
         public static float lengthsq(float x) { return x * x; }
@@ -326,7 +325,6 @@ namespace Unity.Mathematics
         public static float2 lerp(float2 x, float2 y, float2 s) { return x + s * (y - x); }
         public static float2 unlerp(float2 a, float2 b, float2 x) { return (x - a) / (b - a); }
         public static float2 remap(float2 a, float2 b, float2 c, float2 d, float2 x) { return lerp(c, d, unlerp(a, b, x)); }
-        public static float2 smoothstep(float2 a, float2 b, float2 x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
         public static void sincos(float2 x, out float2 s, out float2 c) { s = sin(x); c = cos(x); }
         public static float length(float2 x) { return MathF.Sqrt(dot(x, x)); }
         public static float lengthsq(float2 x) { return dot(x, x); }
@@ -369,7 +367,6 @@ namespace Unity.Mathematics
         public static float3 lerp(float3 x, float3 y, float3 s) { return x + s * (y - x); }
         public static float3 unlerp(float3 a, float3 b, float3 x) { return (x - a) / (b - a); }
         public static float3 remap(float3 a, float3 b, float3 c, float3 d, float3 x) { return lerp(c, d, unlerp(a, b, x)); }
-        public static float3 smoothstep(float3 a, float3 b, float3 x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
         public static void sincos(float3 x, out float3 s, out float3 c) { s = sin(x); c = cos(x); }
         public static float length(float3 x) { return MathF.Sqrt(dot(x, x)); }
         public static float lengthsq(float3 x) { return dot(x, x); }
@@ -412,7 +409,6 @@ namespace Unity.Mathematics
         public static float4 lerp(float4 x, float4 y, float4 s) { return x + s * (y - x); }
         public static float4 unlerp(float4 a, float4 b, float4 x) { return (x - a) / (b - a); }
         public static float4 remap(float4 a, float4 b, float4 c, float4 d, float4 x) { return lerp(c, d, unlerp(a, b, x)); }
-        public static float4 smoothstep(float4 a, float4 b, float4 x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
         public static void sincos(float4 x, out float4 s, out float4 c) { s = sin(x); c = cos(x); }
         public static float length(float4 x) { return MathF.Sqrt(dot(x, x)); }
         public static float lengthsq(float4 x) { return dot(x, x); }
@@ -454,7 +450,6 @@ namespace Unity.Mathematics
         public static double lerp(double x, double y, double s) { return x + s * (y - x); }
         public static double unlerp(double a, double b, double x) { return (x - a) / (b - a); }
         public static double remap(double a, double b, double c, double d, double x) { return lerp(c, d, unlerp(a, b, x)); }
-        public static double smoothstep(double a, double b, double x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
         public static void sincos(double x, out double s, out double c) { s = sin(x); c = cos(x); }
         public static double length(double x) { return abs(x); }
         public static double lengthsq(double x) { return x * x; }
@@ -493,7 +488,6 @@ namespace Unity.Mathematics
         public static double2 lerp(double2 x, double2 y, double2 s) { return x + s * (y - x); }
         public static double2 unlerp(double2 a, double2 b, double2 x) { return (x - a) / (b - a); }
         public static double2 remap(double2 a, double2 b, double2 c, double2 d, double2 x) { return lerp(c, d, unlerp(a, b, x)); }
-        public static double2 smoothstep(double2 a, double2 b, double2 x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
         public static void sincos(double2 x, out double2 s, out double2 c) { s = sin(x); c = cos(x); }
         public static double length(double2 x) { return Math.Sqrt(dot(x, x)); }
         public static double lengthsq(double2 x) { return dot(x, x); }
@@ -536,7 +530,6 @@ namespace Unity.Mathematics
         public static double3 lerp(double3 x, double3 y, double3 s) { return x + s * (y - x); }
         public static double3 unlerp(double3 a, double3 b, double3 x) { return (x - a) / (b - a); }
         public static double3 remap(double3 a, double3 b, double3 c, double3 d, double3 x) { return lerp(c, d, unlerp(a, b, x)); }
-        public static double3 smoothstep(double3 a, double3 b, double3 x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
         public static void sincos(double3 x, out double3 s, out double3 c) { s = sin(x); c = cos(x); }
         public static double length(double3 x) { return Math.Sqrt(dot(x, x)); }
         public static double lengthsq(double3 x) { return dot(x, x); }
@@ -579,7 +572,6 @@ namespace Unity.Mathematics
         public static double4 lerp(double4 x, double4 y, double4 s) { return x + s * (y - x); }
         public static double4 unlerp(double4 a, double4 b, double4 x) { return (x - a) / (b - a); }
         public static double4 remap(double4 a, double4 b, double4 c, double4 d, double4 x) { return lerp(c, d, unlerp(a, b, x)); }
-        public static double4 smoothstep(double4 a, double4 b, double4 x) { var t = saturate((x - a) / (b - a)); return t * t * (3 - (2 * t)); }
         public static void sincos(double4 x, out double4 s, out double4 c) { s = sin(x); c = cos(x); }
         public static double length(double4 x) { return Math.Sqrt(dot(x, x)); }
         public static double lengthsq(double4 x) { return dot(x, x); }

@@ -256,15 +256,6 @@ namespace Unity.Physics
         public RigidTransform Transform;
         public float3 InertiaTensor;
 
-        public float3x3 InertiaMatrix
-        {
-            get
-            {
-                var r = new float3x3(Transform.rot);
-                var r2 = new float3x3(InertiaTensor.x * r.c0, InertiaTensor.y * r.c1, InertiaTensor.z * r.c2);
-                return math.mul(r2, math.transpose(r));
-            }
-        }
     }
 
     [Serializable]
@@ -297,7 +288,6 @@ namespace Unity.Physics
     /// <summary>Rigid transforms and helpers of the package's Math class that callers use.</summary>
     public static partial class Math
     {
-
         public static Plane PlaneFromDirection(float3 origin, float3 direction)
         {
             var normal = math.normalize(direction);

@@ -11,8 +11,6 @@ namespace Unity.Transforms
         public float Scale;
         public quaternion Rotation;
 
-        public static readonly LocalTransform Identity = new LocalTransform { Scale = 1f, Rotation = quaternion.identity };
-
         public static LocalTransform FromPositionRotationScale(float3 position, quaternion rotation, float scale) => new LocalTransform { Position = position, Scale = scale, Rotation = rotation };
         public static LocalTransform FromMatrix(float4x4 matrix)
         {

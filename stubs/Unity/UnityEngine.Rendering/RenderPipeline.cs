@@ -11,7 +11,6 @@ namespace UnityEngine.Rendering
         public bool disposed { get; private set; }
         protected abstract void Render(ScriptableRenderContext context, Camera[] cameras);
         protected virtual void Render(ScriptableRenderContext context, List<Camera> cameras) => Render(context, cameras.ToArray());
-        protected static void BeginFrameRendering(ScriptableRenderContext context, Camera[] cameras) => RenderPipelineManager.RaiseBeginFrame(context, cameras);
         protected static void BeginContextRendering(ScriptableRenderContext context, List<Camera> cameras) => RenderPipelineManager.RaiseBeginContext(context, cameras);
         protected static void EndContextRendering(ScriptableRenderContext context, List<Camera> cameras) => RenderPipelineManager.RaiseEndContext(context, cameras);
         protected static void BeginCameraRendering(ScriptableRenderContext context, Camera camera) => RenderPipelineManager.RaiseBeginCamera(context, camera);
@@ -45,12 +44,13 @@ namespace UnityEngine.Rendering
     {
         static RenderPipeline s_Current;
         public static RenderPipeline currentPipeline { get => s_Current; internal set => s_Current = value; }
+#pragma warning disable CS0067 // the game's pipeline does not call BeginFrameRendering: never raised
         public static event Action<ScriptableRenderContext, Camera[]> beginFrameRendering;
+#pragma warning restore CS0067
         public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering;
         public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering;
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
-        internal static void RaiseBeginFrame(ScriptableRenderContext c, Camera[] cams) => beginFrameRendering?.Invoke(c, cams);
         internal static void RaiseBeginContext(ScriptableRenderContext c, List<Camera> cams) => beginContextRendering?.Invoke(c, cams);
         internal static void RaiseEndContext(ScriptableRenderContext c, List<Camera> cams) => endContextRendering?.Invoke(c, cams);
         internal static void RaiseBeginCamera(ScriptableRenderContext c, Camera cam) => beginCameraRendering?.Invoke(c, cam);

@@ -72,9 +72,7 @@ namespace UnityEngine.Rendering
     [Flags] public enum RenderStateMask { Nothing = 0, Blend = 1, Depth = 4, Stencil = 8, Everything = 15 }
     [Flags] public enum RTClearFlags { None = 0, Color = 1, Depth = 2, Stencil = 4, DepthStencil = 6, All = 7 }
     public enum CameraEvent { BeforeDepthTexture = 0, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer, BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque, BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha, BeforeImageEffects, AfterImageEffects, AfterEverything }
-    public enum ReflectionProbeMode { Baked = 0, Realtime = 1, Custom = 2 }
     public enum ReflectionProbeRefreshMode { OnAwake = 0, EveryFrame = 1 }
-    public enum ReflectionProbeClearFlags { Skybox = 1, SolidColor = 2 }
     public enum ReflectionProbeTimeSlicingMode { IndividualFaces = 1 }
     public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
     public enum ComputeBufferMode { Immutable = 0, Dynamic = 1 }

@@ -255,7 +255,6 @@ namespace UnityEngine.Rendering
         public RasterState(CullMode cullingMode = CullMode.Back, int offsetUnits = 0, float offsetFactor = 0f, bool depthClip = true) { this = default; this.cullingMode = cullingMode; this.offsetUnits = offsetUnits; this.offsetFactor = offsetFactor; this.depthClip = depthClip; }
         public CullMode cullingMode { get; set; }
         public bool depthClip { get; set; }
-        public bool conservative { get; set; }
         public int offsetUnits { get; set; }
         public float offsetFactor { get; set; }
     }

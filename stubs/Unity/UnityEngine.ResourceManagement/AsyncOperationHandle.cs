@@ -143,12 +143,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             remove => State.RemoveTyped(value);
         }
 
-        public event Action<AsyncOperationHandle> CompletedTypeless
-        {
-            add => State.AddTypeless(value);
-            remove => State.RemoveTypeless(value);
-        }
-
         /// <summary>Finishes the operation now where it can be, and returns its result.</summary>
         public TObject WaitForCompletion()
         {

@@ -15,14 +15,6 @@ namespace UnityEngine
     {
         public enum StereoscopicEye { Left = 0, Right = 1 }
         public enum MonoOrStereoscopicEye { Left = 0, Right = 1, Mono = 2 }
-        public enum GateFitMode { Vertical = 1, Horizontal = 2, Fill = 3, None = 0 }
-
-        public struct GateFitParameters
-        {
-            public GateFitParameters(GateFitMode mode, float aspect) { this.mode = mode; this.aspect = aspect; }
-            public GateFitMode mode { get; set; }
-            public float aspect { get; set; }
-        }
 
         float m_Fov = 60f, m_Near = 0.3f, m_Far = 1000f, m_OrthoSize = 5f;
         float? m_Aspect;
@@ -61,7 +53,6 @@ namespace UnityEngine
         public Vector2 sensorSize { get; set; } = new Vector2(36f, 24f);
         public int iso { get; set; } = 200;
         public float shutterSpeed { get; set; } = 0.005f;
-        public float aperture { get; set; } = 16f;
         public Vector2 curvature { get; set; } = new Vector2(2f, 11f);
         public RenderTexture targetTexture { get; set; }
         public bool stereoEnabled => false;

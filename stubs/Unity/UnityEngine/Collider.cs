@@ -1,23 +1,14 @@
-// Stand-in for the Unity engine (UnityEngine.Collider and its kinds Box/Sphere/Capsule/Mesh/Terrain, PhysicsMaterial,
-// PhysicsMaterialCombine): not the engine; shapes that hold their settings and answer bounds, closest points and ray
+// Stand-in for the Unity engine (UnityEngine.Collider and its kinds Box/Sphere/Capsule/Mesh/Terrain, PhysicsMaterial):
+// not the engine; shapes that hold their settings and answer bounds, closest points and ray
 // tests in the world pose of their transform.
 using System;
 
 namespace UnityEngine
 {
-    public enum PhysicsMaterialCombine
-    {
-        Average = 0,
-        Minimum = 2,
-        Multiply = 1,
-        Maximum = 3
-    }
-
     public class PhysicsMaterial : Object
     {
         public PhysicsMaterial() { }
         public PhysicsMaterial(string name) { this.name = name; }
-        public float bounciness { get; set; }
     }
 
     public class Collider : Component

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Rect, Bounds, Ray, Ray2D, Plane, RectInt, BoundsInt): not the engine;
+// Stand-in for the Unity engine (UnityEngine.Rect, Bounds, Ray, Plane, RectInt, BoundsInt): not the engine;
 // geometry values computed for real.
 using System;
 using System.Globalization;
@@ -165,16 +165,6 @@ namespace UnityEngine
         public override string ToString() => ToString(null, null);
         public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider) => $"Origin: {m_Origin.ToString(format, formatProvider)}, Dir: {m_Direction.ToString(format, formatProvider)}";
-    }
-
-    public struct Ray2D
-    {
-        Vector2 m_Origin;
-        Vector2 m_Direction;
-        public Ray2D(Vector2 origin, Vector2 direction) { m_Origin = origin; m_Direction = direction.normalized; }
-        public Vector2 origin { get => m_Origin; set => m_Origin = value; }
-        public Vector2 direction { get => m_Direction; set => m_Direction = value.normalized; }
-        public Vector2 GetPoint(float distance) => m_Origin + m_Direction * distance;
     }
 
     public struct Plane : IFormattable

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Graphics, GL, QualitySettings, ReflectionProbe): not the engine; draw,
+// Stand-in for the Unity engine (UnityEngine.Graphics, GL, QualitySettings): not the engine; draw,
 // blit and command-buffer calls draw nothing; quality settings hold the values set on them.
 using System;
 using System.Collections.Generic;
@@ -63,20 +63,6 @@ namespace UnityEngine
         public int depthSlice;
     }
 
-    public struct RenderParams
-    {
-        public RenderParams(Material mat) { this = default; material = mat; layer = 0; renderingLayerMask = 1; worldBounds = new Bounds(Vector3.zero, Vector3.zero); shadowCastingMode = ShadowCastingMode.On; receiveShadows = true; }
-        public int layer { get; set; }
-        public uint renderingLayerMask { get; set; }
-        public Bounds worldBounds { get; set; }
-        public Camera camera { get; set; }
-        public MotionVectorGenerationMode motionVectorMode { get; set; }
-        public Material material { get; set; }
-        public ShadowCastingMode shadowCastingMode { get; set; }
-        public bool receiveShadows { get; set; }
-        public LightProbeUsage lightProbeUsage { get; set; }
-    }
-
     public static class GL
     {
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f) { }
@@ -126,29 +112,4 @@ namespace UnityEngine
     }
     public enum TextureMipmapLimitBiasMode { OffsetGlobalLimit = 0 }
 
-    public sealed class ReflectionProbe : Behaviour
-    {
-        public ReflectionProbeMode mode { get; set; } = ReflectionProbeMode.Baked;
-        public ReflectionProbeRefreshMode refreshMode { get; set; }
-        public ReflectionProbeTimeSlicingMode timeSlicingMode { get; set; }
-        public ReflectionProbeClearFlags clearFlags { get; set; } = ReflectionProbeClearFlags.Skybox;
-        public int resolution { get; set; } = 128;
-        public bool hdr { get; set; } = true;
-        public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
-        public Vector3 center { get; set; }
-        public int importance { get; set; } = 1;
-        public float intensity { get; set; } = 1f;
-        public float blendDistance { get; set; } = 1f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float shadowDistance { get; set; } = 100f;
-        public Color backgroundColor { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public Texture bakedTexture { get; set; }
-        public Texture customBakedTexture { get; set; }
-        public RenderTexture realtimeTexture { get; set; }
-        public Texture texture => realtimeTexture != null ? (Texture)realtimeTexture : bakedTexture != null ? bakedTexture : customBakedTexture;
-        public Bounds bounds => new Bounds(transform.position + center, size);
-        public void Reset() { }
-    }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Light, LightmapSettings, RenderSettings): not the engine; lights and the
+// Stand-in for the Unity engine (UnityEngine.Light, RenderSettings): not the engine; lights and the
 // scene's render settings hold the values set on them and light nothing.
 using System;
 using UnityEngine.Rendering;
@@ -43,19 +43,8 @@ namespace UnityEngine
 
     public sealed class Flare : Object { }
 
-    public sealed class LightmapData
-    {
-    }
-
-    public sealed class LightmapSettings : Object
-    {
-        public static LightmapData[] lightmaps { get; set; } = Array.Empty<LightmapData>();
-    }
-
     public sealed class RenderSettings : Object
     {
         public static Material skybox { get; set; }
-        public static Light sun { get; set; }
-        public static bool fog { get; set; }
     }
 }

@@ -29,14 +29,6 @@ namespace UnityEngine
         public static bool operator !=(BoneWeight a, BoneWeight b) => !a.Equals(b);
     }
 
-    public struct CombineInstance
-    {
-        public Mesh mesh { get; set; }
-        public int subMeshIndex { get; set; }
-        public Matrix4x4 transform { get; set; }
-        public Vector4 lightmapScaleOffset { get; set; }
-    }
-
     public sealed class Mesh : Object
     {
         Vector3[] m_Vertices = Array.Empty<Vector3>();
@@ -258,28 +250,6 @@ namespace UnityEngine
                 case VertexAttributeFormat.Float16: case VertexAttributeFormat.UNorm16: case VertexAttributeFormat.SNorm16: case VertexAttributeFormat.UInt16: case VertexAttributeFormat.SInt16: return 2;
                 default: return 1;
             }
-        }
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true, false);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true, false);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices) => CombineMeshes(combine, mergeSubMeshes, useMatrices, false);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices, bool hasLightmapData)
-        {
-            var verts = new List<Vector3>(); var norms = new List<Vector3>(); var subs = new List<int[]>(); var merged = new List<int>();
-            foreach (CombineInstance ci in combine)
-            {
-                if (ci.mesh == null) continue;
-                int baseV = verts.Count;
-                foreach (Vector3 v in ci.mesh.m_Vertices) verts.Add(useMatrices ? ci.transform.MultiplyPoint3x4(v) : v);
-                foreach (Vector3 n in ci.mesh.m_Normals) norms.Add(useMatrices ? ci.transform.MultiplyVector(n).normalized : n);
-                int[] idx = ci.mesh.GetIndices(Math.Min(ci.subMeshIndex, ci.mesh.subMeshCount - 1));
-                var shifted = new int[idx.Length]; for (int i = 0; i < idx.Length; i++) shifted[i] = idx[i] + baseV;
-                if (mergeSubMeshes) merged.AddRange(shifted); else subs.Add(shifted);
-            }
-            Clear();
-            m_Vertices = verts.ToArray(); if (norms.Count == verts.Count) m_Normals = norms.ToArray();
-            if (mergeSubMeshes) { subMeshCount = 1; SetTriangles(merged.ToArray(), 0); }
-            else { subMeshCount = Math.Max(1, subs.Count); for (int i = 0; i < subs.Count; i++) SetTriangles(subs[i], i); }
-            RecalculateBounds();
         }
 
         // ---- mesh data ----

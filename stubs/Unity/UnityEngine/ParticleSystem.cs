@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2 }
     public enum ParticleSystemRenderMode { Billboard = 0, Mesh = 4, None = 5 }
 
     public sealed class ParticleSystem : Component
@@ -66,18 +65,6 @@ namespace UnityEngine
             public AnimationCurve curve { get; set; }
             public float Evaluate(float time) => constant;
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-        }
-
-        public struct MinMaxGradient
-        {
-            public MinMaxGradient(Color color) { this = default; mode = ParticleSystemGradientMode.Color; this.color = color; colorMin = color; colorMax = color; }
-            public MinMaxGradient(Color min, Color max) { this = default; mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; color = max; }
-            public ParticleSystemGradientMode mode { get; set; }
-            public Color color { get; set; }
-            public Color colorMin { get; set; }
-            public Color colorMax { get; set; }
-            public Gradient gradient { get; set; }
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 
         public struct MainModule

@@ -45,24 +45,6 @@ namespace UnityEngine
             if (minInclusive > maxExclusive) return maxExclusive + 1 + (int)(Next() % (uint)(minInclusive - maxExclusive));
             return minInclusive + (int)(Next() % (uint)(maxExclusive - minInclusive));
         }
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                Vector3 d = onUnitSphere;
-                return d * (float)Math.Pow(value, 1.0 / 3.0);
-            }
-        }
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = Range(-1f, 1f);
-                float a = Range(0f, 2f * Mathf.PI);
-                float r = (float)Math.Sqrt(1f - z * z);
-                return new Vector3(r * (float)Math.Cos(a), r * (float)Math.Sin(a), z);
-            }
-        }
         public static Vector2 insideUnitCircle
         {
             get

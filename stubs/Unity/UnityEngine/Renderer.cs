@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine.Renderer and its kinds: MeshRenderer, SkinnedMeshRenderer, LineRenderer,
-// TrailRenderer, SpriteRenderer, ParticleSystemRenderer; MeshFilter): not the engine; renderers hold their materials
+// Stand-in for the Unity engine (UnityEngine.Renderer and its kinds: MeshRenderer, SkinnedMeshRenderer,
+// ParticleSystemRenderer; MeshFilter): not the engine; renderers hold their materials
 // and settings and draw nothing; bounds come from the mesh and the transform.
 using System;
 using System.Collections.Generic;
@@ -8,7 +8,6 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
-    public enum LineAlignment { View = 0, Local = 1 }
     public enum SkinQuality { Auto = 0 }
 
     public class Renderer : Component
@@ -115,35 +114,4 @@ namespace UnityEngine
         }
     }
 
-    public class LineRenderer : Renderer
-    {
-        Vector3[] m_Positions = Array.Empty<Vector3>();
-        public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, Math.Max(0, value)); }
-        public bool loop { get; set; }
-        public LineAlignment alignment { get; set; }
-        public Vector2 textureScale { get; set; } = Vector2.one;
-        public float shadowBias { get; set; }
-        public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
-        public void BakeMesh(Mesh mesh, bool useTransform = false) { }
-    }
-
-    public sealed class TrailRenderer : Renderer
-    {
-        public float time { get; set; } = 5f;
-        public bool emitting { get; set; } = true;
-        public LineAlignment alignment { get; set; }
-        public int positionCount => 0;
-        public void Clear() { }
-        public void AddPosition(Vector3 position) { }
-        public Vector3 GetPosition(int index) => default;
-    }
-
-    public sealed class SpriteRenderer : Renderer
-    {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-        public Vector2 size { get; set; }
-        internal override Bounds LocalMeshBounds => sprite != null ? sprite.bounds : base.LocalMeshBounds;
-    }
 }

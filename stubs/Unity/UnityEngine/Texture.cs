@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine.Texture and its kinds: Texture2D, Texture3D, Texture2DArray, Cubemap,
-// CubemapArray, RenderTexture): not the engine; textures keep their size, format and the pixels set on them,
+// RenderTexture): not the engine; textures keep their size, format and the pixels set on them,
 // nothing is uploaded to a GPU.
 using System;
 using Unity.Collections;
@@ -220,15 +220,6 @@ namespace UnityEngine
         public NativeArray<T> GetPixelData<T>(int mipLevel, CubemapFace face) where T : struct => new NativeArray<T>(0, Allocator.Temp);
         public void SetPixelData<T>(NativeArray<T> data, int mipLevel, CubemapFace face, int sourceDataStartIndex = 0) where T : struct { }
         public void SetPixelData<T>(T[] data, int mipLevel, CubemapFace face, int sourceDataStartIndex = 0) where T : struct { }
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { IncrementUpdateCount(); }
-    }
-
-    public sealed class CubemapArray : Texture
-    {
-        public CubemapArray(int width, int cubemapCount, GraphicsFormat format, TextureCreationFlags flags) { m_Width = width; m_Height = width; this.cubemapCount = cubemapCount; graphicsFormat = format; dimension = TextureDimension.CubeArray; }
-        public CubemapArray(int width, int cubemapCount, GraphicsFormat format, TextureCreationFlags flags, int mipCount) : this(width, cubemapCount, format, flags) { mipmapCount = mipCount; }
-        public CubemapArray(int width, int cubemapCount, TextureFormat textureFormat, bool mipChain) : this(width, cubemapCount, GraphicsFormatUtility.GetGraphicsFormat(textureFormat, false), TextureCreationFlags.None) { }
-        public int cubemapCount { get; }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { IncrementUpdateCount(); }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine.Coroutine, YieldInstruction, WaitForSeconds, WaitForSecondsRealtime,
-// WaitUntil, WaitWhile, WaitForEndOfFrame, WaitForFixedUpdate, CustomYieldInstruction, AsyncOperation): not the
+// WaitForEndOfFrame, WaitForFixedUpdate, CustomYieldInstruction, AsyncOperation): not the
 // engine; the values a coroutine yields, honoured by the stand-in player loop.
 using System;
 using System.Collections;
@@ -58,21 +58,6 @@ namespace UnityEngine
             }
         }
         public override void Reset() { m_WaitUntilTime = -1f; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public WaitUntil(Func<bool> predicate, TimeSpan timeout, Action onTimeout) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
     }
 
     public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
