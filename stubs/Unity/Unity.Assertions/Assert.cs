@@ -8,6 +8,5 @@ namespace Unity.Assertions
     {
         public static void IsTrue(bool condition) { if (!condition) throw new InvalidOperationException("Assertion failed"); }
         public static void IsTrue(bool condition, string message) { if (!condition) throw new InvalidOperationException(message); }
-        public static void AreEqual<T>(T expected, T actual) { if (!EqualityComparer<T>.Default.Equals(expected, actual)) throw new InvalidOperationException($"Expected {expected} but got {actual}"); }
     }
 }

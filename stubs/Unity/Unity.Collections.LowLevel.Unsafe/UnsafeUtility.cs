@@ -60,7 +60,5 @@ namespace Unity.Collections.LowLevel.Unsafe
         public static T ReadArrayElement<T>(void* source, int index) { return SUnsafe.ReadUnaligned<T>((byte*)source + (long)index * SUnsafe.SizeOf<T>()); }
         public static void WriteArrayElement<T>(void* destination, int index, T value) { SUnsafe.WriteUnaligned((byte*)destination + (long)index * SUnsafe.SizeOf<T>(), value); }
         public static void CopyStructureToPtr<T>(ref T input, void* ptr) where T : struct { SUnsafe.WriteUnaligned(ptr, input); }
-        public static T ReadUnaligned<T>(void* ptr) { return SUnsafe.ReadUnaligned<T>(ptr); }
-        public static void WriteUnaligned<T>(void* ptr, T value) { SUnsafe.WriteUnaligned(ptr, value); }
     }
 }

@@ -11,8 +11,6 @@ namespace Unity.Collections
             public static void* Allocate(long size, int align, AllocatorManager.AllocatorHandle allocator)
                 => UnsafeUtility.Malloc(size, align, allocator.ToAllocator);
 
-            public static void Free(void* pointer, AllocatorManager.AllocatorHandle allocator)
-                => UnsafeUtility.Free(pointer, allocator.ToAllocator);
         }
     }
 }

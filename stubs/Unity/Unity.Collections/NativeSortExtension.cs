@@ -36,8 +36,5 @@ namespace Unity.Collections
     {
         public static int Align(int size, int alignmentPowerOfTwo) { return (size + alignmentPowerOfTwo - 1) & ~(alignmentPowerOfTwo - 1); }
         public static ulong Align(ulong size, ulong alignmentPowerOfTwo) { return (size + alignmentPowerOfTwo - 1) & ~(alignmentPowerOfTwo - 1); }
-        public static bool IsPowerOfTwo(int value) { return value > 0 && (value & (value - 1)) == 0; }
-        public static unsafe NativeArray<T> ConvertExistingDataToNativeArray<T>(void* dataPointer, int length, AllocatorManager.AllocatorHandle allocator, bool setTempMemoryHandle = false) where T : unmanaged
-        { return NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<T>(dataPointer, length, allocator.ToAllocator); }
     }
 }

@@ -18,7 +18,6 @@ namespace Unity.Entities
         public bool Invalid() => _c == null;
         public ulong SequenceNumber => (ulong)(_c?.SequenceNumber ?? 0);
         public EntityArchetype Archetype => new EntityArchetype(_c?.Archetype);
-        public static ArchetypeChunk Null => default;
 
         Column Col(TypeIndex t) => _c.GetColumn(t);
 

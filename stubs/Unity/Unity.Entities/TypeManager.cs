@@ -75,8 +75,6 @@ namespace Unity.Entities
         public static Type GetType(TypeIndex typeIndex) => GetInfo(typeIndex)?.Type;
         public static bool IsEnableable(TypeIndex typeIndex) => GetInfo(typeIndex).IsEnableable;
         public static bool IsSharedComponentType(TypeIndex typeIndex) => typeIndex.IsSharedComponentType;
-        public static void Initialize() { }
-        public static void Shutdown() { }
 
         internal static class TypeIndexOf<T>
         {

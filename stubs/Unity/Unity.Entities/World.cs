@@ -13,7 +13,6 @@ namespace Unity.Entities
     {
         static readonly List<World> s_All = new List<World>();
         public static World DefaultGameObjectInjectionWorld { get; set; }
-        public static IReadOnlyList<World> All => s_All;
 
         internal readonly EntityStore _store;
         internal TimeData _time;

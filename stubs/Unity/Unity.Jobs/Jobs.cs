@@ -16,7 +16,6 @@ namespace Unity.Jobs
 
     public interface IJobParallelForDefer { void Execute(int index); }
 
-
     /// <summary>After a job has run: disposes its fields marked [DeallocateOnJobCompletion], as the engine does.</summary>
     internal static class JobCompletion<T> where T : struct
     {
@@ -91,6 +90,5 @@ namespace Unity.Jobs.LowLevel.Unsafe
         static int s_WorkerCount = Math.Max(1, Environment.ProcessorCount - 1);
         public static int JobWorkerMaximumCount => Math.Max(1, Environment.ProcessorCount - 1);
         public static int JobWorkerCount { get => s_WorkerCount; set => s_WorkerCount = Math.Max(0, Math.Min(value, JobWorkerMaximumCount)); }
-        public static int ThreadIndex => 0;
     }
 }

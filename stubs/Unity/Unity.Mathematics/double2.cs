@@ -11,7 +11,6 @@ namespace Unity.Mathematics
     {
         public double x;
         public double y;
-        public static readonly double2 zero;
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public double2(double x, double y) { this.x = x; this.y = y; }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -10,8 +10,6 @@ namespace Unity.Mathematics
     {
         public double2 c0;
         public double2 c1;
-        public static readonly double2x2 zero;
-        public static readonly double2x2 identity = new double2x2(new double2(1.0, 0.0), new double2(0.0, 1.0));
         public double2x2(double2 c0, double2 c1) { this.c0 = c0; this.c1 = c1; }
         public double2x2(double m00, double m01, double m10, double m11) { this.c0 = new double2(m00, m10); this.c1 = new double2(m01, m11); }
         public double2x2(double v) { this.c0 = v; this.c1 = v; }

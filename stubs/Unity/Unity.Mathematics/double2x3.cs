@@ -11,7 +11,6 @@ namespace Unity.Mathematics
         public double2 c0;
         public double2 c1;
         public double2 c2;
-        public static readonly double2x3 zero;
         public double2x3(double2 c0, double2 c1, double2 c2) { this.c0 = c0; this.c1 = c1; this.c2 = c2; }
         public double2x3(double m00, double m01, double m02, double m10, double m11, double m12) { this.c0 = new double2(m00, m10); this.c1 = new double2(m01, m11); this.c2 = new double2(m02, m12); }
         public double2x3(double v) { this.c0 = v; this.c1 = v; this.c2 = v; }

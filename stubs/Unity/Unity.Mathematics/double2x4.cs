@@ -12,7 +12,6 @@ namespace Unity.Mathematics
         public double2 c1;
         public double2 c2;
         public double2 c3;
-        public static readonly double2x4 zero;
         public double2x4(double2 c0, double2 c1, double2 c2, double2 c3) { this.c0 = c0; this.c1 = c1; this.c2 = c2; this.c3 = c3; }
         public double2x4(double m00, double m01, double m02, double m03, double m10, double m11, double m12, double m13) { this.c0 = new double2(m00, m10); this.c1 = new double2(m01, m11); this.c2 = new double2(m02, m12); this.c3 = new double2(m03, m13); }
         public double2x4(double v) { this.c0 = v; this.c1 = v; this.c2 = v; this.c3 = v; }

@@ -12,7 +12,6 @@ namespace Unity.Mathematics
         public double x;
         public double y;
         public double z;
-        public static readonly double3 zero;
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public double3(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -10,7 +10,6 @@ namespace Unity.Mathematics
     {
         public double3 c0;
         public double3 c1;
-        public static readonly double3x2 zero;
         public double3x2(double3 c0, double3 c1) { this.c0 = c0; this.c1 = c1; }
         public double3x2(double m00, double m01, double m10, double m11, double m20, double m21) { this.c0 = new double3(m00, m10, m20); this.c1 = new double3(m01, m11, m21); }
         public double3x2(double v) { this.c0 = v; this.c1 = v; }

@@ -11,8 +11,6 @@ namespace Unity.Mathematics
         public double3 c0;
         public double3 c1;
         public double3 c2;
-        public static readonly double3x3 zero;
-        public static readonly double3x3 identity = new double3x3(new double3(1.0, 0.0, 0.0), new double3(0.0, 1.0, 0.0), new double3(0.0, 0.0, 1.0));
         public double3x3(double3 c0, double3 c1, double3 c2) { this.c0 = c0; this.c1 = c1; this.c2 = c2; }
         public double3x3(double m00, double m01, double m02, double m10, double m11, double m12, double m20, double m21, double m22) { this.c0 = new double3(m00, m10, m20); this.c1 = new double3(m01, m11, m21); this.c2 = new double3(m02, m12, m22); }
         public double3x3(double v) { this.c0 = v; this.c1 = v; this.c2 = v; }

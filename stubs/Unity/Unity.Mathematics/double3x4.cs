@@ -12,7 +12,6 @@ namespace Unity.Mathematics
         public double3 c1;
         public double3 c2;
         public double3 c3;
-        public static readonly double3x4 zero;
         public double3x4(double3 c0, double3 c1, double3 c2, double3 c3) { this.c0 = c0; this.c1 = c1; this.c2 = c2; this.c3 = c3; }
         public double3x4(double m00, double m01, double m02, double m03, double m10, double m11, double m12, double m13, double m20, double m21, double m22, double m23) { this.c0 = new double3(m00, m10, m20); this.c1 = new double3(m01, m11, m21); this.c2 = new double3(m02, m12, m22); this.c3 = new double3(m03, m13, m23); }
         public double3x4(double v) { this.c0 = v; this.c1 = v; this.c2 = v; this.c3 = v; }

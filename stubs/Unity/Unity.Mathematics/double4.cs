@@ -13,7 +13,6 @@ namespace Unity.Mathematics
         public double y;
         public double z;
         public double w;
-        public static readonly double4 zero;
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public double4(double x, double y, double z, double w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -10,7 +10,6 @@ namespace Unity.Mathematics
     {
         public double4 c0;
         public double4 c1;
-        public static readonly double4x2 zero;
         public double4x2(double4 c0, double4 c1) { this.c0 = c0; this.c1 = c1; }
         public double4x2(double m00, double m01, double m10, double m11, double m20, double m21, double m30, double m31) { this.c0 = new double4(m00, m10, m20, m30); this.c1 = new double4(m01, m11, m21, m31); }
         public double4x2(double v) { this.c0 = v; this.c1 = v; }

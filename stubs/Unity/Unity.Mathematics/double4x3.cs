@@ -11,7 +11,6 @@ namespace Unity.Mathematics
         public double4 c0;
         public double4 c1;
         public double4 c2;
-        public static readonly double4x3 zero;
         public double4x3(double4 c0, double4 c1, double4 c2) { this.c0 = c0; this.c1 = c1; this.c2 = c2; }
         public double4x3(double m00, double m01, double m02, double m10, double m11, double m12, double m20, double m21, double m22, double m30, double m31, double m32) { this.c0 = new double4(m00, m10, m20, m30); this.c1 = new double4(m01, m11, m21, m31); this.c2 = new double4(m02, m12, m22, m32); }
         public double4x3(double v) { this.c0 = v; this.c1 = v; this.c2 = v; }

@@ -12,8 +12,6 @@ namespace Unity.Mathematics
         public double4 c1;
         public double4 c2;
         public double4 c3;
-        public static readonly double4x4 zero;
-        public static readonly double4x4 identity = new double4x4(new double4(1.0, 0.0, 0.0, 0.0), new double4(0.0, 1.0, 0.0, 0.0), new double4(0.0, 0.0, 1.0, 0.0), new double4(0.0, 0.0, 0.0, 1.0));
         public double4x4(double4 c0, double4 c1, double4 c2, double4 c3) { this.c0 = c0; this.c1 = c1; this.c2 = c2; this.c3 = c3; }
         public double4x4(double m00, double m01, double m02, double m03, double m10, double m11, double m12, double m13, double m20, double m21, double m22, double m23, double m30, double m31, double m32, double m33) { this.c0 = new double4(m00, m10, m20, m30); this.c1 = new double4(m01, m11, m21, m31); this.c2 = new double4(m02, m12, m22, m32); this.c3 = new double4(m03, m13, m23, m33); }
         public double4x4(double v) { this.c0 = v; this.c1 = v; this.c2 = v; this.c3 = v; }

@@ -10,8 +10,6 @@ namespace Unity.Mathematics
     {
         public float2 c0;
         public float2 c1;
-        public static readonly float2x2 zero;
-        public static readonly float2x2 identity = new float2x2(new float2(1f, 0f), new float2(0f, 1f));
         public float2x2(float2 c0, float2 c1) { this.c0 = c0; this.c1 = c1; }
         public float2x2(float m00, float m01, float m10, float m11) { this.c0 = new float2(m00, m10); this.c1 = new float2(m01, m11); }
         public float2x2(float v) { this.c0 = v; this.c1 = v; }

@@ -11,7 +11,6 @@ namespace Unity.Mathematics
         public float2 c0;
         public float2 c1;
         public float2 c2;
-        public static readonly float2x3 zero;
         public float2x3(float2 c0, float2 c1, float2 c2) { this.c0 = c0; this.c1 = c1; this.c2 = c2; }
         public float2x3(float m00, float m01, float m02, float m10, float m11, float m12) { this.c0 = new float2(m00, m10); this.c1 = new float2(m01, m11); this.c2 = new float2(m02, m12); }
         public float2x3(float v) { this.c0 = v; this.c1 = v; this.c2 = v; }

@@ -12,7 +12,6 @@ namespace Unity.Mathematics
         public float2 c1;
         public float2 c2;
         public float2 c3;
-        public static readonly float2x4 zero;
         public float2x4(float2 c0, float2 c1, float2 c2, float2 c3) { this.c0 = c0; this.c1 = c1; this.c2 = c2; this.c3 = c3; }
         public float2x4(float m00, float m01, float m02, float m03, float m10, float m11, float m12, float m13) { this.c0 = new float2(m00, m10); this.c1 = new float2(m01, m11); this.c2 = new float2(m02, m12); this.c3 = new float2(m03, m13); }
         public float2x4(float v) { this.c0 = v; this.c1 = v; this.c2 = v; this.c3 = v; }

@@ -10,7 +10,6 @@ namespace Unity.Mathematics
     {
         public float3 c0;
         public float3 c1;
-        public static readonly float3x2 zero;
         public float3x2(float3 c0, float3 c1) { this.c0 = c0; this.c1 = c1; }
         public float3x2(float m00, float m01, float m10, float m11, float m20, float m21) { this.c0 = new float3(m00, m10, m20); this.c1 = new float3(m01, m11, m21); }
         public float3x2(float v) { this.c0 = v; this.c1 = v; }

@@ -11,8 +11,6 @@ namespace Unity.Mathematics
         public float3 c0;
         public float3 c1;
         public float3 c2;
-        public static readonly float3x3 zero;
-        public static readonly float3x3 identity = new float3x3(new float3(1f, 0f, 0f), new float3(0f, 1f, 0f), new float3(0f, 0f, 1f));
         public float3x3(float3 c0, float3 c1, float3 c2) { this.c0 = c0; this.c1 = c1; this.c2 = c2; }
         public float3x3(float m00, float m01, float m02, float m10, float m11, float m12, float m20, float m21, float m22) { this.c0 = new float3(m00, m10, m20); this.c1 = new float3(m01, m11, m21); this.c2 = new float3(m02, m12, m22); }
         public float3x3(float v) { this.c0 = v; this.c1 = v; this.c2 = v; }

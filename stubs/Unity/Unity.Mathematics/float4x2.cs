@@ -10,7 +10,6 @@ namespace Unity.Mathematics
     {
         public float4 c0;
         public float4 c1;
-        public static readonly float4x2 zero;
         public float4x2(float4 c0, float4 c1) { this.c0 = c0; this.c1 = c1; }
         public float4x2(float m00, float m01, float m10, float m11, float m20, float m21, float m30, float m31) { this.c0 = new float4(m00, m10, m20, m30); this.c1 = new float4(m01, m11, m21, m31); }
         public float4x2(float v) { this.c0 = v; this.c1 = v; }

@@ -11,7 +11,6 @@ namespace Unity.Mathematics
         public float4 c0;
         public float4 c1;
         public float4 c2;
-        public static readonly float4x3 zero;
         public float4x3(float4 c0, float4 c1, float4 c2) { this.c0 = c0; this.c1 = c1; this.c2 = c2; }
         public float4x3(float m00, float m01, float m02, float m10, float m11, float m12, float m20, float m21, float m22, float m30, float m31, float m32) { this.c0 = new float4(m00, m10, m20, m30); this.c1 = new float4(m01, m11, m21, m31); this.c2 = new float4(m02, m12, m22, m32); }
         public float4x3(float v) { this.c0 = v; this.c1 = v; this.c2 = v; }

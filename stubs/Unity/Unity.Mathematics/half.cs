@@ -8,9 +8,6 @@ namespace Unity.Mathematics
     public struct half : IEquatable<half>, IFormattable
     {
         public ushort value;
-        public static readonly half zero = new half();
-        public static float MaxValue => 65504f;
-        public static float MinValue => -65504f;
         public half(half x) { value = x.value; }
         public half(float v) { value = BitConverter.HalfToUInt16Bits((System.Half)v); }
         public half(double v) { value = BitConverter.HalfToUInt16Bits((System.Half)v); }

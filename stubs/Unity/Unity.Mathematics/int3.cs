@@ -12,7 +12,6 @@ namespace Unity.Mathematics
         public int x;
         public int y;
         public int z;
-        public static readonly int3 zero;
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public int3(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

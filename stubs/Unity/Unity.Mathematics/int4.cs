@@ -13,7 +13,6 @@ namespace Unity.Mathematics
         public int y;
         public int z;
         public int w;
-        public static readonly int4 zero;
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public int4(int x, int y, int z, int w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

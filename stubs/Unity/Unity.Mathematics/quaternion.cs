@@ -99,19 +99,6 @@ namespace Unity.Mathematics
             bool accept = mn > 1e-35f && mx < 1e35f && math.isfinite(forwardLengthSq) && math.isfinite(upLengthSq) && math.isfinite(tLengthSq);
             return accept ? new quaternion(new float3x3(t, math.cross(forward, t), forward)) : identity;
         }
-        public static quaternion FromToRotation(float3 from, float3 to)
-        {
-            float3 a = math.normalizesafe(from), b = math.normalizesafe(to);
-            float d = math.dot(a, b);
-            if (d >= 1f - 1e-6f) return identity;
-            if (d <= -1f + 1e-6f)
-            {
-                float3 axis = math.cross(new float3(1f, 0f, 0f), a);
-                if (math.lengthsq(axis) < 1e-6f) axis = math.cross(new float3(0f, 1f, 0f), a);
-                return AxisAngle(math.normalize(axis), math.PI);
-            }
-            return math.normalize(new quaternion(new float4(math.cross(a, b), 1f + d)));
-        }
 
         public bool Equals(quaternion x) { return value.x == x.value.x && value.y == x.value.y && value.z == x.value.z && value.w == x.value.w; }
         public override bool Equals(object x) { return x is quaternion q && Equals(q); }
@@ -173,16 +160,6 @@ namespace Unity.Mathematics
         {
             float3x3 r = new float3x3(rotation);
             return new float4x4(new float4(r.c0 * scale.x, 0f), new float4(r.c1 * scale.y, 0f), new float4(r.c2 * scale.z, 0f), new float4(translation, 1f));
-        }
-        public static float4x4 LookAt(float3 eye, float3 target, float3 up)
-        {
-            float3x3 rot = float3x3.LookRotation(math.normalize(target - eye), up);
-            return new float4x4(rot, eye);
-        }
-        public static float4x4 Ortho(float width, float height, float near, float far)
-        {
-            float rcpdx = 1f / width, rcpdy = 1f / height, rcpdz = 1f / (far - near);
-            return new float4x4(2f * rcpdx, 0f, 0f, 0f, 0f, 2f * rcpdy, 0f, 0f, 0f, 0f, -2f * rcpdz, -(far + near) * rcpdz, 0f, 0f, 0f, 1f);
         }
         public static float4x4 OrthoOffCenter(float left, float right, float bottom, float top, float near, float far)
         {

@@ -11,7 +11,6 @@ namespace Unity.Mathematics
     {
         public uint x;
         public uint y;
-        public static readonly uint2 zero;
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public uint2(uint x, uint y) { this.x = x; this.y = y; }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

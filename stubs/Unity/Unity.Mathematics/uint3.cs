@@ -12,7 +12,6 @@ namespace Unity.Mathematics
         public uint x;
         public uint y;
         public uint z;
-        public static readonly uint3 zero;
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public uint3(uint x, uint y, uint z) { this.x = x; this.y = y; this.z = z; }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -40,15 +40,12 @@ namespace Unity.Physics.GraphicsIntegration
             return math.mul(new RigidTransform(rot, pos), math.inverse(mass.Transform));
         }
 
-
         /// <summary>Linear blend of positions and spherical blend of rotations, by normalizedTimeAhead in [0, 1].</summary>
         public static RigidTransform Interpolate(ref RigidTransform previousTransform, ref RigidTransform currentTransform, float normalizedTimeAhead) =>
             new RigidTransform(
                 math.nlerp(previousTransform.rot, currentTransform.rot, normalizedTimeAhead),
                 math.lerp(previousTransform.pos, currentTransform.pos, normalizedTimeAhead));
 
-
-        public static float4x4 BuildLocalToWorld(RigidTransform transform, float scale) => float4x4.TRS(transform.pos, transform.rot, new float3(scale));
     }
 
     /// <summary>Keeps the time of the most recent fixed step in a singleton buffer.</summary>

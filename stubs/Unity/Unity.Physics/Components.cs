@@ -12,8 +12,6 @@ namespace Unity.Physics
         public float3 Linear;
         public float3 Angular;
 
-        public static readonly PhysicsVelocity Zero = new PhysicsVelocity();
-
         /// <summary>The velocities that carry a body from its current transform to a target in one step.</summary>
         public static PhysicsVelocity CalculateVelocityToTarget(in PhysicsMass bodyMass, in float3 bodyPosition, in quaternion bodyOrientation, in RigidTransform targetTransform, in float stepFrequency)
         {

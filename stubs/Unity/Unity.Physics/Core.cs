@@ -161,14 +161,12 @@ namespace Unity.Physics
         public float3 Max;
 
         public static Aabb Empty => new Aabb { Min = new float3(float.MaxValue), Max = new float3(float.MinValue) };
-        public static Aabb Infinite => new Aabb { Min = new float3(float.MinValue), Max = new float3(float.MaxValue) };
 
         public float3 Extents => Max - Min;
         public float3 Center => (Max + Min) * 0.5f;
         public bool IsValid => math.all(Min <= Max);
         public bool IsEmpty => !IsValid;
 
-        public static Aabb Union(Aabb a, Aabb b) { a.Include(b); return a; }
         public void Intersect(Aabb aabb) { Min = math.max(Min, aabb.Min); Max = math.min(Max, aabb.Max); }
         public void Include(float3 point) { Min = math.min(Min, point); Max = math.max(Max, point); }
         public void Include(Aabb aabb) { Min = math.min(Min, aabb.Min); Max = math.max(Max, aabb.Max); }

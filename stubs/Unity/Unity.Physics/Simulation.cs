@@ -29,7 +29,6 @@ namespace Unity.Physics
         public int BodyIndexA;
         public int BodyIndexB;
         public bool IsValid => BodyIndexA != -1 && BodyIndexB != -1;
-        public static BodyIndexPair Invalid => new BodyIndexPair { BodyIndexA = -1, BodyIndexB = -1 };
     }
 
     public struct EntityPair

@@ -16,8 +16,6 @@ namespace Unity.Physics
         public float Scale;
         public byte CustomTags;
 
-        public static readonly RigidBody Zero = new RigidBody { WorldFromBody = RigidTransform.identity, Scale = 1f, Entity = Entity.Null };
-
         public Aabb CalculateAabb()
         {
             if (!Collider.IsCreated) return new Aabb { Min = WorldFromBody.pos, Max = WorldFromBody.pos };

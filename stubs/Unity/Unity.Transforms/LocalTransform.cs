@@ -12,13 +12,6 @@ namespace Unity.Transforms
         public quaternion Rotation;
 
         public static LocalTransform FromPositionRotationScale(float3 position, quaternion rotation, float scale) => new LocalTransform { Position = position, Scale = scale, Rotation = rotation };
-        public static LocalTransform FromMatrix(float4x4 matrix)
-        {
-            var pos = matrix.c3.xyz;
-            float scale = math.length(matrix.c0.xyz);
-            var rot = new quaternion(new float3x3(matrix.c0.xyz / scale, matrix.c1.xyz / scale, matrix.c2.xyz / scale));
-            return FromPositionRotationScale(pos, rot, scale);
-        }
 
         public float3 Right() => TransformDirection(new float3(1, 0, 0));
         public float3 Up() => TransformDirection(new float3(0, 1, 0));

@@ -60,7 +60,6 @@ namespace UnityEngine.Experimental.Rendering
         public static XRLayout NewLayout() { s_Layout.Clear(); return s_Layout; }
         public static void EndLayout() => s_Layout.Clear();
         public static void RenderMirrorView(CommandBuffer cmd, Camera camera) { }
-        public static void Dispose() { }
     }
 
 }

@@ -19,7 +19,6 @@ namespace UnityEngine.Jobs
         {
             List.AddRange(transforms);
         }
-        public static void Allocate(int capacity, int desiredJobCount, out TransformAccessArray array) { array = new TransformAccessArray(capacity, desiredJobCount); }
 
         internal List<Transform> List => Unity.Collections.ManagedHandles.Get<List<Transform>>(m_Handle, "TransformAccessArray");
         public bool isCreated => m_Handle != IntPtr.Zero;

@@ -38,7 +38,6 @@ namespace UnityEngine.Networking
     {
         public DownloadHandlerBuffer() { }
 
-        public static string GetContent(UnityWebRequest www) => www?.downloadHandler?.text;
     }
 
     public abstract class UploadHandler : IDisposable

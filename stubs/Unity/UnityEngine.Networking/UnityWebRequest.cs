@@ -26,10 +26,8 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbDELETE = "DELETE";
 
         public enum Result
         {
@@ -238,24 +236,6 @@ namespace UnityEngine.Networking
 
         public static UnityWebRequest Get(string uri)
             => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-
-        public static UnityWebRequest Get(Uri uri) => Get(uri.OriginalString);
-
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
-
-        public static UnityWebRequest Put(string uri, byte[] bodyData)
-            => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
-
-        public static UnityWebRequest Put(string uri, string bodyData)
-            => Put(uri, System.Text.Encoding.UTF8.GetBytes(bodyData ?? string.Empty));
-
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-        {
-            var upload = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(postData ?? string.Empty)) { contentType = contentType };
-            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), upload);
-        }
 
         /// <summary>A POST whose body is the sections as multipart/form-data.</summary>
         public static UnityWebRequest Post(string uri, List<IMultipartFormSection> multipartFormSections)

@@ -20,11 +20,6 @@ namespace UnityEngine.StandIn
             lock (s_Map) s_Map[gameBase.TrimEnd('/')] = localBase.TrimEnd('/');
         }
 
-        public static void Remove(string gameBase)
-        {
-            lock (s_Map) s_Map.Remove(gameBase.TrimEnd('/'));
-        }
-
         /// <summary>The address a request for url is sent to: the longest mapped base that url starts with, replaced.</summary>
         public static string Apply(string url)
         {

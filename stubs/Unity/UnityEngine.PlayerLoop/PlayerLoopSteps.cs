@@ -20,7 +20,6 @@ namespace UnityEngine.PlayerLoop
     public struct FixedUpdate
     {
         public struct ScriptRunBehaviourFixedUpdate { }
-        public struct PhysicsFixedUpdate { }
         public struct ScriptRunDelayedFixedFrameRate { }
     }
 

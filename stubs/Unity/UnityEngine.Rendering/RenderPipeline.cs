@@ -99,7 +99,6 @@ namespace UnityEngine.Rendering
         public static bool lightsUseColorTemperature { get; set; }
         public static bool lightsUseLinearIntensity { get; set; }
         public static bool useScriptableRenderPipelineBatching { get; set; }
-        public static uint defaultRenderingLayerMask { get; set; } = 1;
         internal static RenderPipelineGlobalSettings currentGlobalSettings { get; set; }
         public static T GetRenderPipelineSettings<T>() where T : class, IRenderPipelineGraphicsSettings
             => TryGetRenderPipelineSettings(out T s) ? s : null;

@@ -169,7 +169,6 @@ namespace UnityEngine.Rendering
 
     public struct ShaderTagId : IEquatable<ShaderTagId>
     {
-        public static readonly ShaderTagId none = default;
         int m_Id;
         public ShaderTagId(string name) { m_Id = name == null ? 0 : Shader.PropertyToID(name); this.name = name; }
         public string name { get; }

@@ -123,7 +123,6 @@ namespace UnityEngine.Rendering
 
     public struct FilteringSettings
     {
-        public static FilteringSettings defaultValue => new FilteringSettings(RenderQueueRange.all);
         public FilteringSettings(RenderQueueRange? renderQueueRange = null, int layerMask = -1, uint renderingLayerMask = uint.MaxValue, int excludeMotionVectorObjects = 0)
         {
             this = default;
@@ -161,7 +160,6 @@ namespace UnityEngine.Rendering
 
     public struct RendererListParams
     {
-        public static readonly RendererListParams Invalid = default;
         public RendererListParams(CullingResults cullingResults, DrawingSettings drawSettings, FilteringSettings filteringSettings)
         { this = default; this.cullingResults = cullingResults; this.drawSettings = drawSettings; this.filteringSettings = filteringSettings; }
         public CullingResults cullingResults;

@@ -127,7 +127,6 @@ namespace UnityEngine.Rendering
     {
         public ProfilingSampler(string name) { this.name = name; }
         public string name { get; }
-        public static ProfilingSampler Get<TEnum>(TEnum marker) where TEnum : Enum => new ProfilingSampler(marker.ToString());
         public void Begin(CommandBuffer cmd) { }
         public void End(CommandBuffer cmd) { }
     }

@@ -106,12 +106,9 @@ namespace UnityEngine
         public static bool isFocused { get; internal set; } = true;
         public static string version { get; set; } = "1.0.0";
         public static string buildGUID => "00000000000000000000000000000000";
-        public static string productName { get; set; } = "Drasario";
-        public static string identifier { get; set; } = "com.drasario.game";
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
         public static int targetFrameRate { get; set; } = -1;
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.Normal;
-        public static int levelCount => SceneManagement.SceneManager.sceneCountInBuildSettings;
 
         public static void OpenURL(string url) => Debug.Log($"Application.OpenURL: {url}");
 
@@ -130,7 +127,6 @@ namespace UnityEngine
             try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
             try { unloading?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
         }
-        public static void Unload() => Quit();
 
         /// <summary>The exit code passed to Quit (read by the engine side: Engine.ExitCode).</summary>
         internal static int ExitCode { get; private set; }

@@ -12,9 +12,6 @@ namespace UnityEngine
 
         public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
 
-        /// <summary>A clip of the given length (in samples at the frequency); it holds no sound.</summary>
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, m_Samples = lengthSamples, m_Frequency = frequency };
     }
 
     public sealed class AudioSource : Behaviour

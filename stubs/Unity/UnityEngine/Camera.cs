@@ -31,7 +31,6 @@ namespace UnityEngine
                 return null;
             }
         }
-        public static Camera current => null;
 
         public float fieldOfView { get => m_Fov; set => m_Fov = value; }
         public float nearClipPlane { get => m_Near; set => m_Near = value; }

@@ -26,7 +26,6 @@ namespace UnityEngine
 
     public static class FrameTimingManager
     {
-        public static bool IsFeatureEnabled() => false;
         public static void CaptureFrameTimings() { }
         public static uint GetLatestTimings(uint numFrames, FrameTiming[] timings) => 0;
     }

@@ -10,7 +10,6 @@ namespace UnityEngine
     public sealed class Graphics
     {
         public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
-        public static void ExecuteCommandBufferAsync(CommandBuffer buffer, ComputeQueueType queueType) { }
         public static void Blit(Texture source, RenderTexture dest) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass = -1) { }
         public static void Blit(Texture source, Material mat, int pass = -1) { }
@@ -20,7 +19,6 @@ namespace UnityEngine
         public static void CopyTexture(Texture src, int srcElement, Texture dst, int dstElement) { }
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip) { }
         public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight, Texture dst, int dstElement, int dstMip, int dstX, int dstY) { }
-        public static void CopyBuffer(GraphicsBuffer source, GraphicsBuffer dest) { }
         public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
         public static void SetRenderTarget(RenderTexture rt, int mipLevel) { RenderTexture.active = rt; }
         public static void SetRenderTarget(RenderTexture rt, int mipLevel, CubemapFace face) { RenderTexture.active = rt; }
@@ -33,7 +31,6 @@ namespace UnityEngine
         public static void ClearRandomWriteTargets() { }
         public static GraphicsFence CreateAsyncGraphicsFence() => new GraphicsFence();
         public static GraphicsFence CreateAsyncGraphicsFence(SynchronisationStage stage) => new GraphicsFence();
-        public static GraphicsFence CreateGraphicsFence(GraphicsFenceType fenceType, SynchronisationStageFlags stage) => new GraphicsFence();
         public static void WaitOnAsyncGraphicsFence(GraphicsFence fence) { }
         public static void WaitOnAsyncGraphicsFence(GraphicsFence fence, SynchronisationStage stage) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true) { }
@@ -43,10 +40,6 @@ namespace UnityEngine
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
         public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
         public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, GraphicsBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
-        public static void DrawMeshInstancedProcedural(Mesh mesh, int submeshIndex, Material material, Bounds bounds, int count, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
-        public static void DrawProcedural(Material material, Bounds bounds, MeshTopology topology, int vertexCount, int instanceCount = 1, Camera camera = null, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0) { }
-        public static void DrawProceduralIndirect(Material material, Bounds bounds, MeshTopology topology, GraphicsBuffer bufferWithArgs, int argsOffset = 0, Camera camera = null, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0) { }
-        public static void DrawTexture(Rect screenRect, Texture texture, Material mat = null, int pass = -1) { }
     }
 
     public static class FrameDebugger
@@ -67,12 +60,7 @@ namespace UnityEngine
     {
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f) { }
         public static void Flush() { }
-        public static void Viewport(Rect pixelRect) { }
-        public static void Begin(int mode) { }
-        public static void End() { }
-        public static void Vertex(Vector3 v) { }
         public static void Color(Color c) { }
-        public static void TexCoord2(float x, float y) { }
 
         /// <summary>Graphics API projection: D3D-style clip space (z in [0,1], reversed), y flipped when rendering into a texture.</summary>
         public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture)
@@ -93,13 +81,10 @@ namespace UnityEngine
 
     public sealed class QualitySettings : Object
     {
-        public static RenderPipelineAsset renderPipeline { get; set; }
         public static int vSyncCount { get; set; } = 1;
         public static int maxQueuedFrames { get; set; } = 2;
         public static float lodBias { get; set; } = 1f;
         public static int maximumLODLevel { get; set; }
-        public static float shadowLODBias { get; set; } = 1f;
-        public static int shadowMaximumLODLevel { get; set; }
         public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
         static readonly Dictionary<string, TextureMipmapLimitSettings> s_MipLimits = new Dictionary<string, TextureMipmapLimitSettings>();
         public static void SetTextureMipmapLimitSettings(string groupName, TextureMipmapLimitSettings textureMipmapLimitSettings) => s_MipLimits[groupName] = textureMipmapLimitSettings;

@@ -108,7 +108,6 @@ namespace UnityEngine
         [StructLayout(LayoutKind.Sequential)]
         public struct IndirectDrawIndexedArgs
         {
-            public const int size = 20;
             public uint indexCountPerInstance { get; set; }
             public uint instanceCount { get; set; }
             public uint startIndex { get; set; }

@@ -43,7 +43,6 @@ namespace UnityEngine
                 return s_Names.Count - 1;
             }
         }
-        public static uint GetMask(params string[] renderingLayerNames) { uint m = 0; foreach (string n in renderingLayerNames) { int i = NameToRenderingLayer(n); if (i >= 0) m |= 1u << i; } return m; }
         public static implicit operator uint(RenderingLayerMask mask) => mask.m_Bits;
         public static implicit operator RenderingLayerMask(uint intVal) => new RenderingLayerMask { m_Bits = intVal };
         public static implicit operator int(RenderingLayerMask mask) => unchecked((int)mask.m_Bits);

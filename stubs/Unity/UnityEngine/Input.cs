@@ -6,7 +6,6 @@ namespace UnityEngine
         private static readonly LegacyGyroscope s_Gyro = new LegacyGyroscope();
 
         public static Vector3 mousePosition => Vector3.zero;
-        public static bool anyKey => false;
         public static bool touchSupported => false;
         public static bool touchPressureSupported => false;
         public static int touchCount => 0;

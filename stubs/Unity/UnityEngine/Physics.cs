@@ -64,7 +64,6 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
 
         internal static bool IsLive(Collider c) => c != null && c.gameObject != null && c.gameObject.activeInHierarchy;
 

@@ -35,7 +35,6 @@ namespace UnityEngine
 
         public static void InitState(int seed) { s_State = Seed(seed); }
         [Obsolete] public static int seed { get => (int)s_State.s0; set => InitState(value); }
-        public static State state { get => s_State; set => s_State = value; }
 
         public static float value => (Next() & 0x7FFFFF) / (float)0x7FFFFF;
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
@@ -52,15 +51,6 @@ namespace UnityEngine
                 float a = Range(0f, 2f * Mathf.PI);
                 float r = (float)Math.Sqrt(value);
                 return new Vector2(r * (float)Math.Cos(a), r * (float)Math.Sin(a));
-            }
-        }
-        public static Quaternion rotation
-        {
-            get
-            {
-                float u1 = value, u2 = value * 2f * Mathf.PI, u3 = value * 2f * Mathf.PI;
-                float a = (float)Math.Sqrt(1 - u1), b = (float)Math.Sqrt(u1);
-                return new Quaternion(a * (float)Math.Sin(u2), a * (float)Math.Cos(u2), b * (float)Math.Sin(u3), b * (float)Math.Cos(u3));
             }
         }
         public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);

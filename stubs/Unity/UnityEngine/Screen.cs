@@ -64,7 +64,6 @@ namespace UnityEngine
         public static Rect safeArea => new Rect(0, 0, s_Width, s_Height);
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
         public static int sleepTimeout { get; set; } = -2;
-        public static float brightness { get; set; } = 1f;
         public static DisplayInfo mainWindowDisplayInfo => new DisplayInfo { handle = 1, width = s_Width, height = s_Height, refreshRate = s_Rate, workArea = new RectInt(0, 0, s_Width, s_Height), name = "Stand-in display" };
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, RefreshRate preferredRefreshRate) { s_Width = width; s_Height = height; s_Mode = fullscreenMode; }

@@ -15,7 +15,6 @@ namespace UnityEngine
         public static bool IsFormatSupported(GraphicsFormat format, GraphicsFormatUsage usage) => format != GraphicsFormat.None;
         public static GraphicsFormat GetCompatibleFormat(GraphicsFormat format, FormatUsage usage) => format;
         public static GraphicsFormat GetCompatibleFormat(GraphicsFormat format, GraphicsFormatUsage usage) => format;
-        public static GraphicsFormat GetGraphicsFormat(DefaultFormat format) => GraphicsFormatUtility.GetGraphicsFormat(format);
     }
 
 }

@@ -6,8 +6,6 @@ using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
-    public enum DeviceType { Unknown = 0, Handheld = 1, Console = 2, Desktop = 3 }
-
     public static partial class SystemInfo
     {
         static string s_DeviceId;
@@ -21,9 +19,7 @@ namespace UnityEngine
                 return s_DeviceId;
             }
         }
-        public static string deviceName => Environment.MachineName;
         public static string deviceModel => "Stand-in PC";
-        public static DeviceType deviceType => DeviceType.Desktop;
         public static string operatingSystem => RuntimeInformation.OSDescription;
         public static string processorType => RuntimeInformation.ProcessArchitecture.ToString();
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
@@ -39,7 +35,6 @@ namespace UnityEngine
         public static bool supportsMultiview => false;
         public static bool supportsGyroscope => false;
         public static bool supportsAccelerometer => false;
-        public static int maxTextureSize => 16384;
         public static int maxTexture3DSize => 2048;
         public static int constantBufferOffsetAlignment => 256;
     }

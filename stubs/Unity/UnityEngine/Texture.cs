@@ -11,7 +11,6 @@ namespace UnityEngine
     public class Texture : Object
     {
         internal int m_Width, m_Height;
-        public static AnisotropicFiltering anisotropicFiltering { get; set; }
 
         protected Texture() { }
         public virtual int width { get => m_Width; set => m_Width = value; }
@@ -35,7 +34,7 @@ namespace UnityEngine
         Color[] m_Pixels;   // allocated on first use: large textures that are only drawn cost nothing
         Color[] Pixels => m_Pixels ??= new Color[Math.Max(0, m_Width * m_Height)];
         TextureFormat m_Format;
-        static Texture2D s_White, s_Black, s_Normal;
+        static Texture2D s_White, s_Black;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -64,7 +63,6 @@ namespace UnityEngine
 
         public static Texture2D whiteTexture => s_White ??= Solid("UnityWhite", Color.white);
         public static Texture2D blackTexture => s_Black ??= Solid("UnityBlack", new Color(0f, 0f, 0f, 0f));
-        public static Texture2D normalTexture => s_Normal ??= Solid("UnityNormalMap", new Color(0.5f, 0.5f, 1f, 0.5f));
         static Texture2D Solid(string name, Color c)
         {
             var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
