@@ -26,11 +26,8 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
-        public const string kHttpVerbDELETE = "DELETE";
 
         public enum Result
         {
@@ -84,16 +81,11 @@ namespace UnityEngine.Networking
         public UploadHandler uploadHandler { get; set; }
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public bool disposeUploadHandlerOnDispose { get; set; } = true;
-        public int redirectLimit { get; set; } = 32;
-        public bool useHttpContinue { get; set; } = true;
 
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public bool isDone => _operation != null && _operation.isDone;
-        public bool isModifiable => _operation == null;
-        public float downloadProgress => isDone ? 1f : (_operation == null ? -1f : 0f);
-        public float uploadProgress => isDone ? 1f : (_operation == null ? -1f : 0f);
         public ulong downloadedBytes { get; private set; }
         public ulong uploadedBytes { get; private set; }
 
@@ -245,24 +237,6 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Get(string uri)
             => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
 
-        public static UnityWebRequest Get(Uri uri) => Get(uri.OriginalString);
-
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
-
-        public static UnityWebRequest Put(string uri, byte[] bodyData)
-            => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
-
-        public static UnityWebRequest Put(string uri, string bodyData)
-            => Put(uri, System.Text.Encoding.UTF8.GetBytes(bodyData ?? string.Empty));
-
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-        {
-            var upload = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(postData ?? string.Empty)) { contentType = contentType };
-            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), upload);
-        }
-
         /// <summary>A POST whose body is the sections as multipart/form-data.</summary>
         public static UnityWebRequest Post(string uri, List<IMultipartFormSection> multipartFormSections)
         {
@@ -284,6 +258,5 @@ namespace UnityEngine.Networking
         /// <summary>Escapes a string for a URL query, with '+' for spaces.</summary>
         public static string EscapeURL(string s) => s == null ? null : WebUtility.UrlEncode(s);
 
-        public static string UnEscapeURL(string s) => s == null ? null : WebUtility.UrlDecode(s);
     }
 }

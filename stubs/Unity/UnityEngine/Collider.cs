@@ -1,27 +1,14 @@
-// Stand-in for the Unity engine (UnityEngine.Collider and its kinds Box/Sphere/Capsule/Mesh/Terrain, PhysicsMaterial,
-// PhysicsMaterialCombine): not the engine; shapes that hold their settings and answer bounds, closest points and ray
+// Stand-in for the Unity engine (UnityEngine.Collider and its kinds Box/Sphere/Capsule/Mesh/Terrain, PhysicsMaterial):
+// not the engine; shapes that hold their settings and answer bounds, closest points and ray
 // tests in the world pose of their transform.
 using System;
 
 namespace UnityEngine
 {
-    public enum PhysicsMaterialCombine
-    {
-        Average = 0,
-        Minimum = 2,
-        Multiply = 1,
-        Maximum = 3
-    }
-
     public class PhysicsMaterial : Object
     {
         public PhysicsMaterial() { }
         public PhysicsMaterial(string name) { this.name = name; }
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-        public PhysicsMaterialCombine frictionCombine { get; set; }
-        public PhysicsMaterialCombine bounceCombine { get; set; }
     }
 
     public class Collider : Component
@@ -29,7 +16,6 @@ namespace UnityEngine
         bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
         public PhysicsMaterial sharedMaterial { get; set; }
         public PhysicsMaterial material { get => sharedMaterial ??= new PhysicsMaterial(); set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => gameObject != null ? gameObject.GetComponentInParent<Rigidbody>() : null;
