@@ -166,6 +166,7 @@ namespace FMOD.Studio
         VolumeData Data => Handles.Get<VolumeData>(handle);
         public bool isValid() => Data != null;
         public RESULT setVolume(float volume) { var d = Data; if (d == null) return RESULT.ERR_INVALID_HANDLE; d.Volume = volume; return RESULT.OK; }
+        public RESULT getVolume(out float volume) { var d = Data; volume = d?.Volume ?? 0f; return d != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE; }
     }
 
     /// <summary>Hands out one bus or VCA per path.</summary>
