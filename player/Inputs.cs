@@ -15,7 +15,8 @@ namespace Drasario.Player
         /// <summary>The game's input actions asset, with its bindings: the maps and actions its generated class wraps,
         /// as the project's GCU3InputActions.inputactions holds them (shipped beside the assembly).</summary>
         public static InputActionAsset Actions =>
-            _actions ??= InputActionAsset.FromJson(System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "GCU3InputActions.inputactions")));
+            // Loaded anew once the engine has destroyed it (a test's new run).
+            _actions != null ? _actions : _actions = InputActionAsset.FromJson(System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "GCU3InputActions.inputactions")));
 
         /// <summary>A reference to one of the actions, e.g. "UI/Submit".</summary>
         public static InputActionReference Action(string path) => InputActionReference.Create(Actions.FindAction(path, true));
@@ -34,10 +35,10 @@ namespace Drasario.Player
             ("_leftStickPress", "LeftStickPress"), ("_rightStickPress", "RightStickPress"),
         };
 
-        /// <summary>The player prefab: the player's input on the UI map, its event system and UI input module.</summary>
+        /// <summary>The player prefab: the player's input on the UI map, its (multiplayer) event system and UI input module.</summary>
         public static GameObject PlayerPrefab() => UnityEngine.StandIn.Engine.CreatePrefab("Player", root =>
         {
-            Add(root, "UnityEngine.EventSystems.EventSystem");
+            Add(root, "UnityEngine.InputSystem.UI.MultiplayerEventSystem");
             var fields = new (string, object)[UIModuleActions.Length + 1];
             fields[0] = ("m_ActionsAsset", Actions);
             for (int i = 0; i < UIModuleActions.Length; i++) fields[i + 1] = (UIModuleActions[i].field, Action("UI/" + UIModuleActions[i].action));

@@ -32,8 +32,8 @@ namespace Drasario.Player.Menus
                 // The continue button carries its look's handler, which the menu disables until the form is valid.
                 GameObject continueButton = Obj("ContinueButton", menu.transform, true);
                 Component button = Add(continueButton, "UnityEngine.UI.Button");
-                Component buttonHandler = AddWired(continueButton, "Drasario.GCU3.UI.ButtonUIHandler", 2);
-                menus[i] = MenuParts.Menu(menu, type, MenuTypes[i] == "MyDorvoliaEmailMenu"
+                Component buttonHandler = Add(continueButton, "Drasario.GCU3.UI.ButtonUIHandler");
+                menus[i] = MenuFill.Menu(menu, type, MenuTypes[i] == "MyDorvoliaEmailMenu"
                     ? new (string, object)[] { ("_continueButton", button), ("_continueButtonUIHandler", buttonHandler), ("_emailRegex", EmailRegex) }
                     : new (string, object)[] { ("_continueButton", button), ("_continueButtonUIHandler", buttonHandler) });
             }

@@ -16,9 +16,9 @@ namespace Drasario.Player.Menus
             Prefab(ItemPath, item =>
             {
                 AddWired(item, "Drasario.GCU3.UI.LeaderboardItem", 3);
-                MenuParts.Fill(item.GetComponent(Find("Drasario.GCU3.UI.LeaderboardItem")), 3);
+                MenuFill.Fill(item.GetComponent(Find("Drasario.GCU3.UI.LeaderboardItem")), 3);
             }, true);
-            MenuParts.Menu(root, "Drasario.GCU3.UI.LeaderboardMenu", ("_leaderboardItemAsset", Guid(ItemPath)));
+            MenuFill.Menu(root, "Drasario.GCU3.UI.LeaderboardMenu", ("_leaderboardItemAsset", Guid(ItemPath)));
         }
     }
 }

@@ -1,40 +1,38 @@
-// A menu of a prefab with its parts, as the prefab file would hold it: the menu hidden until the game shows it,
-// each part it refers to on a child object of that name (blank), and each [Serializable] setting of the menu and
-// its parts created as the engine's serializer creates one (a serialized field of such a class is never null).
-using System;
-using System.Reflection;
+// The parts that menu prefabs hold, built in code as the prefab file would hold them: buttons whose click is a
+// persistent call to the menu's method (bound in the inspector), their labels, sliders with their value texts,
+// and explicit navigation between the selectables of a column (the art is blank, so there is no layout to
+// navigate by).
 using UnityEngine;
-using Object = UnityEngine.Object;
+using UnityEngine.UI;
+using static Drasario.Player.SceneFile;
 
 namespace Drasario.Player.Menus
 {
     public static class MenuParts
     {
-        public static Component Menu(GameObject gameObject, string typeName, params (string, object)[] fields)
+        /// <summary>A text under the parent, holding its text as the prefab sets it.</summary>
+        public static Component Text(GameObject parent, string name, string text) =>
+            Add(Obj(name, parent.transform, true), "TMPro.TextMeshProUGUI", ("m_text", text));
+
+        /// <summary>A button under the parent, with its label, whose click calls the target's method.</summary>
+        public static Button Button(GameObject parent, string name, string label, Component target, string method)
         {
-            Component menu = TitleScreen.HiddenMenu(gameObject, typeName, fields);
-            if (menu != null) foreach (Component c in menu.GetComponentsInChildren<Component>(true)) Fill(c, 3);
-            return menu;
+            GameObject button = Obj(name, parent.transform, true);
+            Text(button, "Label", label);
+            return (Button)Add(button, "UnityEngine.UI.Button", ("m_OnClick", Click(target, method)));
         }
 
-        /// <summary>Creates each null serialized field of a [Serializable] class (not an engine object) of the object.</summary>
-        public static void Fill(object target, int depth)
+        /// <summary>A click event (a button's onClick) holding one persistent call: the target's method, with no argument.</summary>
+        public static Fields Click(Component target, string method) =>
+            F(("m_PersistentCalls", F(("m_Calls", new[] { F(("m_Target", target), ("m_MethodName", method), ("m_Mode", "Void")) }))));
+
+        /// <summary>Up and down go from each selectable to the next of the column (and around).</summary>
+        public static void Column(params Selectable[] column)
         {
-            if (target == null || depth <= 0) return;
-            for (Type t = target.GetType(); t != null && t.Assembly != typeof(Object).Assembly && t != typeof(object); t = t.BaseType)
+            for (int i = 0; i < column.Length; i++)
             {
-                foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    Type type = field.FieldType;
-                    bool serialized = field.IsPublic || field.GetCustomAttribute<SerializeField>() != null;
-                    if (!serialized || !type.IsClass || type.IsAbstract || type == typeof(string) || typeof(Object).IsAssignableFrom(type)
-                        || type.IsArray || type.IsGenericType || type.GetCustomAttribute<SerializableAttribute>() == null
-                        || field.GetValue(target) != null) continue;
-                    ConstructorInfo constructor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                    object value = constructor != null ? constructor.Invoke(null) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
-                    field.SetValue(target, value);
-                    Fill(value, depth - 1);
-                }
+                Set(column[i], ("m_Navigation", F(("m_Mode", "Explicit"), ("m_WrapAround", true),
+                    ("m_SelectOnUp", column[(i + column.Length - 1) % column.Length]), ("m_SelectOnDown", column[(i + 1) % column.Length]))));
             }
         }
     }

@@ -10,7 +10,7 @@ namespace Drasario.Player.Menus
         public static void Build(GameObject root)
         {
             Add(root, "UnityEngine.Canvas");
-            MenuParts.Menu(root, "Drasario.GCU3.UI.StoreContentItemClaimMenu");
+            MenuFill.Menu(root, "Drasario.GCU3.UI.StoreContentItemClaimMenu");
         }
     }
 }

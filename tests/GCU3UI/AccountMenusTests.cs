@@ -38,13 +38,13 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(error.enabled);
             Assert.Same(menu, run.Focused<MyDorvoliaEmailMenu>());
 
-            Assert.Empty(run.ExceptionsFrom("MyDorvolia", "CGU"));
+            Assert.Empty(run.Exceptions);
 
             ((Button)Field(menu, "_skipButton")).onClick.Invoke();
             Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() == null && run.Focused<TitleScreenMenu>() != null));
             Assert.True(GCU3.Save.GCU3SaveStrategy.Instance.GetModule<MyDorvoliaSaveModule>().HasDisplayedMyDorvoliaWindow());
             Assert.Contains("CGUMenu", run.Contexts);
-            Assert.Empty(run.ExceptionsFrom("MyDorvolia", "CGU"));
+            Assert.Empty(run.Exceptions);
         }
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace Drasario.Tests.GCU3UI
             run.Key("downArrow");
             run.Key("enter");
             Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaNewAccountDateOfBirthMenu>() != null, 3000));
-            Assert.Empty(run.ExceptionsFrom("MyDorvolia"));
+            Assert.Empty(run.Exceptions);
         }
 
         internal static object Field(object target, string name)

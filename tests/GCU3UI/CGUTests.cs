@@ -25,7 +25,7 @@ namespace Drasario.Tests.GCU3UI
             run.Gamepad("start");
             Assert.True(run.RunUntil(() => run.Contexts.Contains("CGUMenu") && run.Focused<CGUMenu>() == null && displayed.CGUDisplayed));
             Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu>() != null));
-            Assert.Empty(run.ExceptionsFrom("CGU"));
+            Assert.Empty(run.Exceptions);
         }
     }
 }

@@ -47,7 +47,7 @@ namespace Drasario.Tests.GCU3UI
             Assert.DoesNotContain(dlc.DLCGuid, displayed.StoreContentDisplayed);
             Assert.DoesNotContain(lost.DLCGuid, displayed.StoreContentDisplayed);
             Assert.DoesNotContain("StoreContentItemClaimMenu", run.Contexts);
-            Assert.Empty(run.ExceptionsFrom("Store"));
+            Assert.Empty(run.Exceptions);
         }
     }
 }

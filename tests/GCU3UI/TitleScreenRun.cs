@@ -36,8 +36,6 @@ namespace Drasario.Tests.GCU3UI
             const System.Reflection.BindingFlags StaticField = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
             typeof(StaticConstructorAttribute).GetField("_initialized", StaticField).SetValue(null, false);
             typeof(Drasario.GCU3.GameModes.TitleScreen.TitleScreenModule).GetField("_firstInitialization", StaticField).SetValue(null, true);
-            // The input actions asset is loaded anew, as a new process loads it (the earlier one went with the engine).
-            typeof(Drasario.Player.Inputs).GetField("_actions", StaticField).SetValue(null, null);
             if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
             PlayerPrefs.DeleteAll();
             _onLog = (condition, stackTrace, type) =>
@@ -97,9 +95,6 @@ namespace Drasario.Tests.GCU3UI
         /// <summary>Runs frames (real time passing, as the account requests and the flow's ticks need) until the condition holds.</summary>
         public bool RunUntil(Func<bool> condition, int frames = 1500) =>
             Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return condition(); }, frames);
-
-        /// <summary>The exceptions thrown from the named parts' code (the title screen's other menus are other jobs).</summary>
-        public List<string> ExceptionsFrom(params string[] parts) => Exceptions.FindAll(e => Array.Exists(parts, e.Contains));
 
         public T Focused<T>() where T : class => MenuContextManager.Instance.GetLastContext()?.Handler as T;
 

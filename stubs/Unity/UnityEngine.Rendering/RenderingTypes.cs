@@ -110,7 +110,6 @@ namespace UnityEngine.Rendering
             set => Coefficients[rgb * 9 + coefficient] = value;
         }
         public void Clear() { m_Coefficients = null; }
-        public void AddAmbientLight(Color color) { this[0, 0] += color.r; this[1, 0] += color.g; this[2, 0] += color.b; }
         public void Evaluate(Vector3[] directions, Color[] results) { for (int i = 0; i < results.Length; i++) results[i] = new Color(this[0, 0], this[1, 0], this[2, 0], 1f); }
         public bool Equals(SphericalHarmonicsL2 other)
         {
@@ -170,7 +169,6 @@ namespace UnityEngine.Rendering
 
     public struct ShaderTagId : IEquatable<ShaderTagId>
     {
-        public static readonly ShaderTagId none = default;
         int m_Id;
         public ShaderTagId(string name) { m_Id = name == null ? 0 : Shader.PropertyToID(name); this.name = name; }
         public string name { get; }
@@ -250,14 +248,12 @@ namespace UnityEngine.Rendering
         public int stencilReference { get; set; }
     }
 
-    public struct BlendState { public static BlendState defaultValue => default; }
     public struct RasterState
     {
         public static readonly RasterState defaultValue = new RasterState(CullMode.Back);
         public RasterState(CullMode cullingMode = CullMode.Back, int offsetUnits = 0, float offsetFactor = 0f, bool depthClip = true) { this = default; this.cullingMode = cullingMode; this.offsetUnits = offsetUnits; this.offsetFactor = offsetFactor; this.depthClip = depthClip; }
         public CullMode cullingMode { get; set; }
         public bool depthClip { get; set; }
-        public bool conservative { get; set; }
         public int offsetUnits { get; set; }
         public float offsetFactor { get; set; }
     }

@@ -17,7 +17,6 @@ namespace UnityEngine.Rendering
     public sealed class VolumeProfile : ScriptableObject
     {
         public List<VolumeComponent> components = new List<VolumeComponent>();
-        public bool isDirty = true;
         public bool TryGet<T>(out T component) where T : VolumeComponent => TryGet(typeof(T), out component);
         public bool TryGet<T>(Type type, out T component) where T : VolumeComponent
         {
@@ -128,7 +127,6 @@ namespace UnityEngine.Rendering
     {
         public ProfilingSampler(string name) { this.name = name; }
         public string name { get; }
-        public static ProfilingSampler Get<TEnum>(TEnum marker) where TEnum : Enum => new ProfilingSampler(marker.ToString());
         public void Begin(CommandBuffer cmd) { }
         public void End(CommandBuffer cmd) { }
     }
