@@ -21,6 +21,7 @@ namespace Drasario.Tests.GCU3UI
         public readonly List<string> Exceptions = new List<string>();
         public readonly List<string> Contexts = new List<string>();
         private readonly Application.LogCallback _onLog;
+        private static AccountService.StandIn.AccountServer s_AccountServer;
         private readonly Keyboard _keyboard;
         private readonly Gamepad _gamepad;
         private readonly Mouse _mouse;
@@ -46,7 +47,11 @@ namespace Drasario.Tests.GCU3UI
             IBootSequence boot = null;
             Drasario.Player.Assets.Register();
             Drasario.Player.TitleScreen.Register();
-            Drasario.Player.AccountServerSetting.Apply();
+            // The account server's stand-in, as the player starts it (one for the test process, pointed at again by
+            // each run, since other tests point the service's hosts at servers of their own).
+            s_AccountServer ??= AccountService.StandIn.AccountServer.Start();
+            UnityEngine.StandIn.WebAddressMap.Set(Drasario.GCU3.Network.UrlPaths.DORVOLIA_DOMAIN_NAME, s_AccountServer.Url);
+            UnityEngine.StandIn.WebAddressMap.Set("https://accounts-service.example", s_AccountServer.Url);
             Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component =>
             {
                 boot = (IBootSequence)component;
