@@ -36,7 +36,7 @@ namespace Drasario.Player
         /// <summary>The player prefab: the player's input on the UI map, its event system and UI input module.</summary>
         public static GameObject PlayerPrefab() => UnityEngine.StandIn.Engine.CreatePrefab("Player", root =>
         {
-            Add(root, "UnityEngine.EventSystems.EventSystem");
+            Add(root, "UnityEngine.InputSystem.UI.MultiplayerEventSystem");
             var fields = new (string, object)[UIModuleActions.Length + 1];
             fields[0] = ("m_ActionsAsset", Actions);
             for (int i = 0; i < UIModuleActions.Length; i++) fields[i + 1] = (UIModuleActions[i].field, Action("UI/" + UIModuleActions[i].action));

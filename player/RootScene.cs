@@ -18,6 +18,9 @@ namespace Drasario.Player
             "Drasario.Game.OnBoarding.OnBoardingCatalog",
             "Drasario.GCU3.Catalogs.CountryCatalog",
             "Drasario.GCU3.Catalogs.StoryCatalog",
+            "Drasario.GCU3.Catalogs.TopologiesCatalog",
+            "Drasario.GCU3.Catalogs.TracksCatalog",
+            "Drasario.GCU3.Catalogs.RacesCatalog",
         };
 
         /// <summary>The managers, each on its own object of the root scene.</summary>
@@ -37,6 +40,7 @@ namespace Drasario.Player
             "Drasario.GCU3.Audio.GCU3MusicManager",
             "Drasario.Core.Inputs.DrasarioInputManager",
             "Drasario.Core.Audio.FMOD.UISoundManagerFMOD",
+            "Drasario.GCU3.PlayGo.PlayGoManager",
         };
 
         public static void Build(Action<Component> onBootSequence)
@@ -62,7 +66,7 @@ namespace Drasario.Player
 
             ScriptableObject contentStoreParameters = Asset("Drasario.StoreContent.ContentStoreParameters");
             Component database = Add(Obj("DatabaseManager"), "Drasario.Core.FileSystem.DatabaseManager",
-                ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters }));
+                ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (string catalog in Catalogs) catalogs.Add(Asset(catalog));

@@ -1,0 +1,64 @@
+// The free play's race selection, built in code as its files would hold them: the race list settings that the
+// database manager holds (one classic race in France), the race selection menus container (race mode, race,
+// race settings) and the vehicle selection menu, with the parts and item prefabs that their code looks up.
+using UnityEngine;
+using static Drasario.Player.SceneFile;
+
+namespace Drasario.Player
+{
+    public static class RaceSelection
+    {
+        /// <summary>What Database.db holds for the free play (written with the game's Database.Serialize): the
+        /// topology, the track on it and the race on that track, in France (the country catalog's 1001).</summary>
+        public const int France = 1001, Topology = 2001, Track = 3001, Race = 4001;
+
+        /// <summary>The classic race mode (GCU3SpecificGameModes.Classic).</summary>
+        public static readonly Fields Classic = F(("_internalValue", 63));
+
+        /// <summary>The free play's race list: the race, its country, the anatomies in order, the solo and
+        /// split-screen race modes (classic only).</summary>
+        public static ScriptableObject FreePlayRaceListSettings() => Asset("Drasario.GCU3.GameModes.Common.FreePlayRaceListSettings",
+            ("_raceDescriptionUniqueIdsList", new object[] { Race }),
+            ("_countriesOrderList", new object[] { France }),
+            ("_raceAnatomiesOrderList", new object[] { "Sprint", "Loop", "Highway" }),
+            ("_raceAnatomySettingsList", new object[]
+            {
+                F(("_raceAnatomy", "Sprint"), ("_nameLocalizedString", F(("_identifier", "FREEPLAY_SPRINT"))) ),
+                F(("_raceAnatomy", "Loop"), ("_nameLocalizedString", F(("_identifier", "FREEPLAY_LOOP"))) ),
+                F(("_raceAnatomy", "Highway"), ("_nameLocalizedString", F(("_identifier", "FREEPLAY_HIGHWAY"))) ),
+            }),
+            ("_soloRaceModeInfos", RaceModes()),
+            ("_splitscreenRaceModeInfos", RaceModes()));
+
+        /// <summary>How the race modes are named and shown (the classic race).</summary>
+        public static ScriptableObject RaceModeUISettings() => Asset("Drasario.GCU3.GameModes.Common.GCU3RaceModeUISettings",
+            ("_settings", new object[] { F(("_gamemode", Classic), ("_localizedRaceModeName", F(("_identifier", "RACEMODE_CLASSIC"))),
+                ("_objectiveLocalizedText", F(("_identifier", "RACEMODE_CLASSIC_OBJECTIVE")))) }));
+
+        /// <summary>The race selection menus container: the race mode, race and race settings menus, each on a
+        /// child object of its own, hidden until the game shows it.</summary>
+        public static void Container(GameObject root)
+        {
+            Add(root, "UnityEngine.Canvas");
+            Add(root, "Drasario.GCU3.UI.RaceSelectionMenusContainer",
+                ("_raceModeSelectionMenu", Menu(root, "Drasario.GCU3.UI.RaceModeSelectionMenu")),
+                ("_raceSelectionMenu", Menu(root, "Drasario.GCU3.UI.RaceSelectionMenu")),
+                ("_raceSettingsMenu", Menu(root, "Drasario.GCU3.UI.RaceSettingsMenu")));
+        }
+
+        /// <summary>The vehicle selection menu, hidden until the game shows it.</summary>
+        public static void VehicleSelectionMenu(GameObject root) => Menu(root, "Drasario.GCU3.UI.VehicleSelectionMenu", root);
+
+        /// <summary>A menu and its parts down to the item buttons' own parts (list, panel, button, its handlers).</summary>
+        private static Component Menu(GameObject parent, string typeName, GameObject on = null, params (string, object)[] fields)
+        {
+            GameObject menu = on ?? Obj(typeName.Substring(typeName.LastIndexOf('.') + 1), parent.transform, true);
+            var all = new (string, object)[fields.Length + 1];
+            all[0] = ("_defaultBehaviourOnEnable", "Hide");
+            fields.CopyTo(all, 1);
+            return AddWired(menu, typeName, 8, all);
+        }
+
+        private static Fields RaceModes() => F(("_sectionInfosList", new object[] { F(("_raceModesList", new object[] { Classic })) }));
+    }
+}
