@@ -66,7 +66,8 @@ namespace Drasario.Player
 
             ScriptableObject contentStoreParameters = Asset("Drasario.StoreContent.ContentStoreParameters");
             Component database = Add(Obj("DatabaseManager"), "Drasario.Core.FileSystem.DatabaseManager",
-                ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings() }));
+                ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
+                    RaceSelection.RaceGameModeDynamicImagesSettings() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (string catalog in Catalogs) catalogs.Add(Asset(catalog));

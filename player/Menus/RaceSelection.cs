@@ -2,6 +2,7 @@
 // database manager holds (one classic race in France), the race selection menus container (race mode, race,
 // race settings) and the vehicle selection menu, with the parts and item prefabs that their code looks up.
 using UnityEngine;
+using UnityEngine.StandIn;
 using static Drasario.Player.SceneFile;
 
 namespace Drasario.Player
@@ -35,6 +36,10 @@ namespace Drasario.Player
             ("_settings", new object[] { F(("_gamemode", Classic), ("_localizedRaceModeName", F(("_identifier", "RACEMODE_CLASSIC"))),
                 ("_objectiveLocalizedText", F(("_identifier", "RACEMODE_CLASSIC_OBJECTIVE")))) }));
 
+        /// <summary>The race modes' icons (the classic race's, blank).</summary>
+        public static ScriptableObject RaceGameModeDynamicImagesSettings() => Asset("Drasario.GCU3.UI.RaceGameModeDynamicImagesSettings",
+            ("_gameModeImageReferences", new object[] { F(("_gameMode", Classic)) }));
+
         /// <summary>The race selection menus container: the race mode, race and race settings menus, each on a
         /// child object of its own, hidden until the game shows it.</summary>
         public static void Container(GameObject root)
@@ -56,7 +61,42 @@ namespace Drasario.Player
             var all = new (string, object)[fields.Length + 1];
             all[0] = ("_defaultBehaviourOnEnable", "Hide");
             fields.CopyTo(all, 1);
-            return AddWired(menu, typeName, 8, all);
+            Component component = AddWired(menu, typeName, 8, all);
+            // A localized text sits on the text it fills.
+            foreach (Component text in menu.GetComponentsInChildren(Find("Drasario.Core.UI.LocalizedTextMeshPro"), true))
+            {
+                Add(text.gameObject, "TMPro.TextMeshProUGUI");
+            }
+            foreach (Component settings in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.RaceSettingsMenu"), true))
+            {
+                Set(settings, ("_freePlayRaceSettingsParameters", Asset("Drasario.GCU3.UI.FreePlayRaceSettingsParameters",
+                    ("_freePlayRaceSettingsList", new object[] { F(("_raceMode", Classic), ("_opponentNumber", true)) }))));
+            }
+            // The race's restrictions are shown with the tags of the restriction UI configuration.
+            foreach (Component panel in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.RaceRestrictionPanel"), true))
+            {
+                Set(panel, ("_uiConfiguration", RestrictionUIConfiguration()));
+            }
+            return component;
+        }
+
+        private static ScriptableObject _restrictionUIConfiguration;
+
+        /// <summary>The restriction UI configuration: a prefab for each kind of restriction tag, blank.</summary>
+        private static ScriptableObject RestrictionUIConfiguration() => _restrictionUIConfiguration != null ? _restrictionUIConfiguration :
+            _restrictionUIConfiguration = Asset("Drasario.GCU3.UI.CarRestrictionUIConfiguration",
+                ("_carRestrictionPrefab", Tag("Drasario.GCU3.UI.CarRestrictionTag")),
+                ("_stylePointsRestrictionPrefab", Tag("Drasario.GCU3.UI.StylePointsTag")),
+                ("_decadeRestrictionPrefab", Tag("Drasario.GCU3.UI.DecadeTag")),
+                ("_regionDescriptionTag", Tag("Drasario.GCU3.UI.RegionTag")),
+                ("_categoryComponentTag", Tag("Drasario.GCU3.UI.VehicleCategoryComponent")),
+                ("_constructorTagPrefab", Tag("Drasario.GCU3.UI.ConstructorTag")));
+
+        private static Component Tag(string typeName)
+        {
+            Component tag = null;
+            Engine.CreatePrefab(typeName.Substring(typeName.LastIndexOf('.') + 1), root => tag = AddWired(root, typeName, 3), true);
+            return tag;
         }
 
         private static Fields RaceModes() => F(("_sectionInfosList", new object[] { F(("_raceModesList", new object[] { Classic })) }));

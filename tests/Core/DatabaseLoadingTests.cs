@@ -25,6 +25,9 @@ namespace Drasario.Tests.Core
             manager.Catalogs.Add(ScriptableObject.CreateInstance<OnBoardingCatalog>());
             manager.Catalogs.Add(ScriptableObject.CreateInstance<CountryCatalog>());
             manager.Catalogs.Add(ScriptableObject.CreateInstance<StoryCatalog>());
+            manager.Catalogs.Add(ScriptableObject.CreateInstance<TopologiesCatalog>());
+            manager.Catalogs.Add(ScriptableObject.CreateInstance<TracksCatalog>());
+            manager.Catalogs.Add(ScriptableObject.CreateInstance<RacesCatalog>());
         }
 
         private static DatabaseManager NewManager()
@@ -43,7 +46,7 @@ namespace Drasario.Tests.Core
             Assert.True(manager.IsDatabaseLoaded);
             Assert.Equal("1.0.0", manager.Database.ClientVersion);
             // Each catalog gets its data from the file: the configurations, English with no strings
-            // yet, no onboarding container, the two countries of the performance shops, no book.
+            // yet, no onboarding container, the two countries of the performance shops, no book, one race.
             LocalizationCatalog localization = manager.GetCatalog<LocalizationCatalog>();
             Assert.True(localization.IsCatalogLoaded);
             Assert.NotNull(localization.Data.Configuration);
@@ -56,6 +59,10 @@ namespace Drasario.Tests.Core
             Assert.Equal(new[] { countries.Data.Configuration.FranceCountryDescriptionUid, countries.Data.Configuration.JapanCountryDescriptionUid },
                 countries.Data.Descriptions.ConvertAll(country => country.UniqueId));
             Assert.True(manager.GetCatalog<StoryCatalog>().IsCatalogLoaded);
+            // The free play's race: a classic race on a track whose topology is in France.
+            RaceDescription race = Assert.Single(manager.GetCatalog<RacesCatalog>().Data.Descriptions);
+            TrackDescription track = manager.GetCatalog<TracksCatalog>().Data.GetDescription(race.TrackUID);
+            Assert.Equal(countries.Data.Configuration.FranceCountryDescriptionUid, manager.GetCatalog<TopologiesCatalog>().Data.GetDescription(track.Topology).CountryUniqueId);
         }
 
         private static void Load(DatabaseManager manager)

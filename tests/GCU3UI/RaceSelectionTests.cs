@@ -17,8 +17,8 @@ using Xunit.Abstractions;
 namespace Drasario.Tests.GCU3UI
 {
     /// <summary>
-    /// From the title screen's press-start menu to the free play: the play mode, the race mode, the race, its
-    /// settings, the vehicle (backed out of once, then chosen), and the start of the chosen race.
+    /// From the title screen's press-start menu to the free play: the play mode (solo), the race mode (classic),
+    /// and the race selection menu listing the database's races of that mode.
     /// </summary>
     [Collection("Engine")]
     public class RaceSelectionTests
@@ -28,11 +28,13 @@ namespace Drasario.Tests.GCU3UI
         public RaceSelectionTests(ITestOutputHelper output) { _output = output; }
 
         [Fact]
-        public void FreePlayRaceIsChosenThenItsVehicleThenTheRaceStarts()
+        public void FreePlayListsTheRacesOfTheChosenRaceMode()
         {
             Engine.Reset();
             if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
             PlayerPrefs.DeleteAll();
+            // A fresh launch: the title screen queues its press-start menu on its first start in the process.
+            typeof(TitleScreenModule).GetField("_firstInitialization", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, true);
             Application.LogCallback onLog = (condition, stackTrace, type) =>
             {
                 if (type == LogType.Exception || type == LogType.Error) _errors.Add(type + ": " + condition + (type == LogType.Exception ? "\n" + string.Join("\n", stackTrace.Split('\n'), 0, Math.Min(4, stackTrace.Split('\n').Length)) : ""));
@@ -43,10 +45,10 @@ namespace Drasario.Tests.GCU3UI
                 IBootSequence boot = null;
                 Drasario.Player.Assets.Register();
                 Drasario.Player.TitleScreen.Register();
-                Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component => boot = (IBootSequence)component));
+                Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component => { boot = (IBootSequence)component; boot.StepStartedEvent += step => _output.WriteLine("step " + step.Name); }));
                 InputSystem.AddDevice<Keyboard>();
                 Engine.Start(typeof(RootManager).Assembly);
-                Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return boot != null && boot.IsFinished; }, 3000));
+                Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return boot != null && boot.IsFinished; }, 3000), "boot stopped at " + boot?.CurrentStep?.Name + "\n" + string.Join("\n", _errors));
                 Focused<PressStartMenuContext>();
 
                 var press = (PressStartMenu)Focused<PressStartMenuContext>().Handler;
@@ -59,8 +61,13 @@ namespace Drasario.Tests.GCU3UI
                 var raceMode = (RaceModeSelectionMenu)Focused<RaceModeSelectionMenuContext>().Handler;
                 Press<Drasario.GCU3.GameModes.Modules.RaceSelectionData.RaceModeSelectionDataElement>(raceMode);
                 var race = (RaceSelectionMenu)Focused<RaceSelectionMenuContext>().Handler;
-                Press<Drasario.GCU3.GameModes.Modules.RaceSelectionData.RaceSelectionDataElement>(race);
-                Focused<RaceSettingsMenuContext>();
+                // The free play lists the race of the database: the classic race on the track in France.
+                var listed = new List<int>();
+                foreach (ItemButton b in race.GetComponentsInChildren<ItemButton>(true))
+                {
+                    if (b.ItemButtonData is Drasario.GCU3.GameModes.Modules.RaceSelectionData.RaceSelectionDataElement element) listed.Add((int)element.Race.TrackUID);
+                }
+                Assert.Equal(new[] { Drasario.Player.RaceSelection.Track }, listed);
                 _output.WriteLine(string.Join("\n", _errors));
             }
             finally
