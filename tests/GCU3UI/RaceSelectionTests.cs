@@ -33,8 +33,11 @@ namespace Drasario.Tests.GCU3UI
             Engine.Reset();
             if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
             PlayerPrefs.DeleteAll();
-            // A fresh launch: the title screen queues its press-start menu on its first start in the process.
-            typeof(TitleScreenModule).GetField("_firstInitialization", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, true);
+            // A fresh launch: the static constructors' hook runs again (the update manager that runs the game's
+            // coroutines), and the title screen queues its press-start menu, as on its first start in a process.
+            const System.Reflection.BindingFlags Static = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
+            typeof(StaticConstructorAttribute).GetField("_initialized", Static).SetValue(null, false);
+            typeof(TitleScreenModule).GetField("_firstInitialization", Static).SetValue(null, true);
             Application.LogCallback onLog = (condition, stackTrace, type) =>
             {
                 if (type == LogType.Exception || type == LogType.Error) _errors.Add(type + ": " + condition + (type == LogType.Exception ? "\n" + string.Join("\n", stackTrace.Split('\n'), 0, Math.Min(4, stackTrace.Split('\n').Length)) : ""));
@@ -45,7 +48,7 @@ namespace Drasario.Tests.GCU3UI
                 IBootSequence boot = null;
                 Drasario.Player.Assets.Register();
                 Drasario.Player.TitleScreen.Register();
-                Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component => { boot = (IBootSequence)component; boot.StepStartedEvent += step => _output.WriteLine("step " + step.Name); }));
+                Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component => { boot = (IBootSequence)component; }));
                 InputSystem.AddDevice<Keyboard>();
                 Engine.Start(typeof(RootManager).Assembly);
                 Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return boot != null && boot.IsFinished; }, 3000), "boot stopped at " + boot?.CurrentStep?.Name + "\n" + string.Join("\n", _errors));
