@@ -21,6 +21,7 @@ namespace Drasario.Player
             "Drasario.GCU3.Catalogs.TopologiesCatalog",
             "Drasario.GCU3.Catalogs.TracksCatalog",
             "Drasario.GCU3.Catalogs.RacesCatalog",
+            "Drasario.Racing.Catalogs.VehicleCatalog",
         };
 
         /// <summary>The managers, each on its own object of the root scene.</summary>
@@ -67,7 +68,7 @@ namespace Drasario.Player
             ScriptableObject contentStoreParameters = Asset("Drasario.StoreContent.ContentStoreParameters");
             Component database = Add(Obj("DatabaseManager"), "Drasario.Core.FileSystem.DatabaseManager",
                 ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
-                    RaceSelection.RaceGameModeDynamicImagesSettings() }));
+                    RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (string catalog in Catalogs) catalogs.Add(Asset(catalog));

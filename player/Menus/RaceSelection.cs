@@ -13,6 +13,9 @@ namespace Drasario.Player
         /// topology, the track on it and the race on that track, in France (the country catalog's 1001).</summary>
         public const int France = 1001, Topology = 2001, Track = 3001, Race = 4001;
 
+        /// <summary>The two vehicles of the vehicle catalog, each with its one model.</summary>
+        public static readonly (int vehicle, int model)[] Vehicles = { (5001, 5101), (5002, 5102) };
+
         /// <summary>The classic race mode (GCU3SpecificGameModes.Classic).</summary>
         public static readonly Fields Classic = F(("_internalValue", 63));
 
@@ -35,6 +38,19 @@ namespace Drasario.Player
         public static ScriptableObject RaceModeUISettings() => Asset("Drasario.GCU3.GameModes.Common.GCU3RaceModeUISettings",
             ("_settings", new object[] { F(("_gamemode", Classic), ("_localizedRaceModeName", F(("_identifier", "RACEMODE_CLASSIC"))),
                 ("_objectiveLocalizedText", F(("_identifier", "RACEMODE_CLASSIC_OBJECTIVE")))) }));
+
+        /// <summary>The free play's vehicles: a slot for each vehicle of the catalog, with one preset of its model.</summary>
+        public static ScriptableObject FreeplayVehiclePresetBank()
+        {
+            var slots = new object[Vehicles.Length];
+            for (int i = 0; i < Vehicles.Length; i++)
+            {
+                ScriptableObject preset = Asset("Drasario.GCU3.Vehicle.Configuration.VehiclePreset", ("_configuration", F(("_modelUniqueId", Vehicles[i].model))));
+                preset.name = "FreePlay_" + Vehicles[i].model;
+                slots[i] = F(("VehicleDescriptionId", Vehicles[i].vehicle), ("VehiclePresets", new object[] { F(("Preset", preset)) }));
+            }
+            return Asset("Drasario.GCU3.Vehicle.Configuration.FreeplayVehiclePresetBank", ("_uniqueId", 6001), ("_vehiclePresets", slots));
+        }
 
         /// <summary>The race modes' icons (the classic race's, blank).</summary>
         public static ScriptableObject RaceGameModeDynamicImagesSettings() => Asset("Drasario.GCU3.UI.RaceGameModeDynamicImagesSettings",
@@ -67,10 +83,19 @@ namespace Drasario.Player
             {
                 Add(text.gameObject, "TMPro.TextMeshProUGUI");
             }
+            // The race settings: the free play's parameters (the classic race offers its opponents' count) and a
+            // panel with its option selector for each setting.
             foreach (Component settings in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.RaceSettingsMenu"), true))
             {
                 Set(settings, ("_freePlayRaceSettingsParameters", Asset("Drasario.GCU3.UI.FreePlayRaceSettingsParameters",
                     ("_freePlayRaceSettingsList", new object[] { F(("_raceMode", Classic), ("_opponentNumber", true)) }))));
+                foreach (string panel in new[] { "_opponentCountPanel", "_lapCountPanel", "_vehicleCategoryPanel", "_opponentDifficultyPanel",
+                    "_gameModeDifficultyPanel", "_timeOfTheDayPanel", "_trafficDensityPanel" })
+                {
+                    GameObject panelObject = Obj(panel.TrimStart('_'), settings.transform, true);
+                    Set(settings, (panel, F(("_panel", panelObject),
+                        ("_optionSelector", AddWired(Obj("OptionSelector", panelObject.transform, true), "Drasario.GCU3.UI.OptionSelector", 4)))));
+                }
             }
             // The race's restrictions are shown with the tags of the restriction UI configuration.
             foreach (Component panel in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.RaceRestrictionPanel"), true))

@@ -28,6 +28,7 @@ namespace Drasario.Tests.Core
             manager.Catalogs.Add(ScriptableObject.CreateInstance<TopologiesCatalog>());
             manager.Catalogs.Add(ScriptableObject.CreateInstance<TracksCatalog>());
             manager.Catalogs.Add(ScriptableObject.CreateInstance<RacesCatalog>());
+            manager.Catalogs.Add(ScriptableObject.CreateInstance<Drasario.Racing.Catalogs.VehicleCatalog>());
         }
 
         private static DatabaseManager NewManager()
@@ -46,7 +47,7 @@ namespace Drasario.Tests.Core
             Assert.True(manager.IsDatabaseLoaded);
             Assert.Equal("1.0.0", manager.Database.ClientVersion);
             // Each catalog gets its data from the file: the configurations, English with no strings
-            // yet, no onboarding container, the two countries of the performance shops, no book, one race.
+            // yet, no onboarding container, the two countries of the performance shops, no book, one race, two vehicles.
             LocalizationCatalog localization = manager.GetCatalog<LocalizationCatalog>();
             Assert.True(localization.IsCatalogLoaded);
             Assert.NotNull(localization.Data.Configuration);
@@ -63,6 +64,8 @@ namespace Drasario.Tests.Core
             RaceDescription race = Assert.Single(manager.GetCatalog<RacesCatalog>().Data.Descriptions);
             TrackDescription track = manager.GetCatalog<TracksCatalog>().Data.GetDescription(race.TrackUID);
             Assert.Equal(countries.Data.Configuration.FranceCountryDescriptionUid, manager.GetCatalog<TopologiesCatalog>().Data.GetDescription(track.Topology).CountryUniqueId);
+            // The free play's two vehicles, each with its model.
+            Assert.Equal(2, manager.GetCatalog<Drasario.Racing.Catalogs.VehicleCatalog>().Data.Descriptions.Count);
         }
 
         private static void Load(DatabaseManager manager)

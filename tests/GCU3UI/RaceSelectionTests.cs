@@ -71,6 +71,17 @@ namespace Drasario.Tests.GCU3UI
                     if (b.ItemButtonData is Drasario.GCU3.GameModes.Modules.RaceSelectionData.RaceSelectionDataElement element) listed.Add((int)element.Race.TrackUID);
                 }
                 Assert.Equal(new[] { Drasario.Player.RaceSelection.Track }, listed);
+                Press<Drasario.GCU3.GameModes.Modules.RaceSelectionData.RaceSelectionDataElement>(race);
+                var settings = (RaceSettingsMenu)Focused<RaceSettingsMenuContext>().Handler;
+                settings.OnButtonConfirmPressed();
+                var vehicles = (VehicleSelectionMenu)Focused<VehicleSelectionMenuContext>().Handler;
+                Engine.RunFrames(10);
+                var models = new List<int>();
+                foreach (ItemButton b in vehicles.GetComponentsInChildren<ItemButton>(true))
+                {
+                    if (b.ItemButtonData is Drasario.GCU3.GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement element) models.Add((int)element.VehicleSaveData.ModelDescUniqueID);
+                }
+                Assert.Equal(new[] { 5101, 5102 }, models);
                 _output.WriteLine(string.Join("\n", _errors));
             }
             finally
