@@ -82,6 +82,18 @@ namespace Drasario.Tests.GCU3UI
                     if (b.ItemButtonData is Drasario.GCU3.GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement element) models.Add((int)element.VehicleSaveData.ModelDescUniqueID);
                 }
                 Assert.Equal(new[] { 5101, 5102 }, models);
+                // Backed out of once: the choice is cancelled.
+                MenuContextManager.Instance.Back();
+                Engine.RunFrames(10);
+                Assert.IsType<RaceSelectionMenuContext>(MenuContextManager.Instance.GetLastContext());
+                Press<Drasario.GCU3.GameModes.Modules.RaceSelectionData.RaceSelectionDataElement>(race);
+                ((RaceSettingsMenu)Focused<RaceSettingsMenuContext>().Handler).OnButtonConfirmPressed();
+                Focused<VehicleSelectionMenuContext>();
+                Engine.RunFrames(10);
+                Press<Drasario.GCU3.GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement>(vehicles);
+                ((ModalConfirmMenu)Focused<ModalConfirmMenuContext>().Handler).OnYesButtonPressed();
+                Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return !(GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.Game.TitleScreen.TitleScreenGameMode); }, 600);
+                _output.WriteLine("after press: " + MenuContextManager.Instance.GetLastContext()?.GetType().Name + " mode " + GameModeManager.Instance.CurrentGameMode?.GetType().Name);
                 _output.WriteLine(string.Join("\n", _errors));
             }
             finally
