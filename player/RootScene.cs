@@ -22,6 +22,7 @@ namespace Drasario.Player
             "Drasario.GCU3.Catalogs.TracksCatalog",
             "Drasario.GCU3.Catalogs.RacesCatalog",
             "Drasario.Racing.Catalogs.VehicleCatalog",
+            "Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog",
         };
 
         /// <summary>The managers, each on its own object of the root scene.</summary>
@@ -58,7 +59,7 @@ namespace Drasario.Player
             Add(Obj("GCU3GameManager"), "Drasario.GCU3.Game.GCU3GameManager", ("_gameSettingsContainer", Settings.GameSettingsContainer()));
             Add(Obj("GCU3GameModeManager"), "Drasario.GCU3.Game.GCU3GameModeManager", ("_rulesSet", Asset("Drasario.Core.Game.GameModeRulesSet",
                 ("_startingMode", TitleScreen.Mode), ("_startingScene", TitleScreen.SceneName),
-                ("_rules", new object[] { F(("_mode", TitleScreen.Mode)) }))));
+                ("_rules", new object[] { F(("_mode", TitleScreen.Mode)), RaceSelection.ClassicRule() }))));
             Add(Obj("PriorityManager"), "Drasario.GCU3.Game.PriorityManagement.PriorityManager", ("_settings", Settings.PriorityManagerSettings()));
 
             Add(Obj("GCU3LoadingScreenManager"), "Drasario.GCU3.Game.LoadingScreen.GCU3LoadingScreenManager", BootAssets.LoadingScreens());

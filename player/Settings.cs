@@ -55,7 +55,7 @@ namespace Drasario.Player
                 fields[i] = (PriorityElements[i].field, F(("_priorityContext", GameContext), ("_priorityElement", 100 + i)));
             }
             return Asset("Drasario.Core.Game.GameSettingsContainer",
-                ("_settings", new[] { Asset("Drasario.GCU3.Game.PriorityManagement.GCU3PriorityManagerSettings", fields) }));
+                ("_settings", new[] { Asset("Drasario.GCU3.Game.PriorityManagement.GCU3PriorityManagerSettings", fields), RaceSelection.GameControllerSettings() }));
         }
     }
 }

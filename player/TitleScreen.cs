@@ -19,6 +19,7 @@ namespace Drasario.Player
         public static void Register()
         {
             Engine.RegisterScene(ScenePath, scene => Build());
+            RaceSelection.RegisterScenes();
         }
 
         private static void Build()

@@ -16,8 +16,25 @@ namespace Drasario.Player
         /// <summary>The two vehicles of the vehicle catalog, each with its one model.</summary>
         public static readonly (int vehicle, int model)[] Vehicles = { (5001, 5101), (5002, 5102) };
 
+        /// <summary>The scenes the race loads: the classic race mode's scene (the game mode manager's rule for the
+        /// classic race attaches it), and the topology and track that the database names.</summary>
+        public const string ClassicScene = "ClassicRaceMode", TopologyScene = "Topology_France", TrackScene = "Track_France";
+
         /// <summary>The classic race mode (GCU3SpecificGameModes.Classic).</summary>
         public static readonly Fields Classic = F(("_internalValue", 63));
+
+        /// <summary>The game mode manager's rule for the classic race: its game mode's scene.</summary>
+        public static Fields ClassicRule() => F(("_mode", Classic), ("_attachedScenes", new object[] { ClassicScene }));
+
+        /// <summary>The race's scenes, as their files hold them: the classic race's game mode (its parameters blank), the
+        /// topology's and the track's roots (their art blank).</summary>
+        public static void RegisterScenes()
+        {
+            Engine.RegisterScene("Assets/GCU3/Scenes/RaceModes/" + ClassicScene + ".unity", scene =>
+                AddWired(Obj("ClassicRaceMode"), "Drasario.GCU3.RaceMode.ClassicRaceMode", 1));
+            Engine.RegisterScene("Assets/GCU3/Scenes/Topologies/" + TopologyScene + ".unity", scene => Obj("Topology"));
+            Engine.RegisterScene("Assets/GCU3/Scenes/Tracks/" + TrackScene + ".unity", scene => Obj("Track"));
+        }
 
         /// <summary>The free play's race list: the race, its country, the anatomies in order, the solo and
         /// split-screen race modes (classic only).</summary>
@@ -51,6 +68,13 @@ namespace Drasario.Player
             }
             return Asset("Drasario.GCU3.Vehicle.Configuration.FreeplayVehiclePresetBank", ("_uniqueId", 6001), ("_vehiclePresets", slots));
         }
+
+        /// <summary>How the players' controllers drive a vehicle (the game settings container holds it): the vehicle
+        /// controller's settings in their plainest form.</summary>
+        public static ScriptableObject GameControllerSettings() => Asset("Drasario.Game.Actor.Controller.GameControllerSettings",
+            ("_vehicleControllerSettings", Asset("Drasario.Game.Actor.Controller.ActorControllerSettings",
+                ("_gameControllerModulesSettings", new object[0]), ("_defaultGameControllerConfigFlags", new object[0]))),
+            ("_controllerConfigurationFlags", new object[0]));
 
         /// <summary>The race modes' icons (the classic race's, blank).</summary>
         public static ScriptableObject RaceGameModeDynamicImagesSettings() => Asset("Drasario.GCU3.UI.RaceGameModeDynamicImagesSettings",

@@ -29,6 +29,7 @@ namespace Drasario.Tests.Core
             manager.Catalogs.Add(ScriptableObject.CreateInstance<TracksCatalog>());
             manager.Catalogs.Add(ScriptableObject.CreateInstance<RacesCatalog>());
             manager.Catalogs.Add(ScriptableObject.CreateInstance<Drasario.Racing.Catalogs.VehicleCatalog>());
+            manager.Catalogs.Add(ScriptableObject.CreateInstance<Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog>());
         }
 
         private static DatabaseManager NewManager()

@@ -92,8 +92,9 @@ namespace Drasario.Tests.GCU3UI
                 Engine.RunFrames(10);
                 Press<Drasario.GCU3.GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement>(vehicles);
                 ((ModalConfirmMenu)Focused<ModalConfirmMenuContext>().Handler).OnYesButtonPressed();
-                Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return !(GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.Game.TitleScreen.TitleScreenGameMode); }, 600);
-                _output.WriteLine("after press: " + MenuContextManager.Instance.GetLastContext()?.GetType().Name + " mode " + GameModeManager.Instance.CurrentGameMode?.GetType().Name);
+                Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.RaceMode.ClassicRaceMode; }, 1200);
+                Engine.RunFrames(60);
+                _output.WriteLine("after press: " + MenuContextManager.Instance.GetLastContext()?.GetType().Name + " mode " + GameModeManager.Instance.CurrentGameMode?.GetType().Name + " " + GameModeManager.Instance.CurrentGameMode?.CurrentState);
                 _output.WriteLine(string.Join("\n", _errors));
             }
             finally
