@@ -98,7 +98,7 @@ namespace Drasario.Player
             Add(root, "Drasario.GCU3.UI.TitleScreenMenusContainer",
                 ("_pressStartMenu", Menus.TitleScreenMenus.PressStartMenu(root)),
                 ("_titleScreenMenu", Menus.TitleScreenMenus.TitleScreenMenu(root)),
-                ("_playModeSelectionMenu", Menu(root, "PlayModeSelectionMenu", "Drasario.GCU3.UI.PlayModeSelectionMenu", false)),
+                ("_playModeSelectionMenu", RaceSelection.PlayModeSelectionMenu(root)),
                 ("_deviceAttributionMenu", Menu(root, "DeviceAttributionMenu", "Drasario.GCU3.UI.DeviceAttributionMenu", false)));
         }
 

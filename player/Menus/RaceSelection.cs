@@ -3,6 +3,8 @@
 // race settings) and the vehicle selection menu, with the parts and item prefabs that their code looks up.
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Drasario.Player.Menus;
 using static Drasario.Player.SceneFile;
 
 namespace Drasario.Player
@@ -88,7 +90,36 @@ namespace Drasario.Player
             Add(root, "Drasario.GCU3.UI.RaceSelectionMenusContainer",
                 ("_raceModeSelectionMenu", Menu(root, "Drasario.GCU3.UI.RaceModeSelectionMenu")),
                 ("_raceSelectionMenu", Menu(root, "Drasario.GCU3.UI.RaceSelectionMenu")),
-                ("_raceSettingsMenu", Menu(root, "Drasario.GCU3.UI.RaceSettingsMenu")));
+                ("_raceSettingsMenu", RaceSettingsMenu(root)));
+        }
+
+        /// <summary>The race settings menu, with its confirm button (its click calls the menu's handler).</summary>
+        private static Component RaceSettingsMenu(GameObject root)
+        {
+            GameObject menu = Obj("RaceSettingsMenu", root.transform, true);
+            Component handler = Add(menu, "Drasario.GCU3.UI.RaceSettingsMenu");
+            Button confirm = MenuParts.Button(menu, "ConfirmButton", "CONFIRM", handler, "OnButtonConfirmPressed");
+            return Menu(root, "Drasario.GCU3.UI.RaceSettingsMenu", menu, ("_confirmButton", confirm), ("_defaultSelectable", confirm));
+        }
+
+        /// <summary>The play mode selection of the title screen's container: alone or split screen, each a button whose
+        /// click calls the menu's handler with its choice, as the inspector binds it.</summary>
+        public static Component PlayModeSelectionMenu(GameObject root)
+        {
+            GameObject menu = Obj("PlayModeSelectionMenu", root.transform, true);
+            Component handler = Add(menu, "Drasario.GCU3.UI.PlayModeSelectionMenu");
+            Button alone = PlayModeButton(menu, "AloneButton", "ALONE", handler, false);
+            Button split = PlayModeButton(menu, "SplitscreenButton", "SPLITSCREEN", handler, true);
+            MenuParts.Column(alone, split);
+            return TitleScreen.HiddenMenu(menu, "Drasario.GCU3.UI.PlayModeSelectionMenu", ("_defaultSelectable", alone), ("_splitscreenButton", split));
+        }
+
+        private static Button PlayModeButton(GameObject menu, string name, string label, Component handler, bool splitscreen)
+        {
+            GameObject button = Obj(name, menu.transform, true);
+            MenuParts.Text(button, "Label", label);
+            return (Button)Add(button, "UnityEngine.UI.Button", ("m_OnClick", F(("m_PersistentCalls", F(("m_Calls", new[] { F(("m_Target", handler),
+                ("m_MethodName", "OnPlayModeSelected"), ("m_Mode", "Bool"), ("m_Arguments", F(("m_BoolArgument", splitscreen)))) }))))));
         }
 
         /// <summary>The vehicle selection menu, hidden until the game shows it.</summary>
@@ -120,6 +151,11 @@ namespace Drasario.Player
                     Set(settings, (panel, F(("_panel", panelObject),
                         ("_optionSelector", AddWired(Obj("OptionSelector", panelObject.transform, true), "Drasario.GCU3.UI.OptionSelector", 4)))));
                 }
+            }
+            // Each item button of the lists is a button whose click calls its handler.
+            foreach (Component item in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ItemButton"), true))
+            {
+                if (item.GetComponent<Button>() == null) Add(item.gameObject, "UnityEngine.UI.Button", ("m_OnClick", MenuParts.Click(item, "OnButtonPressed")));
             }
             // The race's restrictions are shown with the tags of the restriction UI configuration.
             foreach (Component panel in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.RaceRestrictionPanel"), true))

@@ -1,123 +1,93 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
-using Drasario.Common;
-using Drasario.Core.Boot;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
-using Drasario.GCU3.GameModes.Common;
-using Drasario.GCU3.GameModes.TitleScreen;
+using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
+using Drasario.GCU3.RaceMode;
 using Drasario.GCU3.UI;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 using Xunit.Abstractions;
+using static Drasario.Tests.GCU3UI.TitleScreenMenusTests;
 
 namespace Drasario.Tests.GCU3UI
 {
     /// <summary>
-    /// From the title screen's press-start menu to the free play: the play mode (solo), the race mode (classic),
-    /// and the race selection menu listing the database's races of that mode.
+    /// From the title screen to the start of a free play race, with the keys of the keyboard: free play, alone,
+    /// the classic race mode, the race (the database's one), its settings, the vehicle (backed out of once, the
+    /// choice cancelled, then chosen again and confirmed), and the race's game mode that the game mode manager starts.
     /// </summary>
     [Collection("Engine")]
     public class RaceSelectionTests
     {
         private readonly ITestOutputHelper _output;
-        private readonly List<string> _errors = new List<string>();
         public RaceSelectionTests(ITestOutputHelper output) { _output = output; }
 
         [Fact]
-        public void FreePlayListsTheRacesOfTheChosenRaceMode()
+        public void FreePlayRaceChosenWithItsVehicleStartsTheRaceGameMode()
         {
-            Engine.Reset();
             if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
             PlayerPrefs.DeleteAll();
-            // A fresh launch: the static constructors' hook runs again (the update manager that runs the game's
-            // coroutines), and the title screen queues its press-start menu, as on its first start in a process.
-            const System.Reflection.BindingFlags Static = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
-            typeof(StaticConstructorAttribute).GetField("_initialized", Static).SetValue(null, false);
-            typeof(TitleScreenModule).GetField("_firstInitialization", Static).SetValue(null, true);
-            Application.LogCallback onLog = (condition, stackTrace, type) =>
+            BootToPressStart();
+            Step("enter");
+            Assert.True(Engine.RunUntil(() => Focused() is TitleScreenMenuContext, 60));
+            Engine.RunFrames(6); // the title menu ignores presses for its first frames
+            Step("downArrow");
+            Assert.Equal("FreePlayButton", Selected().name);
+            Assert.Equal(new[] { "ALONE", "SPLITSCREEN" }, Step("enter"));
+            Assert.IsType<PlayModeSelectionMenuContext>(Focused());
+            Step("enter");
+            Assert.IsType<RaceModeSelectionMenuContext>(Focused());
+            Assert.Equal(Drasario.GCU3.Game.GCU3SpecificGameModes.Classic, ((RaceModeSelectionDataElement)Item()).RaceMode);
+            Step("enter");
+            // The race selection lists the database's race: the classic race on the track in France.
+            Assert.IsType<RaceSelectionMenuContext>(Focused());
+            Assert.Equal(Drasario.Player.RaceSelection.Track, (int)((RaceSelectionDataElement)Item()).Race.TrackUID);
+            Assert.Contains("CONFIRM", Step("enter"));
+            Assert.IsType<RaceSettingsMenuContext>(Focused());
+            Step("enter");
+            // The vehicle selection lists the two vehicles of the free play.
+            var vehicles = (VehicleSelectionMenu)Focused().Handler;
+            var models = new List<int>();
+            foreach (ItemButton b in vehicles.GetComponentsInChildren<ItemButton>(false))
             {
-                if (type == LogType.Exception || type == LogType.Error) _errors.Add(type + ": " + condition + (type == LogType.Exception ? "\n" + string.Join("\n", stackTrace.Split('\n'), 0, Math.Min(4, stackTrace.Split('\n').Length)) : ""));
-            };
-            Application.logMessageReceived += onLog;
-            try
-            {
-                IBootSequence boot = null;
-                Drasario.Player.Assets.Register();
-                Drasario.Player.TitleScreen.Register();
-                Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component => { boot = (IBootSequence)component; }));
-                InputSystem.AddDevice<Keyboard>();
-                Engine.Start(typeof(RootManager).Assembly);
-                Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return boot != null && boot.IsFinished; }, 3000), "boot stopped at " + boot?.CurrentStep?.Name + "\n" + string.Join("\n", _errors));
-                Focused<PressStartMenuContext>();
-
-                var press = (PressStartMenu)Focused<PressStartMenuContext>().Handler;
-                press.OnButtonStartPressed();
-                var title = (TitleScreenMenu)Focused<TitleScreenMenuContext>().Handler;
-                Engine.RunFrames(10);
-                title.OnButtonFreePlayPressed();
-                var playMode = (PlayModeSelectionMenu)Focused<PlayModeSelectionMenuContext>().Handler;
-                playMode.OnPlayModeSelected(false);
-                var raceMode = (RaceModeSelectionMenu)Focused<RaceModeSelectionMenuContext>().Handler;
-                Press<Drasario.GCU3.GameModes.Modules.RaceSelectionData.RaceModeSelectionDataElement>(raceMode);
-                var race = (RaceSelectionMenu)Focused<RaceSelectionMenuContext>().Handler;
-                // The free play lists the race of the database: the classic race on the track in France.
-                var listed = new List<int>();
-                foreach (ItemButton b in race.GetComponentsInChildren<ItemButton>(true))
-                {
-                    if (b.ItemButtonData is Drasario.GCU3.GameModes.Modules.RaceSelectionData.RaceSelectionDataElement element) listed.Add((int)element.Race.TrackUID);
-                }
-                Assert.Equal(new[] { Drasario.Player.RaceSelection.Track }, listed);
-                Press<Drasario.GCU3.GameModes.Modules.RaceSelectionData.RaceSelectionDataElement>(race);
-                var settings = (RaceSettingsMenu)Focused<RaceSettingsMenuContext>().Handler;
-                settings.OnButtonConfirmPressed();
-                var vehicles = (VehicleSelectionMenu)Focused<VehicleSelectionMenuContext>().Handler;
-                Engine.RunFrames(10);
-                var models = new List<int>();
-                foreach (ItemButton b in vehicles.GetComponentsInChildren<ItemButton>(true))
-                {
-                    if (b.ItemButtonData is Drasario.GCU3.GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement element) models.Add((int)element.VehicleSaveData.ModelDescUniqueID);
-                }
-                Assert.Equal(new[] { 5101, 5102 }, models);
-                // Backed out of once: the choice is cancelled.
-                MenuContextManager.Instance.Back();
-                Engine.RunFrames(10);
-                Assert.IsType<RaceSelectionMenuContext>(MenuContextManager.Instance.GetLastContext());
-                Press<Drasario.GCU3.GameModes.Modules.RaceSelectionData.RaceSelectionDataElement>(race);
-                ((RaceSettingsMenu)Focused<RaceSettingsMenuContext>().Handler).OnButtonConfirmPressed();
-                Focused<VehicleSelectionMenuContext>();
-                Engine.RunFrames(10);
-                Press<Drasario.GCU3.GameModes.Modules.RaceSelectionData.VehicleSelectionDataElement>(vehicles);
-                ((ModalConfirmMenu)Focused<ModalConfirmMenuContext>().Handler).OnYesButtonPressed();
-                Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.RaceMode.ClassicRaceMode; }, 1200);
-                Engine.RunFrames(60);
-                _output.WriteLine("after press: " + MenuContextManager.Instance.GetLastContext()?.GetType().Name + " mode " + GameModeManager.Instance.CurrentGameMode?.GetType().Name + " " + GameModeManager.Instance.CurrentGameMode?.CurrentState);
-                _output.WriteLine(string.Join("\n", _errors));
+                if (b.ItemButtonData is VehicleSelectionDataElement element) models.Add((int)element.VehicleSaveData.ModelDescUniqueID);
             }
-            finally
-            {
-                Application.logMessageReceived -= onLog;
-            }
+            Assert.Equal(new[] { 5101, 5102 }, models);
+            // Backed out of: the choice is cancelled, the race selection is back.
+            Step("escape");
+            Assert.IsType<RaceSelectionMenuContext>(Focused());
+            Assert.False(vehicles.Enabled);
+            // Chosen again: the race, its settings, the vehicle, confirmed.
+            Step("enter");
+            Step("enter");
+            Assert.IsType<VehicleSelectionMenuContext>(Focused());
+            Step("enter");
+            Assert.IsType<ModalConfirmMenuContext>(Focused());
+            Step("upArrow");
+            Assert.Equal("YesButton", Selected().name);
+            Step("enter");
+            // The game mode manager starts the race's game mode on the race's scenes.
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return GameModeManager.Instance.CurrentGameMode is ClassicRaceMode; }, 1200));
+            var race = (ClassicRaceMode)GameModeManager.Instance.CurrentGameMode;
+            Assert.Equal(Drasario.Player.RaceSelection.Track, (int)race.RaceModeData.Race.TrackUID);
+            Assert.Equal(5101, (int)Assert.IsType<Drasario.Racing.Racer.PlayerRacerData>(Assert.Single(race.RaceModeData.PredefinedRacers)).VehicleSaveData.ModelDescUniqueID);
+            Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName(Drasario.Player.RaceSelection.TrackScene).isLoaded);
         }
 
-        /// <summary>Presses the menu's first item button holding data of the type, as a click on it does.</summary>
-        private void Press<T>(Component menu)
-        {
-            ItemButton button = null;
-            foreach (ItemButton b in menu.GetComponentsInChildren<ItemButton>(true)) if (b.ItemButtonData is T) { button = b; break; }
-            Assert.True(button != null, "no " + typeof(T).Name + " button in " + menu.name);
-            button.OnButtonPressed();
-        }
+        /// <summary>The data of the selected item button.</summary>
+        private static object Item() => Selected().GetComponent<ItemButton>().ItemButtonData;
 
-        private MenuContext Focused<T>() where T : MenuContext
+        /// <summary>The key pressed, then the texts that the focused menu shows.</summary>
+        private string[] Step(string key)
         {
-            MenuContext found = null;
-            bool ok = Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); found = MenuContextManager.Instance.FindContext(typeof(T)); return found != null; }, 600);
-            Assert.True(ok, typeof(T).Name + " not shown; focused: " + MenuContextManager.Instance.ContextList?.Length + "\n" + string.Join("\n", _errors));
-            return found;
+            Press(key);
+            Engine.RunFrames(30);
+            MenuContext context = Focused();
+            string[] texts = context?.Handler is Component c ? Texts(c) : new string[0];
+            _output.WriteLine($"{key}: {context?.GetType().Name} selected {Selected()?.name} [{string.Join(", ", texts)}]");
+            return texts;
         }
     }
 }

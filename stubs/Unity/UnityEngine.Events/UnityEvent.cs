@@ -45,7 +45,8 @@ namespace UnityEngine.Events
             foreach (PersistentCall call in m_PersistentCalls.m_Calls.ToArray())
             {
                 if (call.m_CallState == UnityEventCallState.Off || call.m_Target == null || string.IsNullOrEmpty(call.m_MethodName)) continue;
-                object[] args = call.m_Mode == PersistentListenerMode.Void ? Array.Empty<object>() : arguments;
+                object[] args = call.m_Mode == PersistentListenerMode.Void ? Array.Empty<object>()
+                    : call.m_Mode == PersistentListenerMode.EventDefined ? arguments : new[] { call.m_Arguments.Value(call.m_Mode) };
                 Type[] types = Array.ConvertAll(args, a => a?.GetType() ?? typeof(object));
                 MethodInfo method = GetValidMethodInfo(call.m_Target, call.m_MethodName, types);
                 if (method == null) continue;
@@ -94,7 +95,28 @@ namespace UnityEngine.Events
         [SerializeField] internal Object m_Target;
         [SerializeField] internal string m_MethodName;
         [SerializeField] internal PersistentListenerMode m_Mode = PersistentListenerMode.Void;
+        [SerializeField] internal ArgumentCache m_Arguments = new ArgumentCache();
         [SerializeField] internal UnityEventCallState m_CallState = UnityEventCallState.RuntimeOnly;
+    }
+
+    /// <summary>The one argument that a persistent call set in the inspector passes (Object, Int, Float, String or Bool mode).</summary>
+    [Serializable]
+    internal sealed class ArgumentCache
+    {
+        [SerializeField] internal Object m_ObjectArgument;
+        [SerializeField] internal int m_IntArgument;
+        [SerializeField] internal float m_FloatArgument;
+        [SerializeField] internal string m_StringArgument;
+        [SerializeField] internal bool m_BoolArgument;
+
+        internal object Value(PersistentListenerMode mode) => mode switch
+        {
+            PersistentListenerMode.Object => m_ObjectArgument,
+            PersistentListenerMode.Int => m_IntArgument,
+            PersistentListenerMode.Float => m_FloatArgument,
+            PersistentListenerMode.String => m_StringArgument,
+            _ => m_BoolArgument,
+        };
     }
 
     [Serializable]
