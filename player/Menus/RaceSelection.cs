@@ -33,7 +33,18 @@ namespace Drasario.Player
         public static void RegisterScenes()
         {
             Engine.RegisterScene("Assets/GCU3/Scenes/RaceModes/" + ClassicScene + ".unity", scene =>
-                AddWired(Obj("ClassicRaceMode"), "Drasario.GCU3.RaceMode.ClassicRaceMode", 1));
+            {
+                Component mode = AddWired(Obj("ClassicRaceMode"), "Drasario.GCU3.RaceMode.ClassicRaceMode", 1);
+                // Its modules' parameters, each an asset in its plainest form.
+                for (System.Type t = mode.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+                {
+                    foreach (var field in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    {
+                        if (typeof(ScriptableObject).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract && field.GetValue(mode) == null)
+                            field.SetValue(mode, Asset(field.FieldType.FullName));
+                    }
+                }
+            });
             Engine.RegisterScene("Assets/GCU3/Scenes/Topologies/" + TopologyScene + ".unity", scene => Obj("Topology"));
             Engine.RegisterScene("Assets/GCU3/Scenes/Tracks/" + TrackScene + ".unity", scene => Obj("Track"));
         }
