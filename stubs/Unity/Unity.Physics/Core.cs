@@ -161,14 +161,12 @@ namespace Unity.Physics
         public float3 Max;
 
         public static Aabb Empty => new Aabb { Min = new float3(float.MaxValue), Max = new float3(float.MinValue) };
-        public static Aabb Infinite => new Aabb { Min = new float3(float.MinValue), Max = new float3(float.MaxValue) };
 
         public float3 Extents => Max - Min;
         public float3 Center => (Max + Min) * 0.5f;
         public bool IsValid => math.all(Min <= Max);
         public bool IsEmpty => !IsValid;
 
-        public static Aabb Union(Aabb a, Aabb b) { a.Include(b); return a; }
         public void Intersect(Aabb aabb) { Min = math.max(Min, aabb.Min); Max = math.min(Max, aabb.Max); }
         public void Include(float3 point) { Min = math.min(Min, point); Max = math.max(Max, point); }
         public void Include(Aabb aabb) { Min = math.min(Min, aabb.Min); Max = math.max(Max, aabb.Max); }
@@ -208,7 +206,6 @@ namespace Unity.Physics
 
         public Plane(float3 normal, float distance) { m_NormalAndDistance = new float4(normal, distance); }
 
-        public Plane Flipped => new Plane { m_NormalAndDistance = -m_NormalAndDistance };
         public float SignedDistanceToPoint(float3 point) => math.dot(m_NormalAndDistance, new float4(point, 1f));
         public float3 Projection(float3 point) => point - Normal * SignedDistanceToPoint(point);
 
@@ -257,15 +254,6 @@ namespace Unity.Physics
         public RigidTransform Transform;
         public float3 InertiaTensor;
 
-        public float3x3 InertiaMatrix
-        {
-            get
-            {
-                var r = new float3x3(Transform.rot);
-                var r2 = new float3x3(InertiaTensor.x * r.c0, InertiaTensor.y * r.c1, InertiaTensor.z * r.c2);
-                return math.mul(r2, math.transpose(r));
-            }
-        }
     }
 
     [Serializable]
@@ -298,8 +286,6 @@ namespace Unity.Physics
     /// <summary>Rigid transforms and helpers of the package's Math class that callers use.</summary>
     public static partial class Math
     {
-        public static bool IsNormalized(float3 v) => math.abs(math.lengthsq(v) - 1f) < 1e-4f;
-
         public static Plane PlaneFromDirection(float3 origin, float3 direction)
         {
             var normal = math.normalize(direction);

@@ -16,7 +16,6 @@ namespace UnityEngine.Experimental.Rendering
 
     public class XRPass
     {
-        static readonly XRPass s_Empty = new XRPass();
         readonly List<(Matrix4x4 view, Matrix4x4 proj, Rect viewport)> m_Views = new List<(Matrix4x4, Matrix4x4, Rect)>();
 
         public static XRPass CreateDefault(XRPassCreateInfo createInfo)
@@ -61,7 +60,6 @@ namespace UnityEngine.Experimental.Rendering
         public static XRLayout NewLayout() { s_Layout.Clear(); return s_Layout; }
         public static void EndLayout() => s_Layout.Clear();
         public static void RenderMirrorView(CommandBuffer cmd, Camera camera) { }
-        public static void Dispose() { }
     }
 
 }

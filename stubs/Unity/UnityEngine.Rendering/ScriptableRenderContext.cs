@@ -62,8 +62,6 @@ namespace UnityEngine.Rendering
         { viewMatrix = Matrix4x4.identity; projMatrix = Matrix4x4.identity; shadowSplitData = default; return false; }
         public bool ComputeSpotShadowMatricesAndCullingPrimitives(int activeLightIndex, out Matrix4x4 viewMatrix, out Matrix4x4 projMatrix, out ShadowSplitData shadowSplitData)
         { viewMatrix = Matrix4x4.identity; projMatrix = Matrix4x4.identity; shadowSplitData = default; return false; }
-        public bool ComputePointShadowMatricesAndCullingPrimitives(int activeLightIndex, CubemapFace cubemapFace, float fovBias, out Matrix4x4 viewMatrix, out Matrix4x4 projMatrix, out ShadowSplitData shadowSplitData)
-        { viewMatrix = Matrix4x4.identity; projMatrix = Matrix4x4.identity; shadowSplitData = default; return false; }
         public bool Equals(CullingResults other) => true;
         public override bool Equals(object obj) => obj is CullingResults;
         public override int GetHashCode() => 0;
@@ -111,10 +109,7 @@ namespace UnityEngine.Rendering
         public SortingSettings sortingSettings { get; set; }
         public bool enableDynamicBatching { get; set; }
         public bool enableInstancing { get; set; }
-        public Material overrideMaterial { get; set; }
-        public Shader overrideShader { get; set; }
         public int overrideMaterialPassIndex { get; set; }
-        public int overrideShaderPassIndex { get; set; }
         public void SetShaderPassName(int index, ShaderTagId shaderPassName) { m_Passes ??= new ShaderTagId[maxShaderPasses]; m_Passes[index] = shaderPassName; }
     }
 
@@ -128,7 +123,6 @@ namespace UnityEngine.Rendering
 
     public struct FilteringSettings
     {
-        public static FilteringSettings defaultValue => new FilteringSettings(RenderQueueRange.all);
         public FilteringSettings(RenderQueueRange? renderQueueRange = null, int layerMask = -1, uint renderingLayerMask = uint.MaxValue, int excludeMotionVectorObjects = 0)
         {
             this = default;
@@ -166,7 +160,6 @@ namespace UnityEngine.Rendering
 
     public struct RendererListParams
     {
-        public static readonly RendererListParams Invalid = default;
         public RendererListParams(CullingResults cullingResults, DrawingSettings drawSettings, FilteringSettings filteringSettings)
         { this = default; this.cullingResults = cullingResults; this.drawSettings = drawSettings; this.filteringSettings = filteringSettings; }
         public CullingResults cullingResults;

@@ -35,7 +35,6 @@ namespace UnityEngine
 
         public static void InitState(int seed) { s_State = Seed(seed); }
         [Obsolete] public static int seed { get => (int)s_State.s0; set => InitState(value); }
-        public static State state { get => s_State; set => s_State = value; }
 
         public static float value => (Next() & 0x7FFFFF) / (float)0x7FFFFF;
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
@@ -45,24 +44,6 @@ namespace UnityEngine
             if (minInclusive > maxExclusive) return maxExclusive + 1 + (int)(Next() % (uint)(minInclusive - maxExclusive));
             return minInclusive + (int)(Next() % (uint)(maxExclusive - minInclusive));
         }
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                Vector3 d = onUnitSphere;
-                return d * (float)Math.Pow(value, 1.0 / 3.0);
-            }
-        }
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = Range(-1f, 1f);
-                float a = Range(0f, 2f * Mathf.PI);
-                float r = (float)Math.Sqrt(1f - z * z);
-                return new Vector3(r * (float)Math.Cos(a), r * (float)Math.Sin(a), z);
-            }
-        }
         public static Vector2 insideUnitCircle
         {
             get
@@ -70,15 +51,6 @@ namespace UnityEngine
                 float a = Range(0f, 2f * Mathf.PI);
                 float r = (float)Math.Sqrt(value);
                 return new Vector2(r * (float)Math.Cos(a), r * (float)Math.Sin(a));
-            }
-        }
-        public static Quaternion rotation
-        {
-            get
-            {
-                float u1 = value, u2 = value * 2f * Mathf.PI, u3 = value * 2f * Mathf.PI;
-                float a = (float)Math.Sqrt(1 - u1), b = (float)Math.Sqrt(u1);
-                return new Quaternion(a * (float)Math.Sin(u2), a * (float)Math.Cos(u2), b * (float)Math.Sin(u3), b * (float)Math.Cos(u3));
             }
         }
         public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
