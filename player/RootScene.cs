@@ -18,6 +18,11 @@ namespace Drasario.Player
             "Drasario.Game.OnBoarding.OnBoardingCatalog",
             "Drasario.GCU3.Catalogs.CountryCatalog",
             "Drasario.GCU3.Catalogs.StoryCatalog",
+            "Drasario.GCU3.Catalogs.TopologiesCatalog",
+            "Drasario.GCU3.Catalogs.TracksCatalog",
+            "Drasario.GCU3.Catalogs.RacesCatalog",
+            "Drasario.Racing.Catalogs.VehicleCatalog",
+            "Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog",
         };
 
         /// <summary>The managers, each on its own object of the root scene.</summary>
@@ -54,7 +59,7 @@ namespace Drasario.Player
             Add(Obj("GCU3GameManager"), "Drasario.GCU3.Game.GCU3GameManager", ("_gameSettingsContainer", Settings.GameSettingsContainer()));
             Add(Obj("GCU3GameModeManager"), "Drasario.GCU3.Game.GCU3GameModeManager", ("_rulesSet", Asset("Drasario.Core.Game.GameModeRulesSet",
                 ("_startingMode", TitleScreen.Mode), ("_startingScene", TitleScreen.SceneName),
-                ("_rules", new object[] { F(("_mode", TitleScreen.Mode)) }))));
+                ("_rules", new object[] { F(("_mode", TitleScreen.Mode)), RaceSelection.ClassicRule() }))));
             Add(Obj("PriorityManager"), "Drasario.GCU3.Game.PriorityManagement.PriorityManager", ("_settings", Settings.PriorityManagerSettings()));
 
             Add(Obj("GCU3LoadingScreenManager"), "Drasario.GCU3.Game.LoadingScreen.GCU3LoadingScreenManager", BootAssets.LoadingScreens());
@@ -65,7 +70,8 @@ namespace Drasario.Player
 
             ScriptableObject contentStoreParameters = Asset("Drasario.StoreContent.ContentStoreParameters");
             Component database = Add(Obj("DatabaseManager"), "Drasario.Core.FileSystem.DatabaseManager",
-                ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters }));
+                ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
+                    RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (string catalog in Catalogs) catalogs.Add(Asset(catalog));

@@ -19,6 +19,7 @@ namespace Drasario.Player
         public static void Register()
         {
             Engine.RegisterScene(ScenePath, scene => Build());
+            RaceSelection.RegisterScenes();
         }
 
         private static void Build()
@@ -42,11 +43,9 @@ namespace Drasario.Player
                 ("_optionsMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.Common.OptionsMenuModuleParameters",
                     "_optionsMenuPrefabAsset", "OptionsMenusContainer", Menus.OptionsMenus.Build)),
                 ("_raceSelectionMenusContainerModuleParameters", Parameters("Drasario.GCU3.GameModes.Common.RaceSelectionMenusContainerModuleParameters",
-                    "_raceSelectionMenusContainerPrefabAsset", "RaceSelectionMenusContainer", root => Container(root, "Drasario.GCU3.UI.RaceSelectionMenusContainer",
-                        ("_raceModeSelectionMenu", "Drasario.GCU3.UI.RaceModeSelectionMenu"), ("_raceSelectionMenu", "Drasario.GCU3.UI.RaceSelectionMenu"),
-                        ("_raceSettingsMenu", "Drasario.GCU3.UI.RaceSettingsMenu")))),
+                    "_raceSelectionMenusContainerPrefabAsset", "RaceSelectionMenusContainer", RaceSelection.Container)),
                 ("_vehicleSelectionMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.Common.VehicleSelectionMenuModuleParameters",
-                    "_vehicleSelectionMenuPrefabAsset", "VehicleSelectionMenu", root => HiddenMenu(root, "Drasario.GCU3.UI.VehicleSelectionMenu"))),
+                    "_vehicleSelectionMenuPrefabAsset", "VehicleSelectionMenu", RaceSelection.VehicleSelectionMenu)),
                 ("_modalConfirmMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.Common.ModalConfirmMenuModuleParameters",
                     "_modalConfirmMenuModulePrefabAsset", "ModalConfirmMenu", Menus.ModalConfirm.Build)),
                 ("_raceSelectionDataModuleParameters", Asset("Drasario.GCU3.GameModes.Modules.RaceSelectionDataModuleParameters")),
@@ -99,7 +98,7 @@ namespace Drasario.Player
             Add(root, "Drasario.GCU3.UI.TitleScreenMenusContainer",
                 ("_pressStartMenu", Menus.TitleScreenMenus.PressStartMenu(root)),
                 ("_titleScreenMenu", Menus.TitleScreenMenus.TitleScreenMenu(root)),
-                ("_playModeSelectionMenu", Menu(root, "PlayModeSelectionMenu", "Drasario.GCU3.UI.PlayModeSelectionMenu", false)),
+                ("_playModeSelectionMenu", RaceSelection.PlayModeSelectionMenu(root)),
                 ("_deviceAttributionMenu", Menu(root, "DeviceAttributionMenu", "Drasario.GCU3.UI.DeviceAttributionMenu", false)));
         }
 

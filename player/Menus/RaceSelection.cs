@@ -1,0 +1,200 @@
+// The free play's race selection, built in code as its files would hold them: the race list settings that the
+// database manager holds (one classic race in France), the race selection menus container (race mode, race,
+// race settings) and the vehicle selection menu, with the parts and item prefabs that their code looks up.
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Drasario.Player.Menus;
+using static Drasario.Player.SceneFile;
+
+namespace Drasario.Player
+{
+    public static class RaceSelection
+    {
+        /// <summary>What Database.db holds for the free play (written with the game's Database.Serialize): the
+        /// topology, the track on it and the race on that track, in France (the country catalog's 1001).</summary>
+        public const int France = 1001, Topology = 2001, Track = 3001, Race = 4001;
+
+        /// <summary>The two vehicles of the vehicle catalog, each with its one model.</summary>
+        public static readonly (int vehicle, int model)[] Vehicles = { (5001, 5101), (5002, 5102) };
+
+        /// <summary>The scenes the race loads: the classic race mode's scene (the game mode manager's rule for the
+        /// classic race attaches it), and the topology and track that the database names.</summary>
+        public const string ClassicScene = "ClassicRaceMode", TopologyScene = "Topology_France", TrackScene = "Track_France";
+
+        /// <summary>The classic race mode (GCU3SpecificGameModes.Classic).</summary>
+        public static readonly Fields Classic = F(("_internalValue", 63));
+
+        /// <summary>The game mode manager's rule for the classic race: its game mode's scene.</summary>
+        public static Fields ClassicRule() => F(("_mode", Classic), ("_attachedScenes", new object[] { ClassicScene }));
+
+        /// <summary>The race's scenes, as their files hold them: the classic race's game mode (its parameters blank), the
+        /// topology's and the track's roots (their art blank).</summary>
+        public static void RegisterScenes()
+        {
+            Engine.RegisterScene("Assets/GCU3/Scenes/RaceModes/" + ClassicScene + ".unity", scene =>
+            {
+                Component mode = AddWired(Obj("ClassicRaceMode"), "Drasario.GCU3.RaceMode.ClassicRaceMode", 1);
+                // Its modules' parameters, each an asset in its plainest form.
+                for (System.Type t = mode.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+                {
+                    foreach (var field in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    {
+                        if (typeof(ScriptableObject).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract && field.GetValue(mode) == null)
+                            field.SetValue(mode, Asset(field.FieldType.FullName));
+                    }
+                }
+            });
+            Engine.RegisterScene("Assets/GCU3/Scenes/Topologies/" + TopologyScene + ".unity", scene => Obj("Topology"));
+            Engine.RegisterScene("Assets/GCU3/Scenes/Tracks/" + TrackScene + ".unity", scene => Obj("Track"));
+        }
+
+        /// <summary>The free play's race list: the race, its country, the anatomies in order, the solo and
+        /// split-screen race modes (classic only).</summary>
+        public static ScriptableObject FreePlayRaceListSettings() => Asset("Drasario.GCU3.GameModes.Common.FreePlayRaceListSettings",
+            ("_raceDescriptionUniqueIdsList", new object[] { Race }),
+            ("_countriesOrderList", new object[] { France }),
+            ("_raceAnatomiesOrderList", new object[] { "Sprint", "Loop", "Highway" }),
+            ("_raceAnatomySettingsList", new object[]
+            {
+                F(("_raceAnatomy", "Sprint"), ("_nameLocalizedString", F(("_identifier", "FREEPLAY_SPRINT"))) ),
+                F(("_raceAnatomy", "Loop"), ("_nameLocalizedString", F(("_identifier", "FREEPLAY_LOOP"))) ),
+                F(("_raceAnatomy", "Highway"), ("_nameLocalizedString", F(("_identifier", "FREEPLAY_HIGHWAY"))) ),
+            }),
+            ("_soloRaceModeInfos", RaceModes()),
+            ("_splitscreenRaceModeInfos", RaceModes()));
+
+        /// <summary>How the race modes are named and shown (the classic race).</summary>
+        public static ScriptableObject RaceModeUISettings() => Asset("Drasario.GCU3.GameModes.Common.GCU3RaceModeUISettings",
+            ("_settings", new object[] { F(("_gamemode", Classic), ("_localizedRaceModeName", F(("_identifier", "RACEMODE_CLASSIC"))),
+                ("_objectiveLocalizedText", F(("_identifier", "RACEMODE_CLASSIC_OBJECTIVE")))) }));
+
+        /// <summary>The free play's vehicles: a slot for each vehicle of the catalog, with one preset of its model.</summary>
+        public static ScriptableObject FreeplayVehiclePresetBank()
+        {
+            var slots = new object[Vehicles.Length];
+            for (int i = 0; i < Vehicles.Length; i++)
+            {
+                ScriptableObject preset = Asset("Drasario.GCU3.Vehicle.Configuration.VehiclePreset", ("_configuration", F(("_modelUniqueId", Vehicles[i].model))));
+                preset.name = "FreePlay_" + Vehicles[i].model;
+                slots[i] = F(("VehicleDescriptionId", Vehicles[i].vehicle), ("VehiclePresets", new object[] { F(("Preset", preset)) }));
+            }
+            return Asset("Drasario.GCU3.Vehicle.Configuration.FreeplayVehiclePresetBank", ("_uniqueId", 6001), ("_vehiclePresets", slots));
+        }
+
+        /// <summary>How the players' controllers drive a vehicle (the game settings container holds it): the vehicle
+        /// controller's settings in their plainest form.</summary>
+        public static ScriptableObject GameControllerSettings() => Asset("Drasario.Game.Actor.Controller.GameControllerSettings",
+            ("_vehicleControllerSettings", Asset("Drasario.Game.Actor.Controller.ActorControllerSettings",
+                ("_gameControllerModulesSettings", new object[0]), ("_defaultGameControllerConfigFlags", new object[0]))),
+            ("_controllerConfigurationFlags", new object[0]));
+
+        /// <summary>The race modes' icons (the classic race's, blank).</summary>
+        public static ScriptableObject RaceGameModeDynamicImagesSettings() => Asset("Drasario.GCU3.UI.RaceGameModeDynamicImagesSettings",
+            ("_gameModeImageReferences", new object[] { F(("_gameMode", Classic)) }));
+
+        /// <summary>The race selection menus container: the race mode, race and race settings menus, each on a
+        /// child object of its own, hidden until the game shows it.</summary>
+        public static void Container(GameObject root)
+        {
+            Add(root, "UnityEngine.Canvas");
+            Add(root, "Drasario.GCU3.UI.RaceSelectionMenusContainer",
+                ("_raceModeSelectionMenu", Menu(root, "Drasario.GCU3.UI.RaceModeSelectionMenu")),
+                ("_raceSelectionMenu", Menu(root, "Drasario.GCU3.UI.RaceSelectionMenu")),
+                ("_raceSettingsMenu", RaceSettingsMenu(root)));
+        }
+
+        /// <summary>The race settings menu, with its confirm button (its click calls the menu's handler).</summary>
+        private static Component RaceSettingsMenu(GameObject root)
+        {
+            GameObject menu = Obj("RaceSettingsMenu", root.transform, true);
+            Component handler = Add(menu, "Drasario.GCU3.UI.RaceSettingsMenu");
+            Button confirm = MenuParts.Button(menu, "ConfirmButton", "CONFIRM", handler, "OnButtonConfirmPressed");
+            return Menu(root, "Drasario.GCU3.UI.RaceSettingsMenu", menu, ("_confirmButton", confirm), ("_defaultSelectable", confirm));
+        }
+
+        /// <summary>The play mode selection of the title screen's container: alone or split screen, each a button whose
+        /// click calls the menu's handler with its choice, as the inspector binds it.</summary>
+        public static Component PlayModeSelectionMenu(GameObject root)
+        {
+            GameObject menu = Obj("PlayModeSelectionMenu", root.transform, true);
+            Component handler = Add(menu, "Drasario.GCU3.UI.PlayModeSelectionMenu");
+            Button alone = PlayModeButton(menu, "AloneButton", "ALONE", handler, false);
+            Button split = PlayModeButton(menu, "SplitscreenButton", "SPLITSCREEN", handler, true);
+            MenuParts.Column(alone, split);
+            return TitleScreen.HiddenMenu(menu, "Drasario.GCU3.UI.PlayModeSelectionMenu", ("_defaultSelectable", alone), ("_splitscreenButton", split));
+        }
+
+        private static Button PlayModeButton(GameObject menu, string name, string label, Component handler, bool splitscreen)
+        {
+            GameObject button = Obj(name, menu.transform, true);
+            MenuParts.Text(button, "Label", label);
+            return (Button)Add(button, "UnityEngine.UI.Button", ("m_OnClick", F(("m_PersistentCalls", F(("m_Calls", new[] { F(("m_Target", handler),
+                ("m_MethodName", "OnPlayModeSelected"), ("m_Mode", "Bool"), ("m_Arguments", F(("m_BoolArgument", splitscreen)))) }))))));
+        }
+
+        /// <summary>The vehicle selection menu, hidden until the game shows it.</summary>
+        public static void VehicleSelectionMenu(GameObject root) => Menu(root, "Drasario.GCU3.UI.VehicleSelectionMenu", root);
+
+        /// <summary>A menu and its parts down to the item buttons' own parts (list, panel, button, its handlers).</summary>
+        private static Component Menu(GameObject parent, string typeName, GameObject on = null, params (string, object)[] fields)
+        {
+            GameObject menu = on ?? Obj(typeName.Substring(typeName.LastIndexOf('.') + 1), parent.transform, true);
+            var all = new (string, object)[fields.Length + 1];
+            all[0] = ("_defaultBehaviourOnEnable", "Hide");
+            fields.CopyTo(all, 1);
+            Component component = AddWired(menu, typeName, 8, all);
+            // A localized text sits on the text it fills.
+            foreach (Component text in menu.GetComponentsInChildren(Find("Drasario.Core.UI.LocalizedTextMeshPro"), true))
+            {
+                Add(text.gameObject, "TMPro.TextMeshProUGUI");
+            }
+            // The race settings: the free play's parameters (the classic race offers its opponents' count) and a
+            // panel with its option selector for each setting.
+            foreach (Component settings in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.RaceSettingsMenu"), true))
+            {
+                Set(settings, ("_freePlayRaceSettingsParameters", Asset("Drasario.GCU3.UI.FreePlayRaceSettingsParameters",
+                    ("_freePlayRaceSettingsList", new object[] { F(("_raceMode", Classic), ("_opponentNumber", true)) }))));
+                foreach (string panel in new[] { "_opponentCountPanel", "_lapCountPanel", "_vehicleCategoryPanel", "_opponentDifficultyPanel",
+                    "_gameModeDifficultyPanel", "_timeOfTheDayPanel", "_trafficDensityPanel" })
+                {
+                    GameObject panelObject = Obj(panel.TrimStart('_'), settings.transform, true);
+                    Set(settings, (panel, F(("_panel", panelObject),
+                        ("_optionSelector", AddWired(Obj("OptionSelector", panelObject.transform, true), "Drasario.GCU3.UI.OptionSelector", 4)))));
+                }
+            }
+            // Each item button of the lists is a button whose click calls its handler.
+            foreach (Component item in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ItemButton"), true))
+            {
+                if (item.GetComponent<Button>() == null) Add(item.gameObject, "UnityEngine.UI.Button", ("m_OnClick", MenuParts.Click(item, "OnButtonPressed")));
+            }
+            // The race's restrictions are shown with the tags of the restriction UI configuration.
+            foreach (Component panel in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.RaceRestrictionPanel"), true))
+            {
+                Set(panel, ("_uiConfiguration", RestrictionUIConfiguration()));
+            }
+            return component;
+        }
+
+        private static ScriptableObject _restrictionUIConfiguration;
+
+        /// <summary>The restriction UI configuration: a prefab for each kind of restriction tag, blank.</summary>
+        private static ScriptableObject RestrictionUIConfiguration() => _restrictionUIConfiguration != null ? _restrictionUIConfiguration :
+            _restrictionUIConfiguration = Asset("Drasario.GCU3.UI.CarRestrictionUIConfiguration",
+                ("_carRestrictionPrefab", Tag("Drasario.GCU3.UI.CarRestrictionTag")),
+                ("_stylePointsRestrictionPrefab", Tag("Drasario.GCU3.UI.StylePointsTag")),
+                ("_decadeRestrictionPrefab", Tag("Drasario.GCU3.UI.DecadeTag")),
+                ("_regionDescriptionTag", Tag("Drasario.GCU3.UI.RegionTag")),
+                ("_categoryComponentTag", Tag("Drasario.GCU3.UI.VehicleCategoryComponent")),
+                ("_constructorTagPrefab", Tag("Drasario.GCU3.UI.ConstructorTag")));
+
+        private static Component Tag(string typeName)
+        {
+            Component tag = null;
+            Engine.CreatePrefab(typeName.Substring(typeName.LastIndexOf('.') + 1), root => tag = AddWired(root, typeName, 3), true);
+            return tag;
+        }
+
+        private static Fields RaceModes() => F(("_sectionInfosList", new object[] { F(("_raceModesList", new object[] { Classic })) }));
+    }
+}

@@ -1,0 +1,93 @@
+using System.Collections.Generic;
+using System.IO;
+using Drasario.Core.Game;
+using Drasario.Core.UI;
+using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
+using Drasario.GCU3.RaceMode;
+using Drasario.GCU3.UI;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Abstractions;
+using static Drasario.Tests.GCU3UI.TitleScreenMenusTests;
+
+namespace Drasario.Tests.GCU3UI
+{
+    /// <summary>
+    /// From the title screen to the start of a free play race, with the keys of the keyboard: free play, alone,
+    /// the classic race mode, the race (the database's one), its settings, the vehicle (backed out of once, the
+    /// choice cancelled, then chosen again and confirmed), and the race's game mode that the game mode manager starts.
+    /// </summary>
+    [Collection("Engine")]
+    public class RaceSelectionTests
+    {
+        private readonly ITestOutputHelper _output;
+        public RaceSelectionTests(ITestOutputHelper output) { _output = output; }
+
+        [Fact]
+        public void FreePlayRaceChosenWithItsVehicleStartsTheRaceGameMode()
+        {
+            if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
+            PlayerPrefs.DeleteAll();
+            BootToPressStart();
+            Step("enter");
+            Assert.True(Engine.RunUntil(() => Focused() is TitleScreenMenuContext, 60));
+            Engine.RunFrames(6); // the title menu ignores presses for its first frames
+            Step("downArrow");
+            Assert.Equal("FreePlayButton", Selected().name);
+            Assert.Equal(new[] { "ALONE", "SPLITSCREEN" }, Step("enter"));
+            Assert.IsType<PlayModeSelectionMenuContext>(Focused());
+            Step("enter");
+            Assert.IsType<RaceModeSelectionMenuContext>(Focused());
+            Assert.Equal(Drasario.GCU3.Game.GCU3SpecificGameModes.Classic, ((RaceModeSelectionDataElement)Item()).RaceMode);
+            Step("enter");
+            // The race selection lists the database's race: the classic race on the track in France.
+            Assert.IsType<RaceSelectionMenuContext>(Focused());
+            Assert.Equal(Drasario.Player.RaceSelection.Track, (int)((RaceSelectionDataElement)Item()).Race.TrackUID);
+            Assert.Contains("CONFIRM", Step("enter"));
+            Assert.IsType<RaceSettingsMenuContext>(Focused());
+            Step("enter");
+            // The vehicle selection lists the two vehicles of the free play.
+            var vehicles = (VehicleSelectionMenu)Focused().Handler;
+            var models = new List<int>();
+            foreach (ItemButton b in vehicles.GetComponentsInChildren<ItemButton>(false))
+            {
+                if (b.ItemButtonData is VehicleSelectionDataElement element) models.Add((int)element.VehicleSaveData.ModelDescUniqueID);
+            }
+            Assert.Equal(new[] { 5101, 5102 }, models);
+            // Backed out of: the choice is cancelled, the race selection is back.
+            Step("escape");
+            Assert.IsType<RaceSelectionMenuContext>(Focused());
+            Assert.False(vehicles.Enabled);
+            // Chosen again: the race, its settings, the vehicle, confirmed.
+            Step("enter");
+            Step("enter");
+            Assert.IsType<VehicleSelectionMenuContext>(Focused());
+            Step("enter");
+            Assert.IsType<ModalConfirmMenuContext>(Focused());
+            Step("upArrow");
+            Assert.Equal("YesButton", Selected().name);
+            Step("enter");
+            // The game mode manager starts the race's game mode on the race's scenes.
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return GameModeManager.Instance.CurrentGameMode is ClassicRaceMode; }, 1200));
+            var race = (ClassicRaceMode)GameModeManager.Instance.CurrentGameMode;
+            Assert.Equal(Drasario.Player.RaceSelection.Track, (int)race.RaceModeData.Race.TrackUID);
+            Assert.Equal(5101, (int)Assert.IsType<Drasario.Racing.Racer.PlayerRacerData>(Assert.Single(race.RaceModeData.PredefinedRacers)).VehicleSaveData.ModelDescUniqueID);
+            Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName(Drasario.Player.RaceSelection.TrackScene).isLoaded);
+        }
+
+        /// <summary>The data of the selected item button.</summary>
+        private static object Item() => Selected().GetComponent<ItemButton>().ItemButtonData;
+
+        /// <summary>The key pressed, then the texts that the focused menu shows.</summary>
+        private string[] Step(string key)
+        {
+            Press(key);
+            Engine.RunFrames(30);
+            MenuContext context = Focused();
+            string[] texts = context?.Handler is Component c ? Texts(c) : new string[0];
+            _output.WriteLine($"{key}: {context?.GetType().Name} selected {Selected()?.name} [{string.Join(", ", texts)}]");
+            return texts;
+        }
+    }
+}
