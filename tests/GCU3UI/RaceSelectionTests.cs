@@ -31,7 +31,12 @@ namespace Drasario.Tests.GCU3UI
             PlayerPrefs.DeleteAll();
             BootToPressStart();
             Step("enter");
-            Assert.True(Engine.RunUntil(() => Focused() is TitleScreenMenuContext, 60));
+            // On a fresh save the account menu shows first (its e-mail form); down twice to skip, which ends it.
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu; }, 600));
+            Step("downArrow");
+            Step("downArrow");
+            Step("enter");
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused() is TitleScreenMenuContext; }, 600));
             Engine.RunFrames(6); // the title menu ignores presses for its first frames
             Step("downArrow");
             Assert.Equal("FreePlayButton", Selected().name);
