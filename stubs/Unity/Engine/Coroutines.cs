@@ -178,9 +178,6 @@ namespace UnityEngine.StandIn
 
         internal static void Clear() => s_Entries.Clear();
 
-        internal static bool IsInvoking(MonoBehaviour owner, string method) =>
-            s_Entries.Any(e => e.Owner == owner && !e.Cancelled && (method == null || e.Method == method));
-
         internal static void Run()
         {
             foreach (Entry e in s_Entries.ToArray())

@@ -166,13 +166,6 @@ namespace UnityEngine.StandIn
             RunFrames(frames);
         }
 
-        /// <summary>Runs the continuations posted to the main thread so far, outside of a frame.</summary>
-        public static void PumpMainThread()
-        {
-            Initialize();
-            s_Context.Pump();
-        }
-
         /// <summary>Calls the action after <paramref name="seconds"/> of game time (checked each frame).</summary>
         public static void Schedule(float seconds, Action action)
         {
@@ -187,8 +180,6 @@ namespace UnityEngine.StandIn
             else s_BuiltIn[playerLoopStep] = run;
         }
 
-        /// <summary>Lets a stand-in area tell coroutines how to wait for a value they yield: return a readiness test, or null.</summary>
-        public static void AddYieldHandler(Func<object, Func<bool>> handler) => s_YieldHandlers.Add(handler);
 
         internal static bool TryGetYieldWait(object value, out Func<bool> ready)
         {
@@ -373,16 +364,6 @@ namespace UnityEngine.StandIn
             Lifecycle.ProcessDestroyQueue();
         }
 
-        /// <summary>Sends OnApplicationFocus(focus) to every active script and raises Application.focusChanged, as when the window gains or loses focus.</summary>
-        public static void SetApplicationFocus(bool focus)
-        {
-            Application.isFocused = focus;
-            SendToAll("OnApplicationFocus", focus);
-            Application.RaiseFocus(focus);
-        }
-
-        /// <summary>Sends OnApplicationPause(paused) to every active script, as when the application is paused or resumed.</summary>
-        public static void SetApplicationPause(bool paused) => SendToAll("OnApplicationPause", paused);
 
         internal static void SendToAll(string message, object arg)
         {

@@ -66,12 +66,6 @@ namespace TMPro
             if (m_CaptionText != null) m_CaptionText.text = data != null && data.text != null ? data.text : string.Empty;
         }
 
-        public void AddOptions(List<string> options)
-        {
-            for (int i = 0; i < options.Count; i++) this.options.Add(new OptionData(options[i]));
-            RefreshShownValue();
-        }
-
         public void ClearOptions()
         {
             options.Clear();

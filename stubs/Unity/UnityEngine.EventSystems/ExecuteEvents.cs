@@ -34,7 +34,6 @@ namespace UnityEngine.EventSystems
         static readonly EventFunction<ISubmitHandler> s_SubmitHandler = (h, d) => h.OnSubmit(d);
         static readonly EventFunction<ICancelHandler> s_CancelHandler = (h, d) => h.OnCancel(d);
 
-        public static EventFunction<IPointerMoveHandler> pointerMoveHandler => s_PointerMoveHandler;
         public static EventFunction<IPointerEnterHandler> pointerEnterHandler => s_PointerEnterHandler;
         public static EventFunction<IPointerExitHandler> pointerExitHandler => s_PointerExitHandler;
         public static EventFunction<IPointerDownHandler> pointerDownHandler => s_PointerDownHandler;

@@ -32,11 +32,6 @@ namespace UnityEngine.Events
         }
         internal Delegate[] Snapshot() => m_Listeners.ToArray();
 
-        public int GetPersistentEventCount() => m_PersistentCalls.m_Calls.Count;
-        public Object GetPersistentTarget(int index) => m_PersistentCalls.m_Calls[index].m_Target;
-        public string GetPersistentMethodName(int index) => m_PersistentCalls.m_Calls[index].m_MethodName;
-        public UnityEventCallState GetPersistentListenerState(int index) => m_PersistentCalls.m_Calls[index].m_CallState;
-        public void SetPersistentListenerState(int index, UnityEventCallState state) => m_PersistentCalls.m_Calls[index].m_CallState = state;
 
         /// <summary>The persistent calls, in the file's order: the target's method, with the event's arguments
         /// (EventDefined) or none (Void); a call that is off, has no target or no such method is skipped.</summary>

@@ -127,17 +127,12 @@ namespace UnityEngine.InputSystem.Layouts
         public string processors { get; set; }
         public string alias { get; set; }
         public string[] aliases { get; set; }
-        public string useStateFrom { get; set; }
         public uint bit { get; set; } = uint.MaxValue;
         public uint offset { get; set; } = uint.MaxValue;
-        public uint sizeInBits { get; set; }
         public int arraySize { get; set; }
         public string displayName { get; set; }
-        public string shortDisplayName { get; set; }
         public bool noisy { get; set; }
         public bool synthetic { get; set; }
-        public bool dontReset { get; set; }
-        public object defaultState { get; set; }
         public object minValue { get; set; }
         public object maxValue { get; set; }
     }
@@ -146,15 +141,8 @@ namespace UnityEngine.InputSystem.Layouts
     public sealed class InputControlLayoutAttribute : Attribute
     {
         public Type stateType { get; set; }
-        public string stateFormat { get; set; }
-        public string[] commonUsages { get; set; }
         public string variants { get; set; }
-        public bool isGenericTypeOfDevice { get; set; }
         public string displayName { get; set; }
         public string description { get; set; }
-        public bool hideInUI { get; set; }
-        public bool updateBeforeRender { get; set; }
-        public bool canRunInBackground { get; set; }
-        public bool isNoisy { get; set; }
     }
 }

@@ -47,15 +47,8 @@ namespace UnityEngine.InputSystem.UI
         public InputActionReference move { get => m_MoveAction; set => m_MoveAction = value; }
         public InputActionReference submit { get => m_SubmitAction; set => m_SubmitAction = value; }
         public InputActionReference cancel { get => m_CancelAction; set => m_CancelAction = value; }
-        public InputActionReference leftClick { get => m_LeftClickAction; set => m_LeftClickAction = value; }
-        public InputActionReference middleClick { get => m_MiddleClickAction; set => m_MiddleClickAction = value; }
-        public InputActionReference rightClick { get => m_RightClickAction; set => m_RightClickAction = value; }
         public InputActionReference scrollWheel { get => m_ScrollWheelAction; set => m_ScrollWheelAction = value; }
-        public InputActionReference trackedDevicePosition { get => m_TrackedDevicePositionAction; set => m_TrackedDevicePositionAction = value; }
-        public InputActionReference trackedDeviceOrientation { get => m_TrackedDeviceOrientationAction; set => m_TrackedDeviceOrientationAction = value; }
 
-        public bool deselectOnBackgroundClick { get => m_DeselectOnBackgroundClick; set => m_DeselectOnBackgroundClick = value; }
-        public UIPointerBehavior pointerBehavior { get => m_PointerBehavior; set => m_PointerBehavior = value; }
         public float moveRepeatDelay { get => m_MoveRepeatDelay; set => m_MoveRepeatDelay = value; }
         public float moveRepeatRate { get => m_MoveRepeatRate; set => m_MoveRepeatRate = value; }
 

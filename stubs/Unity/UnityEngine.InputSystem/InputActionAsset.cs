@@ -135,13 +135,6 @@ namespace UnityEngine.InputSystem
             return -1;
         }
 
-        internal int FindControlSchemeIndex(string name)
-        {
-            for (var i = 0; i < m_ControlSchemes.Count; ++i)
-                if (string.Equals(m_ControlSchemes[i].name, name, StringComparison.OrdinalIgnoreCase))
-                    return i;
-            return -1;
-        }
 
         public bool Contains(InputAction action) => action?.actionMap?.asset == this;
 

@@ -225,8 +225,6 @@ namespace UnityEngine.InputSystem
             s_Layouts.Remove(name);
         }
 
-        /// <summary>The names of the registered layouts (built-in and the game's).</summary>
-        public static IEnumerable<string> ListLayouts() => s_Layouts.Keys.ToList();
 
         internal static Type TryGetLayoutType(string name)
             => name != null && s_Layouts.TryGetValue(name, out var entry) ? entry.type : null;
@@ -269,21 +267,15 @@ namespace UnityEngine.InputSystem
 
         public static void RegisterProcessor<T>(string name = null) => s_Processors[TrimName(name, typeof(T), "Processor")] = typeof(T);
 
-        public static Type TryGetProcessor(string name) => name != null && s_Processors.TryGetValue(name, out var type) ? type : null;
 
-        public static IEnumerable<string> ListProcessors() => s_Processors.Keys.ToList();
 
         public static void RegisterInteraction<T>(string name = null) => s_Interactions[TrimName(name, typeof(T), "Interaction")] = typeof(T);
 
-        public static Type TryGetInteraction(string name) => name != null && s_Interactions.TryGetValue(name, out var type) ? type : null;
 
-        public static IEnumerable<string> ListInteractions() => s_Interactions.Keys.ToList();
 
         public static void RegisterBindingComposite<T>(string name = null) => s_Composites[TrimName(name, typeof(T), "Composite")] = typeof(T);
 
-        public static Type TryGetBindingComposite(string name) => name != null && s_Composites.TryGetValue(name, out var type) ? type : null;
 
-        public static IEnumerable<string> ListBindingComposites() => s_Composites.Keys.ToList();
 
         private static string TrimName(string name, Type type, string suffix)
         {

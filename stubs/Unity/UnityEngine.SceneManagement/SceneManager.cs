@@ -36,7 +36,6 @@ namespace UnityEngine.SceneManagement
         public int buildIndex = -1;
         public bool isLoaded;
         public bool isUnloading;
-        public bool isDirty;
         public bool isAuto; // the scene made for objects created before any scene was loaded
         public readonly List<GameObject> roots = new List<GameObject>();
     }
@@ -54,10 +53,6 @@ namespace UnityEngine.SceneManagement
         public string path => Data?.path ?? string.Empty;
         public int buildIndex => Data?.buildIndex ?? -1;
         public bool isLoaded => Data != null && Data.isLoaded;
-        public bool isDirty => Data != null && Data.isDirty;
-        public bool isSubScene { get => false; set { } }
-        public int rootCount => Data?.roots.Count(g => g != null) ?? 0;
-        public int dirtyID => 0;
 
         public GameObject[] GetRootGameObjects() => Data?.roots.Where(g => g != null).ToArray() ?? Array.Empty<GameObject>();
         public void GetRootGameObjects(List<GameObject> rootGameObjects)
@@ -144,7 +139,6 @@ namespace UnityEngine.SceneManagement
             go.m_Scene?.roots.Remove(go);
         }
 
-        internal static int RootIndex(GameObject go) => go.m_Scene?.roots.IndexOf(go) ?? 0;
         internal static void SetRootIndex(GameObject go, int index)
         {
             List<GameObject> roots = go.m_Scene?.roots;
@@ -243,8 +237,6 @@ namespace UnityEngine.SceneManagement
 
         // ---- public API ----
         public static int sceneCount => s_Loaded.Count;
-        public static int loadedSceneCount => s_Loaded.Count(s => s.isLoaded);
-        public static int sceneCountInBuildSettings => s_Registered.Count;
 
         public static Scene GetActiveScene() => new Scene(EnsureActive());
         public static bool SetActiveScene(Scene scene)
@@ -259,11 +251,7 @@ namespace UnityEngine.SceneManagement
         }
         public static Scene GetSceneAt(int index) => new Scene(s_Loaded[index]);
         public static Scene GetSceneByName(string name) => new Scene(s_Loaded.FirstOrDefault(s => s.name == name));
-        public static Scene GetSceneByPath(string scenePath) => new Scene(s_Loaded.FirstOrDefault(s => s.path == scenePath));
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(s_Loaded.FirstOrDefault(s => s.buildIndex == buildIndex));
-        public static Scene[] GetAllScenes() => s_Loaded.Select(s => new Scene(s)).ToArray();
 
-        public static Scene CreateScene(string sceneName) => CreateScene(sceneName, default);
         public static Scene CreateScene(string sceneName, CreateSceneParameters parameters)
         {
             var d = new SceneData { name = sceneName, path = "", isLoaded = true };
@@ -279,12 +267,6 @@ namespace UnityEngine.SceneManagement
             RemoveRoot(go);
             go.m_Scene = d;
             d.roots.Add(go);
-        }
-        public static void MergeScenes(Scene sourceScene, Scene destinationScene)
-        {
-            foreach (GameObject g in sourceScene.GetRootGameObjects()) MoveGameObjectToScene(g, destinationScene);
-            SceneData d = sourceScene.Data;
-            if (d != null) Unload(d);
         }
 
         internal static string PathAt(int index) => ByIndex(index)?.path ?? "";
@@ -377,7 +359,5 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneUtility
     {
-        public static string GetScenePathByBuildIndex(int buildIndex) => SceneManager.PathAt(buildIndex);
-        public static int GetBuildIndexByScenePath(string scenePath) => SceneManager.IndexOf(scenePath);
     }
 }

@@ -96,6 +96,5 @@ namespace UnityEngine.UI
         }
 
         public static bool IsRebuildingLayout() => instance.m_PerformingLayoutUpdate;
-        public static bool IsRebuildingGraphics() => instance.m_PerformingGraphicUpdate;
     }
 }
