@@ -364,12 +364,6 @@ namespace UnityEngine.StandIn
             Lifecycle.ProcessDestroyQueue();
         }
 
-
-        internal static void SendToAll(string message, object arg)
-        {
-            foreach (MonoBehaviour mb in Lifecycle.Snapshot())
-                if (!mb.m_Destroyed && mb.isActiveAndEnabled) Lifecycle.SendMessageTo(mb, message, arg);
-        }
     }
 
     /// <summary>The main thread's SynchronizationContext: posted continuations run inside the frame loop.</summary>

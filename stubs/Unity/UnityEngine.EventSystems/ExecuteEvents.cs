@@ -15,7 +15,6 @@ namespace UnityEngine.EventSystems
             return data as T;
         }
 
-        static readonly EventFunction<IPointerMoveHandler> s_PointerMoveHandler = (h, d) => h.OnPointerMove(ValidateEventData<PointerEventData>(d));
         static readonly EventFunction<IPointerEnterHandler> s_PointerEnterHandler = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
         static readonly EventFunction<IPointerExitHandler> s_PointerExitHandler = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
         static readonly EventFunction<IPointerDownHandler> s_PointerDownHandler = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));

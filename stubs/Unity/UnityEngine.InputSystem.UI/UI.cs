@@ -22,10 +22,7 @@ namespace UnityEngine.InputSystem.UI
         [SerializeField] private InputActionReference m_MiddleClickAction;
         [SerializeField] private InputActionReference m_RightClickAction;
         [SerializeField] private InputActionReference m_ScrollWheelAction;
-        [SerializeField] private InputActionReference m_TrackedDevicePositionAction;
-        [SerializeField] private InputActionReference m_TrackedDeviceOrientationAction;
         [SerializeField] private bool m_DeselectOnBackgroundClick = true;
-        [SerializeField] private UIPointerBehavior m_PointerBehavior;
         [SerializeField] private float m_MoveRepeatDelay = 0.5f;
         [SerializeField] private float m_MoveRepeatRate = 0.1f;
 

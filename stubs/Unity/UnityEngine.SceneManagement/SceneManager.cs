@@ -21,12 +21,6 @@ namespace UnityEngine.SceneManagement
         public LoadSceneParameters(LoadSceneMode mode, LocalPhysicsMode physicsMode) { loadSceneMode = mode; localPhysicsMode = physicsMode; }
     }
 
-    public struct CreateSceneParameters
-    {
-        public LocalPhysicsMode localPhysicsMode;
-        public CreateSceneParameters(LocalPhysicsMode physicsMode) { localPhysicsMode = physicsMode; }
-    }
-
     internal sealed class SceneData
     {
         static int s_NextHandle = 1;
@@ -252,13 +246,6 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneAt(int index) => new Scene(s_Loaded[index]);
         public static Scene GetSceneByName(string name) => new Scene(s_Loaded.FirstOrDefault(s => s.name == name));
 
-        public static Scene CreateScene(string sceneName, CreateSceneParameters parameters)
-        {
-            var d = new SceneData { name = sceneName, path = "", isLoaded = true };
-            s_Loaded.Add(d);
-            return new Scene(d);
-        }
-
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             SceneData d = scene.Data;
@@ -269,7 +256,6 @@ namespace UnityEngine.SceneManagement
             d.roots.Add(go);
         }
 
-        internal static string PathAt(int index) => ByIndex(index)?.path ?? "";
         internal static int IndexOf(string path) => Lookup(path)?.buildIndex ?? -1;
 
         static Registered ByIndex(int index) => index >= 0 && index < s_Registered.Count ? s_Registered[index] : null;

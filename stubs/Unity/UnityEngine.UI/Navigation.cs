@@ -68,9 +68,6 @@ namespace UnityEngine.UI
     [Serializable]
     public struct SpriteState
     {
-        [SerializeField] private Sprite m_HighlightedSprite;
-        [SerializeField] private Sprite m_PressedSprite;
-        [SerializeField] private Sprite m_SelectedSprite;
         [SerializeField] private Sprite m_DisabledSprite;
 
         public Sprite disabledSprite { get => m_DisabledSprite; set => m_DisabledSprite = value; }

@@ -56,7 +56,6 @@ namespace UnityEngine
             finally { t_InLog = false; }
         }
 
-        internal static void RaiseFocus(bool focus) => focusChanged?.Invoke(focus);
 
         static string s_Root;
         static string Root
