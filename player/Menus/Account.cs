@@ -1,7 +1,6 @@
 // The account (MyDorvolia) menus' prefab, built in code as the prefab file would hold it: the menus container
 // holding each menu of the account flow on a child object of its own, each menu with its parts (input fields,
-// buttons, texts) wired blank, its [Serializable] settings created as the engine's serializer creates them, and
-// the e-mail menu's address check in its plainest working form.
+// buttons, texts) wired blank, and the e-mail menu's address check in its plainest working form.
 using UnityEngine;
 using static Drasario.Player.SceneFile;
 
@@ -33,7 +32,7 @@ namespace Drasario.Player.Menus
                 GameObject continueButton = Obj("ContinueButton", menu.transform, true);
                 Component button = Add(continueButton, "UnityEngine.UI.Button");
                 Component buttonHandler = Add(continueButton, "Drasario.GCU3.UI.ButtonUIHandler");
-                menus[i] = MenuFill.Menu(menu, type, MenuTypes[i] == "MyDorvoliaEmailMenu"
+                menus[i] = TitleScreen.HiddenMenu(menu, type, MenuTypes[i] == "MyDorvoliaEmailMenu"
                     ? new (string, object)[] { ("_continueButton", button), ("_continueButtonUIHandler", buttonHandler), ("_emailRegex", EmailRegex) }
                     : new (string, object)[] { ("_continueButton", button), ("_continueButtonUIHandler", buttonHandler) });
             }

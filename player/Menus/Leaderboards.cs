@@ -13,12 +13,8 @@ namespace Drasario.Player.Menus
         public static void Build(GameObject root)
         {
             Add(root, "UnityEngine.Canvas");
-            Prefab(ItemPath, item =>
-            {
-                AddWired(item, "Drasario.GCU3.UI.LeaderboardItem", 3);
-                MenuFill.Fill(item.GetComponent(Find("Drasario.GCU3.UI.LeaderboardItem")), 3);
-            }, true);
-            MenuFill.Menu(root, "Drasario.GCU3.UI.LeaderboardMenu", ("_leaderboardItemAsset", Guid(ItemPath)));
+            Prefab(ItemPath, item => AddWired(item, "Drasario.GCU3.UI.LeaderboardItem", 3), true);
+            TitleScreen.HiddenMenu(root, "Drasario.GCU3.UI.LeaderboardMenu", ("_leaderboardItemAsset", Guid(ItemPath)));
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Drasario.Player.Menus
         public static void Build(GameObject root)
         {
             Add(root, "UnityEngine.Canvas");
-            MenuFill.Menu(root, "Drasario.GCU3.UI.StoreContentItemClaimMenu");
+            TitleScreen.HiddenMenu(root, "Drasario.GCU3.UI.StoreContentItemClaimMenu");
         }
     }
 }
