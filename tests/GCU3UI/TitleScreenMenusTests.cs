@@ -54,12 +54,12 @@ namespace Drasario.Tests.GCU3UI
 
         internal static GameObject Selected() => EventSystem.current?.currentSelectedGameObject;
 
-        /// <summary>A key of the keyboard pressed on the next frame and released on the one after, as the player
-        /// plays an input file's line.</summary>
-        internal static void Press(string key)
+        /// <summary>A key of the keyboard (or a control of the kind named) pressed on the next frame and released on
+        /// the one after, as the player plays an input file's line.</summary>
+        internal static void Press(string key, string kind = "key")
         {
             string file = Path.Combine(Path.GetTempPath(), "drasario-press.txt");
-            File.WriteAllText(file, $"{Time.frameCount + 1} key {key}\n");
+            File.WriteAllText(file, $"{Time.frameCount + 1} {kind} {key}\n");
             Drasario.Player.InputScript.Load(file).Connect();
             Engine.RunFrames(3);
         }

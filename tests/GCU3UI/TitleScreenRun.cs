@@ -70,32 +70,10 @@ namespace Drasario.Tests.GCU3UI
         }
 
         /// <summary>Presses a key of the keyboard (its control name, as an input file names it) for a frame, as a user does.</summary>
-        public void Key(string control) => Press(_keyboard, control);
+        public void Key(string control) => TitleScreenMenusTests.Press(control);
 
         /// <summary>Presses a control of the gamepad for a frame.</summary>
-        public void Gamepad(string control) => Press(_gamepad, control);
-
-        /// <summary>The presses and releases for the next frame's input update, where the player's input file plays them.</summary>
-        private static readonly List<Action> s_InputUpdate = new List<Action>();
-        private static bool s_Hooked;
-
-        private static void Press(InputDevice device, string control)
-        {
-            if (!s_Hooked)
-            {
-                s_Hooked = true;
-                Engine.SetBuiltIn(typeof(UnityEngine.PlayerLoop.PreUpdate.NewInputUpdate), () =>
-                {
-                    foreach (Action a in s_InputUpdate.ToArray()) a();
-                    s_InputUpdate.Clear();
-                });
-            }
-            var button = (UnityEngine.InputSystem.Controls.ButtonControl)device.TryGetChildControl(control);
-            s_InputUpdate.Add(() => UnityEngine.InputSystem.LowLevel.InputState.Change(button, 1f));
-            Engine.RunFrames(1);
-            s_InputUpdate.Add(() => UnityEngine.InputSystem.LowLevel.InputState.Change(button, 0f));
-            Engine.RunFrames(1);
-        }
+        public void Gamepad(string control) => TitleScreenMenusTests.Press(control, "gamepad");
 
         /// <summary>Runs frames (real time passing, as the account requests and the flow's ticks need) until the condition holds.</summary>
         public bool RunUntil(Func<bool> condition, int frames = 1500) =>
