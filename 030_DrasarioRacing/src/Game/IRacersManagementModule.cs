@@ -20,7 +20,8 @@ namespace Drasario.Racing.Game
         {
             All,
             Player,
-            AI
+            AI,
+            None
         }
         
         /// <summary>

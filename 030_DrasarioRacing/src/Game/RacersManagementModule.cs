@@ -474,7 +474,7 @@ namespace Drasario.Racing.Game
 		/// </summary>
 		private bool IsRacerValidForPreventerApplier(Racer.Racer racer, IRacersManagementModule.PreventerApplier preventerApplier)
 		{
-			if (racer == null)
+			if (racer == null || preventerApplier == IRacersManagementModule.PreventerApplier.None)
 				return false;
 			
 			if (preventerApplier == IRacersManagementModule.PreventerApplier.All)

@@ -82,7 +82,7 @@ namespace Drasario.GCU3.Race
             // cannot move while results are computed and shown.
             var raceEndFsm = new FiniteStateMachine((int)States.InputLock);
             
-            var raceEndInputLockState = new GCU3RacersInputManagementState((int)States.InputLock, this, false, (int)States.CameraInputLock, IRacersManagementModule.PreventerApplier.All);
+            var raceEndInputLockState = new GCU3RacersInputManagementState((int)States.InputLock, this, false, (int)States.CameraInputLock, IRacersManagementModule.PreventerApplier.None);
             var raceEndCameraInputLockState = new GCU3CameraInputManagementState((int)States.CameraInputLock, this, false, (int)States.ScoreAssignment);
             var scoreAssignment = new GCU3HeroScoreAssignmentState((int)States.ScoreAssignment, this, (int)States.AcrossTheLine);
             var acrossTheLine = new GCU3AcrossTheLineState((int)States.AcrossTheLine, this, (int)States.RaceEndUI);
@@ -105,7 +105,7 @@ namespace Drasario.GCU3.Race
             ((IHierarchicalFSMState)raceEndState).AddChildFsm(raceEndFsm);
             
             var vehiclePlacementState = new GCU3VehiclesPlacementState((int)States.VehiclePlacement, this, (int)States.CinematicIntro);
-            var inputManagementState = new GCU3RacersInputManagementState((int)States.InputLock, this, false, (int)States.TrackStreaming, IRacersManagementModule.PreventerApplier.All);
+            var inputManagementState = new GCU3RacersInputManagementState((int)States.InputLock, this, false, (int)States.TrackStreaming, IRacersManagementModule.PreventerApplier.None);
             var cameraInputState = new GCU3CameraInputManagementState((int)States.CameraInputLock, this, false, (int)States.VehiclePlacement);
             var trackStreamerState = new GCU3RaceTrackStreamingState((int)States.TrackStreaming, this, (int)States.CameraInputLock);
             
