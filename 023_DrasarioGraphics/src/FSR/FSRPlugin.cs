@@ -71,7 +71,8 @@ namespace Drasario.Graphics.FSR
             Quality,
             Balanced,
             Performance,
-            UltraPerformance
+            UltraPerformance,
+            UltraQuality
         }
 
         public struct FSRResolution

@@ -206,7 +206,7 @@ namespace Drasario.GCU3.UI
             1 => FSRPlugin.Quality.Performance,
             2 => FSRPlugin.Quality.Balanced,
             3 => FSRPlugin.Quality.Quality,
-            4 => FSRPlugin.Quality.NativeAA,
+            4 => FSRPlugin.Quality.UltraQuality,
             _ => FSRPlugin.Quality.Balanced
         };
 
@@ -216,7 +216,7 @@ namespace Drasario.GCU3.UI
             FSRPlugin.Quality.Performance => 1,
             FSRPlugin.Quality.Balanced => 2,
             FSRPlugin.Quality.Quality => 3,
-            FSRPlugin.Quality.NativeAA => 4,
+            FSRPlugin.Quality.UltraQuality => 4,
             _ => 2
         };
 
