@@ -38,7 +38,8 @@ namespace Drasario.Graphics
         Billboard,
         Horizontal,
         HemiOctahedron,
-        Octahedron
+        Octahedron,
+        Spherical
     }
 
     public enum LightAreaShapeType

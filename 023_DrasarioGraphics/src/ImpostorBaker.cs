@@ -59,12 +59,12 @@ namespace Drasario.Graphics
             /// Spherical impostors use one view, so the grid collapses to 1x1. Horizontal impostors
             /// keep gridSize columns in a single row.
             /// </summary>
-            public int GridSizeX => impostor.type != ImpostorType.Billboard
+            public int GridSizeX => impostor.type != ImpostorType.Spherical
                 ? impostor.gridSize
                 : 1
             ;
 
-            public int GridSizeY => impostor.type == ImpostorType.Billboard || impostor.type == ImpostorType.Horizontal
+            public int GridSizeY => impostor.type == ImpostorType.Spherical || impostor.type == ImpostorType.Horizontal
                 ? 1
                 : impostor.gridSize
             ;
@@ -292,7 +292,7 @@ namespace Drasario.Graphics
                         cellUV = new Vector2((float)x / (float)gridSizeX, 0.0f);
                         direction = ImpostorHelper.UVToHorizontal(cellUV);
                     }
-                    else if (type == ImpostorType.Billboard)
+                    else if (type == ImpostorType.Spherical)
                     {
                         direction = Vector3.up;
                     }
@@ -746,7 +746,7 @@ namespace Drasario.Graphics
                         cellUV = new Vector2((float)x / (float)gridSizeX, 0.0f);
                         direction = ImpostorHelper.UVToHorizontal(cellUV);
                     }
-                    else if (type == ImpostorType.Billboard)
+                    else if (type == ImpostorType.Spherical)
                     {
                         direction = Vector3.up;
                         // A spherical impostor has one view, which fills the single cell.
