@@ -245,8 +245,11 @@ namespace Drasario.Racing.Game
 				// used as the split view index.
 				if (racerData is SplitscreenPlayerRacerData splitscreenPlayerRacerData)
 				{
+					var viewType = splitscreenPlayerRacerData.ViewType;
+					if (viewType == RacerViewType.Split)
+						viewType = (GameMode.Data as RaceModeData).GetLocalPlayerCount() switch { 3 => RacerViewType.Split_3, 4 => RacerViewType.Split_4, _ => RacerViewType.Split_2 };
 					racer = CreateRacer(actor, racersManagementModule,
-						racerData, GameMode as RaceMode, splitscreenPlayerRacerData.ViewType, splitscreenPlayerRacerData.RacerId);
+						racerData, GameMode as RaceMode, viewType, splitscreenPlayerRacerData.RacerId);
 				}
 				else if (racerData is PlayerRacerData)
 				{

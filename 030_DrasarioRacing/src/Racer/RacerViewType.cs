@@ -10,6 +10,8 @@ namespace Drasario.Racing.Racer
         Split_2,
         Split_3,
         Split_4,
-        UnRendered
+        UnRendered,
+        // A split view with one part per local player of the race (RaceModeVehiclesCreationModule).
+        Split
     }
 }

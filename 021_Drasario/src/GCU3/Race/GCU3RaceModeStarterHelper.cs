@@ -81,7 +81,7 @@ namespace Drasario.GCU3.Race
 				{
 					// Split-screen entries carry their player index and a split view; the
 					// single-player entry has neither.
-					playersRacerData.Add(new SplitscreenPlayerRacerData(playerIndex, RacerViewType.Split_2,
+					playersRacerData.Add(new SplitscreenPlayerRacerData(playerIndex, RacerViewType.Split,
 						vehicleData, dynamicsProfile, creationData, playerName, inputDevice, playerControls,
 						playerInputController, placementData, null));
 				}
