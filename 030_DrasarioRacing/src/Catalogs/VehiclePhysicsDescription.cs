@@ -354,6 +354,9 @@ namespace Drasario.Racing.Catalogs
             Normal,
             OffRoad,
             Arcade,
+            Full,
+            Standard,
+            Base,
             Count
         }
     }

@@ -95,7 +95,7 @@ namespace Drasario.GCU3.Race
                 // opponent.
                 placementSlot.TryRemoveSpecificSlot(0);
                 
-                VehicleDynamicsProfile profile = new VehicleDynamicsProfile(VehiclePhysicsDescription.DynamicsMode.Normal, false, true, true, true, true);
+                VehicleDynamicsProfile profile = new VehicleDynamicsProfile(VehiclePhysicsDescription.DynamicsMode.Full, false, true, true, true, true);
 
                 // Without a preset bank the duel silently runs with the player alone.
                 if (!GCU3RaceModeHelpers.TryGetIaVehiclePresetBank(duelRaceModeSetup.IaVehiclePresetBankId, out VehiclePresetBank iaVehiclePresetBank))

@@ -107,7 +107,7 @@ namespace Drasario.GCU3.Game.Save
             GCU3VehicleCharacteristicsComputationData gcu3VehicleCharacteristicsComputationData = new GCU3VehicleCharacteristicsComputationData(vehicleSaveData);
 
             //Get the dynamic mode standard
-            var dynamicMode = vehicleDescription.GetDynamicsDataDynamicsMode(VehiclePhysicsDescription.DynamicsMode.Normal);
+            var dynamicMode = vehicleDescription.GetDynamicsDataDynamicsMode(VehiclePhysicsDescription.DynamicsMode.Standard);
 
             //Create the settings                  
             var dynamicSettings = gcu3VehicleCharacteristicsComputationData.ConstructDynamicSettings(null);
