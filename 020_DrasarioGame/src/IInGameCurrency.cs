@@ -7,6 +7,13 @@ namespace Drasario.Game
     {
         FrontEndPurchase,
         FrontEndReward,
+        ICON,
+        ICON_SCALE,
+        WithIcon,
+        IconSmaller,
+        Full,
+        HTMLColor,
+        TextMeshPro_SkinnyFont,
     }
     public interface IInGameCurrency
     {

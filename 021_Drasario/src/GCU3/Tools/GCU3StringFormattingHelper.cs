@@ -27,6 +27,10 @@ namespace Drasario.GCU3.Tools
         {
             switch (style)
             {
+                case CurrencyFormatStyle.ICON:
+                case CurrencyFormatStyle.ICON_SCALE:
+                case CurrencyFormatStyle.WithIcon:
+                case CurrencyFormatStyle.IconSmaller:
                 case CurrencyFormatStyle.FrontEndPurchase:
                 case CurrencyFormatStyle.FrontEndReward:
                     // Clears the shared builder so no text from an earlier call leaks into this
@@ -45,7 +49,7 @@ namespace Drasario.GCU3.Tools
                     return _stringBuilder.ToString();
             }
 
-            // Only the front-end (icon) styles are handled; any other style throws.
+            // Only the icon styles are handled; any other style throws.
             throw new ArgumentOutOfRangeException(nameof(style), style, "Unsupported currency format style.");
         }
 

@@ -117,7 +117,7 @@ namespace Drasario.GCU3.UI
             CurrencyTypeDataMapper currencyTypeDataMapper = DatabaseManager.Instance.GetScriptableObject<CurrencyTypeDataMapper>();
             // The cost shown is always one engineer; the last argument switches the currency style
             // when too few engineers are free.
-            return GCU3StringFormattingHelper.FormatGCU3Currency(new GCU3Currency(1, currencyTypeDataMapper.EngineerUid), Drasario.Game.CurrencyFormatStyle.FrontEndPurchase, HasEnougthEngineer());
+            return GCU3StringFormattingHelper.FormatGCU3Currency(new GCU3Currency(1, currencyTypeDataMapper.EngineerUid), Drasario.Game.CurrencyFormatStyle.IconSmaller, HasEnougthEngineer());
         }
 
         /// <summary>

@@ -261,7 +261,7 @@ namespace Drasario.GCU3.Race.UI
                 switch (currentSpecialReward)
                 {
                     case CurrencyReward currencyReward:
-                        _specialRewardText.text = currencyReward.Currency.Format(CurrencyFormatStyle.FrontEndReward);
+                        _specialRewardText.text = currencyReward.Currency.Format(CurrencyFormatStyle.WithIcon);
                         break;
                     case VehicleModelReward vehicleRewardedModel:
                         _specialRewardText.text = GCU3VehicleNameHelper.ComputeVehicleNameFromModelId(vehicleRewardedModel.VehicleConfiguration.ModelUniqueId);

@@ -584,7 +584,7 @@ namespace Drasario.GCU3.UI.CarDealer
 				canBuy &= canAfford;
 				// Each price is formatted with its own affordability flag, so unaffordable
 				// currencies can render differently from affordable ones.
-				priceText += vehicleModelPrice.Format(Drasario.Game.CurrencyFormatStyle.FrontEndPurchase, canAfford);
+				priceText += vehicleModelPrice.Format(Drasario.Game.CurrencyFormatStyle.TextMeshPro_SkinnyFont, canAfford);
 
 				// Prices are joined by a single space, with no trailing space after the last one.
 				if (i < _currentCarPrices.Count - 1)

@@ -83,7 +83,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
                         {
                             bool canBuy = GCU3CurrencyHelper.CanBuy(availableMoney.Currencies, _prices[i]);
                             GCU3Currency price = _prices[i];
-                            priceString.Append(price.Format(CurrencyFormatStyle.FrontEndPurchase, canBuy));
+                            priceString.Append(price.Format(CurrencyFormatStyle.Full, canBuy));
 
                             if (i < _prices.Count - 1)
                             {

@@ -141,7 +141,7 @@ namespace Drasario.GCU3.GameModes.Modules.ScrollableItemsData
                 // Each currency is checked on its own, so a multi-currency price can show some
                 // parts affordable and others not.
                 bool currencyUpgradable = GCU3CurrencyHelper.CanBuy(currentWallet.Currencies, price);
-                priceStringBuilder.Append(price.Format(CurrencyFormatStyle.FrontEndPurchase, currencyUpgradable));
+                priceStringBuilder.Append(price.Format(CurrencyFormatStyle.HTMLColor, currencyUpgradable));
 
                 // Entries are joined by single spaces with no trailing separator; two prices give
                 // "A B".
