@@ -196,9 +196,9 @@ namespace Drasario.GCU3
                 return false;
             }
 
-            // Ghosting lasts while the back-on-track context is activating or activated.
-            return backOnTrackExportInfos.ContextState == ContextState.Activation ||
-                   backOnTrackExportInfos.ContextState == ContextState.Activated;
+            // Ghosting lasts while the back-on-track context is restarting or pending.
+            return backOnTrackExportInfos.ContextState == ContextState.Restart ||
+                   backOnTrackExportInfos.ContextState == ContextState.Pending;
         }
 
         /// <summary>

@@ -8,6 +8,8 @@ namespace Drasario.Vehicle.DOTS
         Disabled = 0,
         Deactivation,
         Activation,
-        Activated
+        Activated,
+        Restart,
+        Pending
     }
 }
