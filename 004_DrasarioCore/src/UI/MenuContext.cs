@@ -43,9 +43,9 @@ namespace Drasario.Core.UI
 		public bool IsUsingSwipeNavigation { get => GetFlagValue(OptionFlags.UseSwipeNavigation); set => SetFlags(OptionFlags.UseSwipeNavigation, value); }
 		public bool IsUsingCursorNavigation { get => GetFlagValue(OptionFlags.UseCursorNavigation); set => SetFlags(OptionFlags.UseCursorNavigation, value); }
 
-		public bool IsUsingBack { get => GetFlagValue(ActionFlags.UseBack); set => SetFlags(ActionFlags.UseBack, value); }
+		public bool IsUsingBack { get => GetFlagValue(ActionFlags.UseBack | ActionFlags.Previous); set => SetFlags(ActionFlags.UseBack | ActionFlags.Previous, value); }
 		public bool IsUsingMenu { get => GetFlagValue(ActionFlags.UseMenu); set => SetFlags(ActionFlags.UseMenu, value); }
-		public bool IsUsingBackMenu { get => GetFlagValue(ActionFlags.UseBackMenu); set => SetFlags(ActionFlags.UseBackMenu, value); }
+		public bool IsUsingBackMenu { get => GetFlagValue(ActionFlags.UseBackMenu | ActionFlags.Close); set => SetFlags(ActionFlags.UseBackMenu | ActionFlags.Close, value); }
 		public bool IsUsingSubmit { get => GetFlagValue(ActionFlags.UseSubmit); set => SetFlags(ActionFlags.UseSubmit, value); }
 		public bool IsUsingInteract { get => GetFlagValue(ActionFlags.UseInteraction); set => SetFlags(ActionFlags.UseInteraction, value); }
 
@@ -1030,6 +1030,9 @@ namespace Drasario.Core.UI
 			IsUsingNextAction = 1L << 38,
 			DisableUIOnLostFocus = 1L << 39,
 			ChangeFocusToOwnerOnUIDisabled = 1L << 40,
+			Previous = 1L << 41,
+			Close = 1L << 42,
+			NonInputDistinctCloseRequest = 1L << 43,
 			All = ~0,
 		}
 

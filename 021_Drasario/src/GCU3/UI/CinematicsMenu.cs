@@ -171,7 +171,7 @@ namespace Drasario.GCU3.UI
         /// Listens for cancel and close requests; back is turned off below so only the held cancel
         /// reaches this menu.
         /// </summary>
-        public CinematicsMenuContext(CinematicsMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.UseBack)
+        public CinematicsMenuContext(CinematicsMenu handler, MenuContext ownerContext = null) : base(handler, ownerContext, ActionFlags.UseBack | ActionFlags.NonInputDistinctCloseRequest)
         {
             _cinematicsMenu = handler;
             IsUsingBack = false;

@@ -8,7 +8,7 @@ namespace Drasario.UI.StickerEditor
         /// By default Previous and Close are allowed and no options are set. A null owner is
         /// accepted.
         /// </summary>
-        public MenuContextStickerBank(BaseUIHandler handler, MenuContext ownerContext = null, ActionFlags actionFlags = ActionFlags.UseBack | ActionFlags.UseBackMenu, OptionFlags optionFlags = OptionFlags.None) : base(
+        public MenuContextStickerBank(BaseUIHandler handler, MenuContext ownerContext = null, ActionFlags actionFlags = ActionFlags.Previous | ActionFlags.Close, OptionFlags optionFlags = OptionFlags.None) : base(
             handler,
             ownerContext,
             actionFlags,

@@ -8,7 +8,7 @@ namespace Drasario.UI.StickerEditor
         /// Takes the same default Previous and Close actions and no options as the other sticker
         /// contexts.
         /// </summary>
-        public MenuContextStickerEdition(BaseUIHandler handler, MenuContext ownerContext = null, ActionFlags actionFlags = ActionFlags.UseBack | ActionFlags.UseBackMenu, OptionFlags optionFlags = OptionFlags.None) : base(
+        public MenuContextStickerEdition(BaseUIHandler handler, MenuContext ownerContext = null, ActionFlags actionFlags = ActionFlags.Previous | ActionFlags.Close, OptionFlags optionFlags = OptionFlags.None) : base(
             handler,
             ownerContext,
             actionFlags,
