@@ -195,9 +195,9 @@ namespace Drasario.Graphics
                         {
                             if (load)
                             {
-                                // The count depends only on whether the coefficients are
-                                // stored packed.
-                                uint textureCount = IrradianceProbeShaderUtils.GetTextureCount(_bigFileDescription.irradianceDesc.encodingType != IrradianceProbeEncoder.EncodingType.Raw);
+                                // The count depends only on whether higher-order coefficients
+                                // (anything past L0) are stored.
+                                uint textureCount = IrradianceProbeShaderUtils.GetTextureCount(_bigFileDescription.irradianceDesc.encodingType != IrradianceProbeEncoder.Type.L0);
                                 var textures = new Texture3D[textureCount];
                                 _texsProp = textures;
 
@@ -365,11 +365,11 @@ namespace Drasario.Graphics
 
                             if (_regionCount <= 1)
                             {
-                                IrradianceProbeShaderUtils.Apply(_bigFileDescription.irradianceDesc.remapData, _bigFileDescription.transformation, _bigFileDescription.resolution, _buffer, _bigFileDescription.irradianceDesc.encodingType != IrradianceProbeEncoder.EncodingType.Raw, _bigFileDescription.irradianceDesc.useHalf, _irradianceNormalBias);
+                                IrradianceProbeShaderUtils.Apply(_bigFileDescription.irradianceDesc.remapData, _bigFileDescription.transformation, _bigFileDescription.resolution, _buffer, _bigFileDescription.irradianceDesc.encodingType != IrradianceProbeEncoder.Type.L0, _bigFileDescription.irradianceDesc.useHalf, _irradianceNormalBias);
                             }
                             else
                             {
-                                IrradianceProbeShaderUtils.Apply(_bigFileDescription.irradianceDesc.remapData, _bigFileDescription.transformation, _scaleOffsetBuffer, _indirection, _bigFileDescription.resolution, _buffer, _bigFileDescription.irradianceDesc.encodingType != IrradianceProbeEncoder.EncodingType.Raw, _bigFileDescription.irradianceDesc.useHalf, _irradianceNormalBias);
+                                IrradianceProbeShaderUtils.Apply(_bigFileDescription.irradianceDesc.remapData, _bigFileDescription.transformation, _scaleOffsetBuffer, _indirection, _bigFileDescription.resolution, _buffer, _bigFileDescription.irradianceDesc.encodingType != IrradianceProbeEncoder.Type.L0, _bigFileDescription.irradianceDesc.useHalf, _irradianceNormalBias);
                             }
                         }
 

@@ -34,6 +34,14 @@ namespace Drasario.Graphics
             PackedHDRP,
 
             PackedActivision2020,
+
+            L0,
+        }
+
+        // The encoding types by the band order they store (L0: the L0 band alone).
+        public static class Type
+        {
+            public const EncodingType L0 = EncodingType.L0;
         }
 
         // Classes
