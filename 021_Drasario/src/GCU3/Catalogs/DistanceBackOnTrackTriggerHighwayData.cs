@@ -60,9 +60,9 @@ namespace Drasario.GCU3.Catalogs
         {
             // Requires the component to be present, so AddComponentData must run first.
             var componentData = entityManager.GetComponentData<DistanceBackOnTrackTriggerHighwayComponentData>(entity);
-            // The component is a copy, so it is written back once reset.
+            // Resets state through the copy returned by GetComponentData without writing it back,
+            // so this relies on NativeBackOnTrackTriggerHighway referring to shared state.
             componentData.NativeBackOnTrackTriggerHighway.Reset();
-            entityManager.SetComponentData(entity, componentData);
         }
 
         /// <summary>

@@ -47,9 +47,9 @@ namespace Drasario.GCU3.Catalogs
         {
             // Requires the component to be present, so AddComponentData must run first.
             var componentData = entityManager.GetComponentData<LimitedNormalizedDistanceBackOnTrackTriggerHighwayComponentData>(entity);
-            // The component is a copy, so it is written back once reset.
+            // Resets through the returned copy without writing it back, so this relies on the
+            // native field referring to shared state.
             componentData.NativeLimitedNormalizedDistanceBackOnTrackTriggerHighway.Reset();
-            entityManager.SetComponentData(entity, componentData);
         }
 
         /// <inheritdoc/>

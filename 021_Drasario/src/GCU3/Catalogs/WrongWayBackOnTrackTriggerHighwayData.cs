@@ -94,9 +94,9 @@ namespace Drasario.GCU3.Catalogs
         {
             // Requires the component to be present, so AddComponentData must run first.
             var componentData = entityManager.GetComponentData<WrongWayBackOnTrackTriggerHighwayComponentData>(entity);
-            // The component is a copy, so it is written back once reset.
+            // Resets through the returned copy without writing it back, so this relies on the
+            // native field referring to shared state.
             componentData.NativeBackOnTrackTriggerHighway.Reset();
-            entityManager.SetComponentData(entity, componentData);
         }
 
         /// <summary>

@@ -1,10 +1,5 @@
-using Drasario.Core;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.RacingLine;
-using Drasario.RacingLine.DOTS;
-using Drasario.Vehicle.DOTS;
 using Unity.Entities;
-using Unity.Mathematics;
 
 namespace Drasario.GCU3.Dynamics
 {
@@ -18,101 +13,6 @@ namespace Drasario.GCU3.Dynamics
 		internal WrongWayBackOnTrackTriggerHighwayComponentData(WrongWayBackOnTrackTriggerHighwayData wrongWayBackOnTrackTriggerHighwayData)
 		{
 			NativeBackOnTrackTriggerHighway = new NativeWrongWayBackOnTrackTriggerHighway(wrongWayBackOnTrackTriggerHighwayData);
-		}
-	}
-
-	/// <summary>
-	/// Puts the player back on track, facing the racing line, when it stays too long in the air,
-	/// going the wrong way or too slow; not while a highway zone forbids it.
-	/// </summary>
-	public struct NativeWrongWayBackOnTrackTriggerHighway
-	{
-		public float MaxAirDuration;
-		public float MinCosAngleWithRacingLineToBeWrongTurn;
-		public float MaxWrongTurnDuration;
-		public float MaxVelocityToBeTooSlow;
-		public float MaxTooSlowDuration;
-		public float BackOnTrackLongitudinalVelocity;
-
-		public float ElapsedAirTime;
-		public float ElapsedWrongTurnTime;
-		public float ElapsedTooSlowTime;
-
-		/// <summary>
-		/// Raised by the highway zones the player is in; read and cleared by each update.
-		/// </summary>
-		public bool IsBackOnTrackForbidden;
-
-		internal NativeWrongWayBackOnTrackTriggerHighway(WrongWayBackOnTrackTriggerHighwayData wrongWayBackOnTrackTriggerHighwayData)
-		{
-			MaxAirDuration = wrongWayBackOnTrackTriggerHighwayData.MaxAirDuration;
-			// A heading at least this angle off the racing line has a cosine at most this value.
-			MinCosAngleWithRacingLineToBeWrongTurn = math.cos(math.radians(wrongWayBackOnTrackTriggerHighwayData.MinAngleInDegWithRacingLineToBeWrongTurn));
-			MaxWrongTurnDuration = wrongWayBackOnTrackTriggerHighwayData.MaxWrongTurnDuration;
-			MaxVelocityToBeTooSlow = wrongWayBackOnTrackTriggerHighwayData.MaxVelocityInKmphToBeTooSlow * Speed.KMH_TO_MS;
-			MaxTooSlowDuration = wrongWayBackOnTrackTriggerHighwayData.MaxTooSlowDuration;
-			BackOnTrackLongitudinalVelocity = wrongWayBackOnTrackTriggerHighwayData.BackOnTrackLongitudinalVelocityInKmph * Speed.KMH_TO_MS;
-			ElapsedAirTime = 0.0f;
-			ElapsedWrongTurnTime = 0.0f;
-			ElapsedTooSlowTime = 0.0f;
-			IsBackOnTrackForbidden = false;
-		}
-
-		public void Reset()
-		{
-			ElapsedAirTime = 0.0f;
-			ElapsedWrongTurnTime = 0.0f;
-			ElapsedTooSlowTime = 0.0f;
-			IsBackOnTrackForbidden = false;
-		}
-
-		internal void Update(
-			ref NativeBackOnTrackExecutionContext nativeBackOnTrackExecutionContext,
-			in NativeCarDynamics nativeCarDynamics,
-			in NativeVehicleDynamics nativeVehicleDynamics,
-			in RacingLineContainer racingLineContainer,
-			in RacingLineRegistrationData racingLineRegistrationData,
-			float deltaTime)
-		{
-			bool isBackOnTrackForbidden = IsBackOnTrackForbidden;
-			IsBackOnTrackForbidden = false;
-
-			// Paused or motion-locked frames neither advance nor clear the timers.
-			if (nativeVehicleDynamics.IsSimulationPaused
-			    || nativeVehicleDynamics.IsMotionLocked)
-			{
-				return;
-			}
-
-			// A recovery already in progress, or a zone that forbids it, restarts every count.
-			if (isBackOnTrackForbidden || nativeBackOnTrackExecutionContext.NativeContext.State != ContextState.Disabled)
-			{
-				Reset();
-				return;
-			}
-
-			float3 normal = RacingLineHelpers.GetNormal(racingLineContainer.racingLine, racingLineRegistrationData);
-			bool isInTheAir = nativeCarDynamics.IsInTheAir();
-			bool isWrongTurn = math.dot(nativeVehicleDynamics.Forward, normal) <= MinCosAngleWithRacingLineToBeWrongTurn;
-			bool isTooSlow = !isInTheAir && nativeVehicleDynamics.LongitudinalVelocity < MaxVelocityToBeTooSlow;
-
-			ElapsedAirTime = isInTheAir ? ElapsedAirTime + deltaTime : 0.0f;
-			ElapsedWrongTurnTime = isWrongTurn ? ElapsedWrongTurnTime + deltaTime : 0.0f;
-			ElapsedTooSlowTime = isTooSlow ? ElapsedTooSlowTime + deltaTime : 0.0f;
-
-			if (ElapsedAirTime > MaxAirDuration || ElapsedWrongTurnTime > MaxWrongTurnDuration || ElapsedTooSlowTime > MaxTooSlowDuration)
-			{
-				nativeBackOnTrackExecutionContext.IsBackOnTrackRequired = true;
-				nativeBackOnTrackExecutionContext.BackOnTrackPosition = GCU3RacingLineHelpers.GetRacingLineLaneCenterPosition(
-					in racingLineContainer.racingLine,
-					in racingLineRegistrationData,
-					0,
-					1);
-
-				float3 up = RacingLineHelpers.GetUp(racingLineContainer.racingLine, racingLineRegistrationData);
-				nativeBackOnTrackExecutionContext.BackOnTrackRotation = quaternion.LookRotation(normal, up);
-				nativeBackOnTrackExecutionContext.BackOnTrackLongitudinalVelocity = BackOnTrackLongitudinalVelocity;
-			}
 		}
 	}
 }
