@@ -79,7 +79,7 @@ namespace Drasario.Graphics.ClusterInstancing
 			// into it.
 			compute = ClusterCullingDebugCompute.Create(shader, ClusterInstancing.MaxCullingResultsPerFrame * MaxViewPerCulling);
 			maxTransientClusterCount = new int[1];
-			cullingViewResults = GC.AllocateArray<int2>(ClusterInstancing.MaxCullingResultsPerFrame * MaxViewPerCulling, pinned: true);
+			cullingViewResults = new int2[ClusterInstancing.MaxCullingResultsPerFrame * MaxViewPerCulling];
 
             Shader.SetGlobalBuffer(ShaderProperties.ClusterDebugMaxTransientClusterCount, debugMaxTransientClusterCount);
             Shader.SetGlobalBuffer(ShaderProperties.ClusterAABBIndirectDrawArgs, DebugClusterAABBIndirectDrawArgs);

@@ -45,15 +45,17 @@ namespace Drasario.Graphics.ClusterInstancing
             };
 
             int firstView = cullingResultIndex * ClusterComponentDebug.MaxViewPerCulling;
-            // The array is allocated pinned, so the pointer stays valid.
-            stats.cullingViews = (int2*)UnsafeUtility.AddressOf(ref cullingViewResults[firstView]);
-            for (int j = 0; j < stats.cullingViewCount; ++j)
+            fixed (int2* views = &cullingViewResults[firstView])
             {
-                var view = cullingViewResults[firstView + j];
-                stats.totalVisibleClusterCount += view.x;
-                stats.totalVisibleTriangleCount += view.y / 3;
-                stats.highestViewVisibleClusterCount = Mathf.Max(stats.highestViewVisibleClusterCount, view.x);
-                stats.highestViewVisibleTriangleCount = Mathf.Max(stats.highestViewVisibleTriangleCount, view.y / 3);
+                stats.cullingViews = views;
+                for (int j = 0; j < stats.cullingViewCount; ++j)
+                {
+                    var view = views[j];
+                    stats.totalVisibleClusterCount += view.x;
+                    stats.totalVisibleTriangleCount += view.y / 3;
+                    stats.highestViewVisibleClusterCount = Mathf.Max(stats.highestViewVisibleClusterCount, view.x);
+                    stats.highestViewVisibleTriangleCount = Mathf.Max(stats.highestViewVisibleTriangleCount, view.y / 3);
+                }
             }
 
             return stats;
