@@ -37,7 +37,7 @@ namespace Drasario.Graphics.ClusterInstancing
                 return;
             }
 
-            // When no streaming preferences instance exists, the monolithic file in StreamingAssets is used.
+            // When no streaming preferences instance exists, StreamingAssets is used.
             var type = TrueSingleton<StreamingPreferencesSettings>.Instance?.BigFileTypeToUse ??
                        StreamingPreferencesSettings.BigFileType.Monolithic;
             

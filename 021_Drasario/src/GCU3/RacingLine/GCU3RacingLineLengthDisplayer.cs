@@ -33,8 +33,8 @@ namespace Drasario.GCU3.RacingLine
             _racingLineDataContainer = _racingLineDataContainer = TrueSingleton<RacingLineDataContainersManager>.Instance.GetOrCreateRacingLineContainerFromSerializedRacingLine(racingLineComponent.RacingLine);
             _racingLine = new RacingLine.DOTS.RacingLine(_racingLineDataContainer);
 
-            // The distance out of the checkpoints range is removed and the lap is not forced
-            // between checkpoints.
+            // Route drift is included and detailed deviation is skipped, so the value is an
+            // estimate of the driven lap.
             float raceLapLength = RacingLineHelpers.ComputeRacingLineLapLength(_racingLine, removeDistanceOutOfCheckpointsRange: true, forceComputeBetweenCheckpoints: false);
             
             _raceLapLengthTextValue = string.Format("Lap length : {0} meters", raceLapLength);

@@ -306,8 +306,8 @@ namespace Drasario.GCU3.Traffic
         /// <param name="racingLineRegistrationDataResult">The resulting registered position.</param>
         public static bool TryGetPositionOnRacingLine(RacingLine racingLine, float3 position, out RacingLineRegistrationDataResult racingLineRegistrationDataResult)
         {
-            // The wide 100 distance margins let positions far off the line still register. The
-            // bottom offset is 0.
+            // The wide 100 error margins let positions far off the line still register. The
+            // vertical distance is 0.
             GateLinkEligibilityParameters gateLinkEligibilityParameters = new GateLinkEligibilityParameters(
                 useEligibilityParameters: true,
                 eligiblePositionMaxDistance: 100f,
