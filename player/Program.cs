@@ -5,6 +5,7 @@
 // sequence has finished and the game mode it starts shows its menu, printing each boot step, the game mode,
 // the menu, and whether the save of an earlier run was found and loaded. Given an input file, it plays it
 // (InputScript) and runs on to 60 frames past its last line; it prints the screen as it changes (ScreenPrinter).
+// With --write-database, it only writes the shipped database from its source (DatabaseFile).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,6 +25,12 @@ namespace Drasario.Player
     {
         public static int Main(string[] args)
         {
+            if (args.Length == 1 && args[0] == "--write-database")
+            {
+                DatabaseFile.Write();
+                Console.WriteLine($"database written: {DatabaseFile.Path}");
+                return 0;
+            }
             int maxFrames = 3000;
             InputScript input = null;
             foreach (string arg in args)

@@ -10,19 +10,19 @@ namespace Drasario.Player
 {
     public static class RootScene
     {
-        /// <summary>The catalogs the database manager holds: those the boot and the title screen read
-        /// (tests/Core/DatabaseLoadingTests.cs holds the same list).</summary>
-        public static readonly string[] Catalogs =
+        /// <summary>The catalogs the database manager holds: those the boot, the title screen and the race read, each
+        /// with the data that Database.db holds for it (player/Database/, written by DatabaseFile).</summary>
+        public static readonly (string type, Func<Fields> data)[] Catalogs =
         {
-            "Drasario.Core.Localization.LocalizationCatalog",
-            "Drasario.Game.OnBoarding.OnBoardingCatalog",
-            "Drasario.GCU3.Catalogs.CountryCatalog",
-            "Drasario.GCU3.Catalogs.StoryCatalog",
-            "Drasario.GCU3.Catalogs.TopologiesCatalog",
-            "Drasario.GCU3.Catalogs.TracksCatalog",
-            "Drasario.GCU3.Catalogs.RacesCatalog",
-            "Drasario.Racing.Catalogs.VehicleCatalog",
-            "Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog",
+            ("Drasario.Core.Localization.LocalizationCatalog", LocalizationData.Data),
+            ("Drasario.Game.OnBoarding.OnBoardingCatalog", OnBoardingData.Data),
+            ("Drasario.GCU3.Catalogs.CountryCatalog", CountryData.Data),
+            ("Drasario.GCU3.Catalogs.StoryCatalog", StoryData.Data),
+            ("Drasario.GCU3.Catalogs.TopologiesCatalog", RaceData.Topologies),
+            ("Drasario.GCU3.Catalogs.TracksCatalog", RaceData.Tracks),
+            ("Drasario.GCU3.Catalogs.RacesCatalog", RaceData.RaceList),
+            ("Drasario.Racing.Catalogs.VehicleCatalog", VehicleData.Data),
+            ("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog", AiData.SkillsData),
         };
 
         /// <summary>The managers, each on its own object of the root scene.</summary>
@@ -74,7 +74,7 @@ namespace Drasario.Player
                     RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
-                foreach (string catalog in Catalogs) catalogs.Add(Asset(catalog));
+                foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));
             }
 
             Component boot = Add(Obj("BootSequence"), "Drasario.GCU3.Game.Boot.GCU3BootSequence",

@@ -4,6 +4,7 @@ using Drasario.Core.FileSystem;
 using Drasario.Core.Localization;
 using Drasario.Game.OnBoarding;
 using Drasario.GCU3.Catalogs;
+using Drasario.Player;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -18,27 +19,14 @@ namespace Drasario.Tests.Core
     [Collection("Engine")]
     public class DatabaseLoadingTests
     {
-        /// <summary>The catalogs that the root scene's database manager holds (player/RootScene.cs).</summary>
-        internal static void AddRootSceneCatalogs(DatabaseManager manager)
-        {
-            manager.Catalogs.Add(ScriptableObject.CreateInstance<LocalizationCatalog>());
-            manager.Catalogs.Add(ScriptableObject.CreateInstance<OnBoardingCatalog>());
-            manager.Catalogs.Add(ScriptableObject.CreateInstance<CountryCatalog>());
-            manager.Catalogs.Add(ScriptableObject.CreateInstance<StoryCatalog>());
-            manager.Catalogs.Add(ScriptableObject.CreateInstance<TopologiesCatalog>());
-            manager.Catalogs.Add(ScriptableObject.CreateInstance<TracksCatalog>());
-            manager.Catalogs.Add(ScriptableObject.CreateInstance<RacesCatalog>());
-            manager.Catalogs.Add(ScriptableObject.CreateInstance<Drasario.Racing.Catalogs.VehicleCatalog>());
-            manager.Catalogs.Add(ScriptableObject.CreateInstance<Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog>());
-        }
-
         private static DatabaseManager NewManager()
         {
             Engine.Reset();
             var go = new GameObject("Database");
             go.AddComponent<FileSynchronizer>();
             DatabaseManager manager = go.AddComponent<DatabaseManager>();
-            AddRootSceneCatalogs(manager);
+            // The catalogs that the root scene's database manager holds.
+            foreach (var catalog in RootScene.Catalogs) manager.Catalogs.Add((ICatalog)SceneFile.Asset(catalog.type));
             return manager;
         }
 

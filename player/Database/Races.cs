@@ -1,0 +1,22 @@
+// The free play's race in Database.db: the topology in France, the track on it and the classic race on that
+// track (the ids and scene names that the race selection uses, RaceSelection).
+using static Drasario.Player.DatabaseFile;
+using static Drasario.Player.SceneFile;
+
+namespace Drasario.Player
+{
+    public static class RaceData
+    {
+        public static Fields Topologies() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.TopologyDescription",
+            ("_uniqueId", RaceSelection.Topology), ("_terrainScene", RaceSelection.TopologyScene),
+            ("_localizedName", F(("_identifier", "TOPOLOGY_FRANCE"))), ("_countryUniqueId", RaceSelection.France)) });
+
+        public static Fields Tracks() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.TrackDescription",
+            ("_uniqueId", RaceSelection.Track), ("_trackName", "Circuit de France"), ("_topology", RaceSelection.Topology),
+            ("_trackScene", RaceSelection.TrackScene), ("_lapCountInFreeMode", 1), ("_localizedName", F(("_identifier", "TRACK_FRANCE")))) });
+
+        public static Fields RaceList() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.RaceDescription",
+            ("_uniqueId", RaceSelection.Race), ("_editorName", "Sprint"), ("_trackUID", RaceSelection.Track),
+            ("_raceSetup", F(("_raceModeSetup", New("Drasario.GCU3.Catalogs.ClassicRaceModeSetup", ("_minimumRankingToWin", 1), ("_opponentCount", 0)))))) });
+    }
+}
