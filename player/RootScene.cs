@@ -22,6 +22,9 @@ namespace Drasario.Player
             ("Drasario.GCU3.Catalogs.TracksCatalog", RaceData.Tracks),
             ("Drasario.GCU3.Catalogs.RacesCatalog", RaceData.RaceList),
             ("Drasario.Racing.Catalogs.VehicleCatalog", VehicleData.Data),
+            ("Drasario.Racing.Catalogs.VehiclePartTypeCatalog", VehicleData.PartTypes),
+            ("Drasario.Racing.Catalogs.VehiclePaintsCatalog", VehicleData.Paints),
+            ("Drasario.Racing.Catalogs.VehiclePhysicsCatalog", VehiclePhysicsData.Data),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog", AiData.SkillsData),
         };
 

@@ -13,8 +13,9 @@ namespace Drasario.Player
     {
         public const string Path = "StreamingAssets/Configs/Database/Database.db";
 
-        /// <summary>A description as its file holds it.</summary>
-        public static object Description(string typeName, params (string, object)[] fields) => New(typeName, fields);
+        /// <summary>A description as its file holds it: its fields, and its list of extensions (none).</summary>
+        public static object Description(string typeName, params (string, object)[] fields) =>
+            Set(New(typeName, fields), ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList")));
 
         /// <summary>A catalog's data: its descriptions and, for a catalog with one, its configuration.</summary>
         public static Fields CatalogData(object[] descriptions, object configuration = null) =>

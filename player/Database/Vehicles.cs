@@ -1,5 +1,6 @@
-// The vehicle catalog's data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
-// one model, and the catalog's configuration.
+// The vehicle catalogs' data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
+// one model, and the catalog's configuration; the part types (none: the models have no part) and the paints (none,
+// and the configuration with no paint zone and no shader applier).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -23,5 +24,9 @@ namespace Drasario.Player
             }
             return CatalogData(vehicles, Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration)));
         }
+
+        public static Fields PartTypes() => CatalogData(new object[0]);
+
+        public static Fields Paints() => CatalogData(new object[0], Description("Drasario.Racing.Catalogs.VehiclePaintsConfigurationDescription"));
     }
 }
