@@ -83,35 +83,47 @@ namespace Drasario.Player
             Console.WriteLine($"load hooks run: {ran}");
             PrintDefaultWorld();
 
-            bool finished = Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return bootFinished && menuShown != null || Engine.QuitRequested; }, maxFrames);
+            // What holds at the end of the run; when the game quits, read before the engine shuts down and destroys every object.
+            bool finished = false;
+            List<string> end = null;
+            Func<List<string>> readEnd = () => End(boot, finished && bootFinished, maxFrames, menuShown, saveFolder, earlierSave);
+            Application.quitting += () => end = readEnd();
+            finished = Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return bootFinished && menuShown != null || Engine.QuitRequested; }, maxFrames);
             if (input != null) Engine.RunUntil(() => Time.frameCount > input.LastFrame + 60 || Engine.QuitRequested, input.LastFrame + 61);
-            Console.WriteLine($"root manager ready: {RootManager.IsReady()}");
-            Console.WriteLine(boot == null
+            if (Engine.QuitRequested) Console.WriteLine($"quit: the game quit with exit code {Engine.ExitCode}; as it held before the quit:");
+            foreach (string line in end ?? readEnd()) Console.WriteLine(line);
+            return Engine.QuitRequested || bootFinished && menuShown != null ? Engine.ExitCode : 1;
+        }
+
+        static List<string> End(IBootSequence boot, bool bootFinished, int maxFrames, string menuShown, string saveFolder, bool earlierSave)
+        {
+            var lines = new List<string> { $"root manager ready: {RootManager.IsReady()}" };
+            lines.Add(boot == null
                 ? "boot sequence: missing from the root scene"
-                : finished && bootFinished ? "boot sequence: finished" : $"boot sequence: not finished after {maxFrames} frames");
+                : bootFinished ? "boot sequence: finished" : $"boot sequence: not finished after {maxFrames} frames");
 
             for (int i = 0; i < SceneManager.sceneCount; i++)
             {
-                Console.WriteLine($"scene loaded: {SceneManager.GetSceneAt(i).name}");
+                lines.Add($"scene loaded: {SceneManager.GetSceneAt(i).name}");
             }
             if (GameModeManager.HasInstance && GameModeManager.Instance.CurrentGameMode != null)
             {
-                Console.WriteLine($"game mode: {GameModeManager.Instance.CurrentGameMode.GetType().Name}");
+                lines.Add($"game mode: {GameModeManager.Instance.CurrentGameMode.GetType().Name}");
             }
-            Console.WriteLine(menuShown != null ? $"menu: {menuShown}" : "menu: none shown");
-            PrintSave(saveFolder, earlierSave);
-            return bootFinished && menuShown != null ? Engine.ExitCode : 1;
+            lines.Add(menuShown != null ? $"menu: {menuShown}" : "menu: none shown");
+            lines.Add(Save(saveFolder, earlierSave));
+            return lines;
         }
 
         /// <summary>Whether the save was loaded from an earlier run or written anew: each run that loads the save
         /// counts one more analytics session in it.</summary>
-        static void PrintSave(string saveFolder, bool earlierSave)
+        static string Save(string saveFolder, bool earlierSave)
         {
             Type manager = SceneFile.Find("Drasario.GCU3.Analytics.AnalyticsEventManager");
             object session = manager == null ? null : manager.GetProperty("SessionId")?.GetValue(UnityEngine.Object.FindObjectOfType(manager));
-            Console.WriteLine(earlierSave
+            return earlierSave
                 ? $"save: loaded the save of an earlier run from {saveFolder} (analytics session {session})"
-                : $"save: new save written to {saveFolder} (analytics session {session})");
+                : $"save: new save written to {saveFolder} (analytics session {session})";
         }
 
         /// <summary>How many systems the default world created, and how many each root group updates (nested groups included).</summary>

@@ -133,5 +133,28 @@ namespace Drasario.Tests.GCU3UI
                 Application.logMessageReceived -= onLog;
             }
         }
+
+        /// <summary>The title menu's QUIT GAME (player/input/quit.txt): the game quits the application with exit code 0,
+        /// and the engine shuts down at the end of that frame (every object destroyed).</summary>
+        [Fact]
+        public void QuitGameQuitsTheApplication()
+        {
+            using var run = new TitleScreenRun();
+            run.Key("enter");
+            // On a fresh save the account menu shows first (its e-mail form); down twice to skip, which ends it.
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu>() != null));
+            run.Key("downArrow");
+            run.Key("downArrow");
+            run.Key("enter");
+            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null));
+            Engine.RunFrames(6); // the title menu ignores presses for its first frames
+            for (int i = 0; i < 4; i++) run.Key("downArrow");
+            Assert.Equal("QuitGameButton", Selected().name);
+            run.Key("enter");
+            Assert.True(Engine.QuitRequested);
+            Assert.Equal(0, Engine.ExitCode);
+            Assert.False(RootManager.IsReady());
+            Assert.Empty(run.Exceptions);
+        }
     }
 }
