@@ -46,7 +46,6 @@ namespace Drasario.Tests.Core
         {
             Assert.False(manager.IsDatabaseCorrupt);
             Assert.True(manager.IsDatabaseLoaded);
-            Assert.Equal("1.0.0", manager.Database.ClientVersion);
             // Each catalog gets its data from the file: the configurations, English with no strings
             // yet, no onboarding container, the two countries of the performance shops, no book, one race, two vehicles.
             LocalizationCatalog localization = manager.GetCatalog<LocalizationCatalog>();

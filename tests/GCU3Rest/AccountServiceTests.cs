@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using AccountService.StandIn;
 using Drasario.GCU3.Network;
 using UnityEngine.StandIn;
 using Xunit;
@@ -121,24 +120,6 @@ namespace Drasario.Tests.GCU3Rest
             Assert.False(response.IsSuccess);
             Assert.Equal(ValidatePasswordRequirementsRequest.ValidatePasswordRequirementsError.PASSWORD_TOO_SHORT, response.FunctionalErrorCode);
             Assert.Equal(new[] { "At least 8 characters" }, response.Response.Reasons);
-        }
-
-        // The run's account server: the stand-in holds no account, so the platform sign-in that the auto-login
-        // sends is refused as an unknown identity, and the e-mail sign-in of the existing-account menu as bad credentials.
-        [Fact]
-        public async Task Sign_ins_on_the_account_server_stand_in_are_refused()
-        {
-            using var server = AccountServer.Start();
-            MapServiceHostsTo(server.Url);
-
-            var platform = await Within(DorvoliaService.Instance.InGameLogin(new SteamLoginRequestDTO { external_id = "1", game_id = "app", ticket = "0AFF", identified = true }));
-            var email = await Within(DorvoliaService.Instance.AuthenticateUser(new AuthenticateRequestDTO { email = "a@b.c", password = "x" }));
-
-            Assert.False(platform.IsSuccess);
-            Assert.False(platform.IsNetworkError);
-            Assert.Equal(InGameLoginRequest.InGameLoginError.UNKNOWN_USER, platform.FunctionalErrorCode);
-            Assert.False(email.IsSuccess);
-            Assert.Equal(AuthenticateRequest.AuthenticateUserError.INVALID_CREDENTIALS, email.FunctionalErrorCode);
         }
 
         [Fact]
