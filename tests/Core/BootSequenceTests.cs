@@ -2,15 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using Drasario.Common;
 using Drasario.Core.Boot;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
 using Drasario.GCU3.Game.Boot;
 using Drasario.GCU3.Game.TitleScreen;
 using Drasario.GCU3.UI;
+using Drasario.Tests.GCU3UI;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -33,47 +32,23 @@ namespace Drasario.Tests.Core
         [Fact]
         public void GameBootsThroughEveryStepToTheTitleScreenMenu()
         {
-            Engine.Reset();
-            if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
-            PlayerPrefs.DeleteAll();
-            var exceptions = new List<string>();
-            Application.LogCallback onLog = (condition, stackTrace, type) =>
+            IBootSequence boot = null;
+            var started = new List<string>();
+            var finished = new List<string>();
+            using var run = new TitleScreenRun(component =>
             {
-                if (type == LogType.Exception) exceptions.Add(condition + "\n" + stackTrace);
-            };
-            Application.logMessageReceived += onLog;
-            try
-            {
-                IBootSequence boot = null;
-                var started = new List<string>();
-                var finished = new List<string>();
-                Drasario.Player.Assets.Register();
-                Drasario.Player.TitleScreen.Register();
-                Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component =>
-                {
-                    boot = (IBootSequence)component;
-                    boot.StepStartedEvent += step => started.Add(step.Name);
-                    boot.StepFinishedEvent += step => finished.Add(step.Name);
-                }));
-                InputSystem.AddDevice<Keyboard>();
-                Engine.Start(typeof(RootManager).Assembly);
-                // The title screen waits for the music break after the splashes (real time), as the player does.
-                Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return boot != null && boot.IsFinished; }, 3000));
-                // The title screen shows its press-start menu through the priority manager, once the game mode has started.
-                Assert.True(Engine.RunUntil(() => MenuContextManager.Instance.FindContext(typeof(PressStartMenuContext)) != null, 600));
+                boot = (IBootSequence)component;
+                boot.StepStartedEvent += step => started.Add(step.Name);
+                boot.StepFinishedEvent += step => finished.Add(step.Name);
+            });
 
-                Assert.IsType<GCU3BootSequence>(boot);
-                Assert.Equal(GameBootSteps, started);
-                Assert.Equal(GameBootSteps, finished);
-                Assert.IsType<TitleScreenGameMode>(GameModeManager.Instance.CurrentGameMode);
-                Assert.IsType<PressStartMenu>(MenuContextManager.Instance.FindContext(typeof(PressStartMenuContext)).Handler);
-                Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "Player.bin")));
-                Assert.Empty(exceptions);
-            }
-            finally
-            {
-                Application.logMessageReceived -= onLog;
-            }
+            Assert.IsType<GCU3BootSequence>(boot);
+            Assert.Equal(GameBootSteps, started);
+            Assert.Equal(GameBootSteps, finished);
+            Assert.IsType<TitleScreenGameMode>(GameModeManager.Instance.CurrentGameMode);
+            Assert.IsType<PressStartMenu>(MenuContextManager.Instance.FindContext(typeof(PressStartMenuContext)).Handler);
+            Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "Player.bin")));
+            Assert.Empty(run.Exceptions);
         }
 
         private sealed class FailingStep : IBootStep

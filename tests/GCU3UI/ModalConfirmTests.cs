@@ -1,4 +1,3 @@
-using System.IO;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
 using Drasario.GCU3.Game.TitleScreen;
@@ -26,9 +25,7 @@ namespace Drasario.Tests.GCU3UI
         [Fact]
         public void VehicleConfirmationNoKeepsTheVehicleSelectionAndYesStartsTheRace()
         {
-            if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
-            PlayerPrefs.DeleteAll();
-            BootToPressStart();
+            using var run = new TitleScreenRun();
             Step("enter");
             // On a fresh save the account menu shows first (its e-mail form); down twice to skip, which ends it.
             Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu; }, 600));

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
 using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
@@ -27,9 +26,7 @@ namespace Drasario.Tests.GCU3UI
         [Fact]
         public void FreePlayRaceChosenWithItsVehicleStartsTheRaceGameMode()
         {
-            if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
-            PlayerPrefs.DeleteAll();
-            BootToPressStart();
+            using var run = new TitleScreenRun();
             Step("enter");
             // On a fresh save the account menu shows first (its e-mail form); down twice to skip, which ends it.
             Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu; }, 600));

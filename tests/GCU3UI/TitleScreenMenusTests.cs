@@ -1,18 +1,13 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Drasario.Common;
-using Drasario.Core.Boot;
 using Drasario.Core.UI;
-using Drasario.GCU3.GameModes.TitleScreen;
 using Drasario.GCU3.UI;
 using FMODUnity;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -27,28 +22,6 @@ namespace Drasario.Tests.GCU3UI
     public class TitleScreenMenusTests
     {
         private const string MusicVolume = "vca:/Other-Music-Volume";
-
-        /// <summary>Boots the game as a new run of the player (the save of an earlier run kept) to the press-start menu.</summary>
-        internal static void BootToPressStart()
-        {
-            Engine.Reset();
-            // A new process (the statics that an earlier boot of this one set are set anew): the load hook runs the
-            // static constructors again (the update manager that runs the game's coroutines), and the title screen's
-            // first start shows the press-start menu again.
-            typeof(StaticConstructorAttribute).GetField("_initialized", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
-            typeof(TitleScreenModule).GetField("_firstInitialization", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, true);
-            IBootSequence boot = null;
-            Drasario.Player.Assets.Register();
-            Drasario.Player.TitleScreen.Register();
-            Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component => boot = (IBootSequence)component));
-            // The machine's keyboard and mouse, as the new process finds them.
-            foreach (InputDevice device in InputSystem.devices.ToArray()) InputSystem.RemoveDevice(device);
-            InputSystem.AddDevice<Keyboard>();
-            InputSystem.AddDevice<Mouse>();
-            Engine.Start(typeof(RootManager).Assembly);
-            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return boot != null && boot.IsFinished; }, 3000));
-            Assert.True(Engine.RunUntil(() => Focused() is PressStartMenuContext, 600));
-        }
 
         internal static MenuContext Focused() => MenuContextManager.HasInstance ? MenuContextManager.Instance.GetLastContext() : null;
 
@@ -76,62 +49,47 @@ namespace Drasario.Tests.GCU3UI
         [Fact]
         public void MusicVolumeChangedInTheOptionsIsAppliedSavedAndKeptByTheNextRun()
         {
-            if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
-            PlayerPrefs.DeleteAll();
-            var exceptions = new List<string>();
-            Application.LogCallback onLog = (condition, stackTrace, type) =>
-            {
-                if (type == LogType.Exception) exceptions.Add(condition + "\n" + stackTrace);
-            };
-            Application.logMessageReceived += onLog;
-            try
-            {
-                // First run: press start, then the title menu's settings entry opens the options menu.
-                BootToPressStart();
-                Assert.Equal(new[] { "PRESS START" }, Texts((Component)Focused().Handler));
-                Press("enter");
-                // On a fresh save the account menu shows first (its e-mail form); down twice to skip, which ends it.
-                Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu; }, 600));
-                Press("downArrow");
-                Press("downArrow");
-                Press("enter");
-                Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused() is TitleScreenMenuContext; }, 600));
-                var titleMenu = (TitleScreenMenu)Focused().Handler;
-                Assert.Equal(new[] { "CAREER", "FREE PLAY", "SETTINGS", "CREDITS", "QUIT GAME" }, Texts(titleMenu));
-                Engine.RunFrames(6); // the title menu ignores presses for its first frames
-                Press("downArrow");
-                Press("downArrow");
-                Assert.Equal("SettingsButton", Selected().name);
-                Press("enter");
-                Assert.IsType<OptionsMenuContext>(Focused());
-                var options = (OptionsMenu)Focused().Handler;
-                Assert.Contains("MUSIC", Texts(options));
-                Assert.Equal(1f, Volume(MusicVolume));
-                string optionsSave = Path.Combine(Application.persistentDataPath, "Options.bin");
-                DateTime savedBefore = File.GetLastWriteTimeUtc(optionsSave);
+            // First run: press start, then the title menu's settings entry opens the options menu.
+            using var run = new TitleScreenRun();
+            Assert.Equal(new[] { "PRESS START" }, Texts((Component)Focused().Handler));
+            Press("enter");
+            // On a fresh save the account menu shows first (its e-mail form); down twice to skip, which ends it.
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu; }, 600));
+            Press("downArrow");
+            Press("downArrow");
+            Press("enter");
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused() is TitleScreenMenuContext; }, 600));
+            var titleMenu = (TitleScreenMenu)Focused().Handler;
+            Assert.Equal(new[] { "CAREER", "FREE PLAY", "SETTINGS", "CREDITS", "QUIT GAME" }, Texts(titleMenu));
+            Engine.RunFrames(6); // the title menu ignores presses for its first frames
+            Press("downArrow");
+            Press("downArrow");
+            Assert.Equal("SettingsButton", Selected().name);
+            Press("enter");
+            Assert.IsType<OptionsMenuContext>(Focused());
+            var options = (OptionsMenu)Focused().Handler;
+            Assert.Contains("MUSIC", Texts(options));
+            Assert.Equal(1f, Volume(MusicVolume));
+            string optionsSave = Path.Combine(Application.persistentDataPath, "Options.bin");
+            DateTime savedBefore = File.GetLastWriteTimeUtc(optionsSave);
 
-                // The music volume goes one step down, and closing the menu applies and saves it.
-                Press("downArrow");
-                Press("downArrow");
-                Assert.Equal("Slider", Selected().name);
-                Assert.Equal("MusicVolume", Selected().transform.parent.name);
-                Press("leftArrow");
-                Assert.Equal("90 %", Selected().transform.parent.Find("Value").GetComponent<TMP_Text>().text);
-                Press("escape");
-                Assert.IsType<TitleScreenMenuContext>(Focused());
-                Assert.False(options.Enabled);
-                Assert.Equal(0.9f, Volume(MusicVolume), 3);
-                Assert.True(File.GetLastWriteTimeUtc(optionsSave) > savedBefore);
+            // The music volume goes one step down, and closing the menu applies and saves it.
+            Press("downArrow");
+            Press("downArrow");
+            Assert.Equal("Slider", Selected().name);
+            Assert.Equal("MusicVolume", Selected().transform.parent.name);
+            Press("leftArrow");
+            Assert.Equal("90 %", Selected().transform.parent.Find("Value").GetComponent<TMP_Text>().text);
+            Press("escape");
+            Assert.IsType<TitleScreenMenuContext>(Focused());
+            Assert.False(options.Enabled);
+            Assert.Equal(0.9f, Volume(MusicVolume), 3);
+            Assert.True(File.GetLastWriteTimeUtc(optionsSave) > savedBefore);
 
-                // Next run: the save of the first is loaded and the volume applied before any menu opens.
-                BootToPressStart();
-                Assert.Equal(0.9f, Volume(MusicVolume), 3);
-                Assert.Empty(exceptions);
-            }
-            finally
-            {
-                Application.logMessageReceived -= onLog;
-            }
+            // Next run: the save of the first is loaded and the volume applied before any menu opens.
+            run.NextRun();
+            Assert.Equal(0.9f, Volume(MusicVolume), 3);
+            Assert.Empty(run.Exceptions);
         }
 
         /// <summary>The title menu's QUIT GAME (player/input/quit.txt): the game quits the application with exit code 0,

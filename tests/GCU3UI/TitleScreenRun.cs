@@ -13,8 +13,8 @@ using Xunit;
 namespace Drasario.Tests.GCU3UI
 {
     /// <summary>
-    /// The game started as the player starts it (tests/Core/BootSequenceTests.cs), with a fresh save, up to the
-    /// title screen's press-start menu; the menu contexts the game focuses and the exceptions it logs are kept.
+    /// The game started as the player starts it, with a fresh save, up to the title screen's press-start menu (the boot
+    /// that every test starting the game shares); the menu contexts the game focuses and the exceptions it logs are kept.
     /// </summary>
     public sealed class TitleScreenRun : IDisposable
     {
@@ -31,12 +31,6 @@ namespace Drasario.Tests.GCU3UI
             // An earlier test's game ends as its process would (the game's quit handlers release its singletons).
             Application.Quit();
             Engine.Reset();
-            // A fresh engine is a fresh process for the game: its once-per-process start hook (the [StaticConstructor]
-            // methods, e.g. the update manager's host object that drives the game's coroutines) runs again at start,
-            // and the title screen's first start queues the press-start menu again.
-            const System.Reflection.BindingFlags StaticField = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
-            typeof(StaticConstructorAttribute).GetField("_initialized", StaticField).SetValue(null, false);
-            typeof(Drasario.GCU3.GameModes.TitleScreen.TitleScreenModule).GetField("_firstInitialization", StaticField).SetValue(null, true);
             if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
             PlayerPrefs.DeleteAll();
             _onLog = (condition, stackTrace, type) =>
@@ -44,6 +38,29 @@ namespace Drasario.Tests.GCU3UI
                 if (type == LogType.Exception) Exceptions.Add(condition + "\n" + stackTrace);
             };
             Application.logMessageReceived += _onLog;
+            // The devices of a player run: the machine's keyboard and mouse, and a gamepad.
+            _keyboard = InputSystem.AddDevice<Keyboard>();
+            _mouse = InputSystem.AddDevice<Mouse>();
+            _gamepad = InputSystem.AddDevice<Gamepad>();
+            Start(onBootSequence);
+        }
+
+        /// <summary>The game quits and starts again as a new run of the player (the save of this one kept), up to the press-start menu.</summary>
+        public void NextRun()
+        {
+            Application.Quit();
+            Engine.Reset();
+            Start(null);
+        }
+
+        private void Start(Action<Component> onBootSequence)
+        {
+            // A fresh engine is a fresh process for the game: its once-per-process start hook (the [StaticConstructor]
+            // methods, e.g. the update manager's host object that drives the game's coroutines) runs again at start,
+            // and the title screen's first start queues the press-start menu again.
+            const System.Reflection.BindingFlags StaticField = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
+            typeof(StaticConstructorAttribute).GetField("_initialized", StaticField).SetValue(null, false);
+            typeof(Drasario.GCU3.GameModes.TitleScreen.TitleScreenModule).GetField("_firstInitialization", StaticField).SetValue(null, true);
             IBootSequence boot = null;
             Drasario.Player.Assets.Register();
             Drasario.Player.TitleScreen.Register();
@@ -57,12 +74,10 @@ namespace Drasario.Tests.GCU3UI
                 boot = (IBootSequence)component;
                 onBootSequence?.Invoke(component);
             }));
-            // The devices of a player run: the machine's keyboard and mouse, and a gamepad.
-            _keyboard = InputSystem.AddDevice<Keyboard>();
-            _mouse = InputSystem.AddDevice<Mouse>();
-            _gamepad = InputSystem.AddDevice<Gamepad>();
             Engine.Start(typeof(RootManager).Assembly);
+            // The title screen waits for the music break after the splashes (real time), as the player does.
             Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return boot != null && boot.IsFinished; }, 3000));
+            // The title screen shows its press-start menu through the priority manager, once the game mode has started.
             Assert.True(Engine.RunUntil(() => MenuContextManager.Instance.FindContext(typeof(PressStartMenuContext)) != null, 600));
             MenuContextManager.Instance.ContextChange += context => Contexts.Add(context?.Handler?.GetType().Name);
             // A user presses start a moment after the menu shows.
