@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Drasario.Core.Game;
 using Drasario.Core.UI;
+using Drasario.GCU3.Game.TitleScreen;
 using Drasario.GCU3.GameModes.Modules.RaceSelectionData;
 using Drasario.GCU3.RaceMode;
 using Drasario.GCU3.UI;
@@ -15,7 +16,9 @@ namespace Drasario.Tests.GCU3UI
     /// <summary>
     /// From the title screen to the start of a free play race, with the keys of the keyboard: free play, alone,
     /// the classic race mode, the race (the database's one), its settings, the vehicle (backed out of once, the
-    /// choice cancelled, then chosen again and confirmed), and the race's game mode that the game mode manager starts.
+    /// choice cancelled, then chosen again; its confirmation box: NO cancels the choice and the vehicle selection
+    /// stays, chosen again, YES), and the race's game mode that the game mode manager starts
+    /// (player/input/race.txt and modal-confirm.txt).
     /// </summary>
     [Collection("Engine")]
     public class RaceSelectionTests
@@ -24,7 +27,7 @@ namespace Drasario.Tests.GCU3UI
         public RaceSelectionTests(ITestOutputHelper output) { _output = output; }
 
         [Fact]
-        public void FreePlayRaceChosenWithItsVehicleStartsTheRaceGameMode()
+        public void FreePlayRaceChosenWithItsVehicleConfirmedStartsTheRaceGameMode()
         {
             using var run = new TitleScreenRun();
             Step("enter");
@@ -61,12 +64,24 @@ namespace Drasario.Tests.GCU3UI
             Step("escape");
             Assert.IsType<RaceSelectionMenuContext>(Focused());
             Assert.False(vehicles.Enabled);
-            // Chosen again: the race, its settings, the vehicle, confirmed.
+            // Chosen again: the race, its settings, the vehicle; its confirmation box shows, NO selected.
             Step("enter");
             Step("enter");
-            Assert.IsType<VehicleSelectionMenuContext>(Focused());
+            vehicles = Assert.IsType<VehicleSelectionMenu>(Assert.IsType<VehicleSelectionMenuContext>(Focused()).Handler);
             Step("enter");
-            Assert.IsType<ModalConfirmMenuContext>(Focused());
+            var confirm = Assert.IsType<ModalConfirmMenu>(Assert.IsType<ModalConfirmMenuContext>(Focused()).Handler);
+            Transform box = confirm.transform.Find("ConfirmDialogBox");
+            Assert.True(box.gameObject.activeInHierarchy);
+            Assert.Equal("NoButton", Selected().name);
+            // NO: the choice is cancelled, the box closes and the vehicle selection stays; no race starts.
+            Step("enter");
+            Assert.Same(vehicles, Assert.IsType<VehicleSelectionMenuContext>(Focused()).Handler);
+            Assert.True(vehicles.Enabled);
+            Assert.False(box.gameObject.activeInHierarchy);
+            Assert.IsType<TitleScreenGameMode>(GameModeManager.Instance.CurrentGameMode);
+            // Chosen again: the box, YES.
+            Step("enter");
+            Assert.Same(confirm, Assert.IsType<ModalConfirmMenuContext>(Focused()).Handler);
             Step("upArrow");
             Assert.Equal("YesButton", Selected().name);
             Step("enter");
