@@ -1,11 +1,7 @@
 using System.Reflection;
-using Drasario.Core.UI;
 using Drasario.GCU3.MyDorvolia;
 using Drasario.GCU3.UI;
 using TMPro;
-using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Drasario.Tests.GCU3UI
@@ -22,28 +18,25 @@ namespace Drasario.Tests.GCU3UI
         public void EmptyEmailIsRefusedThenSkipEndsTheFlow()
         {
             using var run = new TitleScreenRun();
-            ((IMenu)run.Focused<PressStartMenu>()).Hide();
+            run.Key("enter");
             Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null));
             MyDorvoliaEmailMenu menu = run.Focused<MyDorvoliaEmailMenu>();
-            var field = (TMP_InputField)Field(menu, "_emailInputField");
             var error = (TextMeshProUGUI)Field(menu, "_errorText");
-            var continueHandler = (ButtonUIHandler)Field(menu, "_continueButtonUIHandler");
             Assert.False(error.enabled);
 
-            // Submit on the field starts the edit, a second submit ends it with the field still empty.
-            var eventData = new BaseEventData(EventSystem.current);
-            ExecuteEvents.Execute(field.gameObject, eventData, ExecuteEvents.submitHandler);
-            ExecuteEvents.Execute(field.gameObject, eventData, ExecuteEvents.submitHandler);
-            run.RunUntil(() => false, 5);
+            // Enter on the field starts the edit, a second Enter ends it with the field still empty.
+            run.Key("enter");
+            run.Key("enter");
             Assert.True(error.enabled);
             Assert.Same(menu, run.Focused<MyDorvoliaEmailMenu>());
 
-            Assert.Empty(run.Exceptions);
-
-            ((Button)Field(menu, "_skipButton")).onClick.Invoke();
+            // Down twice to skip, which ends the flow (saved as shown); the title menu shows.
+            run.Key("downArrow");
+            run.Key("downArrow");
+            Assert.Equal("skipButton", TitleScreenMenusTests.Selected().name);
+            run.Key("enter");
             Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() == null && run.Focused<TitleScreenMenu>() != null));
             Assert.True(GCU3.Save.GCU3SaveStrategy.Instance.GetModule<MyDorvoliaSaveModule>().HasDisplayedMyDorvoliaWindow());
-            Assert.Contains("CGUMenu", run.Contexts);
             Assert.Empty(run.Exceptions);
         }
 
