@@ -3,8 +3,9 @@
 //     400 key Enter                  a key of the keyboard (its control name: enter, escape, upArrow, a, ...)
 //     450 gamepad buttonSouth        a control of the gamepad (buttonSouth, start, dpad/down, leftStick/left, ...)
 //     500 click Canvas/Menu/Play     the mouse moves over the object at that path and its left button is pressed
+//     2400 key upArrow 1500          a number after the target: the control is held for that many frames
 // On that frame (Time.frameCount, at the input update of the player loop) the control is pressed on the
-// device, and on the next frame released; the game reads it through its own input actions as it reads a
+// device, and on the next frame (or when its frames are over) released; the game reads it through its own input actions as it reads a
 // real device. Empty lines and lines starting with # are skipped.
 using System;
 using System.Collections.Generic;
@@ -21,24 +22,25 @@ namespace Drasario.Player
     {
         private readonly struct Line
         {
-            public Line(int frame, string kind, string target) { Frame = frame; Kind = kind; Target = target; }
+            public Line(int frame, string kind, string target, int hold) { Frame = frame; Kind = kind; Target = target; Hold = hold; }
             public int Frame { get; }
             public string Kind { get; }
             public string Target { get; }
+            public int Hold { get; }
         }
 
         private readonly List<Line> _lines = new List<Line>();
-        private readonly List<Action> _releases = new List<Action>();
+        private readonly List<(int Frame, Action Release)> _releases = new List<(int, Action)>();
         private readonly List<string> _performed = new List<string>();
         private Keyboard _keyboard;
         private Gamepad _gamepad;
         private Mouse _mouse;
         private int _next;
 
-        /// <summary>The last frame that the file presses something on.</summary>
+        /// <summary>The last frame that the file presses or holds something on.</summary>
         public int LastFrame { get; private set; }
 
-        /// <summary>Reads the file; a line that is not "frame kind target" stops the run with its line number.</summary>
+        /// <summary>Reads the file; a line that is not "frame kind target [frames held]" stops the run with its line number.</summary>
         public static InputScript Load(string path)
         {
             var script = new InputScript();
@@ -51,10 +53,19 @@ namespace Drasario.Player
                 if (parts.Length < 3 || !int.TryParse(parts[0], out int frame) || frame < 1
                     || Array.IndexOf(new[] { "key", "gamepad", "click" }, parts[1].ToLowerInvariant()) < 0)
                     throw new FormatException($"{path}:{i + 1}: expected \"<frame> key|gamepad|click <target>\", found \"{line}\"");
-                script._lines.Add(new Line(frame, parts[1].ToLowerInvariant(), parts[2].Trim()));
+                string target = parts[2].Trim();
+                int space = target.LastIndexOfAny(new[] { ' ', '\t' });
+                int hold = 1;
+                if (space > 0 && int.TryParse(target.Substring(space + 1), out hold))
+                {
+                    if (hold < 1) throw new FormatException($"{path}:{i + 1}: a control is held for one frame or more, found \"{line}\"");
+                    target = target.Substring(0, space).Trim();
+                }
+                else hold = 1;
+                script._lines.Add(new Line(frame, parts[1].ToLowerInvariant(), target, hold));
+                script.LastFrame = Math.Max(script.LastFrame, frame + hold - 1);
             }
             script._lines.Sort((a, b) => a.Frame.CompareTo(b.Frame));
-            script.LastFrame = script._lines.Count > 0 ? script._lines[script._lines.Count - 1].Frame : 0;
             return script;
         }
 
@@ -85,28 +96,30 @@ namespace Drasario.Player
 
         private void Update()
         {
-            foreach (Action release in _releases) release();
-            _releases.Clear();
+            foreach (var held in _releases.FindAll(r => r.Frame <= Time.frameCount)) held.Release();
+            _releases.RemoveAll(r => r.Frame <= Time.frameCount);
             while (_next < _lines.Count && _lines[_next].Frame <= Time.frameCount)
             {
                 Line line = _lines[_next++];
                 _performed.Clear();
                 string problem = Press(line);
                 string read = problem ?? (_performed.Count > 0 ? "performed " + string.Join(", ", _performed) : "no enabled action of the game reads it");
-                Console.WriteLine($"input at frame {Time.frameCount}: {line.Kind} {line.Target}: {read}");
+                string held = line.Hold > 1 ? $" (held {line.Hold} frames)" : string.Empty;
+                Console.WriteLine($"input at frame {Time.frameCount}: {line.Kind} {line.Target}{held}: {read}");
             }
         }
 
-        /// <summary>Presses the line's control (released on the next frame); the problem, if it cannot be pressed.</summary>
+        /// <summary>Presses the line's control (released when its frames are over); the problem, if it cannot be pressed.</summary>
         private string Press(Line line)
         {
+            int release = Time.frameCount + line.Hold;
             if (line.Kind == "click")
             {
                 GameObject target = GameObject.Find(line.Target);
                 if (target == null) return "no object at that path on screen";
                 InputState.Change(_mouse.position, ScreenPoint(target));
                 InputState.Change(_mouse.leftButton, 1f);
-                _releases.Add(() => InputState.Change(_mouse.leftButton, 0f));
+                _releases.Add((release, () => InputState.Change(_mouse.leftButton, 0f)));
                 return null;
             }
 
@@ -118,11 +131,11 @@ namespace Drasario.Player
             {
                 Vector2 direction = button.name == "up" ? Vector2.up : button.name == "down" ? Vector2.down : button.name == "left" ? Vector2.left : Vector2.right;
                 InputState.Change(stick, direction);
-                _releases.Add(() => InputState.Change(stick, Vector2.zero));
+                _releases.Add((release, () => InputState.Change(stick, Vector2.zero)));
                 return null;
             }
             InputState.Change(button, 1f);
-            _releases.Add(() => InputState.Change(button, 0f));
+            _releases.Add((release, () => InputState.Change(button, 0f)));
             return null;
         }
 
