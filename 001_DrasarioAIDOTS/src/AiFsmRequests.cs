@@ -106,11 +106,6 @@ namespace Drasario.Ai.DOTS
         {
             return x.value != y.value;
         }
-
-        public static explicit operator int(AiFsmStateId id)
-        {
-            return id.value;
-        }
     }
 
     public readonly struct AiFsmFunctions : IBufferElementData
@@ -122,10 +117,6 @@ namespace Drasario.Ai.DOTS
         public readonly FunctionPointer<FsmStateDelegate> ExitFunction;
         public readonly FunctionPointer<FsmStateDelegate> UpdateFunction;
         public readonly FunctionPointer<FsmStateDelegate> UtilityFunction;
-        /// <summary>
-        /// The state function AiFsmSystem calls, the buffer being indexed by state id.
-        /// </summary>
-        public readonly FunctionPointer<FsmStateFunctionDelegate> Value;
 
         #endregion
 
@@ -142,7 +133,6 @@ namespace Drasario.Ai.DOTS
             ExitFunction = exitFunction;
             UpdateFunction = updateFunction;
             UtilityFunction = utilityFunction;
-            Value = default;
         }
 
         #endregion

@@ -114,6 +114,7 @@ namespace Drasario.Ai.DOTS
                 EndAiFsmManagement(ref aiFsmStateRef, ref aiBehavioursToPause, ref aiBehavioursToResume, in aiBehaviourIdContainer);
 
                 // Within a FSM child, change its state if possible (as long as the NONE state isn't involved)
+                var previousStateId = aiFsmStateRef.CurrentStateId;
                 ChangeFsmState(ref aiFsmStateRef);
 
                 // Execute
@@ -131,10 +132,8 @@ namespace Drasario.Ai.DOTS
                 bool modifiable = aiAssistanceRatiosMultipliersRefRW.IsValid;
                 multipliers = modifiable ? aiAssistanceRatiosMultipliersRefRW.ValueRO : default;
 
-                // The function buffer is indexed by the current state id cast to int, so it needs
-                // an entry at every index a current state id can take, including the value of
-                // NONE.
-                aiFsmFunctions[(int)aiFsmStateRef.CurrentStateId].Value.Invoke(
+                // The step runs the functions of the buffer's states (its entries, one per state).
+                new AiFsmStep(aiFsmFunctions, previousStateId, AiManagementEntity).Invoke(
                         ref aiFsmStateRef,
                         ref pathLateralDeviationTarget.Value,
                         ref maxPathLateralDeviationChangeSpeedCoef.Value,
