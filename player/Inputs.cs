@@ -1,6 +1,6 @@
 // The input assets, as the project holds them: the game's input actions (its maps, actions and bindings, from
 // the shipped GCU3InputActions.inputactions), the references to the UI actions, and the player prefab that the player
-// input manager makes for each player who joins (its input, event system and UI input module).
+// input manager makes for each player who joins (its input, event system, UI input module and device profile handler).
 using System;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -35,7 +35,8 @@ namespace Drasario.Player
             ("_leftStickPress", "LeftStickPress"), ("_rightStickPress", "RightStickPress"),
         };
 
-        /// <summary>The player prefab: the player's input on the UI map, its (multiplayer) event system and UI input module.</summary>
+        /// <summary>The player prefab: the player's input on the UI map, its (multiplayer) event system and UI input module, and
+        /// its device profile handler (the vehicle maps).</summary>
         public static GameObject PlayerPrefab() => UnityEngine.StandIn.Engine.CreatePrefab("Player", root =>
         {
             Add(root, "UnityEngine.InputSystem.UI.MultiplayerEventSystem");
@@ -43,7 +44,9 @@ namespace Drasario.Player
             fields[0] = ("m_ActionsAsset", Actions);
             for (int i = 0; i < UIModuleActions.Length; i++) fields[i + 1] = (UIModuleActions[i].field, Action("UI/" + UIModuleActions[i].action));
             Component module = Add(root, "Drasario.Core.Inputs.InputSystemCustomUIInputModule", fields);
-            Add(root, "UnityEngine.InputSystem.PlayerInput", ("m_Actions", Actions), ("m_DefaultActionMap", "UI"), ("m_UIInputModule", module));
+            Component input = Add(root, "UnityEngine.InputSystem.PlayerInput", ("m_Actions", Actions), ("m_DefaultActionMap", "UI"), ("m_UIInputModule", module));
+            // The vehicle maps: the default one and the gamepad profile of the options.
+            Add(root, "Drasario.GCU3.Inputs.DeviceProfileHandler", ("_playerInput", input));
         });
     }
 }

@@ -82,12 +82,38 @@ namespace Drasario.Player
             return Asset("Drasario.GCU3.Vehicle.Configuration.FreeplayVehiclePresetBank", ("_uniqueId", 6001), ("_vehiclePresets", slots));
         }
 
-        /// <summary>How the players' controllers drive a vehicle (the game settings container holds it): the vehicle
-        /// controller's settings in their plainest form.</summary>
-        public static ScriptableObject GameControllerSettings() => Asset("Drasario.Game.Actor.Controller.GameControllerSettings",
-            ("_vehicleControllerSettings", Asset("Drasario.Game.Actor.Controller.ActorControllerSettings",
-                ("_gameControllerModulesSettings", new object[0]), ("_defaultGameControllerConfigFlags", new object[0]))),
-            ("_controllerConfigurationFlags", new object[0]));
+        /// <summary>How the players' controllers drive a vehicle (the game settings container holds it): the keyboard's
+        /// and the gamepad's modules, each for its control mode (the mode of the device last used) and reading its
+        /// maps' actions (the keyboard the default vehicle map, the gamepad its profiles' maps, of which the device
+        /// profile handler enables one), and the vibration flag that the race sets from the options.</summary>
+        public static ScriptableObject GameControllerSettings()
+        {
+            ScriptableObject keyboard = Asset("Drasario.Racing.Controller.KeyboardControllerMode"), gamepad = Asset("Drasario.Racing.Controller.GamepadControllerMode");
+            return Asset("Drasario.Game.Actor.Controller.GameControllerSettings",
+                ("_vehicleControllerSettings", Asset("Drasario.Game.Actor.Controller.ActorControllerSettings",
+                    ("_prefferedKeyboardMouseControlMode", keyboard), ("_prefferedGamepadControlMode", gamepad),
+                    ("_gameControllerModulesSettings", new object[]
+                    {
+                        Asset("Drasario.GCU3.GameController.GCU3KeyboardVehicleControllerModuleSettings", ("_supportedControllerMode", new object[] { keyboard }),
+                            ("_vehicleControllerActionSettings", VehicleActions("VehicleProfile_default"))),
+                        Asset("Drasario.GCU3.GameController.GCU3GamepadVehicleControllerModuleSettings", ("_supportedControllerMode", new object[] { gamepad }),
+                            ("_vehicleControllerActionSettings", VehicleActions("VehicleGamepadProfile_1", "VehicleGamepadProfile_2", "VehicleGamepadProfile_3",
+                                "VehicleGamepadProfile_4", "VehicleGamepadProfile_5", "VehicleGamepadProfile_joycon"))),
+                    }),
+                    ("_defaultGameControllerConfigFlags", new object[0]))),
+                ("_controllerConfigurationFlags", new object[] { Asset("Drasario.Game.Actor.Controller.VibrationConfigFlag") }));
+        }
+
+        /// <summary>The vehicle's actions that the modules' handlers read, each from every map given.</summary>
+        private static ScriptableObject VehicleActions(params string[] maps)
+        {
+            object[] Of(string action) => System.Array.ConvertAll(maps, map => (object)Inputs.Action(map + "/" + action));
+            return Asset("Drasario.GCU3.GameController.GCU3VehicleControllerActionSettings",
+                ("_steering", Of("Steering")), ("_accelerate", Of("Accelerate")), ("_brake", Of("Brake")), ("_handBrake", Of("Handbrake")),
+                ("_shiftUp", Of("ShiftUp")), ("_shiftDown", Of("ShiftDown")), ("_rearCamera", Of("RearCamera")), ("_changeCamera", Of("ChangeCamera")),
+                ("_startEngine", Of("StartEngine")), ("_stopEngine", Of("StopEngine")), ("_radioNext", Of("RadioNext")),
+                ("_radioPrevious", Of("RadioPrevious")), ("_orbitalCamera", Of("OrbitalCamera")), ("_cockpitCamera", Of("CockpitCamera")));
+        }
 
         /// <summary>The race modes' icons (the classic race's, blank).</summary>
         public static ScriptableObject RaceGameModeDynamicImagesSettings() => Asset("Drasario.GCU3.UI.RaceGameModeDynamicImagesSettings",
