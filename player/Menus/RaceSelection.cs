@@ -29,7 +29,7 @@ namespace Drasario.Player
         public static Fields ClassicRule() => F(("_mode", Classic), ("_attachedScenes", new object[] { ClassicScene }));
 
         /// <summary>The race's scenes, as their files hold them: the classic race's game mode (its parameters blank), the
-        /// topology's and the track's roots (their art blank).</summary>
+        /// topology's root (its art blank) and the track (player/Race/TrackFrance.cs).</summary>
         public static void RegisterScenes()
         {
             Engine.RegisterScene("Assets/GCU3/Scenes/RaceModes/" + ClassicScene + ".unity", scene =>
@@ -46,7 +46,7 @@ namespace Drasario.Player
                 }
             });
             Engine.RegisterScene("Assets/GCU3/Scenes/Topologies/" + TopologyScene + ".unity", scene => Obj("Topology"));
-            Engine.RegisterScene("Assets/GCU3/Scenes/Tracks/" + TrackScene + ".unity", scene => Obj("Track"));
+            Engine.RegisterScene("Assets/GCU3/Scenes/Tracks/" + TrackScene + ".unity", scene => TrackFrance.Build());
         }
 
         /// <summary>The free play's race list: the race, its country, the anatomies in order, the solo and

@@ -1,0 +1,52 @@
+using System;
+using Drasario.Player;
+using Drasario.RacingLine;
+using Drasario.RacingLine.DOTS;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Drasario.Tests.RacingLine
+{
+    [Collection("Engine")]
+    public class TrackRacingLineTests
+    {
+        // The race finds the racing line in the track's scene (GCU3RacingLineManagementModule) and sets the track's
+        // checkpoints on it (IRacingLineManagementModule.SetCheckpointToRacingLine): a point's progress along the main
+        // route grows gate after gate around the loop, and so does each checkpoint's distance from the start.
+        [Fact]
+        public void ProgressAlongTheTrackRacingLineGrowsAroundTheLoop()
+        {
+            Engine.Reset();
+            string errors = "";
+            Application.LogCallback onLog = (message, stack, type) => { if (type == LogType.Error || type == LogType.Exception) errors += message + "\n"; };
+            Application.logMessageReceived += onLog;
+            Engine.Build(TrackFrance.Build);
+            Assert.True(RacingLineComponentHelpers.TryGetRacingLineContainerFromScene(false, out RacingLineDataContainer container));
+            int[] checkpointGates = { 0, 12, 24, 36 };
+            container.SetCheckpoints(Array.ConvertAll(checkpointGates, gate => new Checkpoint(TrackFrance.Gates[gate],
+                new Plane(TrackFrance.Directions[gate], TrackFrance.Gates[gate]), gate == 0, false, false)));
+
+            var racingLine = new Drasario.RacingLine.DOTS.RacingLine(container);
+            Assert.True(racingLine.IsMainRouteLooping());
+            var parameters = new RacingLineRegistrationParameters(new GateLinkEligibilityParameters(true, 50f, 50f, true, true, true, 1f, 17f, -3f), RouteEligibilityParameters.NULL);
+            float previous = -1f;
+            for (int gate = 0; gate < TrackFrance.Gates.Length; gate++)
+            {
+                Assert.True(RacingLineRegistrationRequests.TryRegisterOnRacingLine(TrackFrance.Offset(gate, 5f, 3f), racingLine, parameters, out var result));
+                float progress = RacingLineHelpers.GetNormalizedDistance(result.racingLineRegistrationData, racingLine);
+                Assert.True(progress > previous && progress < 1f, $"gate {gate}: {progress} after {previous}");
+                previous = progress;
+            }
+
+            ref CheckpointsBlob checkpoints = ref container.CheckpointsBlobReference.Value;
+            for (int i = 1; i < checkpointGates.Length; i++)
+            {
+                Assert.True(checkpoints.checkpointsDistanceToStartCheckpoint[i] > checkpoints.checkpointsDistanceToStartCheckpoint[i - 1]);
+            }
+            RacingLineDataContainersManager.Instance.DisposeRacingLineDataContainer(container.Id);
+            Application.logMessageReceived -= onLog;
+            Assert.Equal("", errors);
+        }
+    }
+}
