@@ -32,7 +32,6 @@ namespace Drasario.Player
             "Drasario.Core.DOTS.BlobAssetManager",
             "Drasario.DOTS.CommonDOTSManager",
             "Drasario.Physics.PhysicsManager",
-            "Drasario.Vehicle.VehicleDynamicsManager",
             "Drasario.GCU3.Network.GCU3NetworkManager",
             "Drasario.Core.Game.SceneLoadManager",
             "Drasario.GCU3.Game.OnBoarding.GCU3OnBoardingManager",
@@ -52,6 +51,9 @@ namespace Drasario.Player
             {
                 Add(Obj(manager.Substring(manager.LastIndexOf('.') + 1)), manager);
             }
+            // The vehicles' ground rays hit the ground (the track's).
+            Add(Obj("VehicleDynamicsManager"), "Drasario.Vehicle.VehicleDynamicsManager", ("_vehicleRaycastBelongsTo", TrackFrance.GroundRaysCategory),
+                ("_vehicleRaycastCollideWith", TrackFrance.GroundCategory), ("_groundBelongTo", TrackFrance.GroundCategory));
 
             Add(Obj("GCU3AudioManager"), "Drasario.GCU3.Audio.GCU3AudioManager", ("_neutralSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/Neutral")),
                 ("_pauseSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/Pause")), ("_raceEndSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/RaceEnd")));

@@ -9,6 +9,7 @@ using Drasario.RacingLine.DOTS;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
+using Unity.Physics.Authoring;
 using UnityEngine;
 using static Drasario.Player.SceneFile;
 
@@ -20,6 +21,11 @@ namespace Drasario.Player
         /// tags): the main route carries Main, which the route configuration (id 0) names as its main route tags.</summary>
         public static readonly string[] RouteTags = { "Main" };
         public const int MainRouteTags = 1 << 0;
+
+        /// <summary>The project's physics categories that the ground takes part in: the ground's own, which the dynamics
+        /// manager gives the ground's collider, and the vehicles' ground rays', which the dynamics managers cast against it.</summary>
+        public static readonly PhysicsCategoryTags GroundCategory = new PhysicsCategoryTags { Category00 = true },
+            GroundRaysCategory = new PhysicsCategoryTags { Category01 = true };
 
         /// <summary>The road's half width, on each side of the racing line (its track limits).</summary>
         public const float HalfWidth = 8f;
