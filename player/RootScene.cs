@@ -54,7 +54,11 @@ namespace Drasario.Player
             {
                 Add(Obj(manager.Substring(manager.LastIndexOf('.') + 1)), manager);
             }
-            // The vehicles' ground rays hit the ground (the track's).
+
+            // The dynamics managers: the ground's collider takes the ground's category (the track's), which the
+            // vehicles' ground rays collide with.
+            Add(Obj("DynamicsManager"), "Drasario.Physics.Dynamics.DynamicsManager", ("_groundBelongsTo", TrackFrance.GroundCategory),
+                ("_raycastBelongsTo", TrackFrance.GroundRaysCategory), ("_raycastCollidesWith", TrackFrance.GroundCategory));
             Add(Obj("VehicleDynamicsManager"), "Drasario.Vehicle.VehicleDynamicsManager", ("_vehicleRaycastBelongsTo", TrackFrance.GroundRaysCategory),
                 ("_vehicleRaycastCollideWith", TrackFrance.GroundCategory), ("_groundBelongTo", TrackFrance.GroundCategory));
 
