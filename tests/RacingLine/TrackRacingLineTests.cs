@@ -29,6 +29,7 @@ namespace Drasario.Tests.RacingLine
 
             var racingLine = new Drasario.RacingLine.DOTS.RacingLine(container);
             Assert.True(racingLine.IsMainRouteLooping());
+            Assert.InRange(racingLine.GetMainRouteLength(), 880f, 900f);
             var parameters = new RacingLineRegistrationParameters(new GateLinkEligibilityParameters(true, 50f, 50f, true, true, true, 1f, 17f, -3f), RouteEligibilityParameters.NULL);
             float previous = -1f;
             for (int gate = 0; gate < TrackFrance.Gates.Length; gate++)
