@@ -1,6 +1,7 @@
 // The screen, as text: at the end of each frame the player looks at what a screen would show, and each
-// time the focused menu context, the active menus or the selected object change, it prints them with the
-// texts that the menus' active text components hold (art is not drawn: only texts are shown).
+// time the focused menu context, the active menus or the selected object change, it prints them (the selected
+// object with its place among the items of its list) with the texts that the menus' active text components
+// hold (art is not drawn: only texts are shown).
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -44,7 +45,7 @@ namespace Drasario.Player
             screen.AppendLine(context == null
                 ? "  menu context: none"
                 : $"  menu context: {context.GetType().Name}" + (context.Handler != null ? $" on {PathOf(context.Handler.transform)}" : string.Empty));
-            if (selected != null) screen.AppendLine($"  selected: {PathOf(selected.transform)}");
+            if (selected != null) screen.AppendLine($"  selected: {PathOf(selected.transform)}{Position(selected.transform)}");
             if (menus.Count == 0) screen.AppendLine("  no menu shown");
             foreach (IMenu menu in menus)
             {
@@ -61,6 +62,20 @@ namespace Drasario.Player
 
         private static string PathOf(Transform transform)
             => transform.parent == null ? transform.name : PathOf(transform.parent) + "/" + transform.name;
+
+        /// <summary>Which of the active objects of its name under its parent it is (a list's items share one name).</summary>
+        private static string Position(Transform transform)
+        {
+            int index = 0, count = 0;
+            for (int i = 0; transform.parent != null && i < transform.parent.childCount; i++)
+            {
+                Transform sibling = transform.parent.GetChild(i);
+                if (sibling.name != transform.name || !sibling.gameObject.activeSelf) continue;
+                count++;
+                if (sibling == transform) index = count;
+            }
+            return count > 1 ? $" (#{index} of {count})" : string.Empty;
+        }
 
         private static string RelativePath(Transform root, Transform transform)
             => transform == root ? "." : transform.parent == root || transform.parent == null ? transform.name : RelativePath(root, transform.parent) + "/" + transform.name;

@@ -163,6 +163,15 @@ namespace Drasario.Player
                         ("_optionSelector", AddWired(Obj("OptionSelector", panelObject.transform, true), "Drasario.GCU3.UI.OptionSelector", 4)))));
                 }
             }
+            // Each list lays its items out in a column (the layout group and size fitter that the panel looks up on its
+            // items container), each item of its own height, so navigation finds the next item by its position.
+            foreach (Component panel in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ScrollableItemsPanel"), true))
+            {
+                GameObject container = ((Component)Get(panel, "_itemsContainer")).gameObject;
+                Add(container, "UnityEngine.UI.VerticalLayoutGroup", ("m_ChildControlHeight", false), ("m_ChildForceExpandHeight", false));
+                Add(container, "UnityEngine.UI.ContentSizeFitter", ("m_VerticalFit", "PreferredSize"));
+                ((RectTransform)((Component)Get(panel, "_defaultItemButtonPrefab")).transform).sizeDelta = new Vector2(400, 80);
+            }
             // Each item button of the lists is a button whose click calls its handler.
             foreach (Component item in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ItemButton"), true))
             {

@@ -81,6 +81,31 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName(Drasario.Player.RaceSelection.TrackScene).isLoaded);
         }
 
+        /// <summary>player/input/vehicle-second.txt: down moves along the vehicle list to its second vehicle, which
+        /// is chosen, confirmed and starts the race.</summary>
+        [Fact]
+        public void SecondVehicleReachedWithDownStartsTheRace()
+        {
+            if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
+            PlayerPrefs.DeleteAll();
+            BootToPressStart();
+            Step("enter");
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu; }, 600));
+            foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(key);
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused() is TitleScreenMenuContext; }, 600));
+            Engine.RunFrames(6); // the title menu ignores presses for its first frames
+            foreach (string key in new[] { "downArrow", "enter", "enter", "enter", "enter", "enter" }) Step(key);
+            Assert.Equal(5101, (int)((VehicleSelectionDataElement)Item()).VehicleSaveData.ModelDescUniqueID);
+            Step("downArrow");
+            Assert.Equal(5102, (int)((VehicleSelectionDataElement)Item()).VehicleSaveData.ModelDescUniqueID);
+            Step("enter");
+            Step("upArrow");
+            Step("enter");
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return GameModeManager.Instance.CurrentGameMode is ClassicRaceMode; }, 1200));
+            var race = (ClassicRaceMode)GameModeManager.Instance.CurrentGameMode;
+            Assert.Equal(5102, (int)Assert.IsType<Drasario.Racing.Racer.PlayerRacerData>(Assert.Single(race.RaceModeData.PredefinedRacers)).VehicleSaveData.ModelDescUniqueID);
+        }
+
         /// <summary>The data of the selected item button.</summary>
         private static object Item() => Selected().GetComponent<ItemButton>().ItemButtonData;
 

@@ -1,7 +1,7 @@
 // Stand-in for Unity's UI package (UnityEngine.UI layout: the layout interfaces, LayoutElement, LayoutGroup,
-// HorizontalLayoutGroup, GridLayoutGroup, ContentSizeFitter, LayoutRebuilder): not the engine; a plain layout
-// pass that places the children of a group in a row or a grid from their preferred and flexible sizes (no
-// padding or child alignment) and fits a rect to its content.
+// HorizontalLayoutGroup, VerticalLayoutGroup, GridLayoutGroup, ContentSizeFitter, LayoutRebuilder): not the
+// engine; a plain layout pass that places the children of a group in a row, a column or a grid from their
+// preferred and flexible sizes (no padding or child alignment) and fits a rect to its content.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -354,6 +354,21 @@ namespace UnityEngine.UI
         public override void CalculateLayoutInputVertical() => CalcAlongAxis(1, false);
         public override void SetLayoutHorizontal() => SetChildrenAlongAxis(0, false);
         public override void SetLayoutVertical() => SetChildrenAlongAxis(1, false);
+    }
+
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+        protected VerticalLayoutGroup() { }
+
+        public override void CalculateLayoutInputHorizontal()
+        {
+            base.CalculateLayoutInputHorizontal();
+            CalcAlongAxis(0, true);
+        }
+
+        public override void CalculateLayoutInputVertical() => CalcAlongAxis(1, true);
+        public override void SetLayoutHorizontal() => SetChildrenAlongAxis(0, true);
+        public override void SetLayoutVertical() => SetChildrenAlongAxis(1, true);
     }
 
     public class GridLayoutGroup : LayoutGroup
