@@ -101,6 +101,7 @@ namespace Drasario.Player
                 string path = "Assets/GCU3/Prefabs/UI/Menus/" + menu.Substring(menu.LastIndexOf('.') + 1) + ".prefab";
                 Prefab(path, root =>
                 {
+                    if (menu == "Drasario.GCU3.Game.Credits.CreditsMenu") { Menus.Credits.Build(root); return; }
                     Add(root, "UnityEngine.Canvas");
                     TitleScreen.HiddenMenu(root, menu);
                 }, true);
