@@ -1,7 +1,7 @@
 // The screen, as text: at the end of each frame the player looks at what a screen would show, and each
-// time the focused menu context, the active menus or the selected object change, it prints them (the selected
-// object with its place among the items of its list) with the texts that the menus' active text components
-// hold (art is not drawn: only texts are shown).
+// time the focused menu context, the active menus, the selected object or the players' devices change, it prints
+// them (the selected object with its place among the items of its list; each player with the devices paired to
+// it) with the texts that the menus' active text components hold (art is not drawn: only texts are shown).
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -9,6 +9,7 @@ using Drasario.Core.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 
 namespace Drasario.Player
@@ -33,7 +34,16 @@ namespace Drasario.Player
             menus.Sort((a, b) => string.CompareOrdinal(PathOf(a.transform), PathOf(b.transform)));
             GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
 
+            var players = new StringBuilder();
+            foreach (PlayerInput player in PlayerInput.all)
+            {
+                var devices = new List<string>();
+                foreach (InputDevice device in player.devices) devices.Add(device.name);
+                players.Append(players.Length > 0 ? ", " : string.Empty).Append($"P{player.playerIndex + 1} ({string.Join(", ", devices)})");
+            }
+
             var key = new StringBuilder();
+            key.Append(players).Append('|');
             key.Append(context == null ? "-" : context.GetType().FullName + "@" + context.GetHashCode());
             foreach (IMenu menu in menus) key.Append('|').Append(menu.GetInstanceID());
             key.Append('|').Append(selected == null ? 0 : selected.GetInstanceID());
@@ -45,6 +55,7 @@ namespace Drasario.Player
             screen.AppendLine(context == null
                 ? "  menu context: none"
                 : $"  menu context: {context.GetType().Name}" + (context.Handler != null ? $" on {PathOf(context.Handler.transform)}" : string.Empty));
+            screen.AppendLine($"  players: {(players.Length > 0 ? players.ToString() : "none")}");
             if (selected != null) screen.AppendLine($"  selected: {PathOf(selected.transform)}{Position(selected.transform)}");
             if (menus.Count == 0) screen.AppendLine("  no menu shown");
             foreach (IMenu menu in menus)

@@ -99,18 +99,7 @@ namespace Drasario.Player
                 ("_pressStartMenu", Menus.TitleScreenMenus.PressStartMenu(root)),
                 ("_titleScreenMenu", Menus.TitleScreenMenus.TitleScreenMenu(root)),
                 ("_playModeSelectionMenu", RaceSelection.PlayModeSelectionMenu(root)),
-                ("_deviceAttributionMenu", Menu(root, "DeviceAttributionMenu", "Drasario.GCU3.UI.DeviceAttributionMenu", false)));
-        }
-
-        /// <summary>A menu under the parent; one that reminds of the MyDorvolia account has its reminder text.</summary>
-        private static Component Menu(GameObject parent, string name, string typeName, bool myDorvoliaReminder)
-        {
-            GameObject menu = Obj(name, parent.transform, true);
-            if (!myDorvoliaReminder) return HiddenMenu(menu, typeName);
-            GameObject reminder = Obj("MyDorvoliaReminder", menu.transform, true);
-            return HiddenMenu(menu, typeName,
-                ("_myDorvoliaReminder", reminder),
-                ("_myDorvoliaReminderUsernameText", Add(Obj("Username", reminder.transform, true), "TMPro.TextMeshProUGUI")));
+                ("_deviceAttributionMenu", Menus.DeviceAttribution.Build(root)));
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem.UI): not the package; each frame the UI input module reads its actions as the package's does: move, submit and cancel go to the selected object, the pointer's position and left click to what a raycast finds under it (enter, exit, down, up, click).
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem.UI): not the package; each frame the UI input module reads its actions (those of the asset it is given) as the package's does: move, submit and cancel go to the selected object, the pointer's position and left click to what a raycast finds under it (enter, exit, down, up, click).
 using System;
 using UnityEngine.EventSystems;
 
@@ -37,7 +37,28 @@ namespace UnityEngine.InputSystem.UI
         public InputActionAsset actionsAsset
         {
             get => m_ActionsAsset;
-            set => m_ActionsAsset = value;
+            set
+            {
+                if (value == m_ActionsAsset)
+                    return;
+                m_ActionsAsset = value;
+                m_PointAction = UpdateReferenceForNewAsset(m_PointAction);
+                m_MoveAction = UpdateReferenceForNewAsset(m_MoveAction);
+                m_SubmitAction = UpdateReferenceForNewAsset(m_SubmitAction);
+                m_CancelAction = UpdateReferenceForNewAsset(m_CancelAction);
+                m_LeftClickAction = UpdateReferenceForNewAsset(m_LeftClickAction);
+                m_MiddleClickAction = UpdateReferenceForNewAsset(m_MiddleClickAction);
+                m_RightClickAction = UpdateReferenceForNewAsset(m_RightClickAction);
+                m_ScrollWheelAction = UpdateReferenceForNewAsset(m_ScrollWheelAction);
+            }
+        }
+
+        /// <summary>The action of the same map and name in the module's (new) actions asset.</summary>
+        private InputActionReference UpdateReferenceForNewAsset(InputActionReference reference)
+        {
+            var action = reference?.action;
+            var newAction = action?.actionMap == null ? null : m_ActionsAsset?.FindActionMap(action.actionMap.name)?.FindAction(action.name);
+            return newAction == null ? null : InputActionReference.Create(newAction);
         }
 
         public InputActionReference point { get => m_PointAction; set => m_PointAction = value; }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem.InputActionAsset / InputActionReference): not the package; an asset holds action maps and control schemes, read from and written to the .inputactions JSON form.
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem.InputActionAsset / InputActionReference): not the package; an asset holds action maps and control schemes, read from and written to the .inputactions JSON form, and is copied as Instantiate copies it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -33,7 +33,16 @@ namespace UnityEngine.InputSystem
         public ReadOnlyArray<InputDevice>? devices
         {
             get => m_Devices;
-            set => m_Devices = value;
+            set
+            {
+                m_Devices = value;
+                // As the package does when the bound controls change: an action in progress whose control is no
+                // longer bound is cancelled (a key held while its device is unpaired is not left pressed).
+                foreach (var map in m_ActionMaps)
+                    foreach (var action in map)
+                        if (action.m_ActiveControl != null && action.controls.IndexOf(c => c == action.m_ActiveControl) < 0)
+                            action.Reset();
+            }
         }
 
         public IEnumerable<InputBinding> bindings
@@ -158,6 +167,26 @@ namespace UnityEngine.InputSystem
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        /// <summary>A copy of the asset, as Instantiate makes one: its maps, actions, bindings (with their overrides) and control schemes.</summary>
+        internal InputActionAsset Duplicate()
+        {
+            var copy = CreateInstance<InputActionAsset>();
+            copy.name = name + "(Clone)";
+            foreach (var map in m_ActionMaps)
+            {
+                var mapCopy = new InputActionMap(map.m_Name) { m_Id = map.m_Id };
+                foreach (var action in map)
+                {
+                    var actionCopy = new InputAction(action.m_Name, action.m_Type, null, action.m_Interactions, action.m_Processors) { m_Id = action.m_Id };
+                    actionCopy.m_Bindings.AddRange(action.m_Bindings);
+                    mapCopy.AddActionInternal(actionCopy);
+                }
+                copy.AddActionMapInternal(mapCopy);
+            }
+            copy.m_ControlSchemes.AddRange(m_ControlSchemes);
+            return copy;
+        }
 
         /// <summary>Reads an asset from the .inputactions JSON form (maps, actions, bindings, control schemes).</summary>
         public static InputActionAsset FromJson(string json)

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem.PlayerInput / PlayerInputManager): not the package; a player holds its actions and an InputUser, joins when its component is enabled and leaves when disabled; devices are paired only by the game's or a test's calls.
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem.PlayerInput / PlayerInputManager): not the package; a player holds its actions (a copy of them when another player uses the same) and an InputUser, joins when its component is enabled and leaves when disabled; devices are paired only by the game's or a test's calls.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Users;
@@ -118,6 +118,14 @@ namespace UnityEngine.InputSystem
             m_PlayerIndex = s_PendingIndex >= 0 ? s_PendingIndex : NextFreeIndex();
             s_AllActivePlayers.Add(this);
             s_AllActivePlayers.Sort((a, b) => a.m_PlayerIndex.CompareTo(b.m_PlayerIndex));
+
+            // As the package does: a player whose actions another player already uses gets a copy of them, and the
+            // player's UI input module reads the player's own actions.
+            foreach (var other in s_AllActivePlayers)
+                if (other != this && m_Actions != null && other.m_Actions == m_Actions)
+                    m_Actions = m_Actions.Duplicate();
+            if (m_UIInputModule != null && m_Actions != null)
+                m_UIInputModule.actionsAsset = m_Actions;
 
             m_InputUser = InputUser.CreateUserWithoutPairedDevices();
             if (m_Actions != null)
