@@ -82,6 +82,15 @@ namespace Drasario.Player
             return Asset("Drasario.GCU3.Vehicle.Configuration.FreeplayVehiclePresetBank", ("_uniqueId", 6001), ("_vehiclePresets", slots));
         }
 
+        /// <summary>The prices and visual scores of the vehicles, their parts and paints, and the buildings' ranks: none
+        /// listed yet (a vehicle without a price has no visual score).</summary>
+        public static ScriptableObject ItemPricesData() => Asset("Drasario.GCU3.Currency.ItemPricesData",
+            ("_vehicleCosmeticPartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
+            ("_vehiclePerformancePartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
+            ("_vehiclePaintCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePaintCurrencyData")),
+            ("_vehicleModelCurrencyData", Asset("Drasario.GCU3.Currency.VehicleModelCurrencyData")),
+            ("_buildingRankCurrencyData", Asset("Drasario.GCU3.Currency.BuildingRankCurrencyData")));
+
         /// <summary>How the players' controllers drive a vehicle (the game settings container holds it): the vehicle
         /// controller's settings in their plainest form.</summary>
         public static ScriptableObject GameControllerSettings() => Asset("Drasario.Game.Actor.Controller.GameControllerSettings",
@@ -171,6 +180,16 @@ namespace Drasario.Player
                 Add(container, "UnityEngine.UI.VerticalLayoutGroup", ("m_ChildControlHeight", false), ("m_ChildForceExpandHeight", false));
                 Add(container, "UnityEngine.UI.ContentSizeFitter", ("m_VerticalFit", "PreferredSize"));
                 ((RectTransform)((Component)Get(panel, "_defaultItemButtonPrefab")).transform).sizeDelta = new Vector2(400, 80);
+            }
+            // The vehicle's statistics gauges: their ranges (speeds in m/s, distances in m, weights in kg) and which
+            // gauges each part type shows (none listed).
+            foreach (Component gauges in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.PerformancePartGaugesPanel"), true))
+            {
+                Set(gauges, ("_formater", Asset("Drasario.GCU3.UI.VehicleStatisticsFormater",
+                    ("_maxSpeedMin", F(("_value", 30f))), ("_maxSpeedMax", F(("_value", 100f))), ("_accelerationMin", 2f), ("_accelerationMax", 20f),
+                    ("_brakeMin", F(("_value", 30f))), ("_brakeMax", F(("_value", 60f))), ("_horsePowerMin", 50f), ("_horsePowerMax", 1000f),
+                    ("_weightMin", F(("_value", 800f))), ("_weightMax", F(("_value", 2500f))))),
+                    ("_gaugesToShowSettings", Asset("Drasario.GCU3.UI.StatisticGaugesToShowByPartType")));
             }
             // Each item button of the lists is a button whose click calls its handler.
             foreach (Component item in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ItemButton"), true))
