@@ -115,6 +115,15 @@ namespace Drasario.Player
                 ("_radioPrevious", Of("RadioPrevious")), ("_orbitalCamera", Of("OrbitalCamera")), ("_cockpitCamera", Of("CockpitCamera")));
         }
 
+        /// <summary>The prices and visual scores of the vehicles, their parts and paints, and the buildings' ranks: none
+        /// listed yet (a vehicle without a price has no visual score).</summary>
+        public static ScriptableObject ItemPricesData() => Asset("Drasario.GCU3.Currency.ItemPricesData",
+            ("_vehicleCosmeticPartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
+            ("_vehiclePerformancePartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
+            ("_vehiclePaintCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePaintCurrencyData")),
+            ("_vehicleModelCurrencyData", Asset("Drasario.GCU3.Currency.VehicleModelCurrencyData")),
+            ("_buildingRankCurrencyData", Asset("Drasario.GCU3.Currency.BuildingRankCurrencyData")));
+
         /// <summary>The race modes' icons (the classic race's, blank).</summary>
         public static ScriptableObject RaceGameModeDynamicImagesSettings() => Asset("Drasario.GCU3.UI.RaceGameModeDynamicImagesSettings",
             ("_gameModeImageReferences", new object[] { F(("_gameMode", Classic)) }));
@@ -188,6 +197,25 @@ namespace Drasario.Player
                     Set(settings, (panel, F(("_panel", panelObject),
                         ("_optionSelector", AddWired(Obj("OptionSelector", panelObject.transform, true), "Drasario.GCU3.UI.OptionSelector", 4)))));
                 }
+            }
+            // Each list lays its items out in a column (the layout group and size fitter that the panel looks up on its
+            // items container), each item of its own height, so navigation finds the next item by its position.
+            foreach (Component panel in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ScrollableItemsPanel"), true))
+            {
+                GameObject container = ((Component)Get(panel, "_itemsContainer")).gameObject;
+                Add(container, "UnityEngine.UI.VerticalLayoutGroup", ("m_ChildControlHeight", false), ("m_ChildForceExpandHeight", false));
+                Add(container, "UnityEngine.UI.ContentSizeFitter", ("m_VerticalFit", "PreferredSize"));
+                ((RectTransform)((Component)Get(panel, "_defaultItemButtonPrefab")).transform).sizeDelta = new Vector2(400, 80);
+            }
+            // The vehicle's statistics gauges: their ranges (speeds in m/s, distances in m, weights in kg) and which
+            // gauges each part type shows (none listed).
+            foreach (Component gauges in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.PerformancePartGaugesPanel"), true))
+            {
+                Set(gauges, ("_formater", Asset("Drasario.GCU3.UI.VehicleStatisticsFormater",
+                    ("_maxSpeedMin", F(("_value", 30f))), ("_maxSpeedMax", F(("_value", 100f))), ("_accelerationMin", 2f), ("_accelerationMax", 20f),
+                    ("_brakeMin", F(("_value", 30f))), ("_brakeMax", F(("_value", 60f))), ("_horsePowerMin", 50f), ("_horsePowerMax", 1000f),
+                    ("_weightMin", F(("_value", 800f))), ("_weightMax", F(("_value", 2500f))))),
+                    ("_gaugesToShowSettings", Asset("Drasario.GCU3.UI.StatisticGaugesToShowByPartType")));
             }
             // Each item button of the lists is a button whose click calls its handler.
             foreach (Component item in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ItemButton"), true))
