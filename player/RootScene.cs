@@ -43,6 +43,7 @@ namespace Drasario.Player
             "Drasario.Core.Inputs.DrasarioInputManager",
             "Drasario.Core.Audio.FMOD.UISoundManagerFMOD",
             "Drasario.GCU3.PlayGo.PlayGoManager",
+            "Drasario.Core.Inputs.InputActionSpriteManager",
         };
 
         public static void Build(Action<Component> onBootSequence)
@@ -55,6 +56,7 @@ namespace Drasario.Player
 
             Add(Obj("GCU3AudioManager"), "Drasario.GCU3.Audio.GCU3AudioManager", ("_neutralSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/Neutral")),
                 ("_pauseSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/Pause")), ("_raceEndSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/RaceEnd")));
+            Menus.OptionPanels.GraphicsSharedAssets(Obj("GCU3GraphicsSharedAssets"));
             Add(Obj("LanguageManager"), "Drasario.Core.Localization.LanguageManager", ("_whiteList", new[] { "eng" }));
             Add(Obj("GCU3GameManager"), "Drasario.GCU3.Game.GCU3GameManager", ("_gameSettingsContainer", Settings.GameSettingsContainer()));
             Add(Obj("GCU3GameModeManager"), "Drasario.GCU3.Game.GCU3GameModeManager", ("_rulesSet", Asset("Drasario.Core.Game.GameModeRulesSet",
@@ -71,7 +73,8 @@ namespace Drasario.Player
             ScriptableObject contentStoreParameters = Asset("Drasario.StoreContent.ContentStoreParameters");
             Component database = Add(Obj("DatabaseManager"), "Drasario.Core.FileSystem.DatabaseManager",
                 ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
-                    RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank() }));
+                    RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(),
+                    Menus.OptionPanels.AssistanceAdjustmentSettings() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (string catalog in Catalogs) catalogs.Add(Asset(catalog));

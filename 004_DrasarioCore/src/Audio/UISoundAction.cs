@@ -80,5 +80,6 @@ namespace Drasario.Core.Audio
         UIError = 60,
         UI_CREDITS_FULLY_VIEWED = 61,
         VehicleLaunchToMenu = 62,
+        MenuValueChange = 63,                   /* An option selector's value changes */
     }
 }
