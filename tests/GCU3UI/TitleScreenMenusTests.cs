@@ -6,7 +6,9 @@ using System.Reflection;
 using Drasario.Common;
 using Drasario.Core.Boot;
 using Drasario.Core.UI;
+using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.GameModes.TitleScreen;
+using Drasario.GCU3.Save;
 using Drasario.GCU3.UI;
 using FMODUnity;
 using TMPro;
@@ -21,7 +23,9 @@ namespace Drasario.Tests.GCU3UI
     /// <summary>
     /// The title screen's menus from the start, as the player builds them: press start, the title menu and its
     /// entries, the options menu (a volume that is changed is applied and saved, and the next run starts with
-    /// it), driven by the keys of the keyboard, read through the game's input actions and UI input module.
+    /// it; each tab reached with e, q and the shoulders, and one setting of each panel changed and saved, as
+    /// player/input/options-tabs.txt does), driven by the keys of the keyboard and a gamepad's buttons, read
+    /// through the game's input actions and UI input module.
     /// </summary>
     [Collection("Engine")]
     public class TitleScreenMenusTests
@@ -67,6 +71,10 @@ namespace Drasario.Tests.GCU3UI
         internal static string[] Texts(Component menu) =>
             menu.GetComponentsInChildren<TMP_Text>(false).Where(t => t.isActiveAndEnabled && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text).ToArray();
 
+        /// <summary>The options panel that its tab shows.</summary>
+        private static string Panel() =>
+            Assert.Single(((Component)Focused().Handler).transform.Find("Panels").Cast<Transform>(), panel => panel.gameObject.activeSelf).name;
+
         private static float Volume(string vca)
         {
             RuntimeManager.GetVCA(vca).getVolume(out float volume);
@@ -74,7 +82,7 @@ namespace Drasario.Tests.GCU3UI
         }
 
         [Fact]
-        public void MusicVolumeChangedInTheOptionsIsAppliedSavedAndKeptByTheNextRun()
+        public void OptionsChangedOnEachTabAreAppliedSavedAndKeptByTheNextRun()
         {
             if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
             PlayerPrefs.DeleteAll();
@@ -108,6 +116,7 @@ namespace Drasario.Tests.GCU3UI
                 Assert.Contains("MUSIC", Texts(options));
                 Assert.Equal(1f, Volume(MusicVolume));
                 string optionsSave = Path.Combine(Application.persistentDataPath, "Options.bin");
+                var preset = GCU3SaveStrategy.Instance.GetModule<GCU3GraphicsSaveModule>().GraphicsSaveData.Preset.QualityPreset;
                 DateTime savedBefore = File.GetLastWriteTimeUtc(optionsSave);
 
                 // The music volume goes one step down, and closing the menu applies and saves it.
@@ -117,6 +126,36 @@ namespace Drasario.Tests.GCU3UI
                 Assert.Equal("MusicVolume", Selected().transform.parent.name);
                 Press("leftArrow");
                 Assert.Equal("90 %", Selected().transform.parent.Find("Value").GetComponent<TMP_Text>().text);
+
+                // e goes to each next tab; one setting of each panel changes, and each panel saves when its tab is left.
+                Press("e");
+                Assert.Equal("GamePanel", Panel());
+                Press("rightArrow"); // the braking assist, one step up
+                Press("e");
+                Assert.Equal("VideoPanel", Panel());
+                var qualityPreset = options.transform.Find("Panels/VideoPanel/QualityPreset/Selector").GetComponent<OptionSelector>();
+                Press("leftArrow"); // the graphics quality, one preset down, reverted with the gamepad's north button
+                Assert.Equal((int)preset - 1, qualityPreset.CurrentIndex);
+                Press("buttonNorth", "gamepad");
+                Assert.Equal((int)preset, qualityPreset.CurrentIndex);
+                Press("leftArrow"); // down again, applied with the west button
+                Press("buttonWest", "gamepad");
+                Press("e");
+                Assert.Equal("AccessibilityPanel", Panel());
+                Press("downArrow");
+                Press("rightArrow"); // imperial units
+                Press("e");
+                Assert.Equal("GamepadPanel", Panel());
+                Press("rightArrow"); // vibrations off
+                Press("e");
+                Assert.Equal("WheelPanel", Panel());
+                Press("rightArrow"); // the steering dead zone, one step up
+                Press("e");
+                Assert.Equal("KeyboardPanel", Panel());
+                Press("rightShoulder", "gamepad");
+                Assert.Equal("AudioPanel", Panel());
+                Press("q");
+                Assert.Equal("KeyboardPanel", Panel());
                 Press("escape");
                 Assert.IsType<TitleScreenMenuContext>(Focused());
                 Assert.False(options.Enabled);
@@ -126,6 +165,12 @@ namespace Drasario.Tests.GCU3UI
                 // Next run: the save of the first is loaded and the volume applied before any menu opens.
                 BootToPressStart();
                 Assert.Equal(0.9f, Volume(MusicVolume), 3);
+                GCU3OptionsSaveData saved = GCU3SaveStrategy.Instance.GetModule<GCU3OptionsSaveModule>().OptionsSaveData;
+                Assert.Equal(0.4f, saved.GameSaveData.AssistanceBraking);
+                Assert.Equal(GCU3UnitSystem.Imperial, saved.AccessibilitySaveData.CurrentUnitSystem);
+                Assert.False(saved.ControlSaveData.EnableGamepadVibrations);
+                Assert.Equal(0.05f, saved.ControlSaveData.RacingWheelSettings.SteeringDeadZone, 3);
+                Assert.Equal(preset - 1, GCU3SaveStrategy.Instance.GetModule<GCU3GraphicsSaveModule>().GraphicsSaveData.Preset.QualityPreset);
                 Assert.Empty(exceptions);
             }
             finally
