@@ -93,7 +93,7 @@ namespace Drasario.Player.Menus
         private static readonly string[] Levels = { "Low", "Medium", "High", "Ultra" };
 
         /// <summary>The video panel: the graphics preset and its categories, the display (mode, resolution, refresh rate,
-        /// vertical sync and its frame limiters, HDR), the graphics mode, path tracing, the upscaler and its modes, each
+        /// vertical sync and its frame limiters, HDR and its calibration button), the graphics mode, path tracing, the upscaler and its modes, each
         /// optional row under its root.</summary>
         public static Selectable[] Video(GameObject panel)
         {
@@ -127,7 +127,7 @@ namespace Drasario.Player.Menus
             GameObject fsrRoot = Obj("FSRRoot", panel.transform, true), rayReconstructionRoot = Obj("RayReconstructionRoot", panel.transform, true);
             Component dlss = Selector(dlssRoot, "DLSS", "DLSS"), xess = Selector(xessRoot, "XeSS", "XESS"), fsr = Selector(fsrRoot, "FSR", "FSR");
             Component rayReconstruction = Selector(rayReconstructionRoot, "RayReconstruction", "RAY RECONSTRUCTION");
-            AddWired(panel, "Drasario.GCU3.UI.OptionPanelVideo", 3,
+            Component video = AddWired(panel, "Drasario.GCU3.UI.OptionPanelVideo", 3,
                 ("_qualityCarousels", carousels), ("_qualityPresetSelector", preset),
                 ("_fullscreenSelector", fullscreen), ("_resolutionSelector", resolution), ("_refreshRateSelector", refreshRate), ("_VsyncSelector", vsync),
                 ("_fpsLimiterSelectorVsync", vsyncLimiter), ("_fpsLimiterSelectorNoVsync", noVsyncLimiter), ("_HDRSelector", hdr),
@@ -151,6 +151,8 @@ namespace Drasario.Player.Menus
                     "OPTIONS_UPSCALING_QUALITY", "OPTIONS_UPSCALING_ULTRA_QUALITY", "OPTIONS_UPSCALING_ULTRA_QUALITY_PLUS", "OPTIONS_UPSCALING_NATIVE_AA")),
                 ("_FSRLocalizedStringsList", Strings("OPTIONS_UPSCALING_ULTRA_PERFORMANCE", "OPTIONS_UPSCALING_PERFORMANCE", "OPTIONS_UPSCALING_BALANCED",
                     "OPTIONS_UPSCALING_QUALITY", "OPTIONS_UPSCALING_NATIVE_AA")));
+            // The HDR settings' button opens the HDR calibration menu.
+            Button(hdrSettingsRoot, "CalibrationButton", "HDR CALIBRATION", video, "OnHDRCalibrationButtonPressed");
             column.AddRange(new[] { fullscreen, resolution, vsync, vsyncLimiter, graphicsMode, upscaler });
             return Selectables(column.ToArray());
         }
