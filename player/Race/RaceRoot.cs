@@ -1,0 +1,44 @@
+// What the race reads from the root scene, built in code as the scene and its assets would hold them: the
+// managers that the race looks up (the vehicle actors' factories, the AI's update rates, the cameras with their
+// default camera, the dynamics' singletons) and the scriptable objects that the database manager holds for the
+// race (the racing line's project settings).
+using UnityEngine;
+using UnityEngine.StandIn;
+using static Drasario.Player.SceneFile;
+
+namespace Drasario.Player.Race
+{
+    public static class RaceRoot
+    {
+        /// <summary>The race's managers, each on its own object of the root scene.</summary>
+        public static void Build()
+        {
+            Add(Obj("VehicleActorFactoryManager"), "Drasario.Racing.Actor.VehicleActor.VehicleActorFactoryManager");
+            Add(Obj("AiConfigManager"), "Drasario.Ai.DOTS.AiConfigManager");
+            Add(Obj("DynamicsManager"), "Drasario.Physics.Dynamics.DynamicsManager");
+            Add(Obj("CameraManager"), "Drasario.Game.Camera.CameraManager", ("_defaultCameraPrefab", CameraPrefab("DefaultCamera")));
+        }
+
+        /// <summary>A camera prefab: the camera and the brain that blends its virtual cameras.</summary>
+        public static Camera CameraPrefab(string name)
+        {
+            Camera camera = null;
+            Engine.CreatePrefab(name, root =>
+            {
+                camera = root.AddComponent<Camera>();
+                root.AddComponent<Cinemachine.CinemachineBrain>();
+            });
+            return camera;
+        }
+
+        /// <summary>The racing line's project settings: the route configuration (id 0, the main route is route tag
+        /// 0) and the registration parameters (id 1) that the racing line management module reads, and the route tags.</summary>
+        public static ScriptableObject RacingLineProjectSettings() => Asset("Drasario.RacingLineEditor.DOTS.RacingLineProjectSettings",
+            ("_routeTags", new[] { "Main" }),
+            ("_settings", new object[]
+            {
+                New("Drasario.RacingLine.DOTS.RouteConfigurationSettings", ("_uniqueId", 0), ("_mainRouteTags", 1)),
+                New("Drasario.RacingLine.DOTS.RegistrationSettings", ("_uniqueId", 1)),
+            }));
+    }
+}
