@@ -52,7 +52,7 @@ namespace Drasario.Player
             {
                 Add(Obj(manager.Substring(manager.LastIndexOf('.') + 1)), manager);
             }
-            Race.RaceRoot.Build();
+            RaceRoot.Build();
 
             Add(Obj("GCU3AudioManager"), "Drasario.GCU3.Audio.GCU3AudioManager", ("_neutralSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/Neutral")),
                 ("_pauseSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/Pause")), ("_raceEndSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/RaceEnd")));
@@ -72,7 +72,7 @@ namespace Drasario.Player
             ScriptableObject contentStoreParameters = Asset("Drasario.StoreContent.ContentStoreParameters");
             Component database = Add(Obj("DatabaseManager"), "Drasario.Core.FileSystem.DatabaseManager",
                 ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
-                    RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(), Race.RaceRoot.RacingLineProjectSettings() }));
+                    RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(), RaceRoot.RacingLineProjectSettings() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (string catalog in Catalogs) catalogs.Add(Asset(catalog));

@@ -44,6 +44,7 @@ namespace Drasario.Player
                             field.SetValue(mode, Asset(field.FieldType.FullName));
                     }
                 }
+                ClassicRaceScene.Build(mode);
             });
             Engine.RegisterScene("Assets/GCU3/Scenes/Topologies/" + TopologyScene + ".unity", scene => Obj("Topology"));
             Engine.RegisterScene("Assets/GCU3/Scenes/Tracks/" + TrackScene + ".unity", scene => Obj("Track"));

@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using static Drasario.Player.SceneFile;
 
-namespace Drasario.Player.Race
+namespace Drasario.Player
 {
     public static class RaceRoot
     {

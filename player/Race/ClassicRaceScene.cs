@@ -1,0 +1,86 @@
+// The classic race mode's scene, built in code as its file would hold it, beside the race mode that
+// RaceSelection.RegisterScenes puts there: the race mode settings' root object, the race mode's vehicle
+// prefabs (the user's car, the opponents driven by the AI, the network ones), the actors' additional settings
+// (the countdown's camera) and the racers' view settings (the racing cameras), loaded by the GUID of its path.
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.StandIn;
+using static Drasario.Player.SceneFile;
+
+namespace Drasario.Player
+{
+    public static class ClassicRaceScene
+    {
+        private const string Prefabs = "Assets/GCU3/Prefabs/Race/";
+
+        /// <summary>The scene's other root objects and the race mode's serialized fields.</summary>
+        public static void Build(Component mode)
+        {
+            Add(Obj("RaceModeSettings"), "Drasario.Racing.Game.RaceModeSettings");
+            Set(mode,
+                ("_vehiclePrefab", VehiclePrefab("PlayerVehicleActor")),
+                ("_aiPrefab", VehiclePrefab("AiVehicleActor")),
+                ("_networkPrefab", VehiclePrefab("NetworkVehicleActor")),
+                ("_ghostPrefab", VehiclePrefab("GhostVehicleActor")),
+                ("_actorAdditionalSettings", Asset("Drasario.GCU3.Vehicle.GCU3VehicleActorAdditionalSettings",
+                    ("_countdownSettings", Asset("Drasario.GCU3.Camera.CountdownCameraActorModuleSettings", ("_cameraPrefab", CountdownCamera()))))),
+                ("_viewSettingsAssetRef", ViewSettings()),
+                ("_countdownParameters", Parameters("Drasario.GCU3.GCU3CountdownParameters", "_countdownPrefabAsset", "RaceCountdownMenu", "Drasario.GCU3.Race.UI.RaceCountDownMenu")),
+                ("_raceCinematicIntroMenuParameters", Parameters("Drasario.GCU3.RaceMode.RaceCinematicIntroMenuParameters", "_raceCinematicIntroMenuPrefabAsset",
+                    "RaceCinematicIntroMenu", "Drasario.GCU3.Race.UI.RaceCinematicIntroMenu")),
+                ("_endUIParameters", Parameters("Drasario.Racing.Game.RaceEndUIModuleParameters", "_endRaceUI", "ClassicRaceEndMenu", "Drasario.GCU3.ClassicRaceEndMenu")),
+                ("_freeRaceEndMenuModuleParameters", Parameters("Drasario.GCU3.FreeRaceEndMenuModuleParameters", "_freeRaceEndMenu", "FreeRaceEndMenu", "Drasario.GCU3.UI.FreeRaceEndMenu")),
+                ("_endRaceRewardModuleParameters", Parameters("Drasario.GCU3.Race.UI.EndRaceRewardMenuModuleParameters", "_endRaceRewardMenuPrefabAsset",
+                    "EndRaceRewardMenu", "Drasario.GCU3.Race.UI.RaceRewardMenu")),
+                ("_acrossTheLineParameters", Parameters("Drasario.GCU3.RaceMode.AcrossTheLineParameters", "_acrossTheLineMenu", "AcrossTheLineMenu", "Drasario.GCU3.UI.AcrossTheLineMenu")),
+                // The menus and previews it shares with the title screen: the same assets, by the GUIDs of their paths.
+                ("_vehiclePreviewModuleParameters", Shared("Drasario.GCU3.GameModes.Modules.VehiclePreviewModuleParameters", "_vehiclePreviewPrefabAsset", "VehiclePreview")),
+                ("_splitVehiclePreviewModuleParameters", Shared("Drasario.GCU3.GameModes.Modules.VehiclePreviewModuleParameters", "_vehiclePreviewPrefabAsset", "SplitScreenVehiclePreview")),
+                ("_mapPreviewModuleParameters", Shared("Drasario.GCU3.GameModes.Modules.MapPreviewModuleParameters", "_mapPreviewPrefabAsset", "MapPreview")),
+                ("_optionsMenuModuleParameters", Shared("Drasario.GCU3.GameModes.Common.OptionsMenuModuleParameters", "_optionsMenuPrefabAsset", "OptionsMenusContainer")),
+                ("_raceSelectionMenusContainerModuleParameters", Shared("Drasario.GCU3.GameModes.Common.RaceSelectionMenusContainerModuleParameters",
+                    "_raceSelectionMenusContainerPrefabAsset", "RaceSelectionMenusContainer")),
+                ("_vehicleSelectionMenuModuleParameters", Shared("Drasario.GCU3.GameModes.Common.VehicleSelectionMenuModuleParameters", "_vehicleSelectionMenuPrefabAsset", "VehicleSelectionMenu")),
+                ("_splitVehicleSelectionMenuModuleParameters", Shared("Drasario.GCU3.GameModes.Modules.SplitVehicleSelectionMenuModuleParameters",
+                    "_splitVehicleSelectionMenuPrefabRef", "SplitVehicleSelectionMenu")),
+                ("_modalConfirmMenuModuleParameters", Shared("Drasario.GCU3.GameModes.Common.ModalConfirmMenuModuleParameters", "_modalConfirmMenuModulePrefabAsset", "ModalConfirmMenu")));
+        }
+
+        /// <summary>A module's parameters asset, whose reference field names the race's menu prefab (registered by the
+        /// GUID of its path): the menu, hidden until the game shows it, with its parts.</summary>
+        private static ScriptableObject Parameters(string typeName, string prefabField, string prefabName, string menuTypeName)
+        {
+            string path = Prefabs + prefabName + ".prefab";
+            Prefab(path, root => { Add(root, "UnityEngine.Canvas"); TitleScreen.HiddenMenu(root, menuTypeName); }, true);
+            return Asset(typeName, (prefabField, Guid(path)));
+        }
+
+        /// <summary>A module's parameters asset naming a prefab of the title screen's.</summary>
+        private static ScriptableObject Shared(string typeName, string prefabField, string prefabName) =>
+            Asset(typeName, (prefabField, Guid("Assets/GCU3/Prefabs/TitleScreen/" + prefabName + ".prefab")));
+
+        /// <summary>A vehicle actor's prefab: the actor, which its builder fills with its modules and model.</summary>
+        private static Component VehiclePrefab(string name)
+        {
+            Component actor = null;
+            Engine.CreatePrefab(name, root => actor = Add(root, "Drasario.Racing.Actor.VehicleActor.VehicleActor"));
+            return actor;
+        }
+
+        /// <summary>The countdown's camera: a virtual camera and the director that plays its travelling.</summary>
+        private static Component CountdownCamera()
+        {
+            Component camera = null;
+            Engine.CreatePrefab("CountdownCamera", root => camera = AddWired(root, "Drasario.GCU3.Camera.CinemachineCountdownCamera", 1));
+            return camera;
+        }
+
+        /// <summary>The racers' view settings, an asset loaded by the GUID of its path.</summary>
+        private static string ViewSettings()
+        {
+            string path = Prefabs + "RacerViewSettings.asset";
+            Addressables.RegisterAsset(Guid(path), Asset("Drasario.Racing.Racer.RacerViewSettings"));
+            return Guid(path);
+        }
+    }
+}
