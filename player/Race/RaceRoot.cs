@@ -1,7 +1,7 @@
 // What the race reads from the root scene, built in code as the scene and its assets would hold them: the
 // managers that the race looks up (the vehicle actors' factories, the AI's update rates, the cameras with their
 // default camera, the dynamics' singletons) and the scriptable objects that the database manager holds for the
-// race (the racing line's project settings).
+// race (the racing line's project settings, the race markers' models).
 using UnityEngine;
 using UnityEngine.StandIn;
 using static Drasario.Player.SceneFile;
@@ -17,6 +17,7 @@ namespace Drasario.Player
             Add(Obj("AiConfigManager"), "Drasario.Ai.DOTS.AiConfigManager");
             Add(Obj("DynamicsManager"), "Drasario.Physics.Dynamics.DynamicsManager");
             Add(Obj("CameraManager"), "Drasario.Game.Camera.CameraManager", ("_defaultCameraPrefab", CameraPrefab("DefaultCamera")));
+            VehicleModels.Register();
         }
 
         /// <summary>A camera prefab: the camera and the brain that blends its virtual cameras.</summary>
@@ -30,6 +31,12 @@ namespace Drasario.Player
             });
             return camera;
         }
+
+        /// <summary>The race markers' models: one set (the track's, RaceMarkerModelSet), its models blank.</summary>
+        public const int MarkerModelSet = 7001;
+
+        public static ScriptableObject RaceMarkerModelSetContainer() => Asset("Drasario.Racing.Markers.RaceMarkerModelSetContainer",
+            ("_raceMarkerModelSetList", new object[] { Asset("Drasario.Racing.Markers.RaceMarkerModelSet", ("_uniqueId", MarkerModelSet)) }));
 
         /// <summary>The racing line's project settings: the route configuration (id 0, the main route is route tag
         /// 0) and the registration parameters (id 1) that the racing line management module reads, and the route tags.</summary>
