@@ -73,6 +73,7 @@ namespace Drasario.Player
             UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Mouse>();
             input?.Connect();
             ScreenPrinter.Start();
+            RacePrinter.Start();
 
             int ran = 0;
             Engine.Start(game, null, hook =>

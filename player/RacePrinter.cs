@@ -1,0 +1,64 @@
+// The race, as text: while a race mode runs, the player prints the race's start and finish (RaceMode's events),
+// each checkpoint and lap that a racer's progression reports (RacerProgression's events, the finish among them),
+// and each second of the race the user's car's speed, lap and progress along the racing line (the normalized
+// distance that the racing line analysis gives its car).
+using System;
+using Drasario.Core.Game;
+using Drasario.Racing.Actor.VehicleActor;
+using Drasario.Racing.Game;
+using Drasario.Racing.Racer;
+using Drasario.RacingLine.DOTS;
+using Unity.Entities;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+namespace Drasario.Player
+{
+    public static class RacePrinter
+    {
+        private static RaceMode s_Race;
+
+        public static void Start()
+        {
+            RacerProgression.CheckpointEvent += data => Print("checkpoint", data);
+            RacerProgression.NewLapEvent += data => Print(data.isEnd ? "finish" : "lap", data);
+            Engine.SetBuiltIn(typeof(UnityEngine.PlayerLoop.PostLateUpdate.FinishFrameRendering), Update);
+        }
+
+        private static void Update()
+        {
+            RaceMode race = GameModeManager.HasInstance ? GameModeManager.Instance.CurrentGameMode as RaceMode : null;
+            if (race != s_Race && race != null)
+            {
+                race.RaceStarted += () => Console.WriteLine($"race at frame {Time.frameCount}: started");
+                race.RaceFinished += (gaveUp, time) => Console.WriteLine($"race at frame {Time.frameCount}: finished{(gaveUp ? " (given up)" : string.Empty)}");
+            }
+            s_Race = race;
+            if (race == null || !race.IsRaceStarted || Time.frameCount % 60 != 0 || race.RacersManagementModule == null) return;
+            for (int i = 0; i < race.RacersManagementModule.RacersCount; i++)
+            {
+                IRacer racer = race.RacersManagementModule.GetRacerAtIndex(i);
+                if (racer?.VehicleActor is VehicleActor car && car.IsControlledByPlayer)
+                {
+                    float speed = car.DataModule != null ? car.DataModule.Speed.ToUnit(Drasario.Core.SpeedUnit.KMH) : 0f;
+                    Console.WriteLine($"race at frame {Time.frameCount}: user's car {speed:0.0} km/h, lap {racer.Progression?.CurrentLap}, progress {Progress(car):0.000}");
+                }
+            }
+        }
+
+        /// <summary>The car's normalized distance along the racing line, as its racing line analysis gives it.</summary>
+        private static float Progress(VehicleActor car)
+        {
+            Drasario.Vehicle.Dynamics dynamics = car.DynamicsModule?.Dynamics;
+            World world = dynamics != null ? Drasario.Vehicle.Dynamics.GetDynamicsWorld(dynamics) : null;
+            if (world == null) return float.NaN;
+            Entity entity = Drasario.Vehicle.Dynamics.GetRacingLineAnalysisEntity(dynamics);
+            return world.EntityManager.HasComponent<RacingLineNormalizedTraveledDistance>(entity)
+                ? world.EntityManager.GetComponentData<RacingLineNormalizedTraveledDistance>(entity).normalizedDistance : float.NaN;
+        }
+
+        private static void Print(string kind, RacerLapData data) =>
+            Console.WriteLine($"race at frame {Time.frameCount}: {kind} of racer {data.racer?.Id} ({data.racer?.VehicleActor?.name}): lap {data.lapNumber}, marker {data.markerIndex}, " +
+                $"lap time {data.lapTime:0.00} s, total {data.totalTime:0.00} s");
+    }
+}
