@@ -1,7 +1,7 @@
 // The classic race mode's scene, built in code as its file would hold it, beside the race mode that
 // RaceSelection.RegisterScenes puts there: the race mode settings' root object, the race mode's vehicle
 // prefabs (the user's car, the opponents driven by the AI, the network ones), the actors' additional settings
-// (the countdown's camera) and the racers' view settings (the racing cameras), loaded by the GUID of its path.
+// (the pilot's, the countdown's camera) and the racers' view settings (the racing cameras), loaded by the GUID of its path.
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.StandIn;
@@ -23,6 +23,9 @@ namespace Drasario.Player
                 ("_networkPrefab", VehiclePrefab("NetworkVehicleActor")),
                 ("_ghostPrefab", VehiclePrefab("GhostVehicleActor")),
                 ("_actorAdditionalSettings", Asset("Drasario.GCU3.Vehicle.GCU3VehicleActorAdditionalSettings",
+                    ("_pilotSettings", Asset("Drasario.GCU3.Pilot.PilotActorModuleSettings")),
+                    ("_pilotIKSettings", Asset("Drasario.GCU3.Pilot.PilotIKAnimationsSettings")),
+                    ("_pilotWheelAnimationSettings", Asset("Drasario.GCU3.Pilot.PilotWheelAnimationSettings")),
                     ("_countdownSettings", Asset("Drasario.GCU3.Camera.CountdownCameraActorModuleSettings", ("_cameraPrefab", CountdownCamera()))))),
                 ("_viewSettingsAssetRef", ViewSettings()),
                 ("_countdownParameters", Parameters("Drasario.GCU3.GCU3CountdownParameters", "_countdownPrefabAsset", "RaceCountdownMenu", "Drasario.GCU3.Race.UI.RaceCountDownMenu")),
