@@ -1,7 +1,7 @@
-// The race, as text: while a race mode runs, the player prints the race's start and finish (RaceMode's events),
-// each checkpoint and lap that a racer's progression reports (RacerProgression's events, the finish among them),
-// and each second of the race the user's car's speed, lap and progress along the racing line (the normalized
-// distance that the racing line analysis gives its car).
+// The race, as text: while a race mode runs, the player prints its countdown (the countdown module's events), the
+// race's start and finish (RaceMode's events), each checkpoint and lap that a racer's progression reports
+// (RacerProgression's events, the finish among them), and each second of the race the user's car's speed, lap and
+// progress along the racing line (the normalized distance that the racing line analysis gives its car).
 using System;
 using Drasario.Core.Game;
 using Drasario.Racing.Actor.VehicleActor;
@@ -17,6 +17,7 @@ namespace Drasario.Player
     public static class RacePrinter
     {
         private static RaceMode s_Race;
+        private static Drasario.GCU3.RaceMode.CountdownModule s_Countdown;
 
         public static void Start()
         {
@@ -33,7 +34,13 @@ namespace Drasario.Player
                 race.RaceStarted += () => Console.WriteLine($"race at frame {Time.frameCount}: started");
                 race.RaceFinished += (gaveUp, time) => Console.WriteLine($"race at frame {Time.frameCount}: finished{(gaveUp ? " (given up)" : string.Empty)}");
             }
+            if (race != s_Race) s_Countdown = null;
             s_Race = race;
+            if (race != null && s_Countdown == null && race.TryGetFirstModuleOfType(out s_Countdown))
+            {
+                s_Countdown.CountdownStarted += () => Console.WriteLine($"race at frame {Time.frameCount}: countdown started");
+                s_Countdown.CountdownFinished += () => Console.WriteLine($"race at frame {Time.frameCount}: countdown finished");
+            }
             if (race == null || !race.IsRaceStarted || Time.frameCount % 60 != 0 || race.RacersManagementModule == null) return;
             for (int i = 0; i < race.RacersManagementModule.RacersCount; i++)
             {

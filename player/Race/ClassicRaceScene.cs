@@ -1,7 +1,8 @@
 // The classic race mode's scene, built in code as its file would hold it, beside the race mode that
 // RaceSelection.RegisterScenes puts there: the race mode settings' root object, the race mode's vehicle
 // prefabs (the user's car, the opponents driven by the AI, the network ones), the actors' additional settings
-// (the pilot's, the countdown's camera) and the racers' view settings (the racing cameras), loaded by the GUID of its path.
+// (the pilot's, the countdown's camera), the racers' view settings (the racing camera, the HUD), loaded by the GUID of
+// its path, and the race's menus (RaceMenus).
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.StandIn;
@@ -28,14 +29,15 @@ namespace Drasario.Player
                     ("_pilotWheelAnimationSettings", Asset("Drasario.GCU3.Pilot.PilotWheelAnimationSettings")),
                     ("_countdownSettings", Asset("Drasario.GCU3.Camera.CountdownCameraActorModuleSettings", ("_cameraPrefab", CountdownCamera()))))),
                 ("_viewSettingsAssetRef", ViewSettings()),
-                ("_countdownParameters", Parameters("Drasario.GCU3.GCU3CountdownParameters", "_countdownPrefabAsset", "RaceCountdownMenu", "Drasario.GCU3.Race.UI.RaceCountDownMenu")),
+                ("_countdownParameters", Parameters("Drasario.GCU3.GCU3CountdownParameters", "_countdownPrefabAsset", "RaceCountdownMenu", RaceMenus.Countdown)),
                 ("_raceCinematicIntroMenuParameters", Parameters("Drasario.GCU3.RaceMode.RaceCinematicIntroMenuParameters", "_raceCinematicIntroMenuPrefabAsset",
-                    "RaceCinematicIntroMenu", "Drasario.GCU3.Race.UI.RaceCinematicIntroMenu")),
-                ("_endUIParameters", Parameters("Drasario.Racing.Game.RaceEndUIModuleParameters", "_endRaceUI", "ClassicRaceEndMenu", "Drasario.GCU3.ClassicRaceEndMenu")),
-                ("_freeRaceEndMenuModuleParameters", Parameters("Drasario.GCU3.FreeRaceEndMenuModuleParameters", "_freeRaceEndMenu", "FreeRaceEndMenu", "Drasario.GCU3.UI.FreeRaceEndMenu")),
+                    "RaceCinematicIntroMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.Race.UI.RaceCinematicIntroMenu"))),
+                ("_endUIParameters", Parameters("Drasario.Racing.Game.RaceEndUIModuleParameters", "_endRaceUI", "ClassicRaceEndMenu", RaceMenus.ClassicRaceEnd)),
+                ("_freeRaceEndMenuModuleParameters", Parameters("Drasario.GCU3.FreeRaceEndMenuModuleParameters", "_freeRaceEndMenu", "FreeRaceEndMenu", RaceMenus.FreeRaceEnd)),
                 ("_endRaceRewardModuleParameters", Parameters("Drasario.GCU3.Race.UI.EndRaceRewardMenuModuleParameters", "_endRaceRewardMenuPrefabAsset",
-                    "EndRaceRewardMenu", "Drasario.GCU3.Race.UI.RaceRewardMenu")),
-                ("_acrossTheLineParameters", Parameters("Drasario.GCU3.RaceMode.AcrossTheLineParameters", "_acrossTheLineMenu", "AcrossTheLineMenu", "Drasario.GCU3.UI.AcrossTheLineMenu")),
+                    "EndRaceRewardMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.Race.UI.RaceRewardMenu"))),
+                ("_acrossTheLineParameters", Parameters("Drasario.GCU3.RaceMode.AcrossTheLineParameters", "_acrossTheLineMenu", "AcrossTheLineMenu", RaceMenus.AcrossTheLine,
+                    ("_finishedText", F(("_identifier", "RACE_FINISHED"))), ("_musicParameters", AcrossTheLineMusic()))),
                 // The menus and previews it shares with the title screen: the same assets, by the GUIDs of their paths.
                 ("_vehiclePreviewModuleParameters", Shared("Drasario.GCU3.GameModes.Modules.VehiclePreviewModuleParameters", "_vehiclePreviewPrefabAsset", "VehiclePreview")),
                 ("_splitVehiclePreviewModuleParameters", Shared("Drasario.GCU3.GameModes.Modules.VehiclePreviewModuleParameters", "_vehiclePreviewPrefabAsset", "SplitScreenVehiclePreview")),
@@ -50,13 +52,24 @@ namespace Drasario.Player
         }
 
         /// <summary>A module's parameters asset, whose reference field names the race's menu prefab (registered by the
-        /// GUID of its path): the menu, hidden until the game shows it, with its parts.</summary>
-        private static ScriptableObject Parameters(string typeName, string prefabField, string prefabName, string menuTypeName)
+        /// GUID of its path, a canvas holding the menu).</summary>
+        private static ScriptableObject Parameters(string typeName, string prefabField, string prefabName, System.Action<GameObject> build,
+            params (string, object)[] fields)
         {
             string path = Prefabs + prefabName + ".prefab";
-            Prefab(path, root => { Add(root, "UnityEngine.Canvas"); TitleScreen.HiddenMenu(root, menuTypeName); }, true);
-            return Asset(typeName, (prefabField, Guid(path)));
+            Prefab(path, root => { Add(root, "UnityEngine.Canvas"); build(root); }, true);
+            var all = new (string, object)[fields.Length + 1];
+            all[0] = (prefabField, Guid(path));
+            fields.CopyTo(all, 1);
+            return Asset(typeName, all);
         }
+
+        /// <summary>The music at the finish line in France (win, lose, give up).</summary>
+        private static ScriptableObject AcrossTheLineMusic() => Asset("Drasario.GCU3.RaceMode.AcrossTheLineMusicParameters",
+            ("_musicsPerCountry", new object[] { F(("Country", RaceSelection.France),
+                ("WinMusic", FMODUnity.RuntimeManager.PathToEventReference("event:/Music/AcrossTheLine/Win")),
+                ("LoseMusic", FMODUnity.RuntimeManager.PathToEventReference("event:/Music/AcrossTheLine/Lose")),
+                ("GiveUpMusic", FMODUnity.RuntimeManager.PathToEventReference("event:/Music/AcrossTheLine/GiveUp"))) }));
 
         /// <summary>A module's parameters asset naming a prefab of the title screen's.</summary>
         private static ScriptableObject Shared(string typeName, string prefabField, string prefabName) =>
@@ -78,11 +91,22 @@ namespace Drasario.Player
             return camera;
         }
 
-        /// <summary>The racers' view settings, an asset loaded by the GUID of its path.</summary>
+        /// <summary>The racing camera: its virtual cameras (hotspots) are art, none here.</summary>
+        private static Component RacingCamera()
+        {
+            Component camera = null;
+            Engine.CreatePrefab("RacingCamera", root => camera = AddWired(root, "Drasario.Racing.CinemachineCamera.CinemachineRacingCamera", 1));
+            return camera;
+        }
+
+        /// <summary>The racers' view settings (the racing camera, the user's HUD), an asset loaded by the GUID of its path.</summary>
         private static string ViewSettings()
         {
             string path = Prefabs + "RacerViewSettings.asset";
-            Addressables.RegisterAsset(Guid(path), Asset("Drasario.Racing.Racer.RacerViewSettings"));
+            Addressables.RegisterAsset(Guid(path), Asset("Drasario.Racing.Racer.RacerViewSettings",
+                ("_racingCameraPrefab", RacingCamera()),
+                ("_uiSettings", Asset("Drasario.Racing.Racer.RacerViewUISettings",
+                    ("_singlePlayerUIPrefab", Engine.CreatePrefab("RaceHud", root => { Add(root, "UnityEngine.Canvas"); RaceMenus.Hud(root); }, true))))));
             return Guid(path);
         }
     }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Timeline package (UnityEngine.Timeline: TimelineAsset, TrackAsset, TimelineClip, ClipCaps,
 // ITimelineClipAsset, TrackClipTypeAttribute, TrackColorAttribute): not the package; a timeline holds its tracks and
-// their clips, and its duration is the end of the last clip. Played through a director, its clips' behaviours get
+// their clips, and its duration is the end of the last clip (or its fixed length). Played through a director, its clips' behaviours get
 // OnBehaviourPlay on entering a clip, OnBehaviourPause on leaving it, PrepareFrame/ProcessFrame in between; nothing is
 // animated.
 using System;
@@ -55,12 +55,20 @@ namespace UnityEngine.Timeline
 
     public class TimelineAsset : PlayableAsset, ITimelineClipAsset
     {
+        public enum DurationMode { BasedOnClips, FixedLength }
+
         readonly List<TrackAsset> m_Tracks = new List<TrackAsset>();
 
         public ClipCaps clipCaps => ClipCaps.None;
+        public DurationMode durationMode { get; set; }
+        public double fixedDuration { get; set; }
         public override double duration
         {
-            get { double e = 0; foreach (var t in m_Tracks) e = Math.Max(e, t.end); return e; }
+            get
+            {
+                if (durationMode == DurationMode.FixedLength) return fixedDuration;
+                double e = 0; foreach (var t in m_Tracks) e = Math.Max(e, t.end); return e;
+            }
         }
 
         /// <summary>The tracks; the sequence is a TrackAsset[] (callers cast it).</summary>
