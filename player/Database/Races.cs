@@ -13,7 +13,8 @@ namespace Drasario.Player
 
         public static Fields Tracks() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.TrackDescription",
             ("_uniqueId", RaceSelection.Track), ("_trackName", "Circuit de France"), ("_topology", RaceSelection.Topology),
-            ("_trackScene", RaceSelection.TrackScene), ("_lapCountInFreeMode", 1), ("_localizedName", F(("_identifier", "TRACK_FRANCE")))) });
+            ("_trackScene", RaceSelection.TrackScene), ("_lapCountInFreeMode", 1), ("_localizedName", F(("_identifier", "TRACK_FRANCE"))),
+            ("_raceMarkerModelSetId", RaceRoot.MarkerModelSet)) });
 
         public static Fields RaceList() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.RaceDescription",
             ("_uniqueId", RaceSelection.Race), ("_editorName", "Sprint"), ("_trackUID", RaceSelection.Track),

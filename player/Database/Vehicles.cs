@@ -19,6 +19,7 @@ namespace Drasario.Player
             for (int i = 0; i < vehicles.Length; i++)
             {
                 vehicles[i] = Description("Drasario.Racing.Catalogs.VehicleDescription", ("_uniqueId", RaceSelection.Vehicles[i].vehicle),
+                    ("_vehicleGraphics", F(("_hierarchyAddressableReference", VehicleModels.Hierarchy(RaceSelection.Vehicles[i].vehicle)))),
                     ("_vehicleModels", new object[] { F(("_uniqueId", RaceSelection.Vehicles[i].model), ("_name", Models[i].name),
                         ("_localizedName", F(("_identifier", Models[i].key)))) }));
             }
