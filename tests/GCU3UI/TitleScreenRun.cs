@@ -37,6 +37,8 @@ namespace Drasario.Tests.GCU3UI
             const System.Reflection.BindingFlags StaticField = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
             typeof(StaticConstructorAttribute).GetField("_initialized", StaticField).SetValue(null, false);
             typeof(Drasario.GCU3.GameModes.TitleScreen.TitleScreenModule).GetField("_firstInitialization", StaticField).SetValue(null, true);
+            // Nor does a fresh process run any of the earlier game's coroutines (the game's coroutine manager holds them).
+            ((System.Collections.IList)typeof(CoroutineManager).GetField("_coroutines", StaticField).GetValue(null)).Clear();
             if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
             PlayerPrefs.DeleteAll();
             _onLog = (condition, stackTrace, type) =>
