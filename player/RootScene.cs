@@ -55,6 +55,7 @@ namespace Drasario.Player
             {
                 Add(Obj(manager.Substring(manager.LastIndexOf('.') + 1)), manager);
             }
+            RaceRoot.Build();
 
             // The dynamics managers: the ground's collider takes the ground's category (the track's), which the
             // vehicles' ground rays collide with.
@@ -83,7 +84,8 @@ namespace Drasario.Player
             Component database = Add(Obj("DatabaseManager"), "Drasario.Core.FileSystem.DatabaseManager",
                 ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
                     RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(),
-                    RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings() }));
+                    RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings(), RaceRoot.RacingLineProjectSettings(),
+                    RaceRoot.RaceMarkerModelSetContainer() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));

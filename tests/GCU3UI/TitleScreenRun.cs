@@ -61,6 +61,8 @@ namespace Drasario.Tests.GCU3UI
             const System.Reflection.BindingFlags StaticField = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
             typeof(StaticConstructorAttribute).GetField("_initialized", StaticField).SetValue(null, false);
             typeof(Drasario.GCU3.GameModes.TitleScreen.TitleScreenModule).GetField("_firstInitialization", StaticField).SetValue(null, true);
+            // Nor does a fresh process run any of the earlier game's coroutines (the game's coroutine manager holds them).
+            ((System.Collections.IList)typeof(CoroutineManager).GetField("_coroutines", StaticField).GetValue(null)).Clear();
             IBootSequence boot = null;
             Drasario.Player.Assets.Register();
             Drasario.Player.TitleScreen.Register();
