@@ -1,6 +1,6 @@
 // The vehicle catalogs' data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
-// one model, and the catalog's configuration; the part types (none: the models have no part) and the paints (none,
-// and the configuration with no paint zone and no shader applier).
+// name and year and its one model, and the catalog's configuration; the part types (none: the models have no part)
+// and the paints (none, and the configuration with no paint zone and no shader applier).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -10,8 +10,8 @@ namespace Drasario.Player
     {
         public const int Configuration = 5000;
 
-        /// <summary>Each vehicle's model: its name and the localization key of its name.</summary>
-        private static readonly (string name, string key)[] Models = { ("Roadster", "VEHICLE_ROADSTER"), ("Coupe", "VEHICLE_COUPE") };
+        /// <summary>Each vehicle's model: its name and the localization key of its name, and the vehicle's year.</summary>
+        private static readonly (string name, string key, string year)[] Models = { ("Roadster", "VEHICLE_ROADSTER", "1998"), ("Coupe", "VEHICLE_COUPE", "2004") };
 
         public static Fields Data()
         {
@@ -20,6 +20,7 @@ namespace Drasario.Player
             {
                 vehicles[i] = Description("Drasario.Racing.Catalogs.VehicleDescription", ("_uniqueId", RaceSelection.Vehicles[i].vehicle),
                     ("_vehicleGraphics", F(("_hierarchyAddressableReference", VehicleModels.Hierarchy(RaceSelection.Vehicles[i].vehicle)))),
+                    ("_vehicleGameplay", F(("_name", Models[i].name), ("_year", Models[i].year))),
                     ("_vehicleModels", new object[] { F(("_uniqueId", RaceSelection.Vehicles[i].model), ("_name", Models[i].name),
                         ("_localizedName", F(("_identifier", Models[i].key)))) }));
             }

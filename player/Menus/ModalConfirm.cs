@@ -1,7 +1,8 @@
 // The modal confirmation prefab (ModalConfirmMenu), built in code as the prefab file would hold it: the
 // dialog box (placed at its default position, kept inside its bounding box) with the localized title and the
 // yes and no buttons, whose clicks call the menu's handlers as the inspector binds them; no is selected first,
-// so a hasty submit cancels. The texts are localized (LocalizedTextMeshPro on each text). Art is blank.
+// so a hasty submit cancels. The texts are localized (LocalizedTextMeshPro on each text; the menu holds the keys of
+// the title, yes and no). Art is blank.
 using UnityEngine;
 using UnityEngine.UI;
 using static Drasario.Player.SceneFile;
@@ -25,6 +26,8 @@ namespace Drasario.Player.Menus
                 ("_confirmTitleLocalizedText", title),
                 ("_yesLocalizedText", Localized(yes.transform.Find("Label").gameObject)),
                 ("_noLocalizedText", Localized(no.transform.Find("Label").gameObject)),
+                ("_confirmTitleLocalizedString", OptionPanels.Key("COMMON_ARE_YOU_SURE")),
+                ("_yesLocalizedString", OptionPanels.Key("COMMON_YES")), ("_noLocalizedTextString", OptionPanels.Key("COMMON_NO")),
                 ("_confirmDialogDefaultPosition", position.transform),
                 ("_confirmDialogBox", box.transform),
                 ("_confirmDialogBoundingBox", bounds.transform),

@@ -170,7 +170,8 @@ namespace Drasario.Player
         }
 
         /// <summary>The vehicle selection menu, hidden until the game shows it.</summary>
-        public static void VehicleSelectionMenu(GameObject root) => Menu(root, "Drasario.GCU3.UI.VehicleSelectionMenu", root);
+        public static void VehicleSelectionMenu(GameObject root) => Menu(root, "Drasario.GCU3.UI.VehicleSelectionMenu", root,
+            ("_vehicleConfirmationPopupTitle", F(("_identifier", "VEHICLE_SELECTION_CONFIRM"))));
 
         /// <summary>A menu and its parts down to the item buttons' own parts (list, panel, button, its handlers).</summary>
         private static Component Menu(GameObject parent, string typeName, GameObject on = null, params (string, object)[] fields)
