@@ -72,6 +72,8 @@ namespace Drasario.Tests.GCU3UI
             var confirm = Assert.IsType<ModalConfirmMenu>(Assert.IsType<ModalConfirmMenuContext>(Focused()).Handler);
             Transform box = confirm.transform.Find("ConfirmDialogBox");
             Assert.True(box.gameObject.activeInHierarchy);
+            // Its texts, localized by their keys, read in English from the database's catalog.
+            Assert.Equal(new[] { "Race with this vehicle?", "Yes", "No" }, Texts(box));
             Assert.Equal("NoButton", Selected().name);
             // NO: the choice is cancelled, the box closes and the vehicle selection stays; no race starts.
             Step("enter");
@@ -108,6 +110,7 @@ namespace Drasario.Tests.GCU3UI
             Assert.Equal(5101, (int)((VehicleSelectionDataElement)Item()).VehicleSaveData.ModelDescUniqueID);
             Step("downArrow");
             Assert.Equal(5102, (int)((VehicleSelectionDataElement)Item()).VehicleSaveData.ModelDescUniqueID);
+            Assert.Contains("Coupe '04", Texts(Selected().transform)); // its name and year, from the database
             Step("enter");
             Step("upArrow");
             Step("enter");
