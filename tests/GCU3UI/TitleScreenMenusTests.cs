@@ -62,9 +62,12 @@ namespace Drasario.Tests.GCU3UI
         /// the one after, as the player plays an input file's line.</summary>
         internal static void Press(string key, string kind = "key")
         {
-            string file = Path.Combine(Path.GetTempPath(), "drasario-press.txt");
+            // A file of this press's own: other test runs on the machine write theirs at the same time.
+            string file = Path.GetTempFileName();
             File.WriteAllText(file, $"{Time.frameCount + 1} {kind} {key}\n");
-            Drasario.Player.InputScript.Load(file).Connect();
+            Drasario.Player.InputScript script = Drasario.Player.InputScript.Load(file);
+            File.Delete(file);
+            script.Connect();
             Engine.RunFrames(3);
         }
 
