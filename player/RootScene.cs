@@ -35,7 +35,6 @@ namespace Drasario.Player
             "Drasario.Core.DOTS.BlobAssetManager",
             "Drasario.DOTS.CommonDOTSManager",
             "Drasario.Physics.PhysicsManager",
-            "Drasario.Vehicle.VehicleDynamicsManager",
             "Drasario.GCU3.Network.GCU3NetworkManager",
             "Drasario.Core.Game.SceneLoadManager",
             "Drasario.GCU3.Game.OnBoarding.GCU3OnBoardingManager",
@@ -56,6 +55,14 @@ namespace Drasario.Player
             {
                 Add(Obj(manager.Substring(manager.LastIndexOf('.') + 1)), manager);
             }
+            RaceRoot.Build();
+
+            // The dynamics managers: the ground's collider takes the ground's category (the track's), which the
+            // vehicles' ground rays collide with.
+            Add(Obj("DynamicsManager"), "Drasario.Physics.Dynamics.DynamicsManager", ("_groundBelongsTo", TrackFrance.GroundCategory),
+                ("_raycastBelongsTo", TrackFrance.GroundRaysCategory), ("_raycastCollidesWith", TrackFrance.GroundCategory));
+            Add(Obj("VehicleDynamicsManager"), "Drasario.Vehicle.VehicleDynamicsManager", ("_vehicleRaycastBelongsTo", TrackFrance.GroundRaysCategory),
+                ("_vehicleRaycastCollideWith", TrackFrance.GroundCategory), ("_groundBelongTo", TrackFrance.GroundCategory));
 
             Add(Obj("GCU3AudioManager"), "Drasario.GCU3.Audio.GCU3AudioManager", ("_neutralSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/Neutral")),
                 ("_pauseSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/Pause")), ("_raceEndSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/RaceEnd")));
@@ -77,7 +84,8 @@ namespace Drasario.Player
             Component database = Add(Obj("DatabaseManager"), "Drasario.Core.FileSystem.DatabaseManager",
                 ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
                     RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(),
-                    Menus.OptionPanels.AssistanceAdjustmentSettings() }));
+                    RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings(), RaceRoot.RacingLineProjectSettings(),
+                    RaceRoot.RaceMarkerModelSetContainer() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));

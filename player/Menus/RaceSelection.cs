@@ -29,7 +29,7 @@ namespace Drasario.Player
         public static Fields ClassicRule() => F(("_mode", Classic), ("_attachedScenes", new object[] { ClassicScene }));
 
         /// <summary>The race's scenes, as their files hold them: the classic race's game mode (its parameters blank), the
-        /// topology's and the track's roots (their art blank).</summary>
+        /// topology's root (its art blank) and the track (player/Race/TrackFrance.cs).</summary>
         public static void RegisterScenes()
         {
             Engine.RegisterScene("Assets/GCU3/Scenes/RaceModes/" + ClassicScene + ".unity", scene =>
@@ -44,9 +44,10 @@ namespace Drasario.Player
                             field.SetValue(mode, Asset(field.FieldType.FullName));
                     }
                 }
+                ClassicRaceScene.Build(mode);
             });
             Engine.RegisterScene("Assets/GCU3/Scenes/Topologies/" + TopologyScene + ".unity", scene => Obj("Topology"));
-            Engine.RegisterScene("Assets/GCU3/Scenes/Tracks/" + TrackScene + ".unity", scene => Obj("Track"));
+            Engine.RegisterScene("Assets/GCU3/Scenes/Tracks/" + TrackScene + ".unity", scene => TrackFrance.Build());
         }
 
         /// <summary>The free play's race list: the race, its country, the anatomies in order, the solo and
@@ -82,12 +83,47 @@ namespace Drasario.Player
             return Asset("Drasario.GCU3.Vehicle.Configuration.FreeplayVehiclePresetBank", ("_uniqueId", 6001), ("_vehiclePresets", slots));
         }
 
-        /// <summary>How the players' controllers drive a vehicle (the game settings container holds it): the vehicle
-        /// controller's settings in their plainest form.</summary>
-        public static ScriptableObject GameControllerSettings() => Asset("Drasario.Game.Actor.Controller.GameControllerSettings",
-            ("_vehicleControllerSettings", Asset("Drasario.Game.Actor.Controller.ActorControllerSettings",
-                ("_gameControllerModulesSettings", new object[0]), ("_defaultGameControllerConfigFlags", new object[0]))),
-            ("_controllerConfigurationFlags", new object[0]));
+        /// <summary>How the players' controllers drive a vehicle (the game settings container holds it): the keyboard's
+        /// and the gamepad's modules, each for its control mode (the mode of the device last used) and reading its
+        /// maps' actions (the keyboard the default vehicle map, the gamepad its profiles' maps, of which the device
+        /// profile handler enables one), and the vibration flag that the race sets from the options.</summary>
+        public static ScriptableObject GameControllerSettings()
+        {
+            ScriptableObject keyboard = Asset("Drasario.Racing.Controller.KeyboardControllerMode"), gamepad = Asset("Drasario.Racing.Controller.GamepadControllerMode");
+            return Asset("Drasario.Game.Actor.Controller.GameControllerSettings",
+                ("_vehicleControllerSettings", Asset("Drasario.Game.Actor.Controller.ActorControllerSettings",
+                    ("_prefferedKeyboardMouseControlMode", keyboard), ("_prefferedGamepadControlMode", gamepad),
+                    ("_gameControllerModulesSettings", new object[]
+                    {
+                        Asset("Drasario.GCU3.GameController.GCU3KeyboardVehicleControllerModuleSettings", ("_supportedControllerMode", new object[] { keyboard }),
+                            ("_vehicleControllerActionSettings", VehicleActions("VehicleProfile_default"))),
+                        Asset("Drasario.GCU3.GameController.GCU3GamepadVehicleControllerModuleSettings", ("_supportedControllerMode", new object[] { gamepad }),
+                            ("_vehicleControllerActionSettings", VehicleActions("VehicleGamepadProfile_1", "VehicleGamepadProfile_2", "VehicleGamepadProfile_3",
+                                "VehicleGamepadProfile_4", "VehicleGamepadProfile_5", "VehicleGamepadProfile_joycon"))),
+                    }),
+                    ("_defaultGameControllerConfigFlags", new object[0]))),
+                ("_controllerConfigurationFlags", new object[] { Asset("Drasario.Game.Actor.Controller.VibrationConfigFlag") }));
+        }
+
+        /// <summary>The vehicle's actions that the modules' handlers read, each from every map given.</summary>
+        private static ScriptableObject VehicleActions(params string[] maps)
+        {
+            object[] Of(string action) => System.Array.ConvertAll(maps, map => (object)Inputs.Action(map + "/" + action));
+            return Asset("Drasario.GCU3.GameController.GCU3VehicleControllerActionSettings",
+                ("_steering", Of("Steering")), ("_accelerate", Of("Accelerate")), ("_brake", Of("Brake")), ("_handBrake", Of("Handbrake")),
+                ("_shiftUp", Of("ShiftUp")), ("_shiftDown", Of("ShiftDown")), ("_rearCamera", Of("RearCamera")), ("_changeCamera", Of("ChangeCamera")),
+                ("_startEngine", Of("StartEngine")), ("_stopEngine", Of("StopEngine")), ("_radioNext", Of("RadioNext")),
+                ("_radioPrevious", Of("RadioPrevious")), ("_orbitalCamera", Of("OrbitalCamera")), ("_cockpitCamera", Of("CockpitCamera")));
+        }
+
+        /// <summary>The prices and visual scores of the vehicles, their parts and paints, and the buildings' ranks: none
+        /// listed yet (a vehicle without a price has no visual score).</summary>
+        public static ScriptableObject ItemPricesData() => Asset("Drasario.GCU3.Currency.ItemPricesData",
+            ("_vehicleCosmeticPartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
+            ("_vehiclePerformancePartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
+            ("_vehiclePaintCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePaintCurrencyData")),
+            ("_vehicleModelCurrencyData", Asset("Drasario.GCU3.Currency.VehicleModelCurrencyData")),
+            ("_buildingRankCurrencyData", Asset("Drasario.GCU3.Currency.BuildingRankCurrencyData")));
 
         /// <summary>The race modes' icons (the classic race's, blank).</summary>
         public static ScriptableObject RaceGameModeDynamicImagesSettings() => Asset("Drasario.GCU3.UI.RaceGameModeDynamicImagesSettings",
@@ -162,6 +198,25 @@ namespace Drasario.Player
                     Set(settings, (panel, F(("_panel", panelObject),
                         ("_optionSelector", AddWired(Obj("OptionSelector", panelObject.transform, true), "Drasario.GCU3.UI.OptionSelector", 4)))));
                 }
+            }
+            // Each list lays its items out in a column (the layout group and size fitter that the panel looks up on its
+            // items container), each item of its own height, so navigation finds the next item by its position.
+            foreach (Component panel in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ScrollableItemsPanel"), true))
+            {
+                GameObject container = ((Component)Get(panel, "_itemsContainer")).gameObject;
+                Add(container, "UnityEngine.UI.VerticalLayoutGroup", ("m_ChildControlHeight", false), ("m_ChildForceExpandHeight", false));
+                Add(container, "UnityEngine.UI.ContentSizeFitter", ("m_VerticalFit", "PreferredSize"));
+                ((RectTransform)((Component)Get(panel, "_defaultItemButtonPrefab")).transform).sizeDelta = new Vector2(400, 80);
+            }
+            // The vehicle's statistics gauges: their ranges (speeds in m/s, distances in m, weights in kg) and which
+            // gauges each part type shows (none listed).
+            foreach (Component gauges in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.PerformancePartGaugesPanel"), true))
+            {
+                Set(gauges, ("_formater", Asset("Drasario.GCU3.UI.VehicleStatisticsFormater",
+                    ("_maxSpeedMin", F(("_value", 30f))), ("_maxSpeedMax", F(("_value", 100f))), ("_accelerationMin", 2f), ("_accelerationMax", 20f),
+                    ("_brakeMin", F(("_value", 30f))), ("_brakeMax", F(("_value", 60f))), ("_horsePowerMin", 50f), ("_horsePowerMax", 1000f),
+                    ("_weightMin", F(("_value", 800f))), ("_weightMax", F(("_value", 2500f))))),
+                    ("_gaugesToShowSettings", Asset("Drasario.GCU3.UI.StatisticGaugesToShowByPartType")));
             }
             // Each item button of the lists is a button whose click calls its handler.
             foreach (Component item in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ItemButton"), true))
