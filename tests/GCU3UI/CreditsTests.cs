@@ -1,4 +1,3 @@
-using System.IO;
 using Drasario.GCU3.Game.Credits;
 using Drasario.GCU3.UI;
 using UnityEngine;
@@ -19,9 +18,7 @@ namespace Drasario.Tests.GCU3UI
         [Fact]
         public void CreditsScrollToTheBottomAndCloseAndBackClosesThem()
         {
-            if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
-            PlayerPrefs.DeleteAll();
-            BootToPressStart();
+            using var run = new TitleScreenRun();
             Press("enter");
             Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu; }, 600));
             foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Press(key);

@@ -98,9 +98,7 @@ namespace Drasario.Tests.GCU3UI
         [Fact]
         public void SecondVehicleReachedWithDownStartsTheRace()
         {
-            if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
-            PlayerPrefs.DeleteAll();
-            BootToPressStart();
+            using var run = new TitleScreenRun();
             Step("enter");
             Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu; }, 600));
             foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(key);
