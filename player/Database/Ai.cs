@@ -5,7 +5,7 @@ namespace Drasario.Player
 {
     public static class AiData
     {
-        public const int Configuration = 7000, DefaultSkills = 7001;
+        public const int Configuration = 7000, DefaultSkills = 7001, Settings = 7101;
 
         public static Fields SkillsData() => CatalogData(
             new[] { Description("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsDescription", ("_uniqueId", DefaultSkills), ("_name", "Default")) },

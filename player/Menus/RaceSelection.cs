@@ -175,12 +175,13 @@ namespace Drasario.Player
             {
                 Add(text.gameObject, "TMPro.TextMeshProUGUI");
             }
-            // The race settings: the free play's parameters (the classic race offers its opponents' count) and a
-            // panel with its option selector for each setting.
+            // The race settings: the free play's parameters (the classic race offers its opponents' count, category and
+            // difficulty, Opponents) and a panel with its option selector for each setting.
             foreach (Component settings in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.RaceSettingsMenu"), true))
             {
-                Set(settings, ("_freePlayRaceSettingsParameters", Asset("Drasario.GCU3.UI.FreePlayRaceSettingsParameters",
-                    ("_freePlayRaceSettingsList", new object[] { F(("_raceMode", Classic), ("_opponentNumber", true)) }))));
+                Set(settings, ("_freePlayRaceSettingsParameters", Asset("Drasario.GCU3.UI.FreePlayRaceSettingsParameters", System.Linq.Enumerable.ToArray(
+                    System.Linq.Enumerable.Prepend(Opponents.RaceSettings, ("_freePlayRaceSettingsList", new object[]
+                        { F(("_raceMode", Classic), ("_opponentNumber", true), ("_vehicleCategory", true), ("_opponentDifficulty", true)) }))))));
                 foreach (string panel in new[] { "_opponentCountPanel", "_lapCountPanel", "_vehicleCategoryPanel", "_opponentDifficultyPanel",
                     "_gameModeDifficultyPanel", "_timeOfTheDayPanel", "_trafficDensityPanel" })
                 {

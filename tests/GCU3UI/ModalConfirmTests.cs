@@ -65,7 +65,7 @@ namespace Drasario.Tests.GCU3UI
             // The game mode manager starts the race's game mode with the confirmed vehicle.
             Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return GameModeManager.Instance.CurrentGameMode is ClassicRaceMode; }, 1200));
             var race = (ClassicRaceMode)GameModeManager.Instance.CurrentGameMode;
-            Assert.Equal(5101, (int)Assert.IsType<Drasario.Racing.Racer.PlayerRacerData>(Assert.Single(race.RaceModeData.PredefinedRacers)).VehicleSaveData.ModelDescUniqueID);
+            Assert.Equal(5101, (int)Assert.IsType<Drasario.Racing.Racer.PlayerRacerData>(race.RaceModeData.PredefinedRacers[0]).VehicleSaveData.ModelDescUniqueID);
         }
 
         /// <summary>The key pressed, then a moment for the game to act on it.</summary>

@@ -16,7 +16,8 @@ namespace Drasario.Tests.GCU3UI
     /// <summary>
     /// From the title screen to the start of a free play race, with the keys of the keyboard: free play, alone,
     /// the classic race mode, the race (the database's one), its settings, the vehicle (backed out of once, the
-    /// choice cancelled, then chosen again and confirmed), and the race's game mode that the game mode manager starts.
+    /// choice cancelled, then chosen again and confirmed), and the race's game mode that the game mode manager starts,
+    /// with the player's racer and its opponents.
     /// </summary>
     [Collection("Engine")]
     public class RaceSelectionTests
@@ -77,7 +78,13 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return GameModeManager.Instance.CurrentGameMode is ClassicRaceMode; }, 1200));
             var race = (ClassicRaceMode)GameModeManager.Instance.CurrentGameMode;
             Assert.Equal(Drasario.Player.RaceSelection.Track, (int)race.RaceModeData.Race.TrackUID);
-            Assert.Equal(5101, (int)Assert.IsType<Drasario.Racing.Racer.PlayerRacerData>(Assert.Single(race.RaceModeData.PredefinedRacers)).VehicleSaveData.ModelDescUniqueID);
+            // The player's racer with the vehicle chosen, and the opponents that the settings' category and difficulty
+            // give (their count, the default 9), each with a vehicle of the opponents' preset bank in turn.
+            var racers = race.RaceModeData.PredefinedRacers;
+            Assert.Equal(5101, (int)Assert.IsType<Drasario.Racing.Racer.PlayerRacerData>(racers[0]).VehicleSaveData.ModelDescUniqueID);
+            Assert.Equal(10, racers.Count);
+            for (int i = 1; i < racers.Count; i++)
+                Assert.Equal(i % 2 == 1 ? 5101 : 5102, (int)Assert.IsType<Drasario.Racing.Racer.OpponentRacerData>(racers[i]).VehicleSaveData.ModelDescUniqueID);
             Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName(Drasario.Player.RaceSelection.TrackScene).isLoaded);
         }
 
