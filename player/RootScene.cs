@@ -26,6 +26,8 @@ namespace Drasario.Player
             ("Drasario.Racing.Catalogs.VehiclePaintsCatalog", VehicleData.Paints),
             ("Drasario.Racing.Catalogs.VehiclePhysicsCatalog", VehiclePhysicsData.Data),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog", AiData.SkillsData),
+            ("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsCatalog", AiData.SettingsData),
+            ("Drasario.GCU3.Catalogs.GCU3AiSettingsCatalog", AiData.Gcu3SettingsData),
         };
 
         /// <summary>The managers, each on its own object of the root scene.</summary>

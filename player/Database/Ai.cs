@@ -1,14 +1,77 @@
-// The AI skills catalog's data in Database.db: one skills description, the default that the configuration names.
+// The AI catalogs' data in Database.db: the skills (one profile, the default that the configuration names, with its
+// pace), the vehicle AI settings (one preset, the default, naming one of each settings of the configuration's
+// container, and the state machine: grid start, normal and assistance states with their transitions) and the GCU3 AI
+// settings (one preset, the default: overtaking, route planning and heatmap settings). Each settings holds the
+// values its type starts with; the curves are flat.
+using UnityEngine;
 using static Drasario.Player.DatabaseFile;
+using static Drasario.Player.SceneFile;
 
 namespace Drasario.Player
 {
     public static class AiData
     {
-        public const int Configuration = 7000, DefaultSkills = 7001, Settings = 7101;
+        public const int Configuration = 7000, DefaultSkills = 7001, Pace = 7002, Settings = 7101;
+
+        /// <summary>The vehicle AI settings of the preset: path following, avoidance, heatmap, route planning,
+        /// extrapolation, racing line to path, steering PID; the state machine and its states.</summary>
+        private const int PathFollowing = 7111, Avoidance = 7112, Heatmap = 7113, RoutePlanification = 7114, Extrapolation = 7115,
+            RacingLineToPath = 7116, SteeringPid = 7117, Fsm = 7120, GridStart = 7121, Normal = 7122, Assistance = 7123;
+
+        /// <summary>The GCU3 AI settings preset and its overtaking, route planning and heatmap settings.</summary>
+        public const int Gcu3Settings = 7201;
+        private const int Overtaking = 7211, Gcu3RoutePlanification = 7212, Gcu3Heatmap = 7213;
 
         public static Fields SkillsData() => CatalogData(
-            new[] { Description("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsDescription", ("_uniqueId", DefaultSkills), ("_name", "Default")) },
-            Description("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsConfigurationDescription", ("_uniqueId", Configuration), ("_defaultSkillProfileId", DefaultSkills)));
+            new[] { Description("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsDescription", ("_uniqueId", DefaultSkills), ("_name", "Default"),
+                ("_profile", New("Drasario.Racing.Catalogs.Ai.AiSkillsProfile", ("_uniqueId", DefaultSkills), ("_name", "Default"), ("_skillPaceId", Pace)))) },
+            Description("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsConfigurationDescription", ("_uniqueId", Configuration), ("_defaultSkillProfileId", DefaultSkills),
+                ("_aiSkillPacesContainer", New("Drasario.Racing.Catalogs.Ai.AiSkillsPaceContainer", ("_skillPaces", new[] {
+                    New("Drasario.Racing.Catalogs.Ai.AiSkillPace", ("_uniqueId", Pace), ("_paceCurve", AnimationCurve.Constant(0f, 1f, 0.5f))) })))));
+
+        public static Fields SettingsData() => CatalogData(
+            new[] { Description("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsDescription", ("_uniqueId", Settings), ("_name", "Default"),
+                ("_aiSettingsPreset", New("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsPreset", ("_pathFollowingSettingsUID", PathFollowing),
+                    ("_extrapolationSettingsUID", Extrapolation), ("_heatmapSettingsUID", Heatmap), ("_avoidanceSettingsUID", Avoidance),
+                    ("_racingLineToPathSettingsUID", RacingLineToPath), ("_routePlanificationSettingsUID", RoutePlanification),
+                    ("_vehicleAiSteeringControlPidSettingsUID", SteeringPid), ("_vehicleAiFsmStructureSettingsUID", Fsm)))) },
+            Description("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsConfigurationDescription", ("_uniqueId", Settings - 1), ("_defaultAiSettingsPreset", Settings),
+                ("_aiSettingsContainer", SettingsContainer())));
+
+        private static object SettingsContainer() => New("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsContainer",
+            ("_pathFollowingSettings", new[] { New("Drasario.Racing.Catalogs.Ai.VehicleAiPathFollowingSettings", ("_uniqueId", PathFollowing),
+                ("_data", New("Drasario.Racing.Catalogs.Ai.VehicleAiPathFollowingSettingsData", ("_steeringTargetData",
+                    New("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringTargetSettingsData", ("_targetDistanceCoefFromCurvatureRadiusCurve", AnimationCurve.Constant(0f, 1f, 1f))))))) }),
+            ("_avoidanceSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiAvoidanceSettings", Avoidance)),
+            ("_heatmapSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiHeatmapSettings", Heatmap)),
+            ("_routePlanificationSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiRoutePlanificationSettings", RoutePlanification)),
+            ("_extrapolationSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiExtrapolationSettings", Extrapolation)),
+            ("_racingLineToPathSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiRacingLineToPathSettings", RacingLineToPath)),
+            ("_steeringControlPidSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringControlPidSettings", SteeringPid)),
+            ("_fsmSettingsContainer", New("Drasario.Racing.Catalogs.Ai.VehicleAiFsmSettingsContainer",
+                ("_vehicleAiStateSettings", new[] { State(GridStart, "GridStartStateSettingsData"), State(Normal, "NormalStateSettingsData"),
+                    State(Assistance, "AssistanceStateSettingsData") }),
+                ("_vehicleAiFsmStructureSettings", new[] { New("Drasario.Racing.Catalogs.Ai.VehicleAiFsmStructureSettings", ("_uniqueId", Fsm),
+                    ("_data", New("Drasario.Racing.Catalogs.Ai.VehicleAiFsmStructureSettingsData", ("_defaultStateIndex", 0), ("_stateDefinitions", new[] {
+                        StateDefinition(GridStart, Normal, Assistance), StateDefinition(Normal, Assistance), StateDefinition(Assistance, Normal) })))) }))));
+
+        public static Fields Gcu3SettingsData() => CatalogData(
+            new[] { Description("Drasario.GCU3.Catalogs.GCU3AiSettingsDescription", ("_uniqueId", Gcu3Settings), ("_name", "Default"),
+                ("_aiSettingsPreset", New("Drasario.GCU3.Catalogs.GCU3AiSettingsPreset", ("_aiOvertakingSettingsUid", Overtaking),
+                    ("_aiRoutePlanificationSettingsUid", Gcu3RoutePlanification), ("_heatmapSettingsUid", Gcu3Heatmap)))) },
+            Description("Drasario.GCU3.Catalogs.GCU3AiSettingsConfigurationDescription", ("_uniqueId", Gcu3Settings - 1), ("_defaultAiSettingsPreset", Gcu3Settings),
+                ("_aiSettingsContainer", New("Drasario.GCU3.Catalogs.GCU3AiSettingsContainer",
+                    ("_overtakingSettings", Unique("Drasario.Ai.DOTS.AiOvertakingSettings", Overtaking)),
+                    ("_routePlanificationSettings", Unique("Drasario.GCU3.Catalogs.GCU3AiRoutePlanificationSettings", Gcu3RoutePlanification)),
+                    ("_heatmapSettings", Unique("Drasario.GCU3.Catalogs.GCU3AiHeatmapSettings", Gcu3Heatmap))))));
+
+        /// <summary>A list of one settings of the type, with its id and the values it starts with.</summary>
+        private static object[] Unique(string typeName, int id) => new[] { New(typeName, ("_uniqueId", id)) };
+
+        private static object State(int id, string data) => New("Drasario.Racing.Catalogs.Ai.VehicleAiStateSettings", ("_uniqueId", id),
+            ("_name", data.Replace("SettingsData", string.Empty)), ("_data", New("Drasario.Racing.Catalogs.Ai." + data)));
+
+        private static object StateDefinition(int state, params int[] transitions) => New("Drasario.Racing.Catalogs.Ai.VehicleAiFsmStateDefinition",
+            ("_stateSettingsId", state), ("_transitionStatesIds", System.Array.ConvertAll(transitions, t => (object)t)));
     }
 }
