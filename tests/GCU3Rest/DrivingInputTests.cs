@@ -1,0 +1,49 @@
+using System.Collections.Generic;
+using System.IO;
+using Drasario.Core.Game;
+using Drasario.Game.Actor.Controller;
+using Drasario.GCU3.GameController;
+using Drasario.Racing.Controller;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using Xunit;
+using static Drasario.Tests.GCU3UI.TitleScreenMenusTests;
+
+namespace Drasario.Tests.GCU3Rest
+{
+    /// <summary>
+    /// Driving from the keyboard: the game settings' vehicle controller gives the keyboard's module for the keyboard's
+    /// mode, and its handlers, reading the joined player's actions, see the held up arrow as the engine pedal pressed
+    /// and the held left arrow as the steering turned left; released, both go back to rest.
+    /// </summary>
+    [Collection("Engine")]
+    public class DrivingInputTests
+    {
+        [Fact]
+        public void HeldArrowsPressTheEnginePedalAndSteerLeft()
+        {
+            BootToPressStart();
+            Press("enter"); // the player joins
+            Assert.True(Engine.RunUntil(() => PlayerInput.all.Count > 0, 600));
+            Assert.True(IGameManager.Instance.GameSettingsContainer.TryGetSettings(out GameControllerSettings settings));
+            ActorControllerSettings vehicle = settings.VehicleControllerSettings;
+            Assert.True(vehicle.TryGetControllerModuleSettingsForMode(vehicle.GetPrefferedControlModeForDevice(System.Linq.Enumerable.First(System.Linq.Enumerable.OfType<Keyboard>(InputSystem.devices))), out IControllerModuleSettings moduleSettings));
+            var module = Assert.IsType<GCU3KeyboardVehicleControllerModule>(moduleSettings.CreateModule(new Drasario.Game.Actor.Controller.GameController()));
+            PlayerInput input = PlayerInput.all[0];
+            var engine = new KeyboardEngineControlHandler(input, module) { IsEngineHandlerEnabled = true };
+            var steering = new KeyboardSteeringControlHandler(input, module);
+
+            string file = Path.Combine(Path.GetTempPath(), "drasario-drive.txt");
+            File.WriteAllText(file, $"{Time.frameCount + 1} key upArrow 5\n{Time.frameCount + 1} key leftArrow 5\n");
+            Drasario.Player.InputScript.Load(file).Connect();
+            Engine.RunFrames(3);
+            Assert.True(engine.TryUpdate());
+            Assert.Equal(1f, engine.EnginePedalPosition);
+            Assert.Equal(-1f, steering.RetrieveRawInput());
+            Engine.RunFrames(5);
+            Assert.False(engine.TryUpdate());
+            Assert.Equal(0f, steering.RetrieveRawInput());
+        }
+    }
+}
