@@ -26,6 +26,8 @@ namespace Drasario.Player
             ("Drasario.Racing.Catalogs.VehiclePaintsCatalog", VehicleData.Paints),
             ("Drasario.Racing.Catalogs.VehiclePhysicsCatalog", VehiclePhysicsData.Data),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog", AiData.SkillsData),
+            ("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsCatalog", AiData.SettingsData),
+            ("Drasario.GCU3.Catalogs.GCU3AiSettingsCatalog", AiData.Gcu3SettingsData),
         };
 
         /// <summary>The managers, each on its own object of the root scene.</summary>
@@ -85,7 +87,7 @@ namespace Drasario.Player
                 ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
                     RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(),
                     RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings(), RaceRoot.RacingLineProjectSettings(),
-                    RaceRoot.RaceMarkerModelSetContainer() }));
+                    RaceRoot.RaceMarkerModelSetContainer(), Opponents.VehiclePresetBankContainer() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));
