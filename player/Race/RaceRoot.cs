@@ -38,13 +38,15 @@ namespace Drasario.Player
             ("_raceMarkerModelSetList", new object[] { Asset("Drasario.Racing.Markers.RaceMarkerModelSet", ("_uniqueId", MarkerModelSet)) }));
 
         /// <summary>The racing line's project settings: the route configuration (id 0, the main route is route tag
-        /// 0) and the registration parameters (id 1) that the racing line management module reads, and the route tags.</summary>
+        /// 0) and the registration parameters (id 1) that the racing line management module reads, and the route tags.
+        /// A car registers on the racing line within its track limits, from 3 m below its gates to 14 m above them
+        /// (the bounds the game registers its checkpoints with).</summary>
         public static ScriptableObject RacingLineProjectSettings() => Asset("Drasario.RacingLineEditor.DOTS.RacingLineProjectSettings",
-            ("_routeTags", new[] { "Main" }),
+            ("_routeTags", TrackFrance.RouteTags),
             ("_settings", new object[]
             {
-                New("Drasario.RacingLine.DOTS.RouteConfigurationSettings", ("_uniqueId", 0), ("_mainRouteTags", 1)),
-                New("Drasario.RacingLine.DOTS.RegistrationSettings", ("_uniqueId", 1)),
+                New("Drasario.RacingLine.DOTS.RouteConfigurationSettings", ("_uniqueId", 0), ("_mainRouteTags", TrackFrance.MainRouteTags)),
+                New("Drasario.RacingLine.DOTS.RegistrationSettings", ("_uniqueId", 1), ("_bottomOffset", -3f), ("_lateralBoundsFactor", 1f), ("_maxRegistrationHeight", 17f)),
             }));
     }
 }
