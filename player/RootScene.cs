@@ -21,6 +21,7 @@ namespace Drasario.Player
             ("Drasario.GCU3.Catalogs.TopologiesCatalog", RaceData.Topologies),
             ("Drasario.GCU3.Catalogs.TracksCatalog", RaceData.Tracks),
             ("Drasario.GCU3.Catalogs.RacesCatalog", RaceData.RaceList),
+            ("Drasario.GCU3.Catalogs.BackOnTrackTriggerRaceCatalog", RaceData.BackOnTrackTriggers),
             ("Drasario.Racing.Catalogs.VehicleCatalog", VehicleData.Data),
             ("Drasario.Racing.Catalogs.VehiclePartTypeCatalog", VehicleData.PartTypes),
             ("Drasario.Racing.Catalogs.VehiclePaintsCatalog", VehicleData.Paints),

@@ -19,5 +19,9 @@ namespace Drasario.Player
         public static Fields RaceList() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.RaceDescription",
             ("_uniqueId", RaceSelection.Race), ("_editorName", "Sprint"), ("_trackUID", RaceSelection.Track),
             ("_raceSetup", F(("_raceModeSetup", New("Drasario.GCU3.Catalogs.ClassicRaceModeSetup", ("_minimumRankingToWin", 1), ("_opponentCount", 0)))))) });
+
+        /// <summary>The back-on-track trigger that every race car's trigger module reads (its description 332783).</summary>
+        public static Fields BackOnTrackTriggers() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.BackOnTrackTriggerRaceDescription",
+            ("_uniqueId", 332783), ("_editionName", "Race")) });
     }
 }

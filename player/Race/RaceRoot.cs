@@ -32,7 +32,7 @@ namespace Drasario.Player
         }
 
         /// <summary>The race markers' models: one set (the track's, RaceMarkerModelSet), its models blank.</summary>
-        public const int MarkerModelSet = 7001;
+        public const int MarkerModelSet = 8001;
 
         public static ScriptableObject RaceMarkerModelSetContainer() => Asset("Drasario.Racing.Markers.RaceMarkerModelSetContainer",
             ("_raceMarkerModelSetList", new object[] { Asset("Drasario.Racing.Markers.RaceMarkerModelSet", ("_uniqueId", MarkerModelSet)) }));
