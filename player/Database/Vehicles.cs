@@ -23,9 +23,8 @@ namespace Drasario.Player
                     ("_vehicleModels", new object[] { F(("_uniqueId", RaceSelection.Vehicles[i].model), ("_name", Models[i].name),
                         ("_localizedName", F(("_identifier", Models[i].key)))) }));
                 // Its extensions that the race reads: its dashboard (none: a default reference) and its gearbox's type.
-                var extensions = (System.Collections.IList)Get(vehicles[i], "_managedExtensions");
-                extensions.Add(New("Drasario.GCU3.Vehicle.DashboardVehicleDescriptionExtension"));
-                extensions.Add(New("Drasario.GCU3.Vehicle.GearboxTypeVehicleDescriptionExtension"));
+                Set(vehicles[i], ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList", ("_extensions", new[] {
+                    New("Drasario.GCU3.Vehicle.DashboardVehicleDescriptionExtension"), New("Drasario.GCU3.Vehicle.GearboxTypeVehicleDescriptionExtension") }))));
             }
             return CatalogData(vehicles, Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration)));
         }
