@@ -1,6 +1,6 @@
 // What the race reads from the root scene, built in code as the scene and its assets would hold them: the
-// managers that the race looks up (the vehicle actors' factories, the AI's update rates, the cameras with their
-// default camera) and the scriptable objects that the database manager holds for the
+// managers that the race looks up (the vehicle actors' factories, the AI's update rates, the qualities (each
+// its default), the cameras with their default camera) and the scriptable objects that the database manager holds for the
 // race (the racing line's project settings, the race markers' models).
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -15,6 +15,7 @@ namespace Drasario.Player
         {
             Add(Obj("VehicleActorFactoryManager"), "Drasario.Racing.Actor.VehicleActor.VehicleActorFactoryManager");
             Add(Obj("AiConfigManager"), "Drasario.Ai.DOTS.AiConfigManager");
+            Add(Obj("QualityManager"), "Drasario.Common.Quality.QualityManager");
             Add(Obj("CameraManager"), "Drasario.Game.Camera.CameraManager", ("_defaultCameraPrefab", CameraPrefab("DefaultCamera")));
             VehicleModels.Register();
         }
