@@ -22,6 +22,9 @@ namespace Drasario.Player
                     ("_vehicleGraphics", F(("_hierarchyAddressableReference", VehicleModels.Hierarchy(RaceSelection.Vehicles[i].vehicle)))),
                     ("_vehicleModels", new object[] { F(("_uniqueId", RaceSelection.Vehicles[i].model), ("_name", Models[i].name),
                         ("_localizedName", F(("_identifier", Models[i].key)))) }));
+                // Its extensions that the race reads: its dashboard (none: a default reference) and its gearbox's type.
+                Set(vehicles[i], ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList", ("_extensions", new[] {
+                    New("Drasario.GCU3.Vehicle.DashboardVehicleDescriptionExtension"), New("Drasario.GCU3.Vehicle.GearboxTypeVehicleDescriptionExtension") }))));
             }
             // The configuration's GCU3 extension: the one vehicle category (every vehicle's, from an IP of 0).
             return CatalogData(vehicles, Set(Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration)),
