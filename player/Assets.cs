@@ -38,6 +38,10 @@ namespace Drasario.Player
                 ("_displayedElementsSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3DisplayedElementsSaveModuleSettings")),
                 ("_myDorvoliaSaveModuleSettings", Asset("Drasario.GCU3.MyDorvolia.GCU3MyDorvoliaSaveModuleSettings")),
                 ("_freePlayEngineDistanceSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3FreePlayEngineDistanceSaveModuleSettings")));
+
+            // the vehicles' telemetry (their statistics): a standing start, and the radii of the three curves it rates
+            Singleton("Drasario.Common.TelemetryConfigurationSingleton", ("StartWithBurn", false),
+                ("SharpCurveRadius", 30f), ("MediumCurveRadius", 80f), ("WideCurveRadius", 200f));
         }
 
         /// <summary>A SingletonScriptableObject's asset, at the Resources path it loads from.</summary>

@@ -2,6 +2,7 @@
 // database manager holds (one classic race in France), the race selection menus container (race mode, race,
 // race settings) and the vehicle selection menu, with the parts and item prefabs that their code looks up.
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Drasario.Player.Menus;
@@ -68,6 +69,35 @@ namespace Drasario.Player
         public static ScriptableObject RaceModeUISettings() => Asset("Drasario.GCU3.GameModes.Common.GCU3RaceModeUISettings",
             ("_settings", new object[] { F(("_gamemode", Classic), ("_localizedRaceModeName", F(("_identifier", "RACEMODE_CLASSIC"))),
                 ("_objectiveLocalizedText", F(("_identifier", "RACEMODE_CLASSIC_OBJECTIVE")))) }));
+
+        /// <summary>The items' prices that the vehicle selection reads for a vehicle's style points: none priced.</summary>
+        public static ScriptableObject ItemPrices() => Asset("Drasario.GCU3.Currency.ItemPricesData",
+            ("_vehicleCosmeticPartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
+            ("_vehiclePerformancePartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
+            ("_vehiclePaintCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePaintCurrencyData")),
+            ("_vehicleModelCurrencyData", Asset("Drasario.GCU3.Currency.VehicleModelCurrencyData")),
+            ("_buildingRankCurrencyData", Asset("Drasario.GCU3.Currency.BuildingRankCurrencyData")));
+
+        /// <summary>The style points' one rank, for any score, with its icon (blank art).</summary>
+        public static ScriptableObject VisualScores()
+        {
+            const string icon = "Assets/GCU3/UI/StylePoints/StylePointsIcon.png";
+            Addressables.RegisterAsset(Guid(icon), Sprite.Create(new Texture2D(1, 1) { name = "StylePointsIcon" }, new Rect(0, 0, 1, 1), Vector2.zero));
+            return Asset("Drasario.GCU3.Vehicle.VisualScoreDatabase", ("_visualScoreSettings", new object[] { Asset("Drasario.GCU3.Vehicle.VisualScoreSettings",
+                ("_uniqueId", 1), ("_minVisualScore", 0), ("_maxVisualScore", int.MaxValue), ("_iconAssetRef", Guid(icon))) }));
+        }
+
+        /// <summary>How a vehicle's performance index is computed from its statistics: the time to 150 km/h, the braking
+        /// distance from 200 km/h and the mean speed in the three curves, each rated 0 to 1000, the index between 100 and 999.</summary>
+        public static ScriptableObject VehicleStatisticsConfiguration() => Asset("Drasario.Racing.Vehicle.Statistics.DefaultVehicleStatisticsConfiguration",
+            ("_minPI", 100f), ("_maxPI", 999f),
+            ("_acceleration", F(("MinSubPI", 0f), ("MaxSubPI", 1000f), ("MinValue", 30f), ("MaxValue", 4f), ("Weight", 1f))),
+            ("_braking", F(("MinSubPI", 0f), ("MaxSubPI", 1000f), ("MinValue", 250f), ("MaxValue", 100f), ("Weight", 1f))),
+            ("_handling", F(("MinSubPI", 0f), ("MaxSubPI", 1000f), ("MinValue", 40f), ("MaxValue", 200f), ("Weight", 1f))));
+
+        /// <summary>How far the parts and the passives move a vehicle's characteristics, for its statistics.</summary>
+        public static ScriptableObject DynamicCharacteristicRepartition() => Asset("Drasario.GCU3.Vehicle.DynamicCharacteristicRepartition",
+            ("_partsMaximumInfluence", 0.8f), ("_passivesMaximumInfluence", 0.2f));
 
         /// <summary>The free play's vehicles: a slot for each vehicle of the catalog, with one preset of its model.</summary>
         public static ScriptableObject FreeplayVehiclePresetBank()
@@ -173,8 +203,30 @@ namespace Drasario.Player
             {
                 Set(panel, ("_uiConfiguration", RestrictionUIConfiguration()));
             }
+            // The statistics gauges: the formater's ranges, and a gauge with its value and delta texts for each statistic.
+            foreach (Component gauges in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.PerformancePartGaugesPanel"), true))
+            {
+                Set(gauges, ("_formater", StatisticsFormater()));
+                foreach (string list in new[] { "_speedGauges", "_accelerationGauges0To100Kph", "_accelerationGauges0To200Kph", "_horsePowerGauges",
+                    "_weightPerHorsePowerGauges", "_brakeGauges", "_handlingGauges", "_weightGauges", "_piDifferentialUI" })
+                {
+                    GameObject gauge = Obj(list.TrimStart('_'), gauges.transform, true);
+                    Set(gauges, (list, new object[] { Add(gauge, "Drasario.GCU3.UI.PerformanceDifferentialUI",
+                        ("_valueText", MenuParts.Text(gauge, "Value", "")), ("_deltaText", MenuParts.Text(gauge, "Delta", ""))) }));
+                }
+            }
             return component;
         }
+
+        private static ScriptableObject _statisticsFormater;
+
+        /// <summary>The statistics formater: the range of each statistic (speeds, distances and weights in m/s, m and kg).</summary>
+        private static ScriptableObject StatisticsFormater() => _statisticsFormater != null ? _statisticsFormater :
+            _statisticsFormater = Asset("Drasario.GCU3.UI.VehicleStatisticsFormater",
+                ("_maxSpeedMin", F(("_value", 150f / 3.6f))), ("_maxSpeedMax", F(("_value", 400f / 3.6f))),
+                ("_accelerationMin", 2f), ("_accelerationMax", 15f), ("_brakeMin", F(("_value", 25f))), ("_brakeMax", F(("_value", 60f))),
+                ("_handlingMin", 0f), ("_handlingMax", 10f), ("_horsePowerMin", 50f), ("_horsePowerMax", 1000f),
+                ("_weightMin", F(("_value", 700f))), ("_weightMax", F(("_value", 2500f))));
 
         private static ScriptableObject _restrictionUIConfiguration;
 

@@ -303,7 +303,7 @@ namespace Drasario.Vehicle.DOTS
 
                 if (!maxVelocityReached)
                 {
-                    float maxVelocity = VelocityEstimationsHelpers.EstimateCarCurveMaxVelocity(in _nativeCarDynamics, in _nativeDynamics, radius, _timeStep, 0);
+                    float maxVelocity = VelocityEstimationsHelpers.EstimateCarCurveMaxVelocity(in _nativeCarDynamics, in _nativeDynamics, radius, _timeStep, 0) * Constants.MpsToKmph;
 
                     // Once the curve limit goes above straight-line top speed, the point where the
                     // two meet is found by interpolating back from the previous sample. Every
