@@ -25,6 +25,10 @@ namespace Drasario.Player
             ("Drasario.Racing.Catalogs.VehiclePartTypeCatalog", VehicleData.PartTypes),
             ("Drasario.Racing.Catalogs.VehiclePaintsCatalog", VehicleData.Paints),
             ("Drasario.Racing.Catalogs.VehiclePhysicsCatalog", VehiclePhysicsData.Data),
+            ("Drasario.GCU3.Catalogs.BackOnTrackExecutionContextCatalog", VehiclePhysicsData.BackOnTrack),
+            ("Drasario.Racing.Catalogs.WallImpactContextCatalog", VehiclePhysicsData.WallImpact),
+            ("Drasario.Racing.Catalogs.WallDampingContextCatalog", VehiclePhysicsData.WallDamping),
+            ("Drasario.Racing.Catalogs.AirContextCatalog", VehiclePhysicsData.Air),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog", AiData.SkillsData),
         };
 

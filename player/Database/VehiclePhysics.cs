@@ -1,6 +1,6 @@
 // The vehicle physics catalog's data in Database.db: the vehicles' physics descriptions (a vehicle's _physicsDescriptionId
-// names one of Descriptions), and the configuration with no context shared by all vehicles. Each description holds,
-// for each dynamics mode, the car's dynamics data: a small rear-driven road car (about 1200 kg, 150 kW at 6500 rpm,
+// names one of Descriptions), and the configuration with the contexts shared by all vehicles, each from its catalog.
+// Each description holds, for each dynamics mode, the car's dynamics data: a small rear-driven road car (about 1200 kg, 150 kW at 6500 rpm,
 // six gears, 0.31 m wheels on a 2.4 m wheelbase), its one level of parameters. Units are the dynamics' own: engine
 // velocities in rad/s, torque curves in N.m against rpm, inertias in kg.m2, aero curves in kg against km/h.
 using Drasario.Common;
@@ -14,11 +14,24 @@ namespace Drasario.Player
     {
         public const int Roadster = 6001, Coupe = 6002;
 
+        /// <summary>The contexts that every vehicle's dynamics hold (the configuration's), each the one description of
+        /// its catalog, at its defaults: back on track, wall impact, wall damping, in the air.</summary>
+        public const int BackOnTrackContext = 6101, WallImpactContext = 6102, WallDampingContext = 6103, AirContext = 6104;
+
         /// <summary>The physics descriptions, each a VehiclePhysicsDescription: the roadster, and the coupe a little
         /// heavier with a little more torque.</summary>
         private static object[] Descriptions() => new[] { Physics(Roadster, "Roadster", 1150f, 1f), Physics(Coupe, "Coupe", 1250f, 1.08f) };
 
-        public static Fields Data() => CatalogData(Descriptions(), Description("Drasario.Racing.Catalogs.VehiclePhysicsConfigurationDescription"));
+        public static Fields Data() => CatalogData(Descriptions(), Description("Drasario.Racing.Catalogs.VehiclePhysicsConfigurationDescription",
+            ("_contextDataConfigurationsForAllVehicles", new object[] { F(("_contextDescriptionId", BackOnTrackContext)),
+                F(("_contextDescriptionId", WallImpactContext)), F(("_contextDescriptionId", WallDampingContext)), F(("_contextDescriptionId", AirContext)) })));
+
+        public static Fields BackOnTrack() => Context("Drasario.GCU3.Catalogs.BackOnTrackExecutionContextDescription", BackOnTrackContext);
+        public static Fields WallImpact() => Context("Drasario.Racing.Catalogs.WallImpactContextDescription", WallImpactContext);
+        public static Fields WallDamping() => Context("Drasario.Racing.Catalogs.WallDampingContextDescription", WallDampingContext);
+        public static Fields Air() => Context("Drasario.Racing.Catalogs.AirContextDescription", AirContext);
+
+        private static Fields Context(string typeName, int id) => CatalogData(new[] { Description(typeName, ("_uniqueId", id), ("_name", "Default")) });
 
         private static object Physics(int id, string name, float mass, float torqueScale)
         {
