@@ -1,6 +1,7 @@
 // The vehicle catalogs' data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
-// name and year and its one model, and the catalog's configuration; the part types (none: the models have no part)
-// and the paints (none, and the configuration with no paint zone and no shader applier).
+// name and year, its one model and its physics description (VehiclePhysicsData), and the catalog's configuration
+// (with the one vehicle category, of every vehicle); the part types (none: the models have no part) and the paints
+// (none, and the configuration with no paint zone and no shader applier).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -8,10 +9,13 @@ namespace Drasario.Player
 {
     public static class VehicleData
     {
-        public const int Configuration = 5000;
+        public const int Configuration = 5000, Category = 5201;
 
         /// <summary>Each vehicle's model: its name and the localization key of its name, and the vehicle's year.</summary>
         private static readonly (string name, string key, string year)[] Models = { ("Roadster", "VEHICLE_ROADSTER", "1998"), ("Coupe", "VEHICLE_COUPE", "2004") };
+
+        /// <summary>Each vehicle's physics description (VehiclePhysicsData).</summary>
+        private static readonly int[] Physics = { VehiclePhysicsData.Roadster, VehiclePhysicsData.Coupe };
 
         public static Fields Data()
         {
@@ -22,9 +26,17 @@ namespace Drasario.Player
                     ("_vehicleGraphics", F(("_hierarchyAddressableReference", VehicleModels.Hierarchy(RaceSelection.Vehicles[i].vehicle)))),
                     ("_vehicleGameplay", F(("_name", Models[i].name), ("_year", Models[i].year))),
                     ("_vehicleModels", new object[] { F(("_uniqueId", RaceSelection.Vehicles[i].model), ("_name", Models[i].name),
-                        ("_localizedName", F(("_identifier", Models[i].key)))) }));
+                        ("_localizedName", F(("_identifier", Models[i].key)))) }),
+                    ("_vehiclePhysics", New("Drasario.Racing.Catalogs.VehiclePhysics", ("_physicsDescriptionId", Physics[i]))));
+                // Its extensions that the race reads: its dashboard (none: a default reference) and its gearbox's type.
+                Set(vehicles[i], ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList", ("_extensions", new[] {
+                    New("Drasario.GCU3.Vehicle.DashboardVehicleDescriptionExtension"), New("Drasario.GCU3.Vehicle.GearboxTypeVehicleDescriptionExtension") }))));
             }
-            return CatalogData(vehicles, Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration)));
+            // The configuration's GCU3 extension: the one vehicle category (every vehicle's, from an IP of 0).
+            return CatalogData(vehicles, Set(Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration)),
+                ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList", ("_extensions", new[] {
+                    New("Drasario.GCU3.Catalogs.GCU3VehicleCatalogConfigurationExtension", ("_categories", new[] {
+                        New("Drasario.GCU3.Catalogs.VehicleCategory", ("_uniqueId", Category), ("_name", "Open"), ("_vehicleIP", 0f)) })) })))));
         }
 
         public static Fields PartTypes() => CatalogData(new object[0]);
