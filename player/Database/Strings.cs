@@ -6,9 +6,18 @@ namespace Drasario.Player
     {
         public static readonly (string key, string text)[] English =
         {
-            // The free play's race: its country, topology, track, race mode and sections, and its vehicles.
+            // The free play's race: its country (and the names its opponents take), topology, track, race mode and sections, and its vehicles.
             ("COUNTRY_FRANCE", "France"),
             ("COUNTRY_JAPAN", "Japan"),
+            ("NAME_FRANCE_1", "Lucie Garnier"),
+            ("NAME_FRANCE_2", "Hugo Perrin"),
+            ("NAME_FRANCE_3", "Manon Lefort"),
+            ("NAME_FRANCE_4", "Bastien Roux"),
+            ("NAME_FRANCE_5", "Elise Marchand"),
+            ("NAME_FRANCE_6", "Théo Vasseur"),
+            ("NAME_FRANCE_7", "Chloé Dumont"),
+            ("NAME_FRANCE_8", "Antoine Bellec"),
+            ("NAME_FRANCE_9", "Inès Carpentier"),
             ("TOPOLOGY_FRANCE", "French Countryside"),
             ("TRACK_FRANCE", "Circuit de France"),
             ("RACEMODE_CLASSIC", "Classic Race"),
@@ -17,6 +26,7 @@ namespace Drasario.Player
             ("FREEPLAY_SPRINT", "Sprint"),
             ("FREEPLAY_LOOP", "Loop"),
             ("FREEPLAY_HIGHWAY", "Highway"),
+            ("FREEPLAY_DIFFICULTY_NORMAL", "Normal"),
             ("VEHICLE_ROADSTER", "Roadster"),
             ("VEHICLE_COUPE", "Coupe"),
             ("VEHICLE_SELECTION_CONFIRM", "Race with this vehicle?"),

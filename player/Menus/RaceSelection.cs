@@ -191,9 +191,31 @@ namespace Drasario.Player
                 ("m_MethodName", "OnPlayModeSelected"), ("m_Mode", "Bool"), ("m_Arguments", F(("m_BoolArgument", splitscreen)))) }))))));
         }
 
-        /// <summary>The vehicle selection menu, hidden until the game shows it.</summary>
-        public static void VehicleSelectionMenu(GameObject root) => Menu(root, "Drasario.GCU3.UI.VehicleSelectionMenu", root,
-            ("_vehicleConfirmationPopupTitle", F(("_identifier", "VEHICLE_SELECTION_CONFIRM"))));
+        /// <summary>The vehicle selection menu, hidden until the game shows it; its vehicle's bio shows the icon of the
+        /// vehicle's decade.</summary>
+        public static void VehicleSelectionMenu(GameObject root)
+        {
+            Menu(root, "Drasario.GCU3.UI.VehicleSelectionMenu", root,
+                ("_vehicleConfirmationPopupTitle", F(("_identifier", "VEHICLE_SELECTION_CONFIRM"))));
+            foreach (Component tag in root.GetComponentsInChildren(Find("Drasario.GCU3.UI.DecadeTag"), true))
+            {
+                Set(tag, ("_decadeSettingsContainer", Decades()));
+            }
+        }
+
+        /// <summary>The decades of the vehicles' years (the 1990s and 2000s), each with its icon (blank art).</summary>
+        private static ScriptableObject Decades()
+        {
+            var decades = new object[2];
+            for (int i = 0; i < decades.Length; i++)
+            {
+                int from = 1990 + 10 * i;
+                string icon = $"Assets/GCU3/UI/Decades/Decade{from}.png";
+                Addressables.RegisterAsset(Guid(icon), Sprite.Create(new Texture2D(1, 1) { name = "Decade" + from }, new Rect(0, 0, 1, 1), Vector2.zero));
+                decades[i] = F(("_yearRange", F(("_min", from), ("_max", from + 9))), ("_decadeIconRef", Guid(icon)));
+            }
+            return Asset("Drasario.GCU3.UI.DecadeUISettingsContainer", ("_decadeUISettings", decades));
+        }
 
         /// <summary>A menu and its parts down to the item buttons' own parts (list, panel, button, its handlers).</summary>
         private static Component Menu(GameObject parent, string typeName, GameObject on = null, params (string, object)[] fields)
