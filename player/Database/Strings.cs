@@ -47,6 +47,8 @@ namespace Drasario.Player
             ("OPTIONS_ASSIST_HIGH", "High"),
             ("OPTIONS_GEARBOX_AUTOMATIC", "Automatic"),
             ("OPTIONS_GEARBOX_MANUAL", "Manual"),
+            ("OPTIONS_GAMEPAD_PRESET_1", "Preset 1"),
+            ("OPTIONS_GAMEPAD_PRESET_2", "Preset 2"),
             ("OPTIONS_UNITS_METRIC", "Metric (km, km/h)"),
             ("OPTIONS_UNITS_IMPERIAL", "Imperial (mi, mph)"),
             ("OPTIONS_QUALITY_CUSTOM", "Custom"),
