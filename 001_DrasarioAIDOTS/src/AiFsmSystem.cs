@@ -132,7 +132,10 @@ namespace Drasario.Ai.DOTS
                 bool modifiable = aiAssistanceRatiosMultipliersRefRW.IsValid;
                 multipliers = modifiable ? aiAssistanceRatiosMultipliersRefRW.ValueRO : default;
 
-                // The step runs the functions of the buffer's states (its entries, one per state).
+                // The step runs the functions of the buffer's states (its entries, one per state); the
+                // assistance state reads the player's inputs and sets the multipliers and the strategy.
+                aiFsmStateRef.AiAssistedPlayerInputs = aiAssistedPlayerInputs;
+                aiFsmStateRef.AssistanceRatioMultipliers = multipliers;
                 new AiFsmStep(aiFsmFunctions, previousStateId, AiManagementEntity).Invoke(
                         ref aiFsmStateRef,
                         ref pathLateralDeviationTarget.Value,
@@ -152,6 +155,11 @@ namespace Drasario.Ai.DOTS
                                 modifiable ? multipliers.PathLateralDeviationAssistCoef : 1f,
                                 modifiable ? multipliers.MaxPathLateralDeviationAssistChangeSpeedCoef : 1f
                             ) : (PathAssistancesRatios?)null);
+                if (aiFsmStateRef.CurrentStatus == AiFsmStatus.Running)
+                {
+                    lateralDeviationComputionStrategyContainer = aiFsmStateRef.LateralDeviationStrategyContainer;
+                    if (modifiable) aiAssistanceRatiosMultipliersRefRW.ValueRW = aiFsmStateRef.AssistanceRatioMultipliers;
+                }
             }
 
             /// <summary>
