@@ -37,6 +37,35 @@ namespace Drasario.Player
             ("DEVICE_ATTRIBUTION_CONNECT", "Press a key or a button on your own device to join."),
             ("RACE_FINISHED", "Finished!"),
 
+            // The free play's other race modes: their names and objectives, end menus, leaderboard and drive rating.
+            ("RACEMODE_COUNTDOWN", "Countdown"),
+            ("RACEMODE_COUNTDOWN_OBJECTIVE", "Reach the finish before the clock runs out."),
+            ("RACEMODE_DUEL", "Duel"),
+            ("RACEMODE_DUEL_OBJECTIVE", "Pull ahead of your rival to drain their life bar."),
+            ("RACEMODE_TIMEATTACK", "Time Attack"),
+            ("RACEMODE_TIMEATTACK_OBJECTIVE", "Set your fastest lap and climb the leaderboard."),
+            ("RACEMODE_GENTLERUN", "Gentle Run"),
+            ("RACEMODE_GENTLERUN_OBJECTIVE", "Drive smoothly to reach the target score."),
+            ("RACEMODE_FREEROAMING", "Free Roam"),
+            ("RACEMODE_FREEROAMING_OBJECTIVE", "Drive around at your own pace, with no clock."),
+            ("DUEL_WIN", "You won the duel!"),
+            ("DUEL_LOSE", "You lost the duel."),
+            ("DUEL_GREAT", "Great win!"),
+            ("DUEL_PERFECT", "Flawless win!"),
+            ("TIMEATTACK_UPLOAD_SUCCESS", "Your time is on the leaderboard."),
+            ("TIMEATTACK_UPLOAD_ERROR", "Your time could not be sent. Please try again later."),
+            ("TIMEATTACK_NOT_CONNECTED", "Sign in to send your time to the leaderboard."),
+            ("LEADERBOARD_ERROR", "The leaderboard could not be loaded."),
+            ("LEADERBOARD_NOT_SIGNED_IN", "Sign in to see the leaderboard."),
+            ("DRIVERATING_MAX_VELOCITY", "Top speed"),
+
+            // The career: the car dealer and the currency.
+            ("CARDEALER_FRANCE", "French Dealership"),
+            ("CARDEALER_BUY", "Buy"),
+            ("CARDEALER_OWNED", "Owned"),
+            ("CARDEALER_LOCKED", "Locked"),
+            ("CURRENCY_CREDITS", "Credits"),
+
             // The options' panels: their choices.
             ("LANGUAGE_ENGLISH", "English"),
             ("OPTIONS_ON", "On"),
