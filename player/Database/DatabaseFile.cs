@@ -5,6 +5,9 @@
 using System.IO;
 using Drasario.Core.FileSystem;
 using Drasario.Core.Inputs;
+using Drasario.DOTS;
+using Unity.Entities;
+using UnityEngine;
 using static Drasario.Player.SceneFile;
 
 namespace Drasario.Player
@@ -36,8 +39,13 @@ namespace Drasario.Player
         /// <summary>Writes the database file at the path, as the editor writes it to the package.</summary>
         public static void Write(string path = Path)
         {
+            // The editor's DOTS world and manager (the fixed step the vehicles' dynamics read as their motion data are measured).
+            Assets.Register();
+            World world = DefaultWorldInitialization.Initialize("Editor World");
+            new GameObject("CommonDOTSManager").AddComponent<CommonDOTSManager>();
             var database = new Database { ClientVersion = VersionInfo.ApplicationVersion().ToShortString() };
             database.Catalogs.AddRange(Catalogs());
+            world.Dispose();
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
             File.WriteAllBytes(path, Database.Serialize(database));
         }

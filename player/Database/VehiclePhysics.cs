@@ -1,9 +1,13 @@
 // The vehicle physics catalog's data in Database.db: the vehicles' physics descriptions (a vehicle's _physicsDescriptionId
 // names one of Descriptions), and the configuration with the contexts shared by all vehicles, each from its catalog.
 // Each description holds, for each dynamics mode, the car's dynamics data: a small rear-driven road car (about 1200 kg, 150 kW at 6500 rpm,
-// six gears, 0.31 m wheels on a 2.4 m wheelbase), its one level of parameters. Units are the dynamics' own: engine
-// velocities in rad/s, torque curves in N.m against rpm, inertias in kg.m2, aero curves in kg against km/h.
+// six gears, 0.31 m wheels on a 2.4 m wheelbase), its one level of parameters, and the straight-line motion data (the
+// AI's) that the game's own generator (MotionDataGenerationJob) measures from those dynamics, as the editor's tool does.
+// Units are the dynamics' own: engine velocities in rad/s, torque curves in N.m against rpm, inertias in kg.m2, aero
+// curves in kg against km/h.
 using Drasario.Common;
+using Drasario.Vehicle;
+using Drasario.Vehicle.DOTS;
 using UnityEngine;
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
@@ -39,8 +43,10 @@ namespace Drasario.Player
             string[] names = { "Normal", "OffRoad", "Arcade" };
             for (int i = 0; i < modes.Length; i++)
             {
+                object car = Car(mass, torqueScale);
                 modes[i] = New("Drasario.Racing.Catalogs.VehiclePhysicsDescription+DynamicsDataDynamicsMode",
-                    ("_dynamicsMode", names[i]), ("_dynamicsData", Car(mass, torqueScale)));
+                    ("_dynamicsMode", names[i]), ("_dynamicsData", Set(car, ("_linearMotionParamsDataContainer", F(("_paramsDatas", new object[] {
+                        F(("_straightLineMotionDatas", MotionDataGenerationJob.AddRequest((CarDynamicsData)car, 0f).GetAwaiter().GetResult())) }))))));
             }
             return Description("Drasario.Racing.Catalogs.VehiclePhysicsDescription", ("_uniqueId", id), ("_name", name), ("_dynamicsDatas", modes));
         }
@@ -68,7 +74,8 @@ namespace Drasario.Player
             // Both output shafts: the differential's side, and the axle's two wheels (0.8 kg.m2 each).
             ("_differentialData", F(("_firstOutputShaftData", Shaft(0.05f, 1.6f)), ("_secondOutputShaftData", Shaft(0.05f, 1.6f)))),
             ("_fourWheelElementData", F(
-                ("_axleDataArray", new object[] { Axle(1.25f, 32000f, false), Axle(-1.15f, 30000f, true) }),
+                // The rear tyres grip more sideways and brake less (the car understeers and stays straight under braking).
+                ("_axleDataArray", new object[] { Axle(1.25f, 32000f, 1f, -0.1f, false), Axle(-1.15f, 30000f, 1.15f, -0.05f, true) }),
                 ("_wheelBase", 2.4f), ("_loadBalancingRatio", 0.52f), ("_centerOfMassLocalOffsetY", 0.45f), ("_aeroLoadBalance", 0.45f),
                 // Side drag of about 2.5 m2, downforce of a road car, none from the ground.
                 ("_aeroLateralDampingInKgCurve", Curve(0f, 0f, 50f, 29f, 100f, 118f, 150f, 265f)),
@@ -93,8 +100,9 @@ namespace Drasario.Player
             ("_outputShaftData", Shaft(0.12f, 0.02f)),
             ("_paramsDataContainer", F(("_paramsDatas", new object[] { F() }))));
 
-        /// <summary>An axle at z (front positive) with its two 0.31 m wheels 1.5 m apart; the rear one with the handbrake.</summary>
-        private static Fields Axle(float z, float springStiffness, bool handbrake) => F(
+        /// <summary>An axle at z (front positive) with its two 0.31 m wheels 1.5 m apart, its tyres' lateral grip, the slip its
+        /// brakes hold; the rear one with the handbrake.</summary>
+        private static Fields Axle(float z, float springStiffness, float grip, float brakingSlip, bool handbrake) => F(
             ("_localPositionZ", z), ("_localPositionY", 0.31f), ("_width", 1.5f), ("_mass", 40f), ("_frictionImpulsesCombination", 1f),
             ("_degreeOfFreedom", new[] { 0f, 0f }), ("_isBrakingControlEnabled", true), ("_isHandbrakeEnabled", handbrake),
             ("_wheelData", F(("_radius", 0.31f), ("_width", 0.2f), ("_mass", 20f), ("_bumpDamping", 2000f), ("_reboundDamping", 2800f),
@@ -103,10 +111,10 @@ namespace Drasario.Player
                 ("_upperStopReboundDamping", 4000f), ("_minAngularVelocityToSlip", 10f), ("_minDriftCoefficientToSlipLaterally", 0.3f),
                 ("_minSlipRatioToSlipLongitudinally", 1f))),
             ("_paramsDataContainer", F(("_paramsDatas", new object[] { F() }))),
-            // Friction coefficients against the slip angle (degrees) and the slip ratio; braking holds a slip of -0.1.
-            ("_lateralFrictionCurve", Curve(0f, 1f, 6f, 1.15f, 15f, 1f, 40f, 0.85f, 90f, 0.8f)),
+            // Friction coefficients against the slip angle (degrees) and the slip ratio.
+            ("_lateralFrictionCurve", Curve(0f, grip, 6f, 1.15f * grip, 15f, 1.1f * grip, 40f, grip, 90f, 0.95f * grip)),
             ("_longitudinalFrictionCurve", Curve(0f, 1f, 0.1f, 1.15f, 0.3f, 1f, 1f, 0.8f)),
-            ("_brakingSlipRatioCurve", Curve(0f, -0.1f, 300f, -0.1f)), ("_brakingSlipRatioCurveMinVelocityInKmph", 5f));
+            ("_brakingSlipRatioCurve", Curve(0f, brakingSlip, 300f, brakingSlip)), ("_brakingSlipRatioCurveMinVelocityInKmph", 5f));
 
         private static Fields Shaft(float inputInertia, float outputInertia) =>
             F(("_inputShaftAnchorData", F(("_inertia", inputInertia))), ("_outputShaftAnchorData", F(("_inertia", outputInertia))));

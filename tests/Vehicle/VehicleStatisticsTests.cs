@@ -1,11 +1,11 @@
 using System.Threading.Tasks;
-using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.DOTS;
 using Drasario.Player;
 using Drasario.Racing.Catalogs;
 using Drasario.Racing.Vehicle.Statistics;
 using Drasario.Vehicle;
+using Drasario.Vehicle.DOTS;
 using Unity.Entities;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -16,43 +16,60 @@ namespace Drasario.Tests.Vehicle
     [Collection("Engine")]
     public class VehicleStatisticsTests
     {
-        // The vehicle selection's statistics of the shipped roadster, as the game computes them: its dynamics run at full
+        /// <summary>The shipped roadster's physics, loaded from Database.db by the database manager (with the player's
+        /// statistics configuration), and the DOTS manager whose fixed step its dynamics read.</summary>
+        private static VehiclePhysicsDescription LoadRoadster()
+        {
+            Engine.Reset();
+            DefaultWorldInitialization.Initialize("Vehicle statistics test");
+            new GameObject("DOTS").AddComponent<CommonDOTSManager>();
+            Assets.Register();
+            var go = new GameObject("Database");
+            go.AddComponent<FileSynchronizer>();
+            DatabaseManager manager = SceneFile.Set(go.AddComponent<DatabaseManager>(), ("_scriptableObjects", new[] { RaceSelection.VehicleStatisticsConfiguration() }));
+            foreach (var catalog in RootScene.Catalogs) manager.Catalogs.Add((ICatalog)SceneFile.Asset(catalog.type));
+            Task loading = manager.LoadingOperation();
+            Assert.True(Engine.RunUntil(() => loading.IsCompleted, 5000));
+            VehicleDescription roadster = manager.GetCatalog<VehicleCatalog>().Data.Descriptions
+                .Find(vehicle => vehicle.UniqueId.Equals(RaceSelection.Vehicles[0].vehicle));
+            return manager.GetCatalog<VehiclePhysicsCatalog>().Data.GetDescription(roadster.PhysicsDescriptionId);
+        }
+
+        private static T Run<T>(Task<T> task)
+        {
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return task.IsCompleted; }, 5000));
+            World.DefaultGameObjectInjectionWorld.Dispose();
+            World.DefaultGameObjectInjectionWorld = null;
+            return task.Result;
+        }
+
+        // The vehicle selection's statistics of the roadster, as the game computes them: its dynamics run at full
         // throttle from rest on flat ground (shifting up through its six gears) to its top speed, brake, and rate its
         // grip in the telemetry's curves, whose speeds the rating reads in km/h.
         [Fact]
         public void RoadsterStatisticsFromItsDynamics()
         {
-            Engine.Reset();
-            World world = DefaultWorldInitialization.Initialize("Vehicle statistics test");
-            try
-            {
-                new GameObject("DOTS").AddComponent<CommonDOTSManager>();
-                Assets.Register();
-                var go = new GameObject("Database");
-                go.AddComponent<FileSynchronizer>();
-                DatabaseManager manager = SceneFile.Set(go.AddComponent<DatabaseManager>(), ("_scriptableObjects", new[] { RaceSelection.VehicleStatisticsConfiguration() }));
-                foreach (var catalog in RootScene.Catalogs) manager.Catalogs.Add((ICatalog)SceneFile.Asset(catalog.type));
-                Task loading = manager.LoadingOperation();
-                Assert.True(Engine.RunUntil(() => loading.IsCompleted, 5000));
+            VehicleStatisticsData statistics = Run(VehicleStatisticsHelper.ComputeStatisticsAsync(LoadRoadster(), new DynamicSettings(0f)));
 
-                VehicleDescription roadster = manager.GetCatalog<VehicleCatalog>().Data.Descriptions
-                    .Find(vehicle => vehicle.UniqueId.Equals(RaceSelection.Vehicles[0].vehicle));
-                VehiclePhysicsDescription physics = manager.GetCatalog<VehiclePhysicsCatalog>().Data.GetDescription(roadster.PhysicsDescriptionId);
-                Task<VehicleStatisticsData> computing = VehicleStatisticsHelper.ComputeStatisticsAsync(physics, new DynamicSettings(0f));
-                Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return computing.IsCompleted; }, 5000));
+            Assert.InRange(statistics.TimeTo100Kph, 5f, 10f);
+            // First gear ends at about 60 km/h: the top speed is reached in the sixth.
+            Assert.InRange(statistics.MaxSpeed.ToKmh(), 200f, 260f);
+            // The mean speed of the 30, 80 and 200 m curves, rated from 40 to 200 km/h.
+            Assert.InRange(statistics.Handling, 300f, 700f);
+        }
 
-                VehicleStatisticsData statistics = computing.Result;
-                Assert.InRange(statistics.TimeTo100Kph, 5f, 10f);
-                // First gear ends at about 60 km/h: the top speed is reached in the sixth.
-                Assert.InRange(statistics.MaxSpeed.ToKmh(), 200f, 260f);
-                // The mean speed of the 30, 80 and 200 m curves, rated from 40 to 200 km/h.
-                Assert.InRange(statistics.Handling, 300f, 600f);
-            }
-            finally
-            {
-                world.Dispose();
-                World.DefaultGameObjectInjectionWorld = null;
-            }
+        // The AI's straight-line motion data of the roadster, measured by the game's generator: braking hard from
+        // 100 km/h with the wheel turned to its stop, the car still slows at more than 0.5 g, its tyres holding it
+        // laterally (it neither slides on nor spins).
+        [Fact]
+        public void RoadsterBrakesWhileSteering()
+        {
+            DynamicsData dynamics = LoadRoadster().GetDynamicsDataDynamicsMode(VehiclePhysicsDescription.DynamicsMode.Normal).DynamicsData;
+            LinearMotionData[] motion = Run(MotionDataGenerationJob.AddRequest((CarDynamicsData)dynamics, 0f));
+
+            LinearMotionData at100 = System.Array.Find(motion, data => data.LongitudinalVelocity * 3.6f >= 100f);
+            Assert.True(at100.MaxBrakingMeasureWithSteering0_00.LocalAcceleration.z < -9f);
+            Assert.True(at100.MaxBrakingMeasureWithSteering1_00.LocalAcceleration.z < -5f);
         }
     }
 }

@@ -775,9 +775,9 @@ namespace Drasario.Vehicle.DOTS
 			ref NativeAxle frontAxle, ref NativeAxle rearAxle)
 		{
 			_lateralFrictionAngularImpulse = float3.zero;
-            // Combined lateral friction is solved only when both axles are in the Free contact
-            // type. Otherwise the angular impulse stays zero for this step.
-            if (frontAxle.GroundContactType == GroundContactType.Free && rearAxle.GroundContactType == GroundContactType.Free)
+            // Combined lateral friction is solved on the axles' hubs, so only when both axles are in
+            // the Hub contact type. Otherwise the angular impulse stays zero for this step.
+            if (frontAxle.GroundContactType == GroundContactType.Hub && rearAxle.GroundContactType == GroundContactType.Hub)
             {
                 var frontAxleContactInfos = frontAxle.ContactInfos;
                 var rearAxleContactInfos = rearAxle.ContactInfos;
