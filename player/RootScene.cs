@@ -21,6 +21,7 @@ namespace Drasario.Player
             ("Drasario.GCU3.Catalogs.TopologiesCatalog", RaceData.Topologies),
             ("Drasario.GCU3.Catalogs.TracksCatalog", RaceData.Tracks),
             ("Drasario.GCU3.Catalogs.RacesCatalog", RaceData.RaceList),
+            ("Drasario.GCU3.Catalogs.BackOnTrackTriggerRaceCatalog", RaceData.BackOnTrackTriggers),
             ("Drasario.Racing.Catalogs.VehicleCatalog", VehicleData.Data),
             ("Drasario.Racing.Catalogs.VehiclePartTypeCatalog", VehicleData.PartTypes),
             ("Drasario.Racing.Catalogs.VehiclePaintsCatalog", VehicleData.Paints),
@@ -30,6 +31,8 @@ namespace Drasario.Player
             ("Drasario.Racing.Catalogs.WallDampingContextCatalog", VehiclePhysicsData.WallDamping),
             ("Drasario.Racing.Catalogs.AirContextCatalog", VehiclePhysicsData.Air),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog", AiData.SkillsData),
+            ("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsCatalog", AiData.SettingsData),
+            ("Drasario.GCU3.Catalogs.GCU3AiSettingsCatalog", AiData.Gcu3SettingsData),
         };
 
         /// <summary>The managers, each on its own object of the root scene.</summary>
@@ -39,7 +42,6 @@ namespace Drasario.Player
             "Drasario.Core.DOTS.BlobAssetManager",
             "Drasario.DOTS.CommonDOTSManager",
             "Drasario.Physics.PhysicsManager",
-            "Drasario.Vehicle.VehicleDynamicsManager",
             "Drasario.GCU3.Network.GCU3NetworkManager",
             "Drasario.Core.Game.SceneLoadManager",
             "Drasario.GCU3.Game.OnBoarding.GCU3OnBoardingManager",
@@ -50,6 +52,7 @@ namespace Drasario.Player
             "Drasario.Core.Inputs.DrasarioInputManager",
             "Drasario.Core.Audio.FMOD.UISoundManagerFMOD",
             "Drasario.GCU3.PlayGo.PlayGoManager",
+            "Drasario.Core.Inputs.InputActionSpriteManager",
         };
 
         public static void Build(Action<Component> onBootSequence)
@@ -59,9 +62,18 @@ namespace Drasario.Player
             {
                 Add(Obj(manager.Substring(manager.LastIndexOf('.') + 1)), manager);
             }
+            RaceRoot.Build();
+
+            // The dynamics managers: the ground's collider takes the ground's category (the track's), which the
+            // vehicles' ground rays collide with.
+            Add(Obj("DynamicsManager"), "Drasario.Physics.Dynamics.DynamicsManager", ("_groundBelongsTo", TrackFrance.GroundCategory),
+                ("_raycastBelongsTo", TrackFrance.GroundRaysCategory), ("_raycastCollidesWith", TrackFrance.GroundCategory));
+            Add(Obj("VehicleDynamicsManager"), "Drasario.Vehicle.VehicleDynamicsManager", ("_vehicleRaycastBelongsTo", TrackFrance.GroundRaysCategory),
+                ("_vehicleRaycastCollideWith", TrackFrance.GroundCategory), ("_groundBelongTo", TrackFrance.GroundCategory));
 
             Add(Obj("GCU3AudioManager"), "Drasario.GCU3.Audio.GCU3AudioManager", ("_neutralSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/Neutral")),
                 ("_pauseSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/Pause")), ("_raceEndSnapshotEventRef", FMODUnity.RuntimeManager.PathToEventReference("snapshot:/RaceEnd")));
+            Menus.OptionPanels.GraphicsSharedAssets(Obj("GCU3GraphicsSharedAssets"));
             Add(Obj("LanguageManager"), "Drasario.Core.Localization.LanguageManager", ("_whiteList", new[] { "eng" }));
             Add(Obj("GCU3GameManager"), "Drasario.GCU3.Game.GCU3GameManager", ("_gameSettingsContainer", Settings.GameSettingsContainer()));
             Add(Obj("GCU3GameModeManager"), "Drasario.GCU3.Game.GCU3GameModeManager", ("_rulesSet", Asset("Drasario.Core.Game.GameModeRulesSet",
@@ -79,8 +91,9 @@ namespace Drasario.Player
             Component database = Add(Obj("DatabaseManager"), "Drasario.Core.FileSystem.DatabaseManager",
                 ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
                     RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(),
-                    RaceSelection.ItemPrices(), RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(),
-                    RaceSelection.VehicleStatisticsConfiguration() }));
+                    RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings(), RaceRoot.RacingLineProjectSettings(),
+                    RaceRoot.RaceMarkerModelSetContainer(), Opponents.VehiclePresetBankContainer(),
+                    RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));

@@ -1,18 +1,16 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Drasario.Common;
-using Drasario.Core.Boot;
 using Drasario.Core.UI;
+using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.GameModes.TitleScreen;
+using Drasario.GCU3.Save;
 using Drasario.GCU3.UI;
 using FMODUnity;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -21,34 +19,14 @@ namespace Drasario.Tests.GCU3UI
     /// <summary>
     /// The title screen's menus from the start, as the player builds them: press start, the title menu and its
     /// entries, the options menu (a volume that is changed is applied and saved, and the next run starts with
-    /// it), driven by the keys of the keyboard, read through the game's input actions and UI input module.
+    /// it; each tab reached with e, q and the shoulders, and one setting of each panel changed and saved, as
+    /// player/input/options-tabs.txt does), driven by the keys of the keyboard and a gamepad's buttons, read
+    /// through the game's input actions and UI input module.
     /// </summary>
     [Collection("Engine")]
     public class TitleScreenMenusTests
     {
         private const string MusicVolume = "vca:/Other-Music-Volume";
-
-        /// <summary>Boots the game as a new run of the player (the save of an earlier run kept) to the press-start menu.</summary>
-        internal static void BootToPressStart()
-        {
-            Engine.Reset();
-            // A new process (the statics that an earlier boot of this one set are set anew): the load hook runs the
-            // static constructors again (the update manager that runs the game's coroutines), and the title screen's
-            // first start shows the press-start menu again.
-            typeof(StaticConstructorAttribute).GetField("_initialized", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
-            typeof(TitleScreenModule).GetField("_firstInitialization", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, true);
-            IBootSequence boot = null;
-            Drasario.Player.Assets.Register();
-            Drasario.Player.TitleScreen.Register();
-            Engine.RegisterScene(Project.RootManagerScenePath, scene => Drasario.Player.RootScene.Build(component => boot = (IBootSequence)component));
-            // The machine's keyboard and mouse, as the new process finds them.
-            foreach (InputDevice device in InputSystem.devices.ToArray()) InputSystem.RemoveDevice(device);
-            InputSystem.AddDevice<Keyboard>();
-            InputSystem.AddDevice<Mouse>();
-            Engine.Start(typeof(RootManager).Assembly);
-            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return boot != null && boot.IsFinished; }, 3000));
-            Assert.True(Engine.RunUntil(() => Focused() is PressStartMenuContext, 600));
-        }
 
         internal static MenuContext Focused() => MenuContextManager.HasInstance ? MenuContextManager.Instance.GetLastContext() : null;
 
@@ -58,14 +36,21 @@ namespace Drasario.Tests.GCU3UI
         /// the one after, as the player plays an input file's line.</summary>
         internal static void Press(string key, string kind = "key")
         {
-            string file = Path.Combine(Path.GetTempPath(), "drasario-press.txt");
+            // A file of this press's own: other test runs on the machine write theirs at the same time.
+            string file = Path.GetTempFileName();
             File.WriteAllText(file, $"{Time.frameCount + 1} {kind} {key}\n");
-            Drasario.Player.InputScript.Load(file).Connect();
+            Drasario.Player.InputScript script = Drasario.Player.InputScript.Load(file);
+            File.Delete(file);
+            script.Connect();
             Engine.RunFrames(3);
         }
 
         internal static string[] Texts(Component menu) =>
             menu.GetComponentsInChildren<TMP_Text>(false).Where(t => t.isActiveAndEnabled && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text).ToArray();
+
+        /// <summary>The options panel that its tab shows.</summary>
+        private static string Panel() =>
+            Assert.Single(((Component)Focused().Handler).transform.Find("Panels").Cast<Transform>(), panel => panel.gameObject.activeSelf).name;
 
         private static float Volume(string vca)
         {
@@ -74,64 +59,109 @@ namespace Drasario.Tests.GCU3UI
         }
 
         [Fact]
-        public void MusicVolumeChangedInTheOptionsIsAppliedSavedAndKeptByTheNextRun()
+        public void OptionsChangedOnEachTabAreAppliedSavedAndKeptByTheNextRun()
         {
-            if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
-            PlayerPrefs.DeleteAll();
-            var exceptions = new List<string>();
-            Application.LogCallback onLog = (condition, stackTrace, type) =>
-            {
-                if (type == LogType.Exception) exceptions.Add(condition + "\n" + stackTrace);
-            };
-            Application.logMessageReceived += onLog;
-            try
-            {
-                // First run: press start, then the title menu's settings entry opens the options menu.
-                BootToPressStart();
-                Assert.Equal(new[] { "PRESS START" }, Texts((Component)Focused().Handler));
-                Press("enter");
-                // On a fresh save the account menu shows first (its e-mail form); down twice to skip, which ends it.
-                Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu; }, 600));
-                Press("downArrow");
-                Press("downArrow");
-                Press("enter");
-                Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused() is TitleScreenMenuContext; }, 600));
-                var titleMenu = (TitleScreenMenu)Focused().Handler;
-                Assert.Equal(new[] { "CAREER", "FREE PLAY", "SETTINGS", "CREDITS", "QUIT GAME" }, Texts(titleMenu));
-                Engine.RunFrames(6); // the title menu ignores presses for its first frames
-                Press("downArrow");
-                Press("downArrow");
-                Assert.Equal("SettingsButton", Selected().name);
-                Press("enter");
-                Assert.IsType<OptionsMenuContext>(Focused());
-                var options = (OptionsMenu)Focused().Handler;
-                Assert.Contains("MUSIC", Texts(options));
-                Assert.Equal(1f, Volume(MusicVolume));
-                string optionsSave = Path.Combine(Application.persistentDataPath, "Options.bin");
-                DateTime savedBefore = File.GetLastWriteTimeUtc(optionsSave);
+            // First run: press start, then the title menu's settings entry opens the options menu.
+            using var run = new TitleScreenRun();
+            Assert.Equal(new[] { "PRESS START" }, Texts((Component)Focused().Handler));
+            Press("enter");
+            // On a fresh save the account menu shows first (its e-mail form); down twice to skip, which ends it.
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu; }, 600));
+            Press("downArrow");
+            Press("downArrow");
+            Press("enter");
+            Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(2); return Focused() is TitleScreenMenuContext; }, 600));
+            var titleMenu = (TitleScreenMenu)Focused().Handler;
+            Assert.Equal(new[] { "CAREER", "FREE PLAY", "SETTINGS", "CREDITS", "QUIT GAME" }, Texts(titleMenu));
+            Engine.RunFrames(6); // the title menu ignores presses for its first frames
+            Press("downArrow");
+            Press("downArrow");
+            Assert.Equal("SettingsButton", Selected().name);
+            Press("enter");
+            Assert.IsType<OptionsMenuContext>(Focused());
+            var options = (OptionsMenu)Focused().Handler;
+            Assert.Contains("MUSIC", Texts(options));
+            Assert.Equal(1f, Volume(MusicVolume));
+            string optionsSave = Path.Combine(Application.persistentDataPath, "Options.bin");
+            var preset = GCU3SaveStrategy.Instance.GetModule<GCU3GraphicsSaveModule>().GraphicsSaveData.Preset.QualityPreset;
+            DateTime savedBefore = File.GetLastWriteTimeUtc(optionsSave);
 
-                // The music volume goes one step down, and closing the menu applies and saves it.
-                Press("downArrow");
-                Press("downArrow");
-                Assert.Equal("Slider", Selected().name);
-                Assert.Equal("MusicVolume", Selected().transform.parent.name);
-                Press("leftArrow");
-                Assert.Equal("90 %", Selected().transform.parent.Find("Value").GetComponent<TMP_Text>().text);
-                Press("escape");
-                Assert.IsType<TitleScreenMenuContext>(Focused());
-                Assert.False(options.Enabled);
-                Assert.Equal(0.9f, Volume(MusicVolume), 3);
-                Assert.True(File.GetLastWriteTimeUtc(optionsSave) > savedBefore);
+            // The music volume goes one step down, and closing the menu applies and saves it.
+            Press("downArrow");
+            Press("downArrow");
+            Assert.Equal("Slider", Selected().name);
+            Assert.Equal("MusicVolume", Selected().transform.parent.name);
+            Press("leftArrow");
+            Assert.Equal("90 %", Selected().transform.parent.Find("Value").GetComponent<TMP_Text>().text);
 
-                // Next run: the save of the first is loaded and the volume applied before any menu opens.
-                BootToPressStart();
-                Assert.Equal(0.9f, Volume(MusicVolume), 3);
-                Assert.Empty(exceptions);
-            }
-            finally
-            {
-                Application.logMessageReceived -= onLog;
-            }
+            // e goes to each next tab; one setting of each panel changes, and each panel saves when its tab is left.
+            Press("e");
+            Assert.Equal("GamePanel", Panel());
+            Press("rightArrow"); // the braking assist, one step up
+            Press("e");
+            Assert.Equal("VideoPanel", Panel());
+            var qualityPreset = options.transform.Find("Panels/VideoPanel/QualityPreset/Selector").GetComponent<OptionSelector>();
+            Press("leftArrow"); // the graphics quality, one preset down, reverted with the gamepad's north button
+            Assert.Equal((int)preset - 1, qualityPreset.CurrentIndex);
+            Press("buttonNorth", "gamepad");
+            Assert.Equal((int)preset, qualityPreset.CurrentIndex);
+            Press("leftArrow"); // down again, applied with the west button
+            Press("buttonWest", "gamepad");
+            Press("e");
+            Assert.Equal("AccessibilityPanel", Panel());
+            Press("downArrow");
+            Press("rightArrow"); // imperial units
+            Press("e");
+            Assert.Equal("GamepadPanel", Panel());
+            Press("rightArrow"); // vibrations off
+            Press("e");
+            Assert.Equal("WheelPanel", Panel());
+            Press("rightArrow"); // the steering dead zone, one step up
+            Press("e");
+            Assert.Equal("KeyboardPanel", Panel());
+            Press("rightShoulder", "gamepad");
+            Assert.Equal("AudioPanel", Panel());
+            Press("q");
+            Assert.Equal("KeyboardPanel", Panel());
+            Press("escape");
+            Assert.IsType<TitleScreenMenuContext>(Focused());
+            Assert.False(options.Enabled);
+            Assert.Equal(0.9f, Volume(MusicVolume), 3);
+            Assert.True(File.GetLastWriteTimeUtc(optionsSave) > savedBefore);
+
+            // Next run: the save of the first is loaded and the volume applied before any menu opens.
+            run.NextRun();
+            Assert.Equal(0.9f, Volume(MusicVolume), 3);
+            GCU3OptionsSaveData saved = GCU3SaveStrategy.Instance.GetModule<GCU3OptionsSaveModule>().OptionsSaveData;
+            Assert.Equal(0.4f, saved.GameSaveData.AssistanceBraking);
+            Assert.Equal(GCU3UnitSystem.Imperial, saved.AccessibilitySaveData.CurrentUnitSystem);
+            Assert.False(saved.ControlSaveData.EnableGamepadVibrations);
+            Assert.Equal(0.05f, saved.ControlSaveData.RacingWheelSettings.SteeringDeadZone, 3);
+            Assert.Equal(preset - 1, GCU3SaveStrategy.Instance.GetModule<GCU3GraphicsSaveModule>().GraphicsSaveData.Preset.QualityPreset);
+            Assert.Empty(run.Exceptions);
+        }
+
+        /// <summary>The title menu's QUIT GAME (player/input/quit.txt): the game quits the application with exit code 0,
+        /// and the engine shuts down at the end of that frame (every object destroyed).</summary>
+        [Fact]
+        public void QuitGameQuitsTheApplication()
+        {
+            using var run = new TitleScreenRun();
+            run.Key("enter");
+            // On a fresh save the account menu shows first (its e-mail form); down twice to skip, which ends it.
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu>() != null));
+            run.Key("downArrow");
+            run.Key("downArrow");
+            run.Key("enter");
+            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null));
+            Engine.RunFrames(6); // the title menu ignores presses for its first frames
+            for (int i = 0; i < 4; i++) run.Key("downArrow");
+            Assert.Equal("QuitGameButton", Selected().name);
+            run.Key("enter");
+            Assert.True(Engine.QuitRequested);
+            Assert.Equal(0, Engine.ExitCode);
+            Assert.False(RootManager.IsReady());
+            Assert.Empty(run.Exceptions);
         }
     }
 }
