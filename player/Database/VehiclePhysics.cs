@@ -70,7 +70,7 @@ namespace Drasario.Player
                 ("_maxVelocityCurve", Curve(0f, 5f, 200f, 2f)), ("_convergenceTimeCurve", Curve(0f, 0.1f)),
                 ("_maxAngleInDegCurve", Curve(0f, 35f, 50f, 20f, 100f, 10f, 200f, 5f)))),
             ("_paramsDataContainer", F(("_paramsDatas", new object[] { F(("_mass", (DtdObscuredFloat)mass),
-                ("_inertiaTensorSize", (DtdObscuredVector3)new Vector3(1.7f, 1.2f, 4f)), ("_maxVelocityInKmph", (DtdObscuredFloat)250f)) }))),
+                ("_inertiaTensorSize", (DtdObscuredVector3)new Vector3(1.7f, 1.2f, 4f)), ("_maxVelocityInKmph", (DtdObscuredFloat)260f)) }))),
             // Both output shafts: the differential's side, and the axle's two wheels (0.8 kg.m2 each).
             ("_differentialData", F(("_firstOutputShaftData", Shaft(0.05f, 1.6f)), ("_secondOutputShaftData", Shaft(0.05f, 1.6f)))),
             ("_fourWheelElementData", F(
