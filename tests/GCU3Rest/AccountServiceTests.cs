@@ -15,6 +15,9 @@ namespace Drasario.Tests.GCU3Rest
     [Collection("Engine")]
     public class AccountServiceTests
     {
+        // The requests end in the engine's frame loop: an engine that an earlier test's game quit runs again.
+        public AccountServiceTests() => UnityEngine.StandIn.Engine.Reset();
+
         sealed class LocalServer : IDisposable
         {
             readonly HttpListener _listener = new HttpListener();

@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
-using static Drasario.Tests.GCU3UI.TitleScreenMenusTests;
+using Drasario.Tests.GCU3UI;
 
 namespace Drasario.Tests.GCU3Rest
 {
@@ -23,14 +23,14 @@ namespace Drasario.Tests.GCU3Rest
         [Fact]
         public void HeldArrowsPressTheEnginePedalAndSteerLeft()
         {
-            BootToPressStart();
-            Press("enter"); // the player joins
-            Assert.True(Engine.RunUntil(() => PlayerInput.all.Count > 0, 600));
+            using var run = new TitleScreenRun();
+            run.Key("enter"); // the player joins
+            Assert.True(run.RunUntil(() => PlayerInput.all.Count > 0, 600));
             Assert.True(IGameManager.Instance.GameSettingsContainer.TryGetSettings(out GameControllerSettings settings));
-            ActorControllerSettings vehicle = settings.VehicleControllerSettings;
-            Assert.True(vehicle.TryGetControllerModuleSettingsForMode(vehicle.GetPrefferedControlModeForDevice(System.Linq.Enumerable.First(System.Linq.Enumerable.OfType<Keyboard>(InputSystem.devices))), out IControllerModuleSettings moduleSettings));
-            var module = Assert.IsType<GCU3KeyboardVehicleControllerModule>(moduleSettings.CreateModule(new Drasario.Game.Actor.Controller.GameController()));
             PlayerInput input = PlayerInput.all[0];
+            ActorControllerSettings vehicle = settings.VehicleControllerSettings;
+            Assert.True(vehicle.TryGetControllerModuleSettingsForMode(vehicle.GetPrefferedControlModeForDevice(System.Linq.Enumerable.First(System.Linq.Enumerable.OfType<Keyboard>(input.devices))), out IControllerModuleSettings moduleSettings));
+            var module = Assert.IsType<GCU3KeyboardVehicleControllerModule>(moduleSettings.CreateModule(new Drasario.Game.Actor.Controller.GameController()));
             var engine = new KeyboardEngineControlHandler(input, module) { IsEngineHandlerEnabled = true };
             var steering = new KeyboardSteeringControlHandler(input, module);
 
