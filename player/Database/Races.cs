@@ -14,10 +14,10 @@ namespace Drasario.Player
         public static Fields Tracks() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.TrackDescription",
             ("_uniqueId", RaceSelection.Track), ("_trackName", "Circuit de France"), ("_topology", RaceSelection.Topology),
             ("_trackScene", RaceSelection.TrackScene), ("_lapCountInFreeMode", 1), ("_localizedName", F(("_identifier", "TRACK_FRANCE"))),
-            ("_raceMarkerModelSetId", RaceRoot.MarkerModelSet)) });
+            ("_markers", RaceCourse.Markers()), ("_raceMarkerModelSetId", RaceRoot.MarkerModelSet)) });
 
         public static Fields RaceList() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.RaceDescription",
-            ("_uniqueId", RaceSelection.Race), ("_editorName", "Sprint"), ("_trackUID", RaceSelection.Track),
+            ("_uniqueId", RaceSelection.Race), ("_editorName", "Sprint"), ("_trackUID", RaceSelection.Track), ("_racePlacementProvider", RaceCourse.Grid()),
             ("_raceSetup", F(("_raceModeSetup", New("Drasario.GCU3.Catalogs.ClassicRaceModeSetup", ("_minimumRankingToWin", 1), ("_opponentCount", 0)))))) });
 
         /// <summary>The back-on-track trigger that every race car's trigger module reads (its description 332783).</summary>
