@@ -26,6 +26,10 @@ namespace Drasario.Player
             ("Drasario.Racing.Catalogs.VehiclePartTypeCatalog", VehicleData.PartTypes),
             ("Drasario.Racing.Catalogs.VehiclePaintsCatalog", VehicleData.Paints),
             ("Drasario.Racing.Catalogs.VehiclePhysicsCatalog", VehiclePhysicsData.Data),
+            ("Drasario.GCU3.Catalogs.BackOnTrackExecutionContextCatalog", VehiclePhysicsData.BackOnTrack),
+            ("Drasario.Racing.Catalogs.WallImpactContextCatalog", VehiclePhysicsData.WallImpact),
+            ("Drasario.Racing.Catalogs.WallDampingContextCatalog", VehiclePhysicsData.WallDamping),
+            ("Drasario.Racing.Catalogs.AirContextCatalog", VehiclePhysicsData.Air),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog", AiData.SkillsData),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsCatalog", AiData.SettingsData),
             ("Drasario.GCU3.Catalogs.GCU3AiSettingsCatalog", AiData.Gcu3SettingsData),
@@ -88,7 +92,8 @@ namespace Drasario.Player
                 ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
                     RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(),
                     RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings(), RaceRoot.RacingLineProjectSettings(),
-                    RaceRoot.RaceMarkerModelSetContainer(), Opponents.VehiclePresetBankContainer() }));
+                    RaceRoot.RaceMarkerModelSetContainer(), Opponents.VehiclePresetBankContainer(),
+                    RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));
