@@ -23,7 +23,7 @@ namespace Drasario.Tests.GCU3Rest
         [Fact]
         public void HeldArrowsPressTheEnginePedalAndSteerLeft()
         {
-            BootToPressStart();
+            using var run = new Drasario.Tests.GCU3UI.TitleScreenRun();
             Press("enter"); // the player joins
             Assert.True(Engine.RunUntil(() => PlayerInput.all.Count > 0, 600));
             Assert.True(IGameManager.Instance.GameSettingsContainer.TryGetSettings(out GameControllerSettings settings));
@@ -34,7 +34,7 @@ namespace Drasario.Tests.GCU3Rest
             var engine = new KeyboardEngineControlHandler(input, module) { IsEngineHandlerEnabled = true };
             var steering = new KeyboardSteeringControlHandler(input, module);
 
-            string file = Path.Combine(Path.GetTempPath(), "drasario-drive.txt");
+            string file = Path.GetTempFileName();
             File.WriteAllText(file, $"{Time.frameCount + 1} key upArrow 5\n{Time.frameCount + 1} key leftArrow 5\n");
             Drasario.Player.InputScript.Load(file).Connect();
             Engine.RunFrames(3);

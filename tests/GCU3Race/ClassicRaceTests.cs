@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using Drasario.Core.Game;
+using Drasario.GCU3.Game.TitleScreen;
+using Drasario.GCU3.RaceMode;
+using Drasario.GCU3.UI;
+using Drasario.Racing.Actor.VehicleActor;
+using Drasario.Racing.Racer;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using static Drasario.Tests.GCU3UI.TitleScreenMenusTests;
+
+namespace Drasario.Tests.GCU3Race
+{
+    /// <summary>
+    /// The classic race from the title screen (player/input/race-drive.txt), as far as it runs today: the race mode
+    /// builds its modules and the user's car and the nine opponents of the free play's
+    /// settings on the race's grid, each car on its own start spot, the user's on the last (opponents + players - 1).
+    /// </summary>
+    [Collection("Engine")]
+    public class ClassicRaceTests
+    {
+        [Fact]
+        public void RaceModePutsTheUserAndItsOpponentsOnTheGrid()
+        {
+            using var run = new Drasario.Tests.GCU3UI.TitleScreenRun();
+            Press("enter");
+            // On a fresh save the account menu shows first; down twice to skip, which ends it.
+            Assert.True(run.RunUntil(() => Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu, 600));
+            foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(key);
+            Assert.True(run.RunUntil(() => Focused() is TitleScreenMenuContext, 600));
+            Engine.RunFrames(6);
+            // Free play, alone, the classic race, the race in France, its settings, the first vehicle, YES.
+            foreach (string key in new[] { "downArrow", "enter", "enter", "enter", "enter", "enter", "enter", "upArrow", "enter" }) Step(key);
+
+            var cars = new List<VehicleActor>();
+            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is ClassicRaceMode && Built(cars) == 10, 3000));
+            List<Vector3> spots = Spots();
+            var taken = new HashSet<Vector3>();
+            foreach (VehicleActor car in cars)
+            {
+                Assert.Contains(car.transform.position, spots);
+                Assert.True(taken.Add(car.transform.position));
+            }
+            VehicleActor user = Assert.Single(cars, car => ((VehicleActorBuildParameters)car.Builder.BuildRequest.BuildParameters).RacerData is PlayerRacerData);
+            Assert.Equal(spots[9], user.transform.position);
+            Assert.Empty(run.Exceptions);
+        }
+
+        private static void Step(string key)
+        {
+            Press(key);
+            Engine.RunFrames(30);
+        }
+
+        /// <summary>How many cars are built (initialized) in the race's scenes, listed.</summary>
+        private static int Built(List<VehicleActor> cars)
+        {
+            cars.Clear();
+            foreach (VehicleActor car in Object.FindObjectsOfType<VehicleActor>())
+            {
+                if (car.IsInitialized) cars.Add(car);
+            }
+            return cars.Count;
+        }
+
+        /// <summary>The race's start spots, as its description holds them.</summary>
+        private static List<Vector3> Spots()
+        {
+            var spots = new List<Vector3>();
+            foreach (object spot in (System.Collections.IList)Drasario.Player.SceneFile.Get(Drasario.Player.RaceCourse.Grid(), "_raceStartLocations"))
+                spots.Add(((Drasario.Racing.Game.VehiclesPlacement.SpecificLocation)spot).Position);
+            return spots;
+        }
+    }
+}
