@@ -1,5 +1,6 @@
 // The free play's race in Database.db: the topology in France, the track on it and the classic race on that
 // track (the ids and scene names that the race selection uses, RaceSelection).
+using System.Linq;
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -18,6 +19,7 @@ namespace Drasario.Player
 
         public static Fields RaceList() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.RaceDescription",
             ("_uniqueId", RaceSelection.Race), ("_editorName", "Sprint"), ("_trackUID", RaceSelection.Track),
-            ("_raceSetup", F(("_raceModeSetup", New("Drasario.GCU3.Catalogs.ClassicRaceModeSetup", ("_minimumRankingToWin", 1), ("_opponentCount", 0)))))) });
+            ("_raceSetup", F(("_raceModeSetup", New("Drasario.GCU3.Catalogs.ClassicRaceModeSetup", ("_minimumRankingToWin", 1), ("_opponentCount", 0)))))) }
+            .Concat(Modes.RaceDescriptions()).ToArray());
     }
 }

@@ -32,28 +32,17 @@ namespace Drasario.Player
         /// topology's root (its art blank) and the track (player/Race/TrackFrance.cs).</summary>
         public static void RegisterScenes()
         {
-            Engine.RegisterScene("Assets/GCU3/Scenes/RaceModes/" + ClassicScene + ".unity", scene =>
-            {
-                Component mode = AddWired(Obj("ClassicRaceMode"), "Drasario.GCU3.RaceMode.ClassicRaceMode", 1);
-                // Its modules' parameters, each an asset in its plainest form.
-                for (System.Type t = mode.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
-                {
-                    foreach (var field in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                    {
-                        if (typeof(ScriptableObject).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract && field.GetValue(mode) == null)
-                            field.SetValue(mode, Asset(field.FieldType.FullName));
-                    }
-                }
-                ClassicRaceScene.Build(mode);
-            });
+            ClassicRaceScene.Register(ClassicScene, "Drasario.GCU3.RaceMode.ClassicRaceMode", () => new (string, object)[] { ("_endUIParameters",
+                ClassicRaceScene.Parameters("Drasario.Racing.Game.RaceEndUIModuleParameters", "_endRaceUI", "ClassicRaceEndMenu", RaceMenus.ClassicRaceEnd)) });
+            Modes.RegisterScenes();
             Engine.RegisterScene("Assets/GCU3/Scenes/Topologies/" + TopologyScene + ".unity", scene => Obj("Topology"));
             Engine.RegisterScene("Assets/GCU3/Scenes/Tracks/" + TrackScene + ".unity", scene => TrackFrance.Build());
         }
 
         /// <summary>The free play's race list: the race, its country, the anatomies in order, the solo and
-        /// split-screen race modes (classic only).</summary>
+        /// split-screen race modes (the classic race and the other modes, Modes).</summary>
         public static ScriptableObject FreePlayRaceListSettings() => Asset("Drasario.GCU3.GameModes.Common.FreePlayRaceListSettings",
-            ("_raceDescriptionUniqueIdsList", new object[] { Race }),
+            ("_raceDescriptionUniqueIdsList", Modes.Races(Race)),
             ("_countriesOrderList", new object[] { France }),
             ("_raceAnatomiesOrderList", new object[] { "Sprint", "Loop", "Highway" }),
             ("_raceAnatomySettingsList", new object[]
@@ -65,10 +54,10 @@ namespace Drasario.Player
             ("_soloRaceModeInfos", RaceModes()),
             ("_splitscreenRaceModeInfos", RaceModes()));
 
-        /// <summary>How the race modes are named and shown (the classic race).</summary>
+        /// <summary>How the race modes are named and shown (the classic race and the other modes).</summary>
         public static ScriptableObject RaceModeUISettings() => Asset("Drasario.GCU3.GameModes.Common.GCU3RaceModeUISettings",
-            ("_settings", new object[] { F(("_gamemode", Classic), ("_localizedRaceModeName", F(("_identifier", "RACEMODE_CLASSIC"))),
-                ("_objectiveLocalizedText", F(("_identifier", "RACEMODE_CLASSIC_OBJECTIVE")))) }));
+            ("_settings", Modes.UISettings(F(("_gamemode", Classic), ("_localizedRaceModeName", F(("_identifier", "RACEMODE_CLASSIC"))),
+                ("_objectiveLocalizedText", F(("_identifier", "RACEMODE_CLASSIC_OBJECTIVE")))))));
 
         /// <summary>The free play's vehicles: a slot for each vehicle of the catalog, with one preset of its model.</summary>
         public static ScriptableObject FreeplayVehiclePresetBank()
@@ -125,9 +114,9 @@ namespace Drasario.Player
             ("_vehicleModelCurrencyData", Asset("Drasario.GCU3.Currency.VehicleModelCurrencyData")),
             ("_buildingRankCurrencyData", Asset("Drasario.GCU3.Currency.BuildingRankCurrencyData")));
 
-        /// <summary>The race modes' icons (the classic race's, blank).</summary>
+        /// <summary>The race modes' icons (each mode's, blank).</summary>
         public static ScriptableObject RaceGameModeDynamicImagesSettings() => Asset("Drasario.GCU3.UI.RaceGameModeDynamicImagesSettings",
-            ("_gameModeImageReferences", new object[] { F(("_gameMode", Classic)) }));
+            ("_gameModeImageReferences", System.Array.ConvertAll(Modes.List(Classic), mode => (object)F(("_gameMode", mode)))));
 
         /// <summary>The race selection menus container: the race mode, race and race settings menus, each on a
         /// child object of its own, hidden until the game shows it.</summary>
@@ -250,6 +239,6 @@ namespace Drasario.Player
             return tag;
         }
 
-        private static Fields RaceModes() => F(("_sectionInfosList", new object[] { F(("_raceModesList", new object[] { Classic })) }));
+        private static Fields RaceModes() => F(("_sectionInfosList", new object[] { F(("_raceModesList", Modes.List(Classic))) }));
     }
 }

@@ -1,5 +1,5 @@
-// The classic race mode's scene, built in code as its file would hold it, beside the race mode that
-// RaceSelection.RegisterScenes puts there: the race mode settings' root object, the race mode's vehicle
+// The classic race mode's scene (and each other race mode's, player/Race/Modes.cs), built in code as its file would
+// hold it: the race mode settings' root object, the race mode's vehicle
 // prefabs (the user's car, the opponents driven by the AI, the network ones), the actors' additional settings
 // (the pilot's, the countdown's camera), the racers' view settings (the racing camera, the HUD), loaded by the GUID of
 // its path, and the race's menus (RaceMenus).
@@ -13,6 +13,25 @@ namespace Drasario.Player
     public static class ClassicRaceScene
     {
         private const string Prefabs = "Assets/GCU3/Prefabs/Race/";
+
+        /// <summary>A race mode's scene (the classic race's and each other mode's, Modes): the race mode of the type, its
+        /// modules' parameters (each an asset in its plainest form unless set below), the scene's other root objects,
+        /// the fields every race mode sets (Build) and the mode's own.</summary>
+        public static void Register(string scene, string modeType, System.Func<(string, object)[]> fields) =>
+            Engine.RegisterScene("Assets/GCU3/Scenes/RaceModes/" + scene + ".unity", _ =>
+            {
+                Component mode = AddWired(Obj(modeType.Substring(modeType.LastIndexOf('.') + 1)), modeType, 1);
+                for (System.Type t = mode.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+                {
+                    foreach (var field in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    {
+                        if (typeof(ScriptableObject).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract && field.GetValue(mode) == null)
+                            field.SetValue(mode, Asset(field.FieldType.FullName));
+                    }
+                }
+                Build(mode);
+                Set(mode, fields());
+            });
 
         /// <summary>The scene's other root objects and the race mode's serialized fields.</summary>
         public static void Build(Component mode)
@@ -32,7 +51,6 @@ namespace Drasario.Player
                 ("_countdownParameters", Parameters("Drasario.GCU3.GCU3CountdownParameters", "_countdownPrefabAsset", "RaceCountdownMenu", RaceMenus.Countdown)),
                 ("_raceCinematicIntroMenuParameters", Parameters("Drasario.GCU3.RaceMode.RaceCinematicIntroMenuParameters", "_raceCinematicIntroMenuPrefabAsset",
                     "RaceCinematicIntroMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.Race.UI.RaceCinematicIntroMenu"))),
-                ("_endUIParameters", Parameters("Drasario.Racing.Game.RaceEndUIModuleParameters", "_endRaceUI", "ClassicRaceEndMenu", RaceMenus.ClassicRaceEnd)),
                 ("_freeRaceEndMenuModuleParameters", Parameters("Drasario.GCU3.FreeRaceEndMenuModuleParameters", "_freeRaceEndMenu", "FreeRaceEndMenu", RaceMenus.FreeRaceEnd)),
                 ("_endRaceRewardModuleParameters", Parameters("Drasario.GCU3.Race.UI.EndRaceRewardMenuModuleParameters", "_endRaceRewardMenuPrefabAsset",
                     "EndRaceRewardMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.Race.UI.RaceRewardMenu"))),
@@ -53,7 +71,7 @@ namespace Drasario.Player
 
         /// <summary>A module's parameters asset, whose reference field names the race's menu prefab (registered by the
         /// GUID of its path, a canvas holding the menu).</summary>
-        private static ScriptableObject Parameters(string typeName, string prefabField, string prefabName, System.Action<GameObject> build,
+        public static ScriptableObject Parameters(string typeName, string prefabField, string prefabName, System.Action<GameObject> build,
             params (string, object)[] fields)
         {
             string path = Prefabs + prefabName + ".prefab";
