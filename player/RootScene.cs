@@ -81,11 +81,12 @@ namespace Drasario.Player
             Add(Obj("PlayerInputManager"), "Drasario.Core.Inputs.DrasarioPlayerInputManager", ("m_MaxPlayerCount", 2), ("m_PlayerPrefab", Inputs.PlayerPrefab()));
 
             ScriptableObject contentStoreParameters = Asset("Drasario.StoreContent.ContentStoreParameters");
+            ScriptableObject leaderboardSettings = Menus.Leaderboards.Settings(), freePlayRaceListSettings = RaceSelection.FreePlayRaceListSettings();
             Component database = Add(Obj("DatabaseManager"), "Drasario.Core.FileSystem.DatabaseManager",
-                ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
+                ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, freePlayRaceListSettings, RaceSelection.RaceModeUISettings(),
                     RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(),
                     RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings(), RaceRoot.RacingLineProjectSettings(),
-                    RaceRoot.RaceMarkerModelSetContainer() }));
+                    RaceRoot.RaceMarkerModelSetContainer(), Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings) }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));
@@ -95,8 +96,7 @@ namespace Drasario.Player
                 ("_splashesStepParameters", BootAssets.SplashesParameters()),
                 ("_loginSettingsSerializedDatabase", Asset("Drasario.StoreCommon.LoginSettingsSerializedDatabase",
                     ("_loginSettings", new[] { New("Drasario.StoreCommon.Steam.SteamSerializedLoginSettings") }))),
-                ("_leaderboardsSettingsDatabase", Asset("Drasario.Store.Leaderboard.LeaderboardSettingsSerializedDatabase",
-                    ("_leaderboardSettings", new[] { New("Drasario.Store.Leaderboard.Steam.SteamSerializedLeaderboardSettings") }))),
+                ("_leaderboardsSettingsDatabase", leaderboardSettings),
                 ("_contentStoreParameters", contentStoreParameters),
                 ("_storeAchievementsParameters", Asset("Drasario.StoreAchievement.DefaultStoreAchievementsParameters",
                     ("_parameters", new[] { New("Drasario.StoreAchievement.Steam.DefaultSteamStoreAchievementsParameter") }))));

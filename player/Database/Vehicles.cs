@@ -1,6 +1,6 @@
 // The vehicle catalogs' data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
-// one model, and the catalog's configuration; the part types (none: the models have no part) and the paints (none,
-// and the configuration with no paint zone and no shader applier).
+// one model, and the catalog's configuration (with the one vehicle category, of every vehicle); the part types (none:
+// the models have no part) and the paints (none, and the configuration with no paint zone and no shader applier).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -8,7 +8,7 @@ namespace Drasario.Player
 {
     public static class VehicleData
     {
-        public const int Configuration = 5000;
+        public const int Configuration = 5000, Category = 5201;
 
         /// <summary>Each vehicle's model: its name and the localization key of its name.</summary>
         private static readonly (string name, string key)[] Models = { ("Roadster", "VEHICLE_ROADSTER"), ("Coupe", "VEHICLE_COUPE") };
@@ -19,11 +19,14 @@ namespace Drasario.Player
             for (int i = 0; i < vehicles.Length; i++)
             {
                 vehicles[i] = Description("Drasario.Racing.Catalogs.VehicleDescription", ("_uniqueId", RaceSelection.Vehicles[i].vehicle),
-                    ("_vehicleGraphics", F(("_hierarchyAddressableReference", VehicleModels.Hierarchy(RaceSelection.Vehicles[i].vehicle)))),
                     ("_vehicleModels", new object[] { F(("_uniqueId", RaceSelection.Vehicles[i].model), ("_name", Models[i].name),
                         ("_localizedName", F(("_identifier", Models[i].key)))) }));
             }
-            return CatalogData(vehicles, Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration)));
+            // The configuration's GCU3 extension: the one vehicle category (every vehicle's, from an IP of 0).
+            return CatalogData(vehicles, Set(Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration)),
+                ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList", ("_extensions", new[] {
+                    New("Drasario.GCU3.Catalogs.GCU3VehicleCatalogConfigurationExtension", ("_categories", new[] {
+                        New("Drasario.GCU3.Catalogs.VehicleCategory", ("_uniqueId", Category), ("_name", "Open"), ("_vehicleIP", 0f)) })) })))));
         }
 
         public static Fields PartTypes() => CatalogData(new object[0]);

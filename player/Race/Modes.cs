@@ -19,11 +19,14 @@ namespace Drasario.Player
         {
             ("Countdown", 60, "Drasario.GCU3.Race.CountdownRaceMode", 4002, "Drasario.GCU3.Catalogs.CountdownRaceModeSetup", new (string, object)[] { ("_targetTime", 120f) }),
             ("Duel", 64, "Drasario.GCU3.Race.DuelRaceMode", 4003, "Drasario.GCU3.DuelRaceModeSetup", new (string, object)[] { ("_iaVehiclePresetBankId", OpponentsBank) }),
-            ("TimeAttack", 65, "Drasario.GCU3.RaceMode.TimeAttackRaceMode", 4004, "Drasario.GCU3.Catalogs.TimeAttackRaceModeSetup", new (string, object)[0]),
+            ("TimeAttack", 65, "Drasario.GCU3.RaceMode.TimeAttackRaceMode", TimeAttackRace, "Drasario.GCU3.Catalogs.TimeAttackRaceModeSetup", new (string, object)[0]),
             ("GentleRun", 66, "Drasario.GCU3.Race.GentleRunRaceMode", 4005, "Drasario.GCU3.Catalogs.GentleRunRaceModeSetup",
                 new (string, object)[] { ("_scoreToReachInSolo", 2000), ("_scoreToReachInSplitScreen", 2000) }),
             ("FreeRoaming", 67, "Drasario.GCU3.Race.FreeRoamingRaceMode", 4006, "Drasario.GCU3.Catalogs.FreeRoamingRaceModeSetup", new (string, object)[0]),
         };
+
+        /// <summary>The time attack's race, which has a leaderboard (Menus.Leaderboards).</summary>
+        public const int TimeAttackRace = 4004;
 
         /// <summary>The duel's opponent comes from the opponents' AI vehicle preset bank.</summary>
         public const int OpponentsBank = 6002;
