@@ -1,0 +1,50 @@
+using Drasario.Core.Game;
+using Drasario.GCU3.MyDorvolia;
+using Drasario.GCU3.UI;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Drasario.Tests.GCU3UI
+{
+    /// <summary>
+    /// Each of free play's other race modes (player/input/countdown.txt, duel.txt, timeattack.txt, gentlerun.txt,
+    /// freeroaming.txt): the mode, its race (its setup that mode's), the first vehicle confirmed; the game mode manager
+    /// starts the mode's own game mode, found on its scene, for that race.
+    /// </summary>
+    [Collection("Engine")]
+    public class RaceModesTests
+    {
+        [Theory]
+        [InlineData(1, typeof(Drasario.GCU3.Race.CountdownRaceMode), "CountdownRaceMode", typeof(Drasario.GCU3.Catalogs.CountdownRaceModeSetup))]
+        [InlineData(2, typeof(Drasario.GCU3.Race.DuelRaceMode), "DuelRaceMode", typeof(Drasario.GCU3.DuelRaceModeSetup))]
+        [InlineData(3, typeof(Drasario.GCU3.RaceMode.TimeAttackRaceMode), "TimeAttackRaceMode", typeof(Drasario.GCU3.Catalogs.TimeAttackRaceModeSetup))]
+        [InlineData(4, typeof(Drasario.GCU3.Race.GentleRunRaceMode), "GentleRunRaceMode", typeof(Drasario.GCU3.Catalogs.GentleRunRaceModeSetup))]
+        [InlineData(5, typeof(Drasario.GCU3.Race.FreeRoamingRaceMode), "FreeRoamingRaceMode", typeof(Drasario.GCU3.Catalogs.FreeRoamingRaceModeSetup))]
+        public void ModeChosenInFreePlayStartsItsGameModeOnItsScene(int downs, System.Type mode, string scene, System.Type setup)
+        {
+            using var run = new TitleScreenRun();
+            Step(run, "enter");
+            Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null, 600));
+            foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(run, key);
+            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 600));
+            run.RunUntil(() => false, 6); // the title menu ignores presses for its first frames
+            foreach (string key in new[] { "downArrow", "enter", "enter" }) Step(run, key);
+            for (int i = 0; i < downs; i++) Step(run, "downArrow");
+            Step(run, "enter");
+            Step(run, "enter");
+            Assert.NotNull(run.Focused<VehicleSelectionMenu>());
+            foreach (string key in new[] { "enter", "upArrow", "enter" }) Step(run, key);
+
+            Assert.True(run.RunUntil(() => mode.IsInstanceOfType(GameModeManager.Instance.CurrentGameMode), 1200));
+            Assert.True(SceneManager.GetSceneByName(scene).isLoaded);
+            var race = (Drasario.GCU3.Racing.GCU3Race)((Drasario.Racing.Game.RaceMode)GameModeManager.Instance.CurrentGameMode).RaceModeData.Race;
+            Assert.IsType(setup, race.RaceModeSetup);
+        }
+
+        private static void Step(TitleScreenRun run, string key)
+        {
+            run.Key(key);
+            run.RunUntil(() => false, 30);
+        }
+    }
+}
