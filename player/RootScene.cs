@@ -86,7 +86,7 @@ namespace Drasario.Player
                 ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, freePlayRaceListSettings, RaceSelection.RaceModeUISettings(),
                     RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(),
                     RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings(), RaceRoot.RacingLineProjectSettings(),
-                    RaceRoot.RaceMarkerModelSetContainer(), Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings) }));
+                    RaceRoot.RaceMarkerModelSetContainer(), Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings), Traffic.SettingsContainer() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));

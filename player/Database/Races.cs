@@ -20,6 +20,6 @@ namespace Drasario.Player
         public static Fields RaceList() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.RaceDescription",
             ("_uniqueId", RaceSelection.Race), ("_editorName", "Sprint"), ("_trackUID", RaceSelection.Track),
             ("_raceSetup", F(("_raceModeSetup", New("Drasario.GCU3.Catalogs.ClassicRaceModeSetup", ("_minimumRankingToWin", 1), ("_opponentCount", 0)))))) }
-            .Concat(Modes.RaceDescriptions()).ToArray());
+            .Concat(Modes.RaceDescriptions()).Append(Traffic.Race()).ToArray());
     }
 }

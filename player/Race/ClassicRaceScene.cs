@@ -16,7 +16,7 @@ namespace Drasario.Player
 
         /// <summary>A race mode's scene (the classic race's and each other mode's, Modes): the race mode of the type, its
         /// modules' parameters (each an asset in its plainest form unless set below), the scene's other root objects,
-        /// the fields every race mode sets (Build) and the mode's own.</summary>
+        /// the fields every race mode sets (Build, and the traffic actor's prefab, Traffic) and the mode's own.</summary>
         public static void Register(string scene, string modeType, System.Func<(string, object)[]> fields) =>
             Engine.RegisterScene("Assets/GCU3/Scenes/RaceModes/" + scene + ".unity", _ =>
             {
@@ -30,6 +30,7 @@ namespace Drasario.Player
                     }
                 }
                 Build(mode);
+                Set(mode, ("_trafficActorPrefab", Traffic.ActorPrefab()));
                 Set(mode, fields());
             });
 

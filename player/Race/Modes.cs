@@ -43,9 +43,9 @@ namespace Drasario.Player
         public static object[] List(Fields classic) => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Prepend(
             System.Array.ConvertAll(All, m => (object)Mode(m.id)), classic));
 
-        /// <summary>The races that free play lists, the classic race's first.</summary>
-        public static object[] Races(int classic) => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Prepend(
-            System.Array.ConvertAll(All, m => (object)m.race), (object)classic));
+        /// <summary>The races that free play lists, the classic race's first, the highway race (Traffic) last.</summary>
+        public static object[] Races(int classic) => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Append(System.Linq.Enumerable.Prepend(
+            System.Array.ConvertAll(All, m => (object)m.race), (object)classic), Traffic.HighwayRace));
 
         /// <summary>Each mode's name and objective, as the race mode UI settings show them.</summary>
         public static object[] UISettings(object classic) => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Prepend(System.Array.ConvertAll(All, m =>

@@ -1,5 +1,5 @@
 // What the race reads from the root scene, built in code as the scene and its assets would hold them: the
-// managers that the race looks up (the vehicle actors' factories, the AI's update rates, the cameras with their
+// managers that the race looks up (the vehicle and traffic actors' factories, the AI's update rates, the cameras with their
 // default camera) and the scriptable objects that the database manager holds for the
 // race (the racing line's project settings, the race markers' models).
 using UnityEngine;
@@ -14,6 +14,7 @@ namespace Drasario.Player
         public static void Build()
         {
             Add(Obj("VehicleActorFactoryManager"), "Drasario.Racing.Actor.VehicleActor.VehicleActorFactoryManager");
+            Add(Obj("TrafficActorFactoryManager"), "Drasario.GCU3.Actor.TrafficActorFactoryManager");
             Add(Obj("AiConfigManager"), "Drasario.Ai.DOTS.AiConfigManager");
             Add(Obj("CameraManager"), "Drasario.Game.Camera.CameraManager", ("_defaultCameraPrefab", CameraPrefab("DefaultCamera")));
             VehicleModels.Register();

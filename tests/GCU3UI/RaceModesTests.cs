@@ -41,6 +41,26 @@ namespace Drasario.Tests.GCU3UI
             Assert.IsType(setup, race.RaceModeSetup);
         }
 
+        /// <summary>player/input/highway.txt: the classic race mode's second race, the highway race (its setup holds its
+        /// traffic data), starts the classic race with the traffic's modules in place of the race AI's.</summary>
+        [Fact]
+        public void HighwayRaceStartsWithTheTrafficModules()
+        {
+            using var run = new TitleScreenRun();
+            Step(run, "enter");
+            Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null, 600));
+            foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(run, key);
+            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 600));
+            run.RunUntil(() => false, 6); // the title menu ignores presses for its first frames
+            foreach (string key in new[] { "downArrow", "enter", "enter", "enter", "downArrow", "enter", "enter", "enter", "upArrow", "enter" }) Step(run, key);
+
+            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.RaceMode.ClassicRaceMode, 1200));
+            var race = (Drasario.GCU3.RaceMode.ClassicRaceMode)GameModeManager.Instance.CurrentGameMode;
+            Assert.Equal(Drasario.Player.Traffic.HighwayRace, (int)((Drasario.GCU3.Racing.GCU3Race)race.RaceModeData.Race).ScoringUID);
+            Assert.True(race.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.Traffic.TrafficManagementModule _));
+            Assert.False(race.TryGetFirstModuleOfType(out Drasario.GCU3.GameModes.RaceModes.GCU3RaceAiManagementModule _));
+        }
+
         private static void Step(TitleScreenRun run, string key)
         {
             run.Key(key);
