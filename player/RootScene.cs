@@ -21,11 +21,18 @@ namespace Drasario.Player
             ("Drasario.GCU3.Catalogs.TopologiesCatalog", RaceData.Topologies),
             ("Drasario.GCU3.Catalogs.TracksCatalog", RaceData.Tracks),
             ("Drasario.GCU3.Catalogs.RacesCatalog", RaceData.RaceList),
+            ("Drasario.GCU3.Catalogs.BackOnTrackTriggerRaceCatalog", RaceData.BackOnTrackTriggers),
             ("Drasario.Racing.Catalogs.VehicleCatalog", VehicleData.Data),
             ("Drasario.Racing.Catalogs.VehiclePartTypeCatalog", VehicleData.PartTypes),
             ("Drasario.Racing.Catalogs.VehiclePaintsCatalog", VehicleData.Paints),
             ("Drasario.Racing.Catalogs.VehiclePhysicsCatalog", VehiclePhysicsData.Data),
+            ("Drasario.GCU3.Catalogs.BackOnTrackExecutionContextCatalog", VehiclePhysicsData.BackOnTrack),
+            ("Drasario.Racing.Catalogs.WallImpactContextCatalog", VehiclePhysicsData.WallImpact),
+            ("Drasario.Racing.Catalogs.WallDampingContextCatalog", VehiclePhysicsData.WallDamping),
+            ("Drasario.Racing.Catalogs.AirContextCatalog", VehiclePhysicsData.Air),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog", AiData.SkillsData),
+            ("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsCatalog", AiData.SettingsData),
+            ("Drasario.GCU3.Catalogs.GCU3AiSettingsCatalog", AiData.Gcu3SettingsData),
         };
 
         /// <summary>The managers, each on its own object of the root scene.</summary>
@@ -86,7 +93,9 @@ namespace Drasario.Player
                 ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, freePlayRaceListSettings, RaceSelection.RaceModeUISettings(),
                     RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(),
                     RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings(), RaceRoot.RacingLineProjectSettings(),
-                    RaceRoot.RaceMarkerModelSetContainer(), Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings), Traffic.SettingsContainer() }));
+                    RaceRoot.RaceMarkerModelSetContainer(), Opponents.VehiclePresetBankContainer(),
+                    RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration(),
+                    Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings), Traffic.SettingsContainer() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));

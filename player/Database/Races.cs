@@ -21,5 +21,9 @@ namespace Drasario.Player
             ("_uniqueId", RaceSelection.Race), ("_editorName", "Sprint"), ("_trackUID", RaceSelection.Track),
             ("_raceSetup", F(("_raceModeSetup", New("Drasario.GCU3.Catalogs.ClassicRaceModeSetup", ("_minimumRankingToWin", 1), ("_opponentCount", 0)))))) }
             .Concat(Modes.RaceDescriptions()).Append(Traffic.Race()).ToArray());
+
+        /// <summary>The back-on-track trigger that every race car's trigger module reads (its description 332783).</summary>
+        public static Fields BackOnTrackTriggers() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.BackOnTrackTriggerRaceDescription",
+            ("_uniqueId", 332783), ("_editionName", "Race")) });
     }
 }

@@ -18,7 +18,7 @@ namespace Drasario.Player
         public static readonly (string name, int id, string type, int race, string setup, (string, object)[] fields)[] All =
         {
             ("Countdown", 60, "Drasario.GCU3.Race.CountdownRaceMode", 4002, "Drasario.GCU3.Catalogs.CountdownRaceModeSetup", new (string, object)[] { ("_targetTime", 120f) }),
-            ("Duel", 64, "Drasario.GCU3.Race.DuelRaceMode", 4003, "Drasario.GCU3.DuelRaceModeSetup", new (string, object)[] { ("_iaVehiclePresetBankId", OpponentsBank) }),
+            ("Duel", 64, "Drasario.GCU3.Race.DuelRaceMode", 4003, "Drasario.GCU3.DuelRaceModeSetup", new (string, object)[] { ("_iaVehiclePresetBankId", Opponents.Bank) }),
             ("TimeAttack", 65, "Drasario.GCU3.RaceMode.TimeAttackRaceMode", TimeAttackRace, "Drasario.GCU3.Catalogs.TimeAttackRaceModeSetup", new (string, object)[0]),
             ("GentleRun", 66, "Drasario.GCU3.Race.GentleRunRaceMode", 4005, "Drasario.GCU3.Catalogs.GentleRunRaceModeSetup",
                 new (string, object)[] { ("_scoreToReachInSolo", 2000), ("_scoreToReachInSplitScreen", 2000) }),
@@ -27,9 +27,6 @@ namespace Drasario.Player
 
         /// <summary>The time attack's race, which has a leaderboard (Menus.Leaderboards).</summary>
         public const int TimeAttackRace = 4004;
-
-        /// <summary>The duel's opponent comes from the opponents' AI vehicle preset bank.</summary>
-        public const int OpponentsBank = 6002;
 
         /// <summary>The names that the duel's opponent is given at random (France's bank of names, Database.db).</summary>
         public static readonly object[] Names = { F(("_identifier", "NAME_FR_CAMILLE")), F(("_identifier", "NAME_FR_HUGO")), F(("_identifier", "NAME_FR_LEA")) };

@@ -1,6 +1,6 @@
 // What the race reads from the root scene, built in code as the scene and its assets would hold them: the
-// managers that the race looks up (the vehicle and traffic actors' factories, the AI's update rates, the cameras with their
-// default camera) and the scriptable objects that the database manager holds for the
+// managers that the race looks up (the vehicle and traffic actors' factories, the AI's update rates, the qualities (each
+// its default), the cameras with their default camera) and the scriptable objects that the database manager holds for the
 // race (the racing line's project settings, the race markers' models).
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -14,8 +14,9 @@ namespace Drasario.Player
         public static void Build()
         {
             Add(Obj("VehicleActorFactoryManager"), "Drasario.Racing.Actor.VehicleActor.VehicleActorFactoryManager");
-            Add(Obj("TrafficActorFactoryManager"), "Drasario.GCU3.Actor.TrafficActorFactoryManager");
+            Traffic.Managers();
             Add(Obj("AiConfigManager"), "Drasario.Ai.DOTS.AiConfigManager");
+            Add(Obj("QualityManager"), "Drasario.Common.Quality.QualityManager");
             Add(Obj("CameraManager"), "Drasario.Game.Camera.CameraManager", ("_defaultCameraPrefab", CameraPrefab("DefaultCamera")));
             VehicleModels.Register();
         }
@@ -33,19 +34,21 @@ namespace Drasario.Player
         }
 
         /// <summary>The race markers' models: one set (the track's, RaceMarkerModelSet), its models blank.</summary>
-        public const int MarkerModelSet = 7001;
+        public const int MarkerModelSet = 8001;
 
         public static ScriptableObject RaceMarkerModelSetContainer() => Asset("Drasario.Racing.Markers.RaceMarkerModelSetContainer",
             ("_raceMarkerModelSetList", new object[] { Asset("Drasario.Racing.Markers.RaceMarkerModelSet", ("_uniqueId", MarkerModelSet)) }));
 
         /// <summary>The racing line's project settings: the route configuration (id 0, the main route is route tag
-        /// 0) and the registration parameters (id 1) that the racing line management module reads, and the route tags.</summary>
+        /// 0) and the registration parameters (id 1) that the racing line management module reads, and the route tags.
+        /// A car registers on the racing line within its track limits, from 3 m below its gates to 14 m above them
+        /// (the bounds the game registers its checkpoints with).</summary>
         public static ScriptableObject RacingLineProjectSettings() => Asset("Drasario.RacingLineEditor.DOTS.RacingLineProjectSettings",
-            ("_routeTags", new[] { "Main" }),
+            ("_routeTags", TrackFrance.RouteTags),
             ("_settings", new object[]
             {
-                New("Drasario.RacingLine.DOTS.RouteConfigurationSettings", ("_uniqueId", 0), ("_mainRouteTags", 1)),
-                New("Drasario.RacingLine.DOTS.RegistrationSettings", ("_uniqueId", 1)),
+                New("Drasario.RacingLine.DOTS.RouteConfigurationSettings", ("_uniqueId", 0), ("_mainRouteTags", TrackFrance.MainRouteTags)),
+                New("Drasario.RacingLine.DOTS.RegistrationSettings", ("_uniqueId", 1), ("_bottomOffset", -3f), ("_lateralBoundsFactor", 1f), ("_maxRegistrationHeight", 17f)),
             }));
     }
 }

@@ -2,7 +2,7 @@
 // France whose setup holds its traffic data, so free play lists it under the Highway anatomy), the traffic settings
 // it names (the database manager's traffic settings container: two lanes at 70 and 90 km/h, traffic cars of the free
 // play's first model, at most 8, between 50 and 300 m of the racers) and the traffic actor's prefab that every race
-// mode holds (the actor, which its builder fills with its modules and model).
+// mode holds (the actor, which its builder fills with its modules and model), and the root scene's traffic managers.
 using UnityEngine;
 using UnityEngine.StandIn;
 using static Drasario.Player.DatabaseFile;
@@ -12,7 +12,7 @@ namespace Drasario.Player
 {
     public static class Traffic
     {
-        public const int Settings = 8001, HighwayRace = 4007;
+        public const int Settings = 8101, HighwayRace = 4007;
 
         public static object Race() => Description("Drasario.GCU3.Catalogs.RaceDescription",
             ("_uniqueId", HighwayRace), ("_editorName", "Highway"), ("_trackUID", RaceSelection.Track),
@@ -31,6 +31,18 @@ namespace Drasario.Player
         }
 
         private static ScriptableObject Lane(float kmh) => Asset("Drasario.GCU3.Traffic.TrafficCarLane", ("_laneSpeed", kmh), ("_pattern", F()));
+
+        /// <summary>The traffic cars' category of physics bodies.</summary>
+        public static readonly Unity.Physics.Authoring.PhysicsCategoryTags CarCategory = new Unity.Physics.Authoring.PhysicsCategoryTags { Category02 = true };
+
+        /// <summary>The root scene's managers of the traffic: its actors' factory and its cars' dynamics (their bodies in the
+        /// traffic cars' category, colliding with the ground and each other).</summary>
+        public static void Managers()
+        {
+            Add(Obj("TrafficActorFactoryManager"), "Drasario.GCU3.Actor.TrafficActorFactoryManager");
+            Add(Obj("TrafficDynamicsManager"), "Drasario.GCU3.Dynamics.TrafficDynamicsManager", ("_trafficCarBelongsTo", CarCategory),
+                ("_trafficCarCollidesWith", new Unity.Physics.Authoring.PhysicsCategoryTags { Category00 = true, Category02 = true }));
+        }
 
         /// <summary>The race modes' traffic actor prefab.</summary>
         public static Component ActorPrefab()
