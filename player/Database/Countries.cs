@@ -1,5 +1,5 @@
 // The country catalog's data in Database.db: France and Japan, the countries of the two performance shops that
-// its configuration names; France with its bank of names (the opponents', Modes.Names).
+// its configuration names.
 using static Drasario.Player.DatabaseFile;
 
 namespace Drasario.Player
@@ -9,7 +9,7 @@ namespace Drasario.Player
         public const int France = RaceSelection.France, Japan = 1002;
 
         public static Fields Data() => CatalogData(
-            new[] { SceneFile.Set(Country(France, "France"), ("_randomPersonNamesBank", Modes.Names)), Country(Japan, "Japan") },
+            new[] { Country(France, "France"), Country(Japan, "Japan") },
             Description("Drasario.GCU3.Catalogs.CountryConfigurationDescription",
                 ("_franceCountryDescriptionUid", France), ("_japanCountryDescriptionUid", Japan)));
 

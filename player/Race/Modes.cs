@@ -28,9 +28,6 @@ namespace Drasario.Player
         /// <summary>The time attack's race, which has a leaderboard (Menus.Leaderboards).</summary>
         public const int TimeAttackRace = 4004;
 
-        /// <summary>The names that the duel's opponent is given at random (France's bank of names, Database.db).</summary>
-        public static readonly object[] Names = { F(("_identifier", "NAME_FR_CAMILLE")), F(("_identifier", "NAME_FR_HUGO")), F(("_identifier", "NAME_FR_LEA")) };
-
         public static Fields Mode(int id) => F(("_internalValue", id));
 
         /// <summary>The game mode manager's rule for each mode: its game mode's scene.</summary>
