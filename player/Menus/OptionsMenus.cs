@@ -2,8 +2,8 @@
 // it: the options menu with its tab group (its tabs, and the handlers of the tab actions that select the next and
 // previous tab), a panel for each tab (the audio panel, OptionPanelAudio: the six volumes, each a slider with its
 // value text, from 0 to 100 % by steps of 10; the others in OptionPanels.cs), each with its scroll view and its
-// first control; the pause and HDR calibration menus stay blank shells (the title screen opens the options menu
-// first). Art is blank.
+// first control; the pause menu with its buttons (settings, retry, give up, title screen, performance shop: a race
+// opens it first); the HDR calibration menu stays a blank shell. Art is blank.
 using System;
 using UnityEngine;
 using UnityEngine.UI;
@@ -19,8 +19,24 @@ namespace Drasario.Player.Menus
             Add(root, "UnityEngine.Canvas");
             Add(root, "Drasario.GCU3.UI.OptionsMenusContainer",
                 ("_optionsMenu", OptionsMenu(root)),
-                ("_optionsPauseMenu", TitleScreen.HiddenMenu(Obj("OptionsPauseMenu", root.transform, true), "Drasario.GCU3.UI.OptionsPauseMenu")),
+                ("_optionsPauseMenu", PauseMenu(root)),
                 ("_optionsHDRCalibrationMenu", TitleScreen.HiddenMenu(Obj("OptionsHDRCalibrationMenu", root.transform, true), "Drasario.GCU3.UI.OptionsHDRCalibrationMenu")));
+        }
+
+        /// <summary>The pause menu (a race opens it first): its buttons, each calling the menu's handler (the race's ones shown
+        /// as the race's options parameters ask).</summary>
+        private static Component PauseMenu(GameObject root)
+        {
+            GameObject menu = Obj("OptionsPauseMenu", root.transform, true);
+            Component handler = Add(menu, "Drasario.GCU3.UI.OptionsPauseMenu");
+            Button settings = Button(menu, "SettingsButton", "SETTINGS", handler, "OnSettingsButtonPressed");
+            Button retry = Button(menu, "RetryButton", "RETRY", handler, "OnRetryButtonPressed");
+            Button giveUp = Button(menu, "GiveUpButton", "GIVE UP", handler, "OnGiveUpButtonPressed");
+            Button title = Button(menu, "ReturnToTitleScreenButton", "TITLE SCREEN", handler, "OnReturnToTitleScreenButtonPressed");
+            Button shop = Button(menu, "ReturnToPerformanceShopButton", "PERFORMANCE SHOP", handler, "OnReturnToPerformanceShopButtonPressed");
+            Column(settings, retry, giveUp, title, shop);
+            return TitleScreen.HiddenMenu(menu, "Drasario.GCU3.UI.OptionsPauseMenu", ("_defaultSelectable", settings), ("_retryButton", retry.gameObject),
+                ("_giveUpButton", giveUp.gameObject), ("_returnToTitleScreenButton", title.gameObject), ("_returnToPerformanceShopButton", shop.gameObject));
         }
 
         /// <summary>The options menu's tabs, in their order, each with its panel: the audio tab first (the menu opens on it).</summary>
