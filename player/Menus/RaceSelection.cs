@@ -183,6 +183,15 @@ namespace Drasario.Player
         /// <summary>The vehicle selection menu, hidden until the game shows it.</summary>
         public static void VehicleSelectionMenu(GameObject root) => Menu(root, "Drasario.GCU3.UI.VehicleSelectionMenu", root);
 
+        /// <summary>The split screen's vehicle selection menu (a vehicle selection for each player), hidden until the game shows it.</summary>
+        public static void SplitVehicleSelectionMenu(GameObject root)
+        {
+            Menu(root, "Drasario.GCU3.UI.SplitVehicleSelectionMenu", root, ("_startRaceInputActionReference", Inputs.Action("UI/Menu")));
+            // Each player's selection goes back (or undoes its choice) on the cancel action.
+            foreach (Component player in root.GetComponentsInChildren(Find("Drasario.GCU3.UI.VehicleSelectionUI"), true))
+                Set(player, ("_cancelActionReference", Inputs.Action("UI/Cancel")));
+        }
+
         /// <summary>A menu and its parts down to the item buttons' own parts (list, panel, button, its handlers).</summary>
         private static Component Menu(GameObject parent, string typeName, GameObject on = null, params (string, object)[] fields)
         {

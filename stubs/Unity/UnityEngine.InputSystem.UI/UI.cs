@@ -191,5 +191,14 @@ namespace UnityEngine.InputSystem.UI
             get => m_PlayerRoot;
             set => m_PlayerRoot = value;
         }
+
+        /// <summary>Each player's event system runs its own input module: it is the current one while it updates.</summary>
+        protected override void Update()
+        {
+            EventSystem originalCurrent = current;
+            current = this;
+            try { base.Update(); }
+            finally { current = originalCurrent; }
+        }
     }
 }
