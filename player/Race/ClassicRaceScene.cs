@@ -1,7 +1,7 @@
 // The classic race mode's scene (and each other race mode's, player/Race/Modes.cs), built in code as its file would
 // hold it: the race mode settings' root object, the race mode's vehicle
 // prefabs (the user's car, the opponents driven by the AI, the network ones), the actors' additional settings
-// (the pilot's, the countdown's camera), the racers' view settings (the racing camera, the HUD), loaded by the GUID of
+// (the pilot's, the countdown's camera), the racers' view settings (the racing camera, the HUDs), loaded by the GUID of
 // its path, and the race's menus (RaceMenus).
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -119,14 +119,17 @@ namespace Drasario.Player
             return camera;
         }
 
-        /// <summary>The racers' view settings (the racing camera, the user's HUD), an asset loaded by the GUID of its path.</summary>
+        /// <summary>A racer's HUD prefab.</summary>
+        private static GameObject Hud(string name) => Engine.CreatePrefab(name, root => { Add(root, "UnityEngine.Canvas"); RaceMenus.Hud(root); }, true);
+
+        /// <summary>The racers' view settings (the racing camera, the user's HUD, each split-screen player's), an asset loaded by the GUID of its path.</summary>
         private static string ViewSettings()
         {
             string path = Prefabs + "RacerViewSettings.asset";
             Addressables.RegisterAsset(Guid(path), Asset("Drasario.Racing.Racer.RacerViewSettings",
                 ("_racingCameraPrefab", RacingCamera()),
                 ("_uiSettings", Asset("Drasario.Racing.Racer.RacerViewUISettings",
-                    ("_singlePlayerUIPrefab", Engine.CreatePrefab("RaceHud", root => { Add(root, "UnityEngine.Canvas"); RaceMenus.Hud(root); }, true))))));
+                    ("_singlePlayerUIPrefab", Hud("RaceHud")), ("_splitTwoUIPrefabs", new object[] { Hud("RaceHudSplit1"), Hud("RaceHudSplit2") })))));
             return Guid(path);
         }
     }
