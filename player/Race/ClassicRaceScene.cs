@@ -119,17 +119,19 @@ namespace Drasario.Player
             return camera;
         }
 
-        /// <summary>A racer's HUD prefab.</summary>
-        private static GameObject Hud(string name) => Engine.CreatePrefab(name, root => { Add(root, "UnityEngine.Canvas"); RaceMenus.Hud(root); }, true);
+        /// <summary>A racer's HUD prefab, with the mode's own parts if any.</summary>
+        private static GameObject Hud(string name, System.Action<GameObject> own) =>
+            Engine.CreatePrefab(name, root => { Add(root, "UnityEngine.Canvas"); RaceMenus.Hud(root); own?.Invoke(root); }, true);
 
-        /// <summary>The racers' view settings (the racing camera, the user's HUD, each split-screen player's), an asset loaded by the GUID of its path.</summary>
-        private static string ViewSettings()
+        /// <summary>The racers' view settings (the racing camera, the user's HUD, each split-screen player's; a mode's own
+        /// HUD parts if any, e.g. the duel's), an asset loaded by the GUID of its path.</summary>
+        public static string ViewSettings(string name = "RacerViewSettings", System.Action<GameObject> own = null)
         {
-            string path = Prefabs + "RacerViewSettings.asset";
+            string path = Prefabs + name + ".asset";
             Addressables.RegisterAsset(Guid(path), Asset("Drasario.Racing.Racer.RacerViewSettings",
                 ("_racingCameraPrefab", RacingCamera()),
                 ("_uiSettings", Asset("Drasario.Racing.Racer.RacerViewUISettings",
-                    ("_singlePlayerUIPrefab", Hud("RaceHud")), ("_splitTwoUIPrefabs", new object[] { Hud("RaceHudSplit1"), Hud("RaceHudSplit2") })))));
+                    ("_singlePlayerUIPrefab", Hud("RaceHud", own)), ("_splitTwoUIPrefabs", new object[] { Hud("RaceHudSplit1", own), Hud("RaceHudSplit2", own) })))));
             return Guid(path);
         }
     }

@@ -2,7 +2,8 @@
 // them: each mode's rule in the game mode manager's rules set, its scene (the race mode scene that every mode's is,
 // ClassicRaceScene.Register, with the mode's own parameters and end menu), its race in Database.db (the track in
 // France, its setup that mode's), and its place in the free play's race list, race mode lists and race mode UI
-// settings. The end menus are blank art with the texts the menus fill and a continue button (its click hides the menu).
+// settings. The end menus are blank art with the texts the menus fill and a continue button (its click hides the menu);
+// the duel's HUD has its life bars.
 using UnityEngine;
 using UnityEngine.UI;
 using Drasario.Player.Menus;
@@ -66,7 +67,7 @@ namespace Drasario.Player
             {
                 case "Countdown": return new[] { End("CountdownRaceEndMenu") };
                 case "Duel": return new[] { End("DuelRaceEndMenu", ("_winText", Key("DUEL_WIN")), ("_loseText", Key("DUEL_LOSE")),
-                    ("_greatText", Key("DUEL_GREAT")), ("_perfectText", Key("DUEL_PERFECT"))) };
+                    ("_greatText", Key("DUEL_GREAT")), ("_perfectText", Key("DUEL_PERFECT"))), ("_viewSettingsAssetRef", ClassicRaceScene.ViewSettings("DuelRacerViewSettings", DuelHud)) };
                 case "TimeAttack": return new[] { End("TimeAttackRaceEndMenu"),
                     ("_leaderboardMenuModuleParameters", Asset("Drasario.GCU3.GameModes.LeaderboardMenuModuleParameters",
                         ("_leaderboardMenuAsset", Guid("Assets/GCU3/Prefabs/TitleScreen/LeaderboardMenu.prefab")))),
@@ -75,6 +76,17 @@ namespace Drasario.Player
                 case "GentleRun": return new[] { End("GentleRunRaceEndMenu"), ("_driveRatingParameters", DriveRating()) };
                 default: return new (string, object)[0];
             }
+        }
+
+        /// <summary>The duel's HUD parts: its view (the time and distance texts) and a life bar for the player and one for the
+        /// opponent (their sliders, name, icon and the timeline of a hit), whose life running out ends the duel.</summary>
+        private static void DuelHud(GameObject root)
+        {
+            GameObject view = Obj("DuelView", root.transform, true);
+            Component duelView = AddWired(view, "Drasario.GCU3.Race.UI.DuelViewComponent", 1, ("_timeTexts", new object[] { MenuParts.Text(view, "Time", "") }));
+            foreach (bool opponent in new[] { false, true })
+                AddWired(Obj(opponent ? "OpponentLifeBar" : "PlayerLifeBar", root.transform, true), "Drasario.GCU3.DuelLifeBarUI", 1,
+                    ("_isOpponent", opponent), ("_duelViewComponent", duelView), ("_animTakeDamageCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f)));
         }
 
         private static Fields Key(string identifier) => F(("_identifier", identifier));
