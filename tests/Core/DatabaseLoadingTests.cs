@@ -35,7 +35,7 @@ namespace Drasario.Tests.Core
             Assert.False(manager.IsDatabaseCorrupt);
             Assert.True(manager.IsDatabaseLoaded);
             // Each catalog gets its data from the file: the configurations, English with no strings
-            // yet, no onboarding container, the two countries of the performance shops, no book, one race, two vehicles.
+            // yet, no onboarding container, the two countries of the performance shops, no book, seven races, two vehicles.
             LocalizationCatalog localization = manager.GetCatalog<LocalizationCatalog>();
             Assert.True(localization.IsCatalogLoaded);
             Assert.NotNull(localization.Data.Configuration);
@@ -48,8 +48,10 @@ namespace Drasario.Tests.Core
             Assert.Equal(new[] { countries.Data.Configuration.FranceCountryDescriptionUid, countries.Data.Configuration.JapanCountryDescriptionUid },
                 countries.Data.Descriptions.ConvertAll(country => country.UniqueId));
             Assert.True(manager.GetCatalog<StoryCatalog>().IsCatalogLoaded);
-            // The free play's race: a classic race on a track whose topology is in France.
-            RaceDescription race = Assert.Single(manager.GetCatalog<RacesCatalog>().Data.Descriptions);
+            // The free play's races (the classic race, one of each other mode, the highway race), the first a classic race on
+            // a track whose topology is in France.
+            Assert.Equal(7, manager.GetCatalog<RacesCatalog>().Data.Descriptions.Count);
+            RaceDescription race = manager.GetCatalog<RacesCatalog>().Data.Descriptions[0];
             TrackDescription track = manager.GetCatalog<TracksCatalog>().Data.GetDescription(race.TrackUID);
             Assert.Equal(countries.Data.Configuration.FranceCountryDescriptionUid, manager.GetCatalog<TopologiesCatalog>().Data.GetDescription(track.Topology).CountryUniqueId);
             // The free play's two vehicles, each with its model.
