@@ -1,8 +1,24 @@
-// The story catalog's data in Database.db: no book yet.
+// The story catalog's data in Database.db: the main book, with one chapter. Its intro has the player buy a first car
+// at France's car dealer (validated once a vehicle is owned), its performance shop is France's, its car group the
+// dealer's cars, and its one mandatory event is the race in France, run with the car last bought.
+using static Drasario.Player.DatabaseFile;
+using static Drasario.Player.SceneFile;
+
 namespace Drasario.Player
 {
     public static class StoryData
     {
-        public static Fields Data() => DatabaseFile.CatalogData(new object[0]);
+        public const int Book = 7001, Chapter = 7101, InfiniteChapter = 7102, Event = 7201;
+
+        public static Fields Data() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.BookDescription",
+            ("_uniqueId", Book), ("_name", "Main"), ("_infiniteChapter", F(("_uniqueId", InfiniteChapter), ("_name", "Infinite"))),
+            ("_chapters", new object[] { F(("_uniqueId", Chapter), ("_name", "Chapter 1"),
+                ("_chapterIntroBehavior", New("Drasario.GCU3.Catalogs.ForcePurchaseCarChapterIntroBehavior", ("_carDealerUniqueId", CarDealerData.France),
+                    ("_validationConditions", F(("_conditionsRoot", New("Drasario.Core.Tools.ConditionLeaf",
+                        ("_condition", New("Drasario.Game.Tools.Conditions.OwnAtLeastOneVehicleCondition")))))))),
+                ("_chapterPerformanceShopAvailability", New("Drasario.GCU3.Catalogs.OnlyMainPerformanceShop", ("_mainPerformanceShopCountryUid", CountryData.France))),
+                ("_carGroupUnlockedUId", VehicleData.StarterGroup),
+                ("_mandatoryEvents", new object[] { F(("_uniqueId", Event), ("_editionName", "Chapter 1 race"),
+                    ("_raceContext", F(("_race", RaceSelection.Race), ("_vehicleSelectionOverride", New("Drasario.GCU3.Catalogs.LastBoughtVehicleSelectionOverride"))))) })) })) });
     }
 }

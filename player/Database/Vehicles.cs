@@ -10,6 +10,9 @@ namespace Drasario.Player
     {
         public const int Configuration = 5000;
 
+        /// <summary>The car group of the dealer's cars (the story's first chapter unlocks it): a tag of each model.</summary>
+        public const int StarterGroup = 5900;
+
         /// <summary>Each vehicle's model: its name and the localization key of its name.</summary>
         private static readonly (string name, string key)[] Models = { ("Roadster", "VEHICLE_ROADSTER"), ("Coupe", "VEHICLE_COUPE") };
 
@@ -21,9 +24,11 @@ namespace Drasario.Player
                 vehicles[i] = Description("Drasario.Racing.Catalogs.VehicleDescription", ("_uniqueId", RaceSelection.Vehicles[i].vehicle),
                     ("_vehicleGraphics", F(("_hierarchyAddressableReference", VehicleModels.Hierarchy(RaceSelection.Vehicles[i].vehicle)))),
                     ("_vehicleModels", new object[] { F(("_uniqueId", RaceSelection.Vehicles[i].model), ("_name", Models[i].name),
-                        ("_localizedName", F(("_identifier", Models[i].key)))) }));
+                        ("_localizedName", F(("_identifier", Models[i].key))),
+                        ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup)) })))) }));
             }
-            return CatalogData(vehicles, Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration)));
+            return CatalogData(vehicles, Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration),
+                ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup), ("_name", "Starter")) })))));
         }
 
         public static Fields PartTypes() => CatalogData(new object[0]);
