@@ -26,7 +26,7 @@ namespace Drasario.Player
 
             // the save strategy's settings: each save module's settings, at their defaults
             Singleton("Drasario.GCU3.Save.GCU3SaveStrategySettings",
-                ("_playerSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3PlayerSaveModuleSettings")),
+                ("_playerSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3PlayerSaveModuleSettings", ("_defaultCurrencies", Career.Prices.StartingCurrencies()))),
                 ("_analyticsSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3AnalyticsSaveModuleSettings")),
                 ("_progressionSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3StoryProgressionSaveModuleSettings")),
                 ("_performanceShopSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3PerformanceShopSaveModuleSettings",

@@ -72,7 +72,7 @@ namespace Drasario.Player
             Add(Obj("GCU3GameManager"), "Drasario.GCU3.Game.GCU3GameManager", ("_gameSettingsContainer", Settings.GameSettingsContainer()));
             Add(Obj("GCU3GameModeManager"), "Drasario.GCU3.Game.GCU3GameModeManager", ("_rulesSet", Asset("Drasario.Core.Game.GameModeRulesSet",
                 ("_startingMode", TitleScreen.Mode), ("_startingScene", TitleScreen.SceneName),
-                ("_rules", new object[] { F(("_mode", TitleScreen.Mode)), RaceSelection.ClassicRule() }))));
+                ("_rules", new object[] { F(("_mode", TitleScreen.Mode)), RaceSelection.ClassicRule(), F(("_mode", Career.CarDealer.Mode)) }))));
             Add(Obj("PriorityManager"), "Drasario.GCU3.Game.PriorityManagement.PriorityManager", ("_settings", Settings.PriorityManagerSettings()));
 
             Add(Obj("GCU3LoadingScreenManager"), "Drasario.GCU3.Game.LoadingScreen.GCU3LoadingScreenManager", BootAssets.LoadingScreens());
@@ -86,7 +86,7 @@ namespace Drasario.Player
                 ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
                     RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(),
                     RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings(), RaceRoot.RacingLineProjectSettings(),
-                    RaceRoot.RaceMarkerModelSetContainer() }));
+                    RaceRoot.RaceMarkerModelSetContainer(), Career.Prices.CurrencyTypeDataMapper(), Career.Prices.VehiclePresetBankContainer() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));

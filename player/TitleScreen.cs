@@ -20,6 +20,7 @@ namespace Drasario.Player
         {
             Engine.RegisterScene(ScenePath, scene => Build());
             RaceSelection.RegisterScenes();
+            Career.CarDealer.Register();
         }
 
         private static void Build()

@@ -116,13 +116,13 @@ namespace Drasario.Player
                 ("_radioPrevious", Of("RadioPrevious")), ("_orbitalCamera", Of("OrbitalCamera")), ("_cockpitCamera", Of("CockpitCamera")));
         }
 
-        /// <summary>The prices and visual scores of the vehicles, their parts and paints, and the buildings' ranks: none
-        /// listed yet (a vehicle without a price has no visual score).</summary>
+        /// <summary>The prices and visual scores of the vehicles (the dealer's cars, Career.Prices), their parts and paints, and the
+        /// buildings' ranks (none listed yet; a vehicle without a price has no visual score).</summary>
         public static ScriptableObject ItemPricesData() => Asset("Drasario.GCU3.Currency.ItemPricesData",
             ("_vehicleCosmeticPartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
             ("_vehiclePerformancePartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
             ("_vehiclePaintCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePaintCurrencyData")),
-            ("_vehicleModelCurrencyData", Asset("Drasario.GCU3.Currency.VehicleModelCurrencyData")),
+            ("_vehicleModelCurrencyData", Career.Prices.VehicleModelCurrencyData()),
             ("_buildingRankCurrencyData", Asset("Drasario.GCU3.Currency.BuildingRankCurrencyData")));
 
         /// <summary>The race modes' icons (the classic race's, blank).</summary>

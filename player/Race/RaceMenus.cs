@@ -66,7 +66,7 @@ namespace Drasario.Player
         }
 
         /// <summary>A timeline of the given length (its tracks are art: nothing to play here).</summary>
-        private static TimelineAsset Timeline(string name, double seconds)
+        public static TimelineAsset Timeline(string name, double seconds)
         {
             var timeline = ScriptableObject.CreateInstance<TimelineAsset>();
             timeline.name = name;

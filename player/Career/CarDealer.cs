@@ -1,0 +1,99 @@
+// The car dealer's scene (CarDealer_France, the car dealer catalog's scene), built in code as its file would hold it:
+// the CarDealer game mode with its modules' parameters, its settings (the camera handler, the menus container, the
+// acquisition cinematic, the quick navigation, one room of two stations on the interaction layer that the cursor's
+// ray hits, and the exit button), and the prefabs those modules load by the GUID of their path. Art is blank.
+using UnityEngine;
+using UnityEngine.StandIn;
+using static Drasario.Player.SceneFile;
+
+namespace Drasario.Player.Career
+{
+    public static class CarDealer
+    {
+        private const string Prefabs = "Assets/GCU3/Prefabs/CarDealer/";
+
+        /// <summary>The car dealer game mode (GCU3SpecificGameModes.CarDealer).</summary>
+        public static readonly Fields Mode = F(("_internalValue", 40));
+
+        /// <summary>The layer that the cursor's ray collides with (CursorNavigatorHelper's interaction layer).</summary>
+        public const int InteractionLayer = 7;
+
+        public static void Register() => Engine.RegisterScene("Assets/GCU3/Scenes/CarDealer/" + CarDealerData.Scene + ".unity", scene => Build());
+
+        private static void Build()
+        {
+            GameObject mode = Obj("CarDealerGameMode");
+            Add(mode, "Drasario.GCU3.GameModes.CarDealerGameMode",
+                ("_modalConfirmMenuModuleParameters", Shared("Drasario.GCU3.GameModes.Common.ModalConfirmMenuModuleParameters", "_modalConfirmMenuModulePrefabAsset", "ModalConfirmMenu")),
+                ("_skippableCinematicMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.Common.SkippableCinematicMenuModuleParameters",
+                    "_skippableCinematicMenuModulePrefabAsset", "SkippableCinematicMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.UI.SkippableCinematicMenu", ("_skipInputActionRef", Inputs.Action("UI/Menu"))))),
+                ("_vehicleInteriorViewMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.Common.VehicleInteriorViewMenuModuleParameters",
+                    "_vehicleInteriorViewMenuPrefabAsset", "VehicleInteriorViewMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.UI.VehicleInteriorViewMenu"))));
+
+            GameObject room = Obj("Room");
+            Component[] stations = { Station(room, "Station1", new Vector3(0, 0, 6)), Station(room, "Station2", new Vector3(8, 0, 6)) };
+            Add(Obj("CarDealerGameModeSettings"), "Drasario.GCU3.GameModes.CarDealer.CarDealerGameModeSettings",
+                ("_carDealerCameraHandlerSettings", Parameters("Drasario.GCU3.GameModes.CameraHandlerModuleSettings", "_cameraHandlerPrefabRef", "CarDealerCameraHandler", CameraHandler)),
+                ("_carDealerMenuContainerSettings", Parameters("Drasario.GCU3.GameModes.CarDealerMenuContainerModuleSettings", "_containerPrefabRef", "CarDealerMenuContainer", MenuContainer)),
+                ("_vehicleAquirementCinematicSettings", Parameters("Drasario.GCU3.GameModes.Modules.VehicleAquirementCinematicModuleSettings",
+                    "_vehicleCinematicPrefabReference", "VehicleAquirementCinematic", AquirementCinematic)),
+                ("_quickNavigationSettings", Asset("Drasario.GCU3.Game.CarDealer.CarDealerQuickNavModuleParameters")),
+                ("_optionMenuParameters", Shared("Drasario.GCU3.GameModes.Common.OptionsMenuModuleParameters", "_optionsMenuPrefabAsset", "OptionsMenusContainer")),
+                ("_stationsByRoom", new object[] { F(("_stations", stations)) }));
+        }
+
+        /// <summary>A station: its spot, and the collider on the interaction layer that the cursor's ray hits.</summary>
+        private static Component Station(GameObject room, string name, Vector3 position)
+        {
+            GameObject station = Obj(name, room.transform);
+            station.transform.position = position;
+            station.layer = InteractionLayer;
+            ((BoxCollider)Add(station, "UnityEngine.BoxCollider")).size = new Vector3(4, 2, 4);
+            return AddWired(station, "Drasario.GCU3.GameModes.CarDealer.CarDealerStation", 3);
+        }
+
+        /// <summary>The camera handler: one free-roam camera behind the stations, looking at the first, its cursor fixed at
+        /// the screen's centre.</summary>
+        private static void CameraHandler(GameObject root)
+        {
+            GameObject camera = Obj("CameraFreeRoam", root.transform);
+            Component cursor = Add(Obj("Cursor", camera.transform), "Drasario.GCU3.UI.FixedCursor");
+            Component clubCamera = AddWired(camera, "Drasario.GCU3.Game.ClubCamera", 1, ("_cursor", cursor));
+            var confinment = (BoxCollider)Add(Obj("Confinment", root.transform), "UnityEngine.BoxCollider");
+            confinment.size = new Vector3(40, 10, 40);
+            confinment.isTrigger = true;
+            Component aim = Add(Obj("AimCollider", root.transform), "UnityEngine.MeshCollider");
+            Add(root, "Drasario.GCU3.Game.CameraHandler", ("_cameraParameters", new object[] { F(("_cameraFreeRoam", clubCamera),
+                ("_cameraConfinment", confinment), ("_aimCollider", aim), ("_startingWorldPosition", new Vector3(0, 0, -6))) }));
+        }
+
+        /// <summary>The cinematic of a bought car: its director plays a timeline of a few seconds (blank).</summary>
+        private static void AquirementCinematic(GameObject root)
+        {
+            var director = (UnityEngine.Playables.PlayableDirector)Add(root, "UnityEngine.Playables.PlayableDirector");
+            director.playableAsset = RaceMenus.Timeline("VehicleAquirement", 3.0);
+            Add(root, "Drasario.GCU3.Cinematics.VehicleAquirementCinematicBehaviour", ("_playableDirector", director));
+        }
+
+        /// <summary>The dealer's menus: the dealer's own (the cursor's), a station's (paints, price, BUY) and a station's interactions.</summary>
+        private static void MenuContainer(GameObject root)
+        {
+            Add(root, "UnityEngine.Canvas");
+            Add(root, "Drasario.GCU3.UI.CarDealer.CarDealerMenuContainer",
+                ("_carDealerMenu", TitleScreen.HiddenMenu(Obj("CarDealerMenu", root.transform, true), "Drasario.GCU3.UI.CarDealer.CarDealerMenu")),
+                ("_carDealerStationMenu", TitleScreen.HiddenMenu(Obj("CarDealerStationMenu", root.transform, true), "Drasario.GCU3.UI.CarDealer.CarDealerStationMenu")),
+                ("_carDealerStationInteractionMenu", TitleScreen.HiddenMenu(Obj("CarDealerStationInteractionMenu", root.transform, true),
+                    "Drasario.GCU3.UI.CarDealer.CarDealerStationInteractionMenu")));
+        }
+
+        private static ScriptableObject Parameters(string typeName, string prefabField, string prefabName, System.Action<GameObject> build)
+        {
+            string path = Prefabs + prefabName + ".prefab";
+            Prefab(path, build, true);
+            return Asset(typeName, (prefabField, Guid(path)));
+        }
+
+        private static ScriptableObject Shared(string typeName, string prefabField, string prefabName) =>
+            Asset(typeName, (prefabField, Guid("Assets/GCU3/Prefabs/TitleScreen/" + prefabName + ".prefab")));
+    }
+}

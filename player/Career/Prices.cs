@@ -1,0 +1,44 @@
+// What the career buys with, built as the assets the database manager and the save's settings hold: the currency
+// types' mapper (the main currency, the credits), the player's starting credits, each dealer car's price (the item
+// prices' vehicle model data) and the bank of the vehicles on France's car dealer stations.
+using UnityEngine;
+using static Drasario.Player.SceneFile;
+
+namespace Drasario.Player.Career
+{
+    public static class Prices
+    {
+        /// <summary>The main currency (the credits), the player's starting credits, and each model's price.</summary>
+        public const int Credits = 9001, StartingCredits = 30000;
+        private static readonly int[] ModelPrices = { 20000, 25000 };
+
+        public static ScriptableObject CurrencyTypeDataMapper() => Asset("Drasario.GCU3.Currency.CurrencyTypeDataMapper", ("_mainCurrencyUid", Credits));
+
+        public static object[] StartingCurrencies() => new object[] { F(("_currencyTypeId", Credits), ("_credits", StartingCredits)) };
+
+        public static ScriptableObject VehicleModelCurrencyData()
+        {
+            var models = new object[RaceSelection.Vehicles.Length];
+            for (int i = 0; i < models.Length; i++)
+            {
+                models[i] = F(("VehicleDescriptionId", RaceSelection.Vehicles[i].vehicle), ("VehicleModelId", RaceSelection.Vehicles[i].model),
+                    ("VisualScore", 1), ("VehicleModelPrice", new object[] { F(("_currencyTypeId", Credits), ("_credits", ModelPrices[i])) }));
+            }
+            return Asset("Drasario.GCU3.Currency.VehicleModelCurrencyData", ("_defaultPrice", new object[0]), ("_vehicleModelCurrencies", models));
+        }
+
+        /// <summary>The vehicle banks: France's car dealer's (CarDealerData.VehicleBank), a preset of each model.</summary>
+        public static ScriptableObject VehiclePresetBankContainer()
+        {
+            var presets = new object[RaceSelection.Vehicles.Length];
+            for (int i = 0; i < presets.Length; i++)
+            {
+                ScriptableObject preset = Asset("Drasario.GCU3.Vehicle.Configuration.VehiclePreset", ("_configuration", F(("_modelUniqueId", RaceSelection.Vehicles[i].model))));
+                preset.name = "CarDealer_" + RaceSelection.Vehicles[i].model;
+                presets[i] = F(("Preset", preset));
+            }
+            return Asset("Drasario.GCU3.VehiclePresetBankContainer", ("_vehiclePresetBankList", new object[] {
+                Asset("Drasario.GCU3.Vehicle.Configuration.VehiclePresetBank", ("_uniqueId", CarDealerData.VehicleBank), ("_vehiclePresets", presets)) }));
+        }
+    }
+}
