@@ -13,5 +13,8 @@ namespace Drasario.Player
         public static Fields Data() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.CarDealerDescription",
             ("_uniqueId", France), ("_editorName", "France"), ("_localizedName", F(("_identifier", "CARDEALER_FRANCE"))),
             ("_sceneName", Scene), ("_vehicleBankUId", VehicleBank), ("_country", CountryData.France)) });
+
+        /// <summary>The passive catalog that the dealer's and the shop's modes read: no passive yet.</summary>
+        public static Fields Passives() => CatalogData(new object[0]);
     }
 }

@@ -1,5 +1,6 @@
 // The vehicle catalogs' data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
-// one model, and the catalog's configuration; the part types (none: the models have no part) and the paints (none,
+// one model (tagged with the dealer's car group) and its extensions (no downloadable content unlocks it), and the catalog's
+// configuration; the part types (none: the models have no part) and the paints (none,
 // and the configuration with no paint zone and no shader applier).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
@@ -26,6 +27,8 @@ namespace Drasario.Player
                     ("_vehicleModels", new object[] { F(("_uniqueId", RaceSelection.Vehicles[i].model), ("_name", Models[i].name),
                         ("_localizedName", F(("_identifier", Models[i].key))),
                         ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup)) })))) }));
+                Set(vehicles[i], ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList",
+                    ("_extensions", new[] { New("Drasario.GCU3.Vehicle.DLCVehicleDescriptionExtension") }))));
             }
             return CatalogData(vehicles, Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration),
                 ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup), ("_name", "Starter")) })))));
