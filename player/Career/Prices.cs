@@ -1,6 +1,7 @@
 // What the career buys with, built as the assets the database manager and the save's settings hold: the currency
 // types' mapper (the main currency, the credits), the player's starting credits, each dealer car's price (the item
-// prices' vehicle model data) and the bank of the vehicles on France's car dealer stations.
+// prices' vehicle model data) and the bank of the vehicles on France's car dealer stations
+// (in the root scene's bank container, Opponents).
 using UnityEngine;
 using static Drasario.Player.SceneFile;
 
@@ -27,8 +28,8 @@ namespace Drasario.Player.Career
             return Asset("Drasario.GCU3.Currency.VehicleModelCurrencyData", ("_defaultPrice", new object[0]), ("_vehicleModelCurrencies", models));
         }
 
-        /// <summary>The vehicle banks: France's car dealer's (CarDealerData.VehicleBank), a preset of each model.</summary>
-        public static ScriptableObject VehiclePresetBankContainer()
+        /// <summary>France's car dealer's vehicle bank (CarDealerData.VehicleBank), a preset of each model, in the bank container.</summary>
+        public static ScriptableObject DealerBank()
         {
             var presets = new object[RaceSelection.Vehicles.Length];
             for (int i = 0; i < presets.Length; i++)
@@ -37,8 +38,7 @@ namespace Drasario.Player.Career
                 preset.name = "CarDealer_" + RaceSelection.Vehicles[i].model;
                 presets[i] = F(("Preset", preset));
             }
-            return Asset("Drasario.GCU3.VehiclePresetBankContainer", ("_vehiclePresetBankList", new object[] {
-                Asset("Drasario.GCU3.Vehicle.Configuration.VehiclePresetBank", ("_uniqueId", CarDealerData.VehicleBank), ("_vehiclePresets", presets)) }));
+            return Asset("Drasario.GCU3.Vehicle.Configuration.VehiclePresetBank", ("_uniqueId", CarDealerData.VehicleBank), ("_vehiclePresets", presets));
         }
     }
 }

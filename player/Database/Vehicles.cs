@@ -1,7 +1,6 @@
 // The vehicle catalogs' data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
-// one model (tagged with the dealer's car group) and its extensions (no downloadable content unlocks it), and the catalog's
-// configuration; the part types (none: the models have no part) and the paints (none,
-// and the configuration with no paint zone and no shader applier).
+// one model (tagged with the dealer's car group) and its physics description (VehiclePhysicsData), and the catalog's
+// configuration (with the one vehicle category, of every vehicle, and the dealer's car group); the part types (none: the models have no part) and the paints (none, and the configuration with no paint zone and no shader applier).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -9,13 +8,16 @@ namespace Drasario.Player
 {
     public static class VehicleData
     {
-        public const int Configuration = 5000;
+        public const int Configuration = 5000, Category = 5201;
 
         /// <summary>The car group of the dealer's cars (the story's first chapter unlocks it): a tag of each model.</summary>
         public const int StarterGroup = 5900;
 
         /// <summary>Each vehicle's model: its name and the localization key of its name.</summary>
         private static readonly (string name, string key)[] Models = { ("Roadster", "VEHICLE_ROADSTER"), ("Coupe", "VEHICLE_COUPE") };
+
+        /// <summary>Each vehicle's physics description (VehiclePhysicsData).</summary>
+        private static readonly int[] Physics = { VehiclePhysicsData.Roadster, VehiclePhysicsData.Coupe };
 
         public static Fields Data()
         {
@@ -26,12 +28,20 @@ namespace Drasario.Player
                     ("_vehicleGraphics", F(("_hierarchyAddressableReference", VehicleModels.Hierarchy(RaceSelection.Vehicles[i].vehicle)))),
                     ("_vehicleModels", new object[] { F(("_uniqueId", RaceSelection.Vehicles[i].model), ("_name", Models[i].name),
                         ("_localizedName", F(("_identifier", Models[i].key))),
-                        ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup)) })))) }));
-                Set(vehicles[i], ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList",
-                    ("_extensions", new[] { New("Drasario.GCU3.Vehicle.DLCVehicleDescriptionExtension") }))));
+                        ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup)) })))) }),
+                    ("_vehiclePhysics", New("Drasario.Racing.Catalogs.VehiclePhysics", ("_physicsDescriptionId", Physics[i]))));
+                // Its extensions that the race reads: its dashboard (none: a default reference) and its gearbox's type; and the
+                // car dealer's: its downloadable content (none unlocks it).
+                Set(vehicles[i], ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList", ("_extensions", new[] {
+                    New("Drasario.GCU3.Vehicle.DashboardVehicleDescriptionExtension"), New("Drasario.GCU3.Vehicle.GearboxTypeVehicleDescriptionExtension"),
+                    New("Drasario.GCU3.Vehicle.DLCVehicleDescriptionExtension") }))));
             }
-            return CatalogData(vehicles, Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration),
-                ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup), ("_name", "Starter")) })))));
+            // The configuration's GCU3 extension: the one vehicle category (every vehicle's, from an IP of 0).
+            return CatalogData(vehicles, Set(Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration),
+                ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup), ("_name", "Starter")) })))),
+                ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList", ("_extensions", new[] {
+                    New("Drasario.GCU3.Catalogs.GCU3VehicleCatalogConfigurationExtension", ("_categories", new[] {
+                        New("Drasario.GCU3.Catalogs.VehicleCategory", ("_uniqueId", Category), ("_name", "Open"), ("_vehicleIP", 0f)) })) })))));
         }
 
         public static Fields PartTypes() => CatalogData(new object[0]);
