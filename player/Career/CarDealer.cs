@@ -80,11 +80,16 @@ namespace Drasario.Player.Career
         {
             Add(root, "UnityEngine.Canvas");
             Add(root, "Drasario.GCU3.UI.CarDealer.CarDealerMenuContainer",
-                ("_carDealerMenu", TitleScreen.HiddenMenu(Obj("CarDealerMenu", root.transform, true), "Drasario.GCU3.UI.CarDealer.CarDealerMenu")),
+                ("_carDealerMenu", FreeRoamMenu(Obj("CarDealerMenu", root.transform, true), "Drasario.GCU3.UI.CarDealer.CarDealerMenu")),
                 ("_carDealerStationMenu", TitleScreen.HiddenMenu(Obj("CarDealerStationMenu", root.transform, true), "Drasario.GCU3.UI.CarDealer.CarDealerStationMenu")),
                 ("_carDealerStationInteractionMenu", TitleScreen.HiddenMenu(Obj("CarDealerStationInteractionMenu", root.transform, true),
                     "Drasario.GCU3.UI.CarDealer.CarDealerStationInteractionMenu")));
         }
+
+        /// <summary>A menu with no button, aimed by the cursor: the menu's own object is its selectable, so that submit goes to
+        /// its handler.</summary>
+        public static Component FreeRoamMenu(GameObject menu, string typeName) =>
+            TitleScreen.HiddenMenu(menu, typeName, ("_defaultSelectable", Add(menu, "UnityEngine.UI.Selectable")));
 
         private static ScriptableObject Parameters(string typeName, string prefabField, string prefabName, System.Action<GameObject> build)
         {

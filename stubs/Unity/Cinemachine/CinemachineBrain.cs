@@ -1,6 +1,7 @@
 // Stand-in for Unity's Cinemachine package (Cinemachine.CinemachineBrain): not the package; the live virtual camera
 // is the enabled one of highest priority (ties to the latest enabled), and each LateUpdate the brain puts its own
-// camera at that camera's pose and lens. Blends are cuts: IsBlending stays false.
+// camera at that camera's pose and lens. A change of live camera blends for the default blend's time (none when its style
+// is a cut or there was no live camera before): IsBlending holds for that time, while the pose cuts to the new camera.
 using UnityEngine;
 
 namespace Cinemachine
@@ -9,7 +10,10 @@ namespace Cinemachine
     {
         public CinemachineBlendDefinition m_DefaultBlend = new CinemachineBlendDefinition(CinemachineBlendDefinition.Style.EaseInOut, 2f);
 
-        public bool IsBlending => false;
+        public bool IsBlending => _blendLeft > 0f;
+
+        private ICinemachineCamera _lastLive;
+        private float _blendLeft;
 
         /// <summary>The enabled top-level virtual camera of highest priority; the latest enabled wins ties.</summary>
         public ICinemachineCamera ActiveVirtualCamera
@@ -27,6 +31,10 @@ namespace Cinemachine
         void LateUpdate()
         {
             var live = ActiveVirtualCamera;
+            _blendLeft -= Time.deltaTime;
+            if (live != _lastLive && _lastLive != null && live != null && m_DefaultBlend.m_Style != CinemachineBlendDefinition.Style.Cut)
+                _blendLeft = m_DefaultBlend.m_Time;
+            _lastLive = live;
             if (live == null || live.VirtualCameraGameObject == null) return;
             CameraState state = live.State;
             transform.position = state.CorrectedPosition;
