@@ -4,6 +4,8 @@
 // ray hits, and the exit button), and the prefabs those modules load by the GUID of their path. Art is blank.
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Drasario.Player.Menus;
 using static Drasario.Player.SceneFile;
 
 namespace Drasario.Player.Career
@@ -42,14 +44,28 @@ namespace Drasario.Player.Career
                 ("_stationsByRoom", new object[] { F(("_stations", stations)) }));
         }
 
-        /// <summary>A station: its spot, and the collider on the interaction layer that the cursor's ray hits.</summary>
+        /// <summary>A station: its spot, its close-up camera, and the collider on the interaction layer that the cursor's ray hits.</summary>
         private static Component Station(GameObject room, string name, Vector3 position)
         {
             GameObject station = Obj(name, room.transform);
             station.transform.position = position;
             station.layer = InteractionLayer;
             ((BoxCollider)Add(station, "UnityEngine.BoxCollider")).size = new Vector3(4, 2, 4);
-            return AddWired(station, "Drasario.GCU3.GameModes.CarDealer.CarDealerStation", 3);
+            // Its close-up rig, off until the station is selected: the follower and its virtual camera, behind the car.
+            GameObject follower = Obj("CameraCloseUpFollower", station.transform);
+            Component followerScript = Add(follower, "Drasario.GCU3.Game.PerformanceShop.CameraCloseUpTransformFollower",
+                ("_cameraCloseUp", CloseUpCamera(follower, "CameraCloseUp")), ("_vistaCameraCloseUp", CloseUpCamera(follower, "VistaCameraCloseUp")));
+            follower.SetActive(false);
+            return AddWired(station, "Drasario.GCU3.GameModes.CarDealer.CarDealerStation", 2, ("_cameraCloseUpFollower", followerScript));
+        }
+
+        /// <summary>A close-up camera of a station: a virtual camera behind and above the car, and its close-up script.</summary>
+        private static Component CloseUpCamera(GameObject follower, string name)
+        {
+            GameObject closeUp = Obj(name, follower.transform);
+            closeUp.transform.localPosition = new Vector3(0, 1.5f, -5);
+            Add(closeUp, "Cinemachine.CinemachineVirtualCamera");
+            return Add(closeUp, "Drasario.GCU3.Game.PerformanceShop.CameraCloseUp");
         }
 
         /// <summary>The camera handler: one free-roam camera behind the stations, looking at the first, its cursor fixed at
@@ -81,9 +97,24 @@ namespace Drasario.Player.Career
             Add(root, "UnityEngine.Canvas");
             Add(root, "Drasario.GCU3.UI.CarDealer.CarDealerMenuContainer",
                 ("_carDealerMenu", FreeRoamMenu(Obj("CarDealerMenu", root.transform, true), "Drasario.GCU3.UI.CarDealer.CarDealerMenu")),
-                ("_carDealerStationMenu", TitleScreen.HiddenMenu(Obj("CarDealerStationMenu", root.transform, true), "Drasario.GCU3.UI.CarDealer.CarDealerStationMenu")),
+                ("_carDealerStationMenu", StationMenu(root)),
                 ("_carDealerStationInteractionMenu", TitleScreen.HiddenMenu(Obj("CarDealerStationInteractionMenu", root.transform, true),
                     "Drasario.GCU3.UI.CarDealer.CarDealerStationInteractionMenu")));
+        }
+
+        /// <summary>A station's menu, with its parts as the vehicle selection's (the paints' lists, the statistics' gauges), its
+        /// price and its BUY button, selected first.</summary>
+        private static Component StationMenu(GameObject root)
+        {
+            GameObject menu = Obj("CarDealerStationMenu", root.transform, true);
+            GameObject buyButton = Obj("BuyButton", menu.transform, true);
+            MenuParts.Text(buyButton, "Label", "BUY");
+            var buy = (Button)Add(buyButton, "UnityEngine.UI.Button");
+            return RaceSelection.Menu(root, "Drasario.GCU3.UI.CarDealer.CarDealerStationMenu", menu, ("_buyButton", buy),
+                ("_buyButtonLocalizedText", Add(buy.transform.Find("Label").gameObject, "Drasario.Core.UI.LocalizedTextMeshPro")),
+                ("_priceText", MenuParts.Text(menu, "Price", "")), ("_buyLocalizedString", F(("_identifier", "CARDEALER_BUY"))),
+                ("_alreadyBoughtLocalizedString", F(("_identifier", "CARDEALER_OWNED"))), ("_lockedLocalizedString", F(("_identifier", "CARDEALER_LOCKED"))),
+                ("_defaultSelectable", buy));
         }
 
         /// <summary>A menu with no button, aimed by the cursor: the menu's own object is its selectable, so that submit goes to

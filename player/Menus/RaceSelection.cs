@@ -195,7 +195,7 @@ namespace Drasario.Player
         public static void VehicleSelectionMenu(GameObject root) => Menu(root, "Drasario.GCU3.UI.VehicleSelectionMenu", root);
 
         /// <summary>A menu and its parts down to the item buttons' own parts (list, panel, button, its handlers).</summary>
-        private static Component Menu(GameObject parent, string typeName, GameObject on = null, params (string, object)[] fields)
+        public static Component Menu(GameObject parent, string typeName, GameObject on = null, params (string, object)[] fields)
         {
             GameObject menu = on ?? Obj(typeName.Substring(typeName.LastIndexOf('.') + 1), parent.transform, true);
             var all = new (string, object)[fields.Length + 1];
