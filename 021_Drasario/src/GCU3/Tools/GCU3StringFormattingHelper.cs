@@ -31,6 +31,7 @@ namespace Drasario.GCU3.Tools
                 case CurrencyFormatStyle.ICON_SCALE:
                 case CurrencyFormatStyle.WithIcon:
                 case CurrencyFormatStyle.IconSmaller:
+                case CurrencyFormatStyle.TextMeshPro_SkinnyFont:
                 case CurrencyFormatStyle.FrontEndPurchase:
                 case CurrencyFormatStyle.FrontEndReward:
                     // Clears the shared builder so no text from an earlier call leaks into this
@@ -49,7 +50,7 @@ namespace Drasario.GCU3.Tools
                     return _stringBuilder.ToString();
             }
 
-            // Only the icon styles are handled; any other style throws.
+            // Only the icon styles (and the text style with its icon) are handled; any other style throws.
             throw new ArgumentOutOfRangeException(nameof(style), style, "Unsupported currency format style.");
         }
 
