@@ -95,7 +95,7 @@ namespace Drasario.Player
                     RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(),
                     RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings(), RaceRoot.RacingLineProjectSettings(),
                     RaceRoot.RaceMarkerModelSetContainer(), Opponents.VehiclePresetBankContainer(),
-                    RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration(), Career.Prices.CurrencyTypeDataMapper() }));
+                    RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration(), Career.Prices.CurrencyTypeDataMapper(), Career.Prices.CurrencyTypeDataSettings() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));

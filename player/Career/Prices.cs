@@ -1,5 +1,5 @@
 // What the career buys with, built as the assets the database manager and the save's settings hold: the currency
-// types' mapper (the main currency, the credits), the player's starting credits, each dealer car's price (the item
+// types (the credits) and their mapper (the main currency), the player's starting credits, each dealer car's price (the item
 // prices' vehicle model data) and the bank of the vehicles on France's car dealer stations
 // (in the root scene's bank container, Opponents).
 using UnityEngine;
@@ -14,6 +14,10 @@ namespace Drasario.Player.Career
         private static readonly int[] ModelPrices = { 20000, 25000 };
 
         public static ScriptableObject CurrencyTypeDataMapper() => Asset("Drasario.GCU3.Currency.CurrencyTypeDataMapper", ("_mainCurrencyUid", Credits));
+
+        /// <summary>The currency types: the credits (icon blank).</summary>
+        public static ScriptableObject CurrencyTypeDataSettings() => Asset("Drasario.GCU3.Currency.CurrencyTypeDataSettings", ("_currencies", new object[] {
+            F(("_uniqueId", Credits), ("_editionName", "Credits"), ("_name", F(("_identifier", "CURRENCY_CREDITS")))) }));
 
         public static object[] StartingCurrencies() => new object[] { F(("_currencyTypeId", Credits), ("_credits", StartingCredits)) };
 
