@@ -1,7 +1,7 @@
 // The car dealer's scene (CarDealer_France, the car dealer catalog's scene), built in code as its file would hold it:
 // the CarDealer game mode with its modules' parameters, its settings (the camera handler, the menus container, the
-// acquisition cinematic, the quick navigation, one room of two stations on the interaction layer that the cursor's
-// ray hits, and the exit button), and the prefabs those modules load by the GUID of their path. Art is blank.
+// acquisition cinematic, the quick navigation, one room of two stations and the exit's button, on the interaction layer
+// that the cursor's ray hits), and the prefabs those modules load by the GUID of their path. Art is blank.
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -34,6 +34,7 @@ namespace Drasario.Player.Career
 
             GameObject room = Obj("Room");
             Component[] stations = { Station(room, "Station1", new Vector3(0, 0, 6)), Station(room, "Station2", new Vector3(8, 0, 6)) };
+            ExitButton(room, new Vector3(-8, 0, 6));
             Add(Obj("CarDealerGameModeSettings"), "Drasario.GCU3.GameModes.CarDealer.CarDealerGameModeSettings",
                 ("_carDealerCameraHandlerSettings", Parameters("Drasario.GCU3.GameModes.CameraHandlerModuleSettings", "_cameraHandlerPrefabRef", "CarDealerCameraHandler", CameraHandler)),
                 ("_carDealerMenuContainerSettings", Parameters("Drasario.GCU3.GameModes.CarDealerMenuContainerModuleSettings", "_containerPrefabRef", "CarDealerMenuContainer", MenuContainer)),
@@ -59,6 +60,17 @@ namespace Drasario.Player.Career
             return AddWired(station, "Drasario.GCU3.GameModes.CarDealer.CarDealerStation", 2, ("_cameraCloseUpFollower", followerScript));
         }
 
+        /// <summary>The exit's button, on the interaction layer that the cursor's ray hits: to the chapter's performance shop.</summary>
+        private static void ExitButton(GameObject room, Vector3 position)
+        {
+            GameObject exit = Obj("ExitButton", room.transform);
+            exit.transform.position = position;
+            exit.layer = InteractionLayer;
+            ((BoxCollider)Add(exit, "UnityEngine.BoxCollider")).size = new Vector3(4, 2, 4);
+            AddWired(exit, "Drasario.GCU3.UI.CarDealerExitCursorNavigatorButtonAR", 1, ("_onHoveredEvent", F()), ("_onHoverExitedEvent", F()),
+                ("_onSelectedEvent", F()), ("_onClickedEvent", F()));
+        }
+
         /// <summary>A close-up camera of a station: a virtual camera behind and above the car, and its close-up script.</summary>
         private static Component CloseUpCamera(GameObject follower, string name)
         {
@@ -74,7 +86,7 @@ namespace Drasario.Player.Career
         {
             GameObject camera = Obj("CameraFreeRoam", root.transform);
             Component cursor = Add(Obj("Cursor", camera.transform), "Drasario.GCU3.UI.FixedCursor");
-            Component clubCamera = AddWired(camera, "Drasario.GCU3.Game.ClubCamera", 1, ("_cursor", cursor));
+            Component clubCamera = AddWired(camera, "Drasario.GCU3.Game.ClubCamera", 1, ("_cursor", cursor), ("_movementSpeed", 10f), ("_rotationSpeed", 90f));
             var confinment = (BoxCollider)Add(Obj("Confinment", root.transform), "UnityEngine.BoxCollider");
             confinment.size = new Vector3(40, 10, 40);
             confinment.isTrigger = true;
