@@ -1,0 +1,76 @@
+using System.IO;
+using Drasario.GCU3.Game.Save;
+using Drasario.GCU3.MyDorvolia;
+using Drasario.GCU3.Save;
+using Drasario.GCU3.UI;
+using Drasario.GCU3.UI.CarDealer;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace Drasario.Tests.GCU3UI
+{
+    /// <summary>
+    /// The career from a fresh save (player/input/career.txt): CAREER starts the first chapter's car dealer; the
+    /// camera nudged, its cursor aims at the first station, selected; its menu shows the car's price and BUY; YES takes
+    /// the price from the starting credits and the car is owned; back, the camera moved to the exit's button, which
+    /// starts the performance shop of the chapter's country (its scene, France).
+    /// </summary>
+    [Collection("Engine")]
+    public class CareerTests
+    {
+        [Fact]
+        public void CareerBuysTheFirstCarAtTheDealerThenExitsToTheShop()
+        {
+            using var run = new TitleScreenRun();
+            var scenes = new System.Collections.Generic.List<string>();
+            Application.LogCallback onLog = (condition, stackTrace, type) => { if (condition.StartsWith("Begin loading scene: ")) scenes.Add(condition.Substring(21)); };
+            Application.logMessageReceived += onLog;
+            Step(run, "enter");
+            Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null, 600));
+            foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(run, key);
+            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 600));
+            run.RunUntil(() => false, 6); // the title menu ignores presses for its first frames
+            run.Key("enter");
+            Assert.True(run.RunUntil(() => run.Focused<CarDealerMenu>() != null, 1500));
+
+            Hold("leftStick/up", 10);
+            run.Gamepad("buttonSouth");
+            Assert.True(run.RunUntil(() => run.Focused<CarDealerStationMenu>() != null, 300));
+            var menu = run.Focused<CarDealerStationMenu>();
+            Assert.EndsWith(" 20,000", menu.transform.Find("Price").GetComponent<TMP_Text>().text);
+            run.Key("enter");
+            Assert.NotNull(run.Focused<ModalConfirmMenu>());
+            run.Key("upArrow");
+            run.Key("enter");
+            GCU3PlayerSaveData save = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData;
+            Assert.Equal(10000, save.Wallet.Currencies[0].Credits);
+            Assert.Equal(5101, (int)Assert.Single(save.Vehicles).ModelDescUniqueID);
+            Assert.True(run.RunUntil(() => run.Focused<CarDealerStationMenu>() != null, 300));
+
+            run.Key("escape");
+            run.RunUntil(() => false, 150); // the camera blends back to the dealer's, and can't move meanwhile
+            Hold("leftStick/left", 48);
+            run.Gamepad("buttonSouth");
+            Assert.True(run.RunUntil(() => scenes.Contains("France"), 120));
+            Application.logMessageReceived -= onLog;
+        }
+
+        private static void Step(TitleScreenRun run, string key)
+        {
+            run.Key(key);
+            run.RunUntil(() => false, 30);
+        }
+
+        /// <summary>Holds a control of the gamepad for the frames, as an input file's held line does.</summary>
+        private static void Hold(string control, int frames)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, $"{Time.frameCount + 1} gamepad {control} {frames}\n");
+            Drasario.Player.InputScript script = Drasario.Player.InputScript.Load(file);
+            File.Delete(file);
+            script.Connect();
+            UnityEngine.StandIn.Engine.RunFrames(frames + 3);
+        }
+    }
+}
