@@ -80,7 +80,7 @@ namespace Drasario.Player
             Add(Obj("GCU3GameManager"), "Drasario.GCU3.Game.GCU3GameManager", ("_gameSettingsContainer", Settings.GameSettingsContainer()));
             Add(Obj("GCU3GameModeManager"), "Drasario.GCU3.Game.GCU3GameModeManager", ("_rulesSet", Asset("Drasario.Core.Game.GameModeRulesSet",
                 ("_startingMode", TitleScreen.Mode), ("_startingScene", TitleScreen.SceneName),
-                ("_rules", new object[] { F(("_mode", TitleScreen.Mode)), RaceSelection.ClassicRule(), F(("_mode", Career.CarDealer.Mode)) }))));
+                ("_rules", new object[] { F(("_mode", TitleScreen.Mode)), RaceSelection.ClassicRule(), F(("_mode", Career.CarDealer.Mode)), F(("_mode", Career.PerformanceShop.Mode)) }))));
             Add(Obj("PriorityManager"), "Drasario.GCU3.Game.PriorityManagement.PriorityManager", ("_settings", Settings.PriorityManagerSettings()));
 
             Add(Obj("GCU3LoadingScreenManager"), "Drasario.GCU3.Game.LoadingScreen.GCU3LoadingScreenManager", BootAssets.LoadingScreens());

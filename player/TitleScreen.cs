@@ -21,6 +21,7 @@ namespace Drasario.Player
             Engine.RegisterScene(ScenePath, scene => Build());
             RaceSelection.RegisterScenes();
             Career.CarDealer.Register();
+            Career.PerformanceShop.Register();
         }
 
         private static void Build()

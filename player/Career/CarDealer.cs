@@ -28,9 +28,9 @@ namespace Drasario.Player.Career
             Add(mode, "Drasario.GCU3.GameModes.CarDealerGameMode",
                 ("_modalConfirmMenuModuleParameters", Shared("Drasario.GCU3.GameModes.Common.ModalConfirmMenuModuleParameters", "_modalConfirmMenuModulePrefabAsset", "ModalConfirmMenu")),
                 ("_skippableCinematicMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.Common.SkippableCinematicMenuModuleParameters",
-                    "_skippableCinematicMenuModulePrefabAsset", "SkippableCinematicMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.UI.SkippableCinematicMenu", ("_skipInputActionRef", Inputs.Action("UI/Menu"))))),
+                    "_skippableCinematicMenuModulePrefabAsset", "SkippableCinematicMenu", SkippableCinematicMenu)),
                 ("_vehicleInteriorViewMenuModuleParameters", Parameters("Drasario.GCU3.GameModes.Common.VehicleInteriorViewMenuModuleParameters",
-                    "_vehicleInteriorViewMenuPrefabAsset", "VehicleInteriorViewMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.UI.VehicleInteriorViewMenu"))));
+                    "_vehicleInteriorViewMenuPrefabAsset", "VehicleInteriorViewMenu", VehicleInteriorViewMenu)));
 
             GameObject room = Obj("Room");
             Component[] stations = { Station(room, "Station1", new Vector3(0, 0, 6)), Station(room, "Station2", new Vector3(8, 0, 6)) };
@@ -44,6 +44,12 @@ namespace Drasario.Player.Career
                 ("_optionMenuParameters", Shared("Drasario.GCU3.GameModes.Common.OptionsMenuModuleParameters", "_optionsMenuPrefabAsset", "OptionsMenusContainer")),
                 ("_stationsByRoom", new object[] { F(("_stations", stations)) }));
         }
+
+        /// <summary>The skippable cinematic's menu: its skip action, the gamepad's start (UI/Menu).</summary>
+        public static void SkippableCinematicMenu(GameObject root) =>
+            TitleScreen.HiddenMenu(root, "Drasario.GCU3.UI.SkippableCinematicMenu", ("_skipInputActionRef", Inputs.Action("UI/Menu")));
+
+        public static void VehicleInteriorViewMenu(GameObject root) => TitleScreen.HiddenMenu(root, "Drasario.GCU3.UI.VehicleInteriorViewMenu");
 
         /// <summary>A station: its spot, its close-up camera, and the collider on the interaction layer that the cursor's ray hits.</summary>
         private static Component Station(GameObject room, string name, Vector3 position)
@@ -82,7 +88,7 @@ namespace Drasario.Player.Career
 
         /// <summary>The camera handler: one free-roam camera behind the stations, looking at the first, its cursor fixed at
         /// the screen's centre.</summary>
-        private static void CameraHandler(GameObject root)
+        public static void CameraHandler(GameObject root)
         {
             GameObject camera = Obj("CameraFreeRoam", root.transform);
             Component cursor = Add(Obj("Cursor", camera.transform), "Drasario.GCU3.UI.FixedCursor");
@@ -134,14 +140,14 @@ namespace Drasario.Player.Career
         public static Component FreeRoamMenu(GameObject menu, string typeName) =>
             TitleScreen.HiddenMenu(menu, typeName, ("_defaultSelectable", Add(menu, "UnityEngine.UI.Selectable")));
 
-        private static ScriptableObject Parameters(string typeName, string prefabField, string prefabName, System.Action<GameObject> build)
+        public static ScriptableObject Parameters(string typeName, string prefabField, string prefabName, System.Action<GameObject> build, string prefabs = Prefabs)
         {
-            string path = Prefabs + prefabName + ".prefab";
+            string path = prefabs + prefabName + ".prefab";
             Prefab(path, build, true);
             return Asset(typeName, (prefabField, Guid(path)));
         }
 
-        private static ScriptableObject Shared(string typeName, string prefabField, string prefabName) =>
+        public static ScriptableObject Shared(string typeName, string prefabField, string prefabName) =>
             Asset(typeName, (prefabField, Guid("Assets/GCU3/Prefabs/TitleScreen/" + prefabName + ".prefab")));
     }
 }

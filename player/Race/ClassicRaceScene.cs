@@ -76,7 +76,7 @@ namespace Drasario.Player
             Asset(typeName, (prefabField, Guid("Assets/GCU3/Prefabs/TitleScreen/" + prefabName + ".prefab")));
 
         /// <summary>A vehicle actor's prefab: the actor, which its builder fills with its modules and model.</summary>
-        private static Component VehiclePrefab(string name)
+        public static Component VehiclePrefab(string name)
         {
             Component actor = null;
             Engine.CreatePrefab(name, root => actor = Add(root, "Drasario.Racing.Actor.VehicleActor.VehicleActor"));
