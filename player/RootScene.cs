@@ -55,6 +55,7 @@ namespace Drasario.Player
             "Drasario.Core.Audio.FMOD.UISoundManagerFMOD",
             "Drasario.GCU3.PlayGo.PlayGoManager",
             "Drasario.Core.Inputs.InputActionSpriteManager",
+            "Drasario.Core.Inputs.TouchDeviceInputManager",
         };
 
         public static void Build(Action<Component> onBootSequence)

@@ -102,11 +102,14 @@ namespace Drasario.Player.Career
         }
 
         /// <summary>The cinematic of a bought car: its director plays a timeline of a few seconds (blank).</summary>
-        private static void AquirementCinematic(GameObject root)
+        private static void AquirementCinematic(GameObject root) => Cinematic(root, "Drasario.GCU3.Cinematics.VehicleAquirementCinematicBehaviour");
+
+        /// <summary>A timeline cinematic: its behaviour, whose director plays a timeline of three seconds (blank).</summary>
+        public static void Cinematic(GameObject root, string typeName)
         {
             var director = (UnityEngine.Playables.PlayableDirector)Add(root, "UnityEngine.Playables.PlayableDirector");
-            director.playableAsset = RaceMenus.Timeline("VehicleAquirement", 3.0);
-            Add(root, "Drasario.GCU3.Cinematics.VehicleAquirementCinematicBehaviour", ("_playableDirector", director));
+            director.playableAsset = RaceMenus.Timeline(root.name, 3.0);
+            Add(root, typeName, ("_playableDirector", director));
         }
 
         /// <summary>The dealer's menus: the dealer's own (the cursor's), a station's (paints, price, BUY) and a station's interactions.</summary>

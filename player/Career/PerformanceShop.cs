@@ -19,7 +19,15 @@ namespace Drasario.Player.Career
 
         private static void Build()
         {
-            Component mode = AddWired(Obj("PerformanceShopGameMode"), "Drasario.GCU3.Game.PerformanceShop.PerformanceShopGameMode", 1,
+            GameObject modeObject = Obj("PerformanceShopGameMode");
+            // Its warehouse (its menus hidden until shown) and its legacy menus, hidden until shown.
+            GameObject warehouse = Obj("Warehouse", modeObject.transform);
+            Component warehouseScript = Add(warehouse, "Drasario.GCU3.Game.PerformanceShop.Warehouse",
+                ("_warehouseMenu", Hidden(warehouse, "Drasario.UI.UIWarehouseMenu")), ("_warehouseDiscardMenu", Hidden(warehouse, "Drasario.GCU3.Game.PerformanceShop.UIWarehouseDiscardMenu")));
+            Component mode = AddWired(modeObject, "Drasario.GCU3.Game.PerformanceShop.PerformanceShopGameMode", 1,
+                ("_warehouse", warehouseScript), ("_headerUI", Hidden(modeObject, "Drasario.UI.PerformanceShop.UIHeaderMenu")),
+                ("_legacyPerfShopGauthIconMenu", Hidden(modeObject, "Drasario.UI.PerformanceShop.LegacyUIPerfShopGauthIconMenu")),
+                ("_buildUI", Hidden(modeObject, "Drasario.UI.UIBuildMenu")),
                 ("_vehiclePrefab", ClassicRaceScene.VehiclePrefab("PerformanceShopVehicleActor")),
                 ("_mapPreviewModuleParameters", CarDealer.Shared("Drasario.GCU3.GameModes.Modules.MapPreviewModuleParameters", "_mapPreviewPrefabAsset", "MapPreview")),
                 ("_optionsMenuModuleParameters", CarDealer.Shared("Drasario.GCU3.GameModes.Common.OptionsMenuModuleParameters", "_optionsMenuPrefabAsset", "OptionsMenusContainer")),
@@ -33,6 +41,19 @@ namespace Drasario.Player.Career
                     "_skippableCinematicMenuModulePrefabAsset", "SkippableCinematicMenu", CarDealer.SkippableCinematicMenu, Prefabs)),
                 ("_vehicleInteriorViewMenuModuleParameters", CarDealer.Parameters("Drasario.GCU3.GameModes.Common.VehicleInteriorViewMenuModuleParameters",
                     "_vehicleInteriorViewMenuPrefabAsset", "VehicleInteriorViewMenu", CarDealer.VehicleInteriorViewMenu, Prefabs)));
+            Set(warehouseScript, ("_perfShop", mode));
+            Set(mode,
+                ("_performanceShopMenuContainerPrefabAsset", PrefabGuid("PerformanceShopMenuContainer", MenuContainer)),
+                ("_performanceShopVehiclePreviewModuleParameters", CarDealer.Parameters("Drasario.GCU3.GameModes.Modules.VehiclePreviewModuleParameters",
+                    "_vehiclePreviewPrefabAsset", "PerformanceShopVehiclePreview", root => Add(root, "Drasario.GCU3.GameModes.Modules.VehiclePreview"), Prefabs)),
+                ("_performanceShopVehicleSelectionMenuModuleParameters", CarDealer.Parameters("Drasario.GCU3.GameModes.Common.PerformanceShopVehicleSelectionMenuModuleParameters",
+                    "_vehicleSelectionMenuPrefabAsset", "PerformanceShopVehicleSelectionMenu", root => RaceSelection.Menu(root, "Drasario.GCU3.UI.PerformanceShopVehicleSelectionMenu", root), Prefabs)),
+                ("_buildingPreviewModuleParameters", CarDealer.Parameters("Drasario.GCU3.GameModes.Modules.BuildingPreviewModuleParameters",
+                    "_buildingPreviewReference", "BuildingPreview", root => AddWired(root, "Drasario.GCU3.Game.BuildingPreview.BuildingPreview", 1), Prefabs)),
+                ("_engineersManagementParameters", CarDealer.Parameters("Drasario.GCU3.Game.PerformanceShop.EngineersManagementModuleParameters",
+                    "_engineersAssignementMenuPrefabAsset", "EngineersAssignementMenu", root => RaceSelection.Menu(root, "Drasario.GCU3.UI.EngineersAssignementMenu", root), Prefabs)),
+                ("_upgradeAnimationModuleSettings", CarDealer.Parameters("Drasario.GCU3.GameModes.Modules.PerformanceShopBuildingUpgradeAnimationModuleSettings",
+                    "_cinematicGameObjectPrefab", "BuildingUpgradeAnimation", root => CarDealer.Cinematic(root, "Drasario.GCU3.Game.PerformanceShop.BuildingUpgradeAnimation"), Prefabs)));
             // Its other modules' parameters, each an asset in its plainest form.
             for (System.Type t = mode.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
             {
@@ -50,7 +71,46 @@ namespace Drasario.Player.Career
                 ("_cameraConfinmentCollider", confinment),
                 ("_cameraModuleSettings", CarDealer.Parameters("Drasario.GCU3.GameModes.CameraHandlerModuleSettings", "_cameraHandlerPrefabRef", "PerformanceShopCameraHandler",
                     CarDealer.CameraHandler, Prefabs)),
+                ("_gridGraphicsParameters", CarDealer.Parameters("Drasario.GCU3.GameModes.PerformanceShop.PerformanceShopGridGraphicsModuleParameters",
+                    "_gridGraphicsAssetRef", "PerformanceShopGridGraphics", root => { }, Prefabs)),
                 ("_defaultEngineers", new object[0]), ("_entrances", new object[0]));
         }
+
+        /// <summary>The shop's menus, each on a child object of its own with its parts, hidden until shown: the free-roam menu
+        /// (aimed by the cursor: its own object is its selectable), the workshop's, the close-up car's, the car drag's, the
+        /// edition's, the buildings' placement and selection, the furniture's placement, the car dealer building's, the
+        /// workshop upgrade's, the item claim's and the workshops' overview.</summary>
+        private static void MenuContainer(GameObject root)
+        {
+            Add(root, "UnityEngine.Canvas");
+            Add(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopMenuContainer",
+                ("_freeRoamMenu", CarDealer.FreeRoamMenu(Obj("FreeRoamMenu", root.transform, true), "Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu")),
+                ("_workshopMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopMenu")),
+                ("_closeUpCarMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopCloseUpCarMenu")),
+                ("_carDragMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.CarDragMenu")),
+                ("_editionMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.EditionMenu")),
+                ("_buildingPlacementMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.BuildingPlacementMenu")),
+                ("_furniturePlacementMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.FurniturePlacementMenu")),
+                ("_buildingSelectionMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.BuildingSelectionMenu")),
+                ("_carDealerBuildingMenu", Menu(root, "Drasario.GCU3.UI.CarDealerBuildingMenu")),
+                ("_performanceShopWorkshopUpgradeMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopUpgradeMenu")),
+                ("_itemClaimMenu", Menu(root, "Drasario.GCU3.UI.ItemClaimMenu")),
+                ("_workshopsOverviewMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.WorkshopsOverviewMenu")));
+        }
+
+        /// <summary>A menu and its parts (as the race selection's menus are wired), hidden until shown.</summary>
+        private static Component Menu(GameObject parent, string typeName) => RaceSelection.Menu(parent, typeName);
+
+        /// <summary>A prefab of the shop that Addressables loads by the GUID of its path.</summary>
+        private static string PrefabGuid(string name, System.Action<GameObject> build)
+        {
+            string path = Prefabs + name + ".prefab";
+            Prefab(path, build, true);
+            return Guid(path);
+        }
+
+        /// <summary>A menu on a child object of its own, hidden until the game shows it, with its parts.</summary>
+        private static Component Hidden(GameObject parent, string typeName) =>
+            TitleScreen.HiddenMenu(Obj(typeName.Substring(typeName.LastIndexOf('.') + 1), parent.transform, true), typeName);
     }
 }
