@@ -2,11 +2,13 @@
 // content catalog or bundle is read. Assets and scenes are found in a plain registry that code fills
 // (RegisterAsset, RegisterScene: the stand-in's own calls, for the player and tests). A load of a key nothing was
 // registered under fails with InvalidKeyException; a scene key that was not registered is taken as the scene's
-// name and handed on to the engine stand-in's SceneManager.
+// name and handed on to the engine stand-in's SceneManager. An asset's load or instantiation completes on a later frame
+// than the call's, as the package's do (or when waited for).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using UnityEngine.AddressableAssets.ResourceLocators;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.ResourceManagement.ResourceLocations;
@@ -55,10 +57,13 @@ namespace UnityEngine.AddressableAssets
         {
             key = EvaluateKey(key);
             var state = new OperationState<TObject>($"LoadAssetAsync<{typeof(TObject).Name}>({key})");
-            if (key != null && s_Registry.TryGetAsset(key, typeof(TObject), out object asset))
-                state.Succeed((TObject)asset);
-            else
-                state.Fail(new InvalidKeyException(key, typeof(TObject)));
+            Defer(state, () =>
+            {
+                if (key != null && s_Registry.TryGetAsset(key, typeof(TObject), out object asset))
+                    state.Succeed((TObject)asset);
+                else
+                    state.Fail(new InvalidKeyException(key, typeof(TObject)));
+            });
             return new AsyncOperationHandle<TObject>(state, state.Version);
         }
 
@@ -101,18 +106,36 @@ namespace UnityEngine.AddressableAssets
             key = EvaluateKey(key);
             var state = new OperationState<GameObject>($"InstantiateAsync({key})");
             var handle = new AsyncOperationHandle<GameObject>(state, state.Version);
-            if (key != null && s_Registry.TryGetAsset(key, typeof(GameObject), out object asset))
+            Defer(state, () =>
             {
-                GameObject instance = instantiate((GameObject)asset);
-                s_Instances[instance] = handle;
-                state.OnRelease = () => { s_Instances.Remove(instance); if (instance != null) Object.Destroy(instance); };
-                state.Succeed(instance);
-            }
-            else
-            {
-                state.Fail(new InvalidKeyException(key, typeof(GameObject)));
-            }
+                if (key != null && s_Registry.TryGetAsset(key, typeof(GameObject), out object asset))
+                {
+                    GameObject instance = instantiate((GameObject)asset);
+                    s_Instances[instance] = handle;
+                    state.OnRelease = () => { s_Instances.Remove(instance); if (instance != null) Object.Destroy(instance); };
+                    state.Succeed(instance);
+                }
+                else
+                {
+                    state.Fail(new InvalidKeyException(key, typeof(GameObject)));
+                }
+            });
             return handle;
+        }
+
+        /// <summary>As the package completes a load: on a later frame than the call's (the main thread's delayed tasks of
+        /// the next frame), or at once when the caller waits for it (WaitForCompletion). Off the frame loop (no main-thread
+        /// context), at once.</summary>
+        private static void Defer(OperationState state, Action complete)
+        {
+            SynchronizationContext context = SynchronizationContext.Current;
+            bool done = false;
+            void Complete() { if (done) return; done = true; state.ForceCompletion = null; complete(); }
+            state.ForceCompletion = Complete;
+            if (context == null) { Complete(); return; }
+            int frame = Time.frameCount;
+            void Run(object _) { if (Time.frameCount == frame) context.Post(Run, null); else Complete(); }
+            context.Post(Run, null);
         }
 
         /// <summary>Destroys an instance made by InstantiateAsync; false for any other object.</summary>
