@@ -15,6 +15,21 @@ namespace Drasario.Player.Career
         /// <summary>The performance shop game mode (GCU3SpecificGameModes.PerformanceShop).</summary>
         public static readonly Fields Mode = F(("_internalValue", 41));
 
+        /// <summary>The shop's grid: 4 by 4 cells, each bought, with no floor.</summary>
+        public const int GridSize = 4;
+
+        public static object[] GridCells()
+        {
+            var rows = new object[GridSize];
+            for (int i = 0; i < GridSize; i++)
+            {
+                var cells = new object[GridSize];
+                for (int j = 0; j < GridSize; j++) cells[j] = New("GTSProfile.GTSGridCellProfile", ("_purchased", true));
+                rows[i] = F(("_cellProfiles", cells));
+            }
+            return rows;
+        }
+
         public static void Register() => Engine.RegisterScene("Assets/GCU3/Scenes/PerformanceShops/France.unity", scene => Build());
 
         private static void Build()
@@ -25,7 +40,8 @@ namespace Drasario.Player.Career
             Component warehouseScript = Add(warehouse, "Drasario.GCU3.Game.PerformanceShop.Warehouse",
                 ("_warehouseMenu", Hidden(warehouse, "Drasario.UI.UIWarehouseMenu")), ("_warehouseDiscardMenu", Hidden(warehouse, "Drasario.GCU3.Game.PerformanceShop.UIWarehouseDiscardMenu")));
             Component mode = AddWired(modeObject, "Drasario.GCU3.Game.PerformanceShop.PerformanceShopGameMode", 1,
-                ("_warehouse", warehouseScript), ("_headerUI", Hidden(modeObject, "Drasario.UI.PerformanceShop.UIHeaderMenu")),
+                ("_warehouse", warehouseScript), ("_grid", F(("_gridCellLogicPrefab", Engine.CreatePrefab("GridCellLogic", null)),
+                    ("_gridCellGraphicPrefab", Engine.CreatePrefab("GridCellGraphic", null)))), ("_headerUI", Hidden(modeObject, "Drasario.UI.PerformanceShop.UIHeaderMenu")),
                 ("_legacyPerfShopGauthIconMenu", Hidden(modeObject, "Drasario.UI.PerformanceShop.LegacyUIPerfShopGauthIconMenu")),
                 ("_buildUI", Hidden(modeObject, "Drasario.UI.UIBuildMenu")),
                 ("_vehiclePrefab", ClassicRaceScene.VehiclePrefab("PerformanceShopVehicleActor")),
