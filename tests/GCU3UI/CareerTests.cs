@@ -14,7 +14,8 @@ namespace Drasario.Tests.GCU3UI
     /// The career from a fresh save (player/input/career.txt): CAREER starts the first chapter's car dealer; the
     /// camera nudged, its cursor aims at the first station, selected; its menu shows the car's price and BUY; YES takes
     /// the price from the starting credits and the car is owned; back, the camera moved to the exit's button, which
-    /// starts the performance shop of the chapter's country (its scene, France).
+    /// starts the performance shop of the chapter's country (its scene, France) and its free-roam menu. A second run goes
+    /// straight to the shop.
     /// </summary>
     [Collection("Engine")]
     public class CareerTests
@@ -52,8 +53,22 @@ namespace Drasario.Tests.GCU3UI
             run.RunUntil(() => false, 150); // the camera blends back to the dealer's, and can't move meanwhile
             Hold("leftStick/left", 48);
             run.Gamepad("buttonSouth");
-            Assert.True(run.RunUntil(() => scenes.Contains("France"), 120));
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu>() != null, 600));
+            Assert.Contains("France", scenes);
             Application.logMessageReceived -= onLog;
+            Assert.Empty(run.Exceptions);
+
+            // A second run on the same save: CAREER goes straight to the shop (the chapter's intro is validated, a car
+            // being owned), the car and the money kept.
+            run.NextRun();
+            Step(run, "enter");
+            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 600));
+            run.RunUntil(() => false, 6);
+            run.Key("enter");
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu>() != null, 1500));
+            save = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData;
+            Assert.Equal(10000, save.Wallet.Currencies[0].Credits);
+            Assert.Equal(5101, (int)Assert.Single(save.Vehicles).ModelDescUniqueID);
         }
 
         private static void Step(TitleScreenRun run, string key)
