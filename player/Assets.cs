@@ -26,7 +26,7 @@ namespace Drasario.Player
 
             // the save strategy's settings: each save module's settings, at their defaults
             Singleton("Drasario.GCU3.Save.GCU3SaveStrategySettings",
-                ("_playerSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3PlayerSaveModuleSettings")),
+                ("_playerSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3PlayerSaveModuleSettings", ("_defaultCurrencies", Career.Prices.StartingCurrencies()))),
                 ("_analyticsSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3AnalyticsSaveModuleSettings")),
                 ("_progressionSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3StoryProgressionSaveModuleSettings")),
                 ("_performanceShopSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3PerformanceShopSaveModuleSettings",
@@ -48,8 +48,9 @@ namespace Drasario.Player
         private static void Singleton(string typeName, params (string, object)[] fields) =>
             Engine.RegisterResource(Path.Combine(Paths.SingletonScriptableObjectFolderName, "Singleton_" + typeName), () => Asset(typeName, fields));
 
-        /// <summary>A performance shop's grid: its default layout holds no building yet.</summary>
-        private static ScriptableObject PerformanceShopGrid() => Asset("Drasario.GCU3.PerformanceShopGridSettings",
-            ("_performanceShopSettings", F(("_defaultLayoutSettings", Asset("Drasario.GCU3.Game.PerformanceShop.PerformanceShopDefaultLayoutSettings")))));
+        /// <summary>A performance shop's grid: its cells (Career.PerformanceShop.GridCells); its default layout holds no building yet.</summary>
+        private static ScriptableObject PerformanceShopGrid() => Asset("Drasario.GCU3.PerformanceShopGridSettings", ("_cellProfiles", Career.PerformanceShop.GridCells()),
+            ("_performanceShopSettings", F(("_gridSizeX", Career.PerformanceShop.GridSize), ("_gridSizeZ", Career.PerformanceShop.GridSize),
+                ("_defaultLayoutSettings", Asset("Drasario.GCU3.Game.PerformanceShop.PerformanceShopDefaultLayoutSettings")))));
     }
 }

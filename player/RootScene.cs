@@ -18,6 +18,8 @@ namespace Drasario.Player
             ("Drasario.Game.OnBoarding.OnBoardingCatalog", OnBoardingData.Data),
             ("Drasario.GCU3.Catalogs.CountryCatalog", CountryData.Data),
             ("Drasario.GCU3.Catalogs.StoryCatalog", StoryData.Data),
+            ("Drasario.GCU3.Catalogs.CarDealerCatalog", CarDealerData.Data),
+            ("Drasario.GCU3.Catalogs.PassiveCatalog", CarDealerData.Passives),
             ("Drasario.GCU3.Catalogs.TopologiesCatalog", RaceData.Topologies),
             ("Drasario.GCU3.Catalogs.TracksCatalog", RaceData.Tracks),
             ("Drasario.GCU3.Catalogs.RacesCatalog", RaceData.RaceList),
@@ -53,6 +55,7 @@ namespace Drasario.Player
             "Drasario.Core.Audio.FMOD.UISoundManagerFMOD",
             "Drasario.GCU3.PlayGo.PlayGoManager",
             "Drasario.Core.Inputs.InputActionSpriteManager",
+            "Drasario.Core.Inputs.TouchDeviceInputManager",
         };
 
         public static void Build(Action<Component> onBootSequence)
@@ -78,7 +81,7 @@ namespace Drasario.Player
             Add(Obj("GCU3GameManager"), "Drasario.GCU3.Game.GCU3GameManager", ("_gameSettingsContainer", Settings.GameSettingsContainer()));
             Add(Obj("GCU3GameModeManager"), "Drasario.GCU3.Game.GCU3GameModeManager", ("_rulesSet", Asset("Drasario.Core.Game.GameModeRulesSet",
                 ("_startingMode", TitleScreen.Mode), ("_startingScene", TitleScreen.SceneName),
-                ("_rules", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(new object[] { F(("_mode", TitleScreen.Mode)), RaceSelection.ClassicRule() }, Modes.Rules()))))));
+                ("_rules", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(new object[] { F(("_mode", TitleScreen.Mode)), RaceSelection.ClassicRule(), F(("_mode", Career.CarDealer.Mode)), F(("_mode", Career.PerformanceShop.Mode)) }, Modes.Rules()))))));
             Add(Obj("PriorityManager"), "Drasario.GCU3.Game.PriorityManagement.PriorityManager", ("_settings", Settings.PriorityManagerSettings()));
 
             Add(Obj("GCU3LoadingScreenManager"), "Drasario.GCU3.Game.LoadingScreen.GCU3LoadingScreenManager", BootAssets.LoadingScreens());
@@ -95,7 +98,8 @@ namespace Drasario.Player
                     RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings(), RaceRoot.RacingLineProjectSettings(),
                     RaceRoot.RaceMarkerModelSetContainer(), Opponents.VehiclePresetBankContainer(),
                     RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration(),
-                    Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings), Traffic.SettingsContainer() }));
+                    Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings), Traffic.SettingsContainer(),
+                    Career.Prices.CurrencyTypeDataMapper(), Career.Prices.CurrencyTypeDataSettings() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));

@@ -20,6 +20,8 @@ namespace Drasario.Player
         {
             Engine.RegisterScene(ScenePath, scene => Build());
             RaceSelection.RegisterScenes();
+            Career.CarDealer.Register();
+            Career.PerformanceShop.Register();
         }
 
         private static void Build()

@@ -1,7 +1,8 @@
 // The vehicle catalogs' data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
-// name and year, its one model and its physics description (VehiclePhysicsData), and the catalog's configuration
-// (with the one vehicle category, of every vehicle); the part types (none: the models have no part) and the paints
-// (none, and the configuration with no paint zone and no shader applier).
+// name and year, its one model (tagged with the dealer's car group) and its physics description (VehiclePhysicsData),
+// and the catalog's configuration (with the one vehicle category, of every vehicle, and the dealer's car group); the
+// part types (none: the models have no part) and the paints (none, and the configuration with no paint zone and no
+// shader applier).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -10,6 +11,9 @@ namespace Drasario.Player
     public static class VehicleData
     {
         public const int Configuration = 5000, Category = 5201;
+
+        /// <summary>The car group of the dealer's cars (the story's first chapter unlocks it): a tag of each model.</summary>
+        public const int StarterGroup = 5900;
 
         /// <summary>Each vehicle's model: its name and the localization key of its name, and the vehicle's year.</summary>
         private static readonly (string name, string key, string year)[] Models = { ("Roadster", "VEHICLE_ROADSTER", "1998"), ("Coupe", "VEHICLE_COUPE", "2004") };
@@ -26,14 +30,18 @@ namespace Drasario.Player
                     ("_vehicleGraphics", F(("_hierarchyAddressableReference", VehicleModels.Hierarchy(RaceSelection.Vehicles[i].vehicle)))),
                     ("_vehicleGameplay", F(("_name", Models[i].name), ("_year", Models[i].year))),
                     ("_vehicleModels", new object[] { F(("_uniqueId", RaceSelection.Vehicles[i].model), ("_name", Models[i].name),
-                        ("_localizedName", F(("_identifier", Models[i].key)))) }),
+                        ("_localizedName", F(("_identifier", Models[i].key))),
+                        ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup)) })))) }),
                     ("_vehiclePhysics", New("Drasario.Racing.Catalogs.VehiclePhysics", ("_physicsDescriptionId", Physics[i]))));
-                // Its extensions that the race reads: its dashboard (none: a default reference) and its gearbox's type.
+                // Its extensions that the race reads: its dashboard (none: a default reference) and its gearbox's type; and the
+                // car dealer's: its downloadable content (none unlocks it).
                 Set(vehicles[i], ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList", ("_extensions", new[] {
-                    New("Drasario.GCU3.Vehicle.DashboardVehicleDescriptionExtension"), New("Drasario.GCU3.Vehicle.GearboxTypeVehicleDescriptionExtension") }))));
+                    New("Drasario.GCU3.Vehicle.DashboardVehicleDescriptionExtension"), New("Drasario.GCU3.Vehicle.GearboxTypeVehicleDescriptionExtension"),
+                    New("Drasario.GCU3.Vehicle.DLCVehicleDescriptionExtension") }))));
             }
             // The configuration's GCU3 extension: the one vehicle category (every vehicle's, from an IP of 0).
-            return CatalogData(vehicles, Set(Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration)),
+            return CatalogData(vehicles, Set(Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration),
+                ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup), ("_name", "Starter")) })))),
                 ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList", ("_extensions", new[] {
                     New("Drasario.GCU3.Catalogs.GCU3VehicleCatalogConfigurationExtension", ("_categories", new[] {
                         New("Drasario.GCU3.Catalogs.VehicleCategory", ("_uniqueId", Category), ("_name", "Open"), ("_vehicleIP", 0f)) })) })))));

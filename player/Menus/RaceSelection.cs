@@ -127,13 +127,13 @@ namespace Drasario.Player
                 ("_radioPrevious", Of("RadioPrevious")), ("_orbitalCamera", Of("OrbitalCamera")), ("_cockpitCamera", Of("CockpitCamera")));
         }
 
-        /// <summary>The prices and visual scores of the vehicles, their parts and paints, and the buildings' ranks: none
-        /// listed yet (a vehicle without a price has no visual score).</summary>
+        /// <summary>The prices and visual scores of the vehicles (the dealer's cars, Career.Prices), their parts and paints, and the
+        /// buildings' ranks (none listed yet; a vehicle without a price has no visual score).</summary>
         public static ScriptableObject ItemPricesData() => Asset("Drasario.GCU3.Currency.ItemPricesData",
             ("_vehicleCosmeticPartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
             ("_vehiclePerformancePartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
             ("_vehiclePaintCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePaintCurrencyData")),
-            ("_vehicleModelCurrencyData", Asset("Drasario.GCU3.Currency.VehicleModelCurrencyData")),
+            ("_vehicleModelCurrencyData", Career.Prices.VehicleModelCurrencyData()),
             ("_buildingRankCurrencyData", Asset("Drasario.GCU3.Currency.BuildingRankCurrencyData")));
 
         /// <summary>The race modes' icons (each mode's, blank).</summary>
@@ -216,7 +216,7 @@ namespace Drasario.Player
         }
 
         /// <summary>A menu and its parts down to the item buttons' own parts (list, panel, button, its handlers).</summary>
-        private static Component Menu(GameObject parent, string typeName, GameObject on = null, params (string, object)[] fields)
+        public static Component Menu(GameObject parent, string typeName, GameObject on = null, params (string, object)[] fields)
         {
             GameObject menu = on ?? Obj(typeName.Substring(typeName.LastIndexOf('.') + 1), parent.transform, true);
             var all = new (string, object)[fields.Length + 1];

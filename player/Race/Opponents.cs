@@ -34,6 +34,7 @@ namespace Drasario.Player
             return Asset("Drasario.GCU3.VehiclePresetBankContainer", ("_vehiclePresetBankList", new object[]
             {
                 Asset("Drasario.GCU3.Vehicle.Configuration.VehiclePresetBank", ("_uniqueId", Bank), ("_vehiclePresets", items)),
+                Career.Prices.DealerBank(),
             }));
         }
     }
