@@ -47,9 +47,9 @@ namespace Drasario.Player
             (object)F(("_gamemode", Mode(m.id)), ("_localizedRaceModeName", F(("_identifier", "RACEMODE_" + m.name.ToUpperInvariant()))),
                 ("_objectiveLocalizedText", F(("_identifier", "RACEMODE_" + m.name.ToUpperInvariant() + "_OBJECTIVE"))))), classic));
 
-        /// <summary>Each mode's race on the track in France (Database.db).</summary>
+        /// <summary>Each mode's race on the track in France, on the classic race's grid (Database.db).</summary>
         public static object[] RaceDescriptions() => System.Array.ConvertAll(All, m => Description("Drasario.GCU3.Catalogs.RaceDescription",
-            ("_uniqueId", m.race), ("_editorName", m.name), ("_trackUID", RaceSelection.Track), ("_raceSetup", F(("_raceModeSetup", New(m.setup, m.fields))))));
+            ("_uniqueId", m.race), ("_editorName", m.name), ("_trackUID", RaceSelection.Track), ("_racePlacementProvider", RaceCourse.Grid()), ("_raceSetup", F(("_raceModeSetup", New(m.setup, m.fields))))));
 
         /// <summary>Each mode's scene: the race mode scene with the mode's end menu and its own parameters.</summary>
         public static void RegisterScenes()
