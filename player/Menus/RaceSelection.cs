@@ -206,13 +206,16 @@ namespace Drasario.Player
             return Asset("Drasario.GCU3.UI.DecadeUISettingsContainer", ("_decadeUISettings", decades));
         }
 
-        /// <summary>The split screen's vehicle selection menu (a vehicle selection for each player), hidden until the game shows it.</summary>
+        /// <summary>The split screen's vehicle selection menu (a vehicle selection for each player, its vehicle's bio with the
+        /// decade's icon), hidden until the game shows it.</summary>
         public static void SplitVehicleSelectionMenu(GameObject root)
         {
             Menu(root, "Drasario.GCU3.UI.SplitVehicleSelectionMenu", root, ("_startRaceInputActionReference", Inputs.Action("UI/Menu")));
             // Each player's selection goes back (or undoes its choice) on the cancel action.
             foreach (Component player in root.GetComponentsInChildren(Find("Drasario.GCU3.UI.VehicleSelectionUI"), true))
                 Set(player, ("_cancelActionReference", Inputs.Action("UI/Cancel")));
+            foreach (Component tag in root.GetComponentsInChildren(Find("Drasario.GCU3.UI.DecadeTag"), true))
+                Set(tag, ("_decadeSettingsContainer", Decades()));
         }
 
         /// <summary>A menu and its parts down to the item buttons' own parts (list, panel, button, its handlers).</summary>

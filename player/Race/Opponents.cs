@@ -19,6 +19,8 @@ namespace Drasario.Player
             ("_defaultCategory", Category), ("_categoriesList", new object[] { Category }),
             ("_opponentDifficultiesList", new object[] { F(("_identifier", "FREEPLAY_DIFFICULTY_NORMAL")) }), ("_defaultOpponentDifficultyIndex", 0),
             ("_opponentDifficultyForVehicleCategorysList", new object[] { F(("_vehicleCategory", Category), ("_iaVehiclePresetBankIdList", new object[] { Bank })) }),
+            // Two players and at most 8 opponents in split screen (the inspector's range), the grid's ten spots.
+            ("_splitOpponentCountMax", 8), ("_splitOpponentCountDefault", 8),
         };
 
         /// <summary>The database manager's preset bank container, with the opponents' bank.</summary>
