@@ -180,16 +180,11 @@ namespace Drasario.Player
                 ("m_MethodName", "OnPlayModeSelected"), ("m_Mode", "Bool"), ("m_Arguments", F(("m_BoolArgument", splitscreen)))) }))))));
         }
 
-        /// <summary>The vehicle selection menu, hidden until the game shows it; its vehicle's bio shows the icon of the
-        /// vehicle's decade.</summary>
+        /// <summary>The vehicle selection menu, hidden until the game shows it.</summary>
         public static void VehicleSelectionMenu(GameObject root)
         {
             Menu(root, "Drasario.GCU3.UI.VehicleSelectionMenu", root,
                 ("_vehicleConfirmationPopupTitle", F(("_identifier", "VEHICLE_SELECTION_CONFIRM"))));
-            foreach (Component tag in root.GetComponentsInChildren(Find("Drasario.GCU3.UI.DecadeTag"), true))
-            {
-                Set(tag, ("_decadeSettingsContainer", Decades()));
-            }
         }
 
         /// <summary>The decades of the vehicles' years (the 1990s and 2000s), each with its icon (blank art).</summary>
@@ -256,6 +251,11 @@ namespace Drasario.Player
             foreach (Component item in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ItemButton"), true))
             {
                 if (item.GetComponent<Button>() == null) Add(item.gameObject, "UnityEngine.UI.Button", ("m_OnClick", MenuParts.Click(item, "OnButtonPressed")));
+            }
+            // A vehicle's bio shows the icon of the vehicle's decade.
+            foreach (Component tag in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.DecadeTag"), true))
+            {
+                Set(tag, ("_decadeSettingsContainer", Decades()));
             }
             // The race's restrictions are shown with the tags of the restriction UI configuration.
             foreach (Component panel in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.RaceRestrictionPanel"), true))
