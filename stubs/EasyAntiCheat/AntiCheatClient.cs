@@ -1,5 +1,5 @@
 // Stand-in for the Easy Anti-Cheat client (the anti-cheat service's client in the game's process): not the
-// anti-cheat; the client cannot run here, so it receives no integrity violation unless a test's own call reports one.
+// anti-cheat; the client cannot run here, so it receives no integrity violation.
 using System.Collections.Generic;
 
 namespace EasyAntiCheat.Client
@@ -10,8 +10,5 @@ namespace EasyAntiCheat.Client
 
         /// <summary>The messages of the integrity violations the client has received, in order.</summary>
         public static IReadOnlyList<string> IntegrityViolations => _integrityViolations;
-
-        /// <summary>What the service sends on a violation; here only a test's own call reports one.</summary>
-        public static void ReportIntegrityViolation(string message) => _integrityViolations.Add(message);
     }
 }
