@@ -176,7 +176,6 @@ namespace Drasario.Graphics.AntiAliasing
                 {
                     case Drasario.Graphics.FSR.FSRPlugin.Quality.Quality:
                     case Drasario.Graphics.FSR.FSRPlugin.Quality.NativeAA:
-                    case Drasario.Graphics.FSR.FSRPlugin.Quality.UltraQuality:
                         taaQuality = TAAQualityMode.High;
                         break;
                     case Drasario.Graphics.FSR.FSRPlugin.Quality.Balanced:
