@@ -46,5 +46,8 @@ namespace Drasario.Racing.Catalogs
         KERSEfficiency = 51,
         KERSDuration = 52,
         BrakeDegradation = 53,
+
+        Dynamics = 60,
+        Traction = 61,
     }
 }

@@ -462,8 +462,8 @@ namespace Drasario.GCU3.UI
 
         /// <summary>
         /// Returns 0 when no actor is given. Otherwise it gets the mass from the base dynamics
-        /// mode, at a level equal to the body mass reduction level times one minus its degradation
-        /// level. For example, 0.8 and 0.25 give 0.6.
+        /// mode, at a level equal to the dynamics level times one minus the traction level. For
+        /// example, 0.8 and 0.25 give 0.6.
         /// </summary>
         private float ComputeWeight(VehicleActor vehicleActor)
         {
@@ -473,7 +473,7 @@ namespace Drasario.GCU3.UI
             }
 
             IVehicleCharacteristicsComputationData dataComputations = vehicleActor.CharacteristicsModule.CharacteristicsComputationData;
-            float dynamicLevelDynamicsMode = dataComputations.GetDynamicLevel(DynamicCharacteristic.BodyMassReduction) * (1.0f - dataComputations.GetDynamicLevel(DynamicCharacteristic.BodyMassReductionDegradation));
+            float dynamicLevelDynamicsMode = dataComputations.GetDynamicLevel(DynamicCharacteristic.Dynamics) * (1.0f - dataComputations.GetDynamicLevel(DynamicCharacteristic.Traction));
             return vehicleActor.SaveData.FindVehiclePhysicsDescription().GetDynamicsDataDynamicsMode(VehiclePhysicsDescription.DynamicsMode.Base).DynamicsData.ComputeMass(dynamicLevelDynamicsMode);
         }
 
