@@ -29,8 +29,6 @@ namespace Drasario.GCU3.Tools
             {
                 case CurrencyFormatStyle.ICON:
                 case CurrencyFormatStyle.ICON_SCALE:
-                case CurrencyFormatStyle.WithIcon:
-                case CurrencyFormatStyle.IconSmaller:
                 case CurrencyFormatStyle.FrontEndPurchase:
                 case CurrencyFormatStyle.FrontEndReward:
                     // Clears the shared builder so no text from an earlier call leaks into this
