@@ -81,7 +81,8 @@ namespace Drasario.Player
             Add(Obj("GCU3GameManager"), "Drasario.GCU3.Game.GCU3GameManager", ("_gameSettingsContainer", Settings.GameSettingsContainer()));
             Add(Obj("GCU3GameModeManager"), "Drasario.GCU3.Game.GCU3GameModeManager", ("_rulesSet", Asset("Drasario.Core.Game.GameModeRulesSet",
                 ("_startingMode", TitleScreen.Mode), ("_startingScene", TitleScreen.SceneName),
-                ("_rules", new object[] { F(("_mode", TitleScreen.Mode)), RaceSelection.ClassicRule(), F(("_mode", Career.CarDealer.Mode)), F(("_mode", Career.PerformanceShop.Mode)) }))));
+                ("_rules", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(new object[] { F(("_mode", TitleScreen.Mode)), RaceSelection.ClassicRule(),
+                    F(("_mode", Career.CarDealer.Mode)), F(("_mode", Career.PerformanceShop.Mode)) }, Modes.Rules()))))));
             Add(Obj("PriorityManager"), "Drasario.GCU3.Game.PriorityManagement.PriorityManager", ("_settings", Settings.PriorityManagerSettings()));
 
             Add(Obj("GCU3LoadingScreenManager"), "Drasario.GCU3.Game.LoadingScreen.GCU3LoadingScreenManager", BootAssets.LoadingScreens());
@@ -91,12 +92,15 @@ namespace Drasario.Player
             Add(Obj("PlayerInputManager"), "Drasario.Core.Inputs.DrasarioPlayerInputManager", ("m_MaxPlayerCount", 2), ("m_PlayerPrefab", Inputs.PlayerPrefab()));
 
             ScriptableObject contentStoreParameters = Asset("Drasario.StoreContent.ContentStoreParameters");
+            ScriptableObject leaderboardSettings = Menus.Leaderboards.Settings(), freePlayRaceListSettings = RaceSelection.FreePlayRaceListSettings();
             Component database = Add(Obj("DatabaseManager"), "Drasario.Core.FileSystem.DatabaseManager",
-                ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, RaceSelection.FreePlayRaceListSettings(), RaceSelection.RaceModeUISettings(),
+                ("_scriptableObjects", new[] { BootAssets.PersistentPanelsParameters(), contentStoreParameters, freePlayRaceListSettings, RaceSelection.RaceModeUISettings(),
                     RaceSelection.RaceGameModeDynamicImagesSettings(), RaceSelection.FreeplayVehiclePresetBank(),
                     RaceSelection.ItemPricesData(), Menus.OptionPanels.AssistanceAdjustmentSettings(), RaceRoot.RacingLineProjectSettings(),
                     RaceRoot.RaceMarkerModelSetContainer(), Opponents.VehiclePresetBankContainer(),
-                    RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration(), Career.Prices.CurrencyTypeDataMapper(), Career.Prices.CurrencyTypeDataSettings() }));
+                    RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration(),
+                    Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings), Traffic.SettingsContainer(),
+                    Career.Prices.CurrencyTypeDataMapper(), Career.Prices.CurrencyTypeDataSettings() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));
@@ -106,8 +110,7 @@ namespace Drasario.Player
                 ("_splashesStepParameters", BootAssets.SplashesParameters()),
                 ("_loginSettingsSerializedDatabase", Asset("Drasario.StoreCommon.LoginSettingsSerializedDatabase",
                     ("_loginSettings", new[] { New("Drasario.StoreCommon.Steam.SteamSerializedLoginSettings") }))),
-                ("_leaderboardsSettingsDatabase", Asset("Drasario.Store.Leaderboard.LeaderboardSettingsSerializedDatabase",
-                    ("_leaderboardSettings", new[] { New("Drasario.Store.Leaderboard.Steam.SteamSerializedLeaderboardSettings") }))),
+                ("_leaderboardsSettingsDatabase", leaderboardSettings),
                 ("_contentStoreParameters", contentStoreParameters),
                 ("_storeAchievementsParameters", Asset("Drasario.StoreAchievement.DefaultStoreAchievementsParameters",
                     ("_parameters", new[] { New("Drasario.StoreAchievement.Steam.DefaultSteamStoreAchievementsParameter") }))));

@@ -1,5 +1,6 @@
 // The free play's race in Database.db: the topology in France, the track on it and the classic race on that
 // track (the ids and scene names that the race selection uses, RaceSelection).
+using System.Linq;
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -14,11 +15,12 @@ namespace Drasario.Player
         public static Fields Tracks() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.TrackDescription",
             ("_uniqueId", RaceSelection.Track), ("_trackName", "Circuit de France"), ("_topology", RaceSelection.Topology),
             ("_trackScene", RaceSelection.TrackScene), ("_lapCountInFreeMode", 1), ("_localizedName", F(("_identifier", "TRACK_FRANCE"))),
-            ("_raceMarkerModelSetId", RaceRoot.MarkerModelSet)) });
+            ("_markers", RaceCourse.Markers()), ("_raceMarkerModelSetId", RaceRoot.MarkerModelSet)) });
 
         public static Fields RaceList() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.RaceDescription",
-            ("_uniqueId", RaceSelection.Race), ("_editorName", "Sprint"), ("_trackUID", RaceSelection.Track),
-            ("_raceSetup", F(("_raceModeSetup", New("Drasario.GCU3.Catalogs.ClassicRaceModeSetup", ("_minimumRankingToWin", 1), ("_opponentCount", 0)))))) });
+            ("_uniqueId", RaceSelection.Race), ("_editorName", "Sprint"), ("_trackUID", RaceSelection.Track), ("_racePlacementProvider", RaceCourse.Grid()),
+            ("_raceSetup", F(("_raceModeSetup", New("Drasario.GCU3.Catalogs.ClassicRaceModeSetup", ("_minimumRankingToWin", 1), ("_opponentCount", 0)))))) }
+            .Concat(Modes.RaceDescriptions()).Append(Traffic.Race()).ToArray());
 
         /// <summary>The back-on-track trigger that every race car's trigger module reads (its description 332783).</summary>
         public static Fields BackOnTrackTriggers() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.BackOnTrackTriggerRaceDescription",

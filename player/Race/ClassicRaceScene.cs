@@ -1,7 +1,7 @@
-// The classic race mode's scene, built in code as its file would hold it, beside the race mode that
-// RaceSelection.RegisterScenes puts there: the race mode settings' root object, the race mode's vehicle
+// The classic race mode's scene (and each other race mode's, player/Race/Modes.cs), built in code as its file would
+// hold it: the race mode settings' root object, the race mode's vehicle
 // prefabs (the user's car, the opponents driven by the AI, the network ones), the actors' additional settings
-// (the pilot's, the countdown's camera), the racers' view settings (the racing camera, the HUD), loaded by the GUID of
+// (the pilot's, the countdown's camera), the racers' view settings (the racing camera, the HUDs), loaded by the GUID of
 // its path, and the race's menus (RaceMenus).
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -13,6 +13,26 @@ namespace Drasario.Player
     public static class ClassicRaceScene
     {
         private const string Prefabs = "Assets/GCU3/Prefabs/Race/";
+
+        /// <summary>A race mode's scene (the classic race's and each other mode's, Modes): the race mode of the type, its
+        /// modules' parameters (each an asset in its plainest form unless set below), the scene's other root objects,
+        /// the fields every race mode sets (Build, and the traffic actor's prefab, Traffic) and the mode's own.</summary>
+        public static void Register(string scene, string modeType, System.Func<(string, object)[]> fields) =>
+            Engine.RegisterScene("Assets/GCU3/Scenes/RaceModes/" + scene + ".unity", _ =>
+            {
+                Component mode = AddWired(Obj(modeType.Substring(modeType.LastIndexOf('.') + 1)), modeType, 1);
+                for (System.Type t = mode.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+                {
+                    foreach (var field in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    {
+                        if (typeof(ScriptableObject).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract && field.GetValue(mode) == null)
+                            field.SetValue(mode, Asset(field.FieldType.FullName));
+                    }
+                }
+                Build(mode);
+                Set(mode, ("_trafficActorPrefab", Traffic.ActorPrefab()));
+                Set(mode, fields());
+            });
 
         /// <summary>The scene's other root objects and the race mode's serialized fields.</summary>
         public static void Build(Component mode)
@@ -32,7 +52,6 @@ namespace Drasario.Player
                 ("_countdownParameters", Parameters("Drasario.GCU3.GCU3CountdownParameters", "_countdownPrefabAsset", "RaceCountdownMenu", RaceMenus.Countdown)),
                 ("_raceCinematicIntroMenuParameters", Parameters("Drasario.GCU3.RaceMode.RaceCinematicIntroMenuParameters", "_raceCinematicIntroMenuPrefabAsset",
                     "RaceCinematicIntroMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.Race.UI.RaceCinematicIntroMenu"))),
-                ("_endUIParameters", Parameters("Drasario.Racing.Game.RaceEndUIModuleParameters", "_endRaceUI", "ClassicRaceEndMenu", RaceMenus.ClassicRaceEnd)),
                 ("_freeRaceEndMenuModuleParameters", Parameters("Drasario.GCU3.FreeRaceEndMenuModuleParameters", "_freeRaceEndMenu", "FreeRaceEndMenu", RaceMenus.FreeRaceEnd)),
                 ("_endRaceRewardModuleParameters", Parameters("Drasario.GCU3.Race.UI.EndRaceRewardMenuModuleParameters", "_endRaceRewardMenuPrefabAsset",
                     "EndRaceRewardMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.Race.UI.RaceRewardMenu"))),
@@ -42,7 +61,8 @@ namespace Drasario.Player
                 ("_vehiclePreviewModuleParameters", Shared("Drasario.GCU3.GameModes.Modules.VehiclePreviewModuleParameters", "_vehiclePreviewPrefabAsset", "VehiclePreview")),
                 ("_splitVehiclePreviewModuleParameters", Shared("Drasario.GCU3.GameModes.Modules.VehiclePreviewModuleParameters", "_vehiclePreviewPrefabAsset", "SplitScreenVehiclePreview")),
                 ("_mapPreviewModuleParameters", Shared("Drasario.GCU3.GameModes.Modules.MapPreviewModuleParameters", "_mapPreviewPrefabAsset", "MapPreview")),
-                ("_optionsMenuModuleParameters", Shared("Drasario.GCU3.GameModes.Common.OptionsMenuModuleParameters", "_optionsMenuPrefabAsset", "OptionsMenusContainer")),
+                ("_optionsMenuModuleParameters", Set(Shared("Drasario.GCU3.GameModes.Common.OptionsMenuModuleParameters", "_optionsMenuPrefabAsset", "OptionsMenusContainer"),
+                    ("_usePauseMenuFirst", true), ("_pauseGameAtShow", true), ("_showRaceButtons", true), ("_showReturnToTitleScreenButton", true))),
                 ("_raceSelectionMenusContainerModuleParameters", Shared("Drasario.GCU3.GameModes.Common.RaceSelectionMenusContainerModuleParameters",
                     "_raceSelectionMenusContainerPrefabAsset", "RaceSelectionMenusContainer")),
                 ("_vehicleSelectionMenuModuleParameters", Shared("Drasario.GCU3.GameModes.Common.VehicleSelectionMenuModuleParameters", "_vehicleSelectionMenuPrefabAsset", "VehicleSelectionMenu")),
@@ -53,7 +73,7 @@ namespace Drasario.Player
 
         /// <summary>A module's parameters asset, whose reference field names the race's menu prefab (registered by the
         /// GUID of its path, a canvas holding the menu).</summary>
-        private static ScriptableObject Parameters(string typeName, string prefabField, string prefabName, System.Action<GameObject> build,
+        public static ScriptableObject Parameters(string typeName, string prefabField, string prefabName, System.Action<GameObject> build,
             params (string, object)[] fields)
         {
             string path = Prefabs + prefabName + ".prefab";
@@ -99,14 +119,19 @@ namespace Drasario.Player
             return camera;
         }
 
-        /// <summary>The racers' view settings (the racing camera, the user's HUD), an asset loaded by the GUID of its path.</summary>
-        private static string ViewSettings()
+        /// <summary>A racer's HUD prefab, with the mode's own parts if any.</summary>
+        private static GameObject Hud(string name, System.Action<GameObject> own) =>
+            Engine.CreatePrefab(name, root => { Add(root, "UnityEngine.Canvas"); RaceMenus.Hud(root); own?.Invoke(root); }, true);
+
+        /// <summary>The racers' view settings (the racing camera, the user's HUD, each split-screen player's; a mode's own
+        /// HUD parts if any, e.g. the duel's), an asset loaded by the GUID of its path.</summary>
+        public static string ViewSettings(string name = "RacerViewSettings", System.Action<GameObject> own = null)
         {
-            string path = Prefabs + "RacerViewSettings.asset";
+            string path = Prefabs + name + ".asset";
             Addressables.RegisterAsset(Guid(path), Asset("Drasario.Racing.Racer.RacerViewSettings",
                 ("_racingCameraPrefab", RacingCamera()),
                 ("_uiSettings", Asset("Drasario.Racing.Racer.RacerViewUISettings",
-                    ("_singlePlayerUIPrefab", Engine.CreatePrefab("RaceHud", root => { Add(root, "UnityEngine.Canvas"); RaceMenus.Hud(root); }, true))))));
+                    ("_singlePlayerUIPrefab", Hud("RaceHud", own)), ("_splitTwoUIPrefabs", new object[] { Hud("RaceHudSplit1", own), Hud("RaceHudSplit2", own) })))));
             return Guid(path);
         }
     }
