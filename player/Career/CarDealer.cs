@@ -123,19 +123,28 @@ namespace Drasario.Player.Career
                     "Drasario.GCU3.UI.CarDealer.CarDealerStationInteractionMenu")));
         }
 
-        /// <summary>A station's menu, with its parts as the vehicle selection's (the paints' lists, the statistics' gauges), its
-        /// price and its BUY button, selected first.</summary>
+        /// <summary>A station's menu, with its parts as the vehicle selection's (the paints' lists, the statistics' gauges, the
+        /// decade's tag), its price and its BUY button, selected first.</summary>
         private static Component StationMenu(GameObject root)
         {
             GameObject menu = Obj("CarDealerStationMenu", root.transform, true);
             GameObject buyButton = Obj("BuyButton", menu.transform, true);
             MenuParts.Text(buyButton, "Label", "BUY");
             var buy = (Button)Add(buyButton, "UnityEngine.UI.Button");
-            return RaceSelection.Menu(root, "Drasario.GCU3.UI.CarDealer.CarDealerStationMenu", menu, ("_buyButton", buy),
+            Component stationMenu = RaceSelection.Menu(root, "Drasario.GCU3.UI.CarDealer.CarDealerStationMenu", menu, ("_buyButton", buy),
                 ("_buyButtonLocalizedText", Add(buy.transform.Find("Label").gameObject, "Drasario.Core.UI.LocalizedTextMeshPro")),
                 ("_priceText", MenuParts.Text(menu, "Price", "")), ("_buyLocalizedString", F(("_identifier", "CARDEALER_BUY"))),
                 ("_alreadyBoughtLocalizedString", F(("_identifier", "CARDEALER_OWNED"))), ("_lockedLocalizedString", F(("_identifier", "CARDEALER_LOCKED"))),
                 ("_defaultSelectable", buy));
+            DecadeTags(menu);
+            return stationMenu;
+        }
+
+        /// <summary>Each decade tag under the root shows the icon of its vehicle's decade (RaceSelection.Decades).</summary>
+        public static void DecadeTags(GameObject root)
+        {
+            foreach (Component tag in root.GetComponentsInChildren(Find("Drasario.GCU3.UI.DecadeTag"), true))
+                Set(tag, ("_decadeSettingsContainer", RaceSelection.Decades()));
         }
 
         /// <summary>A menu with no button, aimed by the cursor: the menu's own object is its selectable, so that submit goes to

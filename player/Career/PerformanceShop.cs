@@ -112,6 +112,7 @@ namespace Drasario.Player.Career
                 ("_performanceShopWorkshopUpgradeMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopUpgradeMenu")),
                 ("_itemClaimMenu", Menu(root, "Drasario.GCU3.UI.ItemClaimMenu")),
                 ("_workshopsOverviewMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.WorkshopsOverviewMenu")));
+            CarDealer.DecadeTags(root);
         }
 
         /// <summary>A menu and its parts (as the race selection's menus are wired), hidden until shown.</summary>

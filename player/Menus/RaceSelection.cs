@@ -193,7 +193,7 @@ namespace Drasario.Player
         }
 
         /// <summary>The decades of the vehicles' years (the 1990s and 2000s), each with its icon (blank art).</summary>
-        private static ScriptableObject Decades()
+        public static ScriptableObject Decades()
         {
             var decades = new object[2];
             for (int i = 0; i < decades.Length; i++)
