@@ -49,7 +49,8 @@ namespace Drasario.Player
 
         /// <summary>Each mode's race on the track in France (Database.db).</summary>
         public static object[] RaceDescriptions() => System.Array.ConvertAll(All, m => Description("Drasario.GCU3.Catalogs.RaceDescription",
-            ("_uniqueId", m.race), ("_editorName", m.name), ("_trackUID", RaceSelection.Track), ("_raceSetup", F(("_raceModeSetup", New(m.setup, m.fields))))));
+            ("_uniqueId", m.race), ("_editorName", m.name), ("_trackUID", RaceSelection.Track), ("_racePlacementProvider", RaceCourse.Grid()),
+            ("_raceSetup", F(("_raceModeSetup", New(m.setup, m.fields))))));
 
         /// <summary>Each mode's scene: the race mode scene with the mode's end menu and its own parameters.</summary>
         public static void RegisterScenes()

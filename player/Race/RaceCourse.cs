@@ -1,7 +1,7 @@
 // The classic race's course on the track in France, as the track's and the race's descriptions hold it
 // (Database.db): the track's race markers (the start on the start line, a checkpoint at each quarter of the loop,
 // the finish on the last straight, before the grid) and the race's grid (its start spots, two by two behind the
-// start line, as many as the race can hold: nine opponents and the user), placed on the track's racing line
+// start line, as many as the race can hold: nine opponents and two players), placed on the track's racing line
 // (TrackFrance).
 using UnityEngine;
 using static Drasario.Player.SceneFile;
@@ -10,8 +10,8 @@ namespace Drasario.Player
 {
     public static class RaceCourse
     {
-        /// <summary>The most racers on the grid: the free play's most opponents and one player.</summary>
-        public const int GridSize = 10;
+        /// <summary>The most racers on the grid: the free play's most opponents and two players (split screen).</summary>
+        public const int GridSize = 11;
 
         /// <summary>How far the finish is behind the start line, beyond the last row of the grid (m).</summary>
         private const float FinishBehindStart = 90f;

@@ -15,7 +15,7 @@ namespace Drasario.Player
         public const int Settings = 8101, HighwayRace = 4007;
 
         public static object Race() => Description("Drasario.GCU3.Catalogs.RaceDescription",
-            ("_uniqueId", HighwayRace), ("_editorName", "Highway"), ("_trackUID", RaceSelection.Track),
+            ("_uniqueId", HighwayRace), ("_editorName", "Highway"), ("_trackUID", RaceSelection.Track), ("_racePlacementProvider", RaceCourse.Grid()),
             ("_raceSetup", F(("_raceModeSetup", New("Drasario.GCU3.Catalogs.ClassicRaceModeSetup", ("_minimumRankingToWin", 1), ("_opponentCount", 0),
                 ("_trafficDataSetup", F(("_trafficSettingsUniqueId", Settings))))))));
 
