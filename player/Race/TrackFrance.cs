@@ -95,6 +95,7 @@ namespace Drasario.Player
             ground.transform.position = new Vector3(-500f, 0f, -500f);
             ground.AddComponent<UnityEngine.Terrain>().terrainData = new TerrainData { size = new Vector3(1000f, 600f, 1000f) };
             Add(ground, "Drasario.Physics.DOTS.PhysicsTerrainAuthoring");
+            TrackNetworkScene.Build();
         }
 
         /// <summary>The racing line asset (a SerializedRacingLineContainer), as the racing line editor saves it.</summary>
