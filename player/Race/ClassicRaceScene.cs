@@ -49,6 +49,9 @@ namespace Drasario.Player
                     ("_pilotWheelAnimationSettings", Asset("Drasario.GCU3.Pilot.PilotWheelAnimationSettings")),
                     ("_countdownSettings", Asset("Drasario.GCU3.Camera.CountdownCameraActorModuleSettings", ("_cameraPrefab", CountdownCamera()))))),
                 ("_viewSettingsAssetRef", ViewSettings()),
+                // The pad's rumble at each count of the countdown and at its GO (a plain time vibration each).
+                ("_curveVibrationGameModeModuleParamaters", Asset("Drasario.Racing.Vibrations.CarVibrationGameModeModuleParameters",
+                    ("_raceStartCount", Asset("Drasario.Core.Inputs.TimeVibrationData")), ("_raceStartGo", Asset("Drasario.Core.Inputs.TimeVibrationData")))),
                 ("_countdownParameters", Parameters("Drasario.GCU3.GCU3CountdownParameters", "_countdownPrefabAsset", "RaceCountdownMenu", RaceMenus.Countdown)),
                 ("_raceCinematicIntroMenuParameters", Parameters("Drasario.GCU3.RaceMode.RaceCinematicIntroMenuParameters", "_raceCinematicIntroMenuPrefabAsset",
                     "RaceCinematicIntroMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.Race.UI.RaceCinematicIntroMenu"))),

@@ -1,11 +1,14 @@
 using System.Collections.Generic;
 using Drasario.Core.Game;
+using Drasario.Core.Inputs;
+using Drasario.GCU3.GameController;
 using Drasario.GCU3.Game.TitleScreen;
 using Drasario.GCU3.RaceMode;
 using Drasario.GCU3.UI;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Racer;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 using static Drasario.Tests.GCU3UI.TitleScreenMenusTests;
@@ -15,7 +18,8 @@ namespace Drasario.Tests.GCU3Race
     /// <summary>
     /// The classic race from the title screen (player/input/race-drive.txt), as far as it runs today: the race mode
     /// builds its modules and the user's car and the nine opponents of the free play's
-    /// settings on the race's grid, each car on its own start spot, the user's on the last (opponents + players - 1).
+    /// settings on the race's grid, each car on its own start spot, the user's on the last (opponents + players - 1);
+    /// the countdown's GO rumbles the user's gamepad through the game's vibration controller on the user's car.
     /// </summary>
     [Collection("Engine")]
     public class ClassicRaceTests
@@ -45,6 +49,18 @@ namespace Drasario.Tests.GCU3Race
             VehicleActor user = Assert.Single(cars, car => ((VehicleActorBuildParameters)car.Builder.BuildRequest.BuildParameters).RacerData is PlayerRacerData);
             Assert.Equal(spots[9], user.transform.position);
             Assert.Empty(run.Exceptions);
+
+            // The game's vibration controller on the user's car: the gamepad, once used, takes it over, and the countdown's
+            // GO plays on both of its motors for the vibration's time (0.2 s), after which they stop.
+            GCU3CarVibrationController vibration = null;
+            Assert.True(run.RunUntil(() => (vibration = user.GetComponent<GCU3CarVibrationController>()) != null, 600));
+            run.Gamepad("leftShoulder");
+            Assert.IsAssignableFrom<Gamepad>(vibration.InputDevice);
+            var pad = Assert.IsType<GamepadVibrationControl>(vibration.VibrationControl);
+            Assert.True(run.RunUntil(() => pad.LeftMotorAmplitude == 1f && pad.RightMotorAmplitude == 1f, 600));
+            Engine.RunFor(0.5f);
+            Assert.Equal(0f, pad.LeftMotorAmplitude);
+            Assert.Equal(0f, pad.RightMotorAmplitude);
         }
 
         private static void Step(string key)
