@@ -15,13 +15,14 @@ namespace Drasario.Tests.GCU3Race
     /// <summary>
     /// The classic race from the title screen (player/input/race-drive.txt), as far as it runs today: the race mode
     /// builds its modules and the user's car and the nine opponents of the free play's
-    /// settings on the race's grid, each car on its own start spot, the user's on the last (opponents + players - 1).
+    /// settings on the race's grid, each car on its own start spot, the user's on the last (opponents + players - 1),
+    /// on the track's network, deformed and closed.
     /// </summary>
     [Collection("Engine")]
     public class ClassicRaceTests
     {
         [Fact]
-        public void RaceModePutsTheUserAndItsOpponentsOnTheGrid()
+        public void RaceModePutsTheUserAndItsOpponentsOnTheGridOnTheDeformedTrack()
         {
             using var run = new Drasario.Tests.GCU3UI.TitleScreenRun();
             Press("enter");
@@ -44,6 +45,8 @@ namespace Drasario.Tests.GCU3Race
             }
             VehicleActor user = Assert.Single(cars, car => ((VehicleActorBuildParameters)car.Builder.BuildRequest.BuildParameters).RacerData is PlayerRacerData);
             Assert.Equal(spots[9], user.transform.position);
+            // The track's network (Track_France's blocks) is built, deformed and closed: the streaming warm-up goes on.
+            Assert.True(Drasario.TrackCommon.CurrentTrack.Deformed && Drasario.TrackCommon.CurrentTrack.IsClosed);
             Assert.Empty(run.Exceptions);
         }
 
