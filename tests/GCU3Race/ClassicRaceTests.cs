@@ -18,14 +18,15 @@ namespace Drasario.Tests.GCU3Race
     /// <summary>
     /// The classic race from the title screen (player/input/race-drive.txt), as far as it runs today: the race mode
     /// builds its modules and the user's car and the nine opponents of the free play's
-    /// settings on the race's grid, each car on its own start spot, the user's on the last (opponents + players - 1);
-    /// the countdown's GO rumbles the user's gamepad through the game's vibration controller on the user's car.
+    /// settings on the race's grid, each car on its own start spot, the user's on the last (opponents + players - 1),
+    /// on the track's network, deformed and closed; the countdown's GO rumbles the user's gamepad through the game's
+    /// vibration controller on the user's car.
     /// </summary>
     [Collection("Engine")]
     public class ClassicRaceTests
     {
         [Fact]
-        public void RaceModePutsTheUserAndItsOpponentsOnTheGrid()
+        public void RaceModePutsTheUserAndItsOpponentsOnTheGridOnTheDeformedTrack()
         {
             using var run = new Drasario.Tests.GCU3UI.TitleScreenRun();
             Press("enter");
@@ -48,6 +49,8 @@ namespace Drasario.Tests.GCU3Race
             }
             VehicleActor user = Assert.Single(cars, car => ((VehicleActorBuildParameters)car.Builder.BuildRequest.BuildParameters).RacerData is PlayerRacerData);
             Assert.Equal(spots[9], user.transform.position);
+            // The track's network (Track_France's blocks) is built, deformed and closed: the streaming warm-up goes on.
+            Assert.True(Drasario.TrackCommon.CurrentTrack.Deformed && Drasario.TrackCommon.CurrentTrack.IsClosed);
             Assert.Empty(run.Exceptions);
 
             // The game's vibration controller on the user's car: the gamepad, once used, takes it over, and the countdown's
