@@ -31,7 +31,7 @@ namespace Drasario.Player
                 ("_progressionSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3StoryProgressionSaveModuleSettings")),
                 ("_performanceShopSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3PerformanceShopSaveModuleSettings",
                     ("_defaultJapanPerformanceShopGridSettings", PerformanceShopGrid()),
-                    ("_defaultFrancePerformanceShopGridSettings", PerformanceShopGrid()))),
+                    ("_defaultFrancePerformanceShopGridSettings", PerformanceShopGrid()), ("_francePerformanceShopPermissionFlags", Career.ShopBuildings.FrancePermissions))),
                 ("_scoresSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3ScoresSaveModuleSettings")),
                 ("_optionsSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3OptionsSaveModuleSettings")),
                 ("_graphicsSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3GraphicsSaveModuleSettings")),
