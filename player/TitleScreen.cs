@@ -22,6 +22,7 @@ namespace Drasario.Player
             RaceSelection.RegisterScenes();
             Career.CarDealer.Register();
             Career.PerformanceShop.Register();
+            Career.ShopBuildings.Register();
         }
 
         private static void Build()

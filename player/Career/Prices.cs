@@ -10,7 +10,7 @@ namespace Drasario.Player.Career
     public static class Prices
     {
         /// <summary>The main currency (the credits), the player's starting credits, and each model's price.</summary>
-        public const int Credits = 9001, StartingCredits = 30000;
+        public const int Credits = 9001, StartingCredits = 30000, PartWorkshopPrice = 4000;
         private static readonly int[] ModelPrices = { 20000, 25000 };
 
         public static ScriptableObject CurrencyTypeDataMapper() => Asset("Drasario.GCU3.Currency.CurrencyTypeDataMapper", ("_mainCurrencyUid", Credits));
@@ -20,6 +20,11 @@ namespace Drasario.Player.Career
             F(("_uniqueId", Credits), ("_editionName", "Credits"), ("_name", F(("_identifier", "CURRENCY_CREDITS")))) }));
 
         public static object[] StartingCurrencies() => new object[] { F(("_currencyTypeId", Credits), ("_credits", StartingCredits)) };
+
+        /// <summary>The buildings' ranks' prices: the part workshop's first rank.</summary>
+        public static ScriptableObject BuildingRankCurrencyData() => Asset("Drasario.GCU3.Currency.BuildingRankCurrencyData", ("_defaultPrice", new object[0]),
+            ("_buildingRankCurrencies", new object[] { F(("BlueprintUid", BuildingData.PartWorkshop), ("BlueprintName", "PartWorkshop"),
+                ("RankUid", BuildingData.PartWorkshopRank), ("RankIndex", 0), ("RankPrice", new object[] { F(("_currencyTypeId", Credits), ("_credits", PartWorkshopPrice)) })) }));
 
         public static ScriptableObject VehicleModelCurrencyData()
         {

@@ -65,6 +65,9 @@ namespace Drasario.Player
             ("CARDEALER_OWNED", "Owned"),
             ("CARDEALER_LOCKED", "Locked"),
             ("CURRENCY_CREDITS", "Credits"),
+            ("BUILDING_TAB_WORKSHOPS", "Workshops"),
+            ("BUILDING_CATEGORY_PARTSHOP", "Part Workshops"),
+            ("BUILDING_PARTWORKSHOP", "Part Workshop"),
 
             // The options' panels: their choices.
             ("LANGUAGE_ENGLISH", "English"),

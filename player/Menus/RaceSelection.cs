@@ -134,7 +134,7 @@ namespace Drasario.Player
             ("_vehiclePerformancePartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
             ("_vehiclePaintCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePaintCurrencyData")),
             ("_vehicleModelCurrencyData", Career.Prices.VehicleModelCurrencyData()),
-            ("_buildingRankCurrencyData", Asset("Drasario.GCU3.Currency.BuildingRankCurrencyData")));
+            ("_buildingRankCurrencyData", Career.Prices.BuildingRankCurrencyData()));
 
         /// <summary>The race modes' icons (each mode's, blank).</summary>
         public static ScriptableObject RaceGameModeDynamicImagesSettings() => Asset("Drasario.GCU3.UI.RaceGameModeDynamicImagesSettings",

@@ -32,6 +32,7 @@ namespace Drasario.GCU3.Tools
                 case CurrencyFormatStyle.WithIcon:
                 case CurrencyFormatStyle.IconSmaller:
                 case CurrencyFormatStyle.TextMeshPro_SkinnyFont:
+                case CurrencyFormatStyle.HTMLColor:
                 case CurrencyFormatStyle.FrontEndPurchase:
                 case CurrencyFormatStyle.FrontEndReward:
                     // Clears the shared builder so no text from an earlier call leaks into this
@@ -50,7 +51,7 @@ namespace Drasario.GCU3.Tools
                     return _stringBuilder.ToString();
             }
 
-            // Only the icon styles (and the text style with its icon) are handled; any other style throws.
+            // Only the icon styles (and the text and colour styles with their icon) are handled; any other style throws.
             throw new ArgumentOutOfRangeException(nameof(style), style, "Unsupported currency format style.");
         }
 

@@ -1,0 +1,28 @@
+// The building catalog's data in Database.db: one tab of the shop's building selection (Workshops), its one group
+// (the part workshops) and its blueprint, the part workshop (2 by 2 cells, one instance, one rank, its prefab a
+// blank part workshop, player/Career/ShopBuildings.cs); the rank's price is in the item prices (Career.Prices).
+using static Drasario.Player.DatabaseFile;
+using static Drasario.Player.SceneFile;
+
+namespace Drasario.Player
+{
+    public static class BuildingData
+    {
+        public const int PartWorkshopGroup = 9101, PartWorkshop = 9111, PartWorkshopRank = 9112;
+        /// <summary>The catalog's category of the part workshops (BuildingCategory.PartShop).</summary>
+        public const int PartShop = 0;
+
+        public static Fields Data() => CatalogData(
+            new[] { Description("Drasario.GCU3.Catalogs.BuildingGroupDescription", ("_uniqueId", PartWorkshopGroup), ("_editorName", "Part workshops"),
+                ("_category", PartShop), ("_categoryLocalizedName", F(("_identifier", "BUILDING_CATEGORY_PARTSHOP"))),
+                ("_buildingBlueprints", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRanked", ("_uniqueID", PartWorkshop),
+                    ("_name", "PartWorkshop"), ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP"))), ("_category", PartShop),
+                    ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopPath)))), ("_sizeX", 2), ("_sizeZ", 2),
+                    ("_buildingInstancesLimit", 1), ("_ranks", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRank",
+                        ("_uniqueId", PartWorkshopRank), ("_name", "PartWorkshop_1"), ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP"))),
+                        ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopPath))))) })) })) },
+            Description("Drasario.GCU3.Catalogs.BuildingConfigurationDescription", ("_dockableCategories", new object[] { PartShop }),
+                ("_inventoryDisplayOrder", new object[] { New("Drasario.GCU3.Catalogs.BuildingGroupsPerTab",
+                    ("_localizedTabTitle", F(("_identifier", "BUILDING_TAB_WORKSHOPS"))), ("_buildingGroupsList", new object[] { PartWorkshopGroup })) })));
+    }
+}
