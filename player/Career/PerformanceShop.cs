@@ -65,7 +65,7 @@ namespace Drasario.Player.Career
                 ("_performanceShopVehicleSelectionMenuModuleParameters", CarDealer.Parameters("Drasario.GCU3.GameModes.Common.PerformanceShopVehicleSelectionMenuModuleParameters",
                     "_vehicleSelectionMenuPrefabAsset", "PerformanceShopVehicleSelectionMenu", root => RaceSelection.Menu(root, "Drasario.GCU3.UI.PerformanceShopVehicleSelectionMenu", root), Prefabs)),
                 ("_buildingPreviewModuleParameters", CarDealer.Parameters("Drasario.GCU3.GameModes.Modules.BuildingPreviewModuleParameters",
-                    "_buildingPreviewReference", "BuildingPreview", root => AddWired(root, "Drasario.GCU3.Game.BuildingPreview.BuildingPreview", 1), Prefabs)),
+                    "_buildingPreviewReference", "BuildingPreview", ShopBuildings.Preview, Prefabs)),
                 ("_engineersManagementParameters", CarDealer.Parameters("Drasario.GCU3.Game.PerformanceShop.EngineersManagementModuleParameters",
                     "_engineersAssignementMenuPrefabAsset", "EngineersAssignementMenu", root => RaceSelection.Menu(root, "Drasario.GCU3.UI.EngineersAssignementMenu", root), Prefabs)),
                 ("_upgradeAnimationModuleSettings", CarDealer.Parameters("Drasario.GCU3.GameModes.Modules.PerformanceShopBuildingUpgradeAnimationModuleSettings",
