@@ -56,6 +56,17 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu>() != null, 600));
             Assert.Contains("France", scenes);
             Application.logMessageReceived -= onLog;
+
+            // The shop (player/input/shop-building.txt): north enters edition, west opens the building selection, which
+            // lists the part workshop at its price.
+            run.Gamepad("buttonNorth");
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.Game.PerformanceShop.EditionMenu>() != null, 60));
+            run.Gamepad("buttonWest");
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.Game.PerformanceShop.BuildingSelectionMenu>() != null, 60));
+            Transform item = run.Focused<Drasario.GCU3.Game.PerformanceShop.BuildingSelectionMenu>().transform
+                .Find("itemsPanel/panelsContainer/scrollableItemsPanelPrefab(Clone)/itemsContainer/defaultItemButtonPrefab(Clone)/buttonUIHandler");
+            Assert.Equal("Part Workshop", item.Find("titleLocalizedText").GetComponent<TMP_Text>().text);
+            Assert.EndsWith(" 4,000", item.Find("bottomLocalizedText").GetComponent<TMP_Text>().text);
             Assert.Empty(run.Exceptions);
 
             // A second run on the same save: CAREER goes straight to the shop (the chapter's intro is validated, a car
