@@ -107,7 +107,7 @@ namespace Drasario.Player.Career
                 ("_editionMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.EditionMenu")),
                 ("_buildingPlacementMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.BuildingPlacementMenu")),
                 ("_furniturePlacementMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.FurniturePlacementMenu")),
-                ("_buildingSelectionMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.BuildingSelectionMenu")),
+                ("_buildingSelectionMenu", ShopBuildings.SelectionMenu(Menu(root, "Drasario.GCU3.Game.PerformanceShop.BuildingSelectionMenu"))),
                 ("_carDealerBuildingMenu", Menu(root, "Drasario.GCU3.UI.CarDealerBuildingMenu")),
                 ("_performanceShopWorkshopUpgradeMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopUpgradeMenu")),
                 ("_itemClaimMenu", Menu(root, "Drasario.GCU3.UI.ItemClaimMenu")),

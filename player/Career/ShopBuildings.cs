@@ -9,7 +9,8 @@ namespace Drasario.Player.Career
 {
     public static class ShopBuildings
     {
-        public const string PartWorkshopPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop.prefab";
+        public const string PartWorkshopPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop.prefab",
+            PartWorkshopGraphicsPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop_Rank1.prefab";
 
         public static readonly PermissionFlags FrancePermissions = PermissionsPreset.France | PermissionFlags.CanEnterEdition | PermissionFlags.AddBuildings
             | PermissionFlags.MoveBuildings | PermissionFlags.DisassembleBuildings | PermissionFlags.CanCancelBuildingPlacement;
@@ -18,6 +19,26 @@ namespace Drasario.Player.Career
         public static void Preview(GameObject root) =>
             Add(((Component)Get(AddWired(root, "Drasario.GCU3.Game.BuildingPreview.BuildingPreview", 1), "_camera")).gameObject, "Drasario.Graphics.DrasarioSRPCamera");
 
-        public static void Register() => Prefab(PartWorkshopPath, root => AddWired(root, "Drasario.GCU3.Game.PerformanceShop.PartWorkshop", 1));
+        /// <summary>The building selection, a menu of the pointer (its context shows the mouse): its canvas's raycaster, each
+        /// item button's image that the pointer hits, the preview's image, which the pointer goes through, and the items and separators that its lists clone, prefabs of their own.</summary>
+        public static Component SelectionMenu(Component menu)
+        {
+            Add(menu.GetComponentInParent<Canvas>(true).gameObject, "UnityEngine.UI.GraphicRaycaster");
+            foreach (Component item in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ItemButton"), true)) Add(item.gameObject, "UnityEngine.UI.Image");
+            foreach (UnityEngine.UI.RawImage image in menu.GetComponentsInChildren<UnityEngine.UI.RawImage>(true)) image.raycastTarget = false;
+            foreach (Component panel in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ScrollableItemsPanel"), true))
+            {
+                foreach (string template in new[] { "_titledSeparatorPrefab", "_tallTitledSeparatorPrefab", "_defaultItemButtonPrefab" })
+                    ((Component)Get(panel, template)).transform.SetParent(null, false);
+                ((GameObject)Get(panel, "_separatorPrefab")).transform.SetParent(null, false);
+            }
+            return menu;
+        }
+
+        public static void Register()
+        {
+            Prefab(PartWorkshopPath, root => AddWired(root, "Drasario.GCU3.Game.PerformanceShop.PartWorkshop", 2));
+            Prefab(PartWorkshopGraphicsPath, root => Add(root, "UnityEngine.Animator"));
+        }
     }
 }

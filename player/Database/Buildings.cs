@@ -1,6 +1,6 @@
 // The building catalog's data in Database.db: one tab of the shop's building selection (Workshops), its one group
 // (the part workshops) and its blueprint, the part workshop (2 by 2 cells, one instance, one rank, its prefab a
-// blank part workshop, player/Career/ShopBuildings.cs); the rank's price is in the item prices (Career.Prices).
+// blank part workshop, its rank's graphics blank too, player/Career/ShopBuildings.cs); the rank's price is in the item prices (Career.Prices).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -20,7 +20,7 @@ namespace Drasario.Player
                     ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopPath)))), ("_sizeX", 2), ("_sizeZ", 2),
                     ("_buildingInstancesLimit", 1), ("_ranks", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRank",
                         ("_uniqueId", PartWorkshopRank), ("_name", "PartWorkshop_1"), ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP"))),
-                        ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopPath))))) })) })) },
+                        ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphicsPath))))) })) })) },
             Description("Drasario.GCU3.Catalogs.BuildingConfigurationDescription", ("_dockableCategories", new object[] { PartShop }),
                 ("_inventoryDisplayOrder", new object[] { New("Drasario.GCU3.Catalogs.BuildingGroupsPerTab",
                     ("_localizedTabTitle", F(("_identifier", "BUILDING_TAB_WORKSHOPS"))), ("_buildingGroupsList", new object[] { PartWorkshopGroup })) })));
