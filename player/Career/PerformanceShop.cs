@@ -94,7 +94,7 @@ namespace Drasario.Player.Career
 
         /// <summary>The shop's menus, each on a child object of its own with its parts, hidden until shown: the free-roam menu
         /// (aimed by the cursor: its own object is its selectable), the workshop's, the close-up car's, the car drag's, the
-        /// edition's, the buildings' placement and selection, the furniture's placement, the car dealer building's, the
+        /// edition's and the buildings' placement (aimed by the cursor too), the buildings' selection, the furniture's placement, the car dealer building's, the
         /// workshop upgrade's, the item claim's and the workshops' overview.</summary>
         private static void MenuContainer(GameObject root)
         {
@@ -104,8 +104,8 @@ namespace Drasario.Player.Career
                 ("_workshopMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopMenu")),
                 ("_closeUpCarMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopCloseUpCarMenu")),
                 ("_carDragMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.CarDragMenu")),
-                ("_editionMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.EditionMenu")),
-                ("_buildingPlacementMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.BuildingPlacementMenu")),
+                ("_editionMenu", CarDealer.FreeRoamMenu(Obj("EditionMenu", root.transform, true), "Drasario.GCU3.Game.PerformanceShop.EditionMenu")),
+                ("_buildingPlacementMenu", CarDealer.FreeRoamMenu(Obj("BuildingPlacementMenu", root.transform, true), "Drasario.GCU3.Game.PerformanceShop.BuildingPlacementMenu")),
                 ("_furniturePlacementMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.FurniturePlacementMenu")),
                 ("_buildingSelectionMenu", ShopBuildings.SelectionMenu(Menu(root, "Drasario.GCU3.Game.PerformanceShop.BuildingSelectionMenu"))),
                 ("_carDealerBuildingMenu", Menu(root, "Drasario.GCU3.UI.CarDealerBuildingMenu")),
