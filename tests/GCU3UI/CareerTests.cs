@@ -15,13 +15,14 @@ namespace Drasario.Tests.GCU3UI
     /// camera nudged, its cursor aims at the first station, selected; its menu shows the car's price and BUY; YES takes
     /// the price from the starting credits and the car is owned; back, the camera moved to the exit's button, which
     /// starts the performance shop of the chapter's country (its scene, France) and its free-roam menu. A second run goes
-    /// straight to the shop.
+    /// straight to the shop. There (player/input/shop-building.txt), edition's building selection buys the part workshop,
+    /// its placement cancelled keeps it owned, placed from the owned entry it is on the shop's grid, and kept.
     /// </summary>
     [Collection("Engine")]
     public class CareerTests
     {
         [Fact]
-        public void CareerBuysTheFirstCarAtTheDealerThenExitsToTheShop()
+        public void CareerBuysTheFirstCarAtTheDealerThenPlacesAWorkshopInTheShop()
         {
             using var run = new TitleScreenRun();
             var scenes = new System.Collections.Generic.List<string>();
@@ -67,6 +68,21 @@ namespace Drasario.Tests.GCU3UI
                 .Find("itemsPanel/panelsContainer/scrollableItemsPanelPrefab(Clone)/itemsContainer/defaultItemButtonPrefab(Clone)/buttonUIHandler");
             Assert.Equal("Part Workshop", item.Find("titleLocalizedText").GetComponent<TMP_Text>().text);
             Assert.EndsWith(" 4,000", item.Find("bottomLocalizedText").GetComponent<TMP_Text>().text);
+            // A click on it, YES: paid and owned; back cancels the placement (kept owned); clicked again, it is placed.
+            TitleScreenMenusTests.Press(ShopItem, "click");
+            run.Key("upArrow");
+            run.Key("enter");
+            Assert.Equal(6000, save.Wallet.Currencies[0].Credits);
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.Game.PerformanceShop.BuildingPlacementMenu>() != null, 60));
+            run.Key("escape");
+            Assert.Equal(9111, (int)Assert.Single(save.OwnedBuildings.OwnedBuildings).BlueprintUID);
+            run.Gamepad("buttonWest");
+            TitleScreenMenusTests.Press(ShopItem, "click");
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.Game.PerformanceShop.BuildingPlacementMenu>() != null, 60));
+            run.Key("enter");
+            Assert.True(run.RunUntil(() => ShopBuildings().Count == 1, 60));
+            Assert.Empty(save.OwnedBuildings.OwnedBuildings);
+            Assert.Equal(6000, save.Wallet.Currencies[0].Credits);
             Assert.Empty(run.Exceptions);
 
             // A second run on the same save: CAREER goes straight to the shop (the chapter's intro is validated, a car
@@ -78,9 +94,18 @@ namespace Drasario.Tests.GCU3UI
             run.Key("enter");
             Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu>() != null, 1500));
             save = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData;
-            Assert.Equal(10000, save.Wallet.Currencies[0].Credits);
+            Assert.Equal(6000, save.Wallet.Currencies[0].Credits);
             Assert.Equal(5101, (int)Assert.Single(save.Vehicles).ModelDescUniqueID);
+            Assert.Equal(9111, (int)Assert.Single(ShopBuildings()).BlueprintUID);
         }
+
+        private const string ShopItem = "PerformanceShopGameMode/uiRoot/PerformanceShopMenuContainer(Clone)/BuildingSelectionMenu/itemsPanel/panelsContainer/"
+            + "scrollableItemsPanelPrefab(Clone)/itemsContainer/defaultItemButtonPrefab(Clone)";
+
+        /// <summary>The buildings placed in France's shop, as its static save module holds them.</summary>
+        private static System.Collections.Generic.List<GCU3BuildingSaveData> ShopBuildings() =>
+            System.Linq.Enumerable.Single(GCU3SaveStrategy.Instance.GetModule<GCU3StaticPerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId,
+                shop => (int)shop.Key == Drasario.Player.CountryData.France).Value.Buildings;
 
         private static void Step(TitleScreenRun run, string key)
         {
