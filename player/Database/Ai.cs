@@ -46,8 +46,12 @@ namespace Drasario.Player
             ("_heatmapSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiHeatmapSettings", Heatmap)),
             ("_routePlanificationSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiRoutePlanificationSettings", RoutePlanification)),
             ("_extrapolationSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiExtrapolationSettings", Extrapolation)),
-            ("_racingLineToPathSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiRacingLineToPathSettings", RacingLineToPath)),
-            ("_steeringControlPidSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringControlPidSettings", SteeringPid)),
+            // Its request settings carry the id its blob is registered under (the settings' own id).
+            ("_racingLineToPathSettings", new[] { New("Drasario.Racing.Catalogs.Ai.VehicleAiRacingLineToPathSettings", ("_uniqueId", RacingLineToPath),
+                ("_data", New("Drasario.Ai.DOTS.RacingLineToPathRequestSettings", ("_uniqueId", RacingLineToPath)))) }),
+            // The steering PID keeps a history of its last errors (none would leave it nothing to drop when full).
+            ("_steeringControlPidSettings", new[] { New("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringControlPidSettings", ("_uniqueId", SteeringPid),
+                ("_data", New("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringControlPidSettingsData", ("_errorHistorySettings", new Drasario.Ai.DOTS.PidErrorHistorySettings(10))))) }),
             ("_fsmSettingsContainer", New("Drasario.Racing.Catalogs.Ai.VehicleAiFsmSettingsContainer",
                 ("_vehicleAiStateSettings", new[] { State(GridStart, "GridStartStateSettingsData"), State(Normal, "NormalStateSettingsData"),
                     State(Assistance, "AssistanceStateSettingsData") }),
