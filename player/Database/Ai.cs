@@ -2,7 +2,8 @@
 // pace), the vehicle AI settings (one preset, the default, naming one of each settings of the configuration's
 // container, and the state machine: grid start, normal and assistance states with their transitions) and the GCU3 AI
 // settings (one preset, the default: overtaking, route planning and heatmap settings). Each settings holds the
-// values its type starts with; the curves are flat.
+// values its type starts with, but the ids its inner data keys its blob by and the steering PID's error history
+// (ten values); the curves are flat.
 using UnityEngine;
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
@@ -48,7 +49,9 @@ namespace Drasario.Player
             ("_extrapolationSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiExtrapolationSettings", Extrapolation)),
             ("_racingLineToPathSettings", new[] { New("Drasario.Racing.Catalogs.Ai.VehicleAiRacingLineToPathSettings", ("_uniqueId", RacingLineToPath),
                 ("_data", New("Drasario.Ai.DOTS.RacingLineToPathRequestSettings", ("_uniqueId", RacingLineToPath)))) }),
-            ("_steeringControlPidSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringControlPidSettings", SteeringPid)),
+            ("_steeringControlPidSettings", new[] { New("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringControlPidSettings", ("_uniqueId", SteeringPid),
+                ("_data", New("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringControlPidSettingsData",
+                    ("_errorHistorySettings", New("Drasario.Ai.DOTS.PidErrorHistorySettings", ("maxValuesCount", 10)))))) }),
             ("_fsmSettingsContainer", New("Drasario.Racing.Catalogs.Ai.VehicleAiFsmSettingsContainer",
                 ("_vehicleAiStateSettings", new[] { State(GridStart, "GridStartStateSettingsData"), State(Normal, "NormalStateSettingsData"),
                     State(Assistance, "AssistanceStateSettingsData") }),
