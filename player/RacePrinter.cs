@@ -1,7 +1,8 @@
 // The race, as text: while a race mode runs, the player prints its countdown (the countdown module's events), the
 // race's start and finish (RaceMode's events), each checkpoint and lap that a racer's progression reports
 // (RacerProgression's events, the finish among them), and each second of the race the user's car's speed, lap and
-// progress along the racing line (the normalized distance that the racing line analysis gives its car).
+// progress along the racing line (the normalized distance that the racing line analysis gives its car), each five
+// seconds the same, with its position, for each opponent.
 using System;
 using Drasario.Core.Game;
 using Drasario.Racing.Actor.VehicleActor;
@@ -49,6 +50,11 @@ namespace Drasario.Player
                 {
                     float speed = car.DataModule != null ? car.DataModule.Speed.ToUnit(Drasario.Core.SpeedUnit.KMH) : 0f;
                     Console.WriteLine($"race at frame {Time.frameCount}: user's car {speed:0.0} km/h, lap {racer.Progression?.CurrentLap}, progress {Progress(car):0.000}");
+                }
+                else if (racer?.VehicleActor is VehicleActor opponent && Time.frameCount % 300 == 0)
+                {
+                    float speed = opponent.DataModule != null ? opponent.DataModule.Speed.ToUnit(Drasario.Core.SpeedUnit.KMH) : 0f;
+                    Console.WriteLine($"race at frame {Time.frameCount}: opponent {racer.Id} {speed:0.0} km/h at {opponent.transform.position}, lap {racer.Progression?.CurrentLap}, progress {Progress(opponent):0.000}");
                 }
             }
         }

@@ -35,6 +35,7 @@ namespace Drasario.Player
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog", AiData.SkillsData),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsCatalog", AiData.SettingsData),
             ("Drasario.GCU3.Catalogs.GCU3AiSettingsCatalog", AiData.Gcu3SettingsData),
+            ("Drasario.GCU3.Catalogs.AiRevvCatalog", AiData.RevvData),
         };
 
         /// <summary>The managers, each on its own object of the root scene.</summary>

@@ -1,9 +1,9 @@
 // The AI catalogs' data in Database.db: the skills (one profile, the default that the configuration names, with its
 // pace), the vehicle AI settings (one preset, the default, naming one of each settings of the configuration's
-// container, and the state machine: grid start, normal and assistance states with their transitions) and the GCU3 AI
-// settings (one preset, the default: overtaking, route planning and heatmap settings). Each settings holds the
-// values its type starts with, but the ids its inner data keys its blob by and the steering PID's error history
-// (ten values); the curves are flat.
+// container, and the state machine: grid start, normal and assistance states with their transitions), the GCU3 AI
+// settings (one preset, the default: overtaking, route planning and heatmap settings) and the AI's revving on the
+// grid. Each settings holds the values its type starts with, but for the id its inner data keys its blob by and the
+// steering PID's error history (ten values); the curves are flat.
 using UnityEngine;
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
@@ -68,6 +68,11 @@ namespace Drasario.Player
                     ("_overtakingSettings", Unique("Drasario.Ai.DOTS.AiOvertakingSettings", Overtaking)),
                     ("_routePlanificationSettings", Unique("Drasario.GCU3.Catalogs.GCU3AiRoutePlanificationSettings", Gcu3RoutePlanification)),
                     ("_heatmapSettings", Unique("Drasario.GCU3.Catalogs.GCU3AiHeatmapSettings", Gcu3Heatmap))))));
+
+        /// <summary>The AI's revving on the grid: the one description the AI builder reads (id 334003), throttle pushed
+        /// for 0.2 to 0.5 s every 0.5 to 1 s.</summary>
+        public static Fields RevvData() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.AiRevvDescription", ("_uniqueId", 334003),
+            ("_throttlePushDurationRange", new Vector2(0.2f, 0.5f)), ("_throttlePushDelayRange", new Vector2(0.5f, 1f))) });
 
         /// <summary>A list of one settings of the type, with its id and the values it starts with.</summary>
         private static object[] Unique(string typeName, int id) => new[] { New(typeName, ("_uniqueId", id)) };
