@@ -1,9 +1,8 @@
 // The AI catalogs' data in Database.db: the skills (one profile, the default that the configuration names, with its
 // pace), the vehicle AI settings (one preset, the default, naming one of each settings of the configuration's
 // container, and the state machine: grid start, normal and assistance states with their transitions), the GCU3 AI
-// settings (one preset, the default: overtaking, route planning and heatmap settings) and the AI's revving on the
-// grid. Each settings holds the values its type starts with, but for the id its inner data keys its blob by and the
-// steering PID's error history (ten values); the curves are flat.
+// settings (one preset, the default: overtaking, route planning and heatmap settings) and the AI's revving on the grid.
+// Each settings holds the values its type starts with; the curves are flat.
 using UnityEngine;
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
@@ -47,11 +46,12 @@ namespace Drasario.Player
             ("_heatmapSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiHeatmapSettings", Heatmap)),
             ("_routePlanificationSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiRoutePlanificationSettings", RoutePlanification)),
             ("_extrapolationSettings", Unique("Drasario.Racing.Catalogs.Ai.VehicleAiExtrapolationSettings", Extrapolation)),
+            // Its request settings carry the id its blob is registered under (the settings' own id).
             ("_racingLineToPathSettings", new[] { New("Drasario.Racing.Catalogs.Ai.VehicleAiRacingLineToPathSettings", ("_uniqueId", RacingLineToPath),
                 ("_data", New("Drasario.Ai.DOTS.RacingLineToPathRequestSettings", ("_uniqueId", RacingLineToPath)))) }),
+            // The steering PID keeps a history of its last errors (none would leave it nothing to drop when full).
             ("_steeringControlPidSettings", new[] { New("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringControlPidSettings", ("_uniqueId", SteeringPid),
-                ("_data", New("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringControlPidSettingsData",
-                    ("_errorHistorySettings", New("Drasario.Ai.DOTS.PidErrorHistorySettings", ("maxValuesCount", 10)))))) }),
+                ("_data", New("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringControlPidSettingsData", ("_errorHistorySettings", new Drasario.Ai.DOTS.PidErrorHistorySettings(10))))) }),
             ("_fsmSettingsContainer", New("Drasario.Racing.Catalogs.Ai.VehicleAiFsmSettingsContainer",
                 ("_vehicleAiStateSettings", new[] { State(GridStart, "GridStartStateSettingsData"), State(Normal, "NormalStateSettingsData"),
                     State(Assistance, "AssistanceStateSettingsData") }),
@@ -69,10 +69,10 @@ namespace Drasario.Player
                     ("_routePlanificationSettings", Unique("Drasario.GCU3.Catalogs.GCU3AiRoutePlanificationSettings", Gcu3RoutePlanification)),
                     ("_heatmapSettings", Unique("Drasario.GCU3.Catalogs.GCU3AiHeatmapSettings", Gcu3Heatmap))))));
 
-        /// <summary>The AI's revving on the grid: the one description the AI builder reads (id 334003), throttle pushed
-        /// for 0.2 to 0.5 s every 0.5 to 1 s.</summary>
+        /// <summary>The AI's revving on the grid (the one description the AI builder reads, 334003): how long it pushes
+        /// the throttle and how long it waits between two pushes (s).</summary>
         public static Fields RevvData() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.AiRevvDescription", ("_uniqueId", 334003),
-            ("_throttlePushDurationRange", new Vector2(0.2f, 0.5f)), ("_throttlePushDelayRange", new Vector2(0.5f, 1f))) });
+            ("_throttlePushDurationRange", new Vector2(0.2f, 0.5f)), ("_throttlePushDelayRange", new Vector2(0.5f, 1.5f))) });
 
         /// <summary>A list of one settings of the type, with its id and the values it starts with.</summary>
         private static object[] Unique(string typeName, int id) => new[] { New(typeName, ("_uniqueId", id)) };
