@@ -1,0 +1,44 @@
+// The performance shop's buildings, as the project's assets hold them: France's shop's permissions (the save module
+// settings' serialized flags: France's preset, and its edition: enter it, add, move and disassemble buildings, cancel
+// a placement), and the buildings' prefabs (the part workshop's, blank), loaded by the GUID of their paths.
+using Drasario.GCU3.Game.PerformanceShop;
+using UnityEngine;
+using static Drasario.Player.SceneFile;
+
+namespace Drasario.Player.Career
+{
+    public static class ShopBuildings
+    {
+        public const string PartWorkshopPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop.prefab",
+            PartWorkshopGraphicsPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop_Rank1.prefab";
+
+        public static readonly PermissionFlags FrancePermissions = PermissionsPreset.France | PermissionFlags.CanEnterEdition | PermissionFlags.AddBuildings
+            | PermissionFlags.MoveBuildings | PermissionFlags.DisassembleBuildings | PermissionFlags.CanCancelBuildingPlacement;
+
+        /// <summary>The building selection's preview: its camera (with the render pipeline's camera), building and lighting roots.</summary>
+        public static void Preview(GameObject root) =>
+            Add(((Component)Get(AddWired(root, "Drasario.GCU3.Game.BuildingPreview.BuildingPreview", 1), "_camera")).gameObject, "Drasario.Graphics.DrasarioSRPCamera");
+
+        /// <summary>The building selection, a menu of the pointer (its context shows the mouse): its canvas's raycaster, each
+        /// item button's image that the pointer hits, the preview's image, which the pointer goes through, and the items and separators that its lists clone, prefabs of their own.</summary>
+        public static Component SelectionMenu(Component menu)
+        {
+            Add(menu.GetComponentInParent<Canvas>(true).gameObject, "UnityEngine.UI.GraphicRaycaster");
+            foreach (Component item in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ItemButton"), true)) Add(item.gameObject, "UnityEngine.UI.Image");
+            foreach (UnityEngine.UI.RawImage image in menu.GetComponentsInChildren<UnityEngine.UI.RawImage>(true)) image.raycastTarget = false;
+            foreach (Component panel in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ScrollableItemsPanel"), true))
+            {
+                foreach (string template in new[] { "_titledSeparatorPrefab", "_tallTitledSeparatorPrefab", "_defaultItemButtonPrefab" })
+                    ((Component)Get(panel, template)).transform.SetParent(null, false);
+                ((GameObject)Get(panel, "_separatorPrefab")).transform.SetParent(null, false);
+            }
+            return menu;
+        }
+
+        public static void Register()
+        {
+            Prefab(PartWorkshopPath, root => AddWired(root, "Drasario.GCU3.Game.PerformanceShop.PartWorkshop", 2));
+            Prefab(PartWorkshopGraphicsPath, root => Add(root, "UnityEngine.Animator"));
+        }
+    }
+}
