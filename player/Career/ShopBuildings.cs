@@ -1,6 +1,6 @@
 // The performance shop's buildings, as the project's assets hold them: France's shop's permissions (the save module
 // settings' serialized flags: France's preset, and its edition: enter it, add, move and disassemble buildings, cancel
-// a placement), and the buildings' prefabs (the part workshop's, blank), loaded by the GUID of their paths.
+// a placement), and the buildings' prefabs (the part workshop's, blank, with its collider that the cursor's ray aims at), loaded by the GUID of their paths.
 using Drasario.GCU3.Game.PerformanceShop;
 using UnityEngine;
 using static Drasario.Player.SceneFile;
@@ -37,7 +37,11 @@ namespace Drasario.Player.Career
 
         public static void Register()
         {
-            Prefab(PartWorkshopPath, root => AddWired(root, "Drasario.GCU3.Game.PerformanceShop.PartWorkshop", 2));
+            Prefab(PartWorkshopPath, root =>
+            {
+                AddWired(root, "Drasario.GCU3.Game.PerformanceShop.PartWorkshop", 2);
+                ((BoxCollider)Add(root, "UnityEngine.BoxCollider")).size = new Vector3(6, 3, 6);
+            });
             Prefab(PartWorkshopGraphicsPath, root => Add(root, "UnityEngine.Animator"));
         }
     }
