@@ -16,7 +16,8 @@ namespace Drasario.Tests.GCU3UI
     /// the price from the starting credits and the car is owned; back, the camera moved to the exit's button, which
     /// starts the performance shop of the chapter's country (its scene, France) and its free-roam menu. A second run goes
     /// straight to the shop. There (player/input/shop-building.txt), edition's building selection buys the part workshop,
-    /// its placement cancelled keeps it owned, placed from the owned entry it is on the shop's grid, and kept.
+    /// its placement cancelled keeps it owned, placed from the owned entry it is on the shop's grid; moved and rotated, stored,
+    /// placed again from the inventory, and kept.
     /// </summary>
     [Collection("Engine")]
     public class CareerTests
@@ -82,6 +83,31 @@ namespace Drasario.Tests.GCU3UI
             run.Key("enter");
             Assert.True(run.RunUntil(() => ShopBuildings().Count == 1, 60));
             Assert.Empty(save.OwnedBuildings.OwnedBuildings);
+            Assert.Equal(6000, save.Wallet.Currencies[0].Credits);
+            // In edition, the cursor aimed at it: submit lifts it, page down rotates it, the stick moves it, submit places it.
+            Step(run, "escape");
+            Hold("leftStick/right", 5);
+            run.Key("enter");
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.Game.PerformanceShop.BuildingPlacementMenu>() != null, 60));
+            Step(run, "pageDown");
+            Hold("leftStick/right", 40);
+            run.Key("enter");
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.Game.PerformanceShop.EditionMenu>() != null, 60));
+            GCU3BuildingSaveData placed = Assert.Single(ShopBuildings());
+            Assert.Equal((1, 1, "CW_90"), (placed.MainCellX, placed.MainCellZ, placed.Orientation.ToString()));
+            // Lifted again, the north button stores it: owned, no longer in the shop.
+            Hold("leftStick/left", 15);
+            run.Key("enter");
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.Game.PerformanceShop.BuildingPlacementMenu>() != null, 60));
+            run.Gamepad("buttonNorth");
+            Assert.Empty(ShopBuildings());
+            Assert.Single(save.OwnedBuildings.OwnedBuildings);
+            // Placed from the inventory (no payment).
+            run.Gamepad("buttonWest");
+            TitleScreenMenusTests.Press(ShopItem, "click");
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.Game.PerformanceShop.BuildingPlacementMenu>() != null, 60));
+            run.Key("enter");
+            Assert.True(run.RunUntil(() => ShopBuildings().Count == 1, 60));
             Assert.Equal(6000, save.Wallet.Currencies[0].Credits);
             Assert.Empty(run.Exceptions);
 
