@@ -22,10 +22,21 @@ namespace Drasario.Player
         public const int Gcu3Settings = 7201;
         private const int Overtaking = 7211, Gcu3RoutePlanification = 7212, Gcu3Heatmap = 7213;
 
+        /// <summary>The skill modifiers of the configuration, each by its type; the default profile scales each by one
+        /// (with none, each modifier would be zero: an opponent's velocity target, braking point and reaction time).</summary>
+        private static readonly string[] SkillModifiers = { "BrakingPointVelocityModifier", "BrakingPointCurvatureRadiusModifier",
+            "ControlsReactionTimeModifier", "PathFollowingVelocityModifier", "SafetyLateralDistanceModifier", "SafetyNoseToTailDistanceModifier" };
+
+        private static int Modifier(string type) => 7011 + System.Array.IndexOf(SkillModifiers, type);
+
         public static Fields SkillsData() => CatalogData(
             new[] { Description("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsDescription", ("_uniqueId", DefaultSkills), ("_name", "Default"),
-                ("_profile", New("Drasario.Racing.Catalogs.Ai.AiSkillsProfile", ("_uniqueId", DefaultSkills), ("_name", "Default"), ("_skillPaceId", Pace)))) },
+                ("_profile", New("Drasario.Racing.Catalogs.Ai.AiSkillsProfile", ("_uniqueId", DefaultSkills), ("_name", "Default"), ("_skillPaceId", Pace),
+                    ("_skillsProfileData", new[] { New("Drasario.Racing.Catalogs.Ai.AiSkillProfileData", ("_skillModifiersData", System.Array.ConvertAll(SkillModifiers,
+                        m => New("Drasario.Racing.Catalogs.Ai.AiSkillModifierProfileData", ("_skillModifierId", Modifier(m)), ("_skillModifierRange", Vector2.one))))) })))) },
             Description("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsConfigurationDescription", ("_uniqueId", Configuration), ("_defaultSkillProfileId", DefaultSkills),
+                ("_aiSkillModifiersContainer", New("Drasario.Racing.Catalogs.Ai.AiSkillModifiersContainer", ("_skillModifiers",
+                    System.Array.ConvertAll(SkillModifiers, m => New("Drasario.Racing.Catalogs.Ai." + m, ("_uniqueId", Modifier(m))))))),
                 ("_aiSkillPacesContainer", New("Drasario.Racing.Catalogs.Ai.AiSkillsPaceContainer", ("_skillPaces", new[] {
                     New("Drasario.Racing.Catalogs.Ai.AiSkillPace", ("_uniqueId", Pace), ("_paceCurve", AnimationCurve.Constant(0f, 1f, 0.5f))) })))));
 
