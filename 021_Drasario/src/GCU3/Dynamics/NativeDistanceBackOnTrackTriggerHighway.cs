@@ -78,16 +78,18 @@ namespace Drasario.GCU3.Dynamics
 				// where the opponent is.
 				crossedCheckpoint = opponentCrossedCheckpoint;
 				racingLineLap = opponentRacingLineLap;
-				RequestBackOnTrack(ref nativeBackOnTrackExecutionContext, in racingLineContainer, in opponentRacingLineRegistrationData);
+				RequestBackOnTrack(ref nativeBackOnTrackExecutionContext, in racingLineContainer, in opponentRacingLineRegistrationData, BackOnTrackLongitudinalVelocity);
 			}
 			else if (ElapsedAirTime > MaxAirDuration)
 			{
-				RequestBackOnTrack(ref nativeBackOnTrackExecutionContext, in racingLineContainer, in racingLineRegistrationData);
+				RequestBackOnTrack(ref nativeBackOnTrackExecutionContext, in racingLineContainer, in racingLineRegistrationData, BackOnTrackLongitudinalVelocity);
 			}
 		}
 
-		private void RequestBackOnTrack(ref NativeBackOnTrackExecutionContext nativeBackOnTrackExecutionContext, in RacingLineContainer racingLineContainer,
-			in RacingLineRegistrationData racingLineRegistrationData)
+		/// <summary>The car is put back on the racing line's lane centre, facing along it, at the given forward speed
+		/// (the highway triggers' shared request).</summary>
+		internal static void RequestBackOnTrack(ref NativeBackOnTrackExecutionContext nativeBackOnTrackExecutionContext, in RacingLineContainer racingLineContainer,
+			in RacingLineRegistrationData racingLineRegistrationData, float backOnTrackLongitudinalVelocity)
 		{
 			nativeBackOnTrackExecutionContext.IsBackOnTrackRequired = true;
 			nativeBackOnTrackExecutionContext.BackOnTrackPosition = GCU3RacingLineHelpers.GetRacingLineLaneCenterPosition(
@@ -99,7 +101,7 @@ namespace Drasario.GCU3.Dynamics
 			float3 normal = RacingLineHelpers.GetNormal(racingLineContainer.racingLine, racingLineRegistrationData);
 			float3 up = RacingLineHelpers.GetUp(racingLineContainer.racingLine, racingLineRegistrationData);
 			nativeBackOnTrackExecutionContext.BackOnTrackRotation = quaternion.LookRotation(normal, up);
-			nativeBackOnTrackExecutionContext.BackOnTrackLongitudinalVelocity = BackOnTrackLongitudinalVelocity;
+			nativeBackOnTrackExecutionContext.BackOnTrackLongitudinalVelocity = backOnTrackLongitudinalVelocity;
 		}
 	}
 }

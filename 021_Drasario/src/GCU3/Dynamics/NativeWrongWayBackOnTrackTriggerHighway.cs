@@ -1,6 +1,5 @@
 using Drasario.Core;
 using Drasario.GCU3.Catalogs;
-using Drasario.GCU3.RacingLine;
 using Drasario.RacingLine.DOTS;
 using Drasario.Vehicle.DOTS;
 using Unity.Collections;
@@ -104,16 +103,8 @@ namespace Drasario.GCU3.Dynamics
 
 			if (ElapsedAirTime > MaxAirDuration || ElapsedWrongTurnTime > MaxWrongTurnDuration || ElapsedTooSlowTime > MaxTooSlowDuration)
 			{
-				nativeBackOnTrackExecutionContext.IsBackOnTrackRequired = true;
-				nativeBackOnTrackExecutionContext.BackOnTrackPosition = GCU3RacingLineHelpers.GetRacingLineLaneCenterPosition(
-					in racingLineContainer.racingLine,
-					in racingLineRegistrationData,
-					0,
-					1);
-
-				float3 up = RacingLineHelpers.GetUp(racingLineContainer.racingLine, racingLineRegistrationData);
-				nativeBackOnTrackExecutionContext.BackOnTrackRotation = quaternion.LookRotation(normal, up);
-				nativeBackOnTrackExecutionContext.BackOnTrackLongitudinalVelocity = BackOnTrackLongitudinalVelocity;
+				NativeDistanceBackOnTrackTriggerHighway.RequestBackOnTrack(ref nativeBackOnTrackExecutionContext, in racingLineContainer, in racingLineRegistrationData,
+					BackOnTrackLongitudinalVelocity);
 			}
 		}
 	}
