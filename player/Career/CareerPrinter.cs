@@ -1,6 +1,6 @@
 // What the career holds in the player's save, printed at the end of a run: the wallet's currencies, the vehicles
 // owned (each by its model) and the buildings owned and not placed, read from the save strategy's player module; and the
-// buildings placed in France's performance shop (its cell, orientation and rank), read from the static shop module.
+// buildings placed in France's performance shop (its cell, orientation and rank, and the car docked in it), read from the static shop module.
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -26,7 +26,8 @@ namespace Drasario.Player.Career
             var shops = GCU3SaveStrategy.Instance.GetModule<GCU3StaticPerformanceShopSaveModule>()?.PerformanceShopSaveDataByCountryId;
             if (shops == null) yield break;
             var placed = new List<string>();
-            foreach (var shop in shops) if ((int)shop.Key == CountryData.France) foreach (var building in shop.Value.Buildings) placed.Add($"blueprint {building.BlueprintUID} at cell ({building.MainCellX}, {building.MainCellZ}) {building.Orientation} rank {building.Rank}");
+            foreach (var shop in shops) if ((int)shop.Key == CountryData.France) foreach (var building in shop.Value.Buildings) placed.Add($"blueprint {building.BlueprintUID} at cell ({building.MainCellX}, {building.MainCellZ}) {building.Orientation} rank {building.Rank}"
+                + (building.DockedVehicleModelUID != Drasario.Core.UniqueId.Invalid ? $" docking model {building.DockedVehicleModelUID}" : ""));
             yield return "France's shop's buildings: " + (placed.Count == 0 ? "none" : string.Join(", ", placed));
         }
     }

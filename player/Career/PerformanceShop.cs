@@ -44,7 +44,7 @@ namespace Drasario.Player.Career
                     ("_gridCellGraphicPrefab", Engine.CreatePrefab("GridCellGraphic", null)))), ("_headerUI", Hidden(modeObject, "Drasario.UI.PerformanceShop.UIHeaderMenu")),
                 ("_legacyPerfShopGauthIconMenu", Hidden(modeObject, "Drasario.UI.PerformanceShop.LegacyUIPerfShopGauthIconMenu")),
                 ("_buildUI", Hidden(modeObject, "Drasario.UI.UIBuildMenu")),
-                ("_vehiclePrefab", ClassicRaceScene.VehiclePrefab("PerformanceShopVehicleActor")),
+                ("_vehiclePrefab", VehiclePrefab()),
                 ("_mapPreviewModuleParameters", CarDealer.Shared("Drasario.GCU3.GameModes.Modules.MapPreviewModuleParameters", "_mapPreviewPrefabAsset", "MapPreview")),
                 ("_optionsMenuModuleParameters", CarDealer.Shared("Drasario.GCU3.GameModes.Common.OptionsMenuModuleParameters", "_optionsMenuPrefabAsset", "OptionsMenusContainer")),
                 ("_raceSelectionMenusContainerModuleParameters", CarDealer.Shared("Drasario.GCU3.GameModes.Common.RaceSelectionMenusContainerModuleParameters",
@@ -114,6 +114,18 @@ namespace Drasario.Player.Career
                 ("_workshopsOverviewMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.WorkshopsOverviewMenu")));
             CarDealer.DecadeTags(root);
         }
+
+        /// <summary>The shop's vehicle actor, with its part opener (its parts to open are art: none).</summary>
+        private static Component VehiclePrefab()
+        {
+            Component actor = ClassicRaceScene.VehiclePrefab("PerformanceShopVehicleActor");
+            Add(actor.gameObject, "Drasario.GCU3.Vehicles.PartsOpener.PartOpener", ("_vehicleActor", actor));
+            return actor;
+        }
+
+        /// <summary>The database manager's part opener linker: each vehicle model with its parts to open (none).</summary>
+        public static ScriptableObject PartOpenerCarLinker() => Asset("Drasario.GCU3.Vehicles.PartsOpener.GCU3PartOpenerCarLinker", ("_partOpenerDatas",
+            System.Array.ConvertAll(RaceSelection.Vehicles, v => (object)F(("_modelId", v.model), ("_carPartOpenerParameters", Asset("Drasario.GCU3.Vehicles.PartsOpener.CarPartOpenerParameters"))))));
 
         /// <summary>A menu and its parts (as the race selection's menus are wired), hidden until shown.</summary>
         private static Component Menu(GameObject parent, string typeName) => RaceSelection.Menu(parent, typeName);

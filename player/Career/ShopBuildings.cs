@@ -35,11 +35,23 @@ namespace Drasario.Player.Career
             return menu;
         }
 
+        /// <summary>A car dock's parts: the hotspot its car snaps to, and its close-up cameras' virtual cameras, off until the close-up.</summary>
+        private static void Dock(GameObject root)
+        {
+            Obj(Drasario.GCU3.Game.PerformanceShop.BuildingCarDock.BuildingSnapHotspotName, root.transform);
+            foreach (CameraCloseUp camera in root.GetComponentsInChildren<CameraCloseUp>(true))
+            {
+                Add(camera.gameObject, "Cinemachine.CinemachineVirtualCamera");
+                camera.gameObject.SetActive(false);
+            }
+        }
+
         public static void Register()
         {
             Prefab(PartWorkshopPath, root =>
             {
-                AddWired(root, "Drasario.GCU3.Game.PerformanceShop.PartWorkshop", 2);
+                AddWired(root, "Drasario.GCU3.Game.PerformanceShop.PartWorkshop", 2, ("_menuType", "PerformanceWorkshop"));
+                Dock(root);
                 ((BoxCollider)Add(root, "UnityEngine.BoxCollider")).size = new Vector3(6, 3, 6);
             });
             Prefab(PartWorkshopGraphicsPath, root => Add(root, "UnityEngine.Animator"));

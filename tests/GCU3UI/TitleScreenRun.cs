@@ -26,13 +26,15 @@ namespace Drasario.Tests.GCU3UI
         private readonly Gamepad _gamepad;
         private readonly Mouse _mouse;
 
-        public TitleScreenRun(Action<Component> onBootSequence = null)
+        /// <param name="save">The data folder of an earlier run to start from (its files copied in), else a fresh save.</param>
+        public TitleScreenRun(Action<Component> onBootSequence = null, string save = null)
         {
             // An earlier test's game ends as its process would (the game's quit handlers release its singletons).
             Application.Quit();
             Engine.Reset();
             if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
             PlayerPrefs.DeleteAll();
+            if (save != null) Copy(save, Application.persistentDataPath);
             _onLog = (condition, stackTrace, type) =>
             {
                 if (type == LogType.Exception) Exceptions.Add(condition + "\n" + stackTrace);
@@ -84,6 +86,32 @@ namespace Drasario.Tests.GCU3UI
             MenuContextManager.Instance.ContextChange += context => Contexts.Add(context?.Handler?.GetType().Name);
             // A user presses start a moment after the menu shows.
             Engine.RunUntil(() => { System.Threading.Thread.Sleep(10); return false; }, 30);
+        }
+
+        private static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string dir in Directory.GetDirectories(from)) Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+
+        /// <summary>Copies this run's data folder (its save) to a new temporary folder, which a later run can start from.</summary>
+        public string KeepSave()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "drasario-save-" + Guid.NewGuid().ToString("N"));
+            Copy(Application.persistentDataPath, folder);
+            return folder;
+        }
+
+        /// <summary>Plays an input file of player/input/ as the player plays it (each line at its frame, real time passing), to 60 frames past its last line.</summary>
+        public void Play(string name)
+        {
+            string path = null;
+            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); path == null || !File.Exists(path); dir = dir.Parent)
+                path = Path.Combine(dir.FullName, "player", "input", name);
+            Drasario.Player.InputScript script = Drasario.Player.InputScript.Load(path);
+            script.Connect();
+            RunUntil(() => Time.frameCount > script.LastFrame + 60, script.LastFrame + 61);
         }
 
         /// <summary>Presses a key of the keyboard (its control name, as an input file names it) for a frame, as a user does.</summary>
