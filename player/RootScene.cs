@@ -102,7 +102,8 @@ namespace Drasario.Player
                     RaceRoot.RaceMarkerModelSetContainer(), Opponents.VehiclePresetBankContainer(),
                     RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration(),
                     Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings), Traffic.SettingsContainer(),
-                    Career.Prices.CurrencyTypeDataMapper(), Career.Prices.CurrencyTypeDataSettings(), Career.PerformanceShop.PartOpenerCarLinker() }));
+                    Career.Prices.CurrencyTypeDataMapper(), Career.Prices.CurrencyTypeDataSettings(), Career.PerformanceShop.PartOpenerCarLinker(),
+                    Career.PerformanceShop.PartsGroupData(), Career.PerformanceShop.PartAvailablePerCountry() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));

@@ -1,5 +1,5 @@
 // What the career holds in the player's save, printed at the end of a run: the wallet's currencies, the vehicles
-// owned (each by its model) and the buildings owned and not placed, read from the save strategy's player module; and the
+// owned (each by its model, with its rating and the parts fitted, once it has been built), the parts crafted and the buildings owned and not placed, read from the save strategy's player module; and the
 // buildings placed in France's performance shop (its cell, orientation and rank, and the car docked in it), read from the static shop module.
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
@@ -18,8 +18,14 @@ namespace Drasario.Player.Career
             foreach (var currency in module.PlayerSaveData.Wallet.Currencies) money.Add($"{currency.Credits} ({currency.CurrencyTypeId})");
             yield return "player's money: " + (money.Count == 0 ? "none" : string.Join(", ", money));
             var vehicles = new List<string>();
-            foreach (var vehicle in module.PlayerSaveData.Vehicles) vehicles.Add($"model {vehicle.ModelDescUniqueID}");
+            foreach (var vehicle in module.PlayerSaveData.Vehicles)
+            {
+                var parts = new List<string>();
+                foreach (var part in vehicle.PartsData) parts.Add(part.CurrentPartUniqueID.ToString());
+                vehicles.Add($"model {vehicle.ModelDescUniqueID}" + (parts.Count == 0 ? "" : $" (rating {vehicle.PI:0}, parts {string.Join(" ", parts)})"));
+            }
             yield return "player's vehicles: " + (vehicles.Count == 0 ? "none" : string.Join(", ", vehicles));
+            yield return "player's crafted parts: " + (module.PlayerSaveData.CraftedParts.CraftedParts.Count == 0 ? "none" : string.Join(", ", module.PlayerSaveData.CraftedParts.CraftedParts));
             var owned = new List<string>();
             foreach (var building in module.PlayerSaveData.OwnedBuildings.OwnedBuildings) owned.Add($"blueprint {building.BlueprintUID}");
             yield return "player's buildings not placed: " + (owned.Count == 0 ? "none" : string.Join(", ", owned));

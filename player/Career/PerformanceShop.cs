@@ -101,7 +101,7 @@ namespace Drasario.Player.Career
             Add(root, "UnityEngine.Canvas");
             Add(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopMenuContainer",
                 ("_freeRoamMenu", CarDealer.FreeRoamMenu(Obj("FreeRoamMenu", root.transform, true), "Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu")),
-                ("_workshopMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopMenu")),
+                ("_workshopMenu", ShopBuildings.Templates(Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopMenu"))),
                 ("_closeUpCarMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopCloseUpCarMenu")),
                 ("_carDragMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.CarDragMenu")),
                 ("_editionMenu", CarDealer.FreeRoamMenu(Obj("EditionMenu", root.transform, true), "Drasario.GCU3.Game.PerformanceShop.EditionMenu")),
@@ -126,6 +126,14 @@ namespace Drasario.Player.Career
         /// <summary>The database manager's part opener linker: each vehicle model with its parts to open (none).</summary>
         public static ScriptableObject PartOpenerCarLinker() => Asset("Drasario.GCU3.Vehicles.PartsOpener.GCU3PartOpenerCarLinker", ("_partOpenerDatas",
             System.Array.ConvertAll(RaceSelection.Vehicles, v => (object)F(("_modelId", v.model), ("_carPartOpenerParameters", Asset("Drasario.GCU3.Vehicles.PartsOpener.CarPartOpenerParameters"))))));
+
+        /// <summary>The database manager's part groups: the common group only (no name).</summary>
+        public static ScriptableObject PartsGroupData() => Asset("Drasario.GCU3.Vehicle.VehiclePartsGroupData", ("_commonVehiclePartsGroup", F(("_vehicleParts", new object[0]))),
+            ("_vehiclePartsGroup", new object[0]));
+
+        /// <summary>The parts sold in each country's shop: France's, the weight reduction's level 1, from the workshop's first level (0).</summary>
+        public static ScriptableObject PartAvailablePerCountry() => Asset("Drasario.GCU3.GameModes.PerformanceShop.PartAvailablePerCountry", ("_countryParts", new object[] {
+            F(("CountryId", CountryData.France), ("AvailablePartTypes", new object[] { F(("PartTypeId", VehicleData.WeightReduction), ("AvailableLevels", new[] { 1 })) })) }));
 
         /// <summary>A menu and its parts (as the race selection's menus are wired), hidden until shown.</summary>
         private static Component Menu(GameObject parent, string typeName) => RaceSelection.Menu(parent, typeName);

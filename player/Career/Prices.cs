@@ -1,6 +1,6 @@
 // What the career buys with, built as the assets the database manager and the save's settings hold: the currency
 // types (the credits) and their mapper (the main currency), the player's starting credits, each dealer car's price (the item
-// prices' vehicle model data) and the bank of the vehicles on France's car dealer stations
+// prices' vehicle model data), each light body's price (its performance part data) and the bank of the vehicles on France's car dealer stations
 // (in the root scene's bank container, Opponents).
 using UnityEngine;
 using static Drasario.Player.SceneFile;
@@ -10,7 +10,7 @@ namespace Drasario.Player.Career
     public static class Prices
     {
         /// <summary>The main currency (the credits), the player's starting credits, and each model's price.</summary>
-        public const int Credits = 9001, StartingCredits = 30000, PartWorkshopPrice = 4000;
+        public const int Credits = 9001, StartingCredits = 30000, PartWorkshopPrice = 4000, LightBodyPrice = 1500;
         private static readonly int[] ModelPrices = { 20000, 25000 };
 
         public static ScriptableObject CurrencyTypeDataMapper() => Asset("Drasario.GCU3.Currency.CurrencyTypeDataMapper", ("_mainCurrencyUid", Credits));
@@ -25,6 +25,20 @@ namespace Drasario.Player.Career
         public static ScriptableObject BuildingRankCurrencyData() => Asset("Drasario.GCU3.Currency.BuildingRankCurrencyData", ("_defaultPrice", new object[0]),
             ("_buildingRankCurrencies", new object[] { F(("BlueprintUid", BuildingData.PartWorkshop), ("BlueprintName", "PartWorkshop"),
                 ("RankUid", BuildingData.PartWorkshopRank), ("RankIndex", 0), ("RankPrice", new object[] { F(("_currencyTypeId", Credits), ("_credits", PartWorkshopPrice)) })) }));
+
+        /// <summary>The performance parts' prices: each vehicle's stock body (nothing) and light body.</summary>
+        public static ScriptableObject PerformancePartCurrencyData()
+        {
+            var parts = new System.Collections.Generic.List<object>();
+            foreach (var v in RaceSelection.Vehicles)
+            {
+                for (int level = 0; level < 2; level++)
+                    parts.Add(F(("VehicleDescriptionId", v.vehicle), ("TypeId", VehicleData.WeightReduction), ("VehicleItemId", VehicleData.Parts(v.vehicle)[level]),
+                        ("VisualScore", 1), ("VehicleItemPrice", new object[] { F(("_currencyTypeId", Credits), ("_credits", level * LightBodyPrice)) })));
+            }
+            return Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData", ("_defaultPrice", new object[0]),
+                ("_vehiclePartTypes", new object[] { VehicleData.WeightReduction }), ("_vehiclePartCurrencies", parts));
+        }
 
         public static ScriptableObject VehicleModelCurrencyData()
         {

@@ -26,8 +26,24 @@ namespace Drasario.Player.Career
             Add(menu.GetComponentInParent<Canvas>(true).gameObject, "UnityEngine.UI.GraphicRaycaster");
             foreach (Component item in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ItemButton"), true)) Add(item.gameObject, "UnityEngine.UI.Image");
             foreach (UnityEngine.UI.RawImage image in menu.GetComponentsInChildren<UnityEngine.UI.RawImage>(true)) image.raycastTarget = false;
+            return Templates(menu);
+        }
+
+        /// <summary>A menu whose lists clone their items and separators from prefabs of their own; each item is its own scroll
+        /// rect item (on its selectable, with its own rect transform), so navigation goes from item to item, and the list's
+        /// scroll rect holds the items.</summary>
+        public static Component Templates(Component menu)
+        {
             foreach (Component panel in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ScrollableItemsPanel"), true))
             {
+                var item = (Component)Get(panel, "_defaultItemButtonPrefab");
+                Object.DestroyImmediate(((Component)Get(item, "_scrollRectItem")).gameObject);
+                Set(item, ("_scrollRectItem", Add(item.gameObject, "Drasario.GCU3.UI.GCU3ScrollRectItem", ("_scrollRectItemTransform", item.transform))));
+                // Its scroll rect scrolls its items' container in its own rectangle, and its translator moves that scroll rect.
+                var scrollRect = (UnityEngine.UI.ScrollRect)Get(panel, "_scrollRect");
+                scrollRect.content = (RectTransform)Get(panel, "_itemsContainer");
+                scrollRect.viewport = (RectTransform)scrollRect.transform;
+                Set(Get(panel, "_scrollRectTranslator"), ("_scrollRect", scrollRect));
                 foreach (string template in new[] { "_titledSeparatorPrefab", "_tallTitledSeparatorPrefab", "_defaultItemButtonPrefab" })
                     ((Component)Get(panel, template)).transform.SetParent(null, false);
                 ((GameObject)Get(panel, "_separatorPrefab")).transform.SetParent(null, false);
@@ -50,7 +66,8 @@ namespace Drasario.Player.Career
         {
             Prefab(PartWorkshopPath, root =>
             {
-                AddWired(root, "Drasario.GCU3.Game.PerformanceShop.PartWorkshop", 2, ("_menuType", "PerformanceWorkshop"));
+                AddWired(root, "Drasario.GCU3.Game.PerformanceShop.PartWorkshop", 2, ("_menuType", "PerformanceWorkshop"),
+                    ("_installablePartTypesUID", new object[] { VehicleData.WeightReduction }));
                 Dock(root);
                 ((BoxCollider)Add(root, "UnityEngine.BoxCollider")).size = new Vector3(6, 3, 6);
             });

@@ -19,7 +19,7 @@ namespace Drasario.Player
                     ("_name", "PartWorkshop"), ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP"))), ("_category", PartShop),
                     ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopPath)))), ("_sizeX", 2), ("_sizeZ", 2),
                     ("_buildingInstancesLimit", 1), ("_ranks", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRank",
-                        ("_uniqueId", PartWorkshopRank), ("_name", "PartWorkshop_1"), ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP"))),
+                        ("_uniqueId", PartWorkshopRank), ("_name", "PartWorkshop_1"), ("_maxPartLevel", 0), ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP"))),
                         ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphicsPath))))) })) })) },
             Description("Drasario.GCU3.Catalogs.BuildingConfigurationDescription", ("_dockableCategories", new object[] { PartShop }),
                 ("_inventoryDisplayOrder", new object[] { New("Drasario.GCU3.Catalogs.BuildingGroupsPerTab",

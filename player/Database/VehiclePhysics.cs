@@ -1,8 +1,8 @@
 // The vehicle physics catalog's data in Database.db: the vehicles' physics descriptions (a vehicle's _physicsDescriptionId
 // names one of Descriptions), and the configuration with the contexts shared by all vehicles, each from its catalog.
 // Each description holds, for each dynamics mode, the car's dynamics data: a small rear-driven road car (about 1200 kg, 150 kW at 6500 rpm,
-// six gears, 0.31 m wheels on a 2.4 m wheelbase), its one level of parameters, and the straight-line motion data (the
-// AI's) that the game's own generator (MotionDataGenerationJob) measures from those dynamics, as the editor's tool does.
+// six gears, 0.31 m wheels on a 2.4 m wheelbase), its levels of parameters (the body lighter at level 1), and the straight-line motion data (the
+// AI's, at each level) that the game's own generator (MotionDataGenerationJob) measures from those dynamics, as the editor's tool does.
 // Units are the dynamics' own: engine velocities in rad/s, torque curves in N.m against rpm, inertias in kg.m2, aero
 // curves in kg against km/h.
 using Drasario.Common;
@@ -46,7 +46,8 @@ namespace Drasario.Player
                 object car = Car(mass, torqueScale);
                 modes[i] = New("Drasario.Racing.Catalogs.VehiclePhysicsDescription+DynamicsDataDynamicsMode",
                     ("_dynamicsMode", names[i]), ("_dynamicsData", Set(car, ("_linearMotionParamsDataContainer", F(("_paramsDatas", new object[] {
-                        F(("_straightLineMotionDatas", MotionDataGenerationJob.AddRequest((CarDynamicsData)car, 0f).GetAwaiter().GetResult())) }))))));
+                        F(("_straightLineMotionDatas", MotionDataGenerationJob.AddRequest((CarDynamicsData)car, 0f).GetAwaiter().GetResult())),
+                        F(("_level", 1f), ("_straightLineMotionDatas", MotionDataGenerationJob.AddRequest((CarDynamicsData)car, 1f).GetAwaiter().GetResult())) }))))));
             }
             return Description("Drasario.Racing.Catalogs.VehiclePhysicsDescription", ("_uniqueId", id), ("_name", name), ("_dynamicsDatas", modes));
         }
@@ -69,7 +70,10 @@ namespace Drasario.Player
                 ("_positionDamper", F(("_maxValue", 1f), ("_defaultMaxVelocity", 4f), ("_convergenceTime", 0.1f))),
                 ("_maxVelocityCurve", Curve(0f, 5f, 200f, 2f)), ("_convergenceTimeCurve", Curve(0f, 0.1f)),
                 ("_maxAngleInDegCurve", Curve(0f, 35f, 50f, 20f, 100f, 10f, 200f, 5f)))),
+            // The body at level 0, and lightened by 10% at level 1 (the weight reduction part's full influence).
             ("_paramsDataContainer", F(("_paramsDatas", new object[] { F(("_mass", (DtdObscuredFloat)mass),
+                ("_inertiaTensorSize", (DtdObscuredVector3)new Vector3(1.7f, 1.2f, 4f)), ("_maxVelocityInKmph", (DtdObscuredFloat)260f)),
+                F(("_level", 1f), ("_mass", (DtdObscuredFloat)(mass * 0.9f)),
                 ("_inertiaTensorSize", (DtdObscuredVector3)new Vector3(1.7f, 1.2f, 4f)), ("_maxVelocityInKmph", (DtdObscuredFloat)260f)) }))),
             // Both output shafts: the differential's side, and the axle's two wheels (0.8 kg.m2 each).
             ("_differentialData", F(("_firstOutputShaftData", Shaft(0.05f, 1.6f)), ("_secondOutputShaftData", Shaft(0.05f, 1.6f)))),

@@ -1,7 +1,7 @@
 // The vehicle catalogs' data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
-// name and year, its one model (tagged with the dealer's car group) and its physics description (VehiclePhysicsData),
-// and the catalog's configuration (with the one vehicle category, of every vehicle, and the dealer's car group); the
-// part types (none: the models have no part) and the paints (none, and the configuration with no paint zone and no
+// name and year, its two weight reductions (stock and light), its one model (tagged with the dealer's car group) and its physics description
+// (VehiclePhysicsData), and the catalog's configuration (with the one vehicle category, of every vehicle, and the dealer's car group); the
+// part types (the weight reduction) and the paints (none, and the configuration with no paint zone and no
 // shader applier).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
@@ -10,7 +10,7 @@ namespace Drasario.Player
 {
     public static class VehicleData
     {
-        public const int Configuration = 5000, Category = 5201;
+        public const int Configuration = 5000, Category = 5201, WeightReduction = 5301;
 
         /// <summary>The car group of the dealer's cars (the story's first chapter unlocks it): a tag of each model.</summary>
         public const int StarterGroup = 5900;
@@ -28,7 +28,7 @@ namespace Drasario.Player
             {
                 vehicles[i] = Description("Drasario.Racing.Catalogs.VehicleDescription", ("_uniqueId", RaceSelection.Vehicles[i].vehicle),
                     ("_vehicleGraphics", F(("_hierarchyAddressableReference", VehicleModels.Hierarchy(RaceSelection.Vehicles[i].vehicle)))),
-                    ("_vehicleGameplay", F(("_name", Models[i].name), ("_year", Models[i].year))),
+                    ("_vehicleGameplay", F(("_name", Models[i].name), ("_year", Models[i].year))), ("_parts", PartsOf(RaceSelection.Vehicles[i].vehicle)),
                     ("_vehicleModels", new object[] { F(("_uniqueId", RaceSelection.Vehicles[i].model), ("_name", Models[i].name),
                         ("_localizedName", F(("_identifier", Models[i].key))),
                         ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup)) })))) }),
@@ -47,7 +47,21 @@ namespace Drasario.Player
                         New("Drasario.GCU3.Catalogs.VehicleCategory", ("_uniqueId", Category), ("_name", "Open"), ("_vehicleIP", 0f)) })) })))));
         }
 
-        public static Fields PartTypes() => CatalogData(new object[0]);
+        /// <summary>The one part type, the weight reduction (a performance part: at level 1 it reduces the body's mass fully).</summary>
+        public static Fields PartTypes() => CatalogData(new[] { Description("Drasario.Racing.Catalogs.VehiclePartTypeDescription", ("_uniqueId", WeightReduction),
+            ("_name", "WeightReduction"), ("_playerInteractions", New("Drasario.Racing.Catalogs.VehiclePartTypePlayerInteractions", ("_localizedNameKey", "PART_TYPE_WEIGHT_REDUCTION"))),
+            ("_dynamicInfluences", New("Drasario.Racing.Catalogs.VehiclePartTypeDynamicInfluences", ("_vehiclePartTypeInfluences", F(("_levelCount", 2),
+                ("_influences", new object[] { F(("_characteristic", "BodyMassReduction"), ("_influences", new[] { 0f, 1f })) })))))) });
+
+        /// <summary>A vehicle's weight reductions: its stock one (level 0, fitted by default) and its lightened one (level 1).</summary>
+        public static int[] Parts(int vehicle) => new[] { vehicle * 10 + 300, vehicle * 10 + 301 };
+
+        private static object[] PartsOf(int vehicle)
+        {
+            int[] ids = Parts(vehicle);
+            return new object[] { F(("_uniqueId", ids[0]), ("_name", "StockBody"), ("_localizedName", F(("_identifier", "PART_STOCK_BODY"))), ("_partTypeId", WeightReduction), ("_level", 0)),
+                F(("_uniqueId", ids[1]), ("_name", "LightBody"), ("_localizedName", F(("_identifier", "PART_LIGHT_BODY"))), ("_partTypeId", WeightReduction), ("_level", 1)) };
+        }
 
         public static Fields Paints() => CatalogData(new object[0], Description("Drasario.Racing.Catalogs.VehiclePaintsConfigurationDescription"));
     }

@@ -131,7 +131,7 @@ namespace Drasario.Player
         /// buildings' ranks (none listed yet; a vehicle without a price has no visual score).</summary>
         public static ScriptableObject ItemPricesData() => Asset("Drasario.GCU3.Currency.ItemPricesData",
             ("_vehicleCosmeticPartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
-            ("_vehiclePerformancePartCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePartCurrencyData")),
+            ("_vehiclePerformancePartCurrencyData", Career.Prices.PerformancePartCurrencyData()),
             ("_vehiclePaintCurrencyData", Asset("Drasario.GCU3.Currency.VehiclePaintCurrencyData")),
             ("_vehicleModelCurrencyData", Career.Prices.VehicleModelCurrencyData()),
             ("_buildingRankCurrencyData", Career.Prices.BuildingRankCurrencyData()));

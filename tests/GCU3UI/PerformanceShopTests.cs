@@ -4,6 +4,7 @@ using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
 using Drasario.GCU3.UI;
 using Drasario.GCU3.UI.PerformanceShop;
+using Drasario.GCU3.Vehicle;
 using Xunit;
 
 namespace Drasario.Tests.GCU3UI
@@ -58,6 +59,28 @@ namespace Drasario.Tests.GCU3UI
             NextRunToShop(run);
             var workshop = (BuildingCarDock)PerformanceShopGameMode.Current.CurrentBuildings.Single();
             Assert.True(run.RunUntil(() => workshop.DockedActor != null, 300));
+        }
+
+        /// <summary>player/input/shop-part.txt: the docked car's light body bought in the workshop (confirmed): paid, crafted, fitted,
+        /// the car's rating recomputed, the item claim shown; the next run docks the car with it.</summary>
+        [Fact]
+        public void ALightBodyBoughtInThePartWorkshopIsFittedAndRaisesTheCarsRating()
+        {
+            using var run = FromShopSave();
+            run.Play("shop-part.txt");
+            GCU3PlayerSaveData save = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData;
+            int lightBody = Drasario.Player.VehicleData.Parts(5001)[1];
+            Assert.Equal(6000 - Drasario.Player.Career.Prices.LightBodyPrice, save.Wallet.Currencies[0].Credits);
+            Assert.Contains(lightBody, save.CraftedParts.CraftedParts.Select(id => (int)id));
+            GCU3VehicleSaveData car = (GCU3VehicleSaveData)save.Vehicles.Single();
+            Assert.Equal(lightBody, (int)car.PartsData.Single().CurrentPartUniqueID);
+            Assert.True(car.PI > 625, $"rating {car.PI}");
+            Assert.Contains("ItemClaimMenu", run.Contexts);
+            Assert.Empty(run.Exceptions);
+            NextRunToShop(run);
+            var workshop = (BuildingCarDock)PerformanceShopGameMode.Current.CurrentBuildings.Single();
+            Assert.True(run.RunUntil(() => workshop.DockedActor != null, 300));
+            Assert.Equal(lightBody, (int)workshop.DockedActor.SaveData.PartsData.Single().CurrentPartUniqueID);
         }
     }
 }
