@@ -101,7 +101,7 @@ namespace Drasario.Player.Career
             Add(root, "UnityEngine.Canvas");
             Add(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopMenuContainer",
                 ("_freeRoamMenu", CarDealer.FreeRoamMenu(Obj("FreeRoamMenu", root.transform, true), "Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu")),
-                ("_workshopMenu", ShopBuildings.Templates(Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopMenu"))),
+                ("_workshopMenu", ShopBuildings.WorkshopMenu(Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopMenu"))),
                 ("_closeUpCarMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopCloseUpCarMenu")),
                 ("_carDragMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.CarDragMenu")),
                 ("_editionMenu", CarDealer.FreeRoamMenu(Obj("EditionMenu", root.transform, true), "Drasario.GCU3.Game.PerformanceShop.EditionMenu")),
@@ -109,7 +109,7 @@ namespace Drasario.Player.Career
                 ("_furniturePlacementMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.FurniturePlacementMenu")),
                 ("_buildingSelectionMenu", ShopBuildings.SelectionMenu(Menu(root, "Drasario.GCU3.Game.PerformanceShop.BuildingSelectionMenu"))),
                 ("_carDealerBuildingMenu", Menu(root, "Drasario.GCU3.UI.CarDealerBuildingMenu")),
-                ("_performanceShopWorkshopUpgradeMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopUpgradeMenu")),
+                ("_performanceShopWorkshopUpgradeMenu", ShopBuildings.Templates(Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopUpgradeMenu"))),
                 ("_itemClaimMenu", Menu(root, "Drasario.GCU3.UI.ItemClaimMenu")),
                 ("_workshopsOverviewMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.WorkshopsOverviewMenu")));
             CarDealer.DecadeTags(root);

@@ -10,7 +10,7 @@ namespace Drasario.Player.Career
     public static class Prices
     {
         /// <summary>The main currency (the credits), the player's starting credits, and each model's price.</summary>
-        public const int Credits = 9001, StartingCredits = 30000, PartWorkshopPrice = 4000, LightBodyPrice = 1500;
+        public const int Credits = 9001, StartingCredits = 30000, PartWorkshopPrice = 4000, PartWorkshopUpgradePrice = 2000, LightBodyPrice = 1500;
         private static readonly int[] ModelPrices = { 20000, 25000 };
 
         public static ScriptableObject CurrencyTypeDataMapper() => Asset("Drasario.GCU3.Currency.CurrencyTypeDataMapper", ("_mainCurrencyUid", Credits));
@@ -21,10 +21,12 @@ namespace Drasario.Player.Career
 
         public static object[] StartingCurrencies() => new object[] { F(("_currencyTypeId", Credits), ("_credits", StartingCredits)) };
 
-        /// <summary>The buildings' ranks' prices: the part workshop's first rank.</summary>
+        /// <summary>The buildings' ranks' prices: the part workshop's two ranks.</summary>
         public static ScriptableObject BuildingRankCurrencyData() => Asset("Drasario.GCU3.Currency.BuildingRankCurrencyData", ("_defaultPrice", new object[0]),
             ("_buildingRankCurrencies", new object[] { F(("BlueprintUid", BuildingData.PartWorkshop), ("BlueprintName", "PartWorkshop"),
-                ("RankUid", BuildingData.PartWorkshopRank), ("RankIndex", 0), ("RankPrice", new object[] { F(("_currencyTypeId", Credits), ("_credits", PartWorkshopPrice)) })) }));
+                ("RankUid", BuildingData.PartWorkshopRank), ("RankIndex", 0), ("RankPrice", new object[] { F(("_currencyTypeId", Credits), ("_credits", PartWorkshopPrice)) })),
+                F(("BlueprintUid", BuildingData.PartWorkshop), ("BlueprintName", "PartWorkshop"), ("RankUid", BuildingData.PartWorkshopRank2), ("RankIndex", 1),
+                    ("RankPrice", new object[] { F(("_currencyTypeId", Credits), ("_credits", PartWorkshopUpgradePrice)) })) }));
 
         /// <summary>The performance parts' prices: each vehicle's stock body (nothing) and light body.</summary>
         public static ScriptableObject PerformancePartCurrencyData()

@@ -10,7 +10,8 @@ namespace Drasario.Player.Career
     public static class ShopBuildings
     {
         public const string PartWorkshopPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop.prefab",
-            PartWorkshopGraphicsPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop_Rank1.prefab";
+            PartWorkshopGraphicsPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop_Rank1.prefab",
+            PartWorkshopGraphics2Path = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop_Rank2.prefab";
 
         public static readonly PermissionFlags FrancePermissions = PermissionsPreset.France | PermissionFlags.CanEnterEdition | PermissionFlags.AddBuildings
             | PermissionFlags.MoveBuildings | PermissionFlags.DisassembleBuildings | PermissionFlags.CanCancelBuildingPlacement;
@@ -26,6 +27,18 @@ namespace Drasario.Player.Career
             Add(menu.GetComponentInParent<Canvas>(true).gameObject, "UnityEngine.UI.GraphicRaycaster");
             foreach (Component item in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.ItemButton"), true)) Add(item.gameObject, "UnityEngine.UI.Image");
             foreach (UnityEngine.UI.RawImage image in menu.GetComponentsInChildren<UnityEngine.UI.RawImage>(true)) image.raycastTarget = false;
+            return Templates(menu);
+        }
+
+        /// <summary>The workshop's menu: its lists (Templates), and its upgrade button (at the bottom right, where the pointer hits it) whose
+        /// click asks for the upgrade.</summary>
+        public static Component WorkshopMenu(Component menu)
+        {
+            var upgrade = (UnityEngine.UI.Button)Get(menu, "_upgradeButton");
+            Add(upgrade.gameObject, "UnityEngine.UI.Image");
+            ((RectTransform)upgrade.transform).sizeDelta = new Vector2(200, 60);
+            ((RectTransform)upgrade.transform).anchoredPosition = new Vector2(600, -400);
+            Set(upgrade, ("m_OnClick", Menus.MenuParts.Click(menu, "OnUpgradeWorkshopClicked")));
             return Templates(menu);
         }
 
@@ -72,6 +85,7 @@ namespace Drasario.Player.Career
                 ((BoxCollider)Add(root, "UnityEngine.BoxCollider")).size = new Vector3(6, 3, 6);
             });
             Prefab(PartWorkshopGraphicsPath, root => Add(root, "UnityEngine.Animator"));
+            Prefab(PartWorkshopGraphics2Path, root => Add(root, "UnityEngine.Animator"));
         }
     }
 }

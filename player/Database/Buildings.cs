@@ -1,6 +1,7 @@
 // The building catalog's data in Database.db: one tab of the shop's building selection (Workshops), its one group
-// (the part workshops) and its blueprint, the part workshop (2 by 2 cells, one instance, one rank, its prefab a
-// blank part workshop, its rank's graphics blank too, player/Career/ShopBuildings.cs); the rank's price is in the item prices (Career.Prices).
+// (the part workshops) and its blueprint, the part workshop (2 by 2 cells, one instance, two ranks: parts up to level 0,
+// then 1; its prefab a blank part workshop, its ranks' graphics blank too, player/Career/ShopBuildings.cs); the ranks' prices
+// are in the item prices (Career.Prices).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -8,7 +9,7 @@ namespace Drasario.Player
 {
     public static class BuildingData
     {
-        public const int PartWorkshopGroup = 9101, PartWorkshop = 9111, PartWorkshopRank = 9112;
+        public const int PartWorkshopGroup = 9101, PartWorkshop = 9111, PartWorkshopRank = 9112, PartWorkshopRank2 = 9113;
         /// <summary>The catalog's category of the part workshops (BuildingCategory.PartShop).</summary>
         public const int PartShop = 0;
 
@@ -20,7 +21,11 @@ namespace Drasario.Player
                     ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopPath)))), ("_sizeX", 2), ("_sizeZ", 2),
                     ("_buildingInstancesLimit", 1), ("_ranks", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRank",
                         ("_uniqueId", PartWorkshopRank), ("_name", "PartWorkshop_1"), ("_maxPartLevel", 0), ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP"))),
-                        ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphicsPath))))) })) })) },
+                        ("_localizedUpgradeText", F(("_identifier", "BUILDING_PARTWORKSHOP_1_UPGRADE"))),
+                        ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphicsPath))))),
+                    New("Drasario.GCU3.Catalogs.BuildingBlueprintRank", ("_uniqueId", PartWorkshopRank2), ("_name", "PartWorkshop_2"), ("_rankIndex", 1), ("_maxPartLevel", 1),
+                        ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP_2"))), ("_localizedUpgradeText", F(("_identifier", "BUILDING_PARTWORKSHOP_2_UPGRADE"))),
+                        ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphics2Path))))) })) })) },
             Description("Drasario.GCU3.Catalogs.BuildingConfigurationDescription", ("_dockableCategories", new object[] { PartShop }),
                 ("_inventoryDisplayOrder", new object[] { New("Drasario.GCU3.Catalogs.BuildingGroupsPerTab",
                     ("_localizedTabTitle", F(("_identifier", "BUILDING_TAB_WORKSHOPS"))), ("_buildingGroupsList", new object[] { PartWorkshopGroup })) })));

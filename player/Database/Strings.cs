@@ -71,6 +71,9 @@ namespace Drasario.Player
             ("BUILDING_TAB_WORKSHOPS", "Workshops"),
             ("BUILDING_CATEGORY_PARTSHOP", "Part Workshops"),
             ("BUILDING_PARTWORKSHOP", "Part Workshop"),
+            ("BUILDING_PARTWORKSHOP_1_UPGRADE", "Fits parts up to level 0."),
+            ("BUILDING_PARTWORKSHOP_2", "Part Workshop Level 2"),
+            ("BUILDING_PARTWORKSHOP_2_UPGRADE", "Fits parts up to level 1."),
 
             // The options' panels: their choices.
             ("LANGUAGE_ENGLISH", "English"),

@@ -61,6 +61,22 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(run.RunUntil(() => workshop.DockedActor != null, 300));
         }
 
+        /// <summary>player/input/shop-upgrade.txt: the workshop menu's upgrade button, the second rank confirmed: paid and the
+        /// workshop's rank raised; the next run finds it at that rank.</summary>
+        [Fact]
+        public void TheWorkshopUpgradedToItsSecondRankIsKept()
+        {
+            using var run = FromShopSave();
+            run.Play("shop-upgrade.txt");
+            Assert.Equal(1, Workshop().Rank);
+            Assert.Equal(6000 - Drasario.Player.Career.Prices.PartWorkshopUpgradePrice,
+                GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.Wallet.Currencies[0].Credits);
+            Assert.Contains("PerformanceShopWorkshopUpgradeMenu", run.Contexts);
+            Assert.Empty(run.Exceptions);
+            NextRunToShop(run);
+            Assert.Equal(1, PerformanceShopGameMode.Current.CurrentBuildings.Single().BuildingSaveData.Rank);
+        }
+
         /// <summary>player/input/shop-part.txt: the docked car's light body bought in the workshop (confirmed): paid, crafted, fitted,
         /// the car's rating recomputed, the item claim shown; the next run docks the car with it.</summary>
         [Fact]
