@@ -18,7 +18,7 @@ namespace Drasario.Tests.GCU3Race
     /// <summary>
     /// The classic race from the title screen (player/input/race-drive.txt), as far as it runs today: the race mode
     /// builds its modules and the user's car and the nine opponents of the free play's
-    /// settings on the race's grid, each car on its own start spot, the user's on the last (opponents + players - 1),
+    /// settings on the race's grid, each car's front on its own start spot, the user's on the last (opponents + players - 1),
     /// on the track's network, deformed and closed; the countdown's GO rumbles the user's gamepad through the game's
     /// vibration controller on the user's car.
     /// </summary>
@@ -41,14 +41,14 @@ namespace Drasario.Tests.GCU3Race
             var cars = new List<VehicleActor>();
             Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is ClassicRaceMode && Built(cars) == 10, 3000));
             List<Vector3> spots = Spots();
-            var taken = new HashSet<Vector3>();
+            var taken = new HashSet<int>();
             foreach (VehicleActor car in cars)
             {
-                Assert.Contains(car.transform.position, spots);
-                Assert.True(taken.Add(car.transform.position));
+                int spot = spots.FindIndex(position => position == Front(car));
+                Assert.True(spot >= 0 && taken.Add(spot));
             }
             VehicleActor user = Assert.Single(cars, car => ((VehicleActorBuildParameters)car.Builder.BuildRequest.BuildParameters).RacerData is PlayerRacerData);
-            Assert.Equal(spots[9], user.transform.position);
+            Assert.True(spots[9] == Front(user));
             // The track's network (Track_France's blocks) is built, deformed and closed: the streaming warm-up goes on.
             Assert.True(Drasario.TrackCommon.CurrentTrack.Deformed && Drasario.TrackCommon.CurrentTrack.IsClosed);
             Assert.Empty(run.Exceptions);
@@ -71,6 +71,10 @@ namespace Drasario.Tests.GCU3Race
             Press(key);
             Engine.RunFrames(30);
         }
+
+        /// <summary>The car's front, which the race puts on its start spot: half its body's length ahead of it.</summary>
+        private static Vector3 Front(VehicleActor car) =>
+            car.transform.position + car.transform.forward * car.DynamicsModule.Dynamics.LocalBounds.extents.z;
 
         /// <summary>How many cars are built (initialized) in the race's scenes, listed.</summary>
         private static int Built(List<VehicleActor> cars)
