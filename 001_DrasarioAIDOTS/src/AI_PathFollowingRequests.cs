@@ -19,6 +19,8 @@ namespace Drasario.Ai.DOTS
         public bool enableExternalBrake;
         public bool enableExternalTorqueMotor;
         public bool enableExternalTorqueBrakes;
+        public float accelerator;
+        public float brake;
 
         public PathFollowingControlTargets(ControlsPosition value)
         {
@@ -26,6 +28,8 @@ namespace Drasario.Ai.DOTS
             enableExternalBrake = false;
             enableExternalTorqueMotor = false;
             enableExternalTorqueBrakes = false;
+            accelerator = 0f;
+            brake = 0f;
         }
     }
 

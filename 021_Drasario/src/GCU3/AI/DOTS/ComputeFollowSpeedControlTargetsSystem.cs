@@ -96,8 +96,8 @@ namespace Drasario.GCU3.Ai.DOTS {
 					acceleratorRef = 0;
 					brake = 1.0f;
 				}
-				pathFollowingControlTargets.value.throttlePosition = acceleratorRef;
-				pathFollowingControlTargets.value.brakingPosition = brake;
+				pathFollowingControlTargets.accelerator = acceleratorRef;
+				pathFollowingControlTargets.brake = brake;
 			}
 
 
