@@ -83,7 +83,7 @@ namespace Drasario.Player
             Add(Obj("GCU3GameManager"), "Drasario.GCU3.Game.GCU3GameManager", ("_gameSettingsContainer", Settings.GameSettingsContainer()));
             Add(Obj("GCU3GameModeManager"), "Drasario.GCU3.Game.GCU3GameModeManager", ("_rulesSet", Asset("Drasario.Core.Game.GameModeRulesSet",
                 ("_startingMode", TitleScreen.Mode), ("_startingScene", TitleScreen.SceneName),
-                ("_rules", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(new object[] { F(("_mode", TitleScreen.Mode)), RaceSelection.ClassicRule(),
+                ("_rules", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(new object[] { F(("_mode", TitleScreen.Mode), ("_attachedScenes", new object[] { TitleScreen.SceneName })), RaceSelection.ClassicRule(),
                     F(("_mode", Career.CarDealer.Mode)), F(("_mode", Career.PerformanceShop.Mode)) }, Modes.Rules()))))));
             Add(Obj("PriorityManager"), "Drasario.GCU3.Game.PriorityManagement.PriorityManager", ("_settings", Settings.PriorityManagerSettings()));
 

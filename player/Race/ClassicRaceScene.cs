@@ -106,11 +106,13 @@ namespace Drasario.Player
             return actor;
         }
 
-        /// <summary>The countdown's camera: a virtual camera and the director that plays its travelling.</summary>
+        /// <summary>The countdown's camera: a virtual camera and the director that plays its travelling (the countdown's
+        /// length; its camera tracks are art).</summary>
         private static Component CountdownCamera()
         {
             Component camera = null;
             Engine.CreatePrefab("CountdownCamera", root => camera = AddWired(root, "Drasario.GCU3.Camera.CinemachineCountdownCamera", 1));
+            ((UnityEngine.Playables.PlayableDirector)Get(camera, "_director")).playableAsset = RaceMenus.Timeline("CountdownCamera", 4.0);
             return camera;
         }
 

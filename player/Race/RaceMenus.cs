@@ -1,8 +1,8 @@
 // The classic race's menus, built in code as their prefab files would hold them (art blank): the countdown (its
 // director plays the countdown's timeline, four seconds), the race HUD, the across-the-line banner (its director
 // plays a flash, two seconds), the end of race with its leaderboard (a row per racer: rank, name, vehicle, time)
-// and its continue button, and the free race's end with its buttons (race selection, performance shop, title
-// screen); each button's click calls the menu's handler as the inspector binds it.
+// and its continue button, and the free race's end with its buttons (retry, race selection, title screen, performance
+// shop); each button's click calls the menu's handler as the inspector binds it.
 using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.Timeline;
@@ -56,10 +56,13 @@ namespace Drasario.Player
         public static void FreeRaceEnd(GameObject root)
         {
             Component menu = Add(root, "Drasario.GCU3.UI.FreeRaceEndMenu");
-            Button raceSelection = MenuParts.Button(root, "RaceSelectionButton", "RACE SELECTION", menu, "OnRaceSelectionButtonPressed");
-            Button shop = MenuParts.Button(root, "ReturnToPerformanceShopButton", "PERFORMANCE SHOP", menu, "OnReturnToPerformanceShopButtonPressed");
-            Button title = MenuParts.Button(root, "ReturnToTitleScreenButton", "TITLE SCREEN", menu, "OnReturnToTitleScreenButtonPressed");
-            MenuParts.Column(raceSelection, shop, title);
+            // The buttons are under a child of their own: showing the menu activates its children, not the buttons it hid.
+            GameObject buttons = Obj("Buttons", root.transform, true);
+            Button retry = MenuParts.Button(buttons, "RetryButton", "RETRY", menu, "OnRetryButtonPressed");
+            Button raceSelection = MenuParts.Button(buttons, "RaceSelectionButton", "RACE SELECTION", menu, "OnRaceSelectionButtonPressed");
+            Button title = MenuParts.Button(buttons, "ReturnToTitleScreenButton", "TITLE SCREEN", menu, "OnReturnToTitleScreenButtonPressed");
+            Button shop = MenuParts.Button(buttons, "ReturnToPerformanceShopButton", "PERFORMANCE SHOP", menu, "OnReturnToPerformanceShopButtonPressed");
+            MenuParts.Column(retry, raceSelection, title, shop);
             TitleScreen.HiddenMenu(root, "Drasario.GCU3.UI.FreeRaceEndMenu", ("_defaultSelectable", raceSelection),
                 ("_raceSelectionButton", raceSelection.gameObject), ("_returnToPerformanceShopButton", shop.gameObject),
                 ("_returnToTitleScreenButton", title.gameObject));
