@@ -66,6 +66,30 @@ namespace Drasario.Tests.GCU3Race
             Assert.Equal(0f, pad.RightMotorAmplitude);
         }
 
+        /// <summary>player/input/race.txt: once the race has started, escape shows its pause menu, whose GIVE UP (confirmed)
+        /// finishes the race given up; a race given up skips the classic race's end menu (its results) for the free race
+        /// end menu, whose TITLE SCREEN (confirmed) goes back to the title menu.</summary>
+        [Fact]
+        public void RaceGivenUpSkipsItsEndMenuForTheFreeRaceEndMenuThenTheTitleScreen()
+        {
+            using var run = new Drasario.Tests.GCU3UI.TitleScreenRun();
+            Press("enter");
+            Assert.True(run.RunUntil(() => Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu, 600));
+            foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(key);
+            Assert.True(run.RunUntil(() => Focused() is TitleScreenMenuContext, 600));
+            Engine.RunFrames(6);
+            foreach (string key in new[] { "downArrow", "enter", "enter", "enter", "enter", "enter", "enter", "upArrow", "enter" }) Step(key);
+            Assert.True(run.RunUntil(() => Focused()?.Handler is Drasario.GCU3.Race.UI.GCU3RaceHudMenu, 3000));
+
+            foreach (string key in new[] { "escape", "downArrow", "downArrow", "enter", "upArrow", "enter" }) Step(key);
+            Assert.True(((ClassicRaceMode)GameModeManager.Instance.CurrentGameMode).HasGiveUp);
+            Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
+            Assert.DoesNotContain(nameof(Drasario.GCU3.ClassicRaceEndMenu), run.Contexts);
+            foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(key);
+            Assert.True(run.RunUntil(() => Focused()?.Handler is TitleScreenMenu, 1200));
+            Assert.Empty(run.Exceptions);
+        }
+
         private static void Step(string key)
         {
             Press(key);
