@@ -33,6 +33,7 @@ namespace Drasario.Player
             ("Drasario.Racing.Catalogs.WallImpactContextCatalog", VehiclePhysicsData.WallImpact),
             ("Drasario.Racing.Catalogs.WallDampingContextCatalog", VehiclePhysicsData.WallDamping),
             ("Drasario.Racing.Catalogs.AirContextCatalog", VehiclePhysicsData.Air),
+            ("Drasario.GCU3.Catalogs.TrafficDynamicsCatalog", Traffic.DynamicsData),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog", AiData.SkillsData),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsCatalog", AiData.SettingsData),
             ("Drasario.GCU3.Catalogs.GCU3AiSettingsCatalog", AiData.Gcu3SettingsData),

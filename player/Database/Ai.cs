@@ -1,7 +1,8 @@
 // The AI catalogs' data in Database.db: the skills (one profile, the default that the configuration names, with its
-// pace), the vehicle AI settings (one preset, the default, naming one of each settings of the configuration's
-// container, and the state machine: grid start, normal and assistance states with their transitions), the GCU3 AI
-// settings (one preset, the default: overtaking, route planning and heatmap settings) and the AI's revving on the grid.
+// pace), the vehicle AI settings (the default preset, naming one of each settings of the configuration's container, and
+// the state machine: grid start, normal and assistance states with their transitions; the highway race's presets alike),
+// the GCU3 AI settings (the default preset: overtaking, route planning and heatmap settings; the highway racers' alike)
+// and the AI's revving on the grid.
 // Each settings holds the values its type starts with; the curves are flat.
 using UnityEngine;
 using static Drasario.Player.DatabaseFile;
@@ -40,14 +41,20 @@ namespace Drasario.Player
                 ("_aiSkillPacesContainer", New("Drasario.Racing.Catalogs.Ai.AiSkillsPaceContainer", ("_skillPaces", new[] {
                     New("Drasario.Racing.Catalogs.Ai.AiSkillPace", ("_uniqueId", Pace), ("_paceCurve", AnimationCurve.Constant(0f, 1f, 0.5f))) })))));
 
+        /// <summary>The presets that the traffic AI manager names (the highway race's racers, 329531, and its traffic cars,
+        /// 329053), each with the default's settings.</summary>
+        public const int HighwayRacerAi = 329531, TrafficAi = 329053;
+
         public static Fields SettingsData() => CatalogData(
-            new[] { Description("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsDescription", ("_uniqueId", Settings), ("_name", "Default"),
-                ("_aiSettingsPreset", New("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsPreset", ("_pathFollowingSettingsUID", PathFollowing),
-                    ("_extrapolationSettingsUID", Extrapolation), ("_heatmapSettingsUID", Heatmap), ("_avoidanceSettingsUID", Avoidance),
-                    ("_racingLineToPathSettingsUID", RacingLineToPath), ("_routePlanificationSettingsUID", RoutePlanification),
-                    ("_vehicleAiSteeringControlPidSettingsUID", SteeringPid), ("_vehicleAiFsmStructureSettingsUID", Fsm)))) },
+            new[] { SettingsPreset(Settings, "Default"), SettingsPreset(HighwayRacerAi, "HighwayRacer"), SettingsPreset(TrafficAi, "Traffic") },
             Description("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsConfigurationDescription", ("_uniqueId", Settings - 1), ("_defaultAiSettingsPreset", Settings),
                 ("_aiSettingsContainer", SettingsContainer())));
+
+        private static object SettingsPreset(int id, string name) => Description("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsDescription", ("_uniqueId", id), ("_name", name),
+            ("_aiSettingsPreset", New("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsPreset", ("_pathFollowingSettingsUID", PathFollowing),
+                ("_extrapolationSettingsUID", Extrapolation), ("_heatmapSettingsUID", Heatmap), ("_avoidanceSettingsUID", Avoidance),
+                ("_racingLineToPathSettingsUID", RacingLineToPath), ("_routePlanificationSettingsUID", RoutePlanification),
+                ("_vehicleAiSteeringControlPidSettingsUID", SteeringPid), ("_vehicleAiFsmStructureSettingsUID", Fsm))));
 
         private static object SettingsContainer() => New("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsContainer",
             ("_pathFollowingSettings", new[] { New("Drasario.Racing.Catalogs.Ai.VehicleAiPathFollowingSettings", ("_uniqueId", PathFollowing),
@@ -70,15 +77,19 @@ namespace Drasario.Player
                     ("_data", New("Drasario.Racing.Catalogs.Ai.VehicleAiFsmStructureSettingsData", ("_defaultStateIndex", 0), ("_stateDefinitions", new[] {
                         StateDefinition(GridStart, Normal, Assistance), StateDefinition(Normal, Assistance), StateDefinition(Assistance, Normal) })))) }))));
 
-        public static Fields Gcu3SettingsData() => CatalogData(
-            new[] { Description("Drasario.GCU3.Catalogs.GCU3AiSettingsDescription", ("_uniqueId", Gcu3Settings), ("_name", "Default"),
-                ("_aiSettingsPreset", New("Drasario.GCU3.Catalogs.GCU3AiSettingsPreset", ("_aiOvertakingSettingsUid", Overtaking),
-                    ("_aiRoutePlanificationSettingsUid", Gcu3RoutePlanification), ("_heatmapSettingsUid", Gcu3Heatmap)))) },
+        /// <summary>The GCU3 preset that the traffic AI manager names for the highway race's racers, with the default's settings.</summary>
+        public const int HighwayRacerGcu3Ai = 329529;
+
+        public static Fields Gcu3SettingsData() => CatalogData(new[] { Gcu3Preset(Gcu3Settings, "Default"), Gcu3Preset(HighwayRacerGcu3Ai, "HighwayRacer") },
             Description("Drasario.GCU3.Catalogs.GCU3AiSettingsConfigurationDescription", ("_uniqueId", Gcu3Settings - 1), ("_defaultAiSettingsPreset", Gcu3Settings),
                 ("_aiSettingsContainer", New("Drasario.GCU3.Catalogs.GCU3AiSettingsContainer",
                     ("_overtakingSettings", Unique("Drasario.Ai.DOTS.AiOvertakingSettings", Overtaking)),
                     ("_routePlanificationSettings", Unique("Drasario.GCU3.Catalogs.GCU3AiRoutePlanificationSettings", Gcu3RoutePlanification)),
                     ("_heatmapSettings", Unique("Drasario.GCU3.Catalogs.GCU3AiHeatmapSettings", Gcu3Heatmap))))));
+
+        private static object Gcu3Preset(int id, string name) => Description("Drasario.GCU3.Catalogs.GCU3AiSettingsDescription", ("_uniqueId", id), ("_name", name),
+            ("_aiSettingsPreset", New("Drasario.GCU3.Catalogs.GCU3AiSettingsPreset", ("_aiOvertakingSettingsUid", Overtaking),
+                ("_aiRoutePlanificationSettingsUid", Gcu3RoutePlanification), ("_heatmapSettingsUid", Gcu3Heatmap))));
 
         /// <summary>The AI's revving on the grid (the one description the AI builder reads, 334003): how long it pushes
         /// the throttle and how long it waits between two pushes (s).</summary>

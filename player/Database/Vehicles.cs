@@ -1,8 +1,8 @@
 // The vehicle catalogs' data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
 // name and year, its one model (tagged with the dealer's car group) and its physics description (VehiclePhysicsData),
-// and the catalog's configuration (with the one vehicle category, of every vehicle, and the dealer's car group); the
-// part types (none: the models have no part) and the paints (none, and the configuration with no paint zone and no
-// shader applier).
+// the traffic's vehicle (Traffic), and the catalog's configuration (with the one vehicle category, of every vehicle, and
+// the dealer's car group); the part types (none: the models have no part) and the paints (none, and the configuration
+// with no paint zone and no shader applier).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -40,7 +40,7 @@ namespace Drasario.Player
                     New("Drasario.GCU3.Vehicle.DLCVehicleDescriptionExtension") }))));
             }
             // The configuration's GCU3 extension: the one vehicle category (every vehicle's, from an IP of 0).
-            return CatalogData(vehicles, Set(Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration),
+            return CatalogData(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Append(vehicles, Traffic.VehicleDescription())), Set(Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration),
                 ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup), ("_name", "Starter")) })))),
                 ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList", ("_extensions", new[] {
                     New("Drasario.GCU3.Catalogs.GCU3VehicleCatalogConfigurationExtension", ("_categories", new[] {

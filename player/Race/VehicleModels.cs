@@ -1,5 +1,5 @@
-// The vehicles' models as the project holds them: each vehicle's hierarchy (the car's body, its art blank), a
-// prefab that Addressables loads by the GUID of its path, which the vehicle's description names.
+// The vehicles' models as the project holds them: each vehicle's hierarchy (the free play's and the traffic's; the car's
+// body, its art blank), a prefab that Addressables loads by the GUID of its path, which the vehicle's description names.
 using UnityEngine;
 using static Drasario.Player.SceneFile;
 
@@ -18,6 +18,7 @@ namespace Drasario.Player
             {
                 Prefab(HierarchyPath(vehicle), root => { });
             }
+            Prefab(HierarchyPath(Traffic.Vehicle), root => { });
         }
     }
 }

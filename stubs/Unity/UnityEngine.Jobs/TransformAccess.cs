@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.Jobs: TransformAccessArray, TransformAccess, IJobParallelForTransform):
-// not the engine; the array holds the Transforms in a managed list reached through a GCHandle, and a scheduled
-// transform job runs at once over every element on the calling thread.
+// not the engine; the array holds the Transforms (added as such or by instance id) in a managed list reached through
+// a GCHandle, and a scheduled transform job runs at once over every element on the calling thread.
 using System;
 using System.Collections.Generic;
 using Unity.Jobs;
@@ -26,7 +26,7 @@ namespace UnityEngine.Jobs
         public int capacity { get => List.Capacity; set => List.Capacity = Math.Max(value, List.Count); }
         public Transform this[int index] { get => List[index]; set => List[index] = value; }
         public void Add(Transform transform) { List.Add(transform); }
-        public void Add(int instanceId) { List.Add(null); }
+        public void Add(int instanceId) { List.Add(Object.FromInstanceID(instanceId) as Transform); }
         public void RemoveAtSwapBack(int index)
         {
             var list = List;

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.Object): not the engine; object names, ids, Instantiate (copy of the
 // serialized state), Destroy at the end of the frame, DontDestroyOnLoad, FindObjectOfType(s) and the engine's
-// null rule (a destroyed object compares equal to null and converts to false).
+// null rule (a destroyed object compares equal to null and converts to false); live objects are found by instance id.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +30,7 @@ namespace UnityEngine
     public partial class Object
     {
         static int s_NextInstanceId = -2;
-        internal static readonly HashSet<Object> s_Live = new HashSet<Object>();
+        internal static readonly Dictionary<int, Object> s_Live = new Dictionary<int, Object>();
 
         int m_InstanceID;
         string m_Name;
@@ -41,7 +41,7 @@ namespace UnityEngine
         {
             m_InstanceID = s_NextInstanceId;
             s_NextInstanceId -= 2;
-            lock (s_Live) s_Live.Add(this);
+            lock (s_Live) s_Live.Add(m_InstanceID, this);
         }
 
         public HideFlags hideFlags { get; set; }
@@ -130,9 +130,15 @@ namespace UnityEngine
         internal static IEnumerable<Object> AllLiveObjects()
         {
             Object[] all;
-            lock (s_Live) all = s_Live.ToArray();
+            lock (s_Live) all = s_Live.Values.ToArray();
             Array.Sort(all, (a, b) => b.m_InstanceID.CompareTo(a.m_InstanceID));
             return all.Where(o => !o.m_Destroyed);
+        }
+
+        /// <summary>The live object of an instance id (the engine's own lookup), or null.</summary>
+        internal static Object FromInstanceID(int instanceId)
+        {
+            lock (s_Live) return s_Live.TryGetValue(instanceId, out Object o) ? o : null;
         }
 
         internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)
@@ -175,7 +181,7 @@ namespace UnityEngine
         internal void MarkDestroyed()
         {
             m_Destroyed = true;
-            lock (s_Live) s_Live.Remove(this);
+            lock (s_Live) s_Live.Remove(m_InstanceID);
         }
     }
 }
