@@ -47,7 +47,9 @@ namespace Drasario.Player
                     ("_pilotSettings", Asset("Drasario.GCU3.Pilot.PilotActorModuleSettings")),
                     ("_pilotIKSettings", Asset("Drasario.GCU3.Pilot.PilotIKAnimationsSettings")),
                     ("_pilotWheelAnimationSettings", Asset("Drasario.GCU3.Pilot.PilotWheelAnimationSettings")),
-                    ("_countdownSettings", Asset("Drasario.GCU3.Camera.CountdownCameraActorModuleSettings", ("_cameraPrefab", CountdownCamera()))))),
+                    ("_countdownSettings", Asset("Drasario.GCU3.Camera.CountdownCameraActorModuleSettings", ("_cameraPrefab", CountdownCamera()))),
+                    // The back on track triggers of a race with traffic (none, as the race's own trigger has none).
+                    ("_highwayBackOnTrackModuleSettings", Asset("Drasario.GCU3.RaceMode.HighwayBackOnTrackTriggerActorModuleSettings")))),
                 ("_viewSettingsAssetRef", ViewSettings()),
                 // The pad's rumble at each count of the countdown and at its GO (a plain time vibration each).
                 ("_curveVibrationGameModeModuleParamaters", Asset("Drasario.Racing.Vibrations.CarVibrationGameModeModuleParameters",

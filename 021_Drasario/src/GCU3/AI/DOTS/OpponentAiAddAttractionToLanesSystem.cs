@@ -133,6 +133,44 @@ namespace Drasario.GCU3.Ai.DOTS
             [ReadOnly] public FunctionPointer<HeatmapElementRegistered.InfluenceComputationMethod> InfluenceFunction;
 
             /// <summary>
+            /// Registers on the driver's first heatmap an attraction toward the free lane nearest the
+            /// car; with no free lane near, toward the widest free gap of the repulsion map that the
+            /// car fits in, narrowed to the car.
+            /// </summary>
+            public void Execute(in AiBehaviourHeatmapEntities aiBehaviourHeatmapEntities, in AiRacingLineContainer aiRacingLineContainer,
+                in AiRacingLineRegistration aiRacingLineRegistration, in AiBound aiBound, in SafetyDistance safetyDistance,
+                in OvertakingSettingsBlobContainer overtakingSettingsBlobContainer)
+            {
+                Entity heatmapEntity = aiBehaviourHeatmapEntities.firstHeatmapEntity;
+                HeatMapData heatmapData = HeatMapDataFromEntityRO[heatmapEntity];
+                HeatmapIdentity heatmapIdentity = HeatmapIdentityFromEntityRO[heatmapEntity];
+                DynamicBuffer<RepulsionMapElement> repulsionMapElements = RepulsionMapElementFromEntityRO[heatmapEntity];
+                byte mapResolution = heatmapIdentity.heatmapSettingsBlobReference.Value.heatmapResolution;
+                if (repulsionMapElements.Length != mapResolution)
+                    return;
+
+                NativeList<OvertakingRouteRange> routeRanges = new NativeList<OvertakingRouteRange>(Allocator.Temp);
+                ComputeRouteFromLane(ref routeRanges, aiRacingLineContainer.racingLine, repulsionMapElements, aiRacingLineRegistration.registration,
+                    aiBound, heatmapIdentity, heatmapData, overtakingSettingsBlobContainer, mapResolution);
+                FilterRouteRangeByDistance(ref routeRanges, heatmapData, mapResolution);
+                bool isOnLane = routeRanges.Length > 0;
+                if (!isOnLane)
+                {
+                    ComputeAndFillRouteIntervals(ref routeRanges, mapResolution, repulsionMapElements, overtakingSettingsBlobContainer);
+                    FilterRouteRangeByWidth(ref routeRanges, heatmapData, 2f * (aiBound.value.Extents.x + safetyDistance.lateralDistance), mapResolution);
+                    ShrinkRouteRanges(ref routeRanges, aiBound, heatmapData, mapResolution);
+                }
+
+                RetrieveBestRoute(ref routeRanges, heatmapIdentity, heatmapData, overtakingSettingsBlobContainer, mapResolution, isOnLane, out int bestRouteIndex);
+                if (bestRouteIndex != -1)
+                {
+                    DynamicBuffer<HeatmapElementRegistered> heatmapElementRegistered = HeatmapElementRegisteredBufferFromEntityRW[heatmapEntity];
+                    AddAttractionFromRoute(ref heatmapElementRegistered, routeRanges, heatmapIdentity, heatmapData, mapResolution, bestRouteIndex);
+                }
+                routeRanges.Dispose();
+            }
+
+            /// <summary>
             /// Ranges are removed by walking from the end, so RemoveAt never moves an element the
             /// loop has not visited yet.
             /// </summary>
