@@ -2,7 +2,7 @@
 // race's start and finish (RaceMode's events), each checkpoint and lap that a racer's progression reports
 // (RacerProgression's events, the finish among them), and each second of the race the user's car's speed, lap and
 // progress along the racing line (the normalized distance that the racing line analysis gives its car), each five
-// seconds the same, with its position, for each opponent.
+// seconds the same, with its position, for each opponent, and in a race with traffic its cars on the road.
 using System;
 using Drasario.Core.Game;
 using Drasario.Racing.Actor.VehicleActor;
@@ -50,6 +50,7 @@ namespace Drasario.Player
                 {
                     float speed = car.DataModule != null ? car.DataModule.Speed.ToUnit(Drasario.Core.SpeedUnit.KMH) : 0f;
                     Console.WriteLine($"race at frame {Time.frameCount}: user's car {speed:0.0} km/h, lap {racer.Progression?.CurrentLap}, progress {Progress(car):0.000}");
+                    if (Time.frameCount % 300 == 0) PrintTraffic(race, car.transform.position);
                 }
                 else if (racer?.VehicleActor is VehicleActor opponent && Time.frameCount % 300 == 0)
                 {
@@ -57,6 +58,23 @@ namespace Drasario.Player
                     Console.WriteLine($"race at frame {Time.frameCount}: opponent {racer.Id} {speed:0.0} km/h at {opponent.transform.position}, lap {racer.Progression?.CurrentLap}, progress {Progress(opponent):0.000}");
                 }
             }
+        }
+
+        /// <summary>A race with traffic: its cars on the road (active) of all it created, the nearest one's distance from the
+        /// user's car and the fastest one's speed.</summary>
+        private static void PrintTraffic(RaceMode race, Vector3 user)
+        {
+            if (!race.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.Traffic.TrafficManagementModule traffic)) return;
+            int onRoad = 0;
+            float nearest = float.PositiveInfinity, fastest = 0f;
+            foreach (Drasario.GCU3.Actor.TrafficActor car in traffic.TrafficActors)
+            {
+                if (car.IsDeactivated()) continue;
+                onRoad++;
+                nearest = Mathf.Min(nearest, Vector3.Distance(car.transform.position, user));
+                fastest = Mathf.Max(fastest, car.TrafficDynamicsModule.TrafficDynamics.GetLongitudinalVelocityInKmph());
+            }
+            Console.WriteLine($"race at frame {Time.frameCount}: traffic {onRoad} of {traffic.TrafficActors.Count} cars on the road, the nearest {nearest:0.0} m from the user's car, the fastest {fastest:0.0} km/h");
         }
 
         /// <summary>The car's normalized distance along the racing line, as its racing line analysis gives it.</summary>
