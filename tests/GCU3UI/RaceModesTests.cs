@@ -42,9 +42,10 @@ namespace Drasario.Tests.GCU3UI
         }
 
         /// <summary>player/input/highway.txt: the classic race mode's second race, the highway race (its setup holds its
-        /// traffic data), starts the classic race with the traffic's modules in place of the race AI's.</summary>
+        /// traffic data), starts the classic race with the traffic's modules in place of the race AI's, and its traffic cars
+        /// spawn and drive once it runs.</summary>
         [Fact]
-        public void HighwayRaceStartsWithTheTrafficModules()
+        public void HighwayRaceStartsWithItsTrafficDriving()
         {
             using var run = new TitleScreenRun();
             Step(run, "enter");
@@ -57,8 +58,12 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.RaceMode.ClassicRaceMode, 1200));
             var race = (Drasario.GCU3.RaceMode.ClassicRaceMode)GameModeManager.Instance.CurrentGameMode;
             Assert.Equal(Drasario.Player.Traffic.HighwayRace, (int)((Drasario.GCU3.Racing.GCU3Race)race.RaceModeData.Race).ScoringUID);
-            Assert.True(race.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.Traffic.TrafficManagementModule _));
+            Assert.True(race.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.Traffic.TrafficManagementModule traffic));
             Assert.False(race.TryGetFirstModuleOfType(out Drasario.GCU3.GameModes.RaceModes.GCU3RaceAiManagementModule _));
+
+            // Once the race runs, its traffic cars are on the road, driven by the traffic AI.
+            Assert.True(run.RunUntil(() => race.IsRaceStarted && traffic.TrafficActors.Exists(car => !car.IsDeactivated()
+                && car.TrafficDynamicsModule.TrafficDynamics.GetLongitudinalVelocityInKmph() > 10f), 1500));
         }
 
         private static void Step(TitleScreenRun run, string key)
