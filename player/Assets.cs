@@ -48,9 +48,9 @@ namespace Drasario.Player
         private static void Singleton(string typeName, params (string, object)[] fields) =>
             Engine.RegisterResource(Path.Combine(Paths.SingletonScriptableObjectFolderName, "Singleton_" + typeName), () => Asset(typeName, fields));
 
-        /// <summary>A performance shop's grid: its cells (Career.PerformanceShop.GridCells); its default layout holds no building yet.</summary>
+        /// <summary>A performance shop's grid: its cells (Career.PerformanceShop.GridCells); its default layout (Career.ShopBuildings.DefaultLayout).</summary>
         private static ScriptableObject PerformanceShopGrid() => Asset("Drasario.GCU3.PerformanceShopGridSettings", ("_cellProfiles", Career.PerformanceShop.GridCells()),
             ("_performanceShopSettings", F(("_gridSizeX", Career.PerformanceShop.GridSize), ("_gridSizeZ", Career.PerformanceShop.GridSize),
-                ("_defaultLayoutSettings", Asset("Drasario.GCU3.Game.PerformanceShop.PerformanceShopDefaultLayoutSettings")))));
+                ("_defaultLayoutSettings", Career.ShopBuildings.DefaultLayout()))));
     }
 }

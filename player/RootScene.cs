@@ -102,7 +102,7 @@ namespace Drasario.Player
                     RaceRoot.RaceMarkerModelSetContainer(), Opponents.VehiclePresetBankContainer(),
                     RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration(),
                     Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings), Traffic.SettingsContainer(),
-                    Career.Prices.CurrencyTypeDataMapper(), Career.Prices.CurrencyTypeDataSettings() }));
+                    Career.Prices.CurrencyTypeDataMapper(), Career.Prices.CurrencyTypeDataSettings(), Career.CareerRace.RegionSettingsContainer() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));

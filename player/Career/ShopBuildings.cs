@@ -1,6 +1,7 @@
 // The performance shop's buildings, as the project's assets hold them: France's shop's permissions (the save module
 // settings' serialized flags: France's preset, and its edition: enter it, add, move and disassemble buildings, cancel
-// a placement), and the buildings' prefabs (the part workshop's, blank, with its collider that the cursor's ray aims at), loaded by the GUID of their paths.
+// a placement), and the buildings' prefabs (the part workshop's and the race building's, blank, each with its collider that the
+// cursor's ray aims at), loaded by the GUID of their paths; France's default layout: the race building at cell (3, 3).
 using Drasario.GCU3.Game.PerformanceShop;
 using UnityEngine;
 using static Drasario.Player.SceneFile;
@@ -10,7 +11,12 @@ namespace Drasario.Player.Career
     public static class ShopBuildings
     {
         public const string PartWorkshopPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop.prefab",
-            PartWorkshopGraphicsPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop_Rank1.prefab";
+            PartWorkshopGraphicsPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop_Rank1.prefab",
+            RaceBuildingPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/RaceBuilding.prefab";
+
+        public static ScriptableObject DefaultLayout() => Asset("Drasario.GCU3.Game.PerformanceShop.PerformanceShopDefaultLayoutSettings",
+            ("_buildings", new object[] { New("Drasario.GCU3.Game.PerformanceShop.DefaultLayoutBuildingSettings", ("_bluePrintUID", BuildingData.RaceBuilding),
+                ("_mainCellX", 3), ("_mainCellZ", 3)) }));
 
         public static readonly PermissionFlags FrancePermissions = PermissionsPreset.France | PermissionFlags.CanEnterEdition | PermissionFlags.AddBuildings
             | PermissionFlags.MoveBuildings | PermissionFlags.DisassembleBuildings | PermissionFlags.CanCancelBuildingPlacement;
@@ -43,6 +49,11 @@ namespace Drasario.Player.Career
                 ((BoxCollider)Add(root, "UnityEngine.BoxCollider")).size = new Vector3(6, 3, 6);
             });
             Prefab(PartWorkshopGraphicsPath, root => Add(root, "UnityEngine.Animator"));
+            Prefab(RaceBuildingPath, root =>
+            {
+                AddWired(root, "Drasario.GCU3.Game.PerformanceShop.BuildingRaceSelection", 2);
+                ((BoxCollider)Add(root, "UnityEngine.BoxCollider")).size = new Vector3(3, 3, 3);
+            });
         }
     }
 }

@@ -1,5 +1,6 @@
 // The free play's race in Database.db: the topology in France, the track on it and the classic race on that
-// track (the ids and scene names that the race selection uses, RaceSelection).
+// track (the ids and scene names that the race selection uses, RaceSelection; the story's event races it too, its
+// player placed first on the grid).
 using System.Linq;
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
@@ -19,7 +20,7 @@ namespace Drasario.Player
 
         public static Fields RaceList() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.RaceDescription",
             ("_uniqueId", RaceSelection.Race), ("_editorName", "Sprint"), ("_trackUID", RaceSelection.Track), ("_racePlacementProvider", RaceCourse.Grid()),
-            ("_raceSetup", F(("_raceModeSetup", New("Drasario.GCU3.Catalogs.ClassicRaceModeSetup", ("_minimumRankingToWin", 1), ("_opponentCount", 0)))))) }
+            ("_raceSetup", F(("_raceModeSetup", New("Drasario.GCU3.Catalogs.ClassicRaceModeSetup", ("_minimumRankingToWin", 1), ("_opponentCount", 0), ("_playerPlacement", 1)))))) }
             .Concat(Modes.RaceDescriptions()).Append(Traffic.Race()).ToArray());
 
         /// <summary>The back-on-track trigger that every race car's trigger module reads (its description 332783).</summary>

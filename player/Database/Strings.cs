@@ -68,6 +68,9 @@ namespace Drasario.Player
             ("BUILDING_TAB_WORKSHOPS", "Workshops"),
             ("BUILDING_CATEGORY_PARTSHOP", "Part Workshops"),
             ("BUILDING_PARTWORKSHOP", "Part Workshop"),
+            ("BUILDING_RACE", "Races"),
+            ("NATIONALITY_FRENCH", "French"),
+            ("REGION_EUROPE", "Europe"),
 
             // The options' panels: their choices.
             ("LANGUAGE_ENGLISH", "English"),

@@ -1,6 +1,6 @@
 // The vehicle catalogs' data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
-// name and year, its one model (tagged with the dealer's car group) and its physics description (VehiclePhysicsData),
-// and the catalog's configuration (with the one vehicle category, of every vehicle, and the dealer's car group); the
+// name, year and nationality, its one model (tagged with the dealer's car group) and its physics description (VehiclePhysicsData),
+// and the catalog's configuration (with the nationality, French, the one vehicle category, of every vehicle, and the dealer's car group); the
 // part types (none: the models have no part) and the paints (none, and the configuration with no paint zone and no
 // shader applier).
 using static Drasario.Player.DatabaseFile;
@@ -10,7 +10,7 @@ namespace Drasario.Player
 {
     public static class VehicleData
     {
-        public const int Configuration = 5000, Category = 5201;
+        public const int Configuration = 5000, Category = 5201, Nationality = 5301;
 
         /// <summary>The car group of the dealer's cars (the story's first chapter unlocks it): a tag of each model.</summary>
         public const int StarterGroup = 5900;
@@ -28,7 +28,7 @@ namespace Drasario.Player
             {
                 vehicles[i] = Description("Drasario.Racing.Catalogs.VehicleDescription", ("_uniqueId", RaceSelection.Vehicles[i].vehicle),
                     ("_vehicleGraphics", F(("_hierarchyAddressableReference", VehicleModels.Hierarchy(RaceSelection.Vehicles[i].vehicle)))),
-                    ("_vehicleGameplay", F(("_name", Models[i].name), ("_year", Models[i].year))),
+                    ("_vehicleGameplay", F(("_name", Models[i].name), ("_year", Models[i].year), ("_nationalityId", Nationality))),
                     ("_vehicleModels", new object[] { F(("_uniqueId", RaceSelection.Vehicles[i].model), ("_name", Models[i].name),
                         ("_localizedName", F(("_identifier", Models[i].key))),
                         ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup)) })))) }),
@@ -39,8 +39,9 @@ namespace Drasario.Player
                     New("Drasario.GCU3.Vehicle.DashboardVehicleDescriptionExtension"), New("Drasario.GCU3.Vehicle.GearboxTypeVehicleDescriptionExtension"),
                     New("Drasario.GCU3.Vehicle.DLCVehicleDescriptionExtension") }))));
             }
-            // The configuration's GCU3 extension: the one vehicle category (every vehicle's, from an IP of 0).
+            // The configuration's nationality (the vehicles', French) and its GCU3 extension: the one vehicle category (every vehicle's, from an IP of 0).
             return CatalogData(vehicles, Set(Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration),
+                ("_nationalityList", new object[] { F(("_uniqueId", Nationality), ("_name", F(("_identifier", "NATIONALITY_FRENCH"))), ("_editorName", "French")) }),
                 ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup), ("_name", "Starter")) })))),
                 ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList", ("_extensions", new[] {
                     New("Drasario.GCU3.Catalogs.GCU3VehicleCatalogConfigurationExtension", ("_categories", new[] {

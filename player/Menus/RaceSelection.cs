@@ -140,14 +140,14 @@ namespace Drasario.Player
         public static ScriptableObject RaceGameModeDynamicImagesSettings() => Asset("Drasario.GCU3.UI.RaceGameModeDynamicImagesSettings",
             ("_gameModeImageReferences", System.Array.ConvertAll(Modes.List(Classic), mode => (object)F(("_gameMode", mode)))));
 
-        /// <summary>The race selection menus container: the race mode, race and race settings menus, each on a
-        /// child object of its own, hidden until the game shows it.</summary>
+        /// <summary>The race selection menus container: the race mode, race (its map's building: the shop's race building) and
+        /// race settings menus, each on a child object of its own, hidden until the game shows it.</summary>
         public static void Container(GameObject root)
         {
             Add(root, "UnityEngine.Canvas");
             Add(root, "Drasario.GCU3.UI.RaceSelectionMenusContainer",
                 ("_raceModeSelectionMenu", Menu(root, "Drasario.GCU3.UI.RaceModeSelectionMenu")),
-                ("_raceSelectionMenu", Menu(root, "Drasario.GCU3.UI.RaceSelectionMenu")),
+                ("_raceSelectionMenu", Menu(root, "Drasario.GCU3.UI.RaceSelectionMenu", null, ("_mapBuildingBlueprintUniqueID", BuildingData.RaceBuilding))),
                 ("_raceSettingsMenu", RaceSettingsMenu(root)));
         }
 
