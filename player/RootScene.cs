@@ -104,7 +104,8 @@ namespace Drasario.Player
                     RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration(),
                     Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings), Traffic.SettingsContainer(),
                     Career.Prices.CurrencyTypeDataMapper(), Career.Prices.CurrencyTypeDataSettings(), Career.PerformanceShop.PartOpenerCarLinker(),
-                    Career.PerformanceShop.PartsGroupData(), Career.PerformanceShop.PartAvailablePerCountry() }));
+                    Career.PerformanceShop.PartsGroupData(), Career.PerformanceShop.PartAvailablePerCountry(),
+                    Career.CareerRace.RegionSettingsContainer() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));
