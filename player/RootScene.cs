@@ -33,6 +33,7 @@ namespace Drasario.Player
             ("Drasario.Racing.Catalogs.WallImpactContextCatalog", VehiclePhysicsData.WallImpact),
             ("Drasario.Racing.Catalogs.WallDampingContextCatalog", VehiclePhysicsData.WallDamping),
             ("Drasario.Racing.Catalogs.AirContextCatalog", VehiclePhysicsData.Air),
+            ("Drasario.GCU3.Catalogs.TrafficDynamicsCatalog", Traffic.DynamicsData),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog", AiData.SkillsData),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsCatalog", AiData.SettingsData),
             ("Drasario.GCU3.Catalogs.GCU3AiSettingsCatalog", AiData.Gcu3SettingsData),
@@ -83,7 +84,7 @@ namespace Drasario.Player
             Add(Obj("GCU3GameManager"), "Drasario.GCU3.Game.GCU3GameManager", ("_gameSettingsContainer", Settings.GameSettingsContainer()));
             Add(Obj("GCU3GameModeManager"), "Drasario.GCU3.Game.GCU3GameModeManager", ("_rulesSet", Asset("Drasario.Core.Game.GameModeRulesSet",
                 ("_startingMode", TitleScreen.Mode), ("_startingScene", TitleScreen.SceneName),
-                ("_rules", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(new object[] { F(("_mode", TitleScreen.Mode)), RaceSelection.ClassicRule(),
+                ("_rules", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(new object[] { F(("_mode", TitleScreen.Mode), ("_attachedScenes", new object[] { TitleScreen.SceneName })), RaceSelection.ClassicRule(),
                     F(("_mode", Career.CarDealer.Mode)), F(("_mode", Career.PerformanceShop.Mode)) }, Modes.Rules()))))));
             Add(Obj("PriorityManager"), "Drasario.GCU3.Game.PriorityManagement.PriorityManager", ("_settings", Settings.PriorityManagerSettings()));
 
@@ -103,7 +104,8 @@ namespace Drasario.Player
                     RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration(),
                     Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings), Traffic.SettingsContainer(),
                     Career.Prices.CurrencyTypeDataMapper(), Career.Prices.CurrencyTypeDataSettings(), Career.PerformanceShop.PartOpenerCarLinker(),
-                    Career.PerformanceShop.PartsGroupData(), Career.PerformanceShop.PartAvailablePerCountry() }));
+                    Career.PerformanceShop.PartsGroupData(), Career.PerformanceShop.PartAvailablePerCountry(),
+                    Career.CareerRace.RegionSettingsContainer() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));

@@ -2,6 +2,8 @@
 // (the part workshops) and its blueprint, the part workshop (2 by 2 cells, one instance, two ranks: parts up to level 0,
 // then 1; its prefab a blank part workshop, its ranks' graphics blank too, player/Career/ShopBuildings.cs); the ranks' prices
 // are in the item prices (Career.Prices).
+// Beside it, not listed in the selection: the race building's group and blueprint (1 by 1 cell, no passive, its prefab the blank race
+// selection building; the race selection's map names it), which France's shop holds from its default layout.
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -9,9 +11,9 @@ namespace Drasario.Player
 {
     public static class BuildingData
     {
-        public const int PartWorkshopGroup = 9101, PartWorkshop = 9111, PartWorkshopRank = 9112, PartWorkshopRank2 = 9113;
-        /// <summary>The catalog's category of the part workshops (BuildingCategory.PartShop).</summary>
-        public const int PartShop = 0;
+        public const int PartWorkshopGroup = 9101, PartWorkshop = 9111, PartWorkshopRank = 9112, PartWorkshopRank2 = 9113, RaceGroup = 9201, RaceBuilding = 9211, RaceBuildingRank = 9212;
+        /// <summary>The catalog's categories of the part workshops and of the race building (BuildingCategory.PartShop, RaceSelection).</summary>
+        public const int PartShop = 0, RaceSelection = 11;
 
         public static Fields Data() => CatalogData(
             new[] { Description("Drasario.GCU3.Catalogs.BuildingGroupDescription", ("_uniqueId", PartWorkshopGroup), ("_editorName", "Part workshops"),
@@ -25,7 +27,15 @@ namespace Drasario.Player
                         ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphicsPath))))),
                     New("Drasario.GCU3.Catalogs.BuildingBlueprintRank", ("_uniqueId", PartWorkshopRank2), ("_name", "PartWorkshop_2"), ("_rankIndex", 1), ("_maxPartLevel", 1),
                         ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP_2"))), ("_localizedUpgradeText", F(("_identifier", "BUILDING_PARTWORKSHOP_2_UPGRADE"))),
-                        ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphics2Path))))) })) })) },
+                        ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphics2Path))))) })) })),
+                Description("Drasario.GCU3.Catalogs.BuildingGroupDescription", ("_uniqueId", RaceGroup), ("_editorName", "Race"), ("_category", RaceSelection),
+                ("_buildingBlueprints", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRanked", ("_uniqueID", RaceBuilding),
+                    ("_name", "RaceBuilding"), ("_localizedName", F(("_identifier", "BUILDING_RACE"))), ("_category", RaceSelection),
+                    ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.RaceBuildingPath)))), ("_sizeX", 1), ("_sizeZ", 1),
+                    ("_passivesExtension", New("Drasario.GCU3.Catalogs.PassivesBlueprintExtension")),
+                    ("_buildingInstancesLimit", 1), ("_ranks", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRank",
+                        ("_uniqueId", RaceBuildingRank), ("_name", "RaceBuilding_1"), ("_localizedName", F(("_identifier", "BUILDING_RACE"))),
+                        ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphicsPath))))) })) })) },
             Description("Drasario.GCU3.Catalogs.BuildingConfigurationDescription", ("_dockableCategories", new object[] { PartShop }),
                 ("_inventoryDisplayOrder", new object[] { New("Drasario.GCU3.Catalogs.BuildingGroupsPerTab",
                     ("_localizedTabTitle", F(("_identifier", "BUILDING_TAB_WORKSHOPS"))), ("_buildingGroupsList", new object[] { PartWorkshopGroup })) })));

@@ -74,6 +74,9 @@ namespace Drasario.Player
             ("BUILDING_PARTWORKSHOP_1_UPGRADE", "Fits parts up to level 0."),
             ("BUILDING_PARTWORKSHOP_2", "Part Workshop Level 2"),
             ("BUILDING_PARTWORKSHOP_2_UPGRADE", "Fits parts up to level 1."),
+            ("BUILDING_RACE", "Races"),
+            ("NATIONALITY_FRENCH", "French"),
+            ("REGION_EUROPE", "Europe"),
 
             // The options' panels: their choices.
             ("LANGUAGE_ENGLISH", "English"),
