@@ -1,5 +1,5 @@
 // What the career buys with, built as the assets the database manager and the save's settings hold: the currency
-// types (the credits) and their mapper (the main currency), the player's starting credits, each dealer car's price (the item
+// types (the credits, the engineers) and their mapper (the main currency, the engineers'), the player's starting credits, each dealer car's price (the item
 // prices' vehicle model data), each light body's price (its performance part data) and the bank of the vehicles on France's car dealer stations
 // (in the root scene's bank container, Opponents).
 using UnityEngine;
@@ -10,14 +10,15 @@ namespace Drasario.Player.Career
     public static class Prices
     {
         /// <summary>The main currency (the credits), the player's starting credits, and each model's price.</summary>
-        public const int Credits = 9001, StartingCredits = 30000, PartWorkshopPrice = 4000, PartWorkshopUpgradePrice = 2000, LightBodyPrice = 1500;
+        public const int Credits = 9001, Engineers = 9002, StartingCredits = 30000, PartWorkshopPrice = 4000, PartWorkshopUpgradePrice = 2000, LightBodyPrice = 1500;
         private static readonly int[] ModelPrices = { 20000, 25000 };
 
-        public static ScriptableObject CurrencyTypeDataMapper() => Asset("Drasario.GCU3.Currency.CurrencyTypeDataMapper", ("_mainCurrencyUid", Credits));
+        public static ScriptableObject CurrencyTypeDataMapper() => Asset("Drasario.GCU3.Currency.CurrencyTypeDataMapper", ("_mainCurrencyUid", Credits), ("_engineerUid", Engineers));
 
-        /// <summary>The currency types: the credits (icon blank).</summary>
+        /// <summary>The currency types: the credits and the engineers (what an engineer's passive costs; icons blank).</summary>
         public static ScriptableObject CurrencyTypeDataSettings() => Asset("Drasario.GCU3.Currency.CurrencyTypeDataSettings", ("_currencies", new object[] {
-            F(("_uniqueId", Credits), ("_editionName", "Credits"), ("_name", F(("_identifier", "CURRENCY_CREDITS")))) }));
+            F(("_uniqueId", Credits), ("_editionName", "Credits"), ("_name", F(("_identifier", "CURRENCY_CREDITS")))),
+            F(("_uniqueId", Engineers), ("_editionName", "Engineers"), ("_name", F(("_identifier", "CURRENCY_ENGINEERS")))) }));
 
         public static object[] StartingCurrencies() => new object[] { F(("_currencyTypeId", Credits), ("_credits", StartingCredits)) };
 

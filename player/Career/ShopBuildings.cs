@@ -36,14 +36,19 @@ namespace Drasario.Player.Career
             return Templates(menu);
         }
 
-        /// <summary>The workshop's menu: its lists (Templates), and its upgrade button (at the bottom right, where the pointer hits it) whose
-        /// click asks for the upgrade.</summary>
+        /// <summary>The workshop's menu: its lists (Templates), its upgrade and engineers buttons (at the bottom right, where the pointer
+        /// hits them), whose clicks ask for the upgrade and the engineers' assignment.</summary>
         public static Component WorkshopMenu(Component menu)
         {
             var upgrade = (UnityEngine.UI.Button)Get(menu, "_upgradeButton");
             Add(upgrade.gameObject, "UnityEngine.UI.Image");
             ((RectTransform)upgrade.transform).sizeDelta = new Vector2(200, 60);
             ((RectTransform)upgrade.transform).anchoredPosition = new Vector2(600, -400);
+            var engineers = (UnityEngine.UI.Button)Get(menu, "_engineersButton");
+            Add(engineers.gameObject, "UnityEngine.UI.Image");
+            Set(engineers, ("m_OnClick", Menus.MenuParts.Click(menu, "OnEngineersButtonClicked")));
+            ((RectTransform)engineers.transform).sizeDelta = new Vector2(200, 60);
+            ((RectTransform)engineers.transform).anchoredPosition = new Vector2(600, -300);
             Set(upgrade, ("m_OnClick", Menus.MenuParts.Click(menu, "OnUpgradeWorkshopClicked")));
             return Templates(menu);
         }

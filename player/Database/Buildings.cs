@@ -1,7 +1,7 @@
 // The building catalog's data in Database.db: one tab of the shop's building selection (Workshops), its one group
 // (the part workshops) and its blueprint, the part workshop (2 by 2 cells, one instance, two ranks: parts up to level 0,
-// then 1; its prefab a blank part workshop, its ranks' graphics blank too, player/Career/ShopBuildings.cs); the ranks' prices
-// are in the item prices (Career.Prices).
+// then 1; its first engineer's passive, CarDealerData.WeightBoost; its prefab a blank part workshop, its ranks' graphics blank too,
+// player/Career/ShopBuildings.cs); the ranks' prices are in the item prices (Career.Prices).
 // Beside it, not listed in the selection: the race building's group and blueprint (1 by 1 cell, no passive, its prefab the blank race
 // selection building; the race selection's map names it), which France's shop holds from its default layout.
 using static Drasario.Player.DatabaseFile;
@@ -21,6 +21,8 @@ namespace Drasario.Player
                 ("_buildingBlueprints", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRanked", ("_uniqueID", PartWorkshop),
                     ("_name", "PartWorkshop"), ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP"))), ("_category", PartShop),
                     ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopPath)))), ("_sizeX", 2), ("_sizeZ", 2),
+                    ("_passivesExtension", New("Drasario.GCU3.Catalogs.PassivesBlueprintExtension", ("_passiveDataList", new object[] {
+                        New("Drasario.GCU3.Catalogs.PassivesBlueprintExtension+PassiveData", ("_level", 1), ("_passiveId", CarDealerData.WeightBoost)) }))),
                     ("_buildingInstancesLimit", 1), ("_ranks", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRank",
                         ("_uniqueId", PartWorkshopRank), ("_name", "PartWorkshop_1"), ("_maxPartLevel", 0), ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP"))),
                         ("_localizedUpgradeText", F(("_identifier", "BUILDING_PARTWORKSHOP_1_UPGRADE"))),

@@ -14,7 +14,12 @@ namespace Drasario.Player
             ("_uniqueId", France), ("_editorName", "France"), ("_localizedName", F(("_identifier", "CARDEALER_FRANCE"))),
             ("_sceneName", Scene), ("_vehicleBankUId", VehicleBank), ("_country", CountryData.France)) });
 
-        /// <summary>The passive catalog that the dealer's and the shop's modes read: no passive yet.</summary>
-        public static Fields Passives() => CatalogData(new object[0]);
+        /// <summary>The passive catalog that the dealer's and the shop's modes read: the part workshop's first engineer's, a boost of
+        /// the body's mass reduction for parts above level 0.</summary>
+        public static Fields Passives() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.PassiveDescription", ("_uniqueId", WeightBoost),
+            ("_editorName", "WeightBoost"), ("_passive", New("Drasario.GCU3.UnlockDynamicCharacteristicBoost", ("_dynamicCharacteristicList", new[] { "BodyMassReduction" }),
+                ("_titleLocalizedString", F(("_identifier", "PASSIVE_WEIGHT_BOOST"))), ("_descriptionLocalizedString", F(("_identifier", "PASSIVE_WEIGHT_BOOST_DESCRIPTION")))))) });
+
+        public const int WeightBoost = 9301;
     }
 }

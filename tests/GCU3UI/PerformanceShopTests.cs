@@ -77,6 +77,20 @@ namespace Drasario.Tests.GCU3UI
             Assert.Equal(1, PerformanceShopGameMode.Current.CurrentBuildings.OfType<PartWorkshop>().Single().BuildingSaveData.Rank);
         }
 
+        /// <summary>player/input/shop-engineer.txt: the workshop menu's engineers button shows the assignment menu with the
+        /// workshop's passive for a first engineer; with no engineer owned, submit assigns none.</summary>
+        [Fact]
+        public void TheWorkshopsEngineerPassiveIsListedButNoneIsAssignedWithoutAnEngineer()
+        {
+            using var run = FromShopSave();
+            run.Play("shop-engineer.txt");
+            Assert.Contains("EngineersAssignementMenu", run.Contexts);
+            GCU3PlayerSaveData save = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData;
+            Assert.Empty(save.OwnedEngineers.OwnedEngineers);
+            Assert.Empty(save.OwnedEngineers.BuildingEngineersSaveData);
+            Assert.Empty(run.Exceptions);
+        }
+
         /// <summary>player/input/shop-part.txt: the docked car's light body bought in the workshop (confirmed): paid, crafted, fitted,
         /// the car's rating recomputed, the item claim shown; the next run docks the car with it.</summary>
         [Fact]
