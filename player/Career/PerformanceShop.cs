@@ -111,7 +111,7 @@ namespace Drasario.Player.Career
                 ("_carDealerBuildingMenu", Menu(root, "Drasario.GCU3.UI.CarDealerBuildingMenu")),
                 ("_performanceShopWorkshopUpgradeMenu", ShopBuildings.Templates(Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopUpgradeMenu"))),
                 ("_itemClaimMenu", Menu(root, "Drasario.GCU3.UI.ItemClaimMenu")),
-                ("_workshopsOverviewMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.WorkshopsOverviewMenu")));
+                ("_workshopsOverviewMenu", ShopBuildings.OverviewMenu(Menu(root, "Drasario.GCU3.UI.PerformanceShop.WorkshopsOverviewMenu"))));
             CarDealer.DecadeTags(root);
         }
 

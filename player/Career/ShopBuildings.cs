@@ -53,6 +53,18 @@ namespace Drasario.Player.Career
             return Templates(menu);
         }
 
+        /// <summary>The workshops' overview: the part workshop's displayer, with its level's and its engineers' texts.</summary>
+        public static Component OverviewMenu(Component menu)
+        {
+            GameObject displayer = Obj("PartWorkshop", menu.transform, true);
+            Component Text(string name) => Add(Obj(name, displayer.transform, true), "Drasario.GCU3.UI.TextDisplayer",
+                ("_texts", new object[] { Add(Obj(name + "Text", displayer.transform, true), "TMPro.TextMeshProUGUI") }));
+            Set(menu, ("_workshopDisplayers", new object[] { F(("_buildingBlueprint", BuildingData.PartWorkshop), ("_displayer", Add(displayer,
+                "Drasario.GCU3.UI.PerformanceShop.WorkshopOverviewDisplayer", ("_upgradeLvlTextDisplayer", Text("Level")),
+                ("_engineerCurrentAssignationTextDisplayer", Text("Engineers")), ("_engineerMaximumAssignationTextDisplayer", Text("EngineersMaximum"))))) }));
+            return menu;
+        }
+
         /// <summary>A menu whose lists clone their items and separators from prefabs of their own; each item is its own scroll
         /// rect item (on its selectable, with its own rect transform), so navigation goes from item to item, and the list's
         /// scroll rect holds the items.</summary>

@@ -12,14 +12,15 @@ namespace Drasario.Player
     public static class BuildingData
     {
         public const int PartWorkshopGroup = 9101, PartWorkshop = 9111, PartWorkshopRank = 9112, PartWorkshopRank2 = 9113, RaceGroup = 9201, RaceBuilding = 9211, RaceBuildingRank = 9212;
-        /// <summary>The catalog's categories of the part workshops and of the race building (BuildingCategory.PartShop, RaceSelection).</summary>
-        public const int PartShop = 0, RaceSelection = 11;
+        /// <summary>The catalog's categories of the part workshops (body parts: BuildingCategory.GarageBody, a workshop that the
+        /// quick navigation counts) and of the race building (RaceSelection).</summary>
+        public const int GarageBody = 14, RaceSelection = 11;
 
         public static Fields Data() => CatalogData(
             new[] { Description("Drasario.GCU3.Catalogs.BuildingGroupDescription", ("_uniqueId", PartWorkshopGroup), ("_editorName", "Part workshops"),
-                ("_category", PartShop), ("_categoryLocalizedName", F(("_identifier", "BUILDING_CATEGORY_PARTSHOP"))),
+                ("_category", GarageBody), ("_categoryLocalizedName", F(("_identifier", "BUILDING_CATEGORY_PARTSHOP"))),
                 ("_buildingBlueprints", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRanked", ("_uniqueID", PartWorkshop),
-                    ("_name", "PartWorkshop"), ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP"))), ("_category", PartShop),
+                    ("_name", "PartWorkshop"), ("_localizedName", F(("_identifier", "BUILDING_PARTWORKSHOP"))), ("_category", GarageBody),
                     ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopPath)))), ("_sizeX", 2), ("_sizeZ", 2),
                     ("_passivesExtension", New("Drasario.GCU3.Catalogs.PassivesBlueprintExtension", ("_passiveDataList", new object[] {
                         New("Drasario.GCU3.Catalogs.PassivesBlueprintExtension+PassiveData", ("_level", 1), ("_passiveId", CarDealerData.WeightBoost)) }))),
@@ -38,7 +39,7 @@ namespace Drasario.Player
                     ("_buildingInstancesLimit", 1), ("_ranks", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRank",
                         ("_uniqueId", RaceBuildingRank), ("_name", "RaceBuilding_1"), ("_localizedName", F(("_identifier", "BUILDING_RACE"))),
                         ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphicsPath))))) })) })) },
-            Description("Drasario.GCU3.Catalogs.BuildingConfigurationDescription", ("_dockableCategories", new object[] { PartShop }),
+            Description("Drasario.GCU3.Catalogs.BuildingConfigurationDescription", ("_dockableCategories", new object[] { GarageBody }),
                 ("_inventoryDisplayOrder", new object[] { New("Drasario.GCU3.Catalogs.BuildingGroupsPerTab",
                     ("_localizedTabTitle", F(("_identifier", "BUILDING_TAB_WORKSHOPS"))), ("_buildingGroupsList", new object[] { PartWorkshopGroup })) })));
     }

@@ -1,4 +1,5 @@
 using System.Linq;
+using Drasario.Core.UI;
 using Drasario.GCU3.Game.PerformanceShop;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -88,6 +89,23 @@ namespace Drasario.Tests.GCU3UI
             GCU3PlayerSaveData save = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData;
             Assert.Empty(save.OwnedEngineers.OwnedEngineers);
             Assert.Empty(save.OwnedEngineers.BuildingEngineersSaveData);
+            Assert.Empty(run.Exceptions);
+        }
+
+        /// <summary>player/input/shop-nav.txt: tab in the workshop menu stays on the shop's one workshop; the left stick's press in
+        /// free roam shows the workshops' overview with the part workshop's level and engineers.</summary>
+        [Fact]
+        public void TheWorkshopsOverviewShowsThePartWorkshopsLevelAndEngineers()
+        {
+            using var run = FromShopSave();
+            string level = null;
+            MenuContextManager.Instance.ContextChange += context =>
+            {
+                if (context?.Handler is WorkshopsOverviewMenu overview) level = overview.transform.Find("PartWorkshop/LevelText").GetComponent<TMPro.TMP_Text>().text;
+            };
+            run.Play("shop-nav.txt");
+            Assert.Equal("1", level);
+            Assert.Equal("FreeRoamMenu", run.Contexts.Last(name => name != null));
             Assert.Empty(run.Exceptions);
         }
 
