@@ -108,7 +108,7 @@ namespace Drasario.Player.Career
                 ("_buildingPlacementMenu", CarDealer.FreeRoamMenu(Obj("BuildingPlacementMenu", root.transform, true), "Drasario.GCU3.Game.PerformanceShop.BuildingPlacementMenu")),
                 ("_furniturePlacementMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.FurniturePlacementMenu")),
                 ("_buildingSelectionMenu", ShopBuildings.SelectionMenu(Menu(root, "Drasario.GCU3.Game.PerformanceShop.BuildingSelectionMenu"))),
-                ("_carDealerBuildingMenu", Menu(root, "Drasario.GCU3.UI.CarDealerBuildingMenu")),
+                ("_carDealerBuildingMenu", ShopBuildings.CarDealerMenu(Menu(root, "Drasario.GCU3.UI.CarDealerBuildingMenu"))),
                 ("_performanceShopWorkshopUpgradeMenu", ShopBuildings.Templates(Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopUpgradeMenu"))),
                 ("_itemClaimMenu", Menu(root, "Drasario.GCU3.UI.ItemClaimMenu")),
                 ("_workshopsOverviewMenu", ShopBuildings.OverviewMenu(Menu(root, "Drasario.GCU3.UI.PerformanceShop.WorkshopsOverviewMenu"))));

@@ -11,7 +11,7 @@ namespace Drasario.Player.Career
     {
         /// <summary>The main currency (the credits), the player's starting credits, and each model's price.</summary>
         public const int Credits = 9001, Engineers = 9002, StartingCredits = 30000, PartWorkshopPrice = 4000, PartWorkshopUpgradePrice = 2000, LightBodyPrice = 1500;
-        private static readonly int[] ModelPrices = { 20000, 25000 };
+        private static readonly int[] ModelPrices = { 20000, 5000 };
 
         public static ScriptableObject CurrencyTypeDataMapper() => Asset("Drasario.GCU3.Currency.CurrencyTypeDataMapper", ("_mainCurrencyUid", Credits), ("_engineerUid", Engineers));
 

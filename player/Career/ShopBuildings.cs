@@ -13,11 +13,13 @@ namespace Drasario.Player.Career
         public const string PartWorkshopPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop.prefab",
             PartWorkshopGraphicsPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop_Rank1.prefab",
             PartWorkshopGraphics2Path = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop_Rank2.prefab",
-            RaceBuildingPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/RaceBuilding.prefab";
+            RaceBuildingPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/RaceBuilding.prefab",
+            CarDealerBuildingPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/CarDealerBuilding.prefab";
 
         public static ScriptableObject DefaultLayout() => Asset("Drasario.GCU3.Game.PerformanceShop.PerformanceShopDefaultLayoutSettings",
             ("_buildings", new object[] { New("Drasario.GCU3.Game.PerformanceShop.DefaultLayoutBuildingSettings", ("_bluePrintUID", BuildingData.RaceBuilding),
-                ("_mainCellX", 3), ("_mainCellZ", 3)) }));
+                ("_mainCellX", 3), ("_mainCellZ", 3)), New("Drasario.GCU3.Game.PerformanceShop.DefaultLayoutBuildingSettings",
+                ("_bluePrintUID", BuildingData.CarDealerBuilding), ("_mainCellX", 0), ("_mainCellZ", 3)) }));
 
         public static readonly PermissionFlags FrancePermissions = PermissionsPreset.France | PermissionFlags.CanEnterEdition | PermissionFlags.AddBuildings
             | PermissionFlags.MoveBuildings | PermissionFlags.DisassembleBuildings | PermissionFlags.CanCancelBuildingPlacement;
@@ -65,6 +67,16 @@ namespace Drasario.Player.Career
             return menu;
         }
 
+        /// <summary>The car dealer building's menu: its blueprint, and its button to the car dealer (at the bottom right, where the pointer hits it).</summary>
+        public static Component CarDealerMenu(Component menu)
+        {
+            var button = (UnityEngine.UI.Button)Get(menu, "_goToCarDealerButton");
+            Add(button.gameObject, "UnityEngine.UI.Image");
+            ((RectTransform)button.transform).sizeDelta = new Vector2(200, 60);
+            ((RectTransform)button.transform).anchoredPosition = new Vector2(600, -400);
+            return Set(menu, ("_carDealerBuildingBlueprintUniqueID", BuildingData.CarDealerBuilding));
+        }
+
         /// <summary>A menu whose lists clone their items and separators from prefabs of their own; each item is its own scroll
         /// rect item (on its selectable, with its own rect transform), so navigation goes from item to item, and the list's
         /// scroll rect holds the items.</summary>
@@ -109,6 +121,11 @@ namespace Drasario.Player.Career
             });
             Prefab(PartWorkshopGraphicsPath, root => Add(root, "UnityEngine.Animator"));
             Prefab(PartWorkshopGraphics2Path, root => Add(root, "UnityEngine.Animator"));
+            Prefab(CarDealerBuildingPath, root =>
+            {
+                AddWired(root, "Drasario.GCU3.Game.PerformanceShop.CarDealerBuilding", 2);
+                ((BoxCollider)Add(root, "UnityEngine.BoxCollider")).size = new Vector3(3, 3, 3);
+            });
             Prefab(RaceBuildingPath, root =>
             {
                 AddWired(root, "Drasario.GCU3.Game.PerformanceShop.BuildingRaceSelection", 2);

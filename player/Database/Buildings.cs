@@ -3,7 +3,8 @@
 // then 1; its first engineer's passive, CarDealerData.WeightBoost; its prefab a blank part workshop, its ranks' graphics blank too,
 // player/Career/ShopBuildings.cs); the ranks' prices are in the item prices (Career.Prices).
 // Beside it, not listed in the selection: the race building's group and blueprint (1 by 1 cell, no passive, its prefab the blank race
-// selection building; the race selection's map names it), which France's shop holds from its default layout.
+// selection building; the race selection's map names it), and the car dealer building's (the same, its prefab the blank car dealer
+// building), which France's shop holds from its default layout.
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -11,10 +12,11 @@ namespace Drasario.Player
 {
     public static class BuildingData
     {
-        public const int PartWorkshopGroup = 9101, PartWorkshop = 9111, PartWorkshopRank = 9112, PartWorkshopRank2 = 9113, RaceGroup = 9201, RaceBuilding = 9211, RaceBuildingRank = 9212;
+        public const int PartWorkshopGroup = 9101, PartWorkshop = 9111, PartWorkshopRank = 9112, PartWorkshopRank2 = 9113, RaceGroup = 9201, RaceBuilding = 9211, RaceBuildingRank = 9212,
+            CarDealerGroup = 9401, CarDealerBuilding = 9411, CarDealerBuildingRank = 9412;
         /// <summary>The catalog's categories of the part workshops (body parts: BuildingCategory.GarageBody, a workshop that the
         /// quick navigation counts) and of the race building (RaceSelection).</summary>
-        public const int GarageBody = 14, RaceSelection = 11;
+        public const int GarageBody = 14, RaceSelection = 11, CarDealer = 16;
 
         public static Fields Data() => CatalogData(
             new[] { Description("Drasario.GCU3.Catalogs.BuildingGroupDescription", ("_uniqueId", PartWorkshopGroup), ("_editorName", "Part workshops"),
@@ -38,6 +40,14 @@ namespace Drasario.Player
                     ("_passivesExtension", New("Drasario.GCU3.Catalogs.PassivesBlueprintExtension")),
                     ("_buildingInstancesLimit", 1), ("_ranks", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRank",
                         ("_uniqueId", RaceBuildingRank), ("_name", "RaceBuilding_1"), ("_localizedName", F(("_identifier", "BUILDING_RACE"))),
+                        ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphicsPath))))) })) })),
+                Description("Drasario.GCU3.Catalogs.BuildingGroupDescription", ("_uniqueId", CarDealerGroup), ("_editorName", "Car dealer"), ("_category", CarDealer),
+                ("_buildingBlueprints", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRanked", ("_uniqueID", CarDealerBuilding),
+                    ("_name", "CarDealerBuilding"), ("_localizedName", F(("_identifier", "BUILDING_CARDEALER"))), ("_category", CarDealer),
+                    ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.CarDealerBuildingPath)))), ("_sizeX", 1), ("_sizeZ", 1),
+                    ("_passivesExtension", New("Drasario.GCU3.Catalogs.PassivesBlueprintExtension")),
+                    ("_buildingInstancesLimit", 1), ("_ranks", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRank",
+                        ("_uniqueId", CarDealerBuildingRank), ("_name", "CarDealerBuilding_1"), ("_localizedName", F(("_identifier", "BUILDING_CARDEALER"))),
                         ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphicsPath))))) })) })) },
             Description("Drasario.GCU3.Catalogs.BuildingConfigurationDescription", ("_dockableCategories", new object[] { GarageBody }),
                 ("_inventoryDisplayOrder", new object[] { New("Drasario.GCU3.Catalogs.BuildingGroupsPerTab",

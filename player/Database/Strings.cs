@@ -78,6 +78,7 @@ namespace Drasario.Player
             ("PASSIVE_WEIGHT_BOOST", "Weight Expert"),
             ("PASSIVE_WEIGHT_BOOST_DESCRIPTION", "Upgraded weight reductions lighten the car further."),
             ("BUILDING_RACE", "Races"),
+            ("BUILDING_CARDEALER", "Car Dealer"),
             ("NATIONALITY_FRENCH", "French"),
             ("REGION_EUROPE", "Europe"),
 

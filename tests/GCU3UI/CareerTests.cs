@@ -128,10 +128,10 @@ namespace Drasario.Tests.GCU3UI
         private const string ShopItem = "PerformanceShopGameMode/uiRoot/PerformanceShopMenuContainer(Clone)/BuildingSelectionMenu/itemsPanel/panelsContainer/"
             + "scrollableItemsPanelPrefab(Clone)/itemsContainer/defaultItemButtonPrefab(Clone)";
 
-        /// <summary>The buildings placed in France's shop beside its race building (of its default layout), as its static save module holds them.</summary>
+        /// <summary>The part workshops placed in France's shop (beside the buildings of its default layout), as its static save module holds them.</summary>
         private static System.Collections.Generic.List<GCU3BuildingSaveData> ShopBuildings() =>
             System.Linq.Enumerable.Single(GCU3SaveStrategy.Instance.GetModule<GCU3StaticPerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId,
-                shop => (int)shop.Key == Drasario.Player.CountryData.France).Value.Buildings.FindAll(building => (int)building.BlueprintUID != Drasario.Player.BuildingData.RaceBuilding);
+                shop => (int)shop.Key == Drasario.Player.CountryData.France).Value.Buildings.FindAll(building => (int)building.BlueprintUID == Drasario.Player.BuildingData.PartWorkshop);
 
         private static void Step(TitleScreenRun run, string key)
         {

@@ -109,6 +109,21 @@ namespace Drasario.Tests.GCU3UI
             Assert.Empty(run.Exceptions);
         }
 
+        /// <summary>player/input/shop-dealer.txt: the car dealer building's menu goes to France's car dealer, where the second car
+        /// is bought; the exit goes back to the shop.</summary>
+        [Fact]
+        public void TheCarDealerBuildingLeadsToTheDealerWhereASecondCarIsBought()
+        {
+            using var run = FromShopSave();
+            run.Play("shop-dealer.txt");
+            GCU3PlayerSaveData save = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData;
+            Assert.Equal(new[] { 5101, 5102 }, save.Vehicles.Select(vehicle => (int)vehicle.ModelDescUniqueID));
+            Assert.Equal(1000, save.Wallet.Currencies[0].Credits);
+            Assert.Contains("CarDealerBuildingMenu", run.Contexts);
+            Assert.IsType<FreeRoamMenu>(run.Focused<FreeRoamMenu>());
+            Assert.Empty(run.Exceptions);
+        }
+
         /// <summary>player/input/shop-part.txt: the docked car's light body bought in the workshop (confirmed): paid, crafted, fitted,
         /// the car's rating recomputed, the item claim shown; the next run docks the car with it.</summary>
         [Fact]
