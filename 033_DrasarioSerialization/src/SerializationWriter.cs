@@ -5,23 +5,21 @@ using System.IO;
 namespace Drasario.Serialization
 {
     /// <summary>
-    /// Binary writer of the fast serialization format. Every stream starts with a header of
-    /// HeaderSize bytes (the byte count of the content that follows, once ToArray or
-    /// ContentToArray has stored it); the content comes after. Values that go through WriteObject
+    /// Binary writer of the fast serialization format. Its header is empty (HeaderSize 0): the game's
+    /// fixed-size messages hold their content only (Message: one byte for its type), and readers
+    /// read messages and files alike, so the content starts the stream. Values that go through WriteObject
     /// carry a type token, and types that are not built in are written by the first surrogate of
     /// TypeSurrogates that supports them.
     /// </summary>
     public class SerializationWriter : BinaryWriter
     {
-        public const int HeaderSize = sizeof(int);
+        public const int HeaderSize = 0;
 
         /// <summary>
         /// Shared by writers and readers: a surrogate must be added before the first object of its
         /// types is written or read.
         /// </summary>
         public static readonly List<IFastSerializationTypeSurrogate> TypeSurrogates = new List<IFastSerializationTypeSurrogate>();
-
-        private readonly bool _allowUpdateHeader;
 
         public SerializationWriter(int capacity) : this(new MemoryStream(capacity), true, capacity)
         {
@@ -35,12 +33,11 @@ namespace Drasario.Serialization
         }
 
         /// <summary>
-        /// capacity is the size the caller gave the stream; with allowUpdateHeader false the header
-        /// keeps zeros and only the layout is kept.
+        /// capacity is the size the caller gave the stream; the header being empty, allowUpdateHeader
+        /// has nothing to update.
         /// </summary>
         public SerializationWriter(Stream stream, bool allowUpdateHeader, int capacity) : base(stream)
         {
-            _allowUpdateHeader = allowUpdateHeader;
             SeekAfterHeader();
         }
 
@@ -140,21 +137,12 @@ namespace Drasario.Serialization
         }
 
         /// <summary>
-        /// Stores the content size in the header (when allowed) and returns header plus content
-        /// size.
+        /// Flushes and returns header plus content size.
         /// </summary>
         private int UpdateHeader()
         {
             Flush();
-            int size = (int)OutStream.Position;
-            if (_allowUpdateHeader)
-            {
-                OutStream.Position = 0;
-                Write(size - HeaderSize);
-                Flush();
-                OutStream.Position = size;
-            }
-            return size;
+            return (int)OutStream.Position;
         }
     }
 
