@@ -2,7 +2,8 @@
 // race's start and finish (RaceMode's events), each checkpoint and lap that a racer's progression reports
 // (RacerProgression's events, the finish among them), and each second of the race the user's car's speed, lap and
 // progress along the racing line (the normalized distance that the racing line analysis gives its car), each five
-// seconds the same, with its position, for each opponent.
+// seconds the same, with its position, for each opponent; in a duel, each life update of the racer behind (the duel
+// module's) and the duel's winner when it finishes.
 using System;
 using Drasario.Core.Game;
 using Drasario.Racing.Actor.VehicleActor;
@@ -19,6 +20,7 @@ namespace Drasario.Player
     {
         private static RaceMode s_Race;
         private static Drasario.GCU3.RaceMode.CountdownModule s_Countdown;
+        private static Drasario.GCU3.Race.DuelRaceModeModule s_Duel;
 
         public static void Start()
         {
@@ -35,12 +37,19 @@ namespace Drasario.Player
                 race.RaceStarted += () => Console.WriteLine($"race at frame {Time.frameCount}: started");
                 race.RaceFinished += (gaveUp, time) => Console.WriteLine($"race at frame {Time.frameCount}: finished{(gaveUp ? " (given up)" : string.Empty)}");
             }
-            if (race != s_Race) s_Countdown = null;
+            if (race != s_Race) { s_Countdown = null; s_Duel = null; }
             s_Race = race;
             if (race != null && s_Countdown == null && race.TryGetFirstModuleOfType(out s_Countdown))
             {
                 s_Countdown.CountdownStarted += () => Console.WriteLine($"race at frame {Time.frameCount}: countdown started");
                 s_Countdown.CountdownFinished += () => Console.WriteLine($"race at frame {Time.frameCount}: countdown finished");
+            }
+            if (race != null && s_Duel == null && race.TryGetFirstModuleOfType(out s_Duel))
+            {
+                var duel = s_Duel;
+                duel.OnPlayersLifeUpdate += behind => Console.WriteLine($"race at frame {Time.frameCount}: duel: racer {behind.Racer.Id} " +
+                    $"({behind.Racer.VehicleActor?.name}) behind by {duel.DistanceBetweenPlayer:0.0} m, life {behind.PlayerLife:0} of {behind.TotalLife:0}");
+                duel.OnDuelFinished += () => Console.WriteLine($"race at frame {Time.frameCount}: duel finished, winner racer {duel.GetWinnerDuelData()?.Racer.Id}");
             }
             if (race == null || !race.IsRaceStarted || Time.frameCount % 60 != 0 || race.RacersManagementModule == null) return;
             for (int i = 0; i < race.RacersManagementModule.RacersCount; i++)

@@ -10,9 +10,9 @@ namespace Drasario.Racing.Racer
         public bool IsHeroGhost => _isHeroGhost;
 
         /// <summary>
-        /// Only the Local network setting counts as local.
+        /// Local and AllClients (this client's racer, sent to all clients) count as local.
         /// </summary>
-        public bool IsLocal => _racerNetworkSettings == RacerNetworkSettings.Local;
+        public bool IsLocal => _racerNetworkSettings == RacerNetworkSettings.Local || _racerNetworkSettings == RacerNetworkSettings.AllClients;
         public RacerNetworkSettings RacerNetworkSettings => _racerNetworkSettings;
         public bool IsLockedInputOnCreation => _lockInputOnCreation;
         public bool IsAutomatic => _isAutomatic;

@@ -69,7 +69,7 @@ namespace Drasario.GCU3.Race
 
         protected override FiniteStateMachine BuildFiniteStateMachine()
         {
-            var init = new RaceInitializationState((int)States.Initialization, this);
+            var init = new RaceInitializationState((int)States.Initialization, this, -1);
             var raceLoop = new RaceLoopState((int)States.RaceLoop, this);
 
             // The start state must be registered in raceFlow before the machine runs; it is added
