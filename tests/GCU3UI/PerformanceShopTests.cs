@@ -45,7 +45,7 @@ namespace Drasario.Tests.GCU3UI
         /// <summary>The part workshop placed in France's shop, as its static save module holds it.</summary>
         private static GCU3BuildingSaveData Workshop() =>
             GCU3SaveStrategy.Instance.GetModule<GCU3StaticPerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId
-                .Single(shop => (int)shop.Key == Drasario.Player.CountryData.France).Value.Buildings.Single();
+                .Single(shop => (int)shop.Key == Drasario.Player.CountryData.France).Value.Buildings.Single(building => (int)building.BlueprintUID == Drasario.Player.BuildingData.PartWorkshop);
 
         /// <summary>player/input/shop-dock.txt: the workshop selected, its empty dock asks for a car; the first car chosen is
         /// snapped into it and saved; the next run docks it again.</summary>
@@ -57,7 +57,7 @@ namespace Drasario.Tests.GCU3UI
             Assert.Equal(5101, (int)Workshop().DockedVehicleModelUID);
             Assert.Empty(run.Exceptions);
             NextRunToShop(run);
-            var workshop = (BuildingCarDock)PerformanceShopGameMode.Current.CurrentBuildings.Single();
+            var workshop = PerformanceShopGameMode.Current.CurrentBuildings.OfType<BuildingCarDock>().Single();
             Assert.True(run.RunUntil(() => workshop.DockedActor != null, 300));
         }
 
@@ -78,7 +78,7 @@ namespace Drasario.Tests.GCU3UI
             Assert.Contains("ItemClaimMenu", run.Contexts);
             Assert.Empty(run.Exceptions);
             NextRunToShop(run);
-            var workshop = (BuildingCarDock)PerformanceShopGameMode.Current.CurrentBuildings.Single();
+            var workshop = PerformanceShopGameMode.Current.CurrentBuildings.OfType<BuildingCarDock>().Single();
             Assert.True(run.RunUntil(() => workshop.DockedActor != null, 300));
             Assert.Equal(lightBody, (int)workshop.DockedActor.SaveData.PartsData.Single().CurrentPartUniqueID);
         }

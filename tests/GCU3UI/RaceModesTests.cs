@@ -68,6 +68,7 @@ namespace Drasario.Tests.GCU3UI
             var race = (Drasario.Racing.Game.RaceMode)GameModeManager.Instance.CurrentGameMode;
             bool? gaveUp = null;
             race.RaceFinished += (given, time) => gaveUp = given;
+            Assert.True(run.RunUntil(() => race.IsRaceStarted, 1500));
             foreach (string key in new[] { "escape", "downArrow", "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
             Assert.True(gaveUp);
 
