@@ -20,7 +20,7 @@ namespace Drasario.Tests.GCU3Race
     /// builds its modules and the user's car and the nine opponents of the free play's
     /// settings on the race's grid, each car's front on its own start spot, the user's on the last (opponents + players - 1),
     /// on the track's network, deformed and closed; the countdown's GO rumbles the user's gamepad through the game's
-    /// vibration controller on the user's car.
+    /// vibration controller on the user's car; the opponents, driven by the game's AI, leave the grid at speed.
     /// </summary>
     [Collection("Engine")]
     public class ClassicRaceTests
@@ -64,6 +64,11 @@ namespace Drasario.Tests.GCU3Race
             Engine.RunFor(0.5f);
             Assert.Equal(0f, pad.LeftMotorAmplitude);
             Assert.Equal(0f, pad.RightMotorAmplitude);
+
+            // The opponents, driven by the game's AI along the racing line, leave the grid at speed.
+            Engine.RunFor(5f);
+            foreach (VehicleActor car in cars)
+                if (car != user) Assert.True(car.DataModule.Speed.ToUnit(Drasario.Core.SpeedUnit.KMH) > 30f);
         }
 
         /// <summary>player/input/race.txt: once the race has started, escape shows its pause menu, whose GIVE UP (confirmed)
