@@ -207,7 +207,7 @@ namespace UnityEngine.StandIn
         internal static void RaiseTransformChanged(Transform t) => TransformChanged?.Invoke(t);
         internal static void RaisePrimitiveCreated(GameObject go, PrimitiveType t) => PrimitiveCreated?.Invoke(go, t);
 
-        /// <summary>Destroys every object and scene and resets time: a fresh engine (for tests).</summary>
+        /// <summary>Destroys every object, entities world and scene and resets time: a fresh engine (for tests).</summary>
         public static void Reset()
         {
             Initialize();
@@ -216,6 +216,8 @@ namespace UnityEngine.StandIn
             foreach (Object o in Object.AllLiveObjects())
                 if (o is ScriptableObject) Lifecycle.DestroyNow(o);
             Lifecycle.ProcessDestroyQueue();
+            // The next start's bootstrap makes a new default world (the old one, out of the reset player loop, would never update).
+            Unity.Entities.StandIn.WorldPlayerLoop.Shutdown();
             Coroutines.Clear();
             Invokes.Clear();
             LowLevel.PlayerLoop.SetPlayerLoop(LowLevel.PlayerLoop.GetDefaultPlayerLoop());
