@@ -54,8 +54,8 @@ namespace Drasario.Tests.Core
             RaceDescription race = manager.GetCatalog<RacesCatalog>().Data.Descriptions[0];
             TrackDescription track = manager.GetCatalog<TracksCatalog>().Data.GetDescription(race.TrackUID);
             Assert.Equal(countries.Data.Configuration.FranceCountryDescriptionUid, manager.GetCatalog<TopologiesCatalog>().Data.GetDescription(track.Topology).CountryUniqueId);
-            // The free play's two vehicles, each with its model.
-            Assert.Equal(2, manager.GetCatalog<Drasario.Racing.Catalogs.VehicleCatalog>().Data.Descriptions.Count);
+            // The free play's two vehicles and the traffic's, each with its model.
+            Assert.Equal(3, manager.GetCatalog<Drasario.Racing.Catalogs.VehicleCatalog>().Data.Descriptions.Count);
         }
 
         private static void Load(DatabaseManager manager)

@@ -64,6 +64,7 @@ namespace Drasario.Tests.GCU3UI
             // Once the race runs, its traffic cars are on the road, driven by the traffic AI.
             Assert.True(run.RunUntil(() => race.IsRaceStarted && traffic.TrafficActors.Exists(car => !car.IsDeactivated()
                 && car.TrafficDynamicsModule.TrafficDynamics.GetLongitudinalVelocityInKmph() > 10f), 1500));
+            Assert.Empty(run.Exceptions);
         }
 
         private static void Step(TitleScreenRun run, string key)
