@@ -54,6 +54,7 @@ namespace Drasario.Tests.GCU3UI
             // Once the race runs, its traffic cars are on the road, driven by the traffic AI.
             Assert.True(run.RunUntil(() => race.IsRaceStarted && traffic.TrafficActors.Exists(car => !car.IsDeactivated()
                 && car.TrafficDynamicsModule.TrafficDynamics.GetLongitudinalVelocityInKmph() > 10f), 1500));
+            Assert.Empty(run.Exceptions);
         }
 
         /// <summary>player/input/freeroaming.txt: free roaming has no laps; escape shows the race's pause menu, whose GIVE UP
