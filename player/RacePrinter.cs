@@ -1,9 +1,9 @@
 // The race, as text: while a race mode runs, the player prints its countdown (the countdown module's events), the
 // race's start and finish (RaceMode's events), each checkpoint and lap that a racer's progression reports
-// (RacerProgression's events, the finish among them), and each second of the race the user's car's speed, lap and
-// progress along the racing line (the normalized distance that the racing line analysis gives its car), each five
-// seconds the same, with its position, for each opponent, in a race with traffic its cars on the road, and in a duel
-// each life update of the racer behind (the duel module's) and the duel's winner when it finishes.
+// (RacerProgression's events, the finish among them), and each second of the race the user's car's (each user's, with
+// the device that drives it) speed, lap and progress along the racing line (the normalized distance that the racing
+// line analysis gives its car), each five seconds the same, with its position, for each opponent, in a race with
+// traffic its cars on the road, and in a duel each life update of the racer behind (the duel module's) and the duel's winner when it finishes.
 using System;
 using Drasario.Core.Game;
 using Drasario.Racing.Actor.VehicleActor;
@@ -58,7 +58,8 @@ namespace Drasario.Player
                 if (racer?.VehicleActor is VehicleActor car && car.IsControlledByPlayer)
                 {
                     float speed = car.DataModule != null ? car.DataModule.Speed.ToUnit(Drasario.Core.SpeedUnit.KMH) : 0f;
-                    Console.WriteLine($"race at frame {Time.frameCount}: user's car {speed:0.0} km/h, lap {racer.Progression?.CurrentLap}, progress {Progress(car):0.000}");
+                    string device = racer.Data is PlayerRacerData user ? $" ({user.RelatedDevice?.name})" : string.Empty;
+                    Console.WriteLine($"race at frame {Time.frameCount}: user's car{device} {speed:0.0} km/h, lap {racer.Progression?.CurrentLap}, progress {Progress(car):0.000}");
                     if (Time.frameCount % 300 == 0) PrintTraffic(race, car.transform.position);
                 }
                 else if (racer?.VehicleActor is VehicleActor opponent && Time.frameCount % 300 == 0)

@@ -179,12 +179,15 @@ namespace UnityEngine
         public T[] GetComponents<T>() => m_Components.Where(c => !c.m_Destroyed).OfType<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(m_Components.Where(c => !c.m_Destroyed).OfType<T>()); }
 
-        IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
+        // The object itself is searched whether it is active or not (as the engine does: a racer's view sets its split
+        // viewport on the cameras of its frame's camera, which the frame has deactivated, RacerView.SetupViewportAndMask);
+        // its descendants only when active or asked.
+        IEnumerable<GameObject> SelfAndDescendants(bool includeInactive, bool self = true)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
+            if (!self && !includeInactive && !activeInHierarchy) yield break;
             yield return this;
             foreach (Transform child in m_Transform.m_Children.ToArray())
-                foreach (GameObject g in child.m_GameObject.SelfAndDescendants(includeInactive))
+                foreach (GameObject g in child.m_GameObject.SelfAndDescendants(includeInactive, false))
                     yield return g;
         }
         IEnumerable<GameObject> SelfAndAncestors(bool includeInactive)
