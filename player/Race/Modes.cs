@@ -18,7 +18,7 @@ namespace Drasario.Player
         /// its race's id in Database.db and that race's setup with its fields.</summary>
         public static readonly (string name, int id, string type, int race, string setup, (string, object)[] fields)[] All =
         {
-            ("Countdown", 60, "Drasario.GCU3.Race.CountdownRaceMode", 4002, "Drasario.GCU3.Catalogs.CountdownRaceModeSetup", new (string, object)[] { ("_targetTime", 120f) }),
+            ("Countdown", 60, "Drasario.GCU3.Race.CountdownRaceMode", 4002, "Drasario.GCU3.Catalogs.CountdownRaceModeSetup", new (string, object)[] { ("_targetTime", 15f) }),
             ("Duel", 64, "Drasario.GCU3.Race.DuelRaceMode", 4003, "Drasario.GCU3.DuelRaceModeSetup", new (string, object)[] { ("_iaVehiclePresetBankId", Opponents.Bank) }),
             ("TimeAttack", 65, "Drasario.GCU3.RaceMode.TimeAttackRaceMode", TimeAttackRace, "Drasario.GCU3.Catalogs.TimeAttackRaceModeSetup", new (string, object)[0]),
             ("GentleRun", 66, "Drasario.GCU3.Race.GentleRunRaceMode", 4005, "Drasario.GCU3.Catalogs.GentleRunRaceModeSetup",

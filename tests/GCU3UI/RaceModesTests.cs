@@ -76,6 +76,31 @@ namespace Drasario.Tests.GCU3UI
             Assert.Empty(run.Exceptions);
         }
 
+        /// <summary>player/input/countdown.txt and gentlerun.txt: the countdown's target time, and the gentle run's timer with no
+        /// points scored, run out: the race finishes lost (not given up), the mode's end menu shows and its continue hands
+        /// on to the free race end menu, whose TITLE SCREEN (confirmed) goes back to the title menu.</summary>
+        [Theory]
+        [InlineData(1, typeof(Drasario.GCU3.UI.CountdownRaceEndMenu))]
+        [InlineData(4, typeof(Drasario.GCU3.UI.GentleRunRaceEndMenu))]
+        public void TimerRunningOutLosesTheRaceThenItsEndMenuLeadsBackToTheTitleScreen(int downs, System.Type endMenu)
+        {
+            using var run = new TitleScreenRun();
+            ToMode(run, downs);
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.Race.UI.GCU3RaceHudMenu>() != null, 1500));
+            var race = (Drasario.GCU3.Game.IGCU3RaceMode)GameModeManager.Instance.CurrentGameMode;
+            bool? gaveUp = null;
+            race.RaceFinished += (given, time) => gaveUp = given;
+
+            Assert.True(run.RunUntil(() => endMenu.IsInstanceOfType(run.Focused<Drasario.Core.UI.IMenu>()), 1500));
+            Assert.False(gaveUp);
+            Assert.False(race.HasWinRaceMode());
+            Step(run, "enter");
+            Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
+            foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
+            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 1200));
+            Assert.Empty(run.Exceptions);
+        }
+
         /// <summary>Press start (the account menu skipped), free play, alone, the mode (downs from the classic race), its race,
         /// the first vehicle, YES.</summary>
         private static void ToMode(TitleScreenRun run, int downs)

@@ -63,6 +63,10 @@ namespace Drasario.Tests.GCU3UI
             typeof(Drasario.GCU3.GameModes.TitleScreen.TitleScreenModule).GetField("_firstInitialization", StaticField).SetValue(null, true);
             // Nor does a fresh process run any of the earlier game's coroutines (the game's coroutine manager holds them).
             ((System.Collections.IList)typeof(CoroutineManager).GetField("_coroutines", StaticField).GetValue(null)).Clear();
+            // Nor the AI manager of an earlier game's race, nor its worlds (the default world is made again before the
+            // first scene loads).
+            typeof(Drasario.Ai.DOTS.IAiManager).GetField("_instance", StaticField).SetValue(null, null);
+            Unity.Entities.StandIn.WorldPlayerLoop.Shutdown();
             IBootSequence boot = null;
             Drasario.Player.Assets.Register();
             Drasario.Player.TitleScreen.Register();
@@ -102,6 +106,8 @@ namespace Drasario.Tests.GCU3UI
         {
             Application.logMessageReceived -= _onLog;
             Application.Quit();
+            // Its process ends, and the racing line containers it made with it.
+            Drasario.RacingLine.DOTS.RacingLineDataContainersManager.Instance.Dispose();
             InputSystem.RemoveDevice(_keyboard);
             InputSystem.RemoveDevice(_gamepad);
             InputSystem.RemoveDevice(_mouse);

@@ -54,7 +54,7 @@ namespace Drasario.GCU3.Race
         /// </summary>
         protected override FiniteStateMachine BuildFiniteStateMachine()
         {
-            RaceInitializationState raceInitializationState = new RaceInitializationState(0, this);
+            RaceInitializationState raceInitializationState = new RaceInitializationState(0, this, -1);
             RaceLoopState raceLoopState = new RaceLoopState(120, this);
             // Child machine of the race loop starts at RaceStart (130).
             FiniteStateMachine finiteStateMachine = new FiniteStateMachine(130);
