@@ -33,6 +33,7 @@ namespace Drasario.Player
             ("Drasario.Racing.Catalogs.WallImpactContextCatalog", VehiclePhysicsData.WallImpact),
             ("Drasario.Racing.Catalogs.WallDampingContextCatalog", VehiclePhysicsData.WallDamping),
             ("Drasario.Racing.Catalogs.AirContextCatalog", VehiclePhysicsData.Air),
+            ("Drasario.GCU3.Catalogs.TrafficDynamicsCatalog", Traffic.DynamicsData),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSkillsCatalog", AiData.SkillsData),
             ("Drasario.Racing.Catalogs.Ai.VehicleAiSettingsCatalog", AiData.SettingsData),
             ("Drasario.GCU3.Catalogs.GCU3AiSettingsCatalog", AiData.Gcu3SettingsData),
@@ -102,7 +103,9 @@ namespace Drasario.Player
                     RaceRoot.RaceMarkerModelSetContainer(), Opponents.VehiclePresetBankContainer(),
                     RaceSelection.VisualScores(), RaceSelection.DynamicCharacteristicRepartition(), RaceSelection.VehicleStatisticsConfiguration(),
                     Menus.Leaderboards.Database(leaderboardSettings, freePlayRaceListSettings), Traffic.SettingsContainer(),
-                    Career.Prices.CurrencyTypeDataMapper(), Career.Prices.CurrencyTypeDataSettings() }));
+                    Career.Prices.CurrencyTypeDataMapper(), Career.Prices.CurrencyTypeDataSettings(), Career.PerformanceShop.PartOpenerCarLinker(),
+                    Career.PerformanceShop.PartsGroupData(), Career.PerformanceShop.PartAvailablePerCountry(),
+                    Career.CareerRace.RegionSettingsContainer() }));
             if (Get(Get(database, "_database"), "_catalogs") is IList catalogs)
             {
                 foreach (var catalog in Catalogs) catalogs.Add(Asset(catalog.type));
