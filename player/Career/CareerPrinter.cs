@@ -1,6 +1,7 @@
 // What the career holds in the player's save, printed at the end of a run: the wallet's currencies, the vehicles
 // owned (each by its model) and the buildings owned and not placed, read from the save strategy's player module; and the
-// buildings placed in France's performance shop (its cell, orientation and rank), read from the static shop module.
+// buildings placed in France's performance shop (its cell, orientation and rank), read from the static shop module; and
+// whether the first chapter's race is completed, read from the story's progression.
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -28,6 +29,8 @@ namespace Drasario.Player.Career
             var placed = new List<string>();
             foreach (var shop in shops) if ((int)shop.Key == CountryData.France) foreach (var building in shop.Value.Buildings) placed.Add($"blueprint {building.BlueprintUID} at cell ({building.MainCellX}, {building.MainCellZ}) {building.Orientation} rank {building.Rank}");
             yield return "France's shop's buildings: " + (placed.Count == 0 ? "none" : string.Join(", ", placed));
+            if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted((Drasario.Core.UniqueId)StoryData.Event, out bool completed))
+                yield return "the first chapter's race: " + (completed ? "completed" : "not completed");
         }
     }
 }

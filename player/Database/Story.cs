@@ -1,6 +1,7 @@
-// The story catalog's data in Database.db: the main book, with one chapter. Its intro has the player buy a first car
-// at France's car dealer (validated once a vehicle is owned), its performance shop is France's, its car group the
-// dealer's cars, and its one mandatory event is the race in France, run with the car last bought.
+// The story catalog's data in Database.db: the main book, with two chapters. The first's intro has the player buy a first
+// car at France's car dealer (validated once a vehicle is owned), its performance shop is France's, its car group the
+// dealer's cars, and its one mandatory event is the race in France, run with the car last bought, its first place
+// rewarded with credits; the second (France's shop, no event yet) is the content that finishing the first opens.
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -8,7 +9,7 @@ namespace Drasario.Player
 {
     public static class StoryData
     {
-        public const int Book = 7001, Chapter = 7101, InfiniteChapter = 7102, Event = 7201;
+        public const int Book = 7001, Chapter = 7101, InfiniteChapter = 7102, NextChapter = 7103, Event = 7201, FirstPlaceCredits = 5000;
 
         public static Fields Data() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.BookDescription",
             ("_uniqueId", Book), ("_name", "Main"), ("_infiniteChapter", F(("_uniqueId", InfiniteChapter), ("_name", "Infinite"))),
@@ -18,7 +19,12 @@ namespace Drasario.Player
                         ("_condition", New("Drasario.Game.Tools.Conditions.OwnAtLeastOneVehicleCondition")))))))),
                 ("_chapterPerformanceShopAvailability", New("Drasario.GCU3.Catalogs.OnlyMainPerformanceShop", ("_mainPerformanceShopCountryUid", CountryData.France))),
                 ("_carGroupUnlockedUId", VehicleData.StarterGroup),
+                ("_goToNextChapterLocalizedString", F(("_identifier", "STORY_NEXT_CHAPTER"))),
                 ("_mandatoryEvents", new object[] { F(("_uniqueId", Event), ("_editionName", "Chapter 1 race"),
-                    ("_raceContext", F(("_race", RaceSelection.Race), ("_vehicleSelectionOverride", New("Drasario.GCU3.Catalogs.LastBoughtVehicleSelectionOverride"))))) })) })) });
+                    ("_rewards", F(("_firstPositionReward", New("Drasario.GCU3.Catalogs.CurrencyReward",
+                        ("_currency", F(("_currencyTypeId", Career.Prices.Credits), ("_credits", FirstPlaceCredits))))))),
+                    ("_raceContext", F(("_race", RaceSelection.Race), ("_vehicleSelectionOverride", New("Drasario.GCU3.Catalogs.LastBoughtVehicleSelectionOverride"))))) })),
+                F(("_uniqueId", NextChapter), ("_name", "Chapter 2"),
+                    ("_chapterPerformanceShopAvailability", New("Drasario.GCU3.Catalogs.OnlyMainPerformanceShop", ("_mainPerformanceShopCountryUid", CountryData.France)))) })) });
     }
 }

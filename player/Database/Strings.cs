@@ -71,6 +71,7 @@ namespace Drasario.Player
             ("BUILDING_RACE", "Races"),
             ("NATIONALITY_FRENCH", "French"),
             ("REGION_EUROPE", "Europe"),
+            ("STORY_NEXT_CHAPTER", "Next chapter"),
 
             // The options' panels: their choices.
             ("LANGUAGE_ENGLISH", "English"),

@@ -2,7 +2,7 @@
 // hold it: the race mode settings' root object, the race mode's vehicle
 // prefabs (the user's car, the opponents driven by the AI, the network ones), the actors' additional settings
 // (the pilot's, the countdown's camera), the racers' view settings (the racing camera, the HUDs), loaded by the GUID of
-// its path, and the race's menus (RaceMenus).
+// its path, and the race's menus (RaceMenus; its rewards menu, Career.CareerRace).
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.StandIn;
@@ -57,7 +57,7 @@ namespace Drasario.Player
                     "RaceCinematicIntroMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.Race.UI.RaceCinematicIntroMenu"))),
                 ("_freeRaceEndMenuModuleParameters", Parameters("Drasario.GCU3.FreeRaceEndMenuModuleParameters", "_freeRaceEndMenu", "FreeRaceEndMenu", RaceMenus.FreeRaceEnd)),
                 ("_endRaceRewardModuleParameters", Parameters("Drasario.GCU3.Race.UI.EndRaceRewardMenuModuleParameters", "_endRaceRewardMenuPrefabAsset",
-                    "EndRaceRewardMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.Race.UI.RaceRewardMenu"))),
+                    "EndRaceRewardMenu", Career.CareerRace.RewardMenu)),
                 ("_acrossTheLineParameters", Parameters("Drasario.GCU3.RaceMode.AcrossTheLineParameters", "_acrossTheLineMenu", "AcrossTheLineMenu", RaceMenus.AcrossTheLine,
                     ("_finishedText", F(("_identifier", "RACE_FINISHED"))), ("_musicParameters", AcrossTheLineMusic()))),
                 // The menus and previews it shares with the title screen: the same assets, by the GUIDs of their paths.

@@ -14,16 +14,17 @@ namespace Drasario.Tests.GCU3UI
     /// The career from a fresh save (player/input/career.txt): CAREER starts the first chapter's car dealer; the
     /// camera nudged, its cursor aims at the first station, selected; its menu shows the car's price and BUY; YES takes
     /// the price from the starting credits and the car is owned; back, the camera moved to the exit's button, which
-    /// starts the performance shop of the chapter's country (its scene, France) and its free-roam menu. A second run goes
-    /// straight to the shop. There (player/input/shop-building.txt), edition's building selection buys the part workshop,
-    /// its placement cancelled keeps it owned, placed from the owned entry it is on the shop's grid; moved and rotated, stored,
-    /// placed again from the inventory, and kept.
+    /// starts the performance shop of the chapter's country (its scene, France) and its free-roam menu; its race building
+    /// starts the chapter's race with the car, given up and back to the shop. A second run goes straight to the shop.
+    /// There (player/input/shop-building.txt), edition's building selection buys the part workshop, its placement cancelled
+    /// keeps it owned, placed from the owned entry it is on the shop's grid; moved and rotated, stored, placed again from
+    /// the inventory, and kept.
     /// </summary>
     [Collection("Engine")]
     public class CareerTests
     {
         [Fact]
-        public void CareerBuysTheFirstCarAtTheDealerThenPlacesAWorkshopInTheShop()
+        public void CareerBuysTheFirstCarAtTheDealerRacesFromTheShopThenPlacesAWorkshop()
         {
             using var run = new TitleScreenRun();
             var scenes = new System.Collections.Generic.List<string>();
@@ -58,6 +59,29 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu>() != null, 600));
             Assert.Contains("France", scenes);
             Application.logMessageReceived -= onLog;
+
+            // The shop's race building: the cursor aimed at it, submit opens the career's race selection (the chapter's race),
+            // the vehicle selection (the car bought), YES: the classic race, the car on the grid, the chapter's event handed to
+            // the career's post-race handler. Given up from the pause menu: the race's end (the event not completed), whose
+            // PERFORMANCE SHOP goes back to the shop.
+            Hold("leftStick/right", 40);
+            Hold("leftStick/up", 20);
+            run.Gamepad("buttonSouth");
+            Assert.True(run.RunUntil(() => run.Focused<RaceSelectionMenu>() != null, 60));
+            foreach (string key in new[] { "enter", "enter", "upArrow", "enter" }) Step(run, key);
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.Race.UI.GCU3RaceHudMenu>() != null, 900));
+            var race = (Drasario.GCU3.RaceMode.ClassicRaceMode)Drasario.Core.Game.GameModeManager.Instance.CurrentGameMode;
+            var racer = Assert.IsType<Drasario.Racing.Racer.PlayerRacerData>(Assert.Single(race.RaceModeData.PredefinedRacers));
+            Assert.Equal(5101, (int)racer.VehicleSaveData.ModelDescUniqueID);
+            Assert.Equal(Drasario.Player.StoryData.Event, (int)Assert.IsType<Drasario.GCU3.Game.CareerPostRaceHandler>(((Drasario.GCU3.Racing.GCU3RaceModeData)race.Data).PostRaceHandler).EventUniqueId);
+            foreach (string key in new[] { "escape", "downArrow", "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
+            Assert.True(run.RunUntil(() => run.Focused<FreeRaceEndMenu>() != null, 300));
+            Step(run, "downArrow");
+            run.Key("enter");
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu>() != null, 600));
+            Assert.True(Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted(
+                (Drasario.Core.UniqueId)Drasario.Player.StoryData.Event, out bool completed));
+            Assert.False(completed);
 
             // The shop (player/input/shop-building.txt): north enters edition, west opens the building selection, which
             // lists the part workshop at its price.

@@ -62,7 +62,9 @@ namespace Drasario.Racing.Vibrations
                 foreach (var controller in _vibrationHandlers)
                 {
                     CarVibrationController ccvc = controller.Value;
-                    if (ccvc != null)
+                    // Its component is already destroyed with its vehicle (the racers go at the mode's post-stop, before
+                    // the modules are deleted), yet it still listens to the input manager: it is cleaned up all the same.
+                    if ((object)ccvc != null)
                     {
                         ccvc.Delete();
                         UnityEngine.Object.Destroy(ccvc);
