@@ -77,6 +77,7 @@ namespace Drasario.Tests.GCU3UI
             foreach (string key in new[] { "escape", "downArrow", "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
             Assert.True(run.RunUntil(() => run.Focused<FreeRaceEndMenu>() != null, 300));
             Step(run, "downArrow");
+            Step(run, "downArrow");
             run.Key("enter");
             Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu>() != null, 600));
             Assert.True(Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted(
