@@ -1,6 +1,6 @@
 // The story catalog's data in Database.db: the main book, with two chapters. The first's intro has the player buy a first
 // car at France's car dealer (validated once a vehicle is owned), its performance shop is France's, its car group the
-// dealer's cars, and its one mandatory event is the race in France, run with the car last bought, its first place
+// dealer's cars, and its one mandatory event is the race in France, one lap with the car last bought, its first place
 // rewarded with credits; the second (France's shop, no event yet) is the content that finishing the first opens.
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
@@ -23,7 +23,7 @@ namespace Drasario.Player
                 ("_mandatoryEvents", new object[] { F(("_uniqueId", Event), ("_editionName", "Chapter 1 race"),
                     ("_rewards", F(("_firstPositionReward", New("Drasario.GCU3.Catalogs.CurrencyReward",
                         ("_currency", F(("_currencyTypeId", Career.Prices.Credits), ("_credits", FirstPlaceCredits))))))),
-                    ("_raceContext", F(("_race", RaceSelection.Race), ("_vehicleSelectionOverride", New("Drasario.GCU3.Catalogs.LastBoughtVehicleSelectionOverride"))))) })),
+                    ("_raceContext", F(("_race", RaceSelection.Race), ("_lapCount", 1), ("_vehicleSelectionOverride", New("Drasario.GCU3.Catalogs.LastBoughtVehicleSelectionOverride"))))) })),
                 F(("_uniqueId", NextChapter), ("_name", "Chapter 2"),
                     ("_chapterPerformanceShopAvailability", New("Drasario.GCU3.Catalogs.OnlyMainPerformanceShop", ("_mainPerformanceShopCountryUid", CountryData.France)))) })) });
     }
