@@ -9,20 +9,53 @@ namespace Drasario.Tests.GCU3UI
     /// <summary>
     /// Each of free play's other race modes (player/input/countdown.txt, duel.txt, timeattack.txt, gentlerun.txt,
     /// freeroaming.txt): the mode, its race (its setup that mode's), the first vehicle confirmed; the game mode manager
-    /// starts the mode's own game mode, found on its scene, for that race.
+    /// starts the mode's own game mode, found on its scene, for that race. The duel goes on to its race.
     /// </summary>
     [Collection("Engine")]
     public class RaceModesTests
     {
         [Theory]
         [InlineData(1, typeof(Drasario.GCU3.Race.CountdownRaceMode), "CountdownRaceMode", typeof(Drasario.GCU3.Catalogs.CountdownRaceModeSetup))]
-        [InlineData(2, typeof(Drasario.GCU3.Race.DuelRaceMode), "DuelRaceMode", typeof(Drasario.GCU3.DuelRaceModeSetup))]
         [InlineData(3, typeof(Drasario.GCU3.RaceMode.TimeAttackRaceMode), "TimeAttackRaceMode", typeof(Drasario.GCU3.Catalogs.TimeAttackRaceModeSetup))]
         [InlineData(4, typeof(Drasario.GCU3.Race.GentleRunRaceMode), "GentleRunRaceMode", typeof(Drasario.GCU3.Catalogs.GentleRunRaceModeSetup))]
         [InlineData(5, typeof(Drasario.GCU3.Race.FreeRoamingRaceMode), "FreeRoamingRaceMode", typeof(Drasario.GCU3.Catalogs.FreeRoamingRaceModeSetup))]
         public void ModeChosenInFreePlayStartsItsGameModeOnItsScene(int downs, System.Type mode, string scene, System.Type setup)
         {
             using var run = new TitleScreenRun();
+            Start(run, downs, mode, scene, setup);
+        }
+
+        /// <summary>player/input/duel.txt: the duel's opponent, the preset bank's car named from France's names and driven by the
+        /// AI, races the user; after the countdown the race starts and the racer view's life bars show each racer's name, full.</summary>
+        [Fact]
+        public void DuelStartsAgainstItsOpponentWithBothLifeBarsFull()
+        {
+            using var run = new TitleScreenRun();
+            Start(run, 2, typeof(Drasario.GCU3.Race.DuelRaceMode), "DuelRaceMode", typeof(Drasario.GCU3.DuelRaceModeSetup));
+            var duel = (Drasario.GCU3.Race.DuelRaceMode)GameModeManager.Instance.CurrentGameMode;
+            Assert.True(run.RunUntil(() => duel.IsRaceStarted, 1200));
+            run.RunUntil(() => false, 2);
+
+            var players = new System.Collections.Generic.List<Drasario.Racing.Racer.IRacer>();
+            var opponents = new System.Collections.Generic.List<Drasario.Racing.Racer.IRacer>();
+            duel.RacersManagementModule.GetPlayerRacers(ref players);
+            duel.RacersManagementModule.GetAIRacers(ref opponents);
+            var user = Assert.Single(players);
+            var opponent = Assert.Single(opponents);
+            Assert.Contains(Drasario.Player.Strings.English, name => name.key.StartsWith("NAME_FRANCE_") && name.text == opponent.Data.Nickname);
+            var bars = UnityEngine.Object.FindObjectsOfType<Drasario.GCU3.DuelLifeBarUI>();
+            Assert.Equal(2, bars.Length);
+            foreach (var bar in bars)
+            {
+                var racer = bar.name == "OpponentLifeBar" ? opponent : user;
+                Assert.All(bar.GetComponentsInChildren<UnityEngine.UI.Slider>(true), slider => Assert.Equal(1000f, slider.value));
+                Assert.Contains(bar.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true), text => text.text == racer.Data.Nickname);
+            }
+            Assert.Empty(run.Exceptions);
+        }
+
+        private static void Start(TitleScreenRun run, int downs, System.Type mode, string scene, System.Type setup)
+        {
             Step(run, "enter");
             Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null, 600));
             foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(run, key);
