@@ -29,6 +29,9 @@ namespace Drasario.Player
             ("FREEPLAY_DIFFICULTY_NORMAL", "Normal"),
             ("VEHICLE_ROADSTER", "Roadster"),
             ("VEHICLE_COUPE", "Coupe"),
+            ("PART_TYPE_WEIGHT_REDUCTION", "Weight Reduction"),
+            ("PART_STOCK_BODY", "Stock Body"),
+            ("PART_LIGHT_BODY", "Light Body"),
             ("VEHICLE_SELECTION_CONFIRM", "Race with this vehicle?"),
             ("COMMON_ARE_YOU_SURE", "Are you sure?"),
             ("COMMON_YES", "Yes"),
@@ -68,6 +71,9 @@ namespace Drasario.Player
             ("BUILDING_TAB_WORKSHOPS", "Workshops"),
             ("BUILDING_CATEGORY_PARTSHOP", "Part Workshops"),
             ("BUILDING_PARTWORKSHOP", "Part Workshop"),
+            ("BUILDING_RACE", "Races"),
+            ("NATIONALITY_FRENCH", "French"),
+            ("REGION_EUROPE", "Europe"),
 
             // The options' panels: their choices.
             ("LANGUAGE_ENGLISH", "English"),
