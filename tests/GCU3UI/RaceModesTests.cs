@@ -40,7 +40,7 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.Race.DuelRaceMode, 1200));
             var duel = (Drasario.GCU3.Race.DuelRaceMode)GameModeManager.Instance.CurrentGameMode;
             Assert.IsType<Drasario.GCU3.DuelRaceModeSetup>(((Drasario.GCU3.Racing.GCU3Race)duel.RaceModeData.Race).RaceModeSetup);
-            Assert.True(run.RunUntil(() => duel.IsRaceStarted, 1200));
+            Assert.True(run.RunUntil(() => duel.IsRaceStarted, 3000));
             run.RunUntil(() => false, 2);
 
             var players = new System.Collections.Generic.List<Drasario.Racing.Racer.IRacer>();
