@@ -2,7 +2,7 @@
 // race's start and finish (RaceMode's events), each checkpoint and lap that a racer's progression reports
 // (RacerProgression's events, the finish among them), and each second of the race the user's car's speed, lap and
 // progress along the racing line (the normalized distance that the racing line analysis gives its car), each five
-// seconds the same, with its position, for each opponent, and in a race with traffic its cars on the road; in a duel,
+// seconds the same, with its position, for each opponent, in a race with traffic its cars on the road, and in a duel
 // each life update of the racer behind (the duel module's) and the duel's winner when it finishes.
 using System;
 using Drasario.Core.Game;
