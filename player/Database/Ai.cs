@@ -64,8 +64,10 @@ namespace Drasario.Player
             ("_steeringControlPidSettings", new[] { New("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringControlPidSettings", ("_uniqueId", SteeringPid),
                 ("_data", New("Drasario.Racing.Catalogs.Ai.VehicleAiSteeringControlPidSettingsData", ("_errorHistorySettings", new Drasario.Ai.DOTS.PidErrorHistorySettings(10))))) }),
             ("_fsmSettingsContainer", New("Drasario.Racing.Catalogs.Ai.VehicleAiFsmSettingsContainer",
+                // The assistance state (the game's steering assistance on a player's car, whose AI inputs have no priority)
+                // bids its bonus alone: over the normal state's score and bonus while that runs (30 + 30).
                 ("_vehicleAiStateSettings", new[] { State(GridStart, "GridStartStateSettingsData"), State(Normal, "NormalStateSettingsData"),
-                    State(Assistance, "AssistanceStateSettingsData") }),
+                    State(Assistance, "AssistanceStateSettingsData", ("_activeStateUtilityBonus", 100f)) }),
                 ("_vehicleAiFsmStructureSettings", new[] { New("Drasario.Racing.Catalogs.Ai.VehicleAiFsmStructureSettings", ("_uniqueId", Fsm),
                     ("_data", New("Drasario.Racing.Catalogs.Ai.VehicleAiFsmStructureSettingsData", ("_defaultStateIndex", 0), ("_stateDefinitions", new[] {
                         StateDefinition(GridStart, Normal, Assistance), StateDefinition(Normal, Assistance), StateDefinition(Assistance, Normal) })))) }))));
@@ -88,8 +90,8 @@ namespace Drasario.Player
         /// <summary>A list of one settings of the type, with its id and the values it starts with.</summary>
         private static object[] Unique(string typeName, int id) => new[] { New(typeName, ("_uniqueId", id)) };
 
-        private static object State(int id, string data) => New("Drasario.Racing.Catalogs.Ai.VehicleAiStateSettings", ("_uniqueId", id),
-            ("_name", data.Replace("SettingsData", string.Empty)), ("_data", New("Drasario.Racing.Catalogs.Ai." + data)));
+        private static object State(int id, string data, params (string, object)[] fields) => New("Drasario.Racing.Catalogs.Ai.VehicleAiStateSettings", ("_uniqueId", id),
+            ("_name", data.Replace("SettingsData", string.Empty)), ("_data", New("Drasario.Racing.Catalogs.Ai." + data, fields)));
 
         private static object StateDefinition(int state, params int[] transitions) => New("Drasario.Racing.Catalogs.Ai.VehicleAiFsmStateDefinition",
             ("_stateSettingsId", state), ("_transitionStatesIds", System.Array.ConvertAll(transitions, t => (object)t)));
