@@ -101,9 +101,13 @@ namespace Drasario.Tests.GCU3Race
             Engine.RunFrames(30);
         }
 
-        /// <summary>The car's front, which the race puts on its start spot: half its body's length ahead of it.</summary>
-        private static Vector3 Front(VehicleActor car) =>
-            car.transform.position + car.transform.forward * car.DynamicsModule.Dynamics.LocalBounds.extents.z;
+        /// <summary>The front of the car's dynamics (half its body's length ahead of it), which the race puts on its start
+        /// spot (the car's object follows its dynamics' pose once they run).</summary>
+        private static Vector3 Front(VehicleActor car)
+        {
+            Drasario.Vehicle.Dynamics dynamics = car.DynamicsModule.Dynamics;
+            return dynamics.Position + dynamics.Rotation * Vector3.forward * dynamics.LocalBounds.extents.z;
+        }
 
         /// <summary>How many cars are built (initialized) in the race's scenes, listed.</summary>
         private static int Built(List<VehicleActor> cars)
