@@ -20,7 +20,8 @@ namespace Drasario.Tests.GCU3Race
     /// builds its modules and the user's car and the nine opponents of the free play's
     /// settings on the race's grid, each car's front on its own start spot, the user's on the last (opponents + players - 1),
     /// on the track's network, deformed and closed; the countdown's GO rumbles the user's gamepad through the game's
-    /// vibration controller on the user's car; the opponents, driven by the game's AI, leave the grid at speed.
+    /// vibration controller on the user's car; the opponents, driven by the game's AI, leave the grid at speed; the user
+    /// drives round the loop (the game's steering assistance steering), past the three checkpoints to the finish.
     /// </summary>
     [Collection("Engine")]
     public class ClassicRaceTests
@@ -69,6 +70,26 @@ namespace Drasario.Tests.GCU3Race
             Engine.RunFor(5f);
             foreach (VehicleActor car in cars)
                 if (car != user) Assert.True(car.DataModule.Speed.ToUnit(Drasario.Core.SpeedUnit.KMH) > 30f);
+
+            // The drive (the race's lines of player/input/race-drive.txt, from here): the game's steering assistance steers
+            // the user's car round the loop under the accelerate the user gives; the race's own events report the three
+            // checkpoints and the finish.
+            var markers = new List<RacerLapData>();
+            RacerProgression.MarkerPassedEventHandler onMarker = data => { if (ReferenceEquals(data.racer?.VehicleActor, user)) markers.Add(data); };
+            RacerProgression.CheckpointEvent += onMarker;
+            RacerProgression.NewLapEvent += onMarker;
+            try
+            {
+                Drive();
+                Assert.True(run.RunUntil(() => markers.Exists(data => data.isEnd), 3000));
+            }
+            finally
+            {
+                RacerProgression.CheckpointEvent -= onMarker;
+                RacerProgression.NewLapEvent -= onMarker;
+            }
+            Assert.Equal(new[] { 1, 2, 3 }, markers.FindAll(data => !data.isEnd).ConvertAll(data => data.markerIndex));
+            Assert.Empty(run.Exceptions);
         }
 
         /// <summary>player/input/race.txt: once the race has started, escape shows its pause menu, whose GIVE UP (confirmed)
@@ -93,6 +114,25 @@ namespace Drasario.Tests.GCU3Race
             foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(key);
             Assert.True(run.RunUntil(() => Focused()?.Handler is TitleScreenMenu, 1200));
             Assert.Empty(run.Exceptions);
+        }
+
+        /// <summary>Plays the race's lines of the drive's input file (those from the race's start on), from the next frame.</summary>
+        private static void Drive()
+        {
+            const int RaceLinesFrom = 2250;
+            string path = System.AppContext.BaseDirectory;
+            while (!System.IO.File.Exists(System.IO.Path.Combine(path, "player", "input", "race-drive.txt"))) path = System.IO.Path.GetDirectoryName(path);
+            var lines = new List<string>();
+            foreach (string line in System.IO.File.ReadAllLines(System.IO.Path.Combine(path, "player", "input", "race-drive.txt")))
+            {
+                string[] parts = line.Split(' ', 2);
+                if (int.TryParse(parts[0], out int frame) && frame >= RaceLinesFrom)
+                    lines.Add($"{frame - RaceLinesFrom + Time.frameCount + 1} {parts[1]}");
+            }
+            string file = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllLines(file, lines);
+            Drasario.Player.InputScript.Load(file).Connect();
+            System.IO.File.Delete(file);
         }
 
         private static void Step(string key)
