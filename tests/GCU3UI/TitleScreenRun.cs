@@ -22,9 +22,9 @@ namespace Drasario.Tests.GCU3UI
         public readonly List<string> Contexts = new List<string>();
         private readonly Application.LogCallback _onLog;
         private static AccountService.StandIn.AccountServer s_AccountServer;
-        private readonly Keyboard _keyboard;
-        private readonly Gamepad _gamepad;
-        private readonly Mouse _mouse;
+        private Keyboard _keyboard;
+        private Gamepad _gamepad;
+        private Mouse _mouse;
 
         /// <param name="save">The data folder of an earlier run to start from (its files copied in), else a fresh save.</param>
         public TitleScreenRun(Action<Component> onBootSequence = null, string save = null)
@@ -40,10 +40,6 @@ namespace Drasario.Tests.GCU3UI
                 if (type == LogType.Exception) Exceptions.Add(condition + "\n" + stackTrace);
             };
             Application.logMessageReceived += _onLog;
-            // The devices of a player run: the machine's keyboard and mouse, and a gamepad.
-            _keyboard = InputSystem.AddDevice<Keyboard>();
-            _mouse = InputSystem.AddDevice<Mouse>();
-            _gamepad = InputSystem.AddDevice<Gamepad>();
             Start(onBootSequence);
         }
 
@@ -57,6 +53,10 @@ namespace Drasario.Tests.GCU3UI
 
         private void Start(Action<Component> onBootSequence)
         {
+            // The devices of a player run (a fresh engine has none): the machine's keyboard and mouse, and a gamepad.
+            _keyboard = InputSystem.AddDevice<Keyboard>();
+            _mouse = InputSystem.AddDevice<Mouse>();
+            _gamepad = InputSystem.AddDevice<Gamepad>();
             // A fresh engine is a fresh process for the game: its once-per-process start hook (the [StaticConstructor]
             // methods, e.g. the update manager's host object that drives the game's coroutines) runs again at start,
             // and the title screen's first start queues the press-start menu again.

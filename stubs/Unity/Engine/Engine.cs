@@ -218,6 +218,9 @@ namespace UnityEngine.StandIn
             Lifecycle.ProcessDestroyQueue();
             // The next start's bootstrap makes a new default world (the old one, out of the reset player loop, would never update).
             Unity.Entities.StandIn.WorldPlayerLoop.Shutdown();
+            // Nor its input: no device, action or listener of the old game, and the input update without the old input files.
+            UnityEngine.InputSystem.InputSystem.ResetForNewProcess();
+            s_BuiltIn[typeof(PlayerLoop.PreUpdate.NewInputUpdate)] = UnityEngine.InputSystem.InputSystem.Update;
             Coroutines.Clear();
             Invokes.Clear();
             LowLevel.PlayerLoop.SetPlayerLoop(LowLevel.PlayerLoop.GetDefaultPlayerLoop());

@@ -14,6 +14,8 @@ namespace UnityEngine.InputSystem.Utilities
             return new Unsubscriber(this, observer);
         }
 
+        internal void Clear() => m_Observers.Clear();
+
         public void Notify(TValue value)
         {
             foreach (var observer in m_Observers.ToArray())

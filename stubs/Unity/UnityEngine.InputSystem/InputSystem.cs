@@ -92,6 +92,16 @@ namespace UnityEngine.InputSystem
         /// <summary>Reports each button of an added device that gets pressed (by InputState.Change or QueueStateEvent).</summary>
         public static IObservable<InputControl> onAnyButtonPress => s_AnyButtonPress;
 
+        /// <summary>The input system of a new process (Engine.Reset): no listener, no enabled action, no device.</summary>
+        internal static void ResetForNewProcess()
+        {
+            onActionChange = null;
+            onDeviceChange = null;
+            s_AnyButtonPress.Clear();
+            foreach (var action in s_EnabledActions.ToArray()) action.Disable();
+            foreach (var device in s_Devices.ToArray()) RemoveDevice(device);
+        }
+
         internal static void NotifyActionChange(object actionOrMap, InputActionChange change)
             => onActionChange?.Invoke(actionOrMap, change);
 
