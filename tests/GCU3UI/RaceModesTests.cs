@@ -31,9 +31,11 @@ namespace Drasario.Tests.GCU3UI
         }
 
         /// <summary>player/input/duel.txt: the duel's opponent, the preset bank's car named from France's names and driven by the
-        /// AI, races the user; after the countdown the race starts and the racer view's life bars show each racer's name, full.</summary>
+        /// AI, races the user; after the countdown the race starts and the racer view's life bars show each racer's name, full.
+        /// The user's car left standing, the gap takes his life until it runs out: the opponent wins, the duel's end menu
+        /// shows the loss, and its CONTINUE, the free race end menu's TITLE SCREEN (confirmed) lead back to the title menu.</summary>
         [Fact]
-        public void DuelStartsAgainstItsOpponentWithBothLifeBarsFull()
+        public void DuelAgainstItsOpponentRunsToItsWinnerAndBackToTheTitle()
         {
             using var run = new TitleScreenRun();
             ToMode(run, 2);
@@ -58,6 +60,13 @@ namespace Drasario.Tests.GCU3UI
                 Assert.All(bar.GetComponentsInChildren<UnityEngine.UI.Slider>(true), slider => Assert.Equal(1000f, slider.value));
                 Assert.Contains(bar.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true), text => text.text == racer.Data.Nickname);
             }
+
+            Assert.True(duel.TryGetFirstModuleOfType(out Drasario.GCU3.Race.DuelRaceModeModule module));
+            Assert.True(run.RunUntil(() => run.Focused<DuelRaceEndMenu>() != null, 5000));
+            Assert.Same(opponent, module.GetWinnerDuelData().Racer);
+            Assert.Contains(run.Focused<DuelRaceEndMenu>().GetComponentsInChildren<TMPro.TextMeshProUGUI>(true), text => text.text == "You lost the duel.");
+            foreach (string key in new[] { "enter", "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
+            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 600));
             Assert.Empty(run.Exceptions);
         }
 
