@@ -150,6 +150,29 @@ namespace Drasario.Tests.GCU3UI
             Assert.Equal(9111, (int)Assert.Single(ShopBuildings()).BlueprintUID);
         }
 
+        /// <summary>player/input/career-race.txt, on the save that career.txt leaves: the chapter's race driven to its finish
+        /// (first, alone on the grid); CONTINUE, the career's post-race handler credits the first place's reward, completes
+        /// the event and shows the rewards menu; NEXT goes back to the shop.</summary>
+        [Fact]
+        public void TheChaptersRaceFinishedCreditsItsRewardCompletesTheEventAndGoesBackToTheShop()
+        {
+            string save;
+            using (var first = new TitleScreenRun())
+            {
+                first.Play("career.txt");
+                save = first.KeepSave();
+            }
+            using var run = new TitleScreenRun(save: save);
+            run.Play("career-race.txt");
+            Assert.Contains("RaceRewardMenu", run.Contexts);
+            Assert.Equal(10000 + 5000, GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.Wallet.Currencies[0].Credits);
+            Assert.True(Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted(
+                (Drasario.Core.UniqueId)Drasario.Player.StoryData.Event, out bool completed));
+            Assert.True(completed);
+            Assert.NotNull(run.Focused<Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu>());
+            Assert.Empty(run.Exceptions);
+        }
+
         private const string ShopItem = "PerformanceShopGameMode/uiRoot/PerformanceShopMenuContainer(Clone)/BuildingSelectionMenu/itemsPanel/panelsContainer/"
             + "scrollableItemsPanelPrefab(Clone)/itemsContainer/defaultItemButtonPrefab(Clone)";
 
