@@ -66,7 +66,7 @@ namespace Drasario.GCU3.RaceMode
 
         protected override FiniteStateMachine BuildFiniteStateMachine()
         {
-            RaceInitializationState rootStateInit = new RaceInitializationState((int)States.Initialization, this);
+            RaceInitializationState rootStateInit = new RaceInitializationState((int)States.Initialization, this, -1);
             RaceLoopState rootStateRaceLoop = new RaceLoopState((int)States.RaceLoop, this);
 
             // The main sequence runs start, then race, then end. Retry goes back to RaceStart from
