@@ -3,7 +3,8 @@
 // (RacerProgression's events, the finish among them), and each second of the race the user's car's (each user's, with
 // the device that drives it) speed, lap and progress along the racing line (the normalized distance that the racing
 // line analysis gives its car), each five seconds the same, with its position, for each opponent, in a race with
-// traffic its cars on the road, and in a duel each life update of the racer behind (the duel module's) and the duel's winner when it finishes.
+// traffic its cars on the road, and in a duel each life update of the racer behind (the duel module's) and the duel's winner when it finishes;
+// a time attack's finish with the run's time, the best time the save held and whether it is beaten (the mode's module's).
 using System;
 using Drasario.Core.Game;
 using Drasario.Racing.Actor.VehicleActor;
@@ -35,7 +36,7 @@ namespace Drasario.Player
             if (race != s_Race && race != null)
             {
                 race.RaceStarted += () => Console.WriteLine($"race at frame {Time.frameCount}: started");
-                race.RaceFinished += (gaveUp, time) => Console.WriteLine($"race at frame {Time.frameCount}: finished{(gaveUp ? " (given up)" : string.Empty)}");
+                race.RaceFinished += (gaveUp, time) => Console.WriteLine($"race at frame {Time.frameCount}: finished{(gaveUp ? " (given up)" : string.Empty)}{TimeAttack(race)}");
             }
             if (race != s_Race) { s_Countdown = null; s_Duel = null; }
             s_Race = race;
@@ -86,6 +87,11 @@ namespace Drasario.Player
             }
             Console.WriteLine($"race at frame {Time.frameCount}: traffic {onRoad} of {traffic.TrafficActors.Count} cars on the road, the nearest {nearest:0.0} m from the user's car, the fastest {fastest:0.0} km/h");
         }
+
+        /// <summary>In a time attack, the run's time, the best time that the save held at its start and whether it is beaten.</summary>
+        private static string TimeAttack(RaceMode race) => race is Drasario.GCU3.RaceMode.TimeAttackRaceMode attack
+            && attack.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.TimeAttackRaceModeModule module)
+            ? $", time attack's time {module.CurrentTime} ms, best saved {module.CurrentBestTime} ms: {(attack.HasWinRaceMode() ? "a new best" : "not beaten")}" : string.Empty;
 
         /// <summary>The car's normalized distance along the racing line, as its racing line analysis gives it.</summary>
         private static float Progress(VehicleActor car)
