@@ -16,7 +16,6 @@ namespace Drasario.Tests.GCU3UI
     {
         [Theory]
         [InlineData(1, typeof(Drasario.GCU3.Race.CountdownRaceMode), "CountdownRaceMode", typeof(Drasario.GCU3.Catalogs.CountdownRaceModeSetup))]
-        [InlineData(3, typeof(Drasario.GCU3.RaceMode.TimeAttackRaceMode), "TimeAttackRaceMode", typeof(Drasario.GCU3.Catalogs.TimeAttackRaceModeSetup))]
         [InlineData(4, typeof(Drasario.GCU3.Race.GentleRunRaceMode), "GentleRunRaceMode", typeof(Drasario.GCU3.Catalogs.GentleRunRaceModeSetup))]
         [InlineData(5, typeof(Drasario.GCU3.Race.FreeRoamingRaceMode), "FreeRoamingRaceMode", typeof(Drasario.GCU3.Catalogs.FreeRoamingRaceModeSetup))]
         public void ModeChosenInFreePlayStartsItsGameModeOnItsScene(int downs, System.Type mode, string scene, System.Type setup)
@@ -136,6 +135,53 @@ namespace Drasario.Tests.GCU3UI
             foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
             Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 1200));
             Assert.Empty(run.Exceptions);
+        }
+
+        /// <summary>player/input/timeattack.txt: the time attack's race starts; its drive (the file's held up arrow, from the
+        /// race's start) takes the user's car round the loop to the finish, where the mode ends: the time, the first, is a new
+        /// best, saved in the scores save as the race's; the end menu shows the time and the track; continue shows the
+        /// leaderboard, back the free race end menu, whose TITLE SCREEN (confirmed) goes back to the title menu.</summary>
+        [Fact]
+        public void TimeAttackDrivenToTheFinishSavesItsTimeAsTheBestThenItsMenusLeadBackToTheTitleScreen()
+        {
+            using var run = new TitleScreenRun();
+            ToMode(run, 3);
+            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.RaceMode.TimeAttackRaceMode mode && mode.IsRaceStarted, 1500));
+            var attack = (Drasario.GCU3.RaceMode.TimeAttackRaceMode)GameModeManager.Instance.CurrentGameMode;
+            Assert.True(attack.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.TimeAttackRaceModeModule module));
+            Drive("timeattack.txt");
+
+            Assert.True(run.RunUntil(() => run.Focused<TimeAttackRaceEndMenu>() != null, 3600));
+            Assert.True(module.CurrentTime > 0 && attack.HasWinRaceMode());
+            var scores = Drasario.GCU3.Save.GCU3SaveStrategy.Instance.GetModule<Drasario.GCU3.Game.Save.GCU3ScoresSaveModule>().ScoresSaveData;
+            Assert.True(scores.TryGetTimeAttackScore((Drasario.Core.UniqueId)Drasario.Player.Modes.TimeAttackRace, out var best));
+            Assert.Equal(module.CurrentTime, best.TimeInMiliseconds);
+            var texts = System.Linq.Enumerable.ToDictionary(run.Focused<TimeAttackRaceEndMenu>().GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.name, t => t.text);
+            Assert.Equal(System.TimeSpan.FromMilliseconds(module.CurrentTime).ToString(@"mm\:ss\.fff"), texts["timeText"]);
+            Assert.Equal("Circuit de France", texts["trackNameText"]);
+
+            Step(run, "enter");
+            Assert.True(run.RunUntil(() => run.Focused<LeaderboardMenu>() != null, 600));
+            Step(run, "escape");
+            Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
+            foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
+            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 1200));
+            Assert.Empty(run.Exceptions);
+        }
+
+        /// <summary>Plays the held up arrow lines of an input file of player/input/, from the next frames on.</summary>
+        private static void Drive(string name)
+        {
+            string path = null;
+            for (var dir = new System.IO.DirectoryInfo(System.AppContext.BaseDirectory); path == null || !System.IO.File.Exists(path); dir = dir.Parent)
+                path = System.IO.Path.Combine(dir.FullName, "player", "input", name);
+            var lines = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.IO.File.ReadAllLines(path),
+                line => System.Text.RegularExpressions.Regex.IsMatch(line, @"^\d+ key upArrow \d+$")));
+            int first = int.Parse(lines[0].Split(' ')[0]);
+            string drive = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllLines(drive, lines.ConvertAll(line => $"{UnityEngine.Time.frameCount + 1 + int.Parse(line.Split(' ')[0]) - first} {line.Substring(line.IndexOf(' ') + 1)}"));
+            Drasario.Player.InputScript.Load(drive).Connect();
+            System.IO.File.Delete(drive);
         }
 
         /// <summary>Press start (the account menu skipped), free play, alone, the mode (downs from the classic race), its race,
