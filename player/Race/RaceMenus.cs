@@ -49,7 +49,7 @@ namespace Drasario.Player
         private static Component LeaderboardItem()
         {
             Component item = null;
-            Engine.CreatePrefab("EndRaceLeaderboardItem", root => item = AddWired(root, "Drasario.GCU3.Race.UI.EndRaceLeaderboardItem", 2), true);
+            Engine.CreatePrefab("EndRaceLeaderboardItem", root => item = AddWired(root, "Drasario.GCU3.Race.UI.EndRaceLeaderboardItem", 3), true);
             return item;
         }
 
