@@ -21,7 +21,8 @@ namespace Drasario.Tests.GCU3Race
     /// settings on the race's grid, each car's front on its own start spot, the user's on the last (opponents + players - 1),
     /// on the track's network, deformed and closed; the countdown's GO rumbles the user's gamepad through the game's
     /// vibration controller on the user's car; the opponents, driven by the game's AI, leave the grid at speed; the user
-    /// drives round the loop (the game's steering assistance steering), past the three checkpoints to the finish.
+    /// drives round the loop (the game's steering assistance steering), past the three checkpoints to the finish; the end
+    /// menu's results, then the title screen again.
     /// </summary>
     [Collection("Engine")]
     public class ClassicRaceTests
@@ -89,6 +90,17 @@ namespace Drasario.Tests.GCU3Race
                 RacerProgression.NewLapEvent -= onMarker;
             }
             Assert.Equal(new[] { 1, 2, 3 }, markers.FindAll(data => !data.isEnd).ConvertAll(data => data.markerIndex));
+
+            // The file's end: past the across-the-line menu, the end menu's results rank the ten racers in order, the
+            // user's row with its time; its continue, then the free race end menu's TITLE SCREEN (confirmed).
+            var rows = new List<Drasario.GCU3.Race.UI.EndRaceLeaderboardItem>();
+            Assert.True(run.RunUntil(() => Focused()?.Handler is Drasario.GCU3.ClassicRaceEndMenu
+                && (rows = new List<Drasario.GCU3.Race.UI.EndRaceLeaderboardItem>(Object.FindObjectsOfType<Drasario.GCU3.Race.UI.EndRaceLeaderboardItem>())).Count == 10, 600));
+            string Text(Component row, string field) => ((TMPro.TextMeshProUGUI)Drasario.Player.SceneFile.Get(row, field)).text;
+            Assert.Equal(new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "10" }, rows.ConvertAll(row => Text(row, "_rankText")));
+            var mine = Assert.Single(rows, row => row.RacerId == markers[0].racer.Id);
+            Assert.Matches(@"^\d\d:\d\d\.\d\d\d$", Text(mine, "_timeText"));
+            Assert.True(run.RunUntil(() => Focused()?.Handler is TitleScreenMenu, 1200));
             Assert.Empty(run.Exceptions);
         }
 
