@@ -21,6 +21,7 @@ namespace Drasario.Player
             ("Drasario.GCU3.Catalogs.CarDealerCatalog", CarDealerData.Data),
             ("Drasario.GCU3.Catalogs.PassiveCatalog", CarDealerData.Passives),
             ("Drasario.GCU3.Catalogs.BuildingCatalog", BuildingData.Data),
+            ("Drasario.GCU3.Catalogs.EngineerCatalog", BuildingData.Engineers),
             ("Drasario.GCU3.Catalogs.TopologiesCatalog", RaceData.Topologies),
             ("Drasario.GCU3.Catalogs.TracksCatalog", RaceData.Tracks),
             ("Drasario.GCU3.Catalogs.RacesCatalog", RaceData.RaceList),

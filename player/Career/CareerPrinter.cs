@@ -27,6 +27,11 @@ namespace Drasario.Player.Career
             }
             yield return "player's vehicles: " + (vehicles.Count == 0 ? "none" : string.Join(", ", vehicles));
             yield return "player's crafted parts: " + (module.PlayerSaveData.CraftedParts.CraftedParts.Count == 0 ? "none" : string.Join(", ", module.PlayerSaveData.CraftedParts.CraftedParts));
+            var engineers = new List<string>();
+            foreach (var engineer in module.PlayerSaveData.OwnedEngineers.OwnedEngineers) engineers.Add($"engineer {engineer.EngineerPersonalID}");
+            foreach (var building in module.PlayerSaveData.OwnedEngineers.BuildingEngineersSaveData) engineers.Add($"blueprint {building.BuildingBlueprintId}: engineers {string.Join(" ", building.AssociatedEngineers)}");
+            yield return "player's engineers: " + (engineers.Count == 0 ? "none" : string.Join(", ", engineers))
+                + "; passives: " + (module.PlayerSaveData.PassivesSaveData.OwnedPassives.Count == 0 ? "none" : string.Join(" ", module.PlayerSaveData.PassivesSaveData.OwnedPassives));
             var owned = new List<string>();
             foreach (var building in module.PlayerSaveData.OwnedBuildings.OwnedBuildings) owned.Add($"blueprint {building.BlueprintUID}");
             yield return "player's buildings not placed: " + (owned.Count == 0 ? "none" : string.Join(", ", owned));

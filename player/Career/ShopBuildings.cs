@@ -14,7 +14,8 @@ namespace Drasario.Player.Career
             PartWorkshopGraphicsPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop_Rank1.prefab",
             PartWorkshopGraphics2Path = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop_Rank2.prefab",
             RaceBuildingPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/RaceBuilding.prefab",
-            CarDealerBuildingPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/CarDealerBuilding.prefab";
+            CarDealerBuildingPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/CarDealerBuilding.prefab",
+            EngineerPath = "Assets/GCU3/Prefabs/PerformanceShop/Engineers/Engineer.prefab";
 
         public static ScriptableObject DefaultLayout() => Asset("Drasario.GCU3.Game.PerformanceShop.PerformanceShopDefaultLayoutSettings",
             ("_buildings", new object[] { New("Drasario.GCU3.Game.PerformanceShop.DefaultLayoutBuildingSettings", ("_bluePrintUID", BuildingData.RaceBuilding),
@@ -131,6 +132,7 @@ namespace Drasario.Player.Career
                 AddWired(root, "Drasario.GCU3.Game.PerformanceShop.BuildingRaceSelection", 2);
                 ((BoxCollider)Add(root, "UnityEngine.BoxCollider")).size = new Vector3(3, 3, 3);
             });
+            Prefab(EngineerPath, root => Add(root, "Drasario.GCU3.Game.GCU3Engineer", ("_animationHandler", F(("_animator", Add(root, "UnityEngine.Animator"))))));
         }
     }
 }

@@ -5,6 +5,7 @@
 // Beside it, not listed in the selection: the race building's group and blueprint (1 by 1 cell, no passive, its prefab the blank race
 // selection building; the race selection's map names it), and the car dealer building's (the same, its prefab the blank car dealer
 // building), which France's shop holds from its default layout.
+// The engineer catalog: one engineer, its outfit in France a blank body (player/Career/ShopBuildings.cs).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -13,7 +14,7 @@ namespace Drasario.Player
     public static class BuildingData
     {
         public const int PartWorkshopGroup = 9101, PartWorkshop = 9111, PartWorkshopRank = 9112, PartWorkshopRank2 = 9113, RaceGroup = 9201, RaceBuilding = 9211, RaceBuildingRank = 9212,
-            CarDealerGroup = 9401, CarDealerBuilding = 9411, CarDealerBuildingRank = 9412;
+            CarDealerGroup = 9401, CarDealerBuilding = 9411, CarDealerBuildingRank = 9412, Engineer = 9501;
         /// <summary>The catalog's categories of the part workshops (body parts: BuildingCategory.GarageBody, a workshop that the
         /// quick navigation counts) and of the race building (RaceSelection).</summary>
         public const int GarageBody = 14, RaceSelection = 11, CarDealer = 16;
@@ -52,5 +53,9 @@ namespace Drasario.Player
             Description("Drasario.GCU3.Catalogs.BuildingConfigurationDescription", ("_dockableCategories", new object[] { GarageBody }),
                 ("_inventoryDisplayOrder", new object[] { New("Drasario.GCU3.Catalogs.BuildingGroupsPerTab",
                     ("_localizedTabTitle", F(("_identifier", "BUILDING_TAB_WORKSHOPS"))), ("_buildingGroupsList", new object[] { PartWorkshopGroup })) })));
+
+        public static Fields Engineers() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.EngineerDescription", ("_uniqueId", Engineer),
+            ("_editionName", "Engineer"), ("_countryOutfits", new object[] { F(("_country", CountryData.France),
+                ("_bodyPrefab", F(("_assetGUID", Guid(Career.ShopBuildings.EngineerPath))))) })) });
     }
 }

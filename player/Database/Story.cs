@@ -1,7 +1,8 @@
 // The story catalog's data in Database.db: the main book, with two chapters. The first's intro has the player buy a first
 // car at France's car dealer (validated once a vehicle is owned), its performance shop is France's, its car group the
 // dealer's cars, and its one mandatory event is the race in France, one lap with the car last bought, its first place
-// rewarded with credits; the second (France's shop, no event yet) is the content that finishing the first opens.
+// rewarded with credits, its first completion with one engineer (the book lets the player gain one); the second
+// (France's shop, no event yet) is the content that finishing the first opens.
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -12,7 +13,7 @@ namespace Drasario.Player
         public const int Book = 7001, Chapter = 7101, InfiniteChapter = 7102, NextChapter = 7103, Event = 7201, FirstPlaceCredits = 5000;
 
         public static Fields Data() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.BookDescription",
-            ("_uniqueId", Book), ("_name", "Main"), ("_infiniteChapter", F(("_uniqueId", InfiniteChapter), ("_name", "Infinite"))),
+            ("_uniqueId", Book), ("_name", "Main"), ("_engineerGainLimit", 1), ("_infiniteChapter", F(("_uniqueId", InfiniteChapter), ("_name", "Infinite"))),
             ("_chapters", new object[] { F(("_uniqueId", Chapter), ("_name", "Chapter 1"),
                 ("_chapterIntroBehavior", New("Drasario.GCU3.Catalogs.ForcePurchaseCarChapterIntroBehavior", ("_carDealerUniqueId", CarDealerData.France),
                     ("_validationConditions", F(("_conditionsRoot", New("Drasario.Core.Tools.ConditionLeaf",
@@ -22,7 +23,8 @@ namespace Drasario.Player
                 ("_goToNextChapterLocalizedString", F(("_identifier", "STORY_NEXT_CHAPTER"))),
                 ("_mandatoryEvents", new object[] { F(("_uniqueId", Event), ("_editionName", "Chapter 1 race"),
                     ("_rewards", F(("_firstPositionReward", New("Drasario.GCU3.Catalogs.CurrencyReward",
-                        ("_currency", F(("_currencyTypeId", Career.Prices.Credits), ("_credits", FirstPlaceCredits))))))),
+                        ("_currency", F(("_currencyTypeId", Career.Prices.Credits), ("_credits", FirstPlaceCredits))))),
+                        ("_firstTimeCompletionReward", New("Drasario.GCU3.Catalogs.EngineerReward", ("_amount", 1))))),
                     ("_raceContext", F(("_race", RaceSelection.Race), ("_lapCount", 1), ("_vehicleSelectionOverride", New("Drasario.GCU3.Catalogs.LastBoughtVehicleSelectionOverride"))))) })),
                 F(("_uniqueId", NextChapter), ("_name", "Chapter 2"),
                     ("_chapterPerformanceShopAvailability", New("Drasario.GCU3.Catalogs.OnlyMainPerformanceShop", ("_mainPerformanceShopCountryUid", CountryData.France)))) })) });

@@ -39,8 +39,8 @@ namespace Drasario.Player
 
         private static object Physics(int id, string name, float mass, float torqueScale)
         {
-            var modes = new object[4];
-            string[] names = { "Normal", "OffRoad", "Arcade", "Full" };
+            string[] names = { "Normal", "OffRoad", "Arcade", "Full", "Standard" };
+            var modes = new object[names.Length];
             for (int i = 0; i < modes.Length; i++)
             {
                 object car = Car(mass, torqueScale);

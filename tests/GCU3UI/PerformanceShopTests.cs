@@ -92,6 +92,32 @@ namespace Drasario.Tests.GCU3UI
             Assert.Empty(run.Exceptions);
         }
 
+        /// <summary>player/input/shop-engineer-assign.txt, on the save that shop-building.txt then career-race.txt (the chapter's
+        /// race won: its first-time completion reward, one engineer) leave: the engineer assigned to the workshop with
+        /// its passive, every car's rating recomputed; the next run finds both.</summary>
+        [Fact]
+        public void TheEngineerWonInTheChaptersRaceIsAssignedToTheWorkshopWithItsPassive()
+        {
+            string save = null;
+            foreach (string input in new[] { "shop-building.txt", "career-race.txt" })
+            {
+                using var step = new TitleScreenRun(save: save);
+                step.Play(input);
+                save = step.KeepSave();
+            }
+            using var run = new TitleScreenRun(save: save);
+            run.Play("shop-engineer-assign.txt");
+            GCU3PlayerSaveData data = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData;
+            Assert.Equal(Drasario.Player.BuildingData.PartWorkshop, (int)Assert.Single(data.OwnedEngineers.BuildingEngineersSaveData).BuildingBlueprintId);
+            Assert.Equal(Drasario.Player.CarDealerData.WeightBoost, (int)Assert.Single(data.PassivesSaveData.OwnedPassives));
+            Assert.True(Assert.Single(data.Vehicles).PI > 0);
+            Assert.Empty(run.Exceptions);
+            NextRunToShop(run);
+            data = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData;
+            Assert.Single(Assert.Single(data.OwnedEngineers.BuildingEngineersSaveData).AssociatedEngineers);
+            Assert.Single(data.PassivesSaveData.OwnedPassives);
+        }
+
         /// <summary>player/input/shop-nav.txt: tab in the workshop menu stays on the shop's one workshop; the left stick's press in
         /// free roam shows the workshops' overview with the part workshop's level and engineers.</summary>
         [Fact]
