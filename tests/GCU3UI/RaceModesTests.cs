@@ -95,6 +95,19 @@ namespace Drasario.Tests.GCU3UI
             Assert.Empty(run.Exceptions);
         }
 
+        /// <summary>player/input/highway.txt played whole: with no race AI, no steering assistance; the user steers through
+        /// the four corners to the finish, the race ends as the classic race does, and TITLE SCREEN goes back to the title menu.</summary>
+        [Fact]
+        public void HighwayRaceSteeredByTheUserFinishesThenGoesBackToTheTitleScreen()
+        {
+            using var run = new TitleScreenRun();
+            run.Play("highway.txt");
+            Assert.Contains("AcrossTheLineMenu", run.Contexts);
+            Assert.Contains("ClassicRaceEndMenu", run.Contexts);
+            Assert.NotNull(run.Focused<TitleScreenMenu>());
+            Assert.Empty(run.Exceptions);
+        }
+
         /// <summary>player/input/freeroaming.txt: free roaming has no laps; escape shows the race's pause menu, whose GIVE UP
         /// (confirmed) finishes the race given up: the free race end menu (retry, race selection, title screen; no shop in
         /// free play), whose TITLE SCREEN (confirmed) goes back to the title menu.</summary>
