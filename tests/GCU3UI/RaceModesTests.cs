@@ -69,39 +69,25 @@ namespace Drasario.Tests.GCU3UI
             Assert.Empty(run.Exceptions);
         }
 
-        /// <summary>player/input/highway.txt: the classic race mode's second race, the highway race (its setup holds its
-        /// traffic data), starts the classic race with the traffic's modules in place of the race AI's, and its traffic cars
-        /// spawn and drive once it runs.</summary>
+        /// <summary>player/input/highway.txt: the free play's highway race (the classic race mode's second race, whose setup
+        /// holds its traffic data) starts the classic race with the traffic's modules in place of the race AI's; its traffic
+        /// cars drive once it runs; with no race AI, no steering assistance: the user steers through the four corners to the
+        /// finish, the race ends as the classic race does, and TITLE SCREEN goes back to the title menu.</summary>
         [Fact]
-        public void HighwayRaceStartsWithItsTrafficDriving()
+        public void HighwayRaceWithItsTrafficDrivingSteeredByTheUserToTheFinishThenTheTitleScreen()
         {
             using var run = new TitleScreenRun();
-            Step(run, "enter");
-            Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null, 600));
-            foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(run, key);
-            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 600));
-            run.RunUntil(() => false, 6); // the title menu ignores presses for its first frames
-            foreach (string key in new[] { "downArrow", "enter", "enter", "enter", "downArrow", "enter", "enter", "enter", "upArrow", "enter" }) Step(run, key);
-
-            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.RaceMode.ClassicRaceMode, 1200));
-            var race = (Drasario.GCU3.RaceMode.ClassicRaceMode)GameModeManager.Instance.CurrentGameMode;
-            Assert.Equal(Drasario.Player.Traffic.HighwayRace, (int)((Drasario.GCU3.Racing.GCU3Race)race.RaceModeData.Race).ScoringUID);
-            Assert.True(race.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.Traffic.TrafficManagementModule traffic));
-            Assert.False(race.TryGetFirstModuleOfType(out Drasario.GCU3.GameModes.RaceModes.GCU3RaceAiManagementModule _));
-
-            // Once the race runs, its traffic cars are on the road, driven by the traffic AI.
-            Assert.True(run.RunUntil(() => race.IsRaceStarted && traffic.TrafficActors.Exists(car => !car.IsDeactivated()
-                && car.TrafficDynamicsModule.TrafficDynamics.GetLongitudinalVelocityInKmph() > 10f), 1500));
-            Assert.Empty(run.Exceptions);
-        }
-
-        /// <summary>player/input/highway.txt played whole: with no race AI, no steering assistance; the user steers through
-        /// the four corners to the finish, the race ends as the classic race does, and TITLE SCREEN goes back to the title menu.</summary>
-        [Fact]
-        public void HighwayRaceSteeredByTheUserFinishesThenGoesBackToTheTitleScreen()
-        {
-            using var run = new TitleScreenRun();
-            run.Play("highway.txt");
+            bool highway = false, trafficDriving = false;
+            run.Play("highway.txt", () =>
+            {
+                if (GameModeManager.Instance.CurrentGameMode is not Drasario.GCU3.RaceMode.ClassicRaceMode race
+                    || !race.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.Traffic.TrafficManagementModule traffic)) return;
+                highway = (int)((Drasario.GCU3.Racing.GCU3Race)race.RaceModeData.Race).ScoringUID == Drasario.Player.Traffic.HighwayRace
+                    && !race.TryGetFirstModuleOfType(out Drasario.GCU3.GameModes.RaceModes.GCU3RaceAiManagementModule _);
+                trafficDriving |= race.IsRaceStarted && traffic.TrafficActors.Exists(car => !car.IsDeactivated()
+                    && car.TrafficDynamicsModule.TrafficDynamics.GetLongitudinalVelocityInKmph() > 10f);
+            });
+            Assert.True(highway && trafficDriving);
             Assert.Contains("AcrossTheLineMenu", run.Contexts);
             Assert.Contains("ClassicRaceEndMenu", run.Contexts);
             Assert.NotNull(run.Focused<TitleScreenMenu>());

@@ -106,14 +106,14 @@ namespace Drasario.Tests.GCU3UI
         }
 
         /// <summary>Plays an input file of player/input/ as the player plays it (each line at its frame, real time passing), to 60 frames past its last line.</summary>
-        public void Play(string name)
+        public void Play(string name, Action eachFrame = null)
         {
             string path = null;
             for (var dir = new DirectoryInfo(AppContext.BaseDirectory); path == null || !File.Exists(path); dir = dir.Parent)
                 path = Path.Combine(dir.FullName, "player", "input", name);
             Drasario.Player.InputScript script = Drasario.Player.InputScript.Load(path);
             script.Connect();
-            RunUntil(() => Time.frameCount > script.LastFrame + 60, script.LastFrame + 61);
+            RunUntil(() => { eachFrame?.Invoke(); return Time.frameCount > script.LastFrame + 60; }, script.LastFrame + 61);
         }
 
         /// <summary>Presses a key of the keyboard (its control name, as an input file names it) for a frame, as a user does.</summary>
