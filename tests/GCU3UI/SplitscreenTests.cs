@@ -1,13 +1,13 @@
+using System.Collections.Generic;
 using System.Linq;
 using Drasario.Core;
 using Drasario.Core.Game;
+using Drasario.GCU3.Game.TitleScreen;
 using Drasario.GCU3.Inputs;
 using Drasario.GCU3.Race.UI;
 using Drasario.GCU3.MyDorvolia;
 using Drasario.GCU3.UI;
-using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.Racer;
-using Drasario.GCU3.RaceMode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -56,27 +56,29 @@ namespace Drasario.Tests.GCU3UI
 
         /// <summary>player/input/splitscreen-race.txt: player 1 on the gamepad, player 2 on the keyboard; player 1 leads to the
         /// split vehicle selection, where each player chooses on his own device, and player 1's start starts the classic race
-        /// for the two players. Player 1's car moves under the gamepad's held right trigger, player 2's under the keyboard's up
-        /// arrow, held later and shorter (slower): each device drives its own car only. Each player's view has its racing
-        /// camera in its own half of the screen and its HUD from the view settings' split HUDs.</summary>
+        /// for the two players, each with his racing camera in his own half of the screen and his HUD from the view settings'
+        /// split HUDs. Each drives his own car to the finish from his own device (player 2 steering his own: the assistance
+        /// is the main player's only); player 1 leads the end menus back to the title screen.</summary>
         [Fact]
-        public void EachPlayerDrivesHisOwnCarFromHisOwnDeviceInTheSplitScreenRace()
+        public void EachPlayerDrivesHisOwnCarToTheFinishFromHisOwnDeviceInTheSplitScreenRace()
         {
             using var run = new TitleScreenRun();
-            run.Play("splitscreen-race.txt");
-            var racers = Assert.IsAssignableFrom<ClassicRaceMode>(GameModeManager.Instance.CurrentGameMode).RacersManagementModule;
-            var users = Enumerable.Range(0, racers.RacersCount).Select(racers.GetRacerAtIndex).Where(r => r.Data is PlayerRacerData).ToList();
-            Assert.Equal(2, users.Count);
-            float Speed(int i) => ((VehicleActor)users[i].VehicleActor).DataModule.Speed.ToUnit(SpeedUnit.KMH);
-            Assert.IsAssignableFrom<Gamepad>(((PlayerRacerData)users[0].Data).RelatedDevice);
-            Assert.IsAssignableFrom<Keyboard>(((PlayerRacerData)users[1].Data).RelatedDevice);
-            Assert.True(Speed(1) > 10f && Speed(0) > Speed(1) + 20f, $"player 1's car {Speed(0)} km/h, player 2's {Speed(1)} km/h");
-            Assert.NotEqual(users[0].View.SplitViewport, users[1].View.SplitViewport);
-            for (int i = 0; i < 2; i++)
+            var finishers = new List<(InputDevice device, Rect viewport, string hud)>();
+            RacerProgression.MarkerPassedEventHandler onLap = data =>
             {
-                Assert.Equal(users[i].View.SplitViewport, users[i].View.RacingCamera.Camera.rect);
-                Assert.Equal($"RaceHudSplit{i + 1}(Clone)", users[i].GetTransform().GetComponentInChildren<GCU3RaceHudMenu>(true).name);
-            }
+                if (data.isEnd && data.racer.Data is PlayerRacerData user)
+                    finishers.Add((user.RelatedDevice, data.racer.View.RacingCamera.Camera.rect, data.racer.GetTransform().GetComponentInChildren<GCU3RaceHudMenu>(true).name));
+            };
+            RacerProgression.NewLapEvent += onLap;
+            try { run.Play("splitscreen-race.txt"); }
+            finally { RacerProgression.NewLapEvent -= onLap; }
+            Assert.Equal(2, finishers.Count);
+            Assert.IsAssignableFrom<Gamepad>(finishers[0].device);
+            Assert.IsAssignableFrom<Keyboard>(finishers[1].device);
+            Assert.NotEqual(finishers[0].viewport, finishers[1].viewport);
+            Assert.Equal(new[] { "RaceHudSplit1(Clone)", "RaceHudSplit2(Clone)" }, finishers.Select(f => f.hud));
+            Assert.IsType<TitleScreenGameMode>(GameModeManager.Instance.CurrentGameMode);
+            Assert.NotNull(run.Focused<TitleScreenMenu>());
             Assert.Empty(run.Exceptions);
         }
 
