@@ -81,7 +81,8 @@ namespace Drasario.Tests.GCU3Race
             RacerProgression.NewLapEvent += onMarker;
             try
             {
-                Drive();
+                // The race's lines of the drive's input file (those from the race's start on), from the next frame.
+                Drasario.Tests.GCU3UI.TitleScreenRun.PlayLines("race-drive.txt", (frame, line) => frame >= 2250);
                 Assert.True(run.RunUntil(() => markers.Exists(data => data.isEnd), 3000));
             }
             finally
@@ -126,25 +127,6 @@ namespace Drasario.Tests.GCU3Race
             foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(key);
             Assert.True(run.RunUntil(() => Focused()?.Handler is TitleScreenMenu, 1200));
             Assert.Empty(run.Exceptions);
-        }
-
-        /// <summary>Plays the race's lines of the drive's input file (those from the race's start on), from the next frame.</summary>
-        private static void Drive()
-        {
-            const int RaceLinesFrom = 2250;
-            string path = System.AppContext.BaseDirectory;
-            while (!System.IO.File.Exists(System.IO.Path.Combine(path, "player", "input", "race-drive.txt"))) path = System.IO.Path.GetDirectoryName(path);
-            var lines = new List<string>();
-            foreach (string line in System.IO.File.ReadAllLines(System.IO.Path.Combine(path, "player", "input", "race-drive.txt")))
-            {
-                string[] parts = line.Split(' ', 2);
-                if (int.TryParse(parts[0], out int frame) && frame >= RaceLinesFrom)
-                    lines.Add($"{frame - RaceLinesFrom + Time.frameCount + 1} {parts[1]}");
-            }
-            string file = System.IO.Path.GetTempFileName();
-            System.IO.File.WriteAllLines(file, lines);
-            Drasario.Player.InputScript.Load(file).Connect();
-            System.IO.File.Delete(file);
         }
 
         private static void Step(string key)

@@ -157,7 +157,8 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.RaceMode.TimeAttackRaceMode mode && mode.IsRaceStarted, 1500));
             var attack = (Drasario.GCU3.RaceMode.TimeAttackRaceMode)GameModeManager.Instance.CurrentGameMode;
             Assert.True(attack.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.TimeAttackRaceModeModule module));
-            Drive("timeattack.txt");
+            // The file's held up arrow lines, from the next frame on.
+            TitleScreenRun.PlayLines("timeattack.txt", (frame, line) => System.Text.RegularExpressions.Regex.IsMatch(line, @"^key upArrow \d+$"));
 
             Assert.True(run.RunUntil(() => run.Focused<TimeAttackRaceEndMenu>() != null, 3600));
             Assert.True(module.CurrentTime > 0 && attack.HasWinRaceMode());
@@ -175,21 +176,6 @@ namespace Drasario.Tests.GCU3UI
             foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
             Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 1200));
             Assert.Empty(run.Exceptions);
-        }
-
-        /// <summary>Plays the held up arrow lines of an input file of player/input/, from the next frames on.</summary>
-        private static void Drive(string name)
-        {
-            string path = null;
-            for (var dir = new System.IO.DirectoryInfo(System.AppContext.BaseDirectory); path == null || !System.IO.File.Exists(path); dir = dir.Parent)
-                path = System.IO.Path.Combine(dir.FullName, "player", "input", name);
-            var lines = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.IO.File.ReadAllLines(path),
-                line => System.Text.RegularExpressions.Regex.IsMatch(line, @"^\d+ key upArrow \d+$")));
-            int first = int.Parse(lines[0].Split(' ')[0]);
-            string drive = System.IO.Path.GetTempFileName();
-            System.IO.File.WriteAllLines(drive, lines.ConvertAll(line => $"{UnityEngine.Time.frameCount + 1 + int.Parse(line.Split(' ')[0]) - first} {line.Substring(line.IndexOf(' ') + 1)}"));
-            Drasario.Player.InputScript.Load(drive).Connect();
-            System.IO.File.Delete(drive);
         }
 
         /// <summary>Press start (the account menu skipped), free play, alone, the mode (downs from the classic race), its race,

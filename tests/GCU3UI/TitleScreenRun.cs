@@ -108,12 +108,36 @@ namespace Drasario.Tests.GCU3UI
         /// <summary>Plays an input file of player/input/ as the player plays it (each line at its frame, real time passing), to 60 frames past its last line.</summary>
         public void Play(string name, Action eachFrame = null)
         {
+            Drasario.Player.InputScript script = Drasario.Player.InputScript.Load(InputFile(name));
+            script.Connect();
+            RunUntil(() => { eachFrame?.Invoke(); return Time.frameCount > script.LastFrame + 60; }, script.LastFrame + 61);
+        }
+
+        /// <summary>Plays the lines of an input file of player/input/ that keep picks (by frame and the rest of the line), the
+        /// first of them on the next frame and each other as far after it as in the file.</summary>
+        public static void PlayLines(string name, Func<int, string, bool> keep)
+        {
+            var lines = new List<string>();
+            int first = -1;
+            foreach (string line in File.ReadAllLines(InputFile(name)))
+            {
+                string[] parts = line.Split(' ', 2);
+                if (!int.TryParse(parts[0], out int frame) || !keep(frame, parts[1])) continue;
+                if (first < 0) first = frame;
+                lines.Add($"{frame - first + Time.frameCount + 1} {parts[1]}");
+            }
+            string file = Path.GetTempFileName();
+            File.WriteAllLines(file, lines);
+            Drasario.Player.InputScript.Load(file).Connect();
+            File.Delete(file);
+        }
+
+        private static string InputFile(string name)
+        {
             string path = null;
             for (var dir = new DirectoryInfo(AppContext.BaseDirectory); path == null || !File.Exists(path); dir = dir.Parent)
                 path = Path.Combine(dir.FullName, "player", "input", name);
-            Drasario.Player.InputScript script = Drasario.Player.InputScript.Load(path);
-            script.Connect();
-            RunUntil(() => { eachFrame?.Invoke(); return Time.frameCount > script.LastFrame + 60; }, script.LastFrame + 61);
+            return path;
         }
 
         /// <summary>Presses a key of the keyboard (its control name, as an input file names it) for a frame, as a user does.</summary>

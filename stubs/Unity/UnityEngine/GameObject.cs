@@ -180,7 +180,8 @@ namespace UnityEngine
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(m_Components.Where(c => !c.m_Destroyed).OfType<T>()); }
 
         // The object itself is searched whether it is active or not (as the engine does: a racer's view sets its split
-        // viewport on the cameras of its frame's camera, which the frame has deactivated, RacerView.SetupViewportAndMask);
+        // viewport on the cameras of its frame's camera, which the frame has deactivated, RacerView.SetupViewportAndMask,
+        // and the game looks up a camera's brain on the camera its frame has just deactivated, CameraManagerFrame.TrySetCamera);
         // its descendants only when active or asked.
         IEnumerable<GameObject> SelfAndDescendants(bool includeInactive, bool self = true)
         {
@@ -197,20 +198,14 @@ namespace UnityEngine
         }
 
         public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        // The object's own components are found whether it is active or not (the game looks up a camera's brain on the
-        // camera its frame has just deactivated, CameraManagerFrame.TrySetCamera); its children only when active or asked.
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
-            Component own = GetComponent(type);
-            if (own != null) return own;
             foreach (GameObject g in SelfAndDescendants(includeInactive)) { Component c = g.GetComponent(type); if (c != null) return c; }
             return null;
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            T own = GetComponent<T>();
-            if (own != null) return own;
             foreach (GameObject g in SelfAndDescendants(includeInactive)) { T c = g.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
