@@ -81,6 +81,9 @@ namespace Drasario.Player
             {
                 if (change == InputActionChange.ActionPerformed && actionOrMap is InputAction action && !_performed.Contains(action.ToString()))
                     _performed.Add(action.ToString());
+                // A hold performs later than its line's frame, once held for its time.
+                if (change == InputActionChange.ActionPerformed && actionOrMap is InputAction held && held.interactions != null && held.interactions.Contains("Hold"))
+                    Console.WriteLine($"input at frame {Time.frameCount}: held: performed {held}");
             };
             Engine.SetBuiltIn(typeof(UnityEngine.PlayerLoop.PreUpdate.NewInputUpdate), Update);
         }

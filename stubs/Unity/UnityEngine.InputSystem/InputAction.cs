@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem.InputAction): not the package; an action holds its bindings, its enabled state and phase, and raises started/performed/canceled when a value is fed to it (FeedValue) or a bound control changes.
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem.InputAction): not the package; an action holds its bindings, its enabled state and phase, and raises started/performed/canceled when a value is fed to it (FeedValue) or a bound control changes; a button action with the Hold interaction performs once held for the default hold time (checked at each input update).
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Utilities;
@@ -52,6 +52,7 @@ namespace UnityEngine.InputSystem
         internal int m_ReleasedFrame = -1;
         internal int m_PerformedFrame = -1;
         internal bool m_IsPressed;
+        internal double m_HoldStart = -1;
 
         public InputAction(string name = null, InputActionType type = default, string binding = null,
             string interactions = null, string processors = null)
@@ -195,7 +196,10 @@ namespace UnityEngine.InputSystem
                 if (m_Phase == InputActionPhase.Waiting)
                 {
                     ChangePhase(InputActionPhase.Started, control);
-                    ChangePhase(InputActionPhase.Performed, control);
+                    if (IsHold)
+                        m_HoldStart = m_LastTime;
+                    else
+                        ChangePhase(InputActionPhase.Performed, control);
                 }
                 else if (m_Type == InputActionType.Value)
                 {
@@ -204,6 +208,7 @@ namespace UnityEngine.InputSystem
             }
             else if (inProgress)
             {
+                m_HoldStart = -1;
                 ChangePhase(InputActionPhase.Canceled, control);
                 m_Phase = InputActionPhase.Waiting;
                 m_ActiveControl = null;
@@ -211,6 +216,17 @@ namespace UnityEngine.InputSystem
         }
 
         private static double Now => Time.realtimeSinceStartup;
+
+        private bool IsHold => m_Type == InputActionType.Button && m_Interactions != null && m_Interactions.Contains("Hold");
+
+        /// <summary>At the input update: a hold started and held for the default hold time performs.</summary>
+        internal void UpdateHold()
+        {
+            if (m_Phase != InputActionPhase.Started || m_HoldStart < 0 || Now - m_HoldStart < InputSystem.settings.defaultHoldTime)
+                return;
+            m_HoldStart = -1;
+            ChangePhase(InputActionPhase.Performed, m_ActiveControl);
+        }
 
         private void ChangePhase(InputActionPhase newPhase, InputControl control)
         {

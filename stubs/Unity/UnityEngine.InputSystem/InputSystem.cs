@@ -408,12 +408,15 @@ namespace UnityEngine.InputSystem
             InputState.Change(device, state);
         }
 
-        /// <summary>An input update, as the engine runs it each frame: polls the devices that ask for it (IInputUpdateCallbackReceiver).</summary>
+        /// <summary>An input update, as the engine runs it each frame: polls the devices that ask for it (IInputUpdateCallbackReceiver)
+        /// and performs the holds that have lasted their time.</summary>
         public static void Update()
         {
             foreach (var device in s_Devices.ToArray())
                 if (device is IInputUpdateCallbackReceiver receiver)
                     receiver.OnUpdate();
+            foreach (var action in s_EnabledActions.ToArray())
+                action.UpdateHold();
         }
     }
 
