@@ -94,7 +94,7 @@ namespace Drasario.Player.Career
 
         /// <summary>The shop's menus, each on a child object of its own with its parts, hidden until shown: the free-roam menu
         /// (aimed by the cursor: its own object is its selectable), the workshop's, the close-up car's, the car drag's, the
-        /// edition's and the buildings' placement (aimed by the cursor too), the buildings' selection, the furniture's placement, the car dealer building's, the
+        /// edition's and the buildings' placement (the last three aimed by the cursor too), the buildings' selection, the furniture's placement, the car dealer building's, the
         /// workshop upgrade's, the item claim's and the workshops' overview.</summary>
         private static void MenuContainer(GameObject root)
         {
@@ -103,7 +103,7 @@ namespace Drasario.Player.Career
                 ("_freeRoamMenu", CarDealer.FreeRoamMenu(Obj("FreeRoamMenu", root.transform, true), "Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu")),
                 ("_workshopMenu", ShopBuildings.WorkshopMenu(Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopWorkshopMenu"))),
                 ("_closeUpCarMenu", Menu(root, "Drasario.GCU3.UI.PerformanceShop.PerformanceShopCloseUpCarMenu")),
-                ("_carDragMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.CarDragMenu")),
+                ("_carDragMenu", CarDealer.FreeRoamMenu(Obj("CarDragMenu", root.transform, true), "Drasario.GCU3.Game.PerformanceShop.CarDragMenu")),
                 ("_editionMenu", CarDealer.FreeRoamMenu(Obj("EditionMenu", root.transform, true), "Drasario.GCU3.Game.PerformanceShop.EditionMenu")),
                 ("_buildingPlacementMenu", CarDealer.FreeRoamMenu(Obj("BuildingPlacementMenu", root.transform, true), "Drasario.GCU3.Game.PerformanceShop.BuildingPlacementMenu")),
                 ("_furniturePlacementMenu", Menu(root, "Drasario.GCU3.Game.PerformanceShop.FurniturePlacementMenu")),

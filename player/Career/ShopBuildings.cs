@@ -1,7 +1,8 @@
 // The performance shop's buildings, as the project's assets hold them: France's shop's permissions (the save module
 // settings' serialized flags: France's preset, and its edition: enter it, add, move and disassemble buildings, cancel
-// a placement), and the buildings' prefabs (the part workshop's and the race building's, blank, each with its collider that the
-// cursor's ray aims at), loaded by the GUID of their paths; France's default layout: the race building at cell (3, 3).
+// a placement), and the buildings' prefabs (the part workshop's, the race building's, the car dealer building's and the parking's, blank,
+// each with its collider that the cursor's ray aims at), loaded by the GUID of their paths; France's default layout: the race building at
+// cell (3, 3), the car dealer building at (0, 3), the parking at (3, 0).
 using Drasario.GCU3.Game.PerformanceShop;
 using UnityEngine;
 using static Drasario.Player.SceneFile;
@@ -15,12 +16,14 @@ namespace Drasario.Player.Career
             PartWorkshopGraphics2Path = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/PartWorkshop_Rank2.prefab",
             RaceBuildingPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/RaceBuilding.prefab",
             CarDealerBuildingPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/CarDealerBuilding.prefab",
+            ParkingPath = "Assets/GCU3/Prefabs/PerformanceShop/Buildings/Parking.prefab",
             EngineerPath = "Assets/GCU3/Prefabs/PerformanceShop/Engineers/Engineer.prefab";
 
         public static ScriptableObject DefaultLayout() => Asset("Drasario.GCU3.Game.PerformanceShop.PerformanceShopDefaultLayoutSettings",
             ("_buildings", new object[] { New("Drasario.GCU3.Game.PerformanceShop.DefaultLayoutBuildingSettings", ("_bluePrintUID", BuildingData.RaceBuilding),
                 ("_mainCellX", 3), ("_mainCellZ", 3)), New("Drasario.GCU3.Game.PerformanceShop.DefaultLayoutBuildingSettings",
-                ("_bluePrintUID", BuildingData.CarDealerBuilding), ("_mainCellX", 0), ("_mainCellZ", 3)) }));
+                ("_bluePrintUID", BuildingData.CarDealerBuilding), ("_mainCellX", 0), ("_mainCellZ", 3)), New("Drasario.GCU3.Game.PerformanceShop.DefaultLayoutBuildingSettings",
+                ("_bluePrintUID", BuildingData.Parking), ("_mainCellX", 3), ("_mainCellZ", 0)) }));
 
         public static readonly PermissionFlags FrancePermissions = PermissionsPreset.France | PermissionFlags.CanEnterEdition | PermissionFlags.AddBuildings
             | PermissionFlags.MoveBuildings | PermissionFlags.DisassembleBuildings | PermissionFlags.CanCancelBuildingPlacement;
@@ -122,6 +125,12 @@ namespace Drasario.Player.Career
             });
             Prefab(PartWorkshopGraphicsPath, root => Add(root, "UnityEngine.Animator"));
             Prefab(PartWorkshopGraphics2Path, root => Add(root, "UnityEngine.Animator"));
+            Prefab(ParkingPath, root =>
+            {
+                AddWired(root, "Drasario.GCU3.Game.PerformanceShop.BuildingCarDock", 2, ("_menuType", "CloseUpCarParking"));
+                Dock(root);
+                ((BoxCollider)Add(root, "UnityEngine.BoxCollider")).size = new Vector3(3, 3, 3);
+            });
             Prefab(CarDealerBuildingPath, root =>
             {
                 AddWired(root, "Drasario.GCU3.Game.PerformanceShop.CarDealerBuilding", 2);

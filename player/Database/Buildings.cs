@@ -4,7 +4,7 @@
 // player/Career/ShopBuildings.cs); the ranks' prices are in the item prices (Career.Prices).
 // Beside it, not listed in the selection: the race building's group and blueprint (1 by 1 cell, no passive, its prefab the blank race
 // selection building; the race selection's map names it), and the car dealer building's (the same, its prefab the blank car dealer
-// building), which France's shop holds from its default layout.
+// building), and the parking's (a car dock, 1 by 1 cell, its prefab a blank parking), which France's shop holds from its default layout.
 // The engineer catalog: one engineer, its outfit in France a blank body (player/Career/ShopBuildings.cs).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
@@ -14,10 +14,10 @@ namespace Drasario.Player
     public static class BuildingData
     {
         public const int PartWorkshopGroup = 9101, PartWorkshop = 9111, PartWorkshopRank = 9112, PartWorkshopRank2 = 9113, RaceGroup = 9201, RaceBuilding = 9211, RaceBuildingRank = 9212,
-            CarDealerGroup = 9401, CarDealerBuilding = 9411, CarDealerBuildingRank = 9412, Engineer = 9501;
+            CarDealerGroup = 9401, CarDealerBuilding = 9411, CarDealerBuildingRank = 9412, Engineer = 9501, ParkingGroup = 9601, Parking = 9611, ParkingRank = 9612;
         /// <summary>The catalog's categories of the part workshops (body parts: BuildingCategory.GarageBody, a workshop that the
-        /// quick navigation counts) and of the race building (RaceSelection).</summary>
-        public const int GarageBody = 14, RaceSelection = 11, CarDealer = 16;
+        /// quick navigation counts), of the race building (RaceSelection), the car dealer building's and the parking's (CarPark).</summary>
+        public const int GarageBody = 14, RaceSelection = 11, CarDealer = 16, CarPark = 1;
 
         public static Fields Data() => CatalogData(
             new[] { Description("Drasario.GCU3.Catalogs.BuildingGroupDescription", ("_uniqueId", PartWorkshopGroup), ("_editorName", "Part workshops"),
@@ -49,8 +49,16 @@ namespace Drasario.Player
                     ("_passivesExtension", New("Drasario.GCU3.Catalogs.PassivesBlueprintExtension")),
                     ("_buildingInstancesLimit", 1), ("_ranks", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRank",
                         ("_uniqueId", CarDealerBuildingRank), ("_name", "CarDealerBuilding_1"), ("_localizedName", F(("_identifier", "BUILDING_CARDEALER"))),
+                        ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphicsPath))))) })) })),
+                Description("Drasario.GCU3.Catalogs.BuildingGroupDescription", ("_uniqueId", ParkingGroup), ("_editorName", "Parking"), ("_category", CarPark),
+                ("_buildingBlueprints", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRanked", ("_uniqueID", Parking),
+                    ("_name", "Parking"), ("_localizedName", F(("_identifier", "BUILDING_PARKING"))), ("_category", CarPark),
+                    ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.ParkingPath)))), ("_sizeX", 1), ("_sizeZ", 1),
+                    ("_passivesExtension", New("Drasario.GCU3.Catalogs.PassivesBlueprintExtension")),
+                    ("_buildingInstancesLimit", 1), ("_ranks", new object[] { New("Drasario.GCU3.Catalogs.BuildingBlueprintRank",
+                        ("_uniqueId", ParkingRank), ("_name", "Parking_1"), ("_localizedName", F(("_identifier", "BUILDING_PARKING"))),
                         ("_buildingReference", F(("_assetGUID", Guid(Career.ShopBuildings.PartWorkshopGraphicsPath))))) })) })) },
-            Description("Drasario.GCU3.Catalogs.BuildingConfigurationDescription", ("_dockableCategories", new object[] { GarageBody }),
+            Description("Drasario.GCU3.Catalogs.BuildingConfigurationDescription", ("_dockableCategories", new object[] { GarageBody, CarPark }),
                 ("_inventoryDisplayOrder", new object[] { New("Drasario.GCU3.Catalogs.BuildingGroupsPerTab",
                     ("_localizedTabTitle", F(("_identifier", "BUILDING_TAB_WORKSHOPS"))), ("_buildingGroupsList", new object[] { PartWorkshopGroup })) })));
 

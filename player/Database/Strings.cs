@@ -79,6 +79,7 @@ namespace Drasario.Player
             ("PASSIVE_WEIGHT_BOOST_DESCRIPTION", "Upgraded weight reductions lighten the car further."),
             ("BUILDING_RACE", "Races"),
             ("BUILDING_CARDEALER", "Car Dealer"),
+            ("BUILDING_PARKING", "Parking"),
             ("NATIONALITY_FRENCH", "French"),
             ("REGION_EUROPE", "Europe"),
             ("STORY_NEXT_CHAPTER", "Next chapter"),
