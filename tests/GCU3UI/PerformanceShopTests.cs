@@ -32,6 +32,20 @@ namespace Drasario.Tests.GCU3UI
             return new TitleScreenRun(save: s_ShopSave);
         }
 
+        private static string s_DockSave;
+
+        /// <summary>A run from the save that shop-building.txt then shop-dock.txt leave (the car docked in the part workshop).</summary>
+        private static TitleScreenRun FromDockSave()
+        {
+            if (s_DockSave == null)
+            {
+                using var dock = FromShopSave();
+                dock.Play("shop-dock.txt");
+                s_DockSave = dock.KeepSave();
+            }
+            return new TitleScreenRun(save: s_DockSave);
+        }
+
         /// <summary>The next run: press start, CAREER goes straight to the shop's free-roam menu.</summary>
         private static void NextRunToShop(TitleScreenRun run)
         {
@@ -47,6 +61,42 @@ namespace Drasario.Tests.GCU3UI
         private static GCU3BuildingSaveData Workshop() =>
             GCU3SaveStrategy.Instance.GetModule<GCU3StaticPerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId
                 .Single(shop => (int)shop.Key == Drasario.Player.CountryData.France).Value.Buildings.Single(building => (int)building.BlueprintUID == Drasario.Player.BuildingData.PartWorkshop);
+
+        /// <summary>A building of France's shop, by its blueprint, as its static save module holds it.</summary>
+        private static GCU3BuildingSaveData Building(int blueprint) =>
+            GCU3SaveStrategy.Instance.GetModule<GCU3StaticPerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId
+                .Single(shop => (int)shop.Key == Drasario.Player.CountryData.France).Value.Buildings.Single(building => (int)building.BlueprintUID == blueprint);
+
+        /// <summary>player/input/shop-drag.txt: enter held over the workshop drags its car, the stick takes it to the empty parking,
+        /// enter drops it there; the next run docks it in the parking.</summary>
+        [Fact]
+        public void ACarDraggedFromTheWorkshopToTheEmptyParkingIsDockedThere()
+        {
+            using var run = FromDockSave();
+            run.Play("shop-drag.txt");
+            Assert.Contains("CarDragMenu", run.Contexts);
+            Assert.Equal(5101, (int)Building(Drasario.Player.BuildingData.Parking).DockedVehicleModelUID);
+            Assert.Equal(Drasario.Core.UniqueId.Invalid, Workshop().DockedVehicleModelUID);
+            Assert.Empty(run.Exceptions);
+            NextRunToShop(run);
+            var parking = PerformanceShopGameMode.Current.CurrentBuildings.OfType<BuildingCarDock>().Single(dock => (int)dock.BuildingSaveData.BlueprintUID == Drasario.Player.BuildingData.Parking);
+            Assert.True(run.RunUntil(() => parking.DockedActor != null, 300));
+        }
+
+        /// <summary>player/input/shop-store-car.txt: space held over the workshop (the held alternative menu 2) stores its car; the
+        /// next run finds the dock empty, the car still owned.</summary>
+        [Fact]
+        public void ACarStoredWithTheHeldAlternativeMenuLeavesItsDockEmpty()
+        {
+            using var run = FromDockSave();
+            run.Play("shop-store-car.txt");
+            Assert.Equal(Drasario.Core.UniqueId.Invalid, Workshop().DockedVehicleModelUID);
+            Assert.Empty(run.Exceptions);
+            NextRunToShop(run);
+            run.RunUntil(() => false, 300);
+            Assert.Null(PerformanceShopGameMode.Current.CurrentBuildings.OfType<PartWorkshop>().Single().DockedActor);
+            Assert.Single(GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.Vehicles);
+        }
 
         /// <summary>player/input/shop-dock.txt: the workshop selected, its empty dock asks for a car; the first car chosen is
         /// snapped into it and saved; the next run docks it again.</summary>
