@@ -34,8 +34,8 @@ namespace Drasario.Tests.GCU3UI
 
         private static string s_DockSave;
 
-        /// <summary>A run from the save that shop-building.txt then shop-dock.txt leave (the car docked in the part workshop).</summary>
-        private static TitleScreenRun FromDockSave()
+        /// <summary>The save that shop-building.txt then shop-dock.txt leave (the car docked in the part workshop).</summary>
+        private static string DockSave()
         {
             if (s_DockSave == null)
             {
@@ -43,8 +43,10 @@ namespace Drasario.Tests.GCU3UI
                 dock.Play("shop-dock.txt");
                 s_DockSave = dock.KeepSave();
             }
-            return new TitleScreenRun(save: s_DockSave);
+            return s_DockSave;
         }
+
+        private static TitleScreenRun FromDockSave() => new TitleScreenRun(save: DockSave());
 
         /// <summary>The next run: press start, CAREER goes straight to the shop's free-roam menu.</summary>
         private static void NextRunToShop(TitleScreenRun run)
@@ -81,6 +83,43 @@ namespace Drasario.Tests.GCU3UI
             NextRunToShop(run);
             var parking = PerformanceShopGameMode.Current.CurrentBuildings.OfType<BuildingCarDock>().Single(dock => (int)dock.BuildingSaveData.BlueprintUID == Drasario.Player.BuildingData.Parking);
             Assert.True(run.RunUntil(() => parking.DockedActor != null, 300));
+        }
+
+        /// <summary>player/input/shop-drag.txt played again on the save that shop-drag.txt then shop-second-car.txt leave (the
+        /// Coupe bought and docked in the workshop, the first car in the parking): the Coupe dragged onto the parking's car, the
+        /// two cars swap docks; the next run docks them so.</summary>
+        [Fact]
+        public void ACarDraggedOntoTheParkingsCarSwapsDocksWithIt()
+        {
+            string save = DockSave();
+            foreach (string input in new[] { "shop-drag.txt", "shop-second-car.txt" })
+            {
+                using var step = new TitleScreenRun(save: save);
+                step.Play(input);
+                save = step.KeepSave();
+            }
+            using var run = new TitleScreenRun(save: save);
+            run.Play("shop-drag.txt");
+            Assert.Equal(5101, (int)Workshop().DockedVehicleModelUID);
+            Assert.Equal(5102, (int)Building(Drasario.Player.BuildingData.Parking).DockedVehicleModelUID);
+            Assert.Empty(run.Exceptions);
+            NextRunToShop(run);
+            var parking = PerformanceShopGameMode.Current.CurrentBuildings.OfType<BuildingCarDock>().Single(dock => (int)dock.BuildingSaveData.BlueprintUID == Drasario.Player.BuildingData.Parking);
+            Assert.True(run.RunUntil(() => parking.DockedActor != null, 300));
+            Assert.Equal(5102, (int)parking.DockedActor.SaveData.ModelDescUniqueID);
+        }
+
+        /// <summary>player/input/shop-drag-store.txt: the workshop's car dragged, the drag menu's alternative menu 2 puts it in the
+        /// inventory: the dock empty, the car still owned.</summary>
+        [Fact]
+        public void ADraggedCarPutInTheInventoryLeavesItsDockEmpty()
+        {
+            using var run = FromDockSave();
+            run.Play("shop-drag-store.txt");
+            Assert.Contains("CarDragMenu", run.Contexts);
+            Assert.Equal(Drasario.Core.UniqueId.Invalid, Workshop().DockedVehicleModelUID);
+            Assert.Single(GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.Vehicles);
+            Assert.Empty(run.Exceptions);
         }
 
         /// <summary>player/input/shop-store-car.txt: space held over the workshop (the held alternative menu 2) stores its car; the
