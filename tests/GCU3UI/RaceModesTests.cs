@@ -153,19 +153,10 @@ namespace Drasario.Tests.GCU3UI
         public void TimeAttackDrivenToTheFinishSavesItsTimeAsTheBestThenItsMenusLeadBackToTheTitleScreen()
         {
             using var run = new TitleScreenRun();
-            ToMode(run, 3);
-            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.RaceMode.TimeAttackRaceMode mode && mode.IsRaceStarted, 1500));
-            var attack = (Drasario.GCU3.RaceMode.TimeAttackRaceMode)GameModeManager.Instance.CurrentGameMode;
-            Assert.True(attack.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.TimeAttackRaceModeModule module));
-            // The file's held up arrow lines, from the next frame on.
-            TitleScreenRun.PlayLines("timeattack.txt", (frame, line) => System.Text.RegularExpressions.Regex.IsMatch(line, @"^key upArrow \d+$"));
-
-            Assert.True(run.RunUntil(() => run.Focused<TimeAttackRaceEndMenu>() != null, 3600));
-            Assert.True(module.CurrentTime > 0 && attack.HasWinRaceMode());
-            var scores = Drasario.GCU3.Save.GCU3SaveStrategy.Instance.GetModule<Drasario.GCU3.Game.Save.GCU3ScoresSaveModule>().ScoresSaveData;
-            Assert.True(scores.TryGetTimeAttackScore((Drasario.Core.UniqueId)Drasario.Player.Modes.TimeAttackRace, out var best));
-            Assert.Equal(module.CurrentTime, best.TimeInMiliseconds);
-            var texts = System.Linq.Enumerable.ToDictionary(run.Focused<TimeAttackRaceEndMenu>().GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.name, t => t.text);
+            var module = DriveTimeAttack(run, "timeattack.txt", true);
+            Assert.True(module.CurrentTime > 0 && ((Drasario.GCU3.Game.IGCU3RaceMode)GameModeManager.Instance.CurrentGameMode).HasWinRaceMode());
+            Assert.Equal(module.CurrentTime, SavedBest());
+            var texts = EndMenuTexts(run);
             Assert.Equal(System.TimeSpan.FromMilliseconds(module.CurrentTime).ToString(@"mm\:ss\.fff"), texts["timeText"]);
             Assert.Equal("Circuit de France", texts["trackNameText"]);
 
@@ -178,13 +169,55 @@ namespace Drasario.Tests.GCU3UI
             Assert.Empty(run.Exceptions);
         }
 
-        /// <summary>Press start (the account menu skipped), free play, alone, the mode (downs from the classic race), its race,
-        /// the first vehicle, YES.</summary>
-        private static void ToMode(TitleScreenRun run, int downs)
+        /// <summary>player/input/timeattack-beat.txt, on the save that timeattack.txt's drive leaves: the next run's faster drive
+        /// beats the best that the save held; the new time is saved as the best, and the end menu shows the gap to the old.</summary>
+        [Fact]
+        public void TimeAttackBeatingTheSavedBestOnTheNextRunSavesItAndShowsTheGap()
+        {
+            using var run = new TitleScreenRun();
+            int first = DriveTimeAttack(run, "timeattack.txt", true).CurrentTime;
+            run.NextRun();
+            var module = DriveTimeAttack(run, "timeattack-beat.txt", false);
+            Assert.Equal(first, module.CurrentBestTime);
+            Assert.True(module.CurrentTime < first);
+            Assert.Equal(module.CurrentTime, SavedBest());
+            Assert.Equal("-" + System.TimeSpan.FromMilliseconds(first - module.CurrentTime).ToString(@"mm\:ss\.fff"), EndMenuTexts(run)["timeGapText"]);
+            Assert.Empty(run.Exceptions);
+        }
+
+        /// <summary>The time attack from the title screen; its race driven by the file's held up arrow lines (from the race's
+        /// start) to the finish and the mode's end menu.</summary>
+        private static Drasario.GCU3.RaceMode.TimeAttackRaceModeModule DriveTimeAttack(TitleScreenRun run, string file, bool firstRun)
+        {
+            ToMode(run, 3, firstRun);
+            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.RaceMode.TimeAttackRaceMode mode && mode.IsRaceStarted, 1500));
+            Assert.True(GameModeManager.Instance.CurrentGameMode.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.TimeAttackRaceModeModule module));
+            TitleScreenRun.PlayLines(file, (frame, line) => System.Text.RegularExpressions.Regex.IsMatch(line, @"^key upArrow \d+$"));
+            Assert.True(run.RunUntil(() => run.Focused<TimeAttackRaceEndMenu>() != null, 3600));
+            return module;
+        }
+
+        /// <summary>The time attack race's best time in the scores save.</summary>
+        private static int SavedBest()
+        {
+            var scores = Drasario.GCU3.Save.GCU3SaveStrategy.Instance.GetModule<Drasario.GCU3.Game.Save.GCU3ScoresSaveModule>().ScoresSaveData;
+            Assert.True(scores.TryGetTimeAttackScore((Drasario.Core.UniqueId)Drasario.Player.Modes.TimeAttackRace, out var best));
+            return best.TimeInMiliseconds;
+        }
+
+        private static System.Collections.Generic.Dictionary<string, string> EndMenuTexts(TitleScreenRun run) =>
+            System.Linq.Enumerable.ToDictionary(run.Focused<TimeAttackRaceEndMenu>().GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.name, t => t.text);
+
+        /// <summary>Press start (the account menu skipped on the first run; a later run has none), free play, alone, the mode
+        /// (downs from the classic race), its race, the first vehicle, YES.</summary>
+        private static void ToMode(TitleScreenRun run, int downs, bool firstRun = true)
         {
             Step(run, "enter");
-            Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null, 600));
-            foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(run, key);
+            if (firstRun)
+            {
+                Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null, 600));
+                foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(run, key);
+            }
             Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 600));
             run.RunUntil(() => false, 6); // the title menu ignores presses for its first frames
             foreach (string key in new[] { "downArrow", "enter", "enter" }) Step(run, key);
