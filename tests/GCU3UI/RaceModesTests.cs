@@ -148,7 +148,8 @@ namespace Drasario.Tests.GCU3UI
         /// <summary>player/input/timeattack.txt: the time attack's race starts; its drive (the file's held up arrow, from the
         /// race's start) takes the user's car round the loop to the finish, where the mode ends: the time, the first, is a new
         /// best, saved in the scores save as the race's; the end menu shows the time and the track; continue shows the
-        /// leaderboard, back the free race end menu, whose TITLE SCREEN (confirmed) goes back to the title menu.</summary>
+        /// leaderboard, back the free race end menu, whose TITLE SCREEN (confirmed) goes back to the title menu; the next run
+        /// (timeattack-beat.txt) beats that best.</summary>
         [Fact]
         public void TimeAttackDrivenToTheFinishSavesItsTimeAsTheBestThenItsMenusLeadBackToTheTitleScreen()
         {
@@ -166,18 +167,12 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
             foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
             Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 1200));
-            Assert.Empty(run.Exceptions);
-        }
 
-        /// <summary>player/input/timeattack-beat.txt, on the save that timeattack.txt's drive leaves: the next run's faster drive
-        /// beats the best that the save held; the new time is saved as the best, and the end menu shows the gap to the old.</summary>
-        [Fact]
-        public void TimeAttackBeatingTheSavedBestOnTheNextRunSavesItAndShowsTheGap()
-        {
-            using var run = new TitleScreenRun();
-            int first = DriveTimeAttack(run, "timeattack.txt", true).CurrentTime;
+            // player/input/timeattack-beat.txt on the next run: its faster drive beats the saved best; the new time is saved
+            // and the end menu shows the gap to the old.
+            int first = module.CurrentTime;
             run.NextRun();
-            var module = DriveTimeAttack(run, "timeattack-beat.txt", false);
+            module = DriveTimeAttack(run, "timeattack-beat.txt", false);
             Assert.Equal(first, module.CurrentBestTime);
             Assert.True(module.CurrentTime < first);
             Assert.Equal(module.CurrentTime, SavedBest());
