@@ -4,7 +4,9 @@
 // the device that drives it) speed, lap and progress along the racing line (the normalized distance that the racing
 // line analysis gives its car), each five seconds the same, with its position, for each opponent, in a race with
 // traffic its cars on the road, and in a duel each life update of the racer behind (the duel module's) and the duel's winner when it finishes;
-// a time attack's finish with the run's time, the best time the save held and whether it is beaten (the mode's module's).
+// a time attack's finish with the run's time, the best time the save held and whether it is beaten (the mode's module's);
+// a countdown's and a gentle run's finish with what the mode decided, won or lost, and the time its module had left, and
+// in a gentle run each drive rating's trigger as it scores, with the timer it leaves.
 using System;
 using Drasario.Core.Game;
 using Drasario.Racing.Actor.VehicleActor;
@@ -22,6 +24,7 @@ namespace Drasario.Player
         private static RaceMode s_Race;
         private static Drasario.GCU3.RaceMode.CountdownModule s_Countdown;
         private static Drasario.GCU3.Race.DuelRaceModeModule s_Duel;
+        private static Drasario.GCU3.RaceMode.GentleRunRaceModeModule s_Gentle;
 
         public static void Start()
         {
@@ -36,9 +39,9 @@ namespace Drasario.Player
             if (race != s_Race && race != null)
             {
                 race.RaceStarted += () => Console.WriteLine($"race at frame {Time.frameCount}: started");
-                race.RaceFinished += (gaveUp, time) => Console.WriteLine($"race at frame {Time.frameCount}: finished{(gaveUp ? " (given up)" : string.Empty)}{TimeAttack(race)}");
+                race.RaceFinished += (gaveUp, time) => Console.WriteLine($"race at frame {Time.frameCount}: finished{(gaveUp ? " (given up)" : string.Empty)}{TimeAttack(race)}{Timed(race)}");
             }
-            if (race != s_Race) { s_Countdown = null; s_Duel = null; }
+            if (race != s_Race) { s_Countdown = null; s_Duel = null; s_Gentle = null; }
             s_Race = race;
             if (race != null && s_Countdown == null && race.TryGetFirstModuleOfType(out s_Countdown))
             {
@@ -51,6 +54,13 @@ namespace Drasario.Player
                 duel.OnPlayersLifeUpdate += behind => Console.WriteLine($"race at frame {Time.frameCount}: duel: racer {behind.Racer.Id} " +
                     $"({behind.Racer.VehicleActor?.name}) behind by {duel.DistanceBetweenPlayer:0.0} m, life {behind.PlayerLife:0} of {behind.TotalLife:0}");
                 duel.OnDuelFinished += () => Console.WriteLine($"race at frame {Time.frameCount}: duel finished, winner racer {duel.GetWinnerDuelData()?.Racer.Id}");
+            }
+            if (race != null && s_Gentle == null && race.TryGetFirstModuleOfType(out s_Gentle)
+                && race.TryGetFirstModuleOfType(out Drasario.GCU3.Game.DriveRating.DriveRatingGameModeModule rating))
+            {
+                var gentle = s_Gentle;
+                rating.TriggerActivated += (trigger, settings, name) => Console.WriteLine($"race at frame {Time.frameCount}: drive rating: " +
+                    $"{name ?? settings.DisplayName}, {trigger.CumulatedPoints:0} points; gentle run's timer {gentle.CurrentTimer:0.0} s");
             }
             if (race == null || !race.IsRaceStarted || Time.frameCount % 60 != 0 || race.RacersManagementModule == null) return;
             for (int i = 0; i < race.RacersManagementModule.RacersCount; i++)
@@ -92,6 +102,13 @@ namespace Drasario.Player
         private static string TimeAttack(RaceMode race) => race is Drasario.GCU3.RaceMode.TimeAttackRaceMode attack
             && attack.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.TimeAttackRaceModeModule module)
             ? $", time attack's time {module.CurrentTime} ms, best saved {module.CurrentBestTime} ms: {(attack.HasWinRaceMode() ? "a new best" : "not beaten")}" : string.Empty;
+
+        /// <summary>In a countdown or a gentle run, what the mode decided (won or lost) and the time its module had left.</summary>
+        private static string Timed(RaceMode race) => race is Drasario.GCU3.Race.CountdownRaceMode countdown
+            && countdown.TryGetFirstModuleOfType(out Drasario.GCU3.Race.CountdownRaceModeModule module)
+            ? $", countdown {(countdown.HasWinRaceMode() ? "won" : "lost")}, {module.CurrentTime:0.0} s left of {module.TargetTime:0} s"
+            : race is Drasario.GCU3.Race.GentleRunRaceMode gentle && gentle.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.GentleRunRaceModeModule run)
+            ? $", gentle run {(gentle.HasWinRaceMode() ? "won" : "lost")}, timer {run.CurrentTimer:0.0} s" : string.Empty;
 
         /// <summary>The car's normalized distance along the racing line, as its racing line analysis gives it.</summary>
         private static float Progress(VehicleActor car)

@@ -61,6 +61,8 @@ namespace Drasario.Player
             ("LEADERBOARD_ERROR", "The leaderboard could not be loaded."),
             ("LEADERBOARD_NOT_SIGNED_IN", "Sign in to see the leaderboard."),
             ("DRIVERATING_MAX_VELOCITY", "Top speed"),
+            ("DRIVERATING_CLEAN_SECTION", "Clean Section"),
+            ("DRIVERATING_CLEAN_SECTION_COUNT", "x%%count%%"),
 
             // The career: the car dealer and the currency.
             ("CARDEALER_FRANCE", "French Dealership"),

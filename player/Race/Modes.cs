@@ -18,7 +18,7 @@ namespace Drasario.Player
         /// its race's id in Database.db and that race's setup with its fields.</summary>
         public static readonly (string name, int id, string type, int race, string setup, (string, object)[] fields)[] All =
         {
-            ("Countdown", 60, "Drasario.GCU3.Race.CountdownRaceMode", 4002, "Drasario.GCU3.Catalogs.CountdownRaceModeSetup", new (string, object)[] { ("_targetTime", 15f) }),
+            ("Countdown", 60, "Drasario.GCU3.Race.CountdownRaceMode", 4002, "Drasario.GCU3.Catalogs.CountdownRaceModeSetup", new (string, object)[] { ("_targetTime", 50f) }),
             ("Duel", 64, "Drasario.GCU3.Race.DuelRaceMode", 4003, "Drasario.GCU3.DuelRaceModeSetup", new (string, object)[] { ("_iaVehiclePresetBankId", Opponents.Bank) }),
             ("TimeAttack", 65, "Drasario.GCU3.RaceMode.TimeAttackRaceMode", TimeAttackRace, "Drasario.GCU3.Catalogs.TimeAttackRaceModeSetup", new (string, object)[0]),
             ("GentleRun", 66, "Drasario.GCU3.Race.GentleRunRaceMode", 4005, "Drasario.GCU3.Catalogs.GentleRunRaceModeSetup",
@@ -105,13 +105,20 @@ namespace Drasario.Player
                 foreach (Component text in root.GetComponentsInChildren(Find("Drasario.Core.UI.LocalizedTextMeshPro"), true)) Add(text.gameObject, "TMPro.TextMeshProUGUI");
             }));
 
-        /// <summary>The drive rating of the gentle run: one tier, and the points that speed near the vehicle's top speed earns
-        /// (on roads and on highways).</summary>
+        /// <summary>The drive rating of the gentle run: one tier, the points that speed near the vehicle's top speed earns while
+        /// it lasts, and those of each clean section (on roads and on highways).</summary>
         private static ScriptableObject DriveRating() => Asset("Drasario.GCU3.Game.DriveRating.DriveRatingGameModeModuleParameters",
             ("_tiers", new object[] { F(("_multiplier", 1f), ("_pointsRange", 2000f)) }),
             ("_settings", new object[] { Asset("Drasario.GCU3.Game.DriveRating.MaxVelocityDriveRatingTriggerSettings", ("_displayName", Key("DRIVERATING_MAX_VELOCITY")),
-                ("_textScalingCurve", AnimationCurve.Constant(0f, 1f, 1f)),
-                ("_roadRatingData", MaxVelocity()), ("_highwayRatingData", MaxVelocity())) }));
+                ("_textScalingCurve", AnimationCurve.Constant(0f, 1f, 1f)), ("_scoringType", "DuringActivation"),
+                ("_roadRatingData", MaxVelocity()), ("_highwayRatingData", MaxVelocity())),
+                Asset("Drasario.GCU3.Game.DriveRating.CleanSectionDriveRatingTriggerSettings", ("_displayName", Key("DRIVERATING_CLEAN_SECTION")),
+                ("_displayNameExtension", Key("DRIVERATING_CLEAN_SECTION_COUNT")), ("_textScalingCurve", AnimationCurve.Constant(0f, 1f, 1f)),
+                ("_scoringType", "OnActivation"), ("_roadRatingData", CleanSection()), ("_highwayRatingData", CleanSection())) }));
+
+        /// <summary>Each section of the track (106 m) driven with no penalty: 200 points for each section of the run of clean ones.</summary>
+        private static ScriptableObject CleanSection() => Asset("Drasario.GCU3.Game.DriveRating.CleanSectionDriveRatingTriggerData",
+            ("_pointsCurve", AnimationCurve.Linear(1f, 200f, 10f, 2000f)));
 
         /// <summary>100 points for driving above 95 % of the top speed, read by the vehicle's velocity sensor.</summary>
         private static ScriptableObject MaxVelocity() => Asset("Drasario.GCU3.Game.DriveRating.MaxVelocityDriveRatingTriggerData",
