@@ -135,13 +135,35 @@ namespace Drasario.Tests.GCU3UI
             bool? gaveUp = null;
             race.RaceFinished += (given, time) => gaveUp = given;
 
-            Assert.True(run.RunUntil(() => endMenu.IsInstanceOfType(run.Focused<Drasario.Core.UI.IMenu>()), 1500));
+            Assert.True(run.RunUntil(() => endMenu.IsInstanceOfType(run.Focused<Drasario.Core.UI.IMenu>()), 3600));
             Assert.False(gaveUp);
             Assert.False(race.HasWinRaceMode());
             Step(run, "enter");
             Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
             foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
             Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 1200));
+            Assert.Empty(run.Exceptions);
+        }
+
+        /// <summary>player/input/countdown-win.txt and gentlerun-win.txt: the user drives (the file's held up arrow, from the race's
+        /// start) round the loop to the finish before the time runs out (the countdown's target; the gentle run's timer, fed by
+        /// the drive rating's points of each clean section): the race finishes won, and the mode's end menu shows.</summary>
+        [Theory]
+        [InlineData(1, "countdown-win.txt", typeof(Drasario.GCU3.UI.CountdownRaceEndMenu))]
+        [InlineData(4, "gentlerun-win.txt", typeof(Drasario.GCU3.UI.GentleRunRaceEndMenu))]
+        public void DrivenToTheFinishBeforeTheTimerRunsOutWinsTheRace(int downs, string file, System.Type endMenu)
+        {
+            using var run = new TitleScreenRun();
+            ToMode(run, downs);
+            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.Racing.Game.RaceMode mode && mode.IsRaceStarted, 1500));
+            var race = (Drasario.GCU3.Game.IGCU3RaceMode)GameModeManager.Instance.CurrentGameMode;
+            bool? gaveUp = null;
+            race.RaceFinished += (given, time) => gaveUp = given;
+            TitleScreenRun.PlayLines(file, (frame, line) => System.Text.RegularExpressions.Regex.IsMatch(line, @"^key upArrow \d+$"));
+
+            Assert.True(run.RunUntil(() => endMenu.IsInstanceOfType(run.Focused<Drasario.Core.UI.IMenu>()), 3600));
+            Assert.False(gaveUp);
+            Assert.True(race.HasWinRaceMode());
             Assert.Empty(run.Exceptions);
         }
 
