@@ -105,12 +105,12 @@ namespace Drasario.Player
                 foreach (Component text in root.GetComponentsInChildren(Find("Drasario.Core.UI.LocalizedTextMeshPro"), true)) Add(text.gameObject, "TMPro.TextMeshProUGUI");
             }));
 
-        /// <summary>The drive rating of the gentle run: one tier, the points that speed near the vehicle's top speed earns while
-        /// it lasts, and those of each clean section (on roads and on highways).</summary>
+        /// <summary>The drive rating of the gentle run: one tier, the points that speed near the vehicle's top speed earns, and
+        /// those of each clean section (on roads and on highways).</summary>
         private static ScriptableObject DriveRating() => Asset("Drasario.GCU3.Game.DriveRating.DriveRatingGameModeModuleParameters",
             ("_tiers", new object[] { F(("_multiplier", 1f), ("_pointsRange", 2000f)) }),
             ("_settings", new object[] { Asset("Drasario.GCU3.Game.DriveRating.MaxVelocityDriveRatingTriggerSettings", ("_displayName", Key("DRIVERATING_MAX_VELOCITY")),
-                ("_textScalingCurve", AnimationCurve.Constant(0f, 1f, 1f)), ("_scoringType", "DuringActivation"),
+                ("_textScalingCurve", AnimationCurve.Constant(0f, 1f, 1f)),
                 ("_roadRatingData", MaxVelocity()), ("_highwayRatingData", MaxVelocity())),
                 Asset("Drasario.GCU3.Game.DriveRating.CleanSectionDriveRatingTriggerSettings", ("_displayName", Key("DRIVERATING_CLEAN_SECTION")),
                 ("_displayNameExtension", Key("DRIVERATING_CLEAN_SECTION_COUNT")), ("_textScalingCurve", AnimationCurve.Constant(0f, 1f, 1f)),
