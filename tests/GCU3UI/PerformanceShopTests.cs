@@ -151,7 +151,7 @@ namespace Drasario.Tests.GCU3UI
         }
 
         /// <summary>player/input/shop-part.txt: the docked car's light body bought in the workshop (confirmed): paid, crafted, fitted,
-        /// the car's rating recomputed, the item claim shown; the next run docks the car with it.</summary>
+        /// the car's rating recomputed, the item claim shown; the next run docks the car with it, its rating kept.</summary>
         [Fact]
         public void ALightBodyBoughtInThePartWorkshopIsFittedAndRaisesTheCarsRating()
         {
@@ -170,6 +170,7 @@ namespace Drasario.Tests.GCU3UI
             var workshop = PerformanceShopGameMode.Current.CurrentBuildings.OfType<PartWorkshop>().Single();
             Assert.True(run.RunUntil(() => workshop.DockedActor != null, 300));
             Assert.Equal(lightBody, (int)workshop.DockedActor.SaveData.PartsData.Single().CurrentPartUniqueID);
+            Assert.Equal(car.PI, GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.Vehicles.Single().PI);
         }
     }
 }

@@ -75,7 +75,7 @@ namespace Drasario.GCU3.Vehicle
         public override void Serialize(ISerializer serializer, byte parentDataVersion = 0)
         {
             base.Serialize(serializer, parentDataVersion);
-            if (serializer.GetCurrentVersion() == 2)
+            if (IDrasarioSerializable.SerializerVersion == 2)
             {
                 serializer.Serialize(ref _pi, nameof(_pi));
                 serializer.Serialize(ref _engineDistance, nameof(_engineDistance));
