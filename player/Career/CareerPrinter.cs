@@ -1,6 +1,7 @@
 // What the career holds in the player's save, printed at the end of a run: the wallet's currencies, the vehicles
 // owned (each by its model, with its rating and the parts fitted, once it has been built), the parts crafted and the buildings owned and not placed, read from the save strategy's player module; and the
 // buildings placed in France's performance shop (its cell, orientation and rank, and the car docked in it), read from the static shop module;
+// the engineers in the shop's scene (where each stands, and the spot it works or rests at);
 // and whether the first chapter's race is completed, read from the story's progression.
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
@@ -41,6 +42,10 @@ namespace Drasario.Player.Career
             foreach (var shop in shops) if ((int)shop.Key == CountryData.France) foreach (var building in shop.Value.Buildings) placed.Add($"blueprint {building.BlueprintUID} at cell ({building.MainCellX}, {building.MainCellZ}) {building.Orientation} rank {building.Rank}"
                 + (building.DockedVehicleModelUID != Drasario.Core.UniqueId.Invalid ? $" docking model {building.DockedVehicleModelUID}" : ""));
             yield return "France's shop's buildings: " + (placed.Count == 0 ? "none" : string.Join(", ", placed));
+            var spawned = new List<string>();
+            foreach (var engineer in UnityEngine.Object.FindObjectsByType<Drasario.GCU3.Game.GCU3Engineer>(UnityEngine.FindObjectsSortMode.None))
+                spawned.Add($"engineer at {engineer.transform.position}" + (engineer.CurrentPOI == null ? "" : $" {(engineer.IsAssignedForWork ? "working" : "resting")} at spot {engineer.CurrentPOI.Identifier} {engineer.CurrentPOI.Location}"));
+            if (spawned.Count > 0) yield return "France's shop's engineers: " + string.Join(", ", spawned);
             if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted((Drasario.Core.UniqueId)StoryData.Event, out bool completed))
                 yield return "the first chapter's race: " + (completed ? "completed" : "not completed");
         }

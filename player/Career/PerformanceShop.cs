@@ -68,6 +68,7 @@ namespace Drasario.Player.Career
                     "_buildingPreviewReference", "BuildingPreview", ShopBuildings.Preview, Prefabs)),
                 ("_engineersManagementParameters", CarDealer.Parameters("Drasario.GCU3.Game.PerformanceShop.EngineersManagementModuleParameters",
                     "_engineersAssignementMenuPrefabAsset", "EngineersAssignementMenu", root => ShopBuildings.Templates(RaceSelection.Menu(root, "Drasario.GCU3.UI.EngineersAssignementMenu", root)), Prefabs)),
+                ("_engineersPOIParameters", Asset("Drasario.GCU3.Game.PerformanceShop.EngineersPOIModuleParameters", ("_engineerSpotsDatabase", ShopBuildings.EngineerSpots))),
                 ("_upgradeAnimationModuleSettings", CarDealer.Parameters("Drasario.GCU3.GameModes.Modules.PerformanceShopBuildingUpgradeAnimationModuleSettings",
                     "_cinematicGameObjectPrefab", "BuildingUpgradeAnimation", root => CarDealer.Cinematic(root, "Drasario.GCU3.Game.PerformanceShop.BuildingUpgradeAnimation"), Prefabs)));
             // Its other modules' parameters, each an asset in its plainest form.

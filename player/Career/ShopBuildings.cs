@@ -1,7 +1,8 @@
 // The performance shop's buildings, as the project's assets hold them: France's shop's permissions (the save module
 // settings' serialized flags: France's preset, and its edition: enter it, add, move and disassemble buildings, cancel
 // a placement), and the buildings' prefabs (the part workshop's and the race building's, blank, each with its collider that the
-// cursor's ray aims at), loaded by the GUID of their paths; France's default layout: the race building at cell (3, 3).
+// cursor's ray aims at; the part workshop's lift, an engineer's work spot), loaded by the GUID of their paths; France's default layout:
+// the race building at cell (3, 3); the engineers' spots database that names the lift.
 using Drasario.GCU3.Game.PerformanceShop;
 using UnityEngine;
 using static Drasario.Player.SceneFile;
@@ -111,13 +112,23 @@ namespace Drasario.Player.Career
             }
         }
 
+        /// <summary>The engineers' spots database (the shop's POI module's and the engineer's working and resting parameters' asset): one
+        /// hotspot, the part workshop's lift (H_Lift, for work; no animator controller of its own, art blank).</summary>
+        public static ScriptableObject EngineerSpots { get; private set; }
+
+        /// <summary>The usage that the lift's hotspot offers and that an engineer at work asks for.</summary>
+        public const int WorkUsage = 1;
+
         public static void Register()
         {
+            EngineerSpots = Asset("Drasario.GCU3.Game.PerformanceShop.EngineerSpotsDatabase", ("_handledEngineerSpots", new object[] {
+                F(("_hotSpotName", "H_Lift"), ("_usageFlags", F(("_bitmask", WorkUsage)))) }));
             Prefab(PartWorkshopPath, root =>
             {
                 AddWired(root, "Drasario.GCU3.Game.PerformanceShop.PartWorkshop", 2, ("_menuType", "PerformanceWorkshop"),
                     ("_installablePartTypesUID", new object[] { VehicleData.WeightReduction }));
                 Dock(root);
+                Obj("H_Lift", root.transform).transform.localPosition = new Vector3(1, 0, 1);
                 ((BoxCollider)Add(root, "UnityEngine.BoxCollider")).size = new Vector3(6, 3, 6);
             });
             Prefab(PartWorkshopGraphicsPath, root => Add(root, "UnityEngine.Animator"));
@@ -132,7 +143,9 @@ namespace Drasario.Player.Career
                 AddWired(root, "Drasario.GCU3.Game.PerformanceShop.BuildingRaceSelection", 2);
                 ((BoxCollider)Add(root, "UnityEngine.BoxCollider")).size = new Vector3(3, 3, 3);
             });
-            Prefab(EngineerPath, root => Add(root, "Drasario.GCU3.Game.GCU3Engineer", ("_animationHandler", F(("_animator", Add(root, "UnityEngine.Animator"))))));
+            Prefab(EngineerPath, root => Add(root, "Drasario.GCU3.Game.GCU3Engineer", ("_animationHandler", F(("_animator", Add(root, "UnityEngine.Animator")))),
+                ("_workingParameters", F(("_poiUsageFlags", F(("_bitmask", WorkUsage))), ("_engineerSpotsDatabase", EngineerSpots))),
+                ("_recreativeParameters", F(("_engineerSpotsDatabase", EngineerSpots)))));
         }
     }
 }

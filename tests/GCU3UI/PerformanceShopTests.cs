@@ -1,5 +1,6 @@
 using System.Linq;
 using Drasario.Core.UI;
+using Drasario.GCU3.Game;
 using Drasario.GCU3.Game.PerformanceShop;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -94,7 +95,7 @@ namespace Drasario.Tests.GCU3UI
 
         /// <summary>player/input/shop-engineer-assign.txt, on the save that shop-building.txt then career-race.txt (the chapter's
         /// race won: its first-time completion reward, one engineer) leave: the engineer assigned to the workshop with
-        /// its passive, every car's rating recomputed; the next run finds both.</summary>
+        /// its passive, every car's rating recomputed; the next run finds both, and spawns the engineer, who walks to the workshop's lift to work.</summary>
         [Fact]
         public void TheEngineerWonInTheChaptersRaceIsAssignedToTheWorkshopWithItsPassive()
         {
@@ -116,6 +117,10 @@ namespace Drasario.Tests.GCU3UI
             data = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData;
             Assert.Single(Assert.Single(data.OwnedEngineers.BuildingEngineersSaveData).AssociatedEngineers);
             Assert.Single(data.PassivesSaveData.OwnedPassives);
+            GCU3Engineer engineer = Assert.Single(UnityEngine.Object.FindObjectsByType<GCU3Engineer>(UnityEngine.FindObjectsSortMode.None));
+            Assert.True(run.RunUntil(() => engineer.CurrentPOI != null && UnityEngine.Vector3.Distance(engineer.transform.position, engineer.CurrentPOI.Location) < 0.1f, 600));
+            Assert.Equal("H_Lift", engineer.CurrentPOI.Identifier);
+            Assert.True(engineer.IsAssignedForWork);
         }
 
         /// <summary>player/input/shop-nav.txt: tab in the workshop menu stays on the shop's one workshop; the left stick's press in
