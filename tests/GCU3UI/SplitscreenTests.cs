@@ -77,8 +77,8 @@ namespace Drasario.Tests.GCU3UI
             Assert.IsAssignableFrom<Keyboard>(finishers[1].device);
             Assert.NotEqual(finishers[0].viewport, finishers[1].viewport);
             Assert.Equal(new[] { "RaceHudSplit1(Clone)", "RaceHudSplit2(Clone)" }, finishers.Select(f => f.hud));
+            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 600)); // the title screen's load may outlast the file
             Assert.IsType<TitleScreenGameMode>(GameModeManager.Instance.CurrentGameMode);
-            Assert.NotNull(run.Focused<TitleScreenMenu>());
             Assert.Empty(run.Exceptions);
         }
 
