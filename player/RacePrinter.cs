@@ -1,5 +1,5 @@
 // The race, as text: while a race mode runs, the player prints its countdown (the countdown module's events), the
-// race's start and finish (RaceMode's events), each checkpoint and lap that a racer's progression reports
+// race's start (with each racer's lap and progress on the grid), finish and restart (RaceMode's events), each checkpoint and lap that a racer's progression reports
 // (RacerProgression's events, the finish among them), and each second of the race the user's car's (each user's, with
 // the device that drives it) speed, lap and progress along the racing line (the normalized distance that the racing
 // line analysis gives its car), each five seconds the same, with its position, for each opponent, in a race with
@@ -35,8 +35,9 @@ namespace Drasario.Player
             RaceMode race = GameModeManager.HasInstance ? GameModeManager.Instance.CurrentGameMode as RaceMode : null;
             if (race != s_Race && race != null)
             {
-                race.RaceStarted += () => Console.WriteLine($"race at frame {Time.frameCount}: started");
+                race.RaceStarted += () => Console.WriteLine($"race at frame {Time.frameCount}: started{Grid(race)}");
                 race.RaceFinished += (gaveUp, time) => Console.WriteLine($"race at frame {Time.frameCount}: finished{(gaveUp ? " (given up)" : string.Empty)}{TimeAttack(race)}");
+                race.RestartRace += () => Console.WriteLine($"race at frame {Time.frameCount}: restarted (retry)");
             }
             if (race != s_Race) { s_Countdown = null; s_Duel = null; }
             s_Race = race;
@@ -92,6 +93,19 @@ namespace Drasario.Player
         private static string TimeAttack(RaceMode race) => race is Drasario.GCU3.RaceMode.TimeAttackRaceMode attack
             && attack.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.TimeAttackRaceModeModule module)
             ? $", time attack's time {module.CurrentTime} ms, best saved {module.CurrentBestTime} ms: {(attack.HasWinRaceMode() ? "a new best" : "not beaten")}" : string.Empty;
+
+        /// <summary>Each racer's lap, progress and speed as the race starts (on the grid, after a retry too).</summary>
+        private static string Grid(RaceMode race)
+        {
+            var text = new System.Text.StringBuilder(", on the grid:");
+            for (int i = 0; i < race.RacersManagementModule.RacersCount; i++)
+            {
+                IRacer racer = race.RacersManagementModule.GetRacerAtIndex(i);
+                if (racer?.VehicleActor is VehicleActor car)
+                    text.Append($" racer {racer.Id} lap {racer.Progression?.CurrentLap} progress {Progress(car):0.000} {car.DataModule?.Speed.ToUnit(Drasario.Core.SpeedUnit.KMH):0.0} km/h;");
+            }
+            return text.ToString().TrimEnd(';');
+        }
 
         /// <summary>The car's normalized distance along the racing line, as its racing line analysis gives it.</summary>
         private static float Progress(VehicleActor car)

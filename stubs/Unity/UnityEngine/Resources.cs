@@ -129,7 +129,14 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.AllLiveObjects().Where(type.IsInstanceOfType).ToArray();
+        // As the engine's: the array's element type is the type asked for (a caller may cast it to that type's array).
+        public static Object[] FindObjectsOfTypeAll(Type type)
+        {
+            Object[] found = Object.AllLiveObjects().Where(type.IsInstanceOfType).ToArray();
+            var typed = (Object[])Array.CreateInstance(type, found.Length);
+            Array.Copy(found, typed, found.Length);
+            return typed;
+        }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.AllLiveObjects().OfType<T>().ToArray();
         public static void UnloadAsset(Object assetToUnload) { }
         public static AsyncOperation UnloadUnusedAssets()

@@ -182,12 +182,10 @@ namespace Drasario.GCU3.RaceMode
         
         private async Task LoadTerrain()
         {
-            // Coroutines need a MonoBehaviour host, and the menu supplies one. The coroutine
-            // creates _tcs itself if it runs before the next line.
-            _raceCinematicIntroMenu.StartCoroutine(WaitForTerrainCoroutine());
-            // If the coroutine has already created _tcs, this replaces it and the task awaited
-            // below is a new one.
+            // Coroutines need a MonoBehaviour host, and the menu supplies one. _tcs is set first:
+            // the coroutine completes it, even when the streaming is done as it starts.
             _tcs = new TaskCompletionSource<object>();
+            _raceCinematicIntroMenu.StartCoroutine(WaitForTerrainCoroutine());
             await _tcs.Task;
             _tcs = null;
         }
