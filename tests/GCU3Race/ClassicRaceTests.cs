@@ -129,6 +129,44 @@ namespace Drasario.Tests.GCU3Race
             Assert.Empty(run.Exceptions);
         }
 
+        /// <summary>player/input/race-retry.txt's RETRY and RACE SELECTION, the free race end menu reached by giving up (as
+        /// race.txt does) rather than by the drive: RETRY (confirmed) restarts the race, its racers back on their start spots,
+        /// counted down and started again; given up again, RACE SELECTION shows the race mode selection, back returns to the
+        /// free race end menu and its TITLE SCREEN (confirmed) to the title menu.</summary>
+        [Fact]
+        public void RaceRetriedRestartsOnTheGridThenRaceSelectionShowsTheRaceModes()
+        {
+            using var run = new Drasario.Tests.GCU3UI.TitleScreenRun();
+            Press("enter");
+            Assert.True(run.RunUntil(() => Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu, 600));
+            foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(key);
+            Assert.True(run.RunUntil(() => Focused() is TitleScreenMenuContext, 600));
+            Engine.RunFrames(6);
+            foreach (string key in new[] { "downArrow", "enter", "enter", "enter", "enter", "enter", "enter", "upArrow", "enter" }) Step(key);
+            Assert.True(run.RunUntil(() => Focused()?.Handler is Drasario.GCU3.Race.UI.GCU3RaceHudMenu, 3000));
+            var race = (ClassicRaceMode)GameModeManager.Instance.CurrentGameMode;
+            var cars = new List<VehicleActor>();
+            Assert.True(run.RunUntil(() => Built(cars) == 10 && cars.Exists(car => car.DataModule.Speed.ToUnit(Drasario.Core.SpeedUnit.KMH) > 30f), 600));
+            bool restarted = false;
+            race.RestartRace += () => restarted = true;
+
+            foreach (string key in new[] { "escape", "downArrow", "downArrow", "enter", "upArrow", "enter" }) Step(key);
+            Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
+            foreach (string key in new[] { "upArrow", "enter", "upArrow", "enter" }) Step(key);
+            Assert.True(restarted);
+            Assert.True(run.RunUntil(() => race.IsRaceStarted, 1200));
+            List<Vector3> spots = Spots();
+            Assert.All(cars, car => Assert.Contains(spots, spot => spot == Front(car)));
+
+            foreach (string key in new[] { "escape", "downArrow", "downArrow", "enter", "upArrow", "enter" }) Step(key);
+            Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
+            Step("enter");
+            Assert.IsType<RaceModeSelectionMenu>(Focused()?.Handler);
+            foreach (string key in new[] { "escape", "downArrow", "enter", "upArrow", "enter" }) Step(key);
+            Assert.True(run.RunUntil(() => Focused()?.Handler is TitleScreenMenu, 1200));
+            Assert.Empty(run.Exceptions);
+        }
+
         private static void Step(string key)
         {
             Press(key);
