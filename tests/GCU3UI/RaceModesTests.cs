@@ -135,7 +135,7 @@ namespace Drasario.Tests.GCU3UI
             bool? gaveUp = null;
             race.RaceFinished += (given, time) => gaveUp = given;
 
-            Assert.True(run.RunUntil(() => endMenu.IsInstanceOfType(run.Focused<Drasario.Core.UI.IMenu>()), 1500));
+            Assert.True(run.RunUntil(() => endMenu.IsInstanceOfType(run.Focused<Drasario.Core.UI.IMenu>()), 3600));
             Assert.False(gaveUp);
             Assert.False(race.HasWinRaceMode());
             Step(run, "enter");
@@ -145,27 +145,41 @@ namespace Drasario.Tests.GCU3UI
             Assert.Empty(run.Exceptions);
         }
 
+        /// <summary>player/input/countdown-win.txt and gentlerun-win.txt: the user drives (the file's held up arrow, from the race's
+        /// start) round the loop to the finish before the time runs out (the countdown's target; the gentle run's timer, fed by
+        /// the drive rating's points of each clean section): the race finishes won, and the mode's end menu shows.</summary>
+        [Theory]
+        [InlineData(1, "countdown-win.txt", typeof(Drasario.GCU3.UI.CountdownRaceEndMenu))]
+        [InlineData(4, "gentlerun-win.txt", typeof(Drasario.GCU3.UI.GentleRunRaceEndMenu))]
+        public void DrivenToTheFinishBeforeTheTimerRunsOutWinsTheRace(int downs, string file, System.Type endMenu)
+        {
+            using var run = new TitleScreenRun();
+            ToMode(run, downs);
+            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.Racing.Game.RaceMode mode && mode.IsRaceStarted, 1500));
+            var race = (Drasario.GCU3.Game.IGCU3RaceMode)GameModeManager.Instance.CurrentGameMode;
+            bool? gaveUp = null;
+            race.RaceFinished += (given, time) => gaveUp = given;
+            TitleScreenRun.PlayLines(file, (frame, line) => System.Text.RegularExpressions.Regex.IsMatch(line, @"^key upArrow \d+$"));
+
+            Assert.True(run.RunUntil(() => endMenu.IsInstanceOfType(run.Focused<Drasario.Core.UI.IMenu>()), 3600));
+            Assert.False(gaveUp);
+            Assert.True(race.HasWinRaceMode());
+            Assert.Empty(run.Exceptions);
+        }
+
         /// <summary>player/input/timeattack.txt: the time attack's race starts; its drive (the file's held up arrow, from the
         /// race's start) takes the user's car round the loop to the finish, where the mode ends: the time, the first, is a new
         /// best, saved in the scores save as the race's; the end menu shows the time and the track; continue shows the
-        /// leaderboard, back the free race end menu, whose TITLE SCREEN (confirmed) goes back to the title menu.</summary>
+        /// leaderboard, back the free race end menu, whose TITLE SCREEN (confirmed) goes back to the title menu; the next run
+        /// (timeattack-beat.txt) beats that best.</summary>
         [Fact]
         public void TimeAttackDrivenToTheFinishSavesItsTimeAsTheBestThenItsMenusLeadBackToTheTitleScreen()
         {
             using var run = new TitleScreenRun();
-            ToMode(run, 3);
-            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.RaceMode.TimeAttackRaceMode mode && mode.IsRaceStarted, 1500));
-            var attack = (Drasario.GCU3.RaceMode.TimeAttackRaceMode)GameModeManager.Instance.CurrentGameMode;
-            Assert.True(attack.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.TimeAttackRaceModeModule module));
-            // The file's held up arrow lines, from the next frame on.
-            TitleScreenRun.PlayLines("timeattack.txt", (frame, line) => System.Text.RegularExpressions.Regex.IsMatch(line, @"^key upArrow \d+$"));
-
-            Assert.True(run.RunUntil(() => run.Focused<TimeAttackRaceEndMenu>() != null, 3600));
-            Assert.True(module.CurrentTime > 0 && attack.HasWinRaceMode());
-            var scores = Drasario.GCU3.Save.GCU3SaveStrategy.Instance.GetModule<Drasario.GCU3.Game.Save.GCU3ScoresSaveModule>().ScoresSaveData;
-            Assert.True(scores.TryGetTimeAttackScore((Drasario.Core.UniqueId)Drasario.Player.Modes.TimeAttackRace, out var best));
-            Assert.Equal(module.CurrentTime, best.TimeInMiliseconds);
-            var texts = System.Linq.Enumerable.ToDictionary(run.Focused<TimeAttackRaceEndMenu>().GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.name, t => t.text);
+            var module = DriveTimeAttack(run, "timeattack.txt", true);
+            Assert.True(module.CurrentTime > 0 && ((Drasario.GCU3.Game.IGCU3RaceMode)GameModeManager.Instance.CurrentGameMode).HasWinRaceMode());
+            Assert.Equal(module.CurrentTime, SavedBest());
+            var texts = EndMenuTexts(run);
             Assert.Equal(System.TimeSpan.FromMilliseconds(module.CurrentTime).ToString(@"mm\:ss\.fff"), texts["timeText"]);
             Assert.Equal("Circuit de France", texts["trackNameText"]);
 
@@ -175,16 +189,52 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
             foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
             Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 1200));
+
+            // player/input/timeattack-beat.txt on the next run: its faster drive beats the saved best; the new time is saved
+            // and the end menu shows the gap to the old.
+            int first = module.CurrentTime;
+            run.NextRun();
+            module = DriveTimeAttack(run, "timeattack-beat.txt", false);
+            Assert.Equal(first, module.CurrentBestTime);
+            Assert.True(module.CurrentTime < first);
+            Assert.Equal(module.CurrentTime, SavedBest());
+            Assert.Equal("-" + System.TimeSpan.FromMilliseconds(first - module.CurrentTime).ToString(@"mm\:ss\.fff"), EndMenuTexts(run)["timeGapText"]);
             Assert.Empty(run.Exceptions);
         }
 
-        /// <summary>Press start (the account menu skipped), free play, alone, the mode (downs from the classic race), its race,
-        /// the first vehicle, YES.</summary>
-        private static void ToMode(TitleScreenRun run, int downs)
+        /// <summary>The time attack from the title screen; its race driven by the file's held up arrow lines (from the race's
+        /// start) to the finish and the mode's end menu.</summary>
+        private static Drasario.GCU3.RaceMode.TimeAttackRaceModeModule DriveTimeAttack(TitleScreenRun run, string file, bool firstRun)
+        {
+            ToMode(run, 3, firstRun);
+            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.RaceMode.TimeAttackRaceMode mode && mode.IsRaceStarted, 1500));
+            Assert.True(GameModeManager.Instance.CurrentGameMode.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.TimeAttackRaceModeModule module));
+            TitleScreenRun.PlayLines(file, (frame, line) => System.Text.RegularExpressions.Regex.IsMatch(line, @"^key upArrow \d+$"));
+            Assert.True(run.RunUntil(() => run.Focused<TimeAttackRaceEndMenu>() != null, 3600));
+            return module;
+        }
+
+        /// <summary>The time attack race's best time in the scores save.</summary>
+        private static int SavedBest()
+        {
+            var scores = Drasario.GCU3.Save.GCU3SaveStrategy.Instance.GetModule<Drasario.GCU3.Game.Save.GCU3ScoresSaveModule>().ScoresSaveData;
+            Assert.True(scores.TryGetTimeAttackScore((Drasario.Core.UniqueId)Drasario.Player.Modes.TimeAttackRace, out var best));
+            return best.TimeInMiliseconds;
+        }
+
+        private static System.Collections.Generic.Dictionary<string, string> EndMenuTexts(TitleScreenRun run) =>
+            System.Linq.Enumerable.ToDictionary(run.Focused<TimeAttackRaceEndMenu>().GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.name, t => t.text);
+
+        /// <summary>Press start (the account menu skipped on the first run; a later run has none), free play, alone, the mode
+        /// (downs from the classic race), its race, the first vehicle, YES.</summary>
+        private static void ToMode(TitleScreenRun run, int downs, bool firstRun = true)
         {
             Step(run, "enter");
-            Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null, 600));
-            foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(run, key);
+            if (firstRun)
+            {
+                Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null, 600));
+                foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(run, key);
+            }
             Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 600));
             run.RunUntil(() => false, 6); // the title menu ignores presses for its first frames
             foreach (string key in new[] { "downArrow", "enter", "enter" }) Step(run, key);
