@@ -9,7 +9,8 @@ namespace Drasario.Tests.GCU3UI
     /// <summary>
     /// Each of free play's other race modes (player/input/countdown.txt, duel.txt, timeattack.txt, gentlerun.txt,
     /// freeroaming.txt): the mode, its race (its setup that mode's), the first vehicle confirmed; the game mode manager
-    /// starts the mode's own game mode, found on its scene, for that race. The duel goes on to its race.
+    /// starts the mode's own game mode, found on its scene, for that race. The duel goes on to its race. Each mode's race
+    /// is retried from the free race end menu (as its input file does): the mode's own retry restarts it, its state reset.
     /// </summary>
     [Collection("Engine")]
     public class RaceModesTests
@@ -32,7 +33,8 @@ namespace Drasario.Tests.GCU3UI
         /// <summary>player/input/duel.txt: the duel's opponent, the preset bank's car named from France's names and driven by the
         /// AI, races the user; after the countdown the race starts and the racer view's life bars show each racer's name, full.
         /// The user's car left standing, the gap takes his life until it runs out: the opponent wins, the duel's end menu
-        /// shows the loss, and its CONTINUE, the free race end menu's TITLE SCREEN (confirmed) lead back to the title menu.</summary>
+        /// shows the loss; its CONTINUE, the free race end menu's RETRY (the duel restarts, both racers at full life again),
+    /// GIVE UP and TITLE SCREEN (confirmed) lead back to the title menu.</summary>
         [Fact]
         public void DuelAgainstItsOpponentRunsToItsWinnerAndBackToTheTitle()
         {
@@ -64,7 +66,12 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(run.RunUntil(() => run.Focused<DuelRaceEndMenu>() != null, 5000));
             Assert.Same(opponent, module.GetWinnerDuelData().Racer);
             Assert.Contains(run.Focused<DuelRaceEndMenu>().GetComponentsInChildren<TMPro.TextMeshProUGUI>(true), text => text.text == "You lost the duel.");
-            foreach (string key in new[] { "enter", "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
+            Step(run, "enter");
+            Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
+            Retry(run);
+            Assert.All(new[] { user, opponent }, racer => Assert.Equal(1000f, module.GetDuelRacerFromID(racer.Id).PlayerLife));
+            GiveUp(run);
+            foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
             Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 600));
             Assert.Empty(run.Exceptions);
         }
@@ -72,22 +79,28 @@ namespace Drasario.Tests.GCU3UI
         /// <summary>player/input/highway.txt: the free play's highway race (the classic race mode's second race, whose setup
         /// holds its traffic data) starts the classic race with the traffic's modules in place of the race AI's; its traffic
         /// cars drive once it runs; with no race AI, no steering assistance: the user steers through the four corners to the
-        /// finish, the race ends as the classic race does, and TITLE SCREEN goes back to the title menu.</summary>
+        /// finish, the race ends as the classic race does; RETRY restarts it, its traffic laid out again and driving; given up,
+    /// TITLE SCREEN goes back to the title menu.</summary>
         [Fact]
         public void HighwayRaceWithItsTrafficDrivingSteeredByTheUserToTheFinishThenTheTitleScreen()
         {
             using var run = new TitleScreenRun();
-            bool highway = false, trafficDriving = false;
+            bool highway = false, trafficDriving = false, restarted = false, drivingAgain = false;
+            Drasario.Racing.Game.RaceMode hooked = null;
             run.Play("highway.txt", () =>
             {
                 if (GameModeManager.Instance.CurrentGameMode is not Drasario.GCU3.RaceMode.ClassicRaceMode race
                     || !race.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.Traffic.TrafficManagementModule traffic)) return;
+                if (hooked != race) (hooked = race).RestartRace += () => restarted = true;
                 highway = (int)((Drasario.GCU3.Racing.GCU3Race)race.RaceModeData.Race).ScoringUID == Drasario.Player.Traffic.HighwayRace
                     && !race.TryGetFirstModuleOfType(out Drasario.GCU3.GameModes.RaceModes.GCU3RaceAiManagementModule _);
-                trafficDriving |= race.IsRaceStarted && traffic.TrafficActors.Exists(car => !car.IsDeactivated()
+                bool driving = race.IsRaceStarted && traffic.TrafficActors.Exists(car => !car.IsDeactivated()
                     && car.TrafficDynamicsModule.TrafficDynamics.GetLongitudinalVelocityInKmph() > 10f);
+                trafficDriving |= driving;
+                drivingAgain |= restarted && driving;
             });
             Assert.True(highway && trafficDriving);
+            Assert.True(drivingAgain); // the file's RETRY from the free race end menu: the traffic is laid out again and drives
             Assert.Contains("AcrossTheLineMenu", run.Contexts);
             Assert.Contains("ClassicRaceEndMenu", run.Contexts);
             Assert.NotNull(run.Focused<TitleScreenMenu>());
@@ -96,7 +109,7 @@ namespace Drasario.Tests.GCU3UI
 
         /// <summary>player/input/freeroaming.txt: free roaming has no laps; escape shows the race's pause menu, whose GIVE UP
         /// (confirmed) finishes the race given up: the free race end menu (retry, race selection, title screen; no shop in
-        /// free play), whose TITLE SCREEN (confirmed) goes back to the title menu.</summary>
+        /// free play), whose RETRY (confirmed) restarts the race; given up again, TITLE SCREEN (confirmed) goes back to the title menu.</summary>
         [Fact]
         public void FreeRoamingGivenUpEndsOnTheFreeRaceEndMenuThenTheTitleScreen()
         {
@@ -114,6 +127,8 @@ namespace Drasario.Tests.GCU3UI
             var buttons = run.Focused<FreeRaceEndMenu>().transform.Find("Buttons");
             Assert.Equal(new[] { "RetryButton", "RaceSelectionButton", "ReturnToTitleScreenButton" }, System.Linq.Enumerable.ToArray(
                 System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.Cast<UnityEngine.Transform>(buttons), b => b.gameObject.activeSelf), b => b.name)));
+            Retry(run);
+            GiveUp(run);
             foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
             Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 1200));
             Assert.IsType<Drasario.GCU3.Game.TitleScreen.TitleScreenGameMode>(GameModeManager.Instance.CurrentGameMode);
@@ -122,7 +137,8 @@ namespace Drasario.Tests.GCU3UI
 
         /// <summary>player/input/countdown.txt and gentlerun.txt: the countdown's target time, and the gentle run's timer with no
         /// points scored, run out: the race finishes lost (not given up), the mode's end menu shows and its continue hands
-        /// on to the free race end menu, whose TITLE SCREEN (confirmed) goes back to the title menu.</summary>
+        /// on to the free race end menu, whose RETRY (confirmed) restarts the race with its time full again; given up, TITLE
+    /// SCREEN (confirmed) goes back to the title menu.</summary>
         [Theory]
         [InlineData(1, typeof(Drasario.GCU3.UI.CountdownRaceEndMenu))]
         [InlineData(4, typeof(Drasario.GCU3.UI.GentleRunRaceEndMenu))]
@@ -134,12 +150,20 @@ namespace Drasario.Tests.GCU3UI
             var race = (Drasario.GCU3.Game.IGCU3RaceMode)GameModeManager.Instance.CurrentGameMode;
             bool? gaveUp = null;
             race.RaceFinished += (given, time) => gaveUp = given;
+            float Left() => race.TryGetFirstModuleOfType(out Drasario.GCU3.Race.CountdownRaceModeModule countdown) ? countdown.CurrentTime
+                : race.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.GentleRunRaceModeModule gentle) ? gentle.CurrentTimer : -1f;
+            Assert.True(run.RunUntil(() => ((Drasario.Racing.Game.RaceMode)race).IsRaceStarted, 600));
+            float full = Left();
 
             Assert.True(run.RunUntil(() => endMenu.IsInstanceOfType(run.Focused<Drasario.Core.UI.IMenu>()), 3600));
             Assert.False(gaveUp);
             Assert.False(race.HasWinRaceMode());
+            Assert.True(Left() <= 0f);
             Step(run, "enter");
             Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
+            Retry(run);
+            Assert.Equal(full, Left(), 0);
+            GiveUp(run);
             foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
             Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 1200));
             Assert.Empty(run.Exceptions);
@@ -170,7 +194,8 @@ namespace Drasario.Tests.GCU3UI
         /// <summary>player/input/timeattack.txt: the time attack's race starts; its drive (the file's held up arrow, from the
         /// race's start) takes the user's car round the loop to the finish, where the mode ends: the time, the first, is a new
         /// best, saved in the scores save as the race's; the end menu shows the time and the track; continue shows the
-        /// leaderboard, back the free race end menu, whose TITLE SCREEN (confirmed) goes back to the title menu; the next run
+        /// leaderboard, back the free race end menu, whose RETRY restarts the race (its time cleared, the best read again from the
+    /// save); given up, TITLE SCREEN (confirmed) goes back to the title menu; the next run
         /// (timeattack-beat.txt) beats that best.</summary>
         [Fact]
         public void TimeAttackDrivenToTheFinishSavesItsTimeAsTheBestThenItsMenusLeadBackToTheTitleScreen()
@@ -187,12 +212,16 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(run.RunUntil(() => run.Focused<LeaderboardMenu>() != null, 600));
             Step(run, "escape");
             Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
+            int first = module.CurrentTime;
+            Retry(run);
+            Assert.Equal(-1, module.CurrentTime);
+            Assert.Equal(first, module.CurrentBestTime); // read again from the save at the restart
+            GiveUp(run);
             foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
             Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 1200));
 
             // player/input/timeattack-beat.txt on the next run: its faster drive beats the saved best; the new time is saved
             // and the end menu shows the gap to the old.
-            int first = module.CurrentTime;
             run.NextRun();
             module = DriveTimeAttack(run, "timeattack-beat.txt", false);
             Assert.Equal(first, module.CurrentBestTime);
@@ -224,6 +253,25 @@ namespace Drasario.Tests.GCU3UI
 
         private static System.Collections.Generic.Dictionary<string, string> EndMenuTexts(TitleScreenRun run) =>
             System.Linq.Enumerable.ToDictionary(run.Focused<TimeAttackRaceEndMenu>().GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.name, t => t.text);
+
+        /// <summary>The free race end menu's RETRY (confirmed): the mode's own retry (its race loop's machine back to its race
+        /// start) restarts the race, counted down and started again.</summary>
+        private static void Retry(TitleScreenRun run)
+        {
+            var race = (Drasario.Racing.Game.RaceMode)GameModeManager.Instance.CurrentGameMode;
+            bool restarted = false;
+            race.RestartRace += () => restarted = true;
+            foreach (string key in new[] { "upArrow", "enter", "upArrow", "enter" }) Step(run, key);
+            Assert.True(restarted);
+            Assert.True(run.RunUntil(() => race.IsRaceStarted, 600));
+        }
+
+        /// <summary>The pause menu's GIVE UP (confirmed), then the free race end menu, its RACE SELECTION selected.</summary>
+        private static void GiveUp(TitleScreenRun run)
+        {
+            foreach (string key in new[] { "escape", "downArrow", "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
+            Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
+        }
 
         /// <summary>Press start (the account menu skipped on the first run; a later run has none), free play, alone, the mode
         /// (downs from the classic race), its race, the first vehicle, YES.</summary>
