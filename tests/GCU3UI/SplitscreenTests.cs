@@ -70,16 +70,40 @@ namespace Drasario.Tests.GCU3UI
                     finishers.Add((user.RelatedDevice, data.racer.View.RacingCamera.Camera.rect, data.racer.GetTransform().GetComponentInChildren<GCU3RaceHudMenu>(true).name));
             };
             RacerProgression.NewLapEvent += onLap;
-            try { run.Play("splitscreen-race.txt"); }
+            try
+            {
+                // The file's menu lines from press start, its drive from the race's start, then the end menus as each shows.
+                TitleScreenRun.PlayLines("splitscreen-race.txt", (frame, line) => frame < 2721);
+                Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.Racing.Game.RaceMode race && race.IsRaceStarted, 3000));
+                TitleScreenRun.PlayLines("splitscreen-race.txt", (frame, line) => frame >= 2721 && frame < 6300);
+                Assert.True(run.RunUntil(() => run.Focused<AcrossTheLineMenu>() != null, 4500));
+            }
             finally { RacerProgression.NewLapEvent -= onLap; }
+            // Player 1 leads the end menus on the gamepad: continue, continue, TITLE SCREEN (down), YES (up).
+            Press(run, "buttonSouth");
+            Assert.True(run.RunUntil(() => run.Focused<Drasario.GCU3.ClassicRaceEndMenu>() != null, 600));
+            Press(run, "buttonSouth");
+            Assert.True(run.RunUntil(() => run.Focused<FreeRaceEndMenu>() != null, 600));
+            Press(run, "leftStick/down", "buttonSouth");
+            Assert.True(run.RunUntil(() => run.Focused<ModalConfirmMenu>() != null, 600));
+            Press(run, "leftStick/up", "buttonSouth");
             Assert.Equal(2, finishers.Count);
             Assert.IsAssignableFrom<Gamepad>(finishers[0].device);
             Assert.IsAssignableFrom<Keyboard>(finishers[1].device);
             Assert.NotEqual(finishers[0].viewport, finishers[1].viewport);
             Assert.Equal(new[] { "RaceHudSplit1(Clone)", "RaceHudSplit2(Clone)" }, finishers.Select(f => f.hud));
-            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 600)); // the title screen's load may outlast the file
+            Assert.True(run.RunUntil(() => run.Focused<TitleScreenMenu>() != null, 600));
             Assert.IsType<TitleScreenGameMode>(GameModeManager.Instance.CurrentGameMode);
             Assert.Empty(run.Exceptions);
+        }
+
+        private static void Press(TitleScreenRun run, params string[] buttons)
+        {
+            foreach (string button in buttons)
+            {
+                run.RunUntil(() => false, 40);
+                run.Gamepad(button);
+            }
         }
 
         private static void Step(TitleScreenRun run, string key)
