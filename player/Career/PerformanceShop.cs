@@ -44,7 +44,7 @@ namespace Drasario.Player.Career
                     ("_gridCellGraphicPrefab", Engine.CreatePrefab("GridCellGraphic", null)))), ("_headerUI", Hidden(modeObject, "Drasario.UI.PerformanceShop.UIHeaderMenu")),
                 ("_legacyPerfShopGauthIconMenu", Hidden(modeObject, "Drasario.UI.PerformanceShop.LegacyUIPerfShopGauthIconMenu")),
                 ("_buildUI", Hidden(modeObject, "Drasario.UI.UIBuildMenu")),
-                ("_vehiclePrefab", VehiclePrefab()),
+                ("_vehiclePrefab", VehiclePrefab()), ("_vehicleActorAdditionalSettings", VehicleActorAdditionalSettings()),
                 ("_mapPreviewModuleParameters", CarDealer.Shared("Drasario.GCU3.GameModes.Modules.MapPreviewModuleParameters", "_mapPreviewPrefabAsset", "MapPreview")),
                 ("_optionsMenuModuleParameters", CarDealer.Shared("Drasario.GCU3.GameModes.Common.OptionsMenuModuleParameters", "_optionsMenuPrefabAsset", "OptionsMenusContainer")),
                 ("_raceSelectionMenusContainerModuleParameters", CarDealer.Shared("Drasario.GCU3.GameModes.Common.RaceSelectionMenusContainerModuleParameters",
@@ -122,6 +122,16 @@ namespace Drasario.Player.Career
             Component actor = ClassicRaceScene.VehiclePrefab("PerformanceShopVehicleActor");
             Add(actor.gameObject, "Drasario.GCU3.Vehicles.PartsOpener.PartOpener", ("_vehicleActor", actor));
             return actor;
+        }
+
+        /// <summary>The shop's vehicle actors' settings: their interior view, whose accessor is a prefab that Addressables loads by the
+        /// GUID of its path (its cockpit's virtual camera, off until the view starts, and its markers' anchors at the doors).</summary>
+        private static ScriptableObject VehicleActorAdditionalSettings()
+        {
+            string path = Prefabs + "VehicleInteriorViewAccessor.prefab";
+            Prefab(path, root => ((Component)Get(AddWired(root, "Drasario.GCU3.Vehicle.VehicleInteriorViewAccessor", 1), "_cinemachineVirtualCamera")).gameObject.SetActive(false));
+            return Asset("Drasario.GCU3.Vehicle.GCU3VehicleActorAdditionalSettings", ("_vehicleInteriorViewActorModuleParameters",
+                Asset("Drasario.GCU3.Vehicle.VehicleInteriorViewActorModuleParameters", ("_vehicleInteriorViewAccessorAR", F(("_assetGUID", Guid(path)))))));
         }
 
         /// <summary>The database manager's part opener linker: each vehicle model with its parts to open (none).</summary>

@@ -1,5 +1,6 @@
 // The vehicles' models as the project holds them: each vehicle's hierarchy (the free play's and the traffic's; the car's
-// body, its art blank), a prefab that Addressables loads by the GUID of its path, which the vehicle's description names.
+// body, its art blank; the free play's with its cockpit's camera hotspot, where the shop's interior view sits), a prefab
+// that Addressables loads by the GUID of its path, which the vehicle's description names.
 using UnityEngine;
 using static Drasario.Player.SceneFile;
 
@@ -16,7 +17,7 @@ namespace Drasario.Player
         {
             foreach ((int vehicle, int _) in RaceSelection.Vehicles)
             {
-                Prefab(HierarchyPath(vehicle), root => { });
+                Prefab(HierarchyPath(vehicle), root => Obj("H_Cam_CockpitFar", root.transform));
             }
             Prefab(HierarchyPath(Traffic.Vehicle), root => { });
         }

@@ -70,6 +70,21 @@ namespace Drasario.Tests.GCU3UI
             GCU3SaveStrategy.Instance.GetModule<GCU3StaticPerformanceShopSaveModule>().PerformanceShopSaveDataByCountryId
                 .Single(shop => (int)shop.Key == Drasario.Player.CountryData.France).Value.Buildings.Single(building => (int)building.BlueprintUID == blueprint);
 
+        /// <summary>player/input/shop-parking.txt: the empty parking selected, its close-up car menu asks for a car; the first car
+        /// chosen is snapped into it (its interior view's markers on the main camera, no exception) and saved; the next run docks it there.</summary>
+        [Fact]
+        public void TheCarChosenInTheEmptyParkingsCloseUpMenuIsDockedThere()
+        {
+            using var run = FromShopSave();
+            run.Play("shop-parking.txt");
+            Assert.Contains("PerformanceShopCloseUpCarMenu", run.Contexts);
+            Assert.Equal(5101, (int)Building(Drasario.Player.BuildingData.Parking).DockedVehicleModelUID);
+            Assert.Empty(run.Exceptions);
+            NextRunToShop(run);
+            var parking = PerformanceShopGameMode.Current.CurrentBuildings.OfType<BuildingCarDock>().Single(dock => (int)dock.BuildingSaveData.BlueprintUID == Drasario.Player.BuildingData.Parking);
+            Assert.True(run.RunUntil(() => parking.DockedActor != null, 300));
+        }
+
         /// <summary>player/input/shop-drag.txt: enter held over the workshop drags its car, the stick takes it to the empty parking,
         /// enter drops it there; the next run docks it in the parking.</summary>
         [Fact]
