@@ -107,34 +107,11 @@ namespace Drasario.Tests.GCU3Race
 
         /// <summary>player/input/race.txt: once the race has started, escape shows its pause menu, whose GIVE UP (confirmed)
         /// finishes the race given up; a race given up skips the classic race's end menu (its results) for the free race
-        /// end menu, whose TITLE SCREEN (confirmed) goes back to the title menu.</summary>
+        /// end menu. Then race-retry.txt's RETRY and RACE SELECTION: RETRY (confirmed) restarts the race, its racers back on
+        /// their start spots, counted down and started again; given up again, RACE SELECTION shows the race mode selection,
+        /// back returns to the free race end menu and its TITLE SCREEN (confirmed) to the title menu.</summary>
         [Fact]
-        public void RaceGivenUpSkipsItsEndMenuForTheFreeRaceEndMenuThenTheTitleScreen()
-        {
-            using var run = new Drasario.Tests.GCU3UI.TitleScreenRun();
-            Press("enter");
-            Assert.True(run.RunUntil(() => Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu, 600));
-            foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(key);
-            Assert.True(run.RunUntil(() => Focused() is TitleScreenMenuContext, 600));
-            Engine.RunFrames(6);
-            foreach (string key in new[] { "downArrow", "enter", "enter", "enter", "enter", "enter", "enter", "upArrow", "enter" }) Step(key);
-            Assert.True(run.RunUntil(() => Focused()?.Handler is Drasario.GCU3.Race.UI.GCU3RaceHudMenu, 3000));
-
-            foreach (string key in new[] { "escape", "downArrow", "downArrow", "enter", "upArrow", "enter" }) Step(key);
-            Assert.True(((ClassicRaceMode)GameModeManager.Instance.CurrentGameMode).HasGiveUp);
-            Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
-            Assert.DoesNotContain(nameof(Drasario.GCU3.ClassicRaceEndMenu), run.Contexts);
-            foreach (string key in new[] { "downArrow", "enter", "upArrow", "enter" }) Step(key);
-            Assert.True(run.RunUntil(() => Focused()?.Handler is TitleScreenMenu, 1200));
-            Assert.Empty(run.Exceptions);
-        }
-
-        /// <summary>player/input/race-retry.txt's RETRY and RACE SELECTION, the free race end menu reached by giving up (as
-        /// race.txt does) rather than by the drive: RETRY (confirmed) restarts the race, its racers back on their start spots,
-        /// counted down and started again; given up again, RACE SELECTION shows the race mode selection, back returns to the
-        /// free race end menu and its TITLE SCREEN (confirmed) to the title menu.</summary>
-        [Fact]
-        public void RaceRetriedRestartsOnTheGridThenRaceSelectionShowsTheRaceModes()
+        public void RaceGivenUpSkipsItsEndMenuForTheFreeRaceEndMenuWhoseRetryRestartsItOnTheGrid()
         {
             using var run = new Drasario.Tests.GCU3UI.TitleScreenRun();
             Press("enter");
@@ -147,19 +124,15 @@ namespace Drasario.Tests.GCU3Race
             var race = (ClassicRaceMode)GameModeManager.Instance.CurrentGameMode;
             var cars = new List<VehicleActor>();
             Assert.True(run.RunUntil(() => Built(cars) == 10 && cars.Exists(car => car.DataModule.Speed.ToUnit(Drasario.Core.SpeedUnit.KMH) > 30f), 600));
-            bool restarted = false;
-            race.RestartRace += () => restarted = true;
 
-            foreach (string key in new[] { "escape", "downArrow", "downArrow", "enter", "upArrow", "enter" }) Step(key);
-            Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
-            foreach (string key in new[] { "upArrow", "enter", "upArrow", "enter" }) Step(key);
-            Assert.True(restarted);
-            Assert.True(run.RunUntil(() => race.IsRaceStarted, 1200));
+            Drasario.Tests.GCU3UI.RaceModesTests.GiveUp(run);
+            Assert.True(race.HasGiveUp);
+            Assert.DoesNotContain(nameof(Drasario.GCU3.ClassicRaceEndMenu), run.Contexts);
+            Drasario.Tests.GCU3UI.RaceModesTests.Retry(run);
             List<Vector3> spots = Spots();
             Assert.All(cars, car => Assert.Contains(spots, spot => spot == Front(car)));
 
-            foreach (string key in new[] { "escape", "downArrow", "downArrow", "enter", "upArrow", "enter" }) Step(key);
-            Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
+            Drasario.Tests.GCU3UI.RaceModesTests.GiveUp(run);
             Step("enter");
             Assert.IsType<RaceModeSelectionMenu>(Focused()?.Handler);
             foreach (string key in new[] { "escape", "downArrow", "enter", "upArrow", "enter" }) Step(key);

@@ -34,7 +34,7 @@ namespace Drasario.Tests.GCU3UI
         /// AI, races the user; after the countdown the race starts and the racer view's life bars show each racer's name, full.
         /// The user's car left standing, the gap takes his life until it runs out: the opponent wins, the duel's end menu
         /// shows the loss; its CONTINUE, the free race end menu's RETRY (the duel restarts, both racers at full life again),
-    /// GIVE UP and TITLE SCREEN (confirmed) lead back to the title menu.</summary>
+        /// GIVE UP and TITLE SCREEN (confirmed) lead back to the title menu.</summary>
         [Fact]
         public void DuelAgainstItsOpponentRunsToItsWinnerAndBackToTheTitle()
         {
@@ -80,7 +80,7 @@ namespace Drasario.Tests.GCU3UI
         /// holds its traffic data) starts the classic race with the traffic's modules in place of the race AI's; its traffic
         /// cars drive once it runs; with no race AI, no steering assistance: the user steers through the four corners to the
         /// finish, the race ends as the classic race does; RETRY restarts it, its traffic laid out again and driving; given up,
-    /// TITLE SCREEN goes back to the title menu.</summary>
+        /// TITLE SCREEN goes back to the title menu.</summary>
         [Fact]
         public void HighwayRaceWithItsTrafficDrivingSteeredByTheUserToTheFinishThenTheTitleScreen()
         {
@@ -138,7 +138,7 @@ namespace Drasario.Tests.GCU3UI
         /// <summary>player/input/countdown.txt and gentlerun.txt: the countdown's target time, and the gentle run's timer with no
         /// points scored, run out: the race finishes lost (not given up), the mode's end menu shows and its continue hands
         /// on to the free race end menu, whose RETRY (confirmed) restarts the race with its time full again; given up, TITLE
-    /// SCREEN (confirmed) goes back to the title menu.</summary>
+        /// SCREEN (confirmed) goes back to the title menu.</summary>
         [Theory]
         [InlineData(1, typeof(Drasario.GCU3.UI.CountdownRaceEndMenu))]
         [InlineData(4, typeof(Drasario.GCU3.UI.GentleRunRaceEndMenu))]
@@ -178,13 +178,9 @@ namespace Drasario.Tests.GCU3UI
         public void DrivenToTheFinishBeforeTheTimerRunsOutWinsTheRace(int downs, string file, System.Type endMenu)
         {
             using var run = new TitleScreenRun();
-            ToMode(run, downs);
-            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.Racing.Game.RaceMode mode && mode.IsRaceStarted, 1500));
-            var race = (Drasario.GCU3.Game.IGCU3RaceMode)GameModeManager.Instance.CurrentGameMode;
+            var race = Drive(run, downs, file, true);
             bool? gaveUp = null;
             race.RaceFinished += (given, time) => gaveUp = given;
-            TitleScreenRun.PlayLines(file, (frame, line) => System.Text.RegularExpressions.Regex.IsMatch(line, @"^key upArrow \d+$"));
-
             Assert.True(run.RunUntil(() => endMenu.IsInstanceOfType(run.Focused<Drasario.Core.UI.IMenu>()), 3600));
             Assert.False(gaveUp);
             Assert.True(race.HasWinRaceMode());
@@ -195,7 +191,7 @@ namespace Drasario.Tests.GCU3UI
         /// race's start) takes the user's car round the loop to the finish, where the mode ends: the time, the first, is a new
         /// best, saved in the scores save as the race's; the end menu shows the time and the track; continue shows the
         /// leaderboard, back the free race end menu, whose RETRY restarts the race (its time cleared, the best read again from the
-    /// save); given up, TITLE SCREEN (confirmed) goes back to the title menu; the next run
+        /// save); given up, TITLE SCREEN (confirmed) goes back to the title menu; the next run
         /// (timeattack-beat.txt) beats that best.</summary>
         [Fact]
         public void TimeAttackDrivenToTheFinishSavesItsTimeAsTheBestThenItsMenusLeadBackToTheTitleScreen()
@@ -231,14 +227,21 @@ namespace Drasario.Tests.GCU3UI
             Assert.Empty(run.Exceptions);
         }
 
-        /// <summary>The time attack from the title screen; its race driven by the file's held up arrow lines (from the race's
-        /// start) to the finish and the mode's end menu.</summary>
+        /// <summary>The mode (downs from the classic race) from the title screen; once its race has started, the file's held up
+        /// arrow lines are played from the next frame.</summary>
+        private static Drasario.GCU3.Game.IGCU3RaceMode Drive(TitleScreenRun run, int downs, string file, bool firstRun)
+        {
+            ToMode(run, downs, firstRun);
+            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.Racing.Game.RaceMode mode && mode.IsRaceStarted, 1500));
+            TitleScreenRun.PlayLines(file, (frame, line) => System.Text.RegularExpressions.Regex.IsMatch(line, @"^key upArrow \d+$"));
+            return (Drasario.GCU3.Game.IGCU3RaceMode)GameModeManager.Instance.CurrentGameMode;
+        }
+
+        /// <summary>The time attack driven by the file to the finish and the mode's end menu.</summary>
         private static Drasario.GCU3.RaceMode.TimeAttackRaceModeModule DriveTimeAttack(TitleScreenRun run, string file, bool firstRun)
         {
-            ToMode(run, 3, firstRun);
-            Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.GCU3.RaceMode.TimeAttackRaceMode mode && mode.IsRaceStarted, 1500));
-            Assert.True(GameModeManager.Instance.CurrentGameMode.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.TimeAttackRaceModeModule module));
-            TitleScreenRun.PlayLines(file, (frame, line) => System.Text.RegularExpressions.Regex.IsMatch(line, @"^key upArrow \d+$"));
+            var attack = Assert.IsType<Drasario.GCU3.RaceMode.TimeAttackRaceMode>(Drive(run, 3, file, firstRun));
+            Assert.True(attack.TryGetFirstModuleOfType(out Drasario.GCU3.RaceMode.TimeAttackRaceModeModule module));
             Assert.True(run.RunUntil(() => run.Focused<TimeAttackRaceEndMenu>() != null, 3600));
             return module;
         }
@@ -256,7 +259,7 @@ namespace Drasario.Tests.GCU3UI
 
         /// <summary>The free race end menu's RETRY (confirmed): the mode's own retry (its race loop's machine back to its race
         /// start) restarts the race, counted down and started again.</summary>
-        private static void Retry(TitleScreenRun run)
+        internal static void Retry(TitleScreenRun run)
         {
             var race = (Drasario.Racing.Game.RaceMode)GameModeManager.Instance.CurrentGameMode;
             bool restarted = false;
@@ -267,7 +270,7 @@ namespace Drasario.Tests.GCU3UI
         }
 
         /// <summary>The pause menu's GIVE UP (confirmed), then the free race end menu, its RACE SELECTION selected.</summary>
-        private static void GiveUp(TitleScreenRun run)
+        internal static void GiveUp(TitleScreenRun run)
         {
             foreach (string key in new[] { "escape", "downArrow", "downArrow", "enter", "upArrow", "enter" }) Step(run, key);
             Assert.True(run.RunUntil(() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name == "RaceSelectionButton", 600));
