@@ -79,11 +79,12 @@ namespace Drasario.Player
             Console.WriteLine($"input devices: {_keyboard.name}, {_mouse.name}" + (_gamepad != null ? $", {_gamepad.name}" : string.Empty));
             InputSystem.onActionChange += (actionOrMap, change) =>
             {
-                if (change == InputActionChange.ActionPerformed && actionOrMap is InputAction action && !_performed.Contains(action.ToString()))
+                if (change != InputActionChange.ActionPerformed || actionOrMap is not InputAction action) return;
+                if (!_performed.Contains(action.ToString()))
                     _performed.Add(action.ToString());
                 // A hold performs later than its line's frame, once held for its time.
-                if (change == InputActionChange.ActionPerformed && actionOrMap is InputAction held && held.interactions != null && held.interactions.Contains("Hold"))
-                    Console.WriteLine($"input at frame {Time.frameCount}: held: performed {held}");
+                if (action.interactions != null && action.interactions.Contains("Hold"))
+                    Console.WriteLine($"input at frame {Time.frameCount}: held: performed {action}");
             };
             Engine.SetBuiltIn(typeof(UnityEngine.PlayerLoop.PreUpdate.NewInputUpdate), Update);
         }
