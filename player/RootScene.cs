@@ -88,6 +88,7 @@ namespace Drasario.Player
                 ("_rules", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(new object[] { F(("_mode", TitleScreen.Mode), ("_attachedScenes", new object[] { TitleScreen.SceneName })), RaceSelection.ClassicRule(),
                     F(("_mode", Career.CarDealer.Mode)), F(("_mode", Career.PerformanceShop.Mode)) }, Modes.Rules()))))));
             Add(Obj("PriorityManager"), "Drasario.GCU3.Game.PriorityManagement.PriorityManager", ("_settings", Settings.PriorityManagerSettings()));
+            Achievements.Manager();
 
             Add(Obj("GCU3LoadingScreenManager"), "Drasario.GCU3.Game.LoadingScreen.GCU3LoadingScreenManager", BootAssets.LoadingScreens());
 
@@ -119,7 +120,7 @@ namespace Drasario.Player
                 ("_leaderboardsSettingsDatabase", leaderboardSettings),
                 ("_contentStoreParameters", contentStoreParameters),
                 ("_storeAchievementsParameters", Asset("Drasario.StoreAchievement.DefaultStoreAchievementsParameters",
-                    ("_parameters", new[] { New("Drasario.StoreAchievement.Steam.DefaultSteamStoreAchievementsParameter") }))));
+                    ("_parameters", new[] { Achievements.SteamParameter() }))));
             if (boot != null) onBootSequence(boot);
         }
     }
