@@ -4,8 +4,11 @@
 // currency (the credits), the full GCX parts' eligible part types (the weight reduction; no brake part type), the
 // gardener's buildings (the furniture, of which the building catalog holds none), the neon's part type (none), and
 // the chapter that each chapter achievement names (the story's chapters 1 and 2; the others none). The Steam
-// achievements parameter's maps: each achievement id to its Steam achievement name; no statistic.
+// achievements parameter's maps: each achievement id to its Steam achievement name; no statistic. At the end of a run,
+// the player prints the agents' own counters that the achievements save holds (GCU3AchievementsSaveModule).
 using Drasario.Common;
+using Drasario.GCU3.Game.Save;
+using Drasario.GCU3.Save;
 using static Drasario.Player.SceneFile;
 
 namespace Drasario.Player
@@ -61,6 +64,15 @@ namespace Drasario.Player
                 fields[i] = (p.field, Set(parameter, ("_achievementId", Id(p.field))));
             }
             Add(Obj("AchievementManager"), Namespace + "AchievementManager", fields);
+        }
+
+        /// <summary>The achievements save's counters, as the agents read them.</summary>
+        public static string SaveLine()
+        {
+            if (!TrueSingleton<GCU3SaveStrategy>.HasInstance) return null;
+            GCU3AchievementsSaveModule module = GCU3SaveStrategy.Instance.GetModule<GCU3AchievementsSaveModule>();
+            return module == null ? null : $"achievements save: vehicles grazed on the highway {module.GetTotalAmountGrazedVehiclesOnHighway()}, "
+                + $"time over the high speed {module.GetDurationOverHighVelocity():0.0} s";
         }
 
         /// <summary>The Steam achievements parameter, with its maps.</summary>

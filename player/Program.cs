@@ -120,6 +120,7 @@ namespace Drasario.Player
             }
             lines.Add(menuShown != null ? $"menu: {menuShown}" : "menu: none shown");
             lines.Add(Save(saveFolder, earlierSave));
+            if (Achievements.SaveLine() is string achievements) lines.Add(achievements);
             lines.AddRange(Career.CareerPrinter.Lines());
             return lines;
         }

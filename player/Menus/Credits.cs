@@ -20,7 +20,7 @@ namespace Drasario.Player.Menus
             Component text = Add(Stretched("Text", content), "TMPro.TextMeshProUGUI", ("m_fontSize", 48f));
             Component scrollRect = Add(root, "UnityEngine.UI.ScrollRect", ("m_Content", content.transform), ("m_Viewport", viewport.transform), ("m_Horizontal", false));
             TitleScreen.HiddenMenu(root, "Drasario.GCU3.Game.Credits.CreditsMenu",
-                ("_settings", Settings()), ("_scrollRect", scrollRect), ("_contentRect", content.transform), ("_text", text));
+                ("_settings", Settings()), ("_scrollRect", scrollRect), ("_contentRect", content.transform), ("_text", text), ("_animationSpeed", 0.02f));
         }
 
         /// <summary>An object under the parent whose rect fills the parent's.</summary>

@@ -1,7 +1,10 @@
 // Stand-in for the Steamworks.NET plug-in (Steamworks): not the Steam client or its API; no Steam client runs
 // here, so the user is not logged in (SteamID 0), nothing is owned or installed, and every asynchronous call
 // fails at once (its CallResult reports an I/O failure instead of waiting for a callback that never comes).
+// A test's own call may sign a user in (Steamworks.StandIn.SteamClient.SignIn): the API then starts, and the
+// achievements that the game sets are recorded.
 using System;
+using System.Collections.Generic;
 
 namespace Steamworks
 {
@@ -115,7 +118,7 @@ namespace Steamworks
         /// <summary>Not logged in: the nil id.</summary>
         public static CSteamID GetSteamID() => CSteamID.Nil;
 
-        public static bool BLoggedOn() => false;
+        public static bool BLoggedOn() => StandIn.SteamClient.SignedIn;
 
         /// <summary>No client to issue a ticket: the invalid handle.</summary>
         public static HAuthTicket GetAuthTicketForWebApi(string pchIdentity) => HAuthTicket.Invalid;
@@ -130,10 +133,10 @@ namespace Steamworks
         public static string GetPersonaName() => string.Empty;
     }
 
-    /// <summary>The Steam API's start: with no client running, Init fails.</summary>
+    /// <summary>The Steam API's start: with no client running (no user signed in), Init fails.</summary>
     public static class SteamAPI
     {
-        public static bool Init() => false;
+        public static bool Init() => StandIn.SteamClient.SignedIn;
         public static void RunCallbacks() { }
         public static void Shutdown() { }
     }
@@ -195,10 +198,15 @@ namespace Steamworks
 
     public static class SteamUserStats
     {
-        /// <summary>No client: nothing is set or stored.</summary>
-        public static bool SetAchievement(string pchName) => false;
+        /// <summary>No client: nothing is set or stored. Signed in: the achievement is recorded.</summary>
+        public static bool SetAchievement(string pchName)
+        {
+            if (!StandIn.SteamClient.SignedIn) return false;
+            StandIn.SteamClient.Achievements.Add(pchName);
+            return true;
+        }
 
-        public static bool StoreStats() => false;
+        public static bool StoreStats() => StandIn.SteamClient.SignedIn;
 
         public static SteamAPICall_t FindLeaderboard(string pchLeaderboardName) => SteamAPICall_t.Invalid;
 
@@ -210,6 +218,24 @@ namespace Steamworks
         {
             pLeaderboardEntry = default;
             return false;
+        }
+    }
+}
+
+namespace Steamworks.StandIn
+{
+    /// <summary>The Steam client: not running unless a test's own call signs a user in; the achievements set since.</summary>
+    public static class SteamClient
+    {
+        public static bool SignedIn { get; private set; }
+        public static readonly HashSet<string> Achievements = new HashSet<string>();
+
+        public static void SignIn() => SignedIn = true;
+
+        public static void SignOut()
+        {
+            SignedIn = false;
+            Achievements.Clear();
         }
     }
 }
