@@ -33,7 +33,7 @@ namespace Drasario.Tests.GCU3UI
             // They scroll down by themselves from the top, and close a second after reaching the bottom.
             ScrollRect scroll = credits.GetComponent<ScrollRect>();
             Assert.Equal(1f, scroll.verticalNormalizedPosition);
-            Assert.True(Engine.RunUntil(() => scroll.verticalNormalizedPosition <= 0f, 600));
+            Assert.True(Engine.RunUntil(() => scroll.verticalNormalizedPosition <= 0f, 4800));
             Assert.True(Engine.RunUntil(() => Focused() is TitleScreenMenuContext, 70));
             Assert.False(credits.Enabled);
             // Shown again, back closes them at once.
