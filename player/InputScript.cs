@@ -4,13 +4,16 @@
 //     450 gamepad buttonSouth        a control of the gamepad (buttonSouth, start, dpad/down, leftStick/left, ...)
 //     500 click Canvas/Menu/Play     the mouse moves over the object at that path and its left button is pressed
 //     2400 key upArrow 1500          a number after the target: the control is held for that many frames
+//     1200 type someone@example.com  the text is typed on the keyboard: its characters go to the focused text field
 // On that frame (Time.frameCount, at the input update of the player loop) the control is pressed on the
 // device, and on the next frame (or when its frames are over) released; the game reads it through its own input actions as it reads a
 // real device. Empty lines and lines starting with # are skipped.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.LowLevel;
@@ -51,12 +54,12 @@ namespace Drasario.Player
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 string[] parts = line.Split(new[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length < 3 || !int.TryParse(parts[0], out int frame) || frame < 1
-                    || Array.IndexOf(new[] { "key", "gamepad", "click" }, parts[1].ToLowerInvariant()) < 0)
-                    throw new FormatException($"{path}:{i + 1}: expected \"<frame> key|gamepad|click <target>\", found \"{line}\"");
+                    || Array.IndexOf(new[] { "key", "gamepad", "click", "type" }, parts[1].ToLowerInvariant()) < 0)
+                    throw new FormatException($"{path}:{i + 1}: expected \"<frame> key|gamepad|click|type <target>\", found \"{line}\"");
                 string target = parts[2].Trim();
                 int space = target.LastIndexOfAny(new[] { ' ', '\t' });
                 int hold = 1;
-                if (space > 0 && int.TryParse(target.Substring(space + 1), out hold))
+                if (parts[1].ToLowerInvariant() != "type" && space > 0 && int.TryParse(target.Substring(space + 1), out hold))
                 {
                     if (hold < 1) throw new FormatException($"{path}:{i + 1}: a control is held for one frame or more, found \"{line}\"");
                     target = target.Substring(0, space).Trim();
@@ -106,17 +109,27 @@ namespace Drasario.Player
             {
                 Line line = _lines[_next++];
                 _performed.Clear();
-                string problem = Press(line);
-                string read = problem ?? (_performed.Count > 0 ? "performed " + string.Join(", ", _performed) : "no enabled action of the game reads it");
+                string said = Press(line);
+                string read = said ?? (_performed.Count > 0 ? "performed " + string.Join(", ", _performed) : "no enabled action of the game reads it");
                 string held = line.Hold > 1 ? $" (held {line.Hold} frames)" : string.Empty;
                 Console.WriteLine($"input at frame {Time.frameCount}: {line.Kind} {line.Target}{held}: {read}");
             }
         }
 
-        /// <summary>Presses the line's control (released when its frames are over); the problem, if it cannot be pressed.</summary>
+        /// <summary>Presses the line's control (released when its frames are over), or types its text; the problem, if it cannot
+        /// be pressed, or where the text went.</summary>
         private string Press(Line line)
         {
             int release = Time.frameCount + line.Hold;
+            if (line.Kind == "type")
+            {
+                foreach (char character in line.Target) InputSystem.QueueTextEvent(_keyboard, character);
+                GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+                TMP_InputField field = selected != null ? selected.GetComponent<TMP_InputField>() : null;
+                if (field == null || !field.isFocused) return "no text field has the focus: nothing took the text";
+                string text = field.contentType == TMP_InputField.ContentType.Password ? new string('*', field.text.Length) : field.text;
+                return $"typed into {field.name}, which holds \"{text}\"";
+            }
             if (line.Kind == "click")
             {
                 GameObject target = GameObject.Find(line.Target);

@@ -1,10 +1,12 @@
 // Stand-in for the TextMesh Pro package (TMPro.TMP_InputField): not the package; the text (cut to the character
-// limit) with onValueChanged, and onEndEdit when focus is left; focus follows selection and submit; no keyboard
-// is connected.
+// limit) with onValueChanged, and onEndEdit when focus is left; focus follows selection and submit; while focused it
+// takes the characters typed on the keyboard (Keyboard.current's text input), the first replacing the whole text
+// (selected when focus comes, as the package selects it).
 using System;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 namespace TMPro
@@ -38,6 +40,8 @@ namespace TMPro
         [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
 
         private bool m_AllowInput;
+        private bool m_TextSelected;
+        private Keyboard m_Keyboard;
 
         protected TMP_InputField() { }
 
@@ -97,14 +101,31 @@ namespace TMPro
 
         private void ActivateInputField()
         {
-            if (!IsActive() || !IsInteractable()) return;
+            if (!IsActive() || !IsInteractable() || m_AllowInput) return;
             m_AllowInput = true;
+            m_TextSelected = true;
+            m_Keyboard = Keyboard.current;
+            if (m_Keyboard != null) m_Keyboard.onTextInput += OnTextInput;
+        }
+
+        private void OnTextInput(char character)
+        {
+            if (m_ReadOnly) return;
+            SetText(m_TextSelected ? character.ToString() : m_Text + character, true);
+            m_TextSelected = false;
+        }
+
+        private void StopTextInput()
+        {
+            m_AllowInput = false;
+            if (m_Keyboard != null) m_Keyboard.onTextInput -= OnTextInput;
+            m_Keyboard = null;
         }
 
         private void DeactivateInputField()
         {
             if (!m_AllowInput) return;
-            m_AllowInput = false;
+            StopTextInput();
             if (!m_ReadOnly) m_OnEndEdit.Invoke(m_Text);
         }
 
@@ -145,7 +166,7 @@ namespace TMPro
 
         protected override void OnDisable()
         {
-            m_AllowInput = false;
+            StopTextInput();
             base.OnDisable();
         }
     }

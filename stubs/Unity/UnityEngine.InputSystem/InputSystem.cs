@@ -408,6 +408,13 @@ namespace UnityEngine.InputSystem
             InputState.Change(device, state);
         }
 
+        /// <summary>Hands the character to the keyboard at once (there is no event queue): its text input.</summary>
+        public static void QueueTextEvent(InputDevice device, char character, double time = -1)
+        {
+            if (device == null) throw new ArgumentNullException(nameof(device));
+            (device as Keyboard)?.OnTextInput(character);
+        }
+
         /// <summary>An input update, as the engine runs it each frame: polls the devices that ask for it (IInputUpdateCallbackReceiver)
         /// and performs the holds that have lasted their time.</summary>
         public static void Update()
