@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Reflection;
 using Drasario.GCU3.MyDorvolia;
 using Drasario.GCU3.UI;
@@ -7,8 +8,8 @@ using Xunit;
 namespace Drasario.Tests.GCU3UI
 {
     /// <summary>
-    /// The account (MyDorvolia) flow of the title screen after press start: the platform's automatic sign-in is
-    /// refused (no store client is signed in), so the e-mail menu shows; an e-mail left empty shows the format
+    /// The account (MyDorvolia) flow of the title screen after press start: the platform's automatic sign-in sends no
+    /// request (no Steam ticket), so the e-mail menu shows; an e-mail left empty shows the format
     /// error and keeps continue disabled; skip ends the flow, which is saved as shown.
     /// </summary>
     [Collection("Engine")]
@@ -41,26 +42,18 @@ namespace Drasario.Tests.GCU3UI
         }
 
         /// <summary>
-        /// A typed address goes to the account server (the stand-in on this machine): it checks the address and, holding
-        /// no account, finds it free, so the flow goes on to a new account's date of birth.
+        /// account-new.txt: a malformed e-mail refused, then an address that the account server finds free; the new
+        /// account's menus typed into in turn; the server refuses the creation, the e-mail check shows, skip ends the flow.
         /// </summary>
         [Fact]
-        public void TypedEmailIsCheckedByTheServerAndLeadsToANewAccount()
+        public void NewAccountMenusLeadToTheRefusedCreationThenTheEmailCheck()
         {
             using var run = new TitleScreenRun();
-            run.Gamepad("start");
-            Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaEmailMenu>() != null));
-            MyDorvoliaEmailMenu menu = run.Focused<MyDorvoliaEmailMenu>();
-            var field = (TMP_InputField)Field(menu, "_emailInputField");
-            // The address is typed into the field while it is edited (the keyboard stand-in types no text).
-            run.Key("enter");
-            field.text = "driver@example.com";
-            run.Key("enter");
-            Assert.False(((TextMeshProUGUI)Field(menu, "_errorText")).enabled);
-
-            run.Key("downArrow");
-            run.Key("enter");
-            Assert.True(run.RunUntil(() => run.Focused<MyDorvoliaNewAccountDateOfBirthMenu>() != null, 3000));
+            run.Play("account-new.txt");
+            string[] menus = { nameof(MyDorvoliaEmailMenu), nameof(MyDorvoliaNewAccountDateOfBirthMenu), nameof(MyDorvoliaNewAccountUsernameMenu),
+                nameof(MyDorvoliaNewAccountPasswordMenu), nameof(MyDorvoliaTermsAndConditionMenu), nameof(MyDorvoliaVerifyEmailMenu), nameof(TitleScreenMenu) };
+            Assert.Equal(menus, run.Contexts.Where(menus.Contains).Distinct());
+            Assert.NotNull(run.Focused<TitleScreenMenu>());
             Assert.Empty(run.Exceptions);
         }
 
