@@ -116,6 +116,14 @@ namespace Drasario.Player
             ("MYDORVOLIA_VERIFY_EMAIL_SENT", "A confirmation e-mail was sent to %%email%%. Open its link, then continue."),
             ("MYDORVOLIA_RESEND_EMAIL", "Send the e-mail again"),
             ("MYDORVOLIA_EMAIL_NOT_VERIFIED", "Your e-mail address is not confirmed yet."),
+            ("MYDORVOLIA_EXISTING_ACCOUNT_TITLE", "Welcome back! Enter your password."),
+            ("MYDORVOLIA_FORGOTTEN_PASSWORD", "Forgotten password?"),
+            ("MYDORVOLIA_INCORRECT_PASSWORD", "This password is incorrect."),
+            ("MYDORVOLIA_PASSWORD_RECOVERY_TITLE", "Enter your e-mail address to reset your password."),
+            ("MYDORVOLIA_PASSWORD_RECOVERY_SENT", "An e-mail to reset your password was sent to %%email%%."),
+            ("MYDORVOLIA_LINK_ACCOUNT", "You play with your %%platform%% account: continue to link it to your account."),
+            ("MYDORVOLIA_PLATFORM_STEAM", "Steam"),
+            ("MYDORVOLIA_LOGGED_IN_TITLE", "You are signed in."),
 
             // The options' panels: their choices.
             ("LANGUAGE_ENGLISH", "English"),

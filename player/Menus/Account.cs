@@ -3,9 +3,7 @@
 // with its text and localized placeholder, toggles, buttons with localized labels, the error text) wired blank, its
 // title and its errors' texts localized (Strings.cs), its first part selected; the e-mail menu's address check and the
 // password's rule in their plainest working form. The parts are placed (art blank) so that the arrow keys go between
-// them: a form's parts top to bottom, the date of birth's day, month and year side by side. The menus that need an
-// existing or confirmed account (existing account, link, logged in, password recovery and its confirmation) are
-// wired blank.
+// them: a form's parts top to bottom, the date of birth's day, month and year side by side.
 using UnityEngine;
 using UnityEngine.UI;
 using static Drasario.Player.SceneFile;
@@ -24,12 +22,14 @@ namespace Drasario.Player.Menus
             "MyDorvoliaVerifyEmailMenu",
         };
 
-        /// <summary>The title of each menu past the e-mail's, and of the e-mail's (a localized text).</summary>
+        /// <summary>The title of each menu (a localized text).</summary>
         private static readonly System.Collections.Generic.Dictionary<string, string> Titles = new System.Collections.Generic.Dictionary<string, string>
         {
             { "MyDorvoliaEmailMenu", "MYDORVOLIA_EMAIL_TITLE" }, { "MyDorvoliaNewAccountDateOfBirthMenu", "MYDORVOLIA_DATE_OF_BIRTH_TITLE" },
             { "MyDorvoliaNewAccountUsernameMenu", "MYDORVOLIA_USERNAME_TITLE" }, { "MyDorvoliaNewAccountPasswordMenu", "MYDORVOLIA_PASSWORD_TITLE" },
             { "MyDorvoliaTermsAndConditionMenu", "MYDORVOLIA_TERMS_TITLE" }, { "MyDorvoliaVerifyEmailMenu", "MYDORVOLIA_VERIFY_EMAIL_TITLE" },
+            { "MyDorvoliaExistingAccountMenu", "MYDORVOLIA_EXISTING_ACCOUNT_TITLE" }, { "MyDorvoliaPasswordRecoveryMenu", "MYDORVOLIA_PASSWORD_RECOVERY_TITLE" },
+            { "MyDorvoliaLoggedInMenu", "MYDORVOLIA_LOGGED_IN_TITLE" },
         };
 
         /// <summary>An address: something, an at sign, a domain with a dot.</summary>
@@ -147,8 +147,45 @@ namespace Drasario.Player.Menus
                         ("_emailNotVerifiedString", Key("MYDORVOLIA_EMAIL_NOT_VERIFIED")), ("_networkErrorText", Key(Network)),
                     };
                 }
+                // The menus that need an existing or confirmed account, which the account server's stand-in never holds.
+                case "MyDorvoliaExistingAccountMenu":
+                {
+                    // Top to bottom: the password (selected first), continue, the forgotten password's button.
+                    Component field = Field(menu, "passwordInputField", "MYDORVOLIA_PASSWORD", "Password", 0f, 100f);
+                    Button forgotten = Place(Button(menu, "forgottenPasswordButton", "MYDORVOLIA_FORGOTTEN_PASSWORD"), 0f, -100f);
+                    Place(continueButton, 0f, 0f);
+                    return new (string, object)[]
+                    {
+                        ("_passwordInputField", field), ("_defaultSelectable", field),
+                        ("_forgottenPasswordButton", forgotten), ("_forgottenPasswordButtonUIHandler", Add(forgotten.gameObject, "Drasario.GCU3.UI.ButtonUIHandler")),
+                        ("_incorrectPasswordString", Key("MYDORVOLIA_INCORRECT_PASSWORD")), ("_networkErrorText", Key(Network)),
+                    };
+                }
+                case "MyDorvoliaPasswordRecoveryMenu":
+                {
+                    Component field = Field(menu, "emailInputField", "MYDORVOLIA_EMAIL", "EmailAddress", 0f, 100f);
+                    Place(continueButton, 0f, 0f);
+                    return new (string, object)[]
+                    {
+                        ("_emailInputField", field), ("_defaultSelectable", field), ("_emailRegex", EmailRegex),
+                        ("_invalidEmailFormatError", Key("MYDORVOLIA_EMAIL_FORMAT_ERROR")), ("_networkErrorText", Key(Network)),
+                    };
+                }
+                case "MyDorvoliaPasswordRecoveryConfirmationMenu":
+                    return new (string, object)[]
+                    {
+                        ("_defaultSelectable", continueButton), ("_emailReplacementString", "%%email%%"),
+                        ("_confirmationText", Add(Localized(menu, "confirmationText", "MYDORVOLIA_PASSWORD_RECOVERY_SENT").gameObject, "Drasario.Core.UI.LocalizedTextMeshPro")),
+                    };
+                case "MyDorvoliaLinkAccountMenu":
+                    // The message names the platform (its pattern replaced as the menu shows).
+                    return new (string, object)[]
+                    {
+                        ("_defaultSelectable", continueButton), ("_errorMessage", Localized(menu, "errorMessage", "MYDORVOLIA_LINK_ACCOUNT")),
+                        ("_plateformNameReplacedString", "%%platform%%"), ("_plateformSteam", Key("MYDORVOLIA_PLATFORM_STEAM")),
+                    };
                 default:
-                    return new (string, object)[0];
+                    return new (string, object)[] { ("_defaultSelectable", continueButton) };
             }
         }
 
