@@ -33,7 +33,10 @@ namespace Drasario.Player.Career
                     "_vehicleInteriorViewMenuPrefabAsset", "VehicleInteriorViewMenu", VehicleInteriorViewMenu)));
 
             GameObject room = Obj("Room");
-            Component[] stations = { Station(room, "Station1", new Vector3(0, 0, 6)), Station(room, "Station2", new Vector3(8, 0, 6)) };
+            // The stations' cars: the actor with its part opener, and the actors' settings (their interior view).
+            GameObject car = PerformanceShop.VehiclePrefab("CarDealerVehicleActor").gameObject;
+            ScriptableObject carSettings = PerformanceShop.VehicleActorAdditionalSettings(Prefabs);
+            Component[] stations = { Station(room, "Station1", new Vector3(0, 0, 6), car, carSettings), Station(room, "Station2", new Vector3(8, 0, 6), car, carSettings) };
             ExitButton(room, new Vector3(-8, 0, 6));
             Add(Obj("CarDealerGameModeSettings"), "Drasario.GCU3.GameModes.CarDealer.CarDealerGameModeSettings",
                 ("_carDealerCameraHandlerSettings", Parameters("Drasario.GCU3.GameModes.CameraHandlerModuleSettings", "_cameraHandlerPrefabRef", "CarDealerCameraHandler", CameraHandler)),
@@ -51,8 +54,8 @@ namespace Drasario.Player.Career
 
         public static void VehicleInteriorViewMenu(GameObject root) => TitleScreen.HiddenMenu(root, "Drasario.GCU3.UI.VehicleInteriorViewMenu");
 
-        /// <summary>A station: its spot, its close-up camera, and the collider on the interaction layer that the cursor's ray hits.</summary>
-        private static Component Station(GameObject room, string name, Vector3 position)
+        /// <summary>A station: its spot, its close-up camera, its car's spawner, and the collider on the interaction layer that the cursor's ray hits.</summary>
+        private static Component Station(GameObject room, string name, Vector3 position, GameObject car, ScriptableObject carSettings)
         {
             GameObject station = Obj(name, room.transform);
             station.transform.position = position;
@@ -63,7 +66,10 @@ namespace Drasario.Player.Career
             Component followerScript = Add(follower, "Drasario.GCU3.Game.PerformanceShop.CameraCloseUpTransformFollower",
                 ("_cameraCloseUp", CloseUpCamera(follower, "CameraCloseUp")), ("_vistaCameraCloseUp", CloseUpCamera(follower, "VistaCameraCloseUp")));
             follower.SetActive(false);
-            return AddWired(station, "Drasario.GCU3.GameModes.CarDealer.CarDealerStation", 2, ("_cameraCloseUpFollower", followerScript));
+            // Its spawner, which the dealer's game mode asks for the station's car.
+            Component spawner = Add(Obj("VehicleSpawner", station.transform), "Drasario.GCU3.Game.CarDealerVehicleSpawner", ("_spawnPolicy", "OnDemand"),
+                ("_vehiclePrefab", car), ("_vehicleActorAdditionalSettings", carSettings));
+            return AddWired(station, "Drasario.GCU3.GameModes.CarDealer.CarDealerStation", 2, ("_cameraCloseUpFollower", followerScript), ("_vehicleSpawner", spawner));
         }
 
         /// <summary>The exit's button, on the interaction layer that the cursor's ray hits: to the chapter's performance shop.</summary>
@@ -123,21 +129,31 @@ namespace Drasario.Player.Career
                     "Drasario.GCU3.UI.CarDealer.CarDealerStationInteractionMenu")));
         }
 
-        /// <summary>A station's menu, with its parts as the vehicle selection's (the paints' lists, the statistics' gauges, the
-        /// decade's tag), its price and its BUY button, selected first.</summary>
+        /// <summary>A station's menu, with its parts as the vehicle selection's (the paints' lists, a page for each zone that it
+        /// installs: the body's; the statistics' gauges, the decade's tag), its price and its BUY button, selected first.</summary>
         private static Component StationMenu(GameObject root)
         {
             GameObject menu = Obj("CarDealerStationMenu", root.transform, true);
+            // The paints' list, its pages' pips and title beside it (enabled before it, so the pips' first selection, with no
+            // page yet, reaches no list).
+            Component pips = AddWired(Obj("PaintPipsGroup", menu.transform, true), "Drasario.GCU3.UI.TitledPipsGroup", 4);
+            Component paints = AddWired(Obj("PaintScrollableItemsPanelContainer", menu.transform, true), "Drasario.GCU3.UI.ScrollableItemsPanelsContainer", 7, ("_titledPipsGroup", pips));
             GameObject buyButton = Obj("BuyButton", menu.transform, true);
             MenuParts.Text(buyButton, "Label", "BUY");
             var buy = (Button)Add(buyButton, "UnityEngine.UI.Button");
-            Component stationMenu = RaceSelection.Menu(root, "Drasario.GCU3.UI.CarDealer.CarDealerStationMenu", menu, ("_buyButton", buy),
+            Component buyHandler = AddWired(buyButton, "Drasario.GCU3.UI.ButtonUIHandler", 6);
+            ((Component)Get(buyHandler, "_carouselHandler")).gameObject.SetActive(false); // BUY is no carousel
+            // The paints' list above BUY (its items in a column from its top): up from BUY reaches its last paint.
+            ((RectTransform)paints.transform).anchoredPosition = new Vector2(0, 300);
+            ((RectTransform)buyButton.transform).sizeDelta = new Vector2(400, 80);
+            ((RectTransform)buyButton.transform).anchoredPosition = new Vector2(0, -300);
+            Component stationMenu = RaceSelection.Menu(root, "Drasario.GCU3.UI.CarDealer.CarDealerStationMenu", menu, ("_buyButton", buy), ("_buyButtonUIHandler", buyHandler),
                 ("_buyButtonLocalizedText", Add(buy.transform.Find("Label").gameObject, "Drasario.Core.UI.LocalizedTextMeshPro")),
                 ("_priceText", MenuParts.Text(menu, "Price", "")), ("_buyLocalizedString", F(("_identifier", "CARDEALER_BUY"))),
                 ("_alreadyBoughtLocalizedString", F(("_identifier", "CARDEALER_OWNED"))), ("_lockedLocalizedString", F(("_identifier", "CARDEALER_LOCKED"))),
-                ("_defaultSelectable", buy));
+                ("_installablePaintZones", new object[] { VehicleData.BodyZone }), ("_paintScrollableItemsPanelContainer", paints), ("_defaultSelectable", buy));
             DecadeTags(menu);
-            return stationMenu;
+            return ShopBuildings.Templates(stationMenu);
         }
 
         /// <summary>Each decade tag under the root shows the icon of its vehicle's decade (RaceSelection.Decades).</summary>

@@ -116,19 +116,19 @@ namespace Drasario.Player.Career
             CarDealer.DecadeTags(root);
         }
 
-        /// <summary>The shop's vehicle actor, with its part opener (its parts to open are art: none).</summary>
-        private static Component VehiclePrefab()
+        /// <summary>The shop's (and the car dealer's) vehicle actor, with its part opener (its parts to open are art: none).</summary>
+        public static Component VehiclePrefab(string name = "PerformanceShopVehicleActor")
         {
-            Component actor = ClassicRaceScene.VehiclePrefab("PerformanceShopVehicleActor");
+            Component actor = ClassicRaceScene.VehiclePrefab(name);
             Add(actor.gameObject, "Drasario.GCU3.Vehicles.PartsOpener.PartOpener", ("_vehicleActor", actor));
             return actor;
         }
 
-        /// <summary>The shop's vehicle actors' settings: their interior view, whose accessor is a prefab that Addressables loads by the
+        /// <summary>The shop's (and the car dealer's) vehicle actors' settings: their interior view, whose accessor is a prefab that Addressables loads by the
         /// GUID of its path (its cockpit's virtual camera, off until the view starts, and its markers' anchors at the doors).</summary>
-        private static ScriptableObject VehicleActorAdditionalSettings()
+        public static ScriptableObject VehicleActorAdditionalSettings(string prefabs = Prefabs)
         {
-            string path = Prefabs + "VehicleInteriorViewAccessor.prefab";
+            string path = prefabs + "VehicleInteriorViewAccessor.prefab";
             Prefab(path, root => ((Component)Get(AddWired(root, "Drasario.GCU3.Vehicle.VehicleInteriorViewAccessor", 1), "_cinemachineVirtualCamera")).gameObject.SetActive(false));
             return Asset("Drasario.GCU3.Vehicle.GCU3VehicleActorAdditionalSettings", ("_vehicleInteriorViewActorModuleParameters",
                 Asset("Drasario.GCU3.Vehicle.VehicleInteriorViewActorModuleParameters", ("_vehicleInteriorViewAccessorAR", F(("_assetGUID", Guid(path)))))));

@@ -13,7 +13,8 @@ namespace UnityEngine.UI
     {
         private static Selectable[] s_Selectables = new Selectable[10];
         private static int s_SelectableCount = 0;
-        private bool m_Registered = false;
+        // Registered while it holds its own place in the registry (a clone, copied with its original's index, is not).
+        private bool IsRegistered => m_CurrentIndex >= 0 && m_CurrentIndex < s_SelectableCount && s_Selectables[m_CurrentIndex] == this;
 
         protected enum SelectionState
         {
@@ -107,7 +108,7 @@ namespace UnityEngine.UI
 
         protected override void OnEnable()
         {
-            if (m_Registered) return;
+            if (IsRegistered) return;
             base.OnEnable();
 
             if (s_SelectableCount == s_Selectables.Length)
@@ -125,7 +126,6 @@ namespace UnityEngine.UI
             s_SelectableCount++;
             isPointerDown = false;
             DoStateTransition(currentSelectionState, true);
-            m_Registered = true;
         }
 
         protected override void OnTransformParentChanged()
@@ -138,14 +138,13 @@ namespace UnityEngine.UI
 
         protected override void OnDisable()
         {
-            if (!m_Registered) return;
+            if (!IsRegistered) return;
             s_SelectableCount--;
             s_Selectables[s_SelectableCount].m_CurrentIndex = m_CurrentIndex;
             s_Selectables[m_CurrentIndex] = s_Selectables[s_SelectableCount];
             s_Selectables[s_SelectableCount] = null;
             InstantClearState();
             base.OnDisable();
-            m_Registered = false;
         }
 
         protected SelectionState currentSelectionState
