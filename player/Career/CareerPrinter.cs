@@ -1,7 +1,8 @@
 // What the career holds in the player's save, printed at the end of a run: the wallet's currencies, the vehicles
-// owned (each by its model, with its rating and the parts fitted, once it has been built), the parts crafted and the buildings owned and not placed, read from the save strategy's player module; and the
+// owned (each by its model, with its rating and the parts fitted, once it has been built, and its paint in each zone), the parts crafted and the buildings owned and not placed, read from the save strategy's player module; and the
 // buildings placed in France's performance shop (its cell, orientation and rank, and the car docked in it), read from the static shop module;
-// the engineers in the shop's scene (where each stands, and the spot it works or rests at);
+// the engineers in the shop's scene (where each stands, and the spot it works or rests at); the cars shown in the scene (each
+// vehicle actor's model and the paint its customization applies in each zone);
 // and whether the first chapter's race is completed, read from the story's progression.
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
@@ -27,6 +28,9 @@ namespace Drasario.Player.Career
                 vehicles.Add($"model {vehicle.ModelDescUniqueID}" + (parts.Count == 0 ? "" : $" (rating {vehicle.PI:0}, parts {string.Join(" ", parts)})"));
             }
             yield return "player's vehicles: " + (vehicles.Count == 0 ? "none" : string.Join(", ", vehicles));
+            var paints = new List<string>();
+            foreach (var vehicle in module.PlayerSaveData.Vehicles) foreach (var paint in vehicle.PaintsData) paints.Add($"model {vehicle.ModelDescUniqueID} zone {paint.ZoneUniqueID} paint {paint.AppliedPaintUniqueID}");
+            if (paints.Count > 0) yield return "player's vehicles' paints: " + string.Join(", ", paints);
             yield return "player's crafted parts: " + (module.PlayerSaveData.CraftedParts.CraftedParts.Count == 0 ? "none" : string.Join(", ", module.PlayerSaveData.CraftedParts.CraftedParts));
             var engineers = new List<string>();
             foreach (var engineer in module.PlayerSaveData.OwnedEngineers.OwnedEngineers) engineers.Add($"engineer {engineer.EngineerPersonalID}");
@@ -46,6 +50,11 @@ namespace Drasario.Player.Career
             foreach (var engineer in UnityEngine.Object.FindObjectsByType<Drasario.GCU3.Game.GCU3Engineer>(UnityEngine.FindObjectsSortMode.None))
                 spawned.Add($"engineer at {engineer.transform.position}" + (engineer.CurrentPOI == null ? "" : $" {(engineer.IsAssignedForWork ? "working" : "resting")} at spot {engineer.CurrentPOI.Identifier} {engineer.CurrentPOI.Location}"));
             if (spawned.Count > 0) yield return "France's shop's engineers: " + string.Join(", ", spawned);
+            var cars = new List<string>();
+            foreach (var actor in UnityEngine.Object.FindObjectsByType<Drasario.Racing.Actor.VehicleActor.VehicleActor>(UnityEngine.FindObjectsSortMode.None))
+                if (actor.CustomizationModule is Drasario.Racing.Actor.VehicleActor.VehicleActorCustomizationModule customization && actor.VehicleModel != null)
+                    foreach (var paint in customization.SortedPaintPalettes) cars.Add($"model {actor.VehicleModel.UniqueId} painted {paint.VehiclePaint?.GetLocalizedName()} ({paint.VehiclePaint?.UniqueId})");
+            if (cars.Count > 0) yield return "cars shown: " + string.Join(", ", cars);
             if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted((Drasario.Core.UniqueId)StoryData.Event, out bool completed))
                 yield return "the first chapter's race: " + (completed ? "completed" : "not completed");
         }
