@@ -30,8 +30,8 @@ namespace Drasario.Player
                 ("_analyticsSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3AnalyticsSaveModuleSettings")),
                 ("_progressionSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3StoryProgressionSaveModuleSettings")),
                 ("_performanceShopSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3PerformanceShopSaveModuleSettings",
-                    ("_defaultJapanPerformanceShopGridSettings", PerformanceShopGrid()),
-                    ("_defaultFrancePerformanceShopGridSettings", PerformanceShopGrid()), ("_francePerformanceShopPermissionFlags", Career.ShopBuildings.FrancePermissions))),
+                    ("_defaultJapanPerformanceShopGridSettings", PerformanceShopGrid(Career.ShopBuildings.JapanLayout())),
+                    ("_defaultFrancePerformanceShopGridSettings", PerformanceShopGrid(Career.ShopBuildings.DefaultLayout())), ("_francePerformanceShopPermissionFlags", Career.ShopBuildings.FrancePermissions))),
                 ("_scoresSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3ScoresSaveModuleSettings")),
                 ("_optionsSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3OptionsSaveModuleSettings")),
                 ("_graphicsSaveModuleSettings", Asset("Drasario.GCU3.Game.Save.GCU3GraphicsSaveModuleSettings")),
@@ -48,9 +48,9 @@ namespace Drasario.Player
         private static void Singleton(string typeName, params (string, object)[] fields) =>
             Engine.RegisterResource(Path.Combine(Paths.SingletonScriptableObjectFolderName, "Singleton_" + typeName), () => Asset(typeName, fields));
 
-        /// <summary>A performance shop's grid: its cells (Career.PerformanceShop.GridCells); its default layout (Career.ShopBuildings.DefaultLayout).</summary>
-        private static ScriptableObject PerformanceShopGrid() => Asset("Drasario.GCU3.PerformanceShopGridSettings", ("_cellProfiles", Career.PerformanceShop.GridCells()),
+        /// <summary>A performance shop's grid: its cells (Career.PerformanceShop.GridCells); its default layout (Career.ShopBuildings: France's, Japan's).</summary>
+        private static ScriptableObject PerformanceShopGrid(ScriptableObject layout) => Asset("Drasario.GCU3.PerformanceShopGridSettings", ("_cellProfiles", Career.PerformanceShop.GridCells()),
             ("_performanceShopSettings", F(("_gridSizeX", Career.PerformanceShop.GridSize), ("_gridSizeZ", Career.PerformanceShop.GridSize),
-                ("_defaultLayoutSettings", Career.ShopBuildings.DefaultLayout()))));
+                ("_defaultLayoutSettings", layout))));
     }
 }

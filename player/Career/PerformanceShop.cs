@@ -1,6 +1,6 @@
-// France's performance shop scene (France, the country's scene), built in code as its file would hold it: the
+// France's performance shop scene (France, the country's scene), and Japan's (Japan), the same, built in code as its file would hold it: the
 // PerformanceShop game mode with its modules' parameters (the menus and previews it shares with the title screen by the
-// GUIDs of their paths, the others each an asset in its plainest form), its settings (the camera handler, the camera's
+// GUIDs of their paths, the race selection's with the travel's confirmation title, the others each an asset in its plainest form), its settings (the camera handler, the camera's
 // confinement), and the prefabs its modules load. Art is blank.
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -30,7 +30,11 @@ namespace Drasario.Player.Career
             return rows;
         }
 
-        public static void Register() => Engine.RegisterScene("Assets/GCU3/Scenes/PerformanceShops/France.unity", scene => Build());
+        public static void Register()
+        {
+            Engine.RegisterScene("Assets/GCU3/Scenes/PerformanceShops/France.unity", scene => Build());
+            Engine.RegisterScene("Assets/GCU3/Scenes/PerformanceShops/Japan.unity", scene => Build());
+        }
 
         private static void Build()
         {
@@ -68,6 +72,8 @@ namespace Drasario.Player.Career
                     "_buildingPreviewReference", "BuildingPreview", ShopBuildings.Preview, Prefabs)),
                 ("_engineersManagementParameters", CarDealer.Parameters("Drasario.GCU3.Game.PerformanceShop.EngineersManagementModuleParameters",
                     "_engineersAssignementMenuPrefabAsset", "EngineersAssignementMenu", root => ShopBuildings.Templates(RaceSelection.Menu(root, "Drasario.GCU3.UI.EngineersAssignementMenu", root)), Prefabs)),
+                ("_raceSelectionDataModuleParameters", Asset("Drasario.GCU3.GameModes.Modules.RaceSelectionDataModuleParameters",
+                    ("_travelConfirmTitleLocalizedString", F(("_identifier", "RACESELECTION_TRAVEL_CONFIRM"))))),
                 ("_engineersPOIParameters", Asset("Drasario.GCU3.Game.PerformanceShop.EngineersPOIModuleParameters", ("_engineerSpotsDatabase", ShopBuildings.EngineerSpots))),
                 ("_upgradeAnimationModuleSettings", CarDealer.Parameters("Drasario.GCU3.GameModes.Modules.PerformanceShopBuildingUpgradeAnimationModuleSettings",
                     "_cinematicGameObjectPrefab", "BuildingUpgradeAnimation", root => CarDealer.Cinematic(root, "Drasario.GCU3.Game.PerformanceShop.BuildingUpgradeAnimation"), Prefabs)));

@@ -2,7 +2,8 @@
 // settings' serialized flags: France's preset, and its edition: enter it, add, move and disassemble buildings, cancel
 // a placement), and the buildings' prefabs (the part workshop's, the race building's, the car dealer building's and the parking's, blank,
 // each with its collider that the cursor's ray aims at; the part workshop's lift, an engineer's work spot), loaded by the GUID of their paths;
-// France's default layout: the race building at cell (3, 3), the car dealer building at (0, 3), the parking at (3, 0); the engineers' spots
+// France's default layout: the race building at cell (3, 3), the car dealer building at (0, 3), the parking at (3, 0); Japan's: the race
+// building at (3, 3); the engineers' spots
 // database that names the lift.
 using Drasario.GCU3.Game.PerformanceShop;
 using UnityEngine;
@@ -25,6 +26,11 @@ namespace Drasario.Player.Career
                 ("_mainCellX", 3), ("_mainCellZ", 3)), New("Drasario.GCU3.Game.PerformanceShop.DefaultLayoutBuildingSettings",
                 ("_bluePrintUID", BuildingData.CarDealerBuilding), ("_mainCellX", 0), ("_mainCellZ", 3)), New("Drasario.GCU3.Game.PerformanceShop.DefaultLayoutBuildingSettings",
                 ("_bluePrintUID", BuildingData.Parking), ("_mainCellX", 3), ("_mainCellZ", 0)) }));
+
+        /// <summary>Japan's default layout: the race building at cell (3, 3).</summary>
+        public static ScriptableObject JapanLayout() => Asset("Drasario.GCU3.Game.PerformanceShop.PerformanceShopDefaultLayoutSettings",
+            ("_buildings", new object[] { New("Drasario.GCU3.Game.PerformanceShop.DefaultLayoutBuildingSettings", ("_bluePrintUID", BuildingData.RaceBuilding),
+                ("_mainCellX", 3), ("_mainCellZ", 3)) }));
 
         public static readonly PermissionFlags FrancePermissions = PermissionsPreset.France | PermissionFlags.CanEnterEdition | PermissionFlags.AddBuildings
             | PermissionFlags.MoveBuildings | PermissionFlags.DisassembleBuildings | PermissionFlags.CanCancelBuildingPlacement;

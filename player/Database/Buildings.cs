@@ -5,7 +5,7 @@
 // Beside it, not listed in the selection: the race building's group and blueprint (1 by 1 cell, no passive, its prefab the blank race
 // selection building; the race selection's map names it), and the car dealer building's (the same, its prefab the blank car dealer
 // building), and the parking's (a car dock, 1 by 1 cell, its prefab a blank parking), which France's shop holds from its default layout.
-// The engineer catalog: one engineer, its outfit in France a blank body (player/Career/ShopBuildings.cs).
+// The engineer catalog: one engineer, its outfits in France and in Japan a blank body (player/Career/ShopBuildings.cs).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -64,6 +64,7 @@ namespace Drasario.Player
 
         public static Fields Engineers() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.EngineerDescription", ("_uniqueId", Engineer),
             ("_editionName", "Engineer"), ("_countryOutfits", new object[] { F(("_country", CountryData.France),
+                ("_bodyPrefab", F(("_assetGUID", Guid(Career.ShopBuildings.EngineerPath))))), F(("_country", CountryData.Japan),
                 ("_bodyPrefab", F(("_assetGUID", Guid(Career.ShopBuildings.EngineerPath))))) })) });
     }
 }

@@ -2,7 +2,9 @@
 // car at France's car dealer (validated once a vehicle is owned), its performance shop is France's, its car group the
 // dealer's cars, and its one mandatory event is the race in France, one lap with the car last bought, its first place
 // rewarded with credits, its first completion with one engineer (the book lets the player gain one); the second
-// (France's shop, no event yet) is the content that finishing the first opens.
+// (France's shop, no event yet) is the content that finishing the first opens. The third has France's shop as its main and
+// Japan's as its extra (its race selection offers travel between them), and its one mandatory event is the race in Japan
+// (JapanRace), one lap with the car last bought, its first place rewarded with credits.
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -10,7 +12,8 @@ namespace Drasario.Player
 {
     public static class StoryData
     {
-        public const int Book = 7001, Chapter = 7101, InfiniteChapter = 7102, NextChapter = 7103, Event = 7201, FirstPlaceCredits = 5000;
+        public const int Book = 7001, Chapter = 7101, InfiniteChapter = 7102, NextChapter = 7103, Event = 7201, FirstPlaceCredits = 5000,
+            TravelChapter = 7104, JapanEvent = 7231, JapanFirstPlaceCredits = 3000;
 
         public static Fields Data() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.BookDescription",
             ("_uniqueId", Book), ("_name", "Main"), ("_engineerGainLimit", 1), ("_infiniteChapter", F(("_uniqueId", InfiniteChapter), ("_name", "Infinite"))),
@@ -27,6 +30,14 @@ namespace Drasario.Player
                         ("_firstTimeCompletionReward", New("Drasario.GCU3.Catalogs.EngineerReward", ("_amount", 1))))),
                     ("_raceContext", F(("_race", RaceSelection.Race), ("_lapCount", 1), ("_vehicleSelectionOverride", New("Drasario.GCU3.Catalogs.LastBoughtVehicleSelectionOverride"))))) })),
                 F(("_uniqueId", NextChapter), ("_name", "Chapter 2"),
-                    ("_chapterPerformanceShopAvailability", New("Drasario.GCU3.Catalogs.OnlyMainPerformanceShop", ("_mainPerformanceShopCountryUid", CountryData.France)))) })) });
+                    ("_chapterPerformanceShopAvailability", New("Drasario.GCU3.Catalogs.OnlyMainPerformanceShop", ("_mainPerformanceShopCountryUid", CountryData.France)))),
+                F(("_uniqueId", TravelChapter), ("_name", "Chapter 3"),
+                    ("_chapterPerformanceShopAvailability", New("Drasario.GCU3.Catalogs.MainAndExtraPerformanceShops", ("_mainPerformanceShopCountryUid", CountryData.France),
+                        ("_extraPerformanceShopsCountryUids", new object[] { CountryData.Japan }))),
+                    ("_goToNextChapterLocalizedString", F(("_identifier", "STORY_TRAVEL_NEXT_CHAPTER"))),
+                    ("_mandatoryEvents", new object[] { F(("_uniqueId", JapanEvent), ("_editionName", "Chapter 3 race in Japan"),
+                        ("_rewards", F(("_firstPositionReward", New("Drasario.GCU3.Catalogs.CurrencyReward",
+                            ("_currency", F(("_currencyTypeId", Career.Prices.Credits), ("_credits", JapanFirstPlaceCredits))))))),
+                        ("_raceContext", F(("_race", JapanRace.Race), ("_lapCount", 1), ("_vehicleSelectionOverride", New("Drasario.GCU3.Catalogs.LastBoughtVehicleSelectionOverride"))))) })) })) });
     }
 }

@@ -20,6 +20,8 @@ namespace Drasario.Player
             ("NAME_FRANCE_9", "Inès Carpentier"),
             ("TOPOLOGY_FRANCE", "French Countryside"),
             ("TRACK_FRANCE", "Circuit de France"),
+            ("TOPOLOGY_JAPAN", "Japanese Coast"),
+            ("TRACK_JAPAN", "Circuit du Japon"),
             ("RACEMODE_CLASSIC", "Classic Race"),
             ("RACEMODE_CLASSIC_OBJECTIVE", "Cross the line first to win."),
             ("TOOLTIP_TIMETRIAL_GAMEMODE", "Race alone against the clock and beat your best lap."),
@@ -85,6 +87,8 @@ namespace Drasario.Player
             ("NATIONALITY_FRENCH", "French"),
             ("REGION_EUROPE", "Europe"),
             ("STORY_NEXT_CHAPTER", "Next chapter"),
+            ("STORY_TRAVEL_NEXT_CHAPTER", "Travel / Next chapter"),
+            ("RACESELECTION_TRAVEL_CONFIRM", "Travel to the other country's shop?"),
 
             // The options' panels: their choices.
             ("LANGUAGE_ENGLISH", "English"),
