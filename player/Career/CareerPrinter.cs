@@ -2,7 +2,7 @@
 // owned (each by its model, with its rating and the parts fitted, once it has been built), the parts crafted and the buildings owned and not placed, read from the save strategy's player module; and the
 // buildings placed in France's performance shop (its cell, orientation and rank, and the car docked in it), read from the static shop module;
 // the engineers in the shop's scene (where each stands, and the spot it works or rests at);
-// and whether the first chapter's race is completed, the current chapter and the country last visited, read from the story's progression.
+// and whether the first chapter's race is completed, the current chapter, the country last visited and whether the race in Japan is completed, read from the story's progression.
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -51,7 +51,8 @@ namespace Drasario.Player.Career
             var story = Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.GetMainBookUniqueId();
             int country = (int)GCU3SaveStrategy.Instance.GetModule<GCU3StoryProgressionSaveModule>().StoryProgressionSaveData.LastVisitedCountryUid;
             if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryGetCurrentChapterDescription(story, out var chapter))
-                yield return $"the story's current chapter: {chapter.Name}; last visited country: {(country == CountryData.Japan ? "Japan" : country == CountryData.France ? "France" : "none")}";
+                yield return $"the story's current chapter: {chapter.Name}; last visited country: {(country == CountryData.Japan ? "Japan" : country == CountryData.France ? "France" : "none")}"
+                    + (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted((Drasario.Core.UniqueId)StoryData.JapanEvent, out bool japan) && japan ? "; the race in Japan: completed" : "");
         }
     }
 }

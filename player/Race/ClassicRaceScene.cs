@@ -89,12 +89,12 @@ namespace Drasario.Player
             return Asset(typeName, all);
         }
 
-        /// <summary>The music at the finish line in France (win, lose, give up).</summary>
+        /// <summary>The music at the finish line in France (win, lose, give up); Japan listed with none (its races' finish plays no music).</summary>
         private static ScriptableObject AcrossTheLineMusic() => Asset("Drasario.GCU3.RaceMode.AcrossTheLineMusicParameters",
             ("_musicsPerCountry", new object[] { F(("Country", RaceSelection.France),
                 ("WinMusic", FMODUnity.RuntimeManager.PathToEventReference("event:/Music/AcrossTheLine/Win")),
                 ("LoseMusic", FMODUnity.RuntimeManager.PathToEventReference("event:/Music/AcrossTheLine/Lose")),
-                ("GiveUpMusic", FMODUnity.RuntimeManager.PathToEventReference("event:/Music/AcrossTheLine/GiveUp"))) }));
+                ("GiveUpMusic", FMODUnity.RuntimeManager.PathToEventReference("event:/Music/AcrossTheLine/GiveUp"))), F(("Country", CountryData.Japan)) }));
 
         /// <summary>A module's parameters asset naming a prefab of the title screen's.</summary>
         private static ScriptableObject Shared(string typeName, string prefabField, string prefabName) =>
