@@ -154,8 +154,15 @@ namespace Drasario.Tests.GCU3UI
         /// (first, alone on the grid); CONTINUE, the career's post-race handler credits the first place's reward, completes
         /// the event and shows the rewards menu; NEXT goes back to the shop.</summary>
         [Fact]
-        public void TheChaptersRaceFinishedCreditsItsRewardCompletesTheEventAndGoesBackToTheShop()
+        public void TheChaptersRaceFinishedCreditsItsRewardCompletesTheEventAndGoesBackToTheShop() => RaceSave();
+
+        private static string s_RaceSave;
+
+        /// <summary>The save that career.txt then career-race.txt leave (the race checked as the test above tells), played once
+        /// for the tests that start from it.</summary>
+        internal static string RaceSave()
         {
+            if (s_RaceSave != null) return s_RaceSave;
             string save;
             using (var first = new TitleScreenRun())
             {
@@ -171,7 +178,42 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(completed);
             Assert.NotNull(run.Focused<Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu>());
             Assert.Empty(run.Exceptions);
+            return s_RaceSave = run.KeepSave();
         }
+
+        /// <summary>player/input/story-travel.txt, on the save that career-race.txt leaves: "Next chapter" twice, to the third
+        /// chapter (France's shop its main, Japan's its extra), whose race selection in France lists travel and not its race in
+        /// Japan; travel loads Japan's shop, whose race selection lists the race; travel leads back to France's. The next run
+        /// keeps the chapter and the country last visited.</summary>
+        [Fact]
+        public void TheThirdChapterTravelsToJapansShopWhichListsItsRaceAndBack()
+        {
+            using var run = new TitleScreenRun(save: RaceSave());
+            var lists = new System.Collections.Generic.HashSet<string>();
+            run.Play("story-travel.txt", () =>
+            {
+                var menu = run.Focused<RaceSelectionMenu>();
+                if (menu == null) return;
+                var titles = new System.Collections.Generic.List<string>();
+                foreach (TMP_Text text in menu.GetComponentsInChildren<TMP_Text>())
+                    if (text.name == "titleLocalizedText" && text.text != "") titles.Add(text.text);
+                lists.Add(Country() + ": " + string.Join(", ", titles));
+            });
+            Assert.Contains($"{Drasario.Player.CountryData.France}: Travel / Next chapter", lists);
+            Assert.Contains($"{Drasario.Player.CountryData.Japan}: Travel / Next chapter, Circuit du Japon", lists);
+            Assert.Equal(Drasario.Player.CountryData.France, Country());
+            Assert.Empty(run.Exceptions);
+            run.NextRun();
+            Assert.True(Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryGetCurrentChapterDescription(
+                Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.GetMainBookUniqueId(), out var chapter));
+            Assert.Equal(Drasario.Player.StoryData.TravelChapter, (int)chapter.UniqueId);
+            Assert.Equal(Drasario.Player.CountryData.France,
+                (int)GCU3SaveStrategy.Instance.GetModule<GCU3StoryProgressionSaveModule>().StoryProgressionSaveData.LastVisitedCountryUid);
+        }
+
+        /// <summary>The country of the shop that the game mode holds (0 outside a shop).</summary>
+        private static int Country() => Drasario.Core.Game.GameModeManager.Instance.CurrentGameMode?.Data is
+            Drasario.GCU3.Game.PerformanceShop.PerformanceShopGameModeData shop ? (int)shop.CountryId : 0;
 
         private const string ShopItem = "PerformanceShopGameMode/uiRoot/PerformanceShopMenuContainer(Clone)/BuildingSelectionMenu/itemsPanel/panelsContainer/"
             + "scrollableItemsPanelPrefab(Clone)/itemsContainer/defaultItemButtonPrefab(Clone)";
