@@ -3,7 +3,7 @@
 // buildings placed in France's performance shop (its cell, orientation and rank, and the car docked in it), read from the static shop module;
 // the engineers in the shop's scene (where each stands, and the spot it works or rests at); the cars shown in the scene (each
 // vehicle actor's model and the paint its customization applies in each zone);
-// and whether the first chapter's race is completed, read from the story's progression.
+// and whether the first chapter's race is completed, the current chapter, the country last visited and whether the race in Japan is completed, read from the story's progression.
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -57,6 +57,11 @@ namespace Drasario.Player.Career
             if (cars.Count > 0) yield return "cars shown: " + string.Join(", ", cars);
             if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted((Drasario.Core.UniqueId)StoryData.Event, out bool completed))
                 yield return "the first chapter's race: " + (completed ? "completed" : "not completed");
+            var story = Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.GetMainBookUniqueId();
+            int country = (int)GCU3SaveStrategy.Instance.GetModule<GCU3StoryProgressionSaveModule>().StoryProgressionSaveData.LastVisitedCountryUid;
+            if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryGetCurrentChapterDescription(story, out var chapter))
+                yield return $"the story's current chapter: {chapter.Name}; last visited country: {(country == CountryData.Japan ? "Japan" : country == CountryData.France ? "France" : "none")}"
+                    + (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted((Drasario.Core.UniqueId)StoryData.JapanEvent, out bool japan) && japan ? "; the race in Japan: completed" : "");
         }
     }
 }
