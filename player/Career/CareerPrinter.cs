@@ -2,7 +2,7 @@
 // owned (each by its model, with its rating and the parts fitted, once it has been built), the parts crafted and the buildings owned and not placed, read from the save strategy's player module; and the
 // buildings placed in France's performance shop (its cell, orientation and rank, and the car docked in it), read from the static shop module;
 // the engineers in the shop's scene (where each stands, and the spot it works or rests at);
-// and whether the first chapter's race is completed, read from the story's progression.
+// whether the first chapter's race is completed, the story's current chapter and its completed events, read from the story's progression.
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -48,6 +48,15 @@ namespace Drasario.Player.Career
             if (spawned.Count > 0) yield return "France's shop's engineers: " + string.Join(", ", spawned);
             if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted((Drasario.Core.UniqueId)StoryData.Event, out bool completed))
                 yield return "the first chapter's race: " + (completed ? "completed" : "not completed");
+            var story = Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.GetStoryProgressionSaveData();
+            if (story == null || story.Books.Count == 0) yield break;
+            Drasario.Core.UniqueId book = story.Books[0].UniqueId;
+            if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryGetCurrentChapterDescription(in book, out var chapter))
+                yield return $"the story's current chapter: {chapter.Name} ({chapter.UniqueId})";
+            var done = new List<string>();
+            foreach (var saved in story.Books[0].Chapters) foreach (var storyEvent in saved.Events) if (storyEvent.CompletionState == CompletionState.Completed) done.Add(storyEvent.UniqueId.ToString());
+            foreach (var storyEvent in story.Books[0].InfiniteChapter.Events) if (storyEvent.CompletionState == CompletionState.Completed) done.Add(storyEvent.UniqueId.ToString());
+            yield return "the story's completed events: " + (done.Count == 0 ? "none" : string.Join(", ", done));
         }
     }
 }

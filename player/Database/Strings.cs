@@ -85,6 +85,9 @@ namespace Drasario.Player
             ("NATIONALITY_FRENCH", "French"),
             ("REGION_EUROPE", "Europe"),
             ("STORY_NEXT_CHAPTER", "Next chapter"),
+            ("STORY_RACE_CHAPTER2", "France Cup"),
+            ("STORY_RACE_OPTIONAL", "Sunday Sprint"),
+            ("STORY_RACE_INFINITE", "Open Sprint"),
 
             // The options' panels: their choices.
             ("LANGUAGE_ENGLISH", "English"),
