@@ -156,14 +156,7 @@ namespace Drasario.Tests.GCU3UI
         [Fact]
         public void TheChaptersRaceFinishedCreditsItsRewardCompletesTheEventAndGoesBackToTheShop()
         {
-            string save;
-            using (var first = new TitleScreenRun())
-            {
-                first.Play("career.txt");
-                save = first.KeepSave();
-            }
-            using var run = new TitleScreenRun(save: save);
-            run.Play("career-race.txt");
+            using var run = RaceRun();
             Assert.Contains("RaceRewardMenu", run.Contexts);
             Assert.Equal(10000 + 5000, GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.Wallet.Currencies[0].Credits);
             Assert.True(Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted(
@@ -171,6 +164,30 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(completed);
             Assert.NotNull(run.Focused<Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu>());
             Assert.Empty(run.Exceptions);
+        }
+
+        private static string s_RaceSave;
+
+        /// <summary>A run from the save that career.txt leaves, which plays career-race.txt (its save kept for the story's tests).</summary>
+        private static TitleScreenRun RaceRun()
+        {
+            string save;
+            using (var first = new TitleScreenRun())
+            {
+                first.Play("career.txt");
+                save = first.KeepSave();
+            }
+            var run = new TitleScreenRun(save: save);
+            run.Play("career-race.txt");
+            s_RaceSave ??= run.KeepSave();
+            return run;
+        }
+
+        /// <summary>The save that career.txt then career-race.txt leave (the first chapter's race completed), played once.</summary>
+        internal static string RaceSave()
+        {
+            if (s_RaceSave == null) RaceRun().Dispose();
+            return s_RaceSave;
         }
 
         private const string ShopItem = "PerformanceShopGameMode/uiRoot/PerformanceShopMenuContainer(Clone)/BuildingSelectionMenu/itemsPanel/panelsContainer/"
