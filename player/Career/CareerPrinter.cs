@@ -3,7 +3,8 @@
 // buildings placed in France's performance shop (its cell, orientation and rank, and the car docked in it), read from the static shop module;
 // the engineers in the shop's scene (where each stands, and the spot it works or rests at); the cars shown in the scene (each
 // vehicle actor's model and the paint its customization applies in each zone);
-// and whether the first chapter's race is completed, the current chapter, the country last visited and whether the race in Japan is completed, read from the story's progression.
+// whether the first chapter's race is completed, the story's current chapter and its completed events, and the country last visited,
+// read from the story's progression.
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -57,11 +58,17 @@ namespace Drasario.Player.Career
             if (cars.Count > 0) yield return "cars shown: " + string.Join(", ", cars);
             if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted((Drasario.Core.UniqueId)StoryData.Event, out bool completed))
                 yield return "the first chapter's race: " + (completed ? "completed" : "not completed");
-            var story = Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.GetMainBookUniqueId();
+            var story = Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.GetStoryProgressionSaveData();
+            if (story == null || story.Books.Count == 0) yield break;
+            Drasario.Core.UniqueId book = story.Books[0].UniqueId;
+            if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryGetCurrentChapterDescription(in book, out var chapter))
+                yield return $"the story's current chapter: {chapter.Name} ({chapter.UniqueId})";
+            var done = new List<string>();
+            foreach (var saved in story.Books[0].Chapters) foreach (var storyEvent in saved.Events) if (storyEvent.CompletionState == CompletionState.Completed) done.Add(storyEvent.UniqueId.ToString());
+            foreach (var storyEvent in story.Books[0].InfiniteChapter.Events) if (storyEvent.CompletionState == CompletionState.Completed) done.Add(storyEvent.UniqueId.ToString());
+            yield return "the story's completed events: " + (done.Count == 0 ? "none" : string.Join(", ", done));
             int country = (int)GCU3SaveStrategy.Instance.GetModule<GCU3StoryProgressionSaveModule>().StoryProgressionSaveData.LastVisitedCountryUid;
-            if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryGetCurrentChapterDescription(story, out var chapter))
-                yield return $"the story's current chapter: {chapter.Name}; last visited country: {(country == CountryData.Japan ? "Japan" : country == CountryData.France ? "France" : "none")}"
-                    + (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted((Drasario.Core.UniqueId)StoryData.JapanEvent, out bool japan) && japan ? "; the race in Japan: completed" : "");
+            yield return "the story's last visited country: " + (country == CountryData.Japan ? "Japan" : country == CountryData.France ? "France" : "none");
         }
     }
 }

@@ -91,6 +91,9 @@ namespace Drasario.Player
             ("NATIONALITY_FRENCH", "French"),
             ("REGION_EUROPE", "Europe"),
             ("STORY_NEXT_CHAPTER", "Next chapter"),
+            ("STORY_RACE_CHAPTER2", "France Cup"),
+            ("STORY_RACE_OPTIONAL", "Sunday Sprint"),
+            ("STORY_RACE_INFINITE", "Open Sprint"),
             ("STORY_TRAVEL_NEXT_CHAPTER", "Travel / Next chapter"),
             ("RACESELECTION_TRAVEL_CONFIRM", "Travel to the other country's shop?"),
 
