@@ -2,7 +2,8 @@
 // car at France's car dealer (validated once a vehicle is owned), its performance shop is France's, its car group the
 // dealer's cars, and its one mandatory event is the race in France, one lap with the car last bought, its first place
 // rewarded with credits, its first completion with one engineer (the book lets the player gain one); the second
-// (France's shop, no event yet) is the content that finishing the first opens.
+// (France's shop, no event yet) is the content that finishing the first opens. Chapter 4 has no performance shop: its two
+// races, the race in France with the car last bought, start straight from CAREER or "Next chapter" (the onboarding races).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 
@@ -11,6 +12,7 @@ namespace Drasario.Player
     public static class StoryData
     {
         public const int Book = 7001, Chapter = 7101, InfiniteChapter = 7102, NextChapter = 7103, Event = 7201, FirstPlaceCredits = 5000;
+        public const int ShoplessChapter = 7105, ShoplessEvent = 7241, ShoplessNextEvent = 7242, ShoplessCredits = 3000;
 
         public static Fields Data() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.BookDescription",
             ("_uniqueId", Book), ("_name", "Main"), ("_engineerGainLimit", 1), ("_infiniteChapter", F(("_uniqueId", InfiniteChapter), ("_name", "Infinite"))),
@@ -27,6 +29,14 @@ namespace Drasario.Player
                         ("_firstTimeCompletionReward", New("Drasario.GCU3.Catalogs.EngineerReward", ("_amount", 1))))),
                     ("_raceContext", F(("_race", RaceSelection.Race), ("_lapCount", 1), ("_vehicleSelectionOverride", New("Drasario.GCU3.Catalogs.LastBoughtVehicleSelectionOverride"))))) })),
                 F(("_uniqueId", NextChapter), ("_name", "Chapter 2"),
-                    ("_chapterPerformanceShopAvailability", New("Drasario.GCU3.Catalogs.OnlyMainPerformanceShop", ("_mainPerformanceShopCountryUid", CountryData.France)))) })) });
+                    ("_chapterPerformanceShopAvailability", New("Drasario.GCU3.Catalogs.OnlyMainPerformanceShop", ("_mainPerformanceShopCountryUid", CountryData.France)))),
+                F(("_uniqueId", ShoplessChapter), ("_name", "Chapter 4"),
+                    ("_mandatoryEvents", new object[] { ShoplessRace(ShoplessEvent, "Chapter 4 race"), ShoplessRace(ShoplessNextEvent, "Chapter 4 second race") })) })) });
+
+        /// <summary>A race of the shopless chapter: the race in France, one lap with the car last bought, its first place rewarded.</summary>
+        private static Fields ShoplessRace(int id, string name) => F(("_uniqueId", id), ("_editionName", name),
+            ("_rewards", F(("_firstPositionReward", New("Drasario.GCU3.Catalogs.CurrencyReward",
+                ("_currency", F(("_currencyTypeId", Career.Prices.Credits), ("_credits", ShoplessCredits))))))),
+            ("_raceContext", F(("_race", RaceSelection.Race), ("_lapCount", 1), ("_vehicleSelectionOverride", New("Drasario.GCU3.Catalogs.LastBoughtVehicleSelectionOverride")))));
     }
 }
