@@ -103,6 +103,7 @@ namespace Drasario.Player
                 {
                     if (menu == "Drasario.GCU3.Game.Credits.CreditsMenu") { Menus.Credits.Build(root); return; }
                     Add(root, "UnityEngine.Canvas");
+                    if (Menus.OnBoarding.Build(root, menu)) return;
                     TitleScreen.HiddenMenu(root, menu);
                 }, true);
                 fields[i] = (CommonMenuPrefabs[i].field, Guid(path));

@@ -16,6 +16,8 @@ namespace Drasario.Player
         {
             ("Drasario.Core.Localization.LocalizationCatalog", LocalizationData.Data),
             ("Drasario.Game.OnBoarding.OnBoardingCatalog", OnBoardingData.Data),
+            ("Drasario.GCU3.Catalogs.DialogStagesCatalog", OnBoardingData.Stages),
+            ("Drasario.GCU3.Catalogs.CharacterCatalog", OnBoardingData.Characters),
             ("Drasario.GCU3.Catalogs.CountryCatalog", CountryData.Data),
             ("Drasario.GCU3.Catalogs.StoryCatalog", StoryData.Data),
             ("Drasario.GCU3.Catalogs.CarDealerCatalog", CarDealerData.Data),

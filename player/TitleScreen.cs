@@ -23,6 +23,7 @@ namespace Drasario.Player
             Career.CarDealer.Register();
             Career.PerformanceShop.Register();
             Career.ShopBuildings.Register();
+            Menus.OnBoarding.Register();
         }
 
         private static void Build()

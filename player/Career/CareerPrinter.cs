@@ -2,7 +2,7 @@
 // owned (each by its model, with its rating and the parts fitted, once it has been built), the parts crafted and the buildings owned and not placed, read from the save strategy's player module; and the
 // buildings placed in France's performance shop (its cell, orientation and rank, and the car docked in it), read from the static shop module;
 // the engineers in the shop's scene (where each stands, and the spot it works or rests at);
-// and whether the first chapter's race is completed, the current chapter and the events completed, read from the story's progression.
+// and whether the first chapter's race is completed, the current chapter and the events completed, read from the story's progression; each onboarding container's state and current step, read from its save module.
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -52,6 +52,8 @@ namespace Drasario.Player.Career
             if (story == null || !story.TryGetBookProgression((Drasario.Core.UniqueId)StoryData.Book, out var book)) yield break;
             var done = new List<string>();
             foreach (var chapter in book.Chapters) foreach (var ev in chapter.Events) if (ev.CompletionState == CompletionState.Completed) done.Add(ev.UniqueId.ToString());
+            foreach (var container in GCU3SaveStrategy.Instance.GetModule<GCU3OnBoardingSaveModule>().SaveData.ConstructSaveDataNewList())
+                yield return $"onboarding: container {container.UniqueId} {container.State}, step {(container.StepSystemSaveData as Drasario.Game.OnBoarding.SequentialStepsSaveData)?.CurrentStepId}";
             yield return $"story: current chapter {(book.TryGetCurrentChapterProgressionSaveData(out var current) ? current.UniqueId.ToString() : "none")}; events completed: " + (done.Count == 0 ? "none" : string.Join(" ", done));
         }
     }

@@ -85,6 +85,20 @@ namespace Drasario.Player
             ("NATIONALITY_FRENCH", "French"),
             ("REGION_EUROPE", "Europe"),
             ("STORY_NEXT_CHAPTER", "Next chapter"),
+            // The onboarding of the shopless chapter: its dialogue, its instructions, the driving assistance wizard's presets and steps.
+            ("ONBOARDING_DIALOGUE", "No workshop in this chapter: its races start straight away. Win them to earn your credits."),
+            ("ONBOARDING_INSTRUCTIONS_TITLE", "Race won"),
+            ("ONBOARDING_INSTRUCTIONS_BODY", "Your rewards are in your wallet. The next race of the chapter is about to start."),
+            ("ASSISTANCE_WIZARD_CRUISE", "Cruise"),
+            ("ASSISTANCE_WIZARD_CRUISE_TOOLTIP", "Steering, braking and drift assisted as much as they can be."),
+            ("ASSISTANCE_WIZARD_DYNAMIC", "Dynamic"),
+            ("ASSISTANCE_WIZARD_DYNAMIC_TOOLTIP", "Some help on steering, braking and drift."),
+            ("ASSISTANCE_WIZARD_SPORT", "Sport"),
+            ("ASSISTANCE_WIZARD_SPORT_TOOLTIP", "No assistance: the car is all yours."),
+            ("ASSISTANCE_STEP_OFF", "Off"),
+            ("ASSISTANCE_STEP_LOW", "Low"),
+            ("ASSISTANCE_STEP_MED", "Medium"),
+            ("ASSISTANCE_STEP_HIGH", "High"),
 
             // The options' panels: their choices.
             ("LANGUAGE_ENGLISH", "English"),

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UI package (UnityEngine.UI.Selectable): not the engine; the selectable registry,
+// Stand-in for Unity's UI package (UnityEngine.UI.Selectable): not the engine; the selectable registry (a copy registers on its own),
 // interactable state (with the CanvasGroups above it), selection state from pointer and selection events,
 // automatic and explicit navigation, and the color tint transition applied at once.
 using System;
@@ -13,7 +13,6 @@ namespace UnityEngine.UI
     {
         private static Selectable[] s_Selectables = new Selectable[10];
         private static int s_SelectableCount = 0;
-        private bool m_Registered = false;
 
         protected enum SelectionState
         {
@@ -31,6 +30,8 @@ namespace UnityEngine.UI
         [SerializeField] private Graphic m_TargetGraphic;
 
         private int m_CurrentIndex = -1;
+        // Registered when the registry holds this one at its index (a copy, which carries the index, is not).
+        private bool Registered => m_CurrentIndex >= 0 && m_CurrentIndex < s_SelectableCount && s_Selectables[m_CurrentIndex] == this;
 
         protected Selectable() { }
 
@@ -107,7 +108,7 @@ namespace UnityEngine.UI
 
         protected override void OnEnable()
         {
-            if (m_Registered) return;
+            if (Registered) return;
             base.OnEnable();
 
             if (s_SelectableCount == s_Selectables.Length)
@@ -125,7 +126,6 @@ namespace UnityEngine.UI
             s_SelectableCount++;
             isPointerDown = false;
             DoStateTransition(currentSelectionState, true);
-            m_Registered = true;
         }
 
         protected override void OnTransformParentChanged()
@@ -138,14 +138,14 @@ namespace UnityEngine.UI
 
         protected override void OnDisable()
         {
-            if (!m_Registered) return;
+            if (!Registered) return;
             s_SelectableCount--;
             s_Selectables[s_SelectableCount].m_CurrentIndex = m_CurrentIndex;
             s_Selectables[m_CurrentIndex] = s_Selectables[s_SelectableCount];
             s_Selectables[s_SelectableCount] = null;
             InstantClearState();
             base.OnDisable();
-            m_Registered = false;
+            m_CurrentIndex = -1;
         }
 
         protected SelectionState currentSelectionState
