@@ -164,6 +164,7 @@ namespace Drasario.Tests.GCU3UI
             }
             using var run = new TitleScreenRun(save: save);
             run.Play("career-race.txt");
+            s_RaceSave ??= run.KeepSave();
             Assert.Contains("RaceRewardMenu", run.Contexts);
             Assert.Equal(10000 + 5000, GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.Wallet.Currencies[0].Credits);
             Assert.True(Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted(
@@ -171,6 +172,22 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(completed);
             Assert.NotNull(run.Focused<Drasario.GCU3.UI.PerformanceShop.FreeRoamMenu>());
             Assert.Empty(run.Exceptions);
+        }
+
+        private static string s_RaceSave;
+
+        /// <summary>The save that career.txt then career-race.txt leave (kept by the test above, else played once).</summary>
+        internal static string RaceSave()
+        {
+            if (s_RaceSave != null) return s_RaceSave;
+            string save = null;
+            foreach (string input in new[] { "career.txt", "career-race.txt" })
+            {
+                using var step = new TitleScreenRun(save: save);
+                step.Play(input);
+                save = step.KeepSave();
+            }
+            return s_RaceSave = save;
         }
 
         private const string ShopItem = "PerformanceShopGameMode/uiRoot/PerformanceShopMenuContainer(Clone)/BuildingSelectionMenu/itemsPanel/panelsContainer/"
