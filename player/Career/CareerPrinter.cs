@@ -4,7 +4,7 @@
 // the engineers in the shop's scene (where each stands, and the spot it works or rests at); the cars shown in the scene (each
 // vehicle actor's model and the paint its customization applies in each zone);
 // whether the first chapter's race is completed, the story's current chapter and its completed events, and the country last visited,
-// read from the story's progression.
+// read from the story's progression; each onboarding container's state and current step, read from its save module.
 using System.Collections.Generic;
 using Drasario.GCU3.Game.Save;
 using Drasario.GCU3.Save;
@@ -69,6 +69,8 @@ namespace Drasario.Player.Career
             yield return "the story's completed events: " + (done.Count == 0 ? "none" : string.Join(", ", done));
             int country = (int)GCU3SaveStrategy.Instance.GetModule<GCU3StoryProgressionSaveModule>().StoryProgressionSaveData.LastVisitedCountryUid;
             yield return "the story's last visited country: " + (country == CountryData.Japan ? "Japan" : country == CountryData.France ? "France" : "none");
+            foreach (var container in GCU3SaveStrategy.Instance.GetModule<GCU3OnBoardingSaveModule>().SaveData.ConstructSaveDataNewList())
+                yield return $"onboarding: container {container.UniqueId} {container.State}, step {(container.StepSystemSaveData as Drasario.Game.OnBoarding.SequentialStepsSaveData)?.CurrentStepId}";
         }
     }
 }

@@ -171,6 +171,7 @@ namespace Drasario.Tests.GCU3UI
             }
             using var run = new TitleScreenRun(save: save);
             run.Play("career-race.txt");
+            s_RaceSave ??= run.KeepSave();
             Assert.Contains("RaceRewardMenu", run.Contexts);
             Assert.Equal(10000 + 5000, GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.Wallet.Currencies[0].Credits);
             Assert.True(Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted(
