@@ -91,6 +91,10 @@ namespace Drasario.GCU3.Achievements
         [SerializeField]
         private CompleteChapterAchievementParameters _finishChapter8AchievementParameter = null;
 
+        /// <summary>
+        /// Serialized but never read when agents are built, so assigning an id here unlocks
+        /// nothing.
+        /// </summary>
         [SerializeField, Tooltip("This is not used on PS5")]
         private AchievementParameter _creditsWatchedAchievementParameter = null;
 
