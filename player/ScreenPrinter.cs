@@ -1,5 +1,5 @@
 // The screen, as text: at the end of each frame the player looks at what a screen would show, and each
-// time the focused menu context, the active menus, the selected object or the players' devices change, it prints
+// time the focused menu context, the active menus, their tabs' panels shown, the selected object or the players' devices change, it prints
 // them (the selected object with its place among the items of its list; each player with the devices paired to
 // it) with the texts that the menus' active text components hold (art is not drawn: only texts are shown).
 using System;
@@ -45,7 +45,13 @@ namespace Drasario.Player
             var key = new StringBuilder();
             key.Append(players).Append('|');
             key.Append(context == null ? "-" : context.GetType().FullName + "@" + context.GetHashCode());
-            foreach (IMenu menu in menus) key.Append('|').Append(menu.GetInstanceID());
+            foreach (IMenu menu in menus)
+            {
+                key.Append('|').Append(menu.GetInstanceID());
+                // A menu's tabs: which of their panels show.
+                foreach (Drasario.CoreUI.Tab tab in menu.GetComponentsInChildren<Drasario.CoreUI.Tab>(true))
+                    key.Append(tab.ToggableObject != null && tab.ToggableObject.activeSelf ? '+' : '-');
+            }
             key.Append('|').Append(selected == null ? 0 : selected.GetInstanceID());
             if (key.ToString() == s_Last) return;
             s_Last = key.ToString();

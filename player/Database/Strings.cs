@@ -29,6 +29,8 @@ namespace Drasario.Player
             ("FREEPLAY_DIFFICULTY_NORMAL", "Normal"),
             ("VEHICLE_ROADSTER", "Roadster"),
             ("VEHICLE_COUPE", "Coupe"),
+            ("VEHICLE_ROADSTER_TRIVIA", "A light two-seater with its engine up front, built for winding country roads."),
+            ("VEHICLE_COUPE_TRIVIA", "A sturdy four-seat coupe whose engine was tuned for long motorway runs."),
             ("PART_TYPE_WEIGHT_REDUCTION", "Weight Reduction"),
             ("PART_STOCK_BODY", "Stock Body"),
             ("PART_LIGHT_BODY", "Light Body"),

@@ -1,5 +1,5 @@
 // The vehicle catalogs' data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
-// name, year and nationality, its two weight reductions (stock and light), its one model (tagged with the dealer's car
+// name, year, nationality and trivia (its bio), its two weight reductions (stock and light), its one model (tagged with the dealer's car
 // group) and its physics description (VehiclePhysicsData), the traffic's vehicle (Traffic), and the catalog's configuration
 // (with the nationality, French, the one vehicle category, of every vehicle, and the dealer's car group); the part types
 // (the weight reduction) and the paints (none, and the configuration with no paint zone and no shader applier).
@@ -15,7 +15,8 @@ namespace Drasario.Player
         /// <summary>The car group of the dealer's cars (the story's first chapter unlocks it): a tag of each model.</summary>
         public const int StarterGroup = 5900;
 
-        /// <summary>Each vehicle's model: its name and the localization key of its name, and the vehicle's year.</summary>
+        /// <summary>Each vehicle's model: its name and the localization key of its name (and of its trivia, the key's
+        /// _TRIVIA), and the vehicle's year.</summary>
         private static readonly (string name, string key, string year)[] Models = { ("Roadster", "VEHICLE_ROADSTER", "1998"), ("Coupe", "VEHICLE_COUPE", "2004") };
 
         /// <summary>Each vehicle's physics description (VehiclePhysicsData).</summary>
@@ -33,11 +34,12 @@ namespace Drasario.Player
                         ("_localizedName", F(("_identifier", Models[i].key))),
                         ("_tagCollection", F(("_tags", new object[] { F(("_uniqueId", StarterGroup)) })))) }),
                     ("_vehiclePhysics", New("Drasario.Racing.Catalogs.VehiclePhysics", ("_physicsDescriptionId", Physics[i]))));
-                // Its extensions that the race reads: its dashboard (none: a default reference) and its gearbox's type; and the
-                // car dealer's: its downloadable content (none unlocks it).
+                // Its extensions that the race reads: its dashboard (none: a default reference) and its gearbox's type; the
+                // car dealer's: its downloadable content (none unlocks it); and the car card's bio's: its trivia.
                 Set(vehicles[i], ("_managedExtensions", New("Drasario.Core.FileSystem.DescriptionExtensionsList", ("_extensions", new[] {
                     New("Drasario.GCU3.Vehicle.DashboardVehicleDescriptionExtension"), New("Drasario.GCU3.Vehicle.GearboxTypeVehicleDescriptionExtension"),
-                    New("Drasario.GCU3.Vehicle.DLCVehicleDescriptionExtension") }))));
+                    New("Drasario.GCU3.Vehicle.DLCVehicleDescriptionExtension"),
+                    New("Drasario.GCU3.Vehicle.TriviaVehicleDescriptionExtension", ("_loreText", F(("_identifier", Models[i].key + "_TRIVIA")))) }))));
             }
             // The configuration's nationality (the vehicles', French) and its GCU3 extension: the one vehicle category (every vehicle's, from an IP of 0).
             return CatalogData(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Append(vehicles, Traffic.VehicleDescription())), Set(Description("Drasario.Racing.Catalogs.VehicleCatalogConfigurationDescription", ("_uniqueId", Configuration),

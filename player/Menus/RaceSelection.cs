@@ -265,17 +265,29 @@ namespace Drasario.Player
             {
                 Set(panel, ("_uiConfiguration", RestrictionUIConfiguration()));
             }
-            // The statistics gauges: the formater's ranges, and a gauge with its value and delta texts for each statistic.
+            // The car card: its statistics panel (the formater's ranges, and a gauge with its value and delta texts for each
+            // statistic) and its bio panel (the region's name, the year and the style points as texts beside the tags' blank
+            // icons, and the trivia), each the panel of a tab of the card's cyclic tab group: the bio's first, the statistics'
+            // second (the workshops' indexes), shown first.
             foreach (Component gauges in menu.GetComponentsInChildren(Find("Drasario.GCU3.UI.PerformancePartGaugesPanel"), true))
             {
                 Set(gauges, ("_formater", StatisticsFormater()), ("_gaugesToShowSettings", Asset("Drasario.GCU3.UI.StatisticGaugesToShowByPartType")));
+                var statistics = (GameObject)Get(gauges, "_statisticsPanel");
                 foreach (string list in new[] { "_speedGauges", "_accelerationGauges0To100Kph", "_accelerationGauges0To200Kph", "_horsePowerGauges",
                     "_weightPerHorsePowerGauges", "_brakeGauges", "_handlingGauges", "_weightGauges", "_piDifferentialUI" })
                 {
-                    GameObject gauge = Obj(list.TrimStart('_'), gauges.transform, true);
+                    GameObject gauge = Obj(list.TrimStart('_'), statistics.transform, true);
                     Set(gauges, (list, new object[] { Add(gauge, "Drasario.GCU3.UI.PerformanceDifferentialUI",
                         ("_valueText", MenuParts.Text(gauge, "Value", "")), ("_deltaText", MenuParts.Text(gauge, "Delta", ""))) }));
                 }
+                GameObject bio = ((Component)Get(gauges, "_vehicleBioPanel")).gameObject;
+                Set(gauges, ("_regionLocalizedTexts", new object[] { Add(MenuParts.Text(bio, "Region", "").gameObject, "Drasario.Core.UI.LocalizedTextMeshPro") }),
+                    ("_yearOfConstructionTexts", new object[] { MenuParts.Text(bio, "Year", "") }), ("_stylePointsTexts", new object[] { MenuParts.Text(bio, "StylePoints", "") }),
+                    ("_vehicleCategoryComponents", new object[0]));
+                var tabGroup = (Component)Get(gauges, "_tabGroup");
+                Set(tabGroup, ("_isCyclic", true), ("_defaultSelectionIndex", 1), ("_staticTabList", new object[] {
+                    Add(Obj("BioTab", tabGroup.transform, true), "Drasario.CoreUI.Tab", ("_toggableObject", bio)),
+                    Add(Obj("StatisticsTab", tabGroup.transform, true), "Drasario.CoreUI.Tab", ("_toggableObject", statistics)) }));
             }
             return component;
         }
