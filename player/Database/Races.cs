@@ -1,5 +1,5 @@
-// The free play's race in Database.db: the topology in France, the track on it and the classic race on that
-// track (the ids and scene names that the race selection uses, RaceSelection; the story's event races it too, its
+// The free play's race in Database.db: the topology in France, the track on it (with its intro cinematic, RaceMenus)
+// and the classic race on that track (the ids and scene names that the race selection uses, RaceSelection; the story's event races it too, its
 // player placed first on the grid).
 using System.Linq;
 using static Drasario.Player.DatabaseFile;
@@ -16,7 +16,8 @@ namespace Drasario.Player
         public static Fields Tracks() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.TrackDescription",
             ("_uniqueId", RaceSelection.Track), ("_trackName", "Circuit de France"), ("_topology", RaceSelection.Topology),
             ("_trackScene", RaceSelection.TrackScene), ("_lapCountInFreeMode", 1), ("_localizedName", F(("_identifier", "TRACK_FRANCE"))),
-            ("_markers", RaceCourse.Markers()), ("_raceMarkerModelSetId", RaceRoot.MarkerModelSet)) });
+            ("_markers", RaceCourse.Markers()), ("_raceMarkerModelSetId", RaceRoot.MarkerModelSet),
+            ("_raceCinematicIntroAssetRef", F(("_assetGUID", Guid(RaceMenus.CinematicIntroPath))))) });
 
         public static Fields RaceList() => CatalogData(new[] { Description("Drasario.GCU3.Catalogs.RaceDescription",
             ("_uniqueId", RaceSelection.Race), ("_editorName", "Sprint"), ("_trackUID", RaceSelection.Track), ("_racePlacementProvider", RaceCourse.Grid()),

@@ -56,7 +56,7 @@ namespace Drasario.Player
                     ("_raceStartCount", Asset("Drasario.Core.Inputs.TimeVibrationData")), ("_raceStartGo", Asset("Drasario.Core.Inputs.TimeVibrationData")))),
                 ("_countdownParameters", Parameters("Drasario.GCU3.GCU3CountdownParameters", "_countdownPrefabAsset", "RaceCountdownMenu", RaceMenus.Countdown)),
                 ("_raceCinematicIntroMenuParameters", Parameters("Drasario.GCU3.RaceMode.RaceCinematicIntroMenuParameters", "_raceCinematicIntroMenuPrefabAsset",
-                    "RaceCinematicIntroMenu", root => TitleScreen.HiddenMenu(root, "Drasario.GCU3.Race.UI.RaceCinematicIntroMenu"))),
+                    "RaceCinematicIntroMenu", RaceMenus.CinematicIntroMenu)),
                 ("_freeRaceEndMenuModuleParameters", Parameters("Drasario.GCU3.FreeRaceEndMenuModuleParameters", "_freeRaceEndMenu", "FreeRaceEndMenu", RaceMenus.FreeRaceEnd)),
                 ("_endRaceRewardModuleParameters", Parameters("Drasario.GCU3.Race.UI.EndRaceRewardMenuModuleParameters", "_endRaceRewardMenuPrefabAsset",
                     "EndRaceRewardMenu", Career.CareerRace.RewardMenu)),

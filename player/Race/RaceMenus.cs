@@ -1,5 +1,5 @@
-// The classic race's menus, built in code as their prefab files would hold them (art blank): the countdown (its
-// director plays the countdown's timeline, four seconds), the race HUD, the across-the-line banner (its director
+// The classic race's menus, built in code as their prefab files would hold them (art blank): the intro cinematic and its
+// menu (a skip button), the countdown (its director plays the countdown's timeline, four seconds), the race HUD, the across-the-line banner (its director
 // plays a flash, two seconds), the end of race with its leaderboard (a row per racer: rank, name, vehicle, time)
 // and its continue button, and the free race's end with its buttons (retry, race selection, title screen, performance
 // shop); each button's click calls the menu's handler as the inspector binds it.
@@ -19,6 +19,21 @@ namespace Drasario.Player
         {
             Component menu = TitleScreen.HiddenMenu(root, "Drasario.GCU3.Race.UI.RaceCountDownMenu");
             ((PlayableDirector)Get(menu, "_playableDirector")).playableAsset = Timeline("Countdown", 4.0);
+        }
+
+        /// <summary>The path of the race's intro cinematic, which France's track names (RaceData.Tracks).</summary>
+        public const string CinematicIntroPath = "Assets/GCU3/Prefabs/Race/RaceCinematicIntro_France.prefab";
+
+        /// <summary>The race's intro cinematic, loaded by the GUID of its path: its director plays a blank timeline of three
+        /// seconds (its shots and camera tracks are art, none here).</summary>
+        public static void CinematicIntro() => Prefab(CinematicIntroPath, root => ((PlayableDirector)Get(
+            AddWired(root, "Drasario.GCU3.RaceMode.RaceCinematicIntro", 1), "_playableDirector")).playableAsset = Timeline("RaceCinematicIntro", 3.0));
+
+        /// <summary>The intro's menu: its skip button (selected: submit presses it), whose click skips the intro.</summary>
+        public static void CinematicIntroMenu(GameObject root)
+        {
+            Component menu = TitleScreen.HiddenMenu(root, "Drasario.GCU3.Race.UI.RaceCinematicIntroMenu");
+            Set(menu, ("_defaultSelectable", MenuParts.Button(root, "SkipButton", "SKIP", menu, "OnSkipButtonPressed")));
         }
 
         /// <summary>The user's HUD (the racer view's UI), hidden until the countdown ends.</summary>

@@ -20,6 +20,7 @@ namespace Drasario.Player
             Add(Obj("QualityManager"), "Drasario.Common.Quality.QualityManager");
             Add(Obj("CameraManager"), "Drasario.Game.Camera.CameraManager", ("_defaultCameraPrefab", CameraPrefab("DefaultCamera")));
             VehicleModels.Register();
+            RaceMenus.CinematicIntro();
         }
 
         /// <summary>A camera prefab: the camera and the brain that blends its virtual cameras.</summary>

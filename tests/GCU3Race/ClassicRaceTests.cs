@@ -105,6 +105,30 @@ namespace Drasario.Tests.GCU3Race
             Assert.Empty(run.Exceptions);
         }
 
+        /// <summary>player/input/race-intro.txt: the track's intro cinematic plays before the countdown, with its menu; enter
+        /// presses its skip button: the intro stops, the countdown starts at once and the race after it (the intro's own three
+        /// seconds not awaited).</summary>
+        [Fact]
+        public void TheTracksIntroCinematicPlaysBeforeTheCountdownAndItsSkipButtonSkipsIt()
+        {
+            using var run = new Drasario.Tests.GCU3UI.TitleScreenRun();
+            Press("enter");
+            Assert.True(run.RunUntil(() => Focused()?.Handler is Drasario.GCU3.MyDorvolia.MyDorvoliaEmailMenu, 600));
+            foreach (string key in new[] { "downArrow", "downArrow", "enter" }) Step(key);
+            Assert.True(run.RunUntil(() => Focused() is TitleScreenMenuContext, 600));
+            Engine.RunFrames(6);
+            foreach (string key in new[] { "downArrow", "enter", "enter", "enter", "enter", "enter", "enter", "upArrow", "enter" }) Step(key);
+            Assert.True(run.RunUntil(() => Focused()?.Handler is Drasario.GCU3.Race.UI.RaceCinematicIntroMenu, 3000));
+            var race = (ClassicRaceMode)GameModeManager.Instance.CurrentGameMode;
+            Assert.True(race.TryGetFirstModuleOfType(out RaceCinematicIntroGameModeModule intro));
+            Assert.True(intro.RaceCinematicIntro.gameObject.activeSelf);
+            Engine.RunFrames(30);
+            Step("enter");
+            Assert.False(intro.RaceCinematicIntro.gameObject.activeSelf);
+            Assert.True(run.RunUntil(() => race.IsRaceStarted, 300));
+            Assert.Empty(run.Exceptions);
+        }
+
         /// <summary>player/input/race.txt: once the race has started, escape shows its pause menu, whose GIVE UP (confirmed)
         /// finishes the race given up; a race given up skips the classic race's end menu (its results) for the free race
         /// end menu. Then race-retry.txt's RETRY and RACE SELECTION: RETRY (confirmed) restarts the race, its racers back on

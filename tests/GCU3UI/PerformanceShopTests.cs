@@ -167,6 +167,28 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(run.RunUntil(() => workshop.DockedActor != null, 300));
         }
 
+        /// <summary>player/input/shop-card-bio.txt: in the workshop menu, the alternative menu 2 (the gamepad's north button, then y on
+        /// the keyboard) cycles the docked car's card from its statistics to its bio (region, year, style points, trivia) and back.</summary>
+        [Fact]
+        public void TheCarCardsAlternativeMenu2ShowsItsBioThenItsStatisticsAgain()
+        {
+            using var run = FromDockSave();
+            var bio = new System.Collections.Generic.HashSet<string>();
+            bool statisticsAgain = false;
+            run.Play("shop-card-bio.txt", () =>
+            {
+                var card = run.Focused<PerformanceShopWorkshopMenu>()?.GetComponentInChildren<PerformancePartGaugesPanel>();
+                foreach (var text in card?.GetComponentsInChildren<VehicleBioPanel>().SelectMany(panel => panel.GetComponentsInChildren<TMPro.TextMeshProUGUI>()) ?? new TMPro.TextMeshProUGUI[0])
+                    bio.Add(text.text);
+                if (UnityEngine.Time.frameCount == 1950)
+                    statisticsAgain = card.GetComponentInChildren<VehicleBioPanel>() == null && card.GetComponentInChildren<PerformanceDifferentialUI>() != null;
+            });
+            Assert.Superset(new System.Collections.Generic.HashSet<string> { "French", "1998",
+                System.Linq.Enumerable.Single(Drasario.Player.Strings.English, entry => entry.key == "VEHICLE_ROADSTER_TRIVIA").text }, bio);
+            Assert.True(statisticsAgain);
+            Assert.Empty(run.Exceptions);
+        }
+
         /// <summary>player/input/shop-upgrade.txt: the workshop menu's upgrade button, the second rank confirmed: paid and the
         /// workshop's rank raised; the next run finds it at that rank.</summary>
         [Fact]
