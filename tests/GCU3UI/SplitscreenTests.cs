@@ -73,9 +73,9 @@ namespace Drasario.Tests.GCU3UI
             try
             {
                 // The file's menu lines from press start, its drive from the race's start, then the end menus as each shows.
-                TitleScreenRun.PlayLines("splitscreen-race.txt", (frame, line) => frame < 2721);
+                TitleScreenRun.PlayLines("splitscreen-race.txt", (frame, line) => frame < 2738);
                 Assert.True(run.RunUntil(() => GameModeManager.Instance.CurrentGameMode is Drasario.Racing.Game.RaceMode race && race.IsRaceStarted, 3000));
-                TitleScreenRun.PlayLines("splitscreen-race.txt", (frame, line) => frame >= 2721 && frame < 6300);
+                TitleScreenRun.PlayLines("splitscreen-race.txt", (frame, line) => frame >= 2738 && frame < 6317);
                 Assert.True(run.RunUntil(() => run.Focused<AcrossTheLineMenu>() != null, 4500));
             }
             finally { RacerProgression.NewLapEvent -= onLap; }
