@@ -1,7 +1,8 @@
 // The screen, as text: at the end of each frame the player looks at what a screen would show, and each
-// time the focused menu context, the active menus, their tabs' panels shown, the selected object or the players' devices change, it prints
-// them (the selected object with its place among the items of its list; each player with the devices paired to
-// it) with the texts that the menus' active text components hold (art is not drawn: only texts are shown).
+// time the focused menu context, the active menus, their tabs' panels shown, the selected object or the players'
+// devices change, it prints them (the selected object with its place among the items of its list; each player with
+// the devices paired to it) with the texts that the menus' active text components hold (art is not drawn: only texts
+// are shown).
 using System;
 using System.Collections.Generic;
 using System.Text;

@@ -1,6 +1,6 @@
 // The free play's race in Database.db: the topology in France, the track on it (with its intro cinematic, RaceMenus)
-// and the classic race on that track (the ids and scene names that the race selection uses, RaceSelection; the story's event races it too, its
-// player placed first on the grid).
+// and the classic race on that track (the ids and scene names that the race selection uses, RaceSelection; the story's
+// event races it too, its player placed first on the grid).
 using System.Linq;
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;

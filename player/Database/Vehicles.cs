@@ -1,8 +1,9 @@
 // The vehicle catalogs' data in Database.db: the free play's two vehicles (RaceSelection.Vehicles), each with its
-// name, year, nationality and trivia (its bio), its two weight reductions (stock and light), its one model (tagged with the dealer's car
-// group) and its physics description (VehiclePhysicsData), the traffic's vehicle (Traffic), and the catalog's configuration
-// (with the nationality, French, the one vehicle category, of every vehicle, and the dealer's car group); the part types
-// (the weight reduction) and the paints (none, and the configuration with no paint zone and no shader applier).
+// name, year, nationality and trivia (its bio), its two weight reductions (stock and light), its one model (tagged with
+// the dealer's car group) and its physics description (VehiclePhysicsData), the traffic's vehicle (Traffic), and the
+// catalog's configuration (with the nationality, French, the one vehicle category, of every vehicle, and the dealer's
+// car group); the part types (the weight reduction) and the paints (none, and the configuration with no paint zone and
+// no shader applier).
 using static Drasario.Player.DatabaseFile;
 using static Drasario.Player.SceneFile;
 

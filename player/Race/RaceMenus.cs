@@ -1,8 +1,8 @@
 // The classic race's menus, built in code as their prefab files would hold them (art blank): the intro cinematic and its
-// menu (a skip button), the countdown (its director plays the countdown's timeline, four seconds), the race HUD, the across-the-line banner (its director
-// plays a flash, two seconds), the end of race with its leaderboard (a row per racer: rank, name, vehicle, time)
-// and its continue button, and the free race's end with its buttons (retry, race selection, title screen, performance
-// shop); each button's click calls the menu's handler as the inspector binds it.
+// menu (a skip button), the countdown (its director plays the countdown's timeline, four seconds), the race HUD, the
+// across-the-line banner (its director plays a flash, two seconds), the end of race with its leaderboard (a row per
+// racer: rank, name, vehicle, time) and its continue button, and the free race's end with its buttons (retry, race
+// selection, title screen, performance shop); each button's click calls the menu's handler as the inspector binds it.
 using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.Timeline;

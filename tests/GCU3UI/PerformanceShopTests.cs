@@ -178,8 +178,8 @@ namespace Drasario.Tests.GCU3UI
             run.Play("shop-card-bio.txt", () =>
             {
                 var card = run.Focused<PerformanceShopWorkshopMenu>()?.GetComponentInChildren<PerformancePartGaugesPanel>();
-                foreach (var text in card?.GetComponentsInChildren<VehicleBioPanel>().SelectMany(panel => panel.GetComponentsInChildren<TMPro.TextMeshProUGUI>()) ?? new TMPro.TextMeshProUGUI[0])
-                    bio.Add(text.text);
+                var shown = card?.GetComponentInChildren<VehicleBioPanel>();
+                if (shown != null) foreach (var text in shown.GetComponentsInChildren<TMPro.TextMeshProUGUI>()) bio.Add(text.text);
                 if (UnityEngine.Time.frameCount == 1950)
                     statisticsAgain = card.GetComponentInChildren<VehicleBioPanel>() == null && card.GetComponentInChildren<PerformanceDifferentialUI>() != null;
             });
