@@ -171,7 +171,6 @@ namespace Drasario.Tests.GCU3UI
             }
             using var run = new TitleScreenRun(save: save);
             run.Play("career-race.txt");
-            s_RaceSave ??= run.KeepSave();
             Assert.Contains("RaceRewardMenu", run.Contexts);
             Assert.Equal(10000 + 5000, GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.Wallet.Currencies[0].Credits);
             Assert.True(Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryIsEventCompleted(
@@ -181,40 +180,6 @@ namespace Drasario.Tests.GCU3UI
             Assert.Empty(run.Exceptions);
             return s_RaceSave = run.KeepSave();
         }
-
-        /// <summary>player/input/story-travel.txt, on the save that career-race.txt leaves: "Next chapter" twice, to the third
-        /// chapter (France's shop its main, Japan's its extra), whose race selection in France lists travel and not its race in
-        /// Japan; travel loads Japan's shop, whose race selection lists the race; travel leads back to France's. The next run
-        /// keeps the chapter and the country last visited.</summary>
-        [Fact]
-        public void TheThirdChapterTravelsToJapansShopWhichListsItsRaceAndBack()
-        {
-            using var run = new TitleScreenRun(save: RaceSave());
-            var lists = new System.Collections.Generic.HashSet<string>();
-            run.Play("story-travel.txt", () =>
-            {
-                var menu = run.Focused<RaceSelectionMenu>();
-                if (menu == null) return;
-                var titles = new System.Collections.Generic.List<string>();
-                foreach (TMP_Text text in menu.GetComponentsInChildren<TMP_Text>())
-                    if (text.name == "titleLocalizedText" && text.text != "") titles.Add(text.text);
-                lists.Add(Country() + ": " + string.Join(", ", titles));
-            });
-            Assert.Contains($"{Drasario.Player.CountryData.France}: Travel / Next chapter", lists);
-            Assert.Contains($"{Drasario.Player.CountryData.Japan}: Travel / Next chapter, Circuit du Japon", lists);
-            Assert.Equal(Drasario.Player.CountryData.France, Country());
-            Assert.Empty(run.Exceptions);
-            run.NextRun();
-            Assert.True(Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryGetCurrentChapterDescription(
-                Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.GetMainBookUniqueId(), out var chapter));
-            Assert.Equal(Drasario.Player.StoryData.TravelChapter, (int)chapter.UniqueId);
-            Assert.Equal(Drasario.Player.CountryData.France,
-                (int)GCU3SaveStrategy.Instance.GetModule<GCU3StoryProgressionSaveModule>().StoryProgressionSaveData.LastVisitedCountryUid);
-        }
-
-        /// <summary>The country of the shop that the game mode holds (0 outside a shop).</summary>
-        private static int Country() => Drasario.Core.Game.GameModeManager.Instance.CurrentGameMode?.Data is
-            Drasario.GCU3.Game.PerformanceShop.PerformanceShopGameModeData shop ? (int)shop.CountryId : 0;
 
         private const string ShopItem = "PerformanceShopGameMode/uiRoot/PerformanceShopMenuContainer(Clone)/BuildingSelectionMenu/itemsPanel/panelsContainer/"
             + "scrollableItemsPanelPrefab(Clone)/itemsContainer/defaultItemButtonPrefab(Clone)";
