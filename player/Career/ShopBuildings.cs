@@ -50,7 +50,7 @@ namespace Drasario.Player.Career
         }
 
         /// <summary>The workshop's menu: its lists (Templates), its upgrade and engineers buttons (at the bottom right, where the pointer
-        /// hits them), whose clicks ask for the upgrade and the engineers' assignment.</summary>
+        /// hits them), whose clicks ask for the upgrade and the engineers' assignment, and its parts' list's pips beside it (MenuParts.PipsFirst).</summary>
         public static Component WorkshopMenu(Component menu)
         {
             var upgrade = (UnityEngine.UI.Button)Get(menu, "_upgradeButton");
@@ -63,6 +63,7 @@ namespace Drasario.Player.Career
             ((RectTransform)engineers.transform).sizeDelta = new Vector2(200, 60);
             ((RectTransform)engineers.transform).anchoredPosition = new Vector2(600, -300);
             Set(upgrade, ("m_OnClick", Menus.MenuParts.Click(menu, "OnUpgradeWorkshopClicked")));
+            Menus.MenuParts.PipsFirst((Component)Get(menu, "_partsScrollPanelsContainer"));
             return Templates(menu);
         }
 

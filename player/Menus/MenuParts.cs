@@ -26,6 +26,15 @@ namespace Drasario.Player.Menus
         public static Fields Click(Component target, string method) =>
             F(("m_PersistentCalls", F(("m_Calls", new[] { F(("m_Target", target), ("m_MethodName", method), ("m_Mode", "Void")) }))));
 
+        /// <summary>A list's pages' pips and title, moved from under it to beside it, first (enabled before it, so the pips' first
+        /// selection, with no page yet, reaches no list).</summary>
+        public static void PipsFirst(Component list)
+        {
+            Transform pips = ((Component)Get(list, "_titledPipsGroup")).transform;
+            pips.SetParent(list.transform.parent, false);
+            pips.SetSiblingIndex(0);
+        }
+
         /// <summary>Up and down go from each selectable to the next of the column (and around).</summary>
         public static void Column(params Selectable[] column)
         {
