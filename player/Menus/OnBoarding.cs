@@ -1,7 +1,7 @@
 // The onboarding's menus and prefabs, built in code as their files would hold them, art blank: the common menus that its
 // sequences show (the full-screen dialogue with its scene and sentence displayers and the instructions, each selectable
 // itself, so that submit reaches it; the driving assistance
-// wizard with its settings: three presets, each an item of its list (its pips beside it), and the names of the assistance steps), the dialogue's
+// wizard with its settings: three presets, each an item of its list, and the names of the assistance steps), the dialogue's
 // stage (a blank prefab) and the cinematics menu that the cinematic sequence loads (its director plays a three-second timeline).
 using UnityEngine;
 using static Drasario.Player.SceneFile;
@@ -42,7 +42,6 @@ namespace Drasario.Player.Menus
                     RaceSelection.Menu(root, menu, root, ("_assistanceWizardSettings", Asset("Drasario.GCU3.UI.AssistanceWizardSettings", ("_settings", new object[]
                         { Preset("Cruise", "Hight"), Preset("Dynamic", "Med"), Preset("Sport", "Off") }))),
                         ("_stepLocalizedStringsList", new object[] { Key("ASSISTANCE_STEP_OFF"), Key("ASSISTANCE_STEP_LOW"), Key("ASSISTANCE_STEP_MED"), Key("ASSISTANCE_STEP_HIGH") }));
-                    MenuParts.PipsFirst((Component)Get(root.GetComponent(Find(menu)), "_assistancePanelsContainer"));
                     return true;
             }
             return false;

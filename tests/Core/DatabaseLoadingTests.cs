@@ -34,23 +34,23 @@ namespace Drasario.Tests.Core
         {
             Assert.False(manager.IsDatabaseCorrupt);
             Assert.True(manager.IsDatabaseLoaded);
-            // Each catalog gets its data from the file: the configurations, English with no strings
-            // yet, no onboarding container, the two countries of the performance shops, no book, seven races, two vehicles.
+            // Each catalog gets its data from the file: the configurations, English, the onboarding's one container, the two
+            // countries of the performance shops, the story, eight races, the vehicles.
             LocalizationCatalog localization = manager.GetCatalog<LocalizationCatalog>();
             Assert.True(localization.IsCatalogLoaded);
             Assert.NotNull(localization.Data.Configuration);
             Assert.Equal(new[] { "eng" }, localization.LoadedLanguages);
             OnBoardingCatalog onBoarding = manager.GetCatalog<OnBoardingCatalog>();
             Assert.True(onBoarding.IsCatalogLoaded);
-            Assert.Empty(onBoarding.Data.Configuration.ConstructContainerOrderedList());
+            Assert.Equal(Drasario.Player.OnBoardingData.Container, (int)Assert.Single(onBoarding.Data.Configuration.ConstructContainerOrderedList()).UniqueId);
             CountryCatalog countries = manager.GetCatalog<CountryCatalog>();
             Assert.True(countries.IsCatalogLoaded);
             Assert.Equal(new[] { countries.Data.Configuration.FranceCountryDescriptionUid, countries.Data.Configuration.JapanCountryDescriptionUid },
                 countries.Data.Descriptions.ConvertAll(country => country.UniqueId));
             Assert.True(manager.GetCatalog<StoryCatalog>().IsCatalogLoaded);
-            // The free play's races (the classic race, one of each other mode, the highway race), the first a classic race on
-            // a track whose topology is in France.
-            Assert.Equal(7, manager.GetCatalog<RacesCatalog>().Data.Descriptions.Count);
+            // The free play's races (the classic race, one of each other mode, the highway race) and the story's race in Japan,
+            // the first a classic race on a track whose topology is in France.
+            Assert.Equal(8, manager.GetCatalog<RacesCatalog>().Data.Descriptions.Count);
             RaceDescription race = manager.GetCatalog<RacesCatalog>().Data.Descriptions[0];
             TrackDescription track = manager.GetCatalog<TracksCatalog>().Data.GetDescription(race.TrackUID);
             Assert.Equal(countries.Data.Configuration.FranceCountryDescriptionUid, manager.GetCatalog<TopologiesCatalog>().Data.GetDescription(track.Topology).CountryUniqueId);

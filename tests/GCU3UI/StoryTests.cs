@@ -76,23 +76,28 @@ namespace Drasario.Tests.GCU3UI
         private static string EndSave()
         {
             if (s_EndSave != null) return s_EndSave;
-            using var run = new TitleScreenRun(save: TravelSave());
-            run.Play("story-japan-race.txt");
-            Assert.True(Completed(StoryData.JapanEvent));
-            run.NextRun();
-            run.Play("story-onboarding.txt");
-            foreach (string menu in new[] { "FullscreenDialogueMenu", "CinematicsMenu", "AssistanceWizardMenu", "RaceRewardMenu", "InstructionsMenu" })
-                Assert.Contains(menu, run.Contexts);
-            Assert.True(Completed(StoryData.ShoplessEvent));
-            Assert.IsType<ClassicRaceMode>(Drasario.Core.Game.GameModeManager.Instance.CurrentGameMode); // the chapter's next race
-            run.NextRun();
-            run.Play("story-career.txt");
+            string save;
+            using (var run = new TitleScreenRun(save: TravelSave()))
+            {
+                run.Play("story-japan-race.txt");
+                Assert.True(Completed(StoryData.JapanEvent));
+                run.NextRun();
+                run.Play("story-onboarding.txt");
+                foreach (string menu in new[] { "FullscreenDialogueMenu", "CinematicsMenu", "AssistanceWizardMenu", "RaceRewardMenu", "InstructionsMenu" })
+                    Assert.Contains(menu, run.Contexts);
+                Assert.True(Completed(StoryData.ShoplessEvent));
+                Assert.IsType<ClassicRaceMode>(Drasario.Core.Game.GameModeManager.Instance.CurrentGameMode); // the chapter's next race
+                Assert.Empty(run.Exceptions);
+                save = run.KeepSave(); // the run ends in that race, as the player's does
+            }
+            using var next = new TitleScreenRun(save: save);
+            next.Play("story-career.txt");
             Assert.True(Completed(StoryData.ShoplessNextEvent));
             Assert.Equal(StoryData.InfiniteChapter, (int)CurrentChapter());
             Assert.Equal(OnBoardingContainerSaveData.ContainerState.Finished, GCU3SaveStrategy.Instance.GetModule<GCU3OnBoardingSaveModule>().SaveData
                 .GetContainerSaveDataById(OnBoardingData.Container.GetHashCode()).State);
-            Assert.Empty(run.Exceptions);
-            return s_EndSave = run.KeepSave();
+            Assert.Empty(next.Exceptions);
+            return s_EndSave = next.KeepSave();
         }
 
         /// <summary>Past the last chapter, CAREER goes on in the infinite chapter (its shop, its race listed and chosen), with no
