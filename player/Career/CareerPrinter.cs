@@ -60,14 +60,15 @@ namespace Drasario.Player.Career
                 yield return "the first chapter's race: " + (completed ? "completed" : "not completed");
             var story = Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.GetStoryProgressionSaveData();
             if (story == null || story.Books.Count == 0) yield break;
-            Drasario.Core.UniqueId book = story.Books[0].UniqueId;
-            if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryGetCurrentChapterDescription(in book, out var chapter))
+            var book = story.Books[0];
+            Drasario.Core.UniqueId bookId = book.UniqueId;
+            if (Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story.GCU3StoryProgressionHelper.TryGetCurrentChapterDescription(in bookId, out var chapter))
                 yield return $"the story's current chapter: {chapter.Name} ({chapter.UniqueId})";
             var done = new List<string>();
-            foreach (var saved in story.Books[0].Chapters) foreach (var storyEvent in saved.Events) if (storyEvent.CompletionState == CompletionState.Completed) done.Add(storyEvent.UniqueId.ToString());
-            foreach (var storyEvent in story.Books[0].InfiniteChapter.Events) if (storyEvent.CompletionState == CompletionState.Completed) done.Add(storyEvent.UniqueId.ToString());
+            foreach (var saved in book.Chapters) foreach (var storyEvent in saved.Events) if (storyEvent.CompletionState == CompletionState.Completed) done.Add(storyEvent.UniqueId.ToString());
+            foreach (var storyEvent in book.InfiniteChapter.Events) if (storyEvent.CompletionState == CompletionState.Completed) done.Add(storyEvent.UniqueId.ToString());
             yield return "the story's completed events: " + (done.Count == 0 ? "none" : string.Join(", ", done));
-            int country = (int)GCU3SaveStrategy.Instance.GetModule<GCU3StoryProgressionSaveModule>().StoryProgressionSaveData.LastVisitedCountryUid;
+            int country = (int)story.LastVisitedCountryUid;
             yield return "the story's last visited country: " + (country == CountryData.Japan ? "Japan" : country == CountryData.France ? "France" : "none");
             foreach (var container in GCU3SaveStrategy.Instance.GetModule<GCU3OnBoardingSaveModule>().SaveData.ConstructSaveDataNewList())
                 yield return $"onboarding: container {container.UniqueId} {container.State}, step {(container.StepSystemSaveData as Drasario.Game.OnBoarding.SequentialStepsSaveData)?.CurrentStepId}";
