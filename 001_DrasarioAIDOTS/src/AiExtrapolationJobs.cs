@@ -68,7 +68,7 @@ namespace Drasario.Ai.DOTS
     }
 
     /// <summary>
-    /// Wraps one helper call so a single prediction can run off the main thread or inside other job
+    /// Wraps the helper so a single prediction can run off the main thread or inside other job
     /// code.
     /// </summary>
     [BurstCompile]
@@ -83,6 +83,15 @@ namespace Drasario.Ai.DOTS
 
         public void Execute()
         {
+            // The job receives the starting state, so first advance it to the previous offset.
+            if (lastExtrapolationTime > 0f)
+            {
+                AiExtrapolationHelper.ComputeMatrixExtrapolationData(
+                    extrapolationTimeStep,
+                    lastExtrapolationTime, 0f,
+                    ref inputParameters, out _);
+            }
+
             AiExtrapolationHelper.ComputeMatrixExtrapolationData(
                 extrapolationTimeStep,
                 extrapolationTime, lastExtrapolationTime,
