@@ -227,7 +227,7 @@ namespace Drasario.Ai.DOTS
                 _aiFsmManagementModule = null;
             }
 
-            if (IsInstanceWorldCreated)
+            if (World != null && World.IsCreated)
             {
                 World.EntityManager.DestroyEntity(_aiManagementEntity);
 
@@ -616,6 +616,12 @@ namespace Drasario.Ai.DOTS
         protected virtual void OnRaceStopped(object data = null)
         {
             // Disable all the Ai
+            _behaviourIdToAiMainEntityFillingHandle.Complete();
+            if (!BehaviourIdToAiMainEntity.IsCreated)
+            {
+                return;
+            }
+
             NativeArray<AiBehaviourId> behaviourIds = BehaviourIdToAiMainEntity.GetKeyArray(Allocator.Temp);
             // Only behaviours whose main entity has already been fetched appear in this map, so
             // only those are deactivated.
