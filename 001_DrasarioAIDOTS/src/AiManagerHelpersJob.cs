@@ -14,11 +14,10 @@ namespace Drasario.Ai.DOTS
     public struct FetchAiBehavioursHeatmapEntitiesJob : IJob
     {
         /// <summary>
-        /// The chunk list is freed when the job completes, and the scheduler also chains
-        /// chunks.Dispose on the returned handle, so the list is only released after this job has
-        /// run.
+        /// The scheduler chains chunks.Dispose on the returned handle, so the list is only
+        /// released after this job has run.
         /// </summary>
-        [DeallocateOnJobCompletion]
+        [ReadOnly]
         public NativeList<ArchetypeChunk> chunks;
 
         [ReadOnly]
@@ -67,7 +66,7 @@ namespace Drasario.Ai.DOTS
 
         /// <summary>
         /// Managed shared component values are read through this EntityManager, so the job has to
-        /// be scheduled from the main thread of the same world.
+        /// be run on the main thread of the same world.
         /// </summary>
         public EntityManager EntityManager;
 
@@ -280,7 +279,8 @@ namespace Drasario.Ai.DOTS
                 IndexToOpponentDataOwnerId = indexToOpponentDataOwnerId
             };
 
-            dependency = fetchAiOpponentDataOwnerIdIndexJob.Schedule(dependency);
+            dependency.Complete();
+            fetchAiOpponentDataOwnerIdIndexJob.Run();
 
             // Lets the command buffer system complete this job before it plays back the appended
             // index-to-owner entries.
