@@ -96,8 +96,8 @@ namespace Drasario.Ai.DOTS
             _aiBehaviourIdToMainEntityFromEntityTypeRO.Update(ref state);
             
             _opponentDataOwnerIndexToIdFromEntityTypeRO.Update(ref state);
-            DynamicBuffer<OpponentDataOwnerIndexToId> opponentDataOwnerIndexToId
-                = _opponentDataOwnerIndexToIdFromEntityTypeRO[aiManagementEntity];
+            _opponentDataOwnerIndexToIdFromEntityTypeRO.TryGetBuffer(aiManagementEntity,
+                out DynamicBuffer<OpponentDataOwnerIndexToId> opponentDataOwnerIndexToId);
 
             // The owner index table may not exist yet on the management entity; the job would fail
             // to read it, so the whole update is skipped.
