@@ -142,10 +142,10 @@ namespace Drasario.Ai.DOTS
 
                 //Update Target position
                 var maxLateralDeviationChange = maxPathLateralDeviationChangeSpeed.value * maxPathLateralDeviationChangeSpeedCoef.value * deltaTime;
-                // The rate limit is measured from previousTargetLateralDeviation, which must be
-                // read here before the next line overwrites it with the current target. Swapping
-                // these two lines would shift the base of the limit by one frame.
-                var newLateralDeviationValue = ComputeNewLateralDeviation(lateralDeviationTargetCandidate, steeringTargetData.previousTargetLateralDeviation, maxLateralDeviationChange);
+                // The rate limit is measured from targetLateralDeviation, the target of the last
+                // update, which must be read here before the lines below overwrite it. Moving
+                // this line after them would shift the base of the limit by one frame.
+                var newLateralDeviationValue = ComputeNewLateralDeviation(lateralDeviationTargetCandidate, steeringTargetData.targetLateralDeviation, maxLateralDeviationChange);
 
                 // From here on previousTargetLateralDeviation holds the target from the last
                 // update, and targetLateralDeviation takes the new value just below.
