@@ -266,10 +266,10 @@ namespace Drasario.Ai.DOTS
           // The braking pedal is capped by how tight the curve is, so tighter corners scale down
           // the estimated deceleration before the offset is added.
           float deceleration = brakingDeceleration * maxBrakingPedalPosition + decelerationOffset;
-          // Kinematic step v² = v0² + 2·a·d with a negative deceleration over stepDistance; the
-          // max with 0 keeps sqrt defined once the car would stop. Example: v0 = 20 m/s,
-          // deceleration -8, d = 5 gives sqrt(400 - 80) ≈ 17.9 m/s.
-          refinedVelocity = math.sqrt(math.max(refinedVelocity * refinedVelocity + 2f * deceleration * stepDistance, 0f));
+          // Backward kinematic step v0² = v² - 2·a·d with a negative deceleration over stepDistance;
+          // the max with 0 keeps sqrt defined. Example: v = 20 m/s,
+          // deceleration -8, d = 5 gives sqrt(400 + 80) ≈ 21.9 m/s.
+          refinedVelocity = math.sqrt(math.max(refinedVelocity * refinedVelocity - 2f * deceleration * stepDistance, 0f));
           // simulatedVelocity starts at the car's current speed and moves by one physics tick of
           // deceleration per step, so it is on a different scale from refinedVelocity; only it
           // decides the braking strategy.
