@@ -81,11 +81,11 @@ namespace Drasario.Ai.DOTS
             // The opponent's own repulsion is added on top of the TTC, side and distance value, so
             // it applies even when those three are zero.
             ushort influencerRep = HeatMapHelpers.ComputeHeatmapValueFromRatio(influencerRepulsion);
-            // This sum is cast to ushort without the min clamp used by the Add methods, so it is
-            // not capped at ushort.MaxValue.
+            // This sum is capped with the same min clamp used by the Add methods, so it saturates at
+            // ushort.MaxValue.
             cumulatedRepulsionValue =
-                (ushort)(HeatMapHelpers.ComputeHeatmapValue(ttcInfluence, sideInfluence, distanceInfluence) +
-                         influencerRep);
+                (ushort)math.min(HeatMapHelpers.ComputeHeatmapValue(ttcInfluence, sideInfluence, distanceInfluence) +
+                         influencerRep, ushort.MaxValue);
         }
 
         /// <summary>
