@@ -203,7 +203,7 @@ namespace Drasario.Ai.DOTS
             leftHalfCenterIndex = math.max(0, leftHalfCenterIndex);
             int rightHalfCenterIndex = centerIndex + hWidth;
             rightHalfCenterIndex = math.min(rightHalfCenterIndex, maxIndex);
-            int leftBorderIndex = centerIndex - (int)math.ceil(mapTrackData.leftLimit * inverseRatio);
+            int leftBorderIndex = centerIndex + (int)math.ceil(mapTrackData.leftLimit * inverseRatio);
             float rightBorderWidth = mapTrackData.width + mapTrackData.leftLimit;
             int rightBorderIndex = centerIndex + (int)math.floor(rightBorderWidth * inverseRatio);
             // Borders are clamped so that the bands never cross: 0 <= leftBorder <= leftHalfCenter
