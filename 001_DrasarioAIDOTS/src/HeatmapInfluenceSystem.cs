@@ -34,6 +34,7 @@ namespace Drasario.Ai.DOTS
                 ComponentType.ReadOnly<AiLocalToWorld>(),
                 ComponentType.ReadOnly<IndexedPathRegistration>(),
                 ComponentType.ReadOnly<AiBehaviourHeatmapEntities>(),
+                ComponentType.ReadOnly<AiHeatmapInfluencerSettingsBlobContainer>(),
                 ComponentType.ReadOnly<PathNode>()
             );
 
@@ -147,7 +148,10 @@ namespace Drasario.Ai.DOTS
                         {
                             var heatmapElementsRegisteredBuffer = HeatmapElementRegisteredTypeRW[heatmapEntity];
                             var registeredElement = heatmapElementsRegisteredBuffer[registeredElementIndex];
-                            registeredElement.Influence = influencerNormalizedInfluence;
+                            if (registeredElement.Influence != 0f)
+                            {
+                                registeredElement.Influence = influencerNormalizedInfluence;
+                            }
                             heatmapElementsRegisteredBuffer[registeredElementIndex] = registeredElement;
                         }
                         else
