@@ -80,9 +80,9 @@ namespace Drasario.Ai.DOTS
             ref var blob = ref blobBuilder.ConstructRoot<AiHeatmapInfluencerSettingsBlob>();
             blob.DetectionMaxDistance = _detectionMaxDistance;
             blob.DetectionMinDistance = _detectionMinDistance;
-            // The angle is given straight to math.cos, which takes radians, so the default of 10
-            // is read as 10 radians, not degrees.
-            blob.DetectionCosinusMaxAngle = math.cos(_detectionMaxAngle);
+            // The angle is given in degrees and converted to radians before math.cos, so the
+            // default of 10 is read as 10 degrees.
+            blob.DetectionCosinusMaxAngle = math.cos(math.radians(_detectionMaxAngle));
 
             // A null list is treated like an empty one.
             int influencerCount = _heatmapInfluencerCollection != null ? _heatmapInfluencerCollection.Count : 0;
