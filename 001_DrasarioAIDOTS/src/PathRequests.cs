@@ -953,9 +953,9 @@ namespace Drasario.Ai.DOTS
                     });
 
                     // For nodes up to nodeCountBehind the spacing comes from the negated start
-                    // offset. Unlike the first threshold this choice does not check that the
-                    // offset is non-zero, so a zero offset gives a zero threshold here.
-                    distanceBetweenNodesThreshold = pathNodes.Length <= pathRequestParameters.nodeCountBehind ?
+                    // offset. As with the first threshold, a zero offset falls back to normal
+                    // spacing so the loop cannot run with a zero step.
+                    distanceBetweenNodesThreshold = pathNodes.Length <= pathRequestParameters.nodeCountBehind && pathRequestParameters.pathStartDistanceOffset != 0.0f ?
                         -pathRequestParameters.pathStartDistanceOffset * pathNodeDistanceMultiplier : curvatureRadiusMaxDistanceBetweenNodes;
 
                     // The new node becomes the reference point: the remaining length of the link
