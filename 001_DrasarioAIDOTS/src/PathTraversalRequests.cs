@@ -73,7 +73,7 @@ namespace Drasario.Ai.DOTS {
       if (fromPathNodeIndex >= 0 && toPathNodeIndex >= fromPathNodeIndex) {
         // The last node has no next node to read, so a target on it is only allowed with a zero
         // ratio.
-        if (toPathNodeIndex < pathNodesLength - 1 || toRegistration.ratioToNextNode == 0) {
+        if (fromPathNodeIndex < pathNodesLength - 1 && (toPathNodeIndex < pathNodesLength - 1 || toRegistration.ratioToNextNode == 0)) {
           // Compute added distance
 
           // Add the unfinished part of the current path node
@@ -83,7 +83,7 @@ namespace Drasario.Ai.DOTS {
 
           // Add intermediates nodes
           if (toPathNodeIndex > fromPathNodeIndex)
-            distance += pathNodes[toPathNodeIndex + 1].distanceToPathRoot - pathNodes[fromPathNodeIndex + 1].distanceToPathRoot;
+            distance += pathNodes[toRegistration.ratioToNextNode != 0 ? toPathNodeIndex + 1 : toPathNodeIndex].distanceToPathRoot - pathNodes[fromPathNodeIndex + 1].distanceToPathRoot;
 
           // Substract the extra bit into the last node
           if (toRegistration.ratioToNextNode != 0) {
