@@ -42,7 +42,7 @@ namespace Drasario.Ai.DOTS
             float3 toTargetNormalized = toTarget / distance;
 
             // 전방과의 각도
-            float angle = math.acos(math.dot(forwardDirection, toTargetNormalized));
+            float angle = math.acos(math.clamp(math.dot(forwardDirection, toTargetNormalized), -1f, 1f));
 
             // 부호(좌/우)
             float3 cross = math.cross(forwardDirection, toTargetNormalized);
