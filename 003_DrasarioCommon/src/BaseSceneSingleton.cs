@@ -95,6 +95,7 @@ public class BaseSceneSingleton<T, AutoCreatePolicy> : MonoBehaviour where T : M
                 // For global singletons the first one wins and the newcomer removes only its own
                 // component.
                 DestroyImmediate(this);
+                return;
             }
         }
         else {
