@@ -94,12 +94,12 @@ namespace Drasario.Common
                 return false;
             }
 
-            if (!(obj is BitArray))
+            if (!(obj is BitArray8))
             {
                 return false;
             }
 
-            BitArray data = (BitArray)obj;
+            BitArray8 data = (BitArray8)obj;
 
             return _data == data.Data;
         }
