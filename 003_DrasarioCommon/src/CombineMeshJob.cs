@@ -80,9 +80,9 @@ namespace Drasario.Common
 
             if (!MustIgnoreTangents && TangentsSourceArray.Length > 0)
             {
-                // Tangents go through the same inverse-transpose matrix as normals here.
+                // Tangents lie along the surface, so they go through the object matrix like positions.
                 if (MustTransformTangents)
-                    CombineMeshJobsHelper.MultiplyVectors(InverseTransform, TangentsSourceArray, ref TangentsTargetArray, VertexOffset);
+                    CombineMeshJobsHelper.MultiplyVectors(Transform, TangentsSourceArray, ref TangentsTargetArray, VertexOffset);
                 else
                 {
                     // Tangents that are not transformed are still copied through identity so the
