@@ -48,8 +48,7 @@ namespace Drasario.Common
         /// <returns>A ComputeBuffer corresponding to your requests (if there are corresponding unused buffers, then a new one will be instantiated).</returns>
         public ComputeBuffer New(int count, int stride, ComputeBufferType type)
         {
-            // Different type/stride pairs can collide on this XOR hash and share one set of
-            // stacks.
+            // Each type/stride pair maps to its own key and its own set of stacks.
             int bufferHashCode = GetBufferHashCode(stride, type);
 
             DrasarioSortedList<int, Stack<ComputeBuffer>> stackPerSize = null;
@@ -259,7 +258,7 @@ namespace Drasario.Common
         /// </summary>
         private int GetBufferHashCode(int stride, ComputeBufferType type)
         {
-            return ((int)type).GetHashCode() ^ stride.GetHashCode();
+            return ((int)type << 16) | (stride & 0xFFFF);
         }
 
         private void Flush()
