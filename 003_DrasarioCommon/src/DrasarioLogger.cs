@@ -392,8 +392,8 @@ namespace Drasario.Common
         }
         public static void Log(string nameSpace, object message, UnityEngine.Object context)
         {
-            // The cast throws when message is a non-string object; null passes through.
-            Debug.Log(BuildMessage(nameSpace, (String)message, LogType.Log), context);
+            // A non-string object is converted with ToString; null passes through.
+            Debug.Log(BuildMessage(nameSpace, message?.ToString(), LogType.Log), context);
         }
 
         /// <summary>
@@ -407,7 +407,7 @@ namespace Drasario.Common
         }
         public static void LogWarning(string nameSpace, object message, UnityEngine.Object context)
         {
-            Debug.LogWarning(BuildMessage(nameSpace, (String)message, LogType.Warning), context);
+            Debug.LogWarning(BuildMessage(nameSpace, message?.ToString(), LogType.Warning), context);
         }
 
         /// <summary>
@@ -421,7 +421,7 @@ namespace Drasario.Common
         }
         public static void LogError(string nameSpace, object message, UnityEngine.Object context)
         {
-            var logMessage = BuildMessage(nameSpace, (String)message, LogType.Error);
+            var logMessage = BuildMessage(nameSpace, message?.ToString(), LogType.Error);
             // The error is sent to DrasarioBacktrace before it is written to the console.
             DrasarioBacktrace.SendReport(logMessage);
             Debug.LogError(logMessage, context);
@@ -566,10 +566,10 @@ namespace Drasario.Common
             {
                 // Else try to make logs on the main thread.
                 contextName = "Thread " + System.Threading.Thread.CurrentThread.ManagedThreadId;
-                // File writes are deferred to the main thread through UniRx, so
-                // BuildMessageForFile can use the shared builder and the file without locking. The
+                // File writes are deferred to the main thread through UniRx, and the shared
+                // builder is locked there because other threads may be writing it. The
                 // context name is captured now, because it names the thread that logged.
-                UniRx.MainThreadDispatcher.Post(() => BuildMessageForFile(type, message, contextName));
+                UniRx.MainThreadDispatcher.Post(() => { lock (_stringBuilder) { BuildMessageForFile(type, message, contextName); } });
             }
         }
 
