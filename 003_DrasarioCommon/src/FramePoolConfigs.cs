@@ -49,8 +49,9 @@ namespace Drasario.Common
             {
                 if (keys == null || values == null)
                     return;
-                // Entries are added on top of existing ones, so deserializing into a filled
-                // dictionary can throw on duplicate keys.
+                // The dictionary is emptied first so entries from an earlier deserialization
+                // do not remain.
+                sizePerCapacity.Clear();
                 for (int i = 0; i < keys.Count; i++)
                 {
                     sizePerCapacity.Add(keys[i], values[i]);
