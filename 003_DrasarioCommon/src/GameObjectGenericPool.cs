@@ -134,6 +134,11 @@ namespace Drasario.Common
             // This list is a reused buffer, so Store is not reentrant.
             gameObject.GetComponents(_monoBehaviours);
             int componentsHashCode = GetComponentsHashCode(_monoBehaviours);
+            // Prefab pools fall back to the key New uses when no type list is given.
+            if (_prefab != null && !_stacks.ContainsKey(componentsHashCode))
+            {
+                componentsHashCode = GetComponentsHashCode((Type[])null);
+            }
 
             // Objects whose key was never used by New are rejected and logged.
             if (_stacks.ContainsKey(componentsHashCode))
