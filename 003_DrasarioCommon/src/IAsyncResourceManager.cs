@@ -202,6 +202,21 @@ namespace Drasario.Common
                     Debug.Log("Failed to load AssetBundle!");
                 }
             }
+            else
+            {
+                using (UnityWebRequest uwr = UnityWebRequestAssetBundle.GetAssetBundle(bundleUrl))
+                {
+                    yield return uwr.SendWebRequest();
+                    if (uwr.result == UnityWebRequest.Result.Success)
+                    {
+                        bundle = DownloadHandlerAssetBundle.GetContent(uwr);
+                    }
+                    else
+                    {
+                        Debug.Log("Failed to load AssetBundle!");
+                    }
+                }
+            }
             if (bundle != null)
             {
                 yield return LoadManifestFromBundle(bundle);
@@ -376,15 +391,16 @@ namespace Drasario.Common
                 resource._RemoveInvalidReferences();
                 if (resource.Status != AsyncResourceStatus.Loading && !resource._HasReferences())
                 {
+                    bool removed = false;
                     if (unusedTime <= Mathf.Epsilon || Time.fixedTime - resource._UnrefTime >= unusedTime)
                     {
-                        RemoveResource(resource.FilePath);
+                        removed = RemoveResource(resource.FilePath);
                     }
                     if(firstResource)
                     {
                         break;
                     }
-                    else
+                    else if (removed)
                     {
                         --iResource;
                     }
