@@ -104,8 +104,8 @@ namespace Drasario.Common
         Unity.Collections.Allocator.Persistent, Unity.Collections.NativeArrayOptions.UninitializedMemory) : default;
       subMeshData.tangents = meshData.tangents.Length > 0 ? new Unity.Collections.NativeArray<Vector4>(vertexCount,
         Unity.Collections.Allocator.Persistent, Unity.Collections.NativeArrayOptions.UninitializedMemory) : default;
-      // Bind poses are sized per vertex here and copied per vertex index below.
-      subMeshData.bindposes = meshData.bindposes.Length != 0 ? new Matrix4x4[vertexCount] : new Matrix4x4[0];
+      // Bind poses are per bone, not per vertex, so the whole source array is copied here.
+      subMeshData.bindposes = meshData.bindposes.Length != 0 ? (Matrix4x4[])meshData.bindposes.Clone() : new Matrix4x4[0];
       subMeshData.boneWeights = meshData.boneWeights.Length != 0 ? new BoneWeight[vertexCount] : new BoneWeight[0];
     }
 
@@ -143,11 +143,6 @@ namespace Drasario.Common
       if (meshData.tangents.Length > 0)
       {
         subMeshData.tangents[subMeshVertexIndex] = meshData.tangents[meshVertexIndex];
-      }
-
-      if (meshData.bindposes.Length != 0)
-      {
-        subMeshData.bindposes[subMeshVertexIndex] = meshData.bindposes[meshVertexIndex];
       }
 
       if (meshData.boneWeights.Length != 0)
