@@ -156,7 +156,7 @@ namespace Drasario.Common
                 // We take the mip map dimensions into account here
                 for (int i = 1; i <= re; i++)
                 {
-                    total += (size * height * bit_per_pixels) / 8;
+                    total += (int)(((long)size * height * bit_per_pixels) / 8);
                     size /= 2;
                     height /= 2;
                 }
@@ -167,7 +167,7 @@ namespace Drasario.Common
             {
                 int bit_per_pixels = GetBitsPerPixel((tTexture as Cubemap).format);
                 // Six faces of one level only. Cubemap mips are not counted.
-                return ((size * height * 6) * bit_per_pixels) / 8;
+                return (int)((((long)size * height * 6) * bit_per_pixels) / 8);
             }
 
             // Any other texture type, such as Texture3D or RenderTexture, is reported as 0.
