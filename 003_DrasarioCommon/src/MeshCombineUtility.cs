@@ -89,9 +89,8 @@ namespace Drasario.Common
             // An optional channel is allocated for every merged vertex as soon as any source has
             // it. Sources without it leave their slice uninitialised.
             meshData.normals = _normalCount > 0 ? new Unity.Collections.NativeArray<Vector3>(_vertexCount, Allocator.Persistent, NativeArrayOptions.UninitializedMemory) : new Unity.Collections.NativeArray<Vector3>();
-            // Tangents are sized by IgnoreTangents rather than by a count, so they are allocated
-            // even when no source has any.
-            meshData.tangents = !IgnoreTangents ? new Unity.Collections.NativeArray<Vector4>(_vertexCount, Allocator.Persistent, NativeArrayOptions.UninitializedMemory) : new Unity.Collections.NativeArray<Vector4>();
+            // Tangents are allocated only when they are not ignored and some source has them.
+            meshData.tangents = !IgnoreTangents && _tangentCount > 0 ? new Unity.Collections.NativeArray<Vector4>(_vertexCount, Allocator.Persistent, NativeArrayOptions.UninitializedMemory) : new Unity.Collections.NativeArray<Vector4>();
             meshData.colors = _colorCount > 0 ? new Unity.Collections.NativeArray<Color32>(_vertexCount, Allocator.Persistent, NativeArrayOptions.UninitializedMemory) : new Unity.Collections.NativeArray<Color32>();
             meshData.uv = _uvCount > 0 ? new Unity.Collections.NativeArray<Vector2>(_vertexCount, Allocator.Persistent, NativeArrayOptions.UninitializedMemory) : new Unity.Collections.NativeArray<Vector2>();
             meshData.uv2 = _uv2Count > 0 ? new Unity.Collections.NativeArray<Vector2>(_vertexCount, Allocator.Persistent, NativeArrayOptions.UninitializedMemory) : new Unity.Collections.NativeArray<Vector2>();
