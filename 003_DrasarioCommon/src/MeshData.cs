@@ -50,10 +50,7 @@ namespace Drasario.Common
 
         public void FromMesh(Mesh mesh, bool ignoreTangents)
         {
-            if(subMeshes.IsCreated)
-            {
-                subMeshes.Dispose();
-            }
+            Dispose();
 
             // A mesh that is not readable keeps only its bounds and zero vertices. Arrays from
             // earlier use are not refilled here.
@@ -363,7 +360,7 @@ namespace Drasario.Common
 
                 pVertex += dataSize;
                 Vector3* pNorm = (Vector3*)pVertex;
-                *pNorm = normals[integer];
+                *pNorm = normals.Length > 0 ? normals[integer] : Vector3.zero;
                 dataSize = normSize;
                 
                 if (tangents.Length > 0)
