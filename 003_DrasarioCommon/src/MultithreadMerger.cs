@@ -128,6 +128,7 @@ namespace Drasario.Common
         Debug.LogError("Merging is not finished");
       }
 
+      var firstNewItem = _pendingItems.Count;
       for (var i = 0; i < operation.MergeGroups.Count; i++)
       {
         var item = _itemPool.New();
@@ -150,7 +151,7 @@ namespace Drasario.Common
 
       // Work is queued after all items are prepared, so no thread starts while the list is being
       // filled.
-      for (var i = 0; i < _pendingItems.Count; i++)
+      for (var i = firstNewItem; i < _pendingItems.Count; i++)
       {
         ThreadPool.QueueUserWorkItem(_task, _pendingItems[i]);
       }
