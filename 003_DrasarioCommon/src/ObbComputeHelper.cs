@@ -53,9 +53,9 @@ namespace Drasario.Common
             this.xAxis = xAxis;
             this.yAxis = yAxis;
 
-            // The y extent is half the sum of the absolute highest and lowest projections. For
+            // The y extent is half the span between the highest and lowest projections. For
             // highest 3 and lowest -1 this gives (3+1)/2 = 2.
-            extents = new Vector2(furthestPointDot / 2.0f, (Mathf.Abs(highestPointDot) + Mathf.Abs(lowestPointDot)) / 2.0f);
+            extents = new Vector2(furthestPointDot / 2.0f, (highestPointDot - lowestPointDot) / 2.0f);
 
             // The center is found from the corner by stepping half the width and half the height
             // along the axes.
@@ -321,6 +321,7 @@ namespace Drasario.Common
             Vector2 vertexA = convexShape.vertices[edge.vertexIndexFrom];
             // calculate vector P from the current edge
             Vector2 edgeDirection = convexShape.vertices[edge.vertexIndexTo] - vertexA;
+            float edgeLength = edgeDirection.magnitude;
 
             edgeDirection.Normalize();
 
@@ -328,9 +329,10 @@ namespace Drasario.Common
             Vector2 perpendicularDirection = new Vector2(-edgeDirection.y, edgeDirection.x);
 
             int verticeCount = convexShape.vertices.Length;
-            // Two slots are removed for the current edge's own endpoints, so the hull needs at
-            // least three vertices.
-            Vector2[] vertices = new Vector2[verticeCount - 2];
+            // Two slots are removed for the current edge's own endpoints; when no other vertex
+            // remains, vertex A alone is kept.
+            Vector2[] vertices = new Vector2[Math.Max(verticeCount - 2, 1)];
+            vertices[0] = vertexA;
 
             int verticesIndex = 0;
 
@@ -353,6 +355,8 @@ namespace Drasario.Common
             // height is spanned by the highest and lowest projections onto the direction of the edge
             float highestPointDot = FindHighestDot(vertexA, edgeDirection, vertices);
             float lowestPointDot = FindLowestDot(vertexA, edgeDirection, vertices);
+            highestPointDot = Mathf.Max(highestPointDot, edgeLength);
+            lowestPointDot = Mathf.Min(lowestPointDot, 0.0f);
 
             // calculate the corner of the rectangle
             Vector2 bottomLeftCorner = vertexA + edgeDirection * lowestPointDot;
