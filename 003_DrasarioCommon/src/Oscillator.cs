@@ -144,9 +144,9 @@ namespace Drasario.Common
         }
 
         public	void	UpdateState(float deltaTime)	{
-			// Keeps the accumulated time within a 2π span so it never grows without bound. C# %
-			// keeps the sign of the dividend, so a negative total stays in (-2π, 0].
-			_elapsedTime = (_elapsedTime + deltaTime) % Constants._2Pi;
+			// Accumulates the time unwrapped, since the period depends on the abscissa and no
+			// single time span keeps the phase continuous.
+			_elapsedTime = _elapsedTime + deltaTime;
         }
 
         public	void	SerializeVariables(SerializationWriter writer)	{
@@ -207,10 +207,10 @@ namespace Drasario.Common
         }
 
         public	float	GetValue(float elapsedTime, float abscissa)	{
-			// Uses the caller's time instead of the internal one, wrapped the same way UpdateState
-			// wraps it.
-			float	time = elapsedTime % Constants._2Pi;
-            return GetAmplitude(abscissa) * Mathf.Cos(GetPulse(abscissa) * time);
+			// Uses the caller's time instead of the internal one, with the phase kept within a 2π
+			// span.
+			float	phase = (GetPulse(abscissa) * elapsedTime) % Constants._2Pi;
+            return GetAmplitude(abscissa) * Mathf.Cos(phase);
         }
 	    #endregion	//	Public Methods
 
