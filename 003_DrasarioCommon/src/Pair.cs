@@ -35,21 +35,21 @@ namespace Drasario.Common
         }
 
         /// <summary>
-        /// Equal only for the same concrete type with equal parts. A null _first or _second throws
-        /// here and in GetHashCode.
+        /// Equal only for the same concrete type with equal parts. A null _first or _second is
+        /// treated as a null value here and in GetHashCode.
         /// </summary>
         public override bool Equals(System.Object obj)
         {
             if (obj == null || GetType() != obj.GetType())
                 return false;
             Pair<Type_First, Type_Second> pairObj = (Pair<Type_First, Type_Second>) obj;
-            return _first.Equals(pairObj._first) && _second.Equals(pairObj._second);
+            return System.Object.Equals(_first, pairObj._first) && System.Object.Equals(_second, pairObj._second);
         }
 
         public override int GetHashCode()
         {
             // Summing the hashes makes (a, b) and (b, a) collide.
-            return _first.GetHashCode() + _second.GetHashCode();
+            return (_first == null ? 0 : _first.GetHashCode()) + (_second == null ? 0 : _second.GetHashCode());
         }
     }
 }
