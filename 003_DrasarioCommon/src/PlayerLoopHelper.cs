@@ -89,8 +89,7 @@ namespace Drasario.Common
 
 
         /// <summary>
-        /// The leaf is placed at the found index, so it runs before, not after, the named system
-        /// despite the parameter name.
+        /// The leaf is placed right after the found index, so it runs after the named system.
         /// </summary>
         public static void InsertLeafSystemToPlayerLoop(PlayerLoopSystem playerLoopSystem, Type insertAfterSubSystemType)
         {
@@ -108,7 +107,7 @@ namespace Drasario.Common
                     {
                         // The search goes on in every other top-level system, so a type found
                         // under several parents gets one insert per parent.
-                        subSystems[i].subSystemList = InsertSystem(subSystems[i].subSystemList, playerLoopSystem, k);
+                        subSystems[i].subSystemList = InsertSystem(subSystems[i].subSystemList, playerLoopSystem, k + 1);
                         break;
                     }
                 }
@@ -159,7 +158,7 @@ namespace Drasario.Common
             var prevLength = formerSystems.Length;
 
             // An out-of-range index appends instead of failing.
-            if (insertionIndex < 0 || insertionIndex >= prevLength)
+            if (insertionIndex < 0 || insertionIndex > prevLength)
             {
                 IDrasarioLogger.LogWarning<ILoggerTag>($"Can't add system at index {insertionIndex} since former systems count is only {prevLength}. Will add it to the end instead.");
                 return AddSystem(formerSystems, systemToAdd);
