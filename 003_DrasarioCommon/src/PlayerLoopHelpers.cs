@@ -109,9 +109,9 @@ namespace Drasario.Common
                 var leafSystems = subSystems[i].subSystemList;
                 if (leafSystems != null)
                 {
-                    // No break here, so every match is meant to go; the bound j still holds the
-                    // old length while the list shrinks.
-                    for (int j = leafSystems.Length, k = 0; k < j; ++k)
+                    // No break here, so every match is meant to go; walking backwards keeps the
+                    // lower indices valid while the list shrinks.
+                    for (int j = leafSystems.Length, k = j - 1; k >= 0; --k)
                     {
                         if (leafSystems[k].type == playerLoopSystem.type)
                         {
