@@ -116,7 +116,7 @@ namespace Drasario.Common.Quality.Debug
                 if (!tagDebugData.Enforced)
                     debugCurrentTag = ApplyTagFromManager(tagDebugData.TagSet);
                 else
-                    debugCurrentTag = tagDebugData.TagSet.FindTag(_debugCurrentTags[tagDebugData.TagSet]);
+                    debugCurrentTag = _debugCurrentTags.TryGetValue(tagDebugData.TagSet, out var enforcedId) ? tagDebugData.TagSet.FindTag(enforcedId) : null;
 
                 // Setting SelectedItem may raise OnValueChanged. The flag stops that from being
                 // read as a user choice, which would enforce the tag again and fire the change
