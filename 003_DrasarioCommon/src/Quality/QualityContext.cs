@@ -28,6 +28,7 @@ namespace Drasario.Common.Quality
                     if (!currentTags.TryGetValue(contextualTag.TagSet, out int currentUniqueId))
                     {
                         // TagSet not found : context is not appropriate
+                        _checkedTagSets.Clear();
                         return false;
                     }
                     if(_checkedTagSets.ContainsKey(contextualTag.TagSet))
