@@ -103,8 +103,6 @@ namespace Drasario.Common.Quality
         protected override void Awake()
         {
             base.Awake();
-            // With the handler null here, Start takes the plain getter path.
-            _debugHandler = null;
         }
         protected override void Start()
         {
