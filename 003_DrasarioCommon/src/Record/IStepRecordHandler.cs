@@ -50,9 +50,9 @@ namespace Drasario.Common.Record
 
                 if (newStepsCount <= steps.Count)
                 {
-                    // Steps after the current index go back to the pool before the list is
+                    // Steps past the new count go back to the pool before the list is
                     // trimmed, so they can be reused. The count can only shrink.
-                    for (int i = CurrentStepIndex + 1; i < StepsCount; i++)
+                    for (int i = newStepsCount; i < StepsCount; i++)
                     {
                         _buffer.Push(GetStep(i));
                     }
@@ -61,6 +61,8 @@ namespace Drasario.Common.Record
                     {
                         _record.Steps.RemoveAt(_record.Steps.Count - 1);
                     }
+
+                    _currentStepIndex = Mathf.Min(_currentStepIndex, Mathf.Max(newStepsCount - 1, 0));
                 }
                 else
                 {
