@@ -213,10 +213,11 @@ namespace Drasario.Common
                             Type elementType = savedInfo.FieldType.GetElementType();
                             Array loadedArray = (Array)loadedInfo.GetValue(srcObject);
                             // The element count comes from a field named "_size" on the source
-                            // object, the way List<T> stores its array and count; only the first
-                            // size slots are converted and the rest stay default.
+                            // object when present, the way List<T> stores its array and count, else
+                            // from the array length; only the first size slots are converted and the
+                            // rest stay default.
                             var sizeFieldInfo = srcFields.Find((field) => field.Name == "_size");
-                            int size = (int)sizeFieldInfo.GetValue(srcObject);
+                            int size = sizeFieldInfo != null ? (int)sizeFieldInfo.GetValue(srcObject) : loadedArray.GetLength(0);
                             Array newArray = Array.CreateInstance(elementType, loadedArray.GetLength(0));
                             for (int j = 0; j < size; ++j)
                             {
@@ -230,8 +231,10 @@ namespace Drasario.Common
                         else
                         {
                             // A non-array nested type also needs a parameterless constructor.
-                            object destElem = Activator.CreateInstance(savedInfo.FieldType);
-                            CopyFields(loadedInfo.GetValue(srcObject), destElem);
+                            object loadedValue = loadedInfo.GetValue(srcObject);
+                            object destElem = loadedValue != null ? Activator.CreateInstance(savedInfo.FieldType) : null;
+                            if (loadedValue != null)
+                                CopyFields(loadedValue, destElem);
                             savedInfo.SetValue(destinationObject, destElem);
                         }
                     }
