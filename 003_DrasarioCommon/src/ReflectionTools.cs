@@ -204,7 +204,7 @@ namespace Drasario.Common
 				GetFieldsWithAttribute( type.BaseType, attributeType, ref fieldInfos ); //Came from http://forum.unity3d.com/threads/58287-Serialize-a-child-class-with-unity-3-3
 			}
 
-			FieldInfo[] typeFieldInfos = type.GetFields( BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance ); //Those Flags made it work on Struct
+			FieldInfo[] typeFieldInfos = type.GetFields( BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly ); //Those Flags made it work on Struct
 
 			foreach ( FieldInfo info in typeFieldInfos )
 			{
