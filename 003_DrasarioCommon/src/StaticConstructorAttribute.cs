@@ -49,13 +49,17 @@ public class StaticConstructorAttribute : Attribute {
                         try {
                             info.Invoke(null, null);
                         }
-                        catch (TypeInitializationException e) {
+                        catch (TargetInvocationException e) {
                             Debug.LogError(e.InnerException);
+                        }
+                        catch (Exception e) {
+                            Debug.LogException(e);
                         }
                     }
                 }
             }
-            catch (Exception) {
+            catch (Exception e) {
+                Debug.LogException(e);
             }
         }
     }
