@@ -240,6 +240,12 @@ namespace Drasario.Common.Threading
 
         public static async Task CheckMainThreadAndExecute(Func<Task> task)
         {
+            if(!MainThreadHelper.IsMainThread())
+            {
+                IDrasarioLogger.LogError<CommonRuntimeTags>($"Task can not be started on main thread as caller isn't on main thread");
+                throw new TaskCanceledException();
+            }
+
             await CheckMainThreadAndExecute(task.Invoke());
         }
 
