@@ -255,10 +255,15 @@ namespace Drasario.Common
         public static Bounds GetLocalBounds(this Transform transform, Bounds bounds)
         {
             var localCenter = transform.GetLocalPoint(bounds.center);
-            // Size goes through InverseTransformDirection, which rotates but ignores scale; passed
-            // as size, it keeps the full extent.
-            var localExtents = transform.GetLocalVector(bounds.size);
-            return new Bounds(localCenter, localExtents);
+            // Each corner goes through InverseTransformPoint, so rotation and scale are both
+            // applied, and the local bounds enclose all eight corners.
+            var localBounds = new Bounds(localCenter, Vector3.zero);
+            for (int i = 0; i < 8; ++i)
+            {
+                var corner = bounds.center + Vector3.Scale(bounds.extents, new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f));
+                localBounds.Encapsulate(transform.GetLocalPoint(corner));
+            }
+            return localBounds;
         }
 
         public static Vector3 GetPoint(this Transform transform, Vector3 localVector)
