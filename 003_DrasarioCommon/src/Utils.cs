@@ -117,7 +117,7 @@ namespace Drasario.Common
 		{
 			if (action != null)
 			{
-				if (action.Method != null)
+				if (action.Method != null && action.GetInvocationList().Length == 1)
 				{
 					// The second Equals(null) check catches Unity objects that were destroyed but
 					// are still referenced, which compare equal to null without being null.
@@ -183,7 +183,7 @@ namespace Drasario.Common
 		{
 			if (action != null)
 			{
-				if (action.Method != null)
+				if (action.Method != null && action.GetInvocationList().Length == 1)
 				{
 					if ((action.Target != null && !action.Target.Equals(null)) || action.Method.IsStatic)
 					{
@@ -243,7 +243,7 @@ namespace Drasario.Common
 		{
 			if (action != null)
 			{
-				if (action.Method != null)
+				if (action.Method != null && action.GetInvocationList().Length == 1)
 				{
 					if ((action.Target != null && !action.Target.Equals(null)) || action.Method.IsStatic)
 					{
@@ -303,7 +303,7 @@ namespace Drasario.Common
 		{
 			if (action != null)
 			{
-				if (action.Method != null)
+				if (action.Method != null && action.GetInvocationList().Length == 1)
 				{
 					if ((action.Target != null && !action.Target.Equals(null)) || action.Method.IsStatic)
 					{
@@ -363,7 +363,7 @@ namespace Drasario.Common
 		{
 			if (action != null)
 			{
-				if (action.Method != null)
+				if (action.Method != null && action.GetInvocationList().Length == 1)
 				{
 					if ((action.Target != null && !action.Target.Equals(null)) || action.Method.IsStatic)
 					{
