@@ -227,7 +227,7 @@ namespace Drasario.Common
 			_values[_valueIndex] = value;
 
 			// Update value offset recorder.
-			if (_valueOffsetRecorder != null)
+			if (_valueOffsetRecorder != null && pastValue != float.MaxValue)
 			{
 				// Record the increment between the current value and the value it replaces.
 				_valueOffsetRecorder.AddValue(value - pastValue);
