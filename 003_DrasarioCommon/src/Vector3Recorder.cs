@@ -27,7 +27,7 @@ namespace Drasario.Common
 
         public bool IsValid
         {
-            get { return OldestValue.x != float.MaxValue; }
+            get { return _addedValueCount >= _valueCount; }
         }
 
         public float TimeInterval
@@ -110,6 +110,7 @@ namespace Drasario.Common
 
             _valueIndex = 0;
             _oldestValueIndex = 0;
+            _addedValueCount = 0;
             _minValue = Vector3.zero;
             _maxValue = Vector3.zero;
         }
@@ -143,6 +144,11 @@ namespace Drasario.Common
             _oldestValueIndex = (_valueIndex + 1) % _valueCount;
             _values[_valueIndex] = value;
 
+            if (_addedValueCount < _valueCount)
+            {
+                ++_addedValueCount;
+            }
+
             UpdateValues();
         }
 
@@ -168,6 +174,7 @@ namespace Drasario.Common
 
         private int _valueIndex;
         private int _oldestValueIndex;
+        private int _addedValueCount;
 
         private Vector3 _averageValue = Vector3.zero;
 
