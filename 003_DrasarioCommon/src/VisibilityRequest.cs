@@ -30,13 +30,13 @@ namespace Drasario.Common
             go.name = "Camera";
             go.hideFlags = HideFlags.HideAndDontSave;
             _camera = go.AddComponent<Camera>();
+            _camera.enabled = false; //Only rendered on demand through Render().
             // NameToLayer returns -1 if the layer is missing. 1 << -1 then sets the top bit, so
             // the mask would exclude layer 31.
             _camera.cullingMask = ~(1 << LayerMask.NameToLayer( "IgnoreReflection" )); //Render everything that isn't maked as ignored for reflection.
             // setup camera
             _camera.clearFlags = CameraClearFlags.SolidColor;
-            // The background alpha is 0 so that only pixels drawn by a mesh end up with alpha
-            // above 0, which is what the count relies on.
+            // The background is cleared to transparent black before each render.
             _camera.backgroundColor = new Color( 0.0f, 0.0f, 0.0f, 0.0f );
             // setup temporary render texture
             _renderTexture = new RenderTexture( 512, 512, 24, RenderTextureFormat.ARGB32 ); //Higher size means more precision
@@ -90,6 +90,14 @@ namespace Drasario.Common
             // occlude it.
             mesh.sharedMaterial = _occludeeMaterial;
 
+            // First pass with the tested mesh drawn black, to compare with the white pass below.
+            _occludeeMaterial.color = new Color( 0, 0, 0, 1 );
+            _camera.Render();
+            RenderTexture.active = _renderTexture;
+            _readTexture.ReadPixels( new Rect( 0, 0, _renderTexture.width, _renderTexture.height ), 0, 0 );
+            Color32[] otherPixels = _readTexture.GetPixels32();
+            _occludeeMaterial.color = new Color( 1, 1, 1, 1 );
+
             _camera.Render();
 
 
@@ -113,7 +121,7 @@ namespace Drasario.Common
             int pixelCount = pixels.Length;
             int visiblePixels = 0;
             for ( int i = 0; i < pixelCount; i++ )
-                if ( pixels[ i ].a != 0 )
+                if ( pixels[ i ].r != otherPixels[ i ].r || pixels[ i ].g != otherPixels[ i ].g || pixels[ i ].b != otherPixels[ i ].b || pixels[ i ].a != otherPixels[ i ].a )
                     visiblePixels++;
             
 
