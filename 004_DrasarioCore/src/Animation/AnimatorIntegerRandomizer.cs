@@ -122,7 +122,8 @@ namespace Drasario.Core.Animation
 
         private int ChoseRandomInteger()
         {
-            if (!_excludeCurrentValueOnRandom)
+            if (!_excludeCurrentValueOnRandom || _integerMinValue == _integerMaxValue
+                || _currentValue < _integerMinValue || _currentValue > _integerMaxValue)
             {
                 // The integer overload of Random.Range excludes its max, so adding 1 makes the max
                 // reachable: 0..1 gives 0 or 1.
