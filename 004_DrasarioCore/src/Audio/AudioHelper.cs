@@ -160,7 +160,7 @@ namespace Drasario.Core.Audio
 
             for (int i = 0; i < numberEnvelopPoints; ++i)
             {
-                int sampleIndex = i * sampleDelta;
+                int sampleIndex = Mathf.Min(i * sampleDelta, sampleSize - 1);
                 float envelopPointTime = sampleIndex / frequency;
 
                 // This may seem a bit complicated but need to handle the case where the slice size extends passed the sample size 
