@@ -106,12 +106,13 @@ namespace Drasario.Core.Audio
             }
             
             // Add up all the weightings
+            var avoidLastSource = _avoidSameAudioSourceTwice && _audioSources.Count > 1;
             var sumOfWeights = 0f;
             for(var i = 0; i < _randomWeights.Count; i++)
             {
-                // When avoiding repeats, the last used source adds no weight, so it cannot be
-                // picked twice in a row.
-                if (!_avoidSameAudioSourceTwice || _audioSources[i] != _lastAudioSourceUsed)
+                // When avoiding repeats with more than one source, the last used source adds no
+                // weight, so it cannot be picked twice in a row.
+                if (!avoidLastSource || _audioSources[i] != _lastAudioSourceUsed)
                 {
                     sumOfWeights += _randomWeights[i];
                 }
@@ -125,7 +126,7 @@ namespace Drasario.Core.Audio
             for(var i=0; i < _randomWeights.Count; i++)
             {
                 // Ignore checking weights for options that we don't use
-                if (!_avoidSameAudioSourceTwice || _audioSources[i] != _lastAudioSourceUsed)
+                if (!avoidLastSource || _audioSources[i] != _lastAudioSourceUsed)
                 {
                     lastTestedSum += _randomWeights[i];
                     if(randomChoice < lastTestedSum)
