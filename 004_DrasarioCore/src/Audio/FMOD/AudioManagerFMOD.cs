@@ -349,8 +349,8 @@ namespace Drasario.Core.Audio.FMOD
 
             if (!_soundEvents.TryGetValue(@event.Guid, out EventRefItem soundItemRef))
             {
-                // An empty table means preload never filled it, and then lazy loading is skipped.
-                if (_soundEvents == null || _soundEvents.Count == 0)
+                // A missing table means the manager was torn down, and then lazy loading is skipped.
+                if (_soundEvents == null)
                 {
                     return null;
                 }
@@ -398,7 +398,7 @@ namespace Drasario.Core.Audio.FMOD
                 return;
             }
 
-            soundItemRef.EventHandler.TryStopIfNotAlreadyStopped(stopMode);
+            soundItemRef.EventHandler?.TryStopIfNotAlreadyStopped(stopMode);
         }
 
         /// <param name="stopMode">
