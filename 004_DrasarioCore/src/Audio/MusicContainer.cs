@@ -54,14 +54,14 @@ namespace Drasario.Core.Audio
             if (_chooseRandom)
             {
                 // After the first pick, one index less is drawn and the index is shifted up past
-                // the current one, so the same clip never plays twice in a row. Example: 4 clips,
-                // current 1, a draw of 1 gives 2.
+                // the current one, so with several clips the same clip never plays twice in a row.
+                // Example: 4 clips, current 1, a draw of 1 gives 2.
                 var clipCountForRandom = actualClipIndex != int.MaxValue ? _audioClips.Count - 1 : _audioClips.Count;
                 
                 // Use -1 as the maximum value because Random.Range is exclusive
                 newClipIndex = Random.Range(0, clipCountForRandom);
 
-                if (newClipIndex >= actualClipIndex)
+                if (newClipIndex >= actualClipIndex && _audioClips.Count > 1)
                 {
                     newClipIndex += 1;
                 }
