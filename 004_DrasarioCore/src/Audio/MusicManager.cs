@@ -473,10 +473,10 @@ namespace Drasario.Core.Audio
 
         private IEnumerator DelayedCallbackAtMusicEnd(AudioSource musicAudioSource, MusicContainer musicContainer, System.Action<MusicContainer> callback, float fadeOutDuration = 0)
         {
-            // The remaining time is measured from the current position, but it is compared with
-            // the absolute source time below. So it matches the clip end only when playback starts
-            // at 0.
-            float finalTime = ComputeRemainingDuration(_musicAudioSource);
+            // The remaining time is measured from the current position, so it is added to that
+            // position to get the absolute end time compared with the source time below. This
+            // holds wherever playback starts.
+            float finalTime = musicAudioSource.time + ComputeRemainingDuration(_musicAudioSource);
             float currentMusicTime = musicAudioSource.time;
             float fadeOutTime = finalTime - fadeOutDuration;
             float fadeValue = 1f;
