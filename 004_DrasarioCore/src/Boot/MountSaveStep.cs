@@ -16,9 +16,9 @@ namespace Drasario.Core.Boot
 
         protected override async Task InternalProcess()
         {
-            // MountAsync is not awaited, so this step may be marked done before mounting
+            // MountAsync is awaited, so this step is marked done only after mounting
             // completes.
-            TrueSingleton<SavegameWriter>.Instance.MountAsync();
+            await TrueSingleton<SavegameWriter>.Instance.MountAsync();
 
             // Yields so the step still completes asynchronously.
             await Task.Yield();
