@@ -54,12 +54,15 @@ namespace Drasario.Core.Catalogs
         }
 
         /// <summary>
-        /// Uses the value-type default hash while Equals treats null and empty strings as equal, so
-        /// these two can disagree.
+        /// Hashes null and empty strings alike, matching Equals.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                return (string.IsNullOrEmpty(_assetGUID) ? 0 : _assetGUID.GetHashCode()) * 31
+                    + (string.IsNullOrEmpty(_subObjectName) ? 0 : _subObjectName.GetHashCode());
+            }
         }
 
         public override bool Equals(object other)
