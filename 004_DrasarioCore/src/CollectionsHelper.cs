@@ -52,8 +52,8 @@ namespace Drasario.Core
         }
 
         /// <summary>
-        /// Keys and values are checked as separate sets, so a pairing is never compared: {1:x, 2:y}
-        /// and {1:y, 2:x} count as equal.
+        /// Each key of a must be present in b with an equal value, so {1:x, 2:y} and {1:y, 2:x}
+        /// are not equal.
         /// </summary>
         public static bool AreEqual<T1, T2>(Dictionary<T1, T2> a, Dictionary<T1, T2> b)
         {
@@ -68,7 +68,7 @@ namespace Drasario.Core
             
             foreach (T1 key in a.Keys)
             {
-                if (!b.ContainsKey(key))
+                if (!b.TryGetValue(key, out T2 bValue) || !EqualityComparer<T2>.Default.Equals(a[key], bValue))
                 {
                     return false;
                 }
