@@ -75,11 +75,11 @@ namespace Drasario.Core.DOTS
         }
         
         /// <summary>
-        /// The sub id argument is not forwarded; the info is always built with sub id 0.
+        /// The info is built from the given id and sub id.
         /// </summary>
         public bool TryGetBlobAssetReference<t_BlobAssetType>(int blobifiableId, out BlobAssetReference<t_BlobAssetType> blobAssetReference, int blobifiableSubId = 0) where t_BlobAssetType : unmanaged
         {
-            BlobifiableInfo blobifiableInfo = BlobifiableInfo.CreateBlobifiableInfo<t_BlobAssetType>(blobifiableId, 0);
+            BlobifiableInfo blobifiableInfo = BlobifiableInfo.CreateBlobifiableInfo<t_BlobAssetType>(blobifiableId, blobifiableSubId);
             return TryGetBlobAssetReference<t_BlobAssetType>(blobifiableInfo, out blobAssetReference);
         }
 
