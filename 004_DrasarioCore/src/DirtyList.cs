@@ -30,9 +30,8 @@ namespace Drasario.Core
             get => _list[index];
             set
             {
-                // Only a differing value marks the list dirty; a null element at index throws
-                // here.
-                if(!_list[index].Equals(value))
+                // Only a differing value marks the list dirty.
+                if(!EqualityComparer<T>.Default.Equals(_list[index], value))
                 {
                     SetDirty();
                 }
