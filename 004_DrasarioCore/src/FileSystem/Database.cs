@@ -276,13 +276,13 @@ namespace Drasario.Core.FileSystem
             // found and set data for every catalog
             for (int i = 0; i < _databaseData.Count; ++i)
             {
-                Type dataCatalogType = _databaseData[i].GetCatalogType();
+                Type dataCatalogType = _databaseData[i]?.GetCatalogType();
                 for (int j = 0; j < _catalogs.Count; ++j)
                 {
                     var catalog = _catalogs[j];
                     // Matching is by exact runtime type, so data for a base type does not attach
                     // to a derived catalog.
-                    if (dataCatalogType == catalog.GetType())
+                    if (catalog != null && dataCatalogType == catalog.GetType())
                     {
                         catalog.SetDatabaseData(_databaseData[i]);
                     }
@@ -292,9 +292,11 @@ namespace Drasario.Core.FileSystem
             /// Post deserialize extended step, done only after data are provided.
             foreach (var catalog in _catalogs)
             {
-                // Unlike the loop above, this assumes no null catalog and non-null data for each
-                // catalog.
-                catalog.GetDatabaseData().OnPostDeserialize(catalog);
+                // Null catalogs and catalogs without data are skipped.
+                if (catalog != null)
+                {
+                    catalog.GetDatabaseData()?.OnPostDeserialize(catalog);
+                }
             }
         }
 
