@@ -172,6 +172,7 @@ namespace Drasario.Core.FileSystem
 		{
 			bool writeToPersistent = false;
 			bool takePackageDatabase = false;
+			bool packageLoadFailed = false;
 
 			IDrasarioLogger.Log<CoreTags.Database>($"StandaloneLoadingOperation : FileSystemSingleton.CanWritePersistentData() == {FileSystemSingleton.CanWritePersistentData()}|| IsNewClientVersion() == {IsNewClientVersion()}");
 
@@ -179,7 +180,7 @@ namespace Drasario.Core.FileSystem
 			{
 				// First launch or new client version OR first deployment since last standalone version -> Take the Database from static package
 				writeToPersistent = true;
-				await LoadDatabaseFromPackageAsync();
+				packageLoadFailed = !await LoadDatabaseFromPackageAsync();
 			}
 			else
 			{
@@ -187,7 +188,7 @@ namespace Drasario.Core.FileSystem
 				{
 					IDrasarioLogger.LogError<CoreTags>(GetType().Name, "Load Database on disk failed (file broken ?), load from package instead");
 					writeToPersistent = true;
-					await LoadDatabaseFromPackageAsync();
+					packageLoadFailed = !await LoadDatabaseFromPackageAsync();
 				}
 			}
 
@@ -207,7 +208,7 @@ namespace Drasario.Core.FileSystem
 				writeToPersistent = true;
 			}
 
-			if (writeToPersistent)
+			if (writeToPersistent && !packageLoadFailed)
 			{
 				WriteDatabaseToPersistentFile(_database);
 			}
@@ -393,6 +394,11 @@ namespace Drasario.Core.FileSystem
 				return false;
 			}
 
+
+			if (deserializer.Database == null)
+			{
+				return false;
+			}
 
 			_database = deserializer.Database;
 
