@@ -324,10 +324,10 @@ namespace Drasario.Core.FileSystem
                 int allFilesCount = internalMetaFiles.Count;
                 _baseFilesMap.FillWithFiles(ref internalMetaFiles);
 
-                // Only base entries whose name is in the exclusion set are kept in the list.
+                // Base entries whose name is in the exclusion set are removed from the list.
                 for(int i = internalMetaFiles.Count - 1; i > allFilesCount - 1; --i)
                 {
-                    if (IsFileExcluded(internalMetaFiles[i].Name) == false)
+                    if (IsFileExcluded(internalMetaFiles[i].Name) == true)
                     {
                         internalMetaFiles.RemoveAt(i);
                     }
