@@ -37,6 +37,10 @@ namespace Drasario.Core.Formatting.ReplacementString
 				ReplacementStringParameters replacementString = _replacementStringList[i];
 				// String.Replace swaps every occurrence of the key, not just the first; an empty
 				// key would make Replace throw.
+				if (string.IsNullOrEmpty(replacementString.Key))
+				{
+					continue;
+				}
 				result = result.Replace(replacementString.Key, replacementString.ComputeText());
 			}
 			return result;
