@@ -215,6 +215,12 @@ namespace Drasario.Core.Game
 
         public void StartPreviousGameMode()
         {
+            if (_previousGameModeInfo == null)
+            {
+                Logger.LogError(GetType().Name, "There is no previous game mode to start.");
+                return;
+            }
+
             StartGameMode(_previousGameModeInfo);
         }
 
@@ -497,9 +503,12 @@ namespace Drasario.Core.Game
             if (gameModeToUnloadRuntimeData == null)
                 yield break;
 
-            gameModeToUnloadRuntimeData.RuntimeGameMode.StopGameMode();
-            gameModeToUnloadRuntimeData.RuntimeGameMode.PostStopGameMode();
-            _gameModeStoppedEvent?.SafeInvoke(gameModeToUnloadRuntimeData.RuntimeGameMode);
+            if (gameModeToUnloadRuntimeData.RuntimeGameMode != null)
+            {
+                gameModeToUnloadRuntimeData.RuntimeGameMode.StopGameMode();
+                gameModeToUnloadRuntimeData.RuntimeGameMode.PostStopGameMode();
+                _gameModeStoppedEvent?.SafeInvoke(gameModeToUnloadRuntimeData.RuntimeGameMode);
+            }
 
             // Unload the game mode scene and scenes that are no longer required for any GameMode, if we use the additive method.
             UpdateScenesRefCount(gameModeToUnloadInfo, false);
