@@ -342,6 +342,14 @@ namespace Drasario.Core.Game
                 // The scene is found by the level name, so the scene in the bundle must bear the
                 // same name as the level.
                 Scene levelScene = SceneManager.GetSceneByName(levelName);
+                if (!levelScene.IsValid())
+                {
+                    _loadingLevel = null;
+                    _loadingOperation = null;
+                    operation._SetError("The scene of the level was not found:" + level.Name);
+                    level._SetStatus(LevelStatus.LoadingFailed);
+                    yield break;
+                }
 
                 // A scene with no root objects counts as valid to load and is marked Loaded
                 // without a root.
