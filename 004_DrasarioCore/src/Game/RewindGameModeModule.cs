@@ -169,7 +169,7 @@ namespace Drasario.Core.Game
                     // recording continues from the current point.
                     if (handler.CurrentStepIndex < handler.StepsCount)
                     {
-                        handler.StepsCount = handler.CurrentStepIndex - 1;
+                        handler.StepsCount = handler.CurrentStepIndex + 1;
                     }
                 }
             }
@@ -338,8 +338,8 @@ namespace Drasario.Core.Game
                 foreach (int id in handlerIds)
                 {
                     IStepRecordHandler handler = _recordHandlerSystem.Get(id);
-                    // Cuts every handler's record at one step before its current index.
-                    handler.StepsCount = handler.CurrentStepIndex - 1;
+                    // Cuts every handler's record so its current index is the last step.
+                    handler.StepsCount = handler.CurrentStepIndex + 1;
                 }
             }
         }
