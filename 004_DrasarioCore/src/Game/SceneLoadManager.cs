@@ -364,6 +364,11 @@ namespace Drasario.Core.Game
                     {
 						Drasario.Common.Logger.LogError(GetType().Name, "Error while loading the Scene with Addressables : " + sceneAddress);
 						wasLoadingSuccessful = false;
+						_loadingOperationsHandlePerSceneName.Remove(sceneName);
+						if (loadingOperationHandle.IsValid())
+						{
+							Addressables.Release(loadingOperationHandle);
+						}
                     }
 				}
 				else																										//Loading Subscene as normal scene.
