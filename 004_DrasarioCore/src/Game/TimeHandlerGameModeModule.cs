@@ -216,9 +216,9 @@ namespace Drasario.Core.Game
 				_timeRecordHandler = null;
 			}
 
-			// Unlike pre-start, this registers whenever a rewind module exists, whatever
-			// EnableRewindPlug says.
-			if (_rewindModule != null)
+			// As in pre-start, this registers only when a rewind module exists with
+			// EnableRewindPlug on.
+			if (_rewindModule != null && _rewindModule.EnableRewindPlug)
 			{
 				_timeRecordHandler = new TimeRecordHandler<StepCircularList<TimeStep>>(_rewindModule.FramesToRecord);
 				RegisterTimeRecordHandlerInRewind();
