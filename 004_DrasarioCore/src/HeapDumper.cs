@@ -657,7 +657,8 @@ namespace Drasario.Core
                                 {
                                     // The declaring type stands in as the parent for static
                                     // fields.
-                                    Dump(field.GetValue(null), type, field.Name, null);
+                                    var value = field.GetValue(null);
+                                    Dump(value, type, field.Name, value);
                                 }
                             }
                         }
@@ -1017,7 +1018,13 @@ namespace Drasario.Core
                 {
                     parent_ = new Parents();
                     // The ToString at first sight becomes the name compared later as previousName.
-                    parent_.Name = instance.ToString();
+                    try
+                    {
+                        parent_.Name = instance.ToString();
+                    }
+                    catch
+                    {
+                    }
                     _instances.Add(instance, parent_);
                 }
                 else
@@ -1034,7 +1041,7 @@ namespace Drasario.Core
                         parent_.FieldValues.Add(parentFieldValue);
                         // A known object reached from a new parent is walked again only when
                         // recursion is asked for; with recursion off it is only linked.
-                        fullyScanned = !recursive;
+                        fullyScanned = fullyScanned && !recursive;
                     }
                 }
 
