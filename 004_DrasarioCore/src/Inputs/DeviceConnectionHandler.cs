@@ -31,12 +31,12 @@ namespace Drasario.Core.Inputs
         }
 
         /// <summary>
-        /// Only the device event is removed here; a ManagerLoaded subscription still pending at
-        /// destroy stays registered.
+        /// Removes the device event and any ManagerLoaded subscription still pending at destroy.
         /// </summary>
         private void OnDestroy()
         {
             // 把註冊的事件取消
+            IGenericManager<IInputManager>.ManagerLoaded -= OnInputManagerAvailable;
             if (BaseSceneSingleton<IInputManager, SingletonNotAutoCreatable>.HasInstance)
             {
                 // HasInstance is checked so that teardown order, with the manager destroyed first,
