@@ -234,7 +234,7 @@ namespace Drasario.Core.Inputs
                 return;
             }
 
-            if (!InputManager.Instance.IsDeviceUsable(device))
+            if (IInputManager.HasInstance && !InputManager.Instance.IsDeviceUsable(device))
             {
                 return;
             }
