@@ -55,11 +55,19 @@ namespace Drasario.Core.Inputs
 
                     if (IsLoop())
                     {
-                        if (_curSample >= _dataFile.FileInfo.loopEndPosition)
+                        uint loopStart = _dataFile.FileInfo.loopStartPosition;
+                        uint loopEnd = _dataFile.FileInfo.loopEndPosition;
+                        if (loopEnd <= loopStart)
+                        {
+                            // Without a loop window in the header the whole file is looped.
+                            loopStart = 0;
+                            loopEnd = (uint)Mathf.Max(0, _dataFile.FileInfo.sampleLength);
+                        }
+                        if (loopEnd > loopStart && _curSample >= loopEnd)
                         {
                             // Wraps inside the loop window and keeps the overshoot. For example, a
                             // window of 100 to 200 turns position 230 into 130.
-                            _curSample = _dataFile.FileInfo.loopStartPosition + (_curSample - _dataFile.FileInfo.loopStartPosition) % (_dataFile.FileInfo.loopEndPosition - _dataFile.FileInfo.loopStartPosition);
+                            _curSample = loopStart + (_curSample - loopStart) % (loopEnd - loopStart);
                         }
                     }
                 }
