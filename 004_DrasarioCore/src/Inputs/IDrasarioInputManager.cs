@@ -84,8 +84,7 @@ namespace Drasario.Core.Inputs
                 return;
             }
 
-            // UpdateInputs is reached only once the input manager has been set up by this
-            // component.
+            // UpdateInputs is reached only once the input manager has been set up.
             IInputManager.Instance.UpdateInputs();
         }
 
@@ -117,8 +116,8 @@ namespace Drasario.Core.Inputs
             }
             else if (!IInputManager.Instance.IsSetup)
             {
-                // If the instance is already set up by someone else, none of these branches sets
-                // the flag and false is returned.
+                // If the instance is already set up by someone else, the last branch sets the
+                // flag and true is returned.
                 if (IInputManager.Instance.Setup())
                 {
                     if (_logDebugInfo)
@@ -133,6 +132,11 @@ namespace Drasario.Core.Inputs
                 {
                     IDrasarioLogger.LogError<CoreTags.Inputs>($"Could not setup the {nameof(IInputManager)}");
                 }
+            }
+            else
+            {
+                _wasInputManagerSetup = true;
+                return true;
             }
 
             return false;
