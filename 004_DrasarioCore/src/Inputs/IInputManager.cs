@@ -795,6 +795,12 @@ namespace Drasario.Core.Inputs
 
             // Only assets enabled now are deactivated and recorded, so assets already off stay off
             // on return.
+            while (_exclusiveInputActionHistory.Count > 0 && _exclusiveInputActionHistory.Peek().enabled)
+            {
+                var topInputActionAsset = _exclusiveInputActionHistory.Peek();
+                DeactivateInputAction(topInputActionAsset);
+                _backgroundDisabledInputActions.Push(topInputActionAsset);
+            }
             DeactivateInputActionsAndAddToBackgroundDisabled(_exclusiveInputActions);
             DeactivateInputActionsAndAddToBackgroundDisabled(_additiveInputActions);
             DeactivateInputActionsAndAddToBackgroundDisabled(_rebindableInputActions);
@@ -816,7 +822,12 @@ namespace Drasario.Core.Inputs
             // additive counts again.
             while (_backgroundDisabledInputActions.Count > 0)
             {
-                ActivateInputAction(_backgroundDisabledInputActions.Pop());
+                var inputActionAsset = _backgroundDisabledInputActions.Pop();
+                ActivateInputAction(inputActionAsset);
+                if (!inputActionAsset.enabled)
+                {
+                    inputActionAsset.Enable();
+                }
             }
         }
 
@@ -829,6 +840,10 @@ namespace Drasario.Core.Inputs
                     // For an additive asset this lowers its count by one, disabling it only if the
                     // count was 1.
                     DeactivateInputAction(inputActions[i]);
+                    if (inputActions[i].enabled && !_defaultInputActions.Contains(inputActions[i]))
+                    {
+                        inputActions[i].Disable();
+                    }
                     _backgroundDisabledInputActions.Push(inputActions[i]);
                 }
             }
@@ -840,8 +855,12 @@ namespace Drasario.Core.Inputs
             {
                 if (inputActions[i].InputActionsAsset.enabled)
                 {
-                    DeactivateInputAction(inputActions[i].InputActionsAsset);
-                    _backgroundDisabledInputActions.Push(inputActions[i].InputActionsAsset);
+                    _additiveInputActionByRefCounts.TryGetValue(inputActions[i], out var refCount);
+                    do
+                    {
+                        DeactivateInputAction(inputActions[i].InputActionsAsset);
+                        _backgroundDisabledInputActions.Push(inputActions[i].InputActionsAsset);
+                    } while (--refCount > 0);
                 }
             }
         }
