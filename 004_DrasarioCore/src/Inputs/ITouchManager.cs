@@ -55,6 +55,8 @@ namespace Drasario.Core.Inputs
 
 		protected				override void	OnDisable()
 		{
+			IInputManager.ManagerLoaded -= OnInputManagerAvailable;
+
 			if (Application.isPlaying && IInputManager.HasInstance)
 				UnregisterToInputManagerEvents();
 
