@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;
@@ -13,6 +14,9 @@ namespace Drasario.Core.Inputs
         [SerializeField] private UnityEvent _onPerformed;
         [SerializeField] private UnityEvent _onStarted;
         [SerializeField] private UnityEvent _onCanceled;
+
+        private static readonly Dictionary<InputAction, int> _enableCounts = new Dictionary<InputAction, int>();
+        private InputAction _enabledAction;
 
         //-------------------------------------------------------------------------------------
         private InputAction Action
@@ -34,15 +38,35 @@ namespace Drasario.Core.Inputs
         //-------------------------------------------------------------------------------------
         private void Awake()
         {
-            // The action is enabled for the whole lifetime of the component and disabled only on
-            // destroy, not while the component is disabled.
-            Action?.Enable();
+            // The action is enabled for the whole lifetime of the component and disabled only when
+            // the last handler using it is destroyed, not while the component is disabled.
+            _enabledAction = Action;
+            if (_enabledAction != null)
+            {
+                _enableCounts.TryGetValue(_enabledAction, out int count);
+                _enableCounts[_enabledAction] = count + 1;
+                _enabledAction.Enable();
+            }
         }
 
         //-------------------------------------------------------------------------------------
         private void OnDestroy()
         {
-            Action?.Disable();
+            if (_enabledAction == null)
+            {
+                return;
+            }
+            _enableCounts.TryGetValue(_enabledAction, out int count);
+            if (count <= 1)
+            {
+                _enableCounts.Remove(_enabledAction);
+                _enabledAction.Disable();
+            }
+            else
+            {
+                _enableCounts[_enabledAction] = count - 1;
+            }
+            _enabledAction = null;
         }
 
         //-------------------------------------------------------------------------------------
