@@ -20,6 +20,8 @@ namespace Drasario.Core.Inputs
 
         [SerializeField] private bool _fallbackMouseToKeyboard = true;
 
+        private IDisposable _anyButtonPressSubscription;
+
         public override bool HasMainDevice => IsSetup && _mainDevice != null;
 
         public override bool IsTouchActive
@@ -129,6 +131,8 @@ namespace Drasario.Core.Inputs
             // below are cleared.
             InputSystem.onActionChange -= OnActionChange;
             InputSystem.onDeviceChange -= OnDeviceChange;
+            _anyButtonPressSubscription?.Dispose();
+            _anyButtonPressSubscription = null;
 
             _activeDeviceAttachedEvent = null;
             _activeDeviceDetachedEvent = null;
@@ -175,9 +179,10 @@ namespace Drasario.Core.Inputs
             // Bind device change event
             InputSystem.onDeviceChange += OnDeviceChange;
 
-            // The onAnyButtonPress subscription is not removed in OnDestroy, so OnButtonPressed
-            // may still run after teardown.
-            InputSystem.onAnyButtonPress.Call(OnButtonPressed);
+            // The onAnyButtonPress subscription is kept so it can be disposed on a later setup
+            // and in OnDestroy.
+            _anyButtonPressSubscription?.Dispose();
+            _anyButtonPressSubscription = InputSystem.onAnyButtonPress.Call(OnButtonPressed);
 
             // Seeds the change tracker so the first update does not report an availability change
             // that did not happen.
@@ -398,6 +403,8 @@ namespace Drasario.Core.Inputs
                 }
                 case InputDeviceChange.Removed:
                 {
+                    if (MainDevice is not null && MainDevice.deviceId == device.deviceId)
+                        MainDevice = null;
                     DetachDevice(device);
                     IDrasarioLogger.Log<CoreTags.Inputs>($"Device removed: {device}");
                     break;
