@@ -59,8 +59,13 @@ namespace Drasario.Core.Inputs
                 }
                 _pinch.finger1Position = positionFinger1;
                 _pinch.finger2Position = positionFinger2;
-                // On Began the deltas are measured against the previous pinch's values, so the
-                // first frame's delta can jump.
+                // On Began the previous values are reset to the current ones, so the
+                // first frame's deltas are zero.
+                if (_pinch.phase == Pinch.PinchPhase.Began)
+                {
+                    _pinch.magnitude = magnitude;
+                    _pinch.position = (positionFinger1 + positionFinger2) / 2;
+                }
                 _pinch.deltaMagnitude = magnitude - _pinch.magnitude;
                 _pinch.magnitude = magnitude;
                 Vector2 newCenter = (positionFinger1 + positionFinger2) / 2;
