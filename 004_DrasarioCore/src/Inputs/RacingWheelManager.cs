@@ -95,8 +95,8 @@ namespace Drasario.Core.Inputs
 
             float absInput = math.abs(output);
 
-            // The dead zone is tested against the raw value, not the centered value.
-            if (math.abs(steeringRawValue) < _internalRacingWheelSettings.SteeringDeadZone)
+            // The dead zone is tested against the centered value, not the raw value.
+            if (absInput < _internalRacingWheelSettings.SteeringDeadZone)
             {
                 return 0f;
             }
