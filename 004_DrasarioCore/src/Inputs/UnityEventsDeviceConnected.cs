@@ -69,7 +69,7 @@ namespace Drasario.Core.Inputs
 
             // When enabled, the listeners immediately get the current connection state instead of
             // waiting for the next change.
-            if (_playAtOnEnable)
+            if (_playAtOnEnable && InputManager.Instance != null)
             {
                 CallDeviceEvent();
             }
@@ -90,8 +90,8 @@ namespace Drasario.Core.Inputs
         //-------------------------------------------------------------------------------------
         private void CallDeviceEvent()
         {
-            // This assumes InputManager.Instance is not null. OnEnable calls this without
-            // checking, so enabling the component before a manager exists throws here.
+            // This assumes InputManager.Instance is not null. OnEnable checks for a manager
+            // before calling this.
             if (InputManager.Instance.HasMainDevice)
             {
                 _onDeviceConnected?.Invoke();
