@@ -554,6 +554,11 @@ namespace Drasario.Core.Localization
                 return;
             }
 
+            if (_catalog == null)
+            {
+                return;
+            }
+
             if (_catalog.IsCatalogLoaded)
             {
                 Initialize(playerProfile);
