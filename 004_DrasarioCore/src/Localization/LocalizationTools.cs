@@ -240,8 +240,7 @@ namespace Drasario.Core.Localization
                 }
                 else if (unit == SpeedUnit.MPH)
                 {
-                    // Unlike the KPH branch, this branch reads Units without a null check.
-                    return languageManager.Units.Mph != null ? languageManager.Units.Mph.Text : Speed.UnitToString(unit);
+                    return languageManager.Units != null && languageManager.Units.Mph != null ? languageManager.Units.Mph.Text : Speed.UnitToString(unit);
                 }
                 else
                 {
@@ -718,6 +717,7 @@ namespace Drasario.Core.Localization
         [Drasario.Serialization.DtdSerializeField]
         [SerializeField]
         private string _identifier = string.Empty;
+        private string _pendingIdentifier = null;
         private LocalizationCatalog _catalog = null;
         private string _text = string.Empty;
         private bool _initialized = false;
@@ -749,6 +749,7 @@ namespace Drasario.Core.Localization
             // We don't have a catalog : we'll try to find it
             if (_catalog == null)
             {
+                _pendingIdentifier = identifier;
                 TextLoadedEvent += OnTextloaded;
                 success = false;
             }
@@ -796,7 +797,9 @@ namespace Drasario.Core.Localization
         private void OnTextloaded(string identifier, string text)
         {
             TextLoadedEvent -= OnTextloaded;
-            SetIdentifier(identifier);
+            string pendingIdentifier = _pendingIdentifier ?? identifier;
+            _pendingIdentifier = null;
+            SetIdentifier(pendingIdentifier);
         }
 
         public void Init()
