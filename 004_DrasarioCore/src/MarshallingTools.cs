@@ -26,9 +26,8 @@ namespace Drasario.Core
                 return false;
             }
 
-            // Only non-public instance fields are inspected. Public fields are not checked by this
-            // loop.
-            var typeFields = str.GetType().GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            // Both public and non-public instance fields are inspected.
+            var typeFields = str.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             foreach (var field in typeFields)
             {
                 Type checkedType = field.FieldType;
@@ -55,9 +54,9 @@ namespace Drasario.Core
             byte[] byteArray = new byte[structSize];
             IntPtr ptr = Marshal.AllocHGlobal(structSize);
             
-            // The third argument asks the marshaller to clean up the freshly allocated block,
-            // whose contents are not initialized. The following copy overwrites the whole array.
-            Marshal.StructureToPtr(str, ptr, true);
+            // The third argument is false because the freshly allocated block holds no earlier
+            // structure to clean up. The following copy overwrites the whole array.
+            Marshal.StructureToPtr(str, ptr, false);
             Marshal.Copy(ptr, byteArray, 0, structSize);
             // Freed straight after the copy. If StructureToPtr or Copy throws, this line is
             // skipped.
