@@ -18,11 +18,11 @@ namespace Drasario.Core.Maths
 
         public static void Shuffle<T>(ref T[] values)
         {
-            // The swap partner j is always greater than i, so no element stays in place: this
-            // yields a random cyclic permutation rather than a uniform shuffle.
+            // The swap partner j may equal i, so any element may stay in place: this
+            // yields a uniform shuffle.
             for (int i = 0; i < values.Length - 1; i++)
             {
-                int j = UnityEngine.Random.Range(i + 1, values.Length);
+                int j = UnityEngine.Random.Range(i, values.Length);
                 values.Swap(i, j);
             }
         }
@@ -31,7 +31,7 @@ namespace Drasario.Core.Maths
         {
             for (int i = 0; i < values.Count - 1; i++)
             {
-                int j = UnityEngine.Random.Range(i + 1, values.Count);
+                int j = UnityEngine.Random.Range(i, values.Count);
                 values.Swap(i, j);
             }
         }
