@@ -98,6 +98,7 @@ namespace Drasario.Core.Network
       if (Singleton<INetworkManager>.Instance.OfflineMode)
       {
         request.OfflineResult();
+        request.MarkComplete();
         if (_currentRunningRequest == request)
         {
           _currentRunningRequest = null;
@@ -120,6 +121,12 @@ namespace Drasario.Core.Network
         }
         else
         {
+          request.ErrorResult();
+          request.MarkComplete();
+          if (_currentRunningRequest == request)
+          {
+            _currentRunningRequest = null;
+          }
           throw new ApplicationNetworkException("Can't relog on server!");
         }
       }
