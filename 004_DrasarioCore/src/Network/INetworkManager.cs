@@ -309,13 +309,24 @@ namespace Drasario.Core.Network
                 return;
             }
             
-            // The source is disposed when the loop ends, but the field keeps the disposed
-            // instance. A later RaiseFunctionalError then calls Cancel on it.
+            // The source is disposed when the loop ends, and the field is cleared so that a
+            // later RaiseFunctionalError does not touch the disposed instance.
             using (_cancellationTokenSource = new CancellationTokenSource())
             {
-                _recoverNetworkTask = RecoverNetworkTask(_cancellationTokenSource.Token);
-                await _recoverNetworkTask;
-                _recoverNetworkTask = null;
+                try
+                {
+                    _recoverNetworkTask = RecoverNetworkTask(_cancellationTokenSource.Token);
+                    await _recoverNetworkTask;
+                }
+                catch (Exception e)
+                {
+                    IDrasarioLogger.LogError<CoreTags.Network>(e.ToString());
+                }
+                finally
+                {
+                    _recoverNetworkTask = null;
+                    _cancellationTokenSource = null;
+                }
             }
         }
 
