@@ -28,11 +28,20 @@ namespace Drasario.Core.Network
         RequestConfiguration.Post,
         endpoint)
     {
+      HttpRequest.CallingClassName = GetType().Name;
+      HttpRequest.SetRetriableBehaviour(new ApplicationRequestRetryBehaviour<InputType, OutputType, ErrorType>(this));
     }
     
-    public JsonApplicationRequest(RequestConfiguration configuration) : base(configuration) {}
+    public JsonApplicationRequest(RequestConfiguration configuration) : base(configuration)
+    {
+      HttpRequest.CallingClassName = GetType().Name;
+      HttpRequest.SetRetriableBehaviour(new ApplicationRequestRetryBehaviour<InputType, OutputType, ErrorType>(this));
+    }
     public JsonApplicationRequest(RequestConfiguration configuration, string endpoint) : base(configuration, endpoint)
-    {}
+    {
+      HttpRequest.CallingClassName = GetType().Name;
+      HttpRequest.SetRetriableBehaviour(new ApplicationRequestRetryBehaviour<InputType, OutputType, ErrorType>(this));
+    }
 
     public override InputType RequestData
     {
