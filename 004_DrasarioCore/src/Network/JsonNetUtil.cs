@@ -51,9 +51,10 @@ namespace Drasario.Core.Network
             });
 
             Type prevType = previousJsonObject.GetType();
-            // Only the local parameter is reassigned; callers see changes only when they passed a
-            // JContainer, which was merged in place.
-            previousJsonObject = prevJson.ToObject(prevType);
+            // A JContainer is merged in place; any other object is populated from the merged result.
+            if (!(previousJsonObject is JContainer))
+                new JsonSerializer { ObjectCreationHandling = ObjectCreationHandling.Replace }
+                    .Populate(prevJson.CreateReader(), previousJsonObject);
         }
     }
 }
