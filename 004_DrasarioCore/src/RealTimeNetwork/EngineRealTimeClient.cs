@@ -257,7 +257,7 @@ namespace Drasario.Core.RealTimeNetwork
         }
 
         /// <summary>
-        /// The player table is not cleared here, so entries remain until Delete is called.
+        /// The player table is cleared here, after the project has been notified.
         /// </summary>
         private void OnDisconnected()
         {
@@ -267,6 +267,7 @@ namespace Drasario.Core.RealTimeNetwork
             //Notify project that we have been disconnected
             _projectCallbacks?.OnDisconnected();
 
+            _players?.Clear();
         }
     }
 }
