@@ -219,9 +219,9 @@ namespace Drasario.Core.Savegame.Internal
         {
             var                   data          = string.Empty;
             var                   loadResult    = LoadResult.Error;
-            // Unlike Load(ref string), this resolves the name without appending ".json", so a name
-            // saved without an extension through Save(string) is not found here.
-            var                   filepath      = FormatPath(filename, true, false);
+            // Like Load(ref string), this resolves the name with ".json" appended when there is no
+            // extension, so a name saved through Save(string) is found here.
+            var                   filepath      = FormatPath(filename, false, false);
 
             if (File.Exists(filepath))
             {
@@ -292,7 +292,15 @@ namespace Drasario.Core.Savegame.Internal
                     {
                         // ReadAsync may return fewer bytes than asked, so the loop keeps advancing
                         // the index until count reaches zero.
-                        var                     current       = await stream.ReadAsync(bytes, index, count, token);
+                        int                     current;
+                        try
+                        {
+                            current                   = await stream.ReadAsync(bytes, index, count, token);
+                        }
+                        catch (OperationCanceledException)
+                        {
+                            break;
+                        }
                         if (token.IsCancellationRequested)
                         {
                             break;
