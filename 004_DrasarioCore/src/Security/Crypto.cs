@@ -11,13 +11,18 @@ namespace Drasario.Core.Security
     {
         public static byte[] EncryptFromBytes(byte[] data)
         {
-            return Encrypt(Encoding.Default.GetString(data));
+            using (RijndaelManaged algorithm = CreateAESAlgorithm())
+            {
+                return algorithm.CreateEncryptor().TransformFinalBlock(data, 0, data.Length);
+            }
         }
 
         public static byte[] DecryptToBytes(byte[] encryptedData)
         {
-            string data = Decrypt(encryptedData);
-            return Encoding.Default.GetBytes(data);
+            using (RijndaelManaged algorithm = CreateAESAlgorithm())
+            {
+                return algorithm.CreateDecryptor().TransformFinalBlock(encryptedData, 0, encryptedData.Length);
+            }
         }
         public static byte[] Encrypt(string textData)
         {
