@@ -25,10 +25,9 @@ namespace Drasario.Core.Tools
         private bool _playAtInputStyleChange = true;
 
         /// <summary>
-        /// Defaults to the enum's zero value, so if the first style found equals it, no event
-        /// fires.
+        /// Null until the first style is found, so the first check always fires an event.
         /// </summary>
-        private InputStyle _lastInputStyle;
+        private InputStyle? _lastInputStyle;
         private bool _eventPlugged;
 
         private void OnMainInputStyleChangedEvent(InputDevice oldInputDevice, InputDevice newInputDevice)
@@ -94,6 +93,10 @@ namespace Drasario.Core.Tools
 
         private void TryPlayEvents()
         {
+            if (InputManager.Instance == null)
+            {
+                return;
+            }
             var newInputStyle = InputStyleParser.GetInputStyleFromDevice(InputManager.Instance.MainDevice);
 
             // Events fire only when the style actually changes, so re-enabling with the same
