@@ -704,6 +704,7 @@ namespace Drasario.Core.UI
 
                         if (nav.mode != Navigation.Mode.None)
                         {
+                            _selectableStateList.Add(new Pair<Selectable, Navigation.Mode>(currentSelectable, nav.mode));
                             // Navigation is a struct. It must be copied, changed and assigned
                             // back, or the change is lost.
                             nav.mode = Navigation.Mode.None;
