@@ -308,7 +308,7 @@ namespace Drasario.Core.UI
 
 			if (_handler != null)
 			{
-				if (_handler.MenuContext != null)
+				if (_handler.MenuContext != null && _handler.MenuContext != this)
 				{
 					// Read before reassigning, because _handler.MenuContext is overwritten with
 					// this just below.
