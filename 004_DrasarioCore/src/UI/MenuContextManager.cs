@@ -943,9 +943,9 @@ namespace Drasario.Core.UI
                 }
                 if (_contextTypeRemoveEvent != null)
                 {
-                    // This reports the type of the context that is now last, not classType.
+                    // This reports classType once more for the whole call.
                     // Removals of classType itself were already reported per node.
-                    _contextTypeRemoveEvent(GetLastContextType());
+                    _contextTypeRemoveEvent(classType);
                 }
             }
         }
@@ -1545,6 +1545,8 @@ namespace Drasario.Core.UI
                     // For a leaf match, the modal leaf moves to its parent, which is the next node
                     // checked by the walk.
                     _modalLeaf = node.Parent;
+                    if (_modalLeaf == null)
+                        _modalTree = null;
                     removeType = MenuContextFocusType.PopModal;
                 }
                 node.Context.OnRemove();
@@ -1823,7 +1825,7 @@ namespace Drasario.Core.UI
             // first-level child. This throws if the root has no children.
             if (node == null)
                 node = _contextLeaf.Root.Children[0];
-            else
+            else if (!node.IsLeaf)
                 node = node.Children[0];
 
             // Always descends through the first child, so the result is the leftmost leaf of the
