@@ -188,8 +188,8 @@ namespace Drasario.Core.UI
 
         public MenuContextTreeNode SearchContextPreOrder(Type contextType)
         {
-            // Unlike the post-order version, no null check is made here, so a null context throws.
-            if (Context.GetType() == contextType) {
+            // A node without a context is skipped, as in the post-order version.
+            if (Context != null && Context.GetType() == contextType) {
                 return this;
             }
 
