@@ -1,5 +1,6 @@
 using UnityEngine;
 using TMPro;
+using System.Globalization;
 using Drasario.Common;
 
 namespace Drasario.Core.UI
@@ -26,15 +27,15 @@ namespace Drasario.Core.UI
         public static string Begin(TextMeshProUGUI text)
         {
             float spacing = ComputeSpacing(text);
-            // float.ToString uses the current culture, so a locale with a comma decimal separator
-            // produces "18,5" in the tag.
-            return $"<mspace={spacing.ToString()}>";
+            // Formatted with the invariant culture so the tag always uses a period decimal separator,
+            // e.g. "18.5".
+            return $"<mspace={spacing.ToString(CultureInfo.InvariantCulture)}>";
         }
 
         public static string Begin(float fontSize)
         {
             float spacing = ComputeSpacing(fontSize);
-            return $"<mspace={spacing.ToString()}>";
+            return $"<mspace={spacing.ToString(CultureInfo.InvariantCulture)}>";
         }
 
         public static string End()
