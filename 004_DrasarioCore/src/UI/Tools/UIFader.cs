@@ -106,10 +106,11 @@ namespace Drasario.Core.UI.Tools
 
         public void StopFading()
         {
-            // Stopping does not complete the pending task, so an awaiting caller of FadeInAsync or
-            // FadeOutAsync keeps waiting.
+            // Stopping completes the pending task, so an awaiting caller of FadeInAsync or
+            // FadeOutAsync is released.
             OngoingFade = FadeType.None;
             StopAllCoroutines();
+            _fadeCompletionTask?.TrySetResult(true);
         }
 
         private void Awake()
@@ -159,9 +160,11 @@ namespace Drasario.Core.UI.Tools
             }
             else // if GO is inactive, skip animation directly to end
             {
+                TryRetrieveCanvasGroup();
+                TaskCompletionSource<bool> completion = _fadeCompletionTask;
                 _fadingGroup.alpha = type == FadeType.FadeOut ? 0.0f : 1.0f;
                 _fadeFinished?.Invoke(type);
-                _fadeCompletionTask?.SetResult(true);
+                completion.TrySetResult(true);
             }
         }
 
@@ -183,9 +186,11 @@ namespace Drasario.Core.UI.Tools
             }
             // Reports OngoingFade rather than the start type, so a fade retargeted midway reports
             // its final direction.
-            _fadeFinished?.Invoke(OngoingFade);
-            _fadeCompletionTask?.SetResult(true);
+            FadeType finishedType = OngoingFade;
+            TaskCompletionSource<bool> completion = _fadeCompletionTask;
             OngoingFade = FadeType.None;
+            _fadeFinished?.Invoke(finishedType);
+            completion?.TrySetResult(true);
         }
 
         private void TryRetrieveCanvasGroup()
