@@ -1083,9 +1083,13 @@ namespace Drasario.CoreUI.Animation
 
             float time = animationPosition == AnimationPosition.Begin ? 0 : animationState.length;
 
-            // Only the state's time is set; the clip is not played, so whether the pose updates
-            // depends on Unity evaluating that state.
+            // The clip is not played; the state is enabled just long enough to sample the pose
+            // at the forced time.
+            animationState.enabled = true;
+            animationState.weight = 1;
             animationState.time = time;
+            _animation.Sample();
+            animationState.enabled = false;
 
             _lastPlayedAnimation = generatedAnimation;
             // Recording this time lets a later Resume continue from the forced start or end.
