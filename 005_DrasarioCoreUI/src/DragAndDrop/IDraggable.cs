@@ -101,6 +101,7 @@ namespace Drasario.CoreUI.DragAndDrop
 				return;
 			}
 
+			_isPointerDown = true;
 			InitDrag(eventData);
 		}
 
@@ -121,8 +122,8 @@ namespace Drasario.CoreUI.DragAndDrop
 				// and starts, (10, 0) gives 0 and does not.
 				if (Vector2.Dot(upVector, dragDirection.normalized) >= _minOrientationDragCoef)
 				{
-					StartDrag();
 					InitDrag(eventData);
+					StartDrag();
 				}
 			}
 
@@ -133,7 +134,7 @@ namespace Drasario.CoreUI.DragAndDrop
 				_elapsedTime = 0;
 			}
 
-			if (!IsDraggable)
+			if (!IsDraggable || !_isDragged)
 			{
 				return;
 			}
@@ -167,6 +168,7 @@ namespace Drasario.CoreUI.DragAndDrop
 
 		protected virtual void FinishDrag()
 		{
+			_isPointerDown = false;
 			if (_isDragged)
 			{
 				_isDragged = false;
@@ -194,8 +196,7 @@ namespace Drasario.CoreUI.DragAndDrop
 				_offset = mousePosition - transform.position;
 			}
 
-			// Clears the shared slot after StartDrag set it when called from OnDrag, so OnDrag's
-			// ownership check no longer blocks others.
+			// Clears the shared slot before StartDrag sets it when called from OnDrag.
 			ReleaseDragged();
 			_releaseDraggedEvent?.Invoke();
 			_setDraggedEvent?.Invoke(this);
