@@ -68,7 +68,9 @@ namespace Drasario.Core.Game
             if ( _assetRef != null )
             {
                 AssetReference asset = _assetRef as AssetReference;
-                if ( asset.Asset != null )
+                if ( _onPrefabLoaded != null && asset.OperationHandle.IsValid() )
+                    asset.OperationHandle.Convert<GameObject>().Completed -= _onPrefabLoaded;
+                if ( asset.OperationHandle.IsValid() )
                 {
                     asset.ReleaseAsset();
                 }
