@@ -74,20 +74,24 @@ namespace Drasario.Core.Game
                 return true;
             }
             
-            // Replaces any previous source, so of two overlapping calls only the latest one is
-            // completed by instantiation.
-            _prefabLoadingCompletionSource = new TaskCompletionSource<bool>();
+            // Overlapping calls share one source, so all of them are completed by instantiation.
+            if (_prefabLoadingCompletionSource == null)
+                _prefabLoadingCompletionSource = new TaskCompletionSource<bool>();
+            var completionSource = _prefabLoadingCompletionSource;
 
             PrefabInstantiated += OnPrefabInstantiated;
             if (TryLoadPrefab(out var _) == false)
             {
                 IDrasarioLogger.LogError<CoreTags.UI>(GetType().Name, "Failed  to creation loading handle");
-                // This returns true even though nothing was shown.
-                return true;
+                // Nothing was shown, so waiting callers and this one get false.
+                completionSource.TrySetResult(false);
+                _prefabLoadingCompletionSource = null;
+                return false;
             }
 
-            var result = await _prefabLoadingCompletionSource.Task;
-            _prefabLoadingCompletionSource = null;
+            var result = await completionSource.Task;
+            if (_prefabLoadingCompletionSource == completionSource)
+                _prefabLoadingCompletionSource = null;
             
             return result;
         }
