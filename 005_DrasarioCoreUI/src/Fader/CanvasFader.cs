@@ -101,9 +101,9 @@ namespace Drasario.CoreUI.Fader
 
                     break;
                 case FadeStep.CROSS_FADE:
-                    // Half speed over the first leg: with duration 1 s reaching 1 takes 2 s, then
-                    // the fade-in leg takes another 1 s.
-                    _fadeRatio = Mathf.Clamp01(_fadeRatio += Time.deltaTime / _fadeDuration * 0.5f);
+                    // Each leg takes half the duration: with duration 1 s reaching 1 takes 0.5 s, then
+                    // the fade-in leg takes another 0.5 s.
+                    _fadeRatio = Mathf.Clamp01(_fadeRatio += Time.deltaTime / _fadeDuration);
 
                     if (_fadeRatio >= 1f)
                     {
@@ -149,13 +149,13 @@ namespace Drasario.CoreUI.Fader
         public void CrossFade(float duration = 1f)
         {
             fadeStep = FadeStep.CROSS_FADE;
-            _fadeDuration = duration;
+            _fadeDuration = duration * 0.5f;
         }
 
         public void ForceHideScreen()
         {
-            // Only the alpha is set, not _fadeRatio, so the next Update restores the previous
-            // ratio.
+            // Both the alpha and _fadeRatio are set, so the next Update keeps the screen hidden.
+            _fadeRatio = 1f;
             _canvasGroup.alpha = 1;
             fadeStep = FadeStep.IDLE;
         }
