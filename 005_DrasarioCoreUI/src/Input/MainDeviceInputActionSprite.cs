@@ -134,15 +134,19 @@ namespace Drasario.CoreUI.Input
 			{
 				return;
 			}
-			// A device that is null or no longer added cannot be displayed, so the image is
-			// hidden.
+			// A device that is null or no longer added cannot be displayed, so the current main
+			// device is shown instead, or the image is hidden if there is none.
 			if (device == null || !device.added)
 			{
-				InputDevice currentInputDevice = null;
+				InputDevice currentInputDevice = InputManager.Instance.MainDevice;
+				if (currentInputDevice == device || (currentInputDevice != null && !currentInputDevice.added))
+				{
+					currentInputDevice = null;
+				}
 				UpdateSprite(in currentInputDevice);
 				return;
 			}
-			UpdateSprite(in device);
+			UpdateSpriteUsingCurrentInputDevice();
 		}
 
 		public enum PlayerMode 
