@@ -188,7 +188,8 @@ namespace Drasario.CoreUI.Inputs.Remapping
 
         private void OnDestroy()
         {
-            _rebindOperation = null;
+            _rebindOperation?.Cancel();
+            CleanUpRebindOperation();
             _internalOnRemappingStartedEvent = null;
             _internalOnRemappingEndedEvent = null;
             _internalOnRemappingCanceledEvent = null;
@@ -226,9 +227,6 @@ namespace Drasario.CoreUI.Inputs.Remapping
             if (_remapKeyValidator == null || isSecondaryRemap)
             {
                 ApplyRebinding(path);
-                // Code in place handling cancellation. 
-                _onRemappingCanceledEvent.Invoke();
-                _internalOnRemappingCanceledEvent?.Invoke();
                 return;
             }
 
