@@ -117,6 +117,7 @@ namespace Drasario.CoreUI
                 _loadingCompletionSource.TrySetCanceled();
                 RemoveWaiterIfNeeded();
 
+                _isAssetLoading = false;
                 IDrasarioLogger.LogError<CoreTags>(GetType().Name, "Loaded Asset is null");
                 return;
             }
@@ -135,6 +136,7 @@ namespace Drasario.CoreUI
             {
                 _loadingCompletionSource.TrySetCanceled();
                 RemoveWaiterIfNeeded();
+                _isAssetLoading = false;
                 IDrasarioLogger.LogError<CoreTags>(GetType().Name, "Impossible to instantiate Menu");
                 return;
             }
