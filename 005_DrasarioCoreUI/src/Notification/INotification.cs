@@ -12,6 +12,7 @@ namespace Drasario.CoreUI.Notification
         [SerializeField]
         private int _durationInMs = 5000;
         private NotificationResult _result = NotificationResult.None;
+        private Task<NotificationResult> _timer;
 
         public NotificationResult Result { get => _result; }
 
@@ -26,14 +27,15 @@ namespace Drasario.CoreUI.Notification
         {
             // If the timer wins, _result stays None and Show returns None rather than the Cancel
             // from WaitForDuration.
-            await Task.WhenAny(WaitForResult(), WaitForDuration());
+            _timer = WaitForDuration();
+            await Task.WhenAny(WaitForResult(), _timer);
 
             return _result;
         }
 
         private async Task<NotificationResult> WaitForResult()
         {
-            while (_result == NotificationResult.None)
+            while (_result == NotificationResult.None && !_timer.IsCompleted)
             {
                 await Task.Yield();
             }
