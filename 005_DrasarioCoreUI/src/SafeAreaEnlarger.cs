@@ -132,9 +132,14 @@ namespace Drasario.CoreUI
                 return 0.0f;
             }
 
-            // The offset is in screen pixels, not canvas units, so on a scaled canvas the
-            // enlargement differs by the canvas scale.
+            // The difference is in screen pixels, so it is converted to canvas units using the
+            // scale factor of the root canvas.
             var difference = screenSize - safeAreaSize;
+            Canvas canvas = GetComponentInParent<Canvas>();
+            if (canvas != null)
+            {
+                difference /= canvas.rootCanvas.scaleFactor;
+            }
             if (setting == EnlargementSetting.Halve)
             {
                 return difference / 2.0f;
