@@ -274,7 +274,7 @@ namespace Drasario.CoreUI
             float viewportOffset = viewportSize * viewportRatio;
             // Inverse of the normalized computation: the scroll value goes back to a local content
             // position, clamped to the content rect on that axis.
-            float localPosition = Mathf.Clamp(normalizedPosition[(int)axis] * (contentSize - viewportSize) - contentOffset + viewportOffset + offset, contentMin, contentMax);
+            float localPosition = Mathf.Clamp(normalizedPosition[(int)axis] * (contentSize - viewportSize) - contentOffset + viewportOffset - offset, contentMin, contentMax);
             return localPosition;
         }
     }
