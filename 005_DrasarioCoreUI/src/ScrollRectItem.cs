@@ -87,14 +87,14 @@ namespace Drasario.CoreUI
 
 
             /// <summary>
-            /// itemClickedEvent is accepted but never stored, so ItemClickedEvent stays null unless
-            /// it is assigned directly.
+            /// itemClickedEvent is stored in ItemClickedEvent.
             /// </summary>
             public InitializationParameters(int itemIndex = 0, string name = "", ScrollRectItem itemPrefab = null, System.Action<ScrollRectItem> itemClickedEvent = null)
             {
                 _name = name;
                 _itemPrefab = itemPrefab;
                 _itemIndex = itemIndex;
+                ItemClickedEvent = itemClickedEvent;
             }
 
             public virtual void Delete()
