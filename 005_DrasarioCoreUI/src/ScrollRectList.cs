@@ -298,7 +298,7 @@ namespace Drasario.CoreUI
 
         /// <summary>
         /// Shrinks the content by the removed item's size before destroying it. _virtualContentList
-        /// is not changed here.
+        /// only loses its last entry when the list is not streaming.
         /// </summary>
         public void RemoveLastItem()
         {
@@ -307,6 +307,9 @@ namespace Drasario.CoreUI
                 int lastIndex = _contentList.Count - 1;
                 RectTransform itemRect = _contentList[lastIndex].RectTransform;
                 _contentList.RemoveAt(lastIndex);
+
+                if (!_streamItems && _virtualContentList.Count > 0)
+                    _virtualContentList.RemoveAt(_virtualContentList.Count - 1);
 
                 if (itemRect != null)
                 {
@@ -321,12 +324,11 @@ namespace Drasario.CoreUI
 
                     if (_parentTransform != null)
                     {
-                        // The new size is computed from the content rect that was just shrunk, so
-                        // the parent ends up smaller by the item twice.
+                        // The parent shrinks by the removed item's size once.
                         if (horizontal)
-                            _parentTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, content.rect.width - itemRect.rect.width);
+                            _parentTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, _parentTransform.rect.width - itemRect.rect.width);
                         else
-                            _parentTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, content.rect.height - itemRect.rect.height);
+                            _parentTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, _parentTransform.rect.height - itemRect.rect.height);
                     }
 
                     if (Application.isPlaying)
