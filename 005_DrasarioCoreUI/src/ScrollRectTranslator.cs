@@ -63,7 +63,7 @@ namespace Drasario.CoreUI
                 float pivot = scrollAxis == RectTransform.Axis.Horizontal ? contentRectTransform.pivot.x : contentRectTransform.pivot.y;
 
                 Vector3 itemPositionRelativeToContent = _scrollRect.GetItemPositionRelativeToContent( targetTransform, scrollAxis, pivot );
-                TranslateTo( itemPositionRelativeToContent[(int)scrollAxis], teleport );
+                TranslateTo( -itemPositionRelativeToContent[(int)scrollAxis], teleport );
             }
         }
 
@@ -71,7 +71,7 @@ namespace Drasario.CoreUI
         {
             if ( _scrollRect != null )
             {
-                _scrollRect.ComputePositionFromNormalized( normalizedPosition, _scrollRect.GetPrincipalScrollAxis() );
+                TranslateTo( -_scrollRect.ComputePositionFromNormalized( normalizedPosition, _scrollRect.GetPrincipalScrollAxis() ) );
             }
         }
 
@@ -117,11 +117,10 @@ namespace Drasario.CoreUI
 
                 targetWorldPosition[scrollAxis] = targetAxisPosition;
 
-                // The teleport branch negates the whole vector while the animated branch does not,
-                // and only the animated branch checks that content exceeds the viewport.
+                // Only the animated branch checks that content exceeds the viewport.
                 if ( teleport )
                 {
-                    contentRectTransform.anchoredPosition = -targetWorldPosition;
+                    contentRectTransform.anchoredPosition = targetWorldPosition;
                 }
                 else if ( _scrollRect.content.rect.size[scrollAxis] > _scrollRect.viewport.rect.size[scrollAxis] )
                 {
