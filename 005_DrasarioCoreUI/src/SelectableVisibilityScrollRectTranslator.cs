@@ -57,14 +57,16 @@ namespace Drasario.CoreUI
         }
 
         /// <summary>
-        /// Subscribing here does not unsubscribe first, so calling it while already enabled and
-        /// plugged adds a second handler.
+        /// Subscribing here unsubscribes first, and only subscribes while enabled; otherwise
+        /// OnEnable subscribes later.
         /// </summary>
         public void InitializeWithScrollRectTranslator( ScrollRectTranslator scrollRectTranslator )
         {
             _usedScrollRectTranslator = scrollRectTranslator;
 
-            PlugSelectableChange();
+            UnplugSelectableChange();
+            if ( isActiveAndEnabled )
+                PlugSelectableChange();
         }
 
         public void Uninitialize()
