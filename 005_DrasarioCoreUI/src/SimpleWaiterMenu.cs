@@ -97,9 +97,9 @@ namespace Drasario.CoreUI
 
         private void UpdatePanelVisibility(GameObject panel, bool visible)
         {
-            // Checks activeInHierarchy, so a panel under an inactive parent is still set active
+            // Checks activeSelf, so a panel under an inactive parent is still set active
             // when it should be visible.
-            if (panel != null && panel.activeInHierarchy != visible)
+            if (panel != null && panel.activeSelf != visible)
             {
                 panel.SetActive(visible);
             }
