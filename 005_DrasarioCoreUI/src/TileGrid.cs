@@ -103,6 +103,8 @@ namespace Drasario.CoreUI
         {
             DestroyGrid();
             _tileGroups = new List<TileGroup>();
+            _gridStart = float.MaxValue;
+            _gridEnd = float.MinValue;
         }
 
         public void DestroyGrid()
@@ -112,6 +114,7 @@ namespace Drasario.CoreUI
                 for (int i = 0; i < _tileGroups.Count; i++)
                 {
                     _tileGroups[i].DestroyTiles();
+                    GameObject.Destroy(_tileGroups[i].GroupTransform.gameObject);
                 }
                 _tileGroups.Clear();
                 _tileGroups = null;
@@ -151,8 +154,23 @@ namespace Drasario.CoreUI
         public void AddTile(Tile newTile, int tileGroupIndex)
         {            
             //Update grid start and end
+            float previousStart = _gridStart;
             _gridStart = Mathf.Min(_gridStart, newTile.TileStart);
             _gridEnd = Mathf.Max(_gridEnd, newTile.TileEnd);
+            //Move the tiles already placed when the grid start changes
+            if (_gridStart < previousStart && _tileGroups != null)
+            {
+                for (int g = 0; g < _tileGroups.Count; g++)
+                {
+                    if (_tileGroups[g].Tiles != null)
+                    {
+                        for (int t = 0; t < _tileGroups[g].Tiles.Count; t++)
+                        {
+                            PlaceTile(_tileGroups[g].Tiles[t]);
+                        }
+                    }
+                }
+            }
             //Resize the grid with all tiles
             ResizeGrid();
 
@@ -187,6 +205,21 @@ namespace Drasario.CoreUI
 
             //Add the tile on tileGroup
             selectedTileGroup.Tiles.Add(newTile);
+        }
+
+        private void PlaceTile(Tile tile)
+        {
+            RectTransform rectTransform = tile.transform as RectTransform;
+            float aPos = ((tile.TileStart - _gridStart) * _defaultTileAxisSize) + (rectTransform.pivot[(int)_gridAxis] * rectTransform.rect.size[(int)_gridAxis]);
+
+            if (_gridAxis == RectTransform.Axis.Horizontal)
+            {
+                rectTransform.anchoredPosition = new Vector2(aPos, rectTransform.anchoredPosition.y);
+            }
+            else
+            {
+                rectTransform.anchoredPosition = new Vector2(rectTransform.anchoredPosition.x, aPos);
+            }
         }
 
         public void ResizeGrid()
