@@ -52,12 +52,13 @@ namespace Drasario.CoreUI
         }
 
         /// <summary>
-        /// Every call adds another handler, so calling this again before the clip ends makes the
-        /// callback run more than once.
+        /// Every call replaces the previous handler and callback, so calling this again before the
+        /// clip ends does not make the callback run more than once.
         /// </summary>
         public void PlayVideo(Action onVideoPlayed = null)
         {
             _onVideoPlayed = onVideoPlayed;
+            _videoPlayer.loopPointReached -= OnVideoLoopPointReached;
             _videoPlayer.loopPointReached += OnVideoLoopPointReached;
             _videoPlayer.Play();
         }
