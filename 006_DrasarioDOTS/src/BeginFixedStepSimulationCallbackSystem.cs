@@ -77,7 +77,7 @@ namespace Drasario.DOTS
             if (_jobCallbacks != null)
             {
                 // The count is taken once, so a callback added during this loop is not run this
-                // step and is then lost when the list is cleared.
+                // step and is kept for the next step.
                 int callbackCount = _jobCallbacks.Count;
                 for (int i = 0; i < callbackCount; i++)
                 {
@@ -88,7 +88,7 @@ namespace Drasario.DOTS
 
                 // Job callbacks are one-shot: each runs on a single step and must be added again
                 // to run on the next.
-                _jobCallbacks.Clear();
+                _jobCallbacks.RemoveRange(0, callbackCount);
             }
         }
 
