@@ -221,8 +221,9 @@ namespace Drasario.DOTS
             GetMainWorld().MaximumDeltaTime = Time.maximumDeltaTime;
 
             // Only takes effect if the frame rate setting changed; the catch-up cap tied to the
-            // new scale is not recomputed here.
+            // new scale is recomputed right after.
             UpdateFixedDeltaTime();
+            UpdateMaxNbFramesByDeltaTime();
         }
 
         /// <summary>
