@@ -461,14 +461,6 @@ namespace Drasario.DOTS
             // And multiplying that by percent returns the angle between 
             // vectorA and vectorB that is in percent away between them.
             
-            // if the angle is negative, flip a and b and normalize the dot.
-            if (dot < 0.0f)
-            {
-                // Flipping b takes the shorter arc, so the endpoint at t=1 is -b, not b.
-                dot = -dot;
-                b = -b;
-            }
-
             const float DOT_THRESHOLD = 0.9995f;
             // For nearly parallel vectors, acos and the orthogonal normalize are unstable, so a
             // linear lerp is used instead.
@@ -485,9 +477,9 @@ namespace Drasario.DOTS
             }
             else
             {
-                // This lerp uses the normalized vectors, so the result is not rescaled by the
-                // magnitudes.
-                return math.lerp(a, b, t);
+                // This lerp uses the normalized vectors, so the result is rescaled by the
+                // interpolated magnitude.
+                return math.lerp(a, b, t) * (aMag + (bMag - aMag) * t);
             }
 
         }
@@ -516,7 +508,7 @@ namespace Drasario.DOTS
         }
 
         /// <summary>
-        /// Assumes a and b are already unit length. The same opposite-vector flip applies.
+        /// Assumes a and b are already unit length.
         /// </summary>
         public static float3 SlerpNormalizedUnclamped(float3 a, float3 b, float t)
         {
@@ -526,13 +518,6 @@ namespace Drasario.DOTS
             // And multiplying that by percent returns the angle between 
             // vectorA and vectorB that is in percent away between them.
             
-            // if the angle is negative, flip a and b and normalize the dot.
-            if (dot < 0.0f)
-            {
-                dot = -dot;
-                b = -b;
-            }
-
             const float DOT_THRESHOLD = 0.9995f;
             if (dot < DOT_THRESHOLD)
             {
