@@ -258,9 +258,9 @@ namespace Drasario.DOTS.MergeMeshesJobs
                 }
             }
             
-            // Above 64000 indices a 32-bit index buffer is used; the 16-bit format cannot address
+            // Above 64000 vertices a 32-bit index buffer is used; the 16-bit format cannot address
             // more than 65535 vertices.
-            mesh.SetIndexBufferParams(IndiceCount, IndiceCount > 64000 ? IndexFormat.UInt32 : IndexFormat.UInt16);
+            mesh.SetIndexBufferParams(IndiceCount, VertexCount > 64000 ? IndexFormat.UInt32 : IndexFormat.UInt16);
             mesh.SetIndices(MergedMeshData.Indices[0], MeshTopology.Triangles, 0);
             
             MergedMeshData.Dispose();
