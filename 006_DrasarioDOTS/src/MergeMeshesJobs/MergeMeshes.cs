@@ -47,7 +47,7 @@ namespace Drasario.DOTS.MergeMeshesJobs
         //合并网格
         public async Task Merge(bool asynchrone = false)
         {
-            var jobhandles = new NativeList<JobHandle>(Allocator.Temp);
+            var jobhandles = new NativeList<JobHandle>(Allocator.Persistent);
             
             //启动job
             foreach (var group in _groups)
@@ -141,7 +141,7 @@ namespace Drasario.DOTS.MergeMeshesJobs
                 {
                     combineGroup = new CombineGroup();
                     combineGroup.Material = material;
-                    combineGroup.MaterialName = material.name;
+                    combineGroup.MaterialName = material != null ? material.name : null;
                     _groups.Add(combineGroup);
                 }
 
@@ -175,7 +175,7 @@ namespace Drasario.DOTS.MergeMeshesJobs
             {
                 // Groups are matched by material name, so different materials sharing a name merge
                 // into one group.
-                if (item.MaterialName == material.name)
+                if (item.MaterialName == (material != null ? material.name : null))
                 {
                     return item;
                 }
