@@ -178,11 +178,10 @@ namespace Drasario.DOTS
                 }
 
                 minAbscissa = maxAbscissa;
-                // The loop stops when the next step would pass the upper bound, so the last sample
-                // may fall short of max when the range is not a whole number of steps, unless the
-                // clamp applied on an earlier pass.
+                // The loop runs until the sampled range reaches the upper bound; the clamp above
+                // shortens the last step when the range is not a whole number of steps.
                 maxAbscissa += abscissaStep;
-            } while (maxAbscissa <= maxAbscissaValue);
+            } while (minAbscissa < maxAbscissaValue);
 
             if (currentMonotonicPart.Type != MonotonicPartType.UNDEFINED)
             {
