@@ -74,7 +74,7 @@ namespace Unity.Entities
 				{
 					Position = transform.position,
 					Rotation = transform.rotation,
-					Scale = 1.0f
+					Scale = transform.lossyScale.x
                 };
 				entityManager.AddComponentData(_entityCreated, localTransform);
 			}
