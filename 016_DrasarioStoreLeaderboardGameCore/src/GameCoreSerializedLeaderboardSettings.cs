@@ -6,6 +6,7 @@ namespace Drasario.Store.Leaderboard.GameCore.Settings
     /// Leaderboard entries are serialized through a private field, so an instance made with the
     /// parameterless constructor and no deserialization has a null array.
     /// </summary>
+    [System.Serializable]
     public sealed class GameCoreSerializedLeaderboardSettings : IGameCoreLeaderboardSettings
     {
         [SerializeField] private LeaderboardXBLInfo[] _leaderboardsInfo;
