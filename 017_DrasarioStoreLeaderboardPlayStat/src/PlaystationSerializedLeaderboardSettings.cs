@@ -2,6 +2,7 @@ using UnityEngine;
 
 namespace Drasario.Store.Leaderboard.PlayStation.Settings
 {
+    [System.Serializable]
     public sealed class PlaystationSerializedLeaderboardSettings : IPlayStationLeaderboardSettings
     {
         [SerializeField] private LeaderboardPSNInfo[] _leaderboardsInfo;
