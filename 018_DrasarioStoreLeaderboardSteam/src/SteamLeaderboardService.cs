@@ -107,7 +107,7 @@ namespace Drasario.Store.Leaderboard.Steam
 			{
 				var result = await SteamUserStatsInternalExtension.FindLeaderboard(leaderboardName);
 				leaderboard = result.m_hSteamLeaderboard;
-				_leaderboardCache.Add(leaderboardName, leaderboard);
+				_leaderboardCache[leaderboardName] = leaderboard;
 			}
 
 			// Scores above int.MaxValue are clamped because the platform stores scores as int.
@@ -146,7 +146,7 @@ namespace Drasario.Store.Leaderboard.Steam
 			{
 				var result = await SteamUserStatsInternalExtension.FindLeaderboard(leaderboardName);
 				leaderboard = result.m_hSteamLeaderboard;
-				_leaderboardCache.Add(leaderboardName, leaderboard);
+				_leaderboardCache[leaderboardName] = leaderboard;
 			}
 
 			var entriesResultsResult = await SteamUserStatsInternalExtension.DownloadLeaderboardEntries(leaderboard, leaderboardDataRequest, start, end);
