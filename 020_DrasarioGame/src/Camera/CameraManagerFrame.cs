@@ -165,8 +165,8 @@ namespace Drasario.Game.Camera
                     EnableCamera(false);
                 }
 
-                // The brain is looked up only once; a later camera keeps the first camera's brain.
-                if (_camera != null && _cinemachineBrain == null)
+                // The brain is looked up again for each new camera.
+                if (_camera != null)
                 {
                     _cinemachineBrain = _camera.GetComponentInChildren<CinemachineBrain>();
                 }
