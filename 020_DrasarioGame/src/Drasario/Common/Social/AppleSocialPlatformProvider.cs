@@ -8,8 +8,8 @@ namespace Drasario.Common.Social
 {
     /// <summary>
     /// Wraps the callback-based UnityEngine.Social achievement calls in tasks so callers can await
-    /// them. Each call keeps its own completion source, so a second call of the same kind replaces
-    /// the first one's source.
+    /// them. Each call completes its own completion source; the field keeps the latest one for
+    /// Dispose.
     /// </summary>
     public class AppleSocialPlatformProvider : ISocialPlatformProvider
     {
@@ -40,16 +40,17 @@ namespace Drasario.Common.Social
 
         public async Task<IAchievementDescription[]> LoadAchievementDescriptions(ICatalog catalog)
         {
-            _descriptionCompletionSource = new TaskCompletionSource<IAchievementDescription[]>();
+            var descriptionCompletionSource = new TaskCompletionSource<IAchievementDescription[]>();
+            _descriptionCompletionSource = descriptionCompletionSource;
 
             UnityEngine.Social.LoadAchievementDescriptions((result) =>
             {
-                _descriptionCompletionSource.TrySetResult(result);
+                descriptionCompletionSource.TrySetResult(result);
             });
 
             // Resumes only once the platform callback fires; if it never does, this task never
             // completes.
-            var desc = await _descriptionCompletionSource.Task;
+            var desc = await descriptionCompletionSource.Task;
             // An empty array is turned into null so callers can use one null check for "nothing
             // retrieved".
             return desc.Length == 0 ? null : desc;
@@ -57,14 +58,15 @@ namespace Drasario.Common.Social
 
         public async Task<IAchievement[]> LoadAchievements()
         {
-            _achievementCompletionSource = new TaskCompletionSource<IAchievement[]>();
+            var achievementCompletionSource = new TaskCompletionSource<IAchievement[]>();
+            _achievementCompletionSource = achievementCompletionSource;
 
             UnityEngine.Social.LoadAchievements((result) =>
             {
-                _achievementCompletionSource.TrySetResult(result);
+                achievementCompletionSource.TrySetResult(result);
             });
 
-            var loadedAchievements = await _achievementCompletionSource.Task;
+            var loadedAchievements = await achievementCompletionSource.Task;
             // Cleared so a later Dispose does not complete an already finished source again.
             _achievementCompletionSource = null;
 
@@ -73,16 +75,17 @@ namespace Drasario.Common.Social
 
         public async Task ReportProgress(string achievementKey, double progressionPercentage)
         {
-            _reportProgressCompletionSource = new TaskCompletionSource<bool>();
+            var reportProgressCompletionSource = new TaskCompletionSource<bool>();
+            _reportProgressCompletionSource = reportProgressCompletionSource;
 
             UnityEngine.Social.ReportProgress(achievementKey, progressionPercentage, (progressResult) =>
             {
-                _reportProgressCompletionSource.TrySetResult(progressResult);
+                reportProgressCompletionSource.TrySetResult(progressResult);
             });
 
             // The callback's bool is the platform's success flag; a failure is only logged, never
             // thrown.
-            var progressionResult = await _reportProgressCompletionSource.Task;
+            var progressionResult = await reportProgressCompletionSource.Task;
             if (progressionResult)
             {
                 IDrasarioLogger.Log<CoreTags>(GetType().Name, "Successfully reported achievement progress");
