@@ -48,7 +48,7 @@ namespace Drasario.Game.Objectives.Runtime
         }
 
         /// <summary>
-        /// The stop handler runs even when the manager has no instance, which still reads Instance.
+        /// The stop handler runs even when the manager has no instance, with no current mode.
         /// </summary>
         public override void UnregisterFromEvents()
         {
@@ -58,7 +58,7 @@ namespace Drasario.Game.Objectives.Runtime
                 Core.Game.GameModeManager.Instance.GameModeStopped -= OnGameModeStopped;
             }
 
-            OnGameModeStopped(Core.Game.GameModeManager.Instance.CurrentGameMode);
+            OnGameModeStopped(Core.Game.GameModeManager.HasInstance ? Core.Game.GameModeManager.Instance.CurrentGameMode : null);
         }
 
         void OnGameModeStarted(Core.Game.IGameMode gameMode)
