@@ -142,6 +142,7 @@ namespace Drasario.Game.PhotoMode
             
             // Roll input lasts one frame; callers must set it again each frame.
             _cameraRollCoefficient = 0.0f;
+            _cameraRotation = Vector2.zero;
         }
 
         private void UpdateFreeTranslation()
