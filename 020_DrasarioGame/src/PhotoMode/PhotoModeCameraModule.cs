@@ -73,7 +73,7 @@ namespace Drasario.Game.PhotoMode
                 _photoModeSaveModule.PhotoModePresetDataLoaded.RemoveListener(OnDataLoaded);
             }
             _uiModule.PrefabInstantiated -= OnUIManagerPrefabLoaded;
-            _photoModeUIManager.SwitchTransparentModeEvent.RemoveListener(OnSwitchTransparentMode);
+            _photoModeUIManager?.SwitchTransparentModeEvent.RemoveListener(OnSwitchTransparentMode);
 
             _assetRef = null;
             _photoModeSaveModule = null;
@@ -83,7 +83,7 @@ namespace Drasario.Game.PhotoMode
             _photoModeUIManager = null;
             _mainCamera = null;
             
-            if (_cameraController.gameObject != null)
+            if (_cameraController != null && _cameraController.gameObject != null)
             {
                 UnityEngine.Object.Destroy(_cameraController.gameObject);
             }
