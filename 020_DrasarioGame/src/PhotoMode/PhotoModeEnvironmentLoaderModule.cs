@@ -49,7 +49,7 @@ namespace Drasario.Game.PhotoMode
         {
             _uiModule.PrefabInstantiated -= OnUIManagerPrefabLoaded;
             _photoModeSaveModule.PhotoModePresetDataLoaded.RemoveListener(OnDataLoaded);
-            _photoModeUIManager.EnvironmentChosenEvent.RemoveListener(OnEnvironmentChosen);
+            _photoModeUIManager?.EnvironmentChosenEvent.RemoveListener(OnEnvironmentChosen);
 
             // Destroy every cached backdrop, including the ones that are hidden.
             foreach (var environmentInstantiated in _environmentsInstantiated)
