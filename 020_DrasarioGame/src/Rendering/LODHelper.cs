@@ -62,10 +62,10 @@ namespace Drasario.Game.Rendering
             string name = meshRenderer.gameObject.name;
             // The last suffix occurrence counts, so "A_RES1_RES3" gives 3.
             int index = name.LastIndexOf(lodSuffix);
-            if (index >= 0)
+            if (index >= 0 && index + lodSuffixLength < name.Length)
             {
-                // Only one character is read; "_RES12" gives 1. A name ending at the suffix throws
-                // here.
+                // Only one character is read; "_RES12" gives 1. A name ending at the suffix falls
+                // to group -1.
                 string lod = name.Substring(index + lodSuffixLength, 1);
                 if (int.TryParse(lod, out int lodValue))
                 {
