@@ -209,6 +209,8 @@ namespace Drasario.Game.UI.ARSystem {
                 return;
             }
 
+            _overlayElements.RemoveAll(element => element == null);
+
             int elementsCount = _overlayElements.Count;
 
             for (int i = 0; i < elementsCount; ++i) {
