@@ -641,13 +641,13 @@ namespace Drasario.Ai.DOTS
                 OvertakingRouteRange routeRange = routeRanges[i];
                 int attractionSum = 0;
                 int repulsionSum = 0;
-                for (int j = routeRange.indexRange.startIndex; j < routeRange.indexRange.endIndex; j++)
+                for (int j = routeRange.indexRange.startIndex; j <= routeRange.indexRange.endIndex; j++)
                 {
                     attractionSum += attractionMapElements[j].value;
                     repulsionSum += repulsionMapElements[j].value;
                 }
 
-                int score = (attractionSum - repulsionSum) / (routeRange.indexRange.endIndex - routeRange.indexRange.startIndex);
+                int score = (attractionSum - repulsionSum) / (routeRange.indexRange.endIndex - routeRange.indexRange.startIndex + 1);
 
                 if (maxScore < score)
                 {
