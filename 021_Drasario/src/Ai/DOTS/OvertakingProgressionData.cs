@@ -54,8 +54,8 @@ namespace Drasario.Ai.DOTS
         /// Refined Overtaking Corridor Width (m)
         /// </summary>
         public float RefinedOvertakingCorridorWidth =>
-            math.abs(refinedOvertakingCorridorLateralDeviationRange.y) -
-            math.abs(refinedOvertakingCorridorLateralDeviationRange.x);
+            refinedOvertakingCorridorLateralDeviationRange.y -
+            refinedOvertakingCorridorLateralDeviationRange.x;
 
         /// <summary>
         /// Refined Overtaking Corridor Center Lateral Deviation (m)
