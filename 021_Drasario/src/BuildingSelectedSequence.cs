@@ -135,6 +135,7 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
     private SelectionCameraPolicy _currentCameraPolicy;
     private Camera _currentSelectionCamera;
     private bool _closeUpCameraInitialized;
+    private bool _closeUpActive;
     private SelectionStatisticsPolicy _currentStatisticsPolicy;
     private SelectionNameAndBrandPolicy _currentNameAndBrandPolicy;
     private IncompatibleVehiclePolicy _currentIncompatibleVehiclePolicy;
@@ -209,6 +210,7 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
         
         _stoppingWhileStillSelected = false; 
         _closeUpCameraInitialized = false;
+        _closeUpActive = false;
         // A fresh data object is created on each start; ClearSequence deletes the previous one and
         // sets the field to null.
         _currentSelectionData = new SelectedSequenceData();
@@ -350,6 +352,7 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
 
     public void RefreshCamera()
     {
+        _cameraCloseUpBuildingSelected = _selected as ICameraCloseUpBuilding;
         // With no active mode the camera policy falls back to None, whatever the selection data
         // still holds.
         var neededCameraPolicy = _currentSelectionMode != BuildingSelectionMode.None ?
@@ -471,6 +474,9 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
     
     private void ActivateCloseUp()
     {
+        if (_closeUpActive)
+            return;
+        _closeUpActive = true;
         if(_cameraCloseUpBuildingSelected != null)
             _cameraCloseUpBuildingSelected.SetCloseUpViewActive(true);
         else
@@ -505,8 +511,8 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
         if(_cameraCloseUpBuildingSelected != null)
         {
             _cameraCloseUpBuildingSelected.SetCloseUpViewActive(false);
-            // The close-up reference is cleared so that a later ActivateCloseUp without
-            // InitBeforeStart logs the warning instead of reusing a stale camera.
+            // The close-up reference is cleared here; RefreshCamera takes it again from the
+            // selected building before it is used.
             _cameraCloseUpBuildingSelected = null;
         }
 
@@ -522,6 +528,8 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
         Shop.ShowUI(UI.BuildPanel, fade: false);
         Shop.ShowUI(UI.Warehouse, fade: false);
         _selected.BuildingUpdated -= OnBuildingUpdatedWhileCloseUp;
+        if (BaseSceneSingleton<TouchDeviceInputManager, SingletonNotAutoCreatable>.HasInstance)
+            BaseSceneSingleton<TouchDeviceInputManager, SingletonNotAutoCreatable>.Instance.PinchedEvent -= OnPinch;
         EnableGraphicsQuality(false);
 
         // Pinch state is reset so a pinch that was under way when close-up ended cannot count
@@ -530,6 +538,7 @@ public class BuildingSelectedSequence : IPerformanceShopSequence
         _curPinchDeltaMagnitude = 0f;
         
         Shop.CameraFreeRoam.RemoveMotionPreventer(this);
+        _closeUpActive = false;
     }
 
     private void AdjustCameraAndCursor()
