@@ -125,7 +125,7 @@ namespace Drasario.Common
             {"CRC", TextIcon.CURRENCY_COLON},
             {"CUP", TextIcon.CURRENCY_DOLLAR},
             {"CVE", TextIcon.CURRENCY_ESCUDO},
-            {"CKZ", "Kč"},
+            {"CZK", "Kč"},
             {"DKK", "kr"},
             {"DOP", "RD" + TextIcon.CURRENCY_DOLLAR},
             {"DZD", "DA"},
