@@ -19,6 +19,8 @@ namespace Drasario.GCA.Racing.Catalogs
         private bool _tattooMetallic;
         [DtdSerializeField, Range(0.01f, 1f)]
         private float _tattooRoughness = 0.5f;
+
+        private AsyncOperationHandle<Texture> _tattooTexHandle;
         
         /// <summary>
         /// Returns true only when a tattoo was applied. A null settings object clears the tattoo
@@ -54,12 +56,14 @@ namespace Drasario.GCA.Racing.Catalogs
         
         private async Task<Texture> LoadTextureAsync()
         {
-            // The handle is released right after the load, so the returned texture relies on
-            // something else keeping the asset loaded.
+            // The latest handle is kept so the returned texture stays loaded; the previous one is
+            // released once the new load has completed.
             AsyncOperationHandle<Texture> tattooTexHandle = Addressables.LoadAssetAsync<Texture>(_tattooTexReference.RuntimeKey);
             await tattooTexHandle.Task;
             Texture tattooTex = tattooTexHandle.Status == AsyncOperationStatus.Succeeded ? tattooTexHandle.Result : null;
-            Addressables.Release(tattooTexHandle);
+            if (_tattooTexHandle.IsValid())
+                Addressables.Release(_tattooTexHandle);
+            _tattooTexHandle = tattooTexHandle;
             
             return tattooTex;
         }
