@@ -236,11 +236,11 @@ namespace Drasario.GCU3.Ai.DOTS
                     var routeRange = routeRanges[i];
                     var rangeWidth = routeRange.indexRange.Length;
 
-                    // Ranges wider than minWidthIndex are removed, so only ranges no wider than
-                    // that many indices survive.
-                    if (rangeWidth > minWidthIndex)
+                    // Ranges narrower than minWidthIndex are removed, so only ranges at least
+                    // that many indices wide survive.
+                    if (rangeWidth < minWidthIndex)
                     {
-                        // remove because the range is too wide to safe overtake.
+                        // remove because the range is too narrow to safe overtake.
                         routeRanges.RemoveAt(i);
                     }
                     else
