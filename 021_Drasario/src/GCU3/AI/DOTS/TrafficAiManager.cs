@@ -129,9 +129,13 @@ namespace Drasario.GCU3.Ai.DOTS
 			for ( var i = 0; i < _trafficManagementModule.TrafficActors.Count; i++ )
 			{
 				TrafficActor trafficActor = _trafficManagementModule.TrafficActors[i];
-				// Returns null when the traffic car has no dynamics; that null is passed straight
-				// on to CreateAiEntities.
+				// Returns null when the traffic car has no dynamics; such a traffic car gets no
+				// AI entities and is skipped.
 				IAiCreationParameters aiCreationParameters = GetTrafficAiBehaviourCreationParameters(i);
+				if ( aiCreationParameters == null )
+				{
+					continue;
+				}
 				CreateAiEntities(aiCreationParameters, entityCommandBuffer, false);
 
 				trafficActor.gameObject.name = $"{trafficActor.gameObject.name} - {aiCreationParameters.DynamicsEntity.ToString()} - AI:{opponentCount + i}";
