@@ -1,5 +1,6 @@
 using Drasario.Ai.DOTS;
 using Unity.Collections;
+using Unity.Entities;
 using Unity.Mathematics;
 using Xunit;
 
@@ -57,5 +58,22 @@ namespace Drasario.Tests.AiDOTS
             Assert.Equal(0f, end.pathRegistrationData.ratioToNextNode);
             nodes.Dispose();
         }
+
+        [Fact]
+        public void DistanceToANodeWithZeroRatioEndsOnThatNode()
+        {
+            using var world = new World("PathDistance");
+            var nodes = StraightPath();
+            var buffer = world.EntityManager.AddBuffer<PathNode>(world.EntityManager.CreateEntity());
+            buffer.AddRange(nodes.AsArray());
+            var from = new PathRegistrationData(new PathNodeId((ushort)10), 0.5f);
+
+            Assert.True(PathTraversalRequests.TryComputeDistanceOnPath(from, new PathRegistrationData(new PathNodeId((ushort)12), 0f), buffer, out float distance));
+            Assert.Equal(15f, distance, 4);
+            Assert.True(PathTraversalRequests.TryComputeDistanceOnPath(from, new PathRegistrationData(new PathNodeId((ushort)13), 0f), buffer, out distance));
+            Assert.Equal(25f, distance, 4);
+            nodes.Dispose();
+        }
+
     }
 }
