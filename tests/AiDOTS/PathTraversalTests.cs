@@ -75,5 +75,17 @@ namespace Drasario.Tests.AiDOTS
             nodes.Dispose();
         }
 
+        [Fact]
+        public void AttractionMapGivesTheLeftRacingBandAsTheRight()
+        {
+            using var world = new World("AttractionMap");
+            var map = world.EntityManager.AddBuffer<AttractionMapElement>(world.EntityManager.CreateEntity());
+            for (int i = 0; i < 11; i++) map.Add(new AttractionMapElement(0));
+            // A 10 m wide map from 4 m left of the path to 6 m right of it, one cell a metre.
+            HeatMapRequests.ComputeBaseAttractionMapFromPath(ref map, new MapTrackData(10f, -4f, 4), 11,
+                new AttractionMapParameters(.35f, 1.3f, .2f, .06f, 0f));
+
+            Assert.Equal(map[7].value, map[1].value);
+        }
     }
 }
