@@ -155,13 +155,12 @@ namespace Drasario.Vehicle
             _elapsedTime = 0.0f;
         }
         /// <summary>
-        /// The clock wraps at 2π rather than at one period, so the phase sin(2π·f·t) stays
-        /// continuous across the wrap only when 2π·f·2π is a multiple of 2π, meaning f·2π is a
-        /// whole number.
+        /// The clock accumulates unwrapped, since the period depends on the abscissa and no single
+        /// time span keeps the phase continuous.
         /// </summary>
         public void UpdateState(float deltaTime)
         {
-            _elapsedTime = (_elapsedTime + deltaTime) % Constants._2Pi;
+            _elapsedTime = _elapsedTime + deltaTime;
         }
         /// <summary>
         /// Only the running clock is written; the description is serialized separately.
@@ -217,12 +216,12 @@ namespace Drasario.Vehicle
         }
 
         /// <summary>
-        /// Uses the caller's time instead of the internal clock, wrapped at 2π to match
-        /// UpdateState.
+        /// Uses the caller's time instead of the internal clock, with the phase kept within a 2π
+        /// span.
         /// </summary>
         public float GetValue(float elapsedTime, float abscissa)
         {
-            return GetAmplitude(abscissa) * Mathf.Sin(GetPulse(abscissa) * (elapsedTime % Constants._2Pi));
+            return GetAmplitude(abscissa) * Mathf.Sin((GetPulse(abscissa) * elapsedTime) % Constants._2Pi);
         }
     }
 }
