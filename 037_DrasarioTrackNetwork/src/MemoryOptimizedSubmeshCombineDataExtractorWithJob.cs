@@ -206,7 +206,7 @@ namespace Drasario.TrackNetwork
             subMeshData.colors = meshData.colors.Length > 0 ? new NativeArray<Color32>(vertexCount, Allocator.Persistent) : default;
             subMeshData.tangents = meshData.tangents.Length > 0 ? new NativeArray<Vector4>(vertexCount, Allocator.Persistent) : default;
             // Pooled arrays sized 0 when the source has no skinning data.
-            subMeshData.bindposes = FrameArrayPool<Matrix4x4, Track>.NewFixed(meshData.bindposes.Length != 0 ? vertexCount : 0);
+            subMeshData.bindposes = FrameArrayPool<Matrix4x4, Track>.NewFixed(meshData.bindposes.Length);
             subMeshData.boneWeights = FrameArrayPool<BoneWeight, Track>.NewFixed(meshData.boneWeights.Length != 0 ? vertexCount : 0);
         }
     }
@@ -306,6 +306,10 @@ namespace Drasario.TrackNetwork
             bool hasBoneWeights = InBoneWeights.Length > 0;
             int IndicesLength = Indices.Length;
 
+            // Bind poses are per bone, not per vertex, so the whole array is copied.
+            if(hasBindposes)
+                OutBindposes.CopyFrom(InBindposes);
+
             for(int i = 0; i < IndicesLength; i++)
             {
                 int index = Indices[i];
@@ -333,9 +337,6 @@ namespace Drasario.TrackNetwork
 
                     if(hasTangants)
                         OutTangents[index] = InTangents[i];
-
-                    if(hasBindposes)
-                        OutBindposes[index] = InBindposes[i];
 
                     if(hasBoneWeights)
                         OutBoneWeights[index] = InBoneWeights[i];
