@@ -145,5 +145,25 @@ namespace Drasario.Tests.Common
             Assert.NotNull(water);
             Assert.NotSame(water, QualityManager.GetQuality<GCU3WaterQuality>());
         }
+
+        public class CountedSingleton : Singleton<CountedSingleton>
+        {
+            public static int Initializations;
+            protected override void Initialized() { Initializations++; }
+        }
+
+        [Fact]
+        public void GlobalSingletonKeepsTheFirstAndDoesNotInitializeTheDuplicate()
+        {
+            Engine.Reset();
+            CountedSingleton.Initializations = 0;
+            var first = new GameObject("First").AddComponent<CountedSingleton>();
+            var second = new GameObject("Second").AddComponent<CountedSingleton>();
+
+            Assert.True(second == null);
+            Assert.Same(first, Singleton<CountedSingleton>.TryGetInstance);
+            Assert.Equal(1, CountedSingleton.Initializations);
+            Object.DestroyImmediate(first.gameObject);
+        }
     }
 }
