@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Reflection;
 using Drasario.Common;
+using Unity.Collections;
 using UnityEngine;
 using Xunit;
 
@@ -47,6 +48,30 @@ namespace Drasario.Tests.Common
         {
             Assert.IsType<GameProxy>(ProxyActivator.Create<ISpecializedProxy>(typeof(ISpecializedProxy)));
             Assert.Throws<AmbiguousMatchException>(() => ProxyActivator.Create<ISplitProxy>(typeof(ISplitProxy)));
+        }
+
+        [Fact]
+        public void SubmeshExtractionKeepsTheBindPoseOfEveryBone()
+        {
+            var meshData = new MeshData();
+            meshData.vertexCount = 4;
+            meshData.vertices = new NativeArray<Vector3>(4, Allocator.Persistent);
+            meshData.normals = new NativeArray<Vector3>(4, Allocator.Persistent);
+            meshData.uv = new NativeArray<Vector2>(4, Allocator.Persistent);
+            meshData.uv2 = new NativeArray<Vector2>(4, Allocator.Persistent);
+            meshData.bindposes = new[] { Matrix4x4.identity, Matrix4x4.Translate(Vector3.up) };
+            meshData.boneWeights = new BoneWeight[4];
+            meshData.subMeshes = new NativeArray<NativeArray<int>>(2, Allocator.Persistent);
+            meshData.subMeshes[0] = new NativeArray<int>(new[] { 0, 1, 2 }, Allocator.Persistent);
+            meshData.subMeshes[1] = new NativeArray<int>(new[] { 1, 2, 3 }, Allocator.Persistent);
+
+            var combine = new MeshCombineData();
+            new MemoryOptimizedSubmeshCombineDataExtractor().Extract(meshData, 1, Matrix4x4.identity, Vector4.zero, ref combine);
+
+            Assert.Equal(3, combine.data.vertexCount);
+            Assert.Equal(meshData.bindposes, combine.data.bindposes);
+            combine.data.Dispose();
+            meshData.Dispose();
         }
     }
 }
