@@ -165,5 +165,37 @@ namespace Drasario.Tests.Common
             Assert.Equal(1, CountedSingleton.Initializations);
             Object.DestroyImmediate(first.gameObject);
         }
+
+        static TagSet TagSetNamed(string name)
+        {
+            var tagSet = (TagSet)Drasario.Player.SceneFile.Asset("Drasario.Common.Quality.TagSet", ("_tags", new object[]
+            {
+                Drasario.Player.SceneFile.F(("_uniqueId", 1), ("_name", "Low")),
+                Drasario.Player.SceneFile.F(("_uniqueId", 2), ("_name", "High")),
+            }));
+            tagSet.name = name;
+            return tagSet;
+        }
+
+        static ContextualTag TagOf(TagSet tagSet, int id) => (ContextualTag)Drasario.Player.SceneFile.New("Drasario.Common.Quality.ContextualTag", ("_tagSet", tagSet), ("_tagUniqueId", id));
+
+        [Fact]
+        public void QualityContextIsNotPassedByATagSetFoundInAnEarlierFailedCheck()
+        {
+            Engine.Reset();
+            TagSet platform = TagSetNamed("Platform"), user = TagSetNamed("User");
+            var terrain = ScriptableObject.CreateInstance<TerrainQuality>();
+            var context = Drasario.Player.SceneFile.New("Drasario.Common.Quality.QualityContext", ("_contextualTags", new object[] { TagOf(platform, 1), TagOf(user, 1) }));
+            var contextual = Drasario.Player.SceneFile.New("Drasario.Common.Quality.ContextualQuality", ("_quality", terrain), ("_context", context));
+            var manager = new GameObject("Quality").AddComponent<QualityManager>();
+            Drasario.Player.SceneFile.Set(manager, ("_allQualities", new object[] { contextual }), ("_tagSets", new object[] { platform }));
+            ((Dictionary<TagSet, int>)Drasario.Player.SceneFile.Get(manager, "_currentTags"))[platform] = 2;
+            Engine.RunFrame();
+
+            // Platform Low from the user's tag, and no User tag set: not this context.
+            Assert.NotSame(terrain, QualityManager.GetQuality<TerrainQuality>(Drasario.Player.SceneFile.Set(new UserQualityTags(), ("_userTag", TagOf(platform, 1)))));
+            // The current Platform High does not fit the context either.
+            Assert.NotSame(terrain, QualityManager.GetQuality<TerrainQuality>(Drasario.Player.SceneFile.Set(new UserQualityTags(), ("_userTag", TagOf(user, 1)))));
+        }
     }
 }
