@@ -197,5 +197,24 @@ namespace Drasario.Tests.Common
             // The current Platform High does not fit the context either.
             Assert.NotSame(terrain, QualityManager.GetQuality<TerrainQuality>(Drasario.Player.SceneFile.Set(new UserQualityTags(), ("_userTag", TagOf(user, 1)))));
         }
+
+        class Listener : MonoBehaviour
+        {
+            public void OnEvent() { }
+        }
+
+        [Fact]
+        public void ActionCheckPrunesADestroyedSubscriberBeforeALiveOne()
+        {
+            Engine.Reset();
+            var dead = new GameObject("Dead").AddComponent<Listener>();
+            var alive = new GameObject("Alive").AddComponent<Listener>();
+            System.Action action = dead.OnEvent;
+            action += alive.OnEvent;
+            Object.DestroyImmediate(dead.gameObject);
+
+            Assert.True(Drasario.Common.Utils.IsActionValid(ref action));
+            Assert.Same(alive, Assert.Single(action.GetInvocationList()).Target);
+        }
     }
 }
