@@ -285,10 +285,8 @@ namespace Drasario.Vehicle
         public static void EncapsulateBoundingBoxMeshRenderer(ref Bounds localBounds, Transform transform, MeshRenderer meshRenderer)
         {
 	        Bounds newBounds = localBounds;
-	        // Converts the world-space renderer box into the vehicle's local space; size is
-	        // converted as a vector, so rotation can make components negative.
-	        Bounds meshRendererBounds = new Bounds(transform.GetLocalPoint(meshRenderer.bounds.center),
-		        transform.GetLocalVector(meshRenderer.bounds.size));
+	        // Converts the world-space renderer box into the vehicle's local space.
+	        Bounds meshRendererBounds = transform.GetLocalBounds(meshRenderer.bounds);
 	        newBounds.Encapsulate(meshRendererBounds);
 
 	        localBounds = newBounds;
