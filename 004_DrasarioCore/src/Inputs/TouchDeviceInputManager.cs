@@ -232,6 +232,7 @@ namespace Drasario.Core.Inputs
 			_touchUICastEventData	= null;
 
 			// MANAGER LIFECYCLE.
+			IInputManager.ManagerLoaded -= OnInputManagerAvailable;
 			if (IInputManager.HasInstance)
 				IInputManager.Instance.DeviceAvailabilityChangedEvent	-= _OnDeviceAvailabilityChanged;
 
