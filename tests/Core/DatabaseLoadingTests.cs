@@ -109,5 +109,18 @@ namespace Drasario.Tests.Core
             AssertHoldsTheShippedCatalogs(manager);
             Assert.True(new FileInfo(DatabaseManager.GetPersistentDatabaseFilePath()).Length > 5);
         }
+
+        [Fact]
+        public void EmptyKeptDatabaseFallsBackToThePackage()
+        {
+            FirstLaunch();
+            File.WriteAllBytes(DatabaseManager.GetPersistentDatabaseFilePath(), new byte[0]);
+
+            DatabaseManager manager = NewManager();
+            Load(manager);
+
+            AssertHoldsTheShippedCatalogs(manager);
+            Assert.True(new FileInfo(DatabaseManager.GetPersistentDatabaseFilePath()).Length > 0);
+        }
     }
 }
