@@ -32,5 +32,22 @@ namespace Drasario.Tests.Core
             Engine.RunFrames(1);
             Assert.Same(title, manager.GetLastContext());
         }
+
+        [Fact]
+        public void SwitchingBranchMovesToTheNextFirstLevelTab()
+        {
+            Engine.Reset();
+            var manager = new GameObject("UI").AddComponent<MenuContextManager>();
+            var first = new MenuContext(null);
+            var second = new MenuContext(null);
+            manager.PushFirstLevelContext(first);
+            manager.PushFirstLevelContext(second);
+
+            // From the last tab the switch wraps to the first, then moves on to the second.
+            Assert.True(manager.SwitchContextBranch());
+            Assert.Same(first, manager.GetLastContext());
+            Assert.True(manager.SwitchContextBranch());
+            Assert.Same(second, manager.GetLastContext());
+        }
     }
 }
