@@ -42,5 +42,21 @@ namespace Drasario.Tests.Core
             writer.Delete("core-tests/slot.json");
             Assert.False(writer.HasSave("core-tests/slot.json"));
         }
+
+        [Fact]
+        public void TextSavedWithoutExtensionLoadsBackAsync()
+        {
+            Engine.Reset();
+            SavegameWriter.Nullify();
+            SavegameWriter writer = SavegameWriter.Instance;
+            Assert.True(Run(writer.MountAsync()));
+
+            Assert.Equal(SaveResult.Success, writer.Save("{\"money\":7}", "core-tests/plain"));
+            StringAsyncLoadResult loaded = Run(writer.LoadStringAsync("core-tests/plain"));
+            Assert.Equal(LoadResult.Success, loaded.LoadResult);
+            Assert.Equal("{\"money\":7}", loaded.LoadOutput);
+
+            writer.Delete("core-tests/plain");
+        }
     }
 }
