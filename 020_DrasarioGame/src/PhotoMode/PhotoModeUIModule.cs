@@ -61,9 +61,11 @@ namespace Drasario.Game.PhotoMode
             _photoMode = null;
             _environments = null;
             _prefabInstantiatedEvent = null;
-            // Throws if Dispose runs before the prefab has finished loading, because the manager
-            // is still null.
-            UnityEngine.Object.Destroy(_photoModeUIManager.gameObject);
+            // The manager is still null if Dispose runs before the prefab has finished loading.
+            if (_photoModeUIManager != null)
+            {
+                UnityEngine.Object.Destroy(_photoModeUIManager.gameObject);
+            }
             _photoModeUIManager = null;
         }
 
