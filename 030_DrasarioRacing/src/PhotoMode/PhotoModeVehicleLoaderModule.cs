@@ -112,8 +112,8 @@ namespace Drasario.Racing.PhotoMode
                 _saveModule.PhotoModeVehiclePresetDataLoaded.RemoveListener(OnDataLoaded);
             }
 
-            _photoModeUIVehicleManager.PhotoModeVehiclePickUI.ModelPicked.RemoveListener(OnVehicleModelPicked);
-            _photoModeUIManager.SwitchTransparentModeEvent.RemoveListener(OnSwitchTransparentMode);
+            _photoModeUIVehicleManager?.PhotoModeVehiclePickUI.ModelPicked.RemoveListener(OnVehicleModelPicked);
+            _photoModeUIManager?.SwitchTransparentModeEvent.RemoveListener(OnSwitchTransparentMode);
 
             _uiModule.PrefabInstantiated -= OnUIManagerPrefabLoaded;
             _vehicleUIModule.PrefabInstantiated -= OnUIVehicleManagerPrefabLoaded;
