@@ -1,10 +1,16 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using Drasario.Ai.DOTS;
 using Drasario.Core;
+using Drasario.DOTS;
+using Drasario.GCU3.Ai.DOTS;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Dynamics;
 using Drasario.Vehicle.DOTS;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Mathematics;
 using Xunit;
 
 namespace Drasario.Tests.GCU3Race
@@ -83,6 +89,51 @@ namespace Drasario.Tests.GCU3Race
                 grazing.Update(0.02f);
             }
             Assert.False(grazing.IsGrazingCrossedZone);
+        }
+
+        static BlobAssetReference<T> Blob<T>(T value) where T : unmanaged
+        {
+            var builder = new BlobBuilder(Allocator.Temp);
+            builder.ConstructRoot<T>() = value;
+            return builder.CreateBlobAssetReference<T>(Allocator.Persistent);
+        }
+
+        // An AI closing on a target (time to collision 1 s) with one free gap of 16 cells beside it, wider than its
+        // padded half width (3 cells): the gap is kept, so the AI does not hold the target's speed.
+        [Fact]
+        public void FollowSpeedKeepsAWideFreeGapAndDoesNotFollow()
+        {
+            using var world = new World("FollowSpeed");
+            EntityManager em = world.EntityManager;
+            em.AddComponentData(em.CreateEntity(), new FixedDeltaTimeComponentData { DeltaTime = 0.02f });
+            Entity dynamics = em.CreateEntity();
+            em.AddComponentData(dynamics, new VehicleDynamicsInfosComponentData());
+            Entity heatmap = em.CreateEntity();
+            em.AddComponentData(heatmap, new HeatmapIdentity { heatmapSettingsBlobReference = Blob(new AiHeatmapSettingsBlob { heatmapResolution = 20 }) });
+            em.AddComponentData(heatmap, new HeatMapData { mapTrackData = new MapTrackData { width = 10f }, heatMapOwnerLocationData = new HeatMapOwnerLocationData { centerIndex = 10 } });
+
+            Entity ai = em.CreateEntity();
+            em.AddComponent<ActivateTag>(ai);
+            em.AddComponentData(ai, new AiFollowSpeedComponentData(false));
+            em.AddComponentData(ai, new AiMotion { longitudinalVelocity = 30f });
+            em.AddComponentData(ai, new AiBound { value = new Unity.Physics.Aabb { Min = new float3(-1f, 0f, -2f), Max = new float3(1f, 1f, 2f) } });
+            em.AddComponentData(ai, new SafetyDistance { lateralDistance = 0.25f });
+            em.AddComponentData(ai, new MotionDataContainer());
+            em.AddComponentData(ai, new AiSteeringPosition());
+            em.AddComponentData(ai, new MaxPathLateralDeviationChangeSpeed { value = 4f });
+            em.AddComponentData(ai, new AiBehaviourHeatmapEntities { firstHeatmapEntity = heatmap, secondHeatmapEntity = heatmap });
+            em.AddComponentData(ai, new AiBehaviourDynamicsEntity { value = dynamics });
+            em.AddComponentData(ai, new OvertakingSettingsBlobContainer { blobReference = Blob(new AiOvertakingSettingsBlob { minSafeTtc = 2f }) });
+            em.AddComponentData(ai, new DrivingSettingsBlobContainer { blobReference = Blob(new DrivingSettingsBlob()) });
+            em.AddBuffer<OvertakingCandidateData>(ai);
+            em.AddBuffer<OvertakingTargetData>(ai).Add(new OvertakingTargetData { isEligibleForFollowSpeed = true, timeToCollision = 1f, noseToTail = 5f, followSpeed = 20f });
+            em.AddBuffer<OvertakingRouteRange>(ai).Add(new OvertakingRouteRange { indexRange = new HeatmapIndexRange { startIndex = 2, endIndex = 17 } });
+
+            world.CreateSystem<ComputeFollowSpeedVelocitySystem>().Update(world.Unmanaged);
+            em.CompleteAllTrackedJobs();
+
+            Assert.Equal(1, em.GetBuffer<OvertakingRouteRange>(ai).Length);
+            Assert.False(em.GetComponentData<AiFollowSpeedComponentData>(ai).useFollowSpeed);
         }
     }
 }
