@@ -11,6 +11,8 @@ using Drasario.Vehicle.DOTS;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
+using UnityEngine;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace Drasario.Tests.GCU3Race
@@ -89,6 +91,29 @@ namespace Drasario.Tests.GCU3Race
                 grazing.Update(0.02f);
             }
             Assert.False(grazing.IsGrazingCrossedZone);
+        }
+
+        // A marker of the race's AR overlay destroyed while the overlay still lists it: the overlay's next frames leave
+        // it out, with no exception logged.
+        [Fact]
+        public void AROverlayLeavesOutADestroyedMarker()
+        {
+            Engine.Reset();
+            var exceptions = new List<string>();
+            Application.LogCallback onLog = (condition, stackTrace, type) => { if (type == LogType.Exception) exceptions.Add(condition); };
+            Application.logMessageReceived += onLog;
+            var overlay = new GameObject("Overlay", typeof(RectTransform)).AddComponent<Drasario.Game.UI.ARSystem.AROverlay>();
+            overlay.SetCamera(new GameObject("Camera").AddComponent<Camera>());
+            overlay.SetAutoUpdateMode(Drasario.Game.UI.ARSystem.AROverlay.UpdateMode.LateUpdate);
+            Transform target = new GameObject("Opponent").transform;
+            overlay.AddARElement(new GameObject("Marker", typeof(RectTransform)).GetComponent<RectTransform>(), target, "Opponents");
+            var marker = overlay.AddARElement(new GameObject("Marker", typeof(RectTransform)).GetComponent<RectTransform>(), target, "Opponents");
+            Engine.RunFrame();
+            Object.Destroy(marker.gameObject);
+            Engine.RunFrames(2);
+            Application.logMessageReceived -= onLog;
+
+            Assert.Empty(exceptions);
         }
 
         static BlobAssetReference<T> Blob<T>(T value) where T : unmanaged
