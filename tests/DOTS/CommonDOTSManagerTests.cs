@@ -38,5 +38,25 @@ namespace Drasario.Tests.DOTS
                 World.DefaultGameObjectInjectionWorld = null;
             }
         }
+
+        [Fact]
+        public void TimeScaleChangeRecomputesTheCatchUpFrameBudget()
+        {
+            Engine.Reset();
+            World world = DefaultWorldInitialization.Initialize("DOTS manager time scale test");
+            try
+            {
+                var manager = new GameObject("DOTS").AddComponent<CommonDOTSManager>();
+
+                // 0.12 s of catch-up at twice the speed, 60 steps a second, allows 8 steps per frame.
+                manager.SetTimeScale(2f);
+                Assert.Equal(8, manager.GetMaxNbFramesByDeltaTime());
+            }
+            finally
+            {
+                world.Dispose();
+                World.DefaultGameObjectInjectionWorld = null;
+            }
+        }
     }
 }
