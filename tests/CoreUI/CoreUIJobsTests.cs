@@ -201,6 +201,43 @@ namespace Drasario.Tests.CoreUI
         }
 
         [Fact]
+        public void TranslatorBringsAnItemToTheViewportTopTeleportedOrAnimated()
+        {
+            Engine.Reset();
+            var scroll = new GameObject("Scroll", typeof(RectTransform)).AddComponent<ScrollRect>();
+            ((RectTransform)scroll.transform).sizeDelta = new Vector2(100, 100);
+            scroll.horizontal = false;
+            var content = new GameObject("Content", typeof(RectTransform)).GetComponent<RectTransform>();
+            content.SetParent(scroll.transform, false);
+            content.anchorMin = new Vector2(0, 1);
+            content.anchorMax = new Vector2(1, 1);
+            content.pivot = new Vector2(0.5f, 1);
+            content.sizeDelta = Vector2.zero;
+            content.anchoredPosition = new Vector2(10, 0);
+            scroll.content = content;
+            scroll.viewport = (RectTransform)scroll.transform;
+            var items = new List<RectTransform>();
+            for (int i = 0; i < 6; i++)
+            {
+                var item = new GameObject("Item" + i, typeof(RectTransform)).GetComponent<RectTransform>();
+                item.sizeDelta = new Vector2(100, 50);
+                scroll.AddContentVertical(item);
+                items.Add(item);
+            }
+            var translator = scroll.gameObject.AddComponent<ScrollRectTranslator>();
+            Set(translator, "_scrollRect", scroll);
+            Set(translator, "_translationParameters", new TranslationParameters());
+
+            // The fifth item's top is 200 below the content's top, so the content moves up by 200.
+            translator.TranslateTo(items[4], true);
+            Assert.Equal(new Vector2(10, 200), content.anchoredPosition);
+
+            translator.TranslateTo(items[2], false);
+            Engine.RunFrame();
+            Assert.Equal(new Vector2(10, 100), content.anchoredPosition);
+        }
+
+        [Fact]
         public void TabGroupNextSkipsUnavailableTabsAndWrapsOnlyWhenCyclic()
         {
             Engine.Reset();
