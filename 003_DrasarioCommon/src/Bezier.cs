@@ -200,20 +200,15 @@ namespace Drasario.Common {
             float tt = t * t;
             float c1 = t - 1.0f;
             float c2 = c1 * c1;
-            // Control points are assigned directly, then each half is rebuilt through the
-            // constructor so its coefficients are cached.
-            b0 = new Bezier();
-            b0._p1 = _p1;
-            b0._p2 = t * _p2 - c1 * _p1;
-            b0._p3 = tt * _p3 - 2.0f * t * c1 * _p2 + c2 * _p1;
-            b0._p4 = tt * t * _p4 - 3.0f * tt * c1 * _p3 + 3.0f * t * c2 * _p2 - c2 * c1 * _p1;
-            b1 = new Bezier();
-            b1._p1 = b0._p4;
-            b1._p2 = tt * _p4 - 2.0f * t * c1 * _p3 + c2 * _p2;
-            b1._p3 = t * _p4 - c1 * _p3;
-            b1._p4 = _p4;
-            b0 = new Bezier(b0._p1, b0._p2, b0._p3, b0._p4);
-            b1 = new Bezier(b1._p1, b1._p2, b1._p3, b1._p4);
+            // Each half is built through the constructor so its coefficients are cached.
+            b0 = new Bezier(_p1,
+                t * _p2 - c1 * _p1,
+                tt * _p3 - 2.0f * t * c1 * _p2 + c2 * _p1,
+                tt * t * _p4 - 3.0f * tt * c1 * _p3 + 3.0f * t * c2 * _p2 - c2 * c1 * _p1);
+            b1 = new Bezier(b0._p4,
+                tt * _p4 - 2.0f * t * c1 * _p3 + c2 * _p2,
+                t * _p4 - c1 * _p3,
+                _p4);
         }
 
         /// <summary>

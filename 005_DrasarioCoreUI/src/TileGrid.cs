@@ -187,16 +187,7 @@ namespace Drasario.CoreUI
             newTile.SetTileSize(_gridAxis, sizeAtAxis);
 
             //Set the tile position
-            float aPos = ((newTile.TileStart - _gridStart) * _defaultTileAxisSize) + (rectTransform.pivot[(int)_gridAxis] * rectTransform.rect.size[(int)_gridAxis]);
-
-            if (_gridAxis == RectTransform.Axis.Horizontal)
-            {
-                rectTransform.anchoredPosition = new Vector2(aPos, rectTransform.anchoredPosition.y);
-            }
-            else
-            {
-                rectTransform.anchoredPosition = new Vector2(rectTransform.anchoredPosition.x, aPos);
-            }
+            PlaceTile(newTile);
 
             if (selectedTileGroup.Tiles == null)
             {

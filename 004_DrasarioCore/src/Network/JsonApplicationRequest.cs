@@ -20,24 +20,26 @@ namespace Drasario.Core.Network
 
     public JsonApplicationRequest() : base(RequestConfiguration.Post)
     {
-      HttpRequest.CallingClassName = GetType().Name;
-      HttpRequest.SetRetriableBehaviour(new ApplicationRequestRetryBehaviour<InputType, OutputType, ErrorType>(this));
+      SetUpHttpRequest();
     }
     
     public JsonApplicationRequest(string endpoint) : base(
         RequestConfiguration.Post,
         endpoint)
     {
-      HttpRequest.CallingClassName = GetType().Name;
-      HttpRequest.SetRetriableBehaviour(new ApplicationRequestRetryBehaviour<InputType, OutputType, ErrorType>(this));
+      SetUpHttpRequest();
     }
     
     public JsonApplicationRequest(RequestConfiguration configuration) : base(configuration)
     {
-      HttpRequest.CallingClassName = GetType().Name;
-      HttpRequest.SetRetriableBehaviour(new ApplicationRequestRetryBehaviour<InputType, OutputType, ErrorType>(this));
+      SetUpHttpRequest();
     }
     public JsonApplicationRequest(RequestConfiguration configuration, string endpoint) : base(configuration, endpoint)
+    {
+      SetUpHttpRequest();
+    }
+
+    private void SetUpHttpRequest()
     {
       HttpRequest.CallingClassName = GetType().Name;
       HttpRequest.SetRetriableBehaviour(new ApplicationRequestRetryBehaviour<InputType, OutputType, ErrorType>(this));

@@ -144,9 +144,9 @@ namespace Drasario.Core.UI.Tools
         {
 
             _fadeCompletionTask = new TaskCompletionSource<bool>();
+            TryRetrieveCanvasGroup();
             if (isActiveAndEnabled)
             {
-                TryRetrieveCanvasGroup();
 
                 // The first fade snaps to the opposite end so it is always visible, whatever alpha
                 // the group was authored with.
@@ -160,7 +160,6 @@ namespace Drasario.Core.UI.Tools
             }
             else // if GO is inactive, skip animation directly to end
             {
-                TryRetrieveCanvasGroup();
                 TaskCompletionSource<bool> completion = _fadeCompletionTask;
                 _fadingGroup.alpha = type == FadeType.FadeOut ? 0.0f : 1.0f;
                 _fadeFinished?.Invoke(type);

@@ -68,10 +68,10 @@ namespace Drasario.Core.Game
             if ( _assetRef != null )
             {
                 AssetReference asset = _assetRef as AssetReference;
-                if ( _onPrefabLoaded != null && asset.OperationHandle.IsValid() )
-                    asset.OperationHandle.Convert<GameObject>().Completed -= _onPrefabLoaded;
                 if ( asset.OperationHandle.IsValid() )
                 {
+                    if ( _onPrefabLoaded != null )
+                        asset.OperationHandle.Convert<GameObject>().Completed -= _onPrefabLoaded;
                     asset.ReleaseAsset();
                 }
                 _assetRef = null;
