@@ -1,6 +1,6 @@
 // What the race reads from the root scene, built in code as the scene and its assets would hold them: the
 // managers that the race looks up (the vehicle and traffic actors' factories, the AI's update rates, the force feedback, the qualities (each
-// its default), the cameras with their default camera) and the scriptable objects that the database manager holds for the
+// its default, the debug handler off as a build without the debug menu), the cameras with their default camera) and the scriptable objects that the database manager holds for the
 // race (the racing line's project settings, the race markers' models).
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -17,7 +17,8 @@ namespace Drasario.Player
             Traffic.Managers();
             Add(Obj("AiConfigManager"), "Drasario.Ai.DOTS.AiConfigManager");
             Add(Obj("ForceFeedbackManager"), "Drasario.Racing.Game.ForceFeedbackManager");
-            Add(Obj("QualityManager"), "Drasario.Common.Quality.QualityManager");
+            Add(Obj("QualityManager"), "Drasario.Common.Quality.QualityManager",
+                ("_debugHandler", New("Drasario.Common.Quality.Debug.QualityManagerDebugHandler", ("_enabled", false))));
             Add(Obj("CameraManager"), "Drasario.Game.Camera.CameraManager", ("_defaultCameraPrefab", CameraPrefab("DefaultCamera")));
             VehicleModels.Register();
             RaceMenus.CinematicIntro();
