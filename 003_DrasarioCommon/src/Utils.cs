@@ -862,10 +862,9 @@ namespace Drasario.Common
 					}
 					else
 					{
-						// The scan restarts at startPos + index, past the partial match. An
-						// occurrence that begins inside that partial match is skipped; for
-						// example, pattern 1,1,2 in 1,1,1,2 is not found.
-						startPos = Array.IndexOf<byte>(searchWithin, serachFor[0], startPos + index);
+						// The scan restarts one past startPos, so an occurrence that begins
+						// inside the partial match is still found.
+						startPos = Array.IndexOf<byte>(searchWithin, serachFor[0], startPos + 1);
 						if (startPos == -1)
 						{
 							return -1;
