@@ -97,11 +97,9 @@ namespace Drasario.Common
             // It is not clamped, so points past either end are extrapolated.
             double t = valDp / (len1 * len2) * len2;
 
-            // Coordinates are cut to whole numbers toward zero. Example: 2.7 becomes 2 and -2.7
-            // becomes -2.
             var v = new Vector2(
-                (int)(v1.x + t * e1.x / len1),
-                (int)(v1.y + t * e1.y / len1)
+                (float)(v1.x + t * e1.x / len1),
+                (float)(v1.y + t * e1.y / len1)
             );
             return v;
         }
