@@ -124,7 +124,7 @@ namespace Drasario.Core.UI
             int nbIntegerDigits = ComputeNbDigits(integerPart);
             int nbDecimalDigits = Mathf.Clamp(nbDecimals, 0, BUFFER_SIZE);
             int nbDigits = nbIntegerDigits + (nbDecimals > 0 ? nbDecimalDigits + 1 : 0);
-            // Only warns; the loops below stop at the string's length, but the dot write does not.
+            // Only warns; the writes below stop at the string's length.
             if (nbDigits > str.Length)
             {
                 Drasario.Common.Logger.LogWarning("NoAllocStringHelper", $"The string is not long enough for the given integer value.");
@@ -138,7 +138,7 @@ namespace Drasario.Core.UI
                 {
                     raw[i] = DIGIT_CHARS[_buffer[i]];
                 }
-                if (nbDecimals > 0)
+                if (nbDecimals > 0 && nbIntegerDigits < str.Length)
                 {
                     raw[nbIntegerDigits] = '.';
                 }
