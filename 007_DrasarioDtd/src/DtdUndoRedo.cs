@@ -62,8 +62,8 @@ namespace Drasario.Dtd
 
         void ISerializationCallbackReceiver.OnBeforeSerialize()
         {
-            // _recording is set and cleared inside UndoRecord with no serialization in between, so
-            // this branch runs only if serialization happens during that call.
+            // _recording is set only inside UndoRecord, which records the state itself; this branch
+            // runs only if serialization happens during that call.
             if (_recording)
             {
                 UndoRecordState();
@@ -117,6 +117,7 @@ namespace Drasario.Dtd
             _recording = true;
             _created = true;
             _currentUndoId++;
+            UndoRecordState();
             _recording = false;
         }
         /// <summary>
