@@ -18,7 +18,7 @@ namespace Drasario.Tests.AiDOTS
         static readonly AiFsmStateId Normal = new AiFsmStateId((byte)AiFsmStates.Normal), GridStart = new AiFsmStateId((byte)AiFsmStates.GridStart),
             Assistance = new AiFsmStateId((byte)AiFsmStates.Assistance);
 
-        static BlobAssetReference<T> Blob<T>(T value) where T : unmanaged
+        internal static BlobAssetReference<T> Blob<T>(T value) where T : unmanaged
         {
             var builder = new BlobBuilder(Allocator.Temp);
             builder.ConstructRoot<T>() = value;

@@ -8,7 +8,7 @@ using Drasario.GCU3.Ai.DOTS;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Dynamics;
 using Drasario.Vehicle.DOTS;
-using Unity.Collections;
+using Drasario.Tests.AiDOTS;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
@@ -116,13 +116,6 @@ namespace Drasario.Tests.GCU3Race
             Assert.Empty(exceptions);
         }
 
-        static BlobAssetReference<T> Blob<T>(T value) where T : unmanaged
-        {
-            var builder = new BlobBuilder(Allocator.Temp);
-            builder.ConstructRoot<T>() = value;
-            return builder.CreateBlobAssetReference<T>(Allocator.Persistent);
-        }
-
         // An AI closing on a target (time to collision 1 s) with one free gap of 16 cells beside it, wider than its
         // padded half width (3 cells): the gap is kept, so the AI does not hold the target's speed.
         [Fact]
@@ -134,7 +127,7 @@ namespace Drasario.Tests.GCU3Race
             Entity dynamics = em.CreateEntity();
             em.AddComponentData(dynamics, new VehicleDynamicsInfosComponentData());
             Entity heatmap = em.CreateEntity();
-            em.AddComponentData(heatmap, new HeatmapIdentity { heatmapSettingsBlobReference = Blob(new AiHeatmapSettingsBlob { heatmapResolution = 20 }) });
+            em.AddComponentData(heatmap, new HeatmapIdentity { heatmapSettingsBlobReference = AiFsmTests.Blob(new AiHeatmapSettingsBlob { heatmapResolution = 20 }) });
             em.AddComponentData(heatmap, new HeatMapData { mapTrackData = new MapTrackData { width = 10f }, heatMapOwnerLocationData = new HeatMapOwnerLocationData { centerIndex = 10 } });
 
             Entity ai = em.CreateEntity();
@@ -148,8 +141,8 @@ namespace Drasario.Tests.GCU3Race
             em.AddComponentData(ai, new MaxPathLateralDeviationChangeSpeed { value = 4f });
             em.AddComponentData(ai, new AiBehaviourHeatmapEntities { firstHeatmapEntity = heatmap, secondHeatmapEntity = heatmap });
             em.AddComponentData(ai, new AiBehaviourDynamicsEntity { value = dynamics });
-            em.AddComponentData(ai, new OvertakingSettingsBlobContainer { blobReference = Blob(new AiOvertakingSettingsBlob { minSafeTtc = 2f }) });
-            em.AddComponentData(ai, new DrivingSettingsBlobContainer { blobReference = Blob(new DrivingSettingsBlob()) });
+            em.AddComponentData(ai, new OvertakingSettingsBlobContainer { blobReference = AiFsmTests.Blob(new AiOvertakingSettingsBlob { minSafeTtc = 2f }) });
+            em.AddComponentData(ai, new DrivingSettingsBlobContainer { blobReference = AiFsmTests.Blob(new DrivingSettingsBlob()) });
             em.AddBuffer<OvertakingCandidateData>(ai);
             em.AddBuffer<OvertakingTargetData>(ai).Add(new OvertakingTargetData { isEligibleForFollowSpeed = true, timeToCollision = 1f, noseToTail = 5f, followSpeed = 20f });
             em.AddBuffer<OvertakingRouteRange>(ai).Add(new OvertakingRouteRange { indexRange = new HeatmapIndexRange { startIndex = 2, endIndex = 17 } });
