@@ -100,10 +100,6 @@ namespace Drasario.Common.Quality
         #endregion Internal class
 
         #region Unity callbacks
-        protected override void Awake()
-        {
-            base.Awake();
-        }
         protected override void Start()
         {
             base.Start();
