@@ -31,7 +31,9 @@ namespace Drasario.GCU3.Ai.DOTS
             // disposed it.
             if (!dataCache.IsCreated) return false;
 
-            return dataCache.TryGetValue(trafficDynamicEntity, out trafficRacingLineUserData);
+            if (dataCache.TryGetValue(trafficDynamicEntity, out trafficRacingLineUserData)) return true;
+            trafficRacingLineUserData = TrafficRacingLineUserData.NULL;
+            return false;
         }
 
         public void OnCreate(ref SystemState state)
