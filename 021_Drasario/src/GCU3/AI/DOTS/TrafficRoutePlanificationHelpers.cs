@@ -224,7 +224,7 @@ namespace Drasario.GCU3.Ai.DOTS
                 // Pas d'importance si on est à gauche ou à droite, on retire des voies
                 if (!isRightSide)
                 {
-                    return currentIndex;
+                    return math.min(currentIndex, newLaneCount - 1);
                 }
                 
                 // Right side shrinking, old 4, new 2, index 3: 3 - 2 = 1, then clamped to [0, 1],
