@@ -228,14 +228,14 @@ namespace Drasario.GCU3.Actor
             actorPrefabInstance.name = buildParameters.Name;
             
             _trafficActorInstance = actorPrefabInstance.GetComponent<TrafficActor>();
-            // The module has to exist before CreateActorModules, because that method registers it
-            // on the actor.
-            TryCreateResourcesModule();
             if (_trafficActorInstance == null)
             {
                 // Create the vehicle actor component
                 _trafficActorInstance = actorPrefabInstance.AddComponent<TrafficActor>();
             }
+            // The module has to exist before CreateActorModules, because that method registers it
+            // on the actor.
+            TryCreateResourcesModule();
 
             // Initialization runs before the instantiated event fires, so listeners see the
             // request id and car type already set.
@@ -385,13 +385,16 @@ namespace Drasario.GCU3.Actor
         /// </summary>
         private bool TryCreateResourcesModule()
         {
-            // This runs before the null check on the instance, so it needs an existing instance.
-            _trafficActorInstance.Builder = this;
+            // The builder is set on the instance when one exists, otherwise on the prefab.
             IBuilderAccessor actor = _trafficActorInstance;
             if (_trafficActorInstance == null)
             {
                 _trafficActorPrefab.Builder = this;
                 actor = _trafficActorPrefab;
+            }
+            else
+            {
+                _trafficActorInstance.Builder = this;
             }
 
             if (_resourcesModule == null)
