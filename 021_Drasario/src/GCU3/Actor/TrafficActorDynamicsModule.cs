@@ -396,13 +396,12 @@ namespace Drasario.GCU3.Actor
         /// <param name="meshRenderer">Mesh renderer used to update the parameter <paramref name="localBounds"/>.</param>
         private void EncapsulateBoundingBoxMeshRenderer(ref Bounds localBounds, MeshRenderer meshRenderer)
         {
-            // The center comes from world bounds converted to actor-local space, while the size
-            // comes from the renderer's own local bounds, so a scaled or rotated child is measured
-            // unscaled and unrotated.
+            // The center and the size both come from world bounds converted to actor-local space,
+            // so a scaled or rotated child is measured as it sits on the actor.
             var currentRendererBounds = new Bounds()
             {
                 center = _trafficActor.transform.GetLocalPoint(meshRenderer.bounds.center),
-                size = meshRenderer.localBounds.size
+                size = _trafficActor.transform.InverseTransformVector(meshRenderer.bounds.size)
             };
 
             // These debug lines read _trafficDynamics.name, so this method needs the dynamics
