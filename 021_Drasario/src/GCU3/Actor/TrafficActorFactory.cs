@@ -63,8 +63,8 @@ namespace Drasario.GCU3.Actor
         /// </summary>
         private Dictionary<TrafficActorBuilder, IAsyncOperation>        _creationOperationsByBuilder;
         /// <summary>
-        /// Filled only by CreateActorAsyncOperation; operations from
-        /// CreateAllRequestedForBuildActorsAsyncOperation have no entry here and no Done handler.
+        /// Filled by CreateActorAsyncOperation and CreateAllRequestedForBuildActorsAsyncOperation;
+        /// each entry is removed when its operation is done.
         /// </summary>
         private Dictionary<IAsyncOperation, TrafficActorBuilderRequest> _buildRequestsPerCreationOperation;
 
@@ -506,18 +506,27 @@ namespace Drasario.GCU3.Actor
 
             // Builders that already have a creation operation are skipped, so calling this twice
             // does not start a second instance.
-            int buildersCount = _builders.Count;
+            List<TrafficActorBuilder> builders = new List<TrafficActorBuilder>(_builders);
+            int buildersCount = builders.Count;
             for (int i = 0; i < buildersCount; ++i)
             {
-                TrafficActorBuilder builder = _builders[i];
+                TrafficActorBuilder builder = builders[i];
 
                 if (_creationOperationsByBuilder.ContainsKey(builder) == false)
                 {
-                    // These operations get no Done handler, so their builders and requests are not
-                    // cleaned up and the actors are not added to _builtActors here.
+                    // OnActorCreated cleans up the builder and request and records the new actor.
                     IAsyncOperation creationOperation = builder.CreateInstanceAsyncOperation();
                     _creationOperationsByBuilder.Add(builder, creationOperation);
+                    foreach (var buildRequestBuilderPair in _buildersByOngoingBuildRequest)
+                    {
+                        if (buildRequestBuilderPair.Value == builder)
+                        {
+                            _buildRequestsPerCreationOperation.Add(creationOperation, buildRequestBuilderPair.Key);
+                            break;
+                        }
+                    }
                     wrapperOperation.AddOperation(creationOperation);
+                    creationOperation.Done += OnActorCreated;
                 }
             }
 
