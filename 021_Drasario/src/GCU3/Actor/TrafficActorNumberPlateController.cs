@@ -22,6 +22,8 @@ namespace Drasario.GCU3.Actor
         [SerializeField] private List<NumberPlateSettings> _settings;
 
         [HideInInspector] private TrafficActor _trafficActor;
+
+        private readonly List<Mesh> _meshes = new List<Mesh>();
         
         [SerializeField] private string _registrationNumber = "GEAR.CLUB";
         
@@ -67,6 +69,14 @@ namespace Drasario.GCU3.Actor
                 _trafficActor.CreationStepChangedEvent -= CreationStepChanged;
             }
             _trafficActor = null;
+            for (int i = 0, count = _meshes.Count; i < count; i++)
+            {
+                if (_meshes[i] != null)
+                {
+                    Destroy(_meshes[i]);
+                }
+            }
+            _meshes.Clear();
         }
 
         private void CreationStepChanged(IBuilderAccessor obj, int creationStep)
@@ -98,7 +108,7 @@ namespace Drasario.GCU3.Actor
         /// </summary>
         private void ProcessNumberPlates()
         {
-            var meshes = new List<Mesh>();
+            var meshes = _meshes;
             var renderers = GetComponentsInChildren<Renderer>(true);
             for (int i = 0, count = renderers.Length; i < count; i++)
             {
@@ -142,6 +152,7 @@ namespace Drasario.GCU3.Actor
             if (shared != null && shared.GetInstanceID() >= 0)
             {
                 var mesh = filter.mesh;
+                meshes.Add(mesh);
                 var mesheUvs = mesh.uv;
                 for (int i = 0, count = mesheUvs.Length; i < count; i++)
                 {
