@@ -173,9 +173,8 @@ namespace Drasario.GCU3.Actor
             // Rolling:
             if (rollingEvent == null)
             {
-                // The rolling fallback reads AeroEventPath, the same property used for the aero
-                // fallback.
-                rollingEvent = _vehicleCommonSoundEventSettings.AeroEventPath;
+                // The rolling fallback reads the common rolling event path.
+                rollingEvent = _vehicleCommonSoundEventSettings.RollingEventPath;
             }
             if (useAlternateEventPaths && _alternateVehicleCommonEvents.TryGetValue(VehicleAudioCommonEventType.ROLLING, out string alternateRollingEvent))
             {
