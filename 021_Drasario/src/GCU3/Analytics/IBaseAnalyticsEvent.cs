@@ -107,9 +107,8 @@ namespace Drasario.GCU3.Analytics
                     if (!storySaveData.TryGetChapterProgression(chapter.UniqueId,
                             out GCU3ChapterProgressionSaveData saveData))
                     {
-                        // Any chapter without progression data makes the whole count 0, not a
-                        // partial sum.
-                        return 0;
+                        // A chapter without progression data adds nothing to the sum.
+                        continue;
                     }
                     doneEventsCount += saveData.GetMandatoryEventsDoneCount(chapter);
                 }
