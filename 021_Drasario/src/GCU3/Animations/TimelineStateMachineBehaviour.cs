@@ -62,7 +62,7 @@ namespace Drasario.GCU3.Animations
 
             if (isTimeReversed)
             {
-                StartAnimation(_director, _director.duration);
+                StartAnimation(_director, _timeline.duration);
             }
             else
             {
