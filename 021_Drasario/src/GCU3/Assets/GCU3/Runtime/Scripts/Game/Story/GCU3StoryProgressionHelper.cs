@@ -349,7 +349,6 @@ namespace Drasario.GCU3.Assets.GCU3.Runtime.Scripts.Game.Story
                 {
                     book.UnlockBookUpToSpecificChapter(targetBook, destinationChapterUid,
                         destinationMandatoryEventUid);
-                    return;
                 }
                 else
                 {
