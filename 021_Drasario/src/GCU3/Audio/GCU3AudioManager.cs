@@ -57,6 +57,11 @@ namespace Drasario.GCU3.Audio
                 StopSnapshotInstance(_reverbSnapshotInstance.Value, STOP_MODE.IMMEDIATE);
                 _reverbSnapshotInstance = null;
             }
+            if (_pauseSnapshotInstance != null)
+            {
+                StopSnapshotInstance(_pauseSnapshotInstance.Value, STOP_MODE.IMMEDIATE);
+                _pauseSnapshotInstance = null;
+            }
             if (_raceEndSnapshotInstance != null)
             {
                 StopSnapshotInstance(_raceEndSnapshotInstance.Value, STOP_MODE.IMMEDIATE);
