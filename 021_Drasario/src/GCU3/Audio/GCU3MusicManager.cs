@@ -229,7 +229,7 @@ namespace Drasario.GCU3.Audio
 
             // Applies the parameters right away only on the top layer; on other layers they wait
             // until that layer becomes top.
-            if (layer == TopLayer && parametersApplier != null)
+            if (layer == TopLayer && parametersApplier != null && _musicInstance.HasValue)
             {
                 parametersApplier.SetParameters(_musicInstance.Value);
             }
