@@ -199,7 +199,9 @@ namespace Drasario.GCU3.Camera
 
                         if(cam.targetTexture != null)
                         {
+                            var previousTexture = cam.targetTexture;
                             cam.targetTexture = null;
+                            GraphicsHelper.DisposeRenderTexture(ref previousTexture);
                         }
 
                         // Screen-sized targets shown by pooled raw images on the canvas.
