@@ -162,12 +162,12 @@ public sealed class OrbitalRacingCameraModule : MonoBehaviour
         }
         else
         {
-            // Stick straight sideways: x of 1 gives 90 degrees, -1 gives -90, avoiding a division
+            // Stick straight sideways: x of 1 gives -90 degrees, -1 gives 90, avoiding a division
             // by zero below.
             if (inputValue.y == 0)
             {
 
-            _angle = 90 * inputValue.x;
+            _angle = -90 * inputValue.x;
             }
 
             if (inputValue.y < 0)
