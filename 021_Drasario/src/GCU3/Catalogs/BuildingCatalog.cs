@@ -54,7 +54,12 @@ namespace Drasario.GCU3.Catalogs
         {
             foreach (BuildingGroupDescription buildingGroupDescription in Data.Descriptions)
             {
-                // This loop has no null check on BuildingBlueprints, unlike TryGetBlueprintOfId.
+                // Groups with no blueprint list are skipped, as in TryGetBlueprintOfId.
+                if (buildingGroupDescription.BuildingBlueprints == null)
+                {
+                    continue;
+                }
+                
                 foreach (BuildingBlueprint building in buildingGroupDescription.BuildingBlueprints)
                 {
                     if (building.ContainsBuildingBlueprintRank(targetBlueprintRankUId))
