@@ -73,8 +73,13 @@ namespace Drasario.GCU3.Catalogs
             {
                 if (blueprint.UniqueId == blueprintUID)
                 {
-                    // The rank is read by position in the rank array, so an index outside it
-                    // throws instead of returning false.
+                    // The rank is read by position in the rank array; an index outside it
+                    // returns false.
+                    if (rank < 0 || rank >= blueprint.RanksArray.Length)
+                    {
+                        return false;
+                    }
+
                     buildingBlueprintRank = blueprint.RanksArray[rank];
                     return true;
                 }
