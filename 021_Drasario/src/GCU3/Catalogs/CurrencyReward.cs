@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Drasario.GCU3.Game;
 using Drasario.Serialization;
 using UnityEngine;
@@ -58,9 +59,9 @@ namespace Drasario.GCU3.Catalogs
         }
 
         /// <summary>
-        /// The hash is per instance while Equals compares by value, so equal rewards can hash apart
+        /// The hash is taken from the currency, matching Equals, so equal rewards hash alike
         /// in hashed collections.
         /// </summary>
-        public override int GetHashCode() => base.GetHashCode();
+        public override int GetHashCode() => EqualityComparer<GCU3Currency>.Default.GetHashCode(_currency);
     }
 }
