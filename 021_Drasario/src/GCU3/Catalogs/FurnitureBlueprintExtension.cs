@@ -54,9 +54,8 @@ namespace Drasario.GCU3.Catalogs
         
         public override bool Equals(object obj)
         {
-            // Uses the base Equals, so unless the base class overrides it, only the same instance
-            // passes this check and the field comparisons below never decide the result.
-            if (!base.Equals(obj) || GetType() != obj.GetType())
+            // Requires a non-null object of the same type; the field comparisons below decide the result.
+            if (obj == null || GetType() != obj.GetType())
             {
                 return false;
             }
