@@ -64,8 +64,8 @@ namespace Drasario.GCU3.Catalogs
             _aiVehiclePresetBankIdOverride = aiVehiclePresetBankIdOverride;
             _gentleRunTimerModifierCurveModifier = gentleRunTimerModifierCurveModifier;
             _trafficDataSetup = trafficDataSetup;
-            // The flag fills the adaptative field; the property UseAdaptativeTrafficDataSetup is
-            // never set here and stays false.
+            // The flag fills both the use-adaptative field and the adaptative field.
+            _useAdaptativeTrafficDataSetup = useAdaptativeTrafficDataSetup;
             _adaptativeTrafficDataSetup = useAdaptativeTrafficDataSetup;
             _weather = weather;
         }
