@@ -18,14 +18,14 @@ namespace Drasario.GCU3.CinemachineCamera
         /// </summary>
         [SerializeField]
         [Tooltip("Min distance between camera and target at which the collision will be considered")]
-        private Distance _minCollisionDistance = Distance.FromMeters(10.0f);
+        private Distance _minCollisionDistance = Distance.FromMeters(1.0f);
         /// <summary>
         /// The extension skips the check entirely when the camera is farther than this from the
         /// vehicle.
         /// </summary>
         [SerializeField]
         [Tooltip("Max distance between camera and target at which the collision will be considered")]
-        private Distance _maxCollisionDistance = Distance.FromMeters(1.0f);
+        private Distance _maxCollisionDistance = Distance.FromMeters(10.0f);
         [SerializeField]
         [Tooltip("Should the camera move along the Y-axis when a collision occurs.")]
         private bool _correctYAxis = true;
