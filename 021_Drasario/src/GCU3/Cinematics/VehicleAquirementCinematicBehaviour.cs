@@ -26,8 +26,11 @@ namespace Drasario.GCU3.Cinematics
             }
             
             // Subscribes on every play. Repeated play without stop adds duplicate handlers.
-            _skipMenu.Skipped += OnCinematicSkipped;
-            ((IMenu)_skipMenu).Show();
+            if (_skipMenu != null)
+            {
+                _skipMenu.Skipped += OnCinematicSkipped;
+                ((IMenu)_skipMenu).Show();
+            }
         }
         
         protected override void OnPlayableStopped(PlayableDirector playableDirector)
