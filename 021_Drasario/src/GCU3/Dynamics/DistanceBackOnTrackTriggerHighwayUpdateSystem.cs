@@ -3,6 +3,7 @@ using Drasario.RacingLine.DOTS;
 using Drasario.Vehicle.DOTS;
 using Unity.Burst;
 using Unity.Collections;
+using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 using Unity.Transforms;
 using UnityEngine;
@@ -69,9 +70,9 @@ namespace Drasario.GCU3.Dynamics
 				RacingLineLapFromEntityRO = _racingLineLapFromEntityRO,
 				DeltaTime = fixedDeltaTimeComponentData.DeltaTime
 			};
-			// This is scheduled in parallel, so each car's job may only write its own components.
-			// The opponent's data is only read through the lookups.
-			systemState.Dependency = job.ScheduleParallel(_vehicleQuery, systemState.Dependency);
+			// This is scheduled on a single thread, because each car writes its own components
+			// while the opponent's copies of them are read through the lookups.
+			systemState.Dependency = job.Schedule(_vehicleQuery, systemState.Dependency);
 		}
 
 		[BurstCompile]
@@ -79,8 +80,8 @@ namespace Drasario.GCU3.Dynamics
 		{
 			[ReadOnly] internal ComponentLookup<LocalToWorld> LocalToWorldFromEntityRO;
 			[ReadOnly] internal ComponentLookup<RacingLineRegistration> RacingLineRegistrationFromEntityRO;
-			[ReadOnly] internal ComponentLookup<CrossedCheckpoint> CrossedCheckpointFromEntityRO;
-			[ReadOnly] internal ComponentLookup<RacingLineLap> RacingLineLapFromEntityRO;
+			[ReadOnly, NativeDisableContainerSafetyRestriction] internal ComponentLookup<CrossedCheckpoint> CrossedCheckpointFromEntityRO;
+			[ReadOnly, NativeDisableContainerSafetyRestriction] internal ComponentLookup<RacingLineLap> RacingLineLapFromEntityRO;
 			
 			[ReadOnly] internal float DeltaTime;
 			
