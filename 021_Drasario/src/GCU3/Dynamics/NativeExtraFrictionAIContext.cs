@@ -82,7 +82,7 @@ namespace Drasario.GCU3.Dynamics
         {
             // The absolute value makes reversing use the same curve point as driving forward, so
             // the curves only need keys for non-negative speeds.
-            float KmphVelocity = math.abs(nativeVehicleDynamics.LongitudinalVelocity); 
+            float KmphVelocity = math.abs(nativeVehicleDynamics.LongitudinalVelocity) * 3.6f;
             nativeVehicleDynamics.ExtraLongitudinalFriction = ExtraLongitudinalFrictionAgainstVelocityInKmph.Evaluate(KmphVelocity);
             nativeVehicleDynamics.ExtraLateralFriction = ExtraLateralFrictionAgainstVelocityInKmph.Evaluate(KmphVelocity);
         }
