@@ -76,18 +76,18 @@ namespace Drasario.GCU3.Dynamics.System
 			{
 				// Both flags use the same comparison against NumDynamicBodies, and the rest of
 				// this block relies on it to pick which body plays which role.
-				bool isBodyADynamic = contactHeader.BodyIndexA > World.NumDynamicBodies;
-				bool isBodyBDynamic = contactHeader.BodyIndexB > World.NumDynamicBodies;
+				bool isBodyADynamic = contactHeader.BodyIndexA < World.NumDynamicBodies;
+				bool isBodyBDynamic = contactHeader.BodyIndexB < World.NumDynamicBodies;
 
 				if (isBodyADynamic || isBodyBDynamic)
 				{
-					// Every call starts at scale 1, so contact points the manifold rewrite below
-					// does not touch keep their distance unchanged.
-					_distanceScale = 1;
-
 					// If this is the first contact point in the manifold, add all the contact normals to our running total
 					if (contactPoint.Index == 0)
 					{
+						// Every manifold starts at scale 1, so manifolds the rewrite below
+						// does not touch keep their distance unchanged.
+						_distanceScale = 1;
+
 						int dynamicBodyIndex = isBodyADynamic ? contactHeader.BodyIndexA : contactHeader.BodyIndexB;
 						int staticBodyIndex = isBodyBDynamic ? contactHeader.BodyIndexA : contactHeader.BodyIndexB;
 						var dynamicBody = World.Bodies[dynamicBodyIndex];
