@@ -69,7 +69,7 @@ namespace Drasario.GCU3.Dynamics.System
             
             // Scheduled on the zone query, so each zone runs its buffer once while vehicles are
             // written through the lookup.
-            state.Dependency = grazingContextTriggerJob.ScheduleParallel(_grazingZoneQuery, state.Dependency);
+            state.Dependency = grazingContextTriggerJob.Schedule(_grazingZoneQuery, state.Dependency);
         }
 
         /**
@@ -91,7 +91,7 @@ namespace Drasario.GCU3.Dynamics.System
         {
             /// <summary>
             /// Vehicles are reached through their own entity, not the iterated zone entity, so
-            /// several zones scheduled in parallel can write the same vehicle's context.
+            /// several zones can write the same vehicle's context.
             /// </summary>
             [NativeDisableParallelForRestriction]
             public ComponentLookup<GrazingContextComponentData> GrazingContextComponentDataFromEntityRW;
@@ -115,8 +115,8 @@ namespace Drasario.GCU3.Dynamics.System
                 // Iterate over the trigger events to detect now only OverlapState and which grazing zone is affected with respect to its contexts
                 int statefulTriggerEventDynamicBufferLength = statefulTriggerEventDynamicBuffer.Length;
                 
-                // Stays true until a vehicle being reset onto the track is met; after that, the
-                // loop only iterates without touching any vehicle.
+                // Stays true for the whole buffer; a vehicle being reset onto the track skips
+                // only its own event.
                 bool updateReferenceVelocityInGrazingContextComponentData = true;
                 for(int statefulTriggerEventDynamicBufferIndex = 0; statefulTriggerEventDynamicBufferIndex < statefulTriggerEventDynamicBufferLength; statefulTriggerEventDynamicBufferIndex ++)
                 {
@@ -144,9 +144,9 @@ namespace Drasario.GCU3.Dynamics.System
                             grazingContextComponentData.NativeGrazingContext.IsTheVehicleCollidingTheParentOfGrazingZone = true;
                             GrazingContextComponentDataFromEntityRW[vehicleEntity] = grazingContextComponentData;
                             
-                            // Clearing this flag skips every later event in this zone's buffer for
-                            // the rest of this frame, whichever vehicle it belongs to.
-                            updateReferenceVelocityInGrazingContextComponentData = false;
+                            // Only this event is skipped; later events in this zone's buffer are
+                            // still processed.
+                            continue;
                         }
                         else
                         {
