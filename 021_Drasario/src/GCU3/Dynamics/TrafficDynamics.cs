@@ -79,8 +79,9 @@ namespace Drasario.GCU3.Dynamics
 
 		/// <summary>
 		/// Builds the whole ECS setup for this car. Both blobs are looked up by the description's
-		/// UniqueId; if either is not loaded only an error is logged and setup continues with a
-		/// default reference.
+		/// UniqueId; if the dynamics blob is not loaded an error is logged and setup stops there,
+		/// if the traffic dynamics blob is not loaded only an error is logged and setup continues
+		/// with a default reference.
 		/// </summary>
 		public void InstantiateComponents(TrafficDynamicsDescription trafficDynamicsDescription, BaseColliderData baseColliderData, float targetLongitudinalVelocityInKmph = 0f, float initialLongitudinalVelocityInKmph = 0f)
         {
@@ -127,6 +128,7 @@ namespace Drasario.GCU3.Dynamics
 			if (BlobAssetManager.Instance.TryGetBlobAssetReference<DynamicsDataBlob>((int)trafficDynamicsDescription.UniqueId, out var dynamicsDataBlobAssetReference) == false)
 			{
 				Debug.LogError("Can't access to Traffic car dynamics data blob from BlobAssetManager. Try synchronous load.");
+				return;
 			}
 
 			var dynamicsDataBlobContainer = new DynamicsDataBlobContainer();
