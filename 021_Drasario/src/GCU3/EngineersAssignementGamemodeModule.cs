@@ -162,7 +162,7 @@ namespace Drasario.GCU3
             // récupérer la liste de tous les engineers d'id
             List<UniqueId> engineersAlreadyAssigned = GetAllEngineersAlreadyAssigned();
             // Compare les deux listes et ajoute a une liste que les id des engineers qui n'appartiennent pas a la 2 ème
-            return allEngineers.Select(engineer => engineer.EngineerPersonalID).Where(id => !engineersAlreadyAssigned.Contains(id)).ToList();
+            return allEngineers.Select(engineer => engineer.EngineerPersonalID).Where(id => !engineersAlreadyAssigned.Contains(id) && GetEngineerCurrentAssignement(id) == UniqueId.Invalid).ToList();
         }
 
         
@@ -323,6 +323,12 @@ namespace Drasario.GCU3
         {
             vehicleSaveData.PI = await GCU3PIComputingSingleton.Instance.ComputePiFromVehicleSaveData(vehicleSaveData, true);
         }
+
+        private async Task RecomputeAllVehiclesPi(GCU3PlayerSaveModule playerSaveModule)
+        {
+            await Task.WhenAll(playerSaveModule.PlayerSaveData.Vehicles.Select(v => ComputePiAndChangeSaveData(v)));
+            await playerSaveModule.TrySave();
+        }
         #endregion
 
         #region Remove
@@ -334,6 +340,7 @@ namespace Drasario.GCU3
             GCU3PlayerSaveModule playerSaveModule = SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>();
             playerSaveModule.PlayerSaveData.OwnedEngineers.RemoveAllAssociatedEngineers();
             GetPassiveSaveOfCurrentCountry().RemoveAllPassive();
+            _ = RecomputeAllVehiclesPi(playerSaveModule);
 
 
             // These saves are not awaited: the event fires before writes finish, and save failures
