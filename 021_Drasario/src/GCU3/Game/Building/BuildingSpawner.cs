@@ -13,17 +13,10 @@ namespace Drasario.GCU3.Game.Building
     /// </summary>
     public sealed class BuildingSpawner : IDeletable
     {
-        /// <summary>
-        /// Replaced on each spawn; a second spawn before the first finishes overwrites the source
-        /// the first one awaits.
-        /// </summary>
-        private TaskCompletionSource<bool>                _graphicsLoadedCompletionSource = new();
         private System.Collections.Generic.List<AddressableLoader<GameObject>> _assetLoaders;
 
         public void Delete()
         {
-            _graphicsLoadedCompletionSource = null;
-
             if (_assetLoaders != null)
             {
                 foreach (AddressableLoader<GameObject> assetLoader in _assetLoaders)
@@ -48,12 +41,18 @@ namespace Drasario.GCU3.Game.Building
 
             // Created before subscribing so the handler always completes the source for this
             // spawn.
-            _graphicsLoadedCompletionSource = new TaskCompletionSource<bool>();
+            TaskCompletionSource<bool> graphicsLoadedCompletionSource = new TaskCompletionSource<bool>();
 
-            building.CurrentLoadOperation.Done += OnGraphicsLoaded;
+            void OnSpawnGraphicsLoaded(IAsyncOperation operation)
+            {
+                operation.Done -= OnSpawnGraphicsLoaded;
+                graphicsLoadedCompletionSource.TrySetResult(true);
+            }
+
+            building.CurrentLoadOperation.Done += OnSpawnGraphicsLoaded;
 
             // Returns only after the building's graphics load has finished, not just the prefab.
-            await _graphicsLoadedCompletionSource.Task;
+            await graphicsLoadedCompletionSource.Task;
 
             return building;
 
@@ -72,13 +71,6 @@ namespace Drasario.GCU3.Game.Building
             await assetLoader.LoadingHandle.Task;
 
             return assetLoader.LoadingHandle.Result.GetComponent<IBuilding>();
-        }
-
-        private void OnGraphicsLoaded(IAsyncOperation operation)
-        {
-            operation.Done -= OnGraphicsLoaded;
-            // Throws if Delete has already nulled the source before the load completed.
-            _graphicsLoadedCompletionSource.SetResult(true);
         }
     }
 }
