@@ -67,11 +67,16 @@ namespace Drasario.GCU3.Game.BuildingPreview
             }
 
             // The check runs before the await. Two overlapping calls for the same blueprint can
-            // both spawn, and then the second Add throws.
+            // both spawn, and then the later instance is destroyed in favour of the first.
             if (_buildingsPerBlueprintID.ContainsKey(blueprint.UniqueId))
                 return _buildingsPerBlueprintID[blueprint.UniqueId];
 
             var building = await _buildingSpawner.SpawnBuilding(buildingSaveData);
+            if (_buildingsPerBlueprintID.TryGetValue(blueprint.UniqueId, out var existingBuilding))
+            {
+                Destroy(building.gameObject);
+                return existingBuilding;
+            }
             _buildingsPerBlueprintID.Add(blueprint.UniqueId, building);
 
             return building;
