@@ -63,8 +63,12 @@ namespace Drasario.GCU3.Game.BuildingPreview
             // we need a LateUpdate to get the raw image final size in case it depends on its parent layout (CanvasScaler)
             Vector2Int rawImageFinalResolution = GetRawImageFinalResolution(_rawImage);
 
-            // Assumes Initialize found a camera; with a null _renderCamera the first texture
-            // assignment throws.
+            // Nothing to render until Initialize has found a camera.
+            if (_renderCamera == null)
+            {
+                return;
+            }
+
             _rawImage.texture = UpdateCameraRenderTexture(rawImageFinalResolution.x, rawImageFinalResolution.y);
         }
 
