@@ -132,6 +132,8 @@ namespace Drasario.GCU3.Game.CarDealer
         public CarDealerStation NavToNextStation(bool selectStation = false)
         {
             int stationCount = _carDealerGameModeSettings.StationsByRoom[_roomIndex].Stations.Count;
+            if (!CurrentRoomHasActor())
+                return null;
 
             // Wraps to 0 past the last station: with 3 stations, index 2 advances to 0.
             _stationIndexByRoom[_roomIndex]++;
@@ -140,7 +142,7 @@ namespace Drasario.GCU3.Game.CarDealer
 
             var currentStation = _carDealerGameModeSettings.StationsByRoom[_roomIndex].Stations[CurrentStationIndex];
             // Stations without an actor are skipped by recursing. A room whose stations all have
-            // no actor never reaches a stopping station.
+            // no actor returns null before recursing.
             if (currentStation.CurrentActor == null)
                 return NavToNextStation(selectStation);
 
@@ -159,6 +161,8 @@ namespace Drasario.GCU3.Game.CarDealer
         public CarDealerStation NavToPreviousStation(bool selectStation = false)
         {
             int stationCount = _carDealerGameModeSettings.StationsByRoom[_roomIndex].Stations.Count;
+            if (!CurrentRoomHasActor())
+                return null;
 
             // Wraps to the last station below 0: with 3 stations, index 0 moves back to 2.
             _stationIndexByRoom[_roomIndex]--;
@@ -166,8 +170,8 @@ namespace Drasario.GCU3.Game.CarDealer
                 _stationIndexByRoom[_roomIndex] = stationCount - 1;
 
             var currentStation = _carDealerGameModeSettings.StationsByRoom[_roomIndex].Stations[CurrentStationIndex];
-            // Same skip rule as forward navigation. A room with no docked actor anywhere recurses
-            // without end.
+            // Same skip rule as forward navigation. A room with no docked actor anywhere returns
+            // null before recursing.
             if (_carDealerGameModeSettings.StationsByRoom[_roomIndex].Stations[CurrentStationIndex].CurrentActor == null)
                 return NavToPreviousStation(selectStation);
 
@@ -273,6 +277,17 @@ namespace Drasario.GCU3.Game.CarDealer
         #endregion
 
         #region PRIVATE METHODS
+
+        private bool CurrentRoomHasActor()
+        {
+            foreach (var station in _carDealerGameModeSettings.StationsByRoom[_roomIndex].Stations)
+            {
+                if (station.CurrentActor != null)
+                    return true;
+            }
+
+            return false;
+        }
 
         private void OnCursorSelectionUpdated(CarDealerStation station)
         {
