@@ -106,7 +106,10 @@ namespace Drasario.GCU3.Game
         private void Start()
         {
             TrueSingleton<PauseManager>.Instance.RegisterPausable(this);
-            _motionPreventer = new Preventer<object>();
+            if (_motionPreventer == null)
+            {
+                _motionPreventer = new Preventer<object>();
+            }
 
 
             BaseSceneSingleton<CameraManager>.Instance.GetMainFrame().CameraBlendingStartedEvent += OnCameraBlendStart;
