@@ -181,7 +181,8 @@ namespace Drasario.GCU3.Game.DriveRating
             _sectionCount = 0;
             // Re-arms the one-shot handler so the next race begins counting at its first marker
             // crossing.
-            this.Actor.RaceModule.RaceMarkerCrossed += OnFirstRaceMarkerCrossed;
+            if (Actor.RaceModule != null)
+                this.Actor.RaceModule.RaceMarkerCrossed += OnFirstRaceMarkerCrossed;
             base.Reset();
         }
 
