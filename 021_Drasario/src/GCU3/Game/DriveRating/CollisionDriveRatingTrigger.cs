@@ -56,7 +56,10 @@ namespace Drasario.GCU3.Game.DriveRating
             {
                 _dynamics = Actor.DynamicsModule.Dynamics as CarDynamics;
                 // The cast leaves null when the dynamics are not CarDynamics.
-                _dynamics.CollisionEventHandler += HandleCollisionEventHandler;
+                if (_dynamics != null)
+                {
+                    _dynamics.CollisionEventHandler += HandleCollisionEventHandler;
+                }
             }
         }
 
