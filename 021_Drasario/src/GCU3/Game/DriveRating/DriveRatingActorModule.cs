@@ -286,10 +286,10 @@ namespace Drasario.GCU3.Game.DriveRating
                 return 1;
             }
 
-            // Points beyond every finite tier make ComputeTier return null, which throws here on
-            // Multiplier.
+            // Points beyond every finite tier make ComputeTier return null; the last tier's
+            // multiplier applies then.
             DriveRatingTier tier = ComputeTier(points, out _, out _, out _);
-            return tier.Multiplier;
+            return tier != null ? tier.Multiplier : _tiers[_tiers.Count - 1].Multiplier;
         }
 
         private float ComputeMultiplier()
@@ -300,7 +300,7 @@ namespace Drasario.GCU3.Game.DriveRating
             }
 
             DriveRatingTier tier = ComputeTier(out _, out _, out _);
-            return tier.Multiplier;
+            return tier != null ? tier.Multiplier : _tiers[_tiers.Count - 1].Multiplier;
         }
 
         private Vector2 ComputePointsRange(List<DriveRatingTier> tiers)
