@@ -79,7 +79,7 @@ namespace Drasario.GCU3.Game.DriveRating
                 }
             }
 
-            return base.TryUpdateTrigger(deltaTime, out points);
+            return base.TryUpdateTrigger(deltaTime, out points, modifier);
         }
 
         #endregion

@@ -89,7 +89,7 @@ namespace Drasario.GCU3.Game.DriveRating
                 _cooldown = Mathf.Max(_cooldown, 0);
             }
 
-            return base.TryUpdateTrigger(deltaTime, out points);
+            return base.TryUpdateTrigger(deltaTime, out points, modifier);
         }
 
         private void HandleCollisionEventHandler(CollisionEventArgs collisionEventArgs)

@@ -84,7 +84,7 @@ namespace Drasario.GCU3.Game.DriveRating
                     _grazingCount = 0;
                 }
             }
-            return base.TryUpdateTrigger(deltaTime, out points);
+            return base.TryUpdateTrigger(deltaTime, out points, modifier);
         }
 
         #endregion
