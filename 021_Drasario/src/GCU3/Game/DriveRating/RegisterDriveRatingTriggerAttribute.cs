@@ -82,9 +82,15 @@ namespace Drasario.GCU3.Game.DriveRating
                         assemblies[i].FullName + " seems impossible to reflect into. Exception : " + e,
                         null
                     );
-                    // Logs which assembly could not be reflected, then rethrows, so one bad
-                    // assembly stops the whole scan.
-                    throw;
+                    // Logs which assembly could not be reflected, then keeps the types that did
+                    // load and goes on with the other assemblies.
+                    foreach (var loadedType in e.Types)
+                    {
+                        if (loadedType != null && loadedType.IsDefined(attributeType))
+                        {
+                            types.Add(loadedType);
+                        }
+                    }
                 }
             }
 
