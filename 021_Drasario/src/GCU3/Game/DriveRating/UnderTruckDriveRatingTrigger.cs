@@ -77,7 +77,7 @@ namespace Drasario.GCU3.Game.DriveRating
                 _cooldown = Mathf.Max(_cooldown, 0.0f);
             }
 
-            return base.TryUpdateTrigger(deltaTime, out points);
+            return base.TryUpdateTrigger(deltaTime, out points, modifier);
         }
 
         protected override bool AreConditionsMet()
