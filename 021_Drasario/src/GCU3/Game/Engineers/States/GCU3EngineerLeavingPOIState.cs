@@ -83,6 +83,12 @@ namespace Drasario.GCU3.Game.Engineers.States
     {
       base.OnExitState();
 
+      if (_exitStateEvents != null)
+      {
+        _exitStateEvents.StateExited -= OnExitStateExited;
+        _exitStateEvents = null;
+      }
+
       if (_exitingPOI != null)
       {
         _exitingPOI.StatusChanged -= OnExitingPOIStatusChanged;
