@@ -116,6 +116,7 @@ namespace Drasario.GCU3.Game
 
         private void OnDestroy()
         {
+            SetCurrentPOI(null);
             _overrideZoningRestriction = null;
 
             _idleState = null;
