@@ -173,10 +173,10 @@ namespace Drasario.GCU3.Game
                 return false;
             }
 
-            // The actor may still be null if the Dynamics object has no IActor component, yet the
-            // method returns true.
+            // The actor may still be null if the Dynamics object has no IActor component, in which
+            // case the method returns false.
             actor = dynamics.GetComponent<IActor>();
-            return true;
+            return actor != null;
         }
     }
 }
