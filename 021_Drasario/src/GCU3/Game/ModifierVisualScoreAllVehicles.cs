@@ -23,9 +23,9 @@ namespace Drasario.GCU3.Game
             if (optionalObject != null &&
                 (modifierData = optionalObject as Tuple<string, VehicleSaveData>) != null)
             {
-                // Returns 0 when the flag equals the visual score flag, so only other flag strings
-                // reach the computation.
-                if (modifierData.Item1 == VISUAL_SCORE_PASSIVE_FLAG)
+                // Returns 0 when the flag differs from the visual score flag, so only that flag string
+                // reaches the computation.
+                if (modifierData.Item1 != VISUAL_SCORE_PASSIVE_FLAG)
                     return 0;
                 
                 var vehicleCatalog =
