@@ -33,9 +33,9 @@ namespace Drasario.GCU3.Game
             if (optionalObject != null &&
                 (modifierData = optionalObject as System.Tuple<string, VehicleSaveData>) != null)
             {
-                // Returns 0 when the flag equals the visual score flag, so only other flag strings
-                // reach the check.
-                if (modifierData.Item1 == VISUAL_SCORE_PASSIVE_FLAG)
+                // Returns 0 unless the flag equals the visual score flag, so only that flag string
+                // reaches the check.
+                if (modifierData.Item1 != VISUAL_SCORE_PASSIVE_FLAG)
                     return 0;
                 
                 var vehicleCatalog =
