@@ -49,6 +49,7 @@ namespace Drasario.GCU3.Game.OnBoarding
                 _assistanceWizardMenuLoader.MenuDestroyed -= OnMenuDestroyed;
                 _assistanceWizardMenuLoader = null;
             }
+            _sequence1TaskCompletionSource?.TrySetResult(true);
             _sequence1TaskCompletionSource = null;
             base.Delete();
         }
