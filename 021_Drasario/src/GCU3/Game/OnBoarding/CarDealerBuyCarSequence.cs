@@ -157,8 +157,7 @@ namespace Drasario.GCU3.Game.OnBoarding
             }
             else
             {
-                // Quick navigation then plays no notifications, and the end step throws on the
-                // null module when it unsubscribes.
+                // Quick navigation then plays no notifications.
                 IDrasarioLogger.LogError<Drasario.Game.GameTags.Module>(GetType().Name, "Couldn't retrieve PerformanceShopQuickNavModule");
             }
 
@@ -169,7 +168,10 @@ namespace Drasario.GCU3.Game.OnBoarding
         {
             MenuContextManager.Instance.ContextChange -= OnMenuContextChange;
             _vehicleAquirementCinematicModule.CinematicFinished -= OnPurshaseCinematicFinished;
-            _quickNavModule.CarDealerStationUpdated -= OnQuickNavToStation;
+            if(_quickNavModule != null)
+            {
+                _quickNavModule.CarDealerStationUpdated -= OnQuickNavToStation;
+            }
 
             SendFinishEvent();
         }
