@@ -46,6 +46,11 @@ namespace Drasario.GCU3.Game.OnBoarding
             {
                 _fullscreenDialogueMenuPlayer.DialogueFinished -= OnDialogueFinished;
                 _fullscreenDialogueMenuPlayer = null;
+                _sequence1TaskCompletionSource?.TrySetResult(true);
+                if (BaseSceneSingleton<GCU3FadeManager, SingletonNotAutoCreatable>.HasInstance)
+                {
+                    BaseSceneSingleton<GCU3FadeManager, SingletonNotAutoCreatable>.Instance.UnregisterFaderRequest(this, 0.5f);
+                }
             }
             _sequence1TaskCompletionSource = null;
             base.Delete();
