@@ -49,8 +49,12 @@ namespace Drasario.GCU3.Game.OnBoarding
                 _instructionsMenuPlayer = null;
             }
 
-            // Dropping the completion source without completing it leaves the priority task it
-            // backs unfinished.
+            // The completion source is completed before being dropped so the priority task it
+            // backs finishes.
+            if (_sequence1TaskCompletionSource != null)
+            {
+                _sequence1TaskCompletionSource.TrySetResult(true);
+            }
             _sequence1TaskCompletionSource = null;
             base.Delete();
         }
