@@ -54,7 +54,12 @@ namespace Drasario.GCU3.Game.OnBoarding
         /// </summary>
         public override void Delete()
         {
+            _priorityManagerTCS?.TrySetResult(true);
             _priorityManagerTCS = null;
+            if (GCU3FadeManager.HasInstance)
+            {
+                GCU3FadeManager.Instance.UnregisterFaderRequest(this, 0.5f);
+            }
             if (_cinematicsMenuInstance != null)
             {
                 GameObject.Destroy(_cinematicsMenuInstance.gameObject);
