@@ -41,6 +41,8 @@ namespace Drasario.GCU3.Game
 
         private Action _allEndMenuShownEvent;
 
+        private TaskCompletionSource<bool> _rewardsProcessed;
+
         private UniqueId _eventUniqueId = UniqueId.Invalid;
         public UniqueId EventUniqueId { get => _eventUniqueId;
             set => _eventUniqueId = value; }
@@ -139,6 +141,7 @@ namespace Drasario.GCU3.Game
                 return;
             }
 
+            _rewardsProcessed = new TaskCompletionSource<bool>();
             await ManageRewards(eventDescription);
 
             var isEventProgression = false;
@@ -154,6 +157,8 @@ namespace Drasario.GCU3.Game
                 // from before this race.
                 GCU3StoryProgressionHelper.CompleteEventAndUnlockNewContent(_eventUniqueId, true);
             }
+
+            _rewardsProcessed.TrySetResult(true);
         }
 
         private async Task ManageRewards(EventDescription eventDescription)
@@ -326,6 +331,11 @@ namespace Drasario.GCU3.Game
 
             //Notify event that all end menu have shown
             _allEndMenuShownEvent?.Invoke();
+
+            if (_rewardsProcessed != null)
+            {
+                await _rewardsProcessed.Task;
+            }
 
             // A missing priority configuration throws instead of logging, because no end menu
             // could be scheduled without it.
