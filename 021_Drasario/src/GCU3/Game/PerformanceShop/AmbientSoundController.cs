@@ -172,6 +172,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
         /// </summary>
         private void Initialize()
         {
+            _currentBuildings.Clear();
+            _buildingCount = 0;
             foreach (var building in PerformanceShopGameMode.Current.CurrentBuildings)
             {
                 if (IsNoisy(building))
@@ -181,15 +183,34 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 }
             }
 
-            // The result of this lookup is discarded, so nothing plays until the first building
-            // change.
+            // Start the ambient sound that matches the starting count.
             if (_useEnhancedComponents)
             {
-                GetEnhancedAudioComponentPrefab(_buildingCount);
+                EnhancedAudioComponent ambientPrefab = GetEnhancedAudioComponentPrefab(_buildingCount);
+                if (_currentEnhancedAudioComponent != ambientPrefab)
+                {
+                    AudioSoundManager.Instance.TryStopAudioSource(_currentAmbient, gameObject, _useCrossfade, _crossfadeTime);
+                    _currentAmbient = null;
+                    _currentEnhancedAudioComponent = null;
+                    AudioSource newAudioSource = AudioSoundManager.Instance.TryPlayAudioSource(ambientPrefab, gameObject, _useCrossfade, _crossfadeTime, null);
+                    if (newAudioSource != null)
+                    {
+                        _currentEnhancedAudioComponent = ambientPrefab;
+                        _currentAmbient = newAudioSource;
+                    }
+                }
             }
             else
             {
-                GetAudioSourcePrefab(_buildingCount);
+                AudioSource ambientPrefab = GetAudioSourcePrefab(_buildingCount);
+                if (_currentAmbient != ambientPrefab)
+                {
+                    AudioSoundManager.Instance.TryStopAudioSource(_currentAmbient, gameObject, _useCrossfade, _crossfadeTime);
+                }
+                if (AudioSoundManager.Instance.TryPlayAudioSource(ambientPrefab, gameObject, _useCrossfade, _crossfadeTime, 1.0f, null))
+                {
+                    _currentAmbient = ambientPrefab;
+                }
             }
             PerformanceShopGameMode.Current.BuildingUpdated += OnBuildingUpdated;
         }
