@@ -54,9 +54,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
 				{
 					if (newRules != null)
 					{
-						// This removes entries from the cached per-state list itself, so later
-						// switches out of that state no longer revert the children shared with the
-						// new state.
+						// Works on a copy so the cached per-state list keeps all of its entries.
+						activeRules = new List<ChildActivationRule>(activeRules);
 						activeRules.RemoveAll(rule => newRules.Contains(rule));
 					}
 					UnapplyRules(activeRules);
