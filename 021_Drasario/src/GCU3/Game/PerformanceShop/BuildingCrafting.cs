@@ -33,6 +33,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 			// The close-up customization view is offered only once the bay is working and the shop
 			// grants the vehicle-customization permission.
 			if (ProfilePhase == BuildingPhase.Functionning
+			&& DockedActor != null
 			&& IBuilding.Shop.HasPermissions(PermissionFlags.PimpVehicles))
 			{
 				return BuildingCraftingSelectionMode.CraftingCloseUp;
