@@ -48,12 +48,20 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
 			foreach(EngineerWorkZone workZone in engineerZones)
 			{
-				// Exact type match: subclasses of EngineerWorkZone are skipped here. Calling this
-				// twice adds the zone spots again, since nothing removes duplicates.
+				// Exact type match: subclasses of EngineerWorkZone are skipped here. Zone spots
+				// already held are not added or registered again.
 				if(workZone.GetType() == typeof(EngineerWorkZone))
 				{
-					_runtimeSpots.AddRange(workZone.WorkSpotGroup.WorkSpots);
-					_poiModule?.RegisterMultiplePOI(workZone.WorkSpotGroup.WorkSpots);
+					List<IEngineerRuntimeSpot> newZoneSpots = new List<IEngineerRuntimeSpot>();
+					foreach(IEngineerRuntimeSpot zoneSpot in workZone.WorkSpotGroup.WorkSpots)
+					{
+						if(!_runtimeSpots.Contains(zoneSpot) && !newZoneSpots.Contains(zoneSpot))
+						{
+							newZoneSpots.Add(zoneSpot);
+						}
+					}
+					_runtimeSpots.AddRange(newZoneSpots);
+					_poiModule?.RegisterMultiplePOI(newZoneSpots);
 				}
 			}
 		}
@@ -167,7 +175,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 				// A match by name as well as by reference lets a spot survive its transform being
 				// destroyed and recreated under the same name.
 				if(meshRuntimeSpot.SpotData == spotData
-					&& (meshRuntimeSpot.RuntimeTransform == transform || meshRuntimeSpot.RuntimeTransformName == transform.name))
+					&& (meshRuntimeSpot.RuntimeTransform == transform || (meshRuntimeSpot.RuntimeTransform == null && meshRuntimeSpot.RuntimeTransformName == transform.name)))
 				{
 					return meshRuntimeSpot;
 				}
