@@ -332,10 +332,9 @@ namespace Drasario.GCU3.Game.PerformanceShop
 					// collider; this assumes one renderer per mesh filter, in the same order.
 					if (renderers[i].sharedMaterial.shader.name.Contains(shaderType))
 					{
-						currentBounds = renderers[i].bounds;
-						// Bounds are made relative to the object's position, to fit the collider's
-						// local centre.
-						currentBounds.center -= transform.position;
+						// Bounds are converted into the object's local space, to fit the collider's
+						// local centre and size.
+						currentBounds = WorldToLocalBounds(renderers[i].bounds);
 
 						if (bBoundsInitialized)
 						{
@@ -377,6 +376,17 @@ namespace Drasario.GCU3.Game.PerformanceShop
 			{
 				Debug.LogWarning("There is no renderer attached to this object, using default collider instead.");
 			}
+		}
+		private Bounds WorldToLocalBounds(Bounds worldBounds)
+		{
+			Vector3 min = worldBounds.min;
+			Vector3 max = worldBounds.max;
+			Bounds local = new Bounds(transform.InverseTransformPoint(min), Vector3.zero);
+			for (int c = 1; c < 8; ++c)
+			{
+				local.Encapsulate(transform.InverseTransformPoint(new Vector3((c & 1) == 0 ? min.x : max.x, (c & 2) == 0 ? min.y : max.y, (c & 4) == 0 ? min.z : max.z)));
+			}
+			return local;
 		}
 		private void RetrieveBuildingInformations()
 		{
