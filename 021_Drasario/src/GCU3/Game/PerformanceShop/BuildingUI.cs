@@ -220,6 +220,10 @@ namespace Drasario.GCU3.Game.PerformanceShop {
 
                     _pendingRewardsButton = _gauthIconUI.AddIcon(LegacyUIPerfShopGauthIconMenu.PerfShopIconType.Rewards_Collectible, _pendingRewardsUIOrigin.transform);
                     _pendingRewardsButton.onClick.AddListener(OnRewardsIconPressed);
+
+                    if (AutoCollectDelay >= 0f) {
+                        StartCoroutine(AutoCollectRewardsCoroutine(AutoCollectDelay));
+                    }
                 } else {
                     // The listener is removed before destroying so a queued click cannot reach
                     // this object.
