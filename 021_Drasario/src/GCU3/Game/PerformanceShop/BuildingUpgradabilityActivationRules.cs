@@ -60,7 +60,7 @@ namespace Drasario.GCU3.Game.PerformanceShop {
         /// Cache changed rules from list to dictionnary
         /// </summary>
         /// <remarks>
-        /// Generated automatically when first call of ApplyUpgradabilityRules() executed
+        /// Generated automatically on each call of ApplyUpgradabilityRules()
         /// </remarks>
         private Dictionary<BuildingUpgradability, List<ChildActivationRule>> _rulesByUpgradability;
 
@@ -90,6 +90,7 @@ namespace Drasario.GCU3.Game.PerformanceShop {
         /// </summary>
         /// <param name="buildingUpgradability">Status of the building</param>
         public void ApplyUpgradabilityRules(BuildingUpgradability buildingUpgradability) {
+            _rulesByUpgradability = null;
             TryConstructRulesDictionary();
             // Repeated calls with the same upgradability do nothing after the first.
             if (_activeUpgradability != buildingUpgradability || !_activated) {
@@ -133,8 +134,7 @@ namespace Drasario.GCU3.Game.PerformanceShop {
         /// If rulesDictionnary is null, generate it and fill it from Activation rule list 
         /// </summary>
         private void TryConstructRulesDictionary() {
-            // Built once; later edits to ActivationRules are not picked up because the cache is
-            // never rebuilt.
+            // Rebuilt on each apply, so later edits to ActivationRules are picked up.
             if (_rulesByUpgradability != null) {
                 return;
             }
