@@ -764,9 +764,9 @@ namespace Drasario.GCU3.Game.PerformanceShop
             }
             else
             {
-                // When the stick is released, the zoom speed field is zeroed. This also changes
-                // GamepadZoomVelocity for every later zoom.
-                _gamepadZoomVelocity = 0f;
+                // When the stick is released, a zero zoom input is applied, so the distance stays
+                // where it is and GamepadZoomVelocity is kept for later zooms.
+                OnGamepadRequestZoom(0f);
             }
         }
 
