@@ -1155,12 +1155,14 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
         public void AimAt(Vector3 wantedPlanePosition, float travelDuration = 0.0f)
         {
-            this.AimAt(wantedPlanePosition, this._currentDistance, travelDuration);
+            // The pending wanted distance is kept, so a zoom not applied yet is not undone.
+            this.AimAt(wantedPlanePosition, this._wantedDistance, travelDuration);
         }
 
         public void AimAt(Vector3 wantedPosition, float wantedDistance, float travelDuration = 0.0f)
         {
             this.StopTravel();
+            this._wantedDistance = wantedDistance;
             // Only the position is passed to Travel. The end distance comes from _wantedDistance.
             this._travelCoroutine = CoroutineManager.Start(this.Travel(wantedPosition, travelDuration));
             // This tells Start not to overwrite the aim with the default one.
@@ -1721,6 +1723,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                     float currentDistance = Mathf.Lerp(startingDistance, this._wantedDistance, easedInterpRatio);
                     Vector3 currentPosition = Vector3.Lerp(startingAimedPosition, endingAimedPosition, easedInterpRatio);
                     this.Camera.fieldOfView = Mathf.Lerp(startingFOV, wantedFOV, easedInterpRatio);
+                    this.transform.rotation = Quaternion.Slerp(startingRotation, endingRotation, easedInterpRatio);
                     this.transform.position = currentPosition - currentDistance * this.transform.forward;
                     // Confinement is applied every step, so the glide never leaves the confinement
                     // collider.
