@@ -35,10 +35,13 @@ namespace Drasario.GCU3.Game.PerformanceShop
         public override void StartSequence()
         {
             base.StartSequence();
-            // Only logs; execution goes on, so a null engineer fails on the next line.
+            // With nothing that can be dragged, the sequence ends straight away.
             if (null == DraggedEngineer || !DraggedEngineer.CanBeMoved())
             {
                 Debug.Log("Cannot start an EngineerDragSequence with no engineer to drag, or one that can't be moved !");
+                _dropComplete = true;
+                SelfPopSequence();
+                return;
             }
 
             DraggedEngineer.Drag();
