@@ -149,9 +149,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
             base.OnGameModeStart();
             if (_instantiatedEngineers != null)
             {
-                // This pairs _instantiatedEngineers[i] with _engineersData[i] by index. It only
-                // holds while no save data was skipped during loading, because skipped entries add
-                // no instance and shift every later engineer.
+                // This pairs _instantiatedEngineers[i] with _engineersData[i] by index. Loading
+                // keeps only the save data of instantiated engineers, so both lists stay aligned.
                 for (var i = 0; i < _instantiatedEngineers.Count; i++)
                 {
                     SpawnEngineer(_instantiatedEngineers[i], _engineersData[i]);
@@ -223,6 +222,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             
             // gather the load tasks of all Prefabs
             List<Task<GameObject>> assetsLoadingTasks = new List<Task<GameObject>>();
+            List<GCU3EngineerSaveData> loadingSaveData = new List<GCU3EngineerSaveData>();
             // All loads are started before any is awaited, so the prefabs load in parallel while
             // the engineers are still instantiated in save-data order.
             foreach (var store in _engineersData)
@@ -232,17 +232,19 @@ namespace Drasario.GCU3.Game.PerformanceShop
                     IDrasarioLogger.LogError<GCU3Tags.PerformanceShop.Engineers>($"Engineer SaveData {store} has no {nameof(EngineerDescription)}. Ignoring.");
                     continue;
                 }
-                // Save data with no description adds no task. _instantiatedEngineers can then be
-                // shorter than _engineersData, and later indexes stop matching.
+                // Save data with no description adds no task. Each task keeps its save data at the
+                // same index in loadingSaveData.
                 assetsLoadingTasks.Add(LoadEngineerBodyPrefab(engineerCatalog.GetDescription(store.EngineerDescriptionUId), countryId));
+                loadingSaveData.Add(store);
             }
             
             // await all instantiations in order, trying to mimic potential async behaviour when not loading from load context (to not freeze the game)
             _instantiatedEngineers = new List<GCU3Engineer>(engineersCount);
+            var instantiatedSaveData = new List<GCU3EngineerSaveData>(engineersCount);
             for (var loadingIndex = 0; loadingIndex < assetsLoadingTasks.Count; loadingIndex++)
             {
-                // A prefab that failed to load comes back as null and is skipped, which also
-                // shifts the index pairing with _engineersData.
+                // A prefab that failed to load comes back as null and is skipped, together with
+                // its save data.
                 var loadedPrefab = await assetsLoadingTasks[loadingIndex];
 
                 if (loadedPrefab == null) continue; // error are raised in sub function
@@ -254,7 +256,9 @@ namespace Drasario.GCU3.Game.PerformanceShop
                     throw new IndexOutOfRangeException($"Issue when instantiating engineers, instantiated {instances.Length} gameobjects for 1 save data !");
                 }
                 _instantiatedEngineers.Add(instances[0].GetComponent<GCU3Engineer>());
+                instantiatedSaveData.Add(loadingSaveData[loadingIndex]);
             }
+            _engineersData = instantiatedSaveData;
             
             // not releasing handled because it is handled by destroying GameObject passed instantiating
         }
