@@ -428,6 +428,17 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 TryCancel();
             }
 
+            if (_selected != null && _placementIntention == PlacementIntention.Move)
+            {
+                foreach (BuildingFurniture furniture in Shop.GetCurrentFurnitures())
+                {
+                    if (furniture != _selected && furniture.BuildingHookedOn == _selected)
+                    {
+                        furniture.RemoveMergePreventer(this);
+                    }
+                }
+            }
+
             // Re-initialize
             _selected = null;
             _currentHotspot = null;
@@ -490,10 +501,6 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 IDrasarioLogger.LogError<GCU3Tags.PerformanceShop.Sequence>(GetType().Name, $"No grid pos was found for position on Grid {gripPosition}");
                 return;
             }
-            _gripCellX = gripCellX;
-            _gripCellZ = gripCellZ;
-
-            Snap(_gripCellX, _gripCellZ);
             TryCameraFollow(touchPosition);
             TryMoveFurniture(gripPosition);
         }
@@ -892,6 +899,11 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
         private bool TryCancel()
         {
+            if (_selected == null)
+            {
+                return false;
+            }
+
             // A piece under construction or deployment never had a saved place, so cancelling
             // removes it; a moved piece is rebuilt at its profile hotspot or main cell.
             if (_placementIntention.IsErection())
