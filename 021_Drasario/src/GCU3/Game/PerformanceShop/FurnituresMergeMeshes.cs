@@ -41,7 +41,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 chunk.TemporaryMergeList.Add(furniture.Graphics);
                 chunk.FurnitureToMergeList.Add(furniture);
 
-                SetMergeState(chunk, (int)furniture.BuildingSaveData.BlueprintUID, MergeState.Merged);
+                SetMergeState(chunk, (int)furniture.BuildingUId, MergeState.Merged);
             }
 
             // Merging runs over later frames, so add and remove requests are ignored until every
@@ -72,8 +72,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
         /// <summary>
         /// Moves the furniture that was just merged into FurnituresMeshInfosList, which later
-        /// rebuilds use to find the chunk's members. The list holds blueprint ids here, while add
-        /// and remove look members up by building id.
+        /// rebuilds use to find the chunk's members. The list holds building ids, which add and
+        /// remove use to look members up.
         /// </summary>
         private void RefreshFurnitureDataAfterMerge(FurnitureChunk chunk)
         {
@@ -82,7 +82,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             for (int i = 0; i < count; i++)
             {
                 var furniture = furnitureToMergeList[i];
-                chunk.FurnituresMeshInfosList.Add((int)furniture.ProfileBlueprint.UniqueId);
+                chunk.FurnituresMeshInfosList.Add((int)furniture.BuildingUId);
             }
 
             chunk.FurnitureToMergeList.Clear();
@@ -219,8 +219,9 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
             chunk.ClearFurnituresMeshInfosList();
             chunk.TemporaryMergeList.Clear();
-            // FurnitureToMergeList is cleared without being refilled.
+            // FurnitureToMergeList is refilled with the remaining members.
             chunk.FurnitureToMergeList.Clear();
+            chunk.FurnitureToMergeList.AddRange(mergingFurnitures);
 
             CoroutineManager.Start(MergeChuckAndRefreshData(chunk));
         }
