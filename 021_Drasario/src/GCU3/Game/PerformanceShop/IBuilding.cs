@@ -224,8 +224,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
         public virtual bool CanBeSelected(BuildingSelectionMode specificMode)
         {
             // This passes only when specificMode's type is IBuildingSelectionMode or one of its
-            // bases, so modes defined by subclasses of IBuildingSelectionMode are rejected here.
-            return CanBeSelected() && specificMode.GetType().IsAssignableFrom(typeof(IBuildingSelectionMode));
+            // subclasses, so modes defined by subclasses of IBuildingSelectionMode are accepted here.
+            return CanBeSelected() && typeof(IBuildingSelectionMode).IsAssignableFrom(specificMode.GetType());
         }
         
         public virtual bool CanBeMoved()
