@@ -70,12 +70,17 @@ namespace Drasario.GCU3.Game.PerformanceShop
             if (!_loader.TryLoadAsset())
             {
                 IDrasarioLogger.LogError<GCU3Tags.PerformanceShop.Building>(GetType().Name, $"Failed to load asset : {currentBlueprint.BuildingReference.ToString()}");
-                // A failed load is logged, and the code still goes on to wait on the handle.
-                yield return null;
+                // A failed load is logged, and nothing is instantiated.
+                yield break;
             }
             while (_loader.LoadingHandle.IsDone == false)
             {
                 yield return null;
+            }
+            if (_loader.LoadingHandle.Result == null)
+            {
+                IDrasarioLogger.LogError<GCU3Tags.PerformanceShop.Building>(GetType().Name, $"Failed to load asset : {currentBlueprint.BuildingReference.ToString()}");
+                yield break;
             }
             IBuilding building = GameObject.Instantiate<GameObject>(_loader.LoadingHandle.Result, _parentTransform).GetComponent<IBuilding>();
             building._OnInstanciation(_buildingProfile);
