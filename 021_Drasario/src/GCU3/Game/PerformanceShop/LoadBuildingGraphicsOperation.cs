@@ -66,7 +66,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             if (!_loader.TryLoadAsset())
             {
                 IDrasarioLogger.LogError<GCU3Tags.PerformanceShop.Building>(GetType().Name, $"Failed to load asset : {rank.BuildingReference.ToString()}");
-                yield return null;
+                yield break;
             }
             while (_loader.LoadingHandle.IsDone == false)
             {
