@@ -310,6 +310,17 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 if (chunk.MergedMeshes.Count > 0)
                 {
                     DestroyMergedMeshes(chunk);
+                    chunk.TemporaryMergeList.Clear();
+                    foreach (var materialCells in chunk.FloorCells)
+                    {
+                        foreach (var cellPair in materialCells.Second)
+                        {
+                            // The last merge destroyed the cells' renderers, so each cell re-applies
+                            // its profile to get graphics that can be merged again.
+                            cellPair.First.ApplyFromProfile(cellPair.First.Profile);
+                            chunk.TemporaryMergeList.Add(cellPair.First.Graphics);
+                        }
+                    }
                 }
 
                 CoroutineManager.Start(MergeChunk(chunk));
