@@ -43,8 +43,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
         #region Event
 
         /// <summary>
-        /// Raised by SelectedZone only when the value changes. CancelPartFocusingView also raises
-        /// it with null, without clearing the stored zone.
+        /// Raised by SelectedZone only when the value changes. CancelPartFocusingView also clears
+        /// the stored zone and raises it with null.
         /// </summary>
         private Action<VehiclePaintZone> _selectedZoneChangedEvent = null;
 
@@ -481,6 +481,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
         public override void CancelPartFocusingView()
         {
             base.CancelPartFocusingView();
+            _selectedZone = null;
             _selectedZoneChangedEvent?.Invoke(null);
         }
 
