@@ -2076,7 +2076,7 @@ namespace Drasario.GCU3.Game.PerformanceShop {
 
             }
 
-            return -1;
+            return 0;
         }
 
         /// <summary>
