@@ -108,11 +108,13 @@ namespace Drasario.GCU3.Game.PerformanceShop
         {
             // We need the actual part to do so
             if (!this._currentlyRemoved && this._correspondingActorPart != null)
+            {
                 this._correspondingActorPart.SetVisible(false);
 
-            // The flag is set even when no part is linked yet, so a part found later stays visible
-            // until the request flips back and forth.
-            this._currentlyRemoved = true;
+                // The flag is set only once a part has been hidden, so Update keeps trying
+                // until a part is linked.
+                this._currentlyRemoved = true;
+            }
         }
 
         void PutPartBack()
