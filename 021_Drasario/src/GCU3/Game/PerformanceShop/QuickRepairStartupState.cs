@@ -76,6 +76,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
                                 if (_quickRepairedVehiclePreviousDock != null)
                                 {
                                     VehicleActor closeUptStartedActor = shop.FindVehicleByUID(QuickRepairedVehicleUID);
+                                    ((IActor)closeUptStartedActor).TryGetFirstModule(out BuildingCarDockActorModule previousDockModule);
+                                    previousDockModule.CurrentDock.DockedActor = null;
                                     _quickRepairWorkshop.DockedActor = closeUptStartedActor;
                                 }
                             }
