@@ -114,8 +114,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 		private void RefreshShow()
 		{
 			// Shown only in the Pimping_Vehicle phase. _shown changes even when there is no
-			// material yet, so a later OnFxLoaded re-runs RefreshShow only if the phase actually
-			// changed.
+			// material yet; OnFxLoaded clears it, because a new instance starts hidden.
 			bool show = _buildingDock.ProfilePhase == BuildingPhase.Pimping_Vehicle;
 
 			if(show != _shown)
@@ -242,6 +241,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 			if(resourceRef.Asset != null)
 			{
 				InstantiateFxInstance(resourceRef);
+				_shown = false;
 				RefreshShow();
 			}
 		}
