@@ -38,10 +38,10 @@ namespace Drasario.GCU3.Game.Radio
         private int _currentRadioIndex;
 
         /// <summary>
-        /// Stays 0 when no silent radio resolves, so station 0 is then treated as silent by
+        /// Stays -1 when no silent radio resolves, so no station is then treated as silent by
         /// SwitchToRadio.
         /// </summary>
-        private int _silentRadioIndex;
+        private int _silentRadioIndex = -1;
 
         private int _currentSongIndex;
 
@@ -192,8 +192,8 @@ namespace Drasario.GCU3.Game.Radio
             _radioData = radioDataProvider.RadioData;
 
             var radios = _radioData.Radios;
-            // Assumes Radios is non-null; GameModeRadioData leaves it null when no id resolves.
-            if (radios!.Count <= 0)
+            // GameModeRadioData leaves Radios null when no id resolves.
+            if (radios == null || radios.Count <= 0)
                 return;
             
             _radios = new List<RadioDescription>();
@@ -492,12 +492,13 @@ namespace Drasario.GCU3.Game.Radio
                 _cancellationTokenSource = null;
             }
 
-            // Same start-station choice as pre-start, but the song list is neither reshuffled nor
-            // has its banks re-retained.
+            // Same start-station choice as pre-start, but the song list is not reshuffled.
             var startingInt  = _parameters.RandomRadioAtStart ? UnityEngine.Random.Range(0, _radios!.Count - 1) : 0;
             _currentRadioIndex = _radioData!.StartingRadio != null && _radios.Contains(_radioData.StartingRadio)
                                 ? _radios.IndexOf(_radioData.StartingRadio)
                                 : startingInt;
+            _currentSongs = _radios[_currentRadioIndex].Songs;
+            RetainSongBanks(_currentSongs);
             _currentSongIndex = 0;
         }
 
