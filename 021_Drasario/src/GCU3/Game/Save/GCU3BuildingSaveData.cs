@@ -103,7 +103,7 @@ namespace Drasario.GCU3.Game.Save
             }
         }
         /// <summary>
-        /// Nothing in this class raises this event; SetRankUnlocked does not invoke it.
+        /// Raised by SetRankUnlocked when a new rank is added.
         /// </summary>
         private Action                          _ranksUnlockedEvent;
 
@@ -340,6 +340,7 @@ namespace Drasario.GCU3.Game.Save
             }
 
             _unlockedRanksUID.Add(rankId);
+            _ranksUnlockedEvent?.Invoke();
         }
 
         public bool HasUnlockedRank(UniqueId rankId)
