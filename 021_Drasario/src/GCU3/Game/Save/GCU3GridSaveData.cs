@@ -43,9 +43,9 @@ namespace Drasario.GCU3.Game.Save
         #region ISaveData
         public void                         Reset()
         {
-            // Reset sets the list to null rather than emptying it, so TryGetCellAtPos throws until
+            // Reset replaces the list with an empty one, so TryGetCellAtPos finds nothing until
             // the grid is serialized in again.
-            _gridCells = null;
+            _gridCells = new List<GCU3GridCellSaveData>();
         }
         
         public void Serialize(ISerializer serializer, byte parentDataVersion = 0)
