@@ -75,14 +75,20 @@ namespace UnityEngine.InputSystem
             return JsonSerializer.Serialize(new Dictionary<string, object> { ["bindings"] = list });
         }
 
+        /// <summary>Clears the override path, interactions and processors of every binding.</summary>
+        public static void RemoveAllBindingOverrides(this IInputActionCollection2 actions)
+        {
+            foreach (var action in actions)
+                for (var i = 0; i < action.m_Bindings.Count; ++i)
+                    SetOverride(action, i, null, null, null);
+        }
+
         /// <summary>Applies overrides saved by SaveBindingOverridesAsJson (matched by binding id, else by action name).</summary>
         public static void LoadBindingOverridesFromJson(this IInputActionCollection2 actions, string json, bool removeExisting = true)
         {
             if (actions == null) throw new ArgumentNullException(nameof(actions));
             if (removeExisting)
-                foreach (var action in actions)
-                    for (var i = 0; i < action.m_Bindings.Count; ++i)
-                        SetOverride(action, i, null, null, null);
+                actions.RemoveAllBindingOverrides();
             if (string.IsNullOrEmpty(json))
                 return;
             using var document = JsonDocument.Parse(json);

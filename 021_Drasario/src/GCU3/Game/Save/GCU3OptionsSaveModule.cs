@@ -206,15 +206,16 @@ namespace Drasario.GCU3.Game.Save
             if (_optionsSaveData.ControlSaveData.KeyRemappings is { } bindingList)
             {
                 // Every saved entry is loaded into the asset of every active player's current
-                // action map. With the second argument true, that asset's existing overrides are
-                // cleared before each entry is loaded.
+                // action map. That asset's existing overrides are cleared once, then each entry is
+                // added, applying only to the actions the asset contains.
                 foreach (PlayerInput playerInput in PlayerInput.all)
                 {
+                    playerInput.currentActionMap.asset.RemoveAllBindingOverrides();
                     foreach (RemapKeySaveData bindingData in bindingList)
                     {
                         playerInput.currentActionMap.asset.LoadBindingOverridesFromJson(
                             bindingData.KeyRemapping,
-                            true);
+                            false);
                     }
                 }
             }
