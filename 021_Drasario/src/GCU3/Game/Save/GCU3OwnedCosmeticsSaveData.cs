@@ -84,7 +84,7 @@ namespace Drasario.GCU3.Game.Save
         /// </summary>
         public void Reset()
         {
-            // Common paints are not cleared here, so they outlive a Reset.
+            _ownedCommonPaints.Clear();
             _ownedCosmeticPartIds.Clear();
             _ownedPaintIds.Clear();
         }
@@ -97,10 +97,11 @@ namespace Drasario.GCU3.Game.Save
 
             if (serializer.IsReading())
             {
-                // The sets are emptied before reading, so loaded ids replace the current ones and
-                // are not merged into them.
+                // The sets and common paints are emptied before reading, so loaded ids replace the
+                // current ones and are not merged into them.
                 _ownedCosmeticPartIds.Clear();
                 _ownedPaintIds.Clear();
+                _ownedCommonPaints.Clear();
             }
 
             // The sets are copied into lists because the serializer works with lists. When
@@ -118,8 +119,8 @@ namespace Drasario.GCU3.Game.Save
                 _ownedPaintIds.UnionWith(paintList);
             }
 
-            // Version 1 saves have no common paints, so the dictionary keeps whatever it held
-            // before the load.
+            // Version 1 saves have no common paints, so the dictionary stays empty after the
+            // load.
             if (_serializedVersion >= 2)
             {
                 var commonPaintsDictionary = new Dictionary<string, PlayerPaintsSaveData>();
