@@ -160,8 +160,8 @@ namespace Drasario.GCU3.Game.Save
 
         public override void Reset()
         {
-            // Building assignments are not cleared here; only RemoveAllAssociatedEngineers clears
-            // them.
+            // Building assignments are cleared along with the owned engineers.
+            _buildingEngineers?.Clear();
             _ownedEngineers?.Clear();
             _engineerPersonalIDCounter = 1; // should be 1 and not 0, and never change, unless we chose to renumber all the engineers 1 to X (and hence disable id 0, root accessible version). That would mean modifying the save, though
         }
