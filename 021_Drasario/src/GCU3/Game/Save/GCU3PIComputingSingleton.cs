@@ -66,18 +66,22 @@ namespace Drasario.GCU3.Game.Save
             //Store the computing
             _currentComputings.Add(vehicleSaveData, newComputing);
 
-            //Await
-            await newComputing;
+            try
+            {
+                //Await
+                await newComputing;
+            }
+            finally
+            {
+                //Remove the computing
+                _currentComputings.Remove(vehicleSaveData);
+            }
 
             //Get the result
             var newPi = newComputing.Result;
 
-            //Remove the computing
-            _currentComputings.Remove(vehicleSaveData);
-
-            // If the computation throws, the await above rethrows before the entry is removed, so
-            // the failed task stays in the dictionary and later callers for the same data receive
-            // the same exception.
+            // If the computation throws, the entry is still removed before the exception propagates,
+            // so later callers for the same data start a new computation.
             return newPi;
         }
 
