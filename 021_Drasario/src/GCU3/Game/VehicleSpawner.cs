@@ -89,6 +89,8 @@ namespace Drasario.GCU3.Game
                 // Building the vehicle and searching for ground run at the same time, so the
                 // ground search adds no delay beyond the build itself.
                 await Task.WhenAll(spawnTask, positioningTask);
+                if (token.IsCancellationRequested && spawnTask.Result != null)
+                    Destroy(spawnTask.Result.gameObject);
                 token.ThrowIfCancellationRequested();
 
                 (bool casted, Vector3 position, Quaternion rotation) transform = positioningTask.Result;
@@ -103,6 +105,8 @@ namespace Drasario.GCU3.Game
             else
             {
                 newVehicle = await spawnTask;
+                if (token.IsCancellationRequested && newVehicle != null)
+                    Destroy(newVehicle.gameObject);
                 token.ThrowIfCancellationRequested();
             }
 
