@@ -118,6 +118,7 @@ namespace Drasario.GCU3.GameModes.Modules
             // This is the element's TrackUniqueId, which equals trackUniqueId after a successful
             // lookup, so the country is resolved from the track.
             UniqueId countryUniqueId = mapPreviewElement.TrackUniqueId;
+            UniqueId previousCountryUniqueId = _currentCountryUniqueId;
 
             if (!GCU3TrackHelper.TryGetTrackCountryUniqueId(countryUniqueId, out UniqueId trackCountryUniqueId))
             {
@@ -131,9 +132,9 @@ namespace Drasario.GCU3.GameModes.Modules
             mapPreviewElement.Select(true);
             mapPreviewElement.SetMainRace(isMainRace);
 
-            // ActivateCountry may already have stored the new id. In that case this check fails
-            // and no teleport happens.
-            if (_currentCountryUniqueId != trackCountryUniqueId)
+            // The id from before ActivateCountry is compared, so a country change always
+            // teleports the camera.
+            if (previousCountryUniqueId != trackCountryUniqueId)
             {
                 _currentCountryUniqueId = trackCountryUniqueId;
                 mapPreviewElement.TeleportCamera(_camera);
