@@ -75,7 +75,7 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
                     // The button stays visible but disabled until PlayGo reports that installation
                     // has finished. The module checks this again when the button is clicked.
                     bool isEnabled = PlayGoManager.HasInstance && PlayGoManager.Instance.IsFinished();
-                    string key = PlayGoManager.Instance.LocalizationKey;
+                    string key = PlayGoManager.HasInstance ? PlayGoManager.Instance.LocalizationKey : string.Empty;
                     mainEventTravelPage.AddElement(new NextChapterSelectionDataElement(chapter.GoToNextChapterLocalizedString.Identifier, isEnabled, key));
                 }
 
