@@ -108,10 +108,14 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
         /// </summary>
         private int CompareSaveData(GCU3VehicleSaveData first, GCU3VehicleSaveData second, RegionSettingsContainer regionSettingsContainer)
         {
-            // The lookup results are not checked, so a car whose nationality has no region reaches
-            // the region comparison with no region found.
-            regionSettingsContainer.TryGetRegionContainingNationalityOfId(first.VehicleModel.VehicleDescription.Gameplay.Nationality.UniqueId, out RegionSettings firstRegion);
-            regionSettingsContainer.TryGetRegionContainingNationalityOfId(second.VehicleModel.VehicleDescription.Gameplay.Nationality.UniqueId, out RegionSettings secondRegion);
+            // A car whose nationality has no region sorts after every car that has one; such cars
+            // compare equal to each other.
+            bool firstFound = regionSettingsContainer.TryGetRegionContainingNationalityOfId(first.VehicleModel.VehicleDescription.Gameplay.Nationality.UniqueId, out RegionSettings firstRegion);
+            bool secondFound = regionSettingsContainer.TryGetRegionContainingNationalityOfId(second.VehicleModel.VehicleDescription.Gameplay.Nationality.UniqueId, out RegionSettings secondRegion);
+            if (!firstFound || !secondFound)
+            {
+                return firstFound == secondFound ? 0 : (firstFound ? -1 : 1);
+            }
 
             // Compares localized text, so the region order can differ between languages even
             // though grouping uses the localization key.
