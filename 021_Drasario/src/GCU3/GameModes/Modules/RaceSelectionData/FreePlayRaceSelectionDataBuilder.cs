@@ -75,7 +75,7 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
             foreach (RaceListForAnatomy raceListForAnatomy in sortedRaceListForAnatomies)
             {
                 // Every country page gets each section header, even when it has no race in that
-                // section; such a page is still kept because the header counts as an element.
+                // section; a page holding headers only is dropped at the end.
                 foreach (ScrollableItemsDataPage scrollableItemsDataPage in pageByCountryUidsDictionary.Values)
                 {
                     IDataElement sectionSeparatorItemData = new SeparatorDataElement(anatomyNameDictionary[raceListForAnatomy.RaceAnatomy].Identifier, isTall:true);
@@ -106,9 +106,9 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
             pages = new List<ScrollableItemsDataPage>();
             foreach (ScrollableItemsDataPage scrollableItemsDataPage in pageByCountryUidsDictionary.Values)
             {
-                // Only pages with at least one element are returned; pages follow the dictionary
+                // Only pages with at least one race are returned; pages follow the dictionary
                 // order, not CountriesOrderList.
-                if (scrollableItemsDataPage.ElementsList.Count > 0)
+                if (scrollableItemsDataPage.ElementsList.Any(element => element is RaceSelectionDataElement))
                 {
                     pages.Add(scrollableItemsDataPage);
                 }
