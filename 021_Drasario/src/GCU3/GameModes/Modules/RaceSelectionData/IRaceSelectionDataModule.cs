@@ -828,14 +828,15 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
             }
             else
             {
+                _raceSettingsChoosedDatas = null;
                 ShowVehicleMenu(raceSelectionDataElement);
             }
         }
 
         private void OnRaceSettingsConfirmed(RaceSettingsChoosedDatas raceSettingsChoosedDatas, IVehicleFilter playerVehicleFilterOverride)
         {
-            // These settings persist on the module and are applied by StartRace to later races
-            // too, even if those skip the settings menu.
+            // These settings persist on the module and are applied by StartRace until a race
+            // that skips the settings menu is selected.
             _raceSettingsChoosedDatas = raceSettingsChoosedDatas;
 
             _raceSettingsMenu.Hide();
