@@ -168,6 +168,9 @@ namespace Drasario.GCU3.Graphics
 
             stopwatch.Stop();
             IDrasarioLogger.Log<GraphicsLogTag>("GCU3ShaderWarmupManager", $"Warmup in {stopwatch.ElapsedMilliseconds}ms (last batch {Instance._batchSize})");
+
+            if (Instance == null || !Instance.isActiveAndEnabled)
+                _Instance = null;
         }
 
         /// <summary>
@@ -249,9 +252,10 @@ namespace Drasario.GCU3.Graphics
 
         void OnDisable()
         {
-            // Clearing the instance makes HasInstance false, but an unfinished warmup still
-            // dereferences Instance.
-            _Instance = null;
+            // Clearing the instance makes HasInstance false; while a warmup runs it still
+            // dereferences Instance, so the warmup clears it when it ends.
+            if (!_isWarmingUp)
+                _Instance = null;
         }
     }
 }
