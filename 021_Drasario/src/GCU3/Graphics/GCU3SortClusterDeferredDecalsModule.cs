@@ -65,7 +65,10 @@ namespace Drasario.GCU3.Graphics
             var cullingResultsIndex = GetData<int>(moduleParams, inputs[0]);
 
             if (cullingResultsIndex == -1)
+            {
+                outputs[0] = new GraphicsData(GraphicsDataType.Custom);
                 return true;
+            }
 
             var clusterCullingResults = ClusterInstancing.GetCullingResults(cullingResultsIndex);
 
