@@ -95,9 +95,18 @@ namespace Drasario.GCU3.Graphics
             // Filled with nulls so AddWires can overwrite each slot by index, since every existing
             // wire is matched by its uniqueId.
             _wires = new List<WireRendererData>(Wires.Count);
+            SetupUniqueIdCount();
 
             for (int i = 0; i < Wires.Count; i++)
+            {
                 _wires.Add(null);
+                if (Wires[i].uniqueId == -1)
+                {
+                    var unassigned = Wires[i];
+                    unassigned.uniqueId = _uniqueIdCount++;
+                    Wires[i] = unassigned;
+                }
+            }
             
             AddWires(Wires);
             SetupUniqueIdCount();
@@ -153,6 +162,7 @@ namespace Drasario.GCU3.Graphics
 
         public static void CreateWireMesh(ref Mesh.MeshData meshData, ref NativeArray<VertexAttributeDescriptor> attributes, Wire wire, int segmentCount, int circleResolution, Vector3 center)
         {
+            segmentCount = math.max(segmentCount, 1);
             // One ring per segment end: 4 segments at 3 points per ring give 15 vertices and 72
             // indices.
             int vertexCount = (segmentCount + 1) * circleResolution;
