@@ -76,8 +76,8 @@ namespace Drasario.GCU3.Graphics.Water
 				InstancesInfinite.Remove(this);
 			}
 
-			// This removes the material even if another enabled zone still uses it.
-			if (WaterMaterial != null)
+			// The material is removed only when no other enabled zone still uses it.
+			if (WaterMaterial != null && !InstancesRect.Exists(z => z.WaterMaterial == WaterMaterial) && !InstancesInfinite.Exists(z => z.WaterMaterial == WaterMaterial))
 			{
 				InstancesMaterials.Remove(WaterMaterial);
 			}
@@ -89,7 +89,7 @@ namespace Drasario.GCU3.Graphics.Water
 		/// </summary>
 		public void SetType(WaterType type)
 		{
-			if (Type != type)
+			if (Type != type && isActiveAndEnabled)
 			{
 				if (Type == WaterType.Rect)
 				{
