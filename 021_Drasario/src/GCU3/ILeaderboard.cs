@@ -64,8 +64,8 @@ namespace Drasario.GCU3
 		
 		/// <summary>
 		/// Because this is async void, the item is added after the statistics await finishes, and
-		/// the caller cannot await that. vehicleIp was read before the await, so a value of 0 or
-		/// below is what gets stored.
+		/// the caller cannot await that. vehicleIp is read again after the await, so the computed
+		/// value is what gets stored.
 		/// </summary>
 		public override async void AddRacer(IRacer racer)
 		{
@@ -81,6 +81,7 @@ namespace Drasario.GCU3
 			if (vehicleIp <= 0)
 			{
 				await vehicleActor.StatisticsModule.ComputeStatisticsAsync();
+				vehicleIp = (int)vehicleActor.StatisticsModule.LatestData.Ip;
 			}
 
 			// Before any score arrives, rank, time and ranking hold max values, which sort a racer
