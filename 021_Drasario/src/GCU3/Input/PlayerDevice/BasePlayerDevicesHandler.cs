@@ -388,7 +388,7 @@ namespace Drasario.GCU3.Input.PlayerDevice
                 return true;
             }
 
-            return true;
+            return false;
         }
 
         protected void ResetTimeBeforeFix()
