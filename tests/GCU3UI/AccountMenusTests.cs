@@ -43,16 +43,18 @@ namespace Drasario.Tests.GCU3UI
 
         /// <summary>
         /// account-new.txt: a malformed e-mail refused, then an address that the account server finds free; the new
-        /// account's menus typed into in turn; the server refuses the creation, the e-mail check shows, skip ends the flow.
+        /// account's menus typed into in turn; the server refuses the creation, the terms show again (no e-mail check),
+        /// back to the e-mail menu, skip ends the flow.
         /// </summary>
         [Fact]
-        public void NewAccountMenusLeadToTheRefusedCreationThenTheEmailCheck()
+        public void NewAccountMenusLeadToTheRefusedCreationThenBackToTheTerms()
         {
             using var run = new TitleScreenRun();
             run.Play("account-new.txt");
             string[] menus = { nameof(MyDorvoliaEmailMenu), nameof(MyDorvoliaNewAccountDateOfBirthMenu), nameof(MyDorvoliaNewAccountUsernameMenu),
                 nameof(MyDorvoliaNewAccountPasswordMenu), nameof(MyDorvoliaTermsAndConditionMenu), nameof(MyDorvoliaVerifyEmailMenu), nameof(TitleScreenMenu) };
-            Assert.Equal(menus, run.Contexts.Where(menus.Contains).Distinct());
+            Assert.Equal(new[] { menus[0], menus[1], menus[2], menus[3], menus[4], menus[4], menus[3], menus[2], menus[1], menus[0], menus[6] },
+                run.Contexts.Where(menus.Contains));
             Assert.NotNull(run.Focused<TitleScreenMenu>());
             Assert.Empty(run.Exceptions);
         }

@@ -13,6 +13,7 @@ namespace Drasario.GCU3.MyDorvolia
     internal sealed class MyDorvoliaCreateAccountFSMState : IMyDorvoliaFSMState
     {
         private MyDorvoliaFormContext _formContext;
+        private bool _userCreated;
 
         public MyDorvoliaCreateAccountFSMState(MyDorvoliaFiniteStateMachine parentFsm, MyDorvoliaFormContext formContext) : base(parentFsm, MyDorvoliaStates.CreateNewAccount)
         {
@@ -40,11 +41,13 @@ namespace Drasario.GCU3.MyDorvolia
         /// </summary>
         private async void CreateDorvoliaUserAndContinue()
         {
+            _userCreated = false;
             await CreateDorvoliaUser();
 
-            // Runs even after a failed creation, which has already transitioned to
-            // TermsAndConditions, so this second transition is attempted from that state.
-            TransitionTo(MyDorvoliaStates.VerifyEmailValidation);
+            // Only after a successful creation; a failed creation has already transitioned to
+            // TermsAndConditions.
+            if (_userCreated)
+                TransitionTo(MyDorvoliaStates.VerifyEmailValidation);
         }
 
         private async Task CreateDorvoliaUser()
@@ -104,6 +107,7 @@ namespace Drasario.GCU3.MyDorvolia
             // as account linking, are authenticated.
             _formContext.JwtToken = response.Response.Token;
             DorvoliaService.Instance.JwtToken = _formContext.JwtToken;
+            _userCreated = true;
 
             IDrasarioLogger.Log<GCU3Tags.MyDorvolia>(GetType().Name, $"Successfully create a user to MyDorvolia services: {response.Response.data}");
         }

@@ -104,9 +104,10 @@ namespace Drasario.GCU3.MyDorvolia
             _fsm.AddTransition(termsAndConditionFSMState, createAccountFSMState);
 
             _fsm.AddState(createAccountFSMState);
-            // Account creation only leads forward to email verification; a failed creation's move
-            // back to the terms screen is not among these transitions.
+            // Account creation leads forward to email verification, or back to the terms screen
+            // when the creation fails.
             _fsm.AddTransition(createAccountFSMState, verifyEmailValidationFSMState);
+            _fsm.AddTransition(createAccountFSMState, termsAndConditionFSMState);
 
             _fsm.AddState(verifyEmailValidationFSMState);
             _fsm.AddTransition(verifyEmailValidationFSMState, linkAccountFSMState);
