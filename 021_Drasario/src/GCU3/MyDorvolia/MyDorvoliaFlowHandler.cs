@@ -48,6 +48,10 @@ namespace Drasario.GCU3.MyDorvolia
         {
             IDrasarioLogger.Log<Tags.Flow>(GetType().Name, $"Start MyDorvolia flow at {startState}.");
             MyDorvoliaMenusContainer myDorvoliaMenusContainer = await LoadAndInstantiateMyDorvoliaMenus();
+            if (myDorvoliaMenusContainer == null)
+            {
+                return;
+            }
             _myDorvoliaMenusContainerGameObject = myDorvoliaMenusContainer.gameObject;
             _myDorvoliaFiniteStateMachine = new MyDorvoliaFiniteStateMachine(myDorvoliaMenusContainer, _myDorvoliaSettings.PlaystationLinkPlatformSettings, startState);
             // Dispose on quit nulls the machine during the delay below; the null check after it
@@ -79,8 +83,13 @@ namespace Drasario.GCU3.MyDorvolia
 
         private async Task<MyDorvoliaMenusContainer> LoadAndInstantiateMyDorvoliaMenus()
         {
-            // Instantiate receives null if the asset failed to load.
-            MyDorvoliaMenusContainer myDorvoliaMenusContainer = Object.Instantiate(await LoadMyDorvoliaMenus());
+            MyDorvoliaMenusContainer myDorvoliaMenusContainerPrefab = await LoadMyDorvoliaMenus();
+            // Nothing is instantiated if the asset failed to load.
+            if (myDorvoliaMenusContainerPrefab == null)
+            {
+                return null;
+            }
+            MyDorvoliaMenusContainer myDorvoliaMenusContainer = Object.Instantiate(myDorvoliaMenusContainerPrefab);
             // Kept inactive; the state machine decides which menu to show.
             myDorvoliaMenusContainer.gameObject.SetActive(false);
             return myDorvoliaMenusContainer;
@@ -96,7 +105,8 @@ namespace Drasario.GCU3.MyDorvolia
             }
 
             await _myDorvoliaMenuLoader.LoadingHandle.Task;
-            return _myDorvoliaMenuLoader.GetLoadedAsset().GetComponent<MyDorvoliaMenusContainer>();
+            // The loaded asset is null when the load failed.
+            return _myDorvoliaMenuLoader.GetLoadedAsset()?.GetComponent<MyDorvoliaMenusContainer>();
         }
 
         private void OnApplicationQuitting()
