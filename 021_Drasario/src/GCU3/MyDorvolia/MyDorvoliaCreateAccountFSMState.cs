@@ -53,9 +53,9 @@ namespace Drasario.GCU3.MyDorvolia
         private async Task CreateDorvoliaUser()
         {
             DateTime dob = _formContext.DateOfBirth;
-            // Country and language come from the default thread culture, not the current thread
-            // culture; a null default culture would throw here.
-            CultureInfo threadCurrentCulture = CultureInfo.DefaultThreadCurrentCulture;
+            // Country and language come from the default thread culture, or the current culture
+            // when no default is set.
+            CultureInfo threadCurrentCulture = CultureInfo.DefaultThreadCurrentCulture ?? CultureInfo.CurrentCulture;
             // RegionInfo built from the LCID; a neutral culture with no region makes this
             // constructor throw.
             RegionInfo regionInfo = new RegionInfo(threadCurrentCulture.LCID);

@@ -127,10 +127,10 @@ namespace Drasario.GCU3.MyDorvolia
                 return false;
             }
             
-            // The country comes from the default thread culture's LCID. This throws if no default
-            // culture is set or if the culture is neutral.
+            // The country comes from the default thread culture's LCID, or the current culture's
+            // when no default is set. This throws if the culture is neutral.
             System.Globalization.RegionInfo regionInfo = new System.Globalization.RegionInfo(
-                System.Globalization.CultureInfo.DefaultThreadCurrentCulture.LCID);
+                (System.Globalization.CultureInfo.DefaultThreadCurrentCulture ?? System.Globalization.CultureInfo.CurrentCulture).LCID);
 
             // Zero padded as yyyy-MM-dd, for example 2004-03-07.
             ValidateDateOfBirthRequestDTO validateDateOfBirthRequest = new ValidateDateOfBirthRequestDTO
