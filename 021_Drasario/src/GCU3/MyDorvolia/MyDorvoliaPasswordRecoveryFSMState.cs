@@ -55,6 +55,7 @@ namespace Drasario.GCU3.MyDorvolia
             {
                 IDrasarioLogger.LogDebug<GCU3Tags.MyDorvolia>(GetType().Name, $"Successfully request a password reset.");
                 // Moves on only after the server accepted the request.
+                _formContext.Email = requestDTO.email;
                 TransitionTo(MyDorvoliaStates.PasswordRecoveryConfirmation);
             }
         }
