@@ -46,9 +46,17 @@ namespace Drasario.GCU3.Network
                 IDrasarioLogger.LogDebug<GCU3Tags.Network>("TokenInfo request failed: " + request.error);
                 // Every protocol error, whatever its status, is expected to carry a code/reason
                 // body. If the body is empty or not JSON, the parse fails or message is null, and
-                // reading its code fails.
-                var errorResponse = JsonUtility.FromJson<DorvoliaCodeReasonErrorResponseDTO>(request.downloadHandler.text);
-                return new ServiceResponse<CreateUserResponseDTO, CreateUserError>(ErrorCode(errorResponse.message.code), null);
+                // the error is reported as UNKNOWN.
+                DorvoliaCodeReasonErrorResponseDTO errorResponse = null;
+                try
+                {
+                    errorResponse = JsonUtility.FromJson<DorvoliaCodeReasonErrorResponseDTO>(request.downloadHandler.text);
+                }
+                catch (System.ArgumentException)
+                {
+                    IDrasarioLogger.LogDebug<GCU3Tags.Network>("TokenInfo error body could not be parsed: " + request.downloadHandler.text);
+                }
+                return new ServiceResponse<CreateUserResponseDTO, CreateUserError>(ErrorCode(errorResponse?.message?.code), null);
             }
             else
             {
