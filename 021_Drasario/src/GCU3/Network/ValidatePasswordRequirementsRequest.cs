@@ -87,8 +87,8 @@ namespace Drasario.GCU3.Network
         }
 
         /// <summary>
-        /// Combines every listed code with OR. An empty array returns UNKNOWN (0), and so does any
-        /// unrecognised code, which also discards whatever was combined before it.
+        /// Keeps the last listed code, since the values cannot be combined. An empty array returns
+        /// UNKNOWN (0), and so does any unrecognised code, which also discards whatever was read before it.
         /// </summary>
         private ValidatePasswordRequirementsError ToErrorCode(string[] errorCodes)
         {
@@ -98,22 +98,22 @@ namespace Drasario.GCU3.Network
                 switch (errorCode)
                 {
                     case "password_too_short":
-                        validatePasswordRequirementsError |= ValidatePasswordRequirementsError.PASSWORD_TOO_SHORT;
+                        validatePasswordRequirementsError = ValidatePasswordRequirementsError.PASSWORD_TOO_SHORT;
                         break;
                     case "password_no_lowercase":
-                        validatePasswordRequirementsError |= ValidatePasswordRequirementsError.PASSWORD_NO_LOWERCASE;
+                        validatePasswordRequirementsError = ValidatePasswordRequirementsError.PASSWORD_NO_LOWERCASE;
                         break;
                     case "password_no_uppercase":
-                        validatePasswordRequirementsError |= ValidatePasswordRequirementsError.PASSWORD_NO_UPPERCASE;
+                        validatePasswordRequirementsError = ValidatePasswordRequirementsError.PASSWORD_NO_UPPERCASE;
                         break;
                     case "password_no_digit":
-                        validatePasswordRequirementsError |= ValidatePasswordRequirementsError.PASSWORD_NO_DIGIT;
+                        validatePasswordRequirementsError = ValidatePasswordRequirementsError.PASSWORD_NO_DIGIT;
                         break;
                     case "password_no_special_char":
-                        validatePasswordRequirementsError |= ValidatePasswordRequirementsError.PASSWORD_NO_SPECIAL_CHARS;
+                        validatePasswordRequirementsError = ValidatePasswordRequirementsError.PASSWORD_NO_SPECIAL_CHARS;
                         break;
                     case "password_required":
-                        validatePasswordRequirementsError |= ValidatePasswordRequirementsError.PASSWORD_REQUIRED;
+                        validatePasswordRequirementsError = ValidatePasswordRequirementsError.PASSWORD_REQUIRED;
                         break;
                     default:
                         // Stops the loop at the first unrecognised code, so later codes in the
