@@ -62,9 +62,15 @@ namespace Drasario.GCU3.Pilot
 
         private void InitializeModules()
         {
-            // The steering wheel is used without a null check; only a missing gear box stops
-            // initialization here.
+            // A missing steering wheel or gear box stops initialization here.
             Transform steeringWheelTransform = _vehicleTransform.FindChildRecursively(_settings.SteeringWheelTransformName);
+
+            if (steeringWheelTransform == null)
+            {
+                IDrasarioLogger.LogError<GCU3Tags.Driver>(this.GetType().Name, "IK transform " + _settings.SteeringWheelTransformName + " not found. IK fail to init.");
+                return;
+            }
+
             Transform gearBoxTransform = _vehicleTransform.FindChildRecursively(_settings.GearBox);
 
             if (gearBoxTransform == null)
