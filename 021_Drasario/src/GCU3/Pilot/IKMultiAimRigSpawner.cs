@@ -39,7 +39,8 @@ namespace Drasario.GCU3.Pilot
 
         public bool TryGetConstraint(string constrainedObjectName, out MultiAimConstraint constraint)
         {
-            return _constrainedObjectNameToConstraintMap.TryGetValue(constrainedObjectName, out constraint);
+            constraint = null;
+            return _constrainedObjectNameToConstraintMap != null && _constrainedObjectNameToConstraintMap.TryGetValue(constrainedObjectName, out constraint);
         }
 
         #endregion
@@ -64,7 +65,7 @@ namespace Drasario.GCU3.Pilot
 
             // When a rig with this name already exists the method returns early, so _rigGameObject
             // and the constraint map stay null. Dispose then does nothing, and TryGetConstraint
-            // would dereference a null map.
+            // returns false.
             if (rigsRoot.Find(rigName) != null)
             {
                 IDrasarioLogger.Log<GCU3Tags.Driver>(GetType().Name, $"{rigName} already created, value of the existing rig are kept.");
