@@ -85,9 +85,18 @@ namespace Drasario.GCU3.PlayGo
             // Once the handler reports finished, polling stops, so the finished event fires from
             // Update at most once per finish.
             if (!_isInitialized
-                || _handler ==  null
-                || _handler.IsFinished())
+                || _handler ==  null)
             {
+                return;
+            }
+
+            if (_handler.IsFinished())
+            {
+                if (!_wasFinished)
+                {
+                    _wasFinished = true;
+                    _playGoFinishedEvent?.Invoke();
+                }
                 return;
             }
 
@@ -147,6 +156,7 @@ namespace Drasario.GCU3.PlayGo
             if(isFinished
             && !_wasFinished)
             {
+                _wasFinished = true;
                 _playGoFinishedEvent?.Invoke();
             }
         }
