@@ -302,8 +302,8 @@ namespace Drasario.GCU3.Race.UI
             else if (initialReward is ListReward initialListReward && finalReward is ListReward finalListReward)
             {
                 // Main Currency reward ?
-                var rewards = finalListReward.Rewards;
-                // The main currency text is set from the final list, while the panel gets both the
+                var rewards = initialListReward.Rewards;
+                // The main currency text is set from the initial list, while the panel gets both the
                 // initial and the final list.
                 var mainCurrencyFound = InitMainCurrencyReward(in rewards, currencyTypeDataMapper);
                 InitListReward(initialListReward, rewardMultiplier, finalListReward);
