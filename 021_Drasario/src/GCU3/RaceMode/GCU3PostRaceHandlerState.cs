@@ -52,8 +52,8 @@ namespace Drasario.GCU3.RaceMode
         {
             base.OnEnterState();
 
-            // With a handler, the state stays active after Start; nothing here requests its end,
-            // not even the Finished callback.
+            // With a handler, the state stays active after Start; the Finished callback requests
+            // its end.
             if (_postRaceHandler != null)
             {
                 _postRaceHandler?.Start();
@@ -74,7 +74,7 @@ namespace Drasario.GCU3.RaceMode
         }
 
         /// <summary>
-        /// Only unsubscribes; the state does not end itself when the handler finishes.
+        /// Unsubscribes and requests the state end when the handler finishes.
         /// </summary>
         private void OnPostRaceHandlerFinished()
         {
@@ -82,6 +82,8 @@ namespace Drasario.GCU3.RaceMode
             {
                 _postRaceHandler.Finished -= OnPostRaceHandlerFinished;
             }
+
+            RequestStateEnd();
         }
     }
 }
