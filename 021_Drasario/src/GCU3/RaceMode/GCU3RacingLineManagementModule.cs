@@ -88,10 +88,13 @@ namespace Drasario.GCU3.RaceMode
 
         public override void Delete()
         {
-            // Nothing to clean up when the DOTS manager is already gone, for example on scene
+            // Nothing DOTS-side to clean up when the DOTS manager is already gone, for example on scene
             // unload.
             if (!BaseSceneSingleton<CommonDOTSManager, SingletonNotAutoCreatable>.HasInstance)
+            {
+                base.Delete();
                 return;
+            }
 
             if (BaseSceneSingleton<CommonDOTSManager, SingletonNotAutoCreatable>.Instance.GetMainWorld() is { } dotsWorld)
             {
