@@ -33,6 +33,9 @@ namespace Drasario.GCU3.RaceMode
         // Custom pause tracking to cover the entire placement step.
         private bool _pauseRequested;
 
+        // Set while the state waits for the streamed blocks to install.
+        private bool _waitingForInstalls;
+
         public GCU3VehiclesPlacementStateAtRetry(int stateId, IVehicleGameMode gameMode, int nextStateId = int.MinValue) : base(stateId, gameMode, nextStateId)
         {
             // A missing module is logged but construction goes on, so every later use of the field
@@ -78,10 +81,11 @@ namespace Drasario.GCU3.RaceMode
             Vector3 startFwd = hero.VehicleActor.DynamicsModule.Dynamics.ForwardVector;
             // Streaming has to restart at the hero's placed position and heading, because the
             // mode's first streaming cycle may have used a different position.
+            _waitingForInstalls = true;
+            Block.PostInstallsEvent += OnBlockPostInstallsEvent;
             core.Streaming.Start(startPos, startFwd, true);
 
-            // Finalize.
-            FinalizePlacementAndExit();
+            // Wait for the streamed blocks to install before placing again and finalizing.
         }
 
         private void OnVehiclesPlacedAfterStreaming(IRaceStartPlacingModule raceStartPlacingModule, bool success)
@@ -96,6 +100,7 @@ namespace Drasario.GCU3.RaceMode
 
         private void OnBlockPostInstallsEvent(NodeLinkList<Block> blocks, DeformContext context)
         {
+            _waitingForInstalls = false;
             Block.PostInstallsEvent -= OnBlockPostInstallsEvent;
 
             if (_raceStartPlacingModule != null)
@@ -169,6 +174,18 @@ namespace Drasario.GCU3.RaceMode
             base.OnExitState();
         }
 
+        public override void OnUpdate(float deltaTime)
+        {
+            base.OnUpdate(deltaTime);
+
+            // Blocks already loaded around the start install nothing, so once streaming is idle
+            // the vehicles are placed again without waiting for an install.
+            if (_waitingForInstalls && !Track.Current.Streaming.IsLoadingOrUnloading)
+            {
+                OnBlockPostInstallsEvent(null, null);
+            }
+        }
+
         private void FinalizePlacementAndExit()
         {
             // The AI module, when present, is told placements are final before the pause lifts and
@@ -207,6 +224,7 @@ namespace Drasario.GCU3.RaceMode
                 _blackFadeMenu = null;
             }
 
+            _waitingForInstalls = false;
             // Removing a handler that was never added does nothing, so this is fine on every exit
             // path.
             Block.PostInstallsEvent -= OnBlockPostInstallsEvent;
