@@ -153,8 +153,8 @@ namespace Drasario.GCU3.RaceMode
             GentleRunRaceModeSetup gentleRunRaceModeSetup = currentSetup as GentleRunRaceModeSetup;
             _timerDefaultValue = gentleRunRaceModeSetup.DefaultTimerValue;
             _timerMaxValue = gentleRunRaceModeSetup.TimerMaxValue;
-            // Read before OnGameModeStart sets the split-screen flag, so when this runs first the
-            // solo score is the one used.
+            // The split-screen flag is set only in OnGameModeStart, which then switches to the
+            // split-screen score; until then the solo score is used.
             int scoreToReach = _isSplitScreenEnabled ? gentleRunRaceModeSetup.ScoreToReachInSplitScreen : gentleRunRaceModeSetup.ScoreToReachInSolo;
             // Chosen so that reaching scoreToReach points is worth a full timer, e.g. a max of 60
             // s with 1200 points gives 0.05 s per point. A score of zero divides by zero.
@@ -180,6 +180,12 @@ namespace Drasario.GCU3.RaceMode
             _racers = new List<IRacer>();
             racersManager.GetPlayerRacers(ref _racers);
             _isSplitScreenEnabled = _racers.Count > 1;
+            if (_isSplitScreenEnabled &&
+                GCU3RaceModeHelpers.TryGetCurrentRaceModeSetup(out IRaceModeSetup currentSetup) &&
+                currentSetup is GentleRunRaceModeSetup gentleRunRaceModeSetup)
+            {
+                _pointsToSecondsCoeff = _timerMaxValue / gentleRunRaceModeSetup.ScoreToReachInSplitScreen;
+            }
             _currentTriggers = new List<IDriveRatingTrigger>();
             _cumulatedPointsPerTrigger = new Dictionary<IDriveRatingTrigger, float>();
             PauseManager.Instance.RegisterPausable(this);
@@ -287,12 +293,13 @@ namespace Drasario.GCU3.RaceMode
                     // Only the points gained since the last frame are added; the stored baseline
                     // is then moved forward so nothing is counted twice.
                     float triggerPointsToAdd = trigger.CumulatedPoints - pointsWhenActivated;
-                    // Rounding to whole points each frame means small gains under half a point are
-                    // lost.
-                    UpdateDriveRatingScore(Mathf.RoundToInt(triggerPointsToAdd));
+                    // Whole points are added each frame; the baseline moves only by what was
+                    // added, so fractions carry over to later frames.
+                    int roundedPointsToAdd = Mathf.RoundToInt(triggerPointsToAdd);
+                    UpdateDriveRatingScore(roundedPointsToAdd);
                     // Writing over an existing key does not change the dictionary's keys, so this
                     // is fine while looping over the list.
-                    _cumulatedPointsPerTrigger[trigger] = trigger.CumulatedPoints;
+                    _cumulatedPointsPerTrigger[trigger] = pointsWhenActivated + roundedPointsToAdd;
                     _driveRatingTriggerActivatedEvent?.Invoke(trigger);
                 }
             }
