@@ -77,7 +77,7 @@ namespace Drasario.GCU3.RaceMode
                 return;
             }
 
-            InitializeComponents(_entityManager, _playerEntity);
+            InitializeComponents();
             _isActivated = true;
         }
 
@@ -100,7 +100,7 @@ namespace Drasario.GCU3.RaceMode
             // Components are not added here; they wait for the first race start, when an opponent
             // may be known.
             _raceMode = GameModeManager.Instance.CurrentGameMode as Drasario.Racing.Game.RaceMode;
-            _raceModeData = _raceMode.Data as GCU3RaceModeData;
+            _raceModeData = _raceMode != null ? _raceMode.Data as GCU3RaceModeData : null;
 
             if (_raceMode == null || _raceModeData == null)
             {
