@@ -190,8 +190,11 @@ namespace Drasario.GCU3.RaceMode.Traffic
         {
             ClearTraffic();
 
-            _racemode.RestartRace -= OnRestartRace;
-            _racemode.RaceStarted -= OnRaceStarted;
+            if (_racemode != null)
+            {
+                _racemode.RestartRace -= OnRestartRace;
+                _racemode.RaceStarted -= OnRaceStarted;
+            }
 
             GCU3RaceModeHelpers.RemoveRacingLineVisibilityPreventer(this);
 
