@@ -156,6 +156,12 @@ namespace Drasario.GCU3.RaceMode.Traffic
             
             var count = _trafficActorsDistanceData.Length;
             
+            hasPositionChanged = _activeTrafficActors.Count != count;
+            for (int i = 0; i < count && !hasPositionChanged; ++i)
+            {
+                hasPositionChanged = _activeTrafficActors[i] != _entityToTrafficActor[_trafficActorsDistanceData[i].entity];
+            }
+            
             _activeTrafficActors.Clear();
             for (int i = 0; i < count; ++i)
             {
