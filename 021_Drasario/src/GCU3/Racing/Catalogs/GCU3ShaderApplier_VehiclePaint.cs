@@ -143,9 +143,12 @@ namespace Drasario.GCU3.Racing.Catalogs
             // A failed load yields null, so the tattoo keyword can be on while the texture is
             // empty.
             Texture result = tattooTexHandle.Status == AsyncOperationStatus.Succeeded ? tattooTexHandle.Result : null;
-            // The handle is released right after the result is read, so the texture set on the
-            // material is no longer held by this load.
-            Addressables.Release(tattooTexHandle);
+            // The handle is kept after a successful load, so the texture set on the material
+            // stays held by this load; a failed load's handle is released here.
+            if (tattooTexHandle.Status != AsyncOperationStatus.Succeeded)
+            {
+                Addressables.Release(tattooTexHandle);
+            }
             
             return result;
         }
