@@ -96,6 +96,7 @@ namespace Drasario.GCU3.Save
             SaveResult saveResult = SaveResult.Error;
             try
             {
+                _encoderBuilder?.Clear();
                 if (JsonEncoder.SerializeAll(_encoder, ref saveData, key, out var serializedSaveData) == false)
                 {
                     IDrasarioLogger.LogError<GameTags.Save>($"Issue while trying to encode JSON {_localFilePath}. Check formatting.");
@@ -111,8 +112,8 @@ namespace Drasario.GCU3.Save
                         saveResult = SavegameWriter.Instance.Save(serializedSaveData, _localFilePath);
                     }
 
-                    // Clears the builder only after a successful encode. If encoding fails or
-                    // throws, its contents remain in the builder.
+                    // Clears the builder after a successful encode. Output left by a failed or
+                    // throwing encode is cleared before the next encode starts.
                     _encoderBuilder.Clear();
                     if (saveResult != SaveResult.Success)
                     {
