@@ -64,8 +64,8 @@ namespace Drasario.GCU3.Sensors.Attributes
             // Iterate through all assemblies
             for (int i = 0; i < assemblys.Length; i++)
             {
-                // One assembly that cannot be reflected logs and rethrows, aborting the scan of
-                // the remaining assemblies.
+                // One assembly that cannot be fully reflected logs, keeps the types that did load,
+                // and the scan of the remaining assemblies continues.
                 try
                 {
                     // Get all types in the assembly
@@ -83,7 +83,13 @@ namespace Drasario.GCU3.Sensors.Attributes
                 catch (ReflectionTypeLoadException reflectionTypeLoadException)
                 {
                     IDrasarioLogger.Log<CommonRuntimeTags>( assemblys[i].FullName + "=> Exception in FindTypesWithAttribute : The assembly " + assemblys[i].FullName + " seems impossible to reflect into. Exception : " + reflectionTypeLoadException, null);
-                    throw;
+                    foreach (Type loadedType in reflectionTypeLoadException.Types)
+                    {
+                        if (loadedType != null && loadedType.IsDefined(attributeType))
+                        {
+                            list.Add(loadedType);
+                        }
+                    }
                 }
                
             }
