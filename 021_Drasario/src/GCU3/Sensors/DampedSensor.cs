@@ -69,7 +69,7 @@ namespace Drasario.GCU3.Sensors
                 var deltaTime = Time.deltaTime;
                 // With Speed 10, Acceleration 20 and a 0.1 s frame, the velocity rises by 2 per
                 // frame until it reaches 10. An infinite acceleration jumps straight to Speed.
-                _currentVelocity = Mathf.MoveTowards(_currentVelocity, _sensorAsset.Speed, _sensorAsset.Acceleration * deltaTime);
+                _currentVelocity = float.IsPositiveInfinity(_sensorAsset.Acceleration) ? _sensorAsset.Speed : Mathf.MoveTowards(_currentVelocity, _sensorAsset.Speed, _sensorAsset.Acceleration * deltaTime);
                 _dampedValue = Mathf.MoveTowards(_dampedValue, value, _currentVelocity * deltaTime);
             }
             else
