@@ -15,10 +15,9 @@ namespace Drasario.GCU3.Sensors
 
         public override float RetrieveValue()
         {
-            if (VehicleDynamics == null)
+            if (VehicleDynamics == null || !VehicleDynamics.HasDynamics)
                 return 0;
 
-            // Unlike the acceleration sensor, this does not check HasDynamics first.
             return VehicleDynamics.Dynamics.ElapsedTime;
         }
 

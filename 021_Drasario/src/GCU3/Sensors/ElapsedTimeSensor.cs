@@ -15,10 +15,10 @@ namespace Drasario.GCU3.Sensors
 
         public override float RetrieveValue()
         {
-            if (VehicleDynamics == null)
+            if (VehicleDynamics == null || !VehicleDynamics.HasDynamics)
                 return 0;
 
-            // HasDynamics is not checked before Dynamics is read.
+            // HasDynamics is checked before Dynamics is read.
             return VehicleDynamics.Dynamics.ElapsedTime;
         }
 
