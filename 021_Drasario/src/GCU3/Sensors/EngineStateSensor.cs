@@ -26,7 +26,7 @@ namespace Drasario.GCU3.Sensors
     public override float RetrieveValue()
     {
       // Without dynamics there is no engine to read, so the fixed default is reported.
-      if (VehicleDynamics == null)
+      if (VehicleDynamics == null || !VehicleDynamics.HasDynamics)
         return DEFAULT_VALUE;
 
       // The raw native state is cast through the engine state enum, so the reported number follows that

@@ -128,7 +128,7 @@ namespace Drasario.GCU3.Sensors
       if (frame == _updatedFrame)
         return;
 
-      if (VehicleDynamics == null)
+      if (VehicleDynamics == null || !VehicleDynamics.HasDynamics)
       {
         // With no dynamics, the engine-off start values are set once and then held unchanged.
         if (_updatedFrame == int.MinValue)

@@ -11,7 +11,7 @@ namespace Drasario.GCU3.Sensors
   {
     public override float RetrieveValue()
     {
-      if (VehicleDynamics == null)
+      if (VehicleDynamics == null || !VehicleDynamics.HasDynamics)
         return -1f;
 
       // The ratio id is shifted down by one, so id 0 reads -1, the same value as a missing

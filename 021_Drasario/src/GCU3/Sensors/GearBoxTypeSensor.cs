@@ -11,7 +11,7 @@ namespace Drasario.GCU3.Sensors
   {
     public override float RetrieveValue()
     {
-      if (VehicleDynamics == null)
+      if (VehicleDynamics == null || !VehicleDynamics.HasDynamics)
         return 0f;
 
       // Automatic reads 0 and manual reads 1. A vehicle without dynamics also reads 0, the same as
