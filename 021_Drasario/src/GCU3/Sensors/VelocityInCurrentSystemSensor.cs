@@ -48,11 +48,17 @@ namespace Drasario.GCU3.Sensors
             {
                 // These sensors are created directly, not through the module cache, so they are
                 // not shared and are not disposed with this one.
-                _metricSensor = IFactory<ISensorAsset, ISensor>.Create(velocitySensorAsset.MetricSensorAsset);
-                _metricSensor.Setup(velocitySensorAsset.MetricSensorAsset, actor);
+                if (velocitySensorAsset.MetricSensorAsset != null)
+                {
+                    _metricSensor = IFactory<ISensorAsset, ISensor>.Create(velocitySensorAsset.MetricSensorAsset);
+                    _metricSensor.Setup(velocitySensorAsset.MetricSensorAsset, actor);
+                }
                 
-                _imperialSensor = IFactory<ISensorAsset, ISensor>.Create(velocitySensorAsset.ImperialSensorAsset);
-                _imperialSensor.Setup(velocitySensorAsset.ImperialSensorAsset, actor);
+                if (velocitySensorAsset.ImperialSensorAsset != null)
+                {
+                    _imperialSensor = IFactory<ISensorAsset, ISensor>.Create(velocitySensorAsset.ImperialSensorAsset);
+                    _imperialSensor.Setup(velocitySensorAsset.ImperialSensorAsset, actor);
+                }
             }
         }
         
