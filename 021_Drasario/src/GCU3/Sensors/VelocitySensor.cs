@@ -13,7 +13,7 @@ namespace Drasario.GCU3.Sensors
         
         public override float RetrieveValue()
         {
-            if (VehicleDynamics == null)
+            if (VehicleDynamics == null || VehicleDynamics.Dynamics == null)
             {
                 return 0f;
             }
