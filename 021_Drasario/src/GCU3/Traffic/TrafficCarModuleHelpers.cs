@@ -892,6 +892,10 @@ namespace Drasario.GCU3.Traffic
             // points at the same route.
             isolatedRoutes.Remove(outermostRouteId);
             routeCircularIndex = isolatedRoutes.IndexOf(currentRouteId);
+            if (isolatedRoutes.Count == 0)
+            {
+                return segmentsPerLaneIndex;
+            }
             bool shouldRemoveRoute = true;
             for (int i = 0; i < routesCount; i++)
             {
@@ -1013,7 +1017,7 @@ namespace Drasario.GCU3.Traffic
                                     // using up an iteration. Clamping at zero stops the counter
                                     // from going negative when the very first route is deferred.
                                     i = math.max(0, i - 1);
-                                    continue;
+                                    break;
                                 }
 
                                 GetNormalizedDistanceFromLimitLinkId(racingLine, currentRouteId, out float normalizedLimitLinkValue);
@@ -1385,10 +1389,10 @@ namespace Drasario.GCU3.Traffic
                     routeLimitGateId = racingLine.GetGateLinkGatesIds(racingLine.GetRoute(routeId).fromGateLinkId).fromGateId;
                 }
 
-                // The gate matches if it lies in the zone's gate range, or if it is the route's
-                // own limit gate: the entrance's last gate or the exit's first gate. Gate ids are
-                // compared by order.
-                if ((gateId >= startGateId && gateId <= endGateId) || gateId == routeLimitGateId)
+                // The gate matches if it lies in the zone's gate range, or if this is the route's
+                // own zone and the gate is the route's limit gate: the entrance's last gate or the
+                // exit's first gate. Gate ids are compared by order.
+                if ((gateId >= startGateId && gateId <= endGateId) || (gateId == routeLimitGateId && TryGetZoneFromRoute(racingLine, routeId, out RacingLineZone routeZone) && routeZone.zoneStartGateId == startGateId && routeZone.zoneEndGateId == endGateId))
                 {
                     zoneId = racingLine.GetCurveId(i);
                     return true;
