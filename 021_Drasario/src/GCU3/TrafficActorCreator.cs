@@ -26,11 +26,11 @@ namespace Drasario.GCU3
 
         public IAsyncOperation CreateActorAsyncOperation(int buildRequestId, bool useDefaultCreationCallback = false)
         {
-            // The factory may return null, for example on the reuse path, and the handler
-            // subscription that follows would then fail.
+            // The factory may return null, for example on the reuse path, and then no handler
+            // is subscribed.
             IAsyncOperation asyncOperation = _trafficActorFactory.CreateActorAsyncOperation(buildRequestId);
 
-            if (useDefaultCreationCallback)
+            if (useDefaultCreationCallback && asyncOperation != null)
             {
                 asyncOperation.Done += OnActorCreated;
             }
@@ -47,7 +47,7 @@ namespace Drasario.GCU3
             IAsyncOperation asyncOperation = CreateActorAsyncOperation(buildRequest.Id);
 
             // Requests prepared for preloading only never get the default callback.
-            if (!useForPreloadingOnly && useDefaultCreationCallback)
+            if (!useForPreloadingOnly && useDefaultCreationCallback && asyncOperation != null)
             {
                 asyncOperation.Done += OnActorCreated;
             }
