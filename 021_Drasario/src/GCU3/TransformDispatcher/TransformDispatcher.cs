@@ -58,9 +58,14 @@ namespace Drasario.GCU3.TransformDispatcher
         /// <param name="overridingTransform">The overriding transform is used only when the root transform is null.</param>
         public void Dispatch(Transform overridingTransform = null)
         {
-            // The ?? operator skips Unity's overloaded null check, so a destroyed root transform
-            // is not replaced by the overriding transform.
-            Transform parentTransformToUse = _rootTransform ?? overridingTransform;
+            // Unity's overloaded null check is used, so a destroyed root transform
+            // is replaced by the overriding transform.
+            Transform parentTransformToUse = _rootTransform != null ? _rootTransform : overridingTransform;
+            if (parentTransformToUse == null)
+            {
+                IDrasarioLogger.LogWarning<GCU3Tags.TransformDispatcher>($"No root transform to dispatch from.");
+                return;
+            }
             var dispatchResult = GetDispatchInfo(parentTransformToUse);
             foreach (var kvp in dispatchResult)
             {
