@@ -93,10 +93,11 @@ namespace Drasario.GCU3.TransformDispatcher
             for (int i = 0; i < childCount; i++)
             {
                 var child = root.GetChild(i);
-                // Once a name matches, the path decides the whole search: a failed ancestor check
-                // returns false without trying later matches elsewhere in the tree.
+                // When a name matches but an ancestor check fails, the search goes on with the
+                // child's descendants and later matches elsewhere in the tree.
                 if (child.name == parentTransformName)
                 {
+                    bool areSubNamesFound = true;
                     // We need to check if every given sub names in all parents (no direct dependency)
                     if (parentSubNames?.Length > 0)
                     {
@@ -107,13 +108,17 @@ namespace Drasario.GCU3.TransformDispatcher
                             bool isFound = FindTransformNameInParents(child, subName);
                             if (!isFound)
                             {
-                                return false;
+                                areSubNamesFound = false;
+                                break;
                             }
                         }
                     }
 
-                    foundTransform = child;
-                    return true;
+                    if (areSubNamesFound)
+                    {
+                        foundTransform = child;
+                        return true;
+                    }
                 }
 
                 var result = TryFindTransformRecursively(child, parentTransformName, parentSubNames, out foundTransform);
