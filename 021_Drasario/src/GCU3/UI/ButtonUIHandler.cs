@@ -37,6 +37,8 @@ namespace Drasario.GCU3.UI
         [SerializeField] private LocalizedTextMeshPro _infoPanelTooltipLocalizedText;
         [SerializeField] private TextMeshProUGUI _infoPanelTooltipText;
 
+        private bool _isTooltipLocalized = true;
+
         [Header("Carousel")]
         [SerializeField] private CarouselHandler _carouselHandler;
 
@@ -170,6 +172,7 @@ namespace Drasario.GCU3.UI
                 return;
             }
 
+            _isTooltipLocalized = true;
             _infoPanelTooltipLocalizedText.enabled = true;
             _infoPanelTooltipLocalizedText.SetUniqueId(localizedKey);
         }
@@ -181,6 +184,7 @@ namespace Drasario.GCU3.UI
                 return;
             }
 
+            _isTooltipLocalized = false;
             _infoPanelTooltipLocalizedText.enabled = false;
             _infoPanelTooltipText.text = tooltipText;
         }
@@ -191,7 +195,7 @@ namespace Drasario.GCU3.UI
         public void EnableTooltip(in bool isEnabled)
         {
             _infoPanelTooltipGameObject.SetActive(isEnabled);
-            _infoPanelTooltipLocalizedText.enabled = isEnabled;
+            _infoPanelTooltipLocalizedText.enabled = isEnabled && _isTooltipLocalized;
         }
 
         public void SetDisabled(in bool isDisabled)
