@@ -47,8 +47,7 @@ namespace Drasario.GCU3.UI.CarDealer
 
         public void MoveCamera(Vector2 moveVector)
         {
-            // _cameraFreeRoam is never assigned in this class, so this call does nothing unless
-            // something else sets it.
+            // _cameraFreeRoam is assigned when free roam is enabled on focus enter.
             if (_cameraFreeRoam != null)
             {
                 _cameraFreeRoam.Move(moveVector);
@@ -74,6 +73,7 @@ namespace Drasario.GCU3.UI.CarDealer
         private void EnableCameraFreeRoam(bool state)
         {
             _carDealerCameraHandler.CurrentFreeRoamCamera.gameObject.SetActive(state);
+            _cameraFreeRoam = state ? _carDealerCameraHandler.CurrentFreeRoamCamera.GetComponent<ClubCamera>() : null;
         }
         #endregion Methods
     }
