@@ -88,10 +88,11 @@ namespace Drasario.GCU3.UI
                 _inputManager.ActiveDeviceDisconnectedEvent += OnDevicePressed;
             }
 
-            // Reset after refreshing so the Next button waits for the next frame's refresh before
-            // counting the delay.
+            // Reset after refreshing so the Next button locks, then refresh again so the delay
+            // starts counting from the next frame.
             _allPlayerHaveDevice = false;
             UpdateNextButton();
+            RefreshDisplay();
         }
 
         public override void Hide()
