@@ -204,8 +204,11 @@ namespace Drasario.GCU3.UI.DriveRating
                 }
             }
 
-            // Unlike LateUpdate, this assumes the text and rating module are set.
-            _multiplierText.text = _prefix + _ratingModule.DriveRatingMultiplier.ToString(_format) + _suffix;
+            // Unlike LateUpdate, this assumes the text is set.
+            if (_ratingModule != null)
+            {
+                _multiplierText.text = _prefix + _ratingModule.DriveRatingMultiplier.ToString(_format) + _suffix;
+            }
         }
     }
 }
