@@ -216,6 +216,7 @@ namespace Drasario.GCU3.UI.DriveRating
             {
                 // The animated path leaves _isShown true until the hide animation stops;
                 // Hide(false) then finishes the reset.
+                _duration = -1f;
                 _director.stopped += OnHideAnimationStopped;
                 _onHideEvent?.Invoke();
                 // Raised when the hide starts, before the animation ends; NotificationStopped is
@@ -225,6 +226,7 @@ namespace Drasario.GCU3.UI.DriveRating
             else
             {
                 _isShown = false;
+                _director.stopped -= OnShowAnimationStopped;
                 _director.Stop();
                 _trigger = null;
                 _settings = null;
