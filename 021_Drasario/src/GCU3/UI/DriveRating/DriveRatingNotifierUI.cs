@@ -424,9 +424,12 @@ namespace Drasario.GCU3.UI.DriveRating
             // Only active side notifications are hidden; pooled ones are already hidden.
             _mainNotification.Hide(animate: false);
 
-            foreach (DriveRatingNotificationUI notification in _activeSideNotifications)
+            if (_activeSideNotifications != null)
             {
-                notification.Hide(animate: false);
+                foreach (DriveRatingNotificationUI notification in _activeSideNotifications)
+                {
+                    notification.Hide(animate: false);
+                }
             }
 
             // No need to play hide animation as it will be overridden on race restart
