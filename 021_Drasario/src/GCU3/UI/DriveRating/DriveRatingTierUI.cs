@@ -37,19 +37,22 @@ namespace Drasario.GCU3.UI.DriveRating
 
         /// <summary>
         /// Plays this tier's director once and completes when it stops; a second Bump before the
-        /// first ends replaces the completion source, leaving the first await pending.
+        /// first ends replaces the completion source and completes the first await.
         /// </summary>
         public async Task Bump()
         {
+            var source = new TaskCompletionSource<TimelineAsset>();
             try
             {
-                _completionSource = new TaskCompletionSource<TimelineAsset>();
+                var previous = _completionSource;
+                _completionSource = source;
+                previous?.TrySetResult(null);
 
                 // Subscribed before Play so a stop raised during Play still completes the task.
                 _director.stopped += OnDirectorStopped;
                 _director.Play();
 
-                await _completionSource.Task;
+                await source.Task;
             }
             catch (TaskCanceledException)
             {
@@ -64,7 +67,8 @@ namespace Drasario.GCU3.UI.DriveRating
             {
                 // Always unsubscribes, so repeated bumps never stack handlers.
                 _director.stopped -= OnDirectorStopped;
-                _completionSource = null;
+                if (_completionSource == source)
+                    _completionSource = null;
             }
         }
 
@@ -72,7 +76,7 @@ namespace Drasario.GCU3.UI.DriveRating
         {
             // Null-conditional because the source is cleared once the bump ends, and a later stop
             // must be ignored.
-            _completionSource?.SetResult(null);
+            _completionSource?.TrySetResult(null);
         }
     }
 }
