@@ -218,6 +218,8 @@ namespace Drasario.GCU3.UI.DriveRating
                 _shineSoundEmitter.Stop();
             }
             
+            TaskCompletionSource<TimelineAsset> pendingSource = _completionSource;
+
             if (animate)
             {
                 await PlayAnimation(_exitTimeline);
@@ -238,6 +240,8 @@ namespace Drasario.GCU3.UI.DriveRating
             _scoringType = TriggerScoringType.Default;
             // Clearing this flag is what ends the shine loops in Show and Shine.
             _isFinalTier = false;
+
+            pendingSource?.TrySetCanceled();
 
             _canvasGroup.alpha = 0;
 
