@@ -148,6 +148,7 @@ namespace Drasario.GCU3.UI
                 // Asking again for the same address returns at once without reloading.
                 if (_addressableLoader.AssetAddress == assetId)
                 {
+                    _isSpriteLoading = false;
                     return true;
                 }
             }
