@@ -73,12 +73,17 @@ namespace Drasario.GCU3.UI
                 return;
             }
 
+            BuildingBlueprintRanked previousBuildingBlueprintRanked = _buildingBlueprintRanked;
+            EngineersAssignementGamemodeModule previousEngineersGamemodeModule = _engineersGamemodeModule;
+
             // Build the items data.
             ScrollableItemsData scrollableItemsData = CreatePassiveScrollableItemsData(buildingBlueprintRanked);
-            // On failure the previous list and handlers stay in place, but the stored building has
-            // already been replaced by the new one.
+            // On failure the previous list and handlers stay in place, and the previous building
+            // and module are restored.
             if (scrollableItemsData == null)
             {
+                _buildingBlueprintRanked = previousBuildingBlueprintRanked;
+                _engineersGamemodeModule = previousEngineersGamemodeModule;
                 return;
             }
 
@@ -132,8 +137,8 @@ namespace Drasario.GCU3.UI
         /// </summary>
         private ScrollableItemsData CreatePassiveScrollableItemsData(BuildingBlueprintRanked buildingBlueprintRanked)
         {
-            // The building is stored before validation, so a failed call still changes which
-            // building later assignments target.
+            // The building is stored before validation; the caller restores the previous one on
+            // failure.
             _buildingBlueprintRanked = buildingBlueprintRanked;
             if (_buildingBlueprintRanked.PassivesExtension == null)
             {
