@@ -55,7 +55,15 @@ namespace Drasario.GCU3.UI.FullscreenDialogue
             // early.
             _displayedStage = stage;
 
-            UpdateStage(await assetsLoader.RetrieveStageAsset(_displayedStage));
+            var stageAsset = await assetsLoader.RetrieveStageAsset(stage);
+
+            // A newer call may have changed the displayed stage while this one was loading.
+            if (_displayedStage != stage)
+            {
+                return;
+            }
+
+            UpdateStage(stageAsset);
         }
 
         /// <summary>
