@@ -117,6 +117,11 @@ namespace Drasario.GCU3.UI.FullscreenDialogue
                 // Both assets load in parallel, and neither is swapped in until both are ready, so
                 // body and props change together.
                 await Task.WhenAll(speakerTask, propsTask);
+                if (_displayedSpeaker != wantedSpeaker)
+                {
+                    // A newer sentence with another speaker was requested meanwhile
+                    return;
+                }
                 UpdateSpeakerBody(speakerTask.Result);
                 UpdateSpeakerProps(propsTask.Result);
             }
