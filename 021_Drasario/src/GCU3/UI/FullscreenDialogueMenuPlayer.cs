@@ -44,10 +44,12 @@ namespace Drasario.GCU3.UI
 
         private void OnMenuHidden()
         {
+            // The script played is done; a listener may queue the next one.
+            _pendingScript = null;
             _dialogueFinishedEvent?.Invoke();
 
-            // A pending script keeps the menu plugged so it can be replayed; otherwise it is
-            // detached and hidden.
+            // A script queued by a listener keeps the menu plugged so it can be played; otherwise
+            // it is detached and hidden.
             if (_pendingScript == null)
             {
                 UnplugAndHideMenu();
