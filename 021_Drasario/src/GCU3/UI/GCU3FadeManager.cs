@@ -17,6 +17,7 @@ namespace Drasario.GCU3.UI
 
         private Preventer<object> _faderRequesters;
         private bool _isFading;
+        private int _fadeVersion;
 
         /// <inheritdoc/>
         public event Action<ICanvasActivationElement, bool> ElementActivationChanged
@@ -82,9 +83,18 @@ namespace Drasario.GCU3.UI
             if (faderWasEmpty)
             {
                 _isFading = true;
+                int fadeVersion = ++_fadeVersion;
                 // Only the first requester triggers a fade; later ones get an already completed
                 // task and the screen just stays covered.
-                return _fader.FadeIn(durationIfFade);
+                Task fadeInTask = _fader.FadeIn(durationIfFade);
+                fadeInTask.ContinueWith((completedTask) =>
+                {
+                    if (fadeVersion == _fadeVersion)
+                    {
+                        _isFading = false;
+                    }
+                }, TaskContinuationOptions.ExecuteSynchronously);
+                return fadeInTask;
             }
             
             return Task.CompletedTask;
@@ -107,11 +117,17 @@ namespace Drasario.GCU3.UI
             if (faderWasNotEmpty && ((IPreventer<object>)_faderRequesters).IsEmpty())
             {
                 _isFading = true;
+                int fadeVersion = ++_fadeVersion;
                 _elementActivationChangedEvent?.Invoke(this, true);
 
                 Task<CanvasGroupFader.FadeResult> fadeTask = _fader.FadeOut(durationIfFade);
                 fadeTask.ContinueWith((completedTask) =>
                 {
+                    if (fadeVersion == _fadeVersion)
+                    {
+                        _isFading = false;
+                    }
+
                     // Deactivation is reported only when the fade-out succeeds; a canceled or
                     // faulted fade leaves the element reported active.
                     if (completedTask.IsCompletedSuccessfully)
