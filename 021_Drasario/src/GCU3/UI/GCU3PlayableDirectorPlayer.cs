@@ -5,7 +5,7 @@ using UnityEngine.Playables;
 namespace Drasario.GCU3.UI
 {
     /// <summary>
-    /// Restarts a PlayableDirector from the beginning, stops it, or jumps it to a fixed time.
+    /// Restarts a PlayableDirector from the beginning, stops it, or jumps it to its end.
     /// </summary>
     public class GCU3PlayableDirectorPlayer : MonoBehaviour
     {
@@ -67,8 +67,8 @@ namespace Drasario.GCU3.UI
                 return;
             }
             
-            // Time 1 is the end only for a timeline that lasts one second.
-            _playableDirector.time = 1f;
+            // The timeline's duration is its end, whatever its length.
+            _playableDirector.time = _playableDirector.duration;
             _playableDirector.Evaluate();
             _playableDirector.Stop();
         }
