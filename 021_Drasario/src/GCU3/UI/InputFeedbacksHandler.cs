@@ -211,12 +211,18 @@ namespace Drasario.GCU3.UI
                 return InputSystem.settings.defaultHoldTime;
             }
 
-            _durationStringBuilder = new StringBuilder(interactionString);
+            int durationStart = interactionString.IndexOf(HOLD_DURATION_STRING, System.StringComparison.Ordinal) + HOLD_DURATION_STRING.Length;
+            int durationEnd = interactionString.IndexOfAny(new[] { ',', ')' }, durationStart);
+            if (durationEnd < 0)
+            {
+                durationEnd = interactionString.Length;
+            }
+            _durationStringBuilder = new StringBuilder(interactionString, durationStart, durationEnd - durationStart, durationEnd - durationStart);
             _durationStringBuilder.Replace(HOLD_DURATION_STRING, string.Empty);
             _durationStringBuilder.Replace(")", string.Empty);
             
-            // Parsing works only when Hold(duration=x) is the sole interaction; any other text
-            // left in the string makes float.Parse throw. The invariant culture expects a dot
+            // Only the duration value of Hold(duration=x) is parsed; other parameters and
+            // interactions are skipped. The invariant culture expects a dot
             // decimal separator.
             return float.Parse(_durationStringBuilder.ToString(), CultureInfo.InvariantCulture);
         }
