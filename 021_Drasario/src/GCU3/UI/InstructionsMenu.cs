@@ -151,6 +151,7 @@ namespace Drasario.GCU3.UI
             }
             else
             {
+                _dynamicBackgroundImage.gameObject.SetActive(true);
                 _dynamicBackgroundImage?.LoadSprite(backgroundImageReference.AssetGUID);
             }
 
