@@ -28,6 +28,7 @@ namespace Drasario.GCU3.UI
 
 		private void OnDestroy()
 		{
+			IGenericManager<GameModeManager>.ManagerLoaded -= OnGameModeManagerLoaded;
 			if (_raceMode != null)
 			{
 				_raceMode.RaceStarted -= OnRaceStarted;
@@ -55,7 +56,7 @@ namespace Drasario.GCU3.UI
 			}
 			else
 			{
-				// Subscribed only when no manager exists yet. This handler is never removed.
+				// Subscribed only when no manager exists yet. This handler is removed in OnDestroy.
 				IGenericManager<GameModeManager>.ManagerLoaded += OnGameModeManagerLoaded;
 			}
 		}
