@@ -319,7 +319,8 @@ namespace Drasario.GCU3.UI
 
         /// <summary>
         /// Keeps the current windowed size in the list. If it matches an existing entry, any
-        /// earlier inserted entry is removed and the matching index is returned. Otherwise the new
+        /// earlier inserted entry other than that one is removed and the matching index is
+        /// returned. Otherwise the new
         /// size replaces the previous inserted entry and the list is sorted again. Returns the
         /// index of the entry to select.
         /// </summary>
@@ -330,7 +331,7 @@ namespace Drasario.GCU3.UI
             if (nearestResolution.width == width
                 && nearestResolution.height == height)
             {
-                if (_windowedCustomResolutionIndex != -1)
+                if (_windowedCustomResolutionIndex != -1 && _windowedCustomResolutionIndex != nearestResolutionIndex)
                 {
                     _availableResolution.RemoveAt(_windowedCustomResolutionIndex);
 
@@ -529,10 +530,10 @@ namespace Drasario.GCU3.UI
             GCU3GraphicsPreset.GraphicsModeOption graphicsMode = (GCU3GraphicsPreset.GraphicsModeOption)id;
 
             // Without a Balanced entry the selector holds only two items, so the raw index does
-            // not match the enum. The value is stepped past Balanced, up or down depending on the
-            // previous mode.
-            if (!_graphicsModeHasBalancedOption && graphicsMode != GCU3GraphicsPreset.GraphicsModeOption.Balanced)
-                graphicsMode = _pendingGraphicsMode < graphicsMode ? graphicsMode + 1 : graphicsMode - 1;
+            // not match the enum. The second entry is stepped past Balanced to the following
+            // mode.
+            if (!_graphicsModeHasBalancedOption && graphicsMode == GCU3GraphicsPreset.GraphicsModeOption.Balanced)
+                graphicsMode = graphicsMode + 1;
 
             _pendingGraphicsMode = graphicsMode;
         }
@@ -979,6 +980,7 @@ namespace Drasario.GCU3.UI
         private void InitScreen()
         {
             // Type screen
+            _windowedCustomResolutionIndex = -1;
             GCU3GraphicsPreset.DisplayOption displayOption = GCU3GraphicsPreset.FullscreenModeToDisplayOption(Screen.fullScreenMode);
             GetAllowedResolution(displayOption == GCU3GraphicsPreset.DisplayOption.Windowed);
 
