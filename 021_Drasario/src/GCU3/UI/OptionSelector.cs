@@ -190,6 +190,8 @@ namespace Drasario.GCU3.UI
                 {
                     UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.MenuValueChange);
                 }
+#else
+                SendEventIfIndexChanged(previousIndex);
 #endif // FMODUNITY_AVAILABLE
                 _buttonLeft.TrySetPressedState();
             }
@@ -203,6 +205,8 @@ namespace Drasario.GCU3.UI
                 {
                     UISoundManagerFMOD.Instance.PlayUIAction(UISoundAction.MenuValueChange);
                 }
+#else
+                SendEventIfIndexChanged(previousIndex);
 #endif // FMODUNITY_AVAILABLE
                 _buttonRight.TrySetPressedState();
             }
