@@ -93,6 +93,44 @@ namespace Drasario.Tests.GCU3Race
             Assert.False(grazing.IsGrazingCrossedZone);
         }
 
+        // A traffic car's grazing zone entered on the same frame by a car being put back on the track and by a car passing
+        // it: the passing car's entry is counted all the same (one car grazed, inside a zone).
+        [Fact]
+        public void GrazingZoneCountsACarEnteringBesideOneBeingPutBackOnTheTrack()
+        {
+            using var world = new World("Grazing");
+            EntityManager em = world.EntityManager;
+            Entity trafficCar = em.CreateEntity();
+            Entity Car(ContextState backOnTrack)
+            {
+                Entity car = em.CreateEntity();
+                em.AddComponentData(car, new GrazingContextComponentData());
+                em.AddComponentData(car, new BackOnTrackExecutionContextComponentData { NativeBackOnTrackExecutionContext = new NativeBackOnTrackExecutionContext { NativeContext = new NativeContext { State = backOnTrack } } });
+                em.AddComponentData(car, new Unity.Physics.PhysicsVelocity { Linear = new float3(0f, 0f, 20f) });
+                em.AddComponentData(car, Unity.Transforms.LocalTransform.FromPositionRotationScale(new float3(0f, 0f, -5f), quaternion.identity, 1f));
+                em.AddBuffer<Drasario.Physics.DOTS.StatefulCollisionEvent>(car);
+                return car;
+            }
+            Entity resetCar = Car(ContextState.Activated), passingCar = Car(ContextState.Disabled);
+
+            Entity zone = em.CreateEntity();
+            em.AddComponent<ActivateTag>(zone);
+            em.AddComponent<GrazingTriggerTag>(zone);
+            em.AddComponentData(zone, new Drasario.Physics.Dynamics.CarryColliderComponentData { ParentEntity = trafficCar, RotationOffset = quaternion.identity });
+            em.AddComponentData(zone, new Unity.Physics.PhysicsVelocity());
+            em.AddComponentData(zone, Unity.Transforms.LocalTransform.FromPositionRotationScale(float3.zero, quaternion.identity, 1f));
+            var events = em.AddBuffer<Drasario.Physics.DOTS.StatefulTriggerEvent>(zone);
+            events.Add(new Drasario.Physics.DOTS.StatefulTriggerEvent(zone, resetCar, 0, 1));
+            events.Add(new Drasario.Physics.DOTS.StatefulTriggerEvent(zone, passingCar, 0, 2));
+
+            world.CreateSystem<Drasario.GCU3.Dynamics.System.GrazingContextTriggerSystem>().Update(world.Unmanaged);
+            em.CompleteAllTrackedJobs();
+
+            NativeGrazingContext passing = em.GetComponentData<GrazingContextComponentData>(passingCar).NativeGrazingContext;
+            Assert.True(passing.IsTheVehicleInsideAGrazingZone);
+            Assert.Equal(1, passing.NumberOfGrazedVehicles);
+        }
+
         // A marker of the race's AR overlay destroyed while the overlay still lists it: the overlay's next frames leave
         // it out, with no exception logged.
         [Fact]
