@@ -131,6 +131,19 @@ namespace Drasario.Tests.GCU3Race
             Assert.Equal(1, passing.NumberOfGrazedVehicles);
         }
 
+        // The orbital racing camera's stick pushed straight right (no vertical part) puts the camera on the same side as the
+        // stick pushed right and a hair up: the angle does not jump to the other side of the car.
+        [Fact]
+        public void OrbitalCameraStickStraightSidewaysKeepsTheSideOfTheNearbyAngles()
+        {
+            Engine.Reset();
+            var module = new GameObject("OrbitalCamera").AddComponent<Drasario.GCU3.Camera.OrbitalRacingCameraModule>();
+            MethodInfo computeAngle = typeof(Drasario.GCU3.Camera.OrbitalRacingCameraModule).GetMethod("ComputeAngle", BindingFlags.Instance | BindingFlags.NonPublic);
+            float Angle(Vector2 stick) => (float)computeAngle.Invoke(module, new object[] { stick, false });
+
+            Assert.Equal(Angle(new Vector2(1f, 0.001f)), Angle(new Vector2(1f, 0f)), 0.1f);
+        }
+
         // A marker of the race's AR overlay destroyed while the overlay still lists it: the overlay's next frames leave
         // it out, with no exception logged.
         [Fact]
