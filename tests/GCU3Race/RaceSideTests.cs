@@ -7,6 +7,7 @@ using Drasario.DOTS;
 using Drasario.GCU3.Ai.DOTS;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Dynamics;
+using Drasario.GCU3.UI.DriveRating;
 using Drasario.Vehicle.DOTS;
 using Drasario.Tests.AiDOTS;
 using Unity.Entities;
@@ -165,6 +166,41 @@ namespace Drasario.Tests.GCU3Race
             Application.logMessageReceived -= onLog;
 
             Assert.Empty(exceptions);
+        }
+
+        // A race restarted whose car has no drive rating (no rating module: a classic race): the HUD's drive rating
+        // multiplier and notifier, disabled at their initialization, reset on the restart with no exception.
+        [Fact]
+        public void DriveRatingHudWithoutRatingModuleResetsOnTheRaceRestart()
+        {
+            var car = new GameObject("Car").AddComponent<Drasario.Racing.Actor.VehicleActor.VehicleActor>();
+            var race = new Drasario.Racing.Actor.VehicleActor.VehicleActorRaceModule(car, false);
+            car.OnBeforeModulesCreated();
+            car.RaceModule = race;
+            var view = new Drasario.Racing.Racer.RacerView(new Drasario.Racing.Racer.Racer(0, car, null));
+            var positive = Ui<UnityEngine.UI.Image>();
+            var gauge = Ui<DriveRatingMultiplierUI>(("_positiveFillImage", positive), ("_negativeFillImage", Ui<UnityEngine.UI.Image>()),
+                ("_positiveColorGradient", new Gradient()), ("_negativeColorGradient", new Gradient()), ("_multiplierText", Ui<TMPro.TextMeshProUGUI>()));
+            var notifier = Ui<DriveRatingNotifierUI>(
+                ("_mainNotification", Ui<DriveRatingNotificationUI>(("_director", Ui<UnityEngine.Playables.PlayableDirector>()), ("_pointsText", Ui<TMPro.TextMeshProUGUI>()))),
+                ("_tiers", Ui<DriveRatingTiersUI>(("_shineSoundEmitter", Ui<FMODUnity.StudioEventEmitter>()), ("_canvasGroup", Ui<CanvasGroup>()))));
+            gauge.Initialize(view);
+            notifier.Initialize(view);
+            positive.fillAmount = 0.5f;
+
+            race.OnRaceRestarted();
+
+            Assert.False(gauge.gameObject.activeSelf || notifier.gameObject.activeSelf);
+            Assert.Equal(0f, positive.fillAmount);
+        }
+
+        /// <summary>A component on a new object, with its serialized fields set.</summary>
+        private static T Ui<T>(params (string field, object value)[] fields) where T : Component
+        {
+            T ui = new GameObject(typeof(T).Name).AddComponent<T>();
+            foreach (var (field, value) in fields)
+                typeof(T).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ui, value);
+            return ui;
         }
 
         // An AI closing on a target (time to collision 1 s) with one free gap of 16 cells beside it, wider than its
