@@ -126,6 +126,18 @@ namespace Drasario.Tests.GCU3Rest
         }
 
         [Fact]
+        public async Task Refused_creation_whose_body_is_no_reason_is_an_unknown_error()
+        {
+            using var server = new LocalServer(503, "Service Unavailable");
+
+            var response = await Within(DorvoliaService.Instance.CreateUser(new CreateUserRequestDTO { user = new UserCreationDetailsDTO { email = "a@b.c" }, password = "x" }));
+
+            Assert.False(response.IsSuccess);
+            Assert.False(response.IsNetworkError);
+            Assert.Equal(CreateUserRequest.CreateUserError.UNKNOWN, response.FunctionalErrorCode);
+        }
+
+        [Fact]
         public async Task No_server_is_a_network_error()
         {
             MapServiceHostsTo($"http://127.0.0.1:{FreePort()}");

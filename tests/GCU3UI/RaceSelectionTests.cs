@@ -125,6 +125,17 @@ namespace Drasario.Tests.GCU3UI
             Assert.Equal(5102, (int)Assert.IsType<Drasario.Racing.Racer.PlayerRacerData>(race.RaceModeData.PredefinedRacers[0]).VehicleSaveData.ModelDescUniqueID);
         }
 
+        /// <summary>The free play's race list gives a page to each country that holds one of its races: France alone (Japan,
+        /// in the country catalog too, holds none of them), so no page shows section headers only.</summary>
+        [Fact]
+        public void FreePlayRaceListHasNoPageForACountryWithoutItsRaces()
+        {
+            using var run = new TitleScreenRun();
+            var data = ((IRaceSelectionDataBuilder)new FreePlayRaceSelectionDataBuilder()).Build(new List<Drasario.GCU3.Vehicle.GCU3VehicleSaveData>(), Drasario.GCU3.Game.GCU3SpecificGameModes.Classic);
+            var page = Assert.Single(data.DataPagesList);
+            Assert.Contains(page.ElementsList, element => element is RaceSelectionDataElement);
+        }
+
         /// <summary>The data of the selected item button.</summary>
         private static object Item() => Selected().GetComponent<ItemButton>().ItemButtonData;
 
