@@ -1,4 +1,5 @@
 using System.Reflection;
+using Drasario.Core;
 using Drasario.GCU3.Game.Save;
 using Drasario.Serialization;
 using Drasario.Vehicle;
@@ -34,6 +35,34 @@ namespace Drasario.Tests.GCU3Game
             Assert.Equal(0.25f, loaded.AssistanceDrift);
             Assert.Equal(GearBoxType.Manual, loaded.GearBoxType);
             Assert.Equal(new[] { 0, 3 }, loaded.PreferredHotspots);
+        }
+
+        [Fact]
+        public void AShopLayoutResetIsWrittenToTheSaveAndReadBack()
+        {
+            Engine.Reset();
+            var reset = new GCU3PerformanceShopSaveData(null);
+            reset.Reset();
+
+            Assert.True(BinaryEncoder.SerializeAll(1024, ref reset, "Shop", out byte[] bytes));
+            var loaded = new GCU3PerformanceShopSaveData(null);
+            Assert.True(BinaryDecoder.SerializeAll(bytes, ref loaded, "Shop"));
+
+            Assert.False(loaded.Grid.TryGetCellAtPos(Vector2.zero, out _));
+        }
+
+        [Fact]
+        public void ASaveLoadedAfterAnotherOwnsOnlyItsOwnCommonPaints()
+        {
+            Engine.Reset();
+            var saved = new GCU3OwnedCosmeticsSaveData();
+            Assert.True(BinaryEncoder.SerializeAll(1024, ref saved, "Cosmetics", out byte[] bytes));
+
+            var loaded = new GCU3OwnedCosmeticsSaveData();
+            loaded.AddCommonPaintIdForVehicle((UniqueId)5101, (UniqueId)7);
+            Assert.True(BinaryDecoder.SerializeAll(bytes, ref loaded, "Cosmetics"));
+
+            Assert.False(loaded.TryGetCommonPaintsForVehicle((UniqueId)5101, out _));
         }
     }
 }
