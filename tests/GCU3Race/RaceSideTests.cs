@@ -7,6 +7,7 @@ using Drasario.DOTS;
 using Drasario.GCU3.Ai.DOTS;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Dynamics;
+using Drasario.GCU3.Game.DriveRating;
 using Drasario.GCU3.UI.DriveRating;
 using Drasario.Vehicle.DOTS;
 using Drasario.Tests.AiDOTS;
@@ -201,6 +202,29 @@ namespace Drasario.Tests.GCU3Race
             foreach (var (field, value) in fields)
                 typeof(T).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ui, value);
             return ui;
+        }
+
+        // A car whose drive rating reached the cap of its tiers (x1 for 100 points, then x2 for 200, none infinite): the
+        // points are clamped at 300, where the reward screen's and the HUD's multiplier is the last tier's, x2.
+        [Fact]
+        public void DriveRatingAtTheCapOfItsFiniteTiersGivesTheLastTiersMultiplier()
+        {
+            var actor = new GameObject("Car").AddComponent<Drasario.Racing.Actor.VehicleActor.VehicleActor>();
+            actor.OnBeforeModulesCreated();
+            var module = new DriveRatingActorModule(actor);
+            var tiers = new List<DriveRatingTier>();
+            foreach ((float multiplier, float range) in new[] { (1f, 100f), (2f, 200f) })
+            {
+                var tier = new DriveRatingTier();
+                typeof(DriveRatingTier).GetField("_multiplier", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(tier, multiplier);
+                typeof(DriveRatingTier).GetField("_pointsRange", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(tier, range);
+                tiers.Add(tier);
+            }
+            typeof(DriveRatingActorModule).GetField("_tiers", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(module, tiers);
+            typeof(DriveRatingActorModule).GetField("_currentPoints", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(module, 300f);
+
+            Assert.Equal(2f, module.DriveRatingMultiplier);
+            Assert.Equal(2f, module.ComputeMultiplier(300f));
         }
 
         // An AI closing on a target (time to collision 1 s) with one free gap of 16 cells beside it, wider than its
