@@ -184,15 +184,30 @@ namespace Drasario.GCU3.Game.PerformanceShop
             }
 
             // Start the ambient sound that matches the starting count.
+            PlayAmbientForBuildingCount();
+            PerformanceShopGameMode.Current.BuildingUpdated += OnBuildingUpdated;
+        }
+
+        /// <summary>
+        /// Plays the ambient sound of the current building count, stopping the previous one when it differs.
+        /// </summary>
+        private void PlayAmbientForBuildingCount()
+        {
             if (_useEnhancedComponents)
             {
                 EnhancedAudioComponent ambientPrefab = GetEnhancedAudioComponentPrefab(_buildingCount);
+                // An unchanged band returns the same component, so the current sound keeps
+                // playing without a restart.
                 if (_currentEnhancedAudioComponent != ambientPrefab)
                 {
+                    // The old sound is stopped before the new one starts, so with
+                    // crossfade the two blend over CrossfadeTime seconds.
                     AudioSoundManager.Instance.TryStopAudioSource(_currentAmbient, gameObject, _useCrossfade, _crossfadeTime);
                     _currentAmbient = null;
                     _currentEnhancedAudioComponent = null;
                     AudioSource newAudioSource = AudioSoundManager.Instance.TryPlayAudioSource(ambientPrefab, gameObject, _useCrossfade, _crossfadeTime, null);
+                    // If playback fails, both fields stay null and the next building
+                    // change tries again.
                     if (newAudioSource != null)
                     {
                         _currentEnhancedAudioComponent = ambientPrefab;
@@ -207,12 +222,12 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 {
                     AudioSoundManager.Instance.TryStopAudioSource(_currentAmbient, gameObject, _useCrossfade, _crossfadeTime);
                 }
+                // On this path playback is requested even when the band has not changed.
                 if (AudioSoundManager.Instance.TryPlayAudioSource(ambientPrefab, gameObject, _useCrossfade, _crossfadeTime, 1.0f, null))
                 {
                     _currentAmbient = ambientPrefab;
                 }
             }
-            PerformanceShopGameMode.Current.BuildingUpdated += OnBuildingUpdated;
         }
 
         private void OnBuildingUpdated(IBuilding building, BuildingEventType eventType)
@@ -234,41 +249,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                         _currentBuildings.Remove(building);
                         _buildingCount--;
                     }
-                    if (_useEnhancedComponents)
-                    {
-                        EnhancedAudioComponent ambientPrefab = GetEnhancedAudioComponentPrefab(_buildingCount);
-                        // An unchanged band returns the same component, so the current sound keeps
-                        // playing without a restart.
-                        if (_currentEnhancedAudioComponent != ambientPrefab)
-                        {
-                            // The old sound is stopped before the new one starts, so with
-                            // crossfade the two blend over CrossfadeTime seconds.
-                            AudioSoundManager.Instance.TryStopAudioSource(_currentAmbient, gameObject, _useCrossfade, _crossfadeTime);
-                            _currentAmbient = null;
-                            _currentEnhancedAudioComponent = null;
-                            AudioSource newAudioSource = AudioSoundManager.Instance.TryPlayAudioSource(ambientPrefab, gameObject, _useCrossfade, _crossfadeTime, null);
-                            // If playback fails, both fields stay null and the next building
-                            // change tries again.
-                            if (newAudioSource != null)
-                            {
-                                _currentEnhancedAudioComponent = ambientPrefab;
-                                _currentAmbient = newAudioSource;
-                            }
-                        }
-                    }
-                    else
-                    {
-                        AudioSource ambientPrefab = GetAudioSourcePrefab(_buildingCount);
-                        if (_currentAmbient != ambientPrefab)
-                        {
-                            AudioSoundManager.Instance.TryStopAudioSource(_currentAmbient, gameObject, _useCrossfade, _crossfadeTime);
-                        }
-                        // On this path playback is requested even when the band has not changed.
-                        if (AudioSoundManager.Instance.TryPlayAudioSource(ambientPrefab, gameObject, _useCrossfade, _crossfadeTime, 1.0f, null))
-                        {
-                            _currentAmbient = ambientPrefab;
-                        }
-                    }
+                    PlayAmbientForBuildingCount();
                 }
             }
         }
