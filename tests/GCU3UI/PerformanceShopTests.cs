@@ -244,7 +244,7 @@ namespace Drasario.Tests.GCU3UI
             Assert.Single(Assert.Single(data.OwnedEngineers.BuildingEngineersSaveData).AssociatedEngineers);
             Assert.Single(data.PassivesSaveData.OwnedPassives);
             GCU3Engineer engineer = Assert.Single(UnityEngine.Object.FindObjectsByType<GCU3Engineer>(UnityEngine.FindObjectsSortMode.None));
-            Assert.True(run.RunUntil(() => engineer.CurrentPOI != null && UnityEngine.Vector3.Distance(engineer.transform.position, engineer.CurrentPOI.Location) < 0.1f, 600));
+            Assert.True(run.RunUntil(() => engineer.CurrentPOI != null && UnityEngine.Vector3.Distance(engineer.transform.position, engineer.CurrentPOI.Location) < 0.1f));
             Assert.Equal("H_Lift", engineer.CurrentPOI.Identifier);
             Assert.True(engineer.IsAssignedForWork);
         }
