@@ -301,18 +301,7 @@ namespace Drasario.GCU3
             // vehicle only in that case.
             if (passive.Passive is UnlockDynamicCharacteristicBoost)
             {
-                List<Drasario.GCU3.Vehicle.GCU3VehicleSaveData> listVehicles = SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.Vehicles;
-
-                List<Task> listSetValue = new List<Task>();
-                foreach (var v in listVehicles)
-                {
-                    listSetValue.Add(ComputePiAndChangeSaveData(v));
-                }
-                // PI computations run concurrently; the player save is written again only after
-                // all have finished.
-                await Task.WhenAll(listSetValue);
-
-                await playerSaveModule.TrySave();
+                await RecomputeAllVehiclesPi(playerSaveModule);
             }
 
             //event
@@ -326,6 +315,8 @@ namespace Drasario.GCU3
 
         private async Task RecomputeAllVehiclesPi(GCU3PlayerSaveModule playerSaveModule)
         {
+            // PI computations run concurrently; the player save is written again only after
+            // all have finished.
             await Task.WhenAll(playerSaveModule.PlayerSaveData.Vehicles.Select(v => ComputePiAndChangeSaveData(v)));
             await playerSaveModule.TrySave();
         }
