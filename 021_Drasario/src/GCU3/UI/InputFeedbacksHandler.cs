@@ -218,8 +218,6 @@ namespace Drasario.GCU3.UI
                 durationEnd = interactionString.Length;
             }
             _durationStringBuilder = new StringBuilder(interactionString, durationStart, durationEnd - durationStart, durationEnd - durationStart);
-            _durationStringBuilder.Replace(HOLD_DURATION_STRING, string.Empty);
-            _durationStringBuilder.Replace(")", string.Empty);
             
             // Only the duration value of Hold(duration=x) is parsed; other parameters and
             // interactions are skipped. The invariant culture expects a dot
