@@ -196,13 +196,8 @@ namespace Drasario.Tests.GCU3Race
         }
 
         /// <summary>A component on a new object, with its serialized fields set.</summary>
-        private static T Ui<T>(params (string field, object value)[] fields) where T : Component
-        {
-            T ui = new GameObject(typeof(T).Name).AddComponent<T>();
-            foreach (var (field, value) in fields)
-                typeof(T).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ui, value);
-            return ui;
-        }
+        private static T Ui<T>(params (string field, object value)[] fields) where T : Component =>
+            Drasario.Player.SceneFile.Set(new GameObject(typeof(T).Name).AddComponent<T>(), fields);
 
         // A car whose drive rating reached the cap of its tiers (x1 for 100 points, then x2 for 200, none infinite): the
         // points are clamped at 300, where the reward screen's and the HUD's multiplier is the last tier's, x2.
@@ -214,14 +209,8 @@ namespace Drasario.Tests.GCU3Race
             var module = new DriveRatingActorModule(actor);
             var tiers = new List<DriveRatingTier>();
             foreach ((float multiplier, float range) in new[] { (1f, 100f), (2f, 200f) })
-            {
-                var tier = new DriveRatingTier();
-                typeof(DriveRatingTier).GetField("_multiplier", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(tier, multiplier);
-                typeof(DriveRatingTier).GetField("_pointsRange", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(tier, range);
-                tiers.Add(tier);
-            }
-            typeof(DriveRatingActorModule).GetField("_tiers", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(module, tiers);
-            typeof(DriveRatingActorModule).GetField("_currentPoints", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(module, 300f);
+                tiers.Add(Drasario.Player.SceneFile.Set(new DriveRatingTier(), ("_multiplier", multiplier), ("_pointsRange", range)));
+            Drasario.Player.SceneFile.Set(module, ("_tiers", tiers), ("_currentPoints", 300f));
 
             Assert.Equal(2f, module.DriveRatingMultiplier);
             Assert.Equal(2f, module.ComputeMultiplier(300f));
