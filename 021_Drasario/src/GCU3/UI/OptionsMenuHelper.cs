@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Core;
 using Drasario.Core.Audio.FMOD;
@@ -15,6 +16,8 @@ namespace Drasario.GCU3.UI
 {
     public static class OptionsMenuHelper
     {
+        // Callers whose EnableOptionMenuPauseMode call actually paused the game.
+        private static readonly HashSet<object> s_pausingCallers = new HashSet<object>();
         /// <summary>
         /// enable == true shows the first-level options menu of the current game mode; false closes
         /// it, going back through any menus opened on top of it. Returns false when nothing could
@@ -98,6 +101,7 @@ namespace Drasario.GCU3.UI
                 if (TrueSingleton<PauseManager>.HasInstance && !TrueSingleton<PauseManager>.Instance.IsPaused)
                 {
                     TrueSingleton<PauseManager>.Instance.PauseGame(false);
+                    s_pausingCallers.Add(fonctionCaller);
                     
                     var racersManagementModule = TryGetRacersManagementModule();
                     ((IRacersManagementModule)racersManagementModule)?.AddPreventerToAllInputsForAllRacers(fonctionCaller, IRacersManagementModule.PreventerApplier.All);
@@ -115,11 +119,14 @@ namespace Drasario.GCU3.UI
             if (pauseGameAtShow && BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.HasInstance && BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode != null &&
                 BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.CurrentGameMode.IsPausable)
             {
-                // Resumes only if the game is paused, and then lifts the preventers this caller
-                // added.
-                if (TrueSingleton<PauseManager>.HasInstance && TrueSingleton<PauseManager>.Instance.IsPaused)
+                // Acts only if this caller started the pause: resumes if the game is still paused,
+                // and then lifts the preventers this caller added.
+                if (s_pausingCallers.Remove(fonctionCaller))
                 {
-                    TrueSingleton<PauseManager>.Instance.ResumeGame();
+                    if (TrueSingleton<PauseManager>.HasInstance && TrueSingleton<PauseManager>.Instance.IsPaused)
+                    {
+                        TrueSingleton<PauseManager>.Instance.ResumeGame();
+                    }
                     
                     var racersManagementModule = TryGetRacersManagementModule();
                     ((IRacersManagementModule)racersManagementModule)?.RemovePreventerToAllInputsForAllRacers(fonctionCaller, IRacersManagementModule.PreventerApplier.All);
