@@ -106,7 +106,7 @@ namespace Drasario.GCU3.UI
 				_currentVehicleActor = _currentPartOpener.VehicleActor;
 			}
 
-			if (_currentVehicleActor == null)
+			if (_currentPartOpener == null || _currentVehicleActor == null)
 			{
 				DisableARs();
 				return;
