@@ -96,10 +96,10 @@ namespace Drasario.GCU3.UI
             InitializePerformanceDifferentials(_accelerationGauges0To100Kph, _formater.AccelerationMin, _formater.AccelerationMax);
             InitializePerformanceDifferentials(_accelerationGauges0To200Kph, _formater.AccelerationMin, _formater.AccelerationMax);
             InitializePerformanceDifferentials(_horsePowerGauges, _formater.HorsePowerMin, _formater.HorsePowerMax);
-            // The range for this gauge runs from the lowest power over the highest weight up to
-            // the highest power over the lowest weight. For example, 100 and 2000 give 0.05, and
-            // 1000 and 1000 give 1.0.
-            InitializePerformanceDifferentials(_weightPerHorsePowerGauges, _formater.HorsePowerMin / _formater.WeightMax, _formater.HorsePowerMax / _formater.WeightMin);
+            // The range for this gauge runs from the lowest weight over the highest power up to
+            // the highest weight over the lowest power. For example, 1000 and 1000 give 1.0, and
+            // 2000 and 100 give 20.0.
+            InitializePerformanceDifferentials(_weightPerHorsePowerGauges, _formater.WeightMin / _formater.HorsePowerMax, _formater.WeightMax / _formater.HorsePowerMin);
             InitializePerformanceDifferentials(_brakeGauges, _formater.BrakeMin, _formater.BrakeMax);
             InitializePerformanceDifferentials(_handlingGauges, _formater.HandlingMin, _formater.HandlingMax);
             InitializePerformanceDifferentials(_weightGauges, _formater.WeightMin, _formater.WeightMax);
