@@ -43,7 +43,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
         {
             IsUsingSecondaryMove = true;
             IsUsingZoomAxis = true;
-            IsUsingTab = false;
+            IsUsingTab = true;
             IsUsingBack = true;
             IsUsingMenu = true;
             IsUsingTouchNavigation = false;
