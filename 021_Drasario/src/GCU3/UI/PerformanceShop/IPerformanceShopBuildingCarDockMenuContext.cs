@@ -58,16 +58,18 @@ namespace Drasario.GCU3.UI.PerformanceShop
 
 			if (_backgroundVehicleSelectionMenu != null)
 			{
+				_backgroundVehicleSelectionMenu.MenuHidden -= CarChangedCanceled;
 				_backgroundVehicleSelectionMenu.Hide();
 				_backgroundVehicleSelectionMenu.VehicleSelected -= OnVehicleSelected;
 				_backgroundVehicleSelectionMenu = null;
 			}
 
-			if (_backgroundVehicleSelectionMenu != null)
+			if (_performanceShopVehicleSelectionMenu != null)
 			{
-				_backgroundVehicleSelectionMenu.Hide();
-				_backgroundVehicleSelectionMenu.VehicleSelected -= OnVehicleSelected;
-				_backgroundVehicleSelectionMenu = null;
+				_performanceShopVehicleSelectionMenu.MenuHidden -= CarChangedCanceled;
+				_performanceShopVehicleSelectionMenu.Hide();
+				_performanceShopVehicleSelectionMenu.VehicleSelected -= OnVehicleSelected;
+				_performanceShopVehicleSelectionMenu = null;
 			}
 
 			base.Destroy();
@@ -154,7 +156,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
 				_backgroundVehicleSelectionMenu.MenuHidden -= CarChangedCanceled;
 			}
 
-			if (_buildingCarDock.DockedActor != null)
+			if (_buildingCarDock != null && _buildingCarDock.DockedActor != null)
 			{
 				_buildingCarDock.DockedActor.gameObject.SetActive(true);
 			}
