@@ -3,6 +3,7 @@ using Drasario.Core.UI;
 using Drasario.CoreUI;
 using Drasario.Game.Actor;
 using Drasario.GCU3.Game;
+using Drasario.GCU3.Game.PerformanceShop;
 using Drasario.GCU3.GameModes;
 using Drasario.GCU3.Input;
 using Drasario.Racing.Actor.VehicleActor;
@@ -33,6 +34,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
             _vehicleInteriorViewAccessorUIComponent;
 
         private PerformanceShopCloseUpCarMenuContext _context;
+        private BuildingCarDock _subscribedDock;
 
         #region Unity Callback
         /// <summary>
@@ -43,9 +45,10 @@ namespace Drasario.GCU3.UI.PerformanceShop
         {
             if (_context is not null)
             {
-                if (_context.BuildingCarDock != null)
+                if (_subscribedDock != null)
                 {
-                    _context.BuildingCarDock.DockedActorChanged -= OnDockedActorChanged;
+                    _subscribedDock.DockedActorChanged -= OnDockedActorChanged;
+                    _subscribedDock = null;
                 }
                 _context = null;
             }
@@ -59,6 +62,12 @@ namespace Drasario.GCU3.UI.PerformanceShop
         /// </summary>
         public void Initialize()
         {
+            if (_subscribedDock != null)
+            {
+                _subscribedDock.DockedActorChanged -= OnDockedActorChanged;
+                _subscribedDock = null;
+            }
+
             if (this.MenuContext is PerformanceShopCloseUpCarMenuContext)
             {
                 _context = this.MenuContext as PerformanceShopCloseUpCarMenuContext;
@@ -66,9 +75,10 @@ namespace Drasario.GCU3.UI.PerformanceShop
 
             if (_context is not null && _context.BuildingCarDock != null)
             {
-                // Each call adds one more subscription. Calling Initialize twice without OnDestroy
-                // in between makes OnDockedActorChanged run twice.
-                _context.BuildingCarDock.DockedActorChanged += OnDockedActorChanged;
+                // Any earlier subscription, to this dock or an earlier one, was removed above, so
+                // repeated calls keep a single subscription.
+                _subscribedDock = _context.BuildingCarDock;
+                _subscribedDock.DockedActorChanged += OnDockedActorChanged;
                 _partOpenerUIComponenet.Initialize(_context.BuildingCarDock.DockedActor);
                 _vehicleInteriorViewAccessorUIComponent.Initialize(_context.BuildingCarDock.DockedActor);
             }
@@ -89,10 +99,11 @@ namespace Drasario.GCU3.UI.PerformanceShop
         #region Car Menu
         private void OnDockedActorChanged(IActor actor)
         {
-            // Any actor that is not a VehicleActor becomes null here. Only the part opener is
-            // refreshed, not the interior view accessor.
+            // Any actor that is not a VehicleActor becomes null here. Both the part opener and
+            // the interior view accessor are refreshed.
             VehicleActor vehicleActor = actor as VehicleActor;
             _partOpenerUIComponenet.Initialize(vehicleActor);
+            _vehicleInteriorViewAccessorUIComponent.Initialize(vehicleActor);
         }
         #endregion
     }
