@@ -352,12 +352,16 @@ namespace Drasario.GCU3.UI.PerformanceShop
 			_inputPreventer.Add(this);
 
 			if (!NeedRefresh)
+			{
+				_inputPreventer.Remove(this);
 				return;
+			}
 
 			_buildingWorkshop = Building as BuildingWorkshop;
 			if (_buildingWorkshop == null)
 			{
 				IDrasarioLogger.LogError<GCU3Tags.PerformanceShop>(GetType().Name, "Could not retrieve the vehicle in the workshop. Building is not dockable.");
+				_inputPreventer.Remove(this);
 				return;
 			}
 
@@ -365,6 +369,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
 			{
 				// An empty dock goes straight to the car change request instead of building an
 				// empty list.
+				_inputPreventer.Remove(this);
 				OnCarChangedAsked(true);
 				return;
 			}
