@@ -25,6 +25,12 @@ namespace Drasario.GCU3.UI.PerformanceShop
                 _performanceShopQuickNaveModule = null;
             }
 
+            if (_buildingMapperModule != null)
+            {
+                _buildingMapperModule.BuildingRemoved -= OnBuildingRemoved;
+                _buildingMapperModule = null;
+            }
+
             _buildingCatalog = null;
         }
 
