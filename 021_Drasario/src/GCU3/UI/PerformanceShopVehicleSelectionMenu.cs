@@ -256,6 +256,18 @@ namespace Drasario.GCU3.UI
 
             _currentButtonData = null;
 
+            _vehicleSpawnCTS?.Cancel();
+            _vehicleSpawnCTS = null;
+
+            if (_isFading)
+            {
+                _isFading = false;
+                if (_backgroundFader != null)
+                {
+                    _backgroundFader.FadeOut(_fadeOutDuration);
+                }
+            }
+
             if (_vehicleModelItemsPanel != null)
             {
                 _vehicleModelItemsPanel.ButtonPressed -= OnButtonPressed;
