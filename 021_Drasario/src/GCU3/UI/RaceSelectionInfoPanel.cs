@@ -76,8 +76,8 @@ namespace Drasario.GCU3.UI
             else
                 HideGameModeName();
 
-            // Only one lap's length is shown here, not the total over all laps.
-            UpdateRaceLengthText(trackDescription.TrackLength);
+            // The total length over all laps is shown here.
+            UpdateRaceLengthText(ComputeTotalDistance(trackDescription, race));
 
             _raceRestrictionPanel.Initialize(raceSelectionDataElement);
             
