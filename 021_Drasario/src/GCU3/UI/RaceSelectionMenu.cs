@@ -452,12 +452,11 @@ namespace Drasario.GCU3.UI
         #region Private methods
             
         /// <summary>
-        /// The press is ignored when more than one preventer is registered, so a single preventer
-        /// still lets presses through.
+        /// The press is ignored while any preventer is registered.
         /// </summary>
         private void OnButtonPressed(ItemButton itemButton)
         {
-            if(_inputPreventer != null && _inputPreventer.Count() > 1)
+            if(_inputPreventer != null && _inputPreventer.Count() > 0)
             {
                 return;
             }
