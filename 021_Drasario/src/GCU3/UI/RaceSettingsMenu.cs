@@ -626,7 +626,7 @@ namespace Drasario.GCU3.UI
                 return;
             }
 
-            if (optionSelectorHandler.TryGetCurrentValue(out var curValue))
+            if (optionSelectorHandler != null && optionSelectorHandler.TryGetCurrentValue(out var curValue))
             {
                 value = curValue;
             }
