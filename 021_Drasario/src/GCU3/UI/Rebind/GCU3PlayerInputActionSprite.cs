@@ -98,9 +98,9 @@ namespace Drasario.GCU3.UI.Rebind
         {
             if (_playerInput == null)
             {
-                // Throws if no PlayerInput exists at this index; events can arrive before any
+                // Stays null if no PlayerInput exists at this index; events can arrive before any
                 // player joins.
-                _playerInput = PlayerInput.all[_owningPlayerIndex]; // default to 0 for solo fake mouse and keyboard
+                _playerInput = _owningPlayerIndex < PlayerInput.all.Count ? PlayerInput.all[_owningPlayerIndex] : null; // default to 0 for solo fake mouse and keyboard
             }
 
             if(playerInput == null || _playerInput == null)
