@@ -41,12 +41,13 @@ namespace Drasario.GCU3.UI
             _rewardIcon.sprite = currencyType.Icon;
             _rewardValueAnimated.InitializeData(reward.Currency.Credits);
             _rewardAmount = reward.Currency.Credits;
+            _rewardMultiplier = rewardMultiplier;
         }
 
         public void StartAnimation()
         {
-            // The multiplier is never set in the shown code, so it stays 1 and the initial value
-            // equals the base amount.
+            // The multiplier is set in Initialize, so the initial value is the base amount
+            // scaled by that multiplier.
             _rewardValueAnimated.InitializeData(_rewardAmount * _rewardMultiplier);
             _rewardValueAnimated.StartAnimation(_rewardAmount);
         }
