@@ -21,7 +21,7 @@ namespace Drasario.GCU3.UI
 		{
 			// Math.Round defaults to banker's rounding, so 2.5 becomes 2 at zero decimals.
 			double roundedValue = Math.Round(value, _numberOfDecimals);
-			return string.Format(CultureInfo.DefaultThreadCurrentCulture, "{0:N0}", roundedValue);
+			return string.Format(CultureInfo.DefaultThreadCurrentCulture, "{0:N" + _numberOfDecimals + "}", roundedValue);
 		}
 
 		#endregion ITextFormatter IMPLEMENTATION
