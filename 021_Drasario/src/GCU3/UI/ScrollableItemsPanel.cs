@@ -130,10 +130,10 @@ namespace Drasario.GCU3.UI
                 return;
             }
 
-            // Only item buttons become the remembered selection. Separators and objects outside
+            // Only item buttons of this panel become the remembered selection. Separators and objects outside
             // this panel still go on to the preview logic below.
             var newButton = newGameObject?.GetComponent<ItemButton>();
-            if (newButton != null)
+            if (newButton != null && _itemsList != null && _itemsList.Contains(newGameObject))
             {
                 _lastSelectedtemButton = newButton;
             }
