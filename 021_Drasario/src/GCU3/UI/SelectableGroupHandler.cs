@@ -135,7 +135,9 @@ namespace Drasario.GCU3.UI
         /// </summary>
         protected override void OnDeviceRemoved(in InputDevice oldInputDevice)
         {
+            bool wasNavigationEnabled = _navigationEnabled;
             EnableNavigation();
+            _navigationEnabled = wasNavigationEnabled;
         }
     }
 }
