@@ -52,8 +52,8 @@ if (_raceMode != null) {
 _raceMode.RestartRace += OnRaceRestarted;
 }
 _raceModule.RaceMarkerCrossed += OnMarkerCrossed;
-// Casting a null _raceMode gives a null receiver here, so a non-race mode is not guarded against.
-if (((Core.Game.IGameMode) _raceMode).TryGetFirstModuleOfType(out _recordModule)) {
+// The record module is only looked up when the current game mode is a race mode.
+if (_raceMode != null && ((Core.Game.IGameMode) _raceMode).TryGetFirstModuleOfType(out _recordModule)) {
 _recordModule.ReadStopped += OnRewindFinished;
 }
 UpdateIsActive(true);
@@ -104,12 +104,13 @@ private void OnRewindFinished()
 UpdateIsActive(ShouldBeActive());
 }
 /// <summary>
-/// A restart retargets the overlay but leaves the panel state as it was.
+/// A restart retargets the overlay and shows the panel again, as the hero is back before the start line.
 /// </summary>
 private void OnRaceRestarted()
 {
 _currentRaceMarker = _raceChrono.CheckpointSequence[0];
 UpdateOverlay(_currentRaceMarker);
+UpdateIsActive(true);
 }
 }
 }
