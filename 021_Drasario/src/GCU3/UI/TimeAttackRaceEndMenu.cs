@@ -99,6 +99,7 @@ namespace Drasario.GCU3.UI
                 return;
             }
             
+            _timeGapText.gameObject.SetActive( false );
             _onNoBestEvent?.Invoke();
         }
 
