@@ -49,6 +49,8 @@ namespace Drasario.GCU3.UI
         {
             // Deactivates the previous vehicle's module before the reference is replaced, so two
             // modules are never left active at once.
+            if (_vehicleInteriorViewActorModule != null)
+                _vehicleInteriorViewActorModule.OnInitialization -= OnVehicleInteriorViewActorModuleInitialized;
             _vehicleInteriorViewActorModule?.Deactivate();
 
             _vehicleActor = vehicleActor;
