@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Drasario.Game.Camera;
 using Drasario.GCU3.Vehicle;
 using Drasario.Common;
@@ -29,6 +30,7 @@ namespace Drasario.GCU3.UI
 
         private VehiclePreview _vehiclePreview;
         private VehiclePreviewModule _vehiclePreviewModule;
+        private static readonly Dictionary<VehiclePreview, HashSet<int>> s_previewUsers = new Dictionary<VehiclePreview, HashSet<int>>();
 
         // Monos
         private void OnDestroy()
@@ -57,9 +59,15 @@ namespace Drasario.GCU3.UI
             if (_vehiclePreview != null)
             {
 
-                // The player's use is released before the shared preview object is hidden.
+                // The player's use is released, and the shared preview object is hidden once no player uses it.
                 _vehiclePreview.UnregisterPlayerUse(_playerId);
-                _vehiclePreview.gameObject.SetActive(false);
+                s_previewUsers.TryGetValue(_vehiclePreview, out HashSet<int> users);
+                users?.Remove(_playerId);
+                if (users == null || users.Count == 0)
+                {
+                    s_previewUsers.Remove(_vehiclePreview);
+                    _vehiclePreview.gameObject.SetActive(false);
+                }
             }
         }
 
@@ -128,6 +136,12 @@ namespace Drasario.GCU3.UI
 
             _vehiclePreview.gameObject.SetActive(true);
             _vehiclePreview.RegisterPlayerUse(_playerId);
+            if (!s_previewUsers.TryGetValue(_vehiclePreview, out HashSet<int> previewUsers))
+            {
+                previewUsers = new HashSet<int>();
+                s_previewUsers[_vehiclePreview] = previewUsers;
+            }
+            previewUsers.Add(_playerId);
 
             UnityEngine.Camera frameCamera = _vehiclePreview.GetRenderCamera(playerId);
             if (vehiclePreviewMode == VehiclePreviewMode.SplitScreen)
