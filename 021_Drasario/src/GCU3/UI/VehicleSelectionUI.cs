@@ -175,6 +175,7 @@ namespace Drasario.GCU3.UI
 
             _currentButtonData = null;
             _pendingVehicleSaveData = null;
+            _selectedSaveData = null;
 
             if (_vehicleModelItemsPanel != null)
             {
