@@ -170,9 +170,9 @@ namespace Drasario.GCU3.UI
         public string WeightPerHorsePowerScoreFormater(float horsePower, bool showUnits)
         {
             // Range runs from lightest weight over most power to heaviest over least, and the
-            // higher-is-better formula is used on it. With the default _horsePowerMin of 0 the
+            // lower-is-better formula is used on it. With the default _horsePowerMin of 0 the
             // upper bound divides by zero.
-            return $"{GetMaxScore(horsePower, _weightMin.ToDefaultUnit() / _horsePowerMax, _weightMax.ToDefaultUnit() / _horsePowerMin):0.00}";
+            return $"{GetMinScore(horsePower, _weightMin.ToDefaultUnit() / _horsePowerMax, _weightMax.ToDefaultUnit() / _horsePowerMin):0.00}";
         }
 
         public string AccelerationDifferencialFormater(float differencial, bool showUnits)
