@@ -108,7 +108,12 @@ namespace Drasario.GCU3.UI
 
 		private void OnEnable()
 		{
-			Initialize();
+			if (GameModeManager.HasInstance
+				&& GameModeManager.Instance.CurrentGameMode != null
+				&& GameModeManager.Instance.CurrentGameMode.CurrentState == IGameMode.State.Active)
+			{
+				Initialize();
+			}
 		}
 
 		private void OnGameModeStarted(IGameMode gameMode)
@@ -122,6 +127,24 @@ namespace Drasario.GCU3.UI
 		{
 			var gcu3SaveModule = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>();
 			//---
+
+			if (_walletSaveData != null)
+			{
+				_walletSaveData.CurrencyModified -= OnCurrencyModified;
+			}
+
+			if (_ownedEngineersSaveData != null)
+			{
+				_ownedEngineersSaveData.NewEngineerAcquired -= UpdateWalletEngineerElement;
+				_ownedEngineersSaveData = null;
+			}
+
+			if (_engineersGamemodeModule != null)
+			{
+				_engineersGamemodeModule.EngineerAssigned -= OnEngineerAssigned;
+				_engineersGamemodeModule.AllEngineersRemoved -= UpdateWalletEngineerElement;
+				_engineersGamemodeModule = null;
+			}
 
 			_walletSaveData = gcu3SaveModule.PlayerSaveData.Wallet;
 			_walletSaveData.CurrencyModified += OnCurrencyModified;
