@@ -148,9 +148,9 @@ namespace Drasario.GCU3.Vehicle.Configuration
                     $"No paint palette found for paint zone of UID {paintZoneUniqueId} !");
             }
 
-            // A palette that contains any excluded paint is chosen again with DefaultFirst. If
-            // every candidate is excluded, this loop never ends.
-            while (HasExcludedPaint(palette))
+            // A palette that contains any excluded paint is chosen again once with DefaultFirst,
+            // and that choice is kept.
+            if (HasExcludedPaint(palette))
             {
                 palette = model.GetRandomDefaultPaint(paintZoneUniqueId, VehicleModel.DefaultPaintPolicy.First); // rechoose with default paint
 
