@@ -234,7 +234,7 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
                     }
                     else
                     {
-                        _ratio = touchHandleRatio + _offsetRatio;
+                        _ratio = Mathf.Max(touchHandleRatio + _offsetRatio, Mathf.Epsilon);
                     }
                 }
             }
