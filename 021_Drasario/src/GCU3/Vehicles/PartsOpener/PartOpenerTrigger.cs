@@ -155,6 +155,11 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
             // it is off.
             _handleCollider.enabled = false;
             
+            if (_touchPreventer == null)
+            {
+                _touchPreventer = new Preventer<object>();
+            }
+            
             if (_hits == null)
             {
                 // Raycasts return at most six hits, and hits beyond that are dropped. The buffer
@@ -215,7 +220,7 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
 
         private void OnTouch(Vector2 position, Vector2 deltaPosition, TouchPhase phase)
         {
-            // Serves as the on/off switch for touch; Moved phases are not handled here.
+            // Serves as the on/off switch for touch.
             if (!_handleCollider.enabled)
                 return;
 
@@ -223,6 +228,10 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
             {
                 case TouchPhase.Began:
                     CheckForTouchedHandle(position);
+                    break;
+
+                case TouchPhase.Moved:
+                    CheckForGrabbedHandle(deltaPosition, position);
                     break;
 
                 case TouchPhase.Ended:
@@ -330,6 +339,12 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
 
         public void CheckForHandleReleased()
         {
+            if (_grabbedPart != null)
+            {
+                OnHandleReleased();
+                return;
+            }
+            
             if (!_touchPreventer.IsEmpty())
                 return;
             
