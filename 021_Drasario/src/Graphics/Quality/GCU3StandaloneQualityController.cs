@@ -180,6 +180,9 @@ namespace Drasario.Graphics.Quality
 
         private void OnUpscalerChanged(GraphicsUpscalerType upscaler, int qualityMode)
         {
+            if (_tagToggledEventHandler == null)
+                return;
+
             ChangeAntiAliasing(upscaler, qualityMode);
         }
 
@@ -289,10 +292,10 @@ namespace Drasario.Graphics.Quality
                     ((_saveData.Upscaler == GraphicsUpscalerType.XESS) && !Intel.XeSS.IsFeatureSupported()) ||
                     ((_saveData.Upscaler == GraphicsUpscalerType.DLSS) && !global::Drasario.Graphics.Streamline.StreamlinePlugin.IsSupported()))
                 {
-                    // An unsupported upscaler falls back to TAA with preset 0, and that choice is
+                    // An unsupported upscaler falls back to TAA with preset 2, and that choice is
                     // written back to the save.
                     _saveData.Upscaler = GraphicsUpscalerType.TAA;
-                    upscalerQualityMode = 0;
+                    upscalerQualityMode = 2;
                 }
                 
                 OnUpscalerChanged(_saveData.Upscaler, upscalerQualityMode);
