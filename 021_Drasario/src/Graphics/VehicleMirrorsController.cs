@@ -448,7 +448,7 @@ namespace Drasario.Graphics
             _foundMiddleRect    = null;
             _foundLeftRect      = null;
             _foundRightRect     = null;
-            AttachCameras(_mirrorQuality);
+            OnQualityChanged();
         }
 
         public void AttachCameras(VehicleMirrorsQuality quality)
