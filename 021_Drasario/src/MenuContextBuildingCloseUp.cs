@@ -77,11 +77,14 @@ public class MenuContextBuildingCloseUp : MenuContextBuildingSpecializedSelectio
     {
         // Any running switch is stopped and the faded actors cleared before the building ends its
         // selection.
-        UnfadeActors(_perfShop);
-        // This path assumes _perfShop is not null, unlike the axis handlers, which check it first.
-        _perfShop.WorkshopSwitchingOriginalBuilding = null;
-        _perfShop.WorkshopSwitchingOriginalBuildingFadedActor = null;
-        _perfShop.FadedActor = null;
+        // Like the axis handlers, this path checks _perfShop first.
+        if (null != _perfShop)
+        {
+            UnfadeActors(_perfShop);
+            _perfShop.WorkshopSwitchingOriginalBuilding = null;
+            _perfShop.WorkshopSwitchingOriginalBuildingFadedActor = null;
+            _perfShop.FadedActor = null;
+        }
 
         // Tell the building we're done.
         _building.EndSelection();
