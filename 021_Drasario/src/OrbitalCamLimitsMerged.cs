@@ -56,8 +56,8 @@ public class OrbitalCamLimitsMerged : IDeletable
     public void ComputeValuesIfNeeded(float interpolationCoef)
     {
         // Exact float comparison, so any change to the coefficient at all triggers a full rebuild
-        // of every curve.
-        if (_interpolationCoef != interpolationCoef)
+        // of every curve while both limits are set.
+        if (_interpolationCoef != interpolationCoef && _limitMin != null && _limitMax != null)
         {
             _interpolationCoef = interpolationCoef;
             CreateMergedLimits();
