@@ -206,6 +206,10 @@ namespace Purchase
         public Reward GetReward(string itemId, Consumable type, float input = 0)
         {
             IList<Reward> rewards = GetRewards(itemId, input);
+            if (rewards == null)
+            {
+                return null;
+            }
 
             for (int i = 0; i < rewards.Count; i++)
             {
