@@ -302,7 +302,10 @@ public abstract class RewardList : ISerializable
 
 	public override int GetHashCode()
 	{
-		return base.GetHashCode();
+		unchecked
+		{
+			return (_uniqueId * 397) ^ _deliveryType.GetHashCode();
+		}
 	}
 
 	public bool HasSubstantialRewards()
