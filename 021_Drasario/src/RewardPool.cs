@@ -115,7 +115,7 @@ public class RewardPool : RewardBase
 
 	/// <summary>
 	/// Returns the upper rank bound of the rule before i, or 0 for the first rule. It also returns
-	/// 0 when there is at most one rule, even if i points past it. For example, with MinRanks [3,
+	/// 0 when there are no rules. For example, with MinRanks [3,
 	/// 10], index 1 gives 3 and index 2 gives 10.
 	/// </summary>
 	public int GetPreviousRank(int i)
@@ -123,7 +123,7 @@ public class RewardPool : RewardBase
 		if (i == 0)
 			return 0;
 
-		if (RewardRules.Count <= 1)
+		if (RewardRules.Count == 0)
 			return 0;
 
 		return RewardRules[i - 1].MinRank;
@@ -151,9 +151,9 @@ public class RewardPool : RewardBase
 
 		if (_rewardRules != null && _rewardRules.Count > 0)
 		{
-			// A pool counts as giving rewards if some rule covering rank 1 has at least one
-			// reward.
-			RewardRule firstRankRewards = _rewardRules.Find(r => r.MinRank <= 1 && r.Rewards.Count > 0);
+			// A pool counts as giving rewards if the first rule, which covers rank 1, has at least
+			// one reward.
+			RewardRule firstRankRewards = _rewardRules[0].Rewards.Count > 0 ? _rewardRules[0] : null;
 
 			if (firstRankRewards != null)
 				return true;
@@ -289,7 +289,7 @@ public class RewardPool : RewardBase
 					fillRules = false;
 
 					if (defaultRewardsList != null)
-						defaultRewardsList = GetModifiedRewards(DefaultRewards, modifierInput);
+						defaultRewardsList.AddRange(GetModifiedRewards(DefaultRewards, modifierInput));
 				}
 			}
 			else
