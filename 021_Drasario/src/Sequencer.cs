@@ -32,6 +32,8 @@ public class Sequencer : MonoBehaviour, IPausable
 
     private bool _paused = false;
 
+    private bool _currentStopped = false;
+
     private Stack<ISequence> _sequences = new Stack<ISequence>();
 
     private SequenceChangedEvent _sequenceChanged;
@@ -169,7 +171,7 @@ public class Sequencer : MonoBehaviour, IPausable
                 else
                     _currentSequence.RequestStopSequence();
 
-                if (_currentSequence.CanStopSequence())
+                if (!_currentStopped && _currentSequence.CanStopSequence())
                 {
                     // A paused phase is resumed before it stops, so its pause and resume calls
                     // stay balanced.
@@ -177,6 +179,7 @@ public class Sequencer : MonoBehaviour, IPausable
                         _currentSequence.ResumeSequence();
                     _currentSequence._InternalStopSequence();
                     FireEvent(_currentSequence, SequenceEventType.Stopped);
+                    _currentStopped = true;
                 }
             }
 
@@ -198,6 +201,7 @@ public class Sequencer : MonoBehaviour, IPausable
                 _currentSequence = _nextSequence;
                 _nextSequence = null;
                 transiting = false;
+                _currentStopped = false;
 
                 _currentSequence._InternalStartSequence(this);
                 FireEvent(_currentSequence, SequenceEventType.Started);
@@ -223,10 +227,11 @@ public class Sequencer : MonoBehaviour, IPausable
                     _currentSequence.ResumeSequence();
                 _currentSequence._InternalStopSequence();
                 FireEvent(_currentSequence, SequenceEventType.Stopped);
-            }
 
-            // Cleared even when the stop was refused, so that phase is not asked again.
-            _currentSequence = null;
+                // Cleared only once the stop has gone through; a refused stop is asked again.
+                _currentSequence = null;
+                _currentStopped = false;
+            }
         }
 
         // Only a settled top-of-stack phase is updated, never one that is being left.
