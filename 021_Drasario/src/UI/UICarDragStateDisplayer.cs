@@ -37,7 +37,7 @@ namespace Drasario.UI
             base.OnEnable();
 
             // When no shop game mode is running, _currentSequence stays null and UpdateUIPosition
-            // would throw on a main device, so this component relies on a shop being current.
+            // treats it as having no dragged car.
             if (GCU3.Game.PerformanceShop.PerformanceShopGameMode.Current)
             {
                 _currentSequence = GCU3.Game.PerformanceShop.PerformanceShopGameMode.Current.GetSequence<GCU3.Game.PerformanceShop.CarDragSequence>();
@@ -81,7 +81,7 @@ namespace Drasario.UI
             {
                 Vector2 pos;
 
-                if (_currentSequence.DraggedVehicle != null)
+                if (_currentSequence != null && _currentSequence.DraggedVehicle != null)
                 {
                     // World position to screen through the main game camera, then screen to local
                     // through the canvas camera; the two cameras can differ.
