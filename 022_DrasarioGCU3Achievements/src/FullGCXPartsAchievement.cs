@@ -43,9 +43,8 @@ namespace Drasario.GCU3.Achievements
                     eligibleGCXPartCount++;
                 }
                 
-                // This check does not look at eligibility, so a part of an unlisted type that
-                // reaches the level still adds to gcxPartCount.
-                if (IsPartGCX(vehiclePart))
+                // Only eligible parts that reach the level add to gcxPartCount.
+                if (IsEligibleGCXPart(vehiclePart) && IsPartGCX(vehiclePart))
                 {
                     gcxPartCount++;
                 }
