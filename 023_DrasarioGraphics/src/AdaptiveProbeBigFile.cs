@@ -94,7 +94,7 @@ namespace Drasario.Graphics
                 desc.transformation.SetColumn(0, bigFileProbeRoot.header.xAxis);
                 desc.transformation.SetColumn(1, bigFileProbeRoot.header.yAxis);
                 desc.transformation.SetColumn(2, bigFileProbeRoot.header.zAxis);
-                desc.transformation.SetColumn(3, bigFileProbeRoot.header.translation);
+                desc.transformation.SetColumn(3, new Vector4(bigFileProbeRoot.header.translation.x, bigFileProbeRoot.header.translation.y, bigFileProbeRoot.header.translation.z, 1f));
 
                 indirectionResolution = new uint3(
                     (uint)bigFileProbeRoot.header.indirectionResolutionX, 
