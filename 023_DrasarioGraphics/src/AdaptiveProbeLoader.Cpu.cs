@@ -138,6 +138,8 @@ namespace Drasario.Graphics
             int tick = 0;
             _isApplying = true;
             _cancelApply = false;
+            try
+            {
 
             bool hasIrradiance = false;
             bool hasShadow = false;
@@ -530,6 +532,13 @@ namespace Drasario.Graphics
             _isApplying = false;
             _cancelApply = false;
             _isApplied = true;
+            }
+            catch (Exception e)
+            {
+                UnityEngine.Debug.LogException(e);
+                _isApplying = false;
+                _cancelApply = false;
+            }
         }
 
         /// <summary>
@@ -562,9 +571,10 @@ namespace Drasario.Graphics
             }
 
             ShadowProbeShaderUtil.Disable();
-            // On the container path this also disposes the container's texture, because
-            // _shadowTexture references it.
-            GraphicsHelper.DisposeTexture3D(ref _shadowTexture);
+            // On the container path _shadowTexture references the container's texture, which is
+            // only dropped here, not disposed.
+            if (_shadowContainer == null || _shadowTexture != _shadowContainer.Texture) GraphicsHelper.DisposeTexture3D(ref _shadowTexture);
+            else _shadowTexture = null;
 
             _isUnloading = false;
         }
