@@ -26,11 +26,11 @@ namespace Drasario.Graphics
 
         /// <summary>
         /// Reuses the buffer when its count and stride still match, and otherwise rebuilds it so
-        /// SetData always fits. An empty array gives a count of zero.
+        /// SetData always fits. An empty array gives a buffer with a count of one.
         /// </summary>
         public static void UploadScaleOffsetToBuffer(ref GraphicsBuffer buffer, AdaptiveProbeScaleOffset[] scaleOffsets)
         {
-            var scaleOffsetsSize = scaleOffsets.Length;
+            var scaleOffsetsSize = Mathf.Max(1, scaleOffsets.Length);
 
             if (buffer == null)
             {
