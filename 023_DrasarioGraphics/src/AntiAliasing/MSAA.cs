@@ -77,10 +77,21 @@ namespace Drasario.Graphics.AntiAliasing
         }
 
         /// <summary>
-        /// Only the references are dropped here; the material created in Create is not destroyed.
+        /// The material created in Create is destroyed here; the mesh reference is only dropped.
         /// </summary>
         public static void Destroy(ref Data data)
         {
+            if (data.material != null)
+            {
+                if (Application.isPlaying)
+                {
+                    UnityEngine.Object.Destroy(data.material);
+                }
+                else
+                {
+                    UnityEngine.Object.DestroyImmediate(data.material);
+                }
+            }
             data.material = null;
             data.blitMesh = null;
         }
