@@ -749,8 +749,8 @@ namespace Drasario.Graphics.Atmosphere
 
         private void LateUpdate()
         {
-            // With no bodies there is nothing to drive; UpdateTimeManagement below indexes both 0
-            // and 1, so two bodies are needed when time management is on.
+            // With no bodies there is nothing to drive; UpdateTimeManagement below indexes 0, and
+            // 1 only when a second body exists.
             if (_celestialBodies == null || _celestialBodies.Length == 0)
             {
                 return;
@@ -769,7 +769,7 @@ namespace Drasario.Graphics.Atmosphere
             {
                 for (int i = 0, count = _celestialBodies.Length; i < count; i++)
                 {
-                    if (_celestialBodies[i].light.enabled)
+                    if (_celestialBodies[i].light != null && _celestialBodies[i].light.enabled)
                     {
                         _celestialBodies[i].light.enabled = false;
                     }
@@ -817,7 +817,10 @@ namespace Drasario.Graphics.Atmosphere
                 }
 
                 _celestialBodies[0].rotation = sunRotation;
-                _celestialBodies[1].rotation = moonRotation;
+                if (_celestialBodies.Length > 1)
+                {
+                    _celestialBodies[1].rotation = moonRotation;
+                }
                 _starsRotation = starsRotation.eulerAngles;
             }
         }
@@ -835,6 +838,11 @@ namespace Drasario.Graphics.Atmosphere
             for (int i = 0; i < bodyCount; i++)
             {
                 ref CelestialBody body = ref _celestialBodies[i];
+
+                if (body.light == null)
+                {
+                    continue;
+                }
 
                 body.light.transform.localRotation = Quaternion.Euler(body.rotation);
 
