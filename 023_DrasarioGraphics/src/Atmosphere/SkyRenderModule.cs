@@ -119,7 +119,10 @@ namespace Drasario.Graphics.Atmosphere
             // The bake shader writes radiance multiplied by this scale, which keeps values inside
             // ARGBHalf range. Readers multiply by the inverse, set further down, to get the
             // original value. For example, 20000 is stored as 20.
-            _bakeMaterial.SetFloat(Uniforms.BakedIlluminanceScale, _BakedIlluminanceScale);
+            if (_bakeMaterial != null)
+            {
+                _bakeMaterial.SetFloat(Uniforms.BakedIlluminanceScale, _BakedIlluminanceScale);
+            }
             
             DrasarioSRPProfileMarker.Create(ref _marker, SkyDebugger.MarkerRenderName);
 
@@ -212,6 +215,7 @@ namespace Drasario.Graphics.Atmosphere
                 if (_bakeShader != null)
                 {
                     _bakeMaterial = new Material(_bakeShader);
+                    _bakeMaterial.SetFloat(Uniforms.BakedIlluminanceScale, _BakedIlluminanceScale);
                 }
                 else
                 {
@@ -300,9 +304,9 @@ namespace Drasario.Graphics.Atmosphere
                         // static frame index is shared by all instances, so a second camera in the
                         // same frame skips baking.
                         renderCubemap = !_quality.TimeSliceBaking || _bakedRenderedFrameIndex != DrasarioRenderPipeline.RenderedFrameIndex;
-                        // Face -1 marks a full bake of all faces in one go. Otherwise the count
-                        // picks the next face: 0, 1, 2 and so on, in order.
-                        renderCubemapFace = _quality.TimeSliceBaking ? (UnityEngine.CubemapFace)_bakedCubemapFaceRenderedCount : (UnityEngine.CubemapFace)(-1);
+                        // Face -1 marks a full bake of all faces in one go. Otherwise the lowest
+                        // face not yet in the mask is baked next.
+                        renderCubemapFace = _quality.TimeSliceBaking ? (UnityEngine.CubemapFace)tzcnt(~_bakedCubemapFaceRenderedMask) : (UnityEngine.CubemapFace)(-1);
                     }
                     if (renderCubemap)
                     {
