@@ -248,7 +248,7 @@ namespace Drasario.Graphics
 
             // Rounding up to a power of two and then doubling up to the minimum gives these
             // results: 5000 -> 8192, 10000 -> 16384, 200000 -> 262144.
-            var nextPowerOfTwo = Mathf.NextPowerOfTwo(num);
+            var nextPowerOfTwo = Mathf.Max(Mathf.NextPowerOfTwo(num), 1);
 
             while(nextPowerOfTwo < MinElementsCount)
             {
@@ -349,11 +349,11 @@ namespace Drasario.Graphics
             ComputeBuffer effectiveBuffer = new ComputeBuffer(count, componentSize) { name = "BitonicEffectiveBuffer" };
             effectiveBuffer.SetData(effectiveArray);
 
-            RunBitonicSort(effectiveBuffer, dataType, ascending, command);
+            RunBitonicSort(effectiveBuffer, dataType, ascending, null);
 
-            // GetData fills only array.Length elements from the start of the buffer, so any
-            // padding past that length is dropped.
-            effectiveBuffer.GetData(array);
+            // GetData fills only array.Length elements, read from the start of the buffer when
+            // ascending and from its end when descending, so the padding is dropped.
+            effectiveBuffer.GetData(array, 0, ascending ? 0 : count - array.Length, array.Length);
             effectiveBuffer.Release();
         }
 
@@ -436,7 +436,7 @@ namespace Drasario.Graphics
             ComputeBuffer valueBuffer = new ComputeBuffer(valueArray.Length, sizeof(float)) { name = "BitonicValueBuffer" };
             valueBuffer.SetData(valueArray);
 
-            BitonicSortIndirect(indexBuffer, valueBuffer, ascending, command);
+            BitonicSortIndirect(indexBuffer, valueBuffer, ascending, null);
 
             indexBuffer.GetData(indexArray);
             indexBuffer.Release();
@@ -519,13 +519,13 @@ namespace Drasario.Graphics
                 command.SetComputeBufferParam(_bitonicSortShader, _copyBufferUInt.Index, Uniforms.ToUInt, to);
                 // This is the value written into destination slots past the source count during a
                 // copy.
-                command.SetComputeIntParam(_bitonicSortShader, Uniforms.FillValueUInt, int.MaxValue);
+                command.SetComputeIntParam(_bitonicSortShader, Uniforms.FillValueUInt, unchecked((int)uint.MaxValue));
             }
             else
             {
                 _bitonicSortShader.SetBuffer(_copyBufferUInt.Index, Uniforms.FromUInt, from);
                 _bitonicSortShader.SetBuffer(_copyBufferUInt.Index, Uniforms.ToUInt, to);
-                _bitonicSortShader.SetInt(Uniforms.FillValueUInt, int.MaxValue);
+                _bitonicSortShader.SetInt(Uniforms.FillValueUInt, unchecked((int)uint.MaxValue));
             }
         }
 
@@ -722,7 +722,8 @@ namespace Drasario.Graphics
         {
             // The shader is given the source length so that destination slots at or past it get
             // the fill value and do not read past the end of the source buffer.
-            _bitonicSortShader.SetInt(Uniforms.CopyFromBufferSize, from.count);
+            if (command != null) command.SetComputeIntParam(_bitonicSortShader, Uniforms.CopyFromBufferSize, from.count);
+            else _bitonicSortShader.SetInt(Uniforms.CopyFromBufferSize, from.count);
 
             ComputeKernel copyKernel = default;
 
