@@ -210,7 +210,7 @@ namespace Drasario.Graphics.ClusterInstancing
                 // Flipping the z row undoes the reversed-Z remap so the near and far planes keep
                 // their conventional sign.
                 constData.prevCameraProjMatrix.m22 = -constData.prevCameraProjMatrix.m22;
-                constData.prevCameraProjMatrix.m32 = -constData.prevCameraProjMatrix.m32;
+                constData.prevCameraProjMatrix.m23 = -constData.prevCameraProjMatrix.m23;
             }
 
             constData.prevCameraViewMatrix = camera.prevViewMatrix;
