@@ -424,6 +424,7 @@ namespace Drasario.Graphics.ClusterInstancing
                 ref var pool = ref _cullingResultsPool[i];
                 if (pool.lastFrameUsed != Time.renderedFrameCount)
                 {
+                    ClusterCullingResults.Dispose(ref _cullingResults[i]);
                     _cullingResults[i] = ClusterCullingResults.Create(in component, in _indirectDrawArgs);
                     pool.lastFrameUsed = Time.renderedFrameCount;
                     pool.uniqueID = uniqueID;
