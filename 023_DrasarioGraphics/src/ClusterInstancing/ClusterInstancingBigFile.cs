@@ -89,8 +89,8 @@ namespace Drasario.Graphics.ClusterInstancing
                 if (!AsyncFileHandle.HasFailed(in fileHandle))
                 {
                     // Allocated for the whole file at 16 byte alignment, freed only by FreeData;
-                    // calling this again while _data is set replaces the pointer without freeing
-                    // the old block.
+                    // calling this again while _data is set frees the old block first.
+                    FreeData(ref bigFile);
                     bigFile._data = UnsafeUtility.Malloc(clusterInstancingBigFileRoot.data.header.totalSize, 16, Allocator.Persistent);
                     var cmdBuffer = AsyncReadCommandBuffer.Create(1);
                     AsyncReadCommandBuffer.AddCommand(ref cmdBuffer, (byte*)bigFile._data, 0, (long)clusterInstancingBigFileRoot.data.header.totalSize);
@@ -99,8 +99,8 @@ namespace Drasario.Graphics.ClusterInstancing
                     AsyncReadCommandBuffer.Submit(ref cmdBuffer, ref fileHandle, true);
                     AsyncReadCommandBuffer.WaitForCompletion(&cmdBuffer);
 
-                    // Even if the read or parsing fails, _data stays allocated; callers still need
-                    // FreeData.
+                    // If the read or parsing fails, _data is freed below; on success callers still
+                    // need FreeData.
                     if (AsyncReadCommandBuffer.IsComplete(&cmdBuffer))
                     {
                         if (ClusterInstancingBigFileData.FromBytePtr(clusterInstancingBigFileRoot.data.desc, clusterInstancingBigFileRoot.data.header, (byte*)bigFile._data, ref data))
@@ -114,6 +114,11 @@ namespace Drasario.Graphics.ClusterInstancing
                     // or not.
                     AsyncReadCommandBuffer.Clear(&cmdBuffer);
                     AsyncReadCommandBuffer.Dispose(&cmdBuffer);
+
+                    if (!success)
+                    {
+                        FreeData(ref bigFile);
+                    }
                 }
             }
 
