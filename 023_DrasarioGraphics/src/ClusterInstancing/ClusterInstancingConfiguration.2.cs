@@ -28,10 +28,12 @@ namespace Drasario.Graphics.ClusterInstancing
 
         public override int GetHashCode()
         {
-            // Hashes shader, the four pipeline fields and the keywords array reference. Equals
-            // compares keyword contents instead, so two equal configurations with distinct arrays
-            // can hash differently.
-            return (((((unchecked(1430287 * 7302013) ^ shader.GetHashCode()) * 7302013 ^ desc.cullMode.GetHashCode()) * 7302013 ^ desc.srcBlendMode.GetHashCode()) * 7302013 ^ desc.dstBlendMode.GetHashCode()) * 7302013 ^ desc.stencil.GetHashCode()) * 7302013 ^ keywords.GetHashCode();
+            // Hashes shader, the four pipeline fields and the keyword contents in order, matching
+            // what Equals compares.
+            int hash = (((((unchecked(1430287 * 7302013) ^ shader.GetHashCode()) * 7302013 ^ desc.cullMode.GetHashCode()) * 7302013 ^ desc.srcBlendMode.GetHashCode()) * 7302013 ^ desc.dstBlendMode.GetHashCode()) * 7302013 ^ desc.stencil.GetHashCode());
+            for (int i = 0; i < keywords.Length; i++)
+                hash = unchecked(hash * 7302013 ^ keywords[i].GetHashCode());
+            return hash;
         }
 
         public override bool Equals(object obj)
@@ -574,10 +576,9 @@ namespace Drasario.Graphics.ClusterInstancing
 
                 const int kBitsPerShorts = sizeof(ushort) * 8;
 
-                // This walks the first activeRendererLists entries of lods by position, not only
-                // the ones that held a MeshRenderer. A LOD that fails the check below is skipped,
-                // and the later slots in group.lods stay default.
-                for (int i = 0; i < activeRendererLists; i++)
+                // This walks lods in order until activeRendererLists entries are filled. A LOD
+                // that fails the check below is skipped, and the next one is read instead.
+                for (int i = 0; i < lodGroup.lodCount && activeRendererListIndex < activeRendererLists; i++)
                 {
                     var lod = new PrefabLOD();
                     LOD currentLOD = lods[i];
