@@ -472,7 +472,7 @@ namespace Drasario.Graphics.ClusterInstancing
                 case BufferType.Index:
                 {
                     // Index data is reinterpreted as 32-bit indices; any trailing bytes past a
-                    // multiple of four are copied into memory beyond the array.
+                    // multiple of four are not copied.
                     var uploadData = CopyBytesToNativeArray<uint>(bytesArray, Allocator.Temp);
                     ClusterMeshStreamerAllocator.UploadIndexData(ref ClusterInstancing.meshStreamer.allocator, 
                         uploadData, meshIndex, sizeInBytes);
@@ -487,13 +487,13 @@ namespace Drasario.Graphics.ClusterInstancing
         
         private static unsafe NativeArray<T> CopyBytesToNativeArray<T>(byte[] bytesArray, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.UninitializedMemory)where T : struct
         {
-            // Element count rounds down: 10 bytes read as uint give 2 elements (8 bytes), yet
-            // MemCpy copies all 10.
+            // Element count rounds down: 10 bytes read as uint give 2 elements (8 bytes), and
+            // MemCpy copies only those 8.
             var nativeArray = new NativeArray<T>(bytesArray.Length / UnsafeUtility.SizeOf(typeof(T)), allocator, options);
 
             fixed (byte* bytesPointer = bytesArray)
             {
-                UnsafeUtility.MemCpy(nativeArray.GetUnsafePtr(), bytesPointer, bytesArray.Length);
+                UnsafeUtility.MemCpy(nativeArray.GetUnsafePtr(), bytesPointer, (long)nativeArray.Length * UnsafeUtility.SizeOf(typeof(T)));
             }
 
             return nativeArray;
