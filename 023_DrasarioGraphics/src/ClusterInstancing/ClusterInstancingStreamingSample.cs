@@ -64,6 +64,18 @@ namespace Drasario.Graphics.ClusterInstancing
 
         void OnDisable()
         {
+            if (_feedbacks != null && ClusterInstancing.IsValid())
+            {
+                for (int i = 0; i < _batchIndex && i < _feedbacks.Length; ++i)
+                {
+                    if (_feedbacks[i].result == ClusterInstanceStreamerCPU.FeedbackResult.Success)
+                    {
+                        ClusterInstancing.RemoveInstanceBatch(_feedbacks[i].handle);
+                        _feedbacks[i].result = ClusterInstanceStreamerCPU.FeedbackResult.Failed;
+                    }
+                }
+            }
+
             _instanceOffset = 0;
             _batchIndex = 0;
 
@@ -94,7 +106,7 @@ namespace Drasario.Graphics.ClusterInstancing
         [ShowMethod]
         public void AddInstanceBatch()
         {
-            if (_instanceData == null)
+            if (_instanceData == null || _feedbacks == null)
                 return;
 
             // _feedbacks is null when OnEnable found no data.
