@@ -42,13 +42,13 @@ namespace Drasario.Graphics.ClusterInstancing
             {
                 var shader = shaders[i];
                 var shaderData = MaterialData.Create((int)shader.stride);
-                // Inclusive end index; the loops below use <=, so with materialCount of zero on a
-                // uint index the end falls below the start and wraps.
-                var materialIndexEnd = shader.firstMaterialIndex + shader.materialCount - 1;
+                // Exclusive end index; a materialCount of zero gives an end equal to the start, so
+                // the material loop below runs no iterations.
+                var materialIndexEnd = shader.firstMaterialIndex + shader.materialCount;
                 // x is the shader's first byte in materialBuffer, y its first global material
                 // index; a shader's material i then sits at x + (i - y) * stride.
                 shaderDataOffsets[i] = new Vector2Int(bytesCurrent, (int)shader.firstMaterialIndex);
-                for (uint materialIndex = shader.firstMaterialIndex; materialIndex <= materialIndexEnd; ++materialIndex)
+                for (uint materialIndex = shader.firstMaterialIndex; materialIndex < materialIndexEnd; ++materialIndex)
                 {
                     // The materials are indexed by global index, not by position within the
                     // shader.
