@@ -270,22 +270,27 @@ namespace Drasario.Graphics.ClusterInstancing
                 s_verticesGraphicsBuffer.name = "ClusterMeshStreamer.SharedVerticesBuffer";
             }
 
-            // Only one InternalBuffer is built around the shared buffer, while nextId is 1.
-            // Defragment reads buffers[nextId], so it needs the two-buffer layout from
-            // InternalDefragmentedBuffer.Create.
+            // The first InternalBuffer is built around the shared buffer. Streaming adds a second,
+            // owned buffer, since Defragment reads buffers[nextId] and needs two buffers.
             allocator.indices = new InternalDefragmentedBuffer {
                 currentId = 0,
                 nextId = 1,
-                buffers = new InternalBuffer[] {
+                buffers = settings.preloadAll ? new InternalBuffer[] {
                     InternalBuffer.Create(s_indicesGraphicsBuffer, indexCount, meshCount),
+                } : new InternalBuffer[] {
+                    InternalBuffer.Create(s_indicesGraphicsBuffer, indexCount, meshCount),
+                    InternalBuffer.Create(GraphicsBuffer.Target.Structured, indexCount, 4, meshCount),
                 }
             };
 
              allocator.vertices = new InternalDefragmentedBuffer {
                 currentId = 0,
                 nextId = 1,
-                buffers = new InternalBuffer[] {
+                buffers = settings.preloadAll ? new InternalBuffer[] {
                     InternalBuffer.Create(s_verticesGraphicsBuffer, vertexCount, meshCount),
+                } : new InternalBuffer[] {
+                    InternalBuffer.Create(s_verticesGraphicsBuffer, vertexCount, meshCount),
+                    InternalBuffer.Create(GraphicsBuffer.Target.Raw, vertexCount, vertexStrideInBytes, meshCount),
                 }
             };
 
@@ -311,20 +316,20 @@ namespace Drasario.Graphics.ClusterInstancing
 
         public static void Dispose(ref ClusterMeshStreamerAllocator allocator)
         {
-            // The graphics buffers are cleared first so the dispose below does not release the
-            // static shared buffers, which later allocators reuse.
+            // The shared graphics buffers at index 0 are cleared first so the dispose below does
+            // not release the static shared buffers, which later allocators reuse.
             if (allocator.indices.buffers != null)
             {
                 for (int o = 0; o < allocator.indices.buffers.Length; ++o)
                 {
-                    allocator.indices.buffers[o].graphicsBuffer = null;
+                    if (o == 0) allocator.indices.buffers[o].graphicsBuffer = null;
                 }
             }
             if (allocator.vertices.buffers != null)
             {
                 for (int o = 0; o < allocator.vertices.buffers.Length; ++o)
                 {
-                    allocator.vertices.buffers[o].graphicsBuffer = null;
+                    if (o == 0) allocator.vertices.buffers[o].graphicsBuffer = null;
                 }
             }
             InternalDefragmentedBuffer.Dispose(ref allocator.indices);
