@@ -231,7 +231,7 @@ namespace Drasario.Graphics.ClusterInstancing
                 {
                     // The keyword variant is chosen from the group count over bitfield words. It
                     // must match the shader's per-thread tile loop, or words are skipped.
-                    int groupsX = (tileIndicesStride + _prefixSumTileIndexKernel.X - 1) / _prefixSumTileIndexKernel.X;
+                    int groupsX = Mathf.Min((tileIndicesStride + _prefixSumTileIndexKernel.X - 1) / _prefixSumTileIndexKernel.X, MaxTilePerThread);
 
                     for (int i = 0; i < Keywords.TilePerThread.Length; ++i)
                     {
