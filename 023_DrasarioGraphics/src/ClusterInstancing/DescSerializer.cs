@@ -31,12 +31,13 @@ namespace Drasario.Graphics.ClusterInstancing
         public unsafe int* clusterTriangleCount;
 
         /// <summary>
-        /// Resets every field so a second Dispose skips the frees, but sourceMeshPath.Free is still
-        /// called each time and needs an allocated handle.
+        /// Resets every field so a second Dispose skips the frees; sourceMeshPath is freed only
+        /// when its handle is allocated.
         /// </summary>
         public static unsafe void Dispose(ref ClusterMeshCacheDescriptionUnsafe desc)
         {
-            desc.sourceMeshPath.Free();
+            if(desc.sourceMeshPath.IsAllocated)
+                desc.sourceMeshPath.Free();
             desc.sourceMeshPath = new GCHandle();
             desc.sourceMeshHash = new Hash128();
             desc.usedClusterGenerator = ClusterGeneratorType.Simple;
