@@ -96,12 +96,12 @@ namespace Drasario.Graphics
 			
 			if (texture.dimension == TextureDimension.Tex3D)
 			{
-				kernelGroupDepth = ((Texture3D)texture).depth;
+				kernelGroupDepth = texture is RenderTexture rt3D ? rt3D.volumeDepth : ((Texture3D)texture).depth;
 			}
 			
 			if (texture.dimension == TextureDimension.Tex2DArray)
 			{
-				kernelGroupDepth = ((Texture2DArray)texture).depth;
+				kernelGroupDepth = texture is RenderTexture rtArray ? rtArray.volumeDepth : ((Texture2DArray)texture).depth;
 			}
 
 			return kernelGroupDepth;
