@@ -105,6 +105,9 @@ namespace Drasario.Graphics.Controllers
             // are capped at the far clip plane.
             float worldFocusDistanceNear =
                 Mathf.Clamp(focus - focusRange / 2f, 0.1f, cameraFilmDistance) * 1000f;
+            // When both limits land on the far plane, the near limit is placed one range below it.
+            if (worldFocusDistanceNear >= worldFocusDistanceFar)
+                worldFocusDistanceNear = Mathf.Max(cameraFilmDistance - focusRange, 0.1f) * 1000f;
 
             //the lens formula algebra
             //we need two points to solve the lens formula in order to get focusCameraDistance and fNumber
