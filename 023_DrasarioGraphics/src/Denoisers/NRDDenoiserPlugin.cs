@@ -66,6 +66,8 @@ namespace Drasario.Graphics.Denoisers
         public static void Dispose()
         {
             NRDTextures.Destroy(ref _textures);
+            _maxWidth = 0;
+            _maxHeight = 0;
         }
 
         /// <summary>
