@@ -253,6 +253,8 @@ namespace Drasario.Graphics.FSR
             _viewportsCount = 0;
 
             StreamlineTextures.Destroy(ref _textures);
+            _maxWidth = 0;
+            _maxHeight = 0;
 
             _cmdBuffer = null;
 
