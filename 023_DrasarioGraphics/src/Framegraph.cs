@@ -175,7 +175,19 @@ namespace Drasario.Graphics
                     continue;
                 }
 
+                INode linkInputNode = GetNode(link.InputNodeIndex);
+                if(linkInputNode == null || link.InputPortID >= linkInputNode.InputCount)
+                {
+                    _serialized = false;
+                    continue;
+                }
+
                 int linkInputIndex = GetGlobalInputIndex(link.InputNodeIndex, link.InputPortID);
+                if(linkInputIndex >= _inputNodeLinks.Length)
+                {
+                    _serialized = false;
+                    continue;
+                }
                 _inputNodeLinks[linkInputIndex] = new InputNodeLink()
                 {
                     valid = true,
@@ -264,9 +276,9 @@ namespace Drasario.Graphics
             // Create execution list.
             _sortedNodeIndices = new int[nodeCount];
             NativeArray<int> execList = new NativeArray<int>(nodeCount, Allocator.Temp, NativeArrayOptions.ClearMemory);
-            // This assignment overwrites every earlier failure. A graph with a bad link or a
-            // missing input is still marked serialized if the sort succeeds.
-            _serialized = GraphHelper.TopologicalSort(this, ref execList);
+            // The sort result is combined with every earlier failure. A graph with a bad link or a
+            // missing input stays unserialized even if the sort succeeds.
+            _serialized &= GraphHelper.TopologicalSort(this, ref execList);
             execList.CopyTo(_sortedNodeIndices);
             execList.Dispose();
 
