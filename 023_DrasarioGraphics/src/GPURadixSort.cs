@@ -312,7 +312,7 @@ namespace Drasario.Graphics
             cmdBuffer.SetKeyword(radixSort.shader, in radixSort.keywordOutputIndirection, outputIndirection);
             cmdBuffer.SetKeyword(radixSort.shader, in radixSort.keywordUseTexture2D, useTex2D);
 
-            uint mask = 3u;
+            uint mask = (1u << RadixSort_BitPerPass) - 1u;
 
             // Eight 4-bit digits cover a 32-bit key. A digit pass is skipped when
             // computeParams.mask has no bits in mask's current position, so skipped digits cost
