@@ -85,8 +85,8 @@ namespace Drasario.Graphics
       CommandBuffer cmdBuffer)
         {
             // One thread group per countKernel.X instances, rounded up; with X = 64, 1000
-            // instances give 16 groups. Zero instances give zero groups.
-            int threadGroupCount = (instanceCount + prefixSum.countKernel.X - 1) / prefixSum.countKernel.X;
+            // instances give 16 groups. Zero instances still give one group.
+            int threadGroupCount = Math.Max(1, (instanceCount + prefixSum.countKernel.X - 1) / prefixSum.countKernel.X);
             // The second level divides the group count again by the same width, so 16 groups with
             // X = 64 give 1 reduced group. The reduced scan below runs as a single group, so this
             // level must fit in one group.
@@ -100,7 +100,7 @@ namespace Drasario.Graphics
                 // GPU memory.
                 if (prefixSum.scratchBuffer != null)
                     prefixSum.scratchBuffer.Dispose();
-                // A zero instanceCount makes threadGroupCount zero, and the buffer is then created
+                // A zero instanceCount still gives one thread group, so the buffer is never created
                 // with a count of zero.
                 prefixSum.scratchBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, threadGroupCount, 4);
                 prefixSum.scratchBuffer.name = "scratchBuffer";
