@@ -87,10 +87,10 @@ namespace Drasario.Graphics
             float4 texelSize = new float4(1f / (float)(width / 2), 1f / (float)(height / 2), (float)(width / 2), (float)(height / 2));
             
             cmdBuffer.SetComputeIntParam(computeShader, GenerateMipMaps.Uniforms.MipLevelCountProperty, mipCountToRun);
-            cmdBuffer.SetComputeIntParam(computeShader, GenerateMipMaps.Uniforms.SourceMipProperty, firstInputMip);
+            cmdBuffer.SetComputeIntParam(computeShader, GenerateMipMaps.Uniforms.SrcMipLevelProperty, firstInputMip);
             cmdBuffer.SetComputeVectorParam(computeShader, GenerateMipMaps.Uniforms.TexelSizeProperty, texelSize);
             
-            // The source is bound at mip 0 while the SourceMip uniform carries firstInputMip, so
+            // The source is bound at mip 0 while the SrcMipLevel uniform carries firstInputMip, so
             // the shader is expected to choose the level.
             cmdBuffer.SetComputeTextureParam(computeShader, kernel.Index, GenerateMipMaps.Uniforms.SourceMipProperty, texture.RenderTargetID, 0);
             cmdBuffer.SetComputeTextureParam(computeShader, kernel.Index, GenerateMipMaps.Uniforms.DestMip1Property, texture.RenderTargetID, firstInputMip + 1);
