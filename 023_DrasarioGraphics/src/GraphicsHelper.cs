@@ -506,7 +506,7 @@ namespace Drasario.Graphics
             // Create vertex attribute descriptors
             var vertexAttributes = new NativeArray<VertexAttributeDescriptor>(subMeshCount * 6, Allocator.Temp, NativeArrayOptions.UninitializedMemory);
             vertexAttributes[0] = new VertexAttributeDescriptor(VertexAttribute.Position, VertexAttributeFormat.Float32, 3);
-            vertexAttributes[1] = new VertexAttributeDescriptor(VertexAttribute.Normal, VertexAttributeFormat.Float32, 3);
+            vertexAttributes[1] = new VertexAttributeDescriptor(VertexAttribute.Normal, VertexAttributeFormat.Float32, 3, 1);
             vertexAttributes[2] = new VertexAttributeDescriptor(VertexAttribute.Tangent, VertexAttributeFormat.Float32, 4);
             vertexAttributes[3] = new VertexAttributeDescriptor(VertexAttribute.Color, VertexAttributeFormat.Float32, 4);
             vertexAttributes[4] = new VertexAttributeDescriptor(VertexAttribute.TexCoord0, VertexAttributeFormat.Float32, 2);
@@ -519,8 +519,8 @@ namespace Drasario.Graphics
             data.SetIndexBufferParams(indexCount, IndexFormat.UInt32);
 
 
-            // Normal is declared as an attribute but the struct has no normal field. Writes
-            // therefore follow the struct's layout, not the descriptor's, and RecalculateNormals
+            // Normal is declared as an attribute but the struct has no normal field, so it sits
+            // on its own stream and stream 0 matches the struct's layout. RecalculateNormals
             // is run afterwards.
             var vertices = data.GetVertexData<Vertex_PTCUv2>();
             var indices = data.GetIndexData<uint>();
@@ -1018,6 +1018,7 @@ namespace Drasario.Graphics
             Mesh.ApplyAndDisposeWritableMeshData(writableMeshDataArray, lightMesh, MeshUpdateFlags.Default);
 
             // Clean everything
+            meshDataArray.Dispose();
             vertexAttributes.Dispose();
             vertexAttributesData.Dispose();
 
