@@ -161,9 +161,9 @@ namespace Drasario.Graphics
 				{
 					return;
 				}
-				// For a buffer readback, width is the byte size. Example: 256 bytes with a 16-byte
+				// The element count comes from the returned data. Example: 256 bytes with a 16-byte
 				// T copies 16 elements.
-				Unity.Collections.NativeArray<T>.Copy(request.GetData<T>(0), 0, readbackData, 0, request.width / UnsafeUtility.SizeOf<T>());
+				Unity.Collections.NativeArray<T>.Copy(request.GetData<T>(0), 0, readbackData, 0, request.GetData<T>(0).Length);
 			}
 		}
 
