@@ -220,12 +220,12 @@ namespace Drasario.Graphics
         }
 
         /// <summary>
-        /// Divides the format's block size by 4. TryGetTextureNodeDepth uses the result as the
-        /// smallest allowed width or height.
+        /// Returns the format's larger block dimension in texels. TryGetTextureNodeDepth uses the
+        /// result as the smallest allowed width or height.
         /// </summary>
         private static int GetBlockSize(GraphicsFormat format)
         {
-            return (int)GraphicsFormatUtility.GetBlockSize(format) / 4;
+            return (int)Mathf.Max(GraphicsFormatUtility.GetBlockWidth(format), GraphicsFormatUtility.GetBlockHeight(format));
         }
     }
 }
