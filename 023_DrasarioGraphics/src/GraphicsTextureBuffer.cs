@@ -178,10 +178,10 @@ namespace Drasario.Graphics
             var size = GraphicsFormatUtility.ComputeMipChainSize((int)desc->width >> (int)firstMip, (int)desc->height >> (int)firstMip,
                 NativeGraphicsHelper.GetTextureFormat(desc->format), (int)mipCount);
             // The copy is clamped to the buffer length.
-            if (size > textureBuffer.data.Length)
+            if ((ulong)offset + size > (ulong)textureBuffer.data.Length)
             {
                 Debug.LogError("OVERFLOW SIZE");
-                size = math.min(size, (uint)textureBuffer.data.Length);
+                size = (uint)textureBuffer.data.Length > offset ? (uint)textureBuffer.data.Length - offset : 0;
             }
 
             UnsafeUtility.MemCpy((byte*)NativeArrayUnsafeUtility.GetUnsafePtr(textureBuffer.data) + offset, data, size);
