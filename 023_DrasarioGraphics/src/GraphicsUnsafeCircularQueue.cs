@@ -39,6 +39,7 @@ namespace Drasario.Graphics
         {
             if (queue.elements != null)
                 UnsafeUtility.Free(queue.elements, queue.allocator);
+            queue.elements = null;
             queue.tail = 0;
             queue.head = 0;
             queue.maxCount = 0;
@@ -51,7 +52,7 @@ namespace Drasario.Graphics
         /// </summary>
         public static T* EndQueue(ref GraphicsUnsafeCircularQueue<T> queue)
         {
-            if(Count(queue) >= queue.maxCount)
+            if(Count(queue) + 1 >= queue.maxCount)
                 Resize(ref queue, 0);
 
             T* element = queue.elements + queue.head;
@@ -91,26 +92,28 @@ namespace Drasario.Graphics
 
             queue.allocator = queue.allocator == Allocator.Invalid ? Allocator.Persistent : queue.allocator;
             T* resizedElements = GraphicsUnsafeUtility.Malloc<T>(resizedCapacity, queue.allocator);
+            uint count = Count(queue);
             if (queue.elements != null)
             {
                 // Elements are unrolled into order: the run from tail to the end of the old block
                 // first, then the wrapped run from 0 to head.
-                if (queue.maxCount - queue.tail > 0)
+                uint firstRun = math.min(count, queue.maxCount - queue.tail);
+                if (firstRun > 0)
                 {
                     UnsafeUtility.MemCpy(resizedElements, queue.elements + queue.tail,
-                        (queue.maxCount - queue.tail) * UnsafeUtility.SizeOf<T>());
+                        firstRun * UnsafeUtility.SizeOf<T>());
                 }
-                if (queue.head > 0)
+                if (count > firstRun)
                 {
-                    UnsafeUtility.MemCpy(resizedElements + (queue.maxCount - queue.tail), queue.elements,
-                        queue.head * UnsafeUtility.SizeOf<T>());
+                    UnsafeUtility.MemCpy(resizedElements + firstRun, queue.elements,
+                        (count - firstRun) * UnsafeUtility.SizeOf<T>());
                 }
                 UnsafeUtility.Free(queue.elements, queue.allocator);
             }
 
-            // After unrolling, the old capacity worth of elements sits at 0..maxCount-1, so head
+            // After unrolling, the elements sit at 0..count-1, so head
             // points just past them.
-            queue.head = queue.maxCount;
+            queue.head = count;
             queue.tail = 0;
             queue.maxCount = resizedCapacity;
             queue.elements = resizedElements;
@@ -119,9 +122,9 @@ namespace Drasario.Graphics
 
         public static uint Count(in GraphicsUnsafeCircularQueue<T> queue)
         {
-            // Counts the distance between head and tail with no wrap correction, so it assumes
-            // head has not wrapped past tail.
-            return (uint)math.abs((int)(queue.head - queue.tail));
+            // Counts the distance from tail to head, wrapping around the end of the block when
+            // head has wrapped past tail.
+            return queue.head >= queue.tail ? queue.head - queue.tail : queue.maxCount - queue.tail + queue.head;
         }
 
         public static void Clear(ref GraphicsUnsafeCircularQueue<T> queue)
