@@ -254,7 +254,8 @@ namespace Drasario.Graphics
                 var srcBlockHeight = GraphicsFormatUtility.GetBlockHeight(srcFormat);
                 var blockCount = srcHeight / srcBlockHeight;
                 // The X offset is scaled by 4 bytes per texel.
-                var dstOffset = dstOffsetY * (uint)textureUpload.texture.width + dstOffsetX * 4;
+                var mipWidth = (uint)Mathf.Max(1, textureUpload.texture.width >> (int)dstMip);
+                var dstOffset = dstOffsetY * mipWidth + dstOffsetX * 4;
 
                 textureUpload.jobs[index] = new()
                 {
@@ -265,7 +266,7 @@ namespace Drasario.Graphics
                     blockCount = blockCount,
                     blockHeight = srcBlockHeight,
                     srcWidth = srcWidth,
-                    dstWidth = (uint)textureUpload.texture.width
+                    dstWidth = mipWidth
                 };
                 
                 textureUpload.jobHdls[index] = textureUpload.jobs[index].Schedule();
@@ -281,7 +282,7 @@ namespace Drasario.Graphics
             // Apply(false, false) neither regenerates mips nor makes the texture unreadable.
             if (textureUpload.jobCount > 0)
             {
-                for (int i = 0; i < textureUpload.jobCount; i++)
+                for (int i = 0; i < textureUpload.jobCount && i < textureUpload.jobHdls.Length; i++)
                 {
                     textureUpload.jobHdls[i].Complete();
                 }
