@@ -54,9 +54,9 @@ namespace Drasario.Graphics.HDR
             cmdBuffer.SetKeyword(_colorBlitMaterial, ref _localKeywords.outputGamutRec2020, outputGamut == ColorGamut.HDR10 || outputGamut == ColorGamut.Rec2020);
             cmdBuffer.SetKeyword(_colorBlitMaterial, ref _localKeywords.outputGamutDCIP3, outputGamut == ColorGamut.DisplayP3);
 
-            // DisplayP3 and DolbyHDR count as HDR here, but Rec2020 does not. Linear and ST2084
+            // DolbyHDR counts as HDR here, but DisplayP3 and Rec2020 do not. Linear and ST2084
             // are always set as a pair, so exactly one curve keyword is active.
-            var needHDROutput = outputGamut == ColorGamut.HDR10 || outputGamut == ColorGamut.DisplayP3 || outputGamut == ColorGamut.DolbyHDR;
+            var needHDROutput = outputGamut == ColorGamut.HDR10 || outputGamut == ColorGamut.DolbyHDR;
             cmdBuffer.SetKeyword(_colorBlitMaterial, ref _localKeywords.outputCurveLinear, !needHDROutput);
             cmdBuffer.SetKeyword(_colorBlitMaterial, ref _localKeywords.outputCurveST2084, needHDROutput);
 
