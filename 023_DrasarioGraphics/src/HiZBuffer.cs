@@ -243,11 +243,11 @@ namespace Drasario.Graphics
                 // The next source is the last mip of this batch. For example, 256 wide with a
                 // batch of 4 writes 256, 128, 64 and 32, giving a source of 32 and a next target
                 // of 16.
-                inputWidth = currentWidth >> (mipCountBatch - 1);
-                inputHeight = currentHeight >> (mipCountBatch - 1);
+                inputWidth = Mathf.Max(1, currentWidth >> (mipCountBatch - 1));
+                inputHeight = Mathf.Max(1, currentHeight >> (mipCountBatch - 1));
 
-                currentWidth >>= mipCountBatch;
-                currentHeight >>= mipCountBatch;
+                currentWidth = Mathf.Max(1, currentWidth >> mipCountBatch);
+                currentHeight = Mathf.Max(1, currentHeight >> mipCountBatch);
             }
         }
 
