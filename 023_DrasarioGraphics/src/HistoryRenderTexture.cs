@@ -34,8 +34,8 @@ namespace Drasario.Graphics
         public static CameraHistoryResources Create(int textureCount, int bufferCount)
         {
             // The arrays are preallocated to the requested capacity while the counts start at
-            // zero. Entries are appended and the array doubles when it is full, so a capacity of
-            // zero can't grow, because doubling zero stays zero.
+            // zero. Entries are appended and the array doubles when it is full, growing to at
+            // least one slot when the capacity is zero.
             return new CameraHistoryResources
             {
                 textures = new HistoryResource<HistoryRenderTexture>[textureCount],
@@ -178,9 +178,9 @@ namespace Drasario.Graphics
                 index = resources.textureCount++;
                 if (index >= resources.textures.Length)
                 {
-                    // Doubling the capacity needs a non-zero starting length, otherwise the new
-                    // array is still empty and the write below throws.
-                    var newArray = new HistoryResource<HistoryRenderTexture>[resources.textures.Length * 2];
+                    // Doubling the capacity, with at least one slot so that an empty array can
+                    // grow before the write below.
+                    var newArray = new HistoryResource<HistoryRenderTexture>[Math.Max(1, resources.textures.Length * 2)];
                     Array.Copy(resources.textures, 0, newArray, 0, resources.textures.Length);
                     resources.textures = newArray;
                 }
@@ -253,7 +253,7 @@ namespace Drasario.Graphics
                 index = resources.bufferCount++;
                 if (index >= resources.buffers.Length)
                 {
-                    var newArray = new HistoryResource<GraphicsBuffer>[resources.buffers.Length * 2];
+                    var newArray = new HistoryResource<GraphicsBuffer>[Math.Max(1, resources.buffers.Length * 2)];
                     Array.Copy(resources.buffers, 0, newArray, 0, resources.buffers.Length);
                     resources.buffers = newArray;
                 }
