@@ -521,9 +521,9 @@ namespace Drasario.Graphics
                 RenderTexture textureDest = GetOrCreateRenderTextureFromCache(ref outputRenderTextures, i, resolutionWidth, resolutionHeight, mipmaps, impostorFormat, settings0.sRGB);
                 textureDest.Create();
 
-                // This ratio is passed as the mip level of the temporary texture. It is 0 when the
-                // output resolution equals the source width.
-                int size = sourceTextureWidth / resolutionWidth;
+                // The base-2 log of this ratio is passed as the mip level of the temporary texture.
+                // It is 0 when the output resolution equals the source width or mipmaps are off.
+                int size = mipmaps ? Mathf.RoundToInt(Mathf.Log((float)sourceTextureWidth / (float)resolutionWidth, 2.0f)) : 0;
                 RenderTargetIdentifier texture = new RenderTargetIdentifier(impostorTexture.name, size, CubemapFace.Unknown, 0);
                 commandBuffer.SetGlobalTexture(Uniforms.MainTexture, texture);
                 commandBuffer.Blit(texture, textureDest);
