@@ -26,8 +26,8 @@ namespace Drasario.Graphics
             float halfScale = scale;
 
             // Vector3.up is a degenerate up vector when looking straight down it; forward is used
-            // then. Only an exact dot of 1 is caught.
-            Vector3 up = Vector3.Dot(from, Vector3.up) != 1 ? Vector3.up : Vector3.forward;
+            // then. Both directions along the axis are caught, down to the length Normalize treats as zero.
+            Vector3 up = Vector3.Cross(Vector3.up, from.normalized).magnitude > Vector3.kEpsilon ? Vector3.up : Vector3.forward;
             // Eye sits 2×scale from target along from, and the far plane at 4×scale covers the
             // whole sphere of radius scale.
             Matrix4x4 view = LookAtMatrix(target + from * scale * 2, target, up);
