@@ -53,7 +53,7 @@ namespace Drasario.Graphics
             // Pack the direction to UV
             float oneOverScale = 1.0f / (Mathf.Abs(direction.x) + Mathf.Abs(direction.y) + direction.z);
             Vector2 uv = new Vector2(direction.x * oneOverScale, direction.y * oneOverScale);
-            uv = new Vector2(Mathf.Clamp01(uv.x + uv.y), Mathf.Clamp01(uv.x - uv.y));
+            uv = new Vector2(Mathf.Clamp(uv.x + uv.y, -1.0f, 1.0f), Mathf.Clamp(uv.x - uv.y, -1.0f, 1.0f));
 
             // Convert float [-1, 1] to decimal [0, 1]
             return uv * 0.5f + Vector2.one * 0.5f;
