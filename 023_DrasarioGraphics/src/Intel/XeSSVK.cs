@@ -99,9 +99,12 @@ namespace Intel
                     // copied fields may be garbage.
                     var nativeParams = (xess_native_init_params_t)Marshal.PtrToStructure(pNativeParams, typeof(xess_native_init_params_t));
                     pInitParams = default(XeSS.xess_init_params_t);
-                    // The managed struct is passed by value, so the fields assigned inside this
-                    // call do not reach pInitParams as the code stands.
-                    nativeParams.to_xess_init_params_t(pInitParams);
+                    // The fields are copied straight into pInitParams so they reach the caller.
+                    pInitParams.outputResolution = nativeParams.outputResolution;
+                    pInitParams.qualitySetting = nativeParams.qualitySetting;
+                    pInitParams.initFlags = nativeParams.initFlags;
+                    pInitParams.creationNodeMask = nativeParams.creationNodeMask;
+                    pInitParams.visibleNodeMask = nativeParams.visibleNodeMask;
                     
                     // Freed only after PtrToStructure has copied the data, because the native call
                     // writes straight into this block.
