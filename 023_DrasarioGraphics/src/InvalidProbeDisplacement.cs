@@ -83,6 +83,7 @@ namespace Drasario.Graphics
 
                 var renderers = GameObject.FindObjectsByType<MeshRenderer>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
                 AddFirstLodToAccelerationStructure(ref accelerationStructure, renderers);
+                accelerationStructure.Build();
             }
 
             var cb = new CommandBuffer();
