@@ -216,6 +216,11 @@ namespace Drasario.Graphics
             }
 
             cmdBuffer.Dispose();
+            // A structure built here has no other owner, so it is released with the sample.
+            if (accelerationStructure == null && bakeSample.accelerationStructure != null)
+            {
+                bakeSample.accelerationStructure.Dispose();
+            }
             BakeSample.Dispose(ref bakeSample);
             return result;
         }
