@@ -376,8 +376,11 @@ namespace Drasario.Graphics
                 return false;
             }
 
-            // The return value is not checked here, unlike in the grid path.
-            LazyInitTileCulling();
+            // Without a valid kernel nothing can be dispatched, so the frame is reported as failed.
+            if (!LazyInitTileCulling())
+            {
+                return false;
+            }
 
             var tileParams = GetData<Vector4>(moduleParams, inputs[2]); // tilesCountX, tilesCountY, width, height
             // Input 2 packs tilesCountX, tilesCountY, width, height. The buffers are sized from z
