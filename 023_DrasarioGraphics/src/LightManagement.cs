@@ -116,10 +116,8 @@ namespace Drasario.Graphics
                             shadowedLights.LightIndices[validLightIndex] = lightHandle;
                             shadowedLights.UnityLightIndices[validLightIndex] = i;
                             lightData[validLightIndex] = lightProperty.Pack(wsCameraPosition, cameraExposure);
-                            // Reads the shared counter again rather than using validLightIndex, so
-                            // under parallel execution the stored value can differ from this
-                            // light's slot.
-                            indexMap[i] = validNonDirectionLightCount;
+                            // Maps the visible light to this light's own slot.
+                            indexMap[i] = validLightIndex;
                             lightProperty.shadowRegistered = true;
                         }
                     }
@@ -340,7 +338,7 @@ namespace Drasario.Graphics
                 // counts would be read mid-write.
                 _shadowedLights = UpdateLightJob.shadowedLights;
                 hasMainDirectionalLight = _shadowedLights.MainDirectionalLightHandle != -1;
-                lightCount = UpdateLightJob.validNonDirectionLightCount;
+                lightCount = Mathf.Min(UpdateLightJob.validNonDirectionLightCount, (int)_maximumPunctualLightCount);
                 _shadowedLights.LightCount = lightCount;
                 // FillData may append more lights and change lightCount, so the uploaded count
                 // below comes from here, not from the job.
