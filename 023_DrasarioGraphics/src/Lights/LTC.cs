@@ -308,7 +308,7 @@ namespace Drasario.Graphics.Lights {
             // duration of this call.
             NelderMead(point0, epsilon, 1e-5f, 100, &ComputeErrorFromPoint, &fitData, out var p0, out var _);
 
-            return ComputePoints((float*)p0, isotropic);
+            return ComputePoints(p0.e, isotropic);
         }
         #endregion
     }
