@@ -191,6 +191,10 @@ namespace Drasario.Graphics
             for (var i = 0; i < rendererCount; i++)
             {
                 var renderer = renderers[i];
+
+                if (renderer == null)
+                    continue;
+
                 var materials = renderer.sharedMaterials;
                 
                 if (materials == null) 
