@@ -59,7 +59,7 @@ namespace Drasario.Graphics
                         else
                         {
 							barriers[0] = NativeGraphicsHelper.CreateTransitionBarrier(videoResource->resource, NativeGraphics.ResourceStageFlags.CopyRead, NativeGraphics.ResourceStageFlags.CopyWrite);
-							barriers[1] = NativeGraphicsHelper.CreateTransitionBarrier(sharedResource->resource, NativeGraphics.ResourceStageFlags.Undefined, NativeGraphics.ResourceStageFlags.CopyRead);
+							barriers[1] = NativeGraphicsHelper.CreateTransitionBarrier(sharedResource->resource, buffering.stageFlags, NativeGraphics.ResourceStageFlags.CopyRead);
 							buffering.stageFlags = NativeGraphics.ResourceStageFlags.CopyRead;
 						}
 
