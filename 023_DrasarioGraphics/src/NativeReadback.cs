@@ -85,13 +85,13 @@ namespace Drasario.Graphics
         }
 
         /// <summary>
-        /// Reads the slot after processingIndex, which is the oldest copy. With 3 slots and
-        /// processingIndex 1, it reads slot 2, written two copies ago. With a single slot, it reads
+        /// Reads the slot at processingIndex, which is the oldest copy. With 3 slots and
+        /// processingIndex 1, it reads slot 1, written three copies ago. With a single slot, it reads
         /// the slot most recently written.
         /// </summary>
         public static unsafe T* BeginRead(in NativeReadback<T> readback)
         {
-            uint index = (readback.processingIndex + 1) % (uint)readback.buffers.Length; 
+            uint index = readback.processingIndex % (uint)readback.buffers.Length; 
 
             return NativeReadbackBuffer<T>.MapRead(in readback.buffers[index]);
         }
@@ -102,7 +102,7 @@ namespace Drasario.Graphics
         /// </summary>
         public static void EndRead(in NativeReadback<T> readback)
         {
-            uint index = (readback.processingIndex + 1) % (uint)readback.buffers.Length; 
+            uint index = readback.processingIndex % (uint)readback.buffers.Length; 
 
             NativeReadbackBuffer<T>.UnmapRead(in readback.buffers[index]);
         }
