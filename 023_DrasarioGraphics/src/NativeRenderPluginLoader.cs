@@ -21,16 +21,18 @@ namespace Drasario.Graphics
 
         static event RenderPluginDisposeCallback _disposePlugin = null;
 
+        static RenderPluginDisposeCallback _disposeCallback;
+
         /// <summary>
         /// Runs once, before the first Register call, so the loader library knows which managed
         /// method to call when plugins must be released.
         /// </summary>
         static unsafe NativeRenderPluginLoader()
         {
-            // The delegate is only held by this local, so nothing here keeps it from being
-            // collected while native code still holds its function pointer.
-            var disposeCallback = new RenderPluginDisposeCallback(Dispose);
-            Initialize(Marshal.GetFunctionPointerForDelegate(disposeCallback).ToPointer());
+            // The delegate is held by a static field, so it stays alive while native code
+            // still holds its function pointer.
+            _disposeCallback = new RenderPluginDisposeCallback(Dispose);
+            Initialize(Marshal.GetFunctionPointerForDelegate(_disposeCallback).ToPointer());
         }
 
         public static unsafe void Register(void* createFuncPtr, void* disposeFuncPtr)
