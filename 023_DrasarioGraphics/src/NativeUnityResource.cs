@@ -419,12 +419,12 @@ namespace Drasario.Graphics
                 switch (source.dimension)
                 {
                     case TextureDimension.Tex2DArray:
-                        // The casts depend on dimension matching the concrete engine type and
-                        // throw if they differ.
-                        depthOrSlice = (uint)((UnityEngine.Texture2DArray)source).depth;
+                        // Render textures report their volume depth; for other textures the casts
+                        // depend on dimension matching the concrete engine type and throw if they differ.
+                        depthOrSlice = source is UnityEngine.RenderTexture rtArray ? (uint)rtArray.volumeDepth : (uint)((UnityEngine.Texture2DArray)source).depth;
                         break;
                     case TextureDimension.Tex3D:
-                        depthOrSlice = (uint)((UnityEngine.Texture3D)source).depth;
+                        depthOrSlice = source is UnityEngine.RenderTexture rtVolume ? (uint)rtVolume.volumeDepth : (uint)((UnityEngine.Texture3D)source).depth;
                         break;
                     case TextureDimension.Cube:
                         // A cube map always counts as six faces.
