@@ -80,6 +80,7 @@ public struct PathTracingVarianceEstimator
         // Mean/Variance computation
         cmdBuffer.BeginSample("Compute Variance");
         var computeVariance = estimator.computeVariance;
+        cmdBuffer.SetKeyword(computeVariance.ComputeShader, estimator.typeKeyword, estimator.type == Type.Pbrt);
         computeVariance.SetComputeTextureParam(cmdBuffer, 
             PathTracingVarianceEstimator.Uniforms.InputTexture, sampleRadiance.RenderTargetID);
         computeVariance.SetComputeTextureParam(cmdBuffer, 
