@@ -185,8 +185,8 @@ namespace Drasario.Graphics.Pathtracing
                 rotationY = rotation,
                 scale = intensity,
                 texture = skyboxTexture,
-                tableBuffer =  (_skyDistributionResolution > 0 && _sampler.tableBuffer != null) ? _sampler.tableBuffer.bufferHandle : new GraphicsBufferHandle(),
-                tableResolution = (uint)((_skyDistributionResolution > 0 && (_sampler.tableBuffer != null)) ? _sampler.resolution : 0)
+                tableBuffer =  (_skyDistributionResolution > 0 && _generateSamplingDistribution && _sampler.tableBuffer != null) ? _sampler.tableBuffer.bufferHandle : new GraphicsBufferHandle(),
+                tableResolution = (uint)((_skyDistributionResolution > 0 && _generateSamplingDistribution && (_sampler.tableBuffer != null)) ? _sampler.resolution : 0)
             };
 
             outputs[0] = CreateData(moduleParams, imageBasedLight);
