@@ -96,7 +96,8 @@ namespace Drasario.Graphics.Pathtracing
             tbnMatrixInv[0] = tangent;
             tbnMatrixInv[1] = math.cross(normal, tangent);
             tbnMatrixInv[2] = normal;
-            tbnMatrix = math.transpose(tbnMatrixInv);
+            tbnMatrix = tbnMatrixInv;
+            tbnMatrixInv = math.transpose(tbnMatrix);
         }
 
         public static BSDFSample Diffuse_Cosine_SampleF(float2 prng, BxDFParams bxDFParams, float3 wo)
