@@ -160,6 +160,7 @@ namespace Drasario.Graphics.PostProcessing
                 // The vertical pass reads the temporary texture at level i, the level the
                 // horizontal pass just wrote, and not the level i-1 used above.
                 cmdBuffer.SetComputeIntParam(uiBlur._computeShader, Uniforms.InputMipIDProperty, i);
+                cmdBuffer.SetComputeVectorParam(uiBlur._computeShader, Uniforms.InputTexelSizeProperty, TextureHelper.GetTextureTexelSize(resolutionWidth, resolutionHeight));
 
                 uiBlur._twoPassKernel.SetComputeTextureParam(cmdBuffer, Uniforms.OutputTexProperty, target, i);
                 uiBlur._twoPassKernel.CeilDispatch(cmdBuffer, resolutionWidth, resolutionHeight, 1);
