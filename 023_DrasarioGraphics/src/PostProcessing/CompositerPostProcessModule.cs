@@ -97,7 +97,7 @@ namespace Drasario.Graphics.PostProcessing
             RenderTextureData sourceData = GetData<RenderTextureData>(in moduleParams, in inputs[0]);
 
             //get command buffer
-            if (!sourceData.IsValid || sourceData.Descriptor.useDynamicScale)
+            if (!sourceData.IsValid)
                 return false;
 
             CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[2]);
