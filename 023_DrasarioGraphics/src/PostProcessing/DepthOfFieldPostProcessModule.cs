@@ -264,10 +264,10 @@ namespace Drasario.Graphics.PostProcessing
 	            return false;
             }
 
-            // GetCommandBuffer reads inputs[3], while GetInputTypesInternal declares three inputs
-            // (indices 0 to 2), so the command buffer input lives at the fourth slot of the array
+            // GetCommandBuffer reads inputs[2]; GetInputTypesInternal declares three inputs
+            // (indices 0 to 2), so the command buffer input lives at the third slot of the array
             // the base class passes in.
-            var commandBufferData = GetCommandBuffer(in moduleParams, in inputs[3]);
+            var commandBufferData = GetCommandBuffer(in moduleParams, in inputs[2]);
             var cmdBuffer = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
 
             if (cmdBuffer == null)
@@ -737,12 +737,16 @@ namespace Drasario.Graphics.PostProcessing
             // gives 5, and KernelSize becomes 25.
             int kernelSize = ((quality.SamplesRings + 1) * 2) - 1;
 
+            var previousShutterCount = _shutterCount;
+            var previousBokehRotation = _bokehRotation;
             GenerateBokehKernel(cmdBuffer, settings, kernelSize, ref _bokehKernelData, ref _bokehKernelBuffer);
 
             cmdBuffer.SetComputeIntParam(_computeShader, Uniforms.KernelSqrtSizeProperty, kernelSize);
             cmdBuffer.SetComputeIntParam(_computeShader, Uniforms.KernelSizeProperty, kernelSize * kernelSize);
 
             var prefilterKernelSize = ((quality.PrefilterSamplesRings + 1) * 2) - 1;
+            _shutterCount = previousShutterCount;
+            _bokehRotation = previousBokehRotation;
             GenerateBokehKernel(cmdBuffer, settings, prefilterKernelSize, ref _prefilterKernelData, ref _prefilterKernelBuffer);
 
             cmdBuffer.SetComputeIntParam(_prepareComputeShader, Uniforms.KernelSqrtSizeProperty, prefilterKernelSize);
@@ -770,9 +774,9 @@ namespace Drasario.Graphics.PostProcessing
             }
 
             // The polygon shape is rebuilt only when the buffer is new or the shutter count or
-            // rotation changed. _shutterCount and _bokehRotation are shared by both kernels, so if
-            // one kernel changes the shape, the second call sees matching values and only rebuilds
-            // when its own buffer was also recreated. _bokehRotation starts at -1 so that the
+            // rotation changed. _shutterCount and _bokehRotation are shared by both kernels, so
+            // UpdateMaterialProperties restores the earlier values before the second call, which
+            // then rebuilds its shape as well. _bokehRotation starts at -1 so that the
             // first call always differs.
             if (init || _shutterCount != settings.shutterCount || _bokehRotation != settings.bokehRotation)
             {
