@@ -427,7 +427,7 @@ namespace Drasario.Graphics.PostProcessing
             {
                 RenderTextureAllocator.ReleaseTemporaryRT(cmd, RTIdentifier.DownsampledNormal, Uniforms.DownsampledNormalRT);
             }
-            else if (isFullRes)
+            if (isFullRes)
             {
                 RenderTextureAllocator.ReleaseTemporaryRT(cmd, RTIdentifier.GeneratedNormal, Uniforms.GeneratedNormalRT);
             }
