@@ -138,10 +138,11 @@ namespace Drasario.Graphics.PostProcessing {
 		}
 
 		public Vector4[] PackFlares() {
-			// The buffer always holds MaximumCount flares. Unused slots stay zero, and having more
-			// than 25 flares overruns this array.
+			// The buffer always holds MaximumCount flares. Unused slots stay zero, and flares
+			// beyond the first 25 are not packed.
 			var packedFlares = new Vector4[Flare.MaximumCount * Flare.PackedVector4Count];
-			for (int i = 0; i < _flares.Length; ++i) {
+			int count = Mathf.Min(FlareCount, Flare.MaximumCount);
+			for (int i = 0; i < count; ++i) {
 				_flares[i].PackTo(ref packedFlares, i * Flare.PackedVector4Count);
 			}
 			return packedFlares;
