@@ -27,9 +27,9 @@ namespace Drasario.Graphics.PostProcessing {
         }
 
         /// <summary>
-        /// Unlike the other blends, weightsSum has no lower bound. A sum of 0 makes every result
-        /// NaN or infinity, and a sum below 1 scales the values up. For example, shadows 0.2 with
-        /// weight 0.5 and sum 0.5 gives 0.2.
+        /// Like the other blends, weightsSum is clamped to at least 1. A sum of 0 leaves every result
+        /// at 0, and a sum below 1 does not scale the values up. For example, shadows 0.2 with
+        /// weight 0.5 and sum 0.5 gives 0.1.
         /// </summary>
         public override unsafe void BlendSettings(float weightsSum, float[] weights, byte* inputs, int inputCount, byte* output) {
             unsafe {
@@ -42,7 +42,7 @@ namespace Drasario.Graphics.PostProcessing {
                 outputData->exposure = 0.0f;
                 outputData->exposureSigma = 0.0f;
                 for (int i = 0; i < inputCount; ++i) {
-                    float weight = weights[i] / weightsSum;
+                    float weight = weights[i] / math.max(weightsSum, 1.0f);
                     outputData->shadows += inputData[i].shadows * weight;
                     outputData->highlights += inputData[i].highlights * weight;
                     outputData->exposure += inputData[i].exposure * weight;
