@@ -30,8 +30,8 @@ namespace Drasario.Graphics.PostProcessing
 
         public static void SetDilatationCount(int count)
         {
-            // Mathf.Max sets a floor of 5 on the stored value, so any smaller request becomes 5.
-            _dilatationCount = Mathf.Max(count, 5);
+            // Mathf.Max sets a floor of 0 on the stored value, so a negative request becomes 0.
+            _dilatationCount = Mathf.Max(count, 0);
         }
 
         /// <summary>
