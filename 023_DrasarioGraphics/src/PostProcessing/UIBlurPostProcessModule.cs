@@ -60,7 +60,7 @@ namespace Drasario.Graphics.PostProcessing
             if (!input.IsValid)
                 return false;
 
-            CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[2]);
+            CommandBufferData commandBufferData = GetCommandBuffer(in moduleParams, in inputs[1]);
             CommandBuffer commandBuffer         = CommandBufferDataPool.GetCommandBuffer(in commandBufferDataPool, in commandBufferData);
             if (commandBuffer == null)
                 return false;
@@ -144,7 +144,7 @@ namespace Drasario.Graphics.PostProcessing
         // COMMAND BUFFER PROPERTIES
         protected override void GetInputTypesInternal(ref NativeArray<GraphicsDataDescription> graphicsDataDescriptions, ref int count) { graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.RenderTexture, false);
             // The texture input and the command buffer input are registered here; execution reads
-            // the command buffer from index 2.
+            // the command buffer from index 1.
             graphicsDataDescriptions[count++] = new GraphicsDataDescription(GraphicsDataType.CommandBuffer, true);
         }
         protected override void GetOutputTypesInternal(ref NativeArray<GraphicsDataType> graphicsDataTypes, ref int count) { graphicsDataTypes[count++] = GraphicsDataType.RenderTexture; }
