@@ -324,9 +324,12 @@ namespace Drasario.Graphics
             }
             
             bool shouldDraw = !_onlyBlitDepthWhenGizmos;
+#if UNITY_EDITOR
+            shouldDraw |= UnityEditor.Handles.ShouldRenderGizmos();
+#endif
             
             // Depth is drawn only when a depth input exists, a depth material was created, and
-            // depth drawing is not limited to gizmos.
+            // either depth drawing is not limited to gizmos or gizmos are being rendered.
             if ((inputs[1].valid && _depthBlitMaterial != null) & shouldDraw)
             {
                 var depthInput = IGraphicsModule.GetData<RenderTextureData>(moduleParams, inputs[1]);
