@@ -139,9 +139,9 @@ namespace Drasario.Graphics.ProceduralPlacement
                 {
                     break;
                 }
-                // Random.Range with a uint min and max resolves to the int overload, so the
+                // Random.Range with an int min and max uses the int overload, so the
                 // exclusive max keeps the pick inside the unloaded tail.
-                var randIndice = (uint)UnityEngine.Random.Range(streamer.streamedTileCount, streamer.world.tileCount.x * streamer.world.tileCount.y);
+                var randIndice = (uint)UnityEngine.Random.Range((int)streamer.streamedTileCount, (int)(streamer.world.tileCount.x * streamer.world.tileCount.y));
                 // pick up 
                 var tileIndex = streamer.streamedTileIndices[randIndice];
                 // postfix++ to push it back
