@@ -188,8 +188,8 @@ namespace Drasario.Graphics.ProceduralPlacement
             // tile picks in Push and Pop.
             UnityEngine.Random.InitState(seed);
 
-            var offsetX = UnityEngine.Random.Range(0, 1.0f);
-            var offsetZ = UnityEngine.Random.Range(0, 1.0f);
+            var offsetX = UnityEngine.Random.Range(0, 1.0f) * resolution;
+            var offsetZ = UnityEngine.Random.Range(0, 1.0f) * resolution;
             float minValue = float.PositiveInfinity;
             // The max starts at 0, which works because Mathf.PerlinNoise mostly returns values in
             // [0,1]. The returned range is not used by the caller.
@@ -200,7 +200,7 @@ namespace Drasario.Graphics.ProceduralPlacement
                 {
                     var i = y * resolution + x;
                     // noiseScale sets how many noise periods span the map. The seeded offsets
-                    // below 1 only shift the sampling by under one texel.
+                    // shift the sampling by up to one map width.
                     var sample = Mathf.PerlinNoise((float)(offsetX + x) / resolution * noiseScale, (float)(offsetZ + y) / resolution * noiseScale);
                     heightmap[i] = sample;
                     minValue = Mathf.Min(minValue, sample);
