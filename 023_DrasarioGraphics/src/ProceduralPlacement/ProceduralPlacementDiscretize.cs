@@ -109,8 +109,9 @@ namespace Drasario.Graphics.ProceduralPlacement
         /// <param name="discretizePositions">Procedural placement discretizer settings</param>
         public static void Dispose(ref ProceduralPlacementDiscretize discretizePositions)
         {
-            // resetBufferKernel is not disposed here.
+            // Both kernels are disposed here.
             ComputeKernel.Dispose(ref discretizePositions.orderedDitheringKernel);
+            ComputeKernel.Dispose(ref discretizePositions.resetBufferKernel);
             // Null checks and reset to null make a second Dispose call do nothing.
             if (discretizePositions.layerCount != null)
             {
