@@ -14,7 +14,7 @@ namespace Drasario.Graphics.Quality.Device
 
         /// <summary>
         /// Runtime lookup rebuilt from the two parallel serialized lists after deserialization;
-        /// keys are unique platforms, since Dictionary.Add throws on a duplicate.
+        /// keys are unique platforms, and a duplicate key in the lists replaces the earlier entry.
         /// </summary>
         private Dictionary<RuntimePlatform, DeviceQualityMappings> _deviceMappingsByPlatform = new Dictionary<RuntimePlatform, DeviceQualityMappings>();
 
@@ -72,7 +72,7 @@ namespace Drasario.Graphics.Quality.Device
             DeviceMappingsByPlatform.Clear();
             for (int i = 0; i < _serializedKeys.Count; i++)
             {
-                DeviceMappingsByPlatform.Add(_serializedKeys[i], _serializedValues[i]);
+                DeviceMappingsByPlatform[_serializedKeys[i]] = _serializedValues[i];
             }
 
             // The lists only carry data across serialization, so they are emptied once the
