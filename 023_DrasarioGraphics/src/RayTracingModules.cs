@@ -333,7 +333,7 @@ namespace Drasario.Graphics
                 },
                 transparentMaterialConfig = new RayTracingInstanceMaterialConfig
                 {
-                    renderQueueLowerBound = (int)RenderQueue.Transparent - 1000,
+                    renderQueueLowerBound = (int)RenderQueue.GeometryLast + 1,
                     renderQueueUpperBound = (int)RenderQueue.Transparent + 999,
                 },
                 subMeshFlagsConfig = new RayTracingSubMeshFlagsConfig
