@@ -156,7 +156,8 @@ namespace Drasario.Graphics
             {
                 // Only the first texel is read. The caller requests the last mip of the error
                 // texture, which is expected to reduce the error to a single value.
-                data = request.GetData<float4>()[0];
+                if (!request.hasError)
+                    data = request.GetData<float4>()[0];
                 state = State.Available;
             }
         }
@@ -399,7 +400,7 @@ namespace Drasario.Graphics
                 CameraRTData.ComputeVariance(ref cameraRTData, cmdBuffer, in _varianceEstimatorSettings);
                 // The coarsest mip is read back so the error estimate arrives as one value. Its
                 // result only becomes available on a later frame.
-                VarianceReadback.LaunchReadback(ref _varianceReadback, cmdBuffer, cameraRTData.varianceEstimator.adaptativeErrorTexture, cameraRTData.varianceEstimator.adaptativeErrorTexture.mipmapCount - 1);
+                VarianceReadback.LaunchReadback(ref cameraRTData.varianceReadback, cmdBuffer, cameraRTData.varianceEstimator.adaptativeErrorTexture, cameraRTData.varianceEstimator.adaptativeErrorTexture.mipmapCount - 1);
             }
 
             if (_varianceReadback != null)
@@ -409,17 +410,17 @@ namespace Drasario.Graphics
                     // The variance check can override the periodic request. Crossing 1.0 forces a
                     // denoise, and an error still above 1.0 cancels it. Between the two, the
                     // periodic request is kept. Video mode ignores the estimate entirely.
-                    if (VarianceReadback.Finished(ref _varianceReadback, 1.0f))
+                    if (VarianceReadback.Finished(ref cameraRTData.varianceReadback, 1.0f))
                     {
                         requestDenoise = true;
                     }
-                    else if (_varianceReadback.data.x > 1.0f)
+                    else if (cameraRTData.varianceReadback.data.x > 1.0f)
                     {
                         requestDenoise = false;
                     }
                 }
 
-                if (_logError) Debug.Log($"[Frame {cameraRTData.frameIndex}] Error: {_varianceReadback.data.x} (target: {_varianceEstimatorSettings.adaptiveSamplingErrorThreshold})");
+                if (_logError) Debug.Log($"[Frame {cameraRTData.frameIndex}] Error: {cameraRTData.varianceReadback.data.x} (target: {_varianceEstimatorSettings.adaptiveSamplingErrorThreshold})");
             }
 
             // Runs every accumulation frame even when no denoise is requested, so that finished
@@ -550,6 +551,7 @@ namespace Drasario.Graphics
             public OfflineDenoiserProcessor denoiser;
             public RenderTexture denoisedHistoryBuffer;
             public bool denoisedHistoryBufferHasResult;
+            public VarianceReadback varianceReadback;
 
             public static void Init(ref CameraRTData data, ComputeShader varianceShader, UnityEngine.ComputeShader generateMipsShader, int cameraInstanceID)
             {
@@ -567,6 +569,7 @@ namespace Drasario.Graphics
                 data.currentBuffer = null;
 
                 data.varianceEstimator = PathTracingVarianceEstimator.Create(varianceShader, generateMipsShader, PathTracingVarianceEstimator.Type.Unreal);
+                data.varianceReadback = VarianceReadback.Create();
             }
 
             public static void Dispose(ref CameraRTData data)
@@ -579,6 +582,7 @@ namespace Drasario.Graphics
                 GraphicsHelper.DisposeRenderTexture(ref data.currentBuffer);
 
                 PathTracingVarianceEstimator.Dispose(ref data.varianceEstimator);
+                data.varianceReadback = null;
 
                 if (data.denoiser != null)
                 {
@@ -595,6 +599,7 @@ namespace Drasario.Graphics
             public static void Update(ref CameraRTData data, int pixelWidth, int pixelHeight, RenderTextureFormat sourceHistoryFormat)
             {
                 RenderTextureDescriptor historyDescriptor = new RenderTextureDescriptor(pixelWidth, pixelHeight, sourceHistoryFormat, 0, 1);
+                historyDescriptor.enableRandomWrite = true;
 
                 data.historyBuffer = TextureHelper.UpdateTexture(ref data.historyBuffer, historyDescriptor);
                 data.currentBuffer = TextureHelper.UpdateTexture(ref data.currentBuffer, historyDescriptor);
