@@ -48,7 +48,7 @@ namespace Drasario.Graphics
 					}
 					
 					// This is the weight to be used in the unbiased Monte Carlo estimator for our RIS process.
-					float sampleWeight = lsample.pdf > 0 ? Luminance(math.dot(lsample.wsDirection, wsNormalDirection) * lsample.Le) : 0;
+					float sampleWeight = lsample.pdf > 0 ? Luminance(math.max(0f, math.dot(lsample.wsDirection, wsNormalDirection)) * lsample.Le) : 0;
 	
 					// Get a fairly random number to use below in stochastic resampling.
 					float random = UnityEngine.Random.Range(0f, 1f);
