@@ -1309,7 +1309,7 @@ namespace Drasario.Graphics
             
             // Set as a global, so it also affects other shaders in this command buffer.
             cmdBuffer.SetGlobalMatrix(Uniforms.CameraRelativeViewProjectionMatrixProperty, (Matrix4x4)math.mul((float4x4)GL.GetGPUProjectionMatrix(rtpt.camera.ProjectionMatrix, false), viewMatrix));
-            cmdBuffer.SetRayTracingMatrixParam(rtpt.shader, Uniforms.CameraInverseViewProperty, rtpt.camera.Camera.cameraToWorldMatrix);
+            cmdBuffer.SetRayTracingMatrixParam(rayShader, Uniforms.CameraInverseViewProperty, rtpt.camera.Camera.cameraToWorldMatrix);
             cmdBuffer.SetRayTracingIntParam(rayShader, Uniforms.IndirectBounceCountProperty, rtpt.indirectBounceCount);
             
             // When disabled, only the RIS sample counts are set to zero, and the reservoir buffers
