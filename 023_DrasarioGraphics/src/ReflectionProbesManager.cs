@@ -582,9 +582,9 @@ namespace Drasario.Graphics
             // it first. Example: a global probe gives 0, and a probe covering half the view gives
             // (3 - 0.5) / 3 of uint.MaxValue.
             float inverted = 3.0f - weight;
-            // The division is done in double so the product stays below uint.MaxValue for weight
+            // The scale is one less than uint.MaxValue so the product stays below it for weight
             // 0; uint.MaxValue itself is kept as the marker for skipped probes.
-            return ( uint )( inverted / 3.0 * uint.MaxValue );
+            return ( uint )( inverted / 3.0 * ( uint.MaxValue - 1 ) );
         }
 
         unsafe private static uint GetWeight(Probe* probe, ref CPURadixSort radixSort)
