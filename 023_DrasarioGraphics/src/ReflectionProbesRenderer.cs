@@ -724,9 +724,8 @@ namespace Drasario.Graphics
                 probeData.totalBounceCounter++;
                 _uploadedProbesCount++;
 
-                // UpdateBinding records into the member buffer, which executes later, while the
-                // blits above are on cmdBuffer.
-                UpdateBinding(context, _commandBuffer, ref probeData, dstViewport);
+                // UpdateBinding records into cmdBuffer, alongside the blits above.
+                UpdateBinding(context, cmdBuffer, ref probeData, dstViewport);
             }
         }
         private void UpdateRuntimeProbe(CommandBuffer cmdBuffer, int probeId, bool isGlobalProbeUpToDate)
@@ -1115,10 +1114,9 @@ namespace Drasario.Graphics
             ref ReflectionProbeData data = ref GraphicsObjectManager<ReflectionProbesManager, ReflectionProbeData, DrasarioReflectionProbe>.Get(probeData.handle);
             if (probeData.rendererHandle == -1)
             {
-                // With no renderer, only the atlas size can be compared. For custom probes the
-                // viewport width is 0, so this also re-registers them on each check unless the
-                // octahedral resolution is 0.
-                if (_atlas.GetOctahedralResolution(data.resolution) != probeData.atlasViewport.width)
+                // With no renderer, only the atlas size can be compared. Custom probes have no
+                // atlas viewport, so they are not compared here.
+                if (data.bindingMode != ReflectionProbeBindingMode.Custom && _atlas.GetOctahedralResolution(data.resolution) != probeData.atlasViewport.width)
                 {
                     int handle = probeData.handle;
                     Unregister(probeId);
