@@ -53,6 +53,7 @@ public static class RenderTextureAllocator
             if (hdl.rt != null)
             {
                 RenderTexture.ReleaseTemporary(hdl.rt);
+                hdl.rt = null;
                 hdl.state = State.None;
                 hdl.desc = default;
             }
@@ -138,7 +139,7 @@ public static class RenderTextureAllocator
 
     public static void GetTemporaryRT(CommandBuffer commandBuffer, int nameID, string name, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format, RenderTextureReadWrite readWrite)
     {
-        commandBuffer.GetTemporaryRT(nameID, width, height, 1, filter, format, readWrite);
+        commandBuffer.GetTemporaryRT(nameID, width, height, depthBuffer, filter, format, readWrite);
     }
 
     /// <summary>
@@ -234,7 +235,7 @@ public static class RenderTextureAllocator
                     if (Unity.Collections.LowLevel.Unsafe.UnsafeUtility.MemCmp(descPtr, tempRTDesc, Unity.Collections.LowLevel.Unsafe.UnsafeUtility.SizeOf<RenderTextureDescriptor>()) == 0)
                     {
                         index = i;
-                        RenderTextureAllocatorHandle.AssignToID(ref _rtHandles[i], nameID, FrameIndex);
+                        RenderTextureAllocatorHandle.AssignToID(ref _rtHandles[i], nameID, FrameIndex, filterMode);
 
                         break;
                     }
@@ -356,6 +357,9 @@ public static class RenderTextureAllocator
 
             RenderTextureAllocatorHandle.Free(ref rtHandle, FrameIndex);
         }
+
+        _rtHandleIndices?.Clear();
+        _rtNameIDs?.Clear();
     }
 
 #endregion
