@@ -179,9 +179,9 @@ namespace Drasario.Graphics
             // never request reflection probes
             scriptableCullingParameters.cullingOptions &= ~CullingOptions.NeedsReflectionProbes;
 
-            // This is set after the flag overrides, so it applies whether or not
+            // This is cleared after the flag overrides, so it applies whether or not
             // _overrideCullingOptions is on.
-            scriptableCullingParameters.cullingOptions |= CullingOptions.DisableCulling;
+            scriptableCullingParameters.cullingOptions &= ~CullingOptions.DisableCulling;
 
             // Decals are culled unless an override explicitly disables projected decals. When the
             // override flag is off, the stored flags are ignored.
