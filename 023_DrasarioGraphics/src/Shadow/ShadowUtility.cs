@@ -61,8 +61,8 @@ namespace Drasario.Graphics.Shadow
                 return AdditionalShadowRendererHandle.Invalid;
             }
 
-            // The handle stores the list position at insertion time. RemoveAt later shifts the
-            // renderers that follow, so their older handles then point one slot too far.
+            // The handle stores the list position at insertion time. Removal clears the slot
+            // instead of shifting the renderers that follow, so their handles stay valid.
             var shadowRendererHandle = new AdditionalShadowRendererHandle{index = _activeShadowRenderers.Count};
 
             _activeShadowRenderers.Add(shadowRenderer);
@@ -94,7 +94,12 @@ namespace Drasario.Graphics.Shadow
                 return;
             }
 
-            _activeShadowRenderers.RemoveAt(index);
+            _activeShadowRenderers[index] = default;
+
+            while (_activeShadowRenderers.Count > 0 && EqualityComparer<AdditionalShadowRenderer>.Default.Equals(_activeShadowRenderers[_activeShadowRenderers.Count - 1], default))
+            {
+                _activeShadowRenderers.RemoveAt(_activeShadowRenderers.Count - 1);
+            }
         }
 
         /// <summary>
