@@ -306,7 +306,7 @@ namespace Drasario.Graphics
 		{
 			var textureCreationFlags = TextureCreationFlags.MipChain;
 			var textureArray = new Texture2DArray(desc.width, desc.height, desc.sliceCount, desc.format, textureCreationFlags, desc.mipCount);
-			textureArray.anisoLevel = (desc.aniso) ? 1 : 5;
+			textureArray.anisoLevel = (desc.aniso) ? 5 : 1;
 			textureArray.filterMode = desc.filterMode;
 			textureArray.wrapMode = desc.wrapMode;
 			return textureArray;
