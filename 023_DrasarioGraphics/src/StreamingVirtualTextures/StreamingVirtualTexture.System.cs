@@ -79,11 +79,11 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                     if (lowResMipCount < slicesPerTexture && maximumRequestCount > 0)
                     {
                         // If this frame is expected to exceed the maximum number of virtual texture request, ignore the preloading.
-                        uint sliceCount = math.min(slicesPerTexture, (uint)maximumRequestCount);
+                        uint sliceCount = math.min(slicesPerTexture - lowResMipCount, (uint)maximumRequestCount);
 
                         uint oldLowResMipCount = lowResMipCount;
-                        // Example: 10 slices, 4 already covered, budget 100 gives sliceCount 10
-                        // but newLowResMipCount 10, so only 6 entries are filled below.
+                        // Example: 10 slices, 4 already covered, budget 100 gives sliceCount 6
+                        // and newLowResMipCount 10, so 6 entries are filled below.
                         uint newLowResMipCount = math.min(oldLowResMipCount + sliceCount, slicesPerTexture);
                         // The mip just below the remaining mips, i.e. textureMipCount 10 with
                         // remainingMipCount 3 loads mip 7.
@@ -92,8 +92,8 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                         // Generate artificial feedback datas.
                         var feedbackDatas = new NativeArray<StreamingVirtualTextureFeedback.FeedbackData>((int)sliceCount, Allocator.Temp, NativeArrayOptions.UninitializedMemory);
 
-                        // Only newLowResMipCount - oldLowResMipCount entries are written; the
-                        // array is sized for sliceCount.
+                        // newLowResMipCount - oldLowResMipCount entries are written, which is
+                        // sliceCount, the array's size.
                         for (uint textureIndex = oldLowResMipCount; textureIndex < newLowResMipCount; ++textureIndex)
                             feedbackDatas[(int)(textureIndex - oldLowResMipCount)] = StreamingVirtualTextureFeedback.FeedbackData.Pack(textureIndex, mipToLoad, 0);
 
