@@ -254,9 +254,8 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                     ref var stack = ref system.indirection.stacks[stackIndex];
                     cmdBuffer.SetGlobalBuffer(stack.propertyNameID, GraphicsUploadBuffer.GetVideoGraphicsBuffer(in stack.buffer));
                     cmdBuffer.SetGlobalInt(stack.sizePropertyNameID, (int)stack.bufferDesc.indirectionSize);
-                    // The mip bias is cast to int before being set as a float, so any fractional
-                    // part of the bias is dropped.
-                    cmdBuffer.SetGlobalFloat(stack.mipBiasPropertyNameID, (int)stack.mipBias);
+                    // The mip bias is set as a float, keeping any fractional part of the bias.
+                    cmdBuffer.SetGlobalFloat(stack.mipBiasPropertyNameID, (float)stack.mipBias);
                 }
                 cmdBuffer.SetGlobalBuffer(Uniforms.SVTStacksProperty, system.constantBuffer);
                 cmdBuffer.SetGlobalInt(Uniforms.SVTFeedbackResolutionFactorProperty, (int)system.feedback.resolutionFactor);
