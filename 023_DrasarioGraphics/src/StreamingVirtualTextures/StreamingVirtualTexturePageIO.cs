@@ -228,13 +228,13 @@ namespace Drasario.Graphics.StreamingVirtualTextures
             // Each element gets that many page readers (AsyncReadCommandBuffer)
             for(int stackIndex = 0; stackIndex < stacks.Length; ++stackIndex)
             {
-                // The worst case is measured with the largest texture at mip 0 and offset 0, using
-                // a 1x1-block format, so every element gets enough page readers for any page.
+                // The worst case is measured with a mip no larger than the page size at offset 0,
+                // using a 1x1-block format, so every element gets enough page readers for any page.
                 commandBufferCount = math.max(commandBufferCount, ComputePageReadCommandCount(
                     stacks[stackIndex].pageSize,
                     stacks[stackIndex].border,
                     GraphicsFormat.R8G8B8A8_UInt,
-                    stacks[stackIndex].maxTextureSize,
+                    math.min(stacks[stackIndex].maxTextureSize, stacks[stackIndex].pageSize),
                     0,
                     0
                 ));
