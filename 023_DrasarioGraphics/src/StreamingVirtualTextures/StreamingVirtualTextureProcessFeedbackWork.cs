@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
@@ -175,7 +176,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
             // wait for job completion
             if(!works.useMainThreadOnly)
             {
-                for(int i = 0; i < works.frameJobCount; ++i)
+                for(int i = 0; i < math.min(works.frameJobCount, works.frameJobMaxCount); ++i)
                 {
                     works.jobs[i].Complete();
                 }
@@ -545,10 +546,11 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                                         pixelIndex = pixelIndex
                                     };
 
-                                    // Takes the next reserved request without any atomic
-                                    // operation; two work items running at once can read and
-                                    // increment this counter at the same time.
-                                    if(works->requests[works->frameRequestCount++]->TryLaunchRequest(request))
+                                    // Takes the next reserved request with an atomic
+                                    // increment, so work items running at once get different
+                                    // slots, and only inside the reserved range.
+                                    int requestIndex = Interlocked.Increment(ref works->frameRequestCount) - 1;
+                                    if(requestIndex < works->frameRequestMaxCount && works->requests[requestIndex]->TryLaunchRequest(request))
                                     {
                                         jobParams->indirectionStates->MakeResident(pixelIndex);
                                         // Sets the flag in the second range as well as the first.
@@ -556,8 +558,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                                     }
                                     else
                                     {
-                                        // Skips a second request slot when the launch fails.
-                                        ++works->frameRequestCount;
+                                        // The slot taken above stays used when the launch fails.
                                     }
                                 }
                                 else
