@@ -289,6 +289,9 @@ namespace Drasario.Graphics.Streamline
             _cmdBuffer = null;
             _isSupported = false;
             _maxViewportsCount = 0;
+            _maxWidth = 0;
+            _maxHeight = 0;
+            _useRayReconstruction = false;
         }
 
         static bool IsPlatformSupported()
