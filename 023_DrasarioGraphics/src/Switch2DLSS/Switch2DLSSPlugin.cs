@@ -177,8 +177,18 @@ namespace Drasario.Graphics.Switch2DLSS
         {
             if (_viewportsCount > 0)
             {
+                for (int i = _viewportsCount - 1; i >= 0; i--)
+                {
+                    DestroyViewport(_cmdBuffer, i);
+                }
+                UnityEngine.Graphics.ExecuteCommandBuffer(_cmdBuffer);
+                _cmdBuffer.Clear();
                 _viewportsCount = 0;
             }
+
+            Switch2DLSSTextures.Destroy(ref _textures);
+            _maxWidth = 0;
+            _maxHeight = 0;
 
             _cmdBuffer = null;
             _isSupported = false;
