@@ -548,7 +548,7 @@ namespace Drasario.Graphics
         public static NativeArray<T> ReadbackTexture2D_Slow<T>(RenderTexture sourceTexture, ref Texture2D destTexture, int mip, TextureFormat destFormat) where T: unmanaged
         {
             RenderTexture oldRT = RenderTexture.active;
-            RenderTexture.active = sourceTexture;
+            UnityEngine.Graphics.SetRenderTarget(sourceTexture, mip);
             
             uint width = (uint)(sourceTexture.width >> mip);
             uint height = (uint)(sourceTexture.height >> mip);
@@ -594,7 +594,7 @@ namespace Drasario.Graphics
 
             UnityEngine.Graphics.Blit(sourceTexture, renderTexture);
             
-            var result = ReadbackTexture2D_Slow<T>(renderTexture, ref destTexture, mip, destFormat);
+            var result = ReadbackTexture2D_Slow<T>(renderTexture, ref destTexture, 0, destFormat);
                         
             // Release
             RenderTexture.ReleaseTemporary(renderTexture);
