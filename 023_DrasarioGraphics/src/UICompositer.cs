@@ -101,9 +101,9 @@ namespace Drasario.Graphics
             // The UI gets its own depth/stencil buffer so that UI stencil and depth tests do not
             // touch the scene depth.
             cmdBuffer.SetRenderTarget(uiTarget, new RenderTargetIdentifier(Uniforms.OverlayUIDepthTextureProperty));
-            // Only colour is cleared to transparent, so the UI composites over the scene through
-            // alpha.
-            cmdBuffer.ClearRenderTarget(false, true, Color.clear);
+            // Colour is cleared to transparent, so the UI composites over the scene through
+            // alpha. Depth and stencil are cleared as well.
+            cmdBuffer.ClearRenderTarget(true, true, Color.clear);
             RendererList rendererList = context.CreateUIOverlayRendererList(dummyCamera);
             cmdBuffer.DrawRendererList(rendererList);
             
