@@ -339,7 +339,7 @@ namespace Drasario.Graphics
             }
             
             // Copy mip level from structured buffer to texture array.
-            uint      mipSkipCount                          = destination.texture.desc.mipCount - (uint)source.mipmapCount;
+            uint      mipSkipCount                          = (uint)math.max(0, (int)destination.texture.desc.mipCount - source.mipmapCount);
             fixed(NativeGraphics.Buffer* sharedBuffer = &pool.textureSharedBuffer)
             fixed(NativeGraphics.Texture* destinationTexture = &destination.texture)
             {
