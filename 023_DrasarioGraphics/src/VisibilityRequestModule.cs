@@ -252,6 +252,7 @@ namespace Drasario.Graphics
         private State InternalQuery(object target, Vector3 wsPosition)
         {
             int hash = target.GetHashCode();
+            if (hash == 0) hash = 1;
             int foundCount = 0;
             int availableIndex = -1;
             int i = 0;
