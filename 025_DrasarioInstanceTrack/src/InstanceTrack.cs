@@ -38,7 +38,11 @@ namespace Drasario.InstanceTrack
                 LOD[] lods = lodGroup.GetLODs();
                 // Only the first renderer of LOD 0 is read, so every lower level shares its
                 // lightmap slot and atlas region.
-                MeshRenderer lod0Renderer = (MeshRenderer)lods[0].renderers[0];
+                if (lods[0].renderers.Length == 0)
+                {
+                    continue;
+                }
+                MeshRenderer lod0Renderer = lods[0].renderers[0] as MeshRenderer;
                 if (lod0Renderer == null)
                 {
                     continue;
