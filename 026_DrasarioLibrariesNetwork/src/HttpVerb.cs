@@ -7,7 +7,7 @@ namespace Drasario.Libraries.Network
 		public const string POST = "POST";
 		public const string GET = "GET";
 		public const string PUT = "PUT";
-		public const string HEAD = "GET";
+		public const string HEAD = "HEAD";
 		public const string DELETE = "DELETE";
 	}
 }
