@@ -37,8 +37,8 @@ namespace Drasario.Physics.DOTS
                     }}
             });
             
-            // The parallel writer cannot grow the map, so this capacity limits how many distinct
-            // pairs can be collected in one frame.
+            // The parallel writer cannot grow the map, so OnUpdate raises this capacity to the
+            // frame's event count before collecting.
             _statefulCollisionEventPerEntityPairMap = new NativeParallelHashMap<EntityPair, StatefulCollisionEventPerEntityPair>(MAP_INITIAL_CAPACITY, Allocator.Persistent);
 
             _previousFrameCollisionEventsPerEntityPair = new NativeList<StatefulCollisionEventPerEntityPair>(Allocator.Persistent);
@@ -80,6 +80,19 @@ namespace Drasario.Physics.DOTS
 
             _statefulCollisionEventPerEntityPairTypeRW.Update(ref state);
             _statefulCollisionEventTypeRO.Update(ref state);
+
+            _collisionEventBufferQuery.CompleteDependency();
+            var collisionEventCount = 0;
+            var chunks = _collisionEventBufferQuery.ToArchetypeChunkArray(Allocator.Temp);
+            for (int c = 0; c < chunks.Length; c++)
+            {
+                var accessor = chunks[c].GetBufferAccessor(ref _statefulCollisionEventTypeRO);
+                for (int j = 0; j < accessor.Length; j++)
+                    collisionEventCount += accessor[j].Length;
+            }
+            chunks.Dispose();
+            if (_statefulCollisionEventPerEntityPairMap.Capacity < collisionEventCount)
+                _statefulCollisionEventPerEntityPairMap.Capacity = collisionEventCount;
             
             // Buffers are emptied first because the distribute job only appends to them. Without
             // this, events would pile up across frames. The dependency chain orders clear, then
