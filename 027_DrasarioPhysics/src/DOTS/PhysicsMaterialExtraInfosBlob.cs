@@ -373,9 +373,11 @@ namespace Drasario.Physics.DOTS
 		        distanceToRemove = _groundOffsetByDistanceCurve.Period *
 		                           _distanceMultiplier.CurrentRandomizedMultiplier;
 		        _distanceMultiplier.CurrentRandomizedMultiplier =
-			        _distanceMultiplier.GenerateNextRandomizedMultiplier(_randomGenerator);
+			        _distanceMultiplier.GenerateNextRandomizedMultiplier(
+				        new Unity.Mathematics.Random(_randomGenerator.NextUInt(1, uint.MaxValue)));
 		        _amplitudeMutiplier.CurrentRandomizedMultiplier =
-			        _amplitudeMutiplier.GenerateNextRandomizedMultiplier(_randomGenerator);
+			        _amplitudeMutiplier.GenerateNextRandomizedMultiplier(
+				        new Unity.Mathematics.Random(_randomGenerator.NextUInt(1, uint.MaxValue)));
 	        }
 	        return value;
         }
