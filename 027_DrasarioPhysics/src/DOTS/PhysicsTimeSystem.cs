@@ -48,7 +48,7 @@ namespace Drasario.Physics.DOTS
 
 			// When paused the physics t value needs to be clamped. The amount that it has drifted
 			// by is less than one physics timestep and so can be ignored if paused
-			if (timeAhead < fixedDeltaTime)
+			if (timeAhead > fixedDeltaTime)
 			{
 				timeAhead = 0;
 			}
