@@ -30,6 +30,7 @@ namespace Drasario.Physics.DOTS
 		BufferLookup<StatefulTriggerEvent> _statefulTriggerEventLookupRW;
 		BufferTypeHandle<StatefulTriggerEvent> _statefulTriggerEventTypeHandleRW;
 		ComponentLookup<ExcludeFromTriggerEventConversion> _excludeFromTriggerEventConversionLookupRO;
+		ComponentLookup<ActivateTag> _activateTagLookupRO;
 
 		public void OnCreate(ref SystemState state)
 		{
@@ -47,6 +48,7 @@ namespace Drasario.Physics.DOTS
 			_statefulTriggerEventLookupRW = state.GetBufferLookup<StatefulTriggerEvent>(false);
 			_statefulTriggerEventTypeHandleRW = state.GetBufferTypeHandle<StatefulTriggerEvent>(false);
 			_excludeFromTriggerEventConversionLookupRO = state.GetComponentLookup<ExcludeFromTriggerEventConversion>(true);
+			_activateTagLookupRO = state.GetComponentLookup<ActivateTag>(true);
 
 			// The system updates only while some entity has the buffer and ActivateTag but not
 			// ExcludeFromTriggerEventConversion.
@@ -72,6 +74,7 @@ namespace Drasario.Physics.DOTS
 			_statefulTriggerEventLookupRW.Update(ref state);
 			_statefulTriggerEventTypeHandleRW.Update(ref state);
 			_excludeFromTriggerEventConversionLookupRO.Update(ref state);
+			_activateTagLookupRO.Update(ref state);
 
 			// Swap before building the jobs. They copy the list fields, so a later swap would give
 			// them the wrong lists.
@@ -100,6 +103,7 @@ namespace Drasario.Physics.DOTS
 			{
 				TriggerEventBufferLookupRW = _statefulTriggerEventLookupRW,
 				ExcludeFromTriggerEventConversionLookupRO = _excludeFromTriggerEventConversionLookupRO,
+				ActivateTagLookupRO = _activateTagLookupRO,
 				PreviousFrameTriggerEventsRO = _previousFrameTriggerEvents,
 				CurrentFrameTriggerEventsRW = _currentFrameTriggerEvents,
 				TempTriggerEventsRW = _tempFrameTriggerEvents
@@ -166,6 +170,9 @@ namespace Drasario.Physics.DOTS
 
 			[ReadOnly]
 			public ComponentLookup<ExcludeFromTriggerEventConversion> ExcludeFromTriggerEventConversionLookupRO;
+
+			[ReadOnly]
+			public ComponentLookup<ActivateTag> ActivateTagLookupRO;
 
 			public NativeList<StatefulTriggerEvent> TempTriggerEventsRW;
 			public NativeList<StatefulTriggerEvent> CurrentFrameTriggerEventsRW;
@@ -251,13 +258,18 @@ namespace Drasario.Physics.DOTS
 				{
 					StatefulTriggerEvent triggerEvent = triggerEventList[i];
 
-					// An event goes to both entities. An entity without the buffer, or with the
-					// exclude tag, is skipped.
-					if (bufferFromEntity.HasBuffer(triggerEvent.EntityA) && !eventExcludes.HasComponent(triggerEvent.EntityA))
+					// An event goes to both entities. An entity without the buffer or ActivateTag,
+					// or with the exclude tag, is skipped.
+					if (bufferFromEntity.HasBuffer(triggerEvent.EntityA) && !eventExcludes.HasComponent(triggerEvent.EntityA) && IsActive(triggerEvent.EntityA))
 						bufferFromEntity[triggerEvent.EntityA].Add(triggerEvent);
-					if (bufferFromEntity.HasBuffer(triggerEvent.EntityB) && !eventExcludes.HasComponent(triggerEvent.EntityB))
+					if (bufferFromEntity.HasBuffer(triggerEvent.EntityB) && !eventExcludes.HasComponent(triggerEvent.EntityB) && IsActive(triggerEvent.EntityB))
 						bufferFromEntity[triggerEvent.EntityB].Add(triggerEvent);
 				}
+			}
+
+			bool IsActive(Entity entity)
+			{
+				return ActivateTagLookupRO.HasComponent(entity);
 			}
 		}
 	}
