@@ -20,6 +20,7 @@ namespace Drasario.Physics.Dynamics
         private ComponentTypeHandle<AxisConstraintDynamicsComponentData> _axisConstraintDynamicsComponentDataTypeHandleRO;
         private ComponentTypeHandle<PhysicsVelocity> _physicsVelocityComponentDataTypeHandleRW;
         private ComponentTypeHandle<LocalTransform> _localTransformComponentDataTypeHandleRW;
+        private ComponentTypeHandle<PhysicsMass> _physicsMassComponentDataTypeHandleRO;
         
         /// <summary>
         /// The handles are created once here and must be refreshed with Update every frame before
@@ -37,6 +38,7 @@ namespace Drasario.Physics.Dynamics
             _dynamicsComponentDataTypeHandleRO = systemState.GetComponentTypeHandle<DynamicsComponentData>(true);
             _physicsVelocityComponentDataTypeHandleRW = systemState.GetComponentTypeHandle<PhysicsVelocity>();
             _localTransformComponentDataTypeHandleRW = systemState.GetComponentTypeHandle<LocalTransform>();
+            _physicsMassComponentDataTypeHandleRO = systemState.GetComponentTypeHandle<PhysicsMass>(true);
             
             systemState.RequireForUpdate(_axisConstraintQuery);
         }
@@ -49,12 +51,14 @@ namespace Drasario.Physics.Dynamics
             _dynamicsComponentDataTypeHandleRO.Update(ref systemState);
             _physicsVelocityComponentDataTypeHandleRW.Update(ref systemState);
             _localTransformComponentDataTypeHandleRW.Update(ref systemState);
+            _physicsMassComponentDataTypeHandleRO.Update(ref systemState);
 
             AxisConstraintUpdateJob axisConstraintUpdateJob = new AxisConstraintUpdateJob(
                 _axisConstraintDynamicsComponentDataTypeHandleRO,
                 _dynamicsComponentDataTypeHandleRO,
                 _physicsVelocityComponentDataTypeHandleRW,
-                _localTransformComponentDataTypeHandleRW);
+                _localTransformComponentDataTypeHandleRW,
+                _physicsMassComponentDataTypeHandleRO);
             // Runs in parallel per chunk; safe because each entity only writes its own velocity
             // and transform.
             systemState.Dependency = axisConstraintUpdateJob.ScheduleParallel(_axisConstraintQuery, systemState.Dependency);
@@ -66,17 +70,20 @@ namespace Drasario.Physics.Dynamics
             [ReadOnly] private ComponentTypeHandle<DynamicsComponentData> _dynamicsComponentDataTypeHandleRO;
             private ComponentTypeHandle<PhysicsVelocity> _physicsVelocityComponentDataTypeHandleRW;
             private ComponentTypeHandle<LocalTransform> _localTransformComponentDataTypeHandleRW;
+            [ReadOnly] private ComponentTypeHandle<PhysicsMass> _physicsMassComponentDataTypeHandleRO;
             
             public AxisConstraintUpdateJob(
                 ComponentTypeHandle<AxisConstraintDynamicsComponentData> axisConstraintDynamicsComponentDataTypeHandleRO,
                 ComponentTypeHandle<DynamicsComponentData> dynamicsComponentDataTypeHandleRO,
                 ComponentTypeHandle<PhysicsVelocity> physicsVelocityComponentDataTypeHandleRW,
-                ComponentTypeHandle<LocalTransform> localTransformComponentDataTypeHandleRW)
+                ComponentTypeHandle<LocalTransform> localTransformComponentDataTypeHandleRW,
+                ComponentTypeHandle<PhysicsMass> physicsMassComponentDataTypeHandleRO)
             {
                 _axisConstraintDynamicsComponentDataTypeHandleRO = axisConstraintDynamicsComponentDataTypeHandleRO;
                 _dynamicsComponentDataTypeHandleRO = dynamicsComponentDataTypeHandleRO;
                 _physicsVelocityComponentDataTypeHandleRW = physicsVelocityComponentDataTypeHandleRW;
                 _localTransformComponentDataTypeHandleRW = localTransformComponentDataTypeHandleRW;
+                _physicsMassComponentDataTypeHandleRO = physicsMassComponentDataTypeHandleRO;
             }
             
             // ReSharper disable once UnusedParameter.Local
@@ -86,6 +93,8 @@ namespace Drasario.Physics.Dynamics
                 var dynamicsComponentDataArray = chunk.GetNativeArray(ref _dynamicsComponentDataTypeHandleRO);
                 var physicsVelocityComponentDataArray = chunk.GetNativeArray(ref _physicsVelocityComponentDataTypeHandleRW);
                 var localTransformComponentDataArray = chunk.GetNativeArray(ref _localTransformComponentDataTypeHandleRW);
+                bool hasPhysicsMass = chunk.Has(ref _physicsMassComponentDataTypeHandleRO);
+                var physicsMassComponentDataArray = hasPhysicsMass ? chunk.GetNativeArray(ref _physicsMassComponentDataTypeHandleRO) : default;
                 // Honors enabled masks so disabled components are skipped rather than processed by
                 // raw index.
                 var chunkEntityEnumerator = new ChunkEntityEnumerator(useEnabledMask, chunkEnabledMask, chunk.Count);
@@ -115,14 +124,17 @@ namespace Drasario.Physics.Dynamics
                     
                     // Angular velocity is zeroed per axis in the same space the rotation locks are
                     // applied in.
-                    float3 angular = physicsVelocity.Angular;
+                    quaternion inertiaToWorld = hasPhysicsMass
+                        ? math.mul(localTransform.Rotation, physicsMassComponentDataArray[j].InertiaOrientation)
+                        : localTransform.Rotation;
+                    float3 angular = math.rotate(inertiaToWorld, physicsVelocity.Angular);
                     if (axisConstraintDynamicsComponentData.RotationConstraint.LockX)
                         angular.x = 0;
                     if (axisConstraintDynamicsComponentData.RotationConstraint.LockY)
                         angular.y = 0;
                     if (axisConstraintDynamicsComponentData.RotationConstraint.LockZ)
                         angular.z = 0;
-                    physicsVelocity.Angular = angular;
+                    physicsVelocity.Angular = math.rotate(math.inverse(inertiaToWorld), angular);
                     
                     // position & rotation
                     float3 position = localTransform.Position;
