@@ -122,11 +122,12 @@ namespace Drasario.Physics.Dynamics
                     }
                 case BaseColliderType.Cylinder:
                     {
-                        // Both orientations store their long axis in height and leave length at 0.
-                        // Reloaded data therefore always takes the vertical branch in
+                        // An upright cylinder stores its long axis in height and a lying one in
+                        // length, so reloaded data takes the matching branch in
                         // CreatePhysicsCollider.
                         bool isHeightDominant = localBounds.size.y >= localBounds.size.z;
-                        height = isHeightDominant ? localBounds.size.y : localBounds.size.z;
+                        height = isHeightDominant ? localBounds.size.y : 0f;
+                        length = isHeightDominant ? 0f : localBounds.size.z;
                         radius = isHeightDominant
                             ? math.max(localBounds.extents.x, localBounds.extents.z)
                             : math.max(localBounds.extents.x, localBounds.extents.y);
@@ -209,8 +210,8 @@ namespace Drasario.Physics.Dynamics
                         float3 vertex1 = baseColliderData.CenterOffset;
                         if (hasHeightTakenIntoAccount)
                         {
-                            vertex0 += new float3(0, baseColliderData.Height * lengthScale, 0);
-                            vertex1 += new float3(0, -baseColliderData.Height * lengthScale, 0);
+                            vertex0 += new float3(0, baseColliderData.Height * 0.5f * lengthScale, 0);
+                            vertex1 += new float3(0, -baseColliderData.Height * 0.5f * lengthScale, 0);
                             // Only the bottom segment end is raised, by the full trim.
                             vertex1.y = vertex1.y + baseColliderData.VerticalOffsetToRemoveFromCollisionHeight;
                         }
@@ -219,8 +220,8 @@ namespace Drasario.Physics.Dynamics
                             // Lying capsule: shrinking the radius and raising the axis by half the
                             // trim keeps the top surface fixed.
                             scaledRadius -= baseColliderData.VerticalOffsetToRemoveFromCollisionHeight * 0.5f;
-                            vertex0 += new float3(0, baseColliderData.VerticalOffsetToRemoveFromCollisionHeight * 0.5f, baseColliderData.Length * lengthScale);
-                            vertex1 += new float3(0, baseColliderData.VerticalOffsetToRemoveFromCollisionHeight * 0.5f, -baseColliderData.Length * lengthScale);
+                            vertex0 += new float3(0, baseColliderData.VerticalOffsetToRemoveFromCollisionHeight * 0.5f, baseColliderData.Length * 0.5f * lengthScale);
+                            vertex1 += new float3(0, baseColliderData.VerticalOffsetToRemoveFromCollisionHeight * 0.5f, -baseColliderData.Length * 0.5f * lengthScale);
                         }
 
                         collider = Unity.Physics.CapsuleCollider.Create(
@@ -515,7 +516,7 @@ namespace Drasario.Physics.Dynamics
         static Aabb GetLocalAabb(this Transform transform, Bounds bounds)
         {
             Vector3 localCenter = transform.GetLocalPoint(bounds.center - bounds.extents);
-            Vector3 localSize = transform.GetLocalVector(bounds.center - bounds.extents);
+            Vector3 localSize = transform.GetLocalPoint(bounds.center + bounds.extents);
             return new Aabb
             {
                 Min = localCenter,
