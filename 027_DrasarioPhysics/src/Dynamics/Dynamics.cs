@@ -644,7 +644,7 @@ namespace Drasario.Physics.Dynamics
                         dynamicsComponentData.NativeDynamics.ClearVelocity();
                     }
 
-                    localToWorldComponent.Value = new float4x4(rotation, position);
+                    localToWorldComponent.Value = new float4x4(rotation, localPosition);
                     // The scene transform is updated at once, so it shows the new pose before the
                     // next physics step.
                     Transform.position = localToWorldComponent.Position;
