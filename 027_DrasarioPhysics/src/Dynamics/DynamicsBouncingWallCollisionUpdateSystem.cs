@@ -132,7 +132,7 @@ namespace Drasario.Physics.Dynamics
             };
 
             // Finally, we schedule that job.
-            var dynamicsBouncingWallCollisionUpdateJobJobHandle = dynamicsBouncingWallCollisionUpdateJob.ScheduleParallel(_bouncingWallColliderDynamicsEntityQuery, state.Dependency);
+            var dynamicsBouncingWallCollisionUpdateJobJobHandle = dynamicsBouncingWallCollisionUpdateJob.Schedule(_bouncingWallColliderDynamicsEntityQuery, state.Dependency);
 
             // We tell our buffering container to caches its values into it.
             _bufferedBouncingEntitiesDataContainer.EndDataBufferingScheduling(bouncingEntityListToFill, dynamicsBouncingWallCollisionUpdateJobJobHandle);
@@ -169,8 +169,8 @@ namespace Drasario.Physics.Dynamics
             [ReadOnly] public float DeltaTime;
 
             /// <summary>
-            /// Shared by every chunk of the parallel job, so entries from different chunks can land
-            /// in any order.
+            /// Shared by every chunk of the job, which runs the chunks one after another so the
+            /// appends never overlap.
             /// </summary>
             [WriteOnly] public UnsafeListReference<Entity> BouncingEntityListToFillRW;
 
