@@ -4,6 +4,7 @@ namespace Drasario.Physics.Dynamics
     using Unity.Burst;
     using Unity.Burst.Intrinsics;
     using Unity.Collections;
+    using Unity.Collections.LowLevel.Unsafe;
     using Unity.Entities;
     using Unity.Mathematics;
     using Unity.Physics;
@@ -290,7 +291,7 @@ namespace Drasario.Physics.Dynamics
                     , DynamicsDataBlobContainerRO = _dynamicsDataBlobContainerRO
                 };
 
-            state.Dependency = updateDynamicsFromNoPhysicsCarryColliderJob.ScheduleParallel(
+            state.Dependency = updateDynamicsFromNoPhysicsCarryColliderJob.Schedule(
                 _dynamicsUpdateAfterColliderNoPhysicsGroup, state.Dependency);
 
             // The local spin and slide advance after the transforms are applied, so the offsets
@@ -486,6 +487,7 @@ namespace Drasario.Physics.Dynamics
             [ReadOnly]
             public ComponentTypeHandle<DynamicsDataBlobContainer> DynamicsDataBlobContainerRO;
             [ReadOnly]
+            [NativeDisableContainerSafetyRestriction]
             public ComponentLookup<DynamicsComponentData> DynamicsComponentDataFromEntityRO;
 
             public void Execute(in ArchetypeChunk chunk, int unfilteredChunkIndex, bool useEnabledMask, in v128 chunkEnabledMask)
