@@ -78,7 +78,7 @@ namespace Drasario.Physics.Dynamics
         {
             Transform linkedTransform = _linkedTransform;
             // With no explicit link this falls back to the parent. A root object with neither
-            // would make the localToWorldMatrix read below throw.
+            // uses the identity matrix below.
             if (linkedTransform == null)
             {
                 linkedTransform = transform.parent;
@@ -91,7 +91,7 @@ namespace Drasario.Physics.Dynamics
             DynamicsComponentData dynamicsComponentData = new DynamicsComponentData();
             NativeDynamics nativeDynamics = new NativeDynamics(entity);
             dynamicsComponentData.NativeDynamics = nativeDynamics;
-            dynamicsComponentData.Init(entity, linkedTransform.localToWorldMatrix);
+            dynamicsComponentData.Init(entity, linkedTransform != null ? linkedTransform.localToWorldMatrix : Matrix4x4.identity);
 
             // mark it as the pre-update takes care of the dynamics using the local transform part
             dynamicsComponentData.NativeDynamics.IsDynamicsPreUpdatedAutomatically = true;
@@ -101,7 +101,7 @@ namespace Drasario.Physics.Dynamics
             entityManager.SetComponentEnabled<ControlFromLocalTransformComponentData>(entity, false);
             if(_localTransformControlsDynamics)
             {
-                NativeDynamicsHelper.TrySetControlFromLocalTransform(ref nativeDynamics, entityManager, _localTransformControlsDynamics);
+                NativeDynamicsHelper.TrySetControlFromLocalTransform(ref dynamicsComponentData.NativeDynamics, entityManager, _localTransformControlsDynamics);
             }
 
 
@@ -111,9 +111,9 @@ namespace Drasario.Physics.Dynamics
 
             // Create the dynamics info component data that are used by the DynamicsHierarchyUpdater
             DynamicsInfosComponentData dynamicsInfosComponentData = new DynamicsInfosComponentData();
-            // Initialised from the local copy, which was never given
+            // Initialised from the stored copy, which carries
             // IsDynamicsPreUpdatedAutomatically.
-            dynamicsInfosComponentData.Init(in nativeDynamics);
+            dynamicsInfosComponentData.Init(in dynamicsComponentData.NativeDynamics);
             entityManager.AddComponentData(entity, dynamicsInfosComponentData);
 
 
@@ -249,13 +249,13 @@ namespace Drasario.Physics.Dynamics
                 DynamicsComponentData dynamicsComponentData = new DynamicsComponentData();
                 NativeDynamics nativeDynamics = new NativeDynamics(entity);
                 dynamicsComponentData.NativeDynamics = nativeDynamics;
-                dynamicsComponentData.Init(entity, linkedTransform.localToWorldMatrix);
+                dynamicsComponentData.Init(entity, linkedTransform != null ? linkedTransform.localToWorldMatrix : Matrix4x4.identity);
                 AddComponent(entity, dynamicsComponentData);
 
 
                 // Create the dynamics info component data that are used by the DynamicsHierarchyUpdater
                 DynamicsInfosComponentData dynamicsInfosComponentData = new DynamicsInfosComponentData();
-                dynamicsInfosComponentData.Init(in nativeDynamics);
+                dynamicsInfosComponentData.Init(in dynamicsComponentData.NativeDynamics);
                 AddComponent(entity, dynamicsInfosComponentData);
 
 
