@@ -150,11 +150,15 @@ namespace Drasario.Physics.Dynamics
 
             float deltaAxis;
             Vector3 axis;
-            Quaternion.FromToRotation(previousPitchAxis, newPitchAxis).ToAngleAxis(out deltaAxis, out axis);
+            (rotation * Quaternion.Inverse(previousRotation)).ToAngleAxis(out deltaAxis, out axis);
+            if (deltaAxis > 180.0f)
+            {
+                deltaAxis -= 360.0f;
+            }
 
             // ToAngleAxis yields degrees, which is why the result is converted to radians per
             // second.
-            return axis * (newPitch - deltaPitch) * Constants.DegToRad / deltaTime;
+            return axis * deltaAxis * Constants.DegToRad / deltaTime;
         }
 
         public static int GetBufferSize(bool isVelocitySerialized, bool isAngularVelocitySerialized, bool isMotionPositionSerialized, bool isMotionRotationSerialized, FloatPackingSize floatPackingSize, UnitVector3PackingSize unitVector3PackingSize, QuaternionPackingSize quaternionPackingSize)
@@ -286,6 +290,9 @@ namespace Drasario.Physics.Dynamics
                 Drasario.Common.QuaternionExtensions.DeserializeOptimized(ref _rotation, reader, quaternionPackingSize);
                 Rotation = _rotation;
             }
+
+            Position = _position;
+            Rotation = _rotation;
         }
 
         /// <summary>
@@ -337,6 +344,9 @@ namespace Drasario.Physics.Dynamics
                 Drasario.Common.QuaternionExtensions.DeserializeOptimized(ref _rotation, reader, quaternionPackingSize);
                 Rotation = _rotation;
             }
+
+            Position = _position;
+            Rotation = _rotation;
 
             // This block must run after the rotation is read, because SetLocalAngularVelocity
             // converts the yaw into world space through the freshly set frame. If rotation is not
