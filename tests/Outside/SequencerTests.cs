@@ -44,5 +44,32 @@ namespace Drasario.Tests.Outside
                 "A Pushed", "A Started", "B Pushed", "A Stopped", "B Started", "B Popped", "B Stopped", "A Started",
             }, log);
         }
+
+        /// <summary>A pushed sequence that agrees to start only frames later: the current one is stopped once, not again on each
+        /// frame of the wait.</summary>
+        [Fact]
+        public void SequenceWhoseStartWaitsStopsTheCurrentOneOnce()
+        {
+            Engine.Reset();
+            var log = new List<string>();
+            var sequencer = new GameObject("Sequencer").AddComponent<Sequencer>();
+            sequencer.SequenceChanged += (sequence, type) => log.Add(sequence.name + " " + type);
+            var a = new GameObject("A").AddComponent<FloorEditionSequence>();
+            var b = new GameObject("B").AddComponent<DelayedSequence>();
+            b.Delay = 3;
+
+            sequencer.PushSequence(a);
+            Engine.RunFrame();
+            sequencer.PushSequence(b);
+            for (int i = 0; i < 5; i++) Engine.RunFrame();
+            Assert.Same(b, sequencer.CurrentSequence);
+            Assert.Equal(new[] { "A Pushed", "A Started", "B Pushed", "A Stopped", "B Started" }, log);
+        }
+
+        private class DelayedSequence : ISequence
+        {
+            public int Delay;
+            public override bool CanStartSequence() => Delay-- <= 0;
+        }
     }
 }
