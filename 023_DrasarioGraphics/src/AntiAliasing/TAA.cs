@@ -93,11 +93,10 @@ public static class TAA {
     }
 
     /// <summary>
-    /// Only the reference is cleared here. The Material object created in Create is not destroyed
-    /// by this method.
+    /// The Material object created in Create is destroyed here and the reference cleared.
     /// </summary>
     public static void Destroy(ref Data data) {
-        data.material = null;
+        GraphicsHelper.DisposeMaterial(ref data.material);
     }
 
     public static bool ExecuteInternal(int width, int height, in Data data, AntiAliasingQuality.TAAQualityMode quality, 
