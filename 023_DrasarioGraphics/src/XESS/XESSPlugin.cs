@@ -155,6 +155,8 @@ namespace Drasario.Graphics.XESS
             _viewportsCount = 0;
 
             StreamlineTextures.Destroy(ref _textures);
+            _maxWidth = 0;
+            _maxHeight = 0;
 
             var result = XeSS.xessDestroyContext(_context, false, null);
 
