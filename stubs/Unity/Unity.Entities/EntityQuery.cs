@@ -257,6 +257,8 @@ namespace Unity.Entities
         public void CopyFromComponentDataListAsync<T>(NativeList<T> list, JobHandle additionalInputDep, out JobHandle outJobHandle) where T : unmanaged, IComponentData
             => CopyFromComponentDataListAsync(list, out outJobHandle);
 
+        public NativeArray<ArchetypeChunk> ToArchetypeChunkArray(Allocator allocator) => Natives.ToArray(D.Chunks().Select(c => new ArchetypeChunk(c)).ToList(), allocator);
+
         public NativeList<ArchetypeChunk> ToArchetypeChunkListAsync(Allocator allocator, out JobHandle outJobHandle)
         {
             outJobHandle = default;
