@@ -50,24 +50,7 @@ namespace Drasario.GCU3.UI
 				_instance = null;
 			}
 
-			if (_walletSaveData != null)
-			{
-				_walletSaveData.CurrencyModified -= OnCurrencyModified;
-				_walletSaveData = null;
-			}
-
-			if (_ownedEngineersSaveData != null)
-			{
-				_ownedEngineersSaveData.NewEngineerAcquired -= UpdateWalletEngineerElement;
-				_ownedEngineersSaveData = null;
-			}
-
-			if (_engineersGamemodeModule != null)
-			{
-				_engineersGamemodeModule.EngineerAssigned -= OnEngineerAssigned;
-				_engineersGamemodeModule.AllEngineersRemoved -= UpdateWalletEngineerElement;
-				_engineersGamemodeModule = null;
-			}
+			Unsubscribe();
 
 			if (GameModeManager.HasInstance)
 			{
@@ -116,21 +99,16 @@ namespace Drasario.GCU3.UI
 			}
 		}
 
-		private void OnGameModeStarted(IGameMode gameMode)
+		/// <summary>
+		/// Removes the handlers that Initialize subscribed, so a second Initialize does not add
+		/// them twice.
+		/// </summary>
+		private void Unsubscribe()
 		{
-			// One-shot handler: it unsubscribes itself before initializing.
-			GameModeManager.Instance.GameModeStarted -= OnGameModeStarted;
-			Initialize();
-		}
-
-		private void Initialize()
-		{
-			var gcu3SaveModule = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>();
-			//---
-
 			if (_walletSaveData != null)
 			{
 				_walletSaveData.CurrencyModified -= OnCurrencyModified;
+				_walletSaveData = null;
 			}
 
 			if (_ownedEngineersSaveData != null)
@@ -145,6 +123,21 @@ namespace Drasario.GCU3.UI
 				_engineersGamemodeModule.AllEngineersRemoved -= UpdateWalletEngineerElement;
 				_engineersGamemodeModule = null;
 			}
+		}
+
+		private void OnGameModeStarted(IGameMode gameMode)
+		{
+			// One-shot handler: it unsubscribes itself before initializing.
+			GameModeManager.Instance.GameModeStarted -= OnGameModeStarted;
+			Initialize();
+		}
+
+		private void Initialize()
+		{
+			var gcu3SaveModule = GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>();
+			//---
+
+			Unsubscribe();
 
 			_walletSaveData = gcu3SaveModule.PlayerSaveData.Wallet;
 			_walletSaveData.CurrencyModified += OnCurrencyModified;
