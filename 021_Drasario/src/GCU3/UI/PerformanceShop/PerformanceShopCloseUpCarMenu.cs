@@ -45,11 +45,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
         {
             if (_context is not null)
             {
-                if (_subscribedDock != null)
-                {
-                    _subscribedDock.DockedActorChanged -= OnDockedActorChanged;
-                    _subscribedDock = null;
-                }
+                UnsubscribeFromDock();
                 _context = null;
             }
             base.OnDestroy();
@@ -62,11 +58,7 @@ namespace Drasario.GCU3.UI.PerformanceShop
         /// </summary>
         public void Initialize()
         {
-            if (_subscribedDock != null)
-            {
-                _subscribedDock.DockedActorChanged -= OnDockedActorChanged;
-                _subscribedDock = null;
-            }
+            UnsubscribeFromDock();
 
             if (this.MenuContext is PerformanceShopCloseUpCarMenuContext)
             {
@@ -97,6 +89,15 @@ namespace Drasario.GCU3.UI.PerformanceShop
         }
         
         #region Car Menu
+        private void UnsubscribeFromDock()
+        {
+            if (_subscribedDock != null)
+            {
+                _subscribedDock.DockedActorChanged -= OnDockedActorChanged;
+                _subscribedDock = null;
+            }
+        }
+
         private void OnDockedActorChanged(IActor actor)
         {
             // Any actor that is not a VehicleActor becomes null here. Both the part opener and
