@@ -41,12 +41,12 @@ namespace Drasario.GCU3.Achievements
                 if (IsEligibleGCXPart(vehiclePart))
                 {
                     eligibleGCXPartCount++;
-                }
-                
-                // Only eligible parts that reach the level add to gcxPartCount.
-                if (IsEligibleGCXPart(vehiclePart) && IsPartGCX(vehiclePart))
-                {
-                    gcxPartCount++;
+
+                    // Only eligible parts that reach the level add to gcxPartCount.
+                    if (IsPartGCX(vehiclePart))
+                    {
+                        gcxPartCount++;
+                    }
                 }
             }
             
