@@ -81,18 +81,7 @@ namespace Drasario.Graphics.AntiAliasing
         /// </summary>
         public static void Destroy(ref Data data)
         {
-            if (data.material != null)
-            {
-                if (Application.isPlaying)
-                {
-                    UnityEngine.Object.Destroy(data.material);
-                }
-                else
-                {
-                    UnityEngine.Object.DestroyImmediate(data.material);
-                }
-            }
-            data.material = null;
+            GraphicsHelper.DisposeMaterial(ref data.material);
             data.blitMesh = null;
         }
 
