@@ -99,12 +99,9 @@ namespace Intel
                     // copied fields may be garbage.
                     var nativeParams = (xess_native_init_params_t)Marshal.PtrToStructure(pNativeParams, typeof(xess_native_init_params_t));
                     pInitParams = default(XeSS.xess_init_params_t);
-                    // The fields are copied straight into pInitParams so they reach the caller.
-                    pInitParams.outputResolution = nativeParams.outputResolution;
-                    pInitParams.qualitySetting = nativeParams.qualitySetting;
-                    pInitParams.initFlags = nativeParams.initFlags;
-                    pInitParams.creationNodeMask = nativeParams.creationNodeMask;
-                    pInitParams.visibleNodeMask = nativeParams.visibleNodeMask;
+                    // The managed struct is passed by reference, so the fields assigned inside
+                    // this call reach pInitParams.
+                    nativeParams.to_xess_init_params_t(ref pInitParams);
                     
                     // Freed only after PtrToStructure has copied the data, because the native call
                     // writes straight into this block.
@@ -289,7 +286,7 @@ namespace Intel
                 this.pipelineCache = IntPtr.Zero;
             }
 
-            public void to_xess_init_params_t(XeSS.xess_init_params_t pInitParams)
+            public void to_xess_init_params_t(ref XeSS.xess_init_params_t pInitParams)
             {
                 pInitParams.outputResolution = this.outputResolution;
                 pInitParams.qualitySetting = this.qualitySetting;
