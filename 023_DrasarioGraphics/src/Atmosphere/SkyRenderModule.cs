@@ -67,7 +67,6 @@ namespace Drasario.Graphics.Atmosphere
         // Baked
         private RenderTexture _bakedCubemap;
         private int _bakedCubemapFaceRenderedMask;
-        private int _bakedCubemapFaceRenderedCount;
         private Material _bakeMaterial;
 
         private SkyRenderModule() : base(4, 1)
@@ -101,6 +100,10 @@ namespace Drasario.Graphics.Atmosphere
             if (_bakeShader != null)
             {
                 _bakeMaterial = new Material(_bakeShader);
+                // The bake shader writes radiance multiplied by this scale, which keeps values
+                // inside ARGBHalf range. Readers multiply by the inverse, set further down, to get
+                // the original value. For example, 20000 is stored as 20.
+                _bakeMaterial.SetFloat(Uniforms.BakedIlluminanceScale, _BakedIlluminanceScale);
             }
             if (_shader != null)
             {
@@ -115,14 +118,6 @@ namespace Drasario.Graphics.Atmosphere
             ShaderLocalKeyword.Create(ref _keywords.BakedCubemapCompute, _computeShader);
             ShaderLocalKeyword.Create(ref _keywords.RenderToCubeMapShader, _bakeShader);
             ShaderLocalKeyword.Create(ref _keywords.EnableCloudsShader, _bakeShader);
-
-            // The bake shader writes radiance multiplied by this scale, which keeps values inside
-            // ARGBHalf range. Readers multiply by the inverse, set further down, to get the
-            // original value. For example, 20000 is stored as 20.
-            if (_bakeMaterial != null)
-            {
-                _bakeMaterial.SetFloat(Uniforms.BakedIlluminanceScale, _BakedIlluminanceScale);
-            }
             
             DrasarioSRPProfileMarker.Create(ref _marker, SkyDebugger.MarkerRenderName);
 
@@ -189,7 +184,6 @@ namespace Drasario.Graphics.Atmosphere
                 _bakedCubemap.Create();
 
                 _bakedCubemapFaceRenderedMask = 0;
-                _bakedCubemapFaceRenderedCount = 0;
 
             }
         }
@@ -282,7 +276,6 @@ namespace Drasario.Graphics.Atmosphere
                 if (GetData<bool>(in moduleParams, inputs[3])) // camera changed
                 {
                     _bakedCubemapFaceRenderedMask = 0;
-                    _bakedCubemapFaceRenderedCount = 0;
                 }
 
                 // Render baked cubemap when camera changes
@@ -330,10 +323,6 @@ namespace Drasario.Graphics.Atmosphere
                             {
                                 ImageBasedLightingHelper.BlitCubemapFace(commandBuffer, _bakeMaterial, _bakedCubemap, renderCubemapFace, 0, 0);
                             }
-                            _bakedCubemapFaceRenderedCount++;
-                            // The mask and the count advance together. A duplicate face would
-                            // raise the count without setting a new bit, so a full mask, not the
-                            // count, decides when baking is done.
                             _bakedCubemapFaceRenderedMask |= (1 << (int)renderCubemapFace);
                         }
                         else
@@ -341,7 +330,6 @@ namespace Drasario.Graphics.Atmosphere
                             ImageBasedLightingHelper.BlitCubemap(commandBuffer, _bakeMaterial, _bakedCubemap, 0, 0);
                             // A full bake marks every face at once, so later frames skip baking
                             // until the camera changes or the quality settings change.
-                            _bakedCubemapFaceRenderedCount = ReflectionProbesAtlas.CubemapFaceCount;
                             _bakedCubemapFaceRenderedMask = (1 << ReflectionProbesAtlas.CubemapFaceCount) - 1;
                         }
                     }
