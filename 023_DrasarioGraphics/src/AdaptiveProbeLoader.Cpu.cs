@@ -529,13 +529,14 @@ namespace Drasario.Graphics
 
             if (_bigFile != null) _bigFile.Unload();
 
-            _isApplying = false;
-            _cancelApply = false;
             _isApplied = true;
             }
             catch (Exception e)
             {
                 UnityEngine.Debug.LogException(e);
+            }
+            finally
+            {
                 _isApplying = false;
                 _cancelApply = false;
             }

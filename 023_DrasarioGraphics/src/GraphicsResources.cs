@@ -163,7 +163,8 @@ namespace Drasario.Graphics
 				}
 				// The element count comes from the returned data. Example: 256 bytes with a 16-byte
 				// T copies 16 elements.
-				Unity.Collections.NativeArray<T>.Copy(request.GetData<T>(0), 0, readbackData, 0, request.GetData<T>(0).Length);
+				var data = request.GetData<T>(0);
+				Unity.Collections.NativeArray<T>.Copy(data, 0, readbackData, 0, data.Length);
 			}
 		}
 

@@ -320,17 +320,11 @@ namespace Drasario.Graphics.ClusterInstancing
             // not release the static shared buffers, which later allocators reuse.
             if (allocator.indices.buffers != null)
             {
-                for (int o = 0; o < allocator.indices.buffers.Length; ++o)
-                {
-                    if (o == 0) allocator.indices.buffers[o].graphicsBuffer = null;
-                }
+                allocator.indices.buffers[0].graphicsBuffer = null;
             }
             if (allocator.vertices.buffers != null)
             {
-                for (int o = 0; o < allocator.vertices.buffers.Length; ++o)
-                {
-                    if (o == 0) allocator.vertices.buffers[o].graphicsBuffer = null;
-                }
+                allocator.vertices.buffers[0].graphicsBuffer = null;
             }
             InternalDefragmentedBuffer.Dispose(ref allocator.indices);
             InternalDefragmentedBuffer.Dispose(ref allocator.vertices);
