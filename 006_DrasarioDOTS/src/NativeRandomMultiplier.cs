@@ -25,10 +25,9 @@ namespace Drasario.DOTS
         }
 
         /// <summary>
-        /// The generator is passed by value, so its state advances only in this copy; the caller's
-        /// generator repeats the same value unless it is advanced elsewhere.
+        /// The generator is passed by reference, so the caller's generator advances with each draw.
         /// </summary>
-        public float GenerateNextRandomizedMultiplier(Random randomGenerator)
+        public float GenerateNextRandomizedMultiplier(ref Random randomGenerator)
         {
             if (IsRandomized)
             {

@@ -373,11 +373,9 @@ namespace Drasario.Physics.DOTS
 		        distanceToRemove = _groundOffsetByDistanceCurve.Period *
 		                           _distanceMultiplier.CurrentRandomizedMultiplier;
 		        _distanceMultiplier.CurrentRandomizedMultiplier =
-			        _distanceMultiplier.GenerateNextRandomizedMultiplier(
-				        new Unity.Mathematics.Random(_randomGenerator.NextUInt(1, uint.MaxValue)));
+			        _distanceMultiplier.GenerateNextRandomizedMultiplier(ref _randomGenerator);
 		        _amplitudeMutiplier.CurrentRandomizedMultiplier =
-			        _amplitudeMutiplier.GenerateNextRandomizedMultiplier(
-				        new Unity.Mathematics.Random(_randomGenerator.NextUInt(1, uint.MaxValue)));
+			        _amplitudeMutiplier.GenerateNextRandomizedMultiplier(ref _randomGenerator);
 	        }
 	        return value;
         }
