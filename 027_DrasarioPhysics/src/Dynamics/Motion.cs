@@ -140,14 +140,6 @@ namespace Drasario.Physics.Dynamics
 
         public static Vector3 ComputeAngularVelocity(Quaternion previousRotation, Quaternion rotation, float deltaTime)
         {
-            float deltaPitch;
-            Vector3 previousPitchAxis;
-            previousRotation.ToAngleAxis(out deltaPitch, out previousPitchAxis);
-
-            float newPitch;
-            Vector3 newPitchAxis;
-            rotation.ToAngleAxis(out newPitch, out newPitchAxis);
-
             float deltaAxis;
             Vector3 axis;
             (rotation * Quaternion.Inverse(previousRotation)).ToAngleAxis(out deltaAxis, out axis);
@@ -282,13 +274,11 @@ namespace Drasario.Physics.Dynamics
             if (isMotionPositionSerialized)
             {
                 Drasario.Common.Vector3Extensions.DeserializeSplit(ref _position, reader, floatPackingSize, unitVector3PackingSize);
-                Position = _position;
             }
 
             if (isMotionRotationSerialized)
             {
                 Drasario.Common.QuaternionExtensions.DeserializeOptimized(ref _rotation, reader, quaternionPackingSize);
-                Rotation = _rotation;
             }
 
             Position = _position;
@@ -336,13 +326,11 @@ namespace Drasario.Physics.Dynamics
             if (isMotionPositionSerialized)
             {
                 Drasario.Common.Vector3Extensions.DeserializeSplit(ref _position, reader, floatPackingSize, unitVector3PackingSize);
-                Position = _position;
             }
 
             if (isMotionRotationSerialized)
             {
                 Drasario.Common.QuaternionExtensions.DeserializeOptimized(ref _rotation, reader, quaternionPackingSize);
-                Rotation = _rotation;
             }
 
             Position = _position;
