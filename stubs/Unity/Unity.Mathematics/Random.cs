@@ -25,8 +25,6 @@ namespace Unity.Mathematics
             return t;
         }
 
-        public uint NextUInt(uint min, uint max) { return (uint)(NextState() * (ulong)(max - min) >> 32) + min; }
-
         public float NextFloat() { return math.asfloat(0x3f800000 | (NextState() >> 9)) - 1.0f; }
         public float NextFloat(float max) { return NextFloat() * max; }
         public float NextFloat(float min, float max) { return NextFloat() * (max - min) + min; }
