@@ -203,16 +203,15 @@ namespace Drasario.Graphics.PostProcessing
 
             kernelId = _computeShader.FindKernel(Keywords.GenerateVertices);
 
-            // Flares past MaximumCount, the buffers' size, are not packed and not drawn.
-            int flareCount = Mathf.Min(settings.FlareCount, LensFlareSettings.Flare.MaximumCount);
-            commandBuffer.SetGlobalInt(Uniforms.FlaresCount, flareCount);
+            commandBuffer.SetGlobalInt(Uniforms.FlaresCount, settings.FlareCount);
             commandBuffer.SetGlobalFloat(Uniforms.LightRotation, lightRotation);
             commandBuffer.SetGlobalFloat(Uniforms.Strength, parameters.strength);
             // The shorter side maps to 1 and the longer side is scaled down. At 1920x1080 this
             // gives (0.5625, 1).
             commandBuffer.SetGlobalVector(Uniforms.AspectRatio, new Vector2(Mathf.Min((float)height / width, 1.0f), Mathf.Min((float)width / height, 1.0f)));
-            // Only the first flareCount packed entries are bound.
-            commandBuffer.SetGlobalConstantBuffer(_flaresBuffer, Uniforms.Flares, 0, flareCount * _flaresBuffer.stride);
+            // Only the first FlareCount packed entries are bound. FlareCount never exceeds
+            // MaximumCount, which is the buffer's size.
+            commandBuffer.SetGlobalConstantBuffer(_flaresBuffer, Uniforms.Flares, 0, settings.FlareCount * _flaresBuffer.stride);
             commandBuffer.SetComputeBufferParam(_computeShader, kernelId, Uniforms.Vertices, _verticesBuffer);
             commandBuffer.SetComputeBufferParam(_computeShader, kernelId, Uniforms.LightDetection, _lightDetectionBuffer);
             // A single 1x1x1 group is dispatched, so the kernel must cover every flare's vertices
@@ -235,7 +234,7 @@ namespace Drasario.Graphics.PostProcessing
             commandBuffer.BeginRenderPass(inputColorGraphicsData.Descriptor.width, inputColorGraphicsData.Descriptor.height, 1, _renderPassAttachments, -1, _subPassAttachments);
             // Draws six vertices per flare, two triangles per quad, read from _verticesBuffer. No
             // mesh is bound.
-            commandBuffer.DrawProcedural(Matrix4x4.identity, _material, 0, MeshTopology.Triangles, flareCount * Uniforms.QuadVerticesCount, 1);
+            commandBuffer.DrawProcedural(Matrix4x4.identity, _material, 0, MeshTopology.Triangles, settings.FlareCount * Uniforms.QuadVerticesCount, 1);
             commandBuffer.EndRenderPass();
 
             // The flares are drawn into the input texture in place, so the input itself is passed

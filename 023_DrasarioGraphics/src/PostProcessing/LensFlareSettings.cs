@@ -97,7 +97,8 @@ namespace Drasario.Graphics.PostProcessing {
 			get {
 				if (_flares == null)
 					return 0;
-				return _flares.Length;
+				// Flares past MaximumCount, the buffers' size, are not packed and not drawn.
+				return Mathf.Min(_flares.Length, Flare.MaximumCount);
 			}
 		}
 
@@ -141,8 +142,7 @@ namespace Drasario.Graphics.PostProcessing {
 			// The buffer always holds MaximumCount flares. Unused slots stay zero, and flares
 			// beyond the first 25 are not packed.
 			var packedFlares = new Vector4[Flare.MaximumCount * Flare.PackedVector4Count];
-			int count = Mathf.Min(FlareCount, Flare.MaximumCount);
-			for (int i = 0; i < count; ++i) {
+			for (int i = 0; i < FlareCount; ++i) {
 				_flares[i].PackTo(ref packedFlares, i * Flare.PackedVector4Count);
 			}
 			return packedFlares;
