@@ -556,10 +556,6 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                                         // Sets the flag in the second range as well as the first.
                                         jobParams->indirectionStates->MakeResident(jobParams->stackIndirectionCount + pixelIndex);
                                     }
-                                    else
-                                    {
-                                        // The slot taken above stays used when the launch fails.
-                                    }
                                 }
                                 else
                                 {
