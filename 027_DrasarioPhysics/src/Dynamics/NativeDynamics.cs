@@ -933,7 +933,7 @@ namespace Drasario.Physics.Dynamics
 
         public float3 ComputeHorizontalVelocity()
         {
-            return Ground.Projection(Velocity);
+            return ComputeHorizontalVelocity(Velocity, out _);
         }
 
         public float3 ComputeHorizontalVelocity(float3 velocity, out float3 verticalVelocity)
