@@ -9,7 +9,10 @@ namespace Drasario.Physics.Dynamics {
     [UpdateInGroup(typeof(DOTS.TeleportDynamicsSystemGroup))]
     [BurstCompile]
     public partial struct TeleportDynamicsSystem : ISystem, Common.IPausable {
-        bool _isPaused;
+        // The pause manager holds a boxed copy of this struct, so the flag is shared through a
+        // static that both the copy and the running system can see.
+        static readonly SharedStatic<bool> s_isPaused = SharedStatic<bool>.GetOrCreate<PausedKey>();
+        class PausedKey { }
 
         /// <summary>
         /// The two queries never overlap, because the no-carry query excludes
@@ -73,7 +76,7 @@ namespace Drasario.Physics.Dynamics {
         public void OnUpdate(ref SystemState state) {
             // While paused, teleport requests stay on their entities and are applied on the first
             // update after resuming.
-            if(_isPaused) {
+            if(s_isPaused.Data) {
                 return;
             }
 
@@ -99,8 +102,8 @@ namespace Drasario.Physics.Dynamics {
             state.Dependency = teleportCarryDynamicsJob.ScheduleParallel(_teleportCarryQuery, state.Dependency);
         }
 
-        public void OnGamePaused() => _isPaused = true;
-        public void OnGameResumed() => _isPaused = false;
+        public void OnGamePaused() => s_isPaused.Data = true;
+        public void OnGameResumed() => s_isPaused.Data = false;
 
         [BurstCompile]
         partial struct TeleportDynamicsJob : IJobEntity {
