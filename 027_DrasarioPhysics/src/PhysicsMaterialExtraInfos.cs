@@ -190,9 +190,8 @@ namespace Drasario.Physics {
         // Out-tangent DegToRad sets the initial slope per degree; the curve reaches a full loss of
         // 1 at 90 degrees with a flat end.
         _longitudinalImpactRatioByAngleInDegCurve.AddKey(new Keyframe(0f, 0.0f, 0f, Constants.DegToRad));
-        // Unlike the other branches, filling this curve does not set dataChanged, so a caller
-        // relying on the return value will not see this change.
         _longitudinalImpactRatioByAngleInDegCurve.AddKey(new Keyframe(90, 1f, 0f, 0f));
+        dataChanged = true;
       }
       if(_longitudinalImpactRatioByKmphCurve == null || _longitudinalImpactRatioByKmphCurve.length == 0) {
         _longitudinalImpactRatioByKmphCurve = new AnimationCurve();
