@@ -51,11 +51,11 @@ namespace Drasario.Physics {
     public bool IsEmpty() => MaterialGuid == Guid.Empty;
 
     /// <summary>
-    /// Only the cached GUID is cleared while _materialRef stays, so the next MaterialGuid read
-    /// parses it back.
+    /// Both the cached GUID and _materialRef are cleared, so the reference reads as empty.
     /// </summary>
     public void Delete() {
       _materialGuid = Guid.Empty;
+      _materialRef = string.Empty;
     }
 
     #endregion
