@@ -98,11 +98,12 @@ namespace Drasario.Physics {
 
         /// <summary>
         /// Linear scan over the filters, not the blob dictionary, so it works before OnEnable has
-        /// run; a filter with a null template throws here.
+        /// run; a filter with a null template is skipped.
         /// </summary>
         public PhysicsMaterialExtraInfosTemplate GetPhysicsMaterialExtraInfosTemplate(Guid guid) {
             foreach (var physicsMaterialExtraInfosColNameFilter in _physicsMaterialsExtraInfosColNameFilters) {
-                if (physicsMaterialExtraInfosColNameFilter.PhysicsMaterialExtraInfosTemplate.GUID == guid)
+                if (physicsMaterialExtraInfosColNameFilter.PhysicsMaterialExtraInfosTemplate != null &&
+                    physicsMaterialExtraInfosColNameFilter.PhysicsMaterialExtraInfosTemplate.GUID == guid)
                     return physicsMaterialExtraInfosColNameFilter.PhysicsMaterialExtraInfosTemplate;
             }
 
@@ -146,7 +147,7 @@ namespace Drasario.Physics {
 
         /// <summary>
         /// Each template is converted to curves before its blob is built, so the blob captures the
-        /// converted data. Two filters sharing a GUID make Add throw.
+        /// converted data. A GUID shared by several filters gets a single blob.
         /// </summary>
         private void FillDictionnary() {
             ClearDictionnary();
@@ -155,6 +156,8 @@ namespace Drasario.Physics {
                     physicsMaterialExtraInfosColNameFilter.PhysicsMaterialExtraInfosTemplate != null) {
                     var physicsMaterialExtraInfosTemplate =
                         physicsMaterialExtraInfosColNameFilter.PhysicsMaterialExtraInfosTemplate;
+                    if (_physicsMaterialExtraInfosBlobDictionnary.ContainsKey(physicsMaterialExtraInfosTemplate.GUID))
+                        continue;
                     physicsMaterialExtraInfosTemplate.ConvertToCurve();
                     var blob = new PhysicsMaterialExtraInfosBlob(physicsMaterialExtraInfosTemplate.GUID,
                         physicsMaterialExtraInfosTemplate.PhysicsMaterialExtraInfos);
