@@ -414,10 +414,9 @@ namespace Drasario.Physics
                     // Volumes never registered and without observers are skipped without error.
                     if(_triggerAuthoringToTriggerEnterEventObservers.TryGetValue(triggerAuthoring, out var observers))
                     {
-                        // Registering or unregistering on this list from inside the callback
-                        // changes it during enumeration and throws, which the catch below only
-                        // logs.
-                        foreach (var observer in observers)
+                        // A snapshot is enumerated, so registering or unregistering on this list
+                        // from inside the callback takes effect from the next event.
+                        foreach (var observer in observers.ToArray())
                         {
                             // Each call is wrapped on its own so one throwing observer neither
                             // stops the rest nor breaks Update.
