@@ -587,6 +587,9 @@ namespace Drasario.RacingLine {
 		/// If it's on a <see cref="ReversedItem"/>, it will compute the distance on the associated reversed <see cref="RacingLine"/>.
 		/// </summary>
 		public bool TryInitialize(bool isOnWrongWay = false, bool widthLimit = true, bool restart = false, bool initializeRaceData = true, RacingLineAnalyzer racingLineAnalyzer = null, int raceLapIndexBegin = -1) {
+			if (raceLapIndexBegin != -1) {
+				_raceLapIndexBegin = raceLapIndexBegin;
+			}
 			return TryInitialize(_user.Position, _user.Direction, isOnWrongWay, widthLimit, restart, initializeRaceData, racingLineAnalyzer);
 		}
 		
