@@ -444,18 +444,26 @@ namespace Drasario.RacingLine
 		/// </summary>
 		private void StopTask()
 		{
-			if (_racingLineOptimizers != null)
+			var racingLineOptimizers			=	_racingLineOptimizers;
+			if (racingLineOptimizers != null)
 			{
-				foreach (var optimizer in _racingLineOptimizers)
+				foreach (var optimizer in racingLineOptimizers)
 				{
 					optimizer.TryStopTask();
 				}
-				_racingLineOptimizers			=	null;
 			}
 
 			_taskCancellationTokenSource.Cancel();
 
-			_task.Wait();
+			try
+			{
+				_task.Wait();
+			}
+			catch (AggregateException e) when (e.InnerException is OperationCanceledException)
+			{
+				// A task cancelled before it began never ran its delegate.
+			}
+			_racingLineOptimizers				=	null;
 			_taskCancellationTokenSource.Dispose();
 			_taskCancellationTokenSource		=	null;
 
