@@ -1315,6 +1315,8 @@ namespace Drasario.RacingLine
     
             List<RacingLineItem> itemList = new List<RacingLineItem>();
             itemList.Add(nearestItem);
+            HashSet<RacingLineItem> visitedItems = new HashSet<RacingLineItem>();
+            visitedItems.Add(nearestItem);
 
             while (true)
             {
@@ -1322,8 +1324,12 @@ namespace Drasario.RacingLine
                 // Each step moves deltaRacingLineDistance along the line from the last position.
                 nearestPosition = nearestItem.GetPosition(nearestPosition, deltaRacingLineDistance, float.MaxValue, 0f, out nearestItem, ref lerpCoefficient, out nearestPositionItem);
                 // The walk ends when a step no longer moves the position, such as at the end of an
-                // open line. A closed line that keeps advancing never reaches this break.
+                // open line. A closed line ends once it comes back to an item it already left.
                 if (nearestPosition.Equals(previousPosition))
+                {
+                    break;
+                }
+                if (_racingLine.IsClosed && nearestItem != itemList[itemList.Count - 1] && !visitedItems.Add(nearestItem))
                 {
                     break;
                 }
