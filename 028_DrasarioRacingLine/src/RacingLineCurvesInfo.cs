@@ -115,8 +115,9 @@ namespace Drasario.RacingLine
                 RacingLineItem previousCurveEnd = curveStart.PreviousItem;
                 RacingLineItem nextCurveStart = curveStart.NextItem;
                 // When the item before this curve is already in a turn, two curves would touch. If
-                // the first braking point is not the item after the start, the start moves one
-                // item forward; otherwise the previous curve loses its last item.
+                // the curve has more than one item and the first braking point is not the item
+                // after the start, the start moves one item forward; otherwise the previous curve
+                // loses its last item.
                 if ((previousCurveEnd != null) && (previousCurveEnd.IsInTurn))
                 {
                     RacingLineItem brakingPointItem;
@@ -129,11 +130,10 @@ namespace Drasario.RacingLine
                     }
                     else
                     {
-                        if (brakingPointItem != nextCurveStart)
+                        if ((brakingPointItem != nextCurveStart) && (curveStart != curveEnd))
                         {
-                            // Moving the start forward can put it past a curve end equal to the
-                            // old start; the marking loop below then follows NextItem until it
-                            // meets the end again.
+                            // A curve of a single item keeps its start, so the start never moves
+                            // past the end.
                             curveStart = nextCurveStart;
                             Debug.Log("Curve start moved : " + curveIndex);
                         }
