@@ -2412,7 +2412,7 @@ namespace Drasario.RacingLine
         internal bool TrySimulatePosition(bool isComputingShortestPath, RacingLineBuilderParams racingLineBuilderParams, RacingLineItem itemLimit) {
             if(IsCoefficientLocked) {
                 TryUpdateData();
-                return this != itemLimit;
+                return this != itemLimit && _nextItem != null;
             }
 
             // The first item has nothing to bend against, so it stays fixed.
