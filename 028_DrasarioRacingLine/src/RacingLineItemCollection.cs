@@ -339,7 +339,7 @@ namespace Drasario.RacingLine
             if (obj == null || GetType() != obj.GetType())
                 return false;
             RacingLineItemCollection collection = obj as RacingLineItemCollection;
-            if (_isJunctionItem != collection._isJunctionItem)
+            if (!base.Equals(obj) || _isJunctionItem != collection._isJunctionItem)
                 return false;
             return Utils.Equals(_coItems, collection._coItems);
         }
