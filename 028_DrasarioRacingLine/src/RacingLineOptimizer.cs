@@ -260,12 +260,23 @@ namespace Drasario.RacingLine
         private void StopTask()
         {
             _taskCancellationTokenSource.Cancel();
-            _task.Wait();
-            _taskCancellationTokenSource.Dispose();
-            _taskCancellationTokenSource = null;
-            _task.Dispose();
-            _task = null;
-            _isTaskStarted = false;
+            try
+            {
+                _task.Wait();
+            }
+            catch (AggregateException e) when (e.InnerExceptions.All(x => x is OperationCanceledException))
+            {
+            }
+            finally
+            {
+                if (!_isTaskCompleted)
+                    _isTaskCancelled = true;
+                _taskCancellationTokenSource.Dispose();
+                _taskCancellationTokenSource = null;
+                _task.Dispose();
+                _task = null;
+                _isTaskStarted = false;
+            }
         }
 
         internal bool TryStopTask()
