@@ -108,9 +108,8 @@ namespace Drasario.RacingLine.DOTS.Mathematics
 		{
 			float num = math.dot(rayDirection, _normal);
 			float num2 = (0f - math.dot(rayOrigin, _normal)) - _distance;
-			// Returns false when the ray runs parallel to the plane or points against the normal,
-			// so only rays heading along the normal can hit.
-			if (num < math.FLT_MIN_NORMAL)
+			// Returns false when the ray runs parallel to the plane.
+			if (math.abs(num) < math.FLT_MIN_NORMAL)
 			{
 				enter = 0f;
 				return false;
