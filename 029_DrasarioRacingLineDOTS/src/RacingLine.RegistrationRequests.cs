@@ -235,6 +235,8 @@ namespace Drasario.RacingLine.DOTS
                 }
                 
                 if (!isValid) return false;
+
+                routeId = closestRoute;
             }
             
             
