@@ -816,7 +816,6 @@ namespace Drasario.RacingLine.DOTS
             ref var links = ref racingLine.GetGateLinksArray();
             ref var curvatures = ref racingLine.GetCurvatureRadiusArray();
             ref var curvatureSignCoeffs = ref racingLine.GetCurvatureSignCoefArray();
-            curvatureSignCoeffs[0] = 5f;
             lowestCurvatureRadius = 0;
             lowestCurvatureRadiusLinkId = RacingLineGateLinkId.NULL;
             signCoef = 0;
