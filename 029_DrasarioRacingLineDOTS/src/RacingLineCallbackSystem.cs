@@ -66,7 +66,7 @@ namespace Drasario.RacingLine.DOTS
                     // least one callback ran.
                     Dependency.Complete();
                 }
-                _jobCallbacks.Clear();
+                _jobCallbacks.RemoveRange(0, count);
             }
 
             // This runs after the active queue is drained, so these callbacks are first invoked on
