@@ -701,9 +701,8 @@ namespace Drasario.RacingLine.DOTS
             BlobBuilderArray<Plane> checkpointsPlanes = builder.Allocate(ref root.checkpointsPlanes, length);
             BlobBuilderArray<float3> checkpointsPositions = builder.Allocate(ref root.checkpointsPositions, length);
             BlobBuilderArray<float> thresholdCollisionRadius = builder.Allocate(ref root.thresholdCollisionRadius, length);
-            // -1 marks "not found". The registration below indexes with the start index without
-            // checking it, so a checkpoint list with no start checkpoint leads to an out-of-range
-            // index.
+            // -1 marks "not found". A checkpoint list with no start checkpoint is rejected before
+            // the registration below indexes with the start index.
             root.startCheckpointIndex = -1;
             root.endCheckpointIndex = -1;
 
@@ -738,6 +737,11 @@ namespace Drasario.RacingLine.DOTS
             BlobBuilderArray<RacingLineRegistrationData> checkpointsRacingLineRegistrationData = builder.Allocate(ref root.checkpointsRacingLineRegistrationData, length);
             BlobBuilderArray<float> checkpointsDistanceToStartCheckpoint = builder.Allocate(ref root.checkpointsDistanceToStartCheckpoint, length);
             int startCheckpointIndexTmp = root.startCheckpointIndex;
+            if (startCheckpointIndexTmp < 0)
+            {
+                builder.Dispose();
+                throw new CheckpointException(startCheckpointIndexTmp, "No start checkpoint was found in the checkpoint list");
+            }
 
             // Built from this container, so the racing line requests below read the racing line
             // blob and baked data, which must already exist.
