@@ -300,10 +300,9 @@ namespace Drasario.RacingLine.DOTS
                     if (linkIndex < racingLineContainer.racingLine.GetGateLinksArray().Length)
                     {
                         float registrationNormalizedDistance = RacingLineHelpers.GetNormalizedDistance(racingLineRegistration.value, racingLineContainer.racingLine);
-                        // This uses the local traveledDistance, which holds the unsigned forward
-                        // distance from whichever branch succeeded, not the signed value stored in
-                        // racingLineTraveledDistance.
-                        float registrationOffset = RacingLineHelpers.ComputeNormalizedDistanceFromOffset(racingLineContainer.racingLine, -traveledDistance, true);
+                        // This uses the signed value stored in racingLineTraveledDistance, which is
+                        // negative behind the start and positive ahead of it.
+                        float registrationOffset = RacingLineHelpers.ComputeNormalizedDistanceFromOffset(racingLineContainer.racingLine, racingLineTraveledDistance.value, true);
                         // The offset is the normalized position of the signed start distance minus
                         // the car's own normalized position on its gate link. Later readings can
                         // add it to realign progress to the chosen start.
