@@ -77,11 +77,11 @@ namespace Drasario.RacingLine.DOTS
         // It also requires the total amount of links defining the track (eg. gateLinks.Length)
         public RacingLineRegistrationData ShiftByNodeAndRatio(ushort linkId, float ratio, int linkCount)
         {
-            // Example: linkCount 10, this link 2, origin 5 gives -3, which becomes 10 - 3 + 1 = 8.
+            // Example: linkCount 10, this link 2, origin 5 gives -3, which becomes 10 - 3 = 7.
             var newShiftedPairIndex = this.linkId.value - linkId;
             var convertedNewShiftedPairIndex = (ushort)(newShiftedPairIndex >= 0
                                         ? newShiftedPairIndex
-                                        : linkCount + newShiftedPairIndex + 1);
+                                        : linkCount + newShiftedPairIndex);
 
             var newShiftedRatio = longitudinalRegistration - ratio;
 
@@ -91,7 +91,7 @@ namespace Drasario.RacingLine.DOTS
             {
                 newShiftedPairIndex = convertedNewShiftedPairIndex - 1;
                 convertedNewShiftedPairIndex =
-                    (ushort)(newShiftedPairIndex >= 0 ? newShiftedPairIndex : linkCount + newShiftedPairIndex + 1);
+                    (ushort)(newShiftedPairIndex >= 0 ? newShiftedPairIndex : linkCount + newShiftedPairIndex);
                 newShiftedRatio += 1f;
             }
 
