@@ -547,10 +547,10 @@ namespace Drasario.RacingLine.DOTS {
 				int currentLinkIndex = racingLine.GetGateLinkIndex(currentLinkId);
 				RacingLineGateLink currentLink = linksArray[currentLinkIndex];
 
-				// Unlike the forward search, the gate id values are used directly as indices into
-				// the gate arrays.
-				ushort currentGateIndex = currentLink.currentGate.value;
-				ushort nextGateIndex = currentLink.nextGate.value;
+				// As in the forward search, the gate id values are mapped to indices into the gate
+				// arrays.
+				int currentGateIndex = racingLine.GetGateIndex(currentLink.currentGate);
+				int nextGateIndex = racingLine.GetGateIndex(currentLink.nextGate);
 
 				if (RacingLineAnalysisHelpers.IsGateLinkEligible(toPosition,
 																 gatePositionsArray[currentGateIndex], gatePositionsArray[nextGateIndex],
@@ -590,7 +590,7 @@ namespace Drasario.RacingLine.DOTS {
 						//if found one, it should be the most pertinent one, (if route is not looping, the closest one, or one in ideal race route)
 						//make that link current one, and fill new link data
 						RacingLineGateId gateId = currentLink.currentGate;
-						if (!RacingLineAnalysisHelpers.TryGetLinkInRouteFromGateId(nextRouteId,
+						if (!RacingLineAnalysisHelpers.TryGetLinkInRouteToGateId(nextRouteId,
 																				   gateId,
 																				   racingLine,
 																				   out currentLinkId)) {
@@ -600,9 +600,9 @@ namespace Drasario.RacingLine.DOTS {
 
 						currentRouteId = nextRouteId;
 						RacingLineAnalysisHelpers.FillRouteData(in racingLine, currentRouteId, out routeData);
-						// The length of the link just left is subtracted on a route change, the
+						// The length of the link entered is subtracted on a route change, the
 						// same as on a normal step.
-						currentCrossedDistance -= distancesArray[currentLinkIndex];
+						currentCrossedDistance -= distancesArray[racingLine.GetGateLinkIndex(currentLinkId)];
 						iterationCount++;
 						continue;
 					}
@@ -613,7 +613,7 @@ namespace Drasario.RacingLine.DOTS {
 				}
 
 				currentLinkId = racingLine.GetGateLinkId(nextGateLinkOnRouteIndex);
-				currentCrossedDistance -= distancesArray[currentLinkIndex];
+				currentCrossedDistance -= distancesArray[nextGateLinkOnRouteIndex];
 
 				iterationCount++;
 			}
