@@ -148,7 +148,7 @@ namespace Drasario.RacingLine.DOTS
 							racingLineRouteStatus.CurrentRouteId = registrationResult.RacingLineRouteId;
 
 							// on force route change we take the first(most recent) route. basically the current route
-							var previousRouteId = racingLineRouteStatus.ForceRouteChange ? preferredRoutes[0].RouteId : racingLineRouteStatus.PreviousRouteId;
+							var previousRouteId = racingLineRouteStatus.ForceRouteChange && preferredRoutes.IsCreated && preferredRoutes.Length > 0 ? preferredRoutes[0].RouteId : racingLineRouteStatus.PreviousRouteId;
 
 							// we swap the previous route id with the newly choosen route id in the array
 							bool hasAlreadyShifted = false;
