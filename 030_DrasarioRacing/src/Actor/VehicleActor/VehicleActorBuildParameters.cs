@@ -65,8 +65,7 @@ namespace Drasario.Racing.Actor.VehicleActor
         {
             _prefab = prefab;
             
-            // No racer data; a Clone of these parameters passes null racer data to the first
-            // constructor, which reads it and throws.
+            // No racer data; the name is built from the given name and save data.
             _racerData = null;
             _vehicleSaveData = vehicleSaveData;
             _name = $"{name} ({vehicleSaveData})";
@@ -157,6 +156,15 @@ namespace Drasario.Racing.Actor.VehicleActor
         {
             var dynamicsInitializationParametersClone =
                 _dynamicsInitializationParameters?.Clone();
+            
+            if (_racerData == null)
+            {
+                var clone = new VehicleActorBuildParameters(_prefab, _vehicleSaveData, _name, _spawnPosition, _spawnEulerAngles, _useFrontPosition,
+                    _parentTransform, dynamicsInitializationParametersClone, _networkInitializationParameters, _vehicleInputControllerActorModuleParameters,
+                    _destroyMergedMeshes);
+                clone._name = _name;
+                return clone;
+            }
             
             return new VehicleActorBuildParameters(_prefab, _racerData, _spawnPosition, _spawnEulerAngles, _useFrontPosition,
                 _parentTransform, dynamicsInitializationParametersClone, _networkInitializationParameters, _vehicleInputControllerActorModuleParameters,
