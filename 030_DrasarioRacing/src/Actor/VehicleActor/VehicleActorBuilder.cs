@@ -346,7 +346,6 @@ namespace Drasario.Racing.Actor.VehicleActor
         
         private bool TryCreateResourcesModule()
         {
-            _vehicleActorInstance.Builder = this;
             IBuilderAccessor builderAccessor = _vehicleActorInstance;
             // Falls back to the prefab as accessor when no instance exists, as when
             // PreloadResources runs before creation.
@@ -354,6 +353,10 @@ namespace Drasario.Racing.Actor.VehicleActor
             {
                 _vehicleActorPrefab.Builder = this;
                 builderAccessor = _vehicleActorPrefab;
+            }
+            else
+            {
+                _vehicleActorInstance.Builder = this;
             }
             
             // Returns false if a module already exists, so preload and creation share one module.
@@ -559,8 +562,8 @@ namespace Drasario.Racing.Actor.VehicleActor
             t.position = buildParameters.SpawnPosition;
             t.rotation = Quaternion.Euler(buildParameters.SpawnEulerAngles);
 
-            // The reuse path skips module creation and the staged preparation, so creation steps
-            // and completion events are not raised here.
+            // The reuse path skips module creation and the staged preparation; its coroutine only
+            // raises the Complete step and the completion events.
             _vehicleActorInstance.Initialize(BuildRequest.Id);
 
             if (!TryGetBundleRoot(out _bundleRoot))
@@ -583,7 +586,11 @@ namespace Drasario.Racing.Actor.VehicleActor
         private IEnumerator PrepareReusedActorInstanceCoroutine(VehicleActorBuildParameters buildParameters)
         {
             _vehicleActorInstance.Initialize(buildParameters);
-            yield break;
+            var completeTask = SetCreationStep(ActorCreationStep.Complete);
+            while (!completeTask.IsCompleted)
+            {
+                yield return null;
+            }
         }
 
     }
