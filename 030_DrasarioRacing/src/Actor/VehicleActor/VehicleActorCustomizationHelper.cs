@@ -49,8 +49,8 @@ public static class VehicleActorCustomizationHelper
 
     public static void ChangeDecalTexture(GameObject rootObject, int target, Texture decalTexture)
     {
-        // Only target 0 (body) has a filter. Any other target leaves this null, and the call below
-        // would throw.
+        // Only target 0 (body) has a filter. Any other target leaves this null, and no renderer is
+        // changed.
         Func<Renderer, bool> containsDecalMaterial = null;
 
         if(target == 0)
@@ -64,7 +64,7 @@ public static class VehicleActorCustomizationHelper
         {
             MeshRenderer meshRenderer = _meshRenderers[i];
 
-            if(containsDecalMaterial(meshRenderer))
+            if(containsDecalMaterial != null && containsDecalMaterial(meshRenderer))
             {
                 // Instantiated materials are per renderer, so the change affects only this car and
                 // not the shared asset.
