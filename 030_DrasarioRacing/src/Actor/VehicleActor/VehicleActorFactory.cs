@@ -354,8 +354,8 @@ namespace Drasario.Racing.Actor.VehicleActor
 		}
 
 		/// <summary>
-		/// Operations started here get no Done handler and no request mapping, so their actors are
-		/// never added to the built list by OnActorCreated.
+		/// Operations started here are mapped to their requests and handled by OnActorCreated, so
+		/// their actors are added to the built list.
 		/// </summary>
 		public override IAsyncOperation CreateAllRequestedForBuildActorsAsyncOperation()
 		{
@@ -372,6 +372,12 @@ namespace Drasario.Racing.Actor.VehicleActor
 				{
 					var operation = builder.CreateInstanceAsyncOperation();
 					_creationOperationsByBuilder.Add(builder, operation);
+					// A builder that failed returns no operation; there is nothing to map or handle.
+					if (operation != null)
+					{
+						_buildRequestsPerCreationOperation.Add(operation, builder.BuildRequest);
+						operation.Done += OnActorCreated;
+					}
 					((IAsyncOperationGroup)operations).AddOperation(operation);
 				}
 			}
