@@ -94,8 +94,7 @@ namespace Drasario.Racing.Actor.VehicleActor
         }
 
         /// <summary>
-        /// The handle is not reset after release, so a later load still finds it valid and does not
-        /// load again.
+        /// The handle is reset after release, so a later load finds it invalid and loads again.
         /// </summary>
         public override void UnloadAllAssets()
         {
@@ -103,6 +102,7 @@ namespace Drasario.Racing.Actor.VehicleActor
             {
                 Addressables.Release(_hierarchyPrefabLoadingHandle);
             }
+            _hierarchyPrefabLoadingHandle = new AsyncOperationHandle<GameObject>();
         }
 
         public override void PreloadAllAssets()
@@ -137,7 +137,7 @@ namespace Drasario.Racing.Actor.VehicleActor
                 return true;
             }
 
-            if (_hierarchyPrefabLoadingHandle.Status != AsyncOperationStatus.Succeeded)
+            if (!_hierarchyPrefabLoadingHandle.IsValid() || _hierarchyPrefabLoadingHandle.Status != AsyncOperationStatus.Succeeded)
             {
                 hierarchy = null;
                 return false;
