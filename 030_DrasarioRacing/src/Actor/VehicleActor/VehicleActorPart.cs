@@ -187,7 +187,7 @@ public class VehicleActorPart : IDeletable
         // A candidate matches on type and, for sub-parts, also on slot.
         VehiclePart vehiclePart = descriptions.Find(
             desc =>
-                desc.PartTypeId == PartType.UniqueId && (PartTypeSubPartSlot == null || desc.SubPartSlotId == PartTypeSubPartSlot.UniqueId));
+                PartType != null && desc.PartTypeId == PartType.UniqueId && (PartTypeSubPartSlot == null || desc.SubPartSlotId == PartTypeSubPartSlot.UniqueId));
 
         // Check the part if it has the right parent attached. Otherwise, create a new description matching the parent part
         if(_parentActorPart != null && (VehiclePart == null || VehiclePart.PartCollection.ParentPart != _parentActorPart.VehiclePart))
