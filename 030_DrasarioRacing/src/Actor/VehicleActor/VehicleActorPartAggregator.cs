@@ -63,6 +63,7 @@ namespace Drasario.Racing.Actor.VehicleActor
 			// deferred to the queue's Done callback.
 			if (_asyncOperations.IsRunning == false)
 			{
+				_actorDestroyed = true;
 				ReleaseAllBundleRefs();
 			}
 			else
