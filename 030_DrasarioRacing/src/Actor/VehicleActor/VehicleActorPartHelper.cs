@@ -111,7 +111,7 @@ namespace Drasario.Racing.Actor.VehicleActor
 
                 if (compensatingLocalMatrix != null)
                 {
-                    localTransformationMatrix = compensatingLocalMatrix.Value * localTransformationMatrix;
+                    localTransformationMatrix = hierarchyTransform.GetLocalMatrix().inverse * compensatingLocalMatrix.Value * bundledTransform.GetLocalMatrix();
                 }
                 foreach (Transform childTransform in bundledTransform)
                 {
