@@ -42,6 +42,7 @@ namespace Drasario.Racing.Actor.VehicleActor
             {
                 Addressables.Release<GameObject>(_shadowPrefabLoadingHandle);
             }
+            _shadowPrefabLoadingHandle = new AsyncOperationHandle<GameObject>();
         }
 
         public override void PreloadAllAssets()
@@ -51,8 +52,8 @@ namespace Drasario.Racing.Actor.VehicleActor
 
         public override async Task LoadAllAssets()
         {
-            // Only loads once; the handle stays valid after release, so an unload is not followed
-            // by a new load.
+            // Only loads while no handle is held; an unload resets the handle, so a later call
+            // loads again.
             if (!_shadowPrefabLoadingHandle.IsValid())
             {
                 AddressableReference addressableShadowReference = AddressableReference.Default;
