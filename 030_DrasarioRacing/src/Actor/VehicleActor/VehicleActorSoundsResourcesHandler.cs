@@ -53,6 +53,7 @@ namespace Drasario.Racing.Actor.VehicleActor
         }
 
         private List<string> _loadedBanks = new List<string>();
+        private bool _banksLoaded = false;
 
         public override void Delete()
         {
@@ -76,10 +77,15 @@ namespace Drasario.Racing.Actor.VehicleActor
         }
 
         /// <summary>
-        /// Each listed bank is unloaded once per call; the list is kept for later reloads.
+        /// Each listed bank is unloaded once per call after a load; the list is kept for later reloads.
         /// </summary>
         public override void UnloadAllAssets()
         {
+            if (!_banksLoaded)
+            {
+                return;
+            }
+            _banksLoaded = false;
             foreach (var bank in _loadedBanks)
             {
                 RuntimeManager.UnloadBank(bank);
@@ -93,6 +99,7 @@ namespace Drasario.Racing.Actor.VehicleActor
 
         public override async Task LoadAllAssets()
         {
+            _banksLoaded = true;
             foreach (var bank in _loadedBanks)
             {
                 try
