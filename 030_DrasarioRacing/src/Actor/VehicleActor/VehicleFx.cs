@@ -65,6 +65,7 @@ namespace Drasario.Racing.Actor.VehicleActor
         /// </summary>
         public void Delete()
         {
+            if (_actor != null) _actor.Respawned -= OnActorRespawn;
             _actor = null;
             _dynamics = null;
 
@@ -138,7 +139,7 @@ namespace Drasario.Racing.Actor.VehicleActor
             // The quality module is read before the null check on the dynamics module, and
             // EnableVFX alone decides whether UpdateFx does anything and whether pause events are
             // received.
-            _updateEnabled = fxSettingsQuality.EnableVFX;
+            _updateEnabled = fxSettingsQuality != null && fxSettingsQuality.EnableVFX;
             if (_updateEnabled)
             {
                 RegisterGameEvents();
@@ -153,10 +154,13 @@ namespace Drasario.Racing.Actor.VehicleActor
                 return;
             }
 
-            _noDriftFx          = !fxSettingsQuality.ParticlesFx;
-            _noCollisionFx      = !fxSettingsQuality.ParticlesFx;
-            _noGroundFx         = !fxSettingsQuality.ParticlesFx;
-            _noSkidmarks        = !fxSettingsQuality.SkidmarksFx;
+            if (fxSettingsQuality != null)
+            {
+                _noDriftFx          = !fxSettingsQuality.ParticlesFx;
+                _noCollisionFx      = !fxSettingsQuality.ParticlesFx;
+                _noGroundFx         = !fxSettingsQuality.ParticlesFx;
+                _noSkidmarks        = !fxSettingsQuality.SkidmarksFx;
+            }
 
 
             // The lazy instanciator is created only when a per-wheel particle effect is enabled.
@@ -551,6 +555,10 @@ namespace Drasario.Racing.Actor.VehicleActor
         {
             if (_collisionParticleSystem != null)
             {
+                if (clearParticles)
+                {
+                    _collisionParticleSystem.gameObject.SetActive(true);
+                }
                 _collisionParticleSystem.Stop(true);
 
                 if (clearParticles)
