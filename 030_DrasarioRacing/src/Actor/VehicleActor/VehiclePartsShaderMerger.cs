@@ -154,6 +154,8 @@ namespace Drasario.Racing.Actor.VehicleActor
                 MeshFilter mf = gameObjects[i].GetComponentNoAlloc<MeshFilter>();
                 if (mf != null)
                 {
+                    // The filter holds its own mesh instance, created when the part index was written.
+                    Object.DestroyImmediate(mf.sharedMesh);
                     Object.DestroyImmediate(mf);
                 }
             }
