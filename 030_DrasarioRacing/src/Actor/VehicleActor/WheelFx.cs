@@ -381,8 +381,8 @@ namespace Drasario.Racing.Actor.VehicleActor
         }
 
         /// <summary>
-        /// Needs both renderers, but only _skidmarks is checked; the off-road renderer is used here
-        /// without a null check.
+        /// Needs _skidmarks; the off-road renderer is optional and is skipped when it was not
+        /// created.
         /// </summary>
         void UpdateSkidmarks(float driftCoefficient)
         {
@@ -407,7 +407,7 @@ namespace Drasario.Racing.Actor.VehicleActor
             Vector3 distanceWhileAddingPoint = _wheelTransform.forward * nativeWheel.LongitudinalVelocity + _wheelTransform.right * nativeWheel.LateralVelocity;
             var dt = Time.deltaTime;
 
-            _offRoadSkidmarks.AddPoint((Vector3)nativeWheel.ContactPosition + distanceWhileAddingPoint * dt, offRoadSkidmarksAlpha, _wheelTransform.rotation, nativeWheel.ContactNormal, dynamicWidth);
+            _offRoadSkidmarks?.AddPoint((Vector3)nativeWheel.ContactPosition + distanceWhileAddingPoint * dt, offRoadSkidmarksAlpha, _wheelTransform.rotation, nativeWheel.ContactNormal, dynamicWidth);
             _skidmarks.AddPoint((Vector3)nativeWheel.ContactPosition + distanceWhileAddingPoint * dt, skidmarksAlpha, _wheelTransform.rotation, nativeWheel.ContactNormal, dynamicWidth);
         }
 
