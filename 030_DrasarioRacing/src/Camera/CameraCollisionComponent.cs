@@ -59,20 +59,18 @@ namespace Drasario.Racing.Camera
 
             var lookAtPosition = cameraState.LookAt;
             var cameraDirection = cameraState.CorrectedPosition - lookAtPosition;
-            float distance = cameraDirection.magnitude;
 
             // The minimum distance is in metres. The ray starts this far out, which keeps hits on
             // the target vehicle from being counted.
             float minDistance = _minimumDistance.ToMeters();
 
-            // cameraDirection is not normalized here, so the offset scales with the camera
-            // distance as well as with minDistance.
-            Vector3 origin = lookAtPosition + minDistance * cameraDirection;
+            // The offset uses the normalized direction, so it depends only on minDistance.
+            Vector3 origin = lookAtPosition + minDistance * cameraDirection.normalized;
 
             RaycastInput input = new RaycastInput()
             {
                 Start = origin,
-                End = origin + cameraDirection * distance,
+                End = lookAtPosition + cameraDirection,
                 Filter = _collisionFilter,
             };
 
@@ -82,9 +80,9 @@ namespace Drasario.Racing.Camera
             {
                 var fraction = raycastHit.Fraction;
 
-                // The camera is placed at the hit fraction of the full distance from the look-at
-                // point.
-                Vector3 correctedPos = lookAtPosition + cameraDirection.normalized * fraction * distance;
+                // The camera is placed at the hit fraction of the ray from its origin to the
+                // camera.
+                Vector3 correctedPos = origin + (lookAtPosition + cameraDirection - origin) * fraction;
                 _deltaPosition = correctedPos - cameraState.CorrectedPosition;
                 cameraState.PositionCorrection = _deltaPosition;
             }
