@@ -105,15 +105,17 @@ namespace Drasario.Racing.Camera
         {
             base.Initialize(cameraState, racer, targetVehicleActor, racingCameraTransform);
 
+            if (null != m_DynamicsModule)
+            {
+                m_DynamicsModule.UnregisterToGearBoxEvent(OnGearBoxEvent);
+            }
+
             // When racer is null no dynamics module is kept, so no gear events reach this
             // component.
             m_DynamicsModule = racer?.VehicleActor.DynamicsModule;
 
             if (null != m_DynamicsModule)
             {
-                // Unregistering first keeps a repeated Initialize from subscribing the handler
-                // twice.
-                m_DynamicsModule.UnregisterToGearBoxEvent(OnGearBoxEvent);
                 m_DynamicsModule.RegisterToGearBoxEvent(OnGearBoxEvent);
             }
 
@@ -141,6 +143,11 @@ namespace Drasario.Racing.Camera
             _deltaPosition = Vector3.zero;
             _deltaRotation = Vector3.zero;
 
+            if (m_DynamicsModule == null)
+            {
+                return;
+            }
+
             var degOrigin = cameraState.RawPosition;
             var degTarget = cameraState.Target;
 
@@ -156,7 +163,7 @@ namespace Drasario.Racing.Camera
 
             if (_compress)
             {
-                _compressTime += deltaTime * ( 1 / _compressSmoothTime );
+                _compressTime += deltaTime;
 
                 var ratio = _compressCurve.Evaluate(_compressTime / _compressSmoothTime);
                 _offset = ratio * _targetOffset;
