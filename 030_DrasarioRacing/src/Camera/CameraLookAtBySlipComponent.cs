@@ -82,9 +82,10 @@ namespace Drasario.Racing.Camera
             var offset = Mathf.Sign(lookatOffset) * Mathf.Min(Mathf.Abs(lookatOffset), _maxLookAtOffset);
 
             //widening focus
-            Vector3.SmoothDamp(cameraState.LookAt, cameraState.LookAt + target.right * offset, ref _dampingVelocity, deltaTime, damping);
+            var smoothedOffset = Vector3.SmoothDamp(target.right * _offset, target.right * offset, ref _dampingVelocity, damping, Mathf.Infinity, deltaTime);
+            _offset = Vector3.Dot(smoothedOffset, target.right);
 
-            cameraState.LookAt = cameraState.LookAt + target.right * offset;
+            cameraState.LookAt = cameraState.LookAt + target.right * _offset;
         }
 
         public override Vector3 GetDeltaPosition(out bool enabled)
