@@ -62,7 +62,7 @@ namespace Drasario.Racing.Camera
 
             // The "as" cast yields null when the input controller is of another type.
             var inputController = Actor.VehicleInputControllerActorModule.InputController as Drasario.Vehicle.VehicleInputController;
-            _steeringPosition = inputController.Steering.Position;
+            _steeringPosition = inputController != null ? inputController.Steering.Position : 0f;
 
             // Maps steering from -1..1 to 0..1; -1 gives 0 (full left), 0 gives 0.5 (centre, angle
             // 0), 1 gives 1.
