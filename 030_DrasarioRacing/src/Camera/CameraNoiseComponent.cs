@@ -138,7 +138,10 @@ namespace Drasario.Racing.Camera
 
             var speedRatio = Speed.InverseLerp(_minSpeed, _maxSpeed, Actor.DataModule.Speed);
             // Turbulence is only computed while this mode uses it.
-            _vehicleActorCameraEffectsModule.EnableTurbulenceComputing = _noiseMode == NoiseMode.Turbulence;
+            if (_vehicleActorCameraEffectsModule != null)
+            {
+                _vehicleActorCameraEffectsModule.EnableTurbulenceComputing = _noiseMode == NoiseMode.Turbulence;
+            }
 
             // A mode with no case leaves the ratio at 0, so there is no shake.
             var noiseRatio = 0f;
@@ -148,13 +151,13 @@ namespace Drasario.Racing.Camera
                     noiseRatio = speedRatio;
                     break;
                 case NoiseMode.Rumble:
-                    noiseRatio = _vehicleActorCameraEffectsModule.DrivingSurface == DrivingSurface.Rumble ? speedRatio : 0f;
+                    noiseRatio = _vehicleActorCameraEffectsModule != null && _vehicleActorCameraEffectsModule.DrivingSurface == DrivingSurface.Rumble ? speedRatio : 0f;
                     break;
                 case NoiseMode.Drift:
-                    noiseRatio = _vehicleActorCameraEffectsModule.IsDrifting ? 1f : 0f;
+                    noiseRatio = _vehicleActorCameraEffectsModule != null && _vehicleActorCameraEffectsModule.IsDrifting ? 1f : 0f;
                     break;
                 case NoiseMode.Turbulence:
-                    noiseRatio = _vehicleActorCameraEffectsModule.TurbulenceFactor * speedRatio;
+                    noiseRatio = _vehicleActorCameraEffectsModule != null ? _vehicleActorCameraEffectsModule.TurbulenceFactor * speedRatio : 0f;
                     break;
             }
 
