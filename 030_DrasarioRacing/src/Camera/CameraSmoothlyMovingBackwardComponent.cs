@@ -62,7 +62,7 @@ namespace Drasario.Racing.Camera
             _baseCameraHeight = localSpaceCameraOffset.y;
 
             var localSpaceLookAtOffset = cameraState.Target.transform.InverseTransformPoint(cameraState.LookAt);
-            _lookAtForwardOffset = localSpaceCameraOffset.z;
+            _lookAtForwardOffset = localSpaceLookAtOffset.z;
         }
 
         public override void UpdateCameraState(float deltaTime, ref RacingCameraState cameraState)
