@@ -148,7 +148,7 @@ namespace Drasario.Racing.Camera
             _timeRemainingFromLastUpdate = timeRemaining;
 
             // Update position from fixed updates to smooth the damping between fixed updates
-            UpdateSpringDamper(localAccel, deltaTime);
+            UpdateSpringDamper(localAccel, timeRemaining);
 
             // Mass offset is in camera-local space and is turned into world space here.
             _deltaPosition = _cameraTransform.TransformVector(_massPosition);
