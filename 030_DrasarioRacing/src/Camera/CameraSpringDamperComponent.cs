@@ -131,8 +131,8 @@ namespace Drasario.Racing.Camera
             UpdateSpringDamper(_finalInputs, remainingDelta);
 
             // Set the current position as the updated mass position of the spring-damper system
-            _deltaPosition = _massPosition;
-            cameraState.RawPosition = _deltaPosition;
+            _deltaPosition = _massPosition - cameraState.RawPosition;
+            cameraState.RawPosition = _massPosition;
         }
 
         // Calculates the position of the spring-damper system mass
