@@ -102,7 +102,7 @@ namespace Drasario.Racing.Camera
             // The camera angle is the lag between the car's yaw and the damped offset.
             _camAngle = Clamp360(_carAngle + -_offset);
 
-            Quaternion rotation = Quaternion.AngleAxis(_camAngle, cameraState.Target.up);
+            Quaternion rotation = Quaternion.AngleAxis(_camAngle, Vector3.up);
 
             // Rotated in the target's local space so the orbit stays around the car.
             var newPos = target.InverseTransformPoint(position);
