@@ -77,7 +77,7 @@ namespace Drasario.Racing.Camera
             // SmoothDampAngle handles wrap-around, so 359 to 1 moves 2 degrees.
             _currentForwardSpeedAngle = Mathf.SmoothDampAngle(_currentForwardSpeedAngle, speedAngle, ref _currentForwardSpeedAngleVelocity, _smoothTime, _maxSpeed);
 
-            Quaternion rotation = Quaternion.AngleAxis(_currentForwardSpeedAngle, cameraState.Target.up);
+            Quaternion rotation = Quaternion.AngleAxis(_currentForwardSpeedAngle, Vector3.up);
 
 
             // Position
