@@ -62,6 +62,8 @@ namespace Drasario.Racing.Camera
                 {
                     _activeHandlers[i].OnCameraExited();
                 }
+                _activeHandlers[i] = null;
+                _collidedObjectIds[i] = int.MinValue;
             }
         }
 
@@ -82,6 +84,7 @@ namespace Drasario.Racing.Camera
             int hitCount = UnityEngine.Physics.RaycastNonAlloc(new Ray(origin, direction.normalized), _raycastsArray, direction.magnitude, UnityEngine.Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide);
             for (int i = 0; i < hitCount; ++i)
             {
+                _handler = _activeHandlers[i];
                 if (_activeHandlers[i] != null)
                 {
                     // A different object now occupies this slot, so the old handler exits before
