@@ -182,6 +182,13 @@ namespace Drasario.Racing.Camera
         /// </summary>
         public void SetTargetActor(IVehicleActor targetActor)
         {
+            bool rehookActorEvents = isActiveAndEnabled && _targetVehicleActor != null;
+            if (rehookActorEvents)
+            {
+                _targetVehicleActor.Respawned -= OnActorRespawned;
+                _targetVehicleActor.TransformSet -= OnActorTransformSet;
+            }
+
             _targetVehicleActor = targetActor;
             _targetTransform = _targetVehicleActor.transform;
             _currentSettings = RacingCameraSettings.Default; 
@@ -191,6 +198,12 @@ namespace Drasario.Racing.Camera
                 // Parents the camera under the vehicle without keeping world position, so local
                 // offsets are relative to the vehicle.
                 transform.SetParent(_targetVehicleActor.transform, false);
+
+                if (rehookActorEvents)
+                {
+                    _targetVehicleActor.Respawned += OnActorRespawned;
+                    _targetVehicleActor.TransformSet += OnActorTransformSet;
+                }
             }
             
             // Inactive cameras are reset later by OnEnable instead.
@@ -397,7 +410,6 @@ namespace Drasario.Racing.Camera
         
         private void OnTargetRacerSetDone()
         {
-            PauseManager.Instance.UnregisterPausable(this); 
             _targetVehicleActor.Respawned += OnActorRespawned;
             _targetVehicleActor.TransformSet += OnActorTransformSet;
             OnTargetRacerSetDoneEvent -= OnTargetRacerSetDone;
