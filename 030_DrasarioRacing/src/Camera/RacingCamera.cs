@@ -241,20 +241,12 @@ public sealed class RacingCamera : IRacingCamera
         _currentFov = _hotspotSetting.BaseFov;
         // A per-vehicle override replaces only the position offset. Look-at and FOV always come
         // from the base values.
-        if (_hotspotSetting.TryGetVehicleOverride(TargetVehicleActor.VehicleModel.VehicleDescription,
-                out var overrideItem))
-        {
-            _currentPositionOffset = overrideItem.OverridePositionOffset;
-        }
-        else
-        {
-            _currentPositionOffset = _hotspotSetting.BasePositionOffset;
-        }
+        _currentPositionOffset = GetPositionOffset(_hotspotSetting);
     }
 
     /// <summary>
-    /// Easing blends only the base values, so a vehicle override is not applied during or after the
-    /// blend. That only happens when the switch is instant.
+    /// Easing blends the position offsets including any vehicle override. Look-at and FOV blend
+    /// the base values.
     /// </summary>
     private void LerpToCurrentSettings(float time)
     {
@@ -267,10 +259,20 @@ public sealed class RacingCamera : IRacingCamera
             _previousHotspotSetting = _hotspotSetting;
         }
 
-        _currentPositionOffset = Vector3.Lerp(_previousHotspotSetting.BasePositionOffset,
-            _hotspotSetting.BasePositionOffset, curveTime);
+        _currentPositionOffset = Vector3.Lerp(GetPositionOffset(_previousHotspotSetting),
+            GetPositionOffset(_hotspotSetting), curveTime);
         _currentLookAt = Vector3.Lerp(_previousHotspotSetting.BaseLookAt, _hotspotSetting.BaseLookAt, curveTime);
         _currentFov = Mathf.Lerp(_previousHotspotSetting.BaseFov, _hotspotSetting.BaseFov, curveTime);
+    }
+
+    private Vector3 GetPositionOffset(CameraHotspotSettings setting)
+    {
+        if (setting.TryGetVehicleOverride(TargetVehicleActor.VehicleModel.VehicleDescription,
+                out var overrideItem))
+        {
+            return overrideItem.OverridePositionOffset;
+        }
+        return setting.BasePositionOffset;
     }
 
     protected override void Initialize(bool restart)
@@ -402,11 +404,11 @@ public sealed class RacingCamera : IRacingCamera
                     smoothTime);
             }
            
-            // Up stays the hotspot's up. Only right and forward are flattened onto the smoothed
-            // road plane, and they are not renormalised, so a tilted car shortens those offsets.
-            carWorldUp       = _hotspotTransform.up;
-            carWorldRight    = Vector3.ProjectOnPlane(carWorldRight,   _currentContactNormal);
-            carWorldForward  = Vector3.ProjectOnPlane(carWorldForward, _currentContactNormal);
+            // Up follows the smoothed road normal. Right and forward are flattened onto the
+            // smoothed road plane and renormalised, so a tilted car keeps full-length offsets.
+            carWorldUp       = _currentContactNormal.normalized;
+            carWorldRight    = Vector3.ProjectOnPlane(carWorldRight,   _currentContactNormal).normalized;
+            carWorldForward  = Vector3.ProjectOnPlane(carWorldForward, _currentContactNormal).normalized;
         }
         
         // The offset components follow x = right, y = up, z = forward. For example, (0, 1.6,
