@@ -157,9 +157,9 @@ namespace Drasario.Racing.Camera.Record
             cameraStep.LocalPosition = racingCameraState.RawPosition;
             cameraStep.LocalPositionCorrection = racingCameraState.PositionCorrection;
             cameraStep.LocalRotation = racingCameraState.RawOrientation;
-            // The rotation correction is read from CorrectedOrientation, while playback writes it
+            // The rotation correction is read from OrientationCorrection, and playback writes it
             // back into OrientationCorrection.
-            cameraStep.LocalRotationCorrection = racingCameraState.CorrectedOrientation;
+            cameraStep.LocalRotationCorrection = racingCameraState.OrientationCorrection;
             
             // With no target the step keeps whatever target pose it already held, which is
             // identity and zero after Initialize.
