@@ -278,11 +278,13 @@ namespace Drasario.Racing.Camera
 
         public void StartDollySequence()
         {
-            DisableFreeLook();
+            StopDrag();
             if (_fader != null)
             {
                 // The dolly switch happens at the midpoint of the fade, while the screen is
                 // hidden, so the cut is not visible.
+                _fader.MidCrossFadeEvent -= StopDollyOnMidCrossFade;
+                _fader.MidCrossFadeEvent -= SwitchDollyOnMidCrossFade;
                 _fader.MidCrossFadeEvent += SwitchDollyOnMidCrossFade;
             }
             _dolliesRoot.SetActive(true);
@@ -309,6 +311,7 @@ namespace Drasario.Racing.Camera
                     _fader.MidCrossFadeEvent -= SwitchDollyOnMidCrossFade;
                     // The fade handler is swapped so that the midpoint hides the dollies instead
                     // of advancing to the next one.
+                    _fader.MidCrossFadeEvent -= StopDollyOnMidCrossFade;
                     _fader.MidCrossFadeEvent += StopDollyOnMidCrossFade;
                     // Uses a fixed 0.5 seconds rather than _crossFadeDuration.
                     _fader.CrossFade(0.5f);
