@@ -66,9 +66,9 @@ namespace Drasario.Racing.CinemachineCamera
             _deltaFOV = 0f;
 
             Vector3 lookAt = vcam.LookAt.position;
-            // The offset is added on top of the camera's current field of view, which this method
-            // also writes back.
-            float vFov = _frameCamera.fieldOfView;
+            // The offset is added on top of the lens field of view from the camera state, and the
+            // result is written to the frame camera.
+            float vFov = state.Lens.FieldOfView;
 
             Vector3 offsetFromTarget = lookAt - state.RawPosition;
             float distance = offsetFromTarget.magnitude;
