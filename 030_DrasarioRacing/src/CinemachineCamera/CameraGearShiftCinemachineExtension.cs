@@ -102,10 +102,9 @@ namespace Drasario.Racing.CinemachineCamera
 
             if (_compress)
             {
-                // Time is divided by the smooth time twice, once here and once in the evaluate
-                // call, so the curve is sampled at elapsed/smooth². The pulse also ends at a later
-                // point than the smooth time itself.
-                _compressTime += deltaTime * (1f / Settings.CompressSmoothTime);
+                // Time is divided by the smooth time once, in the evaluate call, so the curve is
+                // sampled at elapsed/smooth. The pulse ends when the smooth time has passed.
+                _compressTime += deltaTime;
                 float compressRatio = Settings.CompressCurve.Evaluate(_compressTime / Settings.CompressSmoothTime);
                 _offset = compressRatio * _targetOffset;
                 if (_compressTime >= Settings.CompressSmoothTime)
@@ -118,7 +117,7 @@ namespace Drasario.Racing.CinemachineCamera
             {
                 if (_offset != 0f)
                 {
-                    _releaseTime += deltaTime * (1f / Settings.ReleaseSmoothTime);
+                    _releaseTime += deltaTime;
                     float releaseRatio = Settings.ReleaseCurve.Evaluate(_releaseTime / Settings.ReleaseSmoothTime);
                     _offset = releaseRatio * _targetOffset;
 
