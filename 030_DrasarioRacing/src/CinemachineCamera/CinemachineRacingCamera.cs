@@ -114,6 +114,11 @@ namespace Drasario.Racing.CinemachineCamera
 
         protected override void UpdateTransform(float deltaTime)
         {
+            if (_cameraHotspots == null)
+            {
+                return;
+            }
+
             // Every hotspot is updated, not only the active one, so inactive views keep tracking
             // the car.
             foreach (VehicleCinemachineHotspot cameraHotspot in _cameraHotspots)
