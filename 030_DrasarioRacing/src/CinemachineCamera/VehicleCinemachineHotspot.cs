@@ -68,7 +68,7 @@ namespace Drasario.Racing.CinemachineCamera
             _virtualCameraBase.Follow = wantedFollowTransform;
             // The look-at object is reused on repeated Initialize calls and reparented to the new
             // target car.
-            if(_lookAtGameObject is null)
+            if(_lookAtGameObject == null)
             {
                 _lookAtGameObject = new GameObject("LookAt_" + targetTransform.name + "_" + gameObject.name);
             }
