@@ -113,6 +113,10 @@ namespace Drasario.Racing.Controller
         /// </summary>
         public override void UpdateDisabled()
         {
+            if (_device == null)
+            {
+                return;
+            }
             _device.UpdateLed(0);
             _device.SendTelemetry();
             DorvoliaRevosimRacingWheelSDK.ClearAllForce(_device.DeviceHandle);
@@ -140,22 +144,22 @@ namespace Drasario.Racing.Controller
                     // Update Led :
                     if (ForceFeedbackManager.Instance.IsPreventerNonEmpty)
                     {
-                        _device.UpdateLed(0);
+                        _device?.UpdateLed(0);
                     }
                     else if (carDynamics.NativeEngine.IsLimited || carDynamics.NativeEngine.Rpm >= carDynamics.NativeEngine.RedLineRpm)
                     {
-                        _device.UpdateLed(DorvoliaRevosimTelemetry.ComputeLedLimited());
+                        _device?.UpdateLed(DorvoliaRevosimTelemetry.ComputeLedLimited());
                     }
                     else
                     {
                         // Ratio runs from 0 at the minimum RPM ratio to 1 at red line, e.g. with a
                         // minimum of 0.6, 0.8 of red line gives 0.5.
                         float ledColorRatio = math.clamp(math.unlerp(RacingWheelManager.Instance.InternalRacingWheelSettings.MinLEDRPMRatio, 1, carDynamics.NativeEngine.Rpm / carDynamics.NativeEngine.RedLineRpm), 0, 1);
-                        _device.UpdateLed(DorvoliaRevosimTelemetry.ComputeLedStatus(ledColorRatio));
+                        _device?.UpdateLed(DorvoliaRevosimTelemetry.ComputeLedStatus(ledColorRatio));
                     }
 
                     // Push telemetry to the wheel
-                    _device.SendTelemetry();
+                    _device?.SendTelemetry();
 
                     return TryUpdate(vehicleActor.DataModule.Speed, steeringControlInformation);
                 }
@@ -171,12 +175,15 @@ namespace Drasario.Racing.Controller
             {
                 // Forces are cleared while disabled so the wheel goes slack instead of holding the
                 // last effect.
-                DorvoliaRevosimRacingWheelSDK.ClearAllForce(_device.DeviceHandle);
+                if (_device != null)
+                {
+                    DorvoliaRevosimRacingWheelSDK.ClearAllForce(_device.DeviceHandle);
+                }
                 return false;
             }
             
-            // Without a force feedback manager only the steering position is updated.
-            if (!ForceFeedbackManager.HasInstance)
+            // Without a force feedback manager or a wheel device only the steering position is updated.
+            if (!ForceFeedbackManager.HasInstance || _device == null)
             {
                 return base.TryUpdate(speed, steeringControlInformation);
             }
