@@ -72,8 +72,8 @@ namespace Drasario.Racing.Controller
             // The drift coefficient is fixed at 0, so the counter-steer curve is only ever sampled
             // at 0.
             var factorDriftCoef = ComputeCounterSteeringVelocityFactor(0.0f, rawHorizontalInput, absSteering);
-            // sensitivityFactor is still 1 here; the value the zone handlers assign later does not
-            // reach this product.
+            // sensitivityFactor is still 1 here; the value the zone handlers assign later is
+            // applied to the step below.
             var factorAngleRate = factorInputDelta * factorInputSteeringDeltaLowSpeed * factorInputSteeringDeltaHighSpeed * factorDriftCoef * sensitivityFactor;
 
             var differenceFromInput = Mathf.Abs(rawHorizontalInput - steeringPosition);
@@ -108,7 +108,7 @@ namespace Drasario.Racing.Controller
                     // The step is curve rate × factors × deltaTime. For example, rate 2, factors 1
                     // and deltaTime 0.016 gives a move of at most 0.032 this frame, and
                     // MoveTowards never overshoots the input.
-                    var angularSpeed = angularSpeedCurve.Evaluate(absSteering) * factorAngleRate * deltaTime;
+                    var angularSpeed = angularSpeedCurve.Evaluate(absSteering) * factorAngleRate * sensitivityFactor * deltaTime;
                     steeringPosition = Mathf.MoveTowards(steeringPosition, rawHorizontalInput, angularSpeed);
 
                     var factorSpeedToSteering = ComputeSpeedToSteeringFactor(vehicleSpeed);
