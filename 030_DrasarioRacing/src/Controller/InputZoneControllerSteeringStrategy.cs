@@ -88,8 +88,8 @@ namespace Drasario.Racing.Controller
                 _previousSteerZone = currentSteerZone;
 
                 // These factors are multiplied into velocityFactor below, while still 1. The
-                // sensitivity value that the zone handlers write afterwards does not reach this
-                // step's product.
+                // sensitivity value that the zone handlers write afterwards is applied to the
+                // increment instead.
                 float steeringSensitivityFactor = 1f;
                 float speedToSteeringFactor = 1;
                 AnimationCurve angularSpeedCurve = null;
@@ -99,15 +99,15 @@ namespace Drasario.Racing.Controller
                     ComputeInputDeltaVelocityFactor(horizontalInput, currentSteerValue);
 
                 float inputDeltaLowVelocityFactor =
-                    ComputeInputSteeringDeltaLowSpeedVelocityFactor(horizontalInput, currentSteerValue,
+                    ComputeInputSteeringDeltaLowSpeedVelocityFactor(horizontalInput, steeringPosition,
                         vehicleSpeed);
 
                 float inputDeltaHighVelocityFactor =
-                    ComputeInputSteeringDeltaHighSpeedVelocityFactor(horizontalInput, currentSteerValue,
+                    ComputeInputSteeringDeltaHighSpeedVelocityFactor(horizontalInput, steeringPosition,
                         vehicleSpeed);
 
                 float counterSteeringVelocityFactor =
-                    ComputeCounterSteeringVelocityFactor(driftCoef, horizontalInput, currentSteerValue);
+                    ComputeCounterSteeringVelocityFactor(driftCoef, horizontalInput, steeringPosition);
 
                 float velocityFactor = inputDeltaVelocityFactor
                                        * inputDeltaLowVelocityFactor
@@ -178,7 +178,7 @@ namespace Drasario.Racing.Controller
                     {
                         float angularSpeed = angularSpeedCurve.Evaluate(currentSteerValue);
 
-                        float multiplierFactor = angularSpeed * velocityFactor;
+                        float multiplierFactor = angularSpeed * velocityFactor * steeringSensitivityFactor;
 
                         // Example: at dt 0.033 with 2 sub-steps, each sub-step may move 0.0165
                         // times the multiplier.
@@ -381,8 +381,8 @@ namespace Drasario.Racing.Controller
         }
 
         /// <summary>
-        /// The steering argument is absolute while the input is signed, so for a leftward input the
-        /// delta is the sum of their magnitudes. Example: steering 0.3 with input -0.5 gives a
+        /// The steering argument and the input are both signed, so the delta is the real gap
+        /// between them. Example: steering 0.3 with input -0.5 gives a
         /// delta of 0.8.
         /// </summary>
         private float ComputeInputSteeringDeltaLowSpeedVelocityFactor(
@@ -405,8 +405,8 @@ namespace Drasario.Racing.Controller
         }
 
         /// <summary>
-        /// The steering argument is always non-negative, so the sign check only passes for inputs
-        /// that are zero or positive and smaller than the steering.
+        /// The sign check only passes for inputs on the same side as the steering and smaller
+        /// than it.
         /// </summary>
         private float ComputeInputSteeringDeltaHighSpeedVelocityFactor(
             float currentInput,
@@ -429,7 +429,7 @@ namespace Drasario.Racing.Controller
         }
 
         /// <summary>
-        /// With a non-negative steering argument, this fires for any negative input.
+        /// This fires when the input points to the other side of the steering.
         /// </summary>
         private float ComputeCounterSteeringVelocityFactor(float driftCoef, float currentInput,
             float currentSteering)
