@@ -61,6 +61,7 @@ namespace Drasario.Racing.Controller
 						steeringController.TryRemoveSteeringControlHandler(GetSteeringControlHandler(_steeringControlType));
 						_steeringControlType = value;
 						steeringController.TryAddSteeringControlHandler(GetSteeringControlHandler(_steeringControlType));
+						_useRelativeManualMode = _steeringControlType == SteeringControlType.VirtualWheel && !ParentGameController.IsUsingConfigFlag<AutoAccelerationConfigFlag>();
 						// ChangeLayout rebuilds _controls for the new steering type and clears all
 						// held touch ids, which drops any pedal held at the moment of the switch.
 						ChangeLayout();
