@@ -59,9 +59,11 @@ namespace Drasario.Racing.Controller
 		/// <param name="gearBoxtype">Gear box type.</param>
 		public void SetGearBoxType(GearBoxType gearBoxtype, VehicleInputController inputController)
 		{
-			// While the gearbox is disabled, listeners are not notified.
+			// While the gearbox is disabled, the type is kept and listeners are not notified.
 			if (!inputController.GearBox.IsControlDisabled)
 			{
+				inputController.GearBox.Type = gearBoxtype;
+
 				if (_gearboxTypeChangedEvent != null)
 				{
 					_gearboxTypeChangedEvent.Invoke(inputController.GearBox.Type);
