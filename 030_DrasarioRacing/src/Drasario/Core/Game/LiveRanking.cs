@@ -103,7 +103,7 @@ namespace Drasario.Core.Game
 
         /// <summary>
         /// The distance array is resized to the new count on the next caching pass. The entity map
-        /// is only rebuilt while it is null, so it keeps its existing entries.
+        /// is rebuilt along with it.
         /// </summary>
         public void RemoveRacer(IRacer racer)
         {
@@ -270,6 +270,7 @@ namespace Drasario.Core.Game
                 {
                     _racersRacerDistanceData.Dispose();
                 }
+                _entityToRacer = null;
                 _racersRacerDistanceData = new NativeArray<RacerDistanceData>(racersLength, Allocator.Persistent);
                 racerDistanceFetchingNeeded = true;
             }
