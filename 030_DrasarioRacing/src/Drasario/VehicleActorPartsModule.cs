@@ -196,8 +196,8 @@ namespace Drasario
 			
 			private async Task SwitchParts(List<VehiclePart> partDescriptions, bool applyToSave, CancellationToken cancellationToken)
 			{
-				Dictionary<VehiclePart, List<VehiclePart>> partDescriptionsByPartCollection =
-					new Dictionary<VehiclePart, List<VehiclePart>>();
+				Dictionary<VehiclePartTypeDescription, List<VehiclePart>> partDescriptionsByPartCollection =
+					new Dictionary<VehiclePartTypeDescription, List<VehiclePart>>();
 
 				for (int i = 0; i < partDescriptions.Count; ++i)
 				{
@@ -206,20 +206,21 @@ namespace Drasario
 					// The result is a List of Parts (not parts description)
 					partDescriptions[i].ConstructPartHierarchy(out List<VehiclePart> sortedParts);
 
-					// Parts are grouped by the first element of their hierarchy, and duplicates
-					// across requests are dropped, so each part collection gets a single
+					// Parts are grouped by the part type of the first element of their hierarchy, and duplicates
+					// across requests are dropped, so each part type gets a single
 					// SetDescriptions call.
-					if (!partDescriptionsByPartCollection.ContainsKey(sortedParts[0]))
+					VehiclePartTypeDescription partType = sortedParts[0].PartCollection.PartTypeDescription;
+					if (!partDescriptionsByPartCollection.ContainsKey(partType))
 					{
-						partDescriptionsByPartCollection[sortedParts[0]] = new List<VehiclePart>();
+						partDescriptionsByPartCollection[partType] = new List<VehiclePart>();
 					}
-					partDescriptionsByPartCollection[sortedParts[0]].AddRangeDiscardingDuplicates(sortedParts);
+					partDescriptionsByPartCollection[partType].AddRangeDiscardingDuplicates(sortedParts);
 				}
 
 				VehicleModel vehicleModel = _renderingAccessor.GetVehicleModel();
-				foreach (KeyValuePair<VehiclePart,List<VehiclePart>> keyValue in partDescriptionsByPartCollection)
+				foreach (KeyValuePair<VehiclePartTypeDescription,List<VehiclePart>> keyValue in partDescriptionsByPartCollection)
 				{
-					VehiclePartTypeDescription partClass = keyValue.Key.PartCollection.PartTypeDescription;
+					VehiclePartTypeDescription partClass = keyValue.Key;
 					// The indexer throws if the part's type was never initialized, so every
 					// switched part type must already exist in the dictionary.
 					_partsByType[partClass].SetDescriptions(vehicleModel, keyValue.Value, applyToSave);
