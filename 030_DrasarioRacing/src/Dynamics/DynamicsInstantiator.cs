@@ -105,7 +105,8 @@ namespace Drasario.Racing.DynamicsContext
 
         private void TryCreateRequiredComponents()
         {
-            if (gameObject.GetComponent<CarDynamics>() == null)
+            _dynamics = gameObject.GetComponent<CarDynamics>();
+            if (_dynamics == null)
             {
                 _dynamics = gameObject.AddComponent<CarDynamics>();
             }
