@@ -4,6 +4,7 @@ using Drasario.Racing.Ai.DOTS;
 using Drasario.Racing.RacingLine;
 using Unity.Burst;
 using Unity.Collections;
+using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 using Unity.Jobs;
 using Unity.Mathematics;
@@ -32,6 +33,7 @@ namespace Drasario.Racing.DynamicsContext
             /// The write-only component lookup.
             /// </summary>
             [NativeDisableParallelForRestriction]
+            [NativeDisableContainerSafetyRestriction]
             public ComponentLookup<LeveledDriftContext> leveledDriftContextLookup;
 
             /// <summary>
