@@ -171,7 +171,7 @@ namespace Drasario.Racing.Game
                 PauseManager.Instance.RegisterPausable(this);
                 if (PauseManager.Instance.IsPaused)
                 {
-                    _preventer.Add(this);
+                    _preventer.Add(PauseManager.Instance);
                 }
             }
 
