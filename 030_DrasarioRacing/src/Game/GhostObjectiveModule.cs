@@ -274,16 +274,25 @@ namespace Drasario.Racing.Game
 
 			// The ghost will perform a record with the time closest to its objective time.
 			TimeSpan objectiveTime = TimeSpan.Zero;
-			// Takes the first free slot in dictionary order; with no free slot the objective stays
-			// zero.
+			bool slotFound = false;
+			// Takes the first free slot in dictionary order; with no free slot the racer is
+			// removed.
 			foreach(TimeSpan objectiveTimespan in _objectiveTimeRacer.Keys)
 			{
 				if(_objectiveTimeRacer[objectiveTimespan] == null)
 				{
 					_objectiveTimeRacer[objectiveTimespan] = racer;
 					objectiveTime = objectiveTimespan;
+					slotFound = true;
 					break;
 				}
+			}
+			if(slotFound == false)
+			{
+				IDrasarioLogger.LogError<RacingTags.Ghost>(GetType().Name, $"There's no free objective for this ghost");
+				_ghostRecordHandlerModule.RemoveRecordHandler(racer);
+				_racersManagementModule.TryRemoveRacer(racer.Id);
+				return false;
 			}
 			// The objective is turned into microseconds to compare it with the record Time, which
 			// is treated as microseconds. For example, 90 s gives 90,000,000.
