@@ -385,7 +385,9 @@ namespace Drasario.Racing.Game
             // This takes raw, uncompressed record bytes such as those returned by GetRecordData.
             // Unlike the file path, it does not start the handler.
             var binaryDecoder = new Serialization.BinaryDecoder(recordData);
+            binaryDecoder.Open();
             stepRecordHandler.Serialize(binaryDecoder, RECORD_VERSION);
+            binaryDecoder.Close();
 
             return true;
         }
@@ -462,6 +464,12 @@ namespace Drasario.Racing.Game
             {
                 int handlerId = scaling.HandlerId;
                 var stepRecordHandler = _recordHandlerSystem.Get(handlerId);
+
+                if (stepRecordHandler.StepsCount == 0)
+                {
+                    IDrasarioLogger.LogWarning<RacingTags.Ghost>(GetType().Name, "Trying to get the time at percent for a racer but the record was empty: " + racer.VehicleActor.name);
+                    return -1f;
+                }
 
                 // percentageOfRecord is expected to be between 0 and 1, and the cast truncates.
                 // For example, 101 steps at 0.5 gives step 50, and 1 gives the last step.
