@@ -167,13 +167,13 @@ namespace Drasario.Racing.Game
         }
 
         /// <summary>
-        /// The hero reference is cleared for any removed racer, not only the hero.
+        /// The hero reference is cleared only when the hero itself is removed.
         /// </summary>
         private void OnRacerRemoved(IRacer racer)
         {
-            _hero = null;
             if (racer.Data.RacerCreationData.IsHero)
             {
+                _hero = null;
                 _ghostRecordHandlerModule.RemoveRecordHandler(racer);  
                 if (_addHeroGhost)
                 {
@@ -207,7 +207,7 @@ namespace Drasario.Racing.Game
         /// </summary>
         private void OnRaceFinished( bool playerGaveup, float progression)
         {
-            if (_addHeroGhost)
+            if (_addHeroGhost && !playerGaveup)
             {
                 // We keep the ghost record only if it is the fastest one
                 float recordTime = _ghostRecordHandlerModule.GetRecordLastStepTimeInSeconds(_hero);
