@@ -130,18 +130,19 @@ namespace Drasario.Racing.Game
         }
         
         /// <summary>
-        /// Requests that still fail are put back into the same dictionary during iteration.
+        /// Requests that still fail are put back into the dictionary after it has been emptied.
         /// </summary>
         private void PerformAiPendingActivationStatusChange()
         {
             if (_pendingActivationStatusChangeByActor != null)
             {
-                foreach (var keyValuePair in _pendingActivationStatusChangeByActor)
+                var pendingChanges = new List<KeyValuePair<IVehicleActor, bool>>(_pendingActivationStatusChangeByActor);
+                _pendingActivationStatusChangeByActor.Clear();
+                
+                foreach (var keyValuePair in pendingChanges)
                 {
                     IssueAiActivationStatusCommand(keyValuePair.Value, keyValuePair.Key);
                 }
-                
-                _pendingActivationStatusChangeByActor.Clear();
             }
         }
 
@@ -153,7 +154,7 @@ namespace Drasario.Racing.Game
         {
             bool success = false;
 
-            if (_aiManager.DynamicsEntityToAiBehaviourId.IsCreated)
+            if (_aiManager != null && _aiManager.DynamicsEntityToAiBehaviourId.IsCreated)
             {
                 Dynamics dynamics = actor?.DynamicsModule?.Dynamics;
                 if (dynamics != null)
