@@ -153,13 +153,12 @@ namespace Drasario.Racing.Game
                 
                 case CountDownState.RUNNING:
                     float currentTime = Time.realtimeSinceStartup;
-                    // Time.deltaTime is added even while paused, so paused time still counts
-                    // toward the total.
-                    _accumulatedDelta += Time.deltaTime;
 
-                    // If the countdown is paused, we do not update it
+                    // If the countdown is paused, we do not update it, and paused time does not
+                    // count toward the total.
                     if (!_isCountDownPaused)
                     {
+                        _accumulatedDelta += Time.deltaTime;
                         float remainingCountDownDuration = GetRemainingCountDownDuration();
                         
                         // Changes the display
