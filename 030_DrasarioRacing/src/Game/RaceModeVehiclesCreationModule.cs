@@ -91,7 +91,8 @@ namespace Drasario.Racing.Game
 				foreach (KeyValuePair<IAsyncOperation, IRacerData> keyValue in _racerDataPerActorCreationOperation)
 				{
 					var operation = keyValue.Key;
-					if (!operation.IsRunning)
+					operation.Done -= OnVehicleActorCreated;
+					if (!operation.IsDone)
 					{
 						operation.Abort();
 					}
