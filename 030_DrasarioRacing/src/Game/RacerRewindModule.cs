@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Vehicle;
 using Drasario.Vehicle.Record;
@@ -20,7 +21,7 @@ namespace Drasario.Racing.Game
 		private RaceModeRecordModule _raceModeRewindModule;
 
 
-		private FrameDynamicsStepRecordHandler<StepCircularList<CarFrameDynamicsStep>> _dynamicsStepRecordHandler;
+		private readonly List<FrameDynamicsStepRecordHandler<StepCircularList<CarFrameDynamicsStep>>> _dynamicsStepRecordHandlers = new List<FrameDynamicsStepRecordHandler<StepCircularList<CarFrameDynamicsStep>>>();
 		
 		
 		public RacerRewindModule(IGameMode gameMode) : base(gameMode)
@@ -39,11 +40,11 @@ namespace Drasario.Racing.Game
 				_raceModeRewindModule = null;
 			}
 
-			if (_dynamicsStepRecordHandler != null)
+			foreach (var handler in _dynamicsStepRecordHandlers)
 			{
-				_dynamicsStepRecordHandler.Delete();
-				_dynamicsStepRecordHandler = null;
+				handler.Delete();
 			}
+			_dynamicsStepRecordHandlers.Clear();
 
 			base.Delete();
 		}
@@ -79,11 +80,12 @@ namespace Drasario.Racing.Game
 				}
 
 				// Each buffer holds FramesToRecord steps, taken from the rewind module's settings.
-				_dynamicsStepRecordHandler = new FrameDynamicsStepRecordHandler<StepCircularList<CarFrameDynamicsStep>>(actor.DynamicsModule.Dynamics, controlMode, true, _raceModeRewindModule.FramesToRecord);
-				_dynamicsStepRecordHandler.RunEventHandler += OnRecordHandlerRun;
-				_dynamicsStepRecordHandler.StopEventHandler += OnRecordHandlerStopped;
+				var dynamicsStepRecordHandler = new FrameDynamicsStepRecordHandler<StepCircularList<CarFrameDynamicsStep>>(actor.DynamicsModule.Dynamics, controlMode, true, _raceModeRewindModule.FramesToRecord);
+				dynamicsStepRecordHandler.RunEventHandler += OnRecordHandlerRun;
+				dynamicsStepRecordHandler.StopEventHandler += OnRecordHandlerStopped;
+				_dynamicsStepRecordHandlers.Add(dynamicsStepRecordHandler);
 
-				_raceModeRewindModule.AddRecordHandler(this, _dynamicsStepRecordHandler);
+				_raceModeRewindModule.AddRecordHandler(this, dynamicsStepRecordHandler);
 			}
 		}
 
