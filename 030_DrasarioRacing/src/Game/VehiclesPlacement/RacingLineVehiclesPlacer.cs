@@ -86,7 +86,12 @@ namespace Drasario.Racing.Game.VehiclesPlacement
             // component value is not visible until then.
             EntityCommandBuffer commandBuffer = CommonDOTSManager.Instance.GetMainWorld().GetExistingSystemManaged<BeginSimulationEntityCommandBufferSystem>().CreateCommandBuffer();
             
-            Entity dynamicsEntity = racer.VehicleActor.DynamicsModule.Dynamics.EntityECS;
+            IVehicleActorDynamicsModule vehicleActorDynamicsModule = racer.VehicleActor.DynamicsModule;
+            if (vehicleActorDynamicsModule == null || vehicleActorDynamicsModule.Dynamics == null)
+            {
+                return;
+            }
+            Entity dynamicsEntity = vehicleActorDynamicsModule.Dynamics.EntityECS;
             
             if (!behindStartCheckpoint)
             {
@@ -127,12 +132,10 @@ namespace Drasario.Racing.Game.VehiclesPlacement
 
             RacingLineDataContainer racingLineDataContainer = racingLineManagementModule.GetRacingLineDataContainer();
             Drasario.RacingLine.DOTS.RacingLine racingLine = new Drasario.RacingLine.DOTS.RacingLine(racingLineDataContainer);
-            ComputeStartSpawnTransform(racerPlacementData.PlacementIndex, racingLine, _settings, raceMarkerData.Position, out spawnPosition, out spawnEulerAngles);
-
-            return true;
+            return ComputeStartSpawnTransform(racerPlacementData.PlacementIndex, racingLine, _settings, raceMarkerData.Position, out spawnPosition, out spawnEulerAngles);
         }
 
-        public static void ComputeStartSpawnTransform(int racerIndex, Drasario.RacingLine.DOTS.RacingLine racingLine, RacingLineVehiclesPlacementSettings placementSettings, RacingLineRegistrationData startCheckpointRegistrationData, out Vector3 spawnPosition, out Vector3 spawnEulerAngles)
+        public static bool ComputeStartSpawnTransform(int racerIndex, Drasario.RacingLine.DOTS.RacingLine racingLine, RacingLineVehiclesPlacementSettings placementSettings, RacingLineRegistrationData startCheckpointRegistrationData, out Vector3 spawnPosition, out Vector3 spawnEulerAngles)
         {
             spawnPosition = Vector3.zero;
             spawnEulerAngles = Vector3.zero;
@@ -160,19 +163,21 @@ namespace Drasario.Racing.Game.VehiclesPlacement
                     
                     spawnPosition = approximatePosition + normalQuaternion * Vector3.right * lateralDeviation;
                     spawnEulerAngles = tangentQuaternion.eulerAngles;
+                    return true;
                 }
                 else
                 {
                     IDrasarioLogger.LogError<RacingTags.RaceVehiclesPlacementTag>($"Failed to traverse the racing line.");
                 }
-                // On traversal failure the outputs stay zero, yet TryGetRaceStartSpawnLocation
-                // still returns true.
-                return;
+                // On traversal failure the outputs stay zero, and TryGetRaceStartSpawnLocation
+                // returns false.
+                return false;
             }
             IDrasarioLogger.LogError<RacingTags.RaceVehiclesPlacementTag>($"Couldn't find RacingLinePlacementSettings at index {racerIndex}");
+            return false;
         }
 
-        public static void ComputeStartSpawnTransform(int racerIndex, Drasario.RacingLine.DOTS.RacingLine racingLine, RacingLineVehiclesPlacementSettings placementSettings, Vector3 startCheckpointPosition, out Vector3 spawnPosition, out Vector3 spawnEulerAngles)
+        public static bool ComputeStartSpawnTransform(int racerIndex, Drasario.RacingLine.DOTS.RacingLine racingLine, RacingLineVehiclesPlacementSettings placementSettings, Vector3 startCheckpointPosition, out Vector3 spawnPosition, out Vector3 spawnEulerAngles)
         {
             spawnPosition = Vector3.zero;
             spawnEulerAngles = Vector3.zero;
@@ -190,12 +195,13 @@ namespace Drasario.Racing.Game.VehiclesPlacement
             
             if (RacingLineRegistrationRequests.TryRegisterOnRacingLine(startCheckpointPosition, racingLine, registrationParameters, out RacingLineRegistrationDataResult result))
             {
-                ComputeStartSpawnTransform(racerIndex, racingLine, placementSettings, result.racingLineRegistrationData, out spawnPosition, out spawnEulerAngles);
+                return ComputeStartSpawnTransform(racerIndex, racingLine, placementSettings, result.racingLineRegistrationData, out spawnPosition, out spawnEulerAngles);
             }
             else
             {
                 IDrasarioLogger.LogError<RacingTags.RaceVehiclesPlacementTag>($"Failed to register on the racing line.");
             }
+            return false;
         }
     }
 }
