@@ -199,6 +199,7 @@ namespace Drasario.Racing.Game.VehiclesPlacement
             spawnEulerAngles = Vector3.zero;
             
             // The NativeArray uses Allocator.TempJob.
+            var preferredRoutes = new NativeArray<RacingLinePreferredRoute>(1, Allocator.TempJob){[0] = new RacingLinePreferredRoute{RouteId = racingLine.GetMainRouteId()}};
             var racingLineRegistrationParameters = new RacingLineRegistrationParameters(
                 // registrationEligibilityParameters...
                 new GateLinkEligibilityParameters(useEligibilityParameters:true, eligiblePositionMaxDistance:100.0f, 
@@ -207,7 +208,7 @@ namespace Drasario.Racing.Game.VehiclesPlacement
                     maxHeight:100.0f, bottomOffset:0.0f),
                 // routeEligibilityParameters
                 new RouteEligibilityParameters(useRouteEligibilityParameters:true, 
-                    new NativeArray<RacingLinePreferredRoute>(1, Allocator.TempJob){[0] = new RacingLinePreferredRoute{RouteId = racingLine.GetMainRouteId()}},
+                    preferredRoutes,
                     discardUnspecifiedRoutes:false),
                 stopOnFirstEligibleResult:false);
             
@@ -223,6 +224,8 @@ namespace Drasario.Racing.Game.VehiclesPlacement
             {
                 IDrasarioLogger.LogError<RacingTags.RaceVehiclesPlacementTag>("Failed to register on the racing line.");
             }
+
+            preferredRoutes.Dispose();
         }
 
         static float GetDistanceFromStartForRacerIndex(int racerIndex, StaggeredRowRaceVehiclesPlacementSettings placementSettings)
