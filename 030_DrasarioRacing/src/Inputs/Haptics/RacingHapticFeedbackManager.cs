@@ -39,6 +39,7 @@ namespace Drasario.Racing.Inputs.Haptics
 
         private RaceMode _raceMode;
         private RaceModeRecordModule _rewindModule;
+        private bool _isRewinding;
         private VehicleHapticsQuality _hapticsQuality;
 
         public static RacingHapticFeedbackManager TypedInstance
@@ -62,6 +63,14 @@ namespace Drasario.Racing.Inputs.Haptics
 
         protected override void OnDestroy()
         {
+            if (GameModeManager.HasInstance)
+            {
+                GameModeManager.Instance.GameModeStarted -= OnGameModeStarted;
+                GameModeManager.Instance.GameModeStopped -= OnGameModeStopped;
+            }
+
+            OnGameModeStopped(null);
+
             if (_hapticFeedbacksDictionary != null)
             {
                 _hapticFeedbacksDictionary.Clear();
@@ -180,8 +189,8 @@ namespace Drasario.Racing.Inputs.Haptics
         private void CheckGamepad()
         {
             // Enablement follows gamepad presence each frame and is restored to the saved state
-            // when the gamepad condition ends. Any other change to AreHapticsEnabled is
-            // overwritten on the next Update.
+            // when the gamepad condition ends, unless a rewind is playing. Any other change to
+            // AreHapticsEnabled is overwritten on the next Update.
             if (DeviceHelper.IsGamePadConnected())
             {
                 if (AreHapticsEnabled)
@@ -189,7 +198,7 @@ namespace Drasario.Racing.Inputs.Haptics
                     AreHapticsEnabled = false;
                 }
             }
-            else
+            else if (!_isRewinding)
             {
                 if (AreHapticsEnabled != GetSavedEnableState())
                 {
@@ -306,6 +315,7 @@ namespace Drasario.Racing.Inputs.Haptics
                 _rewindModule = null;
             }
 
+            _isRewinding = false;
             _raceMode = null;
             _actor = null;
 
@@ -320,12 +330,14 @@ namespace Drasario.Racing.Inputs.Haptics
 
         private void OnRewindStarted()
         {
+            _isRewinding = true;
             AreHapticsEnabled = false;
         }
 
         private void OnRewindStopped()
         {
             // Restores the user's saved choice rather than the state from before the rewind.
+            _isRewinding = false;
             AreHapticsEnabled = GetSavedEnableState();
         }
 
