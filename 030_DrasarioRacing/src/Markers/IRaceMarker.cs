@@ -197,6 +197,7 @@ namespace Drasario.Racing.Markers
 		protected void Start()
 		{
 			_markerMesh = GetComponentInChildren<IRaceMarkerMesh>(true);
+			if(_positionOnSpline) UpdateGraphics();
 		}
 
 		protected void OnEnable()
@@ -301,6 +302,7 @@ namespace Drasario.Racing.Markers
 				// The parent is set after placement with world position kept, so the
 				// spline-derived pose survives reparenting.
 				go.transform.SetParent(parent, true);
+				marker._raceChrono = marker.GetComponentInParent<RaceChrono>();
 
 				return marker;
 			}
