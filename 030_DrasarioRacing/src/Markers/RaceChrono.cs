@@ -174,7 +174,13 @@ namespace Drasario.Racing.Markers
 			GameObject gameObject = new GameObject("Checkpoint#" + (count + 1));
 			gameObject.transform.parent = this.transform;
 
-			return gameObject.AddComponent<RaceCheckpoint>();
+			RaceCheckpoint checkpoint = gameObject.AddComponent<RaceCheckpoint>();
+			if (IsRaceLooping || IsRaceClosed)
+				_markers.Add(checkpoint);
+			else
+				_markers.Insert(Math.Max(0, _markers.Count - 1), checkpoint);
+
+			return checkpoint;
 		}
 
 		/// <summary>
@@ -311,7 +317,8 @@ namespace Drasario.Racing.Markers
 				case RouteMode.RoundaboutLoop:
 					{
 						// Needs at least 2 markers. The four loops below fill exactly 2n-2 entries
-						// for any pivot from 1 to n-1.
+						// for any pivot from 1 to n-1; with pivot n-1 the way back stops once the
+						// array is full, one entry short of the start.
 						_checkpointSequence = new IRaceMarker[_markers.Count * 2 - 2];
 
 						int index = 0;
@@ -325,7 +332,7 @@ namespace Drasario.Racing.Markers
 							_checkpointSequence[index++] = _markers[i];
 						}
 
-						for (int i = pivot - 1; i >= 0; i--)
+						for (int i = pivot - 1; i >= 0 && index < _checkpointSequence.Length; i--)
 						{
 							_checkpointSequence[index++] = _markers[i];
 						}
