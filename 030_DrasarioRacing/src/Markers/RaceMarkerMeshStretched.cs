@@ -42,9 +42,12 @@ namespace Drasario.Racing.Markers
 				{
 					float ratio = width / defaultWidth;
 					transform.localScale = new Vector3(ratio, 1, 1);
-					// This writes to the shared material, so every renderer that uses it changes
-					// too.
-					GraphicsRenderer.sharedMaterial.mainTextureScale = new Vector2(ratio, 1);
+					// This writes to this renderer's own material instance only.
+					if (_stretchedMaterial == null)
+					{
+						_stretchedMaterial = GraphicsRenderer.material;
+					}
+					_stretchedMaterial.mainTextureScale = new Vector2(ratio, 1);
 					// The mesh moves to the computed center only when the road sides count as
 					// road; otherwise it stays at the marker origin.
 					if (roadInfo.RoadSidesAsRoad)
@@ -66,11 +69,18 @@ namespace Drasario.Racing.Markers
 		{
 			_meshFilter = null;
 			_graphicsRenderer = null;
+			if (_stretchedMaterial != null)
+			{
+				Destroy(_stretchedMaterial);
+				_stretchedMaterial = null;
+			}
 			base.OnDestroy();
 		}
 
 		private MeshFilter _meshFilter;
 
 		private Renderer _graphicsRenderer;
+
+		private Material _stretchedMaterial;
 	}
 }
