@@ -52,7 +52,7 @@ using UnityEngine.Rendering;
 
 			// Without a marker list or with markers hidden, no mesh is built and UpdateComponent
 			// draws nothing.
-			if(raceMode.RaceModeSettings.Chrono == null || raceMode.RaceModeSettings.Chrono.Markers == null || !raceMode.ShowRaceMarkers)
+			if(raceMode == null || raceMode.RaceModeSettings.Chrono == null || raceMode.RaceModeSettings.Chrono.Markers == null || !raceMode.ShowRaceMarkers)
 			{
 				return;
 			}
