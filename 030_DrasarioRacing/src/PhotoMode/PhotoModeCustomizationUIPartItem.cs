@@ -186,10 +186,15 @@ namespace Drasario.Racing.PhotoMode
         {
             if (_instanciatedSubPartItems != null)
             {
-                // DestroySubPartItem removes each item from the list, so index 0 is always the
-                // next one to go.
+                // DestroySubPartItem removes each live item from the list, and rows already
+                // destroyed are removed here, so index 0 is always the next one to go.
                 while (_instanciatedSubPartItems.Count > 0)
                 {
+                    if (_instanciatedSubPartItems[0] == null)
+                    {
+                        _instanciatedSubPartItems.RemoveAt(0);
+                        continue;
+                    }
                     DestroySubPartItem(_instanciatedSubPartItems[0]);
                 }
                 _instanciatedSubPartItems.Clear();
