@@ -134,8 +134,7 @@ namespace Drasario.Racing.Race.UI
         }
 
         /// <summary>
-        /// Buffer widths: three digits for speed, five for revs, two for gear. MaxRpm has no case,
-        /// so its buffer stays empty.
+        /// Buffer widths: three digits for speed, five for revs, two for gear.
         /// </summary>
         private void InitDisplayParameters()
         {
@@ -148,6 +147,7 @@ namespace Drasario.Racing.Race.UI
                 case DynamicSensor.RPM:
                 case DynamicSensor.FilteredRPM:
                 case DynamicSensor.RedLineRpm:
+                case DynamicSensor.MaxRpm:
                     _contentStr = "00000";
                     break;
                 case DynamicSensor.GearRatio:
