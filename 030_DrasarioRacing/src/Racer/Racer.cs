@@ -132,7 +132,7 @@ namespace Drasario.Racing.Racer
 			}
 			// When the requested device is not the one the player input is paired with, it becomes
 			// the main device and the controller is pointed at it.
-			if (deviceId != mainDevice.deviceId)
+			if (deviceId != Int32.MaxValue && deviceId != mainDevice.deviceId)
 			{
 				InputManager.Instance.ChangeMainDevice(InputSystem.GetDeviceById(deviceId));
 				_controllerData.GameController.SetInputDevice(InputSystem.GetDeviceById(deviceId), false);
@@ -213,7 +213,10 @@ namespace Drasario.Racing.Racer
 			if (VehicleActor != null)
 			{
 				// Start race
-				VehicleActor.RaceModule.SetCheckpointSequence(chrono.CheckpointSequence, null, lapCount);
+				if (chrono != null)
+				{
+					VehicleActor.RaceModule.SetCheckpointSequence(chrono.CheckpointSequence, null, lapCount);
+				}
 				VehicleActor.RaceModule.StartRaceMode();
 
 				// We listen to actor markers only if he is controlled by player
