@@ -359,6 +359,7 @@ namespace Drasario.Racing.Racer
 		protected virtual void OnRacerFinishedRace()
 		{
 			_endRaceDynamicsElapsedTime = _dynamics.ElapsedTime;
+			_raceStarted = false;
 		}
 
 		protected virtual void OnRestartRace()
