@@ -375,6 +375,7 @@ namespace Drasario.Racing.RacingLine
                     _wasDataInitialized = true;
                 }
                 
+                _racingLineMeshDataComputer?.Dispose();
                 _racingLineMeshDataComputer = new RacingLineMeshDataComputer(
                     _drawOptions.ImageCount * 2 + 1,
                     8,
