@@ -147,9 +147,9 @@ namespace Drasario.Racing.RacingLine
                 PreviousFirstImageIndex = previousFirstImageIndex
             };
             jobHandle = job.Schedule(dependency);
-            // Only the topology container is given the job handle. The mesh-data buffer that the
-            // same job writes is not handed over here.
+            // Both containers are given the job handle, since the same job writes both buffers.
             _bufferedRacingLineMeshTopologyDataContainer.EndDataBufferingScheduling(racingLineMeshTopologyData, jobHandle);
+            _bufferedRacingLineMeshDataContainer.EndDataBufferingScheduling(racingLineMeshData, jobHandle);
 
             return jobHandle;
         }
