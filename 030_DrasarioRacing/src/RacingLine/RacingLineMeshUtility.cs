@@ -130,7 +130,7 @@ namespace Drasario.Racing.RacingLine
                 (racingLineMeshTopologyData.requestRegistrationDataList.Length - 1) / 2;
             // When fewer images were found than drawn, the trailing slots copy the last found
             // image. Their quads then sit on it instead of on stale positions.
-            if (foundImagesDataCount < rawImagesCount)
+            if (foundImagesDataCount > 0 && foundImagesDataCount < rawImagesCount)
             {
                 FillUnusedRegistrationData(racingLineMeshTopologyData.requestRegistrationDataPositions,
                     racingLineMeshTopologyData.requestRegistrationDataRightDirections, rawImagesCount,
