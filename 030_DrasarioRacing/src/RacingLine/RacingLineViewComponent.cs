@@ -42,6 +42,8 @@ namespace Drasario.Racing.RacingLine
         /// </summary>
         void IRacerViewComponent.Initialize(RacerView racerView)
         {
+            RacerView.ViewTypeModifiedEvent -= OnViewTypeModified;
+            UnRegisterToRacingLineAnalysisEvents();
             CleanRacingLine();
 
             _view = racerView;
@@ -68,6 +70,7 @@ namespace Drasario.Racing.RacingLine
         private void OnDestroy()
         {
             RacerView.ViewTypeModifiedEvent -= OnViewTypeModified;
+            UnRegisterToRacingLineAnalysisEvents();
             CleanRacingLine();
             _view = null;
             _racingLineDrawOptions = null;
@@ -93,6 +96,11 @@ namespace Drasario.Racing.RacingLine
         public void RefreshDrawOptions()
         {
             LoadRacingLineOptions();
+            if (_racingLineRenderer == null)
+            {
+                return;
+            }
+
             _racingLineRenderer.UpdateDrawOptions(_racingLineDrawOptions);
         }
 
