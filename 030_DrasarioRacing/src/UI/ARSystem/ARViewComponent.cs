@@ -65,6 +65,11 @@ namespace Drasario.Racing.UI.ARSystem
         public Vector2 WorldToScreenPointRelative(Vector3 worldPosition)
         {
             Vector3 screenPos = _racerCamera.WorldToScreenPoint(worldPosition);
+            if (screenPos.z < 0f)
+            {
+                // Points behind the camera have no on-screen position; place them outside the view.
+                return new Vector2(-1f, -1f);
+            }
             // Dividing by screen size gives a viewport fraction: x 960 on a 1920 wide screen gives
             // 0.5.
             return new Vector2(screenPos.x / Screen.width, screenPos.y / Screen.height);
