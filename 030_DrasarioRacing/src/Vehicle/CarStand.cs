@@ -23,6 +23,7 @@ namespace Drasario.Racing.Vehicle
         private GameObject _actorPrefab;
         
         private VehicleActor _actor;
+        private IAsyncOperation _pendingOperation;
         private Action<VehicleActor> _newVehicleDisplayedEvent;
         
         /// <summary>
@@ -73,6 +74,7 @@ namespace Drasario.Racing.Vehicle
             {
                 // Subscribed before Execute so a synchronous completion is not missed.
                 createOperation.Done += OnCreateActorAsyncOperationDone;
+                _pendingOperation = createOperation;
                 createOperation.Execute();
             }
             else
@@ -83,6 +85,7 @@ namespace Drasario.Racing.Vehicle
 
         public void HideCar()
         {
+            _pendingOperation = null;
             if (_actor != null)
             {
                 // Optional call because the factory may already be gone during teardown; the
@@ -107,8 +110,17 @@ namespace Drasario.Racing.Vehicle
 
             VehicleActorCreationAsyncOperation createOperation = operation as VehicleActorCreationAsyncOperation;
 
-            // If DisplayCar is called twice before the first build finishes, this overwrites the
-            // earlier actor without hiding it.
+            // A build that was superseded or hidden before finishing is released instead of shown.
+            if (operation != _pendingOperation)
+            {
+                if (createOperation?.VehicleActor != null)
+                {
+                    MainFactory?.DeactivateVehicleActor(createOperation.VehicleActor);
+                }
+                return;
+            }
+            _pendingOperation = null;
+
             _actor = createOperation.VehicleActor;
             _actor.SetPersistentMode();
 
