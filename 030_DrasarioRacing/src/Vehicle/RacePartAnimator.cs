@@ -64,11 +64,12 @@ namespace Vehicle
 
             if (GameModeManager.Instance != null)
             {
-                // The cast yields null when the current mode is not a RaceMode, and the next line
-                // then throws.
+                // The cast yields null when the current mode is not a RaceMode; race events are
+                // then not subscribed.
                 _raceMode = GameModeManager.Instance.CurrentGameMode as RaceMode;
-                _raceMode.RestartRace += OnRaceRestart;
-                _raceModeFSM = _raceMode.FiniteStateMachine;
+                if (_raceMode != null)
+                    _raceMode.RestartRace += OnRaceRestart;
+                _raceModeFSM = _raceMode?.FiniteStateMachine;
 
                 if (_raceModeFSM != null)
                 {
