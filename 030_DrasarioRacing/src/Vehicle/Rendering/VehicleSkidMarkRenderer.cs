@@ -190,7 +190,6 @@ namespace Drasario.Racing.Vehicle.Rendering
     	private void Clear()
     	{
     	    _points = null;
-			_material = null;
 
             if (_mesh != null)
             {
