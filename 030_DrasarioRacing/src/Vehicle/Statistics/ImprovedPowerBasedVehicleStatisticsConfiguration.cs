@@ -75,14 +75,14 @@ namespace Drasario.Racing.Vehicle.Statistics
 		}
 
 		/// <summary>
-		/// A negative telemetry value is replaced by MinSubPI, which is then used as the input
-		/// value, not as the rating.
+		/// A negative telemetry value is replaced by MinValue, the input value whose rating is
+		/// MinSubPI.
 		/// </summary>
 		private float GetRelevantAbscissa(in SubPIConfiguration configuration, float abscissa)
 		{
 			if (abscissa < 0f)
 			{
-				return configuration.MinSubPI;
+				return configuration.MinValue;
 			}
 			return abscissa;
 		}
