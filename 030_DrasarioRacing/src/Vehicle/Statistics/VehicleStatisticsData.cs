@@ -110,9 +110,11 @@ namespace Drasario.Racing.Vehicle.Statistics
 			hashCode.Add(_horsePower);
 			hashCode.Add(_brakingDistanceAt100Kph);
 			hashCode.Add(_handling);
-			// This adds the list reference, not its contents, so equal data from different
-			// instances will hash differently.
-			hashCode.Add(_subIps);
+			// This adds the list contents, so equal data from different instances hashes alike.
+			foreach (float subIp in _subIps)
+			{
+				hashCode.Add(subIp);
+			}
 			hashCode.Add(_ip);
 			return hashCode.ToHashCode();
 		}
