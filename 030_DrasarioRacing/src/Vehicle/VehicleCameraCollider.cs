@@ -15,17 +15,17 @@ namespace Drasario.Racing.Vehicle
 
         public void SetVehicleDimensions(float length, float width, float height)
         {
-            // The capsule's long axis spans the car length and its radius the width, centered at
+            // The capsule's long axis spans the car length and its radius half the width, centered at
             // half height.
             _capsule.height = length;
-            _capsule.radius = width;
+            _capsule.radius = width * 0.5f;
 
             _capsule.center = new Vector3(0, height * 0.5f, 0);
 
-            // Lerp range for SetRadiusOffset: from width up to half the length, e.g. 4.4 m long
-            // and 1.9 m wide gives 1.9 to 2.2.
+            // Lerp range for SetRadiusOffset: from half the width up to half the length, e.g. 4.4 m long
+            // and 1.9 m wide gives 0.95 to 2.2.
             _radiusMax = length * 0.5f;
-            _radiusMin = width;
+            _radiusMin = width * 0.5f;
         }
 
         public void SetRadiusOffset(float radiusRatio)
