@@ -59,9 +59,10 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot.Helpers
             // the asset is not released a second time.
             if (_instancesId.Count <= 0)
             {
-                if (_asyncOperationHandle.IsValid() && _asyncOperationHandle.Result != null)
+                if (_asyncOperationHandle.IsValid())
                 {
                     Addressables.Release(_asyncOperationHandle);
+                    _asyncOperationHandle = default;
                 }
 
                 return true;
