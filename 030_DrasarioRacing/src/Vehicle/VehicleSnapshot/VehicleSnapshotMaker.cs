@@ -275,8 +275,12 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
 
         private void RestoreGraphicsSettings(VehicleActor actor)
         {
-            // Must run after ApplyGraphicsSettings on the same actor; the saved renderer
-            // dictionary is iterated without a null check.
+            // Must run after ApplyGraphicsSettings on the same actor; if it did not run, nothing
+            // was changed and nothing is restored.
+            if (_renderersLayerMask == null)
+            {
+                return;
+            }
             _snapshotCamera.GetComponent<DrasarioSRPCamera>().RenderingLayerMask = _cameraLayerMask;
             foreach (var kvp in _renderersLayerMask)
             {
