@@ -170,6 +170,11 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
         {
             base.OnDestroy();
 
+            if (BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.HasInstance)
+            {
+                BaseSceneSingleton<GameModeManager, SingletonNotAutoCreatable>.Instance.GameModeStopped -= OnGameModeStopped;
+            }
+
             StopAllCoroutines();
 
             UnloadAfterSnapshots();
