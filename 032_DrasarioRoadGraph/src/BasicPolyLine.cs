@@ -138,7 +138,7 @@ namespace Drasario.RoadGraph
 
             var number = _vertices.Length;
             var targetDistance = normalizedPosition * Length;
-            for(segmentIndex = 0; segmentIndex < number - 1; segmentIndex++)
+            for(segmentIndex = 0; segmentIndex < number; segmentIndex++)
             {
                 // Finds the first point past the target; the segment that ends there holds the
                 // target. For distances 0, 3, 7 and 0.5 of the length (3.5), point 2 is the first
@@ -160,7 +160,7 @@ namespace Drasario.RoadGraph
                 }
             }
 
-            // The target lies at or beyond the last inner point, so it is placed on the last
+            // The target lies at or beyond the last point, so it is placed on the last
             // segment. A time above 1 and a false result mean the fraction exceeded 1.
             var targetDistance2 = targetDistance;
             var distance21 = _vertexPositions[_vertexPositions.Length - 2];
