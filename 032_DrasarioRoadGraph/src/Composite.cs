@@ -361,6 +361,7 @@ namespace Drasario.RoadGraph
 
         void IComponent.OnCreate()
         {
+            _created = true;
             DoCreate();
         }
 
