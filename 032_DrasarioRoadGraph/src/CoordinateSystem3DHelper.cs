@@ -25,6 +25,16 @@ namespace Drasario.RoadGraph
             if(Mathf.Approximately(cross1Mag,0f) && Mathf.Approximately(cross2Mag,0f))
             {
                 angle = 0f;
+                float dotB = Vector3.Dot(systemStart.Binormal, systemEnd.Binormal);
+                float dotN = Vector3.Dot(systemStart.Normal, systemEnd.Normal);
+                if (dotB < 0f || dotN < 0f)
+                {
+                    // Half turn about the axis that stays aligned
+                    angle = Mathf.PI;
+                    if (dotB > 0f) axisRotation = systemStart.Binormal;
+                    else if (dotN > 0f) axisRotation = systemStart.Normal;
+                    else axisRotation = systemStart.Tangent;
+                }
                 return;
             }
 
