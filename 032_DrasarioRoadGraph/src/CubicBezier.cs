@@ -408,7 +408,7 @@ namespace Drasario.RoadGraph
 
         /// <summary>
         /// De Casteljau split at t, with d = t-1, so -d = 1-t. c[0] covers [0,t] and c[1] covers
-        /// [t,1]. Coefficients are not recomputed, so both halves keep zero cached coefficients.
+        /// [t,1]. Cached coefficients are recomputed for both halves.
         /// </summary>
         public CubicBezier[] Split(float t)
         {
@@ -423,12 +423,14 @@ namespace Drasario.RoadGraph
             c[0]._p2 = (t * _p2) - (d * _p1);
             c[0]._p3 = (tSquare * _p3) - (2f * t * d * _p2) + (dSquare * _p1);
             c[0]._p4 = (tSquare * t * _p4) - (3f * tSquare * d * _p3) + (3f * t * dSquare * _p2) - (dSquare * d * _p1);
+            c[0].UpdateCoefficients();
 
             c[1] = new CubicBezier();
             c[1]._p1 = c[0]._p4;
             c[1]._p2 = (tSquare * _p4) - (2f * t * d * _p3) + (dSquare * _p2);
             c[1]._p3 = (t * _p4) - (d * _p3);
             c[1]._p4 = _p4;
+            c[1].UpdateCoefficients();
         
             return c;
         }
