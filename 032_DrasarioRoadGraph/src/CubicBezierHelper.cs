@@ -507,9 +507,9 @@ namespace Drasario.RoadGraph
                 if (i == 0)
                 {
                     a[i] = 0;
-                    b[i] = 2;
+                    b[i] = n == 1 ? 3 : 2;
                     c[i] = 1;
-                    r[i] = knots[0] + 2f * knots[1];
+                    r[i] = n == 1 ? 2f * knots[0] + knots[1] : knots[0] + 2f * knots[1];
                 }
                 else if (i == n - 1)
                 {
