@@ -16,6 +16,8 @@ namespace Drasario.RoadGraph
 			public TNode Node;
 			public float Cost;
 			public TArc ParentArc;
+			// Set when the visitor stopped the node on first reach, so it was never queued.
+			public bool Stopped;
 		}
 
 		// Association between node and it data
@@ -153,13 +155,20 @@ namespace Drasario.RoadGraph
 							var neighborCost = neighborData.Cost;
 
 							// update node distance if distance is shorter, and allowed by the user
-							if (tmpCost < neighborCost && OnVisitNode(neighbor))
+							if (tmpCost < neighborCost)
 							{
-                                neighborData.Cost = tmpCost;
-                                neighborData.ParentArc = arc;
+                                var updatedData = neighborData;
+                                updatedData.Cost = tmpCost;
+                                updatedData.ParentArc = arc;
+                                updatedData.Stopped = false;
 								
-								_datas[neighborId] = neighborData;
-								_queue.Update(neighborId);
+								_datas[neighborId] = updatedData;
+								if (!OnVisitNode(neighbor))
+									_datas[neighborId] = neighborData;
+								else if (neighborData.Stopped)
+									_queue.Add(neighborId);
+								else
+									_queue.Update(neighborId);
 							}
 						}
 						else
@@ -175,6 +184,12 @@ namespace Drasario.RoadGraph
 							{
 								_nodeToDataIndex.Remove(neighbor);
 								_datas.RemoveAt(_datas.Count - 1);
+							}
+							else
+							{
+								var stoppedData = _datas[_datas.Count - 1];
+								stoppedData.Stopped = true;
+								_datas[_datas.Count - 1] = stoppedData;
 							}
 						}
 					}
@@ -195,6 +210,7 @@ namespace Drasario.RoadGraph
 			data.Node = node;
 			data.Cost = cost;
 			data.ParentArc = parentArc;
+			data.Stopped = false;
 
 			_nodeToDataIndex.Add(node, _datas.Count);
 
