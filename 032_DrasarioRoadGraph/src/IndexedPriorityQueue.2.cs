@@ -49,9 +49,10 @@ namespace Drasario.RoadGraph
 		public void RemoveAt(int index)
         {
 			_heap.RemoveAt(index);
-            // Removing from the list shifts later values down, so any handle above index then
-            // points at a different value.
-            _values.RemoveAt(index);
+            // Removing from the list would shift later values down, so the value is dropped only
+            // when it is the last one and no other handle can move.
+            if (index == _values.Count - 1)
+                _values.RemoveAt(index);
 		}
 
 		public Type this[int index]
