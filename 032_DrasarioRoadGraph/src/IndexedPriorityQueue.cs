@@ -89,7 +89,7 @@ namespace Drasario.RoadGraph
 			// Moves the last element into the vacated slot and shrinks the heap. That element may
 			// need to go up or down, so both Swim and Sink follow.
 			Swap(index, _count--);
-			Swim(index, key);
+			Swim(index, _keys[index]);
 			Sink(index);
 		}
 
@@ -145,8 +145,8 @@ namespace Drasario.RoadGraph
 
         public bool Contains(int key)
         {
-            // Compares the key against the element count, not against the index array size.
-            if (key >= _count)
+            // Compares the key against the index array size.
+            if (key >= _indexs.Length)
             {
                 return false;
             }
