@@ -3,8 +3,7 @@ using UnityEngine;
 namespace Drasario.RoadGraph
 {
 	/// <summary>
-	/// A node paired with a travel direction. Equality and == look only at the node, while the hash
-	/// also mixes in the direction, so two values that are equal can hash differently.
+	/// A node paired with a travel direction. Equality, == and the hash look only at the node.
 	/// </summary>
 	public struct OrientedNode<TNode, TArc> where TNode: Node<TNode,TArc> where TArc : Arc<TNode, TArc>
 	{
@@ -77,7 +76,7 @@ namespace Drasario.RoadGraph
 		public override int GetHashCode()
 		{
 			// Throws when the node is null.
-			return _node.GetHashCode () ^ _reversed.GetHashCode ();
+			return _node.GetHashCode ();
 		}
 	}
 
