@@ -156,9 +156,9 @@ namespace Drasario.RoadGraph
 
 		public void Clear()
         {
-            // Only the arc list is cleared; the reversed flags remain, so the two lists fall out
-            // of step.
+            // Both lists are cleared together so they stay in step.
             _arcs.Clear();
+            _reversedArcs.Clear();
         }
 
         /// <summary>
