@@ -65,6 +65,7 @@ namespace Drasario.RoadGraph
     public void AddAgent(SplineAgent agent)
     {
       _agents.Add(agent);
+      GetAgents(agent.Location.ArcIndex).Add(agent);
 
       // Only static agents get a location here; moving agents wait for the next update.
       if (agent.IsStatic)
