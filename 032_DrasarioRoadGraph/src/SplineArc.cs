@@ -340,6 +340,8 @@ namespace Drasario.RoadGraph
             // Only the size changes; each length keeps its sign, so directions are kept.
             _tangentInLength = length * Mathf.Sign(_tangentInLength);
             _tangentOutLength = length * Mathf.Sign(_tangentOutLength);
+
+            Invalidate();
         }
 
         /// <summary>
