@@ -111,15 +111,15 @@ namespace Drasario.RoadGraph
                 _initializedCommand = true;
                 Container.UndoRecord(_currentCommand);
 
-                // Cleared right after recording, so on this path UpdateUndo sees null and does not
-                // reset the flag.
+                // Cleared right after recording; UpdateUndo checks the flag itself, so it is still
+                // reset on mouse-up.
                 _currentCommand = null;
             }
         }
         void UpdateUndo()
         {
             // Reads Event.current, so it is only valid while an IMGUI event is being processed.
-            if(_currentCommand != null && Event.current.rawType == EventType.MouseUp)
+            if(_initializedCommand && Event.current.rawType == EventType.MouseUp)
             {
                 _currentCommand = null;
                 _initializedCommand = false;
