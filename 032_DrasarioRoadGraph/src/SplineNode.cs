@@ -310,11 +310,8 @@ namespace Drasario.RoadGraph
                 SetMatrix(matrix, true);
             else
             {
-                // Without update only forward changes; this path does not clear arc length caches.
-                Vector3 forward = matrix.GetForward();
-
-                forward.y = SlopeLocked ? 0 : forward.y;
-                _forward = forward.normalized;
+                // Without update only forward changes; SetForward also clears arc length caches.
+                SetForward(matrix.GetForward());
             }
         }
 
