@@ -138,6 +138,7 @@ namespace Drasario.RoadGraph
             // an arc was clicked.
             if ((modifiers & EventModifiers.Shift) != 0)
             {
+                _selectedId = id;
                 CompleteNodesPath();
                 hasChanged = true;
                 id = SplineSelectionType.Node;
