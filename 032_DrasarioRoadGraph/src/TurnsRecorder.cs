@@ -146,10 +146,12 @@ namespace Drasario.RoadGraph
 
                     // The first call walks forward through Arcs[0] and the second walks backward
                     // through Arcs[1], giving one path through the start node. If the chain is a
-                    // loop, the first call marks every node, so the second call adds only its
-                    // first arc.
+                    // loop, the first call already adds every arc, so the second call is skipped.
                     GetPath(node, path, node.Arcs[0], true);
-                    GetPath(node, path, node.Arcs[1], false);
+                    if (!path.Arcs.Contains(node.Arcs[1]))
+                    {
+                        GetPath(node, path, node.Arcs[1], false);
+                    }
 
                     TryAddPath(path);
                 }
