@@ -646,9 +646,9 @@ namespace Drasario.Serialization
                 var item = kvp.Key;
                 var val = kvp.Value;
                 _writer.Write(item);
-                // The version argument is not passed on, so map values get the default version 0
-                // whatever the caller supplied.
-                SerializeObject(ref val, item);
+                // The version argument is passed on, so map values get the version the caller
+                // supplied.
+                SerializeObject(ref val, item, parentDataVersion);
             }
         }
 
