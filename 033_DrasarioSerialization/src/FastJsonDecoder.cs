@@ -149,8 +149,14 @@ namespace Drasario.Serialization
             // The key is not used for lookup when reading. Members are consumed strictly in the
             // order they were written, so the ISerializable implementation must call Serialize in
             // the same order as the writer did.
-            serializer.SerializeObject(ref obj, key, parentDataVersion);
-            serializer.Close();
+            try
+            {
+                serializer.SerializeObject(ref obj, key, parentDataVersion);
+            }
+            finally
+            {
+                serializer.Close();
+            }
             return true;
         }
 
@@ -1062,8 +1068,7 @@ namespace Drasario.Serialization
             _reader.Read();
             for (var tokenType = _reader.TokenType; tokenType != JsonToken.EndArray && i < MAX_ARRAY_SIZE; ++i) // Count Elements
             {
-                _reader.Read();
-                val.Fill(Convert.ToByte(_reader.Value));
+                val[i] = Convert.ToByte(_reader.Value);
 
                 _reader.Read();
                 tokenType = _reader.TokenType;
@@ -1089,8 +1094,7 @@ namespace Drasario.Serialization
             _reader.Read();
             for (var tokenType = _reader.TokenType; tokenType != JsonToken.EndArray && i < MAX_ARRAY_SIZE; ++i) // Count Elements
             {
-                _reader.Read();
-                val.Fill(Convert.ToChar(_reader.Value));
+                val[i] = Convert.ToChar(_reader.Value);
 
                 _reader.Read();
                 tokenType = _reader.TokenType;
