@@ -34,11 +34,18 @@ namespace Drasario.Serialization
         }
 
         /// <summary>
-        /// The finalizer flushes whatever is still buffered if the caller never called Close.
+        /// The finalizer tries to flush whatever is still buffered if the caller never called Close.
+        /// The underlying stream may already be finalized by then, so errors are ignored.
         /// </summary>
         ~FileTextEncoder()
         {
-            Close();
+            try
+            {
+                Close();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         public static bool SerializeAll<T>(string filePath, ref T obj, string key, byte parentDataVersion = 0) where T : ISerializable
