@@ -75,10 +75,12 @@ namespace Drasario.Serialization {
                 return false;
 
             // serialize the object
-            serializer.SerializeObject<T>(ref obj, key, parentDataVersion);
-
-            // close the serializer
-            serializer.Close();
+            try {
+                serializer.SerializeObject<T>(ref obj, key, parentDataVersion);
+            } finally {
+                // close the serializer
+                serializer.Close();
+            }
 
             // no error occured
             return true;
@@ -110,7 +112,12 @@ namespace Drasario.Serialization {
             _stream = new StringReader(_data);
 
             // serialize the version
-            Serialize(ref _currentVersion, KEY_VERSION);
+            try {
+                Serialize(ref _currentVersion, KEY_VERSION);
+            } catch {
+                Close();
+                throw;
+            }
 
             // done
             return true;
