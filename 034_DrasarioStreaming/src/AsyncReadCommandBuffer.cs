@@ -237,10 +237,11 @@ namespace Drasario.Streaming {
 		}
 		/// <summary>
 		/// No transient block here: commands read straight into their own buffers and
-		/// transientBuffer stays empty, so no copy stage exists.
+		/// transientBuffer is emptied, so no copy stage exists.
 		/// </summary>
 		public static unsafe void Submit(ref AsyncReadCommandBuffer cmdBuffer, string filepath) {
 			cmdBuffer.read = AsyncReadRequest.Run(filepath, cmdBuffer.cmds, cmdBuffer.cmdCount);
+			cmdBuffer.transientBuffer = default;
 		}
 		/// <summary>
 		/// Closing is scheduled only after the read has been issued against the handle.
@@ -255,6 +256,7 @@ namespace Drasario.Streaming {
 		}
 		public static unsafe void Submit(ref AsyncReadCommandBuffer cmdBuffer, ref AsyncFileHandle fileHandle, bool closeFile) {
 			cmdBuffer.read = AsyncReadRequest.Run(fileHandle, cmdBuffer.cmds, cmdBuffer.cmdCount);
+			cmdBuffer.transientBuffer = default;
 			if (closeFile) {
 				AsyncFileHandle.ScheduleCloseFile(ref fileHandle);
 			}
@@ -311,10 +313,10 @@ namespace Drasario.Streaming {
 			// Only a submission with a transient block has a copy job to complete; the copy must
 			// complete before the block it reads could be freed.
 			if(cmdBuffer->transientBuffer.ptr != null) {
+				AsyncCopyRequest.Dispose(ref cmdBuffer->copy);
 				if ((cmdBuffer->flags & Flags.FreeTransientBuffer) > 0) {
 					AsyncReadBuffer.Dispose(ref cmdBuffer->transientBuffer);
 				}
-				AsyncCopyRequest.Dispose(ref cmdBuffer->copy);
 			}
 			AsyncReadRequest.Dispose(ref cmdBuffer->read);
 
