@@ -25,6 +25,7 @@ namespace Drasario.Streaming {
 		static uint[] _freeEntriesIndices;
 		static int _entryCount;
 		static System.Threading.Tasks.Task _task;
+		static readonly object _entriesLock = new object();
 		static SemaphoreSlim _semaphore;
 		static AsyncReadCommandBufferQueue() {
 			_entryCount = 0;
@@ -46,8 +47,8 @@ namespace Drasario.Streaming {
 		/// get identity indices after a grow.
 		/// </summary>
 		static uint GetEntryIndex(int freeEntryIndex) {
-			// A single doubling is done, so the index must fall within twice the current length.
-			if(freeEntryIndex >= _entries.Length) {// grow
+			// Doubles until the index falls within the current length.
+			while(freeEntryIndex >= _entries.Length) {// grow
 				var newIndices = new uint[_entries.Length*2];
 				var newEntries = new QueueEntry[_entries.Length * 2];
 				Array.Copy(_freeEntriesIndices, newIndices, _entries.Length);
@@ -67,27 +68,31 @@ namespace Drasario.Streaming {
 			// Interlocked gives each caller a distinct slot position even when called from several
 			// threads.
 			var freeEntryIndex = Interlocked.Increment(ref _entryCount) - 1;
-			var index = GetEntryIndex(freeEntryIndex);
-			_entries[index] = new QueueEntry {
-				type = QueueEntryType.Unmanaged,
-				state = QueueEntryState.Executing,
-				cmdBuffer = cmdBuffer,
-				callback = callBack,
-				userData = userData
-			};
+			lock (_entriesLock) {
+				var index = GetEntryIndex(freeEntryIndex);
+				_entries[index] = new QueueEntry {
+					type = QueueEntryType.Unmanaged,
+					state = QueueEntryState.Executing,
+					cmdBuffer = cmdBuffer,
+					callback = callBack,
+					userData = userData
+				};
+			}
 		}
 		public static unsafe void AddCommandBuffer(AsyncReadCommandBuffer cmdBuffer, object userData, delegate* <AsyncReadCommandBuffer*, object,void> callBack) {
 			var freeEntryIndex = Interlocked.Increment(ref _entryCount) - 1;
-			var index = GetEntryIndex(freeEntryIndex);
-			// Pinned so the address stored in userData stays valid until the handle is freed.
-			var gCHandle = System.Runtime.InteropServices.GCHandle.Alloc(userData, System.Runtime.InteropServices.GCHandleType.Pinned);
-			_entries[index] = new QueueEntry {
-				type = QueueEntryType.Managed,
-				state = QueueEntryState.Executing,
-				cmdBuffer = cmdBuffer,
-				callback = callBack,
-				userData = System.Runtime.InteropServices.GCHandle.ToIntPtr(gCHandle).ToPointer()
-			};
+			// Normal handle keeps the object alive until the handle is freed.
+			var gCHandle = System.Runtime.InteropServices.GCHandle.Alloc(userData, System.Runtime.InteropServices.GCHandleType.Normal);
+			lock (_entriesLock) {
+				var index = GetEntryIndex(freeEntryIndex);
+				_entries[index] = new QueueEntry {
+					type = QueueEntryType.Managed,
+					state = QueueEntryState.Executing,
+					cmdBuffer = cmdBuffer,
+					callback = callBack,
+					userData = System.Runtime.InteropServices.GCHandle.ToIntPtr(gCHandle).ToPointer()
+				};
+			}
 		}
 		static async Task TaskProc() {
 			while (true) {
