@@ -85,14 +85,13 @@ namespace Drasario.Streaming
         /// </summary>
         public static DrasarioFileHandle OpenFileAsync(string filename, ThreadIndex threadIndex)
         {
-            // Init runs outside the mutex, so two first callers on different threads can both
-            // initialize.
+            _dataAccessMutex.WaitOne();
+            
+            // Init runs inside the mutex, so only the first caller initializes.
             if(!IsInit())
             {
                 Init();
             }
-            
-            _dataAccessMutex.WaitOne();
             
             int fileEntryID;
             var filenameEntry = new FilenameEntry(filename);
@@ -219,6 +218,11 @@ namespace Drasario.Streaming
             // Returns null once all MAX_ASYNC_COMMANDS semaphores are handed out, and WaitOne on
             // it would then throw.
             var readSemaphore = DrasarioAsyncCommandSemaphorePool.TryAcquire();
+            if(readSemaphore == null)
+            {
+                IDrasarioLogger.LogError<StreamingTags.AsyncStreamingTags>("DrasarioAsyncReadManager", "No free read semaphore available");
+                return new DrasarioReadHandle();
+            }
             // Taking the semaphore here marks the read unfinished; the worker releases it when
             // done, which wakes Complete.
             readSemaphore.WaitOne();
@@ -612,9 +616,8 @@ namespace Drasario.Streaming
             {
                 fixed(void* p = _name)
                 {
-                    // Compares only this entry's length; a name that is a prefix of the other
-                    // compares equal.
-                    return UnsafeUtility.MemCmp(p, other._name, _stringSize * sizeof(char)) == 0;
+                    // Entries compare equal only when both length and characters match.
+                    return _stringSize == other._stringSize && UnsafeUtility.MemCmp(p, other._name, _stringSize * sizeof(char)) == 0;
                 }
             }
         }
