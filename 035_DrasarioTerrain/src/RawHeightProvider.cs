@@ -220,8 +220,8 @@ namespace Drasario.Terrain
                         byte b = binaryReader.ReadByte();
                         byte g = binaryReader.ReadByte();
                         byte r = binaryReader.ReadByte();
-                        // An alpha of 1 in Color32 is nearly transparent, not opaque.
-                        tempColors[i] = new Color32(r, g, b, 1);
+                        // 24-bit pixels carry no alpha, so they are made fully opaque.
+                        tempColors[i] = new Color32(r, g, b, 255);
                     }
                 }
                 else
