@@ -44,9 +44,9 @@ namespace Drasario.Terrain
 
                 if (!loadCancellationToken.IsCancellationRequested)
                 {
-                    // Reached even when the node has no seed data, so spawnSeedsData must be
-                    // non-null at this point.
-                    if (spawnSeedsData.SpawnSeedsData != null)
+                    // Reached even when the node has no seed data, so spawnSeedsData may be
+                    // null at this point.
+                    if (spawnSeedsData?.SpawnSeedsData != null)
                     {
                         worldSpawner.Spawn(spawnSeedsData.SpawnSeedsData, TerrainBigFileQuadTreeNode.NodeAbsoluteIndex);
                     }
