@@ -37,7 +37,7 @@ namespace Drasario.Terrain
             {
                 if (serializer.IsReading())
                 {
-                    List<LightSpawnSeed> newSeeds = new List<LightSpawnSeed>();
+                    List<SplineSpawnSeed> newSeeds = new List<SplineSpawnSeed>();
                     serializer.SerializeObjects(ref newSeeds, "SplineSeeds");
 
                     if (seeds == null)
