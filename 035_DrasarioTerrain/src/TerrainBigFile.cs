@@ -611,8 +611,8 @@ namespace Drasario.Terrain
 
         public static bool IsUserTileXYIsValid(TerrainBigFile terrainBigFile, Vector2Int tilePosition)
         {
-            int minx = (int) (terrainBigFile.TerrainWorldOffset.x / terrainBigFile.TileSizeInMeters);
-            int miny = (int) (terrainBigFile.TerrainWorldOffset.y / terrainBigFile.TileSizeInMeters);
+            int minx = terrainBigFile.TerrainXOriginInTiles;
+            int miny = terrainBigFile.TerrainYOriginInTiles;
             int maxx = minx + terrainBigFile.TerrainWidthInTiles - 1;
             int maxy = miny + terrainBigFile.TerrainHeightInTiles - 1;
 
