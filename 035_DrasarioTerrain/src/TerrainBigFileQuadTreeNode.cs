@@ -325,6 +325,13 @@ namespace Drasario.Terrain
 					serializer.SerializeObject(ref _albedoData, "AlbedoMap", parentDataVersion);
 				}
 
+				bool hasNormalMap = _normalData != null;
+				serializer.Serialize(ref hasNormalMap, "HasNormalMap");
+				if (hasNormalMap)
+				{
+					serializer.SerializeObject(ref _normalData, "NormalMap", parentDataVersion);
+				}
+
 				bool hasHeightMap = _heightData != null;
 				serializer.Serialize(ref hasHeightMap, "HasHeightMap");
 				if (hasHeightMap)
