@@ -182,7 +182,10 @@ namespace Drasario.Terrain
                                     meshPass = meshPass && !(materialIndex > maxMeshPassIndex);
                                     quadPass = quadPass && !(materialIndex > maxQuadPassIndex);
 
-                                    if (meshPass && decalMeshesData.MeshDecals.ContainsKey((byte)materialIndex))
+                                    // The transparent pass skips mesh decals of material 0,
+                                    // which the opaque pass already drew; its quad decals still
+                                    // draw below.
+                                    if (meshPass && decalMeshesData.MeshDecals.ContainsKey((byte)materialIndex) && !(materialIndex == 0 && !_renderOpaque))
                                     {
                                         // Render transparent first (without mask and normal) and then mask and normal (the others pass will be discarded)
                                         if(materialIndex > 0 && _renderOpaque)
@@ -192,21 +195,14 @@ namespace Drasario.Terrain
                                             break;
                                         }
 
-                                        // Only render normal and mask
-                                        if (materialIndex == 0 && !_renderOpaque)
-                                        {
-                                            // The transparent pass skips material 0, which the
-                                            // opaque pass already drew.
-                                            continue;
-                                        }
-
                                         var cur = decalMeshesData.MeshDecals[(byte)materialIndex];
                                         for (int curMeshIndex = 0; curMeshIndex < cur.Count; ++curMeshIndex)
                                         {
                                             // Bit 0 of the bitfield turns on vertex colour; the
-                                            // keyword is set on the shared material for each mesh.
+                                            // keyword is set through the command buffer for each mesh.
                                             bool useVertexColor = (cur[curMeshIndex].bitfield & 0x01) != 0;
-                                            GraphicsHelper.SetKeyword("DRASARIO_TERRAIN_USE_VERTEX_COLOR", useVertexColor, meshRenderMaterial);
+                                            LocalKeyword vertexColorKeyword = new LocalKeyword(meshRenderMaterial.shader, "DRASARIO_TERRAIN_USE_VERTEX_COLOR");
+                                            cmdBuffer.SetKeyword(meshRenderMaterial, vertexColorKeyword, useVertexColor);
 
                                             cmdBuffer.SetGlobalInt(Uniforms.MaterialIndexProperty, (int)cur[curMeshIndex].materialIndex);
                                             cmdBuffer.SetGlobalInt(Uniforms.UvTypeProperty, (int)cur[curMeshIndex].uvChannelType[0]);
