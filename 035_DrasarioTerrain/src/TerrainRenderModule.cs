@@ -120,9 +120,9 @@ namespace Drasario.Terrain
         {
             // Each call makes new material instances from the serialized shaders; DestroyInternal
             // does not release them.
-            _terrainFarRuntimeMaterial = new Material(_terrainFarRuntimeShader);
-            _terrainNearNoRVTRuntimeMaterial = new Material(_terrainNearNoRVTRuntimeShader);
-            _terrainNearRVTRuntimeMaterial = new Material(_terrainNearRVTRuntimeShader);
+            _terrainFarRuntimeMaterial = _terrainFarRuntimeShader != null ? new Material(_terrainFarRuntimeShader) : null;
+            _terrainNearNoRVTRuntimeMaterial = _terrainNearNoRVTRuntimeShader != null ? new Material(_terrainNearNoRVTRuntimeShader) : null;
+            _terrainNearRVTRuntimeMaterial = _terrainNearRVTRuntimeShader != null ? new Material(_terrainNearRVTRuntimeShader) : null;
             return true;
         }
 
