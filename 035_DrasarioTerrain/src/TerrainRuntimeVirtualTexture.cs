@@ -254,8 +254,8 @@ namespace Drasario.Terrain
 					GraphicsFormat format = GraphicsFormat.None;
 					switch (type)
 					{
-						case PhysicalTextureTypes.Physical1: format = GraphicsFormat.RGBA_DXT5_UNorm; break;
-						case PhysicalTextureTypes.Physical2: format = GraphicsFormat.RGBA_DXT5_UNorm; /*use as data*/ break;
+						case PhysicalTextureTypes.Physical1: format = GraphicsFormat.RGBA_BC7_UNorm; break;
+						case PhysicalTextureTypes.Physical2: format = GraphicsFormat.RGBA_BC7_UNorm; /*use as data*/ break;
 					}
 		
 					TextureDescription description = PhysicalTexture.GetDescription(_rvtPhysicalSideSizeInTexels, format);
@@ -463,7 +463,8 @@ namespace Drasario.Terrain
 				virtualOffsetChanging_ZInPage = Mathf.Abs(virtualOffsetChanging_ZInPage * texelDensitySizeInMeters) >= _virtualSideSizeMarginForReoffsettingInMeter ? virtualOffsetChanging_ZInPage : 0;
 
 				//find valid mip range
-				int mipMove = Mathf.RoundToInt(Mathf.Log(Math.Max(Mathf.Abs(virtualOffsetChanging_XInPage), Mathf.Abs(virtualOffsetChanging_ZInPage)), 2));
+				int combinedOffsetInPages = Mathf.Abs(virtualOffsetChanging_XInPage) | Mathf.Abs(virtualOffsetChanging_ZInPage);
+				int mipMove = Mathf.RoundToInt(Mathf.Log(combinedOffsetInPages & -combinedOffsetInPages, 2));
 				
 				//check the valid pages
 				foreach (KVPair<uint, VirtualPageInfo> virtualKeyValue in _existingVirtualPagesInfo)
@@ -507,12 +508,9 @@ namespace Drasario.Terrain
 				}
 				
 				//avoid to remove and then add it again
-				foreach (uint key in _rvtShiftVirtualPagesToRemove)
+				foreach (var addedPair in _rvtShiftVirtualPagesToAdd)
 				{
-					if (_rvtShiftVirtualPagesToAdd.ContainsKey(key))
-					{
-						_rvtShiftVirtualPagesToRemove.Remove(key);
-					}
+					_rvtShiftVirtualPagesToRemove.Remove(addedPair.Key);
 				}
 				
 				//remove pages
