@@ -245,16 +245,16 @@ namespace Drasario.TrackCommon
             int indexCounter = 0;
             for (int primitiveIndex = 0; primitiveIndex < primitiveCount; ++primitiveIndex)
             {
-                // The third index is always read, so this loop assumes primitives have at least
-                // three indices.
+                // Points and lines have fewer than three indices; missing ones repeat the first
+                // index and add nothing to the centroid.
                 var idx1 = indices[primitiveIndex * _indexByPrimitive + 0] + vertexOffset;
-                var idx2 = indices[primitiveIndex * _indexByPrimitive + 1] + vertexOffset;
-                var idx3 = indices[primitiveIndex * _indexByPrimitive + 2] + vertexOffset;
+                var idx2 = _indexByPrimitive > 1 ? indices[primitiveIndex * _indexByPrimitive + 1] + vertexOffset : idx1;
+                var idx3 = _indexByPrimitive > 2 ? indices[primitiveIndex * _indexByPrimitive + 2] + vertexOffset : idx1;
 
                 int idx4 = 0;
                 var v = meshData.Vertices[idx1];
-                var u = meshData.Vertices[idx2];
-                var w = meshData.Vertices[idx3];
+                var u = _indexByPrimitive > 1 ? meshData.Vertices[idx2] : Vector3.zero;
+                var w = _indexByPrimitive > 2 ? meshData.Vertices[idx3] : Vector3.zero;
                 var z = Vector3.zero;
 
                 if (_topology == MeshTopology.Quads)
@@ -263,7 +263,7 @@ namespace Drasario.TrackCommon
                     z = meshData.Vertices[idx4];
                 }
                 // For non-quad meshes, z stays zero. Dividing by the index count then gives the
-                // triangle's centroid.
+                // primitive's centroid.
                 var meshCentroid = (v + u + w + z) / _indexByPrimitive;
 
                 _worldPosition += meshCentroid;
@@ -279,8 +279,10 @@ namespace Drasario.TrackCommon
                 }
 
                 _indices[indexCounter++] = idx1;
-                _indices[indexCounter++] = idx2;
-                _indices[indexCounter++] = idx3;
+                if (_indexByPrimitive > 1)
+                    _indices[indexCounter++] = idx2;
+                if (_indexByPrimitive > 2)
+                    _indices[indexCounter++] = idx3;
                 if (_topology == MeshTopology.Quads)
                 {
                     _indices[indexCounter++] = idx4;
