@@ -98,6 +98,8 @@ namespace Drasario.TrackCommon
         private static Mesh CreateMeshFromMeshDataPools(MeshData[] pools, int vertexCount)
         {
             Mesh mergedMesh = new Mesh();
+            if (vertexCount > ushort.MaxValue)
+                mergedMesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
 
             MeshData all = CreateMeshPool(vertexCount, 0);
 
