@@ -16,6 +16,7 @@ namespace Drasario.TrackCommon
         private class Item : IResetable
         {
             public bool Done;
+            public bool Queued;
             public Action<Data> Run;
             public Action<Data> Finalize;
             public Data Data = new Data();
@@ -23,13 +24,13 @@ namespace Drasario.TrackCommon
             public virtual void Reset()
             {
                 Done = false;
+                Queued = false;
             }
         }
 
         private ObjectPool<Item> _itemPool;
         private List<Item> _items;
 
-        private bool _running;
         private WaitCallback _task;
 
         public TaskGroup(int initialCapacity = 64)
@@ -89,7 +90,7 @@ namespace Drasario.TrackCommon
         }
 
         /// <summary>
-        /// The first call dispatches every item to the pool. Each later call finalizes and recycles
+        /// Each call dispatches every item not yet queued to the pool, and finalizes and recycles
         /// at most one finished item, because the loop breaks after the first. Finalize runs on the
         /// polling thread.
         /// </summary>
@@ -97,22 +98,20 @@ namespace Drasario.TrackCommon
         {
             get
             {
-                // An empty group reports done and resets the running flag, so items added after
-                // this point will be dispatched on the next poll.
+                // An empty group reports done; items added after this point will be dispatched on
+                // the next poll.
                 if(_items.Count == 0)
                 {
-                    _running = false;
                     return true;
                 }
 
                 // Run queued task
-                if (!_running)
+                for (int i = 0; i < _items.Count; i++)
                 {
-                    _running = true;
-
-                    for (int i = 0; i < _items.Count; i++)
+                    var item = _items[i];
+                    if (!item.Queued)
                     {
-                        var item = _items[i];
+                        item.Queued = true;
                         ThreadPool.QueueUserWorkItem(_task, item);
                     }
                 }
