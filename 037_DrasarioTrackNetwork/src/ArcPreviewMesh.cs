@@ -102,8 +102,8 @@ namespace Drasario.TrackNetwork
 
         public void Serialize(System.IO.BinaryWriter writer)
         {
-            // Both the length and each index are written as short, so values above 32767 would be
-            // cut off.
+            // Both the length and each index are written as 16 bits and read back as unsigned, so
+            // values above 65535 would be cut off.
             writer.Write((short)_indices.Length);
             for (int i = 0; i < _indices.Length; i++)
                 writer.Write((short)_indices[i]);
@@ -113,10 +113,10 @@ namespace Drasario.TrackNetwork
         {
             Clear();
 
-            short count = reader.ReadInt16();
+            int count = (ushort)reader.ReadInt16();
             _indices = new int[count];
             for (int i = 0; i < _indices.Length; i++)
-                _indices[i] = reader.ReadInt16();
+                _indices[i] = (ushort)reader.ReadInt16();
         }
 
         public override string ToString()
