@@ -327,7 +327,7 @@ namespace Drasario.TrackNetwork {
                         {
                             // Mesh data is disposed and the mesh reference dropped so mergeable
                             // instances hold no native data afterwards.
-                            instance.MeshRendererData.MeshData.Dispose();
+                            instance.MeshRendererData.MeshData?.Dispose();
                             instance.MeshRendererData.Mesh = null;
                         }
                     }
@@ -488,6 +488,7 @@ namespace Drasario.TrackNetwork {
         public async void RemoveInvisibleInstances()
         {
             // Update visible objects
+            var pendingInstances = new List<BlockInstance>();
             for (int indexInstance = 0; indexInstance < _instances.Count; indexInstance++)
             {
                 var instance = _instances[indexInstance];
@@ -495,12 +496,16 @@ namespace Drasario.TrackNetwork {
                 {
                     if (instance.MeshRendererData.MeshDataTask != null)
                     {
-                        await instance.MeshRendererData.MeshDataTask;
-                        instance.MeshRendererData.MeshDataTask = null;
+                        pendingInstances.Add(instance);
                     }
                     // Decrements the index so the element shifted into this slot is not skipped.
                     _instances.RemoveAt(indexInstance--);
                 }
+            }
+            for (int i = 0; i < pendingInstances.Count; i++)
+            {
+                await pendingInstances[i].MeshRendererData.MeshDataTask;
+                pendingInstances[i].MeshRendererData.MeshDataTask = null;
             }
         }
 
