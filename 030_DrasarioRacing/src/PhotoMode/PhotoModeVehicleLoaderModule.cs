@@ -198,7 +198,7 @@ namespace Drasario.Racing.PhotoMode
             {
                 Transform shadowFirstChild = shadowChild.GetChild(0);
                 _shadowActorRenderer = shadowFirstChild.GetComponent<Renderer>();
-                if (_shadowActorRenderer)
+                if (_shadowActorRenderer && _shadowActorRenderer.sharedMaterial.shader != _transparentModeShadowShader)
                 {
                     _shadowShader = _shadowActorRenderer.sharedMaterial.shader;
                 }
