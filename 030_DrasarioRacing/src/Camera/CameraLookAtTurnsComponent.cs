@@ -77,7 +77,7 @@ namespace Drasario.Racing.Camera
             // rate.
             _currentForwardSpeedAngle = Mathf.SmoothDampAngle(_currentForwardSpeedAngle, _forwardSpeedAngle, ref _currentForwardSpeedAngleVelocity, _smoothTime, _maxSpeed);
 
-            var deltaRotation = Quaternion.AngleAxis(_currentForwardSpeedAngle, cameraState.Target.up);
+            var deltaRotation = Quaternion.AngleAxis(_currentForwardSpeedAngle, Vector3.up);
 
             var targetTransform = cameraState.Target.transform;
             // The rotation is applied in target-local space so it pivots around the target, not

@@ -101,7 +101,7 @@ namespace Drasario.Racing.Camera
             _camAngle = Clamp360(_offset);
 
             // 6) Rotate
-            Quaternion rotation = Quaternion.AngleAxis(_camAngle, cameraState.Target.up);
+            Quaternion rotation = Quaternion.AngleAxis(_camAngle, Vector3.up);
             var newPos = target.InverseTransformPoint(position);
             newPos = rotation * newPos;
             _deltaPosition = target.TransformPoint(newPos);

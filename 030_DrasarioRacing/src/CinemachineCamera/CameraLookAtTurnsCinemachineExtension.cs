@@ -42,7 +42,7 @@ namespace Drasario.Racing.CinemachineCamera
             _forwardSpeedAngle = Mathf.Lerp(-maxYawBySpeed, maxYawBySpeed, normalizedSteering);
 
             _currentForwardSpeedAngle = Mathf.SmoothDampAngle(_currentForwardSpeedAngle, _forwardSpeedAngle, ref _currentForwardSpeedAngleVelocity, Settings.SmoothTime, Settings.MaxSpeed);
-            Quaternion rotation = Quaternion.AngleAxis(_currentForwardSpeedAngle, vcam.Follow.up);
+            Quaternion rotation = Quaternion.AngleAxis(_currentForwardSpeedAngle, Vector3.up);
             Transform followTransform = vcam.Follow.transform;
 
             // The rotation is applied in the follow target's local space, so it pivots around the

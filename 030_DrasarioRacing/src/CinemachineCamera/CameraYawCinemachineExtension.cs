@@ -90,7 +90,7 @@ namespace Drasario.Racing.CinemachineCamera
             //Get RigCam local angle with offset
             _camAngle = Clamp360(_carAngle - _offset);
             //Create a new rotation from the offset
-            Quaternion localRot = Quaternion.AngleAxis(_camAngle, vehicleTransform.up);
+            Quaternion localRot = Quaternion.AngleAxis(_camAngle, Vector3.up);
             //InverseTransformPoint from original position
             Vector3 localPos = vehicleTransform.InverseTransformPoint(initPos);
             //Rotate local position

@@ -70,7 +70,7 @@ namespace Drasario.Racing.CinemachineCamera
             //Clamp cam angle
             _camAngle = ClampMaxAngle(_offset, 360.0f);
             //Create a new rotation from the offset
-            Quaternion localRot = Quaternion.AngleAxis(_camAngle, vehicleTransform.up);
+            Quaternion localRot = Quaternion.AngleAxis(_camAngle, Vector3.up);
             //InverseTransformPoint from original position
             Vector3 localPos = vehicleTransform.InverseTransformPoint(initPos);
             //Rotate local position
