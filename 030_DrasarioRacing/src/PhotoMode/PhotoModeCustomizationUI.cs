@@ -234,8 +234,13 @@ namespace Drasario.Racing.PhotoMode
             {
                 while (_instanciatedPaintItems.Count > 0)
                 {
-                    // Same pattern as part items: each call removes the first element, so the loop
-                    // ends.
+                    // Same pattern as part items: each call removes the first live element, and
+                    // zones already destroyed are removed here, so the loop ends.
+                    if (_instanciatedPaintItems[0] == null)
+                    {
+                        _instanciatedPaintItems.RemoveAt(0);
+                        continue;
+                    }
                     DestroyPaintItem(_instanciatedPaintItems[0]);
                 }
                 _instanciatedPaintItems.Clear();
