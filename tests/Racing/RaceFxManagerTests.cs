@@ -1,4 +1,8 @@
+using Drasario.Common;
 using Drasario.Racing.Actor.VehicleActor;
+using Drasario.Racing.CinemachineCamera;
+using Drasario.Racing.Game;
+using Drasario.Racing.Markers;
 using Drasario.Racing.RacingLine;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -47,6 +51,69 @@ namespace Drasario.Tests.Racing
             }
             Assert.Null(RaceFxManager.GetMostSpecialized());
             Assert.Null(RaceFxManager.GetRacingLineDrawOptions());
+        }
+
+        /// <summary>A racing camera that shows whether the pause manager has paused it.</summary>
+        private sealed class PauseProbeCamera : CinemachineRacingCamera
+        {
+            public bool Paused => IsPaused;
+        }
+
+        // A racing camera running before its car is set (a racer's view given its car later): it stays registered with
+        // the pause manager, so the race's pause stops its updates.
+        [Fact]
+        public void RacingCameraGivenItsCarLaterStillPausesWithTheGame()
+        {
+            Engine.Reset();
+            var camera = new GameObject("RacingCamera").AddComponent<PauseProbeCamera>();
+            Engine.RunFrame();
+            var car = new GameObject("Car").AddComponent<VehicleActor>();
+            try
+            {
+                camera.ChangeTargetVehicleActor(car);
+                PauseManager.Instance.PauseGame();
+                Assert.True(camera.Paused);
+            }
+            finally
+            {
+                PauseManager.Instance.ResumeGame();
+                Object.DestroyImmediate(camera.gameObject);
+                Object.DestroyImmediate(car.gameObject);
+            }
+        }
+
+        /// <summary>A marker of the given kind on an inactive object, at the given spline time.</summary>
+        private static T Marker<T>(float splineTime) where T : IRaceMarker
+        {
+            var gameObject = new GameObject(typeof(T).Name);
+            gameObject.SetActive(false);
+            T marker = gameObject.AddComponent<T>();
+            marker.LoadTime(splineTime);
+            return marker;
+        }
+
+        // A roundabout race whose start is at the end of the spline (time 1): the pivot is the last marker, and the
+        // sequence goes out to it and back, one entry short of the start, which the next lap begins with.
+        [Fact]
+        public void RoundaboutSequenceWithTheStartAtTheSplinesEndGoesOutAndBack()
+        {
+            Engine.Reset();
+            var settingsObject = new GameObject("RaceModeSettings");
+            settingsObject.SetActive(false);
+            RaceModeSettings settings = Drasario.Player.SceneFile.Set(settingsObject.AddComponent<RaceModeSettings>(),
+                ("_routeMode", RouteMode.RoundaboutLoop));
+            var chronoObject = new GameObject("RaceChrono");
+            chronoObject.SetActive(false);
+            RaceChrono chrono = chronoObject.AddComponent<RaceChrono>();
+            chrono.RaceModeSettings = settings;
+            RaceStart start = Marker<RaceStart>(1f);
+            RaceCheckpoint first = Marker<RaceCheckpoint>(0.3f);
+            RaceCheckpoint second = Marker<RaceCheckpoint>(0.6f);
+            chrono.Markers.AddRange(new IRaceMarker[] { start, first, second });
+
+            chrono.ComputeCheckpointSequence();
+
+            Assert.Equal(new IRaceMarker[] { start, first, second, first }, chrono.CheckpointSequence);
         }
     }
 }
