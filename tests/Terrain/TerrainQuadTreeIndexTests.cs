@@ -1,3 +1,4 @@
+using Drasario.Serialization;
 using Drasario.Terrain;
 using Xunit;
 
@@ -21,6 +22,19 @@ namespace Drasario.Tests.Terrain
         {
             Assert.Equal(4, TerrainHelpers.GetTerrainLODCount(5, 3));
             Assert.Equal(8, TerrainHelpers.GetEncompassingPowOf2SideSize(5, 3));
+        }
+
+        [Fact]
+        public void AQuadTreeNodeReadsBackWhatItWrote()
+        {
+            // The reader expects a normal map flag after the albedo one, so the writer must emit it too.
+            var node = new TerrainBigFileQuadTreeNode();
+            Assert.True(BinaryEncoder.SerializeAll(256, ref node, "Node", out byte[] bytes));
+
+            var read = new TerrainBigFileQuadTreeNode();
+            Assert.True(BinaryDecoder.SerializeAll(bytes, ref read, "Node"));
+            Assert.True(BinaryEncoder.SerializeAll(256, ref read, "Node", out byte[] again));
+            Assert.Equal(bytes, again);
         }
     }
 }
