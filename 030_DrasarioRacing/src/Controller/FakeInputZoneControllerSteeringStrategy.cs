@@ -67,11 +67,11 @@ namespace Drasario.Racing.Controller
             // The factors are computed before the zone switch, so the input ring buffer receives a
             // sample every call, even when steering already matches the input.
             var factorInputDelta = ComputeInputDeltaVelocityFactor(rawHorizontalInput, absSteering);
-            var factorInputSteeringDeltaLowSpeed = ComputeInputSteeringDeltaLowSpeedVelocityFactor(rawHorizontalInput, absSteering, vehicleSpeed);
-            var factorInputSteeringDeltaHighSpeed = ComputeInputSteeringDeltaHighSpeedVelocityFactor(rawHorizontalInput, absSteering, vehicleSpeed);
+            var factorInputSteeringDeltaLowSpeed = ComputeInputSteeringDeltaLowSpeedVelocityFactor(rawHorizontalInput, steeringPosition, vehicleSpeed);
+            var factorInputSteeringDeltaHighSpeed = ComputeInputSteeringDeltaHighSpeedVelocityFactor(rawHorizontalInput, steeringPosition, vehicleSpeed);
             // The drift coefficient is fixed at 0, so the counter-steer curve is only ever sampled
             // at 0.
-            var factorDriftCoef = ComputeCounterSteeringVelocityFactor(0.0f, rawHorizontalInput, absSteering);
+            var factorDriftCoef = ComputeCounterSteeringVelocityFactor(0.0f, rawHorizontalInput, steeringPosition);
             // sensitivityFactor is still 1 here; the value the zone handlers assign later is
             // applied to the step below.
             var factorAngleRate = factorInputDelta * factorInputSteeringDeltaLowSpeed * factorInputSteeringDeltaHighSpeed * factorDriftCoef * sensitivityFactor;
