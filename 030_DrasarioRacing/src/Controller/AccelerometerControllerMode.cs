@@ -9,11 +9,17 @@ namespace Drasario.Racing.Controller
     {
         /// <summary>
         /// Accelerometer mode only works with a touch vehicle module. With any other module type
-        /// the cast gives null and the assignment throws.
+        /// the cast gives null and the method returns false.
         /// </summary>
         public override bool TryApplyControllerMode(IControllerModule gameControllerModule)
         {
-            (gameControllerModule as TouchVehicleControllerModule).CurrentSteeringControlType = TouchVehicleControllerModule.SteeringControlType.Accelerometer;
+            var touchModule = gameControllerModule as TouchVehicleControllerModule;
+            if (touchModule == null)
+            {
+                return false;
+            }
+
+            touchModule.CurrentSteeringControlType = TouchVehicleControllerModule.SteeringControlType.Accelerometer;
             return true;
         }
     }  

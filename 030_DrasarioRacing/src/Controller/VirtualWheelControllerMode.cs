@@ -9,11 +9,17 @@ namespace Drasario.Racing.Controller
     {
         /// <summary>
         /// Virtual wheel mode only works with a touch vehicle module. With any other module type
-        /// the cast gives null and the assignment throws.
+        /// the cast gives null and the method returns false.
         /// </summary>
         public override bool TryApplyControllerMode(IControllerModule gameControllerModule)
         {
-            (gameControllerModule as TouchVehicleControllerModule).CurrentSteeringControlType = TouchVehicleControllerModule.SteeringControlType.VirtualWheel;
+            var touchModule = gameControllerModule as TouchVehicleControllerModule;
+            if (touchModule == null)
+            {
+                return false;
+            }
+
+            touchModule.CurrentSteeringControlType = TouchVehicleControllerModule.SteeringControlType.VirtualWheel;
             return true;
         }
     }
