@@ -115,5 +115,38 @@ namespace Drasario.Tests.Racing
 
             Assert.Equal(new IRaceMarker[] { start, first, second, first }, chrono.CheckpointSequence);
         }
+
+        [Fact]
+        public void DecalChangeForANonBodyTargetLeavesTheRenderersAlone()
+        {
+            Engine.Reset();
+            var root = new GameObject("Actor");
+            var part = new GameObject("Part");
+            part.transform.SetParent(root.transform, false);
+            part.AddComponent<MeshRenderer>();
+            try
+            {
+                // Only the body (target 0) has a decal filter; another target changes nothing.
+                Assert.Null(Record.Exception(() => VehicleActorCustomizationHelper.ChangeDecalTexture(root, 1, null)));
+            }
+            finally
+            {
+                Object.DestroyImmediate(root);
+            }
+        }
+
+        [Fact]
+        public void BuildParametersFromSaveDataCloneWithTheirName()
+        {
+            var parameters = new VehicleActorBuildParameters(null, null, "Perfshop Actor", new Vector3(1, 2, 3), Vector3.zero, false,
+                null, null, IVehicleActorNetworkModule.NetworkInitializationParameters.INVALID, null);
+
+            var clone = (VehicleActorBuildParameters)parameters.Clone();
+
+            Assert.NotSame(parameters, clone);
+            Assert.Null(clone.RacerData);
+            Assert.Equal(parameters.Name, clone.Name);
+            Assert.Equal(new Vector3(1, 2, 3), clone.SpawnPosition);
+        }
     }
 }
