@@ -66,5 +66,24 @@ namespace Drasario.Tests.RoadGraph
             // Distances run from the start location, not from its arc's node.
             Assert.Equal(a0.Length - start.BezierLength + a1.Length, finder.GetDistance(n2), 3);
         }
+
+        [Fact]
+        public void ANodeStoppedAtTheDistanceLimitIsVisitedWhenAShorterRouteReachesIt()
+        {
+            var graph = new Graph();
+            RoadNode n0 = Node(graph, 0f, 0f), n1 = Node(graph, 10f, 10f), n2 = Node(graph, 20f, 0f), n3 = Node(graph, 30f, 0f);
+            // Listed first at n0, and made long by its wide tangents: n2 is first reached past the limit.
+            RoadArc detour = Arc(graph, n0, n2);
+            detour.TangentInLength = 60f;
+            detour.TangentOutLength = -60f;
+            RoadArc a0 = Arc(graph, n0, n1), a1 = Arc(graph, n1, n2), a2 = Arc(graph, n2, n3);
+
+            var recorder = new DistanceRecorder<RoadNode, RoadArc>(graph);
+            recorder.MaxDistance = (a0.Length + a1.Length + detour.Length) * 0.5f;
+            recorder.Start(n0);
+
+            Assert.Equal(a0.Length + a1.Length, recorder.GetDistance(n2), 3);
+            Assert.True(recorder.HasDistance(n3));
+        }
 }
 }
