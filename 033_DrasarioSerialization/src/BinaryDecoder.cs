@@ -39,7 +39,7 @@ namespace Drasario.Serialization {
         public static bool SerializeAll<T>( BinaryDecoder serializer, byte[] data, ref T obj, string key, byte parentDataVersion = 0 ) where T: ISerializable
         {
             // Data is attached only for this call and cleared afterwards, so a shared decoder does
-            // not keep the buffer alive; an exception in the read skips both the clear and Close.
+            // not keep the buffer alive; an exception in the read skips the clear.
             serializer.Data = data;
             var isSerialized = SerializeAll( serializer, ref obj, key, parentDataVersion );
             serializer.Data = null;
@@ -57,10 +57,16 @@ namespace Drasario.Serialization {
                 return false;
             }
 
-            // Close is not reached if the object's Serialize throws, which leaves _reader set and
-            // makes the next Open on this instance return false.
-            serializer.SerializeObject(ref obj, key, parentDataVersion);
-            serializer.Close();
+            // Close runs even if the object's Serialize throws, so the next Open on this instance
+            // can read again.
+            try
+            {
+                serializer.SerializeObject(ref obj, key, parentDataVersion);
+            }
+            finally
+            {
+                serializer.Close();
+            }
             return true;
         }
 
@@ -78,7 +84,15 @@ namespace Drasario.Serialization {
 
             // The version byte is always the first value in the stream, so it must be read here
             // before any caller reads fields; GetCurrentVersion returns it afterwards.
-            this.Serialize( ref _currentVersion, KEY_VERSION );
+            try
+            {
+                this.Serialize( ref _currentVersion, KEY_VERSION );
+            }
+            catch
+            {
+                Close();
+                throw;
+            }
 
             return true;
 		}

@@ -189,8 +189,16 @@ namespace Drasario.Serialization
             _reader.CloseInput = false;
             // Moves onto the StartObject token of the root. Every later read assumes the reader
             // sits on the token just before the next property name.
-            _reader.Read(); // Start {
-            Serialize(ref _currentVersion, KEY_VERSION);
+            try
+            {
+                _reader.Read(); // Start {
+                Serialize(ref _currentVersion, KEY_VERSION);
+            }
+            catch
+            {
+                Close();
+                throw;
+            }
             return true;
         }
 

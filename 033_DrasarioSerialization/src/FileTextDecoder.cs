@@ -69,8 +69,14 @@ namespace Drasario.Serialization
             {
                 return false;
             }
-            serializer.SerializeObject(ref obj, key, parentDataVersion);
-            serializer.Close();
+            try
+            {
+                serializer.SerializeObject(ref obj, key, parentDataVersion);
+            }
+            finally
+            {
+                serializer.Close();
+            }
             return true;
         }
 
@@ -83,7 +89,15 @@ namespace Drasario.Serialization
             _stream = new StreamReader(_filePath);
             // Reads into _currentVersion, so objects read later see the file's version rather than
             // this reader's own.
-            Serialize(ref _currentVersion, KEY_VERSION);
+            try
+            {
+                Serialize(ref _currentVersion, KEY_VERSION);
+            }
+            catch
+            {
+                Close();
+                throw;
+            }
             return true;
         }
 

@@ -113,10 +113,15 @@ namespace Drasario.Serialization
             {
                 return false;
             }
-            // If this throws, Close is never reached and the stack keeps its tokens, so this
-            // decoder's later Open calls return false until Close is called.
-            serializer.SerializeObject<T>(ref obj, key, parentDataVersion);
-            serializer.Close();
+            // Close runs even if this throws, so the stack is emptied and later Open calls work.
+            try
+            {
+                serializer.SerializeObject<T>(ref obj, key, parentDataVersion);
+            }
+            finally
+            {
+                serializer.Close();
+            }
             return true;
         }
 
@@ -140,8 +145,17 @@ namespace Drasario.Serialization
             // when the decoder is reused.
             if (CurrentTokenHasKey(KEY_VERSION))
             {
-                // Read as a byte, so a version outside 0..255 throws during the conversion.
-                Serialize(ref _currentVersion, KEY_VERSION);
+                // Read as a byte, so a version outside 0..255 throws during the conversion; the
+                // stack is then emptied so the decoder can be opened again.
+                try
+                {
+                    Serialize(ref _currentVersion, KEY_VERSION);
+                }
+                catch
+                {
+                    Close();
+                    throw;
+                }
             }
             return true;
         }
