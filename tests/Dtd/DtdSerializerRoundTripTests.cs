@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Drasario.Common;
 using Drasario.Serialization;
@@ -42,6 +43,46 @@ namespace Drasario.Tests.Dtd
             Assert.Equal(2, back.Child.Count);
             Assert.Equal("child", back.Child.Name);
             Assert.Null(back.Child.Child);
+        }
+
+        private class Bytes : ISerializable
+        {
+            public byte[] Data = new byte[3];
+
+            public void Serialize(ISerializer serializer, byte parentDataVersion = 0)
+            {
+                Span<byte> span = Data;
+                serializer.Serialize(ref span, "data");
+            }
+        }
+
+        [Fact]
+        public void BytesWrittenFromASpanReadBackIntoASpanInOrder()
+        {
+            var written = new Bytes { Data = new byte[] { 3, 1, 4 } };
+            Assert.True(JsonEncoder.SerializeAll(ref written, "bytes", out string json));
+
+            var read = new Bytes();
+            Assert.True(FastJsonDecoder.SerializeAll(new FastJsonDecoder(), json, ref read, "bytes"));
+
+            Assert.Equal(new byte[] { 3, 1, 4 }, read.Data);
+        }
+
+        [Fact]
+        public void AFastJsonDecoderThatFailedOnMalformedDataReadsTheNextDocument()
+        {
+            var written = new Bytes { Data = new byte[] { 3, 1, 4 } };
+            JsonEncoder.SerializeAll(ref written, "bytes", out string json);
+            var decoder = new FastJsonDecoder();
+
+            Assert.ThrowsAny<Exception>(() =>
+            {
+                var bad = new Bytes();
+                FastJsonDecoder.SerializeAll(decoder, json.Replace("[", "{").Replace("]", "}"), ref bad, "bytes");
+            });
+            var read = new Bytes();
+            Assert.True(FastJsonDecoder.SerializeAll(decoder, json, ref read, "bytes"));
+            Assert.Equal(new byte[] { 3, 1, 4 }, read.Data);
         }
     }
 }
