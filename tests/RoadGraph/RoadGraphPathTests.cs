@@ -1,3 +1,4 @@
+using System.Linq;
 using Drasario.RoadGraph;
 using Graph = Drasario.RoadGraph.RoadGraph;
 using UnityEngine;
@@ -84,6 +85,26 @@ namespace Drasario.Tests.RoadGraph
 
             Assert.Equal(a0.Length + a1.Length, recorder.GetDistance(n2), 3);
             Assert.True(recorder.HasDistance(n3));
+        }
+
+        private class Recorder : TurnsRecorder<RoadNode, RoadArc>
+        {
+            public override int GetConnectionCount(RoadArc arc) { return 2; }
+        }
+
+        [Fact]
+        public void AClosedLoopBecomesOnePathWithEachArcOnce()
+        {
+            var graph = new Graph();
+            RoadNode n0 = Node(graph, 0f, 0f), n1 = Node(graph, 40f, 0f), n2 = Node(graph, 20f, 40f);
+            RoadArc a0 = Arc(graph, n0, n1), a1 = Arc(graph, n1, n2), a2 = Arc(graph, n2, n0);
+
+            var recorder = new Recorder();
+            recorder.ComputePaths(graph);
+
+            Assert.Single(recorder.Paths);
+            Assert.Equal(3, recorder.Paths[0].Arcs.Count);
+            Assert.Equal(new[] { a0, a1, a2 }, recorder.Paths[0].Arcs.OrderBy(arc => arc.Index));
         }
 }
 }
