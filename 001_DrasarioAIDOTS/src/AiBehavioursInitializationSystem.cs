@@ -47,7 +47,7 @@ namespace Drasario.Ai.DOTS {
                     Dependency.Complete();
                 }
 
-                _jobCallbacks.Clear();
+                _jobCallbacks.RemoveRange(0, jobCount);
             }
 
             if (null != _nextUpdateJobCallbacks && _nextUpdateJobCallbacks.Count > 0) {

@@ -46,8 +46,8 @@ namespace Drasario.Ai.DOTS
                     Dependency = JobHandle.CombineDependencies(Dependency, _jobCallbacks[i](Dependency));
                 }
 
-                // Callbacks added after this point wait for the next update.
-                _jobCallbacks.Clear();
+                // Callbacks added during the loop stay queued for the next update.
+                _jobCallbacks.RemoveRange(0, jobCount);
             }
         }
 
