@@ -1,6 +1,8 @@
 using Drasario.Physics.Dynamics;
 using Unity.Entities;
 using Unity.Mathematics;
+using Unity.Physics;
+using Unity.Transforms;
 using Xunit;
 
 namespace Drasario.Tests.Physics
@@ -46,6 +48,32 @@ namespace Drasario.Tests.Physics
 
             Assert.Equal(3f, dynamics.Velocity.y, 4);
             blob.Dispose();
+        }
+
+        // The pause menu pauses the game through the pause manager: a teleport request made
+        // meanwhile stays on its car and is applied on the first update after resuming.
+        [Fact]
+        public void TeleportRequestWaitsWhileTheGameIsPaused()
+        {
+            using var world = new World("teleport");
+            world.GetOrCreateSystemManaged<EndFixedStepSimulationEntityCommandBufferSystem>();
+            var teleportSystem = world.CreateSystem<TeleportDynamicsSystem>();
+            var entityManager = world.EntityManager;
+            Entity car = entityManager.CreateEntity();
+            entityManager.AddComponent<Drasario.DOTS.ActivateTag>(car);
+            entityManager.AddComponentData(car, LocalTransform.FromPositionRotationScale(float3.zero, quaternion.identity, 1f));
+            entityManager.AddComponentData(car, new LocalToWorld { Value = float4x4.identity });
+            entityManager.AddComponentData(car, new PhysicsVelocity());
+            entityManager.AddComponentData(car, new DynamicsComponentData { NativeDynamics = new NativeDynamics(car) });
+            entityManager.AddComponentData(car, new TeleportDynamicsComponentData { TargetPosition = new float3(10f, 0f, 0f), TargetRotation = quaternion.identity });
+
+            TrueSingleton<Drasario.Common.PauseManager>.Instance.PauseGame();
+            teleportSystem.Update(world.Unmanaged);
+            Assert.Equal(0f, entityManager.GetComponentData<LocalTransform>(car).Position.x);
+
+            TrueSingleton<Drasario.Common.PauseManager>.Instance.ResumeGame();
+            teleportSystem.Update(world.Unmanaged);
+            Assert.Equal(10f, entityManager.GetComponentData<LocalTransform>(car).Position.x);
         }
     }
 }
