@@ -49,5 +49,17 @@ namespace Drasario.Tests.RacingLine
             Application.logMessageReceived -= onLog;
             Assert.Equal("", errors);
         }
+
+        // The AI's path takes the racing line's data points and zones by their link count from the
+        // path's first link (PathRequests.AddDataPointFromRacingLine): on a loop of ten links, the
+        // first link counts five from link five, and its start, half a link back, counts nine.
+        [Fact]
+        public void ShiftingALinkBehindTheOriginWrapsRoundTheLoop()
+        {
+            Assert.Equal(5, RacingLineRegistrationData.FIRST.ShiftByNodeAndRatio(5, 0f, 10).linkId.value);
+            var halfBack = RacingLineRegistrationData.FIRST.ShiftByNodeAndRatio(0, 0.5f, 10);
+            Assert.Equal(9, halfBack.linkId.value);
+            Assert.Equal(0.5f, halfBack.longitudinalRegistration, 3);
+        }
     }
 }
