@@ -108,17 +108,15 @@ namespace Drasario.Racing.Game.VehiclesPlacement
             var racingLineDataContainer = racingLineManagementModule.GetRacingLineDataContainer();
             var racingLine = new RacingLine(racingLineDataContainer);
 
-            ComputeStartSpawnTransform(racerPlacementData.PlacementIndex, roadGraph, racingLine, _settings,
+            return ComputeStartSpawnTransform(racerPlacementData.PlacementIndex, roadGraph, racingLine, _settings,
                 raceMarkerData.Position, out spawnPosition, out spawnEulerAngles);
-
-            return true;
         }
 
         /// <summary>
         /// Builds a road path that ends at the start checkpoint. The racer is then offset back
         /// along that path and sideways within the road limits.
         /// </summary>
-        public static void ComputeStartSpawnTransform(int racerIndex, Drasario.RoadGraph.RoadGraph roadGraph, RacingLine racingLine,
+        public static bool ComputeStartSpawnTransform(int racerIndex, Drasario.RoadGraph.RoadGraph roadGraph, RacingLine racingLine,
             StaggeredRowRaceVehiclesPlacementSettings placementSettings, Vector3 startCheckpointPosition, RacingLineRegistrationData startCheckpointRegistrationData,
             out Vector3 spawnPosition, out Vector3 spawnEulerAngles)
         {
@@ -180,18 +178,20 @@ namespace Drasario.Racing.Game.VehiclesPlacement
                 rightVector.Normalize();
                 spawnPosition = pathItemPosition + rightVector * roadCenterLateralOffset;
                 spawnEulerAngles = transformRoadCenter.rotation.eulerAngles;
+                return true;
             }
             else
             {
                 IDrasarioLogger.LogError<RacingTags.RaceVehiclesPlacementTag>("Failed to traverse the racing line.");
             }
+            return false;
         }
 
         /// <summary>
         /// Registers the checkpoint position on the racing line, preferring the main route, then
         /// computes the pose from that registration.
         /// </summary>
-        public static void ComputeStartSpawnTransform(int racerIndex, Drasario.RoadGraph.RoadGraph roadGraph, RacingLine racingLine,
+        public static bool ComputeStartSpawnTransform(int racerIndex, Drasario.RoadGraph.RoadGraph roadGraph, RacingLine racingLine,
             StaggeredRowRaceVehiclesPlacementSettings placementSettings, Vector3 startCheckpointPosition,
             out Vector3 spawnPosition, out Vector3 spawnEulerAngles)
         {
@@ -214,10 +214,11 @@ namespace Drasario.Racing.Game.VehiclesPlacement
             
             var registrationResult = new RacingLineRegistrationDataResult();
             
+            bool computed = false;
             if (RacingLineRegistrationRequests.TryRegisterOnRacingLine(startCheckpointPosition, racingLine, racingLineRegistrationParameters,
                     out registrationResult))
             {
-                ComputeStartSpawnTransform(racerIndex, roadGraph, racingLine, placementSettings, startCheckpointPosition,
+                computed = ComputeStartSpawnTransform(racerIndex, roadGraph, racingLine, placementSettings, startCheckpointPosition,
                     registrationResult.racingLineRegistrationData, out spawnPosition, out spawnEulerAngles);
             }
             else
@@ -226,6 +227,7 @@ namespace Drasario.Racing.Game.VehiclesPlacement
             }
 
             preferredRoutes.Dispose();
+            return computed;
         }
 
         static float GetDistanceFromStartForRacerIndex(int racerIndex, StaggeredRowRaceVehiclesPlacementSettings placementSettings)
