@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Drasario.Core;
 using Drasario.Core.FileSystem;
 using Drasario.DOTS;
 using Drasario.Player;
@@ -70,6 +71,38 @@ namespace Drasario.Tests.Vehicle
             LinearMotionData at100 = System.Array.Find(motion, data => data.LongitudinalVelocity * 3.6f >= 100f);
             Assert.True(at100.MaxBrakingMeasureWithSteering0_00.LocalAcceleration.z < -9f);
             Assert.True(at100.MaxBrakingMeasureWithSteering1_00.LocalAcceleration.z < -5f);
+        }
+
+        // A vehicle that never reaches 200 km/h has its time to 200 km/h reported as -1: rated on a 30 to 4 s scale, it
+        // gets the lowest rating, the one of 30 s, and not the top one that a time near 0 s would get.
+        [Fact]
+        public void NeverReaching200KmphGetsTheLowestRating()
+        {
+            Engine.Reset();
+            var configuration = (IVehicleStatisticsConfiguration)SceneFile.Asset("Drasario.Racing.Vehicle.Statistics.ImprovedPowerBasedVehicleStatisticsConfiguration",
+                ("_timeTo200Kmph", SceneFile.F(("MinSubPI", 0f), ("MaxSubPI", 1000f), ("MinValue", 30f), ("MaxValue", 4f), ("Weight", 1f))),
+                ("_maxVelocityInKmph", SceneFile.F(("MinSubPI", 0f), ("MaxSubPI", 1000f), ("MinValue", 100f), ("MaxValue", 300f), ("Weight", 0f))),
+                ("_maxSpecificPowerInHP", SceneFile.F(("MinSubPI", 0f), ("MaxSubPI", 1000f), ("MinValue", 50f), ("MaxValue", 500f), ("Weight", 0f))),
+                ("_brakingDistanceFrom200Kmph", SceneFile.F(("MinSubPI", 0f), ("MaxSubPI", 1000f), ("MinValue", 250f), ("MaxValue", 100f), ("Weight", 0f))),
+                ("_velocitySharp", SceneFile.F(("MinSubPI", 0f), ("MaxSubPI", 1000f), ("MinValue", 40f), ("MaxValue", 200f), ("Weight", 0f))),
+                ("_velocityMedium", SceneFile.F(("MinSubPI", 0f), ("MaxSubPI", 1000f), ("MinValue", 40f), ("MaxValue", 200f), ("Weight", 0f))),
+                ("_velocityLarge", SceneFile.F(("MinSubPI", 0f), ("MaxSubPI", 1000f), ("MinValue", 40f), ("MaxValue", 200f), ("Weight", 0f))));
+            var subPIs = new System.Collections.Generic.List<float> { -1f, -1f, -1f };
+
+            float pi = configuration.ComputePI(new TelemetryGenerationComponent(true, 30f, 80f, 200f), ref subPIs);
+
+            Assert.Equal(0f, pi, 3);
+        }
+
+        // The same statistics built twice are equal, and so hash alike: a set keeps one of them.
+        [Fact]
+        public void EqualStatisticsHashAlike()
+        {
+            VehicleStatisticsData Build() => new VehicleStatisticsData(Weight.FromKilograms(1200f), Speed.FromKmh(230f), 6.5f, 21f,
+                300f, Distance.FromMeters(36f), 450f, 520f);
+            var set = new System.Collections.Generic.HashSet<VehicleStatisticsData> { Build(), Build() };
+
+            Assert.Single(set);
         }
     }
 }
