@@ -1,4 +1,5 @@
 using Drasario.Common;
+using Drasario.Player;
 using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.CinemachineCamera;
 using Drasario.Racing.Game;
@@ -147,6 +148,30 @@ namespace Drasario.Tests.Racing
             Assert.Null(clone.RacerData);
             Assert.Equal(parameters.Name, clone.Name);
             Assert.Equal(new Vector3(1, 2, 3), clone.SpawnPosition);
+        }
+
+        // The race start countdown, paused for longer than it lasts: on resume it goes on from where it stood
+        // instead of ending at once.
+        [Fact]
+        public void PausedCountdownDoesNotRunOn()
+        {
+            Engine.Reset();
+            var parameters = ScriptableObject.CreateInstance<RaceCountDownModuleParameters>();
+            SceneFile.Set(parameters, ("_countDownDuration", 4f), ("_allowPause", false));
+            var countDown = new RaceCountDownModule(null, parameters);
+            countDown.StartCountDown();
+            countDown.UpdateCountDown();
+
+            countDown.Pause();
+            for (int frame = 0; frame < 300; frame++)
+            {
+                Engine.RunFrame();
+                Assert.False(countDown.UpdateCountDown());
+            }
+            countDown.Resume();
+            Engine.RunFrame();
+
+            Assert.False(countDown.UpdateCountDown());
         }
     }
 }
