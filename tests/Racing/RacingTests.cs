@@ -1,0 +1,140 @@
+using Drasario.Common;
+using Drasario.Player;
+using Drasario.Racing.Actor.VehicleActor;
+using Drasario.Racing.CinemachineCamera;
+using Drasario.Racing.Game;
+using Drasario.Racing.Markers;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Drasario.Tests.Racing
+{
+    /// <summary>
+    /// The racing part's own rules: a racing camera's pause, the roundabout checkpoint sequence, an actor's decals and
+    /// build parameters, and the start countdown's pause.
+    /// </summary>
+    [Collection("Engine")]
+    public class RacingTests
+    {
+        /// <summary>A racing camera that shows whether the pause manager has paused it.</summary>
+        private sealed class PauseProbeCamera : CinemachineRacingCamera
+        {
+            public bool Paused => IsPaused;
+        }
+
+        // A racing camera running before its car is set (a racer's view given its car later): it stays registered with
+        // the pause manager, so the race's pause stops its updates.
+        [Fact]
+        public void RacingCameraGivenItsCarLaterStillPausesWithTheGame()
+        {
+            Engine.Reset();
+            var camera = new GameObject("RacingCamera").AddComponent<PauseProbeCamera>();
+            Engine.RunFrame();
+            var car = new GameObject("Car").AddComponent<VehicleActor>();
+            try
+            {
+                camera.ChangeTargetVehicleActor(car);
+                PauseManager.Instance.PauseGame();
+                Assert.True(camera.Paused);
+            }
+            finally
+            {
+                PauseManager.Instance.ResumeGame();
+                Object.DestroyImmediate(camera.gameObject);
+                Object.DestroyImmediate(car.gameObject);
+            }
+        }
+
+        /// <summary>A marker of the given kind on an inactive object, at the given spline time.</summary>
+        private static T Marker<T>(float splineTime) where T : IRaceMarker
+        {
+            var gameObject = new GameObject(typeof(T).Name);
+            gameObject.SetActive(false);
+            T marker = gameObject.AddComponent<T>();
+            marker.LoadTime(splineTime);
+            return marker;
+        }
+
+        // A roundabout race whose start is at the end of the spline (time 1): the pivot is the last marker, and the
+        // sequence goes out to it and back, one entry short of the start, which the next lap begins with.
+        [Fact]
+        public void RoundaboutSequenceWithTheStartAtTheSplinesEndGoesOutAndBack()
+        {
+            Engine.Reset();
+            var settingsObject = new GameObject("RaceModeSettings");
+            settingsObject.SetActive(false);
+            RaceModeSettings settings = Drasario.Player.SceneFile.Set(settingsObject.AddComponent<RaceModeSettings>(),
+                ("_routeMode", RouteMode.RoundaboutLoop));
+            var chronoObject = new GameObject("RaceChrono");
+            chronoObject.SetActive(false);
+            RaceChrono chrono = chronoObject.AddComponent<RaceChrono>();
+            chrono.RaceModeSettings = settings;
+            RaceStart start = Marker<RaceStart>(1f);
+            RaceCheckpoint first = Marker<RaceCheckpoint>(0.3f);
+            RaceCheckpoint second = Marker<RaceCheckpoint>(0.6f);
+            chrono.Markers.AddRange(new IRaceMarker[] { start, first, second });
+
+            chrono.ComputeCheckpointSequence();
+
+            Assert.Equal(new IRaceMarker[] { start, first, second, first }, chrono.CheckpointSequence);
+        }
+
+        [Fact]
+        public void DecalChangeForANonBodyTargetLeavesTheRenderersAlone()
+        {
+            Engine.Reset();
+            var root = new GameObject("Actor");
+            var part = new GameObject("Part");
+            part.transform.SetParent(root.transform, false);
+            part.AddComponent<MeshRenderer>();
+            try
+            {
+                // Only the body (target 0) has a decal filter; another target changes nothing.
+                Assert.Null(Record.Exception(() => VehicleActorCustomizationHelper.ChangeDecalTexture(root, 1, null)));
+            }
+            finally
+            {
+                Object.DestroyImmediate(root);
+            }
+        }
+
+        [Fact]
+        public void BuildParametersFromSaveDataCloneWithTheirName()
+        {
+            var parameters = new VehicleActorBuildParameters(null, null, "Perfshop Actor", new Vector3(1, 2, 3), Vector3.zero, false,
+                null, null, IVehicleActorNetworkModule.NetworkInitializationParameters.INVALID, null);
+
+            var clone = (VehicleActorBuildParameters)parameters.Clone();
+
+            Assert.NotSame(parameters, clone);
+            Assert.Null(clone.RacerData);
+            Assert.Equal(parameters.Name, clone.Name);
+            Assert.Equal(new Vector3(1, 2, 3), clone.SpawnPosition);
+        }
+
+        // The race start countdown, paused for longer than it lasts: on resume it goes on from where it stood
+        // instead of ending at once.
+        [Fact]
+        public void PausedCountdownDoesNotRunOn()
+        {
+            Engine.Reset();
+            var parameters = ScriptableObject.CreateInstance<RaceCountDownModuleParameters>();
+            SceneFile.Set(parameters, ("_countDownDuration", 4f), ("_allowPause", false));
+            var countDown = new RaceCountDownModule(null, parameters);
+            countDown.StartCountDown();
+            countDown.UpdateCountDown();
+
+            countDown.Pause();
+            for (int frame = 0; frame < 300; frame++)
+            {
+                Engine.RunFrame();
+                Assert.False(countDown.UpdateCountDown());
+            }
+            countDown.Resume();
+            Engine.RunFrame();
+
+            Assert.False(countDown.UpdateCountDown());
+        }
+    }
+}
