@@ -443,7 +443,7 @@ namespace Drasario.Physics
                                 var observersByLayer = _triggerTagEnterEventObservers[i];
                                 if (observersByLayer != null)
                                 {
-                                    foreach (var observer in observersByLayer)
+                                    foreach (var observer in observersByLayer.ToArray())
                                     {
                                         try
                                         {
@@ -464,7 +464,7 @@ namespace Drasario.Physics
                 case EventOverlapState.Stay:
                     if (_triggerAuthoringToTriggerStayEventObservers.TryGetValue(triggerAuthoring, out var observers2))
                     {
-                        foreach (var observer in observers2)
+                        foreach (var observer in observers2.ToArray())
                         {
                             try
                             {
@@ -487,7 +487,7 @@ namespace Drasario.Physics
                                 var observersByLayer = _triggerTagStayEventObservers[i];
                                 if (observersByLayer != null)
                                 {
-                                    foreach (var observer in observersByLayer)
+                                    foreach (var observer in observersByLayer.ToArray())
                                     {
                                         try
                                         {
@@ -507,7 +507,7 @@ namespace Drasario.Physics
                 case EventOverlapState.Exit:
                     if (_triggerAuthoringToTriggerExitEventObservers.TryGetValue(triggerAuthoring, out var observers3))
                     {
-                        foreach (var observer in observers3)
+                        foreach (var observer in observers3.ToArray())
                         {
                             try
                             {
@@ -530,7 +530,7 @@ namespace Drasario.Physics
                                 var observersByLayer = _triggerTagExitEventObservers[i];
                                 if (observersByLayer != null)
                                 {
-                                    foreach (var observer in observersByLayer)
+                                    foreach (var observer in observersByLayer.ToArray())
                                     {
                                         try
                                         {
