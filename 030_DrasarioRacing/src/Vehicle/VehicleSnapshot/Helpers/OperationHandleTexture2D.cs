@@ -27,9 +27,8 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot.Helpers
 
         public void Dispose()
         {
-            // Releases only a valid handle that holds a texture, so a failed load is never
-            // released here.
-            if (_asyncOperationHandle.IsValid() && _asyncOperationHandle.Result != null)
+            // Releases any valid handle, so a load still running or failed is released too.
+            if (_asyncOperationHandle.IsValid())
             {
                 Addressables.Release(_asyncOperationHandle);
             }
