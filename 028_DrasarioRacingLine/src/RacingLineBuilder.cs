@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -459,7 +460,7 @@ namespace Drasario.RacingLine
 			{
 				_task.Wait();
 			}
-			catch (AggregateException e) when (e.InnerException is OperationCanceledException)
+			catch (AggregateException e) when (e.InnerExceptions.All(x => x is OperationCanceledException))
 			{
 				// A task cancelled before it began never ran its delegate.
 			}
