@@ -70,7 +70,7 @@ namespace Drasario.Racing.Camera
             RaycastInput input = new RaycastInput()
             {
                 Start = origin,
-                End = lookAtPosition + cameraDirection,
+                End = cameraState.CorrectedPosition,
                 Filter = _collisionFilter,
             };
 
@@ -82,7 +82,7 @@ namespace Drasario.Racing.Camera
 
                 // The camera is placed at the hit fraction of the ray from its origin to the
                 // camera.
-                Vector3 correctedPos = origin + (lookAtPosition + cameraDirection - origin) * fraction;
+                Vector3 correctedPos = origin + (cameraState.CorrectedPosition - origin) * fraction;
                 _deltaPosition = correctedPos - cameraState.CorrectedPosition;
                 cameraState.PositionCorrection = _deltaPosition;
             }
