@@ -86,7 +86,7 @@ namespace Drasario.TrackNetwork
             var transform = gameObject.transform;
             transform.parent = Block.Transform;
             transform.localPosition = position;
-            transform.rotation = rotation;
+            transform.localRotation = rotation;
             transform.localScale = scale;
             return instance;
         }
