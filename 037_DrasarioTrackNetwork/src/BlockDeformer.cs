@@ -161,9 +161,9 @@ namespace Drasario.TrackNetwork
         public SubBlocks GetCache(Track track, GameObject gameObject, BlockModel parentModel, bool isBridgeOrTunnel)
         {
             // The key starts from the parent model's deform settings, so the same object under
-            // different parents gets its own entry. IsBridgeOrTunnel is not reset here and keeps
-            // its last value.
+            // different parents gets its own entry. IsBridgeOrTunnel is set from the given flag.
             _blockDataCache._SetGameObject(gameObject);
+            _blockDataCache.IsBridgeOrTunnel = isBridgeOrTunnel;
             if (parentModel != null)
             {
                 _blockDataCache.DeformFlags = parentModel.DeformFlags;
