@@ -78,7 +78,7 @@ namespace Drasario.TrackNetwork
 			
 			if (targetBlock != null)
 			{
-				BlockLinkGraph.AddLink(targetBlock, block);
+				BlockLinkGraph.AddLink(block, targetBlock);
 			}
 			
 			block.Track = Track;
