@@ -552,8 +552,8 @@ namespace Drasario.TrackNetwork
 				// node, so a neighbour's widths there are not overwritten.
 				if(!hasArcs)
 				{
-					blockSplineArc.TargetNode.LeftRoadWidth = blockSplineArc.SourceNode.LeftRoadWidth;
-					blockSplineArc.TargetNode.RightRoadWidth = blockSplineArc.SourceNode.RightRoadWidth;
+					blockSplineArc.TargetNode.LeftRoadWidth = -bounds.road1.min.x;
+					blockSplineArc.TargetNode.RightRoadWidth = bounds.road1.max.x;
 					blockSplineArc.TargetNode.LeftRoadSideWidth = blockSplineArc.SourceNode.LeftRoadSideWidth;
 					blockSplineArc.TargetNode.RightRoadSideWidth = blockSplineArc.SourceNode.RightRoadSideWidth;
 
