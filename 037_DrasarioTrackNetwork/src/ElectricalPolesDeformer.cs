@@ -204,7 +204,7 @@ namespace Drasario.TrackNetwork
                     cache.MeshData.ToMesh(cache.Mesh);
                 }
 
-                _cache.Add(source, cache);
+                _cache[source] = cache;
             }
             else if (cache == null)
             {
