@@ -131,12 +131,12 @@ namespace Drasario.TrackNetwork
             }
 
             List<LandscapeArea> linkedLandscapeAreas;
-            // The match is by block Index, but the read and the add below use the dictionary's own
-            // key equality; a different Block instance with the same Index makes the indexer look
-            // up by that equality.
-            if (new List<Block>(_blocksToLandscapeAreas.Keys).Exists(b => b.Index == block.Index))
+            // The match is by block Index, and the read below uses the key that matched, so a
+            // different Block instance with the same Index shares the existing entry.
+            Block existingBlock = new List<Block>(_blocksToLandscapeAreas.Keys).Find(b => b.Index == block.Index);
+            if (existingBlock != null)
             {
-                linkedLandscapeAreas = _blocksToLandscapeAreas[block];
+                linkedLandscapeAreas = _blocksToLandscapeAreas[existingBlock];
                 // Keeps each area at most once per block, so a repeated link does nothing.
                 if (!linkedLandscapeAreas.Exists(landscapeArea.Equals))
                 {
