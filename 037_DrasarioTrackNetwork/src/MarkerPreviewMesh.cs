@@ -62,8 +62,8 @@ namespace Drasario.TrackNetwork
             {
                 float offset = (_isDirectionReversed ? -1 : 1) * ComputeDirectionMarkerTimeOffset();
                 // The arrow sits at the first marker's time shifted by the offset; % 1 wraps a
-                // forward shift past 1 back to the start, but a negative shift stays negative.
-                _startDirectionMarker.Time = (_markers[0].Time + offset) %1;
+                // forward shift past 1 back to the start, and adding 1 wraps a negative shift to the end.
+                _startDirectionMarker.Time = ((_markers[0].Time + offset) % 1 + 1) % 1;
                 _startDirectionMarker.TryIntegrateMarker(vertices, globalTimes, _isDirectionReversed);
             }
         }
@@ -71,7 +71,7 @@ namespace Drasario.TrackNetwork
         public Mesh CreateMarkerMesh(float widthScale = 1f)
         {
             _mesh = new Mesh();
-            // Both overloads write to _mesh; the ref parameter is not used.
+            // The ref overload fills the mesh it is given, here _mesh.
             CreateMarkerMesh(ref _mesh, widthScale);
             return _mesh;
         }
@@ -119,12 +119,12 @@ namespace Drasario.TrackNetwork
                 {
                     TrackPreviewMeshGenerator.ScaleWidth(widthScale, ref vertices);
                 }
-                _mesh.vertices = vertices;
-                _mesh.uv = uvs;
-                _mesh.triangles = indices;
+                mesh.vertices = vertices;
+                mesh.uv = uvs;
+                mesh.triangles = indices;
 
-                _mesh.RecalculateNormals();
-                _mesh.RecalculateBounds();
+                mesh.RecalculateNormals();
+                mesh.RecalculateBounds();
             }
         }
 
@@ -136,7 +136,7 @@ namespace Drasario.TrackNetwork
         }
 
         /// <summary>
-        /// Same quad layout as one marker; writes to _directionMesh, not to the mesh argument.
+        /// Same quad layout as one marker; writes to the mesh argument.
         /// </summary>
         public void CreateDirectionMarkerMesh(ref Mesh mesh, float widthScale = 1f)
         {
@@ -168,12 +168,12 @@ namespace Drasario.TrackNetwork
                 {
                     TrackPreviewMeshGenerator.ScaleWidth(widthScale, ref vertices);
                 }
-                _directionMesh.vertices = vertices;
-                _directionMesh.uv = uvs;
-                _directionMesh.triangles = indices;
+                mesh.vertices = vertices;
+                mesh.uv = uvs;
+                mesh.triangles = indices;
 
-                _directionMesh.RecalculateNormals();
-                _directionMesh.RecalculateBounds();
+                mesh.RecalculateNormals();
+                mesh.RecalculateBounds();
             }
         }
         #endregion Public methods
