@@ -432,7 +432,7 @@ namespace Drasario.TrackNetwork
         {
             return await Task.Run(() =>
             {
-                DeformInternal(model, deformer, meshData, instanceMeshData, transition, scale, fixe, tile, part, ignoreTangent);
+                DeformInternal(model, deformer, meshData, instanceMeshData, transition, scale, fixe, tile, part, ignoreTangent).Complete();
                 return instanceMeshData;
             });
         }
