@@ -75,8 +75,8 @@ namespace Drasario.TrackNetwork
         }
 
         /// <summary>
-        /// GetOrAddComponent reuses an existing manager, so Create can run again on the same one
-        /// and subscribe its events a second time.
+        /// GetOrAddComponent reuses an existing manager, so Create can run again on the same one;
+        /// it removes its event handlers before adding them again.
         /// </summary>
         static void PreDeformTrack(Track track, DeformContext context)
         {
@@ -94,6 +94,7 @@ namespace Drasario.TrackNetwork
         {
             // Block.PostInstallEvent is static, so this instance hears installs from every track
             // until OnDestroy unsubscribes it.
+            Block.PostInstallEvent -= BlockPostInstallEvent;
             Block.PostInstallEvent += BlockPostInstallEvent;
             _installedBlocks = new List<int>(track.Blocks.Count);
 
@@ -110,6 +111,7 @@ namespace Drasario.TrackNetwork
             //Track envelope + return to pits
             _agentManager.MaxDistance = 300f;
 
+            TrackPlugin.Proxy.PauseRaceEvent -= PauseRaceEvent;
             TrackPlugin.Proxy.PauseRaceEvent += PauseRaceEvent;
         }
 
@@ -132,6 +134,7 @@ namespace Drasario.TrackNetwork
             _agentManager = null;
 
             Drasario.TrackCommon.TrackPlugin.Proxy.PauseRaceEvent -= PauseRaceEvent;
+            Drasario.TrackCommon.TrackPlugin.Proxy.RestartRaceEvent -= RestartRaceEvent;
         }
 
         /// <summary>

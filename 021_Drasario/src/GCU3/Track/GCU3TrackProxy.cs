@@ -501,7 +501,7 @@ namespace Drasario.GCU3.Track
             }
             remove
             {
-                if (TryGetCurrentRaceMode(out var raceMode))
+                if (GameModeManager.HasInstance && TryGetCurrentRaceMode(out var raceMode))
                 {
                     raceMode.RestartRace -= value;
                 }
