@@ -550,7 +550,7 @@ namespace Drasario.TrackNetwork
 
             // The editor auto-deform loop starts only after a first full build has finished
             // (Deformed is true). It is restarted here if it has stopped.
-            if (_editorAutoDeform && TrackTools.EditorMode && _track.Deformer.Deformed && _editorAutoDeformCoroutine == null)
+            if (_editorAutoDeform && TrackTools.EditorMode && _track.Deformer.Deformed && _editorAutoDeformCoroutine == null && _currentDeformOperation == null)
             {
                 StartEditorAutoDeform();
             }
@@ -753,6 +753,7 @@ namespace Drasario.TrackNetwork
             {
                 _currentDeformOperation.Abort();
                 _currentDeformOperation = null;
+                BlockNode<Block>.LockInvalidate = false;
             }
         }
 
@@ -780,8 +781,8 @@ namespace Drasario.TrackNetwork
         /// <param name="context">The context. Will be updated with context informations.</param>
         public IEnumerator DeformCoroutine(DeformContext context)
         {
-            // Invalidation is locked for the whole build and released only on the last line. If
-            // the operation is aborted, the lock stays set.
+            // Invalidation is locked for the whole build and released on the last line. If
+            // the operation is aborted, StopCurrentDeform releases the lock.
             BlockNode<Block>.LockInvalidate = true;
 
             if (!UnityEngine.Application.isPlaying)
