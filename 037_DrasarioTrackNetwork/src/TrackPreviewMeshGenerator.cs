@@ -81,6 +81,9 @@ namespace Drasario.TrackNetwork
         {
             _track = track;
             _blockVisibility = blockVisibility;
+            _distanceRecorder = new DistanceRecorder<RoadNode, RoadArc>(_track.RoadGraph);
+            _distanceRecorder.MaxDistance = blockVisibility * 64;
+            _distanceRecorder.Visitor.VisitArc += VisitArc;
             _markers = new MarkerPreviewMesh(markersTime, isClosed, isReversed, markerSizeInMeters, directionSizeInMeters);
         }
 
@@ -240,8 +243,8 @@ namespace Drasario.TrackNetwork
                     }
 
 
-                    // A fixed 4-element uv array does not match the vertex count.
-                    Vector2[] uvs = new Vector2[4];
+                    // One uv per vertex, as the mesh requires.
+                    Vector2[] uvs = new Vector2[vertices.Length];
 
                     if (_scale != 1)
                     {
