@@ -138,15 +138,15 @@ namespace Drasario.TrackNetwork
         public bool BufferedMeshAllocator
         {
             get { return _bufferedMeshAllocator; }
-            // This setter ignores the value it is given and always stores true.
-            set { _bufferedMeshAllocator = true; }
+            // This setter stores the value it is given.
+            set { _bufferedMeshAllocator = value; }
         }
 
         public bool EnableShadowCasters
         {
             get { return _enableShadowCasters; }
-            // This setter ignores the value it is given and always stores true.
-            set { _enableShadowCasters = true; }
+            // This setter stores the value it is given.
+            set { _enableShadowCasters = value; }
         }
 
         public bool EnableInstancing
