@@ -359,6 +359,9 @@ namespace Drasario.TrackNetwork
 
         private void RuntimeApplyBlocks(List<Block> blocks)
         {
+            _removeLinks.Clear();
+            _addLinks.Clear();
+            _swaps.Clear();
             foreach(Block allBlock in Track.Blocks)
             {
                 allBlock.Enabled = false;
@@ -473,6 +476,10 @@ namespace Drasario.TrackNetwork
 
         private void TrackPostDeformBlocks(Track track, DeformContext context)
         {
+            if (track != Track)
+            {
+                return;
+            }
             foreach(KeyValuePair<Block, Block> pair in _removeLinks)
             {
                 track.BlockLinkGraph.RemoveLink(pair.Key, pair.Value);
