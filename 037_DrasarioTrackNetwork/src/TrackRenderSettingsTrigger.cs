@@ -29,8 +29,8 @@ namespace Drasario.TrackNetwork
             }
 
             /// <summary>
-            /// The callback gets t in [0, 1); once the length has passed it stops without a final
-            /// call at t = 1, so the last applied colour is slightly short of the target.
+            /// The callback gets t in [0, 1); once the length has passed it makes a final
+            /// call at t = 1, so the last applied colour is the target.
             /// </summary>
             public void Update()
             {
@@ -38,7 +38,7 @@ namespace Drasario.TrackNetwork
                 {
                     return;
                 }
-                // A length of zero or less makes this false at once, so the fade does nothing.
+                // A length of zero or less makes this false at once, so the fade jumps to the target.
                 if (Time.time - _startTime < _length)
                 {
                     float t = (Time.time - _startTime) / _length;
@@ -47,6 +47,7 @@ namespace Drasario.TrackNetwork
                     return;
                 }
                 _enabled = false;
+                _function(1f, _fadeIn);
             }
         }
 
