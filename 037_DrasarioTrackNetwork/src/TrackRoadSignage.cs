@@ -428,7 +428,7 @@ namespace Drasario.TrackNetwork
                 if (roundAbout)
                     signage.Model = _roadSignage.RoundAboutRightModel;
                 else
-                    signage.Model = angle == float.MaxValue ? _roadSignage.TurnRightSuccessionModel : _roadSignage.TurnRightModel;
+                    signage.Model = angle == float.MinValue ? _roadSignage.TurnRightSuccessionModel : _roadSignage.TurnRightModel;
             }
             else
             {
