@@ -113,6 +113,10 @@ namespace Drasario.TrackNetwork
 				_updateStreamingCoroutine = CoroutineManager.Start(UpdateStreaming());
 				return;
 			}
+			if (_loadBlocksCoroutine == null)
+			{
+				return;
+			}
 
 			UpdateQueues(_track.BlocksMerger.RootBlockMeshes);
 			if (_synchroneStart)
@@ -399,15 +403,18 @@ namespace Drasario.TrackNetwork
 					yield return block.DynamicSubBlocks.Deform(block, context, track.Settings.FastMode, _streamingElapsedTime);
 
 					// Waits for background deform tasks, checking every 2 seconds per frame.
-					// During a synchronous start it skips the wait and goes straight to
+					// During a synchronous start it keeps waiting without yielding before
 					// PostDeform.
-					while (context.DeformTasks != null && !_synchroneStart)
+					while (context.DeformTasks != null)
 					{
 						if (context.DeformTasks.WaitIsDone(2f))
 						{
 							break;
 						}
-						yield return null;
+						if (!_synchroneStart)
+						{
+							yield return null;
+						}
 					}
 
 					block.PostDeform(context);
