@@ -135,8 +135,9 @@ namespace Drasario.TrackNetwork
             {
                 if (RoadGraphHelper.InGameEditor && Application.isPlaying)
                 {
-                    // This can hold a single null entry when nothing is selected, and
-                    // SelectedBlocks would then call GetComponent on null.
+                    // This is empty when nothing is selected.
+                    if (_selection == null)
+                        return new GameObject[] { };
                     return new GameObject[] { _selection };
                 }
                 return new GameObject[] { };
