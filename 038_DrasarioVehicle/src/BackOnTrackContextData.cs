@@ -20,9 +20,10 @@ namespace Drasario.Vehicle
         {
             base.Clone(data);
             var contextData = data as BackOnTrackContextData;
-            // Only the velocity and the base timing fields are copied. Both roll fields keep their
-            // current values.
+            // The velocity, the roll fields and the base timing fields are copied.
             _initialLongitudinalVelocity = contextData._initialLongitudinalVelocity;
+            _maxRollAngleInDegree = contextData._maxRollAngleInDegree;
+            _maxRollTimerFactor = contextData._maxRollTimerFactor;
         }
 
         public override void AddComponentData(EntityManager entityManager, Entity entity)
