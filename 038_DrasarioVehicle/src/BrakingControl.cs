@@ -246,11 +246,11 @@ namespace Drasario.Vehicle
             if (handBrakePedalForBraking > 0.0f)
             {
                 float difference = Mathf.Abs(handBrakePedalForBraking - _handBrakePosition);
-                // Blend is exp(-k * diff * dt). For example, k = 10, diff = 0.5 and dt = 0.02 give
-                // a blend near 0.905, so the position moves about 90% of the way toward the lever.
-                // Larger gaps or a larger k give a smaller blend and so a slower approach. With no
+                // Blend is 1 - exp(-k * diff * dt). For example, k = 10, diff = 0.5 and dt = 0.02 give
+                // a blend near 0.095, so the position moves about 10% of the way toward the lever.
+                // Larger gaps, a larger k or a longer step give a larger blend and so a faster approach. With no
                 // gap the blend is 1.
-                float blendCoefficient = difference > float.Epsilon ? Mathf.Exp(-HandBrakeDampingCoefficient * difference * deltaTime) : 1.0f;
+                float blendCoefficient = difference > float.Epsilon ? 1.0f - Mathf.Exp(-HandBrakeDampingCoefficient * difference * deltaTime) : 1.0f;
                 handBrakePosition = Mathf.Lerp(_handBrakePosition, handBrakePedalForBraking, blendCoefficient);
             }
 
