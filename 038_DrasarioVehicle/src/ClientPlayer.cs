@@ -7,8 +7,8 @@ namespace Drasario.Vehicle
 {
 
     /// <summary>
-    /// Base for a per-player network endpoint. The finalizer calls Dispose, so Dispose(bool)
-    /// overrides must tolerate running more than once.
+    /// Base for a per-player network endpoint. The finalizer calls Dispose(false) and Dispose
+    /// suppresses it, so Dispose(bool) overrides release managed objects only when disposing.
     /// </summary>
     public abstract class ClientPlayer : IDisposable
     {
@@ -19,7 +19,7 @@ namespace Drasario.Vehicle
 
         ~ClientPlayer()
         {
-            Dispose();
+            Dispose(false);
         }
 
         public byte Id
@@ -50,6 +50,7 @@ namespace Drasario.Vehicle
         public void Dispose()
         {
             Dispose(true);
+            GC.SuppressFinalize(this);
         }
         protected virtual void Dispose(bool disposing)
         {

@@ -65,6 +65,11 @@ namespace Drasario.Vehicle
         {
             base.Dispose(disposing);
 
+            if (!disposing)
+            {
+                return;
+            }
+
             if (_dynamics != null)
             {
                 _dynamics.RemoveMotionLocked(this);
