@@ -90,7 +90,7 @@ namespace Drasario.Vehicle.DOTS
                 if (wheelTransformResult == null) {
                     GameObject wheel = new GameObject(wheelName);
                     wheel.transform.SetParent(hotspotTransform);
-                    wheel.transform.position = Vector3.zero;
+                    wheel.transform.localPosition = Vector3.zero;
                     wheelTransformResult = wheel.transform;
                 }
 
