@@ -64,12 +64,12 @@ namespace Drasario.Vehicle.DOTS
             return new Enumerator(query, typeHandle);
         }
 
-        public void CompleteDependencyBeforeRO(ref SystemState state) { state.EntityManager.CompleteDependencyBeforeRO<ActivateTag>(); }
+        public void CompleteDependencyBeforeRO(ref SystemState state) { state.EntityManager.CompleteDependencyBeforeRO<ActivateTag>(); state.EntityManager.CompleteDependencyBeforeRO<CurrentInputControllerComponentData>(); }
         /// <summary>
         /// The read-write variant still completes only read dependencies, because the aspect never
         /// writes.
         /// </summary>
-        public void CompleteDependencyBeforeRW(ref SystemState state) { state.EntityManager.CompleteDependencyBeforeRO<ActivateTag>(); }
+        public void CompleteDependencyBeforeRW(ref SystemState state) { state.EntityManager.CompleteDependencyBeforeRO<ActivateTag>(); state.EntityManager.CompleteDependencyBeforeRO<CurrentInputControllerComponentData>(); }
 
         public struct Lookup : Unity.Entities.Internal.InternalCompilerInterface.IAspectLookup<CurrentInputControllerComponentDataAspect>
         {
