@@ -93,6 +93,25 @@ namespace Drasario.Vehicle.DOTS
             _bufferDynamicsComponentData.Clear();
             _bufferDynamicsInfosComponentData.Clear();
 
+            // Parallel writers cannot grow the maps, so capacity is raised to the active count first.
+            var activeCount = GetEntityQuery(
+                ComponentType.ReadOnly<ActivateTag>(),
+                ComponentType.ReadOnly<CarDynamicsComponentData>(),
+                ComponentType.ReadOnly<VehicleDynamicsComponentData>(),
+                ComponentType.ReadOnly<VehicleDynamicsInfosComponentData>()).CalculateEntityCount();
+            if (_bufferCarDynamicsComponentData.Capacity < activeCount)
+            {
+                _bufferCarDynamicsComponentData.Capacity = activeCount;
+            }
+            if (_bufferDynamicsComponentData.Capacity < activeCount)
+            {
+                _bufferDynamicsComponentData.Capacity = activeCount;
+            }
+            if (_bufferDynamicsInfosComponentData.Capacity < activeCount)
+            {
+                _bufferDynamicsInfosComponentData.Capacity = activeCount;
+            }
+
             var bufferCarDynamicsComponentDataWriter = _bufferCarDynamicsComponentData.AsParallelWriter();
             var bufferDynamicsComponentDataWriter = _bufferDynamicsComponentData.AsParallelWriter();
             var bufferDynamicsInfosComponentDataWriter = _bufferDynamicsInfosComponentData.AsParallelWriter();
