@@ -494,7 +494,7 @@ namespace Drasario.Vehicle.DOTS
                         // so small bumps do not cause jitter.
                         if(math.lengthsq((closestPlayerPointOnAverageGround + normaledGroundClearance) - position) > DISTANCE_MAX_FROM_GROUND_ALOWED_SQUARE)
                         {
-                            position = math.lerp(position, closestPlayerPointOnAverageGround, groundTransFactor);
+                            position = math.lerp(position, closestPlayerPointOnAverageGround + normaledGroundClearance, groundTransFactor);
                         }
 
                         // The dot product of the ground normal with the axis taken as forward is
