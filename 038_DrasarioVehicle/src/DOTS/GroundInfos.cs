@@ -66,7 +66,7 @@ namespace Drasario.Vehicle.DOTS
                 if (groundInfos.OffsetPhysicsMaterialExtraInfosGuid != PhysicsMaterialExtraInfosBlob.EMPTY_GUID)
                 {
                     groundInfos.TraveledDistance = 0;
-                    groundInfos.NeedsToLerpWithPreviousMaterial = true;
+                    groundInfos.NeedsToLerpWithPreviousMaterial = groundInfos.PhysicsMaterialExtraInfosBlob.GroundOffsetLerpingDistance > 0;
                 }
                 groundInfos.OffsetPhysicsMaterialExtraInfosGuid = groundInfos.PhysicsMaterialExtraInfosBlob.GUID;
             }
