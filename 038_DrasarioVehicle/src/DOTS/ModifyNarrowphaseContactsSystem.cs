@@ -83,9 +83,9 @@ namespace Drasario.Vehicle.DOTS
             public unsafe void Execute(ref ModifiableContactHeader contactHeader, ref ModifiableContactPoint contactPoint)
             {
                 // Unity Physics stores dynamic bodies first, at indices below NumDynamicBodies;
-                // this comparison marks a body as dynamic only when its index is above that count.
-                bool isBodyADynamic = contactHeader.BodyIndexA > World.NumDynamicBodies;
-                bool isBodyBDynamic = contactHeader.BodyIndexB > World.NumDynamicBodies;
+                // this comparison marks a body as dynamic only when its index is below that count.
+                bool isBodyADynamic = contactHeader.BodyIndexA < World.NumDynamicBodies;
+                bool isBodyBDynamic = contactHeader.BodyIndexB < World.NumDynamicBodies;
                 if (isBodyADynamic || isBodyBDynamic)
                 {
                     // Reset per call, since the job struct is reused across contact points; points
