@@ -203,11 +203,11 @@ namespace Drasario.Vehicle.DOTS
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         internal static bool CheckIsDrafting(float3 followingVehiclePosition, in NativeAeroWake aeroWake, out float dragReductionPercentage)
         {
-            // Projects the follower's offset onto the wake's forward axis and onto its lateral
+            // Projects the follower's offset onto the wake's rearward axis and onto its lateral
             // axis (up × forward). Both directions are assumed to be unit vectors; otherwise the
             // distances scale with their length.
             float3 wakeToVehicle = followingVehiclePosition - aeroWake._currentPosition;
-            float longitudinalDistance = math.dot(wakeToVehicle, aeroWake._currentForwardDirection);
+            float longitudinalDistance = -math.dot(wakeToVehicle, aeroWake._currentForwardDirection);
             float lateralDistance = math.dot(wakeToVehicle, math.cross(aeroWake._currentUpDirection, aeroWake._currentForwardDirection));
 
             // A NaN ratio means the follower is outside the wake. Inside, the ratio is computed a
