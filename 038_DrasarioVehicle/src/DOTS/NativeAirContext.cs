@@ -96,7 +96,7 @@ namespace Drasario.Vehicle.DOTS
                 }
                 else if (IsDeactivable(nativeCarDynamics))
                 {
-                    if (NativeContext.ActivationTime > 0f)
+                    if (NativeContext.DeactivationTime > 0f)
                     {
                         ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Deactivation);
                     }
