@@ -95,7 +95,7 @@ namespace Drasario.Vehicle.DOTS
             // The differential gets two outputs, front axle (4) first and rear axle (5) second.
             // Simulate relies on this: NativeShaftOutputFirst drives the front axle and
             // NativeShaftOutputSecond drives the rear.
-            NativeDifferential.AddOutputId(id);
+            NativeDifferential.AddOutputId(id - 1);
 
             AxleTransform rearAxleTransform = null;
             if (fourWheelElementTransform != null)
@@ -103,7 +103,7 @@ namespace Drasario.Vehicle.DOTS
                 rearAxleTransform = fourWheelElementTransform.GetAxleTransform(FourWheelAxle.Rear);
             }
             NativeRearAxle.Init(id++, -1, groundContactType, rearAxleTransform);
-            NativeDifferential.AddOutputId(id);
+            NativeDifferential.AddOutputId(id - 1);
 
 
             // The data must be applied before InitGround and the clearance calculation, because
