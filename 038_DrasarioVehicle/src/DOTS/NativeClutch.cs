@@ -142,7 +142,7 @@ namespace Drasario.Vehicle.DOTS
                     
                     // At position 0 the shared velocity is used, and at position 1 the input
                     // velocity is kept unchanged.
-                    _clutchedVelocity = Mathf.Lerp(engagedVelocity, _nativeShaftOutput.InputVelocity, _clutchControl.Position);
+                    _clutchedVelocity = engagedVelocity;
                     SetInputVelocity(Mathf.Lerp(_clutchedVelocity, _nativeShaftOutput.InputVelocity, _clutchControl.Position), false);
                 }
                 else
