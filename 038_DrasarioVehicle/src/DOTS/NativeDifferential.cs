@@ -250,26 +250,24 @@ namespace Drasario.Vehicle.DOTS
             var firstValue = 0.0f;
             var secondValue = 0.0f;
             var inputOutputRatio = InputOutputRatio;
-            // The exact equality only holds when one shaft takes all of the drive. The driven
-            // shaft then follows its input, while the other keeps its own output velocity scaled
-            // by the ratio.
-            if (_drivenCoefficientFirst == 0.0f || _drivenCoefficientFirst == 1.0f)
-            {
-                firstValue = inputOutputRatio * Mathf.Lerp(_nativeFirstShaftOutput.OutputVelocity, _nativeFirstShaftOutput.InputVelocity, _drivenCoefficientFirst);
-                secondValue = inputOutputRatio * Mathf.Lerp(_nativeSecondShaftOutput.OutputVelocity, _nativeSecondShaftOutput.InputVelocity, 1.0f - _drivenCoefficientFirst);
-            }
-            else
-            {
-                firstValue = inputOutputRatio * _nativeFirstShaftOutput.InputVelocity;
-                secondValue = inputOutputRatio * _nativeSecondShaftOutput.InputVelocity;
-            }
-
             // Half of the primacy is added to the first output and taken from the second, so with
             // primacy 1 the first output gets 1.5x and the second 0.5x.
             var drivenSlipCoefficient = 0.5f * _primacy;
+            // The exact equality only holds when one shaft takes all of the drive. The driven
+            // shaft then follows its input, while the other keeps its own output velocity.
+            if (_drivenCoefficientFirst == 0.0f || _drivenCoefficientFirst == 1.0f)
+            {
+                firstValue = Mathf.Lerp(_nativeFirstShaftOutput.OutputVelocity, inputOutputRatio * _nativeFirstShaftOutput.InputVelocity * (1.0f + drivenSlipCoefficient), _drivenCoefficientFirst);
+                secondValue = Mathf.Lerp(_nativeSecondShaftOutput.OutputVelocity, inputOutputRatio * _nativeSecondShaftOutput.InputVelocity * (1.0f - drivenSlipCoefficient), 1.0f - _drivenCoefficientFirst);
+            }
+            else
+            {
+                firstValue = inputOutputRatio * _nativeFirstShaftOutput.InputVelocity * (1.0f + drivenSlipCoefficient);
+                secondValue = inputOutputRatio * _nativeSecondShaftOutput.InputVelocity * (1.0f - drivenSlipCoefficient);
+            }
 
-            _nativeFirstShaftOutput.SetOutputVelocity(firstValue * (1.0f + drivenSlipCoefficient), false);
-            _nativeSecondShaftOutput.SetOutputVelocity(secondValue * (1.0f - drivenSlipCoefficient), false);
+            _nativeFirstShaftOutput.SetOutputVelocity(firstValue, false);
+            _nativeSecondShaftOutput.SetOutputVelocity(secondValue, false);
         }
 
         public void SetFirstOutputVelocity(float velocity,
