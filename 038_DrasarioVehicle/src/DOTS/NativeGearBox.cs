@@ -243,9 +243,9 @@ namespace Drasario.Vehicle.DOTS
             if (_globalRatioOutputInput != 0.0f)
             {
                 var velocity = _globalRatioOutputInput * _nativeShaftOutput.InputVelocity;
-                // Always marks the output as velocity-controlled, because it is driven through the
+                // Carries the input's control flag to the output, because it is driven through the
                 // gearbox from the input side.
-                _nativeShaftOutput.SetOutputVelocity(velocity, true);
+                _nativeShaftOutput.SetOutputVelocity(velocity, _nativeShaftOutput.IsInputVelocityControlled);
             }
         }
 
