@@ -23,24 +23,23 @@ namespace Drasario.Vehicle.DOTS {
 
       #region Constructors
       /// <summary>
-      /// Every slot starts usable, so a Simulate call before any PreSimulate solves the slots with
-      /// their default anchor and direction.
+      /// Every slot starts unusable, so a Simulate call before any PreSimulate changes nothing.
       /// </summary>
       public NativeSuspensionConstraintSolver(int maxConstraintNb, bool isActive = true) {
          IsActive = isActive;
          _maxConstraintNb = maxConstraintNb;
 
          _constraint1 = new NativeSuspensionConstraint {
-            IsUsable = true,
+            IsUsable = false,
          };
          _constraint2 = new NativeSuspensionConstraint {
-            IsUsable = true,
+            IsUsable = false,
          };
          _constraint3 = new NativeSuspensionConstraint {
-            IsUsable = true,
+            IsUsable = false,
          };
          _constraint4 = new NativeSuspensionConstraint {
-            IsUsable = true,
+            IsUsable = false,
          };
       }
       #endregion
