@@ -547,9 +547,9 @@ namespace Drasario.Vehicle.DOTS
 
         internal void UpdateLocalToWorld(NativeVehicleDynamics nativeDynamics)
         {
-            // The steering rotation is applied on the body rotation with mul(steer, body).
+            // The steering rotation is applied on the body rotation with mul(body, steer).
             // Steering is applied in the body frame order used by Unity.Mathematics.
-            quaternion wheelWorldRotation = mul(_wheelLocalRotation, nativeDynamics.Rotation);
+            quaternion wheelWorldRotation = mul(nativeDynamics.Rotation, _wheelLocalRotation);
             // The hotspot offset is added to the suspended local position, and the sum is rotated
             // by the body transform. Position therefore reflects the current suspension travel.
             float3 wheelWorldPosition = rotate(nativeDynamics.LocalToWorld, _wheelLocalPosition + _hotspotLocalPosition)
