@@ -274,7 +274,7 @@ namespace Drasario.Vehicle.DOTS
             // Total stopping distance from top speed, e.g. 1450 m total minus 1200 m acceleration
             // = 250 m. It is recorded first, before the per-speed entries.
             float maxVelocitySnapshotBrakingDistance = lastBrakingSnapshot.NativeDynamicsInfos.Distance - accelerationDistance;
-            telemetryGenerationData.AddNextBrakingMeasure(math.length(lastBrakingSnapshot.NativeDynamics.Velocity) * Constants.MpsToKmph, maxVelocitySnapshotBrakingDistance);
+            telemetryGenerationData.AddNextBrakingMeasure(math.length(MaxVelocitySnapshot.NativeDynamics.Velocity) * Constants.MpsToKmph, maxVelocitySnapshotBrakingDistance);
             for (int i = 0, c = brakingSnapshotsCount - 1; i < c; ++i)
             {
                 NativeCarDynamicsSnapshot brakingSnapshot = _brakingSnapshots[i];
