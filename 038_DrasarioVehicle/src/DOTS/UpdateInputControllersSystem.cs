@@ -163,9 +163,10 @@ namespace Drasario.Vehicle.DOTS
         static void UpdateEngineInputControl(ref NativeEngineInputController currentInputControl, in NativeEngineInputController targetInputControl, float enginePedalPosition)
         {
             // HasManualAcceleration is copied from the player's engine controller. The disabled
-            // check below reads the current controller's own IsControlDisabled flag, which this
-            // method does not overwrite.
+            // check below reads the IsControlDisabled flag, which is copied from the player's
+            // engine controller first.
             currentInputControl.HasManualAcceleration = targetInputControl.HasManualAcceleration;
+            currentInputControl.IsControlDisabled = targetInputControl.IsControlDisabled;
             if (currentInputControl.IsControlDisabled)
             {
                 currentInputControl.PedalPosition = 0;
