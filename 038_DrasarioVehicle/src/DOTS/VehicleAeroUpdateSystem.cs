@@ -68,6 +68,8 @@ namespace Drasario.Vehicle.DOTS
         {
             // aero wake
             _aeroWakes.Clear();
+            var wakeCount = _aeroWakeEntityQuery.CalculateEntityCount();
+            if (_aeroWakes.Capacity < wakeCount) _aeroWakes.Capacity = wakeCount;
             var aeroWakeUpdateJob = new AeroWakeUpdateJob
             {
                 AeroWakeWriter = _aeroWakes.AsParallelWriter()
@@ -110,7 +112,7 @@ namespace Drasario.Vehicle.DOTS
                 aeroWakeComponentData.Update(position, upward, forward, speedInKmph);
                 
                 // Each entity is added once per frame on a cleared map, so TryAdd succeeds. The
-                // map began with 16 slots, so any growth must happen through the parallel writer.
+                // map is sized for every wake entity before this job is scheduled.
                 AeroWakeWriter.TryAdd(entity, aeroWakeComponentData);
             }
         }
