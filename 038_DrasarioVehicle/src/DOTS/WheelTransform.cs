@@ -161,7 +161,7 @@ namespace Drasario.Vehicle.DOTS
 
             // Use the bounds of the "RES" rotor mesh renderers found under the wheel.
             
-            MeshRenderer[] renderers = _transform.gameObject.GetComponentsInChildren<MeshRenderer>(true);
+            MeshRenderer[] renderers = _transform != null ? _transform.gameObject.GetComponentsInChildren<MeshRenderer>(true) : Array.Empty<MeshRenderer>();
             
             // A default Bounds starts at the origin with zero size, so encapsulating also pulls in
             // the local origin.
