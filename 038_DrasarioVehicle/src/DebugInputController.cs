@@ -60,8 +60,8 @@ namespace Drasario.Vehicle
 
         private void Update()
         {
-            // The original controllers are captured only once; cars added later get no entry, so
-            // restoring by index relies on the list not having grown.
+            // The original controllers are captured only once; cars added later get their entry
+            // appended when they are added, so restoring by index stays within the captured list.
             if (_listInitialControllers == null && _listDynamics.Count > 0)
             {
                 _listInitialControllers = new List<VehicleInputController>();
@@ -134,6 +134,7 @@ namespace Drasario.Vehicle
                 if (!_listDynamics.Contains(dynamics))
                 {
                     _listDynamics.Add(dynamics);
+                    _listInitialControllers?.Add(dynamics?.InputController);
                 }
             }
             else
