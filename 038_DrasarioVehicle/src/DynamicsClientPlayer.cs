@@ -399,9 +399,8 @@ namespace Drasario.Vehicle
                 extrapolatedDynamicsClientPlayerMotion.SetLiteMotion(liteMotion);
 
                 physicsServerTimeMs += timeIntervalMs;
-                // Adds the step in milliseconds divided by FixedDeltaTime; the frame count is
-                // correct only if FixedDeltaTime uses the same unit.
-                physicsFrame += (int)(timeIntervalMs / CommonDOTSManager.Instance.FixedDeltaTime);
+                // Adds the step in seconds divided by FixedDeltaTime, which is also in seconds.
+                physicsFrame += (int)(timeInterval / CommonDOTSManager.Instance.FixedDeltaTime);
                 DynamicsClientPlayerMotionTime dynamicsClientPlayerMotionTime = new DynamicsClientPlayerMotionTime(physicsFrame,
                                                                                                                    physicsServerTimeMs,
                                                                                                                    physicsServerTimeMs,
