@@ -103,6 +103,7 @@ namespace Drasario.Vehicle
             if (dynamicsData != this)
             {
                 _descriptionVersion = dynamicsData._descriptionVersion; 
+                _offsetToRemoveOnEachSideInMeters = dynamicsData._offsetToRemoveOnEachSideInMeters;
                 _antiPitchCoefficient  = dynamicsData._antiPitchCoefficient; 
                 _antiRollCoefficient  = dynamicsData._antiRollCoefficient; 
                 _minVelocity  = dynamicsData._minVelocity; 
