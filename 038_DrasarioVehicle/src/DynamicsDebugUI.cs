@@ -118,6 +118,11 @@ namespace Drasario.Vehicle
             }
         }
 
+        private void OnDestroy()
+        {
+            Detroy();
+        }
+
         protected void Start()
         {
             UpdateScreenVisibility();
