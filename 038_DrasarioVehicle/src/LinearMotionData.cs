@@ -80,9 +80,8 @@ namespace Drasario.Vehicle
         #region Serialization
 
         /// <summary>
-        /// The field order here must match the writer exactly. Only the loaded engine measure and
-        /// the braking measure at steering 0.00 are read; the other braking measures keep whatever
-        /// values they already held.
+        /// The field order here must match the writer exactly. The loaded engine measure and all six
+        /// braking measures are read in steering order.
         /// </summary>
         public void Deserialize(SerializationReader reader)
         {
@@ -90,6 +89,11 @@ namespace Drasario.Vehicle
 
             _loadedEngineMeasure.Deserialize(reader);
             _maxBrakingMeasureWithSteering0_00.Deserialize(reader);
+            _maxBrakingMeasureWithSteering0_20.Deserialize(reader);
+            _maxBrakingMeasureWithSteering0_40.Deserialize(reader);
+            _maxBrakingMeasureWithSteering0_60.Deserialize(reader);
+            _maxBrakingMeasureWithSteering0_80.Deserialize(reader);
+            _maxBrakingMeasureWithSteering1_00.Deserialize(reader);
 
             _unloadedEngineDeceleration = reader.ReadSingle();
         }
