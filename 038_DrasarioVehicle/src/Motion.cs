@@ -62,12 +62,12 @@ namespace Drasario.Vehicle
             previousRotation.ToAngleAxis(out float previousAngle, out Vector3 previousRotationAxis);
             rotation.ToAngleAxis(out float angle, out Vector3 rotationAxis);
 
-            Quaternion.FromToRotation(previousRotationAxis, rotationAxis).ToAngleAxis(out float axisDeviationAngle, out Vector3 axisDeviationAxis);
-            // The axis comes from the rotation taking the previous axis onto the new one, and the
-            // magnitude from the change in angle. When both rotations share an axis, that
-            // deviation is identity and the result rests on the returned axis for a zero angle.
+            (rotation * Quaternion.Inverse(previousRotation)).ToAngleAxis(out float axisDeviationAngle, out Vector3 axisDeviationAxis);
+            if (axisDeviationAngle > 180f) axisDeviationAngle -= 360f;
+            // The axis and the angle come from the rotation taking the previous rotation onto the
+            // new one, taken the short way round.
             // Angles are in degrees, hence the conversion to radians.
-            return axisDeviationAxis * (angle - previousAngle) * Constants.DegToRad / deltaTime;
+            return axisDeviationAxis * axisDeviationAngle * Constants.DegToRad / deltaTime;
         }
 
         internal bool IsValid() => Velocity.IsValid() && AngularVelocity.IsValid() && Position.IsValid() && Rotation.IsValid();
