@@ -83,9 +83,8 @@ namespace Drasario.Vehicle
             
         }
         /// <summary>
-        /// The native structs are copied into locals and filled by ref, but nothing shown writes
-        /// those locals back onto dynamics. Lines 83 to 86 only re-read the properties into the
-        /// same locals.
+        /// The native structs are copied into locals and filled by ref, then the locals are
+        /// written back onto dynamics.
         /// </summary>
         public virtual void ApplyNativeToDynamics(Dynamics dynamics)
         {
@@ -94,10 +93,10 @@ namespace Drasario.Vehicle
             var nativeEngine = dynamics.NativeEngine;
             var nativeGearbox = dynamics.NativeGearBox;
             ApplyToNative(ref nativeDynamics, ref nativeClutch, ref nativeEngine, ref nativeGearbox);
-            nativeDynamics = dynamics.NativeDynamics;
-            nativeClutch = dynamics.NativeClutch;
-            nativeEngine = dynamics.NativeEngine;
-            nativeGearbox = dynamics.NativeGearBox;
+            dynamics.NativeDynamics = nativeDynamics;
+            dynamics.NativeClutch = nativeClutch;
+            dynamics.NativeEngine = nativeEngine;
+            dynamics.NativeGearBox = nativeGearbox;
         }
 
         public virtual void FillFromNativeComponentData(Entity entityECS)
