@@ -417,7 +417,7 @@ namespace Drasario.Vehicle
 
             // This gives (cos, sin) of the physical slip angle as a unit vector in the (contact
             // longitudinal, lateral) plane.
-            cosSinPhysicalSlipAngle /= math.length(cosSinPhysicalSlipAngle);
+            cosSinPhysicalSlipAngle = math.normalizesafe(cosSinPhysicalSlipAngle);
 
             return cosSinPhysicalSlipAngle;
         }
