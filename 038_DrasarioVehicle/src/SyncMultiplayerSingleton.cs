@@ -62,6 +62,7 @@ namespace Drasario.Vehicle
             // Clear must run first because it reads both collections that are set to null
             // afterwards; calling Dispose twice would then dereference null.
             Clear();
+            SetWrapper(null);
             _clientPlayersById     = null;
             _receivedMessageDataBuffers = null;
         }
