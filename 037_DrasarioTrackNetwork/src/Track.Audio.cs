@@ -126,7 +126,7 @@ namespace Drasario.TrackNetwork
             Transform tr = go.transform;
             tr.parent = block.Transform;
             tr.localPosition = position;
-            tr.rotation = rotation;
+            tr.localRotation = rotation;
             tr.localScale = scale;
 
             AudioSource source = go.GetComponent<AudioSource>();
