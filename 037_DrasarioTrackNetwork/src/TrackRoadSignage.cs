@@ -435,7 +435,7 @@ namespace Drasario.TrackNetwork
                 if (roundAbout)
                     signage.Model = _roadSignage.RoundAboutLeftModel;
                 else
-                    signage.Model = angle == float.MinValue ? _roadSignage.TurnLeftSuccessionModel : _roadSignage.TurnLeftModel;
+                    signage.Model = angle == float.MaxValue ? _roadSignage.TurnLeftSuccessionModel : _roadSignage.TurnLeftModel;
             }
             float time;
             if (GetTime(signItem, out time))
