@@ -52,17 +52,19 @@ namespace Drasario.TrackNetwork
         }
 
         /// <summary>
-        /// Adapters from the static event signature. The track argument is ignored, so every
-        /// registered component reacts to every track's deformation.
+        /// Adapters from the static event signature. Only the deformation of this component's
+        /// own track is passed on.
         /// </summary>
         void _OnTrackPreDeform(Track track, DeformContext context)
         {
-            OnTrackPreDeform(context);
+            if (track == _track)
+                OnTrackPreDeform(context);
         }
 
         void _OnTrackPostDeform(Track track, DeformContext context)
         {
-            OnTrackPostDeform(context);
+            if (track == _track)
+                OnTrackPostDeform(context);
         }
     }
 }
