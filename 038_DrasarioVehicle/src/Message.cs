@@ -28,9 +28,9 @@ namespace Drasario.Vehicle
 
         ~Message()
         {
-            // The finalizer calls the public Dispose, which also runs Dispose(true) and suppresses
-            // finalization.
-            Dispose();
+            // The finalizer runs Dispose(false), so managed objects are left to their own
+            // finalizers.
+            Dispose(false);
         }
 
         internal static SerializationWriter CreateWriterInstance(byte[] buffer)
@@ -134,13 +134,13 @@ namespace Drasario.Vehicle
 
         protected virtual void Dispose(bool disposing)
         {
-            if (_writer != null)
+            if (disposing && _writer != null)
             {
                 _writer.Close();
                 _writer = null;
             }
 
-            if (_reader != null)
+            if (disposing && _reader != null)
             {
                 _reader.Close();
                 _reader = null;
