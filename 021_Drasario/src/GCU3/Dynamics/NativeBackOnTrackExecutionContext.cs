@@ -75,10 +75,8 @@ namespace Drasario.GCU3.Dynamics
                 }
                 else if (IsDeactivatable())
                 {
-                    // Deactivation timing keys off ActivationTime, not DeactivationTime: with a
-                    // zero activation time the context drops straight to DEACTIVATED even if a
-                    // deactivation time was set.
-                    if (NativeContext.ActivationTime > 0.0f)
+                    // With a zero deactivation time the context drops straight to DEACTIVATED.
+                    if (NativeContext.DeactivationTime > 0.0f)
                     {
                         ContextUpdateHelper.TrySetState(ref NativeContext, ContextState.Deactivation);
                     }
