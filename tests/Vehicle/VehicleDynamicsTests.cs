@@ -1,6 +1,9 @@
+using System.Reflection;
 using Drasario.DOTS;
+using Drasario.Vehicle;
 using Drasario.Vehicle.DOTS;
 using Unity.Entities;
+using Unity.Mathematics;
 using Xunit;
 
 namespace Drasario.Tests.Vehicle
@@ -104,6 +107,38 @@ namespace Drasario.Tests.Vehicle
             acceleration.AddNextMeasure(6.0f, 110.0f, 100.0f, 120.0f, 1200.0f);
             Assert.Equal(4.1f, acceleration.TimeTo100Kmph, 3);
             Assert.Equal(-1.0f, acceleration.TimeTo150Kmph);
+        }
+
+        // A car 10 m behind another at 100 km/h sits in its wake and drafts; a car 10 m ahead does
+        // not.
+        [Fact]
+        public void OnlyTheCarBehindDraftsInTheLeadersWake()
+        {
+            var wakeData = new AeroWakeData();
+            wakeData.CreateNativeCurves();
+            object wake = new AeroWakeComponentData(wakeData);
+            typeof(AeroWakeComponentData).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(wake, new object[] { float3.zero, new float3(0f, 1f, 0f), new float3(0f, 0f, 1f), 100f });
+            object nativeWake = typeof(AeroWakeComponentData).GetProperty("NativeAeroWake", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(wake);
+            MethodInfo checkIsDrafting = typeof(NativeAeroWake).GetMethod("CheckIsDrafting", BindingFlags.Static | BindingFlags.NonPublic);
+
+            Assert.True((bool)checkIsDrafting.Invoke(null, new object[] { new float3(0f, 0f, -10f), nativeWake, null }));
+            Assert.False((bool)checkIsDrafting.Invoke(null, new object[] { new float3(0f, 0f, 10f), nativeWake, null }));
+        }
+
+        // The hand brake pulled fully moves its position toward the lever by a damped step: one
+        // 1/60 s step with a damping coefficient of 5 goes less than a fifth of the way.
+        [Fact]
+        public void HandBrakePositionIsDampedOverAShortStep()
+        {
+            object data = new BrakingControlDataNative();
+            typeof(BrakingControlDataNative).GetField("_handBrakeDampingCoefficient", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(data, 5f);
+            object control = new BrakingControl { HandBrakePedalPosition = 1f };
+            typeof(BrakingControl).GetField("_brakingControlDataNative", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(control, data);
+
+            typeof(BrakingControl).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { 1f / 60f, 0f });
+
+            Assert.InRange(((BrakingControl)control).HandBrakePosition, 0.01f, 0.2f);
         }
     }
 }
