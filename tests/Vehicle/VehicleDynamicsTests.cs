@@ -73,6 +73,28 @@ namespace Drasario.Tests.Vehicle
             Assert.Equal(0.0f, current.Braking.HandbrakePosition, 3);
         }
 
+        // A player whose throttle action is disabled gets no throttle from the assistance either:
+        // the blend keeps the player's disabled flag, as it does for braking and steering.
+        [Fact]
+        public void DisabledPlayerThrottleStaysClosedUnderAssistance()
+        {
+            using var world = new World("VehicleThrottleDisabled");
+            var player = new NativeInputControllers();
+            player.Engine.PedalPosition = 0.5f;
+            player.Engine.IsControlDisabled = true;
+            var ai = new NativeInputControllers();
+            ai.Engine.PedalPosition = 1.0f;
+            Entity vehicle = CreateAssistedVehicle(world.EntityManager, player, ai,
+                new AssistanceInputControllersMixingComponentData(0.5f, 0.0f, 0.0f),
+                new AssistanceRatiosMultipliersComponentData(1.0f, 1.0f, 1.0f));
+
+            world.CreateSystem<UpdateInputControllersSystem>().Update(world.Unmanaged);
+
+            NativeInputControllers current = world.EntityManager.GetComponentData<CurrentInputControllerComponentData>(vehicle).inputControllerData;
+            Assert.True(current.Engine.IsControlDisabled);
+            Assert.Equal(0.0f, current.Engine.PedalPosition);
+        }
+
         // A context fading in that is turned off half way fades out from the same ratio.
         [Fact]
         public void ContextReversedMidFadeKeepsItsRatioAndFadesOutToDisabled()
