@@ -162,5 +162,26 @@ namespace Drasario.Tests.Vehicle
 
             Assert.InRange(((BrakingControl)control).HandBrakePosition, 0.01f, 0.2f);
         }
+
+        // A car yawing steadily between two samples turns about the vertical axis only.
+        [Fact]
+        public void SteadyYawGivesAnAngularVelocityAboutTheVerticalAxis()
+        {
+            UnityEngine.Vector3 angularVelocity = Drasario.Vehicle.Motion.ComputeAngularVelocity(
+                UnityEngine.Quaternion.Euler(0.0f, 10.0f, 0.0f), UnityEngine.Quaternion.Euler(0.0f, 20.0f, 0.0f), 0.5f);
+            Assert.Equal(0.0f, angularVelocity.x, 3);
+            Assert.Equal(20.0f * UnityEngine.Mathf.Deg2Rad, angularVelocity.y, 3);
+            Assert.Equal(0.0f, angularVelocity.z, 3);
+        }
+
+        // A wheel in the air at rest has no slip direction: a zero vector, not NaN.
+        [Fact]
+        public void WheelInTheAirAtRestHasNoSlipDirection()
+        {
+            var contactPatch = new Drasario.Vehicle.NativeContactPatch();
+            contactPatch.ComputePsiFunction(1.0f, 1.0f, 1.0f, 1.0f, true, out _, out Unity.Mathematics.float2 cosSinPhysicalSlipAngle);
+            Assert.Equal(0.0f, cosSinPhysicalSlipAngle.x);
+            Assert.Equal(0.0f, cosSinPhysicalSlipAngle.y);
+        }
     }
 }
