@@ -23,6 +23,7 @@ namespace Drasario.Vehicle.DOTS
         public JobHandle FinalDependencies { get { return Dependency; } }
 
         EntityQuery _vehicleGroup;
+        EntityQuery _activeVehicleQuery;
         NativeParallelHashMap<Entity, CarDynamicsComponentData> _bufferCarDynamicsComponentData;
         NativeParallelHashMap<Entity, VehicleDynamicsComponentData> _bufferDynamicsComponentData;
         NativeParallelHashMap<Entity, VehicleDynamicsInfosComponentData> _bufferDynamicsInfosComponentData;
@@ -49,6 +50,12 @@ namespace Drasario.Vehicle.DOTS
                     ComponentType.ReadOnly<CarDynamicsComponentData>()
                     }
                 });
+
+            _activeVehicleQuery = GetEntityQuery(
+                ComponentType.ReadOnly<ActivateTag>(),
+                ComponentType.ReadOnly<CarDynamicsComponentData>(),
+                ComponentType.ReadOnly<VehicleDynamicsComponentData>(),
+                ComponentType.ReadOnly<VehicleDynamicsInfosComponentData>());
 
             _bufferCarDynamicsComponentData = new NativeParallelHashMap<Entity, CarDynamicsComponentData>(16, Allocator.Persistent);
             _bufferDynamicsComponentData = new NativeParallelHashMap<Entity, VehicleDynamicsComponentData>(16, Allocator.Persistent);
@@ -94,11 +101,7 @@ namespace Drasario.Vehicle.DOTS
             _bufferDynamicsInfosComponentData.Clear();
 
             // Parallel writers cannot grow the maps, so capacity is raised to the active count first.
-            var activeCount = GetEntityQuery(
-                ComponentType.ReadOnly<ActivateTag>(),
-                ComponentType.ReadOnly<CarDynamicsComponentData>(),
-                ComponentType.ReadOnly<VehicleDynamicsComponentData>(),
-                ComponentType.ReadOnly<VehicleDynamicsInfosComponentData>()).CalculateEntityCount();
+            var activeCount = _activeVehicleQuery.CalculateEntityCount();
             if (_bufferCarDynamicsComponentData.Capacity < activeCount)
             {
                 _bufferCarDynamicsComponentData.Capacity = activeCount;
