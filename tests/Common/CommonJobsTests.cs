@@ -25,7 +25,7 @@ namespace Drasario.Tests.Common
         {
             for (var dir = new DirectoryInfo(System.AppContext.BaseDirectory); dir != null; dir = dir.Parent)
             {
-                string file = Path.Combine(dir.FullName, "003_DrasarioCommon", "src", "Resources", "ProjectVariables.json");
+                string file = Path.Combine(dir.FullName, "src", "Drasario", "Common", "Resources", "ProjectVariables.json");
                 if (File.Exists(file)) return File.ReadAllText(file);
             }
             return null;
