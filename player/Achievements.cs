@@ -1,4 +1,4 @@
-// The root scene's achievement manager (part 022's AchievementManager), as the scene file would hold it: each of its
+// The root scene's achievement manager (the game's AchievementManager), as the scene file would hold it: each of its
 // serialized parameters with an achievement id of its own (a GUID, as the editor gives each asset one) and what its
 // class reads, its thresholds left at the values the parameter classes give: the currency and luxury car achievements'
 // currency (the credits), the full GCX parts' eligible part types (the weight reduction; no brake part type), the
