@@ -255,7 +255,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                     cmdBuffer.SetGlobalBuffer(stack.propertyNameID, GraphicsUploadBuffer.GetVideoGraphicsBuffer(in stack.buffer));
                     cmdBuffer.SetGlobalInt(stack.sizePropertyNameID, (int)stack.bufferDesc.indirectionSize);
                     // The mip bias is set as a float, keeping any fractional part of the bias.
-                    cmdBuffer.SetGlobalFloat(stack.mipBiasPropertyNameID, (float)stack.mipBias);
+                    cmdBuffer.SetGlobalFloat(stack.mipBiasPropertyNameID, stack.mipBias);
                 }
                 cmdBuffer.SetGlobalBuffer(Uniforms.SVTStacksProperty, system.constantBuffer);
                 cmdBuffer.SetGlobalInt(Uniforms.SVTFeedbackResolutionFactorProperty, (int)system.feedback.resolutionFactor);
