@@ -29,10 +29,8 @@ namespace Drasario.GCU3.Sensors
       if (VehicleDynamics == null || !VehicleDynamics.HasDynamics)
         return DEFAULT_VALUE;
 
-      // The raw native state is cast through the engine state enum, so the reported number follows that
-      // enum's values.
-      Drasario.Vehicle.EngineState engState = (Drasario.Vehicle.EngineState)VehicleDynamics.Dynamics.NativeEngine.State;
-      return (int)engState;
+      // The reported number is the engine state enum's value.
+      return (int)VehicleDynamics.Dynamics.NativeEngine.State;
     }
   }
 }
