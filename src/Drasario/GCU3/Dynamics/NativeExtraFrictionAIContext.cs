@@ -1,3 +1,4 @@
+using Drasario.Core;
 using Drasario.DOTS;
 using Drasario.Vehicle.DOTS;
 using Unity.Collections;
@@ -82,7 +83,7 @@ namespace Drasario.GCU3.Dynamics
         {
             // The absolute value makes reversing use the same curve point as driving forward, so
             // the curves only need keys for non-negative speeds.
-            float KmphVelocity = math.abs(nativeVehicleDynamics.LongitudinalVelocity) * 3.6f;
+            float KmphVelocity = math.abs(nativeVehicleDynamics.LongitudinalVelocity) * Speed.MS_TO_KMH;
             nativeVehicleDynamics.ExtraLongitudinalFriction = ExtraLongitudinalFrictionAgainstVelocityInKmph.Evaluate(KmphVelocity);
             nativeVehicleDynamics.ExtraLateralFriction = ExtraLateralFrictionAgainstVelocityInKmph.Evaluate(KmphVelocity);
         }
