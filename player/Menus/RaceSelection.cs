@@ -297,7 +297,7 @@ namespace Drasario.Player
         /// <summary>The statistics formater: the range of each statistic (speeds, distances and weights in m/s, m and kg).</summary>
         private static ScriptableObject StatisticsFormater() => _statisticsFormater != null ? _statisticsFormater :
             _statisticsFormater = Asset("Drasario.GCU3.UI.VehicleStatisticsFormater",
-                ("_maxSpeedMin", F(("_value", 150f / 3.6f))), ("_maxSpeedMax", F(("_value", 400f / 3.6f))),
+                ("_maxSpeedMin", F(("_value", 150f / Drasario.Core.Speed.MS_TO_KMH))), ("_maxSpeedMax", F(("_value", 400f / Drasario.Core.Speed.MS_TO_KMH))),
                 ("_accelerationMin", 2f), ("_accelerationMax", 15f), ("_brakeMin", F(("_value", 25f))), ("_brakeMax", F(("_value", 60f))),
                 ("_handlingMin", 0f), ("_handlingMax", 10f), ("_horsePowerMin", 50f), ("_horsePowerMax", 1000f),
                 ("_weightMin", F(("_value", 700f))), ("_weightMax", F(("_value", 2500f))));
