@@ -68,7 +68,7 @@ namespace Drasario.Tests.Vehicle
             DynamicsData dynamics = LoadRoadster().GetDynamicsDataDynamicsMode(VehiclePhysicsDescription.DynamicsMode.Normal).DynamicsData;
             LinearMotionData[] motion = Run(MotionDataGenerationJob.AddRequest((CarDynamicsData)dynamics, 0f));
 
-            LinearMotionData at100 = System.Array.Find(motion, data => data.LongitudinalVelocity * 3.6f >= 100f);
+            LinearMotionData at100 = System.Array.Find(motion, data => data.LongitudinalVelocity * Speed.MS_TO_KMH >= 100f);
             Assert.True(at100.MaxBrakingMeasureWithSteering0_00.LocalAcceleration.z < -9f);
             Assert.True(at100.MaxBrakingMeasureWithSteering1_00.LocalAcceleration.z < -5f);
         }
