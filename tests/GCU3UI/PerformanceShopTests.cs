@@ -292,7 +292,7 @@ namespace Drasario.Tests.GCU3UI
             int lightBody = Drasario.Player.VehicleData.Parts(5001)[1];
             Assert.Equal(6000 - Drasario.Player.Career.Prices.LightBodyPrice, save.Wallet.Currencies[0].Credits);
             Assert.Contains(lightBody, save.CraftedParts.CraftedParts.Select(id => (int)id));
-            GCU3VehicleSaveData car = (GCU3VehicleSaveData)save.Vehicles.Single();
+            GCU3VehicleSaveData car = save.Vehicles.Single();
             Assert.Equal(lightBody, (int)car.PartsData.Single().CurrentPartUniqueID);
             Assert.True(car.PI > 625, $"rating {car.PI}");
             Assert.Contains("ItemClaimMenu", run.Contexts);
