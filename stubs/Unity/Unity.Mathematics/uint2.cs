@@ -33,23 +33,23 @@ namespace Unity.Mathematics
         public static explicit operator uint2(int2 v) { return new uint2(v); }
         public static explicit operator uint2(bool v) { return new uint2(v); }
         public static explicit operator uint2(bool2 v) { return new uint2(v); }
-        public static uint2 operator +(uint2 a, uint2 b) { return new uint2((uint)(a.x + b.x), (uint)(a.y + b.y)); }
-        public static uint2 operator +(uint2 a, uint b) { return new uint2((uint)(a.x + b), (uint)(a.y + b)); }
-        public static uint2 operator +(uint a, uint2 b) { return new uint2((uint)(a + b.x), (uint)(a + b.y)); }
-        public static uint2 operator -(uint2 a, uint2 b) { return new uint2((uint)(a.x - b.x), (uint)(a.y - b.y)); }
-        public static uint2 operator -(uint2 a, uint b) { return new uint2((uint)(a.x - b), (uint)(a.y - b)); }
-        public static uint2 operator -(uint a, uint2 b) { return new uint2((uint)(a - b.x), (uint)(a - b.y)); }
-        public static uint2 operator *(uint2 a, uint2 b) { return new uint2((uint)(a.x * b.x), (uint)(a.y * b.y)); }
-        public static uint2 operator *(uint2 a, uint b) { return new uint2((uint)(a.x * b), (uint)(a.y * b)); }
-        public static uint2 operator *(uint a, uint2 b) { return new uint2((uint)(a * b.x), (uint)(a * b.y)); }
-        public static uint2 operator /(uint2 a, uint2 b) { return new uint2((uint)(a.x / b.x), (uint)(a.y / b.y)); }
-        public static uint2 operator /(uint2 a, uint b) { return new uint2((uint)(a.x / b), (uint)(a.y / b)); }
-        public static uint2 operator /(uint a, uint2 b) { return new uint2((uint)(a / b.x), (uint)(a / b.y)); }
-        public static uint2 operator %(uint2 a, uint2 b) { return new uint2((uint)(a.x % b.x), (uint)(a.y % b.y)); }
-        public static uint2 operator %(uint2 a, uint b) { return new uint2((uint)(a.x % b), (uint)(a.y % b)); }
-        public static uint2 operator %(uint a, uint2 b) { return new uint2((uint)(a % b.x), (uint)(a % b.y)); }
-        public static uint2 operator ++(uint2 v) { return new uint2((uint)(v.x + 1), (uint)(v.y + 1)); }
-        public static uint2 operator --(uint2 v) { return new uint2((uint)(v.x - 1), (uint)(v.y - 1)); }
+        public static uint2 operator +(uint2 a, uint2 b) { return new uint2((a.x + b.x), (a.y + b.y)); }
+        public static uint2 operator +(uint2 a, uint b) { return new uint2((a.x + b), (a.y + b)); }
+        public static uint2 operator +(uint a, uint2 b) { return new uint2((a + b.x), (a + b.y)); }
+        public static uint2 operator -(uint2 a, uint2 b) { return new uint2((a.x - b.x), (a.y - b.y)); }
+        public static uint2 operator -(uint2 a, uint b) { return new uint2((a.x - b), (a.y - b)); }
+        public static uint2 operator -(uint a, uint2 b) { return new uint2((a - b.x), (a - b.y)); }
+        public static uint2 operator *(uint2 a, uint2 b) { return new uint2((a.x * b.x), (a.y * b.y)); }
+        public static uint2 operator *(uint2 a, uint b) { return new uint2((a.x * b), (a.y * b)); }
+        public static uint2 operator *(uint a, uint2 b) { return new uint2((a * b.x), (a * b.y)); }
+        public static uint2 operator /(uint2 a, uint2 b) { return new uint2((a.x / b.x), (a.y / b.y)); }
+        public static uint2 operator /(uint2 a, uint b) { return new uint2((a.x / b), (a.y / b)); }
+        public static uint2 operator /(uint a, uint2 b) { return new uint2((a / b.x), (a / b.y)); }
+        public static uint2 operator %(uint2 a, uint2 b) { return new uint2((a.x % b.x), (a.y % b.y)); }
+        public static uint2 operator %(uint2 a, uint b) { return new uint2((a.x % b), (a.y % b)); }
+        public static uint2 operator %(uint a, uint2 b) { return new uint2((a % b.x), (a % b.y)); }
+        public static uint2 operator ++(uint2 v) { return new uint2((v.x + 1), (v.y + 1)); }
+        public static uint2 operator --(uint2 v) { return new uint2((v.x - 1), (v.y - 1)); }
         public static uint2 operator -(uint2 v) { return new uint2((uint)-v.x, (uint)-v.y); }
         public static uint2 operator +(uint2 v) { return v; }
         public static bool2 operator <(uint2 a, uint2 b) { return new bool2(a.x < b.x, a.y < b.y); }

@@ -38,23 +38,23 @@ namespace Unity.Mathematics
         public static explicit operator uint3(int3 v) { return new uint3(v); }
         public static explicit operator uint3(bool v) { return new uint3(v); }
         public static explicit operator uint3(bool3 v) { return new uint3(v); }
-        public static uint3 operator +(uint3 a, uint3 b) { return new uint3((uint)(a.x + b.x), (uint)(a.y + b.y), (uint)(a.z + b.z)); }
-        public static uint3 operator +(uint3 a, uint b) { return new uint3((uint)(a.x + b), (uint)(a.y + b), (uint)(a.z + b)); }
-        public static uint3 operator +(uint a, uint3 b) { return new uint3((uint)(a + b.x), (uint)(a + b.y), (uint)(a + b.z)); }
-        public static uint3 operator -(uint3 a, uint3 b) { return new uint3((uint)(a.x - b.x), (uint)(a.y - b.y), (uint)(a.z - b.z)); }
-        public static uint3 operator -(uint3 a, uint b) { return new uint3((uint)(a.x - b), (uint)(a.y - b), (uint)(a.z - b)); }
-        public static uint3 operator -(uint a, uint3 b) { return new uint3((uint)(a - b.x), (uint)(a - b.y), (uint)(a - b.z)); }
-        public static uint3 operator *(uint3 a, uint3 b) { return new uint3((uint)(a.x * b.x), (uint)(a.y * b.y), (uint)(a.z * b.z)); }
-        public static uint3 operator *(uint3 a, uint b) { return new uint3((uint)(a.x * b), (uint)(a.y * b), (uint)(a.z * b)); }
-        public static uint3 operator *(uint a, uint3 b) { return new uint3((uint)(a * b.x), (uint)(a * b.y), (uint)(a * b.z)); }
-        public static uint3 operator /(uint3 a, uint3 b) { return new uint3((uint)(a.x / b.x), (uint)(a.y / b.y), (uint)(a.z / b.z)); }
-        public static uint3 operator /(uint3 a, uint b) { return new uint3((uint)(a.x / b), (uint)(a.y / b), (uint)(a.z / b)); }
-        public static uint3 operator /(uint a, uint3 b) { return new uint3((uint)(a / b.x), (uint)(a / b.y), (uint)(a / b.z)); }
-        public static uint3 operator %(uint3 a, uint3 b) { return new uint3((uint)(a.x % b.x), (uint)(a.y % b.y), (uint)(a.z % b.z)); }
-        public static uint3 operator %(uint3 a, uint b) { return new uint3((uint)(a.x % b), (uint)(a.y % b), (uint)(a.z % b)); }
-        public static uint3 operator %(uint a, uint3 b) { return new uint3((uint)(a % b.x), (uint)(a % b.y), (uint)(a % b.z)); }
-        public static uint3 operator ++(uint3 v) { return new uint3((uint)(v.x + 1), (uint)(v.y + 1), (uint)(v.z + 1)); }
-        public static uint3 operator --(uint3 v) { return new uint3((uint)(v.x - 1), (uint)(v.y - 1), (uint)(v.z - 1)); }
+        public static uint3 operator +(uint3 a, uint3 b) { return new uint3((a.x + b.x), (a.y + b.y), (a.z + b.z)); }
+        public static uint3 operator +(uint3 a, uint b) { return new uint3((a.x + b), (a.y + b), (a.z + b)); }
+        public static uint3 operator +(uint a, uint3 b) { return new uint3((a + b.x), (a + b.y), (a + b.z)); }
+        public static uint3 operator -(uint3 a, uint3 b) { return new uint3((a.x - b.x), (a.y - b.y), (a.z - b.z)); }
+        public static uint3 operator -(uint3 a, uint b) { return new uint3((a.x - b), (a.y - b), (a.z - b)); }
+        public static uint3 operator -(uint a, uint3 b) { return new uint3((a - b.x), (a - b.y), (a - b.z)); }
+        public static uint3 operator *(uint3 a, uint3 b) { return new uint3((a.x * b.x), (a.y * b.y), (a.z * b.z)); }
+        public static uint3 operator *(uint3 a, uint b) { return new uint3((a.x * b), (a.y * b), (a.z * b)); }
+        public static uint3 operator *(uint a, uint3 b) { return new uint3((a * b.x), (a * b.y), (a * b.z)); }
+        public static uint3 operator /(uint3 a, uint3 b) { return new uint3((a.x / b.x), (a.y / b.y), (a.z / b.z)); }
+        public static uint3 operator /(uint3 a, uint b) { return new uint3((a.x / b), (a.y / b), (a.z / b)); }
+        public static uint3 operator /(uint a, uint3 b) { return new uint3((a / b.x), (a / b.y), (a / b.z)); }
+        public static uint3 operator %(uint3 a, uint3 b) { return new uint3((a.x % b.x), (a.y % b.y), (a.z % b.z)); }
+        public static uint3 operator %(uint3 a, uint b) { return new uint3((a.x % b), (a.y % b), (a.z % b)); }
+        public static uint3 operator %(uint a, uint3 b) { return new uint3((a % b.x), (a % b.y), (a % b.z)); }
+        public static uint3 operator ++(uint3 v) { return new uint3((v.x + 1), (v.y + 1), (v.z + 1)); }
+        public static uint3 operator --(uint3 v) { return new uint3((v.x - 1), (v.y - 1), (v.z - 1)); }
         public static uint3 operator -(uint3 v) { return new uint3((uint)-v.x, (uint)-v.y, (uint)-v.z); }
         public static uint3 operator +(uint3 v) { return v; }
         public static bool3 operator <(uint3 a, uint3 b) { return new bool3(a.x < b.x, a.y < b.y, a.z < b.z); }

@@ -48,23 +48,23 @@ namespace Unity.Mathematics
         public static explicit operator uint4(int4 v) { return new uint4(v); }
         public static explicit operator uint4(bool v) { return new uint4(v); }
         public static explicit operator uint4(bool4 v) { return new uint4(v); }
-        public static uint4 operator +(uint4 a, uint4 b) { return new uint4((uint)(a.x + b.x), (uint)(a.y + b.y), (uint)(a.z + b.z), (uint)(a.w + b.w)); }
-        public static uint4 operator +(uint4 a, uint b) { return new uint4((uint)(a.x + b), (uint)(a.y + b), (uint)(a.z + b), (uint)(a.w + b)); }
-        public static uint4 operator +(uint a, uint4 b) { return new uint4((uint)(a + b.x), (uint)(a + b.y), (uint)(a + b.z), (uint)(a + b.w)); }
-        public static uint4 operator -(uint4 a, uint4 b) { return new uint4((uint)(a.x - b.x), (uint)(a.y - b.y), (uint)(a.z - b.z), (uint)(a.w - b.w)); }
-        public static uint4 operator -(uint4 a, uint b) { return new uint4((uint)(a.x - b), (uint)(a.y - b), (uint)(a.z - b), (uint)(a.w - b)); }
-        public static uint4 operator -(uint a, uint4 b) { return new uint4((uint)(a - b.x), (uint)(a - b.y), (uint)(a - b.z), (uint)(a - b.w)); }
-        public static uint4 operator *(uint4 a, uint4 b) { return new uint4((uint)(a.x * b.x), (uint)(a.y * b.y), (uint)(a.z * b.z), (uint)(a.w * b.w)); }
-        public static uint4 operator *(uint4 a, uint b) { return new uint4((uint)(a.x * b), (uint)(a.y * b), (uint)(a.z * b), (uint)(a.w * b)); }
-        public static uint4 operator *(uint a, uint4 b) { return new uint4((uint)(a * b.x), (uint)(a * b.y), (uint)(a * b.z), (uint)(a * b.w)); }
-        public static uint4 operator /(uint4 a, uint4 b) { return new uint4((uint)(a.x / b.x), (uint)(a.y / b.y), (uint)(a.z / b.z), (uint)(a.w / b.w)); }
-        public static uint4 operator /(uint4 a, uint b) { return new uint4((uint)(a.x / b), (uint)(a.y / b), (uint)(a.z / b), (uint)(a.w / b)); }
-        public static uint4 operator /(uint a, uint4 b) { return new uint4((uint)(a / b.x), (uint)(a / b.y), (uint)(a / b.z), (uint)(a / b.w)); }
-        public static uint4 operator %(uint4 a, uint4 b) { return new uint4((uint)(a.x % b.x), (uint)(a.y % b.y), (uint)(a.z % b.z), (uint)(a.w % b.w)); }
-        public static uint4 operator %(uint4 a, uint b) { return new uint4((uint)(a.x % b), (uint)(a.y % b), (uint)(a.z % b), (uint)(a.w % b)); }
-        public static uint4 operator %(uint a, uint4 b) { return new uint4((uint)(a % b.x), (uint)(a % b.y), (uint)(a % b.z), (uint)(a % b.w)); }
-        public static uint4 operator ++(uint4 v) { return new uint4((uint)(v.x + 1), (uint)(v.y + 1), (uint)(v.z + 1), (uint)(v.w + 1)); }
-        public static uint4 operator --(uint4 v) { return new uint4((uint)(v.x - 1), (uint)(v.y - 1), (uint)(v.z - 1), (uint)(v.w - 1)); }
+        public static uint4 operator +(uint4 a, uint4 b) { return new uint4((a.x + b.x), (a.y + b.y), (a.z + b.z), (a.w + b.w)); }
+        public static uint4 operator +(uint4 a, uint b) { return new uint4((a.x + b), (a.y + b), (a.z + b), (a.w + b)); }
+        public static uint4 operator +(uint a, uint4 b) { return new uint4((a + b.x), (a + b.y), (a + b.z), (a + b.w)); }
+        public static uint4 operator -(uint4 a, uint4 b) { return new uint4((a.x - b.x), (a.y - b.y), (a.z - b.z), (a.w - b.w)); }
+        public static uint4 operator -(uint4 a, uint b) { return new uint4((a.x - b), (a.y - b), (a.z - b), (a.w - b)); }
+        public static uint4 operator -(uint a, uint4 b) { return new uint4((a - b.x), (a - b.y), (a - b.z), (a - b.w)); }
+        public static uint4 operator *(uint4 a, uint4 b) { return new uint4((a.x * b.x), (a.y * b.y), (a.z * b.z), (a.w * b.w)); }
+        public static uint4 operator *(uint4 a, uint b) { return new uint4((a.x * b), (a.y * b), (a.z * b), (a.w * b)); }
+        public static uint4 operator *(uint a, uint4 b) { return new uint4((a * b.x), (a * b.y), (a * b.z), (a * b.w)); }
+        public static uint4 operator /(uint4 a, uint4 b) { return new uint4((a.x / b.x), (a.y / b.y), (a.z / b.z), (a.w / b.w)); }
+        public static uint4 operator /(uint4 a, uint b) { return new uint4((a.x / b), (a.y / b), (a.z / b), (a.w / b)); }
+        public static uint4 operator /(uint a, uint4 b) { return new uint4((a / b.x), (a / b.y), (a / b.z), (a / b.w)); }
+        public static uint4 operator %(uint4 a, uint4 b) { return new uint4((a.x % b.x), (a.y % b.y), (a.z % b.z), (a.w % b.w)); }
+        public static uint4 operator %(uint4 a, uint b) { return new uint4((a.x % b), (a.y % b), (a.z % b), (a.w % b)); }
+        public static uint4 operator %(uint a, uint4 b) { return new uint4((a % b.x), (a % b.y), (a % b.z), (a % b.w)); }
+        public static uint4 operator ++(uint4 v) { return new uint4((v.x + 1), (v.y + 1), (v.z + 1), (v.w + 1)); }
+        public static uint4 operator --(uint4 v) { return new uint4((v.x - 1), (v.y - 1), (v.z - 1), (v.w - 1)); }
         public static uint4 operator -(uint4 v) { return new uint4((uint)-v.x, (uint)-v.y, (uint)-v.z, (uint)-v.w); }
         public static uint4 operator +(uint4 v) { return v; }
         public static bool4 operator <(uint4 a, uint4 b) { return new bool4(a.x < b.x, a.y < b.y, a.z < b.z, a.w < b.w); }
