@@ -22,8 +22,8 @@ namespace Unity.Mathematics
         public double2(int2 v) { this.x = (double)v.x; this.y = (double)v.y; }
         public double2(uint v) { this.x = (double)v; this.y = (double)v; }
         public double2(uint2 v) { this.x = (double)v.x; this.y = (double)v.y; }
-        public double2(half v) { this.x = (double)(float)v; this.y = (double)(float)v; }
-        public double2(half2 v) { this.x = (double)(float)v.x; this.y = (double)(float)v.y; }
+        public double2(half v) { this.x = (double)v; this.y = (double)v; }
+        public double2(half2 v) { this.x = (double)v.x; this.y = (double)v.y; }
         public double2(bool v) { this.x = (v ? 1.0 : 0.0); this.y = (v ? 1.0 : 0.0); }
         public double2(bool2 v) { this.x = (v.x ? 1.0 : 0.0); this.y = (v.y ? 1.0 : 0.0); }
         public static implicit operator double2(double v) { return new double2(v); }

@@ -27,8 +27,8 @@ namespace Unity.Mathematics
         public double3(int3 v) { this.x = (double)v.x; this.y = (double)v.y; this.z = (double)v.z; }
         public double3(uint v) { this.x = (double)v; this.y = (double)v; this.z = (double)v; }
         public double3(uint3 v) { this.x = (double)v.x; this.y = (double)v.y; this.z = (double)v.z; }
-        public double3(half v) { this.x = (double)(float)v; this.y = (double)(float)v; this.z = (double)(float)v; }
-        public double3(half3 v) { this.x = (double)(float)v.x; this.y = (double)(float)v.y; this.z = (double)(float)v.z; }
+        public double3(half v) { this.x = (double)v; this.y = (double)v; this.z = (double)v; }
+        public double3(half3 v) { this.x = (double)v.x; this.y = (double)v.y; this.z = (double)v.z; }
         public double3(bool v) { this.x = (v ? 1.0 : 0.0); this.y = (v ? 1.0 : 0.0); this.z = (v ? 1.0 : 0.0); }
         public double3(bool3 v) { this.x = (v.x ? 1.0 : 0.0); this.y = (v.y ? 1.0 : 0.0); this.z = (v.z ? 1.0 : 0.0); }
         public static implicit operator double3(double v) { return new double3(v); }

@@ -36,8 +36,8 @@ namespace Unity.Mathematics
         public double4(int4 v) { this.x = (double)v.x; this.y = (double)v.y; this.z = (double)v.z; this.w = (double)v.w; }
         public double4(uint v) { this.x = (double)v; this.y = (double)v; this.z = (double)v; this.w = (double)v; }
         public double4(uint4 v) { this.x = (double)v.x; this.y = (double)v.y; this.z = (double)v.z; this.w = (double)v.w; }
-        public double4(half v) { this.x = (double)(float)v; this.y = (double)(float)v; this.z = (double)(float)v; this.w = (double)(float)v; }
-        public double4(half4 v) { this.x = (double)(float)v.x; this.y = (double)(float)v.y; this.z = (double)(float)v.z; this.w = (double)(float)v.w; }
+        public double4(half v) { this.x = (double)v; this.y = (double)v; this.z = (double)v; this.w = (double)v; }
+        public double4(half4 v) { this.x = (double)v.x; this.y = (double)v.y; this.z = (double)v.z; this.w = (double)v.w; }
         public double4(bool v) { this.x = (v ? 1.0 : 0.0); this.y = (v ? 1.0 : 0.0); this.z = (v ? 1.0 : 0.0); this.w = (v ? 1.0 : 0.0); }
         public double4(bool4 v) { this.x = (v.x ? 1.0 : 0.0); this.y = (v.y ? 1.0 : 0.0); this.z = (v.z ? 1.0 : 0.0); this.w = (v.w ? 1.0 : 0.0); }
         public static implicit operator double4(double v) { return new double4(v); }
