@@ -96,10 +96,10 @@ namespace UnityEngine.AddressableAssets
         }
 
         public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Transform parent = null, bool instantiateInWorldSpace = false, bool trackHandle = true)
-            => Instantiate(key, prefab => (GameObject)Object.Instantiate(prefab, parent, instantiateInWorldSpace));
+            => Instantiate(key, prefab => Object.Instantiate(prefab, parent, instantiateInWorldSpace));
 
         public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Vector3 position, Quaternion rotation, Transform parent = null, bool trackHandle = true)
-            => Instantiate(key, prefab => (GameObject)Object.Instantiate(prefab, position, rotation, parent));
+            => Instantiate(key, prefab => Object.Instantiate(prefab, position, rotation, parent));
 
         private static AsyncOperationHandle<GameObject> Instantiate(object key, Func<GameObject, GameObject> instantiate)
         {
