@@ -50,8 +50,7 @@ namespace Unity.Entities
 
         public Entity CreateSingleton<T>(FixedString64Bytes name = default) where T : unmanaged, IComponentData
         {
-            var e = CreateEntity(ComponentType.ReadWrite<T>());
-            return e;
+            return CreateEntity(ComponentType.ReadWrite<T>());
         }
         public Entity CreateSingleton<T>(T componentData, FixedString64Bytes name = default) where T : unmanaged, IComponentData
         {

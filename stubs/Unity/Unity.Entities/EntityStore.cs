@@ -61,8 +61,7 @@ namespace Unity.Entities
 
         public static BufferHeader* Alloc()
         {
-            var h = (BufferHeader*)NativeMemory.AllocZeroed((nuint)sizeof(BufferHeader));
-            return h;
+            return (BufferHeader*)NativeMemory.AllocZeroed((nuint)sizeof(BufferHeader));
         }
 
         public static void Free(BufferHeader* h)

@@ -20,8 +20,7 @@ namespace UnityEngine.Experimental.Rendering
 
         public static XRPass CreateDefault(XRPassCreateInfo createInfo)
         {
-            var p = new XRPass { renderTarget = createInfo.renderTarget, renderTargetDesc = createInfo.renderTargetDesc, multipassId = createInfo.multipassId, cullingPassIndex = createInfo.cullingPassId };
-            return p;
+            return new XRPass { renderTarget = createInfo.renderTarget, renderTargetDesc = createInfo.renderTargetDesc, multipassId = createInfo.multipassId, cullingPassIndex = createInfo.cullingPassId };
         }
         public bool enabled => m_Views.Count > 0;
         public bool singlePassEnabled => m_Views.Count > 1;

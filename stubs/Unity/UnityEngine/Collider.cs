@@ -32,8 +32,7 @@ namespace UnityEngine
 
         public Vector3 ClosestPointOnBounds(Vector3 position)
         {
-            var b = bounds;
-            return b.ClosestPoint(position);
+            return bounds.ClosestPoint(position);
         }
 
         public virtual Vector3 ClosestPoint(Vector3 position) => ClosestPointOnBounds(position);
