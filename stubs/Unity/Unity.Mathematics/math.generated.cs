@@ -272,7 +272,7 @@ namespace Unity.Mathematics
         public static float exp(float x) { return MathF.Exp(x); }
         public static float log(float x) { return MathF.Log(x); }
         public static float log2(float x) { return MathF.Log2(x); }
-        public static float radians(float x) { return x * 0.0174532925f; }
+        public static float radians(float x) { return x * TORADIANS; }
         public static float degrees(float x) { return x * 57.295779513f; }
         public static float saturate(float x) { return clamp(x, 0f, 1f); }
         public static float square(float x) { return x * x; }
@@ -309,7 +309,7 @@ namespace Unity.Mathematics
         public static float2 exp(float2 x) { return new float2(MathF.Exp(x.x), MathF.Exp(x.y)); }
         public static float2 log(float2 x) { return new float2(MathF.Log(x.x), MathF.Log(x.y)); }
         public static float2 log2(float2 x) { return new float2(MathF.Log2(x.x), MathF.Log2(x.y)); }
-        public static float2 radians(float2 x) { return new float2(x.x * 0.0174532925f, x.y * 0.0174532925f); }
+        public static float2 radians(float2 x) { return new float2(x.x * TORADIANS, x.y * TORADIANS); }
         public static float2 degrees(float2 x) { return new float2(x.x * 57.295779513f, x.y * 57.295779513f); }
         public static float2 saturate(float2 x) { return new float2(clamp(x.x, 0f, 1f), clamp(x.y, 0f, 1f)); }
         public static float2 square(float2 x) { return new float2(x.x * x.x, x.y * x.y); }
@@ -351,7 +351,7 @@ namespace Unity.Mathematics
         public static float3 exp(float3 x) { return new float3(MathF.Exp(x.x), MathF.Exp(x.y), MathF.Exp(x.z)); }
         public static float3 log(float3 x) { return new float3(MathF.Log(x.x), MathF.Log(x.y), MathF.Log(x.z)); }
         public static float3 log2(float3 x) { return new float3(MathF.Log2(x.x), MathF.Log2(x.y), MathF.Log2(x.z)); }
-        public static float3 radians(float3 x) { return new float3(x.x * 0.0174532925f, x.y * 0.0174532925f, x.z * 0.0174532925f); }
+        public static float3 radians(float3 x) { return new float3(x.x * TORADIANS, x.y * TORADIANS, x.z * TORADIANS); }
         public static float3 degrees(float3 x) { return new float3(x.x * 57.295779513f, x.y * 57.295779513f, x.z * 57.295779513f); }
         public static float3 saturate(float3 x) { return new float3(clamp(x.x, 0f, 1f), clamp(x.y, 0f, 1f), clamp(x.z, 0f, 1f)); }
         public static float3 square(float3 x) { return new float3(x.x * x.x, x.y * x.y, x.z * x.z); }
@@ -393,7 +393,7 @@ namespace Unity.Mathematics
         public static float4 exp(float4 x) { return new float4(MathF.Exp(x.x), MathF.Exp(x.y), MathF.Exp(x.z), MathF.Exp(x.w)); }
         public static float4 log(float4 x) { return new float4(MathF.Log(x.x), MathF.Log(x.y), MathF.Log(x.z), MathF.Log(x.w)); }
         public static float4 log2(float4 x) { return new float4(MathF.Log2(x.x), MathF.Log2(x.y), MathF.Log2(x.z), MathF.Log2(x.w)); }
-        public static float4 radians(float4 x) { return new float4(x.x * 0.0174532925f, x.y * 0.0174532925f, x.z * 0.0174532925f, x.w * 0.0174532925f); }
+        public static float4 radians(float4 x) { return new float4(x.x * TORADIANS, x.y * TORADIANS, x.z * TORADIANS, x.w * TORADIANS); }
         public static float4 degrees(float4 x) { return new float4(x.x * 57.295779513f, x.y * 57.295779513f, x.z * 57.295779513f, x.w * 57.295779513f); }
         public static float4 saturate(float4 x) { return new float4(clamp(x.x, 0f, 1f), clamp(x.y, 0f, 1f), clamp(x.z, 0f, 1f), clamp(x.w, 0f, 1f)); }
         public static float4 square(float4 x) { return new float4(x.x * x.x, x.y * x.y, x.z * x.z, x.w * x.w); }
@@ -435,7 +435,7 @@ namespace Unity.Mathematics
         public static double exp(double x) { return Math.Exp(x); }
         public static double log(double x) { return Math.Log(x); }
         public static double log2(double x) { return Math.Log2(x); }
-        public static double radians(double x) { return x * 0.017453292519943296; }
+        public static double radians(double x) { return x * TORADIANS_DBL; }
         public static double degrees(double x) { return x * 57.295779513082320876798154814105; }
         public static double saturate(double x) { return clamp(x, 0.0, 1.0); }
         public static double square(double x) { return x * x; }
@@ -472,7 +472,7 @@ namespace Unity.Mathematics
         public static double2 exp(double2 x) { return new double2(Math.Exp(x.x), Math.Exp(x.y)); }
         public static double2 log(double2 x) { return new double2(Math.Log(x.x), Math.Log(x.y)); }
         public static double2 log2(double2 x) { return new double2(Math.Log2(x.x), Math.Log2(x.y)); }
-        public static double2 radians(double2 x) { return new double2(x.x * 0.017453292519943296, x.y * 0.017453292519943296); }
+        public static double2 radians(double2 x) { return new double2(x.x * TORADIANS_DBL, x.y * TORADIANS_DBL); }
         public static double2 degrees(double2 x) { return new double2(x.x * 57.295779513082320876798154814105, x.y * 57.295779513082320876798154814105); }
         public static double2 saturate(double2 x) { return new double2(clamp(x.x, 0.0, 1.0), clamp(x.y, 0.0, 1.0)); }
         public static double2 square(double2 x) { return new double2(x.x * x.x, x.y * x.y); }
@@ -514,7 +514,7 @@ namespace Unity.Mathematics
         public static double3 exp(double3 x) { return new double3(Math.Exp(x.x), Math.Exp(x.y), Math.Exp(x.z)); }
         public static double3 log(double3 x) { return new double3(Math.Log(x.x), Math.Log(x.y), Math.Log(x.z)); }
         public static double3 log2(double3 x) { return new double3(Math.Log2(x.x), Math.Log2(x.y), Math.Log2(x.z)); }
-        public static double3 radians(double3 x) { return new double3(x.x * 0.017453292519943296, x.y * 0.017453292519943296, x.z * 0.017453292519943296); }
+        public static double3 radians(double3 x) { return new double3(x.x * TORADIANS_DBL, x.y * TORADIANS_DBL, x.z * TORADIANS_DBL); }
         public static double3 degrees(double3 x) { return new double3(x.x * 57.295779513082320876798154814105, x.y * 57.295779513082320876798154814105, x.z * 57.295779513082320876798154814105); }
         public static double3 saturate(double3 x) { return new double3(clamp(x.x, 0.0, 1.0), clamp(x.y, 0.0, 1.0), clamp(x.z, 0.0, 1.0)); }
         public static double3 square(double3 x) { return new double3(x.x * x.x, x.y * x.y, x.z * x.z); }
@@ -556,7 +556,7 @@ namespace Unity.Mathematics
         public static double4 exp(double4 x) { return new double4(Math.Exp(x.x), Math.Exp(x.y), Math.Exp(x.z), Math.Exp(x.w)); }
         public static double4 log(double4 x) { return new double4(Math.Log(x.x), Math.Log(x.y), Math.Log(x.z), Math.Log(x.w)); }
         public static double4 log2(double4 x) { return new double4(Math.Log2(x.x), Math.Log2(x.y), Math.Log2(x.z), Math.Log2(x.w)); }
-        public static double4 radians(double4 x) { return new double4(x.x * 0.017453292519943296, x.y * 0.017453292519943296, x.z * 0.017453292519943296, x.w * 0.017453292519943296); }
+        public static double4 radians(double4 x) { return new double4(x.x * TORADIANS_DBL, x.y * TORADIANS_DBL, x.z * TORADIANS_DBL, x.w * TORADIANS_DBL); }
         public static double4 degrees(double4 x) { return new double4(x.x * 57.295779513082320876798154814105, x.y * 57.295779513082320876798154814105, x.z * 57.295779513082320876798154814105, x.w * 57.295779513082320876798154814105); }
         public static double4 saturate(double4 x) { return new double4(clamp(x.x, 0.0, 1.0), clamp(x.y, 0.0, 1.0), clamp(x.z, 0.0, 1.0), clamp(x.w, 0.0, 1.0)); }
         public static double4 square(double4 x) { return new double4(x.x * x.x, x.y * x.y, x.z * x.z, x.w * x.w); }
