@@ -371,7 +371,7 @@ namespace Drasario.Ai.DOTS
 
                     // The cell index is narrowed to a byte, so it relies on the map resolution
                     // never exceeding 256 cells.
-                    HeatMapRequests.FillRepulsionMapWithOpponentRepulsion(ref repulsionMapElements, in opponentRepulsionData, mapResolution, (byte)heatmapIndexFromLateralDeviation);
+                    HeatMapRequests.FillRepulsionMapWithOpponentRepulsion(ref repulsionMapElements, in opponentRepulsionData, mapResolution, heatmapIndexFromLateralDeviation);
                 }
 
                 var influencerRepulsionsRegisteredRO = heatmapInfluencerRegistereds;
