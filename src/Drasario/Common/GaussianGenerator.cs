@@ -63,7 +63,7 @@ public class GaussianGenerator : IRandomNumberGenerator
 	{
 		// Maps a standard sample z to z*stdDev+mean; for mean 10, stdDev 2 and z 1.5 the result is
 		// 13.
-		return (float)rand.Next() * stdDev + mean;
+		return rand.Next() * stdDev + mean;
 	}
 
 	public void SetSeed( int seed )

@@ -37,7 +37,7 @@ namespace Drasario.Common
 
         public float Next()
         {
-            return (float)_rand.Next() * _length + _min;
+            return _rand.Next() * _length + _min;
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Drasario.Common
         public float Next( float min, float max )
         {
             float length = max - min;
-            return (float)_rand.Next() * length + min;
+            return _rand.Next() * length + min;
         }
 
         public void SetSeed( int seed )
