@@ -306,7 +306,7 @@ namespace Drasario.Core
         public float ToInches()
         {
             // The cast is a no-op because both operands are already float. 1 m gives 39.37008 in.
-            return (float) (_value * METER_TO_INCH);
+            return _value * METER_TO_INCH;
         }
 
         
@@ -316,7 +316,7 @@ namespace Drasario.Core
         /// <returns> Distance in feets. </returns>
         public float ToFeet()
         {
-            return (float)(_value * METER_TO_FOOT);
+            return _value * METER_TO_FOOT;
         }
 
         /// <summary>
@@ -325,7 +325,7 @@ namespace Drasario.Core
         /// <returns> Distance in yards. </returns>
         public float ToYards()
         {
-            return (float)(_value * METER_TO_YARD);
+            return _value * METER_TO_YARD;
         }
 
         /// <summary>
@@ -334,7 +334,7 @@ namespace Drasario.Core
         /// <returns> Distance in miles. </returns>
         public float ToMiles()
         {
-            return (float)(_value * METER_TO_MILE);
+            return _value * METER_TO_MILE;
         }
         
         #region Operators

@@ -417,7 +417,7 @@ namespace Drasario.Core.Game
 		{
 			if (_finiteStateMachine != null)
 			{
-				_finiteStateMachine.Start((int)stateId);
+				_finiteStateMachine.Start(stateId);
 			}
 		}
 

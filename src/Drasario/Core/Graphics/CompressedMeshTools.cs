@@ -37,7 +37,7 @@ namespace Drasario.Core.Graphics
         {
             int slot = index >> BitSlotShift;
 
-            return (((uint)pBits[slot] >> (index & BitSlotMask)) & 1) != 0;
+            return ((pBits[slot] >> (index & BitSlotMask)) & 1) != 0;
         }
 
         /// <summary>

@@ -266,7 +266,7 @@ namespace Drasario.Core.Inputs
 				IInputManager.ManagerLoaded += OnInputManagerAvailable;
 
 			// For testing on device, don't sleep please !
-			Screen.sleepTimeout				= (int)SleepTimeout.NeverSleep;
+			Screen.sleepTimeout				= SleepTimeout.NeverSleep;
 		}
 
 		private	void		OnInputManagerAvailable(IInputManager manager)

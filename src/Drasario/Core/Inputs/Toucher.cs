@@ -357,7 +357,7 @@ namespace Drasario.Core.Inputs
             int trackableTouchCount = Input.touchSupported ? Input.touchCount : _toucherSamplers.Count;
             
             //Potentialy add new touch sampler
-            int missingTouchers = (int)Mathf.Max(0, trackableTouchCount - _toucherSamplers.Count);
+            int missingTouchers = Mathf.Max(0, trackableTouchCount - _toucherSamplers.Count);
             // Without touch support trackableTouchCount equals the sampler count, so slots are
             // only added on touch devices reporting more fingers than the initial five.
             if (missingTouchers > 0)
