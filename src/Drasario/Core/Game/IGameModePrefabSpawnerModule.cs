@@ -67,7 +67,7 @@ namespace Drasario.Core.Game
 
             if ( _assetRef != null )
             {
-                AssetReference asset = _assetRef as AssetReference;
+                AssetReference asset = _assetRef;
                 if ( asset.OperationHandle.IsValid() )
                 {
                     if ( _onPrefabLoaded != null )
@@ -147,7 +147,7 @@ namespace Drasario.Core.Game
             
             if ( _assetRef != null )
             {
-                AssetReference asset = _assetRef as AssetReference;
+                AssetReference asset = _assetRef;
                 // A second load on an already loaded AssetReference is refused, and the caller
                 // gets a default handle.
                 if ( asset.Asset != null )
