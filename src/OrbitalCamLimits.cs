@@ -380,7 +380,7 @@ public class OrbitalCamLimits : MonoBehaviour
     {
         // Returns radians in -pi to pi, positive when b is counterclockwise from a in the x/y
         // plane.
-        return (float)Mathf.Atan2(a.x * b.y - a.y * b.x, Vector2.Dot(a, b));
+        return Mathf.Atan2(a.x * b.y - a.y * b.x, Vector2.Dot(a, b));
     }
 
     public Vector3 AlignTangentTo(Vector3 toAlign, Vector3 vec)

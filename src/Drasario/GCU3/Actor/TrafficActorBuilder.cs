@@ -220,7 +220,7 @@ namespace Drasario.GCU3.Actor
         /// </summary>
         private bool CreateActorInstance(TrafficActorBuildParameters buildParameters)
         {
-            GameObject actorPrefabInstance = UnityEngine.Object.Instantiate(buildParameters.Prefab, buildParameters.ParentTransform) as GameObject;
+            GameObject actorPrefabInstance = UnityEngine.Object.Instantiate(buildParameters.Prefab, buildParameters.ParentTransform);
             Transform actorPrefabInstanceTransform = actorPrefabInstance.transform;
             actorPrefabInstanceTransform.position = buildParameters.SpawnPosition;
             actorPrefabInstanceTransform.rotation = Quaternion.Euler(buildParameters.SpawnEulerAngles);

@@ -192,7 +192,7 @@ namespace Drasario.GCU3.RaceMode
             // 2.5 s times the seconds-to-milliseconds constant gives 2500 ms, rounded to an int
             // for Task.Delay.
             ClassicRaceState raceState
-                = new ClassicRaceState((int)States.Race, this, (int)UnityEngine.Mathf.RoundToInt(_endRaceDelayInS * Common.Constants.SToMS), (int)States.RaceEnd);
+                = new ClassicRaceState((int)States.Race, this, UnityEngine.Mathf.RoundToInt(_endRaceDelayInS * Common.Constants.SToMS), (int)States.RaceEnd);
 
             #endregion
 

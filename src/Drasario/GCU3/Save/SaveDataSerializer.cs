@@ -27,8 +27,8 @@ namespace Drasario.GCU3.Save
             _localFilePath = localFilePath;
             // Encoder and decoder are created once per serializer and reused for every call, so
             // they are not meant for concurrent use.
-            _encoder = System.Activator.CreateInstance<T_Encoder>() as T_Encoder;
-            _decoder = System.Activator.CreateInstance<T_Decoder>() as T_Decoder;
+            _encoder = System.Activator.CreateInstance<T_Encoder>();
+            _decoder = System.Activator.CreateInstance<T_Decoder>();
         }
         public virtual void Delete()
         {

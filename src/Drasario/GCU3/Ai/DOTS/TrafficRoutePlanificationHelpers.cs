@@ -289,7 +289,7 @@ namespace Drasario.GCU3.Ai.DOTS
             var normalizeDistance = racingLine.GetNormalizedRouteDistance(mainRouteId, gateLinkId.fromGateId);
             var closestRouteId = mainRouteId;
             var closestDistance = float.MaxValue;
-            var routeCsount = (int)racingLine.RoutesCount;
+            var routeCsount = racingLine.RoutesCount;
             // Finds the secondary route whose starting gate lies nearest ahead of the car along
             // the main route. Only strictly positive distances count, so routes behind or at the
             // same point are ignored. If none qualify, the main route is returned.

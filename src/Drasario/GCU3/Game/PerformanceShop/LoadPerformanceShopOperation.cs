@@ -88,7 +88,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             // stays null and the check below ends the load.
             if (_data.OwnerProfile != null)
             {
-                _ownerProfile = (GCU3PerformanceShopSaveData) _data.OwnerProfile;
+                _ownerProfile = _data.OwnerProfile;
             }
             GCU3StoryProgressionSaveModule module = GCU3SaveStrategy.Instance.GetModule<GCU3StoryProgressionSaveModule>();
             // The country is recorded and saved before the profile check, so the visit is kept

@@ -362,7 +362,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
                 return;
             }
             
-            Material alreadyMergedMaterial = filter.GetComponent< MeshRenderer>().sharedMaterial as Material;
+            Material alreadyMergedMaterial = filter.GetComponent< MeshRenderer>().sharedMaterial;
             
             _wantedMaterial = DatabaseManager.Instance.GetCatalog<StructureCatalog>().FindStructureMaterialByUID(floorDesc.MaterialKey);
             _floorDesc = floorDesc;
@@ -490,7 +490,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
             MeshRenderer rendErase = cell.Graphics.GetComponent<MeshRenderer>();
             meshFilter = cell.Graphics.GetComponent<MeshFilter>();
             // The cell's own renderer switches to the new material before it is merged.
-            rendErase.sharedMaterial = (Material)_wantedMaterial.InstanciedMaterial;
+            rendErase.sharedMaterial = _wantedMaterial.InstanciedMaterial;
 
             // The cell leaves the old material's list.
             chunk.GetFloorCellsByMaterial(matchingMergedMeshMaterial).RemoveAll(item => item.First == cell);

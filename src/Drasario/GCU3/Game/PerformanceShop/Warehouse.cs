@@ -296,7 +296,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
             Drasario.Racing.Actor.VehicleActor.VehicleActor draggedVehicle = null;
 
-            CarDragSequence sequence = _perfShop.GetSequence<CarDragSequence>() as CarDragSequence;
+            CarDragSequence sequence = _perfShop.GetSequence<CarDragSequence>();
 
             // Some sequences might need this updates to be done before calling its Start method
             while (PerfShop.Sequencer.PeekSequence != _perfShop.GetSequence<FreeRoamSequence>())
