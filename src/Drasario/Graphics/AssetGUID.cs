@@ -34,7 +34,7 @@ namespace Drasario.Graphics
                     for (uint hex = 0; hex < CharCountForEachByte; ++hex)
                     {
                         uint charIndex = byteIndex * CharCountForEachByte + hex;
-                        TryConvertHexCharToByte((char) guidString[charIndex], out byte decimalValue);
+                        TryConvertHexCharToByte(guidString[charIndex], out byte decimalValue);
                         *assetByte |= (byte) ((decimalValue & BitMask) << (int)currentBit);
                         currentBit += BitIncrement;
                     }

@@ -13,7 +13,7 @@ namespace Drasario.Graphics
         [Obsolete("Use RandomSequence.Hammersley instead.")]
         public static Vector2 Hammersley(uint i, uint count)
         {
-            return (float2)RandomSequence.Hammersley(i, count);
+            return RandomSequence.Hammersley(i, count);
         }
     }
 }

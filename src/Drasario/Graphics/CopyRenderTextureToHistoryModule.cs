@@ -135,7 +135,7 @@ namespace Drasario.Graphics
                     var history = moduleParams.srpCamera.UpdateHistoryTexture(id, descriptor);
                     _kernel.SetComputeTextureParam(cmdBuf, Uniforms.InputTextureProperty, rt.RenderTargetID);
 
-                    _kernel.SetComputeTextureParam(cmdBuf, Uniforms.OutputTextureProperty, (RenderTexture)history.current);
+                    _kernel.SetComputeTextureParam(cmdBuf, Uniforms.OutputTextureProperty, history.current);
                     // The kernel is given the output texel size, so it samples the input by
                     // normalised coordinates. This lets the input and output sizes differ.
                     cmdBuf.SetComputeVectorParam(_computeShader, Uniforms.OutputTexelSizeProperty, TextureHelper.GetTextureTexelSize(outputSize));

@@ -247,7 +247,7 @@ namespace Drasario.Graphics
 
             // The max clamps any tiny negative z from rounding, so the normal stays in the upper
             // hemisphere.
-            float3 Ne = (float3)math.normalize(new float3(alpha_x * Hemi.x, alpha_y * Hemi.y, math.max(0, Hemi.z)));
+            float3 Ne = math.normalize(new float3(alpha_x * Hemi.x, alpha_y * Hemi.y, math.max(0, Hemi.z)));
 
             return Ne;
         }
@@ -282,7 +282,7 @@ namespace Drasario.Graphics
             // Sample a spherical cap in (-wi.z, 1]
             float3 Hemi = Sample_VNDF_HemisphereSphericalCaps(Vh, sequence);
 
-            float3 Ne = (float3)math.normalize(new float3(alpha_x * Hemi.x, alpha_y * Hemi.y, math.max(0, Hemi.z)));
+            float3 Ne = math.normalize(new float3(alpha_x * Hemi.x, alpha_y * Hemi.y, math.max(0, Hemi.z)));
 
             return Ne;
         }

@@ -118,7 +118,7 @@ namespace Drasario.Graphics
 			// A one-element buffer keeps the scale and offset property always bound, even when no
 			// adaptive probes are computed.
 			_dummyAdaptiveProbeScaleOffsetBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured | GraphicsBuffer.Target.CopyDestination, 
-				1, (int)UnsafeUtility.SizeOf<AdaptiveProbeScaleOffset>());
+				1, UnsafeUtility.SizeOf<AdaptiveProbeScaleOffset>());
 			_dummyAdaptiveProbeScaleOffsetBuffer.name = "_dummyAdaptiveProbeScaleOffsetBuffer";
 			GraphicsSettings.useScriptableRenderPipelineBatching = _asset.enableSRPBatcher;
 			GraphicsSettings.lightsUseColorTemperature = _asset.enableLightColorTemperature;

@@ -131,9 +131,9 @@ namespace Drasario.Graphics
         public const int RadixSort_ThreadsPerGroup = 128;
         public const int RadixSort_BitPerPass = 4;
 
-        public const int RadixSort_BinCount = 1 <<(int)RadixSort_BitPerPass;
+        public const int RadixSort_BinCount = 1 <<RadixSort_BitPerPass;
         public const int RadixSort_ElementPerThread = 4;
-        public const int RadixSort_ElementPerGroup = (int)(RadixSort_ThreadsPerGroup * RadixSort_ElementPerThread);
+        public const int RadixSort_ElementPerGroup = RadixSort_ThreadsPerGroup * RadixSort_ElementPerThread;
 
         public ComputeShader shader;
         public ComputeKernel countKernel;
@@ -403,7 +403,7 @@ namespace Drasario.Graphics
                     scratchIndirectionTexture = tmpIndirectionTexture
                 };
 
-                mask <<= (int)RadixSort_BitPerPass;
+                mask <<= RadixSort_BitPerPass;
             }
 
             cmdBuffer.EndSample("Radix Sort");

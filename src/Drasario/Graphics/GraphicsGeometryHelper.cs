@@ -61,7 +61,7 @@ namespace Drasario.Graphics
 			// A uv of exactly 1 yields stride itself, one past stride - 1.
 			uint x = (uint)(uv.x * (float)stride);
 			uint y = (uint)(uv.y * (float)stride);
-			axis = (uint)y * size + x;
+			axis = y * size + x;
 		}
 	}
 }

@@ -172,7 +172,7 @@ namespace Drasario.Graphics
         /// </summary>
         public static T* GetAllocated(in GraphicsPoolAllocator<T> pool, in GraphicsIndexAllocator.AllocationHandle allocation)
         {
-            return (T*)pool.memory + allocation.index;
+            return pool.memory + allocation.index;
         }
     
         public static bool TryGetAllocated(in GraphicsPoolAllocator<T> pool, in GraphicsIndexAllocator.AllocationHandle allocation, T** element)

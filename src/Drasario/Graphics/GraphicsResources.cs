@@ -365,7 +365,7 @@ namespace Drasario.Graphics
             {
                 // In bytes: count * stride. The whole CPU block is copied into the locked buffer
                 // before the GPU copy.
-                int count = (int)(upload.sharedMemoryBuffer.count * upload.sharedMemoryBuffer.stride);
+                int count = upload.sharedMemoryBuffer.count * upload.sharedMemoryBuffer.stride;
                 byte* memory = (byte*)NativeArrayUnsafeUtility.GetUnsafePtr<byte>(upload.sharedMemoryBuffer.LockBufferForWrite<byte>(0, count));
                 UnsafeUtility.MemCpy(memory, upload.cpuMemoryBuffer, count);
                 upload.sharedMemoryBuffer.UnlockBufferAfterWrite<byte>(count);
@@ -397,7 +397,7 @@ namespace Drasario.Graphics
             T* mapping;
             if ((upload.flags & GraphicsUploadBuffer.Flags.UseRAM) > 0)
             {
-                mapping = (T*)((byte*)upload.cpuMemoryBuffer + offset);
+                mapping = (T*)(upload.cpuMemoryBuffer + offset);
             }
             else
             {

@@ -84,7 +84,7 @@ namespace Drasario.Graphics
 
             // Grid cell is split into two triangles along its diagonal; localOffset picks the
             // lower-right (1,0) or upper-left (0,1) corner.
-            Vector2Int gridFloorPos = new Vector2Int((int)Mathf.FloorToInt(gridPos.x), (int)Mathf.FloorToInt(gridPos.y));
+            Vector2Int gridFloorPos = new Vector2Int(Mathf.FloorToInt(gridPos.x), Mathf.FloorToInt(gridPos.y));
             Vector2 uvFactor = gridPos - (Vector2)gridFloorPos;
 
             Vector2 localOffset = Vector2.Lerp(Vector2.up, Vector2.right, Mathf.Clamp01(Mathf.Ceil(uvFactor.x - uvFactor.y)));
@@ -128,8 +128,8 @@ namespace Drasario.Graphics
             f1 = Mathf.Sign(f1) * 0.5f + 0.5f;
             f2 = Mathf.Sign(f2) * 0.5f + 0.5f;
 
-            int x = (int)(frame.vertex0.x * (int)f0 + frame.vertex1.x * (int)f1 + frame.vertex2.x * (int)f2);
-            int y = (int)(frame.vertex0.y * (int)f0 + frame.vertex1.y * (int)f1 + frame.vertex2.y * (int)f2);
+            int x = frame.vertex0.x * (int)f0 + frame.vertex1.x * (int)f1 + frame.vertex2.x * (int)f2;
+            int y = frame.vertex0.y * (int)f0 + frame.vertex1.y * (int)f1 + frame.vertex2.y * (int)f2;
             return new Vector2Int(x, y);
         }
 

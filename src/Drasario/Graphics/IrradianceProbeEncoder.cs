@@ -368,7 +368,7 @@ namespace Drasario.Graphics
                         exportTexture.Apply();
 
                         // Compress GPU
-                        compresser.GPUCompressCore(cmdBuffer, exportTexture, BCnCompresser.CompressionFormat.BC6H_UF16, compressedBlockCount, 1, (int)resolution.x);
+                        compresser.GPUCompressCore(cmdBuffer, exportTexture, BCnCompresser.CompressionFormat.BC6H_UF16, compressedBlockCount, 1, resolution.x);
                         // The buffer is executed and cleared every slice. Otherwise the next slice
                         // would queue its commands behind the previous ones, and the readback
                         // below would see this slice's result only after those had run.
@@ -593,7 +593,7 @@ namespace Drasario.Graphics
                     // The block count depends only on x and y, because compression runs one z
                     // slice at a time.
                     blockCount           = compresser.GetNumOfBlocks(resolution.x, resolution.y);
-                    compresser.InitGPUBuffers((uint)blockCount, 1);
+                    compresser.InitGPUBuffers(blockCount, 1);
                     break;
                 }
             }

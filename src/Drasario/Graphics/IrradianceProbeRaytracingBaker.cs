@@ -292,7 +292,7 @@ namespace Drasario.Graphics
             {
                 // Clamp count so the copy never reads past the source array. For example, 10
                 // positions, offset 4 and count 100 give 6.
-                count = math.min((uint)positions.Length - (uint)offset, (uint)count);
+                count = math.min((uint)positions.Length - offset, count);
 
                 var chunk = new Chunk
                 {

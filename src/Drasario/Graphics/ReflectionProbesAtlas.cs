@@ -49,7 +49,7 @@ namespace Drasario.Graphics
         /// </summary>
         public static int GetOctahedralResolutionMultiplier(ReflectionProbesAtlas.SlotResolution slotResolution)
         {
-            return (ReflectionProbesAtlas.SlotResolution)slotResolution == ReflectionProbesAtlas.SlotResolution.Half ? 2 : 4;
+            return slotResolution == ReflectionProbesAtlas.SlotResolution.Half ? 2 : 4;
         }
 
         public static int GetOctahedralResolution(int cubeMapResolution, ReflectionProbesAtlas.SlotResolution slotResolution)

@@ -116,7 +116,7 @@ namespace Drasario.Graphics
         /// Example: 4096 / 4 = 1024 gives 11 - 8 = 3, clamped to 2, so depth is 3 if the slot
         /// resolution keeps 1024.
         /// </summary>
-        public int AtlasDepth => ( int ) Mathf.Clamp( TextureHelper.GetTextureMipmapsCount( ReflectionProbesAtlas.GetCubemapResolution( _atlasResolution / _atlasSplit, _atlasSlotResolution) ) - TextureHelper.GetTextureMipmapsCount( 128 ), 0, 2) + 1;
+        public int AtlasDepth => Mathf.Clamp( TextureHelper.GetTextureMipmapsCount( ReflectionProbesAtlas.GetCubemapResolution( _atlasResolution / _atlasSplit, _atlasSlotResolution) ) - TextureHelper.GetTextureMipmapsCount( 128 ), 0, 2) + 1;
         /// <summary>
         /// Each depth level splits a node into four. Example: split 4 with depth 3 gives 4 * 4 * 4
         /// * 4 = 256 nodes. The manager sizes its rendered-probe list from this value.

@@ -35,7 +35,7 @@ namespace Drasario.Graphics
             }
             TextureBigFileRoot Root = bigFile.TOC.Root as TextureBigFileRoot;
             // A duplicate source hash keeps the last index that was seen.
-            bigFile.textureHashesToIndices = new Dictionary<Hash128, uint>((int)Root.textureCount);
+            bigFile.textureHashesToIndices = new Dictionary<Hash128, uint>(Root.textureCount);
             for (uint i = 0; i < Root.textureCount; ++i)
             {
                 bigFile.textureHashesToIndices[Root.texturesData[i].SrcHash] = i;

@@ -131,8 +131,8 @@ namespace Drasario.Graphics
             cmdBuffer.SetGlobalVector(Uniforms.TileCameraScreenDimensionsScalingProperty, new Vector4(
                 0,
                 0,
-                (float)(_numGroup.x / (float)width) * _scaling.x,
-                (float)(_numGroup.y / (float)height) * _scaling.y));
+                (_numGroup.x / (float)width) * _scaling.x,
+                (_numGroup.y / (float)height) * _scaling.y));
         }
 
         protected override bool ExecuteInternal(
@@ -191,8 +191,8 @@ namespace Drasario.Graphics
             cmdBuffer.SetGlobalVector(Uniforms.TileCameraScreenDimensionsScalingProperty, new Vector4(
                 scaledWidth,
                 scaledHeight,
-                (float)(_numGroup.x / (float)scaledWidth) * _scaling.x,
-                (float)(_numGroup.y / (float)scaledHeight) * _scaling.y));
+                (_numGroup.x / (float)scaledWidth) * _scaling.x,
+                (_numGroup.y / (float)scaledHeight) * _scaling.y));
 
             cmdBuffer.SetGlobalVector(Uniforms.TileCameraScreenTexelSizeProperty, TextureHelper.GetTextureTexelSize(scaledWidth, scaledHeight));
             cmdBuffer.SetGlobalVector(Uniforms.TileCountProperty, new Vector4(_numGroup.x, _numGroup.y, 0, 0));

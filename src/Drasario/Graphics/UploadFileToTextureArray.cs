@@ -332,7 +332,7 @@ namespace Drasario.Graphics
                 resourceFlags                       = NativeGraphics.ResourceFlags.None,
             };
 
-            uint offset                              = (uint)allocation.offset;
+            uint offset                              = allocation.offset;
             fixed(NativeGraphics.Buffer* sharedBuffer = &pool.textureSharedBuffer)
             {
                 NativeGraphicsPlugin.UploadTextureData(sharedBuffer, offset, &textureDesc, 0, textureDesc.mipCount, (byte*)pool.textureCPUMemory + offset);

@@ -221,17 +221,17 @@ namespace Drasario.Graphics.ClusterInstancing
             if(cameraOcclusion.occlusionType == CameraOcclusionType.Shadow)
             {
                 var inverseProj = constData.prevCameraProjMatrix.inverse;
-                var nearClip = (float)(inverseProj * new Vector4(0.0f, 0.0f, -1.0f, 1.0f)).z;
-                var farClip = (float)(inverseProj * new Vector4(0.0f, 0.0f, 1.0f, 1.0f)).z;
+                var nearClip = (inverseProj * new Vector4(0.0f, 0.0f, -1.0f, 1.0f)).z;
+                var farClip = (inverseProj * new Vector4(0.0f, 0.0f, 1.0f, 1.0f)).z;
 
                 // Here y is half the depth range and z, w are reciprocal scales, while the other
                 // branch passes raw near, far and scale terms, so the shader has to read this
                 // vector differently for each occlusion type.
-                constData.cameraCullingParameters = new Vector4(nearClip, (farClip - nearClip) / 2, 1.0f / (float)camera.prevProjectionMatrix.m00, 1.0f / (float)camera.prevProjectionMatrix.m11);
+                constData.cameraCullingParameters = new Vector4(nearClip, (farClip - nearClip) / 2, 1.0f / camera.prevProjectionMatrix.m00, 1.0f / camera.prevProjectionMatrix.m11);
             }
             else
             {
-                constData.cameraCullingParameters = new Vector4(camera.nearClipPlane, camera.farClipPlane, (float)camera.prevProjectionMatrix.m00, (float)camera.prevProjectionMatrix.m11);
+                constData.cameraCullingParameters = new Vector4(camera.nearClipPlane, camera.farClipPlane, camera.prevProjectionMatrix.m00, camera.prevProjectionMatrix.m11);
             }
             constData.cameraOneOverScreenViewHeight = oneOverTanFOV;
             constData.cameraAbsOrthoSize = camera.isOrthographic ? Mathf.Abs(camera.orthographicsSize) : 0.0f;

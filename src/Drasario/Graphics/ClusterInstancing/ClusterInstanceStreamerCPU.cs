@@ -192,7 +192,7 @@ namespace Drasario.Graphics.ClusterInstancing
 
             ++streamer.batchesVersion[index];
 
-            streamer.batchIndirectionIndexBuffer[index] = (uint)indirectionIndex;
+            streamer.batchIndirectionIndexBuffer[index] = indirectionIndex;
             streamer.batchIndirectionBuffer[indirectionIndex] = index;
 
             streamer.baseInstanceCount += instanceCount;

@@ -90,7 +90,7 @@ namespace Drasario.Graphics.ClusterInstancing
                         {
                             // Non-texture values are copied raw from the shared property data at
                             // their stored offset, description.size bytes at a time.
-                            byte* dataPointer = ((byte*)materialPropertiesData) + materialProperty.dataHandle.offset;
+                            byte* dataPointer = materialPropertiesData + materialProperty.dataHandle.offset;
                             MaterialData.SetProperty(ref shaderData, materialProperty.description, dataPointer);
                         }
                     }

@@ -250,7 +250,7 @@ namespace Drasario.Graphics.ClusterInstancing
 
             for (uint i = 0; i < count; ++i)
             {
-                var lodIndex = (uint)lodFeedback[i];
+                var lodIndex = lodFeedback[i];
                 // Feedback indices come from the GPU and are bounds-checked before being used to
                 // index the arrays.
                 if (lodIndex >= streamer.lodParameters.Length || ShouldPreloadLOD(in streamer, lodIndex))

@@ -123,7 +123,7 @@ namespace Drasario.Graphics.ClusterInstancing
                     // Physical virtual textures are sized as a single slice, with no depth term.
                     ulong sizeInBytes = (ulong)((long)texture.width * texture.height * (long)(ulong)attributes.bitsPerPixel) / 8;
 
-                    stats.textureStats[(int)(textureArraysCount + svtCounter++)] = new ClusterTextureDebugStatistics
+                    stats.textureStats[textureArraysCount + svtCounter++] = new ClusterTextureDebugStatistics
                     {
                         width = texture.width,
                         height = texture.height,

@@ -48,7 +48,7 @@ namespace Drasario.Graphics.ClusterInstancing
             uint vertexStride = 0;
             for (uint i = 0; i < desc.attributeCount; ++i)
             {
-                ClusterVertexPackAttribute attribute = (ClusterVertexPackAttribute)desc.attributes[i];
+                ClusterVertexPackAttribute attribute = desc.attributes[i];
                 vertexStride += GetAttributeSize(attribute, desc.flags);
             }
 
@@ -88,7 +88,7 @@ namespace Drasario.Graphics.ClusterInstancing
                 // Every index must be below the packed vertex count, since the read uses it
                 // directly as an offset.
                 int index = clusterMesh.indices[i];
-                var byteVertex = (byte*)clusterMesh.vertices.GetFromByteNativeArray(index, vertexStride);
+                var byteVertex = clusterMesh.vertices.GetFromByteNativeArray(index, vertexStride);
                 byteVertices.SetToByteNativeArray(i, byteVertex, vertexStride);
             }
             clusterMesh.vertices.Dispose();
@@ -104,7 +104,7 @@ namespace Drasario.Graphics.ClusterInstancing
             uint offset = 0;
             for (int i = 0; i < desc.attributeCount; ++i)
             {
-                var attribute = (ClusterVertexPackAttribute)desc.attributes[i];
+                var attribute = desc.attributes[i];
                 var attributeSize = GetAttributeSize(attribute, desc.flags);
                 switch (attribute)
                 {
@@ -240,7 +240,7 @@ namespace Drasario.Graphics.ClusterInstancing
         {
             // Bit 31 records the handedness: set when w is positive, clear when w is zero or
             // negative.
-            return PackNormal(sourceTangent.xyz) | (uint)(sourceTangent.w <= 0 ? 0 : 0x80000000);
+            return PackNormal(sourceTangent.xyz) | (sourceTangent.w <= 0 ? 0 : 0x80000000);
         }
 
         private static float3 UnpackNormal(uint sourceNormal)

@@ -133,7 +133,7 @@ namespace Drasario.Graphics.ClusterInstancing
 
             // The handle must be allocated and target a string, otherwise the cast of Target
             // fails.
-            GCHandle pinnedPathHandle = (GCHandle)unsafeDesc.sourceMeshPath;
+            GCHandle pinnedPathHandle = unsafeDesc.sourceMeshPath;
             outMeshDesc.sourceMeshPath = (string)pinnedPathHandle.Target;
             outMeshDesc.sourceMeshHash = unsafeDesc.sourceMeshHash;
             outMeshDesc.usedClusterGenerator = unsafeDesc.usedClusterGenerator;

@@ -186,7 +186,7 @@ namespace Drasario.Graphics.Pathtracing
                 scale = intensity,
                 texture = skyboxTexture,
                 tableBuffer =  (_skyDistributionResolution > 0 && _generateSamplingDistribution && _sampler.tableBuffer != null) ? _sampler.tableBuffer.bufferHandle : new GraphicsBufferHandle(),
-                tableResolution = (uint)((_skyDistributionResolution > 0 && _generateSamplingDistribution && (_sampler.tableBuffer != null)) ? _sampler.resolution : 0)
+                tableResolution = (_skyDistributionResolution > 0 && _generateSamplingDistribution && (_sampler.tableBuffer != null)) ? _sampler.resolution : 0
             };
 
             outputs[0] = CreateData(moduleParams, imageBasedLight);

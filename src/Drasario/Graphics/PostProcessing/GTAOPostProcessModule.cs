@@ -219,7 +219,7 @@ namespace Drasario.Graphics.PostProcessing
             cmd.SetComputeFloatParam(_computeShader, Uniforms.ScaleFactor, scaleFactor);
 
             // Shader parameter
-            uint frameCounter = (uint)((_quality.useTAA && moduleParams.srpCamera.IsFeatureAllowed(DrasarioSRPCamera.FeatureFlags.TemporalAntiAliasing)) ? moduleParams.srpCamera.CameraFrameIndex % 256 : 0);
+            uint frameCounter = (_quality.useTAA && moduleParams.srpCamera.IsFeatureAllowed(DrasarioSRPCamera.FeatureFlags.TemporalAntiAliasing)) ? moduleParams.srpCamera.CameraFrameIndex % 256 : 0;
             _GTAOConstantBufferData[0] = GTAOUpdateConstants(drsSizeScaled.x, drsSizeScaled.y, gtaoParams, _quality, ref moduleParams, false, frameCounter);
             cmd.SetBufferData(_GTAOConstsBuffer, _GTAOConstantBufferData);
             cmd.SetComputeConstantBufferParam(_computeShader, Uniforms.GTAOConsts, _GTAOConstsBuffer, 0, GTAOConstants.Stride);

@@ -146,7 +146,7 @@ namespace Drasario.Graphics.ProceduralPlacement
             for (int i = 0; i < layerCount; i++)
             {
                 // Verify if layer quality is properly filled
-                int qualityIndex = (int)ClusterInstancingProceduralPlacement.layerParams[i].QualityIndex;
+                int qualityIndex = ClusterInstancingProceduralPlacement.layerParams[i].QualityIndex;
                 if (qualityIndex < 0 || qualityIndex >= _quality.layerQualities.Length)
                 {
                     invalidLayerQualityIndex = true;

@@ -201,7 +201,7 @@ namespace Drasario.Graphics.ProceduralPlacement
                     var i = y * resolution + x;
                     // noiseScale sets how many noise periods span the map. The seeded offsets
                     // shift the sampling by up to one map width.
-                    var sample = Mathf.PerlinNoise((float)(offsetX + x) / resolution * noiseScale, (float)(offsetZ + y) / resolution * noiseScale);
+                    var sample = Mathf.PerlinNoise((offsetX + x) / resolution * noiseScale, (offsetZ + y) / resolution * noiseScale);
                     heightmap[i] = sample;
                     minValue = Mathf.Min(minValue, sample);
                     maxValue = Mathf.Max(maxValue, sample);

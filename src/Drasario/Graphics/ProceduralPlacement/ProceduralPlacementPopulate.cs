@@ -79,7 +79,7 @@ namespace Drasario.Graphics.ProceduralPlacement
 
                 perLayerConstantBufferData = GraphicsUnsafeUtility.Malloc<ProceduralPlacementLayerConstantBuffer>((uint)dataDesc.layerCount, Allocator.Persistent),
                 layersWeightDistributionBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, GraphicsBuffer.UsageFlags.None,
-                    (int)dataDesc.prefabCount,
+                    dataDesc.prefabCount,
                     UnsafeUtility.SizeOf<AliasTableSampling.Bin>()),
             };
 
@@ -151,7 +151,7 @@ namespace Drasario.Graphics.ProceduralPlacement
                 for (int prefabIndex = 0; prefabIndex < layerPrefabCount; prefabIndex++)
                 {
                     // Which prefab are we current doing the weight for?
-                    ProceduralPlacementPrefab* prefabData = (ProceduralPlacementPrefab*)data.prefabs + data.layers[layerIndex].firstPrefabIndex + prefabIndex;
+                    ProceduralPlacementPrefab* prefabData = data.prefabs + data.layers[layerIndex].firstPrefabIndex + prefabIndex;
 
                     // Only the first layerPrefabCount entries are set; higher entries keep values
                     // from an earlier layer and are not passed to the alias table.

@@ -185,7 +185,7 @@ namespace Drasario.Graphics.Shadow
             if (shadowedLights.HasMainDirectionalLight)
             {
                 ref var mainDirectionalLight = ref LightsManager.Get(shadowedLights.MainDirectionalLightHandle);
-                _directionalShadowRenderer.PrepareShadows(ref context, in cullingResults, cmdBuffer, in mainDirectionalLight, (int)shadowedLights.UnityMainDirectionalLightIndex, camera.Camera, _useRenderingLayerMaskTest);
+                _directionalShadowRenderer.PrepareShadows(ref context, in cullingResults, cmdBuffer, in mainDirectionalLight, shadowedLights.UnityMainDirectionalLightIndex, camera.Camera, _useRenderingLayerMaskTest);
             }
 
             return true;
@@ -270,7 +270,7 @@ namespace Drasario.Graphics.Shadow
                 ref var mainDirectionalLight = ref LightsManager.Get(shadowedLights.MainDirectionalLightHandle);
 
                 RenderTextureData depthTexture = inputs[1].valid ? GetData<RenderTextureData>(in moduleParams, in inputs[1]) : RenderTextureData.Invalid;
-                drewDirSpotShadows = _directionalShadowRenderer.DrawShadows(ref context, cmdBuffer, in mainDirectionalLight, (int)shadowedLights.UnityMainDirectionalLightIndex, moduleParams.camera, in cullingResults, _useRenderingLayerMaskTest, ref moduleParams, depthTexture);
+                drewDirSpotShadows = _directionalShadowRenderer.DrawShadows(ref context, cmdBuffer, in mainDirectionalLight, shadowedLights.UnityMainDirectionalLightIndex, moduleParams.camera, in cullingResults, _useRenderingLayerMaskTest, ref moduleParams, depthTexture);
             }
 
             _punctualShadowRenderer.DrawShadows(ref context, cmdBuffer, in shadowedLights, moduleParams.camera, in cullingResults, _useRenderingLayerMaskTest, ref moduleParams);

@@ -278,7 +278,7 @@ namespace Drasario.Graphics.Shadow
             for (int i = 0; i < 6; i++)
             {
                 var plane = (float4*)frustrumPlanes.planes + i;
-                outSplitData.SetCullingPlane(i, new Plane(((float4)(*plane)).xyz, ((float4)(*plane)).w));
+                outSplitData.SetCullingPlane(i, new Plane((*plane).xyz, (*plane).w));
             }
         }
 

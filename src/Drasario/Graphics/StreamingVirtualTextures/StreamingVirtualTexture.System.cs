@@ -222,7 +222,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                             bool isPageDataAvailable = true;
 
                             for (uint iSource = 0; iSource < readbackPageElement->sourceCount; ++iSource)
-                                isPageDataAvailable &= AsyncReadCommandBuffer.IsComplete((AsyncReadCommandBuffer*)readbackPageElement->cmdBuffers + iSource);
+                                isPageDataAvailable &= AsyncReadCommandBuffer.IsComplete(readbackPageElement->cmdBuffers + iSource);
 
                             if (isPageDataAvailable)
                             {
@@ -234,7 +234,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                                     CopyPageToPhysical(ref system, cmdBuffer, readbackPageElement, in readbackPageElement->page, physicalSlotHandle);
 
                                     for (uint iSource = 0; iSource < readbackPageElement->sourceCount; ++iSource)
-                                        AsyncReadCommandBuffer.Clear((AsyncReadCommandBuffer*)readbackPageElement->cmdBuffers + iSource);
+                                        AsyncReadCommandBuffer.Clear(readbackPageElement->cmdBuffers + iSource);
 
                                     readbackPageElement->state = StreamingVirtualTexturePageIO.CopyPageToPhysicalElementState.Uploading;
                                     readbackPageElement->uploadingTime = 0;

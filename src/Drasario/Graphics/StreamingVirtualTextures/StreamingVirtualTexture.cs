@@ -146,7 +146,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                     ref var feedbackStack = ref system.feedback.stacks[feedbackIndex];
 
                     // Readback
-                    readbackMemorySize += feedbackStack.readbacks.type == NativeFallbackType.Native ? (uint)feedbackStack.readbacks.native.data.buffers[0].readbackBuffer.GetBufferSize() * (uint)feedbackStack.readbacks.native.data.buffers.Length : 0;
+                    readbackMemorySize += feedbackStack.readbacks.type == NativeFallbackType.Native ? feedbackStack.readbacks.native.data.buffers[0].readbackBuffer.GetBufferSize() * (uint)feedbackStack.readbacks.native.data.buffers.Length : 0;
 
                     // Feedback buffers
                     videoMemorySize += GraphicsHelper.GetGraphicsBufferSize(feedbackStack.resolvedDataBuffer.unity);

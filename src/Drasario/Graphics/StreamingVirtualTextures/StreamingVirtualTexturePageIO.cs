@@ -372,7 +372,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                     // When the left border wrapped, the main read starts at the page itself;
                     // otherwise a single read covers the border and the page together.
                     uint borderOffsetX       = ((int)(sourceOffsetX - border) < 0) ? sourceOffsetX : (sourceOffsetX - border);
-                    uint rowAbsoluteOffsetX  = currentStagingOffsetY + (uint)borderOffsetX * blockSizeHeight;
+                    uint rowAbsoluteOffsetX  = currentStagingOffsetY + borderOffsetX * blockSizeHeight;
                     long copyRowFileOffset   = sourceFileOffset + sourceMipStartAddress + rowAbsoluteOffsetX * bytesPerBlock / elementsPerBlock;
                     AsyncReadCommandBuffer.AddCommand(ref cmdBuffer, stagingBuffer, copyRowFileOffset, copyRowBytes * blockSizeHeight);
                     stagingBuffer = stagingBuffer + copyRowBytes * blockSizeHeight;
@@ -384,7 +384,7 @@ namespace Drasario.Graphics.StreamingVirtualTextures
                 {
                     // The right border wraps back to the start of the row.
                     uint borderOffsetX       = (sourceOffsetX + copyPageSizeX) % sourceMipSize;
-                    uint rowAbsoluteOffsetX  = currentStagingOffsetY + (uint)borderOffsetX * blockSizeHeight;
+                    uint rowAbsoluteOffsetX  = currentStagingOffsetY + borderOffsetX * blockSizeHeight;
                     long copyRowFileOffset   = sourceFileOffset + sourceMipStartAddress + rowAbsoluteOffsetX * bytesPerBlock / elementsPerBlock;
                     AsyncReadCommandBuffer.AddCommand(ref cmdBuffer, stagingBuffer, copyRowFileOffset, borderBlocks * blockSizeHeight);
                     stagingBuffer = stagingBuffer + borderBlocks * blockSizeHeight;

@@ -188,7 +188,7 @@ namespace Drasario.Graphics.XESS
                 IDrasarioLogger.LogError<GraphicsLogTag>(LOG_IDENTIFIER, "Failed to destroy context");
             }
 
-            var outputResolution = new xess_2d_t((uint)viewport.resolution.outputWidth, (uint)viewport.resolution.outputHeight);
+            var outputResolution = new xess_2d_t(viewport.resolution.outputWidth, viewport.resolution.outputHeight);
             var inputResolution = new xess_2d_t();
 
             // This queries the shared context. The computed input size is not stored; per-frame
