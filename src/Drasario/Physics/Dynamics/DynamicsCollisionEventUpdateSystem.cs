@@ -252,7 +252,7 @@ namespace Drasario.Physics.Dynamics
                 if (tangentialSpeedInMps > Common.Constants.Epsilon)
                 {
                     _tangentialVelocityInKmph = tangentialSpeedInMps * Constants.MpsToKmph;
-                    var tangentDir = (float3)(tangentialSpeed / tangentialSpeedInMps);
+                    var tangentDir = tangentialSpeed / tangentialSpeedInMps;
                     _tangent = tangentDir;
                     _localTangent = nativeDynamics.GetLocalVector(tangentDir);
                 }

@@ -77,7 +77,7 @@ namespace Drasario.Physics.Dynamics {
                     // Only contacts above the ground plane bounce, so contacts on or under the
                     // ground do not add a wall normal.
                     if (IsCollidingWall(collisionEventArgs) &&
-                        nativeDynamics.Ground.SignedDistanceToPoint(collisionEventArgs.Position) > (float)0.0f)
+                        nativeDynamics.Ground.SignedDistanceToPoint(collisionEventArgs.Position) > 0.0f)
                     {
                         averageImpactNormal += (float3)collisionEventArgs.Normal;
                         isColliding = true;
@@ -95,7 +95,7 @@ namespace Drasario.Physics.Dynamics {
 
                     // Compute target velocity after bounce happens
                     var bounceVelocity = nativeDynamics.Velocity -
-                                         ((float)1.0f + BounceStrength) *
+                                         (1.0f + BounceStrength) *
                                          math.dot(nativeDynamics.Velocity, averageNormal) * averageNormal;
 
                     // Then apply

@@ -77,7 +77,7 @@ namespace Drasario.Physics.Dynamics {
             float3 horizontalVelocityDir = math.normalizesafe(currentVelocity - verticalVelocity, float3.zero);
 
             // Correct orientation to be aligned with ground
-            if (NativeDynamicsHelper.CanUpdateDifferentialCalculations(in nativeDynamics) && math.lengthsq(horizontalVelocityDir) > (float)0.0f && deltaTime > (float)0.0f)
+            if (NativeDynamicsHelper.CanUpdateDifferentialCalculations(in nativeDynamics) && math.lengthsq(horizontalVelocityDir) > 0.0f && deltaTime > 0.0f)
             {
                 // The turn rate toward the ground normal and travel direction is limited to
                 // MaxCorrectionAngularSpeed.
@@ -109,7 +109,7 @@ namespace Drasario.Physics.Dynamics {
             NormalVelocityCorrectedLastFrame = float3.zero; // Untouched by default
 
             // If something is closer than expected - correct
-            if (distanceBetweenCenterAndGround < (float)0.0f)
+            if (distanceBetweenCenterAndGround < 0.0f)
             {
                 // Correct by updating velocity
                 float correctionValue = -distanceBetweenCenterAndGround / deltaTime;
@@ -127,7 +127,7 @@ namespace Drasario.Physics.Dynamics {
                 float3 predictedVelocity = nativeDynamics.Velocity + deltaVelocity;
 
                 // Only damp projection according to the new normal
-                NormalVelocityCorrectedLastFrame = math.max(math.dot(predictedVelocity, predictedGroundNextFrame.Normal), (float)0.0f) *
+                NormalVelocityCorrectedLastFrame = math.max(math.dot(predictedVelocity, predictedGroundNextFrame.Normal), 0.0f) *
                                                     groundColliderRaisingDamperCoefficient * predictedGroundNextFrame.Normal;
             }
         }
