@@ -446,8 +446,8 @@ namespace Drasario.RacingLine
                 {
                     int fromNodeIndex = usedGatesIndicesPerId[fromGateId];
                     int toNodeIndex = usedGatesIndicesPerId[toGateId];
-                    RacingLineItem fromItem = (RacingLineItem)racingLine.Items[fromNodeIndex];
-                    RacingLineItem toItem = (RacingLineItem)racingLine.Items[toNodeIndex];
+                    RacingLineItem fromItem = racingLine.Items[fromNodeIndex];
+                    RacingLineItem toItem = racingLine.Items[toNodeIndex];
                     racingLine.BindItems(fromItem, toItem);
                 }
             }
@@ -928,7 +928,7 @@ namespace Drasario.RacingLine
             int pathCount = blockRoadGraphTools.Paths.Length;
 
             // Indeformable blocks use the lighter density.
-            float racingLineItemsPerMeter = ((Block)block).Deformable ? _racingLineItemsPerMeter : _racingLineItemsPerMeterInIndeformableBlock;
+            float racingLineItemsPerMeter = block.Deformable ? _racingLineItemsPerMeter : _racingLineItemsPerMeterInIndeformableBlock;
 
             // Items per path equal ceil(length * items per meter). Example: a 12.3 m path at 1
             // item/m gives 13 items with coordinates 0, 1/13 … 12/13. Coordinate 1 is left out
