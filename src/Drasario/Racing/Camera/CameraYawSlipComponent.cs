@@ -86,7 +86,7 @@ namespace Drasario.Racing.Camera
             // 3) Get absolute slip angle value.
             var absoluteSlipAngle = Mathf.Abs(slipAngle);
             // 4) Get speed in the default unit.
-            var speed = (float)Actor.DataModule.Speed.ToDefaultUnit();
+            var speed = Actor.DataModule.Speed.ToDefaultUnit();
 
             if (!_lock)
             {

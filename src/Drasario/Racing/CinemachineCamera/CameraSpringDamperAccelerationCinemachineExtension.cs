@@ -36,7 +36,7 @@ namespace Drasario.Racing.CinemachineCamera
         {
             // The recorder averages over AccelerationAverageFrames samples, so the camera reacts
             // to a smoothed acceleration rather than a single frame's spike.
-            _accelerationRecorder = new Vector3Recorder((int)Settings.AccelerationAverageFrames);
+            _accelerationRecorder = new Vector3Recorder(Settings.AccelerationAverageFrames);
             // Reset also caches the camera transform and seeds the recorder with one zero sample,
             // so the first average never comes from an empty recorder.
             Reset();

@@ -47,7 +47,7 @@ namespace Drasario.Racing.CinemachineCamera
             //Current vehicle transform
             Transform vehicleTransform = VehicleCamera.TargetVehicleActor.transform;
             //Evaluate the car angle
-            float carAngle = (float)VehicleActor.DynamicsModule.Dynamics.SlipAngleInDeg;
+            float carAngle = VehicleActor.DynamicsModule.Dynamics.SlipAngleInDeg;
             // The curves are sampled with the magnitude, while the sign of the slip angle keeps
             // the direction of the swing.
             float carAngleAbs = Mathf.Abs(carAngle);
