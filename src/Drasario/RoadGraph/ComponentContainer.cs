@@ -11,7 +11,7 @@ namespace Drasario.RoadGraph
     public abstract class ComponentContainer : DtdComponent
     {
         [HideInInspector]
-        public IComponent Instance { get { return (IComponent)(object)base.Instance; } }
+        public IComponent Instance { get { return (IComponent)base.Instance; } }
 
         public ComponentContainer(System.Type instanceType) : base(instanceType)
         {
@@ -106,6 +106,6 @@ namespace Drasario.RoadGraph
         }
 
         [HideInInspector]
-        public new Type Instance { get { return (Type)((IComponent)base.Instance); } }
+        public new Type Instance { get { return (Type)base.Instance; } }
     }
 }

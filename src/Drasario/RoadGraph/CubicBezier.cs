@@ -502,7 +502,7 @@ namespace Drasario.RoadGraph
                     {
                         float f = -p;
                         float f_2 = Mathf.Sqrt(f * f * f);
-                        float theta = (float)Mathf.Acos(Mathf.Clamp(-q / (2f * f_2), -1f, 1f));
+                        float theta = Mathf.Acos(Mathf.Clamp(-q / (2f * f_2), -1f, 1f));
 
                         float fsqrt = ComputeRealCubeRoot(f_2);
                         float rt2Of2mulfsqrt = 2f * fsqrt;

@@ -44,7 +44,7 @@ namespace Drasario.RoadGraph
         {
             int arcCount = path.Arcs.Count;
             float floatIndex = time * arcCount;
-            arcIndex = (int)Mathf.Clamp(Mathf.FloorToInt(floatIndex), 0, arcCount - 1);
+            arcIndex = Mathf.Clamp(Mathf.FloorToInt(floatIndex), 0, arcCount - 1);
             return floatIndex - arcIndex;
         }
 

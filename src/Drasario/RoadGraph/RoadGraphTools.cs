@@ -48,7 +48,7 @@ namespace Drasario.RoadGraph
         public static float GetArcTime(Path<RoadNode, RoadArc> path, float time, out int arcIndex)
         {
             float floatIndex = time * path.Arcs.Count;
-            arcIndex = (int)Mathf.Clamp(Mathf.FloorToInt(floatIndex), 0, path.Arcs.Count - 1);
+            arcIndex = Mathf.Clamp(Mathf.FloorToInt(floatIndex), 0, path.Arcs.Count - 1);
             return floatIndex - arcIndex;
         }
 
@@ -153,7 +153,7 @@ namespace Drasario.RoadGraph
         {
             int arcCount = roadGraph.Arcs.Count;
             float floatIndex = globalTime * arcCount;
-            int index = (int)Mathf.Clamp(Mathf.FloorToInt(floatIndex), 0, arcCount - 1);
+            int index = Mathf.Clamp(Mathf.FloorToInt(floatIndex), 0, arcCount - 1);
             float time = floatIndex - index;
 
             return roadGraph.Arcs[index].GetTransformRoadCenter(time);
