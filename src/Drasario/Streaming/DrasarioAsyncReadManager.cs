@@ -104,7 +104,7 @@ namespace Drasario.Streaming
                     // then 10 + 3 = 13, and 13 % 5 = 3. IDs skipped are never reused.
                     int moduloThreId = _fileEntryIDGenerator % LOADING_THREAD_COUNT;
 
-                    if((int)moduloThreId != (int)threadIndex)
+                    if(moduloThreId != (int)threadIndex)
                     {
                         _fileEntryIDGenerator = _fileEntryIDGenerator + (LOADING_THREAD_COUNT - moduloThreId);
                         _fileEntryIDGenerator = _fileEntryIDGenerator + (int)threadIndex;
