@@ -104,7 +104,7 @@ namespace Drasario.Terrain
             if (_ptr != null)
             {
                 byte* instance_ptr = (byte*)_ptr;
-                NativeArray<t_nativeSeedData> nativeAgrray = NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<t_nativeSeedData>(instance_ptr, (int)(_byteCount / UnsafeUtility.SizeOf<t_nativeSeedData>()), defaultAllocator);
+                NativeArray<t_nativeSeedData> nativeAgrray = NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<t_nativeSeedData>(instance_ptr, _byteCount / UnsafeUtility.SizeOf<t_nativeSeedData>(), defaultAllocator);
                 return nativeAgrray;
             }
 

@@ -54,7 +54,7 @@ namespace Drasario.Terrain
                 _seedDictionnaryInput.Add(type, new List<ISpawnSeedBase>());
             }
 
-            _seedDictionnaryInput[type].Add((ISpawnSeedBase)spawnSeed);
+            _seedDictionnaryInput[type].Add(spawnSeed);
         }
 
         /// <summary>

@@ -145,10 +145,10 @@ namespace Drasario.Terrain
                         // Depth test LessEqual with depth writes off lets decals sit on the
                         // terrain surface without occluding each other.
                         meshRenderMaterial.SetInt(TerrainRenderModule.Uniforms.ZTestProperty, (int)CompareFunction.LessEqual);
-                        meshRenderMaterial.SetInt(TerrainRenderModule.Uniforms.ZWriteProperty, (int)0);
+                        meshRenderMaterial.SetInt(TerrainRenderModule.Uniforms.ZWriteProperty, 0);
 
                         quadRenderMaterial.SetInt(TerrainRenderModule.Uniforms.ZTestProperty, (int)CompareFunction.LessEqual);
-                        quadRenderMaterial.SetInt(TerrainRenderModule.Uniforms.ZWriteProperty, (int)0);
+                        quadRenderMaterial.SetInt(TerrainRenderModule.Uniforms.ZWriteProperty, 0);
 
                         // These globals are shared by mesh and quad decals and are set once before
                         // the per-tile loop.
@@ -254,7 +254,7 @@ namespace Drasario.Terrain
                         }
 
                         splinesMaterial.SetInt(TerrainRenderModule.Uniforms.ZTestProperty, (int)CompareFunction.LessEqual);
-                        splinesMaterial.SetInt(TerrainRenderModule.Uniforms.ZWriteProperty, (int)0);
+                        splinesMaterial.SetInt(TerrainRenderModule.Uniforms.ZWriteProperty, 0);
 
                         // The same decal material globals are bound again for the spline draws.
                         cmdBuffer.SetGlobalBuffer(Uniforms.MaterialsParametersProperty, terrainBigFile.DecalMaterialBigFile.GPUMaterialsParameters);

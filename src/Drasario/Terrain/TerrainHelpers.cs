@@ -160,7 +160,7 @@ namespace Drasario.Terrain
                 // Position is in LOD 0 tile units from the terrain offset; the floor gives the
                 // tile and the fraction the UV, e.g. tile size 64 and offset x 0 with x 100 gives
                 // tile 1 and u 0.5625.
-                float2 normalizedTilePos = (((float2)new float2(worldPosition.x, worldPosition.z)) - (float2)terrainLoader.TerrainBigFile.TerrainWorldOffset)
+                float2 normalizedTilePos = (new float2(worldPosition.x, worldPosition.z) - (float2)terrainLoader.TerrainBigFile.TerrainWorldOffset)
                     / terrainLoader.TerrainBigFile.TileSizeInMeters;
 
                 tileQuadTreeXY = Vector2Int.FloorToInt(normalizedTilePos);

@@ -283,21 +283,21 @@ namespace Drasario.Terrain
 								// The order of these descriptors must match the order of bytes in
 								// the file (position, tangent, color, UV), because the vertex
 								// block is copied raw into a single stream.
-								layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.Position, VertexAttributeFormat.Float32, (int)2);
+								layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.Position, VertexAttributeFormat.Float32, 2);
 								if (mdData.uvChannelType[0] == UVType.FromData || mdData.uvChannelType[0] == UVType.ColorFromWorldCoordinatesAndAlphaFromData)
 								{
-									layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.Tangent, VertexAttributeFormat.Float16, (int)4);
+									layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.Tangent, VertexAttributeFormat.Float16, 4);
 								}
 								if ((mdData.bitfield & 0x01) != 0)
 								{
-									layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.Color, VertexAttributeFormat.UNorm8, (int)4);
+									layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.Color, VertexAttributeFormat.UNorm8, 4);
 								}
 								if (mdData.uvChannelType[0] == UVType.FromData || mdData.uvChannelType[0] == UVType.ColorFromWorldCoordinatesAndAlphaFromData)
 								{
-									layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.TexCoord0, VertexAttributeFormat.Float16, (int)2);
+									layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.TexCoord0, VertexAttributeFormat.Float16, 2);
 								}
 								meshData.SetVertexBufferParams((int)meshInfos[0], layout);
-								meshData.SetIndexBufferParams((int)triangleCount, IndexFormat.UInt32);
+								meshData.SetIndexBufferParams(triangleCount, IndexFormat.UInt32);
 								unsafe
 								{
 									UnsafeUtility.MemCpy(meshData.GetVertexData<byte>().GetUnsafePtr(), (byte*)lBits.GetUnsafePtr(), vertexByteCount);
@@ -308,7 +308,7 @@ namespace Drasario.Terrain
 								// Bounds are not recalculated, so the mesh keeps default bounds,
 								// and indices are not validated. The file data is taken as
 								// correct.
-								meshData.SetSubMesh(0, new SubMeshDescriptor(0, (int)triangleCount), MeshUpdateFlags.DontValidateIndices | MeshUpdateFlags.DontRecalculateBounds);
+								meshData.SetSubMesh(0, new SubMeshDescriptor(0, triangleCount), MeshUpdateFlags.DontValidateIndices | MeshUpdateFlags.DontRecalculateBounds);
 
 								mdData.mesh = new Mesh();
 								meshes[meshIndex] = mdData.mesh;
@@ -399,25 +399,25 @@ namespace Drasario.Terrain
 							}
 							NativeArray<VertexAttributeDescriptor> layout = new NativeArray<VertexAttributeDescriptor>(nbVertexAttributes, Allocator.Temp);
 							int layoutDescriptorIndex = 0;
-							layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.Position, VertexAttributeFormat.Float32, (int)2);
+							layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.Position, VertexAttributeFormat.Float32, 2);
 							if (mdData.uvChannelType[0] == UVType.FromData || mdData.uvChannelType[0] == UVType.ColorFromWorldCoordinatesAndAlphaFromData)
 							{
-								layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.Tangent, VertexAttributeFormat.Float16, (int)4);
+								layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.Tangent, VertexAttributeFormat.Float16, 4);
 							}
 							if ((mdData.bitfield & 0x01) != 0)
 							{
-								layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.Color, VertexAttributeFormat.UNorm8, (int)4);
+								layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.Color, VertexAttributeFormat.UNorm8, 4);
 							}
 							if (mdData.uvChannelType[0] == UVType.FromData || mdData.uvChannelType[0] == UVType.ColorFromWorldCoordinatesAndAlphaFromData)
 							{
-								layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.TexCoord0, VertexAttributeFormat.Float16, (int)2);
+								layout[layoutDescriptorIndex++] = new VertexAttributeDescriptor(VertexAttribute.TexCoord0, VertexAttributeFormat.Float16, 2);
 							}
 							// In this path the vertex and triangle counts are read after the
 							// header, which matches the 8-byte meshInfos read in the async path.
 							uint nbVertex = fileReader.ReadUInt32();
 							int nbIndex = (int)fileReader.ReadUInt32() * 3;
 							meshData.SetVertexBufferParams((int)nbVertex, layout);
-							meshData.SetIndexBufferParams((int)nbIndex, IndexFormat.UInt32);
+							meshData.SetIndexBufferParams(nbIndex, IndexFormat.UInt32);
 
 							int vertexByteCount = 8;
 							vertexByteCount += (mdData.uvChannelType[0] == UVType.FromData || mdData.uvChannelType[0] == UVType.ColorFromWorldCoordinatesAndAlphaFromData) ? 12 : 0;
@@ -437,7 +437,7 @@ namespace Drasario.Terrain
 								}
 							}
 							meshData.subMeshCount = 1;
-							meshData.SetSubMesh(0, new SubMeshDescriptor(0, (int)nbIndex), MeshUpdateFlags.DontValidateIndices | MeshUpdateFlags.DontRecalculateBounds);
+							meshData.SetSubMesh(0, new SubMeshDescriptor(0, nbIndex), MeshUpdateFlags.DontValidateIndices | MeshUpdateFlags.DontRecalculateBounds);
 
 							mdData.mesh = new Mesh();
 							meshes[meshIndex] = mdData.mesh;

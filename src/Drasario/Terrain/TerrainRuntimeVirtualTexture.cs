@@ -135,7 +135,7 @@ namespace Drasario.Terrain
 			//compute delta mip to match splatmap texel density
 			float texelsLog2 = Mathf.Log(1024f, 2);
 			float splatmapLog2 = Mathf.Log(_texelCountPerMeter, 2) + 1;
-			_deltaMipToMatchRVTTexelDensityForDetails = (uint)Mathf.Max(0f, (float)(texelsLog2 - splatmapLog2));
+			_deltaMipToMatchRVTTexelDensityForDetails = (uint)Mathf.Max(0f, texelsLog2 - splatmapLog2);
 
 			// Positive infinity marks the centre as unset until the first Update.
 			_rvtVirtualTextureWorldCenterPos = Vector3.positiveInfinity;
@@ -494,7 +494,7 @@ namespace Drasario.Terrain
 						if (targetPageX >= 0 && targetPageX < (int)pageCount && targetPageY >= 0 && targetPageY < (int)pageCount)
 						{
 							//we clear the mip offset part and we inject the mip
-							_rvtShiftVirtualPagesToAdd.Add((uint)(((mip << 28) | ((uint)targetPageX + (uint)targetPageY * pageCount))), virtualKeyValue.Value);
+							_rvtShiftVirtualPagesToAdd.Add((mip << 28) | ((uint)targetPageX + (uint)targetPageY * pageCount), virtualKeyValue.Value);
 							established = true;
 						}
 					}
@@ -757,7 +757,7 @@ namespace Drasario.Terrain
 						pageY >>= 1;
 						pageCount >>= 1;
 
-						if (!_virtualPagesNeededNoOrder.Add((uint)(((mip << 28) | ((uint)pageX + (uint)pageY * pageCount)))))
+						if (!_virtualPagesNeededNoOrder.Add((mip << 28) | ((uint)pageX + (uint)pageY * pageCount)))
 						{
 							break;
 						}
