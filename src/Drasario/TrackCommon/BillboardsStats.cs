@@ -184,9 +184,9 @@ namespace Drasario.TrackCommon
 
             for (int j = 0; j < manager.BillboardsAreaCount; j++)
             {
-                for (int i = 0; i < manager.GetBillboardArea((int)j).Blocks.Length; i++)
+                for (int i = 0; i < manager.GetBillboardArea(j).Blocks.Length; i++)
                 {
-                    BillboardBlock block = manager.GetBillboardArea((int)j).Blocks[i];
+                    BillboardBlock block = manager.GetBillboardArea(j).Blocks[i];
 
                     if (block == null) continue;
 
