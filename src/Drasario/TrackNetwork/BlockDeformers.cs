@@ -314,7 +314,7 @@ namespace Drasario.TrackNetwork
         {
             Deformers = deformers;
             Transform = Matrix4x4.identity;
-            Models = new List<List<BlockModel>>((int)deformers.Items.Count);
+            Models = new List<List<BlockModel>>(deformers.Items.Count);
             for (int i = 0; i < deformers.Items.Count; i++)
             {
                 Models.Add(new List<BlockModel>());
