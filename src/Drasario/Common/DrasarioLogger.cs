@@ -638,8 +638,7 @@ namespace Drasario.Common
         /// <returns> The unchanged message.</returns>
         private static string RebuildWithColor(LogType type, string message)
         {
-            string msg = message;
-            return msg;
+            return message;
         }
 
         private static string ColorBeginBalise(LogType type)
