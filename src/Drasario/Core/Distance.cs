@@ -431,8 +431,7 @@ namespace Drasario.Core
             // The vector is scaled by the distance in meters. A 2 m Distance times (0, 1, 0) gives
             // (0, 2, 0).
             float y = a.ToMeters();
-            Vector3 result = y * b;
-            return result;
+            return y * b;
         }
 
         /// <summary>
@@ -444,9 +443,7 @@ namespace Drasario.Core
         public static Vector3 operator *(Vector3 a, Distance b)
         {
             float y = b.ToMeters();
-            Vector3 result = a * y;
-            
-            return result;
+            return a * y;
         }
 
         /// <summary>

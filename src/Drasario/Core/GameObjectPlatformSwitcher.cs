@@ -12,8 +12,7 @@ namespace Drasario.Core
 
         protected override ISwitchableElement<GameObject>[] GetArray()
         {
-            ISwitchableElement<GameObject>[] temp = _objectsToSwitch;
-            return temp;
+            return _objectsToSwitch;
         }
 
         protected override bool Equal(RuntimePlatform flag1, RuntimePlatform flag2)
