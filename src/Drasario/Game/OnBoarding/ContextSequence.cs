@@ -24,9 +24,7 @@ namespace Drasario.Game.OnBoarding
 		{
 			// Returns a copy so the runtime can clear its list without touching the configured
 			// data.
-			List<ISequence> tempList = new List<ISequence>(_sequencesList);
-
-			return tempList;
+			return new List<ISequence>(_sequencesList);
 		}
 
 		public bool IsContextCorrect(in bool allowInstantaneousOnlyConditions)

@@ -28,9 +28,7 @@ namespace Drasario.Game.OnBoarding
 		public List<ISequence> ConstructSequenceList()
 		{
 			// A copy, so the runtime step may clear it without changing the configuration.
-			List<ISequence> tempList = new List<ISequence>(_sequencesList);
-
-			return tempList;
+			return new List<ISequence>(_sequencesList);
 		}
 
 		public bool AllowForceLoad()
