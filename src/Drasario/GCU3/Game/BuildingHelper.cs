@@ -67,9 +67,7 @@ namespace Drasario.GCU3.Game
             GCU3PlayerSaveModule playerModule = TrueSingleton<GCU3SaveStrategy>.Instance.GetModule<GCU3PlayerSaveModule>();
             // The result comes straight from TryRemove, so false means the data was not in the
             // owned list.
-            bool b = playerModule.PlayerSaveData.OwnedBuildings.TryRemoveBuildingSaveData(building.BuildingSaveData);
-
-            return b;
+            return playerModule.PlayerSaveData.OwnedBuildings.TryRemoveBuildingSaveData(building.BuildingSaveData);
         }
 
         #endregion

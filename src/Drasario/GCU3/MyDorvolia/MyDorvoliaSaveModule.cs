@@ -67,9 +67,7 @@ namespace Drasario.GCU3.MyDorvolia
                 return false;
             }
             // The key must match the one TrySave encodes under.
-            var decodeResult = await _serializer.TryDecode(_myDorvoliaSaveData, "MyDorvoliaSaveData");
-
-            return decodeResult;
+            return await _serializer.TryDecode(_myDorvoliaSaveData, "MyDorvoliaSaveData");
         }
 
         public override void Unload()
@@ -92,9 +90,7 @@ namespace Drasario.GCU3.MyDorvolia
 
                 return false;
             }
-            var encodeResult = await _serializer.TryEncode(_myDorvoliaSaveData, "MyDorvoliaSaveData");
-
-            return encodeResult;
+            return await _serializer.TryEncode(_myDorvoliaSaveData, "MyDorvoliaSaveData");
         }
     }
 }

@@ -39,7 +39,7 @@ namespace Drasario.GCU3.Game.OnBoarding
         /// </summary>
         public InstructionsRuntimeInfos ComputeRuntimeParameters()
         {
-            InstructionsRuntimeInfos retVal = new
+            return new
                 (
                     _titleLocalizedString.Identifier,
                     _bodyText.ComputeText(),
@@ -47,7 +47,6 @@ namespace Drasario.GCU3.Game.OnBoarding
                     _backgroundImageReferencesLanguageOverride,
                     _additionalPanelReference
                 );
-            return retVal;
         }
 
         #endregion

@@ -142,8 +142,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
 		private string ComputeDockedActorFxFilePath()
 		{
-			string assetReference = "";
-			return assetReference;
+			return "";
 		}
 
 		private void InstantiateFxInstance(IAsyncRef resourceRef)

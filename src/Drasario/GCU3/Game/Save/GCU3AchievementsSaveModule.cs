@@ -83,9 +83,7 @@ namespace Drasario.GCU3.Game.Save
 
         public override async Task<bool> TryLoad()
         {
-            var result = await _serializer.TryDecode(_achievementsSaveData, "AchievementsSaveData");
-
-            return result;
+            return await _serializer.TryDecode(_achievementsSaveData, "AchievementsSaveData");
         }
 
         /// <summary>
@@ -98,9 +96,7 @@ namespace Drasario.GCU3.Game.Save
 
         public override async Task<bool> TrySave()
         {
-            var result = await _serializer.TryEncode(_achievementsSaveData, "AchievementsSaveData");
-
-            return result;
+            return await _serializer.TryEncode(_achievementsSaveData, "AchievementsSaveData");
         }
     }
 }

@@ -98,9 +98,7 @@ namespace Drasario.GCU3.Game.Save
                 return false;
             }
 
-            var success = await _serializer.TryEncode(_analyticsSaveData, "AnalyticsSaveData");
-
-            return success;
+            return await _serializer.TryEncode(_analyticsSaveData, "AnalyticsSaveData");
         }
     }
 }

@@ -49,9 +49,7 @@ namespace Drasario.GCU3.Game.Save
             }
             
             // The key must match the one used in TrySave, or saved data will not be found.
-            var success = await _serializer.TryDecode(_displayedElementsSaveData, "DisplayedElements");
-
-            return success;
+            return await _serializer.TryDecode(_displayedElementsSaveData, "DisplayedElements");
         }
 
         /// <summary>
@@ -73,9 +71,7 @@ namespace Drasario.GCU3.Game.Save
                 return false;
             }
 
-            var success = await _serializer.TryEncode(_displayedElementsSaveData, "DisplayedElements");
-
-            return success;
+            return await _serializer.TryEncode(_displayedElementsSaveData, "DisplayedElements");
         }
     }
 }
