@@ -129,8 +129,7 @@ namespace Drasario.Graphics
             float yD = m.y / alphaY;
             // For m = (0,0,1) this reduces to 1/(π·alphaX·alphaY), e.g. alpha 0.5 on both axes
             // gives 4/π.
-            float value = 1.0f / (math.PI * alphaX * alphaY * square(square(xD) + square(yD) + square(m.z)));
-            return value;
+            return 1.0f / (math.PI * alphaX * alphaY * square(square(xD) + square(yD) + square(m.z)));
         }
 
         public static float DV(float3 m, float3 wo, float alphaX, float alphaY)
@@ -145,9 +144,7 @@ namespace Drasario.Graphics
             float yL = alphaY * wo.y;
 
             // Divides by wo.z squared, so a grazing wo (z = 0) gives infinity and G1 goes to 0.
-            float value = (math.sqrt(1.0f + (square(xL) + square(yL)) / square(wo.z)) - 1.0f) / 2.0f;
-
-            return value;
+            return (math.sqrt(1.0f + (square(xL) + square(yL)) / square(wo.z)) - 1.0f) / 2.0f;
         }
 
         public static float G1(float3 wo, float alphaX, float alphaY)

@@ -757,9 +757,7 @@ namespace Drasario.Graphics
                 return false;
             }
 
-            bool allow = IsFeatureAllowed(FeatureFlags.PostProcessing);
-
-            return allow;
+            return IsFeatureAllowed(FeatureFlags.PostProcessing);
         }
 
         [HideInInspector]

@@ -35,13 +35,12 @@ namespace Drasario.Graphics
             Unity.Collections.NativeArray<Exposure> dataArray = Unity.Collections.LowLevel.Unsafe.NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<Exposure>(UnsafeUtility.AddressOf(ref e), 1, Unity.Collections.Allocator.Invalid);
             buffer.SetData(dataArray);
             
-            ExposureHandler output  = new ExposureHandler()
+            return new ExposureHandler()
             {
                 buffer              = buffer,
                 autoExposureEnabled = false,
                 exposure            = e
             };
-            return output;
         }
 
         /// <summary>

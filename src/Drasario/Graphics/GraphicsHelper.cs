@@ -1765,9 +1765,7 @@ namespace Drasario.Graphics
             Vector3 objectPosition = objectTransform.worldToLocalMatrix.PreMultiplyPoint3x4(
                 objectLodGroup.localReferencePoint) + objectSize * .5f * cameraTransform.up;
 
-            float result = GetViewportRatio(cameraTransform.position, fieldOfView, objectPosition, objectSize);
-
-            return result;
+            return GetViewportRatio(cameraTransform.position, fieldOfView, objectPosition, objectSize);
         }
 
         public static float GetViewportRatio(Vector3 cameraPosition, float cameraFOV, Vector3 objectPosition,

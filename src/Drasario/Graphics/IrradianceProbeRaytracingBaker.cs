@@ -440,7 +440,7 @@ namespace Drasario.Graphics
                     cmdBuffer.SetBufferData(lightDataBuffer, lightData, 0, 0, (int)lightCount);
                 }
 
-                var result = new LightParams
+                return new LightParams
                 {
                     hasSunLight = sunIndex != -1,
                     buffer = lightDataBuffer,
@@ -449,8 +449,6 @@ namespace Drasario.Graphics
                     sunColor = (Vector4)sunColor,
                     wsSunDirection = wsSunDirection
                 };
-
-                return result;
             }
 
             public static void Execute(CommandBuffer cmdBuffer, RayTracingShader rayGenShader,

@@ -28,11 +28,10 @@ namespace Drasario.Graphics
                 dataArray[1] = physicalCamera;
                 buffer.SetData(dataArray);
             }
-            var output = new PhysicalCameraHandler()
+            return new PhysicalCameraHandler()
             {
                 buffer = buffer, physicalCamera = physicalCamera, autoExposureEnabled = false
             };
-            return output;
         }
 
         public static bool IsValid(in PhysicalCameraHandler handler) 
