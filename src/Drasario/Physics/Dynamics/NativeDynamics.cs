@@ -615,8 +615,7 @@ namespace Drasario.Physics.Dynamics
         private bool IsSlowerThan(float velocitySquareThreshold)
         {
             float velocitySquare = math.lengthsq(Velocity);
-            bool res = velocitySquare <= velocitySquareThreshold;
-            return res;
+            return velocitySquare <= velocitySquareThreshold;
         }
 
         private bool IsLongitudinallySlowerThan(float velocityThreshold)
@@ -627,8 +626,7 @@ namespace Drasario.Physics.Dynamics
         private bool IsRotationVelocitySlowerThan(float angularVelocitySquareThreshold)
         {
             float angularVelocitySquare = math.lengthsq(AngularVelocity);
-            bool res = angularVelocitySquare <= angularVelocitySquareThreshold;
-            return res;
+            return angularVelocitySquare <= angularVelocitySquareThreshold;
         }
 
         public bool CanApplyDynamicsToRigidBody()

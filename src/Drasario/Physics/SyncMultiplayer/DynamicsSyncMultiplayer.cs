@@ -90,8 +90,7 @@ namespace Drasario.Physics.SyncMultiplayer
 			// 1000, target 1100, current 1050 gives 0.5, and anything past target clamps to 1.
 			// Equal previous and target times divide by zero inside unlerp, so clamping is the
 			// only bound on that case.
-			var res = (float)math.clamp(math.unlerp((double)previousServerTimeMs, (double)targetServerTimeMs, (double)currentServerPhysicsTimeMs), 0d, 1d);
-            return res;
+			return (float)math.clamp(math.unlerp((double)previousServerTimeMs, (double)targetServerTimeMs, (double)currentServerPhysicsTimeMs), 0d, 1d);
 		}
     }
 	
