@@ -463,8 +463,7 @@ namespace Drasario.Racing.Actor.VehicleActor
         public override bool TryRestartSound()
         {
             // While the engine is not handled by the SFX system, this function does nothing
-            var success = true;
-            return success;
+            return true;
         }
 
         /// <summary>

@@ -22,9 +22,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
 
             if (TrueSingleton<SavegameWriter>.Instance.GetAuthorizeSave())
             {
-                var result = SaveCarSnapshotData(data, filename);
-
-                return result;
+                return SaveCarSnapshotData(data, filename);
             }
 
             return SaveResult.PlatformError;
@@ -77,9 +75,7 @@ namespace Drasario.Racing.Vehicle.VehicleSnapshot
 
             if (TrueSingleton<SavegameWriter>.Instance.GetAuthorizeSave())
             {
-                var result = TrueSingleton<SavegameWriter>.Instance.Save(snapshotIndexData, VehicleSnapshotManager.SnapshotIndexPath);
-
-                return result;
+                return TrueSingleton<SavegameWriter>.Instance.Save(snapshotIndexData, VehicleSnapshotManager.SnapshotIndexPath);
             }
 
             return SaveResult.PlatformError;
