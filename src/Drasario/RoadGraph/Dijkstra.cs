@@ -233,8 +233,7 @@ namespace Drasario.RoadGraph
         private int Compare(int a, int b)
         {
 			NodeData dataA = _datas[a];
-			int result = dataA.Cost.CompareTo(_datas[b].Cost);
-			return result;
+			return dataA.Cost.CompareTo(_datas[b].Cost);
         }
 
     }
