@@ -102,11 +102,10 @@ namespace Drasario.TrackNetwork
       VerticesDeformer newVerticeDeformer = this;
       bool editorMode = TrackTools.EditorMode;
       string roadName = block.SubBlockModels.Road == null ? string.Empty : block.SubBlockModels.Road.name;
-      var result = await Task.Run(() =>
+      return await Task.Run(() =>
       {
         return CreateCommon(newVerticeDeformer, block, location, editorMode, roadName);
       });
-      return result;
     }
 
     /// <summary>
