@@ -128,9 +128,8 @@ namespace Drasario.Vehicle.DOTS
                 // v = sqrt(invMass * impulse / dt * r), that is lateral force over mass times
                 // radius. The radius is capped at 100000 so near-straight curves do not give huge
                 // speeds.
-                float result = math.sqrt(nativeDynamics.InvMass * maxLateralFrictionImpulse / timeStep
+                return math.sqrt(nativeDynamics.InvMass * maxLateralFrictionImpulse / timeStep
                     * math.min(100000f, absCurvatureRadius));
-                return result;
             }
         }
 
@@ -154,9 +153,8 @@ namespace Drasario.Vehicle.DOTS
             }
             else
             {
-                float result = math.sqrt(invMass * maxLateralFrictionImpulse / timeStep
+                return math.sqrt(invMass * maxLateralFrictionImpulse / timeStep
                     * math.min(100000f, absCurvatureRadius));
-                return result;
             }
         }
 
