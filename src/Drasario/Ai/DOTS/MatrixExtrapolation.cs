@@ -13,7 +13,7 @@ namespace Drasario.Ai.DOTS
     /// <summary>
     /// DynamicBuffer holding the predicted matrices when using extrapolation.
     /// </summary>
-    [InternalBufferCapacity(2)]
+    [InternalBufferCapacity(AiExtrapolationConstants.EXTRAPOLATION_BUFFER_SIZE)]
     public struct MatrixExtrapolationData : IBufferElementData
     {
         /// <summary>
@@ -39,7 +39,7 @@ namespace Drasario.Ai.DOTS
     /// <summary>
     /// DynamicBuffer holding the predicted structure in relation to a racing line.
     /// </summary>
-    [InternalBufferCapacity(2)]
+    [InternalBufferCapacity(AiExtrapolationConstants.EXTRAPOLATION_BUFFER_SIZE)]
     public struct RacingLineExtrapolationData : IBufferElementData
     {
         /// <summary>

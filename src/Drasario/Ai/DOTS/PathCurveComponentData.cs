@@ -6,7 +6,7 @@ namespace Drasario.Ai.DOTS
     /// <summary>
     /// Up to three curves are stored inline in the chunk before the buffer spills to the heap.
     /// </summary>
-    [InternalBufferCapacity(3)]
+    [InternalBufferCapacity(PathComponentsConstants.CURVES_START_CAPACITY)]
     public struct PathCurveData : IBufferElementData
     {
         public PathCurve curve;
@@ -20,7 +20,7 @@ namespace Drasario.Ai.DOTS
     /// <summary>
     /// Up to ten data points are stored inline in the chunk before the buffer spills to the heap.
     /// </summary>
-    [InternalBufferCapacity(10)]
+    [InternalBufferCapacity(PathComponentsConstants.DATA_POINTS_START_CAPACITY)]
     public struct PathDataPointData : IBufferElementData
     {
         public PathDataPoint dataPoint;

@@ -5,7 +5,7 @@ namespace Drasario.Ai.DOTS
 {
     /// Stores data for a path node, including its position, direction vectors,
     /// racing and track limits, and distances along the path.
-    [InternalBufferCapacity(30)]
+    [InternalBufferCapacity(PathComponentsConstants.PATH_START_CAPACITY)]
     public struct PathNode : IBufferElementData
     {
         public readonly PathNodeId id;
