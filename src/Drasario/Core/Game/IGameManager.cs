@@ -194,7 +194,7 @@ namespace Drasario.Core.Game
 			{
 				// Resuming ramps time scale from 0 to 1 over 0.1 seconds, whereas pausing is
 				// handed straight to the PauseManager.
-				this.ScaleTime(0.1f, 0f, 1f);
+				this.ScaleTime(TIME_SCALE_CHANGE_DURATION, 0f, 1f);
 				if (Utils.IsActionValid<bool>(ref this._gamePausedEvent))
 				{
 					this._gamePausedEvent(false);

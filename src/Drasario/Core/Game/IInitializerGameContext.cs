@@ -219,10 +219,10 @@ namespace Drasario.Core.Game
 			// For example, 20971520 bytes is logged as 20480 kilobytes and then trimmed to at most
 			// 15728640.
 			long num = Logger.ComputeLogFilesSize();
-			if (num > 15728640L)
+			if (num > MAX_LOG_FILE_SIZE_IN_BYTES)
 			{
 				Logger.Log(base.GetType().Name, "Current log files size is " + ((int)(num / 1024f)).ToString() + " kilo bytes");
-				Logger.DeleteLogFileUntilSize(15728640L);
+				Logger.DeleteLogFileUntilSize(MAX_LOG_FILE_SIZE_IN_BYTES);
 			}
 		}
 
