@@ -495,7 +495,7 @@ namespace Drasario.Graphics
             {
                 DetachCameras();
 
-                _indexedMirrors ??= new Dictionary<int, Camera>(3);
+                _indexedMirrors ??= new Dictionary<int, Camera>(MirrorCount);
                 _indexedMirrors.Clear();
 
                 _mirrorsTarget = new RenderTexture(packing.TextureWidth, packing.TextureHeight, quality.DepthBufferBits, quality.GraphicsFormat)

@@ -104,7 +104,7 @@ public sealed class FMODBanksLoadingHandler
         private async Task DelayedUnloadBank(string bankName, float delayBeforeUnloading)
         {
             // Wait for delay duration (convert to milliseconds for Task.Delay)
-            await Task.Delay((int)(delayBeforeUnloading * 1000f));
+            await Task.Delay((int)(delayBeforeUnloading * Constants.SToMS));
 
             // Unload the bank
             RuntimeManager.UnloadBank(bankName);

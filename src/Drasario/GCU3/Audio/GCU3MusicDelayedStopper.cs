@@ -63,7 +63,7 @@ namespace Drasario.GCU3.Audio
         /// </summary>
         private static async Task WaitToStop(float delay, IReadOnlyList<IMusicStopperCondition> conditions, StoppingMusicData stoppingMusicData)
         {
-            await Task.Delay((int)(delay * 1000f)); 
+            await Task.Delay((int)(delay * Constants.SToMS)); 
             // The manager can be torn down while the delay runs, so its presence is checked again.
             if (!GCU3MusicManager.HasInstance)
             {

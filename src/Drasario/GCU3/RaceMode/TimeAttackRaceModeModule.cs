@@ -137,7 +137,7 @@ namespace Drasario.GCU3.RaceMode
             
             // Seconds are turned into milliseconds and truncated by the cast, e.g. 83.4567 s gives
             // 83456 ms.
-            var actualTime = _racer.Progression.TotalTimeInSeconds * 1000f;
+            var actualTime = _racer.Progression.TotalTimeInSeconds * Constants.SToMS;
             _currentTimeInMiliseconds = (int)actualTime;
             
             TrySaveNewScore();
