@@ -271,8 +271,8 @@ namespace Drasario.Graphics
 
             // Bits 0-3 hold the type and bit 4 holds shadows. The bake type is shifted by 4, so
             // its low bit lands on the shadow bit.
-            data.parameters = (uint)type & 0xfu;
-            data.parameters |= hasShadows ? 0x10u : 0x0u;
+            data.parameters = (uint)type & ParametersTypeMask;
+            data.parameters |= hasShadows ? ParametersHasShadowBit : 0x0u;
             data.parameters |= ((uint)bakeType & 0x3u) << 4;
         }
     }

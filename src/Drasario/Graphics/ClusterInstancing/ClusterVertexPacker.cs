@@ -248,7 +248,7 @@ namespace Drasario.Graphics.ClusterInstancing
             // Splits the packed value back into its two 15-bit axes, e.g. 98305 gives (1, 3), then
             // scales to 0..1 by dividing by 32767.
             var unpackedPackedNormal = new uint2(sourceNormal % OctahedronSize, sourceNormal / OctahedronSize);
-            return ImpostorHelper.UVToOctahedron(new float2(unpackedPackedNormal) / 0x7FFF);
+            return ImpostorHelper.UVToOctahedron(new float2(unpackedPackedNormal) / OctahedronStride);
         }
         private static float4 UnpackTangent(uint sourceTangent)
         {
