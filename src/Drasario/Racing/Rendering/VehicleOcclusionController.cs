@@ -47,7 +47,7 @@ namespace Drasario.Racing.Rendering
             {
                 // A Hammersley point moved from 0..1 into -1..1 jitters the ray origin by up to
                 // 0.1 units on X and Z, so the four samples cover a small area.
-                var offset = RandomSequence.Hammersley((uint)_sampleID, 4) * 2 - 1;
+                var offset = RandomSequence.Hammersley((uint)_sampleID, (uint)_samplesCount) * 2 - 1;
                 return new Vector3(offset.x, 0, offset.y) * _rayHorizontalOffset;
             }
 
