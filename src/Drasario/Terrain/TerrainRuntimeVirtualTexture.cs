@@ -187,7 +187,7 @@ namespace Drasario.Terrain
 			int textureTotalTexelCountWithQuadTreeLod0Size = TextureHelper.GetTextureTotalNumberOfTexels((int)_rvtVirtualSideSizeInPages, (int)_rvtVirtualSideSizeInPages);
 
 			//rvtVirtualSideSizeMarginForReoffsettingInMeter must be aligned on page to render
-			float texelDensitySizeInMeters = (256f / _texelCountPerMeter);    //4page size in meter
+			float texelDensitySizeInMeters = (PAGE_SIDE_SIZE_IN_TEXELS / (float)_texelCountPerMeter);    //4page size in meter
 			// Margin rounded up to whole pages. Example: at 4 texels per meter a page is 64 m, so
 			// the 64 m margin stays 64 m; at 16, pages are 16 m and the margin is 64 m.
 			_virtualSideSizeMarginForReoffsettingInMeter = texelDensitySizeInMeters * Mathf.Ceil(DESIRED_VIRTUAL_SIDE_SIZE_MARGIN_FOR_REOFFSETTING_IN_METER / texelDensitySizeInMeters);
@@ -449,7 +449,7 @@ namespace Drasario.Terrain
 			if (Mathf.Abs(_virtualDeltaPos.x) > _virtualSideSizeMarginForReoffsettingInMeter || Mathf.Abs(_virtualDeltaPos.y) > _virtualSideSizeMarginForReoffsettingInMeter)
 			{
 				//virtual texture need to be reoffset
-				float texelDensitySizeInMeters = (256f / _texelCountPerMeter);    //256 page of texel splatmap size in meter
+				float texelDensitySizeInMeters = (PAGE_SIDE_SIZE_IN_TEXELS / (float)_texelCountPerMeter);    //256 page of texel splatmap size in meter
 
 				int virtualDisplacementNeeded_XInPage = Mathf.RoundToInt(_virtualDeltaPos.x / texelDensitySizeInMeters);
 				int virtualDisplacementNeeded_ZInPage = Mathf.RoundToInt(_virtualDeltaPos.y / texelDensitySizeInMeters);
@@ -785,9 +785,9 @@ namespace Drasario.Terrain
 		{
 			cmd.BeginSample("UpdateBakings");
 
-			BakingCommon.CreateRT(cmd, 256, true, true, true, true);
+			BakingCommon.CreateRT(cmd, (int)PAGE_SIDE_SIZE_IN_TEXELS, true, true, true, true);
 			
-			CreateRT(cmd, 256, true);
+			CreateRT(cmd, (int)PAGE_SIDE_SIZE_IN_TEXELS, true);
 
 			//Get each virtual texture tile where to draw
 			Vector3 bottomLeftCornerWorldPos = _rvtVirtualTextureWorldCenterPos;
