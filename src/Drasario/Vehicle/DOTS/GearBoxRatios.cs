@@ -69,12 +69,12 @@ namespace Drasario.Vehicle.DOTS
         }
 
         //NativeArrays
-        private NativeArray<float> _ratioArray = new NativeArray<float>(12, Allocator.Persistent);
-        private NativeArray<float> _invRatioArray = new NativeArray<float>(12, Allocator.Persistent);
-        private NativeArray<float> _squareRatioArray = new NativeArray<float>(12, Allocator.Persistent);
-        private NativeArray<float> _invSquareRatioArray = new NativeArray<float>(12, Allocator.Persistent);
-        private NativeArray<float> _longitudinalVelocityAtRedLineArray = new NativeArray<float>(12, Allocator.Persistent);
-        private NativeArray<float> _gearInertiaNativeArray = new NativeArray<float>(3, Allocator.Persistent);
+        private NativeArray<float> _ratioArray = new NativeArray<float>(RatioCount, Allocator.Persistent);
+        private NativeArray<float> _invRatioArray = new NativeArray<float>(RatioCount, Allocator.Persistent);
+        private NativeArray<float> _squareRatioArray = new NativeArray<float>(RatioCount, Allocator.Persistent);
+        private NativeArray<float> _invSquareRatioArray = new NativeArray<float>(RatioCount, Allocator.Persistent);
+        private NativeArray<float> _longitudinalVelocityAtRedLineArray = new NativeArray<float>(RatioCount, Allocator.Persistent);
+        private NativeArray<float> _gearInertiaNativeArray = new NativeArray<float>(GearCount, Allocator.Persistent);
 
         # region Constructor
         public GearBoxRatios(GearBoxMechanismData gearBoxMechanismData, float defaultLevel)
