@@ -278,11 +278,11 @@ namespace Drasario.GCU3.Input.PlayerDevice
 
 
                 /*
-                 * Context for the workaround of this issue "case 03098 : PlayerInput.user is invalid upon re-join of a device that was paired earlier"
+                 * Context for the workaround of this issue "PlayerInput.user is invalid upon re-join of a device that was paired earlier"
                  *
                  * All of this mess is caused by the Action of connecting back (or for the first time) a DirectInput device. This appends since 2019 LTS IS upgrade.
                  *
-                 * From what I've reproduce between GCU 2.1.5.0 and 3.2.3.1 (check steps from the case), the connection event is bind differently and cause the correct setting to not be set-up.
+                 * From what I've reproduce between GCU 2.1.5.0 and 3.2.3.1, the connection event is bind differently and cause the correct setting to not be set-up.
                  * The issue happen because the InputUser bounded to the device is null/invalid, and then never re-allocated. The workaround here is to re-enable the entire PlayerInput, these it's only working for DirectInput devices (rewired/steam) because for OS device the inputUser is re-allocated correctly. The OnDeviceEvent are a bit different there.
                  * 
                  * Other things tested but not working :

@@ -102,7 +102,7 @@ namespace Drasario.GCU3.Input.PlayerDevice
         #region Private Members
 
         /// <summary>
-        /// Workaround for case03035
+        /// Workaround: attaches the devices once the PlayerInputManager exists.
         /// </summary>
         /// <returns></returns>
         private async Task AttachDevicesWhenPossible()
@@ -141,7 +141,7 @@ namespace Drasario.GCU3.Input.PlayerDevice
         private void OnDevicePressed(InputDevice device)
         {
             // Prevents the device from being assigned if it is already paired
-            // - case 02839 for track editor player not created
+            // - otherwise the track editor player is not created
             if (PlayerInput.FindFirstPairedToDevice(device) != null)
                 return;
 
