@@ -73,10 +73,10 @@ namespace Drasario.GCU3.Game.Save
             // replaced with null.
             if (_books != null)
             {
-                int fooCount = _books.Count;
-                for (int fooIndex = 0; fooIndex < fooCount; fooIndex++)
+                int booksCount = _books.Count;
+                for (int booksIndex = 0; booksIndex < booksCount; booksIndex++)
                 {
-                    List<GCU3ChapterProgressionSaveData> chapters = _books[fooIndex].Chapters;
+                    List<GCU3ChapterProgressionSaveData> chapters = _books[booksIndex].Chapters;
                     
                     int chaptersCount = chapters.Count;
                     for (int chaptersIndex = 0; chaptersIndex < chaptersCount; chaptersIndex++)
@@ -193,10 +193,10 @@ namespace Drasario.GCU3.Game.Save
         /// </summary>
         internal void SubscribeToChaptersEvents()
         {
-            int fooCount = _books.Count;
-            for (int fooIndex = 0; fooIndex < fooCount; fooIndex++)
+            int booksCount = _books.Count;
+            for (int booksIndex = 0; booksIndex < booksCount; booksIndex++)
             {
-                List<GCU3ChapterProgressionSaveData> chapters = _books[fooIndex].Chapters;
+                List<GCU3ChapterProgressionSaveData> chapters = _books[booksIndex].Chapters;
                     
                 int chaptersCount = chapters.Count;
                 for (int chaptersIndex = 0; chaptersIndex < chaptersCount; chaptersIndex++)
