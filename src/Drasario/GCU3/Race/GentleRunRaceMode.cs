@@ -57,84 +57,84 @@ namespace Drasario.GCU3.Race
             RaceInitializationState raceInitializationState = new RaceInitializationState(0, this, -1);
             RaceLoopState raceLoopState = new RaceLoopState(120, this);
             // Child machine of the race loop starts at RaceStart (130).
-            FiniteStateMachine finiteStateMachine = new FiniteStateMachine(130);
-            GCU3RaceStartState state = new GCU3RaceStartState(130, this, 150);
-            GCU3RaceState gCU3RaceState = new GCU3RaceState(150, this, 160);
-            GCU3RaceEndState gCU3RaceEndState = new GCU3RaceEndState(160, this);
+            FiniteStateMachine gameModeFsm = new FiniteStateMachine(130);
+            GCU3RaceStartState raceStartState = new GCU3RaceStartState(130, this, 150);
+            GCU3RaceState raceState = new GCU3RaceState(150, this, 160);
+            GCU3RaceEndState raceEndState = new GCU3RaceEndState(160, this);
             // Start sequence begins by locking racer input (20), then streams the track before
             // locking camera input and placing vehicles.
-            FiniteStateMachine finiteStateMachine2 = new FiniteStateMachine(20);
+            FiniteStateMachine raceStartFsm = new FiniteStateMachine(20);
             // Skipping the intro on retry defaults to true when the mode data is not
             // GCU3RaceModeData.
             bool skipCinematicIntroOnRetry = !(RaceModeData is GCU3RaceModeData gCU3RaceModeData) || gCU3RaceModeData.SkipCinematicIntroOnRetry;
-            GCU3RacersInputManagementState iFSMState = new GCU3RacersInputManagementState(20, this, false, 2);
-            GCU3RaceTrackStreamingState iFSMState2 = new GCU3RaceTrackStreamingState(2, this, 22);
-            GCU3CameraInputManagementState iFSMState3 = new GCU3CameraInputManagementState(22, this, false, 1);
-            GCU3VehiclesPlacementState iFSMState4 = new GCU3VehiclesPlacementState(1, this, 100);
-            GCU3RaceCinematicIntroState iFSMState5 = new GCU3RaceCinematicIntroState(100, this, skipCinematicIntroOnRetry, HalfFadeToCountdownDuration, 121);
-            RacePreparationState iFSMState6 = new RacePreparationState(121, this, 122);
-            GCU3PhysicsTimeSynchronizationState iFSMState7 = new GCU3PhysicsTimeSynchronizationState(122, this, 140);
+            GCU3RacersInputManagementState inputLockState = new GCU3RacersInputManagementState(20, this, false, 2);
+            GCU3RaceTrackStreamingState trackStreamingState = new GCU3RaceTrackStreamingState(2, this, 22);
+            GCU3CameraInputManagementState cameraInputLockState = new GCU3CameraInputManagementState(22, this, false, 1);
+            GCU3VehiclesPlacementState vehiclePlacementState = new GCU3VehiclesPlacementState(1, this, 100);
+            GCU3RaceCinematicIntroState cinematicIntroState = new GCU3RaceCinematicIntroState(100, this, skipCinematicIntroOnRetry, HalfFadeToCountdownDuration, 121);
+            RacePreparationState racersPreparationState = new RacePreparationState(121, this, 122);
+            GCU3PhysicsTimeSynchronizationState physicsTimeSyncState = new GCU3PhysicsTimeSynchronizationState(122, this, 140);
             // Racer input is unlocked (140) before the countdown (131), and camera input only
             // after the countdown (142), which is the last step with no next id.
-            GCU3RacersInputManagementState iFSMState8 = new GCU3RacersInputManagementState(140, this, true, 131);
-            GCU3RaceCountdownState iFSMState9 = new GCU3RaceCountdownState(131, this, 142);
-            GCU3CameraInputManagementState iFSMState10 = new GCU3CameraInputManagementState(142, this, true);
-            finiteStateMachine2.AddState(iFSMState);
-            finiteStateMachine2.AddState(iFSMState2);
-            finiteStateMachine2.AddState(iFSMState3);
-            finiteStateMachine2.AddState(iFSMState4);
-            finiteStateMachine2.AddState(iFSMState5);
-            finiteStateMachine2.AddState(iFSMState6);
-            finiteStateMachine2.AddState(iFSMState7);
-            finiteStateMachine2.AddState(iFSMState8);
-            finiteStateMachine2.AddState(iFSMState9);
-            finiteStateMachine2.AddState(iFSMState10);
-            finiteStateMachine2.AddTransition(iFSMState, iFSMState2);
-            finiteStateMachine2.AddTransition(iFSMState2, iFSMState3);
-            finiteStateMachine2.AddTransition(iFSMState3, iFSMState4);
-            finiteStateMachine2.AddTransition(iFSMState4, iFSMState5);
-            finiteStateMachine2.AddTransition(iFSMState5, iFSMState6);
-            finiteStateMachine2.AddTransition(iFSMState6, iFSMState7);
-            finiteStateMachine2.AddTransition(iFSMState7, iFSMState8);
-            finiteStateMachine2.AddTransition(iFSMState8, iFSMState9);
-            finiteStateMachine2.AddTransition(iFSMState9, iFSMState10);
-            state.AddChildFsm(finiteStateMachine2);
+            GCU3RacersInputManagementState inputUnlockState = new GCU3RacersInputManagementState(140, this, true, 131);
+            GCU3RaceCountdownState countdownState = new GCU3RaceCountdownState(131, this, 142);
+            GCU3CameraInputManagementState cameraInputUnlockState = new GCU3CameraInputManagementState(142, this, true);
+            raceStartFsm.AddState(inputLockState);
+            raceStartFsm.AddState(trackStreamingState);
+            raceStartFsm.AddState(cameraInputLockState);
+            raceStartFsm.AddState(vehiclePlacementState);
+            raceStartFsm.AddState(cinematicIntroState);
+            raceStartFsm.AddState(racersPreparationState);
+            raceStartFsm.AddState(physicsTimeSyncState);
+            raceStartFsm.AddState(inputUnlockState);
+            raceStartFsm.AddState(countdownState);
+            raceStartFsm.AddState(cameraInputUnlockState);
+            raceStartFsm.AddTransition(inputLockState, trackStreamingState);
+            raceStartFsm.AddTransition(trackStreamingState, cameraInputLockState);
+            raceStartFsm.AddTransition(cameraInputLockState, vehiclePlacementState);
+            raceStartFsm.AddTransition(vehiclePlacementState, cinematicIntroState);
+            raceStartFsm.AddTransition(cinematicIntroState, racersPreparationState);
+            raceStartFsm.AddTransition(racersPreparationState, physicsTimeSyncState);
+            raceStartFsm.AddTransition(physicsTimeSyncState, inputUnlockState);
+            raceStartFsm.AddTransition(inputUnlockState, countdownState);
+            raceStartFsm.AddTransition(countdownState, cameraInputUnlockState);
+            raceStartState.AddChildFsm(raceStartFsm);
             // End sequence reuses ids 20 and 22 in its own machine; ids only need to be unique
             // within one machine.
-            FiniteStateMachine finiteStateMachine3 = new FiniteStateMachine(20);
-            GCU3RacersInputManagementState iFSMState11 = new GCU3RacersInputManagementState(20, this, false, 22);
-            GCU3CameraInputManagementState iFSMState12 = new GCU3CameraInputManagementState(22, this, false, 161);
-            GCU3HeroScoreAssignmentState iFSMState13 = new GCU3HeroScoreAssignmentState(161, this, 162);
-            GCU3AcrossTheLineState iFSMState14 = new GCU3AcrossTheLineState(162, this, 170);
-            GCU3RaceEndUIState<GentleRunRaceEndUIModule, GentleRunRaceEndMenu> iFSMState15 = new GCU3RaceEndUIState<GentleRunRaceEndUIModule, GentleRunRaceEndMenu>(170, this, 171);
-            GCU3PostRaceHandlerState iFSMState16 = new GCU3PostRaceHandlerState(171, this);
-            finiteStateMachine3.AddState(iFSMState11);
-            finiteStateMachine3.AddState(iFSMState12);
-            finiteStateMachine3.AddState(iFSMState13);
-            finiteStateMachine3.AddState(iFSMState14);
-            finiteStateMachine3.AddState(iFSMState15);
-            finiteStateMachine3.AddState(iFSMState16);
-            finiteStateMachine3.AddTransition(iFSMState11, iFSMState12);
-            finiteStateMachine3.AddTransition(iFSMState12, iFSMState13);
-            finiteStateMachine3.AddTransition(iFSMState13, iFSMState14);
-            finiteStateMachine3.AddTransition(iFSMState14, iFSMState15);
-            finiteStateMachine3.AddTransition(iFSMState15, iFSMState16);
-            gCU3RaceEndState.AddChildFsm(finiteStateMachine3);
-            finiteStateMachine.AddState(state);
-            finiteStateMachine.AddState(gCU3RaceState);
-            finiteStateMachine.AddState(gCU3RaceEndState);
-            finiteStateMachine.AddTransition(state, gCU3RaceState);
-            finiteStateMachine.AddTransition(gCU3RaceState, gCU3RaceEndState);
+            FiniteStateMachine raceEndFsm = new FiniteStateMachine(20);
+            GCU3RacersInputManagementState raceEndInputLockState = new GCU3RacersInputManagementState(20, this, false, 22);
+            GCU3CameraInputManagementState raceEndCameraInputLockState = new GCU3CameraInputManagementState(22, this, false, 161);
+            GCU3HeroScoreAssignmentState scoreAssignmentState = new GCU3HeroScoreAssignmentState(161, this, 162);
+            GCU3AcrossTheLineState acrossTheLineState = new GCU3AcrossTheLineState(162, this, 170);
+            GCU3RaceEndUIState<GentleRunRaceEndUIModule, GentleRunRaceEndMenu> raceEndUIState = new GCU3RaceEndUIState<GentleRunRaceEndUIModule, GentleRunRaceEndMenu>(170, this, 171);
+            GCU3PostRaceHandlerState postRaceHandlerState = new GCU3PostRaceHandlerState(171, this);
+            raceEndFsm.AddState(raceEndInputLockState);
+            raceEndFsm.AddState(raceEndCameraInputLockState);
+            raceEndFsm.AddState(scoreAssignmentState);
+            raceEndFsm.AddState(acrossTheLineState);
+            raceEndFsm.AddState(raceEndUIState);
+            raceEndFsm.AddState(postRaceHandlerState);
+            raceEndFsm.AddTransition(raceEndInputLockState, raceEndCameraInputLockState);
+            raceEndFsm.AddTransition(raceEndCameraInputLockState, scoreAssignmentState);
+            raceEndFsm.AddTransition(scoreAssignmentState, acrossTheLineState);
+            raceEndFsm.AddTransition(acrossTheLineState, raceEndUIState);
+            raceEndFsm.AddTransition(raceEndUIState, postRaceHandlerState);
+            raceEndState.AddChildFsm(raceEndFsm);
+            gameModeFsm.AddState(raceStartState);
+            gameModeFsm.AddState(raceState);
+            gameModeFsm.AddState(raceEndState);
+            gameModeFsm.AddTransition(raceStartState, raceState);
+            gameModeFsm.AddTransition(raceState, raceEndState);
             // Race and end both lead back to start, which is how retry restarts the run without
             // reinitializing.
-            finiteStateMachine.AddTransition(gCU3RaceState, state);
-            finiteStateMachine.AddTransition(gCU3RaceEndState, state);
-            raceLoopState.AddChildFsm(finiteStateMachine);
-            FiniteStateMachine finiteStateMachine4 = new FiniteStateMachine(0);
-            finiteStateMachine4.AddState(raceInitializationState);
-            finiteStateMachine4.AddState(raceLoopState);
-            finiteStateMachine4.AddTransition(raceInitializationState, raceLoopState);
-            return finiteStateMachine4;
+            gameModeFsm.AddTransition(raceState, raceStartState);
+            gameModeFsm.AddTransition(raceEndState, raceStartState);
+            raceLoopState.AddChildFsm(gameModeFsm);
+            FiniteStateMachine gameModeStateMachine = new FiniteStateMachine(0);
+            gameModeStateMachine.AddState(raceInitializationState);
+            gameModeStateMachine.AddState(raceLoopState);
+            gameModeStateMachine.AddTransition(raceInitializationState, raceLoopState);
+            return gameModeStateMachine;
         }
 
         protected override void BuildModules()
