@@ -370,12 +370,12 @@ namespace Drasario.RoadGraph
             Vector3 drivate = GetDerivate(t);
             Vector3 secondDerivate = GetSecondDerivate(t);
 
-            Vector3 lol = Vector3.Cross(drivate, secondDerivate);
+            Vector3 derivativesCross = Vector3.Cross(drivate, secondDerivate);
             
             // The sign comes from the y component of the cross product, so it only separates left
             // from right turns for curves that are mostly horizontal.
-            int vSign = lol.y < 0f ? -1 : 1;
-            float v1 = lol.magnitude;
+            int vSign = derivativesCross.y < 0f ? -1 : 1;
+            float v1 = derivativesCross.magnitude;
             float v2 = Mathf.Pow(drivate.magnitude, 3f);
             
             if (!Mathf.Approximately(0, v2))
