@@ -302,21 +302,21 @@ public class OrbitalCamLimitsExtern : OrbitalCamLimits
         float curAngleMin;
         float curAngleMax;
 
-        Vector3 test1 = ClampYawForAngle(target, newPos, oldPos, _yawLimitMin, out curAngleMin, true);
-        Vector3 test2 = ClampYawForAngle(target, newPos, oldPos, _yawLimitMax, out curAngleMax, false);
+        Vector3 clampedToMinYaw = ClampYawForAngle(target, newPos, oldPos, _yawLimitMin, out curAngleMin, true);
+        Vector3 clampedToMaxYaw = ClampYawForAngle(target, newPos, oldPos, _yawLimitMax, out curAngleMax, false);
 
         // This compares exact positions, so a clamp that returns an equal point counts as no
         // clamp.
-        if (newPos != test1 && newPos != test2)
+        if (newPos != clampedToMinYaw && newPos != clampedToMaxYaw)
         {
             Debug.Log("Ambiguity");
             return oldPos;
         }
-        if (newPos != test1)
+        if (newPos != clampedToMinYaw)
         {
-            return test1;
+            return clampedToMinYaw;
         }
-        return test2;
+        return clampedToMaxYaw;
     }
 
 
