@@ -21,10 +21,10 @@ namespace Drasario.Core.Inputs
         private Vector2 _motionCenter;
         private Vector2 _firstTouchPosition;
         private Vector2 _secondTouchPosition;
-        private float _hack2Duration;
-        private KeyCode _hack3Arrow;
-        private float _hack2WheelDir = 1;
-        private float _hack2ScrollSpeed = 3;
+        private float _wheelPinchTimeLeft;
+        private KeyCode _heldArrowKey;
+        private float _wheelDirection = 1;
+        private float _wheelScrollSpeed = 3;
 
 
         /* Accessors */
@@ -52,8 +52,8 @@ namespace Drasario.Core.Inputs
                 {
                     _hackPinchState = HackState.MouseWheel;
                     // Each wheel tick keeps the pinch moving for about 0.08 seconds.
-                    _hack2Duration = 0.08f;
-                    _hack2WheelDir = Input.GetAxis("Mouse ScrollWheel") < 0 ? -1 : 1;
+                    _wheelPinchTimeLeft = 0.08f;
+                    _wheelDirection = Input.GetAxis("Mouse ScrollWheel") < 0 ? -1 : 1;
                     _motionCenter = Input.mousePosition;
                     _firstTouchPosition = _motionCenter - new Vector2(Screen.width * 0.2f, Screen.height * 0.1f);
                     _secondTouchPosition = _motionCenter + new Vector2(Screen.width * 0.2f, Screen.height * 0.1f);
@@ -64,22 +64,22 @@ namespace Drasario.Core.Inputs
                     {
                         // The second finger is pinned 20 pixels from the matching screen edge.
                         _secondTouchPosition = new Vector2(20, Screen.height * 0.5f);
-                        _hack3Arrow = KeyCode.LeftArrow;
+                        _heldArrowKey = KeyCode.LeftArrow;
                     }
                     else if (Input.GetKey(KeyCode.RightArrow))
                     {
                         _secondTouchPosition = new Vector2(Screen.width - 20, Screen.height * 0.5f);
-                        _hack3Arrow = KeyCode.RightArrow;
+                        _heldArrowKey = KeyCode.RightArrow;
                     }
                     else if (Input.GetKey(KeyCode.UpArrow))
                     {
                         _secondTouchPosition = new Vector2(Screen.width * 0.5f, Screen.height - 20);
-                        _hack3Arrow = KeyCode.UpArrow;
+                        _heldArrowKey = KeyCode.UpArrow;
                     }
                     else if (Input.GetKey(KeyCode.DownArrow))
                     {
                         _secondTouchPosition = new Vector2(Screen.width * 0.5f, 20);
-                        _hack3Arrow = KeyCode.DownArrow;
+                        _heldArrowKey = KeyCode.DownArrow;
                     }
                     else
                     {
@@ -107,20 +107,20 @@ namespace Drasario.Core.Inputs
                     _secondTouchPosition = _motionCenter + (Vector2.right * distanceToCenter);
                     _mousePosition = newMousePosition;
                 }
-                else if (_hackPinchState == HackState.MouseWheel && _hack2Duration > 0)
+                else if (_hackPinchState == HackState.MouseWheel && _wheelPinchTimeLeft > 0)
                 {
                     // Fingers move along a fixed diagonal at three times 20 by 10 percent of the
                     // screen per second, outward or inward by wheel direction.
-                    _firstTouchPosition -= new Vector2(Screen.width * 0.2f, Screen.height * 0.1f) * Time.deltaTime * _hack2WheelDir * _hack2ScrollSpeed;
-                    _secondTouchPosition += new Vector2(Screen.width * 0.2f, Screen.height * 0.1f) * Time.deltaTime * _hack2WheelDir * _hack2ScrollSpeed;
-                    _hack2Duration -= Time.deltaTime;
+                    _firstTouchPosition -= new Vector2(Screen.width * 0.2f, Screen.height * 0.1f) * Time.deltaTime * _wheelDirection * _wheelScrollSpeed;
+                    _secondTouchPosition += new Vector2(Screen.width * 0.2f, Screen.height * 0.1f) * Time.deltaTime * _wheelDirection * _wheelScrollSpeed;
+                    _wheelPinchTimeLeft -= Time.deltaTime;
                     if (Input.GetAxis("Mouse ScrollWheel") != 0f)
                     {
-                        _hack2Duration = 0.08f;
-                        _hack2WheelDir = Input.GetAxis("Mouse ScrollWheel") < 0 ? -1 : 1;
+                        _wheelPinchTimeLeft = 0.08f;
+                        _wheelDirection = Input.GetAxis("Mouse ScrollWheel") < 0 ? -1 : 1;
                     }
                 }
-                else if (_hackPinchState == HackState.LeftMouseButtonAndArrows && Input.GetMouseButton(/*left mouse button*/0) && Input.GetKey(_hack3Arrow))
+                else if (_hackPinchState == HackState.LeftMouseButtonAndArrows && Input.GetMouseButton(/*left mouse button*/0) && Input.GetKey(_heldArrowKey))
                 {
                     _firstTouchPosition = Input.mousePosition;
                 }
