@@ -233,10 +233,10 @@ namespace Drasario.TrackCommon
             }
 
             var indices = _mesh.Indices;
-            int cpt = indices.Length;
+            int meshIndexCount = indices.Length;
             // Any trailing indices that don't make up a whole primitive are dropped from _indices.
             // However, indexOffset still advances by the full count.
-            int primitiveCount = cpt / _indexByPrimitive;
+            int primitiveCount = meshIndexCount / _indexByPrimitive;
             _worldPosition = Vector3.zero;
 
             _indicesCount = primitiveCount * _indexByPrimitive;
@@ -293,7 +293,7 @@ namespace Drasario.TrackCommon
             // no primitives, this divides by zero.
             _worldPosition /= primitiveCount;
 
-            indexOffset += cpt;
+            indexOffset += meshIndexCount;
             vertexOffset += _mesh.VertexCount;
         }
 

@@ -116,9 +116,9 @@ namespace Drasario.TrackNetwork
             // again.
             ResetActiveBlocks();
 
-            int sbi = GatherCameraLocationInformations(forward);
+            int startBlockIndex = GatherCameraLocationInformations(forward);
 
-            VisitGraph(sbi);
+            VisitGraph(startBlockIndex);
             ActivateBlocks();
         }
 

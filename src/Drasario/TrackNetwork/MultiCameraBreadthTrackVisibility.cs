@@ -154,7 +154,7 @@ namespace Drasario.TrackNetwork
 
             UpdateCameraLocation(_currentCameraInstanceID, activeCamera.transform.position);
 
-            int sbi = GatherCameraLocationInformations(activeCameraForward);
+            int startBlockIndex = GatherCameraLocationInformations(activeCameraForward);
 
             if(!_cameraBlocks.ContainsKey(_currentCameraInstanceID))
             {
@@ -164,7 +164,7 @@ namespace Drasario.TrackNetwork
             // it through ActivateRootMesh.
             _cameraBlocks[_currentCameraInstanceID].Clear();
 
-            VisitGraph(sbi);
+            VisitGraph(startBlockIndex);
         }
 
         /// <summary>

@@ -170,10 +170,10 @@ namespace Drasario.TrackNetwork
                 // While streaming, the per-component entries are kept, because their meshes are
                 // about to be detached and could not be read again.
                 Clear(context.Streaming);
-                DtdComponentUndoHandler djr = track.Component.GetComponent<DtdComponentUndoHandler>();
-                if (djr != null)
+                DtdComponentUndoHandler undoHandler = track.Component.GetComponent<DtdComponentUndoHandler>();
+                if (undoHandler != null)
                 {
-                    djr.UndoRedo.ClearObjects();
+                    undoHandler.UndoRedo.ClearObjects();
                 }
 
                 // These are the meshes currently assigned in the track hierarchy. Adding them
