@@ -903,23 +903,23 @@ namespace Drasario.RacingLine.DOTS
                     for (int i = 0; i < zonesArray.Length; ++i)
                     {
                         // Zones whose start or end gate is not on this route are skipped.
-                        if (TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneStartGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId crvfrom) && TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneEndGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId crvto))
+                        if (TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneStartGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId zoneStartLinkId) && TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneEndGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId zoneEndLinkId))
                         {
                             // The start link itself is excluded from startIn and endIn, so a zone
                             // beginning exactly at the car's link counts only through middleIn or
                             // not at all.
-                            bool startIn = crvfrom > startGateLinkId && crvfrom <= endGateLinkId;
-                            bool endIn = crvto > startGateLinkId && crvto <= endGateLinkId;
+                            bool startIn = zoneStartLinkId > startGateLinkId && zoneStartLinkId <= endGateLinkId;
+                            bool endIn = zoneEndLinkId > startGateLinkId && zoneEndLinkId <= endGateLinkId;
                             // Covers a zone that encloses the whole path without either end
                             // falling inside it.
-                            bool middleIn = crvfrom < startGateLinkId && crvto > endGateLinkId;
+                            bool middleIn = zoneStartLinkId < startGateLinkId && zoneEndLinkId > endGateLinkId;
                             if (startIn || endIn || middleIn)
                             {
                                 // Among the matches, the zone starting at the lowest link is the
                                 // closest ahead.
-                                if (smallestValidGateLinkId == RacingLineGateLinkId.NULL || crvfrom < smallestValidGateLinkId)
+                                if (smallestValidGateLinkId == RacingLineGateLinkId.NULL || zoneStartLinkId < smallestValidGateLinkId)
                                 {
-                                    smallestValidGateLinkId = crvfrom;
+                                    smallestValidGateLinkId = zoneStartLinkId;
                                     curveIndex = i;
                                     isBestCurveStartInPath = startIn;
                                     isBestCurveEndInPath = endIn;
@@ -933,25 +933,25 @@ namespace Drasario.RacingLine.DOTS
                     int smallestDelta = int.MaxValue;
                     for (int i = 0; i < zonesArray.Length; ++i)
                     {
-                        if (TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneStartGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId crvfrom) && TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneEndGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId crvto))
+                        if (TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneStartGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId zoneStartLinkId) && TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneEndGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId zoneEndLinkId))
                         {
                             // startIn is inclusive of the start link here, unlike the non-wrapped
                             // branch.
-                            bool startIn = (crvfrom >= startGateLinkId && crvfrom <= route.toGateLinkId) || (crvfrom >= route.fromGateLinkId && crvfrom <= endGateLinkId);
-                            bool endIn = (crvto > startGateLinkId && crvto <= route.toGateLinkId) || (crvto >= route.fromGateLinkId && crvto <= endGateLinkId);
+                            bool startIn = (zoneStartLinkId >= startGateLinkId && zoneStartLinkId <= route.toGateLinkId) || (zoneStartLinkId >= route.fromGateLinkId && zoneStartLinkId <= endGateLinkId);
+                            bool endIn = (zoneEndLinkId > startGateLinkId && zoneEndLinkId <= route.toGateLinkId) || (zoneEndLinkId >= route.fromGateLinkId && zoneEndLinkId <= endGateLinkId);
                             
                             if (startIn || endIn)
                             {
                                 // The forward distance from the start link counts across the wrap
                                 // when the zone starts before it. Example on links 10 to 19, start
                                 // 17, zone at 11: (19 - 17) + (11 - 10).
-                                int delta = crvfrom >= startGateLinkId ? RacingLineGateLinkId.GetRawLinkOffset(crvfrom, startGateLinkId) : RacingLineGateLinkId.GetRawLinkOffset(route.toGateLinkId, startGateLinkId) + RacingLineGateLinkId.GetRawLinkOffset(crvfrom, route.fromGateLinkId);
+                                int delta = zoneStartLinkId >= startGateLinkId ? RacingLineGateLinkId.GetRawLinkOffset(zoneStartLinkId, startGateLinkId) : RacingLineGateLinkId.GetRawLinkOffset(route.toGateLinkId, startGateLinkId) + RacingLineGateLinkId.GetRawLinkOffset(zoneStartLinkId, route.fromGateLinkId);
 
                                 // The smallest forward offset wins, which on a loop is the next
                                 // zone met.
                                 if (smallestValidGateLinkId == RacingLineGateLinkId.NULL || delta < smallestDelta)
                                 {
-                                    smallestValidGateLinkId = crvfrom;
+                                    smallestValidGateLinkId = zoneStartLinkId;
                                     smallestDelta = delta;
                                     curveIndex = i;
                                     isBestCurveStartInPath = startIn;
@@ -991,11 +991,11 @@ namespace Drasario.RacingLine.DOTS
                 {
                     // The first pass keeps zones starting from the car's link up to the route end,
                     // and the lowest start link wins.
-                    if (TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneStartGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId crvfrom) && TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneEndGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId crvto) && crvfrom >= startRegistrationData.linkId && crvfrom <= route.toGateLinkId)
+                    if (TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneStartGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId zoneStartLinkId) && TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneEndGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId zoneEndLinkId) && zoneStartLinkId >= startRegistrationData.linkId && zoneStartLinkId <= route.toGateLinkId)
                     {
-                        if (smallestValidGateLinkId == RacingLineGateLinkId.NULL || crvfrom < smallestValidGateLinkId)
+                        if (smallestValidGateLinkId == RacingLineGateLinkId.NULL || zoneStartLinkId < smallestValidGateLinkId)
                         {
-                            smallestValidGateLinkId = crvfrom;
+                            smallestValidGateLinkId = zoneStartLinkId;
                             curveIndex = i;
                         }
                     }
@@ -1008,13 +1008,13 @@ namespace Drasario.RacingLine.DOTS
                 {
                     for (int i = 0; i < zonesArray.Length; ++i)
                     {
-                        if (TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneStartGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId crvfrom) && crvfrom >= route.fromGateLinkId && crvfrom < startRegistrationData.linkId)
+                        if (TryGetLinkFromGateIdOnSameRoute(zonesArray[i].zoneStartGateId, racingLine, ref links, route.fromGateLinkId, route.toGateLinkId, out RacingLineGateLinkId zoneStartLinkId) && zoneStartLinkId >= route.fromGateLinkId && zoneStartLinkId < startRegistrationData.linkId)
                         {
                             // smallestValidGateLinkId is still NULL at this point, so the first
                             // candidate is taken and lower start links replace it.
-                            if (smallestValidGateLinkId == RacingLineGateLinkId.NULL || crvfrom < smallestValidGateLinkId)
+                            if (smallestValidGateLinkId == RacingLineGateLinkId.NULL || zoneStartLinkId < smallestValidGateLinkId)
                             {
-                                smallestValidGateLinkId = crvfrom;
+                                smallestValidGateLinkId = zoneStartLinkId;
                                 curveIndex = i;
                             }
                         }
