@@ -182,9 +182,9 @@ namespace Drasario.GCU3.Game.PerformanceShop
             }
 
             // Add cells to chunks
-            foreach ( List<GridCell> gri in PerfShopGM.Grid.GridCells )
+            foreach ( List<GridCell> cellColumn in PerfShopGM.Grid.GridCells )
             {
-                foreach (GridCell g in gri)
+                foreach (GridCell g in cellColumn)
                 {
                     // Cells that are not purchased, or have no graphics, are kept out of both the
                     // material structure and the merge.
