@@ -641,17 +641,17 @@ namespace Drasario.Core.Localization
                 }
 
                 // Create AnchoredPositionTransform to be similar to an Image.
-                GameObject goTmp = null;
-                Transform tmp = transform.Find(languageCode);
-                if (tmp != null)
+                GameObject languageObject = null;
+                Transform existingChild = transform.Find(languageCode);
+                if (existingChild != null)
                 {
-                    goTmp = tmp.gameObject;
+                    languageObject = existingChild.gameObject;
                 }
                 else
                 {
-                    goTmp = new GameObject(languageCode, new Type[] { typeof(RectTransform) });
-                    goTmp.transform.SetParent(transform, false);
-                    RectTransform transform2D = goTmp.transform as RectTransform;
+                    languageObject = new GameObject(languageCode, new Type[] { typeof(RectTransform) });
+                    languageObject.transform.SetParent(transform, false);
+                    RectTransform transform2D = languageObject.transform as RectTransform;
                     RectTransform parent = this.transform as RectTransform;
                     transform2D.anchoredPosition = parent.position;
                     transform2D.anchorMin = new Vector2(0, 0);
@@ -663,7 +663,7 @@ namespace Drasario.Core.Localization
                     transform2D.offsetMax = new Vector2(0, 0);
                 }
 
-                localized.GO = goTmp;
+                localized.GO = languageObject;
             }
         }
 
