@@ -1084,7 +1084,7 @@ namespace Drasario.GCU3.Traffic
         /// </summary>
         public static int GetSegmentsCrossingRacingLineStart(Dictionary<int, List<SpawnNormalizedDistanceSegment>> segmentsPerLane)
         {
-            int myReturn = 0;
+            int crossingSegmentsCount = 0;
             foreach (KeyValuePair<int, List<SpawnNormalizedDistanceSegment>> pair in segmentsPerLane)
             {
                 foreach (SpawnNormalizedDistanceSegment segment in pair.Value)
@@ -1093,11 +1093,11 @@ namespace Drasario.GCU3.Traffic
                     // 0, for example Start 0.9 and End 0.1.
                     if (segment.Start > segment.End)
                     {
-                        myReturn++;
+                        crossingSegmentsCount++;
                     }
                 }
             }
-            return myReturn;
+            return crossingSegmentsCount;
         }
 
         /// <summary>
