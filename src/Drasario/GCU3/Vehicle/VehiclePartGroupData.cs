@@ -72,14 +72,14 @@ namespace Drasario.GCU3.Vehicle
         {
             // Each group is matched on part type first, so a part id listed under a group of
             // another type is never returned.
-            foreach(VehiclePartsGroup vehiclePartsGroupFoor in _vehiclePartsGroup)
+            foreach(VehiclePartsGroup candidateGroup in _vehiclePartsGroup)
             {
-                if (vehiclePartTypeId != vehiclePartsGroupFoor.VehiclePartTypeId)
+                if (vehiclePartTypeId != candidateGroup.VehiclePartTypeId)
                     continue;
 
-                if (vehiclePartsGroupFoor.ContainsVehiclePart(vehiclePartId))
+                if (candidateGroup.ContainsVehiclePart(vehiclePartId))
                 {
-                    vehiclePartsGroup = vehiclePartsGroupFoor;
+                    vehiclePartsGroup = candidateGroup;
                     return true;
                 }
                     
