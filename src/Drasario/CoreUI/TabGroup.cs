@@ -114,20 +114,20 @@ namespace Drasario.CoreUI
                 return false;
             }
 
-            // Despite its name this holds a candidate index. It walks forward from the current tab
-            // and skips inactive or disabled tabs. Example: with 4 tabs, current 3 and cyclic, it
+            // The candidate index walks forward from the current tab and skips inactive or
+            // disabled tabs. Example: with 4 tabs, current 3 and cyclic, it
             // checks 0, 1 and 2. The loop ends on returning to the current index.
-            int tabCount = _currentTabIndex;
-            tabCount++;
-            for (; _currentTabIndex != tabCount; tabCount++)
+            int candidateTabIndex = _currentTabIndex;
+            candidateTabIndex++;
+            for (; _currentTabIndex != candidateTabIndex; candidateTabIndex++)
             {
                 // Without cycling, reaching the end returns false and the current selection is
                 // kept.
-                if (tabCount >= TabCount)
+                if (candidateTabIndex >= TabCount)
                 {
                     if (_isCyclic)
                     {
-                        tabCount = 0;
+                        candidateTabIndex = 0;
                     }
                     else
                     {
@@ -135,11 +135,11 @@ namespace Drasario.CoreUI
                     }
                 }
 
-                var currentTab = GetTabAtIndex(tabCount);
+                var currentTab = GetTabAtIndex(candidateTabIndex);
 
                 if (TabGroup.IsTabAvailable(currentTab))
                 {
-                    _currentTabIndex = tabCount;
+                    _currentTabIndex = candidateTabIndex;
                     UpdateSelection();
                     return true;
                 }
@@ -171,15 +171,15 @@ namespace Drasario.CoreUI
 
             // Mirror of TrySelectNext: walks backward and wraps to the last index only when
             // cyclic.
-            int tabCount = _currentTabIndex;
-            tabCount--;
-            for (; _currentTabIndex != tabCount; tabCount--)
+            int candidateTabIndex = _currentTabIndex;
+            candidateTabIndex--;
+            for (; _currentTabIndex != candidateTabIndex; candidateTabIndex--)
             {
-                if (tabCount < 0)
+                if (candidateTabIndex < 0)
                 {
                     if (_isCyclic)
                     {
-                        tabCount = TabCount - 1;
+                        candidateTabIndex = TabCount - 1;
                     }
                     else
                     {
@@ -187,11 +187,11 @@ namespace Drasario.CoreUI
                     }
                 }
 
-                var currentTab = GetTabAtIndex(tabCount);
+                var currentTab = GetTabAtIndex(candidateTabIndex);
 
                 if (TabGroup.IsTabAvailable(currentTab))
                 {
-                    _currentTabIndex = tabCount;
+                    _currentTabIndex = candidateTabIndex;
                     UpdateSelection();
                     return true;
                 }
