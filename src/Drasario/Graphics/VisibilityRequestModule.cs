@@ -213,8 +213,8 @@ namespace Drasario.Graphics
         {
             if (_requests == null) return;
             var dst = requestResult.GetData<GPUResult>();
-            int lastIndex = dst.Length;
-            for (int i = 0; i < lastIndex; i++)
+            int resultCount = dst.Length;
+            for (int i = 0; i < resultCount; i++)
             {
                 var gpuResult = dst[i];
                 if (gpuResult.hash == 0) continue;
