@@ -363,11 +363,11 @@ namespace Drasario.Ai.DOTS
                         }
                     }
 
-                    // Cells per metre despite the name: with a resolution of 64 across a track
+                    // Cells per metre: with a resolution of 64 across a track
                     // width of 16, this gives 4, and it is passed as the scale that turns the
                     // owner's lateral deviation into a cell index.
-                    var metersPerCell = mapResolution / heatMapData.mapTrackData.width;
-                    var heatmapIndexFromLateralDeviation = HeatMapHelpers.GetHeatmapIndexFromDistanceToOrigin(LateralDeviationFromEntityRO[heatmapOwner.ownerEntity].value, heatMapData.mapTrackData.pathCenterIndex, metersPerCell, mapResolution);
+                    var cellsPerMeter = mapResolution / heatMapData.mapTrackData.width;
+                    var heatmapIndexFromLateralDeviation = HeatMapHelpers.GetHeatmapIndexFromDistanceToOrigin(LateralDeviationFromEntityRO[heatmapOwner.ownerEntity].value, heatMapData.mapTrackData.pathCenterIndex, cellsPerMeter, mapResolution);
 
                     // The cell index is narrowed to a byte, so it relies on the map resolution
                     // never exceeding 256 cells.

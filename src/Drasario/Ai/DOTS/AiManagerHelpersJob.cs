@@ -34,9 +34,8 @@ namespace Drasario.Ai.DOTS
             // query drop out of it.
             behaviourIdToAiHeatmapEntity.Clear();
 
-            // Despite the name, this is the number of chunks, not a byte size.
-            int chunksByteSize = chunks.Length;
-            for (int i = 0; i < chunksByteSize; ++i)
+            int chunksCount = chunks.Length;
+            for (int i = 0; i < chunksCount; ++i)
             {
                 ArchetypeChunk chunk = chunks[i];
                 int chunkEntitiesCount = chunk.Count;
@@ -81,8 +80,8 @@ namespace Drasario.Ai.DOTS
             // Cleared each run, so stale shared component indices do not survive between fetches.
             IndexToOpponentDataOwnerId.Clear();
 
-            int chunksByteSize = Chunks.Length;
-            for (int i = 0; i < chunksByteSize; ++i)
+            int chunksCount = Chunks.Length;
+            for (int i = 0; i < chunksCount; ++i)
             {
                 ArchetypeChunk chunk = Chunks[i];
 

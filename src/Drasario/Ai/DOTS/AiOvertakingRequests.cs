@@ -371,9 +371,9 @@ namespace Drasario.Ai.DOTS
 				    pathLateralDeviation.value, corridorAdditionalSideSafetyWidth, vehicleWidth,
 				    out var corridor, out var preferredOvertakingSide))
 			{
-				// Despite its name this is a width: car width plus side margin, used as the
+				// Car width plus side margin, used as the
 				// minimum corridor width.
-				float minVehicleLateralVelocity = vehicleWidth + corridorAdditionalSideSafetyWidth;
+				float minCorridorWidth = vehicleWidth + corridorAdditionalSideSafetyWidth;
 				bool isTargetSlow = topPriorityTarget.longitudinalVelocity <= overtakingSettingsBlob.maxVelocityToBeConsideredSlow;
 					
 				float corridorDistanceToCheck = overtakingSettingsBlob.corridorAdditionalDistanceToCheck;
@@ -382,11 +382,11 @@ namespace Drasario.Ai.DOTS
 				
 				// A corridor is accepted if it is wide enough anywhere, or if its narrowest point
 				// is far enough ahead for the pass.
-				if (corridor.minWidth >= minVehicleLateralVelocity || corridor.minWidthDistance >= corridorMinDistance)
+				if (corridor.minWidth >= minCorridorWidth || corridor.minWidthDistance >= corridorMinDistance)
 				{
 					currentOvertakingLateralDeviationRange = corridor.startLateralDeviationRange;
 					currentRefinedOvertakingLateralDeviationRange =
-						AiOvertakingHelpers.RefineOvertakingCorridor(currentOvertakingLateralDeviationRange, minVehicleLateralVelocity);
+						AiOvertakingHelpers.RefineOvertakingCorridor(currentOvertakingLateralDeviationRange, minCorridorWidth);
 
 					UpdateLateralDeviationRangeToSideCorridor(ref currentRefinedOvertakingLateralDeviationRange,
 						pathLateralDeviation.value, in topPriorityTarget,
@@ -418,7 +418,7 @@ namespace Drasario.Ai.DOTS
 			
 			ref var topPriorityTarget = ref overtakingTargetDatas.ElementAt(0);
 			
-			float minVehicleLateralVelocity = vehicleWidth + corridorAdditionalSideSafetyWidth;
+			float minCorridorWidth = vehicleWidth + corridorAdditionalSideSafetyWidth;
 			
 			float maxVelocityToBeConsideredSlow = overtakingSettingsBlob.maxVelocityToBeConsideredSlow;
 			float corridorDistanceToCheck = overtakingSettingsBlob.corridorAdditionalDistanceToCheck;
@@ -428,11 +428,11 @@ namespace Drasario.Ai.DOTS
 				corridorDistanceToCheck, longitudinalVelocity, isTargetSlow,
 				overtakingSettingsBlob.slowOpponentsMinValidCorridorDistance);
 			
-			if (corridor.minWidth >= minVehicleLateralVelocity || corridor.minWidthDistance >= corridorMinDistance)
+			if (corridor.minWidth >= minCorridorWidth || corridor.minWidthDistance >= corridorMinDistance)
 			{
 				currentOvertakingLateralDeviationRange = corridor.startLateralDeviationRange;
 				currentRefinedOvertakingLateralDeviationRange = 
-					AiOvertakingHelpers.RefineOvertakingCorridor(currentOvertakingLateralDeviationRange, minVehicleLateralVelocity);
+					AiOvertakingHelpers.RefineOvertakingCorridor(currentOvertakingLateralDeviationRange, minCorridorWidth);
 
 				UpdateLateralDeviationRangeToSideCorridor(ref currentRefinedOvertakingLateralDeviationRange,
 					pathLateralDeviation.value, in topPriorityTarget, corridorAdditionalSideSafetyWidth);

@@ -41,12 +41,9 @@ namespace Drasario.Ai.DOTS
             public readonly int heatmapIndex;
             public readonly ushort heatmapAttraction;
 
-            /// <summary>
-            /// Despite its name, the first parameter is stored as the heatmap index.
-            /// </summary>
-            public SteeringTargetCandidate(int heatmapIdentity, ushort attraction)
+            public SteeringTargetCandidate(int heatmapIndex, ushort attraction)
             {
-                this.heatmapIndex = heatmapIdentity;
+                this.heatmapIndex = heatmapIndex;
                 this.heatmapAttraction = attraction;
             }
         }

@@ -143,10 +143,10 @@ namespace Drasario.GCU3.Ai.DOTS {
                         var vehicleDynamics = DynamicsComponentDataFromEntityRO[aiBehaviourDynamicsEntity.value];
 
                         var brakingPointData = new BrakingPointVelocityTargetData();
-                        // Despite the name, this is the longest path distance ahead at which a
+                        // The longest path distance ahead at which a
                         // braking point is still considered. Points further away are treated as
                         // not found.
-                        var minBrakingDistance = 500f;
+                        var maxBrakingPointDistance = 500f;
                         if (!BrakingHelpers.TryGetPathDataPointById(brakingPoint.dataPointId, pathDataPointsData, out var pointData) || pointData.pathRegistrationData == PathRegistrationData.NULL) {
                             return;
                         }
@@ -167,7 +167,7 @@ namespace Drasario.GCU3.Ai.DOTS {
                         // brakingDistance here is the path distance from the car to the braking
                         // point. It is stored as distanceToBraking, while the distance the car
                         // needs to slow down comes from the computation result.
-                        if (PathTraversalRequests.TryComputeDistanceOnPath(indexedPathRegistrationData.pathRegistrationData, dataPointPathRegistrationData.pathRegistrationData, pathNodes, out var brakingDistance) && brakingDistance <= minBrakingDistance) {
+                        if (PathTraversalRequests.TryComputeDistanceOnPath(indexedPathRegistrationData.pathRegistrationData, dataPointPathRegistrationData.pathRegistrationData, pathNodes, out var brakingDistance) && brakingDistance <= maxBrakingPointDistance) {
                             if (BrakingHelpers.TryComputeCarBrakingDistanceFromPath(pathNodes, computationParameters, vehicleDynamicsInfosData.NativeVehicleDynamicsInfos, vehicleDynamics.NativeVehicleDynamics, motion, physicsDeltaTime, ref motionDataContainer.globalLevelMotionData, steeringTargetSettingsBlobContainer.blobReference.Value, ref steeringTargetCoefCurve, steeringTargetData, out var brakingDistanceComputationResult)) {
                                 brakingPointData.brakingPointId = brakingPoint.dataPointId;
                                 brakingPointData.targetVelocity = brakingDistanceComputationResult.minVelocity;

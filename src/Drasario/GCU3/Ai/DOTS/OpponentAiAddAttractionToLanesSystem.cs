@@ -441,11 +441,11 @@ namespace Drasario.GCU3.Ai.DOTS
             {
                 Aabb aabb = aiBound.value;
                 var aiLength = aabb.Extents.x;
-                // Despite its name this is cells per meter. The car's x extent of 2 m on a 30 m,
+                // Cells per meter. The car's x extent of 2 m on a 30 m,
                 // 60-cell map gives 4 cells, so the half is 2.
-                var indexToMeters = mapResolution / heatmapData.mapTrackData.width;
+                var cellsPerMeter = mapResolution / heatmapData.mapTrackData.width;
 
-                int aiLengthOnMap = (int)math.floor(aiLength * indexToMeters);
+                int aiLengthOnMap = (int)math.floor(aiLength * cellsPerMeter);
                 byte aiLengthHalfOnMap = (byte)(aiLengthOnMap / 2);
 
                 int routeCount = routeRanges.Length;
