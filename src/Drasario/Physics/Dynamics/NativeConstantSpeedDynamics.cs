@@ -55,36 +55,36 @@ namespace Drasario.Physics.Dynamics {
 
             // Vertical components
             float speedVerticalSigned = math.dot(velocity, normal);
-            // Despite the names, this is the part of the velocity along the ground normal, and
-            // verticalVelocity is the part in the ground plane.
-            float3 fromVelocityToVerticalVelocity = speedVerticalSigned * normal;
-            float3 verticalVelocity = velocity - fromVelocityToVerticalVelocity;
+            // This is the part of the velocity along the ground normal, and
+            // horizontalVelocity is the part in the ground plane.
+            float3 verticalVelocity = speedVerticalSigned * normal;
+            float3 horizontalVelocity = velocity - verticalVelocity;
 
             // Horizontal components
             float3 horizontalDirection = nativeDynamics.Forward;
             // Example: a planar speed of 0.0005 m/s gives 2.5e-7, under the threshold, so Forward
             // is kept.
-            if (math.lengthsq(verticalVelocity) > SQUARE_THRESHOLD_FOR_HORIZONTAL_VELOCITY_DIRECTION)
+            if (math.lengthsq(horizontalVelocity) > SQUARE_THRESHOLD_FOR_HORIZONTAL_VELOCITY_DIRECTION)
             {
-                horizontalDirection = math.normalize(verticalVelocity);
+                horizontalDirection = math.normalize(horizontalVelocity);
             }
 
             // Update components
             if (IsHorizontalSpeedConstrained)
             {
                 // Keeps the in-plane direction and sets its length to the target speed.
-                verticalVelocity = horizontalDirection * TargetHorizontalSpeed;
+                horizontalVelocity = horizontalDirection * TargetHorizontalSpeed;
             }
 
             if (IsVerticalSpeedConstrained)
             {
                 // math.sign returns zero for no normal speed, so the normal part stays zero
                 // instead of jumping to the target.
-                fromVelocityToVerticalVelocity = math.sign(speedVerticalSigned) * normal * TargetVerticalSpeed;
+                verticalVelocity = math.sign(speedVerticalSigned) * normal * TargetVerticalSpeed;
             }
 
             // Then apply the velocities
-            nativeDynamics.ForceImpulseFromVelocity(in dynamicsDataBlobReference, verticalVelocity + fromVelocityToVerticalVelocity);
+            nativeDynamics.ForceImpulseFromVelocity(in dynamicsDataBlobReference, horizontalVelocity + verticalVelocity);
 
             // Finally apply force
             nativeDynamics.ApplyImpulse(in dynamicsDataBlobReference);

@@ -191,9 +191,9 @@ namespace Drasario.Physics.SyncMultiplayer
             out float3 linearVelocityToApply,
             out float3 angularVelocityToApply)
 		{
-			// Despite the name, this is a 0..1 ratio of elapsed time over the sender's message
+			// A 0..1 ratio of elapsed time over the sender's message
 			// interval, e.g. 0.05 s into a 0.1 s interval gives 0.5.
-			float secondsSinceSentMessage = math.min(1.0f, math.unlerp(0.0f, dynamicsNetworkTimeToReplicateFrom.MessageSentTimeInterval, timeSinceReceivedMessage));
+			float messageIntervalRatio = math.min(1.0f, math.unlerp(0.0f, dynamicsNetworkTimeToReplicateFrom.MessageSentTimeInterval, timeSinceReceivedMessage));
             
             // The divisor is at least one fixed step, so a zero or tiny correction duration cannot
             // produce an unbounded velocity.
@@ -201,7 +201,7 @@ namespace Drasario.Physics.SyncMultiplayer
             var extrapolatedVelocity = (float3)motionToReplicateFrom.Velocity + positionCorrectionVelocity;
             // Blends from the velocity held when the message arrived toward the corrected
             // velocity, so speed changes ramp over one message interval.
-            var predictedVelocity = math.lerp(dynamicsNetworkTimeToReplicateFrom.VelocityWhenReceivedMessage, extrapolatedVelocity, secondsSinceSentMessage);
+            var predictedVelocity = math.lerp(dynamicsNetworkTimeToReplicateFrom.VelocityWhenReceivedMessage, extrapolatedVelocity, messageIntervalRatio);
 
             var predictedUpdatedPosition = nativeDynamics.Position + predictedVelocity * fixedDeltaTime;
 			// Rotation closes only 10% of the remaining gap per call, smoothing orientation
