@@ -184,18 +184,18 @@ namespace Drasario.Vehicle.DOTS {
                // replaced by the target velocities. With k11 = 2, k12 = k21 = 1, k22 = 2 and both
                // targets 3, the denominator is 3 and both numerators are 3, so both magnitudes are
                // 1.
-               double dNum = MathUtils.Determinant2x2(localVelocity1, k12, localVelocity2, k22);
+               double mag1Num = MathUtils.Determinant2x2(localVelocity1, k12, localVelocity2, k22);
 
-               // Despite its name, this numerator replaces column 2, so it yields the second
+               // This numerator replaces column 2, so it yields the second
                // magnitude.
-               double mag1Num = MathUtils.Determinant2x2(k11, localVelocity1, k21, localVelocity2);
+               double mag2Num = MathUtils.Determinant2x2(k11, localVelocity1, k21, localVelocity2);
 
                double dDen = MathUtils.Determinant2x2(k11, k12, k21, k22);
 
                // The magnitudes are solved in double and cast to float only when they are scaled
                // onto the direction.
-               double mag1 = dNum / dDen;
-               double mag2 = mag1Num / dDen;
+               double mag1 = mag1Num / dDen;
+               double mag2 = mag2Num / dDen;
 
                // Apply impulses.
                constraint1.Impulse = (float)mag1 * nativeDynamics.GetVector(constraint1.LocalDirection);
@@ -230,17 +230,17 @@ namespace Drasario.Vehicle.DOTS {
                double k33 = math.dot(cp(in nativeDynamics, constraint3.LocalAnchor, impulse3, constraint3.LocalAnchor), constraint3.LocalDirection);
 
 
-               // This numerator replaces column 1 and gives mag1. mag1Num replaces column 2 and
-               // mag2Num replaces column 3, so each name is one below the magnitude it gives.
-               double dNum = MathUtils.Determinant3x3(localVelocity1, k12, k13,
+               // Each numerator replaces the column of the magnitude it gives: mag1Num column 1,
+               // mag2Num column 2 and mag3Num column 3.
+               double mag1Num = MathUtils.Determinant3x3(localVelocity1, k12, k13,
                                                       localVelocity2, k22, k23,
                                                       localVelocity3, k32, k33);
 
-               double mag1Num = MathUtils.Determinant3x3(k11, localVelocity1, k13,
+               double mag2Num = MathUtils.Determinant3x3(k11, localVelocity1, k13,
                                                          k21, localVelocity2, k23,
                                                          k31, localVelocity3, k33);
 
-               double mag2Num = MathUtils.Determinant3x3(k11, k12, localVelocity1,
+               double mag3Num = MathUtils.Determinant3x3(k11, k12, localVelocity1,
                                                          k21, k22, localVelocity2,
                                                          k31, k32, localVelocity3);
 
@@ -249,9 +249,9 @@ namespace Drasario.Vehicle.DOTS {
                                                       k21, k22, k23,
                                                       k31, k32, k33);
 
-               double mag1 = dNum / dDen;
-               double mag2 = mag1Num / dDen;
-               double mag3 = mag2Num / dDen;
+               double mag1 = mag1Num / dDen;
+               double mag2 = mag2Num / dDen;
+               double mag3 = mag3Num / dDen;
 
                // Apply impulses.
                constraint1.Impulse = (float)mag1 * nativeDynamics.GetVector(constraint1.LocalDirection);
@@ -298,24 +298,23 @@ namespace Drasario.Vehicle.DOTS {
                double k43 = math.dot(cp(in nativeDynamics, constraint3.LocalAnchor, impulse3, constraint4.LocalAnchor), constraint4.LocalDirection);
                double k44 = math.dot(cp(in nativeDynamics, constraint4.LocalAnchor, impulse4, constraint4.LocalAnchor), constraint4.LocalDirection);
 
-               // As in the smaller cases, the numerator named with index n replaces column n + 1.
-               // dNum replaces column 1.
-               double dNum = MathUtils.Determinant4x4(localVelocity1, k12, k13, k14,
+               // As in the smaller cases, the numerator named with index n replaces column n.
+               double mag1Num = MathUtils.Determinant4x4(localVelocity1, k12, k13, k14,
                                                       localVelocity2, k22, k23, k24,
                                                       localVelocity3, k32, k33, k34,
                                                       localVelocity4, k42, k43, k44);
 
-               double mag1Num = MathUtils.Determinant4x4(k11, localVelocity1, k13, k14,
+               double mag2Num = MathUtils.Determinant4x4(k11, localVelocity1, k13, k14,
                                                          k21, localVelocity2, k23, k24,
                                                          k31, localVelocity3, k33, k34,
                                                          k41, localVelocity4, k43, k44);
 
-               double mag2Num = MathUtils.Determinant4x4(k11, k12, localVelocity1, k14,
+               double mag3Num = MathUtils.Determinant4x4(k11, k12, localVelocity1, k14,
                                                          k21, k22, localVelocity2, k24,
                                                          k31, k32, localVelocity3, k34,
                                                          k41, k42, localVelocity4, k44);
 
-               double mag3Num = MathUtils.Determinant4x4(k11, k12, k13, localVelocity1,
+               double mag4Num = MathUtils.Determinant4x4(k11, k12, k13, localVelocity1,
                                                          k21, k22, k23, localVelocity2,
                                                          k31, k32, k33, localVelocity3,
                                                          k41, k42, k43, localVelocity4);
@@ -325,12 +324,11 @@ namespace Drasario.Vehicle.DOTS {
                                                       k31, k32, k33, k34,
                                                       k41, k42, k43, k44);
 
-               // Each numerator is paired with the magnitude of the column it replaced, not with
-               // the index in its name.
-               double mag1 = dNum / dDen;
-               double mag2 = mag1Num / dDen;
-               double mag3 = mag2Num / dDen;
-               double mag4 = mag3Num / dDen;
+               // Each numerator is paired with the magnitude of the column it replaced.
+               double mag1 = mag1Num / dDen;
+               double mag2 = mag2Num / dDen;
+               double mag3 = mag3Num / dDen;
+               double mag4 = mag4Num / dDen;
 
                // Apply impulses.
                constraint1.Impulse = (float)mag1 * nativeDynamics.GetVector(constraint1.LocalDirection);
