@@ -382,12 +382,9 @@ namespace Drasario.RacingLine.DOTS {
 			return GetWaypointLeftTrackLimitFromIndex(GetGateWaypointIndex(waypointId));
 		}
 
-		/// <summary>
-		/// The parameter is named linkIndex but is used as a waypoint index into gatesWaypoints.
-		/// </summary>
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		public float GetWaypointLeftTrackLimitFromIndex(int linkIndex) {
-			return this._racingLineBlobReference.Value.gatesWaypointsData.gatesWaypoints[linkIndex].leftTrackLimit;
+		public float GetWaypointLeftTrackLimitFromIndex(int waypointIndex) {
+			return this._racingLineBlobReference.Value.gatesWaypointsData.gatesWaypoints[waypointIndex].leftTrackLimit;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -396,8 +393,8 @@ namespace Drasario.RacingLine.DOTS {
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		public float GetWaypointRightTrackLimitFromIndex(int linkIndex) {
-			return this._racingLineBlobReference.Value.gatesWaypointsData.gatesWaypoints[linkIndex].rightTrackLimit;
+		public float GetWaypointRightTrackLimitFromIndex(int waypointIndex) {
+			return this._racingLineBlobReference.Value.gatesWaypointsData.gatesWaypoints[waypointIndex].rightTrackLimit;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
