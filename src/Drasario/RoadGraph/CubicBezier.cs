@@ -267,8 +267,8 @@ namespace Drasario.RoadGraph
             float finalTime = 0f;
             float finalSquaredDistance = float.MaxValue;
             float lastTime = 0f;
-            float lastSquaredDistance = 0f;
-            float length2 = 0f;
+            float lastArcLength = 0f;
+            float nextArcLength = 0f;
             length = 0f;
             Vector3 lastPosition = GetPosition(lastTime);
             float step = 1.0f / (iterationCount - 1f);
@@ -282,9 +282,9 @@ namespace Drasario.RoadGraph
                 float lengthBetweenBezierPoint = localLength.magnitude;
                 // A zero-length chord, as with coincident control points, makes this infinite.
                 float invLengthBetweenBezierPoint = 1f / lengthBetweenBezierPoint;
-                // lastSquaredDistance holds the accumulated arc length despite its name, and
-                // length2 is the arc length at the end of this chord.
-                length2 = lastSquaredDistance + lengthBetweenBezierPoint;
+                // lastArcLength holds the accumulated arc length, and
+                // nextArcLength is the arc length at the end of this chord.
+                nextArcLength = lastArcLength + lengthBetweenBezierPoint;
 
                 Vector3 localLengthNormalized = localLength * invLengthBetweenBezierPoint;
                 float distanceToLastPoint = Vector3.Dot(localLengthNormalized, point) - Vector3.Dot(localLengthNormalized, lastPosition);
@@ -300,13 +300,13 @@ namespace Drasario.RoadGraph
                 {
                     finalSquaredDistance = finalSDistance;
                     finalTime = localTime;
-                    length = Mathf.Lerp(lastSquaredDistance, length2, distanceToLastPoint * invLengthBetweenBezierPoint);
+                    length = Mathf.Lerp(lastArcLength, nextArcLength, distanceToLastPoint * invLengthBetweenBezierPoint);
                 }
 
 
                 lastPosition = position;
                 lastTime = time;
-                lastSquaredDistance = length2;
+                lastArcLength = nextArcLength;
             }
 
             squaredDistance = finalSquaredDistance;
