@@ -71,13 +71,13 @@ namespace Drasario.Racing.Camera.Record
             {
                 // Tween current step and next to have a nice transition
                 var currentStep = GetStep(CurrentStepIndex);
-                // Despite its name this is the step after CurrentStepIndex, the one the blend
+                // The step after CurrentStepIndex, the one the blend
                 // moves toward.
-                var lastStep = GetStep(CurrentStepIndex + 1);
+                var nextStep = GetStep(CurrentStepIndex + 1);
 
                 // With ratio 0.25, a FieldOfView of 60 in the current step and 70 in the next
                 // gives 62.5.
-                CopyLerpedStep(ref _cameraStep, ref currentStep, ref lastStep, RatioToNextStep);
+                CopyLerpedStep(ref _cameraStep, ref currentStep, ref nextStep, RatioToNextStep);
             }
 
             // The handler clock follows the played-back step, so on a blended frame it lands

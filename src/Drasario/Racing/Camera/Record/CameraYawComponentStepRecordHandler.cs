@@ -71,13 +71,13 @@ namespace Drasario.Racing.Camera.Record
             {
                 // Tween current step and next to have a nice transition
                 CameraYawComponentStep currentStep = GetStep(CurrentStepIndex);
-                // Despite its name this is the step after CurrentStepIndex, the one the blend
+                // The step after CurrentStepIndex, the one the blend
                 // moves toward.
-                CameraYawComponentStep lastStep = GetStep(CurrentStepIndex + 1);
+                CameraYawComponentStep nextStep = GetStep(CurrentStepIndex + 1);
 
                 // With ratio 0.5, a CamAngle of 10 and then 30 gives 20; CamAngle is blended as a
                 // plain float with no angle wraparound.
-                CopyLerpedStep(ref _cameraYawComponentStep, ref currentStep, ref lastStep, RatioToNextStep);
+                CopyLerpedStep(ref _cameraYawComponentStep, ref currentStep, ref nextStep, RatioToNextStep);
             }
 
             // The handler clock follows the played-back step, so a blended frame reports a time
