@@ -110,15 +110,15 @@ namespace Drasario.Racing.Markers
 			RoadNode sourceNode = roadArc.SourceNode;
 			RoadNode targetNode = roadArc.TargetNode;
 
-			// Despite its name, this is the target node's left width; left and right each add road
-			// and roadside and are blended by the arc-local time.
-			float leftRoadWidth = sourceNode.LeftRoadAbsoluteWidth + sourceNode.LeftRoadSideAbsoluteWidth;
-			float rightRoadWidth = targetNode.LeftRoadAbsoluteWidth + targetNode.LeftRoadSideAbsoluteWidth;
+			// Left and right each add road and roadside, for the source and the target node,
+			// and are blended by the arc-local time.
+			float leftSourceWidth = sourceNode.LeftRoadAbsoluteWidth + sourceNode.LeftRoadSideAbsoluteWidth;
+			float leftTargetWidth = targetNode.LeftRoadAbsoluteWidth + targetNode.LeftRoadSideAbsoluteWidth;
 
 			float rightSourceWidth = sourceNode.RightRoadAbsoluteWidth + sourceNode.RightRoadSideAbsoluteWidth;
 			float rightTargetWidth = targetNode.RightRoadAbsoluteWidth + targetNode.RightRoadSideAbsoluteWidth;
 
-			float left = Mathf.Lerp(leftRoadWidth, rightRoadWidth, blockTime);
+			float left = Mathf.Lerp(leftSourceWidth, leftTargetWidth, blockTime);
 			float right = Mathf.Lerp(rightSourceWidth, rightTargetWidth, blockTime);
 
 			return (left + right);
