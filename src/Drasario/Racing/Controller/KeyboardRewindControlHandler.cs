@@ -9,10 +9,7 @@ namespace Drasario.Racing.Controller
     {
         private DefaultKeyboardControllerModule _keyboardVehicleController;
         private bool _isRewindHandlerEnabled;
-        /// <summary>
-        /// This field backs RewindAskedEvent despite its name.
-        /// </summary>
-        private Action _rewindStartedEvent;
+        private Action _rewindAskedEvent;
         private Action _rewindEndedEvent;
 
         public bool IsRewindHandlerEnabled { get => _isRewindHandlerEnabled; set => _isRewindHandlerEnabled = value; }
@@ -23,12 +20,12 @@ namespace Drasario.Racing.Controller
             {
                 // Removing before adding keeps a delegate subscribed at most once, so adding it
                 // twice still invokes it once per raise.
-                _rewindStartedEvent -= value;
-                _rewindStartedEvent += value;
+                _rewindAskedEvent -= value;
+                _rewindAskedEvent += value;
             }
             remove
             {
-                _rewindStartedEvent -= value;
+                _rewindAskedEvent -= value;
             }
         }
 
@@ -51,7 +48,7 @@ namespace Drasario.Racing.Controller
         public void Delete()
         {
             _keyboardVehicleController = null;
-            _rewindStartedEvent = null;
+            _rewindAskedEvent = null;
             _rewindEndedEvent = null;
         }
 
