@@ -432,7 +432,7 @@ namespace Drasario.GCU3.Actor
         public void PreloadNotBuildableActorResources(int buildRequestId)
         {
             TrafficActorBuilderRequest preloadingBuildRequest;
-            if (TryGetPreloadingActorBuilder(buildRequestId, out preloadingBuildRequest))
+            if (TryGetPreloadingBuildRequest(buildRequestId, out preloadingBuildRequest))
             {
                 TrafficActorBuilder builderToPreload;
                 // Reaching the builder requires both lookups: first the request by ID, then its
@@ -936,10 +936,7 @@ namespace Drasario.GCU3.Actor
             }
         }
 
-        /// <summary>
-        /// Despite the name, this overload returns the preloading request, not a builder.
-        /// </summary>
-        private bool TryGetPreloadingActorBuilder(int buildRequestId, out TrafficActorBuilderRequest buildRequest)
+        private bool TryGetPreloadingBuildRequest(int buildRequestId, out TrafficActorBuilderRequest buildRequest)
         {
             if (_preloadingBuildRequests == null)
             {

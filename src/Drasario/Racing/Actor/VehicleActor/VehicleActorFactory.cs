@@ -312,7 +312,7 @@ namespace Drasario.Racing.Actor.VehicleActor
 		/// </summary>
 		public override void PreloadNotBuildableActorResources(int buildRequestId)
 		{
-			if (TryGetPreloadingActorBuilder(buildRequestId, out IVehicleActorBuildRequest buildRequest))
+			if (TryGetPreloadingBuildRequest(buildRequestId, out IVehicleActorBuildRequest buildRequest))
 			{
 				if (!TryGetPreloadingActorBuilder(buildRequest, out IVehicleActorBuilder builder))
 				{
@@ -695,10 +695,7 @@ namespace Drasario.Racing.Actor.VehicleActor
 			}
 		}
 
-		/// <summary>
-		/// Despite the name, this overload finds the preloading request by Id, not a builder.
-		/// </summary>
-		private bool TryGetPreloadingActorBuilder(int buildRequestId, out IVehicleActorBuildRequest buildRequest)
+		private bool TryGetPreloadingBuildRequest(int buildRequestId, out IVehicleActorBuildRequest buildRequest)
 		{
 			if (_preloadingBuildRequests == null)
 			{
