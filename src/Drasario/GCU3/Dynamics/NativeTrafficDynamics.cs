@@ -22,7 +22,7 @@ namespace Drasario
                 public float TargetLongitudinalVelocity;
                 public float3 TargetDirection;
                 public Value3LowPassFilter FilteredTargetDirection;
-                public float TimeSinceLastVehicleCollision;
+                public float LastVehicleCollisionTime;
                 public float3 NormalVelocityCorrectedLastFrame;
                 public float CurrentAirTime;
                 public float AngularVelocity;                   // angular velocity in radians per second
@@ -49,7 +49,7 @@ namespace Drasario
 
                     // The start value keeps the elapsed time past the no-control window from the
                     // first step: ElapsedTime is at least -1 plus the window length.
-                    TimeSinceLastVehicleCollision = -1f - trafficDynamicsData.NoControlTimeSinceLastCollision;
+                    LastVehicleCollisionTime = -1f - trafficDynamicsData.NoControlTimeSinceLastCollision;
 
                     // The initial velocity is placed along the forward direction, so the car
                     // spawns with no lateral drift.
@@ -88,7 +88,7 @@ namespace Drasario
                     float currentTime = nativeDynamics.ElapsedTime;
                     // Inside the post-collision window, control is reduced according to the chosen
                     // strategy.
-                    if (currentTime <= TimeSinceLastVehicleCollision + trafficDynamicsDataBlobReference.Value.NoControlTimeSinceLastCollision)
+                    if (currentTime <= LastVehicleCollisionTime + trafficDynamicsDataBlobReference.Value.NoControlTimeSinceLastCollision)
                     {
                         switch (trafficDynamicsDataBlobReference.Value.TrafficDynamicsControlStrategy)
                         {

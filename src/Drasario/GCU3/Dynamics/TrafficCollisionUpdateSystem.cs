@@ -122,9 +122,9 @@ namespace Drasario.GCU3.Dynamics
                         // separating does not refresh the timer; Enter and Stay both refresh it.
                         if (VehicleDynamicsComponentDataFromEntityRO.HasComponent(collidingEntity) && collision.CollidingState != EventCollidingState.Exit)
                         {
-                            // Despite the name, this holds an absolute elapsed time; the time
+                            // This holds an absolute elapsed time; the time
                             // since the hit is the current elapsed time minus this value.
-                            trafficDynamicsComponentData.NativeTrafficDynamics.TimeSinceLastVehicleCollision = dynamicsComponentData.NativeDynamics.ElapsedTime;
+                            trafficDynamicsComponentData.NativeTrafficDynamics.LastVehicleCollisionTime = dynamicsComponentData.NativeDynamics.ElapsedTime;
                         }
                     }
                     // The struct was a copy; it must be written back or the update is lost.
