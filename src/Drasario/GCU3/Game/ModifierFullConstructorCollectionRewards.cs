@@ -63,14 +63,14 @@ namespace Drasario.GCU3.Game
             List<VehicleDescription> vehicleDescriptions = BaseSceneSingleton<DatabaseManager, SingletonNotAutoCreatable>.Instance
                 .GetCatalog<VehicleCatalog>().Data.Descriptions;
 
-            // Counts catalog entries for the constructor, not owned cars, despite the name.
-            int ownedConstructorVehiclesCount = 0;
+            // Counts catalog entries for the constructor, not owned cars.
+            int constructorVehiclesCount = 0;
             foreach (VehicleDescription description in vehicleDescriptions)
             {
                 if (description.Gameplay.Constructor != null &&
                     description.Gameplay.Constructor.UniqueId == constructorUID)
                 {
-                    ownedConstructorVehiclesCount += 1;
+                    constructorVehiclesCount += 1;
                 }
             }
 
@@ -93,11 +93,11 @@ namespace Drasario.GCU3.Game
 
             // A constructor with no catalog entries passes this check, but the multiplier below
             // then makes the result 0.
-            if (completedConstructorVehiclesCount < ownedConstructorVehiclesCount)
+            if (completedConstructorVehiclesCount < constructorVehiclesCount)
                 return 0;
 
             // Example: a base bonus of 50 with 4 catalog vehicles gives 200.
-            return MakeFinalComputation(currentValue) * ownedConstructorVehiclesCount;
+            return MakeFinalComputation(currentValue) * constructorVehiclesCount;
         }
     }
 }

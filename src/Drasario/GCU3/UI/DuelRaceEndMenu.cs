@@ -106,8 +106,8 @@ namespace Drasario.GCU3.UI
 
          _racers.Clear();
          raceManagementModule.GetPlayerRacers(ref _racers);
-         // True when there is more than one human player, despite the name.
-         bool isSolo = _racers.Count > 1;
+         // True when there is more than one human player.
+         bool isMultiplayer = _racers.Count > 1;
 
          // With several players, the winning player's data is used. If no player has won, the data
          // stays null and the error below is logged.
@@ -137,7 +137,7 @@ namespace Drasario.GCU3.UI
          }
          
 
-         if (isSolo)
+         if (isMultiplayer)
          {
             // The icons show which human player won, P1 for the first listed player and P2
             // otherwise.

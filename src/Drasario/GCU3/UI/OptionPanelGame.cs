@@ -55,8 +55,7 @@ namespace Drasario.GCU3.UI
             _breakingSelector.Initialize(locStrList, _assistanceAdjustmentSettings.GetBrakingIndex(_gameSaveData.AssistanceBraking), false);
             _driftSelector.Initialize(locStrList, _assistanceAdjustmentSettings.GetDriftIndex(_gameSaveData.AssistanceDrift), false);
 
-            // The formatter, despite its name, looks up the label of a gearbox type.
-            _gearboxTypeSelectorHandler = new OptionSelectorHandler<GearBoxType>(_gearboxTypeSelector, LocalizedOptionSettingsHelper.ComputeOptionsList(_gearBoxTypeOptionSettingsList), _gameSaveData.GearBoxType, CountryCodeToLanguageTextFormater);
+            _gearboxTypeSelectorHandler = new OptionSelectorHandler<GearBoxType>(_gearboxTypeSelector, LocalizedOptionSettingsHelper.ComputeOptionsList(_gearBoxTypeOptionSettingsList), _gameSaveData.GearBoxType, GearBoxTypeTextFormater);
         }
 
         /// <summary>
@@ -90,7 +89,7 @@ namespace Drasario.GCU3.UI
 
         #endregion
 
-        private string CountryCodeToLanguageTextFormater(GearBoxType gearBoxType)
+        private string GearBoxTypeTextFormater(GearBoxType gearBoxType)
         {
             return LocalizedOptionSettingsHelper.OptionTextFormater(_gearBoxTypeOptionSettingsList, gearBoxType);
         }

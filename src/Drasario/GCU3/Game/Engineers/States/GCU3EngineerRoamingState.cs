@@ -419,13 +419,13 @@ namespace Drasario.GCU3.Game.Engineers.States
                     Engineer.AnimationHandler.SetSpeedFromWalkingSpeed(_currentWalkingSpeed);
                 }
 
-                // Metres walked this frame, despite the name.
-                var fps = _currentWalkingSpeed * deltaTime;
-                enginerTransform.position = Vector3.MoveTowards(enginerTransform.position, targetPosition, fps);
+                // Metres walked this frame.
+                var frameWalkDistance = _currentWalkingSpeed * deltaTime;
+                enginerTransform.position = Vector3.MoveTowards(enginerTransform.position, targetPosition, frameWalkDistance);
 
-                remainingDist -= fps;
-                steppedDistance += fps;
-                distanceSinceLastNavCheck += fps;
+                remainingDist -= frameWalkDistance;
+                steppedDistance += frameWalkDistance;
+                distanceSinceLastNavCheck += frameWalkDistance;
 
                 switch (interruptionType)
                 {
