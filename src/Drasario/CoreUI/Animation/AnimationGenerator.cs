@@ -140,9 +140,9 @@ namespace Drasario.CoreUI.Animation
         /// </summary>
         public bool CheckForDuplicateTriggers(bool mute = false)
         {
-            // The name is inverted: true means a duplicate was found, which is how Initialize
+            // True means a duplicate was found, which is how Initialize
             // reads it.
-            bool triggersOK = false;
+            bool hasDuplicateTrigger = false;
 
             var triggerTypeEnum = typeof(GeneratedAnimation.TriggerType);
             var traggerTypeNamesLength = System.Enum.GetNames(triggerTypeEnum).Length;
@@ -174,12 +174,12 @@ namespace Drasario.CoreUI.Animation
                             Logger.LogError(GetType().Name, "Trigger \"" + ((GeneratedAnimation.TriggerType)i).ToString() + "\" was found multiple times : not allowed !");
                         }
 
-                        triggersOK = true;
+                        hasDuplicateTrigger = true;
                     }
                 }
             }
 
-            return triggersOK;
+            return hasDuplicateTrigger;
         }
 
         /// <summary>
