@@ -268,9 +268,9 @@ namespace Drasario.TrackNetwork
     /// </summary>
     public Vector3 Twist(Vector3 position, float time, float twistDistance)
     {
-      float f = twist0 + twistLength * time;
-      position.x -= (1f - Mathf.Cos(f)) * twistDistance;
-      position.y += Mathf.Sin(f) * twistDistance;
+      float rollAngle = twist0 + twistLength * time;
+      position.x -= (1f - Mathf.Cos(rollAngle)) * twistDistance;
+      position.y += Mathf.Sin(rollAngle) * twistDistance;
       return position;
     }
 
@@ -280,13 +280,13 @@ namespace Drasario.TrackNetwork
     /// </summary>
     private Vector3 TwistRoadAndRoadSide(Vector3 position, float time)
     {
-      float f = twist0 + twistLength * time;
-      float num1 = Mathf.Sin(f);
-      float num2 = Mathf.Cos(f);
-      float num3 = position.x * num2 - position.y * num1;
-      float num4 = position.x * num1 + position.y * num2;
-      position.x = num3;
-      position.y = num4;
+      float rollAngle = twist0 + twistLength * time;
+      float sin = Mathf.Sin(rollAngle);
+      float cos = Mathf.Cos(rollAngle);
+      float rotatedX = position.x * cos - position.y * sin;
+      float rotatedY = position.x * sin + position.y * cos;
+      position.x = rotatedX;
+      position.y = rotatedY;
       return position;
     }
 
@@ -374,12 +374,12 @@ namespace Drasario.TrackNetwork
     public Vector3 DeformRoadSide(Vector3 position, float time)
     {
       ComputeSmoothBezierMatrix(position.x, time);
-      float distance1 = roadWidthTransition0 + roadWidthTransitionLength * time;
-      float num1 = roadSideWidth * (roadSideRatio0 + roadSideRatioLength * time);
-      float num2 = distance1 + num1;
-      float distance2 = num2;
-      position.x += num2 - (roadWidth + roadSideWidth);
-      position = Twist(position, time, distance2);
+      float roadEdgeDistance = roadWidthTransition0 + roadWidthTransitionLength * time;
+      float currentRoadSideWidth = roadSideWidth * (roadSideRatio0 + roadSideRatioLength * time);
+      float outerEdgeDistance = roadEdgeDistance + currentRoadSideWidth;
+      float twistDistance = outerEdgeDistance;
+      position.x += outerEdgeDistance - (roadWidth + roadSideWidth);
+      position = Twist(position, time, twistDistance);
       return bezierMatrix.MultiplyPoint(position);
     }
 
@@ -389,12 +389,12 @@ namespace Drasario.TrackNetwork
     public Vector3 DeformSide(Vector3 position, float time)
     {
       ComputeSmoothBezierMatrix(position.x, time);
-      float distance1 = roadWidthTransition0 + roadWidthTransitionLength * time;
-      float num1 = roadSideWidth * (roadSideRatio0 + roadSideRatioLength * time);
-      float num2 = distance1 + num1;
-      float distance2 = num2;
-      position.x += num2 - (roadWidth + roadSideWidth);
-      position = Twist(position, time, distance2);
+      float roadEdgeDistance = roadWidthTransition0 + roadWidthTransitionLength * time;
+      float currentRoadSideWidth = roadSideWidth * (roadSideRatio0 + roadSideRatioLength * time);
+      float outerEdgeDistance = roadEdgeDistance + currentRoadSideWidth;
+      float twistDistance = outerEdgeDistance;
+      position.x += outerEdgeDistance - (roadWidth + roadSideWidth);
+      position = Twist(position, time, twistDistance);
       return bezierMatrix.MultiplyPoint(position);
     }
 
