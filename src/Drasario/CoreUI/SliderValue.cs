@@ -64,13 +64,13 @@ namespace Drasario.CoreUI
         /// </summary>
         public void ComputeValueForSlider( float value )
         {
-            float value2 = Mathf.Clamp( value, _minValue, _maxValue );
-            value2 -= _additionalValue;
+            float sliderValue = Mathf.Clamp( value, _minValue, _maxValue );
+            sliderValue -= _additionalValue;
             if ( _coefficient != 0.0f )
             {
-                value2 /= _coefficient;
+                sliderValue /= _coefficient;
             }
-            _slider.value = value2;
+            _slider.value = sliderValue;
         }
 
         private void Start()
