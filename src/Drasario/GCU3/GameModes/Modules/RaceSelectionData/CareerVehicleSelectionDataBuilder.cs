@@ -55,11 +55,11 @@ namespace Drasario.GCU3.GameModes.Modules.RaceSelectionData
                 }
                 else
                 {
-                    foreach (GCU3VehicleSaveData vehicleSavesModel2 in vehicleSavesModel)
+                    foreach (GCU3VehicleSaveData vehicleSaveData in vehicleSavesModel)
                     {
-                        if (vehicleFilter == null || vehicleFilter.IsEligible(vehicleSavesModel2))
+                        if (vehicleFilter == null || vehicleFilter.IsEligible(vehicleSaveData))
                         {
-                            vehicleSavesList.Add(vehicleSavesModel2);
+                            vehicleSavesList.Add(vehicleSaveData);
                         }
                     }
                 }
