@@ -886,8 +886,8 @@ namespace Drasario.Ai.DOTS
                 return;
             }
             
-            EntityManager entityManager2 = world.EntityManager;
-            EntityQuery query = entityManager2.CreateEntityQuery(new ComponentType[]
+            EntityManager aiWorldEntityManager = world.EntityManager;
+            EntityQuery query = aiWorldEntityManager.CreateEntityQuery(new ComponentType[]
             {
                 ComponentType.ReadWrite<AiInputsPriority>(),
                 ComponentType.ReadWrite<LateralDeviationComputionStrategyContainer>(),
