@@ -492,10 +492,10 @@ namespace Drasario.TrackNetwork
             {
                 return;
             }
-            List<GameObject> gameObjectsToMerge2 = new List<GameObject>(childRenderers.Length);
+            List<GameObject> rendererObjectsToMerge = new List<GameObject>(childRenderers.Length);
             foreach (Renderer renderer in childRenderers)
             {
-                gameObjectsToMerge2.Add(renderer.gameObject);
+                rendererObjectsToMerge.Add(renderer.gameObject);
             }
 
 
@@ -512,7 +512,7 @@ namespace Drasario.TrackNetwork
                     GenerateSubMeshes = false
                 };
 
-            mergeOperation.AddMeshesToMerge(gameObjectsToMerge2);
+            mergeOperation.AddMeshesToMerge(rendererObjectsToMerge);
             mergeOperation.Merge();
 
             mergeOperation.Clear();
