@@ -187,15 +187,15 @@ namespace Drasario.GCU3.Graphics.Water
 			int width = drsSize.x;
 			int height = drsSize.y;
 		
-			RenderTextureDescriptor desc2 = colorBuffer.Descriptor;
+			RenderTextureDescriptor outputDesc = colorBuffer.Descriptor;
 			if (!_renderMeshesOnly) {
-				RenderTextureAllocator.GetTemporaryRT(cmdBuffer, Identifier, Uniforms.OutputTexProperty, desc2, false, FilterMode.Trilinear);
+				RenderTextureAllocator.GetTemporaryRT(cmdBuffer, Identifier, Uniforms.OutputTexProperty, outputDesc, false, FilterMode.Trilinear);
 			}
 			
-			RenderTextureDescriptor desc3 = depthBuffer.Descriptor;
+			RenderTextureDescriptor depthDesc = depthBuffer.Descriptor;
 			bool useTmpDepth = true;
 			if (useTmpDepth) {
-				RenderTextureAllocator.GetTemporaryRT(cmdBuffer, Identifier, Uniforms.TmpWaterDepthTexProperty, desc3, false, FilterMode.Trilinear);
+				RenderTextureAllocator.GetTemporaryRT(cmdBuffer, Identifier, Uniforms.TmpWaterDepthTexProperty, depthDesc, false, FilterMode.Trilinear);
 			}
 				
 			UnityEngine.Camera camera = moduleParams.camera;
@@ -266,7 +266,7 @@ namespace Drasario.GCU3.Graphics.Water
 					outputs[0] = CreateData(moduleParams, RenderTextureData.Invalid);
 				}
 				else {
-					RenderTextureData denoiseData = new RenderTextureData(Uniforms.OutputTexProperty, desc2, false);
+					RenderTextureData denoiseData = new RenderTextureData(Uniforms.OutputTexProperty, outputDesc, false);
 					outputs[0] = CreateData(moduleParams, denoiseData, commandBufferData);
 				}
 				
@@ -325,7 +325,7 @@ namespace Drasario.GCU3.Graphics.Water
 				outputs[0] = CreateData(moduleParams, RenderTextureData.Invalid);
 			}
 			else {
-				RenderTextureData denoiseData = new RenderTextureData(Uniforms.OutputTexProperty, desc2, false);
+				RenderTextureData denoiseData = new RenderTextureData(Uniforms.OutputTexProperty, outputDesc, false);
 				outputs[0] = CreateData(moduleParams, denoiseData, commandBufferData);
 			}
 				
