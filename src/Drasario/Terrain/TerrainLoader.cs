@@ -908,12 +908,12 @@ namespace Drasario.Terrain
             // visibility set block (1 + 2N), visibility clear block (1 + 2N), with N = LOD0 tile
             // count. Each block starts with its count. For N = 1024 that is 1025 * 2 + 2049 * 2 =
             // 6148 entries.
-            int graphicsBufferSize = 1 + (int)(1 * MaxGPUResquestPerCategory);
+            int idRequestsBlockSize = 1 + (int)(1 * MaxGPUResquestPerCategory);
             // Load and unload requests: count followed by node ids
-            int graphicsBufferSize2 = 1 + (int)(2 * MaxGPUResquestPerCategory);
+            int pairRequestsBlockSize = 1 + (int)(2 * MaxGPUResquestPerCategory);
             // Visibility set and clear requests: count followed by (node id, mask) pairs
             _gpuRequests = new GraphicsBuffer(GraphicsBuffer.Target.Structured
-                , graphicsBufferSize * 2 + graphicsBufferSize2 * 2
+                , idRequestsBlockSize * 2 + pairRequestsBlockSize * 2
                 , sizeof(uint));
             _gpuRequests.name = "_gpuRequests";
 
