@@ -106,15 +106,15 @@ namespace Drasario.RacingLine.DOTS.Mathematics
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public bool Raycast(float3 rayDirection, float3 rayOrigin, out float enter)
 		{
-			float num = math.dot(rayDirection, _normal);
-			float num2 = (0f - math.dot(rayOrigin, _normal)) - _distance;
+			float directionAlongNormal = math.dot(rayDirection, _normal);
+			float negatedOriginDistance = (0f - math.dot(rayOrigin, _normal)) - _distance;
 			// Returns false when the ray runs parallel to the plane.
-			if (math.abs(num) < math.FLT_MIN_NORMAL)
+			if (math.abs(directionAlongNormal) < math.FLT_MIN_NORMAL)
 			{
 				enter = 0f;
 				return false;
 			}
-			enter = num2 / num;
+			enter = negatedOriginDistance / directionAlongNormal;
 			// A hit behind the origin still writes the distance into enter but returns false.
 			return enter > 0f;
 		}
