@@ -11,22 +11,22 @@ namespace Drasario.Core
 
         public void Switch(F currentFlag)
         {
-            var flag = true;
+            var isAllowed = true;
             int i;
             // Stops scanning at the first match; an empty blacklist leaves every element on.
-            for(i = 0; flag && i < BlackListFlags.Length;i++)
+            for(i = 0; isAllowed && i < BlackListFlags.Length;i++)
             {
                 if (Equal(BlackListFlags[i], currentFlag))
                 {
-                    flag = false;
+                    isAllowed = false;
                 }
             }
 
-            var array = GetArray();
+            var elements = GetArray();
             // Every element gets the same value, with no per-element filtering.
-            for(i = 0; i < array.Length; i++)
+            for(i = 0; i < elements.Length; i++)
             {
-                SwitchElement(array[i], flag);
+                SwitchElement(elements[i], isAllowed);
             }
         }
         protected abstract ISwitchableElement<T>[] GetArray();

@@ -19,8 +19,8 @@ namespace Drasario.Core.Game
 				{
 					GameObject[] rootGameObjects = scene.GetRootGameObjects();
 					int i = 0;
-					int num = rootGameObjects.Length;
-					while (i < num)
+					int rootCount = rootGameObjects.Length;
+					while (i < rootCount)
 					{
 						Component[] componentsInChildren = rootGameObjects[i].GetComponentsInChildren(gameModeType, true);
 						if (componentsInChildren.Length != 0)
