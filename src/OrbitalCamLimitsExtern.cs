@@ -222,15 +222,15 @@ public class OrbitalCamLimitsExtern : OrbitalCamLimits
 
             //recompute more exactly
             Vector2 tmpNormalEnd = wantedPos + normal;
-            var result2 = GetSortedIntersection2D(bezierList, wantedPos, tmpNormalEnd, intersection);
+            var refinedResult = GetSortedIntersection2D(bezierList, wantedPos, tmpNormalEnd, intersection);
 
-            if (result2.Count <= 0)
+            if (refinedResult.Count <= 0)
             {
                 newPoint = intersection;
             }
             else
             {
-                newPoint = result2[0].Position;
+                newPoint = refinedResult[0].Position;
             }
         }
         else

@@ -1356,8 +1356,8 @@ namespace Drasario.GCU3.Game.PerformanceShop
             bool show = CanBeUpgraded() && UpgradabilityDatas.Upgradability == BuildingUpgradability.Possible
                                              && !PerformanceShopHelper.IsRankLockedOnBuilding(ProfileRankCommon, _currentSaveData) && !ProfilePhase.IsUnderConstruction();
             
-            var flag = _currentUpgradeNotification != null;
-            if (show != flag)
+            var isNotificationShown = _currentUpgradeNotification != null;
+            if (show != isNotificationShown)
             {
                 if (!show)
                 {

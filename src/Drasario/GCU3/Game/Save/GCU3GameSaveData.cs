@@ -127,8 +127,8 @@ namespace Drasario.GCU3.Game.Save
             // fields stay aligned; that setting now lives in the control data.
             if (serializedVersion == GCU3GameSaveVersions.v1_gamepadProfile)
             {
-                int temp = 0;
-                serializer.Serialize(ref temp, "gamepadProfile");
+                int unusedGamepadProfile = 0;
+                serializer.Serialize(ref unusedGamepadProfile, "gamepadProfile");
             }
             
             if (serializedVersion >= GCU3GameSaveVersions.v3_preferredHotspotsAdded)
