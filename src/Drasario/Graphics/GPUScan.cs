@@ -90,7 +90,7 @@ namespace Drasario.Graphics
             // The second level divides the group count again by the same width, so 16 groups with
             // X = 64 give 1 reduced group. The reduced scan below runs as a single group, so this
             // level must fit in one group.
-            int num = (threadGroupCount + prefixSum.countKernel.X - 1) / prefixSum.countKernel.X;
+            int reducedGroupCount = (threadGroupCount + prefixSum.countKernel.X - 1) / prefixSum.countKernel.X;
             // The scratch buffer holds one 4-byte value per thread group, and it is rebuilt only
             // when the group count changes, so repeated calls with the same size reuse it.
             if (prefixSum.scratchBuffer == null 
@@ -108,18 +108,18 @@ namespace Drasario.Graphics
             // The reduced buffer follows the same rule as the scratch buffer, with one entry per
             // reduced group.
             if (prefixSum.reducedScratchBuffer == null
-                || prefixSum.reducedScratchBuffer.count != num)
+                || prefixSum.reducedScratchBuffer.count != reducedGroupCount)
             {
                 if (prefixSum.reducedScratchBuffer != null)
                     prefixSum.reducedScratchBuffer.Dispose();
-                prefixSum.reducedScratchBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, num, 4);
+                prefixSum.reducedScratchBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, reducedGroupCount, 4);
                 prefixSum.reducedScratchBuffer.name = "reducedScratchBuffer";
             }
             // These values are set on the shader as a whole, not per kernel, so every dispatch
             // below sees the same counts.
             cmdBuffer.SetComputeIntParam(prefixSum.shader, GPUScan.Uniforms.CountProperty, instanceCount);
             cmdBuffer.SetComputeIntParam(prefixSum.shader, GPUScan.Uniforms.ThreadGroupCountProperty, threadGroupCount);
-            cmdBuffer.SetComputeIntParam(prefixSum.shader, GPUScan.Uniforms.ReducedThreadGroupCountProperty, num);
+            cmdBuffer.SetComputeIntParam(prefixSum.shader, GPUScan.Uniforms.ReducedThreadGroupCountProperty, reducedGroupCount);
             cmdBuffer.SetComputeIntParam(prefixSum.shader,
                 GPUScan.Uniforms.DispatchThreadsPerGroupCountProperty, dispatchThreadsPerGroupCount);
             // The five dispatches are recorded in order on one command buffer and each reads what
@@ -131,15 +131,16 @@ namespace Drasario.Graphics
             prefixSum.countKernel.Dispatch(cmdBuffer, threadGroupCount, 1, 1);
             prefixSum.reducedCountKernel.SetComputeBufferParam(cmdBuffer, GPUScan.Uniforms.ScratchBufferProperty, prefixSum.scratchBuffer);
             prefixSum.reducedCountKernel.SetComputeBufferParam(cmdBuffer, GPUScan.Uniforms.ReducedScratchBufferProperty, prefixSum.reducedScratchBuffer);
-            prefixSum.reducedCountKernel.Dispatch(cmdBuffer, num, 1, 1);
+            prefixSum.reducedCountKernel.Dispatch(cmdBuffer, reducedGroupCount, 1, 1);
             prefixSum.reducedScanKernel.SetComputeBufferParam(cmdBuffer, GPUScan.Uniforms.ReducedScratchBufferProperty, prefixSum.reducedScratchBuffer);
-            // A single group scans all reduced totals, which is why num must fit in one group.
+            // A single group scans all reduced totals, which is why reducedGroupCount must fit in
+            // one group.
             prefixSum.reducedScanKernel.Dispatch(cmdBuffer, 1, 1, 1);
             prefixSum.scanKernel.SetComputeBufferParam(cmdBuffer, GPUScan.Uniforms.ReducedScratchBufferProperty, prefixSum.reducedScratchBuffer);
             prefixSum.scanKernel.SetComputeBufferParam(cmdBuffer, GPUScan.Uniforms.ScratchBufferProperty, prefixSum.scratchBuffer);
-            // This is dispatched with num groups, not threadGroupCount, so it works at the reduced
-            // granularity to turn scratchBuffer into group offsets.
-            prefixSum.scanKernel.Dispatch(cmdBuffer, num, 1, 1);
+            // This is dispatched with reducedGroupCount groups, not threadGroupCount, so it works
+            // at the reduced granularity to turn scratchBuffer into group offsets.
+            prefixSum.scanKernel.Dispatch(cmdBuffer, reducedGroupCount, 1, 1);
             prefixSum.scatterKernel.SetComputeBufferParam(cmdBuffer, GPUScan.Uniforms.InputsProperty, computeParams.inputBuffer);
             prefixSum.scatterKernel.SetComputeBufferParam(cmdBuffer, GPUScan.Uniforms.ScratchBufferProperty, prefixSum.scratchBuffer);
             prefixSum.scatterKernel.SetComputeBufferParam(cmdBuffer, GPUScan.Uniforms.CountBufferProperty, computeParams.inputCountBuffer);

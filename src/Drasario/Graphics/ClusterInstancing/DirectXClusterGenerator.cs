@@ -356,7 +356,7 @@ namespace Drasario.Graphics.ClusterInstancing
 
 			// Marks the next slot for a score greater than the pivot; equal scores stay on the
 			// right side.
-			int tmp = firstIndex;
+			int storeIndex = firstIndex;
 			for (int j = firstIndex; j < lastIndex; ++j)
 			{
                 //arr[pivot/lastIndex] > arr[j] for ascending; arr[pivot/lastIndex] < arr[j] for descending
@@ -364,18 +364,18 @@ namespace Drasario.Graphics.ClusterInstancing
                 if (candidates[j].score > candidates[lastIndex].score) 
 				{
 					tmpCandidate = candidates[j];
-					candidates[j] = candidates[tmp];
-					candidates[tmp] = tmpCandidate;
-					++tmp;
+					candidates[j] = candidates[storeIndex];
+					candidates[storeIndex] = tmpCandidate;
+					++storeIndex;
 				}
 			}
 
-            //Swap elements pivot and at the element before tmp
-			//Now everything to the left of tmp is greater than the pivot.
+            //Swap elements pivot and at the element before storeIndex
+			//Now everything to the left of storeIndex is greater than the pivot.
 			tmpCandidate = candidates[lastIndex];
-			candidates[lastIndex] = candidates[tmp];
-			candidates[tmp] = tmpCandidate;
-			return tmp;
+			candidates[lastIndex] = candidates[storeIndex];
+			candidates[storeIndex] = tmpCandidate;
+			return storeIndex;
 		}
 
 		#endregion
