@@ -6,14 +6,14 @@ namespace Drasario.Core.Security
 {
     public static class DatabaseSerializer
     {
-        private static readonly byte[] K = Encoding.ASCII.GetBytes("DATABASE_KEY_16B");
-        private static readonly byte[] V = Encoding.ASCII.GetBytes("DATABASE_IV__16B");
+        private static readonly byte[] AesKey = Encoding.ASCII.GetBytes("DATABASE_KEY_16B");
+        private static readonly byte[] AesIV = Encoding.ASCII.GetBytes("DATABASE_IV__16B");
         public static byte[] Serialize(byte[] data)
         {
             using (Aes aes = Aes.Create())
             {
-                aes.Key = DatabaseSerializer.K;
-                aes.IV = DatabaseSerializer.V;
+                aes.Key = DatabaseSerializer.AesKey;
+                aes.IV = DatabaseSerializer.AesIV;
 
                 var encryptor = aes.CreateEncryptor(aes.Key, aes.IV);
                 using (MemoryStream memoryStream = new MemoryStream())
@@ -33,8 +33,8 @@ namespace Drasario.Core.Security
         {
             using (Aes aes = Aes.Create())
             {
-                aes.Key = DatabaseSerializer.K;
-                aes.IV = DatabaseSerializer.V;
+                aes.Key = DatabaseSerializer.AesKey;
+                aes.IV = DatabaseSerializer.AesIV;
 
                 var decryptor = aes.CreateDecryptor(aes.Key, aes.IV);
                 using (MemoryStream memoryStream = new MemoryStream())
