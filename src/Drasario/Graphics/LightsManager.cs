@@ -151,16 +151,15 @@ namespace Drasario.Graphics
 			}
 		}
 
-		public static Light GetShadowedLight(int id)
+		public static Light GetShadowedLight(int activeIndex)
 		{
-			// The id is an index into the pool's active list, not a pool ID, so it is mapped
-			// first.
-			return _unityLightPool.GetLight(_unityLightPool.GetLightID(id));
+			// The index into the pool's active list is mapped to a pool ID first.
+			return _unityLightPool.GetLight(_unityLightPool.GetLightID(activeIndex));
 		}
 
-		public static unsafe ref LightData GetShadowedLightData(int id)
+		public static unsafe ref LightData GetShadowedLightData(int activeIndex)
 		{
-			var poolID = _unityLightPool.GetLightID(id);
+			var poolID = _unityLightPool.GetLightID(activeIndex);
 			if (GraphicsUnsafeHash<int, int>.TryGetUniqueElement(in _unityPoolIDToHandle, &poolID, out var handle))
 				return ref Get(*handle);
 			IDrasarioLogger.LogError<GraphicsLogTag>(nameof(LightsManager), $"This really should not happen.", null);

@@ -32,7 +32,7 @@ namespace Drasario.Graphics
         /// </summary>
         List<int> _lightIDs;
         public int LightsCount => _lightCount;
-        public int GetLightID(int id) => _lightIDs[id];
+        public int GetLightID(int activeIndex) => _lightIDs[activeIndex];
 
         public void Create()
         {
