@@ -624,9 +624,9 @@ namespace Drasario.RacingLine.DOTS
         
         
         
-        static readonly ProfilerMarker _perfMarker1 = new ProfilerMarker(ProfilerCategory.Ai, "TryUpdateRacingLineRegistration.Init");
-        static readonly ProfilerMarker _perfMarker3 = new ProfilerMarker(ProfilerCategory.Ai, "TryUpdateRacingLineRegistration.ForwardUpdate");
-        static readonly ProfilerMarker _perfMarker4 = new ProfilerMarker(ProfilerCategory.Ai, "TryUpdateRacingLineRegistration.BackwardUpdate");
+        static readonly ProfilerMarker _initMarker = new ProfilerMarker(ProfilerCategory.Ai, "TryUpdateRacingLineRegistration.Init");
+        static readonly ProfilerMarker _forwardUpdateMarker = new ProfilerMarker(ProfilerCategory.Ai, "TryUpdateRacingLineRegistration.ForwardUpdate");
+        static readonly ProfilerMarker _backwardUpdateMarker = new ProfilerMarker(ProfilerCategory.Ai, "TryUpdateRacingLineRegistration.BackwardUpdate");
         
         
         
