@@ -101,8 +101,8 @@ namespace Drasario.GCU3.UI.PerformanceShop
 			{
 				// The result of TryGetFirstModuleOfType is not checked, so the module must be
 				// present when hasBackground is true.
-				PerformanceShop.TryGetFirstModuleOfType(out VehicleSelectionMenuModule modeVSMM);
-				_backgroundVehicleSelectionMenu = modeVSMM.PrefabInstance;
+				PerformanceShop.TryGetFirstModuleOfType(out VehicleSelectionMenuModule vehicleSelectionMenuModule);
+				_backgroundVehicleSelectionMenu = vehicleSelectionMenuModule.PrefabInstance;
 				_backgroundVehicleSelectionMenu.VehicleSelected += OnVehicleSelected;
 				_backgroundVehicleSelectionMenu.MenuHidden += CarChangedCanceled;
 				_backgroundVehicleSelectionMenu.Initialize(onLocalPlayerVehicles, false);
@@ -110,8 +110,8 @@ namespace Drasario.GCU3.UI.PerformanceShop
 				return;
 			}
 
-			PerformanceShop.TryGetFirstModuleOfType(out PerformanceShopVehicleSelectionMenuModule modePSVSM);
-			_performanceShopVehicleSelectionMenu = modePSVSM.PrefabInstance;
+			PerformanceShop.TryGetFirstModuleOfType(out PerformanceShopVehicleSelectionMenuModule shopVehicleSelectionMenuModule);
+			_performanceShopVehicleSelectionMenu = shopVehicleSelectionMenuModule.PrefabInstance;
 			_performanceShopVehicleSelectionMenu.Initialize(onLocalPlayerVehicles, _buildingCarDock.transform.FindChildRecursively(BuildingCarDock.BuildingSnapHotspotName));
 
 			_performanceShopVehicleSelectionMenu.VehicleSelected += OnVehicleSelected;

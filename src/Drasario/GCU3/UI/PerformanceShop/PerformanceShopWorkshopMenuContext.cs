@@ -466,17 +466,17 @@ namespace Drasario.GCU3.UI.PerformanceShop
 
 				// Parts and paints use different data types. The first visible equipped button of
 				// either kind is selected. If none is equipped, the selection is left as it is.
-				VehiclePartItemDataElement vpidd = button.ItemButtonData as VehiclePartItemDataElement;
-				if (vpidd is not null && vpidd.LockStatus == VehiclePartItemDataElement.VehiclePartLockStatus.Equipped)
+				VehiclePartItemDataElement partItemData = button.ItemButtonData as VehiclePartItemDataElement;
+				if (partItemData is not null && partItemData.LockStatus == VehiclePartItemDataElement.VehiclePartLockStatus.Equipped)
 				{
 
 					button.GetComponent<Selectable>().Select();
 					return;
 				}
 
-				VehiclePaintItemDataElement vpritd = button.ItemButtonData as VehiclePaintItemDataElement;
+				VehiclePaintItemDataElement paintItemData = button.ItemButtonData as VehiclePaintItemDataElement;
 				// Paint lock status is compared with the part lock status enum values.
-				if (vpritd is not null && vpritd.LockStatus == VehiclePartItemDataElement.VehiclePartLockStatus.Equipped)
+				if (paintItemData is not null && paintItemData.LockStatus == VehiclePartItemDataElement.VehiclePartLockStatus.Equipped)
 				{
 					button.GetComponent<Selectable>().Select();
 					return;
