@@ -777,11 +777,11 @@ namespace Drasario.Graphics
             // isPlaying check in OnQualityChanged.
             if (Application.isPlaying)
             {
-                GameModeManager GMM = GameModeManager.TryGetInstance;
-                if (GMM != null)
+                GameModeManager gameModeManager = GameModeManager.TryGetInstance;
+                if (gameModeManager != null)
                 {
-                    GMM.GameModeStarted += OnGameModeChanged;
-                    GMM.GameModeStopped += OnGameModeChanged;
+                    gameModeManager.GameModeStarted += OnGameModeChanged;
+                    gameModeManager.GameModeStopped += OnGameModeChanged;
                 }
 
                 SubscribeToRaceMode();
