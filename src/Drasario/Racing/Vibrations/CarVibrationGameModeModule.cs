@@ -61,13 +61,13 @@ namespace Drasario.Racing.Vibrations
             {
                 foreach (var controller in _vibrationHandlers)
                 {
-                    CarVibrationController ccvc = controller.Value;
+                    CarVibrationController vibrationController = controller.Value;
                     // Its component is already destroyed with its vehicle (the racers go at the mode's post-stop, before
                     // the modules are deleted), yet it still listens to the input manager: it is cleaned up all the same.
-                    if ((object)ccvc != null)
+                    if ((object)vibrationController != null)
                     {
-                        ccvc.Delete();
-                        UnityEngine.Object.Destroy(ccvc);
+                        vibrationController.Delete();
+                        UnityEngine.Object.Destroy(vibrationController);
                     }
                 }
                 _vibrationHandlers.Clear();
