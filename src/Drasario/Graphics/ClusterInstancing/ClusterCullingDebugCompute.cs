@@ -69,14 +69,14 @@ namespace Drasario.Graphics.ClusterInstancing
 			// example, a count of 10 with a 20-byte stride and a 20-byte record gives 10.
 			int indirectArgsCount = (indirectArgs.count * indirectArgs.stride) / UnsafeUtility.SizeOf<IndirectDrawArguments>();
 
-			var kni = compute.kernel;
-			kni.SetComputeBufferParam(cmdBuffer, Uniforms.IndirectArgsProperty, indirectArgs);
-			kni.SetComputeBufferParam(cmdBuffer, Uniforms.RWClusterCountPerCullingViewProperty, compute.clusterCountPerCullingView);
-			cmdBuffer.SetComputeIntParam(kni.ComputeShader, Uniforms.IndirectArgsCountProperty, indirectArgsCount);
-			cmdBuffer.SetComputeIntParam(kni.ComputeShader, Uniforms.GlobalCullingViewIndexProperty, globalCullingViewIndex);
+			var kernel = compute.kernel;
+			kernel.SetComputeBufferParam(cmdBuffer, Uniforms.IndirectArgsProperty, indirectArgs);
+			kernel.SetComputeBufferParam(cmdBuffer, Uniforms.RWClusterCountPerCullingViewProperty, compute.clusterCountPerCullingView);
+			cmdBuffer.SetComputeIntParam(kernel.ComputeShader, Uniforms.IndirectArgsCountProperty, indirectArgsCount);
+			cmdBuffer.SetComputeIntParam(kernel.ComputeShader, Uniforms.GlobalCullingViewIndexProperty, globalCullingViewIndex);
 			// A single thread group, so the kernel has to walk all indirectArgsCount records by
 			// itself.
-			kni.Dispatch(cmdBuffer, 1, 1, 1);
+			kernel.Dispatch(cmdBuffer, 1, 1, 1);
 		}
 	}
 }
