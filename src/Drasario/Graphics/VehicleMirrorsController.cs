@@ -829,11 +829,11 @@ namespace Drasario.Graphics
 
         private void UnsubscribeFromGameMode()
         {
-            var GMM = GameModeManager.TryGetInstance;
-            if (GMM != null)
+            var gameModeManager = GameModeManager.TryGetInstance;
+            if (gameModeManager != null)
             {
-                GMM.GameModeStarted -= OnGameModeChanged;
-                GMM.GameModeStopped -= OnGameModeChanged;
+                gameModeManager.GameModeStarted -= OnGameModeChanged;
+                gameModeManager.GameModeStopped -= OnGameModeChanged;
             }
 
             UnsubscribeFromRaceMode();
