@@ -146,10 +146,10 @@ namespace Drasario.Racing.Vibrations
             }
             foreach (var controller in _vibrationHandlers)
             {
-                CarVibrationController ccvc = controller.Value;
-                if (ccvc != null)
+                CarVibrationController vibrationController = controller.Value;
+                if (vibrationController != null)
                 {
-                    ccvc.PauseVibrations();
+                    vibrationController.PauseVibrations();
                 }
             }
         }
@@ -162,10 +162,10 @@ namespace Drasario.Racing.Vibrations
             }
             foreach (var controller in _vibrationHandlers)
             {
-                CarVibrationController ccvc = controller.Value;
-                if (ccvc != null)
+                CarVibrationController vibrationController = controller.Value;
+                if (vibrationController != null)
                 {
-                    ccvc.ResumeVibrations();
+                    vibrationController.ResumeVibrations();
                 }
             }
         }
