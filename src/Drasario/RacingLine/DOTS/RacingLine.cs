@@ -407,8 +407,8 @@ namespace Drasario.RacingLine.DOTS {
 		/// order.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		public float2 GetWaypointTrackLimitsFromIndex(int linkIndex) {
-			var waypoint = this._racingLineBlobReference.Value.gatesWaypointsData.gatesWaypoints[linkIndex];
+		public float2 GetWaypointTrackLimitsFromIndex(int waypointIndex) {
+			var waypoint = this._racingLineBlobReference.Value.gatesWaypointsData.gatesWaypoints[waypointIndex];
 			return new float2 { x = waypoint.leftTrackLimit, y = waypoint.rightTrackLimit };
 		}
 
@@ -429,8 +429,8 @@ namespace Drasario.RacingLine.DOTS {
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		public float GetWaypointRightRacingLimitFromIndex(int linkIndex) {
-			return this._racingLineBlobReference.Value.gatesWaypointsData.gatesWaypoints[linkIndex]
+		public float GetWaypointRightRacingLimitFromIndex(int waypointIndex) {
+			return this._racingLineBlobReference.Value.gatesWaypointsData.gatesWaypoints[waypointIndex]
 				.rightRacingLimit;
 		}
 
@@ -440,8 +440,8 @@ namespace Drasario.RacingLine.DOTS {
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		public float2 GetWaypointRacingLimitsFromIndex(int linkIndex) {
-			var waypoint = this._racingLineBlobReference.Value.gatesWaypointsData.gatesWaypoints[linkIndex];
+		public float2 GetWaypointRacingLimitsFromIndex(int waypointIndex) {
+			var waypoint = this._racingLineBlobReference.Value.gatesWaypointsData.gatesWaypoints[waypointIndex];
 			return new float2 { x = waypoint.leftRacingLimit, y = waypoint.rightRacingLimit };
 		}
 
@@ -457,8 +457,8 @@ namespace Drasario.RacingLine.DOTS {
 		/// Index into gatesWaypoints. The returned byte is the waypoint's flags field as stored.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		public byte GetGateWaypointFlags(int linkIndex) {
-			return this._racingLineBlobReference.Value.gatesWaypointsData.gatesWaypoints[linkIndex].flags;
+		public byte GetGateWaypointFlags(int waypointIndex) {
+			return this._racingLineBlobReference.Value.gatesWaypointsData.gatesWaypoints[waypointIndex].flags;
 		}
 
 		//Route
