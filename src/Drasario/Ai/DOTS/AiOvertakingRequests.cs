@@ -98,11 +98,11 @@ namespace Drasario.Ai.DOTS
 			}
 			
 			// Compute min safety for validity check.
-			float indexToMetersFactor = heatmapResolution / mapTrackData.width;
+			float cellsPerMeter = heatmapResolution / mapTrackData.width;
 			// Converts the car half width into a count of heatmap cells, rounded up so a partially
 			// covered cell still counts. For example, resolution 100 on a 20 m track gives 5 cells
 			// per metre, and a 0.9 m half width needs ceil(4.5) = 5 cells.
-			int clrMetersExtent = (int)math.ceil(aiBound.value.Extents.x * indexToMetersFactor);
+			int clrMetersExtent = (int)math.ceil(aiBound.value.Extents.x * cellsPerMeter);
 			
 			// Intervals are built from the repulsion map only; the attraction map is validated
 			// above but not read here.
