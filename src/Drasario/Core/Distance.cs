@@ -305,7 +305,7 @@ namespace Drasario.Core
         /// <returns> Distance in inches. </returns>
         public float ToInches()
         {
-            // The cast is a no-op because both operands are already float. 1 m gives 39.37008 in.
+            // Both operands are float, so the product needs no cast. 1 m gives 39.37008 in.
             return _value * METER_TO_INCH;
         }
 
