@@ -84,7 +84,7 @@ namespace Drasario.GCU3.Game.PerformanceShop
 
         public override IEnumerator OnExecute()
         {
-            // The profile is only set through this cast. When OwnerProfile is null, _ownerProfile
+            // The profile is only set by this assignment. When OwnerProfile is null, _ownerProfile
             // stays null and the check below ends the load.
             if (_data.OwnerProfile != null)
             {
