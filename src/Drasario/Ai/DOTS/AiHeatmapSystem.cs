@@ -369,8 +369,8 @@ namespace Drasario.Ai.DOTS
                     var cellsPerMeter = mapResolution / heatMapData.mapTrackData.width;
                     var heatmapIndexFromLateralDeviation = HeatMapHelpers.GetHeatmapIndexFromDistanceToOrigin(LateralDeviationFromEntityRO[heatmapOwner.ownerEntity].value, heatMapData.mapTrackData.pathCenterIndex, cellsPerMeter, mapResolution);
 
-                    // The cell index is narrowed to a byte, so it relies on the map resolution
-                    // never exceeding 256 cells.
+                    // GetHeatmapIndexFromDistanceToOrigin gives the cell index as a byte, so it
+                    // relies on the map resolution never exceeding 256 cells.
                     HeatMapRequests.FillRepulsionMapWithOpponentRepulsion(ref repulsionMapElements, in opponentRepulsionData, mapResolution, heatmapIndexFromLateralDeviation);
                 }
 
