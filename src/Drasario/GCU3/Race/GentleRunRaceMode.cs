@@ -18,7 +18,7 @@ namespace Drasario.GCU3.Race
     {
         /// <summary>
         /// Numeric values are the state ids passed to the FSM constructors below and to
-        /// RequestState, so changing a value here must match those literals.
+        /// RequestState.
         /// </summary>
         public enum States
         {
@@ -54,31 +54,31 @@ namespace Drasario.GCU3.Race
         /// </summary>
         protected override FiniteStateMachine BuildFiniteStateMachine()
         {
-            RaceInitializationState raceInitializationState = new RaceInitializationState(0, this, -1);
-            RaceLoopState raceLoopState = new RaceLoopState(120, this);
-            // Child machine of the race loop starts at RaceStart (130).
-            FiniteStateMachine gameModeFsm = new FiniteStateMachine(130);
-            GCU3RaceStartState raceStartState = new GCU3RaceStartState(130, this, 150);
-            GCU3RaceState raceState = new GCU3RaceState(150, this, 160);
-            GCU3RaceEndState raceEndState = new GCU3RaceEndState(160, this);
-            // Start sequence begins by locking racer input (20), then streams the track before
+            RaceInitializationState raceInitializationState = new RaceInitializationState((int)States.Initialization, this, -1);
+            RaceLoopState raceLoopState = new RaceLoopState((int)States.RaceLoop, this);
+            // Child machine of the race loop starts at RaceStart.
+            FiniteStateMachine gameModeFsm = new FiniteStateMachine((int)States.RaceStart);
+            GCU3RaceStartState raceStartState = new GCU3RaceStartState((int)States.RaceStart, this, (int)States.Race);
+            GCU3RaceState raceState = new GCU3RaceState((int)States.Race, this, (int)States.RaceEnd);
+            GCU3RaceEndState raceEndState = new GCU3RaceEndState((int)States.RaceEnd, this);
+            // Start sequence begins by locking racer input, then streams the track before
             // locking camera input and placing vehicles.
-            FiniteStateMachine raceStartFsm = new FiniteStateMachine(20);
+            FiniteStateMachine raceStartFsm = new FiniteStateMachine((int)States.InputLock);
             // Skipping the intro on retry defaults to true when the mode data is not
             // GCU3RaceModeData.
             bool skipCinematicIntroOnRetry = !(RaceModeData is GCU3RaceModeData gCU3RaceModeData) || gCU3RaceModeData.SkipCinematicIntroOnRetry;
-            GCU3RacersInputManagementState inputLockState = new GCU3RacersInputManagementState(20, this, false, 2);
-            GCU3RaceTrackStreamingState trackStreamingState = new GCU3RaceTrackStreamingState(2, this, 22);
-            GCU3CameraInputManagementState cameraInputLockState = new GCU3CameraInputManagementState(22, this, false, 1);
-            GCU3VehiclesPlacementState vehiclePlacementState = new GCU3VehiclesPlacementState(1, this, 100);
-            GCU3RaceCinematicIntroState cinematicIntroState = new GCU3RaceCinematicIntroState(100, this, skipCinematicIntroOnRetry, HalfFadeToCountdownDuration, 121);
-            RacePreparationState racersPreparationState = new RacePreparationState(121, this, 122);
-            GCU3PhysicsTimeSynchronizationState physicsTimeSyncState = new GCU3PhysicsTimeSynchronizationState(122, this, 140);
-            // Racer input is unlocked (140) before the countdown (131), and camera input only
-            // after the countdown (142), which is the last step with no next id.
-            GCU3RacersInputManagementState inputUnlockState = new GCU3RacersInputManagementState(140, this, true, 131);
-            GCU3RaceCountdownState countdownState = new GCU3RaceCountdownState(131, this, 142);
-            GCU3CameraInputManagementState cameraInputUnlockState = new GCU3CameraInputManagementState(142, this, true);
+            GCU3RacersInputManagementState inputLockState = new GCU3RacersInputManagementState((int)States.InputLock, this, false, (int)States.TrackStreaming);
+            GCU3RaceTrackStreamingState trackStreamingState = new GCU3RaceTrackStreamingState((int)States.TrackStreaming, this, (int)States.CameraInputLock);
+            GCU3CameraInputManagementState cameraInputLockState = new GCU3CameraInputManagementState((int)States.CameraInputLock, this, false, (int)States.VehiclePlacement);
+            GCU3VehiclesPlacementState vehiclePlacementState = new GCU3VehiclesPlacementState((int)States.VehiclePlacement, this, (int)States.CinematicIntro);
+            GCU3RaceCinematicIntroState cinematicIntroState = new GCU3RaceCinematicIntroState((int)States.CinematicIntro, this, skipCinematicIntroOnRetry, HalfFadeToCountdownDuration, (int)States.RacersPreparation);
+            RacePreparationState racersPreparationState = new RacePreparationState((int)States.RacersPreparation, this, (int)States.PhysicsTimeSync);
+            GCU3PhysicsTimeSynchronizationState physicsTimeSyncState = new GCU3PhysicsTimeSynchronizationState((int)States.PhysicsTimeSync, this, (int)States.InputUnlock);
+            // Racer input is unlocked before the countdown, and camera input only after the
+            // countdown, which is the last step with no next id.
+            GCU3RacersInputManagementState inputUnlockState = new GCU3RacersInputManagementState((int)States.InputUnlock, this, true, (int)States.RaceCountdown);
+            GCU3RaceCountdownState countdownState = new GCU3RaceCountdownState((int)States.RaceCountdown, this, (int)States.CameraInputUnlock);
+            GCU3CameraInputManagementState cameraInputUnlockState = new GCU3CameraInputManagementState((int)States.CameraInputUnlock, this, true);
             raceStartFsm.AddState(inputLockState);
             raceStartFsm.AddState(trackStreamingState);
             raceStartFsm.AddState(cameraInputLockState);
@@ -99,15 +99,15 @@ namespace Drasario.GCU3.Race
             raceStartFsm.AddTransition(inputUnlockState, countdownState);
             raceStartFsm.AddTransition(countdownState, cameraInputUnlockState);
             raceStartState.AddChildFsm(raceStartFsm);
-            // End sequence reuses ids 20 and 22 in its own machine; ids only need to be unique
-            // within one machine.
-            FiniteStateMachine raceEndFsm = new FiniteStateMachine(20);
-            GCU3RacersInputManagementState raceEndInputLockState = new GCU3RacersInputManagementState(20, this, false, 22);
-            GCU3CameraInputManagementState raceEndCameraInputLockState = new GCU3CameraInputManagementState(22, this, false, 161);
-            GCU3HeroScoreAssignmentState scoreAssignmentState = new GCU3HeroScoreAssignmentState(161, this, 162);
-            GCU3AcrossTheLineState acrossTheLineState = new GCU3AcrossTheLineState(162, this, 170);
-            GCU3RaceEndUIState<GentleRunRaceEndUIModule, GentleRunRaceEndMenu> raceEndUIState = new GCU3RaceEndUIState<GentleRunRaceEndUIModule, GentleRunRaceEndMenu>(170, this, 171);
-            GCU3PostRaceHandlerState postRaceHandlerState = new GCU3PostRaceHandlerState(171, this);
+            // End sequence reuses the InputLock and CameraInputLock ids in its own machine; ids
+            // only need to be unique within one machine.
+            FiniteStateMachine raceEndFsm = new FiniteStateMachine((int)States.InputLock);
+            GCU3RacersInputManagementState raceEndInputLockState = new GCU3RacersInputManagementState((int)States.InputLock, this, false, (int)States.CameraInputLock);
+            GCU3CameraInputManagementState raceEndCameraInputLockState = new GCU3CameraInputManagementState((int)States.CameraInputLock, this, false, (int)States.ScoreAssignment);
+            GCU3HeroScoreAssignmentState scoreAssignmentState = new GCU3HeroScoreAssignmentState((int)States.ScoreAssignment, this, (int)States.AcrossTheLine);
+            GCU3AcrossTheLineState acrossTheLineState = new GCU3AcrossTheLineState((int)States.AcrossTheLine, this, (int)States.RaceEndUI);
+            GCU3RaceEndUIState<GentleRunRaceEndUIModule, GentleRunRaceEndMenu> raceEndUIState = new GCU3RaceEndUIState<GentleRunRaceEndUIModule, GentleRunRaceEndMenu>((int)States.RaceEndUI, this, (int)States.PostRaceHandler);
+            GCU3PostRaceHandlerState postRaceHandlerState = new GCU3PostRaceHandlerState((int)States.PostRaceHandler, this);
             raceEndFsm.AddState(raceEndInputLockState);
             raceEndFsm.AddState(raceEndCameraInputLockState);
             raceEndFsm.AddState(scoreAssignmentState);
@@ -130,7 +130,7 @@ namespace Drasario.GCU3.Race
             gameModeFsm.AddTransition(raceState, raceStartState);
             gameModeFsm.AddTransition(raceEndState, raceStartState);
             raceLoopState.AddChildFsm(gameModeFsm);
-            FiniteStateMachine gameModeStateMachine = new FiniteStateMachine(0);
+            FiniteStateMachine gameModeStateMachine = new FiniteStateMachine((int)States.Initialization);
             gameModeStateMachine.AddState(raceInitializationState);
             gameModeStateMachine.AddState(raceLoopState);
             gameModeStateMachine.AddTransition(raceInitializationState, raceLoopState);
