@@ -76,9 +76,9 @@ namespace Drasario.Graphics
 					var shadowRegistered = data.shadowRegistered;
 					data.shadowRegistered = false;
 					// Lights pass when both the culling mask and the rendering layer mask overlap
-					// the camera's. Directional lights also pass for camera type 16 with a skybox
+					// the camera's. Directional lights also pass for reflection cameras with a skybox
 					// clear, whatever their masks.
-					if (((data.cullingMask & cameraCullingMask) != 0 && (data.renderingLayerMask & cameraRenderingLayerMask) != 0) || (cameraType == (CameraType)16 && cameraClearFlags == CameraClearFlags.Skybox && data.type == DrasarioLightType.Directional))
+					if (((data.cullingMask & cameraCullingMask) != 0 && (data.renderingLayerMask & cameraRenderingLayerMask) != 0) || (cameraType == CameraType.Reflection && cameraClearFlags == CameraClearFlags.Skybox && data.type == DrasarioLightType.Directional))
 					{
 						// ignore lights that might still be far away from camera
 						if (data.type != DrasarioLightType.Directional)

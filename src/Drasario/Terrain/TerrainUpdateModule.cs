@@ -458,10 +458,10 @@ namespace Drasario.Terrain
                 
                 bool doDisplacement = _doDisplacement;
                 uint displacementMaxSubdivisions = DEFAULT_DISPLACEMENT_SUBDIVISION_MAX_LEVELS;
-                // Camera type 16 takes the reflection displacement settings. All other camera
+                // Reflection cameras take the reflection displacement settings. All other camera
                 // types take the normal displacement settings. In both cases the serialized
                 // _doDisplacement toggle must also be true.
-                if (currentCamera.cameraType == (CameraType)16)
+                if (currentCamera.cameraType == CameraType.Reflection)
                 {
                     doDisplacement &= terrainQuality.DoReflectionsDisplacement;
                     displacementMaxSubdivisions = terrainQuality.ReflectionDisplacementMaxSubdivisions;
