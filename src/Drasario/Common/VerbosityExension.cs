@@ -23,7 +23,7 @@ namespace Drasario.Common
                 {
                     // Every enum value that overlaps the mask is listed, including combined values
                     // such as Everything itself.
-                    if ((nameEnum & mask) != (Verbosity)0)
+                    if ((nameEnum & mask) != Verbosity.None)
                         displayOfMask = displayOfMask + System.Enum.GetName(enumType, nameEnum) + ", ";
                 }
 
