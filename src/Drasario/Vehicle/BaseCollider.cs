@@ -405,7 +405,7 @@ namespace Drasario.Vehicle
 	        localOverlappingCoefficient = Vector3.zero;
 	        // Boxes overlap only when all three axes overlap; offsets and coefficients are still
 	        // filled for every axis.
-	        for (Axis axis = 0; axis < (Axis)3; axis++)
+	        for (Axis axis = 0; axis < Axis.Count; axis++)
 	        {
 		        float localOffsetOnAxis;
 		        float localOverlappingCoefficientOnAxis;
