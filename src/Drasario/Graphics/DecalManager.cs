@@ -51,11 +51,11 @@ namespace Drasario.Graphics
             {
                 switch (channelId)
                 {
-                    // Any channel other than 1 to 3 falls back to the opacity texture.
+                    // Any channel other than BaseColor, MRAO and NormalMap falls back to the opacity texture.
                     default: return ref data.opacity;
-                    case 1: return ref data.baseColor;
-                    case 2: return ref data.mrao;
-                    case 3: return ref data.normalMap;
+                    case (int)DecalMaterialData.ChannelType.BaseColor: return ref data.baseColor;
+                    case (int)DecalMaterialData.ChannelType.MRAO: return ref data.mrao;
+                    case (int)DecalMaterialData.ChannelType.NormalMap: return ref data.normalMap;
                 }
             }
 
