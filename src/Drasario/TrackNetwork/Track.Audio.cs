@@ -191,7 +191,7 @@ namespace Drasario.TrackNetwork
         {
           base.Update();
 
-          bool	raceMode = (int)TrackPlugin.Proxy.RaceModeStatus != 0;
+          bool	raceMode = TrackPlugin.Proxy.RaceModeStatus != TrackRaceModeStatus.Play;
 
             // Stays -1 while no block is nearest the camera; -1 then skips both the start and the
             // stop pass.
