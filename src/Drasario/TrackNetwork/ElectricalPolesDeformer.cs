@@ -85,7 +85,7 @@ namespace Drasario.TrackNetwork
 
         List<Pole> GetPoles(Block block, DeformLocation location, int capacity = 4)
         {
-            var idx = (int)location == 0 ? 0 : 1;
+            var idx = location == DeformLocation.Left ? 0 : 1;
             var dictionary = _poles[idx];
             if (!dictionary.TryGetValue(block, out var poles))
             {
