@@ -83,8 +83,8 @@ namespace Drasario.Terrain
 
 		private GraphicsUploadTexture[] _rvtPhysicalTextures = new GraphicsUploadTexture[(int)PhysicalTextureTypes.count];
 
-		public Texture2D Physical1 => GraphicsUploadTexture.GetUnityTexture(in _rvtPhysicalTextures[0]);
-		public Texture2D Physical2 => GraphicsUploadTexture.GetUnityTexture(in _rvtPhysicalTextures[1]);
+		public Texture2D Physical1 => GraphicsUploadTexture.GetUnityTexture(in _rvtPhysicalTextures[(int)PhysicalTextureTypes.Physical1]);
+		public Texture2D Physical2 => GraphicsUploadTexture.GetUnityTexture(in _rvtPhysicalTextures[(int)PhysicalTextureTypes.Physical2]);
 
 		private bool _virtualToPhysicalFullUpdate = true;
 		private readonly int[] _virtualToPhysicalUpdateOffset = new int[2];
