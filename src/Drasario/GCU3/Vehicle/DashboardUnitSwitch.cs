@@ -46,8 +46,8 @@ namespace Drasario.GCU3.Vehicle
             if (system == _shownSystem)
                 return;
             _shownSystem = system;
-            // Any value other than 0 counts as imperial.
-            bool metric = system == 0;
+            // Any value other than Metric counts as imperial.
+            bool metric = system == (int)GCU3UnitSystem.Metric;
             SetActive(_metricObjects, metric);
             SetActive(_imperialObjects, !metric);
         }
