@@ -310,8 +310,7 @@ namespace Drasario.Core.Level
 			while (i < count)
 			{
 				operationManager.AddQueuedOperation(new UnloadLevelOperation(unloadLevels[i], null, true));
-				int num = i + 1;
-				i = num;
+				i++;
 			}
 			int loadLevelCount = loadLevels.Count;
 			i = 0;
@@ -319,8 +318,7 @@ namespace Drasario.Core.Level
 			{
 				operationManager.AddQueuedOperation(new LoadLevelOperation(loadLevels[i], null, true));
 				operationManager.AddQueuedOperation(new LevelLoadResourceOperation(loadLevels[i]));
-				int num = i + 1;
-				i = num;
+				i++;
 			}
 			// Unloaded levels are dropped from the current list as soon as they are queued, but
 			// loaded levels are added only after the queue drains.
@@ -338,8 +336,7 @@ namespace Drasario.Core.Level
 				// Levels are activated only after their resources are ready; a level with no
 				// registered root would throw here and leave the counter raised.
 				LevelManager.Instance.GetLevelRootGameObject(loadLevels[i]).SetActive(true);
-				int num = i + 1;
-				i = num;
+				i++;
 			}
 			// The counter is lowered before the event fires, so a listener may start a new batch
 			// straight away.
