@@ -107,16 +107,16 @@ public class CoroutineEx {
 
 	private bool UpdateEnumerator(IEnumerator enumerator) {
 		while (enumerator.MoveNext()) {
-			object obj = enumerator.Current;
+			object current = enumerator.Current;
 			// Operation - wait for it
-			IAsyncOperation operation = obj as IAsyncOperation;
+			IAsyncOperation operation = current as IAsyncOperation;
 			if (operation != null) {
 				if (!operation.IsRunning) {
-					obj = AsyncOperationManager.Instance.ExecuteOperationCoroutine(operation);
+					current = AsyncOperationManager.Instance.ExecuteOperationCoroutine(operation);
 				}
 			}
 
-			IEnumerator subEnumerator = obj as IEnumerator;
+			IEnumerator subEnumerator = current as IEnumerator;
 			if (subEnumerator != null) {
 				// The nested enumerator is put in front so it is resumed before its parent next
 				// time.
@@ -126,8 +126,8 @@ public class CoroutineEx {
 					return false;
 				}
 			}
-			else if (obj != null) {
-				_coroutines.Insert(0, new CoroutineEx(obj));
+			else if (current != null) {
+				_coroutines.Insert(0, new CoroutineEx(current));
 				return false;
 			}
 			else {

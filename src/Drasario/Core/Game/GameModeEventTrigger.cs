@@ -47,10 +47,10 @@ namespace Drasario.Core.Game
 				// own state change continues.
 				try
 				{
-					UnityEvent event2 = this._event;
-					if (event2 != null)
+					UnityEvent stateEvent = this._event;
+					if (stateEvent != null)
 					{
-						event2.Invoke();
+						stateEvent.Invoke();
 					}
 				}
 				catch (Exception)

@@ -339,10 +339,10 @@ namespace Drasario.Core.Game
                 return false;
 
             // The queue is copied to an array first, which allows the loop to index into it.
-            GameModeInfo[] array = _startingGameModesQueue.ToArray();
+            GameModeInfo[] queuedGameModes = _startingGameModesQueue.ToArray();
             for (int i = 0; i < count; i++)
             {
-                var gameModeInfo = array[i];
+                var gameModeInfo = queuedGameModes[i];
                 if (gameModeInfo != null && gameModeInfo.GameModeType == projectSpecificGameMode)
                     return true;
             }

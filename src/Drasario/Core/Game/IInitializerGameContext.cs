@@ -207,7 +207,7 @@ namespace Drasario.Core.Game
 			{
 				foreach (KeyValuePair<string, string> keyValuePair in Logger.ReadLogFiles())
 				{
-					string text = Application.platform.ToString() + "/" + BaseSceneSingleton<INetworkManager, SingletonNotAutoCreatable>.Instance.DrasarioLogin + "/" + Path.GetFileName(keyValuePair.Key);
+					string remoteLogFilePath = Application.platform.ToString() + "/" + BaseSceneSingleton<INetworkManager, SingletonNotAutoCreatable>.Instance.DrasarioLogin + "/" + Path.GetFileName(keyValuePair.Key);
 				}
 				// Pending log files are deleted once they have been read.
 				Logger.DeleteLogFiles();
@@ -218,10 +218,10 @@ namespace Drasario.Core.Game
 		{
 			// For example, 20971520 bytes is logged as 20480 kilobytes and then trimmed to at most
 			// 15728640.
-			long num = Logger.ComputeLogFilesSize();
-			if (num > MAX_LOG_FILE_SIZE_IN_BYTES)
+			long logFilesSize = Logger.ComputeLogFilesSize();
+			if (logFilesSize > MAX_LOG_FILE_SIZE_IN_BYTES)
 			{
-				Logger.Log(base.GetType().Name, "Current log files size is " + ((int)(num / 1024f)).ToString() + " kilo bytes");
+				Logger.Log(base.GetType().Name, "Current log files size is " + ((int)(logFilesSize / 1024f)).ToString() + " kilo bytes");
 				Logger.DeleteLogFileUntilSize(MAX_LOG_FILE_SIZE_IN_BYTES);
 			}
 		}

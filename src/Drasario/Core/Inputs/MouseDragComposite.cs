@@ -41,9 +41,9 @@ namespace Drasario.Core.Inputs
             var button = context.ReadValueAsButton(Button);
             var axis1 = context.ReadValue<float>(Axis1);
             var axis2 = context.ReadValue<float>(Axis2);
-            var vector2 = Vector2.right * axis1 + Vector2.up * axis2;
+            var drag = Vector2.right * axis1 + Vector2.up * axis2;
             // A zero vector while held also returns zero, so the magnitude stays 0 until movement.
-            return (button && vector2.magnitude > 0f) ? vector2 : Vector2.zero;
+            return (button && drag.magnitude > 0f) ? drag : Vector2.zero;
         }
 
         public override float EvaluateMagnitude(ref InputBindingCompositeContext context)
