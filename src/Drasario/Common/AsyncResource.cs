@@ -249,10 +249,10 @@ namespace Drasario.Common
                 int assetCount = _assets.Length;
                 for (int i = 0; i < assetCount; ++i)
                 {
-                    T obj = _assets[i] as T;
-                    if (obj != null)
+                    T asset = _assets[i] as T;
+                    if (asset != null)
                     {
-                        return obj;
+                        return asset;
                     }
                 }
             }

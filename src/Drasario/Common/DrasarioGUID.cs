@@ -61,9 +61,9 @@ namespace Drasario.Common
         /// </summary>
         public void Serialize( ISerializer serializer, byte parentDataVersion = 0 )
         {
-            string text = ToString();
-            serializer.Serialize( ref text, "guid" );
-            this = Create( text );
+            string hexString = ToString();
+            serializer.Serialize( ref hexString, "guid" );
+            this = Create( hexString );
         }
 
         public override string ToString()

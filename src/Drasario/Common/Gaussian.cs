@@ -177,17 +177,17 @@ namespace Drasario.Common {
                 offset.Add((coefficients[index] * index + coefficients[index + 1] * (index + 1)) / sum);
                 weights.Add(sum / weightSum);
             }
-            string str = "";
+            string offsetsText = "";
             for (int i = 0; i < offset.Count; ++i) {
-                str += offset[i] + ", ";
+                offsetsText += offset[i] + ", ";
             }
-            Debug.Log("offset : " + str);
+            Debug.Log("offset : " + offsetsText);
 
-            string str2 = "";
+            string weightsText = "";
             for (int i = 0; i < weights.Count; ++i) {
-                str2 += weights[i] + ", ";
+                weightsText += weights[i] + ", ";
             }
-            Debug.Log("weights : " + str2);
+            Debug.Log("weights : " + weightsText);
         }
     }
 } //end of namespace Drasario.Common

@@ -173,13 +173,13 @@ namespace Drasario.Common
         public static bool IsDelegateCreatableFromMethodInfo<T>(MethodInfo method) where T : Delegate
         {
             MethodInfo methodInfo = typeof(T).GetMethod("Invoke");
-            ParameterInfo[] parameters1 = methodInfo.GetParameters();
-            ParameterInfo[] parameters2 = method.GetParameters();
-            if (parameters1.Length != parameters2.Length)
+            ParameterInfo[] delegateParameters = methodInfo.GetParameters();
+            ParameterInfo[] methodParameters = method.GetParameters();
+            if (delegateParameters.Length != methodParameters.Length)
                 return false;
-            for (int index = 0; index < parameters1.Length; ++index)
+            for (int index = 0; index < delegateParameters.Length; ++index)
             {
-                if (!parameters1[index].ParameterType.Equals(parameters2[index].ParameterType))
+                if (!delegateParameters[index].ParameterType.Equals(methodParameters[index].ParameterType))
                     return false;
             }
 

@@ -147,10 +147,10 @@ namespace Drasario.Common
 			if ( type == typeof( System.Object ) )
 				return null;
 
-			BindingFlags flag = BindingFlags.Instance |
+			BindingFlags bindingFlags = BindingFlags.Instance |
 								BindingFlags.Public |
 								BindingFlags.NonPublic;
-			FieldInfo fieldInfo = type.GetField( name, flag );
+			FieldInfo fieldInfo = type.GetField( name, bindingFlags );
 
 			if ( fieldInfo != null )
 				return fieldInfo;
@@ -219,11 +219,11 @@ namespace Drasario.Common
                 return null;
 
             // IgnoreCase makes the lookup match names regardless of letter case, unlike GetField.
-            BindingFlags flag = BindingFlags.IgnoreCase |
+            BindingFlags bindingFlags = BindingFlags.IgnoreCase |
                                 BindingFlags.Instance |
                                 BindingFlags.Public |
                                 BindingFlags.NonPublic;
-            System.Reflection.PropertyInfo propertyInfo = type.GetProperty( name, flag );
+            System.Reflection.PropertyInfo propertyInfo = type.GetProperty( name, bindingFlags );
 
             if ( propertyInfo != null )
                 return propertyInfo;

@@ -166,17 +166,17 @@ namespace Drasario.Dtd
 
 			if (index != -1)
 			{
-				object obj = serializer.UnityObjects[index];
+				object unityObject = serializer.UnityObjects[index];
 
 				// A missing entry, or one that does not fit the field's type, reads as null and
 				// does not throw.
-				if (obj == null || !((Type)type.BindData).IsAssignableFrom(obj.GetType()))
+				if (unityObject == null || !((Type)type.BindData).IsAssignableFrom(unityObject.GetType()))
 				{
 					data = null;
 				}
 				else
 				{
-					data = obj;
+					data = unityObject;
 				}
 			}
 			else

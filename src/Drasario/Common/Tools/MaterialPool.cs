@@ -41,11 +41,11 @@ namespace Drasario.Common.Tools {
         public Material[] GetMaterials(Renderer renderer)
         {
             renderer.GetSharedMaterials(_materialsCache);
-            var array = GetMaterialArray(_materialsCache.Count);
-            for (int i = 0; i < array.Length; i++) {
-                array[i] = _materialsCache[i];
+            var materials = GetMaterialArray(_materialsCache.Count);
+            for (int i = 0; i < materials.Length; i++) {
+                materials[i] = _materialsCache[i];
             }
-            return array;
+            return materials;
         }
     }
 
