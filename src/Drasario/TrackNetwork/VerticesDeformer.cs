@@ -146,22 +146,22 @@ namespace Drasario.TrackNetwork
       verticeDeformer.bezierMatrix = Matrix4x4.identity;
       verticeDeformer.smoothBezier = block.GetSmoothBezier();
       verticeDeformer.twist0 = sourceNode.RollAngle;
-      float value1 = targetNode.RollAngle;
+      float twist1 = targetNode.RollAngle;
       // Roll is interpolated linearly from the source node to the target node.
       // TwistRoadAndRoadSide and Twist feed it straight to Mathf.Sin and Mathf.Cos, so it is in
       // radians.
-      verticeDeformer.twistLength = value1 - verticeDeformer.twist0;
+      verticeDeformer.twistLength = twist1 - verticeDeformer.twist0;
       verticeDeformer.vertex0WidthRatio = sourceNode.RoadWidthRatio;
       float roadWidthRatio = targetNode.RoadWidthRatio;
       verticeDeformer.vertexWidthRatioLength = roadWidthRatio - verticeDeformer.vertex0WidthRatio;
       float roadSideRatio1;
-      float moderWidth1;
+      float modelWidth1;
       // Without an environment, a model width of 250 is assumed. ComputeSmoothBezierMatrix divides
       // by this width, so it has to be nonzero.
       float modelWidth = block.Track.Environment != null ? block.Track.Environment.ModelsMaxWidth : 250f;
       // Start and end width are set to the same value, so `modelWidthLength` below is always 0 and
       // the model width stays constant along the segment.
-      verticeDeformer.modelWidth0 = moderWidth1 = modelWidth;
+      verticeDeformer.modelWidth0 = modelWidth1 = modelWidth;
 
       // The left side measures from the minimum X of the road bounds and the right side from the
       // maximum X. That makes `roadWidth` the signed X of the road edge on the deformed side.
@@ -187,8 +187,8 @@ namespace Drasario.TrackNetwork
       }
 
       verticeDeformer.roadSideRatioLength = roadSideRatio1 - verticeDeformer.roadSideRatio0;
-      // Always 0, because `moderWidth1` and `modelWidth0` are both set from the same value above.
-      verticeDeformer.modelWidthLength = moderWidth1 - verticeDeformer.modelWidth0;
+      // Always 0, because `modelWidth1` and `modelWidth0` are both set from the same value above.
+      verticeDeformer.modelWidthLength = modelWidth1 - verticeDeformer.modelWidth0;
 
       // A negative transition uses the target-end road edge and the source width ratio. A zero or
       // positive one uses the source-end edge and the target ratio. DeformRoadTransition rescales
@@ -223,19 +223,19 @@ namespace Drasario.TrackNetwork
     /// </summary>
     private void ComputeSmoothBezierMatrix(float x, float time)
     {
-      float roadWidth1 = modelWidth0 + modelWidthLength * time;
-      float value = (x - roadWidth) / roadWidth1;
-      value = Mathf.Abs(value);
-      value = Mathf.Clamp01(value);
-      Vector3 tangent2 = smoothBezier.GetTangent(time);
-      Vector3 tangent1 = bezier.GetTangent(time);
-      Vector3 normalized1 = tangent1 + (tangent2 - tangent1) * value;
-      Vector3 position2 = smoothBezier.GetPosition(time);
-      Vector3 position1 = bezier.GetPosition(time);
-      Vector3 p1 = position1 + (position2 - position1) * value;
+      float currentModelWidth = modelWidth0 + modelWidthLength * time;
+      float smoothBlend = (x - roadWidth) / currentModelWidth;
+      smoothBlend = Mathf.Abs(smoothBlend);
+      smoothBlend = Mathf.Clamp01(smoothBlend);
+      Vector3 smoothTangent = smoothBezier.GetTangent(time);
+      Vector3 sharpTangent = bezier.GetTangent(time);
+      Vector3 blendedTangent = sharpTangent + (smoothTangent - sharpTangent) * smoothBlend;
+      Vector3 smoothPosition = smoothBezier.GetPosition(time);
+      Vector3 sharpPosition = bezier.GetPosition(time);
+      Vector3 blendedPosition = sharpPosition + (smoothPosition - sharpPosition) * smoothBlend;
       // The frame origin is the blended curve point plus `translation`. The axes come from the
       // blended tangent.
-      bezierMatrix.SetLookAt(normalized1, p1 + translation);
+      bezierMatrix.SetLookAt(blendedTangent, blendedPosition + translation);
     }
 
     /// <summary>
@@ -310,10 +310,10 @@ namespace Drasario.TrackNetwork
     public Vector3 DeformRoadTransition(Vector3 position, float time)
     {
       ComputeBezierMatrix(time);
-      float num = vertex0WidthRatio + vertexWidthRatioLength * time;
+      float currentWidthRatio = vertex0WidthRatio + vertexWidthRatioLength * time;
       position.x -= transitionWidth;
       position.x *= transitionScale;
-      position.x += transitionWidth * num;
+      position.x += transitionWidth * currentWidthRatio;
       position = TwistRoadAndRoadSide(position, time);
       return bezierMatrix.MultiplyPoint(position);
     }
@@ -765,15 +765,15 @@ namespace Drasario.TrackNetwork
         // `times`.
         Vector3 source = transform.MultiplyPoint(inPosition);
         source.z = 0.0f;
-        Vector3 vector3 = deformer.DeformRoad(source, times[index]);
-        outPositions[index] = vector3;
+        Vector3 outPosition = deformer.DeformRoad(source, times[index]);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
         // A normal is found by deforming a point 10 units along it and taking the normalized
         // difference, so it follows the bend. The large step spans curvature, which favours the
         // overall direction over the exact local derivative.
         Vector3 target = transform.MultiplyPoint(inPosition + inNormal * 10.0f);
         target.z = 0.0f;
-        outNormals[index] = (deformer.DeformRoad(target, times[index]) - vector3).normalized;
+        outNormals[index] = (deformer.DeformRoad(target, times[index]) - outPosition).normalized;
       }
     }
 
@@ -880,13 +880,13 @@ namespace Drasario.TrackNetwork
         Vector3 position = transform.MultiplyPoint(inPosition);
         float z = position.z;
         position.z = 0.0f;
-        Vector3 vector3 = deformer.DeformRoad(position, z);
-        outPositions[index] = vector3;
+        Vector3 outPosition = deformer.DeformRoad(position, z);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
         Vector3 target = transform.MultiplyPoint(inPosition + inNormal * 10.0f);
         float time = target.z;
         target.z = 0.0f;
-        outNormals[index] = (deformer.DeformRoad(target, time) - vector3).normalized;
+        outNormals[index] = (deformer.DeformRoad(target, time) - outPosition).normalized;
       }
     }
 
@@ -901,13 +901,13 @@ namespace Drasario.TrackNetwork
         Vector3 position = transform.MultiplyPoint(inPosition);
         float z = position.z;
         position.z = 0.0f;
-        Vector3 vector3 = deformer.DeformRoadTransition(position, z);
-        outPositions[index] = vector3;
+        Vector3 outPosition = deformer.DeformRoadTransition(position, z);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
         Vector3 target = transform.MultiplyPoint(inPosition + inNormal * 10.0f);
         float time = target.z;
         target.z = 0.0f;
-        outNormals[index] = (deformer.DeformRoadTransition(target, time) - vector3).normalized;
+        outNormals[index] = (deformer.DeformRoadTransition(target, time) - outPosition).normalized;
       }
     }
 
@@ -922,13 +922,13 @@ namespace Drasario.TrackNetwork
         Vector3 position = transform.MultiplyPoint(inPosition);
         float z = position.z;
         position.z = 0.0f;
-        Vector3 vector3 = deformer.DeformScaleRoadSide(position, z);
-        outPositions[index] = vector3;
+        Vector3 outPosition = deformer.DeformScaleRoadSide(position, z);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
         Vector3 target = transform.MultiplyPoint(inPosition + inNormal * 10.0f);
         float time = target.z;
         target.z = 0.0f;
-        outNormals[index] = (deformer.DeformScaleRoadSide(target, time) - vector3).normalized;
+        outNormals[index] = (deformer.DeformScaleRoadSide(target, time) - outPosition).normalized;
       }
     }
 
@@ -943,13 +943,13 @@ namespace Drasario.TrackNetwork
         Vector3 position = transform.MultiplyPoint(inPosition);
         float z = position.z;
         position.z = 0.0f;
-        Vector3 vector3 = deformer.DeformFixeRoadSide(position, z);
-        outPositions[index] = vector3;
+        Vector3 outPosition = deformer.DeformFixeRoadSide(position, z);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
         Vector3 target = transform.MultiplyPoint(inPosition + inNormal * 10.0f);
         float time = target.z;
         target.z = 0.0f;
-        outNormals[index] = (deformer.DeformFixeRoadSide(target, time) - vector3).normalized;
+        outNormals[index] = (deformer.DeformFixeRoadSide(target, time) - outPosition).normalized;
       }
     }
 
@@ -966,13 +966,13 @@ namespace Drasario.TrackNetwork
         Vector3 position = transform.MultiplyPoint(inPosition);
         float z = position.z;
         position.z = 0.0f;
-        Vector3 vector3 = deformer.DeformTileRoadSide(position, startingScale, deltaScale, z);
-        outPositions[index] = vector3;
+        Vector3 outPosition = deformer.DeformTileRoadSide(position, startingScale, deltaScale, z);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
         Vector3 target = transform.MultiplyPoint(inPosition + inNormal * 10.0f);
         float time = target.z;
         target.z = 0.0f;
-        outNormals[index] = (deformer.DeformTileRoadSide(target, startingScale, deltaScale, time) - vector3).normalized;
+        outNormals[index] = (deformer.DeformTileRoadSide(target, startingScale, deltaScale, time) - outPosition).normalized;
       }
     }
 
@@ -987,13 +987,13 @@ namespace Drasario.TrackNetwork
         Vector3 position = transform.MultiplyPoint(inPosition);
         float z = position.z;
         position.z = 0.0f;
-        Vector3 vector3 = deformer.DeformRoadSide(position, z);
-        outPositions[index] = vector3;
+        Vector3 outPosition = deformer.DeformRoadSide(position, z);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
         Vector3 target = transform.MultiplyPoint(inPosition + inNormal * 10.0f);
         float time = target.z;
         target.z = 0.0f;
-        outNormals[index] = (deformer.DeformRoadSide(target, time) - vector3).normalized;
+        outNormals[index] = (deformer.DeformRoadSide(target, time) - outPosition).normalized;
       }
     }
 
@@ -1008,13 +1008,13 @@ namespace Drasario.TrackNetwork
         Vector3 position = transform.MultiplyPoint(inPosition);
         float z = position.z;
         position.z = 0.0f;
-        Vector3 vector3 = deformer.DeformSide(position, z);
-        outPositions[index] = vector3;
+        Vector3 outPosition = deformer.DeformSide(position, z);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
         Vector3 target = transform.MultiplyPoint(inPosition + inNormal * 10.0f);
         float time = target.z;
         target.z = 0.0f;
-        outNormals[index] = (deformer.DeformSide(target, time) - vector3).normalized;
+        outNormals[index] = (deformer.DeformSide(target, time) - outPosition).normalized;
       }
     }
 
@@ -1031,24 +1031,23 @@ namespace Drasario.TrackNetwork
       for (int index = 0; index < length; ++index)
       {
         Vector3 inPosition = inPositions[index];
-        Vector3 position1 = deformer.transform.MultiplyPoint(inPosition);
-        float time1 = position1.z;
-        position1.z = 0.0f;
-        Vector3 vector3 = deformer.DeformRoad(position1, time1);
-        outPositions[index] = vector3;
+        Vector3 position = deformer.transform.MultiplyPoint(inPosition);
+        float time = position.z;
+        position.z = 0.0f;
+        Vector3 outPosition = deformer.DeformRoad(position, time);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
-        Vector3 source1 = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
-        float time2 = source1.z;
-        source1.z = 0.0f;
-        outNormals[index] = (deformer.DeformRoad(source1, time2) - vector3).normalized;
+        Vector3 normalTarget = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
+        float normalTime = normalTarget.z;
+        normalTarget.z = 0.0f;
+        outNormals[index] = (deformer.DeformRoad(normalTarget, normalTime) - outPosition).normalized;
         Vector4 inTangent = inTangents[index];
-        Vector3 source2 = (Vector3)inTangent;
-        Vector3 position2 = deformer.transform.MultiplyPoint(inPosition + source2 * 10.0f);
-        float time3 = position2.z;
-        position2.z = 0.0f;
-        Vector3 normalized = (deformer.DeformRoad(position2, time3) - vector3).normalized;
-        Vector4 vector4 = new Vector4(normalized.x, normalized.y, normalized.z, inTangent.w);
-        outTangents[index] = vector4;
+        Vector3 tangentDirection = (Vector3)inTangent;
+        Vector3 tangentTarget = deformer.transform.MultiplyPoint(inPosition + tangentDirection * 10.0f);
+        float tangentTime = tangentTarget.z;
+        tangentTarget.z = 0.0f;
+        Vector3 deformedTangent = (deformer.DeformRoad(tangentTarget, tangentTime) - outPosition).normalized;
+        outTangents[index] = new Vector4(deformedTangent.x, deformedTangent.y, deformedTangent.z, inTangent.w);
       }
     }
 
@@ -1061,24 +1060,23 @@ namespace Drasario.TrackNetwork
       for (int index = 0; index < length; ++index)
       {
         Vector3 inPosition = inPositions[index];
-        Vector3 position1 = deformer.transform.MultiplyPoint(inPosition);
-        float time1 = position1.z;
-        position1.z = 0.0f;
-        Vector3 vector3 = deformer.DeformRoadTransition(position1, time1);
-        outPositions[index] = vector3;
+        Vector3 position = deformer.transform.MultiplyPoint(inPosition);
+        float time = position.z;
+        position.z = 0.0f;
+        Vector3 outPosition = deformer.DeformRoadTransition(position, time);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
-        Vector3 source1 = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
-        float time2 = source1.z;
-        source1.z = 0.0f;
-        outNormals[index] = (deformer.DeformRoadTransition(source1, time2) - vector3).normalized;
+        Vector3 normalTarget = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
+        float normalTime = normalTarget.z;
+        normalTarget.z = 0.0f;
+        outNormals[index] = (deformer.DeformRoadTransition(normalTarget, normalTime) - outPosition).normalized;
         Vector4 inTangent = inTangents[index];
-        Vector3 source2 = (Vector3)inTangent;
-        Vector3 position2 = deformer.transform.MultiplyPoint(inPosition + source2 * 10.0f);
-        float time3 = position2.z;
-        position2.z = 0.0f;
-        Vector3 normalized = (deformer.DeformRoadTransition(position2, time3) - vector3).normalized;
-        Vector4 vector4 = new Vector4(normalized.x, normalized.y, normalized.z, inTangent.w);
-        outTangents[index] = vector4;
+        Vector3 tangentDirection = (Vector3)inTangent;
+        Vector3 tangentTarget = deformer.transform.MultiplyPoint(inPosition + tangentDirection * 10.0f);
+        float tangentTime = tangentTarget.z;
+        tangentTarget.z = 0.0f;
+        Vector3 deformedTangent = (deformer.DeformRoadTransition(tangentTarget, tangentTime) - outPosition).normalized;
+        outTangents[index] = new Vector4(deformedTangent.x, deformedTangent.y, deformedTangent.z, inTangent.w);
       }
     }
 
@@ -1091,24 +1089,23 @@ namespace Drasario.TrackNetwork
       for (int index = 0; index < length; ++index)
       {
         Vector3 inPosition = inPositions[index];
-        Vector3 position1 = deformer.transform.MultiplyPoint(inPosition);
-        float time1 = position1.z;
-        position1.z = 0.0f;
-        Vector3 vector3 = deformer.DeformScaleRoadSide(position1, time1);
-        outPositions[index] = vector3;
+        Vector3 position = deformer.transform.MultiplyPoint(inPosition);
+        float time = position.z;
+        position.z = 0.0f;
+        Vector3 outPosition = deformer.DeformScaleRoadSide(position, time);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
-        Vector3 source1 = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
-        float time2 = source1.z;
-        source1.z = 0.0f;
-        outNormals[index] = (deformer.DeformScaleRoadSide(source1, time2) - vector3).normalized;
+        Vector3 normalTarget = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
+        float normalTime = normalTarget.z;
+        normalTarget.z = 0.0f;
+        outNormals[index] = (deformer.DeformScaleRoadSide(normalTarget, normalTime) - outPosition).normalized;
         Vector4 inTangent = inTangents[index];
-        Vector3 source2 = (Vector3)inTangent;
-        Vector3 position2 = deformer.transform.MultiplyPoint(inPosition + source2 * 10.0f);
-        float time3 = position2.z;
-        position2.z = 0.0f;
-        Vector3 normalized = (deformer.DeformScaleRoadSide(position2, time3) - vector3).normalized;
-        Vector4 vector4 = new Vector4(normalized.x, normalized.y, normalized.z, inTangent.w);
-        outTangents[index] = vector4;
+        Vector3 tangentDirection = (Vector3)inTangent;
+        Vector3 tangentTarget = deformer.transform.MultiplyPoint(inPosition + tangentDirection * 10.0f);
+        float tangentTime = tangentTarget.z;
+        tangentTarget.z = 0.0f;
+        Vector3 deformedTangent = (deformer.DeformScaleRoadSide(tangentTarget, tangentTime) - outPosition).normalized;
+        outTangents[index] = new Vector4(deformedTangent.x, deformedTangent.y, deformedTangent.z, inTangent.w);
       }
     }
 
@@ -1121,24 +1118,23 @@ namespace Drasario.TrackNetwork
       for (int index = 0; index < length; ++index)
       {
         Vector3 inPosition = inPositions[index];
-        Vector3 position1 = deformer.transform.MultiplyPoint(inPosition);
-        float time1 = position1.z;
-        position1.z = 0.0f;
-        Vector3 vector3 = deformer.DeformFixeRoadSide(position1, time1);
-        outPositions[index] = vector3;
+        Vector3 position = deformer.transform.MultiplyPoint(inPosition);
+        float time = position.z;
+        position.z = 0.0f;
+        Vector3 outPosition = deformer.DeformFixeRoadSide(position, time);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
-        Vector3 source1 = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
-        float time2 = source1.z;
-        source1.z = 0.0f;
-        outNormals[index] = (deformer.DeformFixeRoadSide(source1, time2) - vector3).normalized;
+        Vector3 normalTarget = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
+        float normalTime = normalTarget.z;
+        normalTarget.z = 0.0f;
+        outNormals[index] = (deformer.DeformFixeRoadSide(normalTarget, normalTime) - outPosition).normalized;
         Vector4 inTangent = inTangents[index];
-        Vector3 source2 = (Vector3)inTangent;
-        Vector3 position2 = deformer.transform.MultiplyPoint(inPosition + source2 * 10.0f);
-        float time3 = position2.z;
-        position2.z = 0.0f;
-        Vector3 normalized = (deformer.DeformFixeRoadSide(position2, time3) - vector3).normalized;
-        Vector4 vector4 = new Vector4(normalized.x, normalized.y, normalized.z, inTangent.w);
-        outTangents[index] = vector4;
+        Vector3 tangentDirection = (Vector3)inTangent;
+        Vector3 tangentTarget = deformer.transform.MultiplyPoint(inPosition + tangentDirection * 10.0f);
+        float tangentTime = tangentTarget.z;
+        tangentTarget.z = 0.0f;
+        Vector3 deformedTangent = (deformer.DeformFixeRoadSide(tangentTarget, tangentTime) - outPosition).normalized;
+        outTangents[index] = new Vector4(deformedTangent.x, deformedTangent.y, deformedTangent.z, inTangent.w);
       }
     }
 
@@ -1160,27 +1156,26 @@ namespace Drasario.TrackNetwork
       for (int index = 0; index < length; ++index)
       {
         Vector3 inPosition = inPositions[index];
-        Vector3 position1 = deformer.transform.MultiplyPoint(inPosition);
-        float time1 = position1.z;
-        position1.z = 0.0f;
+        Vector3 position = deformer.transform.MultiplyPoint(inPosition);
+        float time = position.z;
+        position.z = 0.0f;
 
-        Vector3 vector3 = deformer.DeformTileRoadSide(position1, startingScale, deltaScale, time1);
-        outPositions[index] = vector3;
+        Vector3 outPosition = deformer.DeformTileRoadSide(position, startingScale, deltaScale, time);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
-        Vector3 source1 = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
-        float time2 = source1.z;
-        source1.z = 0.0f;
-        outNormals[index] = (deformer.DeformTileRoadSide(source1, startingScale, deltaScale, time2) - vector3).normalized;
+        Vector3 normalTarget = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
+        float normalTime = normalTarget.z;
+        normalTarget.z = 0.0f;
+        outNormals[index] = (deformer.DeformTileRoadSide(normalTarget, startingScale, deltaScale, normalTime) - outPosition).normalized;
         Vector4 inTangent = inTangents[index];
-        Vector3 source2 = (Vector3)inTangent;
-        Vector3 position2 = deformer.transform.MultiplyPoint(inPosition + source2 * 10.0f);
-        float time3 = position2.z;
-        position2.z = 0.0f;
-        Vector3 normalized = (deformer.DeformTileRoadSide(position2, startingScale, deltaScale, time3) - vector3).normalized;
-        Vector4 vector4 = new Vector4(normalized.x, normalized.y, normalized.z, inTangent.w);
-        outTangents[index] = vector4;
-        // Taken from the vertex's own time (`time1`), not the probe times.
-        float scalingX = ComputeScale(startingScale, deltaScale, time1);
+        Vector3 tangentDirection = (Vector3)inTangent;
+        Vector3 tangentTarget = deformer.transform.MultiplyPoint(inPosition + tangentDirection * 10.0f);
+        float tangentTime = tangentTarget.z;
+        tangentTarget.z = 0.0f;
+        Vector3 deformedTangent = (deformer.DeformTileRoadSide(tangentTarget, startingScale, deltaScale, tangentTime) - outPosition).normalized;
+        outTangents[index] = new Vector4(deformedTangent.x, deformedTangent.y, deformedTangent.z, inTangent.w);
+        // Taken from the vertex's own time (`time`), not the probe times.
+        float scalingX = ComputeScale(startingScale, deltaScale, time);
         Vector2 uv = inUV[index];
         uv.y *= scalingX;
         outUV[index] = uv;
@@ -1188,15 +1183,15 @@ namespace Drasario.TrackNetwork
         // and its output is left unwritten.
         if (inUV2.IsCreated)
         {
-          Vector2 uV2 = inUV2[index];
-          uV2.y *= scalingX;
-          outUV2[index] = uV2;
+          Vector2 uv2 = inUV2[index];
+          uv2.y *= scalingX;
+          outUV2[index] = uv2;
         }
         if (inUV3.IsCreated)
         {
-          Vector2 uV3 = inUV3[index];
-          uV3.y *= scalingX;
-          outUV3[index] = uV3;
+          Vector2 uv3 = inUV3[index];
+          uv3.y *= scalingX;
+          outUV3[index] = uv3;
         }
       }
     }
@@ -1210,24 +1205,23 @@ namespace Drasario.TrackNetwork
       for (int index = 0; index < length; ++index)
       {
         Vector3 inPosition = inPositions[index];
-        Vector3 position1 = deformer.transform.MultiplyPoint(inPosition);
-        float time1 = position1.z;
-        position1.z = 0.0f;
-        Vector3 vector3 = deformer.DeformRoadSide(position1, time1);
-        outPositions[index] = vector3;
+        Vector3 position = deformer.transform.MultiplyPoint(inPosition);
+        float time = position.z;
+        position.z = 0.0f;
+        Vector3 outPosition = deformer.DeformRoadSide(position, time);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
-        Vector3 source1 = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
-        float time2 = source1.z;
-        source1.z = 0.0f;
-        outNormals[index] = (deformer.DeformRoadSide(source1, time2) - vector3).normalized;
+        Vector3 normalTarget = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
+        float normalTime = normalTarget.z;
+        normalTarget.z = 0.0f;
+        outNormals[index] = (deformer.DeformRoadSide(normalTarget, normalTime) - outPosition).normalized;
         Vector4 inTangent = inTangents[index];
-        Vector3 source2 = (Vector3)inTangent;
-        Vector3 position2 = deformer.transform.MultiplyPoint(inPosition + source2 * 10.0f);
-        float time3 = position2.z;
-        position2.z = 0.0f;
-        Vector3 normalized = (deformer.DeformRoadSide(position2, time3) - vector3).normalized;
-        Vector4 vector4 = new Vector4(normalized.x, normalized.y, normalized.z, inTangent.w);
-        outTangents[index] = vector4;
+        Vector3 tangentDirection = (Vector3)inTangent;
+        Vector3 tangentTarget = deformer.transform.MultiplyPoint(inPosition + tangentDirection * 10.0f);
+        float tangentTime = tangentTarget.z;
+        tangentTarget.z = 0.0f;
+        Vector3 deformedTangent = (deformer.DeformRoadSide(tangentTarget, tangentTime) - outPosition).normalized;
+        outTangents[index] = new Vector4(deformedTangent.x, deformedTangent.y, deformedTangent.z, inTangent.w);
       }
     }
 
@@ -1240,24 +1234,23 @@ namespace Drasario.TrackNetwork
       for (int index = 0; index < length; ++index)
       {
         Vector3 inPosition = inPositions[index];
-        Vector3 position1 = deformer.transform.MultiplyPoint(inPosition);
-        float time1 = position1.z;
-        position1.z = 0.0f;
-        Vector3 vector3 = deformer.DeformSide(position1, time1);
-        outPositions[index] = vector3;
+        Vector3 position = deformer.transform.MultiplyPoint(inPosition);
+        float time = position.z;
+        position.z = 0.0f;
+        Vector3 outPosition = deformer.DeformSide(position, time);
+        outPositions[index] = outPosition;
         Vector3 inNormal = inNormals[index];
-        Vector3 source1 = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
-        float time2 = source1.z;
-        source1.z = 0.0f;
-        outNormals[index] = (deformer.DeformSide(source1, time2) - vector3).normalized;
+        Vector3 normalTarget = deformer.transform.MultiplyPoint(inPosition + inNormal * 10.0f);
+        float normalTime = normalTarget.z;
+        normalTarget.z = 0.0f;
+        outNormals[index] = (deformer.DeformSide(normalTarget, normalTime) - outPosition).normalized;
         Vector4 inTangent = inTangents[index];
-        Vector3 source2 = (Vector3)inTangent;
-        Vector3 position2 = deformer.transform.MultiplyPoint(inPosition + source2 * 10.0f);
-        float time3 = position2.z;
-        position2.z = 0.0f;
-        Vector3 normalized = (deformer.DeformSide(position2, time3) - vector3).normalized;
-        Vector4 vector4 = new Vector4(normalized.x, normalized.y, normalized.z, inTangent.w);
-        outTangents[index] = vector4;
+        Vector3 tangentDirection = (Vector3)inTangent;
+        Vector3 tangentTarget = deformer.transform.MultiplyPoint(inPosition + tangentDirection * 10.0f);
+        float tangentTime = tangentTarget.z;
+        tangentTarget.z = 0.0f;
+        Vector3 deformedTangent = (deformer.DeformSide(tangentTarget, tangentTime) - outPosition).normalized;
+        outTangents[index] = new Vector4(deformedTangent.x, deformedTangent.y, deformedTangent.z, inTangent.w);
       }
     }
   }
