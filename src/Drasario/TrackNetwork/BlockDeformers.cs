@@ -619,16 +619,16 @@ namespace Drasario.TrackNetwork
             var count = blockData.Count;
             for (int i = 0; i < count; i++)
             {
-                var part2 = blockData[i];
-                var subBlock = GetSubBlock(part2.Part, part2.Location);
-                var blockDataModels = part2.Models;
+                var cachedPart = blockData[i];
+                var subBlock = GetSubBlock(cachedPart.Part, cachedPart.Location);
+                var blockDataModels = cachedPart.Models;
                 for (int j = 0; j < blockDataModels.Count; j++)
                 {
                     // These lists are shared with the cache, not copied, so changing them changes
                     // the cached entry too.
                     subBlock.Models[j] = blockDataModels[j];
                 }
-                subBlock.BoundingBox = SubBlock.Encapsulate(subBlock.BoundingBox, part2.BoundingBox);
+                subBlock.BoundingBox = SubBlock.Encapsulate(subBlock.BoundingBox, cachedPart.BoundingBox);
             }
         }
 

@@ -666,9 +666,9 @@ namespace Drasario.TrackNetwork
             int localIndex = index & 7;
             int mask = 1 << localIndex;
             int value = _hide[hideIndex];
-            int value0 = value & ~mask;
-            int value1value = (visible) << localIndex;
-            _hide[hideIndex] = (byte)(value0 | value1value);
+            int clearedBits = value & ~mask;
+            int visibleBit = (visible) << localIndex;
+            _hide[hideIndex] = (byte)(clearedBits | visibleBit);
         }
 
         public void SetScale(int index, float scale)

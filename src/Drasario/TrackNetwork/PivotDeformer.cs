@@ -76,8 +76,8 @@ namespace Drasario.TrackNetwork
             DeformVertices(verticesDeformer, ref crosspoint3s, length);
 
             {
-                int length2 = Models.Count;
-                for (int i = 0; i < length2; i++)
+                int modelCount = Models.Count;
+                for (int i = 0; i < modelCount; i++)
                 {
                     var model = Models[i];
                     var crosspoint = crosspoints[i];
