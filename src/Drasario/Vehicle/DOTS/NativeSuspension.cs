@@ -406,7 +406,7 @@ namespace Drasario.Vehicle.DOTS
         in NativeVehicleDynamics nativeDynamics,
         out float3 constraintImpulse1, out float3 constraintImpulse2, out float3 constraintImpulse3, out float3 constraintImpulse4)
     {
-      float3 vector1, vector2, vector3, vector4,
+      float3 anchorVector1, anchorVector2, anchorVector3, anchorVector4,
           linearImpactVector11, angularImpactVector11,
           linearImpactVector12, angularImpactVector12,
           linearImpactVector13, angularImpactVector13,
@@ -432,10 +432,10 @@ namespace Drasario.Vehicle.DOTS
           determinantD;
 
       // Compute the 4 anchors
-      vector1 = nativeDynamics.GetVector(localAnchor1);
-      vector2 = nativeDynamics.GetVector(localAnchor2);
-      vector3 = nativeDynamics.GetVector(localAnchor3);
-      vector4 = nativeDynamics.GetVector(localAnchor4);
+      anchorVector1 = nativeDynamics.GetVector(localAnchor1);
+      anchorVector2 = nativeDynamics.GetVector(localAnchor2);
+      anchorVector3 = nativeDynamics.GetVector(localAnchor3);
+      anchorVector4 = nativeDynamics.GetVector(localAnchor4);
 
       linearImpactVector11 = float3.zero;
       angularImpactVector11 = float3.zero;
@@ -474,76 +474,76 @@ namespace Drasario.Vehicle.DOTS
       angularImpactVector44 = float3.zero;
 
       // Get velocities
-      normalDiff1 = -math.dot(nativeDynamics.GetVelocityAtAnchor(vector1), direction1);
-      normalDiff2 = -math.dot(nativeDynamics.GetVelocityAtAnchor(vector2), direction2);
-      normalDiff3 = -math.dot(nativeDynamics.GetVelocityAtAnchor(vector3), direction3);
-      normalDiff4 = -math.dot(nativeDynamics.GetVelocityAtAnchor(vector4), direction4);
+      normalDiff1 = -math.dot(nativeDynamics.GetVelocityAtAnchor(anchorVector1), direction1);
+      normalDiff2 = -math.dot(nativeDynamics.GetVelocityAtAnchor(anchorVector2), direction2);
+      normalDiff3 = -math.dot(nativeDynamics.GetVelocityAtAnchor(anchorVector3), direction3);
+      normalDiff4 = -math.dot(nativeDynamics.GetVelocityAtAnchor(anchorVector4), direction4);
 
       // Emulate 1 impulses
-      nativeDynamics.GetVelocityOffset(vector1, direction1, offsetDirection: vector1,
+      nativeDynamics.GetVelocityOffset(anchorVector1, direction1, offsetDirection: anchorVector1,
           ref angularImpactVector11, ref linearImpactVector11);
       normalEffect11 = math.dot(angularImpactVector11, direction1);
 
-      nativeDynamics.GetVelocityOffset(vector2, direction2, offsetDirection: vector1,
+      nativeDynamics.GetVelocityOffset(anchorVector2, direction2, offsetDirection: anchorVector1,
           ref angularImpactVector21, ref linearImpactVector21);
       normalEffect21 = math.dot(angularImpactVector21, direction1);
 
-      nativeDynamics.GetVelocityOffset(vector3, direction3, offsetDirection: vector1,
+      nativeDynamics.GetVelocityOffset(anchorVector3, direction3, offsetDirection: anchorVector1,
           ref angularImpactVector31, ref linearImpactVector31);
       normalEffect31 = math.dot(angularImpactVector31, direction1);
 
-      nativeDynamics.GetVelocityOffset(vector4, direction4, offsetDirection: vector1,
+      nativeDynamics.GetVelocityOffset(anchorVector4, direction4, offsetDirection: anchorVector1,
           ref angularImpactVector41, ref linearImpactVector41);
       normalEffect41 = math.dot(angularImpactVector41, direction1);
 
       // Emulate 2 impulses
-      nativeDynamics.GetVelocityOffset(vector1, direction1, offsetDirection: vector2,
+      nativeDynamics.GetVelocityOffset(anchorVector1, direction1, offsetDirection: anchorVector2,
           ref angularImpactVector12, ref linearImpactVector12);
       normalEffect12 = math.dot(angularImpactVector12, direction2);
 
-      nativeDynamics.GetVelocityOffset(vector2, direction2, offsetDirection: vector2,
+      nativeDynamics.GetVelocityOffset(anchorVector2, direction2, offsetDirection: anchorVector2,
           ref angularImpactVector22, ref linearImpactVector22);
       normalEffect22 = math.dot(angularImpactVector22, direction2);
 
-      nativeDynamics.GetVelocityOffset(vector3, direction3, offsetDirection: vector2,
+      nativeDynamics.GetVelocityOffset(anchorVector3, direction3, offsetDirection: anchorVector2,
           ref angularImpactVector32, ref linearImpactVector32);
       normalEffect32 = math.dot(angularImpactVector32, direction2);
 
-      nativeDynamics.GetVelocityOffset(vector4, direction4, offsetDirection: vector2,
+      nativeDynamics.GetVelocityOffset(anchorVector4, direction4, offsetDirection: anchorVector2,
           ref angularImpactVector42, ref linearImpactVector42);
       normalEffect42 = math.dot(angularImpactVector42, direction2);
 
       // Emulate 3 impulses
-      nativeDynamics.GetVelocityOffset(vector1, direction1, offsetDirection: vector3,
+      nativeDynamics.GetVelocityOffset(anchorVector1, direction1, offsetDirection: anchorVector3,
           ref angularImpactVector13, ref linearImpactVector13);
       normalEffect13 = math.dot(angularImpactVector13, direction3);
 
-      nativeDynamics.GetVelocityOffset(vector2, direction2, offsetDirection: vector3,
+      nativeDynamics.GetVelocityOffset(anchorVector2, direction2, offsetDirection: anchorVector3,
           ref angularImpactVector23, ref linearImpactVector23);
       normalEffect23 = math.dot(angularImpactVector23, direction3);
 
-      nativeDynamics.GetVelocityOffset(vector3, direction3, offsetDirection: vector3,
+      nativeDynamics.GetVelocityOffset(anchorVector3, direction3, offsetDirection: anchorVector3,
           ref angularImpactVector33, ref linearImpactVector33);
       normalEffect33 = math.dot(angularImpactVector33, direction3);
 
-      nativeDynamics.GetVelocityOffset(vector4, direction4, offsetDirection: vector3,
+      nativeDynamics.GetVelocityOffset(anchorVector4, direction4, offsetDirection: anchorVector3,
           ref angularImpactVector43, ref linearImpactVector43);
       normalEffect43 = math.dot(angularImpactVector43, direction3);
 
       // Emulate 4 impulses
-      nativeDynamics.GetVelocityOffset(vector1, direction1, offsetDirection: vector4,
+      nativeDynamics.GetVelocityOffset(anchorVector1, direction1, offsetDirection: anchorVector4,
           ref angularImpactVector14, ref linearImpactVector14);
       normalEffect14 = math.dot(angularImpactVector14, direction4);
 
-      nativeDynamics.GetVelocityOffset(vector2, direction2, offsetDirection: vector4,
+      nativeDynamics.GetVelocityOffset(anchorVector2, direction2, offsetDirection: anchorVector4,
           ref angularImpactVector24, ref linearImpactVector24);
       normalEffect24 = math.dot(angularImpactVector24, direction4);
 
-      nativeDynamics.GetVelocityOffset(vector3, direction3, offsetDirection: vector4,
+      nativeDynamics.GetVelocityOffset(anchorVector3, direction3, offsetDirection: anchorVector4,
           ref angularImpactVector34, ref linearImpactVector34);
       normalEffect34 = math.dot(angularImpactVector34, direction4);
 
-      nativeDynamics.GetVelocityOffset(vector4, direction4, offsetDirection: vector4,
+      nativeDynamics.GetVelocityOffset(anchorVector4, direction4, offsetDirection: anchorVector4,
           ref angularImpactVector44, ref linearImpactVector44);
       normalEffect44 = math.dot(angularImpactVector44, direction4);
 

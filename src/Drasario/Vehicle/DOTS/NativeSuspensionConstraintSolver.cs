@@ -558,19 +558,19 @@ namespace Drasario.Vehicle.DOTS {
          // This is the cross product of the anchor and the impulse, scaled by the inverse squared
          // length of the anchor. For example, an anchor (1,0,0) with an impulse (0,1,0) gives
          // (0,0,1), and an anchor (2,0,0) with the same impulse gives (0,0,0.5).
-         float3 vector1 = math.cross(localImpulseAnchorIn, localImpulseIn) / math.lengthsq(localImpulseAnchorIn);
-         float3 vector2, velocityOffset;
+         float3 localAngularImpulse = math.cross(localImpulseAnchorIn, localImpulseIn) / math.lengthsq(localImpulseAnchorIn);
+         float3 linearVelocityOffset, velocityOffset;
 
          // Compute offsets.
          NativeVehicleDynamics dynamics = selectedNativeDynamics;
-         float3 vector3 = dynamics.GetLocalAngularVelocityOffset(vector1);
+         float3 angularVelocityOffset = dynamics.GetLocalAngularVelocityOffset(localAngularImpulse);
          dynamics = selectedNativeDynamics;
-         vector2 = dynamics.GetVelocityOffset(localImpulseIn);
+         linearVelocityOffset = dynamics.GetVelocityOffset(localImpulseIn);
          // The angular change becomes a linear velocity at the output anchor. This is what couples
          // a contact to impulses applied at the other anchors.
-         velocityOffset = math.cross(vector3, localImpulseAnchorOut);
+         velocityOffset = math.cross(angularVelocityOffset, localImpulseAnchorOut);
 
-         return (vector2 + velocityOffset);
+         return (linearVelocityOffset + velocityOffset);
       }
    }
 }

@@ -154,14 +154,14 @@ namespace Drasario.Vehicle.Record
             if (RatioToNextStep == 0)
             {
                 //Copy the current step
-                var tmp = GetStep(CurrentStepIndex);
-                CopyStep(ref tmp, ref _frameDynamicsStep);
+                var currentStep = GetStep(CurrentStepIndex);
+                CopyStep(ref currentStep, ref _frameDynamicsStep);
             }
             else if (RatioToNextStep == 1)
             {
                 //Copy the next step
-                var tmp = GetStep(CurrentStepIndex + 1);
-                CopyStep(ref tmp, ref _frameDynamicsStep);
+                var nextStep = GetStep(CurrentStepIndex + 1);
+                CopyStep(ref nextStep, ref _frameDynamicsStep);
             }
             else
             {
