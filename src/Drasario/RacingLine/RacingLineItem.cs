@@ -2535,8 +2535,7 @@ namespace Drasario.RacingLine
             }
 
             // Weight is the same ratio, capped at 100000. A zero radius also gives the cap.
-            float weight1 = CurvatureRadius != 0.0f ? Mathf.Min(100000, PositionOffsetToNextItem.magnitude / Mathf.Abs(CurvatureRadius)) : 100000.0f;
-            weight = weight1;
+            weight = CurvatureRadius != 0.0f ? Mathf.Min(100000, PositionOffsetToNextItem.magnitude / Mathf.Abs(CurvatureRadius)) : 100000.0f;
             _weight = weight;
 
             return true;

@@ -162,12 +162,10 @@ namespace Drasario.RoadGraph
 
             // The target lies at or beyond the last point, so it is placed on the last
             // segment. A time above 1 and a false result mean the fraction exceeded 1.
-            var targetDistance2 = targetDistance;
             var distance21 = _vertexPositions[_vertexPositions.Length - 2];
             var distance22 = _vertexPositions[_vertexPositions.Length - 1];
-            var targetDistance3 = targetDistance2 - distance21;
-            var vertexPosition = _vertexPositions;
-            timeOnSegment= targetDistance3 / (distance22 - vertexPosition[vertexPosition.Length - 2]);
+            var distanceOnLastSegment = targetDistance - distance21;
+            timeOnSegment= distanceOnLastSegment / (distance22 - _vertexPositions[_vertexPositions.Length - 2]);
             segmentIndex = _vertexPositions.Length - 2;
             return false;
         }

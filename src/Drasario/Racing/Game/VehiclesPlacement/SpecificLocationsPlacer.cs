@@ -84,8 +84,7 @@ namespace Drasario.Racing.Game.VehiclesPlacement
             {
                 // The provider gives a location for any index, so a non-null provider always
                 // succeeds.
-                Vector3 vector3 = _provider.GetStartLocation(racerPlacementData.PlacementIndex, out Vector3 spawnEulerAngs);
-                spawnPosition = vector3;
+                spawnPosition = _provider.GetStartLocation(racerPlacementData.PlacementIndex, out Vector3 spawnEulerAngs);
                 spawnEulerAngles = spawnEulerAngs;
                 return true;
             }
