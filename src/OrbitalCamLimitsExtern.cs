@@ -256,8 +256,8 @@ public class OrbitalCamLimitsExtern : OrbitalCamLimits
         for (int i = 0; i < limitSize; i++)
         {
 
-            List<CubicBezierHelper.Intersection2DResult> result2 = bezierList[i].Compute2DLineIntersectionPointsAndNormals(point1, point2);
-            result.AddRange(result2);
+            List<CubicBezierHelper.Intersection2DResult> bezierIntersections = bezierList[i].Compute2DLineIntersectionPointsAndNormals(point1, point2);
+            result.AddRange(bezierIntersections);
         }
 
         // Nearest to the reference point comes first, so callers take element 0.

@@ -107,17 +107,17 @@ namespace Drasario.GCU3.Actor
 			// transform write on most frames.
 			if (steeringAngle != _statorSteeringAngle)
 			{
-				quaternion q3 = quaternion.AxisAngle(up(), steeringAngle);
+				quaternion statorRotation = quaternion.AxisAngle(up(), steeringAngle);
 				
 				_statorSteeringAngle = steeringAngle;
-				_statorTransform.localRotation = q3;
+				_statorTransform.localRotation = statorRotation;
 			}
 
 			// The angle in radians grows by velocity over radius per second; for example, 10
 			// units/s on a radius of 0.35 for 0.02 s adds about 0.571 rad.
 			_rotorLocalAngleX += (longitudinalVelocity / _radius) * deltaTime;
-			quaternion q2 = quaternion.AxisAngle(right(), _rotorLocalAngleX);
-			_rotorTransform.localRotation = q2;
+			quaternion rotorRotation = quaternion.AxisAngle(right(), _rotorLocalAngleX);
+			_rotorTransform.localRotation = rotorRotation;
 		}
 	}
 }

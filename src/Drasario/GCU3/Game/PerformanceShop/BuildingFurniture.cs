@@ -381,12 +381,12 @@ namespace Drasario.GCU3.Game.PerformanceShop
 		{
 			Vector3 min = worldBounds.min;
 			Vector3 max = worldBounds.max;
-			Bounds local = new Bounds(transform.InverseTransformPoint(min), Vector3.zero);
+			Bounds localBounds = new Bounds(transform.InverseTransformPoint(min), Vector3.zero);
 			for (int c = 1; c < 8; ++c)
 			{
-				local.Encapsulate(transform.InverseTransformPoint(new Vector3((c & 1) == 0 ? min.x : max.x, (c & 2) == 0 ? min.y : max.y, (c & 4) == 0 ? min.z : max.z)));
+				localBounds.Encapsulate(transform.InverseTransformPoint(new Vector3((c & 1) == 0 ? min.x : max.x, (c & 2) == 0 ? min.y : max.y, (c & 4) == 0 ? min.z : max.z)));
 			}
-			return local;
+			return localBounds;
 		}
 		private void RetrieveBuildingInformations()
 		{

@@ -612,8 +612,8 @@ namespace Drasario.Racing.Actor.VehicleActor
 				if (gameObject == null)
 					continue;
 
-				var renderers2 = gameObject.GetComponentsInChildren<Renderer>(true);
-				renderers.AddRange(renderers2);
+				var childRenderers = gameObject.GetComponentsInChildren<Renderer>(true);
+				renderers.AddRange(childRenderers);
 			}
 		}
 
