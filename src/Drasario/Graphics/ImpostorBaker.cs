@@ -913,11 +913,11 @@ namespace Drasario.Graphics
         /// </summary>
         private static void SaveToTexture2D(RenderTexture src, Texture2D dst, int width, int height)
         {
-            RenderTexture temp = RenderTexture.active;
+            RenderTexture previousActive = RenderTexture.active;
             UnityEngine.Graphics.SetRenderTarget(src);
             dst.ReadPixels(new Rect(0, 0, width, height), 0, 0);
             dst.Apply();
-            UnityEngine.Graphics.SetRenderTarget(temp);
+            UnityEngine.Graphics.SetRenderTarget(previousActive);
         }
 
         /// <summary>

@@ -290,8 +290,8 @@ namespace Drasario.Graphics.ClusterInstancing
 					// check whether the request failed.
 					AsyncGPUReadback.Request(buffer, (AsyncGPUReadbackRequest request) =>
 					{
-						var tmp = request.GetData<T>();
-						tmp.CopyTo(data);
+						var readbackData = request.GetData<T>();
+						readbackData.CopyTo(data);
 					});
 				}
 				else

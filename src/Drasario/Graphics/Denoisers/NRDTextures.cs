@@ -54,81 +54,81 @@ namespace Drasario.Graphics.Denoisers
         public static bool Create(ref NRDTextures textures, int width, int height)
         {
             bool valid = true;
-            NRDTexture obj;
+            NRDTexture texture;
 
             // Input.
-            obj = new NRDTexture
+            texture = new NRDTexture
             {
                 rt = new RenderTexture(width, height, 0, RenderTextureFormat.ARGBHalf),
             };
-            obj.rt.hideFlags = HideFlags.HideAndDontSave;
-            obj.rt.name = "NRD Radiance Diff HitDist Input";
+            texture.rt.hideFlags = HideFlags.HideAndDontSave;
+            texture.rt.name = "NRD Radiance Diff HitDist Input";
             // The plugin writes to these from compute, so random write must be set before Create.
-            obj.rt.enableRandomWrite = true;
-            valid &= obj.Create();
-            textures.radianceDiffHitDistInputRT = obj;
+            texture.rt.enableRandomWrite = true;
+            valid &= texture.Create();
+            textures.radianceDiffHitDistInputRT = texture;
 
-            obj = new NRDTexture
+            texture = new NRDTexture
             {
                 rt = new RenderTexture(width, height, 0, RenderTextureFormat.ARGBHalf),
             };
-            obj.rt.hideFlags = HideFlags.HideAndDontSave;
-            obj.rt.name = "NRD Radiance Spec HitDist Input";
-            obj.rt.enableRandomWrite = true;
-            valid &= obj.Create();
-            textures.radianceSpecHitDistInputRT = obj;
+            texture.rt.hideFlags = HideFlags.HideAndDontSave;
+            texture.rt.name = "NRD Radiance Spec HitDist Input";
+            texture.rt.enableRandomWrite = true;
+            valid &= texture.Create();
+            textures.radianceSpecHitDistInputRT = texture;
 
             // Output.
-            obj = new NRDTexture
+            texture = new NRDTexture
             {
                 rt = new RenderTexture(width, height, 0, RenderTextureFormat.ARGBHalf),
             };
-            obj.rt.hideFlags = HideFlags.HideAndDontSave;
-            obj.rt.name = "NRD Radiance Diff Output";
-            obj.rt.enableRandomWrite = true;
-            valid &= obj.Create();
-            textures.radianceDiffHitDistOutputRT = obj;
+            texture.rt.hideFlags = HideFlags.HideAndDontSave;
+            texture.rt.name = "NRD Radiance Diff Output";
+            texture.rt.enableRandomWrite = true;
+            valid &= texture.Create();
+            textures.radianceDiffHitDistOutputRT = texture;
 
-            obj = new NRDTexture
+            texture = new NRDTexture
             {
                 rt = new RenderTexture(width, height, 0, RenderTextureFormat.ARGBHalf),
             };
-            obj.rt.hideFlags = HideFlags.HideAndDontSave;
-            obj.rt.name = "NRD Radiance Spec Output";
-            obj.rt.enableRandomWrite = true;
-            valid &= obj.Create();
-            textures.radianceSpecHitDistOutputRT = obj;
+            texture.rt.hideFlags = HideFlags.HideAndDontSave;
+            texture.rt.name = "NRD Radiance Spec Output";
+            texture.rt.enableRandomWrite = true;
+            valid &= texture.Create();
+            textures.radianceSpecHitDistOutputRT = texture;
 
             // Required inputs.
-            obj = new NRDTexture
+            texture = new NRDTexture
             {
                 rt = new RenderTexture(width, height, 0, RenderTextureFormat.RGHalf),
             };
-            obj.rt.hideFlags = HideFlags.HideAndDontSave;
-            obj.rt.name = "NRD Motion Vector Input";
-            obj.rt.enableRandomWrite = true;
-            valid &= obj.Create();
-            textures.motionVectorRT = obj;
+            texture.rt.hideFlags = HideFlags.HideAndDontSave;
+            texture.rt.name = "NRD Motion Vector Input";
+            texture.rt.enableRandomWrite = true;
+            valid &= texture.Create();
+            textures.motionVectorRT = texture;
 
-            obj = new NRDTexture
+            texture = new NRDTexture
             {
                 rt = new RenderTexture(width, height, 0, RenderTextureFormat.RFloat),
             };
-            obj.rt.hideFlags = HideFlags.HideAndDontSave;
-            obj.rt.name = "NRD View Depth Input";
-            obj.rt.enableRandomWrite = true;
-            valid &= obj.Create();
-            textures.viewDepthRT = obj;
+            texture.rt.hideFlags = HideFlags.HideAndDontSave;
+            texture.rt.name = "NRD View Depth Input";
+            texture.rt.enableRandomWrite = true;
+            valid &= texture.Create();
+            textures.viewDepthRT = texture;
 
-            obj = new NRDTexture
+            texture = new NRDTexture
             {
                 rt = new RenderTexture(width, height, 0, RenderTextureFormat.ARGB2101010),
             };
-            obj.rt.hideFlags = HideFlags.HideAndDontSave;
-            obj.rt.name = "NRD Normal Roughness Input";
-            obj.rt.enableRandomWrite = true;
-            valid &= obj.Create();
-            textures.normalRoughnessRT = obj;
+            texture.rt.hideFlags = HideFlags.HideAndDontSave;
+            texture.rt.name = "NRD Normal Roughness Input";
+            texture.rt.enableRandomWrite = true;
+            valid &= texture.Create();
+            textures.normalRoughnessRT = texture;
 
             if (!valid)
             {
