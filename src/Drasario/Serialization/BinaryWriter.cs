@@ -37,26 +37,26 @@ namespace Drasario.Serialization
         {
             // Reinterprets the IEEE bits without conversion, and each shift takes the next byte,
             // lowest first.
-            var num = (ulong) BitConverter.DoubleToInt64Bits(value);
-            _buffer[0] = (byte) num;
-            _buffer[1] = (byte) (num >> 8);
-            _buffer[2] = (byte) (num >> 16);
-            _buffer[3] = (byte) (num >> 24);
-            _buffer[4] = (byte) (num >> 32);
-            _buffer[5] = (byte) (num >> 40);
-            _buffer[6] = (byte) (num >> 48);
-            _buffer[7] = (byte) (num >> 56);
+            var bits = (ulong) BitConverter.DoubleToInt64Bits(value);
+            _buffer[0] = (byte) bits;
+            _buffer[1] = (byte) (bits >> 8);
+            _buffer[2] = (byte) (bits >> 16);
+            _buffer[3] = (byte) (bits >> 24);
+            _buffer[4] = (byte) (bits >> 32);
+            _buffer[5] = (byte) (bits >> 40);
+            _buffer[6] = (byte) (bits >> 48);
+            _buffer[7] = (byte) (bits >> 56);
             OutStream.Write(_buffer, 0, 8);
         }
 
         public override void Write(float value)
         {
             // Writes 4 bytes lowest first, so 1.0f (0x3F800000) comes out as 00 00 80 3F.
-            var num = (uint) BitConverter.SingleToInt32Bits(value);
-            _buffer[0] = (byte) num;
-            _buffer[1] = (byte) (num >> 8);
-            _buffer[2] = (byte) (num >> 16);
-            _buffer[3] = (byte) (num >> 24);
+            var bits = (uint) BitConverter.SingleToInt32Bits(value);
+            _buffer[0] = (byte) bits;
+            _buffer[1] = (byte) (bits >> 8);
+            _buffer[2] = (byte) (bits >> 16);
+            _buffer[3] = (byte) (bits >> 24);
             OutStream.Write(_buffer, 0, 4);
         }
     }

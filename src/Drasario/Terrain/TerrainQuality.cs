@@ -152,9 +152,9 @@ namespace Drasario.Terrain
 
                     // Lambda 0 gives pure geometric spacing, 1 gives linear; with max 32, min 0.01
                     // and z 0.5, log gives about 0.57 and linear about 16.
-                    float tmp = Mathf.Lerp(minDistance * Mathf.Pow(ratio, z), minDistance + (maxDistance - minDistance) * z, lambda);
+                    float distanceThreshold = Mathf.Lerp(minDistance * Mathf.Pow(ratio, z), minDistance + (maxDistance - minDistance) * z, lambda);
                     // Written from the end so that small z lands near the zero entry.
-                    _subdivisionDistThreshold[(_subdivisionDistThreshold.Length) - (i + 1)] = tmp;
+                    _subdivisionDistThreshold[(_subdivisionDistThreshold.Length) - (i + 1)] = distanceThreshold;
                 }
 
             }

@@ -328,9 +328,9 @@ namespace Drasario.Terrain
 
 						foreach (TerrainBigFileQuadTreeNode child in parentData.Children)
 						{
-							TerrainRayTracingNodeData tmp = _loadedNodeDictonary[child.NodeAbsoluteIndex];
-							tmp.enabled = true;
-							_loadedNodeDictonary[child.NodeAbsoluteIndex] = tmp;
+							TerrainRayTracingNodeData childData = _loadedNodeDictonary[child.NodeAbsoluteIndex];
+							childData.enabled = true;
+							_loadedNodeDictonary[child.NodeAbsoluteIndex] = childData;
 
 							_tilesToRebuild.Add(child.NodeAbsoluteIndex);
 						}

@@ -237,9 +237,9 @@ namespace Drasario.TrackCommon
                 for (int i = 0; i < billboardTriangleCount; i++)
                 {
                     // vecteur du centre du billboard au vertex
-                    Vector3 tmp = areaMeshData.vertices[bbTriangles[i]] - worldPosition;
+                    Vector3 centerToVertex = areaMeshData.vertices[bbTriangles[i]] - worldPosition;
                     // vecteur transformé sur le plan du soleil
-                    pool.vertices[bbTriangles[i]] = worldPosition + (tmp.x) * orthoDirection + new Vector3(0, tmp.y, 0);
+                    pool.vertices[bbTriangles[i]] = worldPosition + (centerToVertex.x) * orthoDirection + new Vector3(0, centerToVertex.y, 0);
                 }
             }
             else
