@@ -56,7 +56,7 @@ namespace Drasario.Graphics
             if (stagingCapacity == 0)
                 stagingCapacity = 1;
 
-            PS5UnityUploadTexture obj = new PS5UnityUploadTexture()
+            PS5UnityUploadTexture textureUpload = new PS5UnityUploadTexture()
             {
                 texture = new Texture2D((int)(*desc).width, (int)(*desc).height, NativeGraphicsHelper.GetTextureFormat((*desc).format), (int)(*desc).mipCount, UnityEngine.Experimental.Rendering.TextureCreationFlags.DontInitializePixels | UnityEngine.Experimental.Rendering.TextureCreationFlags.DontUploadUponCreate),
 
@@ -82,8 +82,8 @@ namespace Drasario.Graphics
 
             // Pushes the uninitialised texture to the GPU once and drops its CPU copy, so it
             // exists as a copy destination before any page arrives.
-            obj.texture.Apply(false, true);
-            return obj;
+            textureUpload.texture.Apply(false, true);
+            return textureUpload;
         }
 
         public static void Dispose(ref PS5UnityUploadTexture textureUpload)
