@@ -1076,11 +1076,14 @@ namespace Drasario.GCU3.Game.PerformanceShop
         /// <see cref="SetupCloseUpMenuContext(Drasario.Core.UI.BaseUIHandler)"/></remarks>
         protected virtual void SetupDefaultCloseUpMenu()
         {
-            _ = _defaultMenu == null;
-
             if (_defaultCanvasGroup == null)
             {
                 _defaultCanvasGroup = gameObject.AddComponent<CanvasGroup>();
+            }
+
+            if (_defaultMenu == null)
+            {
+                _defaultMenu = gameObject.AddComponent<Core.UI.BaseUIHandler>();
             }
 
             if (_defaultMenu.MenuContext == null)
