@@ -94,6 +94,7 @@ namespace Drasario.GCU3.Game.PerformanceShop {
                 return;
             }
 
+            Upgradability = BuildingUpgradability.Possible;
             // The count of already purchased buildings of this blueprint is passed on to the
             // purchase context factory.
             int shopBuildingCount = PerformanceShopHelper.CountPurchasedBuildings(shopOwnerProfile, blueprint);
