@@ -10,7 +10,7 @@ namespace Drasario.GCU3.Game.DriveRating
         [SerializeField, Header("UI")]
         private int _minComboBeforeDisplay = 2;
 
-        [SerializeField, Tooltip("Use $$count$$ to dynamically place the number of grazings performed in a row.")]
+        [SerializeField, Tooltip("Use %%count%% to dynamically place the number of grazings performed in a row.")]
         private LocalizedString _displayNameExtension = new LocalizedString();
 
         #endregion
