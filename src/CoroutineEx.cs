@@ -53,6 +53,10 @@ public class CoroutineEx {
 		_coroutines.Add(coroutine);
 	}
 
+	public void ClearCoroutines() {
+		_coroutines.Clear();
+	}
+
 	public override string ToString() {
 		if (this._data == null) return base.ToString();
 		return this._data.ToString();

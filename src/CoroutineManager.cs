@@ -35,7 +35,8 @@ public class CoroutineManager {
 	}
 
 	/// <summary>
-	/// Removal is deferred to the next update so a coroutine can stop itself while it runs.
+	/// Removal is deferred to the next update so a coroutine can stop itself while it runs; its
+	/// pending waits are dropped then, so it counts as done for whatever waits on it.
 	/// </summary>
 	public static void Stop(CoroutineEx coroutine) {
 		_coroutinesToRemove.Add(coroutine);
@@ -45,6 +46,7 @@ public class CoroutineManager {
 		int toRemoveCount = _coroutinesToRemove.Count;
 		for (int i = 0; i < toRemoveCount; i++) {
 			_coroutines.Remove(_coroutinesToRemove[i]);
+			_coroutinesToRemove[i]?.ClearCoroutines();
 		}
 		_coroutinesToRemove.Clear();
 
