@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Drasario.Common;
@@ -72,6 +73,28 @@ namespace Drasario.Tests.Common
             Assert.Equal(meshData.bindposes, combine.data.bindposes);
             combine.data.Dispose();
             meshData.Dispose();
+        }
+
+        [Fact]
+        public void MergeOperationKeepsRenderersOfDifferentLightmapsApart()
+        {
+            var root = new GameObject("Root");
+            var material = new Material((Shader)null);
+            var mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
+            var objects = new List<GameObject>();
+            for (int i = 0; i < 2; i++)
+            {
+                var go = new GameObject("Part" + i);
+                go.AddComponent<MeshFilter>().sharedMesh = mesh;
+                var renderer = go.AddComponent<MeshRenderer>();
+                renderer.sharedMaterial = material;
+                renderer.lightmapIndex = i;
+                objects.Add(go);
+            }
+
+            var operation = new MergeMeshesOperation(root, objects);
+
+            Assert.Equal(2, operation.MergeGroupCount);
         }
     }
 }

@@ -9,12 +9,24 @@ namespace Drasario.Common
     /// </summary>
     public class MergeMeshesOperation : MergeMeshesOperation<MergeMeshesOperation>
     {
-        public MergeMeshesOperation(GameObject rootObject, List<GameObject> meshesToMerge)
+        public MergeMeshesOperation(GameObject rootObject, List<GameObject> meshesToMerge) : base(CreateMergeConfig())
         {
             RootObject = rootObject;
             DontMergeLightmap = true;
             IgnoreShadowCastingMode = false;
             AddMeshesToMerge(meshesToMerge);
+        }
+
+        /// <summary>
+        /// The base constructor reads the flags before they are set here, so the configuration is
+        /// built with them already applied.
+        /// </summary>
+        private static IMergeConfiguration CreateMergeConfig()
+        {
+            DefaultMergeConfiguration config = ScriptableObject.CreateInstance<DefaultMergeConfiguration>();
+            config.MergeLightmap = false;
+            config.IgnoreShadowCastingMode = false;
+            return config;
         }
     }
 }
