@@ -96,5 +96,29 @@ namespace Drasario.Tests.Common
 
             Assert.Equal(2, operation.MergeGroupCount);
         }
+
+        class CountedParameters : IPreventerParameters
+        {
+            public bool Drop;
+            public int Deletes;
+            public override void Delete() { Deletes++; }
+        }
+
+        [Fact]
+        public void PreventerRemoveAllDeletesTheParametersAndRaisesChanged()
+        {
+            var preventer = new PreventerWithParameters<string, CountedParameters>();
+            var dropped = new CountedParameters { Drop = true };
+            preventer.Add("kept", new CountedParameters());
+            preventer.Add("dropped", dropped);
+            int changes = 0;
+            preventer.ChangedEvent += () => changes++;
+
+            preventer.RemoveAll(p => p.Drop);
+
+            Assert.False(preventer.Contains("dropped"));
+            Assert.Equal(1, dropped.Deletes);
+            Assert.Equal(1, changes);
+        }
     }
 }

@@ -47,8 +47,8 @@ namespace Drasario.Common
 
         /// <summary>
         /// Keys are collected first because a Dictionary cannot be modified while enumerated.
-        /// Entries with null parameters are never matched. This path neither deletes the parameters
-        /// nor raises ChangedEvent, unlike Remove.
+        /// Entries with null parameters are never matched. As Remove does, the removed parameters
+        /// are deleted and ChangedEvent is raised, once, when anything was removed.
         /// </summary>
         public void RemoveAll(System.Predicate<t_Params> match)
         {
@@ -69,7 +69,12 @@ namespace Drasario.Common
             int entriesToRemoveCount = entriesToRemove.Count;
             for (int entryIndex = 0; entryIndex < entriesToRemoveCount; ++entryIndex)
             {
+                GetParameters(entriesToRemove[entryIndex]).Delete();
                 _elements.Remove(entriesToRemove[entryIndex]);
+            }
+            if (entriesToRemoveCount > 0)
+            {
+                RaiseChangedEvent();
             }
         }
 
