@@ -120,5 +120,18 @@ namespace Drasario.Tests.Common
             Assert.Equal(1, dropped.Deletes);
             Assert.Equal(1, changes);
         }
+
+        [Fact]
+        public void PreventerStaysUsableAfterDelete()
+        {
+            var preventer = new PreventerWithParameters<string, CountedParameters>();
+            preventer.Add("a", new CountedParameters());
+
+            preventer.Delete();
+
+            Assert.True(preventer.IsEmpty());
+            preventer.Add("b", new CountedParameters());
+            Assert.True(preventer.Contains("b"));
+        }
     }
 }

@@ -7,13 +7,11 @@ namespace Drasario.Common
         private Dictionary<t_Object, t_Params> _elements = new Dictionary<t_Object, t_Params>();
 
         /// <summary>
-        /// Deletes every parameter object and nulls the map, so any later call on this instance
-        /// throws.
+        /// Deletes every parameter object and clears the map, which stays usable afterwards.
         /// </summary>
         public override void Delete()
         {
             IDeletableHelper.DeleteDictionary(_elements);
-            _elements = null;
 
             base.Delete();
         }
