@@ -133,5 +133,17 @@ namespace Drasario.Tests.Common
             preventer.Add("b", new CountedParameters());
             Assert.True(preventer.Contains("b"));
         }
+
+        [Fact]
+        public void ObscuredVector3ReadsBackAComponentSetAfterANewKey()
+        {
+            var vector = new DtdObscuredVector3(1f, 2f, 3f);
+            vector.RandomizeCryptoKey();
+
+            vector.x = 5f;
+            vector[1] = 6f;
+
+            Assert.Equal(new Vector3(5f, 6f, 3f), (Vector3)vector);
+        }
     }
 }

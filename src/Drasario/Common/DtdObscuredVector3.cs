@@ -357,11 +357,11 @@ namespace Drasario.Common
         }
 
         /// <summary>
-        /// Encrypts with the static key, not the per-instance key.
+        /// Encrypts with the per-instance key, the one InternalDecryptField reads it back with.
         /// </summary>
         private int InternalEncryptField(float encrypted)
         {
-            return DtdObscuredFloat.Encrypt(encrypted, cryptoKey);
+            return DtdObscuredFloat.Encrypt(encrypted, this.currentCryptoKey);
         }
 
         public static implicit operator DtdObscuredVector3(Vector3 value)
