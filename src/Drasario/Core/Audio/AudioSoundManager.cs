@@ -31,8 +31,8 @@ namespace Drasario.Core.Audio
         /// </summary>
         private Dictionary<int, List<AudioSource>> _currentAudioSources = new Dictionary<int, List<AudioSource>>();
         /// <summary>
-        /// Shared by every fade, not kept per source. While any fade-out runs, DoNothing and Add
-        /// treat playing sources as reusable.
+        /// Shared by every fade, not kept per source. While any fade-out runs, DoNothing treats
+        /// playing sources as reusable.
         /// </summary>
         private bool _isFadingOut;
         private bool _paused;
@@ -424,9 +424,9 @@ namespace Drasario.Core.Audio
                             
                             for (var i = 0; i < audioSources.Count; i++)
                             {
-                                // While a fade-out is running, a playing copy may be taken over,
-                                // and it can be the copy being faded.
-                                if (!audioSources[i].isPlaying  || (audioSources[i].isPlaying && _isFadingOut))
+                                // Only an idle copy is reused: a playing one, even one being faded
+                                // out, keeps its sound (the fade would stop the new one).
+                                if (!audioSources[i].isPlaying)
                                 {
                                     shouldReturnFirstAudioSource = true;
                                     foundAudioSource = audioSources[i];
