@@ -254,6 +254,33 @@ namespace Drasario.Core.Audio
         }
 
         /// <summary>
+        /// Pops the container pushed for the given playlist: from the top as PopMusic does, or from
+        /// under the top without touching the music that plays. Nothing happens once it is gone.
+        /// </summary>
+        public void PopPlaylist(MusicPlaylist playlist)
+        {
+            // The array runs from the top of the stack down, and each container holds the very
+            // clip list that it was pushed with.
+            MusicContainer[] containers = _musicStack.ToArray();
+            int index = System.Array.FindIndex(containers, container => container.AudioClips == playlist.Clips);
+            if (index == 0)
+            {
+                PopMusic();
+            }
+            else if (index > 0)
+            {
+                _musicStack.Clear();
+                for (int i = containers.Length - 1; i >= 0; i--)
+                {
+                    if (i != index)
+                    {
+                        _musicStack.Push(containers[i]);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// This should clear the whole stack of music containers, and stop the last music if any.
         /// </summary>
         /// <param name="fade"></param>

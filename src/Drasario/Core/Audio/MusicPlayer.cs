@@ -24,9 +24,8 @@ namespace Drasario.Core.Audio
         {
             if(_playing)
             {
-                // This pops whatever is on top, so it undoes its own push only if the enables and
-                // disables are nested.
-                MusicManager.Instance.PopMusic();
+                // Pops this player's own playlist, even when another player pushed one above it.
+                MusicManager.Instance.PopPlaylist(_playlist);
                 _playing = false;
             }
         }
