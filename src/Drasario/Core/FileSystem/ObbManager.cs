@@ -68,8 +68,9 @@ namespace Drasario.Core.FileSystem
         {
             base.OnEnable();
             _log = string.Empty;
-            // Outside the editor the path stays null, and opening the stream would then throw.
-            _assetBundlesPath = Application.isEditor ? ObbFileName : null;
+            // On an Android player of a split build the data path is the expansion file (OBB)
+            // itself; the editor reads its copy from the working directory.
+            _assetBundlesPath = Application.isEditor ? ObbFileName : Application.dataPath;
         }
 
         protected override void OnDestroy()
