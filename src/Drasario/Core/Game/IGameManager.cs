@@ -120,12 +120,11 @@ namespace Drasario.Core.Game
 		static IGameManager()
 		{
 			IGameManager.INTERNAL_PROXY = ProxyActivator.Create<IGameManagerProxy>(typeof(IGameManager));
-			// When no proxy is created the dictionary stays null, and every static lookup on it
-			// would throw.
+			IGameManager.SPECIFIC_GAMEMODES_DETAILS = new SortedDictionary<ProjectSpecificGameMode, ProjectSpecificGameModeDetails>();
+			IGameManager.SPECIFIC_GAMEMODES_DETAILS.Add(ProjectSpecificGameMode.None, new ProjectSpecificGameModeDetails("None", typeof(VoidGameMode), null));
+			// Without a proxy only None is handled.
 			if (IGameManager.INTERNAL_PROXY != null)
 			{
-				IGameManager.SPECIFIC_GAMEMODES_DETAILS = new SortedDictionary<ProjectSpecificGameMode, ProjectSpecificGameModeDetails>();
-				IGameManager.SPECIFIC_GAMEMODES_DETAILS.Add(ProjectSpecificGameMode.None, new ProjectSpecificGameModeDetails("None", typeof(VoidGameMode), null));
 				IGameManager.INTERNAL_PROXY.PopulateHandledGameModes(ref IGameManager.SPECIFIC_GAMEMODES_DETAILS);
 			}
 		}
