@@ -133,10 +133,12 @@ namespace Drasario.Core.Platforms
 
         private static void TryDetermineDevicePlatform()
         {
-            // Parsed once, then cached for the rest of the process.
+            // Parsed once, then cached for the rest of the process. A runtime platform with no
+            // DevicePlatform of its name (the Linux editor, a server) gives none, which matches no flag.
             if (_currentPlatform == null)
             {
-                _currentPlatform = (DevicePlatform) Enum.Parse(typeof(DevicePlatform), Application.platform.ToString());
+                Enum.TryParse(Application.platform.ToString(), out DevicePlatform platform);
+                _currentPlatform = platform;
             }
         }
     }
