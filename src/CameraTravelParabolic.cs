@@ -134,8 +134,7 @@ public class CameraTravelParabolic : MonoBehaviour, IDeletable
     }
 
     /// <summary>
-    /// The result is clamped to [0, 1] seconds, so a 3 s travel with 0.5 s elapsed reports 1, not
-    /// 2.5.
+    /// The result never goes below 0 seconds, so a 3 s travel with 0.5 s elapsed reports 2.5.
     /// </summary>
     public float GetRemainingTravelDuration()
     {
@@ -143,7 +142,7 @@ public class CameraTravelParabolic : MonoBehaviour, IDeletable
         {
             return 0f;
         }
-        return Mathf.Clamp(_totalTime - _timer, 0f, 1f);
+        return Mathf.Max(_totalTime - _timer, 0f);
     }
 
     private void Update()
