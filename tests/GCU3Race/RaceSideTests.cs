@@ -253,5 +253,70 @@ namespace Drasario.Tests.GCU3Race
             Assert.Equal(1, em.GetBuffer<OvertakingRouteRange>(ai).Length);
             Assert.False(em.GetComponentData<AiFollowSpeedComponentData>(ai).useFollowSpeed);
         }
+
+        // A car teleported onto another car (a carrier's deck): the request names the carrier's dynamics entity, and the
+        // target kept for it is the local target placed in the carrier's frame, not in the teleported car's.
+        [Fact]
+        public void TeleportAtParentResolvesTheTargetAgainstTheParent()
+        {
+            TeleportOntoCarrier(Vector3.zero, (em, car, carrier, teleport) =>
+            {
+                Assert.Equal(carrier.EntityECS, em.GetComponentData<Drasario.Physics.Dynamics.TeleportDynamicsParentComponentData>(car.EntityECS).ParentEntity);
+                Assert.Equal(new Vector3(10f, 1f, 2f), teleport.TargetPosition);
+            });
+        }
+
+        // The same teleport onto a carrier turning at 1 rad/s about Y: the target's velocity is that of the carrier's point
+        // 2 m ahead of its centre, (2, 0, 0) m/s, whatever the carrier's distance from the world's origin.
+        [Fact]
+        public void TeleportAtParentGivesTheVelocityOfTheParentsPointAtTheTarget()
+        {
+            TeleportOntoCarrier(Vector3.up, (em, car, carrier, teleport) => Assert.Equal(new Vector3(2f, 0f, 0f), teleport.TargetVelocity));
+        }
+
+        /// <summary>A still car teleported 1 m above and 2 m ahead of a carrier at (10, 0, 0) turning at the given rate.</summary>
+        private static void TeleportOntoCarrier(Vector3 carrierAngularVelocity, System.Action<EntityManager, DynamicsCar, DynamicsCar, Drasario.GCU3.Actor.TeleportDynamicsActorModule> check)
+        {
+            Engine.Reset();
+            World world = DefaultWorldInitialization.Initialize("Teleport at parent");
+            try
+            {
+                new GameObject("DOTS").AddComponent<CommonDOTSManager>();
+                EntityManager em = world.EntityManager;
+                var car = new GameObject("Car").AddComponent<DynamicsCar>();
+                car.EntityECS = em.CreateEntity();
+                var carrier = new GameObject("Carrier").AddComponent<DynamicsCar>();
+                carrier.EntityECS = em.CreateEntity();
+                carrier.AngularVelocity = carrierAngularVelocity;
+                carrier.transform.position = new Vector3(10f, 0f, 0f);
+                var teleport = new Drasario.GCU3.Actor.TeleportDynamicsActorModule(car);
+                teleport.OnModuleAttached();
+
+                teleport.TeleportDynamicsAtParent(carrier, new Vector3(0f, 1f, 2f), Quaternion.identity);
+
+                check(em, car, carrier, teleport);
+            }
+            finally
+            {
+                world.Dispose();
+                World.DefaultGameObjectInjectionWorld = null;
+            }
+        }
+
+        /// <summary>An actor with a dynamics entity of its own, moving only at the angular velocity given.</summary>
+        private sealed class DynamicsCar : Drasario.Game.Actor.IActor, Drasario.Racing.Actor.IDynamicsAccessor
+        {
+            public bool HasDynamics => true;
+            public Drasario.Game.Actor.IActor Actor => this;
+            public Entity EntityECS { get; set; }
+            public event System.Action InitializationCompleted { add { } remove { } }
+            public float GetBrakingPedalPosition() => 0f;
+            public float GetSteeringControlPosition() => 0f;
+            public float GetLongitudinalVelocityInKmph() => 0f;
+            public Drasario.Racing.Actor.VehicleActor.VehicleActorPartsModule GetVehicleActorPartsModule() => null;
+            public Vector3 GetVelocity() => Vector3.zero;
+            public Vector3 AngularVelocity { get; set; }
+            public Vector3 GetAngularVelocity() => AngularVelocity;
+        }
     }
 }

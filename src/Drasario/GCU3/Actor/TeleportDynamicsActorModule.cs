@@ -104,7 +104,7 @@ namespace Drasario.GCU3.Actor
                 return;
             }
 
-            BuildTeleportAtParentComponents(targetLocalPosition, targetLocalRotation, targetLocalVelocity, targetLocalAngularVelocity,
+            BuildTeleportAtParentComponents(parentActor, targetLocalPosition, targetLocalRotation, targetLocalVelocity, targetLocalAngularVelocity,
                 out Drasario.Physics.Dynamics.TeleportDynamicsComponentData teleportDynamicsComponentData,
                 out Drasario.Physics.Dynamics.TeleportDynamicsParentComponentData teleportDynamicsParentComponentData);
 
@@ -122,7 +122,7 @@ namespace Drasario.GCU3.Actor
 
         public void TeleportDynamicsAtParent(EntityCommandBuffer ecb, Drasario.Game.Actor.IActor parentActor, Vector3 targetLocalPosition, Quaternion targetLocalRotation, Vector3 targetLocalVelocity, Vector3 targetLocalAngularVelocity)
         {
-            BuildTeleportAtParentComponents(targetLocalPosition, targetLocalRotation, targetLocalVelocity, targetLocalAngularVelocity,
+            BuildTeleportAtParentComponents(parentActor, targetLocalPosition, targetLocalRotation, targetLocalVelocity, targetLocalAngularVelocity,
                 out Drasario.Physics.Dynamics.TeleportDynamicsComponentData teleportDynamicsComponentData,
                 out Drasario.Physics.Dynamics.TeleportDynamicsParentComponentData teleportDynamicsParentComponentData);
 
@@ -135,7 +135,7 @@ namespace Drasario.GCU3.Actor
             ecb.AddComponent(dynamicsEntity, teleportDynamicsParentComponentData);
         }
 
-        private void BuildTeleportAtParentComponents(Vector3 targetLocalPosition, Quaternion targetLocalRotation, Vector3 targetLocalVelocity, Vector3 targetLocalAngularVelocity,
+        private void BuildTeleportAtParentComponents(Drasario.Game.Actor.IActor parentActor, Vector3 targetLocalPosition, Quaternion targetLocalRotation, Vector3 targetLocalVelocity, Vector3 targetLocalAngularVelocity,
             out Drasario.Physics.Dynamics.TeleportDynamicsComponentData teleportDynamicsComponentData,
             out Drasario.Physics.Dynamics.TeleportDynamicsParentComponentData teleportDynamicsCarryComponentData)
         {
@@ -150,20 +150,21 @@ namespace Drasario.GCU3.Actor
                 TargetAngularVelocity = targetLocalAngularVelocity
             };
 
-            // The parent entity is this actor's own dynamics entity; the parentActor argument is
-            // not used.
+            // The parent entity is the parent actor's dynamics entity; the local target is read
+            // relative to it.
+            IDynamicsAccessor parentDynamicsAccessor = (IDynamicsAccessor)parentActor;
             teleportDynamicsCarryComponentData = new Drasario.Physics.Dynamics.TeleportDynamicsParentComponentData()
             {
-                ParentEntity = _dynamicsAccessor.EntityECS
+                ParentEntity = parentDynamicsAccessor.EntityECS
             };
 
             // Keep track of the target position in the management:
-            _targetPosition = _dynamicsAccessor.Actor.transform.TransformPoint(targetLocalPosition);
-            _targetRotation = _dynamicsAccessor.Actor.transform.rotation * targetLocalRotation;
+            _targetPosition = parentActor.transform.TransformPoint(targetLocalPosition);
+            _targetRotation = parentActor.transform.rotation * targetLocalRotation;
             // Velocity of a rigid point: linear velocity plus angular velocity crossed with the
-            // position, plus the rotated local velocity.
-            _targetVelocity = _dynamicsAccessor.GetVelocity() + (Vector3)Unity.Mathematics.math.cross(_dynamicsAccessor.GetAngularVelocity(), _targetPosition) + (Vector3)Unity.Mathematics.math.mul(_dynamicsAccessor.Actor.transform.rotation, targetLocalVelocity);
-            _targetAngularVelocity = _dynamicsAccessor.GetAngularVelocity() + (Vector3)Unity.Mathematics.math.mul(_dynamicsAccessor.Actor.transform.rotation, targetLocalAngularVelocity);
+            // target's offset from the parent, plus the rotated local velocity.
+            _targetVelocity = parentDynamicsAccessor.GetVelocity() + (Vector3)Unity.Mathematics.math.cross(parentDynamicsAccessor.GetAngularVelocity(), _targetPosition - parentActor.transform.position) + (Vector3)Unity.Mathematics.math.mul(parentActor.transform.rotation, targetLocalVelocity);
+            _targetAngularVelocity = parentDynamicsAccessor.GetAngularVelocity() + (Vector3)Unity.Mathematics.math.mul(parentActor.transform.rotation, targetLocalAngularVelocity);
         }
 
         public void LateUpdate()
