@@ -113,5 +113,18 @@ namespace Drasario.Tests.AiDOTS
             Assert.Equal((0.5f, 0.25f, 0.75f), (multipliers.throttleAssistanceRatioMultiplier, multipliers.brakingAssistanceRatioMultiplier, multipliers.steeringAssistanceRatioMultiplier));
             Assert.Equal(LateralDeviationComputationStrategy.FollowPathCenter, em.GetComponentData<LateralDeviationComputionStrategyContainer>(ai).value);
         }
+
+        [Fact]
+        public unsafe void AssistanceScalesSteeringAlongItsCurvatureRadiusRange()
+        {
+            var state = new AiFsmState
+            {
+                AssistanceBlobAssetReference = Blob(new AssistanceStateSettingsBlob { SteeringAssistanceRatioMultiplier = 0.8f,
+                    CurvatureRadiusSteeringMultiplierRange = new AssistanceMultiplierRange { ValueForMinMultiplier = 50f, ValueForMaxMultiplier = 200f, MinMultiplier = 1f, MaxMultiplier = 0.5f } }),
+                TrackCurvatureRadius = new TrackCurvatureRadius { targetCurvatureRadius = 125f }
+            };
+            AssistanceStateRequests.UpdateAssistanceState(&state);
+            Assert.Equal(0.6f, state.AssistanceRatioMultipliers.steeringAssistanceRatioMultiplier, 4);
+        }
     }
 }

@@ -66,7 +66,7 @@ namespace Drasario.Ai.DOTS
             float assistedSteering = assistanceStateSettingsBlob.SteeringAssistanceRatioMultiplier;
 
             // Steering help keeps its base value on tight curves; only radii above
-            // ValueForMaxMultiplier rescale it.
+            // ValueForMinMultiplier rescale it.
             float computedSteeringMultiplier = assistedSteering;
 
             //* Throttle assistance only applies while the throttle pedal is pressed and the brake pedal is not
@@ -81,10 +81,11 @@ namespace Drasario.Ai.DOTS
 
             //* Change assisted values according to current track curvature radius
             float absCurvatureRadius = math.abs(aiFsmState->TrackCurvatureRadius.targetCurvatureRadius);
-            if (absCurvatureRadius > assistanceStateSettingsBlob.CurvatureRadiusSteeringMultiplierRange.ValueForMaxMultiplier)
+            if (absCurvatureRadius > assistanceStateSettingsBlob.CurvatureRadiusSteeringMultiplierRange.ValueForMinMultiplier)
             {
                 // For example, with a radius range of 50 to 200, multipliers 1 to 0.5 and a base
-                // of 0.8, a radius of 300 clamps to 0.5 and gives 0.4.
+                // of 0.8, a radius of 125 gives 0.75 and 0.6, and a radius of 300 clamps to 0.5
+                // and gives 0.4.
                 computedSteeringMultiplier = assistanceStateSettingsBlob.CurvatureRadiusSteeringMultiplierRange.ClampedIntervalLerp(absCurvatureRadius) * assistedSteering;
             }
 
