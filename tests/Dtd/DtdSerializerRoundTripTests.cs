@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Drasario.Common;
+using Drasario.Dtd;
 using Drasario.Serialization;
 using Xunit;
 
@@ -43,6 +44,25 @@ namespace Drasario.Tests.Dtd
             Assert.Equal(2, back.Child.Count);
             Assert.Equal("child", back.Child.Name);
             Assert.Null(back.Child.Child);
+        }
+
+        public class ByteSample
+        {
+            public List<byte> Data = new List<byte>();
+        }
+
+        [Fact]
+        public void UnityDtdSerializerReadsBytesIntoAListThatHeldMore()
+        {
+            var written = new ByteSample();
+            written.Data.AddRange(new byte[] { 3, 1 });
+            byte[] bytes = new UnityDtdSerializer { UnityObjects = new List<UnityEngine.Object>() }.Serialize(written);
+
+            var read = new ByteSample();
+            read.Data.AddRange(new byte[] { 9, 9, 9, 9, 9 });
+            new UnityDtdSerializer().Deserialize(bytes, ref read);
+
+            Assert.Equal(new byte[] { 3, 1 }, read.Data);
         }
 
         private class Bytes : ISerializable

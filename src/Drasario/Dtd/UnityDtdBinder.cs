@@ -85,10 +85,11 @@ namespace Drasario.Dtd
 				{
 					List<byte> l = data as List<byte>;
 					int count = stream.ReadInt32();
-					// The count is taken from the stream, so a bad count fails here or in
-					// ReadBytes.
-					l.Capacity = count;
+					// The list is cleared before its capacity is set, since a capacity below the
+					// items it holds throws. The count is taken from the stream, so a bad count
+					// fails here or in ReadBytes.
 					l.Clear();
+					l.Capacity = count;
 					l.AddRange(stream.ReadBytes(count));
 					data = l;
 				},
