@@ -52,6 +52,16 @@ namespace Drasario.Tests.Dtd
         }
 
         [Fact]
+        public void UnityDtdSerializerWritesWithoutAnAssignedObjectList()
+        {
+            var written = new ByteSample();
+            written.Data.AddRange(new byte[] { 3, 1 });
+            byte[] bytes = new UnityDtdSerializer().Serialize(written);
+
+            Assert.Equal(new byte[] { 3, 1 }, new UnityDtdSerializer().Deserialize<ByteSample>(bytes).Data);
+        }
+
+        [Fact]
         public void UnityDtdSerializerReadsBytesIntoAListThatHeldMore()
         {
             var written = new ByteSample();

@@ -6,7 +6,7 @@ namespace Drasario.Dtd
 {
 	public class UnityDtdSerializer : Drasario.Common.DtdSerializer
 	{
-		private List<UnityEngine.Object> _unityObjects;
+		private List<UnityEngine.Object> _unityObjects = new List<UnityEngine.Object>();
 		public List<UnityEngine.Object> UnityObjects
 		{
 			get { return _unityObjects; }
@@ -21,8 +21,8 @@ namespace Drasario.Dtd
 		public byte[] Serialize<T>(T instance) where T : class
 		{
 			(Binder as UnityDtdBinder).ClearUnityObjects();
-			// UnityObjects must be assigned before Serialize is called, since the constructor
-			// never creates it.
+			// The serializer starts with a list of its own; callers that share one with a reader
+			// assign UnityObjects first.
 			_unityObjects.Clear();
 			return base.Serialize<T>(instance);
 		}
