@@ -4,6 +4,7 @@ using System.Reflection;
 using Drasario.Ai.DOTS;
 using Drasario.Core;
 using Drasario.DOTS;
+using Drasario.GCU3.Ai;
 using Drasario.GCU3.Ai.DOTS;
 using Drasario.GCU3.Catalogs;
 using Drasario.GCU3.Dynamics;
@@ -317,6 +318,47 @@ namespace Drasario.Tests.GCU3Race
             public Vector3 GetVelocity() => Vector3.zero;
             public Vector3 AngularVelocity { get; set; }
             public Vector3 GetAngularVelocity() => AngularVelocity;
+        }
+
+        // An opponent whose target data spans two chunks (a traffic target, which blocks it, and an opponent target,
+        // which does not): the blocking target is chosen among both, so the opponent follows it.
+        [Fact]
+        public void OpponentFollowsABlockingTargetWhoseDataIsInAnotherChunkThanItsOtherTargets()
+        {
+            using var world = new World("OpponentOvertaking");
+            EntityManager em = world.EntityManager;
+            var owner = new AiOpponentDataOwnerId { value = new AiBehaviourId(1) };
+            Entity blocking = em.CreateEntity(typeof(ActivateTag), typeof(TrafficAiTag), typeof(AiOpponentDataTargetId));
+            em.AddComponentData(blocking, new AiOpponentAvoidanceData { isEligibleForFollowSpeed = true, vehicleHalfWidth = 1f, pathRelativeDistance = 10f, noseToTail = 5f, timeToCollision = 1f, followSpeed = 20f });
+            em.AddSharedComponent(blocking, owner);
+            Entity other = em.CreateEntity(typeof(ActivateTag), typeof(OpponentAiTag), typeof(AiOpponentDataTargetId));
+            em.AddComponentData(other, new AiOpponentAvoidanceData { pathRelativeDistance = 20f });
+            em.AddSharedComponent(other, owner);
+            int ownerIndex = em.CreateEntityQuery(typeof(AiOpponentDataOwnerId)).ToArchetypeChunkArray(Unity.Collections.Allocator.Temp)[0]
+                .GetSharedComponentIndex(em.GetSharedComponentTypeHandle<AiOpponentDataOwnerId>());
+
+            var builder = new BlobBuilder(Unity.Collections.Allocator.Temp);
+            ref NativeMotionDataBlob motion = ref builder.ConstructRoot<NativeMotionDataBlob>();
+            builder.Allocate(ref motion.motionDataVelocities, 2)[1] = 100f;
+            builder.Allocate(ref motion.motionDatas, 2);
+            var motionData = new NativeMotionData();
+            motionData.SetMotionDataBlobAssetRef(builder.CreateBlobAssetReference<NativeMotionDataBlob>(Unity.Collections.Allocator.Persistent));
+
+            Entity ai = em.CreateEntity(typeof(OpponentAiTag), typeof(AiBound), typeof(AiMotion), typeof(AiBehaviourHeatmapEntities), typeof(SafetyDistance), typeof(AiSteeringPosition));
+            em.AddComponentData(ai, new AvoidOpponents { enabled = true });
+            em.AddComponentData(ai, new AiFollowSpeedComponentData(false));
+            em.AddComponentData(ai, new MotionDataContainer { globalLevelMotionData = motionData });
+            em.AddComponentData(ai, new OvertakingSettingsBlobContainer { blobReference = AiFsmTests.Blob(new AiOvertakingSettingsBlob { minSafeTtc = 2f, candidatesPathDistanceRange = new float2(0f, 50f) }) });
+            em.AddComponentData(ai, new DrivingSettingsBlobContainer { blobReference = AiFsmTests.Blob(new DrivingSettingsBlob()) });
+            Entity management = em.CreateEntity(typeof(AiManagementTag));
+            em.AddBuffer<AiBehaviourIdToMainEntity>(management).Add(new AiBehaviourIdToMainEntity { AiBehaviourId = owner.value, AiMainEntity = ai });
+            em.AddBuffer<OpponentDataOwnerIndexToId>(management).Add(new OpponentDataOwnerIndexToId { SharedComponentIndex = ownerIndex, OwnerId = owner });
+
+            world.CreateSystem<OpponentAiOvertakingSystem>().Update(world.Unmanaged);
+            em.CompleteAllTrackedJobs();
+
+            Assert.True(em.GetComponentData<AiFollowSpeedComponentData>(ai).useFollowSpeed);
+            Assert.Equal(20f, em.GetComponentData<AiFollowSpeedComponentData>(ai).followSpeedTargetVelocity);
         }
     }
 }

@@ -131,9 +131,15 @@ namespace Drasario.GCU3.Ai.DOTS
          _heatmapIdentityFromEntityRO.Update(ref state);
          _heatMapDataFromEntityRO.Update(ref state);
                
+         // An owner's target data may span several chunks (traffic and opponent targets are in
+         // different archetypes), so each job reads all of them through this list.
+         var opponentChunks = _opponentsQuery.ToArchetypeChunkListAsync(Allocator.TempJob, state.Dependency, out var opponentChunksHandle);
+         state.Dependency = JobHandle.CombineDependencies(state.Dependency, opponentChunksHandle);
+
          var opponentAiOvertakingJob = new OpponentAiOvertakingJob()
          {
             AiManagementEntity = aiManagementEntity,
+            OpponentChunks = opponentChunks,
             AiBehaviourIdToMainEntityFromEntityTypeRO = _aiBehaviourIdToMainEntityFromEntityTypeRO,
             OpponentDataOwnerIndexToIdFromEntityTypeRO = _opponentDataOwnerIndexToIdFromEntityTypeRO,
             AiOpponentAvoidanceDataTypeRO = _aiOpponentAvoidanceDataTypeRO,
@@ -160,6 +166,7 @@ namespace Drasario.GCU3.Ai.DOTS
          // The job is scheduled per chunk across workers and chained on state.Dependency, so later
          // systems wait for its writes.
          state.Dependency = opponentAiOvertakingJob.ScheduleParallel(_opponentsQuery, state.Dependency);
+         opponentChunks.Dispose(state.Dependency);
       }
 
       #endregion
@@ -170,6 +177,8 @@ namespace Drasario.GCU3.Ai.DOTS
       private partial struct OpponentAiOvertakingJob : IJobChunk
       {
          public Entity AiManagementEntity;
+         [ReadOnly]
+         public NativeList<ArchetypeChunk> OpponentChunks;
          
          [ReadOnly]
          public BufferLookup<AiBehaviourIdToMainEntity> AiBehaviourIdToMainEntityFromEntityTypeRO;
@@ -219,8 +228,9 @@ namespace Drasario.GCU3.Ai.DOTS
          public ComponentLookup<HeatMapData> HeatMapDataFromEntityRO;
          
          /// <summary>
-         /// Each chunk holds target data for a single owner. The owner's best blocking candidate is
-         /// chosen, and its follow-speed state is updated from that choice.
+         /// Each chunk holds target data for a single owner, whose data may span several chunks.
+         /// The first of them chooses the owner's best blocking candidate among all of them, and
+         /// updates its follow-speed state from that choice; the others leave the owner to it.
          /// </summary>
          public void Execute(in ArchetypeChunk chunk, int unfilteredChunkIndex, bool useEnabledMask, in v128 chunkEnabledMask)
          {
@@ -229,10 +239,17 @@ namespace Drasario.GCU3.Ai.DOTS
             var opponentDataOwnerIndexToIdBuffer = OpponentDataOwnerIndexToIdFromEntityTypeRO[AiManagementEntity];
 
             // Read opponent ai owner id
-            var entitiesCount = chunk.Count;
             // The owner id is a shared component, so every entity in this chunk holds data about
             // targets seen by the same owner. One lookup per chunk is therefore enough.
             var aiOpponentDataOwnerIdIndex = chunk.GetSharedComponentIndex(AiOpponentDataOwnerIdTypeRO);
+            // An earlier chunk of the same owner chooses for it.
+            for (int i = 0; OpponentChunks[i] != chunk; i++)
+            {
+               if (OpponentChunks[i].GetSharedComponentIndex(AiOpponentDataOwnerIdTypeRO) == aiOpponentDataOwnerIdIndex)
+               {
+                  return;
+               }
+            }
             var aiOpponentDataOwnerId = AiManagerHelpers.GetAiOpponentDataOwnerId(in opponentDataOwnerIndexToIdBuffer, aiOpponentDataOwnerIdIndex);
             var nullEntity = Entity.Null;
             // The early returns leave the owner's AiFollowSpeedComponentData unchanged from the
@@ -252,10 +269,6 @@ namespace Drasario.GCU3.Ai.DOTS
                return;
             }
             
-            // Retrieve opponents data native arrays
-            var aiOpponentDataTargetIdArray = chunk.GetNativeArray(ref AiOpponentDataTargetIdTypeRO);
-            var opponentAvoidanceDataArray = chunk.GetNativeArray(ref AiOpponentAvoidanceDataTypeRO);
-            
             // Retrieve owner entity components data
             var aiBound = AiBoundFromEntityRO[nullEntity];
             var aiMotion = AiMotionFromEntityRO[nullEntity];
@@ -272,9 +285,16 @@ namespace Drasario.GCU3.Ai.DOTS
             // Prepare native arrays
             var followSpeedCandidates = new NativeList<AiOpponentAvoidanceData>(5, Allocator.Temp);
 
-            // Fill overtaking candidate buffer
-            FillFollowSpeedCandidates(aiOpponentDataOwnerId, aiOpponentDataTargetIdArray, opponentAvoidanceDataArray,
-                                      overtakingSettingsBlobContainer, ref followSpeedCandidates, entitiesCount);
+            // Fill overtaking candidate buffer from each chunk of the owner's target data
+            for (int i = 0; i < OpponentChunks.Length; i++)
+            {
+               var ownerChunk = OpponentChunks[i];
+               if (ownerChunk.GetSharedComponentIndex(AiOpponentDataOwnerIdTypeRO) == aiOpponentDataOwnerIdIndex)
+               {
+                  FillFollowSpeedCandidates(aiOpponentDataOwnerId, ownerChunk.GetNativeArray(ref AiOpponentDataTargetIdTypeRO), ownerChunk.GetNativeArray(ref AiOpponentAvoidanceDataTypeRO),
+                                            overtakingSettingsBlobContainer, ref followSpeedCandidates, ownerChunk.Count);
+               }
+            }
             
             // Get owner bound
             var ownerHalfWidth = aiBound.value.Extents.x * 0.5f;
@@ -313,8 +333,8 @@ namespace Drasario.GCU3.Ai.DOTS
                aiOpponentFollowSpeed.useFollowSpeed = false;
             }
             
-            // Chunks run in parallel and each writes to its owner entity. Two chunks with the same
-            // owner in one pass would write the same component.
+            // Chunks run in parallel and each writes to its owner entity; only the first chunk of
+            // each owner gets here, so no two write the same component.
             AiOpponentFollowSpeedFromEntityRW[nullEntity] = aiOpponentFollowSpeed;
 
             // The list uses Allocator.Temp and is freed here before the job returns.
