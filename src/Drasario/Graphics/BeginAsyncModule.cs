@@ -70,17 +70,17 @@ namespace Drasario.Graphics
             }
 
             var newCommandBuffer = CommandBufferDataPool.GetCommandBuffer(commandBufferDataPool, _commandBufferData);
+            if (newCommandBuffer == null)
+            {
+                return ByPassInternal(ref context, commandBufferDataPool, ref moduleParams, inputs, ref outputs);
+            }
+
             // Cleared before reuse so commands from the previous frame are not replayed.
             newCommandBuffer.Clear();
             if (UnityEngine.SystemInfo.supportsAsyncCompute)
             {
                 _commandBufferData.executionFlags = CommandBufferExecutionFlags.AsyncCompute;
                 newCommandBuffer.SetExecutionFlags(CommandBufferExecutionFlags.AsyncCompute);
-            }
-
-            if (newCommandBuffer == null)
-            {
-                return ByPassInternal(ref context, commandBufferDataPool, ref moduleParams, inputs, ref outputs);
             }
 
             // Create the fence at the end of the previous command buffer
