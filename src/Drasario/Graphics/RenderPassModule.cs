@@ -188,9 +188,9 @@ namespace Drasario.Graphics
                 // The full-resolution flag is returned but not used here.
                 RenderTextureResolutionHandler.GetResolution(_antiAliasingQuality, _resolutionScaling, _useDynamicScale, null, _useCameraSize, _cameraSizeScale, moduleParams.camera, _width, _height, out width, out height, out currentFrameIsRenderingAtFullResNotUpscaled);
                 useDynamicScale = _useDynamicScale;
+                // With MSAA off this is always 1.
+                msaa = _enableMSAA ? _antiAliasingQuality.GetMSAASamplesCount(moduleParams.camera) : 1;
             }
-            // Overrides any sample count taken from the inputs, so with MSAA off this is always 1.
-            msaa = _enableMSAA ? _antiAliasingQuality.GetMSAASamplesCount(moduleParams.camera) : 1;
 
             // Zero is left when no input texture is connected and the dimensions are not
             // configured.
