@@ -725,13 +725,13 @@ namespace Drasario.RacingLine.DOTS {
 
 		/// <summary>
 		/// The fallback is 1.0 when baked data is missing. When baked data exists, the value comes
-		/// from curvatureRadiusArray.
+		/// from signCoefArray.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public float GetCurvatureRadiusSignCoefFromZoneIndex(int zoneIndex) {
 			if ( this._racingLineBakedDataBlobReference.IsCreated ) {
 				return this._racingLineBakedDataBlobReference.Value.zonesBakedData
-					.curvatureRadiusArray[zoneIndex];
+					.signCoefArray[zoneIndex];
 			}
 
 			return 1.0f;
