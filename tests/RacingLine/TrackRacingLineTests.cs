@@ -2,6 +2,9 @@ using System;
 using Drasario.Player;
 using Drasario.RacingLine;
 using Drasario.RacingLine.DOTS;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -60,6 +63,36 @@ namespace Drasario.Tests.RacingLine
             var halfBack = RacingLineRegistrationData.FIRST.ShiftByNodeAndRatio(0, 0.5f, 10);
             Assert.Equal(9, halfBack.linkId.value);
             Assert.Equal(0.5f, halfBack.longitudinalRegistration, 3);
+        }
+
+        // The racing line's data cache gives its clients (the live ranking, the racing line's mesh) each racer's
+        // crossed distance, in metres: the traveled distance that the racing line's initialization sets (12 m past
+        // the start), not the offset of its normalized distance.
+        [Fact]
+        public void DataCacheGivesTheTraveledDistanceAsCrossedDistance()
+        {
+            using var world = new World("racing line cache");
+            var cacheSystem = world.GetOrCreateSystemManaged<RacingLineDataCacheSystem>();
+            var entityManager = world.EntityManager;
+            Entity car = entityManager.CreateEntity();
+            entityManager.AddComponentData(car, new LocalToWorld { Value = float4x4.identity });
+            entityManager.AddComponentData(car, new Drasario.RacingLine.DOTS.RacingLineContainer());
+            entityManager.AddComponentData(car, new RacingLineRegistration { value = RacingLineRegistrationData.FIRST });
+#pragma warning disable CS0618
+            entityManager.AddComponentData(car, new RacingLineTraveledDistance { value = 12f });
+#pragma warning restore CS0618
+            entityManager.AddComponentData(car, new RacingLineNormalizedTraveledDistance { normalizedDistance = 0.25f, offset = 0.25f });
+            entityManager.AddComponentData(car, new RacingLineLap());
+            entityManager.AddComponentData(car, new RacingLineWrongWayStatus());
+            entityManager.AddComponentData(car, new RacingLineLateralDeviation());
+            entityManager.AddComponentData(car, new RacingLineRouteStatus());
+            entityManager.AddComponentData(car, new CrossedCheckpoint());
+
+            cacheSystem.Update();
+
+            Assert.True(cacheSystem.TryGetMostRecentFrameRacingLineUserData(car, out var data));
+            Assert.Equal(12f, data.crossedDistance);
+            Assert.Equal(0.25f, data.normalizedDistance);
         }
     }
 }

@@ -301,7 +301,7 @@ namespace Drasario.RacingLine.DOTS
                     position: position,
                     racingLineContainerId: racingLine.ContainerId,
                     racingLineRegistrationData: racingLineRegistration.value,
-                    crossedDistance: racingLineNormalizedTraveledDistance.offset,
+                    crossedDistance: racingLineTraveledDistance.value,
                     normalizedDistance: racingLineNormalizedTraveledDistance.normalizedDistance,
                     rankingNormalizedDistance: racingLineNormalizedTraveledDistance.rankingNormalizedDistance,
                     lapIndex: racingLineLap.CurrentLapIndex,
