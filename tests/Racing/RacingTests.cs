@@ -4,6 +4,11 @@ using Drasario.Racing.Actor.VehicleActor;
 using Drasario.Racing.CinemachineCamera;
 using Drasario.Racing.Game;
 using Drasario.Racing.Markers;
+using Drasario.Racing.RacingLine;
+using Drasario.RacingLine;
+using Drasario.RacingLine.DOTS;
+using Unity.Collections;
+using Unity.Entities;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -135,6 +140,47 @@ namespace Drasario.Tests.Racing
             Engine.RunFrame();
 
             Assert.False(countDown.UpdateCountDown());
+        }
+
+        // The racing line's mesh on Track France, its images 1 m long every 1.5 m: once the car has crossed two and a
+        // half periods since the mesh began, the first image lies in the third slot, the two slots passed being reset.
+        [Fact]
+        public void RacingLineMeshTurnsItsImageSlotsAsTheCarDrives()
+        {
+            Engine.Reset();
+            Engine.Build(TrackFrance.Build);
+            Assert.True(RacingLineComponentHelpers.TryGetRacingLineContainerFromScene(false, out RacingLineDataContainer container));
+            var racingLine = new Drasario.RacingLine.DOTS.RacingLine(container);
+            var parameters = new RacingLineRegistrationParameters(new GateLinkEligibilityParameters(true, 50f, 50f, true, true, true, 1f, 17f, -3f), RouteEligibilityParameters.NULL);
+            Assert.True(RacingLineRegistrationRequests.TryRegisterOnRacingLine(TrackFrance.Offset(0, 5f, 3f), racingLine, parameters, out var registration));
+            var options = ScriptableObject.CreateInstance<RacingLineDrawOptions>();
+            var settings = new RacingLineMeshDrawSettings(options);
+            int images = settings.ImagesSettings.ImagesCount;
+            var car = new Entity { Index = 1, Version = 1 };
+            var cache = new NativeParallelHashMap<Entity, RacingLineDataCacheSystem.RacingLineUserData>(1, Allocator.Persistent);
+            var job = new ComputeRacingLineMeshDataJob
+            {
+                DynamicsEntity = car, DataBuffer = cache, DrawSettings = settings, RacingLine = racingLine, TimeStep = 0.02f,
+                InitialLength = 100f, PreviousFirstImageIndex = -1,
+                RacingLineMeshTopologyData = new RacingLineMeshTopologyData(images * 2 + 1, 8),
+                RacingLineMeshData = new RacingLineMeshData(new Vector3[images * 4], new Color[images * 4], images),
+            };
+
+            // The job starts from the drawing data that the frame before left.
+            foreach (float crossed in new[] { 100f, 103.75f, 103.75f })
+            {
+                cache[car] = new RacingLineDataCacheSystem.RacingLineUserData(registration.RegisteredPosition, container.Id, registration.racingLineRegistrationData,
+                    crossed, 0f, 0f, 0, false, false, 0f, CheckpointId.NULL_ID, CheckpointId.NULL_ID, RacingLineRouteStatus.NULL);
+                job.Execute();
+            }
+
+            Assert.True(job.RacingLineMeshTopologyData.drawingData[0].IsSuccess);
+            Assert.Equal(2, job.PreviousFirstImageIndex);
+            job.RacingLineMeshTopologyData.Dispose();
+            job.RacingLineMeshData.Dispose();
+            cache.Dispose();
+            settings.Dispose();
+            RacingLineDataContainersManager.Instance.DisposeRacingLineDataContainer(container.Id);
         }
     }
 }

@@ -232,7 +232,7 @@ namespace Drasario.Racing.RacingLine
             // is false.
             if (!shouldContinue)
             {
-                this.RacingLineMeshTopologyData.drawingData[0] = new RacingLinesDrawingData(this.RacingLineMeshTopologyData.requestDistances[0], racingLineUserData.crossedDistance, PreviousFirstImageIndex, false);
+                this.RacingLineMeshTopologyData.drawingData[0] = new RacingLinesDrawingData(InitialLength, racingLineUserData.crossedDistance, PreviousFirstImageIndex, false);
 
                 return;
             }
@@ -261,7 +261,7 @@ namespace Drasario.Racing.RacingLine
                 this.RacingLineMeshTopologyData,
                 ref DrawSettings);
             
-            this.RacingLineMeshTopologyData.drawingData[0] = new RacingLinesDrawingData(this.RacingLineMeshTopologyData.requestDistances[0], racingLineUserData.crossedDistance, PreviousFirstImageIndex, true);
+            this.RacingLineMeshTopologyData.drawingData[0] = new RacingLinesDrawingData(InitialLength, racingLineUserData.crossedDistance, PreviousFirstImageIndex, true);
         }
     }
 }

@@ -111,7 +111,7 @@ namespace Drasario.Racing.RacingLine
             var drawingData = racingLineMeshTopologyData.drawingData;
             var userCrossedDistance = drawingData[0].UserCrossedDistance;
             var firstImageIndex = (int)(FloatExtensions.Modulo(math.floor(math.abs(
-                userCrossedDistance - userCrossedDistance)
+                userCrossedDistance - drawingData[0].InitialLength)
                 / imagePeriod), imagesSettings.ImagesCount));
             
             ResetRacingLineMeshImageData(firstImageIndex, ref previousFirstImageIndex,
