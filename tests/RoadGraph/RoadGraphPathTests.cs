@@ -106,5 +106,21 @@ namespace Drasario.Tests.RoadGraph
             Assert.Equal(3, recorder.Paths[0].Arcs.Count);
             Assert.Equal(new[] { a0, a1, a2 }, recorder.Paths[0].Arcs.OrderBy(arc => arc.Index));
         }
+
+        [Fact]
+        public void ALoopFoundAgainOnTheSameFinderAndPathIsTheSameLoop()
+        {
+            var graph = new Graph();
+            RoadNode n0 = Node(graph, 0f, 0f), n1 = Node(graph, 40f, 0f), n2 = Node(graph, 20f, 40f);
+            RoadArc a0 = Arc(graph, n0, n1), a1 = Arc(graph, n1, n2), a2 = Arc(graph, n2, n0);
+
+            var finder = new ShortestLoopFinder<RoadNode, RoadArc>(graph);
+            var path = new Path<RoadNode, RoadArc>();
+            SplineLocation location = SplineLocation.FromArcTime<RoadNode, RoadArc>(a0, 0.5f);
+            finder.FindLoop(location, path);
+            finder.FindLoop(location, path);
+
+            Assert.Equal(new[] { a0, a1, a2, a0 }, path.Arcs);
+        }
 }
 }

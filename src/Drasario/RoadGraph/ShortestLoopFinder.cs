@@ -32,6 +32,9 @@ namespace Drasario.RoadGraph
       // Reset so a path from an earlier search is not built when the end node is not reached.
       _loopSuccessful = false;
 
+      Clear();
+      path.Clear();
+
       // Start the visitor, this should find the shortest path
       Start(_startNode, StartingArcForcedDirection.None);
 
