@@ -98,6 +98,31 @@ namespace Drasario.Tests.Dtd
             Assert.Equal(new byte[] { 3, 1, 4 }, read.Data);
         }
 
+        private class Holder : ISerializable
+        {
+            public Holder Child;
+            public int Count;
+
+            public void Serialize(ISerializer serializer, byte parentDataVersion = 0)
+            {
+                serializer.Serialize(ref Count, "count");
+                SerializationHelpers.SerializeNullableObject(serializer, ref Child, "child");
+            }
+        }
+
+        [Fact]
+        public void ANullableObjectWrittenInBinaryIsReadBackIntoItsHolder()
+        {
+            var written = new Holder { Count = 1, Child = new Holder { Count = 7 } };
+            Assert.True(BinaryEncoder.SerializeAll(64, ref written, "holder", out byte[] bytes));
+
+            var read = new Holder();
+            Assert.True(BinaryDecoder.SerializeAll(bytes, ref read, "holder"));
+
+            Assert.Equal(7, read.Child.Count);
+            Assert.Null(read.Child.Child);
+        }
+
         [Fact]
         public void AFastJsonDecoderThatFailedOnMalformedDataReadsTheNextDocument()
         {

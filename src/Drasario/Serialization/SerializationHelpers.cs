@@ -28,7 +28,7 @@ namespace Drasario.Serialization
             val = (t)Enum.ToObject(typeof(t), l);
         }
 
-        public static void SerializeNullableObject<t>(ISerializer serializer, t val, string key, byte parentDataVersion = 0) where t : ISerializable
+        public static void SerializeNullableObject<t>(ISerializer serializer, ref t val, string key, byte parentDataVersion = 0) where t : ISerializable, new()
         {
             // The absent flag goes first under the fixed key "null", so reading decides from it
             // whether an object follows.
@@ -36,6 +36,8 @@ namespace Drasario.Serialization
             serializer.Serialize(ref leftNull, "null");
             if(leftNull == false)
             {
+                if(val == null)
+                    val = new t();
                 serializer.SerializeObject<t>(ref val, key, 0);
             }
         }
