@@ -123,6 +123,40 @@ namespace Drasario.Tests.Dtd
             Assert.Null(read.Child.Child);
         }
 
+        private class Step : ISerializable
+        {
+            public float Time;
+
+            public void Serialize(ISerializer serializer, byte parentDataVersion = 0)
+            {
+                // As a ghost's time step: data older than version 1 has no time; writing always has it.
+                if (parentDataVersion >= 1 || serializer.IsWriting())
+                    serializer.Serialize(ref Time, "time");
+            }
+        }
+
+        private class StepHolder : ISerializable
+        {
+            public Step Step;
+
+            public void Serialize(ISerializer serializer, byte parentDataVersion = 0)
+            {
+                SerializationHelpers.SerializeNullableObject(serializer, ref Step, "step", parentDataVersion);
+            }
+        }
+
+        [Fact]
+        public void ANullableObjectIsReadAtItsParentsDataVersion()
+        {
+            var written = new StepHolder { Step = new Step { Time = 2.5f } };
+            Assert.True(BinaryEncoder.SerializeAll(64, ref written, "holder", out byte[] bytes, 1));
+
+            var read = new StepHolder();
+            Assert.True(BinaryDecoder.SerializeAll(bytes, ref read, "holder", 1));
+
+            Assert.Equal(2.5f, read.Step.Time);
+        }
+
         [Fact]
         public void AFastJsonDecoderThatFailedOnMalformedDataReadsTheNextDocument()
         {

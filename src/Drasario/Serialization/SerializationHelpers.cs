@@ -38,7 +38,7 @@ namespace Drasario.Serialization
             {
                 if(val == null)
                     val = new t();
-                serializer.SerializeObject<t>(ref val, key, 0);
+                serializer.SerializeObject<t>(ref val, key, parentDataVersion);
             }
         }
     }
