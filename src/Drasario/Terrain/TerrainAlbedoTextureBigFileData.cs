@@ -44,7 +44,7 @@ namespace Drasario.Terrain
 
         protected override BCnCompresser.CompressionFormat GetTextureCompressionFormat()
         {
-            return BCnCompresser.CompressionFormat.BC3_SRGB_RGBA_8Bit;
+            return BCnCompresser.CompressionFormat.BC7;
         }
 
         /// <summary>
