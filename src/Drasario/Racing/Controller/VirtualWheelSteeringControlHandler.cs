@@ -170,14 +170,14 @@ namespace Drasario.Racing.Controller
         protected override bool TryUpdate(Speed vehicleSpeed)
         {
             if (!IsSteeringHandlerEnabled) { return false; }
-            // While no finger is steering, the last position is kept and no new position is
-            // computed.
+            // While no finger is steering, the input stays at the zero that EndSteering left, and
+            // the position is computed from it, so the wheel recentres.
             if (_touchSteeringActive)
             {
                 _rawInput = RetrieveRawInput();
                 _rawInput = GetDeviceRollSensitivityFromCurve(_rawInput, _virtualSteeringSensitivityRatio, vehicleSpeed);
-                _steeringPosition = _controllerSteeringStrategy.ComputeSteeringPosition(_rawInput, SteeringPosition, vehicleSpeed, GetDeviceSensitivity());
             }
+            _steeringPosition = _controllerSteeringStrategy.ComputeSteeringPosition(_rawInput, SteeringPosition, vehicleSpeed, GetDeviceSensitivity());
 
             return _steeringPosition != 0.0f;
         }
