@@ -4,6 +4,7 @@ using UnityEngine.InputSystem.LowLevel;
 using Unity.Mathematics;
 using System.Collections.Generic;
 using Drasario.Core;
+using Drasario.Core.Inputs;
 using Drasario.Common;
 using Drasario.Vehicle;
 using Drasario.Racing.Actor.VehicleActor;
@@ -134,7 +135,7 @@ namespace Drasario.Racing.Controller
         {
             float inputSteering = rawInput;
             
-            float deviceRoll = ControlHandlerHelper.RetrieveFloatValue(_steeringActions);
+            float deviceRoll = TouchDeviceInputManager.GetDeviceRoll();
             deviceRoll = GetDeviceRollSensitivityFromCurve(deviceRoll);
             
             // Clamped because stick input plus tilt can exceed the steering range, for example 0.8
