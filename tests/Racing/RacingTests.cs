@@ -17,7 +17,7 @@ namespace Drasario.Tests.Racing
 {
     /// <summary>
     /// The racing part's own rules: a racing camera's pause, the roundabout checkpoint sequence, an actor's decals and
-    /// build parameters, and the start countdown's pause.
+    /// build parameters, the start countdown's pause, and a racer's progression step written and read back.
     /// </summary>
     [Collection("Engine")]
     public class RacingTests
@@ -181,6 +181,25 @@ namespace Drasario.Tests.Racing
             cache.Dispose();
             settings.Dispose();
             RacingLineDataContainersManager.Instance.DisposeRacingLineDataContainer(container.Id);
+        }
+
+        // A racer's progression step written past the start line and the first checkpoint reads back with both
+        // crossings.
+        [Fact]
+        public void RacerProgressionStepReadBackKeepsItsCrossings()
+        {
+            var step = new RacerProgressionStep();
+            step.Initialize();
+            step.CrossedStartingLine = true;
+            step.CrossedFirstNonStartCheckpoint = true;
+            Assert.True(Drasario.Serialization.BinaryEncoder.SerializeAll(256, ref step, "Step", out byte[] bytes));
+
+            var read = new RacerProgressionStep();
+            read.Initialize();
+            Assert.True(Drasario.Serialization.BinaryDecoder.SerializeAll(bytes, ref read, "Step"));
+
+            Assert.True(read.CrossedStartingLine);
+            Assert.True(read.CrossedFirstNonStartCheckpoint);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace Drasario.Racing.Markers
     {
 
         //Members
-        private const byte CURRENT_VERSION = 1;
+        private const byte CURRENT_VERSION = 2;
 
         private byte _serializedVersion;
         private bool _isInitialized;
@@ -132,6 +132,8 @@ namespace Drasario.Racing.Markers
         {
             // The version is read or written first because the fields after it depend on its
             // value.
+            if (serializer.IsWriting())
+                _serializedVersion = CURRENT_VERSION;
             serializer.Serialize(ref _serializedVersion, "v");
             serializer.Serialize(ref _deltaTime, "DeltaTime");
             serializer.Serialize(ref _time, "Time");
