@@ -166,12 +166,12 @@ namespace Drasario.Racing.Actor.VehicleActor
         /// The provider fills the preload lists through this handler, so it must run before they
         /// load.
         /// </summary>
-        private void StartToPreloadResources()
+        private async void StartToPreloadResources()
         {
             // Find the preloading data;
             if (_partsResourcesProvider != null && _vehicleSaveData != null)
             {
-                _partsResourcesProvider.FindResourcesToPreloadFromSaveData(_vehicleSaveData, this, true);
+                await _partsResourcesProvider.FindResourcesToPreloadFromSaveData(_vehicleSaveData, this, true);
             }
 
             if (_partsPreLoadingData != null)

@@ -54,10 +54,10 @@ namespace Drasario.Racing.Actor.VehicleActor
         /// <summary>
         /// Parses the parts of the saveData and stores in the handler the resources and animations to preload.
         /// </summary>
-        public async void FindResourcesToPreloadFromSaveData(VehicleSaveData vehicleSaveData, VehicleActorPartsResourcesHandler partsResourcesHandler, bool setRandomPartsIfNoPartsInData = false)
+        public async Task FindResourcesToPreloadFromSaveData(VehicleSaveData vehicleSaveData, VehicleActorPartsResourcesHandler partsResourcesHandler, bool setRandomPartsIfNoPartsInData = false)
         {
-            // This is async void, so callers cannot await it or catch its exceptions, and the
-            // handler may still be gaining entries after the call returns.
+            // The handler may still be gaining entries until the returned task completes, so the
+            // caller awaits it before loading what it holds.
             VehiclePartTypeCatalog vehiclePartTypeCatalog = DatabaseManager.Instance.GetCatalog<VehiclePartTypeCatalog>();
             VehiclePartTypeCatalogData partTypeCatalogData = vehiclePartTypeCatalog.Data;
             List<VehiclePartSaveData> partsData = vehicleSaveData.PartsData;
@@ -153,8 +153,7 @@ namespace Drasario.Racing.Actor.VehicleActor
 
                                     default:
                                         // Any slot status other than the two handled here throws,
-                                        // and because the method is async void that exception
-                                        // cannot be caught by the caller.
+                                        // faulting the returned task.
                                         throw new System.NotImplementedException();
                                 }
                             }
