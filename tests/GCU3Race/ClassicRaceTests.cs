@@ -21,8 +21,8 @@ namespace Drasario.Tests.GCU3Race
     /// settings on the race's grid, each car's front on its own start spot, the user's on the last (opponents + players - 1),
     /// on the track's network, deformed and closed; the countdown's GO rumbles the user's gamepad through the game's
     /// vibration controller on the user's car; the opponents, driven by the game's AI, leave the grid at speed; the user
-    /// drives round the loop (the game's steering assistance steering), past the three checkpoints to the finish; the end
-    /// menu's results, then the title screen again.
+    /// drives round the loop (the game's steering assistance steering), past the three checkpoints to the finish, which a
+    /// distance objective counts in metres and a finished-races objective as one race; the end menu's results, then the title screen again.
     /// </summary>
     [Collection("Engine")]
     public class ClassicRaceTests
@@ -72,6 +72,22 @@ namespace Drasario.Tests.GCU3Race
             foreach (VehicleActor car in cars)
                 if (car != user) Assert.True(car.DataModule.Speed.ToUnit(Drasario.Core.SpeedUnit.KMH) > 30f);
 
+            // A distance objective (a Game Center achievement of 1000 m whose requirement is the racing distance one)
+            // follows the race: at its finish it counts the metres the user has driven (some 800 from the grid); a
+            // finished-races objective of 5 races counts it as one.
+            Drasario.Common.Objectives.GameCenterAchievement Objective(double count, Drasario.Game.Objectives.Requirements.IBaseRequirement requirement)
+            {
+                var achievement = new Drasario.Common.Objectives.GameCenterAchievement(Drasario.Player.SceneFile.Set(new Drasario.Common.Objectives.GameCenterAchievementDescription(),
+                    ("_objectiveCount", count), ("_requirementValidator", Drasario.Player.SceneFile.Set(new Drasario.Game.Objectives.Requirements.RequirementValidator(),
+                        ("_requirementsRoot", requirement)))), 0, new Drasario.Common.Social.DefaultSocialPlatformProvider());
+                achievement.Initialize();
+                achievement.Enable();
+                return achievement;
+            }
+            var objective = Objective(1000.0, new Drasario.Racing.Objectives.Requirements.DistanceRequirement());
+            var races = Objective(5.0, new Drasario.Racing.Objectives.Requirements.FinishRaceRequirement());
+            double metres = 0;
+
             // The drive (the race's lines of player/input/race-drive.txt, from here): the game's steering assistance steers
             // the user's car round the loop under the accelerate the user gives; the race's own events report the three
             // checkpoints and the finish.
@@ -91,6 +107,15 @@ namespace Drasario.Tests.GCU3Race
                 RacerProgression.NewLapEvent -= onMarker;
             }
             Assert.Equal(new[] { 1, 2, 3 }, markers.FindAll(data => !data.isEnd).ConvertAll(data => data.markerIndex));
+            Assert.True(run.RunUntil(() => objective.TryRetrieveProgression(default, out metres) && metres > 0, 600));
+            Assert.InRange(metres, 400, user.DynamicsModule.Distance + 1);
+            Assert.True(races.TryRetrieveProgression(default, out double finished));
+            Assert.Equal(1.0, finished, 3);
+            foreach (var achievement in new[] { objective, races })
+            {
+                achievement.Disable();
+                achievement.Delete();
+            }
 
             // The file's end: past the across-the-line menu, the end menu's results rank the ten racers in order, the
             // user's row with its time; its continue, then the free race end menu's TITLE SCREEN (confirmed).

@@ -5,7 +5,7 @@ using Drasario.Game.Objectives.Runtime;
 namespace Drasario.Racing.Objectives.Requirements
 {
     /// <summary>
-    /// Editor entry. The runtime side adds one integer progress point per qualifying race.
+    /// Editor entry. The runtime side adds the player's driven distance as float progress.
     /// </summary>
     [MenuPath("Objectives requirements/Racing/Distance requirement")]
     public class DistanceRequirement : IBaseRequirement

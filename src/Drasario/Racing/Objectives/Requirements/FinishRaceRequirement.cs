@@ -5,7 +5,7 @@ using Drasario.Game.Objectives.Runtime;
 namespace Drasario.Racing.Objectives.Requirements
 {
     /// <summary>
-    /// Editor entry. The runtime side adds the player's driven distance as float progress.
+    /// Editor entry. The runtime side adds one integer progress point per qualifying race.
     /// </summary>
     [MenuPath("Objectives requirements/Racing/Finish race requirement")]
     public class FinishRaceRequirement : IBaseRequirement

@@ -1,14 +1,12 @@
 using Drasario.Common;
 using static Drasario.Game.Objectives.ObjectivesLoggerTag;
 using Drasario.Game.Objectives.Runtime;
-using Drasario.Racing.Actor.VehicleActor;
-using Drasario.Racing.Racer;
 
 namespace Drasario.Racing.Objectives.Requirements
 {
     /// <summary>
-    /// At race end, if the condition holds, adds the race player's dynamics distance to float
-    /// progress. Give-ups are not excluded here.
+    /// Adds 1 to integer progress for each race that ends without a give-up while the condition
+    /// holds.
     /// </summary>
     public class FinishRacesRuntimeRequirement : IRacingRuntimeRequirement<FinishRaceRequirement>
     {
@@ -17,23 +15,15 @@ namespace Drasario.Racing.Objectives.Requirements
         {
         }
 
+        /// <summary>
+        /// Give-ups never count. The condition is checked only at race end.
+        /// </summary>
         protected override void OnRaceFinished(bool playerGaveUp, float raceTime)
         {
-            if (Requirement.ConditionValidator.Evaluate())
-            {
-                // Only the first RacePlayer racer is counted; a race with no player logs a warning
-                // and adds nothing.
-                IRacer player = GameMode.RacersManagementModule.GetFirstRacer(ActorType.RacePlayer);
-                if(player == null)
-                {
-                    IDrasarioLogger.LogWarning<RequirementsTag>($"There's no hero racer in the race mode !");
-                    return;
-                }
-                
-                float distance = player.VehicleActor.DynamicsModule.Distance;
-                Objective.AddProgressionFloat(this, distance);
-            }
-                
+            if(playerGaveUp)
+                return;
+            if(Requirement.ConditionValidator.Evaluate())
+                Objective.AddProgressionInt(this, 1);
         }
 
         public override void RetrieveStartingValues()
