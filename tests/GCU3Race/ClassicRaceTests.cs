@@ -151,6 +151,18 @@ namespace Drasario.Tests.GCU3Race
             Step("enter");
             Assert.False(intro.RaceCinematicIntro.gameObject.activeSelf);
             Assert.True(run.RunUntil(() => race.IsRaceStarted, 300));
+
+            // A countdown menu without a director hides the user's HUD, then shows it again and finishes on the next frame.
+            var hud = Object.FindObjectOfType<Drasario.GCU3.Race.UI.GCU3RaceHudMenu>();
+            Assert.True(hud.Enabled);
+            var menu = new GameObject("Countdown");
+            menu.SetActive(false);
+            var countdown = Drasario.Player.SceneFile.Set(menu.AddComponent<Drasario.GCU3.Race.UI.RaceCountDownMenu>(), ("_group", menu.AddComponent<CanvasGroup>()));
+            menu.SetActive(true);
+            bool finished = false;
+            countdown.Play(() => finished = true);
+            Engine.RunFrames(2);
+            Assert.True(finished && hud.Enabled);
             Assert.Empty(run.Exceptions);
         }
 

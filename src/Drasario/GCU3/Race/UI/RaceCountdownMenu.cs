@@ -70,8 +70,8 @@ namespace Drasario.GCU3.Race.UI
         }
 
         /// <summary>
-        /// async void: exceptions are not observed by the caller, and the callback runs only when a
-        /// director exists and has stopped.
+        /// async void: exceptions are not observed by the caller. With a director the callback runs once
+        /// it has stopped; without one, on the next frame.
         /// </summary>
         public async void Play(Action onCountdownFinishedAction)
         {
@@ -88,10 +88,16 @@ namespace Drasario.GCU3.Race.UI
                 // stops the countdown early.
                 await _countdownCompletionSource.Task;
                 _countdownCompletionSource = null;
-                Stop();
-                
-                onCountdownFinishedAction?.Invoke();
             }
+            else
+            {
+                // Nothing to count down: it finishes on the next frame, after the caller's started event.
+                await Task.Yield();
+            }
+
+            Stop();
+            
+            onCountdownFinishedAction?.Invoke();
         }
         
         private void Stop()
