@@ -302,6 +302,12 @@ namespace Drasario.Tests.GCU3UI
             Assert.True(run.RunUntil(() => workshop.DockedActor != null, 300));
             Assert.Equal(lightBody, (int)workshop.DockedActor.SaveData.PartsData.Single().CurrentPartUniqueID);
             Assert.Equal(car.PI, GCU3SaveStrategy.Instance.GetModule<GCU3PlayerSaveModule>().PlayerSaveData.Vehicles.Single().PI);
+
+            // A handle of the docked car's part opener grabbed and let go, as its trigger reports them.
+            var opener = workshop.DockedActor.GetComponent<Drasario.GCU3.Vehicles.PartsOpener.PartOpener>();
+            opener.OnHandleGrabed();
+            opener.OnHandleReleased(new Drasario.GCU3.Vehicles.PartsOpener.PartOpenerCommand(0f, 60f, UnityEngine.Vector3.up, opener.transform,
+                UnityEngine.Vector3.zero, Drasario.GCU3.Vehicles.PartsOpener.PartState.Closed, opener, 0.1f, 0.5f));
         }
     }
 }

@@ -229,13 +229,14 @@ namespace Drasario.GCU3.Vehicles.PartsOpener
         public void OnHandleGrabed()
         {
             // Camera free-look is blocked while a part is held and released again on let-go. It is
-            // keyed by this opener, so all triggers share one key.
-            _showCarCameraRig.AddFreeLookPreventer(this);
+            // keyed by this opener, so all triggers share one key. Without a show car camera rig there
+            // is no free-look to block.
+            _showCarCameraRig?.AddFreeLookPreventer(this);
         }
 
         public void OnHandleReleased(PartOpenerCommand partOpenerCommand)
         {
-            _showCarCameraRig.RemoveFreeLookPreventer(this);
+            _showCarCameraRig?.RemoveFreeLookPreventer(this);
             partOpenerCommand.ResetOffset();
         }
 
