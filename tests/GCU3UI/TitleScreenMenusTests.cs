@@ -129,6 +129,15 @@ namespace Drasario.Tests.GCU3UI
             Assert.Equal(0.9f, Volume(MusicVolume), 3);
             Assert.True(File.GetLastWriteTimeUtc(optionsSave) > savedBefore);
 
+            // The graphics mode selection (its prefab's menu) confirmed with Quality docked and Performance handheld: both saved.
+            var prefab = new GameObject("GraphicsModeSelectionMenu");
+            prefab.SetActive(false);
+            var modes = (GraphicsModeSelectionMenu)Drasario.Player.TitleScreen.HiddenMenu(prefab, typeof(GraphicsModeSelectionMenu).FullName);
+            ((OptionSelector)Drasario.Player.SceneFile.Get(modes, "_dockedGraphicsOptionSelector")).Initialize(new[] { "PERFORMANCE", "QUALITY" }, 1);
+            ((OptionSelector)Drasario.Player.SceneFile.Get(modes, "_handheldGraphicsOptionSelector")).Initialize(new[] { "PERFORMANCE", "BALANCED" }, 0);
+            modes.ValidateGraphicsOption();
+            Engine.RunFrames(10);
+
             // Next run: the save of the first is loaded and the volume applied before any menu opens.
             run.NextRun();
             Assert.Equal(0.9f, Volume(MusicVolume), 3);
@@ -137,7 +146,10 @@ namespace Drasario.Tests.GCU3UI
             Assert.Equal(GCU3UnitSystem.Imperial, saved.AccessibilitySaveData.CurrentUnitSystem);
             Assert.False(saved.ControlSaveData.EnableGamepadVibrations);
             Assert.Equal(0.05f, saved.ControlSaveData.RacingWheelSettings.SteeringDeadZone, 3);
-            Assert.Equal(preset - 1, GCU3SaveStrategy.Instance.GetModule<GCU3GraphicsSaveModule>().GraphicsSaveData.Preset.QualityPreset);
+            GCU3GraphicsSaveData graphics = GCU3SaveStrategy.Instance.GetModule<GCU3GraphicsSaveModule>().GraphicsSaveData;
+            Assert.Equal(preset - 1, graphics.Preset.QualityPreset);
+            Assert.Equal((Drasario.GCU3.Graphics.GCU3GraphicsPreset.GraphicsModeOption.Quality, Drasario.GCU3.Graphics.GCU3GraphicsPreset.GraphicsModeOption.Performance),
+                (graphics.GraphicsMode, graphics.HandheldGraphicsMode));
             Assert.Empty(run.Exceptions);
         }
 

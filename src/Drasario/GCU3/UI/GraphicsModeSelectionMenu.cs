@@ -78,9 +78,8 @@ namespace Drasario.GCU3.UI
         private async void SaveSelection(GCU3GraphicsPreset.GraphicsModeOption dockedGraphicsOption, GCU3GraphicsPreset.GraphicsModeOption handheldGraphicsOption)
         {
             GCU3GraphicsSaveModule graphicsSaveModule = GCU3SaveStrategy.Instance.GetModule<GCU3GraphicsSaveModule>();
-            // This writes only the docked choice to the graphics save data; the handheld value
-            // passed in is not stored by this method.
             graphicsSaveModule.GraphicsSaveData.GraphicsMode = dockedGraphicsOption;
+            graphicsSaveModule.GraphicsSaveData.HandheldGraphicsMode = handheldGraphicsOption;
 
             GCU3DisplayedElementsSaveModule displayedElementsSaveModule = GCU3SaveStrategy.Instance.GetModule<GCU3DisplayedElementsSaveModule>();
             // Marks the selection screen as already shown, in the same step as saving the choice.
