@@ -107,6 +107,11 @@ namespace Drasario.Tests.GCU3Race
                 RacerProgression.NewLapEvent -= onMarker;
             }
             Assert.Equal(new[] { 1, 2, 3 }, markers.FindAll(data => !data.isEnd).ConvertAll(data => data.markerIndex));
+            // The car's distance sensor reads the distance its dynamics travelled round the lap (some 800 m).
+            Assert.True(user.TryGetFirstModule(out Drasario.GCU3.Sensors.SensorsActorModule sensors));
+            var distance = sensors.RetrieveSensor(ScriptableObject.CreateInstance<Drasario.GCU3.Sensors.DistanceSensorAsset>());
+            Assert.Equal(user.DynamicsModule.Distance, distance.RetrieveValue());
+            Assert.True(distance.RetrieveValue() > 500f);
             Assert.True(run.RunUntil(() => objective.TryRetrieveProgression(default, out metres) && metres > 0, 600));
             Assert.InRange(metres, 400, user.DynamicsModule.Distance + 1);
             Assert.True(races.TryRetrieveProgression(default, out double finished));

@@ -6,7 +6,7 @@ using Drasario.GCU3.Sensors.Attributes;
 namespace Drasario.GCU3.Sensors
 {
     /// <summary>
-    /// Despite its name, this reports Dynamics.ElapsedTime, the same value as ElapsedTimeSensor.
+    /// Reads the distance travelled from the vehicle dynamics, or 0 when no vehicle is bound.
     /// </summary>
     [RegisterForAsset(typeof(DistanceSensorAsset), typeof(DistanceSensor))]
     public sealed class DistanceSensor : IVehicleDynamicsSensor<DistanceSensorAsset>
@@ -18,7 +18,7 @@ namespace Drasario.GCU3.Sensors
             if (VehicleDynamics == null || !VehicleDynamics.HasDynamics)
                 return 0;
 
-            return VehicleDynamics.Dynamics.ElapsedTime;
+            return VehicleDynamics.Dynamics.Distance;
         }
 
         #endregion
