@@ -59,5 +59,29 @@ namespace Drasario.Tests.Core
                 InputSystem.RemoveDevice(gamepad);
             }
         }
+
+        /// <summary>One player's lone mouse beside a keyboard is kept for playing; only a second mouse makes it fall back to the main device.</summary>
+        [Fact]
+        public void A_lone_mouse_beside_a_keyboard_is_kept_and_falls_back_to_the_main_device_beside_a_second_mouse()
+        {
+            Engine.Reset();
+            Drasario.GCU3.Inputs.GCU3InputManager manager = null;
+            Engine.Build(() => manager = new GameObject("Inputs").AddComponent<Drasario.GCU3.Inputs.GCU3InputManager>());
+            var keyboard = InputSystem.AddDevice<Keyboard>();
+            var mouse = InputSystem.AddDevice<Mouse>();
+            Mouse second = null;
+            try
+            {
+                Assert.Same(mouse, manager.FallbackMouseToMainDevice(mouse));
+                second = InputSystem.AddDevice<Mouse>();
+                Assert.Same(manager.MainDevice, manager.FallbackMouseToMainDevice(mouse));
+            }
+            finally
+            {
+                if (second != null) InputSystem.RemoveDevice(second);
+                InputSystem.RemoveDevice(mouse);
+                InputSystem.RemoveDevice(keyboard);
+            }
+        }
     }
 }

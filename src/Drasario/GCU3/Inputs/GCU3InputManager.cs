@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Utilities;
@@ -75,7 +76,7 @@ namespace Drasario.GCU3.Inputs
         /// </summary>
         public InputDevice FallbackMouseToMainDevice(InputDevice inputDevice, PlayerInput player = null)
         {
-            // Returns the device unchanged unless it is a mouse and more than one device is in
+            // Returns the device unchanged unless it is a mouse and more than one mouse is in
             // scope, in which case MainDevice is used instead.
             InputDevice fallbackResult = inputDevice;
             ReadOnlyArray<InputDevice> devices = player == null ? InputSystem.devices : player.devices;
@@ -86,7 +87,7 @@ namespace Drasario.GCU3.Inputs
             // "mouse" in any case is treated as a mouse.
             if (inputDevice.displayName.Contains("mouse", StringComparison.OrdinalIgnoreCase))
             {
-                if (devices.Count > 1) fallbackResult = MainDevice;
+                if (devices.Count(device => device.displayName.Contains("mouse", StringComparison.OrdinalIgnoreCase)) > 1) fallbackResult = MainDevice;
             }
 
             return fallbackResult;
