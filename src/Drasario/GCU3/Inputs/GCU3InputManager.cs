@@ -85,9 +85,10 @@ namespace Drasario.GCU3.Inputs
             if (inputDevice == null || inputDevice.displayName == null) return null;
             // Mouse detection goes by display name, so any device whose display name contains
             // "mouse" in any case is treated as a mouse.
-            if (inputDevice.displayName.Contains("mouse", StringComparison.OrdinalIgnoreCase))
+            static bool IsMouse(InputDevice device) => device.displayName.Contains("mouse", StringComparison.OrdinalIgnoreCase);
+            if (IsMouse(inputDevice))
             {
-                if (devices.Count(device => device.displayName.Contains("mouse", StringComparison.OrdinalIgnoreCase)) > 1) fallbackResult = MainDevice;
+                if (devices.Count(IsMouse) > 1) fallbackResult = MainDevice;
             }
 
             return fallbackResult;
