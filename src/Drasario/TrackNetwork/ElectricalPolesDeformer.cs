@@ -205,6 +205,8 @@ namespace Drasario.TrackNetwork
                 }
 
                 _cache[source] = cache;
+                // Resumed after this deform linked its cables; Block and Location may be another block's now.
+                return;
             }
             else if (cache == null)
             {
