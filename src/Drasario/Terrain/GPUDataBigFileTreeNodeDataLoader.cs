@@ -221,10 +221,10 @@ namespace Drasario.Terrain
                 return;
             }
 
-            // Normally only loaded nodes are released; when the whole terrain is unloading, nodes
-            // still loading are torn down as well.
+            // Normally only loaded nodes are released; when the whole terrain is unloading, or the
+            // load was cancelled, nodes still loading are torn down as well.
             bool unload = LoadState == DataLoadState.DataLoaded;
-            if (terrainLoader.IsTerrainUnloading)
+            if (terrainLoader.IsTerrainUnloading || (LoadState == DataLoadState.DataLoading && CancellationTokenSource.IsCancellationRequested))
             {
                 unload |= LoadState == DataLoadState.DataLoading;
             }
