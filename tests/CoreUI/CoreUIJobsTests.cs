@@ -279,6 +279,43 @@ namespace Drasario.Tests.CoreUI
             Assert.Same(tabs[0], group.GetCurrentTab());
         }
 
+        [Fact]
+        public void TabGroupRemovingATabBeforeTheSelectionKeepsTheSelectedTabShown()
+        {
+            Engine.Reset();
+            TabGroup group = null;
+            var tabs = new List<Tab>();
+            var pages = new List<GameObject>();
+            Engine.Build(() =>
+            {
+                var groupObject = new GameObject("Tabs");
+                for (int i = 0; i < 4; i++)
+                {
+                    var tab = new GameObject("Tab" + i).AddComponent<Tab>();
+                    tab.transform.SetParent(groupObject.transform);
+                    var page = new GameObject("Page" + i);
+                    page.SetActive(false);
+                    Set(tab, "_toggableObject", page);
+                    tabs.Add(tab);
+                    pages.Add(page);
+                }
+                group = groupObject.AddComponent<TabGroup>();
+                Set(group, "_staticTabList", new List<Tab> { tabs[0] });
+            });
+            Engine.RunFrame();
+            group.AddDynamicTabList(tabs.GetRange(1, 3));
+            group.SetCurrentTab(tabs[3]);
+            Tab announced = null;
+            group.TabSelected += (tab, index, isStart) => announced = tab;
+
+            group.RemoveDynamicTab(tabs[1]);
+
+            Assert.Same(tabs[3], group.GetCurrentTab());
+            Assert.Same(tabs[3], announced);
+            Assert.True(pages[3].activeSelf);
+            Assert.False(pages[2].activeSelf);
+        }
+
         static GeneratedAnimation SlideAnimation(string id, GeneratedAnimation.TriggerType trigger, float deltaX, float duration)
         {
             var property = new AnimatedProperty(AnimatedPropertyType.Position2D) { IsEnabled = true };

@@ -413,16 +413,19 @@ namespace Drasario.CoreUI
                 return;
             }
 
-            // When the removed tab sits at or before the selection, the selection moves back one,
-            // clamped to the list, before removal.
-            if (GetTabIndex(tab) <= _currentTabIndex)
+            int tabIndex = GetTabIndex(tab);
+            RuntimeTabList.Remove(tab);
+            // The removed tab leaves the group shown unselected.
+            tab.SetSelectionState(false, false);
+            tab.UnregisterTabGroup();
+
+            // When the removed tab sat at or before the selection, the selection moves back one,
+            // not below 0, and is applied to the tabs left.
+            if (tabIndex <= _currentTabIndex)
             {
-                SetCurrentTab(Mathf.Clamp(_currentTabIndex - 1, 0, TabCount - 1));
+                _currentTabIndex = Mathf.Max(_currentTabIndex - 1, 0);
                 UpdateSelection();
             }
-
-            RuntimeTabList.Remove(tab);
-            tab.UnregisterTabGroup();
         }
 
         public IEnumerator<Tab> GetEnumerator()
