@@ -36,13 +36,10 @@ namespace Drasario.GCU3.UI
         /// </summary>
         private void OnDestroy()
         {
-            // The handlers are detached only while the input manager instance still exists;
-            // otherwise the subscriptions stay on the static events.
-            if (BaseSceneSingleton<IInputManager, SingletonNotAutoCreatable>.HasInstance)
-            {
-                DIManager.OnDeviceAdded -= OnDeviceAdded;
-                DIManager.OnDeviceRemoved -= OnDeviceAdded;
-            }
+            // The device events are static, so the handlers are detached whatever else the
+            // scene unload has already destroyed.
+            DIManager.OnDeviceAdded -= OnDeviceAdded;
+            DIManager.OnDeviceRemoved -= OnDeviceAdded;
         }
 
         #endregion Unity Methods
