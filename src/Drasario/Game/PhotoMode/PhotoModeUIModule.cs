@@ -83,8 +83,9 @@ namespace Drasario.Game.PhotoMode
         private void OnObjectLoadDone(AsyncOperationHandle<GameObject> operationHandle)
         {
             operationHandle.Completed -= OnObjectLoadDone;
-            // If the load fails, no UI is built and PrefabInstantiated never fires.
-            if (operationHandle.Status == AsyncOperationStatus.Succeeded)
+            // If the load fails, or the module was disposed before it finished, no UI is built and
+            // PrefabInstantiated never fires.
+            if (operationHandle.Status == AsyncOperationStatus.Succeeded && _photoMode != null)
             {
                 GameObject photoModeUIManager = UnityEngine.Object.Instantiate(operationHandle.Result, _photoMode.UIRoot);
 
