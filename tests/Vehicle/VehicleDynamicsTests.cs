@@ -131,6 +131,28 @@ namespace Drasario.Tests.Vehicle
             Assert.Equal(-1.0f, acceleration.TimeTo150Kmph);
         }
 
+        // A car's collider takes the vehicle physics material of the dynamics manager: its friction and its restitution.
+        [Fact]
+        public void CarColliderTakesTheManagersFrictionAndRestitution()
+        {
+            UnityEngine.StandIn.Engine.Reset();
+            var manager = Drasario.Player.SceneFile.Set(new UnityEngine.GameObject("VehicleDynamicsManager").AddComponent<VehicleDynamicsManager>(),
+                ("_vehiclePhysicsMaterialFriction", 0.8f), ("_vehiclePhysicsMaterialRestitution", 0.1f));
+            try
+            {
+                var collider = (Unity.Physics.PhysicsCollider)typeof(CarCollider).GetMethod("CreateColliderComponent", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(new CarCollider(null), new object[] { Entity.Null, new UnityEngine.Bounds(UnityEngine.Vector3.zero, new UnityEngine.Vector3(2f, 1.2f, 4.5f)), false, true, true, true });
+                Unity.Physics.Material material = collider.Value.Value.GetMaterial(Unity.Physics.ColliderKey.Empty);
+                Assert.Equal(0.8f, material.Friction);
+                Assert.Equal(0.1f, material.Restitution);
+                collider.Value.Dispose();
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(manager.gameObject);
+            }
+        }
+
         // A car 10 m behind another at 100 km/h sits in its wake and drafts; a car 10 m ahead does
         // not.
         [Fact]

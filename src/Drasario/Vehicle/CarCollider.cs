@@ -144,7 +144,7 @@ namespace Drasario.Vehicle
             var material = new Material
             {
                 Friction = BaseSceneSingleton<VehicleDynamicsManager>.Instance.VehiclePhysicsMaterialFriction,
-                Restitution = BaseSceneSingleton<VehicleDynamicsManager>.Instance.VehiclePhysicsMaterialFriction,
+                Restitution = BaseSceneSingleton<VehicleDynamicsManager>.Instance.VehiclePhysicsMaterialRestitution,
                 CollisionResponse = CollisionResponsePolicy.Collide
             };
 
