@@ -72,6 +72,14 @@ namespace Drasario.Tests.GCU3Race
             foreach (VehicleActor car in cars)
                 if (car != user) Assert.True(car.DataModule.Speed.ToUnit(Drasario.Core.SpeedUnit.KMH) > 30f);
 
+            // An opponent's mass level changed during the race is applied at its dynamics' next export and kept there:
+            // a few frames later its dynamics weigh the new level's mass.
+            Drasario.Vehicle.Dynamics opponent = cars.Find(car => car != user).DynamicsModule.Dynamics;
+            float level = opponent.DynamicSettings.MassLevel + 1f;
+            opponent.DynamicSettings.MassLevel = level;
+            Engine.RunFrames(3);
+            Assert.Equal(opponent.DynamicsData.ComputeMass(level), opponent.Mass);
+
             // A distance objective (a Game Center achievement of 1000 m whose requirement is the racing distance one)
             // follows the race: at its finish it counts the metres the user has driven (some 800 from the grid); a
             // finished-races objective of 5 races counts it as one.

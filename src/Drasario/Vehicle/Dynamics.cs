@@ -2136,13 +2136,12 @@ namespace Drasario.Vehicle
         }
 
         /// <summary>
-        /// Runs after the export system's dependencies have completed. Pending dynamic settings are
-        /// applied first so they act on the state held before the overwrite, then the velocity
-        /// filter samples the outgoing velocity.
+        /// Runs after the export system's dependencies have completed. The velocity filter samples
+        /// the outgoing velocity, and pending dynamic settings are applied last, on the state just
+        /// read back, so the next import sends them.
         /// </summary>
         protected virtual void ExportUpdateSystemUpdateCallback(DynamicsExportUpdateSystem dynamicsExportUpdateSystem)
         {
-            UpdateCurDynamicSetting();
             _velocityFilter.AddValue(Velocity);
 
             // Overwrites the managed copies with the buffered results from the physics side, so
@@ -2157,6 +2156,7 @@ namespace Drasario.Vehicle
                                                                              out VehicleDynamicsInfosComponentData
                                                                                      bufferedDynamicsInfosComponentData);
             _nativeDynamicsInfos = bufferedDynamicsInfosComponentData.NativeVehicleDynamicsInfos;
+            UpdateCurDynamicSetting();
         }
 
         internal void SendCollisionEvent(CollisionEvent collisionEventArgs)
