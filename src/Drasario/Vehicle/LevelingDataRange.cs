@@ -381,6 +381,7 @@ namespace Drasario.Vehicle
         /// </summary>
         public bool TryDeserialize(Drasario.Serialization.SerializationReader reader, out bool isContentOutdated)
         {
+            long position = reader.BaseStream.Position;
             try
             {
                 // Fields are assigned one by one, so a throw part-way leaves the earlier fields
@@ -397,8 +398,8 @@ namespace Drasario.Vehicle
                 isContentOutdated = true;
                 try
                 {
-                    // Continues from wherever the reader stands after the failed read. Nothing
-                    // here moves the reader back.
+                    // Reads again from where the failed read started.
+                    reader.BaseStream.Position = position;
                     DeserializeOutdated(reader);
                 }
                 catch
