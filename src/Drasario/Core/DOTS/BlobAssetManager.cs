@@ -92,9 +92,6 @@ namespace Drasario.Core.DOTS
                     pair.Value.Dispose();
                 }
                 _blobAssetDatabaseDictionary.Clear();
-                // Sets the dictionary to null, so Register or lookups after Clear need Awake or
-                // the async rebuild to recreate it.
-                _blobAssetDatabaseDictionary = null;
             }
         }
         
