@@ -145,5 +145,15 @@ namespace Drasario.Tests.Common
 
             Assert.Equal(new Vector3(5f, 6f, 3f), (Vector3)vector);
         }
+
+        [Fact]
+        public void MemSetFillsEveryElementOfAnIntArray()
+        {
+            var array = new int[100];
+
+            Utils.MemSet(array, 7);
+
+            Assert.All(array, v => Assert.Equal(7, v));
+        }
     }
 }

@@ -798,11 +798,10 @@ namespace Drasario.Common
 		#endregion
 
 		/// <summary>
-		/// elemSize is in bytes per element. Buffer.BlockCopy works in bytes, so with the default
-		/// of 1 only the first 32 elements are filled for non-byte types unless the caller passes
-		/// the element's size. T must also be a primitive type, or BlockCopy throws.
+		/// elemSize is in bytes per element, as Buffer.BlockCopy works in bytes; the default of -1
+		/// takes the size of T. T must also be a primitive type, or BlockCopy throws.
 		/// </summary>
-		public static void MemSet<T>(T[] array, T value, int arrayLength = -1, int elemSize = 1) where T : struct
+		public static void MemSet<T>(T[] array, T value, int arrayLength = -1, int elemSize = -1) where T : struct
 		{
 			if (array == null)
 			{
@@ -816,6 +815,11 @@ namespace Drasario.Common
 			else if (arrayLength == 0)
 			{
 				return;
+			}
+
+			if (elemSize == -1)
+			{
+				elemSize = Unity.Collections.LowLevel.Unsafe.UnsafeUtility.SizeOf<T>();
 			}
 
 			int doubleSize = 32;
