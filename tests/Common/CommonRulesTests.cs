@@ -147,6 +147,15 @@ namespace Drasario.Tests.Common
         }
 
         [Fact]
+        public void ObscuredVector3EqualsAnotherHoldingTheSameValue()
+        {
+            var vector = new DtdObscuredVector3(1f, 2f, 3f);
+
+            Assert.True(vector.Equals(vector));
+            Assert.True(vector.Equals(new DtdObscuredVector3(1f, 2f, 3f)));
+        }
+
+        [Fact]
         public void MemSetFillsEveryElementOfAnIntArray()
         {
             var array = new int[100];

@@ -467,8 +467,12 @@ namespace Drasario.Common
 
         public override bool Equals(object other)
         {
-            // other is passed on unchanged, so comparing with another DtdObscuredVector3
-            // instance gives false; only a boxed Vector3 with equal components compares equal.
+            // Another DtdObscuredVector3 compares as operator == does; a boxed Vector3 compares
+            // equal when its components are.
+            if (other is DtdObscuredVector3 obscured)
+            {
+                return this == obscured;
+            }
             return this.InternalDecrypt().Equals(other);
         }
 
