@@ -1,5 +1,6 @@
 using Drasario.Ai.DOTS;
 using Drasario.Core.DOTS;
+using Drasario.Core.UI;
 using Unity.Entities;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -23,6 +24,16 @@ namespace Drasario.Tests.Core
 
             Assert.True(manager.TryGetBlobAssetReference(200, out BlobAssetReference<SteeringTargetSettingsBlob> _));
             manager.Clear();
+        }
+
+        [Fact]
+        public void FormattedNumberKeepsItsDecimal()
+        {
+            string text = new string(' ', 3);
+
+            NoAllocStringHelper.FormatNumber(ref text, 1.3f, 1);
+
+            Assert.Equal("1.3", text);
         }
     }
 }

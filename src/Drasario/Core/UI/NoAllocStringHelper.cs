@@ -117,9 +117,9 @@ namespace Drasario.Core.UI
             float floatPart = value - integerPart;
 
             float pow = Exp(10, nbDecimals);
-            // Truncates instead of rounding, and float error can drop the last digit: 0.3 * 10 may
-            // give 2.
-            int decimalPart = (int)(floatPart * pow);
+            // Truncates instead of rounding, once the float error (at most 2^-23 of the value and
+            // of the product) is added back, so 1.3 with 1 decimal gives 3, not 2.
+            int decimalPart = (int)(floatPart * pow + (Mathf.Abs(value) + 1f) * pow * 1.2e-7f);
 
             int nbIntegerDigits = ComputeNbDigits(integerPart);
             int nbDecimalDigits = Mathf.Clamp(nbDecimals, 0, BUFFER_SIZE);
