@@ -164,5 +164,14 @@ namespace Drasario.Tests.Common
 
             Assert.All(array, v => Assert.Equal(7, v));
         }
+
+        [Fact]
+        public void SignedAngleAcrossTheNegativeXAxisIsTheSmallOne()
+        {
+            Vector2 a = new Vector2(Mathf.Cos(170f * Mathf.Deg2Rad), Mathf.Sin(170f * Mathf.Deg2Rad));
+            Vector2 b = new Vector2(Mathf.Cos(-170f * Mathf.Deg2Rad), Mathf.Sin(-170f * Mathf.Deg2Rad));
+
+            Assert.Equal(20f, Vector2Extensions.GetSignedAngle(a, b), 3);
+        }
     }
 }

@@ -18,9 +18,9 @@ namespace Drasario.Common
 		/// <returns>The angle</returns>
 		public static float GetSignedAngle(Vector2 a, Vector2 b)
 		{
-			// The result is not wrapped, so it ranges over (-360, 360). Example: a at 170° and b
-			// at -170° gives -340, not 20.
-			return ((Mathf.Atan2(b.y, b.x) - Mathf.Atan2(a.y, a.x)) * Mathf.Rad2Deg);
+			// The result is wrapped to (-180, 180]. Example: a at 170° and b at -170° gives 20,
+			// not -340.
+			return Mathf.DeltaAngle(Mathf.Atan2(a.y, a.x) * Mathf.Rad2Deg, Mathf.Atan2(b.y, b.x) * Mathf.Rad2Deg);
 		}
 
 		public static Vector2 GetInverse(this Vector2 vector)
