@@ -205,5 +205,20 @@ namespace Drasario.Tests.Vehicle
             Assert.Equal(0.0f, cosSinPhysicalSlipAngle.x);
             Assert.Equal(0.0f, cosSinPhysicalSlipAngle.y);
         }
+
+        // The rewind overlay's debug recording started while the car is still replayed (Record)
+        // drives it in the handler's write mode, Input, and not in Record.
+        [Fact]
+        public void DebugRecordingStartedDuringAReplayDrivesTheCarInItsWriteMode()
+        {
+            var dynamics = new UnityEngine.GameObject("Car").AddComponent<CarDynamics>();
+            dynamics.SetControlMode(ControlMode.Record);
+            var handler = new Drasario.Vehicle.Record.DebugFrameDynamicsStepRecordHandler<Drasario.Common.Record.StepCircularList<Drasario.Vehicle.Record.CarDebugFrameDynamicsStep>>(
+                dynamics, ControlMode.Input, true, 4);
+
+            handler.Run();
+
+            Assert.Equal(ControlMode.Input, dynamics.ControlMode);
+        }
     }
 }

@@ -66,9 +66,6 @@ namespace Drasario.Vehicle.Record
 
             if (Write)
             {
-                // Remembers the mode in use while writing so Stop can restore it after a later
-                // replay.
-                _writeControlMode = _dynamics.ControlMode;
                 _dynamics.SetControlMode(_writeControlMode);
             }
             else
