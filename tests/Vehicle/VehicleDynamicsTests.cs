@@ -206,6 +206,23 @@ namespace Drasario.Tests.Vehicle
             Assert.Equal(0.0f, cosSinPhysicalSlipAngle.y);
         }
 
+        // A car spinning at 1 rad/s about its vertical axis, hit 2 m to its side, meets the
+        // contact at 2 m/s (7.2 km/h) along the normal, however still its centre is.
+        [Fact]
+        public void CollisionSpeedIsTakenAtTheContactPoint()
+        {
+            object car = new NativeVehicleDynamics { AngularVelocity = new float3(0f, 1f, 0f) };
+            typeof(NativeVehicleDynamics).GetMethod("SetLocalToWorld", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(car, new object[] { float4x4.identity });
+            object collision = new Drasario.Physics.DOTS.StatefulCollisionEvent(Entity.Null, Entity.Null, 0, 1, default, default, new float3(0f, 0f, 1f));
+            typeof(Drasario.Physics.DOTS.StatefulCollisionEvent).GetField("CollisionDetails", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(collision, new Drasario.Physics.DOTS.StatefulCollisionEvent.Details(1, 10f, new float3(2f, 0f, 0f)));
+
+            CollisionEventArgsHelper.FillFromStatefulCollisionEvent((Drasario.Physics.DOTS.StatefulCollisionEvent)collision, (NativeVehicleDynamics)car,
+                default, default, out Drasario.Physics.Dynamics.CollisionEventArgs args);
+
+            Assert.Equal(7.2f, args.NormalVelocityInKmph, 3);
+        }
+
         // The rewind overlay's debug recording started while the car is still replayed (Record)
         // drives it in the handler's write mode, Input, and not in Record.
         [Fact]

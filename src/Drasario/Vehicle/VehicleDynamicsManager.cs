@@ -724,12 +724,14 @@ namespace Drasario.Vehicle
             PhysicsMaterialExtraInfosComponentData otherEntityPhysicsMaterialExtraInfosComponentData, NativeVehicleDynamics otherNativeVehicleDynamics,
             out CollisionEventArgs collisionEventArgs)
         {
-            // Starts from default so that any field the fill call does not set is zeroed. Position
-            // is read from this freshly defaulted value when the arguments are evaluated.
+            // Starts from default so that any field the fill call does not set is zeroed. Both
+            // velocities are taken at the contact point of the event's details.
             collisionEventArgs = default;
+            statefulCollisionEvent.TryGetDetails(out StatefulCollisionEvent.Details details);
+            float3 localPosition = math.transform(nativeVehicleDynamics.WorldToLocal, details.AverageContactPointPosition);
             collisionEventArgs.FillFromStatefulCollisionEvent(statefulCollisionEvent, otherEntityPhysicsMaterialExtraInfosComponentData, nativeVehicleDynamics.EntityECS,
-                nativeVehicleDynamics.WorldToLocal, collisionEventArgs.Position, nativeVehicleDynamics.GetVelocityAtCollisionLocalPosition(collisionEventArgs.Position),
-                otherNativeVehicleDynamics.IsActive, otherNativeVehicleDynamics.GetVelocityAtCollisionLocalPosition(collisionEventArgs.Position),
+                nativeVehicleDynamics.WorldToLocal, localPosition, nativeVehicleDynamics.GetVelocityAtCollisionLocalPosition(localPosition),
+                otherNativeVehicleDynamics.IsActive, otherNativeVehicleDynamics.GetVelocityAtCollisionPosition(details.AverageContactPointPosition),
                 nativeVehicleDynamics.Velocity);
         }
     }
