@@ -55,6 +55,27 @@ namespace Drasario.Tests.GCU3Rest
             module.Delete();
         }
 
+        /// <summary>The player's car deleted before any update (its distance sensor never read) keeps the engine distance
+        /// its save had.</summary>
+        [Fact]
+        public void Player_car_deleted_before_any_update_keeps_its_saved_engine_distance()
+        {
+            RegisterForAssetAttribute.Initialize();
+            var car = new GameObject("Car").AddComponent<Drasario.Racing.Actor.VehicleActor.VehicleActor>();
+            var saveData = new Drasario.GCU3.Vehicle.GCU3VehicleSaveData { EngineDistance = 5000f };
+            Drasario.Player.SceneFile.Set(car, ("_saveData", saveData));
+            car.OnBeforeModulesCreated();
+            car.AddModule(new SensorsActorModule(car));
+            var data = new Drasario.GCU3.Actor.GCU3VehicleActorDataModule(car, true);
+            car.AddModule(data);
+
+            data.PreloadInitialize();
+            data.Delete();
+
+            Assert.Equal(5000f, saveData.EngineDistance);
+            Object.DestroyImmediate(car.gameObject);
+        }
+
         private sealed class Car : Drasario.Game.Actor.IActor { }
 
         private sealed class StepAsset : ScriptableSensorAsset { }

@@ -31,8 +31,8 @@ namespace Drasario.GCU3.Actor
         {
             if (_saveData != null)
             {
-                // The sensor's latest reading is stored as the new EngineDistance; InitialDistance
-                // keeps the value loaded at start.
+                // The sensor's latest reading (the loaded distance before any) is stored as the new
+                // EngineDistance; InitialDistance keeps the value loaded at start.
                 _saveData.EngineDistance = _totalDistance;
 
                 // Saving is skipped when no save strategy instance exists, for example during
@@ -58,6 +58,7 @@ namespace Drasario.GCU3.Actor
             {
                 _saveData = saveData;
                 _initialDistance = saveData.EngineDistance;
+                _totalDistance = _initialDistance;
                 _totalDistanceSensor = sensorsActorModule.RetrieveSensor(VehicleDynamicsBuiltInSensors.TotalDistance);
             }
         }
@@ -67,7 +68,7 @@ namespace Drasario.GCU3.Actor
             if (_totalDistanceSensor != null)
             {
                 // Read every update so Delete has a recent value; if Update never runs, the total
-                // stays 0 and 0 gets saved.
+                // stays the loaded distance and that gets saved.
                 _totalDistance = _totalDistanceSensor.RetrieveValue();
             }
         }
