@@ -214,6 +214,46 @@ namespace Drasario.Tests.GCU3Race
             Assert.Empty(run.Exceptions);
         }
 
+        /// <summary>The highway's distance back-on-track trigger, the user's car a few gates short of the start line
+        /// (lap 0) and its opponent just over it (lap 1), some 50 m apart on the loop: the gap counts the laps, so the user
+        /// is not put back on the track.</summary>
+        [Fact]
+        public void HighwayDistanceTriggerCountsTheLapsAcrossTheStartLine()
+        {
+            Engine.Reset();
+            Engine.Build(Drasario.Player.TrackFrance.Build);
+            Assert.True(Drasario.RacingLine.DOTS.RacingLineComponentHelpers.TryGetRacingLineContainerFromScene(false, out Drasario.RacingLine.DOTS.RacingLineDataContainer container));
+            var racingLine = new Drasario.RacingLine.DOTS.RacingLine(container);
+            var parameters = new Drasario.RacingLine.DOTS.RacingLineRegistrationParameters(new Drasario.RacingLine.DOTS.GateLinkEligibilityParameters(true, 50f, 50f, true, true, true, 1f, 17f, -3f),
+                Drasario.RacingLine.DOTS.RouteEligibilityParameters.NULL);
+            using var world = new Unity.Entities.World("Highway");
+            var em = world.EntityManager;
+            em.CreateSingleton(new Drasario.DOTS.FixedDeltaTimeComponentData { DeltaTime = 1f / 60f });
+            Unity.Entities.Entity Car(int gate, short lap)
+            {
+                Assert.True(Drasario.RacingLine.DOTS.RacingLineRegistrationRequests.TryRegisterOnRacingLine(Drasario.Player.TrackFrance.Offset(gate, 0f, 0f), racingLine, parameters, out var result));
+                Unity.Entities.Entity car = em.CreateEntity();
+                em.AddComponentData(car, new Drasario.RacingLine.DOTS.RacingLineRegistration { value = result.racingLineRegistrationData });
+                em.AddComponentData(car, new Drasario.RacingLine.DOTS.RacingLineLap { CurrentLapIndex = lap });
+                em.AddComponentData(car, new Drasario.RacingLine.DOTS.CrossedCheckpoint());
+                return car;
+            }
+            Unity.Entities.Entity opponent = Car(1, 1), user = Car(Drasario.Player.TrackFrance.Gates.Length - 2, 0);
+            em.AddComponent<Drasario.DOTS.ActivateTag>(user);
+            em.AddComponentData(user, new Drasario.GCU3.Dynamics.BackOnTrackExecutionContextComponentData());
+            em.AddComponentData(user, new Drasario.Vehicle.DOTS.CarDynamicsComponentData());
+            em.AddComponentData(user, new Drasario.Vehicle.DOTS.VehicleDynamicsComponentData());
+            em.AddComponentData(user, new Drasario.RacingLine.DOTS.RacingLineContainer { racingLine = racingLine });
+            new Drasario.GCU3.Catalogs.DistanceBackOnTrackTriggerHighwayData().AddComponentData(em, user, opponent);
+
+            world.CreateSystem<Drasario.GCU3.Dynamics.DistanceBackOnTrackTriggerHighwayUpdateSystem>().Update(world.Unmanaged);
+            em.CompleteAllTrackedJobs();
+
+            Assert.False(em.GetComponentData<Drasario.GCU3.Dynamics.BackOnTrackExecutionContextComponentData>(user).NativeBackOnTrackExecutionContext.IsBackOnTrackRequired);
+            Assert.Equal(0, em.GetComponentData<Drasario.RacingLine.DOTS.RacingLineLap>(user).CurrentLapIndex);
+            Drasario.RacingLine.DOTS.RacingLineDataContainersManager.Instance.DisposeRacingLineDataContainer(container.Id);
+        }
+
         private static void Step(string key)
         {
             Press(key);

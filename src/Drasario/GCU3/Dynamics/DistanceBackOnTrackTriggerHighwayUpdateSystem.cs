@@ -118,16 +118,16 @@ namespace Drasario.GCU3.Dynamics
 					opponentCrossedCheckpoint = CrossedCheckpointFromEntityRO[opponentEntity];
 					opponentRacingLineLap = RacingLineLapFromEntityRO[opponentEntity];
 
-					float playerNormalizedDistance = RacingLineHelpers.GetNormalizedDistance(playerRacingLineRegistration.value, racingLineContainer.racingLine);
-					float opponentNormalizedDistance = RacingLineHelpers.GetNormalizedDistance(opponentRacingLineRegistration.value, racingLineContainer.racingLine);
+					// Each car's lap counter is added, so the start line's wrap from 1 back to 0 is no gap.
+					float playerNormalizedDistance = racingLineLap.CurrentLapIndex + RacingLineHelpers.GetNormalizedDistance(playerRacingLineRegistration.value, racingLineContainer.racingLine);
+					float opponentNormalizedDistance = opponentRacingLineLap.CurrentLapIndex + RacingLineHelpers.GetNormalizedDistance(opponentRacingLineRegistration.value, racingLineContainer.racingLine);
 
 					// Positive means the player trails the opponent along the line, negative means
 					// the player leads. For example, 0.30 against 0.25 gives 0.05 behind.
 					float normalizedDistanceBehindOpponent = playerNormalizedDistance - opponentNormalizedDistance;
 					
 					// This scales the gap to metres by the main route length, so 0.05 on a 4000 m
-					// route is 200 m. The raw difference never accounts for the lap counter, so
-					// near the wrap point a small real gap can show as nearly a whole route.
+					// route is 200 m.
 					distanceBehindOpponentMetres = normalizedDistanceBehindOpponent * racingLineContainer.racingLine.GetMainRouteLength();
 				}
 				
