@@ -1,4 +1,4 @@
-using System.Reflection;
+using Drasario.Player;
 using Drasario.Streaming.BigFile;
 using Drasario.Terrain;
 using UnityEngine;
@@ -8,22 +8,17 @@ namespace Drasario.Tests.Terrain
 {
     public class GPUDataBigFileTreeNodeDataLoaderTests
     {
-        private static void Set(object target, string field, object value)
-        {
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
-        }
-
         [Fact]
         public void ACancelledLoadReleasesTheNodeAndClearsItsLoadingFlag()
         {
             var terrainLoader = new GameObject("Terrain").AddComponent<TerrainLoader>();
-            Set(terrainLoader, "_quadTreeCPUData", new TerrainLoader.QuadTreeCPUWriteGPUReadNodeGPUData[1]);
-            Set(terrainLoader, "_quadTreeCPUWriteGPUReadNodesData", new GraphicsBuffer(GraphicsBuffer.Target.Structured, 1, 64));
+            SceneFile.Set(terrainLoader, ("_quadTreeCPUData", new TerrainLoader.QuadTreeCPUWriteGPUReadNodeGPUData[1]),
+                ("_quadTreeCPUWriteGPUReadNodesData", new GraphicsBuffer(GraphicsBuffer.Target.Structured, 1, 64)));
             var bigFile = ScriptableObject.CreateInstance<TerrainBigFile>();
             bigFile.TerrainLoader = terrainLoader;
             var node = new TerrainBigFileQuadTreeNode();
             node.SetOwner(bigFile);
-            Set(node, "_nodeAbsoluteIndex", 0);
+            SceneFile.Set(node, ("_nodeAbsoluteIndex", 0));
 
             // No height to build the normal map from: the node misses a texture and its load is cancelled.
             node.GpuDataLoader.Load().Wait();
