@@ -187,17 +187,16 @@ namespace Drasario.Graphics
 
             // The sub-graph runs with a copy of the params pointing at its own data buffer.
             GraphicsModuleParams newModuleParams = moduleParams;
-            // The pointer escapes the fixed block, so this relies on the field staying at a stable
-            // address.
+            // The field stays pinned until the sub-graph is done with the pointer.
             fixed (GraphicsDataBuffer* buffer = &_graphicsDataBuffer)
             {
                 newModuleParams.graphicsDataBuffer = buffer;
+
+                // Must be set before Execute, because the In module reads it when the sub-graph runs.
+                _inModule.embeddedInputs = _inModuleData;
+
+                _framegraph.Execute(ref context, ref cullingParams, commandBufferDataPool, ref newModuleParams, _inputs, ref _outputs);
             }
-
-            // Must be set before Execute, because the In module reads it when the sub-graph runs.
-            _inModule.embeddedInputs = _inModuleData;
-
-            _framegraph.Execute(ref context, ref cullingParams, commandBufferDataPool, ref newModuleParams, _inputs, ref _outputs);
 
             // Changes the sub-graph made to the params are kept, but the outer data buffer pointer
             // is restored so outer data lookups still work.

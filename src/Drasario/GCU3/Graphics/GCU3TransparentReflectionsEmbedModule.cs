@@ -173,15 +173,14 @@ namespace Drasario.GCU3.Graphics
             GraphicsModuleParams localParams = moduleParams;
             fixed (GraphicsDataBuffer* buffer = &dataBuffer)
             {
-                // The pointer is stored after the fixed block ends; this holds only while
-                // dataBuffer stays in place in memory.
+                // dataBuffer stays pinned until the inner graph is done with the pointer.
                 localParams.graphicsDataBuffer = buffer;
-            }
 
-            // Set before Execute, since the In module reads these values when the inner graph runs
-            // it.
-            inModule.embeddedInputs = _inModuleData;
-            _framegraph.Execute(ref context, ref cullingParams, commandBufferDataPool, ref localParams, _inputs, ref _outputs);
+                // Set before Execute, since the In module reads these values when the inner graph runs
+                // it.
+                inModule.embeddedInputs = _inModuleData;
+                _framegraph.Execute(ref context, ref cullingParams, commandBufferDataPool, ref localParams, _inputs, ref _outputs);
+            }
 
             var originalDataBuffer = moduleParams.graphicsDataBuffer;
 
