@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Drasario.Common;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -74,6 +75,13 @@ namespace Drasario.Graphics
         /// initialized.
         /// </summary>
         static ComputeKernel _bitonicSortIndirect;
+
+        /// <summary>
+        /// Padded copies for sorts recorded into a command buffer, one per padded length and shared by
+        /// the sorts of that length, whose recorded commands run in order. They are used only when the
+        /// command buffer executes, so they stay alive until Clear.
+        /// </summary>
+        static readonly Dictionary<int, ComputeBuffer> _recordedCopyBuffers = new Dictionary<int, ComputeBuffer>();
 
         /// <summary>
         /// Init must be called before sorting calls.
@@ -207,6 +215,9 @@ namespace Drasario.Graphics
                 IDrasarioLogger.LogError<GraphicsLogTag>(nameof(BitonicGPUSort), $"{dataType.Name} is not supported !");
                 return;
             }
+
+            foreach (var copyBuffer in _recordedCopyBuffers.Values) copyBuffer.Release();
+            _recordedCopyBuffers.Clear();
         }
 
         /// <summary>
@@ -392,9 +403,10 @@ namespace Drasario.Graphics
                 IDrasarioLogger.LogWarning<GraphicsLogTag>(nameof(BitonicGPUSort), $"Length of the compute buffer to sort is not between {MinElementsCount} and {MaxElementsCount} or a power of two. " +
                     $"A copy is processed, try to adapt the compute buffer length or to use a CPU sorting system.");
 
-                // This buffer is released at the end of the call. The CopyBuffer call below pads
-                // it past buffer.count with the bound fill value.
-                effectiveBuffer = CreateComputeBuffer(count, dataType);
+                // Without a command buffer this buffer is released at the end of the call. The
+                // CopyBuffer call below pads it past buffer.count with the bound fill value.
+                if (command == null) effectiveBuffer = CreateComputeBuffer(count, dataType);
+                else if (!_recordedCopyBuffers.TryGetValue(count, out effectiveBuffer)) _recordedCopyBuffers[count] = effectiveBuffer = CreateComputeBuffer(count, dataType);
 
                 CopyBuffer(buffer, effectiveBuffer, dataType, command);
             }
@@ -408,7 +420,7 @@ namespace Drasario.Graphics
                 // Only that many leading elements of the sorted padded buffer return.
                 CopyBuffer(effectiveBuffer, buffer, dataType, command);
 
-                effectiveBuffer.Release();
+                if (command == null) effectiveBuffer.Release();
             }
         }
         #endregion
