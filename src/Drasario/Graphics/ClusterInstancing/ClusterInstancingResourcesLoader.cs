@@ -205,7 +205,7 @@ namespace Drasario.Graphics.ClusterInstancing
                                     streamingMode, in requestData);
                             else
                                 // Use addressable asset
-                                LoadAddressableMesh(ref loader, requestData);
+                                submit = LoadAddressableMesh(ref loader, requestData);
 
                             if(submit)   
                                 meshRequests.ResolveRequest(request);
@@ -351,7 +351,7 @@ namespace Drasario.Graphics.ClusterInstancing
         /// Vertex and index data are separate assets; the mesh counts as complete only once both
         /// are uploaded.
         /// </summary>
-        private static unsafe void LoadAddressableMesh(ref ClusterInstancingResourcesLoader loader, ClusterMeshRequest meshRequest)
+        private static unsafe bool LoadAddressableMesh(ref ClusterInstancingResourcesLoader loader, ClusterMeshRequest meshRequest)
         {
             var vertexBufferHandle = Addressables.LoadAssetAsync<TextAsset>(AssetGUID.ToString(meshRequest.desc.vertexBufferAsset));
             var vertexHashCode = vertexBufferHandle.GetHashCode();
@@ -383,7 +383,16 @@ namespace Drasario.Graphics.ClusterInstancing
                 if(meshRequest.completed != null)
                     *(meshRequest.completed) = 1;
 
-                return;
+                return true;
+            }
+
+            // A buffer another mesh is still loading shares its operation and so its key; this mesh
+            // lets go of its pending handles and is retried on a later frame.
+            if ((!vertexBufferHandleIsDone && loader.loadingBuffers.ContainsKey(vertexHashCode)) || (!indexBufferHandleIsDone && loader.loadingBuffers.ContainsKey(indexHashCode)))
+            {
+                if (!vertexBufferHandleIsDone) Addressables.Release(vertexBufferHandle);
+                if (!indexBufferHandleIsDone) Addressables.Release(indexBufferHandle);
+                return false;
             }
             
             if (!vertexBufferHandleIsDone)
@@ -398,8 +407,7 @@ namespace Drasario.Graphics.ClusterInstancing
                     completed = meshRequest.completed,
                 };
                 
-                // Add fails on a duplicate key, for example when the same asset is requested while
-                // an earlier load of it is still pending.
+                // The check above keeps the key from being pending already; Add fails on a duplicate.
                 loader.loadingBuffers.Add(vertexHashCode, data);
                 vertexBufferHandle.Completed += loader.OnBufferAddressableAssetLoaded;
             }
@@ -417,6 +425,8 @@ namespace Drasario.Graphics.ClusterInstancing
                 loader.loadingBuffers.Add(indexHashCode, data);
                 indexBufferHandle.Completed += loader.OnBufferAddressableAssetLoaded;
             }
+
+            return true;
         }
 
         private struct Buffer
