@@ -430,9 +430,12 @@ namespace Drasario.TrackNetwork
 
         async Task<MeshData> LaunchDeformAsync(BlockModel model, VerticesDeformerCache deformer, MeshData meshData, MeshData instanceMeshData, bool transition, bool scale, bool fixe, bool tile, DeformPart part, bool ignoreTangent)
         {
+            // The shared deformer gets the next model's transform before this task runs, so the
+            // task deforms with a copy taken now.
+            var modelDeformer = new VerticesDeformerCache { Data = deformer.Data };
             return await Task.Run(() =>
             {
-                DeformInternal(model, deformer, meshData, instanceMeshData, transition, scale, fixe, tile, part, ignoreTangent).Complete();
+                DeformInternal(model, modelDeformer, meshData, instanceMeshData, transition, scale, fixe, tile, part, ignoreTangent).Complete();
                 return instanceMeshData;
             });
         }
