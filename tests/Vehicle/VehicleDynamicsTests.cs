@@ -237,5 +237,23 @@ namespace Drasario.Tests.Vehicle
 
             Assert.Equal(ControlMode.Input, dynamics.ControlMode);
         }
+
+        // A stored motion measure read back keeps the steering position stored between its
+        // velocity and its distance.
+        [Fact]
+        public void ReadMotionMeasureKeepsItsSteeringPosition()
+        {
+            var writer = new Drasario.Serialization.SerializationWriter(64);
+            foreach (float value in new[] { 1f, 0f, 0f, -8f, 20f, 12f, 0.4f, 30f })
+            {
+                writer.Write(value);
+            }
+            var measure = new LinearMotionMeasure();
+
+            measure.Deserialize(new Drasario.Serialization.SerializationReader(writer.ToArray()));
+
+            Assert.Equal(0.4f, measure.SteeringPosition);
+            Assert.Equal(30f, measure.Distance);
+        }
     }
 }

@@ -56,9 +56,8 @@ namespace Drasario.Vehicle
         #region Serialization
 
         /// <summary>
-        /// The order must match the writer. The steering position is not read and keeps its current
-        /// value. One float between velocity and distance is read and thrown away, to keep the
-        /// stream aligned.
+        /// The order must match the writer. The steering position is stored between velocity and
+        /// distance.
         /// </summary>
         public void Deserialize(SerializationReader reader)
         {
@@ -66,7 +65,7 @@ namespace Drasario.Vehicle
             _localAcceleration.Deserialize(reader);
             _initialLongitudinalVelocity = reader.ReadSingle();
             _longitudinalVelocity = reader.ReadSingle();
-            reader.ReadSingle();
+            _steeringPosition = reader.ReadSingle();
             _distance = reader.ReadSingle();
         }
 
