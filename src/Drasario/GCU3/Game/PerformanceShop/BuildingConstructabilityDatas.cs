@@ -134,14 +134,15 @@ namespace Drasario.GCU3.Game.PerformanceShop
 			// Prepare buy context
 			if (NextDeployable != null)
 			{
-				// Constructability is only ever set here; with no deployable it keeps whatever
-				// value it had before.
 				Constructability = BuildingConstructability.Deployable;
 				NextDeployableRank = Blueprint.GetBlueprintRank(NextDeployable.Rank);
 				PurchaseContext = Purchase.PurchaseContextFactory.GenerateContextBuilding(NextDeployableRank, _currentlyConstructed, NextDeployable, shopOwnerProfile);
 			}
 			else
 			{
+				// With no deployable left, the state is the one a new instance starts with.
+				Constructability = BuildingConstructability.Default;
+				NextDeployableRank = null;
 				int purchasedBuildingsCount = PerformanceShopHelper.CountPurchasedBuildings(shopOwnerProfile, Blueprint);
 				// With nothing to deploy, a new purchase is priced from rank 0 using the count of
 				// already purchased buildings.
