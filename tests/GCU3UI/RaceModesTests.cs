@@ -15,6 +15,22 @@ namespace Drasario.Tests.GCU3UI
     [Collection("Engine")]
     public class RaceModesTests
     {
+        /// <summary>The race's objective notifier started with no game mode manager loaded yet (as Awake allows for): no
+        /// exception.</summary>
+        [Fact]
+        public void ObjectiveNotifierStartsBeforeTheGameModeManagerLoads()
+        {
+            UnityEngine.StandIn.Engine.Reset();
+            var errors = new System.Collections.Generic.List<string>();
+            UnityEngine.Application.LogCallback onLog = (condition, stackTrace, type) => { if (type == UnityEngine.LogType.Exception) errors.Add(condition); };
+            UnityEngine.Application.logMessageReceived += onLog;
+            new UnityEngine.GameObject("ObjectiveNotifier").AddComponent<ObjectiveNotifierUI>();
+            UnityEngine.StandIn.Engine.RunFrames(1);
+            UnityEngine.Application.logMessageReceived -= onLog;
+
+            Assert.Empty(errors);
+        }
+
         [Theory]
         [InlineData(1, typeof(Drasario.GCU3.Race.CountdownRaceMode), "CountdownRaceMode", typeof(Drasario.GCU3.Catalogs.CountdownRaceModeSetup))]
         [InlineData(4, typeof(Drasario.GCU3.Race.GentleRunRaceMode), "GentleRunRaceMode", typeof(Drasario.GCU3.Catalogs.GentleRunRaceModeSetup))]

@@ -64,9 +64,13 @@ namespace Drasario.GCU3.UI
 		private void Start()
 		{
 			// Get objective event
-			IGCU3RaceMode raceMode = GameModeManager.Instance.CurrentGameMode as IGCU3RaceMode;
-			// Both casts are used without null checks, so the current game mode must be a race
-			// mode with GCU3RaceModeData.
+			IGCU3RaceMode raceMode = _raceMode;
+			// With no race mode found yet (manager not loaded, or not a race), the text is left as it is.
+			if (raceMode == null)
+			{
+				return;
+			}
+			// The data cast is used without a null check, so the race mode must carry GCU3RaceModeData.
 			GCU3RaceModeData raceData = raceMode.Data as GCU3RaceModeData;
 			UniqueId eventId = UniqueId.Invalid;
 			string objectiveString = null;
