@@ -26,5 +26,16 @@ namespace Drasario.Tests.Terrain
             Assert.Equal(IBigFileTreeNodeDataLoader.DataLoadState.DataUnloaded, node.GpuDataLoader.LoadState);
             Assert.Equal(0, terrainLoader.QuadTreeCPUData[0].flags & (int)TerrainLoader.QuadTreeNodeFlag.NodeLoading);
         }
+
+        [Fact]
+        public void ALoadWithoutATerrainLoaderEndsWithoutValidation()
+        {
+            var node = new TerrainBigFileQuadTreeNode();
+            node.SetOwner(ScriptableObject.CreateInstance<TerrainBigFile>());
+
+            node.GpuDataLoader.Load().Wait();
+
+            Assert.Equal(IBigFileTreeNodeDataLoader.DataLoadState.DataLoaded, node.GpuDataLoader.LoadState);
+        }
     }
 }

@@ -24,8 +24,8 @@ namespace Drasario.Terrain
 
         /// <summary>
         /// Does nothing unless the state is NotLoaded, so repeated calls while loading or loaded
-        /// are ignored. terrainLoader is dereferenced before its null check further down, so a
-        /// missing loader fails here.
+        /// are ignored. Without a terrain loader the node's entry is left alone and the load ends
+        /// without validation further down.
         /// </summary>
         public override async Task Load()
         {
@@ -35,14 +35,17 @@ namespace Drasario.Terrain
             {
                 BeginLoad();
 
-                terrainLoader.NodeLoading(TerrainBigFileQuadTreeNode.NodeAbsoluteIndex);
+                terrainLoader?.NodeLoading(TerrainBigFileQuadTreeNode.NodeAbsoluteIndex);
 
                 var loadCancellationToken = CancellationTokenSource.Token;
                 var nodeIndex = TerrainBigFileQuadTreeNode.NodeAbsoluteIndex;
                 // Setting LOADING and uploading this one entry lets GPU readers see the node is in
                 // flight before any texture exists.
-                terrainLoader.QuadTreeCPUData[nodeIndex].flags |= (int)TerrainLoader.QuadTreeNodeFlag.NodeLoading;
-                terrainLoader.QuadTreeCPUWriteGPUReadNodesData.SetData(terrainLoader.QuadTreeCPUData, nodeIndex, nodeIndex, 1);
+                if (terrainLoader != null)
+                {
+                    terrainLoader.QuadTreeCPUData[nodeIndex].flags |= (int)TerrainLoader.QuadTreeNodeFlag.NodeLoading;
+                    terrainLoader.QuadTreeCPUWriteGPUReadNodesData.SetData(terrainLoader.QuadTreeCPUData, nodeIndex, nodeIndex, 1);
+                }
 
                 // Every stream starts as a completed task so that absent data, or a cancellation
                 // already requested, still leaves a valid task for the WhenAll below.
@@ -127,7 +130,7 @@ namespace Drasario.Terrain
                             normalData = new TerrainNormalTextureBigFileData(Owner);
                             TerrainBigFileQuadTreeNode.NormalData = normalData;
                         }
-                        normalTask = normalData.BuildNormalMapOnGpuAtRuntime(terrainLoader, heightData, terrainLoader.FrameAdditionalCmdBuffer, loadCancellationToken);
+                        normalTask = normalData.BuildNormalMapOnGpuAtRuntime(terrainLoader, heightData, terrainLoader?.FrameAdditionalCmdBuffer, loadCancellationToken);
                     }
                 }
 
