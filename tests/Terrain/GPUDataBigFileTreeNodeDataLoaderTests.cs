@@ -37,5 +37,17 @@ namespace Drasario.Tests.Terrain
 
             Assert.Equal(IBigFileTreeNodeDataLoader.DataLoadState.DataLoaded, node.GpuDataLoader.LoadState);
         }
+
+        [Fact]
+        public void ClearingTheBigFileOfALoadedTerrainReleasesIt()
+        {
+            var terrainLoader = new GameObject("Terrain").AddComponent<TerrainLoader>();
+            SceneFile.Set(terrainLoader, ("_prevBigFile", ScriptableObject.CreateInstance<TerrainBigFile>()),
+                ("_frameAdditionalCmdBuffer", new UnityEngine.Rendering.CommandBuffer()));
+
+            typeof(TerrainLoader).GetMethod("Update", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(terrainLoader, null);
+
+            Assert.Null(terrainLoader.FrameAdditionalCmdBuffer);
+        }
     }
 }

@@ -704,6 +704,12 @@ namespace Drasario.Terrain
                     return false;
                 }
             }
+            else if (_prevBigFile != null)
+            {
+                // The reference was cleared: the terrain loaded last is released once.
+                Unload(ref _prevBigFile);
+                _prevBigFile = null;
+            }
             
             TerrainQuality terrainQuality = TrueSingleton<TerrainGlobals>.Instance.TerrainQuality;
             if (terrainQuality != null)
