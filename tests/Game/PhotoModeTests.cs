@@ -1,4 +1,5 @@
 using Drasario.Game.PhotoMode;
+using Drasario.Racing.PhotoMode;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.StandIn;
@@ -7,7 +8,7 @@ using Xunit;
 namespace Drasario.Tests.Game
 {
     /// <summary>
-    /// Photo mode's UI module: its prefab loads on a later frame than the module is made.
+    /// Photo mode's UI modules: their prefabs load on a later frame than the module is made.
     /// </summary>
     [Collection("Engine")]
     public class PhotoModeTests
@@ -35,6 +36,26 @@ namespace Drasario.Tests.Game
 
             Assert.Empty(errors);
             Assert.Null(module.PhotoModeUIManager);
+        }
+
+        [Fact]
+        public void VehicleMenuShownAsItsPrefabIsInstantiatedStaysShown()
+        {
+            Engine.Reset();
+            var prefab = Engine.CreatePrefab("PhotoModeUIVehicle", root =>
+            {
+                root.AddComponent<PhotoModeUIVehicleManager>();
+                Engine.CreatePrefab("Panel").transform.SetParent(root.transform);
+            });
+            Addressables.RegisterAsset("photo-mode-ui-vehicle", prefab);
+            var photoModeObject = new GameObject("PhotoMode");
+            photoModeObject.SetActive(false);
+
+            var module = new PhotoModeUIVehicleModule(photoModeObject.AddComponent<PhotoMode>(), new AssetReference("photo-mode-ui-vehicle"));
+            Engine.RunFrames(3);
+
+            Assert.True(module.PhotoModeUIVehicleManager.Enabled);
+            Assert.True(module.PhotoModeUIVehicleManager.transform.GetChild(0).gameObject.activeSelf);
         }
     }
 }

@@ -25,8 +25,9 @@ namespace Drasario.Racing.PhotoMode
         /// The menu starts hidden. PhotoModeUIVehicleModule shows it once its prefab has been
         /// instantiated.
         /// </summary>
-        protected override void Start()
+        protected override void Awake()
         {
+            base.Awake();
             Hide();
         }
     }
