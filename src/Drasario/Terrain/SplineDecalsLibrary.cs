@@ -81,9 +81,9 @@ namespace Drasario.Terrain
                     os2Ws.m22 = arc.endLeftWidth;
                     os2Ws.m23 = arc.endRightWidth;
                     float isQuad = (arc.uvType == ArcDecalData.UVType.World) ? 1.0f : 0.0f;
-                    // Packs layer, z order and quad flag into one float; e.g. layer 2, zOrder 5,
-                    // uvType World give 2 + 8 + 256 = 266.
-                    os2Ws.m30 = arc.layer + (arc.zOrder / 10.0f) * 16.0f + isQuad * 256.0f;
+                    // Packs layer, z order in whole tens and quad flag into one float; e.g. layer 2,
+                    // zOrder 50, uvType World give 2 + 80 + 256 = 338.
+                    os2Ws.m30 = arc.layer + (arc.zOrder / 10) * 16.0f + isQuad * 256.0f;
                     os2Ws.m31 = PackVector2ToFloat(new Vector2(arc.uLeft, arc.uRight));
                     os2Ws.m32 = arc.vStart;
                     os2Ws.m33 = arc.vEnd;
