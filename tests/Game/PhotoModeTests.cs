@@ -1,8 +1,12 @@
 using Drasario.Game.PhotoMode;
+using Drasario.GCU3.Racing.Catalogs;
+using Drasario.Player;
+using Drasario.Racing.Catalogs;
 using Drasario.Racing.PhotoMode;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Drasario.Tests.Game
@@ -56,6 +60,21 @@ namespace Drasario.Tests.Game
 
             Assert.True(module.PhotoModeUIVehicleManager.Enabled);
             Assert.True(module.PhotoModeUIVehicleManager.transform.GetChild(0).gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void PaintItemShowsItsPaintsColor()
+        {
+            Engine.Reset();
+            var settings = SceneFile.Set(new GCU3VehiclePaintSettings(), ("_baseColor", Color.blue));
+            var palette = new VehiclePaintPalette();
+            palette.ZonedPaints.Add(SceneFile.Set(new VehicleZonedPaint(), ("_paintDescription", SceneFile.Set(new VehiclePaintsDescription(), ("_paintSettings", settings)))));
+            var image = new GameObject("Swatch").AddComponent<Image>();
+            var item = SceneFile.Set(new GameObject("PaintItem").AddComponent<PhotoModeCustomizationUIPaintItem>(), ("_coloredImage", image));
+
+            item.Display(palette);
+
+            Assert.Equal(Color.blue, image.color);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using Drasario.Common;
+using Drasario.GCU3.Racing.Catalogs;
 using Drasario.Racing.Catalogs;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -56,13 +57,17 @@ namespace Drasario.Racing.PhotoMode
 			// A null paint throws here before the null-conditional check below is reached.
 			if (_coloredImage != null && _paint.ZonedPaints.Count > 0)
 			{
-				// Only an unknown paint gets a color; a known paint leaves the image color as set
-				// on the prefab.
+				// A game paint shows its base color and a paint without settings magenta; settings
+				// of another type leave the image color as set on the prefab.
 				if (_paint?.ZonedPaints[0]?.PaintSettings == null)
 				{
 					IDrasarioLogger.Log<RacingTags.PhotoMode>($"_paint {_paint} is of unknown type, a magenta color will be displayed.", null);
 					// Magenta is meant to stand out in the panel.
 					_coloredImage.color = Color.magenta;
+				}
+				else if (_paint.ZonedPaints[0].PaintSettings is GCU3VehiclePaintSettings paintSettings)
+				{
+					_coloredImage.color = paintSettings.BaseColor;
 				}
 			}
 		}
