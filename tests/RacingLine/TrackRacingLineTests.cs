@@ -53,6 +53,35 @@ namespace Drasario.Tests.RacingLine
             Assert.Equal("", errors);
         }
 
+        // The AI takes the next zone from the racing line's closest zone search (ComputeBrakingPointVelocityTargetSystem):
+        // on the home straight, two gates short of the line, the next zone is the first corner, past the line.
+        [Fact]
+        public void ClosestZoneNearTheLapEndIsTheFirstCornerPastTheLine()
+        {
+            Engine.Reset();
+            Engine.Build(TrackFrance.Build);
+            Assert.True(RacingLineComponentHelpers.TryGetRacingLineContainerFromScene(false, out RacingLineDataContainer container));
+            var racingLine = new Drasario.RacingLine.DOTS.RacingLine(container);
+            var parameters = new RacingLineRegistrationParameters(new GateLinkEligibilityParameters(true, 50f, 50f, true, true, true, 1f, 17f, -3f), RouteEligibilityParameters.NULL);
+            Assert.True(RacingLineRegistrationRequests.TryRegisterOnRacingLine(TrackFrance.Offset(TrackFrance.Gates.Length - 2, 0f, 0f), racingLine, parameters, out var result));
+            using var world = new World("closest zone");
+            var entityManager = world.EntityManager;
+            Entity car = entityManager.CreateEntity();
+            entityManager.AddComponent<Drasario.DOTS.ActivateTag>(car);
+            entityManager.AddComponentData(car, new Drasario.RacingLine.DOTS.RacingLineContainer { racingLine = racingLine });
+            entityManager.AddComponentData(car, new RacingLineRegistration { value = result.racingLineRegistrationData });
+            entityManager.AddComponentData(car, new RacingLineRouteStatus { CurrentRouteId = racingLine.GetMainRouteId() });
+            entityManager.AddComponentData(car, new ClosestZoneData());
+
+            world.CreateSystem<RacingLineElementsUpdateSystem>().Update(world.Unmanaged);
+            entityManager.CompleteAllTrackedJobs();
+
+            ClosestZoneData zone = entityManager.GetComponentData<ClosestZoneData>(car);
+            Assert.False(zone.isInZone);
+            Assert.Equal((float3)TrackFrance.Gates[6], zone.zoneRawData.pathCurvePositionsData.curveStartPosition);
+            RacingLineDataContainersManager.Instance.DisposeRacingLineDataContainer(container.Id);
+        }
+
         // The AI's path takes the racing line's data points and zones by their link count from the
         // path's first link (PathRequests.AddDataPointFromRacingLine): on a loop of ten links, the
         // first link counts five from link five, and its start, half a link back, counts nine.

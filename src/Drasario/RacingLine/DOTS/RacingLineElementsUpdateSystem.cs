@@ -158,8 +158,13 @@ namespace Drasario.RacingLine.DOTS
                     bool isRegistrationInZone = RacingLineHelpers.IsRegistrationInZone(racingLineRegistration.value, routeStatus.CurrentRouteId, racingLineZone, i, racingLine);
 
                     // Signed gap between the zone start and the car along the line; a negative
-                    // value means the start is behind the car.
+                    // value means the start is behind the car. On a looping line that start is
+                    // ahead of the car on the next lap, a lap away less the gap.
                     float normalizedDistToClosestZoneStart = racingLine.GetNormalizedDistance(racingLineZone.zoneStartGateId) - normalizedDistanceRegistration;
+                    if (normalizedDistToClosestZoneStart < 0 && racingLine.IsMainRouteLooping())
+                    {
+                        normalizedDistToClosestZoneStart += 1;
+                    }
                     // Only zone starts ahead of the car (gap >= 0) compete, and the smallest gap
                     // wins.
                     bool isDistToZoneStartLowerThanPrevious = normalizedDistToClosestZoneStart >= 0 && normalizedDistToClosestZoneStart < minAbsNormalizedDistanceToZoneStart;
@@ -173,9 +178,9 @@ namespace Drasario.RacingLine.DOTS
 
                         zoneRawData = CreateZoneRawData(racingLine, racingLineZone);
                         zoneIndex = i;
-                        // Can store a negative gap when the car is inside a zone whose start is
-                        // behind it; zones that are only ahead cannot win afterwards anyway
-                        // because isInZone is true.
+                        // Can store a negative gap (on a line that does not loop) when the car
+                        // is inside a zone whose start is behind it; zones that are only ahead
+                        // cannot win afterwards anyway because isInZone is true.
                         minAbsNormalizedDistanceToZoneStart = normalizedDistToClosestZoneStart;
 
                         float normalizedZoneLength = racingLine.GetNormalizedLengthFromZoneIndex(zoneIndex);
