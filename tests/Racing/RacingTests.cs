@@ -17,7 +17,8 @@ namespace Drasario.Tests.Racing
 {
     /// <summary>
     /// The racing part's own rules: a racing camera's pause, the roundabout checkpoint sequence, an actor's decals and
-    /// build parameters, the start countdown's pause, and a racer's progression step written and read back.
+    /// build parameters, the start countdown's pause, a racer's progression step written and read back, and a track
+    /// preview shown again.
     /// </summary>
     [Collection("Engine")]
     public class RacingTests
@@ -200,6 +201,40 @@ namespace Drasario.Tests.Racing
 
             Assert.True(read.CrossedStartingLine);
             Assert.True(read.CrossedFirstNonStartCheckpoint);
+        }
+
+        // A track preview (TrackPreviewCameraModule's rig) shown again after another camera starts over at its first
+        // dolly, as its look-at easing does, not at the dolly after the one it was left on.
+        [Fact]
+        public void TrackPreviewShownAgainStartsOverAtItsFirstDolly()
+        {
+            Engine.Reset();
+            var rigObject = new GameObject("TrackPreviewCameraRig");
+            rigObject.SetActive(false);
+            var root = new GameObject("Dollies");
+            root.transform.SetParent(rigObject.transform);
+            var dollies = new System.Collections.Generic.List<Drasario.Racing.Camera.DollyCam>();
+            for (int i = 0; i < 3; i++)
+            {
+                var dollyObject = new GameObject("Dolly" + i);
+                dollyObject.transform.SetParent(root.transform);
+                var path = dollyObject.AddComponent<Cinemachine.CinemachineSmoothPath>();
+                path.m_Waypoints = new[] { new Cinemachine.CinemachineSmoothPath.Waypoint(), new Cinemachine.CinemachineSmoothPath.Waypoint { position = Vector3.forward * 10f } };
+                var dolly = dollyObject.AddComponent<Drasario.Racing.Camera.DollyCam>();
+                dolly.Setup(path, dollyObject.AddComponent<Cinemachine.CinemachineDollyCart>(), dollyObject.AddComponent<Cinemachine.CinemachineVirtualCamera>(), 1f);
+                dollies.Add(dolly);
+            }
+            var rig = SceneFile.Set(rigObject.AddComponent<Drasario.Racing.Camera.TrackPreviewCameraRig>(), ("_dolliesRoot", root), ("_dollyCams", dollies));
+            rigObject.SetActive(true);
+            Engine.RunFrame();
+            rig.EnableModule();
+            Engine.RunFor(0.9f);
+            Assert.True(dollies[1].gameObject.activeSelf);
+
+            rig.DisableModule();
+            rig.EnableModule();
+            Assert.Equal(new[] { true, false, false }, dollies.ConvertAll(dolly => dolly.gameObject.activeSelf));
+            Object.DestroyImmediate(rigObject);
         }
     }
 }

@@ -191,6 +191,13 @@ namespace Drasario.Racing.Camera
                 _frame.SetCinemachineTransitionStyle(_transitionStyle);
             }
             _dolliesRoot.SetActive(true);
+            // A sequence started again begins at the first dolly, as the look-at easing does, not
+            // after the dolly it was stopped on.
+            if (_currentDollyCam != null)
+            {
+                _currentDollyCam.Disable();
+                _currentDollyCam = null;
+            }
             SwitchDolly();
         }
 
